@@ -1,0 +1,534 @@
+using System.Diagnostics;
+using System.Numerics;
+using Belnozo.Audio;
+using Belnozo.Core.Intro;
+using Belnozo.Entities;
+using Belnozo.Items;
+using Belnozo.Online;
+using Belnozo.Rendering;
+using Belnozo.World;
+using Belnozo.World.Features;
+using Belnozo.World.Homesteads;
+using Belnozo.World.Rivers;
+using Silk.NET.Input;
+using Silk.NET.Maths;
+using Silk.NET.OpenGL;
+using Silk.NET.Windowing;
+
+namespace Belnozo.Core;
+
+public sealed partial class Game : IDisposable
+{
+    private readonly Dictionary<(int, int, int), FurnaceEffects> _furnaceEffects = [];
+    private readonly Random _furnaceRandom = new(24102026);
+
+    private int _thumbnailPrefetched = -1;
+
+    private readonly TitleCard _titleCard = new();
+
+    private readonly TownNeedDatabase _townNeeds = new(Paths.TownNeeds);
+    private readonly AchievementBook _achievementBook = AchievementBook.In(Paths.TownNeeds);
+    private readonly QuestRewardBook _questRewards = QuestRewardBook.In(Paths.TownNeeds);
+    private readonly AreaClearingBook _areaClearing = AreaClearingBook.In(Paths.TownNeeds);
+    private readonly PlayXpBook _playXp = PlayXpBook.In(Paths.TownNeeds);
+    private readonly AchievementToasts _achievementToasts = new();
+    private readonly VehicleDatabase _machines = new(Paths.Vehicles);
+    private readonly ExplorationKeeper _explored = new();
+    private readonly PostKeeper _posts = new();
+    private readonly RelicKeeper _relics = new();
+    private readonly TutorialKeeper _tutorials = new();
+    private readonly ItemDatabase _playerItems = new(Paths.PlayerItems, open: false);
+    private readonly List<MobBlueprint> _mobModelRefreshes = [];
+    private readonly List<Villager> _villagers = [];
+    private readonly DayCycle _day = new(0.35f);
+    private List<SavedStorySite> _storySites = new();
+    private readonly GameSlot _slot = new(null);
+
+    private readonly Camera _camera = new();
+
+    private BiomeAtmosphere _air = BiomeAtmosphere.Keep;
+
+    private WeatherCarry _carry = WeatherCarry.ForNewWorld(WeatherTuning.Current);
+    private readonly Player _player = new();
+    private bool _mouseCaptured = true;
+    private int _viewChunks = 16;
+    private float _vistaMix = 1f;
+
+    private readonly Dictionary<(BlueprintKind Kind, int Site), bool> _postGives = new();
+    private readonly List<Belnozo.World.Features.WorldFeature> _underfoot = [];
+    private string _pendingWhat = "";
+    private readonly List<(string Asset, Vector3 Position, bool Full, int Rng)> _visiblePropsBuffer = [];
+    private readonly List<Vector3> _millsTurning = [];
+    private float _aimShoulder = Camera.StockAimShoulder;
+    private readonly List<MachineEffects.Emission> _machineEmissions = [];
+    private readonly HashSet<Bystanders.Group> _talking = [];
+    private float _autosaveIn = 600f;
+    private float _storyPointIn = -1f;
+    private float _autosavedAt = float.NegativeInfinity;
+    private readonly ChatBox _chat = new();
+    private string _skillsSentF = "";
+    private string _skillsSentQ = "";
+    private readonly GraveKeeper _graves = new();
+    private float _spawnNoteAge = -1f;
+    private readonly Random _fishRandom = new();
+    private readonly List<Ripple> _ripples = [];
+    private List<(string Path, int Archive)> _fClips = new();
+    private readonly List<(Mob Animal, Vector3 From)> _fHeld = [];
+    private readonly List<Mob> _fPassive = [];
+    private string _fPath = "";
+    private readonly FreeTracker _free = new();
+    private float _gravesPressedAt = -100f;
+    private readonly GroupHandOver _handOver = new();
+    private float _balancedScale = 1f;
+    private double _partyLastAt = double.NegativeInfinity;
+    private double _socialAskedAt = double.NegativeInfinity;
+    private float _homesTappedAt = -100f;
+    private float _homesHeldSince = -1f;
+    private float _homesOfferedSince = -1f;
+    private IReadOnlyList<HomesteadStation> _balloonStations = [];
+    private string _homesteadShelfPrint = "";
+    private readonly Queue<Task<HomesteadWorks.Prepared>> _homesteadLaying = new();
+    private readonly TitleCard _landCard = new();
+    private readonly Dictionary<string, (RectI Land, IReadOnlyList<IWildKeepOut> Shelter)> _homesteadStrokes =
+        new(StringComparer.Ordinal);
+    private readonly object _homesteadStrokesGate = new();
+    private readonly List<(string Asset, Vector3 Position, bool Full, int Rng)> _editNearProps = [];
+    private IReadOnlyList<StructureFeature> _editNearDetail = [];
+    private readonly HomesteadRetells _homesteadRetells = new();
+    internal int HomeShotExit { get; private set; } = 1;
+    private string _hsId = "";
+    private readonly List<float> _hsFrameMs = [];
+    private readonly List<GuidePath.Mark> _markerMarks = [];
+    private readonly Dictionary<Vector3, (bool Open, long Seen)> _chestWaiting = new();
+    private readonly List<(Vector3 Watched, float Until)> _chestGlow = new();
+    private float _mayorSeenPiecesAt = -1f;
+    private readonly List<string> _mayorVerdict = [];
+    private int _mayorBuyBuildingsReopened = -1;
+    private int _mayorBuildingsOnOpen = -1;
+    private int _mayorTierOnOpen = -1;
+    private long _reportedMemoAt = -1;
+    private NpcDoorDesk _npcDoorDesk = new();
+    private readonly RemotePlayers _remotes = new();
+    private readonly HashSet<uint> _sleepPending = [];
+    private readonly HashSet<uint> _spendPending = [];
+    private DesignState _design = new();
+    private double _designHeardAt = double.NegativeInfinity;
+    private string _designInviteTold = "";
+    private readonly List<(string Asset, Vector3 Position, bool Full, int Rng)> _drawnPropsBuffer = [];
+    private string _copyName = "";
+    private double _plateGroundAt = double.NegativeInfinity;
+    private readonly Dictionary<string, HashSet<int>> _dungeonLids = new();
+    private double _dungeonPressedAt = double.NegativeInfinity;
+    private int _fishToldIndex = -1;
+    private int _fishTimingIndex = -1;
+    private int _fishCatchCount = 1;
+    private MerchantRef _boardPerson = new();
+    private readonly Dictionary<string, List<SavedTownJob>> _personOffers = new();
+    private long _homesteadsFedVersion = -1;
+    private string _onlineClaimNote = "";
+    private readonly OnlineLay _onlineLay = new();
+    private readonly OnlineMayorClient _mayorClient = new(null);
+    private readonly OnlineMayorNotices _mayorNotices = new(null);
+    private string _onlineNote = "";
+    private readonly List<(uint Request, double AskedAt, Action<Belnozo.Online.StResult> Hear)> _storageWaiting = [];
+    private double _vehicleAskedAt = double.NegativeInfinity;
+    private readonly OnlineSky _onlineSky = new();
+    private readonly WallsWord _wallsWord = new();
+    private double _partyWallsLookedAt = double.NegativeInfinity;
+
+    private readonly Stopwatch _probeClock = new();
+    private double _probeVramMb = double.NaN;
+    private string _probeFileStem = "";
+    private readonly HashSet<ProbePhase> _probeShotLegs = [];
+    private double _probePreviousMeanBrightness = double.NaN;
+
+    private double _probeMeanBrightnessLowerHalf = double.NaN;
+    private double _probeNearWhiteFractionLowerHalf = double.NaN;
+    private double _probePreviousMeanBrightnessHorizonBand = double.NaN;
+    private double _probeMeanBrightnessHorizonBand = double.NaN;
+    private double _probeNearWhiteFractionHorizonBand = double.NaN;
+    private int _probeNewSkyPixelsInHorizonBand = -1;
+    private int _probeNewSkyColorPixelsInHorizonBand = -1;
+    private double _probeNobodyDrawnColumns = double.NaN;
+    private double _probeDoublyDrawnColumns = double.NaN;
+    private readonly List<FrameRecorder> _recordingsSaving = [];
+    private string _recordingNote = "";
+    private string _recordingNoteFile = "";
+    private Vault _vault = new();
+    private ChestStore _chests = new();
+    private readonly Dictionary<(int X, int Z), float> _chestGround = new();
+    private float _spReleaseAt = -1f;
+    private float _spClickAt = -100f;
+    private readonly Dictionary<string, Vector2> _spSeenStorage = new();
+    private readonly Dictionary<(int X, int Z), (Vector2 At, bool Small, bool Low)> _spSeenFloor = new();
+    private Dictionary<string, Vector2> _spButtons = new();
+    private Dictionary<string, Vector2> _spFillButtons = new();
+    private readonly List<string> _spToldLines = [];
+    private int _trailerIndex = -1;
+    private readonly List<(Mob Pigeon, Vector3 From, float At)> _trailerHeld = [];
+    private readonly List<Mob> _trailerMobs = [];
+    private float _trailerSpawnsWait = -1f;
+    private float _trailerShotClock = -1f;
+    private readonly List<Flyer> _flyers = [];
+    private readonly TrapAmbience _trapAmbience = new();
+    private readonly UpdateNoteKeeper _updateNotes = new();
+    private bool _upscaleReset = true;
+    private string _upscalerWhyNot = "not started";
+
+    private readonly VillageRetells _villageRetells = new();
+    private readonly List<Action<int, int>> _villageHearers = [];
+    private string _talkKeyName = "";
+    private Key _talkKey = Key.V;
+    private double _microphonesListedAt = double.NegativeInfinity;
+    private float _pilotAnswerIn = -1f;
+    private float _pilotHomeIn = -1f;
+    private float _orbProbeAt = -1f;
+    private readonly Random _ambushRandom = new(20260928);
+    private float _arenaToldAt = float.NegativeInfinity;
+    private readonly Random _incidentRandom = new(20260930);
+    private readonly List<Footprint> _prints = [];
+    private float _printsAt = float.NaN;
+    private float _landingToldAt = float.NegativeInfinity;
+    private readonly LessonCard _lessonCard = new();
+
+    private readonly Random _paybackRandom = new(20261001);
+
+    private readonly Random _raidRandom = new(57);
+    private readonly Dictionary<string, float> _raidEyeShares = new();
+    private float _storySaturation = 1f;
+
+    private readonly QuestKeeper _quests = new();
+    private readonly QuestCards _questCards = new();
+    private readonly List<GuidePath.Mark> _guideMarks = [];
+
+    private float _storyTimeScale = 1f;
+
+    private readonly Random _vigilRandom = new(91);
+    private readonly Dictionary<(int X, int Y, int Z), float> _steamIn = new();
+    private readonly Random _steamRandom = new(28092026);
+
+    /// <summary>The story bot, built only when asked for (<see cref="Belnozo.Core.StoryBot.BotDevices.Enabled"/>).
+    /// Null otherwise.</summary>
+    private readonly Belnozo.Core.StoryBot.BotBrain? _bot =
+        Belnozo.Core.StoryBot.BotDevices.Enabled ? new Belnozo.Core.StoryBot.BotBrain() : null;
+
+    private readonly Belnozo.Core.StoryBot.BotScript _botScript = new();
+
+    public Game(int? seed = null, (int X, int Z)? spawnOverride = null)
+    {
+        _immediateSeed = seed;
+        _spawnOverride = spawnOverride;
+        _vehicles = new VehicleKeeper(_machines);
+    }
+
+    public void Run()
+    {
+        DrainageCache.MainThreadId = Environment.CurrentManagedThreadId;
+        GraphicsTuning.Load(Paths.ContentRoot);
+        _fullscreen = new FullscreenSwitch(GraphicsTuning.Current,
+            new Vector2D<int>(WindowedWidth, WindowedHeight));
+        var launch = _fullscreen.AtLaunch;
+        var options = WindowOptions.Default;
+        options.Size = launch.Size;
+        options.WindowState = launch.State;
+        options.WindowBorder = launch.Border;
+        if (launch.Position is Vector2D<int> at) options.Position = at;
+        options.Title = "Belnozo";
+        // Stay invisible until the background world is ready: no desktop flash while it's built.
+        options.IsVisible = false;
+        var proof = Probe;
+        // A probe run with a fixed width or a supersample other than 1 needs an exact framebuffer,
+        // so it overrides the launch size, state and border chosen for normal play.
+        if (proof is not null && (proof.Width.HasValue || proof.Supersample != 1.0))
+        {
+            var (width, height) = proof.FramebufferFor(WindowedWidth, WindowedHeight);
+            options.Size = new Vector2D<int>(width, height);
+            options.WindowState = WindowState.Normal;
+            options.WindowBorder = WindowBorder.Fixed;
+            options.Position = WindowOptions.Default.Position;
+            // Marks the window as sized here, so OnLoad skips the fullscreen launch that would
+            // otherwise resize it again.
+            _probeSizedWindow = true;
+        }
+
+        // A background run only takes the plain windowed size when no probe has already sized the
+        // window, so the probe's exact framebuffer wins over it.
+        if (BackgroundWindow.On && !_probeSizedWindow)
+        {
+            options.Size = new Vector2D<int>(WindowedWidth, WindowedHeight);
+            options.WindowState = WindowState.Normal;
+            options.WindowBorder = WindowBorder.Resizable;
+            options.Position = WindowOptions.Default.Position;
+            _probeSizedWindow = true;
+        }
+
+        // Footage comes last and wins over both probe and background sizing: recordings always get
+        // their fixed frame size.
+        if (FootageOn)
+        {
+            options.Size = new Vector2D<int>(FootageSize.Width, FootageSize.Height);
+            options.WindowState = WindowState.Normal;
+            options.WindowBorder = WindowBorder.Fixed;
+            options.Position = WindowOptions.Default.Position;
+            _probeSizedWindow = true;
+        }
+
+        // VSync stays off under a probe so frame timings measure the work itself rather than
+        // waiting on the display.
+        options.VSync = Probe is null;
+        options.Samples = 4;
+        options.API = new GraphicsAPI(ContextAPI.OpenGL, ContextProfile.Core, ContextFlags.Default,
+            new APIVersion(3, 3));
+
+        _window = Window.Create(options);
+        _window.Load += OnLoad;
+        _window.Update += OnUpdate;
+        _window.Render += OnRender;
+        // Only framebuffer resizes go through Guarded; the Resize, Move and StateChanged handlers
+        // below just report the window's new shape to the fullscreen switch.
+        _window.FramebufferResize += Guarded<Vector2D<int>>(OnResize);
+        _window.Closing += OnClosing;
+        _window.Resize += _ => _fullscreen.Observe(new SilkWindowSurface(_window));
+        _window.Move += _ => _fullscreen.Observe(new SilkWindowSurface(_window));
+        _window.StateChanged += _ => _fullscreen.Observe(new SilkWindowSurface(_window));
+        _window.Run();
+    }
+
+    /// <summary>Ask for a view distance in chunks, as the menu's slider does, and apply it,
+    /// clamped for this machine (<see cref="ViewDistance.ClampForMachine"/>) and split into the
+    /// detail and geometry radii.</summary>
+    private void ApplyViewDistance(int chunks)
+    {
+        // The clamp lands in _viewChunks before the split, so the menu value and the radii handed
+        // to the world always agree with what this machine allows.
+        _viewChunks = ViewDistance.ClampForMachine(chunks, _reversedDepthCapable);
+        var (geometry, detail) = ViewDistance.SplitRadii(_viewChunks, GraphicsTuning.Current.DetailChunks);
+        // The smaller detail radius drives ViewRadius and the larger geometry radius drives
+        // RenderRadius; swapping them would load detail as far as bare geometry is drawn.
+        _world.ViewRadius = detail;
+        _world.RenderRadius = geometry;
+    }
+
+    private bool CameraLooksUnderground()
+    {
+        if (!_worldStarted) return false;
+        // A sky light above 0.2 means the camera sees open sky, so it counts as outdoors even when
+        // below the natural ground line, as in a deep open pit.
+        if (_world.SampleLight(_camera.Position).Sky > 0.2f) return false; // open to the sky: daylight
+        var column = _world.Generator.NaturalHeight((int)MathF.Floor(_camera.Position.X), (int)MathF.Floor(_camera.Position.Z));
+        // Underground only when at least 8 blocks below the generated surface of this column; for
+        // a column at height 70 that means a camera Y of 62 or lower. Player-built roofs do not
+        // count, because the height comes from the generator.
+        return _camera.Position.Y <= column - 8f;
+    }
+
+    private void OnLoad()
+    {
+        _gl = GL.GetApi(_window);
+        if (!_probeSizedWindow) _fullscreen.Launch(new SilkWindowSurface(_window));
+        _ui = new UiRenderer(_gl, Paths.Shaders);
+        _widgets = new Widgets(_ui);
+        _loadingTimes = LoadingTimes.Load(AppContext.BaseDirectory);
+        _launch = new LaunchProgress(_loadingTimes,
+            _immediateSeed is null ? "launch.world" : "launch.seeded-world");
+
+        // _booting stays true for the whole of Boot, including when it throws, and finally clears
+        // it on every path.
+        _booting = true;
+        try
+        {
+            Boot();
+        }
+        catch (BootAbandoned)
+        {
+            // Closing the window mid-boot surfaces as BootAbandoned from PresentLaunch; here it is
+            // turned into a clean dispose instead of a crash.
+            Dispose();
+            return;
+        }
+        finally
+        {
+            _booting = false;
+        }
+    }
+
+    /// <summary>A line on the load bar, then a frame to show it.</summary>
+    private void Booting(LaunchProgress.Step step)
+    {
+        Console.WriteLine($"Launch: {step} at {_launch.Seconds:F2} s.");
+        _launch.Begin(step);
+        PresentLaunch();
+    }
+
+    /// <summary>Block until a background job lands, showing the bar still running while it is
+    /// waited on (<see cref="LaunchProgress.Waiting"/>).</summary>
+    private void BootWait(Func<bool> ready, string line)
+    {
+        while (!ready())
+        {
+            var frameStarted = Stopwatch.GetTimestamp();
+            _launch.Waiting(line);
+            PresentLaunch();
+            var spentMilliseconds = Stopwatch.GetElapsedTime(frameStarted).TotalMilliseconds;
+            // Caps the waiting loop at one frame per LaunchFrameMs: a frame that took 5 ms against
+            // a 16 ms budget sleeps about 11 ms. A frame already over budget does not sleep at
+            // all.
+            if (spentMilliseconds < LaunchFrameMs) Thread.Sleep((int)(LaunchFrameMs - spentMilliseconds));
+        }
+    }
+
+    /// <summary>One on-screen frame of the load bar, while the window has a drawable size, then
+    /// the pending window events. Raises the window once something has been drawn, and ends the
+    /// boot when the window is closing.</summary>
+    private void PresentLaunch()
+    {
+        var fbSize = _window.FramebufferSize;
+        // A minimised window has a zero-sized framebuffer; drawing is skipped then, but events are
+        // still pumped so a close is still noticed.
+        if (fbSize.X > 0 && fbSize.Y > 0)
+        {
+            DrawLaunch(fbSize);
+            // The window is created hidden and raised here only after the first loading frame has
+            // been drawn, so it never shows empty.
+            if (!_window.IsVisible)
+            {
+                if (BackgroundWindow.On) BackgroundWindow.Show(_window);
+                else _window.IsVisible = true;
+                DrawLaunch(fbSize); // frame 1 is already committed; put real content on it too
+            }
+        }
+
+        _window.DoEvents();
+        // Throwing is how a close reaches out of Boot from deep inside any Booting or BootWait
+        // call.
+        if (_window.IsClosing) throw new BootAbandoned();
+    }
+
+    private void DrawLaunch(Vector2D<int> size)
+    {
+        _gl.Viewport(size);
+        var plate = MainMenu.PlateWith(1f);
+        _gl.ClearColor(plate.X, plate.Y, plate.Z, 1f);
+        _gl.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
+        float uiScale = UiScaleFor(size);
+        // The page is laid out in UI units: a 1920-wide framebuffer at scale 1.5 gives 1280 units.
+        // Math.Max keeps both sides at least 1 when the scale exceeds the size.
+        int screenW = Math.Max(1, (int)(size.X / uiScale));
+        int screenH = Math.Max(1, (int)(size.Y / uiScale));
+        _ui.Begin(screenW, screenH);
+        LoadingScreen.Draw(_widgets, screenW, screenH, "LOADING", "BELNOZO",
+            _launch.Line, _launch.Done, 1f, _launch.Seconds);
+        _ui.End();
+        _window.GLContext?.SwapBuffers();
+    }
+
+    /// <summary>The furnace standing at a place, if one has been built there.</summary>
+    private Belnozo.Items.Furnace? FurnaceStandingAt(Vector3 position) =>
+        _player.Furnaces.TryGetValue(MillPlace(position), out var furnace) ? furnace : null;
+
+    /// <summary>The furnace's own little effects writer - one per block a furnace stands on,
+    /// made the first time it is asked for.</summary>
+    private FurnaceEffects EffectsAt(Vector3 position)
+    {
+        var key = ((int)MathF.Floor(position.X), (int)MathF.Floor(position.Y), (int)MathF.Floor(position.Z));
+        // Keyed by the whole block the furnace stands on, so small float differences in the same
+        // position still reach the same writer and its state lasts from frame to frame.
+        return _furnaceEffects.TryGetValue(key, out var effects) ? effects : _furnaceEffects[key] = new FurnaceEffects();
+    }
+
+    /// <summary>Flames, and the glow they warm the ground with, for the lit furnaces near the
+    /// camera, queued into <see cref="SceneRenderer.ExtraFlames"/> and the scene's extra glows.</summary>
+    private void QueueFurnaceFires()
+    {
+        // No flames during the intro or before a scene exists; the smoke and sound passes check
+        // their own conditions.
+        if (_scene is null || _intro is not null) return;
+        var camera = _camera.Position;
+        // Two sines at different rates make an irregular flicker around DazeMuffleShare, moving by
+        // at most 0.15 either way; it scales only the glow's alpha.
+        var glow = DazeMuffleShare + (0.15f * MathF.Sin(_elapsed * 8.1f) * MathF.Sin(_elapsed * 3.1f + 0.6f));
+        foreach (var (asset, at, _, rng) in VisibleProps())
+        {
+            if (!string.Equals(asset, FurnaceAsset, StringComparison.OrdinalIgnoreCase)) continue;
+            // Flames are culled by distance from the camera, while smoke and sound use distance
+            // from the player; both cut off at 40 blocks, compared squared to avoid a square root.
+            if (Vector3.DistanceSquared(at, camera) > 40 * 40) continue;
+            // A prop with no furnace record, or one that is not burning, gets no flame.
+            if (FurnaceStandingAt(at) is not { Burning: true }) continue;
+            _scene.ExtraFlames.Add((RangePoint(at, rng, FurnaceFlameRoot), HowlSpinSeconds, 8));
+            _scene.ExtraGlows.Add((RangePoint(at, rng, FurnaceGlowAt), 1.2f,
+                new Vector4(1.00f, 0.52f, 0.18f, 0.34f * glow)));
+        }
+    }
+
+    /// <summary>A furnace's chimney makes steam - pale puffs rising from it, as many as this
+    /// furnace's own writer asks for this frame (<see cref="FurnaceEffects.Puffs"/>).</summary>
+    private void TickFurnaceSmoke(float dt)
+    {
+        float R() => (float)_furnaceRandom.NextDouble();
+        if (_intro is not null) return;
+        var player = _player.Position;
+        foreach (var (asset, at, _, rng) in VisibleProps())
+        {
+            if (!string.Equals(asset, FurnaceAsset, StringComparison.OrdinalIgnoreCase)) continue;
+            if (Vector3.DistanceSquared(at, player) > 40 * 40) continue; // too far to notice
+            var furnace = FurnaceStandingAt(at);
+            // Puffs is asked even for an unlit furnace or one with no record (null), so its writer
+            // can keep its own state up to date.
+            var puffs = EffectsAt(at).Puffs(furnace, dt, _furnaceRandom);
+            for (var i = 0; i < puffs; i++)
+            {
+                var origin = RangePoint(at, rng, FurnaceChimneyAt) + new Vector3(R() - 0.5f, 0, R() - 0.5f) * WorldScale.ToVoxels(0.25f);
+                var outward = new Vector3(WorldScale.ToVoxels(0.22f + (R() * SharkDiveShare)),
+                    WorldScale.ToVoxels(0.8f + (R() * HowlNoseUp)), WorldScale.ToVoxels(0.05f * (R() - 0.5f)));
+                _entities.SpawnPlumePuff(origin, outward, WorldScale.ToVoxels(0.16f + (R() * 0.1f)), 0.55f, WorldBossRideBoom + (R() * 1f),
+                    new Vector3(0.34f, 0.33f, 0.32f) * (0.8f + (R() * 0.35f)), 0.0f);
+            }
+        }
+        // Once the writer table grows past YardHalf entries it is wiped whole rather than pruned;
+        // writers for furnaces still in view are made again on the next call, losing any state
+        // they held.
+        if (_furnaceEffects.Count > YardHalf) _furnaceEffects.Clear();
+    }
+
+    /// <summary>The light and finish sounds for the furnaces within earshot, each where that
+    /// furnace stands, and the smelt work loop at whichever burning one is closest (only one
+    /// plays at once).</summary>
+    private void FurnaceAtWork(float dt)
+    {
+        Vector3? nearestBurning = null;
+        // The search starts at the 40-block hearing limit, so the work loop only picks a burning
+        // furnace inside earshot.
+        var nearest = 40f * 40f;
+        var origin = _player.Position;
+        foreach (var (asset, at, _, _) in VisibleProps())
+        {
+            if (!string.Equals(asset, FurnaceAsset, StringComparison.OrdinalIgnoreCase)) continue;
+            var distanceSquared = Vector3.DistanceSquared(at, origin);
+            if (distanceSquared > 40f * 40f) continue;
+            var furnace = FurnaceStandingAt(at);
+            // Listen is asked for every furnace in earshot, lit or not, so the light and finish
+            // cues can fire even on the frame a furnace goes out.
+            var heard = EffectsAt(at).Listen(furnace);
+            if (heard == FurnaceEffects.Heard.Light)
+                Sfx.PlayAt("furnace_light", at + new Vector3(0, 1, 0), 0.8f, 1.0f);
+            else if (heard == FurnaceEffects.Heard.Done)
+                Sfx.PlayAt("furnace_done", at + new Vector3(0, 1, 0), GravesLookAside, 1.0f);
+            // Equal distances keep the later furnace, since only strictly farther ones are
+            // skipped.
+            if (furnace is not { Burning: true } || distanceSquared > nearest) continue;
+            nearest = distanceSquared;
+            nearestBurning = at;
+        }
+
+        // Only the single nearest burning furnace plays the loop; with none in range it is
+        // stopped, so it never keeps playing after the player walks away.
+        if (nearestBurning is { } place)
+            Sfx.Loop(FurnaceLoop, FurnaceLoop, place + new Vector3(0, 1.2f, 0), 0.6f, 1.0f);
+        else
+            Sfx.StopLoop(FurnaceLoop);
+    }
+
+    /// <summary>The scale this game draws its screen pages at, for a framebuffer size.</summary>
+    private float UiScaleFor(Vector2D<int> framebuffer) => WindowMode.UiScale(framebuffer.X, framebuffer.Y);
+}

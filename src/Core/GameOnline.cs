@@ -1,0 +1,619 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+using Belnozo.Audio;
+using Belnozo.Data;
+using Belnozo.Entities;
+using Belnozo.Input;
+using Belnozo.Items;
+using Belnozo.Online;
+using Belnozo.Rendering;
+using Belnozo.Rendering.Props;
+using Belnozo.Ui;
+using Belnozo.Ui.Screens;
+using Belnozo.World;
+using Belnozo.World.Features;
+
+namespace Belnozo.Core;
+
+/// <summary>
+/// The online half of the working: solo's features, pointed at a company that shares the map.
+/// </summary>
+public sealed partial class Game
+{
+	private void ResetOnlineDungeons()
+	{
+		if (_dungeons.Mirror) _dungeons.LeaveMirror();
+		_copy = null;
+		_copyInside = false;
+		_copyHeads = 0;
+		_plateOn = false;
+		_plateAlpha = 0;
+		_dungeonLids.Clear();
+		_dungeonPromptTold = 0;
+		_dungeonPressedAt = double.NegativeInfinity;
+	}
+
+	/// <summary>A door you reach: the work is the host's.</summary>
+	private void OnlineDoorPress(DoorLeaf door)
+	{
+		// A door with no voxels cannot be named to the host, so nothing is sent; the first voxel
+		// is taken to stand for the whole door.
+		if (_online is not { } session || !OnlineInPlay || door.Voxels.Count == 0) return;
+		var (x, y, z) = door.Voxels[0];
+		session.SendUseDoor(x, y, z);
+	}
+
+	/// <summary>Gather the thing you're looking at: the company keeps the tree, and everyone gets the wood.</summary>
+	private bool OnlineGatherPress()
+	{
+		if (_online is not { } session || !OnlineInPlay) return false;
+		if (_resources.Sighted(DoorEye, _camera.Forward) is not { } at) return false;
+		ForgeMaterial? rock = ResourceKeeper.Yield(_world.GetBlock(at.X, at.Y, at.Z));
+		// For a mineable rock, the gather is sent only from inside the mining callback; any other
+		// block is sent straight away.
+		if (rock is { } ore && ResourceKeeper.RockOf(ore) is { } kind)
+			// The rock is mined here, and the gather is sent to the session from inside the dig.
+			return _resources.Mine(kind, new Vector3(at.X + 0.5f, at.Y + 0.5f, at.Z + 0.5f),
+				() => { session.SendGather(GatherKind.Block, at.X, at.Y, at.Z); return true; });
+		session.SendGather(GatherKind.Block, at.X, at.Y, at.Z);
+		return true;
+	}
+
+	/// <summary>Fluff a grown flax plant: the company keeps it, and everyone gets their wads.</summary>
+	private bool OnlineFlaxPress()
+	{
+		if (_online is not { } session || !OnlineInPlay) return false;
+		if (_wildFlax.FullPlantNear(_player) is not { } at) return false;
+		// Positions are floored, not cast, so negative coordinates land in the correct voxel; a
+		// cast would round -0.5 up to 0.
+		session.SendGather(GatherKind.Pit, (int)MathF.Floor(at.X), (int)MathF.Floor(at.Y), (int)MathF.Floor(at.Z));
+		return true;
+	}
+
+	/// <summary>A sample from the pit in reach: mined here, and sent to the session as a gather.</summary>
+	private bool OnlinePitPress(OnlineSession session)
+	{
+		if (_pois.FullPitTermsNear(_player) is not var (at, kind)) return false;
+		return _resources.Mine(kind, at, () =>
+		{
+			session.SendGather(GatherKind.Pit, (int)MathF.Floor(at.X), (int)MathF.Floor(at.Y), (int)MathF.Floor(at.Z));
+			return true;
+		});
+	}
+
+	/// <summary>Ask the server to stumble us out of the wall we're stuck in, once the button is warm again.</summary>
+	private void OnlineUnstick()
+	{
+		if (_online is not { } session || !OnlineInPlay) return;
+		if (_elapsed < _unstuckReadyAt || StoryHoldsControls) return;
+		session.SendUnstuck();
+	}
+
+	/// <summary>Apply the company's edits, clocked like the batch queue, and show the verdicts.</summary>
+	private void TickOnlineEdits(OnlineSession session)
+	{
+		if (!OnlineInPlay) return;
+		var edits = session.Edits;
+		int budget = OnlineEditsPerFrame;
+		// Batches left over when the budget runs out stay queued for the next frame; results are
+		// drained in full every frame.
+		while (budget > 0 && edits.TakeBatch(out var batch))
+		{
+			OnlineEdits.Apply(_world, _resources, batch, _personalHomes is { } homes ? homes.Hold : null);
+			// Each batch costs its edits plus one, so an empty batch still spends budget and the
+			// loop always ends; a batch of 5 edits takes 6 from the frame's budget. A batch
+			// already taken is applied whole, even past the budget.
+			budget -= batch.Edits.Count + 1;
+		}
+		while (edits.TakeResult(out var result)) ShowEditResult(result);
+	}
+
+	/// <summary>What a verdict looks like where it was caused: over the holder, in the word each phase speaks.</summary>
+	private void ShowEditResult(EditResult result)
+	{
+		if (_bot is not null) StoryBotHeardEdit(result);
+		var face = _player.Position + new Vector3(0, Player.Height * 0.78f, 0);
+		switch (result.Request)
+		{
+		case EditRequest.Door when result.Outcome is EditOutcome.Done:
+			Sfx.PlayVariedAt(result.Open ? "door_open" : "door_close", face, 0.8f, 0.06f); break;
+		case EditRequest.Door when result.Outcome is EditOutcome.OutOfReach:
+			Told("TOO FAR"); break;
+		// These outcomes are ignored on purpose: the gather gives no message for them.
+		case EditRequest.Gather
+			when result.Outcome is EditOutcome.InTheWay or EditOutcome.Cooldown
+				or EditOutcome.NowhereClear or EditOutcome.Dead:
+			break;
+		case EditRequest.Gather when result.Outcome is EditOutcome.Done:
+			ShowGathered(result); break;
+		case EditRequest.Gather when result.Outcome is EditOutcome.BagFull: Told("BAG FULL"); break;
+		case EditRequest.Gather when result.Outcome is EditOutcome.Worked: Told("WORKED OUT"); break;
+		case EditRequest.Gather when result.Outcome is EditOutcome.OutOfReach: Told("TOO FAR"); break;
+		case EditRequest.Gather when result.Outcome is EditOutcome.Blocked: Told("SOMETHING IS IN THE WAY"); break;
+		case EditRequest.Gather when result.Outcome is EditOutcome.NotThere: Told("NOTHING TO GATHER HERE"); break;
+		case EditRequest.Unstuck when result.Outcome is EditOutcome.Done:
+			// The session already put us there; out of any vehicle, and the button goes cold for a while.
+			_vehicles.Eject(_player, onWater: false);
+			// When the host gives no cooldown, 10 seconds is used.
+			_unstuckReadyAt = _elapsed + (result.Seconds > 0 ? result.Seconds : 10f);
+			CloseScreen();
+			Told("UNSTUCK"); break;
+		case EditRequest.Unstuck when result.Outcome is EditOutcome.Cooldown:
+			_unstuckReadyAt = _elapsed + result.Seconds; break;
+		case EditRequest.Unstuck when result.Outcome is EditOutcome.NowhereClear:
+			_pause.NoteUnstuckFailed(); break;
+		}
+	}
+
+	/// <summary>An accepted gather, where it was walked to: the line, the puff, the sound, and for a pit the
+	/// harvest it leaves on the rock.</summary>
+	private void ShowGathered(EditResult result)
+	{
+		if (result.Line.Length > 0) Told(result.Line);
+		// A PitKind of 255 marks a gather that came from a block rather than a pit.
+		bool pit = result.PitKind != 255;
+		var kind = pit ? (ResourceKind)result.PitKind : default;
+		var at = new Vector3(result.X + 0.5f, result.Y + 0.5f, result.Z + 0.5f);
+		// A pit's puff is raised so it sits at a height of 0.5 in world units instead of at the
+		// voxel's centre.
+		if (pit) at += new Vector3(0f, WorldScale.ToVoxels(0.5f) - 0.5f, 0f);
+		_entities.SpawnGatherPuff(at, Blocks.Palette[(int)result.Block], result.Size);
+		Sfx.PlayVariedAt(pit ? ResourceKeeper.SoundOf(kind) : ResourceKeeper.SoundOf(result.Block), at, GravesLookAside, 0.08f);
+		if (pit) _resources.NoteHarvested(kind, result.Count);
+	}
+
+	/// <summary>One line's fishing flow: the cast is asked of the host first, then the shadows arrive from the
+	/// host's clock and the verdict at the landing. Live only while joined.</summary>
+	private bool OnlineFishingLive => this.Online && OnlineInPlay && _online is { Now: OnlineSession.Phase.Joined };
+
+	/// <summary>Wires the oven, mill and furnace screens to the session's kitchen for as long as online
+	/// fishing is live: one property, set once here, read at the call sites.</summary>
+	private void WireOnlineFishing()
+	{
+		// The link reads the session each time it is used, so it stops working as soon as online
+		// fishing ends, with no rewiring needed.
+		var link = new OnlineKitchenLink(() => OnlineFishingLive ? _online : null, () => _player);
+		_ovenScreen.Link = () => OnlineFishingLive ? link : null;
+		_millScreen.Link = () => OnlineFishingLive ? link : null;
+		_furnaceScreen.Link = () => OnlineFishingLive ? link : null;
+	}
+
+	private bool OnlineCastBegin()
+	{
+		if (!Online) return true; // solo: nothing to ask
+		// A cast id of zero means the send failed; it counts the same as having no session.
+		if (!OnlineFishingLive || _online is not { } online
+			|| (_fishCast = online.SendCast(_castSpot.Surface, (byte)_castBait)) == 0)
+		{
+			Told("NOT CONNECTED");
+			return false;
+		}
+		// From here to the end every per-cast field is reset, so nothing from the last cast
+		// carries over into this one.
+		_fishAsk = FishAsk.Asking;
+		_fishAskedFor = 0f;
+		_fishRefusal = null;
+		_fishToldIndex = -1;
+		_fishTold = null;
+		_fishTimingIndex = -1;
+		_fishTiming = null;
+		_fishShadows = 0;
+		_fishLineOpen = false;
+		_fishLandSent = _fishAwaitingCatch = false;
+		_fishLandAnswer = null;
+		return true;
+	}
+
+	private CastStep OnlineCastStep(float dt)
+	{
+		if (!Online) return CastStep.Go;
+		switch (_fishAsk)
+		{
+			case FishAsk.Asking:
+				_fishAskedFor += dt;
+				// Four seconds without an answer counts as a lost connection, not one slow frame:
+				// the cast is abandoned and cancelled.
+				if (_fishAskedFor >= 4f) // the wire is gone for good, not for a frame: let go
+				{
+					OnlineLineAbandoned();
+					Note("THE SERVER DID NOT ANSWER");
+					return CastStep.Cancel;
+				}
+				return CastStep.Wait;
+			case FishAsk.Accepted: return CastStep.Go; // the host took the cast already
+			// A refusal shows its reason once and is then cleared, so the next cast starts with no
+			// old message.
+			default: // FishAsk.None: declined: surface the host's reason
+				_fishAsk = FishAsk.None;
+				if (_fishRefusal is { Length: > 0 } told) Note(told);
+				_fishRefusal = null;
+				return CastStep.Cancel;
+		}
+	}
+
+	/// <summary>Says the line's over to the host (so the other anglers see it go) and stops waiting;
+	/// a no-op once it's already done.</summary>
+	private void OnlineLineAbandoned()
+	{
+		if (!Online || _fishAsk == FishAsk.None) return;
+		// This is set before the report is sent, so a second call returns early and never sends a
+		// second abandon.
+		_fishAsk = FishAsk.None; // nobody may be waiting any more
+		if (_online is { } session && OnlineFishingLive)
+			session.SendReport(_fishCast, FishReportKind.Abandon, default);
+	}
+
+	private Func<FishSpecies> OnlineFishPicker()
+	{
+		if (!Online) return null;
+		_fishLineOpen = true;
+		_fishLureSent = _castSpot.Surface;
+		_fishLureIn = WorldBossNameUnder;
+		var spot = _castSpot;
+		var bait = _castBait;
+		int fishing = _player.Attributes.Fishing;
+		// The host's species is used only while its announced index matches the shadows seen so
+		// far; with no announced species for that shadow the local roll picks one, and null means
+		// the shadow must wait for the host's name.
+		return () => _fishToldIndex == _fishShadows
+			? _fishTold ?? FishBook.Pick(spot.Water, spot.Biome, bait, fishing, _fishRandom)
+			: null; // the shadow's name rides the server's roll
+	}
+
+	private Func<FishTiming?> OnlineFishTimer()
+	{
+		if (!Online) return null;
+		// The host's timing for the shadow now in the water, once it has been announced.
+		return () => _fishTimingIndex == _fishShadows ? _fishTiming : null;
+	}
+
+	/// <summary>A shadow surfaced in the simulation (the wait ran down, or the tug started): the count that keeps
+	/// it and a preempting species' name in step with the simulation's own.</summary>
+	private void OnlineFishAppeared()
+	{
+		if (!Online) return;
+		// This count is what the announced indexes are compared with, so it must go up exactly
+		// once per shadow the simulation shows.
+		_fishShadows++;
+		if (_online is { } session && _fishLineOpen)
+			session.SendReport(_fishCast, FishReportKind.Appeared, default);
+	}
+
+	private bool OnlineStrike()
+	{
+		if (!Online) return false;
+		if (_online is { } session && _fishLineOpen && _line is { } line)
+			session.SendReport(_fishCast, FishReportKind.Strike, line.Lure);
+		return true; // online: a tug already played is never replayed as a bite
+	}
+
+	/// <summary>Tells the host where the lure went, and that the cast ended if the rod was put away or
+	/// walked off without landing.</summary>
+	private void OnlineLineWatch(float dt)
+	{
+		if (!Online || !_fishLineOpen || _fishAwaitingCatch) return;
+		if (_online is not { } session) return;
+		// A landed line belongs to the landing report; never both for one cast.
+		if (_line is { Now: FishingLine.Stage.Landed }) return;
+		if (_line is { Out: true } l)
+		{
+			_fishLureIn -= dt;
+			// Lure reports are spaced out by the countdown and sent only while hooked or fighting.
+			bool mayTap = _fishLureIn <= 0f && l.Now is FishingLine.Stage.Hooked or FishingLine.Stage.Fighting;
+			// 0.09 is 0.3 squared, so a lure that has drifted less than 0.3 voxels is not
+			// reported.
+			if (mayTap && Vector3.DistanceSquared(l.Lure, _fishLureSent) > 0.09f) // really moved (≥ 0.3 voxels)
+			{
+				_fishLureIn = WorldBossNameUnder;
+				_fishLureSent = l.Lure;
+				session.SendReport(_fishCast, FishReportKind.Lure, l.Lure);
+			}
+		}
+		else // the rod was put away or the user walked off it without landing: host learns the cast ended
+		{
+			_fishLineOpen = false;
+			_fishAsk = FishAsk.None; // nobody may be waiting on the word any more
+			session.SendReport(_fishCast, FishReportKind.Abandon, default);
+		}
+	}
+
+	/// <summary>Reports the landing to the host once, then waits for its verdict: the catch, or why it got away.</summary>
+	private void OnlineLanding(FishingLine line, FishSpecies hooked, float dt)
+	{
+		if (_online is not { } session) return;
+		// The landing report is sent once per cast; on the frames after that, this method only
+		// counts the wait and checks for the answer.
+		if (!_fishLandSent)
+		{
+			_fishLandSent = true;
+			_fishAwaitingCatch = true;
+			_fishLandWait = 0f;
+			_fishLandAnswer = null;
+			session.SendReport(_fishCast, FishReportKind.Landed, line.Lure);
+		}
+		_fishLandWait += dt;
+		if (_fishLandAnswer is { } answer)
+		{
+			_fishLandAnswer = null;
+			_fishAwaitingCatch = false;
+			_fishLandSent = false;
+			_fishLineOpen = false;
+			_fishAsk = FishAsk.None;
+			if (answer.Outcome == FishAnswerOutcome.Caught)
+			{
+				// If the host names a species not in the book, the fish that was hooked locally is
+				// used.
+				var fish = FishBook.All.FirstOrDefault(f => string.Equals(f.Id, answer.Species, StringComparison.Ordinal))
+					?? hooked;
+				_fishCatchXp = answer.Xp;
+				// The host's count is held between 1 and 2, so zero becomes a single fish and
+				// nothing larger than a double catch is shown.
+				_fishCatchCount = Math.Clamp((int)answer.Count, 1, 2);
+				StartTheCatch(fish, line.Lure, _fishCatchCount);
+			}
+			else Note(answer.Line.Length > 0 ? answer.Line : "IT GOT AWAY...");
+			_line = null;
+			return;
+		}
+		// Four seconds with no verdict ends the line locally and gives no catch; _fishAsk is left
+		// as it is here.
+		if (_fishLandWait >= 4f) // the line went dead with the session: let go, nothing was earned
+		{
+			_fishAwaitingCatch = false;
+			_fishLandSent = false;
+			_fishLineOpen = false;
+			Note("THE SERVER DID NOT ANSWER");
+			_line = null;
+		}
+	}
+
+	/// <summary>The credit for a shared catch lands with the player's own pocket moment: a sound, and the fish's
+	/// name above their head.</summary>
+	private void OnlinePocketed(CatchScene scene)
+	{
+		Sfx.Play("pickup", 0.7f, 1f);
+		_entities.AddText(_player.Position + new Vector3(0, Player.Height + 0.5f, 0),
+			FishingSkill.CaughtLine(scene.Fish.Name, scene.Count), Rarities.Colour(FishBook.RarityOf(scene.Fish)));
+		if (scene.Count > 1)
+			_entities.AddText(_player.Position + new Vector3(0, Player.Height + 0.95f, 0),
+				"DOUBLE CATCH!", Widgets.Accent, 2.5f);
+		if (_fishCatchXp > 0)
+			_entities.AddText(_player.Position + new Vector3(0, Player.Height + 1.4f, 0),
+				$"+{_fishCatchXp} XP", XpInk, 2.5f);
+		_fishCatchXp = 0;
+		_fishCatchCount = 1;
+	}
+
+	/// <summary>Applies the host's answers: casts, landings and broken lines, the next shadows, the kitchen
+	/// verdicts; and seats the residents near the player.</summary>
+	private void TickOnlineFishing(OnlineSession session, float dt)
+	{
+		while (session.FishAnswers.TryDequeue(out var a))
+		{
+			switch (a.Kind)
+			{
+				// This guard must stay first: an answer for an older cast, or one arriving after
+				// the wait was given up, is dropped before the accept or refuse arms can change
+				// the state of the current cast.
+				case FishAnswerKind.Cast when a.Cast != _fishCast || _fishAsk != FishAsk.Asking: break; // moot
+				case FishAnswerKind.Cast when a.Outcome == FishAnswerOutcome.Caught:
+					_fishAsk = FishAsk.Accepted;
+					// Bait is capped at 2 so a larger byte from the host never becomes a bait
+					// quality past the top one.
+					_castBait = (BaitQuality)Math.Min((int)a.Bait, 2);
+					// Index 0 is the first shadow's timing; later shadows take theirs from the
+					// FishNexts queue below.
+					_fishTimingIndex = 0; // this cast's own timing, announced once and then every new shadow's
+					_fishTiming = new FishTiming(a.Wait, a.Approach);
+					break;
+				case FishAnswerKind.Cast:
+					_fishAsk = FishAsk.None;
+					_fishRefusal = a.Line.Length > 0 ? a.Line : "THE SERVER WILL NOT LET YOU CAST";
+					break;
+				case FishAnswerKind.Landed when a.Cast == _fishCast: _fishLandAnswer = a; break;
+				case FishAnswerKind.Strike when a.Cast == _fishCast && a.Outcome != FishAnswerOutcome.Caught:
+					EndLineByServer(a); // the strike broke the line
+					break;
+				case FishAnswerKind.Ended when a.Cast == _fishCast: EndLineByServer(a); break;
+			}
+		}
+		while (session.FishNexts.TryDequeue(out var next))
+		{
+			// Only the current cast is taken, and an index below the last one heard is ignored, so
+			// a late announcement never overwrites a newer shadow's species or timing. An equal
+			// index replaces the earlier one.
+			if (next.Cast == _fishCast && next.Index >= _fishToldIndex)
+			{
+				_fishToldIndex = next.Index;
+				_fishTold = FishBook.All.FirstOrDefault(f => string.Equals(f.Id, next.Species, StringComparison.Ordinal));
+				_fishTimingIndex = next.Index;
+				_fishTiming = new FishTiming(next.Wait, next.Approach);
+			}
+		}
+		while (session.KitchenResults.TryDequeue(out var k))
+			if (k.Outcome != KitchenOutcome.Served)
+				Told((k.Line.Length > 0 ? k.Line : k.Outcome == KitchenOutcome.TooFast ? "SLOW DOWN" : "NOT NOW"));
+
+		// Residents near the player are seated twice a second, not every frame.
+		_residentsIn -= dt;
+		// Seating residents runs at most twice a second, not every frame.
+		if (_residentsIn <= 0)
+		{
+			_residentsIn = 0.5f;
+			if (OnlineInPlay) _pois?.SeatResidentsNear(_player.Position);
+		}
+	}
+
+	/// <summary>The host ended the line: stop waiting, reel in, and say why.</summary>
+	private void EndLineByServer(FishAnswer answer)
+	{
+		_fishLineOpen = false;
+		_fishAsk = FishAsk.None;
+		_fishAwaitingCatch = false;
+		_fishLandSent = false;
+		if (_line is { Out: true } l) l.ReelIn();
+		if (answer.Line.Length > 0) Note(answer.Line);
+	}
+
+	/// <summary>Remembers which station each open kitchen screen shows, and returns the action that rebinds
+	/// each screen to that same station later.</summary>
+	private Action HoldKitchenScreens()
+	{
+		string ovenPlace = _ovenScreen.Showing is { } oven ? KitchenRules.PlaceOf(_player, oven) : null;
+		string millPlace = _millScreen.Showing is { } mill ? KitchenRules.PlaceOf(_player, mill) : null;
+		// With no mill screen open, a batch time of 15 seconds is used; it only matters when
+		// millPlace is set.
+		float batch = _millScreen.Showing?.BatchSeconds ?? 15f;
+		string furnacePlace = _furnaceScreen.Showing is { } fire ? FurnaceRules.PlaceOf(_player, fire) : null;
+		// The places are captured now, so a screen rebinds to the station it showed even after the
+		// player's stations have been rebuilt.
+		return () =>
+		{
+			// Each screen follows the station it showed when this was called.
+			if (ovenPlace is not null) _ovenScreen.Rebind(_player.OvenAt(ovenPlace));
+			if (millPlace is not null) _millScreen.Rebind(_player.MillAt(millPlace, batch));
+			if (furnacePlace is not null) _furnaceScreen.Rebind(_player.FurnaceAt(furnacePlace));
+		};
+	}
+	/// <summary>
+	/// The lines of everyone else's tackle: each a sagging wire from their own rod-tip to their lure wherever
+	/// the host says it drifts, and a red and white float at its end, shaken while they fight a fish.
+	/// </summary>
+	private void DrawRemoteAnglers(Matrix4x4 vp, int width, int height)
+	{
+		if (!Online || _online is not { } session || session.Anglers.Count == 0) return;
+		foreach (RemotePlayer audience in _remotes.All)
+		{
+			if (!audience.Visible || !session.Anglers.TryGetValue(audience.NetId, out var angler)) continue;
+			// While unreeling or after a catch there is no line out, so nothing is drawn.
+			if (angler.State is AnglerState.Unreeling or AnglerState.Catch) continue; // no line to give
+			if (_scene.RemoteRodTip(audience.NetId) is not { } tip) continue;
+			bool fighting = angler.State == AnglerState.Fighting;
+			var lure = angler.Lure + new Vector3(0, fighting ? -0.18f : 0.05f * MathF.Sin(_elapsed * 2.2f + audience.NetId), 0);
+			float gap = Vector3.Distance(tip, lure);
+			// A fighting fish pulls the line tight, so it has no sag.
+			float sag = fighting ? 0f : gap * SharkDiveShare;
+			Vector2? prev = null;
+			for (int i = 0; i <= 10; i++)
+			{
+				float f = i / 10f;
+				// The droop is a parabola, 4·f·(1−f), which is 0 at both ends and 1 at the middle;
+				// with a sag of 2, the midpoint hangs 2 voxels low. A point off screen breaks the
+				// line so that no segment is drawn across the gap.
+				if (!OnScreen(Vector3.Lerp(tip, lure, f) - new Vector3(0, sag * 4f * (f * (1f - f)), 0), vp, width, height, out var p)) { prev = null; continue; }
+				if (prev is { } q) _ui.Line(q, p, 1.4f, TheirLineInk);
+				prev = p;
+			}
+			if (!OnScreen(lure, vp, width, height, out var center)) continue;
+			float px = PixelsPer(lure, vp, width, height);
+			// The float is at least 3 pixels across, so it can still be seen far away.
+			float half = MathF.Max(3f, WorldScale.ToVoxels(0.1f) * px);
+			if (fighting) center += new Vector2(MathF.Sin(_elapsed * 47f), MathF.Cos(_elapsed * 39f)) * half * HowlNoseUp;
+			for (int i = 0; i < UndergroundFramesToGate; i++)
+			{
+				float a0 = i / 12f * MathF.PI * 2f, a1 = (i + 1) / 12f * MathF.PI * 2f;
+				var p0 = center + new Vector2(MathF.Cos(a0), MathF.Sin(a0)) * half;
+				var p1 = center + new Vector2(MathF.Cos(a1), MathF.Sin(a1)) * half;
+				// Each slice is coloured by the sine of its middle angle, which splits the float
+				// into a red half and a white half.
+				bool red = MathF.Sin((a0 + a1) * 0.5f) < 0;
+				_ui.Polygon(center, p0, p1, p1,
+					(red ? BobberRed : BobberWhite) with { W = fighting ? 0.7f : 1f });
+			}
+		}
+	}
+
+	private bool OnlineGamemaker => false;
+
+	/// <summary>The portal goes live with the session, or offline without one.</summary>
+	private void OpenedPortal()
+	{
+		if (_online is { } session) _portal.GoLive(session);
+		else _portal.GoOffline();
+	}
+
+	/// <summary>The company's graves within reach of drawing.</summary>
+	private IEnumerable<(string, Vector3, bool, int)> OnlineGraveProps()
+	{
+		if (_online is not { } session) return Array.Empty<(string, Vector3, bool, int)>();
+		return session.Graves.Props(_player.Position, 256f);
+	}
+
+	private string OnlineGravePrompt() =>
+		_player.IsAlive && !InStoryPhase && _online?.Graves.InReach(_player.Position) is not null
+			? "LOOT GRAVE  E"
+			: null;
+
+	/// <summary>Ask the host to loot the grave in reach; the loot arrives with its answer.</summary>
+	private bool LootOnlineGrave()
+	{
+		if (!_player.IsAlive || InStoryPhase || _online is not { } session) return false;
+		if (session.Graves.InReach(_player.Position) is not { } grave) return false;
+		session.SendGraveLoot(grave.Id);
+		return true;
+	}
+
+	private List<(int, int)> OnlineGraveMarks() => _online?.Graves.Marks() ?? new List<(int, int)>();
+
+	/// <summary>The host's answers to grave looting: its line, and a creak when it opened.</summary>
+	private void TickOnlineGraves(OnlineSession session)
+	{
+		while (session.GraveResults.TryDequeue(out var result))
+		{
+			if (result.Line.Length > 0) Told(result.Line);
+			// Only the default outcome plays the creak, since that is when the grave opened.
+			if (result.Outcome == default) Sfx.Play("door_open", 0.6f, 1f);
+		}
+	}
+
+	private bool OnlineTownsLive => this.Online && OnlineInPlay && _online is not null;
+
+	/// <summary>Buying a home online is the host's to settle; the purchase always goes ahead here.</summary>
+	private bool OnlineHomePurchase(HomeSignFeature sign)
+	{
+		// Offline, the purchase goes ahead locally; online, the host settles it, and this still
+		// returns true.
+		if (!OnlineTownsLive) return true;
+		_online.SendHome(new HomeRequest { Kind = HomeAsk.Buy, X = sign.HomeX, Z = sign.HomeZ });
+		return true;
+	}
+
+	private void OnlineHomeSay(HomeAsk kind, HomeSignFeature sign, string name = "")
+	{
+		if (!OnlineTownsLive) return;
+		_online.SendHome(new HomeRequest { Kind = kind, X = sign.HomeX, Z = sign.HomeZ, Name = name });
+	}
+
+	/// <summary>The home's furniture is kept here at once, and sent to the host while online.</summary>
+	private void OnlineFurnished(SavedHome deed, List<BuildingFurnitureItem> arranged)
+	{
+		// The furniture is stored and synced locally first, so the change stays even when offline.
+		_homes.SetFurniture(deed, arranged);
+		SyncPersonalHomes();
+		if (!OnlineTownsLive) return;
+		_online.SendHome(new HomeRequest
+		{
+			Kind = HomeAsk.Furnish,
+			X = deed.X,
+			Z = deed.Z,
+			Furniture = arranged.Select(item => FurnitureLine.Of(item)).ToList(),
+		});
+	}
+
+	private void OnlineSell(SavedHome deed)
+	{
+		if (!OnlineTownsLive) return;
+		_online.SendHome(new HomeRequest { Kind = HomeAsk.Sell, X = deed.X, Z = deed.Z });
+	}
+
+	/// <summary>Ask the host what the town board says; the board asked is remembered for the answer.</summary>
+	private void OnlineAskBoard(TownBoardFeature board)
+	{
+		if (!OnlineTownsLive) return;
+		// The board is stored so that the host's answer can be matched to the board that asked.
+		_boardAsked = board;
+		_online.SendTown(new TownRequest { Kind = TownAsk.AskBoard, X = board.SiteX, Z = board.SiteZ });
+	}
+}

@@ -1,0 +1,531 @@
+using System;
+using System.Numerics;
+using Belnozo.Entities;
+using Belnozo.Rendering;
+using Belnozo.World.Features;
+using Belnozo.World.Homesteads;
+
+namespace Belnozo.Core;
+
+internal sealed partial class HomesteadScreen
+{
+    // ------------------------------------------------------------------
+    // The Plot page - the FIELDS: drag a box of your own ground to plough
+    // it, right-click a field to lift it all.
+    // ------------------------------------------------------------------
+    private void PlotPanel(EditPanel panel)
+    {
+        var view = PlotNow();
+        var edit = _edit;
+        var rules = edit.Host.Rules;
+        float x = panel.LibX;
+        GmTools.Heading(_w, x, GmTools.HeadY, 420f, "YOUR FIELDS",
+            view.Fields.Count == 1 ? "1 FIELD" : $"{view.Fields.Count} FIELDS");
+
+        GmTools.Search(_w, x, GmTools.SearchY, 420f,
+            _plotBrush == PlotBrush.Till ? "BRUSH - TILL" : "BRUSH - LIFT", view.Cells.ToString("N0"),
+            PlotSwitchBrush);
+        GmTools.ListGround(_w, x, GmTools.ListY, 420f, GmTools.ListH);
+
+        if (view.Fields.Count == 0)
+        {
+            _w.Label(x + 14, GmTools.ListY + 14, 1, "NO FIELD ON YOUR LAND YET", Widgets.Dim);
+            _w.Label(x + 14, GmTools.ListY + 32, 1, "DRAG A BOX OVER THE LAND TO TILL IT", Widgets.Dim);
+        }
+        else
+        {
+            int per = (int)(GmTools.ListH / 28f);
+            // When the fields overflow the list, one row is kept back for the "AND N SMALLER
+            // FIELDS" line. With a list 280 high, per = 10, so 9 fields are shown and the tenth
+            // row holds the count.
+            int shown = view.Fields.Count > per ? per - 1 : view.Fields.Count;
+            float ry = GmTools.ListY;
+            for (int i = 0; i < shown; i++)
+            {
+                var f = view.Fields[i];
+                // The field is copied to its own local so each row's click centres on its own
+                // field.
+                var captured = f;
+                // Bounds are inclusive on both ends, hence the +1. A field from X 3 to 7 is 5
+                // wide.
+                int w = f.Bounds.MaxX - f.Bounds.MinX + 1, d = f.Bounds.MaxZ - f.Bounds.MinZ + 1;
+                // A row you can read - the size and the blocks - and clicking
+                // one takes you TO the field.
+                GmTools.ListRow(_w, x, ry, 410f, Icon.Harvesting,
+                    $"{w} X {d}", $"{f.Cells:N0} BLOCKS", false, null, true);
+                _w.Hot(x, ry, 410f, 28f, () => PlotCentreOn(captured));
+                ry += 28;
+            }
+            if (shown < view.Fields.Count)
+                _w.Label(x + 14, ry + 9, 1, $"AND {view.Fields.Count - shown:N0} SMALLER FIELDS", Widgets.Dim);
+        }
+
+        float px = panel.FormX, pw = panel.FormW - 10;
+        float py = GmTools.Group(_w, px, panel.Row, pw, "THE FIELDS");
+        py = GmTools.Choice(_w, px, py, pw, "BRUSH",
+            _plotBrush == PlotBrush.Till ? "TILL" : "LIFT", PlotSwitchBrush, PlotSwitchBrush, "", false, false, true);
+        py = GmTools.ReadOnly(_w, px, py, pw, "TILLED", view.Cells.ToString("N0"), "BLOCKS");
+        py = GmTools.ReadOnly(_w, px, py, pw, "FIELDS", view.Fields.Count.ToString("N0"), "");
+        py = GmTools.ReadOnly(_w, px, py, pw, "ROWS",
+            view.Runs.Count.ToString("N0"),
+            $"OF {rules.MaxRuns:N0}",
+            view.Runs.Count > rules.MaxRuns * 9 / 10 ? Widgets.WarnText : Widgets.White);
+        if (_plotFrom is { } drag)
+        {
+            // The size of the box being dragged, in cells.
+            var live = PlotBoxOf(drag, _plotTo);
+            int bw = live.MaxX - live.MinX + 1, bd = live.MaxZ - live.MinZ + 1;
+            py = GmTools.ReadOnly(_w, px, py, pw, "BOX", $"{bw} X {bd}", "BLOCKS");
+        }
+        // A result from an older plan version is not shown.
+        if (_plotLast.Length > 0 && _plotLastFor == _planVersion)
+        {
+            // The last result, wrapped rather than cut off at the edge; one from
+            // an older plan is not shown.
+            foreach (string line in Wrap(_plotLast, (int)((pw - 24) / 6f)))
+            {
+                _w.Label(px + 12, py + 4, 1, line, Widgets.White);
+                py += 14;
+            }
+            py += 4;
+        }
+        py += 6;
+        foreach (string note in new[] {
+            _plotBrush == PlotBrush.Till
+                ? "DRAG A BOX ON YOUR LAND TO TILL IT."
+                : "DRAG A BOX OVER A FIELD TO LIFT THAT PART OF IT.",
+            "WATER, BUILDINGS, ROADS AND THE DESK ARE LEFT BARE.",
+            "RIGHT-CLICK A FIELD TO LIFT IT WHOLE.",
+            "FIELDS ARE FREE. SEEDS COME FROM A COOK.",
+            $"YOU MAY HAVE {FarmKeeper.MaxSown:N0} CROPS GROWING AT ONCE."})
+        {
+            _w.Label(px + 12, py, 1, note, Widgets.Dim);
+            py += 14;
+        }
+        if (edit.Host.Online)
+        {
+            py += 6;
+            foreach (string line in Wrap(PlotOnlineWords, (int)((pw - 24) / 6f)))
+            {
+                _w.Label(px + 12, py, 1, line, Widgets.WarnText);
+                py += 14;
+            }
+        }
+        panel.Row = py + 8;
+    }
+
+    private void PlotPointer(in EditPointer pointer, ref bool handled)
+    {
+        switch (pointer.Kind)
+        {
+            // Ready presses start a drag, except with the till brush after a failed road survey.
+            // That case falls to the next arm, which shows a banner instead.
+            case EditPointerKind.Down
+                when _ephase == EditPhase.Ready && !(_strokesFailed && _plotBrush == PlotBrush.Till):
+                _plotFrom = (pointer.X, pointer.Z);
+                _plotTo = (pointer.X, pointer.Z);
+                handled = true;
+                break;
+            case EditPointerKind.Down when _strokesFailed && _plotBrush == PlotBrush.Till:
+                Banner("THE ROADS NEAR YOUR LAND COULD NOT BE SURVEYED - CLOSE THIS AND OPEN IT AGAIN", 6);
+                break;
+            case EditPointerKind.Move when _plotFrom != null:
+                _plotTo = (pointer.X, pointer.Z);
+                break;
+            // The drag is cleared before PlotFinish runs, so the box it hands on is the one just
+            // released.
+            case EditPointerKind.Up when _plotFrom is { } from:
+                _plotTo = (pointer.X, pointer.Z);
+                _plotFrom = null;
+                PlotFinish(from, _plotTo);
+                break;
+            case EditPointerKind.Right:
+                PlotLiftField(pointer.X, pointer.Z);
+                break;
+        }
+    }
+
+    private void PlotGhost()
+    {
+        // A box whose drag was ended elsewhere is dropped here, so no stale box is drawn or
+        // applied.
+        if (_plotFrom != null && !_toolDragging) _plotFrom = null;
+        bool lift = _plotBrush == PlotBrush.Lift;
+        if (_plotFrom is { } from)
+        {
+            var b = PlotBoxOf(from, _plotTo);
+            // Green to till, red to lift.
+            EditEdge(b.MinX, b.MinZ, b.MaxX + 1, b.MaxZ + 1, 2f,
+                lift ? Widgets.DangerText : GhostGreen);
+
+            // Each of your squares the box covers is washed olive to till or
+            // red to lift.
+            int size = PlotCellSize([b]);
+            int span = _edit.Host.Rules.Span;
+            foreach (var square in _editRecord.Squares)
+            {
+                var bound = _editRecord.SquareRect(square, span);
+                int x0 = Math.Max(b.MinX, bound.MinX), z0 = Math.Max(b.MinZ, bound.MinZ);
+                int x1 = Math.Min(b.MaxX, bound.MaxX), z1 = Math.Min(b.MaxZ, bound.MaxZ);
+                if (x0 > x1 || z0 > z1) continue;
+                PlotWash(new RectI(x0, z0, x1, z1), lift ? PlotLiftWash : PlotTillWash, size, 0f);
+            }
+            return;
+        }
+        if (_hover is not { } cell) return;
+        if (lift)
+        {
+            EditEdge(cell.X, cell.Z, cell.X + 1, cell.Z + 1, 2f, Widgets.DangerText);
+            return;
+        }
+        // A failed survey says so rather than checking the cell.
+        string why = _strokesFailed
+            ? "THE ROADS NEAR YOUR LAND COULD NOT BE SURVEYED - CLOSE THIS AND OPEN IT AGAIN"
+            : HomesteadPlacement.PlotCellWhy(IndexNow(), cell.X, cell.Z);
+        // The hover reason is set only for the till brush. A null reason means the cell may be
+        // tilled and draws green.
+        _reason = why;
+        EditEdge(cell.X, cell.Z, cell.X + 1, cell.Z + 1, 2f, why == null ? GhostGreen : Widgets.DangerText);
+    }
+
+    // ==================================================================
+    // WALLS
+    // ==================================================================
+    private void WallAvailable(ref bool available) => available = true;
+
+    private void WallDraw()
+    {
+        // The pen is dropped when another tool is live or the plan changed under it.
+        if (_tool != EditTool.Wall || _wallPenVersion != _planVersion) _wallFrom = null;
+        foreach (var wall in WallsNow())
+        {
+            // In the real scene a wall already laid is not built again.
+            if (_real && _landScene.WallIsLaid(wall.Key)) continue;   // the scene holds it already
+            // A wall too long, or past the detail budget, draws as a ribbon.
+            if (wall.Cells.Count > WallDrawCeiling
+                || _facets.Count + 3 * wall.Cells.Count + 96 > PieceDetailBudget)
+                DrawWallRibbon(wall.Set, WallRibbonInk, 3f, 1f);
+            else
+            {
+                // The quad count before and after the wall is handed to the scene, so the scene
+                // knows which quads belong to that wall.
+                int q0 = _landScene.Quads.Count;
+                PoiPieces.AddCastleWall(Pieces, wall.Cells, wall.Gates, false, wall.CentreX, wall.CentreZ,
+                    (x, z) => GroundE(x + 0.5f, z + 0.5f));
+                if (_real) _landScene.AddWall(wall.Key, wall.Cells, wall.Gates, wall.CentreX, wall.CentreZ,
+                    q0, _landScene.Quads.Count);
+            }
+        }
+        if (_real) WashRemoved(_editRecord.Plan.Walls, _work.Walls);
+        // The suspended walls draw in their own ink.
+        if (_work.SuspendedWalls.Count > 0)
+            DrawWallRibbon(RunSet.FromRuns(_work.SuspendedWalls, FounderX, FounderZ), WallAsideInk, 3f, 1f);
+
+        // A refused wall takes priority over the live check. The index is bounds-checked because
+        // the work list may have shrunk.
+        if (_failed is { Kind: PieceKind.Wall, Index: >= 0 } f && f.Index < _work.Walls.Count)
+            DrawWallRibbon(RunSet.FromRuns([_work.Walls[f.Index]], FounderX, FounderZ), Widgets.DangerText, 6f,
+                WashLift);
+        // The wall the check names is washed red where it stands.
+        else if (WallCheckNow() is { Kind: PieceKind.Wall, Index: >= 0 } hit
+            && hit.Index < _work.Walls.Count)
+            DrawWallRibbon(RunSet.FromRuns([_work.Walls[hit.Index]], FounderX, FounderZ), Widgets.DangerText, 6f,
+                WashLift);
+
+        if (_wallFrom is { } start && OnScreen(start.X + 0.5f, start.Z + 0.5f))
+            PoiPieces.AddBox(Pieces, start.X + 0.3f, GroundE(start.X + 0.5f, start.Z + 0.5f), start.Z + 0.3f,
+                0.4f, 8f, 0.4f, WallPenFill);
+    }
+
+    private void WallPointer(in EditPointer pointer, ref bool handled)
+    {
+        if (!pointer.OnLand) return;
+        switch (pointer.Kind)
+        {
+            case EditPointerKind.Up when !pointer.Dragged:
+                LayWall(pointer.X, pointer.Z);
+                break;
+            case EditPointerKind.Right:
+                LiftWall(pointer.X, pointer.Z);
+                break;
+        }
+    }
+
+    private void WallGhost()
+    {
+        if (_hover is not { } cell) return;
+        _reason = WallVerdict(cell.X, cell.Z);
+        bool ok = _reason == null;
+        var ink = ok ? WallGhostFill
+            : GhostRed with { W = 0.55f };
+        const float thick = 3f;
+        // Only every other ghost cell draws a post, which halves the pieces while still showing
+        // the line.
+        for (int i = 0; i < _wallGhostCells.Count; i += 2)   // every other cell
+        {
+            var (gx, gz) = _wallGhostCells[i];
+            if (OnScreen(gx + 0.5f, gz + 0.5f))
+                PoiPieces.AddBox(Pieces, gx - 1, GroundE(gx + 0.5f, gz + 0.5f), gz - 1, thick, 2f, thick,
+                    ink);
+        }
+        // The corner under the pointer.
+        PoiPieces.AddBox(Pieces, cell.X - 1, GroundE(cell.X + 0.5f, cell.Z + 0.5f),
+            cell.Z - 1, thick, 11f, thick, ink);
+    }
+
+    // ==================================================================
+    // GATES
+    // ==================================================================
+    private void WallGateAvailable(ref bool available) => available = true;
+
+    private void WallGateDraw()
+    {
+        // Only a refused gate is drawn here.
+        if (_failed is not {Kind: PieceKind.WallGate } f || f.Index < 0 || f.Index >= _work.WallGates.Count) return;
+        var g = _work.WallGates[f.Index];
+        // Gate positions are stored relative to the founder point and are shifted into world cells
+        // here.
+        float x = FounderX + g.X + 0.5f, z = FounderZ + g.Z + 0.5f;
+        PoiPieces.AddBox(Pieces, x - 1.5f, GroundE(x, z), z - 1.5f, 3f, 19f, 3f,
+            GhostRed with { W = 0.7f });
+    }
+
+    private void WallGatePanel(EditPanel panel)
+    {
+        var rules = _edit.Host.Rules;
+        float x = panel.LibX;
+        var list = _work.WallGates;
+        GmTools.Heading(_w, x, GmTools.HeadY, 420f, "YOUR GATES", list.Count == 1 ? "1 GATE" : $"{list.Count} GATES");
+        GmTools.Search(_w, x, GmTools.SearchY, 420f, "CLICK ONE TO FIND IT", "", null);
+
+        GmTools.ListGround(_w, x, GmTools.ListY, 420f, GmTools.ListH);
+        if (list.Count == 0)
+        {
+            _w.Label(x + 14, GmTools.ListY + 14, 1, "NO GATE IN ANY WALL", Widgets.Dim);
+            _w.Label(x + 14, GmTools.ListY + 32, 1, "CLICK THE WALL WHERE THE WAY THROUGH GOES", Widgets.Dim);
+        }
+        else
+        {
+            // One row is always kept back for the "AND N MORE" line, even when every gate fits.
+            // With a list 280 high, at most 9 gates are listed.
+            int shown = (int)(GmTools.ListH / 28f) - 1;
+            float ly = GmTools.ListY;
+            for (int i = 0; i < Math.Min(list.Count, shown); i++)
+            {
+                var c = list[i];
+                // The world cell is worked out before the closure is made, so each row centres on
+                // its own gate.
+                int gx = FounderX + c.X, gz = FounderZ + c.Z;
+                GmTools.ListRow(_w, x, ly, 410f, Icon.Door, $"GATE {i + 1}", $"{c.X}, {c.Z}",
+                    false, null, true);
+                _w.Hot(x, ly, 410f, 28f, () => CentreEditOn(gx, gz));
+                ly += 28;
+            }
+            if (list.Count > shown)
+                _w.Label(x + 14, ly + 8, 1, $"AND {list.Count - shown} MORE", Widgets.Dim);
+        }
+
+        float px = panel.FormX, pw = panel.FormW - 10;
+        float py = GmTools.Group(_w, px, panel.Row, pw, "THE GATES");
+        py = GmTools.ReadOnly(_w, px, py, pw, "GATES", list.Count.ToString(), $"OF {rules.MaxWallGates}");
+        py = GmTools.ReadOnly(_w, px, py, pw, "THEY COST", "NOTHING", "");
+        py = GmTools.ReadOnly(_w, px, py, pw, "LEAVES ARE", "OPEN TO ALL", "");
+
+        if (WallCheckNow() is { } gfail)
+        {
+            py += 6;
+            foreach (string line in Wrap(gfail.Words, (int)((pw - 24) / 6f)))
+            {
+                _w.Label(px + 12, py + 4, 1, line, Widgets.DangerText);
+                py += 14;
+            }
+        }
+        py += 8;
+        foreach (string line in new[] {
+            "CLICK THE WALL: THE GATE SNAPS TO THE",
+            "LINE WITHIN NINE CELLS. RIGHT-CLICK LIFTS",
+            "THE GATE NEAREST THE POINTER.",
+            "A GATEHOUSE IS FIFTEEN CELLS LONG; TWO",
+            "GATES STAND TEN CELLS APART AT THE LEAST.",
+            "A WALL THAT SHUTS GROUND IN NEEDS A GATE."})
+        {
+            _w.Label(px + 12, py + 4, 1, line, Widgets.Dim);
+            py += 14;
+        }
+        panel.Row = py + 8;
+    }
+
+    private void WallGatePointer(in EditPointer pointer, ref bool handled)
+    {
+        if (!pointer.OnLand) return;
+        switch (pointer.Kind)
+        {
+            case EditPointerKind.Up when !pointer.Dragged:
+                MarkGate(pointer.X, pointer.Z);
+                break;
+            case EditPointerKind.Right:
+                LiftGate(pointer.X, pointer.Z);
+                break;
+        }
+    }
+
+    private void WallGateGhost()
+    {
+        if (_hover is not { } cell) return;
+        _reason = GateVerdict(cell.X, cell.Z);
+        // Where a gate would stand if the pointer were clicked now.
+        var gate = _gateGhostCell;
+        // Red when the verdict refuses it.
+        var gateInk = _reason == null ? GateGhostFill : GhostRed with { W = 0.55f };
+        if (gate is { } g)
+        {
+            PoiPieces.AddBox(Pieces, g.X - 1, GroundE(g.X + 0.5f, g.Z + 0.5f), g.Z - 1, 3f, 15f, 3f,
+                gateInk);
+            return;
+        }
+        // No gate spot in reach: a thin red marker at the pointer.
+        PoiPieces.AddBox(Pieces, cell.X + 0.3f, GroundE(cell.X + 0.5f, cell.Z + 0.5f), cell.Z + 0.3f, 0.4f, 3f, 0.4f,
+            GhostRed with { W = 0.6f });
+    }
+
+    // ------------------------------------------------------------------
+    // Clear trees - paint over wild growth to keep it off that ground,
+    // drag to clear a strip, right-click to let one cell grow back.
+    // ------------------------------------------------------------------
+    private void ClearTreesAvailable(ref bool available) => available = true;
+
+    private void ClearTreesDraw()
+    {
+        // A stroke that outlived its drag is ended here.
+        if (_treeStroke && !_toolDragging) EndTreeStroke();
+        if (_real) WashRemoved(_editRecord.Plan.TreeClear, _work.TreeClear);
+
+        // The cleared ground, live as the pointer moves.
+        var cleared = TreesNow();
+
+        // How many slabs the strip draws at a given slab length.
+        long StripsAt(int by) { long s = 0; foreach (var r in cleared.Runs) s += (r.Len + by - 1) / by; return s; }
+        if (cleared.IsEmpty) return;
+
+        if (_real)
+        {
+            // One wash per run, tied to the terrain.
+            var ink = TreeClearInk with { W = _tool == EditTool.ClearTrees ? 0.40f : 0.20f };
+            foreach (var r in cleared.Runs) WashLandReal(r.X0, r.Z, r.X0 + r.Len, r.Z + 1, ink);
+            return;
+        }
+        // Coarser slabs as the strip grows, until it draws no more than 6,000.
+        int by2 = 16;
+        while (by2 < 4096 && StripsAt(by2) > 6_000) by2 *= 2;
+        var inkC = TreeClearInk with { W = _tool == EditTool.ClearTrees ? 0.40f : 0.18f };
+        var vp = View.Viewport;
+        // One buffer for every slab.
+        var qq = new Vector2[4];
+        foreach (var run in cleared.Runs)
+        {
+            for (int ox = 0; ox < run.Len; ox += by2)
+            {
+                int x0 = run.X0 + ox, x1 = run.X0 + Math.Min(run.Len, ox + by2);
+                qq[0] = OnLandE(x0, run.Z, 0.30f); qq[1] = OnLandE(x1, run.Z, 0.30f);
+                qq[2] = OnLandE(x1, run.Z + 1, 0.30f); qq[3] = OnLandE(x0, run.Z + 1, 0.30f);
+                // Off-screen slabs are skipped whole.
+                float bx0 = MathF.Min(MathF.Min(qq[0].X, qq[1].X), MathF.Min(qq[2].X, qq[3].X));
+                float bx1 = MathF.Max(MathF.Max(qq[0].X, qq[1].X), MathF.Max(qq[2].X, qq[3].X));
+                float by0 = MathF.Min(MathF.Min(qq[0].Y, qq[1].Y), MathF.Min(qq[2].Y, qq[3].Y));
+                float by1 = MathF.Max(MathF.Max(qq[0].Y, qq[1].Y), MathF.Max(qq[2].Y, qq[3].Y));
+                // The slab's screen bounding box is checked against the viewport first. This
+                // rejects slabs wholly outside it before any clipping is done.
+                if (bx1 < vp.X || bx0 > vp.X + vp.W || by1 < vp.Y || by0 > vp.Y + vp.H) continue;
+                if (View.Holds(qq[0]) && View.Holds(qq[1]) && View.Holds(qq[2]) && View.Holds(qq[3]))
+                    _w.Ui.Polygon(qq[0], qq[1], qq[2], qq[3], inkC);
+                else
+                {
+                    // A slab partly outside the view: only its clipped part is drawn.
+                    var held = View.ClipPolygon(qq);
+                    // The clipped outline is drawn as a fan from its first corner. The last corner
+                    // is repeated so each triangle fits the four-point polygon call.
+                    for (int i = 1; i + 1 < held.Count; i++) _w.Ui.Polygon(held[0], held[i], held[i + 1], held[i + 1], inkC);
+                }
+            }
+        }
+    }
+
+    private void ClearTreesPanel(EditPanel panel)
+    {
+        float x = panel.LibX;
+        GmTools.Heading(_w, x, GmTools.HeadY, 420f, "THE BRUSH", $"{TreeSide} X {TreeSide}");
+
+        // A click picks the brush size.
+        GmTools.Search(_w, x, GmTools.SearchY, 420f, "PICK A SIZE", "", null);
+        GmTools.ListGround(_w, x, GmTools.ListY, 420f, GmTools.ListH);
+        float ly = GmTools.ListY;
+        for (int i = 0; i < TreeBrushes.Length; i++)
+        {
+            // The loop index is copied so each row's click picks its own brush.
+            int index = i;
+            GmTools.ListRow(_w, x, ly, 410f, Icon.Carve,
+                $"{TreeBrushes[i]} X {TreeBrushes[i]}",
+                TreeBrushes[i] == 1 ? "1 CELL" : $"{TreeBrushes[i] * TreeBrushes[i]} CELLS",
+                i == _treeBrush, null, true);
+            _w.Hot(x, ly, 410f, 28f, () => { _treeBrush = index; });
+            ly += 28;
+        }
+
+        float px = panel.FormX, pw = panel.FormW - 10;
+        float py = GmTools.Group(_w, px, panel.Row, pw, "CLEAR TREES");
+        py = GmTools.ReadOnly(_w, px, py, pw, "CLEARED", $"{TreesNow().Cells}", "CELLS");
+        py = GmTools.ReadOnly(_w, px, py, pw, "IT COSTS", "NOTHING", "");
+        py = GmTools.Toggle(_w, px, py, pw, "THE BRUSH", !_treeErase,
+            () => { _treeErase = !_treeErase; }, "PAINT", "ERASE", "", false, true);
+
+        py += 8;
+        foreach (string line in new[] {
+            "PAINT OVER THE TREES YOU DO NOT WANT: THE",
+            "WILD GROWTH IS KEPT OFF THAT GROUND. ERASE",
+            "OR RIGHT-CLICK LETS IT GROW BACK.",
+            "TREES ELSEWHERE STAY WHERE NATURE PUT",
+            "THEM. EVERY PIECE YOU PLACE CLEARS ITS OWN",
+            "GROUND. NOTHING CAN BE PLANTED HERE."})
+        {
+            _w.Label(px + 12, py + 4, 1, line, Widgets.Dim);
+            py += 14;
+        }
+        panel.Row = py + 8;
+    }
+
+    private void ClearTreesPointer(in EditPointer pointer, ref bool handled)
+    {
+        switch (pointer.Kind)
+        {
+            case EditPointerKind.Down when pointer.OnLand:
+                handled = true;
+                _treeStroke = true;
+                // Each new stroke clears the snapshot flag, so the first paint of the stroke can
+                // take a fresh snapshot.
+                _treeSnapshotted = false;
+                _treeLast = (pointer.X, pointer.Z);
+                PaintTrees(new[] { (pointer.X, pointer.Z) }, _treeErase);
+                break;
+            case EditPointerKind.Move when pointer.OnLand && _treeStroke:
+                if (_treeLast is { } from)
+                {
+                    // The line from the last point fills in cells skipped by a fast pointer, so
+                    // the stroke has no gaps.
+                    PaintTrees(WallLine.Cells(from, (pointer.X, pointer.Z), int.MaxValue), _treeErase);
+                    _treeLast = (pointer.X, pointer.Z);
+                }
+                break;
+            case EditPointerKind.Up:
+                EndTreeStroke();
+                break;
+            case EditPointerKind.Right when pointer.OnLand:
+                // A right-click erases one cell as a stroke of its own. The flag is cleared before
+                // and after, so it neither joins a running stroke's snapshot nor leaves its own
+                // behind.
+                _treeSnapshotted = false;
+                PaintTrees(new[] { (pointer.X, pointer.Z) }, true);
+                _treeSnapshotted = false;
+                break;
+        }
+    }
+}

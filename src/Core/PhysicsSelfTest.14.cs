@@ -1,0 +1,107 @@
+using System.Text.Json.Serialization;
+using Belnozo.Entities;
+using Belnozo.Items;
+using Belnozo.Rendering;
+using Belnozo.World;
+using Belnozo.World.Biomes;
+using Belnozo.World.Features;
+using Silk.NET.Input;
+using Silk.NET.Maths;
+
+namespace Belnozo.Core;
+
+public static partial class PhysicsSelfTest
+{
+    static int RunDungeonCardAttackChecks()
+    {
+        // Each Check adds its count to the total, and the method returns that sum.
+        int failures = 0;
+        failures += Check("a dungeon card sets how often its creatures swing - a spawner's and the boss's, a tenth a press, back to the design's own", () =>
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "belnozo_attcard_" + Guid.NewGuid());
+            try
+            {
+                var mobs = new MobDatabase(Paths.Mobs);
+                mobs.Load();
+                Belnozo.Items.DungeonBlueprint open = new Belnozo.Items.DungeonBlueprint { Name = "Checked" };
+                open.Spawners.Add(new Belnozo.Items.DungeonSpawner { Mob = "imp" });
+                open.Bosses.Add(new Belnozo.Items.DungeonBoss { Mob = "cave_crawler", Attack = new() { Damage = 11, Speed = 2.0f } });
+                string writer = BuildForgeScreen(mobs, open);
+                float a = AttackTextBox(writer, "open.Bosses[0].Attack.Speed");
+                AttackTextBox(writer, "open.Bosses[0].Attack.Damage");
+                float b = AttackTextBox(writer, "open.Spawners[0].Attack.Speed");
+                Console.WriteLine($"    open: Damage '{AttackTextBox(writer, "open.Bosses[0].Attack.Damage")}'  boss Speed '{a}'  imp's '{b}'");
+                // The boss was given Speed 2.0 and must keep it. The spawner was given no Attack,
+                // so its speed must match the design default for "imp".
+                return a == 2.0f && b == Belnozo.Items.DungeonAttack.DefaultFor("imp").Speed;
+            }
+            finally
+            {
+                // A failed delete is swallowed so that cleanup can never turn a passing check into
+                // a thrown error.
+                try { Directory.Delete(dir, true); }
+                catch { }
+            }
+        });
+        failures += Check("the dungeon's DEATH row sets where a death wakes you - AT THE START, or BEFORE BOSS - a press each way", () =>
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "belnozo_deathrow_" + Guid.NewGuid());
+            try
+            {
+                var mobs = new MobDatabase(Paths.Mobs);
+                mobs.Load();
+                var ui = new UiRenderer();
+                var widgets = new Widgets(ui);
+                // Every database is rooted under the per-run temp folder, so the finally block
+                // removes whatever the screen writes.
+                var forge = new DungeonForgeScreen(widgets, new DungeonDatabase(Path.Combine(dir, "dungeons")), new DungeonRoomDatabase(Path.Combine(dir, "rooms")), mobs, new ItemDatabase(Path.Combine(dir, "items"), installStarterItems: true), new AssetDatabase(Path.Combine(dir, "assets")));
+                Belnozo.Items.DungeonBlueprint open = new Belnozo.Items.DungeonBlueprint { Name = "Checked" };
+                open.Bosses.Add(new Belnozo.Items.DungeonBoss { Mob = "brute" });
+                OpenDeathRow(ui, widgets, forge, open);
+                // A fresh blueprint is expected to wake its dead at the start, so this is checked
+                // before any press; the two presses after it must flip the setting and then flip
+                // it back.
+                bool startsAtStart = !DungeonFeature.RespawnsBeforeBoss(open);
+                string first = PressDeathRow(ui, widgets, forge, open);
+                bool beforeBoss = DungeonFeature.RespawnsBeforeBoss(open);
+                string second = PressDeathRow(ui, widgets, forge, open);
+                bool backAtStart = !DungeonFeature.RespawnsBeforeBoss(open);
+                Console.WriteLine($"    a new dungeon wakes its dead at the start {startsAtStart}; a press: '{first}'; another: '{second}'");
+                // The non-short-circuit & still evaluates every flag, though each was already read
+                // above.
+                return startsAtStart & beforeBoss & backAtStart;
+            }
+            finally
+            {
+                try { Directory.Delete(dir, true); }
+                catch { }
+            }
+        });
+        return failures;
+    }
+
+    /// <summary>One staged dungeon, with wild encounters held off.</summary>
+    static (DungeonKeeper keeper, Player target, EntityManager mgr) StagedDungeon(string tag)
+    {
+        // The world is dropped for callers that only need the keeper, player and manager.
+        var (keeper, target, mgr, _) = StagedDungeonWorld(tag);
+        return (keeper, target, mgr);
+    }
+
+    static (DungeonKeeper keeper, Player target, EntityManager mgr, VoxelWorld world) StagedDungeonWorld(string tag)
+    {
+        // The tag names the temp folder, so callers using different tags get separate mob and item
+        // stores.
+        string mobDir = Path.Combine(Path.GetTempPath(), tag);
+        var mobs = new MobDatabase(mobDir);
+        mobs.Load();
+        var world = new VoxelWorld(null, 6);
+        var items = new ItemDatabase(Path.Combine(mobDir, "items"), installStarterItems: true);
+        items.Load();
+        // Wild spawns are held off so that the only creatures present are the ones a test stages.
+        var mgr = new EntityManager(world, items, 2, mobs) { SuppressWildSpawns = true };
+        var keeper = new DungeonKeeper(world, mgr, items, mobs, 2);
+        var target = new Player();
+        return (keeper, target, mgr, world);
+    }
+}

@@ -1,0 +1,192 @@
+using System;
+using System.Numerics;
+using Belnozo.Crafting;
+using Belnozo.Crafting.UI;
+using Belnozo.Entities;
+using Belnozo.Input;
+using Belnozo.Persistence;
+using Belnozo.Rendering;
+using Belnozo.Rendering.UI;
+using Belnozo.World;
+using Silk.NET.Input;
+
+namespace Belnozo.Core;
+
+/// <summary>
+/// Self-checks for ranged combat: the ammunition bag's stacking, the bow and
+/// musket designs, shots against enemy boxes, the rule that an enemy never
+/// harms its own kin, thrown spears, and the aim poses a player and a
+/// creature take, which are compared by driving both over the same ground.
+/// </summary>
+public static partial class PhysicsSelfTest
+{
+    private const float Step = 1f / 60f;
+
+    private static CharacterRig _drawnRig;
+
+    /// <summary>
+    /// The right arm as the renderer draws it, turned into world space: its
+    /// angle down from straight overhead and its heading.
+    /// </summary>
+    private static (float Elevation, float Heading) DrawnArm(Player player)
+    {
+        // The rig is built once and then reused by every later call.
+        if (_drawnRig == null)
+        {
+            _drawnRig = RigGolden.NewRig();
+        }
+        var state = CharacterState.Of(player);
+        // The two nulls and the true flag are passed the same way on every call, so arm readings
+        // from different checks can be compared with each other.
+        var matrices = _drawnRig.Matrices(state, player.Equipment, true, null, null);
+        // The arm's hanging direction, straight down in its own frame, is carried through the arm
+        // matrix and then turned by the body's facing about Y, so the result is in world space
+        // rather than the body's frame.
+        var arm = Vector3.Normalize(Vector3.TransformNormal(Vector3.Normalize(Vector3.TransformNormal(-Vector3.UnitY, matrices.ArmRight)), Matrix4x4.CreateRotationY(state.Facing)));
+        // Elevation is measured from straight up: an arm hanging down gives pi, one held level
+        // gives pi/2. The clamp keeps Acos defined when rounding pushes the component just past
+        // one.
+        return (MathF.Acos(Math.Clamp(-arm.Y, -1f, 1f)), MathF.Atan2(-arm.Z, arm.X));
+    }
+
+    private static bool SwingWithStyle(Player player, IVoxelSource world, SwingStyle style)
+    {
+        // Each attempt that fails lets the current swing finish before trying again. Six attempts
+        // give the player's style a chance to come round to the one asked for. False means it
+        // never did.
+        for (int attempt = 0; attempt < 6; attempt++)
+        {
+            if (player.TryAttack() && player.SwingStyle == style)
+            {
+                return true;
+            }
+            // This waits at least 0.9 seconds, and longer when a swing lasts more than 0.8, so the
+            // next TryAttack never lands in the middle of the previous swing.
+            Simulate(player, world, Vector3.Zero, MathF.Max(0.9f, player.SwingDuration + 0.1f));
+        }
+        return false;
+    }
+
+    private static BlowPose BladeAt(SwingSet set, int blow, float progress)
+    {
+        // A default previous pose, no body motion and zero for the other inputs sample the blade
+        // as if nothing came before it. This makes the pose depend only on the blow and its
+        // progress.
+        var previous = default(BlowPose);
+        var body = new BodyContext(0f, false, false, null);
+        return SwingContact.Sample(set, blow, progress, in previous, 0f, CombatTuning.Current, in body, 0);
+    }
+
+    /// <summary>
+    /// The first point of the blow's progress at which the blade touches a
+    /// target at the given yaw, or -1 if it never does.
+    /// </summary>
+    private static float FirstContact(SwingSet set, int blow, float targetYaw, Func<float, float> distanceAt, float reach = 5f, float halfWidth = 0.1f)
+    {
+        var config = CombatTuning.Current;
+        var contact = SwingContact.ContactOf(set, blow, config);
+        // Scanning starts at the contact window's own start, so the first slice runs from there to
+        // the first step.
+        float previous = contact.From;
+        // Progress moves in steps of one sixtieth. The first point checked is one step in, and
+        // because float steps add up with rounding error, the scan can stop a little short of 1.
+        for (float t = Step; t <= 1f; t += Step)
+        {
+            // Only the part of each step that lies inside the contact window is swept. Steps
+            // outside the window are skipped, but previous still moves forward.
+            if (SwingContact.WindowSlice(in contact, previous, t, out float from, out float to))
+            {
+                var start = BladeAt(set, blow, from);
+                var end = BladeAt(set, blow, to);
+                // The distance is read at the end of the step, so a target that moves during the
+                // blow is tested where it stands at that moment.
+                if (SwingContact.Touches(in contact, start.Yw, end.Yw, end.A, distanceAt(t), reach, targetYaw, halfWidth, config))
+                {
+                    // The end of the first step that touches is returned, not the exact point of
+                    // contact, so the answer is at most one step late.
+                    return t;
+                }
+            }
+            previous = t;
+        }
+        return -1f;
+    }
+
+    private static void Simulate(Player player, IVoxelSource world, Vector3 wish, float seconds, bool jump = false)
+    {
+        // The seconds are cut into whole fixed steps and any leftover fraction is dropped. For
+        // example, 0.9 seconds becomes 54 steps.
+        for (int i = 0; i < (int)(seconds / Step); i++)
+        {
+            // The three false-or-null inputs stay fixed, so the only inputs that change are the
+            // movement wish and the jump flag.
+            player.Update(world, Step, wish, jump, false, false, null);
+        }
+    }
+
+    private static bool Near(float a, float b, float tolerance)
+    {
+        return MathF.Abs(a - b) <= tolerance;
+    }
+
+    /// <summary>
+    /// Each check adds its own result to the total, and the total is returned, so the sum counts
+    /// across all the named checks. The three groups are added up in order, one after another.
+    /// </summary>
+    public static int RunRangedChecks()
+    {
+        int ammoAndBows = 0
+            + Check("a stack pours into the bag, splits without re-merging, and counts true", Check_ammo_stacks_split_and_count)
+            + Check("ammo wears on no body slot, however it is pushed there", Check_ammo_wears_on_no_body_slot)
+            + Check("the bow's grid holds the string's ground: three columns behind, three rows past each end", Check_bow_grid_holds_string_ground)
+            + Check("every block on a bow raises damage AND durability; a musket splits stock from barrel", Check_bow_blocks_raise_damage_and_durability)
+            + Check("the built-in ranged designs assemble under the forge's own rules", Check_builtin_ranged_designs_assemble)
+            + Check("a ranged weapon never swings - its trigger is the aim", Check_ranged_weapon_never_swings)
+            + Check("an arrow flies from the bag: one round per shot, an arc in the air, a hit that knocks", Check_arrow_flies_from_the_bag)
+            + Check("an enemy shoots the player, never its own kin, and the player never shoots back into itself", Check_enemy_shoots_player_not_kin)
+            + Check("a shot grazing a slim enemy lands, a wide one still misses, and a wolf's box is untouched", Check_shot_grazing_slim_enemy_lands)
+            + Check("a swung blade gets no aim forgiveness - shooting only", Check_swung_blade_gets_no_aim_forgiveness)
+            + Check("an aiming person brings the WEAPON up, not just the arms", Check_aiming_person_raises_the_weapon)
+            + Check("an enemy's shot leaves the gun, not the top of its head", Check_enemy_shot_leaves_the_gun)
+            + Check("one enemy person spotting the player brings the whole camp", Check_spotting_enemy_brings_the_camp)
+            + Check("an enemy shoots UPWARD at a player above it, and leads the drop", Check_enemy_shoots_upward_and_leads_drop)
+            + Check("a plain arrow carries FLAT: near level at twenty metres, the arc only after", Check_plain_arrow_carries_flat)
+            + Check("the musket lives by its ramrod: no shot unloaded, R takes two seconds and a ball, no shove on the hit", Check_musket_lives_by_its_ramrod)
+            + Check("a shot spends a point of the forged weapon's durability, and a spent weapon refuses", Check_shot_spends_durability);
+        int spearsAndPoses = ammoAndBows
+            + Check("the spear replaced the mace: half the canvas, and the old designs still open", Check_spear_replaced_the_mace)
+            + Check("a thrown spear leaves the hand, plants itself, and comes back with E", Check_thrown_spear_plants_and_returns)
+            + Check("a thrown spear is nobody's until it is pulled back out of the ground", Check_thrown_spear_is_nobodys)
+            + Check("dropping a spear is not throwing it - a drop is ordinary ground loot", Check_dropped_spear_is_ground_loot)
+            + Check("a spear in flight strikes what it passes through and flies on, robbed of its pace", Check_spear_in_flight_strikes_through)
+            + Check("a short barrel makes a pistol: the half-zone boundary, the muzzle, and the quicker reload", Check_short_barrel_makes_a_pistol)
+            + Check("a faster arrow hits harder and shoves further, in exact proportion", Check_faster_arrow_hits_harder)
+            + Check("a cloned item keeps its resolved stats - the portal grants copies, not blanks", Check_cloned_item_keeps_stats)
+            + Check("a maxed-velocity arrow taken from the portal flies at full speed", Check_portal_arrow_flies_full_speed)
+            + Check("the player and a creature take their aim angles from the SAME place", Check_player_and_creature_share_aim_angles)
+            + Check("an armed creature swings with the PLAYER'S OWN blow, weapon and all", Check_armed_creature_swings_player_blow)
+            + Check("a creature's swung WEAPON is rolled into the cut and carried across, not waved flat", Check_creature_weapon_rolled_into_cut)
+            + Check("eating brings the hand up to the mouth the way the reload brings it down to the muzzle", Check_eating_brings_hand_to_mouth)
+            + Check("a shooting creature's arms leave the walk cycle outright, and come back after", Check_shooting_creature_arms_leave_walk)
+            + Check("the arm the RENDERER draws holds the aim, and the weapon hangs off that arm", Check_rendered_arm_holds_the_aim)
+            + Check("an aiming creature's arms EASE into a special attack and back out, never snapping", Check_aiming_arms_ease_into_special)
+            + Check("a weapon's release point is the shape its own painter paints, stock or forged", Check_release_point_is_painted_shape);
+        return spearsAndPoses
+            + Check("the recoil bump drags the arms back and eases out of it, sharp then soft", Check_recoil_bump_drags_arms_back)
+            + Check("a creature's weapon hand rides the arm that holds it, not the trunk", Check_weapon_hand_rides_the_arm)
+            + Check("a creature's ball leaves the end of ITS barrel, and a longer barrel puts it further out", Check_ball_leaves_the_barrel_end)
+            + Check("turn a creature round and its muzzle turns with it, and aim up and the muzzle rises", Check_muzzle_turns_and_rises)
+            + Check("aim up and the WEAPON ITSELF turns, not just the fist carrying it", Check_weapon_turns_with_aim)
+            + Check("a creature's arrow leaves the CENTRE of its bow, not its chest", Check_arrow_leaves_bow_centre)
+            + Check("every weapon the bench can hand a creature is drawn in its fist, tipped toward the ground, and a spear leaves the point", Check_every_bench_weapon_drawn_in_fist)
+            + Check("a THROWN SPEAR leaves the middle of the spear the running game drew (the point that spear in the air is drawn about)", Check_thrown_spear_leaves_drawn_middle)
+            + Check("a creature's weapon and its shot are folded with the very clip the body is", Check_weapon_and_shot_folded_with_body)
+            + Check("a creature shooter fires from the muzzle, and one with no hands never fires at all", Check_creature_shooter_fires_from_muzzle)
+            + Check("a big creature's gun stays a gun, never fires from past you, and never through a wall", Check_big_creature_gun_stays_a_gun)
+            + Check("an ordinary tall shooter still shoots you at fighting range, and at point-blank its barrel is past you and its fists are not", Check_tall_shooter_at_fighting_range)
+            + Check("a creature handed a bow, a musket or a spear shoots it - plain arrows, lead balls, its spear - with no end to them, and reloads a musket as the player does", Check_creature_shoots_handed_weapons)
+            + Check("a creature with a shot lined up for its bow or musket stands its ground and never swings it, while a spear-carrier closes and thrusts", Check_creature_with_shot_stands_ground)
+            + Check("a creature reloads a musket with the player's own reload - gun stood on end, the other hand patting the muzzle - and lets go of a spear it throws", Check_creature_reloads_like_player)
+            + Check("a creature at the aim holds a bow and a gun as the player does - the other hand on the bow's grip or under the barrel, reached for from its own shoulder, the arms turned and the body bent into the shot", Check_creature_holds_bow_and_gun_like_player);
+    }
+}

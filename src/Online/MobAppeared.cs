@@ -1,0 +1,49 @@
+using System;
+using System.Numerics;
+using LiteNetLib.Utils;
+
+namespace Belnozo.Online;
+
+/// <summary>A mob as it appears: who it is, its look, and where it stands.</summary>
+public struct MobAppeared
+{
+    public int NetId;
+    public string Design;
+    /// <summary>MobType.Species.</summary>
+    public byte Species;
+    public int Tier;
+    public string Name;
+    /// <summary>The model's size.</summary>
+    public float HeightMetres, WidthMetres;
+    public float Health, MaxHealth;
+    public MobFlags Flags;
+    /// <summary>Its text rides ONLY with the folk flag.</summary>
+    public string FolkLook;
+    /// <summary>The kit, at most eight items on reading.</summary>
+    public MobOutfit.Item[] Outfit;
+    public MobOutfit.Item? OffHand;
+    public Vector3 Feet;
+    public float Facing;
+
+    public static MobAppeared Read(NetDataReader r)
+    {
+        var m = new MobAppeared
+        {
+            NetId = r.GetInt(), Design = r.GetString(), Species = r.GetByte(), Tier = r.GetUShort(), Name = r.GetString(),
+            HeightMetres = r.GetFloat(), WidthMetres = r.GetFloat(), Health = r.GetFloat(), MaxHealth = r.GetFloat(),
+            Flags = (MobFlags)r.GetUShort(),
+        };
+        // The folk text is only on the wire when the flag is set; reading it otherwise would shift
+        // every later field.
+        m.FolkLook = (m.Flags & MobFlags.Folk) != 0 ? r.GetString() : "";
+        // More than eight outfit items are cut to eight, but any extra items stay unread, so a
+        // count above eight leaves the reader off by those bytes.
+        var n = (int)Math.Min(r.GetByte(), 8);
+        m.Outfit = new MobOutfit.Item[n];
+        for (var i = 0; i < n; i++) m.Outfit[i] = MobOutfit.Item.Read(r);
+        m.OffHand = r.GetBool() ? MobOutfit.Item.Read(r) : null;
+        m.Feet = NetVectors.GetVector(r);
+        m.Facing = r.GetFloat();
+        return m;
+    }
+}

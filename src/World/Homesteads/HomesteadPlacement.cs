@@ -1,0 +1,1687 @@
+using System.Runtime.CompilerServices;
+using Belnozo.Core;
+using Belnozo.Items;
+using Belnozo.World.Features;
+using ItemBenches = Belnozo.Items.Benches;
+
+namespace Belnozo.World.Homesteads;
+
+/// <summary>
+/// Whether an object may stand where the player wishes, over a many-square
+/// homestead: buildings, pieces, roads, fields, walls, gates and the balloon
+/// station, each refused with the reason shown to the player.
+/// </summary>
+public static class HomesteadPlacement
+{
+    /// <summary>The shown reasons at the place designer.</summary>
+    public const string PlanUnknownWords = "THAT PLAN IS NOT KNOWN HERE";
+    public const string PlanNotHeldWords = "YOU DO NOT HOLD THAT PLAN";
+    public const string HouseSquareFullWords = "THIS SQUARE HOLDS AS MANY HOUSES AS IT MAY";
+    public const string HousesFullWords = "THIS LAND HOLDS AS MANY HOUSES AS IT MAY";
+    public const string DoorstepWords = "THE DOORSTEP WOULD STAND ON A BUILDING";
+    /// <summary>The doorstep must stand clear of every other building.</summary>
+    public const string DoorstepNearWords = "THE DOORSTEP WOULD STAND TOO NEAR A BUILDING";
+    public const string StationNearWords = "THE BALLOON STATION IS TOO NEAR";
+    /// <summary>A building may not stand under a floating island that hangs
+    /// too low over it.</summary>
+    public const string IsleWords = "A FLOATING ISLAND HANGS TOO LOW OVER IT";
+
+    /// <summary>Builder's guide words.</summary>
+    public const string TwinAdvice = "THE SAME HOUSE STANDS NEXT DOOR";
+    /// <summary>Warn when a door faces another house within reach.</summary>
+    public const string FacingAdvice = "THE DOOR FACES ANOTHER HOUSE";
+
+    /// <summary>How far a building must stand clear of the desk reserve and
+    /// of other buildings.</summary>
+    public const int BuildingReserve = 2;
+    public const int TwinReach = 12;
+    public const int FacingReach = 12;
+    public const int DoorReach = 6;
+    /// <summary>Past this distance from the origin a position is not judged
+    /// on the land at all.</summary>
+    public const long FarOut = 268435456L;
+
+    /// <summary>One word whether an asset is unknown.</summary>
+    public const string UnknownWords = "THAT PIECE IS NOT KNOWN HERE";
+    /// <summary>An asset that is not a standing object.</summary>
+    public const string NotAPieceWords = "THAT CANNOT BE PUT DOWN ON LAND";
+    public const string OffTheLandWords = "IT MUST STAND ON YOUR LAND";
+    public const string WetWords = "THERE IS NO DRY GROUND FOR IT THERE";
+    public const string DeskWords = "THE PROPERTY DESK STANDS THERE";
+    public const string BuildingWords = "A BUILDING STANDS THERE";
+    public const string WallWords = "THE WALL IS IN THE WAY";
+    public const string GraveWords = "SOMETHING LIES HERE - A GRAVE";
+
+    public const string MachineWords = "SOMETHING LIES HERE - A MACHINE";
+    public const string SquareFullWords = "THIS SQUARE HOLDS AS MANY PIECES AS IT MAY";
+    public const string HomesteadFullWords = "THIS LAND HOLDS AS MANY PIECES AS IT MAY";
+
+    public const string ClosedWallWords = "A CLOSED WALL NEEDS A GATE";
+
+    public const string NotSurveyedWords = "THE ROADS NEAR YOUR LAND COULD NOT BE SURVEYED - CLOSE THIS AND OPEN IT AGAIN";
+    public const string PlotShapeWords = "A FIELD NEEDS AT LEAST ONE BLOCK OF GROUND";
+    public const string PlotsFullWords = "THIS LAND HOLDS AS MANY FIELDS AS IT MAY";
+    public const string RoadsFullWords = "THIS LAND HOLDS AS MUCH ROAD AS IT MAY";
+
+    /// <summary>The station pad's half-width.</summary>
+    public const int StationPadRadius = 3;
+    /// <summary>Lampposts at both ends of the pad.</summary>
+    public static readonly (int, int)[] StationLamps = { (0, -3), (0, 3) };
+    public const int StationLevelRise = 2;
+    public const string StationLampAsset = "stall_lamp_post";
+
+    public const string StationSteepWords = "THE GROUND THERE IS TOO STEEP FOR A BALLOON";
+    public const string StationRoadWords = "A ROAD RUNS TOO NEAR THE BALLOON STATION";
+    public const string StationPlotWords = "A FIELD LIES ON THE BALLOON STATION";
+
+    public const string StationPieceWords = "A PIECE STANDS ON THE BALLOON STATION";
+    public const string WallFullWords = "THIS LAND HOLDS AS MUCH WALL AS IT MAY";
+    public const string GateFullWords = "THIS LAND HOLDS AS MANY GATES AS IT MAY";
+    public const string GateOffWallWords = "A GATE MUST STAND IN THE WALL";
+    public const string GateCrowdedWords = "TWO GATES CANNOT STAND SO CLOSE";
+
+    /// <summary>A piece of the plan stands where a wall would go.</summary>
+    public const string PieceInTheWayWords = "A PIECE OF YOURS STANDS THERE";
+
+    /// <summary>The index that names no piece of the plan.</summary>
+    public const int NoPiece = -1;
+    /// <summary>How far a wall stone must stand clear of a building.</summary>
+    public const int WallBuildingReserve = 2;
+
+    /// <summary>Whether a founder-relative coordinate lies too far out to be judged.</summary>
+    public static bool IsFarOut(int founder, int relative)
+        => Math.Abs((long)founder + relative) > FarOut;
+
+    /// <summary>
+    /// The ground a building needs to be judged on: the footprint and the
+    /// doorstep in front of it, both in world cells.
+    /// </summary>
+    public static (RectI Footprint, RectI? Doorstep) GroundOf(IPrefab prefab, int centreX,
+        int centreZ, int rotation)
+    {
+        var (ax, az, sx, sz) = StructureFeature.Anchor(centreX, centreZ,
+            prefab.SizeX, prefab.SizeZ, rotation);
+        return (RectI.FromSize(ax, az, sx, sz),
+            SettlementSource.DoorstepOf(prefab, centreX, centreZ, rotation));
+    }
+    private static readonly BuildStyle Plain = BuildStyle.ForBiome(Biome.Plains);
+
+    /// <summary>
+    /// A building laid down by its centre: the footprint it will take, the
+    /// doorstep and the way its door faces.
+    /// </summary>
+    private sealed class Standing
+    {
+        public Standing(int index, PlacedBuilding building, StructureDefinition? definition,
+            IPrefab? prefab, RectI footprint, RectI? doorstep, int facingX = 0, int facingZ = 0,
+            bool isFar = false)
+        {
+            Index = index;
+            Building = building;
+            Definition = definition;
+            Prefab = prefab;
+            Footprint = footprint;
+            Doorstep = doorstep;
+            FacingX = facingX;
+            FacingZ = facingZ;
+            IsFar = isFar;
+        }
+
+        public int Index { get; }
+        public PlacedBuilding Building { get; }
+        public StructureDefinition? Definition { get; }
+        public IPrefab? Prefab { get; }
+        public RectI Footprint { get; }
+        public RectI? Doorstep { get; }
+        public int FacingX { get; }
+        public int FacingZ { get; }
+        public bool IsFar { get; }
+    }
+
+    private static Standing StandingOf(PlacementContext context, int index,
+        PlacedBuilding building)
+    {
+        var definition = context.Plans.Structure(building.Plan ?? "");
+        if (definition is null)
+            return new Standing(index, building, null, null,
+                new RectI(0, 0, -1, -1), null);
+        var prefab = new AuthoredPrefab(definition, Plain);
+        var record = context.Record;
+        if (IsFarOut(record.FounderX, building.X) || IsFarOut(record.FounderZ, building.Z))
+            return new Standing(index, building, definition, prefab,
+                new RectI(0, 0, -1, -1), null, isFar: true);
+        int centreX = record.FounderX + building.X, centreZ = record.FounderZ + building.Z;
+        // Masking with 3 keeps rotation in 0..3 even for negative values. For example, -1 & 3 is
+        // 3.
+        int rotation = building.Rotation & 3;
+        var (ax, az, _, _) = StructureFeature.Anchor(centreX, centreZ,
+            definition.SizeX, definition.SizeZ, rotation);
+        var doorWorld = StructureFeature.DoorWorld(prefab, ax, az, rotation);
+        var (footprint, doorstep) = GroundOf(prefab, centreX, centreZ, rotation);
+        return new Standing(index, building, definition, prefab,
+            footprint, doorstep,
+            doorWorld?.Item3 ?? 0, doorWorld?.Item4 ?? 0);
+    }
+
+    /// <summary>The building's doorstep in world coordinates.</summary>
+    public static RectI? DoorstepOf(PlacementContext context, PlacedBuilding building)
+        => StandingOf(context, 0, building).Doorstep;
+
+    /// <summary>The level a building is graded at. Null where the plan is not
+    /// known, the building lies too far out, or no height survey is given.</summary>
+    public static int? FloorOf(PlacementContext context, PlacedBuilding building)
+    {
+        var natural = context.NaturalHeight;
+        if (natural is null)
+            return null;
+        var standing = StandingOf(context, 0, building);
+        if (standing.Definition is null || standing.Prefab is null || standing.IsFar)
+            return null;
+        return SettlementSource.FloorOver(standing.Prefab,
+            context.Record.FounderX + building.X, context.Record.FounderZ + building.Z,
+            building.Rotation & 3, natural);
+    }
+
+    /// <summary>Buildings counted by plan name; missing counts as zero.</summary>
+    private static Dictionary<string, int> CountByPlan(IEnumerable<PlacedBuilding> buildings)
+    {
+        var set = new Dictionary<string, int>(StringComparer.Ordinal);
+        foreach (var building in buildings ?? Array.Empty<PlacedBuilding>())
+        {
+            if (building is null) continue;
+            set[building.Plan ?? ""] = set.GetValueOrDefault(building.Plan ?? "") + 1;
+        }
+        return set;
+    }
+
+    /// <summary>
+    /// One building's verdict against a plan already holding the others.
+    /// </summary>
+    public static string? CheckBuildingCandidate(PlacementIndex index, HomesteadPlan plan,
+        PlacedBuilding candidate)
+    {
+        var context = index.Context;
+        var rules = context.Rules;
+        var record = context.Record;
+        var buildings = plan.Buildings ?? new List<PlacedBuilding>();
+        // The candidate's index is one past the plan's buildings, so it never matches a listed
+        // building.
+        var me = StandingOf(context, buildings.Count, candidate);
+        // A building may not be put over a piece, road or field of the plan.
+        if (me.Definition is not null && !me.IsFar && PieceUnder(index, plan, me.Footprint))
+            return BuildingWords;
+        // The piece-under test comes first, so a building dropped on a piece reads that reason
+        // even when the land is full.
+        if (buildings.Count + 1 > rules.MaxBuildings) return HousesFullWords;
+
+        // Per square: a full square refuses whether the homestead has room or not.
+        int x = record.FounderX + candidate.X, z = record.FounderZ + candidate.Z;
+        if (index.Owns(x, z))
+        {
+            Lattice inSquare = index.LatticeOf(x, z);
+            if (buildings.Count(b => b is not null
+                    && index.Owns(record.FounderX + b.X, record.FounderZ + b.Z)
+                    && index.LatticeOf(record.FounderX + b.X, record.FounderZ + b.Z)
+                        == inSquare) + 1 > rules.MaxBuildingsPerSquare)
+                return HouseSquareFullWords;
+        }
+
+        var others = new List<Standing>(buildings.Count);
+        for (int i = 0; i < buildings.Count; i++)
+            others.Add(buildings[i] is not null ? StandingOf(context, i, buildings[i]) : null!);
+        var planName = candidate.Plan ?? "";
+        // A building is checked against the plan catalogue only when its plan now has more copies
+        // than the recorded homestead holds. For example, if the record holds two of a plan and
+        // this plan already has two, the candidate is the third and is checked. Copies already
+        // standing in the world are never refused for an unknown or unheld plan.
+        var why = CountByPlan(buildings).GetValueOrDefault(planName) + 1
+                  > CountByPlan(record.Plan?.Buildings).GetValueOrDefault(planName)
+            ? CheckPlan(context, me) : null;
+        return why ?? CheckPlace(index, me, others);
+    }
+
+    /// <summary>A plan that names no known structure is unknown; one the
+    /// player does not hold is refused.</summary>
+    private static string? CheckPlan(PlacementContext context, Standing me)
+    {
+        if (me.Definition is null || me.Prefab is null) return PlanUnknownWords;
+        if (context.Plans is ShippedPlans
+            && (HomesteadPlans.Find(me.Building.Plan) is not { } listing
+                || !string.Equals(listing.Structure, me.Building.Plan, StringComparison.Ordinal)))
+            return PlanUnknownWords;
+        if (context.Plans is IPlanHost held && !held.Holds(me.Building.Plan ?? ""))
+            return PlanNotHeldWords;
+        return null;
+    }
+
+    /// <summary>Where a building lies: its place on the land and among the
+    /// other buildings, walls, station, strokes and obstacles.</summary>
+    private static string? CheckPlace(PlacementIndex index, Standing me,
+        IReadOnlyList<Standing> all)
+    {
+        var context = index.Context;
+        var rules = context.Rules;
+        var record = context.Record;
+        if (me.Definition is null || me.Prefab is null) return null;
+        var footprint = me.Footprint;
+        var doorstep = me.Doorstep;
+        // Far-out buildings are off the land before any ground is read.
+        if (me.IsFar) return OffTheLandWords;
+        if (!index.Owns(footprint) || (doorstep is not null && !index.Owns(doorstep.Value)))
+            return OffTheLandWords;
+        if (!AllStandable(context.Standable, footprint)
+            || (doorstep is not null && !AllStandable(context.Standable, doorstep.Value)))
+            return WetWords;
+        // The halo is used against the desk and other buildings. The doorstep itself must also
+        // miss the desk reserve.
+        var halo = footprint.Expanded(BuildingReserve);
+        if (halo.Overlaps(index.DeskReserve)
+            || (doorstep is not null && doorstep.Value.Overlaps(index.DeskReserve)))
+            return DeskWords;
+        foreach (var other in all)
+        {
+            // In ValidateBuildings the building is itself in the list and is skipped here by
+            // reference. A candidate is never in the list.
+            if (other is null || ReferenceEquals(other, me)) continue;
+            // A suspended structure holds no ground to conflict with.
+            if (other.Building.Suspended || other.Definition is null || other.IsFar) continue;
+            if (halo.Overlaps(other.Footprint)) return BuildingWords;
+            if ((doorstep is not null && doorstep.Value.Overlaps(other.Footprint))
+                || (other.Doorstep is { } od && od.Overlaps(footprint)))
+                return DoorstepWords;
+            // Each doorstep, grown by DoorReach, must miss the other building in both directions.
+            // Direct overlap is caught just above with its own reason.
+            if ((doorstep is not null && doorstep.Value.Expanded(DoorReach).Overlaps(other.Footprint))
+                || (other.Doorstep is { } od2 && od2.Expanded(DoorReach).Overlaps(footprint)))
+                return DoorstepNearWords;
+        }
+        // A building may not stand over or beside a wall.
+        if (!index.Walls.IsEmpty)
+        {
+            // The halo is already BuildingReserve past the footprint. Three more makes any wall
+            // cell within five cells of the footprint refuse it.
+            if (WallNear(index.Walls, halo.Expanded(3))
+                || (doorstep is not null && WallNear(index.Walls, doorstep.Value.Expanded(3))))
+                return WallWords;
+        }
+        if (record.Station is { } station)
+        {
+            var centreX = record.FounderX + station.X;
+            var centreZ = record.FounderZ + station.Z;
+            // This is a chessboard gap from the footprint to the station's centre cell, so 0 means
+            // the centre lies inside the footprint.
+            if (StationGap(footprint, centreX, centreZ)
+                < Math.Max(0, rules.StationBuildingClear))
+                return StationNearWords;
+        }
+        // Strokes are judged against the footprint first, then the doorstep.
+        var stroke = NearStroke(context, footprint)
+            ?? (doorstep is { } strokeStep ? NearStroke(context, strokeStep) : null);
+        if (stroke is not null)
+            return stroke;
+        var obstacle = NearObstacle(context, footprint)
+            ?? (doorstep is { } obstacleStep ? NearObstacle(context, obstacleStep) : null);
+        if (obstacle is not null)
+            return obstacle;
+        if (context.NaturalHeight is { } natural)
+        {
+            var originX = record.FounderX + me.Building.X;
+            var originZ = record.FounderZ + me.Building.Z;
+            var floor = SettlementSource.FloorOver(me.Prefab, originX, originZ,
+                me.Building.Rotation & 3, natural);
+            // 93 is the same level StandableOn requires the ground to exceed. A graded floor plus
+            // the prefab's floor offset below it counts as sea.
+            if (floor + StructureFeature.FloorY0(me.Prefab) < 93)
+                return WetWords; // a building may not stand in the sea
+            // No building may stand under a floating island that hangs too low.
+            if (context.Plans is IPlanHost isles
+                && isles.KeelOver(footprint) is { } keel
+                && floor + me.Definition.SizeY > keel - rules.IsleCeiling)
+                return IsleWords;
+        }
+        return null;
+    }
+
+    /// <summary>The plan's props as footprints in world cells, remembered per
+    /// index while the props list is unchanged.</summary>
+    private static List<RectI> PropFootprints(PlacementIndex index, HomesteadPlan plan)
+    {
+        var props = plan.Props;
+        if (props is null || props.Count == 0) return new List<RectI>();
+        // The cache is keyed on the list's identity and count only. An in-place edit that keeps
+        // the count is not seen until the list or count changes.
+        if (PropsOfIndex.TryGetValue(index, out var remembered)
+            && ReferenceEquals(remembered.Source, props) && remembered.Count == props.Count)
+            return remembered.Rects;
+        var context = index.Context;
+        var record = context.Record;
+        var rects = new List<RectI>(props.Count);
+        foreach (var prop in props)
+        {
+            if (prop is null || prop.Suspended || string.IsNullOrEmpty(prop.Asset)) continue;
+            var asset = context.AssetOf(prop.Asset);
+            if (asset is null || asset.Cells.Count == 0) continue;
+            rects.Add(PropFootprint(asset, prop.Rotation, record.FounderX + prop.X,
+                record.FounderZ + prop.Z));
+        }
+        // AddOrUpdate replaces any earlier entry for this index.
+        PropsOfIndex.AddOrUpdate(index, new PropRects(props, props.Count, rects));
+        return rects;
+    }
+
+    /// <summary>
+    /// Whether a piece of the plan, a road or a field already lies inside
+    /// <paramref name="area"/>.
+    /// </summary>
+    private static bool PieceUnder(PlacementIndex index, HomesteadPlan plan, RectI area)
+    {
+        foreach (var rect in PropFootprints(index, plan))
+            if (rect.Overlaps(area)) return true;
+        return WallNear(LaidRuns(index, plan), area);
+    }
+
+    /// <summary>The plan's roads and plots as one cell set in world
+    /// coordinates, remembered per index while both lists and their sizes
+    /// are unchanged.</summary>
+    private static RunSet LaidRuns(PlacementIndex index, HomesteadPlan plan)
+    {
+        var roads = plan.Roads;
+        var plots = plan.Plots;
+        int roadCount = roads?.Count ?? 0;
+        int plotCount = plots?.Count ?? 0;
+        if (roadCount + plotCount == 0) return RunSet.Empty;
+        // Both lists must match by identity and count, as with the props cache.
+        if (RunsOfIndex.TryGetValue(index, out var remembered)
+            && ReferenceEquals(remembered.Roads, roads) && remembered.RoadCount == roadCount
+            && ReferenceEquals(remembered.Plots, plots) && remembered.PlotCount == plotCount)
+            return remembered.Cells;
+        var record = index.Context.Record;
+        var cells = RunSet.Union(new[]
+        {
+            RunSet.FromRuns(roads, record.FounderX, record.FounderZ),
+            RunSet.FromRuns(plots, record.FounderX, record.FounderZ)
+        });
+        RunsOfIndex.AddOrUpdate(index, new RunCells(roads, roadCount, plots, plotCount, cells));
+        return cells;
+    }
+
+    /// <summary>
+    /// These tables hold no strong reference to the index, so entries go when the index is
+    /// collected.
+    /// </summary>
+    private static readonly ConditionalWeakTable<PlacementIndex, PropRects> PropsOfIndex = new();
+    private static readonly ConditionalWeakTable<PlacementIndex, RunCells> RunsOfIndex = new();
+
+    private sealed class PropRects
+    {
+        public PropRects(List<PlacedProp> source, int count, List<RectI> rects)
+        {
+            Source = source;
+            Count = count;
+            Rects = rects;
+        }
+
+        public List<PlacedProp> Source { get; }
+        public int Count { get; }
+        public List<RectI> Rects { get; }
+    }
+
+    private sealed class RunCells
+    {
+        public RunCells(List<CellRun> roads, int roadCount, List<CellRun> plots,
+            int plotCount, RunSet cells)
+        {
+            Roads = roads;
+            RoadCount = roadCount;
+            Plots = plots;
+            PlotCount = plotCount;
+            Cells = cells;
+        }
+
+        public List<CellRun> Roads { get; }
+        public int RoadCount { get; }
+        public List<CellRun> Plots { get; }
+        public int PlotCount { get; }
+        public RunSet Cells { get; }
+    }
+
+    private static bool AllStandable(Func<int, int, bool> standable, RectI rect)
+    {
+        for (int z = rect.MinZ; z <= rect.MaxZ; z++)
+            for (int x = rect.MinX; x <= rect.MaxX; x++)
+                if (!standable(x, z)) return false;
+        return true;
+    }
+
+    /// <summary>Whether a cell of the set lies in the area.</summary>
+    private static bool WallNear(RunSet walls, RectI area)
+    {
+        if (walls.Bounds is not { } bounds || !bounds.Overlaps(area)) return false;
+        return !walls.ClippedTo(area).IsEmpty;
+    }
+
+
+    /// <summary>The first stroke that comes nearer the rectangle than the
+    /// rules allow, in the shown words.</summary>
+    private static string? NearStroke(PlacementContext context, RectI rect)
+    {
+        var box = SquareBox.OfRect(rect);
+        foreach (var stroke in context.Strokes)
+        {
+            var gap = stroke.Shape.Gap(box);
+            // This is written as a negated >= so that a NaN gap is also refused.
+            if (!(gap >= context.Rules.ObstructPad))
+                return $"TOO NEAR {stroke.Label} - {SquareGeometry.Reported(gap)} BLOCKS, NEEDS {context.Rules.ObstructPad}";
+        }
+        return null;
+    }
+
+    /// <summary>Graves and machines within the obstacle clearance of a
+    /// rectangle.</summary>
+    private static string? NearObstacle(PlacementContext context, RectI rect)
+    {
+        foreach (var obstacle in context.Obstacles)
+        {
+            // This is the chessboard distance from the rectangle to the obstacle cell, 0 when
+            // inside. For example, x 10..12 with an obstacle at x 15 gives 3.
+            int gap = Math.Max(Math.Max(rect.MinX - obstacle.X, obstacle.X - rect.MaxX), 0);
+            int gapZ = Math.Max(Math.Max(rect.MinZ - obstacle.Z, obstacle.Z - rect.MaxZ), 0);
+            // The test is <=, so an obstacle exactly ObstacleClear away still refuses.
+            if (Math.Max(gap, gapZ) <= context.Rules.ObstacleClear)
+                return obstacle.Kind == ObstacleKind.Grave ? GraveWords : MachineWords;
+        }
+        return null;
+    }
+
+
+    /// <summary>
+    /// The guide's words about a building: the same house standing near,
+    /// and its door facing another house.
+    /// </summary>
+    public static IReadOnlyList<string> AdviceFor(PlacementIndex index,
+        HomesteadPlan plan, PlacedBuilding candidate)
+    {
+        var context = index.Context;
+        var words = new List<string>();
+        // Index -1 marks a candidate that is not in the plan.
+        var me = StandingOf(context, -1, candidate);
+        if (me.Definition is null) return words;
+        bool twin = false, facing = false;
+        var buildings = plan.Buildings ?? new List<PlacedBuilding>();
+        for (int i = 0; i < buildings.Count; i++)
+        {
+            // Suspended buildings give no advice.
+            if (buildings[i] is not { } b || b.Suspended) continue;
+            var other = StandingOf(context, i, b);
+            if (other.Definition is null) continue;
+            if (string.Equals(b.Plan, candidate.Plan, StringComparison.Ordinal))
+            {
+                var reach = me.Footprint.Expanded(TwinReach);
+                if (reach.Overlaps(other.Footprint)) twin = true;
+            }
+            if (FacesAcross(me, other, FacingReach)) facing = true;
+        }
+        if (twin) words.Add(TwinAdvice);
+        if (facing) words.Add(FacingAdvice);
+        return words;
+    }
+
+    /// <summary>Whether the other building lies in the run of cells straight
+    /// out from this building's door, within reach.</summary>
+    private static bool FacesAcross(Standing me, Standing other, int reach)
+    {
+        // Without a doorstep or a facing there is no line of sight, and the door faces nothing.
+        if (me.Doorstep is not { } door || (me.FacingX == 0 && me.FacingZ == 0)) return false;
+        // The reach starts one cell past the doorstep's front edge and is as wide as the doorstep.
+        var ahead = me.FacingX switch
+        {
+            > 0 => new RectI(door.MaxX + 1, door.MinZ, door.MaxX + reach, door.MaxZ),
+            < 0 => new RectI(door.MinX - reach, door.MinZ, door.MinX - 1, door.MaxZ),
+            _ => me.FacingZ > 0
+                ? new RectI(door.MinX, door.MaxZ + 1, door.MaxX, door.MaxZ + reach)
+                : new RectI(door.MinX, door.MinZ - reach, door.MaxX, door.MinZ - 1)
+        };
+        return ahead.Overlaps(other.Footprint);
+    }
+
+
+
+    private static void ValidateBuildings(PlacementIndex index, HomesteadPlan plan,
+        ref PlacementFailure? failure)
+    {
+        var buildings = plan.Buildings;
+        if (buildings is null || buildings.Count == 0) return;
+        var context = index.Context;
+        var rules = context.Rules;
+        var record = context.Record;
+        var standings = new List<Standing>(buildings.Count);
+        for (int i = 0; i < buildings.Count; i++)
+            standings.Add(buildings[i] is not null ? StandingOf(context, i, buildings[i]) : null!);
+        // Only buildings beyond the recorded count of their plan are checked
+        // against the plan catalogue.
+        var worldCounts = CountByPlan(record.Plan?.Buildings);
+        var seen = new Dictionary<string, int>(StringComparer.Ordinal);
+        var byLattice = new Dictionary<Lattice, int>();
+        int counted = 0;
+        for (int i = 0; i < buildings.Count; i++)
+        {
+            if (buildings[i] is not { } building)
+            {
+                failure = new PlacementFailure(PieceKind.Building, i, PlanUnknownWords);
+                return;
+            }
+            int x = record.FounderX + building.X, z = record.FounderZ + building.Z;
+            // The square's count first, so a full square reads its own reason.
+            if (index.Owns(x, z))
+            {
+                var lattice = index.LatticeOf(x, z);
+                byLattice[lattice] = byLattice.GetValueOrDefault(lattice) + 1;
+                if (byLattice[lattice] > rules.MaxBuildingsPerSquare)
+                {
+                    failure = new PlacementFailure(PieceKind.Building, i, HouseSquareFullWords);
+                    return;
+                }
+            }
+            // Then the homestead's.
+            counted++;
+            if (counted > rules.MaxBuildings)
+            {
+                failure = new PlacementFailure(PieceKind.Building, i, HousesFullWords);
+                return;
+            }
+
+            var plan2 = building.Plan ?? "";
+            seen[plan2] = seen.GetValueOrDefault(plan2) + 1;
+            // This uses the same rule as CheckBuildingCandidate: only copies beyond the recorded
+            // count of the plan face the catalogue.
+            bool first = seen[plan2] > worldCounts.GetValueOrDefault(plan2);
+            var me = standings[i];
+            if (first && CheckPlan(context, me) is { } why)
+            {
+                failure = new PlacementFailure(PieceKind.Building, i, why);
+                return;
+            }
+            // Suspended buildings still count and are plan-checked, but their place is not judged.
+            if (building.Suspended) continue;
+            if (CheckPlace(index, me, standings) is { } where)
+            {
+                failure = new PlacementFailure(PieceKind.Building, i, where);
+                return;
+            }
+        }
+    }
+
+    /// <summary>The plan's roads: under the total road limit, each run on
+    /// ground a road may take.</summary>
+    private static void ValidateRoads(PlacementIndex index, HomesteadPlan plan,
+        ref PlacementFailure? failure)
+    {
+        var roads = plan.Roads;
+        if (roads is null) return;
+        // The limit is in long: MaxRuns times Span can pass int range.
+        long allowed = RoadCellsMost(index.Context.Rules);
+        long counted = 0;
+        for (int i = 0; i < roads.Count; i++)
+        {
+            // Negative lengths add nothing. The run whose cells first cross the limit is the one
+            // blamed.
+            counted += Math.Max(0, (long)roads[i].Len);
+            if (counted > allowed)
+            {
+                failure = new PlacementFailure(PieceKind.Road, i, RoadsFullWords);
+                return;
+            }
+            if (RoadRunWords(index, roads[i]) is { } why)
+            {
+                failure = new PlacementFailure(PieceKind.Road, i, why);
+                return;
+            }
+        }
+    }
+
+    private static void ValidatePlots(PlacementIndex index, HomesteadPlan plan,
+        ref PlacementFailure? failure)
+    {
+        // This only fills failure when nothing has refused yet.
+        failure ??= JudgePlots(index, plan);
+    }
+
+    private static void ValidateWalls(PlacementIndex index, HomesteadPlan plan,
+        ref PlacementFailure? failure)
+    {
+        // This assigns outright rather than with ??=. Validate calls it only while failure is
+        // still null.
+        failure = CheckWalls(index, plan) ?? CheckTrees(index, plan);
+    }
+
+    private static void ValidateStation(PlacementIndex index, HomesteadPlan plan,
+        ref PlacementFailure? failure)
+    {
+        // The balloon station's pad must stay clear of the plan's own parts.
+        var record = index.Context.Record;
+        if (record.Station is not { } st) return;
+        failure = PlanCrowdsStation(index.Context, plan,
+            record.FounderX + st.X, record.FounderZ + st.Z);
+    }
+
+    /// <summary>
+    /// Whether a cell is dry, walkable ground: above sea level and not a
+    /// river, lake, chasm or breach.
+    /// </summary>
+    public static Func<int, int, bool> StandableOn(TerrainGenerator generator)
+        => (x, z) =>
+        {
+            int y = generator.NaturalHeight(x, z);
+            return y > 93 && !generator.IsRiver(x, z)
+                && !generator.IsLake(x, z) && !generator.IsChasm(x, z)
+                && !generator.Breached(x, z, y);
+        };
+
+
+    /// <summary>
+    /// The public strokes the world's features raise within a window.
+    /// </summary>
+    public static IReadOnlyList<IWildKeepOut> PublicStrokes(TerrainGenerator generator,
+        RectI window, HomesteadRules rules)
+    {
+        var found = new List<WorldFeature>();
+        generator.Features.Warm(window);
+        generator.Features.Collect(window, found);
+        return PublicStrokesOf(found, rules);
+    }
+
+    /// <summary>The strokes the collected features raise, kept only where
+    /// they are stroke shapes of the public kinds.</summary>
+    public static IReadOnlyList<IWildKeepOut> PublicStrokesOf(
+        IReadOnlyList<WorldFeature> found, HomesteadRules rules)
+    {
+        var strokes = new List<IWildKeepOut>();
+        WildProviders.Features(found, Array.Empty<SettlementSite>(), rules, strokes);
+        var public_ = new List<IWildKeepOut>();
+        public_.AddRange(strokes.Where(k => k.Shape.Type == KeepOutKind.Stroke
+            && (k.Kind is OffenderKind.Wall or OffenderKind.Path or OffenderKind.Road
+                or OffenderKind.Travel)));
+        return public_;
+    }
+
+    /// <summary>The window the homestead's strokes are asked over.</summary>
+    public static RectI StrokeWindow(HomesteadRecord record, HomesteadRules rules)
+        => Bounds(record, rules).Expanded(rules.ObstructPad + rules.V(64));
+
+    /// <summary>The hull of every owned square's rectangle in world cells.</summary>
+    public static RectI Bounds(HomesteadRecord record, HomesteadRules rules)
+    {
+        var rects = record.SquareRects(rules.Span);
+        if (rects.Count == 0)
+            return new RectI(record.FounderX, record.FounderZ,
+                record.FounderX + rules.Span - 1, record.FounderZ + rules.Span - 1);
+        return new RectI(rects.Min(r => r.MinX), rects.Min(r => r.MinZ),
+            rects.Max(r => r.MaxX), rects.Max(r => r.MaxZ));
+    }
+
+    /// <summary>
+    /// Whether an asset may be laid as a prop: a known asset with cells;
+    /// of the stored categories only storage chests; and never an office bench.
+    /// </summary>
+    public static bool PlaceableAsset(string? assetId)
+        => PlaceableAsset(assetId, id => BuildingDesign.ResolveAsset(id));
+
+    public static bool PlaceableAsset(string? assetId, Func<string, AssetBlueprint?> assetOf)
+    {
+        if (string.IsNullOrEmpty(assetId) || assetOf(assetId) is not { Cells.Count: > 0 } asset)
+            return false;
+        var category = Belnozo.Core.AssetCatalogue.CategoryOf(asset);
+        if (category is "CHESTS" or "NODES" or "SPECIALS" or "FOOD"
+            && !StorageRules.IsStorageChest(assetId))
+            return false;
+        return ItemBenches.KindOf(asset.Id).GetValueOrDefault() != BenchKind.Office;
+    }
+
+    /// <summary>
+    /// An asset's footprint in world cells at a rotation, put down at one cell.
+    /// </summary>
+    public static RectI PropFootprint(AssetBlueprint asset, int rotation, int worldX, int worldZ)
+    {
+        // These sentinels are replaced by the first cell. If they stay crossed, there were no
+        // cells.
+        int minX = int.MaxValue, maxX = int.MinValue, minZ = int.MaxValue, maxZ = int.MinValue;
+        foreach (var c in asset.Cells)
+        {
+            var (x, z) = (rotation & 3) switch
+            {
+                1 => (-c.Z, c.X),
+                2 => (-c.X, -c.Z),
+                3 => (c.Z, -c.X),
+                _ => (c.X, c.Z)
+            };
+            minX = Math.Min(minX, x); maxX = Math.Max(maxX, x);
+            minZ = Math.Min(minZ, z); maxZ = Math.Max(maxZ, z);
+        }
+        // With no cells the min stays above the max, and the footprint collapses to the one cell
+        // it was put down at.
+        if (minX > maxX)
+            return new RectI(worldX, worldZ, worldX, worldZ); // no cells - a point
+        // The footprint is the piece's own block of quarter cells, centred on
+        // the cell it is put down at.
+        double spanX = (maxX - minX + 1) * 0.25 / 2, spanZ = (maxZ - minZ + 1) * 0.25 / 2;
+        double cx = worldX + 0.5, cz = worldZ + 0.5;
+        int x0 = (int)Math.Floor(cx - spanX), x1 = (int)Math.Ceiling(cx + spanX) - 1;
+        int z0 = (int)Math.Floor(cz - spanZ), z1 = (int)Math.Ceiling(cz + spanZ) - 1;
+        // Max keeps the rectangle at least one cell wide when the span is tiny.
+        return new RectI(x0, z0, Math.Max(x0, x1), Math.Max(z0, z1));
+    }
+
+    /// <summary>A building's footprint in world cells; null where its plan
+    /// is not known.</summary>
+    public static RectI? FootprintOf(PlacementContext context, PlacedBuilding building)
+    {
+        var definition = context.Plans.Structure(building.Plan);
+        if (definition is null) return null;
+        int centreX = context.Record.FounderX + building.X;
+        int centreZ = context.Record.FounderZ + building.Z;
+        var (ax, az, sx, sz) = StructureFeature.Anchor(centreX, centreZ,
+            definition.SizeX, definition.SizeZ, building.Rotation);
+        return RectI.FromSize(ax, az, sx, sz);
+    }
+
+    public static PlacementIndex IndexOf(PlacementContext context, HomesteadPlan plan)
+        => new(context, plan);
+
+    /// <summary>
+    /// The whole plan judged in order: props, buildings, roads, plots, walls,
+    /// then the station.
+    /// </summary>
+    public static PlacementFailure? Validate(PlacementContext context, HomesteadPlan plan)
+    {
+        var isle = IndexOf(context, plan);
+        var rules = context.Rules;
+        var props = plan.Props ?? new List<PlacedProp>();
+        var byLattice = new Dictionary<Lattice, int>();
+        int counted = 0;
+        for (int i = 0; i < props.Count; i++)
+        {
+            if (props[i] is not { } prop)
+                return new PlacementFailure(PieceKind.Prop, i, UnknownWords);
+            int x = context.Record.FounderX + prop.X, z = context.Record.FounderZ + prop.Z;
+            // A prop off the owned squares adds to no square's count but still counts towards the
+            // homestead. CheckProp then refuses it as off the land.
+            if (isle.Owns(x, z))
+            {
+                var lattice = isle.LatticeOf(x, z);
+                byLattice[lattice] = byLattice.GetValueOrDefault(lattice) + 1;
+                if (byLattice[lattice] > rules.MaxPropsPerSquare)
+                    return new PlacementFailure(PieceKind.Prop, i, SquareFullWords);
+            }
+            counted++;
+            // Then the homestead's.
+            if (counted > rules.MaxProps)
+                return new PlacementFailure(PieceKind.Prop, i, HomesteadFullWords);
+            // Suspended props count towards both caps but are not judged for place.
+            if (!prop.Suspended && CheckProp(isle, prop) is { } why)
+                return new PlacementFailure(PieceKind.Prop, i, why);
+        }
+        PlacementFailure? failure = null;
+        ValidateBuildings(isle, plan, ref failure);
+        if (failure is not null) return failure;
+        ValidateRoads(isle, plan, ref failure);
+        if (failure is not null) return failure;
+        ValidatePlots(isle, plan, ref failure);
+        if (failure is not null) return failure;
+        ValidateWalls(isle, plan, ref failure);
+        if (failure is not null) return failure;
+        ValidateStation(isle, plan, ref failure);
+        return failure;
+    }
+
+    /// <summary>
+    /// Whether a candidate prop (<paramref name="candidate"/> is not yet in
+    /// the plan) may stand where asked, under the homestead's and the
+    /// square's caps.
+    /// </summary>
+    public static string? CheckCandidate(PlacementIndex index, HomesteadPlan plan,
+        PlacedProp candidate)
+    {
+        var context = index.Context;
+        var rules = context.Rules;
+        if (CheckProp(index, candidate) is { } why) return why;
+        // The candidate is one more than the plan's props, nulls included.
+        if ((plan.Props?.Count ?? 0) + 1 > rules.MaxProps)
+            return HomesteadFullWords;
+        var mine = index.LatticeOf(context.Record.FounderX + candidate.X,
+            context.Record.FounderZ + candidate.Z);
+        // Props with no asset or off the owned squares are left out of the square's count.
+        if ((plan.Props ?? new List<PlacedProp>()).Count(p =>
+               p is not null && !string.IsNullOrEmpty(p.Asset)
+               && index.Owns(context.Record.FounderX + p.X,
+                   context.Record.FounderZ + p.Z)
+               && index.LatticeOf(context.Record.FounderX + p.X,
+                   context.Record.FounderZ + p.Z) == mine) + 1
+            > rules.MaxPropsPerSquare)
+            return SquareFullWords;
+        return null;
+    }
+
+    private static string? CheckProp(PlacementIndex index, PlacedProp prop)
+    {
+        var context = index.Context;
+        var rules = context.Rules;
+        if (string.IsNullOrEmpty(prop.Asset) || context.AssetOf(prop.Asset) is not { Cells.Count: > 0 } asset)
+            return UnknownWords;
+        if (!context.Placeable(prop.Asset))
+            return NotAPieceWords;
+        int x = context.Record.FounderX + prop.X, z = context.Record.FounderZ + prop.Z;
+        var footprint = PropFootprint(asset, prop.Rotation, x, z);
+        if (!index.Owns(footprint))
+            return OffTheLandWords;
+        // Every footprint cell must be standable, not only the put-down cell.
+        for (int cz = footprint.MinZ; cz <= footprint.MaxZ; cz++)
+            for (int cx = footprint.MinX; cx <= footprint.MaxX; cx++)
+                if (!context.Standable(cx, cz)) return WetWords;
+        if (footprint.Overlaps(index.DeskReserve)) return DeskWords;
+        foreach (var building in index.Buildings)
+            if (footprint.Overlaps(building)) return BuildingWords;
+        // A prop must keep one cell clear of every wall stone.
+        if (!index.Walls.IsEmpty)
+        {
+            // The ring is one cell wide around the footprint, so a wall touching even a corner
+            // refuses the prop.
+            const int clear = 1;
+            for (int az = footprint.MinZ - clear; az <= footprint.MaxZ + clear; az++)
+                for (int ax = footprint.MinX - clear; ax <= footprint.MaxX + clear; ax++)
+                    if (index.Walls.Contains(ax, az)) return WallWords;
+        }
+        var box = SquareBox.OfRect(footprint);
+        foreach (var stroke in context.Strokes)
+        {
+            var gap = stroke.Shape.Gap(box);
+            if (!(gap >= rules.ObstructPad))
+                return $"TOO NEAR {stroke.Label} - {SquareGeometry.Reported(gap)} "
+                       + $"BLOCKS, NEEDS {rules.ObstructPad}";
+        }
+
+        foreach (var obstacle in context.Obstacles)
+        {
+            int gap = Math.Max(Math.Max(footprint.MinX - obstacle.X,
+                obstacle.X - footprint.MaxX), 0);
+            int gapZ = Math.Max(Math.Max(footprint.MinZ - obstacle.Z,
+                obstacle.Z - footprint.MaxZ), 0);
+            if (Math.Max(gap, gapZ) <= rules.ObstacleClear)
+                return obstacle.Kind == ObstacleKind.Grave ? GraveWords : MachineWords;
+        }
+        return null;
+    }
+
+    /// <summary>The most field cells a homestead may hold.</summary>
+    public static long PlotCellLimit(HomesteadRules rules)
+        => (long)rules.MaxRuns * rules.Span;
+
+    private static readonly ConditionalWeakTable<PlacementIndex, PlotFacts> PlotFactsOf = new();
+
+    // The buildings' cells and the strokes' zones, worked out once per index.
+    private static PlotFacts PlotFactsFor(PlacementIndex index) => PlotFactsOf.GetValue(index,
+        made =>
+        {
+            var context = made.Context;
+            // One CellRun per building row, in world cells.
+            var cells = new List<CellRun>();
+            foreach (var rect in made.Buildings)
+                for (int z = rect.MinZ; z <= rect.MaxZ; z++)
+                    cells.Add(new CellRun(z, rect.MinX,
+                        rect.MaxX - rect.MinX + 1));
+            int pad = context.Rules.ObstructPad;
+            return new PlotFacts
+            {
+                Buildings = RunSet.FromRuns(cells, 0, 0),
+                Strokes = context.Strokes,
+                // Each stroke's bounds grown by the pad, a quick reject before
+                // the exact gap is asked.
+                Zones = context.Strokes.Select(s => s.Shape.Bounds.Grown(pad)).ToArray(),
+                Pad = pad
+            };
+        });
+
+    private sealed class PlotFacts
+    {
+        public required RunSet Buildings { get; init; }
+        public required IReadOnlyList<IWildKeepOut> Strokes { get; init; }
+        public required SquareBox[] Zones { get; init; }
+        public required int Pad { get; init; }
+    }
+
+    private static string? PlotStrokeWhy(PlotFacts facts, RectI rect)
+    {
+        if (facts.Strokes.Count == 0) return null;
+        var box = SquareBox.OfRect(rect);
+        for (int i = 0; i < facts.Strokes.Count; i++)
+        {
+            var zone = facts.Zones[i];
+            // The padded bounds are a cheap reject. Only boxes inside them ask the stroke for an
+            // exact gap.
+            if (box.MaxX < zone.MinX || box.MinX > zone.MaxX
+                || box.MaxZ < zone.MinZ || box.MinZ > zone.MaxZ) continue;
+            var gap = facts.Strokes[i].Shape.Gap(box);
+            if (!(gap >= facts.Pad))
+                return $"TOO NEAR {facts.Strokes[i].Label} - "
+                       + $"{SquareGeometry.Reported(gap)} BLOCKS, NEEDS {facts.Pad}";
+        }
+        return null;
+    }
+
+    /// <summary>Division rounding towards negative infinity.</summary>
+    private static long PlotFloorDivide(long value, long by) => value < 0
+        ? -((-value + by - 1) / by) : value / by;
+
+    /// <summary>One row's cells from x0 to x1 split into stretches by owned
+    /// square, each marked whether the homestead owns it.</summary>
+    private static IEnumerable<(int X0, int X1, bool Owned)> PlotRowStretches(
+        PlacementIndex index, int z, int x0, int x1)
+    {
+        // This floors towards negative infinity, so the cells just west or north of the founder
+        // fall in square -1, not 0.
+        long cell = PlotFloorDivide((long)z - index.FounderZ, index.Span);
+        long wi = PlotFloorDivide((long)x0 - index.FounderX, index.Span);
+        long last = PlotFloorDivide((long)x1 - index.FounderX, index.Span);
+        for (long i = wi; i <= last; i++)
+        {
+            long sx0 = Math.Max(x0, (long)index.FounderX + i * index.Span);
+            long sx1 = Math.Min(x1, (long)index.FounderX + (i + 1) * index.Span - 1);
+            // Lattice holds shorts. Squares outside short range count as not owned, rather than
+            // wrapping in the cast.
+            bool owned = i is >= short.MinValue and <= short.MaxValue
+                && cell is >= short.MinValue and <= short.MaxValue
+                && index.Owned.Contains(new Lattice((short)i, (short)cell));
+            yield return ((int)sx0, (int)sx1, owned);
+        }
+    }
+
+    /// <summary>One cell's reason it may not be tilled, or null.</summary>
+    public static string? PlotCellWhy(PlacementIndex index, int x, int z)
+    {
+        if (!index.Owns(x, z)) return OffTheLandWords;
+        var facts = PlotFactsFor(index);
+        if (facts.Buildings.Contains(x, z)) return BuildingWords;
+        if (index.DeskReserve.Contains(x, z)) return DeskWords;
+        if (PlotStrokeWhy(facts, new RectI(x, z, x, z)) is { } stroke) return stroke;
+        if (!index.Context.Standable(x, z)) return WetWords;
+        return null;
+    }
+
+    /// <summary>One drag's account: the runs, the cells tilled, and how many
+    /// cells were refused for each reason.</summary>
+    public sealed record TillResult(IReadOnlyList<CellRun> Runs, int Tilled,
+        int OffTheLand, int UnderBuildings, int NearStrokes, int Wet, int ByTheDesk = 0)
+    {
+        public int Bare => OffTheLand + UnderBuildings + NearStrokes + Wet + ByTheDesk;
+    }
+
+    /// <summary>
+    /// Every tillable cell in a box, as runs relative to the founder, with
+    /// counts of the cells refused by reason. Null where the box holds more
+    /// cells than a homestead's fields may.
+    /// </summary>
+    public static TillResult? TillableIn(PlacementIndex index, RectI box)
+    {
+        // The area is in long so that a huge box cannot wrap. A box whose max lies below its min
+        // gives zero or less and returns an empty account.
+        long area = (long)(box.MaxX - box.MinX + 1) * (box.MaxZ - box.MinZ + 1);
+        if (area <= 0) return new TillResult(Array.Empty<CellRun>(), 0, 0, 0, 0, 0);
+        // A box with more cells than all fields may hold is refused whole, before any cell is
+        // scanned.
+        if (area > PlotCellLimit(index.Context.Rules)) return null;
+        var facts = PlotFactsFor(index);
+        var standable = index.Context.Standable;
+        var runs = new List<CellRun>();
+        var desk = index.DeskReserve;
+        int tilled = 0, offTheLand = 0, underBuildings = 0, nearStrokes = 0, wet = 0,
+            byDesk = 0;
+        for (int z = box.MinZ; z <= box.MaxZ; z++)
+        {
+            foreach (var (x0, x1, owned) in PlotRowStretches(index, z, box.MinX, box.MaxX))
+            {
+                if (!owned)
+                {
+                    // Unowned stretches are counted whole and never scanned cell by cell.
+                    offTheLand += x1 - x0 + 1;
+                    continue;
+                }
+                int start = 0;
+                bool open = false;
+                // Ends the open run just before endX.
+                void Close(int endX)
+                {
+                    if (!open) return;
+                    // Runs are stored relative to the founder, as plan fields are.
+                    runs.Add(new CellRun(z - index.FounderZ,
+                        start - index.FounderX, endX - start));
+                    tilled += endX - start;
+                    open = false;
+                }
+                for (int x = x0; x <= x1; x++)
+                {
+                    if (facts.Buildings.Contains(x, z))
+                    {
+                        underBuildings++;
+                        Close(x);
+                    }
+                    else if (desk.Contains(x, z))
+                    {
+                        byDesk++;
+                        Close(x);
+                    }
+                    else if (PlotStrokeWhy(facts, new RectI(x, z, x, z)) is not null)
+                    {
+                        nearStrokes++;
+                        Close(x);
+                    }
+                    else if (!standable(x, z))
+                    {
+                        wet++;
+                        Close(x);
+                    }
+                    else if (!open)
+                    {
+                        start = x;
+                        open = true;
+                    }
+                }
+                // Closing at x1 + 1 keeps the stretch's last cell in the open run. A new stretch
+                // starts with no run open.
+                Close(x1 + 1);
+            }
+        }
+        return new TillResult(runs, tilled, offTheLand, underBuildings, nearStrokes, wet,
+            byDesk);
+    }
+
+    /// <summary>One field run's reason it may not stand, or null;
+    /// <paramref name="overTheLine"/> says the plan's fields are past their
+    /// limit.</summary>
+    private static string? PlotRunWhy(PlacementIndex index, CellRun run, bool overTheLine)
+    {
+        if (run.Len <= 0) return PlotShapeWords;
+        long z = (long)index.FounderZ + run.Z;
+        long x0 = (long)index.FounderX + run.X0, x1 = x0 + run.Len - 1;
+        // The sums are taken in long and must fit int before the casts below. Only x1's upper side
+        // is checked, since Len is at least 1 here.
+        if (z is < int.MinValue or > int.MaxValue || x0 is < int.MinValue or > int.MaxValue
+            || x1 > int.MaxValue)
+            return OffTheLandWords;
+        int cz = (int)z, lx0 = (int)x0, lx1 = (int)x1;
+        foreach (var stretch in PlotRowStretches(index, cz, lx0, lx1))
+            if (!stretch.Owned) return OffTheLandWords;
+        var facts = PlotFactsFor(index);
+        var rect = new RectI(lx0, cz, lx1, cz);
+        if (PlotStrokeWhy(facts, rect) is { } stroke) return stroke;
+        foreach (var building in index.Buildings)
+            if (rect.Overlaps(building)) return BuildingWords;
+        if (rect.Overlaps(index.DeskReserve)) return DeskWords;
+        // The limit is reported before wet ground.
+        if (overTheLine) return PlotsFullWords;
+        var standable = index.Context.Standable;
+        for (int x = lx0; x <= lx1; x++)
+            if (!standable(x, cz)) return WetWords;
+        return null;
+    }
+
+    /// <summary>
+    /// The plan's fields judged run by run in plan order, counting their cells
+    /// against the homestead's limit.
+    /// </summary>
+    /// <returns>The first refusal, or null (empty plan included).</returns>
+    internal static PlacementFailure? JudgePlots(PlacementIndex index, HomesteadPlan plan)
+    {
+        var runs = plan.Plots;
+        if (runs is null || runs.Count == 0) return null;
+        long allowed = PlotCellLimit(index.Context.Rules);
+        long counted = 0;
+        for (int i = 0; i < runs.Count; i++)
+        {
+            var run = runs[i];
+            // Runs with a negative length count no cells.
+            counted += Math.Max(0, run.Len);
+            var why = PlotRunWhy(index, run, counted > allowed);
+            if (why is not null) return new PlacementFailure(PieceKind.Plot, i, why);
+        }
+        return null;
+    }
+
+    /// <summary>The most road cells a homestead may hold, counted in 64 bits.</summary>
+    public static long RoadCellsMost(HomesteadRules rules)
+        => (long)rules.MaxRuns * rules.Span;
+
+    /// <summary>
+    /// One cell's road verdict: the words of its one-cell run.
+    /// </summary>
+    public static string? RoadCellWords(PlacementIndex index, int worldX, int worldZ)
+        => RoadRunWords(index, new CellRun(worldZ - index.FounderZ,
+            worldX - index.FounderX, 1));
+
+    /// <summary>One road run's reason it may not stand, or null.</summary>
+    public static string? RoadRunWords(PlacementIndex index, CellRun run)
+    {
+        var context = index.Context;
+        var rules = context.Rules;
+        // A zero or negative length names no road and reads as unknown, not as off the land.
+        if (run.Len < 1) return UnknownWords;
+        long z = (long)index.FounderZ + run.Z;
+        long x0 = (long)index.FounderX + run.X0;
+        long x1 = x0 + run.Len - 1;
+        // This bounds the world coordinates so that the int casts in the loops below cannot wrap.
+        if (Math.Abs(z) > 1_000_000_000L || Math.Abs(x0) > 1_000_000_000L
+            || Math.Abs(x1) > 1_000_000_000L)
+            return OffTheLandWords;
+        long cz = HomesteadRoads.FloorDiv(run.Z, index.Span);
+        long cx0 = HomesteadRoads.FloorDiv(run.X0, index.Span);
+        // Squares are found from founder-relative X, with FloorDiv, so negative offsets land west
+        // of the founder.
+        long cx1 = HomesteadRoads.FloorDiv(run.X0 + (long)run.Len - 1, index.Span);
+        if (cz is < short.MinValue or > short.MaxValue
+            || cx0 < short.MinValue || cx1 > short.MaxValue
+            || cx1 - cx0 > index.Owned.Count)
+            return OffTheLandWords;
+        for (long ix = cx0; ix <= cx1; ix++)
+            if (!index.Owned.Contains(new Lattice((short)ix, (short)cz)))
+                return OffTheLandWords;
+        for (long x = x0; x <= x1; x++)
+            if (!context.Standable((int)x, (int)z)) return WetWords;
+        foreach (var building in index.Buildings)
+            if (z >= building.MinZ && z <= building.MaxZ
+                && x1 >= building.MinX && x0 <= building.MaxX) return BuildingWords;
+        // The run as a continuous box from x0 to the far edge of x1, one cell deep.
+        var cell = new SquareBox(x0, z, x1 + 1d, z + 1d);
+        foreach (var stroke in context.Strokes)
+        {
+            var gap = stroke.Shape.Gap(cell);
+            if (!(gap >= rules.ObstructPad))
+                return $"TOO NEAR {stroke.Label} - {SquareGeometry.Reported(gap)} "
+                       + $"BLOCKS, NEEDS {rules.ObstructPad}";
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Where a road may end: within eight cells of a building, the desk, a
+    /// gate or the station, or near the edge of the owned land.
+    /// </summary>
+    public static Func<int, int, bool> RoadAnchors(PlacementIndex index, HomesteadPlan plan)
+    {
+        var record = index.Context.Record;
+        // The desk reserve is an anchor along with every building.
+        var places = new List<RectI>(index.Buildings){index.DeskReserve};
+        foreach (var gate in plan.WallGates ?? new List<Cell>())
+            places.Add(new RectI(index.FounderX + gate.X, index.FounderZ + gate.Z,
+                index.FounderX + gate.X, index.FounderZ + gate.Z));
+        if (record.Station is { } at)
+            places.Add(new RectI(index.FounderX + at.X - 1, index.FounderZ + at.Z - 1,
+                index.FounderX + at.X + 1, index.FounderZ + at.Z + 1));
+        return (x, z) =>
+        {
+            foreach (var place in places)
+            {
+                int gap = Math.Max(Math.Max(place.MinX - x, x - place.MaxX), 0);
+                int gapZ = Math.Max(Math.Max(place.MinZ - z, z - place.MaxZ), 0);
+                // This is a chessboard distance, so a road end up to 8 cells out in any direction,
+                // diagonals included, is anchored.
+                if (Math.Max(gap, gapZ) <= 8) return true;
+            }
+            // Near the edge of the owned land.
+            return !index.Owns(x + 3, z) || !index.Owns(x - 3, z)
+                || !index.Owns(x, z + 3) || !index.Owns(x, z - 3);
+        };
+    }
+
+    public static RoadAdvice RoadAdviceFor(PlacementIndex index, HomesteadPlan plan)
+    {
+        var laid = RunSet.FromRuns(plan.Roads, index.FounderX, index.FounderZ);
+        return HomesteadRoadAdvice.Advise(laid, RoadAnchors(index, plan));
+    }
+
+    // --- the balloon station -------------------------------------------------
+
+    /// <summary>The station's pad in world cells around its centre.</summary>
+    public static RectI StationPad(int wx, int wz)
+        => new(wx - StationPadRadius, wz - StationPadRadius,
+            wx + StationPadRadius + 1, wz + StationPadRadius);
+
+    /// <summary>Whether the balloon station may stand at a founder-relative
+    /// place: on owned land, away from the desk, clear of the plan's parts and
+    /// obstacles, on dry and level enough ground.</summary>
+    public static string? CheckStation(PlacementIndex index, HomesteadPlan plan, int relX, int relZ)
+    {
+        var context = index.Context;
+        var rules = context.Rules;
+        var record = context.Record;
+        int wx = record.FounderX + relX, wz = record.FounderZ + relZ;
+        var pad = StationPad(wx, wz);
+        if (!index.Owns(pad)) return OffTheLandWords;
+        // This distance is Euclidean and measured in founder-relative coordinates against the
+        // desk's position.
+        double dx = relX - record.Desk.X;
+        double dz = relZ - record.Desk.Z;
+        double fromDesk = Math.Sqrt(dx * dx + dz * dz);
+        if (fromDesk < rules.StationFromDesk)
+            return $"TOO NEAR THE PROPERTY DESK - {SquareGeometry.Reported(fromDesk)} "
+                   + $"BLOCKS, NEEDS {rules.StationFromDesk}";
+        if (pad.Overlaps(index.DeskReserve)) return DeskWords;
+        // The plan's parts are judged before obstacles and ground, so a crowded station names the
+        // part.
+        if (PlanCrowdsStation(context, plan, wx, wz) is { } crowded) return crowded.Words;
+        if (NearObstacle(context, pad) is { } obstacle) return obstacle;
+        if (!AllStandable(context.Standable, pad)) return WetWords;
+        if (context.NaturalHeight is { } natural)
+        {
+            int low = int.MaxValue, high = int.MinValue;
+            for (int z = wz - 1; z <= wz + 1; z++)
+                for (int x = wx - 1; x <= wx + 1; x++)
+                {
+                    int y = natural(x, z);
+                    low = Math.Min(low, y);
+                    high = Math.Max(high, y);
+                }
+            // The cell at the pad's east end is judged along with the 3x3 around the centre.
+            int capstan = natural(wx + StationPadRadius, wz);
+            low = Math.Min(low, capstan);
+            high = Math.Max(high, capstan);
+            // For example, a low of 100 and a high of 103 is a rise of 3, over the 2 allowed, so
+            // it is refused.
+            if (high - low > StationLevelRise) return StationSteepWords;
+        }
+        return null;
+    }
+
+    /// <summary>The chessboard distance from a rectangle to a cell.</summary>
+    internal static int StationGap(RectI feet, int wx, int wz)
+        => Math.Max(Math.Max(Math.Max(feet.MinX - wx, wx - feet.MaxX), 0),
+            Math.Max(Math.Max(feet.MinZ - wz, wz - feet.MaxZ), 0));
+
+    /// <summary>The first part of the plan that crowds a station centred at
+    /// the world cell: buildings, walls and gates too near, roads near the pad,
+    /// fields and pieces on it.</summary>
+    public static PlacementFailure? PlanCrowdsStation(PlacementContext context, HomesteadPlan plan,
+        int wx, int wz)
+    {
+        var rules = context.Rules;
+        var record = context.Record;
+        int founderX = record.FounderX, founderZ = record.FounderZ;
+        var pad = StationPad(wx, wz);
+        int clear = Math.Max(0, rules.StationBuildingClear);
+        var buildings = plan.Buildings ?? new List<PlacedBuilding>();
+        for (int i = 0; i < buildings.Count; i++)
+        {
+            // Suspended buildings and those whose plan is unknown never crowd the station.
+            if (buildings[i] is not { Suspended: false } building) continue;
+            if (FootprintOf(context, building) is not { } feet) continue;
+            int gap = StationGap(feet, wx, wz);
+            if (gap < clear)
+                return new PlacementFailure(PieceKind.Building, i,
+                    $"A BUILDING STANDS {gap} BLOCKS FROM THE BALLOON STATION, NEEDS {clear}");
+        }
+        // These are the cells whose chessboard gap from the centre is below clear. For example,
+        // clear 3 gives wx-2..wx+2. At clear 0 the loops below are skipped.
+        var near = new RectI(wx - clear + 1, wz - clear + 1, wx + clear - 1, wz + clear - 1);
+        var walls = plan.Walls ?? new List<CellRun>();
+        for (int i = 0; i < walls.Count; i++)
+            if (clear > 0 && RunTouches(walls[i], founderX, founderZ, near))
+                return new PlacementFailure(PieceKind.Wall, i,
+                    $"THE WALL IS WITHIN {clear} BLOCKS OF THE BALLOON STATION");
+        var gates = plan.WallGates ?? new List<Cell>();
+        for (int i = 0; i < gates.Count; i++)
+            if (clear > 0 && near.Contains(founderX + gates[i].X, founderZ + gates[i].Z))
+                return new PlacementFailure(PieceKind.WallGate, i,
+                    $"THE WALL IS WITHIN {clear} BLOCKS OF THE BALLOON STATION");
+        int roadClear = Math.Max(0, rules.StationRoadClear);
+        var roadZone = pad.Expanded(roadClear);
+        var roads = plan.Roads ?? new List<CellRun>();
+        for (int i = 0; i < roads.Count; i++)
+            if (RunTouches(roads[i], founderX, founderZ, roadZone))
+                return new PlacementFailure(PieceKind.Road, i, StationRoadWords);
+        var plots = plan.Plots ?? new List<CellRun>();
+        for (int i = 0; i < plots.Count; i++)
+            if (RunTouches(plots[i], founderX, founderZ, pad))
+                return new PlacementFailure(PieceKind.Plot, i, StationPlotWords);
+        var props = plan.Props ?? new List<PlacedProp>();
+        for (int i = 0; i < props.Count; i++)
+        {
+            var prop = props[i];
+            if (prop is null || prop.Suspended || string.IsNullOrEmpty(prop.Asset)) continue;
+            if (context.AssetOf(prop.Asset) is not { Cells.Count: > 0 } asset) continue;
+            if (PropFootprint(asset, prop.Rotation, founderX + prop.X, founderZ + prop.Z)
+                .Overlaps(pad))
+                return new PlacementFailure(PieceKind.Prop, i, StationPieceWords);
+        }
+        return null;
+    }
+
+    /// <summary>Whether a founder-relative run has a cell inside the area.</summary>
+    private static bool RunTouches(CellRun run, int founderX, int founderZ, RectI area)
+    {
+        int z = founderZ + run.Z;
+        if (z < area.MinZ || z > area.MaxZ) return false;
+        long x0 = (long)founderX + run.X0;
+        // A run of zero or negative length is treated as its one first cell.
+        return x0 + Math.Max(1, run.Len) - 1 >= area.MinX && x0 <= area.MaxX;
+    }
+
+    /// <summary>The nearest place to the desk, ring by ring outwards on the
+    /// snap grid, where the station may stand; null where none within reach.</summary>
+    public static BalloonStation? ChooseStation(PlacementIndex index, HomesteadPlan plan)
+    {
+        var rules = index.Context.Rules;
+        var desk = index.Context.Record.Desk;
+        int snap = Math.Max(1, rules.Snap);
+        int nearest = Math.Max(0, rules.StationFromDesk);
+        // At least one ring is always tried, even when the desk clearance is beyond twice the
+        // span.
+        int farthest = Math.Max(nearest, rules.Span * 2);
+        // Rings are 64 cells wide and go from the desk clearance out to twice the span. A ring's
+        // last pass may look past farthest.
+        for (int ring = nearest; ring <= farthest; ring += 64)
+        {
+            long inner = (long)ring * ring;
+            long outer = (long)(ring + 64) * (ring + 64);
+            // This is enough snap steps to cover the ring's outer radius.
+            int steps = (ring + 64) / snap + 1;
+            var spots = new List<(int X, int Z, long Dist)>();
+            for (int sz = -steps; sz <= steps; sz++)
+                for (int sx = -steps; sx <= steps; sx++)
+                {
+                    int dx = sx * snap, dz = sz * snap;
+                    long dist = (long)dx * dx + (long)dz * dz;
+                    // A spot belongs to a ring when its squared distance is at least inner and
+                    // below outer, so no spot is tried twice.
+                    if (dist >= inner && dist < outer) spots.Add((dx, dz, dist));
+                }
+            // Ties are broken by Z then X, so the same land always yields the same station.
+            spots.Sort((a, b) => a.Dist != b.Dist ? a.Dist.CompareTo(b.Dist)
+                : a.Z != b.Z ? a.Z.CompareTo(b.Z) : a.X.CompareTo(b.X));
+            foreach (var (offsetX, offsetZ, _) in spots)
+            {
+                int x = desk.X + offsetX, z = desk.Z + offsetZ;
+                if (CheckStation(index, plan, x, z) is null)
+                    return new BalloonStation { X = x, Z = z, Rotation = 0 };
+            }
+        }
+        return null;
+    }
+
+    // --- walls and gates -----------------------------------------------------
+
+    /// <summary>The plan's walls, suspended walls and gates: sane runs, under
+    /// the wall limit, each stone on ground a wall may take, each gate in
+    /// place, and no ring closed without a gate.</summary>
+    public static PlacementFailure? CheckWalls(PlacementIndex index, HomesteadPlan plan)
+    {
+        var rules = index.Context.Rules;
+        var walls = plan.Walls ?? new List<CellRun>();
+        var suspended = plan.SuspendedWalls ?? new List<CellRun>();
+        var gates = plan.WallGates ?? new List<Cell>();
+        if (walls.Count == 0 && suspended.Count == 0 && gates.Count == 0) return null;
+        for (int i = 0; i < walls.Count; i++)
+            if (!SaneRun(walls[i]))
+                return new PlacementFailure(PieceKind.Wall, i, UnknownWords);
+        foreach (var run in suspended)
+            if (!SaneRun(run))
+                return new PlacementFailure(PieceKind.Wall, Math.Max(0, walls.Count - 1),
+                    UnknownWords);
+        var standing = RunSet.Union(new[]
+        {
+            index.Walls, RunSet.FromRuns(suspended, index.FounderX, index.FounderZ)
+        });
+        // The union counts overlapping stones once. The walk below then finds the plan run whose
+        // lengths first pass the limit, or else blames the last.
+        if (standing.Cells > rules.MaxWallCells)
+        {
+            long counted = 0;
+            for (int i = 0; i < walls.Count; i++)
+            {
+                counted += walls[i].Len;
+                if (counted > rules.MaxWallCells)
+                    return new PlacementFailure(PieceKind.Wall, i, WallFullWords);
+            }
+            return new PlacementFailure(PieceKind.Wall, Math.Max(0, walls.Count - 1),
+                WallFullWords);
+        }
+        for (int i = 0; i < walls.Count; i++)
+            if (RunWords(index, walls[i]) is { } why)
+                return new PlacementFailure(PieceKind.Wall, i, why);
+        // Gates and the closed-ring test are judged on the stone built from the record and the
+        // plan.
+        var stone = WallLine.StoneOf(WallLine.Pieces(index.Context.Record, plan, rules));
+        for (int i = 0; i < gates.Count; i++)
+            if (GateWords(index, standing, gates, i, stone) is { } why)
+                return new PlacementFailure(PieceKind.WallGate, i, why);
+        return ClosedRing(index, walls, stone);
+    }
+
+    /// <summary>Whether new wall cells (world coordinates) may be added to
+    /// the plan's walls.</summary>
+    public static string? CheckWallCells(PlacementIndex index, HomesteadPlan plan,
+        IReadOnlyList<(int X, int Z)> worldCells)
+    {
+        var rules = index.Context.Rules;
+        var record = index.Context.Record;
+        // Cells already in the wall and repeated cells are dropped. If nothing is new, the request
+        // stands.
+        var fresh = worldCells.Where(c => !index.Walls.Contains(c.X, c.Z)).Distinct().ToList();
+        if (fresh.Count == 0) return null;
+        var relative = fresh.Select(c => (c.X - record.FounderX, c.Z - record.FounderZ)).ToList();
+        var added = WallLine.Added(plan.Walls, relative);
+        var suspended = RunSet.FromRuns(plan.SuspendedWalls, 0, 0);
+        // Both the run count and the stone count, suspended walls included, are capped.
+        if (added.Count > rules.MaxRuns
+            || RunSet.Union(new[] { RunSet.FromRuns(added, 0, 0), suspended }).Cells
+               > rules.MaxWallCells)
+            return WallFullWords;
+        // Only the new cells are judged, as runs of their own.
+        foreach (var run in WallLine.Added(Array.Empty<CellRun>(), relative))
+        {
+            if (RunWords(index, run) is { } why) return why;
+            if (PieceBeside(index, plan, run) is { } piece) return piece;
+        }
+        return null;
+    }
+
+    /// <summary>Whether a new gate may be added to the plan's walls.</summary>
+    public static string? CheckGate(PlacementIndex index, HomesteadPlan plan, Cell gate)
+    {
+        var record = index.Context.Record;
+        var gates = new List<Cell>(plan.WallGates ?? new List<Cell>()) { gate };
+        var standing = RunSet.Union(new[]
+        {
+            index.Walls, RunSet.FromRuns(plan.SuspendedWalls, record.FounderX, record.FounderZ)
+        });
+        // The stone is built with the new gate included, from a plan copy holding only walls and
+        // gates.
+        var stone = WallLine.StoneOf(WallLine.Pieces(record,
+            new HomesteadPlan { Walls = plan.Walls ?? new List<CellRun>(), WallGates = gates },
+            index.Context.Rules));
+        // The new gate is last, so it is judged against all earlier gates.
+        return GateWords(index, standing, gates, gates.Count - 1, stone);
+    }
+
+    private static bool SaneRun(CellRun run)
+        => run.Len > 0 && Math.Abs((long)run.Z) <= 1_000_000_000L
+           && Math.Abs((long)run.X0) <= 1_000_000_000L
+           && (long)run.X0 + run.Len - 1 <= 1_000_000_000L;
+
+    /// <summary>One wall run's reason it may not stand, or null.</summary>
+    private static string? RunWords(PlacementIndex index, CellRun run)
+    {
+        long x0 = (long)index.FounderX + run.X0;
+        long x1 = x0 + run.Len - 1;
+        long z = (long)index.FounderZ + run.Z;
+        if (Math.Abs(x0) > 1_500_000_000L || Math.Abs(x1) > 1_500_000_000L
+            || Math.Abs(z) > 1_500_000_000L)
+            return OffTheLandWords;
+        var cells = new RectI((int)x0, (int)z, (int)x1, (int)z);
+        // The stone reaches three cells past the run on every side. Obstacles are judged only
+        // against the bare cells.
+        return StoneWords(index, cells.Expanded(3), cells);
+    }
+
+    /// <summary>Whether a wall's stone may stand: on owned land, off the desk,
+    /// clear of buildings and strokes, with its cells clear of obstacles.</summary>
+    private static string? StoneWords(PlacementIndex index, RectI stone, RectI cells)
+    {
+        var context = index.Context;
+        var rules = context.Rules;
+        if (!OwnsBox(index, stone.MinX, stone.MinZ, stone.MaxX, stone.MaxZ))
+            return OffTheLandWords;
+        if (stone.Overlaps(index.DeskReserve)) return DeskWords;
+        foreach (var building in index.Buildings)
+            if (stone.Overlaps(building.Expanded(WallBuildingReserve))) return BuildingWords;
+        if (NearStroke(context, stone) is { } stroke) return stroke;
+        foreach (var obstacle in context.Obstacles)
+        {
+            long gap = Math.Max(Math.Max((long)cells.MinX - obstacle.X,
+                (long)obstacle.X - cells.MaxX), 0);
+            long gapZ = Math.Max(Math.Max((long)cells.MinZ - obstacle.Z,
+                (long)obstacle.Z - cells.MaxZ), 0);
+            if (Math.Max(gap, gapZ) <= rules.ObstacleClear)
+                return obstacle.Kind == ObstacleKind.Grave ? GraveWords : MachineWords;
+        }
+        return null;
+    }
+
+    /// <summary>Whether a piece of the plan stands on or next to a wall run.</summary>
+    private static string? PieceBeside(PlacementIndex index, HomesteadPlan plan, CellRun run)
+    {
+        var context = index.Context;
+        var record = context.Record;
+        const int clear = 1;
+        long minX = (long)record.FounderX + run.X0 - clear;
+        long maxX = (long)record.FounderX + run.X0 + run.Len - 1 + clear;
+        long minZ = (long)record.FounderZ + run.Z - clear;
+        long maxZ = (long)record.FounderZ + run.Z + clear;
+        foreach (var prop in plan.Props ?? new List<PlacedProp>())
+        {
+            if (prop is null || prop.Suspended || string.IsNullOrEmpty(prop.Asset)) continue;
+            if (context.AssetOf(prop.Asset) is not { Cells.Count: > 0 } asset) continue;
+            var feet = PropFootprint(asset, prop.Rotation, record.FounderX + prop.X,
+                record.FounderZ + prop.Z);
+            if (feet.MinX <= maxX && feet.MaxX >= minX && feet.MinZ <= maxZ && feet.MaxZ >= minZ)
+                return PieceInTheWayWords;
+        }
+        return null;
+    }
+
+    /// <summary>Whether the gate at <paramref name="at"/> may stand: under the
+    /// gate limit, on owned land, in the wall, apart from earlier gates, and
+    /// with its gatehouses on ground a wall may take.</summary>
+    private static string? GateWords(PlacementIndex index, RunSet standing,
+        IReadOnlyList<Cell> gates, int at, WallStone stone)
+    {
+        var rules = index.Context.Rules;
+        var gate = gates[at];
+        // Gates past the cap are refused by their position in the list.
+        if (at >= rules.MaxWallGates) return GateFullWords;
+        long x = (long)index.FounderX + gate.X;
+        long z = (long)index.FounderZ + gate.Z;
+        if (Math.Abs(x) > 1_500_000_000L || Math.Abs(z) > 1_500_000_000L)
+            return OffTheLandWords;
+        const int reach = 7;
+        // The whole 15 x 15 box around the gate must lie on owned squares.
+        if (!OwnsBox(index, x - reach, z - reach, x + reach, z + reach))
+            return OffTheLandWords;
+        if (!WallLine.Near(standing, (int)x, (int)z, 3)) return GateOffWallWords;
+        for (int i = 0; i < at; i++)
+            if (Math.Max(Math.Abs((long)gates[i].X - gate.X),
+                    Math.Abs((long)gates[i].Z - gate.Z)) < 10)
+                return GateCrowdedWords;
+        const int inset = 3;
+        foreach (var house in stone.GatehousesOf(((int)x, (int)z)))
+        {
+            // Each gatehouse's own box is judged for land, desk, buildings and strokes. Its cells,
+            // three in from the edge, are judged for obstacles.
+            var cells = new RectI(house.Box.MinX + inset, house.Box.MinZ + inset,
+                house.Box.MaxX - inset, house.Box.MaxZ - inset);
+            if (StoneWords(index, house.Box, cells) is { } why) return why;
+        }
+        return null;
+    }
+
+    /// <summary>A wall that closes ground in without a gate, reported at the
+    /// run nearest the trapped ground.</summary>
+    private static PlacementFailure? ClosedRing(PlacementIndex index,
+        IReadOnlyList<CellRun> walls, WallStone stone)
+    {
+        if (index.Walls.IsEmpty) return null;
+        var trapped = stone.Trapped;
+        // Any trapped pocket refuses, and it is reported at the run nearest the first pocket.
+        if (trapped is null || trapped.Count <= 0) return null;
+        return new PlacementFailure(PieceKind.Wall, NearestRun(index, walls, trapped[0]),
+            ClosedWallWords);
+    }
+
+    /// <summary>The cleared tree runs: sane and on owned land.</summary>
+    public static PlacementFailure? CheckTrees(PlacementIndex index, HomesteadPlan plan)
+    {
+        foreach (var run in plan.TreeClear ?? new List<CellRun>())
+        {
+            // Tree-clearing faults are reported at index -1, since they belong to no wall run.
+            if (!SaneRun(run)) return new PlacementFailure(PieceKind.Wall, -1, UnknownWords);
+            long x0 = (long)index.FounderX + run.X0;
+            long x1 = x0 + run.Len - 1;
+            long z = (long)index.FounderZ + run.Z;
+            if (!OwnsBox(index, x0, z, x1, z))
+                return new PlacementFailure(PieceKind.Wall, -1, OffTheLandWords);
+        }
+        return null;
+    }
+
+    /// <summary>The index of the wall run nearest the pocket's first run.</summary>
+    private static int NearestRun(PlacementIndex index, IReadOnlyList<CellRun> walls,
+        WallChamber pocket)
+    {
+        int nearest = 0;
+        long best = long.MaxValue;
+        var first = pocket.Runs[0];
+        for (int i = 0; i < walls.Count; i++)
+        {
+            long x0 = (long)index.FounderX + walls[i].X0;
+            long x1 = x0 + walls[i].Len - 1;
+            long z = (long)index.FounderZ + walls[i].Z;
+            // This is the gap along x between the two ranges, 0 when they overlap. The squared sum
+            // picks the nearest run, and the first is kept on ties.
+            long dx = Math.Max(Math.Max(x0 - ((long)first.X0 + first.Len - 1), first.X0 - x1), 0);
+            long dz = Math.Abs(z - first.Z);
+            long distance = dx * dx + dz * dz;
+            if (distance < best)
+            {
+                best = distance;
+                nearest = i;
+            }
+        }
+        return nearest;
+    }
+
+    /// <summary>Whether every square the box touches is owned.</summary>
+    private static bool OwnsBox(PlacementIndex index, long minX, long minZ, long maxX, long maxZ)
+    {
+        long span = index.Span;
+        long fromX = FloorDiv(minX - index.FounderX, span);
+        long toX = FloorDiv(maxX - index.FounderX, span);
+        long fromZ = FloorDiv(minZ - index.FounderZ, span);
+        long toZ = FloorDiv(maxZ - index.FounderZ, span);
+        // A box over more squares than are owned cannot be all owned. The check also bounds the
+        // loop.
+        if ((toX - fromX + 1) * (toZ - fromZ + 1) > index.Owned.Count) return false;
+        for (long lz = fromZ; lz <= toZ; lz++)
+            for (long lx = fromX; lx <= toX; lx++)
+            {
+                // Squares outside short range cannot be Lattice keys, so they count as unowned.
+                if (lx < short.MinValue || lx > short.MaxValue
+                    || lz < short.MinValue || lz > short.MaxValue)
+                    return false;
+                if (!index.Owned.Contains(new Lattice((short)lx, (short)lz))) return false;
+            }
+        return true;
+    }
+
+    /// <summary>
+    /// The same floor as PlotFloorDivide. For example, (-65, 64) gives -2, while plain division
+    /// gives -1. by must be positive.
+    /// </summary>
+    private static long FloorDiv(long value, long by) => value < 0
+        ? -((-value + by - 1) / by) : value / by;
+}

@@ -1,0 +1,9 @@
+namespace Belnozo.World.Rivers;
+
+/// <summary>
+/// Record of one sea body, holding its node count, lowest node and pour node.
+/// </summary>
+public readonly record struct SeaBody(
+    int Id, SeaKind Kind,
+    int NodeCount, int LowestNode, int PourNode,
+    bool TouchesBorder, int Inlet, bool Fed);
