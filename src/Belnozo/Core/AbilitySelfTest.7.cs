@@ -16,14 +16,8 @@ namespace Belnozo.Core;
 /// For the charge, playing the clip is not enough. A run you can read as a rush is fast and then
 /// <i>stops</i>, and crossing feet with no displacement is walking in place, irrespective of speed.
 /// </summary>
-public static class AbilitySelfTest
+public static partial class AbilitySelfTest
 {
-    private static bool Fail(string why)
-    {
-        Console.WriteLine("  FAILED: " + why);
-        return false;
-    }
-
     /// <summary>
     /// A brawler gets <c>charge-brawl</c>: he runs on the ground the way a beast would and only then
     /// rears, where another creature rears for as long as it charges.

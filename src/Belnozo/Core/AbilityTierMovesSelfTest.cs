@@ -10,6 +10,7 @@ using Belnozo.Online;
 using Belnozo.Rendering;
 using Belnozo.World;
 using NAudio.Wave;
+using Cue = Belnozo.Online.Cue;
 
 namespace Belnozo.Core;
 

@@ -1,6 +1,5 @@
 using Belnozo.Core.Intro;
 using Belnozo.Rendering;
-using Belnozo.Things;
 
 namespace Belnozo.Core;
 

@@ -1,7 +1,7 @@
 using System.Numerics;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using static PhysicsSelfTest;
+using static Belnozo.Core.PhysicsSelfTest;
 
 namespace Belnozo.Core;
 

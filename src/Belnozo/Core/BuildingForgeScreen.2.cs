@@ -1,10 +1,8 @@
 using System.Numerics;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Rendering.Render3D;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.World.World;
 using Silk.NET.Input;
 using static Belnozo.Core.GmTools;
 
@@ -355,6 +353,4 @@ public sealed partial class BuildingForgeScreen : IForgeTab
 
     // The highest course the design reaches; 0 when it is empty.
     private int TopCourse() => _design?.Bounds() is { } bounds ? bounds.Item5 : 0;
-
-    private enum Mode { Build, FurnishGround, FurnishUpper }
 }

@@ -1,6 +1,5 @@
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Simulation;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;

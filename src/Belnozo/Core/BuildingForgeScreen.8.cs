@@ -3,7 +3,6 @@ using System.Linq;
 using System.Numerics;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Screens;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Silk.NET.Input;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Belnozo.Items;
-using Belnozo.Rendering.Gui;
 using Belnozo.Rendering;
 using Belnozo.World.Features;
 using BlockType = Belnozo.World.BlockType;

@@ -6,7 +6,7 @@ using Belnozo.Animation;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Rendering.CharacterRig;
+using static Belnozo.Rendering.CharacterRig;
 
 namespace Belnozo.Core
 {

@@ -1,6 +1,4 @@
 using Belnozo.Core;
-using Belnozo.Game;
-using Belnozo.Game.Data;
 using Stopwatch = System.Diagnostics.Stopwatch;
 
 namespace Belnozo.Core

@@ -1,12 +1,9 @@
 using System.Numerics;
 using System.Text.Json;
-using Belnozo.Core.Audio;
 using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
-using Belnozo.World.Displayed;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
 
 namespace Belnozo.Core;
 

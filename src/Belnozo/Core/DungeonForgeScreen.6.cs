@@ -1,6 +1,5 @@
 using System.Numerics;
 using Belnozo.Items;
-using Belnozo.Persistence;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Numerics;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Rendering.UI;
 using Silk.NET.Input;
 using Silk.NET.Maths;
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Belnozo.Blocks;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.World;

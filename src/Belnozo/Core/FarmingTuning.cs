@@ -66,6 +66,39 @@ public static class FarmingTuning
         lock (_firstText) { return _firstText.GetValueOrDefault(Path.GetFullPath(Path.Combine(contentRoot, FileName))); }
     }
 
+    /// <summary>
+    /// Reads farming.json from contentRoot into Current. A missing file is written with the
+    /// defaults; a file lacking some dials reads them as defaults and is written back in full;
+    /// a file that does not parse gives the defaults and is left as it is.
+    /// </summary>
+    public static void Load(string contentRoot)
+    {
+        string path = Path.Combine(contentRoot, FileName);
+        try
+        {
+            if (!File.Exists(path))
+            {
+                Current = new FarmingConfig();
+                File.WriteAllText(path, JsonSerializer.Serialize(Current, Json));
+                return;
+            }
+            string text = File.ReadAllText(path);
+            lock (_firstText) _firstText.TryAdd(Path.GetFullPath(path), text);
+            // A file holding the JSON literal null yields defaults.
+            Current = JsonSerializer.Deserialize<FarmingConfig>(text, Json) ?? new FarmingConfig();
+            // Rewritten in full so every dial appears in the file.
+            try { File.WriteAllText(path, JsonSerializer.Serialize(Current, Json)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Console.WriteLine($"{FileName} could not be written back ({e.Message}); the dials as read stand.");
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"{FileName} failed to load, using defaults: {ex.Message}");
+            Current = new FarmingConfig();
+        }
+    }
     /// <summary>Test seam: replaces Current and returns the previous config.</summary>
     public static FarmingConfig Swap(FarmingConfig config)
     {

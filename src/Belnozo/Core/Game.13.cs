@@ -6,13 +6,9 @@ using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
 using Belnozo.Audio;
 using Belnozo.Entities;
-using Belnozo.Navigation;
-using Belnozo.Render;
 using Belnozo.Rendering;
-using Belnozo.Rendering.Gui;
 using Belnozo.Items;
 using Belnozo.World;
-using Belnozo.World.Structures;
 
 namespace Belnozo.Core;
 

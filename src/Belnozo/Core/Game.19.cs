@@ -12,14 +12,9 @@ using Silk.NET.Maths;
 using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
 using Belnozo.Audio;
-using Belnozo.Camera;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Networking;
 using Belnozo.Online;
-using Belnozo.Render;
-using Belnozo.UI;
-using Belnozo.VoxelEngine;
 using Belnozo.World;
 
 namespace Belnozo.Core;

@@ -1,13 +1,8 @@
 using System.Collections.Concurrent;
 using System.Numerics;
 using Belnozo.Audio;
-using Belnozo.Audio.Song;
-using Belnozo.Animals;
-using Belnozo.Characters;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Settlement;
-using Belnozo.Panels;
 using Belnozo.Rendering;
 using Silk.NET.Input;
 using Silk.NET.Maths;

@@ -6,16 +6,10 @@ using System.Numerics;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using Belnozo.Audio;
-using Belnozo.Combat;
-using Belnozo.Input;
-using Belnozo.Inventory;
-using Belnozo.Fishing;
 using Belnozo.Rendering;
 using Belnozo.Rendering.Upscale;
-using Belnozo.UI;
 using Belnozo.World;
 using Belnozo.Core.Intro;
-using Belnozo.Core.Persistence;
 using Belnozo.Core.WorldBoss;
 using Belnozo.Online;
 using Silk.NET.Windowing;
@@ -670,10 +664,10 @@ public sealed partial class Game : IDisposable
                 {
                     try
                     {
-                        // The NVX queries report kilobytes; the difference divided by 1024 gives
+                        // The NVX queries (total 0x9048, free 0x9049) report kilobytes; the difference divided by 1024 gives
                         // MB in use.
-                        _probeVramMb = (_gl.GetInteger(GLEnum.GpuMemoryInfoTotalAvailableMemoryNvx)
-                                        - _gl.GetInteger(GLEnum.GpuMemoryInfoCurrentAvailableVidmemNvx)) / 1024.0;
+                        _probeVramMb = (_gl.GetInteger((GLEnum)0x9048)
+                                        - _gl.GetInteger((GLEnum)0x9049)) / 1024.0;
                     }
                     catch (Exception)
                     {

@@ -8,11 +8,7 @@ using NAudio.Wave;
 using Belnozo.World;
 using Belnozo.Rendering;
 using Belnozo.Entities;
-using Belnozo.Crafting;
 using Belnozo.Items;
-using Belnozo.Combat;
-using Belnozo.Speech;
-using Belnozo.Nets;
 
 namespace Belnozo.Core;
 

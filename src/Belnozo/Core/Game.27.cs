@@ -1,9 +1,7 @@
 using Belnozo.Audio;
-using Belnozo.Content;
 using Belnozo.Core.WorldBoss;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Network;
 using Belnozo.Online;
 using Belnozo.Rendering;
 using Belnozo.World;

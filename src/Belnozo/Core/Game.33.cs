@@ -7,12 +7,9 @@ using System.Text.Json;
 using Belnozo.Animation;
 using Belnozo.Audio;
 using Belnozo.Core.Intro;
-using Belnozo.Effects;
 using Belnozo.Entities;
-using Belnozo.Inventory;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.UI;
 using Belnozo.World;
 using Belnozo.World.Features;
 
@@ -21,8 +18,6 @@ namespace Belnozo.Core;
 /// <summary>Title / playing / paused and the places a run can end at.</summary>
 public sealed partial class Game : IDisposable
 {
-	private readonly QuestKeeper _quests;
-
 	/// <summary>Sends one bandit out of the grass, at a bearing if one is given.</summary>
 	void SendArrival(AmbushRun ambush, float? bearing = null)
 	{

@@ -1,12 +1,7 @@
 using Belnozo.Audio;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Maps;
-using Belnozo.Quests;
 using Belnozo.Rendering;
-using Belnozo.Terrain;
-using Belnozo.UI;
-using Belnozo.UI.BuildingForge;
 using Silk.NET.Input;
 using Silk.NET.OpenGL;
 using Silk.NET.Windowing;

@@ -29,11 +29,9 @@ using Belnozo.Audio;
 
 using Belnozo.Entities;
 
-using Belnozo.Graphics;
 
 using Belnozo.Items;
 
-using Belnozo.Network;
 
 using Belnozo.World;
 using Silk.NET.Input;
@@ -43,9 +41,7 @@ using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
 
 using Silk.NET.Maths;
-using Belnozo.World.Generation;
 
-using Belnozo.Gameplay;
 
 using Belnozo.Core.Intro;
 using Belnozo.Animation;

@@ -3,15 +3,12 @@ using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
 using System.Text.Json;
 using Belnozo.Core.Intro;
-using Belnozo.Data;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Online;
 using Belnozo.Rendering;
 using Belnozo.Audio;
 using Belnozo.World.Lod;
-using Belnozo.World.Naturalscape;
-using Belnozo.World.Stamping;
 using Belnozo.World.Features;
 using Belnozo.World;
 

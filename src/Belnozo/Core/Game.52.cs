@@ -5,20 +5,15 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using Belnozo.Animation;
 using Belnozo.Audio;
-using Belnozo.Content;
-using Belnozo.Crafting;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Networking;
 using Belnozo.Rendering;
-using Belnozo.Scripting;
-using Belnozo.Ui;
 using Belnozo.World;
 using Silk.NET.Input;
 using Silk.NET.Maths;
 using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
-using Belnozo.Core.Dialogue;
+using Key = Silk.NET.Input.Key;
 
 namespace Belnozo.Core;
 

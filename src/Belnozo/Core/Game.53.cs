@@ -2,23 +2,15 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Numerics;
 using Belnozo.Audio;
-using Belnozo.Builder;
 using Belnozo.Core.Intro;
-using Belnozo.Data;
 using Belnozo.Entities;
-using Belnozo.Gfx;
-using Belnozo.Net;
 using Belnozo.Online;
-using Belnozo.Ui;
 using Belnozo.World;
-using Belnozo.World.Dialogs;
 using Belnozo.World.Features;
-using Belnozo.World.Gen;
 using LiteNetLib;
 using Silk.NET.Input;
 using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
-using Screen = Belnozo.Core.Game.Screen;
 
 namespace Belnozo.Core;
 

@@ -1,8 +1,6 @@
 using System;
-using Belnozo.Art;
 using Belnozo.Items;
 using Belnozo.World;
-using Belnozo.World.Ecology;
 using Belnozo.World.Features;
 using Belnozo.World.Lod;
 using Silk.NET.Input;

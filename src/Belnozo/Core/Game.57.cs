@@ -7,18 +7,11 @@ using Silk.NET.Input;
 using Silk.NET.Maths;
 using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
-using Belnozo.Blocks;
-using Belnozo.Editing;
 using Belnozo.Items;
-using Belnozo.Ui;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Homesteads;
 using Belnozo.World.Features;
-using Belnozo.Tools;
-using Belnozo.World.Villages;
-using Belnozo.Rendering.Meshing;
-using Belnozo.Multiplayer;
 
 namespace Belnozo.Core
 {

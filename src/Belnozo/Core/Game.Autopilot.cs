@@ -1,5 +1,4 @@
 using System.Numerics;
-using Belnozo.Combat;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Online;

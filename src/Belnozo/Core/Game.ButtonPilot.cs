@@ -10,6 +10,7 @@ using Belnozo.World;
 using Silk.NET.Input;
 using Silk.NET.Maths;
 using Silk.NET.OpenGL;
+using Homesteads = Belnozo.World.Homesteads;
 
 namespace Belnozo.Core;
 

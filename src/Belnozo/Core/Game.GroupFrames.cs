@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using Belnozo.Graphics;
 using Belnozo.Items;
 using Belnozo.Online;
 using Belnozo.World.Features;
 using Silk.NET.Input;
-using static Belnozo.Graphics.UiSprites;
 
 namespace Belnozo.Core;
 

@@ -1,9 +1,7 @@
 using Belnozo.Entities;
 using Belnozo.Online;
 using Belnozo.Items;
-using Belnozo.World.Observations;
 using Silk.NET.Input;
-using static Belnozo.Graphics.UiSprites;
 
 namespace Belnozo.Core;
 

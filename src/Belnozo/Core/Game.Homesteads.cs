@@ -2,16 +2,11 @@ using System;
 using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
-using Belnozo.Core.Platforming;
 using Belnozo.Entities;
-using Belnozo.Graphics;
 using Belnozo.Items;
 using Belnozo.Online;
-using Belnozo.World.Chunks;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Regions;
 using Silk.NET.OpenGL;
 
 namespace Belnozo.Core;

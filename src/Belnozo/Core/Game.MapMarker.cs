@@ -1,5 +1,4 @@
 using System.Numerics;
-using Belnozo.World.Voxels;
 using Silk.NET.OpenGL;
 
 namespace Belnozo.Core;

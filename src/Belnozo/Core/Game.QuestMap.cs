@@ -1,10 +1,7 @@
 using System.Numerics;
 using Belnozo.Entities;
-using Belnozo.Hud.Horses;
 using Belnozo.Items;
 using Belnozo.World.Features;
-using Belnozo.World.Quests;
-using Belnozo.World.Signage;
 
 namespace Belnozo.Core;
 

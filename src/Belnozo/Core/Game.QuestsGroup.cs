@@ -1,6 +1,5 @@
 using System;
 using Belnozo.Online;
-using static Belnozo.Graphics.UiSprites;
 
 namespace Belnozo.Core;
 

@@ -1,11 +1,9 @@
 using System.Numerics;
 using Belnozo.Entities;
-using Belnozo.Graphics;
 using Belnozo.Items;
 using Belnozo.Online;
 using Belnozo.World.Features;
 using Silk.NET.Input;
-using static Belnozo.Graphics.UiSprites;
 
 namespace Belnozo.Core;
 

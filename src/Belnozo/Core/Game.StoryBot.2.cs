@@ -1,19 +1,10 @@
 using System.Numerics;
 using System.Text.Json;
 using Silk.NET.Input;
-using Belnozo.App;
-using Belnozo.Assets;
-using Belnozo.Combat;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Physics;
-using Belnozo.Player;
-using Belnozo.Save;
-using Belnozo.UI;
 using Belnozo.World;
-using Belnozo.World.Blueprints;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
 using Belnozo.Core.StoryBot;
 using Belnozo.Core.Intro;
 

@@ -1,8 +1,5 @@
 using System.Numerics;
-using Belnozo.World.Hazards;
-using static Belnozo.World.Farlands.FarlandsGates;
 using Silk.NET.Input;
-using Belnozo.Core.Creative;
 using Belnozo.Core.Trailer;
 using Belnozo.Items;
 using Belnozo.World;

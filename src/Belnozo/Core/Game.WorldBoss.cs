@@ -5,7 +5,6 @@ using Belnozo.Core.WorldBoss;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Text;
 using Belnozo.World;
 using Silk.NET.Input;
 

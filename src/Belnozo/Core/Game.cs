@@ -85,7 +85,6 @@ public sealed partial class Game : IDisposable
     private float _homesTappedAt = -100f;
     private float _homesHeldSince = -1f;
     private float _homesOfferedSince = -1f;
-    private IReadOnlyList<HomesteadStation> _balloonStations = [];
     private string _homesteadShelfPrint = "";
     private readonly Queue<Task<HomesteadWorks.Prepared>> _homesteadLaying = new();
     private readonly TitleCard _landCard = new();

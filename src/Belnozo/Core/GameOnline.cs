@@ -3,15 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Belnozo.Audio;
-using Belnozo.Data;
 using Belnozo.Entities;
-using Belnozo.Input;
 using Belnozo.Items;
 using Belnozo.Online;
 using Belnozo.Rendering;
-using Belnozo.Rendering.Props;
-using Belnozo.Ui;
-using Belnozo.Ui.Screens;
 using Belnozo.World;
 using Belnozo.World.Features;
 

@@ -455,7 +455,6 @@ public sealed partial class Game
     //    coming from inside, the player is held in; the line is spoken at most
     //    every five seconds.
     private bool _landingInside;
-    private float _landingToldAt;
 
     private void KeepToTheLanding()
     {

@@ -1,4 +1,3 @@
-using Belnozo.Data;
 using Belnozo.Online;
 
 namespace Belnozo.Core;

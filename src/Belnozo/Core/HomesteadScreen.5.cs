@@ -5,28 +5,14 @@ using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
 using Belnozo.Audio;
-using Belnozo.IO;
 using Belnozo.Rendering;
-using Belnozo.Rendering.League;
-using Belnozo.Rendering.Players.GenuineMegarom;
 using Belnozo.World;
-using Belnozo.World.Dwellings;
-using Belnozo.World.Encyclopedia;
-using Belnozo.World.Enemies;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Networking;
-using Belnozo.World.Poi;
-using Belnozo.World.Poi.Lairs;
-using Belnozo.World.Towns;
-using Belnozo.World.Travel.Vehicles;
-using Belnozo.World.Voxels;
 using Silk.NET.Input;
 using Silk.NET.Maths;
 using Silk.NET.OpenGL;
 using Silk.NET.Windowing;
-using PlanStep = Belnozo.World.Homesteads.HomesteadPlanner.Step;
-using PlanStepKind = Belnozo.World.Homesteads.HomesteadPlanner.StepKind;
 
 namespace Belnozo.Core;
 

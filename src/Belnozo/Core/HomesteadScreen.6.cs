@@ -1,13 +1,9 @@
 using System.Numerics;
-using Belnozo.Maps;
 using Belnozo.Rendering;
-using Belnozo.Rendering.Tiles;
 using Belnozo.World;
-using Belnozo.Exploration;
 using Belnozo.Items;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Roads;
 
 namespace Belnozo.Core;
 

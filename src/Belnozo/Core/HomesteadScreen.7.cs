@@ -2,21 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Belnozo.Combat;
-using Belnozo.Diag;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Skills;
-using Belnozo.World.Estate;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Materials;
-using Belnozo.World.Tools;
 using Silk.NET.Input;
 using Silk.NET.OpenGL;
-using Environment = Belnozo.World.Atmosphere.Environment;
-using VehicleParts = Belnozo.Items.VehicleParts;
 
 namespace Belnozo.Core
 {
@@ -24,20 +15,6 @@ namespace Belnozo.Core
     /// opened for edit.</summary>
     internal sealed partial class HomesteadScreen
     {
-        private enum PlotBrush { Till, Lift }
-        /// <summary>The plan's tilled ground as runs, boxes and fields, rebuilt when the plan changes.</summary>
-        private sealed class PlotGround
-        {
-            public List<CellRun> Runs;
-            public List<RectI> Rects;
-            public List<PlotField> Fields;
-            /// <summary>Per run, the field it is a part of - run order, so a walk over a field's cells
-            /// is by run then by column and the rendering can follow it.</summary>
-            public int[] FieldOfRun;
-            public int Cell;
-            public long Cells;
-        }
-
         internal IReadOnlyList<string> PlansShownForChecks
         {
             get

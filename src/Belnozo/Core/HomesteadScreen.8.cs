@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Belnozo.Assets;
-using Belnozo.Input;
 using Belnozo.Items;
 using Belnozo.Rendering;
 using static Belnozo.Rendering.Widgets;
@@ -252,8 +250,6 @@ internal sealed partial class HomesteadScreen
         int Placed,
         int Left);
 
-    private enum ClaimPhase { Surveying, Ready, Settling }
-    private enum DragKind { None, Square, Orbit, Ground }
     private enum EditDrag { None, Ground, Orbit }
     private enum EditPhase { Surveying, Ready }
     private enum PlotBrush { Till, Lift }

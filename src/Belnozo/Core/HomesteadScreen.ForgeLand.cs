@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Belnozo.Rendering;
-using Belnozo.Shared.Protocol;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Ground;
 using Silk.NET.Input;
 
 namespace Belnozo.Core;

@@ -8,7 +8,6 @@ using Belnozo.Rendering;
 using Silk.NET.Input;
 using Silk.NET.OpenGL;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
 using Belnozo.World.Homesteads;
 
 namespace Belnozo.Core;

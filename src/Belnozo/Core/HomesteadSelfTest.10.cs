@@ -1,7 +1,6 @@
 using System.Numerics;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.UI;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
 using Silk.NET.Input;

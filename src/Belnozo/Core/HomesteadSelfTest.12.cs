@@ -1,6 +1,5 @@
 using System.Numerics;
 using Belnozo.Audio;
-using Belnozo.Gameplay;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;

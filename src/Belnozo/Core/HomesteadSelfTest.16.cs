@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Belnozo.App;
 using Belnozo.Entities;
 using Belnozo.World.Homesteads;
 

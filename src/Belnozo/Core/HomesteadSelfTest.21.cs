@@ -2,13 +2,11 @@ using System.Numerics;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Belnozo.Platform;
 using Belnozo.Core;
 using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Generation;
 
 namespace Belnozo.Core;
 

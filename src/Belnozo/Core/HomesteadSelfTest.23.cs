@@ -1,17 +1,6 @@
 using Belnozo.Items;
-using Belnozo.Items.Crafting;
-using Belnozo.Render;
-using Belnozo.Rendering.Display;
-using Belnozo.Rendering.Game;
-using Belnozo.Screens;
-using Belnozo.Screens.Gm;
-using Belnozo.Job;
-using Belnozo.UI;
 using Belnozo.World;
-using Belnozo.World.Flooring;
-using Belnozo.World.Foundations;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Wilds;
 using Silk.NET.Input;
 using Silk.NET.Maths;
 using Silk.NET.OpenGL;

@@ -1,5 +1,4 @@
 using Belnozo.Items;
-using Belnozo.Net;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;

@@ -9,12 +9,6 @@ namespace Belnozo.Core;
 internal static partial class HomesteadSelfTest
 {
     /// <summary>
-    /// The smallest plan that reads: one floor block, no detail, no doors, no floor mark.
-    /// </summary>
-    private const string TableTinyText = "{\"v\":1,\"blocks\":[[20,20,0,0,20,20,\"FLOOR\"]]," +
-        "\"detail\":[],\"doors\":[],\"floor\":null}";
-
-    /// <summary>
     /// THE SAME BENCH, DRAWN ONTO A CANVAS FOR NOBODY TO PLAY WITH: the shelf's list, one plan open on the
     /// board, and the naming keyboard with "-two" already typed. BW_TABLE_SHOTS says WHERE; suites that
     /// never set it pay nothing.

@@ -1,11 +1,8 @@
 using System.Numerics;
 using System.Text.Json;
 using Belnozo.Entities;
-using Belnozo.Fabrication;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Surfaces;
-using Belnozo.Surfaces.Tex;
 using Belnozo.World;
 using Belnozo.World.Homesteads;
 using Chunk = Belnozo.World.Chunk;

@@ -2,13 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using Silk.NET.Input;
-using Belnozo.Gameplay;
 using Belnozo.Online;
 using Belnozo.Rendering;
-using Belnozo.Simulation;
-using Belnozo.UI;
-using static Belnozo.UI.UILayout;
-using static Belnozo.UI.UIRenderer;
 
 namespace Belnozo.Core;
 

@@ -1,6 +1,4 @@
-using Belnozo.Core.Text;
 using Belnozo.World;
-using Belnozo.World.Terrain;
 using Silk.NET.Input;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using Belnozo.Entities;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.World.Structures;
 
 namespace Belnozo.Core;
 

@@ -6,11 +6,9 @@ using System.Reflection;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Belnozo.Scripting;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Schematics;
 
 namespace Belnozo.Core;
 

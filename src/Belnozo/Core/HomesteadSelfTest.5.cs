@@ -1,10 +1,8 @@
-using Belnozo.Creatures;
 using Belnozo.Items;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Settlements;
-using Belnozo.World.Weather;
+using static Belnozo.World.Weather;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using Silk.NET.OpenGL;

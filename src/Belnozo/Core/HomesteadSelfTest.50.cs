@@ -1,21 +1,9 @@
 using System.Numerics;
 using System.Text.Json;
-using Belnozo.Combat.Enemies;
-using Belnozo.Core.Benchmarks;
-using Belnozo.Input;
 using Belnozo.Items;
-using Belnozo.Layout;
-using Belnozo.Settings;
-using Belnozo.Simulation.Spatial;
-using Belnozo.UI;
-using Belnozo.Weather;
 using Belnozo.World;
-using Belnozo.World.Editor;
 using Belnozo.World.Features;
-using Belnozo.World.Fluids;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Layout;
-using Belnozo.World.Props;
 using LiteNetLib;
 
 namespace Belnozo.Core;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Text.RegularExpressions;
-using Belnozo.Engine;
 using Belnozo.Entities;
 using Belnozo.Online;
 using Belnozo.Rendering;

@@ -5,9 +5,7 @@ using System.Numerics;
 using Belnozo.Entities;
 using Belnozo.Rendering;
 using Belnozo.World;
-using Belnozo.World.Blocks;
 using Belnozo.World.Homesteads;
-using static Belnozo.Core.GameText;
 
 namespace Belnozo.Core;
 

@@ -1,10 +1,7 @@
 using System.Collections.Immutable;
 using System.Numerics;
-using Belnozo.Sim;
 using Belnozo.World;
-using Belnozo.World.Blocks;
 using Belnozo.World.Homesteads;
-using Belnozo.World.HomesteadGrowing;
 namespace Belnozo.Core;
 
 /// <summary>Homestead thread self-test.</summary>

@@ -3,16 +3,11 @@ using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Belnozo.Networking;
 using Belnozo.Core;
-using Belnozo.Content;
 using Belnozo.Audio;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.World.Structures;
 using Belnozo.Items;
-using Belnozo.Ui;
-using Belnozo.Plant;
 namespace Belnozo.Core
 {
     internal static partial class HomesteadSelfTest

@@ -1,6 +1,4 @@
 using Belnozo.Core;
-using Belnozo.Net;
-using Belnozo.Server;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;

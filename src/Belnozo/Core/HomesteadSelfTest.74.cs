@@ -3,7 +3,6 @@ using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Village;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;

@@ -234,7 +234,7 @@ internal static partial class HomesteadSelfTest
         return Belnozo.World.Homesteads.HomesteadPlacement.PropFootprint(ParityOf(id), turn, x, z);
     }
 
-    internal static string BenchWords(Belnozo.World.Homesteads.PlacementContext c, int x, int z, int turn = 0)
+    internal static string BenchPropWords(Belnozo.World.Homesteads.PlacementContext c, int x, int z, int turn = 0)
     {
         return Words(c, Prop("pp_bench", x, z, turn, false));
     }

@@ -464,28 +464,4 @@ internal static partial class HomesteadSelfTest
         /// </summary>
         public bool IsLoaded(int wx, int wy, int wz) => loaded;
     }
-
-    /// <summary>A real hillside town, whose mayor stands in the hall this check then walks.</summary>
-    private sealed partial class SpecialTown : IDisposable
-    {
-        public readonly VillageEditHarness.Standing Stood;
-        public readonly string LayoutId;
-        public readonly VoxelWorld World;
-        public readonly TerrainGenerator Generator;
-        public readonly int X, Z;
-        public readonly MayorKeeper Keeper;
-        public readonly TownBoardKeeper Boards;
-        public readonly VillagerSpawner Spawner;
-        public readonly MayorOffice Office;
-        public bool Story;
-        public int Told, Saves;
-
-        private readonly string _needs, _types;
-        public VillageSwap? LastSwap;
-        /// <summary>The seat the pressure drill vacates, and the one it then builds into.</summary>
-        public SettlementLayoutBuilding? Spot, Bought;
-        /// <summary>The layout's building count the moment the default slot could be
-        /// bought.</summary>
-        public int CountBeforeBuy;
-    }
 }

@@ -1,11 +1,6 @@
 using Belnozo.World;
-using Belnozo.World.BoulderPiles;
-using Belnozo.World.Buildings;
 using Belnozo.World.Features;
-using Belnozo.World.Foliage;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Logging;
-using Belnozo.World.Plots;
 
 namespace Belnozo.Core;
 

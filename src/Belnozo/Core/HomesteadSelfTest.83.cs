@@ -1,16 +1,8 @@
 using System.Numerics;
 using System.Text.Json;
-using Belnozo.Ecs;
-using Belnozo.Platform;
-using Belnozo.Render;
-using Belnozo.Render.Gui;
-using Belnozo.Save;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Settlement;
-using Belnozo.World.Spawn;
-using Belnozo.World.Worldgen;
 using Silk.NET.Input;
 
 namespace Belnozo.Core;

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Belnozo.Terminal;
 using Belnozo.World.Homesteads;
 using Belnozo.World;
-using Belnozo.World.Landforms;
 using Silk.NET.Input;
 
 namespace Belnozo.Core;
@@ -156,7 +154,7 @@ internal static partial class HomesteadSelfTest
     /// touching the record, the bag or the purse, the two together must hold exactly the cells the rule
     /// allows, the plan's runs must stay in their one form, and each undo must take one box back.
     /// </summary>
-    public static bool RunPlots()
+    public static bool PlotsDragging()
     {
         var rig = PlotsRig(3);
         var small = OpenEditRoom(4, 0, null, rig);

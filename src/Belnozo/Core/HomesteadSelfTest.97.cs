@@ -316,7 +316,7 @@ internal static partial class HomesteadSelfTest
         internal float FromDrafter(Vector3 s) => Vector3.Distance(drafter with { Y = 0f }, s);
     }
 
-    private sealed class TableStance
+    private sealed class TableStanceCheck
     {
         public Vector3 centre;
         public StanceWorld walled = null!;

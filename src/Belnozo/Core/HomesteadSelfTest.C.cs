@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Numerics;
 using Belnozo.Entities;
-using Belnozo.Input;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;

@@ -10,9 +10,6 @@ internal static partial class HomesteadSelfTest
 {
     private static int _claimSkipped;
 
-    private static readonly Dictionary<int, SquareKey[]> _drySquares = new();
-    private static readonly Dictionary<int, SquareKey[]> _bareSquares = new();
-
     internal static int RunClaim()
     {
         var total =
@@ -45,8 +42,6 @@ internal static partial class HomesteadSelfTest
         }
         return Check(name, test);
     }
-
-    private static HomesteadRules ClaimBook => HomesteadRules.Default;
 
     /// <summary>The keep-out scene around the host's feet, plus whatever a
     /// test adds.</summary>

@@ -1,10 +1,7 @@
 using System.Numerics;
 
 using Belnozo.Audio;
-using Belnozo.Game;
-using Belnozo.NPCs;
 using Belnozo.Rendering;
-using Belnozo.Voxel;
 using Belnozo.World;
 
 using Silk.NET.Input;

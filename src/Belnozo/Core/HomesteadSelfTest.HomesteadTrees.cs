@@ -4,21 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Belnozo.Actors;
-using Belnozo.Assets;
-using Belnozo.Defense;
-using Belnozo.Implements;
-using Belnozo.Input;
 using Belnozo.Items;
-using Belnozo.Quests;
-using Belnozo.Runtime;
-using Belnozo.Sound;
-using Belnozo.UI;
 using Belnozo.World;
-using Belnozo.World.Aesthetic;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Structures;
-using Buffer = Belnozo.Runtime.Buffer;
 
 #endregion
 

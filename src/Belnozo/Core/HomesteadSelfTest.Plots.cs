@@ -4,16 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Text.RegularExpressions;
-using Belnozo.Client;
 using Belnozo.Core;
 using Belnozo.Entities;
-using Belnozo.Input;
 using Belnozo.Items;
-using Belnozo.Save;
-using Belnozo.Storage;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
 using Belnozo.World.Homesteads;
 
 namespace Belnozo.Core;

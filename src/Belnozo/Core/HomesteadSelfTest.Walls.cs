@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Belnozo.Items;
-using Belnozo.Light.Runtime;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;

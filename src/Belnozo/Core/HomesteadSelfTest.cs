@@ -8,27 +8,10 @@ using System.Numerics;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
-using Belnozo.World.Campfires;
-using Belnozo.World.Wrecks;
-using Belnozo.World.Roads;
-using Belnozo.World.Fords;
-using Belnozo.World.StoryGroundPlants;
-using Belnozo.World.Pois;
-using Belnozo.World.Persistence;
-using Belnozo.World.BedrockFields;
-using Belnozo.Chunks;
-using Belnozo.Player;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Input;
-using Belnozo.Instructors;
-using Belnozo.Networking;
-using Belnozo.Games;
 using Belnozo.Audio;
-using Belnozo.Story;
 using Belnozo.Rendering;
-using Belnozo.World.OilSeeps;
-using Belnozo.World.County;
 
 namespace Belnozo.Core;
 
@@ -38,7 +21,6 @@ internal static partial class HomesteadSelfTest
   private static TerrainGenerator? _balloonWorld;
   private static int _buildingsSkipped;
   private static (int, int, int, int)? _slopeSpot;
-  private static int _claimSkipped;
   private const string KeyRoute = "if (_screen == Screen.Homestead) { _homestead.OnKeyDown(key, keyboard.IsKeyPressed(Key.ControlLeft) || keyboard.IsKeyPressed(Key.ControlRight), keyboard.IsKeyPressed(Key.ShiftLeft) || keyboard.IsKeyPressed(Key.ShiftRight)); return; }";
   private const float DeedFrame = 1f / 60f;
   private static ItemDatabase? _deedLibrary;
@@ -48,9 +30,6 @@ internal static partial class HomesteadSelfTest
   private const string DeedSirLabel = "BUY A LAND DEED, SIR";
   private const string DeedCollectLabel = "COLLECT WHAT YOU ARE OWED";
   private const string DeedWalkAway = "SAY NOTHING AND WALK AWAY";
-  private const string TableTinyText = "{\"v\":1,\"blocks\":[[20,20,0,0,20,20,\"FLOOR\"]],\"detail\":[],\"doors\":[],\"floor\":null}";
-  private const string TableTinyId = "hp_b7929551034fcc8d";
-  private const float StanceFloor = 50f;
   private static OfficeStage? _stagedOffice;
   private static int _editSkipped;
   private const int EditFounderX = 4000;
@@ -82,7 +61,6 @@ internal static partial class HomesteadSelfTest
   private static (int, int)? _wlDesert;
   private static TerrainGenerator? _unused;
   private const int SurfaceFloor = 88;
-  private const int ReachSlack = 2;
   private const int WildSeed = 4242;
 
   internal static int RunAudit() => Stub("Homestead audit", "A1");

@@ -1,13 +1,8 @@
-using GlGuiWindow.Ui;
 
 using System.Numerics;
 
-using Belnozo.Arcade;
 using Belnozo.Core;
-using Belnozo.Net;
-using Belnozo.Props;
 using Belnozo.World;
-using Belnozo.World.Blocks;
 
 namespace Belnozo.Core;
 

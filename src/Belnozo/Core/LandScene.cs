@@ -4,7 +4,7 @@ using System.Linq;
 using System.Numerics;
 using Belnozo.Items;
 using Belnozo.World.Features;
-using PoiPieces;
+using static Belnozo.Core.PoiPieces;
 
 namespace Belnozo.Core;
 

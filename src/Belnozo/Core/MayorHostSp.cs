@@ -1,6 +1,7 @@
 using System;
 using Belnozo.Entities;
 using Belnozo.World;
+using Belnozo.World.Features;
 
 namespace Belnozo.Core;
 

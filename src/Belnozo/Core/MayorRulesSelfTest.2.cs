@@ -1,6 +1,5 @@
 using System.Linq;
 using Belnozo.World.Features;
-using Belnozo.World.Gen;
 
 namespace Belnozo.Core;
 

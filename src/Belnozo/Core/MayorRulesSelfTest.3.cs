@@ -10,8 +10,6 @@ namespace Belnozo.Core;
 /// </summary>
 public static partial class MayorRulesSelfTest
 {
-    private const int Radius = 150;
-
     public static int Run()
     {
         return 0

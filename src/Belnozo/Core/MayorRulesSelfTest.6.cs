@@ -7,8 +7,6 @@ namespace Belnozo.Core;
 
 public static partial class MayorRulesSelfTest
 {
-    private const int Radius = 150;
-
     /// <summary>
     /// Rebuilds the runs from the layout's road cells with the cut cells removed, so each test
     /// starts from the base drawing.

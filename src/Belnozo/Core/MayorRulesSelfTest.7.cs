@@ -13,8 +13,6 @@ namespace Belnozo.Core;
 /// </summary>
 public static partial class MayorRulesSelfTest
 {
-    private const int Radius = 150;
-
     /// <summary>Whether the hamlet's roads hold up with <paramref name="cross"/> and then
     /// <paramref name="more"/> laid as its runs.</summary>
     private static string RoadsOkWith(RoadRun[] more, SettlementLayout hamlet, List<RoadRun> cross)

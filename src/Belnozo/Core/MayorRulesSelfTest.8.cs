@@ -1,5 +1,4 @@
 using System;
-using MayorRequests;
 using Belnozo.World;
 using Belnozo.World.Features;
 

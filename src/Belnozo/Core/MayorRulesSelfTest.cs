@@ -1,6 +1,5 @@
 namespace Belnozo.Core;
 
-using Belnozo.Economy;
 
 public static partial class MayorRulesSelfTest
 {

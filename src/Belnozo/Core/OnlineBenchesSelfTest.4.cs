@@ -1,7 +1,4 @@
 using System.Numerics;
-using Belnozo.AI;
-using Belnozo.Combat;
-using Belnozo.Entity;
 using Belnozo.Items;
 using Belnozo.Online;
 using Belnozo.Rendering;

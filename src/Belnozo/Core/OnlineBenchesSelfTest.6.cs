@@ -16,7 +16,7 @@ namespace Belnozo.Core;
 /// </summary>
 public static partial class OnlineBenchesSelfTest
 {
-    public static bool Run()
+    public static bool RunFraming()
     {
         // Framing, and the range nothing else may take.
         List<string> bad = new List<string>();

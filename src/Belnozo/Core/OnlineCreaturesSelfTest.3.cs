@@ -2,7 +2,6 @@ using System.Numerics;
 using System.Text.Json;
 using Belnozo.Animation;
 using Belnozo.Entities;
-using Belnozo.Gameplay;
 using Belnozo.Items;
 using Belnozo.Online;
 using Belnozo.Rendering;

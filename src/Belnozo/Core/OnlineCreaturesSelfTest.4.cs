@@ -17,7 +17,7 @@ namespace Belnozo.Core;
 /// </summary>
 public static partial class OnlineCreaturesSelfTest
 {
-    public static bool Run()
+    public static bool RunLive()
     {
         using var arena = new Arena(151);
         var world = arena.World;

@@ -185,7 +185,7 @@ namespace Belnozo.Core
             }
         }
 
-        private sealed partial class CalmChecks
+        private sealed partial class CalmCheckRig
         {
             public Vector3 farA;
             public Vector3 farB;

@@ -15,14 +15,6 @@ namespace Belnozo.Core;
 /// </summary>
 public static partial class OnlineMayorSelfTest
 {
-    private sealed partial class AskRig : IDisposable
-    {
-        public readonly OnlineSession Session;
-        public readonly FakeMayorServer Server;
-        public readonly OnlineMayorClient Client;
-        public readonly MayorHostOnline Host;
-    }
-
     #region A view is the mirror's - including a stranger's (decisions R43)
 
     /// <summary>

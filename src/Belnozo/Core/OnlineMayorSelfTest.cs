@@ -4,12 +4,7 @@ using System.Linq;
 using System.Numerics;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Belnozo.Automation;
 using Belnozo.Items;
-using Belnozo.Rain;
-using Belnozo.Settings;
-using Belnozo.Speech;
-using Belnozo.Ui;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Silk.NET.Input;
@@ -25,8 +20,6 @@ namespace Belnozo.Core;
 public static partial class OnlineMayorSelfTest
 {
     public const string Section = "Online mayor";
-
-    private const long ServerClock = 1900000000L;
 
     public static int Run()
     {

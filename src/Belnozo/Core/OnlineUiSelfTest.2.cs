@@ -13,8 +13,6 @@ namespace Belnozo.Core;
 /// </summary>
 public static partial class OnlineUiSelfTest
 {
-    private const int Width = 1920, Height = 1080;
-
     /// <summary>Every live (filled) glyph quad on the screen.</summary>
     private static List<UiRenderer.QueuedQuad> Glyphs(UiRenderer ui)
     {

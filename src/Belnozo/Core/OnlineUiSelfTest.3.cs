@@ -18,9 +18,6 @@ namespace Belnozo.Core;
 /// </summary>
 public static partial class OnlineUiSelfTest
 {
-    private const int Width = 1920;
-    private const int Height = 1080;
-
     // THE REMOTE PLAYERS: their figures built once and reused, their outfits
     // and looks, their picture, their nameplates in 2D, and the game's wiring
     // of them into every pass.

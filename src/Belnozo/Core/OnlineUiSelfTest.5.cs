@@ -6,7 +6,6 @@ using Belnozo.Audio;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Online;
-using Belnozo.Players;
 using Belnozo.Rendering;
 using Belnozo.World;
 
@@ -14,8 +13,6 @@ namespace Belnozo.Core;
 
 public static partial class OnlineUiSelfTest
 {
-    private const int Width = 1920, Height = 1080;
-
     /// <summary>Parses a chat line as the local player types it.</summary>
     internal static ChatParse ParseChat(string input, ChatChannel sticky = ChatChannel.World, string stickyTarget = "", string last = null) => ChatCommands.Parse(input, sticky, stickyTarget, last, "WREN");
 

@@ -1,6 +1,3 @@
-using Belnozo.Game;
-using Belnozo.Net;
-using Belnozo.UI;
 
 namespace Belnozo.Core;
 

@@ -8,6 +8,7 @@ using Belnozo.Online;
 using Belnozo.Rendering;
 using Belnozo.World;
 using LiteNetLib.Utils;
+using Lightning = Belnozo.World.Lightning;
 
 namespace Belnozo.Core;
 

@@ -3,7 +3,6 @@ using System.Numerics;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Online;
-using Belnozo.Save;
 using Belnozo.World;
 using Belnozo.Core.WorldBoss;
 using LiteNetLib.Utils;

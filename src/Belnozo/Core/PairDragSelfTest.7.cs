@@ -6,8 +6,6 @@ namespace Belnozo.Core;
 
 public static partial class PairDragSelfTest
 {
-    private enum Route { BagToBag, BagToBar, BarToBar, BarToBag }
-
     /// A forge screen editing one item over a throwaway item database,
     /// drawn at 1920x1080 with the pointer off the canvas.
     private sealed class ForgeRig : IDisposable

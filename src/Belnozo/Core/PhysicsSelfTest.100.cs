@@ -1,14 +1,9 @@
 using System.Numerics;
 using System.Text.Json;
-using Belnozo.GameState;
 using Belnozo.Items;
-using Belnozo.Networking;
-using Belnozo.Networking.Server;
 using Belnozo.World;
-using Belnozo.World.Biomes;
-using Belnozo.World.Dungeon;
+using static Belnozo.World.Biomes;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
 using Belnozo.World.Rivers;
 using Silk.NET.Input;
 

@@ -7,7 +7,7 @@ public static partial class PhysicsSelfTest
 {
 
     [Serializable]
-    private sealed class Checks
+    private sealed partial class Checks
     {
         internal bool NpcBadgesMatchTheirRoles()
         {

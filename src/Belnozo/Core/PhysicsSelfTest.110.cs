@@ -1,5 +1,3 @@
-using Belnozo.Components;
-using Belnozo.Gameplay;
 using Belnozo.Items;
 using Belnozo.World;
 using Belnozo.World.Features;

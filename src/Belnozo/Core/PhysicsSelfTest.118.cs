@@ -1,8 +1,6 @@
 using System.Numerics;
 using Belnozo.Items;
-using Belnozo.Perception;
 using Belnozo.Rendering;
-using Belnozo.Traits;
 using Belnozo.World;
 
 namespace Belnozo.Core;

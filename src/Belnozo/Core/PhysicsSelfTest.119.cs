@@ -1,7 +1,5 @@
-using Belnozo.Blocks;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Player;
 using Belnozo.Rendering;
 using Belnozo.World;
 

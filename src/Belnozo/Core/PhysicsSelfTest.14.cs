@@ -3,7 +3,7 @@ using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
-using Belnozo.World.Biomes;
+using static Belnozo.World.Biomes;
 using Belnozo.World.Features;
 using Silk.NET.Input;
 using Silk.NET.Maths;

@@ -1,15 +1,10 @@
 using System.Numerics;
-using Belnozo.Assets;
 using Belnozo.Audio;
 using Belnozo.Entities;
-using Belnozo.AI;
 using Belnozo.Items;
-using Belnozo.Input;
-using Belnozo.UI;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.Rendering;
-using Belnozo.Rendering.Shaders;
 
 namespace Belnozo.Core;
 

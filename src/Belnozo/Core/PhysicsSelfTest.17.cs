@@ -4,10 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using Belnozo.Entities;
-using Belnozo.Game;
-using Belnozo.Game.Poi;
 using Belnozo.Items;
-using Belnozo.Physics;
 using Belnozo.Rendering;
 using Silk.NET.Input;
 

@@ -3,7 +3,7 @@ using Belnozo.World;
 
 namespace Belnozo.Core;
 
-public static class PhysicsSelfTest
+public static partial class PhysicsSelfTest
 {
     private static BuildingBlueprint Cottage(int courses = 7)
     {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics;
-using Belnozo.Game;
 using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;

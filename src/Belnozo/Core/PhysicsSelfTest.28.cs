@@ -1,8 +1,6 @@
 using System.Numerics;
 using Belnozo.Audio;
-using Belnozo.Biome;
 using Belnozo.Entities;
-using Belnozo.EntityObstacle;
 using Belnozo.Items;
 using Belnozo.World;
 

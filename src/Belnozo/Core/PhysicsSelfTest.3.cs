@@ -1,9 +1,7 @@
 using System.Numerics;
-using Belnozo.Blocks;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.World;
-using Belnozo.Worldgen;
 
 namespace Belnozo.Core;
 

@@ -1,11 +1,8 @@
 using System.Numerics;
 using Belnozo.Entities;
-using Belnozo.Entities.WildFlax;
-using Belnozo.Entities.Trees;
-using Belnozo.Entities.Water;
+using static Belnozo.Entities.WildFlax;
 using Belnozo.Rendering;
 using Belnozo.Items;
-using Belnozo.UI;
 using Belnozo.World;
 
 namespace Belnozo.Core;

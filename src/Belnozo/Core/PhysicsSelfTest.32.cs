@@ -6,8 +6,6 @@ namespace Belnozo.Core
 {
 	public static partial class PhysicsSelfTest
 	{
-		private const int FlaxBlockSize = 12;
-
 		public static int RunDayCycleChecks()
 		{
 			int failures = 0;

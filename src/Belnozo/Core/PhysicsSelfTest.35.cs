@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Belnozo.Entity;
 using Belnozo.World;
 using Belnozo.Items;
 

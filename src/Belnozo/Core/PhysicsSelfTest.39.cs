@@ -1,12 +1,7 @@
 using System;
 using System.Numerics;
-using Belnozo.Crafting;
-using Belnozo.Crafting.UI;
 using Belnozo.Entities;
-using Belnozo.Input;
-using Belnozo.Persistence;
 using Belnozo.Rendering;
-using Belnozo.Rendering.UI;
 using Belnozo.World;
 using Silk.NET.Input;
 

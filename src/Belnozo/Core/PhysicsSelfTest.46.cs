@@ -6,7 +6,6 @@ using System.Numerics;
 using Belnozo.Items;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.World.TunnelInspection;
 
 namespace Belnozo.Core;
 

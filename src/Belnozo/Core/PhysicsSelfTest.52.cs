@@ -4,7 +4,6 @@ using Belnozo.Audio;
 using Belnozo.Core.Intro;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Net;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;

@@ -1,18 +1,4 @@
 using System.Numerics;
-using Belnozo.Core.Beings.Animals;
-using Belnozo.Core.Beings.Citizens;
-using Belnozo.Core.Beings.Hostiles;
-using Belnozo.Core.Building;
-using Belnozo.Core.Crafting;
-using Belnozo.Core.Defense;
-using Belnozo.Core.Fluid;
-using Belnozo.Core.Logistics;
-using Belnozo.Core.Mining;
-using Belnozo.Core.Physics;
-using Belnozo.Core.Saving;
-using Belnozo.Core.Towns;
-using Belnozo.Core.Weapons;
-using Belnozo.Core.World;
 
 namespace Belnozo.Core;
 

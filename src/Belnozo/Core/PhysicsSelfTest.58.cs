@@ -3,7 +3,6 @@ using System.Numerics;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.World;
-using Belnozo.World.Doodads;
 using Belnozo.World.Features;
 
 namespace Belnozo.Core;

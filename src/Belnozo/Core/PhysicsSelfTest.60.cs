@@ -4,7 +4,6 @@ using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
 using Silk.NET.OpenGL;
 using System.Numerics;
 using System.Runtime.InteropServices;

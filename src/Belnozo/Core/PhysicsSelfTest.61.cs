@@ -155,13 +155,6 @@ public static partial class PhysicsSelfTest
         return RarityOnRow(w, label);
     }
 
-    /// <summary>Writes why a check failed and fails it.</summary>
-    internal static bool Fail(string why)
-    {
-        Console.WriteLine(why);
-        return false;
-    }
-
     /// <summary>
     /// How much further a sheep stands from the player after <paramref name="seconds"/>,
     /// once it has settled, whether or not it was struck first.

@@ -345,12 +345,6 @@ public static partial class PhysicsSelfTest
     internal static int CopperOreOn(List<ItemDefinition> floor)
         => floor.Where(i => i.Material == "CopperOre").Sum(i => i.Count);
 
-    internal static bool Fail(string why)
-    {
-        // Always returns false, so a check can report its reason and fail in one statement.
-        Console.WriteLine("    " + why);
-        return false;
-    }
 
     internal static float MeanX(IEnumerable<AssetCellData> cells) => (float)cells.Average(c => c.X);
 

@@ -470,12 +470,6 @@ public static partial class PhysicsSelfTest
     
     static int DepthAt(int y, ref cxv outer) => outer.piece.Cells.Single(c => c.Y == y).Z;
     
-    internal static bool Fail(string why)
-    {
-        Console.WriteLine(why);
-        return false;
-    }
-
     sealed class Harbour : IVoxelSource
     {
         /// <summary>

@@ -1,13 +1,8 @@
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Rings;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
-using Belnozo.World.Generation.Structures;
-using Belnozo.World.Generation.Structures.Interior;
-using Belnozo.World.Physics;
 using Belnozo.Audio;
 using LiteNetLib.Utils;
 using Silk.NET.Input;

@@ -1,8 +1,6 @@
 using System.Numerics;
-using Belnozo.Drops;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Networking;
 using Belnozo.World;
 using Belnozo.World.Features;
 

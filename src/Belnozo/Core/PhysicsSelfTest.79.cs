@@ -2,7 +2,6 @@ using System.Text.Json;
 using Belnozo.Core;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Rendering.FirstPerson;
 using Belnozo.World;
 using Belnozo.World.Features;
 using LiteNetLib.Utils;

@@ -8,8 +8,7 @@ namespace Belnozo.Core;
 
 public static partial class PhysicsSelfTest
 {
-    [Serializable]
-    private sealed class RangedChecks {
+    private sealed partial class RangedChecks {
         /// <summary>
         /// This checks that each shot leaves where the painted model really ends, for stock and
         /// forged weapons. It reports the first mismatch and returns false without running the

@@ -2,11 +2,8 @@ using System.Numerics;
 using Belnozo.Animation;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Persistence;
 using Belnozo.Rendering;
 using Belnozo.World;
-using static Belnozo.Persistence.SettingsStore;
-using static Belnozo.World.MapConfiguration;
 
 namespace Belnozo.Core;
 

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Belnozo.Creatures;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.UI.Panels;
 using Belnozo.World;
 using Belnozo.World.Features;
 

@@ -7,8 +7,6 @@ namespace Belnozo.Core
 {
     public static partial class PhysicsSelfTest
     {
-        private static Belnozo.Rendering.CharacterRig _drawnRig = default!;
-
         /// <summary>
         /// One tick of a 60 Hz step, 1/60 of a second.
         /// </summary>
@@ -27,7 +25,6 @@ namespace Belnozo.Core
         private const float Frame = 0.016666668f;
         private const int OuterHandX = 37;
         private const string ChestTestStructure = "cottage_small";
-        private const int FlaxBlockSize = 12;
         private const Belnozo.Entities.WildFlax.Gates FlaxOpenGates = Belnozo.Entities.WildFlax.Gates.Road;
 
         /// <summary>

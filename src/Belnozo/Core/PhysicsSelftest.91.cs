@@ -13,7 +13,7 @@ public static partial class PhysicsSelfTest
     /// <summary>
     /// Checks on ranged combat, thrown spears and shouting NPCs.
     /// </summary>
-    [Serializable] private sealed class RangedChecks
+    [Serializable] private sealed partial class RangedChecks
     {
         /// <summary>
         /// Passes only when the musketeer's muzzle sits in front of its body along the flat aim,

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Numerics;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Rendering.Gui;
 using Belnozo.World;
 using Belnozo.World.Features;
 

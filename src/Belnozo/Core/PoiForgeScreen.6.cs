@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Numerics;
 using Belnozo.Items;
-using Belnozo.Player;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Farlands;

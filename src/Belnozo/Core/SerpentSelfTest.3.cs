@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Belnozo.Core;
-using Belnozo.Editing;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Online;
-using Belnozo.Sim;
-using Belnozo.Voxels;
 using Belnozo.World;
 using static System.MathF;
 

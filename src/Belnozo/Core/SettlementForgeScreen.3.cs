@@ -6,7 +6,6 @@ using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.Fight;
 namespace Belnozo.Core;
 /// <summary>
 /// The mayor's desk: the village drawn on a plane, which you may change - take a building down, put a new one up,

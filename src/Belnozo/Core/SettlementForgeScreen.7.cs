@@ -1,7 +1,6 @@
 namespace Belnozo.Core;
 
 using Belnozo.Rendering;
-using Belnozo.Support;
 using Belnozo.World.Features;
 using System;
 using System.Collections.Generic;

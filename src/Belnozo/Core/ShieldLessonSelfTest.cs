@@ -5,7 +5,7 @@ using Belnozo.Core.Intro;
 using Belnozo.Items;
 using Belnozo.Online;
 using Belnozo.Rendering;
-using Belnozo.Rendering.Widgets;
+using static Belnozo.Rendering.Widgets;
 
 namespace Belnozo.Core;
 

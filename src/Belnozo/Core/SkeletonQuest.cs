@@ -11,6 +11,7 @@ namespace Belnozo.Core;
 /// <summary>The stages of the skeleton's fight.</summary>
 public enum SkeletonStage
 {
+    None,
     Due,
     Arrived,
     Faceoff,
@@ -25,6 +26,15 @@ public enum SkeletonStage
     Returning,
     Owed,
     Again,
+    Scene,
+    Approach,
+    Leap,
+    DodgeLesson,
+    Fight,
+    Done,
+
+    /// <summary>The cutscene the reckoning opens on: the same stage as <see cref="Due"/>.</summary>
+    Cutscene = Due,
 }
 
 /// <summary>The skeleton's quest run: its stage and what the fight has recorded so far.</summary>

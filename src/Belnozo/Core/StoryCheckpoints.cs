@@ -1,10 +1,7 @@
 namespace Belnozo.Core;
 
-using Belnozo.Core.Battle;
-using Belnozo.Core.Dialogue;
 using Belnozo.Core.Intro;
 
-using RtsCore;
 
 /// <summary>
 /// One debug door into the opening story.

@@ -1,6 +1,5 @@
 using System.Numerics;
 using System.Text.Json;
-using Belnozo.Blocks;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;

@@ -2,7 +2,6 @@ using System.Numerics;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Voxels.Collision;
 
 namespace Belnozo.Core;
 

@@ -1,7 +1,5 @@
-using Belnozo.Systems;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Network;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Silk.NET.OpenGL;

@@ -2,8 +2,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using Belnozo.Core;
 using Belnozo.Items;
-using Belnozo.Net;
-using Belnozo.UI;
 using Belnozo.World;
 
 namespace Belnozo.Entities;

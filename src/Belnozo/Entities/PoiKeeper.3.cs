@@ -4,7 +4,6 @@ using Belnozo.Core;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
-using Belnozo.Voxel;
 using Belnozo.World;
 using Belnozo.World.Features;
 

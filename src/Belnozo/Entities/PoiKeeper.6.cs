@@ -5,7 +5,6 @@ using Belnozo.Core;
 using Belnozo.Items;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.World.Generation;
 
 namespace Belnozo.Entities;
 

@@ -59,6 +59,18 @@ public static class SerpentMoves
     public const float SettleFrom = 0.7833333f;
     public const float SettleTo = 0.98333335f;
 
+    /// <summary>The swipe's beats as fractions of its clip: the lash begins at the end of the draw,
+    /// is done when the coil begins, the coil winds, and it is held until the body settles.</summary>
+    public const float SweepStart = SweepFrom;
+    public const float SwipeStart = SweepTo;
+    public const float CoilHold = CoilTo - CoilFrom;
+    public const float CoilReturn = SettleFrom - CoilTo;
+    public const float HitTime = SwipeAt;
+    public const float Duration = 1f;
+
+    /// <summary>How high the resting head stands.</summary>
+    public const float RestRise = RaisedRise;
+
     public const float LashDirection = 1f;
     public const float CoilDirection = -1f;
 
@@ -237,9 +249,9 @@ public static class SerpentMoves
             return new SerpentPose(
                 Rise: Between(top + (style1.Rear * w), strikeRise, x),
                 Pitch: Between(restPitch + (CockFrom * w), strikePitch, x),
-                Reach: Between(-style1.Back * w, peak, x),
+                Lunge: Between(-style1.Back * w, peak, x),
                 Side: Between(style1.SideCoil * w, style1.SideStrike, x),
-                Yaw: 0, Coil: 0, Flex: 0, Whack: 0, WhackLift: 0, Horizonal: 0);
+                Yaw: 0, Swipe: 0, Sweep: 0, Whack: 0, WhackLift: 0, Coil: 0);
         }
 
         // Recovery eases out from the strike peak back to the lifted rest, fast at first.
@@ -247,9 +259,9 @@ public static class SerpentMoves
         return new SerpentPose(
             Rise: Between(strikeRise, top, e),
             Pitch: Between(strikePitch, restPitch, e),
-            Reach: peak * (1f - e),
+            Lunge: peak * (1f - e),
             Side: style1.SideStrike * (1f - e),
-            Yaw: 0, Coil: 0, Flex: 0, Whack: 0, WhackLift: 0, Horizonal: 0);
+            Yaw: 0, Swipe: 0, Sweep: 0, Whack: 0, WhackLift: 0, Coil: 0);
     }
 
     public static SerpentPose TailWhackPose(float t, float lift = 0f)
@@ -282,13 +294,13 @@ public static class SerpentMoves
         return new SerpentPose(
             Rise: RaisedRise * (1f - retreat),
             Pitch: Between(RaisedPitch, -0.05f, retreat),
-            Reach: 0,
+            Lunge: 0,
             Side: 0,
             Yaw: MathF.PI * reach,
-            Coil: draw,
-            Flex: draw > 0.0001f ? sweep : 0f,
+            Swipe: draw,
+            Sweep: draw > 0.0001f ? sweep : 0f,
             Whack: 0, WhackLift: 0,
-            Horizonal: draw > 0.0001f ? coil : 0f);
+            Coil: draw > 0.0001f ? coil : 0f);
     }
 
     public static SerpentPose VenomFallPose(float t)

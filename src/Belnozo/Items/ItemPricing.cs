@@ -1,4 +1,3 @@
-using Belnozo.World.Landscape;
 
 namespace Belnozo.Items;
 

@@ -1,9 +1,5 @@
 using Belnozo.Items;
-using Belnozo.Abilities;
-using Belnozo.Art;
-using Belnozo.Bare;
 using Belnozo.Entities;
-using Belnozo.Inventory;
 using Belnozo.World;
 
 namespace Belnozo.Items

@@ -3,11 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Belnozo.Items;
 using System.IO.Compression;
-using Belnozo.Abilities;
-using Belnozo.Art;
-using Belnozo.Bare;
 using Belnozo.Entities;
-using Belnozo.Inventory;
 using Belnozo.World;
 
 namespace Belnozo.Items

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Server.Data;
 
 namespace Belnozo.Items;
 

@@ -1,8 +1,6 @@
 using System.Numerics;
 using Belnozo.Audio;
 using Belnozo.Entities;
-using Belnozo.Mobs;
-using Belnozo.Tools;
 
 namespace Belnozo.Items;
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Belnozo.World.Creatures;
 
 namespace Belnozo.Online;
 

@@ -12,7 +12,7 @@ public struct PlayerList
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(Msg.PlayerList);
+        w.Put((byte)Msg.PlayerList);
         // The count is cast to ushort. Write does not cap it, so it must stay within what Read
         // accepts.
         w.Put((ushort)Players.Count);
@@ -45,7 +45,7 @@ public struct GroupNote
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(Msg.GroupNote);
+        w.Put((byte)Msg.GroupNote);
         w.Put((byte)Kind);
         w.Put(Text ?? "");
     }
@@ -176,7 +176,7 @@ public struct GqAsk
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.Ask);
+        w.Put((byte)GqMsg.Ask);
         w.Put(Quest ?? "");
     }
 
@@ -194,7 +194,7 @@ public struct GqCommand
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.Command);
+        w.Put((byte)GqMsg.Command);
         w.Put((byte)Kind);
         w.Put(NetId);
     }
@@ -224,7 +224,7 @@ public struct GqOffer
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.Offer);
+        w.Put((byte)GqMsg.Offer);
         // Open and Refused are written before the strings, and Read takes them in the same order.
         // The fields are declared in a different order than they are sent.
         w.Put(Open);
@@ -294,7 +294,7 @@ public struct GqInvited
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.Invited);
+        w.Put((byte)GqMsg.Invited);
         w.Put(Open);
         w.Put(Host ?? "");
         w.Put(HostNetId);
@@ -343,7 +343,7 @@ public struct GqState
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.State);
+        w.Put((byte)GqMsg.State);
         w.Put((byte)Role);
         w.Put(Host ?? "");
         w.Put(HostNetId);
@@ -404,7 +404,7 @@ public struct GqHostPose
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.HostPose);
+        w.Put((byte)GqMsg.HostPose);
         w.Put(Seq);
         // The pose follows the sequence number directly, so RemotePose.Read must consume exactly
         // what RemotePose.Write puts.
@@ -435,7 +435,7 @@ public struct GqHostMobs
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.HostMobs);
+        w.Put((byte)GqMsg.HostMobs);
         w.Put((byte)Kind);
         switch (Kind)
         {
@@ -522,7 +522,7 @@ public struct GqHostStrike
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.HostStrike);
+        w.Put((byte)GqMsg.HostStrike);
         w.Put(Mob);
         w.Put(Member);
         w.Put(Amount);
@@ -552,7 +552,7 @@ public struct GqHostBlow
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.HostBlow);
+        w.Put((byte)GqMsg.HostBlow);
         w.Put(Mob);
         w.Put(Member);
         w.Put(Amount);
@@ -575,7 +575,7 @@ public struct GqHostRoster
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.HostRoster);
+        w.Put((byte)GqMsg.HostRoster);
         var list = Present ?? new List<GqPerson>();
         // Only NetId and Name are written. InScene is implied by being on the roster.
         w.Put((byte)Math.Min(list.Count, GqMsg.MaxEntries));
@@ -608,7 +608,7 @@ public struct GqHostWalls
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.HostWalls);
+        w.Put((byte)GqMsg.HostWalls);
         w.Put((byte)State);
         w.Put(SiteX);
         w.Put(SiteZ);
@@ -641,7 +641,7 @@ public struct GqWalls
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put(GqMsg.Walls);
+        w.Put((byte)GqMsg.Walls);
         w.Put((byte)State);
         w.Put(SiteX);
         w.Put(SiteZ);

@@ -1,6 +1,4 @@
-using Belnozo.Accounts;
 using Belnozo.Animation;
-using Belnozo.Combat;
 using Belnozo.Core;
 using Belnozo.Entities;
 using Belnozo.Items;

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Belnozo.Scene;
 using LiteNetLib.Utils;
 
 namespace Belnozo.Online;

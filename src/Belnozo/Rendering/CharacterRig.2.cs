@@ -1,10 +1,8 @@
 using System.Numerics;
 using Belnozo.Animation;
-using Belnozo.Combat;
 using Belnozo.Core;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Rendering.Shaders;
 using Belnozo.World;
 using Silk.NET.OpenGL;
 

@@ -1,6 +1,5 @@
 using System.Numerics;
 using Belnozo.Items;
-using Belnozo.Platform;
 using Silk.NET.OpenGL;
 
 namespace Belnozo.Rendering;

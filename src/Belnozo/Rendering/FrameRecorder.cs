@@ -315,7 +315,7 @@ public sealed class FrameRecorder
                 (void*)(Width * Height));
             // The fence marks when both reads have landed in the buffer, and Collect waits on it
             // before mapping.
-            _fences[slot] = _gl.FenceSync(SyncCondition.SyncGpuCommandsComplete, 0);
+            _fences[slot] = _gl.FenceSync(SyncCondition.SyncGpuCommandsComplete, SyncBehaviorFlags.None);
 
             _issued++;
             // The sound is told the frame's time only once the frame has been issued.
@@ -547,7 +547,7 @@ public sealed class FrameRecorder
 
         (_frameFbo, _frameTex) = Target(InternalFormat.Rgba8, PixelFormat.Rgba, _frameWidth, _frameHeight);
         (_lumaFbo, _lumaTex) = Target(InternalFormat.R8, PixelFormat.Red, Width, Height);
-        (_chromaFbo, _chromaTex) = Target(InternalFormat.Rg8, PixelFormat.RG, Width / 2, Height / 2);
+        (_chromaFbo, _chromaTex) = Target(InternalFormat.RG8, PixelFormat.RG, Width / 2, Height / 2);
 
         for (int i = 0; i < Ring; i++)
         {

@@ -1,4 +1,3 @@
-using Belnozo.Meshing;
 using Silk.NET.OpenGL;
 
 namespace Belnozo.Rendering;

@@ -1,13 +1,13 @@
 using System.Collections.Concurrent;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using Belnozo.Assets;
 using Belnozo.Core;
 using Belnozo.Items;
 using Belnozo.World;
 using Silk.NET.Maths;
 using Silk.NET.OpenGL;
 using GL = Silk.NET.OpenGL.GL;
+using Buffer = System.Buffer;
 
 namespace Belnozo.Rendering;
 

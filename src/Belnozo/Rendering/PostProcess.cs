@@ -315,7 +315,7 @@ public sealed class PostProcess : IDisposable
         _gl.BindTexture(TextureTarget.Texture2D, normal);
         // RG8 holds two components of the normal, not three; the blur only compares normals, and
         // it reads this texture with nearest filtering, the same way as depth.
-        _gl.TexImage2D(TextureTarget.Texture2D, 0, InternalFormat.Rg8, (uint)width, (uint)height, 0, PixelFormat.Rg, PixelType.UnsignedByte, null);
+        _gl.TexImage2D(TextureTarget.Texture2D, 0, InternalFormat.RG8, (uint)width, (uint)height, 0, PixelFormat.RG, PixelType.UnsignedByte, null);
         _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)GLEnum.Nearest);
         _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)GLEnum.Nearest);
         _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, (int)GLEnum.ClampToEdge);

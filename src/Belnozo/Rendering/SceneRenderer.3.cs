@@ -5,7 +5,6 @@ using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.World;
 using Belnozo.World.Features;
-using Belnozo.World.Mesh;
 using Silk.NET.OpenGL;
 
 namespace Belnozo.Rendering;

@@ -1,13 +1,10 @@
 using System.Numerics;
 using Belnozo.Animation;
-using Belnozo.Content;
 using Belnozo.Core;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Rendering.Programs;
-using Belnozo.Sim;
 using Belnozo.World;
-using Belnozo.World.Biomes;
+using static Belnozo.World.Biomes;
 using Belnozo.World.Features;
 
 using Silk.NET.OpenGL;

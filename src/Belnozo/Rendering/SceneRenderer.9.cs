@@ -1,15 +1,11 @@
 using System.Globalization;
 using System.Numerics;
-using Belnozo.Schema;
 using Belnozo.Core;
 using Belnozo.Entities;
-using Belnozo.Interaction;
 using Belnozo.Items;
 using Belnozo.World;
 using Belnozo.Online;
-using Belnozo.Survival;
 using Belnozo.World.Features;
-using Belnozo.World.Rooms;
 using Silk.NET.OpenGL;
 
 namespace Belnozo.Rendering;

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using Belnozo.Core.WorldBoss;
 using Belnozo.Items;
 using Belnozo.World;
-using Belnozo.World.Blocks;
 using Silk.NET.OpenGL;
 using GLc = Silk.NET.OpenGL.GLEnum;
 

@@ -1,4 +1,3 @@
-using Belnozo.World.Natural;
 using System.Numerics;
 
 namespace Belnozo.World;

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Numerics;
 using Belnozo.World.Features;
-using Belnozo.World.Natural;
 
 namespace Belnozo.World;
 

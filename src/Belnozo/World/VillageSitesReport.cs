@@ -4,8 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using Belnozo.World.Biomes;
-using Belnozo.World.Decoration;
+using static Belnozo.World.Biomes;
 using Belnozo.World.Features;
 using Belnozo.World.Rivers;
 

@@ -2,7 +2,7 @@ using System.Numerics;
 using Belnozo.Audio;
 using Belnozo.Core;
 using Belnozo.Rendering;
-using Lightning;
+using Belnozo.World.Lightning;
 
 namespace Belnozo.World;
 

@@ -1,7 +1,5 @@
 using System.Numerics;
 using Belnozo.Entities;
-using Belnozo.Entities.Plugin;
-using Belnozo.Weather;
 
 namespace Belnozo.World
 {

@@ -1,5 +1,3 @@
-using Belnozo.Audio.Synth;
-using Belnozo.Audio.Voices;
 
 namespace Belnozo.Audio.Nature;
 

@@ -1,5 +1,4 @@
 using Belnozo.Entities;
-using Belnozo.Input;
 using Belnozo.Items;
 using Belnozo.World;
 

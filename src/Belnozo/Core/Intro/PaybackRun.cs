@@ -4,7 +4,7 @@ using System.Numerics;
 using System.Threading.Tasks;
 using Belnozo.Entities;
 using Belnozo.Items;
-using Belnozo.Audio.Babble;
+using static Belnozo.Audio.Babble;
 using Belnozo.World;
 using Belnozo.World.Features;
 

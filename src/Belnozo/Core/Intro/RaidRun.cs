@@ -1,4 +1,3 @@
-using Belnozo.Assets;
 using Belnozo.Entities;
 using System.Numerics;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Belnozo.Audio.Babble;
+using static Belnozo.Audio.Babble;
 using Belnozo.Entities;
 using Belnozo.World;
 

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Belnozo.Core.Input;
 
 namespace Belnozo.Core.StoryBot;
 

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Numerics;
 using System.Text;
-using Belnozo.Config;
 using Belnozo.Core;
 
 namespace Belnozo.World.Farlands;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Belnozo.Utility;
 
 namespace Belnozo.World.Farlands;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Threading;
-using Belnozo.World.Generation;
 
 namespace Belnozo.World.Features;
 

@@ -1,7 +1,5 @@
 using System.Numerics;
 using Belnozo.Items;
-using Belnozo.World.Features.Hydrology;
-using static Belnozo.World.Worldgen.TerrainStrategies;
 
 namespace Belnozo.World.Features;
 

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Belnozo.World.Blocks;
 
 namespace Belnozo.World.Features
 {

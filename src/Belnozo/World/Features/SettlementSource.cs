@@ -1,9 +1,6 @@
 using System.Linq;
 using Belnozo.Items;
 using Belnozo.World.Farlands;
-using Belnozo.World.Structures;
-using VoxelEngine.Chunk;
-using static VoxelEngine.VoxelEngine;
 
 namespace Belnozo.World.Features;
 

@@ -1,4 +1,3 @@
-using Belnozo.World.Fields;
 
 namespace Belnozo.World.Features;
 

@@ -1,4 +1,3 @@
-using Belnozo.Render.Mesh;
 
 namespace Belnozo.World.Lod;
 

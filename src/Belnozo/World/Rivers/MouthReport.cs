@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Belnozo.World.Features;
-using Belnozo.World.Worldgen.Macro;
 
 namespace Belnozo.World.Rivers;
 

@@ -1,4 +1,3 @@
-using Belnozo.World.Siting;
 
 namespace Belnozo.World.Rivers;
 

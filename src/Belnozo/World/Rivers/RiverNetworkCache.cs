@@ -1,5 +1,4 @@
 using Belnozo.World.Rivers;
-using Belnozo.World.Siting;
 
 namespace Belnozo.World.Rivers;
 // The network depends on the siting set as well as on the drainage, so its key carries the siting

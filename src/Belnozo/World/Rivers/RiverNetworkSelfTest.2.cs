@@ -1,12 +1,6 @@
 using System.Numerics;
 using System.Text.Json;
-using Belnozo.Graphics;
-using Belnozo.Player;
-using Belnozo.World.Biomes;
-using Belnozo.World.Chunks;
-using Belnozo.World.Deformation;
-using Belnozo.World.Generation;
-using Belnozo.World.WorldGen;
+using static Belnozo.World.Biomes;
 
 namespace Belnozo.World.Rivers;
 

@@ -1,0 +1,5 @@
+namespace Belnozo.Core;
+
+public partial struct HoldRuleCache
+{
+}

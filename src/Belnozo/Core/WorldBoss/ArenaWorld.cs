@@ -1,0 +1,5 @@
+namespace Belnozo.Core.WorldBoss;
+
+public sealed partial class ArenaWorld
+{
+}

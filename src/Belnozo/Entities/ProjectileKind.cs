@@ -1,0 +1,10 @@
+namespace Belnozo.Entities;
+
+/// <summary>What a <see cref="Projectile"/> is.</summary>
+public enum ProjectileKind
+{
+    Arrow,
+    Bullet,
+    Boulder,
+    Spear,
+}

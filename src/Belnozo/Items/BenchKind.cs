@@ -1,0 +1,20 @@
+namespace Belnozo.Items;
+
+/// <summary>
+/// Every worked bench. Benches are saved and sent as numbers, so a new one is appended: the
+/// altar stays last.
+/// </summary>
+public enum BenchKind
+{
+    Armour,
+    Weapon,
+    Carpenter,
+    Vehicle,
+    Oven,
+    Office,
+    Mill,
+    SmallMill,
+    Drafting,
+    Furnace,
+    Altar,
+}

@@ -1,0 +1,5 @@
+namespace Belnozo.Items;
+
+public static partial class MobArms
+{
+}

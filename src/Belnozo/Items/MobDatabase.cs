@@ -1,0 +1,5 @@
+namespace Belnozo.Items;
+
+public sealed partial class MobDatabase
+{
+}
