@@ -36,7 +36,7 @@ public sealed class AnimationClock
     public bool Is(string id) => Clip is { } c && string.Equals(c.Id, id, StringComparison.Ordinal);
 
     /// <summary>Whether the playing clip moves the body rather than playing in place.</summary>
-    public bool HoldsBody => Clip is { Move: not RootMotion.In_Place };
+    public bool HoldsBody => Clip is { Move: not MoveKind.None };
 
     public bool Replaces => Clip is { Blend: BlendMode.Replace };
 

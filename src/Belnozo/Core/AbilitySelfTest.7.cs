@@ -24,14 +24,14 @@ public static partial class AbilitySelfTest
     /// </summary>
     public static bool TestBrawlerCharge()
     {
-        var brawl = SpecialMoves.CreatureClipFor(MobSpecialAttack.Charge, isBrawler: true);
+        var brawl = SpecialMoves.CreatureClipFor(MobSpecialAttack.Charge, brawler: true);
         if (brawl is null || brawl.Id != "charge-brawl")
             return Fail("    a brawler is not handed charge-brawl");
-        if (SpecialMoves.CreatureClipFor(MobSpecialAttack.Charge, isBrawler: false)?.Id != "charge-mob")
+        if (SpecialMoves.CreatureClipFor(MobSpecialAttack.Charge, brawler: false)?.Id != "charge-mob")
             return Fail("    every other creature is not handed charge-mob");
-        if (SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, isBrawler: true)?.Id != "groundslam-brawl")
+        if (SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, brawler: true)?.Id != "groundslam-brawl")
             return Fail("    a brawler is not handed groundslam-brawl");
-        if (SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, isBrawler: false)?.Id != "groundslam-mob")
+        if (SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, brawler: false)?.Id != "groundslam-mob")
             return Fail("    every other creature is not handed groundslam-mob");
         if (!SpecialMoves.IsCreatureCut("charge-brawl") || !SpecialMoves.IsCreatureCut("groundslam-brawl"))
             return Fail("    the player could be offered a brawler's cut");
@@ -207,7 +207,7 @@ public static partial class AbilitySelfTest
         var db = new MobDatabase(Paths.Mobs);
         db.Load();
         if (db.Find("foreman") is not { } design) return Fail("    there is no foreman design");
-        var clip = SpecialMoves.CreatureClipFor(MobSpecialAttack.Charge, isBrawler: true);
+        var clip = SpecialMoves.CreatureClipFor(MobSpecialAttack.Charge, brawler: true);
         if (clip is null || clip.Id != "charge-brawl") return Fail("    no charge-brawl clip");
 
         var blueprint = new MobStatOverride { SizeMultiplier = 2.4f, ChaseSpeedMetres = 5f }.Apply(design);

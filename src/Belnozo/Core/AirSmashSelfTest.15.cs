@@ -95,7 +95,7 @@ public static partial class AirSmashSelfTest
                 int zero = -1, begun = -1, dived = -1, gatherFrames = 0;
                 float firstWindUp = -1f, atBegin = -1f, lastWindUp = -1f;
                 bool restClockRan = false;
-                Play(yard, new Script(Press: 6, Release: int.MaxValue, JumpAt: 0, EndAt: 6 + holdFrames + 24, false), null,
+                Play(yard, new Script(PressAt: 6, ReleaseAt: int.MaxValue, JumpAt: 0, Frames: 6 + holdFrames + 24, false), null,
                     delegate (Yard y, int f)
                     {
                         Player o = y.Player;
@@ -203,7 +203,7 @@ public static partial class AirSmashSelfTest
                 float reached = -1f;
                 SwingCue first = default;
 
-                Play(yard, new Script(Press: 6, Release: 6 + tapFrames, JumpAt: 0, EndAt: 6 + tapFrames + 10, false), null,
+                Play(yard, new Script(PressAt: 6, ReleaseAt: 6 + tapFrames, JumpAt: 0, Frames: 6 + tapFrames + 10, false), null,
                     delegate (Yard y, int f)
                     {
                         Player o = y.Player;
@@ -284,7 +284,7 @@ public static partial class AirSmashSelfTest
                 bool outOnThePress = false, putAway = false;
                 int dived = -1;
 
-                Play(yard, new Script(Press: 6, Release: int.MaxValue, JumpAt: 0, EndAt: 6 + holdFrames + 24, false), null,
+                Play(yard, new Script(PressAt: 6, ReleaseAt: int.MaxValue, JumpAt: 0, Frames: 6 + holdFrames + 24, false), null,
                     delegate (Yard y, int f)
                     {
                         Player o = y.Player;
@@ -327,7 +327,7 @@ public static partial class AirSmashSelfTest
                 int begun = -1, dived = -1;
                 bool fadingAtBegin = false, goneByDive = false, tuckedBefore = false;
 
-                Play(yard, new Script(Press: 6, Release: int.MaxValue, JumpAt: 0, EndAt: 6 + holdFrames + 24, false), null,
+                Play(yard, new Script(PressAt: 6, ReleaseAt: int.MaxValue, JumpAt: 0, Frames: 6 + holdFrames + 24, false), null,
                     delegate (Yard y, int f)
                     {
                         // The entity update is what advances the animation clock, which the other

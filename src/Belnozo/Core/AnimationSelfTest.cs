@@ -540,7 +540,7 @@ public static class AnimationSelfTest
             }
 
             // And the creature cut is not castable by name.
-            var world = new Belnozo.World.VoxelWorld(null!, Seed: 909);
+            var world = new Belnozo.World.VoxelWorld(null!, seed: 909);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
                 "belnozo_cut_" + Guid.NewGuid()), resetOnStart: true);
             var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 3);
@@ -637,7 +637,7 @@ public static class AnimationSelfTest
             var bank = new Belnozo.Audio.SoundBank(Paths.Sfx);
             Belnozo.Animation.AnimationLibrary.Load(AnimationSelfTest.Animations, bank.Has);
 
-            var world = new Belnozo.World.VoxelWorld(null!, Seed: 4242);
+            var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
                 "belnozo_anim_" + Guid.NewGuid()), resetOnStart: true);
             var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7);
@@ -668,7 +668,7 @@ public static class AnimationSelfTest
             var anim = new Belnozo.Audio.SoundBank(Paths.Sfx);
             Belnozo.Animation.AnimationLibrary.Load(AnimationSelfTest.Animations, anim.Has);
 
-            var world = new Belnozo.World.VoxelWorld(null!, Seed: 4242);
+            var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
                 "belnozo_slam_" + Guid.NewGuid()), resetOnStart: true);
             var leaping = Belnozo.Animation.AnimationLibrary.TryGet("leap")!;
@@ -726,7 +726,7 @@ public static class AnimationSelfTest
             var anim = new Belnozo.Audio.SoundBank(Paths.Sfx);
             Belnozo.Animation.AnimationLibrary.Load(AnimationSelfTest.Animations, anim.Has);
 
-            var world = new Belnozo.World.VoxelWorld(null!, Seed: 4242);
+            var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
                 "belnozo_slam_" + Guid.NewGuid()), resetOnStart: true);
             Belnozo.Entities.EntityManager entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7);
@@ -842,7 +842,7 @@ public static class AnimationSelfTest
             var anim = new Belnozo.Audio.SoundBank(Paths.Sfx);
             Belnozo.Animation.AnimationLibrary.Load(AnimationSelfTest.Animations, anim.Has);
 
-            var world = new Belnozo.World.VoxelWorld(null!, Seed: 4242);
+            var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
                 "belnozo_skill_" + Guid.NewGuid()), resetOnStart: true);
             var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7);
@@ -886,7 +886,7 @@ public static class AnimationSelfTest
 
             CombatConfig tuning = CombatTuning.Current;
 
-            var world = new Belnozo.World.VoxelWorld(null!, Seed: 4242);
+            var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
                 "belnozo_chain_" + Guid.NewGuid()), resetOnStart: true);
             var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7)
@@ -1284,7 +1284,7 @@ public static class AnimationSelfTest
             var anim = new Belnozo.Audio.SoundBank(Paths.Sfx);
             Belnozo.Animation.AnimationLibrary.Load(AnimationSelfTest.Animations, anim.Has);
 
-            var world = new Belnozo.World.VoxelWorld(null!, Seed: 4242);
+            var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
                 "belnozo_kin_" + Guid.NewGuid()), resetOnStart: true);
             var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7)
@@ -1358,7 +1358,7 @@ public static class AnimationSelfTest
             var anim = new Belnozo.Audio.SoundBank(Paths.Sfx);
             Belnozo.Animation.AnimationLibrary.Load(AnimationSelfTest.Animations, anim.Has);
 
-            var world = new Belnozo.World.VoxelWorld(null!, Seed: 4242);
+            var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
                 "belnozo_kinlife_" + Guid.NewGuid()), resetOnStart: true);
             var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7)
@@ -1401,7 +1401,7 @@ public static class AnimationSelfTest
             var tier4 = Belnozo.Items.AbilityTiers.At<Belnozo.Items.AbilityTiers.ShackleTier>(
                 Belnozo.Items.AbilityTiers.Shackle, 4);
 
-            var world = new Belnozo.World.VoxelWorld(null!, Seed: 4242);
+            var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
                 "belnozo_shackle_" + Guid.NewGuid()), resetOnStart: true);
             var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7)
@@ -2008,7 +2008,7 @@ public static class AnimationSelfTest
     /// </summary>
     internal static float GroundSlamDamage(float damageScale)
     {
-        var world = new World.VoxelWorld(null!, Seed: 4242);
+        var world = new World.VoxelWorld(null!, seed: 4242);
         var items = new Items.ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_tuned_" + Guid.NewGuid()), resetOnStart: true);
         var entities = new Entities.EntityManager(world, items, Seed: 7)
         {

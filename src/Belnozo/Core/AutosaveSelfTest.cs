@@ -59,7 +59,7 @@ public static class AutosaveSelfTest
             sawHere();                                       // the wagon, with the road still to come
             // Stopped but not yet given the fight, the checkpoint is still the road. Given the
             // fight with no place yet, it is the road too.
-            if (StoryCheckpoints.At(keeper, placed: true) != StoryPoint.Road) return Say("    the car stopped before the fight is given was not still the road");
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) != StoryPoint.Road) return Say("    the car stopped before the fight is given was not still the road");
             keeper.Give();
             if (StoryCheckpoints.At(keeper) != StoryPoint.Road) return Say("    the fight with no place to stand it was not the road");
             sawHere(placed: true);
@@ -74,7 +74,7 @@ public static class AutosaveSelfTest
             keeper.Finish();
             // Between one quest finishing and the next starting there must be no checkpoint, so a
             // save taken there cannot come back mid-gap.
-            if (StoryCheckpoints.At(keeper, placed: true) is not null) return Say("    IT WAS AN AMBUSH! over is a checkpoint before the gear is begun");
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    IT WAS AN AMBUSH! over is a checkpoint before the gear is begun");
             keeper.Start(Quests.AFullSetOfGear);
             sawHere(placed: true);
             keeper.Complete("see_the_armorer");
@@ -86,14 +86,14 @@ public static class AutosaveSelfTest
             keeper.Complete("gather_linen_and_wool");
             // The cloth gathered but not yet brought still reports NewMill. No sawHere follows, so
             // this point is asserted here rather than through the sequence.
-            if (StoryCheckpoints.At(keeper, placed: true) != StoryPoint.NewMill) return Say("    the cloth gathered and still to bring is not THE STRETCHER");
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) != StoryPoint.NewMill) return Say("    the cloth gathered and still to bring is not THE STRETCHER");
             keeper.Complete("bring_the_armorer_the_cloth");
             keeper.Finish();
             sawHere(placed: true);
             keeper.Start(Quests.BanditRaid, countsAsGiven: true);
             // Cutscenes and talk at a quest's start are never checkpoints: this and the PAYBACK
             // checks below assert null before Give.
-            if (StoryCheckpoints.At(keeper, placed: true) is not null) return Say("    the raid's cutscene is a checkpoint");
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    the raid's cutscene is a checkpoint");
             keeper.Give();
             sawHere(placed: true);
             keeper.Complete("survive_the_raid");
@@ -111,11 +111,11 @@ public static class AutosaveSelfTest
             keeper.Finish();
             sawHere(placed: true);
             keeper.Start(Quests.Payback, countsAsGiven: true);
-            if (StoryCheckpoints.At(keeper, placed: true) is not null) return Say("    PAYBACK's talk or briefing is a checkpoint");
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    PAYBACK's talk or briefing is a checkpoint");
             keeper.Give();
             sawHere(placed: true);
             keeper.Complete("clear_the_bandit_camp", giveNow: true);
-            if (StoryCheckpoints.At(keeper, placed: true) is not null) return Say("    the gunslinger's entrance is a checkpoint");
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    the gunslinger's entrance is a checkpoint");
             keeper.Give();
             sawHere(placed: true);
             var leatherAndStone = new[] { StoryPoint.Leather, StoryPoint.Weaponsmith, StoryPoint.Balloon, StoryPoint.Home };
@@ -135,7 +135,7 @@ public static class AutosaveSelfTest
             keeper.Complete("defeat_the_gunslinger", giveNow: false);
             keeper.Finish();
             // Once the gunslinger is beaten and the story is finished, no checkpoint may remain.
-            return StoryCheckpoints.At(keeper, placed: true) is null || Say("    a checkpoint after the story");
+            return StoryCheckpoints.At(keeper, ambushPlaced: true) is null || Say("    a checkpoint after the story");
         });
 
         // A new game belongs to no save: it saves into no file at all until its own first

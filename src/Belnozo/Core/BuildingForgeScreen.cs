@@ -440,7 +440,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab
         cy = GmTools.ReadOnly(_w, fx, cy, 398f, "FOR SALE", designs.Count(d => d.Price > 0).ToString(), "PRICED");
         cy = GmTools.ReadOnly(_w, fx, cy, 398f, "OLD FORGE", designs.Count(d => !d.IsFreeForm).ToString(), "COME ACROSS WHEN OPENED");
         cy = GmTools.ReadOnly(_w, fx, cy, 398f, "PICKED UP", _syncedIn > 0 ? $"{_syncedIn} NEW" : "NOTHING NEW",
-            valueColour: _syncedIn > 0 ? Widgets.GoodText : Widgets.Dim);
+            colour: _syncedIn > 0 ? Widgets.GoodText : Widgets.Dim);
         cy = GmTools.Group(_w, fx, cy, 398f, "WHAT SAVING DOES");
         cy += 4f;
         cy = GmTools.Note(_w, fx, cy, 398f, "EVERY BUILDING IN THE WORLD IS ON");

@@ -44,6 +44,8 @@ public sealed class CombatConfig
     public float MobBreatherShortest { get; set; } = 0.6f;
     public float MobBreatherLongest { get; set; } = 1.6f;
     public float MobBreatherSlow { get; set; } = 0.5f;
+    /// <summary>The share of its pace a creature keeps while it swings.</summary>
+    public float MobSwingPace { get; set; } = 1f;
 
     // Bosses.
     public float BossStunFraction { get; set; } = 0.2f;
@@ -60,8 +62,13 @@ public sealed class CombatConfig
     public float[] SwingBandSpeeds { get; set; } = [1.15f, 1f, 0.9f, 0.8f];
     public float SmallSwingBoost { get; set; } = 1.1f;
     public float SizeSpeedReferenceFraction { get; set; } = 0.5f;
-    public int ComboBlowsOneHand { get; set; } = 3;
+    public int ComboBlowsOneHand { get; set; } = 4;
     public int ComboBlowsTwoHand { get; set; } = 3;
+    public int ComboBlowsDagger { get; set; } = 4;
+    public int ComboBlowsPickaxe { get; set; } = 3;
+    // The dagger's four blows, opener first: each blow's share of the swing's seconds and of its damage.
+    public float[] DaggerTempo { get; set; } = [1f, 0.8f, 0.9f, 1.3f];
+    public float[] DaggerDamage { get; set; } = [1f, 0.85f, 0.9f, 1.25f];
     public float ComboResetSeconds { get; set; } = 0.8f;
     public float SwingBufferSeconds { get; set; } = 0.25f;
     public float SwingLeadSecondsOneHand { get; set; } = 0.35f;
@@ -88,6 +95,8 @@ public sealed class CombatConfig
     public float WaistSideLimit { get; set; } = 0.3f;
     public float SwingTurnLimit { get; set; } = 0.6f;
     public float SwingShiftLimitMetres { get; set; } = 0.3f;
+    /// <summary>How much of a blow's authored forward shift the body takes: 0 keeps it in place.</summary>
+    public float SwingShiftScale { get; set; } = 1f;
 
     // Holding and carrying.
     public float RestWeaponPitchDegrees { get; set; } = 20f;
@@ -132,7 +141,9 @@ public sealed class CombatConfig
     public float TrailSeconds { get; set; } = 0.18f;
     public float TrailAlpha { get; set; } = 0.5f;
 
-    // The press-and-hold charge, one entry per ChargeStyle in its order.
+    // The press-and-hold charge, one entry per ChargeStyle in its order. A press held past
+    // ChargeHoldSeconds charges; 0 turns charging off, and a held button chains blows instead.
+    public float ChargeHoldSeconds { get; set; } = 0.35f;
     public float[] ChargeSeconds { get; set; } = [0.6f, 0.7f, 0.8f, 0.8f, 1f, 1.1f, 0.9f];
     public float[] ChargeStrikeSeconds { get; set; } = [0.6f, 0.45f, 0.4f, 0.6f, 0.5f, 0.55f, 0.45f];
     public float[] ChargeStamina { get; set; } = [25f, 25f, 30f, 30f, 35f, 40f, 30f];
@@ -199,10 +210,10 @@ public sealed class CombatConfig
     public float KinSeconds { get; set; } = 30f;
     public float KinSizeScale { get; set; } = 0.6f;
     public float KinDamageScale { get; set; } = 0.5f;
-    public float KinHealthScale { get; set; } = 0.4f;
+    public float KinHealthScale { get; set; } = 0.25f;
     public float RegeneratePerSecond { get; set; } = 0.05f;
     public float VenomDamageScale { get; set; } = 0.8f;
-    public float BoulderDamageScale { get; set; } = 2f;
+    public float BoulderDamageScale { get; set; } = 1.6f;
     public float BoulderSpeedMetres { get; set; } = 14f;
     public float BoulderDivotSeconds { get; set; } = 8f;
     public float LeapSlamDamageScale { get; set; } = 1.5f;

@@ -220,7 +220,7 @@ public static partial class CreatureBlowSelfTest
         // Four whole runs are wound up. Fighters here tick at 60 Hz, so 14,400 ticks is four
         // minutes.
         int throws = dial * 4;
-        List<Wound> walked = Windups(new Fighter(kind, weapon, 1f / 60f, off: off), throws, 14_400);
+        List<Wound> walked = Windups(new Fighter(kind, weapon, 1f / 60f, offHand: off), throws, 14_400);
         if (walked.Count < throws) return $"{who}: only {walked.Count} of {throws} blows were wound up in four minutes - the fixture ran dry";
         for (int q = 0; q < throws; q++)
         {

@@ -323,12 +323,12 @@ public sealed partial class Game : IDisposable
 
         internal void HoldForward()
         {
-            game._fKeys?.Hold(Key.W, down: true);
+            game._fKeys?.Hold(Key.W, on: true);
         }
 
         internal void ReleaseForward()
         {
-            game._fKeys?.Hold(Key.W, down: false);
+            game._fKeys?.Hold(Key.W, on: false);
         }
 
         internal void SpawnClose()
@@ -339,7 +339,7 @@ public sealed partial class Game : IDisposable
 
         internal void HoldAim()
         {
-            game._fMouse?.Hold(MouseButton.Left, down: true);
+            game._fMouse?.Hold(MouseButton.Left, on: true);
         }
 
         internal void Afflict()
@@ -367,12 +367,12 @@ public sealed partial class Game : IDisposable
 
         internal void HoldForwardAgain()
         {
-            game._fKeys?.Hold(Key.W, down: true);
+            game._fKeys?.Hold(Key.W, on: true);
         }
 
         internal void ReleaseForwardAgain()
         {
-            game._fKeys?.Hold(Key.W, down: false);
+            game._fKeys?.Hold(Key.W, on: false);
         }
     }
 

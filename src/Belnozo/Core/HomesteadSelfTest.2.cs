@@ -33,7 +33,7 @@ internal static partial class HomesteadSelfTest
 
         failures += BalloonCheck("THE BALLOON AND ITS PILOT STAND AT THE STATION ON EVERY MACHINE (HR57): within the range villages are staffed in, the travel keeper moors ONE scenery balloon at the basket and stands ONE balloonist three east of it, from the record alone - the balloon cannot be climbed into, the pilot is a balloonist of the land (his name, his land, his site the basket's cell) and not a town's; nothing is built far away; asking again builds nothing more; a pilot the spawner culled is stood again and the balloon is not moored twice; the frame plans no cold country for it (the yard's cells are all made here - the case with cold neighbours is the last check of this file)", () => WithParityAssets(() =>
         {
-            var yard = NewYard(owned: true);
+            var yard = NewYard(mine: true);
             var (bx, bz) = yard.Cell;
             // Snapshot taken before any Update, so the comparison at the end counts only cells
             // planned by this check's own updates, both far and near.
@@ -99,7 +99,7 @@ internal static partial class HomesteadSelfTest
 
         failures += BalloonCheck("THE PILOT IS NOT BURIED (HR57): he stands on the ground the finished world has under him (GetHeight), not on the bare land - over ground a feature raised four voxels at his column he stands four voxels up, never chest-deep in it; the balloon stands on its own column's ground; and a station whose ground has not been planned is not built at all (nobody is stood on a guess)", () => WithParityAssets(() =>
         {
-            var yard = NewYard(owned: true, seed: 1);
+            var yard = NewYard(mine: true, seed: 1);
             var (bx, bz) = yard.Cell;
             int px = bx + 3;
             var world = yard.World;
@@ -190,7 +190,7 @@ internal static partial class HomesteadSelfTest
 
         failures += BalloonCheck("A STATION MOVED OR GONE IS MOORED AGAIN OR TAKEN AWAY (HR57): the record is the truth and nothing remembers a station - moved, the old balloon leaves the world and the pilot who worked it, and one balloon and one pilot stand at the new place; the hire gone (a land given up) takes both away; two homesteads' stations are two balloons and two pilots, each its own", () => WithParityAssets(() =>
         {
-            var yard = NewYard(owned: true, seed: 2);
+            var yard = NewYard(mine: true, seed: 2);
             var (bx, bz) = yard.Cell;
             yard.Update(yard.Near);
             if (yard.Balloons.Count != 1 || yard.Pilots.Count != 1) return Say("    FLOOR: the station was not built");
@@ -250,7 +250,7 @@ internal static partial class HomesteadSelfTest
 
         failures += BalloonCheck("THE FLIGHT LIST IS THE OWNER'S (HR57, owner-only destination): the owner's Known gains a stop for the land at the basket's cell, named for the land and (YOUR LAND), of the homestead kind with the land's id - after the villages, and never among KnownTowns; a visitor's keeper (the land is not theirs) moors the same balloon and stands the same pilot - anyone at the basket may depart - and lists no stop for it", () => WithParityAssets(() =>
         {
-            var yard = NewYard(owned: true, seed: 3);
+            var yard = NewYard(mine: true, seed: 3);
             var (bx, bz) = yard.Cell;
             // One server town is adopted so the order can be checked: the town comes first, then
             // the homestead stop last.
@@ -270,7 +270,7 @@ internal static partial class HomesteadSelfTest
 
             // A visitor's keeper: the land is not theirs - there is no stop for it and the
             // balloon is everyone's to step into.
-            var visit = NewYard(owned: false, seed: 3);
+            var visit = NewYard(mine: false, seed: 3);
             visit.Update(visit.Near);
             if (visit.Balloons.Count != 1 || visit.Pilots.Count != 1)
                 return Say($"    a visitor's keeper moors {visit.Balloons.Count} balloons and {visit.Pilots.Count} pilots, want the same one of each");

@@ -86,7 +86,7 @@ internal static partial class HomesteadSelfTest
                     return Say($"    a station {(along - 1) * Math.Sqrt(2.0):0.00} from the desk along a diagonal: '{StationWords(lone, plan, 100 + along - 1, 100 + along - 1)}'");
                 // A copy of the book with a larger reserve, to show the 24 is read from the book
                 // and not fixed into the rule.
-                var shortDistance = EditCtx(EditRec(), book: ClaimBook with { StationFromDesk = 40 });
+                var shortDistance = EditCtx(EditRec(), rules: ClaimBook with { StationFromDesk = 40 });
                 if (StationWords(shortDistance, plan, 100, 100 - station) != StationDistanceWords(station, 40))
                     return Say($"    with StationFromDesk 40 a station {station} away: '{StationWords(shortDistance, plan, 100, 100 - station)}'");
                 // A centre at z 60 is exactly 40 north of the desk, the new inclusive bound.
@@ -94,7 +94,7 @@ internal static partial class HomesteadSelfTest
                     return Say("    with StationFromDesk 40 a station 40 away was refused");
                 // Setting the distance rule to 0 leaves only the desk's own reserve, so the pad's
                 // north-south reach can be measured against it.
-                var noReserve = EditCtx(EditRec(), book: ClaimBook with { StationFromDesk = 0 });
+                var noReserve = EditCtx(EditRec(), rules: ClaimBook with { StationFromDesk = 0 });
                 // The pad runs 3 south of the centre, so this puts its southern row one column
                 // north of the reserve's edge. For example, with a reserve R, the centre is 100 -
                 // R - 4 and the pad's south row is 100 - R - 1.
@@ -140,7 +140,7 @@ internal static partial class HomesteadSelfTest
                 if (asideWords != null) return Say($"    a set-aside building blocked the station: {asideWords}");
 
                 // The book's clearance is StationBuildingClear: a stricter one moves the line.
-                var wider = EditCtx(EditRec(), book: ClaimBook with { StationBuildingClear = 12 }, plans: fixedPlans);
+                var wider = EditCtx(EditRec(), rules: ClaimBook with { StationBuildingClear = 12 }, plans: fixedPlans);
                 // With the clearance at 12, the gap is 10 at x 75 and 12 at x 77; the second must
                 // stand, so the bound is inclusive.
                 string? tooNear = probe.BalloonWords(p => p.Buildings.Add(HallAt(75, 60)), wider);
@@ -172,7 +172,7 @@ internal static partial class HomesteadSelfTest
                 {
                     // Each value gets its own context with a copy of the book, so no dial setting
                     // carries over to the next.
-                    var dial = EditCtx(EditRec(), book: ClaimBook with { StationRoadClear = road }, plans: fixedPlans);
+                    var dial = EditCtx(EditRec(), rules: ClaimBook with { StationRoadClear = road }, plans: fixedPlans);
                     foreach (string side in new[] { "north", "south", "west", "east" })
                     {
                         // The range is inclusive: a road 0 columns beyond is on the edge of the
@@ -299,7 +299,7 @@ internal static partial class HomesteadSelfTest
                     return Say($"    with a road and a wall in the way: {bad}");
 
                 // The book's StationFromDesk moves the whole search.
-                var shorter = EditCtx(EditRec(), book: ClaimBook with { StationFromDesk = 40 }, plans: fixedPlans);
+                var shorter = EditCtx(EditRec(), rules: ClaimBook with { StationFromDesk = 40 }, plans: fixedPlans);
                 // A longer reserve moves the first spot to exactly 40 north, so the search starts
                 // from the book's value.
                 var nearer = FirstStation(shorter, new HomesteadPlan());

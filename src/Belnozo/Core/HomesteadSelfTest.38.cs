@@ -136,7 +136,7 @@ internal static partial class HomesteadSelfTest
                     return Say("    a table's footprint is not what is measured against the reserve");
                 // Raising DeskReserve to 6 moves the boundary to 106 refused and 107 standing.
                 // This shows the reserve is read from the book and not fixed at three.
-                var far = EditCtx(EditRec(), null, null, claims: ClaimBook with { DeskReserve = 6 });
+                var far = EditCtx(EditRec(), null, null, rules: ClaimBook with { DeskReserve = 6 });
                 return Words(far, Prop("pp_chair", 106, 100)) == "THE PROPERTY DESK STANDS THERE" && Words(far, Prop("pp_chair", 107, 100)) is null
                     || Say("    the reserve is not the book's DeskReserve");
             })
@@ -286,7 +286,7 @@ internal static partial class HomesteadSelfTest
                 // The caps are lowered to 3 per square and 5 per homestead so a few chairs reach
                 // them. The real values of 300 and 3,000 stay in the book.
                 var book = ClaimBook with { MaxPropsPerSquare = 3, MaxProps = 5 };
-                var twoSquares = EditCtx(EditRec(new Lattice(0, 0), new Lattice(1, 0)), claims: book);
+                var twoSquares = EditCtx(EditRec(new Lattice(0, 0), new Lattice(1, 0)), rules: book);
                 // Local x 20 to 50 is in square (0, 0) and 220 to 240 is in square (1, 0). Each
                 // square is counted by the square the piece stands on.
                 var square = PlanOf(new[] { Prop("pp_chair", 20, 20), Prop("pp_chair", 30, 20), Prop("pp_chair", 40, 20) });

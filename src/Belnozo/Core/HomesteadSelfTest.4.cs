@@ -34,7 +34,7 @@ internal static partial class HomesteadSelfTest
                 var rig = NewEditRig(2, 0);
                 var host = rig.Host;
                 int cost = host.Rules.BalloonHire;
-                var room = OpenEditRoom(4, 0, record: rig);
+                var room = OpenEditRoom(4, 0, rig: rig);
                 if (room.Screen.RailForChecks.Contains(EditTool.Station))
                 {
                     return Say("    the STATION tool is on the rail before a balloonist is hired");
@@ -52,7 +52,7 @@ internal static partial class HomesteadSelfTest
                 }
                 BalloonStation? first = rig.Record.Station;
 
-                var home = OpenEditRoom(4, 0, record: rig);
+                var home = OpenEditRoom(4, 0, rig: rig);
                 var screen = home.Screen;
                 var rail = screen.RailForChecks;
                 if (!rail.Contains(EditTool.Station) || rail[rail.Count - 1] != EditTool.Station || rail[0] != EditTool.Door)
@@ -216,7 +216,7 @@ internal static partial class HomesteadSelfTest
                     return Say("    FLOOR: the hire did not go through");
                 }
                 BalloonStation? first = rig.Record.Station;
-                var home = OpenEditRoom(4, 0, record: rig);
+                var home = OpenEditRoom(4, 0, rig: rig);
                 var screen = home.Screen;
                 int moves = 0;
                 screen.StationMoved += _ => moves++;

@@ -22,7 +22,7 @@ internal static partial class HomesteadSelfTest
                 // at. Disposing it at the end of the check drops that bench.
                 using var rig = new TableRig(attached: false);
                 var edit = NewEditRig(2);
-                var room = OpenEditRoom(4, edit: edit);
+                var room = OpenEditRoom(4, rig: edit);
                 var screen = room.Screen;
                 // The game is never started. The guard under test is the game's own question
                 // guard, driven through its fields, not a copy.
@@ -175,7 +175,7 @@ internal static partial class HomesteadSelfTest
             () => WithParityAssets(() =>
             {
                 var edit = NewEditRig(3);
-                var room = OpenEditRoom(4, edit: edit);
+                var room = OpenEditRoom(4, rig: edit);
                 var screen = room.Screen;
                 var game = new QuestionGame(room.Widgets, screen);
                 var guard = game.Guard;

@@ -77,7 +77,7 @@ internal static partial class HomesteadSelfTest
             Generator = stood.Generator;
             X = stood.Site.X;
             Z = stood.Site.Z;
-            World = new VoxelWorld(null, Generator, radius: 3);
+            World = new VoxelWorld(null, Generator, viewChunks: 3);
             Keeper = new MayorKeeper { Authoritative = true, Now = () => Clock };
             // Told counts town changes and is registered first, so an award recorded during a
             // change already sees it counted.

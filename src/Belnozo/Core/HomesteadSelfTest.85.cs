@@ -47,7 +47,7 @@ internal static partial class HomesteadSelfTest
             // Six below the lowest sample and fifty above the highest, clamped to 0..511, leave
             // room for roots, trees and buildings.
             int floor = Math.Max(0, minName - 6), ceiling = Math.Min(511, maxName + 50);
-            var before = new VoxelWorld(null!, atMade, viewRadius: 6);
+            var before = new VoxelWorld(null!, atMade, viewChunks: 6);
             try
             {
                 // The four corners of the compared area and its middle must all be loaded before
@@ -102,7 +102,7 @@ internal static partial class HomesteadSelfTest
                 var groundNow = scene.GroundFeatures(atCleared, again, false, true);
                 atCleared.Features.SetLayer(again.LayerKey, groundNow);
                 atCleared.Features.SetClearSquares(again.LayerKey, again.SquareRects(scene.span));
-                var engineered = new VoxelWorld(null!, atCleared, viewRadius: 6);
+                var engineered = new VoxelWorld(null!, atCleared, viewChunks: 6);
                 try
                 {
                     if (!HomesteadSelfTest.EnginePump(engineered, closeUp, probes))
@@ -135,7 +135,7 @@ internal static partial class HomesteadSelfTest
                     int planted = 0, survived = 0, torn = 0, freed = 0;
                     // A third, untouched world shows what trees stood in the cleared columns
                     // before any homestead existed.
-                    var unmade = new VoxelWorld(null!, HomesteadSelfTest.FreshEngineWorld(), viewRadius: 6);
+                    var unmade = new VoxelWorld(null!, HomesteadSelfTest.FreshEngineWorld(), viewChunks: 6);
                     try
                     {
                         if (!HomesteadSelfTest.EnginePump(unmade, closeUp, probes))
@@ -189,7 +189,7 @@ internal static partial class HomesteadSelfTest
             scene.fz = spot.Item2;
             scene.terrain = HomesteadSelfTest.FreshEngineWorld();
             scene.span = HomesteadBook.Current.Span;
-            scene.world = new VoxelWorld(null!, scene.terrain, viewRadius: 1);
+            scene.world = new VoxelWorld(null!, scene.terrain, viewChunks: 1);
             try
             {
                 // The scanned area is two homestead spans wide on X, to take the moved farm plot,
@@ -276,7 +276,7 @@ internal static partial class HomesteadSelfTest
             var atMade = HomesteadSelfTest.FreshEngineWorld();
             var cottage = HomesteadSelfTest.Cottage(atMade, 7400, 7400, height: 100, rot: 0, id: "cottage_small");
             var belongs = HomesteadSelfTest.EngineRecord(number: 13);
-            using var world = new VoxelWorld(null!, atMade, viewRadius: 1);
+            using var world = new VoxelWorld(null!, atMade, viewChunks: 1);
             var footprint = new List<WorldFeature> { cottage };
             cottage.Homestead = belongs.Id;
             atMade.Features.SetLayer(belongs.LayerKey, footprint);

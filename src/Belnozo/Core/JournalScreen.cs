@@ -415,7 +415,7 @@ public sealed class JournalScreen
         float wrapWidth = rightEdge - statusWidth - 16f - textX;
         int nameScale = _compact ? 2 : 3, howScale = _compact ? 1 : 2;
         var howLines = JournalKit.Wrap(achievement.How.ToUpperInvariant(), howScale, wrapWidth,
-            maxLines: _compact ? 1 : 2);
+            lines: _compact ? 1 : 2);
         // An empty description still leaves one line, so the block height below has a line to
         // centre on.
         if (howLines.Count == 0) { howLines.Add(""); }
@@ -737,7 +737,7 @@ public sealed class JournalScreen
         int boldScale = _compact ? 2 : 3, lineScale = _compact ? 1 : 2;
         var (bodyFit, body) = Widgets.Fit("FIND A TOWN BOARD", bodyW, boldScale);
         var lines = JournalKit.Wrap("TOWN BOARDS STAND BESIDE THE HALL DOOR IN EVERY VILLAGE.",
-            lineScale, bodyW, maxLines: 2);
+            lineScale, bodyW, lines: 2);
         float lineStep = 7 * lineScale + 8f;
         float blockH = 7 * bodyFit + (_compact ? 8f : 14f) + lines.Count * lineStep;
         float blockY = cardY + MathF.Floor((cardH - blockH) * 0.5f);

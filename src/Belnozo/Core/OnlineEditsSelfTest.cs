@@ -126,7 +126,7 @@ public static class OnlineEditsSelfTest
             // A column and a live batch share one type; only the first byte tells them apart, and
             // the reader is told which through isColumn.
             if (w.Data[0] != (byte)Msg.ColumnEdits) return Say("    a column does not begin with its id");
-            var c = EditBatch.Read(Read(w), isColumn: true);
+            var c = EditBatch.Read(Read(w), column: true);
             if (!c.IsColumn || c.Cx != -3 || c.Cz != 7 || !c.ReplacesPits ||
                 c.Edits.Count != 2 || c.Pits.Count != 2)
                 return Say("    a column did not read back");
@@ -143,7 +143,7 @@ public static class OnlineEditsSelfTest
             };
             live.Write(w);
             if (w.Data[0] != (byte)Msg.LiveEdits) return Say("    a live batch does not begin with its id");
-            var l = EditBatch.Read(Read(w), isColumn: false);
+            var l = EditBatch.Read(Read(w), column: false);
             return !l.IsColumn && l.Edits.SequenceEqual(live.Edits) && l.Pits.SequenceEqual(new PitState[] { new(1, 2, 3, true) })
                 ? true
                 : Say("    a live batch did not read back");

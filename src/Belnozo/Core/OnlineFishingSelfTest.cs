@@ -1093,11 +1093,11 @@ public static class OnlineFishingSelfTest
                 {
                     // The world is never meshed, so no GL context is given. It is only needed to
                     // work out where a man may stand.
-                    VoxelWorld voxels = new((GL)null!, renderDistance: 6);     // never meshed; a world is here for who may stand
+                    VoxelWorld voxels = new((GL)null!, viewChunks: 6);     // never meshed; a world is here for who may stand
                     EntityManager entities = new(voxels, items, 3, mobs) { SuppressWildSpawns = true };
                     // Only the probe hut is returned as a feature, so nothing else can add
                     // villagers to the count.
-                    var made = new PoiKeeper(voxels, entities, items, mobs, worldSeed: 1) { FeatureSource = _ => [hut] };
+                    var made = new PoiKeeper(voxels, entities, items, mobs, seed: 1) { FeatureSource = _ => [hut] };
                     spawned = new List<Villager>();
                     made.Villagers = spawned;
                     return made;

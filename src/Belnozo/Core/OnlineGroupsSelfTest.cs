@@ -976,7 +976,7 @@ public static class OnlineGroupsSelfTest
 
     /// <summary>What the chat box parses a line typed in the world chat as.</summary>
     internal static ChatParse Parse(string line)
-        => ChatCommands.Parse(line, ChatChannel.World, "", null, selfName: "KESTREL");
+        => ChatCommands.Parse(line, ChatChannel.World, "", null, self: "KESTREL");
 
     private static int SinglePlayerChecks()
     {

@@ -570,9 +570,9 @@ public static class OnlineVehiclesSelfTest
             Vehicle theirs = keeper.PlaceOwned(
                 db.ForKind(VehicleKind.Boat), Vector3.Zero, 0f, 41, 5L, "FIVE");
             Vehicle remote = keeper.PlaceRemote(
-                db.ForKind(VehicleKind.Car), Vector3.One, 0f, 90, owned: false, ownerName: "SOMEONE");
+                db.ForKind(VehicleKind.Car), Vector3.One, 0f, 90, mine: false, ownerName: "SOMEONE");
             Vehicle ours = keeper.PlaceRemote(
-                db.ForKind(VehicleKind.Car), Vector3.UnitX * 40f, 0f, 91, owned: true, ownerName: "ME");
+                db.ForKind(VehicleKind.Car), Vector3.UnitX * 40f, 0f, 91, mine: true, ownerName: "ME");
             // A remote machine keeps the server's number as NetId but must not get that number as
             // its local Id. FindNet(0) must find nothing, so a net id of zero names no machine,
             // and Summoned gives back the car the player owns.
@@ -664,11 +664,11 @@ public static class OnlineVehiclesSelfTest
         {
             var keeper = new VehicleKeeper(db);
             Vehicle boat = keeper.PlaceRemote(
-                db.ForKind(VehicleKind.Boat), Vector3.Zero, 0f, 1, owned: false, ownerName: "X");
+                db.ForKind(VehicleKind.Boat), Vector3.Zero, 0f, 1, mine: false, ownerName: "X");
             Vehicle plane = keeper.PlaceRemote(
-                db.ForKind(VehicleKind.Plane), Vector3.Zero, 0f, 2, owned: false, ownerName: "X");
+                db.ForKind(VehicleKind.Plane), Vector3.Zero, 0f, 2, mine: false, ownerName: "X");
             Vehicle car = keeper.PlaceRemote(
-                db.ForKind(VehicleKind.Car), Vector3.Zero, 0f, 3, owned: false, ownerName: "X");
+                db.ForKind(VehicleKind.Car), Vector3.Zero, 0f, 3, mine: false, ownerName: "X");
             // The boat is told she is ridden, afloat and at 7.5 headway. The arguments given to
             // each machine here match the fields compared below.
             boat.ApplyRemote(new Vector3(5f, 64f, 6f), 1f, 0f, 7.5f, 0.4f, true, true, false, false, false, false);
@@ -1707,7 +1707,7 @@ public static class OnlineVehiclesSelfTest
             Vehicle driver(VehicleKind kind, float metres, string owner, bool mine = false, float z = 0f)
             {
                 Vector3 at = new(WorldScale.ToVoxels(metres), 64f, WorldScale.ToVoxels(z));
-                return keeper.PlaceRemote(db.ForKind(kind), at, 0f, net++, owned: mine, ownerName: owner);
+                return keeper.PlaceRemote(db.ForKind(kind), at, 0f, net++, mine: mine, ownerName: owner);
             }
             Vehicle theirs = driver(VehicleKind.Car, metres: 8f, owner: "Driver");
             Vehicle yours = driver(VehicleKind.Car, metres: 9f, owner: "Me", mine: true, z: 2f);
@@ -1785,7 +1785,7 @@ public static class OnlineVehiclesSelfTest
                 };
                 var keeper = new VehicleKeeper(db);
                 Vehicle machine = keeper.PlaceRemote(db.ForKind(VehicleKind.Car),
-                    new Vector3(WorldScale.ToVoxels(10f), 64f, 0f), 0f, 1, owned: false, ownerName: "Driver");
+                    new Vector3(WorldScale.ToVoxels(10f), 64f, 0f), 0f, 1, mine: false, ownerName: "Driver");
                 ui.Begin(1920, 1080);
                 hud.DrawWorldOverlays(1920, 1080, camera, entities, [], null, keeper.All);
                 // TextOf rebuilds the text from the glyphs the renderer queued, so what is checked

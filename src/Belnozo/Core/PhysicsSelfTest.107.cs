@@ -334,11 +334,11 @@ public static partial class PhysicsSelfTest
         float slack = WorldScale.ToVoxels(12f);
         // The hold applies only to a player carried out from inside and still within the slack;
         // returning from outside, being inside, or being beyond the slack each release them.
-        if (!Game.EdgeHolds(radius + 1f, radius, slack, inside: true))
+        if (!Game.EdgeHolds(radius + 1f, radius, slack, wasInside: true))
             return StorySay("    a captain carried just past the edge from inside was let go");
-        if (Game.EdgeHolds(radius + 1f, radius, slack, inside: false))
+        if (Game.EdgeHolds(radius + 1f, radius, slack, wasInside: false))
             return StorySay("    a captain coming back in from out past the edge was set back onto it");
-        if (Game.EdgeHolds(radius - 1f, radius, slack, inside: true) || Game.EdgeHolds(radius + slack + 1f, radius, slack, inside: true))
+        if (Game.EdgeHolds(radius - 1f, radius, slack, wasInside: true) || Game.EdgeHolds(radius + slack + 1f, radius, slack, wasInside: true))
             return StorySay("    the edge held a captain inside it, or one out past its slack");
 
         // The remaining checks read the game's own source text and match exact lines, so

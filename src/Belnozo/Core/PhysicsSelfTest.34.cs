@@ -142,7 +142,7 @@ public static partial class PhysicsSelfTest
         failures += Check("a slow weapon's own swing duration does not eat into its combo continue window", () =>
         {
             var world = new TestTerrain(int.MaxValue, 0);
-            var weapon = Weapon("slow-combo-check", handBaseDamage: 10f);
+            var weapon = Weapon("slow-combo-check", damage: 10f);
             // An attack speed of 1.1 makes the first blow long enough to meet the duration cap, as
             // the next check requires. The combo window has to be measured from the end of that
             // capped swing.
@@ -175,8 +175,8 @@ public static partial class PhysicsSelfTest
         failures += Check("the opening sweep reaches a target on the right before one on the left", () =>
         {
             // A negative yaw is the character's right.
-            var firstRightHit = FirstContact(default(SwingSet), 0, -0.9f, _ => 3f, maxReach: 5f, swingDuration: 0.1f);
-            var firstLeftHit = FirstContact(default(SwingSet), 0, 0.9f, _ => 3f, maxReach: 5f, swingDuration: 0.1f);
+            var firstRightHit = FirstContact(default(SwingSet), 0, -0.9f, _ => 3f, reach: 5f, swingDuration: 0.1f);
+            var firstLeftHit = FirstContact(default(SwingSet), 0, 0.9f, _ => 3f, reach: 5f, swingDuration: 0.1f);
             return firstRightHit > 0f && firstLeftHit > firstRightHit;
         });
 
@@ -186,8 +186,8 @@ public static partial class PhysicsSelfTest
             // of 5. At a yaw of 1.2 the blade does not arrive in time, so this is a miss, shown by
             // a negative result. The control run keeps the target at 3 throughout and shows the
             // same yaw does connect.
-            var missed = FirstContact(default(SwingSet), 0, 1.2f, p => p < 0.25f ? 3f : 9f, maxReach: 5f, swingDuration: 0.1f);
-            var hitWhileInReach = FirstContact(default(SwingSet), 0, 1.2f, _ => 3f, maxReach: 5f, swingDuration: 0.1f);
+            var missed = FirstContact(default(SwingSet), 0, 1.2f, p => p < 0.25f ? 3f : 9f, reach: 5f, swingDuration: 0.1f);
+            var hitWhileInReach = FirstContact(default(SwingSet), 0, 1.2f, _ => 3f, reach: 5f, swingDuration: 0.1f);
             return missed < 0 && hitWhileInReach >= 0;
         });
 
@@ -196,7 +196,7 @@ public static partial class PhysicsSelfTest
             // The target sits at 9, beyond reach, until 30% of the swing and then moves to 3. The
             // blade has not swept past a yaw of 1.2 by then, so the target is hit partway through
             // the swing.
-            var clipped = FirstContact(default(SwingSet), 0, 1.2f, p => p < 0.3f ? 9f : 3f, maxReach: 5f, swingDuration: 0.1f);
+            var clipped = FirstContact(default(SwingSet), 0, 1.2f, p => p < 0.3f ? 9f : 3f, reach: 5f, swingDuration: 0.1f);
             return clipped >= 0;
         });
 
@@ -426,7 +426,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("a turning preview stops for the hand that takes it, turns with the drag, and RESET SPIN sets it going again", () =>
         {
-            var preview = new PreviewTurn(spinRate: 0.9f, baseTilt: -0.35f, maxTilt: 1.35f);
+            var preview = new PreviewTurn(rate: 0.9f, baseTilt: -0.35f, maxTilt: 1.35f);
             // The hole covers 100..200 on both axes. Presses at (50,50) fall outside it and
             // presses at (150,150) fall inside it.
             preview.SetHole(100f, 100f, 200f, 200f);
@@ -727,7 +727,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("swing duration comes straight from AttackSpeed, scaled by SwingSpeedScale", () =>
         {
-            var weapon = Weapon("speed-basic", handBaseDamage: 10f);
+            var weapon = Weapon("speed-basic", damage: 10f);
             weapon.SetStat(StatKind.AttackSpeed, 1.2f);
             var player = new Player();
             player.Equipment.Equip(weapon);
@@ -743,14 +743,14 @@ public static partial class PhysicsSelfTest
         failures += Check("weight no longer touches swing duration at all -- attack speed is the whole story", () =>
         {
             // A light and a heavy weapon at the same attack speed swing equally fast.
-            var light = Weapon("weight-light-now-inert", handBaseDamage: 10f);
+            var light = Weapon("weight-light-now-inert", damage: 10f);
             light.SetStat(StatKind.AttackSpeed, 1.2f);
             light.SetStat(StatKind.Weight, 1f);
             var lightPlayer = new Player();
             lightPlayer.Equipment.Equip(light);
             lightPlayer.TryAttack();
 
-            var heavy = Weapon("weight-heavy-now-inert", handBaseDamage: 10f);
+            var heavy = Weapon("weight-heavy-now-inert", damage: 10f);
             heavy.SetStat(StatKind.AttackSpeed, 1.2f);
             heavy.SetStat(StatKind.Weight, 40f);
             var heavyPlayer = new Player();
@@ -762,7 +762,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("an absurdly slow AttackSpeed is still capped at MaxSwingDurationSeconds", () =>
         {
-            var weapon = Weapon("speed-absurd", handBaseDamage: 10f);
+            var weapon = Weapon("speed-absurd", damage: 10f);
             weapon.SetStat(StatKind.AttackSpeed, 0.2f);
             var player = new Player();
             player.Equipment.Equip(weapon);
@@ -777,7 +777,7 @@ public static partial class PhysicsSelfTest
         {
             var world = new TestTerrain(int.MaxValue, 0);
             var player = new Player { Position = new Vector3(8f, 42f, 8f) };
-            var weapon = Weapon("no-cooldown-gate", handBaseDamage: 10f);
+            var weapon = Weapon("no-cooldown-gate", damage: 10f);
             weapon.SetStat(StatKind.AttackSpeed, 1.2f);
             player.Equipment.Equip(weapon);
 
@@ -794,7 +794,7 @@ public static partial class PhysicsSelfTest
         failures += Check("attacking works exactly the same while airborne as on the ground", () =>
         {
             var world = new TestTerrain(int.MaxValue, 0);
-            var weapon = Weapon("airborne-swing", handBaseDamage: 10f);
+            var weapon = Weapon("airborne-swing", damage: 10f);
             weapon.SetStat(StatKind.AttackSpeed, 1.2f);
             var player = new Player { Position = new Vector3(8f, 42f, 8f) };
             player.Equipment.Equip(weapon);

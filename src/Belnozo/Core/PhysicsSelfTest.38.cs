@@ -940,7 +940,7 @@ public static partial class PhysicsSelfTest
             + Check("a walker is slowed by mountain country, and a rider is not", () =>
             {
                 // On the level, a walker is as fast as he ever is.
-                var plain = Game.FootingDragFor(mountain: false, riding: false);
+                var plain = Game.FootingDragFor(mountainous: false, riding: false);
                 // Exact comparison with 1 is meant here. Level footing must return exactly no
                 // drag.
                 if (plain != 1f)
@@ -950,7 +950,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 // In the mountains, the pace comes off.
-                var slowed = Game.FootingDragFor(mountain: true, riding: false);
+                var slowed = Game.FootingDragFor(mountainous: true, riding: false);
                 if (slowed >= 1f)
                 {
                     Console.WriteLine("    the mountains cost a walker nothing at all");
@@ -964,7 +964,7 @@ public static partial class PhysicsSelfTest
                     return false;
                 }
 
-                var ridden = Game.FootingDragFor(mountain: true, riding: true);
+                var ridden = Game.FootingDragFor(mountainous: true, riding: true);
                 // Riding must return exactly 1, because the car's climb drag from ClimbDragFor
                 // already covers the slope.
                 if (ridden != 1f)
@@ -977,29 +977,29 @@ public static partial class PhysicsSelfTest
             + Check("a car labours uphill in the mountains, and only there", () =>
             {
                 // Level going costs nothing.
-                if (VehicleKeeper.ClimbDragFor(mountain: true, metersPerSecond: 0f, verticalFactor: 6f) < 1f)
+                if (VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: 0f, verticalFactor: 6f) < 1f)
                 {
                     Console.WriteLine("    a level pass through the mountains slowed the car");
                     return false;
                 }
 
                 // Going down does not cost it either.
-                if (VehicleKeeper.ClimbDragFor(mountain: true, metersPerSecond: -4f, verticalFactor: 6f) < 1f)
+                if (VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: -4f, verticalFactor: 6f) < 1f)
                 {
                     Console.WriteLine("    driving downhill slowed the car");
                     return false;
                 }
 
                 // And off the mountains, a rise costs it nothing.
-                if (VehicleKeeper.ClimbDragFor(mountain: false, metersPerSecond: 4f, verticalFactor: 6f) < 1f)
+                if (VehicleKeeper.ClimbDragFor(mountainous: false, metersPerSecond: 4f, verticalFactor: 6f) < 1f)
                 {
                     Console.WriteLine("    a rise outside the mountains slowed the car");
                     return false;
                 }
 
                 // Uphill in the mountains: a real climb is real slowing, and a steeper one more of it.
-                var gentle = VehicleKeeper.ClimbDragFor(mountain: true, metersPerSecond: 1f, verticalFactor: 6f);
-                var steep = VehicleKeeper.ClimbDragFor(mountain: true, metersPerSecond: 4f, verticalFactor: 6f);
+                var gentle = VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: 1f, verticalFactor: 6f);
+                var steep = VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: 4f, verticalFactor: 6f);
                 if (gentle >= 1f)
                 {
                     Console.WriteLine("    a climb in the mountains cost nothing at all");
@@ -1013,7 +1013,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 // Bounded well short of a stop, so a car driven up a mountain slows rather than halting.
-                var worst = VehicleKeeper.ClimbDragFor(mountain: true, metersPerSecond: 100f, verticalFactor: 6f);
+                var worst = VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: 100f, verticalFactor: 6f);
                 // 0.339 is the lowest factor allowed, even at an extreme 100 m/s climb, so the
                 // drag keeps some movement.
                 if (worst < 0.339f || worst <= 0f)

@@ -173,7 +173,7 @@ public static partial class PhysicsSelfTest
     /// aiming at a given pitch.</summary>
     private static Vector3 naa(float facing, float pitch, ref crb a)
         => CreatureHold.MuzzleWorld(in a.grip,
-            PhysicsSelfTest.ShooterFrame(Archetype.Musket, aiming: true, facing: facing, pitch: pitch, fireRecoil: 0f),
+            PhysicsSelfTest.ShooterFrame(Archetype.Musket, aiming: true, facing: facing, aimPitch: pitch, fireRecoil: 0f),
             a.body, CharacterRig.HeldStyle.Ranged, a.release, RangedHold.ModelHeightVoxels,
             a.itemScale, VoxelModel.Pivot, RangedHold.ModelUnitScaleOf(a.gun), a.feet);
 
@@ -186,7 +186,7 @@ public static partial class PhysicsSelfTest
         // with unit scale 2 and a model height of 32 voxels yields a top point 16 units above the
         // pivot.
         float height = RangedHold.ModelHeightVoxels / unitScale;
-        var which = PhysicsSelfTest.ShooterFrame(weapon.Archetype, aiming: true, facing: 0.7f, pitch: pitch, fireRecoil: 0f, pistol: pistol);
+        var which = PhysicsSelfTest.ShooterFrame(weapon.Archetype, aiming: true, facing: 0.7f, aimPitch: pitch, fireRecoil: 0f, pistol: pistol);
         var held = CreatureHold.HeldItemTransform(in a.grip, in which, in a.body, style,
             RangedHold.ModelHeightVoxels, onBlock, VoxelModel.Pivot, unitScale, null, null);
         var axis = Vector3.Transform(VoxelModel.Pivot, held);
@@ -200,7 +200,7 @@ public static partial class PhysicsSelfTest
 
     private static Vector3 nac(float fireRecoil, ref cre a)
     {
-        var which = PhysicsSelfTest.ShooterFrame(Archetype.Bow, aiming: true, facing: 0.4f, pitch: 0f, fireRecoil: fireRecoil);
+        var which = PhysicsSelfTest.ShooterFrame(Archetype.Bow, aiming: true, facing: 0.4f, aimPitch: 0f, fireRecoil: fireRecoil);
         return CreatureHold.MuzzleWorld(in a.grip, which, a.body, CharacterRig.HeldStyle.Bow,
             RangedHold.ReleaseUnits(a.bow), a.height, a.itemScale, VoxelModel.Pivot, a.unitScale, a.feet);
     }
@@ -208,7 +208,7 @@ public static partial class PhysicsSelfTest
     /// <summary>The bow hand in world space, at the same facing and recoil.</summary>
     private static Vector3 nad(float fireRecoil, ref cre a)
     {
-        var which = PhysicsSelfTest.ShooterFrame(Archetype.Bow, aiming: true, facing: 0.4f, pitch: 0f, fireRecoil: fireRecoil);
+        var which = PhysicsSelfTest.ShooterFrame(Archetype.Bow, aiming: true, facing: 0.4f, aimPitch: 0f, fireRecoil: fireRecoil);
         return PhysicsSelfTest.IntoWorld(CreatureHold.WeaponHand(in a.grip, which, a.body), 0.4f, a.feet);
     }
 
@@ -220,7 +220,7 @@ public static partial class PhysicsSelfTest
         float unitScale = RangedHold.ModelUnitScaleOf(gun);
         float onBlock = RangedHold.ItemScaleFor(gun) * a.swingerSize;
         float height = RangedHold.ModelHeightVoxels / unitScale;
-        var which = PhysicsSelfTest.ShooterFrame(archetype, aiming: false, facing: 1.3f, pitch: 0f, fireRecoil: 0f, walkPhase: walkPhase, walkIntensity: 1f);
+        var which = PhysicsSelfTest.ShooterFrame(archetype, aiming: false, facing: 1.3f, aimPitch: 0f, fireRecoil: 0f, walkPhase: walkPhase, walkIntensity: 1f);
         var held = CreatureHold.HeldItemTransform(in a.swingerGrip, in which, in a.swingerBody,
             SceneRenderer.CarryStyleFor(gun), RangedHold.ModelHeightVoxels, onBlock, VoxelModel.Pivot, unitScale, null, null);
         // The turn uses the same 1.3 rad facing as the frame, putting pivot and tip into the

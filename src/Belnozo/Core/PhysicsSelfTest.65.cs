@@ -345,7 +345,6 @@ public static partial class PhysicsSelfTest
     internal static int CopperOreOn(List<ItemDefinition> floor)
         => floor.Where(i => i.Material == "CopperOre").Sum(i => i.Count);
 
-
     internal static float MeanX(IEnumerable<AssetCellData> cells) => (float)cells.Average(c => c.X);
 
     internal static float MeanZ(IEnumerable<AssetCellData> cells) => (float)cells.Average(c => c.Z);

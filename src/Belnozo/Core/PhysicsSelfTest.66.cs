@@ -514,7 +514,7 @@ public static partial class PhysicsSelfTest
         return WildFlax.Judge(outer.generator, outer.ground, outer.x, outer.z, out top, WildFlax.Gates.Road);
     }
 
-    readonly partial struct Passage : IEquatable<Passage>
+    readonly struct PassageEdge
     {
         private readonly int fromX, fromZ;
 

@@ -548,7 +548,7 @@ public static partial class PhysicsSelfTest
         });
         bad += Check("the world goes quiet between peace tracks, and a fight cuts that short", () =>
         {
-            var gap = new MusicGap(gapSeconds: 15f);
+            var gap = new MusicGap(seconds: 15f);
             if (gap.Waiting) return false;                       // nothing ended yet
 
             gap.Begin();

@@ -103,8 +103,14 @@ public sealed partial class Player : ICombatTarget
 
     public bool FlyMode { get; set; }
 
-    /// <summary>Set by a cutscene that holds the captain where they are.</summary>
-    public bool Unmovable { get; set; }
+    /// <summary>Whether nothing shoves the body: burrowed, a charge's super armour, or a rage that takes no knock.</summary>
+    public bool Unmovable => Underground || _superArmour || KnockbackImmune;
+
+    /// <summary>How far the steps go to the side of the view, -1 left to 1 right.</summary>
+    public float Sidestep { get; private set; }
+
+    /// <summary>Whether a smash's landing carried the body on in a belly-slide.</summary>
+    public bool Sliding { get; private set; }
 
     /// <summary>The animation the whole body plays: a move's clip, a land hunch, a point.</summary>
     public AnimationClock Animation { get; } = new();
@@ -194,7 +200,7 @@ public sealed partial class Player : ICombatTarget
             return;
         }
 
-        if (!IsAlive || Unmovable)
+        if (!IsAlive || Sliding)
         {
             wish = Vector3.Zero;
             jump = false;
@@ -217,15 +223,33 @@ public sealed partial class Player : ICombatTarget
         else speed *= Entities.SwimStroke.WadePace(WaterDepth, SwimSpeedScale);
         speed *= StoryPace;
         if (IsAiming || Blocking) speed *= 0.5f;
-        if (Riding) speed = 0f;
 
         if (dodge) TryDodge(wish, viewYaw);
 
         var velocity = _body.Velocity;
-        if (_dodging)
+        float side = 0f;
+        if (viewYaw is { } view && moving)
+            side = Vector3.Dot(Vector3.Normalize(flat), new Vector3(-MathF.Sin(view), 0f, MathF.Cos(view)));
+        Sidestep += (side - Sidestep) * (1f - MathF.Exp(-10f * dt));
+        if (Sliding)
+        {
+            // The slide drags to a stop at the smash's brake, whatever the keys say.
+            var slide = new Vector3(velocity.X, 0f, velocity.Z);
+            float slideSpeed = slide.Length();
+            float braked = MathF.Max(0f, slideSpeed - WorldScale.ToVoxels(CombatTuning.Current.AirSmashSlideBrake + 2f) * dt);
+            if (braked < WorldScale.ToVoxels(0.5f)) { Sliding = false; braked = 0f; }
+            slide = slideSpeed > 0f ? slide / slideSpeed * braked : Vector3.Zero;
+            velocity.X = slide.X;
+            velocity.Z = slide.Z;
+        }
+        else if (_dodging)
         {
             velocity.X = _dodgeVelocity.X;
             velocity.Z = _dodgeVelocity.Z;
+        }
+        else if (Riding)
+        {
+            velocity = RideVelocity(velocity, flat, PaceNow(false), jump, dt);
         }
         else if (_knockFor > 0f)
         {
@@ -243,12 +267,13 @@ public sealed partial class Player : ICombatTarget
             velocity.Z += (target.Z - velocity.Z) * blend;
         }
 
-        if (moving && steers && !IsAiming && !Blocking && !IsSwinging)
-            Facing = MathF.Atan2(flat.Z, flat.X);
-        else if (viewYaw is { } yaw && (IsAiming || Blocking || IsSwinging))
-            Facing = yaw;
+        // The camera's yaw drives the facing when it is given; otherwise the legs steer it.
+        if (RideCourse is not null) { }
+        else if (viewYaw is { } yaw) Facing = yaw;
+        else if (moving && steers) Facing = MathF.Atan2(flat.Z, flat.X);
 
-        if (IsSwimming)
+        if (Riding) { }
+        else if (IsSwimming)
         {
             // Afloat: the water holds the body up and a held jump strokes up to the surface.
             velocity.Y += (jump ? Gravity * 0.4f : -Gravity * 0.1f) * dt;
@@ -283,9 +308,9 @@ public sealed partial class Player : ICombatTarget
         float stride = StrideLength(runBlend);
         float wasPhase = WalkPhase;
         WalkPhase = (WalkPhase + carried * MathF.Tau / stride) % MathF.Tau;
-        if (OnGround && carried > 0f && MathF.Floor(wasPhase / MathF.PI) != MathF.Floor(WalkPhase / MathF.PI))
+        if (OnGround && !Sliding && carried > 0f && MathF.Floor(wasPhase / MathF.PI) != MathF.Floor(WalkPhase / MathF.PI))
             Stepped?.Invoke(Position, runBlend);
-        WalkIntensity += (WalkIntensityAt(groundSpeed) - WalkIntensity) * (1f - MathF.Exp(-10f * dt));
+        WalkIntensity += ((Sliding ? 0f : WalkIntensityAt(groundSpeed)) - WalkIntensity) * (1f - MathF.Exp(-10f * dt));
         SprintBlend += ((_sprinting ? 1f : 0f) - SprintBlend) * (1f - MathF.Exp(-6f * dt));
         Lean = Math.Clamp(Vector3.Dot(_body.Velocity - velocity, new Vector3(-MathF.Sin(Facing), 0f, MathF.Cos(Facing))) * 0.02f, -0.3f, 0.3f);
         TickSwim(dt, moving);
@@ -334,7 +359,7 @@ public sealed partial class Player : ICombatTarget
     /// <summary>Sets the body moving along a velocity at once (a caster's pull).</summary>
     public void Yank(Vector3 velocity)
     {
-        if (KnockbackImmune) return;
+        if (Unmovable) return;
         _body.Velocity = velocity;
         _knockFor = 0.25f;
     }
@@ -342,7 +367,7 @@ public sealed partial class Player : ICombatTarget
     /// <summary>Throws the body along a velocity: it leaves the ground and the legs let it go.</summary>
     public void Hurl(Vector3 velocity)
     {
-        if (KnockbackImmune) return;
+        if (Unmovable) return;
         _body.Velocity = velocity;
         _knockFor = 0.35f;
         _fallFrom ??= Position.Y;
@@ -468,10 +493,11 @@ public sealed partial class Player : ICombatTarget
     const float BlowFlash = 1f;
 
     /// <summary>A stand-in for a party member: it hears a blow instead of taking it.</summary>
-    public sealed class StandIn(Action<float, Vector3, ICombatTarget?, Player> told)
+    public sealed class StandIn(Action<float, Vector3, ICombatTarget?, bool> told)
     {
-        public void Tell(float amount, Vector3 knockback, ICombatTarget? source, Player body) =>
-            told(amount, knockback, source, body);
+        /// <summary>Tells the member of a blow: how much, its knock, who struck, and whether it struck hard.</summary>
+        public void Tell(float amount, Vector3 knockback, ICombatTarget? source, bool criticalHit) =>
+            told(amount, knockback, source, criticalHit);
     }
 
     public StandIn? Stand { get; set; }
@@ -487,14 +513,16 @@ public sealed partial class Player : ICombatTarget
     /// A blow: a guard takes some of it and spends breath, the rest lands as health lost and
     /// a red flash, and the knock shoves the body.
     /// </summary>
-    public void ApplyDamage(float amount, Vector3 knockback, ICombatTarget? source = null)
+    public void ApplyDamage(float amount, Vector3 knockback, ICombatTarget? source = null,
+        bool criticalHit = false, bool playHurtSound = true)
     {
         if (Stand is { } stand)
         {
-            if (amount > 0f) stand.Tell(amount, knockback, source, this);
+            // A stand-in hears a blow someone struck; it takes nothing itself.
+            if (amount > 0f && source is not null) stand.Tell(amount, knockback, source, criticalHit);
             return;
         }
-        if (!IsAlive || amount <= 0f || GodMode || Untouchable || _dodgeUntouchable > 0f) return;
+        if (!IsAlive || !(amount > 0f) || GodMode || Untouchable || _dodgeUntouchable > 0f) return;
         var tuning = CombatTuning.Current;
         TimeSinceCombat = 0f;
         float mitigated = amount;
@@ -513,13 +541,14 @@ public sealed partial class Player : ICombatTarget
         if (mitigated > 0f) _damageFlash = BlowFlash;
         Health = MathF.Max(0f, Health - mitigated);
         _hurtFor = 0.4f;
-        if (!KnockbackImmune && knockback != Vector3.Zero)
+        if (!Unmovable && knockback != Vector3.Zero)
         {
             _body.Velocity += knockback;
             _knockFor = 0.3f;
         }
         if (mitigated > 0f)
         {
+            if (playHurtSound) Audio.Sfx.PlayVaried("player_hurt", criticalHit ? 1f : 0.8f);
             Hurt?.Invoke(mitigated);
             HurtSeen?.Invoke(this, mitigated, source);
         }
@@ -588,15 +617,11 @@ public sealed partial class Player : ICombatTarget
 
     public float MaxStamina => BaseMaxStamina + Attributes.Stamina * CombatTuning.Current.StaminaPerPoint;
 
-    // Seconds since breath was last spent; it comes back only after a short wait.
-    float _sinceSpent = 10f;
-
     /// <summary>The one door breath is spent through; a rage spends none.</summary>
     public void SpendStamina(float amount)
     {
         if (amount <= 0f) return;
         if (!Enraged) Stamina = MathF.Max(0f, Stamina - amount);
-        _sinceSpent = 0f;
     }
 
     /// <summary>A special move's price: refused on a bar that cannot pay it.</summary>
@@ -611,11 +636,10 @@ public sealed partial class Player : ICombatTarget
     /// <summary>One step of the breath: a sprint spends it, anything else lets it come back.</summary>
     public void StepStamina(float dt, bool sprinting)
     {
-        _sinceSpent += dt;
         // ENRAGED: the bar stands full, whatever is being done with it
         if (Enraged) { Stamina = MaxStamina; return; }
         if (sprinting) { SpendStamina(12f * dt); return; }
-        if (Blocking || _swingOverdrawn || _sinceSpent < 0.5f) return;
+        if (Blocking || _swingOverdrawn) return;
         float regen = 18f * (1f + Attributes.Stamina * 0.02f);
         Stamina = MathF.Min(MaxStamina, Stamina + regen * dt);
     }
@@ -624,23 +648,16 @@ public sealed partial class Player : ICombatTarget
     public void DrainStaminaForTest() => Stamina = 0f;
     public void RestoreStamina(float amount) => Stamina = MathF.Min(MaxStamina, Stamina + MathF.Max(0f, amount));
 
-    /// <summary>Puts both bars back at full.</summary>
-    public void RestoreVitals()
-    {
-        Health = MaxHealth;
-        Stamina = MaxStamina;
-    }
-
     /// <summary>
     /// Puts a character back as it was written down: level and experience, the bars, the
-    /// purse and the attributes.
+    /// purse and the attributes. A purse or attributes not given stay as they are.
     /// </summary>
-    public void RestoreVitals(int level, int experience, float health, float stamina, int coins, PlayerAttributes? attributes)
+    public void RestoreVitals(int level, int experience, float health, float stamina, int? coins = null, PlayerAttributes? attributes = null)
     {
         if (attributes is not null) Attributes = attributes.Clone();
         Level = Math.Clamp(level, 1, MaxLevel);
         Experience = Math.Max(0, experience);
-        Coins = Math.Max(0, coins);
+        if (coins is int purse) Coins = Math.Max(0, purse);
         Attributes.SettleFor(Level);
         Health = Math.Clamp(health, 0f, MaxHealth);
         Stamina = Math.Clamp(stamina, 0f, MaxStamina);
@@ -667,6 +684,8 @@ public sealed partial class Player : ICombatTarget
         if (!IsAlive || duration <= 0f) return;
         _statuses.Add(new Affliction { Kind = kind, Left = duration, Total = duration, Strength = strength, Holder = holder });
     }
+
+    void ICombatTarget.ApplyDamage(float amount, Vector3 knockback, ICombatTarget? source) => ApplyDamage(amount, knockback, source);
 
     void ICombatTarget.AddStatus(StatusKind kind, float magnitude, float duration) => AddStatus(kind, magnitude, duration);
 
@@ -775,6 +794,22 @@ public sealed partial class Player : ICombatTarget
     {
         _undergroundFor = MathF.Max(_undergroundFor, seconds);
         GrantUntouchable(seconds);
+    }
+
+    /// <summary>Comes up out of the ground at once, shielded no longer.</summary>
+    public void Surface()
+    {
+        if (!Underground) return;
+        _undergroundFor = 0f;
+        _untouchableFor = 0f;
+    }
+
+    /// <summary>The void below the world takes the captain whole.</summary>
+    public void TheVoidTakes()
+    {
+        if (!IsAlive || GodMode) return;
+        Health = 0f;
+        Die();
     }
 
     /// <summary>Seconds the captain cannot act.</summary>
@@ -1131,6 +1166,19 @@ public sealed partial class Player : ICombatTarget
         return held;
     }
 
+    /// <summary>Brings every pair the captain holds up to a re-tuned blade; says how many halves followed.</summary>
+    public int FollowAuthored(ItemDefinition authored)
+    {
+        int followed = 0;
+        foreach (var item in CarriedAndWorn(i => i.Pair is not null))
+        {
+            int halves = DualPairs.FollowAuthored(item, authored);
+            if (halves > 0) Equipment.RefreshIfEquipped(item);
+            followed += halves;
+        }
+        return followed;
+    }
+
     /// <summary>Uses one of a stack; the last one gives the item up.</summary>
     public bool ConsumeOne(ItemDefinition item)
     {
@@ -1389,7 +1437,7 @@ public sealed partial class Player : ICombatTarget
         var tuning = CombatTuning.Current;
         float seconds = 1f / MathF.Max(0.2f, attackSpeed) * tuning.SwingSpeedScale;
         // A pinned pace is the designer's own and is not capped.
-        bool pinned = weapon?.PinnedStats.ContainsKey("AttackSpeed") == true;
+        bool pinned = weapon?.IsPinned(StatKind.AttackSpeed) == true;
         return pinned ? seconds : MathF.Min(tuning.MaxSwingDurationSeconds, seconds);
     }
 
@@ -1509,7 +1557,7 @@ public sealed partial class Player : ICombatTarget
         if (SwingTimer < SwingDuration) return;
         RanOutSwingId = SwingId;
         EndSwing();
-        _chainGrace = CombatTuning.Current.SwingBufferSeconds + 0.6f;
+        _chainGrace = CombatTuning.Current.ComboResetSeconds;
         if (AttackBuffered)
         {
             AttackBuffered = false;
@@ -1557,8 +1605,7 @@ public sealed partial class Player : ICombatTarget
 
     /// <summary>Whether what is in the hand can guard at all.</summary>
     public bool CanBlock => Equipment.MainHand is { } held
-        && held.Category is ItemCategory.MeleeWeapon or ItemCategory.Weapon
-        && !Archetypes.IsRanged(held.Archetype) || Shields.CarriedBy(Equipment.MainHand) is not null;
+        && held.Category == ItemCategory.Weapon && !Archetypes.IsRanged(held.Archetype) || Shields.CarriedBy(Equipment.MainHand) is not null;
 
     /// <summary>Raises or lowers the guard; a busy or stunned body cannot raise it.</summary>
     public void HoldBlock(bool held)
@@ -1716,9 +1763,13 @@ public sealed partial class Player : ICombatTarget
                 break;
             case SmashPhase.Dive:
                 _smashFor += dt;
-                _body.Velocity = new Vector3(0f, -WorldScale.ToVoxels(tuning.AirSmashPlungeMetresPerSecond), 0f);
+                _body.Velocity = _body.Velocity with { Y = -WorldScale.ToVoxels(tuning.AirSmashPlungeMetresPerSecond) };
                 if (OnGround || IsSwimming)
                 {
+                    // Coming down with speed on, the body slides on past the strike.
+                    var carried = new Vector3(_body.Velocity.X, 0f, _body.Velocity.Z);
+                    Sliding = !IsSwimming && carried.Length() > WorldScale.ToVoxels(1f);
+                    if (!Sliding) _body.Velocity = Vector3.Zero;
                     _smash = SmashPhase.Impact;
                     _smashFor = 0f;
                     _fallFrom = null;

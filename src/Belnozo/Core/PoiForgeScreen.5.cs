@@ -12,8 +12,6 @@ namespace Belnozo.Core;
 
 public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
 {
-    private readonly Widgets _w;
-
     private void DrawIslandCard(PoiBlueprint poi, float vx, float vy, float vw, float vh)
     {
         // g gives the hull, pad and across figures for the sample that is currently chosen.

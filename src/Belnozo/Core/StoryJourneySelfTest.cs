@@ -860,14 +860,14 @@ public static class StoryJourneySelfTest
         {
             // What counts: a blow, or standing by Bram while a squad is up -
             // never from across the ring.
-            if (!Ambush.Guarding(struck: true, metresFromBram: 30f, squadStanding: 0))
+            if (!Ambush.Guarding(struckTheSquad: true, captainToFatherMetres: 30f, squadStanding: 0))
                 return Say("    a blow on the squad is not guarding him");
-            if (!Ambush.Guarding(struck: false, metresFromBram: 4f, squadStanding: 2))
+            if (!Ambush.Guarding(struckTheSquad: false, captainToFatherMetres: 4f, squadStanding: 2))
                 return Say("    standing by him as the squad comes is not guarding him");
-            if (Ambush.Guarding(struck: false, metresFromBram: 4f, squadStanding: 0))
+            if (Ambush.Guarding(struckTheSquad: false, captainToFatherMetres: 4f, squadStanding: 0))
                 return Say("    standing by him with no squad out counted as guarding");
             // 7.5 m is across the ring, not by him.
-            if (Ambush.Guarding(struck: false, metresFromBram: 7.5f, squadStanding: 3))
+            if (Ambush.Guarding(struckTheSquad: false, captainToFatherMetres: 7.5f, squadStanding: 3))
                 return Say("    guarding him from across the ring");
             // At his latest the shooter's ball still leaves the song's last
             // fifteen seconds.

@@ -29,11 +29,11 @@ public static partial class TwoHandSelfTest
             foreach (var walk in new[] { 0f, 0.7f })
             {
                 var o = kit;
-                var carried = StateOf(o, walking: walk);
+                var carried = StateOf(o, walk: walk);
                 var a = Draw(o, carried, carried: true);
                 // This is the reference arm, drawn with nothing equipped. The carry's left arm
                 // must equal it exactly.
-                var r = Draw(kit, StateOf(kit, walking: walk, equipped: SheathSlot.None), carried: true);
+                var r = Draw(kit, StateOf(kit, walk: walk, equipped: SheathSlot.None), carried: true);
                 if (a.Pose.Grip != 0f)
                     return Fail($"{id}: the carry has a grip of {a.Pose.Grip}");
                 // In the carry no support-hand solve may come back, even when interacting is asked

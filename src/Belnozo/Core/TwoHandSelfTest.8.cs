@@ -6,8 +6,6 @@ namespace Belnozo.Core;
 
 public static partial class TwoHandSelfTest
 {
-    private readonly record struct ReachLook(bool InBody, float BodyMetres, float Lowest, float? ShoulderMetres, float DepthMetres);
-
     /// <summary>
     /// Yields each timeline with its label; the timelines are built lazily, one per enumeration
     /// step, against the tuning read once here.

@@ -33,7 +33,7 @@ public sealed partial class EntityManager
             // animation still holds the body; otherwise the mob keeps driving this frame.
             if (mob.ChargeTime <= 0f && mob.Animation.HoldsBody)
             {
-                LayChargeFissure(mob, finished: true);
+                LayChargeFissure(mob, finish: true);
                 mob.Halt();
             }
             else
@@ -43,7 +43,7 @@ public sealed partial class EntityManager
                     // The brawler's lunge is a run — five times the trot — and it
                     // rips the ground as it goes.
                     mob.Drive(_world, mob.ChargeDirection, mob.Kind.ChaseSpeed * 5f);
-                    LayChargeFissure(mob, finished: false);
+                    LayChargeFissure(mob, finish: false);
                 }
                 else
                     mob.Drive(_world, mob.ChargeDirection, mob.Kind.ChaseSpeed * 3f);

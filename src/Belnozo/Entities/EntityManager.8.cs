@@ -269,6 +269,4 @@ public sealed partial class EntityManager
 
         public BladeStrikes Strikes => SwingSets.StrikesOf(Cue.Set, Cue.Blow);
     }
-
-    internal readonly partial record struct SwingSlice(bool Tested, SwingSet Set, int Blow, float From, float To, BlowPose AtFrom, BlowPose AtTo, Vector3 Origin);
 }

@@ -1,14 +1,1234 @@
 using System.Numerics;
+using Belnozo.Animation;
+using Belnozo.Core;
 using Belnozo.Items;
+using Belnozo.World;
 
 namespace Belnozo.Entities;
 
-public sealed partial class Mob
+/// <summary>
+/// A creature in the world: a wolf, a skeleton, a designed monster or a person. It stands on the blocks
+/// as a <see cref="VoxelBody"/>, notices whoever it is handed, chases, winds up its blows and recovers
+/// from them, bolts when it is skittish, and dies. What it does with its special moves, its shots and
+/// its drops is the <see cref="EntityManager"/>'s; the creature keeps the clocks those read.
+/// </summary>
+public sealed partial class Mob : ICombatTarget
 {
+    /// <summary>How tall a ledge a creature walks up without a hop, in voxels.</summary>
+    public static readonly float StepHeight = WorldScale.ToVoxels(1.05f);
+
+    /// <summary>The tallest ledge a creature's route climbs, with a hop: three voxels, never four.</summary>
+    public const float ClimbCeiling = 3.5f;
+
+    /// <summary>Gravity and the fall cap, in voxels, as a person falls.</summary>
+    static readonly float Gravity = WorldScale.ToVoxels(-30);
+    static readonly float TerminalVelocity = WorldScale.ToVoxels(-60);
+
+    /// <summary>The upward speed of a hop: enough to clear <see cref="ClimbCeiling"/>.</summary>
+    public static readonly float HopSpeed = MathF.Sqrt(2f * -Gravity * (ClimbCeiling + 0.3f));
+
+    /// <summary>Told of every blow a creature takes: the creature, the amount and who struck it.</summary>
+    public static Action<Mob, float, ICombatTarget?>? BlowSeen { get; set; }
+
+    private readonly VoxelBody _body;
+    private readonly Random _random;
+    private readonly (float Health, float Damage, float Xp) _ringScales;
+    private float _baseMaxHealth;
+
     public Mob(MobKind kind, Vector3 feet, int tier, Random random, (float Health, float Damage, float Xp)? ringScales = null)
     {
         Kind = kind;
+        Tier = Math.Max(1, tier);
+        _random = random;
+        _ringScales = ringScales ?? (1f, 1f, 1f);
+        _body = new VoxelBody(kind.Width, kind.Height, StepHeight) { Position = feet };
+        _home = feet;
+        VisualFeet = feet;
+        Facing = (float)(random.NextDouble() * MathF.Tau);
+        VisualFacing = Facing;
+        var tuning = CombatTuning.Current;
+        _baseMaxHealth = kind.BaseHealth * TierCurve(tuning.MobHealthTierCurve, Tier) * _ringScales.Health;
+        Health = MaxHealth;
+        VisualScale = 1f + 0.35f * (1f - 1f / Tier);
+        Shoots = kind.Ranged;
+        foreach (var attack in kind.SpecialAttacks) Abilities.Add(attack.ToString());
+        foreach (var (name, dials) in kind.AbilityTuning) BossTuning[name] = dials;
+        LootTable = new List<LootEntry>(kind.Loot);
+        if (kind.Serpent is { } plan) Body = new SerpentBody(plan, kind.StrideMetres);
+        // A creature's breather grows with its bulk: the lightest rests shortest.
+        float bulk = Math.Clamp((kind.HeightMetres * kind.WidthMetres - 0.5f) / 3f, 0f, 1f);
+        BreatherSeconds = tuning.MobBreatherShortest + (tuning.MobBreatherLongest - tuning.MobBreatherShortest) * bulk;
+        AttackTimer = kind.AttackInterval * (float)random.NextDouble();
     }
 
+    // ── What it is ──────────────────────────────────────────────────────
+
     public MobKind Kind { get; private set; }
+    public int Tier { get; }
+    public (float Health, float Damage, float Xp) RingScales => _ringScales;
+
+    /// <summary>The id the server knows it by; 0 for a creature of this game alone.</summary>
+    public int NetId { get; set; }
+
+    /// <summary>A creature the server owns and this game only draws.</summary>
+    public bool IsPuppet { get; set; }
+    public bool IsBoss { get; set; }
+
+    /// <summary>A story holds it: the AI does not run, the story moves it.</summary>
+    public bool Scripted { get; set; }
+
+    /// <summary>Held where it stands: nothing moves it.</summary>
+    public bool Pinned { get; set; }
+    public bool Persistent { get; set; } = true;
+    public bool Kept { get; set; }
+    public bool Unseen { get; set; }
+    public bool StreamUnseen { get; set; }
+
+    /// <summary>A guard: it takes no blow of the player's.</summary>
+    public bool Defends { get; set; }
+    public bool Ally { get; set; }
+    public bool Spared { get; set; }
+    public bool Summoned { get; set; }
+    public Mob? SummonedBy { get; set; }
+    public Player? Owner { get; set; }
+    public bool Settles { get; set; }
+
+    /// <summary>A hunter needs no sight of its quarry to notice it.</summary>
+    public bool Hunts { get; set; }
+    public bool Besieges { get; set; }
+    public bool Seated { get; set; }
+    public bool NoHop { get; set; }
+    public bool OnlyWhoIsSent { get; set; }
+    public Mob? SentAt { get; set; }
+    public bool Taunts { get; set; }
+    public bool BurstsOnDeath { get; set; }
+    public bool Reaped { get; set; }
+    public float LifeSeconds { get; set; } = float.PositiveInfinity;
+    public string FolkLook { get; set; } = "";
+
+    public Equipment? Outfit { get; set; }
+    public ItemDefinition? OffHand { get; set; }
+    public string HeldItemId => Outfit?.MainHand?.Id ?? "";
+    public List<LootEntry>? LootTable { get; set; }
+    public MobBlueprint? KinPrint { get; set; }
+    public List<string> Abilities { get; } = new();
+    public Dictionary<string, AbilityTuning> BossTuning { get; } = new();
+
+    /// <summary>The creator's dials for one of its moves, when it has any.</summary>
+    public AbilityTuning? TuningFor(MobSpecialAttack attack)
+        => BossTuning.TryGetValue(attack.ToString(), out var dials) ? dials : null;
+
+    public MobPatrol? Patrol { get; set; }
+    public float PatrolClock { get; set; }
+
+    /// <summary>The box it keeps to (x0, z0, x1, z1), where it has one.</summary>
+    public Vector4? HomeBox { get; set; }
+
+    public Action<string, Vector3, float, float>? Sounded { get; set; }
+
+    /// <summary>A stand-in for a member's creature: a blow of the member's is passed on.</summary>
+    public Action<Mob, float, Vector3, Player?>? HostedBlow { get; set; }
+
+    // ── Health ──────────────────────────────────────────────────────────
+
+    public float Health { get; private set; }
+    public float MaxHealth => _baseMaxHealth * PartyHealthScale;
+
+    /// <summary>A blow never takes it below this.</summary>
+    public float HealthFloor { get; set; }
+    public bool IsAlive => Health > 0f;
+    public float PartyHealthScale { get; private set; } = 1f;
+    public float PartyDamageScale { get; private set; } = 1f;
+    public ICombatTarget? LastAttacker { get; private set; }
+    public Archetype? StruckWith { get; private set; }
+    public float HitFlashStrength { get; private set; }
+    public float HitReactTimer { get; private set; }
+
+    public float Damage => Kind.BaseDamage * TierCurve(CombatTuning.Current.MobDamageTierCurve, Tier) * _ringScales.Damage
+        * PartyDamageScale;
+
+    public int ExperienceReward => RewardFor(Kind.ExperienceReward, Tier, _ringScales.Xp);
+
+    /// <summary>A tier's share of the curve: entry 0 for tier 1, climbing on by the last step past its end.</summary>
+    public static float TierCurve(float[]? curve, int tier)
+    {
+        if (curve is not { Length: > 0 }) return 1f;
+        int at = Math.Max(1, tier) - 1;
+        if (at < curve.Length) return curve[at];
+        float step = curve.Length > 1 ? curve[^1] - curve[^2] : 0f;
+        return curve[^1] + step * (at - curve.Length + 1);
+    }
+
+    /// <summary>What a creature of <paramref name="reward"/> is worth at a tier, trimmed by its ring.</summary>
+    public static int RewardFor(int reward, int tier, float scale)
+        => Math.Max(0, (int)MathF.Round(reward * TierCurve(CombatTuning.Current.MobXpTierCurve, tier) * scale));
+
+    public void SetPartyScale(float health, float damage)
+    {
+        float share = MaxHealth > 0f ? Health / MaxHealth : 1f;
+        PartyHealthScale = health;
+        PartyDamageScale = damage;
+        Health = MaxHealth * share;
+    }
+
+    /// <summary>Sets how much of its health it has left, as a share.</summary>
+    public void SetHealthShare(float share) => Health = MaxHealth * Math.Clamp(share, 0f, 1f);
+
+    /// <summary>A new top of health, keeping the share it had.</summary>
+    public void RescaleMaxHealth(float maxHealth)
+    {
+        float share = MaxHealth > 0f ? Health / MaxHealth : 1f;
+        _baseMaxHealth = MathF.Max(1f, maxHealth) / PartyHealthScale;
+        Health = MaxHealth * share;
+    }
+
+    public void ScaleHealthForTest(float scale)
+    {
+        _baseMaxHealth *= scale;
+        Health *= scale;
+    }
+
+    public void Heal(float amount)
+    {
+        if (!IsAlive || amount <= 0f) return;
+        Health = MathF.Min(MaxHealth, Health + amount);
+    }
+
+    /// <summary>Health as the server tells it; a puppet takes it as it is.</summary>
+    public void ApplyNetHealth(float health, float maxHealth)
+    {
+        if (maxHealth > 0f) _baseMaxHealth = maxHealth / PartyHealthScale;
+        Health = MathF.Max(0f, health);
+        if (!IsAlive) State = MobState.Dead;
+    }
+
+    public void ApplyDamage(float amount, Vector3 knockback, ICombatTarget? source = null)
+    {
+        if (!IsAlive || Spared || (Defends && source is Core.Player)) return;
+        if (Ally && source is Core.Player) return;
+        if (source is Core.Player striker) amount *= striker.QuestDamageScale;
+        if (IsPuppet)
+        {
+            // The server owns a puppet's health. A stand-in for a member shows the member's blow at
+            // once and passes it on; any other puppet waits to be told.
+            if (HostedBlow is null || source is not Core.Player by || amount <= 0f) return;
+            Health = MathF.Max(HealthFloor, Health - amount);
+            HitFlashStrength = 1f;
+            HostedBlow(this, amount, knockback, by);
+            return;
+        }
+        if (amount > 0f && Body is not null && source is Core.Player) NoteBlowOnSnake(source);
+        BlowSeen?.Invoke(this, amount, source);
+        if (source != null) LastAttacker = source;
+        if (source is Core.Player player)
+        {
+            StruckWith = player.StrikingWith;
+            Hunting = player;
+        }
+        else if (source is Mob other && !ReferenceEquals(other, this)) Hunting = other;
+
+        if (amount > 0f)
+        {
+            Health = MathF.Max(MathF.Min(HealthFloor, Health), Health - amount);
+            HitFlashStrength = 1f;
+            StunFromBlow(amount);
+        }
+        if (!IsAlive)
+        {
+            Die();
+            return;
+        }
+
+        if (knockback != Vector3.Zero && !Pinned && !IsBoss && StunnedFor <= 0f)
+        {
+            _body.Velocity += knockback;
+            HitReactTimer = 0.25f;
+        }
+
+        // A blow caught mid-windup may break it: the creature flinches and must wind up again.
+        var tuning = CombatTuning.Current;
+        if (State == MobState.Windup && !IsBoss && !Scripted && amount > 0f
+            && _hitsSinceFlinch >= tuning.MobFlinchCooldownHits && _random.NextDouble() < tuning.MobFlinchChance)
+        {
+            _hitsSinceFlinch = 0;
+            Flinch(tuning.MobFlinchSeconds);
+        }
+        else _hitsSinceFlinch++;
+
+        if (Scripted || amount <= 0f) return;
+        Alerted = true;
+        if (Kind.Temper == MobTemper.Skittish)
+        {
+            State = MobState.Flee;
+            _fleeFor = FleeSeconds;
+        }
+        else if (State is MobState.Idle or MobState.Wander or MobState.Patrol) State = MobState.Chase;
+    }
+
+    /// <summary>Flinches for <paramref name="seconds"/>: the blow it was winding up is cut.</summary>
+    private void Flinch(float seconds)
+    {
+        FlinchFor = MathF.Max(FlinchFor, seconds);
+        CutBlow();
+        WindupProgress = 0f;
+        State = MobState.Chase;
+    }
+
+    /// <summary>A boss that takes its share of health inside the window is stunned, once per cooldown.</summary>
+    private void StunFromBlow(float amount)
+    {
+        if (!IsBoss) return;
+        var tuning = CombatTuning.Current;
+        float window = StunWindowSeconds ?? tuning.BossStunWindowSeconds;
+        _stunTaken.Add((_clock, amount));
+        _stunTaken.RemoveAll(t => _clock - t.At > window);
+        if (_clock < _stunReadyAt || StunnedFor > 0f) return;
+        float taken = 0f;
+        foreach (var t in _stunTaken) taken += t.Amount;
+        if (taken < MaxHealth * (StunFraction ?? tuning.BossStunFraction)) return;
+        _stunTaken.Clear();
+        StunnedFor = tuning.BossStunSeconds;
+        _stunReadyAt = _clock + tuning.BossStunSeconds + tuning.BossStunCooldownSeconds;
+        CutBlow();
+        WindupProgress = 0f;
+        State = MobState.Chase;
+    }
+
+    private void Die()
+    {
+        Health = 0f;
+        State = MobState.Dead;
+        CutBlow();
+        Aiming = false;
+        ChargeTime = 0f;
+        SlamTime = 0f;
+        FallCasts = 0;
+        _route = null;
+        if (Kind.Death is { } cry) Sound(cry, 1f, 0.05f);
+    }
+
+    public void AddStatus(StatusKind kind, float magnitude, float duration)
+    {
+        if (!IsAlive || duration <= 0f) return;
+        _statuses.RemoveAll(s => s.Kind == kind);
+        _statuses.Add(new Status(kind, magnitude, duration));
+    }
+
+    public bool HasStatus(StatusKind kind) => _statuses.Exists(s => s.Kind == kind && s.Left > 0f);
+
+    /// <summary>What a slow leaves of its pace: one less the strongest slow on it.</summary>
+    private float SlowShare
+    {
+        get
+        {
+            float slow = 0f;
+            foreach (var status in _statuses)
+                if (status.Kind == StatusKind.Slowed && status.Left > 0f) slow = MathF.Max(slow, status.Magnitude);
+            return 1f - Math.Clamp(slow, 0f, 1f);
+        }
+    }
+
+    /// <summary>How fast it chases now, slowed as it is.</summary>
+    public float ChaseSpeedNow => Kind.ChaseSpeed * SlowShare;
+
+    private sealed class Status(StatusKind kind, float magnitude, float left)
+    {
+        public StatusKind Kind = kind;
+        public float Magnitude = magnitude;
+        public float Left = left;
+    }
+
+    private readonly List<Status> _statuses = new();
+    private readonly List<(float At, float Amount)> _stunTaken = new();
+    private float _stunReadyAt;
+    private int _hitsSinceFlinch = int.MaxValue / 2;
+
+    /// <summary>Burns and poisons bite for their magnitude each second, the rest only wear off.</summary>
+    private void TickStatuses(float dt)
+    {
+        for (int i = _statuses.Count - 1; i >= 0; i--)
+        {
+            var status = _statuses[i];
+            float step = MathF.Min(dt, status.Left);
+            status.Left -= dt;
+            if (status.Kind is StatusKind.Burning or StatusKind.Burn or StatusKind.Poisoned or StatusKind.Bleed && IsAlive)
+            {
+                Health = MathF.Max(MathF.Min(HealthFloor, Health), Health - status.Magnitude * step);
+                if (!IsAlive) Die();
+            }
+            if (status.Left <= 0f) _statuses.RemoveAt(i);
+        }
+    }
+
+    // ── Where it is ─────────────────────────────────────────────────────
+
+    public Vector3 Feet => _body.Position;
+    public Vector3 Position => _body.Position;
+    public Vector3 Velocity => _body.Velocity;
+    public bool OnGround => _body.OnGround;
+
+    /// <summary>Where it is drawn: its feet, or a puppet's eased toward what the server last said.</summary>
+    public Vector3 VisualFeet { get; private set; }
+    public float Height => Kind.Height;
+    public float Facing { get; set; }
+    public float VisualFacing { get; private set; }
+
+    /// <summary>How much bigger it is drawn for its tier: it grows, but never past a third and a bit.</summary>
+    public float VisualScale { get; private set; }
+
+    /// <summary>The body's size against its kind, for a serpent's pieces.</summary>
+    public float BodySize => VisualScale * (Kind.Serpent?.Scale ?? 1f);
+
+    /// <summary>A move's clip playing on the body.</summary>
+    public AnimationClock Animation { get; } = new();
+
+    public MobState State { get; private set; } = MobState.Idle;
+
+    public float WalkPhase { get; private set; }
+    public float WalkIntensity { get; private set; }
+    public float SprintBlend { get; set; }
+    public float Sidestep { get; private set; }
+    public float StanceBlend { get; set; }
+    public float WeaponIdleSeconds { get; private set; }
+
+    // ── Clocks the fight reads ──────────────────────────────────────────
+
+    public float FlinchFor { get; private set; }
+    public float StunnedFor { get; private set; }
+    public float RootedFor { get; private set; }
+    public float Vulnerable { get; set; }
+    public float BreatherFor { get; private set; }
+
+    /// <summary>How long a breather lasts for this creature.</summary>
+    public float BreatherSeconds { get; }
+
+    /// <summary>How fast it moves during a breather, against its chase.</summary>
+    public float BreatherPace => CombatTuning.Current.MobBreatherSlow;
+    public float EngagedSeconds { get; private set; }
+    public float? StunFraction { get; set; }
+    public float? StunWindowSeconds { get; set; }
+
+    /// <summary>Whether it has seen a foe since it last stood down.</summary>
+    private bool Alerted { get; set; }
+
+    private float AttackTimer { get; set; }
+    private float _clock;
+    private float _fleeFor;
+    private const float FleeSeconds = 6f;
+    private Vector3 _home;
+    private Vector3? _wanderTo;
+    private float _wanderWait;
+    private bool _steered;
+
+    /// <summary>Who it is after: a player, or another creature.</summary>
+    public ICombatTarget? Hunting { get; set; }
+
+    /// <summary>Who the fight wishes it after, where the manager picks.</summary>
+    public ICombatTarget Prey { get; set; } = null!;
+
+    /// <summary>How far it notices <paramref name="target"/> from: an angler at his line is hard to see.</summary>
+    public float NoticeRangeFor(ICombatTarget target)
+        => Kind.AggroRange * (target is Core.Player { Fishing: true } ? 0.35f : 1f);
+
+    /// <summary>Whether it sees <paramref name="target"/>: a hunter always does, the rest by a clear line.</summary>
+    public bool CanSee(IVoxelSource world, ICombatTarget target)
+        => Hunts || ClearSight(world, Feet + new Vector3(0f, Height * 0.8f, 0f), target.Position + new Vector3(0f, Player.Height * 0.8f, 0f));
+
+    /// <summary>
+    /// Whether the line between two points passes no block that stops the eye. The cells the line starts
+    /// and ends in do not count; glass and leaves let the eye through.
+    /// </summary>
+    public static bool ClearSight(IVoxelSource world, Vector3 from, Vector3 to)
+    {
+        var delta = to - from;
+        float length = delta.Length();
+        if (length < 1e-4f) return true;
+        var dir = delta / length;
+        int x = (int)MathF.Floor(from.X), y = (int)MathF.Floor(from.Y), z = (int)MathF.Floor(from.Z);
+        int endX = (int)MathF.Floor(to.X), endY = (int)MathF.Floor(to.Y), endZ = (int)MathF.Floor(to.Z);
+        int stepX = dir.X > 0 ? 1 : -1, stepY = dir.Y > 0 ? 1 : -1, stepZ = dir.Z > 0 ? 1 : -1;
+        float tDeltaX = dir.X != 0 ? MathF.Abs(1f / dir.X) : float.PositiveInfinity;
+        float tDeltaY = dir.Y != 0 ? MathF.Abs(1f / dir.Y) : float.PositiveInfinity;
+        float tDeltaZ = dir.Z != 0 ? MathF.Abs(1f / dir.Z) : float.PositiveInfinity;
+        float tMaxX = dir.X != 0 ? ((stepX > 0 ? x + 1 - from.X : from.X - x) * tDeltaX) : float.PositiveInfinity;
+        float tMaxY = dir.Y != 0 ? ((stepY > 0 ? y + 1 - from.Y : from.Y - y) * tDeltaY) : float.PositiveInfinity;
+        float tMaxZ = dir.Z != 0 ? ((stepZ > 0 ? z + 1 - from.Z : from.Z - z) * tDeltaZ) : float.PositiveInfinity;
+        for (int guard = 0; guard < 4096; guard++)
+        {
+            if (tMaxX < tMaxY && tMaxX < tMaxZ) { if (tMaxX > length) break; x += stepX; tMaxX += tDeltaX; }
+            else if (tMaxY < tMaxZ) { if (tMaxY > length) break; y += stepY; tMaxY += tDeltaY; }
+            else { if (tMaxZ > length) break; z += stepZ; tMaxZ += tDeltaZ; }
+            if (x == endX && y == endY && z == endZ) break;
+            var block = world.GetBlock(x, y, z);
+            if (Blocks.IsSolid(block) && Blocks.IsOpaque(block)) return false;
+        }
+        return true;
+    }
+
+    /// <summary>How much a block underfoot hurts each second: lava and spikes bite, nothing else does.</summary>
+    public static float FloorBite(BlockType block) => block switch
+    {
+        BlockType.Lava => 40f,
+        BlockType.Spikes => 12f,
+        _ => 0f,
+    };
+
+    /// <summary>The gap from its reach (its box, and a snake's rearing head) to <paramref name="point"/>.</summary>
+    public float ReachTo(Vector3 point)
+    {
+        float half = Kind.Width * 0.5f * VisualScale;
+        float top = Height * VisualScale;
+        if (Kind.Serpent is not null) top += WorldScale.ToVoxels(SerpentMoves.StrikeUpMetres * BodySize);
+        var low = Feet - new Vector3(half, 0f, half);
+        var high = Feet + new Vector3(half, top, half);
+        return Vector3.Distance(Vector3.Clamp(point, low, high), point);
+    }
+
+    /// <summary>Whether its feet are within <paramref name="slackMetres"/> of <paramref name="spot"/>.</summary>
+    public bool AtHome(Vector3 spot, float slackMetres)
+    {
+        var gap = spot - Feet;
+        gap.Y = 0f;
+        return gap.Length() <= WorldScale.ToVoxels(slackMetres);
+    }
+
+    // ── The state machine ──────────────────────────────────────────────
+
+    /// <summary>
+    /// One step of the creature against <paramref name="player"/>. True when a blow of its lands this
+    /// step; the caller hurts whoever it landed on. <paramref name="loaded"/> false holds it where the
+    /// world under it is not there; <paramref name="pin"/> holds it in place while it still fights.
+    /// </summary>
+    public bool Update(IVoxelSource world, float dt, ICombatTarget player, bool loaded = true, bool pin = false)
+    {
+        _clock += dt;
+        TickClocks(dt);
+        if (!IsAlive)
+        {
+            State = MobState.Dead;
+            if (loaded) Fall(world, dt);
+            return false;
+        }
+        if (IsPuppet)
+        {
+            EaseVisuals(dt);
+            return false;
+        }
+        bool playerAlive = player.IsAlive;
+        if (Body is not null) TendStrikeLift(player, playerAlive, dt);
+
+        bool hit = false;
+        bool steered = _steered;
+        _steered = false;
+        if (Scripted)
+        {
+            // A story moves it; the creature only serves out a blow the story began.
+            if (State is MobState.Recover && RecoverDuration > 0f)
+            {
+                RecoverFraction = MathF.Min(1f, RecoverFraction + dt / RecoverDuration);
+                if (RecoverFraction >= 1f) CutBlow();
+            }
+            if (loaded && !steered && !pin && !Pinned) Fall(world, dt);
+            EaseVisuals(dt);
+            return false;
+        }
+
+        TendHome();
+        var target = Hunting is { IsAlive: true } hunted && !ReferenceEquals(hunted, this) ? hunted : player;
+        float distance = Vector3.Distance(Feet, target.Position);
+        bool targetAlive = target.IsAlive;
+        Vector3 wish = Vector3.Zero;
+        float speed = 0f;
+
+        if (StunnedFor > 0f || FlinchFor > 0f || RootedFor > 0f || Seated)
+        {
+            if (StunnedFor > 0f || FlinchFor > 0f) { WindupProgress = 0f; }
+        }
+        else switch (State)
+        {
+            case MobState.Idle:
+            case MobState.Wander:
+            case MobState.Patrol:
+                if (targetAlive && Notices(world, target, distance))
+                {
+                    Alerted = true;
+                    if (Kind.Temper == MobTemper.Skittish)
+                    {
+                        State = MobState.Flee;
+                        _fleeFor = FleeSeconds;
+                    }
+                    else State = MobState.Chase;
+                    break;
+                }
+                (wish, speed) = Roam(dt);
+                break;
+            case MobState.Chase:
+            case MobState.Aggro:
+            case MobState.Chasing:
+            case MobState.Hunt:
+            case MobState.Seeking:
+            case MobState.Circle:
+            case MobState.Strafe:
+            case MobState.Lunge:
+                EngagedSeconds += dt;
+                if (!targetAlive || Kind.Temper == MobTemper.Peaceful && LastAttacker is null
+                    || distance > Kind.AggroRange * 2.5f && !Hunts)
+                {
+                    StandDown();
+                    break;
+                }
+                if (Kind.Temper == MobTemper.Skittish && distance < NoticeRangeFor(player))
+                {
+                    State = MobState.Flee;
+                    _fleeFor = FleeSeconds;
+                    break;
+                }
+                float reach = Kind.AttackRange * CombatTuning.Current.MobAttackRangeScale;
+                if (ReachTo(target.Position) <= reach && Kind.BaseDamage > 0f)
+                {
+                    TurnToward(target.Position, dt, 10f);
+                    if (AttackTimer <= 0f && BreatherFor <= 0f)
+                    {
+                        State = MobState.Windup;
+                        WindupProgress = 0f;
+                        if (IsBlowing) CutBlow();
+                        BeginBlow();
+                    }
+                    break;
+                }
+                (wish, speed) = ChaseStep(world, target.Position, dt);
+                if (BreatherFor > 0f) speed *= BreatherPace;
+                break;
+            case MobState.Windup:
+            case MobState.Prepare:
+            case MobState.Channel:
+            case MobState.Attack:
+            case MobState.Attacking:
+            case MobState.Strike:
+            case MobState.Striking:
+                TurnToward(target.Position, dt, 6f);
+                WindupProgress += dt;
+                BlowProgress = BlowClock(SwingSet, SwingBlow, WindupProgress / MathF.Max(0.01f, WindupDuration));
+                if (WindupProgress < WindupDuration) break;
+                // The blow lands on whoever is still in reach of it.
+                float slack = CombatTuning.Current.MobHitRangeSlack;
+                hit = targetAlive && ReachTo(target.Position) <= Kind.AttackRange * slack && DelayFor <= 0f;
+                if (Body is not null) _biteCount++;
+                if (Body is not null) Sound("snake_strike", 0.9f, 0.08f);
+                LandBlow();
+                break;
+            case MobState.Recover:
+            case MobState.Cooldown:
+            case MobState.Backoff:
+            case MobState.Retreating:
+                RecoverFraction = MathF.Min(1f, RecoverFraction + dt / MathF.Max(0.01f, RecoverDuration));
+                BlowProgress = RecoverClock(SwingSet, SwingBlow, RecoverFraction);
+                if (RecoverFraction < 1f) break;
+                CutBlow();
+                State = MobState.Chase;
+                break;
+            case MobState.Flee:
+                _fleeFor -= dt;
+                if (targetAlive && distance < NoticeRangeFor(player) * 1.5f) _fleeFor = MathF.Max(_fleeFor, 1f);
+                if (_fleeFor <= 0f)
+                {
+                    StandDown();
+                    break;
+                }
+                var away = Feet - target.Position;
+                away.Y = 0f;
+                if (away.LengthSquared() < 1e-4f) away = new Vector3(MathF.Cos(Facing), 0f, MathF.Sin(Facing));
+                wish = Vector3.Normalize(away);
+                speed = Kind.ChaseSpeed;
+                break;
+        }
+
+        if (loaded && !Pinned && !steered)
+        {
+            if (pin) wish = Vector3.Zero;
+            Step(world, wish, speed, dt);
+        }
+        EaseVisuals(dt);
+        return hit;
+    }
+
+    /// <summary>Whether it notices <paramref name="target"/> this step: near enough, and seen.</summary>
+    private bool Notices(IVoxelSource world, ICombatTarget target, float distance)
+    {
+        if (Kind.Temper == MobTemper.Peaceful && LastAttacker is null) return false;
+        if (OnlyWhoIsSent && SentAt is not null && !ReferenceEquals(target, SentAt)) return false;
+        return distance < NoticeRangeFor(target) && CanSee(world, target);
+    }
+
+    /// <summary>Wander about its home, or walk its patrol.</summary>
+    private (Vector3 Wish, float Speed) Roam(float dt)
+    {
+        if (Patrol is { } route)
+        {
+            State = MobState.Patrol;
+            PatrolClock += dt;
+            var (at, heading, moving) = route.At(PatrolClock);
+            var toward = at - Feet;
+            toward.Y = 0f;
+            if (toward.Length() > 0.2f) return (Vector3.Normalize(toward), route.Speed);
+            if (moving && heading != Vector3.Zero) Facing = MathF.Atan2(heading.Z, heading.X);
+            return (Vector3.Zero, 0f);
+        }
+        if (_wanderTo is { } spot)
+        {
+            var toward = spot - Feet;
+            toward.Y = 0f;
+            if (toward.Length() < 0.6f || _body.WalledHorizontally && _random.NextDouble() < 0.05)
+            {
+                _wanderTo = null;
+                _wanderWait = 2f + (float)_random.NextDouble() * 4f;
+                State = MobState.Idle;
+                return (Vector3.Zero, 0f);
+            }
+            State = MobState.Wander;
+            return (Vector3.Normalize(toward), Kind.WalkSpeed);
+        }
+        _wanderWait -= dt;
+        if (_wanderWait > 0f || Settles) return (Vector3.Zero, 0f);
+        float angle = (float)(_random.NextDouble() * MathF.Tau);
+        float far = WorldScale.ToVoxels(2f + (float)_random.NextDouble() * 6f);
+        _wanderTo = _home + new Vector3(MathF.Cos(angle) * far, 0f, MathF.Sin(angle) * far);
+        return (Vector3.Zero, 0f);
+    }
+
+    /// <summary>Back to rest: the fight is over, the run of blows and the counts it kept are forgotten.</summary>
+    public void StandDown()
+    {
+        State = MobState.Idle;
+        Alerted = false;
+        Hunting = null;
+        EngagedSeconds = 0f;
+        CutBlow();
+        _blowsSinceBreath = 0;
+        _blows = 0;
+        FallCasts = 0;
+        Aiming = false;
+        _route = null;
+    }
+
+    /// <summary>Wakes it: it is in the fight, as if it had noticed the player.</summary>
+    public void Alert()
+    {
+        if (!IsAlive) return;
+        Alerted = true;
+        if (State is MobState.Idle or MobState.Wander or MobState.Patrol or MobState.Flee) State = MobState.Chase;
+    }
+
+    /// <summary>Sets its state outright, for the checks.</summary>
+    public void ForceState(MobState state)
+    {
+        State = state;
+        if (state == MobState.Windup)
+        {
+            WindupProgress = 0f;
+            BeginBlowForChecks();
+        }
+    }
+
+    /// <summary>It may not begin a blow for <paramref name="seconds"/>.</summary>
+    public void DelayAttack(float seconds)
+    {
+        AttackTimer = MathF.Max(AttackTimer, seconds);
+        DelayFor = MathF.Max(DelayFor, 0f);
+    }
+
+    private float DelayFor { get; set; }
+
+    public void Stagger(float seconds)
+    {
+        if (!IsAlive || seconds <= 0f) return;
+        Flinch(seconds);
+    }
+
+    public void StunByAbility(float seconds)
+    {
+        if (!IsAlive || seconds <= 0f) return;
+        StunnedFor = MathF.Max(StunnedFor, IsBoss ? seconds * 0.5f : seconds);
+        CutBlow();
+        WindupProgress = 0f;
+        if (State is not (MobState.Flee or MobState.Dead)) State = MobState.Chase;
+    }
+
+    public void RootFor(float seconds)
+    {
+        if (!IsAlive || seconds <= 0f) return;
+        RootedFor = MathF.Max(RootedFor, seconds);
+        Halt();
+    }
+
+    private void TickClocks(float dt)
+    {
+        HitFlashStrength = MathF.Max(0f, HitFlashStrength - dt / MathF.Max(0.01f, CombatTuning.Current.HitFlashSeconds));
+        FlinchFor = MathF.Max(0f, FlinchFor - dt);
+        StunnedFor = MathF.Max(0f, StunnedFor - dt);
+        RootedFor = MathF.Max(0f, RootedFor - dt);
+        HitReactTimer = MathF.Max(0f, HitReactTimer - dt);
+        BreatherFor = MathF.Max(0f, BreatherFor - dt);
+        Vulnerable = MathF.Max(0f, Vulnerable - dt);
+        AttackTimer = MathF.Max(0f, AttackTimer - dt);
+        DelayFor = MathF.Max(0f, DelayFor - dt);
+        FallWait = MathF.Max(0f, FallWait - dt);
+        TailWhackWait = MathF.Max(0f, TailWhackWait - dt);
+        TailFocus = MathF.Max(0f, TailFocus - SerpentMoves.TailFocusDrainPerSecond * dt);
+        WeaponIdleSeconds = IsBlowing ? 0f : WeaponIdleSeconds + dt;
+        if (Summoned && !float.IsPositiveInfinity(LifeSeconds) && IsAlive)
+        {
+            LifeSeconds -= dt;
+            if (LifeSeconds <= 0f) Die();
+        }
+        if (IsAlive) TickStatuses(dt);
+    }
+
+    // ── Blows ───────────────────────────────────────────────────────────
+
+    public float WindupProgress { get; private set; }
+    public float WindupDuration => MathF.Max(CombatTuning.Current.MinBlowSeconds, Kind.AttackInterval * 0.45f) / (Enraged ? 1.3f : 1f);
+    public float RecoverDuration => MathF.Max(0.1f, Kind.AttackInterval * 0.55f);
+    public float RecoverFraction { get; private set; }
+
+    /// <summary>Where the blade is in its blow's table, 0 to 1.</summary>
+    public float BlowProgress { get; private set; }
+
+    /// <summary>A blow is on: wound up, or recovering from its landing.</summary>
+    public bool IsBlowing { get; private set; }
+    public SwingSet SwingSet { get; private set; }
+    public int SwingBlow { get; private set; }
+    public SwingStyle SwingStyle { get; private set; }
+    public SwingCue BlowCue { get; private set; }
+
+    /// <summary>A story's blow is on, begun by <see cref="BeginScriptedSwing"/>.</summary>
+    public bool SwingingScripted { get; private set; }
+
+    private int _blows;
+    private int _blowsSinceBreath;
+
+    /// <summary>How many blows a creature strings together before a breather, for a set.</summary>
+    public static int RunLength(SwingSet set, CombatConfig tuning)
+        => Math.Max(1, Math.Min(SwingSets.ChainLength(set, tuning), Math.Max(1, tuning.MobBlowsBeforeBreather)));
+
+    /// <summary>Where the <paramref name="blows"/>-th blow falls in a run of <paramref name="run"/> that rests every <paramref name="dial"/>.</summary>
+    public static int RunPosition(int blows, int run, int dial)
+        => Math.Max(0, blows) % Math.Max(1, Math.Min(run, Math.Max(1, dial)));
+
+    /// <summary>
+    /// Where the blade is over a windup: at the wind apex at the commit (0.6), at the impact as the
+    /// windup ends, moving on evenly between.
+    /// </summary>
+    public static float BlowClock(SwingSet set, int blow, float windup)
+    {
+        windup = Math.Clamp(windup, 0f, 1f);
+        if (windup <= 0f) return 0f;
+        float wind = SwingContact.WindFraction(set, blow);
+        float impact = SwingContact.ImpactFraction(set, blow);
+        const float commit = 0.6f;
+        return windup <= commit ? wind * (windup / commit) : wind + (impact - wind) * ((windup - commit) / (1f - commit));
+    }
+
+    /// <summary>Where the blade is over a recovery: from the impact back to the rest.</summary>
+    public static float RecoverClock(SwingSet set, int blow, float recover)
+    {
+        float impact = SwingContact.ImpactFraction(set, blow);
+        return impact + (1f - impact) * Math.Clamp(recover, 0f, 1f);
+    }
+
+    /// <summary>Begins the next blow of its run with whatever it holds.</summary>
+    private void BeginBlow()
+    {
+        var tuning = CombatTuning.Current;
+        var set = SwingSets.Of(Outfit?.MainHand);
+        int run = RunLength(set, tuning);
+        int blow = SwingSets.BlowAt(set, RunPosition(_blows, run, Math.Max(1, tuning.MobBlowsBeforeBreather)), run);
+        SwingSet = set;
+        SwingBlow = blow;
+        SwingStyle = SwingSets.ContactClass(set, blow);
+        IsBlowing = true;
+        RecoverFraction = 0f;
+        BlowProgress = 0f;
+        BlowCue = new SwingCue(true, set, blow, default, 0f, default, 0f, 0f, default, 0f, 0f, !OnGround, ChainLength: run);
+    }
+
+    /// <summary>For <see cref="ForceState"/>: a windup wants a blow on.</summary>
+    private void BeginBlowForChecks()
+    {
+        if (!IsBlowing) StartBlowQuietly();
+    }
+
+    private void StartBlowQuietly()
+    {
+        SwingSet = SwingSets.Of(Outfit?.MainHand);
+        SwingBlow = 0;
+        SwingStyle = SwingSets.ContactClass(SwingSet, 0);
+        IsBlowing = true;
+    }
+
+    /// <summary>The blow landed: it recovers, and after a run it takes a breather.</summary>
+    private void LandBlow()
+    {
+        var tuning = CombatTuning.Current;
+        State = MobState.Recover;
+        RecoverFraction = 0f;
+        BlowProgress = RecoverClock(SwingSet, SwingBlow, 0f);
+        AttackTimer = Kind.AttackInterval;
+        _blows++;
+        _blowsSinceBreath++;
+        if (_blowsSinceBreath >= Math.Max(1, tuning.MobBlowsBeforeBreather))
+        {
+            _blowsSinceBreath = 0;
+            BreatherFor = BreatherSeconds;
+            if (tuning.MobBlowsBeforeBreather >= 2) _blows = 0;
+        }
+    }
+
+    /// <summary>The blow is over: nothing is drawn swinging.</summary>
+    private void CutBlow()
+    {
+        IsBlowing = false;
+        SwingingScripted = false;
+        BlowProgress = 0f;
+        RecoverFraction = 0f;
+        BlowCue = default;
+    }
+
+    /// <summary>A story's blow: it winds up at once, whatever it was doing.</summary>
+    public void BeginScriptedSwing()
+    {
+        if (!IsAlive) return;
+        if (IsBlowing) CutBlow();
+        State = MobState.Windup;
+        WindupProgress = 0f;
+        BeginBlow();
+        SwingingScripted = true;
+    }
+
+    /// <summary>Advances a story's blow; true on the step it lands. It rests in Recover until the story lets it go.</summary>
+    public bool SwingScripted(float dt)
+    {
+        if (!SwingingScripted || State != MobState.Windup) return false;
+        WindupProgress += dt;
+        BlowProgress = BlowClock(SwingSet, SwingBlow, WindupProgress / MathF.Max(0.01f, WindupDuration));
+        if (WindupProgress < WindupDuration) return false;
+        State = MobState.Recover;
+        RecoverFraction = 0f;
+        BlowProgress = RecoverClock(SwingSet, SwingBlow, 0f);
+        _blows++;
+        return true;
+    }
+
+    // ── Moving ──────────────────────────────────────────────────────────
+
+    private List<Vector3>? _route;
+    private float _routeAge;
+    private Vector3 _routeGoal;
+
+    public int RouteLength => _route?.Count ?? 0;
+    public bool HeldAtEdge { get; private set; }
+
+    /// <summary>Puts its feet down at <paramref name="feet"/>, at rest, off whatever route it was on.</summary>
+    public void PlaceFeet(Vector3 feet)
+    {
+        _body.Position = feet;
+        _body.Velocity = Vector3.Zero;
+        VisualFeet = feet;
+        ClearRoute();
+    }
+
+    private void ClearRoute()
+    {
+        _route = null;
+        _routeAge = 0f;
+        HeldAtEdge = false;
+    }
+
+    /// <summary>One physics step toward the wish: walking, falling, stepping up and hopping.</summary>
+    private void Step(IVoxelSource world, Vector3 wish, float speed, float dt)
+    {
+        var v = _body.Velocity;
+        if (HitReactTimer > 0f)
+        {
+            // A knocked creature slides out the blow before it walks again.
+            float drag = MathF.Exp(-4f * dt);
+            v.X *= drag;
+            v.Z *= drag;
+        }
+        else if (_leapFor > 0f)
+        {
+            // A leap keeps its momentum until it is down.
+        }
+        else
+        {
+            float slow = SlowShare;
+            wish = HoldAtEdge(world, wish);
+            v.X = wish.X * speed * slow;
+            v.Z = wish.Z * speed * slow;
+            if (wish != Vector3.Zero) TurnToward(Feet + wish, dt, 8f);
+        }
+        v.Y = MathF.Max(v.Y + Gravity * dt, TerminalVelocity);
+        _body.Velocity = v;
+        var before = Feet;
+        _body.Move(world, _body.Velocity * dt);
+        if (_body.WalledHorizontally && _body.OnGround && wish != Vector3.Zero && !NoHop && _leapFor <= 0f)
+            _body.Velocity = _body.Velocity with { Y = HopSpeed };
+        TendLeap(dt);
+        Stride(before, speed, dt);
+        TakeFloorBite(world, dt);
+    }
+
+    /// <summary>Falls where it stands.</summary>
+    private void Fall(IVoxelSource world, float dt)
+    {
+        var v = _body.Velocity;
+        if (_leapFor <= 0f)
+        {
+            v.X = 0f;
+            v.Z = 0f;
+        }
+        v.Y = MathF.Max(v.Y + Gravity * dt, TerminalVelocity);
+        _body.Velocity = v;
+        _body.Move(world, _body.Velocity * dt);
+        TendLeap(dt);
+        WalkIntensity *= MathF.Exp(-10f * dt);
+    }
+
+    /// <summary>A wish that would carry it off a drop too deep, or onto a biting floor, is held at the edge.</summary>
+    private Vector3 HoldAtEdge(IVoxelSource world, Vector3 wish)
+    {
+        HeldAtEdge = false;
+        if (wish == Vector3.Zero || !_body.OnGround) return wish;
+        var ahead = Feet + wish * (Kind.Width * 0.5f + 0.6f);
+        int x = (int)MathF.Floor(ahead.X), z = (int)MathF.Floor(ahead.Z), y = (int)MathF.Floor(Feet.Y);
+        for (int down = 1; down <= MobPath.MaxDrop + 1; down++)
+        {
+            var block = world.GetBlock(x, y - down, z);
+            if (block == BlockType.Water || FloorBite(block) > 0f) break;
+            if (Blocks.IsSolid(block)) return wish;
+        }
+        if (Blocks.IsSolid(world.GetBlock(x, y, z))) return wish;
+        HeldAtEdge = true;
+        return Vector3.Zero;
+    }
+
+    private void TakeFloorBite(IVoxelSource world, float dt)
+    {
+        if (!_body.OnGround) return;
+        var under = world.GetBlock((int)MathF.Floor(Feet.X), (int)MathF.Floor(Feet.Y - 0.05f), (int)MathF.Floor(Feet.Z));
+        float bite = FloorBite(under);
+        if (bite <= 0f) return;
+        Health = MathF.Max(MathF.Min(HealthFloor, Health), Health - bite * dt);
+        if (!IsAlive) Die();
+    }
+
+    /// <summary>Turns the walk wheel by the ground actually covered.</summary>
+    private void Stride(Vector3 before, float speed, float dt)
+    {
+        var travelled = Feet - before;
+        travelled.Y = 0f;
+        float carried = travelled.Length();
+        if (StridesAsTheCaptain)
+        {
+            // A held person walks to the captain's own gait at the pace it is making.
+            float groundSpeed = carried / MathF.Max(dt, 1e-4f);
+            WalkPhase = (WalkPhase + carried * MathF.Tau / Player.StrideLength(Player.RunBlendAt(groundSpeed))) % MathF.Tau;
+            WalkIntensity += (Player.WalkIntensityAt(groundSpeed) - WalkIntensity) * (1f - MathF.Exp(-10f * dt));
+            return;
+        }
+        WalkPhase = (WalkPhase + carried * MathF.Tau / WorldScale.ToVoxels(Kind.StrideMetres * 0.5f)) % MathF.Tau;
+        float pace = Math.Clamp(carried / MathF.Max(dt, 1e-4f) / MathF.Max(Kind.WalkSpeed, 0.01f), 0f, 1.5f);
+        WalkIntensity += (pace - WalkIntensity) * (1f - MathF.Exp(-10f * dt));
+    }
+
+    /// <summary>Walks the route to <paramref name="goal"/>, asking for one when the straight way is blocked.</summary>
+    private (Vector3 Wish, float Speed) ChaseStep(IVoxelSource world, Vector3 goal, float dt)
+    {
+        _routeAge += dt;
+        var straight = goal - Feet;
+        bool above = straight.Y > StepHeight;
+        straight.Y = 0f;
+        float speed = Kind.ChaseSpeed;
+        if ((_body.WalledHorizontally || above || HeldAtEdge) && (_route is null || _routeAge > 1f
+            || Vector3.DistanceSquared(goal, _routeGoal) > 4f))
+        {
+            _route = MobPath.Find((x, y, z) => world.GetBlock(x, y, z), Feet, goal, Height, Kind.Width);
+            _routeAge = 0f;
+            _routeGoal = goal;
+        }
+        if (_route is { Count: > 0 } route)
+        {
+            var next = route[0] - Feet;
+            next.Y = 0f;
+            if (next.Length() < 0.5f)
+            {
+                route.RemoveAt(0);
+                if (route.Count == 0) _route = null;
+            }
+            else return (Vector3.Normalize(next), speed);
+        }
+        if (straight.LengthSquared() < 1e-4f) return (Vector3.Zero, 0f);
+        // It stands off at arm's length rather than walking into whoever it fights.
+        if (straight.Length() < Kind.AttackRange * CombatTuning.Current.MobStandoffFraction) return (Vector3.Zero, 0f);
+        var wish = Vector3.Normalize(straight) + Separation with { Y = 0f };
+        return wish.LengthSquared() > 1e-6f ? (Vector3.Normalize(wish), speed) : (Vector3.Zero, 0f);
+    }
+
+    /// <summary>Walks toward <paramref name="target"/> at <paramref name="speed"/> for a story.</summary>
+    public void Stalk(IVoxelSource world, Vector3 target, float speed, float dt)
+    {
+        var toward = target - Feet;
+        toward.Y = 0f;
+        float distance = toward.Length();
+        var wish = distance > 0.05f ? toward / distance : Vector3.Zero;
+        // One step may not carry it past the point.
+        float pace = MathF.Min(speed, distance / MathF.Max(dt, 1e-4f));
+        _steered = true;
+        if (Pinned) return;
+        Step(world, wish, pace, dt);
+    }
+
+    /// <summary>Drives it along <paramref name="direction"/> at <paramref name="speed"/>: a charge.</summary>
+    public void Drive(IVoxelSource world, Vector3 direction, float speed)
+    {
+        const float dt = 1f / 60f;
+        var flat = direction with { Y = 0f };
+        var wish = flat.LengthSquared() > 1e-6f ? Vector3.Normalize(flat) : Vector3.Zero;
+        _steered = true;
+        if (Pinned) return;
+        var v = _body.Velocity;
+        v.X = wish.X * speed;
+        v.Z = wish.Z * speed;
+        v.Y = MathF.Max(v.Y + Gravity * dt, TerminalVelocity);
+        _body.Velocity = v;
+        var before = Feet;
+        _body.Move(world, _body.Velocity * dt);
+        if (wish != Vector3.Zero) Facing = MathF.Atan2(wish.Z, wish.X);
+        Stride(before, speed, dt);
+    }
+
+    /// <summary>Steps its body for the checks, as the manager would: it falls and slides under what it carries.</summary>
+    public void MoveForChecks(IVoxelSource world, float dt)
+    {
+        if (Pinned || RootedFor > 0f)
+        {
+            _body.Velocity = _body.Velocity with { X = 0f, Z = 0f };
+            RootedFor = MathF.Max(0f, RootedFor - dt);
+        }
+        var v = _body.Velocity;
+        v.Y = MathF.Max(v.Y + Gravity * dt, TerminalVelocity);
+        _body.Velocity = v;
+        _body.Move(world, _body.Velocity * dt);
+    }
+
+    /// <summary>Stops where it stands.</summary>
+    public void Halt()
+    {
+        _body.Velocity = _body.Velocity with { X = 0f, Z = 0f };
+        WalkIntensity *= 0.5f;
+        _route = null;
+    }
+
+    /// <summary>Turns toward a point, at most <paramref name="rate"/> radians a second.</summary>
+    public void TurnToward(Vector3 point, float dt = 1f, float rate = 8f)
+    {
+        var toward = point - Feet;
+        if (toward.X * toward.X + toward.Z * toward.Z < 1e-4f) return;
+        float want = MathF.Atan2(toward.Z, toward.X);
+        float gap = MathF.IEEERemainder(want - Facing, MathF.Tau);
+        float most = rate * dt;
+        Facing = MathF.IEEERemainder(Facing + Math.Clamp(gap, -most, most), MathF.Tau);
+    }
+
+    /// <summary>Puts it down at a spot, at rest.</summary>
+    public void PlaceAt(Vector3 feet) => PlaceFeet(feet);
+
+    /// <summary>A pull on it across the ground.</summary>
+    public void Yank(Vector3 velocityXZ)
+    {
+        if (Pinned || !IsAlive) return;
+        _body.Velocity = new Vector3(velocityXZ.X, _body.Velocity.Y, velocityXZ.Z);
+        HitReactTimer = MathF.Max(HitReactTimer, 0.25f);
+    }
+
+    /// <summary>Thrown straight up at <paramref name="metresPerSecond"/>.</summary>
+    public void ThrowUp(float metresPerSecond)
+    {
+        if (Pinned || !IsAlive) return;
+        _body.Velocity = _body.Velocity with { Y = WorldScale.ToVoxels(metresPerSecond) };
+    }
+
+    /// <summary>Flung by a trap.</summary>
+    public void Fling(Vector3 velocity)
+    {
+        if (Pinned || !IsAlive) return;
+        _body.Velocity = velocity;
+        HitReactTimer = MathF.Max(HitReactTimer, 0.4f);
+    }
+
+    private void EaseVisuals(float dt)
+    {
+        if (!IsPuppet) VisualFeet = Feet;
+        else VisualFeet = Vector3.Lerp(VisualFeet, Feet, 1f - MathF.Exp(-14f * dt));
+        float gap = MathF.IEEERemainder(Facing - VisualFacing, MathF.Tau);
+        VisualFacing = MathF.IEEERemainder(VisualFacing + gap * (1f - MathF.Exp(-14f * dt)), MathF.Tau);
+        if (Body is { } snake)
+            snake.Advance(VisualFeet, Facing, BodySize, WalkPhase, WalkIntensity, SerpentPoseNow(), dt);
+    }
+
+    /// <summary>Plays a sound at it, through whoever listens.</summary>
+    private void Sound(string name, float volume, float spread) => Sounded?.Invoke(name, Feet, volume, spread);
+
+    // ── The serpent ─────────────────────────────────────────────────────
+
+    /// <summary>The serpent's body, for a creature built as one.</summary>
+    public SerpentBody? Body { get; }
+    public int FallCasts { get; set; }
+    public float FallWait { get; set; }
+    public float TailWhackWait { get; set; }
+    public float TailFocus { get; set; }
+
+    /// <summary>How high its head is carried to reach a player standing high, in shares of a rise.</summary>
+    public float StrikeLift { get; private set; }
+
+    /// <summary>Whether it travels with its head raised.</summary>
+    public bool Rearing => IsAlive && State != MobState.Idle;
+
+    private int _biteCount;
+    private int _run;
+
+    /// <summary>The head's pose now, from its state, its clip and its lift.</summary>
+    public SerpentPose SerpentPoseNow()
+    {
+        var clip = Animation.Clip;
+        float reachMetres = Kind.AttackRangeMetres * BodySize;
+        var moment = new SerpentMoment(IsAlive, State, WindupProgress / MathF.Max(0.01f, WindupDuration), RecoverFraction, _biteCount,
+            clip?.Id ?? "", clip is null ? 0f : Animation.Progress, reachMetres, StrikeLift);
+        return SerpentMoves.PoseOf(moment);
+    }
+
+    /// <summary>Carries the head up toward a player standing above it, and down again when he is not.</summary>
+    private void TendStrikeLift(ICombatTarget player, bool playerAlive, float dt)
+    {
+        float want = 0f;
+        if (playerAlive && State != MobState.Idle)
+        {
+            float above = player.Position.Y - Feet.Y - Height * BodySize;
+            float rise = WorldScale.ToVoxels(SerpentMoves.RaisedRise * BodySize);
+            if (above > 0f && Vector3.Distance(player.Position with { Y = 0f }, Feet with { Y = 0f }) < WorldScale.ToVoxels(SerpentMoves.LiftNearMetres) * BodySize)
+                want = MathF.Min(above / MathF.Max(0.01f, rise), WorldScale.ToVoxels(SerpentMoves.StrikeUpMetres) / MathF.Max(0.01f, rise));
+        }
+        float most = SerpentMoves.LiftPerSecond / MathF.Max(0.01f, SerpentMoves.RaisedRise) * dt;
+        StrikeLift += Math.Clamp(want - StrikeLift, -most, most);
+    }
+
+    /// <summary>A blow near the tail scores toward its whack; one at the head wears it down.</summary>
+    private void NoteBlowOnSnake(ICombatTarget? source)
+    {
+        if (Body is not { Ready: true } snake || source is null) return;
+        if (snake.NearestIsTail(source.Position)
+            && Vector3.Distance(source.Position, snake.WhackPivot) <= WorldScale.ToVoxels(SerpentMoves.TailFocusReachMetres) * BodySize)
+            TailFocus += 1f;
+        else TailFocus = MathF.Max(0f, TailFocus - SerpentMoves.TailFocusSlack);
+    }
 }

@@ -146,6 +146,53 @@ public sealed record MobKind(
     /// <summary>The tallest a designed body may be, in metres.</summary>
     public const float MaxDesignedHeightMetres = 30f;
 
+    /// <summary>
+    /// The kind a design stands up as: its own numbers, its stature held to the ceiling (a person always
+    /// at a person's height), its width from how its cells are laid out, and its moves, loot and voice.
+    /// <paramref name="species"/> names the plain species it stands for, where it is one.
+    /// </summary>
+    public static MobKind FromBlueprint(MobBlueprint print, MobSpecies? species = null)
+    {
+        float height = print.IsNpc ? PersonHeightMetres : Math.Clamp(print.HeightMetres, 0.1f, MaxDesignedHeightMetres);
+        float width = print.IsNpc ? 0.6f : height * 0.5f;
+        if (!print.IsNpc && print.Cells.Count > 0)
+        {
+            int minX = int.MaxValue, maxX = int.MinValue, minY = int.MaxValue, maxY = int.MinValue;
+            foreach (MobCellData cell in print.Cells)
+            {
+                minX = Math.Min(minX, cell.X); maxX = Math.Max(maxX, cell.X);
+                minY = Math.Min(minY, cell.Y); maxY = Math.Max(maxY, cell.Y);
+            }
+            // The body is as wide, against its height, as its cells are.
+            float across = maxX - minX + 1, up = maxY - minY + 1;
+            width = Math.Clamp(height * across / up, 0.3f, MathF.Max(0.3f, height * 1.5f));
+        }
+        var parts = MobParts.Split(print);
+        var ranged = RangedOf(print.RangedWeapon);
+        return new MobKind(species ?? MobSpecies.Designed, print.Name, height, width,
+            print.HealthPoints, print.DamagePoints, print.WalkSpeedMetres, print.ChaseSpeedMetres,
+            print.AttackRangeMetres, print.AttackInterval, print.AggroRangeMetres, print.ExperienceReward, print.DropChance)
+        {
+            DesignId = print.Id,
+            IsNpc = print.IsNpc,
+            Temper = print.Nature,
+            Hostile = print.Hostile,
+            Gender = print.Gender,
+            CanHoldWeapon = MobArms.CanHoldWeapon(print),
+            Fists = MobParts.FloatingFists(parts),
+            BigLeaps = print.BigLeaps,
+            AllFours = print.WalksOnAllFours,
+            Serpent = print.Serpent,
+            OwnVoice = print.Voice ?? "",
+            Ranged = ranged,
+            RangedRangeMetres = print.RangedRangeMetres,
+            RangedInterval = print.RangedInterval,
+            SpecialAttacks = print.SpecialAttacks.ToList(),
+            AbilityTuning = new Dictionary<string, AbilityTuning>(print.AbilityTuning),
+            Loot = print.Loot.ToList(),
+        };
+    }
+
     /// <summary>The ranged style a named weapon stands for.</summary>
     private static RangedStyle RangedOf(string weapon) => weapon.ToLowerInvariant() switch
     {

@@ -265,7 +265,7 @@ public sealed class NpcDoorLedger
             shut ??= new Dictionary<(int, int, int), BlockType>();
             // The leaf is described as open so that Doors.Becomes gives the shut block for each
             // cell.
-            var door = new DoorLeaf(record.Leaf.Voxels, open: true, record.Leaf.Authored);
+            var door = new DoorLeaf(record.Leaf.Voxels, IsOpen: true, record.Leaf.Authored);
             foreach (var cell in record.Leaf.Voxels)
             {
                 shut[cell] = Doors.Becomes(door, cell);

@@ -15,5 +15,4 @@ public enum SwingSet : byte
     Pickaxe,
     DualDaggers,
     DualAxes,
-    Fist,
 }

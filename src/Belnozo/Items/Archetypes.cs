@@ -34,7 +34,7 @@ public static class EquipSlots
   /// <summary>
   /// The mount label carries its key hint after two spaces.
   /// </summary>
-  public static string DisplayName(EquipSlot slot) => slot switch
+  public static string DisplayName(this EquipSlot slot) => slot switch
   {
     EquipSlot.Feet => "Boots",
     EquipSlot.Mount => "Mount  (B)",
@@ -45,7 +45,7 @@ public static class EquipSlots
 public static class Rarities
 {
   /// <summary>The name colour: white for common, up through legendary gold.</summary>
-  public static Vector4 Colour(Rarity rarity) => rarity switch
+  public static Vector4 Colour(this Rarity rarity) => rarity switch
   {
     Rarity.Uncommon => new Vector4(0.45f, 0.85f, 0.40f, 1f),
     Rarity.Rare => new Vector4(0.35f, 0.60f, 0.95f, 1f),

@@ -100,10 +100,10 @@ public static class Trainings
             // never for money.
             offers.Add(new TrainingOffer(
                 GearTier.LearnId(use, tier),
-                $"Learn to {(use == GearUse.Armour ? "Wear" : "Wield")} {Pretty(GearTier.MetalsOf(use, tier))}",
+                $"Learn to {(use == GearUse.Wear ? "Wear" : "Wield")} {Pretty(GearTier.MetalsOf(use, tier))}",
                 0,
-                use == GearUse.Armour ? Teacher.Armorer : Teacher.Blacksmith,
-                use == GearUse.Armour ? BenchKind.Armour : BenchKind.Weapon));
+                use == GearUse.Wear ? Teacher.Armorer : Teacher.Blacksmith,
+                use == GearUse.Wear ? BenchKind.Armour : BenchKind.Weapon));
         }
 
         // Vehicles: one offer per machine, at the engineer's.

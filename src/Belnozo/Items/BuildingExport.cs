@@ -225,7 +225,7 @@ public static class BuildingExport
         var definition = ToStructure(design, full);
         KeepFiling(definition);
         // Unlike the blueprint path, special buildings are saved here too, over built-in files.
-        StructureLibrary.Save(definition, overwriteBuiltIn: true);
+        StructureLibrary.Save(definition, overSpecial: true);
         return full;
     }
 

@@ -9,7 +9,7 @@ public static class ForgeKinds
     /// NUMERIC fields of an item — how it is held, how fast, how hard,
     /// how far it reaches. A mace descends to the spear; unknown kinds
     /// read as a sword.</summary>
-    public static Archetype ToArchetype(ForgeWeaponKind kind) => kind switch
+    public static Archetype ToArchetype(this ForgeWeaponKind kind) => kind switch
     {
         ForgeWeaponKind.Sword => Archetype.Sword,
         ForgeWeaponKind.Axe => Archetype.Axe,

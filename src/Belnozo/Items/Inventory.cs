@@ -217,8 +217,7 @@ public sealed class Inventory
     /// The equip slot an item belongs in. Weapons share the main hand, so a
     /// weapon that persisted with another slot still lands there.
     public static EquipSlot SlotOf(ItemDefinition item)
-        => item.Category is ItemCategory.MeleeWeapon or ItemCategory.RangedWeapon
-            or ItemCategory.MagicWeapon
+        => item.Category == ItemCategory.Weapon
             ? EquipSlot.MainHand
             : item.Slot;
 

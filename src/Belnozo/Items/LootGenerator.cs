@@ -50,7 +50,7 @@ public static class LootGenerator
     /// A null tier skips the tier filter, which CanPay uses to ask across all tiers.
     /// </summary>
     private static List<ItemDefinition> Pool(ItemDatabase database, int? tier, string category) => database.All
-        .Where(i => i.Category is ItemCategory.Weapon or ItemCategory.Armor or ItemCategory.Jewellery)
+        .Where(i => i.Category is ItemCategory.Weapon or ItemCategory.Armour)
         .Where(i => !i.Unique)
         .Where(i => tier is not { } t || RingGear.Allowed(i, t))
         .Where(i => category == null || LootCategories.Holds(category, i))

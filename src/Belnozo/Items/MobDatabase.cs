@@ -1,5 +1,305 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Belnozo.Entities;
+using Belnozo.Rendering;
+using Belnozo.World;
+
 namespace Belnozo.Items;
 
-public sealed partial class MobDatabase
+/// <summary>
+/// The creature designs: one <c>id.json</c> a design in a folder. The shipped designs - a body for each
+/// plain species, lifted from its model, and a person for each villager trade - stand in memory beside
+/// whatever the folder holds, and a file of the same id wins. Loading never writes; a bad file is told
+/// of and skipped.
+/// </summary>
+public sealed class MobDatabase
 {
+    private static readonly JsonSerializerOptions Json = new()
+    {
+        WriteIndented = true,
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    /// <summary>The villager trades a person is shipped for.</summary>
+    private static readonly string[] ShippedTrades = ["mayor", "carpenter", "blacksmith", "merchant", "armorer"];
+
+    private readonly string _folder;
+    private readonly Dictionary<string, MobBlueprint> _byId = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _onDisk = new(StringComparer.Ordinal);
+
+    public MobDatabase(string folder)
+    {
+        _folder = folder;
+    }
+
+    /// <summary>Every design, by id.</summary>
+    public IReadOnlyList<MobBlueprint> All => _byId.Values.OrderBy(b => b.Id, StringComparer.Ordinal).ToList();
+
+    public MobBlueprint? Find(string id) => id is { Length: > 0 } && _byId.TryGetValue(id, out var print) ? print : null;
+
+    /// <summary>The design a plain species spawns from.</summary>
+    public MobBlueprint? ForSpecies(MobSpecies species) => Find(species.ToString().ToLowerInvariant());
+
+    /// <summary>The person who fills a villager trade: a design of the player's own for it first, else the shipped one.</summary>
+    public MobBlueprint? ForVillager(string trade)
+    {
+        MobBlueprint? shipped = null;
+        foreach (var print in All)
+        {
+            if (!print.IsNpc || !string.Equals(TradeOfSource(print), trade, StringComparison.OrdinalIgnoreCase)) continue;
+            if (_onDisk.Contains(print.Id)) return print;
+            shipped ??= print;
+        }
+        return shipped;
+    }
+
+    /// <summary>Reads the folder over the shipped designs.</summary>
+    public void Load()
+    {
+        _byId.Clear();
+        _onDisk.Clear();
+        foreach (var print in Shipped()) _byId[print.Id] = print;
+        Directory.CreateDirectory(_folder);
+        foreach (var file in Directory.GetFiles(_folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
+        {
+            try
+            {
+                var print = JsonSerializer.Deserialize<MobBlueprint>(File.ReadAllText(file), Json);
+                if (print == null) continue;
+                if (print.Id.Length == 0) print.Id = Path.GetFileNameWithoutExtension(file);
+                MobCellPacking.Materialize(print);
+                Migrate(print);
+                _byId[print.Id] = print;
+                _onDisk.Add(print.Id);
+            }
+            catch (Exception ex) when (ex is JsonException or FormatException or IOException or NotSupportedException)
+            {
+                Console.WriteLine($"Mob design '{Path.GetFileName(file)}' failed to load: {ex.Message}");
+            }
+        }
+    }
+
+    /// <summary>Writes a design to its file and keeps it. A fine canvas's file holds its cells packed.</summary>
+    public void Save(MobBlueprint print)
+    {
+        Directory.CreateDirectory(_folder);
+        print.CanvasVersion = Math.Max(print.CanvasVersion, MobBlueprint.CurrentCanvasVersion);
+        File.WriteAllText(Path.Combine(_folder, print.Id + ".json"), Serialize(print));
+        _byId[print.Id] = print;
+        _onDisk.Add(print.Id);
+    }
+
+    public void Delete(string id)
+    {
+        string path = Path.Combine(_folder, id + ".json");
+        if (File.Exists(path)) File.Delete(path);
+        _byId.Remove(id);
+        _onDisk.Remove(id);
+    }
+
+    /// <summary>An id made from a name that no design has yet.</summary>
+    public string FreeId(string name)
+    {
+        var stem = new string(name.Trim().ToLowerInvariant().Select(ch => char.IsLetterOrDigit(ch) ? ch : '_').ToArray()).Trim('_');
+        if (stem.Length == 0) stem = "creature";
+        string id = stem;
+        for (int n = 2; _byId.ContainsKey(id) || File.Exists(Path.Combine(_folder, id + ".json")); n++) id = stem + "_" + n;
+        return id;
+    }
+
+    /// <summary>The text of a design's file.</summary>
+    public static string Serialize(MobBlueprint print) => JsonSerializer.Serialize(MobCellPacking.ForFile(print), Json);
+
+    // ── The canvas's history ────────────────────────────────────────────
+
+    /// <summary>
+    /// Brings a design drawn on an older canvas up to today's: a plain design of the first canvas is
+    /// re-centred, a person's feet are turned to face forward, and the stamp is moved on. A fine
+    /// canvas is only stamped; a stamp from a later build is left as it is. Whether anything changed.
+    /// </summary>
+    public static bool Migrate(MobBlueprint print)
+    {
+        if (print.CanvasVersion >= MobBlueprint.CurrentCanvasVersion) return false;
+        if (print.Detail < 2)
+        {
+            if (print.CanvasVersion < 1) Shift(print, 16, 11);
+            if (print.IsNpc && print.CanvasVersion < MobBlueprint.CurrentCanvasVersion) TurnFeetForward(print);
+        }
+        print.CanvasVersion = MobBlueprint.CurrentCanvasVersion;
+        return true;
+    }
+
+    private static void Shift(MobBlueprint print, int dx, int ds)
+    {
+        foreach (var c in print.Cells) { c.X += dx; c.S += ds; }
+        foreach (var m in print.Feet.Concat(print.Hands).Concat(print.WeakPoints)) { m.X += dx; m.S += ds; }
+        foreach (var j in print.Joints) { j.X += dx; j.X2 += dx; j.S += ds; }
+    }
+
+    /// <summary>
+    /// A person's soles drawn the old way ran back from the heel; they are turned round about the
+    /// body's middle slice so they reach forward, to the face's side. Whether any cell moved.
+    /// </summary>
+    public static bool TurnFeetForward(MobBlueprint print)
+    {
+        const int middle = 16;
+        bool moved = false;
+        foreach (var cell in print.Cells)
+        {
+            if (cell.Y > 1 || cell.S == middle) continue;
+            cell.S = 2 * middle - cell.S;
+            moved = true;
+        }
+        foreach (var foot in print.Feet)
+            if (foot.Y <= 1) foot.S = 2 * middle - foot.S;
+        return moved;
+    }
+
+    // ── People ──────────────────────────────────────────────────────────
+
+    /// <summary>The trade a person serves: the type it was given, else the trade its source names.</summary>
+    public static string TradeOfSource(MobBlueprint print)
+    {
+        if (print.NpcType.Trim().Length > 0) return print.NpcType.Trim();
+        const string villager = "Villager/";
+        return print.Source.StartsWith(villager, StringComparison.Ordinal) ? print.Source[villager.Length..] : "";
+    }
+
+    /// <summary>The role a person fills, for the roster; empty for one that fills none.</summary>
+    public static string RoleOf(MobBlueprint print) => TradeOfSource(print);
+
+    /// <summary>A person to paint over: the stock settler, on the canvas, standing on its soles.</summary>
+    public static MobDesign NpcTemplate()
+    {
+        var design = FromAvatar(VillagerBodies.Settler());
+        design.Name = "Person";
+        return design;
+    }
+
+    private static MobDesign FromAvatar(VillagerBodies.Avatar avatar)
+    {
+        var design = new MobDesign { IsNpc = true };
+        foreach (var (_, cells) in avatar.Parts)
+            foreach (var (x, y, z, block) in cells)
+                design.Lay(x + 32, y, z + 16, MobDesign.MaterialOf(block) ?? MobMaterial.Cloth);
+        foreach (var ((x, y, s), _) in design.Cells.Where(c => c.Key.y == 0).OrderBy(c => c.Key.x).ThenByDescending(c => c.Key.s))
+            design.LayFoot(x, y, s);
+        return design;
+    }
+
+    /// <summary>A person's cells where its avatar draws them, its hair in the colour it chose.</summary>
+    public static IEnumerable<(int, int, int, BlockType)> AvatarCells(MobBlueprint print)
+    {
+        var chosen = Hairstyles.ChosenColour(print);
+        var cells = print.Cells.Count == 0 && print.CellsPacked is { Length: > 0 } packed ? MobCellPacking.Unpack(packed) : print.Cells;
+        return cells.Select(c => (c.X - 32, c.Y, c.S - 16, MobDesign.BlockOf(Hairstyles.Recoloured(c.Material, chosen))));
+    }
+
+    /// <summary>The cells the named armour pieces show on a person, on the canvas. An id no item has shows nothing.</summary>
+    public static IEnumerable<(int, int, int, BlockType)> OutfitCells(IEnumerable<string> armourIds, ItemDatabase items)
+    {
+        foreach (var id in armourIds)
+        {
+            if (items.Find(id) is not { } item) continue;
+            var shell = item.ArmourForge ?? WornArmour.DefaultShellFor(item, item.Slot);
+            if (shell == null) continue;
+            foreach (var cell in shell.Cells)
+                yield return (cell.X + 32, cell.Y, cell.Z + 16, ForgeMaterials.Get(cell.Material).Block);
+        }
+    }
+
+    /// <summary>
+    /// The weapon a design is handed: the one it names, else a stock piece for the way it shoots. A body
+    /// with no hand to hold it gets nothing.
+    /// </summary>
+    public static ItemDefinition? WeaponFor(MobBlueprint print, ItemDatabase items)
+    {
+        if (!MobArms.CanHoldWeapon(print)) return null;
+        if (print.WeaponItemId.Length > 0 && items.Find(print.WeaponItemId) is { } named) return named;
+        return print.RangedWeapon.ToLowerInvariant() switch
+        {
+            "bow" => ItemDefinition.NewWeapon(Archetype.Bow),
+            "musket" => ItemDefinition.NewWeapon(Archetype.Musket),
+            "spear" => ItemDefinition.NewWeapon(Archetype.Spear),
+            _ => null,
+        };
+    }
+
+    /// <summary>Puts on a body what a design wears and holds.</summary>
+    public static void Dress(Equipment equipment, MobBlueprint print, ItemDatabase items)
+    {
+        var armour = print.ArmourItemIds.ToList();
+        if (print.ArmourItemId.Length > 0 && !armour.Contains(print.ArmourItemId)) armour.Add(print.ArmourItemId);
+        foreach (var id in armour)
+            if (items.Find(id) is { } piece) equipment.Equip(piece);
+        if (WeaponFor(print, items) is { } weapon) equipment.Equip(weapon);
+    }
+
+    // ── The shipped designs ─────────────────────────────────────────────
+
+    /// <summary>A creature lifted off a model: the model's length runs along the slices, its width across the columns.</summary>
+    public static MobDesign LiftDesign(Action<Chunk> paint)
+    {
+        var chunk = new Chunk(new ChunkPos(0, 0, 0));
+        paint(chunk);
+        var design = new MobDesign();
+        for (int y = 0; y < Chunk.Size; y++)
+            for (int z = 0; z < Chunk.Size; z++)
+                for (int x = 0; x < Chunk.Size; x++)
+                {
+                    var block = chunk.Get(x, y, z);
+                    if (block == BlockType.Air) continue;
+                    design.Lay(z + 16, y, x, MobDesign.MaterialOf(block) ?? MobMaterial.Hide);
+                }
+        foreach (var ((x, y, s), _) in design.Cells.Where(c => c.Key.y == 0).OrderBy(c => c.Key.s).ThenBy(c => c.Key.x))
+            design.LayFoot(x, y, s);
+        return design;
+    }
+
+    private static IEnumerable<MobBlueprint> Shipped()
+    {
+        (MobKind Kind, Action<Chunk> Model)[] species =
+        [
+            (MobKind.Slime, ModelLibrary.Slime), (MobKind.Wolf, ModelLibrary.Wolf), (MobKind.Skeleton, ModelLibrary.Skeleton),
+            (MobKind.Brute, ModelLibrary.Brute), (MobKind.Sheep, ModelLibrary.Sheep), (MobKind.Boar, ModelLibrary.Boar),
+            (MobKind.Stag, ModelLibrary.Stag), (MobKind.Scorpion, ModelLibrary.Scorpion), (MobKind.Vulture, ModelLibrary.Vulture),
+            (MobKind.Yeti, ModelLibrary.Yeti),
+        ];
+        foreach (var (kind, model) in species)
+        {
+            var design = LiftDesign(model);
+            design.Name = kind.Name;
+            yield return design.ToBlueprint(kind.Species.ToString().ToLowerInvariant(), new MobBlueprint
+            {
+                Nature = kind.Temper,
+                HealthPoints = kind.BaseHealth,
+                DamagePoints = kind.BaseDamage,
+                HeightMetres = kind.HeightMetres,
+                WalkSpeedMetres = kind.WalkSpeedMetres,
+                ChaseSpeedMetres = kind.ChaseSpeedMetres,
+                AttackRangeMetres = kind.AttackRangeMetres,
+                AttackInterval = kind.AttackInterval,
+                AggroRangeMetres = kind.AggroRangeMetres,
+                ExperienceReward = kind.ExperienceReward,
+                DropChance = kind.DropChance,
+                Loot = kind.Loot.ToList(),
+                Source = "Monster",
+            });
+        }
+        foreach (var trade in ShippedTrades)
+        {
+            var design = FromAvatar(VillagerBodies.For(trade));
+            design.Name = char.ToUpperInvariant(trade[0]) + trade[1..];
+            yield return design.ToBlueprint(trade, new MobBlueprint
+            {
+                IsNpc = true,
+                NpcType = trade,
+                Source = "Villager/" + trade,
+                Nature = MobTemper.Peaceful,
+                HeightMetres = MobKind.PersonHeightMetres,
+                ArmourItemIds = ArmourForgeDesign.VillagerOutfit(trade).ToList(),
+                Loot = new List<LootEntry>(),
+            });
+        }
+    }
 }

@@ -706,19 +706,3 @@ public static class Relighting
     }
 }
 
-/// <summary>What a relighting pass did, carried up into the log.</summary>
-public sealed class RelightReport
-{
-    public int Removed;
-    public int Replaced;
-    public int Hearths;
-    /// <summary>Lamps that, after reseating, stand where no lamp stood
-    /// before.</summary>
-    public int Moved;
-    /// <summary>Lamps taken down while reseating and not put back.</summary>
-    public int Trimmed;
-    /// <summary>Wall lamps hung round floors that had no lit
-    /// furniture.</summary>
-    public int Hung;
-    public System.Collections.Generic.List<string> Refused { get; } = new System.Collections.Generic.List<string>();
-}

@@ -14,17 +14,6 @@ namespace Belnozo.Items;
 /// </summary>
 public static partial class WorldBossSculpt
 {
-    private sealed record HeadSpec(string Name, int X0, int X1, int Y0, int Y1,
-        int S0, int S1, bool Crown, float Yaw, float Roll, FaceSpec Face,
-        SnoutSpec Snout)
-    {
-        /// <summary>
-        /// Integer division rounds down, e.g. X0 = 10, X1 = 15 gives centre 12 and half 3.
-        /// </summary>
-        public int CentreX => (X0 + X1) / 2;
-        public int Half => (X1 - X0 + 1) / 2;
-    }
-
     private readonly record struct StrandStyle(float Twist, float TwistPitch, float KnuckleEvery,
         float Swell, MobMaterial Main, MobMaterial Band, int Seed, bool Lobed);
 

@@ -81,13 +81,13 @@ public struct AchievementState
     {
         // Read clamps the count again, so a peer that claims 255 ids still yields at most
         // MaxEarned entries; any unread surplus stays in the reader.
-        int n = Math.Min(r.GetByte(), ProgressMsg.MaxEarned);
+        int n = Math.Min((int)r.GetByte(), ProgressMsg.MaxEarned);
         var earned = new List<string>(n);
         for (int i = 0; i < n; i++) earned.Add(r.GetString(ProgressMsg.MaxId));
-        int k = Math.Min(r.GetByte(), ProgressMsg.MaxCounts);
+        int k = Math.Min((int)r.GetByte(), ProgressMsg.MaxCounts);
         var counts = new List<(string, int)>(k);
         for (int i = 0; i < k; i++) counts.Add((r.GetString(ProgressMsg.MaxId), r.GetInt()));
-        int m = Math.Min(r.GetByte(), ProgressMsg.MaxBosses);
+        int m = Math.Min((int)r.GetByte(), ProgressMsg.MaxBosses);
         var bosses = new List<string>(m);
         // Boss names are read against MaxKey rather than MaxId because they are full names and run
         // longer.
@@ -145,7 +145,7 @@ public struct NotesPending
 
     public static NotesPending Read(NetDataReader r)
     {
-        int n = Math.Min(r.GetByte(), ProgressMsg.MaxVersions);
+        int n = Math.Min((int)r.GetByte(), ProgressMsg.MaxVersions);
         var v = new List<string>(n);
         for (int i = 0; i < n; i++) v.Add(r.GetString(ProgressMsg.MaxVersion));
         return new NotesPending { Versions = v };
@@ -186,7 +186,7 @@ public struct NotesPaid
     {
         // Version comes before the line count on the wire, matching Write.
         string version = r.GetString(ProgressMsg.MaxVersion);
-        int n = Math.Min(r.GetByte(), ProgressMsg.MaxLines);
+        int n = Math.Min((int)r.GetByte(), ProgressMsg.MaxLines);
         var lines = new List<string>(n);
         for (int i = 0; i < n; i++) lines.Add(r.GetString(ProgressMsg.MaxLine));
         return new NotesPaid { Version = version, Lines = lines };

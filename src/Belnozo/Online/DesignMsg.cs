@@ -87,7 +87,7 @@ public struct DesignState
 	{
 		// The reader caps the count too, so a hostile count cannot make it allocate more than
 		// MaxNames entries.
-		int count = Math.Min(r.GetByte(), DesignMsg.MaxNames);
+		int count = Math.Min((int)r.GetByte(), DesignMsg.MaxNames);
 		var names = new List<string>(count);
 		for (int i = 0; i < count; i++) names.Add(r.GetString(DesignMsg.MaxText));
 		return names;

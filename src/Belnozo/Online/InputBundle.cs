@@ -25,7 +25,7 @@ public static class InputBundle
     {
         // If the sender claimed more than 24 frames, the rest stay unread in the reader. Nothing
         // after them in this message can be read in order.
-        int n = System.Math.Min(r.GetByte(), Max);
+        int n = System.Math.Min((int)r.GetByte(), Max);
         for (int i = 0; i < n; i++) into.Add(InputFrame.Read(r));
         return n;
     }

@@ -38,7 +38,7 @@ public struct MobAppeared
         m.FolkLook = (m.Flags & MobFlags.Folk) != 0 ? r.GetString() : "";
         // More than eight outfit items are cut to eight, but any extra items stay unread, so a
         // count above eight leaves the reader off by those bytes.
-        var n = (int)Math.Min(r.GetByte(), 8);
+        var n = (int)Math.Min((int)r.GetByte(), 8);
         m.Outfit = new MobOutfit.Item[n];
         for (var i = 0; i < n; i++) m.Outfit[i] = MobOutfit.Item.Read(r);
         m.OffHand = r.GetBool() ? MobOutfit.Item.Read(r) : null;

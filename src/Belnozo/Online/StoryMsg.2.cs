@@ -34,7 +34,7 @@ public struct QuestState
         };
         // The count is capped again on read, so a sender claiming more than 32 cannot make the
         // reader loop past that.
-        int count = Math.Min(r.GetByte(), 32);
+        int count = Math.Min((int)r.GetByte(), 32);
         for (int i = 0; i < count; i++)
             s.Quests.Add(new QuestStateEntry(r.GetString(48), r.GetShort(), r.GetBool(), r.GetBool()));
         return s;
@@ -60,7 +60,7 @@ public struct QuestPaid
     public static QuestPaid Read(NetDataReader r)
     {
         var p = new QuestPaid { Quest = r.GetString(48), Lines = new List<string>() };
-        int count = Math.Min(r.GetByte(), 12);
+        int count = Math.Min((int)r.GetByte(), 12);
         for (int i = 0; i < count; i++) p.Lines.Add(r.GetString(120));
         return p;
     }

@@ -89,7 +89,7 @@ public struct FurnitureLine
     {
         // The reader applies the same 400 cap, so a larger claimed count only reads the first 400
         // entries.
-        int count = Math.Min(r.GetUShort(), TownMsg.MaxFurniture);
+        int count = Math.Min((int)r.GetUShort(), TownMsg.MaxFurniture);
         var lines = new List<FurnitureLine>(count);
         for (int i = 0; i < count; i++) lines.Add(Read(r));
         return lines;
@@ -239,9 +239,9 @@ public struct HomeView
         // The constructor has already made both lists, so Read adds to them instead of replacing
         // them.
         var view = new HomeView { Kind = (HomeViewKind)r.GetByte() };
-        int count = Math.Min(r.GetUShort(), TownMsg.MaxHomes);
+        int count = Math.Min((int)r.GetUShort(), TownMsg.MaxHomes);
         for (int i = 0; i < count; i++) view.Homes.Add(HomeRecord.Read(r));
-        int gone = Math.Min(r.GetUShort(), TownMsg.MaxHomes);
+        int gone = Math.Min((int)r.GetUShort(), TownMsg.MaxHomes);
         // Both coordinates are read as one tuple, X before Z, the same order Write puts them in.
         for (int i = 0; i < gone; i++) view.Removed.Add((r.GetInt(), r.GetInt()));
         return view;
@@ -393,7 +393,7 @@ public struct JobLine
     internal static List<JobLine> ReadList(NetDataReader r)
     {
         // The same 64 cap applies when reading, whatever count the sender claims.
-        int count = Math.Min(r.GetByte(), TownMsg.MaxJobs);
+        int count = Math.Min((int)r.GetByte(), TownMsg.MaxJobs);
         var lines = new List<JobLine>(count);
         for (int i = 0; i < count; i++) lines.Add(Read(r));
         return lines;
@@ -462,12 +462,12 @@ public struct TownState
     public static TownState Read(NetDataReader r)
     {
         var state = new TownState();
-        int count = Math.Min(r.GetUShort(), TownMsg.MaxTowns);
+        int count = Math.Min((int)r.GetUShort(), TownMsg.MaxTowns);
         for (int i = 0; i < count; i++) state.Towns.Add(TownStanding.Read(r));
         // The ledger replaces the empty list the constructor made, and is read between towns and
         // travel in the same order Write uses.
         state.Ledger = JobLine.ReadList(r);
-        int hops = Math.Min(r.GetUShort(), TownMsg.MaxTowns);
+        int hops = Math.Min((int)r.GetUShort(), TownMsg.MaxTowns);
         for (int i = 0; i < hops; i++) state.Travel.Add(TravelStop.Read(r));
         return state;
     }

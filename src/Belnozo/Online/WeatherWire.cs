@@ -129,7 +129,7 @@ public struct WxFunnels
     public static WxFunnels Read(NetDataReader r)
     {
         // At most MaxFunnels are read, whatever count was sent.
-        int n = Math.Min(r.GetByte(), WxMsg.MaxFunnels);
+        int n = Math.Min((int)r.GetByte(), WxMsg.MaxFunnels);
         var list = new List<FunnelReport>(n);
         for (int i = 0; i < n; i++)
         {

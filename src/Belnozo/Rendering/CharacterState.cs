@@ -22,6 +22,30 @@ public readonly record struct CharacterState(
     SwingCue Cue = default, bool HandOther = false, SwimPose Swim = default,
     bool DualBlades = false, float AimBlend = 1f, bool Shield = false)
 {
+    // The names a person's state is built under by the rigs that draw villagers and mobs.
+    public Vector3 Feet { get => Position; init => Position = value; }
+    public float Yaw { get => Facing; init => Facing = value; }
+    public float UseTime { get => SwingProgress; init => SwingProgress = value; }
+    public SwingStyle Style { get => SwingStyle; init => SwingStyle = value; }
+    public Archetype? MainHand { get => Held; init => Held = value; }
+    public float Recoil { get => FireRecoil; init => FireRecoil = value; }
+    public float ReloadTime { get => ReloadProgress; init => ReloadProgress = value; }
+    public bool Pistol { get => IsPistol; init => IsPistol = value; }
+    public float Bulk { get => ChestBulge; init => ChestBulge = value; }
+    public AnimationOverlay AnimationOverlay { get => Anim; init => Anim = value; }
+    public bool DualPistols { get => DualWield; init => DualWield = value; }
+    public float OffFireRecoil { get => OffRecoil; init => OffRecoil = value; }
+    public SwingCue BlowCue { get => Cue; init => Cue = value; }
+    public bool DualSwing { get => DualBlades; init => DualBlades = value; }
+
+    /// <summary>A machine's rider: how it sits, and the machine's bank and turn drawn as the lean and the nose.</summary>
+    public RidePose MechPose { get => Ride; init => Ride = value; }
+    public float MechBank { get => Lean; init => Lean = value; }
+    public float MechTurn { get => RidePitch; init => RidePitch = value; }
+
+    /// <summary>How far a sidestep is carried through, apart from its direction.</summary>
+    public float SidestepAmount { get; init; }
+
     /// <summary>Captures a player's animation state, for drawing that player's own body
     /// (first-person view model, future third-person view).</summary>
     public static CharacterState Of(Player player) => new(

@@ -1,12 +1,5 @@
 namespace Belnozo.Rendering;
 
-internal enum ArenaGlCall
-{
-    BindVertexArray = 0,
-    CreateBuffer = 1,
-    WriteWords = 2,
-}
-
 /// <summary>
 /// Named GPU passes for timing. The numbers name the passes; they do not set the order in which
 /// passes run.

@@ -2,15 +2,6 @@ using Silk.NET.OpenGL;
 
 namespace Belnozo.Rendering;
 
-/// <summary>Where one mesh lives inside its arena: a slice of a page.</summary>
-public readonly record struct TerrainMeshHandle(
-    int Page, int VertexOffset, int VertexCount, int IndexOffset, int IndexCount)
-{
-    public bool IsEmpty => IndexCount == 0;
-
-    public static readonly TerrainMeshHandle Empty = default;
-}
-
 /// <summary>
 /// The kind of one recorded GL call.
 /// </summary>

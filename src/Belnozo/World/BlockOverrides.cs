@@ -84,6 +84,9 @@ public sealed class BlockOverrides
         return true;
     }
 
+    /// <summary>The cell's edit replaced a door.</summary>
+    public bool WasDoor(int x, int y, int z) => TryGetReplaced(x, y, z, out var replaced) && replaced == BlockType.Door;
+
     /// <summary>Drop the edit at a cell; true if there was one.</summary>
     public bool Remove(int x, int y, int z)
     {
@@ -103,16 +106,17 @@ public sealed class BlockOverrides
         }
     }
 
-    /// <summary>Write every edit that falls inside <paramref name="chunk"/> into its blocks.</summary>
-    public void ApplyTo(Chunk chunk)
+    /// <summary>Write every edit that falls inside <paramref name="chunk"/> into its blocks; the number written.</summary>
+    public int ApplyTo(Chunk chunk)
     {
         lock (_gate)
         {
             if (!_columns.TryGetValue((chunk.Pos.X, chunk.Pos.Z), out var chunks) || !chunks.TryGetValue(chunk.Pos.Y, out var cells))
-                return;
+                return 0;
             var raw = chunk.Raw;
             foreach (var (index, entry) in cells)
                 raw[index] = entry.Block;
+            return cells.Count;
         }
     }
 

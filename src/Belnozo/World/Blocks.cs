@@ -35,13 +35,13 @@ public static class Blocks
     /// <summary>Rows in every block table; a block's byte value indexes them.</summary>
     public const int Count = 128;
 
-    private const byte Solid = 1, Opaque = 2, Draws = 4, Cover = 8, Tree = 16, Derived = 32;
+    private const byte IsSolidFlag = 1, IsOpaqueFlag = 2, DrawsFlag = 4, CoverFlag = 8, TreeFlag = 16, DerivedFlag = 32;
 
     /// <summary>A plain cube: solid, opaque and drawn.</summary>
-    private const byte Cube = Solid | Opaque | Draws;
+    private const byte Cube = IsSolidFlag | IsOpaqueFlag | DrawsFlag;
 
     /// <summary>A plant card: drawn, but neither solid nor opaque.</summary>
-    private const byte Plant = Draws | Cover;
+    private const byte Plant = DrawsFlag | CoverFlag;
 
     private static readonly BlockDef[] Defs = Build();
 
@@ -61,7 +61,7 @@ public static class Blocks
     public static BlockDef Def(BlockType block) => Defs[(byte)block & (Count - 1)];
 
     /// <summary>Something stands in the cell that bodies collide with.</summary>
-    public static bool IsSolid(BlockType block) => Def(block).Solid;
+    public static bool IsSolid(this BlockType block) => Def(block).Solid;
 
     /// <summary>The cell stops light and hides the faces behind it.</summary>
     public static bool IsOpaque(BlockType block) => Def(block).Opaque;
@@ -96,8 +96,8 @@ public static class Blocks
                 Convert.ToInt32(hex.Substring(1, 2), 16) / 255f,
                 Convert.ToInt32(hex.Substring(3, 2), 16) / 255f,
                 Convert.ToInt32(hex.Substring(5, 2), 16) / 255f);
-            defs[(byte)block] = new BlockDef(colour, (flags & Solid) != 0, (flags & Opaque) != 0, (flags & Draws) != 0,
-                (flags & Cover) != 0, (flags & Tree) != 0, (flags & Derived) != 0, emission, emissive, shine);
+            defs[(byte)block] = new BlockDef(colour, (flags & IsSolidFlag) != 0, (flags & IsOpaqueFlag) != 0, (flags & DrawsFlag) != 0,
+                (flags & CoverFlag) != 0, (flags & TreeFlag) != 0, (flags & DerivedFlag) != 0, emission, emissive, shine);
         }
 
         Set(BlockType.Air, "#000000", 0);
@@ -111,18 +111,18 @@ public static class Blocks
         Set(BlockType.RedSand, "#B8683D", Cube);
         Set(BlockType.Snow, "#F2F5FA", Cube);
         Set(BlockType.Ice, "#A9CBE8", Cube);
-        Set(BlockType.Water, "#2E6A9E", Draws);
-        Set(BlockType.Wood, "#6E4E2E", Cube | Tree);
-        Set(BlockType.PineWood, "#5A3F26", Cube | Tree);
-        Set(BlockType.LeavesOak, "#3E7A2C", Cube | Tree);
-        Set(BlockType.LeavesPine, "#2C5A34", Cube | Tree);
-        Set(BlockType.LeavesJungle, "#2F8A2A", Cube | Tree);
-        Set(BlockType.LeavesSavanna, "#7A8A36", Cube | Tree);
+        Set(BlockType.Water, "#2E6A9E", DrawsFlag);
+        Set(BlockType.Wood, "#6E4E2E", Cube | TreeFlag);
+        Set(BlockType.PineWood, "#5A3F26", Cube | TreeFlag);
+        Set(BlockType.LeavesOak, "#3E7A2C", Cube | TreeFlag);
+        Set(BlockType.LeavesPine, "#2C5A34", Cube | TreeFlag);
+        Set(BlockType.LeavesJungle, "#2F8A2A", Cube | TreeFlag);
+        Set(BlockType.LeavesSavanna, "#7A8A36", Cube | TreeFlag);
         Set(BlockType.Gravel, "#8A8580", Cube);
         Set(BlockType.Granite, "#9A7F76", Cube);
         Set(BlockType.Sandstone, "#D2BC86", Cube);
         Set(BlockType.Clay, "#A7857A", Cube);
-        Set(BlockType.Cactus, "#4F8A3A", Cube | Tree);
+        Set(BlockType.Cactus, "#4F8A3A", Cube | TreeFlag);
         Set(BlockType.Basalt, "#3C3C42", Cube);
         Set(BlockType.Skin, "#E0B090", Cube);
         Set(BlockType.Hair, "#5A3A22", Cube);
@@ -141,8 +141,8 @@ public static class Blocks
         Set(BlockType.Cobble, "#76767A", Cube);
         Set(BlockType.Plaster, "#E4DCC8", Cube);
         Set(BlockType.RoofTile, "#A04A34", Cube);
-        Set(BlockType.Window, "#BFD8E8", Solid | Draws);
-        Set(BlockType.Lantern, "#FFD27A", Solid | Draws, 230, 1f);
+        Set(BlockType.Window, "#BFD8E8", IsSolidFlag | DrawsFlag);
+        Set(BlockType.Lantern, "#FFD27A", IsSolidFlag | DrawsFlag, 230, 1f);
         Set(BlockType.GridPanel, "#14161E", Cube, 0, 0.12f);
         Set(BlockType.GridLine, "#4FE0FF", Cube, 13, 1f);
         Set(BlockType.GridLineHot, "#FF5AD2", Cube, 13, 1f);
@@ -168,8 +168,8 @@ public static class Blocks
         Set(BlockType.FlowerGold, "#E8C23A", Plant);
         Set(BlockType.FlowerWhite, "#F2F0E8", Plant);
         Set(BlockType.FlowerViolet, "#8A5AC8", Plant);
-        Set(BlockType.BarkOak, "#5A4030", Cube | Tree);
-        Set(BlockType.LeavesCanopy, "#356E2A", Cube | Tree);
+        Set(BlockType.BarkOak, "#5A4030", Cube | TreeFlag);
+        Set(BlockType.LeavesCanopy, "#356E2A", Cube | TreeFlag);
         Set(BlockType.MossStone, "#6A7A5A", Cube);
         Set(BlockType.GrassPlainsDry, "#8A9A4A", Cube);
         Set(BlockType.GrassForestDeep, "#2F6A2A", Cube);
@@ -177,7 +177,7 @@ public static class Blocks
         Set(BlockType.MushroomCap, "#B8423A", Plant);
         Set(BlockType.MushroomStalk, "#E6DCC8", Plant);
         Set(BlockType.BushLeaves, "#4A8A3A", Plant);
-        Set(BlockType.Glass, "#CFE6F2", Solid | Draws);
+        Set(BlockType.Glass, "#CFE6F2", IsSolidFlag | DrawsFlag);
         Set(BlockType.Door, "#7A5434", Cube);
         Set(BlockType.Flame, "#FF9A2E", 0, 255, 1f);
         Set(BlockType.Ember, "#E8542A", 0, 150, 1f);
@@ -210,10 +210,10 @@ public static class Blocks
         Set(BlockType.VelvetCrimson, "#8C2F3D", Cube);
         Set(BlockType.Brass, "#C49A3D", Cube, shine: 0.5f);
         Set(BlockType.Soot, "#2B2622", Cube);
-        Set(BlockType.Lava, "#E8581E", Opaque | Draws, 200, 1f);
-        Set(BlockType.Spikes, "#9A9AA0", Solid | Draws, shine: 0.35f);
-        Set(BlockType.Clip, "#000000", Solid | Derived);
-        Set(BlockType.Glow, "#000000", Derived, 200);
+        Set(BlockType.Lava, "#E8581E", IsOpaqueFlag | DrawsFlag, 200, 1f);
+        Set(BlockType.Spikes, "#9A9AA0", IsSolidFlag | DrawsFlag, shine: 0.35f);
+        Set(BlockType.Clip, "#000000", IsSolidFlag | DerivedFlag);
+        Set(BlockType.Glow, "#000000", DerivedFlag, 200);
         Set(BlockType.OreCopper, "#B86B33", Cube);
         Set(BlockType.OreIron, "#945445", Cube);
         Set(BlockType.OreSpent, "#6A6664", Cube);

@@ -126,7 +126,7 @@ public static partial class ChunkMesher
             {
                 var block = voxels.Get(x, y, z);
                 // Flames, and the two named kinds, get no cube here.
-                if (block is BlockType.Air or BlockType.Flame or BlockType.Burgerville or BlockType.ChristmasTree)
+                if (block is BlockType.Air or BlockType.Flame or BlockType.Clip or BlockType.Glow)
                     continue;
                 // The tint comes from world position, so it is stable across rebuilds. The hash
                 // value times 4, masked to 0..3, gives 2 bits.

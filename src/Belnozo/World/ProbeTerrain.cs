@@ -211,14 +211,6 @@ public sealed class ProbeUnsupportedException : Exception
     public ProbeUnsupportedException(string message) : base(message) { }
 }
 
-/// <summary>Landform spellings for the --landform switch.</summary>
-public enum ProbeLandform { Legacy, Terraced }
-
-/// <summary>River presence for the --rivers switch. Network is the world's
-/// drainage network; legacy names the noise rivers and is refused; none takes
-/// the network off the landform.</summary>
-public enum ProbeRivers { Legacy, None, Network }
-
 /// <summary>
 /// The probes' shared terrain options. Default is the world: the terraced
 /// landform with the drainage-network rivers.

@@ -17,13 +17,13 @@ public static partial class WeatherSelfTest
         // it, and also the shaft length in the budget.
         int top = WorldScale.ToVoxelsInt(cfg.PrecipTopMetres);
 
-        Ground canopy = new(groundLevel: 63);
+        Ground canopy = new(floorY: 63);
         for (int dx = -20; dx <= 20; dx++)
             for (int dz = -20; dz <= 20; dz++)
                 for (int y = 68; y <= 71; y++)
                     canopy.Put(dx, y, dz, BlockType.LeavesOak);
 
-        Ground awning = new(groundLevel: 63);
+        Ground awning = new(floorY: 63);
         for (int dx = -1; dx <= 1; dx++)
             for (int dz = -1; dz <= 1; dz++)
                 awning.Put(dx, 68, dz, BlockType.AwningRed);
@@ -31,14 +31,14 @@ public static partial class WeatherSelfTest
         List<DrawnDrop> drops = new();
         ColumnVerdict[] sheltered = new ColumnVerdict[SkyCover.ShelterColumns];
         // A walled yard with no roof at all.
-        Ground openWalls = new(groundLevel: 63);
+        Ground openWalls = new(floorY: 63);
         for (int dx = -6; dx <= 6; dx++)
             for (int dz = -6; dz <= 6; dz++)
                 for (int y = 64; y <= 72; y++)
                     if (Math.Abs(dz) == 6 || Math.Abs(dx) == 6)
                         openWalls.Put(dx, y, dz, BlockType.Cobble);
         // A ring of stall counter, five a side, under an awning.
-        Ground stall = new(groundLevel: 63);
+        Ground stall = new(floorY: 63);
         for (int dx = -2; dx <= 2; dx++)
             for (int dz = -2; dz <= 2; dz++)
             {
@@ -46,7 +46,7 @@ public static partial class WeatherSelfTest
                 stall.Put(dx, 67, dz, BlockType.AwningRed);
             }
         // No authored walls at all: most of the world has not arrived yet.
-        Ground unarrived = new(groundLevel: 63);
+        Ground unarrived = new(floorY: 63);
         for (int dx = -16; dx <= 16; dx++)
             for (int dz = -16; dz <= 16; dz++)
                 if (dz > 2 || dx < -4) unarrived.Unloaded.Add(new(dz, dx));
@@ -155,25 +155,25 @@ public static partial class WeatherSelfTest
 
     static bool ColumnsPassOnWhatStandsInThem()
     {
-        Ground grove = new(groundLevel: 63);
+        Ground grove = new(floorY: 63);
         for (int dx = -20; dx <= 20; dx += 2)
             for (int dz = -20; dz <= 20; dz += 2)
                 for (int y = 64; y <= 69; y++)
                     grove.Put(dx, y, dz, BlockType.Cobble);
 
-        Ground cap = new(groundLevel: 63);
+        Ground cap = new(floorY: 63);
         for (int dx = -2; dx <= 2; dx++)
             for (int dz = -2; dz <= 2; dz++)
                 if (Math.Abs(dx) == 2 || Math.Abs(dz) == 2)
                     for (int y = 66; y <= 67; y++)
                         cap.Put(dx, y, dz, BlockType.DarkPlank);
 
-        Ground unloaded = new(groundLevel: 63);
+        Ground unloaded = new(floorY: 63);
         for (int dx = -16; dx <= 16; dx++)
             for (int dz = -16; dz <= 16; dz++)
                 if (dz > 2 || dx < -4) unloaded.Unloaded.Add(new(dz, dx));
 
-        Ground empty = new(groundLevel: 63); // nothing authored at all: the world has not arrived yet
+        Ground empty = new(floorY: 63); // nothing authored at all: the world has not arrived yet
         for (int dx = -16; dx <= 16; dx++)
             for (int dz = -16; dz <= 16; dz++)
                 empty.Unloaded.Add(new(dz, dx));
@@ -292,10 +292,10 @@ public static partial class WeatherSelfTest
         }
 
         // And measured rather than asserted.
-        Ground field = new(groundLevel: 63);
+        Ground field = new(floorY: 63);
         Ground hole = Hut(63, 66, 5, 69, doorOpen: false);
         Ground lid = Lid(63, 66, 20, top);
-        Ground unloaded = new(groundLevel: 63);
+        Ground unloaded = new(floorY: 63);
         for (int dx = -16; dx <= 16; dx++)
             for (int dz = -16; dz <= 16; dz++)
                 unloaded.Unloaded.Add(new(dz, dx));

@@ -11,17 +11,6 @@ namespace Belnozo.World;
 /// </summary>
 public static partial class WeatherSelfTest
 {
-    private sealed partial class LoopRecorder : ILoopSink
-    {
-        public readonly record struct Call(
-            bool Renewal,
-            string Handle,
-            string Name,
-            Vector3 At,
-            float Volume,
-            float Pitch);
-    }
-
     /// <summary>
     /// Stands in for the sound output and remembers every call, so a check can count what the
     /// weather asked to play.

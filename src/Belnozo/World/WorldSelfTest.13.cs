@@ -29,7 +29,7 @@ public static partial class WorldSelfTest
             var g = new TerrainGenerator(Seed);
             BiomeRules.Reset();
             int planned = 0, drawn = 0;
-            foreach (SettlementSite site in AllSites(g, radius: 5))
+            foreach (SettlementSite site in AllSites(g, cellRadius: 5))
             {
                 // An empty list of placed sites means no neighbour can steer the choice; a null
                 // result is counted as a village from the procedural planner.
@@ -76,7 +76,7 @@ public static partial class WorldSelfTest
             var g = new TerrainGenerator(Seed);
             var drawn = new Dictionary<string, int>();
             int planned = 0;
-            foreach (SettlementSite site in AllSites(g, radius: 5))
+            foreach (SettlementSite site in AllSites(g, cellRadius: 5))
             {
                 // Nothing was placed on the map, so whatever comes back was chosen for the layout.
                 SettlementLayout? layout = SettlementLayouts.For(site, Array.Empty<SettlementSite>());

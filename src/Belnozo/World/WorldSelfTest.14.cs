@@ -15,7 +15,7 @@ public static partial class WorldSelfTest
     /// Every check runs even after an earlier one fails, so one run reports every broken invariant.
     /// The result is true only if all of them passed.
     /// </summary>
-    public static bool Run()
+    public static bool RunInvariants()
     {
         bool ok = true;
         Check("the map surveys sea, land, rivers, roads and villages", ref ok, () =>

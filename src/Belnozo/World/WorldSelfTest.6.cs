@@ -7,65 +7,6 @@ namespace Belnozo.World
 {
     public static partial class WorldSelfTest
     {
-        private readonly partial struct Wrap : IEquatable<Wrap>
-        {
-            /// <summary>
-            /// Mixes every field in Equals order with the multiplier -1521134295; overflow wraps,
-            /// as the project does not turn on checked arithmetic here, so large products are
-            /// expected.
-            /// </summary>
-            public override int GetHashCode()
-            {
-                int hash = EqualityComparer<SettlementSite>.Default.GetHashCode(tcl);
-                hash = hash * -1521134295 + EqualityComparer<SettlementSite>.Default.GetHashCode(tcm);
-                hash = hash * -1521134295 + EqualityComparer<Vector2>.Default.GetHashCode(tcn);
-                hash = hash * -1521134295 + EqualityComparer<float>.Default.GetHashCode(tco);
-                hash = hash * -1521134295 + EqualityComparer<Vector2>.Default.GetHashCode(tcp);
-                hash = hash * -1521134295 + EqualityComparer<Vector2>.Default.GetHashCode(tcq);
-                // The two path lists hash and compare by reference, so two wraps holding equal
-                // points in different lists are unequal.
-                hash = hash * -1521134295 + EqualityComparer<List<Vector2>>.Default.GetHashCode(tcr);
-                hash = hash * -1521134295 + EqualityComparer<List<Vector2>>.Default.GetHashCode(tct);
-                hash = hash * -1521134295 + EqualityComparer<Vector2>.Default.GetHashCode(tcu);
-                hash = hash * -1521134295 + EqualityComparer<Vector2>.Default.GetHashCode(tcv);
-                return hash;
-            }
-
-            public override bool Equals(object obj) => obj is Wrap other && Equals(other);
-
-            public bool Equals(Wrap other) =>
-                EqualityComparer<SettlementSite>.Default.Equals(tcl, other.tcl)
-                && EqualityComparer<SettlementSite>.Default.Equals(tcm, other.tcm)
-                && EqualityComparer<Vector2>.Default.Equals(tcn, other.tcn)
-                && EqualityComparer<float>.Default.Equals(tco, other.tco)
-                && EqualityComparer<Vector2>.Default.Equals(tcp, other.tcp)
-                && EqualityComparer<Vector2>.Default.Equals(tcq, other.tcq)
-                && EqualityComparer<List<Vector2>>.Default.Equals(tcr, other.tcr)
-                && EqualityComparer<List<Vector2>>.Default.Equals(tct, other.tct)
-                && EqualityComparer<Vector2>.Default.Equals(tcu, other.tcu)
-                && EqualityComparer<Vector2>.Default.Equals(tcv, other.tcv);
-
-            /// <summary>
-            /// Hands out the same lists the wrap holds, so changing a returned path changes this
-            /// wrap's path too.
-            /// </summary>
-            public void Deconstruct(out SettlementSite Home, out SettlementSite Partner, out Vector2 Centre, out float Bubble,
-                out Vector2 Gate, out Vector2 Portal, out List<Vector2> ShortWay, out List<Vector2> LongWay,
-                out Vector2 ShortMid, out Vector2 LongMid)
-            {
-                Home = this.Home;
-                Partner = this.Partner;
-                Centre = this.Centre;
-                Bubble = this.Bubble;
-                Gate = this.Gate;
-                Portal = this.Portal;
-                ShortWay = this.ShortWay;
-                LongWay = this.LongWay;
-                ShortMid = this.ShortMid;
-                LongMid = this.LongMid;
-            }
-        }
-
         /// <summary>Land of one straight step, for playing the bend out on its own.</summary>
         private sealed class StepLand : ITerrainSampler
         {

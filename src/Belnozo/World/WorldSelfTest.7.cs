@@ -19,7 +19,7 @@ namespace Belnozo.World
     /// </summary>
     public static partial class WorldSelfTest
     {
-        private sealed class FurnishedPrefab : IPrefab
+        private sealed partial class FurnishedPrefab : IPrefab
         {
             public int SizeX => 6; public int SizeY => 4; public int SizeZ => 6;
             public void Build(StructureWriter w)

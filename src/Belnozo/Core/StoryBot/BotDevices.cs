@@ -169,6 +169,12 @@ internal sealed class BotMouse : IMouse
     readonly HashSet<MouseButton> _down;
     Vector2 _position;
 
+    public BotMouse(IMouse real)
+    {
+        _real = real;
+        _down = new();
+    }
+
     public event Action<IMouse, MouseButton>? MouseDown;
     public event Action<IMouse, MouseButton>? MouseUp;
     public event Action<IMouse, MouseButton, Vector2>? Click;

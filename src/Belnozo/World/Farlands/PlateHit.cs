@@ -4,7 +4,7 @@ namespace Belnozo.World.Farlands;
 /// One column's standing in a plate's style geometry: the plate and fine cell
 /// claims and their edges, and whether either claim was lost (the damage check).
 /// </summary>
-public readonly record struct PlateHit(
+public record struct PlateHit(
 	/// <summary>The plate claim at the cell anchor.</summary>
 	int Id,
 	/// <summary>The fine cell claim at the cell anchor.</summary>

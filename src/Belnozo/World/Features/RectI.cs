@@ -15,6 +15,10 @@ public readonly record struct RectI(int MinX, int MinZ, int MaxX, int MaxZ)
     public int X2 => MaxX;
     public int Z2 => MaxZ;
 
+    /// <summary>Columns across, x and z, counting both edges.</summary>
+    public int Width => MaxX - MinX + 1;
+    public int Depth => MaxZ - MinZ + 1;
+
     public int CentreX => (MinX + MaxX) / 2;
     public int CentreZ => (MinZ + MaxZ) / 2;
 

@@ -57,7 +57,7 @@ public sealed partial class RoadSource : IFeatureSource {
     /// last pinned points, the path from entrance to exit, its span of depths, and whether
     /// it crosses the sea.
     /// </summary>
-    private readonly partial record struct Crossing(Vector2 Entry, Vector2 Exit,
+    private partial record struct Crossing(Vector2 Entry, Vector2 Exit,
                                                     int Deck, int FirstPinned, int LastPinned,
                                                     Vector2[] Path, float From, float To,
                                                     bool Sea);

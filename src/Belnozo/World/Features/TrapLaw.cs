@@ -4,9 +4,6 @@ using Belnozo.Items;
 
 namespace Belnozo.World.Features;
 
-/// <summary>Which mechanism a placed trap is.</summary>
-public enum TrapKind { Geyser, Axe, Crusher }
-
 /// <summary>A dungeon trap placed in a room: its mechanism, its place and when it acts.</summary>
 public sealed class PlacedTrap {
     public TrapKind Kind { get; init; }

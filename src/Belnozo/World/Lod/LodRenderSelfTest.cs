@@ -260,8 +260,8 @@ public static class LodRenderSelfTest
             {
                 // The expected cap is threads / 2 with integer division and a floor of 1. For
                 // example, 1 gives 1, 7 gives 3 and 8 gives 4.
-                if (LodWorkers.ActiveCapFor(threads, nearRingReady: false) != Math.Max(1, threads / 2)) return false;
-                if (LodWorkers.ActiveCapFor(threads, nearRingReady: true) != threads) return false;
+                if (LodWorkers.ActiveCapFor(threads, nearRingFull: false) != Math.Max(1, threads / 2)) return false;
+                if (LodWorkers.ActiveCapFor(threads, nearRingFull: true) != threads) return false;
             }
             return true;
         });
@@ -307,8 +307,8 @@ public static class LodRenderSelfTest
         {
             // 12.5 is an arbitrary clock. A covered tile must return it unchanged as its fade
             // start, and an uncovered one must return NaN.
-            bool covered = LodRenderer.ReadySinceTimeFor(handoverCovered: true, nowTime: 12.5) == 12.5;
-            bool solid = double.IsNaN(LodRenderer.ReadySinceTimeFor(handoverCovered: false, nowTime: 12.5));
+            bool covered = LodRenderer.ReadySinceTimeFor(wasCovered: true, now: 12.5) == 12.5;
+            bool solid = double.IsNaN(LodRenderer.ReadySinceTimeFor(wasCovered: false, now: 12.5));
             Console.WriteLine($"    covered -> {LodRenderer.ReadySinceTimeFor(true, 12.5)} (want 12.5, fades); uncovered -> {LodRenderer.ReadySinceTimeFor(false, 12.5)} (want NaN, solid)");
             return covered && solid;
         });
@@ -323,7 +323,7 @@ public static class LodRenderSelfTest
             return vertOk && fragOk;
         });
         fails += Check("the far-country water sheet is not sunk: the sink goes to the GROUND pass only, so the near sea and the far sea meet at one height", () =>
-            LodRenderer.SinkFor(waterPass: true) == 0f && LodRenderer.SinkFor(waterPass: false) > 0f);
+            LodRenderer.SinkFor(water: true) == 0f && LodRenderer.SinkFor(water: false) > 0f);
         fails += Check("THE RUN COALESCER (reviewer-found critical, 2026-09-24 far-lands work): a tile with every column drawn normally merges into exactly ONE draw call covering its whole index range, not one per column - a fully-visible L5 tile used to submit 1,024 DrawGroup calls for this exact shape", CheckRunCoalescerMergesAWholeTile);
         fails += Check("THE RUN COALESCER BREAKS EXACTLY WHERE IT MUST: a run never bridges a slot the caller did not feed it (DrawNone, the cover rule, a retraction, a zero-count group) - merging across one of those would send a gap in the real index buffer to the GPU as if it were contiguous geometry", CheckRunCoalescerBreaksOnASkip);
         fails += Check("THE RUN COALESCER NEVER DROPS OR DOUBLES A VERTEX: across a mixed run/skip/run pattern, the total index count handed to DrawGroup across every emitted run equals the sum of every individual slot's own count - the same triangles reach the GPU, just in fewer calls", CheckRunCoalescerConservesTotalCount);
@@ -492,7 +492,7 @@ public static class LodRenderSelfTest
         fails += Check("LodWorkers.Enqueue is a PRIORITY queue, not a FIFO: whichever queued job has the lowest priority (nearest chunk distance) runs next, however many earlier batches queued something farther away first - docs/view-distance-plan.md, WP7 popin work item 3 ('tiles nearest the camera... build first')", () =>
         {
             // A single worker makes the run order observable.
-            using var pool = new LodWorkers(workerCount: 1);
+            using var pool = new LodWorkers(threadCountOverride: 1);
             using var gate = new ManualResetEventSlim(false);
             var order = new List<int>();
             var orderLock = new object();
@@ -515,7 +515,7 @@ public static class LodRenderSelfTest
         });
         fails += Check("LodWorkers.Enqueue's isLive check cancels a stale job for free: a build queued for a tile evicted before its turn comes up never runs, and does not block the live job behind it - docs/view-distance-plan.md, WP7 popin work item 3's 'cancellation of builds for evicted tiles'", () =>
         {
-            using var pool = new LodWorkers(workerCount: 1);
+            using var pool = new LodWorkers(threadCountOverride: 1);
             using var gate = new ManualResetEventSlim(false);
             bool staleRan = false, liveRan = false;
             // As above, the gate holds the single worker while both jobs are queued.
@@ -714,7 +714,7 @@ public static class LodRenderSelfTest
             ownerEntry.Status = LodTileStatus.Uploaded;
             // The fade starts at clock 5.0 only if the column was covered. An uncovered one would
             // get NaN and show solid at once.
-            ownerEntry.ReadySinceTime = LodRenderer.ReadySinceTimeFor(coveredBeforeUpload, nowTime: 5.0);
+            ownerEntry.ReadySinceTime = LodRenderer.ReadySinceTimeFor(coveredBeforeUpload, now: 5.0);
             ownerEntry.HandoverCovered = false;
             // The draw state is resolved again on the next Update, using the new GPU state and
             // fade start.
@@ -751,7 +751,7 @@ public static class LodRenderSelfTest
             entry.PendingMesh = null;
             entry.Status = LodTileStatus.Uploaded;
             // The result is expected to be NaN, meaning the tile shows solid and never fades.
-            entry.ReadySinceTime = LodRenderer.ReadySinceTimeFor(entry.HandoverCovered, nowTime: 5.0);
+            entry.ReadySinceTime = LodRenderer.ReadySinceTimeFor(entry.HandoverCovered, now: 5.0);
             entry.HandoverCovered = false;
 
             Console.WriteLine($"    covered before upload: {coveredBeforeUpload}; ReadySinceTime after upload: {entry.ReadySinceTime} (NaN means solid, never fading)");
@@ -759,7 +759,7 @@ public static class LodRenderSelfTest
         });
         fails += Check("THE COVER RULE APPLIES TO EVERY LEVEL, NOT ONLY L1: CoverRuleAppliesTo (the ACTUAL function DrawPass calls to decide whether to even ask ColumnHiddenByDetail - called directly here, not inferred from source text, so this survives the red-proof workflow's own build-then-restore cycle - see CoverRuleAppliesTo's own doc) answers true for L1, L2 AND L3; ColumnHiddenByDetail itself still says detail-ready hides the column and not-ready does not", () =>
         {
-            bool objectiveHoldsSelfTest = LodRenderer.ColumnHiddenByDetail(detailReady: true) && !LodRenderer.ColumnHiddenByDetail(detailReady: false);
+            bool objectiveHoldsSelfTest = LodRenderer.ColumnHiddenByDetail(columnDetailReady: true) && !LodRenderer.ColumnHiddenByDetail(columnDetailReady: false);
             bool appliesToEveryLevel = LodRenderer.CoverRuleAppliesTo(LodLevel.L1) && LodRenderer.CoverRuleAppliesTo(LodLevel.L2) && LodRenderer.CoverRuleAppliesTo(LodLevel.L3);
 
             string rendererSource = File.ReadAllText(FindSourceFile("LodRenderer.cs"));
@@ -812,7 +812,7 @@ public static class LodRenderSelfTest
             ownerEntry.Gpu = new object();
             ownerEntry.PendingMesh = null;
             ownerEntry.Status = LodTileStatus.Uploaded;
-            ownerEntry.ReadySinceTime = LodRenderer.ReadySinceTimeFor(ownerEntry.HandoverCovered, nowTime: 5.0);
+            ownerEntry.ReadySinceTime = LodRenderer.ReadySinceTimeFor(ownerEntry.HandoverCovered, now: 5.0);
             ownerEntry.HandoverCovered = false;
             field.InvalidateDraw();
 

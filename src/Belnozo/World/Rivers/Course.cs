@@ -1,6 +1,6 @@
 namespace Belnozo.World.Rivers;
 
-public readonly record struct Course(
+public record struct Course(
     int Id,
     CourseRoot Root,
     int RootLevel,

@@ -1,7 +1,7 @@
 namespace Belnozo.World.Rivers;
 
 /// <summary>One vertex of the computed lattice river course.</summary>
-public readonly record struct CoursePoint(
+public record struct CoursePoint(
     float X,
     float Z,
     int Node,

@@ -1,8 +1,8 @@
 namespace Belnozo.World.Rivers;
 
-public readonly record struct Sill(int RimNode, int RimReceiver, int Crossing, bool CarriesRiver);
+public record struct Sill(int RimNode, int RimReceiver, int Crossing, bool CarriesRiver);
 
-public readonly record struct Depression(
+public record struct Depression(
     int Id, DepressionKind Kind,
     int PourNode, int PourReceiver, int Floor, int Spill, int Level,
     int SillFirst, int SillCount, int NodeCount, int WetNodes,

@@ -2,7 +2,7 @@ namespace Belnozo.World.Rivers;
 // Build options that can change what drainage means cannot reach the cache without changing its key.
 // DrainageCache's key is (seed, rings, landform) and nothing else, by design: a probe that built a
 // full-bond answer and offered it to that cache would poison every artifact the same world holds.
-public readonly record struct DrainageBuildOptions(
+public record struct DrainageBuildOptions(
     int Threads = 0,
     bool ReverseRows = false,
     bool ReverseSeeds = false,

@@ -1,0 +1,8 @@
+namespace Belnozo.Core;
+
+/// <summary>The tabs of the settings page.</summary>
+public enum SettingsTab
+{
+    Graphics,
+    Sound,
+}
