@@ -35,7 +35,7 @@ public sealed partial class Player
     {
         if (meal?.Food is not { } food || !IsAlive || _eatWait > 0f || IsEating) return Meal.TooSoon;
         if (food.Raw) return Meal.StillRaw;
-        var crop = Farm.OfCrop(meal);
+        var crop = CropOf(meal);
         bool heals = food.Heals > 0f;
         if (crop is null)
         {
@@ -52,7 +52,7 @@ public sealed partial class Player
         }
         if (food.Stamina > 0f) RestoreStamina(food.Stamina);
         if (food.SkeletonSeconds > 0f) AddStatus(StatusKind.Skeletal, 1f, food.SkeletonSeconds);
-        if (crop is not null) BeginFarmBuff(crop.Kind, FarmingSkill.BuffSeconds(Attributes.Farming));
+        if (crop is { } kind) BeginFarmBuff(kind, FarmingSkill.BuffSeconds(Attributes.Farming));
         return Meal.Eaten;
     }
 
@@ -146,7 +146,7 @@ public sealed partial class Player
             SnackItemId = null;
             return true;
         }
-        if (Farm.OfCrop(food) is not { } crop || crop.Kind == CropKind.Flax || food.Food is null) return false;
+        if (CropOf(food) is null || food.Food is null) return false;
         SnackItemId = food.Id;
         return true;
     }
@@ -155,6 +155,12 @@ public sealed partial class Player
     public ItemDefinition? Snack => SnackStack();
 
     public void RestoreSnack(string? id) => SnackItemId = string.IsNullOrEmpty(id) ? null : id;
+
+    // The crop a food item is, by its id: "crop_" and the crop's name. Flax buffs nobody.
+    static CropKind? CropOf(ItemDefinition item) =>
+        item.Id.StartsWith("crop_", StringComparison.Ordinal)
+        && Enum.TryParse<CropKind>(item.Id["crop_".Length..], ignoreCase: true, out var kind)
+        && kind != CropKind.Flax ? kind : null;
 
     ItemDefinition? SnackStack()
     {

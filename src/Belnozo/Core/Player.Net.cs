@@ -18,7 +18,7 @@ public sealed partial class Player
     /// <summary>The server's vitals: the bars, the level and the purse.</summary>
     public void ApplyServerVitals(in Vitals vitals)
     {
-        Level = Math.Clamp(vitals.Level, 1, MaxLevel);
+        Level = Math.Clamp(vitals.Level, 1, Math.Max(1, MaxLevel));
         Experience = Math.Max(0, vitals.Experience);
         Coins = Math.Max(0, vitals.Coins);
         Health = Math.Clamp(vitals.Health, 0f, MaxHealth);

@@ -112,7 +112,8 @@ public sealed partial class Player : ICombatTarget
     /// <summary>Whether a smash's landing carried the body on in a belly-slide.</summary>
     public bool Sliding { get; private set; }
 
-    /// <summary>The animation the whole body plays: a move's clip, a land hunch, a point.</summary>
+    /// <summary>The animation the whole body plays: a move's clip, a land hunch, a point. The
+    /// entity manager turns its clock and fires its events.</summary>
     public AnimationClock Animation { get; } = new();
 
     /// <summary>Said on each footfall, with the feet and how much of a sprint it was.</summary>
@@ -415,7 +416,6 @@ public sealed partial class Player : ICombatTarget
         StunnedFor = 0f;
         DazedFor = 0f;
         Animation.Stop();
-        RefillFightXp();
     }
 
     // ------------------------------------------------------------------ water
@@ -655,7 +655,7 @@ public sealed partial class Player : ICombatTarget
     public void RestoreVitals(int level, int experience, float health, float stamina, int? coins = null, PlayerAttributes? attributes = null)
     {
         if (attributes is not null) Attributes = attributes.Clone();
-        Level = Math.Clamp(level, 1, MaxLevel);
+        Level = Math.Clamp(level, 1, Math.Max(1, MaxLevel));
         Experience = Math.Max(0, experience);
         if (coins is int purse) Coins = Math.Max(0, purse);
         Attributes.SettleFor(Level);
@@ -886,15 +886,11 @@ public sealed partial class Player : ICombatTarget
         TickEating(dt);
         TickSheath(dt);
         TickFarmBuff(dt);
-        Animation.Tick(dt, _firedEvents);
-        _firedEvents.Clear();
         if (VenomLeft > 0 && !HasStatus(StatusKind.Poisoned)) VenomLeft = 0;
         // Health comes back on its own a while after the fight.
         if (IsAlive && TimeSinceCombat > 5f && Health < MaxHealth)
             Heal(MaxHealth * CombatTuning.Current.RegenPercentPerSecond * (1f + Attributes.Health * CombatTuning.Current.RegenPercentPerPoint) * dt);
     }
-
-    readonly List<AnimEvent> _firedEvents = [];
 
     // ------------------------------------------------------------------ levels
 
@@ -975,11 +971,6 @@ public sealed partial class Player : ICombatTarget
         GainExperience(gained);
         return gained;
     }
-
-    // The allowance a fight began with, put back when the kit is stood back.
-    int? _killXpAllowance;
-
-    void RefillFightXp() => KillXpLeft = _killXpAllowance ?? KillXpLeft;
 
     // ------------------------------------------------------------------ attributes and skills
 
@@ -1163,6 +1154,8 @@ public sealed partial class Player : ICombatTarget
             if (ReferenceEquals(worn, item)) { Equipment.Unequip(slot); held = true; }
         while (Inventory.Contains(item)) { Inventory.Remove(item); held = true; }
         if (ReferenceEquals(HeldTool, item)) HeldTool = null;
+        // The weapon let go cuts the swing it was striking.
+        if (held && ReferenceEquals(SwingWeapon, item)) EndSwing();
         return held;
     }
 
@@ -1238,6 +1231,9 @@ public sealed partial class Player : ICombatTarget
         }
         else if (Items.Equipment.CanEquip(item))
             Equipment.Equip(item);
+        // Anything else cannot be held: the hand is emptied of what the bar gave it.
+        else if (Equipment.MainHand is { } held && Hotbar.IndexOf(held) >= 0)
+            UnequipToInventory(EquipSlot.MainHand);
     }
 
     /// <summary>What the captain holds that is not a weapon: a tool on the bar.</summary>
@@ -1565,10 +1561,10 @@ public sealed partial class Player : ICombatTarget
         }
     }
 
-    /// <summary>The swing as the rig and the blade read it.</summary>
+    /// <summary>The swing as the rig and the blade read it: the blow, the smash and the guard.</summary>
     public SwingCue Cue => new(
         IsSwinging && !IsWorkStrike, SwingSet, SwingBlow, default, 0f, default,
-        SwingTimer, SwingDuration, _smash, SmashProgress, GuardRaise, !OnGround,
+        SwingTimer, 0f, _smash, SmashProgress, GuardRaise, !OnGround,
         DrawGlide ?? 0f, SwingChainIndex + 1, OnGround ? null : AirWeight,
         Blocking ? GuardRaise : null, null);
 
@@ -1610,8 +1606,10 @@ public sealed partial class Player : ICombatTarget
     /// <summary>Raises or lowers the guard; a busy or stunned body cannot raise it.</summary>
     public void HoldBlock(bool held)
     {
-        if (held && (!IsAlive || !CanBlock || StunnedFor > 0f || IsSwinging || _dodging || _smash != SmashPhase.None || IsEating))
+        if (held && (!IsAlive || !CanBlock || StunnedFor > 0f || _dodging || _smash != SmashPhase.None || IsEating))
             held = false;
+        // A guard raised over a swing cuts it.
+        if (held && IsSwinging) EndSwing();
         if (held && !Blocking) BlockHeldFor = 0f;
         Blocking = held;
     }
@@ -1836,7 +1834,7 @@ public sealed partial class Player : ICombatTarget
     /// <summary>A per-style dial: the loaded value where the file has one, else the code's own.</summary>
     public static float ChargeDial(float[] loaded, float[] defaults, ChargeStyle style)
     {
-        int at = ChargeStyles.Index(style);
+        int at = (int)style;
         if (loaded is not null && at >= 0 && at < loaded.Length) return loaded[at];
         return defaults is not null && at >= 0 && at < defaults.Length ? defaults[at] : 0f;
     }
@@ -1851,7 +1849,7 @@ public sealed partial class Player : ICombatTarget
         var defaults = new CombatConfig();
         var weapon = Equipment.MainHand;
         var set = SwingSets.Of(weapon);
-        ChargeStyle? style = weapon is null ? null : ChargeStyles.Of(set);
+        ChargeStyle? style = weapon is null ? null : ChargeStyleOf(set);
         var forward = new Vector3(MathF.Cos(Facing), 0f, MathF.Sin(Facing));
 
         if (_chargeStrikeIn >= 0f)
@@ -1899,6 +1897,19 @@ public sealed partial class Player : ICombatTarget
         }
         CancelCharge();
     }
+
+    // The charge each set draws: a pair charges as its own blade does.
+    static ChargeStyle? ChargeStyleOf(SwingSet set) => set switch
+    {
+        SwingSet.Dagger or SwingSet.DualDaggers => ChargeStyle.Dagger,
+        SwingSet.Axe1H or SwingSet.DualAxes => ChargeStyle.ShortAxe,
+        SwingSet.Sword1H => ChargeStyle.Sword,
+        SwingSet.Spear => ChargeStyle.Spear,
+        SwingSet.Axe2H => ChargeStyle.Axe,
+        SwingSet.Sword2H => ChargeStyle.LongSword,
+        SwingSet.Pickaxe => ChargeStyle.Pickaxe,
+        _ => null,
+    };
 
     void CancelCharge()
     {

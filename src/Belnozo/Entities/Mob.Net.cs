@@ -55,8 +55,9 @@ public sealed partial class Mob
         };
     }
 
-    /// <summary>A puppet takes the server's pose: where it is, how it moves, the blow it is in.</summary>
-    public void ApplyNet(MobPose pose)
+    /// <summary>A puppet takes the server's pose: where it is, how it moves, the blow it is in. A serpent's
+    /// body follows its head over <paramref name="dt"/>.</summary>
+    public void ApplyNet(MobPose pose, float dt = 0f)
     {
         _body.Position = pose.Feet;
         _body.Velocity = Vector3.Zero;
@@ -105,7 +106,7 @@ public sealed partial class Mob
         {
             if (!snake.Ready) snake.Reset(pose.Feet, pose.Facing, BodySize, true);
             var posed = SerpentPoseNow();
-            snake.Advance(pose.Feet, pose.Facing, BodySize, WalkPhase, WalkIntensity, posed, 0f);
+            snake.Advance(pose.Feet, pose.Facing, BodySize, WalkPhase, WalkIntensity, posed, dt);
         }
         VisualFeet = IsPuppet ? VisualFeet : pose.Feet;
         if (!IsPuppet || Vector3.DistanceSquared(VisualFeet, pose.Feet) > 64f) VisualFeet = pose.Feet;

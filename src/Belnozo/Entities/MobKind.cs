@@ -22,8 +22,8 @@ public sealed record MobKind(
     float AttackRangeMetres,
     float AttackInterval,
     float AggroRangeMetres,
-    int ExperienceReward,
-    float DropChance)
+    int ExperienceReward = 0,
+    float DropChance = 0f)
 {
     /// <summary>The design this kind was built from; empty for a plain species.</summary>
     public string DesignId { get; init; } = "";
@@ -192,6 +192,9 @@ public sealed record MobKind(
             Loot = print.Loot.ToList(),
         };
     }
+
+    /// <summary>The number a kind goes on the wire by: its species's.</summary>
+    public static explicit operator byte(MobKind kind) => (byte)kind.Species;
 
     /// <summary>The ranged style a named weapon stands for.</summary>
     private static RangedStyle RangedOf(string weapon) => weapon.ToLowerInvariant() switch

@@ -1,5 +1,7 @@
+using System.Numerics;
 using Belnozo.Core;
 using Belnozo.Items;
+using Belnozo.World;
 
 namespace Belnozo.Entities;
 
@@ -97,6 +99,61 @@ public static partial class SwingContact
         new("Twin Split", SwingStyle.Overhead, 1.3f, 1.3f, 1.5f, BladeStrikes.Both, 0.4f, 0.6f),
     };
 
+    /// <summary>The first blow index that stands for a charged move rather than a blow of the set's
+    /// table; each style's is this plus its place, so every one fits the wire's byte.</summary>
+    private const int ChargeBase = 200;
+
+    // Each style's charged move, in ChargeStyle order.
+    private static readonly BlowDef[] Charges =
+    {
+        new("Flurry", SwingStyle.Stab, 1f, 1f, 1f, BladeStrikes.Right, 0.3f, 0.45f),
+        new("Hook and Chop", SwingStyle.SweepRight, 1f, 1f, 1f, BladeStrikes.Right, 0.3f, 0.5f),
+        new("Crescent Wave", SwingStyle.SweepLeft, 1f, 1f, 1f, BladeStrikes.Right, 0.35f, 0.55f),
+        new("Lancer's Charge", SwingStyle.Stab, 1f, 1f, 1f, BladeStrikes.Right, 0.3f, 0.5f),
+        new("Cleaver", SwingStyle.Overhead, 1f, 1f, 1f, BladeStrikes.Right, 0.4f, 0.6f),
+        new("Skyrend", SwingStyle.Overhead, 1f, 1f, 1f, BladeStrikes.Right, 0.42f, 0.62f),
+        new("Rockbreaker", SwingStyle.Overhead, 1f, 1f, 1f, BladeStrikes.Right, 0.4f, 0.6f),
+    };
+
+    /// <summary>The blow index a charged move of <paramref name="style"/> is carried as.</summary>
+    public static int ChargeBlowOf(ChargeStyle style) => ChargeBase + ChargeTableIndex(style);
+
+    /// <summary>Whether <paramref name="blow"/> is a charged move rather than a blow of a set.</summary>
+    public static bool IsChargeBlow(int blow) => blow >= ChargeBase && blow < ChargeBase + Charges.Length;
+
+    /// <summary>The style whose charged move <paramref name="blow"/> is.</summary>
+    public static ChargeStyle ChargeStyleOf(int blow) => IsChargeBlow(blow)
+        ? (ChargeStyle)(blow - ChargeBase)
+        : throw new ArgumentOutOfRangeException(nameof(blow), blow, "not a charged move");
+
+    /// <summary>The charged move of <paramref name="style"/>.</summary>
+    public static BlowDef ChargeTable(ChargeStyle style) => Charges[ChargeTableIndex(style)];
+
+    /// <summary>The charged move's name ("Rockbreaker").</summary>
+    public static string ChargeName(ChargeStyle style) => ChargeTable(style).Name;
+
+    /// <summary>Where over the charged move's progress its wind-up peaks.</summary>
+    public static float ChargeWind(ChargeStyle style) => ChargeTable(style).Wind;
+
+    /// <summary>
+    /// Where over the charged move's progress it strikes: the dagger's flurry three times, the hook
+    /// and chop twice, every other move once, at its impact.
+    /// </summary>
+    public static float[] StrikeMoments(ChargeStyle style)
+    {
+        var move = ChargeTable(style);
+        return style switch
+        {
+            ChargeStyle.Dagger => new[] { move.Impact, move.Impact + 0.15f, move.Impact + 0.3f },
+            ChargeStyle.ShortAxe => new[] { move.Impact, move.Impact + 0.25f },
+            _ => new[] { move.Impact },
+        };
+    }
+
+    private static int ChargeTableIndex(ChargeStyle style) => (uint)style < (uint)Charges.Length
+        ? (int)style
+        : throw new ArgumentOutOfRangeException(nameof(style), style, "no such charge style");
+
     /// <summary>The blows of <paramref name="set"/>. An unknown set throws rather than hand back
     /// another set's blows.</summary>
     public static BlowDef[] Table(SwingSet set) => set switch
@@ -125,9 +182,71 @@ public static partial class SwingContact
     /// <summary>Where over the blow's progress the blade lands.</summary>
     public static float ImpactFraction(SwingSet set, int blow) => Def(set, blow).Impact;
 
-    private static BlowDef Def(SwingSet set, int blow)
+    /// <summary>Smoothstep on a clamped input: no jump at either end.</summary>
+    public static float Ease(float t)
+    {
+        t = Math.Clamp(t, 0f, 1f);
+        return t * t * (3f - 2f * t);
+    }
+
+    /// <summary>
+    /// The signed angle on the ground from <paramref name="forward"/> to <paramref name="offset"/>,
+    /// in -pi..pi, turning the way a facing turns (cos and sin on X and Z).
+    /// </summary>
+    public static float LateralAngle(Vector3 forward, Vector3 offset)
+    {
+        float angle = MathF.Atan2(offset.Z, offset.X) - MathF.Atan2(forward.Z, forward.X);
+        return MathF.IEEERemainder(angle, MathF.Tau);
+    }
+
+    /// <summary>
+    /// The margin a shot is forgiven by past a body's edge: the full 0.35 for a body no wider than
+    /// a person, tapering to nothing at 0.75 m, so wide creatures keep their true width.
+    /// </summary>
+    public static float ForgivenessFor(float width)
+    {
+        const float Full = 0.35f;
+        float person = WorldScale.ToVoxels(0.6f), wide = WorldScale.ToVoxels(0.75f);
+        if (width <= person) return Full;
+        if (width >= wide) return 0f;
+        return Full * (wide - width) / (wide - person);
+    }
+
+    /// <summary>Half a body's width with its shot margin added.</summary>
+    public static float ForgivingHalfWidth(float width) => width * 0.5f + ForgivenessFor(width);
+
+    /// <summary>
+    /// Whether the segment from <paramref name="from"/> to <paramref name="to"/>, taken out to
+    /// <paramref name="reach"/> of its length, crosses the box from <paramref name="min"/> to
+    /// <paramref name="max"/>.
+    /// </summary>
+    public static bool SegmentHitsBox(Vector3 from, Vector3 to, Vector3 min, Vector3 max, float reach)
+    {
+        var along = to - from;
+        float enter = 0f, leave = reach;
+        for (int axis = 0; axis < 3; axis++)
+        {
+            float start = from[axis], step = along[axis];
+            if (MathF.Abs(step) < 1e-8f)
+            {
+                if (start < min[axis] || start > max[axis]) return false;
+                continue;
+            }
+            float a = (min[axis] - start) / step, b = (max[axis] - start) / step;
+            if (a > b) (a, b) = (b, a);
+            enter = MathF.Max(enter, a);
+            leave = MathF.Min(leave, b);
+            if (enter > leave) return false;
+        }
+        return true;
+    }
+
+    /// <summary>A blow of the set's table, its index wrapped onto it, or the charged move a charge
+    /// blow stands for.</summary>
+    internal static BlowDef Def(SwingSet set, int blow)
     {
         var table = Table(set);
+        if (IsChargeBlow(blow)) return Charges[blow - ChargeBase];
         return table[((blow % table.Length) + table.Length) % table.Length];
     }
 }

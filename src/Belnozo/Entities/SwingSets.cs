@@ -125,10 +125,10 @@ public static class SwingSets
     }
 
     /// <summary>The shape the body draws <paramref name="blow"/> in.</summary>
-    public static SwingStyle ContactClass(SwingSet set, int blow) => Def(set, blow).Style;
+    public static SwingStyle ContactClass(SwingSet set, int blow) => SwingContact.Def(set, blow).Style;
 
     /// <summary>Which blade of a pair lands <paramref name="blow"/>; a single weapon's right hand.</summary>
-    public static BladeStrikes StrikesOf(SwingSet set, int blow) => Def(set, blow).Strikes;
+    public static BladeStrikes StrikesOf(SwingSet set, int blow) => SwingContact.Def(set, blow).Strikes;
 
     /// <summary>How many blades land <paramref name="blow"/>.</summary>
     public static int StrikeCount(SwingSet set, int blow) => StrikesOf(set, blow) == BladeStrikes.Both ? 2 : 1;
@@ -166,12 +166,6 @@ public static class SwingSets
         SwingSet.Sword1H or SwingSet.Axe1H or SwingSet.Pickaxe or SwingSet.DualAxes => 1f,
         _ => throw new ArgumentOutOfRangeException(nameof(set), set, "no such swing set"),
     };
-
-    private static BlowDef Def(SwingSet set, int blow)
-    {
-        var table = SwingContact.Table(set);
-        return table[((blow % table.Length) + table.Length) % table.Length];
-    }
 
     /// <summary>
     /// A per-blow figure at a chain position: the opener is 1, and every later blow takes its

@@ -381,6 +381,24 @@ public static partial class WorldBossSculpt
             return grown;
         }
 
+        /// <summary>
+        /// Shrinks by one cell along a single axis, the other way from <see cref="Dilate"/>: a cell
+        /// stays only when both its neighbours along the axis are filled. The canvas's edge counts
+        /// as empty.
+        /// </summary>
+        private static bool[] Erode(bool[] cells, int stride, int extent)
+        {
+            // Reads the old array only, so one call peels exactly one layer.
+            var kept = new bool[cells.Length];
+            for (int i = 0; i < cells.Length; i++)
+            {
+                if (!cells[i]) continue;
+                int axis = (i / stride) % extent;
+                kept[i] = axis > 0 && axis < extent - 1 && cells[i - stride] && cells[i + stride];
+            }
+            return kept;
+        }
+
         private sealed record Surf(int X, int Y, int S, Vector3 Normal);
 
         private List<Surf> Surface(int x0, int x1, int y0, int y1, int s0, int s1)

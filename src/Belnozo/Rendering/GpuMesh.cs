@@ -64,14 +64,11 @@ public unsafe sealed class GpuMesh : IDisposable
     internal static void ConfigureAttributes(GL gl, uint vertexBuffer, uint lightBuffer)
     {
         gl.BindBuffer(BufferTargetARB.ArrayBuffer, vertexBuffer);
-        // The stride is two floats, 8 bytes per vertex, so the buffer must carry two words per
-        // vertex.
-        gl.VertexAttribPointer(0, 2, VertexAttribPointerType.Float, false,
-            2 * sizeof(float), null);
+        // One packed word per vertex, read as an unsigned integer (aPacked, aLight in the shaders).
+        gl.VertexAttribIPointer(0, 1, VertexAttribIType.UnsignedInt, sizeof(uint), null);
         gl.EnableVertexAttribArray(0);
         gl.BindBuffer(BufferTargetARB.ArrayBuffer, lightBuffer);
-        gl.VertexAttribPointer(1, 3, VertexAttribPointerType.Float, false,
-            3 * sizeof(float), null);
+        gl.VertexAttribIPointer(1, 1, VertexAttribIType.UnsignedInt, sizeof(uint), null);
         gl.EnableVertexAttribArray(1);
         // A normalized byte view of the same light buffer.
         gl.VertexAttribPointer(2, 4, VertexAttribPointerType.UnsignedByte, true,

@@ -18,10 +18,10 @@ public sealed partial class TerrainGenerator
     /// <summary>Ground this high wears its biome's mantle whatever the climate.</summary>
     private const int SnowLine = 230;
 
-    /// <summary>How many shaped pads the chunk jobs keep, so a column's layers shape it once.</summary>
+    /// <summary>How many natural pads the chunk jobs keep, so a column's layers shape its ground once.</summary>
     private const int KeptPads = 48;
 
-    private readonly ConcurrentDictionary<long, Lazy<PadData>> _pads = new();
+    private readonly ConcurrentDictionary<long, Lazy<NaturalShapes>> _pads = new();
     private readonly ConcurrentQueue<long> _padOrder = new();
 
     [ThreadStatic] private static List<WorldFeature>? _pointFeatures;
@@ -106,7 +106,11 @@ public sealed partial class TerrainGenerator
             TreesBanned = wet || river,
             Strata = height >= MountainLine,
         };
+        ShapeFarColumn(wx, wz, rings, ref shape);
     }
+
+    /// <summary>Reshapes a column the far lands reach; left alone where they do not.</summary>
+    partial void ShapeFarColumn(int wx, int wz, RingsSnapshot rings, ref ColumnShape shape);
 
     /// <summary>A column shaped by every planned feature over it.</summary>
     public ColumnShape ShapedColumn(int wx, int wz)
@@ -200,63 +204,95 @@ public sealed partial class TerrainGenerator
     /// 32 by 32 columns and <see cref="PadMargin"/> more on every side, from pooled arrays the
     /// caller gives back with <see cref="PadData.Return"/>.
     /// </summary>
-    internal PadData ShapePad(int x0, int z0) => BuildPad(x0, z0, pooled: true);
-
-    private PadData BuildPad(int x0, int z0, bool pooled)
+    internal PadData ShapePad(int x0, int z0)
     {
         const int count = PadSide * PadSide;
-        var columns = pooled ? ArrayPool<ColumnShape>.Shared.Rent(count) : new ColumnShape[count];
-        var biomes = pooled ? ArrayPool<Biome>.Shared.Rent(count) : new Biome[count];
-        var area = new RectI(x0 - PadMargin, z0 - PadMargin, x0 + Chunk.Size + PadMargin - 1, z0 + Chunk.Size + PadMargin - 1);
+        var natural = NaturalPad(x0, z0);
+        var columns = ArrayPool<ColumnShape>.Shared.Rent(count);
+        var biomes = ArrayPool<Biome>.Shared.Rent(count);
+        Array.Copy(natural.Columns, columns, count);
+        Array.Copy(natural.Biomes, biomes, count);
+        var area = PadArea(x0, z0);
         var features = new List<WorldFeature>();
         Features.Collect(area, features);
+        // Each feature shapes the columns under it, in the planner's order.
+        foreach (var feature in features)
+        {
+            var b = feature.Bounds;
+            int minX = Math.Max(b.MinX, area.MinX), maxX = Math.Min(b.MaxX, area.MaxX);
+            int minZ = Math.Max(b.MinZ, area.MinZ), maxZ = Math.Min(b.MaxZ, area.MaxZ);
+            for (int z = minZ; z <= maxZ; z++)
+                for (int x = minX; x <= maxX; x++)
+                    feature.ShapeColumn(x, z, ref columns[(x - area.MinX) + (z - area.MinZ) * PadSide]);
+        }
+        var pad = new PadData { Columns = columns, Biomes = biomes, Overlapping = features };
         var isles = new List<SkyIsle>();
         Isles.Near(area, isles);
-        bool inIsle = isles.Count > 0;
-        var context = new IsleContext(inIsle, Biomes.Get(Biome.FloatingIslands));
-        ColumnShape[]? isle = null;
-        Biome[]? isleBiomes = null;
-        if (inIsle)
+        if (isles.Count > 0)
         {
-            isle = pooled ? ArrayPool<ColumnShape>.Shared.Rent(count) : new ColumnShape[count];
-            isleBiomes = pooled ? ArrayPool<Biome>.Shared.Rent(count) : new Biome[count];
-        }
-        RingsSnapshot rings = WorldRings.Snapshot;
-        for (int lz = 0; lz < PadSide; lz++)
-            for (int lx = 0; lx < PadSide; lx++)
-            {
-                int i = lx + lz * PadSide;
-                ShapeColumn(area.MinX + lx, area.MinZ + lz, features, rings, in context,
-                    out columns[i], out biomes[i], out var over);
-                if (isle != null)
+            var sky = Biomes.Get(Biome.FloatingIslands);
+            pad.Isle = ArrayPool<ColumnShape>.Shared.Rent(count);
+            pad.IsleBiomes = ArrayPool<Biome>.Shared.Rent(count);
+            for (int lz = 0; lz < PadSide; lz++)
+                for (int lx = 0; lx < PadSide; lx++)
                 {
-                    isle[i] = over;
-                    isleBiomes![i] = Biome.FloatingIslands;
+                    int i = lx + lz * PadSide;
+                    pad.IsleBiomes[i] = Biome.FloatingIslands;
+                    pad.Isle[i] = Isles.Span(area.MinX + lx, area.MinZ + lz, out int top, out int bottom)
+                        ? new ColumnShape { Height = top, Floor = bottom, Surface = sky.Surface, Filler = sky.Filler, WaterLevel = Sea }
+                        : default;
                 }
-            }
-        return new PadData
+        }
+        return pad;
+    }
+
+    private static RectI PadArea(int x0, int z0) =>
+        new(x0 - PadMargin, z0 - PadMargin, x0 + Chunk.Size + PadMargin - 1, z0 + Chunk.Size + PadMargin - 1);
+
+    /// <summary>The natural columns of a pad, before any feature, shaped once for each column of chunks and kept.</summary>
+    private sealed record NaturalShapes(RingsSnapshot Rings, ColumnShape[] Columns, Biome[] Biomes);
+
+    private NaturalShapes NaturalPad(int x0, int z0)
+    {
+        RingsSnapshot rings = WorldRings.Snapshot;
+        long key = (long)x0 << 32 ^ (uint)z0;
+        if (_pads.TryGetValue(key, out var kept) && ReferenceEquals(kept.Value.Rings, rings)) return kept.Value;
+        var fresh = new Lazy<NaturalShapes>(() =>
         {
-            Columns = columns,
-            Biomes = biomes,
-            Isle = isle!,
-            IsleBiomes = isleBiomes!,
-            Overlapping = features,
-        };
+            const int count = PadSide * PadSide;
+            var columns = new ColumnShape[count];
+            var biomes = new Biome[count];
+            var area = PadArea(x0, z0);
+            for (int lz = 0; lz < PadSide; lz++)
+                for (int lx = 0; lx < PadSide; lx++)
+                    NaturalColumn(area.MinX + lx, area.MinZ + lz, rings, out columns[lx + lz * PadSide], out biomes[lx + lz * PadSide]);
+            return new NaturalShapes(rings, columns, biomes);
+        });
+        var stored = _pads.AddOrUpdate(key, fresh,
+            (_, old) => old.IsValueCreated && ReferenceEquals(old.Value.Rings, rings) ? old : fresh);
+        if (ReferenceEquals(stored, fresh))
+        {
+            _padOrder.Enqueue(key);
+            // The oldest pads are let go once the store is full.
+            while (_pads.Count > KeptPads && _padOrder.TryDequeue(out long old))
+                if (old != key) _pads.TryRemove(old, out _);
+        }
+        var shapes = stored.Value;
+        return ReferenceEquals(shapes.Rings, rings) ? shapes : fresh.Value;
     }
 
     /// <summary>Lays one chunk of the world.</summary>
     public void Generate(Chunk chunk)
     {
-        long key = (long)chunk.Pos.X << 32 ^ (uint)chunk.Pos.Z;
-        var lazy = _pads.GetOrAdd(key, k =>
+        var pad = ShapePad(chunk.OriginX, chunk.OriginZ);
+        try
         {
-            _padOrder.Enqueue(k);
-            return new Lazy<PadData>(() => BuildPad(chunk.OriginX, chunk.OriginZ, pooled: false));
-        });
-        // The oldest pads are let go once the store is full.
-        while (_pads.Count > KeptPads && _padOrder.TryDequeue(out long old))
-            if (old != key) _pads.TryRemove(old, out _);
-        GenerateFromPad(chunk, lazy.Value);
+            GenerateFromPad(chunk, pad);
+        }
+        finally
+        {
+            pad.Return();
+        }
     }
 
     /// <summary>Lets go every shaped pad, after the ground under them has changed.</summary>

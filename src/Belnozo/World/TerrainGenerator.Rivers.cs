@@ -13,47 +13,11 @@ public sealed partial class TerrainGenerator
     private volatile RiverNetwork? _network;
     private Task? _preparing;
 
-    /// <summary>
-    /// Builds the drainage network for the published rings on a worker and draws it into the
-    /// ground. Until it is drawn the ground is the bare landform and no river runs. Safe to call
-    /// again: the first call's task is handed back.
-    /// </summary>
-    public Task PrepareRivers()
-    {
-        lock (_riversGate)
-        {
-            if (_preparing != null) return _preparing;
-            if (_network != null) return _preparing = Task.CompletedTask;
-            RingsSnapshot rings = WorldRings.Snapshot;
-            _preparing = Task.Run(() =>
-            {
-                var network = RiverNetworkCache.Get(this, rings, NetworkLandform);
-                lock (_riversGate)
-                {
-                    // A network drawn by hand meanwhile wins over the prepared one.
-                    if (_network == null) Draw(network);
-                }
-            });
-            return _preparing;
-        }
-    }
-
     /// <summary>The rivers are drawn into the ground.</summary>
     public bool RiversReady => _network != null;
 
     /// <summary>The drawn network, or null while it is still being built.</summary>
     public RiverNetwork? RiversIfReady() => _network;
-
-    /// <summary>
-    /// The drainage network under the given rings: the drawn one where it was built for them,
-    /// else the shared cache's (built on first ask).
-    /// </summary>
-    public RiverNetwork RiversFor(RingsSnapshot rings)
-    {
-        var drawn = _network;
-        if (drawn != null && drawn.Drainage.Key.Equals(DrainageKey.For(Seed, rings, NetworkLandform))) return drawn;
-        return RiverNetworkCache.Get(this, rings, NetworkLandform);
-    }
 
     /// <summary>
     /// Draws a network into the ground in place of whatever was drawn: every answer after this
@@ -87,6 +51,9 @@ public sealed partial class TerrainGenerator
 
     /// <summary>A lake's basin holds the column.</summary>
     public bool IsLake(int wx, int wz) => _network is { } network && network.LakeLevel(wx, wz) >= 0;
+
+    /// <summary>The ground under the water of a river or lake column: its bed.</summary>
+    public int BedHeight(int wx, int wz) => NaturalHeightNoChasm(wx, wz);
 
     /// <summary>The surface of the lake holding the column, or -1.</summary>
     public int LakeLevel(int wx, int wz) => _network?.LakeLevel(wx, wz) ?? -1;

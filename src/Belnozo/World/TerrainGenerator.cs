@@ -55,19 +55,17 @@ public sealed partial class TerrainGenerator : ITerrainSampler
         _bloom = new Noise(seed + 10);
         _coast = new Noise(seed + 11);
         LandformSampler = new BareLand(this);
-        VillageGround = new FarVillageGround(this);
+        VillageGround = this;
+        // The far lands answer their village islands' own ground where they stand.
+        WireVillageGround();
         Isles = new SkyIsles(seed, this);
         Settlements = new SettlementSites(seed, VillageGround, Isles);
-        Roads = new RoadSource(Settlements, VillageGround, seed);
         Features = new FeaturePlanner(seed, this);
-        if (!plans) return;
-        // Registration order is the planning order and must not change: a village claims its
-        // ground before the roads reach it, and wild places and dungeons keep off both.
-        Features.Register(new SettlementSource(Settlements, VillageGround, Roads));
-        Features.Register(Roads);
-        Features.Register(new PoiPlacementSource(Settlements, VillageGround, Roads));
-        Features.Register(new DungeonPlacementSource(this));
+        if (plans) RegisterPlanners();
     }
+
+    /// <summary>Registers the sources a planned world plans from, in their planning order.</summary>
+    partial void RegisterPlanners();
 
     /// <summary>
     /// The same world with nothing planned on it: the bare ground, rivers and trees, for views
@@ -122,9 +120,6 @@ public sealed partial class TerrainGenerator : ITerrainSampler
     /// <summary>Where the villages stand.</summary>
     public SettlementSites Settlements { get; }
 
-    /// <summary>The roads between the villages.</summary>
-    public RoadSource Roads { get; }
-
     /// <summary>The islands floating over the world.</summary>
     public SkyIsles Isles { get; }
 
@@ -132,7 +127,10 @@ public sealed partial class TerrainGenerator : ITerrainSampler
     /// The ground villages are sited and built on: the generator's own answers, except that a
     /// village island in the far lands answers its own surface.
     /// </summary>
-    public ITerrainSampler VillageGround { get; }
+    public ITerrainSampler VillageGround { get; private set; }
+
+    /// <summary>Sets <see cref="VillageGround"/> to the far lands' village branch, where they are built.</summary>
+    partial void WireVillageGround();
 
     /// <summary>The bare landform as a terrain sampler: no rivers, lakes or chasms cut into it.</summary>
     public ITerrainSampler LandformSampler { get; }

@@ -263,6 +263,7 @@ public sealed partial class VoxelWorld : IVoxelEditor, IWeatherGround, IDisposab
             foreach (var column in _loaded)
                 Release(column);
             _loaded.Clear();
+            _making.Clear();
             _columns.Clear();
             _drawable.Clear();
         }

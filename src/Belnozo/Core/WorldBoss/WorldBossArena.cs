@@ -74,8 +74,9 @@ public sealed record WorldBossArena(Vector3 Middle, int DeckTop, int Radius, Vec
     /// never under 24 m.</summary>
     public static float RadiusMetresFor(float bossMetres) => MathF.Max(24f, bossMetres * 0.5f);
 
-    /// <summary>How deep the lens under a deck of <paramref name="radius"/> voxels runs.</summary>
-    public static int LensDepthFor(int radius) => Math.Max(12, radius / 3);
+    /// <summary>How deep the lens under a deck of <paramref name="radius"/> voxels runs: a fat lens,
+    /// more than half the radius.</summary>
+    public static int LensDepthFor(int radius) => Math.Max(12, radius * 3 / 5);
 
     /// <summary>
     /// The arena over a known point: its middle over <paramref name="centre"/>, its deck's top at
@@ -142,9 +143,9 @@ public sealed record WorldBossArena(Vector3 Middle, int DeckTop, int Radius, Vec
     /// The arena's blocks: the deck's grass, the dirt under it and the stone lens under that,
     /// thinning to the rim, whose last ring is a bevel one block down; and a pillar of stone on each
     /// flank, off the deck, so neither stands between the captain's half and the boss. A seed
-    /// patches the grass and roughens the lens's underside; with none the arena is plain.
+    /// veins the stone with granite and roughens the lens's underside; with none the stone is plain.
     /// </summary>
-    public IEnumerable<(int X, int Y, int Z, BlockType Block)> Blocks(int? seed)
+    public IEnumerable<(int X, int Y, int Z, BlockType Type)> Blocks(int? seed = null)
     {
         int cx = (int)MathF.Floor(Middle.X), cz = (int)MathF.Floor(Middle.Z);
         int lens = LensDepth;
@@ -164,9 +165,9 @@ public sealed record WorldBossArena(Vector3 Middle, int DeckTop, int Radius, Vec
                 int bottom = DeckTop - depth + 1;
                 for (int y = top; y >= bottom; y--)
                 {
-                    BlockType block = y == top
-                        ? seed is { } g && Hash(g, z, x) % 4 == 0 ? BlockType.GrassForest : BlockType.GrassPlains
-                        : y >= top - 2 ? BlockType.Dirt : BlockType.Stone;
+                    BlockType block = y == top ? BlockType.GrassPlains
+                        : y >= top - 2 ? BlockType.Dirt
+                        : seed is { } g && Hash(g, x + y, z) % 5 == 0 ? BlockType.Granite : BlockType.Stone;
                     yield return (x, y, z, block);
                 }
             }

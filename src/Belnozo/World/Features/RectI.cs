@@ -4,7 +4,7 @@ namespace Belnozo.World.Features;
 /// An integer rectangle over world columns, x by z. Both corners are inclusive, so a one-column
 /// rectangle has MinX == MaxX.
 /// </summary>
-public readonly record struct RectI(int MinX, int MinZ, int MaxX, int MaxZ)
+public record struct RectI(int MinX, int MinZ, int MaxX, int MaxZ)
 {
     /// <summary>The rectangle whose first column is (x, z) and that spans width by depth columns.</summary>
     public static RectI FromSize(int x, int z, int width, int depth) => new(x, z, x + width - 1, z + depth - 1);

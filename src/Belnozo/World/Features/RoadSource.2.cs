@@ -30,9 +30,9 @@ public sealed partial class RoadSource : IFeatureSource
         for (int i = 0; i < points.Length; i++) heights[i] = VillageHeight(points[i], bystanders);
         // Grade is limited both before and after densifying, since new points interpolated between
         // limited heights can still need limiting.
-        LimitGrade(points, heights, lak.SeaLevel);
+        LimitGrade(points, heights, _terrain.SeaLevel);
         (points, heights) = Densify(points, heights);
-        LimitGrade(points, heights, lak.SeaLevel);
+        LimitGrade(points, heights, _terrain.SeaLevel);
         Smooth(heights);
         clock = Charge("RoadSource.grade", clock);
         // Road ends are reset to village height after smoothing, so the road meets the village
@@ -90,7 +90,7 @@ public sealed partial class RoadSource : IFeatureSource
         int segments = Math.Clamp((int)(length / SegmentLength), 3, 48);
         // The random stream is seeded from the pair, so the same two villages always give the same
         // wander.
-        var random = new StructureRandom(PairHash(from, to, lal));
+        var random = new StructureRandom(PairHash(from, to, _seed));
         Vector2 side = Vector2.Normalize(new Vector2(-(b.Y - a.Y), b.X - a.X));
         var points = new List<Vector2>();
         for (int s = 0; s <= segments; s++) {
@@ -106,7 +106,7 @@ public sealed partial class RoadSource : IFeatureSource
         }
 
         var bystanders = new List<SettlementSite>();
-        laj.Collect(FeaturePlanner.CellOf(from.X), FeaturePlanner.CellOf(from.Z), 8, bystanders);
+        _sites.Collect(FeaturePlanner.CellOf(from.X), FeaturePlanner.CellOf(from.Z), 8, bystanders);
         // Sorts by X then Z so the detour and water passes see bystanders in a deterministic order
         // whatever order Collect returns.
         bystanders.Sort((p, q) => p.X == q.X ? p.Z.CompareTo(q.Z) : p.X.CompareTo(q.X));
@@ -259,7 +259,7 @@ public sealed partial class RoadSource : IFeatureSource
             Vector2 point = Vector2.Lerp(a, b, (float)s / steps);
             // Any sample with natural height above 160 counts as blocked. Steps are about 4 units
             // apart, and both ends are included.
-            if (lak.NaturalHeight((int)MathF.Floor(point.X), (int)MathF.Floor(point.Y)) > 160) return false;
+            if (_terrain.NaturalHeight((int)MathF.Floor(point.X), (int)MathF.Floor(point.Y)) > 160) return false;
         }
         return true;
     }
@@ -278,7 +278,7 @@ public sealed partial class RoadSource : IFeatureSource
             for (int s = 0; s <= steps; s++) {
                 Vector2 sample = Vector2.Lerp(p, q, (float)s / steps);
                 if (Vector2.DistanceSquared(sample, point) > radiusSquared) continue;
-                if (lak.NaturalHeight((int)MathF.Floor(sample.X), (int)MathF.Floor(sample.Y)) > 160) return false;
+                if (_terrain.NaturalHeight((int)MathF.Floor(sample.X), (int)MathF.Floor(sample.Y)) > 160) return false;
             }
         }
         return true;
@@ -325,9 +325,9 @@ public sealed partial class RoadSource : IFeatureSource
         if (village.IsSky) return Array.Empty<(SettlementSite, SettlementSite)>();
 
         var neighbours = new List<SettlementSite>();
-        laj.NeighboursOf(village, neighbours);
+        _sites.NeighboursOf(village, neighbours);
         var proposers = new List<SettlementSite>();
-        laj.ProposersOf(village, proposers);
+        _sites.ProposersOf(village, proposers);
         neighbours.AddRange(proposers);
 
         var pairs = new List<(SettlementSite, SettlementSite)>();

@@ -29,10 +29,10 @@ public sealed partial class RoadSource : IFeatureSource
 
         // Grading once before densifying keeps the interpolated points between grades that already
         // fit the limit. The second pass then holds them to it.
-        LimitGrade(points, heights, lak.SeaLevel);
+        LimitGrade(points, heights, _terrain.SeaLevel);
 
         (points, heights) = Densify(points, heights);
-        LimitGrade(points, heights, lak.SeaLevel);
+        LimitGrade(points, heights, _terrain.SeaLevel);
         Smooth(heights);
         // Smoothing moves the ends too, so they are pinned back to the settlement height. Without
         // this the graded road would not meet the villages it joins.
@@ -51,7 +51,7 @@ public sealed partial class RoadSource : IFeatureSource
                 var step = Vector2.Lerp(points[i], points[i + 1], t);
                 // A positive value means natural ground stands above the road, which is a cut.
                 // Fills count as negative and never raise the deepest value.
-                int cut = lak.NaturalHeight((int)step.X, (int)step.Y)
+                int cut = _terrain.NaturalHeight((int)step.X, (int)step.Y)
                     - (int)MathF.Round(float.Lerp(heights[i], heights[i + 1], t));
                 deepest = Math.Max(deepest, cut);
                 if (cut > 8)
@@ -64,7 +64,7 @@ public sealed partial class RoadSource : IFeatureSource
         return (count, deepest);
     }
 
-    bool IsWater(int x, int z) => lak.NaturalHeight(x, z) <= lak.SeaLevel || lak.IsRiver(x, z);
+    bool IsWater(int x, int z) => _terrain.NaturalHeight(x, z) <= _terrain.SeaLevel || _terrain.IsRiver(x, z);
 
     /// <summary>
     /// The longest stretch of water along the line between <paramref name="lo"/> and
@@ -125,7 +125,7 @@ public sealed partial class RoadSource : IFeatureSource
             for (var k = 0; k < steps; k++)
             {
                 var step = Vector2.Lerp(line[i], line[i + 1], k / (float)steps);
-                if (lak.NaturalHeight((int)step.X, (int)step.Y) > 160)
+                if (_terrain.NaturalHeight((int)step.X, (int)step.Y) > 160)
                 {
                     run += 16;
                     widest = Math.Max(widest, run);
@@ -173,11 +173,11 @@ public sealed partial class RoadSource : IFeatureSource
         var lift = new float[points.Length];
         for (var i = 0; i < points.Length; i++)
         {
-            lift[i] = lak.NaturalHeight((int)points[i].X, (int)points[i].Y);
+            lift[i] = _terrain.NaturalHeight((int)points[i].X, (int)points[i].Y);
         }
 
         var smooth = (float[])lift.Clone();
-        LimitGrade(points, smooth, lak.SeaLevel);
+        LimitGrade(points, smooth, _terrain.SeaLevel);
 
         var deepest = 0;
         var run = 0;
@@ -205,7 +205,7 @@ public sealed partial class RoadSource : IFeatureSource
     /// </summary>
     List<Bored> Tunnels(Vector2[] points, float[] heights, bool[] fixedAt)
     {
-        List<TunnelSpan> spans = PlanTunnels(lak, points, heights, fixedAt);
+        List<TunnelSpan> spans = PlanTunnels(_terrain, points, heights, fixedAt);
         if (spans.Count == 0)
         {
             return [];
@@ -596,7 +596,7 @@ public sealed partial class RoadSource : IFeatureSource
 
         var (line_, _) = Densify([.. part], new float[part.Count]);
         var datum = new float[line_.Length];
-        Array.Fill(datum, lak.SeaLevel + 8f);
+        Array.Fill(datum, _terrain.SeaLevel + 8f);
 
         return FindCrossings(line_, datum, VillageGround(line_, villages));
     }
@@ -626,7 +626,7 @@ public sealed partial class RoadSource : IFeatureSource
                 Vector2 at = PointAlong(path, d);
                 var x = (int)at.X;
                 var z = (int)at.Y;
-                touches = !lak.IsRiver(x, z) && lak.NaturalHeight(x, z) < lak.SeaLevel;
+                touches = !_terrain.IsRiver(x, z) && _terrain.NaturalHeight(x, z) < _terrain.SeaLevel;
             }
 
             // A crossing that starts where the last one ended continues its run.
@@ -663,8 +663,8 @@ public sealed partial class RoadSource : IFeatureSource
             Vector2 sample = point + outward * d;
             var x = (int)sample.X;
             var z = (int)sample.Y;
-            int surface = lak.NaturalHeight(x, z);
-            if ((surface <= lak.SeaLevel && !lak.IsRiver(x, z)) || surface > 160)
+            int surface = _terrain.NaturalHeight(x, z);
+            if ((surface <= _terrain.SeaLevel && !_terrain.IsRiver(x, z)) || surface > 160)
             {
                 // The hold stops 16 blocks before the first sea or high sample, so the line does
                 // not run right up to it. It is never negative and never longer than the reach.

@@ -346,11 +346,11 @@ public sealed partial class RoadSource : IFeatureSource
                 float at = travelled + length * t;
                 int x = (int)point.X;
                 int z = (int)point.Y;
-                bool lake = lak.IsLake(x, z);
-                bool river = lak.IsRiver(x, z);
+                bool lake = _terrain.IsLake(x, z);
+                bool river = _terrain.IsRiver(x, z);
                 // Lakes count as sea, and so does ground below sea level that is not a river. Only
                 // rivers form non-sea crossings.
-                bool seaHere = lake || !river && lak.NaturalHeight(x, z) < lak.SeaLevel;
+                bool seaHere = lake || !river && _terrain.NaturalHeight(x, z) < _terrain.SeaLevel;
                 bool wet = river | seaHere;
                 if (!wet && !wetStart.HasValue)
                 {
@@ -368,27 +368,27 @@ public sealed partial class RoadSource : IFeatureSource
                     sea = seaHere;
                     // A surface of -1 means no lake surface has been seen; it is raised as lake
                     // samples appear further on.
-                    surface = lake ? lak.WaterSurface(x, z) : -1;
+                    surface = lake ? _terrain.WaterSurface(x, z) : -1;
                 }
                 else if (wet)
                 {
                     sea |= seaHere;
                     if (lake)
                     {
-                        surface = Math.Max(surface, lak.WaterSurface(x, z));
+                        surface = Math.Max(surface, _terrain.WaterSurface(x, z));
                     }
                 }
                 else if (wetStart is Vector2 start)
                 {
                     float width = at - startReach;
-                    int startGround = lak.NaturalHeight((int)start.X, (int)start.Y);
-                    int endGround = lak.NaturalHeight(x, z);
+                    int startGround = _terrain.NaturalHeight((int)start.X, (int)start.Y);
+                    int endGround = _terrain.NaturalHeight(x, z);
                     // Both end grounds must be at or above sea level and the start must not be on
                     // a river, so a deck never lands in water.
                     if ((sea ? width >= 12f : width >= 4f)
-                        && startGround >= lak.SeaLevel
-                        && endGround >= lak.SeaLevel
-                        && !lak.IsRiver((int)start.X, (int)start.Y))
+                        && startGround >= _terrain.SeaLevel
+                        && endGround >= _terrain.SeaLevel
+                        && !_terrain.IsRiver((int)start.X, (int)start.Y))
                     {
                         var path = new List<Vector2> { start };
                         // The path takes the original points between the dry start and this
@@ -398,12 +398,12 @@ public sealed partial class RoadSource : IFeatureSource
                             path.Add(points[k]);
                         }
                         path.Add(point);
-                        path = DeckLine(path, q => lak.IsRiver((int)q.X, (int)q.Y) || lak.NaturalHeight((int)q.X, (int)q.Y) < lak.SeaLevel).ToList();
+                        path = DeckLine(path, q => _terrain.IsRiver((int)q.X, (int)q.Y) || _terrain.NaturalHeight((int)q.X, (int)q.Y) < _terrain.SeaLevel).ToList();
 
                         int highestWater = -1;
                         for (int k = 0; k + 1 < path.Count; k++)
                         {
-                            highestWater = Math.Max(highestWater, lak.MaxWaterSurfaceAlong(path[k], path[k + 1], BridgeFeature.HalfWidthFor(width)));
+                            highestWater = Math.Max(highestWater, _terrain.MaxWaterSurfaceAlong(path[k], path[k + 1], BridgeFeature.HalfWidthFor(width)));
                         }
                         // The deck sits at least 2 above the highest water under the path. A sea
                         // crossing sits at least 3 above the lake surface, or 3 above sea level
@@ -416,7 +416,7 @@ public sealed partial class RoadSource : IFeatureSource
                         }
                         if (sea)
                         {
-                            deck = Math.Max(deck, (surface >= 0 ? surface : lak.SeaLevel) + 3);
+                            deck = Math.Max(deck, (surface >= 0 ? surface : _terrain.SeaLevel) + 3);
                         }
                         // The pinned range runs from the last dry index to the segment after the
                         // wet end, capped at the final point.
@@ -445,7 +445,7 @@ public sealed partial class RoadSource : IFeatureSource
     {
         // Heights here are placeholders 8 above sea level, so decks come out at that height or
         // higher and only the paths are meaningful.
-        float[] heights = points.Select(_ => lak.SeaLevel + 8f).ToArray();
+        float[] heights = points.Select(_ => _terrain.SeaLevel + 8f).ToArray();
         return FindCrossings(points, heights, new bool[points.Length])
             .Select(c => (c.Path, c.Deck))
             .ToList();
@@ -635,14 +635,14 @@ public sealed partial class RoadSource : IFeatureSource
     {
         int x = (int)point.X;
         int z = (int)point.Y;
-        int natural = lak.NaturalHeight(x, z);
-        if (lak.IsLake(x, z))
+        int natural = _terrain.NaturalHeight(x, z);
+        if (_terrain.IsLake(x, z))
         {
             // Over a lake the road sits 3 above the water, the same clearance DeckHeight gives
             // over sea.
-            return lak.WaterSurface(x, z) + 3;
+            return _terrain.WaterSurface(x, z) + 3;
         }
-        return DeckHeight(natural, lak.SeaLevel);
+        return DeckHeight(natural, _terrain.SeaLevel);
     }
 
     internal static int DeckHeight(int natural, int seaLevel)

@@ -125,7 +125,7 @@ public sealed partial class RoadSource : IFeatureSource
             // the terrain's river and lake tests at the node's world position.
             bool wet = relief > 0
                 ? search.owner._water.IsRiver(nx, nz) || search.owner._water.IsWet(nx, nz)
-                : search.owner.terrain.IsRiver(WaterLattice.WorldOf(nx), WaterLattice.WorldOf(nz)) || search.owner.terrain.IsLake(WaterLattice.WorldOf(nx), WaterLattice.WorldOf(nz));
+                : search.owner._terrain.IsRiver(WaterLattice.WorldOf(nx), WaterLattice.WorldOf(nz)) || search.owner._terrain.IsLake(WaterLattice.WorldOf(nx), WaterLattice.WorldOf(nz));
             if (wet)
             {
                 kind = 3;
@@ -260,7 +260,7 @@ public sealed partial class RoadSource : IFeatureSource
             long key = (long)x << 32 | (uint)z;
             if (!columns.TryGetValue(key, out var column))
             {
-                column = (owner.terrain.NaturalHeight(x, z), owner.terrain.IsRiver(x, z), owner.terrain.IsLake(x, z));
+                column = (owner._terrain.NaturalHeight(x, z), owner._terrain.IsRiver(x, z), owner._terrain.IsLake(x, z));
                 columns[key] = column;
             }
             return column;
@@ -271,7 +271,7 @@ public sealed partial class RoadSource : IFeatureSource
             var (height, river, lake) = Column(p);
             // Lakes count as sea. Other columns count as sea only when they lie below sea level
             // and are not river.
-            sea = lake || !river && height < owner.terrain.SeaLevel;
+            sea = lake || !river && height < owner._terrain.SeaLevel;
             return river | sea;
         }
 
@@ -280,7 +280,7 @@ public sealed partial class RoadSource : IFeatureSource
             var (height, river, _) = Column(p);
             // Dry land needs a height above SeaLevel + 2, which leaves a two-block band of beach
             // that is neither water nor dry.
-            return !river && height > owner.terrain.SeaLevel + 2;
+            return !river && height > owner._terrain.SeaLevel + 2;
         }
 
         public int SegmentAt(float along)
@@ -349,7 +349,7 @@ public sealed partial class RoadSource : IFeatureSource
                 {
                     return null;
                 }
-                if (height > owner.terrain.SeaLevel + 2)
+                if (height > owner._terrain.SeaLevel + 2)
                 {
                     return (along, point, true);
                 }
@@ -491,7 +491,7 @@ public sealed partial class RoadSource : IFeatureSource
                     return null;
                 }
                 var (height, river, _) = Column(PointAt(along));
-                if (river || height > owner.terrain.SeaLevel + 2)
+                if (river || height > owner._terrain.SeaLevel + 2)
                 {
                     return null;
                 }
@@ -504,11 +504,11 @@ public sealed partial class RoadSource : IFeatureSource
                 var (height, river, lake) = Column(probe);
                 // The outward probe must stay on land no lower than SeaLevel - 2. It stops at the
                 // first column higher than SeaLevel + 2, which becomes the landing.
-                if (river | lake || height < owner.terrain.SeaLevel - 2)
+                if (river | lake || height < owner._terrain.SeaLevel - 2)
                 {
                     return null;
                 }
-                if (height > owner.terrain.SeaLevel + 2)
+                if (height > owner._terrain.SeaLevel + 2)
                 {
                     landing = probe;
                     reachOut = step;
@@ -527,7 +527,7 @@ public sealed partial class RoadSource : IFeatureSource
                 {
                     return null;
                 }
-                if (height <= owner.terrain.SeaLevel + 2)
+                if (height <= owner._terrain.SeaLevel + 2)
                 {
                     continue;
                 }
@@ -665,7 +665,7 @@ public sealed partial class RoadSource : IFeatureSource
             // The radius is half the stretch length plus a 112 margin. A 100-long stretch checks
             // 162 around its middle.
             float radius = Vector2.Distance(stretch.Item3, stretch.Item4) * 0.5f + 48f + 32f + 32f;
-            return owner.terrain.FallWithin((int)middle.X, (int)middle.Y, radius);
+            return owner._terrain.FallWithin((int)middle.X, (int)middle.Y, radius);
         }
 
         public bool WayPassesFall(IReadOnlyList<Vector2> way)
@@ -677,7 +677,7 @@ public sealed partial class RoadSource : IFeatureSource
                 for (int s = 0; s <= steps; s++)
                 {
                     Vector2 point = Vector2.Lerp(way[i], way[i + 1], (float)s / steps);
-                    if (owner.terrain.FallWithin((int)point.X, (int)point.Y, 32f))
+                    if (owner._terrain.FallWithin((int)point.X, (int)point.Y, 32f))
                     {
                         return true;
                     }

@@ -10,13 +10,13 @@ namespace Belnozo.World.Rivers;
 /// </summary>
 /// <remarks>
 /// Segments and lakes are found through a grid of <see cref="GridCell"/>-block cells over the
-/// drainage lattice's square: <see cref="CellItems"/> lists, for each cell, the segments that
-/// reach into it (as their index) and the lakes whose window overlaps it (as <c>~lake</c>).
+/// drainage lattice's square: <see cref="CellItems"/> holds, cell after cell, the segments that
+/// reach into each (as their index) and the lakes whose window overlaps it (as <c>~lake</c>).
 /// </remarks>
-public sealed class RiverNetwork
+public sealed partial class RiverNetwork
 {
     /// <summary>The side of one grid cell, in blocks.</summary>
-    public const int GridCell = 64;
+    public const int GridCell = 128;
 
     /// <summary>How far past a segment's channel edge the grid still lists it: the banks' reach.</summary>
     public const int GridReach = 24;
@@ -44,11 +44,6 @@ public sealed class RiverNetwork
         Depressions = depressions;
         _villages = villages;
     }
-
-    /// <summary>Builds the drawn network for a drainage.</summary>
-    public static RiverNetwork Build(Drainage drainage, TerrainGenerator generator, RingsSnapshot rings, int threads = 0,
-        SitingContext? siting = null) =>
-        RiverNetworkGeometry.Build(drainage, generator, rings, threads, siting);
 
     public Drainage Drainage { get; }
 
@@ -94,28 +89,32 @@ public sealed class RiverNetwork
         return gz * GridSide + gx;
     }
 
-    /// <summary>The items the grid lists for a cell: segments as their index, lakes as <c>~lake</c>.</summary>
-    public ReadOnlySpan<int> CellItems(int cell) =>
+    /// <summary>Every cell's items, cell after cell: segments as their index, lakes as <c>~lake</c>.</summary>
+    public int[] CellItems => _items;
+
+    /// <summary>The items the grid lists for a cell.</summary>
+    private ReadOnlySpan<int> ItemsOf(int cell) =>
         cell < 0 || cell + 1 >= _first.Length ? ReadOnlySpan<int>.Empty : _items.AsSpan(_first[cell], _first[cell + 1] - _first[cell]);
 
     /// <summary>The items of the grid cell holding a column.</summary>
-    public ReadOnlySpan<int> CellItems(int wx, int wz) => CellItems(CellOf(wx, wz));
+    private ReadOnlySpan<int> ItemsAt(int wx, int wz) => ItemsOf(CellOf(wx, wz));
 
-    /// <summary>How many grid cells more than one lake's window overlaps.</summary>
-    public int CellsHoldingSeveralLakes
+    /// <summary>The world corner of a grid cell.</summary>
+    public (int X, int Z) CellCorner(int cell) =>
+        ((cell % GridSide) * GridCell - Lattice.HalfExtent, (cell / GridSide) * GridCell - Lattice.HalfExtent);
+
+    /// <summary>Every grid cell that more than one lake's window overlaps, with those lakes.</summary>
+    public List<(int Cell, int[] Lakes)> CellsHoldingSeveralLakes()
     {
-        get
+        var crowded = new List<(int Cell, int[] Lakes)>();
+        for (int cell = 0; cell + 1 < _first.Length; cell++)
         {
-            int several = 0;
-            for (int cell = 0; cell + 1 < _first.Length; cell++)
-            {
-                int lakes = 0;
-                foreach (int item in CellItems(cell))
-                    if (item < 0) lakes++;
-                if (lakes > 1) several++;
-            }
-            return several;
+            var lakes = new List<int>();
+            foreach (int item in ItemsOf(cell))
+                if (item < 0) lakes.Add(~item);
+            if (lakes.Count > 1) crowded.Add((cell, lakes.ToArray()));
         }
+        return crowded;
     }
 
     /// <summary>
@@ -129,7 +128,7 @@ public sealed class RiverNetwork
         int bestSegment = -1;
         float bestT = 0f;
         float px = wx + 0.5f, pz = wz + 0.5f;
-        foreach (int item in CellItems(wx, wz))
+        foreach (int item in ItemsAt(wx, wz))
         {
             if (item < 0) continue;
             ref readonly RiverSegment s = ref Segments[item];
@@ -167,7 +166,7 @@ public sealed class RiverNetwork
         int half = Lattice.HalfExtent;
         int cx = (wx + half) >> 2, cz = (wz + half) >> 2;
         if (wx + half < 0 || wz + half < 0) return -1;
-        foreach (int item in CellItems(wx, wz))
+        foreach (int item in ItemsAt(wx, wz))
         {
             if (item >= 0) continue;
             ref readonly LakeWater lake = ref Lakes[~item];
