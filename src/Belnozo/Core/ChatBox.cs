@@ -367,7 +367,7 @@ internal sealed class ChatBox
     {
         int budget = IsOpen ? lay.OpenRows : lay.ClosedRows;
         _lastCols = lay.Cols;
-        var rows = new List<(string, ChatTone, float, bool)>();
+        var rows = new List<(string Text, ChatTone Tone, float Alpha, bool GroupOnward)>();
         int skip = IsOpen ? _scroll : 0;
         int total = 0;
         foreach (var entry in _entries) total += RowsOf(entry, lay.Cols).Count;

@@ -181,7 +181,7 @@ public sealed partial class EntityManager
     internal static PlayerBlade PlayerBladeNow(Player player)
     {
         var cue = player.Cue;
-        bool onFoot = player.Ride == PlayerRideState.OnFoot;
+        bool onFoot = player.Ride == RidePose.None;
         var context = new BodyContext(onFoot ? player.WalkIntensity : 0f, cue.Aloft, !onFoot, cue.Air);
         return new PlayerBlade(cue, context, CombatTuning.Current);
     }

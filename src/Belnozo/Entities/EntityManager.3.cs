@@ -88,7 +88,7 @@ public sealed partial class EntityManager
                                     + Vector3.UnitY * WorldScale.ToVoxels(10f));
                             FxSound("slam_boom", at, 1f, 0.06f);
                             FxSound("hit_hard", at, 0.8f, 0.05f);
-                            PuffAt(at, 30, GroundColourUnder(candidate.Position), 7f, 0.9f, WailCubeMetres, up: true);
+                            PuffAt(at, 30, GroundColourUnder(candidate.Position), 7f, 0.9f, WailCubeMetres, ring: true);
                             Kick(at, ReloadAfterRecoil);
                         }
                         else
@@ -124,7 +124,7 @@ public sealed partial class EntityManager
             // A stun blocks new moves but keeps wails; only a flinch clears the wails this mob has
             // queued.
             if (mob.FlinchFor > 0f)
-                _wails.RemoveAll(w => w.Caster == mob);     // a flinch cuts off the mob's pending wails
+                _wails.RemoveAll(w => w.Mob == mob);     // a flinch cuts off the mob's pending wails
             return;
         }
         if (mob.LeapHomeDue)
@@ -137,7 +137,7 @@ public sealed partial class EntityManager
             if (playerAlive && mob.State is MobState.Chase or MobState.Recover && mob.OnGround && !mob.SuperLeaping
                 && GunslingerHomeSpot(mob) is { } spot)
             {
-                PuffAt(mob.Feet, 14, GroundColourUnder(mob.Feet), 2.6f, 0.4f, 0.045f, up: true);
+                PuffAt(mob.Feet, 14, GroundColourUnder(mob.Feet), 2.6f, 0.4f, 0.045f, ring: true);
                 mob.SuperLeap(spot, SuperLeapAirSeconds, homeward: true);
                 Console.WriteLine($"Boss: {mob.Kind.Name} leaps back over his walls.");
                 return;
@@ -153,7 +153,7 @@ public sealed partial class EntityManager
                 // first chance: the super leap, if there is a spot to land on.
                 if (mob.SuperLeapReady && GunslingerSuperLeapSpot(mob, player.Position) is { } ring)
                 {
-                    PuffAt(mob.Feet, 14, GroundColourUnder(mob.Feet), 2.6f, 0.4f, 0.045f, up: true);
+                    PuffAt(mob.Feet, 14, GroundColourUnder(mob.Feet), 2.6f, 0.4f, 0.045f, ring: true);
                     mob.SuperLeap(ring, SuperLeapAirSeconds, homeward: false);
                     return;
                 }
@@ -178,7 +178,7 @@ public sealed partial class EntityManager
             // The landing puff plays once per landing, and the logic falls through so the mob may
             // pick a move in the same frame.
             mob.SuperLeapLanded = false;
-            PuffAt(mob.Feet, MaxPuddles, GroundColourUnder(mob.Feet), 3f, 0.5f, 0.045f, up: true);
+            PuffAt(mob.Feet, MaxPuddles, GroundColourUnder(mob.Feet), 3f, 0.5f, 0.045f, ring: true);
         }
         // the chain-pull rider: once the chain window has passed, a ground slam may follow.
         if (mob.ChainPullSeen && !mob.Animation.InWindow("chain"))
@@ -322,6 +322,31 @@ public sealed partial class EntityManager
         {
             if (inReach && SpecialMoves.Has(mob, move) && (MoveAllowed?.Invoke(mob, move) ?? true))
                 candidates.Add(move);
+        }
+
+        bool Equipped(MobSpecialAttack move) => SpecialMoves.Has(mob, move);
+
+        // A move begins only while the body is free, when a bound creature is not asked to charge
+        // or leap, and with the player inside the move's reach band.
+        bool TryCast(MobSpecialAttack attack)
+        {
+            if (mob.Animation.HoldsBody) return false;
+            if (mob.NoChargeOrLeap && attack is MobSpecialAttack.Charge or MobSpecialAttack.Leap) return false;
+            CombatConfig dials = CombatTuning.Current;
+            float swing = mob.Kind.AttackRange * dials.MobAttackRangeScale;
+            float? radius = mob.TuningFor(attack) is { Radius: > 0f } own ? own.Radius : null;
+            // A leap to a spot of its own choosing is aimed at the spot, not at the player.
+            bool toSpot = attack == MobSpecialAttack.Leap && mob.LeapTo is not null;
+            if (!toSpot && !SpecialMoves.InReach(attack, distance, swing, mob.Kind.Height, dials, radius)) return false;
+            if (!SpecialMoves.TryStart(mob, attack, player)) return false;
+            if (attack == MobSpecialAttack.TailWhack)
+                mob.TailWhackWait = mob.TuningFor(attack) is { Cooldown: > 0f } whack ? whack.Cooldown : SerpentMoves.WhackCooldownSeconds;
+            if (attack == MobSpecialAttack.VenomFall)
+            {
+                mob.FallCasts++;
+                mob.FallWait = SerpentMoves.FallCooldownSeconds;
+            }
+            return true;
         }
     }
 

@@ -96,7 +96,7 @@ public sealed partial class EntityManager
         // on zero, so most puffs lean upward.
         for (int i = 0; i < 14; i++)
         {
-            Vector3 jitter = new(
+            Vector3 jitter = new Vector3(
                 (float)(_random.NextDouble() - 0.5),
                 (float)(_random.NextDouble() - 0.2),
                 (float)(_random.NextDouble() - 0.5)) * 2.2f;
@@ -146,7 +146,7 @@ public sealed partial class EntityManager
         int count = Math.Max(1, (int)MathF.Round(cubes * (0.4f + strength)));
         for (int i = 0; i < count; i++)
         {
-            Vector3 jitter = new(
+            Vector3 jitter = new Vector3(
                 (float)(_random.NextDouble() - 0.5),
                 (float)(_random.NextDouble() - 0.2),
                 (float)(_random.NextDouble() - 0.5)) * RockbreakerAheadMetres;
@@ -170,7 +170,7 @@ public sealed partial class EntityManager
         // A cube count of zero or less spawns no steam.
         for (int i = 0; i < cubes; i++)
         {
-            Vector3 jitter = new(
+            Vector3 jitter = new Vector3(
                 (float)(_random.NextDouble() - 0.5),
                 0f,
                 (float)(_random.NextDouble() - 0.5)) * WorldScale.ToVoxels(0.18f);
@@ -200,7 +200,7 @@ public sealed partial class EntityManager
         Vector3 fanDir = fan.LengthSquared() > 1e-4f ? Vector3.Normalize(fan) : fan;
         for (int i = 0; i < count; i++)
         {
-            Vector3 side = new((float)_random.NextDouble() - 0.5f, 0f, (float)_random.NextDouble() - 0.5f)
+            Vector3 side = new Vector3((float)_random.NextDouble() - 0.5f, 0f, (float)_random.NextDouble() - 0.5f)
                 * 0.6f;
             float shade = 0.86f + (float)_random.NextDouble() * 0.14f;
             _particles.Add(new FxParticle
@@ -646,7 +646,7 @@ public sealed partial class EntityManager
             AnimCaster caster = AnimCaster.Of(mob);
             // In a party, each mob acts against its own prey and falls back to the local player
             // when it has none.
-            Advance(caster, _party != null ? mob.Prey ?? player : player, dt);
+            Advance(caster, _party != null ? mob.Prey as Player ?? player : player, dt);
         }
     }
 

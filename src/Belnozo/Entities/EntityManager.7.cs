@@ -1099,7 +1099,7 @@ public sealed partial class EntityManager
     /// <paramref name="mark"/>, the captain's own put-down drops newer than it
     /// are left out.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<DroppedItem> DropsToSave(Player captain, long? mark)
+    public System.Collections.Generic.IEnumerable<DroppedItem> DropsToSave(Player captain, long? mark = null)
     {
         // Lazy: the filter runs when the result is enumerated, so it sees the world as it is then.
         return mark is { } since
@@ -1108,7 +1108,7 @@ public sealed partial class EntityManager
     }
 
     /// <inheritdoc cref="DropsToSave"/>
-    public System.Collections.Generic.IEnumerable<ThrownSpear> SpearsToSave(Player captain, long? mark)
+    public System.Collections.Generic.IEnumerable<ThrownSpear> SpearsToSave(Player captain, long? mark = null)
     {
         return mark is { } since
             ? Spears.Where(s => !ReferenceEquals(s.Owner, captain) || s.Serial <= since)
@@ -1129,7 +1129,7 @@ public sealed partial class EntityManager
 
         // What the author set, else the built-in
         float outer = Dial(in caster, MobSpecialAttack.TailSwipe,
-            t => t.RangeMetres, 10f);
+            t => t.Radius, 10f);
         float inner = WorldScale.ToVoxels(2.5f);
         float outerVoxels = WorldScale.ToVoxels(outer);
         float tall = WorldScale.ToVoxels(SwipeTallMetres);

@@ -85,7 +85,7 @@ public sealed partial class EntityManager
     }
 
     /// <summary>Up the clear side of the foe, voxels falling out.</summary>
-    private void SurfaceBehind(Player player, Mob? target, BurrowTier row)
+    private void SurfaceBehind(Player player, Mob? target, AbilityTiers.BurrowTier row)
     {
         Vector3 from = player.Position;
 

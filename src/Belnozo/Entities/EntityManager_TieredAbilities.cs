@@ -274,7 +274,7 @@ public sealed partial class EntityManager
             if (floor is not { } top) continue;
             var crater = MoveTerrain.CraterCells(_world.GetBlock, cx, top, cz, row.Size);
             // Rock inside a puppet is rock a mold owns — the beat keeps them whole or says nothing.
-            crater.RemoveAll(c => LockedCell?.Invoke(c.Cx, c.Cy, c.Cz) ?? false);
+            crater.RemoveAll(c => LockedCell?.Invoke(c.X, c.Y, c.Z) ?? false);
             if (crater.Count == 0) continue;
             var primary = MoveTerrain.DominantBlock(crater);
             var rim = new List<(int, int, int, BlockType)>(crater.Count);
@@ -293,7 +293,7 @@ public sealed partial class EntityManager
             p.Block = primary;
             // The lumps take the crater's shape relative to its top cell, scaled to 0.34 m per
             // cell.
-            p.Lumps = crater.Select(t => new Vector3(t.Cx - cx, t.Cy - top + 1, t.Cz - cz)
+            p.Lumps = crater.Select(t => new Vector3(t.X - cx, t.Y - top + 1, t.Z - cz)
                 * WorldScale.ToVoxels(0.34f)).ToArray();
             p.Owner = caster.Player;
             p.Tier = tier;

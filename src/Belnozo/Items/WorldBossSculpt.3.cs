@@ -226,7 +226,7 @@ public static partial class WorldBossSculpt
             {
                 var p = from + direction * t;
                 if (KeepClear((int)MathF.Floor(p.X), (int)MathF.Floor(p.Y),
-                             (int)MathF.Floor(p.Z), sky: false)) return false;
+                             (int)MathF.Floor(p.Z), thread: false)) return false;
             }
             return true;
         }

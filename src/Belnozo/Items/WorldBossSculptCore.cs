@@ -399,7 +399,7 @@ public static partial class WorldBossSculpt
             return kept;
         }
 
-        private sealed record Surf(int X, int Y, int S, Vector3 Normal);
+        private sealed record Surf(int X, int Y, int S, Vector3 N);
 
         private List<Surf> Surface(int x0, int x1, int y0, int y1, int s0, int s1)
         {

@@ -78,7 +78,7 @@ public sealed partial class CharacterRig : IDisposable
         {
             var unit = item.Scale * itemScale;
             var toMetres = grow / 2f;
-            headCorners = (from c in item.HeadCorners(blow.Roll) select ((c.headward * unit - scoot) * toMetres, c.lateral * unit * toMetres)).ToArray();
+            headCorners = (from c in item.HeadCorners(blow.Roll) select ((c.Width * unit - scoot) * toMetres, c.Height * unit * toMetres)).ToArray();
         }
 
         // Edge corners count only while no smash has gone past forming and none is biting.
@@ -88,7 +88,7 @@ public sealed partial class CharacterRig : IDisposable
         {
             var unit = item.Scale * itemScale;
             var toMetres = grow / 2f;
-            edgeCorners = (from c in item.EdgeCorners(blow.Roll) select ((c.headward * unit - scoot) * toMetres, c.lateral * unit * toMetres)).ToArray();
+            edgeCorners = (from c in item.EdgeCorners(blow.Roll) select ((c.Width * unit - scoot) * toMetres, c.Height * unit * toMetres)).ToArray();
         }
 
         // Settled is called again for the seek floor. The bite and solid floor below read the same
@@ -108,7 +108,7 @@ public sealed partial class CharacterRig : IDisposable
             {
                 var unit = item.Scale * itemScale;
                 var toMetres = grow / 2f;
-                smashHull = (from c in smashBody select ((c.headward * unit - scoot) * toMetres, c.lateral * unit * toMetres)).ToArray();
+                smashHull = (from c in smashBody select ((c.Width * unit - scoot) * toMetres, c.Height * unit * toMetres)).ToArray();
             }
         }
         // Outside a smash the keys come from the last smash's set, so the seek pitch holds after
@@ -143,7 +143,7 @@ public sealed partial class CharacterRig : IDisposable
         // Any flip, roll, non-standing repose or riding leaves no carry clamp, because the hull's
         // floor test assumes an upright body.
         if (player.Anim.FlipRadians != 0f || player.Anim.RollRadians != 0f
-            || player.Repose != Repose.Standing || player.Ride != RideState.OnFoot)
+            || player.Repose != Repose.Standing || player.Ride != RidePose.None)
             return null;
         var settled0 = Settled(player);
         // A weapon raised to guard without a shield is posed by the guard stance, not clamped.
@@ -151,7 +151,7 @@ public sealed partial class CharacterRig : IDisposable
             return null;
         var unit = item.Scale * itemScale;
         var toMetres = grow / 2f;
-        return (from c in hull select ((c.headward * unit - scoot) * toMetres, c.lateral * unit * toMetres)).ToArray();
+        return (from c in hull select ((c.Width * unit - scoot) * toMetres, c.Height * unit * toMetres)).ToArray();
     }
 
     private static BladeAttitudeOf BladeAttitude(in CharacterState player, in CharacterRig.Pose pose, BlowPose? fighting, float restPitch, in FloorGuard guard,
@@ -227,7 +227,7 @@ public sealed partial class CharacterRig : IDisposable
             armAngle = guard.CarryWeight >= 1f ? solidAngle : float.Lerp(armAngle, solidAngle, Math.Clamp(guard.CarryWeight, 0f, 1f));
         }
 
-        return new BladeAttitudeOf(guard_ == null ? 0f : rollAngle, armAngle, (left ? pose.ArmYawLeft : pose.ArmYaw) + yaw, Curved: null);
+        return new BladeAttitudeOf(guard_ == null ? 0f : rollAngle, armAngle, (left ? pose.ArmYawLeft : pose.ArmYaw) + yaw, Blow: null);
     }
 
     private static float StrideOf(in CharacterState player)

@@ -344,7 +344,7 @@ public sealed partial class CharacterRig : IDisposable
 
     internal static float ShieldRaiseOf(in CharacterState settled) =>
         settled.BlockGuard > 0f
-            ? GuardRaiseOf(in settled.Cue)
+            ? GuardRaiseOf(settled.Cue)
             : 0f;
 
     /// <summary>
@@ -781,7 +781,7 @@ public sealed partial class CharacterRig : IDisposable
     /// <summary>
     /// The two ends of an aim-in: the state at rest with its resting style, and the fully aimed state.
     /// </summary>
-    private static (CharacterState Rest, HeldStyle RestStyle, CharacterState Aimed) AimInEnds(in CharacterState player)
+    private static (CharacterState Resting, HeldStyle RestStyle, CharacterState Aimed) AimInEnds(in CharacterState player)
     {
         var rest = AtRest(in player);
         var restStyle = Reconciled(

@@ -521,7 +521,7 @@ public sealed partial class CharacterRig : IDisposable
 	public static Vector3 LeftWristAt(Single swing, Single worldHeight)
 	{
 		var scale = worldHeight / ModelLibrary.PlayerUnits;
-		return WristOffset(ModelLibrary.HandLeft, ModelLibrary.ShoulderLeft, swing) * scale
+		return WristOffset(ModelLibrary.HandLeft, ModelLibrary.ShoulderLeft, swing, 0f) * scale
 			+ (ModelLibrary.ShoulderLeft - DesignPivot) * scale + GapArmLeft;
 	}
 

@@ -9,7 +9,7 @@ namespace Belnozo.Rendering;
 /// <summary>One avatar's animation inputs for a frame — the same handful of numbers the player
 /// keeps for itself. A record purely because that removes the boilerplate, not for value
 /// semantics.</summary>
-public readonly record struct CharacterState(
+public record struct CharacterState(
     Vector3 Position, float Facing, float Lean, float WalkPhase, float WalkIntensity,
     bool IsSwinging, float SwingProgress, SwingStyle SwingStyle,
     float SprintBlend = 0f, bool IsAiming = false, Archetype? Held = null, float FireRecoil = 0f,

@@ -10,7 +10,7 @@ namespace Belnozo.Rendering;
 /// one before it, so queries never nest. A paced timer fences the CPU to the GPU after every
 /// pass it ends, and counts the wait apart.
 /// </summary>
-public sealed class GpuTimer
+public sealed class GpuTimer : IDisposable
 {
     /// <summary>How many passes there are: one slot per <see cref="GpuPass"/>.</summary>
     public const int PassCount = 9;
@@ -118,6 +118,22 @@ public sealed class GpuTimer
             FenceCalls++;
             FenceWaitMs += Stopwatch.GetElapsedTime(start).TotalMilliseconds;
         }
+    }
+
+    /// <summary>Gives back every query still out; their results are not waited for.</summary>
+    public void Dispose()
+    {
+        if (_running)
+        {
+            _backend.End();
+            _running = false;
+        }
+        foreach (var (query, _, _) in _waiting)
+        {
+            _backend.Delete(query);
+        }
+        _waiting.Clear();
+        _sums.Clear();
     }
 
     bool Forget(uint query)

@@ -31,6 +31,10 @@ public readonly partial record struct ItemFrame(
 
     /// <summary>The midpoint of the filled bounds.</summary>
     public Vector3 FilledCentre => (FilledLow + FilledHigh) * 0.5f;
+
+    /// <summary>Whether the item has a head (an axe's or a hammer's) with bounds of its own.</summary>
+    public bool HasHead => HeadLow.HasValue && HeadHigh.HasValue;
+
     public (float Width, float Height)[] HeadCorners(float roll)
     {
         // An item with no head bounds has no head corners and gets an empty array.
