@@ -792,7 +792,7 @@ public static class AmbientAirSelfTest
         }
 
         // A high hall's roof is still a roof.
-        if (!SceneRenderer.UnderARoof(new Lidded(BlockType.TimberLog, 80), 0, 41, 0))
+        if (!SceneRenderer.UnderARoof(new Lidded(BlockType.Wood, 80), 0, 41, 0))
         {
             Console.WriteLine("    a piece under a high hall's roof read as outdoors");
             ok = false;
@@ -806,7 +806,7 @@ public static class AmbientAirSelfTest
         }
 
         // And a block beyond the reach of the check is not a roof overhead.
-        if (SceneRenderer.UnderARoof(new Lidded(BlockType.TimberLog, 91), 0, 41, 0))
+        if (SceneRenderer.UnderARoof(new Lidded(BlockType.Wood, 91), 0, 41, 0))
         {
             Console.WriteLine("    a piece under a distant overhang read as indoors");
             ok = false;

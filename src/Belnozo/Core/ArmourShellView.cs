@@ -156,7 +156,7 @@ public sealed class ArmourShellView
     internal static float SpreadOf(ArmourForgeDesign design, ArmourSide side)
     {
         // The owner side and one-sided kits are never shifted.
-        if (!design.IsTwoSided || side == ArmourSide.Owner) return 0f;
+        if (!design.IsTwoSided || side == ArmourSide.Whole) return 0f;
         // The half-shift is taken from Left's MaxX to Right's MinX, plus one cell and the gap. For
         // example, with MaxX = 4, MinX = -4 and a gap of 5, half is 7, so Left moves by -7 and
         // Right by +7.

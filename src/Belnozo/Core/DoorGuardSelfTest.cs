@@ -160,7 +160,7 @@ public static class DoorGuardSelfTest
         public Wall()
         {
             for (int x = 0; x <= 12; x++)
-            for (int z = 6; z <= 14; z++) _blocks[(z, 0, x)] = BlockType.Flagstones;
+            for (int z = 6; z <= 14; z++) _blocks[(z, 0, x)] = BlockType.Cobble;
             for (int z = 0; z <= 12; z++)
             for (int y = 1; y <= 5; y++) _blocks[(10, y, z)] = z is >= 5 and <= 6 && y <= 3 ? BlockType.Door : BlockType.Plaster;
         }

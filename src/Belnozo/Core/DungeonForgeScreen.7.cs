@@ -112,7 +112,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
             var tint = new Vector4(palette[(byte) _geomBlock], 0.55f);
             // Limestone or marble placed on an empty ground-level cell previews as a thin plate
             // from -0.02 to 0.1, not a full cube.
-            if (y == 0 && _geomBlock is BlockType.Limestone or BlockType.Marble
+            if (y == 0 && _geomBlock is BlockType.Sand or BlockType.Clay
                 && !_geomCells!.ContainsKey((x, 0, z)))
             {
                 AddBox(new Vector3(x, -0.02f, z), new Vector3(x + 1, 0.1f, z + 1), tint);

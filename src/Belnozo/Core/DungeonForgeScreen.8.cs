@@ -142,7 +142,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         // missing cell counts as empty, the same as BlockType.Empty.
         int floor = y - 1;
         while (floor > -1 &&
-               (!_geomCells!.TryGetValue((x, floor, z), out var below) || below == BlockType.Empty))
+               (!_geomCells!.TryGetValue((x, floor, z), out var below) || below == BlockType.Air))
             floor--;
         // The clear drop is the empty cells between the click and the floor found. Clicking at y
         // 12 over a floor block at y 2 gives floor 2 and clear 9, so the arm is 4; any drop of 6

@@ -125,7 +125,7 @@ public static class FarmPlacementSelfTest
             return Say($"    dirt off the plot is not red ({keeper.Aim(player, eye, look)})");
 
         /* Grass in the plot. */
-        floor.Edits[(0, Top, 0)] = BlockType.GrassBlock;
+        floor.Edits[(0, Top, 0)] = BlockType.GrassPlains;
         if (Says(keeper, player, 0, 0) != Placing.NotAPatch)
             return Say("    grass in the plot is not red");
 

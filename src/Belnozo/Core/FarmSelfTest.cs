@@ -61,7 +61,7 @@ public static class FarmSelfTest
                 if (crop.CropId.Length == 0) continue;
                 ItemDefinition? produce = items.Find(crop.CropId);
                 if (produce == null || produce.Category != ItemCategory.Food || produce.Food is not { Raw: false, Heals: 0 } blueprint || Farm.BuffOf(blueprint.Buff) != crop.Kind) return Say("    " + crop.Name + " is not a buff food");
-                if (produce.Slot != EquipSlot.Accessory) return Say("    " + crop.Name + " is not held like food");
+                if (produce.Slot != EquipSlot.MainHand) return Say("    " + crop.Name + " is not held like food");
             }
             return Farm.All.Count == 4 || Say("    not four crops");
         });

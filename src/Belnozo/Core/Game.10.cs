@@ -28,7 +28,7 @@ namespace Belnozo.Core
             if (_fClosing) { _fClosing = false; _window.Close(); return; }
             // A frame is written only while recording or pausing. Other stages, and any frame
             // without a fresh update, are skipped.
-            if (!FootageOn || (_fStage != FootageStage.Recording && _fStage != FootageStage.Pausing) || !_fUpdated) return;
+            if (!FootageOn || (_fStage != FootageStage.Run && _fStage != FootageStage.Lead) || !_fUpdated) return;
             // This flag is cleared before the read. A read that fails still counts as used, so the
             // same update is never retried.
             _fUpdated = false;
@@ -217,7 +217,7 @@ namespace Belnozo.Core
                         if (FootageAt(0.95f)) Cast("fissure");
                         // Each extra crack adds 0.3 s of wait. For example, 3 cracks wait
                         // FissureSeconds + 0.6 s.
-                        if (FootagePast(FissureSeconds + (cracks - 1) * 0.3f)) AbilityDone();
+                        if (FootagePast(CombatTuning.Current.FissureSeconds + (cracks - 1) * 0.3f)) AbilityDone();
                     };
                     FootageFraming(0.8f, true);
                     break;

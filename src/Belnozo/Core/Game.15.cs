@@ -379,7 +379,7 @@ public sealed partial class Game : IDisposable
         }
         // Dying, leaving the game screen, stepping off or changing the held item each cancel the
         // job without calling Finish.
-        if (!_player.IsAlive || _screen != Screen.InGame || MovedOffMining(run.From, _player.Position)
+        if (!_player.IsAlive || _screen != Screen.None || MovedOffMining(run.From, _player.Position)
             || !ReferenceEquals(_player.Hotbar.Selected, run.Pick)) {
             StopMining();
             return;

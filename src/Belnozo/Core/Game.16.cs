@@ -343,7 +343,7 @@ public sealed partial class Game : IDisposable
     {
         if (key != Key.C) return false;
         var session = _online;
-        if (session is null || !OnlineInPlay || _screen != Screen.Playing || ChatOpen || VoiceKeyIs(key)) return false;
+        if (session is null || !OnlineInPlay || _screen != Screen.None || ChatOpen || VoiceKeyIs(key)) return false;
         // The order matters: accepting an invitation comes before leaving a view, and leaving
         // comes before inviting.
         if (DesignInvitationLeft(session) > 0) { session.SendDesign(DesignAskKind.Accept); return true; }
@@ -356,7 +356,7 @@ public sealed partial class Game : IDisposable
     private bool DeclineDesignInvitation()
     {
         var session = _online;
-        if (session is null || !OnlineInPlay || _screen != Screen.Playing || DesignInvitationLeft(session) <= 0) return false;
+        if (session is null || !OnlineInPlay || _screen != Screen.None || DesignInvitationLeft(session) <= 0) return false;
         session.SendDesign(DesignAskKind.Decline);
         // Clears the invitation at once, so the prompt disappears before the server's next state
         // arrives.
@@ -382,7 +382,7 @@ public sealed partial class Game : IDisposable
 
     private void DrawDesignPrompt(int uiWidth, int uiHeight)
     {
-        if (!Online || !OnlineInPlay || _screen != Screen.Playing || _online is not { } session) return;
+        if (!Online || !OnlineInPlay || _screen != Screen.None || _online is not { } session) return;
         double left = DesignInvitationLeft(session);
         string? line = DesignPromptLine(_design, left);
         if (line is null) return;
@@ -468,7 +468,7 @@ public sealed partial class Game : IDisposable
     /// </summary>
     private bool AnswerDungeonKey(Key key)
     {
-        if (_online is not { } session || !OnlineInPlay || _screen != Screen.Playing || ChatOpen || VoiceKeyIs(key)) return false;
+        if (_online is not { } session || !OnlineInPlay || _screen != Screen.None || ChatOpen || VoiceKeyIs(key)) return false;
         if (DungeonPlateUp) return false;
         double now = session.ClockNow;
         // An offer prompt outranks the standing line. Any key other than Y declines it.
@@ -536,11 +536,11 @@ public sealed partial class Game : IDisposable
         if (session.Dungeons.PromptAt(now) is { } offer)
         {
             double left = session.Dungeons.SecondsLeft(offer, now);
-            DungeonPromptCard.Draw(_widgets, uiWidth, uiHeight, offer, left, offer.Seconds, _screen != Screen.Playing,
+            DungeonPromptCard.Draw(_widgets, uiWidth, uiHeight, offer, left, offer.Seconds, _screen != Screen.None,
                 () => JoinDungeon(offer), () => DeclineDungeon(offer));
             return;
         }
-        if (_screen == Screen.Playing && !DungeonPlateUp && StandingLineShown(session, now) is { } standing)
+        if (_screen == Screen.None && !DungeonPlateUp && StandingLineShown(session, now) is { } standing)
             DungeonPromptCard.Standing(_widgets, uiWidth, standing);
     }
 

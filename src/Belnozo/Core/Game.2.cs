@@ -406,7 +406,7 @@ public sealed partial class Game : IDisposable
 
     private bool AtOwnBench =>
         BenchSession.Active
-        && _screen is Screen.Crafting or Screen.Smithing or Screen.Smelting or Screen.AssetForge;
+        && _screen is Screen.BuildingForge or Screen.ArmourForge or Screen.Vehicles or Screen.AssetForge;
 
     private void StandAtOwnBench(BenchKind bench)
     {

@@ -952,7 +952,7 @@ public sealed partial class Game : IDisposable
             return false;
         }
         // Screens are closed at most four times, which stops the loop if one will not close.
-        for (int pass = 0; pass < 4 && _screen != WorldBookScreen.None; pass++)
+        for (int pass = 0; pass < 4 && _screen != Screen.None; pass++)
         {
             CloseScreen();
         }

@@ -124,7 +124,7 @@ public sealed partial class Game : IDisposable
             else
             {
                 run.EscapeHeld = -1f; // released early: a tap, not a hold, so open the pause screen
-                if (_screen == Screen.Playing) OpenScreen(Screen.Pause);
+                if (_screen == Screen.None) OpenScreen(Screen.Pause);
             }
         }
     }

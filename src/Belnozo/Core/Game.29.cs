@@ -135,7 +135,7 @@ public sealed partial class Game : IDisposable
     {
         // The launch setting is read once, after the world has started and with no intro or
         // arrival running. _worldBossAsked stays set even when the name finds no world boss.
-        if (!_worldBossAsked && _worldStarted && _intro is null && _arrival is null && _screen == Screen.Menu)
+        if (!_worldBossAsked && _worldStarted && _intro is null && _arrival is null && _screen == Screen.MainMenu)
         {
             _worldBossAsked = true;
             var name = System.Environment.GetEnvironmentVariable("BW_WORLDBOSS");

@@ -419,7 +419,7 @@ public sealed partial class Game : IDisposable
 			return;
 		}
 
-		if (_screen == Screen.Playing && ambush.Dying < 0
+		if (_screen == Screen.None && ambush.Dying < 0
 			&& (_journey.Stage == JourneyStage.Fight || _journey.Stage == JourneyStage.Done))
 		{
 			var eased = _journey.Stage == JourneyStage.Done ? _journey.Clock : 0;

@@ -22,7 +22,7 @@ public sealed partial class Game : IDisposable
             if (button == MouseButton.Left) _widgets.Click(ToUiSpace(mouse.Position));
             return;
         }
-        if (_screen == Screen.Editor || _screen == Screen.Globe) return;
+        if (_screen == Screen.Loading || _screen == Screen.Intro) return;
         // A click during the splash skips it and settles the view at once.
         if (Splashing) { _splash = 0f; _vistaSettled = true; return; }
         if (NotingMaker) { _note = 0f; return; }
@@ -131,7 +131,7 @@ public sealed partial class Game : IDisposable
     }
 
     // One swing.
-    private void TryAttack() => PlayerCombat.Attack(_player, CombatAimNow(), PoleInHand || DeedInHand);
+    private void TryAttack() => PlayerCombat.Attack(_player, CombatAimNow(default), PoleInHand || DeedInHand);
 
     /// <summary>Takes a bite off the stack and says what came of it; the
     /// stack only shrinks when the bite was really eaten.</summary>

@@ -163,10 +163,10 @@ public sealed partial class Game : IDisposable
     /// in each of eight directions, must all be air.</summary>
     private bool RoomForTheLens(Vector3 eye)
     {
-        if (BlockAt(eye) != CellWorld.Air)
+        if (BlockAt(eye) != Belnozo.World.BlockType.Air)
             return false;
         foreach (var d in LensRoom)
-            if (BlockAt(eye + d * V(1f)) != CellWorld.Air)
+            if (BlockAt(eye + d * V(1f)) != Belnozo.World.BlockType.Air)
                 return false;
         return true;
     }

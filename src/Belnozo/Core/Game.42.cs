@@ -525,7 +525,7 @@ namespace Belnozo.Core
                     }
                     if (alsoSees is { } other
                         && (!Sees(eye, other, bodies) || !NothingBetween(eye, other)
-                            || BlockAt(eye) is not BlockId.Air))
+                            || BlockAt(eye) is not BlockType.Air))
                     {
                         continue;
                     }

@@ -20,7 +20,7 @@ public sealed partial class Game : IDisposable
         {
             // The map waits until the stage has run 0.8 s, the player is back on the play screen
             // and no story scene is playing, so it never opens over another screen or a cutscene.
-            if (run.InStage < 0.8f || _screen != Screen.Play || StoryScenePlaying)
+            if (run.InStage < 0.8f || _screen != Screen.None || StoryScenePlaying)
                 return;
             OpenScreen(Screen.Map);
             if (run.Town is var (tx, tz, _)) _map.ShowTown(tx, tz);
@@ -47,7 +47,7 @@ public sealed partial class Game : IDisposable
             // town's villagers, otherwise the raid ends without the talk.
             if (run.Beat <= 0 && run.MayorVillager is { } man && _villagers.Contains(man))
             {
-                if (_screen != Screen.Play || ModalOpen)
+                if (_screen != Screen.None || ModalOpen)
                     return;
                 var toSelf = man.Feet - _player.Position;
                 // The facing is only set when the mayor is more than 0.1 m away on the flat,
@@ -365,7 +365,7 @@ public sealed partial class Game : IDisposable
         if (_raid is not { } run)
             return;
         // The meter is drawn only while fighting on the play screen and not dying.
-        if (_screen == Screen.Play && run.Dying < 0f && run.Stage == RaidStage.Fight)
+        if (_screen == Screen.None && run.Dying < 0f && run.Stage == RaidStage.Fight)
         {
             var song = run.Stage == RaidStage.Won ? run.InStage : 0f;
             // The meter fades in over the first 0.6 s of the fight.
@@ -429,7 +429,7 @@ public sealed partial class Game : IDisposable
                 }
                 break;
             case ShieldStage.Bag:
-                if (_screen == Screen.Play && _player.IsAlive)
+                if (_screen == Screen.None && _player.IsAlive)
                 {
                     // Re-opening every tick keeps the bag open until the lesson is done.
                     if (ShieldLesson.MayHold(Online, Online && Story.SceneHeld))

@@ -220,7 +220,7 @@ public sealed partial class Game : IDisposable
                 : null;
     bool StoryScenePlaying => CurrentScene is not null || WrenScenePlaying || _cutscene is not null;
 
-    (string Line, bool Coming, string? Next)? StoryLineFor(Villager person)
+    (string Line, bool Starts, string? Ask)? StoryLineFor(Villager person)
     {
         if (JourneyOffer(person) is { } journey) return (journey, JourneyMarked, null);
         if (IncidentOffer(person) is { } incident) return (incident, false, null);
@@ -330,7 +330,7 @@ public sealed partial class Game : IDisposable
 
     void DrawStoryOverlay(int w, int h)
     {
-        if (_screen != Screen.Playing) return;
+        if (_screen != Screen.None) return;
 
         if (_cutscene is { } lingering) { lingering.Draw(_widgets.Ui, w, h, LetterboxShare); return; }
         if (WrenScenePlaying && _wren is { } pairScene) { DrawWrenOverlay(pairScene, w, h); return; }

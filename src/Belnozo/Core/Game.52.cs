@@ -356,7 +356,7 @@ public sealed partial class Game : IDisposable
     // chest with dead hunger bars.
     private bool BotStockWhenReady(Belnozo.Core.StoryBot.BotBrain bot)
     {
-        if (_screen != Game.Screen.Playing || bot.Clock - bot.StockTriedAt < 25.0
+        if (_screen != Game.Screen.None || bot.Clock - bot.StockTriedAt < 25.0
             || !_quests.Finished("shipwrecked") || LessonHeld || BagLessonHolds) return false;
         int bar = BotBestMealOnTheBar();
         float barHeals = bar >= 0 ? _player.Hotbar[bar]?.Food?.Heals ?? 0f : -1f;
@@ -418,7 +418,7 @@ public sealed partial class Game : IDisposable
     private bool BotSpendWhenReady(Belnozo.Core.StoryBot.BotBrain bot)
     {
         int unspent = _player.Attributes.Unspent;
-        if (unspent <= 0 || _screen != Game.Screen.Playing
+        if (unspent <= 0 || _screen != Game.Screen.None
             || bot.Clock - bot.SpendTriedAt < 25.0 || !_player.IsAlive) return false;
         if (StoryScenePlaying || InStoryPhase || BotHostile(BotV(40f)) is not null) return false;
         bot.SpendTriedAt = bot.Clock; bot.SpendOn = true;

@@ -70,7 +70,7 @@ public sealed partial class Game : IDisposable
             {
                 // Waiting for a Wanted place happens only on the play screen; NextTryAt holds the
                 // pause set by Wait (+5 s), by a failed bed (+1 s) or by a failed nap (+10 s).
-                if (!spawn.Wanted || bot.Clock < spawn.NextTryAt || _screen != Screen.Playing) return false;
+                if (!spawn.Wanted || bot.Clock < spawn.NextTryAt || _screen != Screen.None) return false;
                 var look = BotSpawnLook(bot);
                 var (verdict, why) = Belnozo.Core.StoryBot.BotSpawnRules.Decide(in look);
                 if (verdict == Belnozo.Core.StoryBot.BotSpawnRules.Verdict.Skip)

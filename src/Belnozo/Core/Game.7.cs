@@ -514,7 +514,7 @@ public sealed partial class Game : IDisposable
         _shader.SetFloat("uFilmic", GraphicsTuning.Current.Filmic);
         _shader.SetFloat("uContrast", GraphicsTuning.Current.Contrast);
         _shader.SetFloat("uSaturation", GraphicsTuning.Current.Saturation);
-        _shader.SetInt("uWaterBlock", (int)BlockId.Water);
+        _shader.SetInt("uWaterBlock", (int)BlockType.Water);
         _shader.SetFloat("uTime", _elapsed);
         // The studio has no interior, no night lamps, and no chimney: the
         // default contract, visibly (nothing lit, nothing glows).
@@ -574,7 +574,7 @@ public sealed partial class Game : IDisposable
         shader.SetFloat("uFilmic", graphics.Filmic);
         shader.SetFloat("uContrast", graphics.Contrast);
         shader.SetFloat("uSaturation", graphics.Saturation * _air.SaturationScale * _storySaturation);
-        shader.SetInt("uWaterBlock", (int)BlockId.Water);
+        shader.SetInt("uWaterBlock", (int)BlockType.Water);
         shader.SetFloat("uTime", _elapsed);
         shader.SetFloat("uStormSwell", WaterSwell.Storm);
         shader.SetVector3("uBlockLightColour", BlockLightNow(graphics));

@@ -335,7 +335,7 @@ public sealed partial class Game : IDisposable
         if (!FootageOn || _fStage == FootageStage.Done) return;
         // Until the intro is gone and the world is showing. The clock must
         // not start under the title card.
-        if (!_worldStarted || _intro != null || _arrival != null || _screen != Screen.Playing) return;
+        if (!_worldStarted || _intro != null || _arrival != null || _screen != Screen.None) return;
         _fClock += dt;
         _fKeys?.Tick();
         // The yard is not reasserted while Waiting, because the yard, its yaw and its origin are
@@ -509,7 +509,7 @@ public sealed partial class Game : IDisposable
                 blocks.Add((wx, fy, wz, BlockType.Dirt));
             for (int cy = ground; cy > y; cy--)
                 blocks.Add((wx, cy, wz, BlockType.Air));
-            blocks.Add((wx, y, wz, BlockType.Grass));
+            blocks.Add((wx, y, wz, BlockType.GrassPlains));
             // Anything standing up to 40 blocks above the surface is cleared, such as trees or
             // overhangs. Only non-air blocks are queued, which keeps the batch small.
             for (int up = y + 1; up <= y + 40; up++)

@@ -123,7 +123,7 @@ public sealed partial class Game
         if (!OnlineStorageAsk(new StAsk { Kind = StAskKind.OpenChest, Chest = chestId }, word =>
         {
             // A late answer after the player has left play opens nothing.
-            if (_screen != Screen.Play) return;
+            if (_screen != Screen.None) return;
             if (word.Outcome != StOutcome.Done)
             {
                 // A refusal with no words is dropped quietly.
@@ -352,7 +352,7 @@ public sealed partial class Game
 
     private string? StorageChestPrompt()
     {
-        if (_screen != Screen.Play || NearestStorageChest() is not { } found) return null;
+        if (_screen != Screen.None || NearestStorageChest() is not { } found) return null;
         var chest = _chests.Find(found.Id);
         // A chest with no label, or an empty one, shows the plain prompt.
         return chest?.Label is { Length: > 0 } label ? "OPEN " + label + "  E" : "OPEN CHEST  E";
@@ -755,7 +755,7 @@ public sealed partial class Game
                  {
                      // E is tapped only while in play, so a tap never lands on a screen that is
                      // already open.
-                     if (_screen == Screen.Play && _spClock - lastTap > 2f)
+                     if (_screen == Screen.None && _spClock - lastTap > 2f)
                      {
                          _spKeys!.Tap(Key.E);
                          lastTap = _spClock;

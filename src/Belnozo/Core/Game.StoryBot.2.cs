@@ -18,7 +18,7 @@ public sealed partial class Game
         // A pending gear check shortens the retry wait from twenty seconds to four and narrows the
         // threat test below to close enemies and fresh hits.
         var gearCheck = bot.GearCheckNow;
-        if (_screen != Screen.Play || bot.Clock - bot.WearTriedAt < (gearCheck ? 4 : 20)
+        if (_screen != Screen.None || bot.Clock - bot.WearTriedAt < (gearCheck ? 4 : 20)
             || _player.Hotbar.SelectedIndex < 0)
         {
             return false;
@@ -87,7 +87,7 @@ public sealed partial class Game
             bot.WearArmourBefore = -1f;
             var hand = _player.Equipment.Get(EquipSlot.MainHand);
             BotLog("the bag: nothing left to put on; worn now "
-                + string.Join(", ", _player.Equipment.Worn.Select(w => w.Def.Id))
+                + string.Join(", ", _player.Equipment.Worn.Select(w => w.Item.Id))
                 + "; in the hand " + (hand is null ? "nothing" : $"{hand.Id}, damage per blow {BotBlow(hand)}"));
             // Escape closes the bag, at most one tap every half second while this keeps being
             // called.

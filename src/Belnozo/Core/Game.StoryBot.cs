@@ -102,7 +102,7 @@ public sealed partial class Game
                     // never found.
                     if (!_world.IsLoaded(x, y, z)) break;
                     BlockType block = _world.GetBlock(x, y, z);
-                    if ((block == BlockType.OakLog || block == BlockType.BirchLog) && !BotNearBad(bot, x, y, z))
+                    if ((block == BlockType.Wood || block == BlockType.PineWood) && !BotNearBad(bot, x, y, z))
                     {
                         nearest = flat;
                         best = (x, y, z);
@@ -137,7 +137,7 @@ public sealed partial class Game
         bot.LastDoing = "to a fallen log for the wood";
         BlockType log = _world.GetBlock(node.Item1, node.Item2, node.Item3);
         // A log that has gone is dropped, and a new search waits for the six second gate.
-        if (log != BlockType.OakLog && log != BlockType.BirchLog) { bot.WoodNode = null; return; }
+        if (log != BlockType.Wood && log != BlockType.PineWood) { bot.WoodNode = null; return; }
         // The bot walks to the surface above the log, not to the block's centre.
         if (!BotWalk(bot, new Vector3(aim.X, SurfaceTopAt(aim.X, aim.Z, aim.Y), aim.Z), BotV(1.7f), dt)) return;
         if (BotAim(bot, aim, dt) && bot.Clock - bot.InteractAt >= 0.8)
@@ -191,7 +191,7 @@ public sealed partial class Game
             if (d.Age < 0 || _bot?.BadDrops.Contains(d) == true) continue;
             // With the bag full, categories up to Equipment are skipped. Others can still be
             // picked up.
-            if (_player.Inventory.FreeBagSlot() < 0 && d.Item.Category <= ItemCategory.Equipment) continue;
+            if (_player.Inventory.FreeBagSlot() < 0 && d.Item.Category <= ItemCategory.Armour) continue;
             float flat = BotFlat(d.Position, _player.Position);
             if (flat < nearest)
             {

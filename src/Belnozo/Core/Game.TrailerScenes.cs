@@ -89,7 +89,7 @@ public sealed partial class Game : IDisposable
 
         if (_worldBoss != null) EndWorldBossFight(boughtClear: false, cleared: false);
         // Close the open screens back to the world or the title.
-        for (int i = 0; i < 6 && _screen is not Screen.World and not Screen.MainMenu; i++) CloseScreen();
+        for (int i = 0; i < 6 && _screen is not Screen.None and not Screen.MainMenu; i++) CloseScreen();
         // Every per-scene field is reset here so nothing from the previous take carries into this
         // one.
         _trailer = scene; _trailerIndex = index; _trailerCount = scenes.Count; _trailerStaged = false; _trailerSettle = 0; _trailerSkipped = false; _trailerSpawnsWait = -1;
@@ -458,7 +458,7 @@ public sealed partial class Game : IDisposable
     private bool TrailerKey(Key key)
     {
         bool titleScreen = _screen == Screen.MainMenu;
-        bool inTheWorld = _screen == Screen.World && _worldStarted && !_menuVista;
+        bool inTheWorld = _screen == Screen.None && _worldStarted && !_menuVista;
         // Trailer keys work only on the title screen or in a started world with no menu vista;
         // anywhere else the key goes on to the game.
         if (!titleScreen && !inTheWorld) return false;

@@ -351,6 +351,147 @@ public sealed partial class Game : IDisposable
         }
     }
 
+    /// <summary>
+    /// Everything the rest of the game reads, built in the order the load bar tells of it: the
+    /// tunings and the hands first, then the programs, the libraries, the sound, the renderers,
+    /// the screens and benches, and last the world - the title's, or the one the seed asked for.
+    /// </summary>
+    private void Boot()
+    {
+        Booting(LaunchProgress.Step.WakingUp);
+        LifeSkillTuning.Load(Paths.ContentRoot);
+        Items.MiningTuning.Load(Paths.ContentRoot);
+        CombatTuning.Load(Paths.ContentRoot);
+        WeatherTuning.Load(Paths.ContentRoot);
+        StorageDials.Load(Paths.ContentRoot);
+        FishingTuning.Load(Paths.ContentRoot);
+        FarmingTuning.Load(Paths.ContentRoot);
+        Items.SmithingTuning.Load(Paths.ContentRoot);
+        AudioTuning.Load(Paths.ContentRoot);
+        IntroTuning.Load(Paths.ContentRoot);
+        Hairstyles.Load(Paths.Hairstyles);
+        _carry = WeatherCarry.ForNewWorld(WeatherTuning.Current);
+        TakeTheInput();
+
+        Booting(LaunchProgress.Step.Shaders);
+        // Reversed depth needs the clip control of GL 4.5 or its extension; without it the scene
+        // keeps the standard range, and the view distance is clamped for that.
+        _reversedDepthCapable = _gl.IsExtensionPresent("GL_ARB_clip_control")
+            || _gl.GetInteger(GLEnum.MajorVersion) * 10 + _gl.GetInteger(GLEnum.MinorVersion) >= 45;
+        _depthState = new DepthState(new SilkDepthGl(_gl), _reversedDepthCapable);
+        _camera.UseReversedZ = _reversedDepthCapable;
+        _shader = new ShaderProgram(_gl, Path.Combine(Paths.Shaders, "voxel.vert"), Path.Combine(Paths.Shaders, "voxel.frag"));
+        _shadowShader = new ShaderProgram(_gl, Path.Combine(Paths.Shaders, "shadow.vert"), Path.Combine(Paths.Shaders, "shadow.frag"));
+
+        Booting(LaunchProgress.Step.Items);
+        _machines.Load();
+        VehicleDatabase.Resolve = name => name.Length == 0
+            ? null
+            : _machines.Find(name) ?? (Enum.TryParse(name, ignoreCase: true, out VehicleKind kind) ? _machines.ForKind(kind) : null);
+        ItemIcon.Machines = _machines;
+        _assetDatabase = new AssetDatabase(Paths.AssetDesigns);
+        _assetDatabase.Load();
+        ItemIcon.Pieces = _assetDatabase;
+        _playerAssets = new AssetDatabase(Paths.PlayerAssets);
+        _playerAssets.Load();
+        _items = new ItemDatabase(Paths.Items, seedIfMissing: true);
+        _items.Load();
+        _items.EnsureAssetItems(_assetDatabase);
+        _playerItems.Load();
+        _mobDatabase = new MobDatabase(Paths.Mobs);
+        _mobDatabase.Load();
+        _npcTypes = new NpcTypeDatabase(Paths.NpcTypes);
+        _npcTypes.Load();
+        _buildingDatabase = new BuildingDatabase(Paths.Buildings);
+        _buildingDatabase.Load();
+        _settlementLayouts = new SettlementLayoutDatabase(Paths.Settlements);
+        _townNeeds.Load();
+
+        Booting(LaunchProgress.Step.Sound);
+        _audio = new AudioEngine();
+        _stage = new SoundStage(new SoundBank(Paths.Sfx));
+        _stage.SetDials(AudioTuning.Current);
+        _audio.AddInput(_stage);
+        Sfx.Attach(_stage);
+        _nature = new NatureStage { Volume = AudioTuning.Current.MasterVolume * AudioTuning.Current.NatureVolume };
+        _audio.AddInput(_nature);
+        _music = new MusicManager(Paths.Music, _audio);
+        Animation.AnimationLibrary.Load(Path.Combine(Paths.ContentRoot, "animations"), Sfx.Has);
+
+        Booting(LaunchProgress.Step.Renderers);
+        _scene = new SceneRenderer(_gl, _shader) { Machines = _machines };
+        _sky = new SkyRenderer(_gl, Paths.Shaders);
+        _post = new PostProcess(_gl, Paths.Shaders, _reversedDepthCapable);
+        _shadows = GraphicsTuning.Current.ShadowsEnabled ? new ShadowMap(_gl, GraphicsTuning.Current.ShadowResolution) : null;
+        _water = new WaterRenderer(_gl, Path.Combine(Paths.Shaders, "voxel.vert"), Path.Combine(Paths.Shaders, "voxel.frag"));
+        _weatherPass = new WeatherRenderer(_gl, Paths.Shaders);
+        _flora = new FloraRenderer(_gl, Paths.Shaders, FloraLibrary.Load(Path.Combine(Paths.ContentRoot, "flora")));
+        _lodRenderer = new LodRenderer(_gl, Path.Combine(Paths.Shaders, "voxel.vert"), Path.Combine(Paths.Shaders, "voxel.frag"));
+        _hud = new Hud(_ui);
+        _thumbnails = new Rendering.ItemThumbnailService(_thumbnailRenderer = new Rendering.ItemThumbnailRenderer(_gl, _shader, _scene) { Depth = _depthState });
+        Rendering.ItemThumbnails.Current = _thumbnails;
+
+        Booting(LaunchProgress.Step.Props);
+        _benches = new BenchKeeper(() => VisibleProps());
+        _wardrobe = new CharacterWardrobe();
+
+        Booting(LaunchProgress.Step.Buildings);
+        _buildingForge = new BuildingForgeScreen(_widgets, _buildingDatabase, _assetDatabase);
+        _assetForge = new AssetForgeScreen(_widgets, _assetDatabase);
+        _settlementForge = new SettlementForgeScreen(_widgets, _settlementLayouts);
+        MakeTheMayorDeskScreen();
+        var dungeons = new DungeonDatabase(Paths.Dungeons);
+        var pois = new PoiDatabase(Paths.Pois);
+        _dungeonForge = new DungeonForgeScreen(_widgets, dungeons, new DungeonRoomDatabase(Paths.DungeonRooms), _mobDatabase, _items, _assetDatabase);
+        _poiForge = new PoiForgeScreen(_widgets, pois, dungeons, _mobDatabase, _items, _assetDatabase);
+
+        Booting(LaunchProgress.Step.Creatures);
+        _mobForge = new MobForgeScreen(_widgets, _mobDatabase, _items, _npcTypes);
+        _biomeForge = new BiomeForgeScreen(_widgets, new BiomeDatabase(Paths.Biomes), _mobDatabase, pois, new RingDatabase(Paths.Rings), _items, _assetDatabase);
+        _vehicleForge = new VehicleForgeScreen(_widgets, _machines);
+
+        Booting(LaunchProgress.Step.Benches);
+        BuildTheScreens();
+
+        Booting(LaunchProgress.Step.World);
+        if (_immediateSeed is int seed)
+        {
+            // A seed on the command line goes straight into its world, standing where the spawn
+            // override asks or where the world finds a spawn.
+            BeginWorld(seed, null);
+            FinishWorld(null, null, FindSpawn(_world), true, true);
+            BootWait(() => _world.ColumnsReadyAround(_player.Position, Math.Min(6, _world.RenderRadius)),
+                LaunchProgress.Plan[(int)LaunchProgress.Step.World].Line);
+            _screen = Screen.None;
+            SetMouseCaptured(true);
+        }
+        else
+        {
+            StartVista();
+            _screen = Screen.MainMenu;
+            _splash = RunnersLead;
+            SetMouseCaptured(false);
+        }
+        _launch.Finish();
+    }
+
+    /// <summary>The window's first keyboard and mouse, handed to whichever harness asked for them
+    /// (the story bot, the footage run, the pilots) before the game's own handlers hear them.</summary>
+    private void TakeTheInput()
+    {
+        _input = _window.CreateInput();
+        _keyboard = _input.Keyboards[0];
+        _mouse = _input.Mice[0];
+        (_keyboard, _mouse) = Belnozo.Core.StoryBot.BotDevices.Wrap(_keyboard, _mouse);
+        if (FootageOn) (_keyboard, _mouse) = WrapForFootage(_keyboard, _mouse);
+        if (GravesPilot) (_keyboard, _mouse) = WrapForTheGravesPilot(_keyboard, _mouse);
+        if (MayorPilotOn) (_keyboard, _mouse) = WrapForTheMayorPilot(_keyboard, _mouse);
+        if (WorldBossPilot is not null) (_keyboard, _mouse) = WrapForTheWorldBossPilot(_keyboard, _mouse);
+        if (StoragePilotOn) (_keyboard, _mouse) = WrapForTheStoragePilot(_keyboard, _mouse);
+        if (HomesPilotOn) _keyboard = WrapForTheHomesPilot(_keyboard);
+        HearInput();
+    }
+
     /// <summary>A line on the load bar, then a frame to show it.</summary>
     private void Booting(LaunchProgress.Step step)
     {

@@ -30,7 +30,7 @@ internal static partial class HomesteadSelfTest
 
                 var room = OpenHouseRoom(rig);
                 var screen = room.Screen;
-                if (screen.RailForChecks.Count < 2 || screen.RailForChecks[0] != EditTool.Piece ||
+                if (screen.RailForChecks.Count < 2 || screen.RailForChecks[0] != EditTool.Prop ||
                     !screen.RailForChecks.Contains(EditTool.Building))
                 {
                     return Say($"    the rail is {string.Join(", ", screen.RailForChecks)} - " +

@@ -131,7 +131,7 @@ internal static partial class HomesteadSelfTest
                 // free cell, so a second chair going down proves that the tool, the piece in hand
                 // and its turn all came through the box unchanged.
                 Frame(box.Discard);
-                if (screen.ToolForChecks != EditTool.Place || screen.ChosenForChecks != "pp_chair" || screen.RotationForChecks != 0)
+                if (screen.ToolForChecks != EditTool.Prop || screen.ChosenForChecks != "pp_chair" || screen.RotationForChecks != 0)
                     return Say("    when the box closed the tool, the piece in hand or its turn had changed");
                 hands.Move(box.Discard);
                 Frame(box.Discard);
@@ -160,7 +160,7 @@ internal static partial class HomesteadSelfTest
                     // counted in seen; the final seen == rail.Count then fails the check.
                     if (!screen.RailForChecks.Contains(tool)) continue;
                     screen.SetToolForChecks(tool);
-                    if (tool == EditTool.Place) screen.ChooseForChecks("pp_chair");
+                    if (tool == EditTool.Prop) screen.ChooseForChecks("pp_chair");
                     (int gx, int gz) = room.World(rig.Cells[0]);
                     (int cold, int cnew) = room.World(rig.Cells[1]);
                     Vector2 hold = room.At(gx, gz), fresh = room.At(cold, cnew);

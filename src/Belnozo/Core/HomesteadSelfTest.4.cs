@@ -55,7 +55,7 @@ internal static partial class HomesteadSelfTest
                 var home = OpenEditRoom(4, 0, rig: rig);
                 var screen = home.Screen;
                 var rail = screen.RailForChecks;
-                if (!rail.Contains(EditTool.Station) || rail[rail.Count - 1] != EditTool.Station || rail[0] != EditTool.Door)
+                if (!rail.Contains(EditTool.Station) || rail[rail.Count - 1] != EditTool.Station || rail[0] != EditTool.Prop)
                 {
                     return Say("    the rail after a hire: " + string.Join(", ", rail));
                 }

@@ -257,7 +257,7 @@ internal static partial class HomesteadSelfTest
                     // With no box up, the press places a piece again, and the tool stays on Place
                     // as it was. The undo after it keeps the land empty for the next panel.
                     PressAt(room, game, draw, hands, button); // and over again, with no box: the control puts its piece down again
-                    if (screen.WorkForChecks.Props.Count != 1 || screen.ToolForChecks != EditTool.Place)
+                    if (screen.WorkForChecks.Props.Count != 1 || screen.ToolForChecks != EditTool.Prop)
                         return Say($"    {name}: after the offer was over a press put {screen.WorkForChecks.Props.Count} piece(s) down (want 1), tool {screen.ToolForChecks}");
                     screen.OnKeyDown(Key.Z, true, false);
                 }

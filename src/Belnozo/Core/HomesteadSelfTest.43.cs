@@ -88,7 +88,7 @@ internal static partial class HomesteadSelfTest
             // A tool counts as landed when some file gives {Tool}Available a body, written as "=>"
             // or "{". A bare declaration ending in ";" does not count. PIECES always counts.
             var landed = Enum.GetValues<EditTool>().Where(tool =>
-                tool == EditTool.Pieces
+                tool == EditTool.Prop
                 || others.Exists(text => Regex.IsMatch(text,
                     $@"partial void {tool}Available\(ref bool available\)\s*(=>|\{{)"))).ToList();
             // The station's own gate is the record's station, so the rail is
@@ -160,7 +160,7 @@ internal static partial class HomesteadSelfTest
             room.Frame();
             // A lift puts the piece in hand with rotation 0, even though the first crate was
             // placed before R was pressed. It also changes the tool back to Pieces.
-            if (plan.Props.Count != 1 || screen.ChosenForChecks != "pp_crate" || screen.RotationForChecks != 0 || screen.ToolForChecks != EditTool.Pieces)
+            if (plan.Props.Count != 1 || screen.ChosenForChecks != "pp_crate" || screen.RotationForChecks != 0 || screen.ToolForChecks != EditTool.Prop)
                 return Say($"    a right-click: {plan.Props.Count} left, chosen '{screen.ChosenForChecks}', turn {screen.RotationForChecks}");
             // Ctrl-Z while the piece is in hand takes the LIFT back, into the
             // same plan object.

@@ -358,7 +358,7 @@ namespace Belnozo.Core
 
                 var trainers = new List<string>();
                 Console.WriteLine("    teacher          lessons taught at tier 1 .. 5");
-                foreach (var type in NpcTypeDatabase.Shipped().Where(t => Trainings.TeacherOf(t.Id) != Trainings.Teacher.None))
+                foreach (var type in NpcTypeDatabase.Shipped().Where(t => Trainings.TeacherOf(t.Id) != Teacher.Nobody))
                 {
                     var table = VillageTiers.Ladder.Select(tier => Trainings.OfferedBy(type.Id, tier).Count()).ToList();
                     var first = Trainings.OfferedBy(type.Id, VillageTiers.Ladder[0]).Select(o => o.Id).ToHashSet();

@@ -96,7 +96,7 @@ internal static partial class HomesteadSelfTest
         return Regex.Replace(text, "^[ \\t]*//.*$", "", RegexOptions.Multiline);
     }
 
-    private static string GroupMiddle(string id, DialRig rig)
+    private static string GroupMiddle(string id, DialsRig rig)
     {
         int group = HomesteadDials.Groups.ToList().FindIndex(g => g.Id == id);
         if (group < 0)
@@ -349,7 +349,7 @@ internal static partial class HomesteadSelfTest
         return StepHeight(x, z) + (z % 3 == 0 ? 2f : 0f);
     }
 
-    private static void AddFaces(int n, SceneBuilder scene, ref int next, Vector4 fill)
+    private static void AddFaces(int n, LandScene scene, ref int next, Vector4 fill)
     {
         for (int i = 0; i < n; i++)
         {
@@ -360,7 +360,7 @@ internal static partial class HomesteadSelfTest
         }
     }
 
-    private static SceneWall AddWallOf(string key, int faces, SceneBuilder scene, ref int next, Vector4 fill)
+    private static SceneWall AddWallOf(string key, int faces, LandScene scene, ref int next, Vector4 fill)
     {
         // The wall covers quads from the count before its faces to the count after, so it owns
         // exactly the faces added here.
@@ -504,8 +504,8 @@ internal static partial class HomesteadSelfTest
 
     internal static bool IsTrunk(Belnozo.World.BlockType b)
     {
-        return b == Belnozo.World.BlockType.WoodLog
-            || b == Belnozo.World.BlockType.BirchLog
+        return b == Belnozo.World.BlockType.Wood
+            || b == Belnozo.World.BlockType.PineWood
             || b == Belnozo.World.BlockType.BarkOak;
     }
 

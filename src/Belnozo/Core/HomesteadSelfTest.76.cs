@@ -158,7 +158,7 @@ internal static partial class HomesteadSelfTest
         return record;
     }
 
-    internal static bool IsTreeBlock(BlockType b) => b is BlockType.Wood or BlockType.Leaves or BlockType.BarkOak;
+    internal static bool IsTreeBlock(BlockType b) => b is BlockType.Wood or BlockType.LeavesOak or BlockType.BarkOak;
     internal static bool TreeNear(VoxelWorld w, int x, int z, int ground)
     {
         // Scans from one block below the given ground height up to four above, so a trunk base or

@@ -1690,7 +1690,7 @@ public sealed partial class InventoryScreen
     private bool Matches(ItemDefinition item) => _filter switch
     {
         null => true,
-        ItemCategory.Asset => item.Category is ItemCategory.Asset or ItemCategory.Furniture,
+        ItemCategory.Asset => item.Category is ItemCategory.Asset or ItemCategory.Asset,
         var only => item.Category == only
     };
 

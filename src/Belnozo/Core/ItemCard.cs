@@ -185,7 +185,7 @@ public static class ItemCard
 		// Hook; everything else falls to daggers.
 		bool axes = DualPairs.MicroFamily(pair.Right) == BladeFamily.Axe
 			|| (DualPairs.MicroFamily(pair.Right) == BladeFamily.None
-				&& pair.Right.Archetype is Archetype.Blade or Archetype.Hook);
+				&& pair.Right.Archetype is Archetype.Axe or Archetype.Pickaxe);
 		return axes ? "DUAL AXES" : "DUAL DAGGERS";
 	}
 

@@ -185,7 +185,7 @@ internal static class JournalShot
             case "found-armour":
                 {
                     var armourRow = page.EndsWith("armour", StringComparison.OrdinalIgnoreCase);
-                    var kind = armourRow ? BlueprintKind.Helmet : BlueprintKind.Weapon;
+                    var kind = armourRow ? BlueprintKind.Helmet : BlueprintKind.Sword;
                     // Up to four eligible designs are granted. The second one, when there is one,
                     // is selected so that it shows in detail.
                     var teaching = Blueprints.Eligible(items.All, kind).Take(4).ToList();

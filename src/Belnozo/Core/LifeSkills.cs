@@ -16,7 +16,7 @@ public static class LifeSkills
     /// </summary>
     public static bool Is(Attribute which) => which >= Attribute.Forging && which <= Attribute.Smithing;
 
-    public static bool IsSpendable(Attribute which) => which >= Attribute.Power && which <= Attribute.Luck;
+    public static bool IsSpendable(Attribute which) => which >= Attribute.Health && which <= Attribute.Damage;
 
     /// <summary>
     /// The skill's place in a list of skills, or -1.

@@ -72,9 +72,9 @@ public static partial class OnlineBenchesSelfTest
                 for (var x = 0; x < 4; x++)
                     for (var z = 0; z < 4; z++)
                         for (var y = 0; y < 2; y++)
-                            chair.Add((x, y, z, BlockType.LampLit));
-                for (var x = 0; x < 4; x++) chair.Add((x, 2, 0, BlockType.Gold));
-                chair.Add((0, 3, 0, BlockType.Sofa));
+                            chair.Add((x, y, z, BlockType.Lantern));
+                for (var x = 0; x < 4; x++) chair.Add((x, 2, 0, BlockType.ForgeCopper));
+                chair.Add((0, 3, 0, BlockType.ClothBolt));
 
                 var game = Carpenter();
                 // Single-player billing reads a shared bench session. It must be opened before the

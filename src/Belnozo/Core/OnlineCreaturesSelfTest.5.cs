@@ -248,7 +248,7 @@ public static partial class OnlineCreaturesSelfTest
                     // 29 by 29 square.
                     for (int y = wall.top - 3; y <= wall.top; y++)
                     {
-                        blocks.Add((wall.baseX + dx, y, wall.baseZ + dz, BlockType.Grass));
+                        blocks.Add((wall.baseX + dx, y, wall.baseZ + dz, BlockType.GrassPlains));
                     }
                     for (int y = wall.top + 1; y <= wall.top + 10; y++)
                     {
@@ -305,7 +305,7 @@ public static partial class OnlineCreaturesSelfTest
                 {
                     for (int y = field.top - 3; y <= field.top; y++)
                     {
-                        blocks.Add((field.baseX + dx, y, field.baseZ + dz, BlockType.Grass));
+                        blocks.Add((field.baseX + dx, y, field.baseZ + dz, BlockType.GrassPlains));
                     }
                     for (int y = field.top + 1; y <= field.top + 10; y++)
                     {

@@ -231,7 +231,7 @@ public static class OnlineEditsSelfTest
         {
             for (int z = 0; z <= 12; z++)
                 for (int x = 8; x <= 12; x++)
-                    _blocks[(x, 0, z)] = BlockType.Cobblestone;
+                    _blocks[(x, 0, z)] = BlockType.Cobble;
             var authored = new Dictionary<(int, int, int), BlockType>();
             for (int z = 0; z <= 12; z++)
                 for (int y = 1; y <= 5; y++)
@@ -594,9 +594,9 @@ public static class OnlineEditsSelfTest
         Check("the sounds and the clouds are one table: a rock rings, timber is picked up, a plant " +
               "rustles - and the puff grows with the blocks, up to two", () =>
         {
-            return ResourceKeeper.SoundOf(BlockType.OreGranite) == "forge_hammer" &&
+            return ResourceKeeper.SoundOf(BlockType.Granite) == "forge_hammer" &&
                    ResourceKeeper.SoundOf(BlockType.Sandstone) == "forge_hammer" &&
-                   ResourceKeeper.SoundOf(BlockType.Spruce) == "pickup" &&
+                   ResourceKeeper.SoundOf(BlockType.PineWood) == "pickup" &&
                    ResourceKeeper.SoundOf(ResourceKind.Flax) == "step_soft" &&
                    ResourceKeeper.SoundOf(ResourceKind.Wood) == "pickup" &&
                    ResourceKeeper.SoundOf(ResourceKind.Iron) == "forge_hammer" &&

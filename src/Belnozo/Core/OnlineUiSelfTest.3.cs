@@ -110,7 +110,7 @@ public static partial class OnlineUiSelfTest
             // player's body is drawn.
             try
             {
-                VillagerBodies.WearDesign([(0, 10, 0, BlockType.SkinDark)]);
+                VillagerBodies.WearDesign([(0, 10, 0, BlockType.SkinDeep)]);
                 // Two conditions are checked: the default body must still be returned, and it must
                 // not be the local player's current look with the design on.
                 if (!ReferenceEquals(RemoteLook.AvatarOf(default_), VillagerBodies.DefaultPlayerLook()) || ReferenceEquals(RemoteLook.AvatarOf(default_), VillagerBodies.PlayerLook()))

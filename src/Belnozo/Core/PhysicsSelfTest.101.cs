@@ -394,10 +394,10 @@ public static partial class PhysicsSelfTest
             && ResourceSpots.Yield(BlockType.LogFallenMossy) == ForgeMaterial.Wood
             && ResourceSpots.Yield(BlockType.BarkOak) == null
             && ResourceSpots.Yield(BlockType.Flax) == null
-            && ResourceSpots.Yield(BlockType.PlanksOak) == null
-            && ResourceSpots.Yield(BlockType.CopperOre) == ForgeMaterial.CopperOre
-            && ResourceSpots.Yield(BlockType.IronOre) == ForgeMaterial.IronOre
-            && ResourceSpots.Yield(BlockType.GoldOre) == null;
+            && ResourceSpots.Yield(BlockType.Plank) == null
+            && ResourceSpots.Yield(BlockType.OreCopper) == ForgeMaterial.CopperOre
+            && ResourceSpots.Yield(BlockType.OreIron) == ForgeMaterial.IronOre
+            && ResourceSpots.Yield(BlockType.OreSpent) == null;
     }
 
     /// <summary>Gathering a fallen log takes the whole log for one wood and leaves

@@ -358,9 +358,9 @@ public static partial class PhysicsSelfTest
 
         // every flax plant the farm grows stands on ground flax can grow on
         foreach (PoiResource plant in ground.Blueprint.Resources.Where(r => r.Kind == ResourceKind.Flax && ground.Grows(r)))
-            if (area.ColumnAt(ground.SiteX + plant.X, ground.SiteZ + plant.Z).Surface is not (BlockType.Grass
+            if (area.ColumnAt(ground.SiteX + plant.X, ground.SiteZ + plant.Z).Surface is not (BlockType.GrassPlains
                 or BlockType.Dirt or BlockType.Gravel
-                or BlockType.PackedEarth or BlockType.Stone or BlockType.Cobblestone or BlockType.SmoothStone))
+                or BlockType.Dirt or BlockType.Stone or BlockType.Cobble or BlockType.Stone))
                 return StorySay($"    a flax plant stands in the farm's {area.ColumnAt(ground.SiteX + plant.X, ground.SiteZ + plant.Z).Surface} at {plant.X},{plant.Z}");
 
         // and laid again from the saved site it is the same farm

@@ -62,10 +62,10 @@ public static partial class PhysicsSelfTest
 
             failures += Check("the grid's three blocks: a dark panel that casts nothing and two neon lines that light themselves, never a prop's lamp", () =>
             {
-                var dark = Blocks.Def(BlockType.TerrainGrid);
+                var dark = Blocks.Def(BlockType.GridPanel);
                 // The dark grid panel may only glow live, never cast lit or soft light; the two
                 // neon lines are pinned to exact emission levels, 13 and 8.
-                return dark.EmitLive && !dark.EmitLit && !dark.EmitSoft && Blocks.Emission(BlockType.GridLt) == 13 && Blocks.Emission(BlockType.GridCool) == 8;
+                return dark.EmitLive && !dark.EmitLit && !dark.EmitSoft && Blocks.Emission(BlockType.GridLine) == 13 && Blocks.Emission(BlockType.GridLineDim) == 8;
             });
 
             failures += Check("a floating light block becomes a lamp, and the room stays lit", () =>

@@ -48,7 +48,7 @@ public static partial class PhysicsSelfTest
             FightTicks(rig, Ticks(0.3f), () =>
             {
                 if (rig.Keeper.IsSealed(1)) everSealed = true;
-                if (CountOverride(rig, slab, BlockType.DungeonSeal) > 0) darkTicks++;
+                if (CountOverride(rig, slab, BlockType.DarkPlank) > 0) darkTicks++;
             });
             if (everSealed)
             {

@@ -1063,7 +1063,7 @@ public static partial class PhysicsSelfTest
                             // Only cells from the floor layer up to the wall height count as room
                             // space; anything outside that range is not inside the rooms.
                             if (cell.Y < 1 || cell.Y > blueprint.WallHeight) continue;
-                            bool light = cell.Block is BlockType.Lantern or BlockType.Torch or BlockType.WallTorch;
+                            bool light = cell.Block is BlockType.Lantern or BlockType.Lantern or BlockType.Lantern;
                             if (!light && InsidePlan(cell.X, cell.Z, plan))
                             {
                                 Console.WriteLine($"    {blueprint.Id} still has {cell.Block} at {cell.X},{cell.Y},{cell.Z}");

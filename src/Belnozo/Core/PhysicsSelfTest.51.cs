@@ -304,9 +304,9 @@ public static partial class PhysicsSelfTest
             if (surface == int.MinValue) { Console.WriteLine($"    no piece of wall stands at ({-20},{-31}) at all"); return false; }
 
             // The plinth at the base, the body above it, then the string course.
-            foreach (var piece in new[] { (Low: 0, High: 1, Type: BlockType.Cobblestone, Name: "plinth"),
+            foreach (var piece in new[] { (Low: 0, High: 1, Type: BlockType.Cobble, Name: "plinth"),
                                           (Low: 2, High: 5, Type: BlockType.Stone, Name: "body"),
-                                          (Low: 6, High: 6, Type: BlockType.Cobblestone, Name: "string course") })
+                                          (Low: 6, High: 6, Type: BlockType.Cobble, Name: "string course") })
             {
                 for (int rel = piece.Low; rel <= piece.High; rel++)
                     foreach (int z in new[] { -31, -30, -29 })

@@ -643,14 +643,14 @@ public static partial class PhysicsSelfTest
                 // from the id alone.
                 TrainingKind kind = GearTier.RungOf(offer.Id) is not null
                     ? TrainingKind.Gear
-                    : HomesteadPlans.IsPlanTraining(offer.Id) ? TrainingKind.Plan : TrainingKind.Craft;
+                    : HomesteadPlans.IsPlanTraining(offer.Id) ? TrainingKind.Plan : TrainingKind.Forge;
 
                 if (offer.Kind != kind)
                     return Failed($"    {offer.Id} reads as {offer.Kind} training, not {kind}");
             }
 
-            if (Trainings.Find("learn_draft").Kind != TrainingKind.Craft
-                || Trainings.Find(Trainings.For(ForgeWeaponKind.Sword)).Kind != TrainingKind.Craft
+            if (Trainings.Find("learn_draft").Kind != TrainingKind.Forge
+                || Trainings.Find(Trainings.For(ForgeWeaponKind.Sword)).Kind != TrainingKind.Forge
                 || Trainings.Find(GearTier.LearnId(GearUse.Wear, 1)).Kind != TrainingKind.Gear)
                 return Failed("    the drafting lesson, a sword or a rung of gear changed kind");
 

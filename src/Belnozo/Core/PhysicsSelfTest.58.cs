@@ -85,7 +85,7 @@ public static partial class PhysicsSelfTest
     // Every fault in one set of planted places, counted by kind, with a capped list of what stood out beside the counts.
     static Dictionary<string, int> FlaxAudit(TerrainGenerator generator, IVoxelSource ground, IReadOnlyList<WildFlax.Plant> plants, IReadOnlyList<RoadFeature> roads, List<string>? examples = null, Dictionary<BlockType, int>? footings = null)
     {
-        static bool Grass(BlockType surface) => surface is BlockType.Grass or BlockType.GrassBlueFlowers or BlockType.GrassOrangeMushrooms or BlockType.GrassYellowFlowers;
+        static bool Grass(BlockType surface) => surface is BlockType.GrassPlains or BlockType.GrassForest or BlockType.GrassForestDeep or BlockType.GrassPlainsDry;
 
         // How far above a plant's foot an opaque block still counts as shading it.
         int crown = (int)(Math.Max(Biomes.Get(Biome.Plains).MaxTreeHeight, Biomes.Get(Biome.Forest).MaxTreeHeight) * 2f) + 16;

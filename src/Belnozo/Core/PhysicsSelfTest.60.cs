@@ -383,7 +383,7 @@ public static partial class PhysicsSelfTest {
             }
             if (!ShutInBossRoom(rig)) return false;
             var layer = seals[0].Cells().ToList();
-            int shut = CountOverride(rig, layer, BlockType.WhiteHighlight);
+            int shut = CountOverride(rig, layer, BlockType.DarkPlank);
             scope.lines.Add($"{gap} apart: a {door.Z1 - door.Z0 + 1}x{door.Y1 - door.Y0 + 1} door through {doorX - oX + 1} of wall, " +
                 $"and {shut} of its {layer.Count} layer cells shut by the fight");
             // An empty layer would make shut equal its count at zero, so a non-empty layer is

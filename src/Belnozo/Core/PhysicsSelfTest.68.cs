@@ -853,7 +853,7 @@ public static partial class PhysicsSelfTest
             {
                 for (int x = 8; x <= FlaxBlockSize; x++)
                 {
-                    _blocks[(x, 0, z)] = BlockType.Floor;
+                    _blocks[(x, 0, z)] = BlockType.Plank;
                 }
             }
             for (int z = 0; z <= FlaxBlockSize; z++)

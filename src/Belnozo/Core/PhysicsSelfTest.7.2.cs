@@ -69,7 +69,7 @@ public static partial class PhysicsSelfTest
             Vector3 sent = fighting.Player.Position;
             bool inBox = f.InFightBox(1, sent.X, sent.Y, sent.Z);
             List<(int, int, int)> slab = FightSlabCells(f, 1);
-            int dark = CountOverride(fighting, slab, BlockType.DungeonSeal);
+            int dark = CountOverride(fighting, slab, BlockType.DarkPlank);
             Console.WriteLine($"    beaten: the basin sent the player to room 0; in the fight it sent them to room {f.RoomAtWorld(sent.X, sent.Y, sent.Z)} (fight box {inBox}), {dark} of {slab.Count} layer cells dark, boss alive {boss.IsAlive}");
             // The boss must be both alive and still registered; being alive but removed would also
             // fail.

@@ -1412,7 +1412,7 @@ public static partial class PhysicsSelfTest
             if (BenchSession.Active) return false;
             // With no session open, Take always succeeds and nothing reads as short.
             if (!BenchSession.Take(ForgeMaterial.Steel)) return false;
-            if (!BenchSession.Take(BlockType.SteelBlock)) return false;
+            if (!BenchSession.Take(BlockType.ForgeSteel)) return false;
             if (BenchSession.Ledger!.Short) return false;
             return true;
         });

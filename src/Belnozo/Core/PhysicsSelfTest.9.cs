@@ -160,7 +160,7 @@ public static partial class PhysicsSelfTest
                 var beach = new Harbour();
                 // The sand stops below the surface, so its top is flush with the water top and
                 // does not stand above it as a bank would.
-                beach.Shape = (x, y, z) => x >= 20 && y >= beach.Bed && y < beach.Surface ? BlockType.GrassSoil : null;
+                beach.Shape = (x, y, z) => x >= 20 && y >= beach.Bed && y < beach.Surface ? BlockType.Sand : null;
 
                 var boat = Captain(beach, 5.5f);
                 boat.RideCourse = WorldScale.ToVoxels(6f);
@@ -324,7 +324,7 @@ public static partial class PhysicsSelfTest
                     // now the bank: the world is all sand at one level, and the boat is frozen
                     // aground - its headway cut, the captain's helm and facing back to zero
                     var sand = new Harbour();
-                    sand.Shape = (x, y, z) => y >= sand.Bed && y < sand.Surface ? BlockType.GrassSoil : null;
+                    sand.Shape = (x, y, z) => y >= sand.Bed && y < sand.Surface ? BlockType.Sand : null;
                     for (int i = 0; i < 120; i++)
                     {
                         keeper.SteerBoat(1f / 60f, captain, sand, true, false, true);
@@ -417,7 +417,7 @@ public static partial class PhysicsSelfTest
                 // and a beach is still aground, so what this spared is the drop and not every
                 // hindrance at once - the boat runs up onto the sand and stops there
                 var beach = new Harbour();
-                beach.Shape = (x, y, z) => x >= 20 && y >= beach.Bed && y < beach.Surface ? BlockType.GrassSoil : null;
+                beach.Shape = (x, y, z) => x >= 20 && y >= beach.Bed && y < beach.Surface ? BlockType.Sand : null;
                 var aground = SailAcross(beach, 12.5f, 6f, true, 3f);
                 Console.WriteLine($"    up a beach: {aground.AgroundFrames} frames aground, {aground.Announced} message(s), stopped at x {aground.EndX:0.0} going {aground.EndHeadway:0.00}");
                 // The beach is the control for the drops. At least 30 frames aground, exactly one

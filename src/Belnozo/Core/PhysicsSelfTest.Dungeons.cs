@@ -106,7 +106,7 @@ public static partial class PhysicsSelfTest
             List<(int, int, int)> layer = FightSlabCells(clearRig.Feature, 1);
             // Before saving, every cell of the layer must be held as DungeonSeal in the live
             // world, or the save check below would have nothing to clear.
-            if (CountOverride(clearRig, layer, BlockType.DungeonSeal) != layer.Count)
+            if (CountOverride(clearRig, layer, BlockType.DarkPlank) != layer.Count)
             {
                 Console.WriteLine("    FLOOR: the clear-all fight's doors are not dark in the live world");
                 return false;

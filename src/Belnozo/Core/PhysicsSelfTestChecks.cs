@@ -124,7 +124,7 @@ public static partial class PhysicsSelfTest
             var built = new Belnozo.World.Chunk(pos2);
             // The chunk starts as solid hewn stone, so only what the feature carves out can let in
             // light.
-            System.Array.Fill(built.Raw, Belnozo.World.BlockType.Hewn);
+            System.Array.Fill(built.Raw, Belnozo.World.BlockType.Stone);
             feature.Stamp(built);
             var unroofed = new Belnozo.World.Chunk(pos2);
             // The bare copy is taken from the same stamped blocks before either chunk is marked

@@ -44,7 +44,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
                     // off it (or with no wall at all) sits in the ground and never shows. Say so,
                     // instead of silently doing nothing.
                     (PoiBlueprint.WallGateMark mark, _) = poi.WallGateToMark((cx, cz));
-                    if (mark == PoiBlueprint.WallGateMark.Set)
+                    if (mark == PoiBlueprint.WallGateMark.Ok)
                     {
                         Snapshot();
                         poi.MarkWallGate((cx, cz), false);

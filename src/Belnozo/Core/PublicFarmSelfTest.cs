@@ -660,7 +660,7 @@ public static class PublicFarmSelfTest
         // The cells read off a world with one column dug out and one built on: soil, inside the plot.
         var cells = SceneRenderer.BedCells(new DirtFloor
         {
-            Edits = { [(3, Top, 2)] = BlockType.Air, [(3, Top - 1, 2)] = BlockType.Air, [(5, Top + 1, 2)] = BlockType.WoodPlanks },
+            Edits = { [(3, Top, 2)] = BlockType.Air, [(3, Top - 1, 2)] = BlockType.Air, [(5, Top + 1, 2)] = BlockType.Plank },
         }, plot, new(-4, -4, 27, 27), Top + 2);
         if (cells.Count == 0) return Say("    the plot read off the world has no bed");
         if (cells.Values.Any(b => b != BlockType.Dirt)) return Say("    the bed is not soil");

@@ -256,7 +256,7 @@ internal sealed class SettlerScreen
         ? $"+{item.Stat(StatKind.Armour):F0} ARM"
         : $"{item.Stat(StatKind.Damage):F0} DMG";
 
-    private static string SlotName(EquipSlot slot) => slot == EquipSlot.Weapon
+    private static string SlotName(EquipSlot slot) => slot == EquipSlot.MainHand
         ? "WEAPON"
         : EquipSlots.DisplayName(slot).ToUpperInvariant();
 

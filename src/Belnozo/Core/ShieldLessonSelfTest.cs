@@ -360,7 +360,7 @@ public static class ShieldLessonSelfTest
         // Looks for any shipped one-handed-looking blade that is sheathed on the back, meaning a
         // two-hander. If the content holds none, this case is silently left out.
         var twoHander = items.Weapons
-            .FirstOrDefault(w => w.Archetype is Archetype.Sword or Archetype.Claymore && w.Pair is null && !w.Quest
+            .FirstOrDefault(w => w.Archetype is Archetype.Sword or Archetype.Greatsword && w.Pair is null && !w.Quest
                                  && Sheaths.SlotFor(w) == SheathSlot.Back);
         if (twoHander is not null)
         {

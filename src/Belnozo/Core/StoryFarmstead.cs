@@ -357,7 +357,7 @@ public static class StoryFarmstead
                 string surfaces = string.Join(", ", grown.GroupBy(r => area.ColumnAt(ground.SiteX + r.X, ground.SiteZ + r.Z).Surface).OrderByDescending(b => b.Count()).Select(b => $"{b.Count()} {b.Key}"));
                 log.WriteLine($"FARMSCAN seed {seed,11}: flax {grown.Count} of {flax.Count} standing - on {biomeList} land; in {surfaces}");
                 // Reports flax standing on any surface outside the soil-like list.
-                var unexpected = grown.Where(r => { var s = area.ColumnAt(ground.SiteX + r.X, ground.SiteZ + r.Z).Surface; return s is not (BlockType.Wild or BlockType.Grass or BlockType.Dirt or BlockType.Laterite or BlockType.Mud or BlockType.StoneCut or BlockType.Slate); }).ToList();
+                var unexpected = grown.Where(r => { var s = area.ColumnAt(ground.SiteX + r.X, ground.SiteZ + r.Z).Surface; return s is not (BlockType.GrassForest or BlockType.GrassPlains or BlockType.Dirt or BlockType.RedSand or BlockType.Clay or BlockType.Cobble or BlockType.Basalt); }).ToList();
                 if (unexpected.Count > 0) log.WriteLine($"FARMSCAN seed {seed,11}: flax off the soil at {string.Join(" ", unexpected.Select(r => $"({r.X},{r.Z})={area.ColumnAt(ground.SiteX + r.X, ground.SiteZ + r.Z).Surface}"))}");
             }
         }

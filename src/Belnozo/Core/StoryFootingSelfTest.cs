@@ -497,8 +497,8 @@ public static class StoryFootingSelfTest
         {
             var b = world.GetBlock(x, y, z);
             if (b is BlockType.Air or BlockType.Water || !Blocks.IsSolid(b)) return false;
-            return !(b is BlockType.Trunk or BlockType.TrunkJungle or BlockType.BarkOak
-                or BlockType.BarkBirch or BlockType.BarkJungle or BlockType.BarkAcacia
+            return !(b is BlockType.Wood or BlockType.PineWood or BlockType.BarkOak
+                or BlockType.BarkOak or BlockType.BarkOak or BlockType.BarkOak
                 or BlockType.LeavesCanopy or BlockType.BushLeaves);
         }
         // Starts three blocks above the given height. Upward it climbs at most 16 blocks through

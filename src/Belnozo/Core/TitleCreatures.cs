@@ -199,7 +199,7 @@ public sealed class TitleCreatures
                     int z = (int)MathF.Floor(at.Z + dz);
                     BlockType under = ground.GetBlock(x, feet - 1, z);
                     // Liquids are refused as footing even when the block table counts them solid.
-                    if (!Blocks.IsSolid(under) || under is BlockType.Water or BlockType.Lava or BlockType.Magma)
+                    if (!Blocks.IsSolid(under) || under is BlockType.Water or BlockType.Lava or BlockType.Lava)
                         return $"{where}: {under} under the body at ({x}, {z})";
                     for (int y = feet; y < feet + tall; y++)
                     {

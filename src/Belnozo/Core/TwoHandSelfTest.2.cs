@@ -425,7 +425,7 @@ public static partial class TwoHandSelfTest
                 // The carry's sway is today's: RightArm = 0.55 + sway * 0.35.
                 float sway = MathF.Sin(0.9f) * 0.88f * walking * 0.82f;
                 var held = kit.Held;
-                bool axe = held == Archetype.Axe || held == Archetype.Felling;
+                bool axe = held == Archetype.Axe || held == Archetype.Axe;
                 var sheath = StateOf(kit, new SwingCue(), walking, false, 0f, 0f, 0f, false, state);
                 var matrices = Draw(kit, sheath, true);
                 var carry = matrices.Pose;

@@ -15,16 +15,16 @@ public sealed class VehicleForgeScreen : IForgeTab
 {
     static readonly (BlockType Block, string Name)[] Palette =
     [
-        (BlockType.Carbon, "BLACK"), (BlockType.Iron, "IRON"), (BlockType.Aluminum, "ALUMINUM"),
+        (BlockType.Dark, "BLACK"), (BlockType.ForgeIron, "IRON"), (BlockType.Metal, "ALUMINUM"),
         (BlockType.Wood, "WOOD"), (BlockType.Brass, "BRASS"), (BlockType.Canvas, "CANVAS"),
-        (BlockType.Leather, "LEATHER"), (BlockType.Glass, "GLASS"), (BlockType.Porcelain, "CREAM"),
-        (BlockType.Red, "RED"), (BlockType.White, "WHITE"),
+        (BlockType.Leather, "LEATHER"), (BlockType.Glass, "GLASS"), (BlockType.LinenCream, "CREAM"),
+        (BlockType.AwningRed, "RED"), (BlockType.White, "WHITE"),
     ];
 
     static readonly (BlockType Block, string Name)[] Cloths =
     [
-        (BlockType.Porcelain, "CREAM"), (BlockType.White, "WHITE"), (BlockType.Canvas, "CANVAS"),
-        (BlockType.Red, "RED"), (BlockType.Carbon, "BLACK"),
+        (BlockType.LinenCream, "CREAM"), (BlockType.White, "WHITE"), (BlockType.Canvas, "CANVAS"),
+        (BlockType.AwningRed, "RED"), (BlockType.Dark, "BLACK"),
     ];
 
     /// <summary>Every block a craft's body can wear - the whole palette, since

@@ -171,7 +171,7 @@ public static partial class VillageTiersSelfTest
                 {
                     // Armour rungs are taught by the armourer and every other use by the
                     // blacksmith.
-                    string teacher = use == GearUse.Armor ? "armorer" : "blacksmith";
+                    string teacher = use == GearUse.Wear ? "armorer" : "blacksmith";
                     bool teaches = Trainings.OfferedBy(teacher, tier).Any(o => o.Id == GearTier.LearnId(use, rung));
                     // A rung is taught at every tier from its own upward. Tier 3, for example,
                     // teaches rungs 1 to 3 and not 4.

@@ -220,7 +220,7 @@ public sealed partial class EntityManager
         Vector3 knock = away * (tuning.KnockbackBackBlocks * 0.5f) + new Vector3(0f, tuning.KnockbackUpBlocks, 0f);
         float before = victim.Health;
         victim.ApplyDamage(mob.Damage, knock, mob);
-        ShowDamageTaken(victim, victim.Position + new Vector3(0f, Player.Height, 0f), before - victim.Health);
+        ShowDamageTaken(victim, victim.Position, before - victim.Health);
     }
 
     /// <summary>

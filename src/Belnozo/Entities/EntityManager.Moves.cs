@@ -108,7 +108,7 @@ public sealed partial class EntityManager
             }
             float before = target.Health;
             target.ApplyDamage(damage, knock, caster.Mob);
-            ShowDamageTaken(target, target.Position + new Vector3(0f, Player.Height, 0f), before - target.Health);
+            ShowDamageTaken(target, target.Position, before - target.Health);
         }
         return caught;
     }

@@ -597,7 +597,7 @@ public sealed class FarmKeeper
         };
 
         var at = new Vector3(x + 0.5f, y + 1f, z + 0.5f);
-        Puff?.Invoke(at, Blocks.Palette[(int)BlockType.Crop], 0.8f);
+        Puff?.Invoke(at, Blocks.Palette[(int)BlockType.Produce], 0.8f);
         Sfx.PlayVariedAt("step_soft", at, 0.8f, 0.08f);
         Sown?.Invoke(land);
         return true;
@@ -720,8 +720,8 @@ public sealed class FarmKeeper
 
         var at = new Vector3(x + 0.5f, y + 1f, z + 0.5f);
         Puff?.Invoke(at + new Vector3(0f, 0.6f, 0f),
-            Blocks.Palette[crop.Kind == CropKind.Tomato ? (int)BlockType.Tomato
-                : crop.Kind == CropKind.Corn ? (int)BlockType.Corn : (int)BlockType.Wheat], 1.2f);
+            Blocks.Palette[crop.Kind == CropKind.Tomato ? (int)BlockType.FlowerRed
+                : crop.Kind == CropKind.Corn ? (int)BlockType.FlowerGold : (int)BlockType.DryTuft], 1.2f);
         Sfx.PlayVariedAt("step_soft", at, 0.9f, 0.08f);
 
         string bumper = gathered.Bumper ? " - BUMPER CROP!" : "";
@@ -785,7 +785,7 @@ public sealed class FarmKeeper
                     // Only where it could be seen.
                     Puff?.Invoke(
                         new Vector3(spot.X + 0.5f, spot.Y + 1.2f, spot.Z + 0.5f),
-                        Blocks.Palette[(int)BlockType.Crop], 1.0f);
+                        Blocks.Palette[(int)BlockType.Produce], 1.0f);
                 }
             }
         }

@@ -89,7 +89,7 @@ public sealed class WildFlax
 
     static bool IsHost(Biome biome) => biome is Biome.Plains or Biome.Forest;
 
-    static bool IsGrass(BlockType block) => block is BlockType.Grass or BlockType.DryGrass or BlockType.Meadow or BlockType.Wheat;
+    static bool IsGrass(BlockType block) => block is BlockType.GrassPlains or BlockType.GrassPlainsDry or BlockType.GrassForest or BlockType.GrassForestDeep;
 
     internal static Verdict Judge(TerrainGenerator gen, IVoxelSource ground, int x, int z, out int y, Gates skip = Gates.None)
     {

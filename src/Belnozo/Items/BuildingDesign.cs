@@ -948,7 +948,7 @@ public sealed partial class BuildingDesign
         // stand on.
         foreach (var (x, z, s) in PlacedStairColumns(false))
             for (int y = 1; y <= s + 1; y++)
-                set(x, y, z, BlockType.Bark);
+                set(x, y, z, BlockType.BarkOak);
 
         // Furniture goes in after the shell, so whatever it is set down over is already there.
         foreach (var item in _furniture)
@@ -956,7 +956,7 @@ public sealed partial class BuildingDesign
             // An asset that is walked over takes up no solid block.
             if (WalkedOver(item.AssetId)) continue;
             foreach (var (x, y, z) in FurnitureClip(item))
-                if (!WallAt(x, y, z).HasValue) set(x, y, z, BlockType.Crate);
+                if (!WallAt(x, y, z).HasValue) set(x, y, z, BlockType.Clip);
         }
 
         // The extras go in last, each with its own block.

@@ -19,4 +19,7 @@ public sealed class BuildingFurnitureItem
 
     /// <summary>True where the piece stands on the upper floor.</summary>
     public bool Upper { get; set; }
+
+    /// <summary>A detached copy.</summary>
+    public BuildingFurnitureItem Copy() => new() { AssetId = AssetId, X = X, Y = Y, Z = Z, Rotation = Rotation, Upper = Upper };
 }

@@ -1,6 +1,322 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
+using Belnozo.World.Farlands;
+using Belnozo.World.Features;
 
 namespace Belnozo.Items;
+
+/// <summary>
+/// A point of interest as the bench draws it and the world places it: everything in it stands in
+/// the placement's local space, around the site at (0, 0). The catalogue keeps one file of these
+/// per place (<see cref="PoiDatabase"/>).
+/// </summary>
+public sealed class PoiBlueprint
+{
+    /// <summary>What a press of the wall-gate tool does, or would do.</summary>
+    public enum WallGateMark
+    {
+        /// <summary>There is no wall to put a gate through.</summary>
+        NoWall,
+        /// <summary>The press is too far from the wall.</summary>
+        OffTheWall,
+        /// <summary>A gate already stands where the press snaps to.</summary>
+        AlreadyThere,
+        /// <summary>A gate would be put where the press snaps to.</summary>
+        Ok,
+        /// <summary>A gate was put.</summary>
+        Added,
+        /// <summary>No gate is near enough to lift.</summary>
+        NoneNear,
+        /// <summary>A gate was, or would be, lifted.</summary>
+        Removed,
+    }
+
+    /// <summary>How near (Chebyshev, in cells) a press must come to the wall, or to a gate, to
+    /// count.</summary>
+    public const int GateReach = 3;
+
+    /// <summary>The most steps one stretch of wall runs; a longer click lays only its end.</summary>
+    public const int MaxWallSteps = 320;
+
+    /// <summary>The margin a place's reach keeps past its outermost cell.</summary>
+    public const int ReachMargin = 4;
+
+    /// <summary>The widest reach a sky place may have and still fit its claim on a host plate.</summary>
+    public const int SkyReachMax = 92;
+
+    /// <summary>The editor's canvas reach for a place on the land.</summary>
+    public const int DefaultEditorReach = 160;
+
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public PoiSize Size { get; set; }
+    public int Tier { get; set; } = 1;
+
+    /// <summary>The place's share of its pool, in percent.</summary>
+    public int Chance { get; set; }
+
+    public PoiPurpose Purpose { get; set; }
+    public PoiHabitat Habitat { get; set; }
+    public PoiIcon Icon { get; set; }
+
+    /// <summary>A story place is laid by the story alone and never drawn in the wilds.</summary>
+    public bool Story { get; set; }
+
+    /// <summary>Stood beside river bridges instead of in the wilds.</summary>
+    public bool Bridges { get; set; }
+
+    /// <summary>Who lives at the place, by role; empty for nobody.</summary>
+    public string Resident { get; set; } = "";
+
+    /// <summary>How many cells of ground around the site must be buildable.</summary>
+    public int Footing { get; set; }
+
+    /// <summary>The ground is levelled dead flat instead of within a band.</summary>
+    public bool Flat { get; set; }
+
+    /// <summary>How an island place's island is shaped; null is every default, and is left out
+    /// of the file.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public PoiIsland? Island { get; set; }
+
+    public List<PoiBuilding> Buildings { get; set; } = new();
+    public List<PoiSpawner> Spawners { get; set; } = new();
+    public List<PoiBoss> Bosses { get; set; } = new();
+    public List<PoiChest> Chests { get; set; } = new();
+    public List<PoiResource> Resources { get; set; } = new();
+    public List<PoiProp> Props { get; set; } = new();
+
+    /// <summary>Blocks laid straight into the world.</summary>
+    public List<AssetCellData> Blocks { get; set; } = new();
+
+    /// <summary>The castle wall, one cell a step.</summary>
+    public List<PoiCell> Walls { get; set; } = new();
+
+    /// <summary>The wall stands as a ruin.</summary>
+    public bool WallsRuined { get; set; }
+
+    /// <summary>Gates through the castle wall.</summary>
+    public List<PoiCell> WallGates { get; set; } = new();
+
+    /// <summary>Where the place's roads join the world's.</summary>
+    public List<PoiCell> Gates { get; set; } = new();
+
+    public List<PoiCell> Roads { get; set; } = new();
+    public List<PoiCell> Trees { get; set; } = new();
+
+    /// <summary>Doors down into the dungeons the place carries.</summary>
+    public List<PoiDungeonDoor> Doors { get; set; } = new();
+
+    /// <summary>Tilled field cells.</summary>
+    public List<PoiCell> Plots { get; set; } = new();
+
+    /// <summary>The cliff line the ground is cut to.</summary>
+    public List<PoiCell> Cliffs { get; set; } = new();
+
+    /// <summary>The island's shape, never null: <see cref="Island"/> or every default.</summary>
+    [JsonIgnore]
+    public PoiIsland IslandNudges
+    {
+        get => Island ?? new PoiIsland();
+        set => Island = value;
+    }
+
+    [JsonIgnore]
+    public bool IsIsland => Habitat == PoiHabitat.Island;
+
+    [JsonIgnore]
+    public bool IsSky => Habitat == PoiHabitat.Sky;
+
+    /// <summary>A micro place; a sky place is always one.</summary>
+    [JsonIgnore]
+    public bool IsMicro => Size == PoiSize.Micro || IsSky;
+
+    /// <summary>How far the editor's canvas reaches: the land's default, or for an island the
+    /// whole hull and its pad when that is wider.</summary>
+    [JsonIgnore]
+    public int EditorReach => IsIsland
+        ? Math.Max(DefaultEditorReach, (int)MathF.Ceiling(IslandHulls.MaxExtent(this)) + IslandHulls.PadMargin(this))
+        : DefaultEditorReach;
+
+    /// <summary>How far from the site the place's content reaches, with a margin: the ground it
+    /// claims. Flax sown round a farm stands inside the reach the farm already had and does not
+    /// push it.</summary>
+    public int Reach()
+    {
+        double far = 0;
+        void At(double x, double z) => far = Math.Max(far, Math.Sqrt(x * x + z * z));
+        void Cell(int x, int z)
+        {
+            // The cell's far corner, so a cell's whole square is inside the reach.
+            At(x < 0 ? x : x + 1, z < 0 ? z : z + 1);
+        }
+        foreach (PoiBuilding b in Buildings)
+        {
+            if (StructureLibrary.Find(b.Structure) is { } definition)
+            {
+                var (x0, z0, sx, sz) = StructureFeature.Anchor(b.X, b.Z, definition.SizeX, definition.SizeZ, b.Rotation);
+                Cell(x0, z0);
+                Cell(x0 + sx - 1, z0);
+                Cell(x0, z0 + sz - 1);
+                Cell(x0 + sx - 1, z0 + sz - 1);
+            }
+            else Cell(b.X, b.Z);
+        }
+        foreach (PoiCell c in Roads) Cell(c.X, c.Z);
+        foreach (PoiCell c in Trees) Cell(c.X, c.Z);
+        foreach (PoiCell c in Plots) Cell(c.X, c.Z);
+        foreach (PoiCell c in Walls) Cell(c.X, c.Z);
+        foreach (PoiCell c in WallGates) Cell(c.X, c.Z);
+        foreach (PoiCell c in Gates) Cell(c.X, c.Z);
+        foreach (PoiCell c in Cliffs) Cell(c.X, c.Z);
+        foreach (AssetCellData c in Blocks) Cell(c.X, c.Z);
+        foreach (PoiProp p in Props) Cell(p.X, p.Z);
+        foreach (PoiSpawner s in Spawners) Cell(s.X, s.Z);
+        foreach (PoiChest c in Chests) Cell(c.X, c.Z);
+        foreach (PoiBoss b in Bosses) Cell(b.X, b.Z);
+        foreach (PoiDungeonDoor d in Doors) Cell(d.X, d.Z);
+        foreach (PoiResource r in Resources)
+            if (r.Kind != World.ResourceKind.Flax) Cell(r.X, r.Z);
+        return Math.Max(Footing, (int)Math.Ceiling(far) + ReachMargin);
+    }
+
+    /// <summary>What keeps this place off the sky plates, or null when nothing does (and always
+    /// null for a place that is not a sky place).</summary>
+    public string? SkyProblem()
+    {
+        if (!IsSky) return null;
+        if (Doors.Count > 0) return "A SKY PLACE STANDS ON ONE PLATE - IT HAS NO DUNGEON DOOR";
+        if (Walls.Count > 0) return "A SKY PLACE STANDS ON ONE PLATE - IT HAS NO CASTLE WALL";
+        if (Cliffs.Count > 0) return "A SKY PLACE STANDS ON ONE LEVEL PLATE - IT HAS NO CLIFF LINE";
+        if (Reach() > SkyReachMax) return $"TOO WIDE FOR A SKY PLATE - KEEP IT WITHIN {SkyReachMax} OF THE MIDDLE";
+        return null;
+    }
+
+    /// <summary>What keeps this place off the islands, or null when nothing does (and always null
+    /// for a place that is not an island place).</summary>
+    public string? IslandProblem()
+    {
+        if (!IsIsland) return null;
+        if (Doors.Count > 0) return "NO DUNGEON HANGS UNDER AN ISLAND YET - TAKE THE DOOR OUT";
+        if (!IslandHulls.Fits(this)) return "TOO WIDE FOR AN ISLAND - BRING IT IN TOWARD THE MIDDLE";
+        return null;
+    }
+
+    /// <summary>Drops island settings that say nothing: a place off the islands, or one whose
+    /// island is every default, carries none.</summary>
+    public void NormaliseIsland()
+    {
+        if (!IsIsland || Island is { IsDefault: true }) Island = null;
+    }
+
+    /// <summary>A fresh copy of the place turned by quarter rounds: a cell (x, z) goes to
+    /// (-z - 1, x) each quarter, things that face turn with it, and a building keeps its whole
+    /// footprint on the turned footprint.</summary>
+    public PoiBlueprint Turned(int quarters)
+    {
+        PoiBlueprint copy = JsonSerializer.Deserialize<PoiBlueprint>(JsonSerializer.Serialize(this))!;
+        int turns = ((quarters % 4) + 4) % 4;
+        for (int q = 0; q < turns; q++) copy.TurnQuarter();
+        return copy;
+    }
+
+    private void TurnQuarter()
+    {
+        foreach (PoiBuilding b in Buildings)
+        {
+            // A structure is anchored at its centre, and an even depth puts the extra cell on the
+            // high side, so the centre moves with the footprint rather than with the cell.
+            int odd = StructureLibrary.Find(b.Structure) is { } definition
+                ? ((b.Rotation & 1) == 0 ? definition.SizeZ : definition.SizeX) & 1
+                : 1;
+            (b.X, b.Z) = (-b.Z - odd, b.X);
+            b.Rotation = (b.Rotation + 1) & 3;
+        }
+        foreach (PoiCell c in Roads.Concat(Trees).Concat(Plots).Concat(Walls).Concat(WallGates).Concat(Gates).Concat(Cliffs))
+            (c.X, c.Z) = (-c.Z - 1, c.X);
+        foreach (AssetCellData c in Blocks) (c.X, c.Z) = (-c.Z - 1, c.X);
+        foreach (PoiProp p in Props) { (p.X, p.Z) = (-p.Z - 1, p.X); p.Rotation = (p.Rotation + 1) & 3; }
+        foreach (PoiSpawner s in Spawners) (s.X, s.Z) = (-s.Z - 1, s.X);
+        // A chest inside a building also keeps its cell in the building's own space
+        // (InteriorLocalX/Z), which turns with the building and is left as it is.
+        foreach (PoiChest c in Chests) { (c.X, c.Z) = (-c.Z - 1, c.X); c.Rotation = (c.Rotation + 1) & 3; }
+        foreach (PoiBoss b in Bosses) { (b.X, b.Z) = (-b.Z - 1, b.X); b.Rotation = (b.Rotation + 1) & 3; }
+        foreach (PoiResource r in Resources) (r.X, r.Z) = (-r.Z - 1, r.X);
+        foreach (PoiDungeonDoor d in Doors) (d.X, d.Z) = (-d.Z - 1, d.X);
+    }
+
+    /// <summary>Lays the castle wall from the last corner to this one, one cell a step of the
+    /// longer axis, or takes those cells out when <paramref name="erase"/> is set. With no last
+    /// corner, or a stretch longer than <see cref="MaxWallSteps"/>, only the clicked cell
+    /// counts.</summary>
+    public void DrawWall((int X, int Z)? from, (int X, int Z) to, bool erase = false)
+    {
+        List<(int X, int Z)> line = WallLine(from, to);
+        if (erase)
+        {
+            var gone = line.ToHashSet();
+            Walls.RemoveAll(c => gone.Contains((c.X, c.Z)));
+            return;
+        }
+        var laid = Walls.Select(c => (c.X, c.Z)).ToHashSet();
+        foreach (var cell in line)
+            if (laid.Add(cell)) Walls.Add(new PoiCell { X = cell.X, Z = cell.Z });
+    }
+
+    private static List<(int X, int Z)> WallLine((int X, int Z)? from, (int X, int Z) to)
+    {
+        long n = from is { } a ? Math.Max(Math.Abs((long)to.X - a.X), Math.Abs((long)to.Z - a.Z)) : 0;
+        if (n == 0 || n > MaxWallSteps) return [to];
+        (int X, int Z) start = from!.Value;
+        var path = new List<(int X, int Z)>((int)n + 1);
+        for (long t = 0; t <= n; t++)
+            path.Add(((int)(start.X + ((long)to.X - start.X) * t / n), (int)(start.Z + ((long)to.Z - start.Z) * t / n)));
+        return path;
+    }
+
+    /// <summary>Where a gate pressed at <paramref name="spot"/> would stand: snapped onto the
+    /// nearest wall cell, and what the press would do there. Nothing is changed.</summary>
+    public (WallGateMark Mark, PoiCell? Cell) WallGateToMark((int X, int Z) spot)
+    {
+        if (Walls.Count == 0) return (WallGateMark.NoWall, null);
+        PoiCell nearest = Walls.MinBy(c => Chebyshev(c, spot) * 1_000_000L + Square(c, spot))!;
+        if (Chebyshev(nearest, spot) > GateReach) return (WallGateMark.OffTheWall, null);
+        if (WallGates.Any(g => Chebyshev(g, (nearest.X, nearest.Z)) <= GateReach))
+            return (WallGateMark.AlreadyThere, nearest);
+        return (WallGateMark.Ok, new PoiCell { X = nearest.X, Z = nearest.Z });
+    }
+
+    /// <summary>The gate a lifting press at <paramref name="spot"/> would take out, if any.
+    /// Nothing is changed.</summary>
+    public (WallGateMark Mark, PoiCell? Cell) WallGateToLift((int X, int Z) spot)
+    {
+        PoiCell? near = WallGates.Where(g => Chebyshev(g, spot) <= GateReach)
+            .MinBy(g => Chebyshev(g, spot) * 1_000_000L + Square(g, spot));
+        return near is null ? (WallGateMark.NoneNear, null) : (WallGateMark.Removed, near);
+    }
+
+    /// <summary>Puts a gate through the wall where a press at <paramref name="spot"/> snaps to,
+    /// or with <paramref name="remove"/> lifts the gate nearest it.</summary>
+    public WallGateMark MarkWallGate((int X, int Z) spot, bool remove = false)
+    {
+        if (remove)
+        {
+            var (lift, gate) = WallGateToLift(spot);
+            if (gate is not null) WallGates.Remove(gate);
+            return lift;
+        }
+        var (mark, cell) = WallGateToMark(spot);
+        if (mark != WallGateMark.Ok) return mark;
+        WallGates.Add(cell!);
+        return WallGateMark.Added;
+    }
+
+    private static long Chebyshev(PoiCell c, (int X, int Z) spot) =>
+        Math.Max(Math.Abs((long)c.X - spot.X), Math.Abs((long)c.Z - spot.Z));
+
+    private static long Square(PoiCell c, (int X, int Z) spot) =>
+        ((long)c.X - spot.X) * ((long)c.X - spot.X) + ((long)c.Z - spot.Z) * ((long)c.Z - spot.Z);
+}
 
 /// <summary>A door cut in a building's interior wall, into a dungeon declared under the same
 /// poi.</summary>

@@ -9,17 +9,17 @@ public sealed class PoiIsland
     /// <summary>The most cells <see cref="Pad"/> may be.</summary>
     public const int MaxPad = 16;
 
-    /// <summary>Written out only where it differs from <see cref="IslandStyle.Default"/>, so an
+    /// <summary>Written out only where it differs from <see cref="IslandStyle.None"/>, so an
     /// island blueprint saved by an older game publishes exactly as it did.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public IslandStyle Style { get; set; }
 
-    /// <summary>Written out only where it differs from <see cref="IslandBand.Default"/>, so an
+    /// <summary>Written out only where it differs from <see cref="IslandBand.Any"/>, so an
     /// island blueprint saved by an older game publishes exactly as it did.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public IslandBand Altitude { get; set; }
 
-    /// <summary>Written out only where it differs from <see cref="IslandDepth.Default"/>, so an
+    /// <summary>Written out only where it differs from <see cref="IslandDepth.Any"/>, so an
     /// island blueprint saved by an older game publishes exactly as it did.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public IslandDepth Depth { get; set; }
@@ -48,9 +48,9 @@ public sealed class PoiIsland
     /// existed already had.</summary>
     [JsonIgnore]
     public bool IsDefault =>
-        Style == IslandStyle.Default
-        && Altitude == IslandBand.Default
-        && Depth == IslandDepth.Default
+        Style == IslandStyle.None
+        && Altitude == IslandBand.Any
+        && Depth == IslandDepth.Any
         && Pad == 0
         && Facing == PoiIslandFacing.Default
         && Debris == PoiIslandDebris.Some

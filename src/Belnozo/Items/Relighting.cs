@@ -33,7 +33,7 @@ public static class Relighting
     /// </summary>
     public static bool IsHearth(BlockType block)
     {
-        return block == BlockType.CampfireCauldron || block == BlockType.Furnace;
+        return block == BlockType.Flame || block == BlockType.Ember;
     }
 
     public static bool IsLight(BlockType block)

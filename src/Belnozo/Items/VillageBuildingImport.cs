@@ -258,7 +258,7 @@ public static class VillageBuildingImport
 	/// </summary>
 	private static bool IsFitting(BlockType block) =>
 		block != BlockType.Door && !Blocks.IsDerived(block)
-		&& (block == BlockType.Lantern || block is BlockType.Chest or BlockType.Workbench
+		&& (block == BlockType.Lantern || block is BlockType.Pottery or BlockType.AnvilIron
 			|| !IsStructural(block));
 
 	private static bool IsRoofing(BlockType block) =>

@@ -111,9 +111,10 @@ public static partial class WorldBossSculpt
         }
 
         /// <summary>
-        /// Hollows the print: a cell with nothing but print all round it, edges and corners too, can
+        /// Hollows the body: a cell with nothing but print all round it, edges and corners too, can
         /// never be seen, and goes. The skin left is whole, every cell of it meeting the next on a
-        /// face. Judged on the print as it stood, so one pass takes only what was already inside.
+        /// face. The tentacles stay solid, since the fight cuts them from the body and shows their
+        /// insides. Judged on the print as it stood, so one pass takes only what was already inside.
         /// </summary>
         private void Hollow()
         {
@@ -121,7 +122,7 @@ public static partial class WorldBossSculpt
             for (int x = 0; x < 128; x++)
                 for (int y = 0; y < 128; y++)
                     for (int s = 0; s < 64; s++)
-                        if (_g.Has(x, y, s) && ShutIn(x, y, s))
+                        if (_g.Has(x, y, s) && _g.Owner[Grid.Index(x, y, s)] == 0 && ShutIn(x, y, s))
                             inside.Add(Grid.Index(x, y, s));
             foreach (int id in inside) _g.ClearAt(id);
             Log($"hollowed {inside.Count} cells");

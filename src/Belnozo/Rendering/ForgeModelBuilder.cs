@@ -246,7 +246,7 @@ public static class ForgeModelBuilder
         var build = Build(blueprint);
         return VoxelModel.Bake(
             canvas => build(canvas.SoleChunk),
-            1, 1, 1, correct: false, normalize: true, motion: motion?.Payload);
+            1, 1, 1, parallel: false, loose: true, payload: motion?.Payload);
     }
 
     /// <summary>

@@ -260,7 +260,7 @@ public sealed partial class SceneRenderer : IDisposable
         }
 
         // Smashing lays both blades over the wood, so both paint the swing and the damage tie covers them.
-        if (cue.Smash != Smash.None)
+        if (cue.Smash != SmashPhase.None)
         {
             return BladeStrikes.Both;
         }

@@ -199,7 +199,7 @@ public sealed class WornArmour : IDisposable {
         // A motion is attached only when at least one block moves and WeaponMotion accepts them;
         // otherwise a plain static model is built.
         if (blocks != null && WeaponMotion.Of(null, blocks) is WeaponMotion family) {
-            var baked = VoxelModel.Bake(Paint, 2, 2, 2, withHighlight: false, withPayload: true, family.Payload);
+            var baked = VoxelModel.Bake(Paint, 2, 2, 2, parallel: false, loose: true, family.Payload);
             return new VoxelModel(_gl, baked, ModelLibrary.PlayerUnits, Player.Height) { Shines = true, Motion = family };
         }
         return new VoxelModel(_gl, Paint, 2, 2, 2, ModelLibrary.PlayerUnits, Player.Height) { Shines = true };

@@ -271,7 +271,7 @@ public static class FisherHutSelfTest
         {
             int x = 97 + i, y = pier.StepAt(i);
             BlockType got = At(x, y, 16);
-            if (got is not (BlockType.DarkPlank or BlockType.Planks)) return Say($"no deck at ({x},{y},16), {i} out - {At(x, y, 16)}");
+            if (got is not (BlockType.DarkPlank or BlockType.Plank)) return Say($"no deck at ({x},{y},16), {i} out - {At(x, y, 16)}");
             // The block above each step must stay air, so nothing is stamped onto the walking
             // surface.
             if (At(x, y + 1, 16) != BlockType.Air) return Say($"something stands on the deck at ({x},{y + 1},16)");

@@ -600,7 +600,7 @@ public static class ParallelPlanningSelfTest
                 for (int i = 0; i < 4000; i++)
                 {
                     int x = random.Next(-600, 600), y = random.Next(1, 512), z = random.Next(-600, 600);
-                    overrides.Set(x, y, z, BlockType.Grass, null);
+                    overrides.Set(x, y, z, BlockType.GrassPlains, null);
                     everything.Add((x, y, z));
                 }
                 // Several edits stacked in one column, so the top of that column has something to
@@ -608,7 +608,7 @@ public static class ParallelPlanningSelfTest
                 int[] heights = [30, 31, 33, 64, 99, 100, 260, 401];
                 foreach (int at in heights)
                 {
-                    overrides.Set(-17, at, 42, BlockType.Grass, null);
+                    overrides.Set(-17, at, 42, BlockType.GrassPlains, null);
                     everything.Add((-17, at, 42));
                 }
 

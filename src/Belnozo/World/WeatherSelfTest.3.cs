@@ -624,7 +624,7 @@ public static partial class WeatherSelfTest
 
     /// <summary>The rain bed's volume after the keeper renews its beds for the listener, or
     /// NaN when the rain bed was not renewed.</summary>
-    private static float RainVolume(LoopRecorder loops, WeatherKeeper keeper, WeatherListener listener)
+    private static float RainVolume(LoopRecorder loops, WeatherKeeper keeper, Vector3 listener)
     {
         loops.Calls.Clear();
         keeper.RenewBeds(listener);

@@ -129,7 +129,7 @@ public static partial class WorldSelfTest
     /// <summary>True for anything nature, not a builder, puts on a finished surface — grass,
     /// and the trees that grow in it.</summary>
     private static bool IsVegetation(BlockType block) => block is
-        BlockType.Grass or BlockType.Log or BlockType.Leaves or BlockType.Sapling or BlockType.Cactus;
+        BlockType.GrassPlains or BlockType.Wood or BlockType.LeavesOak or BlockType.BushLeaves or BlockType.Cactus;
 
     // Every cell's spot within cellRadius cells of the origin.
     private static IEnumerable<SettlementSite> AllSites(TerrainGenerator generator, int cellRadius)

@@ -48,9 +48,9 @@ public static partial class WorldSelfTest
                 {
                     // Ore is checked first, so a block is counted at most once; any ore at all
                     // fails the test.
-                    if (block == BlockType.CopperOre || block == BlockType.IronOre) ore++;
-                    else if (block == BlockType.TreeTrunk || block == BlockType.PineTrunk ||
-                        block == BlockType.FallenBirch) trunks++;
+                    if (block == BlockType.OreCopper || block == BlockType.OreIron) ore++;
+                    else if (block == BlockType.Wood || block == BlockType.PineWood ||
+                        block == BlockType.LogFallen) trunks++;
                 }
             }
             Console.WriteLine($"    over {chunks} chunks: {trunks} log blocks, {ore} ore blocks");

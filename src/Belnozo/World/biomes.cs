@@ -129,39 +129,39 @@ public static class Biomes
             treeDensity: 0f, shape: TreeShape.None, minTreeHeight: 0f, maxTreeHeight: 0f,
             floraDensity: 0.02f, flowerShare: 0f, relief: 0.4f);
         Table[(int)Biome.Plains] = new BiomeInfo(
-            BlockType.Grass, BlockType.Dirt, BlockType.Wood, BlockType.Leaves,
+            BlockType.GrassPlains, BlockType.Dirt, BlockType.Wood, BlockType.LeavesOak,
             treeDensity: 0.16f, shape: TreeShape.Canopy, minTreeHeight: 14f, maxTreeHeight: 26f,
             floraDensity: 0.11f, flowerShare: 0.3f, relief: 1.55f,
             tone: plainsTone);
         Table[(int)Biome.Forest] = new BiomeInfo(
-            BlockType.ForestGrass, BlockType.Dirt, BlockType.Wood, BlockType.Leaves,
+            BlockType.GrassForest, BlockType.Dirt, BlockType.Wood, BlockType.LeavesOak,
             treeDensity: 0.62f, shape: TreeShape.Canopy, minTreeHeight: 16f, maxTreeHeight: 30f,
             floraDensity: 0.14f, flowerShare: 0.1f, relief: 1.25f,
             tone: forestTone);
         Table[(int)Biome.Scourlands] = new BiomeInfo(
-            BlockType.Sand, BlockType.PackedSand, BlockType.DeadBush, BlockType.Air,
+            BlockType.Sand, BlockType.Sandstone, BlockType.DryTuft, BlockType.Air,
             treeDensity: 0.05f, shape: TreeShape.Spire, minTreeHeight: 2f, maxTreeHeight: 5f,
             floraDensity: 0.02f, flowerShare: 0.35f, relief: 1.1f);
         Table[(int)Biome.Mountains] = new BiomeInfo(
-            BlockType.AlpineGrass, BlockType.Stone, BlockType.PineWood, BlockType.PineNeedles,
+            BlockType.GrassTundra, BlockType.Stone, BlockType.PineWood, BlockType.LeavesPine,
             treeDensity: 0.14f, shape: TreeShape.Pine, minTreeHeight: 10f, maxTreeHeight: 20f,
             floraDensity: ClutterFloor, flowerShare: 0.2f, relief: 2.4f);
         Table[(int)Biome.MegaMountains] = new BiomeInfo(
-            BlockType.Stone, BlockType.Stone, BlockType.PineWood, BlockType.PineNeedles,
+            BlockType.Stone, BlockType.Stone, BlockType.PineWood, BlockType.LeavesPine,
             treeDensity: ClutterFloor, shape: TreeShape.Pine, minTreeHeight: 8f, maxTreeHeight: 14f,
             floraDensity: 0.01f, flowerShare: 0.05f, relief: 3.1f);
         Table[(int)Biome.FloatingIslands] = new BiomeInfo(
-            BlockType.Podzol, BlockType.Dirt, BlockType.PineWood, BlockType.PineNeedles,
+            BlockType.GrassForestDeep, BlockType.Dirt, BlockType.PineWood, BlockType.LeavesPine,
             treeDensity: 0.2f, shape: TreeShape.Pine, minTreeHeight: 9f, maxTreeHeight: 18f,
             floraDensity: 0.06f, flowerShare: 0.12f, relief: 1f);
         Table[(int)Biome.WickedPlains] = new BiomeInfo(
-            BlockType.Grass, BlockType.Dirt, BlockType.Wood, BlockType.Air,
+            BlockType.GrassPlains, BlockType.Dirt, BlockType.Wood, BlockType.Air,
             treeDensity: 0.07f, shape: TreeShape.Canopy, minTreeHeight: 15f, maxTreeHeight: 28f,
             floraDensity: 0.13f, flowerShare: 0.02f, relief: 1.55f,
             crown: BlockType.Air,
             tone: plainsTone);
         Table[(int)Biome.Sporewood] = new BiomeInfo(
-            BlockType.Mycelium, BlockType.Dirt, BlockType.PaleWood, BlockType.MushroomCap,
+            BlockType.Mycelium, BlockType.Dirt, BlockType.PineWood, BlockType.MushroomCap,
             treeDensity: 0.85f, shape: TreeShape.Cap, minTreeHeight: 24f, maxTreeHeight: 31f,
             floraDensity: 0.3f, flowerShare: 0f, relief: 1.25f,
             tone: SurfaceTone.Blob(34f, new(BlockType.OreSpent, 0.14f, 1f)),
@@ -175,48 +175,48 @@ public static class Biomes
                 new(BlockType.Sandstone, 0.02f, 1f), ToneBand.None),
             cover: new CoverMix(Fern: 0f, Mushroom: 0f, Dry: 1f, Grass: 0f));
         Table[(int)Biome.Whitepan] = new BiomeInfo(
-            BlockType.SaltCrust, BlockType.Mud, BlockType.Air, BlockType.Air,
+            BlockType.SaltCrust, BlockType.Clay, BlockType.Air, BlockType.Air,
             treeDensity: 0f, shape: TreeShape.None, minTreeHeight: 0f, maxTreeHeight: 0f,
             floraDensity: 0f, flowerShare: 0f, relief: 0.15f,
             mantle: BlockType.Air,
             tone: new SurfaceTone(ToneMode.Vein, ScaleXMetres: 11f, ScaleZMetres: 11f, BearingDegrees: 0f,
                 new(BlockType.Clay, 0f, 0.055f), ToneBand.None));
         Table[(int)Biome.Glasswaste] = new BiomeInfo(
-            BlockType.Scree, BlockType.Stone, BlockType.PaleWood, BlockType.GlowLeaves,
+            BlockType.Gravel, BlockType.Stone, BlockType.PineWood, BlockType.LeavesCanopy,
             treeDensity: 0.22f, shape: TreeShape.Spire, minTreeHeight: 4f, maxTreeHeight: 11f,
             floraDensity: 0f, flowerShare: 0f, relief: 1.15f,
             tone: SurfaceTone.Blob(34f, new(BlockType.CrystalBloom, 0.34f, 1f), new ToneBand(BlockType.OreSpent, 0.02f, 0.34f)));
         Table[(int)Biome.Ashpeaks] = new BiomeInfo(
-            BlockType.VolcanicAsh, BlockType.Scree, BlockType.VolcanicAsh, BlockType.DeadLeaves,
+            BlockType.Soot, BlockType.Gravel, BlockType.Soot, BlockType.LeavesSavanna,
             treeDensity: 0.09f, shape: TreeShape.Pine, minTreeHeight: 8f, maxTreeHeight: 16f,
             floraDensity: 0f, flowerShare: 0f, relief: 2.4f,
-            mantle: BlockType.VolcanicAsh,
+            mantle: BlockType.Soot,
             tone: SurfaceTone.Blob(34f, new(BlockType.Lava, -1f, -0.46f), new ToneBand(BlockType.Basalt, 0.12f, 1f)));
         Table[(int)Biome.Tundra] = new BiomeInfo(
-            BlockType.Snow, BlockType.PackedSnow, BlockType.Air, BlockType.Air,
+            BlockType.Snow, BlockType.Snow, BlockType.Air, BlockType.Air,
             treeDensity: 0f, shape: TreeShape.None, minTreeHeight: 0f, maxTreeHeight: 0f,
             floraDensity: 0f, flowerShare: 0f, relief: 0.85f,
             tone: SurfaceTone.Blob(60f, new(BlockType.Ice, 0.30f, 1f)));
         Table[(int)Biome.Rimefall] = new BiomeInfo(
-            BlockType.Scree, BlockType.Stone, BlockType.PaleWood, BlockType.Air,
+            BlockType.Gravel, BlockType.Stone, BlockType.PineWood, BlockType.Air,
             treeDensity: 0.05f, shape: TreeShape.Spire, minTreeHeight: 6f, maxTreeHeight: 14f,
             floraDensity: 0f, flowerShare: 0f, relief: 0.35f,
             mantle: BlockType.Air,
             tone: SurfaceTone.Blob(80f, new(BlockType.OreSpent, 0.22f, 1f)));
         Table[(int)Biome.Shallows] = new BiomeInfo(
-            BlockType.Mud, BlockType.Silt, BlockType.PineWood, BlockType.Air,
+            BlockType.Clay, BlockType.Clay, BlockType.PineWood, BlockType.Air,
             treeDensity: 0.34f, shape: TreeShape.Spire, minTreeHeight: 7f, maxTreeHeight: 16f,
             floraDensity: 0.09f, flowerShare: 0.18f, relief: 0.45f,
             mantle: BlockType.Air,
             tone: SurfaceTone.Blob(34f, new(BlockType.Gravel, 0.10f, 1f)));
         Table[(int)Biome.Stormcrown] = new BiomeInfo(
-            BlockType.Heath, BlockType.Stone, BlockType.PineWood, BlockType.LeavesSparse,
+            BlockType.GrassTundra, BlockType.Stone, BlockType.PineWood, BlockType.LeavesSavanna,
             treeDensity: 0.08f, shape: TreeShape.Pine, minTreeHeight: 4f, maxTreeHeight: 9f,
             floraDensity: 0.05f, flowerShare: 0.06f, relief: 1.3f,
             mantle: BlockType.Air,
             tone: SurfaceTone.Blob(34f, new(BlockType.Gravel, 0.12f, 1f)));
         Table[(int)Biome.Hollows] = new BiomeInfo(
-            BlockType.Grass, BlockType.Dirt, BlockType.Wood, BlockType.Leaves,
+            BlockType.GrassPlains, BlockType.Dirt, BlockType.Wood, BlockType.LeavesOak,
             treeDensity: 0.1f, shape: TreeShape.Canopy, minTreeHeight: 12f, maxTreeHeight: 22f,
             floraDensity: 0.14f, flowerShare: 0.45f, relief: 1f,
             mantle: BlockType.Air,

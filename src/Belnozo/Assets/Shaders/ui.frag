@@ -11,5 +11,5 @@ out vec4 FragColor;
 
 void main()
 {
-    FragColor = vec4(vColor.rgb, vColor.a * texture(uAtlas, vUv).r);
+    FragColor = vec4(vColor.rgb, vColor.a * texture(uAtlas, vUv).a);
 }

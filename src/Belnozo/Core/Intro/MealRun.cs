@@ -23,6 +23,13 @@ public enum MealStage
     Eaten,
 
     Upheld,
+
+    Bag,
+
+    Done,
+
+    // A lesson held back waits at Due.
+    Waiting = Due,
 }
 
 public sealed class MealRun : StoryRun

@@ -46,7 +46,7 @@ public sealed class FloraLibrary
         BlockType.WaterBlock or BlockType.Lava or BlockType.Clip or BlockType.Glow;
 
     private static bool IsRole(BlockType block) =>
-        block is BlockType.FloraPrimary or BlockType.FloraSecondary or BlockType.FloraAccent;
+        block is BlockType.MatPrimary or BlockType.MatSecondary or BlockType.MatAccent;
 
     public int ClumpVariants { get; }
 

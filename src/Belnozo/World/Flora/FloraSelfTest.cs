@@ -344,7 +344,7 @@ public static class FloraSelfTest
         var library = Shipped();
         var leaves = new HashSet<BlockType>
         {
-            BlockType.LeavesOak, BlockType.BushLeaves, BlockType.LeavesBirch, BlockType.LeavesPine,
+            BlockType.LeavesOak, BlockType.BushLeaves, BlockType.LeavesSavanna, BlockType.LeavesPine,
         };
 
         for (var v = 0; v < library.ClumpVariants; v++)
@@ -504,15 +504,15 @@ public static class FloraSelfTest
         {
             (new[] { grass }, BlockType.GrassPlains, FloraKind.Tuft, 1),
             (new[] { grass, grass }, BlockType.GrassPlains, FloraKind.TallGrass, 1),
-            (new[] { BlockType.DryTuft }, BlockType.GrassDry, FloraKind.DryTuft, 1),
+            (new[] { BlockType.DryTuft }, BlockType.GrassPlainsDry, FloraKind.DryTuft, 1),
             (new[] { BlockType.Fern, BlockType.Fern }, BlockType.GrassForest, FloraKind.Fern, 1),
             (new[] { BlockType.Fern }, BlockType.GrassForest, FloraKind.Fern, 1),
-            (new[] { BlockType.MushroomStalk, BlockType.MushroomCap }, BlockType.Podzol, FloraKind.Mushrooms, 1),
+            (new[] { BlockType.MushroomStalk, BlockType.MushroomCap }, BlockType.GrassForestDeep, FloraKind.Mushrooms, 1),
             (new[] { BlockType.Reed }, BlockType.Sand, FloraKind.Reeds, 1),
             (new[] { BlockType.FlowerGold }, BlockType.GrassPlains, FloraKind.Flower, 1),
             (new[] { grass, BlockType.FlowerViolet }, BlockType.GrassPlains, FloraKind.StemmedFlower, 1),
-            (new[] { BlockType.MushroomCap }, BlockType.BarkBirch, FloraKind.Mushrooms, 1),
-            (new[] { grass, grass, BlockType.FlowerWhite }, BlockType.Podzol, FloraKind.StemmedFlower, 1),
+            (new[] { BlockType.MushroomCap }, BlockType.BarkOak, FloraKind.Mushrooms, 1),
+            (new[] { grass, grass, BlockType.FlowerWhite }, BlockType.GrassForestDeep, FloraKind.StemmedFlower, 1),
             (new[] { BlockType.FlowerViolet, BlockType.FlowerWhite }, BlockType.GrassPlains, FloraKind.StemmedFlower, 1),
             (new[] { BlockType.MushroomStalk, BlockType.MushroomCap, BlockType.FlowerViolet }, BlockType.GrassPlains, FloraKind.StemmedFlower, 1),
             (new[] { grass, grass, grass }, BlockType.GrassPlains, FloraKind.TallGrass, 1),

@@ -14,8 +14,8 @@ public static class FloraStacks
     /// <summary>Flowers and the cap-plants (a Mushrooms stack's cap) — the
     /// blocks `FloraItemKey` binds to a FloraFlower item.</summary>
     public static bool IsFlower(BlockType block) =>
-        block is BlockType.FlowerLow or BlockType.FlowerStemmed
-              or BlockType.FlowerCap or BlockType.MushroomCap;
+        block is BlockType.FlowerRed or BlockType.FlowerGold
+              or BlockType.FlowerWhite or BlockType.MushroomCap;
 
     /// <summary>A run's ground cover — every cover but the bush canopy,
     /// which rides its own run (DESIGN.txt §33.7).</summary>
@@ -66,7 +66,7 @@ public static class FloraStacks
 
     /// <summary>Desert ground: sand and dune sand.</summary>
     public static bool IsDesertGround(BlockType block) =>
-        block is BlockType.Sand or BlockType.DuneSand;
+        block is BlockType.Sand or BlockType.RedSand;
 
     /// <summary>The colour buckets the pick picker toggles (spec FLORA-SYSTEM
     /// FLORA-05).</summary>

@@ -1,0 +1,9 @@
+namespace Belnozo.Core.Intro;
+
+/// <summary>The vigil's stages.</summary>
+public enum VigilStage
+{
+    Waiting,
+    Fighting,
+    Leaving,
+}

@@ -1,0 +1,37 @@
+namespace Belnozo.Core;
+
+/// <summary>The places in the story a save can come back at. The number ((int)point + 1) names the save, so the order stays; the points added later are numbered last.</summary>
+public enum StoryPoint
+{
+    Beach,
+    Wolves,
+    Skeleton,
+    Meal,
+    Wren,
+    Farm,
+    Oven,
+    Question,
+    Flax,
+    Mill,
+    Linen,
+    Bed,
+    Wagon,
+    Road,
+    Ambush,
+    Aftermath,
+    Report,
+    Armorer,
+    Cloth,
+    Mayor,
+    Raid,
+    Guards,
+    Camp,
+    Gunslinger,
+    Leather,
+    Weaponsmith,
+    Balloon,
+    Home,
+    OldMill,
+    NewMill,
+    Shield,
+}

@@ -1,0 +1,10 @@
+namespace Belnozo.Items;
+
+/// <summary>How buying a land deed came out.</summary>
+public enum DeedSale
+{
+    Bought,
+    FightIsOn,
+    BagFull,
+    CannotAfford,
+}
