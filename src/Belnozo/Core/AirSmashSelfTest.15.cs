@@ -39,10 +39,10 @@ public static partial class AirSmashSelfTest
     /// <summary>The weapons the wind-up check runs, and their swing sets.</summary>
     private static readonly (string Id, SwingSet Set)[] FourWeapons =
     {
-        ("stone_shortsword", SwingSet.Shortsword),
-        ("iron_arming_sword", SwingSet.ArmingSword),
-        ("flint_hand_axe", SwingSet.HandAxe),
-        ("iron_felling_axe", SwingSet.FellingAxe),
+        ("stone_shortsword", SwingSet.Sword1H),
+        ("iron_arming_sword", SwingSet.Sword2H),
+        ("flint_hand_axe", SwingSet.Axe1H),
+        ("iron_felling_axe", SwingSet.Axe2H),
         ("steel_tipped_spear", SwingSet.Spear),
     };
 
@@ -115,7 +115,7 @@ public static partial class AirSmashSelfTest
                         // Only the frames from the press until the smash itself takes over are the
                         // wind-up. Once begun is set, the body's phase owns the pose and these
                         // checks stop.
-                        if (f >= 6 && begun < 0 && o.Smash == SmashPhase.Idle)
+                        if (f >= 6 && begun < 0 && o.Smash == SmashPhase.None)
                         {
                             // Before the smash begins the cue draws the wind-up as
                             // the gather.
@@ -450,8 +450,8 @@ public static partial class AirSmashSelfTest
                 delegate (Yard y, int f)
                 {
                     positions.Add(y.Player.Position);
-                    if (y.Player.Smash == SmashPhase.Idle && f >= 6)
-                        drewBefore |= y.Player.Cue.Smash != SmashPhase.Idle;
+                    if (y.Player.Smash == SmashPhase.None && f >= 6)
+                        drewBefore |= y.Player.Cue.Smash != SmashPhase.None;
                     if (y.Player.Smash == SmashPhase.Gather)
                     {
                         gatherFrames++;
@@ -483,10 +483,10 @@ public static partial class AirSmashSelfTest
                 // that.
                 yard.Frame(Frame240, held: f < 3000);
                 if (yard.Player.Smash == SmashPhase.Gather) gathering++;
-                if (yard.Player.Smash is SmashPhase.Land or SmashPhase.Recover) landing++;
+                if (yard.Player.Smash is SmashPhase.Impact or SmashPhase.Recover) landing++;
                 // The loop stops once the smash has struck and returned to idle. Otherwise it runs
                 // the full 4000 steps.
-                if (yard.Impacts > 0 && yard.Player.Smash == SmashPhase.Idle) break;
+                if (yard.Impacts > 0 && yard.Player.Smash == SmashPhase.None) break;
             }
 
             // Step counts turn into seconds. For example, 120 gather steps × 1/240 s gives 0.5 s.
@@ -583,7 +583,7 @@ public static partial class AirSmashSelfTest
             // An explicit smashHeld overrides held, so a script can hold the smash while letting
             // go of the attack.
             Player.TickAirSmash(dt, smashHeld ?? held, World);
-            if (was == SmashPhase.Idle && Player.Smash == SmashPhase.Gather)
+            if (was == SmashPhase.None && Player.Smash == SmashPhase.Gather)
                 SmashSpend = stamina - Player.Stamina;
             // Only the first frame each phase is entered is kept. Later returns to the same phase
             // are ignored.

@@ -22,7 +22,7 @@ public static partial class AirSmashSelfTest
             // The control uses the same script shape as the refusals, so a failure below comes
             // from the condition and not from the jump.
             Play(control, new Script(6, int.MaxValue, 0, 90, false), null, null);
-            if (!control.FirstFrame.ContainsKey(SmashPhase.Descent))
+            if (!control.FirstFrame.ContainsKey(SmashPhase.Dive))
             {
                 return Say("FLOOR: the control jump with no condition did not smash");
             }
@@ -66,7 +66,7 @@ public static partial class AirSmashSelfTest
                 }, null);
                 return true;
             });
-            if (yard.FirstFrame.ContainsKey(SmashPhase.Descent)) { return Say($"{Label} smashed"); }
+            if (yard.FirstFrame.ContainsKey(SmashPhase.Dive)) { return Say($"{Label} smashed"); }
             // A smash that was never armed has to leave the spend at zero and count no refusals;
             // the condition must stop it before anything is paid or refused.
             if (!Near(yard.SmashSpend, 0f, 0.0001f) || yard.Refusals != 0)

@@ -430,7 +430,7 @@ public static partial class AirSmashSelfTest
                         // This is the dive's last pose, ChopRaise at 1. Its turn to the first
                         // impact pose is only reported, never counted as a failure.
                         var fallen = Draw(kit, Standing(kit,
-                            SmashCue(kit.Set, SmashPhase.ChopRaise, 1f), walk, 0f)).Weapon!.Value;
+                            SmashCue(kit.Set, SmashPhase.Dive, 1f), walk, 0f)).Weapon!.Value;
                         float landing = TurnBetween(fallen, frame[0].Weapon);
                         if (landing > worst)
                             (worst, worstWhere) = (landing, $"{blade.Id} walking {walk}");

@@ -354,9 +354,9 @@ public static class AmbientAirSelfTest
         foreach (var biome in Enum.GetValues<Biome>())
         {
             var air = AmbientAir.Of(biome);
-            // The Void and the Shallows are allowed to lift no litter, but they still have to
+            // The Ocean and the Shallows are allowed to lift no litter, but they still have to
             // carry specks.
-            bool nothingMoves = biome == Biome.Void || biome == Biome.Shallows;
+            bool nothingMoves = biome == Biome.Ocean || biome == Biome.Shallows;
             if (!nothingMoves && air.Litter == Litter.None)
             {
                 Console.WriteLine($"    {biome} lifts nothing");

@@ -566,7 +566,7 @@ public sealed class AreaWeather
             var decision = TornadoGrab.Decide(new GrabSite(body.Player.IsAlive, body.Player.FlyMode,
                 riders.Flying, riders.Mounted, column,
                 reach, false, body.GrabCooldown, hazard2.Intensity, at.Y), cfg);
-            if (decision.Verdict == GrabVerdict.Decline)
+            if (decision.Verdict == GrabVerdict.Skip)
                 continue; // the next funnel may still take them
 
             if (decision.Verdict == GrabVerdict.EjectThenGrab)

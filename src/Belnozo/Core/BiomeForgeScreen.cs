@@ -761,7 +761,7 @@ public sealed class BiomeForgeScreen : IForgeTab
             var (id, display) = choices[i + _pickScroll];
             float ry = top + i * rowH;
             ListRow(_w, x + 16f, ry, pw - 32f,
-                forMobs ? Icon.Figure : Icon.Pillar, display.ToUpperInvariant(),
+                forMobs ? Icon.People : Icon.Pillar, display.ToUpperInvariant(),
                 id.ToUpperInvariant(), false);
             _w.Hot(x + 16f, ry, pw - 32f, rowH, () =>
             {

@@ -614,7 +614,7 @@ namespace Belnozo.Core
             _w.Frame(panelX, panelY, panelW, panelH, null);
             _w.LabelCentred(panelX + panelW * 0.5f, panelY + 10f, 3,
                 _pickingChestAsset ? "CHOOSE A CHEST" : "CHOOSE A PIECE", Widgets.White);
-            Icons.Draw(_w.Ui, _pickingChestAsset ? Icon.Chest : Icon.Furniture,
+            Icons.Draw(_w.Ui, _pickingChestAsset ? Icon.Bag : Icon.Furniture,
                 panelX + 12f, panelY + 12f, 14f, Widgets.Dim, null);
 
             // The category tabs, wrapping onto a new line when the row is full.

@@ -26,7 +26,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab
     /// and tooltips are display facts, so the checks hunt names.
     internal void ToolForChecks(string tool) => ChooseTool(Enum.Parse<Tool>(tool, true));
     internal void PickerClosedForChecks() => _pickingPiece = false;
-    internal void FurnishForChecks(bool upper) => SwitchMode(upper ? Mode.Upper : Mode.Furnish);
+    internal void FurnishForChecks(bool upper) => SwitchMode(upper ? Mode.FurnishUpper : Mode.FurnishGround);
     internal void ViewForChecks(float yaw, float pitch, float zoom)
     {
         _yaw = yaw; _pitch = pitch; _zoom = zoom;
@@ -252,7 +252,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab
 
         if (_hover is { } hv)
         {
-            if (hv.Kind != Hit.Air && hv.Kind != Hit.Ground)
+            if (hv.Kind != Hit.None && hv.Kind != Hit.Ground)
                 DrawFacet(hv, new Vector4(1, 1, 1, 0.28f));
         }
 

@@ -95,12 +95,12 @@ namespace Belnozo.Core
                 foreach (bool person in new[] { true, false })
                 {
                     foreach ((string equipId, SwingSet expected) in new[] {
-                            ("stone_shortsword", SwingSet.StoneShort),
-                            ("iron_arming_sword", SwingSet.IronArming),
-                            ("flint_hand_axe", SwingSet.FlintHot),
-                            ("iron_felling_axe", SwingSet.IronFelling),
-                            (DaggerFixtureId, SwingSet.BronzeShortDagger),
-                            ("steel_tipped_spear", SwingSet.StoneSpear) })
+                            ("stone_shortsword", SwingSet.Sword1H),
+                            ("iron_arming_sword", SwingSet.Sword2H),
+                            ("flint_hand_axe", SwingSet.Axe1H),
+                            ("iron_felling_axe", SwingSet.Axe2H),
+                            (DaggerFixtureId, SwingSet.Dagger),
+                            ("steel_tipped_spear", SwingSet.Spear) })
                     {
                         // The dagger entry has no catalogue item; it is built as an iron fixture
                         // sword and must still resolve to the bronze short-dagger set.

@@ -292,7 +292,7 @@ internal static class CreatureSheet
                     default,
                     0f,
                     0f,
-                    SmashPhase.NotSmash,
+                    SmashPhase.None,
                     0f,
                     1f,
                     false,

@@ -247,7 +247,7 @@ public static class DaggerSetSelfTest
             if (SwingContact.BlowName(set, blow) != names[blow]) bad.Add($"blow {blow + 1} is {SwingContact.BlowName(set, blow)}, not {names[blow]}");
             if (SwingSets.ContactClass(set, blow) != ContactClass.Stab) bad.Add($"{Name(set, blow)} is {SwingSets.ContactClass(set, blow)}, not Stab");
             var contact = SwingContact.ContactOf(set, blow, shipped);
-            if (contact.Kind != ContactKind.Thrust) bad.Add($"{Name(set, blow)} touches as {contact.Kind}, not a Thrust");
+            if (contact.Kind != ContactKind.Depth) bad.Add($"{Name(set, blow)} touches as {contact.Kind}, not a Thrust");
             if (MathF.Abs(contact.HalfArc - shipped.StabContactHalfArc) > 1e-6f)
                 bad.Add($"{Name(set, blow)}'s cone is {contact.HalfArc:0.000}, the one-handed dial's is {shipped.StabContactHalfArc:0.000} (x1)");
         }

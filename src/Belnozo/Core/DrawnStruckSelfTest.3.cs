@@ -204,9 +204,9 @@ public static partial class DrawnStruckSelfTest
                 if (beyond20.Count == 1) named.Add($"{SwingContact.BlowName(set, blow)} (p {beyond20[0].Progress:0.00})");
 
                 // two blows of the bare hand: the Lunge's shift carries it 0.20 m past the reach, the Back Cut's does not
-                if (set == SwingSet.Fist && blow == 3 && beyond20.Count != 1)
+                if (set == SwingSet.Sword1H && blow == 3 && beyond20.Count != 1)
                     return Fail("the Lunge (shift 0.245 m at its follow-through) did not strike a target 0.20 m past the weapon's reach - the origin is not carried out by the shift");
-                if (set == SwingSet.Fist && blow == 1 && beyond20.Count != 0)
+                if (set == SwingSet.Sword1H && blow == 1 && beyond20.Count != 0)
                     return Fail($"the Back Cut (shift at most 0.07 m) struck a target 0.20 m past the weapon's reach, at progress {beyond20[0].Progress:0.000}");
             }
         }
@@ -219,7 +219,7 @@ public static partial class DrawnStruckSelfTest
             () =>
             {
                 glove.Entities.ClearMobs();
-                return SwingBuilt(glove, SwingSet.Fist, 3, Frame60, reach => new[] { AddAhead(glove, reach + WorldScale.ToVoxels(0.2f)) }).Count;
+                return SwingBuilt(glove, SwingSet.Sword1H, 3, Frame60, reach => new[] { AddAhead(glove, reach + WorldScale.ToVoxels(0.2f)) }).Count;
             });
         if (struck != 0)
             return Fail($"with swingShiftScale 0 the Lunge still struck a target 0.20 m past the reach {struck} time(s): the reach is not the shift's");
@@ -235,11 +235,11 @@ public static partial class DrawnStruckSelfTest
         CombatConfig config = CombatTuning.Current;
         foreach ((string label, string? weapon, SwingSet set) in new[]
                  {
-                     ("the bare hand", null, SwingSet.Fist),
-                     ("stone_shortsword", "stone_shortsword", SwingSet.Fist),
-                     ("iron_arming_sword", "iron_arming_sword", SwingSet.Sword),
-                     ("flint_hand_axe", "flint_hand_axe", SwingSet.HandAxe),
-                     ("iron_felling_axe", "iron_felling_axe", SwingSet.FellingAxe)
+                     ("the bare hand", null, SwingSet.Sword1H),
+                     ("stone_shortsword", "stone_shortsword", SwingSet.Sword1H),
+                     ("iron_arming_sword", "iron_arming_sword", SwingSet.Sword2H),
+                     ("flint_hand_axe", "flint_hand_axe", SwingSet.Axe1H),
+                     ("iron_felling_axe", "iron_felling_axe", SwingSet.Axe2H)
                  })
         {
             using var yard = new Yard(weapon is null ? null : Reference(weapon));

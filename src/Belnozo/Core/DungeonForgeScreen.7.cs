@@ -105,7 +105,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
 
         if (target is not var (x, y, z, _)) return;
 
-        if (_geomTool == GeomTool.Block)
+        if (_geomTool == GeomTool.Build)
         {
             // Tinted like the block it will become.
             var palette = Blocks.Palette;

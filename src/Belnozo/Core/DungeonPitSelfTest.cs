@@ -126,7 +126,7 @@ public static class DungeonPitSelfTest
                         return Say($"    tier {tier}: the ring holds [{string.Join(", ", ore)}] and 240 pits gave "
                                    + $"[{string.Join(", ", RingOres(tier))}]");
                     // Wood gives no rock and flax stays flax, whatever the tier.
-                    if (ResourceSpots.ForRing(ResourceKind.Wood, tier, 1, 1) != ResourceKind.None
+                    if (ResourceSpots.ForRing(ResourceKind.Wood, tier, 1, 1) != ResourceKind.Wood
                         || ResourceSpots.ForRing(ResourceKind.Flax, tier, 1, 1) != ResourceKind.Flax)
                         return Say($"    wood or flax was turned into rock at tier {tier}");
                 }

@@ -140,7 +140,7 @@ public static class FishingSelfTest
         foreach (Biome biome in FishBook.FreshBiomes)
             if (!unique.Add(FishBook.UniqueTo(biome).Id))
                 return Say($"{biome} shares its unique fish");
-        int land = Enum.GetValues<Biome>().Count(b => b is not Biome.Ocean and not Biome.Sea);
+        int land = Enum.GetValues<Biome>().Count(b => b is not Biome.Ocean and not Biome.Beach);
         if (unique.Count != land)
             return Say($"{unique.Count} unique river fish for {land} land biomes");
         List<FishSpecies> skeletons = FishBook.All.Where(f => f.Skeleton).ToList();

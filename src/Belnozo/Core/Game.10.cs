@@ -209,7 +209,7 @@ namespace Belnozo.Core
                 }
                 case "fissure":
                 {
-                    int cracks = AbilityTiers.FissureCracks(tier);
+                    int cracks = AbilityTiers.FissureCracks(tier).Count;
                     scene.Seconds = HowlSpinRate;
                     scene.Stage = () =>
                     {

@@ -206,7 +206,7 @@ public sealed partial class Game : IDisposable
             switch (r.Topic)
             {
                 case TownTopic.Home when r.Kind == 1:
-                    if (r.Outcome == Outcome.Done)
+                    if (r.Outcome == TownOutcome.Done)
                     {
                         Sfx.Play("coins");
                         Sfx.Play("level_up", at: GravesLookAside);
@@ -219,13 +219,13 @@ public sealed partial class Game : IDisposable
                         if (_screen is Screen.HomeDeed && _deed.Sign is { } live) OpenDeed(live);
                     }
                     return;
-                case TownTopic.Home when r.Outcome != Outcome.Done:
+                case TownTopic.Home when r.Outcome != TownOutcome.Done:
                     Told(said.Length > 0 ? said : "THAT COULD NOT BE DONE");
                     return;
                 case TownTopic.Home:
                     if (r.Kind == 2 && said.Length > 0) Told(said);
                     return;
-                case TownTopic.Board when r.Outcome != Outcome.Done:
+                case TownTopic.Board when r.Outcome != TownOutcome.Done:
                     Told(said.Length > 0 ? said : "THE BOARD WOULD NOT HAVE THAT");
                     _boardAsked = null;
                     _personAsked = null;
@@ -244,7 +244,7 @@ public sealed partial class Game : IDisposable
                         Sfx.Play("coins", 0.8f);
                     }
                     return;
-                case TownTopic.Travel when r.Outcome == Outcome.Done:
+                case TownTopic.Travel when r.Outcome == TownOutcome.Done:
                     // A travel success with nothing asked does nothing, so a late or repeated
                     // answer cannot start a flight.
                     if (_flightAsked is (var x, var z, var name))
@@ -257,7 +257,7 @@ public sealed partial class Game : IDisposable
                         Sfx.Play("balloon_ignite", at: GravesLookAside);
                     }
                     return;
-                case TownTopic.Travel when r.Outcome != Outcome.Done:
+                case TownTopic.Travel when r.Outcome != TownOutcome.Done:
                     _flightAsked = null;
                     Told(said.Length > 0 ? said : "THE BALLOON WILL NOT FLY");
                     return;
@@ -544,7 +544,7 @@ public sealed partial class Game : IDisposable
                 return;
             }
             if (word.Line.Length == 0) return;
-            if (done && word.Kind is HsAskKind.Arranging or HsAskKind.Abandoning)
+            if (done && word.Kind is HsAskKind.Arrange or HsAskKind.Relinquish)
                 Sfx.Play("coins", 0.6f);
             if (_screen == Screen.Properties)
             {

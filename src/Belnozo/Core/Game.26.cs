@@ -399,7 +399,7 @@ public sealed partial class Game : IDisposable
         }
 
         // The orb, wherever it is not buried.
-        if (fight.Orb != WorldBossFight.OrbState.Buried)
+        if (fight.Orb != WorldBossFight.OrbState.None)
             DrawOrb(fx, fight, fight.OrbAt, time);
 
         // The flash at the crown when the orb strikes it.

@@ -456,7 +456,7 @@ namespace Belnozo.Core
             }
             switch (run.Stage)
             {
-                case MillBeatStage.Wait:
+                case MillBeatStage.Waiting:
                     run.Clock += dt;
                     // The 2 s wait matches the log message in BeginTheMillBeat. After that the
                     // beat waits as long as it takes for the scene to come free.
@@ -468,16 +468,16 @@ namespace Belnozo.Core
                         return;
                     }
                     break;
-                case MillBeatStage.Come:
+                case MillBeatStage.Coming:
                     TickTheSettlersComing(run, dt);
                     break;
-                case MillBeatStage.Talk:
+                case MillBeatStage.Thanks:
                     TickTheSettlersTalk(run, dt);
                     break;
-                case MillBeatStage.Map:
+                case MillBeatStage.LessonSaid:
                     OpenTheMillMap(run);
                     break;
-                case MillBeatStage.Reading:
+                case MillBeatStage.Held:
                     if (_screen != Screen.Map) EndTheMillBeat(run);
                     break;
             }
@@ -502,7 +502,7 @@ namespace Belnozo.Core
             if (greeters.Count == 0)
             {
                 Console.WriteLine($"Story: nobody of {run.Feature.Blueprint.Name} stands to thank the captain - on to the map.");
-                run.Stage = MillBeatStage.Map;
+                run.Stage = MillBeatStage.LessonSaid;
                 return;
             }
             run.Crowd.AddRange(greeters);
@@ -516,7 +516,7 @@ namespace Belnozo.Core
             cue.Subject = run.Greeter.Position;
             cue.Pose = SettlersComingShot(run);
             FaceTheGreeter(run);
-            run.Stage = MillBeatStage.Come;
+            run.Stage = MillBeatStage.Coming;
             Console.WriteLine($"Story: {walking} settler(s) of {run.Feature.Blueprint.Name} come in to the captain.");
         }
 
@@ -582,7 +582,7 @@ namespace Belnozo.Core
             // The beat counts as seen once the thanks begin, so a later abandon won't replay it.
             _millBeatSeen = true;
             run.Unanswered = 0f;
-            run.Stage = MillBeatStage.Talk;
+            run.Stage = MillBeatStage.Thanks;
             Console.WriteLine($"Story: the settler of {there} thanks the captain for clearing them out.");
         }
 
@@ -612,7 +612,7 @@ namespace Belnozo.Core
             _storyFacing = null;
             _pois.Disperse(run.Feature);
             // The map only opens on a later tick, once the closing cue has let go of the screen.
-            run.Stage = MillBeatStage.Map;
+            run.Stage = MillBeatStage.LessonSaid;
             Console.WriteLine("Story: the settlers' thanks said - the map next.");
         }
 
@@ -634,7 +634,7 @@ namespace Belnozo.Core
                 run.SetGoal = true;
             }
             _map.Lesson = ("CLEARED PLACES", MillBeat.LessonLines);
-            run.Stage = MillBeatStage.Reading;
+            run.Stage = MillBeatStage.Held;
             Console.WriteLine("Story: the map open on the old mill - what clearing a place does.");
         }
 
@@ -665,7 +665,7 @@ namespace Belnozo.Core
             _storyFacing = null;
             _pois.Disperse(run.Feature);
             // The lesson card only exists from the Reading stage on.
-            if (run.Stage == MillBeatStage.Reading) _map.Lesson = null;
+            if (run.Stage == MillBeatStage.Held) _map.Lesson = null;
             ClearTheMillGoal(run);
             _millBeat = null;
             Console.WriteLine($"Story: the old mill's taking back is cut short at {run.Stage}.");
@@ -722,6 +722,26 @@ namespace Belnozo.Core
         private bool PaybackWakesTheCamp(Belnozo.World.Features.PoiFeature feature) =>
             _payback is { Stage: PaybackStage.Briefing, Camp: { } camp }
             && feature.SiteX == camp.Item1 && feature.SiteZ == camp.Item2;
+
+        /// <summary>
+        /// True for the known camp until the payback reaches it: its bandits wait for the captain
+        /// rather than waking to whoever passes first.
+        /// </summary>
+        private bool PaybackWaitsForItsCamp(Belnozo.World.Features.PoiFeature feature) =>
+            _payback is { Camp: { } camp } run && run.Stage < PaybackStage.Briefing
+            && feature.SiteX == camp.Item1 && feature.SiteZ == camp.Item2;
+
+        /// <summary>
+        /// The ring the camp's fight keeps the captain in, from the camp's fight to its aftermath;
+        /// none otherwise.
+        /// </summary>
+        private (Vector3 At, float Radius)? PaybackArena =>
+            _payback is { Arena: var (x, z, radius) } run && HoldsTheCampFight(run.Stage)
+                ? (new Vector3(x, _player.Position.Y, z), radius)
+                : null;
+
+        /// <summary>The camp's fight runs for Camp and the four stages after it.</summary>
+        private static bool HoldsTheCampFight(PaybackStage stage) => stage >= PaybackStage.Camp && stage <= PaybackStage.Camp + 4;
 
         /// <summary>
         /// The living mobs kept by the places while the payback is at its first stages; none otherwise.

@@ -411,6 +411,25 @@ public sealed partial class Game : IDisposable
         if (_shield is { Stage: ShieldStage.Bag })
             _inventory.EndShieldLesson();
     }
+    /// <summary>While the bag is held open for the shield: once the shield has stayed paired on the
+    /// sword's arm for a short settle, the bag shuts and the lesson is done.</summary>
+    private void TickShieldBag(float dt)
+    {
+        if (_shield is not { Stage: ShieldStage.Bag } run) return;
+        _lessonCard.Update(dt);
+        // Taking the shield off again resets the settle, so it must stay on without a break.
+        if (!ShieldLesson.Paired(_player))
+        {
+            run.Landed = 0f;
+            return;
+        }
+        run.Landed += dt;
+        if (run.Landed < 0.55f) return;
+        _inventory.EndShieldLesson();
+        CloseScreen();
+        CompleteTheLesson(run);
+        Console.WriteLine("Quest: the shield is on the sword's arm - the bag shut.");
+    }
     /// <summary>The shield lesson's ticks - the wait until the story is free to teach it, then the bag held open.</summary>
     private void TickShield(float dt)
     {

@@ -243,7 +243,9 @@ public sealed partial class Game : IDisposable {
                 var field = _lodField;
                 // The far draw is handed over as a callback so the scene decides when it draws
                 // within its own pass order.
-                drawFar = () => DrawFarCountry(field, crossfade, graphics, fog);
+                var frame = new FrameScope { game = this, light = light, ambientSky = ambientSky, ambientGround = ambientGround, haze = haze };
+                var far = new FarCountryScope { field = field, crossfade = crossfade, pass = new WorldPassScope { graphics = graphics, fog = fog, hdWater = hdWater, frame = frame } };
+                drawFar = far.DrawFarCountry;
             }
             // World uniforms are rebound through this callback after the scene draws something
             // that changes shader state.
@@ -600,13 +602,15 @@ public sealed partial class Game : IDisposable {
                     // The tab is captured at this point, so the save and discard callbacks act on
                     // the tab that was current when the prompt showed.
                     if (guarded != null) {
+                        var guard = new GuardScope { guarded = guarded, frame = new FrameScope { game = this } };
                         ForgeChrome.DrawUnsavedPrompt(_widgets, uiWidth, uiHeight, _pendingWhat,
-                            () => SaveAndMove(guarded), () => DiscardAndMove(guarded), () => StayOnTab());
+                            guard.SaveAndMove, guard.DiscardAndMove, guard.frame.ClearPendingMove);
                     }
                 }
                 if (_scrapMove != null) {
+                    var scrap = new FrameScope { game = this };
                     ForgeChrome.DrawScrapPrompt(_widgets, uiWidth, uiHeight, BenchSession.ScrapLine(),
-                        () => ScrapAndMove(), () => KeepBench());
+                        scrap.RunScrapMove, scrap.ClearScrapMove);
                 }
             }
         }

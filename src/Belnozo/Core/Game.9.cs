@@ -36,10 +36,11 @@ public sealed partial class Game : IDisposable
         Vector2 dir = new(MathF.Cos(fish.Heading), MathF.Sin(fish.Heading));
         Vector2 side = new(-dir.Y, dir.X);
         Vector2 mid = fish.Position;
+        var shade = new GroundInkScope { y = y, vp = vp, width = width, height = height, game = this, ink = ink, dir = dir, side = side, mid = mid };
 
         if (fish.Species.Plan == FishPlan.Crab)
         {
-            Ellipse(mid, length * 0.26f, length * 0.36f, 18);
+            shade.Ellipse(mid, length * 0.26f, length * 0.36f, 18);
             float jiggle = MathF.Sin(fish.Age * 14f) * 0.08f;
             foreach (int s in new[] { -1, 1 })
             {
@@ -48,16 +49,16 @@ public sealed partial class Game : IDisposable
                     float along = (i - 1) * 0.16f;
                     Vector2 knee = mid + dir * (along * length) + side * (s * length * 0.34f);
                     Vector2 foot = knee + side * (s * length * 0.16f) + dir * ((jiggle - 0.05f) * length);
-                    Bar(knee, foot, length * 0.035f);
+                    shade.Stroke(knee, foot, length * 0.035f);
                 }
-                Ellipse(mid + dir * (length * 0.36f) + side * (s * length * 0.24f), length * 0.09f, length * 0.07f, 10);
+                shade.Ellipse(mid + dir * (length * 0.36f) + side * (s * length * 0.24f), length * 0.09f, length * 0.07f, 10);
             }
             return;
         }
         // Round animals sit flat, a dark round under the body.
         if (fish.Species.Plan == FishPlan.Snail || fish.Species.Plan == FishPlan.Clam)
         {
-            Ellipse(mid, length * 0.5f, length * 0.33f, 18);
+            shade.Ellipse(mid, length * 0.5f, length * 0.33f, 18);
             return;
         }
         // A star's shadow is its pointed outline, turning with the fish.
@@ -74,14 +75,14 @@ public sealed partial class Game : IDisposable
                 float neckBack = i % 2 == 0 ? 0.2f : 0.5f;
                 Vector2 point = mid + new Vector2(MathF.Cos(theta), MathF.Sin(theta)) * (length * reach);
                 Vector2 back = mid + new Vector2(MathF.Cos(next), MathF.Sin(next)) * (length * neckBack);
-                Tri(mid, point, back);
+                shade.Triangle(mid, point, back);
             }
             return;
         }
         if (fish.Species.Plan == FishPlan.Octopus)
         {
             Vector2 head = mid - dir * (length * 0.22f);
-            Ellipse(head, length * 0.16f, length * 0.13f, 18);
+            shade.Ellipse(head, length * 0.16f, length * 0.13f, 18);
             // Arms fanned underneath, waving as the octopus drives.
             for (int i = 0; i < 8; i++)
             {
@@ -96,14 +97,14 @@ public sealed partial class Game : IDisposable
                     float a = spread + 0.5f * MathF.Sin(fish.Age * 3f + i + along * 3f) * along;
                     Vector2 offset = new(dir.X * MathF.Cos(a) - dir.Y * MathF.Sin(a), dir.X * MathF.Sin(a) + dir.Y * MathF.Cos(a));
                     Vector2 point = shoulder + offset * (length * 0.62f * along);
-                    Bar(tip, point, length * (0.05f - 0.035f * along));
+                    shade.Stroke(tip, point, length * (0.05f - 0.035f * along));
                     tip = point;
                 }
             }
             return;
         }
 
-        DrawSwimmer(fish, mid, dir, side, length, Quad, Tri);
+        DrawSwimmer(fish, mid, dir, side, length, shade.Quad, shade.Triangle);
     }
 
     // A swimming shadow viewed from above - the same run of chunks as the model.

@@ -49,7 +49,7 @@ public sealed partial class Game
     private SaveData? _arrivalSave;
     private string? _arrivalSavePath;
     private int _arrivalSeed;
-    private Task<SavedSpawn?>? _arrivalSpawn;
+    private Task<Vector3>? _arrivalSpawn;
     private SavedStoryTown? _arrivalTown;
     private bool _ascending;
     private AssetDatabase _assetDatabase = null!;
@@ -178,7 +178,7 @@ public sealed partial class Game
     private int _fSurface;
     private FullscreenSwitch _fullscreen;
     private bool _fUpdated;
-    private MillScreen _furnaceScreen = null!;
+    private FurnaceScreen _furnaceScreen = null!;
     private (int X, int Z, int Relief) _fYard;
     private float _fYaw;
     private GearRun? _gear;
@@ -365,7 +365,7 @@ public sealed partial class Game
     private StoryWalls? _partyWalls;
     private PauseMenu _pause = null!;
     private PaybackRun? _payback;
-    private PaybackWalls? _paybackWalls;
+    private StoryWalls? _paybackWalls;
     private Action? _pendingMove;
     private PersonalHomes? _personalHomes;
     private (Villager person, SettlementSite site)? _personAsked;

@@ -23,7 +23,7 @@ public sealed partial class Game
     internal const float HowlSpinSeconds = 0.75f;
     internal const float HowlSpinRate = 6f;
     internal const float IntroFunnelBoost = 2.5f;
-    internal const float RunnersLead = 4f;
+    internal const float RunnersLead = 3.5f;
     internal const float ScourMetres = 16f;
     internal const float WordPixelMetres = 18f;
     internal const float SceneSeconds = 22f;
@@ -129,8 +129,9 @@ public sealed partial class Game
     private const string FurnaceAsset = "smelting_furnace";
     private const string MillStretcher = "flax_stretcher_small";
     private const string FarmStretcher = "flax_stretcher";
-    private const string OvenLoop = "oven";
-    private const string FurnaceLoop = "furnace";
+    private const string OvenLoop = "oven_cook";
+    private const string FurnaceLoop = "furnace_smelt";
+    private const string MillLoop = "mill_creak";
     private const string EngineLoop = "engine";
     private const string IntroWindHandle = "intro_wind";
     private const string GetUpClip = "intro-getup";

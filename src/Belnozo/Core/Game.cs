@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Numerics;
 using Belnozo.Audio;
+using Belnozo.Audio.Nature;
 using Belnozo.Core.Intro;
 using Belnozo.Entities;
 using Belnozo.Items;
@@ -8,7 +9,9 @@ using Belnozo.Online;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;
+using Belnozo.World.Flora;
 using Belnozo.World.Homesteads;
+using Belnozo.World.Lod;
 using Belnozo.World.Rivers;
 using Silk.NET.Input;
 using Silk.NET.Maths;
@@ -394,7 +397,7 @@ public sealed partial class Game : IDisposable
         ItemIcon.Pieces = _assetDatabase;
         _playerAssets = new AssetDatabase(Paths.PlayerAssets);
         _playerAssets.Load();
-        _items = new ItemDatabase(Paths.Items, seedIfMissing: true);
+        _items = new ItemDatabase(Paths.Items, true);
         _items.Load();
         _items.EnsureAssetItems(_assetDatabase);
         _playerItems.Load();
@@ -460,7 +463,7 @@ public sealed partial class Game : IDisposable
             // override asks or where the world finds a spawn.
             BeginWorld(seed, null);
             FinishWorld(null, null, FindSpawn(_world), true, true);
-            BootWait(() => _world.ColumnsReadyAround(_player.Position, Math.Min(6, _world.RenderRadius)),
+            BootWait(() => _world.ColumnsReadyAround(_player.Position, Math.Min(6, _world.RenderRadius)) >= 1f,
                 LaunchProgress.Plan[(int)LaunchProgress.Step.World].Line);
             _screen = Screen.None;
             SetMouseCaptured(true);
@@ -469,11 +472,275 @@ public sealed partial class Game : IDisposable
         {
             StartVista();
             _screen = Screen.MainMenu;
-            _splash = RunnersLead;
+            _splash = MainMenu.SplashSeconds;
+            _note = MakerNote.HoldSeconds;
             SetMouseCaptured(false);
         }
         _launch.Finish();
     }
+
+    /// <summary>
+    /// One step of play: the captain's keys and buttons turned into a step and a blow, the ride,
+    /// the creatures and keepers about him, and the story's and the world's own clocks.
+    /// </summary>
+    private void UpdateGameplay(float dt)
+    {
+        bool reporting = _report.IsOpen;
+        bool screenUp = _screen != Screen.None;
+        bool handsOff = reporting || screenUp || _player.StunnedFor > 0f || StoryScenePlaying || StoryHoldsThePlayer;
+
+        // The wish to move lies along the camera's flat ground.
+        Vector3 wish = Vector3.Zero;
+        if (!handsOff)
+        {
+            if (_keyboard.IsKeyPressed(Key.W)) wish += _camera.FlatForward;
+            if (_keyboard.IsKeyPressed(Key.S)) wish -= _camera.FlatForward;
+            if (_keyboard.IsKeyPressed(Key.D)) wish += _camera.Right;
+            if (_keyboard.IsKeyPressed(Key.A)) wish -= _camera.Right;
+            if (wish.LengthSquared() > 1e-6f) wish = Vector3.Normalize(wish);
+        }
+        // A story that walks the captain has the last word on where the feet go.
+        if (StoryStep() is { } step) wish = step;
+        bool jump = !handsOff && _keyboard.IsKeyPressed(Key.Space);
+        bool sprint = (!handsOff && _keyboard.IsKeyPressed(Key.ShiftLeft)) || IncidentRuns;
+        bool descend = !handsOff && (_keyboard.IsKeyPressed(Key.ControlLeft) || _keyboard.IsKeyPressed(Key.C));
+
+        var hands = CombatHandsNow(handsOff);
+        var aimed = PlayerCombat.TakeAim(_player, hands, _camera.Pitch);
+        float? faceYaw = WorldBossTurnsToTheWay ? _camera.Yaw : null;
+        if (_vehicles.Riding is { } aboard)
+        {
+            bool keyAhead = !handsOff && _keyboard.IsKeyPressed(Key.W);
+            bool keyAstern = !handsOff && _keyboard.IsKeyPressed(Key.S);
+            NoteRideKeys(keyAhead, keyAstern, AltIsDown());
+            if (Online) TakeOnlineRideCorrection(aboard, dt);
+            _vehicles.SteerBoat(dt, _player, _world, keyAhead, keyAstern, press: sprint);
+            _vehicles.Update(dt, _player, WheelRadiusVoxels);
+            if (Online) RecordOnlineRide();
+            DriveVehicleEffects(dt);
+        }
+        else
+        {
+            NoteRideKeys(false, false, false);
+            if (Online) RescueEmbeddedCaptain(dt);
+            _player.Update(_world, dt, wish, jump, sprint, descend, faceYaw: WorldBossTurnsToTheWay ? faceYaw : null);
+
+            // The beach's first quest holds the captain to the landing until the tutorial is over (GameLanding).
+            KeepToTheLanding();
+            KeepToTheArena();
+        }
+        if (Online) RecordOnlineInput(dt, wish, jump, sprint, descend, faceYaw, hands, aimed);
+
+        // The blow, the guard, the shot and the throw, and the camera's shoulder for the held weapon.
+        PlayerCombat.Step(_player, _entities, _world, hands, aimed, CombatAimNow(_camera.FlatForward), dt);
+        var heldArchetype = _player.Wielded?.Archetype;
+        _aimShoulder = heldArchetype == Archetype.Spear ? Camera.SpearAimShoulder : Camera.StockAimShoulder;
+        _camera.AimShoulder = _aimShoulder;
+        float aimZoom = aimed.Aiming ? (heldArchetype == Archetype.Spear ? Camera.SpearAimZoom : 1f) : 0f;
+        _aimZoom += (aimZoom - _aimZoom) * MathF.Min(1f, dt * 10f);
+        UpdateFreeLook(dt);
+
+        // The creatures and the keepers of the world about the captain.
+        _entities.Update(dt, _player);
+        if (!Online) _dungeons.Update(dt, _player);
+        if (!Online || StoryRunsTheCamp) _pois.Update(dt, _player, underground: _dungeons.Inside is not null);
+        _resources.Update(dt);
+        _farm?.Update(dt, _player.Position);
+        if (_dungeons.Inside is null && !StoryHushesTheLand) _wildFlax.Update(_player.Position, dt);
+        _travel.Update(_player.Position, _vehicles, _villagers);
+        _weather.Update(dt, _player, _vehicles, _dungeons.Inside is not null, _camera.Position);
+        TickTownLife(dt);
+        TickTownTalk(dt);
+        TickVillageEdits(dt);
+        TickFurnaceSmoke(dt);
+        TickRangeSteam(dt);
+        TickTrapSounds();
+
+        // The story, the quests and the fights it stages.
+        TickQuests(dt);
+        TickMining(dt);
+        TickNap(dt);
+        TickWorldBossFight(dt);
+        TickWorldBossSong();
+        TickWorldBossProbe(dt);
+        TickTrailer(dt);
+        OfferUpdateNotes(dt);
+        TickAutosave(dt);
+
+        // A death is buried where it fell.
+        BuryTheDeath();
+
+        // The last land stood on, and the void's one rule (GameVoid)
+        WatchTheVoid(dt);
+
+        // The harnesses' hands, each inert unless asked for.
+        TickGravesPilot(dt);
+        TickMayorPilot(dt);
+        TickStoragePilot(dt);
+        TickHomesPilot(dt);
+    }
+
+    /// <summary>The world boss's fight turns the captain to face the way the camera looks.</summary>
+    private bool WorldBossTurnsToTheWay => _worldBoss is { Arrived: true } && _vehicles.Riding is null;
+
+    /// <summary>The incident's rush to the wagon is run, not walked.</summary>
+    private bool IncidentRuns => _incident is { Stage: IncidentStage.Rush };
+
+    /// <summary>The screens the player opens over the world, each told where its presses go.</summary>
+    private void BuildTheScreens()
+    {
+        _dialogue = new DialogueScreen(_widgets);
+        _dialogue.CloseRequested += CloseScreen;
+        _dialogue.StoryOffer = person => StoryLineFor(person)?.Line;
+        _dialogue.StoryStartsQuest = person => StoryLineFor(person)?.Starts == true;
+        _dialogue.StoryConfirm = person => StoryLineFor(person)?.Ask;
+        _dialogue.StoryChosen += person =>
+        {
+            // The one table of story lines decides whose line it was.
+            if (JourneyOffer(person) is not null) JourneyChosen(person);
+            else if (IncidentOffer(person) is not null) IncidentChosen(person);
+            else if (GearOffer(person) is not null) GearChosen(person);
+            else if (LeatherOffer(person) is not null) LeatherChosen(person);
+        };
+        _dialogue.CaptainLevel = () => _player.Level;
+        _inventory = new InventoryScreen(_widgets);
+        _inventory.CloseRequested += CloseScreen;
+        _inventory.EatRequested += EatFrom;
+        _trade = new TradeScreen(_widgets, _items);
+        _trade.CloseRequested += CloseScreen;
+        _map = new MapScreen(_widgets);
+        _settingsPage = new SettingsPage(_widgets);
+        _pause = new PauseMenu(_widgets, _settingsPage);
+        _pause.ResumeRequested += CloseScreen;
+        _pause.SaveRequested += SaveCurrentGame;
+        _pause.InventoryRequested += () => OpenScreen(Screen.Inventory);
+        _pause.PortalRequested += () => OpenScreen(Screen.Portal);
+        _pause.SocialRequested += OpenSocialFromMenu;
+        _pause.LeaveServerRequested += LeaveServer;
+        _pause.TeleportRequested += () => { CloseScreen(); TeleportToNearestVillage(); };
+        _pause.UnstuckRequested += () => { CloseScreen(); Unstick(); };
+        _pause.AbandonRequested += AbandonCurrentQuest;
+        _pause.ReportRequested += () => { CloseScreen(); _report.Open(_player.Position, _camera.Forward); };
+        _pause.LeaveFightRequested += () =>
+        {
+            CloseScreen();
+            if (_worldBoss is not null) EndWorldBossFight(won: false);
+        };
+        _pause.QuitRequested += () => GuardedUnsaved(() => _window.Close());
+        _mainMenu = new MainMenu(_widgets, _settingsPage);
+        _mainMenu.NewGameRequested += () => BeginArrival(Random.Shared.Next(), null, null);
+        _mainMenu.LoadRequested += path =>
+        {
+            var save = SaveSystem.Read(path);
+            BeginArrival(save.Seed, save, path);
+        };
+        _mainMenu.CharacterRequested += () => OpenScreen(Screen.Character);
+        _mainMenu.QuitRequested += () => _window.Close();
+        _mainMenu.Online.SignedIn += (signIn, handoff) => BeginOnline(signIn, handoff);
+        _portal = new Portal(_items, _ui);
+        _portal.CloseRequested += CloseScreen;
+        _portal.UnlockAll = _player.ToggleUnlockAll;
+        _portal.AllUnlocked = () => _player.UnlockedAll;
+        _portal.Saved += authored =>
+        {
+            // Every copy the captain holds follows the card just saved, and so does every one
+            // lying on the ground.
+            _player.FollowAuthored(authored);
+            foreach (var drop in _entities.Drops)
+                if (drop.Item.IsCopyOf(authored)) drop.Item.FollowAuthored(authored);
+                else if (drop.Item.Pair is not null) DualPairs.FollowAuthored(drop.Item, authored);
+        };
+        _forge = new ForgeScreen(_widgets, _items);
+        _forge.CloseRequested += LeaveForge;
+        _forge.SalvageRequested += OpenSalvage;
+        _forge.Struck += OwnBenchStrike;
+        _forge.ForgeCompleted += (item, reworked) =>
+        {
+            if (MadeAtBench(item)) return;
+            // Away from a bench the design went to the library: a rework in place is followed
+            // by the copies the captain holds.
+            if (reworked) _player.FollowAuthored(item);
+            LeaveForge();
+        };
+        _armourForge = new ArmourForgeScreen(_widgets, _items);
+        _armourForge.CloseRequested += LeaveForge;
+        _armourForge.SalvageRequested += OpenSalvage;
+        _armourForge.Struck += OwnBenchStrike;
+        _armourForge.ForgeCompleted += (item, reworked) =>
+        {
+            if (MadeAtBench(item)) return;
+            if (reworked) _player.FollowAuthored(item);
+            LeaveForge();
+        };
+        _assetForge.CloseRequested += LeaveForge;
+        _assetForge.BackRequested += LeaveForge;
+        _assetForge.Struck += OwnBenchStrike;
+        _buildingForge.CloseRequested += LeaveForge;
+        _buildingForge.BackRequested += LeaveForge;
+        _buildingForge.LeaveRequested += LeaveForge;
+        _buildingForge.Struck += OwnBenchStrike;
+        _mobForge.CloseRequested += LeaveForge;
+        _mobForge.BackRequested += LeaveForge;
+        _poiForge.CloseRequested += LeaveForge;
+        _poiForge.BackRequested += LeaveForge;
+        _settlementForge.CloseRequested += LeaveForge;
+        _vehicleForge.CloseRequested += LeaveForge;
+        _vehicleForge.BackRequested += LeaveForge;
+        _biomeForge.CloseRequested += LeaveForge;
+        _questForge = new QuestForgeScreen(_widgets, _townNeeds, _achievementBook, _questRewards, _items)
+        {
+            XpBook = _playXp,
+        };
+        _questForge.ClearingBook = _areaClearing;
+        _homeForge = new HomeForgeScreen(_widgets, _assetDatabase);
+        _ovenScreen = new OvenScreen(_widgets, _items);
+        _ovenScreen.CloseRequested += CloseScreen;
+        _ovenScreen.Took += OvenTookForTheStory;
+        _millScreen = new MillScreen(_widgets, _items);
+        _millScreen.CloseRequested += CloseScreen;
+        _furnaceScreen = new FurnaceScreen(_widgets, _items);
+        _furnaceScreen.CloseRequested += CloseScreen;
+        _jobBench = new JobBenchScreen(_widgets);
+        _jobBench.CloseRequested += CloseScreen;
+        _jobBench.Struck += OwnBenchStrike;
+        _jobs = new JobsScreen(_widgets);
+        _journal = new JournalScreen(_widgets);
+        _journal.XpOf = quest => _questRewards.RewardFor(quest).Experience;
+        _character = new CharacterScreen(_widgets, _wardrobe) { GameLibrary = _mobDatabase };
+        _character.CloseRequested += CloseScreen;
+        _character.Saved += WearActiveDesign;
+        _levels = new LevelsScreen(_widgets);
+        _skills = new SkillsScreen(_widgets);
+        _properties = new PropertiesScreen(_widgets);
+        _properties.CloseRequested += CloseScreen;
+        _deed = new HomeDeedScreen(_widgets);
+        _deed.CloseRequested += CloseScreen;
+        _townBoard = new TownBoardScreen(_widgets);
+        _townBoard.CloseRequested += CloseScreen;
+        _amount = new AmountScreen(_widgets);
+        _salvage = new SalvageScreen(_widgets);
+        _salvage.Told += Told;
+        _report = new ReportScreen(_widgets);
+        _bedNote = new BedNoteScreen(_widgets);
+        _bedNote.CloseRequested += CloseScreen;
+
+        // The parts built on the screens above, each of which wires its own presses.
+        InitHomesteads();
+        InitStorage();
+        InitGroups();
+        InitGroupQuests();
+        InitAltar();
+        InitSettlers();
+        InitUpdateNotes();
+        InitVoice();
+        WireVoiceSettings();
+        WireOnlineItems();
+        WireOnlineFishing();
+    }
+
+    /// <summary>Where a new world stands its captain: the spawn the command line asked for, or the
+    /// one the world finds.</summary>
+    private Vector3 FindSpawn(VoxelWorld world) => SpawnPoint(world, _spawnOverride);
 
     /// <summary>The window's first keyboard and mouse, handed to whichever harness asked for them
     /// (the story bot, the footage run, the pilots) before the game's own handlers hear them.</summary>
@@ -490,6 +757,12 @@ public sealed partial class Game : IDisposable
         if (StoragePilotOn) (_keyboard, _mouse) = WrapForTheStoragePilot(_keyboard, _mouse);
         if (HomesPilotOn) _keyboard = WrapForTheHomesPilot(_keyboard);
         HearInput();
+    }
+
+    /// <summary>The window was closed while the game was still booting: the boot stops where it
+    /// is, and the game is put away instead of started.</summary>
+    private sealed class BootAbandoned : Exception
+    {
     }
 
     /// <summary>A line on the load bar, then a frame to show it.</summary>
@@ -667,6 +940,30 @@ public sealed partial class Game : IDisposable
             Sfx.Loop(FurnaceLoop, FurnaceLoop, place + new Vector3(0, 1.2f, 0), 0.6f, 1.0f);
         else
             Sfx.StopLoop(FurnaceLoop);
+    }
+
+    /// <summary>The windmills at work within earshot: the places of those turning are kept for
+    /// the frame, and the nearest turning one creaks.</summary>
+    private void MillsAtWork(float dt)
+    {
+        _millsTurning.Clear();
+        var origin = _player.Position;
+        Vector3? nearest = null;
+        var best = 40f * 40f;
+        foreach (var kind in new[] { BenchKind.Mill, BenchKind.SmallMill })
+        {
+            if (_benches.Nearest(kind, origin) is not { } at) continue;
+            if (!_player.Mills.TryGetValue(MillPlace(at), out var mill) || !mill.Turning) continue;
+            _millsTurning.Add(at);
+            var distanceSquared = Vector3.DistanceSquared(at, origin);
+            if (distanceSquared > best) continue;
+            best = distanceSquared;
+            nearest = at;
+        }
+        if (nearest is { } place)
+            Sfx.Loop(MillLoop, MillLoop, place + new Vector3(0, 2f, 0), 0.45f, 1.0f);
+        else
+            Sfx.StopLoop(MillLoop);
     }
 
     /// <summary>The scale this game draws its screen pages at, for a framebuffer size.</summary>

@@ -237,7 +237,7 @@ public sealed partial class Game
 		// second abandon.
 		_fishAsk = FishAsk.None; // nobody may be waiting any more
 		if (_online is { } session && OnlineFishingLive)
-			session.SendReport(_fishCast, FishReportKind.Abandon, default);
+			session.SendReport(_fishCast, FishReportKind.Over, default);
 	}
 
 	private Func<FishSpecies> OnlineFishPicker()
@@ -310,7 +310,7 @@ public sealed partial class Game
 		{
 			_fishLineOpen = false;
 			_fishAsk = FishAsk.None; // nobody may be waiting on the word any more
-			session.SendReport(_fishCast, FishReportKind.Abandon, default);
+			session.SendReport(_fishCast, FishReportKind.Over, default);
 		}
 	}
 
@@ -428,7 +428,7 @@ public sealed partial class Game
 			}
 		}
 		while (session.KitchenResults.TryDequeue(out var k))
-			if (k.Outcome != KitchenOutcome.Served)
+			if (k.Outcome != KitchenOutcome.Done)
 				Told((k.Line.Length > 0 ? k.Line : k.Outcome == KitchenOutcome.TooFast ? "SLOW DOWN" : "NOT NOW"));
 
 		// Residents near the player are seated twice a second, not every frame.

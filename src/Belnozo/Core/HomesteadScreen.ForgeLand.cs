@@ -355,7 +355,7 @@ internal sealed partial class HomesteadScreen
         // Before the server has given us a survey there is no ground to put the
         // land on. Say what is happening instead, over a dark cover, and draw the
         // chrome so the view does not look broken.
-        if (!LandUp || _ephase == EditPhase.Loading)
+        if (!LandUp || _ephase == EditPhase.Surveying)
         {
             _w.Ui.Rect(v.X, v.Y, v.W, v.H, new Vector4(0.02f, 0.03f, 0.05f, _real ? 0.35f : 0.70f));
             _w.LabelCentred(v.X + v.W * 0.5f, v.Y + v.H * 0.5f - 14f, 3,
@@ -455,7 +455,7 @@ internal sealed partial class HomesteadScreen
     /// </summary>
     private (string text, bool warn) HintNow()
     {
-        if (_ephase == EditPhase.Loading) return ("SURVEYING THE LAND...", false);
+        if (_ephase == EditPhase.Surveying) return ("SURVEYING THE LAND...", false);
         // The reason takes priority over a failed survey, so a refusal is never hidden by the
         // survey warning.
         if (_reason is { } reason) return (reason, true);

@@ -873,7 +873,7 @@ public sealed class JournalScreen
         }
 
         float glyph = MathF.Floor(size * 0.6f);
-        Icons.Draw(_w.Ui, Blueprints.IsWeapon(kind) ? Icon.Spear : Icon.Armour,
+        Icons.Draw(_w.Ui, Blueprints.IsWeapon(kind) ? Icon.Weapon : Icon.Armour,
             x + (size - glyph) * 0.5f, y + (size - glyph) * 0.5f, glyph, CharacterTheme.Muted);
     }
 

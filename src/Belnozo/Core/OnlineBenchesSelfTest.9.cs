@@ -190,9 +190,9 @@ public static partial class OnlineBenchesSelfTest
         var wrong = new List<string>();
         foreach (var (outcome, words) in new (ItemOutcome, string)[]
         {
-            (ItemOutcome.Flooded, "SLOW DOWN"),
-            (ItemOutcome.Busy, "NOT NOW"),
-            (ItemOutcome.Moved, "THAT IS NOT WHERE YOU LEFT IT"),
+            (ItemOutcome.TooFast, "SLOW DOWN"),
+            (ItemOutcome.NotNow, "NOT NOW"),
+            (ItemOutcome.Stale, "THAT IS NOT WHERE YOU LEFT IT"),
             (ItemOutcome.Refused, "THAT CANNOT BE DONE"),
         })
         {

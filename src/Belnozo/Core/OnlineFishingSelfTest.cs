@@ -241,7 +241,7 @@ public static class OnlineFishingSelfTest
                 (FishWater.DeepSea, Biome.Ocean),
                 (FishWater.Fresh, Biome.Desert),
                 (FishWater.Fresh, Biome.Forest),
-                (FishWater.Fresh, Biome.Swamp),
+                (FishWater.Fresh, Biome.Shallows),
             })
             {
                 IReadOnlyList<FishSpecies> table = FishBook.TableFor(water, biome);

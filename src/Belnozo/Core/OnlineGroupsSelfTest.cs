@@ -583,7 +583,7 @@ public static class OnlineGroupsSelfTest
                            && new[] { "KESTREL", "ASHFELL-9", "MIRELLE" }.All(n => !c.Contains((GroupCommandKind.FriendAdd, n)));
             bool removes = new[] { "ASHFELL-9", "MIRELLE", "LUNA", "OSKAR-THE-SECOND" }.All(n => c.Contains((GroupCommandKind.FriendRemove, n)));
             return invites && friends && removes && c.Contains((GroupCommandKind.Leave, ""))
-                   && !c.Any(x => x.kind is GroupCommandKind.Join or GroupCommandKind.Decline or GroupCommandKind.Kick or GroupCommandKind.Promote)
+                   && !c.Any(x => x.kind is GroupCommandKind.Accept or GroupCommandKind.Decline or GroupCommandKind.Kick or GroupCommandKind.Promote)
                 ? true
                 : Say($"    invites {invites}, friends {friends}, removes {removes}, leave {c.Contains((GroupCommandKind.Leave, ""))}; offered: {string.Join(" ", c.Select(x => $"{x.kind}:{x.name}"))}");
         });
@@ -602,9 +602,9 @@ public static class OnlineGroupsSelfTest
             bool invites = new[] { "ASHFELL-9", "BRAMBLE", "HOLLOWMERE", "MIRELLE", "PIPKIN" }.All(n => alone.Contains((GroupCommandKind.Invite, n)))
                            && !alone.Contains((GroupCommandKind.Invite, "THORNBACK"))
                            && !alone.Any(x => x.kind is GroupCommandKind.Leave or GroupCommandKind.Kick or GroupCommandKind.Promote
-                               or GroupCommandKind.Join or GroupCommandKind.Decline);
+                               or GroupCommandKind.Accept or GroupCommandKind.Decline);
             var invited = Offered("invite").commands;
-            bool join = invited.Contains((GroupCommandKind.Join, "")) && invited.Contains((GroupCommandKind.Decline, ""));
+            bool join = invited.Contains((GroupCommandKind.Accept, "")) && invited.Contains((GroupCommandKind.Decline, ""));
             return invites && join
                 ? true : Say($"    alone {invites}, invited {join}; offered: {string.Join(" ", alone.Select(x => $"{x.kind}:{x.name}"))}");
         });

@@ -147,7 +147,7 @@ public static partial class OnlineMayorSelfTest
             // fetched.
             MayorDeskAnswer.Answer gone = MayorDeskAnswer.Of(MayorWireOutcome.Done, false, true, Next);
             MayorDeskAnswer.Answer lost = MayorDeskAnswer.Of(MayorWireOutcome.Done, true, false, Next);
-            bool notThere = gone.Act == MayorDeskAnswer.Acts.Let && lost.Act == MayorDeskAnswer.Acts.Let && asked == viewsSeen;
+            bool notThere = gone.Act == MayorDeskAnswer.Acts.Nothing && lost.Act == MayorDeskAnswer.Acts.Nothing && asked == viewsSeen;
 
             // A seat that flipped while the answer came is refused in the view's words: the Desk word now names the player desk-less.
             t.Server.Desk(ServerClock);

@@ -93,16 +93,16 @@ public static class OnlinePoisSelfTest
                    if (got.Site != "poi:redfang_camp@3000,3000" || got.Index != 5) return Say("    asking for a chest does not read back");
 
                    w.Reset();
-                   new ChestResult { Site = "poi:redfang_camp@3000,3000", Index = 2, Outcome = ChestOutcome.Took, Lines = ["You open the camp's chest and take up 3 wood", "(it holds 3 wood)"] }.Write(w);
+                   new ChestResult { Site = "poi:redfang_camp@3000,3000", Index = 2, Outcome = ChestOutcome.Opened, Lines = ["You open the camp's chest and take up 3 wood", "(it holds 3 wood)"] }.Write(w);
                    ChestResult result = ChestResult.Read(Read(w));
-                   if (result.Site != "poi:redfang_camp@3000,3000" || result.Index != 2 || result.Outcome != ChestOutcome.Took
+                   if (result.Site != "poi:redfang_camp@3000,3000" || result.Index != 2 || result.Outcome != ChestOutcome.Opened
                        || result.Lines.Length != 2 || result.Lines[1] != "(it holds 3 wood)") return Say("    an answer from the chest does not read back");
 
                    // The empty answer is still an answer.
                    w.Reset();
                    // An answer with no lines must still carry a zero count. A reader must not
                    // mistake it for a missing field.
-                   new ChestResult { Site = "poi:redfang_camp@3000,3000", Index = 2, Outcome = ChestOutcome.Nothing, Lines = [] }.Write(w);
+                   new ChestResult { Site = "poi:redfang_camp@3000,3000", Index = 2, Outcome = ChestOutcome.AlreadyOpened, Lines = [] }.Write(w);
                    if (ChestResult.Read(Read(w)).Lines.Length != 0) return Say("    an empty answer grew lines");
 
                    w.Reset();

@@ -240,7 +240,7 @@ public static partial class OnlineReconcileSelfTest
             var parkedAt = player.Position;
             // A second Rescue on the body just freed must report Nothing and leave it in place.
             // This shows the first rescue left it clear of blocks.
-            if (CorrectionMove.Rescue(player, room) != CorrectionMove.Rescued.Nothing || player.Position != parkedAt)
+            if (CorrectionMove.Rescue(player, room) != CorrectionMove.Rescued.NotInside || player.Position != parkedAt)
                 return Say("    a body that was not inside blocks was moved by the rescue");
 
             // no clear ground in reach: reported, not moved away

@@ -54,9 +54,9 @@ public static class OnlineWorldBossSelfTest
             var landed = new Vector3(112f, 95f, 78f);
             var onTheDeck = arena.OnDeck(-arena.Radius * 0.45f, 0f) + new Vector3(0f, 0.05f, 0f);
             // The ally's wait gives up between 9.9 s and 10.1 s off the deck.
-            if (WorldBossOnline.WaitingToBeStood(landed, arena, 0f) != WorldBossOnline.AllyWait.Waiting)
+            if (WorldBossOnline.WaitingToBeStood(landed, arena, 0f) != WorldBossOnline.AllyWait.Wait)
                 return Say("    it does not wait at the start");
-            if (WorldBossOnline.WaitingToBeStood(landed, arena, 9.9f) != WorldBossOnline.AllyWait.Waiting)
+            if (WorldBossOnline.WaitingToBeStood(landed, arena, 9.9f) != WorldBossOnline.AllyWait.Wait)
                 return Say("    it gives up before its time");
             if (WorldBossOnline.WaitingToBeStood(landed, arena, 10.1f) != WorldBossOnline.AllyWait.GiveUp)
                 return Say("    it waits for ever");

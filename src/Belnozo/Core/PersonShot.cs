@@ -157,7 +157,7 @@ internal static class PersonShot
             var avatar = VillagerBodies.FromCells("npc:" + mob.Id,
                 MobDatabase.AvatarCells(mob), Hairstyles.WornBy(mob));
             var rig = CharacterRig.Headless(Villager.Height, avatar, bipedal: true);
-            var state = new CharacterState(at, yaw, 0, 0, 0, false, 0, SwingStyle.Standard, 0, false,
+            var state = new CharacterState(at, yaw, 0, 0, 0, false, 0, SwingStyle.Stab, 0, false,
                 null, 0, 0, 0, false, CharacterRig.ChestBulgeOf(gear, Villager.Height), 0,
                 RidePose.None, 0, 0, default, 0, 0, SheathSlot.None, false, 0, size, false, 0,
                 Repose.Standing, 0, default, false, default, false, 1f, false);

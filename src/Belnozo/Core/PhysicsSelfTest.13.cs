@@ -251,8 +251,8 @@ namespace Belnozo.Core
             {
                 // Each biome and how many kinds it had before.
                 foreach (var (biome, before) in new[] {
-                    (Biome.Bog, 4), (Biome.Highland, 3), (Biome.MegaMountains, 3),
-                    (Biome.MegaSand, 3), (Biome.Plains, 3)
+                    (Biome.Shallows, 4), (Biome.Mountains, 3), (Biome.MegaMountains, 3),
+                    (Biome.Desert, 3), (Biome.Plains, 3)
                 })
                 {
                     var kinds = MobKind.ForBiome(biome);

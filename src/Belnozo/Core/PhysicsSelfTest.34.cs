@@ -206,7 +206,7 @@ public static partial class PhysicsSelfTest
             // Blow index 3 of the one-handed sword set is the thrust, and its contact has to be of
             // the Thrust kind.
             var stab = SwingContact.ContactOf(SwingSet.Sword1H, 3, c);
-            if (stab.Kind != ContactKind.Thrust) return false;
+            if (stab.Kind != ContactKind.Depth) return false;
             var wound = BladeAt(SwingSet.Sword1H, 3, 0.1f); // arm still drawn back
             var driven = BladeAt(SwingSet.Sword1H, 3, 0.65f); // the arm driven out
             // Still drawn back at 0.1: short of the contact angle.
@@ -594,7 +594,7 @@ public static partial class PhysicsSelfTest
             var c = CombatTuning.Current;
             // At the wind's peak nothing is hit; at 0.7, coming down, a target ahead is hit and one off to the side is not.
             var chop = SwingContact.ContactOf(SwingSet.Axe1H, 3, c);
-            if (chop.Kind != ContactKind.Chop) return false;
+            if (chop.Kind != ContactKind.Strike) return false;
             var rising = BladeAt(SwingSet.Axe1H, 3, SwingContact.WindFraction(SwingSet.Axe1H, 3));
             var down = BladeAt(SwingSet.Axe1H, 3, 0.7f);
             // At the wind the arm angle has to be above the overhead contact angle. That is the

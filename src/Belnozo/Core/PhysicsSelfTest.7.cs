@@ -1399,7 +1399,7 @@ public static partial class PhysicsSelfTest
             // When a save has already closed the player's bench, exiting does nothing.
             if (Game.MoveFor(Game.ForgeExit.World, false) != Game.ForgeMove.Nothing)
             { Console.WriteLine("    a bench the save had already closed was sent somewhere"); return false; }
-            if (Game.MoveFor(Game.ForgeExit.World, true) != Game.ForgeMove.CloseBench)
+            if (Game.MoveFor(Game.ForgeExit.World, true) != Game.ForgeMove.CloseScreen)
             { Console.WriteLine("    a player's bench still open was not closed"); return false; }
             if (Game.MoveFor(Game.ForgeExit.Portal, false) != Game.ForgeMove.OpenPortal)
             { Console.WriteLine("    the Gamemaker was not returned to the Portal"); return false; }

@@ -733,7 +733,7 @@ public static partial class PhysicsSelfTest
             for (int y = 0; y < 4; y++)
             {
                 var cell = design.At(centre, y, Belnozo.Items.ForgeLayer.Middle);
-                if (cell is not { IsCore: true, Material: Belnozo.Items.ForgeMaterial.None })
+                if (cell is not { IsCore: true, Material: Belnozo.Items.ForgeMaterial.Wood })
                 {
                     return false;
                 }

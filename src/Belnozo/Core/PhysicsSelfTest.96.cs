@@ -502,7 +502,7 @@ public static partial class PhysicsSelfTest
                 return false;
             }
 
-            while (TradeScreen.Buy(player, counters, furnisher, shelf, out var first, out _) == TradeScreen.Purchase.Done)
+            while (TradeScreen.Buy(player, counters, furnisher, shelf, out var first, out _) == TradeScreen.Purchase.Bought)
             {
                 // Each sale must hand over a new item, since sharing the library's instance would
                 // let the buyer's copy alter the stock.
@@ -584,7 +584,7 @@ public static partial class PhysicsSelfTest
 
             for (int bought = 0; bought < 10; bought++)
             {
-                if (TradeScreen.Buy(player, counters, generals, 0, out _, out _) != TradeScreen.Purchase.Done)
+                if (TradeScreen.Buy(player, counters, generals, 0, out _, out _) != TradeScreen.Purchase.Bought)
                 {
                     Console.WriteLine($"    the general store would not sell a {bought + 1}th chair");
 

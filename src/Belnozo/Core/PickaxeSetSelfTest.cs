@@ -370,9 +370,9 @@ public static class PickaxeSetSelfTest
             bad.Add($"the shipped chain is {SwingSets.ChainLength(Set, shipped)} blows, not 3");
         var expect = new[]
         {
-            (SwingStyle.Overhead, ContactKind.Chop),
-            (SwingStyle.SweepLeft, ContactKind.Slash),   // a horizontal swing is a Slash
-            (SwingStyle.Overhead, ContactKind.Chop),
+            (SwingStyle.Overhead, ContactKind.Strike),
+            (SwingStyle.SweepLeft, ContactKind.Twist),   // a horizontal swing is a Slash
+            (SwingStyle.Overhead, ContactKind.Strike),
         };
         // A standing body with no modifiers, so Sample gives the blow's bare shape.
         var standing = new BodyContext(0f, false, false, null);
@@ -387,7 +387,7 @@ public static class PickaxeSetSelfTest
             if (!(contact.From > SwingContact.WindFraction(Set, blow)))
                 bad.Add($"{Name(blow)}: the window opens at {contact.From:0.00}, " +
                         $"before the wind apex {SwingContact.WindFraction(Set, blow):0.00}");
-            if (contact.Kind == ContactKind.Chop)
+            if (contact.Kind == ContactKind.Strike)
             {
                 BlowPose pose = SwingContact.Sample(Set, blow, SwingContact.ImpactFraction(Set, blow),
                     default, 0f, shipped, in standing);

@@ -42,7 +42,7 @@ public static class PoiChoiceSelfTest
         for (int i = 0; i < count; i++)
         {
             var (wx, wz) = Site(i);
-            picks[i] = PoiPlacementSource.ChoosePoi(db, wx, wz, biome, PoiStanding.Core, null)?.Id;
+            picks[i] = PoiPlacementSource.ChoosePoi(db, wx, wz, biome, PoiStanding.Land, null)?.Id;
         }
         return picks;
     }

@@ -66,7 +66,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         cy += 16f;
         // A SECOND PRESS TURNS THE BRUSH OFF AGAIN AND RETURNS TO PLACE. ANY HELD BUILDING IS LET
         // GO SO A CLICK PAINTS INSTEAD OF DROPPING IT.
-        _w.Button(x + 10f, cy, innerW, 22f, "ROADS", () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Roads ? PoiForgeScreen.PoiTool.Place : PoiForgeScreen.PoiTool.Roads; },
+        _w.Button(x + 10f, cy, innerW, 22f, "ROADS", () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Roads ? PoiForgeScreen.PoiTool.None : PoiForgeScreen.PoiTool.Roads; },
             _tool == PoiForgeScreen.PoiTool.Roads ? new Vector4(0.16f, 0.30f, 0.44f, 1f) : Widgets.PanelLight);
         cy += 4f + 22f;
         if (_tool == PoiForgeScreen.PoiTool.Roads)
@@ -77,30 +77,30 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
                 () => _brush = Math.Min(8, _brush + 1));
             cy += 22f;
         }
-        _w.Button(x + 10f, cy, innerW, 22f, "TREES", () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Trees ? PoiForgeScreen.PoiTool.Place : PoiForgeScreen.PoiTool.Trees; },
+        _w.Button(x + 10f, cy, innerW, 22f, "TREES", () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Trees ? PoiForgeScreen.PoiTool.None : PoiForgeScreen.PoiTool.Trees; },
             _tool == PoiForgeScreen.PoiTool.Trees ? new Vector4(0.16f, 0.30f, 0.44f, 1f) : Widgets.PanelLight);
         cy += 4f + 22f;
         _w.Button(x + 10f, cy, innerW, 22f, poi.Plots.Count > 0 ? $"FARM PLOT ({poi.Plots.Count})" : "FARM PLOT",
-            () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Plots ? PoiForgeScreen.PoiTool.Place : PoiForgeScreen.PoiTool.Plots; },
+            () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Plots ? PoiForgeScreen.PoiTool.None : PoiForgeScreen.PoiTool.Plots; },
             _tool == PoiForgeScreen.PoiTool.Plots ? new Vector4(0.16f, 0.30f, 0.44f, 1f) : Widgets.PanelLight);
         cy += 4f + 22f;
-        _w.Button(x + 10f, cy, innerW, 22f, "CLIFF LINE", () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Cliffs ? PoiForgeScreen.PoiTool.Place : PoiForgeScreen.PoiTool.Cliffs; },
+        _w.Button(x + 10f, cy, innerW, 22f, "CLIFF LINE", () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Cliffs ? PoiForgeScreen.PoiTool.None : PoiForgeScreen.PoiTool.Cliffs; },
             _tool == PoiForgeScreen.PoiTool.Cliffs ? new Vector4(0.16f, 0.30f, 0.44f, 1f) : Widgets.PanelLight,
             enabled: !poi.IsIsland);
         if (poi.IsIsland) _w.Tip(x + 10f, cy, innerW, 22f, new Widgets.TipText("CLIFF LINE", "", "", "THE ISLAND IS THE GROUND - THE WORLD SHAPES IT", 1), true);
         cy += 4f + 22f;
-        _w.Button(x + 10f, cy, innerW, 22f, "ROAD LINK", () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Gates ? PoiForgeScreen.PoiTool.Place : PoiForgeScreen.PoiTool.Gates; },
+        _w.Button(x + 10f, cy, innerW, 22f, "ROAD LINK", () => { _held = null; _tool = _tool == PoiForgeScreen.PoiTool.Gates ? PoiForgeScreen.PoiTool.None : PoiForgeScreen.PoiTool.Gates; },
             _tool == PoiForgeScreen.PoiTool.Gates ? new Vector4(0.16f, 0.30f, 0.44f, 1f) : Widgets.PanelLight,
             enabled: !poi.IsIsland);
         if (poi.IsIsland) _w.Tip(x + 10f, cy, innerW, 22f, new Widgets.TipText("ROAD LINK", "", "", "AN ISLAND HAS NO ROAD TO JOIN", 1), true);
         cy += 4f + 22f;
 
         _w.Button(x + 10f, cy, innerW, 22f, poi.Walls.Count > 0 ? $"CASTLE WALL ({poi.Walls.Count})" : "CASTLE WALL",
-            () => { _held = null; _wallFrom = null; _tool = _tool == PoiForgeScreen.PoiTool.Walls ? PoiForgeScreen.PoiTool.Place : PoiForgeScreen.PoiTool.Walls; },
+            () => { _held = null; _wallFrom = null; _tool = _tool == PoiForgeScreen.PoiTool.Walls ? PoiForgeScreen.PoiTool.None : PoiForgeScreen.PoiTool.Walls; },
             _tool == PoiForgeScreen.PoiTool.Walls ? new Vector4(0.16f, 0.30f, 0.44f, 1f) : Widgets.PanelLight);
         cy += 4f + 22f;
         _w.Button(x + 10f, cy, innerW, 22f, poi.WallGates.Count > 0 ? $"WALL GATE ({poi.WallGates.Count})" : "WALL GATE",
-            () => { _held = null; _wallFrom = null; _tool = _tool == PoiForgeScreen.PoiTool.WallGates ? PoiForgeScreen.PoiTool.Place : PoiForgeScreen.PoiTool.WallGates; },
+            () => { _held = null; _wallFrom = null; _tool = _tool == PoiForgeScreen.PoiTool.WallGates ? PoiForgeScreen.PoiTool.None : PoiForgeScreen.PoiTool.WallGates; },
             _tool == PoiForgeScreen.PoiTool.WallGates ? new Vector4(0.16f, 0.30f, 0.44f, 1f) : poi.Walls.Count > 0 && poi.WallGates.Count == 0 ? Widgets.Warn : Widgets.PanelLight,
             enabled: poi.Walls.Count > 0);
         cy += 4f + 22f;

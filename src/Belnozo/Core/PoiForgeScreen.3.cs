@@ -215,9 +215,9 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         {
             PoiBuilding b = poi.Buildings[i];
             int index = i;
-            // Buildings can be picked up only while nothing is held and the structure tool is
+            // Buildings can be picked up only while nothing is held and no tool is
             // active; otherwise they get no right-click.
-            detail += AddBuilding(b.Structure, b.X, b.Z, b.Rotation, _held == null && _tool == PoiTool.Structures ? () =>
+            detail += AddBuilding(b.Structure, b.X, b.Z, b.Rotation, _held == null && _tool == PoiTool.None ? () =>
             {
                 Snapshot();
                 // The index is captured per building, so this runs against the list as it stood

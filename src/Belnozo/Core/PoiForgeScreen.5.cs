@@ -191,7 +191,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         float py = GmTools.PanelY + 16;
         _w.Frame(px, py, panelW, panelH);
         _w.LabelCentred(px + panelW * 0.5f, py + 10, 3, _pickingChest ? "CHOOSE A LOOT CHEST" : "CHOOSE A PIECE", Widgets.White);
-        Icons.Draw(_w.Ui, _pickingChest ? Icon.Chest : Icon.Asset, px + 12, py + 12, 14, Widgets.Dim);
+        Icons.Draw(_w.Ui, _pickingChest ? Icon.Bag : Icon.Furniture, px + 12, py + 12, 14, Widgets.Dim);
         float catX = px + 12, catY = py + 34;
         // Category buttons wrap to a new line when the next one would pass the right edge. The
         // grid starts below the last button line, so more categories push the grid down.
@@ -235,7 +235,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
                 if (_pickingChest) _heldChestId = asset.Id;
                 else if (asset.IsOre) _heldPitAsset = asset.Id;
                 else _heldAssetId = asset.Id;
-                _tool = PoiTool.Pieces;
+                _tool = PoiTool.Props;
                 _pickingChest = false;
                 _pickingShape = false;
             });

@@ -50,7 +50,7 @@ public static class RecordingSoundSelfTest
             tap.Keep();
             var mixed = (long)BlockFrames;
             Mix();
-            if (tap.Copy(mixed, kept, BlockFrames) != MixTap.Kept.Ok) return Say("    the tap did not keep a block once a film asked");
+            if (tap.Copy(mixed, kept, BlockFrames) != MixTap.Kept.Copied) return Say("    the tap did not keep a block once a film asked");
             for (var i = 0; i < kept.Length; i++)
                 if (kept[i] != block[i]) return Say($"    the kept mix differs from what reached the device at sample {i}");
 
@@ -65,7 +65,7 @@ public static class RecordingSoundSelfTest
             // After 1 + 1 + past blocks, the last block mixed starts at frame BlockFrames × (past
             // + 1), so the Ramp's sample for it is twice that frame, modulo a million.
             var latest = BlockFrames * (long)(past + 2) - BlockFrames;
-            return tap.Copy(latest, kept, BlockFrames) == MixTap.Kept.Ok && kept[0] == latest * 2 % 1_000_000 / 1_000_000f
+            return tap.Copy(latest, kept, BlockFrames) == MixTap.Kept.Copied && kept[0] == latest * 2 % 1_000_000 / 1_000_000f
                 || Say("    the tap's ring does not wrap to the right samples");
         });
         failures += Check("a sound asked for on a frame begins on the very sample the film takes for that frame: the tap keeps the sound stage's clock, the device asking late or on time", () =>
@@ -113,7 +113,7 @@ public static class RecordingSoundSelfTest
                 var ran = asked;
                 for (var i = 0; i < 8; i++) Mix(i % 2 == 1 ? 0.008 : 0);
                 var took = new float[(int)(asked - ran) * 2];
-                if (tap.Copy(ran, took, (int)(asked - ran)) != MixTap.Kept.Ok) return Say("    the tap lost the mix it was keeping");
+                if (tap.Copy(ran, took, (int)(asked - ran)) != MixTap.Kept.Copied) return Say("    the tap lost the mix it was keeping");
                 var begins = -1;
                 for (var i = 0; i < took.Length; i += 2)
                     if (MathF.Abs(took[i]) > 1e-4f) { begins = i / 2; break; }

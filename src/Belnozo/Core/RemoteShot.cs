@@ -149,7 +149,7 @@ namespace Belnozo.Core
             player.State = new CharacterState(
                 feet, facing,
                 walking ? 0.05f : 0f, walking ? 1.1f : 0f, walking ? 1f : 0f,
-                false, 0f, SwingStyle.None, 0f, aiming,
+                false, 0f, SwingStyle.Stab, 0f, aiming,
                 Shields.IsShield(main) ? null : main?.Archetype,
                 0f, 0f, 0f, Guns.IsPistol(main), CharacterRig.ChestBulgeOf(outfit, Player.Height), 0f,
                 RidePose.None, 0f, 0f, default(AnimationOverlay), 0f, 0f,

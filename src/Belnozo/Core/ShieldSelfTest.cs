@@ -410,7 +410,7 @@ public static class ShieldSelfTest
             if (!Near(player.Equipment.Totals[kind], bare.Totals[kind]))
                 bad.Add($"holding a shield alone, the hand strikes with {kind} {player.Equipment.Totals[kind]}, not the bare fist's {bare.Totals[kind]}");
         if (Shields.Striking(shield) is not null) bad.Add("a lone shield is something to strike with");
-        if (SwingSets.Of(shield) != SwingSet.OneHandSlash) bad.Add($"a lone shield swings {SwingSets.Of(shield)}, not the bare hand's chain");
+        if (SwingSets.Of(shield) != SwingSet.Sword1H) bad.Add($"a lone shield swings {SwingSets.Of(shield)}, not the bare hand's chain");
         // The shield's weight must lower move speed below the bare hand's even with no weapon
         // held.
         if (!(player.Equipment.Totals[StatKind.MoveSpeedBonus] < bare.Totals[StatKind.MoveSpeedBonus])) bad.Add("a shield held alone weighs nothing on the move");
@@ -441,7 +441,7 @@ public static class ShieldSelfTest
     private static bool S6ThePair(List<string> bad)
     {
         // Each weapon keeps its own chain with a shield: the sword its slash and the axe its chop.
-        foreach (var (what, weapon, expected) in new[] { ("sword", OneHandSword(), SwingSet.OneHandSlash), ("axe", OneHandAxe(), SwingSet.AxeChop) })
+        foreach (var (what, weapon, expected) in new[] { ("sword", OneHandSword(), SwingSet.Sword1H), ("axe", OneHandAxe(), SwingSet.Axe1H) })
         {
             var alone = SwingSets.Of(weapon);
             var shield = Shield("steel_kite_shield");
@@ -608,7 +608,7 @@ public static class ShieldSelfTest
 
     private static CharacterState StateOf(ItemDefinition weapon, float guard) => new(
         Stand: Vector3.Zero, YawRadians: 0f, LimbSwing: 0f, LimbTimer: 0f, HorizontalSpeed: 0f,
-        Grounded: false, VelocityY: 0f, Style: SwingStyle.Chop, SwingPhase: 0f, FirstPerson: false,
+        Grounded: false, VelocityY: 0f, Style: SwingStyle.Overhead, SwingPhase: 0f, FirstPerson: false,
         Held: weapon.Archetype, LimbShare: 0f, SecondArm: 0f, Hurt: 0f, Dead: false,
         HandScale: 0f, BowRest: 0f, Ride: RidePose.None, SitPhase: 0f, IdlePhase: 0f, Override: default,
         Stagger: 0f, Breath: 0f, Sheath: Sheaths.SlotFor(weapon), DualBlades: DualPairs.IsBladePair(weapon), Shield: Shields.Carries(weapon))

@@ -760,7 +760,7 @@ public static class SpearThrowSelfTest
                 Directory.CreateDirectory(sheets);
                 foreach (var pitch in new[] { 0f, 0.4f })
                     Console.WriteLine("    sheet " + CreatureSheet.Render(System.IO.Path.Combine(sheets, $"creature_throw_{fixture}_{pitch:0.0}.png"),
-                        $"a spear thrown, fixture {fixture}", measured, stock, null, SwingSet.OneHanded, 1, new[] { "side", "top" }, 12, 0.7f, 0f, pitch, null));
+                        $"a spear thrown, fixture {fixture}", measured, stock, null, SwingSet.Sword1H, 1, new[] { "side", "top" }, 12, 0.7f, 0f, pitch, null));
             }
             fixture++;
         }

@@ -188,7 +188,7 @@ public static class StoryJourneySelfTest
             // The woodpile is a wood node dressed as the firewood stack, with its
             // worked-out art.
             var stack = farm.Resources.FirstOrDefault();
-            if (stack is not { Kind: ResourceKind.WoodNode, Asset: "firewood_stack" })
+            if (stack is not { Kind: ResourceKind.Wood, Asset: "firewood_stack" })
                 return Say("    no woodpile by the mill");
             var art = BuildingDesign.ResolveAsset("firewood_stack");
             // A node with no spent cells would have nothing to show once worked out.
@@ -281,12 +281,12 @@ public static class StoryJourneySelfTest
                 return Say("    no wolf meat in the library");
             var oven = new Oven();
             // Cold and empty: the wood first.
-            if (OvenScreen.StepOf(oven, Supper.RawId, Supper.CookedId) != OvenScreen.LessonStep.Fuel)
+            if (OvenScreen.StepOf(oven, Supper.RawId, Supper.CookedId) != OvenScreen.LessonStep.Wood)
                 return Say("    a cold empty oven does not start with the wood");
             // The meat in with no wood: still the wood.
             oven.Put(meat, 0);
             // Meat with no fuel still asks for fuel first.
-            if (OvenScreen.StepOf(oven, Supper.RawId, Supper.CookedId) != OvenScreen.LessonStep.Fuel)
+            if (OvenScreen.StepOf(oven, Supper.RawId, Supper.CookedId) != OvenScreen.LessonStep.Wood)
                 return Say("    the meat in with no wood does not ask for wood");
             // The wood lit with the meat in: cooking.
             oven.AddFuel(1);

@@ -1090,7 +1090,7 @@ public static partial class SwingFlowSelfTest
             {
                 var contact = SwingContact.ContactOf(set, i, tuning);
                 var cue = new SwingCue(true, set, i, default, 0f, default, 0f, 0f,
-                    SmashPhase.Idle, 0f, 1f, false, 0f, 0);
+                    SmashPhase.None, 0f, 1f, false, 0f, 0);
                 // A float step of 0.005 adds up rounding error, so the last sample may stop just
                 // short of 1. Every sample still lands inside 0..1.
                 for (float p = 0f; p <= 1f; p += 0.005f)

@@ -162,7 +162,7 @@ public static partial class TwoHandSelfTest
         bool swinging = false, float progress = 0f, float guard = 0f, float reach = 0f,
         bool stowed = false, SheathSlot? sheath = null) =>
         new CharacterState(Vector3.Zero, Facing, 0f, 0.9f, walk, swinging, progress,
-            swinging ? (SwingStyle)SwingSets.ContactClass(cue.Set, cue.Blow) : SwingStyle.Standard,
+            swinging ? (SwingStyle)SwingSets.ContactClass(cue.Set, cue.Blow) : SwingStyle.Stab,
             0f, false, kit.Held, 0f, 0f, 0f, false, 0f, 0f, default(RidePose), 0f, guard,
             default(AnimationOverlay), 0f, 0f, sheath ?? kit.Sheath, stowed, reach, 1f, false, 0f,
             Repose.Standing, 0f, cue, false, default(SwimPose), false, 1f, false);
@@ -202,7 +202,7 @@ public static partial class TwoHandSelfTest
 
     private static SwingCue SmashCue(SwingSet set, SmashPhase phase, float progress, BlowEntry last = default) => new SwingCue(false,
         set, 0, default, 0f, last, 0f, 0f, phase, progress, 1f,
-        phase is SmashPhase.Windup or SmashPhase.Recover, 0f, 0);
+        phase is SmashPhase.Gather or SmashPhase.Recover, 0f, 0);
 
     /// <summary>Every chain this set allows from a fresh windup: three lengths for a melee set,
     /// two for a two-hander's.</summary>

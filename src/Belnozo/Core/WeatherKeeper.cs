@@ -908,6 +908,34 @@ public sealed partial class WeatherKeeper
         }
     }
 
+    /// <summary>
+    /// Find the funnel a place to touch down: the summoned spot first, then spots at a random
+    /// bearing between the spawn's nearest and furthest reach from the player. A clock with no
+    /// place found in its tries gives up until the weather changes.
+    /// </summary>
+    private void TrySpawn(Player player, WeatherConfig cfg)
+    {
+        if (_summonSpawn is { } summoned && Standable(summoned))
+        {
+            TouchDown(summoned, cfg, summoned: true);
+            return;
+        }
+        var centre = _summonSpawn ?? new Vector2(player.Position.X, player.Position.Z);
+        for (int i = 0; i < SpawnTries; i++)
+        {
+            var angle = (float)(_random.NextDouble() * MathF.PI * 2);
+            var metres = float.Lerp(cfg.TornadoSpawnMinMetres, cfg.TornadoSpawnMaxMetres, (float)_random.NextDouble());
+            var spot = centre + new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * WorldScale.ToVoxels(metres);
+            if (!Standable(spot)) { continue; }
+            TouchDown(spot, cfg, summoned: _summonSpawn is not null);
+            return;
+        }
+        _spawnFailed = true;
+    }
+
+    /// <summary>A cell the world holds an edit for: the funnel leaves those alone.</summary>
+    private bool Overridden(int x, int y, int z) => _world.OverrideAt(x, y, z) is not null;
+
     /// <summary>A spot a funnel may touch down on: no mountain, not beyond
     /// the rings, and no water on its surface.</summary>
     private bool Standable(Vector2 spot)
@@ -1023,7 +1051,7 @@ public sealed partial class WeatherKeeper
             MathF.Floor(standing.Z));
         // Probed up to 512 blocks above the head.
         if (SkyCover.Probe(_world, (int)eye.X, (int)eye.Y, (int)eye.Z,
-                512, Overhead.AnythingSolid) != CoverVerdict.Clear)
+                512, Overhead.AnythingSolid) != Cover.Open)
         {
             return;
         }
@@ -1072,7 +1100,7 @@ public sealed partial class WeatherKeeper
         if (!_funnel.Alive) { return; }
         var site = GrabSiteFor(player, vehicles, cfg);
         var decision = TornadoGrab.Decide(site, cfg);
-        if (decision.Verdict == GrabVerdict.Decline) { return; }
+        if (decision.Verdict == GrabVerdict.Skip) { return; }
         if (decision.Verdict == GrabVerdict.EjectThenGrab)
         {
             // Vehicles may be null; the grab then goes on without ejecting.

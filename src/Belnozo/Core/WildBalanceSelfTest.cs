@@ -52,20 +52,20 @@ public static class WildBalanceSelfTest
             (Biome.Plains, "Slime Slime Wolf Sheep Boar"),
             (Biome.Forest, "Wolf Wolf Slime Skeleton Boar Stag"),
             (Biome.Desert, "Skeleton Skeleton Slime Scorpion Vulture"),
-            (Biome.Mountain, "Brute Skeleton Wolf Yeti Vulture"),
+            (Biome.Mountains, "Brute Skeleton Wolf Yeti Vulture"),
             (Biome.Tundra, "Wolf Skeleton Brute Sheep Yeti"),
-            (Biome.Arctic, "Yeti Yeti Brute Vulture"),
-            (Biome.Swamp, "Wolf Wolf Skeleton Slime"),
-            (Biome.Volcanic, "Skeleton Skeleton Slime Brute"),
-            (Biome.Mesa, "Wolf Wolf Skeleton Scorpion"),
-            (Biome.Canyon, "Scorpion Scorpion Vulture Brute"),
-            (Biome.RockyDesert, "Wolf Skeleton Skeleton Brute"),
-            (Biome.IcySea, "Wolf Wolf Vulture Brute"),
-            (Biome.Glacier, "Wolf Wolf Stag Yeti"),
-            (Biome.Taiga, "Skeleton Skeleton Vulture Brute"),
-            (Biome.Meadow, "Slime Slime Stag Wolf"),
-            (Biome.Stoneland, "Boar Wolf Skeleton Brute"),
-            (Biome.Downs, "Sheep Sheep Stag Vulture Wolf")
+            (Biome.MegaMountains, "Yeti Yeti Brute Vulture"),
+            (Biome.WickedPlains, "Wolf Wolf Skeleton Slime"),
+            (Biome.Sporewood, "Skeleton Skeleton Slime Brute"),
+            (Biome.Scourlands, "Wolf Wolf Skeleton Scorpion"),
+            (Biome.Whitepan, "Scorpion Scorpion Vulture Brute"),
+            (Biome.Glasswaste, "Wolf Skeleton Skeleton Brute"),
+            (Biome.Ashpeaks, "Wolf Wolf Vulture Brute"),
+            (Biome.Rimefall, "Wolf Wolf Stag Yeti"),
+            (Biome.Stormcrown, "Skeleton Skeleton Vulture Brute"),
+            (Biome.Shallows, "Slime Slime Stag Wolf"),
+            (Biome.Hollows, "Boar Wolf Skeleton Brute"),
+            (Biome.FloatingIslands, "Sheep Sheep Stag Vulture Wolf")
         ];
     }
 

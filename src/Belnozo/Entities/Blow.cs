@@ -29,7 +29,11 @@ public readonly record struct BlowPose(
     float Slide = 0f,
     // Extra depth on the lunging hand's reach, beyond Grip:
     float Plunge = 0f
-);
+)
+{
+    // Which way the blade itself points on the ground: the arm's yaw plus the weapon's own.
+    public float Yaw => Yw + WeaponYaw;
+}
 // ── Per-frame context ──
 //
 // How hard the body is walking, whether it's in the air, whether it's

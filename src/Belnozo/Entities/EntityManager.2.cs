@@ -331,7 +331,7 @@ public sealed partial class EntityManager
         var slice = new SwingSlice(true, blade.Cue.Set, blade.Cue.Blow, from, to, start, end, origin);
         var swept = start;
         var sweptEnd = end;
-        if (contact.Kind != SwingContactKind.None
+        if (contact.Kind != ContactKind.Twist
             && !SwingContact.ConeStretch(contact, blow, from, to, start, end, tuning, out swept, out sweptEnd)) return slice;
         foreach (var mob in _mobs)
         {

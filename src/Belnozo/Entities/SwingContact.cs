@@ -11,6 +11,14 @@ namespace Belnozo.Entities;
 /// where over the blow's progress the wind peaks and the blade lands.
 /// </summary>
 /// <param name="Step">How far the lowered feet step in: a spin pivots on a short step.</param>
+/// <param name="Open">Where over the blow's progress its contact window opens; unset, halfway from
+/// the wind to the impact.</param>
+/// <param name="Close">Where the window closes and the follow-through is reached; unset, a fixed
+/// stretch past the impact.</param>
+/// <param name="Drive">How far the body is carried forward at the follow-through, in metres; unset,
+/// the shape's own.</param>
+/// <param name="Coiled">Whether the blow starts from its own drawn-back S key rather than halfway
+/// between the guard and its wind.</param>
 public readonly record struct BlowDef(
     string Name,
     SwingStyle Style,
@@ -21,7 +29,27 @@ public readonly record struct BlowDef(
     float Wind,
     float Impact,
     bool Spins = false,
-    float Step = 1f);
+    float Step = 1f,
+    float Open = float.NaN,
+    float Close = float.NaN,
+    float Drive = float.NaN,
+    bool Coiled = false)
+{
+    /// <summary>The wind-up key: where the blade is drawn back to.</summary>
+    public BlowKey W => SwingContact.KeysOf(in this).W;
+
+    /// <summary>The impact key: where the blade lands.</summary>
+    public BlowKey I => SwingContact.KeysOf(in this).I;
+
+    /// <summary>The follow-through key, held to the blow's end.</summary>
+    public BlowKey F => SwingContact.KeysOf(in this).F;
+
+    /// <summary>Whether the blow carries an S key of its own.</summary>
+    public bool HasAuthoredS => Coiled;
+
+    /// <summary>The S key the blow starts from: its own, or the one worked out from its W.</summary>
+    public BlowKey PrintedS => SwingContact.KeysOf(in this).S;
+}
 
 /// <summary>
 /// The blows of every swing set, in chain order: the opener first and the finisher last.
@@ -30,12 +58,18 @@ public static partial class SwingContact
 {
     private const float SpinStep = 0.35f;
 
+    // The dagger's quick blows step in at a little over half; its Lunge steps in full.
+    private const float QuickStep = 0.55f;
+
+    // How far a lunge carries the body out at its follow-through, in metres.
+    private const float LungeDrive = 0.245f;
+
     private static readonly BlowDef[] Sword1H =
     {
         new("Cross Cut", SwingStyle.SweepLeft, 1f, 1f, 1f, BladeStrikes.Right, 0.3f, 0.5f),
         new("Back Cut", SwingStyle.SweepRight, 0.9f, 0.9f, 1f, BladeStrikes.Right, 0.28f, 0.48f),
         new("Level Slash", SwingStyle.SweepLeft, 1f, 1f, 1.2f, BladeStrikes.Right, 0.3f, 0.5f),
-        new("Lunge", SwingStyle.Stab, 1.2f, 1.3f, 1.6f, BladeStrikes.Right, 0.35f, 0.55f),
+        new("Lunge", SwingStyle.Stab, 1.2f, 1.3f, 1.6f, BladeStrikes.Right, 0.35f, 0.55f, Drive: LungeDrive, Coiled: true),
     };
 
     private static readonly BlowDef[] Sword2H =
@@ -63,10 +97,10 @@ public static partial class SwingContact
     // DaggerDamage); the table's are the fallback.
     private static readonly BlowDef[] Dagger =
     {
-        new("Jab", SwingStyle.Stab, 1f, 1f, 1f, BladeStrikes.Right, 0.25f, 0.42f),
-        new("Cross Jab", SwingStyle.Stab, 0.8f, 0.85f, 0.9f, BladeStrikes.Right, 0.24f, 0.4f),
-        new("Gut Stab", SwingStyle.Stab, 0.9f, 0.9f, 1f, BladeStrikes.Right, 0.26f, 0.44f),
-        new("Lunge", SwingStyle.Stab, 1.3f, 1.25f, 1.4f, BladeStrikes.Right, 0.35f, 0.55f),
+        new("Jab", SwingStyle.Stab, 1f, 1f, 1f, BladeStrikes.Right, 0.25f, 0.42f, false, QuickStep, 0.36f, 0.64f),
+        new("Cross Jab", SwingStyle.Stab, 0.8f, 0.85f, 0.9f, BladeStrikes.Right, 0.24f, 0.4f, false, QuickStep, 0.3f, 0.62f),
+        new("Gut Stab", SwingStyle.Stab, 0.9f, 0.9f, 1f, BladeStrikes.Right, 0.26f, 0.44f, false, QuickStep, 0.38f, 0.68f),
+        new("Lunge", SwingStyle.Stab, 1.3f, 1.25f, 1.4f, BladeStrikes.Right, 0.35f, 0.55f, false, 1f, 0.44f, 0.84f, LungeDrive, true),
     };
 
     private static readonly BlowDef[] Spear =

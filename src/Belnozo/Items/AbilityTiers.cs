@@ -47,7 +47,7 @@ public static class AbilityTiers
 
     public readonly record struct RegenerateTier(float PerSecond, float LingerSeconds, bool Creep, bool Cleanse);
 
-    public readonly record struct BurrowTier(float RangeMetres, float UnseenSeconds, float UntouchableSeconds, bool Launches,
+    public sealed record BurrowTier(float RangeMetres, float UnseenSeconds, float UntouchableSeconds, bool Launches,
         bool GuaranteedCrit);
 
     // The shout: wider, further, more rings; a shove at tier 1, a hurl after, and a stun from tier 3.

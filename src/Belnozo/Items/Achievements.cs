@@ -226,7 +226,7 @@ public static class Achievements
                 made.Add(new Achievement(Learn(use, tier), use == GearUse.Wear ? AchievementGroup.Wearing : AchievementGroup.Wielding,
                     "Learn to " + wore + " " + Title(metals),
                     tier == 1 ? "Be taught it by " + teacher : $"Be taught it by {teacher} in ring {tier} or beyond",
-                    use == GearUse.Wear ? Icon.Armour : Icon.Tool, tier));
+                    use == GearUse.Wear ? Icon.Armour : Icon.Weapon, tier));
             }
 
         made.Add(new Achievement(OwnHouse, AchievementGroup.Town, "Own a House",

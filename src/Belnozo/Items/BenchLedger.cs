@@ -20,6 +20,9 @@ public sealed partial class BenchLedger
     /// <summary>The surface that is open, or null between sessions.</summary>
     public BenchKind? Bench { get; private set; }
 
+    /// <summary>Whether a surface is open.</summary>
+    public bool Active => Bench != null;
+
     public void Open(BenchKind bench, Player player)
     {
         Bench = bench;

@@ -55,8 +55,18 @@ public sealed class BuildingBlueprint
 
     public List<BuildingFurnitureItem> Furniture { get; set; } = new();
 
+    /// <summary>A free-form build's blocks and quarter detail, as boxes of one material each.</summary>
+    public List<StructureOp> Ops { get; set; } = new();
+    public List<StructureOp> QuarterOps { get; set; } = new();
+
     /// <summary>The doors of a free-form build.</summary>
     public List<StructureDoor> Doors { get; set; } = new();
+
+    /// <summary>A free-form build's FOR SALE board; null for none.</summary>
+    public StructureSaleSign? SaleSign { get; set; }
+
+    /// <summary>A free-form build's guard posts; null for none.</summary>
+    public List<StructureGuardPost>? GuardPosts { get; set; }
 
     /// <summary>The upper floor of a free-form build; null for a single storey.</summary>
     public BuildingFloorMark? SecondFloor { get; set; }

@@ -268,6 +268,25 @@ public sealed partial class BuildingDesign
         _carriedUpperColumns = null;
     }
 
+    /// <summary>The courses each column's fixed fittings - the interior blocks that stand in a
+    /// floor's storey - fill, built once and kept until the plan changes.</summary>
+    private Dictionary<(int, int), HashSet<int>> CarriedHeights(bool upper)
+    {
+        var cached = upper ? _carriedUpperColumns : _carriedGroundColumns;
+        if (cached != null) return cached;
+        int bottom = FurnitureBaseY(upper), top = upper ? UpperWallTop : GroundWallTop;
+        var columns = new Dictionary<(int, int), HashSet<int>>();
+        foreach (var ((x, y, z), block) in _interior)
+        {
+            if (y < bottom || y > top || !Blocks.IsSolid(block)) continue;
+            if (!columns.TryGetValue((x, z), out var ys)) columns[(x, z)] = ys = new HashSet<int>();
+            ys.Add(y);
+        }
+        if (upper) _carriedUpperColumns = columns;
+        else _carriedGroundColumns = columns;
+        return columns;
+    }
+
     /// <summary>
     /// True when a block belongs to a fixed fitting of a floor.
     /// </summary>

@@ -43,8 +43,8 @@ public static class BuildingExport
         def.SizeZ = cells.Keys.Max(c => c.z) - minZ + 1;
         if (design.NpcSpawn is { } sp)
         {
-            def.NpcSpawnX = sp.x - minX;
-            def.NpcSpawnZ = sp.z - minZ;
+            def.NpcSpawnX = sp.X - minX;
+            def.NpcSpawnZ = sp.Z - minZ;
         }
         // One single-cell box per published cell, layer by layer.
         var runs = cells.OrderBy(c => c.Key.y).ThenBy(c => c.Key.z).ThenBy(c => c.Key.x);
@@ -67,7 +67,7 @@ public static class BuildingExport
         var cells = new Dictionary<(int x, int y, int z), BlockType>();
         // Later sources overwrite earlier ones at the same cell, so interior cells win over the
         // shell.
-        design.Build((x, y, z, block) => cells[(x, y, z)] = block, published: true);
+        design.Build((x, y, z, block) => cells[(x, y, z)] = block, includeRoof: true);
         foreach (var ((x, y, z), block) in design.InteriorCells)
             cells[(x, y, z)] = block;
         // Each furniture piece's glow, only over the building's own columns and only
@@ -81,9 +81,9 @@ public static class BuildingExport
         // This runs last so the clearing and the cobble floor win over shell, interior and glow.
         if (design.NpcSpawn is { } spawn)
         {
-            for (int y = 1; y <= StandingHeight; y++) cells.Remove((spawn.x, y, spawn.z));
+            for (int y = 1; y <= StandingHeight; y++) cells.Remove((spawn.X, y, spawn.Z));
             // The floor is always at y 0, whatever height the spawn itself has.
-            cells[(spawn.x, 0, spawn.z)] = BlockType.Cobble;
+            cells[(spawn.X, 0, spawn.Z)] = BlockType.Cobble;
         }
         return cells;
     }
@@ -190,8 +190,8 @@ public static class BuildingExport
         def.SizeZ = maxZ + 1;
         if (design.NpcSpawn is { } sp)
         {
-            def.NpcSpawnX = sp.x - ox;
-            def.NpcSpawnZ = sp.z - oz;
+            def.NpcSpawnX = sp.X - ox;
+            def.NpcSpawnZ = sp.Z - oz;
         }
         if (design.SaleSign is { } sale)
         {
@@ -268,11 +268,11 @@ public static class BuildingExport
         {
             // Sizes only grow: where the largest new cell index lies inside the standing size, the
             // standing size is kept.
-            if (keys.Max(k => k.x) < standing.SizeX)
+            if (keys.Max(k => k.Item1) < standing.SizeX)
                 definition.SizeX = standing.SizeX;
-            if (keys.Max(k => k.y) < standing.SizeY)
+            if (keys.Max(k => k.Item2) < standing.SizeY)
                 definition.SizeY = standing.SizeY;
-            if (keys.Max(k => k.z) < standing.SizeZ)
+            if (keys.Max(k => k.Item3) < standing.SizeZ)
                 definition.SizeZ = standing.SizeZ;
         }
         // A door box is carried over only when neither file uses grid doors.

@@ -14,6 +14,12 @@ public interface ICombatTarget
     void AddStatus(StatusKind kind, float magnitude, float duration);
 
     /// <summary>
+    /// Lays a status on for <paramref name="holder"/> (a tether), to be let go with
+    /// <see cref="ReleaseStatuses"/>. A target that keeps no held statuses lays it on plain.
+    /// </summary>
+    void AddStatus(StatusKind kind, float magnitude, float duration, object? holder) => AddStatus(kind, magnitude, duration);
+
+    /// <summary>
     /// Lets go every status laid on by <paramref name="holder"/> (a tether, a fight). A target
     /// that keeps no held statuses has nothing to let go.
     /// </summary>

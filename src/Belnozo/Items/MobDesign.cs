@@ -47,7 +47,7 @@ public sealed class MobDesign
     /// <summary>Counts every change, so a screen can tell when to look again.</summary>
     public int Revision { get; private set; }
 
-    public IReadOnlyDictionary<(int x, int y, int s), MobMaterial> Cells => _cells;
+    public IReadOnlyDictionary<(int X, int Y, int S), MobMaterial> Cells => _cells;
     public IReadOnlyList<(int x, int y, int s)> Feet => _feet;
     public IReadOnlyList<(int x, int y, int s)> Hands => _hands;
     public IReadOnlyList<(int x, int y, int s)> WeakPoints => _weakPoints;

@@ -280,7 +280,7 @@ public struct Shot
 
 /// <summary>
 /// One thrown spear's phase. A Gone phase carries no position; only a
-/// Launched phase carries velocity and the item.
+/// Flying phase carries velocity and the item.
 /// </summary>
 public struct SpearState
 {
@@ -297,7 +297,7 @@ public struct SpearState
     public Vector3 Direction;
 
     /// <summary>
-    /// The carried item encoding. Empty on every phase but Launched.
+    /// The carried item encoding. Empty on every phase but Flying.
     /// </summary>
     public byte[] Item;
 
@@ -312,8 +312,8 @@ public struct SpearState
         if (Phase == SpearPhase.Gone) return;   // no last position known
         NetVectors.PutVector(w, Position);
         NetVectors.PutVector(w, Direction);
-        // Only a Launched phase carries velocity and the item.
-        if (Phase != SpearPhase.Launched) return;
+        // Only a Flying phase carries velocity and the item.
+        if (Phase != SpearPhase.Flying) return;
         NetVectors.PutVector(w, Velocity);
         NetVectors.PutBlob(w, Item ?? Array.Empty<byte>());
     }
@@ -330,7 +330,7 @@ public struct SpearState
         if (m.Phase == SpearPhase.Gone) return m;
         m.Position = NetVectors.GetVector(r);
         m.Direction = NetVectors.GetVector(r);
-        if (m.Phase != SpearPhase.Launched) return m;
+        if (m.Phase != SpearPhase.Flying) return m;
         m.Velocity = NetVectors.GetVector(r);
         m.Item = NetVectors.GetBlob(r, 16777216);
         return m;

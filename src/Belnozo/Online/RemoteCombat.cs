@@ -71,7 +71,7 @@ public struct RemoteCombat
     /// resting, no guard value is set, and any lead has run out.
     /// </summary>
     private static bool CueIsIdle(in SwingCue cue) => cue.Equals(default(SwingCue)) || (!cue.Active &&
-        cue.Smash == SmashPhase.Resting && cue.DrawGlide <= 0f && cue.GuardHeld == null && cue.GuardGrip == null &&
+        cue.Smash == SmashPhase.None && cue.DrawGlide <= 0f && cue.GuardHeld == null && cue.GuardGrip == null &&
         (cue.LeadSeconds <= 0f || cue.LeadAge >= cue.LeadSeconds));
 
     public static RemoteCombat Of(in CharacterState st) => new()

@@ -43,7 +43,7 @@ public sealed class RemoteDungeons
                 else
                 {
                     _offers[offer.Instance] = offer;
-                    if (offer.Kind == OfferKind.Prompt)
+                    if (offer.Kind == OfferKind.Popup)
                         _promptEnds[offer.Instance] = now + Math.Clamp(offer.Seconds, 0f, 600f);
                     else
                         _promptEnds.Remove(offer.Instance);
@@ -72,7 +72,7 @@ public sealed class RemoteDungeons
         {
             // A prompt must have both Kind Prompt and a live end time to count; an expired one
             // belongs to StandingAt instead.
-            if (offer.Kind == OfferKind.Prompt && _promptEnds.TryGetValue(inst, out double end) && now < end)
+            if (offer.Kind == OfferKind.Popup && _promptEnds.TryGetValue(inst, out double end) && now < end)
                 return offer;
         }
         return null;
@@ -95,7 +95,7 @@ public sealed class RemoteDungeons
                 return offer;
             // A prompt with no recorded end also reads as standing, and the copy is returned while
             // the stored offer stays a prompt.
-            if (offer.Kind == OfferKind.Prompt && (!_promptEnds.TryGetValue(inst, out double end) || now >= end))
+            if (offer.Kind == OfferKind.Popup && (!_promptEnds.TryGetValue(inst, out double end) || now >= end))
                 return offer with { Kind = OfferKind.Standing };
         }
         return null;
@@ -130,7 +130,7 @@ public sealed class RemoteDungeons
     {
         // Only a prompt is converted; answering any other kind changes nothing and does not bump
         // Version.
-        if (_offers.TryGetValue(instance, out DungeonOffer offer) && offer.Kind == OfferKind.Prompt)
+        if (_offers.TryGetValue(instance, out DungeonOffer offer) && offer.Kind == OfferKind.Popup)
         {
             _promptEnds.Remove(instance);
             DungeonOffer standing = offer with { Kind = OfferKind.Standing };

@@ -70,9 +70,9 @@ public sealed partial class CharacterRig : IDisposable
 
         var player0 = Settled(player);
         var cue = player0.Cue;
-        // Head corners are left out from the moment a smash leaves Ready or starts biting, and the
+        // Head corners are left out from the moment a smash leaves None or starts biting, and the
         // smash hull takes over.
-        var smashing = cue.Smash != SmashPhase.Ready || SwingContact.SmashBiteWeight(in cue) > 0;
+        var smashing = cue.Smash != SmashPhase.None || SwingContact.SmashBiteWeight(in cue) > 0;
         (float headward, float lateral)[]? headCorners = null;
         if (item.HasHead && !smashing)
         {
@@ -82,7 +82,7 @@ public sealed partial class CharacterRig : IDisposable
         }
 
         // Edge corners count only while no smash has gone past forming and none is biting.
-        var quiet = (cue.Smash is SmashPhase.Ready or SmashPhase.Forming) && !(SwingContact.SmashBiteWeight(in cue) > 0);
+        var quiet = (cue.Smash is SmashPhase.None or SmashPhase.Gather) && !(SwingContact.SmashBiteWeight(in cue) > 0);
         (float headward, float lateral)[]? edgeCorners = null;
         if (!item.HasHead && quiet && item.Solid != null)
         {
@@ -113,7 +113,7 @@ public sealed partial class CharacterRig : IDisposable
         }
         // Outside a smash the keys come from the last smash's set, so the seek pitch holds after
         // release.
-        var hold = cue.Smash != SmashPhase.Ready ? cue.Set : cue.Last.Set;
+        var hold = cue.Smash != SmashPhase.None ? cue.Set : cue.Last.Set;
         var keys = SwingContact.SmashKeys(hold);
         return new FloorGuard(attachedY, length, seekFloor, headCorners, smashHull, bite,
             -MathF.Abs(floor.SmashBiteMetres), keys.I.Pitch, null, 0f,
@@ -221,7 +221,7 @@ public sealed partial class CharacterRig : IDisposable
             armAngle += (ownerPlayed - MathF.PI / 2f - armAngle) * playedAnim.Weight;
         if (guard.Carry is { } carryCurve)
         {
-            var solidAngle = SwingContact.FloorGuardSolidPitch(guard.HandMetres, carryCurve, armAngle, guard.CarryFloorMetres);
+            var solidAngle = SwingContact.FloorSolidPitch(guard.HandMetres, carryCurve, armAngle, guard.CarryFloorMetres);
             // A weight of 1 or more snaps to the clamped angle. Lower weights ease toward it,
             // clamped to [0, 1].
             armAngle = guard.CarryWeight >= 1f ? solidAngle : float.Lerp(armAngle, solidAngle, Math.Clamp(guard.CarryWeight, 0f, 1f));

@@ -558,10 +558,10 @@ public sealed partial class CharacterRig : IDisposable
 	private static Belnozo.Entities.SwingCue LeadOutOnly(in Belnozo.Entities.SwingCue cue)
 	{
 		// Only a blow or smash whose lead-out has started and not yet run out is kept. It comes
-		// back inactive, with its smash phase reset to Active and zeroed timings. Anything else
+		// back inactive, with its smash phase reset to None and zeroed timings. Anything else
 		// becomes the default cue.
 		return cue.Last.Kind is Entities.EntryKind.Blow or Entities.EntryKind.Smash && cue.LeadSeconds > 0f && cue.LeadAge < cue.LeadSeconds
-			? new Entities.SwingCue(false, cue.Set, cue.Blow, cue.Entry, cue.EntryWeight, cue.Last, cue.LeadAge, cue.LeadSeconds, Entities.SmashPhase.Active, 0f, 0f, cue.Aloft, 0, cue.ChainLength, cue.Air)
+			? new Entities.SwingCue(false, cue.Set, cue.Blow, cue.Entry, cue.EntryWeight, cue.Last, cue.LeadAge, cue.LeadSeconds, Entities.SmashPhase.None, 0f, 0f, cue.Aloft, 0, cue.ChainLength, cue.Air)
 			: default;
 	}
 

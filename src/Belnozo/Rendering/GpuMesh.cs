@@ -76,6 +76,22 @@ public unsafe sealed class GpuMesh : IDisposable
         gl.EnableVertexAttribArray(2);
     }
 
+    /// <summary>
+    /// A mesh over the given words, or null when there are no indices to draw. A mesh baked
+    /// without a light payload gets an all-zero light buffer.
+    /// </summary>
+    public static GpuMesh? Create(GL gl, uint[] vertices, uint[] indices, uint[]? light)
+        => indices.Length == 0 ? null : new GpuMesh(gl, vertices, indices, light ?? new uint[vertices.Length]);
+
+    /// <summary>Draws every triangle with whatever program is bound.</summary>
+    public void Draw()
+    {
+        if (IndexCount == 0 || _gl is not { } gl) return;
+        gl.BindVertexArray(_vao);
+        gl.DrawElements(PrimitiveType.Triangles, (uint)IndexCount, DrawElementsType.UnsignedInt, null);
+        gl.BindVertexArray(0);
+    }
+
     public int IndexCount { get; }
 
     /// <remarks>

@@ -443,7 +443,7 @@ public sealed partial class SceneRenderer : IDisposable
         {
             double cycle = state.Cycle;
             var stage = TrapLaw.GeyserStageAt(cycle);
-            if (stage == GeyserStage.Quiet) return;
+            if (stage == GeyserStage.Idle) return;
             float width = trap.Width;
             // The mouth sits half a block above the anchor.
             var mouth = trap.Anchor + new Vector3(0f, 0.5f, 0f);

@@ -288,7 +288,7 @@ internal static partial class LakeInflowWalk
         if (half >= 0 && half + 1 < args.Length && int.TryParse(args[half + 1], out var extent)) halfExtent = extent;
         var landformAt = System.Array.IndexOf(args, "--landform");
         var landform = landformAt >= 0 && landformAt + 1 < args.Length && Enum.TryParse<LandformKind>(args[landformAt + 1], ignoreCase: true, out var named)
-            ? named : LandformKind.HardTerraces;
+            ? named : LandformKind.Terraced;
         var clock = Stopwatch.StartNew();
         var generator = new TerrainGenerator(seed, landform);
         generator.PrepareRivers().Wait();

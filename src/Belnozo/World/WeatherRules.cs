@@ -72,7 +72,7 @@ public static class WeatherRules
     /// acid rain off the dry biomes.
     public static WeatherKind[] Defaults(Biome biome)
     {
-        bool dry = biome is Biome.Sands or Biome.Waste;
+        bool dry = biome is Biome.Desert or Biome.Glasswaste;
         var kinds = new List<WeatherKind>(capacity: 6) { WeatherKind.LightRain, WeatherKind.Storm };
         // Checked at height 0, so only the biome itself decides; height-based snow and mountains
         // do not count here.

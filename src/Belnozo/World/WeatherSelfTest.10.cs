@@ -384,24 +384,24 @@ public static partial class WeatherSelfTest
             var open = new GrabSite(true, false, false, false, float.PositiveInfinity, 1f, false, 0f, intensity, 100f);
             var rows = new (string Under, GrabSite Site, GrabVerdict Verdict, float Carry)[]
             {
-                ("a 4 m roof", open with { CeilingMetres = 4f }, GrabVerdict.None, 0f),
+                ("a 4 m roof", open with { CeilingMetres = 4f }, GrabVerdict.Skip, 0f),
                 ("a 12 m roof", open with { CeilingMetres = 12f }, GrabVerdict.Grab, 10f),
                 ("an open sky", open, GrabVerdict.Grab, 30f),
-                ("a column still streaming", open with { CeilingMetres = 0f }, GrabVerdict.None, 0f),
-                ("a balloon", open with { Riding = true, Flies = true }, GrabVerdict.None, 0f),
-                ("a car", open with { Riding = true, Flies = false }, GrabVerdict.GrabVehicle, 30f),
-                ("noclip", open with { FlyMode = true }, GrabVerdict.None, 0f),
-                ("a dead player", open with { Alive = false }, GrabVerdict.None, 0f),
-                ("out of reach", open with { DistanceToAxisMetres = config.TornadoGrabRadiusMetres + 1f }, GrabVerdict.None, 0f),
-                ("already held", open with { AlreadyHeld = true }, GrabVerdict.None, 0f),
-                ("cooling down", open with { Cooldown = 1f }, GrabVerdict.None, 0f),
+                ("a column still streaming", open with { CeilingMetres = 0f }, GrabVerdict.Skip, 0f),
+                ("a balloon", open with { Riding = true, Flies = true }, GrabVerdict.Skip, 0f),
+                ("a car", open with { Riding = true, Flies = false }, GrabVerdict.EjectThenGrab, 30f),
+                ("noclip", open with { FlyMode = true }, GrabVerdict.Skip, 0f),
+                ("a dead player", open with { Alive = false }, GrabVerdict.Skip, 0f),
+                ("out of reach", open with { DistanceToAxisMetres = config.TornadoGrabRadiusMetres + 1f }, GrabVerdict.Skip, 0f),
+                ("already held", open with { AlreadyHeld = true }, GrabVerdict.Skip, 0f),
+                ("cooling down", open with { Cooldown = 1f }, GrabVerdict.Skip, 0f),
             };
 
             foreach (var (under, site, due, carry) in rows)
             {
                 var decision = TornadoGrab.Decide(site, config);
                 // Carry is compared only when a grab is due. A refusal's carry is not checked.
-                if (decision.Verdict != due || due != GrabVerdict.None && MathF.Abs(decision.CarryMetres - carry) > 0.001f)
+                if (decision.Verdict != due || due != GrabVerdict.Skip && MathF.Abs(decision.CarryMetres - carry) > 0.001f)
                 {
                     Console.WriteLine($"    under {under} the grab was {decision.Verdict} carrying {decision.CarryMetres} m; {due} carrying {carry} m was due");
                     return false;

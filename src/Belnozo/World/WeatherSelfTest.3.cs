@@ -601,7 +601,7 @@ public static partial class WeatherSelfTest
         {
             // Only columns the walk settled without reading are compared against SkyCover.Roofed
             // at the same height.
-            if (seen[i] is ColumnVerdict.Clear or ColumnVerdict.Raining)
+            if (seen[i] is ColumnVerdict.Dry or ColumnVerdict.Raining)
             {
                 var (dx, dz) = SkyCover.ColumnOffset(i);
                 var exposed = !SkyCover.Roofed(world, x + dx, y, z + dz);

@@ -223,7 +223,7 @@ public static partial class WeatherSelfTest
 
         // These three biomes are anchors. A missing one fails the check instead of leaving the
         // blizzard gate unchecked for a known snow or no-snow case.
-        foreach ((Biome biome, bool expected) in new[] { (Biome.Tundra, true), (Biome.Desert, false), (Biome.Savanna, false) })
+        foreach ((Biome biome, bool expected) in new[] { (Biome.Tundra, true), (Biome.Desert, false), (Biome.WickedPlains, false) })
         {
             if (!found.TryGetValue(biome, out (int X, int Z) at))
             {

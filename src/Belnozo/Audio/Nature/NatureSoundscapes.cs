@@ -22,13 +22,13 @@ public static class NatureSoundscapes
     /// <summary>
     /// Any biome with no entry in Build gets the meadow soundscape instead of failing. A newly
     /// added Biome value therefore sounds like the meadow until it is given its own entry. The
-    /// fallback indexes the table directly, so it relies on Build always yielding a Biome.Meadow
+    /// fallback indexes the table directly, so it relies on Build always yielding a Biome.Plains
     /// entry. Without that entry, an unknown biome throws KeyNotFoundException here instead of
     /// falling back, while known biomes keep working. That makes the fault easy to miss. The result
     /// is the shared instance stored in the table, not a new one per call, so callers see the same
     /// object for a given biome.
     /// </summary>
-    public static BiomeSoundscape For(Biome biome) => Table.TryGetValue(biome, out var s) ? s : Table[Biome.Meadow];
+    public static BiomeSoundscape For(Biome biome) => Table.TryGetValue(biome, out var s) ? s : Table[Biome.Plains];
 
     /// <summary>
     /// Exposes the dictionary's live value collection rather than a copy. Nothing writes the table
@@ -60,7 +60,7 @@ public static class NatureSoundscapes
     {
         // Meadow — songbirds and meadowlarks, a skylark overhead, a dawn chorus, a bee by
         // day, crickets and a far owl at night.
-        yield return new BiomeSoundscape(Biome.Meadow,
+        yield return new BiomeSoundscape(Biome.Plains,
             "Happy birds: songbirds and meadowlarks all day, a skylark overhead, a dawn chorus; crickets and a far owl at night.",
             [new BedSpec(NatureBedKind.BreezeGrass, 1f, new Activity(1f, 1f, 0.9f, 0.7f), 0.5f, false),
              new BedSpec(NatureBedKind.CricketsField, 0.9f, new Activity(0.15f, 0f, 0.7f, 1f), 0.9f, true)],
@@ -127,7 +127,7 @@ public static class NatureSoundscapes
 
         // Mountain — the wind with its whistle, a hawk echoing off the slopes, a raven,
         // stones trickling, a few small birds.
-        yield return new BiomeSoundscape(Biome.Mountain,
+        yield return new BiomeSoundscape(Biome.Mountains,
             "Wind with a whistle in it; a hawk echoing off the slopes, a raven, stones trickling; a few small birds lower down.",
             [new BedSpec(NatureBedKind.BreezeHigh, 1f, Activity.Always, 0.3f, false)],
             [
@@ -140,7 +140,7 @@ public static class NatureSoundscapes
             NatureSpace.Peaks);
 
         // Snow — a thin cold wind, ravens crossing, the ground groaning under the ice.
-        yield return new BiomeSoundscape(Biome.Snow,
+        yield return new BiomeSoundscape(Biome.Tundra,
             "A thin cold wind keening; ravens croaking across the snow, and now and then the frozen ground groaning.",
             [new BedSpec(NatureBedKind.BreezeCold, 1f, Activity.Always, 0.3f, false)],
             [
@@ -150,7 +150,7 @@ public static class NatureSoundscapes
             NatureSpace.Ice);
 
         // Cliffs — a gale, an eagle's cry, stones falling below.
-        yield return new BiomeSoundscape(Biome.Cliffs,
+        yield return new BiomeSoundscape(Biome.MegaMountains,
             "A gale over the high country; an eagle's cry echoing, stones falling somewhere below. Little else lives this high.",
             [new BedSpec(NatureBedKind.BreezeGale, 1f, Activity.Always, 0.2f, false)],
             [
@@ -160,7 +160,7 @@ public static class NatureSoundscapes
             NatureSpace.Peaks);
 
         // Swamp — crows and ravens, a flock lifting off, a barn owl at night.
-        yield return new BiomeSoundscape(Biome.Swamp,
+        yield return new BiomeSoundscape(Biome.WickedPlains,
             "Crows: caws out of the fog, answering each other; ravens, a startled flock lifting off. No songbirds. A screech owl at night.",
             [new BedSpec(NatureBedKind.BreezeDeadGrass, 1f, Activity.Always, 0.4f, false)],
             [
@@ -172,7 +172,7 @@ public static class NatureSoundscapes
             NatureSpace.Fog);
 
         // Caves — dripping, spores, something clicking. No birds — there is no sky.
-        yield return new BiomeSoundscape(Biome.Caves,
+        yield return new BiomeSoundscape(Biome.Sporewood,
             "Still, damp air under the caps; water dripping, spores puffing, something clicking in the stalks, a stalk creaking. No birds - there is no sky.",
             [new BedSpec(NatureBedKind.BreezeStill, 1f, Activity.Always, 0f, false)],
             [
@@ -184,7 +184,7 @@ public static class NatureSoundscapes
             NatureSpace.Enclosed);
 
         // Sandstone — a wind that never lets up, sand streaming past, the fins singing.
-        yield return new BiomeSoundscape(Biome.Sandstone,
+        yield return new BiomeSoundscape(Biome.Scourlands,
             "Wind as architecture: it never lets up, sand streams past, the fins sing. A hawk, very rarely, is the only thing alive.",
             [new BedSpec(NatureBedKind.BreezeFins, 1f, Activity.Always, 0.2f, false)],
             [
@@ -193,7 +193,7 @@ public static class NatureSoundscapes
             NatureSpace.Open);
 
         // Salt Flats — near-silence and the salt crust ticking as it heats and cools.
-        yield return new BiomeSoundscape(Biome.SaltFlats,
+        yield return new BiomeSoundscape(Biome.Whitepan,
             "Near-silence: a faint dry air and the salt crust ticking as it heats and cools. Nothing to hide behind - and nothing to hear coming.",
             [new BedSpec(NatureBedKind.BreezeFaint, 1f, Activity.Always, 0f, false)],
             [
@@ -203,7 +203,7 @@ public static class NatureSoundscapes
             NatureSpace.Dead);
 
         // Amethyst geode — a glass chord, crystals chiming and cracking.
-        yield return new BiomeSoundscape(Biome.AmethystGeode,
+        yield return new BiomeSoundscape(Biome.Glasswaste,
             "The ground singing: a faint shifting glass chord, crystals chiming as the air moves over them, one cracking now and then. Nothing alive.",
             [new BedSpec(NatureBedKind.CrystalHum, 1f, Activity.Always, 0f, false),
              new BedSpec(NatureBedKind.BreezeGlassy, 0.6f, Activity.Always, 0f, false)],
@@ -214,7 +214,7 @@ public static class NatureSoundscapes
             NatureSpace.Glass);
 
         // Volcanic — a deep rumble, embers, steam, lava and sliding stones.
-        yield return new BiomeSoundscape(Biome.Volcanic,
+        yield return new BiomeSoundscape(Biome.Ashpeaks,
             "The range burning underneath: a deep rumble, embers crackling, steam venting, lava glooping, stones sliding. Nothing sings here.",
             [new BedSpec(NatureBedKind.EarthRumble, 1f, Activity.Always, 0f, false),
              new BedSpec(NatureBedKind.BreezeUpdraft, 0.8f, Activity.Always, 0.3f, false)],
@@ -227,7 +227,7 @@ public static class NatureSoundscapes
             NatureSpace.Peaks);
 
         // Glacier — whiteout wind, the ice groaning and cracking.
-        yield return new BiomeSoundscape(Biome.Glacier,
+        yield return new BiomeSoundscape(Biome.Rimefall,
             "Whiteout wind; the glacier groaning, and ice cracking far out with a whistle that races away across it. Nothing alive.",
             [new BedSpec(NatureBedKind.BreezeCold, 1.1f, Activity.Always, 0f, false)],
             [
@@ -237,7 +237,7 @@ public static class NatureSoundscapes
             NatureSpace.Ice);
 
         // Thunderhead — a gale and the air sizzling with static.
-        yield return new BiomeSoundscape(Biome.Thunderhead,
+        yield return new BiomeSoundscape(Biome.Stormcrown,
             "Inside the thunderhead: a gale, and the air itself sizzling with static. The thunder is the storm's own.",
             [new BedSpec(NatureBedKind.BreezeGale, 1.1f, Activity.Always, 0f, false)],
             [
@@ -246,7 +246,7 @@ public static class NatureSoundscapes
             NatureSpace.Open);
 
         // Marsh — water lapping, frog choruses by night and by day, a heron in the reeds.
-        yield return new BiomeSoundscape(Biome.Marsh,
+        yield return new BiomeSoundscape(Biome.Shallows,
             "Water lapping all around; frogs by the hundred at night and a few by day, a heron croaking from the reeds.",
             [new BedSpec(NatureBedKind.Lapping, 0.9f, Activity.Always, 0f, false),
              new BedSpec(NatureBedKind.FrogsMarsh, 1f, new Activity(0.5f, 0f, 0.7f, 1f), -0.3f, true),
@@ -262,7 +262,7 @@ public static class NatureSoundscapes
 
         // Sinkholes — scrub wind over the shaft mouths, scrub birds and doves, drips from
         // below, bats at dusk, an owl at night.
-        yield return new BiomeSoundscape(Biome.Sinkholes,
+        yield return new BiomeSoundscape(Biome.Hollows,
             "Scrub wind moaning over the shaft mouths; scrub birds and doves by day, drips echoing up from below, bats at dusk, a screech owl at night.",
             [new BedSpec(NatureBedKind.BreezeHollow, 1f, Activity.Always, 0.4f, false),
              new BedSpec(NatureBedKind.CricketsSparse, 0.6f, new Activity(0f, 0f, 0.5f, 1f), 0.9f, true)],
@@ -276,7 +276,7 @@ public static class NatureSoundscapes
             NatureSpace.Echoing);
 
         // Sky — clean high wind, larks overhead, songbirds, a few crickets at night.
-        yield return new BiomeSoundscape(Biome.Sky,
+        yield return new BiomeSoundscape(Biome.FloatingIslands,
             "Open sky: clean high wind, larks singing overhead all day, songbirds in the meadow; a few crickets at night.",
             [new BedSpec(NatureBedKind.BreezeOpenAir, 1f, Activity.Always, 0.3f, false),
              new BedSpec(NatureBedKind.CricketsSparse, 0.7f, new Activity(0f, 0f, 0.3f, 0.6f), 0.9f, true)],

@@ -13,40 +13,40 @@ public sealed class IntroConfig
     // The point in the song, in seconds, that the cutscene is fitted to.
     public const float SongFitSeconds = 111.652f;
 
-    public string? Song { get; set; }
+    public string? Song { get; set; } = "story/Intro.mp3";
 
-    public List<string>? Lines { get; set; }
+    public List<string>? Lines { get; set; } = [];
 
     /// Where the captions come on, against the song.
-    public List<float>? LineSeconds { get; set; }
-    public float CardSeconds { get; set; }
-    public List<float>? OpeningShotSeconds { get; set; }
-    public float MinigameSeconds { get; set; }
-    public float SongVolume { get; set; }
-    public float EffectsVolume { get; set; }
+    public List<float>? LineSeconds { get; set; } = [];
+    public float CardSeconds { get; set; } = 10f;
+    public List<float>? OpeningShotSeconds { get; set; } = [4f, 4f, 4f, 4f, 4f];
+    public float MinigameSeconds { get; set; } = 57.652f;
+    public float SongVolume { get; set; } = 1f;
+    public float EffectsVolume { get; set; } = 0.5f;
 
-    public List<float>? TitleShotSeconds { get; set; }
-    public List<float>? LandingShotSeconds { get; set; }
+    public List<float>? TitleShotSeconds { get; set; } = [3f, 3f, 3f, 3f];
+    public List<float>? LandingShotSeconds { get; set; } = [3f, 3f, 3f, 3f];
 
-    public float NightHour { get; set; }
+    public float NightHour { get; set; } = 0f;
 
-    public float CourseHalfWidthMetres { get; set; }
-    public float ThrottleShare { get; set; }
-    public float ThrottleMetresPerSecondSquared { get; set; }
-    public float ShipHealth { get; set; }
-    public float SteerMetresPerSecondSquared { get; set; }
-    public float SteerDamping { get; set; }
-    public float WindMetresPerSecondSquared { get; set; }
-    public float WindRampMetres { get; set; }
-    public float WreckDamage { get; set; }
-    public float FlotsamDamage { get; set; }
-    public float SharkDamage { get; set; }
-    public float LightningDamage { get; set; }
-    public float CrashGraceSeconds { get; set; }
-    public float DeathHoldSeconds { get; set; }
-    public float DeathFadeSeconds { get; set; }
-    public float RestartFadeSeconds { get; set; }
-    public float SkipHoldSeconds { get; set; }
+    public float CourseHalfWidthMetres { get; set; } = 10f;
+    public float ThrottleShare { get; set; } = 0.25f;
+    public float ThrottleMetresPerSecondSquared { get; set; } = 4f;
+    public float ShipHealth { get; set; } = 1f;
+    public float SteerMetresPerSecondSquared { get; set; } = 6f;
+    public float SteerDamping { get; set; } = 2f;
+    public float WindMetresPerSecondSquared { get; set; } = 8f;
+    public float WindRampMetres { get; set; } = 6f;
+    public float WreckDamage { get; set; } = 0.5f;
+    public float FlotsamDamage { get; set; } = 0.15f;
+    public float SharkDamage { get; set; } = 0.3f;
+    public float LightningDamage { get; set; } = 0.35f;
+    public float CrashGraceSeconds { get; set; } = 1f;
+    public float DeathHoldSeconds { get; set; } = 1.5f;
+    public float DeathFadeSeconds { get; set; } = 1.5f;
+    public float RestartFadeSeconds { get; set; } = 1f;
+    public float SkipHoldSeconds { get; set; } = 1f;
 }
 
 public static class IntroTuning
@@ -99,7 +99,7 @@ public static class IntroTuning
     /// the default.
     internal static IntroConfig Sane(IntroConfig c)
     {
-        // This relies on the parameterless IntroConfig providing non-null shot lists and line
+            // This relies on the parameterless IntroConfig providing non-null shot lists and line
         // data.
         IntroConfig d = new();
         c.OpeningShotSeconds = Fit(c.OpeningShotSeconds, d.OpeningShotSeconds);

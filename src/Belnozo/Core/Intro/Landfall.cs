@@ -299,7 +299,7 @@ public static class Landfall
     /// <summary>True for the grassland-family biomes the tier rules accept behind the site.</summary>
     private static bool Grassy(Biome biome)
     {
-        return biome is Biome.Plains or Biome.Forest or Biome.Hills
+        return biome is Biome.Plains or Biome.Forest or Biome.Hollows
             || biome.ToString() is "Savanna" or "Meadow" or "Grassland" or "Jungle" or "WickedPlains";
     }
 

@@ -164,8 +164,8 @@ internal sealed class SpeakerStream {
     private bool Refill(double now) {
         var next = _jitter.Next(now);
         switch (next.Kind) {
-            // Wait and End leave the FIFO untouched and report no new audio.
-            case JitterKind.Wait:
+            // Nothing and End leave the FIFO untouched and report no new audio.
+            case JitterKind.Nothing:
             case JitterKind.End:
                 return false;
         }

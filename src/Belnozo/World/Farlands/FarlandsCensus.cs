@@ -319,7 +319,7 @@ internal sealed class CensusPass
                     nat[c] = (short)nt.Height;
                     // A mainland cell's height is its natural ground on both floods, which makes
                     // it a common starting level.
-                    if (col.Kind == FarKind.Mainland) { kind[c] = 1; top[c] = (short)nt.Height; band[c] = -1; plate[c] = -1; continue; }
+                    if (col.Kind == FarKind.Natural) { kind[c] = 1; top[c] = (short)nt.Height; band[c] = -1; plate[c] = -1; continue; }
                     int b = FarBands.Of(col.T);
                     band[c] = (sbyte)b;
                     plate[c] = col.PlateId;
@@ -520,7 +520,7 @@ internal static class FarlandsCensus
                 if (r2 <= lo2 || r2 > hi2) continue;
                 var nt = nature(x, z);
                 var col = h.At(x, z, nt);
-                if (col.Kind == FarKind.Mainland) continue;
+                if (col.Kind == FarKind.Natural) continue;
                 local[FarBands.Of(col.T)].Add(col, nt);
             }
             return local;

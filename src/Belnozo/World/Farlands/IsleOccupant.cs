@@ -182,7 +182,7 @@ internal sealed class PoiIslandOccupants : IIslandOccupants
         if (Noise.Hash2(cellX * 131, cellZ * 131, _farSeed + 71) < 0.3f) return null;
         // The depth filter runs inside the choice, so a blueprint of the wrong ring is skipped
         // rather than ending the choice with nothing.
-        PoiBlueprint found = PoiPlacementSource.ChoosePoi(pois, centreX, centreZ, Biome.Islands, PoiStanding.Island,
+        PoiBlueprint found = PoiPlacementSource.ChoosePoi(pois, centreX, centreZ, Biome.FloatingIslands, PoiStanding.Island,
             p => DepthFits(p.IslandNudges.Depth, t));
         if (found == null) return null;
         int turns = found.IslandNudges.Facing == PoiIslandFacing.Turned

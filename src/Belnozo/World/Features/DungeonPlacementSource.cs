@@ -42,6 +42,6 @@ public sealed class DungeonPlacementSource : IFeatureSource
         if (candidates.Count == 0) return null;
         // Every candidate has equal weight, and the key comes from the caller's generator, so
         // equal seeds give equal picks.
-        return StableChoice.Pick(candidates, r => r.Id, _ => 1.0, StableChoice.SiteKey((int)random.Next(), 3), null);
+        return StableChoice.Pick(candidates, r => r.Id, _ => 1.0, StableChoice.SiteKey(random.Next(int.MaxValue), 3), null);
     }
 }

@@ -271,7 +271,7 @@ public sealed class PoiFeature : WorldFeature, IIslandFeature
         var list = new List<DungeonFeature.DungeonProp>();
         foreach (var p in Blueprint.Props)
             list.Add(new(p.AssetId, SiteX + p.X + 0.5f, StandsAt(SiteX + p.X, SiteZ + p.Z), SiteZ + p.Z + 0.5f,
-                -1, p.Rotation, Spot: -1));
+                -1, p.Rotation, ResourceIndex: -1));
         for (var i = 0; i < Blueprint.Chests.Count; i++)
         {
             var ch = Blueprint.Chests[i];
@@ -280,7 +280,7 @@ public sealed class PoiFeature : WorldFeature, IIslandFeature
                 continue;
             list.Add(new(ch.Asset.Length > 0 ? ch.Asset : "loot_chest_common",
                 SiteX + ch.X + 0.5f, StandsAt(SiteX + ch.X, SiteZ + ch.Z), SiteZ + ch.Z + 0.5f, i,
-                ch.Rotation, Spot: -1));
+                ch.Rotation, ResourceIndex: -1));
         }
         // A gathering spot is placed only where it grows, and carries its index as its spot.
         for (var i = 0; i < Blueprint.Resources.Count; i++)
@@ -291,7 +291,7 @@ public sealed class PoiFeature : WorldFeature, IIslandFeature
                 var p = ResourceWorld(s);
                 // A flax stalk takes its rotation from its column; everything else faces the default way.
                 var rotation = s.Kind == ResourceKind.Flax && !s.RingOre ? (SiteX + s.X) * 7 + (SiteZ + s.Z) * 13 & 3 : 0;
-                list.Add(new(s.AssetFor(SiteX, SiteZ), p.X, p.Y, p.Z, -1, Rotation: rotation, Spot: i));
+                list.Add(new(s.AssetFor(SiteX, SiteZ), p.X, p.Y, p.Z, -1, Rotation: rotation, ResourceIndex: i));
             }
         }
         return list;

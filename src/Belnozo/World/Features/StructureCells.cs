@@ -28,7 +28,7 @@ public sealed class StructureCells
     /// Block cells holding a kept <c>LANTERN</c> quarter that no block op fills,
     /// in ascending (x, y, z) order.
     /// </summary>
-    public IReadOnlyList<(int, int, int)> LanternHosts { get; }
+    public IReadOnlyList<(int X, int Y, int Z)> LanternHosts { get; }
 
     private StructureCells(Dictionary<(int, int, int), string> blocks, Dictionary<(int, int, int), string> quarters,
         int dropped)

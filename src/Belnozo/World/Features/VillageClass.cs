@@ -11,5 +11,6 @@ public enum VillageClass
     Special,
     Hall,
     Fixture,
+    Farmhouse,
     NotOffered
 }

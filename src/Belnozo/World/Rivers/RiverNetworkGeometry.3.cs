@@ -81,7 +81,7 @@ internal sealed partial class RiverNetworkGeometry
             return null;
         }
 
-        if (course.Root == CourseRoot.Source)
+        if (course.Root == CourseRoot.Ocean)
         {
             CoursePoint[] sea = _working[id];
             int seaEnd = sea[^1].Node;

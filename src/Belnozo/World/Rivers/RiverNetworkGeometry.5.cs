@@ -494,7 +494,7 @@ internal sealed partial class RiverNetworkGeometry
                 }
 
                 // A trunk reaching the sea widens over its last 64 blocks.
-                if (_drainage.Courses[id] is { IsTrunk: true, Root: CourseRoot.Sea })
+                if (_drainage.Courses[id] is { IsTrunk: true, Root: CourseRoot.Ocean })
                     for (int i = count - 1; i >= 0 && length - p.Arc[i] <= 64f; i--)
                         p.W[i] = float.Min(21f, p.W[i] * 1.5f);
                 for (int i = 0; i < count; i++)

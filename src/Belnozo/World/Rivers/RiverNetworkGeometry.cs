@@ -14,7 +14,7 @@ internal sealed partial class RiverNetworkGeometry
         var course = _drainage.Courses[c];
         // Only trunk courses rooted at the sea or a lagoon inlet get a visible bed. The && binds
         // tighter than ||, so any non-trunk course returns here.
-        if (!course.IsTrunk || course.Root != CourseRoot.Sea && course.Root != CourseRoot.LagoonInlet)
+        if (!course.IsTrunk || course.Root != CourseRoot.Ocean && course.Root != CourseRoot.LagoonInlet)
             return null;
         var smooth = _smooth[c];
         // A course with fewer than two points or shorter than 8 blocks has no usable end heading.

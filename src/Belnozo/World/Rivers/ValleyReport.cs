@@ -819,7 +819,7 @@ public static class ValleyReport
 
     public static void Run(int seed, int halfExtent, int top, (int X, int Z)? at, (int X, int Z)? column, string csv, ProbeOptions options, int perch = -1)
     {
-        TerrainGenerator generator = new(seed, options.Landform == ProbeLandform.Terraced ? LandformKind.Terraced : LandformKind.Washed);
+        TerrainGenerator generator = new(seed, options.Landform == ProbeLandform.Terraced ? LandformKind.Terraced : LandformKind.Legacy);
         var clock = Stopwatch.StartNew();
         generator.PrepareRivers().Wait();
         RingsSnapshot rings = WorldRings.Snapshot;

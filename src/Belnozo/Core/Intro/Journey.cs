@@ -1,0 +1,5 @@
+namespace Belnozo.Core.Intro;
+
+public static class Journey
+{
+}

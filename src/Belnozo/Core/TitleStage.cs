@@ -1,0 +1,5 @@
+namespace Belnozo.Core;
+
+public sealed class TitleStage
+{
+}

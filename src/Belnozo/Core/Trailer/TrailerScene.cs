@@ -1,0 +1,5 @@
+namespace Belnozo.Core.Trailer;
+
+public sealed class TrailerScene
+{
+}
