@@ -127,8 +127,8 @@ public sealed class BiomeForgeScreen : IForgeTab
 
     private static readonly (WeatherKind Kind, string Name)[] Conditions =
     {
-        (WeatherKind.Rain, "RAIN"), (WeatherKind.Storm, "STORM"), (WeatherKind.Blizzard, "SNOW"),
-        (WeatherKind.Tornado, "TWIST"), (WeatherKind.Thunderstorm, "BOLT"), (WeatherKind.AcidRain, "ACID"),
+        (WeatherKind.LightRain, "RAIN"), (WeatherKind.Storm, "STORM"), (WeatherKind.Blizzard, "SNOW"),
+        (WeatherKind.Tornado, "TWIST"), (WeatherKind.LightningStorm, "BOLT"), (WeatherKind.AcidRain, "ACID"),
     };
 
     public void OnPointerDown(Vector2 position)

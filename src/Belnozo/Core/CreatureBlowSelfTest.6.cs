@@ -210,9 +210,9 @@ public static partial class CreatureBlowSelfTest
         SwingSet s = SwingSets.Of(weapon, off);
         int run = Mob.RunLength(s, C);
         int finisher = SwingContact.BlowCount(s) - 1;
-        // Two-handed sets close heavy ahead of the axe check, so a two-handed axe closes with
-        // Heavy, not Chop.
-        SwingStyle closing = SwingSets.TwoHanded(s) ? SwingStyle.Heavy : CreatureBlowSelfTest.IsAxeFamily(s) ? SwingStyle.Chop : SwingStyle.Medium;
+        // Two-handed sets close with their sweep ahead of the axe check, so a two-handed axe closes with
+        // the sweep, not the overhead chop.
+        SwingStyle closing = SwingSets.TwoHanded(s) ? SwingStyle.SweepLeft : CreatureBlowSelfTest.IsAxeFamily(s) ? SwingStyle.Overhead : SwingStyle.Stab;
         // A run of two or more blows must name exactly one blow per position. A dial of 1 or 0
         // needs no names.
         if (dial >= 2 && (literal == null || literal.Length != dial))

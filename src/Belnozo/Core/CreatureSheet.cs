@@ -279,7 +279,7 @@ internal static class CreatureSheet
 
             // A chained blow rides the previous blow at weight 1, which is the state a swing is in
             // once the previous blow has fully landed.
-            var entry = before < 0 ? default : new BlowEntry(EntryKind.Blow, set, before, 1f);
+            var entry = before < 0 ? default : new BlowEntry(EntryKind.Blow, set, before, 1f, SheathSlot.None);
 
             Frame Held(float p)
             {

@@ -245,7 +245,7 @@ public static class DaggerSetSelfTest
         for (var blow = 0; blow < Math.Min(4, SwingContact.BlowCount(set)); blow++)
         {
             if (SwingContact.BlowName(set, blow) != names[blow]) bad.Add($"blow {blow + 1} is {SwingContact.BlowName(set, blow)}, not {names[blow]}");
-            if (SwingSets.ContactClass(set, blow) != ContactClass.Stab) bad.Add($"{Name(set, blow)} is {SwingSets.ContactClass(set, blow)}, not Stab");
+            if (SwingSets.ContactClass(set, blow) != SwingStyle.Stab) bad.Add($"{Name(set, blow)} is {SwingSets.ContactClass(set, blow)}, not Stab");
             var contact = SwingContact.ContactOf(set, blow, shipped);
             if (contact.Kind != ContactKind.Depth) bad.Add($"{Name(set, blow)} touches as {contact.Kind}, not a Thrust");
             if (MathF.Abs(contact.HalfArc - shipped.StabContactHalfArc) > 1e-6f)

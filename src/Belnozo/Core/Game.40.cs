@@ -83,9 +83,9 @@ namespace Belnozo.Core
         {
             if (_quests.Objective?.Id != "fly_back_to_the_mayor"
                 || _leather?.Town is not { } snag) return;
-            _map.Lesson = ("FAST TRAVEL", Intro.LeatherStone.TravelLines(snag.town));
+            _map.Lesson = ("FAST TRAVEL", Intro.LeatherStone.TravelLines(snag.Item3));
             _leather.TravelTaught = true;
-            Console.WriteLine($"Quest: the map open for passage - the lesson on flying, {snag.town} the mayor's.");
+            Console.WriteLine($"Quest: the map open for passage - the lesson on flying, {snag.Item3} the mayor's.");
         }
 
         /// <summary>The flying lesson card goes down once the map closes.</summary>
@@ -544,7 +544,7 @@ namespace Belnozo.Core
             // The camera stands at least 6 m off, and 4.5 m beyond the gap between the two. At 3 m
             // apart that gives 7.5 m, and at 1 m it stays at 6 m.
             return StoryShot(subject, _player.Position, MathF.Max(6f, apart + 4.5f), 0.8f,
-                fov: 55f, onBehind: false);
+                fov: 55f, behind: false);
         }
 
         /// <summary>While the settlers come: the shot follows the greeter, and once he has arrived his
@@ -706,7 +706,7 @@ namespace Belnozo.Core
             // The camp's chests are hidden only at stages where ChestsHidden returns true.
             if (_payback is not { } p || !Intro.Payback.ChestsHidden(p.Stage)) return false;
             return p.Camp is { } camp
-                ? feature.SiteX == camp.x && feature.SiteZ == camp.z
+                ? feature.SiteX == camp.X && feature.SiteZ == camp.Z
                 : !p.Searched && string.Equals(feature.Blueprint.Id, "poi_blackstake_hold",
                     StringComparison.OrdinalIgnoreCase);
         }

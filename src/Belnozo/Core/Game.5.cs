@@ -354,7 +354,7 @@ public sealed partial class Game : IDisposable
             TickDeparture(departure, dt);
             // _departure is read again after the tick, because TickDeparture can clear it. A
             // cleared departure falls through to normal play in the same frame.
-            if (_departure != null && departure.Now < Departure.Stage.Gone)
+            if (_departure != null && departure.Now < Departure.Stage.Done)
             {
                 if (_menuVista)
                 {

@@ -75,7 +75,7 @@ public sealed partial class Game : IDisposable
         /// <summary>
         /// Each beat is a time in seconds paired with the action to run at that time.
         /// </summary>
-        public List<(float, Action)> Beats { get; } = new();
+        public List<(float At, Action Act)> Beats { get; } = new();
     }
 
     /// <summary>

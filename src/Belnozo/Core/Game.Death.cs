@@ -272,4 +272,12 @@ public sealed partial class Game
     }
 
     static bool IsAShop(Screen screen) => screen is Screen.Trade or Screen.HomeForge or Screen.Homestead;
+
+    // A fight begun while a counter is open shuts the counter.
+    void TickFightCommerce()
+    {
+        if (!IsAShop(_screen) || !ScriptedFightOn) return;
+        CloseScreen();
+        Told(FightCommerce.Words);
+    }
 }

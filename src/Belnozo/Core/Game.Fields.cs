@@ -121,7 +121,7 @@ public sealed partial class Game
     private (float Yaw, float Pitch)? _editCameraWas;
     private BuildingDetail _editDetail;
     private BuildingFurniture _editFurniture;
-    private (bool DepthOfFieldEnabled, float ShadowDistanceMetres)? _editGraphicsWas;
+    private (bool DepthOfField, float ShadowMetres)? _editGraphicsWas;
     private VoxelWorld? _editListsFor;
     private EditNearGuard _editNearGuard;
     private VillageProps _editVillageProps;

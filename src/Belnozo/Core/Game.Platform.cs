@@ -18,6 +18,18 @@ public sealed partial class Game
         return position * toFramebuffer / UiScaleFor(framebuffer);
     }
 
+    /// <summary>Where a world point lands on a page of the given size, through a view-projection:
+    /// false when it is behind the eye.</summary>
+    internal static bool OnScreen(Vector3 world, Matrix4x4 viewProjection, int width, int height, out Vector2 screen)
+    {
+        var clip = Vector4.Transform(new Vector4(world, 1f), viewProjection);
+        screen = default;
+        if (clip.W <= 1e-4f) return false;
+        // The page's Y grows downward, where the clip space's grows up.
+        screen = new Vector2((clip.X / clip.W * 0.5f + 0.5f) * width, (0.5f - clip.Y / clip.W * 0.5f) * height);
+        return true;
+    }
+
     /// <summary>What the clipboard holds, for a paste into the chat.</summary>
     private static string ClipboardText(IKeyboard keyboard) => keyboard.ClipboardText;
 

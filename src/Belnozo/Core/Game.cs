@@ -580,12 +580,6 @@ public sealed partial class Game : IDisposable
         TickHomesPilot(dt);
     }
 
-    /// <summary>The world boss's fight turns the captain to face the way the camera looks.</summary>
-    private bool WorldBossTurnsToTheWay => _worldBoss is { Arrived: true } && _vehicles.Riding is null;
-
-    /// <summary>The incident's rush to the wagon is run, not walked.</summary>
-    private bool IncidentRuns => _incident is { Stage: IncidentStage.Rush };
-
     /// <summary>The screens the player opens over the world, each told where its presses go.</summary>
     private void BuildTheScreens()
     {

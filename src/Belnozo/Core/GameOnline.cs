@@ -296,7 +296,7 @@ public sealed partial class Game
 		{
 			_fishLureIn -= dt;
 			// Lure reports are spaced out by the countdown and sent only while hooked or fighting.
-			bool mayTap = _fishLureIn <= 0f && l.Now is FishingLine.Stage.Hooked or FishingLine.Stage.Fighting;
+			bool mayTap = _fishLureIn <= 0f && l.Now is FishingLine.Stage.Fighting or FishingLine.Stage.Fighting;
 			// 0.09 is 0.3 squared, so a lure that has drifted less than 0.3 voxels is not
 			// reported.
 			if (mayTap && Vector3.DistanceSquared(l.Lure, _fishLureSent) > 0.09f) // really moved (≥ 0.3 voxels)

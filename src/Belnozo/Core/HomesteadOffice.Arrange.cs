@@ -11,7 +11,7 @@ public static partial class HomesteadOffice
     public sealed record ArrangeResult(bool Ok, string Line, HomesteadRecord? Record, bool Changed,
         ArrangeBill? Bill, Paid? Back, PlacementFailure? Failure)
     {
-        public static ArrangeResult Refused(string line, PlacementFailure? failure, ArrangeBill? bill) =>
+        public static ArrangeResult Refused(string line, PlacementFailure? failure = null, ArrangeBill? bill = null) =>
             new(false, line, null, false, bill, null, failure);
     }
 

@@ -117,10 +117,10 @@ internal sealed partial class HomesteadScreen
             case KeepOutKind.Rect:
             {
                 var b = shape.Bounds;
-                Draped(b.MinX, b.MinZ, b.MaxX, b.MinZ, thickness, colour);
-                Draped(b.MaxX, b.MinZ, b.MaxX, b.MaxZ, thickness, colour);
-                Draped(b.MaxX, b.MaxZ, b.MinX, b.MaxZ, thickness, colour);
-                Draped(b.MinX, b.MaxZ, b.MinX, b.MinZ, thickness, colour);
+                Draped((float)b.MinX, (float)b.MinZ, (float)b.MaxX, (float)b.MinZ, thickness, colour);
+                Draped((float)b.MaxX, (float)b.MinZ, (float)b.MaxX, (float)b.MaxZ, thickness, colour);
+                Draped((float)b.MaxX, (float)b.MaxZ, (float)b.MinX, (float)b.MaxZ, thickness, colour);
+                Draped((float)b.MinX, (float)b.MaxZ, (float)b.MinX, (float)b.MinZ, thickness, colour);
                 break;
             }
             case KeepOutKind.Disc:
@@ -353,7 +353,7 @@ internal sealed partial class HomesteadScreen
         GmTools.Rail(_w, GmTools.RailX, GmTools.RailY, GmTools.RailH);
         var (sx, sy) = GmTools.RailSlot(GmTools.RailX, GmTools.RailY, 0);
         GmTools.RailTool(_w, sx, sy, Icon.Map, new Widgets.TipText(
-            "RESET VIEW", "TURN AND ZOOM THE VIEW BACK TO WHERE IT STARTED.", Short: "R"), false, _view.Reset);
+            "RESET VIEW", "TURN AND ZOOM THE VIEW BACK TO WHERE IT STARTED.", Key: "R"), false, _view.Reset);
         var (ox, oy) = GmTools.RailSlot(GmTools.RailX, GmTools.RailY, 1);
         GmTools.RailTool(_w, ox, oy, Icon.Equip, new Widgets.TipText(
             "ON ME", "PUT THE SQUARE BACK ON THE GROUND YOU STAND ON."), false, OnMe);
@@ -531,7 +531,7 @@ internal sealed partial class HomesteadScreen
             ry += 14f;
         }
 
-        GmTools.Foot(_w, x, GmTools.FootY, 148f, "CANCEL", () => { CloseRequested?.Invoke(); }, gold: false, muting: true);
+        GmTools.Foot(_w, x, GmTools.FootY, 148f, "CANCEL", () => { CloseRequested?.Invoke(); }, selected: false);
         // Cancel closes the screen through CloseRequested.
         _w.Label(x + 148f + 14f, GmTools.FootY + 9f, 1, "ESCAPE KEEPS THE DEED", Widgets.Dim);
     }

@@ -55,7 +55,7 @@ internal sealed partial class HomesteadScreen
         _plotBelow = Array.Empty<Vector2>();
         _shelfFor = -1;
         _shelfMade = -10;
-        _propChosen = KitchenTable.PieceId;
+        _propChosen = "";
         _roadBrush = 3;
         _roadSetFor = -1;
         _roadRects = new List<RectI>();

@@ -55,7 +55,7 @@ internal sealed partial class HomesteadScreen
         // Done is offered only once the survey is Ready and nothing is settling; discard is
         // refused only while settling.
         bool saving = !_eSettling && _ephase == EditPhase.Ready;
-        GmTools.Foot(_w, x, GmTools.FootY, ButtonW, "DONE", PressDone, enabled: saving, tone: Widgets.Good);
+        GmTools.Foot(_w, x, GmTools.FootY, ButtonW, "DONE", PressDone, enabled: saving, tint: Widgets.Good);
         GmTools.HoldFoot(_w, "discard-edit", x + ButtonW + 8, GmTools.FootY, ButtonW,
             "HOLD TO DISCARD", PressDiscard, enabled: !_eSettling);
     }
@@ -70,7 +70,7 @@ internal sealed partial class HomesteadScreen
         _w.Ui.Rect(x, y, w, h, Widgets.PanelLight);
         _w.Ui.RectOutline(x, y, w, h, 1, Widgets.Border);
         GmTools.Heading(_w, x, GmTools.HeadY, w, "THE LAND",
-            $"REVISION {_baseRevision}", accent: Widgets.Accent);
+            $"REVISION {_baseRevision}", rightColour: Widgets.Accent);
 
         float fy = GmTools.Group(_w, x, y, fw, "THIS LAND");
         fy = GmTools.ReadOnly(_w, x, fy, fw, "NAME", _editRecord.Name);

@@ -423,7 +423,7 @@ internal sealed partial class HomesteadScreen
             _hover is var (cx, cz) ? $"CELL {cx}, {cz}" : "CELL -");
         readoutX += GmTools.Readout(_w, readoutX, readoutY, $"PIECES {_work.Props.Count}");
         readoutX += GmTools.Readout(_w, readoutX, readoutY, $"UNDO {_undo.Count}");
-        readoutX += GmTools.Readout(_w, readoutX, readoutY, ToolWords(_tool).label, accent: true);
+        readoutX += GmTools.Readout(_w, readoutX, readoutY, ToolWords(_tool).Name, accent: true);
 
         // While the land is being built, or the office is checking it, the
         // view is held under a cover.
@@ -465,7 +465,7 @@ internal sealed partial class HomesteadScreen
                     + " - CLOSE THIS AND OPEN IT AGAIN", true);
         // The default line names the tool in hand and the controls that
         // matter while drawing.
-        return (ToolWords(_tool).hint + "  R TURNS - CTRL-Z UNDOES"
+        return (ToolWords(_tool).Help + "  R TURNS - CTRL-Z UNDOES"
                 + " - WASD MOVES THE VIEW - THE WHEEL ZOOMS", false);
     }
 

@@ -104,11 +104,11 @@ internal sealed partial class HomesteadScreen
     private bool _strokesFailed;
     private EditPhase _ephase;
     private EditTool _tool;
-    private (int, int)? _hover;
+    private (int X, int Z)? _hover;
     private int _rotation;
     private string _banner;
     private double _bannerUntil;
-    private (PieceKind, int)? _failed;
+    private (PieceKind Kind, int Index)? _failed;
     private bool _eSettling;
     private bool _eAsking;
     private bool _eBuilding;
@@ -180,7 +180,7 @@ internal sealed partial class HomesteadScreen
     private const float PlotSeam = 0.06f;
 
     private PlotBrush _plotBrush;
-    private (int, int)? _plotFrom;
+    private (int X, int Z)? _plotFrom;
     private (int, int) _plotTo;
     private string? _plotLast;
     private int _plotLastFor;
@@ -211,7 +211,7 @@ internal sealed partial class HomesteadScreen
     private int _roadBrush;
     private bool _roadErase;
     private bool _roadOpen;
-    private (int, int)? _roadLast;
+    private (int X, int Z)? _roadLast;
     private bool _roadSnapped;
     private object? _roadSession;
     private RunSet _roadSet;
@@ -235,7 +235,7 @@ internal sealed partial class HomesteadScreen
     private bool _treeErase;
     private bool _treeStroke;
     private bool _treeSnapshotted;
-    private (int, int)? _treeLast;
+    private (int X, int Z)? _treeLast;
     private RunSet _treeWorld;
     private int _treeWorldFor;
 
@@ -243,7 +243,7 @@ internal sealed partial class HomesteadScreen
 
     private const int WallDrawCeiling = 2400;
     private const float WashLift = 13f;
-    private (int, int)? _wallFrom;
+    private (int X, int Z)? _wallFrom;
     private int _wallPenVersion;
     private IReadOnlyList<WallPiece>? _wallPieces;
     private int _wallPiecesFor;
@@ -253,7 +253,7 @@ internal sealed partial class HomesteadScreen
     private int _wallGhostNew;
     private (int, int, int, double)? _gateGhostFor;
     private string? _gateGhostReason;
-    private (int, int)? _gateGhostCell;
+    private (int X, int Z)? _gateGhostCell;
     private (int, double)? _wallCheckFor;
     private PlacementFailure _wallCheck;
     private const string TooLongWords = "THAT LINE IS TOO LONG - CLICK A CORNER NEARER";

@@ -273,9 +273,9 @@ namespace Belnozo.Core
                 if (offered.Count != 1 || offered[0] != "DRAFTERS OFFICE")
                     return Say($"    the SPECIAL badge is worn by [{string.Join(", ", offered)}] rather than the office alone");
                 foreach (var (name, want) in new[] { (VillageCatalogue.Hall, VillageClass.Hall), (VillageCatalogue.Town, VillageClass.Hall),
-                    (VillageCatalogue.Salvagers, VillageClass.House), (VillageCatalogue.Rogues, VillageClass.House),
+                    (VillageCatalogue.Salvagers, VillageClass.Home), (VillageCatalogue.Rogues, VillageClass.Home),
                     (VillageCatalogue.Bank, VillageClass.Amenity), (VillageCatalogue.PublicBath, VillageClass.Amenity),
-                    ("bakery", VillageClass.Trade), ("dye_shop", VillageClass.Trade), ("well", VillageClass.NotABuilding), ("someones_tent", VillageClass.NotABuilding) })
+                    ("bakery", VillageClass.Stall), ("dye_shop", VillageClass.Stall), ("well", VillageClass.NotABuilding), ("someones_tent", VillageClass.NotABuilding) })
                 {
                     if (VillageCatalogue.Classify(name) != want)
                         return Say($"    '{name}' is {VillageCatalogue.Classify(name)}, not {want}");
@@ -341,9 +341,9 @@ namespace Belnozo.Core
                     VillageClass cls = VillageCatalogue.Classify(building);
                     if (!shipped.Contains(type.Id))
                         libraryOnly.Add($"{type.Id} ({building}: {cls})");
-                    // Trade is allowed here and not for the shipped types, because a merchant's
+                    // Stall is allowed here and not for the shipped types, because a merchant's
                     // stall in the loaded library is also something the mayor system sells.
-                    if (cls is not (VillageClass.Special or VillageClass.Trade)
+                    if (cls is not (VillageClass.Special or VillageClass.Stall)
                         && !(cls == VillageClass.Hall && (type.Id is "mayor" or "mayor_assistant")))
                         return Say($"    the {type.Id} of the library the game loads (content/npc-types) lives in '{building}', which is {cls} to the mayor system - add the building to VillageCatalogue.SpecialNames (and prove the chain in a check like this section's)");
                 }

@@ -25,10 +25,9 @@ public static class HomesteadWorks
 
     /// <summary>A change worked out for one homestead: the features its layer is to hold, the
     /// squares kept clear, and how it differs from what was laid when it was worked out.</summary>
-    public sealed record Prepared(string Id, string LayerKey, IReadOnlyList<WorldFeature> Features, IReadOnlyList<RectI> Squares)
+    public sealed record Prepared(string Id, string LayerKey, IReadOnlyList<WorldFeature> Features, IReadOnlyList<RectI> Squares,
+        FeatureSwap? Swap = null)
     {
-        public FeatureSwap Swap { get; init; } = FeatureSwap.None;
-
         /// <summary>Whether this takes the homestead away.</summary>
         public bool Removal { get; init; }
 
@@ -154,7 +153,7 @@ public static class HomesteadWorks
             return new Done([], 0, 0, false, why);
         var planner = generator.Features;
         var book = BookOf(planner);
-        var swap = current.Swap;
+        var swap = current.Swap ?? FeatureSwap.None;
         lock (book)
         {
             if (current.Revision > 0) book.Revision[current.LayerKey] = Math.Max(current.Revision, book.Revision.GetValueOrDefault(current.LayerKey));

@@ -977,7 +977,7 @@ public sealed class Hud
         foreach (var (at, icon) in ChestMarks)
         {
             if (!Mark(width, height, camera, at, out var p, out float near)) continue;
-            var glyph = Enum.TryParse<Icon>(icon, ignoreCase: true, out var named) ? named : Icon.Chest;
+            var glyph = Enum.TryParse<Icon>(icon, ignoreCase: true, out var named) ? named : Icon.Bag;
             float size = GlyphMarkSize(near);
             Icons.Draw(_ui, glyph, p.X - size * 0.5f, p.Y - size, size, Widgets.Fade(Widgets.White, Math.Clamp(near * 3f, 0f, 1f)));
         }
@@ -1091,11 +1091,11 @@ public sealed class Hud
         var colour = NpcBadges.Colour(badge.Kind);
         var outline = new Vector4(0.04f, 0.03f, 0.03f, alpha);
         float step = MathF.Max(1f, MathF.Round(size / 12f));
+        var shade = new Vector4(colour.X * 0.65f, colour.Y * 0.65f, colour.Z * 0.65f, alpha);
         foreach (var (dx, dy) in new[] { (-step, 0f), (step, 0f), (0f, -step), (0f, step) })
-            Icons.Draw(ui, badge.Mark, left + dx, top + dy, size, outline);
-        Icons.Draw(ui, badge.Mark, left + step * 0.5f, top + step * 0.5f, size,
-            new Vector4(colour.X * 0.65f, colour.Y * 0.65f, colour.Z * 0.65f, alpha));
-        Icons.Draw(ui, badge.Mark, left, top, size, Widgets.Fade(colour, alpha));
+            Icons.Draw(ui, badge.Mark, left + dx, top + dy, size, outline, outline);
+        Icons.Draw(ui, badge.Mark, left + step * 0.5f, top + step * 0.5f, size, shade, shade);
+        Icons.Draw(ui, badge.Mark, left, top, size, Widgets.Fade(colour, alpha), shade);
     }
 
     /// <summary>Stars circling over a stunned or dazed player's head.</summary>

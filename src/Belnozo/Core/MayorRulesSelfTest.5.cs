@@ -840,7 +840,7 @@ public static partial class MayorRulesSelfTest
                 return Say($"    sold and not listed: {string.Join(", ", sold.Except(listed))}; listed and not sold: {string.Join(", ", listed.Except(sold))}");
             // a price alone makes nothing a home: a priced point of interest stays out of the first classes, and the farmhouse is a fixture
             var pricedPoi = new StructureDefinition { Name = "poi_priced_probe", Price = 500, SizeX = 21, SizeZ = 21 };
-            if (VillageCatalogue.Classify(pricedPoi) is VillageClass.Home or VillageClass.Stock or VillageClass.Shrine)
+            if (VillageCatalogue.Classify(pricedPoi) is VillageClass.Home or VillageClass.Stall or VillageClass.Special)
                 return Say($"    a priced point of interest is {VillageCatalogue.Classify(pricedPoi)}");
             if (library.TryGetValue("cottage_small", out var priced) && VillageCatalogue.Classify(priced) != VillageClass.Home)
                 return Say("    a priced street home is not a home");

@@ -438,13 +438,13 @@ public static class OnlineSignInSelfTest
             foreach (var (reason, words, kind) in new (RefuseReason?, string, OnlineFailure)[]
             {
                 (RefuseReason.Full, "THE SERVER IS FULL", OnlineFailure.Full),
-                (RefuseReason.Removed, "REMOVED BY THE GAMEMAKER", OnlineFailure.Kicked),
+                (RefuseReason.Kicked, "REMOVED BY THE GAMEMAKER", OnlineFailure.Kicked),
                 (RefuseReason.SignedInElsewhere, "SIGNED IN SOMEWHERE ELSE", OnlineFailure.SignedInElsewhere),
                 (RefuseReason.Restarting, "THE SERVER IS RESTARTING", OnlineFailure.Restarting),
                 (RefuseReason.Banned, "THIS CHARACTER IS BANNED", OnlineFailure.Banned),
-                (RefuseReason.UpdateNeeded, "UPDATE REQUIRED", OnlineFailure.VersionChanged),
-                (RefuseReason.Moved, "UPDATE REQUIRED", OnlineFailure.VersionChanged),
-                (RefuseReason.SignInAgain, "SIGN IN AGAIN", OnlineFailure.VersionChanged),
+                (RefuseReason.WrongVersion, "UPDATE REQUIRED", OnlineFailure.VersionChanged),
+                (RefuseReason.WrongRelease, "UPDATE REQUIRED", OnlineFailure.VersionChanged),
+                (RefuseReason.BadToken, "SIGN IN AGAIN", OnlineFailure.VersionChanged),
                 (null, "CANNOT REACH THE SERVER", OnlineFailure.Unreachable),
                 (null, "THE SERVER STOPPED ANSWERING", OnlineFailure.Unreachable),
                 (null, "DISCONNECTED FROM THE SERVER", OnlineFailure.Generic),

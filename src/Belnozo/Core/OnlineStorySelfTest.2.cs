@@ -253,12 +253,12 @@ public static partial class OnlineStorySelfTest
             // A WrongPlace verdict must leave the keeper's step where it was, or a refused step
             // would still move the quest.
             if (l.Keeper.Step != walk) return Say("    a step refused moved the quest");
-            if (l.Step("shipwrecked", "follow_wren", walk, false, 11, Vector3.Zero, atFarm) != StoryVerdict.Reported)
+            if (l.Step("shipwrecked", "follow_wren", walk, false, 11, Vector3.Zero, atFarm) != StoryVerdict.Accepted)
                 return Say("    FOLLOW WREN was refused at the farm");
 
             // and with no world to say where things are, a step is not held to its place
             if (l.Step("shipwrecked", "gather_wood", walk + 1, false, 12, Vector3.Zero, null)
-                != StoryVerdict.Reported)
+                != StoryVerdict.Accepted)
                 return Say("    a world the ledger knows nothing of asked a place");
             return StoryRules.At(StoryPlace.Farm, Vector3.Zero, null) || Say("    a world with no places known refused a farm step");
         });
@@ -420,10 +420,10 @@ public static partial class OnlineStorySelfTest
                             a.Finish("leather_and_stone", at++, out _);
                             a.Keeper.MarkPaid("leather_and_stone");
                         }
-                        if (a.Start(q.Id, held == 1 && step == 0, at++, Vector3.Zero, world) != StoryVerdict.Reported)
+                        if (a.Start(q.Id, held == 1 && step == 0, at++, Vector3.Zero, world) != StoryVerdict.Accepted)
                             return Say($"    {q.Id} did not begin");
                         for (int i = 0; i < step; i++)
-                            if (a.Step(q.Id, q.Objectives[i].Id, i, held == 1 && i == step - 1, at++, Vector3.Zero, world) != StoryVerdict.Reported)
+                            if (a.Step(q.Id, q.Objectives[i].Id, i, held == 1 && i == step - 1, at++, Vector3.Zero, world) != StoryVerdict.Accepted)
                                 return Say($"    {q.Id} step {i} was refused on the way to step {step}");
 
                         var saved = new List<SavedQuest>();
@@ -440,12 +440,12 @@ public static partial class OnlineStorySelfTest
                         // the held objective is given, and the steps taken after the
                         // save land where they must, so the quest goes on
                         at = 6000;
-                        if (b.Keeper.Waiting && b.Give(q.Id, at++) != StoryVerdict.Reported)
+                        if (b.Keeper.Waiting && b.Give(q.Id, at++) != StoryVerdict.Accepted)
                             return Say($"    {q.Id}: the held objective of step {step} could not be given");
                         for (int i = step; i < q.Objectives.Count; i++)
-                            if (b.Step(q.Id, q.Objectives[i].Id, i, false, at++, Vector3.Zero, world) != StoryVerdict.Reported)
+                            if (b.Step(q.Id, q.Objectives[i].Id, i, false, at++, Vector3.Zero, world) != StoryVerdict.Accepted)
                                 return Say($"    {q.Id}: step {i} after a sign-in at step {step} (held {held}) was refused");
-                        if (b.Finish(q.Id, at++, out var over) != StoryVerdict.Reported || over == null)
+                        if (b.Finish(q.Id, at++, out var over) != StoryVerdict.Accepted || over == null)
                             return Say($"    {q.Id} could not be finished after a sign-in at step {step}");
                         b.Keeper.MarkPaid(over.Id);
                         // A second Finish must come back as Repeated and nothing may stay unpaid,

@@ -136,7 +136,7 @@ public static partial class OnlineStorySelfTest
 				// The clock starts at 1 and is incremented before use, so the first report arrives
 				// at 2 and each later one a second after the last.
 				StoryVerdict v = Feed(ledger, r, ++now, world, out Quest? p);
-				if (v != StoryVerdict.Applied) return Say($"    {r.Kind} {r.Quest} {r.Objective}#{r.Index} was refused: {v}");
+				if (v != StoryVerdict.Accepted) return Say($"    {r.Kind} {r.Quest} {r.Objective}#{r.Index} was refused: {v}");
 				// This echoes what the server does after paying. Without it, Paid stays false and
 				// the agreement check below fails.
 				if (p is not null) { ledger.Keeper.MarkPaid(p.Id); paidCount++; }
@@ -168,7 +168,7 @@ public static partial class OnlineStorySelfTest
 			if (ledger.Start("no_such_quest", false, 1, Vector3.Zero, world) != StoryVerdict.Unknown) return Say("    a quest the story does not have began");
 			// PAYBACK is a side quest, not to be begun first
 			if (ledger.Start("payback", false, 1, Vector3.Zero, world) != StoryVerdict.NotStartable) return Say("    the side quest began before RELENTLESS was over");
-			if (ledger.Start("shipwrecked", false, 1, Vector3.Zero, world) != StoryVerdict.Applied) return Say("    the first quest did not begin");
+			if (ledger.Start("shipwrecked", false, 1, Vector3.Zero, world) != StoryVerdict.Accepted) return Say("    the first quest did not begin");
 			if (ledger.Start("back_on_your_feet", false, 2, Vector3.Zero, world) != StoryVerdict.NotStartable) return Say("    a quest began while another was on");
 			// back_on_your_feet is not the quest that is on, so NotOn is the expected verdict
 			// rather than OutOfOrder.
@@ -179,7 +179,7 @@ public static partial class OnlineStorySelfTest
 			if (ledger.Step("shipwrecked", "kill_the_pack", 0, false, 3, Vector3.Zero, world) != StoryVerdict.Unknown) return Say("    a step under the wrong name was taken");
 			// a quest with its steps undone
 			if (ledger.Finish("shipwrecked", 4, out _) != StoryVerdict.OutOfOrder) return Say("    a quest with no step done was over");
-			if (ledger.Step("shipwrecked", "loot_the_chest", 0, false, 5, Vector3.Zero, world) != StoryVerdict.Applied) return Say("    the first step was refused");
+			if (ledger.Step("shipwrecked", "loot_the_chest", 0, false, 5, Vector3.Zero, world) != StoryVerdict.Accepted) return Say("    the first step was refused");
 			// A repeated step must come back as Repeated and change nothing. The loop below then
 			// continues from index 1.
 			if (ledger.Step("shipwrecked", "loot_the_chest", 0, false, 6, Vector3.Zero, world) != StoryVerdict.Repeated) return Say("    a step was taken twice");
@@ -189,14 +189,14 @@ public static partial class OnlineStorySelfTest
 				// refused for order or time.
 				ledger.Step("shipwrecked", Quests.Shipwrecked.Objectives[index].Id, index, false, 10 + index, Vector3.Zero, world);
 			}
-			if (ledger.Finish("shipwrecked", 30, out Quest? done) != StoryVerdict.Applied || done is null) return Say("    the quest with every step done was not over");
+			if (ledger.Finish("shipwrecked", 30, out Quest? done) != StoryVerdict.Accepted || done is null) return Say("    the quest with every step done was not over");
 			if (ledger.Finish("shipwrecked", 31, out _) != StoryVerdict.Repeated) return Say("    a quest was over twice");
 			if (ledger.Start("shipwrecked", false, 32, Vector3.Zero, world) != StoryVerdict.NotStartable) return Say("    a quest over began again");
 			// a step taken too soon: nothing changes, so it comes again
 			StoryLedger soon = new(0);
 			soon.Start("shipwrecked", false, 100, Vector3.Zero, world);
 			if (soon.Step("shipwrecked", "loot_the_chest", 0, false, 100.1, Vector3.Zero, world) != StoryVerdict.TooFast) return Say("    a chest looted a tenth of a second after the quest began was taken");
-			if (soon.Step("shipwrecked", "loot_the_chest", 0, false, 103.5, Vector3.Zero, world) != StoryVerdict.Applied || soon.Refused != 1) return Say("    the step after its time was not taken (a refusal must change nothing)");
+			if (soon.Step("shipwrecked", "loot_the_chest", 0, false, 103.5, Vector3.Zero, world) != StoryVerdict.Accepted || soon.Refused != 1) return Say("    the step after its time was not taken (a refusal must change nothing)");
 			return true;
 		});
 		cut += Check("ledger: a step with a place is done only near it - the chest on the beach, the report in a town - and a step with none, anywhere", () =>
@@ -208,7 +208,7 @@ public static partial class OnlineStorySelfTest
 			// start above changed nothing.
 			ledger.Start("shipwrecked", false, 1, Vector3.Zero, new FixedWorld(true, false, true, true));		// on the beach
 			if (ledger.Step("shipwrecked", "loot_the_chest", 0, false, 2, Vector3.Zero, new FixedWorld(false, true, true, true)) != StoryVerdict.WrongPlace) return Say("    the chest was looted away from the beach");
-			if (ledger.Step("shipwrecked", "loot_the_chest", 0, false, 3, Vector3.Zero, new FixedWorld(true, false, true, true)) != StoryVerdict.Applied) return Say("    the chest on the beach was refused");
+			if (ledger.Step("shipwrecked", "loot_the_chest", 0, false, 3, Vector3.Zero, new FixedWorld(true, false, true, true)) != StoryVerdict.Accepted) return Say("    the chest on the beach was refused");
 			for (int index = 1; index < 5; index++)
 			{
 				ledger.Step("shipwrecked", Quests.Shipwrecked.Objectives[index].Id, index, false, 3 + index, Vector3.Zero, new FixedWorld(true, false, true, true));
@@ -217,7 +217,7 @@ public static partial class OnlineStorySelfTest
 			if (ledger.Keeper.Step != 5) return Say($"    the beach's steps were not all taken (the quest is at step {ledger.Keeper.Step})");
 			// Both place flags are false here, yet follow_wren is accepted because it has no place
 			// for the server to check.
-			if (ledger.Step("shipwrecked", "follow_wren", 5, false, 10, Vector3.Zero, new FixedWorld(false, false, true, true)) != StoryVerdict.Applied) return Say("    a step with no place the server can name was refused");
+			if (ledger.Step("shipwrecked", "follow_wren", 5, false, 10, Vector3.Zero, new FixedWorld(false, false, true, true)) != StoryVerdict.Accepted) return Say("    a step with no place the server can name was refused");
 			return true;
 		});
 		cut += Check("ledger: the record round-trips - what is over, what is on and at which step, what has been paid - and what a record says is over and unpaid is to be paid once", () =>

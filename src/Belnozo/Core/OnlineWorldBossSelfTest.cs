@@ -373,7 +373,7 @@ public static class OnlineWorldBossSelfTest
             var w = new NetDataWriter();
             // The answer is written by hand so the line count can say 255, more than the writer
             // would allow.
-            w.Put((byte)Msg.BossAnswer); w.Put((uint)7); w.Put((byte)BossReportKind.Entered);
+            w.Put((byte)Msg.BossAnswer); w.Put((uint)7); w.Put((byte)BossReportKind.IsleReached);
             w.Put((byte)BossVerdict.Accepted); w.Put((byte)255);
             for (var i = 0; i < 255; i++) w.Put(i == 1 ? new string('x', 300) : "+1 COIN");
             var r = new NetDataReader(w.CopyData());

@@ -35,7 +35,7 @@ public static class PairDoors
     /// </summary>
     public static bool HandsBusy(Player player) => player.IsSwinging || player.Sheathing || player.Dodging || player.IsEating
         || player.ThrowTimer > 0f || player.IsReloading || player.Animation.HoldsBody
-        || player.Smash != SmashPhase.None;
+        || player.Smash != Entities.SmashPhase.None;
 
     /// <summary>
     /// Join <paramref name="target"/> and <paramref name="dragged"/> - the two objects the player

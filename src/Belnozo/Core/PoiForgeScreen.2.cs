@@ -7,8 +7,6 @@ using Belnozo.Rendering;
 using Silk.NET.Input;
 using Silk.NET.Maths;
 using Belnozo.World.Features;
-using PoiHit = Belnozo.Core.PoiPieces.PoiHit;
-using TP = Belnozo.Core.PoiPieces.TP;
 namespace Belnozo.Core;
 
 public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView

@@ -194,7 +194,7 @@ public sealed class TradeScreen
     public void Heard(TradeResult result)
     {
         // The till rings only for a settled deal in which at least one thing was bought or sold.
-        if (result.Outcome == TradeOutcome.Settled && result.Bought + result.Sold > 0)
+        if (result.Outcome == TradeOutcome.Done && result.Bought + result.Sold > 0)
             Sfx.PlayVaried("purchase", 0.8f, 0.04f);      // the till, once, on either side
         _note = result.Line;
     }

@@ -868,7 +868,7 @@ public sealed class VehicleForgeScreen : IForgeTab
             y += 28f;
         }
 
-        if (machine.Kind == VehicleKind.Vehicle)
+        if (machine.Kind == VehicleKind.Car)
         {
             y = MarkRow(libX, y, "ENGINE BLOCK", Mark.Engine,
                 $"{machine.EngineX},{machine.EngineY},{machine.EngineZ}");
@@ -1250,7 +1250,7 @@ public sealed class VehicleForgeScreen : IForgeTab
         // drawn even inside the body. Their alpha of 0.65 lets the block underneath show.
         AddCell(machine.SeatX, machine.SeatY, machine.SeatZ, new Vector4(0.35f, 0.9f, 0.45f, 0.65f),
             active: true, filled: _ => false);
-        if (machine.Kind == VehicleKind.Vehicle)
+        if (machine.Kind == VehicleKind.Car)
         {
             AddCell(machine.EngineX, machine.EngineY, machine.EngineZ, new Vector4(0.95f, 0.62f, 0.25f, 0.65f),
                 active: true, filled: _ => false);

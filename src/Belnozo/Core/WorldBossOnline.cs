@@ -187,7 +187,7 @@ public static class WorldBossOnline
         // Stages whose numeric value is 3 to 5 count as having reached the isle. This leans on
         // FightStage's numbering, so reordering that enum changes which stages owe the isle
         // report.
-        if (!toldIsle && (int)stage is >= 3 and <= 5) owed.Add(BossReportKind.Isle);
+        if (!toldIsle && (int)stage is >= 3 and <= 5) owed.Add(BossReportKind.IsleReached);
         // Each report is owed only until its flag is set, so calling this again after sending does
         // not list it twice.
         if (!toldWon && stage == FightStage.Victory) owed.Add(BossReportKind.Won);

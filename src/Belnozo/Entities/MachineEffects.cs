@@ -69,7 +69,7 @@ public sealed class MachineEffects
                         ascending ? 1f : 0.25f, SootColour, Cubes: ascending ? 5 : 2));
                 }
             }
-            else if (machine.Kind == VehicleKind.Ground)
+            else if (machine.Kind == VehicleKind.Car)
             {
                 // The engine's own smoke, rising with the throttle.
                 var from = Mark(machine, rig,
@@ -109,7 +109,7 @@ public sealed class MachineEffects
         }
 
         // Road dust only where a ground vehicle is working the ground at more than a quarter throttle.
-        if (design.Kind == VehicleKind.Ground && machine.Throttle > 0.25f && onGround)
+        if (design.Kind == VehicleKind.Car && machine.Throttle > 0.25f && onGround)
         {
             // This points along the heading, the opposite of the astern vector used for the stack
             // and streamers.

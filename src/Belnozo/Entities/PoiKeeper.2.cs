@@ -32,13 +32,13 @@ public sealed partial class PoiKeeper
             // The floor is looked for from 3 above the door down to 6 below; the first solid block
             // going down sets the floor one cell above it.
             for (int y = (int)MathF.Floor(at.Y) + 3; y >= (int)MathF.Floor(at.Y) - 6; y--)
-                if (Blocks.IsSolid(mlw.GetBlock(cx, y, cz))) { floor = y + 1; break; }
+                if (Blocks.IsSolid(_world.GetBlock(cx, y, cz))) { floor = y + 1; break; }
             if (floor is not int fy) continue;
             bool clear = true;
             for (int dz = -half; dz <= half && clear; dz++)
                 for (int dx = -half; dx <= half && clear; dx++)
                     for (int dy = 0; dy < tall && clear; dy++)
-                        if (Blocks.IsSolid(mlw.GetBlock(cx + dx, fy + dy, cz + dz))) clear = false;
+                        if (Blocks.IsSolid(_world.GetBlock(cx + dx, fy + dy, cz + dz))) clear = false;
             if (clear) return new Vector3(cell.X, fy, cell.Z);
         }
         // If none of the 19 steps has both a floor and room, the mob stands at the door itself.
@@ -48,7 +48,7 @@ public sealed partial class PoiKeeper
     /// The name this set piece is wearing.
     public string BossName(PoiBoss boss) =>
         boss.Card.Override.Name is { Length: > 0 } name ? name
-        : mlz.Find(boss.Card.Mob)?.Name ?? boss.Card.Mob;
+        : _mobs.Find(boss.Card.Mob)?.Name ?? boss.Card.Mob;
 
     internal void WakeForChecks(PoiFeature feature) => WakeSite(feature);
     internal void SettleForChecks(PoiFeature feature)
@@ -90,7 +90,7 @@ public sealed partial class PoiKeeper
             MobKind? kind = ResolveMob(spawner.Mob, spawner.Override, out MobBlueprint? wearing);
             (float wx, float wy, float wz) = feature.SpawnerWorld(spawner);
             if (kind is not null && !MobKind.SpawnsIn(kind.Species,
-                    mlw.Generator.GetBiome((int)MathF.Floor(wx), (int)MathF.Floor(wz))))
+                    _world.Generator.GetBiome((int)MathF.Floor(wx), (int)MathF.Floor(wz))))
             {
                 // Not a creature that lives here. Standing by a forest camp with
                 // nothing to kill and no way to finish is what a stuck point is.
@@ -108,7 +108,7 @@ public sealed partial class PoiKeeper
             if (kind is null) continue;
             // A count of 0 or less still places one mob, and more than 8 places 8.
             int count = Math.Clamp(spawner.Count, 1, 8);
-            int tier = mlx.TierFor((int)wx, (int)wz);
+            int tier = _entities.TierFor((int)wx, (int)wz);
             for (int n = 0; n < count; n++)
             {
                 // Each member lands up to 1.5 blocks off the spawner on X and Z, so a pack doesn't
@@ -149,7 +149,7 @@ public sealed partial class PoiKeeper
             List<(int prop, Mob mob)> members = live.Where(p => p.prop == pack).ToList();
             // A pack counts as alive only if a living member is still in the mob list; members
             // that are alive but gone from the list count as not alive.
-            bool anyAlive = members.Any(p => p.mob.IsAlive && mlx.Mobs.Contains(p.mob));
+            bool anyAlive = members.Any(p => p.mob.IsAlive && _entities.Mobs.Contains(p.mob));
             bool fallen  = members.All(p => !p.mob.IsAlive);
             if (anyAlive) continue;
             // The pack stops being watched as soon as no member is alive in the world, whether it
@@ -194,7 +194,7 @@ public sealed partial class PoiKeeper
         (int, int) key = (x, z);
         if (_awake.TryGetValue(key, out List<(int prop, Mob mob)>? alive))
             foreach ((int prop, Mob mob) in alive.Where(p => p.mob.IsAlive))
-                mlx.Dismiss(mob);
+                _entities.Dismiss(mob);
         PutTheBossesDown(key);
         _awake.Remove(key);
     }
@@ -203,7 +203,7 @@ public sealed partial class PoiKeeper
     {
         if (_bossesUp.TryGetValue(key, out List<(int boss, Mob mob)>? bosses))
             foreach ((int boss, Mob mob) in bosses.Where(u => u.mob.IsAlive))
-                mlx.Dismiss(mob);
+                _entities.Dismiss(mob);
         _bossesUp.Remove(key);
         _owed.Remove(key);
         _downed.Remove(key);
@@ -343,9 +343,9 @@ public sealed partial class PoiKeeper
         mem.OpenedChests.Add(chest.Value.chestIndex);
         PoiChest def = chest.Value.feature.Blueprint.Chests[chest.Value.chestIndex];
         // Rich sites loot rich; shallow ruins stay shallow, whatever the table says.
-        var items = LootTable.Roll(def.Loot, mly, chest.Value.feature.Tier, _random);
+        var items = LootTable.Roll(def.Loot, _items, chest.Value.feature.Tier, _random);
         (float cx, float cy, float cz) = chest.Value.feature.ChestWorld(def);
-        mlx.DropFromChest(new Vector3(cx, cy, cz),
+        _entities.DropFromChest(new Vector3(cx, cy, cz),
                           def.Asset.Length > 0 ? def.Asset : "loot_chest_common", items, null, null);
         Announce?.Invoke("THE CHEST YIELDS");
         Sfx.Play("door_open", 0.6f, 1.0f);

@@ -62,7 +62,7 @@ public sealed partial class PoiKeeper
     /// result comes back in <paramref name="print"/>.</summary>
     private MobKind ResolveMob(string reference, MobStatOverride overlay, out MobBlueprint print)
     {
-        print = mlz.Find(reference);
+        print = _mobs.Find(reference);
         // A world boss found by name is turned away before the species fallback, so its species
         // word never revives it.
         if (print is { IsWorldBoss: true })
@@ -76,7 +76,7 @@ public sealed partial class PoiKeeper
         if (print == null && Enum.TryParse(reference, true, out MobSpecies parsed))
         {
             species = parsed;
-            print = mlz.ForSpecies(parsed);
+            print = _mobs.ForSpecies(parsed);
         }
         if (print == null) return null;
         // The overlay is applied to a named print and to a species print alike, and the print
@@ -90,12 +90,12 @@ public sealed partial class PoiKeeper
     /// overrides and the blueprint's design.</summary>
     private Mob PlacePack(PoiSpawner spawner, MobKind kind, MobBlueprint print, Vector3 at, int tier)
     {
-        var mob = mlx.SpawnAt(kind, at, tier, true);
+        var mob = _entities.SpawnAt(kind, at, tier, true);
         var table = spawner.Override.LootTable;
         // An empty loot table leaves the mob's own loot alone rather than clearing it.
         if (table != null && table.Count > 0) mob.LootTable = table;
         if (spawner.Override.Jumps == false) mob.NoHop = true;
-        if (print != null) mlx.ApplyDesign(mob, print);
+        if (print != null) _entities.ApplyDesign(mob, print);
         return mob;
     }
 
@@ -106,7 +106,7 @@ public sealed partial class PoiKeeper
     {
         // With neither a feature source nor a generator, there are no places to find, so the siege
         // stays as it is.
-        if (FeatureSource == null && mlw?.Generator == null) return; // a game with no ground to stand on
+        if (FeatureSource == null && _world?.Generator == null) return; // a game with no ground to stand on
         var feature = CollectNear(new Vector3(mem.X + 0.5f, 0, mem.Z + 0.5f))
             .FirstOrDefault(f => f.SiteX == mem.X && f.SiteZ == mem.Z
                                  && string.Equals(f.Blueprint.Id, mem.Poi, StringComparison.OrdinalIgnoreCase));
@@ -175,7 +175,7 @@ public sealed partial class PoiKeeper
             {
                 foreach (var id in ids)
                 {
-                    var item = mly.Find(id);
+                    var item = _items.Find(id);
                     if (item != null && SettlerGear.SlotFor(item).HasValue) gear.Equip(item.Clone());
                 }
             }
@@ -196,7 +196,7 @@ public sealed partial class PoiKeeper
     {
         var health = 0f;
         var dps = 0f;
-        var tier = mlx.TierFor(feature.SiteX, feature.SiteZ);
+        var tier = _entities.TierFor(feature.SiteX, feature.SiteZ);
         var feet = new Vector3(feature.SiteX + 0.5f, feature.GroundY + 1f, feature.SiteZ + 0.5f);
         foreach (var (index, spawner) in HostilePacks(feature))
         {
@@ -363,7 +363,7 @@ public sealed partial class PoiKeeper
             if (!prints.TryGetValue(s.Index, out var p))
                 prints[s.Index] = p = (ResolveMob(spawner.Mob, spawner.Override, out var printFromMob), printFromMob);
             if (p.Item1 == null) continue;
-            var tier = mlx.TierFor((int)MathF.Floor(s.X), (int)MathF.Floor(s.Z));
+            var tier = _entities.TierFor((int)MathF.Floor(s.X), (int)MathF.Floor(s.Z));
             var mob = PlacePack(spawner, p.Item1, p.Item2, new Vector3(s.X, s.Y, s.Z), tier);
             mob.Facing = s.Facing;
             mob.SetHealthShare(s.Health);
@@ -389,7 +389,7 @@ public sealed partial class PoiKeeper
     {
         if (!_holds.TryGetValue((feature.SiteX, feature.SiteZ), out var hold)) return Array.Empty<(int, Mob)>();
         var alive = new List<(int, Mob)>();
-        alive.AddRange(hold.People.Where(p => p.Item2.IsAlive && mlx.Mobs.Contains(p.Item2)));
+        alive.AddRange(hold.People.Where(p => p.Item2.IsAlive && _entities.Mobs.Contains(p.Item2)));
         return alive;
     }
 
@@ -428,7 +428,7 @@ public sealed partial class PoiKeeper
             {
                 var x = around.X + back.X * start;
                 var z = around.Z + back.Z * start;
-                var generator = mlw.Generator;
+                var generator = _world.Generator;
                 var ground = generator != null
                     ? generator.GetHeight((int)MathF.Floor(x), (int)MathF.Floor(z)) + 1f
                     : around.Y;

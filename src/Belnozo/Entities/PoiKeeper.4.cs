@@ -66,7 +66,7 @@ namespace Belnozo.Entities
             if (Memory(feature).Gear.TryGetValue(index, out var ids))
                 foreach (string id in ids)
                 {
-                    var item = mly.Find(id);
+                    var item = _items.Find(id);
                     // Ids that no longer resolve, or that have no settler slot, are skipped. Each
                     // remembered item is cloned onto the body.
                     if (item != null && SettlerGear.SlotFor(item) is not null) gear.Equip(item.Clone());
@@ -101,7 +101,7 @@ namespace Belnozo.Entities
             if (holder == giver) return true;
             // A stranger can only displace another giver's gift with something of strictly greater
             // worth. Equal worth is refused.
-            long worth = SettlerGear.Worth(gift), had = SettlerGear.Worth(held);
+            float worth = SettlerGear.Worth(gift), had = SettlerGear.Worth(held);
             return worth > had;
         }
 
@@ -269,7 +269,7 @@ namespace Belnozo.Entities {
                 var kind = ResolveMob(spawner.Mob, spawner.Override, out _);
                 if (kind is null || !kind.Aggressive) continue;
                 var (x, _, z) = feature.SpawnerWorld(spawner);
-                if (MobKind.SpawnsIn(kind.Species, mlw.Generator.GetBiome((int)MathF.Floor(x), (int)MathF.Floor(z))))
+                if (MobKind.SpawnsIn(kind.Species, _world.Generator.GetBiome((int)MathF.Floor(x), (int)MathF.Floor(z))))
                     yield return (i, spawner);
             }
         }
@@ -284,7 +284,7 @@ namespace Belnozo.Entities {
         {
             var boss = feature.Blueprint.Bosses[index];
             if (boss.OnceOnly && Memory(feature).KilledBosses.Contains(index)) return false;
-            var print = mlz.Find(boss.Card.Mob);
+            var print = _mobs.Find(boss.Card.Mob);
             // A boss is owed when its design is found and is not a world boss, or when its mob
             // name parses as a species.
             return print is { IsWorldBoss: false } || Enum.TryParse<MobSpecies>(boss.Card.Mob, true, out _);
@@ -356,7 +356,7 @@ namespace Belnozo.Entities
                 // there is no trader.
                 if (!anyAlive && mem.People.Count == 0 && !mem.Trader)
                 {
-                    Lose(feature, hold, removeWalls: true);
+                    Lose(feature, hold, tell: true);
                     return;
                 }
                 if (hold.SiegeStood && hold.Besiegers.Count == 0)
@@ -369,7 +369,7 @@ namespace Belnozo.Entities
             }
             else if (mem.Settled && mem.People.Count == 0 && !mem.Trader)
             {
-                Lose(feature, hold, removeWalls: true);
+                Lose(feature, hold, tell: true);
                 return;
             }
 
@@ -393,7 +393,7 @@ namespace Belnozo.Entities
             var key = (feature.SiteX, feature.SiteZ);
             // A boss still up blocks the clear only while it is alive and still in the world's mob
             // list.
-            if (_bossesUp.TryGetValue(key, out var up) && up.Any(u => u.Item2.IsAlive && mlx.Mobs.Contains(u.Item2))) return false;
+            if (_bossesUp.TryGetValue(key, out var up) && up.Any(u => u.Item2.IsAlive && _entities.Mobs.Contains(u.Item2))) return false;
             for (int i = 0; i < feature.Blueprint.Bosses.Count; i++)
                 if (BossOwed(feature, i) && !_felled.Contains((key, i))) return false;
             return true;
@@ -477,7 +477,7 @@ namespace Belnozo.Entities
         {
             if (!_holds.Remove(key, out var hold)) return;
             foreach (Mob mob in hold.Fighters.Concat(hold.Besiegers.Select(b => b.Item2)))
-                if (mob.IsAlive) mlx.Dismiss(mob);
+                if (mob.IsAlive) _entities.Dismiss(mob);
             if (hold.Trader is { } tv) Villagers?.Remove(tv);
         }
     }
@@ -492,12 +492,12 @@ namespace Belnozo.Entities
             {
                 // A body that is alive but gone from the world leaves the hold but keeps its place
                 // on the People list. Only a death removes the person and their gifts.
-                if (body.IsAlive && mlx.Mobs.Contains(body)) continue;
+                if (body.IsAlive && _entities.Mobs.Contains(body)) continue;
                 hold.People.Remove((person, body));
                 Forget(hold, body);
                 if (!body.IsAlive) { mem.People.Remove(person); LoseTheGifts(hold.Feature, mem, person); }
             }
-            if (hold.TraderMob is { } trader && (!trader.IsAlive || !mlx.Mobs.Contains(trader)))
+            if (hold.TraderMob is { } trader && (!trader.IsAlive || !_entities.Mobs.Contains(trader)))
             {
                 hold.TraderMob = null;
                 Forget(hold, trader);
@@ -505,7 +505,7 @@ namespace Belnozo.Entities
             }
             foreach (var (person, body) in hold.Besiegers.ToList())
             {
-                if (body.IsAlive && mlx.Mobs.Contains(body)) continue;
+                if (body.IsAlive && _entities.Mobs.Contains(body)) continue;
                 hold.Besiegers.Remove((person, body));
                 // Only a besieger that died counts against its pack. The index is checked against
                 // SiegeLeft, and a count already at zero is never pushed below it.
@@ -535,8 +535,8 @@ namespace Belnozo.Entities {
             var rules = Rules;
             var spec = MobKind.FromBlueprint(design);
             var scales = WorldRings.MobScalesAt((int)feet.X, (int)feet.Z);
-            var body = mlx.SpawnAt(spec, feet + Vector3.UnitY * BossHealthPerMember, count: 1, scripted: true, scales: (scales.Item1 * rules.PeopleHealth, scales.Item2, 0f));
-            mlx.ApplyDesign(body, design);
+            var body = _entities.SpawnAt(spec, feet + Vector3.UnitY * BossHealthPerMember, count: 1, scripted: true, scales: (scales.Item1 * rules.PeopleHealth, scales.Item2, 0f));
+            _entities.ApplyDesign(body, design);
             body.Scripted = true;
             body.Defends = true;
             body.Settles = true;
@@ -552,8 +552,8 @@ namespace Belnozo.Entities {
             // The first listed design that is a non-hostile NPC is used. Failing that, any
             // non-hostile NPC that is not a world boss is used, and with neither, nobody is
             // spawned.
-            var images = PersonDesigns.Select(n => mlz.Find(n)).FirstOrDefault(p => p is { IsNpc: true, Hostile: false });
-            images ??= mlz.All.FirstOrDefault(p => p is { IsNpc: true, Hostile: false, IsWorldBoss: false });
+            var images = PersonDesigns.Select(n => _mobs.Find(n)).FirstOrDefault(p => p is { IsNpc: true, Hostile: false });
+            images ??= _mobs.All.FirstOrDefault(p => p is { IsNpc: true, Hostile: false, IsWorldBoss: false });
             if (images is null) return null;
             var print = new MobStatOverride { Name = name }.Apply(images);
             print.Gender = gender;

@@ -138,7 +138,7 @@ public sealed partial class PoiKeeper
         Forget(hold, trader);
         if (trader.IsAlive)
         {
-            mlx.Dismiss(trader);
+            _entities.Dismiss(trader);
         }
         hold.Trader = SeatTheTrader(feature, TraderSpot(hold));
     }
@@ -194,12 +194,12 @@ public sealed partial class PoiKeeper
             // When no open ground is found on the edge, the plain generator height at the wanted
             // angle is used.
             Vector3 gate = EdgePoint(feature, angle) ?? RawEdge(feature, angle);
-            int tier = mlx.TierFor((int)gate.X, (int)gate.Z);
+            int tier = _entities.TierFor((int)gate.X, (int)gate.Z);
             for (int n = 0; n < memory.SiegeLeft[i]; n++)
             {
                 // Each mob lands within ±1.5 blocks of the gate on X and Z.
                 Vector3 at = gate + new Vector3((float)(_random.NextDouble() - 0.5) * 3f, 0f, (float)(_random.NextDouble() - 0.5) * 3f);
-                Mob mob = mlx.SpawnAt(kind, at, tier, true, null);
+                Mob mob = _entities.SpawnAt(kind, at, tier, true, null);
                 List<LootEntry> table = spawner.Override.LootTable;
                 if (table != null && table.Count > 0)
                 {
@@ -207,7 +207,7 @@ public sealed partial class PoiKeeper
                 }
                 if (design != null)
                 {
-                    mlx.ApplyDesign(mob, design);
+                    _entities.ApplyDesign(mob, design);
                 }
                 mob.Besieges = true;
                 mob.Hunts = true;
@@ -315,7 +315,7 @@ public sealed partial class PoiKeeper
         {
             foreach (var (_, mob) in awake.Where(p => p.Item2.IsAlive))
             {
-                mlx.Dismiss(mob);
+                _entities.Dismiss(mob);
             }
             PutTheBossesDown(site);
         }
@@ -358,7 +358,7 @@ public sealed partial class PoiKeeper
                 toward.Y = 0f;
                 if (toward.Length() > GatherArrivedVoxels)
                 {
-                    person.Stalk(mlw, gathered.Item1, WorldScale.ToVoxels(1.5f), dt);
+                    person.Stalk(_world, gathered.Item1, WorldScale.ToVoxels(1.5f), dt);
                 }
                 else
                 {
@@ -379,7 +379,7 @@ public sealed partial class PoiKeeper
                     // spot.
                     Vector3 nearest = hold.Spots.MinBy(s => Vector3.DistanceSquared(s, person.Feet));
                     person.SprintBlend = 1f;
-                    person.Stalk(mlw, nearest, WorldScale.ToVoxels(3.2f), dt);
+                    person.Stalk(_world, nearest, WorldScale.ToVoxels(3.2f), dt);
                 }
             }
             else
@@ -420,7 +420,7 @@ public sealed partial class PoiKeeper
                         else
                         {
                             person.SprintBlend = 1f;
-                            person.Stalk(mlw, foe.Feet, WorldScale.ToVoxels(3.2f), dt);
+                            person.Stalk(_world, foe.Feet, WorldScale.ToVoxels(3.2f), dt);
                         }
                     }
                     else
@@ -453,7 +453,7 @@ public sealed partial class PoiKeeper
             toward.Y = 0f;
             if (toward.Length() > 1.5f && walked < StrollMost)
             {
-                person.Stalk(mlw, bound, WorldScale.ToVoxels(1.5f), dt);
+                person.Stalk(_world, bound, WorldScale.ToVoxels(1.5f), dt);
                 return;
             }
             hold.Bound.Remove(person);
@@ -481,7 +481,7 @@ public sealed partial class PoiKeeper
     {
         float reach = feature.ContentReach + LeashBeyond;
         var foes = new List<Mob>();
-        foreach (Mob mob in mlx.Mobs)
+        foreach (Mob mob in _entities.Mobs)
         {
             if (!mob.IsAlive || mob.Settles || mob.Ally || mob.Defends || mob.Spared || mob.Scripted || mob.Unseen)
             {
@@ -563,8 +563,8 @@ public sealed partial class PoiKeeper
             push = Vector3.Normalize(push);
         }
         foe.ApplyDamage(blow, push * WorldScale.ToVoxels(2.5f), person);
-        mlx.ShowDamageTaken(foe, foe.Position, before - foe.Health);
-        mlx.FxSoundPitched("hit_flesh", foe.Position, 0.8f, 1f);
+        _entities.ShowDamageTaken(foe, foe.Position, before - foe.Health);
+        _entities.FxSoundPitched("hit_flesh", foe.Position, 0.8f, 1f);
     }
 
     private List<Vector3> SpotsOf(PoiFeature feature)
@@ -641,15 +641,15 @@ public sealed partial class PoiKeeper
         float reach = feature.ContentReach + EdgeBeyond;
         float x = feature.SiteX + MathF.Cos(angle) * reach;
         float z = feature.SiteZ + MathF.Sin(angle) * reach;
-        return new Vector3(x, mlw.Generator.GetHeight((int)MathF.Floor(x), (int)MathF.Floor(z)) + 1f, z);
+        return new Vector3(x, _world.Generator.GetHeight((int)MathF.Floor(x), (int)MathF.Floor(z)) + 1f, z);
     }
 
     private float? GroundAt(float x, float z, int near)
     {
         int bx = (int)MathF.Floor(x);
         int bz = (int)MathF.Floor(z);
-        int height = mlw.Generator.GetHeight(bx, bz);
-        if (!mlw.IsLoaded(bx, near, bz))
+        int height = _world.Generator.GetHeight(bx, bz);
+        if (!_world.IsLoaded(bx, near, bz))
         {
             // For an unloaded spot, only the generator height can be used. Above 92 it is taken as
             // open ground; lower it may be water, so the spot is rejected.
@@ -664,13 +664,13 @@ public sealed partial class PoiKeeper
         // height down to 16 below the lower one. This covers built-up or dug-out terrain.
         for (int y = Math.Max(near, height) + 16; y >= Math.Min(near, height) - 16; y--)
         {
-            BlockType block = mlw.GetBlock(bx, y, bz);
+            BlockType block = _world.GetBlock(bx, y, bz);
             // Leaves and trunks are skipped, so mobs are not placed on tree tops.
             if (!Blocks.IsSolid(block) || Blocks.IsTreePart(block))
             {
                 continue;
             }
-            if (mlw.GetBlock(bx, y + 1, bz) == BlockType.Water)
+            if (_world.GetBlock(bx, y + 1, bz) == BlockType.Water)
             {
                 return null;
             }
@@ -678,7 +678,7 @@ public sealed partial class PoiKeeper
             // solid block rejects this column rather than searching lower.
             for (int up = 1; up <= 3; up++)
             {
-                if (Blocks.IsSolid(mlw.GetBlock(bx, y + up, bz)))
+                if (Blocks.IsSolid(_world.GetBlock(bx, y + up, bz)))
                 {
                     return null;
                 }

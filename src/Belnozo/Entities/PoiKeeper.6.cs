@@ -243,7 +243,7 @@ public sealed partial class PoiKeeper {
         if (_deathHold.Remove(key) && _awakeFeatures.TryGetValue(key, out var feature))
             TakeTheStanding(feature);
         if (_awake.Remove(key, out var packs))
-            foreach (var pair in packs.Where(p => p.Item2.IsAlive)) { var (_, mob) = pair; mlx.Dismiss(mob); }
+            foreach (var pair in packs.Where(p => p.Item2.IsAlive)) { var (_, mob) = pair; _entities.Dismiss(mob); }
         PutTheBossesDown(key);
         _crowds.Remove(key);
         _strikers.Remove(key);
@@ -276,7 +276,7 @@ public sealed partial class PoiKeeper {
         var found = new List<WorldFeature>();
         int cx = (int)at.X, cz = (int)at.Z;
         // This is a 400 by 400 block square, 200 blocks each way from the truncated position.
-        mlw.Generator.Features.Collect(new RectI(cx - 200, cz - 200, cx + 200, cz + 200), found);
+        _world.Generator.Features.Collect(new RectI(cx - 200, cz - 200, cx + 200, cz + 200), found);
         return found.OfType<PoiFeature>().ToList();
     }
 
@@ -364,11 +364,11 @@ public sealed partial class PoiKeeper {
     {
         int living = 0;
         if (_awake.TryGetValue(key, out var packs))
-            foreach (var pair in packs) { var (_, mob) = pair; if (mob.IsAlive && mlx.Mobs.Contains(mob)) living++; }
+            foreach (var pair in packs) { var (_, mob) = pair; if (mob.IsAlive && _entities.Mobs.Contains(mob)) living++; }
         if (_bossesUp.TryGetValue(key, out var up))
-            foreach (var pair in up) { var (_, mob) = pair; if (mob.IsAlive && mlx.Mobs.Contains(mob)) living++; }
+            foreach (var pair in up) { var (_, mob) = pair; if (mob.IsAlive && _entities.Mobs.Contains(mob)) living++; }
         if (_holds.TryGetValue(key, out var hold))
-            foreach (var pair in hold.Besiegers) { var (_, mob) = pair; if (mob.IsAlive && mlx.Mobs.Contains(mob)) living++; }
+            foreach (var pair in hold.Besiegers) { var (_, mob) = pair; if (mob.IsAlive && _entities.Mobs.Contains(mob)) living++; }
         return living;
     }
 
@@ -439,7 +439,7 @@ public sealed partial class PoiKeeper {
         if (kind == null) return false;
         var (wx, wy, wz) = feature.SpawnerWorld(spawner);
         // The tier comes from the spawner's own spot, before the jitter.
-        int tier = mlx.TierFor((int)wx, (int)wz);
+        int tier = _entities.TierFor((int)wx, (int)wz);
         // Each mob is placed up to 1.5 blocks off the spawner on both floor axes.
         float jx = (float)(_random.NextDouble() - 0.5) * 3;
         float jz = (float)(_random.NextDouble() - 0.5) * 3;

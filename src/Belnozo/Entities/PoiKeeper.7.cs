@@ -84,7 +84,7 @@ public sealed partial class PoiKeeper
         if (_awake.Remove(key, out List<(int Marker, Mob Mob)> up))
         {
             foreach ((int Marker, Mob Mob) entry in up.Where(p => p.Mob.IsAlive))
-                mlx.Dismiss(entry.Mob);
+                _entities.Dismiss(entry.Mob);
         }
         // Bosses are put down even when the hold was not awake, so a stray boss list is still
         // cleared.

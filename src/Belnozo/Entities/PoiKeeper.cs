@@ -534,4 +534,49 @@ public sealed partial class PoiKeeper
         Console.WriteLine($"POI: {BossName(boss)} stands at {feature.Blueprint.Name} ({position.X:F0}, {position.Z:F0}).");
         return resurrected;
     }
+
+    /// <summary>Whether a body standing at a point can open a chest: within
+    /// <see cref="PitReach"/> across, and from two below the chest to four above it.</summary>
+    public static bool ChestInReach(Vector3 at, PoiFeature feature, PoiChest chest)
+    {
+        (float cx, float cy, float cz) = feature.ChestWorld(chest);
+        float dx = at.X - cx, dz = at.Z - cz, dy = at.Y - cy;
+        return dx * dx + dz * dz <= PitReach * PitReach && dy > -2f && dy < 4f;
+    }
+
+    /// <summary>The nearest unopened chest a player can open, of the sites about them that show
+    /// their chests; null when none is in reach.</summary>
+    private (PoiFeature feature, int chestIndex)? NearestUnopenedChest(Player player)
+    {
+        (PoiFeature, int)? best = null;
+        float bestDistance = float.MaxValue;
+        foreach (PoiFeature feature in Nearby(player.Position))
+        {
+            if (HidesChests?.Invoke(feature) == true) continue;
+            SavedPoi mem = Memory(feature);
+            for (int i = 0; i < feature.Blueprint.Chests.Count; i++)
+            {
+                PoiChest chest = feature.Blueprint.Chests[i];
+                if (mem.OpenedChests.Contains(i) || !ChestInReach(player.Position, feature, chest)) continue;
+                (float cx, _, float cz) = feature.ChestWorld(chest);
+                float distance = (player.Position.X - cx) * (player.Position.X - cx) + (player.Position.Z - cz) * (player.Position.Z - cz);
+                if (distance >= bestDistance) continue;
+                bestDistance = distance;
+                best = (feature, i);
+            }
+        }
+        return best;
+    }
+
+    /// <summary>Puts an item on a trader's table once.</summary>
+    private static void AddGood(List<string> goods, string itemId)
+    {
+        if (!goods.Contains(itemId)) goods.Add(itemId);
+    }
+
+    /// <summary>Adds a standing spot unless one already stands within a block of it.</summary>
+    private static void AddSpot(List<Vector3> spots, Vector3 at)
+    {
+        if (!spots.Any(s => Vector3.DistanceSquared(s, at) < 1f)) spots.Add(at);
+    }
 }

@@ -281,6 +281,23 @@ public static partial class SwingContact
         => cue.Entry.Kind == EntryKind.Blow ? Math.Clamp(cue.EntryWeight, 0f, 1f) : 0f;
 
     /// <summary>
+    /// Where a cue's blow starts from: the blow it enters from at that blow's progress, the smash it
+    /// enters from at its recovery, the other carry for a blow drawn from a sheath slot, else the
+    /// carry at rest.
+    /// </summary>
+    public static BlowPose StartPose(in SwingCue cue, in BlowPose rest, in BlowPose otherRest, CombatConfig tuning, in BodyContext body)
+    {
+        var entry = cue.Entry;
+        return entry.Kind switch
+        {
+            EntryKind.Blow => Sample(entry.Set, entry.Blow, entry.Progress, in rest, 0f, tuning, in body),
+            EntryKind.Smash => SmashPose(entry.Set, SmashPhase.Recover, entry.Progress, default, tuning),
+            EntryKind.Slot => otherRest,
+            _ => rest,
+        };
+    }
+
+    /// <summary>
     /// The cue a body swinging in the older way stands for: the set of what it holds where it
     /// carries it, at the first blow of that set drawn in <paramref name="style"/>.
     /// </summary>

@@ -102,6 +102,9 @@ public enum Icon
     Shield = 43,
     People = 44,
     Deed = 45,
+    Pillar = 46,
+    Boss = 47,
+    At = 48,
 }
 
 /// <summary>

@@ -93,7 +93,7 @@ public static class SkyCover
     /// on of what crosses it: one less the share of its ear height that stands in the way.
     /// </summary>
     public static float ShelterDetail(IVoxelSource world, int x, int y, int z, ColumnVerdict[] verdicts,
-        float[]? screening)
+        float[]? screening = null)
     {
         Array.Clear(verdicts, 0, Math.Min(verdicts.Length, ShelterColumns));
         if (screening is not null)

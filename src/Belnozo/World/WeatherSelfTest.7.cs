@@ -447,7 +447,7 @@ public static partial class WeatherSelfTest
             // A zero-length update first, so the clock has seen the site before the summon.
             clock.Update(0f, site);
             var result = clock.Summon(WeatherKind.AcidRain, 90f, site);
-            if (result != SummonResult.Started
+            if (result != SummonResult.Accepted
                 || clock.Current != WeatherKind.AcidRain || clock.Intensity != 1f
                 || clock.Remaining != 90f || !clock.Summoned)
             { Console.WriteLine($"    the summon left {clock.Current} at intensity {clock.Intensity} with {clock.Remaining} s"); return false; }
@@ -489,11 +489,11 @@ public static partial class WeatherSelfTest
             if (kind != WeatherKind.Tornado)
             {
                 var climber = new WeatherClock(new Random(1));
-                if (climber.Summon(kind, 240f, mountains) != SummonResult.Started || climber.Current != kind)
+                if (climber.Summon(kind, 240f, mountains) != SummonResult.Accepted || climber.Current != kind)
                 { Console.WriteLine($"    {kind} was refused on the mountains"); return false; }
             }
             var elsewhere = new WeatherClock(new Random(1));
-            if (elsewhere.Summon(kind, 240f, beach) != SummonResult.Started || elsewhere.Current != kind)
+            if (elsewhere.Summon(kind, 240f, beach) != SummonResult.Accepted || elsewhere.Current != kind)
             { Console.WriteLine($"    {kind} was refused on the beach"); return false; }
         }
 

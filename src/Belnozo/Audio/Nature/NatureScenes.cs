@@ -113,7 +113,7 @@ public static class NatureScenes
         yield return new NatureScene("plains_dawn", Only(Biome.Plains), Dawn);
         yield return new NatureScene("plains_noon", Only(Biome.Plains), Noon);
         yield return new NatureScene("plains_night", Only(Biome.Plains), Midnight);
-        yield return new NatureScene("plains_rain", Only(Biome.Plains), Noon, Weather: WeatherKind.Rain, WeatherStrength: 1f);
+        yield return new NatureScene("plains_rain", Only(Biome.Plains), Noon, Weather: WeatherKind.LightRain, WeatherStrength: 1f);
         yield return new NatureScene("plains_indoors", Only(Biome.Plains), Noon, Shelter: 1f);
 
         yield return new NatureScene("forest_dawn", Only(Biome.Forest), Dawn);

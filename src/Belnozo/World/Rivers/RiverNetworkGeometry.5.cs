@@ -213,7 +213,7 @@ internal sealed partial class RiverNetworkGeometry
         // A lake whose top is above 92 cannot be met by a mouth lying below that top, so it is
         // refused at once.
         if (lakeTop > 92 && profile.S[^1] < lakeTop)
-            return (null, new LakeBedRefused(id, LakeBedRefusal.BelowTheLake, x, z, profile.S[^1], lakeTop));
+            return (null, new LakeBedRefused(id, LakeBedRefusal.UnderItsLake, x, z, profile.S[^1], lakeTop));
 
         // The nearest wet cell within reach, searched over the lake mask's cells.
         int reach = (int)float.Ceiling(LakeBedReach / 4f) + 1;
