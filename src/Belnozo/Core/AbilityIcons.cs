@@ -295,6 +295,9 @@ internal sealed partial class IconCanvas
     /// beside a painted one takes <see cref="OutlineColour"/>.</summary>
     public Vector4?[,] Finish()
     {
+        // A cell off the canvas is never filled.
+        bool Filled(int col, int row) => col >= 0 && row >= 0 && col < Size && row < Size && _cells[col, row] is not null;
+
         // The extra border row and column give the outline room.
         Vector4?[,] grid = new Vector4?[Size + 2, Size + 2];
         for (int row = 0; row < Size; row++) for (int col = 0; col < Size; col++)

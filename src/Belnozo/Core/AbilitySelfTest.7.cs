@@ -48,7 +48,7 @@ public static partial class AbilitySelfTest
         if (recovery < 0.15f)
             return Fail($"    the clip ends {recovery:0.00} s after its halt - no recovery drawn");
 
-        var grunt = brawl.Events.FirstOrDefault(e => e.Kind == AnimEventKind.Sound && e.Name == "bigVoice");
+        var grunt = brawl.Events.FirstOrDefault(e => e.Kind == Belnozo.Animation.EventKind.Sound && e.Name == "bigVoice");
         if (grunt is null) return Fail("    the charge cries no big grunt");
         // Moments and event times are normalised to the clip, so the gap in seconds is their
         // difference times Duration. For example, 0.1 of a 2 s clip is 0.2 s, which lies inside

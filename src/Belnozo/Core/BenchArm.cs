@@ -45,7 +45,7 @@ public static class BenchArm
     {
         // Starting at -1 marks "no strike event"; a mark at exactly 0 still counts as a landing.
         float at = -1f;
-        foreach (var mark in stroke.Events) if (mark.Kind == AnimEventKind.Strike) at = MathF.Max(at, mark.T);
+        foreach (var mark in stroke.Events) if (mark.Kind == EventKind.Mechanic && mark.Name == "strike") at = MathF.Max(at, mark.T);
         return at >= 0 ? at : 0.5f;
     }
 

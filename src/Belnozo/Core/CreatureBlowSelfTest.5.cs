@@ -207,7 +207,7 @@ public static partial class CreatureBlowSelfTest
         AnimationClip move = SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, grounded: false);
         // The fixture needs a clip that both holds the body and replaces the arms. Without one the
         // rest would test nothing, so it fails outright.
-        if (move is null || move.Move == MoveState.None || move.Blend != BlendMode.Replace)
+        if (move is null || move.Move == MoveKind.None || move.Blend != BlendMode.Replace)
         {
             return Fail("no ground slam clip that holds the body and replaces the arms is loaded - the fixture cannot throw one");
         }

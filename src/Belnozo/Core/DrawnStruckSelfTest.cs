@@ -48,7 +48,7 @@ public static partial class DrawnStruckSelfTest
             ("a throw", s => s with { ThrowOverlay = replace }),
             ("a reload", s => s with { ReloadOverlay = replace, ReloadPhase = 0.5f }),
             ("a mouthful", s => s with { ConsumingOverlay = replace, ConsumingInFaceHand = true }),
-            ("a weapon put away", s => s with { SheatheOverlay = new AnimationOverlay { Mode = BlendMode.Additive, Strength = 1f } }),
+            ("a weapon put away", s => s with { SheatheOverlay = new AnimationOverlay(default, 1f, BlendMode.Add, true) }),
             ("a bow in the hand", s => s with { InHandItem = InHandItemVisual.Bow }),
             ("a musket in the hand", s => s with { InHandItem = InHandItemVisual.Musket })
         };

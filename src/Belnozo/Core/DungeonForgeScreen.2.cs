@@ -67,7 +67,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         }
 
         var r = open.Rooms[_selectedRoom];
-        var room = noe.Find(r.Ref);
+        var room = _rooms.Find(r.Ref);
         row = GmTools.Group(_w, x, row, rowW,
             GmTools.Fit($"ROOM {_selectedRoom} - {(room?.Name ?? r.Ref).ToUpperInvariant()}"));
 
@@ -128,7 +128,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     private RoomMarker? MarkerFor(DungeonBlueprint open, DungeonChest chest)
     {
         if (chest.Room < 0 || chest.Room >= open.Rooms.Count) return null;
-        var room = noe.Find(open.Rooms[chest.Room].Ref);
+        var room = _rooms.Find(open.Rooms[chest.Room].Ref);
         if (room == null || chest.Marker < 0 || chest.Marker >= room.Markers.Count) return null;
         return room.Markers[chest.Marker];
     }
@@ -197,12 +197,12 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         // Keyed by id, so a control can be moved by changing only the layout table; a duplicate id
         // there would throw.
         var c = SpawnerCardLayout(w).ToDictionary(t => t.Id);
-        bool foe = SpawnerFamilies.IsFoe(nof, spawner.Mob);
+        bool foe = SpawnerFamilies.IsFoe(_mobs, spawner.Mob);
 
         var m = c["mob"];
         _w.Button(x + m.X, rowY + m.Y, m.W, m.H,
             MobLabel(spawner.Mob),
-            () => spawner.Mob = SpawnerFamilies.Step(nof, spawner.Mob, +1),
+            () => spawner.Mob = SpawnerFamilies.Step(_mobs, spawner.Mob, +1),
             Widgets.PanelLight, true);
 
         var f = c["family"];
@@ -210,7 +210,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
             foe ? "NPC FOES" : "CREATURES",
             () =>
             {
-                var next = SpawnerFamilies.Switch(nof, spawner.Mob);
+                var next = SpawnerFamilies.Switch(_mobs, spawner.Mob);
                 if (next != null) spawner.Mob = next;
                 else _notice.Show("NO NPC FOES YET - MARK A PERSON AS A FOE AT THE MOB FORGE", 4f);
             },
@@ -256,7 +256,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
                 v => spawner.Override.SizeMultiplier = v, 0.1f, 0.25f);
         }
 
-        var design = CardWeapons.Design(nof, spawner.Mob);
+        var design = CardWeapons.Design(_mobs, spawner.Mob);
         bool heldOne = !string.IsNullOrEmpty(spawner.Override.WeaponItemId);
         bool handed = CardWeapons.CanHold(design);
 
@@ -265,20 +265,20 @@ public sealed partial class DungeonForgeScreen : IForgeTab
 
         var wback = c["weapon back"];
         _w.Button(x + wback.X, rowY + wback.Y, wback.W, wback.H, "<",
-            () => CardWeapons.Walk(nog, spawner.Override, -1), Widgets.PanelLight, true);
+            () => CardWeapons.Walk(_items, spawner.Override, -1), Widgets.PanelLight, true);
 
         var held = c["weapon"];
         // The middle button has no text of its own and steps forward like the > button. Its label
         // is drawn over it below.
         _w.Button(x + held.X, rowY + held.Y, held.W, held.H, "",
-            () => CardWeapons.Walk(nog, spawner.Override, +1), Widgets.PanelLight, true);
+            () => CardWeapons.Walk(_items, spawner.Override, +1), Widgets.PanelLight, true);
         _w.LabelCentred(x + held.X + held.W * 0.5f, rowY + held.Y + 7f, 1,
-            "HOLDS " + CardWeapons.Label(nog, spawner.Override, design) + (handed ? "" : " - NO HANDS"),
+            "HOLDS " + CardWeapons.Label(_items, spawner.Override, design) + (handed ? "" : " - NO HANDS"),
             heldOne && !handed ? Widgets.WarnText : heldOne ? Widgets.White : Widgets.Dim);
 
         var won = c["weapon on"];
         _w.Button(x + won.X, rowY + won.Y, won.W, won.H, ">",
-            () => CardWeapons.Walk(nog, spawner.Override, +1), Widgets.PanelLight, true);
+            () => CardWeapons.Walk(_items, spawner.Override, +1), Widgets.PanelLight, true);
 
         return rowY + SpawnerCardHeight + 6f;
     }
@@ -455,7 +455,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         // A boss pointing outside the room list is still labelled, with its stale index, so it
         // does not break the list.
         if (boss.Room < 0 || boss.Room >= open.Rooms.Count) return $"{boss.Room}. MISSING";
-        var name = (noe.Find(open.Rooms[boss.Room].Ref)?.Name ?? open.Rooms[boss.Room].Ref).ToUpperInvariant();
+        var name = (_rooms.Find(open.Rooms[boss.Room].Ref)?.Name ?? open.Rooms[boss.Room].Ref).ToUpperInvariant();
         var label = $"{boss.Room}. {name}";
         // Cut off at BossNameMax characters so long names fit the boss column.
         return label.Length <= BossNameMax ? label : label.Substring(0, BossNameMax);
@@ -539,7 +539,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         // Returns false rather than throwing for a missing blueprint, a bad index or a room not in
         // the library.
         if (open == null || index < 0 || index >= open.Rooms.Count) return false;
-        var r = noe.Find(open.Rooms[index].Ref);
+        var r = _rooms.Find(open.Rooms[index].Ref);
         if (r == null) return false;
         _selectedRoom = index;
         OpenGeometry(r);

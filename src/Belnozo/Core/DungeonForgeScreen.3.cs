@@ -39,13 +39,13 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     }
 
     private List<string> MobRoster() => new List<string> { "wolf", "slime", "skeleton", "brute" }
-        .Concat(nof.All.Where(m => !m.IsNpc || m.Hostile).Where(m => !m.IsWorldBoss).Select(m => m.Id))
+        .Concat(_mobs.All.Where(m => !m.IsNpc || m.Hostile).Where(m => !m.IsWorldBoss).Select(m => m.Id))
         .Where(id => !string.IsNullOrEmpty(id)).Distinct().ToList();
 
-    private List<ItemDefinition> WeaponRoster() => CardWeapons.Roster(nog);
+    private List<ItemDefinition> WeaponRoster() => CardWeapons.Roster(_items);
 
     private string BossWeaponLabel(DungeonBoss boss) =>
-        CardWeapons.Label(nog, boss.Override, BossDesign(boss));
+        CardWeapons.Label(_items, boss.Override, BossDesign(boss));
 
     private static string Cut(string name)
         => name.Length <= 16 ? name.ToUpperInvariant() : name[..16].ToUpperInvariant();
@@ -65,12 +65,12 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         var carried = boss.Override.OffHandItemId;
         if (!string.IsNullOrEmpty(carried))
         {
-            var item = nog.Find(carried);
+            var item = _items.Find(carried);
             return item is null ? Cut(carried) : Cut(item.Name);
         }
         var design = BossDesign(boss)?.OffHandItemId;
         if (string.IsNullOrEmpty(design)) return "EMPTY";
-        var definition = nog.Find(design);
+        var definition = _items.Find(design);
         return definition is null ? "AS DESIGNED" : "AS DESIGNED - " + Cut(definition.Name);
     }
 
@@ -94,9 +94,9 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         boss.Override.OffHandItemId = at == 0 ? null : weapons[at - 1].Id;
     }
 
-    private void WalkBossWeapon(DungeonBoss boss, int step) => CardWeapons.Walk(nog, boss.Override, step);
+    private void WalkBossWeapon(DungeonBoss boss, int step) => CardWeapons.Walk(_items, boss.Override, step);
 
-    private MobBlueprint? BossDesign(DungeonBoss boss) => CardWeapons.Design(nof, boss.Mob);
+    private MobBlueprint? BossDesign(DungeonBoss boss) => CardWeapons.Design(_mobs, boss.Mob);
 
     private bool BossHasHands(DungeonBoss boss)
     {
@@ -110,14 +110,14 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     private int BossRoomHeight(DungeonBlueprint open, DungeonBoss boss)
     {
         if (boss.Room >= 0 && boss.Room < open.Rooms.Count
-            && noe.Find(open.Rooms[boss.Room].Ref) is { } bound)
+            && _rooms.Find(open.Rooms[boss.Room].Ref) is { } bound)
             return bound.InteriorY;
         return 0;
     }
 
     private string MobLabel(string reference)
     {
-        var name = nof.Find(reference)?.Name ?? reference;
+        var name = _mobs.Find(reference)?.Name ?? reference;
         return name.Length <= 16 ? name.ToUpperInvariant() : name[..16].ToUpperInvariant();
     }
 
@@ -125,7 +125,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     {
         var wildcard = LootTable.Wildcard(id);
         if (wildcard is not null) return wildcard.Length == 0 ? "RANDOM ROLL" : "A ROLLED " + wildcard.ToUpperInvariant();
-        var name = nog.Find(id)?.Name ?? id;
+        var name = _items.Find(id)?.Name ?? id;
         return name.Length <= 17 ? name.ToUpperInvariant() : name[..17].ToUpperInvariant();
     }
 

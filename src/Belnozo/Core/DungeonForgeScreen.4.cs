@@ -195,7 +195,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         }
         if (_geomTool == GeomTool.Furnish)
         {
-            AssetBlueprint? furniture = noh.Find(_geomAssetId) ?? noh.All.FirstOrDefault();
+            AssetBlueprint? furniture = _assets.Find(_geomAssetId) ?? _assets.All.FirstOrDefault();
             if (furniture is null) { _notice.Show("THE ASSET LIBRARY IS EMPTY", 4f); return; }
             _geom.Furniture.Add(new BuildingFurnitureItem { AssetId = furniture.Id, X = x, Y = Math.Max(0, y), Z = z, Rotation = _geomAssetRot });
             return;
@@ -310,9 +310,9 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         // The dungeon keeps its own copy of the room, and the bindings are committed against the
         // markers as they were when the room was opened.
         string? ownRoom = _open is null ? null
-            : RoomCopies.MakeOwn(noe, nod.All, _open, _geomRoomIndex, _geom);
+            : RoomCopies.MakeOwn(_rooms, _dungeons.All, _open, _geomRoomIndex, _geom);
         // A room opened with no marker baseline commits against an empty list.
-        int dropped = DungeonBindings.CommitRoom(_geom, _geomMarkersAtOpen ?? new List<RoomMarker>(), noe, nod, _open);
+        int dropped = DungeonBindings.CommitRoom(_geom, _geomMarkersAtOpen ?? new List<RoomMarker>(), _rooms, _dungeons, _open);
         // The (possibly broken) pairs are the next comparison's baseline, so the save is not re-reported.
         _geomMarkersAtOpen = _geom.Markers.Select(DungeonBindings.Copy).ToList();
         _layoutCache = null;
@@ -372,7 +372,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         foreach (RoomSocket socket in toSave.Sockets) ClampSocket(toSave, socket);
         var named = _roomNameDraft is null ? null : RoomLabels.CleanName(_roomNameDraft);
         if (named is not null) toSave.Name = named;
-        (DungeonRoomBlueprint room, bool added) = RoomCopies.AddToSaved(noe, toSave, DateTime.UtcNow);
+        (DungeonRoomBlueprint room, bool added) = RoomCopies.AddToSaved(_rooms, toSave, DateTime.UtcNow);
         if (!added)
         {
             _notice.Show($"ALREADY IN SAVED ROOMS AS {room.Name.ToUpperInvariant()}", 2.5f);
@@ -407,7 +407,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         // This runs before Relabel because it may repoint geom.Id at a new own copy. The relabel
         // then lands on that copy, not the record other dungeons share.
         var before = OwnBeforeRelabel(geom, name, category);
-        bool kept = RoomLabels.Relabel(noe, geom, name, category);
+        bool kept = RoomLabels.Relabel(_rooms, geom, name, category);
         if (kept) _layoutCache = null;
         // The dungeon draft is saved only when a copy was split off; otherwise SaveDraftQuietly is
         // not called.
@@ -415,7 +415,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         _notice.Show(kept
             ? $"ROOM KEPT AS {geom.Name.ToUpperInvariant()} - {geom.Type.ToUpperInvariant()}"
                 + (before is null ? "" : wroteOwn ? " - THIS DUNGEON'S OWN NOW" : " - SAVE THE DUNGEON TO KEEP IT")
-            : noe.Find(geom.Id) is null ? "THAT ROOM IS NOT IN THE LIBRARY - SAVE ROOM FIRST" : "A ROOM NEEDS A NAME - THE OLD ONE STANDS", 2.5f);
+            : _rooms.Find(geom.Id) is null ? "THAT ROOM IS NOT IN THE LIBRARY - SAVE ROOM FIRST" : "A ROOM NEEDS A NAME - THE OLD ONE STANDS", 2.5f);
         SaveSound.Report(kept);
         return kept;
     }
@@ -427,7 +427,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     {
         string? cleaned = RoomLabels.CleanName(name);
         if (_open is null || cleaned is null) return null;
-        DungeonRoomBlueprint? library = noe.Find(geom.Id);
+        DungeonRoomBlueprint? library = _rooms.Find(geom.Id);
         if (library is null) return null;
         // A blank category means the kind is left as it is.
         bool sameKind = string.IsNullOrWhiteSpace(category)
@@ -435,12 +435,12 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         // The name is compared exactly, so a change in letter case alone still splits off a copy.
         if (cleaned == library.Name && sameKind) return null;
         DungeonRoomBlueprint own = DungeonBindings.Copy(library);
-        string? id = RoomCopies.MakeOwn(noe, nod.All, _open, _geomRoomIndex, own);
+        string? id = RoomCopies.MakeOwn(_rooms, _dungeons.All, _open, _geomRoomIndex, own);
         // MakeOwn returning null leaves both the library and the sandbox untouched.
         if (id is null) return null;
         // The own copy is stored in the library before the sandbox points at it, so
-        // noe.Find(geom.Id) in Relabel finds it.
-        noe.Save(own);
+        // _rooms.Find(geom.Id) in Relabel finds it.
+        _rooms.Save(own);
         geom.Id = own.Id;
         // The sandbox now stands for the dungeon's own copy. It is marked as not in saved rooms
         // and not yet saved, with its origin taken from the copy.

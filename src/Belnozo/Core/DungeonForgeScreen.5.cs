@@ -168,7 +168,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     // The spot's name: its piece's own name, or the kind's display name when it has none.
     private string NodeName(DungeonResource spot)
     {
-        string? than = noh.Find(spot.AssetFor())?.Name;
+        string? than = _assets.Find(spot.AssetFor())?.Name;
         // A missing piece and a piece with an empty name both fall back to the kind's display
         // name.
         return (than is { Length: > 0 } ? than : ResourceSpots.Display(spot.Kind)).ToUpperInvariant();
@@ -179,7 +179,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         if (_open is null || index < 0 || index >= _open.Rooms.Count) return "?";
         // When the room's reference is not found in the library, the raw reference is shown
         // instead.
-        return (noe.Find(_open.Rooms[index].Ref)?.Name ?? _open.Rooms[index].Ref).ToUpperInvariant();
+        return (_rooms.Find(_open.Rooms[index].Ref)?.Name ?? _open.Rooms[index].Ref).ToUpperInvariant();
     }
 
     // Drops levers whose room is gone or whose door no longer leads anywhere.
@@ -209,11 +209,11 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     }
 
     private List<AssetBlueprint> LootChests() =>
-        noh.All.Where(a => a.IsChest).OrderBy(a => a.Id, StringComparer.Ordinal).ToList();
+        _assets.All.Where(a => a.IsChest).OrderBy(a => a.Id, StringComparer.Ordinal).ToList();
 
     private AssetBlueprint? ChestFor(string id)
     {
-        var a = noh.Find(id);
+        var a = _assets.Find(id);
         // A missing or non-chest id falls back to the first loot chest, or null when the library
         // has none.
         return a is not null && a.IsChest ? a : LootChests().FirstOrDefault();
@@ -222,7 +222,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     // The piece or loot-chest shelf, paged through as many rows as the window can hold.
     private void DrawRoomAssetPicker(int width, int height)
     {
-        var list = _geomPickingChest ? LootChests() : noh.All.Where(a => AssetCatalogue.Matches(a, _geomAssetFilter)).ToList();
+        var list = _geomPickingChest ? LootChests() : _assets.All.Where(a => AssetCatalogue.Matches(a, _geomAssetFilter)).ToList();
         _w.Dimmer(width, height);
         // Registered before the tiles' hot areas, so a click on a tile is meant to win over this
         // full-screen dismiss.
@@ -317,7 +317,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
             _w.Label(x + 10f, ry, 1, "PIECE", Dim); ry += 14f;
             // When the chosen id is not found, the first library piece is shown instead, or
             // nothing when the library is empty.
-            var pick = noh.Find(_geomAssetId) ?? noh.All.FirstOrDefault();
+            var pick = _assets.Find(_geomAssetId) ?? _assets.All.FirstOrDefault();
             if (pick is not null)
             {
                 float sz = Math.Min(bw, 104f);

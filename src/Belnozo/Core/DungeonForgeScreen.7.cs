@@ -128,7 +128,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         {
             // If the chosen prop id is not found, the first prop is previewed. If there are no
             // props, nothing is drawn.
-            var prop = noh.Find(_geomAssetId) ?? noh.All.FirstOrDefault();
+            var prop = _assets.Find(_geomAssetId) ?? _assets.All.FirstOrDefault();
             if (prop is not null) AddPropModel(prop.Id, x + 0.5f, Math.Max(0, y), z + 0.5f, _geomAssetRot, 0.55f);
         }
         else if (_geomTool == GeomTool.Lever)

@@ -41,7 +41,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     // from when it is a saved copy.
     private IEnumerable<string> Standing(DungeonBlueprint open) => open.Rooms.SelectMany(r =>
     {
-        var room = noe.Find(r.Ref);
+        var room = _rooms.Find(r.Ref);
         // A saved copy is listed under both its own id and the id it was copied from.
         return string.IsNullOrEmpty(room?.CopyOf) ? new[] { r.Ref } : new[] { r.Ref, room.CopyOf };
     });
@@ -55,7 +55,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         if (index <= 0 || index >= open.Rooms.Count) return;
         var reference = open.Rooms[index];
         // Antechambers are left out of the cycle.
-        var rooms = RoomCopies.Saved(noe.All).Where(r => r.Type != "antechamber").Select(r => r.Id).ToList();
+        var rooms = RoomCopies.Saved(_rooms.All).Where(r => r.Type != "antechamber").Select(r => r.Id).ToList();
         // The room's first Ref is stored once, keyed by this room reference, so later swaps can
         // always come back round to it.
         if (!_swapHome.TryGetValue(reference, out var home)) _swapHome[reference] = home = reference.Ref;
@@ -252,7 +252,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     private void DrawList(int width, int height)
     {
         float ox = GmTools.Shell(_w, width, height);
-        var all = nod.All;
+        var all = _dungeons.All;
         float libW = 420f;
         float lx = GmTools.LibX + ox;
 
@@ -289,7 +289,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         _w.Ui.RectOutline(cx, GmTools.FormY, 408f, GmTools.FormH, 1f, Widgets.Border);
         float y = GmTools.Group(_w, cx, GmTools.FormY, 398f, "WHAT IS BUILT");
         y = GmTools.ReadOnly(_w, cx, y, 398f, "DUNGEONS", all.Count.ToString());
-        y = GmTools.ReadOnly(_w, cx, y, 398f, "SAVED ROOMS", RoomCopies.Saved(noe.All).Count().ToString());
+        y = GmTools.ReadOnly(_w, cx, y, 398f, "SAVED ROOMS", RoomCopies.Saved(_rooms.All).Count().ToString());
         y = GmTools.ReadOnly(_w, cx, y, 398f, "BOSSES", all.Sum(d => d.Bosses.Count).ToString());
         y = GmTools.Group(_w, cx, y, 398f, "WHAT THIS BENCH IS");
         y += 4f;
@@ -318,7 +318,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         GmTools.Rail(_w, GmTools.RailX + ox, GmTools.RailY, GmTools.RailH);
         // A room whose saved data can't be found gives null, which disables EDIT ROOM and EDIT
         // GEOMETRY.
-        var room = _selectedRoom >= 0 && _selectedRoom < open.Rooms.Count ? noe.Find(open.Rooms[_selectedRoom].Ref) : null;
+        var room = _selectedRoom >= 0 && _selectedRoom < open.Rooms.Count ? _rooms.Find(open.Rooms[_selectedRoom].Ref) : null;
         var (rx, ry) = GmTools.RailSlot(GmTools.RailX + ox, GmTools.RailY, 0);
         GmTools.RailTool(_w, rx, ry, Icon.Sort, new("SWAP ROOM", "CHANGE THE SELECTED ROOM FOR THE NEXT SAVED ROOM, AND ROUND BACK TO THE ONE IT WAS.", "", "SELECT A ROOM PAST THE ENTRANCE FIRST."), false, () => SwapRoom(open, _selectedRoom), _selectedRoom > 0 && _selectedRoom < open.Rooms.Count);
         (rx, ry) = GmTools.RailSlot(GmTools.RailX + ox, GmTools.RailY, 1);
@@ -347,7 +347,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     private void DrawRooms(float x, float y, float w, float h, DungeonBlueprint open)
     {
         GmTools.Heading(_w, x, GmTools.HeadY, w, "ROOMS", open.Rooms.Count == 1 ? "1 ROOM" : $"{open.Rooms.Count} ROOMS");
-        var missing = open.Rooms.Count(r => noe.Find(r.Ref) is null);
+        var missing = open.Rooms.Count(r => _rooms.Find(r.Ref) is null);
         GmTools.Search(_w, x, GmTools.SearchY, w, missing == 0 ? "THE RUN, IN ORDER" : "SOME ARE MISSING", missing == 0 ? $"{open.Rooms.Count} OF {open.Rooms.Count}" : $"{missing} LOST");
         GmTools.ListGround(_w, x, y, w, h);
         int rows = (int)(h / 28f);
@@ -356,7 +356,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         {
             int index = i + _roomScroll;
             var reference = open.Rooms[index];
-            var room = noe.Find(reference.Ref);
+            var room = _rooms.Find(reference.Ref);
             // The `index` value here is the room's position, which is the same thing boss entries
             // point at.
             bool boss = open.Bosses.Any(b => b.Room == index);

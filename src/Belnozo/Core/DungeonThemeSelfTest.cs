@@ -228,7 +228,7 @@ public static partial class DungeonThemeSelfTest
     /// unclaimed, so both flags are fixed across all checks.
     /// </summary>
     private static DungeonFeature Stand(DungeonBlueprint dungeon, DungeonLayout layout, int site)
-        => new(dungeon, layout, site, site, 120, isOrigin: false, unclaimed: false);
+        => new(dungeon, layout, site, site, 120, false, false);
 
     /// <summary>
     /// Seeds rooms and dungeons into empty databases under the scratch folder, so the shipped
@@ -893,9 +893,9 @@ public static partial class DungeonThemeSelfTest
                 {
                     var layout = DungeonLayout.Assemble(dungeon,
                         room => DungeonPlacementSource.Resolve(room, new StructureRandom(DungeonCopies.LayoutSeed(20000, 21000))));
-                    var single = new DungeonFeature(dungeon, layout, 20000, 21000, 120, isOrigin: false, unclaimed: false);
+                    var single = new DungeonFeature(dungeon, layout, 20000, 21000, 120, false, false);
                     var copy = DungeonCopies.Build(dungeon.Id, 20000, 21000, 120, 20000, 21000, 20000, 21000,
-                        isOrigin: false, out string problems);
+                        false, out string problems);
                     if (copy is null) return Say("    the server's way built nothing: " + problems);
                     // Every voxel of the dungeon's box, two cells out, read from both stamps
                     var singleStamp = new Stamped(single);

@@ -118,7 +118,7 @@ internal sealed partial class HomesteadScreen
         }
     }
 
-    public void OnKeyDown(Key key, bool ctrl, bool shift)
+    public void OnKeyDown(Key key, bool ctrl, bool shift = false)
     {
         // The editor takes keys only while no name field is over it; with the field open, every
         // key goes to the field instead.

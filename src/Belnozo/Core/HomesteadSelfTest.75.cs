@@ -315,7 +315,7 @@ internal static partial class HomesteadSelfTest
         return new Vector2(x + 20f, y + 20f);
     }
 
-    private static void ClickAt(Vector2 at, WorkbenchScreen screen, TableRig room)
+    private static void ClickAt(Vector2 at, BuildingForgeScreen screen, TableRig room)
     {
         screen.OnPointerMove(at);
         screen.OnPointerDown(at);

@@ -363,7 +363,7 @@ public static class OnlineDungeonsSelfTest
                 new Belnozo.World.Features.StructureRandom(Belnozo.World.Features.DungeonCopies.LayoutSeed(siteX, siteZ))));
         // A door's own dungeon: not a camp, not a temple, and with no separate entrance.
         return new Belnozo.World.Features.DungeonFeature(rig.Dungeon, layout, siteX, siteZ, groundY,
-            isCamp: false, isTemple: false, entranceX: null, entranceZ: null);
+            false, false, null, null);
     }
 
     private static int CopyChecks() =>

@@ -465,7 +465,7 @@ public static partial class PhysicsSelfTest
             AnimationLibrary.Load(Path.Combine(Paths.ContentRoot, "animations"), bank.Has);
             foreach (var clip in AnimationLibrary.Clips.Values)
             foreach (var ev in clip.Events)
-                if (ev.Kind == KeyframeKind.Sound && !AnimationLibrary.IsVoice(ev.Name) && !bank.Has(ev.Name))
+                if (ev.Kind == EventKind.Sound && !AnimationLibrary.IsVoice(ev.Name) && !bank.Has(ev.Name))
                 { Console.WriteLine($"    animations/{clip.Id} asks for sound \"{ev.Name}\" which is not in content/sfx"); return false; }
 
             // More clips than sounds means at least one name collected several numbered files as

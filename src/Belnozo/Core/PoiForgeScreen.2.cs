@@ -201,7 +201,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         else if (!_confirmingDelete)
             _w.Button(x + 10f, tierRow, (innerW - 6f) * 0.5f, 24f, "DELETE", () => _confirmingDelete = true, Widgets.Danger);
         else
-            _w.Button(x + 10f, tierRow, (innerW - 6f) * 0.5f, 24f, "SURE?", () => { if (_editingId is { } id) pjp.Delete(id); ReturnToList(); }, Widgets.Danger);
+            _w.Button(x + 10f, tierRow, (innerW - 6f) * 0.5f, 24f, "SURE?", () => { if (_editingId is { } id) _pois.Delete(id); ReturnToList(); }, Widgets.Danger);
         _w.Button(x + 10f + (innerW + 6f) * 0.5f, tierRow, (innerW - 6f) * 0.5f, 24f, "BACK", ReturnToList, Widgets.PanelLight);
     }
 

@@ -61,7 +61,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
                 {
                     // With no held asset found, the first asset that is not a chest is used; if
                     // every asset is a chest, nothing is placed.
-                    AssetBlueprint? asset = pjt.Find(_heldAssetId) ?? pjt.All.FirstOrDefault(a => !a.IsChest);
+                    AssetBlueprint? asset = _assets.Find(_heldAssetId) ?? _assets.All.FirstOrDefault(a => !a.IsChest);
                     if (asset == null) return;
                     Snapshot();
                     poi.Props.Add(new PoiProp { AssetId = asset.Id, X = cx, Z = cz, Rotation = _heldRotation });
@@ -81,7 +81,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
             case PoiTool.FoeSpawners:
                 // A foe only counts from the npc forge's list, and a person made there may not be
                 // a foe: the world ignores that spawner, so refuse the place rather than leave it.
-                string? foe = SpawnerFamilies.Foes(pjr).FirstOrDefault();
+                string? foe = SpawnerFamilies.Foes(_mobs).FirstOrDefault();
                 if (foe == null) { _notice.Show("NO NPC FOES YET - MARK A PERSON AS A FOE AT THE MOB FORGE", 4f); return; }
                 Snapshot();
                 poi.Spawners.Add(new PoiSpawner { X = cx, Z = cz, Mob = foe, Count = 2 });
@@ -105,7 +105,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
                 Snapshot();
                 // A fresh door points at the first dungeon in the catalogue, or at none when the
                 // catalogue is empty.
-                DungeonBlueprint? first = pjq.All.FirstOrDefault();
+                DungeonBlueprint? first = _dungeons.All.FirstOrDefault();
                 // The door keeps an empty dungeon id when the catalogue is empty.
                 poi.Doors.Add(new PoiDungeonDoor { X = cx, Z = cz, Dungeon = first?.Id ?? "" });
                 return;
@@ -364,7 +364,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
             PoiSpawner captured = s;
             Action remove = () => { Snapshot(); poi.Spawners.Remove(captured); };
             // The spawner stands at its Rise: the floor of the interior it is in, 0 outside.
-            if (SpawnerFamilies.IsFoe(pjr, s.Mob))
+            if (SpawnerFamilies.IsFoe(_mobs, s.Mob))
             {
                 // A foe is tall and red, so a spawning person reads as one.
                 AddBox(s.X + 0.2f, s.Rise, s.Z + 0.2f, 0.6f, 3.6f, 0.6f, FoeFill, remove, false);

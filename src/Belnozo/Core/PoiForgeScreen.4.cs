@@ -28,7 +28,7 @@ public sealed partial class PoiForgeScreen : PoiPieces.IView
             case PoiTool.Props:
                 // Falls back to the first prop that is not a chest when the held id is not found.
                 // If nothing qualifies, no ghost is drawn.
-                var prop = pjt.Find(_heldAssetId) ?? pjt.All.FirstOrDefault(a => !a.IsChest);
+                var prop = _assets.Find(_heldAssetId) ?? _assets.All.FirstOrDefault(a => !a.IsChest);
                 if (prop is not null)
                     AddPropModel(prop.Id, sx + .5f, 0, sz + .5f, _heldRotation, .55f, null);
                 break;
@@ -132,7 +132,7 @@ public sealed partial class PoiForgeScreen : PoiPieces.IView
     {
         var card = new DungeonBoss
         {
-            Mob = SpawnerFamilies.Foes(pjr).FirstOrDefault() ?? "brute",
+            Mob = SpawnerFamilies.Foes(_mobs).FirstOrDefault() ?? "brute",
             SizeMultiplier = 2f,
             Abilities = ["GroundSlam", "Leap"],
             Loot =
@@ -180,7 +180,7 @@ public sealed partial class PoiForgeScreen : PoiPieces.IView
     private List<string> BossRoster()
     {
         var roster = new List<string> { "wolf", "slime", "skeleton", "brute" };
-        roster.AddRange(pjr.All
+        roster.AddRange(_mobs.All
             .Where(m => (!m.IsNpc || m.Hostile) && !m.IsWorldBoss && !string.IsNullOrEmpty(m.Id))
             .Select(m => m.Id));
         return roster.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -246,12 +246,12 @@ public sealed partial class PoiForgeScreen : PoiPieces.IView
     {
         string id = card.Override.OffHandItemId;
         if (string.IsNullOrEmpty(id)) return "EMPTY";
-        return (pjs.Find(id)?.Name ?? id).ToUpperInvariant();
+        return (_items.Find(id)?.Name ?? id).ToUpperInvariant();
     }
 
     private void WalkTheOffHand(DungeonBoss card, int step)
     {
-        var weapons = CardWeapons.Roster(pjs);
+        var weapons = CardWeapons.Roster(_items);
         if (weapons.Count == 0) return;
         string id = card.Override.OffHandItemId;
         // Slot 0 is empty and the weapons follow from slot 1. An id that is not on the roster

@@ -182,8 +182,8 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         // Chests are sorted by display name, falling back to the id when the name is empty. Other
         // pieces keep their catalogue order.
         var shelf = _pickingChest
-            ? pjt.All.Where(a => a.IsChest).OrderBy(a => a.Name.Length > 0 ? a.Name : a.Id, StringComparer.Ordinal).ToList()
-            : (from a in pjt.All where !a.IsChest select a).ToList();
+            ? _assets.All.Where(a => a.IsChest).OrderBy(a => a.Name.Length > 0 ? a.Name : a.Id, StringComparer.Ordinal).ToList()
+            : (from a in _assets.All where !a.IsChest select a).ToList();
         _w.Dimmer(width, height);
         _w.Hot(0, 0, width, height, () => { _pickingChest = false; _pickingShape = false; });
         float panelW = GmTools.PanelW - 32, panelH = GmTools.PanelH - 32;
@@ -339,7 +339,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         // A rarity counts as unpriced when one is set but the loot generator can't pay it for this
         // kind of line. The row then reads NONE in the warning style. With no rarity set, the line
         // is never unpriced.
-        bool unpriced = entry.Rarity is { } r && !LootGenerator.CanPay(pjs, LootTable.KindOf(entry), r);
+        bool unpriced = entry.Rarity is { } r && !LootGenerator.CanPay(_items, LootTable.KindOf(entry), r);
         GmTools.Choice(_w, formX, row, 398, "  RARITY", LootTable.RarityName(entry.Rarity),
                        () => { Snapshot(); entry.Rarity = LootTable.StepRarity(entry.Rarity, -1); },
                        () => { Snapshot(); entry.Rarity = LootTable.StepRarity(entry.Rarity, 1); },
@@ -388,7 +388,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         // The wildcard entries come first, in roster order. After them come real items with a
         // non-empty id, sorted by name without regard to case, each labelled by its name or by its
         // id when the name is empty.
-        choices.AddRange(pjs.All.Where(i => !string.IsNullOrEmpty(i.Id)).OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase)
+        choices.AddRange(_items.All.Where(i => !string.IsNullOrEmpty(i.Id)).OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase)
                                 .Select(i => (i.Id, i.Name.Length > 0 ? i.Name : i.Id)));
         return choices;
     }

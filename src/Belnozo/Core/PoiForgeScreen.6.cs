@@ -45,7 +45,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         var line = GmTools.BoxEdge(hot, false, true);
 
         GmTools.MiniPick(_w, left, row + 4, 96, MobLabel(spawner.Mob),
-            () => { Snapshot(); spawner.Mob = SpawnerFamilies.Step(pjr, spawner.Mob, 1); }, line, ink, true);
+            () => { Snapshot(); spawner.Mob = SpawnerFamilies.Step(_mobs, spawner.Mob, 1); }, line, ink, true);
         GmTools.MiniStepper(_w, left + 102, row + 4, 24, $"X{spawner.Count}",
             () => spawner.Count = Math.Max(1, spawner.Count - 1),
             () => spawner.Count = Math.Min(8, spawner.Count + 1), line, ink, true);
@@ -67,7 +67,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
     /// </summary>
     private void SwitchFamily(PoiSpawner spawner)
     {
-        var next = SpawnerFamilies.Switch(pjr, spawner.Mob);
+        var next = SpawnerFamilies.Switch(_mobs, spawner.Mob);
         // A null result means no mob has been marked a foe; the spawner is left unchanged and no
         // snapshot is taken.
         if (next == null)
@@ -118,7 +118,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
     /// <summary>Steps a door through the save's dungeons, wrapping around.</summary>
     private void WalkDoor(PoiDungeonDoor door, int step)
     {
-        var dungeons = pjq.All;
+        var dungeons = _dungeons.All;
         // Checked before Snapshot so an empty list records no undo step and avoids a modulo by
         // zero.
         if (dungeons.Count == 0)
@@ -153,7 +153,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
             return _open.Chests.Count + _open.Spawners.Count + _open.Doors.Count + _open.Resources.Count + _open.Bosses.Count;
         }
 
-        var saved = pjp.Find(_editingId);
+        var saved = _pois.Find(_editingId);
         // For a saved point this counts only differences in entry counts per list, so an edited
         // entry that leaves every count unchanged adds nothing. A point whose id no longer
         // resolves counts 0.

@@ -180,28 +180,28 @@ public static class StoryCheckpoints
 /// <summary>
 /// A READ of a character's intro: the facts that decide which scene is waiting for it.
 /// </summary>
-public readonly record struct StoryFacts
+public record struct StoryFacts
 {
   /// <summary>
   /// Each fact is optional; null stages and false flags mean that part of the intro is not waiting.
   /// </summary>
-  public bool Away { get; init; }
-  public bool WorldBoss { get; init; }
-  public PaybackStage? Payback { get; init; }
-  public bool RaidHolds { get; init; }
-  public IncidentStage? Incident { get; init; }
-  public bool Vigil { get; init; }
-  public JourneyStage? Journey { get; init; }
-  public bool Aftermath { get; init; }
-  public SupperStage? Supper { get; init; }
-  public WrenStage? Wren { get; init; }
-  public MealStage? Meal { get; init; }
-  public ShieldStage? Shield { get; init; }
-  public SkeletonStage? Skeleton { get; init; }
-  public PackStage? Pack { get; init; }
-  public bool ChestUnlooted { get; init; }
-  public bool Cutscene { get; init; }
-  public bool FreeStretch { get; init; }
+  public bool Away { get; set; }
+  public bool WorldBoss { get; set; }
+  public PaybackStage? Payback { get; set; }
+  public bool RaidHolds { get; set; }
+  public IncidentStage? Incident { get; set; }
+  public bool Vigil { get; set; }
+  public JourneyStage? Journey { get; set; }
+  public bool Aftermath { get; set; }
+  public SupperStage? Supper { get; set; }
+  public WrenStage? Wren { get; set; }
+  public MealStage? Meal { get; set; }
+  public ShieldStage? Shield { get; set; }
+  public SkeletonStage? Skeleton { get; set; }
+  public PackStage? Pack { get; set; }
+  public bool ChestUnlooted { get; set; }
+  public bool Cutscene { get; set; }
+  public bool FreeStretch { get; set; }
 
   /// <summary>Whether <paramref name="objective"/> is one of the free objectives.</summary>
   public static bool IsFree(string objective) => objective is

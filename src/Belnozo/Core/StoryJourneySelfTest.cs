@@ -920,7 +920,7 @@ public static class StoryJourneySelfTest
                 || MathF.Abs(ClipSampler.Sample(getUp, 0f)[Channel.Flip] + MathF.PI / 2f) > 0.05f
                 || MathF.Abs(ClipSampler.Sample(getUp, 1f)[Channel.Flip]) > 0.05f)
                 return Say("    the captain does not get up out of the bed from lying on the back");
-            if (getUp.Events.Any(e => e.Kind == EventKind.Puff))
+            if (getUp.Events.Any(e => e.Kind == Belnozo.Animation.EventKind.Puff))
                 return Say("    getting out of bed throws up dust");
             var rise = AnimationLibrary.TryGet("rifle-rise");
             // The rifleman starts below -0.4 bob, crouched, and ends at 0.

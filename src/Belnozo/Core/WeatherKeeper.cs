@@ -181,13 +181,13 @@ public sealed partial class WeatherKeeper
     /// a follower does not take the host's word.</summary>
     public bool ScriptHoldsTheSky => _scripted || Trim is not null || _scriptHold > 0;
 
-    /// <summary>Hear the host's weather report; a snap applies it at once
+    /// <summary>Hear the host's weather report; an instant one applies at once
     /// instead of easing toward it.</summary>
-    public void HearServer(in WeatherReport word, bool snap = false)
+    public void HearServer(in WeatherReport word, bool instant = false)
     {
         _word = word;
         _wordAge = 0f;
-        _wordSnap = snap;
+        _wordSnap = instant;
     }
 
     /// <summary>The host's last heard weather report.</summary>

@@ -46,6 +46,12 @@ public sealed class AssetBlueprint
     [System.Text.Json.Serialization.JsonIgnore]
     public bool IsOre => SpentCells != null;
 
+    /// <summary>
+    /// A blueprint post: an asset that gives a blueprint when placed.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsPost => Blueprints.KindOf(Gives) != null;
+
     public string Id { get; set; } = "";
 
     public string Name { get; set; } = "";

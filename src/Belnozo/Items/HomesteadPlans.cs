@@ -34,6 +34,9 @@ public static class HomesteadPlans
             ? Find(trainingId[TrainingPrefix.Length..])
             : null;
 
+    /// <summary>Whether a training id is a bought plan's: <see cref="TrainingPrefix"/> followed by a catalogue structure.</summary>
+    public static bool IsPlanTraining(string trainingId) => FindByTrainingId(trainingId) != null;
+
     /// <summary>Whether a name is a drafted design's id: <see cref="DraftedPrefix"/> followed by sixteen lower-case hex digits.</summary>
     public static bool IsDraftedId(string name) => name != null && DraftedShape.IsMatch(name);
 

@@ -182,7 +182,7 @@ public sealed class MobDatabase
         foreach (var (_, cells) in avatar.Parts)
             foreach (var (x, y, z, block) in cells)
                 design.Lay(x + 32, y, z + 16, MobDesign.MaterialOf(block) ?? MobMaterial.Cloth);
-        foreach (var ((x, y, s), _) in design.Cells.Where(c => c.Key.y == 0).OrderBy(c => c.Key.x).ThenByDescending(c => c.Key.s))
+        foreach (var ((x, y, s), _) in design.Cells.Where(c => c.Key.Y == 0).OrderBy(c => c.Key.X).ThenByDescending(c => c.Key.S))
             design.LayFoot(x, y, s);
         return design;
     }
@@ -251,7 +251,7 @@ public sealed class MobDatabase
                     if (block == BlockType.Air) continue;
                     design.Lay(z + 16, y, x, MobDesign.MaterialOf(block) ?? MobMaterial.Hide);
                 }
-        foreach (var ((x, y, s), _) in design.Cells.Where(c => c.Key.y == 0).OrderBy(c => c.Key.s).ThenBy(c => c.Key.x))
+        foreach (var ((x, y, s), _) in design.Cells.Where(c => c.Key.Y == 0).OrderBy(c => c.Key.S).ThenBy(c => c.Key.X))
             design.LayFoot(x, y, s);
         return design;
     }

@@ -29,9 +29,9 @@ public sealed class NpcTypeBlueprint
 
     public bool CanOpenDoors { get; set; } = true;
 
-    /// <summary>His trade as a person's title reads it: the name, else the id in words.</summary>
+    /// <summary>His trade as a person's title reads it; blank for a type with no name.</summary>
     [JsonIgnore]
-    public string Display => Name.Trim().Length > 0 ? Name.Trim() : Id.Replace('_', ' ');
+    public string Display => (Name ?? "").Trim();
 
     /// <summary>A deep copy: the copy owns its lists and its counter.</summary>
     public NpcTypeBlueprint Copy() => new()

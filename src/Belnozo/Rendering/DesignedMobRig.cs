@@ -170,7 +170,7 @@ public sealed class DesignedMobRig : IDisposable
     }
 
     /// <summary>Where an item held in the main hand is drawn; null when there is no grip.</summary>
-    public Matrix4x4? HeldItemTransform(VoxelModel item, in CreatureHold.ShooterState mob, float itemScale, CharacterRig.HeldStyle style)
+    public Matrix4x4? HeldItemTransform(VoxelModel item, in CreatureHold.ShooterState mob, float itemScale = 1f, CharacterRig.HeldStyle style = CharacterRig.HeldStyle.Standard)
     {
         if (Grip is not { } grip) return null;
         MobGrip? off = OffGrip;
@@ -180,7 +180,7 @@ public sealed class DesignedMobRig : IDisposable
     }
 
     /// <summary>Where an item held in the other hand is drawn; null when there is no second grip.</summary>
-    public Matrix4x4? OffHandItemTransform(VoxelModel item, in CreatureHold.ShooterState mob, float itemScale, CharacterRig.HeldStyle style)
+    public Matrix4x4? OffHandItemTransform(VoxelModel item, in CreatureHold.ShooterState mob, float itemScale = 1f, CharacterRig.HeldStyle style = CharacterRig.HeldStyle.Standard)
     {
         if (OffGrip is not { } grip) return null;
         MobGrip? none = null;

@@ -387,7 +387,7 @@ public sealed partial class SceneRenderer : IDisposable
             using var held = WeaponRest.Wielded(player.WeaponIdleSeconds);
             // The skeleton body is tried first; the plain rig is drawn only when it reports
             // nothing drawn.
-            if (!DrawSkeletonBody(shadowShader, player)) _player.Draw(shadowShader, player, firstPerson: false);
+            if (!DrawSkeletonBody(shadowShader, player)) _player.Draw(shadowShader, player, ShowsWeapon(player) && !Shields.IsShield(ShownWeapon(player)));
         }
     }
 

@@ -325,7 +325,7 @@ public sealed partial class SceneRenderer : IDisposable
         _shader.SetVector2("uLightOverride", new Vector2(-1f, -1f));
         foreach (var sign in signs)
         {
-            var key = (sign.X, sign.Z, sign.GroundY, sign.Facing.ForwardX, sign.Facing.ForwardZ);
+            var key = (sign.X, sign.Z, sign.GroundY, sign.Facing.Item1, sign.Facing.Item2);
             _saleSignsSeen.Add(key);
             if (!DrawsEntityAt(new Vector3(sign.X + 0.5f, sign.FootY, sign.Z + 0.5f), eye, cullRadius))
                 continue;

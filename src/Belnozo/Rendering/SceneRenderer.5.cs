@@ -115,10 +115,10 @@ public sealed partial class SceneRenderer : IDisposable
         {
             // The drafting pencil is matched by id before the archetype test. Any other non-hammer
             // tool falls back to the saw.
-            var model = tool.Id == "tool_drafting_pencil" ? _draftingPencil : tool.Archetype == Archetype.Hammer ? _smithHammer : _handSaw;
+            var toolModel = tool.Id == "tool_drafting_pencil" ? _draftingPencil : tool.Archetype == Archetype.Hammer ? _smithHammer : _handSaw;
             UsePalette(tool.Visual);
-            Matrix4x4 toolMatrix = _player.HeldItemTransform(model, player, cameraView: true, ToolScale, CharacterRig.HeldStyle.Standard);
-            model.DrawWithMatrix(_shader, at, toolMatrix);
+            Matrix4x4 toolMatrix = _player.HeldItemTransform(toolModel, player, holdingItem: true, ToolScale, CharacterRig.HeldStyle.Standard);
+            toolModel.DrawWithMatrix(_shader, at, toolMatrix);
             return;
         }
 
@@ -127,7 +127,7 @@ public sealed partial class SceneRenderer : IDisposable
             // Armour with no bundled model still shows, using the generic held armour model.
             VoxelModel worn = ResolveItemModel(previewed) ?? _armourHeld;
             UsePalette(HasForgedShape(previewed) ? null : previewed.Visual);
-            Matrix4x4 armourMatrix = _player.HeldItemTransform(worn, player, cameraView: true, SerpentGlow, CharacterRig.HeldStyle.Standard);
+            Matrix4x4 armourMatrix = _player.HeldItemTransform(worn, player, holdingItem: true, SerpentGlow, CharacterRig.HeldStyle.Standard);
             worn.DrawWithMatrix(_shader, at, armourMatrix);
             return;
         }
@@ -180,7 +180,7 @@ public sealed partial class SceneRenderer : IDisposable
         Matrix4x4 matrix = _player.HeldItemTransform(
             model,
             player,
-            cameraView: true,
+            holdingItem: true,
             itemScale,
             heldStyle);
         // Every archetype carries the trunk plant now, the quarterstaff mip
@@ -215,7 +215,7 @@ public sealed partial class SceneRenderer : IDisposable
         {
             UsePalette(null);
             Matrix4x4 nocked = _player.HeldItemTransform(
-                _arrowFlight, player, cameraView: true, 1f, CharacterRig.HeldStyle.ArrowNocked);
+                _arrowFlight, player, holdingItem: true, 1f, CharacterRig.HeldStyle.ArrowNocked);
             _arrowFlight.DrawWithMatrix(_shader, at, nocked);
         }
 

@@ -167,7 +167,7 @@ public sealed partial class SceneRenderer : IDisposable
     private void EmitLitter(VoxelWorld world, AmbientAir air, Vector2 wind, float airDistance,
                             Vector3 eyeMetres, int eyeVoxelY, float time)
     {
-        if (air.Litter == BlockType.Air)
+        if (air.Litter == Litter.None)
             return;
         int count = AmbientLattice.Count(MaxLitter, air.LitterDensity * AmbientAmount);
         if (count <= 0)

@@ -37,8 +37,8 @@ public sealed partial class SceneRenderer : IDisposable
             _landDecals.Quad(decal.A, decal.B, decal.C, decal.D, decal.Fill);
         // Solids go first so their depth is in place before the translucent faces and decals test
         // against it.
-        _landSolids.End(view, writeDepth: true);
-        _landDecals.End(view, writeDepth: false);
+        _landSolids.End(view, solid: true);
+        _landDecals.End(view, solid: false);
         var (geometry, stencil) = EditDepthTests(camera.UseReversedZ);
         // The decals are drawn again with the depth and stencil tests set for the camera's depth
         // convention, so they show through the scene at X-ray opacity.
@@ -122,7 +122,7 @@ public sealed partial class SceneRenderer : IDisposable
         var built = 0;
         // Jobs already running count against MaxCapture, so at most two worker reads are in flight
         // across frames, not two per frame.
-        var captured = _bedJobs.Values.Count(j => !j.job.IsCompleted);
+        var captured = _bedJobs.Values.Count(j => !j.Job.IsCompleted);
         foreach (var plot in FarmBeds ?? [])
         {
             var outline = plot.Bounds;
@@ -146,16 +146,16 @@ public sealed partial class SceneRenderer : IDisposable
                 if (shown != null && _bedFrame - shown.CheckedOnFrame >= 30) shown.CheckedOnFrame = _bedFrame;
                 if (_bedJobs.TryGetValue(key, out var job))
                 {
-                    if (job.job.IsCompleted && built < MaxBuilt)
+                    if (job.Job.IsCompleted && built < MaxBuilt)
                     {
                         // A finished job waits in _bedJobs until a frame has building budget; it
                         // is removed only when it is turned into a tile.
                         _bedJobs.Remove(key);
-                        var next = new BedTileEntry { Ground = job.ground, CheckedOnFrame = _bedFrame };
+                        var next = new BedTileEntry { Ground = job.Sources, CheckedOnFrame = _bedFrame };
                         // A successful null result means the tile has no bed cells; the entry is
                         // still stored so it is not captured again until its ground moves.
-                        if (job.job.IsCompletedSuccessfully && job.job.Result is { } prep) { next.Model = new BuildingDetailModel(_gl, prep); built++; }
-                        else if (!job.job.IsCompletedSuccessfully) Console.WriteLine("A farm bed could not be made: " + job.job.Exception?.GetBaseException().Message);
+                        if (job.Job.IsCompletedSuccessfully && job.Job.Result is { } prep) { next.Model = new BuildingDetailModel(_gl, prep); built++; }
+                        else if (!job.Job.IsCompletedSuccessfully) Console.WriteLine("A farm bed could not be made: " + job.Job.Exception?.GetBaseException().Message);
                         // The old model stays drawn until its replacement is ready, so a rebuild
                         // never leaves a gap.
                         shown?.Dispose();
@@ -255,7 +255,7 @@ public sealed partial class SceneRenderer : IDisposable
             FarmBed.Column(x, z, shelf, alongX, edge, spine);
             // Overlapping column voxels overwrite rather than duplicate, since the dictionary is
             // keyed by position.
-            foreach (var c in spine) cells[c] = BlockType.Wood;
+            foreach (var c in spine) cells[c] = BlockType.Dirt;
         }
         return cells;
     }
@@ -385,7 +385,7 @@ public sealed partial class SceneRenderer : IDisposable
             // During a catch scene the catch draw shows the fish.
             if (Fishing?.Scene != null) return;
             var model = FishModel(fish);
-            var meal = FishHold.Meal(HandsOf(player).right, frame.Facing, fish.Length);
+            var meal = FishHold.Meal(HandsOf(player).right, frame.Yaw, fish.Length);
             UsePalette(weapon.Visual);
             model.DrawWithMatrix(_shader, meal.Centre, model.FitInBox(meal.Length) *
                 Matrix4x4.CreateFromQuaternion(meal.Turn));
@@ -418,7 +418,7 @@ public sealed partial class SceneRenderer : IDisposable
             // Resting, the reel end leads so the thick handle hangs at the wrist (the cast draws the overlay's weapon
             // angle instead); the scale fit already set the actual length.
             var carry = player.Animation.Overlay.WeaponAngle is null ? Matrix4x4.CreateRotationZ(PoleCarryLift, VoxelModel.Pivot) : Matrix4x4.Identity;
-            var pose = carry * _player.HeldItemTransform(model, player, ranged: true);
+            var pose = carry * _player.HeldItemTransform(model, player, holdingItem: true, 1f, CharacterRig.HeldStyle.Ranged);
             model.DrawWithMatrix(_shader, at, pose);
             RodTip = at + Vector3.Transform(FishModels.PoleTip, pose);
             UsePalette(null);

@@ -4,6 +4,12 @@ namespace Belnozo.Rendering;
 
 public sealed partial class UiRenderer
 {
+    /// <summary>The vertices queued this frame, eight floats each (position, atlas UV, colour), for a software paint of the frame.</summary>
+    internal ReadOnlySpan<float> VerticesForShots => _vertices.AsSpan(0, _floatCount);
+
+    /// <summary>Floats per queued vertex.</summary>
+    internal const int VertexFloats = FloatsPerVertex;
+
     /// <summary>
     /// Builds the font atlas texture: white everywhere, with the glyphs' ink in the alpha, so a
     /// quad's colour tints it and the solid cell draws a flat rectangle. Nearest filtering keeps

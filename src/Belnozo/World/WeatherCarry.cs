@@ -6,7 +6,7 @@ using Belnozo.Core;
 /// time and weather alone and can't be recomputed from a fresh clock. Every other atmosphere
 /// value is recomputed on entry. <see cref="ForNewWorld" /> starts a new world the way its own
 /// <see cref="Weather" /> instance starts.</summary>
-public readonly record struct WeatherCarry(
+public record struct WeatherCarry(
     double FogDriftCells,
     float FogFloorVoxels,
     bool FogFloorPlaced,

@@ -12,7 +12,7 @@ public readonly record struct WeatherCell(int X, int Z){ public const float Side
 /// <summary>
 /// SameSky leaves out Strength and Remaining and treats intensities less than 0.01 apart as equal.
 /// </summary>
-public readonly record struct WeatherReport(WeatherKind Kind, float Intensity, float Strength, float Remaining, bool Summoned){ public static readonly WeatherReport Clear = new(WeatherKind.Clear, 0f, 0f, 0f, false); public bool SameSky(in WeatherReport other) => Kind == other.Kind && MathF.Abs(Intensity - other.Intensity) < .01f && Summoned == other.Summoned; }
+public record struct WeatherReport(WeatherKind Kind, float Intensity, float Strength, float Remaining, bool Summoned){ public static readonly WeatherReport Clear = new(WeatherKind.Clear, 0f, 0f, 0f, false); public bool SameSky(in WeatherReport other) => Kind == other.Kind && MathF.Abs(Intensity - other.Intensity) < .01f && Summoned == other.Summoned; }
 public readonly record struct FunnelReport(WeatherCell Cell, float X, float Z, float GroundY, float Heading, float Spin, float Age, float Life, float Strength);
 public readonly record struct WeatherSummonRecord(int CellX, int CellZ, double At, WeatherKind Kind, float Seconds);
 /// <summary>

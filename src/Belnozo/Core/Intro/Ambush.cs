@@ -52,7 +52,7 @@ public static class Ambush
         new("WREN", "WE'D RAISE A FAMILY, AND ONE DAY OUR CHILDREN WOULD TAKE OVER FATHER'S FARM. HE'D PRETEND TO HATE IT.", ""),
         new("WREN", "AND YOU - WHEN YOU FIND YOUR FAR LANDS, COME BACK AND TELL US ABOUT THEM. PROMISE ME.", ""),
     ];
-    public static readonly StoryLine FatherShouts = new("BRAM", "BANDITS!", "");
+    public static readonly StoryLine[] FatherShouts = [new("BRAM", "BANDITS!", "")];
     /// <summary>How long a line stays up: a second, plus a second for every
     /// seventeen characters.</summary>
     public static float ReadingSeconds(string text) => text.Length / 17f + 1;

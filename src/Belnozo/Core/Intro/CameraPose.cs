@@ -5,7 +5,7 @@ namespace Belnozo.Core.Intro;
 /// <summary>
 /// The camera as data: eye position, yaw, pitch and field of view.
 /// </summary>
-public readonly record struct CameraPose(Vector3 Eye, float Yaw, float Pitch, float Fov)
+public record struct CameraPose(Vector3 Eye, float Yaw, float Pitch, float Fov)
 {
     /// <summary>The pose at an eye looking at a point; along +X when the two coincide.</summary>
     public static CameraPose Looking(Vector3 eye, Vector3 target, float fov)

@@ -143,7 +143,7 @@ public sealed class IntroModels : IDisposable
         // Lower lobe steps back every second voxel, the upper every third, so the upper lobe is
         // longer and leans less.
         for (int k = 0; k < 4; k++) canvas.Set(3 - k / 2, (int)cy - 1 - k, (int)cz, BlockType.Stone);
-    }, 1, 1, 1, 32, canvasScale: WorldScale.ToVoxels(4));
+    }, 1, 1, 1, 32, worldHeight: WorldScale.ToVoxels(4));
 
     private static VoxelModel BuildWreck(GL gl, int shape) => new(gl, canvas =>
     {
@@ -219,7 +219,7 @@ public sealed class IntroModels : IDisposable
                     if (shape == 1 && y > 9) t = BlockType.DarkPlank;
                     canvas.Set(x, y, z, t);
                 }
-    }, 1, 1, 1, 32, canvasScale: WorldScale.ToVoxels(4));
+    }, 1, 1, 1, 32, worldHeight: WorldScale.ToVoxels(4));
 
     private static VoxelModel BuildCrate(GL gl, int shape) => new(gl, canvas =>
     {
@@ -239,7 +239,7 @@ public sealed class IntroModels : IDisposable
                         ? BlockType.DarkPlank
                         : (shape == 0 ? BlockType.Plank : BlockType.Wood));
                 }
-    }, 1, 1, 1, 32, canvasScale: WorldScale.ToVoxels(4));
+    }, 1, 1, 1, 32, worldHeight: WorldScale.ToVoxels(4));
 
     private static VoxelModel BuildTimber(GL gl, int shape) => new(gl, canvas =>
     {
@@ -279,14 +279,14 @@ public sealed class IntroModels : IDisposable
                         }
                 break;
         }
-    }, 1, 1, 1, 32, canvasScale: WorldScale.ToVoxels(4));
+    }, 1, 1, 1, 32, worldHeight: WorldScale.ToVoxels(4));
 
     private static VoxelModel BuildSplinter(GL gl) => new(gl, canvas =>
     {
         int c = canvas.SizeX / 2;
         for (int x = c - 3; x < c + 3; x++) canvas.Set(x, 0, c, BlockType.Plank);
         canvas.Set(c - 1, 1, c, BlockType.Plank);
-    }, 1, 1, 1, 32, canvasScale: WorldScale.ToVoxels(4));
+    }, 1, 1, 1, 32, worldHeight: WorldScale.ToVoxels(4));
 
     private static VoxelModel BuildLetterBlock(GL gl) => new(gl, canvas =>
     {

@@ -114,6 +114,10 @@ public static partial class ShieldLesson
                (ReferenceEquals(player.Wielded, shield) || player.TakeUpInHand(shield));
     }
 
+    /// <summary>Whether the lesson has a pair to make: no weapon carries a shield yet, and the bag
+    /// holds a blade and a shield that join.</summary>
+    public static bool Teaches(Player player) => !Paired(player) && CoupleOf(player) is not null;
+
     /// <summary>Why there is no pair to make, told plain.</summary>
     public static string WhyNot(Player player)
     {

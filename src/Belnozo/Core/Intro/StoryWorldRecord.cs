@@ -53,5 +53,5 @@ public sealed class StoryWorldRecord
     internal static bool PoiOf(SavedStorySite? site) => site is null || TextOk(site.Poi);
 
     /// <summary>Every spot remembered - the farm first, then the mills other than <c>story_mill</c>, the camp last.</summary>
-    public List<SavedStorySite> Sites() => [.. Farm is { } f ? [f] : [], .. Mills.Where(m => m.Poi != "story_mill"), .. Camp is { } c ? [c] : []];
+    public List<SavedStorySite> Sites() => [.. Farm is { } f ? new[] { f } : [], .. Mills.Where(m => m.Poi != "story_mill"), .. Camp is { } c ? new[] { c } : []];
 }

@@ -143,7 +143,7 @@ public static class BridgeSide
         pieces.AddRange(placed.Chests.Where(c => c.InteriorBuilding is null).Select(c => (c.X, c.Z)));
         pieces.AddRange(placed.Spawners.Select(s => (s.X, s.Z)));
         pieces.AddRange(placed.Resources.Select(r => (r.X, r.Z)));
-        pieces.AddRange(placed.Blocks.Where(b => b.Block != BlockKind.Air).Select(b => (b.X, b.Z)));
+        pieces.AddRange(placed.Blocks.Where(b => b.Block != BlockType.Air).Select(b => (b.X, b.Z)));
         pieces.AddRange(placed.Doors.Select(d => (d.X, d.Z)));
         pieces.AddRange(placed.Bosses.Select(b => (b.X, b.Z)));
 

@@ -1,0 +1,40 @@
+namespace Belnozo.Core;
+
+/// <summary>Why the online screen stopped short of play; each has its own plate words
+/// (<see cref="OnlinePlate.WordsFor"/>).</summary>
+public enum OnlineFailure
+{
+    None,
+    Generic,
+    Other,
+    Unreachable,
+    Busy,
+    Full,
+    Banned,
+    Kicked,
+    SignedInElsewhere,
+    Restarting,
+    ShuttingDown,
+    ServerBeingUpdated,
+    ClientOutdated,
+    ServerOutdated,
+    ProtocolTooOld,
+    VersionMismatch,
+    VersionChanged,
+    WireMismatch,
+    NotARelease,
+    UpdateNeeded,
+    UpdateAtSite,
+    UpdateOnWebsite,
+    UnknownAccount,
+    UnknownCharacter,
+    NoNewCharacters,
+    CannotSave,
+    KeyNotSaved,
+    IdentityChanged,
+    IdentityTooOld,
+    IdentityUnreadable,
+    LocalIdentityUnreadable,
+    LocalIdentityUnsaveable,
+    LocalIdentityDiskFull,
+}
