@@ -2840,7 +2840,7 @@ internal partial class Program
             var stained = Belnozo.Core.Intro.JacketBlood.Stain(jacket);
             foreach (var (before, after) in Belnozo.Core.Intro.JacketBlood.FrontView(jacket).Zip(Belnozo.Core.Intro.JacketBlood.FrontView(stained)))
                 Console.WriteLine(before + "      " + after);
-            int reds = stained.Cells.Count(c => c.RedTrim);
+            int reds = stained.Cells.Count(c => c.Material == ForgeMaterial.VelvetCrimson);
             Console.WriteLine($"{reds} of {stained.Cells.Count} blocks are her blood.");
             return 0;
         }
@@ -3104,8 +3104,8 @@ internal partial class Program
                     continue;
                 }
 
-                var ground = Footprint(building.Foundation);
-                var upper = Footprint(building.UpperFloor);
+                var ground = InteriorCells(building.Foundation);
+                var upper = InteriorCells(building.UpperFloor);
                 int groundTop = building.WallHeight;
                 // The upper floor starts one block above the ground floor's walls. For example,
                 // wall height 4 gives ground rooms at y 0..3, the upper floor at y 5, and upper

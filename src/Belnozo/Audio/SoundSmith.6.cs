@@ -239,7 +239,7 @@ public static partial class SoundSmith
     }
 
     // A single short squirrel chuck with a click onset
-    private static MonkeySmallSyl MonkeySmallChuck(Random rng, double at, double gain, double pitch)
+    private static MonkeySmallSyl MonkeySmallChuck(Random rng, double at, double gain, double pitch = 1)
     {
         return new MonkeySmallSyl { At=at, Len=MonkeySmallSpread(rng,0.042,0.052),
             F0=2050*pitch, F0End=1500*pitch, Gain=gain, Tilt=1.2, Ceiling=10000,

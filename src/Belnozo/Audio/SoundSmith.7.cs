@@ -58,7 +58,7 @@ namespace Belnozo.Audio
                 at += len + (variant == 2 ? MonkeySmallSpread(rng, 0.05, 0.07) : MonkeySmallSpread(rng, 0.06, 0.08));
             }
             if (variant == 1) syls.Add(MonkeySmallHiccup(at, 0.3));
-            return MonkeySmallCall(seed, syls, f0: 90, loop: 0.2, seconds: 1.7f, maxPeakDb: -11.5, waterDamping: 7000);
+            return MonkeySmallCall(seed, syls, highPassHz: 90, canopy: 0.2, drive: 1.7f, loudnessDb: -11.5, lowPassHz: 7000);
         }
 
         /// <summary>Two or three rising wail arcs, each led by a hiccup, closed by a grunt.</summary>
@@ -89,7 +89,7 @@ namespace Belnozo.Audio
                 at += len + MonkeySmallSpread(rng, 0.025, 0.04);
             }
             syls.Add(MonkeySmallGrunt(at, 0.12, 260, 0.45));
-            return MonkeySmallCall(seed, syls, f0: 90, loop: 0.25, seconds: 1.5f, maxPeakDb: MonkeySmallBigDb, waterDamping: 7000);
+            return MonkeySmallCall(seed, syls, highPassHz: 90, canopy: 0.25, drive: 1.5f, loudnessDb: MonkeySmallBigDb, lowPassHz: 7000);
         }
 
         /// <summary>The hurt yelp: a rough lower cry, or a sharp high yelp that may be followed by a quick grunt.</summary>
@@ -121,7 +121,7 @@ namespace Belnozo.Audio
                 // 0.004 s ends.
                 if (variant == 1) syls.Add(MonkeySmallGrunt(0.235, 0.1, 250, 0.5));
             }
-            return MonkeySmallCall(seed, syls, f0: 90, loop: 0.18, seconds: 1.6f, maxPeakDb: -11.5, waterDamping: 7000);
+            return MonkeySmallCall(seed, syls, highPassHz: 90, canopy: 0.18, drive: 1.6f, loudnessDb: -11.5, lowPassHz: 7000);
         }
 
         /// <summary>The death cry: downward squeal, a dirty grunt, a breathy noise tail, done.</summary>
@@ -169,7 +169,7 @@ namespace Belnozo.Audio
                 BreathHz = 1300, BreathHzEnd = 900,
                 Gain = 0.14 * MonkeySmallSpread(rng, 0.9, 1.1), Attack = 0.03, Release = 0.7,
             });
-            return MonkeySmallCall(seed, syls, f0: 90, loop: 0.22, seconds: 1.4f, maxPeakDb: MonkeySmallDieDb, waterDamping: 7000);
+            return MonkeySmallCall(seed, syls, highPassHz: 90, canopy: 0.22, drive: 1.4f, loudnessDb: MonkeySmallDieDb, lowPassHz: 7000);
         }
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace Belnozo.Audio
                 closing.F1 = 520; closing.F2 = 1150;
                 syls.Add(closing);
             }
-            return MonkeySmallCall(seed, syls, f0: 80, loop: 0.22, seconds: 2.0f, maxPeakDb: -11.5, waterDamping: 3800);
+            return MonkeySmallCall(seed, syls, highPassHz: 80, canopy: 0.22, drive: 2.0f, loudnessDb: -11.5, lowPassHz: 3800);
         }
 
         static float[] MonkeySmallColobusBig(int seed, int variant)
@@ -276,7 +276,7 @@ namespace Belnozo.Audio
                     f1: 600 + 40 * Math.Sin(Math.PI * p), f2: 1300 + 60 * p, len: 0.064 - 0.01 * p));
                 at += 1 / cadence * MonkeySmallSpread(rng, 0.95, 1.05);
             }
-            return MonkeySmallCall(seed, syls, f0: 70, loop: 0.26, seconds: 2.0f, maxPeakDb: MonkeySmallBigDb, waterDamping: 3800);
+            return MonkeySmallCall(seed, syls, highPassHz: 70, canopy: 0.26, drive: 2.0f, loudnessDb: MonkeySmallBigDb, lowPassHz: 3800);
         }
 
         /// <summary>The hurt call: a snort and three quick croaks, or a single yelp; the
@@ -315,7 +315,7 @@ namespace Belnozo.Audio
                 // the croak's default length, so they run back to back.
                 if (variant == 1) { syls.Add(MonkeySmallCroak(rng, at + 0.2, 0.7, 170, 0)); syls.Add(MonkeySmallCroak(rng, at + 0.258, 0.55, 160, 1)); }
             }
-            return MonkeySmallCall(seed, syls, f0: 80, loop: 0.2, seconds: 2.0f, maxPeakDb: -11.5, waterDamping: 4200);
+            return MonkeySmallCall(seed, syls, highPassHz: 80, canopy: 0.2, drive: 2.0f, loudnessDb: -11.5, lowPassHz: 4200);
         }
 
         /// <summary>The colobus death call: croaks slowing, falling and thinning as they
@@ -350,7 +350,7 @@ namespace Belnozo.Audio
             syls.Add(new MonkeySmallSyl { At = at, Len = 0.2,
                 Noise = true, NoiseBw = 1100, BreathHz = 1000, BreathHzEnd = 700,
                 Gain = 0.14, Attack = 0.03, Release = 0.7 });
-            return MonkeySmallCall(seed, syls, f0: 70, loop: 0.24, seconds: 1.9f, maxPeakDb: MonkeySmallDieDb, waterDamping: 3800);
+            return MonkeySmallCall(seed, syls, highPassHz: 70, canopy: 0.24, drive: 1.9f, loudnessDb: MonkeySmallDieDb, lowPassHz: 3800);
         }
 
         /// <summary>

@@ -41,8 +41,8 @@ public static partial class SoundSmith
         void Put(string name, float[] samples)
         {
             string path = Path.Combine(directory, name + ".wav");
-            WriteWav(path, samples);
-            // The path is added only after WriteWav returns. If a write throws, the whole method
+            Write(path, samples);
+            // The path is added only after Write returns. If a write throws, the whole method
             // stops and the list is not returned.
             written.Add(path);
         }

@@ -499,7 +499,7 @@ public sealed class AreaWeather
             var feetZ = (int)MathF.Floor(at.Z);
             // 512 is how far up the sky probe looks for cover.
             if (SkyCover.Probe(_ground, feetX, feetY, feetZ, 512,
-                               Overhead.AnythingSolid) != SkyCover.Exposed) continue;
+                               Overhead.AnythingSolid) != Cover.Open) continue;
 
             player.ApplyDamage(cfg.StrikeDamage, new Vector3(0, WorldScale.ToVoxels(6), 0),
                 null, criticalHit: true, playHurtSound: false);

@@ -206,7 +206,7 @@ internal static class CreatureClipSheet
             var (extraYaw, extraPitch) = CreatureHold.TrunkTurn(state, grip, fours);
             var walkLurch = 0f;
             var frame = new Frame { Seconds = t * duration };
-            var worldOverlay = state.AnimationOverlay;
+            var worldOverlay = state.Clip;
             // The bob comes from the clip overlay only; walkLurch stays zero, so the root never
             // shifts sideways.
             var composedRoot = Matrix4x4.CreateTranslation(walkLurch, PoseOverlay.BobVoxels(worldOverlay, 1f), 0f);

@@ -73,10 +73,10 @@ internal static class CreatureSheet
         var offModel = off is null ? null : HeadlessModels.Weapon(off);
         var mainScale = RangedHold.ItemScaleFor(main) * CreatureHold.WeaponSizeFor(print);
         var offScale = off is null ? 1f : RangedHold.ItemScaleFor(off) * CreatureHold.WeaponSizeFor(print);
-        var mainStyle = SceneRenderer.CarryStyleFor(main);
-        var offStyle = off is null ? mainStyle : SceneRenderer.CarryStyleFor(off);
+        var mainStyle = SceneRenderer.CarryStyleFor(main, false, false);
+        var offStyle = off is null ? mainStyle : SceneRenderer.CarryStyleFor(off, false, false);
 
-        VoxelModel Model(MobBlueprint part) =>
+        VoxelModel Model(MobPart part) =>
             VoxelModel.Headless(
                 VoxelModel.Bake(canvas =>
                 {
@@ -142,22 +142,22 @@ internal static class CreatureSheet
         {
             var frame = Draw(
                 new CreatureHold.ShooterState(
-                    Yaw: 0f,
+                    Facing: 0f,
                     Scale: 1f,
                     WalkPhase: 0.7f,
                     WalkIntensity: walk,
-                    IsAiming: true,
-                    MainHand: main.Archetype,
+                    Aiming: true,
+                    Held: main.Archetype,
                     Pistol: false,
                     AimPitch: pitch,
                     FireRecoil: 0f,
                     ThrowProgress: p,
-                    AnimationOverlay: default,
-                    FoldWeight: 0f,
-                    FoldReplaces: false,
-                    IsBlowing: false,
-                    BlowProgress: 0f,
-                    Style: SwingStyle.Stab,
+                    Clip: default,
+                    ClipWeight: 0f,
+                    ClipReplaces: false,
+                    Swinging: false,
+                    SwingProgress: 0f,
+                    SwingStyle: SwingStyle.Stab,
                     OffHand: null,
                     ReloadProgress: 0f,
                     Weapon: null,
@@ -167,7 +167,7 @@ internal static class CreatureSheet
                     Fists: 0,
                     AllFours: 0f
                 ),
-                SceneRenderer.CarryStyleFor(main, isBowLoosing: true, false, p > 0f)
+                SceneRenderer.CarryStyleFor(main, aiming: true, false, p > 0f)
             );
             // Holding drives both the weapon mesh and the tip dot in DrawCell, and filters the
             // throw's path so the trail stops at release.
@@ -184,22 +184,22 @@ internal static class CreatureSheet
         Frame AimColumn(float clock) =>
             Draw(
                 new CreatureHold.ShooterState(
-                    Yaw: 0f,
+                    Facing: 0f,
                     Scale: 1f,
                     WalkPhase: 0.7f,
                     WalkIntensity: walk,
-                    IsAiming: true,
-                    MainHand: main.Archetype,
+                    Aiming: true,
+                    Held: main.Archetype,
                     Pistol: false,
                     AimPitch: raisedAt,
                     FireRecoil: 0f,
                     ThrowProgress: 0f,
-                    AnimationOverlay: default,
-                    FoldWeight: 0f,
-                    FoldReplaces: false,
-                    IsBlowing: false,
-                    BlowProgress: 0f,
-                    Style: SwingStyle.Stab,
+                    Clip: default,
+                    ClipWeight: 0f,
+                    ClipReplaces: false,
+                    Swinging: false,
+                    SwingProgress: 0f,
+                    SwingStyle: SwingStyle.Stab,
                     OffHand: null,
                     ReloadProgress: 0f,
                     Weapon: null,
@@ -209,7 +209,7 @@ internal static class CreatureSheet
                     Fists: 0,
                     AllFours: 0f
                 ),
-                SceneRenderer.CarryStyleFor(main, isBowLoosing: true)
+                SceneRenderer.CarryStyleFor(main, aiming: true, false)
             );
 
         Frame Aim(int f) => AimColumn(frames == 1 ? 1f : (float)f / (frames - 1));
@@ -304,22 +304,22 @@ internal static class CreatureSheet
                 );
 
                 var state = new CreatureHold.ShooterState(
-                    Yaw: 0f,
+                    Facing: 0f,
                     Scale: 1f,
                     WalkPhase: 0.7f,
                     WalkIntensity: walk,
-                    IsAiming: false,
-                    MainHand: main.Archetype,
+                    Aiming: false,
+                    Held: main.Archetype,
                     Pistol: false,
                     AimPitch: 0f,
                     FireRecoil: 0f,
                     ThrowProgress: 0f,
-                    AnimationOverlay: default,
-                    FoldWeight: 0f,
-                    FoldReplaces: false,
-                    IsBlowing: true,
-                    BlowProgress: p,
-                    Style: SwingSets.ContactClass(set, blow),
+                    Clip: default,
+                    ClipWeight: 0f,
+                    ClipReplaces: false,
+                    Swinging: true,
+                    SwingProgress: p,
+                    SwingStyle: SwingSets.ContactClass(set, blow),
                     OffHand: off?.Archetype,
                     ReloadProgress: 0f,
                     Weapon: null,

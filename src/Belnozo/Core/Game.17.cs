@@ -596,7 +596,7 @@ public sealed partial class Game : IDisposable
                 Extra = OnlineWildSources(_online),
                 Claim = OnlineClaimNow,
                 Settled = () => true,
-                PlaceNear = (x, z) => HomesteadOffice.NearestTown(_world!.Generator, x, z, townRim: 2)?.Label ?? "",
+                PlaceNear = (x, z) => HomesteadOffice.NearestTown(_world!.Generator, x, z, townRim: 2)?.Name ?? "",
                 Heard = TakeOnlineClaimNote,
             });
             OpenScreen(Screen.Homestead);

@@ -167,7 +167,7 @@ public sealed partial class Game : IDisposable
         {
             if (kind == WeatherKind.Clear)
             {
-                _weather!.ClearNow();
+                _weather!.ClearNow(3600f);
             }
             else
             {

@@ -601,7 +601,7 @@ public sealed partial class Game : IDisposable
         _entities.Update(steps, _player);
         _player.TickHurt(steps);
         _weather.RenderRadiusChunks = _world.RenderRadius;
-        _weather.Update(dt, _player, _vehicles, lit: false, _camera.Position);
+        _weather.Update(dt, _player, _vehicles, inDungeon: false, _camera.Position);
         TickIntroLightning(s, dt);
         WarnBolts(s);
         RenewIntroFunnel(s);

@@ -163,7 +163,7 @@ public sealed partial class Game
     private (int x, int z, string name)? _flightAsked;
     private float _flightTime;
     private FloraRenderer? _flora;
-    private float _floraWind;
+    private Vector2 _floraWind;
     private bool _flyersOut;
     private (int x, int z, string name)? _flying;
     private BotMouse? _fMouse;

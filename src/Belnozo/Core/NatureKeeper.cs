@@ -482,7 +482,7 @@ public sealed class NatureKeeper
         float fall = MathF.Max(_stream.Level, _lake.Level) * Temperate();
         if (fall > 0f) {
             float level = fall
-                * new Activity(FromMinute: 0.3f, FullMinute: 0f, ToMinute: 0.7f, DawnMinute: 1f).At(day)
+                * new Activity(Dawn: 0.3f, Day: 0f, Dusk: 0.7f, Night: 1f).At(day)
                 * (1f + 0.6f * weather.Rain)
                 * (1f - weather.Hush)
                 * aloft;
@@ -565,13 +565,13 @@ public sealed class NatureKeeper
     private static readonly Biome[] RiverLife =
         [Biome.Plains, Biome.Forest, Biome.Beach, Biome.Hollows, Biome.FloatingIslands, Biome.Mountains];
     private static readonly CallSpec RiverHeron = new("heron", 0.5f,
-        new Activity(FromMinute: 1.3f, FullMinute: 1f, ToMinute: 1f, DawnMinute: 0.1f),
+        new Activity(Dawn: 1.3f, Day: 1f, Dusk: 1f, Night: 0.1f),
         NearMetres: 10f, FarMetres: 40f, Volume: 0.7f, BoutMin: 1, BoutMax: 1,
         GapMin: 2f, GapMax: 6f, RainHush: 0.6f, RainBoost: 0f, AloftMetres: 0f,
         Answer: 0.04f, PitchSpread: 0f);
 
     private static readonly CallSpec RiverFrog = new("frog", 1.6f,
-        new Activity(FromMinute: 0.5f, FullMinute: 0.1f, ToMinute: 1f, DawnMinute: 1.2f),
+        new Activity(Dawn: 0.5f, Day: 0.1f, Dusk: 1f, Night: 1.2f),
         NearMetres: 4f, FarMetres: 20f, Volume: 0.55f, BoutMin: 1, BoutMax: 2,
         GapMin: 1f, GapMax: 4f, RainHush: 0f, RainBoost: 0f, AloftMetres: 0f,
         Answer: 0.04f, PitchSpread: 1f);

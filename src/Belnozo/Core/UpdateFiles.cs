@@ -4,6 +4,27 @@ namespace Belnozo.Core;
 // again for a moment before it is given up on.
 internal static partial class UpdateFiles
 {
+    /// <summary>
+    /// Runs a file operation, trying again after <see cref="UpdateRetry.DelayMs"/> while it fails
+    /// because the file is held, up to <see cref="UpdateRetry.Tries"/> tries; the last failure is
+    /// thrown.
+    /// </summary>
+    public static void Retry(Action work, UpdateRetry retry)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try
+            {
+                work();
+                return;
+            }
+            catch (Exception e) when ((e is IOException or UnauthorizedAccessException) && attempt < Math.Max(1, retry.Tries))
+            {
+                Thread.Sleep(Math.Max(0, retry.DelayMs));
+            }
+        }
+    }
+
     public static bool Exists(string path)
     {
         return File.Exists(path) || Directory.Exists(path);

@@ -59,16 +59,16 @@ internal sealed class ApplyJournal : IDisposable
         catch { _file = null; } // a full disk does not stop the run itself
     }
 
-    /// <summary>Closes the file, deleting it too if asked.</summary>
-    public void Close(bool delete)
+    /// <summary>Closes the file, clearing it away too if asked.</summary>
+    public void Close(bool clear)
     {
         _file?.Dispose();
         _file = null;
-        if (!delete) return;
+        if (!clear) return;
         try { File.Delete(Path); } catch { }
     }
 
-    public void Dispose() => Close(delete: false);
+    public void Dispose() => Close(clear: false);
 
     /// <summary>Reads a journal back: its owner's process id, every completed step in the order the
     /// run did them, and whether the run had been marked done. Anything the reader cannot

@@ -19,4 +19,6 @@ public enum ChatNoteKind : byte
     /// </summary>
     Refused = 0,
     Info = 1,
+    /// <summary>A question put to the player, shown in the chat's question tone.</summary>
+    Question = 2,
 }

@@ -5,7 +5,7 @@ using LiteNetLib.Utils;
 namespace Belnozo.Online;
 
 // One-off world-space feedback - sounds, floating text, particles, marks on
-// the ground - that the server sends to clients in a Msg.Cue message, so
+// the ground - that the server sends to clients in a Msg.CombatSays message, so
 // every screen shows the same thing.
 public struct Cue
 {
@@ -316,7 +316,7 @@ public static class CueMessages
 		// This clamps count but does not check start. The caller must make sure start + count
 		// stays inside cues.
 		count = Math.Clamp(count, 0, MaxPerMessage);
-		w.Put((byte)Msg.Cue);
+		w.Put((byte)Msg.CombatSays);
 		w.Put((byte)count);
 		for (int i = 0; i < count; i++)
 			cues[start + i].Write(w);

@@ -12,9 +12,9 @@ namespace Belnozo.Online;
 /// </remarks>
 public static class DesignMsg
 {
-	public const Msg Ask = Msg.DesignAsk;
-	public const Msg State = Msg.DesignState;
-	public const Msg View = Msg.DesignView;
+	public const Msg Ask = (Msg)20;
+	public const Msg State = (Msg)21;
+	public const Msg View = (Msg)22;
 	public const byte First = 20;
 	public const byte Last = 29;
 	public const int MaxText = 32;	// longest name read
@@ -24,7 +24,7 @@ public static class DesignMsg
 	/// The whole range 20-29 is claimed, including codes that have no message yet.
 	/// </summary>
 	public static bool Handles(Msg msg) => (byte)msg is >= First and <= Last;
-	public static bool ForClient(Msg msg) => msg is Msg.DesignState or Msg.DesignView;
+	public static bool ForClient(Msg msg) => msg is State or View;
 
 	/// <summary>How long an unanswered invitation stands.</summary>
 	public static double InviteSeconds { get; set; } = 8.0;

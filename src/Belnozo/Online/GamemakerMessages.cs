@@ -5,7 +5,7 @@ namespace Belnozo.Online;
 /// <summary>
 /// Bytes on the wire. Zero is a valid value in each of these enums.
 /// </summary>
-public enum GmWhat : byte { Send = 0, Start = 1, Mute = 2, Ask = 3 }
+public enum GmWhat : byte { Send = 0, Start = 1, Mute = 2, Ask = 3, Announce = 4 }
 public enum GmSendKind : byte { Item = 0, Coins = 1, Levels = 2 }
 public enum GmAskKind : byte { Players = 0, Options = 1 }
 

@@ -614,13 +614,13 @@ public struct GqHostWalls
         w.Put(SiteZ);
     }
 
-    /// <summary>An unknown state reads as none, and the site is clamped to <see cref="GqMsg.MaxSite"/>.</summary>
+    /// <summary>An unknown state reads as Down, and the site is clamped to <see cref="GqMsg.MaxSite"/>.</summary>
     public static GqHostWalls Read(NetDataReader r)
     {
         byte raw = r.GetByte();
-        // Only 0, 1 and 2 are taken as they are. Any other byte becomes None, so a value outside
+        // Only 0, 1 and 2 are taken as they are. Any other byte becomes Down, so a value outside
         // the known states never reaches the caller as a state.
-        var state = raw is 0 or 1 or 2 ? (GqWallsState)raw : GqWallsState.None;
+        var state = raw is 0 or 1 or 2 ? (GqWallsState)raw : GqWallsState.Down;
         return new GqHostWalls
         {
             State = state,
@@ -651,8 +651,8 @@ public struct GqWalls
     public static GqWalls Read(NetDataReader r)
     {
         byte raw = r.GetByte();
-        // Same state rule as GqHostWalls: any byte other than 0, 1 or 2 reads as None.
-        var state = raw is 0 or 1 or 2 ? (GqWallsState)raw : GqWallsState.None;
+        // Same state rule as GqHostWalls: any byte other than 0, 1 or 2 reads as Down.
+        var state = raw is 0 or 1 or 2 ? (GqWallsState)raw : GqWallsState.Down;
         return new GqWalls
         {
             State = state,

@@ -23,7 +23,7 @@ public struct GraveNews
     /// <summary>sizes precede, so no count runs past the payload.</summary>
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.Graves);
+        w.Put((byte)Msg.GraveNews);
         w.Put((byte)Kind);
         switch (Kind)
         {

@@ -12,7 +12,7 @@ namespace Belnozo.Online;
 //
 //   The town hall asks  MayorRequest  ->  the server's rule answers  MayorReply
 //
-// Only a question and its answer cross the link. A MoveBuilding or Guided ask also carries a plan,
+// Only a question and its answer cross the link. A Judge or Commit ask also carries a plan,
 // sent as JSON text cut into chunks and put back together by MayorChunkAssembler.
 
 internal static class MayorWireIo
@@ -104,7 +104,7 @@ internal static class MayorWireIo
     }
 }
 
-/// A question for the mayor. A MoveBuilding or Guided ask carries one chunk of its plan in Data;
+/// A question for the mayor. A Judge or Commit ask carries one chunk of its plan in Data;
 /// every other kind carries no plan at all.
 public struct MayorRequest
 {
@@ -123,7 +123,7 @@ public struct MayorRequest
     public byte ChunkCount;
     public byte[] Data;
 
-    public readonly bool HasPlan => Kind is MayorAskKind.MoveBuilding or MayorAskKind.Guided;
+    public readonly bool HasPlan => Kind is MayorAskKind.Judge or MayorAskKind.Commit;
 
     /// The last ask of a group (or one that is not a plan).
     public readonly bool IsLast => ChunkCount == 0 || ChunkIndex == ChunkCount - 1;
@@ -212,12 +212,12 @@ public struct MayorRequest
         => MayorWireIo.Try(r, static r => Read(r), out ask);
 
     /// The requests that make up one ask: a single one, or one per chunk of the plan of a
-    /// MoveBuilding or a Guided.
+    /// Judge or a Commit.
     public static List<MayorRequest> Make(uint seq, MayorAskKind kind, int siteX, int siteZ,
                                           int baseRevision = 0, VillageEdit? plan = null)
     {
         // Every kind without a plan is a single request with no chunk fields, as Read requires.
-        if (kind is not (MayorAskKind.MoveBuilding or MayorAskKind.Guided))
+        if (kind is not (MayorAskKind.Judge or MayorAskKind.Commit))
             return new List<MayorRequest>(1) { new()
             {
                 Seq = seq, Kind = kind, SiteX = siteX, SiteZ = siteZ, BaseRevision = baseRevision

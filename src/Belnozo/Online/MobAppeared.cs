@@ -25,6 +25,25 @@ public struct MobAppeared
     public Vector3 Feet;
     public float Facing;
 
+    /// <summary>The message byte first, then the fields in the order Read takes them.</summary>
+    public readonly void Write(NetDataWriter w)
+    {
+        w.Put((byte)MobMsg.Appeared);
+        w.Put(NetId); w.Put(Design ?? ""); w.Put(Species); w.Put((ushort)Math.Clamp(Tier, 0, ushort.MaxValue)); w.Put(Name ?? "");
+        w.Put(HeightMetres); w.Put(WidthMetres); w.Put(Health); w.Put(MaxHealth);
+        w.Put((ushort)Flags);
+        if ((Flags & MobFlags.Folk) != 0) w.Put(FolkLook ?? "");
+        // At most the eight items Read keeps, so the count always matches what follows.
+        var outfit = Outfit ?? Array.Empty<MobOutfit.Item>();
+        var n = Math.Min(outfit.Length, 8);
+        w.Put((byte)n);
+        for (var i = 0; i < n; i++) outfit[i].Write(w);
+        w.Put(OffHand.HasValue);
+        if (OffHand is { } off) off.Write(w);
+        NetVectors.PutVector(w, Feet);
+        w.Put(Facing);
+    }
+
     public static MobAppeared Read(NetDataReader r)
     {
         var m = new MobAppeared

@@ -970,7 +970,7 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
                 else if (GmMsg.Handles(msg) && GmMsg.ForClient(msg)) HearGamemaker(msg, r);
                 else if (WxMsg.Handles(msg) && WxMsg.ForClient(msg)) HearWeather(msg, r);
                 else if (BossMsg.Handles(msg) && BossMsg.ForClient(msg)) HearBoss(msg, r);
-                else if (msg == Msg.RideState) TakeRideState(VehicleRideState.Read(r));
+                else if (msg == VehMsg.RideState) TakeRideState(VehicleRideState.Read(r));
                 else if (RemoteVehicles.Handles(msg)) Machines.Receive(msg, r, _clockNow);
                 else if (GraveMsg.Handles(msg) && GraveMsg.ForClient(msg)) HearGraves(msg, r);
                 else if (HsMsg.Handles(msg) && HsMsg.ForClient(msg)) HearHomesteads(msg, r);
@@ -1216,11 +1216,11 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
         DesignWordsHeard++;
         switch (msg)
         {
-            case Msg.DesignState:
+            case DesignMsg.State:
                 DesignStates.Enqueue(DesignState.Read(r));
                 while (DesignStates.Count > DesignQueueMax) DesignStates.Dequeue();
                 break;
-            case Msg.DesignView:
+            case DesignMsg.View:
                 DesignViews.Enqueue(DesignView.Read(r));
                 while (DesignViews.Count > DesignQueueMax) DesignViews.Dequeue();
                 break;
@@ -1306,20 +1306,20 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
     {
         switch (msg)
         {
-            case Msg.FishAnswer:
+            case FishMsg.Answer:
                 FishAnswersHeard++;
                 FishAnswers.Enqueue(FishAnswer.Read(r));
                 while (FishAnswers.Count > 256) FishAnswers.Dequeue();
                 break;
-            case Msg.KitchenResult:
+            case FishMsg.KitchenResult:
                 KitchenResults.Enqueue(KitchenResult.Read(r));
                 while (KitchenResults.Count > 256) KitchenResults.Dequeue();
                 break;
-            case Msg.FishNext:
+            case FishMsg.Next:
                 FishNexts.Enqueue(FishNext.Read(r));
                 while (FishNexts.Count > 256) FishNexts.Dequeue();
                 break;
-            case Msg.AnglerLine:
+            case FishMsg.Angler:
                 var line = AnglerLine.Read(r);
                 // One line per angler: a newer word replaces the older one.
                 Anglers[line.NetId] = line;
@@ -1570,18 +1570,18 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
 
     private void HearHomesteads(Msg msg, NetDataReader r)
     {
-        if (msg == Msg.HsResult)
+        if (msg == HsMsg.Result)
         {
             HomesteadWordsHeard++;
             HomesteadResults.Enqueue(HsResult.Read(r));
             while (HomesteadResults.Count > HomesteadQueueMax) HomesteadResults.Dequeue();
         }
-        else if (msg == Msg.HsLedger)
+        else if (msg == HsMsg.Ledger)
         {
             var ledger = HsLedger.Read(r);
             Ledger.Take(in ledger);
         }
-        else if (msg == Msg.HsContent)
+        else if (msg == HsMsg.Content)
         {
             var content = HsContent.Read(r);
             Ledger.TakeContent(in content);
@@ -1644,12 +1644,12 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
     {
         switch (msg)
         {
-            case Msg.ItemResult:
+            case ItemMsg.Result:
                 ItemResultsHeard++;
                 ItemResults.Enqueue(ItemResult.Read(r));
                 while (ItemResults.Count > ItemQueueMax) ItemResults.Dequeue();
                 break;
-            case Msg.ItemSettled:
+            case ItemMsg.Settled:
                 var settled = ItemSettled.Read(r).Seq;
                 // Settling never goes backwards and never runs past what was sent.
                 if (settled > ItemsSettled) ItemsSettled = Math.Min(settled, ItemsSent);
@@ -1657,14 +1657,14 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
                 // dropped.
                 if (ItemsSettled < ItemsSent) _character = null;
                 break;
-            case Msg.Counter:
+            case ItemMsg.Counter:
                 var counter = CounterIs.Read(r);
                 // One counter per merchant, keyed by its text form; a newer one replaces the
                 // older.
                 Counters[counter.Who.ToString()] = counter;
                 CountersHeard++;
                 break;
-            case Msg.TradeResult:
+            case ItemMsg.TradeResult:
                 TradeResults.Enqueue(TradeResult.Read(r));
                 while (TradeResults.Count > ItemQueueMax) TradeResults.Dequeue();
                 break;
@@ -1944,15 +1944,15 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
 
     private void HearStorage(Msg msg, NetDataReader r)
     {
-        if (msg == Msg.StResult)
+        if (msg == StMsg.Result)
         {
             StorageWordsHeard++;
             StorageResults.Enqueue(StResult.Read(r));
             while (StorageResults.Count > StorageQueueMax) StorageResults.Dequeue();
         }
-        else if (msg == Msg.StGrid) Storage.Take(StGrid.Read(r));
-        else if (msg == Msg.StChests) Storage.Take(StChests.Read(r));
-        else if (msg == Msg.StDials) Storage.Take(StDialsTold.Read(r));
+        else if (msg == StMsg.Grid) Storage.Take(StGrid.Read(r));
+        else if (msg == StMsg.Chests) Storage.Take(StChests.Read(r));
+        else if (msg == StMsg.Dials) Storage.Take(StDialsTold.Read(r));
     }
 
     // Story and scenes

@@ -16,7 +16,7 @@ public struct OpenChest
     /// Index is clamped into the ushort range before the cast, so a negative index goes out as 0
     /// and not as a wrapped value.
     /// </summary>
-    public readonly void Write(NetDataWriter w) { w.Put((byte)Msg.OpenChest); w.Put(Site ?? ""); w.Put((ushort)Math.Clamp(Index, 0, 65535)); }
+    public readonly void Write(NetDataWriter w) { w.Put((byte)PoiMsg.OpenChest); w.Put(Site ?? ""); w.Put((ushort)Math.Clamp(Index, 0, 65535)); }
     /// <summary>
     /// The site is read with a 120-character cap; a longer site written by the other side is not
     /// read back whole.
@@ -36,7 +36,7 @@ public struct ChestResult
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.ChestResult);
+        w.Put((byte)PoiMsg.ChestResult);
         w.Put(Site ?? "");
         w.Put((ushort)Math.Clamp(Index, 0, 65535));
         w.Put((byte)Outcome);
@@ -68,7 +68,7 @@ public struct ChestsOpened
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.ChestsOpened);
+        w.Put((byte)PoiMsg.ChestsOpened);
         w.Put(Replace);
         List<(string, int[])> places = Places ?? [];
         // Up to 4096 places are written with a ushort count, and each place carries up to 64
@@ -109,7 +109,7 @@ public struct PoiAnnounce
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.PoiAnnounce);
+        w.Put((byte)PoiMsg.Announce);
         w.Put((byte)Kind);
         w.Put(Title ?? "");
         string[] lines = Lines ?? [];
@@ -140,7 +140,7 @@ public struct PoiHolds
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.PoiHolds);
+        w.Put((byte)PoiMsg.Holds);
         w.Put(Replace);
         // Added is written before Lost, and Read takes them in that same order.
         WriteSites(w, Added);
@@ -182,7 +182,7 @@ public struct GiveSettler
     /// <summary>
     /// The order is NetId, Square, Id, and Read must follow it field for field.
     /// </summary>
-    public readonly void Write(NetDataWriter w) { w.Put((byte)Msg.GiveSettler); w.Put(NetId); w.Put(Square); w.Put(Id ?? ""); }
+    public readonly void Write(NetDataWriter w) { w.Put((byte)PoiMsg.GiveSettler); w.Put(NetId); w.Put(Square); w.Put(Id ?? ""); }
     public static GiveSettler Read(NetDataReader r) => new() { NetId = r.GetInt(), Square = r.GetShort(), Id = r.GetString(120) };
 }
 
@@ -192,7 +192,7 @@ public struct TakeBackSettler
     public int NetId;
     public byte Slot;
 
-    public readonly void Write(NetDataWriter w) { w.Put((byte)Msg.TakeBackSettler); w.Put(NetId); w.Put(Slot); }
+    public readonly void Write(NetDataWriter w) { w.Put((byte)PoiMsg.TakeBackSettler); w.Put(NetId); w.Put(Slot); }
     public static TakeBackSettler Read(NetDataReader r) => new() { NetId = r.GetInt(), Slot = r.GetByte() };
 }
 
@@ -202,6 +202,6 @@ public struct SettlerResult
     public SettlerOutcome Outcome;
     public bool TakeBack;
 
-    public readonly void Write(NetDataWriter w) { w.Put((byte)Msg.SettlerResult); w.Put((byte)Outcome); w.Put(TakeBack); }
+    public readonly void Write(NetDataWriter w) { w.Put((byte)PoiMsg.SettlerResult); w.Put((byte)Outcome); w.Put(TakeBack); }
     public static SettlerResult Read(NetDataReader r) => new() { Outcome = (SettlerOutcome)r.GetByte(), TakeBack = r.GetBool() };
 }

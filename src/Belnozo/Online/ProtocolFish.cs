@@ -9,17 +9,17 @@ namespace Belnozo.Online;
 /// pond of a server is wherever the player cast, which is where fish are put.</summary>
 public static class FishMsg
 {
-    public const Msg Cast = Msg.FishCast;
-    public const Msg Report = Msg.FishReport;
-    public const Msg Kitchen = Msg.FishKitchen;
-    public const Msg Answer = Msg.FishAnswer;
-    public const Msg Angler = Msg.FishAngler;
-    public const Msg KitchenResult = Msg.FishKitchenResult;
-    public const Msg Next = Msg.FishNext;
+    public const Msg Cast = (Msg)220;
+    public const Msg Report = (Msg)221;
+    public const Msg Kitchen = (Msg)222;
+    public const Msg Answer = (Msg)223;
+    public const Msg Angler = (Msg)224;
+    public const Msg KitchenResult = (Msg)225;
+    public const Msg Next = (Msg)226;
 
-    public const byte First = (byte)Msg.FishCast;
+    public const byte First = (byte)Cast;
     /// <summary>
-    /// FishMsg.Handles covers every id from FishCast through 229, including any unnamed ids in that
+    /// FishMsg.Handles covers every id from Cast through 229, including any unnamed ids in that
     /// range.
     /// </summary>
     public const byte Last = 229;
@@ -42,7 +42,7 @@ public struct FishCast
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.FishCast);
+        w.Put((byte)FishMsg.Cast);
         w.Put(Seq);
         w.Put(Bait);
         NetVectors.PutVector(w, Target);
@@ -60,7 +60,7 @@ public struct FishReport
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.FishReport);
+        w.Put((byte)FishMsg.Report);
         w.Put(Cast);
         w.Put((byte)Kind);
         NetVectors.PutVector(w, Lure);
@@ -92,7 +92,7 @@ public struct FishAnswer
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.FishAnswer);
+        w.Put((byte)FishMsg.Answer);
         w.Put(Cast);
         w.Put((byte)Kind);
         w.Put((byte)Outcome);
@@ -131,7 +131,7 @@ public struct FishNext
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.FishNext);
+        w.Put((byte)FishMsg.Next);
         w.Put(Cast);
         w.Put(Index);
         w.Put(Species ?? "");
@@ -156,7 +156,7 @@ public struct AnglerLine
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.FishAngler);
+        w.Put((byte)FishMsg.Angler);
         w.Put(NetId);
         w.Put((byte)State);
         NetVectors.PutVector(w, Lure);
@@ -189,7 +189,7 @@ public struct KitchenRequest
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.FishKitchen);
+        w.Put((byte)FishMsg.Kitchen);
         w.Put(Seq);
         w.Put((byte)Kind);
         w.Put(Place ?? "");
@@ -213,7 +213,7 @@ public struct KitchenResult
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.FishKitchenResult);
+        w.Put((byte)FishMsg.KitchenResult);
         w.Put(Seq);
         w.Put((byte)Outcome);
         w.Put(Line ?? "");

@@ -174,7 +174,7 @@ public sealed class EditBatch
         var pits = System.Math.Min(Pits.Count, 2000);
         if (IsColumn)
         {
-            w.Put((byte)Msg.ColumnPatch);
+            w.Put((byte)Msg.EditColumn);
             w.Put(Cx);
             w.Put(Cz);
             w.Put(ReplacesPits);
@@ -196,7 +196,7 @@ public sealed class EditBatch
         }
         else
         {
-            w.Put((byte)Msg.BlocksPatch);
+            w.Put((byte)Msg.EditLive);
             w.Put((ushort)edits);
             for (var i = 0; i < edits; i++)
             {

@@ -13,7 +13,7 @@ public struct TakeRelic
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.TakeRelic);
+        w.Put((byte)RelicMsg.TakeRelic);
         w.Put(Key ?? "");
         w.Put(X); w.Put(Y); w.Put(Z);
     }
@@ -34,7 +34,7 @@ public struct RelicsTaken
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.RelicsTaken);
+        w.Put((byte)RelicMsg.RelicsTaken);
         w.Put(Replace);
         w.Put((byte)Outcome);
         w.Put(Line ?? "");
@@ -66,7 +66,7 @@ public struct OfferRelic
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.OfferRelic);
+        w.Put((byte)RelicMsg.OfferRelic);
         w.Put(Ability ?? "");
     }
 
@@ -83,7 +83,7 @@ public struct AltarAnswer
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.AltarAnswer);
+        w.Put((byte)RelicMsg.AltarAnswer);
         w.Put((byte)Outcome);
         w.Put(Ability ?? "");
         // Tier is clamped so that a negative or large value saturates at 0 or 255 and does not

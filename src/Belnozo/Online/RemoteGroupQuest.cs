@@ -41,7 +41,7 @@ public sealed class RemoteGroupQuest
     {
         switch (msg)
         {
-            case Msg.HostOffer:
+            case Msg.GqOffer:
                 Offer = GqOffer.Read(r);
                 OfferAt = now;
                 Version++;
@@ -70,7 +70,7 @@ public sealed class RemoteGroupQuest
                 Version++;
                 return;
 
-            case Msg.GqWalls:
+            case GqMsg.Walls:
                 Walls = GqWalls.Read(r);
                 Version++;
                 return;

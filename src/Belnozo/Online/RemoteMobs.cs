@@ -74,14 +74,14 @@ public sealed class RemoteMobs
     /// Relies on the mob and drop messages being numbered in one unbroken range from MobAppeared to
     /// DropGone.
     /// </summary>
-    public static bool Handles(Msg msg) => msg is >= Msg.MobAppeared and <= Msg.DropGone;
+    public static bool Handles(Msg msg) => msg is >= MobMsg.Appeared and <= MobMsg.DropGone;
 
     /// <summary>Reads one mob message and queues what it announces. Nothing touches a manager here.</summary>
     public void Receive(Msg msg, NetDataReader r, double clock)
     {
         switch (msg)
         {
-            case Msg.MobAppeared:
+            case MobMsg.Appeared:
                 var appeared = MobAppeared.Read(r);
                 var held = new List<(double At, MobPose Pose)>();
                 // A pose that arrived ahead of this announcement becomes the first sample, unless
@@ -94,7 +94,7 @@ public sealed class RemoteMobs
                 Announced++;
                 break;
 
-            case Msg.MobGone:
+            case MobMsg.Gone:
                 var (id, died) = MobMessages.ReadGone(r);
                 // The poses are dropped as soon as the message is read. The puppet stays standing
                 // until Sync dequeues the Gone, and Pose skips it because it has no samples.
@@ -102,7 +102,7 @@ public sealed class RemoteMobs
                 _events.Enqueue(new Gone(id, died));
                 break;
 
-            case Msg.MobSnapshot:
+            case MobMsg.Snapshot:
                 foreach (var pose in MobMessages.ReadSnapshot(r).Poses)
                 {
                     PosesTaken++;
@@ -124,7 +124,7 @@ public sealed class RemoteMobs
                 }
                 break;
 
-            case Msg.MobsCleared:
+            case MobMsg.Cleared:
                 // Pending events stay queued. An Appear queued before the clear still builds in
                 // Sync, and then waits with no samples until a new one arrives.
                 _samples.Clear();
@@ -132,12 +132,12 @@ public sealed class RemoteMobs
                 _events.Enqueue(new Cleared());
                 break;
 
-            case Msg.DropAppeared:
+            case MobMsg.DropAppeared:
                 var dropped = MobMessages.ReadDropAppeared(r);
                 _events.Enqueue(new DropAppears(dropped.NetId, dropped.At, dropped.Age, dropped.Packed));
                 break;
 
-            case Msg.DropGone:
+            case MobMsg.DropGone:
                 var (dropId, taken) = MobMessages.ReadDropGone(r);
                 _events.Enqueue(new DropGoes(dropId, taken));
                 break;

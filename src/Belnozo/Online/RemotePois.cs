@@ -28,11 +28,11 @@ public sealed class RemotePois
 
     public static bool Handles(Msg msg) => msg switch
     {
-        Msg.ChestResult => true,
-        Msg.ChestsOpened => true,
-        Msg.PoiAnnounce => true,
-        Msg.PoiHolds => true,
-        Msg.SettlerResult => true,
+        PoiMsg.ChestResult => true,
+        PoiMsg.ChestsOpened => true,
+        PoiMsg.Announce => true,
+        PoiMsg.Holds => true,
+        PoiMsg.SettlerResult => true,
         _ => false,
     };
 
@@ -40,23 +40,23 @@ public sealed class RemotePois
     {
         switch (msg)
         {
-            case Msg.ChestResult:
+            case PoiMsg.ChestResult:
                 _results.Enqueue(ChestResult.Read(r));
                 while (_results.Count > QueueMax) _results.Dequeue();
                 break;
-            case Msg.ChestsOpened:
+            case PoiMsg.ChestsOpened:
                 _opened.Enqueue(ChestsOpened.Read(r));
                 while (_opened.Count > QueueMax) _opened.Dequeue();
                 break;
-            case Msg.PoiAnnounce:
+            case PoiMsg.Announce:
                 _announces.Enqueue(PoiAnnounce.Read(r));
                 while (_announces.Count > QueueMax) _announces.Dequeue();
                 break;
-            case Msg.PoiHolds:
+            case PoiMsg.Holds:
                 // Holds go through no queue, so Held reflects each message as soon as it arrives.
                 ApplyHolds(PoiHolds.Read(r));
                 break;
-            case Msg.SettlerResult:
+            case PoiMsg.SettlerResult:
                 _settlerResults.Enqueue(SettlerResult.Read(r));
                 while (_settlerResults.Count > QueueMax) _settlerResults.Dequeue();
                 break;

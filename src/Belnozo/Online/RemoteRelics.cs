@@ -18,21 +18,21 @@ public sealed class RemoteRelics
 
     public double? OfferPending { get; set; }
 
-    public static bool Handles(Msg msg) => msg is Msg.RelicsTaken or Msg.AltarAnswer;
+    public static bool Handles(Msg msg) => msg is RelicMsg.RelicsTaken or RelicMsg.AltarAnswer;
 
     public void Receive(Msg msg, NetDataReader r)
     {
         switch (msg)
         {
-            case Msg.RelicsTaken:
+            case RelicMsg.RelicsTaken:
                 var taken = RelicsTaken.Read(r);
-                // Only an outcome other than Gave clears the pending take; a Gave answer leaves
-                // TakePending set.
-                if (taken.Outcome != RelicOutcome.Gave) TakePending = null;
+                // Only an answer clears the pending take; a list with no outcome (None), the
+                // one sent on joining, leaves TakePending set.
+                if (taken.Outcome != RelicOutcome.None) TakePending = null;
                 _taken.Enqueue(taken);
                 while (_taken.Count > QueueMax) _taken.Dequeue();
                 break;
-            case Msg.AltarAnswer:
+            case RelicMsg.AltarAnswer:
                 // Any altar answer ends the pending offer, whatever its outcome.
                 OfferPending = null;
                 var answer = AltarAnswer.Read(r);

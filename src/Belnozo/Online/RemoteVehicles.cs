@@ -89,7 +89,7 @@ public sealed class RemoteVehicles
     {
         switch (msg)
         {
-            case Msg.VehAppeared:
+            case Msg.VehicleAppeared:
             {
                 VehicleAppeared a = VehicleAppeared.Read(r);
                 List<(double T, VehiclePose Pose)> held = new List<(double, VehiclePose)>();
@@ -106,7 +106,7 @@ public sealed class RemoteVehicles
                 Announced++;
                 break;
             }
-            case Msg.VehGone:
+            case Msg.VehicleGone:
             {
                 VehicleGone g = VehicleGone.Read(r);
                 _samples.Remove(g.NetId);
@@ -114,7 +114,7 @@ public sealed class RemoteVehicles
                 _events.Enqueue(new Gone(g.NetId, g.Reason));
                 break;
             }
-            case Msg.VehState:
+            case Msg.VehicleState:
                 foreach (VehiclePose p in VehicleStateMsg.Read(r))
                 {
                     PosesTaken++;
@@ -131,7 +131,7 @@ public sealed class RemoteVehicles
                     if (list.Count > KeptSamples) list.RemoveAt(0);
                 }
                 break;
-            case Msg.VehDesign:
+            case Msg.VehicleDesign:
             {
                 // Another machine's drawing, kept by id. One that will not read is skipped and the
                 // machine waits out its wait rather than being drawn wrong.
@@ -149,7 +149,7 @@ public sealed class RemoteVehicles
                 }
                 break;
             }
-            case Msg.VehAnswer:
+            case Msg.VehicleAnswer:
             {
                 Answers.Enqueue(VehicleAnswer.Read(r));
                 while (Answers.Count > 32) Answers.Dequeue();

@@ -73,7 +73,7 @@ public struct StoryWorldTold
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.StoryWorldTold);
+        w.Put((byte)Msg.StoryWorld);
         w.Put(Json ?? "");
     }
 

@@ -29,7 +29,7 @@ public struct TierEntry
     };
 }
 
-/// <summary>The whole of a country's look for <see cref="MsgType.TierTable"/>.</summary>
+/// <summary>The whole of a country's look for <see cref="Msg.TierBook"/>.</summary>
 /// <remarks>Sent in pages of 256 entries (<see cref="Pages"/>).</remarks>
 public struct TierBookIs
 {
@@ -41,7 +41,7 @@ public struct TierBookIs
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)MsgType.TierTable);
+        w.Put((byte)Msg.TierBook);
         w.Put(Replace);
         var list = Entries ?? [];
         // As with the town book, only the first 256 entries are written; Pages keeps within that.
@@ -73,7 +73,7 @@ public struct TierBookIs
     }
 }
 
-/// <summary>The mayor's prices in a country (<see cref="MsgType.MayorRules"/>) — twenty numbers in <see cref="Fields"/> order.</summary>
+/// <summary>The mayor's prices in a country (<see cref="Msg.MayorRules"/>) — twenty numbers in <see cref="Fields"/> order.</summary>
 public struct MayorRulesIs
 {
     public int[] Values;
@@ -114,7 +114,7 @@ public struct MayorRulesIs
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)MsgType.MayorRules);
+        w.Put((byte)Msg.MayorRules);
         // A wrong-sized array is written as twenty zeros, so the reader's count check still
         // passes.
         var v = Values is { Length: 20 } x ? x : new int[20];

@@ -6,7 +6,7 @@ using Belnozo.Entities;
 
 namespace Belnozo.Online;
 
-/// <summary>The town's holdings flowing to the desk (<see cref="MsgType.TownBook"/>).</summary>
+/// <summary>The town's holdings flowing to the desk (<see cref="Msg.TownBook"/>).</summary>
 public struct TownBookIs
 {
     /// <summary>True on the first page of a count that already wrote, so it drops what it had instead of adding to it.</summary>
@@ -17,7 +17,7 @@ public struct TownBookIs
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)MsgType.TownBook);
+        w.Put((byte)Msg.TownBook);
         w.Put(Replace);
         var list = Entries ?? [];
         // Write sends at most 128 entries and silently drops the rest; use Pages to send a longer
@@ -89,7 +89,7 @@ public struct DeskSeat
     public readonly MayorHolding ToHolding() => new() { X = SiteX, Z = SiteZ, Chest = Chest, LastLevy = LastLevy, SeatedAt = SeatedAt };
 }
 
-/// <summary>The town's desk for the mayor's tablet (<see cref="MsgType.MayorDesk"/>).</summary>
+/// <summary>The town's desk for the mayor's tablet (<see cref="Msg.MayorDesk"/>).</summary>
 /// <remarks>The server's clock rides with the page, so every seat's age is taken from it
 /// and not from the tablet's own clock.</remarks>
 public struct MayorDeskIs
@@ -104,7 +104,7 @@ public struct MayorDeskIs
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)MsgType.MayorDesk);
+        w.Put((byte)Msg.MayorDesk);
         w.Put(ServerNow);
         w.Put(Cap);
         w.Put(DayLength);

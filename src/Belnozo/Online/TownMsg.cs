@@ -305,7 +305,7 @@ public struct TownRequest
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.Request);
+        w.Put((byte)Msg.TownRequest);
         w.Put(Seq);
         w.Put((byte)Kind);
         w.Put(X); w.Put(Z);
@@ -446,7 +446,7 @@ public struct TownState
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)Msg.State);
+        w.Put((byte)Msg.TownState);
         var list = Towns ?? new List<TownStanding>();
         int count = Math.Min(list.Count, TownMsg.MaxTowns);
         w.Put((ushort)count);

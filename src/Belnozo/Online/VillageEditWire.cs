@@ -27,7 +27,7 @@ public struct VillageEditChunk
 
     public readonly void Write(NetDataWriter w)
     {
-        w.Put((byte)MsgType.VillageEdit);
+        w.Put((byte)Msg.VillageEditChunk);
         w.Put(SiteX); w.Put(SiteZ);
         w.Put(Revision);
         w.Put((byte)Flags);

@@ -33,7 +33,7 @@ public static class CreatureHold
     /// A weapon drawn as a model in a creature's hand: the model's height, pivot and unit scale, the
     /// scale it is held at, where along it a shot leaves, and the size the creature holds it at.
     /// </summary>
-    public readonly record struct DrawnWeapon(float WorldHeight, Vector3 LocalPivot, float UnitScale, float ItemScale, float ReleaseUnits, float SizeFor);
+    public readonly record struct DrawnWeapon(float WorldHeight, Vector3 Pivot, float UnitScale, float Scale, float ReleaseUnits, float SizeFor);
 
     /// <summary>One limb's pose: its forward swing, its turn, and how far a floating limb is carried off its joint.</summary>
     public readonly record struct LimbPose(float Swing, float Yaw, Vector3 FloatBy);
@@ -46,10 +46,10 @@ public static class CreatureHold
     /// reloads, the clip folded over it, what it holds, its swing's cue and the body's turn.
     /// </summary>
     public record struct ShooterState(
-        float Yaw, float Scale, float WalkPhase, float WalkIntensity,
-        bool IsAiming, Archetype? MainHand, bool Pistol, float AimPitch, float FireRecoil, float ThrowProgress,
-        CreatureOverlay AnimationOverlay, float FoldWeight, bool FoldReplaces,
-        bool IsBlowing, float BlowProgress, SwingStyle Style,
+        float Facing, float Scale, float WalkPhase, float WalkIntensity,
+        bool Aiming, Archetype? Held, bool Pistol, float AimPitch, float FireRecoil, float ThrowProgress,
+        CreatureOverlay Clip, float ClipWeight, bool ClipReplaces,
+        bool Swinging, float SwingProgress, SwingStyle SwingStyle,
         Archetype? OffHand, float ReloadProgress,
         DrawnWeapon? Weapon = null, float SwingTurn = 0f, SwingCue Cue = default, float AimBlend = 1f,
         int Fists = 0, float AllFours = 0f)
@@ -123,7 +123,7 @@ public static class CreatureHold
     public static float StrideOf(in ShooterState state)
     {
         float stride = Math.Clamp(state.WalkIntensity, 0f, 1f);
-        if (state.IsAiming) stride *= 0.5f;
+        if (state.Aiming) stride *= 0.5f;
         return stride;
     }
 
@@ -136,7 +136,7 @@ public static class CreatureHold
 
     /// <summary>What the arms do away from a blow.</summary>
     public static Stance StanceOf(in ShooterState state) =>
-        new(state.MainHand is not null, state.IsAiming ? Math.Clamp(state.AimBlend, 0f, 1f) : 0f, StrideOf(in state));
+        new(state.Held is not null, state.Aiming ? Math.Clamp(state.AimBlend, 0f, 1f) : 0f, StrideOf(in state));
 
     /// <summary>An arm's swing in a stance: the walk, and for the weapon arm the carry, raised toward the aim.</summary>
     public static float ArmAngle(in Stance stance, bool weaponArm, float walk)
@@ -148,7 +148,7 @@ public static class CreatureHold
 
     /// <summary>How much of the arms a clip that replaces the pose takes.</summary>
     public static float ArmTaken(in ShooterState state) =>
-        state.FoldReplaces && (state.AnimationOverlay.HasArms || state.AnimationOverlay.HasArmsBoth) ? Math.Clamp(state.FoldWeight, 0f, 1f) : 0f;
+        state.ClipReplaces && (state.Clip.HasArms || state.Clip.HasArmsBoth) ? Math.Clamp(state.ClipWeight, 0f, 1f) : 0f;
 
     // ------------------------------------------------------------------ blows
 
@@ -160,7 +160,7 @@ public static class CreatureHold
     {
         var config = CombatTuning.Current;
         float rest = config.RestWeaponPitchDegrees
-            + (state.MainHand is { } held && CharacterRig.RestStyleFor(held) == CharacterRig.HeldStyle.AxeRest ? config.AxeRestPitchDegrees : 0f);
+            + (state.Held is { } held && CharacterRig.RestStyleFor(held) == CharacterRig.HeldStyle.AxeRest ? config.AxeRestPitchDegrees : 0f);
         return new BlowPose(walk, 0f, walk + RestPitchBase + rest * (MathF.PI / 180f),
             0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, false, 0f, 0f, 0f);
     }
@@ -171,12 +171,12 @@ public static class CreatureHold
     /// </summary>
     public static BlowPose? FightingOf(in ShooterState state, float walk, bool oneHand)
     {
-        if (!state.IsBlowing || state.MainHand is null) return null;
+        if (!state.Swinging || state.Held is null) return null;
         var tuning = CombatTuning.Current;
         var rest = RestOf(in state, walk);
         var cue = state.Cue;
         var body = new BodyContext(StrideOf(in state), false, false, 0f);
-        var pose = SwingContact.Sample(cue.Set, cue.Blow, state.BlowProgress, in rest, 0f, tuning, in body, cue.ChainLength);
+        var pose = SwingContact.Sample(cue.Set, cue.Blow, state.SwingProgress, in rest, 0f, tuning, in body, cue.ChainLength);
         return oneHand ? SwingContact.Folded(in pose) : pose;
     }
 
@@ -195,12 +195,12 @@ public static class CreatureHold
     {
         float walk = WalkSwing(MobPartKind.Arm, grip.ArmOrder, state.WalkPhase, StrideOf(in state));
         if (FightingOf(in state, walk, true) is not { } pose) return 0f;
-        float taken = state.FoldReplaces ? Math.Clamp(state.FoldWeight, 0f, 1f) : 0f;
+        float taken = state.ClipReplaces ? Math.Clamp(state.ClipWeight, 0f, 1f) : 0f;
         return pose.Turn * (1f - taken);
     }
 
     /// <summary>The heading the body is drawn on: the facing less the turn the blow has already put in it.</summary>
-    public static float DrawnFacing(in ShooterState state) => state.Yaw - state.SwingTurn;
+    public static float DrawnFacing(in ShooterState state) => state.Facing - state.SwingTurn;
 
     // ------------------------------------------------------------------ the trunk
 
@@ -213,8 +213,8 @@ public static class CreatureHold
             if (FightingOf(in state, walk, true) is { } pose) return (pose.Twist, -pose.Bend);
         }
         if (fours is not null && state.AllFours > 0f) return (0f, fours.PitchAt(state.AllFours));
-        var overlay = state.AnimationOverlay;
-        if (overlay.HasPitch && state.FoldWeight > 0f) return (0f, overlay.Pitch * state.FoldWeight);
+        var overlay = state.Clip;
+        if (overlay.HasPitch && state.ClipWeight > 0f) return (0f, overlay.Pitch * state.ClipWeight);
         return (0f, 0f);
     }
 
@@ -251,19 +251,19 @@ public static class CreatureHold
         float stride = StrideOf(in state);
         float walk = WalkSwing(kind, order, state.WalkPhase, stride);
         float swing = walk, yaw = 0f;
-        var overlay = state.AnimationOverlay;
-        float fold = Math.Clamp(state.FoldWeight, 0f, 1f);
+        var overlay = state.Clip;
+        float fold = Math.Clamp(state.ClipWeight, 0f, 1f);
         if (kind == MobPartKind.Leg)
         {
-            if (overlay.HasLegs) swing = Fold(swing, overlay.Legs * (order % 2 == 0 ? 1f : -1f), fold, state.FoldReplaces);
+            if (overlay.HasLegs) swing = Fold(swing, overlay.Legs * (order % 2 == 0 ? 1f : -1f), fold, state.ClipReplaces);
         }
         else if (kind == MobPartKind.Arm)
         {
-            bool weaponArm = grip is { } g && g.ArmOrder == order && state.MainHand is not null;
+            bool weaponArm = grip is { } g && g.ArmOrder == order && state.Held is not null;
             bool offArm = other is { } o && o.ArmOrder == order && state.OffHand is not null;
             if (weaponArm)
             {
-                if (state.IsAiming)
+                if (state.Aiming)
                 {
                     swing = MathF.PI * 0.5f + state.AimPitch - state.FireRecoil * 0.3f;
                 }
@@ -286,15 +286,15 @@ public static class CreatureHold
             {
                 swing = CarryArm + walk * 0.5f;
             }
-            else if (state.Fists > 0 && state.IsBlowing)
+            else if (state.Fists > 0 && state.Swinging)
             {
                 // Fists take turns: the arm whose turn it is punches out and back.
                 bool punching = (order % 2) == (state.Cue.Blow % 2);
-                float reach = MathF.Sin(Math.Clamp(state.BlowProgress, 0f, 1f) * MathF.PI);
+                float reach = MathF.Sin(Math.Clamp(state.SwingProgress, 0f, 1f) * MathF.PI);
                 swing = punching ? float.Lerp(walk, MathF.PI * 0.5f, reach) : walk * 0.5f;
             }
-            if (overlay.HasArms) swing = Fold(swing, overlay.Arms * (order % 2 == 0 ? 1f : -1f), fold, state.FoldReplaces);
-            if (overlay.HasArmsBoth) swing = Fold(swing, overlay.ArmsBoth, fold, state.FoldReplaces);
+            if (overlay.HasArms) swing = Fold(swing, overlay.Arms * (order % 2 == 0 ? 1f : -1f), fold, state.ClipReplaces);
+            if (overlay.HasArmsBoth) swing = Fold(swing, overlay.ArmsBoth, fold, state.ClipReplaces);
             if (overlay.HasArmDrop) swing -= overlay.ArmDrop * fold;
         }
         // A floating limb bobs on its own, below its joint, half a cycle off the walk.
@@ -347,7 +347,7 @@ public static class CreatureHold
     /// <summary>Where the weapon hand is, relative to the feet and before the heading.</summary>
     public static Vector3 WeaponHand(in MobGrip grip, in ShooterState state, in Metrics body, bool offHand = false, bool atRest = false)
     {
-        var still = atRest ? state with { IsBlowing = false, IsAiming = false, ThrowProgress = 0f } : state;
+        var still = atRest ? state with { Swinging = false, Aiming = false, ThrowProgress = 0f } : state;
         var pose = PoseLimb(MobPartKind.Arm, grip.ArmOrder, offHand ? null : grip, in still, offHand ? grip : null, body, offHand);
         return PointOnLimb(HandOf(in grip), JointOf(in grip), pose.Swing, in body, body.Scale * state.VisualScale, pose.Yaw) + pose.FloatBy;
     }
@@ -382,7 +382,7 @@ public static class CreatureHold
             * Matrix4x4.CreateScale(unitScale * itemScale)
             * Matrix4x4.CreateTranslation(0f, -handle, 0f)
             * attitude
-            * Matrix4x4.CreateRotationY(-state.Yaw)
+            * Matrix4x4.CreateRotationY(-state.Facing)
             * Matrix4x4.CreateTranslation(hand);
     }
 

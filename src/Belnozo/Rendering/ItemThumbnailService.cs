@@ -15,8 +15,8 @@ public sealed class ItemThumbnailService
     /// <summary>The picture sizes made for every item, in pixels, smallest first.</summary>
     public static readonly int[] Sizes = [32, 64, 96, 128, 192];
 
-    /// <summary>How many of the service's pictures are waiting to be drawn, ready, or given up on.</summary>
-    public readonly record struct Tally(int Queued, int Ready, int Failed);
+    /// <summary>How many of the service's pictures are waiting to be drawn, being finished, ready, or given up on.</summary>
+    public readonly record struct Tally(int Queued, int InFlight, int Ready, int Failed);
 
     enum Stage { Queued, Finishing, Ready, Failed }
 
@@ -57,6 +57,7 @@ public sealed class ItemThumbnailService
 
     public Tally Counts => new(
         _entries.Values.Count(e => e.Stage == Stage.Queued),
+        _entries.Values.Count(e => e.Stage == Stage.Finishing),
         _entries.Values.Count(e => e.Stage == Stage.Ready),
         _entries.Values.Count(e => e.Stage == Stage.Failed));
 

@@ -445,12 +445,12 @@ public sealed partial class SceneRenderer : IDisposable
         worldPosition.Y += PoseOverlay.BobVoxels(folded, overlay.Weight);
         var weapon = mob.Outfit?.MainHand;
         var state = new CreatureHold.ShooterState(
-            Yaw: mob.VisualFacing + overlay.SpinRadians, Scale: mob.VisualScale * FitToKind(mob, builtHeightVoxels) * WindupSwell(mob) * overlay.ScaleMultiplier,
+            Facing: mob.VisualFacing + overlay.SpinRadians, Scale: mob.VisualScale * FitToKind(mob, builtHeightVoxels) * WindupSwell(mob) * overlay.ScaleMultiplier,
             WalkPhase: mob.WalkPhase, WalkIntensity: mob.WalkIntensity,
-            IsAiming: mob.AimShown, MainHand: weapon?.Archetype, Pistol: Guns.IsPistol(weapon), AimPitch: mob.AimPitch,
+            Aiming: mob.AimShown, Held: weapon?.Archetype, Pistol: Guns.IsPistol(weapon), AimPitch: mob.AimPitch,
             FireRecoil: mob.FireRecoil, ThrowProgress: mob.ThrowProgress,
-            AnimationOverlay: folded, FoldWeight: overlay.Active ? overlay.Weight : 0f, FoldReplaces: overlay.Replaces,
-            IsBlowing: mob.IsBlowing, BlowProgress: mob.BlowProgress, Style: mob.SwingStyle,
+            Clip: folded, ClipWeight: overlay.Active ? overlay.Weight : 0f, ClipReplaces: overlay.Replaces,
+            Swinging: mob.IsBlowing, SwingProgress: mob.BlowProgress, SwingStyle: mob.SwingStyle,
             OffHand: mob.OffHand?.Archetype, ReloadProgress: mob.ReloadProgress,
             null, 0f, mob.BlowCue, mob.AimBlend, mob.Brawls ? mob.Kind.Fists : 0,
             CreatureHold.AllFoursShare(mob.Kind.AllFours, mob.WalkIntensity, mob.IsBlowing, mob.AimShown,

@@ -385,7 +385,7 @@ public sealed partial class SceneRenderer : IDisposable
             // During a catch scene the catch draw shows the fish.
             if (Fishing?.Scene != null) return;
             var model = FishModel(fish);
-            var meal = FishHold.Meal(HandsOf(player).right, frame.Yaw, fish.Length);
+            var meal = FishHold.Meal(HandsOf(player).right, frame.Facing, fish.Length);
             UsePalette(weapon.Visual);
             model.DrawWithMatrix(_shader, meal.Centre, model.FitInBox(meal.Length) *
                 Matrix4x4.CreateFromQuaternion(meal.Turn));

@@ -35,12 +35,12 @@ public sealed class VoiceEncoder
     readonly int _complexity;
     readonly bool _dtx;
 
-    /// <summary>DTX sends almost nothing during silence; it is on by default.</summary>
-    public VoiceEncoder(int complexity = DefaultComplexity, bool dtx = true)
+    /// <summary>A voice stream uses DTX, which sends almost nothing during silence; it is on by default.</summary>
+    public VoiceEncoder(int complexity = DefaultComplexity, bool voice = true)
     {
         OpusSetup.Ensure();
         _complexity = complexity;
-        _dtx = dtx;
+        _dtx = voice;
         // 48 kHz mono matches the 960-sample, 20 ms frames used everywhere.
         _encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
         Configure();

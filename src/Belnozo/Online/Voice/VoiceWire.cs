@@ -20,7 +20,7 @@ public static class VoiceWire
     /// <summary>A length of zero is the goodbye: the header and nothing else.</summary>
     public static void WriteFrame(NetDataWriter w, ushort seq, byte[] frame, int length)
     {
-        w.Put((byte)ClientPacket.VoiceFrame);
+        w.Put((byte)Msg.VoiceFrame);
         w.Put(seq);
         // A goodbye is just the code and the sequence number, with no payload.
         if (length > 0) w.Put(frame, 0, length);
@@ -37,7 +37,7 @@ public static class VoiceWire
 
     public static void WriteFrom(NetDataWriter w, int speaker, ushort seq, ArraySegment<byte> frame)
     {
-        w.Put((byte)ServerPacket.VoiceFrame);
+        w.Put((byte)Msg.VoiceFrom);
         w.Put(speaker);
         w.Put(seq);
         if (frame.Count > 0) w.Put(frame.Array, frame.Offset, frame.Count);

@@ -63,6 +63,9 @@ public sealed class LodField : IDisposable
     /// <summary>How many worker threads build the tiles.</summary>
     public int ThreadCount => _workers.ThreadCount;
 
+    /// <summary>The most builds that may run at once, on top of the pool's own cap (a staged scene keeps to one).</summary>
+    public int WorkerLimit { get => _workers.Limit; set => _workers.Limit = value; }
+
     // ------------------------------------------------------------------ the bands
 
     /// <summary>
