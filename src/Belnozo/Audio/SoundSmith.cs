@@ -33,7 +33,7 @@ public static partial class SoundSmith
 
     /// <summary>Synthesises the vehicle, weather, boss, weapon and fishing
     /// sounds and writes each into <paramref name="directory"/> as a .wav
-    /// file; returns the paths written.</summary>
+    /// file; returns the names written, without folder or extension.</summary>
     public static List<string> WriteVehicleSounds(string directory)
     {
         Directory.CreateDirectory(directory);
@@ -42,9 +42,9 @@ public static partial class SoundSmith
         {
             string path = Path.Combine(directory, name + ".wav");
             Write(path, samples);
-            // The path is added only after Write returns. If a write throws, the whole method
+            // The name is added only after Write returns. If a write throws, the whole method
             // stops and the list is not returned.
-            written.Add(path);
+            written.Add(name);
         }
 
         Put("car_start", CarStart());

@@ -167,10 +167,10 @@ public sealed class SoundStage : ISampleProvider, ISoundSink, ILoopSink
 
     private int Ask(string name, Vector3? position, float volume, float pitch, float seconds)
     {
-        if (_bank.Pick(name, _random) is not { } clip) return 0;
         var now = WallClock();
         lock (_gate)
         {
+            if (_bank.Pick(name, _random) is not { } clip) return 0;
             // Before the device has asked for anything there is no clock to place by: such a
             // sound begins with the first block.
             var heardAt = double.IsNaN(_origin) && seconds <= 0f ? double.NaN : now + MathF.Max(seconds, Latency);

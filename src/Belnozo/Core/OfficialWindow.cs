@@ -196,7 +196,7 @@ namespace Belnozo.Core
         }
 
         // Puts the window up in a given state, for a screenshot.
-        internal void StageForShot(OfficialComparison comparison, string line, bool bad, string name, int pulled)
+        internal void StageForShot(OfficialComparison? comparison, string line, bool bad = false, string name = "", int pulled = 0)
         {
             IsOpen = true;
             _comparison = comparison;

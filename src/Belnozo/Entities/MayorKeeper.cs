@@ -112,8 +112,8 @@ public sealed class MayorKeeper
     /// <summary>
     /// Each call builds fresh copies in site order; none of them reaches the kept records.
     /// </summary>
-    public IReadOnlyList<VillageTownRecord> Towns { get { var l = new List<VillageTownRecord>(); l.AddRange(FiledTowns.Select(t => t.Copy())); return new ReadOnlyList<VillageTownRecord>(l); } }
-    public IReadOnlyList<MayorHolding> Holdings { get { var l = new List<MayorHolding>(); l.AddRange(FiledHoldings.Select(h => h.Copy())); return new ReadOnlyList<MayorHolding>(l); } }
+    public IReadOnlyList<VillageTownRecord> Towns { get { var l = new List<VillageTownRecord>(); l.AddRange(FiledTowns.Select(t => t.Copy())); return new System.Collections.ObjectModel.ReadOnlyCollection<VillageTownRecord>(l); } }
+    public IReadOnlyList<MayorHolding> Holdings { get { var l = new List<MayorHolding>(); l.AddRange(FiledHoldings.Select(h => h.Copy())); return new System.Collections.ObjectModel.ReadOnlyCollection<MayorHolding>(l); } }
 
     // Site order, for Towns, Holdings and CaptureTo.
     private IEnumerable<VillageTownRecord> FiledTowns => _towns.Values.OrderBy(t => t.X).ThenBy(t => t.Z);

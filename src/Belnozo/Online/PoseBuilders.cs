@@ -45,7 +45,7 @@ public static class PoseBuilders
             pose.Combat = RemoteCombat.Of(in state);
         }
         // The seat and pitch are set only alongside Riding.
-        if (state.Ride != SeatOccupant.None)
+        if (state.Ride != RidePose.None)
         {
             pose.Flags |= PoseFlags.Riding;
             pose.RideSeat = (byte)state.Ride;

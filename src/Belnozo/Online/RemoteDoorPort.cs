@@ -59,7 +59,7 @@ public sealed class RemoteDoorPort : INpcDoorPort
             _send(new NpcDoorRequest
             {
                 Op = NpcDoorOp.Hold, WantOpen = wantOpen, Walker = ask.Walker,
-                X = leaf.Key.X, Y = leaf.Key.Y, Z = leaf.Key.Z,
+                X = leaf.Key.Item1, Y = leaf.Key.Item2, Z = leaf.Key.Item3,
                 FeetX = feet.X, FeetY = feet.Y, FeetZ = feet.Z,
             });
         }
@@ -79,7 +79,7 @@ public sealed class RemoteDoorPort : INpcDoorPort
         _send(new NpcDoorRequest
         {
             Op = NpcDoorOp.Release, Walker = ask.Walker,
-            X = leaf.Key.X, Y = leaf.Key.Y, Z = leaf.Key.Z,
+            X = leaf.Key.Item1, Y = leaf.Key.Item2, Z = leaf.Key.Item3,
         });
         Watch(leaf, leaf.IsOpenIn(_world), _desk.Now);
     }
@@ -109,7 +109,7 @@ public sealed class RemoteDoorPort : INpcDoorPort
             {
                 Releases++;
                 _send(new NpcDoorRequest { Op = NpcDoorOp.Release, Walker = ask.Walker,
-                    X = ask.Leaf.Key.X, Y = ask.Leaf.Key.Y, Z = ask.Leaf.Key.Z });
+                    X = ask.Leaf.Key.Item1, Y = ask.Leaf.Key.Item2, Z = ask.Leaf.Key.Item3 });
             }
         // The walker's wire id is dropped, so a walker that returns later receives a fresh id.
         _ids.Remove(walker);

@@ -134,7 +134,7 @@ public sealed class RemoteMobs
 
             case MobMsg.DropAppeared:
                 var dropped = MobMessages.ReadDropAppeared(r);
-                _events.Enqueue(new DropAppears(dropped.NetId, dropped.At, dropped.Age, dropped.Packed));
+                _events.Enqueue(new DropAppears(dropped.NetId, dropped.At, dropped.Age, dropped.PackedItem));
                 break;
 
             case MobMsg.DropGone:
@@ -335,7 +335,7 @@ public sealed class RemoteMobs
         // The body plan scales by the height ratio only; for example a type 2 m tall spawned at 3
         // m gets a plan at 1.5 times its scale. A type with no height keeps its plan as it is.
         if (base_.Serpent is { } plan && base_.HeightMetres > 0.01f)
-            kind.Serpent = SizedPlan(plan, height / base_.HeightMetres);
+            kind = kind with { Serpent = SizedPlan(plan, height / base_.HeightMetres) };
         return kind;
     }
 

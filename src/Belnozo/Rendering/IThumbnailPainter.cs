@@ -8,6 +8,6 @@ namespace Belnozo.Rendering;
 /// </summary>
 public interface IThumbnailPainter
 {
-    (byte[], float[]) Draw(ItemDefinition item);
+    (byte[] Colour, float[] Depth) Draw(ItemDefinition item);
     byte[][] FinishAll(byte[] colour, float[] depth, int[] sizes, float margin = 0.07f);
 }

@@ -457,10 +457,10 @@ public static class ItemIcon
         }
         // A weapon with a forge blueprint never reaches the colour parsing or the archetype shapes
         // below.
-        if (item.Category == ItemCategory.Weapon && item.Forge is { } blade)
+        if (item.Category == ItemCategory.Weapon && item.Forge is { } forged)
         {
             // Micro-scale weapons and shields are fitted to the slot rather than drawn at a fixed cell size.
-            DrawForgeIcon(ui, x, y, size, blade, mirror, DualPairs.MicroFamily(item) != ForgeScale.Full || Shields.IsShield(item));
+            DrawForgeIcon(ui, x, y, size, forged, mirror, DualPairs.MicroFamily(item) != BladeFamily.None || Shields.IsShield(item));
             return;
         }
         System.Numerics.Vector4 primary = new System.Numerics.Vector4(SceneRenderer.ParseHex(item.Visual.Primary), 1f);

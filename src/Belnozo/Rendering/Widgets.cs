@@ -393,6 +393,9 @@ public sealed class Widgets
         _tip = new TipRequest(text, dead, x, y, w, h);
     }
 
+    /// <summary>Whether a widget asked for a tooltip this frame, so the frame knows to draw it last.</summary>
+    public static bool TipAsked => _tip is not null;
+
     /// <summary>Drops any pending tooltip and its timer, so a request left over from an earlier frame
     /// is not drawn once <see cref="TipDelay"/> elapses.</summary>
     public static void ForgetTip()

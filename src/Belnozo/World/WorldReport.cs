@@ -177,7 +177,7 @@ public static partial class WorldReport
     }
 
     /// <summary>
-    /// A shaded relief of the natural ground (before features) in the square of
+    /// A shaded relief of the natural ground (rivers and lakes cut in, no features) in the square of
     /// <paramref name="half"/> blocks round (<paramref name="x"/>, <paramref name="z"/>), one pixel
     /// every <paramref name="scale"/> blocks, sea in blue, lit from the north-west.
     /// </summary>
@@ -185,6 +185,7 @@ public static partial class WorldReport
     {
         scale = Math.Max(1, scale);
         var generator = new TerrainGenerator(seed, landform);
+        generator.PrepareRivers().Wait();
         int side = ((2 * half) / scale) + 1;
         int x0 = x - half, z0 = z - half;
         var heights = new int[side * side];
@@ -282,6 +283,181 @@ public static partial class WorldReport
                 $" {generator.WaterSurface(wx, z),5}  {generator.GetBiome(wx, z)} / {wet} / " +
                 (features.Count > 0 ? string.Join(", ", features.Select(f => f.Name)) : "-"));
         }
+    }
+
+    /// <summary>
+    /// Every bridge the generator plans in the square of <paramref name="radius"/> blocks round
+    /// (<paramref name="x"/>, <paramref name="z"/>): its two ends, length, deck, width and kind.
+    /// </summary>
+    public static void Bridges(int seed, int x, int z, int radius)
+    {
+        radius = Math.Max(0, radius);
+        var bridges = BridgesIn(new TerrainGenerator(seed), new RectI(x - radius, z - radius, x + radius, z + radius));
+        Console.WriteLine($"bridges: seed {seed}, ({x - radius},{z - radius})..({x + radius},{z + radius}): {bridges.Count} bridge(s)");
+        foreach (var bridge in bridges)
+        {
+            var (a, b) = bridge.Span;
+            Console.WriteLine($"  ({a.X,7:F0},{a.Y,7:F0}) -> ({b.X,7:F0},{b.Y,7:F0})  length {bridge.Length,6:F1}  deck y {bridge.DeckY,3}" +
+                $"  half width {bridge.HalfWidth}  {(bridge.IsCable ? $"cable, {bridge.Towers.Count} tower(s)" : "plain")}" +
+                $"{(bridge.OverSea ? ", over the sea" : "")}  {bridge.Path.Count} path points");
+        }
+        if (bridges.Count > 0)
+            Console.WriteLine($"  longest {bridges.Max(b => b.Length):F1}, cable {bridges.Count(b => b.IsCable)}, over the sea {bridges.Count(b => b.OverSea)}");
+    }
+
+    /// <summary>
+    /// A census of the square of <paramref name="range"/> blocks round the origin, one sample every
+    /// <paramref name="step"/> blocks: the share of each biome, the ground's spread, the river and
+    /// lake columns, and the features planned in it by kind.
+    /// </summary>
+    public static void Survey(int seed, int range, int step)
+    {
+        range = Math.Max(0, range);
+        step = Math.Max(1, step);
+        var generator = new TerrainGenerator(seed);
+        generator.PrepareRivers().Wait();
+        var biomes = new Dictionary<string, int>();
+        int samples = 0, rivers = 0, lakes = 0, sea = 0;
+        long sum = 0;
+        int lowest = int.MaxValue, highest = int.MinValue;
+        for (int z = -range; z <= range; z += step)
+            for (int x = -range; x <= range; x += step)
+            {
+                samples++;
+                int y = generator.GetHeight(x, z);
+                sum += y;
+                lowest = Math.Min(lowest, y);
+                highest = Math.Max(highest, y);
+                string biome = generator.GetBiome(x, z).ToString();
+                biomes[biome] = biomes.GetValueOrDefault(biome) + 1;
+                if (generator.IsRiver(x, z)) rivers++;
+                else if (generator.IsLake(x, z)) lakes++;
+                else if (generator.NaturalHeight(x, z) < generator.SeaLevel) sea++;
+            }
+
+        Console.WriteLine($"survey: seed {seed}, ({-range},{-range})..({range},{range}), every {step} blocks: {samples} samples");
+        Console.WriteLine($"  ground {lowest}..{highest}, mean {(double)sum / Math.Max(1, samples):F1}, sea level {generator.SeaLevel}");
+        Console.WriteLine($"  river {rivers * 100.0 / samples:F1}%, lake {lakes * 100.0 / samples:F1}%, sea {sea * 100.0 / samples:F1}%");
+        foreach (var (biome, count) in biomes.OrderByDescending(b => b.Value).ThenBy(b => b.Key, StringComparer.Ordinal))
+            Console.WriteLine($"  {biome,-16} {count * 100.0 / samples,5:F1}%");
+
+        var features = new List<WorldFeature>();
+        generator.Features.Collect(new RectI(-range, -range, range, range), features);
+        Console.WriteLine($"  {features.Distinct().Count()} feature(s):");
+        foreach (var kind in features.Distinct().GroupBy(f => f.Name).OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.Ordinal))
+            Console.WriteLine($"    {kind.Key,-24} {kind.Count(),5}");
+    }
+
+    /// <summary>
+    /// For each seed, the bridges planned within <paramref name="cells"/> planner cells of the
+    /// origin: how many, how many cross the sea, how many hang on cables, and the longest sea crossing.
+    /// </summary>
+    public static void SeaBridgeCensus(IReadOnlyList<int> seeds, int cells)
+    {
+        cells = Math.Max(0, cells);
+        int reach = (cells * FeaturePlanner.CellSize) + (FeaturePlanner.CellSize / 2);
+        Console.WriteLine($"sea bridge census: {seeds.Count} seed(s), {cells} cell(s) of {FeaturePlanner.CellSize} round the origin");
+        int all = 0, overSea = 0;
+        foreach (int seed in seeds)
+        {
+            var bridges = BridgesIn(new TerrainGenerator(seed), new RectI(-reach, -reach, reach, reach));
+            var sea = bridges.Where(b => b.OverSea).ToList();
+            all += bridges.Count;
+            overSea += sea.Count;
+            Console.WriteLine($"  seed {seed,11}: {bridges.Count,4} bridge(s), {sea.Count,3} over the sea ({sea.Count(b => b.IsCable)} on cables)" +
+                (sea.Count > 0 ? $", longest sea crossing {sea.Max(b => b.Length):F1} at ({sea.MaxBy(b => b.Length)!.Span.A.X:F0},{sea.MaxBy(b => b.Length)!.Span.A.Y:F0})" : ""));
+        }
+        Console.WriteLine($"  total {all} bridge(s), {overSea} over the sea");
+    }
+
+    /// <summary>
+    /// For each seed, the bridges within <paramref name="radius"/> planner cells of the origin
+    /// whose deck path turns: the sharpest turn between two legs of each, sharpest first.
+    /// </summary>
+    public static void BridgeBends(int radius, IReadOnlyList<int> seeds)
+    {
+        int reach = (radius * FeaturePlanner.CellSize) + (FeaturePlanner.CellSize / 2);
+        Console.WriteLine($"bridge bends: {seeds.Count} seed(s), {radius} cell(s) of {FeaturePlanner.CellSize} round the origin");
+        int all = 0, bent = 0;
+        foreach (int seed in seeds)
+        {
+            var bridges = BridgesIn(new TerrainGenerator(seed), new RectI(-reach, -reach, reach, reach));
+            var turns = bridges.Select(b => (Bridge: b, Turn: SharpestTurn(b.Path))).Where(t => t.Turn > 0.5f)
+                .OrderByDescending(t => t.Turn).ToList();
+            all += bridges.Count;
+            bent += turns.Count;
+            Console.WriteLine($"  seed {seed}: {bridges.Count} bridge(s), {turns.Count} with a bend");
+            foreach (var (bridge, turn) in turns)
+                Console.WriteLine($"    ({bridge.Span.A.X,7:F0},{bridge.Span.A.Y,7:F0}) -> ({bridge.Span.B.X,7:F0},{bridge.Span.B.Y,7:F0})" +
+                    $" length {bridge.Length,6:F1}, sharpest turn {turn,5:F1} degrees over {bridge.Path.Count} points");
+        }
+        Console.WriteLine($"  total {bent} of {all} bridge(s) bend");
+    }
+
+    private static List<BridgeFeature> BridgesIn(TerrainGenerator generator, RectI area)
+    {
+        generator.PrepareRivers().Wait();
+        var found = new List<WorldFeature>();
+        generator.Features.Collect(area, found);
+        return found.OfType<BridgeFeature>().Distinct()
+            .OrderBy(b => b.Span.A.X).ThenBy(b => b.Span.A.Y).ToList();
+    }
+
+    // The largest change of heading between two legs of the path, in degrees.
+    private static float SharpestTurn(IReadOnlyList<Vector2> path)
+    {
+        float sharpest = 0f;
+        for (int i = 2; i < path.Count; i++)
+        {
+            var a = path[i - 1] - path[i - 2];
+            var b = path[i] - path[i - 1];
+            if (a.LengthSquared() < 1e-6f || b.LengthSquared() < 1e-6f)
+                continue;
+            float cos = Math.Clamp(Vector2.Dot(Vector2.Normalize(a), Vector2.Normalize(b)), -1f, 1f);
+            sharpest = Math.Max(sharpest, MathF.Acos(cos) * 180f / MathF.PI);
+        }
+        return sharpest;
+    }
+
+    /// <summary>
+    /// One ring of the world as this seed lays it: its name, its radii and tier levels, its ores,
+    /// the biomes found over it, and how much of its band the biome snap hands to an inner ring.
+    /// </summary>
+    public static void Rings(int seed, int ring)
+    {
+        var generator = new TerrainGenerator(seed);
+        generator.PrepareRivers().Wait();
+        var rings = WorldRings.Snapshot;
+        ring = Math.Clamp(ring, 0, Math.Max(0, rings.Count - 1));
+        int inner = ring == 0 ? 0 : rings.OuterRadiusVoxels(ring - 1);
+        int outer = rings.OuterRadiusVoxels(ring);
+        int tier = rings.Bands[ring].Tier;
+        var (minLevel, maxLevel) = WorldRings.LevelsForTier(tier);
+        Console.WriteLine($"ring {ring} of {rings.Count} (seed {seed}): {WorldRings.NameOf(ring)}, radius {inner}..{outer}," +
+            $" tier {tier}, levels {minLevel}..{maxLevel}, ores {string.Join(", ", WorldRings.OresOf(ring))}");
+
+        // Samples every 64 blocks out from the inner radius and every degree round: the ring each
+        // point falls in by radius alone against the ring it gets once biomes snap inward.
+        var biomes = new Dictionary<string, int>();
+        int samples = 0, snapped = 0;
+        for (int r = inner + 32; r < outer; r += 64)
+            for (int degree = 0; degree < 360; degree++)
+            {
+                double angle = degree * Math.PI / 180.0;
+                int x = (int)Math.Round(r * Math.Cos(angle)), z = (int)Math.Round(r * Math.Sin(angle));
+                samples++;
+                if (WorldRings.RingAt(x, z) != ring) snapped++;
+                string biome = generator.GetBiome(x, z).ToString();
+                biomes[biome] = biomes.GetValueOrDefault(biome) + 1;
+            }
+        if (samples == 0)
+        {
+            Console.WriteLine("  the band is too narrow to sample");
+            return;
+        }
+        Console.WriteLine($"  {samples} samples; {snapped * 100.0 / samples:F1}% are handed to another ring by the biome snap");
+        foreach (var (biome, count) in biomes.OrderByDescending(b => b.Value).ThenBy(b => b.Key, StringComparer.Ordinal))
+            Console.WriteLine($"  {biome,-16} {count * 100.0 / samples,5:F1}%");
     }
 
     private static int Band(int y, int bottom, int step) => (int)Math.Floor((y - bottom) / (double)step);

@@ -69,6 +69,9 @@ public sealed class VoiceSender
             switch (edge)
             {
                 case GateEdge.Start:
+                    // A new stream is a new speaker to the listener, whose decoder starts afresh;
+                    // the encoder does too.
+                    _encoder.Reset();
                     if (Gate.Mode == VoiceMode.OpenMic)
                         for (int i = 0; i < _preRollHeld; i++) Send(_preRoll[i]);
                     _endsDue = 0;
@@ -102,7 +105,6 @@ public sealed class VoiceSender
             Gate.Reset();
             Transmitting = false;
             _preRollHeld = 0;
-            _encoder.Reset();
         }
     }
 

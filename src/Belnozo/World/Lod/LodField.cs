@@ -234,9 +234,6 @@ public sealed class LodField : IDisposable
         _workers.Enqueue(() => BuildTile(entry, quick: false), priority, () => !entry.Evicted);
     }
 
-    /// <summary>Waits until the source can build without stalling (its rivers are laid).</summary>
-    public Task AwaitSourceReady() => _source.WhenReadyToBuild();
-
     private void BuildTile(LodTileEntry entry, bool quick)
     {
         var generator = _generator;

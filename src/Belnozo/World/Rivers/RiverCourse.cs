@@ -8,8 +8,7 @@ namespace Belnozo.World.Rivers;
 public enum CourseRoot : byte { Ocean, LagoonInlet, Lake, Pond }
 
 /// <summary>
-/// Bits 0 to 15 are the course points' own and fit a 16-bit store; <see cref="SchoolerEnd"/>, at bit
-/// 16, marks only the drawn channels' lines, which are never stored.
+/// Bits 0 to 15 are all taken, so any further flag needs bit 16, beyond a 16-bit store.
 /// </summary>
 [Flags]
 public enum CoursePointFlags
@@ -31,5 +30,6 @@ public enum CoursePointFlags
     BypassExit    = 1 << 13,
     BypassArc     = 1 << 14,
     MountainFed   = 1 << 15,
-    SchoolerEnd   = 1 << 16,
+    /// <summary>A strait line's end, where the channel meets its end beds: read as the line's junction.</summary>
+    SchoolerEnd   = Junction,
 }

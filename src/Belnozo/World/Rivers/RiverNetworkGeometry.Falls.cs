@@ -15,6 +15,9 @@ internal sealed partial class RiverNetworkGeometry
     /// <summary>Two lips closer than this many samples (16 blocks) make one fall.</summary>
     private const int LipSpacing = 4;
 
+    /// <summary>No more than two falls of a course stand within this many blocks of each other.</summary>
+    private const float FallWindow = 128f;
+
     /// <summary>
     /// Holds the water two blocks under the ground of every village its channel passes within
     /// eight blocks of: a sample standing higher is capped there, and so is everything downstream
@@ -141,7 +144,8 @@ internal sealed partial class RiverNetworkGeometry
 
     /// <summary>
     /// Puts the envelope's rule back after the caps, falls and joins: no sample stands above the
-    /// one upstream of it. Lips whose drop is gone are dropped, and the lips are kept in order.
+    /// one upstream of it. Lips whose drop is gone are dropped, the lips are kept in order, and
+    /// no third fall follows two others within <see cref="FallWindow"/> blocks.
     /// </summary>
     private void Reimpose()
     {
@@ -157,8 +161,32 @@ internal sealed partial class RiverNetworkGeometry
             int last = p.Count - 1;
             p.Lips.RemoveAll(lip => p.S[lip] - p.S[Math.Min(lip + 1, last)] < FallDrop);
             p.Lips.Sort();
+            _stats.FallsThinnedByDensity += ThinLips(p);
         }
         _stats.MonotoneBreaks = breaks;
+    }
+
+    /// <summary>
+    /// Takes out every fall that would be the third within <see cref="FallWindow"/> blocks, walked
+    /// from fall to fall: its drop goes to the fall before it, the water between them lowered.
+    /// </summary>
+    private static int ThinLips(Profile p)
+    {
+        int thinned = 0;
+        for (int k = 2; k < p.Lips.Count;)
+        {
+            int a = p.Lips[k - 2], b = p.Lips[k - 1], c = p.Lips[k];
+            float along = Distance(p.X[a], p.Z[a], p.X[b], p.Z[b]) + Distance(p.X[b], p.Z[b], p.X[c], p.Z[c]);
+            if (along > FallWindow)
+            {
+                k++;
+                continue;
+            }
+            for (int j = b + 1; j <= c; j++) p.S[j] = p.S[c + 1];
+            p.Lips.RemoveAt(k);
+            thinned++;
+        }
+        return thinned;
     }
 
     /// <summary>

@@ -16,7 +16,10 @@ internal sealed partial class RiverNetworkGeometry
     /// <summary>A lake bed longer than this meanders like a river; a shorter one runs straight.</summary>
     private const float LakeBedWanders = 96f;
 
-    /// <summary>How far past a village's keep-out a bypass arc runs.</summary>
+    /// <summary>The most a lake is lowered for a village; one that needs more is breached.</summary>
+    private const int MostYield = 18;
+
+    /// <summary>How far past a village's keep-out a bypass arc's channel edge runs.</summary>
     private const float BypassMargin = 8f;
 
     /// <summary>The arc length at every point of the line, from its first point.</summary>
@@ -240,10 +243,11 @@ internal sealed partial class RiverNetworkGeometry
             }
             int last = i;
             while (last + 1 < points.Length && KeepOutOf(in points[last + 1]) is { } next && next == village) last++;
-            if (result.Count == 0 || last == points.Length - 1)
+            if (result.Count == 0 || last == points.Length - 1 || KeepOutOf(in points[last + 1]) is not null)
             {
                 // With no point outside on one side there is nothing to bend round to: the course
-                // keeps its run, and an ending inside a village is counted by where it ends.
+                // keeps its run, and an ending inside a village is counted by where it ends. A run
+                // that goes on straight into another village's keep-out is left as it is too.
                 if (last == points.Length - 1 && _drainage.Courses[c].IsTrunk)
                 {
                     switch (_drainage.Courses[c].Root)
@@ -252,6 +256,10 @@ internal sealed partial class RiverNetworkGeometry
                         case CourseRoot.Lake: tally.LakeEndings++; break;
                         case CourseRoot.LagoonInlet: tally.LagoonEndings++; break;
                     }
+                }
+                else if (last < points.Length - 1 && result.Count > 0)
+                {
+                    tally.Infeasible++;
                 }
                 for (int k = i; k <= last; k++) result.Add(points[k]);
                 i = last + 1;
@@ -266,7 +274,7 @@ internal sealed partial class RiverNetworkGeometry
 
             // The arc runs the shorter way round the circle just outside the keep-out, a point
             // about every eight blocks.
-            float radius = village.KeepOut + BypassMargin;
+            float radius = village.KeepOut + HalfWidth(MathF.Max(entry.Q, exit.Q)) + BypassMargin;
             float from = MathF.Atan2(entry.Z - village.Z, entry.X - village.X);
             float to = MathF.Atan2(exit.Z - village.Z, exit.X - village.X);
             float turn = to - from;
@@ -301,8 +309,8 @@ internal sealed partial class RiverNetworkGeometry
     /// <summary>
     /// Copies the basins, then lowers every lake whose water would reach into a village's keep-out
     /// until the keep-out's ground stands above it and the village two blocks over it. A lake that
-    /// would have to sink to its floor is breached instead and holds no water. What each lake
-    /// yielded to is recorded by depression.
+    /// would have to sink to its floor, or more than <see cref="MostYield"/> below its level, is
+    /// breached instead and holds no water. What each lake yielded to is recorded by depression.
     /// </summary>
     private void LowerLakesForVillages()
     {
@@ -363,9 +371,10 @@ internal sealed partial class RiverNetworkGeometry
             int d = lakes[k];
             Depression basin = _workingDepressions[d];
             _stats.YieldLevels[d] = yield;
-            if (yield <= basin.Floor)
+            if (yield <= basin.Floor || basin.Level - yield > MostYield)
             {
-                // No water would be left standing: the basin drains through instead.
+                // No water would be left standing, or a lake would sink too far below its rim:
+                // the basin drains through instead.
                 basin.Kind = DepressionKind.Breach;
                 _stats.LakesBreachedForAVillage++;
             }
@@ -467,8 +476,9 @@ internal sealed partial class RiverNetworkGeometry
     }
 
     /// <summary>
-    /// Moves every free point that smoothing and meandering carried into a village's keep-out
-    /// straight out from the village's centre to just past the keep-out's edge.
+    /// Moves every free point whose channel smoothing and meandering carried into a village's
+    /// keep-out straight out from the village's centre, until the channel's edge stands just past
+    /// the keep-out's.
     /// </summary>
     private void Clearance()
     {
@@ -482,11 +492,12 @@ internal sealed partial class RiverNetworkGeometry
             for (int i = 1; i < line.X.Length - 1; i++)
             {
                 if ((line.Flags[i] & CoursePointFlags.Pin) != 0) continue;
-                if (_villages.KeepOutAt((int)MathF.Round(line.X[i]), (int)MathF.Round(line.Z[i])) is not { } site || !float.IsFinite(site.KeepOut)) continue;
+                float halfWidth = HalfWidth(line.Q[i]);
+                if (_villages.Nearby((int)MathF.Round(line.X[i]), (int)MathF.Round(line.Z[i]), halfWidth + 1f) is not { } site || !float.IsFinite(site.KeepOut)) continue;
                 float dx = line.X[i] - site.X, dz = line.Z[i] - site.Z, d = MathF.Sqrt(dx * dx + dz * dz);
                 // A point on the centre itself is moved along +X.
                 float ux = d < 1e-3f ? 1f : dx / d, uz = d < 1e-3f ? 0f : dz / d;
-                float to = site.KeepOut + 1.5f;
+                float to = site.KeepOut + halfWidth + 1.5f;
                 line.X[i] = site.X + ux * to;
                 line.Z[i] = site.Z + uz * to;
                 moved.Add(to - d);

@@ -1,6 +1,7 @@
 using System.Diagnostics;
+using Belnozo.World.Rivers;
 
-namespace Belnozo.World.Rivers;
+namespace Belnozo.World;
 
 /// <summary>
 /// The bare landform's sea as the first pass (M1) classifies it, and every lattice node's distance
