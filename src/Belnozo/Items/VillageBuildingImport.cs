@@ -184,7 +184,7 @@ public static class VillageBuildingImport
 			shell.Add((x, y, z));
 			// int.MinValue seeds the maximum, so the first block seen in a column sets its top.
 			shellTop[(x, z)] = Math.Max(shellTop.GetValueOrDefault((x, z), int.MinValue), y);
-		}, includeDerived: true);
+		}, includeRoof: true);
 
 		// The topmost structural block the prefab put in each column.
 		var prefabTop = new Dictionary<(int x, int z), int>();
@@ -234,7 +234,7 @@ public static class VillageBuildingImport
 		var accounted = new HashSet<(int x, int y, int z)>();
 		// Step 6 ran before this, so the accounted shell already holds the extras that were
 		// imported.
-		design.Build((x, y, z, _) => accounted.Add((x, y, z)), includeDerived: true);
+		design.Build((x, y, z, _) => accounted.Add((x, y, z)), includeRoof: true);
 
 		for (var y = 0; y < prefab.SizeY; y++)
 			for (var z = 0; z < prefab.SizeZ; z++)
@@ -515,7 +515,7 @@ public static class VillageBuildingImport
 			// output - not a re-staging of the cells above.
 			var forged = new Dictionary<(int x, int y, int z), BlockType>();
 			new BuildingDesign(converted)
-				.Build((x, y, z, b) => forged[(x, y, z)] = b, includeDerived: true);
+				.Build((x, y, z, b) => forged[(x, y, z)] = b, includeRoof: true);
 			output.Add("");
 			output.Add($"=== {name}: FORGE IMPORT ===");
 			output.AddRange(ElevationRows(forged));

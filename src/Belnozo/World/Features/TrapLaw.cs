@@ -17,9 +17,9 @@ public sealed class PlacedTrap {
     public float Phase { get; init; }
     public float Length { get; init; }
     public float Width { get; init; }
-    public float Height { get; init; }
-    public float SwingRadians { get; init; }
-    public float Damage { get; init; }
+    public float Height { get; set; }
+    public float SwingRadians { get; set; }
+    public float Damage { get; set; }
     public float BaseDamage => Damage > 0 ? Damage
         : Kind == TrapKind.Axe ? 26f : Kind == TrapKind.Crusher ? 40f : 12f;
     public (int X, int Z) Slam => RoomTraps.Slam(Rotation);
