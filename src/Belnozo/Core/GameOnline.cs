@@ -336,7 +336,7 @@ public sealed partial class Game
 			_fishLandSent = false;
 			_fishLineOpen = false;
 			_fishAsk = FishAsk.None;
-			if (answer.Outcome == FishAnswerOutcome.Caught)
+			if (answer.Outcome == FishOutcome.Done)
 			{
 				// If the host names a species not in the book, the fish that was hooked locally is
 				// used.
@@ -393,7 +393,7 @@ public sealed partial class Game
 				// the wait was given up, is dropped before the accept or refuse arms can change
 				// the state of the current cast.
 				case FishAnswerKind.Cast when a.Cast != _fishCast || _fishAsk != FishAsk.Asking: break; // moot
-				case FishAnswerKind.Cast when a.Outcome == FishAnswerOutcome.Caught:
+				case FishAnswerKind.Cast when a.Outcome == FishOutcome.Done:
 					_fishAsk = FishAsk.Accepted;
 					// Bait is capped at 2 so a larger byte from the host never becomes a bait
 					// quality past the top one.
@@ -408,7 +408,7 @@ public sealed partial class Game
 					_fishRefusal = a.Line.Length > 0 ? a.Line : "THE SERVER WILL NOT LET YOU CAST";
 					break;
 				case FishAnswerKind.Landed when a.Cast == _fishCast: _fishLandAnswer = a; break;
-				case FishAnswerKind.Strike when a.Cast == _fishCast && a.Outcome != FishAnswerOutcome.Caught:
+				case FishAnswerKind.Strike when a.Cast == _fishCast && a.Outcome != FishOutcome.Done:
 					EndLineByServer(a); // the strike broke the line
 					break;
 				case FishAnswerKind.Ended when a.Cast == _fishCast: EndLineByServer(a); break;
