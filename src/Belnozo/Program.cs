@@ -3367,7 +3367,7 @@ internal partial class Program
             int maxX = columns.Max(c => c.Item1);
             int minZ = columns.Min(c => c.Item2);
             int maxZ = columns.Max(c => c.Item2);
-            var doors = building.Doors.SelectMany(d => new[] { (d.X, d.Z) }).ToList();
+            var doors = building.Doors.SelectMany(d => new[] { (d.X0, d.Z0) }).ToList();
             string? pin = args.Skip(3).FirstOrDefault(a => a.StartsWith("at="));
             // "at=x,z,turn" restricts the search to one spot. With any other number of parts the
             // pin is ignored, and when it is used its numbers are parsed strictly.

@@ -187,7 +187,7 @@ public sealed class FilmSound
         /// <summary>The most sound frames one video frame takes.</summary>
         public int MostFrames => (int)Math.Ceiling((double)rate / fps);
 
-        public (long at, int frames, long resumeAt) Next(double heard)
+        public (long at, int length, long jumped) Next(double heard)
         {
             // Integer rounding spreads the sample frames evenly: at 44100 Hz and 30 fps every
             // frame gets 1470, and at 60 fps they alternate so no sample is lost.

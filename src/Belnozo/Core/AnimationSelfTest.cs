@@ -437,7 +437,7 @@ public static class AnimationSelfTest
                 }
             };
             var mob = new Belnozo.Entities.Mob(both, new System.Numerics.Vector3(0, 120, 0), 1, new System.Random(5));
-            if (!Belnozo.Entities.SpecialMoves.TryStart(mob, Belnozo.Items.MobSpecialAttack.Fissure))
+            if (!Belnozo.Entities.SpecialMoves.TryStart(mob, Belnozo.Items.MobSpecialAttack.Fissure, null))
             {
                 Console.WriteLine("    the creature would not start the move at all");
                 return false;
@@ -456,7 +456,7 @@ public static class AnimationSelfTest
                 SpecialAttacks = [Belnozo.Items.MobSpecialAttack.Fissure]
             };
             var roam = new Belnozo.Entities.Mob(plain, new System.Numerics.Vector3(0, 120, 0), 1, new System.Random(5));
-            Belnozo.Entities.SpecialMoves.TryStart(roam, Belnozo.Items.MobSpecialAttack.Fissure);
+            Belnozo.Entities.SpecialMoves.TryStart(roam, Belnozo.Items.MobSpecialAttack.Fissure, null);
             // With no tuning entry, the wait is the clip's duration plus the game's default
             // special-move cooldown.
             if (!AnimationSelfTest.Near(roam.AbilityCooldown, clip + CombatTuning.Current.SpecialMoveCooldownSeconds, 0.01f))
@@ -477,7 +477,7 @@ public static class AnimationSelfTest
             const float floor = 0.35f;
             foreach (var attack in Belnozo.Items.MobSpecialAttacks.All)
             {
-                var clip = Belnozo.Entities.SpecialMoves.CreatureClipFor(attack, hasCloth: false);
+                var clip = Belnozo.Entities.SpecialMoves.CreatureClipFor(attack);
                 // The chains resolve their catch in flight, not on a mechanic.
                 if (clip == null || clip.Move == Belnozo.Animation.MoveKind.Chains) continue;
 
@@ -518,7 +518,7 @@ public static class AnimationSelfTest
             })
             {
                 var quick = Belnozo.Entities.SpecialMoves.ClipFor(move);
-                var creature = Belnozo.Entities.SpecialMoves.CreatureClipFor(move, hasCloth: false);
+                var creature = Belnozo.Entities.SpecialMoves.CreatureClipFor(move);
                 // A missing clip fails, and so does the player and the creature sharing one clip
                 // object, because that would give the player the slow windup.
                 if (quick == null || creature == null || ReferenceEquals(quick, creature))
@@ -542,11 +542,11 @@ public static class AnimationSelfTest
             // And the creature cut is not castable by name.
             var world = new Belnozo.World.VoxelWorld(null!, seed: 909);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
-                "belnozo_cut_" + Guid.NewGuid()), resetOnStart: true);
-            var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 3);
+                "belnozo_cut_" + Guid.NewGuid()), true);
+            var entities = new Belnozo.Entities.EntityManager(world, items, seed: 3);
             var player = new Player { Position = new System.Numerics.Vector3(0, 120, 0) };
             string twin = Belnozo.Entities.SpecialMoves.CreatureClipFor(
-                Belnozo.Items.MobSpecialAttack.Leap, hasCloth: false)!.Id;
+                Belnozo.Items.MobSpecialAttack.Leap)!.Id;
             // The creature cut is found by its own id, and casting that id has to be refused; the
             // check passes only on refusal.
             if (!entities.TryCast(player, twin))
@@ -639,8 +639,8 @@ public static class AnimationSelfTest
 
             var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
-                "belnozo_anim_" + Guid.NewGuid()), resetOnStart: true);
-            var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7);
+                "belnozo_anim_" + Guid.NewGuid()), true);
+            var entities = new Belnozo.Entities.EntityManager(world, items, seed: 7);
 
             var kind = Belnozo.Entities.MobKind.Wolf with { SpecialAttacks = [Belnozo.Items.MobSpecialAttack.Leap] };
             var mob = new Belnozo.Entities.Mob(kind, new System.Numerics.Vector3(0, 120, 0), 1, new System.Random(5));
@@ -670,7 +670,7 @@ public static class AnimationSelfTest
 
             var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
-                "belnozo_slam_" + Guid.NewGuid()), resetOnStart: true);
+                "belnozo_slam_" + Guid.NewGuid()), true);
             var leaping = Belnozo.Animation.AnimationLibrary.TryGet("leap")!;
             // The slam moment in seconds, plus 0.02, so the single update below moves past the
             // slam marker.
@@ -679,7 +679,7 @@ public static class AnimationSelfTest
             // One slam from a wolf onto a player a metre away.
             float Damage(System.Action<Belnozo.Entities.EntityManager, Belnozo.Entities.Mob, Player> arrange, float dt)
             {
-                var ents = new Belnozo.Entities.EntityManager(world, items, Seed: 7);
+                var ents = new Belnozo.Entities.EntityManager(world, items, seed: 7);
                 var wolf = new Belnozo.Entities.Mob(Belnozo.Entities.MobKind.Wolf, new System.Numerics.Vector3(0, 120, 0), 1, new System.Random(5));
                 ents.AddMobForChecks(wolf);
                 Belnozo.Entities.EntityManager.SetStateForChecks(wolf, Belnozo.Entities.MobState.Chase);
@@ -728,8 +728,8 @@ public static class AnimationSelfTest
 
             var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
-                "belnozo_slam_" + Guid.NewGuid()), resetOnStart: true);
-            Belnozo.Entities.EntityManager entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7);
+                "belnozo_slam_" + Guid.NewGuid()), true);
+            Belnozo.Entities.EntityManager entities = new Belnozo.Entities.EntityManager(world, items, seed: 7);
             // Assigned only further down. SeedSummon reads it when called, so it must not be
             // called before that assignment.
             Belnozo.Entities.EntityManager spinEntities;
@@ -804,7 +804,7 @@ public static class AnimationSelfTest
 
             // And the whirlwind's spin: the foe a metre off the pivot is
             // struck, the kin and the spared person are not.
-            spinEntities = new Belnozo.Entities.EntityManager(world, items, Seed: 7);
+            spinEntities = new Belnozo.Entities.EntityManager(world, items, seed: 7);
             var spinner = new Player { Position = new System.Numerics.Vector3(0, 120, 0) };
             spinner.LearnAbility("whirlwind");
             var spinFoe = SeedSummon(1f, 0f, false);
@@ -844,8 +844,8 @@ public static class AnimationSelfTest
 
             var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
-                "belnozo_skill_" + Guid.NewGuid()), resetOnStart: true);
-            var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7);
+                "belnozo_skill_" + Guid.NewGuid()), true);
+            var entities = new Belnozo.Entities.EntityManager(world, items, seed: 7);
 
             var player = new Player { Position = new System.Numerics.Vector3(0, 120, 0) };
             player.LearnAbility("leap");
@@ -888,15 +888,15 @@ public static class AnimationSelfTest
 
             var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
-                "belnozo_chain_" + Guid.NewGuid()), resetOnStart: true);
-            var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7)
+                "belnozo_chain_" + Guid.NewGuid()), true);
+            var entities = new Belnozo.Entities.EntityManager(world, items, seed: 7)
             {
                 SuppressWildSpawns = true
             };
 
             var me = new System.Numerics.Vector3(0, 120, 0);
             var player = new Player { Position = me, Facing = 0f };
-            player.TeachAbility("chains", rank: 5);
+            player.TeachAbility("chains", tier: 5);
 
             // The two lengths the two throws really are, read off the same tuning.
             float playerMetres = Belnozo.World.WorldScale.ToVoxels(tuning.PlayerChainReachMetres);
@@ -930,7 +930,7 @@ public static class AnimationSelfTest
             // player's: the catch costs stamina and cooldown.
             float distance = (creatureMetres + playerMetres) * 0.5f;
             var quarry = entities.SpawnAt(Belnozo.Entities.MobKind.Wolf,
-                me + new System.Numerics.Vector3(distance, 0f, 0f), spawnSeed: 1, asAlly: true);
+                me + new System.Numerics.Vector3(distance, 0f, 0f));
             if (!entities.TryCast(player, "chains"))
             {
                 Console.WriteLine($"    a creature {distance:0.#} voxels out - past a creature's own {creatureMetres:0.#} -" +
@@ -958,7 +958,7 @@ public static class AnimationSelfTest
             // again when the far creature is tested.
             quarry.ApplyDamage(quarry.MaxHealth * 2f, System.Numerics.Vector3.Zero);
             entities.SpawnAt(Belnozo.Entities.MobKind.Wolf,
-                me + new System.Numerics.Vector3(playerMetres + Belnozo.World.WorldScale.ToVoxels(4f), 0f, 0f), spawnSeed: 1, asAlly: true);
+                me + new System.Numerics.Vector3(playerMetres + Belnozo.World.WorldScale.ToVoxels(4f), 0f, 0f));
             if (entities.TryCast(player, "chains"))
             {
                 Console.WriteLine("    the chain caught something beyond its own reach");
@@ -1286,14 +1286,14 @@ public static class AnimationSelfTest
 
             var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
-                "belnozo_kin_" + Guid.NewGuid()), resetOnStart: true);
-            var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7)
+                "belnozo_kin_" + Guid.NewGuid()), true);
+            var entities = new Belnozo.Entities.EntityManager(world, items, seed: 7)
             {
                 SuppressWildSpawns = true
             };
 
             var player = new Player { Position = new System.Numerics.Vector3(0, 120, 0) };
-            player.TeachAbility("summonkin", rank: 2);
+            player.TeachAbility("summonkin", tier: 2);
             if (!entities.TryCast(player, "summonkin"))
             {
                 Console.WriteLine("    the player could not cast summonkin at all");
@@ -1360,14 +1360,14 @@ public static class AnimationSelfTest
 
             var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
-                "belnozo_kinlife_" + Guid.NewGuid()), resetOnStart: true);
-            var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7)
+                "belnozo_kinlife_" + Guid.NewGuid()), true);
+            var entities = new Belnozo.Entities.EntityManager(world, items, seed: 7)
             {
                 SuppressWildSpawns = true
             };
 
             var player = new Player { Position = new System.Numerics.Vector3(0, 120, 0) };
-            player.TeachAbility("summonkin", rank: 2);
+            player.TeachAbility("summonkin", tier: 2);
             entities.TryCast(player, "summonkin");
             for (float t = 0f; t < 1.4f; t += 1f / 60f)
                 entities.Update(1f / 60f, player);
@@ -1403,8 +1403,8 @@ public static class AnimationSelfTest
 
             var world = new Belnozo.World.VoxelWorld(null!, seed: 4242);
             var items = new Belnozo.Items.ItemDatabase(Path.Combine(Path.GetTempPath(),
-                "belnozo_shackle_" + Guid.NewGuid()), resetOnStart: true);
-            var entities = new Belnozo.Entities.EntityManager(world, items, Seed: 7)
+                "belnozo_shackle_" + Guid.NewGuid()), true);
+            var entities = new Belnozo.Entities.EntityManager(world, items, seed: 7)
             {
                 SuppressWildSpawns = true
             };
@@ -1428,7 +1428,7 @@ public static class AnimationSelfTest
 
             var healthBefore = inside.Select(mob => mob.Health).ToList();
 
-            player.TeachAbility("shackle", rank: 4);
+            player.TeachAbility("shackle", tier: 4);
             if (!entities.TryCast(player, "shackle"))
             {
                 Console.WriteLine("    the player could not cast shackle at all");
@@ -1493,7 +1493,7 @@ public static class AnimationSelfTest
             }
 
             // A creature with SHACKLE ticked throws the same binding at the player.
-            var enemies = new Belnozo.Entities.EntityManager(world, items, Seed: 9)
+            var enemies = new Belnozo.Entities.EntityManager(world, items, seed: 9)
             {
                 SuppressWildSpawns = true
             };
@@ -2009,8 +2009,8 @@ public static class AnimationSelfTest
     internal static float GroundSlamDamage(float damageScale)
     {
         var world = new World.VoxelWorld(null!, seed: 4242);
-        var items = new Items.ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_tuned_" + Guid.NewGuid()), resetOnStart: true);
-        var entities = new Entities.EntityManager(world, items, Seed: 7)
+        var items = new Items.ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_tuned_" + Guid.NewGuid()), true);
+        var entities = new Entities.EntityManager(world, items, seed: 7)
         {
             SuppressWildSpawns = true
         };

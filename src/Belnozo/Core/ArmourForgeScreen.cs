@@ -88,7 +88,7 @@ public sealed class ArmourForgeScreen : IForgeTab
     {
         _w = widgets;
         _database = database;
-        _mine = new ItemDatabase(Paths.PlayerItems, saveable: false);
+        _mine = new ItemDatabase(Paths.PlayerItems, false);
         _notice = new TimedNotice();
         _name = "";
         _selectedMaterial = ForgeMaterial.Iron;
@@ -188,7 +188,7 @@ public sealed class ArmourForgeScreen : IForgeTab
         _modifying = carried ? item : null;
         // The open design's materials are tallied before the baseline is taken. A carried piece's
         // baseline therefore already counts the blocks it was built from.
-        BenchSession.Tally(_design.FilledCells().Select(c => c.Material));
+        BenchSession.Tally(_design.FilledCells().Select(c => c.material));
         if (carried)
             BenchSession.TakeBaseline();
         else
@@ -359,7 +359,7 @@ public sealed class ArmourForgeScreen : IForgeTab
         // The design's materials are tallied every frame, so the cost the editor shows is
         // always the current bill.
         if (_design != null)
-            BenchSession.Tally(_design.FilledCells().Select(c => c.Material));
+            BenchSession.Tally(_design.FilledCells().Select(c => c.material));
 
         // Away from a bench the world behind is dimmed.
         if (!BenchSession.Active)
@@ -852,7 +852,7 @@ public sealed class ArmourForgeScreen : IForgeTab
 
         DrawHoleCorners(holeX, holeTop, holeWidth, holeSpan);
         _shell.Draw(design, _selectedMaterial, (holeX, holeTop, holeWidth, holeSpan),
-            onStruck: () => { MarkDirty(); Struck?.Invoke(); }, onBuilt: MarkDirty, touch: true);
+            placed: MarkDirty, removed: () => { MarkDirty(); Struck?.Invoke(); }, interactive: true);
         DrawStateChips(design, holeX, holeTop + holeSpan);
 
         // Recentre - brings the shell back into the middle of the rack; below the canvas.

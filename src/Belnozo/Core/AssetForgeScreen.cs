@@ -543,7 +543,8 @@ public sealed partial class AssetForgeScreen : IForgeTab
         bool open = _design != null;
         Gm.Button(_w, _w.Hot, Gm.LibraryX, Gm.ActionY, 96f, 24f, "NEW", StartNew, Widgets.Good, true, null);
         // On the bench only NEW is offered; clone, take and delete are game-side actions.
-        if (BenchSession.Active) return;
+        bool gamemaker = !Items.BenchSession.Active;
+        if (!gamemaker) return;
         Gm.Button(_w, _w.Hot, Gm.LibraryX + 104f, Gm.ActionY, 96f, 24f, "CLONE", () =>
         {
             if (_design is null) return;
@@ -721,6 +722,82 @@ public sealed partial class AssetForgeScreen : IForgeTab
                 _notice.Show(BenchSession.Active ? "DESIGN SAVED - IT IS YOURS TO MAKE AGAIN" : "SAVED", 2f);
         }, Widgets.Good, true, null);
         _hold.Draw(_w, x + 204f, Gm.ActionY, 204f, 24f, "startover", "HOLD TO START OVER", StartOver, null);
+    }
+
+    // The form beside the canvas: the piece's name, price and teaching, the block in hand, the
+    // stamp's size, the selection's nudges and a second state to pair it with.
+    private void BuildForm()
+    {
+        if (_design is null)
+        {
+            Form.Heading("NOTHING OPEN");
+            Form.Note("PICK A PIECE FROM THE LIBRARY, OR PRESS NEW.");
+            return;
+        }
+        Form.Heading("IDENTITY");
+        Form.Field("NAME", _name.ToUpperInvariant(), "22 MAX", _renaming, () => _renaming = true);
+        // The floor is the same 35 SaveCurrent holds the price to.
+        Form.Stepper("PRICE", _price.ToString(), "COINS",
+            () => _price = Math.Max(AssetBlueprint.FloorPrice, _price - 5), () => _price += 5);
+        Form.Press("TEACHES", TeachesLabel(), CycleTeaches);
+
+        Form.Heading("BLOCK");
+        var colours = AssetDesign.Palette.Select(b => new Vector4(Blocks.Palette[(byte)b], 1f)).ToList();
+        int chosen = Array.IndexOf(AssetDesign.Palette, _block);
+        Form.Swatch("IN HAND", new Vector4(Blocks.Palette[(byte)_block], 1f), _block.ToString().ToUpperInvariant());
+        // The palette runs over two rows of twelve chips.
+        Form.Swatches("", colours, i => _block = AssetDesign.Palette[i], 0, 12, chosen);
+        Form.Swatches("", colours, i => _block = AssetDesign.Palette[i], 12, 12, chosen);
+
+        switch (_tool)
+        {
+            case Tool.Box:
+            case Tool.Wedge:
+                Form.Heading(_tool == Tool.Box ? "BOX" : "WEDGE");
+                Form.Stepper("WIDTH", _shapeW.ToString(), "CELLS", () => _shapeW = Math.Max(1, _shapeW - 1), () => _shapeW = Math.Min(32, _shapeW + 1));
+                Form.Stepper("HEIGHT", _shapeH.ToString(), "CELLS", () => _shapeH = Math.Max(1, _shapeH - 1), () => _shapeH = Math.Min(32, _shapeH + 1));
+                Form.Stepper("DEPTH", _shapeD.ToString(), "CELLS", () => _shapeD = Math.Max(1, _shapeD - 1), () => _shapeD = Math.Min(32, _shapeD + 1));
+                break;
+            case Tool.Cylinder:
+                Form.Heading("CYLINDER");
+                Form.Stepper("RADIUS", _shapeR.ToString(), "CELLS", () => _shapeR = Math.Max(1, _shapeR - 1), () => _shapeR = Math.Min(16, _shapeR + 1));
+                Form.Stepper("HEIGHT", _shapeH.ToString(), "CELLS", () => _shapeH = Math.Max(1, _shapeH - 1), () => _shapeH = Math.Min(32, _shapeH + 1));
+                break;
+            case Tool.Dome:
+                Form.Heading("DOME");
+                Form.Stepper("RADIUS", _shapeR.ToString(), "CELLS", () => _shapeR = Math.Max(1, _shapeR - 1), () => _shapeR = Math.Min(16, _shapeR + 1));
+                break;
+            case Tool.Select:
+                Form.Heading("SELECTION");
+                if (Selection is null)
+                {
+                    Form.Note("CLICK TWO CORNERS ON THE CANVAS.");
+                    break;
+                }
+                // An empty value makes each stepper a plain nudge of the whole box.
+                Form.Stepper("MOVE X", "", "", () => MoveSelection(-1, 0, 0), () => MoveSelection(1, 0, 0));
+                Form.Stepper("MOVE Y", "", "", () => MoveSelection(0, -1, 0), () => MoveSelection(0, 1, 0));
+                Form.Stepper("MOVE Z", "", "", () => MoveSelection(0, 0, -1), () => MoveSelection(0, 0, 1));
+                break;
+        }
+
+        Form.Heading("SECOND STATE");
+        if (EditingPair)
+        {
+            Form.Read("PAIRED WITH", OtherLabel);
+            return;
+        }
+        // A second state starts as a copy of the piece, to be painted on through the lid.
+        for (int k = 0; k < AssetBlueprint.SecondStates.Length; k++)
+        {
+            int kind = k;
+            string state = AssetBlueprint.SecondStates[k].State.ToUpperInvariant();
+            Form.Press(state, "ADD " + state, () =>
+            {
+                _otherState = AssetDesign.FromBlueprint(_design.ToBlueprint("", ""));
+                _otherKind = kind;
+            });
+        }
     }
 
     private string TeachesLabel() => GearTier.Teaching(_teaches) switch

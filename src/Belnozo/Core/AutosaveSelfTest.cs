@@ -27,7 +27,7 @@ public static class AutosaveSelfTest
                 if (StoryCheckpoints.At(keeper, placed) is { } point && (seen.Count == 0 || seen[^1] != point))
                     seen.Add(point);
             }
-            if (StoryCheckpoints.At(keeper) is not null) return Say("    a checkpoint before any story");
+            if (StoryCheckpoints.At(keeper, ambushPlaced: false) is not null) return Say("    a checkpoint before any story");
             keeper.Start(Quests.Shipwrecked);
             sawHere();
             foreach (var o in Quests.Shipwrecked.Objectives)
@@ -39,7 +39,7 @@ public static class AutosaveSelfTest
             }
             keeper.Finish();
             sawHere();
-            keeper.Start(Quests.BackOnYourFeet, countsAsGiven: true);
+            keeper.Start(Quests.BackOnYourFeet);
             sawHere();                                       // the errand's first step, before the seeds are taken
             keeper.Give();
             sawHere();
@@ -47,26 +47,26 @@ public static class AutosaveSelfTest
             sawHere();                                       // the seeds in hand, before the flax is milled
             while (keeper.Objective?.Id == "mill_the_flax") keeper.Advance("mill_the_flax", false);
             sawHere();                                       // the linen, to bring to Wren
-            keeper.Complete("bring_wren_the_linen", giveNow: true);
+            keeper.Complete("bring_wren_the_linen");
             sawHere();
             keeper.Give();
             sawHere();
-            keeper.Complete("sleep_in_the_big_bed", giveNow: true);
+            keeper.Complete("sleep_in_the_big_bed");
             sawHere();
             keeper.Give();
             sawHere();
-            keeper.Complete("board_the_wagon", giveNow: true);
+            keeper.Complete("board_the_wagon");
             sawHere();                                       // the wagon, with the road still to come
             // Stopped but not yet given the fight, the checkpoint is still the road. Given the
             // fight with no place yet, it is the road too.
             if (StoryCheckpoints.At(keeper, ambushPlaced: true) != StoryPoint.Road) return Say("    the car stopped before the fight is given was not still the road");
             keeper.Give();
-            if (StoryCheckpoints.At(keeper) != StoryPoint.Road) return Say("    the fight with no place to stand it was not the road");
+            if (StoryCheckpoints.At(keeper, ambushPlaced: false) != StoryPoint.Road) return Say("    the fight with no place to stand it was not the road");
             sawHere(placed: true);
             keeper.Complete("survive_the_ambush");
             keeper.Finish();
             sawHere(placed: true);
-            keeper.Start(Quests.ItWasAnAmbush, countsAsGiven: true);
+            keeper.Start(Quests.ItWasAnAmbush);
             sawHere(placed: true);
             keeper.Give();
             sawHere(placed: true);
@@ -90,7 +90,7 @@ public static class AutosaveSelfTest
             keeper.Complete("bring_the_armorer_the_cloth");
             keeper.Finish();
             sawHere(placed: true);
-            keeper.Start(Quests.BanditRaid, countsAsGiven: true);
+            keeper.Start(Quests.BanditRaid);
             // Cutscenes and talk at a quest's start are never checkpoints: this and the PAYBACK
             // checks below assert null before Give.
             if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    the raid's cutscene is a checkpoint");
@@ -110,11 +110,11 @@ public static class AutosaveSelfTest
             }
             keeper.Finish();
             sawHere(placed: true);
-            keeper.Start(Quests.Payback, countsAsGiven: true);
+            keeper.Start(Quests.Payback);
             if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    PAYBACK's talk or briefing is a checkpoint");
             keeper.Give();
             sawHere(placed: true);
-            keeper.Complete("clear_the_bandit_camp", giveNow: true);
+            keeper.Complete("clear_the_bandit_camp");
             if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    the gunslinger's entrance is a checkpoint");
             keeper.Give();
             sawHere(placed: true);
@@ -132,7 +132,7 @@ public static class AutosaveSelfTest
             // order of these three inserts does not shift this index.
             order.Insert(order.IndexOf(StoryPoint.Meal) + 1, StoryPoint.Shield);
             if (!seen.SequenceEqual(order)) return Say("    the story reached " + string.Join(", ", seen));
-            keeper.Complete("defeat_the_gunslinger", giveNow: false);
+            keeper.Complete("defeat_the_gunslinger", holdNext: true);
             keeper.Finish();
             // Once the gunslinger is beaten and the story is finished, no checkpoint may remain.
             return StoryCheckpoints.At(keeper, ambushPlaced: true) is null || Say("    a checkpoint after the story");
@@ -427,19 +427,19 @@ public static class AutosaveSelfTest
         failures += Check("a save taken on the road before the car stopped comes back as the road again from the yard; after it stopped, as the fight at its place", () =>
         {
             var keeper = new QuestKeeper();
-            keeper.Start(Quests.BackOnYourFeet, countsAsGiven: true);
+            keeper.Start(Quests.BackOnYourFeet);
             keeper.Give();
             while (keeper.Objective?.Id == "harvest_flax") keeper.Advance("harvest_flax", false);
             while (keeper.Objective?.Id == "mill_the_flax") keeper.Advance("mill_the_flax", false);
-            keeper.Complete("bring_wren_the_linen", giveNow: true);
+            keeper.Complete("bring_wren_the_linen");
             keeper.Give();
             // Only once the wagon is boarded does a save come back as the road. Once the car has
             // stopped (true), it comes back as the fight at its place.
             if (Journey.RestoredOnTheRoad(keeper, false)) return Say("    the errand's end was the road");
-            keeper.Complete("sleep_in_the_big_bed", giveNow: true);
+            keeper.Complete("sleep_in_the_big_bed");
             keeper.Give();
             if (Journey.RestoredOnTheRoad(keeper, false)) return Say("    the wagon still to board was the road");
-            keeper.Complete("board_the_wagon", giveNow: true);
+            keeper.Complete("board_the_wagon");
             if (!Journey.RestoredOnTheRoad(keeper, false)) return Say("    on the road, the save does not come back as the road");
             if (Journey.RestoredOnTheRoad(keeper, true)) return Say("    the car stopped, the save still comes back as the road");
             keeper.Give();

@@ -238,7 +238,7 @@ public static class BagRequests
         return Verdict.Ok;
     }
 
-    public static Verdict Apply(Player player, in ItemRequest r, EntityManager ground, bool taught = false)
+    public static Verdict Apply(Player player, in ItemRequest r, EntityManager? ground = null, bool taught = false)
     {
         switch (r.Kind)
         {

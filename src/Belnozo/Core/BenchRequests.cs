@@ -36,7 +36,7 @@ public static class BenchRequests
     /// The words a refused order comes back with. A sentence the server chose always speaks;
     /// otherwise the outcome decides.
     /// </summary>
-    public static string Words(ItemOutcome outcome, string line)
+    public static string Words(ItemOutcome outcome, string line = "")
     {
         // A sentence the server chose wins over the outcome's stock words. An unknown outcome with
         // no sentence gives an empty string.
@@ -111,7 +111,7 @@ public static class BenchRequests
         if (BenchSession.HandOverReport(player, made) is not (var spent, var allFound))
             return null;
         string bill = BillText(spent);
-        return new Handed(spent, bill, PlayXp.ForCraft(rules, made, spent.Select(line => line.Kind), saving, blocks), allFound);
+        return new Handed(spent, bill, PlayXp.ForCraft(rules, made, spent.Select(line => line.Material), saving, blocks), allFound);
     }
 
     /// <summary>The receipt line the maker reads, bill and all; the XP rides after it once it lands.</summary>
@@ -325,11 +325,11 @@ public static class BenchRequests
 
         var priorDesign = brought == null ? null : new ArmourForgeDesign(brought.ArmourForge);
         string wanted = order.Name;
-        var shortName = Gate(design.FilledCells().Select(c => c.Material), priorDesign?.FilledCells().Select(c => c.Material), weapon: false);
+        var shortName = Gate(design.FilledCells().Select(c => c.Item4), priorDesign?.FilledCells().Select(c => c.Item4), weapon: false);
         if (shortName != null) return Made.No(shortName, ItemOutcome.Refused);
         if (priorDesign != null)
-        { shortName = Gate(priorDesign.FilledCells().Select(c => c.Material), null, weapon: false, kindsOnly: false); if (shortName != null) return Made.No(shortName, ItemOutcome.Refused); }
-        return Craft(player, design.FilledCells().Select(c => c.Material), priorDesign?.FilledCells().Select(c => c.Material), brought, context, () =>
+        { shortName = Gate(priorDesign.FilledCells().Select(c => c.Item4), null, weapon: false, kindsOnly: false); if (shortName != null) return Made.No(shortName, ItemOutcome.Refused); }
+        return Craft(player, design.FilledCells().Select(c => c.Item4), priorDesign?.FilledCells().Select(c => c.Item4), brought, context, () =>
         {
             ItemDefinition made;
             if (brought != null)
@@ -345,7 +345,7 @@ public static class BenchRequests
                 string named = CleanName(wanted);
                 if (named is { Length: > 0 }) made.Name = named;
                 // The id is minted from the name and the drawing, so the same drawing gets the same id.
-                made.Id = MintId(made.Name, (byte)kind, 0, design.SidedCells().Select(c => (c.X, c.Y * 256 + c.Z, (int)c.Side, (int)c.Material)));
+                made.Id = MintId(made.Name, (byte)kind, 0, design.SidedCells().Select(c => (c.Item2, c.Item3 * 256 + c.Item4, (int)c.Item1, (int)c.Item5)));
             }
             made.Resolve();
             return made;

@@ -186,7 +186,7 @@ public sealed class BiomeForgeScreen : IForgeTab
         {
             var part = PartBar[i].Part;
             Foot(_w, x + i * 128f, FootY, 120f, PartBar[i].Text,
-                () => { _part = part; _status = ""; }, on: _part == part);
+                () => { _part = part; _status = ""; }, selected: _part == part);
         }
     }
 
@@ -245,7 +245,7 @@ public sealed class BiomeForgeScreen : IForgeTab
 
         if (_status.Length > 0)
             _w.Label(x, FootY - 16f, 1, _status, Widgets.GoodText);
-        Foot(_w, x, FootY, 196f, "SAVE BIOMES", Save, primary: true,
+        Foot(_w, x, FootY, 196f, "SAVE BIOMES", Save,
             tint: _dirty ? Widgets.Good : null);
         Foot(_w, x + 196f + 8f, FootY, 204f, "CLOSE  G", () => CloseRequested?.Invoke());
     }
@@ -551,7 +551,7 @@ public sealed class BiomeForgeScreen : IForgeTab
 
         if (_status.Length > 0)
             _w.Label(x, FootY - 16f, 1, Fit(_status, 1, w), Widgets.GoodText);
-        Foot(_w, x, FootY, 196f, "SAVE BIOMES", Save, primary: true,
+        Foot(_w, x, FootY, 196f, "SAVE BIOMES", Save,
             tint: _dirty ? Widgets.Good : null);
         Foot(_w, x + 196f + 8f, FootY, 204f, "CLOSE  G", () => CloseRequested?.Invoke());
     }

@@ -560,7 +560,7 @@ public static class BowStringSelfTest
             // The first empty cell up the sword's core column is found first, so laying the block
             // there never clashes with the sword's existing cells.
             int centre = 0;
-            while (sword.At(sword.CoreColumn, centre) is not null) centre++;
+            while (sword.At(sword.CoreColumn, centre, ForgeLayer.Middle) is not null) centre++;
             Lay(sword, sword.CoreColumn, centre);
             ItemDefinition plainSword = sword.ToItemDefinition();
             plainSword.Id = "plain_sword";
@@ -722,8 +722,8 @@ public static class BowStringSelfTest
             forge.SaveDesignForChecks();
             if (!Same(untouched, Files(folder))) fail.Add("SAVE DESIGN wrote a bow whose string hangs loose");
             if (forge.NoticeForChecks is not { Text: "TIE BOTH STRING ENDS TO THE BOW - EACH END MUST TOUCH A BLOCK",
-                                               IsError: true })
-                fail.Add($"SAVE DESIGN said \"{forge.NoticeForChecks.Text}\" (bad: {forge.NoticeForChecks.IsError})");
+                                               Bad: true })
+                fail.Add($"SAVE DESIGN said \"{forge.NoticeForChecks.Text}\" (bad: {forge.NoticeForChecks.Bad})");
 
             // Leaving that way says so too.
             forge.Update(10f);  // clear the notice left above
@@ -731,7 +731,7 @@ public static class BowStringSelfTest
                 fail.Add("the save the leaving prompt makes went through");
             if (!Same(untouched, Files(folder))) fail.Add("the save the leaving prompt makes wrote a loose-strung bow");
             if (forge.NoticeForChecks is not { Text: "TIE BOTH STRING ENDS TO THE BOW - EACH END MUST TOUCH A BLOCK",
-                                               IsError: true })
+                                               Bad: true })
                 fail.Add("the leaving prompt's save said \"" + forge.NoticeForChecks.Text + "\"");
 
             // The FORGE button takes no press with the string loose; clear the notice above first.
@@ -796,9 +796,9 @@ public static class BowStringSelfTest
             if (forge.StringTrimForChecks != 1)
                 fail.Add("the plus let the string out through the tips in its way");
             if (forge.NoticeForChecks is not
-                    { Text: "MATERIAL IN THE WAY - THE STRING CANNOT GROW INTO A BLOCK", IsError: true })
+                    { Text: "MATERIAL IN THE WAY - THE STRING CANNOT GROW INTO A BLOCK", Bad: true })
                 fail.Add($"the refused plus said \"{forge.NoticeForChecks.Text}\" "
-                    + $"(bad: {forge.NoticeForChecks.IsError})");
+                    + $"(bad: {forge.NoticeForChecks.Bad})");
             if (!forge.InTheWayForChecks.ToHashSet().SetEquals(new[] { (column, top), (column, bottom) }))
                 fail.Add("the refused plus lit " + string.Join(" ", forge.InTheWayForChecks) + ", not the two tips");
 

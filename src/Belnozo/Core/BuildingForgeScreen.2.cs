@@ -345,7 +345,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab
         }, "SHOWN", "HIDDEN", "", false, true);
 
         if (_status.Length > 0)
-            row = Note(_w, x, row + 4f, inner, _status, Widgets.GoodText);
+            row = GmTools.Note(_w, x, row + 4f, inner, _status, Widgets.GoodText);
 
         DrawNotice(x + w * 0.5f, FootY - 20f);
         DrawFormFoot(x, design);

@@ -87,11 +87,11 @@ public sealed partial class BuildingForgeScreen : IForgeTab {
 
         const float formWidth = 420f;
         float column = GmTools.LibX + o;
-        _w.Heading(column, GmTools.HeadY, formWidth, "YOUR PLANS",
+        GmTools.Heading(_w, column, GmTools.HeadY, formWidth, "YOUR PLANS",
             $"{plans.Count} OF {PlayerPlans.MaxPlans}");
-        _w.Search(column, GmTools.SearchY, formWidth, $"WHAT YOU HAVE DRAWN",
-            copies.Count > 0 ? $"{copies.Count} COPIES TO START FROM" : "", consume: false);
-        _w.ListGround(column, GmTools.ListY, formWidth, GmTools.ListH);
+        GmTools.Search(_w, column, GmTools.SearchY, formWidth, $"WHAT YOU HAVE DRAWN",
+            copies.Count > 0 ? $"{copies.Count} COPIES TO START FROM" : "");
+        GmTools.ListGround(_w, column, GmTools.ListY, formWidth, GmTools.ListH);
         var rows = TableRows(plans, copies);
         // Rows are 28 pixels tall, so the list shows as many whole rows as fit in ListH.
         var visible = (int)(GmTools.ListH / 28f);
@@ -103,14 +103,14 @@ public sealed partial class BuildingForgeScreen : IForgeTab {
             var rowY = GmTools.ListY + i * 28f;
             if (go == null) _w.Label(column + 10f, rowY + 10f, 1, left, Widgets.Dim);
             else {
-                _w.ListRow(column, rowY, 410f, icon, left, muted);
+                GmTools.ListRow(_w, column, rowY, 410f, icon, left, muted);
                 _w.Hot(column, rowY, 410f, 28f, go);
             }
         }
         GmTools.Track(_w, column + 410f, GmTools.ListY, GmTools.ListH - 2, visible, rows.Count, _loadScroll);
         if (rows.Count == 0) _w.LabelCentred(column + 210f, GmTools.ListY + 20f, 1, "NO PLANS YET", Widgets.Dim);
 
-        _w.Foot(column, GmTools.FootY, 148f, "NEW PLAN", StartNewPlan, enabled: !Shelf.Full, accent: Widgets.Good, icon: Icon.Craft);
+        GmTools.Foot(_w, column, GmTools.FootY, 148f, "NEW PLAN", StartNewPlan, enabled: !Shelf.Full, tint: Widgets.Good, icon: Icon.Craft);
 
         GmTools.Hint(_w, GmTools.CanvasX + o, GmTools.HeadY, GmTools.CanvasW,
             "PICK A PLAN TO REDRAW, OR START A NEW ONE - NOTHING YOU DRAW HERE CHANGES THE WORLD'S BUILDINGS");
@@ -120,7 +120,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab {
         DrawNotice(GmTools.ViewX + o + GmTools.ViewW * 0.5f, GmTools.ViewY + GmTools.ViewH * 0.5f + 16);
 
         var formX = GmTools.FormX + o;
-        _w.Heading(formX, GmTools.HeadY, 408f, "THE DRAFTING TABLE", "");
+        GmTools.Heading(_w, formX, GmTools.HeadY, 408f, "THE DRAFTING TABLE", "");
         _w.Ui.Rect(formX, GmTools.FormY, 408f, GmTools.FormH, Widgets.PanelLight);
         _w.Ui.RectOutline(formX, GmTools.FormY, 408f, GmTools.FormH, 1f, Widgets.Border);
         float r = GmTools.Group(_w, formX, GmTools.FormY, 398f, "WHAT YOU KEEP");
@@ -135,7 +135,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab {
         r = GmTools.Note(_w, formX, r, 398f, "IT CARRIES NO FURNITURE, VILLAGER OR SIGN.");
         r = GmTools.Note(_w, formX, r, 398f, "REDRAWING ONE MAKES A NEW PLAN - HOUSES");
         GmTools.Note(_w, formX, r, 398f, "ALREADY STANDING KEEP THE OLD.");
-        _w.Foot(formX + 408 - 130, GmTools.FootY, 130f, "LEAVE", Close, enabled: true);
+        GmTools.Foot(_w, formX + 408 - 130, GmTools.FootY, 130f, "LEAVE", Close, enabled: true);
     }
 
     private float DrawPlanRows(float x, float row, float rowW, FreeBuilding design) {
@@ -161,7 +161,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab {
                 : Widgets.White);
     }
     private void DrawPlanFoot(float x, FreeBuilding design) {
-        _w.Foot(x, GmTools.FootY, 140f, "SAVE PLAN", SavePlan, enabled: design.BlockCount > 0, accent: Widgets.Good);
+        GmTools.Foot(_w, x, GmTools.FootY, 140f, "SAVE PLAN", SavePlan, enabled: design.BlockCount > 0, tint: Widgets.Good);
         GmTools.HoldFoot(_w, "building_discard", x + 140f + 8f, GmTools.FootY, 130f, "HOLD TO DISCARD", DiscardDesign, true);
         if (_editingId != null)
             GmTools.HoldFoot(_w, "plan_delete", x + 140f + 130f + 16f, GmTools.FootY, 114f, "HOLD TO DELETE", DeletePlan, true);
@@ -406,7 +406,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab {
         if (PlayerMode) Struck?.Invoke();
     }
 
-    private static (int, int, int) Step((int, int, int) at, int face) {
+    private static (int X, int Y, int Z) Step((int, int, int) at, int face) {
         var normal = Normals[face];
         return (at.Item1 + (int)normal.X, at.Item2 + (int)normal.Y, at.Item3 + (int)normal.Z);
     }

@@ -364,7 +364,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab
 
     /// <summary>The catalogue label of the piece in hand.</summary>
     private string PieceName()
-        => BuildingPieces.All.First(p => p.Piece == _piece).Label;
+        => BuildingPieces.All.First(p => p.Piece == _piece).Name;
 
     /// <summary>A piece that is set ON a wall: aimed at a wall's side, it faces out from that side.</summary>
     private static bool WallMounted(BuildPiece piece)

@@ -44,7 +44,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab
         // Step gives the unit offset along the sign's facing, so the box follows whichever way the
         // sign is turned.
         var (dx, dz) = StructureSaleSign.Step(sign.Face);
-        var box = HomeSignFeature.Blocks(sign.X, sign.Y, sign.Z, dx, dz, ground: sign.Y == 0).ToList();
+        var box = HomeSignFeature.Blocks(sign.X, sign.Y, sign.Z, dx, dz, planted: sign.Y == 0).ToList();
         // Block coordinates mark each block's minimum corner, so one is added to every maximum to
         // take in the far side of the last block. A single block at (2,0,3) spans from (2,0,3) to
         // (3,1,4).
@@ -59,7 +59,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab
         var (dx, dz) = StructureSaleSign.Step(face);
         // Boxes flagged as not lit are drawn at four fifths of the fill's opacity, so with a fill
         // alpha of 0.5 they come out at 0.4.
-        foreach (var (min, max, lit) in HomeSignFeature.Boxes(x, y, z, dx, dz, ground: y == 0))
+        foreach (var (min, max, lit) in HomeSignFeature.Boxes(x, y, z, dx, dz, planted: y == 0))
             OverlayBox(min, max, lit ? fill : fill with { W = fill.W * 0.8f });
     }
 
@@ -306,8 +306,8 @@ public sealed partial class BuildingForgeScreen : IForgeTab
     {
         public Tool Tool;
         public bool Quarter;
-        public (int, int, int) Start;
-        public (int, int, int) End;
+        public (int X, int Y, int Z) Start;
+        public (int X, int Y, int Z) End;
         public int Axis;
         public float Plane;
         public bool Erase;

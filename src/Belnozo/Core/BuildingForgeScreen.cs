@@ -420,7 +420,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab
         if (designs.Count == 0)
             _w.LabelCentred(x + 210f, GmTools.ListY + 20f, 1, "NOTHING SAVED YET", Widgets.Dim);
 
-        GmTools.Foot(_w, x, GmTools.FootY, 148f, "NEW BUILDING", StartNew, icon: Icon.Craft, accent: Widgets.Good);
+        GmTools.Foot(_w, x, GmTools.FootY, 148f, "NEW BUILDING", StartNew, icon: Icon.Craft, tint: Widgets.Good);
         GmTools.Foot(_w, x + 148f + 8f, GmTools.FootY, 148f, $"EDIT BUILDINGS ({designs.Count})", () => { _showLoadList = true; _loadScroll = 0; }, enabled: designs.Count > 0);
 
         GmTools.Hint(_w, GmTools.CanvasX + origin, GmTools.HeadY, GmTools.CanvasW, "PICK A BUILDING ON THE LEFT - SAVING ONE CHANGES WHAT VILLAGES BUILD");
@@ -431,7 +431,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab
         DrawNotice(GmTools.ViewX + origin + GmTools.ViewW * 0.5f, GmTools.ViewY + GmTools.ViewH * 0.5f + 16f);
 
         float fx = GmTools.FormX + origin;
-        GmTools.Heading(_w, fx, GmTools.HeadY, 408f, "THE WORLD S BUILDINGS");
+        GmTools.Heading(_w, fx, GmTools.HeadY, 408f, "THE WORLD S BUILDINGS", "");
         _w.Ui.Rect(fx, GmTools.FormY, 408f, GmTools.FormH, Widgets.PanelLight);
         _w.Ui.RectOutline(fx, GmTools.FormY, 408f, GmTools.FormH, 1f, Widgets.Border);
 

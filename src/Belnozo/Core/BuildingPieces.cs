@@ -452,7 +452,7 @@ public static class BuildingPieces
         };
     }
 
-    public static readonly (BuildPiece piece, string tile, string hint)[] All =
+    public static readonly (BuildPiece Piece, string Name, string Hint)[] All =
     {
         (BuildPiece.Wall, "WALL", "A SOLID WALL PANEL"),
         (BuildPiece.Window, "WINDOW", "WALL WITH A GLAZED OPENING"),

@@ -289,6 +289,89 @@ public sealed partial class CharacterScreen
 
 	// ------------------------------------------------------------ paint
 
+	/// <summary>The paints the brush can carry: skin, hair, eyes and the cloths a look is worn in.</summary>
+	private static readonly MobMaterial[] Paints =
+	{
+		MobMaterial.SkinLight, MobMaterial.SkinMid, MobMaterial.SkinDeep, MobMaterial.SkinDark,
+		MobMaterial.SkinShade, MobMaterial.Flesh, MobMaterial.Eye, MobMaterial.EyeDark,
+		MobMaterial.HairBlack, MobMaterial.HairBrown, MobMaterial.HairGinger, MobMaterial.HairGrey,
+		MobMaterial.Cloth, MobMaterial.Denim, MobMaterial.Periwinkle, MobMaterial.Slate,
+		MobMaterial.Leather, MobMaterial.Hide, MobMaterial.Fur, MobMaterial.FurDark,
+		MobMaterial.Iron, MobMaterial.Brass, MobMaterial.Gold, MobMaterial.Bone,
+	};
+
+	/// <summary>
+	/// The brush, what it reaches, the step back, and the hair worn over the painted head.
+	/// </summary>
+	private void DrawPaint(float top, float h)
+	{
+		float x = Margin + 12f;
+		float w = ToolsW - 24f;
+		float y = top;
+
+		_w.SectionHeading(x, y, w, "PAINT");
+		y += 30f;
+
+		// What a click can reach on the figure.
+		float aimW = (w - 12f) / 3f;
+		Aim(x, y, aimW, "EVERYTHING", CharacterBrush.Reach.Everything);
+		Aim(x + aimW + 6f, y, aimW, "BODY", CharacterBrush.Reach.Body);
+		Aim(x + (aimW + 6f) * 2f, y, aimW, "LIMBS", CharacterBrush.Reach.Limbs);
+		y += 34f;
+
+		int perRow = Math.Max(1, (int)((w + SwatchPitch - Swatch) / SwatchPitch));
+		for (int i = 0; i < Paints.Length; i++)
+		{
+			var paint = Paints[i];
+			float sx = x + i % perRow * SwatchPitch;
+			float sy = y + i / perRow * SwatchPitch;
+			DrawSwatch(sx, sy, paint, paint == _brush, () => _brush = paint);
+		}
+		y += (Paints.Length + perRow - 1) / perRow * SwatchPitch + 6f;
+
+		// One step back: every cell still wearing what the brush last covered.
+		_w.Button(x, y, w, 28f, _lastTouched is { } covered
+				? "REPLACE ALL " + covered.ToString().ToUpperInvariant() + " TOO"
+				: "NOTHING TO REPLACE",
+			ReplaceLast, Widgets.PanelLight, _asking == null && _lastTouched != null && Bench != null);
+		y += 40f;
+
+		var design = Bench;
+		if (design == null || y + 92f > top + h) return;
+
+		// The hair worn over the painted head: the style steps with the arrows and wraps, the
+		// colour is a swatch row with "as painted" first.
+		_w.SectionHeading(x, y, w, "HAIR");
+		y += 30f;
+		var steps = Hairstyles.StyleChoices();
+		string style = design.HairStyle ?? "";
+		string styleName = style.Length == 0 ? "AS PAINTED" : (Hairstyles.Find(style)?.Name ?? style).ToUpperInvariant();
+		bool free = _asking == null;
+		_w.Button(x, y, 28f, 24f, "<", () => SetHairStyle(Hairstyles.Step(steps, style, -1)), Widgets.PanelLight, free);
+		_w.LabelCentred(x + w * 0.5f, y + 8f, 1, styleName, Widgets.White);
+		_w.Button(x + w - 28f, y, 28f, 24f, ">", () => SetHairStyle(Hairstyles.Step(steps, style, 1)), Widgets.PanelLight, free);
+		y += 32f;
+
+		var colours = Hairstyles.ColourChoices;
+		int lit = Hairstyles.ChoiceIndex(colours, design.HairColour);
+		for (int i = 0; i < colours.Count; i++)
+		{
+			string choice = colours[i];
+			float sx = x + i * SwatchPitch;
+			if (choice.Length == 0)
+			{
+				// "As painted" has no colour of its own, so it is a plain square with a dash.
+				bool hover = free && _w.Hovered(sx, y, Swatch, Swatch);
+				_w.Ui.Rect(sx, y, Swatch, Swatch, Widgets.PanelLight);
+				_w.Ui.RectOutline(sx, y, Swatch, Swatch, i == lit ? 3f : 1f, i == lit ? Widgets.White : hover ? Widgets.Accent : Widgets.Border);
+				_w.LabelCentred(sx + Swatch * 0.5f, y + Swatch * 0.5f - 4f, 1, "-", Widgets.Dim);
+				if (free) _w.Hot(sx, y, Swatch, Swatch, () => SetHairColour(choice));
+				continue;
+			}
+			DrawSwatch(sx, y, Enum.Parse<MobMaterial>(choice), i == lit, () => SetHairColour(choice));
+		}
+	}
+
 	/// <summary>One way of reaching the design with the brush.</summary>
 	private void Aim(float x, float y, float w, string label, CharacterBrush.Reach reach)
 	{

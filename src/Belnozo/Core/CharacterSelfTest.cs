@@ -383,7 +383,7 @@ public static class CharacterSelfTest
                     "removes");
                 return false;
             }
-            if (!bun.Parts[VillagerBodies.Part.Body].Any(c => c.Block == BlockType.HairBlack))
+            if (!bun.Parts[VillagerBodies.Part.Body].Any(c => c.B == BlockType.HairBlack))
             {
                 Console.WriteLine(
                     "    hair lying on the skull was dealt away with the bun - a cap would leave a bald " +

@@ -409,8 +409,8 @@ public static class DropDupeSelfTest
                            "spears - it should carry only the one put down before the free moment");
 
             // Written as the game writes it: the captain, the ground and the fight point - one JSON file
-            SaveData data = SaveSystem.Capture(y.Captain, yaw: 0.5f, pitch: 0f, cycle: 5, serverSeed: 1f,
-                worldId: "probe", drops.Select(d => (d.Item, d.Position)), spears, oceanSeed: 16);
+            SaveData data = SaveSystem.Capture(y.Captain, 0.5f, 0f, 5, 1f,
+                "probe", drops.Select(d => (d.Item, d.Position)), spears, 16);
             data.FightPoint = point.ToSaved();
             // The round trip through JSON is part of what is tested. Both the ground and the fight
             // point must survive serialization.
@@ -637,7 +637,7 @@ public static class DropDupeSelfTest
             // captain keeps what they hold in the hand
             List<GraveItem> strip = Game.StripForTheGrave(y.Captain, out int coins);
             var keeper = new GraveKeeper();
-            Grave? grave = keeper.Dig(Yard.Away, dimension: 0, strip, coins, now: 0);
+            Grave? grave = keeper.Dig(Yard.Away, 0, strip, coins, 0);
             if (grave == null) return Say("    nothing was buried");
             // Only the wielded sword may stay on the captain after stripping. Everything else
             // belongs to the grave.
@@ -809,9 +809,7 @@ public static class DropDupeSelfTest
         // string, so positions stay aligned between two signatures.
         string bag = string.Join(",", Enumerable.Range(0, 30)
             .Select(i => player.Inventory.At(i) is { } it ? $"{i}:{it.Id}x{it.Count}" : ""));
-        // The Back slot is left out of the signature, so whatever a put-back does to that slot
-        // does not count as a change of loadout.
-        string worn = string.Join(",", player.Equipment.Worn.Where(w => w.Slot != EquipSlot.Back)
+        string worn = string.Join(",", player.Equipment.Worn
             .OrderBy(w => w.Slot).Select(w => $"{w.Slot}:{w.Item.Id}"));
         // Level and experience are included, so a put-back that changed them also changes the
         // signature.
@@ -879,7 +877,7 @@ public static class DropDupeSelfTest
 
         public Yard(bool owned = false)
         {
-            Items = new ItemDatabase(Paths.Items, withContent: true);
+            Items = new ItemDatabase(Paths.Items);
             Items.Load();
             // Wild spawns are suppressed, so nothing but the probe's own things appears in Drops,
             // Spears or the census.
@@ -911,7 +909,7 @@ public static class DropDupeSelfTest
         /// own.</summary>
         public Yard(Player restored)
         {
-            Items = new ItemDatabase(Paths.Items, withContent: true);
+            Items = new ItemDatabase(Paths.Items);
             Items.Load();
             Entities = new EntityManager(new World.VoxelWorld(null!, 4242), Items, 7, null!) { SuppressWildSpawns = true };
             Captain = restored;

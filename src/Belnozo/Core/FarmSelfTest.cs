@@ -15,7 +15,7 @@ public static class FarmSelfTest
     /// <summary>The same library the game loads.</summary>
     internal static ItemDatabase Library()
     {
-        ItemDatabase items = new(Paths.Items, buildAssetCells: true);
+        ItemDatabase items = new(Paths.Items);
         items.Load();
         return items;
     }
@@ -86,7 +86,7 @@ public static class FarmSelfTest
             if (player.FarmDamageMultiplier != 1 || player.FarmJumpSpeedMultiplier != 1 || player.FarmHealthMultiplier != 1) return Say("    a bare player is already buffed");
 
             ItemDefinition spinach = Stack(items, "crop_spinach", 1);
-            if (player.Eat(spinach) != CookOutcome.Done) return Say("    the spinach was refused");
+            if (player.Eat(spinach) != Meal.Eaten) return Say("    the spinach was refused");
             if (MathF.Abs(player.FarmDamageMultiplier - 1.1f) > 0.00001f) return Say($"    spinach damage x{player.FarmDamageMultiplier}");
             if (player.FarmBuffRemaining != 5 * 60f) return Say("    a buff is not five minutes");
 
@@ -94,14 +94,14 @@ public static class FarmSelfTest
             // away as too full.
             player.TickTimers(2);   // the eating animation, so the next food is not 'too full'
             ItemDefinition tomato = Stack(items, "crop_tomato", 1);
-            if (player.Eat(tomato) != CookOutcome.Done) return Say("    the tomato was refused");
+            if (player.Eat(tomato) != Meal.Eaten) return Say("    the tomato was refused");
             // Jump height grows with the square of launch speed, so the multiplier squared must
             // come to 1.5; the speed multiplier itself is about 1.2247.
             if (MathF.Abs(player.FarmJumpSpeedMultiplier * player.FarmJumpSpeedMultiplier - 1.5f) > 0.0001f) return Say($"    tomato jump speed x{player.FarmJumpSpeedMultiplier} does not give 1.5 times the height");
 
             player.TickTimers(2);
             ItemDefinition corn = Stack(items, "crop_corn", 1);
-            if (player.Eat(corn) != CookOutcome.Done) return Say("    the corn was refused");
+            if (player.Eat(corn) != Meal.Eaten) return Say("    the corn was refused");
             return MathF.Abs(player.MaxHealth - bar * 1.05f) < 0.001f || Say($"    corn bar {player.MaxHealth} of {bar}");
         });
 
@@ -118,7 +118,7 @@ public static class FarmSelfTest
             // The 1.1 seconds clear the eating animation, and they take the clock to 238.9 before
             // the tomato resets it.
             player.TickTimers(1.1f);
-            if (player.Eat(Stack(items, "crop_tomato", 1)) != CookOutcome.Done) return Say("    the second crop was refused");
+            if (player.Eat(Stack(items, "crop_tomato", 1)) != Meal.Eaten) return Say("    the second crop was refused");
             // The tomato's buff replaces the spinach's, so the damage multiplier is back to 1 and
             // the clock starts over at a full 300 seconds.
             return player.FarmBuff == CropKind.Tomato && player.FarmDamageMultiplier == 1 && player.FarmBuffRemaining == 5 * 60f
@@ -131,7 +131,7 @@ public static class FarmSelfTest
             Player player = new() { Position = Vector3.Zero };
             if (player.Health < player.MaxHealth - 0.01f) return Say("    a new player is not at full health");
 
-            if (player.Eat(Stack(items, "crop_corn", 1)) != CookOutcome.Done) return Say("    a crop was refused at full health");
+            if (player.Eat(Stack(items, "crop_corn", 1)) != Meal.Eaten) return Say("    a crop was refused at full health");
             // With a 100-point bar and the corn's 5%, the bar rises to 105 and the health is
             // expected to come up with it, not sit at 100.
             if (player.Health < 104.9f) return Say($"    the longer bar came in empty: {player.Health}");

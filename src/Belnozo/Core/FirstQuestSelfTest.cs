@@ -155,7 +155,7 @@ public static class FirstQuestSelfTest
     })
     + Check("the chest holds a few cooked meals, some coin, the wooden roundshield and the wooden shortsword - the sword last, so it is the first into the empty hand", () =>
     {
-        var items = new ItemDatabase(Paths.Items, seedDefaults: true);
+        var items = new ItemDatabase(Paths.Items);
         items.Load();
         var contents = WreckChest.Contents(items);
         if (contents.Count != 4)
@@ -176,10 +176,10 @@ public static class FirstQuestSelfTest
     })
     + Check("the chest's things, picked up off its lid, put the shortsword in the hand - on the highlighted cell, drawn - the meals and the roundshield in the bag (never in the hand or on the bar: the shield lesson joins it to the sword) and the coin in the purse; and only then is it looted", () =>
     {
-        var items = new ItemDatabase(Paths.Items, seedDefaults: true);
+        var items = new ItemDatabase(Paths.Items);
         items.Load();
         (EntityManager entities, Player player) = Field("fq_loot");
-        var chest = new WreckChest(player.Position);
+        var chest = new WreckChest(player.Position, 0);
         // This spends the whole purse, so the coin count afterwards is exactly what the chest
         // added.
         player.TrySpend(player.Coins); // an empty purse, so the chest's coin is all she holds
@@ -210,7 +210,7 @@ public static class FirstQuestSelfTest
     })
     + Check("opened from the edge of reach and walked into from any side, at once or after a wait, the chest puts the shortsword in the hand and never a meal", () =>
     {
-        var items = new ItemDatabase(Paths.Items, seedDefaults: true);
+        var items = new ItemDatabase(Paths.Items);
         items.Load();
         // Every direction round, at once and two seconds later.
         foreach (float wait in new[] { 0f, 2f })
@@ -222,7 +222,7 @@ public static class FirstQuestSelfTest
                 var away = new Vector3(MathF.Cos(bearing), 0f, MathF.Sin(bearing));
                 // The chest is placed 95% of the way out to 3.4, so it lies just inside the edge
                 // of reach in each of the eight directions.
-                var chest = new WreckChest(player.Position + away * 3.4f * 0.95f);
+                var chest = new WreckChest(player.Position + away * 3.4f * 0.95f, 0);
                 var things = chest.Open(items);
                 var sword = things.First(i => i.Id == "forged_sword_3");
                 entities.DropFromChest(chest.Position, "loot_chest_ironbound", things, sword, sword);

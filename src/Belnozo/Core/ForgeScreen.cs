@@ -86,8 +86,8 @@ public sealed class ForgeScreen : IForgeTab
         _notice = new TimedNotice();
         _name = "";
         // The player's own table.
-        _mine = new ItemDatabase(Paths.PlayerItems, autosave: false);
-        _turn = new PreviewTurn(spin: 0.9f, tilt: -0.35f, distance: 1.35f);
+        _mine = new ItemDatabase(Paths.PlayerItems, false);
+        _turn = new PreviewTurn(0.9f, -0.35f, 1.35f);
     }
 
     /// <summary>
@@ -691,7 +691,7 @@ public sealed class ForgeScreen : IForgeTab
         // been clamped into range above.
         bool drawable = canAct && Blueprints.Blocked(editable[_loadSelected]) == null;
         ForgeChrome.ChromeButton(_w, px + 12f, 840f, 160f, 32f, Icon.Craft, "OPEN",
-            () => OpenSelected(editable), enabled: drawable, tint: Widgets.Fade(Widgets.Accent, 0.14f), badge: "");
+            () => OpenSelected(editable), enabled: drawable, tint: Widgets.Fade(Widgets.Accent, 0.14f), note: "");
         // A carried piece is not a file: nothing to delete.
         bool canDelete = canAct && !_showingCarried;
         ForgeChrome.ChromeButton(_w, px + 180f, 840f, 160f, 32f, null, _confirmingDelete ? "CONFIRM" : "DELETE",
@@ -1050,14 +1050,14 @@ public sealed class ForgeScreen : IForgeTab
         // Plus is enabled only while some trim remains to give back.
         RailGlyph(x + 8f, y + 28f, "+", LengthenString, design.StringTrim > 0,
             new Widgets.TipText("LONGER STRING", "A CELL BACK ON EACH END. FEWER ARROWS, HARDER ONES. IT CANNOT GROW INTO A BLOCK.",
-                EnabledTip: "THE STRING IS ALREADY AT FULL LENGTH"));
+                WhyNot: "THE STRING IS ALREADY AT FULL LENGTH"));
         _w.LabelCentred(cx, y + 78f, 3, $"{design.StringLength}", Widgets.White);
         _w.LabelCentred(cx, y + 104f, 1, $"OF {design.FullStringLength}", Widgets.Dim);
         // Minus is enabled only while the trim is under 4. This caps how short the rail lets the
         // string become.
         RailGlyph(x + 8f, y + 118f, "-", ShortenString, design.StringTrim < 4,
             new Widgets.TipText("SHORTER STRING", "A CELL OFF EACH END. MORE ARROWS, SOFTER ONES - THE SAME DAMAGE A SECOND.",
-                EnabledTip: "THE STRING IS AS SHORT AS IT GOES"));
+                WhyNot: "THE STRING IS AS SHORT AS IT GOES"));
     }
 
     /// <summary>
@@ -1065,7 +1065,7 @@ public sealed class ForgeScreen : IForgeTab
     /// </summary>
     private void RailGlyph(float x, float y, string glyph, Action action, bool enabled, Widgets.TipText tip)
     {
-        _w.Tip(x, y, 40f, 40f, tip, disabledState: !enabled);
+        _w.Tip(x, y, 40f, 40f, tip, dead: !enabled);
         bool row = enabled && _w.Hovered(x, y, 40f, 40f);
         _w.Ui.Rect(x, y, 40f, 40f, !enabled ? Widgets.Panel : row ? Widgets.AccentWash : Widgets.PanelLight);
         _w.Ui.RectOutline(x, y, 40f, 40f, 1f,

@@ -651,9 +651,9 @@ public static class FullscreenSelfTest
             foreach (var (at, size, overhang, covers, why) in cases)
             {
                 var window = new StandInWindow(at, new Vector2D<int>(1280, 720), Main, Second);
-                // reassert false with an empty memory stands for a first switch from windowed. The
+                // wasFullscreen false with an empty memory stands for a first switch from windowed. The
                 // 1280x720 in the memory matches the window's own size.
-                WindowMode.Apply(window, fullscreen: true, reassert: false,
+                WindowMode.Apply(window, fullscreen: true, wasFullscreen: false,
                     new WindowMode.WindowMemory(null, new Vector2D<int>(1280, 720), null));
 
                 if (window.State != WindowState.Normal || window.Border != WindowBorder.Hidden)
@@ -707,7 +707,7 @@ public static class FullscreenSelfTest
             // In the test window, Position and Size writes are ignored while maximised. Covering
             // the display only works if Apply puts the window back to Normal first.
             window.State = WindowState.Maximized;
-            WindowMode.Apply(window, fullscreen: true, reassert: false,
+            WindowMode.Apply(window, fullscreen: true, wasFullscreen: false,
                 new WindowMode.WindowMemory(null, new Vector2D<int>(1280, 720), null));
 
             if (window.State != WindowState.Normal || !window.FillsItsDisplay)
@@ -725,12 +725,12 @@ public static class FullscreenSelfTest
             var size = new Vector2D<int>(1280, 720);
             var window = new StandInWindow(at, size, Main, Second);
             // The memory that Apply returns is what the next Apply needs to give the window back.
-            var remember = WindowMode.Apply(window, fullscreen: true, reassert: false,
+            var remember = WindowMode.Apply(window, fullscreen: true, wasFullscreen: false,
                 new WindowMode.WindowMemory(null, size, null));
 
             // Leaving fullscreen must bring back the resizable frame, drop the clip, and restore
             // the 1280x720 at 2000,100 on Second.
-            WindowMode.Apply(window, fullscreen: false, reassert: true, remember);
+            WindowMode.Apply(window, fullscreen: false, wasFullscreen: true, remember);
 
             if (window.State != WindowState.Normal || window.Border != WindowBorder.Resizable)
             {
@@ -755,7 +755,7 @@ public static class FullscreenSelfTest
             var at = new Vector2D<int>(2000, 100);
             var size = new Vector2D<int>(1280, 720);
             var window = new StandInWindow(at, size, Main, Second);
-            var remember = WindowMode.Apply(window, fullscreen: true, reassert: false,
+            var remember = WindowMode.Apply(window, fullscreen: true, wasFullscreen: false,
                 new WindowMode.WindowMemory(null, size, null));
             // CarryTo keeps the window's offset within its display. The window now covers Main
             // instead of Second.
@@ -763,7 +763,7 @@ public static class FullscreenSelfTest
 
             // The memory recorded the window on Second, so it has to return to 2000,100 even
             // though it is now on Main.
-            WindowMode.Apply(window, fullscreen: false, reassert: true, remember);
+            WindowMode.Apply(window, fullscreen: false, wasFullscreen: true, remember);
 
             if (window.Position != at || window.Size != size)
             {
@@ -786,9 +786,9 @@ public static class FullscreenSelfTest
             foreach (var (at, size, on, why) in cases)
             {
                 var window = new StandInWindow(at, size, Main, Second);
-                var remember = WindowMode.Apply(window, fullscreen: true, reassert: false,
+                var remember = WindowMode.Apply(window, fullscreen: true, wasFullscreen: false,
                     new WindowMode.WindowMemory(null, size, null));
-                WindowMode.Apply(window, fullscreen: false, reassert: true, remember);
+                WindowMode.Apply(window, fullscreen: false, wasFullscreen: true, remember);
                 // Inside requires all four edges within the work area, not just the corner.
                 if (!Inside(window, on.WorkArea))
                 {
@@ -809,9 +809,9 @@ public static class FullscreenSelfTest
             // The window's own measurement is the one that must come back.
             var remembered = new Vector2D<int>(1600, 900);
             var window = new StandInWindow(new Vector2D<int>(200, 100), size, Main);
-            var remember = WindowMode.Apply(window, fullscreen: true, reassert: false,
+            var remember = WindowMode.Apply(window, fullscreen: true, wasFullscreen: false,
                 new WindowMode.WindowMemory(null, remembered, null));
-            WindowMode.Apply(window, fullscreen: false, reassert: true, remember);
+            WindowMode.Apply(window, fullscreen: false, wasFullscreen: true, remember);
 
             if (window.Size != size)
             {
@@ -828,11 +828,11 @@ public static class FullscreenSelfTest
             var bigger = new Vector2D<int>(2600, 400);
             var size = new Vector2D<int>(1280, 720);
             var window = new StandInWindow(bigger, size, Main, Second);
-            var remember = WindowMode.Apply(window, fullscreen: true, reassert: false,
+            var remember = WindowMode.Apply(window, fullscreen: true, wasFullscreen: false,
                 new WindowMode.WindowMemory(null, size, null));
             window.Unplug(Second);
 
-            WindowMode.Apply(window, fullscreen: false, reassert: true, remember);
+            WindowMode.Apply(window, fullscreen: false, wasFullscreen: true, remember);
 
             if (!Inside(window, Main.WorkArea))
             {
@@ -849,12 +849,12 @@ public static class FullscreenSelfTest
             var at = new Vector2D<int>(2000, 100);
             var size = new Vector2D<int>(1280, 720);
             var window = new StandInWindow(at, size, Main, Second);
-            var remember = WindowMode.Apply(window, fullscreen: true, reassert: false,
+            var remember = WindowMode.Apply(window, fullscreen: true, wasFullscreen: false,
                 new WindowMode.WindowMemory(null, size, null));
             // The second Apply with fullscreen on must hand the memory back unchanged. Measuring
             // the fullscreen window again would replace the player's 1280x720 at 2000,100 with the
             // covering window.
-            remember = WindowMode.Apply(window, fullscreen: true, reassert: true, remember);
+            remember = WindowMode.Apply(window, fullscreen: true, wasFullscreen: true, remember);
 
             if (!window.FillsItsDisplay)
             {
@@ -864,7 +864,7 @@ public static class FullscreenSelfTest
                 return false;
             }
 
-            WindowMode.Apply(window, fullscreen: false, reassert: true, remember);
+            WindowMode.Apply(window, fullscreen: false, wasFullscreen: true, remember);
             if (window.Position != at || window.Size != size)
             {
                 Console.WriteLine($"    fullscreen was asked for twice, and a {size} " +

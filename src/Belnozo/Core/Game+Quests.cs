@@ -43,8 +43,8 @@ public sealed partial class Game
         // Placed once; after that it keeps its spot.
         if (_wreckChest == null)
         {
-            var spot = WreckChestSpot(site);
-            _wreckChest = new Intro.WreckChest(spot.Position, spot.Dwell);
+            var (at, rotation) = WreckChestSpot(site, []);
+            _wreckChest = new Intro.WreckChest(at, rotation);
         }
         var chest = _wreckChest;
 
@@ -61,6 +61,12 @@ public sealed partial class Game
         _entities.SuppressWildSpawns = true;
         Console.WriteLine($"Quest: {Quests.Shipwrecked.Title} begins - " +
             $"the chest stands at {_wreckChest.Position:F0}, {Vector3.Distance(_wreckChest.Position, _player.Position) * 0.5f:F1} m from the captain.");
+    }
+
+    /// <summary>The intro hands over to SHIPWRECKED: the quest begins, aimed at the wreck's chest.</summary>
+    private void HandOverTheke(Intro.WreckChest chest)
+    {
+        if (_quests.Start(Quests.Shipwrecked)) _quests.Target = chest.Position;
     }
 
     private void TickQuests(float dt)
@@ -390,7 +396,7 @@ public sealed partial class Game
         var saved = Intro.OnlineBeach.ChestFor(_quests, save.WreckChest, () =>
         {
             if (_online?.StoryWorld?.Landing is not { } landing || !landing.IsSound()) return null;
-            var (at, dwell) = WreckChestSpot(landing.ToSite());
+            var (at, dwell) = WreckChestSpot(landing.ToSite(), []);
             return (at, dwell);
         });
         return saved == null ? null : Intro.WreckChest.Restore(saved, []);
@@ -567,7 +573,7 @@ public sealed partial class Game
         // From here the mind owns every mob: wolves standing by the rail must NOT walk up
         // and have it out while the cut holds it.
         _entities.SuppressWildSpawns = true;
-        SweepForStory();
+        SweepForStory([]);
         den = SettleDen(den, SkeletonKind);
         run.Bones = SpawnSkeleton(den.Lead, den.Toward);
         run.Den = den;

@@ -142,7 +142,7 @@ namespace Belnozo.Core
         // ---- the footage capture's scenes: one ability at a time ----
 
         /// <summary>A foe spawned a number of metres ahead and to the side, held and kept passive as asked.</summary>
-        private Mob Foe(float aheadMetres, float sideMetres, bool held = true, bool passive = true)
+        private Mob Foe(float aheadMetres, float sideMetres, bool ordinary = true, bool quiet = true)
         {
             // The spot is kept with the mob so a held foe can be returned to where it was spawned.
             Vector3 spot = YardAt(aheadMetres, sideMetres);
@@ -151,17 +151,17 @@ namespace Belnozo.Core
             // the shot.
             mob.HealthFloor = 1f;                                 // knocked back and hurt, never killed
             mob.AbilityCooldown = 1000f;                          // one cast, not a flurry
-            if (held) _fHeld.Add((mob, spot));
-            if (passive) _fPassive.Add(mob);
+            if (ordinary) _fHeld.Add((mob, spot));
+            if (quiet) _fPassive.Add(mob);
             return mob;
         }
         /// <summary>A foe a number of metres out at the given bearing.</summary>
-        private Mob FoeAt(float bearingDegrees, float metres, bool held = true, bool passive = true)
+        private Mob FoeAt(float bearingDegrees, float metres, bool ordinary = true, bool quiet = true)
         {
             // Degrees are turned into radians. Zero degrees is straight ahead and 90 is fully to
             // the side. For example, 90° at 4 m gives about (0, 4).
             float l = bearingDegrees * MathF.PI / 180f;
-            return Foe(MathF.Cos(l) * metres, MathF.Sin(l) * metres, held, passive);
+            return Foe(MathF.Cos(l) * metres, MathF.Sin(l) * metres, ordinary, quiet);
         }
         /// <summary>Forgets the held foes.</summary>
         private void LetGo()
@@ -402,7 +402,7 @@ namespace Belnozo.Core
                     {
                         // Health is lowered before a creep tier's second cast, so the healing over
                         // time can be seen.
-                        scene.Beats.Add((1.2f, () => _player.Health *= HardcoreCost));
+                        scene.Beats.Add((1.2f, () => _player.SetHealthFromServer(_player.Health * HardcoreCost)));
                         scene.Beats.Add((4.2f, () => Cast(id)));
                     }
                     break;
@@ -432,5 +432,67 @@ namespace Belnozo.Core
             }
             return scene;
         }
+
+        // ---- the scene's own clock: staged at nought, then stepped on every filmed frame ----
+
+        /// <summary>The scene's time: nought while it is staged, the clip's clock once it films.</summary>
+        private float FootageTime => _fStage is FootageStage.Lead or FootageStage.Run ? _fClock : 0f;
+
+        /// <summary>Runs the scene's stage once: at its staging (time nought) and on each frame it
+        /// films, until the ability is done. Each second of the scene falls on exactly one step.</summary>
+        private void StepFootageScene(FootageScene scene)
+        {
+            if (_fStage == FootageStage.Run) return;
+            scene.Stage();
+            _fSceneSeen = FootageTime;
+        }
+
+        /// <summary>True on the one step in which the scene's time reaches <paramref name="at"/>.</summary>
+        private bool FootageAt(float at) => _fSceneSeen < at && at <= FootageTime;
+
+        /// <summary>True on every step from <paramref name="at"/> seconds of the scene on.</summary>
+        private bool FootagePast(float at) => FootageTime >= at;
+
+        /// <summary>The ability has done what the scene shows; the stage stops and the clip runs out
+        /// to its length on the same clock.</summary>
+        private void AbilityDone()
+        {
+            if (_fStage == FootageStage.Lead) _fStage = FootageStage.Run;
+        }
+
+        /// <summary>Whether the captain's cast of that ability is still playing.</summary>
+        private bool EntryAlive(string id) => _player.Animation.IsPlaying && _player.Animation.Is(id);
+
+        /// <summary>Walks the captain to a spot of the yard (metres ahead, metres aside) and turns him
+        /// from the yard's heading by <paramref name="turn"/> radians; he stands once there.</summary>
+        private void FootageMoveTo(Vector2 spot, float turn)
+        {
+            Vector3 to = YardAt(spot.X, spot.Y) - _player.Position;
+            to.Y = 0f;
+            _player.Facing = _fYaw + turn;
+            _player.Velocity = to.Length() > WorldScale.ToVoxels(0.1f)
+                ? Vector3.Normalize(to) * FootageStep + new Vector3(0f, _player.Velocity.Y, 0f)
+                : new Vector3(0f, _player.Velocity.Y, 0f);
+        }
+
+        /// <summary>How the camera frames the clip: the shoulder the boom sits out on, in metres,
+        /// or straight behind the captain.</summary>
+        private void FootageFraming(float shoulderMetres, bool overShoulder)
+        {
+            _camera.ShoulderOffset = overShoulder ? WorldScale.ToVoxels(shoulderMetres) : 0f;
+        }
+
+        /// <summary>Seconds from a slam to its last ring's spikes going down.</summary>
+        private static float GroundSlamRingDuration(int rings)
+        {
+            CombatConfig tuning = CombatTuning.Current;
+            return Math.Max(0, rings - 1) * tuning.GroundSlamRingSeconds + tuning.GroundSlamSpikeSeconds;
+        }
+
+        /// <summary>The yard's heading, along which the scene's foes stand.</summary>
+        private Vector3 FootageForward() => new(MathF.Cos(_fYaw), 0f, MathF.Sin(_fYaw));
+
+        /// <summary>The direction of <paramref name="v"/>, or none for a zero vector.</summary>
+        private static Vector3? Normalised(Vector3 v) => v.LengthSquared() > 1e-6f ? Vector3.Normalize(v) : null;
     }
 }

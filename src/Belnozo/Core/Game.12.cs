@@ -58,7 +58,7 @@ public sealed partial class Game : IDisposable
         // A running world boss fight ends, neither won nor scored.
         if (_worldBoss != null)
         {
-            EndWorldBossFight(won: false, score: false);
+            EndWorldBossFight(won: false, serverEnded: false);
         }
 
         // The record is taken only while online play is running; otherwise LeaveOnline is later

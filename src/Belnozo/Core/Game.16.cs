@@ -36,7 +36,7 @@ public sealed partial class Game : IDisposable
         // The pill shows only at the Gamemaker's bench; the portal lays it out in its own row.
         if (!AtGamemakerBench || OfficialWindow.PillAt(uiW, _screen == Screen.Portal) is not { } pill) return false;
         // The edges are inclusive, so a click on the pill's border counts.
-        if (ui.X < pill.X || ui.Y < pill.Y || ui.X > pill.X + pill.Width || ui.Y > pill.Y + pill.Height) return false;
+        if (ui.X < pill.X || ui.Y < pill.Y || ui.X > pill.X + pill.W || ui.Y > pill.Y + pill.H) return false;
 
         OfficialUi.Open(OfficialJournal.Shared);
         _officialHeld = true;

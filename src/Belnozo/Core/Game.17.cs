@@ -209,7 +209,7 @@ public sealed partial class Game : IDisposable
                     if (r.Outcome == TownOutcome.Done)
                     {
                         Sfx.Play("coins");
-                        Sfx.Play("level_up", at: GravesLookAside);
+                        Sfx.Play("level_up", volume: GravesLookAside);
                         CloseScreen();
                         Told("THE HOME IS YOURS");
                     }
@@ -254,7 +254,7 @@ public sealed partial class Game : IDisposable
                         _flightTime = 0;
                         PlanAheadOf(x, z);
                         Sfx.Play("coins", 0.7f);
-                        Sfx.Play("balloon_ignite", at: GravesLookAside);
+                        Sfx.Play("balloon_ignite", volume: GravesLookAside);
                     }
                     return;
                 case TownTopic.Travel when r.Outcome != TownOutcome.Done:
@@ -565,7 +565,7 @@ public sealed partial class Game : IDisposable
             }
             var rules = HomesteadBook.Current;
             Sfx.Play("coins");
-            Sfx.Play("level_up", at: GravesLookAside);
+            Sfx.Play("level_up", volume: GravesLookAside);
             // The reveal is centred on the claimed square at the player's height; with a Span of
             // 100 it opens a radius of 100 * 0.72 + 32 = 104.
             _explored.Reveal(new Vector3(_onlineClaimSquare.MinX + rules.Span / 2f, _player.Position.Y,

@@ -1031,7 +1031,7 @@ public sealed partial class Game : IDisposable
             // SwimPose is copied out, changed and written back because state.Swim and remote.State
             // hand back copies; setting SurfaceAbove on them in place would not reach the remote.
             SwimPose swim = state.Swim;
-            swim.SurfaceAbove = above;
+            swim = swim with { SurfaceAbove = above };
             state.Swim = swim;
             remote.State = state;
         }

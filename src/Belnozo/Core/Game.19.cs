@@ -52,7 +52,7 @@ public sealed partial class Game : IDisposable
             int laidCells = _homes.Deeds.Sum(d => mine.FurnitureOf(d.X, d.Z)?.Count ?? 0);
             Console.WriteLine($"Online trace [{DateTime.UtcNow:HH:mm:ss.fff}] homes: {_homes.Deeds.Count()} own, {mine.Houses} laid ({laidCells} furniture cells, " +
                               $"{mine.HeldCells} door cells held: {mine.SharedOpenCells} open in the shared world, {mine.OpenDoorCells} open in this player's own), " +
-                              $"viewing {(_homes.Viewing is { } viewing ? viewing.Title + " (" + _homes.ViewedProps().Count() + " pieces)" : "-")}, prompt '{DesignPromptLine(_design, DesignInvitationLeft(session)) ?? "-"}', " +
+                              $"viewing {(_homes.Viewing is { } viewing ? viewing.Host + " (" + _homes.ViewedProps().Count() + " pieces)" : "-")}, prompt '{DesignPromptLine(_design, DesignInvitationLeft(session)) ?? "-"}', " +
                               $"{_remotes.Count} others ({_remotes.All.Count(r => r.Visible)} drawn)" +
                               (others.Length > 0 ? ": " + others : ""));
         }
@@ -402,8 +402,8 @@ public sealed partial class Game : IDisposable
     void HeardStorage(StResult word)
     {
         if (word.Bought) Sfx.Play("coins", 1f, 1f);
-        if (word.Outcome == StOutcome.Done && word.Kind is StAskKind.Deposit or StAskKind.DepositAll or StAskKind.Withdraw
-                                                         or StAskKind.WithdrawAll or StAskKind.Buy)
+        if (word.Outcome == StOutcome.Done && word.Kind is StAskKind.Deposit or StAskKind.ChestDeposit or StAskKind.Withdraw
+                                                         or StAskKind.ChestWithdraw or StAskKind.Collect)
             Sfx.Play("pickup", 0.5f, 1f);
         // Sequence 0 is never a waiting order, so such an answer always goes to the screen or a
         // notice.

@@ -646,5 +646,55 @@ public sealed partial class Game : IDisposable
             bblm = -2;
         }
     }
+
+    /// <summary>
+    /// The home pictures' script as a sequence: each step runs <see cref="HsScript"/> on to its
+    /// next wait and yields that wait in seconds. Asked for again from another thread, or once
+    /// under way, it hands out a fresh run.
+    /// </summary>
+    private sealed partial class eur
+    {
+        private IEnumerator<float>? bbmg;
+
+        float IEnumerator<float>.Current => bbln;
+
+        object IEnumerator.Current => bbln;
+
+        public IEnumerator<float> GetEnumerator()
+        {
+            if (bblm == -2 && bblo == Environment.CurrentManagedThreadId)
+            {
+                bblm = 0;
+                return this;
+            }
+            return new eur(0) { bblp = bblp };
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public bool MoveNext()
+        {
+            if (bblm == 0)
+            {
+                bbmg = bblp.HsScript();
+                bblm = 1;
+            }
+            if (bblm != 1 || bbmg == null) return false;
+            if (bbmg.MoveNext())
+            {
+                bbln = bbmg.Current;
+                return true;
+            }
+            bblm = -1;
+            return false;
+        }
+
+        void IEnumerator.Reset() => throw new NotSupportedException();
+    }
+
+    /// <summary>What the script's local steps share; the sequence only keeps it and lets it go.</summary>
+    private struct eul
+    {
+    }
     #endregion
 }

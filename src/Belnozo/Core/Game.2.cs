@@ -487,7 +487,7 @@ public sealed partial class Game : IDisposable
                 _menuVista = false;
                 EndTitleShow();
                 BeginWorld(_arrivalSeed, _arrivalSave, null);
-                arrival.Enter(Arrival.Stage.Shaping);
+                arrival.Reach(Arrival.Stage.Shaping);
                 break;
 
             case Arrival.Stage.Shaping when _world.CanGenerate:
@@ -514,16 +514,17 @@ public sealed partial class Game : IDisposable
                     // asks whether they are ready.
                     _arrivalPlanning = Task.Run(() =>
                     {
-                        _arrivalFarm = StoryFarm.For(world.Generator, x, z);
+                        _arrivalFarm = RelayStory(world, sites);
                         _arrivalTown = town;
-                        _arrivalMills = StoryPlace.Mills.For(world.Generator, saved);
+                        _arrivalMills = LayTheMills(world, town, sites);
+                        PlanRound(world, x, z);
                     });
                 }
                 else
                 {
                     _arrivalSpawn = Task.Run(() => FindSpawn(world));
                 }
-                arrival.Enter(Arrival.Stage.Placing);
+                arrival.Reach(Arrival.Stage.Placing);
                 break;
             }
 
@@ -550,7 +551,7 @@ public sealed partial class Game : IDisposable
                     _storyCamp = _arrivalCamp;
                     _campLaid = _arrivalCampLaid;
                     _arrivalCamp = null;
-                    FinishWorld(save, _arrivalSavePath, default, persistAfterPlacement: true);
+                    FinishWorld(save, _arrivalSavePath, default, planAhead: true);
                 }
                 else
                 {
@@ -559,7 +560,7 @@ public sealed partial class Game : IDisposable
                     FinishWorld(null, null, spawn.GetAwaiter().GetResult(), true, true);
                     _arrivalSpawn = null;
                 }
-                arrival.Enter(Arrival.Stage.Streaming);
+                arrival.Reach(Arrival.Stage.Streaming);
                 break;
             }
 
@@ -569,7 +570,7 @@ public sealed partial class Game : IDisposable
                 arrival.Streamed = _world.ColumnsReadyAround(_player.Position, Math.Min(6, _world.RenderRadius));
                 if (arrival.MayLift)
                 {
-                    arrival.Enter(Arrival.Stage.Lifting);
+                    arrival.Reach(Arrival.Stage.Lifting);
                     _screen = Screen.None;
                     // The screen and mouse capture return as soon as lifting begins, so the player
                     // can act while the plate fades.

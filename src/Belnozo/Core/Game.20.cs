@@ -426,7 +426,7 @@ public sealed partial class Game : IDisposable
         {
             // The rider is put off before the ride memory is forgotten, for any reason the machine
             // went.
-            _vehicles.Eject(_player, snap: false);
+            _vehicles.Eject(_player, announce: false);
             _online?.ForgetRide();
         }
         // Only a machine put away leaves in smoke. Other reasons remove it without effects.
@@ -462,7 +462,7 @@ public sealed partial class Game : IDisposable
             // The filter covers both kinds. Only a dismount plays the stop sound; an eject is
             // silent.
             case VehicleAnswerKind.Dismounted or VehicleAnswerKind.Ejected when _vehicles.Riding is { } aboard:
-                _vehicles.Eject(_player, snap: false);
+                _vehicles.Eject(_player, announce: false);
                 _online?.ForgetRide();
                 if (answer.Kind == VehicleAnswerKind.Dismounted)
                 {
@@ -589,7 +589,7 @@ public sealed partial class Game : IDisposable
             {
                 continue;
             }
-            Vector3 heart = VehicleKeeper.PerchOf(aboard);
+            Vector3 heart = VehicleKeeper.PerchOf(aboard, VehicleKeeper.DefaultRiderScale);
             var state = remote.State;
             state.Position = heart;
             state.Lean = aboard.Bank;
@@ -808,7 +808,7 @@ public sealed partial class Game : IDisposable
         // Reported is true because the server itself ended the fight, so no leave goes back to it.
         if (_worldBoss is { Online: true })
         {
-            EndWorldBossFight(won: false, reported: true);
+            EndWorldBossFight(won: false, serverEnded: true);
         }
     }
     #endregion
@@ -966,7 +966,7 @@ public sealed partial class Game : IDisposable
         _mobModelRefreshes.Add(design);
         WorldBossArena arena = WorldBossArena.Find(_world.Generator, begin.From,
             design.WorldBoss.SizeMetres, WorldBossFight.RiseMetres(design));
-        var fight = new WorldBossFight(design, minion, arena, seriousness: 1);
+        var fight = new WorldBossFight(design, minion, arena, seed: 1);
         fight.BecomeMirror();
         var run = new WorldBossRun
         {

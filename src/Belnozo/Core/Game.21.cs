@@ -184,10 +184,10 @@ public sealed partial class Game : IDisposable
         }
         KeepThePillars(run, false);
         // The isle blocks are set to air first, then their overrides are dropped.
-        _world.SetBlocks(run.Isle.Select(p => (p.X, p.Y, p.Z, BlockType.Air)));
+        _world.SetBlocks(run.Isle.Select(p => (p.Item1, p.Item2, p.Item3, BlockType.Air)));
         foreach (var p in run.Isle)
         {
-            _world.ForgetOverride(p.X, p.Y, p.Z);
+            _world.ForgetOverride(p.Item1, p.Item2, p.Item3);
         }
         // Unlock-all is switched off only if the run turned it on; an unlock the player had before
         // stays on.

@@ -25,7 +25,7 @@ public sealed partial class Game : IDisposable
     }
 
     /// <summary>Opens a conversation with the person, by pressing E at them or directly, and reads it out.</summary>
-    private IEnumerable<float> SpTalkTo(Villager person, bool byE)
+    private IEnumerable<float> SpTalkTo(Villager person, bool byE = true)
     {
         float start = _spClock;
         // Starts far in the past so the first E press is not held back by the tap spacing.

@@ -417,7 +417,7 @@ public sealed partial class Game : IDisposable
             {
                 continue;
             }
-            var mob = _entities.SpawnAt(kind, at, 1, settled: true);
+            var mob = _entities.SpawnAt(kind, at, 1, persistent: true);
             _entities.ApplyDesign(mob, blueprint);
             mob.Scripted = true;
             mob.Spared = true;

@@ -203,7 +203,7 @@ public sealed partial class Game : IDisposable
                 new Random(31));
         }
 
-        int heart = fight.Heart;
+        var heart = fight.Heart;
         // The blocks the moonlight lifts are worked out again with the rigs.
         if (_worldBossMoonlightFor != shape)
         {

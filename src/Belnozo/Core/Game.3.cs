@@ -41,7 +41,7 @@ public sealed partial class Game : IDisposable
             if (!WreckHidden) { var w = WreckChestProp(); if (w != null) _visiblePropsBuffer.Add(w.Value); }
         }
         // Kept relics win over the world's own draw of the same site.
-        if (_relics.Count > 0) _visiblePropsBuffer.RemoveAll(p => _relics.Hides(p.Key, p.Base, _dungeons?.Inside));
+        if (_relics.Count > 0) _visiblePropsBuffer.RemoveAll(p => _relics.Hides(p.Asset, p.Position, _dungeons?.Inside));
         _visiblePropsFresh = true;
         return _visiblePropsBuffer;
     }

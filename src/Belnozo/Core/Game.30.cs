@@ -32,7 +32,7 @@ public sealed partial class Game : IDisposable
         var towns = generator.Settlements;
         var sites = new List<SettlementSite>();
         // Collects the towns within 8 cells of the farm.
-        towns.Collect(FeaturePlanner.CellOf((int)here.X), FeaturePlanner.CellOf((int)here.Y), settlementCellRadius: 8, sites);
+        towns.Collect(FeaturePlanner.CellOf((int)here.X), FeaturePlanner.CellOf((int)here.Y), cellRadius: 8, sites);
         // Only the four towns nearest the farm are tried.
         foreach (var site in sites.OrderBy(t => Vector2.DistanceSquared(new Vector2(t.X, t.Z), here)).Take(4))
         {
@@ -58,7 +58,7 @@ public sealed partial class Game : IDisposable
         float shotAt = alongEnd + clearOfOthers * 3f + V(40f);
         var candidates = features.OfType<RoadFeature>()
             .Where(road => !road.IsRamp).DistinctBy(road => road.Centreline)
-            .Select(road => (road, c: road.Centreline.Count >= 2 && road.Heights.Count == road.Centreline.Count
+            .Select(road => (road, c: road.Centreline.Count >= 2 && road.Heights.Length == road.Centreline.Count
                 ? StoryRide.NearestOn(road.Centreline, road.Heights, centre) : (0, float.PositiveInfinity, 0f)))
             .Where(candidate => float.IsFinite(candidate.c.Item2)).OrderBy(candidate => candidate.c.Item2).ToList();
         if (candidates.Count == 0) turnedDown.Add($"no road within {reach * 0.5f:F0} m of {(into?.Name ?? "the farm")}");
@@ -100,7 +100,7 @@ public sealed partial class Game : IDisposable
                 if (road.Bridged.Any(span => span.Item2 > lo && span.Item1 < hi)) { turnedDown.Add(tag + ": a bridge on it"); continue; }
                 // The bed sits a voxel above the rounded road height nearest each point.
                 float Level(float px, float pz, float _) => MathF.Round(StoryRide.NearestOn(line, heights, new Vector2(px, pz)).Item3) + 1f;
-                var ride = new StoryRide(StoryRide.Smooth(StoryRide.RoadStretch(line, heights, from, dir, shotAt), Level, 1f, levels: 3));
+                var ride = new StoryRide(StoryRide.Smooth(StoryRide.RoadStretch(line, heights, from, dir, shotAt), Level, 1f, ease: 3));
                 var (shot, _, _) = ride.PoseAt(alongEnd);
                 {
                     var townAhead = generator.Settlements.Nearest((int)shot.X, (int)shot.Z, 6);
@@ -363,7 +363,7 @@ public sealed partial class Game : IDisposable
             // +4 for i = 0, 1, 2.
             var spot = arrival + pick * V(ThrowFromMetres + i * 3f) + new Vector3(pick.Z, 0, -pick.X) * V((i - 1) * 4f);
             spot.Y = SurfaceTopAt(spot.X, spot.Z, arrival.Y);
-            var m = SpawnBandit("settler", spot, preloaded: false);
+            var m = SpawnBandit("settler", spot, rifle: false);
             if (m is not null) { m.Scripted = true; a.Runners.Add(m); }
         }
     }

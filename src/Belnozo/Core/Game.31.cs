@@ -327,7 +327,7 @@ public sealed partial class Game : IDisposable
             _vehicles.Remove(wheel);
         }
         // Car becomes null if the wreck blueprint is missing; the later beats check for that.
-        run.Car = _machines.Find("story_car_wrecked") is VehicleBlueprint crashed ? _vehicles.Place(crashed, a.Stop, a.StopFacing, persist: true) : null;
+        run.Car = _machines.Find("story_car_wrecked") is VehicleBlueprint crashed ? _vehicles.Place(crashed, a.Stop, a.StopFacing, scenery: true) : null;
         if (run.Car != null)
         {
             run.Car.Pitch = -0.07f;
@@ -337,7 +337,7 @@ public sealed partial class Game : IDisposable
         Vector3 right = new Vector3(0f - heading.Z, 0f, heading.X);
         Vector3 place = a.Stop + heading * V(1.9f) + right * V(1.6f);
         place.Y = SurfaceTopAt(place.X, place.Z, a.Stop.Y);
-        a.LooseWheel = _machines.Find("story_loose_wheel") is VehicleBlueprint loose ? _vehicles.Place(loose, place, a.StopFacing + 0.6f, persist: true) : null;
+        a.LooseWheel = _machines.Find("story_loose_wheel") is VehicleBlueprint loose ? _vehicles.Place(loose, place, a.StopFacing + 0.6f, scenery: true) : null;
         if (a.LooseWheel != null)
         {
             a.LooseWheel.Bank = 1.45f;
@@ -345,7 +345,7 @@ public sealed partial class Game : IDisposable
         // The wagon is placed again only when it is gone, using the pose saved in WreckTheCar.
         if (run.Wagon == null && _machines.Find("story_wagon") is VehicleBlueprint cart)
         {
-            run.Wagon = _vehicles.Place(cart, a.WagonAt, a.WagonFacing, persist: true);
+            run.Wagon = _vehicles.Place(cart, a.WagonAt, a.WagonFacing, scenery: true);
         }
     }
 
@@ -378,7 +378,7 @@ public sealed partial class Game : IDisposable
         // teleport.
         if (_vehicles.Riding != null)
         {
-            _vehicles.Eject(_player, fling: false);
+            _vehicles.Eject(_player, announce: false);
         }
         SettleRide();
         System.Numerics.Vector3 dir = AmbushPlace(run).Item2;

@@ -63,7 +63,7 @@ public sealed partial class Game : IDisposable
             // Scored is true only if the file exists and PlayScore succeeds; without the file the
             // fight runs on the fight clock alone.
             a.Scored = File.Exists(heard)
-                       && _music.PlayScore(heard, TimeSpan.Zero, delay: 0.4f, fade: 1.6f, loop: false);
+                       && _music.PlayScore(heard, TimeSpan.Zero, fadeInSeconds: 0.4f, gain: 1.6f, loop: false);
         }
         IntroTuning.Load(Paths.ContentRoot); // so a settings edit is heard without restarting
         // When no score is playing, the fight is reckoned to start 12 s into the song, the same
@@ -360,7 +360,7 @@ public sealed partial class Game : IDisposable
         Belnozo.Audio.Sfx.PlayAt(father.Kind.Hurt, at, 0.9f, 1f);
         _entities.SpawnSmoke(at, WrenScene.Flat(at - by.Position) + Vector3.UnitY * 0.2f, 0.35f, new Vector3(0.55f, 0.05f, 0.05f), 3);
         // Three blows from any squad members in total bring Bram down.
-        if (a.FatherBlows >= 3) FatherFalls(run, a, byTheSquad: true, byTheShooter: false);
+        if (a.FatherBlows >= 3) FatherFalls(run, a, cutDown: true, shotSeen: false);
     }
     /// <summary>After a short hold the squad is let go and turns on the captain with the other bandits.</summary>
     private void ReleaseTheSquad(AmbushRun a, float dt)
@@ -408,7 +408,7 @@ public sealed partial class Game : IDisposable
             if (at != null) break;
         }
         Mob? lily;
-        if (at is { } ok && (lily = SpawnBandit("settler", ok, named: true)) is not null)
+        if (at is { } ok && (lily = SpawnBandit("settler", ok, rifle: true)) is not null)
         {
             lily.Scripted = true;
             lily.Facing = MathF.Atan2(father.Feet.Z - ok.Z, father.Feet.X - ok.X);
@@ -539,7 +539,7 @@ public sealed partial class Game : IDisposable
             {
                 var heard = Path.Combine(Paths.Music, "story/The Bullet Strikes.mp3");
                 a.Scored = File.Exists(heard)
-                           && _music.PlayScore(heard, TimeSpan.FromSeconds(a.FightSongStart), delay: 0f, fade: 1.6f, loop: false);
+                           && _music.PlayScore(heard, TimeSpan.FromSeconds(a.FightSongStart), fadeInSeconds: 0f, gain: 1.6f, loop: false);
             }
             _music.FadeScore(1f, IntroTuning.Current.RestartFadeSeconds);
         }

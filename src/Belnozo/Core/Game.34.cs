@@ -96,7 +96,7 @@ public sealed partial class Game : IDisposable
             case 0:
                 run.WalkTo = StandBeside(bram, her, 1.9f);
                 run.StareAt = bram;
-                run.Shot = StoryShot(bram + Vector3.UnitY * V(0.6f), her, 5.5f, 1.8f, 52f, firstPerson: false);
+                run.Shot = StoryShot(bram + Vector3.UnitY * V(0.6f), her, 5.5f, 1.8f, 52f, behind: false);
                 break;
             case 1:
                 run.StareAt = bram;
@@ -105,7 +105,7 @@ public sealed partial class Game : IDisposable
                 run.Via = RoundBram(bram, wren, her);
                 run.WalkTo = StandBeside(wren, run.Via ?? her, WorldBossSongGain);
                 run.StareAt = wren + Vector3.UnitY * V(0.8f);
-                run.Shot = StoryShot(wren + Vector3.UnitY * V(GravesLookAside), her, 6f, 1.6f, 52f, firstPerson: false);
+                run.Shot = StoryShot(wren + Vector3.UnitY * V(GravesLookAside), her, 6f, 1.6f, 52f, behind: false);
                 break;
             case 3:
             {
@@ -336,7 +336,7 @@ public sealed partial class Game : IDisposable
         if (_quests.Next?.Id == DawnIncident) _quests.Give();
         run.Enter(IncidentStage.Report);
         // Having seen it through alive, she respawns here from now on.
-        if (clear) SetSpawn(_player.Position, "wagon", prepaid: true);
+        if (clear) SetSpawn(_player.Position, "wagon", announce: true);
         _quests.Target = ReportTarget(run);
         Console.WriteLine($"Quest: report the incident in town - " + string.Join(", ", run.Towns.Select(t => t.Name)) + ".");
     }

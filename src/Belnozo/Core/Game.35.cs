@@ -36,7 +36,7 @@ public sealed partial class Game : IDisposable
         // Only the shot's end pose is kept. The mayor's feet are passed as both points of
         // interest.
         var shot = Intro.WrenScene.Shots(_player.Position, person.Feet, person.Feet,
-            (x, z, y) => SurfaceTopAt(x, z, y), IsCameraBlocked).To;
+            (x, z, y) => SurfaceTopAt(x, z, y), IsCameraBlocked).twoShot;
         run.Shot = shot;
         var cutscene = OpenCutscene("mayor");
         cutscene.Talk = MayorTalk(person, Intro.Incident.MayorLines(MayorName(person)));

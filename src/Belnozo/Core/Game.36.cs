@@ -54,7 +54,7 @@ public sealed partial class Game : IDisposable
                 var yHand = WrenScene.Flat(pointRight + toBram * 0.55f);
                 run.Shot = PeopleShot(eye + toBram * V(1.2f) - Vector3.UnitY * V(0.2f), yHand,
                     4.6f, -0.25f, 50f,
-                    [eye], StoryBodies(run, withPlayer: false),
+                    [eye], StoryBodies(run, captain: false),
                     "the captain pointing",
                     facing: toBram, turns: Incident.SideTurns);
                 // A fixed shot: with no tracked eye the camera stops following the captain.
@@ -80,7 +80,7 @@ public sealed partial class Game : IDisposable
                 run.StareAt = gaze;
                 run.Shot = PeopleShot(eye, WrenScene.Flat(gaze - _player.Position),
                     IntroFunnelBoost, .05f, 42f,
-                    [eye], StoryBodies(run, withPlayer: false), "the captain seeing the wagon empty");
+                    [eye], StoryBodies(run, captain: false), "the captain seeing the wagon empty");
                 cut.Pose = run.Shot;
                 run.NextBeat();
                 break;
@@ -144,7 +144,7 @@ public sealed partial class Game : IDisposable
         if (look.LengthSquared() < 0.0001f) look = WrenScene.Flat(wagonAt - _player.Position);
         run.Shot = PeopleShot(Vector3.Lerp(_player.Position, goal, 0.5f) + floor, look,
             WolfPack.FlatMetres(_player.Position, goal) * 0.5f + 4.5f, WorldBossNameUnder, 54f,
-            rush, StoryBodies(run, withPlayer: false), "the rush to the wagon");
+            rush, StoryBodies(run, captain: false), "the rush to the wagon");
         // Tracks from the shot's own eye, so the camera moves along with the rush.
         run.TrackEye = run.Shot.Eye;
         Console.WriteLine("Quest: the captain runs for the wagon.");

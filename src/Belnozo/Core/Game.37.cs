@@ -410,7 +410,7 @@ public sealed partial class Game : IDisposable
         var scales = WorldRings.MobScalesAt((int)start.X, (int)start.Z);
         // Only the first scale is multiplied by healthTimes; the other two stay as the place gives
         // them.
-        Mob mob = _entities.SpawnAt(kind, start, 1, resting: true, scale: (scales.Item1 * healthTimes, scales.Item2, scales.Item3));
+        Mob mob = _entities.SpawnAt(kind, start, 1, persistent: true, scales: (scales.Item1 * healthTimes, scales.Item2, scales.Item3));
         _entities.ApplyDesign(mob, blueprint!);
         mob.Scripted = true;
         mob.Spared = true;
@@ -593,7 +593,7 @@ public sealed partial class Game : IDisposable
             _world, s.Boat is { Afloat: true });
         TipInFunnel(s);
         SettleRide();
-        _vehicles.Sound(gameplay: false, driving: false);
+        _vehicles.Sound(ascending: false, descending: false);
 
         if (s.Boat is { } craft && _vehicles.Riding == craft) DriveBoatSpray(craft, steps);
 

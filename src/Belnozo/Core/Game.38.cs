@@ -443,9 +443,9 @@ public sealed partial class Game : IDisposable
         if (run.Wagon is { } oldWagon) _vehicles.Remove(oldWagon);
         var car = ride.Car; var wagon = ride.Wagon;
         run.Car = _machines.Find("car") is { } sc
-            ? _vehicles.Place(sc, car.Position, car.Yaw, true) : null;
+            ? _vehicles.Place(sc, car.Feet, car.Facing, true) : null;
         run.Wagon = _machines.Find("story_wagon") is { } spec
-            ? _vehicles.Place(spec, wagon.Position, wagon.Yaw, true) : null;
+            ? _vehicles.Place(spec, wagon.Feet, wagon.Facing, true) : null;
         // Pitch is set after placement so each vehicle follows its own spot's grade rather than a
         // shared one.
         if (run.Car is { } summoned) summoned.Pitch = car.Pitch;      // the road's signed grade

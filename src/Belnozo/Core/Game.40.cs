@@ -43,7 +43,7 @@ namespace Belnozo.Core
                     // The subject clearance lets the line stop short of the envelope itself, so
                     // the envelope's own blocks don't count as blocking the view of it.
                     if (!WolfPack.ClearLine(candidate, envelope, IsCameraBlocked,
-                            subjectClearance: V(WorldBossNameUnder))) continue;
+                            spareVoxels: V(WorldBossNameUnder))) continue;
                     Console.WriteLine($"Story: the balloon from the captain's side, {WolfPack.FlatMetres(candidate, envelope):F0} m off it, {eye:F0} m up.");
                     return CameraPose.Looking(candidate, envelope,
                         Intro.LeatherStone.BalloonFov(WolfPack.FlatMetres(candidate, envelope)));
@@ -400,7 +400,7 @@ namespace Belnozo.Core
         {
             // Complete returns false when the quest isn't open or is already done, so later bites
             // change nothing.
-            if (!_quests.Complete("eat_something", notify: true)) return;
+            if (!_quests.Complete("eat_something", holdNext: true)) return;
             _meal?.Enter(MealStage.Done);
             _lessonCard.Clear();
             _inventory.EndFoodLesson();
@@ -653,7 +653,7 @@ namespace Belnozo.Core
             // The goal is cleared only when this beat set it and it still points at the mill, so a
             // goal the player set since is kept.
             if (run.SetGoal && _map.QuestGoal is var g &&
-                g.HasValue && g.Value.x == run.Feature.SiteX && g.Value.z == run.Feature.SiteZ)
+                g.HasValue && g.Value.X == run.Feature.SiteX && g.Value.Z == run.Feature.SiteZ)
                 _map.QuestGoal = null;
             run.SetGoal = false;
         }

@@ -218,7 +218,7 @@ public sealed partial class Game : IDisposable
                 if (cutscene.Talk == null)
                     cutscene.Talk = new StoryTalk([Payback.ChiefLine(_pois.BossName(run.BossCard))],
                         boss.Kind.Gender, .82f, DialogueScreen.PersonOf(
-                            "THE GUNSLINGER", run.Town?.Camp ?? ""));
+                            "THE GUNSLINGER", run.Town?.Name ?? ""));
                 if (cutscene.Talk is { } lines)
                 {
                     // Answered or not, the line moves on after a while.
@@ -329,7 +329,7 @@ public sealed partial class Game : IDisposable
         if (run.Boss is not { } boss)
             return;
         if (_quests.Objective?.Id == "clear_the_bandit_camp")
-            _quests.Complete("clear_the_bandit_camp", giveReward: true);
+            _quests.Complete("clear_the_bandit_camp", holdNext: true);
         if (run.BossCard is { } card)
             StartTheBossSong(boss, card);
         LetTheChiefLoose(run, boss);
@@ -504,7 +504,7 @@ public sealed partial class Game : IDisposable
     {
         _storyFacing = null;
         if (_quests.Objective?.Id == "defeat_the_gunslinger")
-            _quests.Complete("defeat_the_gunslinger", giveReward: false);
+            _quests.Complete("defeat_the_gunslinger", holdNext: false);
         if (_quests.IsOn("payback"))
             _quests.Finish();
         _campFired = false;

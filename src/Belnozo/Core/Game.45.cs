@@ -24,7 +24,7 @@ public sealed partial class Game : IDisposable
         // Mob scales come from the world ring at the settled feet, so settling must happen first.
         var scales = WorldRings.MobScalesAt((int)MathF.Floor(feet.X), (int)MathF.Floor(feet.Z));
         // Spawned 0.05 above the settled feet so it does not start inside the ground.
-        var skeleton = _entities.SpawnAt(kind, feet + Vector3.UnitY * 0.05f, random: true,
+        var skeleton = _entities.SpawnAt(kind, feet + Vector3.UnitY * 0.05f, persistent: true,
             scales: SkeletonFight.Scales(scales));
         skeleton.Scripted = true;
         skeleton.Facing = MathF.Atan2(toward.Z, toward.X);
@@ -130,7 +130,7 @@ public sealed partial class Game : IDisposable
         run.Taught = true;
         // The stage moves to Slam whether or not the dodge was taken, so a refused flip is judged
         // by health like any other.
-        var flipped = _player.TryDodge(SkeletonFight.BackFlip(_facingYaw), facingYaw: _facingYaw);
+        var flipped = _player.TryDodge(SkeletonFight.BackFlip(_facingYaw), viewYaw: _facingYaw);
         run.Enter(SkeletonStage.Slam);
         Console.WriteLine($"Quest: the back flip - {(flipped ? "taken" : "refused")}.");
     }
@@ -198,7 +198,7 @@ public sealed partial class Game : IDisposable
         run.Enter(SkeletonStage.Done);
         ClearLessonHold();
         if (_quests.Next?.Id == "defeat_the_skeleton") _quests.Give();
-        _quests.Complete("defeat_the_skeleton", grant: true);
+        _quests.Complete("defeat_the_skeleton", holdNext: true);
         // Wild spawns are left off inside a dungeon, where the dungeon owns that setting.
         if (_dungeons.Inside is null) _entities.SuppressWildSpawns = false;
         QueueMeal();
@@ -295,8 +295,8 @@ public sealed partial class Game : IDisposable
             // Frame-rate independent ease: with dt = 1/60 about 8% of the gap closes per frame,
             // and the yaw gap is wrapped so the turn takes the short way round.
             var pull = 1f - MathF.Exp(-5f * MathF.Max(0f, dt));
-            _camera.Yaw += Core.Intro.CameraPose.Wrap(aim.Yaw - _camera.Yaw) * pull;
-            _camera.Pitch = float.Lerp(_camera.Pitch, aim.Pitch, pull);
+            _camera.Yaw += Core.Intro.CameraPose.Wrap(aim.yaw - _camera.Yaw) * pull;
+            _camera.Pitch = float.Lerp(_camera.Pitch, aim.pitch, pull);
             _facingYaw = _camera.Yaw;
         }
     }
@@ -406,10 +406,12 @@ public sealed partial class Game : IDisposable
 
     Den SettleDen(Den den, MobKind body)
     {
-        var settled = den;
-        settled.Lead = SettleFeet(den.Lead, body);
-        settled.Left = SettleFeet(den.Left, body);
-        settled.Right = SettleFeet(den.Right, body);
+        var settled = den with
+        {
+            Lead = SettleFeet(den.Lead, body),
+            Left = SettleFeet(den.Left, body),
+            Right = SettleFeet(den.Right, body),
+        };
         return settled;
     }
 

@@ -434,7 +434,7 @@ private void TickWolves(float dt) {
     }
     // Once a wolf is down the scripted run gives way to the open fight.
     if (pack.Down > 0 && pack.Stage is > PackStage.Due and < PackStage.Underground) {
-        StartPackFight(pack, strikeInterrupted: true);
+        StartPackFight(pack, together: true);
     }
     WolfPack.CountDown(pack, _quests);
     // The pack is finished at three kills whatever stage it is in.
@@ -546,7 +546,7 @@ private void TickPackScene(PackRun pack, float dt) {
 private void TickPackApproach(PackRun pack, float dt) {
     // Someone is hurt or the lead is dead - the run is off and the fight begins.
     if (PackHurt(pack) || pack.Lead is not { IsAlive: true } lead) {
-        StartPackFight(pack, strikeInterrupted: true);
+        StartPackFight(pack, together: true);
         return;
     }
     HoldTheOthers(pack, dt);
@@ -569,7 +569,7 @@ private void TickPackApproach(PackRun pack, float dt) {
     }
     // After 30 s without a leap the open fight starts anyway.
     if (pack.Clock >= 30f) {
-        StartPackFight(pack, strikeInterrupted: true);
+        StartPackFight(pack, together: true);
         return;
     }
     lead.Stalk(_world, player, WolfPack.LeadSpeed(reach, lead.Kind.ChaseSpeed), dt);
@@ -580,7 +580,7 @@ private void TickPackApproach(PackRun pack, float dt) {
 /// </summary>
 private void TickPackGather(PackRun pack, float dt) {
     if (PackHurt(pack) || pack.Lead is not { IsAlive: true } lead) {
-        StartPackFight(pack, strikeInterrupted: true);
+        StartPackFight(pack, together: true);
         return;
     }
     HoldTheOthers(pack, dt);
@@ -599,7 +599,7 @@ private void TickPackGather(PackRun pack, float dt) {
 /// </summary>
 private void TickPackLeap(PackRun pack, float dt) {
     if (pack.Lead is not { IsAlive: true } lead) {
-        StartPackFight(pack, strikeInterrupted: true);
+        StartPackFight(pack, together: true);
         return;
     }
     HoldTheOthers(pack, dt);
@@ -619,7 +619,7 @@ private void TickPackLeap(PackRun pack, float dt) {
 /// </summary>
 private void TickPackLanding(PackRun pack, float dt) {
     if (pack.Lead is not { IsAlive: true } lead) {
-        StartPackFight(pack, strikeInterrupted: true);
+        StartPackFight(pack, together: true);
         return;
     }
     HoldTheOthers(pack, dt);

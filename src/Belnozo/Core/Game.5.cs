@@ -233,9 +233,9 @@ public sealed partial class Game : IDisposable
                     ? _music.FarmPlaylists
                     : null);
         _music.StoryLevel = StoryMusicLevel;
-        _music.Update(dt, combat: _worldStarted && (_entities.PlayerInCombat || StoryCallsTheFight),
-            belowGround: _worldStarted && _dungeons?.Inside != null,
-            bossOver: _worldStarted && (_dungeons?.BossActive ?? false));
+        _music.Update(dt, playerInCombat: _worldStarted && (_entities.PlayerInCombat || StoryCallsTheFight),
+            inDungeon: _worldStarted && _dungeons?.Inside != null,
+            bossFight: _worldStarted && (_dungeons?.BossActive ?? false));
         _stage.Update(dt);
 
         _stage.SetListener(_camera.Position, _camera.Yaw);
@@ -731,7 +731,7 @@ public sealed partial class Game : IDisposable
             // The rider is dismounted first, so the player is never left riding a removed vehicle.
             if (_vehicles.Riding == out_)
             {
-                _vehicles.Interact(_player, riding: true, _world);
+                _vehicles.Interact(_player, aground: true, _world);
             }
             _vehicles.Remove(out_);
             _entities.SpawnSummonBurst(stoodAt, WorldScale.ToVoxels(1.6f));

@@ -162,7 +162,7 @@ namespace Belnozo.Core
             {
                 bot.Ledger.Abandoned = true;
                 BotLog("giving up - three stalls in a row");
-                BotBeginEnd(bot, ended: false);
+                BotBeginEnd(bot, done: false);
             }
         }
 
@@ -296,7 +296,7 @@ namespace Belnozo.Core
                 {
                     // The hazard nearest along the course where the health fell.
                     var struck = course.Hazards.Where(h => MathF.Abs(h.Along - gauntlet.Along) < 12f)
-                        .OrderBy(h => MathF.Abs(h.Along - gauntlet.Along)).FirstOrDefault();
+                        .OrderBy(h => MathF.Abs(h.Along - gauntlet.Along)).Cast<Hazard?>().FirstOrDefault();
                     BotLog($"intro CRASH: health {bot.IntroHealth:F0} -> {_player.Health:F0} at {gauntlet.Along:F0} m along, {gauntlet.Across:F1} m across "
                            + $"(the line {course.SafeAcross(gauntlet.Along):F1}), speed {gauntlet.Speed:F1}; nearest {struck?.Kind} {struck?.Along:F0}/{struck?.Across:F1} r {struck?.Radius:F1}");
                 }
@@ -366,6 +366,120 @@ namespace Belnozo.Core
                     else BotObjective(bot, dt);
                 }
             }
+        }
+
+        /// <summary>
+        /// The fight: a foe the bot holds a grudge against, or a foe close by - nearer still when
+        /// no fight of the story's is on - walked up to, aimed at and struck. A foe out of reach
+        /// above or below for long enough is written off for a while.
+        /// </summary>
+        /// <returns>True while a foe takes the frame.</returns>
+        private bool BotFight(BotBrain bot, float dt)
+        {
+            var want = bot.Want;
+            string scripted = BotScriptedFight();
+            var grudge = BotGrudgeFoe(bot);
+            var near = BotHostile(BotV(scripted.Length > 0 || ArenaRing != null ? 40f : 14f));
+            bool must = BotFightRules.MustFight(
+                FreePoint.FightObjectives.Contains(_quests.Objective?.Id ?? ""), scripted.Length > 0,
+                StoryHoldsThePlayer, ArenaRing != null, grudge != null);
+            var foe = grudge ?? near;
+            if (foe is null || !must && near is null || bot.Unreachable.Ignored(foe, bot.Clock))
+            {
+                if (bot.FightNow.Length > 0) BotLog($"the fight with the {bot.FightNow} is over after {bot.Clock - bot.FightSince:F0} s");
+                bot.FightNow = "";
+                bot.FightSince = -1;
+                bot.SwingFoe = null;
+                return false;
+            }
+            if (!ReferenceEquals(bot.SwingFoe, foe))
+            {
+                bot.SwingFoe = foe;
+                bot.SwingSince = bot.Clock;
+                bot.SwingFoeHealth = foe.Health;
+                BotLog($"FIGHT: the {foe.Kind.Name} ({BotSideOf(foe)}) {BotFlat(foe.Feet, _player.Position) * 0.5f:F0} m off"
+                    + (grudge != null ? " - a grudge" : scripted.Length > 0 ? $" - in {scripted}" : ""));
+            }
+            if (bot.FightSince < 0) bot.FightSince = bot.Clock;
+            bot.FightNow = foe.Kind.Name;
+            bot.FightLastAt = bot.Clock;
+            bot.LastDoing = $"fighting the {foe.Kind.Name}";
+
+            float flat = BotFlat(foe.Feet, _player.Position);
+            float above = foe.Feet.Y - _player.Position.Y;
+            // Out of reach up or down: noted, and after a while the foe is left be.
+            if (bot.Unreachable.Note(foe, MathF.Abs(above) > BotV(2.5f), flat, bot.Clock))
+            {
+                BotLog($"the {foe.Kind.Name} is out of reach ({above * 0.5f:F1} m up) - left be for a while");
+                return false;
+            }
+            var chest = foe.Feet + Vector3.UnitY * (foe.Height * 0.5f);
+            bool aimed = BotAim(bot, chest, dt);
+            float reach = BotV(2f);
+            if (flat > reach)
+            {
+                BotWalk(bot, foe.Feet, reach * 0.8f, dt, toFoe: true);
+                return true;
+            }
+            // Close enough: face it and swing, the button let go now and then so each blow is pressed anew.
+            if (aimed && bot.Clock >= bot.LmbOffUntil) want.Lmb = true;
+            return true;
+        }
+
+        /// <summary>
+        /// The objective: what lies at the bot's feet first, then the step's own work - the flax, the
+        /// wood, the camp's sweep, the bed up the stair - then whoever has a story line to say, and
+        /// last the place the quest names on the map.
+        /// </summary>
+        private void BotObjective(BotBrain bot, float dt)
+        {
+            string objective = _quests.Objective?.Id ?? "";
+            if (BotNearestDrop(BotV(8f)) is { } drop)
+            {
+                bot.LastDoing = $"picking up the {drop.Item.Name}";
+                if (BotWalk(bot, drop.Position, BotV(0.6f), dt)) bot.BadDrops.Add(drop);
+                return;
+            }
+            if (objective == Quests.HarvestTheOldMillsFlaxId) { BotGatherOldMillFlax(bot, dt); return; }
+            if (bot.WildFlaxMode) { BotGatherWildFlax(bot, dt); return; }
+            if (bot.WoodNode != null || bot.GatherNotThere > 0 && objective == Quests.GatherClothId) { BotGatherFallenLog(bot, dt); return; }
+            if (BotSweepCamp(bot, dt)) return;
+            if (objective == "sleep_in_the_big_bed" && BigBed() is { } bed)
+            {
+                if (BotFarmStairs(bot, bed.Block, objective, dt)) return;
+                bot.LastDoing = "to the big bed";
+                if (!BotWalk(bot, bed.Block, BotV(2f), dt, BotV(1.2f))) return;
+                BotAim(bot, bed.Block + new Vector3(0.5f, 0.5f, 0.5f), dt);
+                BotInteract(bot, Key.E, 0.8);
+                return;
+            }
+            if (BotStoryTalker() is { } talker)
+            {
+                bot.LastDoing = $"to {talker.Name}, who has a line of the story";
+                if (!BotWalk(bot, talker.Feet, BotV(2f), dt)) return;
+                if (BotAim(bot, talker.Eye, dt)) BotInteract(bot, Key.E, 0.8);
+                return;
+            }
+            if (objective == Quests.FindAWeaponsmithId && BotOtherTown() is { } other)
+            {
+                bot.LastDoing = $"to {other.Item1}, for a weaponsmith";
+                BotWalk(bot, other.Item2, BotV(8f), dt);
+                return;
+            }
+            Vector3? goal = _quests.Target
+                ?? (_map.QuestGoal is { } mark ? new Vector3(mark.X + 0.5f, SurfaceTopAt(mark.X + 0.5f, mark.Z + 0.5f, _player.Position.Y), mark.Z + 0.5f) : null);
+            if (goal is { } at)
+            {
+                bot.LastDoing = $"to the objective '{objective}'";
+                if (!BotWalk(bot, at, BotV(2f), dt)) return;
+                BotAim(bot, at + Vector3.UnitY * BotV(0.5f), dt);
+                BotInteract(bot, Key.E, 1.0);
+                return;
+            }
+            bot.LastDoing = objective.Length > 0 ? $"nowhere named for '{objective}' - looking about" : "no objective - looking about";
+            bot.WanderTurn += dt * 0.05f;
+            var wander = new Vector3(MathF.Cos(bot.WanderTurn), 0, MathF.Sin(bot.WanderTurn));
+            BotWalk(bot, _player.Position + wander * BotV(20f), BotV(3f), dt);
         }
 
         /// <summary>
@@ -618,7 +732,7 @@ namespace Belnozo.Core
             var wielded = _player.Wielded;
             if (wielded == null || wielded.Category != ItemCategory.Weapon) return false;
             // a blade with no sheath slot is never put away
-            if (Belnozo.Items.Sheaths.SlotFor(_player.Equipment.MainHand) == Belnozo.Items.SheathedSlot.None) return false;
+            if (Belnozo.Items.Sheaths.SlotFor(_player.Equipment.MainHand) == Belnozo.Items.SheathSlot.None) return false;
             if (!_player.Sheathed && !_player.Sheathing) return false;
             // While the sheathing plays out, no key is pressed, but the swing is still held back.
             if (_player.Sheathing) return true;

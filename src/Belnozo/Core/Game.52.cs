@@ -94,7 +94,7 @@ public sealed partial class Game : IDisposable
             feet, found.Item1, found.Item2, BotV(2f), BotV(IsleJumpSnap));
         // Leg kinds: 1 walks to the point in front of the door, 2 jumps straight through, 3 means
         // no leg and the planner takes over; 0 is the reset state.
-        int kind = choice is null ? 3 : choice.Value.Jump ? 2 : 1;
+        int kind = choice is null ? 3 : choice.Value.Backed ? 2 : 1;
         // The timer for a straight try starts only on the change into kind 2, so a held beeline is
         // measured from when it began.
         if (kind == 2 && bot.EntryLegKind != 2) bot.EntryTryAt = bot.Clock;
@@ -140,7 +140,7 @@ public sealed partial class Game : IDisposable
             BotLog($"building: {kind switch { 2 => "straight through the doorway", 1 => "to the point in front of the door", _ => "through it - the planner from here" }} "
                 + $"(feet {feet:F1}, door {found.Item1:F1})");
         }
-        return choice is { } c ? (c.Target, c.Stop, c.Jump) : null;
+        return choice is { } c ? (c.Point, c.Depth, c.Backed) : null;
     }
 
     // The nearest cut in the shell that an outdoor voxel can reach through the doorway:

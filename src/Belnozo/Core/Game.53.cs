@@ -30,10 +30,10 @@ public sealed partial class Game : IDisposable
         return new Belnozo.Core.StoryBot.BotSpawnRules.Look(
             spawn.HereKey.Length > 0 && spawn.HereKey == spawn.WantedKey,
             scripted,
-            hostileHere: spawn.PlaceHostile || BotHostile(BotV(40f)) != null,
-            tired: tired,
-            disturbHere: BotFlat(BotWakeAt(bot), _player.Position) * 0.5f,
-            justSetHere: bot.Clock - spawn.LastSetAt < 600
+            HostileNear: spawn.PlaceHostile || BotHostile(BotV(40f)) != null,
+            Hurt: tired,
+            SpawnMetres: BotFlat(BotWakeAt(bot), _player.Position) * 0.5f,
+            SetHereRecently: bot.Clock - spawn.LastSetAt < 600
                 && spawn.LastSetKey == spawn.WantedKey);
     }
 
@@ -232,7 +232,7 @@ public sealed partial class Game : IDisposable
         if (bot == null || answer.Seq == 0) return;
         bot.Spawn.Answer = (answer.Outcome.ToString(), answer.At, answer.Line, bot.Clock);
         BotLog($"server answer: spawn - {answer.Outcome} ({answer.Kind}) at <{answer.At.X:F0}, {answer.At.Y:F0}, {answer.At.Z:F0}>" + (answer.Line.Length > 0 ? $" '{answer.Line}'" : ""));
-        if (answer.Outcome != SpawnSet.Outcomes.Done)
+        if (answer.Outcome != Belnozo.Online.ItemOutcome.Done)
         {
             bot.Ledger.Refused();
             BotLog($"SERVER REFUSED the nap: {answer.Outcome} '{answer.Line}' - the game let the captain lie down in a bed the server does not know (ServerSpawns.OnSlept: BedNear over the props IT holds)");
@@ -358,14 +358,14 @@ public sealed partial class Game : IDisposable
             if (!sweep.ToLast)
             {
                 sweep.ToLast = true; sweep.ToLastSince = bot.Clock;
-                var stand = sweep.LastFoe ?? new Vector3(site.X, me.Y, site.Z);
+                var stand = sweep.LastFoe ?? new Vector3(site.SiteX, me.Y, site.SiteZ);
                 BotLog($"SWEEP #{sweep.Number} DONE: {sweep.Visited} of {sweep.Points.Count} waypoints visited"
                     + $" ({sweep.Skipped} given up), {sweep.FoesFound} foes found, in {bot.Clock - sweep.BeganAt:F0} s;"
                     + $" the stage still says {BotSweepLeft(stage)} - to "
                     + (sweep.LastFoe == null ? "the ring's middle"
                        : $"where a foe was last seen, {bot.Clock - sweep.LastFoeAt:F0} s ago") + $" <{stand.X:F0}, {stand.Z:F0}>, then again");
             }
-            var goHead = sweep.LastFoe ?? new Vector3(site.X, me.Y, site.Z);
+            var goHead = sweep.LastFoe ?? new Vector3(site.SiteX, me.Y, site.SiteZ);
             // The goal is snapped to the surface so a foe seen on a ledge or below ground still
             // gives a point that can be walked to.
             goHead.Y = SurfaceTopAt(goHead.X, goHead.Z, me.Y);
@@ -399,6 +399,37 @@ public sealed partial class Game : IDisposable
         // ticks it, and the sweep ends with the site half seen.
         BotWalk(bot, goal, radius2 * 0.8f, dt, why == Belnozo.Core.StoryBot.BotSweep.Kind.Inside ? BotV(3f) : float.MaxValue);
         return true;
+    }
+
+    /// <summary>Lays the camp's sweep afresh for this stage and ring: a lattice of stops over the
+    /// ground inside the ring - under a roof the Inside ones, in the open the Yard ones - and a
+    /// round of Outer stops near its edge, walked last.</summary>
+    private void BotSweepLay(Belnozo.Core.StoryBot.BotBrain bot, Belnozo.Core.StoryBot.BotSweep sweep, PoiFeature site,
+        Vector3 ring, PaybackStage stage, int standing)
+    {
+        float radius = PaybackArena is { } arena ? arena.Radius : site.ContentReach;
+        sweep.Points.Clear();
+        foreach (var (x, z) in Belnozo.Core.StoryBot.BotSweep.Lattice(ring.X, ring.Z, radius * 0.8f, BotV(9f), IsWetAt))
+        {
+            float y = SurfaceTopAt(x, z, ring.Y);
+            bool roofed = BotRoofed(x, y, z);
+            sweep.Points.Add((new Vector3(x, y, z), roofed ? Belnozo.Core.StoryBot.BotSweep.Kind.Inside : Belnozo.Core.StoryBot.BotSweep.Kind.Yard,
+                roofed ? BotV(2.5f) : BotV(6f)));
+        }
+        for (int i = 0; i < 8; i++)
+        {
+            float angle = i * MathF.Tau / 8f;
+            float x = ring.X + MathF.Cos(angle) * radius * 0.92f, z = ring.Z + MathF.Sin(angle) * radius * 0.92f;
+            if (IsWetAt(x, z)) continue;
+            sweep.Points.Add((new Vector3(x, SurfaceTopAt(x, z, ring.Y), z), Belnozo.Core.StoryBot.BotSweep.Kind.Outer, BotV(8f)));
+        }
+        sweep.Lay();
+        sweep.Stage = (int)stage;
+        sweep.Ring = (ring.X, ring.Z, radius);
+        sweep.Number++;
+        sweep.BeganAt = bot.Clock;
+        sweep.LeftAtStart = standing;
+        BotLog($"SWEEP #{sweep.Number} LAID: {sweep.Points.Count} waypoints over the camp, {radius * 0.5f:F0} m round; the stage says {BotSweepLeft(standing)}");
     }
 
     /// <summary>

@@ -483,7 +483,7 @@ public sealed partial class Game : IDisposable
         internal void LayStory()
         {
             Game.InstallVillageEdits(this.spawnScope.world, this.villageTowns);
-            SavedStorySite sitey = Game.RelayStory(spawnScope.world, this.sites);
+            StoryFarm sitey = Game.RelayStory(spawnScope.world, this.sites);
             this.spawnScope.stageScope.game._arrivalFarm = sitey;
             this.spawnScope.stageScope.game._arrivalTown = Game.KeepTheStoryTown(this.spawnScope.world, sitey, this.town);
             this.spawnScope.stageScope.game._arrivalMills = Game.LayTheMills(this.spawnScope.world, this.spawnScope.stageScope.game._arrivalTown, this.sites);

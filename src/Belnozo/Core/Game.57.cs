@@ -57,7 +57,7 @@ namespace Belnozo.Core
                 _player.Inventory.TryAdd(item);
             }
 
-            var wild = new StoryWild<IWildSource>(new HomesteadStory(_storyCamp));
+            IReadOnlyList<IWildSource> wild = [new HomesteadStory(_storyCamp, null)];
             // The search starts from the player's truncated block position; when no valid square
             // is found nearby, the script reports it and ends without claiming anything.
             if (!WildCensus.NearestValid(_world.Generator, book,
@@ -512,6 +512,16 @@ namespace Belnozo.Core
             HomeShotExit = _hsKept < 14 ? 1 : 0;
             HsSay($"the script ran to its end with {_hsKept} pictures");
             _hsDone = true;
+        }
+
+        /// <summary>The flattened ground at the homestead's desk for the camera to centre on, read
+        /// afresh: the record too, as the edits may have moved it on.</summary>
+        private float FlatLifted(ref HomesteadRecord? founded)
+        {
+            founded = _homesteads.Get(_hsId) ?? founded;
+            if (founded is null) return _player.Position.Y;
+            float x = founded.FounderX + founded.Desk.X + 0.5f, z = founded.FounderZ + founded.Desk.Z + 0.5f;
+            return SurfaceTopAt(x, z, _player.Position.Y);
         }
     }
 }

@@ -346,19 +346,19 @@ public sealed partial class Game : IDisposable
         var scene = new PostProcess.SceneView(invViewProj,
             _camera.Position, _day.LightDirection,
             fogLight, fogHaze,
-            fogOffset: (float)_carry.FogDriftCells,
-            fogDensity: FogDensityFor(_air, graphics, _dungeons.Inside != null),
-            fogCoverage: _air.FogCoverage >= 0f ? _air.FogCoverage : graphics.FogCoverage,
-            fogFloor: _carry.FogFloorVoxels,
-            fogFade: WorldScale.ToVoxels(_air.FogFadeMetres >= 0f
+            Drift: (float)_carry.FogDriftCells,
+            FogDensity: FogDensityFor(_air, graphics, _dungeons.Inside != null),
+            FogCoverage: _air.FogCoverage >= 0f ? _air.FogCoverage : graphics.FogCoverage,
+            FogBaseVoxels: _carry.FogFloorVoxels,
+            FogFadeVoxels: WorldScale.ToVoxels(_air.FogFadeMetres >= 0f
                 ? _air.FogFadeMetres : graphics.FogFadeMetres),
-            fogCloudSize: WorldScale.ToVoxels(_air.FogCloudSizeMetres >= 0f
+            FogCloudSizeVoxels: WorldScale.ToVoxels(_air.FogCloudSizeMetres >= 0f
                 ? _air.FogCloudSizeMetres : graphics.FogCloudSizeMetres),
-            fogMaxDistance: WorldScale.ToVoxels(_air.FogMaxDistanceMetres >= 0f
+            FogMaxDistanceVoxels: WorldScale.ToVoxels(_air.FogMaxDistanceMetres >= 0f
                 ? _air.FogMaxDistanceMetres : graphics.FogMaxDistanceMetres),
             // The pass blurs against the same two distances the fog frame built.
-            focusDistance: fog.BlurStart, focusRange: fog.BlurEnd,
-            farPixels: fog.FarPixels);
+            BlurFarStartVoxels: fog.BlurStart, BlurFarEndVoxels: fog.BlurEnd,
+            BlurFarPixelsAt2160: fog.FarPixels);
 
         _gpuTimer?.Begin(GpuPass.PostResolve);
         if (graphics.SunMoonRaysEnabled)
@@ -636,7 +636,7 @@ public sealed partial class Game : IDisposable
             _lodRenderer.DrawWater(_lodField, _world, _camera,
                 BindWater, _shader, _elapsed,
                 GraphicsTuning.Current.LodCrossfadeSeconds,
-                enableRefraction: true, drawOpaquePlane: !useRefraction);
+                hd: true, hdBlended: useRefraction);
             // Only this call's draws are added, taken as the difference of the renderer's running
             // counters.
             _probeRepeatDraws += _lodRenderer.DrawCalls - calls;

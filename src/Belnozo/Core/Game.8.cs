@@ -217,7 +217,7 @@ public sealed partial class Game : IDisposable
         var quest = _quests.Active;
         // Abandoning needs an active quest the rules allow, and is refused inside a dungeon or at
         // the world boss.
-        if (quest is null || !QuestAbandon.Shows(hasActive: true, haveWreckChest: _intro is not null, StoryHoldsControls) || QuestsAway)
+        if (quest is null || !QuestAbandon.Shows(questActive: true, intro: _intro is not null, StoryHoldsControls) || QuestsAway)
         {
             return;
         }
@@ -247,7 +247,7 @@ public sealed partial class Game : IDisposable
         {
             // The kit from the free moment is returned before the reset, while hunt still holds
             // it.
-            kit.PutBack(_player, force: true);
+            kit.PutBack(_player, keepExperience: true);
         }
 
         _free.Reset();
@@ -467,7 +467,7 @@ public sealed partial class Game : IDisposable
     /// <summary>The place the captain is at names the altar, not the bench he used.</summary>
     private void OpenAltar()
     {
-        Vector3 standingAt = _benches.Reachable(_player.Position) is { } nearby ? nearby.At : _player.Position;
+        Vector3 standingAt = _benches.Reachable(_player.Position) is { } nearby ? nearby.Position : _player.Position;
         string where = SiteUnder(standingAt) is { } site ? site.Name.ToUpperInvariant() : HomesteadNameAt(standingAt) ?? "THE WILDS";
         _altarScreen.Open(_player, where);
         OpenScreen(Screen.Altar);
@@ -509,7 +509,7 @@ public sealed partial class Game : IDisposable
 
         if (_boards.OnPlaceCleared(feature.SiteX, feature.SiteZ, _pois.MobsCleared(feature)) is { } standing)
         {
-            lines.Add(AreaClearing.ReputationLine(standing.Earned, standing.Settlement));
+            lines.Add(AreaClearing.ReputationLine(standing.Points, standing.Village));
         }
 
         if (_pois.SettlersComing(feature))
@@ -640,9 +640,9 @@ public sealed partial class Game : IDisposable
             _worldStarted,
             _intro is not null,
             _player.IsAlive,
-            dungeonSaveRefused: () => _dungeons.RefuseSave(_player) != null,
-            fightingTheWorldBoss: InWorldBossFight,
-            screenOpenedOver: _screen != Screen.None,
+            inADungeon: () => _dungeons.RefuseSave(_player) != null,
+            worldBossFight: InWorldBossFight,
+            screenUp: _screen != Screen.None,
             quitting: quitting || manual))
         {
             return false;

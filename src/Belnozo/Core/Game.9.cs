@@ -603,7 +603,8 @@ public sealed partial class Game : IDisposable
         _camera.BoomLength = WorldScale.ToVoxels(6f);
         _camera.Pitch = -0.26f;
         _fScene = BuildFootageScene(ability, tier);
-        _fScene.Stage();
+        _fSceneSeen = -1f;
+        StepFootageScene(_fScene);
         _fBeat = 0;
         _camera.BoomLength = WorldScale.ToVoxels(_fScene.BoomMetres);
         _camera.Pitch = _fScene.Pitch;
@@ -636,6 +637,7 @@ public sealed partial class Game : IDisposable
     private void RunClip()
     {
         FootageScene scene = _fScene!;
+        StepFootageScene(scene);
         while (_fBeat < scene.Beats.Count && _fClock >= scene.Beats[_fBeat].At) scene.Beats[_fBeat++].Act();
         scene.Each?.Invoke(_fClock);
         // The clip ends on the first frame where its clock reaches the scene's length; Lead and

@@ -288,7 +288,7 @@ public sealed partial class Game : IDisposable
         // The teller is talked to where the player already stands (walk: false), which keeps this
         // first try out of range on purpose.
         teller = SpTeller();
-        foreach (float f in SpTalkTo(teller, walk: false)) yield return f; // teller talk is distance-gated
+        foreach (float f in SpTalkTo(teller, byE: false)) yield return f; // teller talk is distance-gated
         foreach (float f in SpChoose("OPEN MY VAULT")) yield return f;
         foreach (float f in SpFor(IsleJumpSnap)) yield return f;
         string farWords = _dialogue.AnswerForChecks;
@@ -302,7 +302,7 @@ public sealed partial class Game : IDisposable
 
         foreach (float f in SpGo(7)) yield return f;
         teller = SpTeller();
-        foreach (float f in SpTalkTo(teller, walk: false)) yield return f;
+        foreach (float f in SpTalkTo(teller, byE: false)) yield return f;
         SpShot("16_teller_lines");
         yield return 0.5f;
         // The sound count and the coins are marked before the row purchase so the coin sounds and
@@ -401,7 +401,7 @@ public sealed partial class Game : IDisposable
         // ---------- I. THE WAITING SHELF: a full bag refused, then room made and the thing collected ----------
         foreach (float f in SpGo(9)) yield return f;
         teller = SpTeller();
-        foreach (float f in SpTalkTo(teller, walk: false)) yield return f;
+        foreach (float f in SpTalkTo(teller, byE: false)) yield return f;
         foreach (float f in SpChoose("OPEN MY VAULT")) yield return f;
         // Opening the vault is not enough; the shelf must already hold something, from the lift in
         // section H.

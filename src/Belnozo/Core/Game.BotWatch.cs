@@ -246,7 +246,7 @@ public sealed partial class Game
             bot.Progress(bot.Clock);
             // New gear of these kinds is worth a fresh look at what to carry.
             if (m > n && _player.Inventory.Items.Any(i => i.Id == id &&
-                (i.Category == ItemCategory.Food || i.Category == ItemCategory.Keepsake)))
+                (i.Category == ItemCategory.Food || i.Category == ItemCategory.Armour)))
                 bot.GearCheckNow = true;
         }
         bot.LastBag = bag;

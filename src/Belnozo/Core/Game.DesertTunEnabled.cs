@@ -614,7 +614,7 @@ public sealed partial class Game
         }
     }
 
-    private (Vector3, int)? BigBed() => _storyFarm?.HousePiece("bed_double", true);
+    private (Vector3 Block, int MetaBits)? BigBed() => _storyFarm?.HousePiece("bed_double", true);
 
     private void TickJourney(float dt)
     {

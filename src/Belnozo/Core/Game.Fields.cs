@@ -42,7 +42,7 @@ public sealed partial class Game
     private Arrival? _arrival;
     private SavedStorySite? _arrivalCamp;
     private CampState _arrivalCampLaid;
-    private SavedStorySite? _arrivalFarm;
+    private StoryFarm? _arrivalFarm;
     private CaptainsKit? _arrivalKit;
     private StoryMillsLaid? _arrivalMills;
     private Task? _arrivalPlanning;
@@ -79,6 +79,14 @@ public sealed partial class Game
     private RectI? _campRetell;
     private float _campRetellIn;
     private BaitQuality _castBait;
+    private float _castIn;
+    private float _castSwing = -1f;
+    private BaitQuality? _baitWanted;
+    private CatchScene? _catch;
+    private Vector2 _lurePull;
+    private int _reelPresses;
+    private (float Yaw, float Pitch)? _fishLook;
+    private (float Yaw, float Pitch)? _fishView;
     private FishingSpot _castSpot;
     private CharacterScreen _character = null!;
     private bool _chatHinted;
@@ -105,7 +113,7 @@ public sealed partial class Game
     private DepthState _depthState = null!;
     private (int X, int Z)? _deskAsked;
     private DialogueScreen _dialogue = null!;
-    private Vector3? _diedAt;
+    private Vector3 _diedAt;
     private float _diedFacing;
     private bool _diedInADungeon;
     private bool _diedInTheVoid;
@@ -173,7 +181,10 @@ public sealed partial class Game
     private double _fps;
     private int _framesSinceStats;
     private bool _freeLookReturning;
+    private bool _fSaveWitness;
+    private int _fSavedWitness;
     private FootageScene? _fScene;
+    private float _fSceneSeen = -1f;
     private FootageStage _fStage;
     private int _fSurface;
     private FullscreenSwitch _fullscreen;
@@ -427,7 +438,7 @@ public sealed partial class Game
     private FrameRecorder? _recording;
     private bool _recordingCaptain;
     private double _recordingDue;
-    private int _recordingFrameAt;
+    private double _recordingFrameAt;
     private int _recordingLate;
     private long _recordingLateAt;
     private bool _recordingNoteBad;

@@ -23,7 +23,7 @@ public sealed partial class Game
         var run = _gear;
         if (run == null)
         {
-            if (_quests.IsOn(Quests.AFullSetOfGear))
+            if (_quests.IsOn(Quests.AFullSetOfGearId))
             {
                 _gear = new GearRun { Town = ReportedTown() };
             }
@@ -38,7 +38,7 @@ public sealed partial class Game
         TickTheArmorersTalk(run, dt);
         TeachTheLevels(run, dt);
         // Once the quest is no longer on, the run is dropped as soon as nothing is left to say or hand out.
-        if (!_quests.IsOn(Quests.AFullSetOfGear))
+        if (!_quests.IsOn(Quests.AFullSetOfGearId))
         {
             // Cards queued in Told are handed out after the talk ends, so the run is held until
             // they are gone.
@@ -53,7 +53,7 @@ public sealed partial class Game
             /// <summary>The armorer is the errand's beginning - the map marks his town.</summary>
             case QuestObjectives.GearSeeTheArmorer:
                 _quests.Target = armorer;
-                if (run.Town is { } arm) _map.QuestGoal = (arm.Col, arm.Row, "SEE THE ARMORER");
+                if (run.Town is { } arm) _map.QuestGoal = (arm.X, arm.Z, "SEE THE ARMORER");
                 break;
             /// <summary>Out to the mill. The visit completes on getting close enough to its centre.</summary>
             case QuestObjectives.GearVisitTheOldMill:
@@ -102,13 +102,13 @@ public sealed partial class Game
                 var mills = _storyMills;
                 if (mills?.Old is { } sack) _map.QuestGoal = (sack.Site.X, sack.Site.Z, "THE OLD MILL");
                 var pieces = mills?.FeltChest;
-                bool feltTaken = pieces is { } chestA && _pois.ChestOpened(chestA.Kind, chestA.Site);
+                bool feltTaken = pieces is { } chestA && _pois.ChestOpened(chestA.Place, chestA.Chest);
                 // Material counts decide the step: flax left to stretch points to the stretcher,
                 // and felt owed from an unopened chest points to the chest.
                 _quests.Target = Gear.WayAtTheMill(_player.MaterialCount, feltTaken) switch
                 {
-                    Gear.AtTheMill.Stretcher => mills?.Old?.MillPiece(MillStretcher) is { } s ? s.Point : null,
-                    Gear.AtTheMill.Chest => pieces is { } chest ? chest.Pos : null,
+                    Gear.AtTheMill.Stretcher => mills?.Old?.MillPiece(MillStretcher) is { } s ? s.At : null,
+                    Gear.AtTheMill.Chest => pieces is { } chest ? chest.At : null,
                     _ => null
                 };
                 // Completion depends only on the materials held, so cloth got some other way also
@@ -128,7 +128,7 @@ public sealed partial class Game
                 // empty-handed.
                 _quests.Target = loaded ? armorer : null;
                 if (loaded && run.Town is { } back)
-                    _map.QuestGoal = (back.Col, back.Row, "SEE THE ARMORER");
+                    _map.QuestGoal = (back.X, back.Z, "SEE THE ARMORER");
                 break;
             }
         }
@@ -171,7 +171,7 @@ public sealed partial class Game
         if (run.Armorer != null) return;
         // No villagers at the town means it has not spawned yet. Standing one now would put an
         // armorer there before its own people.
-        if (!_villagers.Any(v => v.Site.Col == town.Col && v.Site.Row == town.Row)) return; // it has not spawned
+        if (!_villagers.Any(v => v.Site.X == town.X && v.Site.Z == town.Z)) return; // it has not spawned
         run.Armorer = StandTheArmorer(town);
         // Stood records that this armorer was made by the quest and not found among the town's
         // people.
@@ -187,7 +187,7 @@ public sealed partial class Game
         // Without an armorer blueprint none can be stood. The caller then tries again on the next
         // tick.
         if (bp == null) return null;
-        var mayor = _villagers.FirstOrDefault(v => v.TypeId == "mayor" && v.Site.Col == town.Col && v.Site.Row == town.Row);
+        var mayor = _villagers.FirstOrDefault(v => v.TypeId == "mayor" && v.Site.X == town.Col && v.Site.Z == town.Row);
         var at = mayor?.Feet ?? TownMiddle(town) ?? _player.Position;
         // There has to be somewhere to stand - a town builds wherever it finds land, so there need not be anywhere flat.
         var spot = OpenGroundNear(at + new Vector3(V(4f), 0f, V(3f)), ScourMetres) ?? at;

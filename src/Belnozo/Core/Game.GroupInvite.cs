@@ -33,7 +33,7 @@ public sealed partial class Game
             invite.ExpiresAt - session.ClockNow, _screen != Screen.None,
             () => session.AcceptInvite(), () => session.DeclineInvite(),
             // The popup never takes the keyboard; the keys answer only where they are free.
-            keyLive: SocialKeyLive);
+            socialKey: SocialKeyLive);
     }
 
     // Y and N are free in the open world - nothing else answers them. Inside a

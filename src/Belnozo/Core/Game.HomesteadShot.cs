@@ -150,6 +150,10 @@ public sealed partial class Game
         }
     }
 
+    /// <summary>The home pictures' script for the request: <see cref="HsScript"/> run step by
+    /// step, each step yielding its wait in seconds.</summary>
+    private IEnumerable<float> HomesteadShotScript(HomesteadShotRequest shot) => new eur(-2) { bblp = this };
+
     private void HsPick(string name)
     {
         // Only one picture can be pending; a second pick before the frame is read replaces the
@@ -260,14 +264,14 @@ public sealed partial class Game
         });
         for (int i = 2; i <= 4; i++)
         {
-            plan.Roads.Add(new CellRun(z: deskZ - fz + i + 3, x0: deskX - fx + 3, length: 18));
+            plan.Roads.Add(new CellRun(Z: deskZ - fz + i + 3, X0: deskX - fx + 3, Len: 18));
         }
         for (int i = 0; i < 8; i++)
         {
-            plan.Plots.Add(new CellRun(z: deskZ - fz - 22 + i, x0: deskX - fx - YardBehind, length: 14));
+            plan.Plots.Add(new CellRun(Z: deskZ - fz - 22 + i, X0: deskX - fx - YardBehind, Len: 14));
         }
         // One run of wall, with a gate in it.
-        plan.Walls.Add(new CellRun(z: deskZ - fz + YardBehind, x0: deskX - fx - UndergroundFramesToGate, length: 24));
+        plan.Walls.Add(new CellRun(Z: deskZ - fz + YardBehind, X0: deskX - fx - UndergroundFramesToGate, Len: 24));
         plan.WallGates.Add(new Cell(deskX - fx, deskZ - fz + YardBehind));
         return plan;
     }

@@ -26,11 +26,11 @@ public sealed partial class Game
     {
         // Order matters: finished beats on, and the marked stage only comes back when the previous
         // quest is done and nothing else is active.
-        _incident = _quests.Finished(Quests.ItWasAnAmbush)
+        _incident = _quests.Finished(Quests.ItWasAnAmbushId)
             ? new IncidentRun(IncidentStage.Done)
-            : _quests.IsOn(Quests.ItWasAnAmbush)
+            : _quests.IsOn(Quests.ItWasAnAmbushId)
                 ? new IncidentRun(IncidentStage.Report)
-                : _quests.Finished(Quests.BackOnYourFeet) && _quests.Active == null
+                : _quests.Finished(Quests.BackOnYourFeetId) && _quests.Active == null
                     ? new IncidentRun(IncidentStage.Marked)
                     : null;
     }
@@ -42,8 +42,8 @@ public sealed partial class Game
     private void TickIncident(float dt)
     {
         // The incident is only marked between quests, never while another one is active.
-        if (_incident == null && Quests.AllBeforeFinished(_quests, Quests.ItWasAnAmbush)
-            && !_quests.Finished(Quests.ItWasAnAmbush) && _quests.Active == null)
+        if (_incident == null && Quests.AllBeforeFinished(_quests, Quests.ItWasAnAmbushId)
+            && !_quests.Finished(Quests.ItWasAnAmbushId) && _quests.Active == null)
         {
             _incident = new IncidentRun(IncidentStage.Marked);
         }
@@ -55,7 +55,7 @@ public sealed partial class Game
             : null;
         // The goal is cleared in every other stage, and also when no town was found.
         _map.QuestGoal = _incident is { Stage: IncidentStage.Report, Towns.Count: > 0 } report
-            ? (report.Towns[0].Col, report.Towns[0].Row, "REPORT THE ATTACK")
+            ? (report.Towns[0].X, report.Towns[0].Z, "REPORT THE ATTACK")
             : null;
 
         var run = _incident;

@@ -134,9 +134,8 @@ public sealed partial class Game : IDisposable
         // With no clearing yet the fog frame passes through untouched.
         if (s == null || s.Clear <= 0f)
             return fog;
-        var whole = fog;
         // At Clear 0.5 the far fog is halved; at Clear 1 it is gone entirely.
-        whole.FarPixels = fog.FarPixels * (1f - s.Clear);
+        var whole = fog with { FarPixels = fog.FarPixels * (1f - s.Clear) };
         return whole;
     }
 

@@ -95,6 +95,7 @@ public sealed partial class Game
             WrenPress();
             return;
         }
+        if (_screen == Screen.None && FishingKey(key)) return;
 
         switch (key)
         {
@@ -147,6 +148,9 @@ public sealed partial class Game
             case Key.E:
                 Interact();
                 return;
+            case Key.R:
+                if (PoleInHand) CycleBait();
+                return;
             case Key.F:
                 ToggleSightedDoor();
                 return;
@@ -166,8 +170,9 @@ public sealed partial class Game
         }
     }
 
-    /// <summary>E at what the eye is on: a person first, then a bench, the ride, what can be gathered,
-    /// the flax, a place's chest or door, and a dungeon's door.</summary>
+    /// <summary>E at what the eye is on: a person first, then a bench, a cast from a boat, the ride,
+    /// what can be gathered, the flax, a place's chest or door, a dungeon's door, and last a cast
+    /// with the pole over water.</summary>
     private void Interact()
     {
         if (_sightedVillager is { } talkTo)
@@ -176,12 +181,14 @@ public sealed partial class Game
             OpenScreen(Screen.Dialogue);
         }
         else if (_benches.Interact(_player)) { }
+        else if (_vehicles.Riding is { Kind: Rendering.VehicleKind.Boat } && TryCast()) { }
         else if (Online ? OnlineVehicleInteract() : _vehicles.Interact(_player, aground: _player.OnGround, world: _world)) { }
         else if (Online ? OnlineGatherPress() : _resources.Gather(_player, DoorEye, _camera.Forward)) { }
         else if (Online ? OnlineFlaxPress() : _wildFlax.Interact(_player)) { }
         else if (!Online && _pois.Interact(_player)) { }
         else if (Online && OnlinePoiPress()) { }
         else if (Online ? OnlineDungeonPress() : _dungeons.Interact(_player)) { }
+        else if (TryCast()) { }
     }
 
     /// <summary>A tab of the player's bar opens from the world or another tab, and closes itself.</summary>

@@ -7,6 +7,7 @@ using Belnozo.Audio;
 using Belnozo.Core.Intro;
 using Belnozo.Entities;
 using Belnozo.Items;
+using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;
 
@@ -528,5 +529,92 @@ public sealed partial class Game
         // The chief is frozen only when it is staged during Camp before its entrance has been
         // shown.
         boss.Scripted = run.Stage == PaybackStage.Camp && !run.BossShown;
+    }
+
+    /// <summary>PAYBACK's frame: its clocks, and the stage's own tick.</summary>
+    private void TickPayback(float dt)
+    {
+        if (_payback is not { } run) return;
+        run.Tick(dt);
+        switch (run.Stage)
+        {
+            case PaybackStage.Away:
+                TickPaybackAway(run, dt);
+                break;
+            case PaybackStage.Briefing:
+                TickPaybackBriefing(run, dt);
+                break;
+            case PaybackStage.Camp:
+                TickPaybackCamp(run, dt);
+                break;
+            case PaybackStage.Entrance:
+                TickPaybackEntrance(run, dt);
+                break;
+            case PaybackStage.Boss:
+                TickPaybackBoss(run, dt);
+                break;
+            case PaybackStage.Aftermath:
+                TickPaybackAftermath(run, dt);
+                break;
+            case PaybackStage.Leaving:
+                // The ending's talk is over once its cutscene is gone.
+                if (_cutscene is null) FinishPayback(run);
+                break;
+            case PaybackStage.Homeward:
+                TickPaybackHomeward(run, dt);
+                break;
+        }
+    }
+
+    /// <summary>The guards walk home; they are gone once there, or out of sight, or walking too long.</summary>
+    private void TickPaybackHomeward(PaybackRun run, float dt)
+    {
+        run.Walked += dt;
+        var walking = run.Guards.Where(g => g.IsAlive).ToList();
+        bool home = run.Home is not { } to
+            || walking.All(g => WolfPack.FlatMetres(g.Feet, to) < Payback.KeepUpMetres
+                || WolfPack.FlatMetres(g.Feet, _player.Position) > Payback.OutOfSightMetres);
+        if (home || run.Walked >= Payback.WalkCapSeconds)
+        {
+            foreach (var guard in run.Guards.ToArray()) _entities.Dismiss(guard);
+            run.Guards.Clear();
+            run.Enter(PaybackStage.Done);
+            return;
+        }
+        foreach (var guard in walking)
+        {
+            guard.Scripted = true;
+            guard.Stalk(_world, run.Home!.Value, V(Payback.WalkMetresPerSecond), dt);
+        }
+    }
+
+    /// <summary>E by the sergeant at the huddle: the captain is in, and the party goes under the black to the camp.</summary>
+    private (string Label, Action Use)? PaybackUse()
+    {
+        if (_payback is not { Stage: PaybackStage.Huddle } run || !_player.IsAlive) return null;
+        var sergeant = run.Guards.FirstOrDefault(g => g.IsAlive);
+        if (sergeant is null || WolfPack.FlatMetres(sergeant.Feet, _player.Position) > Payback.TalkMetres) return null;
+        return (Payback.TalkPrompt, () =>
+        {
+            run.Speaker = sergeant;
+            if (!_quests.IsOn(Quests.PaybackId)) _quests.Start(Quests.Payback);
+            run.Enter(PaybackStage.Away);
+            Console.WriteLine("Quest: PAYBACK - the captain is in; away to the camp.");
+        });
+    }
+
+    /// <summary>A death in the camp's fight wakes behind the rocks outside it, where the party hid.</summary>
+    private Vector3? PaybackRespawnAnchor() =>
+        PaybackTakesTheDeath && _payback?.Hide is { } hide ? hide : null;
+
+    /// <summary>The bandits still standing in the camp, over the fight.</summary>
+    private void DrawPaybackMeter(int w, int h)
+    {
+        if (_payback is not { } run || _screen != Screen.None) return;
+        int standing = CampSite(run) is null ? -1
+            : _entities.Mobs.Count(m => m.IsAlive && !m.Spared && _pois.Keeps(m) && !run.Guards.Contains(m));
+        if (Payback.MeterText(run.Stage, standing, run.CampPaid) is not { } text) return;
+        float x = w * 0.5f - BitmapFont.Measure(text, 2) * 0.5f;
+        _widgets.Ui.Text(x, 24f, 2, Widgets.White, text);
     }
 }

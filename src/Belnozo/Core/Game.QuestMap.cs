@@ -117,7 +117,7 @@ public sealed partial class Game
             }
             // States are kept by chest position and looked up again once ChestGlowEveryMs has
             // passed.
-            if (!_chestWaiting.TryGetValue(position, out var cached) || now - cached.At >= ChestGlowEveryMs)
+            if (!_chestWaiting.TryGetValue(position, out var cached) || now - cached.Seen >= ChestGlowEveryMs)
             {
                 // A chest waits only for a village that has a mayor, is not the story town, and
                 // has a chest count above zero.
@@ -127,7 +127,7 @@ public sealed partial class Game
                 };
                 cached = _chestWaiting[position] = (waiting, now);
             }
-            if (cached.Waiting)
+            if (cached.Open)
             {
                 // The glow sits one cell above the blueprint's top at a quarter unit a cell; a top
                 // cell of Y 9 gives 2.5, the same as with no blueprint.

@@ -58,8 +58,8 @@ public sealed partial class Game
         // Tab opens the bag; BotWear then does the clicks, starting from step 0 with the square
         // pick.
         bot.Want.Taps.Add(Key.Tab);
-        BotLog($"better gear in the bag ({better.Value.def.Id}: {BotGearScore(better.Value.def):F1}"
-            + $" against {(_player.Equipment.Get(better.Value.def.Slot) is { } worn ? $"{BotGearScore(worn):F1}" : "nothing")} worn)"
+        BotLog($"better gear in the bag ({better.Value.Item.Id}: {BotGearScore(better.Value.Item):F1}"
+            + $" against {(_player.Equipment.Get(better.Value.Item.Slot) is { } worn ? $"{BotGearScore(worn):F1}" : "nothing")} worn)"
             + " - opening the bag to put it on");
         return true;
     }
@@ -440,7 +440,7 @@ public sealed partial class Game
             .Where(d => d.Choice.Chosen is not null && !d.Choice.Faded)
             .Select(d => (label: d.Choice.Label, at: new Vector2(
                 224f,
-                d.Layout + DialogueScreen.HeightOf(d.Choice) * 0.5f)))
+                d.Y + DialogueScreen.HeightOf(d.Choice) * 0.5f)))
             .ToList();
         var buttons = string.Join(" / ", lines.Select(l => l.label).Concat(bot.LastButtons.Select(b => $"[{b.label}]")));
         // Each new set of offers is logged once; a repeated screen stays quiet.
@@ -532,7 +532,7 @@ public sealed partial class Game
     /// <summary>Names the place the player is standing in: a village close by first, then the
     /// nearest point of interest in reach (with whether it is standing), or <c>null</c> out in
     /// the wilds or when the place cannot be read.</summary>
-    private (string term, string name, bool village, bool defined)? BotPlaceHere()
+    private (string Key, string Name, bool Village, bool Hostile)? BotPlaceHere()
     {
         var p = _player.Position;
         var blockX = (int)MathF.Floor(p.X);
@@ -581,7 +581,7 @@ public sealed partial class Game
             {
                 var term = $"poi:{poi.SiteX},{poi.SiteZ}";
                 var named = poi.Blueprint.Name;
-                // A blank blueprint name falls back to the blueprint id; defined is true when the
+                // A blank blueprint name falls back to the blueprint id; Hostile is true when the
                 // site has anything standing.
                 return (term, named is { Length: > 0 } ? named : poi.Blueprint.Id,
                     false, _pois.Standing(poi) > 0);

@@ -87,7 +87,7 @@ public sealed partial class Game : IDisposable
             foreach (var n in notes) Console.WriteLine("Trailer " + scene.Id + ": " + n);
         }
 
-        if (_worldBoss != null) EndWorldBossFight(boughtClear: false, cleared: false);
+        if (_worldBoss != null) EndWorldBossFight(won: false, serverEnded: false);
         // Close the open screens back to the world or the title.
         for (int i = 0; i < 6 && _screen is not Screen.None and not Screen.MainMenu; i++) CloseScreen();
         // Every per-scene field is reset here so nothing from the previous take carries into this

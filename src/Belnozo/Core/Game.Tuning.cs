@@ -50,6 +50,7 @@ public sealed partial class Game
     internal const float IntoVillageSearchMetres = 40f;
     internal const float LaunchReach = 12f;
     internal const float FootageStep = 3.2f;
+    internal const float HardcoreCost = 0.4f;
 
     /// <summary>The sea the opening sails on: the generator's sea, its water standing just under
     /// the top of its block.</summary>

@@ -72,7 +72,7 @@ public sealed partial class Game
         {
             // An ally reports its exit only when the server did not end the fight itself; the
             // host-side teardown below is never run for an ally.
-            EndWorldBossAlly(run, reportExit: !serverEnded, won ? "THE FIGHT IS WON" : "YOU LEFT THE FIGHT");
+            EndWorldBossAlly(run, tellServer: !serverEnded, won ? "THE FIGHT IS WON" : "YOU LEFT THE FIGHT");
             return;
         }
         // Cleared first, so anything called during the teardown sees no fight running and a second
@@ -91,13 +91,13 @@ public sealed partial class Game
         }
         Cutscene? grab = run.Grab; // a fight left off mid-climb leaves the camera's stage open
         if (grab != null && ReferenceEquals(_cutscene, grab)) grab.Close();
-        KeepThePillars(run, keep: false);
+        KeepThePillars(run, all: false);
         // The arena comes down: its blocks put back to air, the player's changes forgotten.
         _player.MoveBoost = 1f;
         _player.JumpSnap = 1f;
         // Every isle block goes back to air in one batch, and its override is dropped so the
         // world's own generation shows there again.
-        _world.SetBlocks(run.Isle.Select(p => (p.X, p.Y, p.Z, BlockType.Air)));
+        _world.SetBlocks(run.Isle.Select(p => (p.Item1, p.Item2, p.Item3, BlockType.Air)));
         foreach ((int ax, int ay, int az) in run.Isle) _world.ForgetOverride(ax, ay, az);
         run.Wreck?.Dispose();
         PutBackTheKit(run.Kit);

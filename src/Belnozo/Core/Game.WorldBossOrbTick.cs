@@ -113,7 +113,7 @@ public sealed partial class Game
             Vector3 nearest = beam.Kind == WorldBossFight.BeamKind.Bar ? NearestOn(here, beam.BarA, beam.BarB) : NearestOn(here, beam.From, beam.To);
             float falloff = Vector3.Distance(here, nearest) / 2f;
             float volume = ChestClearMetres * Math.Clamp(1f - falloff / 300f, WorldBossNameUnder, 1f) * MathF.Min(1f, beam.Alpha);
-            float pitch = beam.Kind is WorldBossFight.BeamKind.Ray or WorldBossFight.BeamKind.Bar or WorldBossFight.BeamKind.Pull ? 0.72f : 1f;
+            float pitch = beam.Kind is WorldBossFight.BeamKind.Tractor or WorldBossFight.BeamKind.Bar or WorldBossFight.BeamKind.Pull ? 0.72f : 1f;
             // The loop keys are numbered by the order of burning beams this frame, so one voice
             // per slot gets reused rather than one per beam.
             Sfx.Loop("world_boss_beam_" + now++, "beam_hum", here, volume, pitch);

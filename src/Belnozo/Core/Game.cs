@@ -40,7 +40,7 @@ public sealed partial class Game : IDisposable
     private readonly PostKeeper _posts = new();
     private readonly RelicKeeper _relics = new();
     private readonly TutorialKeeper _tutorials = new();
-    private readonly ItemDatabase _playerItems = new(Paths.PlayerItems, open: false);
+    private readonly ItemDatabase _playerItems = new(Paths.PlayerItems, seedDerived: false);
     private readonly List<MobBlueprint> _mobModelRefreshes = [];
     private readonly List<Villager> _villagers = [];
     private readonly DayCycle _day = new(0.35f);
@@ -91,7 +91,7 @@ public sealed partial class Game : IDisposable
     private string _homesteadShelfPrint = "";
     private readonly Queue<Task<HomesteadWorks.Prepared>> _homesteadLaying = new();
     private readonly TitleCard _landCard = new();
-    private readonly Dictionary<string, (RectI Land, IReadOnlyList<IWildKeepOut> Shelter)> _homesteadStrokes =
+    private readonly Dictionary<string, (RectI Window, IReadOnlyList<IWildKeepOut> Strokes)> _homesteadStrokes =
         new(StringComparer.Ordinal);
     private readonly object _homesteadStrokesGate = new();
     private readonly List<(string Asset, Vector3 Position, bool Full, int Rng)> _editNearProps = [];
@@ -132,7 +132,7 @@ public sealed partial class Game : IDisposable
     private readonly OnlineMayorClient _mayorClient = new(null);
     private readonly OnlineMayorNotices _mayorNotices = new(null);
     private string _onlineNote = "";
-    private readonly List<(uint Request, double AskedAt, Action<Belnozo.Online.StResult> Hear)> _storageWaiting = [];
+    private readonly List<(uint Seq, double AskedAt, Action<Belnozo.Online.StResult> Then)> _storageWaiting = [];
     private double _vehicleAskedAt = double.NegativeInfinity;
     private readonly OnlineSky _onlineSky = new();
     private readonly WallsWord _wallsWord = new();
@@ -488,6 +488,8 @@ public sealed partial class Game : IDisposable
         bool reporting = _report.IsOpen;
         bool screenUp = _screen != Screen.None;
         bool handsOff = reporting || screenUp || _player.StunnedFor > 0f || StoryScenePlaying || StoryHoldsThePlayer;
+        // A line in the water, or a catch coming in, holds the angler where she stands.
+        if (FishingHoldsTheAngler) handsOff = true;
 
         // The wish to move lies along the camera's flat ground.
         Vector3 wish = Vector3.Zero;
@@ -523,7 +525,7 @@ public sealed partial class Game : IDisposable
         {
             NoteRideKeys(false, false, false);
             if (Online) RescueEmbeddedCaptain(dt);
-            _player.Update(_world, dt, wish, jump, sprint, descend, faceYaw: WorldBossTurnsToTheWay ? faceYaw : null);
+            _player.Update(_world, dt, wish, jump, sprint, descend, viewYaw: WorldBossTurnsToTheWay ? faceYaw : null);
 
             // The beach's first quest holds the captain to the landing until the tutorial is over (GameLanding).
             KeepToTheLanding();
@@ -555,6 +557,7 @@ public sealed partial class Game : IDisposable
         TickFurnaceSmoke(dt);
         TickRangeSteam(dt);
         TickTrapSounds();
+        TickFishing(dt);
 
         // The story, the quests and the fights it stages.
         TickQuests(dt);

@@ -395,7 +395,7 @@ namespace Belnozo.Core
             if (!_boards.CanStand((int)System.MathF.Floor(at.X), (int)System.MathF.Floor(at.Z))) return false;
             TownBoardKeeper.Election turnout = _boards.Stand(at);
             Told(TownBoardKeeper.Says(turnout));
-            Belnozo.Audio.Sfx.Play(turnout.Outcome == TownBoardKeeper.ElectionOutcome.Took ? "level_up" : "ui_deny", 0.8f, 1f);
+            Belnozo.Audio.Sfx.Play(turnout.Outcome == TownBoardKeeper.Ballot.Won ? "level_up" : "ui_deny", 0.8f, 1f);
             return true;
         }
     }

@@ -130,7 +130,7 @@ public sealed partial class Game
 		case EditRequest.Gather when result.Outcome is EditOutcome.NotThere: Told("NOTHING TO GATHER HERE"); break;
 		case EditRequest.Unstuck when result.Outcome is EditOutcome.Done:
 			// The session already put us there; out of any vehicle, and the button goes cold for a while.
-			_vehicles.Eject(_player, onWater: false);
+			_vehicles.Eject(_player, announce: false);
 			// When the host gives no cooldown, 10 seconds is used.
 			_unstuckReadyAt = _elapsed + (result.Seconds > 0 ? result.Seconds : 10f);
 			CloseScreen();
@@ -213,7 +213,7 @@ public sealed partial class Game
 				if (_fishAskedFor >= 4f) // the wire is gone for good, not for a frame: let go
 				{
 					OnlineLineAbandoned();
-					Note("THE SERVER DID NOT ANSWER");
+					Told("THE SERVER DID NOT ANSWER");
 					return CastStep.Cancel;
 				}
 				return CastStep.Wait;
@@ -222,7 +222,7 @@ public sealed partial class Game
 			// old message.
 			default: // FishAsk.None: declined: surface the host's reason
 				_fishAsk = FishAsk.None;
-				if (_fishRefusal is { Length: > 0 } told) Note(told);
+				if (_fishRefusal is { Length: > 0 } told) Told(told);
 				_fishRefusal = null;
 				return CastStep.Cancel;
 		}
@@ -348,7 +348,7 @@ public sealed partial class Game
 				_fishCatchCount = Math.Clamp((int)answer.Count, 1, 2);
 				StartTheCatch(fish, line.Lure, _fishCatchCount);
 			}
-			else Note(answer.Line.Length > 0 ? answer.Line : "IT GOT AWAY...");
+			else Told(answer.Line.Length > 0 ? answer.Line : "IT GOT AWAY...");
 			_line = null;
 			return;
 		}
@@ -359,7 +359,7 @@ public sealed partial class Game
 			_fishAwaitingCatch = false;
 			_fishLandSent = false;
 			_fishLineOpen = false;
-			Note("THE SERVER DID NOT ANSWER");
+			Told("THE SERVER DID NOT ANSWER");
 			_line = null;
 		}
 	}
@@ -449,7 +449,7 @@ public sealed partial class Game
 		_fishAwaitingCatch = false;
 		_fishLandSent = false;
 		if (_line is { Out: true } l) l.ReelIn();
-		if (answer.Line.Length > 0) Note(answer.Line);
+		if (answer.Line.Length > 0) Told(answer.Line);
 	}
 
 	/// <summary>Remembers which station each open kitchen screen shows, and returns the action that rebinds

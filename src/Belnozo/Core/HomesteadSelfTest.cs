@@ -179,4 +179,79 @@ internal static partial class HomesteadSelfTest
     w.Features.Warm(new RectI(cx - 16, cz - 16, cx + 24, cz + 16));
     return yard;
   }
+
+  // ---------------------------------------------------------------------------
+  // The checks' shared helpers.
+
+  /// <summary>Prints why and returns false, so `ok || Say(...)` fails a check with its reason.</summary>
+  internal static bool Say(string why)
+  {
+    Console.WriteLine(why);
+    return false;
+  }
+
+  /// <summary>One named check: prints pass or FAIL and gives the failures it adds (0 or 1). A check
+  /// that throws is a failure with the exception printed, so the checks after it still run.</summary>
+  private static int Check(string name, Func<bool> test)
+  {
+    bool ok;
+    try { ok = test(); }
+    catch (Exception e) { Console.WriteLine("    threw " + e.GetType().Name + ": " + e.Message); ok = false; }
+    Console.WriteLine("  " + (ok ? "pass" : "FAIL") + "  " + name);
+    return ok ? 0 : 1;
+  }
+
+  /// <summary>A section with no checks written yet: said so, and counted as one failure, so an
+  /// empty section never passes as a clean one.</summary>
+  private static int Stub(string section, string id)
+  {
+    Console.WriteLine($"  FAIL  {section} ({id}): this section has no checks yet");
+    return 1;
+  }
+
+  /// <summary>The game's source folder (src/Belnozo), found by walking up from the binary to the
+  /// solution file; the working folder when there is none, and the source checks then fail on a
+  /// missing file.</summary>
+  private static string SourceRoot()
+  {
+    var dir = new DirectoryInfo(AppContext.BaseDirectory);
+    while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Belnozo.slnx")))
+      dir = dir.Parent;
+    return Path.Combine(dir?.FullName ?? ".", "src", "Belnozo");
+  }
+
+  /// <summary>One source file under src/Belnozo, with its line ends made plain.</summary>
+  private static string Read(params string[] parts) =>
+    File.ReadAllText(Path.Combine(SourceRoot(), Path.Combine(parts))).Replace("\r\n", "\n");
+
+  /// <summary>Each pin must stand in the source verbatim; the first one missing says its reason
+  /// and the text looked for.</summary>
+  private static bool Pins(string source, params (string Text, string Why)[] pins)
+  {
+    foreach (var (text, why) in pins)
+      if (!source.Contains(text, StringComparison.Ordinal))
+        return Say($"    {why} ({text})");
+    return true;
+  }
+
+  /// <summary>True when the first `first` stands before the first `then` after it; otherwise says
+  /// why (or which of the two is missing).</summary>
+  private static bool Ordered(string source, string first, string then, string why)
+  {
+    int a = source.IndexOf(first, StringComparison.Ordinal);
+    if (a < 0) return Say($"    {why} ({first} is missing)");
+    int b = source.IndexOf(then, StringComparison.Ordinal);
+    if (b < 0) return Say($"    {why} ({then} is missing)");
+    return b > a || Say($"    {why} ({then} comes before {first})");
+  }
+
+  /// <summary>The text from `from` up to the next `to` after it; empty when `from` is missing, the
+  /// rest of the text when `to` is.</summary>
+  private static string Between(string source, string from, string to)
+  {
+    int a = source.IndexOf(from, StringComparison.Ordinal);
+    if (a < 0) return "";
+    int b = source.IndexOf(to, a + from.Length, StringComparison.Ordinal);
+    return b < 0 ? source[a..] : source[a..b];
+  }
 }

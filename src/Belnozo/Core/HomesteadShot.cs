@@ -278,7 +278,7 @@ internal static class HomesteadShot
             string where = generator.NaturalBiome(record.FounderX + rules.Span / 2,
                 record.FounderZ + rules.Span / 2).ToString();
             screen.SetLand(
-                new ap<LandRow>(HomesteadOffice.RowOf(host.Keeper.Get(record.Id)!, rules, dress?.Item1 ?? "", where,
+                new SingleItemList<LandRow>(HomesteadOffice.RowOf(host.Keeper.Get(record.Id)!, rules, dress?.Item1 ?? "", where,
                     HomesteadOffice.AtOwnDesk(record, host.Feet))),
                 host.Keeper.Owed,
                 120, "", true);
@@ -332,7 +332,7 @@ internal static class HomesteadShot
         public ClaimMode Mode => ClaimMode.Single;
         public HomesteadKeeper Keeper { get; } = new();
         public long NowUtc { get; set; } = 1790000000;
-        public ClaimFacts? Facts { get; set; }
+        public ClaimFacts Facts { get; set; }
         /// <summary>
         /// No obstacles are ever reported, so only terrain, water and roads can refuse a square.
         /// </summary>

@@ -88,20 +88,20 @@ public static class IncidentSelfTest
             });
             // With the two earlier quests finished and this one not begun, the checkpoint is
             // already the wreck.
-            if (StoryCheckpoints.At(keeper, useRoom: true) != StoryPoint.Aftermath)
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) != StoryPoint.Aftermath)
                 return Say("    BACK ON YOUR FEET over is not THE WRECK's checkpoint");
             keeper.Start(quest, holdFirst: true);
             // Starting the quest with its first objective held for the cutscene must not move the
             // checkpoint.
-            if (StoryCheckpoints.At(keeper, useRoom: true) != StoryPoint.Aftermath)
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) != StoryPoint.Aftermath)
                 return Say("    the cutscene at the wreck is a checkpoint of its own");
             keeper.Give();
-            if (StoryCheckpoints.At(keeper, useRoom: true) != StoryPoint.Report)
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) != StoryPoint.Report)
                 return Say("    the report given is not THE REPORT's checkpoint");
-            keeper.Complete("report_the_incident", scripted: false);
+            keeper.Complete("report_the_incident");
             keeper.Finish();
             // Once the quest is finished, there is no checkpoint for it at all.
-            if (StoryCheckpoints.At(keeper, useRoom: true) != null)
+            if (StoryCheckpoints.At(keeper, ambushPlaced: true) != null)
                 return Say("    the quest over is still a checkpoint");
 
             // The testing snapshots, by name and number.
@@ -251,10 +251,10 @@ public static class IncidentSelfTest
             {
                 var horizontal = new Vector2(Incident.ChimneyOffset(chimney).X,
                     Incident.ChimneyOffset(chimney).Z);
-                // Chimney 0 is the middle. Every other chimney must stand ChimneyRingMetres off it
+                // Chimney 0 is the middle. Every other chimney must stand ChimneySpreadMetres off it
                 // on the ground, within 1 cm, with height ignored.
                 float metres = horizontal.Length() * WorldScale.MetresPerVoxel;
-                if (MathF.Abs(metres - Incident.ChimneyRingMetres) > 0.01f)
+                if (MathF.Abs(metres - Incident.ChimneySpreadMetres) > 0.01f)
                     return Say($"    chimney {chimney} stands {metres:F1} m off the middle");
                 // Each chimney is compared only with earlier ring chimneys, so every pair is
                 // tested once. Two closer than 3 m would read as one column.
@@ -264,7 +264,7 @@ public static class IncidentSelfTest
             }
             if (Incident.PlumeHeightMetres < 40f) return Say($"    the column stands {Incident.PlumeHeightMetres:F0} m");
             // By half its age limit, a puff must be at least twice as wide as at birth.
-            if (Incident.PuffWidthMetres(Incident.PuffAgeLimit * 0.5f) < Incident.PuffWidthMetres(0f) * 2f)
+            if (Incident.PuffWidthMetres(Incident.Life * 0.5f) < Incident.PuffWidthMetres(0f) * 2f)
                 return Say("    the smoke does not spread as it rises");
 
             // A puff grows as it is left to age.

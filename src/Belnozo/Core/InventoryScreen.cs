@@ -1126,6 +1126,9 @@ public sealed partial class InventoryScreen
     /// <summary>True while the split dialog is up.</summary>
     internal bool SplitBoxUp => _splitting is not null;
 
+    /// <summary>True while the split or the combine dialog is up over the bag.</summary>
+    private bool BoxUp => _splitting is not null || _combining is not null;
+
     private static string Truncate(string text, int max) =>
         text.Length > max ? text[..(max - 1)] + "." : text;
 

@@ -193,6 +193,27 @@ public sealed class IsoCanvas
         (new(0, 0, -1), 0, 1, 3, 2),  // north  (-z)
     };
 
+    /// <summary>
+    /// Queue a unit cell's open faces — those not against another cell of
+    /// `Voxels` and not turned away from the eye — shaded by facing.
+    /// </summary>
+    public void AddCellFaces(int x, int y, int z, Vector4 fill)
+    {
+        Span<Vector3> corner = stackalloc Vector3[8];
+        for (var i = 0; i < 8; i++)
+            corner[i] = ToView(new Vector3(x + (i & 1), y + ((i >> 1) & 1), z + ((i >> 2) & 1)));
+        foreach (var (normal, c0, c1, c2, c3) in CellFaces)
+        {
+            if (Voxels.ContainsKey((x + (int)normal.X, y + (int)normal.Y, z + (int)normal.Z))) continue;
+            if (RotateDir(normal).Z < 0) continue;
+            var shade = FaceShade(normal);
+            _facets.Add(new(
+                (corner[c0].Z + corner[c1].Z + corner[c2].Z + corner[c3].Z) / 4,
+                new[] { Project(corner[c0]), Project(corner[c1]), Project(corner[c2]), Project(corner[c3]) },
+                new Vector4(fill.X * shade, fill.Y * shade, fill.Z * shade, fill.W), true, null, null));
+        }
+    }
+
 
     /// <summary>Depth-sort the queued faces, highlight the front-most clickable one under the mouse, and draw each with its click regions.</summary>
     public void Emit()

@@ -238,12 +238,12 @@ public sealed class JobBenchScreen
             // Shell cells keep their side, since the shell records which side of the armour a
             // block is on; the other benches always lay whole blocks.
             return _shell.SidedCells()
-                .Select(c => new JobCell(c.X, c.Y, c.Z, (int)c.Material, c.Side)).ToList();
+                .Select(c => new JobCell(c.x, c.y, c.z, (int)c.material, c.side)).ToList();
         }
 
         if (_asset is not null)
         {
-            return _asset.Cells.Select(p => new JobCell(p.Key.X, p.Key.Y, p.Key.Z, (byte)p.Value, ArmourSide.Whole)).ToList();
+            return _asset.Cells.Select(p => new JobCell(p.Key.x, p.Key.y, p.Key.z, (byte)p.Value, ArmourSide.Whole)).ToList();
         }
 
         return _built.Select(p => new JobCell(p.Key.X, p.Key.Y, p.Key.Z, p.Value, ArmourSide.Whole)).ToList();

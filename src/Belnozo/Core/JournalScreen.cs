@@ -1012,7 +1012,7 @@ public sealed class JournalScreen
         float inset = _compact ? 6f : 10f;
         _w.Ui.Rect(boxX, boxY, boxSide, boxSide, CharacterTheme.PanelDeep);
         _w.Ui.RectOutline(boxX, boxY, boxSide, boxSide, 2,
-            chosen.Rarity == ItemRarity.Common ? CharacterTheme.Edge : Rarities.Colour(chosen.Rarity));
+            chosen.Rarity == Rarity.Common ? CharacterTheme.Edge : Rarities.Colour(chosen.Rarity));
         float inner = boxSide - inset * 2f;
         // The design's catalogued twin when there is one, so the box shows the thing itself
         // rather than the particular copy the player holds.

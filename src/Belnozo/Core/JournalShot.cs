@@ -32,10 +32,10 @@ internal static class JournalShot
         // dungeon list recorded as beaten.
         keeper.RestoreFrom(Array.Empty<string>(),
             new Dictionary<string, int> { ["kills"] = 212, ["furniture"] = 7 },
-            [.. Achievements.BossesIn(keeper.Dungeons()).Take(1).Select(boss => boss.Id)]);
+            [.. Achievements.BossesIn(keeper.Dungeons()).Take(1).Select(boss => boss.Key)]);
         // Watch must come before the Earn calls so the keeper can attribute those achievements to
         // this player.
-        keeper.Watch(player);
+        keeper.Watch(player, null, false, false);
         foreach (var earned in new[] { Achievements.KillWith(Archetype.Sword), Achievements.KillWith(Archetype.Axe), Achievements.Craft(Archetype.Sword), "craft.furniture", Achievements.CraftWith(ForgeMaterial.Brass),
             Achievements.Learn(GearUse.Wield, 1), Achievements.Learn(GearUse.Wield, 2), Achievements.Learn(GearUse.Wear, 1), Achievements.Ride(VehicleKind.Balloon) })
             keeper.Earn(earned, player);
@@ -155,8 +155,8 @@ internal static class JournalShot
         var player = new Player();
         keeper.RestoreFrom(Array.Empty<string>(),
             new Dictionary<string, int> { ["kills"] = 212, ["furniture"] = 7 },
-            [.. Achievements.BossesIn(keeper.Dungeons()).Take(1).Select(boss => boss.Id)]);
-        keeper.Watch(player);
+            [.. Achievements.BossesIn(keeper.Dungeons()).Take(1).Select(boss => boss.Key)]);
+        keeper.Watch(player, null, false, false);
         foreach (var earned in new[] { Achievements.KillWith(Archetype.Sword), Achievements.KillWith(Archetype.Axe), Achievements.Craft(Archetype.Sword), "craft.furniture", Achievements.CraftWith(ForgeMaterial.Brass),
             Achievements.Learn(GearUse.Wield, 1), Achievements.Learn(GearUse.Wield, 2), Achievements.Learn(GearUse.Wear, 1), Achievements.Ride(VehicleKind.Balloon) })
             keeper.Earn(earned, player);
@@ -188,7 +188,7 @@ internal static class JournalShot
                     var kind = armourRow ? BlueprintKind.Helmet : BlueprintKind.Sword;
                     // Up to four eligible designs are granted. The second one, when there is one,
                     // is selected so that it shows in detail.
-                    var teaching = Blueprints.Eligible(items.All, kind).Take(4).ToList();
+                    var teaching = Blueprints.Eligible(items.All, kind, 1).Take(4).ToList();
                     foreach (var design in teaching) Blueprints.Grant(shelf, design);
                     journal.Show(JournalScreen.Page.Collections); journal.ChooseKindForChecks(kind);
                     if (teaching.Count > 1) journal.ChooseDesignForChecks(teaching[1].Id);

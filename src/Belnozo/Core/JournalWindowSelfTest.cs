@@ -30,7 +30,7 @@ public static class JournalWindowSelfTest
     /// <summary>A library of items, built once. Shared, so this runs only on the test's thread.</summary>
     private static readonly Lazy<ItemDatabase> Library = new(() =>
     {
-        ItemDatabase db = new(Paths.Items, includeFallbacks: true);
+        ItemDatabase db = new(Paths.Items, true);
         db.Load();
         return db;
     });
@@ -123,7 +123,7 @@ public static class JournalWindowSelfTest
             Keeper = new AchievementKeeper(book);
             Keeper.RestoreFrom([], new Dictionary<string, int> { ["kills"] = 212, ["furniture"] = 7 },
                 [.. Achievements.BossesIn(Keeper.Dungeons()).Take(1).Select(boss => boss.Item1)]);
-            Keeper.Watch(Player);
+            Keeper.Watch(Player, null, false, false);
             foreach (string id in new[]
             {
                 Achievements.KillWith(Archetype.Sword), Achievements.KillWith(Archetype.Axe),
@@ -141,7 +141,7 @@ public static class JournalWindowSelfTest
                 Quests.Finish();
             }
             if (nextOne) Next = new Vector3(WorldScale.ToVoxels(140), 0, 0);
-            Shelf = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_journalwin_shelf_" + Guid.NewGuid().ToString("N")), includeFallbacks: false);
+            Shelf = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_journalwin_shelf_" + Guid.NewGuid().ToString("N")), false);
             if (found || many)
             {
                 foreach (BlueprintKind kind in new[] { BlueprintKind.Sword, BlueprintKind.Chest })
@@ -488,7 +488,7 @@ public static class JournalWindowSelfTest
             // Only text to the right of 45% of the body counts, which is the card's side of the
             // page. An AND ... MORE there would mean objectives were cut off.
             if (written.Any(r => r.Text.StartsWith("AND ", StringComparison.Ordinal)
-                && r.Text.EndsWith(" MORE", StringComparison.Ordinal) && r.X > told.Journal.BodyRect.X + told.Journal.BodyRect.Width * 0.45f))
+                && r.Text.EndsWith(" MORE", StringComparison.Ordinal) && r.X > told.Journal.BodyRect.X + told.Journal.BodyRect.W * 0.45f))
                 return Say($"{w}x{h}: the finished SHIPWRECKED's card says there are more objectives than it shows");
 
             // And a quest at its last step: its current objective is written out on its card.
@@ -502,7 +502,7 @@ public static class JournalWindowSelfTest
                 return Say($"the fixture could not bring SHIPWRECKED to its last step (it stands at {last.Quests.Step})");
             last.Frame();
             string currentText = Quests.Shipwrecked.Objectives[^1].Text.ToUpperInvariant();
-            if (last.Said().Where(r => r.Text == currentText && r.X > last.Journal.BodyRect.X + last.Journal.BodyRect.Width * 0.45f).ToList() is [])
+            if (last.Said().Where(r => r.Text == currentText && r.X > last.Journal.BodyRect.X + last.Journal.BodyRect.W * 0.45f).ToList() is [])
                 return Say($"{w}x{h}: SHIPWRECKED at its last step does not show its objective on now, '{currentText}', on the card");
         }
 
@@ -531,7 +531,7 @@ public static class JournalWindowSelfTest
             ItemThumbnails.Current = service;
             Rig empty = new();
             empty.Show(JournalScreen.Page.TownBoard);
-            service.Settle(timeoutMs: 60000);
+            service.Settle();
             empty.Frame();
             string page = empty.Page();
             string[] wanted = ["WORK IN HAND", "NO WORK IN HAND", "YOU HAVE TAKEN ON NO WORK.",
@@ -558,7 +558,7 @@ public static class JournalWindowSelfTest
             if (!painter.Items().Any(i => i.Asset == "structure:town_hall")) return Say("the help panel never asked for the town hall");
             // The town hall is a square picture at least 60 wide in the lower 40% of the body.
             if (!empty.Ui.PicturesForChecks.Any(p => MathF.Abs(p.W - p.H) < 0.01f && p.W >= 60
-                && p.Y > empty.Journal.BodyRect.Y + empty.Journal.BodyRect.Height * 0.6f))
+                && p.Y > empty.Journal.BodyRect.Y + empty.Journal.BodyRect.H * 0.6f))
                 return Say("no picture of the town hall at the foot of the page");
 
             // A board asks for the town's own things, and never a weapon or a piece of armour.
@@ -749,14 +749,14 @@ public static class JournalWindowSelfTest
         // library's own object.
         if (view.Item != designs[0] && view.Item.Id != designs[0].Id) return Say("the first blueprint is not the one turning (" + view.Item.Name + ")");
         if (view.PxPerVoxel <= 0 || MathF.Abs(view.Spin - 1.25f) > 0.0001f) return Say($"the model's scale is {view.PxPerVoxel} and its spin {view.Spin}");
-        if (view.W <= 0 || view.X < found2.Journal.BodyRect.X || view.X + view.W > found2.Journal.BodyRect.X + found2.Journal.BodyRect.Width)
+        if (view.W <= 0 || view.X < found2.Journal.BodyRect.X || view.X + view.W > found2.Journal.BodyRect.X + found2.Journal.BodyRect.W)
             return Say("the model's well is not inside the page");
         // The clip must cover the whole well, or the turning model would be cut at its edges.
         if (view.ClipW < view.W || view.ClipH < view.H) return Say("the model's clip is smaller than its well");
 
         // The second of them too: a press on its row turns that one.
         PhysicsSelfTest.Written second = found2.Said().First(r => r.Text == designs[1].Name.ToUpperInvariant()
-            && r.X > found2.Journal.BodyRect.X + found2.Journal.BodyRect.Width * 0.45f);
+            && r.X > found2.Journal.BodyRect.X + found2.Journal.BodyRect.W * 0.45f);
         found2.Click(new Vector2(second.X + 4, second.Y + 4));
         if (found2.Journal.Views.Count != 1 || found2.Journal.Views[0].Item.Id != designs[1].Id)
             return Say("a press on " + designs[1].Name + " turns " + (found2.Journal.Views.FirstOrDefault().Item?.Name ?? "nothing"));
@@ -823,7 +823,7 @@ public static class JournalWindowSelfTest
         if (all.Count < 9) return Say($"the fixture found only {all.Count} swords: the list never outgrows its room");
         string top = all[0].Name.ToUpperInvariant();
         List<PhysicsSelfTest.Written> shown = [.. many.Said()
-            .Where(r => r.X > many.Journal.BodyRect.X + many.Journal.BodyRect.Width * 0.5f
+            .Where(r => r.X > many.Journal.BodyRect.X + many.Journal.BodyRect.W * 0.5f
                 && all.Any(d => d.Name.ToUpperInvariant() == r.Text))];
         if (shown.Count == 0 || shown.Count >= all.Count)
             return Say($"{shown.Count} of {all.Count} blueprints on show: the list should show some and not all");
@@ -831,17 +831,17 @@ public static class JournalWindowSelfTest
         Vector2 onTheList = new(shown[0].X + 6, shown[0].Y + 6);
         // The kinds column is recorded before scrolling so the check can prove that the wheel over
         // the blueprints leaves that column alone.
-        string before = string.Join('|', many.Said().Where(r => r.X < many.Journal.BodyRect.X + many.Journal.BodyRect.Width * 0.45f).Select(r => r.Text));
+        string before = string.Join('|', many.Said().Where(r => r.X < many.Journal.BodyRect.X + many.Journal.BodyRect.W * 0.45f).Select(r => r.Text));
         // One frame with the pointer over the list comes before the scroll, because the journal
         // learns where the pointer is only from a drawn frame.
         many.Frame(onTheList);
         many.Journal.OnScroll(-2);
         many.Frame(onTheList);
         List<PhysicsSelfTest.Written> scrolled = [.. many.Said()
-            .Where(r => r.X > many.Journal.BodyRect.X + many.Journal.BodyRect.Width * 0.5f
+            .Where(r => r.X > many.Journal.BodyRect.X + many.Journal.BodyRect.W * 0.5f
                 && all.Any(d => d.Name.ToUpperInvariant() == r.Text))];
         if (scrolled.Count == 0 || scrolled[0].Text == top) return Say("the wheel over the list of blueprints did not scroll it");
-        string after = string.Join('|', many.Said().Where(r => r.X < many.Journal.BodyRect.X + many.Journal.BodyRect.Width * 0.45f).Select(r => r.Text));
+        string after = string.Join('|', many.Said().Where(r => r.X < many.Journal.BodyRect.X + many.Journal.BodyRect.W * 0.45f).Select(r => r.Text));
         if (after != before) return Say("the wheel over the blueprints scrolled the kinds as well");
         PhysicsSelfTest.Written pick = scrolled[0];
         many.Click(new Vector2(pick.X + 4, pick.Y + 4));
@@ -851,11 +851,11 @@ public static class JournalWindowSelfTest
         // Off the list, the wheel leaves the blueprints where they are.
         Rig elsewhere = new(many: true);
         elsewhere.Show(JournalScreen.Page.Collections);
-        string fromTop = elsewhere.Said().Where(r => r.X > elsewhere.Journal.BodyRect.X + elsewhere.Journal.BodyRect.Width * 0.5f
+        string fromTop = elsewhere.Said().Where(r => r.X > elsewhere.Journal.BodyRect.X + elsewhere.Journal.BodyRect.W * 0.5f
             && all.Any(d => d.Name.ToUpperInvariant() == r.Text)).Select(r => r.Text).First();
         elsewhere.Journal.OnScroll(-2);
         elsewhere.Frame();
-        string fromElsewhere = elsewhere.Said().Where(r => r.X > elsewhere.Journal.BodyRect.X + elsewhere.Journal.BodyRect.Width * 0.5f
+        string fromElsewhere = elsewhere.Said().Where(r => r.X > elsewhere.Journal.BodyRect.X + elsewhere.Journal.BodyRect.W * 0.5f
             && all.Any(d => d.Name.ToUpperInvariant() == r.Text)).Select(r => r.Text).First();
         // With no frame carrying a pointer position, the pointer stays at (-1,-1). A scroll must
         // then leave the list's first visible blueprint unchanged.
@@ -883,7 +883,7 @@ public static class JournalWindowSelfTest
                 rig.Show(page);
                 // Settle waits for queued paints to finish, so that every request made by this
                 // page is in the recorder before the next page is shown.
-                service.Settle(timeoutMs: 60000);
+                service.Settle();
             }
             rig.Show(JournalScreen.Page.Collections);
 
@@ -920,7 +920,7 @@ public static class JournalWindowSelfTest
 
             // And the collection page draws its pictures.
             rig.Show(JournalScreen.Page.Collections);
-            service.Settle(timeoutMs: 60000);
+            service.Settle();
             rig.Frame();
             IReadOnlyList<UiRenderer.QueuedPicture> pictures = rig.Ui.PicturesForChecks;
             if (pictures.Count < 9) return Say($"{pictures.Count} pictures on the collection page");
@@ -929,7 +929,7 @@ public static class JournalWindowSelfTest
             // A fresh journal with no shelf.
             Rig empty = new();
             empty.Show(JournalScreen.Page.Collections);
-            service.Settle(timeoutMs: 60000);
+            service.Settle();
             empty.Frame();
             // A faded picture is told apart by its alpha of 0.42. An empty shelf must show exactly
             // one, the book's design for the chosen kind.
@@ -1102,10 +1102,10 @@ public static class JournalWindowSelfTest
         rig.Frame();
         List<QuestBookLine> book = QuestBook.Of(rig.Quests);
         PhysicsSelfTest.Written second = rig.Said().First(r => r.Text == book[1].Quest.Title.ToUpperInvariant()
-            && r.X < rig.Journal.BodyRect.X + rig.Journal.BodyRect.Width * 0.45f);
+            && r.X < rig.Journal.BodyRect.X + rig.Journal.BodyRect.W * 0.45f);
         rig.Click(new Vector2(second.X + 4, second.Y + 4));
         if (!rig.Said().Any(r => r.Text == book[1].Quest.Title.ToUpperInvariant() && r.Scale >= 3
-            && r.X > rig.Journal.BodyRect.X + rig.Journal.BodyRect.Width * 0.45f))
+            && r.X > rig.Journal.BodyRect.X + rig.Journal.BodyRect.W * 0.45f))
             return Say("a press on the second quest did not write it out");
 
         // On the achievements page a press on another line writes it out large.
@@ -1117,11 +1117,11 @@ public static class JournalWindowSelfTest
 
         // And the wheel scrolls the list.
         HashSet<string> before = [.. rig.Said()
-            .Where(r => r.X < rig.Journal.BodyRect.X + rig.Journal.BodyRect.Width * 0.4f).Select(r => r.Text)];
+            .Where(r => r.X < rig.Journal.BodyRect.X + rig.Journal.BodyRect.W * 0.4f).Select(r => r.Text)];
         for (int i = 0; i < 6; i++) rig.Journal.OnScroll(-1);
         rig.Frame();
         HashSet<string> after = [.. rig.Said()
-            .Where(r => r.X < rig.Journal.BodyRect.X + rig.Journal.BodyRect.Width * 0.4f).Select(r => r.Text)];
+            .Where(r => r.X < rig.Journal.BodyRect.X + rig.Journal.BodyRect.W * 0.4f).Select(r => r.Text)];
         // The first row, KILL WITH A SWORD, still being on show means the list never left its top,
         // even if other text changed.
         if (before.SetEquals(after) || after.Contains("KILL WITH A SWORD")) return Say("the wheel did not scroll the achievements");

@@ -557,7 +557,7 @@ public sealed class LevelsScreen
             _w.Tip(bx, by, plusSize, plusSize,
                 new TipText("+1 " + PlayerAttributes.NameOf(which), spendable
                     ? PlayerAttributes.NextBenefitOf(which) + " FOR ONE POINT." : "", "", spendable ? "" : why),
-                dimmed: !spendable);
+                dead: !spendable);
             // The rest of the column explains what the body is doing with these points.
             if (!ready)
                 _w.Tip(sx, sy0, col - plusSize - NodeSize, sh,
@@ -835,7 +835,7 @@ public sealed class LevelsScreen
                 // box.
                 if (Lesson is null && row.Rung.Explain.Length > 0)  // the lesson explains one thing at a time
                     _w.Tip(textX, rowTop, listW, rowBottom - rowTop, RungTip(row.Rung, xpNow, earnedRow),
-                        dimmed: !earnedRow);
+                        dead: !earnedRow);
             }
         }
         _w.Ui.Unclip();
@@ -931,7 +931,7 @@ public sealed class LevelsScreen
         var by = ly + boxH - LessonPad - 32;
         LessonButtonForChecks = (bx, by, buttonW, 32);
         // The one verb in the lesson.
-        _w.Button(bx, by, buttonW, 32, "GOT IT", () => { Lesson = null; LessonDone?.Invoke(); }, Widgets.Good, emphasised: true);
+        _w.Button(bx, by, buttonW, 32, "GOT IT", () => { Lesson = null; LessonDone?.Invoke(); }, Widgets.Good);
     }
 
     // ---------------------------------------------------------------------------------- fight panel

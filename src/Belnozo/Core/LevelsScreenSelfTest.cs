@@ -214,11 +214,11 @@ public static class LevelsScreenSelfTest
                 for (int i = 0; i < 3; i++)
                 {
                     // The tuple gives each + button its square box for the Inside test.
-                    var box = (marks[i].X, marks[i].Y, marks[i].Size, marks[i].Size);
+                    var box = (marks[i].X, marks[i].Y, marks[i].S, marks[i].S);
 
                     // Each is a square inside the strip, in attribute order, none overlapping.
-                    if (!Inside(box, strip) || i > 0 && marks[i].X <= marks[i - 1].X + marks[i - 1].Size ||
-                        marks[i].Size < 56f || marks[i].Size > 96f)
+                    if (!Inside(box, strip) || i > 0 && marks[i].X <= marks[i - 1].X + marks[i - 1].S ||
+                        marks[i].S < 56f || marks[i].S > 96f)
                     {
                         return Say($"{where}: the + of cell {i} is {box}");
                     }
@@ -378,8 +378,8 @@ public static class LevelsScreenSelfTest
             var box = rig.Screen.PlusBoxesForChecks[i];
 
             // Each live + is centred on its box, so pressing it is pressing the box.
-            if (MathF.Abs(at.Value.X - (box.X + box.Size * 0.5f)) > 0.6f ||
-                MathF.Abs(at.Value.Y - (box.Y + box.Size * 0.5f)) > 0.6f)
+            if (MathF.Abs(at.Value.X - (box.X + box.S * 0.5f)) > 0.6f ||
+                MathF.Abs(at.Value.Y - (box.Y + box.S * 0.5f)) > 0.6f)
             {
                 return Say($"{order[i]}'s + centre {at.Value} is not its box's middle");
             }
@@ -444,7 +444,7 @@ public static class LevelsScreenSelfTest
         // A character with no points still has box rectangles, but the button is dead. The click
         // goes to the box's middle to show that a dead box takes no press.
         var none = broke.Screen.PlusBoxesForChecks[0];
-        broke.W.Click(new Vector2(none.X + none.Size * 0.5f, none.Y + none.Size * 0.5f));
+        broke.W.Click(new Vector2(none.X + none.S * 0.5f, none.Y + none.S * 0.5f));
 
         if (unasked.Count != 0)
         {
@@ -1056,7 +1056,7 @@ public static class LevelsScreenSelfTest
         var rig = new Rig(new Player(), 1920, 1080).Laid(); // Forging, the first tile.
         var skills = LifeSkills.All;
 
-        if (rig.Screen.FocusForChecks.Focused)
+        if (rig.Screen.FocusForChecks.Shown)
         {
             return Say("the focus ring shows before a key was pressed");
         }
@@ -1067,7 +1067,7 @@ public static class LevelsScreenSelfTest
             return Say($"Left on the first tile reads {rig.Screen.ReadingForChecks}");
         }
 
-        if (!rig.Screen.FocusForChecks.Focused)
+        if (!rig.Screen.FocusForChecks.Shown)
         {
             return Say("the focus ring did not show at the first arrow");
         }
@@ -1077,7 +1077,7 @@ public static class LevelsScreenSelfTest
         {
             rig.Screen.OnKeyDown(Key.Right);
 
-            if (rig.Screen.ReadingForChecks != want || rig.Screen.FocusForChecks.Reading != want)
+            if (rig.Screen.ReadingForChecks != want || rig.Screen.FocusForChecks.Skill != want)
             {
                 return Say($"Right reads {rig.Screen.ReadingForChecks}, wanted {want}");
             }

@@ -829,13 +829,13 @@ public static class LifeSkillsSelfTest
                 if (!heavy.Inventory.TryAdd(new() { Id = $"life_junk_{pad}", Name = $"Junk {pad}", Category = ItemCategory.Material, MaxStack = 1 }) || pad > 700)
                     return Say("the bag never fills");
             // The tray must still hold all ten bars for the owner to take after this.
-            string kept = FurnaceRules.TakeBars(heavy, furnace);
+            string kept = FurnaceRules.TakeBars(heavy, furnace, null);
             if (furnace.TrayOf(ForgeMaterial.Aluminum) != 10 || heavy.Attributes.XpOf(Attribute.Smithing) != 0)
                 return Say($"'{kept}' with a full bag left {furnace.TrayOf(ForgeMaterial.Aluminum)} bars and paid {heavy.Attributes.XpOf(Attribute.Smithing)}");
 
             // Emptied bar by bar, the experience is the bars, and a rook reaches level 2 (on the
             // default ramp) in ten - each as it is taken off the tray, one notice per level.
-            string taken = FurnaceRules.TakeBars(doctor, furnace);
+            string taken = FurnaceRules.TakeBars(doctor, furnace, null);
             long paid = doctor.Attributes.XpOf(Attribute.Smithing);
             // Ten aluminum bars at 20 each pay 200. Level 2 starts at 139 and level 3 at 289, so
             // 200 is level 2.
@@ -846,7 +846,7 @@ public static class LifeSkillsSelfTest
             // the level reached.
             if (told.Count != 1 || told[0] != (Attribute.Smithing, 2)) return Say($"the notices were {string.Join(", ", told)}");
             // A second take from the emptied tray must neither report ten bars nor pay anything.
-            if (FurnaceRules.TakeBars(doctor, furnace) == "TOOK 10 INGOTS" || doctor.Attributes.XpOf(Attribute.Smithing) != paid)
+            if (FurnaceRules.TakeBars(doctor, furnace, null) == "TOOK 10 INGOTS" || doctor.Attributes.XpOf(Attribute.Smithing) != paid)
                 return Say("an empty tray paid");
 
             // A metal whose recipe asks more pays more: brass's 30 each against aluminum's 20.

@@ -263,7 +263,7 @@ public sealed class LootPanel
                 if (!table.Any(e => string.Equals(e.ItemId, picked, StringComparison.OrdinalIgnoreCase)))
                     table.Add(new LootEntry { ItemId = picked, Chance = 50 });
             },
-            unavailable: id => table.Any(e => string.Equals(e.ItemId, id, StringComparison.OrdinalIgnoreCase)));
+            marked: id => table.Any(e => string.Equals(e.ItemId, id, StringComparison.OrdinalIgnoreCase)));
     }
 
     internal ItemSearchPicker SearchForChecks => _search;

@@ -33,7 +33,7 @@ public sealed class MainMenu
     public MainMenu(Widgets widgets, SettingsPage settings, OnlineScreen? online = null)
     {
         _w = widgets;
-        _online = online ?? new OnlineScreen(widgets, multiplayer: null);
+        _online = online ?? new OnlineScreen(widgets);
         _settings = settings;
         Updater = new GameUpdate(UpdateIdentity.Current, TestChannel.Current);
         WornName = "";

@@ -139,7 +139,7 @@ public sealed partial class MayorHostOnline : IMayorHost
         return new MayorSiteView(siteX, siteZ, site?.Name ?? "", seated, story, blocked ?? "",
             mayorName,
             step.Region, tier, step.Open ? step.Next : 0,
-            step.Open ? step.Price : 0, step.Open ? step.Reputation : 0, step.Why, onlineStanding: 1,
+            step.Open ? step.Price : 0, step.Open ? step.Reputation : 0, step.Why, TierSteps: 1,
             _player.Coins, record?.Revision ?? 0, edited, baseLayout, layout,
             site is { } ss && layout != null
                 ? VillageCatalogue.Offered(ss, tier, layout)
@@ -208,6 +208,10 @@ public sealed partial class MayorHostOnline : IMayorHost
         _pending[seq] = new Pending(call, siteX, siteZ, _millis());
         return MayorResult.Asked();
     }
+
+    /// <summary>Whether a call of this kind for this site has been sent and not yet answered.</summary>
+    private bool Waiting(MayorCall call, int siteX, int siteZ)
+        => _pending.Values.Any(p => p.Call == call && p.X == siteX && p.Z == siteZ);
 
     private MayorResult SendJudge(int siteX, int siteZ, VillageEdit plan)
     {

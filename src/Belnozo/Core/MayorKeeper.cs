@@ -103,20 +103,20 @@ public sealed class MayorOffice : IMayorHost
             : VillageCatalogue.Offered(here, band, planned);
 
         return new MayorSiteView(
-            SiteX: siteX, SiteZ: siteZ, Name: site?.Name ?? "",
-            Mayor: mayor, Story: story, Refusal: refusal,
+            SiteX: siteX, SiteZ: siteZ, Village: site?.Name ?? "",
+            IsMayor: mayor, StoryTown: story, Refusal: refusal,
             MayorName: _facts.MayorName?.Invoke(siteX, siteZ) ?? "",
-            Region: tier.Region, Tier: band,
-            NextRegion: tier.Open ? tier.Next : 0,
-            NextPrice:  tier.Open ? tier.Price : 0,
-            NextReputation: tier.Open ? tier.Reputation : 0,
-            TierWhy: tier.Why, TierMax: _facts.TierSteps,
-            Coins: _facts.Player.Coins, Revision: proposed?.Revision ?? 0,
-            Unchanged: unchanged,
-            Layout: editable, Planned: planned, Offered: offered,
-            Accrued: holding is { } h ? MayorTaxes.Accrued(h, rate, now) : 0,
-            LevyIn:  holding is { } hh ? MayorTaxes.NextLevyIn(hh, now) : MayorBook.Current.LevyDaySeconds,
-            Rate: rate, ChestCap: MayorBook.Current.ChestCap,
+            RegionTier: tier.Region, EffectiveTier: band,
+            NextTier: tier.Open ? tier.Next : 0,
+            NextTierCost:  tier.Open ? tier.Price : 0,
+            NextTierReputation: tier.Open ? tier.Reputation : 0,
+            TierLine: tier.Why, TierSteps: _facts.TierSteps,
+            Purse: _facts.Player.Coins, Revision: proposed?.Revision ?? 0,
+            Suspended: unchanged,
+            BaseLayout: editable, EffectiveLayout: planned, Offered: offered,
+            ChestNow: holding is { } h ? MayorTaxes.Accrued(h, rate, now) : 0,
+            NextLevyIn:  holding is { } hh ? MayorTaxes.NextLevyIn(hh, now) : MayorBook.Current.LevyDaySeconds,
+            Rate: rate, Cap: MayorBook.Current.ChestCap,
             Buildings: VillageBuildings.Count(planned, band));
     }
 
@@ -190,7 +190,7 @@ public sealed class MayorOffice : IMayorHost
                     : collected.Line == "ONLY THE MAYOR HOLDS THE KEY" ? MayorOutcome.NotMayor
                     : collected.Line == "THE COFFER IS EMPTY"          ? MayorOutcome.Nothing
                     : MayorOutcome.Refused;
-        return new MayorResult(saved, collected.Line, Paid: collected.Paid,
+        return new MayorResult(saved, collected.Line, Earned: collected.Paid,
             Revision: _facts.Keeper.Town(siteX, siteZ)?.Revision ?? 0, Outcome: outcome);
     }
 
@@ -223,5 +223,6 @@ public sealed class MayorOffice : IMayorHost
     private Func<VillageEdit, VillageSwap> Trial(int siteX, int siteZ) =>
         edit => _facts.World.Features.PlanTrial(siteX, siteZ, edit);
 
+    private readonly MayorFacts _facts;
     private readonly Dictionary<(int, int), long> _lastCommit;
 }

@@ -31,7 +31,7 @@ public static partial class MayorRulesSelfTest
     }
 
     /// <summary>One building as layout data.</summary>
-    private static SettlementLayoutBuilding B(string structure, int x, int z, int turn)
+    private static SettlementLayoutBuilding B(string structure, int x, int z, int turn = 0)
     {
         var building = new SettlementLayoutBuilding();
         building.Structure = structure;
@@ -85,8 +85,8 @@ public static partial class MayorRulesSelfTest
     }
 
     /// <summary>The footprint, its buffered rectangle and the door pad of one structure placed on a site.</summary>
-    private static (RectI Footprint, RectI Site, RectI? Pad) Rects(SettlementSite site, string structure,
-                                                                  int x, int z, int turn)
+    private static (RectI Footprint, RectI Room, RectI? Doorstep) Rects(SettlementSite site, string structure,
+                                                                  int x, int z, int turn = 0)
     {
         var definition = StructureLibrary.Find(structure);
         // Positions in the layout are offsets from the site centre, so the site's X and Z are

@@ -300,7 +300,7 @@ public static partial class MayorRulesSelfTest
             if (church != new RectI(91, -21, 109, 21)) return Say($"    FLOOR: the church stands at {church}");
             // AddReachingRoad reroutes the road round the church in the copy. The church is then
             // judged on that copy.
-            var road = hamlet.Copy(); AddReachingRoad(road);
+            var road = hamlet.Copy(); LayRigRoads(road);
             string b = Add(road, "church", 100, 0, 1, 1); if (b != null) return Say($"    the church with the road drawn round it: {b}");
             // The rerouted roads are also judged with the church already counted, so both orders
             // of the same plan agree.
@@ -325,7 +325,7 @@ public static partial class MayorRulesSelfTest
             if (verdict.Done || verdict.Line != "THAT WOULD STAND ON A ROAD" || v.Snapshot() != before)
                 return Say($"    the church across the road, through the door: {verdict.Outcome} '{verdict.Line}'");
             // The reroute and the church in one plan must pass. The church costs 5000.
-            var verdict2 = v.Commit(v.Plan((l) => { AddReachingRoad(l); l.Buildings.Add(B("church", 100, 0, 1)); }), true);
+            var verdict2 = v.Commit(v.Plan((l) => { LayRigRoads(l); l.Buildings.Add(B("church", 100, 0, 1)); }), true);
             return verdict2.Done && verdict2.Paid == 5000 || Say($"    the church and the road round it, in one plan: {verdict2.Outcome} '{verdict2.Line}'");
         });
 
@@ -359,8 +359,8 @@ public static partial class MayorRulesSelfTest
             {
                 // The doorstep refuses one column beyond its own edge (-64) and frees at -63, a
                 // margin the footprint does not get.
-                if (refused != Is(CartRefusal(x, z, "cottage_small", -75, -80), "A PROP IS IN THE WAY"))
-                    return Say($"    {what} ({x},{z}): {Said(CartRefusal(x, z, "cottage_small", -75, -80))}");
+                if (refused != Is(WithCart(x, z, "cottage_small", -75, -80), "A PROP IS IN THE WAY"))
+                    return Say($"    {what} ({x},{z}): {Said(WithCart(x, z, "cottage_small", -75, -80))}");
             }
 
             // the base's cottage put back beside the base's barrel is the base's; a column over, on the barrel, is not
@@ -462,11 +462,11 @@ public static partial class MayorRulesSelfTest
             var hamlet = Hamlet();
             // RoadsStoppingShort cuts every road back so it ends that many columns from the well.
             // 25 is inside the hamlet's square of 30.
-            string near = VillagePlacement.RoadsOk(SiteAt(0, 0), hamlet, RoadsStoppingShort(hamlet, 25), hamlet.Buildings);
+            string near = VillagePlacement.RoadsOk(SiteAt(0, 0), hamlet, RunsFrom(25, hamlet), hamlet.Buildings);
             if (near != null) return Say($"    every road stopping 25 out, on the square of 30: {near}");
             // At 31 out the roads no longer touch the square, so the gates are cut off.
-            if (!Is(VillagePlacement.RoadsOk(SiteAt(0, 0), hamlet, RoadsStoppingShort(hamlet, 31), hamlet.Buildings), "A ROAD MUST REACH EVERY GATE"))
-                return Say($"    every road stopping 31 out: {Said(VillagePlacement.RoadsOk(SiteAt(0, 0), hamlet, RoadsStoppingShort(hamlet, 31), hamlet.Buildings))}");
+            if (!Is(VillagePlacement.RoadsOk(SiteAt(0, 0), hamlet, RunsFrom(31, hamlet), hamlet.Buildings), "A ROAD MUST REACH EVERY GATE"))
+                return Say($"    every road stopping 31 out: {Said(VillagePlacement.RoadsOk(SiteAt(0, 0), hamlet, RunsFrom(31, hamlet), hamlet.Buildings))}");
             // The third argument is the village radius. A third of 54 is 18, which is also the
             // floor.
             SettlementSite small = SiteAt(0, 0, 54);

@@ -52,6 +52,42 @@ public static partial class MayorRulesSelfTest
         return VillageEdit.RunsOf(from c in hamlet.Roads where Math.Max(Math.Abs(c.X), Math.Abs(c.Z)) >= stop select c);
     }
 
+    /// <summary>
+    /// The review's fixture: the hamlet, the rectangles a case deeds (in world columns), the
+    /// hamlet's roads as runs, and every deed corner asked about.
+    /// </summary>
+    private sealed class Fix
+    {
+        public SettlementLayout hamlet = Hamlet();
+        public (RectI Footprint, RectI Room, RectI? Doorstep) wide, baseWide, tall, cottage;
+        public List<RoadRun> cross = [];
+        public List<(int, int)> asked = [];
+
+        /// <summary>The hamlet's own cottage put back where the base drew it, into <paramref name="layout"/>.</summary>
+        public string? From(SettlementLayout layout, SettlementLayout? baseLayout = null, Func<int, int, bool>? owners = null)
+            => Add(layout, "cottage_small", 60, 20, 0, 1, null, owners, null, baseLayout ?? hamlet);
+
+        /// <summary>Somebody owns the wide cottage: the deed is asked by its footprint's origin corner.</summary>
+        public bool OwnsWide(int x, int z) => x == wide.Footprint.MinX && z == wide.Footprint.MinZ;
+
+        /// <summary>Somebody owns the wide cottage the base drew.</summary>
+        public bool OwnsBaseWide(int x, int z) => x == baseWide.Footprint.MinX && z == baseWide.Footprint.MinZ;
+
+        /// <summary>The tall house and the cottage are deeded; every corner asked is recorded.</summary>
+        public bool Deeded(int x, int z)
+        {
+            asked.Add((x, z));
+            return x == tall.Footprint.MinX && z == tall.Footprint.MinZ
+                || x == cottage.Footprint.MinX && z == cottage.Footprint.MinZ;
+        }
+
+        /// <summary>The hamlet's roads with <paramref name="more"/> drawn after them.</summary>
+        public string Roads(RoadRun[] more) => RoadsOkWith(more, hamlet, cross);
+
+        /// <summary>The balloon moved to (-100, -40) over a hamlet with one farm plot at the point given.</summary>
+        public static string Stations(int px, int pz) => PlotBalloonReason(SiteAt(0, 0), px, pz);
+    }
+
     /// <summary>The runs of <paramref name="cross"/> followed by <paramref name="more"/>.</summary>
     private static List<RoadRun> CrossingWith(RoadRun[] more, List<RoadRun> cross)
         => [.. cross, .. more];

@@ -497,8 +497,9 @@ public static class MerchantWindowSelfTest
         // If there is still none, the check passes without testing NOT TAKEN.
         if (refusal.Item == null)
         {
-            // No refused thing in sight; scroll the bag's well by a row.
-            rich.Screen.ScrollForChecks(false, rich.Screen.WellForChecks(false).RowHeight);
+            // No refused thing in sight; scroll the bag's well by a row (the screen lays its boxes
+            // out 60 pixels a row).
+            rich.Screen.ScrollForChecks(false, 60f);
         }
         rich.Frame();
         refusal = rich.Screen.BoxesForChecks(false).FirstOrDefault(b => !TradeScreen.Sellable(b.Item) &&
@@ -545,7 +546,7 @@ public static class MerchantWindowSelfTest
     /// </summary>
     private static readonly Lazy<ItemDatabase> Library = new(() =>
     {
-        var database = new ItemDatabase(Paths.Items, preserveUnreadable: true);
+        var database = new ItemDatabase(Paths.Items);
         database.Load();
         return database;
     });
@@ -646,7 +647,7 @@ public static class MerchantWindowSelfTest
             blueprints.Load();
             var ui = new UiRenderer();
             var panel = new NpcTypePanel(new Widgets(ui), blueprints,
-                new ItemDatabase(Path.Combine(dir, "items"), preserveUnreadable: true));
+                new ItemDatabase(Path.Combine(dir, "items")));
             panel.Open();
             var panelType = typeof(NpcTypePanel);
             var newType = panelType.GetMethod("NewType", BindingFlags.Instance | BindingFlags.NonPublic);

@@ -264,8 +264,8 @@ public static class OnlineCombatSelfTest
 
             // The six combat messages must be ones CombatMsg handles, and the pose, chat and voice
             // messages must not, so the combat handler never takes another package's traffic.
-            bool idsOk = new[] { Msg.CombatVitals, Msg.CombatHit, Msg.CombatSaid, Msg.CombatShot, Msg.SpearState, Msg.SpearThrow }.All(m => CombatMsg.Handles(m))
-                && !CombatMsg.Handles(Msg.PoseBatch)
+            bool idsOk = new[] { Msg.CombatVitals, Msg.CombatHit, Msg.CombatSaid, Msg.CombatShot, Msg.SpearState, Msg.CombatSkills }.All(m => CombatMsg.Handles(m))
+                && !CombatMsg.Handles(Msg.Snapshot)
                 && !CombatMsg.Handles(Msg.ChatSend) && !CombatMsg.Handles(Msg.VoiceFrame);
             return vitalsOk && hitOk && lineOk && shotOk && spearOk && idsOk
                 ? true
@@ -1021,8 +1021,8 @@ public static class OnlineCombatSelfTest
             var dir = Vector3.Normalize(new Vector3(1f, 0.02f, 0f)) * WorldScale.ToVoxels(26f);
             // Spear 7 is sent with thrown: false and spear 8 with thrown: true; only spear 8 may
             // be offered to this player.
-            var first = yard.Entities.AddMirroredSpear(7, item, at, dir, Vector3.UnitX, thrown: false);
-            var second = yard.Entities.AddMirroredSpear(8, Item("steel_tipped_spear"), at + new Vector3(0f, 0f, 2f), dir, Vector3.UnitX, thrown: true);
+            var first = yard.Entities.AddMirroredSpear(7, item, at, dir, Vector3.UnitX, mine: false);
+            var second = yard.Entities.AddMirroredSpear(8, Item("steel_tipped_spear"), at + new Vector3(0f, 0f, 2f), dir, Vector3.UnitX, mine: true);
             // Up to 600 frames, ten seconds, for both spears to plant.
             for (int i = 0; i < 600 && !(first.Stuck && second.Stuck); i++) yard.Entities.Update(Frame, yard.Player);
             bool landed = first.Stuck && second.Stuck;

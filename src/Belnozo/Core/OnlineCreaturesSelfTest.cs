@@ -332,7 +332,7 @@ using Belnozo.World;
               var reader = new LiteNetLib.Utils.NetDataReader(writer);
               // Write puts the message byte first, so it is read off here before MobAppeared.Read
               // reads the body.
-              if (reader.GetByte() != (byte)Msg.Appeared) return Say("    the message byte is not MobMsg.Appeared");
+              if (reader.GetByte() != (byte)MobMsg.Appeared) return Say("    the message byte is not MobMsg.Appeared");
               var back = MobAppeared.Read(reader);
               // No bytes may remain after Read, which proves the reader consumed exactly what
               // Write wrote.
@@ -346,7 +346,7 @@ using Belnozo.World;
                 ? true : Say($"    read back {back.Design} tier {back.Tier} flags {back.Flags}, {reader.AvailableBytes} bytes left over");
             })
           + Check("the creature messages sit in 90-109, clear of the voice (110-119) and the panel (140-149), and none is a message of the foundation (1-9, 64-67)", () => {
-              var ids = new[] { Msg.Appeared, Msg.Pose, Msg.Puppet, Msg.Left, Msg.Syndicate, Msg.Effect };
+              var ids = new[] { MobMsg.Appeared, MobMsg.Gone, MobMsg.Snapshot, MobMsg.Cleared, MobMsg.DropAppeared, MobMsg.DropGone };
               // Distinct also catches two messages sharing one id.
               return ids.All(id => (byte)id >= 90 && (byte)id <= 109) && ids.Distinct().Count() == ids.Length
                 ? true : Say("    " + string.Join(", ", ids.Select(i => (byte)i)));

@@ -255,7 +255,7 @@ public static partial class OnlineEditsReviewSelfTest
 
         public bool IsLoaded(int wx, int wy, int wz) => true;
 
-        public void SetBlocks(IEnumerable<(int X, int Y, int Z, BlockType Block)> blocks)
+        public void SetBlocks(IEnumerable<(int, int, int, BlockType)> blocks)
         {
             SetBlocksCalls++;
             // Takes a snapshot first, so a lazy sequence that reads this ground is not enumerated

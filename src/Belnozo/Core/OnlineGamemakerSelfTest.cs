@@ -64,7 +64,7 @@ public static class OnlineGamemakerSelfTest
     /// Reads off the leading id byte and hands back a reader positioned just after it, because each
     /// Read method expects the id to be gone already.
     /// </summary>
-    private static (byte ID, NetDataReader Rest) Wire(System.Action<NetDataWriter> write)
+    private static (byte ID, NetDataReader Body) Wire(System.Action<NetDataWriter> write)
     {
         var reader = new NetDataReader(Bytes(write));
         return (reader.GetByte(), reader);
@@ -103,17 +103,17 @@ public static class OnlineGamemakerSelfTest
         + Check("gamemaker wire: a Grant, an Ask, a Send, a Start, a Mute and a Result each read back exactly what was written", () =>
         {
             // Every Read below starts after the id, since Wire has already consumed it.
-            var grant = Wire(new GmGrant { Gamemaker = true }.Write).Rest;
-            var ask = Wire(new GmAsk { Kind = GmAskKind.Options }.Write).Rest;
+            var grant = Wire(new GmGrant { Gamemaker = true }.Write).Body;
+            var ask = Wire(new GmAsk { Kind = GmAskKind.Options }.Write).Body;
             var send = Wire(new GmSend { Seq = 7, What = GmSendKind.Item, Player = "WREN_2",
-                ItemId = "iron_sword", Amount = 9_999 }.Write).Rest;
+                ItemId = "iron_sword", Amount = 9_999 }.Write).Body;
             var start = Wire(new GmStart { Seq = 8, Kind = "creature", Id = "wolf",
-                Player = "KESTREL" }.Write).Rest;
-            var mute = Wire(new GmMute { Seq = 9, Player = "BRAMBLE", Mute = true }.Write).Rest;
+                Player = "KESTREL" }.Write).Body;
+            var mute = Wire(new GmMute { Seq = 9, Player = "BRAMBLE", Mute = true }.Write).Body;
             // A status of 501 is what this check expects NotYetOnline to report, and it falls
             // outside the 200-299 range that counts as Ok.
             var result = Wire(new GmResult { Seq = 10, What = GmWhat.Start, Status = 501,
-                Text = "NOT YET ONLINE - DUNGEONS COME AS GROUP INSTANCES" }.Write).Rest;
+                Text = "NOT YET ONLINE - DUNGEONS COME AS GROUP INSTANCES" }.Write).Body;
 
             var g = GmGrant.Read(grant);
             var a = GmAsk.Read(ask);
@@ -145,7 +145,7 @@ public static class OnlineGamemakerSelfTest
             };
             // The list is written, split after its id and read back, exactly as it would arrive
             // from the server.
-            var readPlayers = GmPlayerList.Read(Wire(players.Write).Rest).Players;
+            var readPlayers = GmPlayerList.Read(Wire(players.Write).Body).Players;
             var options = new GmOptions
             {
                 Kinds = new List<GmKind>
@@ -160,7 +160,7 @@ public static class OnlineGamemakerSelfTest
                         Note = "NOT YET ONLINE - NO WEATHER", Entries = new List<GmEntry> { new("Storm", "STORM", "") } },
                 },
             };
-            var kinds = GmOptions.Read(Wire(options.Write).Rest).Kinds;
+            var kinds = GmOptions.Read(Wire(options.Write).Body).Kinds;
             if (readPlayers.Count != 2) return Say("    a list did not read back");
             var kestrel = readPlayers[0];
             if (kestrel.Name != "KESTREL" || kestrel.Level != 12 || kestrel.X != 100 || kestrel.Y != 64
@@ -218,13 +218,13 @@ public static class OnlineGamemakerSelfTest
                 Kind = "creature", Label = "C", Button = "B", Online = true, Note = "N",
                 Entries = Enumerable.Range(0, 3000).Select(i => new GmEntry("e" + i, "E", "")).ToList(),
             } } };
-            int read = GmOptions.Read(Wire(bigOne.Write).Rest).Kinds[0].Entries.Count;
+            int read = GmOptions.Read(Wire(bigOne.Write).Body).Kinds[0].Entries.Count;
             // A 5000-character text is over the line cap, so it must read back as an empty string,
             // not cut short and not as an exception.
             string longLine = GmResult.Read(Wire(new GmResult
             {
                 Seq = 1, What = GmWhat.Send, Status = 200, Text = new string('A', 5_000),
-            }.Write).Rest).Text;
+            }.Write).Body).Text;
             return refusedPlayers && refusedKinds && read == 2_048 && longLine.Length == 0
                 ? true
                 : Say($"    players refused {refusedPlayers}, kinds refused {refusedKinds}, entries kept {read}, long line read {longLine.Length} long");
@@ -241,7 +241,7 @@ public static class OnlineGamemakerSelfTest
                 return false;
             // One below OnlinePlayers is just outside the panel's range, so this tests Handles at
             // its lower edge. Iron tests it on an id from some other part of the game.
-            return GmMsg.Handles(Msg.GmMute) && !GmMsg.Handles(Msg.Iron)
+            return GmMsg.Handles(Msg.GmMute) && !GmMsg.Handles(Msg.BenchOrder)
                 && !GmMsg.Handles((Msg)((byte)Msg.OnlinePlayers - 1));
         });
 
@@ -311,7 +311,7 @@ public static class OnlineGamemakerSelfTest
             }.Write)));
             var listsOk = first == 1 && session.Players.Count == 1
                 && session.Players[0].Name == "TargetPlayer" && session.PlayersVersion == 2
-                && session.Kinds.Count == 1 && session.Kinds[0].Entries[0].Label == "WOLF";
+                && session.Kinds.Count == 1 && session.Kinds[0].Entries[0].Name == "WOLF";
             session.ReceiveForChecks(new NetDataReader(Rewrap(new GmResult
             {
                 Seq = 1, What = GmWhat.Send, Status = 200, Text = "SENT 5 GOLD TO TARGETPLAYER",
@@ -458,7 +458,7 @@ public static class OnlineGamemakerSelfTest
                 System.IO.Path.GetTempPath(), "belnozo_gmportal_" + System.Guid.NewGuid());
             Link = new FakeLink();
             // migrate: false keeps the library exactly as this rig saves it.
-            Library = new ItemDatabase(System.IO.Path.Combine(Scratch, "items"), migrate: false);
+            Library = new ItemDatabase(System.IO.Path.Combine(Scratch, "items"));
             var sword = ItemDefinition.NewWeapon(Archetype.Sword);
             sword.Id = "gm_sword"; sword.Name = "Gm Sword";
             Library.Save(sword);

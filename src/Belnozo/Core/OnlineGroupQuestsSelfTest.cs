@@ -757,7 +757,7 @@ public static class OnlineGroupQuestsSelfTest
         GroupHandOver hold = new();
         // The hold starts at time 50. The checks that use this helper place their times against
         // the three-second wait, so 52.9 still waits and 53.1 begins.
-        hold.Hold(Quests.AFullSetOfGear, () => { }, holdAt: 50);
+        hold.Hold(Quests.AFullSetOfGear, () => { }, now: 50);
         return hold.Judge(offer(), now, inPlay, screenUp);
     }
 
@@ -771,7 +771,7 @@ public static class OnlineGroupQuestsSelfTest
             int begun = 0;
             GroupHandOver hold = new();
             // The start action only counts its runs. It must not run while the quest is held.
-            bool held = hold.Hold(Quests.AFullSetOfGear, () => begun++, holdAt: 100);
+            bool held = hold.Hold(Quests.AFullSetOfGear, () => begun++, now: 100);
             // There is no answer yet, only 0.1 s after the hold, so the verdict is Wait.
             HandOverVerdict waiting = hold.Judge(null, now: 100.1, inPlay: true, screenUp: false);
             HandOverVerdict shown = hold.Judge(HandOverList("a_full_set_of_gear", Eligible, Far), now: 100.3, inPlay: true, screenUp: false);
@@ -802,7 +802,7 @@ public static class OnlineGroupQuestsSelfTest
             foreach (GqEntry[] entries in nobody)
             {
                 GroupHandOver each = new();
-                each.Hold(Quests.AFullSetOfGear, () => { }, holdAt: 0);
+                each.Hold(Quests.AFullSetOfGear, () => { }, now: 0);
                 // The time is 0.3 s, well inside the wait, so BeginAlone here comes from the list
                 // and not from the timeout.
                 HandOverVerdict verdict = each.Judge(HandOverList("a_full_set_of_gear", entries), 0.3, true, false);
@@ -810,7 +810,7 @@ public static class OnlineGroupQuestsSelfTest
                     bad.Add($"[{string.Join(",", entries.Select(e => e.State))}] {verdict}");
             }
             GroupHandOver hold = new();
-            hold.Hold(Quests.AFullSetOfGear, () => { }, holdAt: 0);
+            hold.Hold(Quests.AFullSetOfGear, () => { }, now: 0);
             // A malformed offer whose entry list is null must begin alone and not throw.
             bool silent = hold.Judge(new GqOffer { Open = true, Quest = "a_full_set_of_gear", Entries = null! }, 0.3, true, false) == HandOverVerdict.BeginAlone;
             return (bad.Count == 0 && silent) || Say($"    {string.Join("; ", bad)}; a list that is not a list {silent}");
@@ -841,7 +841,7 @@ public static class OnlineGroupQuestsSelfTest
         failures += Check("... and the popup waits for a clear screen: with another screen up the list is waited on (the quest is not begun under it, and no popup is opened over it), the popup opens the moment the screen is clear, and a screen that stays up past the wait lets the quest begin alone", () =>
         {
             GroupHandOver hold = new();
-            hold.Hold(Quests.AFullSetOfGear, () => { }, holdAt: 10);
+            hold.Hold(Quests.AFullSetOfGear, () => { }, now: 10);
             GqOffer list = HandOverList("a_full_set_of_gear", Eligible);
             // Another screen is up, so the popup is not opened over it and the quest is not begun
             // under it.

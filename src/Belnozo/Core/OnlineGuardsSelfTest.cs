@@ -264,7 +264,7 @@ public static class OnlineGuardsSelfTest
             || Say($"    the blow whose middle came as the wolf left the list landed on it all the same ({health:F0} -> {next.Health:F0})");
 
         Mob NewWolf() => new Mob(MobKind.Wolf,
-            rig.Post + rig.Outward * WorldScale.ToVoxels(5), entityId: 1, new Random(3), (400f, 1f, 1f));
+            rig.Post + rig.Outward * WorldScale.ToVoxels(5), 1, new Random(3), (400f, 1f, 1f));
 
         void Tick()
         {
@@ -283,7 +283,7 @@ public static class OnlineGuardsSelfTest
         if (rig == null) return Say("    no village with a hall, a well and a guard on this seed");
 
         var rng = new Random(3);
-        var wolf = new Mob(MobKind.Wolf, rig.Post + rig.Outward * WorldScale.ToVoxels(5), entityId: 1, rng);
+        var wolf = new Mob(MobKind.Wolf, rig.Post + rig.Outward * WorldScale.ToVoxels(5), 1, rng);
         var list = new List<Mob> { wolf };
 
         int swings = 0;
@@ -310,7 +310,7 @@ public static class OnlineGuardsSelfTest
     {
         Mob Wolf()
         {
-            var w = new Mob(MobKind.Wolf, new Vector3(0, 64, 0), entityId: 1, new Random(1));
+            var w = new Mob(MobKind.Wolf, new Vector3(0, 64, 0), 1, new Random(1));
             return w;
         }
         if (!TownLife.Quarry(Wolf())) return Say("    a wild wolf is not quarry");
@@ -428,7 +428,7 @@ public static class OnlineGuardsSelfTest
 
         // A wolf standing still beside the two posts.
         var wolf = new Mob(MobKind.Wolf,
-            middle + new Vector3(WorldScale.ToVoxels(3), 0, 0), entityId: 1, new Random(3));
+            middle + new Vector3(WorldScale.ToVoxels(3), 0, 0), 1, new Random(3));
         var hits = new List<(Villager guard, float damage, float after)>();
         life.GuardStruck += (guard, mob, damage) => hits.Add((guard, damage, mob.Health));
         for (int i = 0; i < 900; i++)                          // thirty seconds
@@ -524,7 +524,7 @@ public static class OnlineGuardsSelfTest
         var life = village();
         var guards = new List<Villager>();
         var wolf = new Mob(MobKind.Wolf,
-            post + new Vector3(WorldScale.ToVoxels(5), 0, 0), entityId: 1, new Random(3));
+            post + new Vector3(WorldScale.ToVoxels(5), 0, 0), 1, new Random(3));
 
         for (int i = 0; i < 1200 && wolf.IsAlive; i++)         // forty seconds
         {
@@ -548,7 +548,7 @@ public static class OnlineGuardsSelfTest
         var world = new HalfMade(60, madeUpTo: 117);
         var life = village();
         var guards = new List<Villager>();
-        var wolf = new Mob(MobKind.Wolf, new Vector3(122.2f, post.Y, post.Z), entityId: 1, new Random(3));
+        var wolf = new Mob(MobKind.Wolf, new Vector3(122.2f, post.Y, post.Z), 1, new Random(3));
         float lowest = float.MaxValue, far = 0;
         for (int i = 0; i < 900; i++)
         {
@@ -700,7 +700,7 @@ public static class OnlineGuardsSelfTest
                 var pose = new MobPose { NetId = netId, Feet = feet, Facing = 0f, Health = health, Clip = "" };
                 Feed(w =>
                 {
-                    w.Put((byte)Msg.MobPoses);
+                    w.Put((byte)MobMsg.Snapshot);
                     w.Put(1u);
                     w.Put((ushort)1);
                     pose.Write(w);

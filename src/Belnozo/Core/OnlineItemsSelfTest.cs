@@ -748,7 +748,7 @@ public static partial class OnlineItemsSelfTest
             for (int flung = 0; flung < 4100; flung++)
                 if (!BagRequests.Apply(thrower, BagRequests.DropCoinsOf(1), yard.Entities).Done) return Say($"    a coin could not be dropped at {flung}");
             // One tick, so the ground's limit is enforced.
-            yard.Entities.UpdateMany(0.05f);
+            yard.Entities.UpdateMany(0.05f, [victim, thrower]);
             var victimsLeft = yard.Entities.Drops.Count(d => ReferenceEquals(d.Owner, victim));
             var throwersLeft = yard.Entities.Drops.Count(d => ReferenceEquals(d.Owner, thrower));
             return yard.Entities.Drops.Count == 4000 && victimsLeft == 5 && throwersLeft == 3995
@@ -797,7 +797,7 @@ public static partial class OnlineItemsSelfTest
             screen.FillForChecks(
                 [(player.Inventory.At(5), 12),   // a valid line
                  (player.Inventory.At(7), 6),    // more asked than is there: shortened to 4
-                 (player.Inventory.At(9), 3)]);  // not in the new character
+                 (player.Inventory.At(9), 3)], []);  // not in the new character
 
             // The server's character: the same squares, what the server holds.
             var server = Fresh(p =>

@@ -1,5 +1,6 @@
 using System;
 using Belnozo.Entities;
+using Belnozo.Items;
 using Belnozo.Online;
 using Belnozo.World;
 

@@ -349,12 +349,12 @@ internal static class OnlinePlate
 
             OnlineFailure.Banned => new PlateWords(
                 "BANNED", "THIS CHARACTER IS BANNED",
-                ["A BAN BELONGS TO THE CHARACTER, NOT THE COMPUTER. IT ENDS ON ITS OWN WHEN THE TIME BELOW HAS PASSED."], severe: true),
+                ["A BAN BELONGS TO THE CHARACTER, NOT THE COMPUTER. IT ENDS ON ITS OWN WHEN THE TIME BELOW HAS PASSED."], Severe: true),
 
             OnlineFailure.UnknownAccount => new PlateWords(
                 "NOT RECOGNISED", "THIS SERVER DOES NOT KNOW YOU ANY MORE",
                 [serverName + " HAS NO CHARACTER FOR THIS KEY. THE SERVER MAY HAVE BEEN RESET OR REBUILT.",
-                    "YOU CAN MAKE A NEW CHARACTER ON THE SAME SERVER. YOUR OLD KEY IS KEPT BESIDE THE NEW ONE, IN CASE THE SERVER COMES BACK."], severe: true),
+                    "YOU CAN MAKE A NEW CHARACTER ON THE SAME SERVER. YOUR OLD KEY IS KEPT BESIDE THE NEW ONE, IN CASE THE SERVER COMES BACK."], Severe: true),
 
             OnlineFailure.Full => new PlateWords(
                 "SERVER FULL", "THE SERVER IS FULL",
@@ -372,7 +372,7 @@ internal static class OnlinePlate
 
             OnlineFailure.Kicked => new PlateWords(
                 "REMOVED", "REMOVED BY THE GAMEMAKER",
-                ["YOU WERE TAKEN OUT OF THE WORLD. YOU MAY TRY AGAIN - UNLESS YOU HAVE BEEN BANNED."], severe: true),
+                ["YOU WERE TAKEN OUT OF THE WORLD. YOU MAY TRY AGAIN - UNLESS YOU HAVE BEEN BANNED."], Severe: true),
 
             OnlineFailure.Busy => new PlateWords(
                 "PLEASE WAIT", "THE SERVER IS BUSY",
@@ -381,17 +381,17 @@ internal static class OnlinePlate
             OnlineFailure.IdentityUnreadable => new PlateWords(
                 "YOUR ONLINE KEY", "THE KEY FILE CANNOT BE READ",
                 ["THE FILE THAT KEEPS YOUR ONLINE CHARACTER'S KEY IS DAMAGED. THE GAME WILL NOT MAKE A NEW CHARACTER OVER IT.",
-                    "RESTORE THE FILE (A BACKUP COPY IS BESIDE IT, ENDING IN .BAK) - OR, TO START OVER, DELETE IT."], severe: true),
+                    "RESTORE THE FILE (A BACKUP COPY IS BESIDE IT, ENDING IN .BAK) - OR, TO START OVER, DELETE IT."], Severe: true),
 
             OnlineFailure.CannotSave => new PlateWords(
                 "YOUR ONLINE KEY", "THE GAME CANNOT SAVE ITS KEY",
                 ["NOTHING WAS CREATED ON THE SERVER. THE GAME KEEPS YOUR CHARACTER'S KEY IN ITS SAVES FOLDER, AND THAT FOLDER CANNOT BE WRITTEN TO.",
-                    "CHECK THAT THE GAME IS NOT IN A READ-ONLY FOLDER AND THAT THE DISK IS NOT FULL, THEN TRY AGAIN."], severe: true),
+                    "CHECK THAT THE GAME IS NOT IN A READ-ONLY FOLDER AND THAT THE DISK IS NOT FULL, THEN TRY AGAIN."], Severe: true),
 
             OnlineFailure.KeyNotSaved => new PlateWords(
                 "YOUR ONLINE KEY", "YOUR KEY WAS NOT SAVED",
                 ["YOUR CHARACTER " + f.Name.ToUpperInvariant() + " WAS CREATED, BUT THE GAME COULD NOT WRITE ITS KEY TO THIS COMPUTER.",
-                    "FIX THE FOLDER AND PRESS SAVE AGAIN. IF YOU LEAVE NOW, THAT CHARACTER IS LOST."], severe: true),
+                    "FIX THE FOLDER AND PRESS SAVE AGAIN. IF YOU LEAVE NOW, THAT CHARACTER IS LOST."], Severe: true),
 
             OnlineFailure.NoNewCharacters => new PlateWords(
                 "SERVER TOO OLD", "THIS SERVER CANNOT TAKE NEW CHARACTERS",

@@ -263,7 +263,7 @@ public static class OnlineProgressSelfTest
     {
         World.VoxelWorld ground = new(null, 4242);
         string root = Path.Combine(Path.GetTempPath(), "bw_progress_kill_" + Guid.NewGuid().ToString("N"));
-        ItemDatabase items = new(root, ownsRoot: true);
+        ItemDatabase items = new(root);
         EntityManager entities = new(ground, items, 7) { SuppressWildSpawns = true };
         if (keeper is not null) entities.MobKilled += keeper.OnMobKilled;
         player.Position = new System.Numerics.Vector3(200, 64, 200);
@@ -303,7 +303,7 @@ public static class OnlineProgressSelfTest
                 keeper.OnDungeonCompleted(dungeon, onto);
                 keeper.OnCaught(onto, giant);
                 onto.Learn(GearTier.LearnId(GearUse.Wield, 1));
-                keeper.Watch(onto, VehicleKind.Car, eligible: true, free: true, villagesBuilt: 10);
+                keeper.Watch(onto, VehicleKind.Car, true, true, 10);
                 keeper.Earn("milestone.bosses", onto);
                 return (keeper, onto, raised);
             }
@@ -342,7 +342,7 @@ public static class OnlineProgressSelfTest
             keeper.Unlocked += (a, _) => raised.Add(a.Id);
             // The village count is the one thing a mirror works out locally. 7 of a target of 10
             // is what the journal shows.
-            keeper.Watch(player, null, eligible: false, free: false, villagesBuilt: 7);
+            keeper.Watch(player, null, false, false, 7);
             bool looked = keeper.Progress(Items.Achievements.Find("milestone.villages")) is (7, 10);
 
             // One id is known and one is not, and one count name is known and one is not. Only the

@@ -305,8 +305,7 @@ public static class OnlineRedFlashSelfTest
                 () =>
                 {
                     var world = new VoxelWorld(null!, 4242);
-                    var client = new EntityManager(world, new ItemDatabase(Paths.Items, true), seed: 7,
-                        sideEffects: null) { SuppressWildSpawns = true, PuppetsOnly = true };
+                    var client = new EntityManager(world, new ItemDatabase(Paths.Items, true), seed: 7) { SuppressWildSpawns = true, PuppetsOnly = true };
                     var at = new Vector3(5f, 64f, 5f);
                     foreach (var kind in new[] { HurtKind.Hurt, HurtKind.Blocked, HurtKind.BlockedDrained,
                                                  HurtKind.Perfect, HurtKind.PerfectStunned })
@@ -316,9 +315,9 @@ public static class OnlineRedFlashSelfTest
                         // A stunned perfect block carries a stun length; the other kinds carry
                         // none.
                         var report = new HurtReport(kind, kind == HurtKind.PerfectStunned ? 1.5f : 0f,
-                                                    Wallop: true, TookHealth: false);
-                        var self = OnlineCombatSelfTest.OnTheWire(Cue.Hurt(report, at, hisToo: true));
-                        var near = OnlineCombatSelfTest.OnTheWire(Cue.Hurt(report, at, hisToo: false));
+                                                    true, false);
+                        var self = OnlineCombatSelfTest.OnTheWire(Cue.Hurt(report, at, self: true));
+                        var near = OnlineCombatSelfTest.OnTheWire(Cue.Hurt(report, at, self: false));
                         var heard = OnlineCombatSelfTest.Listen(() => client.ShowCue(self, mine));
                         OnlineCombatSelfTest.Listen(() => client.ShowCue(near, bystander));
                         // The same cue shown with no captain must play exactly the sounds it
@@ -353,7 +352,7 @@ public static class OnlineRedFlashSelfTest
                             Feet = new Vector3(10, 5, 10), Health = 60f, Others = [] });
                         if (session.ServerHealth != 60f)
                             return Say("    the snapshot's health was not kept");
-                        session.BeginScene(1, "pack", new Vector3(10, 5, 10), homeBundle: true);
+                        session.BeginScene(1, "pack", new Vector3(10, 5, 10), send: true);
                         session.TakeSnapshot(new Snapshot { Tick = 2, AckSeq = 0,
                             Feet = new Vector3(10, 5, 10), Health = 35f, Others = [] });
                         if (ended)

@@ -35,7 +35,7 @@ internal sealed class OnlineShopLink : IShopLink
 
     public static MerchantRef Ref(Villager merchant) => new()
     {
-        X = merchant.Site.cx, Z = merchant.Site.cz,
+        X = merchant.Site.X, Z = merchant.Site.Z,
         Type = merchant.TypeId, Name = merchant.CounterName,
     };
 

@@ -1564,7 +1564,7 @@ public static class OnlineSignInSelfTest
                 StringComparison.Ordinal))
                 return Say("    the game does not take the screen's ticket first");
             var handoff = new OnlineHandoff(new OnlineAccounts("127.0.0.1", 24642, new OnlineUiSelfTest.FakeServer()),
-                new TicketResult(200, "a-ticket"));
+                new TicketResult(200, "a-ticket", ""));
             if (handoff.TakeTicket() is not { Ticket: "a-ticket" } || handoff.TakeTicket() is not null)
                 return Say("    a hand-off's ticket is not given exactly once");
             return true;

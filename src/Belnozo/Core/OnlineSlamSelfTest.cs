@@ -585,7 +585,7 @@ public static class OnlineSlamSelfTest
 
             Loaded = Ready();
 
-            Items = new Items.ItemDatabase(Path.Combine(Paths.ContentRoot, "items"), log: false);
+            Items = new Items.ItemDatabase(Path.Combine(Paths.ContentRoot, "items"));
             Items.Load();
 
             // The player stands 90 voxels off along x, outside the region being compared, with
@@ -632,7 +632,7 @@ public static class OnlineSlamSelfTest
                        ?? throw new InvalidOperationException("the library holds no ground slam");
             // Scripted with a fixed Random so only the clip drives the wolf, and every run casts
             // the same slam.
-            var wolf = new Mob(MobKind.Wolf, Feet, level: 1, new Random(5)) { Scripted = true };
+            var wolf = new Mob(MobKind.Wolf, Feet, 1, new Random(5)) { Scripted = true };
             entities.AddMobForChecks(wolf);
             wolf.Animation.Start(slam, Player);
             return wolf;
@@ -683,9 +683,9 @@ public static class OnlineSlamSelfTest
     private static Cue OnTheWire(Cue cue)
     {
         var wire = new NetDataWriter();
-        // Tick and nonce are arbitrary here: only the cue's own fields are compared, so a value
-        // the wire format cannot carry shows up as a mismatch on the client.
-        CueMessages.Write(wire, new(cue), tick: 0, nonce: 1);
+        // One cue from the start: only the cue's own fields are compared, so a value the wire
+        // format cannot carry shows up as a mismatch on the client.
+        CueMessages.Write(wire, [cue], 0, 1);
         var reader = new NetDataReader(wire);
         // The writer puts one leading byte before the cue list; it is consumed here so the reader
         // starts where CueMessages.Read expects, and without it every field would be read one byte

@@ -119,13 +119,13 @@ public static class OnlineStorageSelfTest
             // More than 40 Msg constants must be found, so a reflection search that found almost
             // nothing cannot pass the disjointness test vacuously.
             bool disjoint = foreign.Count > 40 && foreign.Where(c => c.Owner != typeof(StMsg)).All(c => c.Value < 50 || c.Value > 59);
-            bool mine = foreign.Where(c => c.Owner == typeof(StMsg)).Select(c => c.Value).OrderBy(v => v).SequenceEqual([(int)Msg.StorageAsk, (int)Msg.StorageResult, (int)Msg.StorageGrid, (int)Msg.StorageChests, (int)Msg.StorageDials]);
+            bool mine = foreign.Where(c => c.Owner == typeof(StMsg)).Select(c => c.Value).OrderBy(v => v).SequenceEqual([(int)StMsg.Ask, (int)StMsg.Result, (int)StMsg.Grid, (int)StMsg.Chests, (int)StMsg.Dials]);
             bool kinds = Enum.GetValues<StAskKind>().Select(k => (int)k).OrderBy(v => v).SequenceEqual(Enumerable.Range(0, 12));
             bool outcomes = Enum.GetValues<StOutcome>().Select(o => (int)o).OrderBy(v => v).SequenceEqual(Enumerable.Range(0, 6));
             // The dispatcher must claim 50 and 59 but not 49 or 60, so its range is exactly 50-59.
             // Ask is the one id that goes client to server, so it must not be in the client's
             // list.
-            return (StMsg.Handles(Msg.StorageAsk) && StMsg.Handles((Msg)59) && !StMsg.Handles((Msg)49) && !StMsg.Handles((Msg)60) && StMsg.ForClient(Msg.StorageResult) && StMsg.ForClient(Msg.StorageGrid) && StMsg.ForClient(Msg.StorageChests) && StMsg.ForClient(Msg.StorageDials) && !StMsg.ForClient(Msg.StorageAsk)) & disjoint & mine & kinds & outcomes
+            return (StMsg.Handles(StMsg.Ask) && StMsg.Handles((Msg)59) && !StMsg.Handles((Msg)49) && !StMsg.Handles((Msg)60) && StMsg.ForClient(StMsg.Result) && StMsg.ForClient(StMsg.Grid) && StMsg.ForClient(StMsg.Chests) && StMsg.ForClient(StMsg.Dials) && !StMsg.ForClient(StMsg.Ask)) & disjoint & mine & kinds & outcomes
                 || Say($"    nobody else {disjoint} ({foreign.Count} constants), mine {mine}, kinds {kinds}, outcomes {outcomes}, version 42");
         });
 
@@ -184,8 +184,8 @@ public static class OnlineStorageSelfTest
             try { new StGrid { Entries = Enumerable.Range(0, 33).Select(i => (i, (ItemDefinition?)null)).ToList() }.Write(new NetDataWriter()); }
             catch (InvalidDataException) { over = true; }
             return (read.Target == StTarget.Chest && read.Chest == "abc" && read.Reset && read.Rows == 2 && read.Capacity == 24 && read.Entries.Count == 3
-                    && read.Entries[0].Value is { } back && back.Id == sword.Id && back.Stat(StatKind.Damage) == sword.Stat(StatKind.Damage)
-                    && read.Entries[1] is var (idx, none) && idx == 3 && none == null && read.Entries[2].Value is { } stack && stack.Count == 4) & over || Say($"    {read.Entries.Count} entries, bounded {over}");
+                    && read.Entries[0].Item is { } back && back.Id == sword.Id && back.Stat(StatKind.Damage) == sword.Stat(StatKind.Damage)
+                    && read.Entries[1] is var (idx, none) && idx == 3 && none == null && read.Entries[2].Item is { } stack && stack.Count == 4) & over || Say($"    {read.Entries.Count} entries, bounded {over}");
         });
 
         failed += Check("THE ROSTER crosses with each chest's place, label, icon and fullness - and the removals - and a roster past its bounds is refused", () =>

@@ -180,7 +180,7 @@ public static partial class OnlineUiSelfTest
             var login = accounts.LoginAsync("wren_2", "secret1").GetAwaiter().GetResult();
             if (!login.Ok || login.Token != "abc123" || login.Name != "Wren_2")
                 return Say($"    the login read {login}");
-            var loginSent = fake.Seen.FirstOrDefault(s => s.Path.EndsWith("/login"));
+            var loginSent = fake.Seen.FirstOrDefault(s => s.Url.EndsWith("/login"));
             // The name is sent exactly as typed ("wren_2"), while the reply's spelling ("Wren_2")
             // is what the login result reports.
             if (loginSent.Method != "POST" || !loginSent.Body.Contains("\"name\":\"wren_2\"") || !loginSent.Body.Contains("\"password\":\"secret1\""))

@@ -59,10 +59,10 @@ public static partial class OnlineUiSelfTest
 
     internal sealed class FakeServer : HttpMessageHandler
     {
-        public Func<HttpRequestMessage, HttpResponseMessage> Reply { get; init; }
-        public Func<HttpRequestMessage, Task<HttpResponseMessage>> ReplyAsync { get; init; }
-        public readonly List<(string Method, string Uri, string Body)> Seen = new();
-        public readonly List<(string Uri, string Authorization)> Authorizations = new();
+        public Func<HttpRequestMessage, HttpResponseMessage> Reply { get; set; }
+        public Func<HttpRequestMessage, Task<HttpResponseMessage>> ReplyAsync { get; set; }
+        public readonly List<(string Method, string Url, string Body)> Seen = new();
+        public readonly List<(string Url, string Value)> Authorizations = new();
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
         {
             // The body is read before logging so a test can check what was posted. A request with

@@ -168,8 +168,8 @@ public static class OnlineVehiclesSelfTest
         failures += Check("the package owns message ids 70-79 and handles no other package's; 78-79 are held;"
             + " the server's own messages are the client's to read and the requests are not", () =>
         {
-            if (!VehMsg.Handles(Msg.Appeared) || !VehMsg.Handles(Msg.DesignAsk) || VehMsg.Handles(Msg.Trees)
-                || VehMsg.Handles(Msg.Marker))
+            if (!VehMsg.Handles(VehMsg.Appeared) || !VehMsg.Handles(VehMsg.DesignAsk) || VehMsg.Handles(Msg.AchievementState)
+                || VehMsg.Handles(Msg.Inputs))
             {
                 return false;
             }
@@ -180,10 +180,10 @@ public static class OnlineVehiclesSelfTest
                 return false;
             }
             // What a client reads and what it does not.
-            return VehMsg.ForClient(Msg.Appeared) && VehMsg.ForClient(Msg.State)
-                && VehMsg.ForClient(Msg.Answer) && VehMsg.ForClient(Msg.RideState)
-                && !VehMsg.ForClient(Msg.Request) && !VehMsg.ForClient(Msg.DesignAsk)
-                && !RemoteVehicles.Handles(Msg.Request) && RemoteVehicles.Handles(Msg.Design);
+            return VehMsg.ForClient(VehMsg.Appeared) && VehMsg.ForClient(VehMsg.State)
+                && VehMsg.ForClient(VehMsg.Answer) && VehMsg.ForClient(VehMsg.RideState)
+                && !VehMsg.ForClient(VehMsg.Request) && !VehMsg.ForClient(VehMsg.DesignAsk)
+                && !RemoteVehicles.Handles(VehMsg.Request) && RemoteVehicles.Handles(VehMsg.Design);
         });
 
         failures += Check("RideState carries the frame it answers and the machine's airspeed (or headway)"
@@ -194,7 +194,7 @@ public static class OnlineVehiclesSelfTest
             var m = new VehicleRideState { AckSeq = 123456, Speed = 17.625f, Pitch = -0.375f };
             var (id, r) = Wire(m.Write);
             var back = VehicleRideState.Read(r);
-            if (id != (byte)Msg.RideState || back.AckSeq != 123456 || back.Speed != 17.625f
+            if (id != (byte)VehMsg.RideState || back.AckSeq != 123456 || back.Speed != 17.625f
                 || back.Pitch != -0.375f || r.AvailableBytes != 0)
             {
                 return Say("    the message did not come back whole");
@@ -208,7 +208,7 @@ public static class OnlineVehiclesSelfTest
             // This message holds only the id and the four-byte ack, with nothing for speed or
             // nose. Reading it has to throw; a read that quietly filled in zeros would pass as a
             // word from the server.
-            var cut = Wire(w => { w.Put((byte)Msg.RideState); w.Put(5u); }).Reader;
+            var cut = Wire(w => { w.Put((byte)VehMsg.RideState); w.Put(5u); }).Reader;
             try
             {
                 VehicleRideState.Read(cut);
@@ -236,7 +236,7 @@ public static class OnlineVehiclesSelfTest
             };
             var (id, r) = Wire(appeared.Write);
             var back = VehicleAppeared.Read(r);
-            if (id != (byte)Msg.Appeared || back.NetId != 7 || back.Design != "my-sloop_ab12cd"
+            if (id != (byte)VehMsg.Appeared || back.NetId != 7 || back.Design != "my-sloop_ab12cd"
                 || back.Kind != VehicleKind.Boat || back.Owner != "DECKHAND12" || back.Flags != appeared.Flags
                 || back.Position != appeared.Position || back.Facing != 1.25f || r.AvailableBytes != 0)
             {
@@ -246,7 +246,7 @@ public static class OnlineVehiclesSelfTest
             var gone = new VehicleGone { NetId = 9, Reason = VehicleGoneReason.PutAway };
             (id, r) = Wire(gone.Write);
             var backGone = VehicleGone.Read(r);
-            if (id != (byte)Msg.Gone || backGone.NetId != 9 || backGone.Reason != VehicleGoneReason.PutAway)
+            if (id != (byte)VehMsg.Gone || backGone.NetId != 9 || backGone.Reason != VehicleGoneReason.PutAway)
             {
                 return Say("    Gone");
             }
@@ -254,7 +254,7 @@ public static class OnlineVehiclesSelfTest
             var design = new VehicleDesignMsg { Id = "x", Packed = [1, 2, 3, 4] };
             (id, r) = Wire(design.Write);
             var backDesign = VehicleDesignMsg.Read(r);
-            if (id != (byte)Msg.Design || backDesign.Id != "x"
+            if (id != (byte)VehMsg.Design || backDesign.Id != "x"
                 || !backDesign.Packed.SequenceEqual((byte[])[1, 2, 3, 4]))
             {
                 return Say("    Design");
@@ -263,7 +263,7 @@ public static class OnlineVehiclesSelfTest
             var request = new VehicleRequest { Seq = 12, Kind = VehicleAsk.Mount, NetId = 33 };
             (id, r) = Wire(request.Write);
             var backRequest = VehicleRequest.Read(r);
-            if (id != (byte)Msg.Request || backRequest.Seq != 12 || backRequest.Kind != VehicleAsk.Mount
+            if (id != (byte)VehMsg.Request || backRequest.Seq != 12 || backRequest.Kind != VehicleAsk.Mount
                 || backRequest.NetId != 33)
             {
                 return Say("    Request");
@@ -275,7 +275,7 @@ public static class OnlineVehiclesSelfTest
             };
             (id, r) = Wire(answer.Write);
             var backAnswer = VehicleAnswer.Read(r);
-            if (id != (byte)Msg.Answer || backAnswer.Seq != 12 || backAnswer.Kind != VehicleAnswerKind.Ejected
+            if (id != (byte)VehMsg.Answer || backAnswer.Seq != 12 || backAnswer.Kind != VehicleAnswerKind.Ejected
                 || backAnswer.Line != "THROWN FROM THE MOTOR CAR")
             {
                 return Say("    Answer");
@@ -283,7 +283,7 @@ public static class OnlineVehiclesSelfTest
 
             var ask = new VehicleDesignAsk { Id = "my-sloop_ab12cd" };
             (id, r) = Wire(ask.Write);
-            return (id == (byte)Msg.DesignAsk && VehicleDesignAsk.Read(r).Id == "my-sloop_ab12cd")
+            return (id == (byte)VehMsg.DesignAsk && VehicleDesignAsk.Read(r).Id == "my-sloop_ab12cd")
                 || Say("    DesignAsk");
         });
 
@@ -339,7 +339,7 @@ public static class OnlineVehiclesSelfTest
             // at 24 poses rather than trust the count it is given.
             var back = VehicleStateMsg.Read(Wire(w =>
             {
-                w.Put((byte)Msg.State);
+                w.Put((byte)VehMsg.State);
                 w.Put((byte)40);
                 foreach (VehiclePose p in poses) p.Write(w);
             }).Reader);
@@ -364,7 +364,7 @@ public static class OnlineVehiclesSelfTest
             // rather than throw or keep a kind it cannot draw.
             var back = VehicleAppeared.Read(Wire(w =>
             {
-                w.Put((byte)Msg.Appeared); w.Put(1); w.Put("x");
+                w.Put((byte)VehMsg.Appeared); w.Put(1); w.Put("x");
                 w.Put((byte)200); w.Put("o"); w.Put((byte)0);
                 NetVectors.PutVector(w, Vector3.Zero); w.Put(0f);
             }).Reader);
@@ -374,7 +374,7 @@ public static class OnlineVehiclesSelfTest
             }
             // Cut off after the net id: no design, kind, owner or place follows, and Read must
             // throw instead of handing back a half-filled machine.
-            var cut = Wire(w => { w.Put((byte)Msg.Appeared); w.Put(1); }).Reader;
+            var cut = Wire(w => { w.Put((byte)VehMsg.Appeared); w.Put(1); }).Reader;
             try
             {
                 VehicleAppeared.Read(cut);
@@ -465,7 +465,7 @@ public static class OnlineVehiclesSelfTest
             var keeperA = new VehicleKeeper(db, fleet) { PilotId = 7L };
             var keeperB = new VehicleKeeper(db, fleet) { PilotId = 8L };
             Vehicle mine = keeperA.PlaceOwned(db.ForKind(VehicleKind.Car), new Vector3(10f, 64f, 10f), 0f,
-                                              keeperA.TakeId(), owner: 7, ownerName: "SEVEN");
+                                              keeperA.TakeId(), ownerId: 7, ownerName: "SEVEN");
             var near = new Vector3(11f, 64f, 10f);
             // One voxel from the car is within reach. The owner's own keeper must find it.
             if (keeperA.Reachable(near) != mine)
@@ -526,7 +526,7 @@ public static class OnlineVehiclesSelfTest
             }
             // Dismounting through A's keeper must leave B's ride alone, since both keepers look at
             // the same fleet.
-            keeperA.Dismount(playerA, announce: true);
+            keeperA.Dismount(playerA);
             return keeperA.Riding is null && !carA.Ridden && keeperB.Riding == carB
                 || Say("    dismounting changed the other keeper");
         });

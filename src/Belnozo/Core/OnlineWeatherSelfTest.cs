@@ -783,10 +783,10 @@ public static partial class OnlineWeatherSelfTest
             // With first set, the word is taken at once, so after one step the strength is near
             // the reported strength of 0.6. An eased word must still be between 0.2 and 0.5 after
             // 3 s.
-            keeper.HearServer(new WeatherReport(WeatherKind.Storm, 0.8f, 0.6f, 120f, false), first: true);
+            keeper.HearServer(new WeatherReport(WeatherKind.Storm, 0.8f, 0.6f, 120f, false), instant: true);
             Step(keeper, player, 0.1f);
             var (eased, easedPlayer) = FollowerOf();
-            eased.HearServer(new WeatherReport(WeatherKind.Storm, 0.8f, 0.6f, 120f, false), first: false);
+            eased.HearServer(new WeatherReport(WeatherKind.Storm, 0.8f, 0.6f, 120f, false), instant: false);
             float worst = 0f;
             float last = 0f;
             Step(eased, easedPlayer, 3f, each: () =>
@@ -808,7 +808,7 @@ public static partial class OnlineWeatherSelfTest
             var (keeper, player) = FollowerOf();
             // The word has 20 s left, so the keeper should ramp up to the peak and then ramp down
             // to nearly nothing within 32 s, with no further word.
-            keeper.HearServer(new WeatherReport(WeatherKind.LightRain, 0.5f, 0.0f, 20f, false), first: false);
+            keeper.HearServer(new WeatherReport(WeatherKind.LightRain, 0.5f, 0.0f, 20f, false), instant: false);
             float peak = 0;
             Step(keeper, player, 12, each: () => peak = MathF.Max(peak, keeper.Strength));
             bool risen = peak > 0.95f;
@@ -817,12 +817,12 @@ public static partial class OnlineWeatherSelfTest
 
             var (eased, player2) = FollowerOf();
             var report = new WeatherReport(WeatherKind.Storm, 0.7f, 1.0f, 100f, false);
-            eased.HearServer(report, first: true);
+            eased.HearServer(report, instant: true);
             Step(eased, player2, 10);
             float refresh = eased.Strength;
             // A refresh with the same kind and only a shorter Remaining must not move the strength
             // by 0.01 or more. Otherwise a word every two seconds would show as steps.
-            eased.HearServer(report with { Strength = 1f, Remaining = 90f }, first: false);
+            eased.HearServer(report with { Strength = 1f, Remaining = 90f }, instant: false);
             Step(eased, player2, 0.1f);
             if (!risen || !cleared || MathF.Abs(eased.Strength - refresh) >= 0.01f || eased.Remaining <= 80f || eased.Remaining > 100f)
                 return Say($"    peak {peak:F2}, after {keeper.Strength:F2}, refresh {refresh:F3} -> {eased.Strength:F3}, remaining {eased.Remaining:F1}");
@@ -832,9 +832,9 @@ public static partial class OnlineWeatherSelfTest
         f += Check("follow: a word for another condition than the one standing fades the standing one out over the ramp first and the new one comes in behind it (a border between two skies) - the strength never jumps, and never rises while the old one stands", () =>
         {
             var (keeper, player) = FollowerOf();
-            keeper.HearServer(new WeatherReport(WeatherKind.Storm, 0.9f, 1, 500, false), first: true);
+            keeper.HearServer(new WeatherReport(WeatherKind.Storm, 0.9f, 1, 500, false), instant: true);
             Step(keeper, player, 1);
-            keeper.HearServer(new WeatherReport(WeatherKind.Blizzard, 0.7f, 1, 300, false), first: false);
+            keeper.HearServer(new WeatherReport(WeatherKind.Blizzard, 0.7f, 1, 300, false), instant: false);
 
             var last = keeper.Strength;
             float worst = 0;
@@ -852,7 +852,7 @@ public static partial class OnlineWeatherSelfTest
                 if (keeper.Current == WeatherKind.Blizzard && !sawBlizzard) { sawBlizzard = true; firstBlizzard = frame; }
                 last = keeper.Strength;
             });
-            keeper.HearServer(WeatherReport.Clear, first: false);
+            keeper.HearServer(WeatherReport.Clear, instant: false);
             Step(keeper, player, ramp + 2);
 
             return sawBlizzard && !risenWhileStorm
@@ -896,7 +896,7 @@ public static partial class OnlineWeatherSelfTest
             var (k, p) = FollowerOf();
             foreach (var kind in new[] { WeatherKind.LightningStorm, WeatherKind.AcidRain, WeatherKind.Tornado })
             {
-                k.HearServer(new WeatherReport(kind, 1, 1, 600, true), first: true);
+                k.HearServer(new WeatherReport(kind, 1, 1, 600, true), instant: true);
                 k.HearFunnels([new FunnelReport(new WeatherCell(0, 0), p.Position.X, p.Position.Z, 64f, 0f, 3.2f, 1f, 100f, 1f)], p.Position);
                 // The funnel is reported again on every step so it stays on top of the player for
                 // the whole minute.
@@ -910,13 +910,13 @@ public static partial class OnlineWeatherSelfTest
         {
             var (k, p) = FollowerOf();
             var word = new WeatherReport(WeatherKind.Storm, 1f, 1f, 3000f, false);
-            k.HearServer(WeatherReport.Clear, first: true);
+            k.HearServer(WeatherReport.Clear, instant: true);
             // A Stand of 20 s holds the sky. The Summon and the server word that arrive during it
             // must not take the sky over until the Stand and its ramp are both out.
             k.Stand(WeatherKind.LightRain, p.Position, Vector3.UnitX, 20f);
             Step(k, p, 10);
             bool claimed = k.Current == WeatherKind.LightRain && k.Strength > 0.95f && k.ScriptHoldsTheSky;
-            k.HearServer(word, first: false);
+            k.HearServer(word, instant: false);
             k.Summon(WeatherKind.Clear, p.Position, Vector3.UnitX);
             Step(k, p, 4);
             bool still = k.Current == WeatherKind.LightRain && k.Strength > 0f && k.Strength < 1f && k.ScriptHoldsTheSky;
@@ -924,7 +924,7 @@ public static partial class OnlineWeatherSelfTest
             bool back = !k.ScriptHoldsTheSky && k.Current == WeatherKind.Storm && k.Strength > 0.3f;
 
             var (hushed, hp) = FollowerOf();
-            hushed.HearServer(word, first: true);
+            hushed.HearServer(word, instant: true);
             Step(hushed, hp, 2);
             // A hush of 30 s holds the sky clear. By 22 s the server's storm must not show, and by
             // 47 s it must be back.
@@ -938,7 +938,7 @@ public static partial class OnlineWeatherSelfTest
             // Any Trim that is set counts as the script holding the sky. Clearing it hands the sky
             // back to the server's word.
             trimmed.Trim = look => look;
-            trimmed.HearServer(word, first: true);
+            trimmed.HearServer(word, instant: true);
             Step(trimmed, tp, 20);
             bool trim = trimmed.Current == WeatherKind.Clear && trimmed.ScriptHoldsTheSky;
             trimmed.Trim = null;
@@ -1367,7 +1367,7 @@ public static partial class OnlineWeatherSelfTest
             return true;
         }
 
-        public void SetBlocks(IEnumerable<(int wx, int wy, int wz, BlockType block)> blocks)
+        public void SetBlocks(IEnumerable<(int, int, int, BlockType)> blocks)
         {
         }
 

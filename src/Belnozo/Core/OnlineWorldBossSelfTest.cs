@@ -403,13 +403,13 @@ public static class OnlineWorldBossSelfTest
         {
             var scene = StoryScenes.Find("worldboss")!;
             // No quest on at all must not allow the scene.
-            if (new StoryLedger().SceneAllowed(scene, 0)) return Say("    allowed with no quest at all");
+            if (new StoryLedger(0).SceneAllowed(scene, 0)) return Say("    allowed with no quest at all");
             foreach (var quest in Quests.All.Concat(Quests.Side))
             {
-                var on = new StoryLedger { MinScale = 0 };
+                var on = new StoryLedger(0) { MinScale = 0 };
                 on.Keeper.Start(quest);
                 if (on.SceneAllowed(scene, 1)) return Say($"    allowed under '{quest.Id}'");
-                var over = new StoryLedger { MinScale = 0 };
+                var over = new StoryLedger(0) { MinScale = 0 };
                 over.Keeper.Start(quest);
                 for (var i = 0; i < quest.Objectives.Count; i++) over.Keeper.Complete(quest.Objectives[i].Id);
                 // Finishing each quest and then asking one step later must still not allow it.
@@ -656,14 +656,14 @@ public static class OnlineWorldBossSelfTest
             Receive(session, new PlayerAppeared { NetId = 7, Name = "BRAM", Level = 3,
                                                   Look = System.Array.Empty<byte>(), Gear = System.Array.Empty<byte>() }.Write);
             if (players.Get(7) is null) return Say("    the other player was not made");
-            session.BeginScene(scene: 1, "worldboss",
-                               new Vector3(10, 5, 10), keepOrigin: true);
+            session.BeginScene(1, "worldboss",
+                               new Vector3(10, 5, 10), send: true);
             if (!session.InScene || session.SceneName != "worldboss" || players.Get(7) is not null)
                 return Say("    the fight's scene did not take the session out of the world");
             // A server move during the scene must not be applied as a teleport.
             session.ServerMoved(new Vector3(500, 20, 500), 1f);
             if (session.TakeTeleport() is not null) return Say("    a teleport was applied in the fight");
-            session.EndScene(scene: 2, new Vector3(10, 5, 10), 0f);
+            session.EndScene(2, new Vector3(10, 5, 10), 0f);
             // Exactly two messages: SceneBegin then SceneLeave.
             return sent.Count == 2 && sent[0][0] == (byte)Msg.SceneBegin && sent[1][0] == (byte)Msg.SceneLeave
                 && !session.InScene
@@ -797,7 +797,7 @@ public static class OnlineWorldBossSelfTest
         var player = new Player();
         player.TeleportTo(at);
         // Sixty frames, one second, lets the body fall and settle.
-        for (var i = 0; i < 60; i++) player.Update(world, Dt, Vector3.Zero, jump: false, sprint: false, swim: false, null);
+        for (var i = 0; i < 60; i++) player.Update(world, Dt, Vector3.Zero, jump: false, sprintHeld: false, dodge: false, null);
         return player;
     }
 
@@ -826,7 +826,7 @@ public static class OnlineWorldBossSelfTest
             var arena = TheArena();
             var world = new ArenaWorld(arena);
             var blocks = arena.Blocks(arena.StableSeed).ToList();
-            var solid = blocks.ToDictionary(t => (t.X, t.Y, t.Z), t => t.Block);
+            var solid = blocks.ToDictionary(t => (t.X, t.Y, t.Z), t => t.Type);
             // The world must hold exactly the arena's block count.
             if (world.Count != blocks.Count) return Say($"    {world.Count} blocks against {blocks.Count}");
             var rng = new Random(5);
@@ -876,7 +876,7 @@ public static class OnlineWorldBossSelfTest
             // platform.
             for (var i = 0; i < 1200 && !off; i++)
             {
-                player.Update(world, Dt, away, jump: false, sprint: true, swim: false, MathF.Atan2(away.Z, away.X));
+                player.Update(world, Dt, away, jump: false, sprintHeld: true, dodge: false, MathF.Atan2(away.Z, away.X));
                 off = world.OffThePlatform(player.Position);
                 dropped = arena.Floor - player.Position.Y;
             }
@@ -957,7 +957,7 @@ public static class OnlineWorldBossSelfTest
         // The fight starts at its island without playing through the sky.
         fight.SkipToIsle();
         return (fight, new IsleFrame(arena.PlayerStart + new Vector3(0f, 4f, 0f),
-                                     ClimbedDown: false, SeenIt: true));
+                                     OnGround: false, Alive: true));
     }
 
     /// <summary>The telling as it comes down a wire: read straight back.</summary>
@@ -1320,9 +1320,9 @@ public static class OnlineWorldBossSelfTest
         + Check("party: the stunned crown's stand-in is streamed to a party's allies and kept undrawn - announced once as the plainest species, flagged Unseen, sized as it is - and an Unseen creature that is not the crown's is not streamed; a puppet made of it stays Unseen when posed", () =>
         {
             var world = new VoxelWorld(null, 4242);
-            var items = new ItemDatabase(Paths.Items, seedMissingDefaults: true);
+            var items = new ItemDatabase(Paths.Items);
             items.Load();
-            var entities = new EntityManager(world, items, seed: 21, fireballs: null) { SuppressWildSpawns = true };
+            var entities = new EntityManager(world, items, seed: 21) { SuppressWildSpawns = true };
             var captain = new Player { Position = new Vector3(0f, 64f, 0f) };
             var sent = new List<GqHostMobs>();
             var party = new HostedParty(() => entities, () => captain, () => items, _ => null,

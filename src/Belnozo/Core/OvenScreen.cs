@@ -389,7 +389,7 @@ public sealed class OvenScreen
         GmTools.Foot(_w, x, GmTools.FootY, 148, "BACK", () => CloseRequested?.Invoke());
         // Live whenever there is raw food and room; the rules decide what goes in.
         GmTools.Foot(_w, x + 156f, GmTools.FootY, 180, "PUT ALL IN", () => PutAll(player),
-            accent: Widgets.Good,
+            tint: Widgets.Good,
             enabled: raw.Count > 0 && oven.HasRoom);
     }
 
@@ -490,7 +490,7 @@ public sealed class OvenScreen
         foot += GmTools.Readout(_w, foot, y + h - 32, $"WAITING {oven.Waiting.Count}");
         foot += GmTools.Readout(_w, foot, y + h - 32, $"DONE {oven.Tray.Count}");
         foot += GmTools.Readout(_w, foot, y + h - 32, $"WOOD {oven.Fuel}", oven.Fuel == 0);
-        if (busy) GmTools.Readout(_w, foot, y + h - 32, $"{MathF.Ceiling(oven.Remaining):0}S", warn: true);
+        if (busy) GmTools.Readout(_w, foot, y + h - 32, $"{MathF.Ceiling(oven.Remaining):0}S", accent: true);
 
         DrawNotice(cx, y + h - 56);
     }
@@ -579,7 +579,7 @@ public sealed class OvenScreen
         // One log at a time, or the whole box.
         _w.Button(bx - 132 - 8, y + 4, 132, 32, "ADD ONE LOG", () => AddWood(player, 1), enabled: can);
         // Fill-the-box asks for 99 and lets the rule cap it at what the bag and box allow.
-        _w.Button(bx, y + 4, 132, 32, "FILL THE BOX", () => AddWood(player, 99), accent: Widgets.Good, enabled: can);
+        _w.Button(bx, y + 4, 132, 32, "FILL THE BOX", () => AddWood(player, 99), tint: Widgets.Good, enabled: can);
     }
 
     private void AddWood(Player player, int want)
@@ -783,7 +783,7 @@ public sealed class OvenScreen
         float takeY = y + wood + 12f;
         GmTools.Action(_w, x, takeY, 398f, "TAKE IT ALL",
             oven.Tray.Count == 0 ? "EMPTY" : $"{oven.Tray.Count} PIECES",
-            () => TakeAll(player), oven.Tray.Count > 0, accent: Widgets.Good);
+            () => TakeAll(player), oven.Tray.Count > 0, tint: Widgets.Good);
         GmTools.Action(_w, x, takeY + 28f, 398f, "TAKE ONE BACK",
             oven.Waiting.Count == 0 ? "NOTHING WAITING" : $"{oven.Waiting.Count} WAITING",
             () => TakeBack(player), oven.Waiting.Count > 0);
@@ -860,6 +860,9 @@ public sealed class OvenScreen
     {
         _lesson = null;
     }
+
+    /// <summary>Whether a cooking lesson is being shown.</summary>
+    public bool LessonOn => _lesson is not null;
 
     /// <summary>What still needs doing, reading the REAL state rather than remembering progress
     /// - it steers on what the player did, not on what it asked for.</summary>

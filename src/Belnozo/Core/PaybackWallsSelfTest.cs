@@ -371,7 +371,7 @@ public static partial class PaybackWallsSelfTest
                         // The captain jumps for three frames in every 45 and sprints throughout,
                         // pressing into the wall for ten seconds.
                         captain.Update(camp.World, Dt, toward, f % 45 < 3, true);
-                        if (camp.Walls.StrayOf(captain.Position.X, captain.Position.Z) != Payback.WallStray.None)
+                        if (camp.Walls.StrayOf(captain.Position.X, captain.Position.Z, true, null) != Stray.None)
                             return Say($"    the captain walked out at {heading * 180 / MathF.PI:F0} degrees after {f} frames");
                     }
                 }
@@ -436,7 +436,7 @@ public static partial class PaybackWallsSelfTest
                         {
                             raider.Update(camp.World, Dt, captain, true);
                             closest = MathF.Min(closest, new Vector2(raider.Feet.X - captain.Position.X, raider.Feet.Z - captain.Position.Z).Length());
-                            if (camp.Walls.StrayOf(raider.Feet.X, raider.Feet.Z) != Payback.WallStray.None)
+                            if (camp.Walls.StrayOf(raider.Feet.X, raider.Feet.Z, true, null) != Stray.None)
                                 return Say($"    a bandit hunting the captain across the line (turn {offset:F1}) got out at frame {f}, ({raider.Feet.X - camp.SiteX:F0}, {raider.Feet.Z - camp.SiteZ:F0})");
                         }
                     // Hunters that never came to the wall would say nothing about the wall.
@@ -457,7 +457,7 @@ public static partial class PaybackWallsSelfTest
                 for (var f = 0; f < 1500 && !gotOut; f++)
                 {
                     hound.Update(camp.World, Dt, escape, true);
-                    gotOut = camp.Walls.StrayOf(hound.Feet.X, hound.Feet.Z) != Payback.WallStray.None;
+                    gotOut = camp.Walls.StrayOf(hound.Feet.X, hound.Feet.Z, true, null) != Stray.None;
                 }
                 if (!gotOut)
                     return Say("    over the bare palisade a bandit hunting the captain outside never went out through the gateway - the chase is not testing the wall");
@@ -1325,7 +1325,7 @@ public static partial class PaybackWallsSelfTest
                         // a distinct id per heading so no heading inherits another's state.
                         var ground = held.Holds(100 + s, member.Position, width, height) ? over : shared;
                         member.Update(ground, Dt, toward, f % 45 < 3, true);
-                        if (camp.Walls.StrayOf(member.Position.X, member.Position.Z) != Payback.WallStray.None)
+                        if (camp.Walls.StrayOf(member.Position.X, member.Position.Z, true, null) != Stray.None)
                             return Say($"    a member walked out through the server's walls at {heading * 180 / MathF.PI:F0} degrees after {f} frames");
                     }
                 }
@@ -1761,7 +1761,7 @@ public static partial class PaybackWallsSelfTest
         for (var f = 0; f < 200; f++)
         {
             captain.Update(through, Dt, Vector3.Zero, false);
-            if (camp.Walls.StrayOf(captain.Position.X, captain.Position.Z) != Payback.WallStray.None)
+            if (camp.Walls.StrayOf(captain.Position.X, captain.Position.Z, true, null) != Stray.None)
             {
                 // Only the first spot outside is kept, because that is where the wall failed. The
                 // flight keeps running so the result covers the whole arc.
@@ -1793,7 +1793,7 @@ public static partial class PaybackWallsSelfTest
         for (var f = 0; f < 180; f++)
         {
             creature.Update(camp.World, Dt, captain, true);
-            if (camp.Walls.StrayOf(creature.Feet.X, creature.Feet.Z) != Payback.WallStray.None)
+            if (camp.Walls.StrayOf(creature.Feet.X, creature.Feet.Z, true, null) != Stray.None)
             {
                 if (!out_) where = creature.Feet;
                 out_ = true;
@@ -1900,6 +1900,12 @@ public static partial class PaybackWallsSelfTest
 
     /// <summary>What the keeper holds, at a glance.</summary>
     private readonly record struct WallsSnap(bool Laid, bool GateClosed, bool GateShut, bool CaptainKnown, int Remembered, int Strays);
+
+    /// <summary>The keeper's state as one snapshot: the walls standing, their gate, the keeper's
+    /// gate, the captain's last spot inside, the spots it remembers and the strays it put back.</summary>
+    private static WallsSnap Snap(PaybackWallKeeper keeper) => new(
+        keeper.Standing != null, keeper.Standing?.GateClosed ?? false, keeper.GateShut,
+        keeper.CaptainInside != null, keeper.LastInside.Count, keeper.Strays);
 
     private sealed class FlatField(int ground) : IVoxelSource
     {

@@ -84,7 +84,7 @@ internal static class PersonShot
         }
 
         // No window: this reads the authored files and dresses them, no GL.
-        var items = new ItemDatabase(Paths.Items, loadDefault: true);
+        var items = new ItemDatabase(Paths.Items, true);
         items.Load();
         var mobs = new MobDatabase(Paths.Mobs);
         mobs.Load();
@@ -156,7 +156,7 @@ internal static class PersonShot
 
             var avatar = VillagerBodies.FromCells("npc:" + mob.Id,
                 MobDatabase.AvatarCells(mob), Hairstyles.WornBy(mob));
-            var rig = CharacterRig.Headless(Villager.Height, avatar, bipedal: true);
+            var rig = CharacterRig.Headless(Villager.Height, avatar, dressed: true);
             var state = new CharacterState(at, yaw, 0, 0, 0, false, 0, SwingStyle.Stab, 0, false,
                 null, 0, 0, 0, false, CharacterRig.ChestBulgeOf(gear, Villager.Height), 0,
                 RidePose.None, 0, 0, default, 0, 0, SheathSlot.None, false, 0, size, false, 0,
@@ -174,7 +174,7 @@ internal static class PersonShot
             };
             try
             {
-                rig.Draw(null, state, gear);
+                rig.Draw(null, state, gear, false);
                 // `--weapon`: also draw the main-hand weapon where the rig holds it.
                 if (withWeapon)
                 {

@@ -33,7 +33,7 @@ public static partial class PhysicsSelfTest
             var still = LanternBoat(design);
             // Two seconds at 60 steps a second. The second argument is elapsed time, kept in step
             // with the 1/60 s steps.
-            for (int i = 0; i < 120; i++) still.Swing(1f / 60f, i * (1f / 60f));
+            for (int i = 0; i < 120; i++) still.Swing(1f / 60f, i * (1f / 60f), 0f);
             LanternPose calm = still.LanternPoseAt(0);
             if (MathF.Abs(calm.Side) > 1e-4f || MathF.Abs(calm.Fore) > 1e-4f)
             {
@@ -59,7 +59,7 @@ public static partial class PhysicsSelfTest
             // Forty seconds of simulated time, long enough for the swing to die out. Settled plumb
             // in the world means the pose relative to the hull equals the heel (+0.2) and minus
             // the pitch (-0.15).
-            for (int i = 0; i < 40 * 60; i++) still.Swing(1f / 60f, i * (1f / 60f));
+            for (int i = 0; i < 40 * 60; i++) still.Swing(1f / 60f, i * (1f / 60f), 0f);
             LanternPose settled = still.LanternPoseAt(0);
             if (MathF.Abs(settled.Side - 0.2f) > 0.005f || MathF.Abs(settled.Fore + 0.15f) > 0.005f)
             {
@@ -75,13 +75,13 @@ public static partial class PhysicsSelfTest
         {
             VehicleBlueprint catboat = VehicleBodies.Factory(VehicleKind.Boat);
             var boat = LanternBoat(catboat);
-            boat.Swing(1f / 60f, 0);
+            boat.Swing(1f / 60f, 0, 0f);
             boat.Bank = 0.2f;
 
             float farOut = float.MinValue, backUnder = 0;
             for (int t = 1; t <= 20 * 60; t++)
             {
-                boat.Swing(1f / 60f, t * (1f / 60f));
+                boat.Swing(1f / 60f, t * (1f / 60f), 0f);
                 float side = boat.LanternPoseAt(0).Side;
                 // The first 1.5 s must overshoot past the new plumb of 0.2, and 3-5 s must still
                 // be swinging (more than 0.03 off), so an overdamped lantern that just slides
@@ -179,7 +179,7 @@ public static partial class PhysicsSelfTest
             VehicleBlueprint catboat = VehicleBodies.Factory(VehicleKind.Boat);
             float stop = BoatHull.Of(catboat).LanternStops[0].ForeHigh;
             var boat = LanternBoat(catboat, 0, 12);
-            boat.Swing(1f / 60f, 0);
+            boat.Swing(1f / 60f, 0, 0f);
             int knocks = 0;
             float reachedFore = float.MinValue, harshest = 0;
             bool bouncedBack = false;
@@ -188,7 +188,7 @@ public static partial class PhysicsSelfTest
                 // Headway drops by 0.25 a step, so the boat falls from 12 to a stop in 48 steps
                 // (0.8 s); the rest of the 4 s lets the lantern reach its stop and rebound.
                 boat.Headway = MathF.Max(0, boat.Headway - 0.25f);
-                boat.Swing(1f / 60f, t * (1f / 60f));
+                boat.Swing(1f / 60f, t * (1f / 60f), 0f);
                 float fore = boat.LanternPoseAt(0).Fore;
                 reachedFore = MathF.Max(reachedFore, fore);
                 if (boat.LanternKnocked) { knocks++; harshest = MathF.Max(harshest, boat.KnockStrength); }
@@ -211,7 +211,7 @@ public static partial class PhysicsSelfTest
             int creaksAtRest = 0, knocksAtRest = 0;
             for (int t = 0; t < 6 * 60; t++)
             {
-                boat.Swing(1f / 60f, t * (1f / 60f));
+                boat.Swing(1f / 60f, t * (1f / 60f), 0f);
                 if (boat.LanternCreaked) creaksAtRest++;
                 if (boat.LanternKnocked) knocksAtRest++;
             }
@@ -225,7 +225,7 @@ public static partial class PhysicsSelfTest
             int creaksSwinging = 0;
             for (int t = 0; t < 3 * 60; t++)
             {
-                boat.Swing(1f / 60f, 6 + t * (1f / 60f));
+                boat.Swing(1f / 60f, 6 + t * (1f / 60f), 0f);
                 if (boat.LanternCreaked) creaksSwinging++;
             }
             Console.WriteLine($"    after a jolt: {creaksSwinging} creak(s) in 3 s");

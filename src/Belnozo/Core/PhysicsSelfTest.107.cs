@@ -122,11 +122,11 @@ public static partial class PhysicsSelfTest
         // Late in the spin the client turns the body most of the way through its five turns, and
         // further than a pose without the spin.
         var late = pose; late.ClipTime = clip.Duration * 0.95f;
-        float everyTurn = OnlineSession.StateOf(late).Anim.SpinRadians;
+        float everyTurn = OnlineSession.StateOf(late, Array.Empty<ItemDefinition>()).Anim.SpinRadians;
         // The same pose with the spin flag and turn count removed gives the baseline, so the spin
         // must add rotation beyond what the shipped clip alone would turn.
         var still = late; still.Flags &= ~PoseFlags.Spinning; still.SpinTurns = 0;
-        float noTurn = OnlineSession.StateOf(still).Anim.SpinRadians;
+        float noTurn = OnlineSession.StateOf(still, Array.Empty<ItemDefinition>()).Anim.SpinRadians;
         if (everyTurn < 27.646017f || everyTurn <= noTurn)
         {
             System.Console.WriteLine($"    late in the spin the client turns the body {everyTurn / MathF.Tau:0.0} turns (the shipped clip's {noTurn / MathF.Tau:0.0})");
@@ -181,15 +181,15 @@ public static partial class PhysicsSelfTest
 
         keeper.Start(Quests.Shipwrecked);
         // A step met out of order, and the card still says it was done.
-        keeper.Complete("loot_the_chest", verified: true);
+        keeper.Complete("loot_the_chest", holdNext: true);
         keeper.Give();
 
         // The pack is advanced until its step is done.
         while (keeper.Objective?.Id == "kill_the_pack")
-            keeper.Advance("kill_the_pack", verified: true);
+            keeper.Advance("kill_the_pack", holdNext: true);
         keeper.Give();
 
-        keeper.Complete("defeat_the_skeleton", verified: true);
+        keeper.Complete("defeat_the_skeleton", holdNext: true);
         // After the skeleton the next step waits in Next and nothing is active until Give is
         // called; the restore checks below depend on that gap.
         if (keeper.Next?.Id != "eat_something" || keeper.Objective != null)
@@ -207,7 +207,7 @@ public static partial class PhysicsSelfTest
         returned = Belnozo.Core.Intro.MealLesson.Restored(keeper);
         if (returned is null || returned.Stage != Belnozo.Core.Intro.MealStage.Eat)
             return StorySay("    a save with EAT SOME FOOD on does not bring back the bite");
-        keeper.Complete("eat_something", verified: true);
+        keeper.Complete("eat_something", holdNext: true);
 
         if (keeper.Next?.Id != "pair_the_shield")
             return StorySay("    COMBINE YOUR SHIELD WITH YOUR SWORD is not held back after the meal");
@@ -222,7 +222,7 @@ public static partial class PhysicsSelfTest
         // saved.
         if (shield is null || shield.Stage != ShieldStage.Waiting)
             return StorySay("    a save with the shield lesson given does not bring it back waiting (a bag is never saved open)");
-        keeper.Complete("pair_the_shield", verified: true);
+        keeper.Complete("pair_the_shield", holdNext: true);
 
         if (keeper.Next?.Id != "follow_wren")
             return StorySay("    FOLLOW WREN is not held back for her cutscene");
@@ -281,7 +281,7 @@ public static partial class PhysicsSelfTest
             if (!Game.LandingHoldsFor(keeper, true))
                 return StorySay($"    it let go on {objective.Id}");
             while (keeper.Objective?.Id == objective.Id)
-                keeper.Advance(objective.Id, verified: true);
+                keeper.Advance(objective.Id, holdNext: true);
             if (!Game.LandingHoldsFor(keeper, true))
                 return StorySay($"    it let go with the step after {objective.Id} held back");
             keeper.Give();

@@ -149,9 +149,9 @@ public static partial class PhysicsSelfTest
                 // halls at the end.
                 if (board == null) continue;
                 var beside = hall.ToWorldCell(30, OuterHandX);
-                if (board.X != beside.wx || board.Z != beside.wz)
+                if (board.X != beside.X || board.Z != beside.Z)
                 {
-                    Console.WriteLine($"    a board is read at ({board.X},{board.Z}), not in front of its hall's board at ({beside.wx},{beside.wz})");
+                    Console.WriteLine($"    a board is read at ({board.X},{board.Z}), not in front of its hall's board at ({beside.X},{beside.Z})");
                     return false;
                 }
                 if (hall.Prefab is not AuthoredPrefab authored)
@@ -186,11 +186,11 @@ public static partial class PhysicsSelfTest
                 // The mark is measured from the centre of the board's cell, hence the +0.5 on each
                 // axis. It may drift up to 0.75 voxels but must hang exactly 9 above the ground
                 // course.
-                var offset = new Vector2(board.Top.X - (beside.wx + 0.5f), board.Top.Z - (beside.wz + 0.5f));
+                var offset = new Vector2(board.Top.X - (beside.X + 0.5f), board.Top.Z - (beside.Z + 0.5f));
                 float off = offset.Length();
                 if (off > 0.75f || board.Top.Y != hall.GroundY + 1 + 8)
                 {
-                    Console.WriteLine($"    a board's mark hangs at {board.Top}, {off:F2} voxels off its spot ({beside.wx},{beside.wz})");
+                    Console.WriteLine($"    a board's mark hangs at {board.Top}, {off:F2} voxels off its spot ({beside.X},{beside.Z})");
                     return false;
                 }
                 // Read from the door's own outside.

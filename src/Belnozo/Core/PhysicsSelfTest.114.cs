@@ -92,7 +92,7 @@ public static partial class PhysicsSelfTest
                     // The bench's own cells are read back in the same JobCell shape, so BlocksOff
                     // compares them like for like. If a faithful rebuild scores anything but zero,
                     // the grading itself is wrong.
-                    List<JobCell> their = bench.SidedCells().Select(c => new JobCell(c.X, c.Y, c.Z, (int)c.Paint, c.Side)).ToList();
+                    List<JobCell> their = bench.SidedCells().Select(c => new JobCell(c.x, c.y, c.z, (int)c.material, c.side)).ToList();
                     if (TradeJobs.BlocksOff(piece.Cells, their) != 0)
                     {
                         Console.WriteLine("    " + piece.ItemId + ": a perfect copy is judged wrong");

@@ -282,7 +282,7 @@ public static partial class PhysicsSelfTest
         if (drawn.Any(w => w.Scale != 2))
         {
             // Every word of an option, its tag included, is drawn at scale 2.
-            return fail($"    an option drew at scale {drawn.First(w => w.Scale != 2).Scale}: {drawn.First(w => w.Scale != 2).Text}");
+            return Fail($"    an option drew at scale {drawn.First(w => w.Scale != 2).Scale}: {drawn.First(w => w.Scale != 2).Text}");
         }
 
         var farTop = laid[0].Item2;
@@ -290,7 +290,7 @@ public static partial class PhysicsSelfTest
         var farLines = drawn.Where(w => w.Y >= farTop && w.Y < farFoot).ToList();
         if (farLines.Select(w => w.Y).Distinct().Count() < 2)
         {
-            return fail("    the far lands did not wrap onto a second line");
+            return Fail("    the far lands did not wrap onto a second line");
         }
 
         var reading = string.Join(" ",
@@ -299,25 +299,25 @@ public static partial class PhysicsSelfTest
         // the first GroundY letters are compared.
         if (!reading.Replace("[STARTS QUEST]", "").Replace("  ", " ").Trim().StartsWith(farLands[..GroundY], StringComparison.Ordinal))
         {
-            return fail($"    the far lands read '{reading}'");
+            return Fail($"    the far lands read '{reading}'");
         }
 
         if (!farLines.Any(w => w.Text.Contains("[STARTS QUEST]")))
         {
-            return fail("    no [STARTS QUEST] on the line that starts one");
+            return Fail("    no [STARTS QUEST] on the line that starts one");
         }
 
         // Anything drawn from the far lands' foot downward belongs to the way out, which must not
         // carry the tag.
         if (drawn.Any(w => w.Y >= farFoot && w.Text.Contains("STARTS QUEST")))
         {
-            return fail("    [STARTS QUEST] on a line that starts nothing");
+            return Fail("    [STARTS QUEST] on a line that starts nothing");
         }
 
         // The way out starts the usual four-unit gap below the wrapped line, with half a unit of
         // slack.
         return laid[1].Item2 >= farFoot + 4f - 0.5f
-            || fail($"    the way out at {laid[1].Item2} stands over the far lands' foot at {farFoot}");
+            || Fail($"    the way out at {laid[1].Item2} stands over the far lands' foot at {farFoot}");
     }
 
     /// <summary>A line that begins a quest asks before it is said: the question shows the advice,
@@ -337,55 +337,55 @@ public static partial class PhysicsSelfTest
 
         if (talk.Row(offer) is not { } row)
         {
-            return fail("    the story's line is not in the box");
+            return Fail("    the story's line is not in the box");
         }
 
         if (row.Item1.Tag != "[STARTS QUEST]")
         {
-            return fail("    the line that begins a quest does not say so");
+            return Fail("    the line that begins a quest does not say so");
         }
 
         // Choosing the line only asks; nothing is said until CONTINUE.
         if (!talk.Press(offer) || said != 0 || talk.Box.AskingForChecks != advice)
         {
-            return fail($"    choosing it said it at once ({said}) or asked '{talk.Box.AskingForChecks}'");
+            return Fail($"    choosing it said it at once ({said}) or asked '{talk.Box.AskingForChecks}'");
         }
 
         var words = string.Join(" ", ReadBack(talk.Ui).Select(w => w.Text));
         if (!words.Contains("CONTINUE?") || !words.Contains("FOOD") || !words.Contains("NOT YET"))
         {
-            return fail($"    the question reads '{words}'");
+            return Fail($"    the question reads '{words}'");
         }
 
         // while it is asked, the rows under it take no press
         if (talk.Press(offer) || talk.Press("SAY NOTHING AND WALK AWAY") || said != 0 || talk.Box.AskingForChecks == null)
         {
-            return fail("    a line under the question answered a press");
+            return Fail("    a line under the question answered a press");
         }
 
         if (!press_the(talk.Box.NotYetForChecks) || said != 0 || talk.Box.AskingForChecks != null)
         {
-            return fail("    NOT YET did not go back with nothing begun");
+            return Fail("    NOT YET did not go back with nothing begun");
         }
 
         if (!talk.Press(offer) || talk.Box.AskingForChecks == null)
         {
-            return fail("    chosen again, it did not ask again");
+            return Fail("    chosen again, it did not ask again");
         }
 
         if (!talk.Box.BackOut() || said != 0 || talk.Box.AskingForChecks != null || talk.Box.Speaking == null)
         {
-            return fail("    ESC did not go back to the talk");
+            return Fail("    ESC did not go back to the talk");
         }
 
         // and CONTINUE is the line itself: it says the line and leaves
         talk.Frame();
         if (!talk.Press(offer) || !press_the(talk.Box.ContinueForChecks))
         {
-            return fail("    CONTINUE did not answer a press");
+            return Fail("    CONTINUE did not answer a press");
         }
 
         return said == 1 && talk.Box.AskingForChecks == null
-            || fail($"    CONTINUE said the line {said} times");
+            || Fail($"    CONTINUE said the line {said} times");
     }
 }

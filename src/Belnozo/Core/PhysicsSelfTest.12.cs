@@ -181,8 +181,7 @@ public static partial class PhysicsSelfTest
         {
             if (first is { } f && last is { } l)
             {
-                runs.Add(new Written(GlyphByCell[f.Quad.U], text.ToString(), f.Quad.X,
-                    l.Quad.X + 5 * l.Scale, f.Quad.Y, f.Quad.H, l.Scale));
+                runs.Add(new Written(text.ToString(), f.Quad.X, f.Quad.Y, l.Scale, f.Quad.Colour));
             }
             text.Clear();
             (first, last) = (null, null);

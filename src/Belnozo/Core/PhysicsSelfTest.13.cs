@@ -153,7 +153,7 @@ namespace Belnozo.Core
                 "theirs",
                 () =>
             {
-                var testItems = new ItemDatabase(Paths.Items, seedCatalogue: true);
+                var testItems = new ItemDatabase(Paths.Items, seedDerived: true);
                 testItems.Load();
                 foreach (var biome in new[] { Biome.Forest, Biome.Beach })
                 {
@@ -329,7 +329,7 @@ namespace Belnozo.Core
 
             fails += Check("unique kit never drops and is never stocked", () =>
             {
-                var items = new ItemDatabase(Paths.Items, seedCatalogue: true);
+                var items = new ItemDatabase(Paths.Items, seedDerived: true);
                 items.Load();
                 items.EnsureForgeExamples();
                 // SettleUnique runs after the forge examples are added, so the unique flags are
@@ -385,7 +385,7 @@ namespace Belnozo.Core
             fails += Check("a merchant will not buy your money or your arrows",
                 () =>
             {
-                var testItems = new ItemDatabase(Paths.Items, seedCatalogue: true);
+                var testItems = new ItemDatabase(Paths.Items, seedDerived: true);
                 testItems.Load();
 
                 // Coin stacks 10000 deep.
@@ -672,7 +672,7 @@ namespace Belnozo.Core
                     WorldRings.BiomeAt = null;
                     // EnsureMaterialItems is used here instead of Load, so the scratch library
                     // holds the material items that LootTable.Roll resolves.
-                    var items = new ItemDatabase(scratch, seedCatalogue: true);
+                    var items = new ItemDatabase(scratch, seedDerived: true);
                     items.EnsureMaterialItems();
                     var line = new List<LootEntry> { new() {
                         ItemId = ItemDefinition.MaterialId(ForgeMaterial.Iron),
@@ -725,7 +725,7 @@ namespace Belnozo.Core
             fails += Check("a loot table can ask for a kind of gear, and gets " +
                            "that kind", () =>
             {
-                var testItems = new ItemDatabase(Paths.Items, seedCatalogue: true);
+                var testItems = new ItemDatabase(Paths.Items, seedDerived: true);
                 testItems.Load();
                 var rngG = new Random(7);
 
@@ -785,7 +785,7 @@ namespace Belnozo.Core
             fails += Check("a kind nothing has been drawn into pays out " +
                            "nothing, and says which", () =>
             {
-                var testItems = new ItemDatabase(Paths.Items, seedCatalogue: true);
+                var testItems = new ItemDatabase(Paths.Items, seedDerived: true);
                 testItems.Load();
                 var dry = LootCategories.Names.Where(c =>
                     !testItems.All.Any(i => LootCategories.Holds(c, i))).ToList();
@@ -861,7 +861,7 @@ namespace Belnozo.Core
                     testDb.Load();
                     var world = new VoxelWorld(null, 6);
                     var items = new ItemDatabase(Path.Combine(dir, "items"),
-                        seedCatalogue: true);
+                        seedDerived: true);
                     items.Load();
                     // Three probe items with an "chest_probe_" prefix, each at 100% chance, give a
                     // chest with a fixed payout that can be picked out from other drops by id.

@@ -54,7 +54,7 @@ public static partial class PhysicsSelfTest
                 var widgets = new Widgets(ui);
                 // Every database is rooted under the per-run temp folder, so the finally block
                 // removes whatever the screen writes.
-                var forge = new DungeonForgeScreen(widgets, new DungeonDatabase(Path.Combine(dir, "dungeons")), new DungeonRoomDatabase(Path.Combine(dir, "rooms")), mobs, new ItemDatabase(Path.Combine(dir, "items"), installStarterItems: true), new AssetDatabase(Path.Combine(dir, "assets")));
+                var forge = new DungeonForgeScreen(widgets, new DungeonDatabase(Path.Combine(dir, "dungeons")), new DungeonRoomDatabase(Path.Combine(dir, "rooms")), mobs, new ItemDatabase(Path.Combine(dir, "items"), seedDerived: true), new AssetDatabase(Path.Combine(dir, "assets")));
                 Belnozo.Items.DungeonBlueprint open = new Belnozo.Items.DungeonBlueprint { Name = "Checked" };
                 open.Bosses.Add(new Belnozo.Items.DungeonBoss { Mob = "brute" });
                 OpenDeathRow(ui, widgets, forge, open);
@@ -96,7 +96,7 @@ public static partial class PhysicsSelfTest
         var mobs = new MobDatabase(mobDir);
         mobs.Load();
         var world = new VoxelWorld(null, 6);
-        var items = new ItemDatabase(Path.Combine(mobDir, "items"), installStarterItems: true);
+        var items = new ItemDatabase(Path.Combine(mobDir, "items"), seedDerived: true);
         items.Load();
         // Wild spawns are held off so that the only creatures present are the ones a test stages.
         var mgr = new EntityManager(world, items, 2, mobs) { SuppressWildSpawns = true };

@@ -129,7 +129,7 @@ public static partial class PhysicsSelfTest
                 // The site is at 12000,12000 and height 120. The boss check asserts tier 1, and
                 // the failure message prints country.Tier in case that assumption drifts.
                 DungeonFeature country = new(blueprint, layout, 12000, 12000, 120,
-                    isInstance: false, noReward: false, homeX: null, homeZ: null);
+                    instance: false);
 
                 List<string> cards = new();
                 List<string> announcements = new();
@@ -277,7 +277,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 DungeonFeature country = new(blueprint, layout, 9000, 9000, 120,
-                    isInstance: false, noReward: false, homeX: null, homeZ: null);
+                    instance: false);
 
                 keeper.Enter(country, player);
 
@@ -360,7 +360,7 @@ public static partial class PhysicsSelfTest
                     // The two kinds sit at different X positions, 9900 and 9800. That keeps the
                     // instance and the door dungeon from sharing a site.
                     DungeonFeature dungeon = new(blueprint, layout, instance ? 9900 : 9800, 9800, 120,
-                        isInstance: instance, noReward: false, homeX: null, homeZ: null);
+                        instance: instance);
                     Vector3Int mark = dungeon.MarkerWorld(0, hall.Markers[0]);
                     Vector3 there = new(mark.X + 0.5f, mark.Y, mark.Z + 0.5f);
 
@@ -675,10 +675,10 @@ public static partial class PhysicsSelfTest
 
         failures += Check("a dungeon started from the forge fights at the tier its settings give it, " +
                           "wherever it is started", () =>
-            DungeonTierRule(start: true, standing: new[] { 1, 3 }) && TierPastEveryRing());
+            DungeonTierRule(instance: true, authored: new[] { 1, 3 }) && TierPastEveryRing());
 
         failures += Check("a dungeon entered through a door fights at the tier of the zone its door stands in", () =>
-            DungeonTierRule(start: false, standing: new[] { 1, 5 }));
+            DungeonTierRule(instance: false, authored: new[] { 1, 5 }));
 
         // Generates terrain in a 4800-block square and requires every dungeon found to lie, by
         // Chebyshev distance, within a POI's content reach plus 8. Instances count as being in the

@@ -27,7 +27,7 @@ public static partial class PhysicsSelfTest
             // Last() throws on an empty sequence, so the book must hold a ring at tier 1 or below,
             // or the first pass fails before any check.
             RingSpec past = trimmed.Book.Rings.Where(r => r.Tier <= zone_tier).OrderBy(r => r.Tier).Last();
-            (float health, float trim) = WorldRings.MobScalesForTier(zone_tier);
+            (float health, float trim, _) = WorldRings.MobScalesForTier(zone_tier);
             // The total damage factor is the tier curve times the ring trim, and it is compared
             // with the previous tier's total. last_trim starts at 0, so tier 1 never fails the
             // growth test.
@@ -320,7 +320,7 @@ public static partial class PhysicsSelfTest
             for (int i = 0; i < (int)(seconds / Dt); i++)
             {
                 // Each tick steers first, then moves the pilot, then updates the vehicle.
-                keeper.Steer(Dt, pilot, accelerate: true, reverse: false, wantedPitch: wantedPitch, magnitude: true);
+                keeper.Steer(Dt, pilot, throttle: true, brake: false, lookPitch: wantedPitch, holding: true);
                 pilot.Update(field, Dt, new Vector3(1f, 0f, 0f), false, true, false, 0f);
                 keeper.Update(Dt, pilot, VehicleKeeper.WheelRadiusVoxels);
                 best = MathF.Max(best, v.Airspeed);
@@ -348,8 +348,8 @@ public static partial class PhysicsSelfTest
 
         failures += Check("an aeroplane takes off from level ground in about a second and a half, and climbs when its nose is raised - and holds its height with the nose level", () =>
         {
-            TakeoffRun climbing = FlyOff(new RoughField(kerb: 0), above: 0f, wantedPitch: 0.30f);
-            TakeoffRun level = FlyOff(new RoughField(kerb: 0), above: 0f, wantedPitch: 0f);
+            TakeoffRun climbing = FlyOff(new RoughField(spacing: 0), above: 0f, wantedPitch: 0.30f);
+            TakeoffRun level = FlyOff(new RoughField(spacing: 0), above: 0f, wantedPitch: 0f);
             // "is not <= 3f" is also true when LeftAt is null, so never leaving fails here too.
             if (climbing.LeftAt is not <= 3f) { return FlightSay("took " + (climbing.LeftAt?.ToString("F1") ?? "no time at all - it never") + " seconds to leave a level field"); }
             if (climbing.Highest < 60f) { return FlightSay($"asked for a climb it only reached y {climbing.Highest:F1}"); }
@@ -363,11 +363,11 @@ public static partial class PhysicsSelfTest
         {
             (string Case, RoughField field, float above)[] cases =
             [
-                ("a kerb every 16", new RoughField(kerb: 16), 0f),
-                ("a kerb every 8", new RoughField(kerb: 8), 0f),
-                ("a kerb every 4", new RoughField(kerb: 4), 0f),
-                ("a kerb every 8, from a drop", new RoughField(kerb: 8), 2f),
-                ("a kerb every 4, from a drop", new RoughField(kerb: 4), 2f),
+                ("a kerb every 16", new RoughField(spacing: 16), 0f),
+                ("a kerb every 8", new RoughField(spacing: 8), 0f),
+                ("a kerb every 4", new RoughField(spacing: 4), 0f),
+                ("a kerb every 8, from a drop", new RoughField(spacing: 8), 2f),
+                ("a kerb every 4, from a drop", new RoughField(spacing: 4), 2f),
             ];
             foreach ((string cs, RoughField field, float above) in cases)
             {
@@ -385,7 +385,7 @@ public static partial class PhysicsSelfTest
             try
             {
                 VehicleDatabase vehicles = new(dir); vehicles.Load();
-                RoughField field = new(kerb: 0);
+                RoughField field = new(spacing: 0);
                 VehicleKeeper keeper = new(vehicles);
                 Player pilot = new() { Position = new Vector3(0.5f, 90f, 0.5f), Facing = 0f };
                 Vehicle v = keeper.Place(vehicles.ForKind(VehicleKind.Plane), pilot.Position, 0f, false); v.Airspeed = 6f;
@@ -399,7 +399,7 @@ public static partial class PhysicsSelfTest
                 // height 90.
                 for (int i = 0; i < 90; i++)
                 {
-                    keeper.Steer(Dt, pilot, accelerate: false, reverse: false, wantedPitch: 0.4f, magnitude: true);
+                    keeper.Steer(Dt, pilot, throttle: false, brake: false, lookPitch: 0.4f, holding: true);
                     pilot.Update(field, Dt, new Vector3(1f, 0f, 0f), false, false, false, 0f);
                     keeper.Update(Dt, pilot, VehicleKeeper.WheelRadiusVoxels);
                     lowest = MathF.Min(lowest, v.Pitch);

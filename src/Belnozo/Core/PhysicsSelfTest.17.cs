@@ -233,7 +233,7 @@ public static partial class PhysicsSelfTest
         failures += Check("a bigger animal heals more and takes longer to cook", () =>
         {
             (ItemDatabase items, MobDatabase _) = Pantry();
-            bool healing = items.Find("bear_meat")!.Food!.HealPoints > items.Find("wolf_meat")!.Food!.HealPoints;
+            bool healing = items.Find("bear_meat")!.Food!.Heals > items.Find("wolf_meat")!.Food!.Heals;
             bool cooking = items.Find("reindeer_meat")!.Food!.CookSeconds > items.Find("wolf_meat")!.Food!.CookSeconds;
             return healing && cooking;
         });
@@ -268,12 +268,12 @@ public static partial class PhysicsSelfTest
             int rawAsked = player.EatAsked(0, new Oven(), mobs, human: human);
             // A refused bite must leave the stack whole: still the same item and still 10 pieces.
             bool rawSaved = rawAsked == Player.EatCookFirst && player.SlotByIndex(0).ItemId == "bear_meat" && player.SlotByIndex(0).Count == 10f;
-            bool healthUntouched = player.Health == Player.MaxHealth;
+            bool healthUntouched = player.Health == player.MaxHealth;
 
             // An animal carcass, not only its meat, is refused with the same cook-first answer.
             player.SlotByIndex(0).ItemId = "wolf";
             int carcassAsked = player.EatAsked(0, new Oven(), mobs, human: human);
-            bool carcassSaved = carcassAsked == Player.EatCookFirst && player.SlotByIndex(0).ItemId == "wolf" && player.Health == Player.MaxHealth;
+            bool carcassSaved = carcassAsked == Player.EatCookFirst && player.SlotByIndex(0).ItemId == "wolf" && player.Health == player.MaxHealth;
 
             return rawSaved && healthUntouched && carcassSaved;
         });
@@ -287,7 +287,7 @@ public static partial class PhysicsSelfTest
             player.SlotByIndex(0).ItemId = items.All.First(d => d.Food is { Raw: false }).Id;
             bool bit = player.EatAsked(0, Stoked(), mobs, human: human) == Player.EatDigesting
                 && player.SlotByIndex(0).Count == 9f
-                && player.Health == Player.MaxHealth
+                && player.Health == player.MaxHealth
                 && Math.Abs(player.Hunger - Player.MaxHunger / 4f) < 0.001f;
             // 120 ticks of half a second give 60 seconds, which the check takes as long enough for
             // the whole meal to digest.
@@ -342,18 +342,18 @@ public static partial class PhysicsSelfTest
 
             // A tenth of the firebox, as logs, so one log can be seen to go over thirty seconds of
             // cooking.
-            int fuel = (int)ItemDatabase.OvenFuelMax / 10;
+            int fuel = (int)Oven.FuelCapacity / 10;
             Oven oven = new Oven();
             oven.AddFuel(fuel);
 
             oven.Place(player.Slot(0), player, items);
             bool lit = oven.Cooking;
 
-            oven.Update(30f);
+            oven.Tick(30f);
 
             // One piece is ready after thirty seconds and the oven is still marked cooking, which
             // the check names lighting the next.
-            bool done = oven.ReadyCount == 1 && oven.Cooking;
+            bool done = oven.Tray.Count == 1 && oven.Cooking;
             // Fuel is stored in bar units; dividing by BarScale gives whole logs, so 30 seconds
             // must use exactly one log.
             bool fuelUsed = (int)(oven.Fuel / Oven.BarScale) == fuel - 1;
@@ -363,21 +363,21 @@ public static partial class PhysicsSelfTest
         failures += Check("a full tray stops the fire rather than burning what is on it", () =>
         {
             (ItemDatabase items, MobDatabase mobs) = Pantry();
-            int fuel = (int)ItemDatabase.OvenFuelMax / 10;
+            int fuel = (int)Oven.FuelCapacity / 10;
             Oven oven = new Oven();
             oven.AddFuel(fuel);
             Player player = new Player();
             player.Stats(items, mobs);
 
-            player.AddItem((float)Oven.Trays);
-            for (int i = 0; i < Oven.Trays; i++)
+            player.AddItem((float)Oven.Capacity);
+            for (int i = 0; i < Oven.Capacity; i++)
             {
                 player.SlotByIndex(i).ItemId = "chicken_meat";
                 // Filling every tray before any cooks lets the check see that a full oven burns
                 // nothing while all are still raw.
                 _ = oven.AddMeat(player.Slot(i), player);
             }
-            bool burning = oven.Cooking && oven.ReadyCount == 0;
+            bool burning = oven.Cooking && oven.Tray.Count == 0;
 
             player.SlotByIndex(0).ItemId = "chicken_meat";
             // With the trays full, AddMeat gives back 1 and the piece stays in the hand.
@@ -385,10 +385,10 @@ public static partial class PhysicsSelfTest
 
             // Two full cook times pass, but with a full tray only one piece comes out ready, which
             // the check takes as the fire stopping rather than burning on.
-            oven.Update(Larder.CookSecondsFor(15f, player.CookingLevel));
-            oven.Update(Larder.CookSecondsFor(15f, player.CookingLevel));
+            oven.Tick(Larder.CookSecondsFor(15f, player.Attributes.Cooking));
+            oven.Tick(Larder.CookSecondsFor(15f, player.Attributes.Cooking));
 
-            return burning && broughtBack && oven.ReadyCount == 1;
+            return burning && broughtBack && oven.Tray.Count == 1;
         });
         failures += Check("an oven mid-cook survives a save", () =>
         {
@@ -398,12 +398,12 @@ public static partial class PhysicsSelfTest
             player.AddItem(1f);
             player.SlotByIndex(0).ItemId = "chicken_meat";
 
-            int fuel = (int)ItemDatabase.OvenFuelMax / 10;
+            int fuel = (int)Oven.FuelCapacity / 10;
             Oven oven = new Oven();
             oven.AddFuel(fuel);
 
             oven.Place(player.Slot(0), player, items);
-            oven.Update(30f);
+            oven.Tick(30f);
 
             XmlSerializer saved = new XmlSerializer();
             oven.Save(saved, "kit/test");
@@ -414,7 +414,7 @@ public static partial class PhysicsSelfTest
 
             return (int)(restored.Fuel / Oven.BarScale) == fuel - 1
                 && restored.Completed == 1
-                && Math.Abs(restored.LevelOf(0) - player.CookingLevel) < 0.001f;
+                && Math.Abs(restored.LevelOf(0) - player.Attributes.Cooking) < 0.001f;
         });
         failures += Check("nothing cooks without wood, and one log buys thirty seconds of cooking", () =>
         {
@@ -430,7 +430,7 @@ public static partial class PhysicsSelfTest
             oven.AddFuel(1);
             // One log is FuelSecondsPerLog seconds, held as a whole multiple of BarScale with no
             // part-log left over.
-            return noFuel && oven.Fuel / Oven.BarScale == Oven.FuelSecondsPerLog && oven.Fuel % Oven.BarScale == 0f;
+            return noFuel && oven.Fuel / Oven.BarScale == Oven.SecondsPerLog && oven.Fuel % Oven.BarScale == 0f;
         });
         failures += Check("when the wood runs out the bar stops where it is and the meat stays on the fire", () =>
         {
@@ -445,13 +445,13 @@ public static partial class PhysicsSelfTest
             oven.Place(player.Slot(0), player, items);
 
             float seconds = 120f;
-            oven.Update(seconds);
+            oven.Tick(seconds);
 
             return oven.Fuel == 0f
                 && oven.Cooking
                 && oven.CookingBars == 1
-                && Math.Abs(oven.StartAt[0] + seconds - Larder.CookSecondsFor(15f, player.CookingLevel)) < 0.01f
-                && oven.ReadyCount == 0;
+                && Math.Abs(oven.StartAt[0] + seconds - Larder.CookSecondsFor(15f, player.Attributes.Cooking)) < 0.01f
+                && oven.Tray.Count == 0;
         });
         failures += Check("wood comes back out a log at a time, and takes its thirty seconds with it", () =>
         {
@@ -482,11 +482,11 @@ public static partial class PhysicsSelfTest
             Oven oven = new Oven();
             oven.AddFuel(1);
             oven.Place(player.Slot(0), player, items);
-            oven.Update(Larder.CookSecondsFor(15f, player.CookingLevel) + 20f);
+            oven.Tick(Larder.CookSecondsFor(15f, player.Attributes.Cooking) + 20f);
 
             // The extra 20 seconds after the piece is done must burn no wood, so the one log added
             // is still there.
-            return oven.ReadyCount == 1 && oven.Fuel / Oven.BarScale == 1;
+            return oven.Tray.Count == 1 && oven.Fuel / Oven.BarScale == 1;
         });
         failures += Check("the firebox holds ninety-nine logs, and they are forty-nine and a half minutes of cooking", () =>
         {
@@ -495,14 +495,14 @@ public static partial class PhysicsSelfTest
             player.Stats(items, mobs);
             // Five logs over the firebox limit are offered; the oven takes the limit and the rest
             // stay with the player.
-            player.AddWood(ItemDatabase.OvenFuelMax / Oven.BarScale + 5);
+            player.AddWood(Oven.FuelCapacity / Oven.BarScale + 5);
 
             Oven oven = new Oven();
-            oven.AddFuel(ItemDatabase.OvenFuelMax / Oven.BarScale + 5);
+            oven.AddFuel(Oven.FuelCapacity / Oven.BarScale + 5);
 
-            return oven.Fuel == ItemDatabase.OvenFuelMax
-                && oven.Reclaim(player) == ItemDatabase.OvenFuelMax / Oven.BarScale
-                && player.Wood() == 5 + 99 - ItemDatabase.OvenFuelMax / Oven.BarScale;
+            return oven.Fuel == Oven.FuelCapacity
+                && oven.Reclaim(player) == Oven.FuelCapacity / Oven.BarScale
+                && player.Wood() == 5 + 99 - Oven.FuelCapacity / Oven.BarScale;
         });
         failures += Check("a swallowed meal starts the hand's mouthful, and a refusal never does", () =>
         {
@@ -586,12 +586,12 @@ public static partial class PhysicsSelfTest
 
             // Xp for level 200 is given to show the level stops at 100 and there are no more
             // pieces to be gained.
-            cook.AddXp(Skill.Cooking, Player.LevelTotalXp(200) - cook.CookingXp);
+            cook.GainSkillXp(Attribute.Cooking, LifeSkills.XpForLevel(200) - cook.Attributes.XpOf(Attribute.Cooking));
 
             bool fromMasterwork = Math.Abs(base60 - base80 - Player.CookCutSeconds(80)) < 0.001f
                 && cut.Food.CookSeconds == 20f
                 && Math.Abs((int)items.FoodModifier(mobs, ItemDatabase.OvenFireKey, 80) - 5f) < 0.001f;
-            return fromMasterwork && at80 == eighty && cook.NextCookCutPieces() == 0 && Math.Abs(cook.CookingLevel - 100f) < 0.001f;
+            return fromMasterwork && at80 == eighty && cook.NextCookCutPieces() == 0 && Math.Abs(cook.Attributes.Cooking - 100f) < 0.001f;
         });
         failures += Check("the meat ladder opens a rung every five levels, and wolf meat asks for none", () =>
         {
@@ -601,22 +601,22 @@ public static partial class PhysicsSelfTest
             cook.AddItem(1f);
             cook.SlotByIndex(0).ItemId = KillEffigy.MeatId(KillEffigy.Kind.Chicken);
 
-            Func<float> cut = () => cook.CookingLevel - cook.CookLevelNeeded(cook.SlotByIndex(0).ItemId!, items);
+            Func<float> cut = () => cook.Attributes.Cooking - cook.CookLevelNeeded(cook.SlotByIndex(0).ItemId!, items);
             float asBorn = cut();
 
             // At level 3 the gap between level and need must not move, as no rung opens before the
             // fifth level.
-            cook.AddXp(Skill.Cooking, Player.LevelTotalXp(3) - cook.CookingXp);
+            cook.GainSkillXp(Attribute.Cooking, LifeSkills.XpForLevel(3) - cook.Attributes.XpOf(Attribute.Cooking));
             float stilled = cut() - asBorn;
-            cook.AddXp(Skill.Cooking, Player.LevelTotalXp(5) - cook.CookingXp);
-            float toThe65 = cook.CookingLevel - cook.CookLevelNeeded(ItemDatabase.XPPopcornScriptId, items);
-            cook.AddXp(Skill.Cooking, Player.LevelTotalXp(30) - cook.CookingXp);
+            cook.GainSkillXp(Attribute.Cooking, LifeSkills.XpForLevel(5) - cook.Attributes.XpOf(Attribute.Cooking));
+            float toThe65 = cook.Attributes.Cooking - cook.CookLevelNeeded(ItemDatabase.XPPopcornScriptId, items);
+            cook.GainSkillXp(Attribute.Cooking, LifeSkills.XpForLevel(30) - cook.Attributes.XpOf(Attribute.Cooking));
 
             bool ladder = stilled == 0f
                 && cut() - asBorn == 6
                 && cook.FoodCookCut(ItemDatabase.XPPopcornScriptId, items) == 6
                 && toThe65 == 2f;
-            return ladder && Math.Abs(cook.CookingLevel - 70f) < 0.001f;
+            return ladder && Math.Abs(cook.Attributes.Cooking - 70f) < 0.001f;
         });
         failures += Check("at cooking fifty a meal heals a quarter more, and at ninety-nine half more", () =>
         {
@@ -644,9 +644,9 @@ public static partial class PhysicsSelfTest
             };
 
             float atOne = healTaken();
-            eater.AddXp(Skill.Cooking, Player.LevelTotalXp(50) - eater.CookingXp);
+            eater.GainSkillXp(Attribute.Cooking, LifeSkills.XpForLevel(50) - eater.Attributes.XpOf(Attribute.Cooking));
             float atFifty = healTaken();
-            eater.AddXp(Skill.Cooking, Player.LevelTotalXp(99) - eater.CookingXp);
+            eater.GainSkillXp(Attribute.Cooking, LifeSkills.XpForLevel(99) - eater.Attributes.XpOf(Attribute.Cooking));
             float atNinetyNine = healTaken();
 
             // The heal at level 1 is the food's own heal amount, and the two bonuses scale that
@@ -658,7 +658,7 @@ public static partial class PhysicsSelfTest
             (ItemDatabase items, MobDatabase mobs) = Pantry();
             Player cook = new Player();
             cook.Stats(items, mobs);
-            cook.AddXp(Skill.Cooking, Player.LevelTotalXp(60) - cook.CookingXp);
+            cook.GainSkillXp(Attribute.Cooking, LifeSkills.XpForLevel(60) - cook.Attributes.XpOf(Attribute.Cooking));
             cook.AddItem(2f);
 
             Oven oven = Stoked();
@@ -676,9 +676,9 @@ public static partial class PhysicsSelfTest
             // in all.
             bool afterTheBurn = oven.PartialCount == 1 && oven.PartialBarsAt[0] == 8 && oven.CountBars() == 16;
 
-            oven.Update(Larder.CookSecondsFor(15f, cook.CookingLevel));
+            oven.Tick(Larder.CookSecondsFor(15f, cook.Attributes.Cooking));
             // Doubling must not halve the heal: each cooked piece heals what plain chicken does.
-            bool outTogether = oven.ReadyCount == 2 && oven.PartialCount == 0 && items.Definition(oven.ProducesOf(0))!.Food!.HealPoints == KillEffigy.FoodHealAmount(items.Definition("chicken_meat")!.Food!);
+            bool outTogether = oven.Tray.Count == 2 && oven.PartialCount == 0 && items.Find(oven.ProducesOf(0))!.Food!.Heals == KillEffigy.FoodHealAmount(items.Find("chicken_meat")!.Food!);
             return doublesAt60 && afterTheBurn && outTogether;
         });
 

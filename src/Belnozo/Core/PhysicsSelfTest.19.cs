@@ -31,7 +31,7 @@ public static partial class PhysicsSelfTest
             string path = Path.Combine(Path.GetTempPath(), "belnozo_numbers_" + Guid.NewGuid());
             try
             {
-                var db = new ItemDatabase(Path.Combine(path, "items"), copyDefaults: false);
+                var db = new ItemDatabase(Path.Combine(path, "items"), seedDerived: false);
                 ItemDefinition first = NumbersSword("numbers_sword", 6);
                 first.Rarity = Rarity.Uncommon;
                 db.Save(first);
@@ -82,7 +82,7 @@ public static partial class PhysicsSelfTest
             string path = Path.Combine(Path.GetTempPath(), "belnozo_numbers_" + Guid.NewGuid());
             try
             {
-                var db = new ItemDatabase(Path.Combine(path, "items"), copyDefaults: false);
+                var db = new ItemDatabase(Path.Combine(path, "items"), seedDerived: false);
                 db.Save(NumbersSword("numbers_sword", 6));
                 db.Load();
                 ItemDefinition copy = db.Find("numbers_sword").Clone();
@@ -217,7 +217,7 @@ public static partial class PhysicsSelfTest
               string path = Path.Combine(Path.GetTempPath(), "belnozo_numbers_" + Guid.NewGuid());
               try
               {
-                  var db = new ItemDatabase(Path.Combine(path, "items"), copyDefaults: false);
+                  var db = new ItemDatabase(Path.Combine(path, "items"), seedDerived: false);
                   var widgets = new Widgets(new UiRenderer());
                   List<string> bad = new();
 

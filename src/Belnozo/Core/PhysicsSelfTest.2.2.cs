@@ -52,7 +52,7 @@ public static partial class PhysicsSelfTest
         var mobs = new MobDatabase(Path.Combine(Path.GetTempPath(), tag));
         mobs.Load();
         var world = new VoxelWorld(null, 11);
-        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), tag, "items"), useDefaults: true);
+        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), tag, "items"), seedDerived: true);
         items.Load();
         var entities = new EntityManager(world, items, seed: 4, mobs) { SuppressWildSpawns = true };
         var keeper = new TownBoardKeeper(world, needs);

@@ -646,7 +646,8 @@ public static partial class PhysicsSelfTest
             }
             // Only the reclaimed amount from Break is read, and it must be positive. This shows
             // the bench actually handled the sword before the homes are counted.
-            int reclaimed = Salvage.Break(player, sword).reclaimed;
+            var broken = Salvage.Break(player, sword);
+            int reclaimed = broken.kept + broken.dropped;
             if (reclaimed <= 0)
             {
                 Console.WriteLine("    the bench handed back nothing, so nothing was paid for");
@@ -669,7 +670,7 @@ public static partial class PhysicsSelfTest
             VoxelWorld world = new VoxelWorld(null, 4242);
             // Each catalogue gets a fresh temporary folder named with a Guid, so separate runs and
             // separate checks never share one on disk.
-            ItemDatabase catalogue = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_owned_" + Guid.NewGuid()), useSupabase: true);
+            ItemDatabase catalogue = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_owned_" + Guid.NewGuid()));
             EntityManager entities = new EntityManager(world, catalogue, seed: 7);
             entities.DropFromInventory(player, sword);
 
@@ -1062,7 +1063,7 @@ public static partial class PhysicsSelfTest
         {
             // No two attributes may share an icon, and COOKING wears its own.
             var duplicated = Enum.GetValues<Attribute>()
-                .GroupBy(attribute => LevelsScreen.Look(attribute).icon)
+                .GroupBy(attribute => LevelsScreen.Look(attribute).Icon)
                 .Where(group => group.Count() > 1)
                 .ToList();
             foreach (var shared in duplicated)
@@ -1073,9 +1074,9 @@ public static partial class PhysicsSelfTest
             {
                 return false;
             }
-            if (LevelsScreen.Look(Attribute.Cooking).icon != Icon.Cooking)
+            if (LevelsScreen.Look(Attribute.Cooking).Icon != Icon.Cooking)
             {
-                Console.WriteLine($"    COOKING wears {LevelsScreen.Look(Attribute.Cooking).icon}, not its pot");
+                Console.WriteLine($"    COOKING wears {LevelsScreen.Look(Attribute.Cooking).Icon}, not its pot");
                 return false;
             }
             return true;
@@ -1554,7 +1555,8 @@ public static partial class PhysicsSelfTest
                 return false;
             }
 
-            int reclaimed = Salvage.Break(player, sword).reclaimed;
+            var broken = Salvage.Break(player, sword);
+            int reclaimed = broken.kept + broken.dropped;
             if (reclaimed <= 0)
             {
                 Console.WriteLine("    the bench melted a worn piece and handed back nothing");
@@ -1574,7 +1576,7 @@ public static partial class PhysicsSelfTest
                 return false;
             }
             VoxelWorld world = new VoxelWorld(null, 4242);
-            ItemDatabase catalogue = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_worn_" + Guid.NewGuid()), useSupabase: true);
+            ItemDatabase catalogue = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_worn_" + Guid.NewGuid()));
             EntityManager entities = new EntityManager(world, catalogue, seed: 7);
             entities.DropFromInventory(other, dropped);
             if (entities.Drops.Count != 1)
@@ -1627,7 +1629,7 @@ public static partial class PhysicsSelfTest
             VoxelWorld world = new VoxelWorld(null, 4242);
             string tempRoot = Path.GetTempPath();
             string folder = "belnozo_death_" + Guid.NewGuid().ToString();
-            ItemDatabase catalogue = new ItemDatabase(Path.Combine(tempRoot, folder), useSupabase: true);
+            ItemDatabase catalogue = new ItemDatabase(Path.Combine(tempRoot, folder));
             EntityManager entities = new EntityManager(world, catalogue, seed: 7)
             {
                 SuppressWildSpawns = true,
@@ -1700,7 +1702,7 @@ public static partial class PhysicsSelfTest
             // A drop keeps spinning and bobbing for as long as it lies there, at a real rate an
             // hour on as well as when it landed.
             VoxelWorld world = new VoxelWorld(null, 4242);
-            ItemDatabase catalogue = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_spin_" + Guid.NewGuid()), useSupabase: true);
+            ItemDatabase catalogue = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_spin_" + Guid.NewGuid()));
             EntityManager entities = new EntityManager(world, catalogue, seed: 7) { SuppressWildSpawns = true };
             ItemDefinition sword = ForgedSword("floor_turning");
 

@@ -90,7 +90,7 @@ public static partial class PhysicsSelfTest
                 {
                     var design2 = new BuildingDesign(design);
                     var glows = design2.Furniture.SelectMany(design2.FurnitureGlow);
-                    var picture = string.Join(" ", glows.Select(g => cells.TryGetValue(g, out var over) ? $"{g.X},{g.Y},{g.Z}(over {over})" : $"{g.X},{g.Y},{g.Z}(free)"));
+                    var picture = string.Join(" ", glows.Select(g => cells.TryGetValue(g, out var over) ? $"{g.x},{g.y},{g.z}(over {over})" : $"{g.x},{g.y},{g.z}(free)"));
                     var f = design.Furniture.FirstOrDefault();
                     Console.WriteLine($"    the lamp publishes no light at all - the room went dark. stood {f?.AssetId} at {f?.X},{f?.Z}; its fire wants {picture}");
                     return false;
@@ -176,7 +176,7 @@ public static partial class PhysicsSelfTest
 
                 foreach (var courses in new[] { 6, FlaxBlockSize })
                 {
-                    var mount = Room(courses).MountFor(lantern);
+                    var mount = Room(courses).MountFor(lantern, false);
                     // Four cells per course, so the ceiling sits at courses * 4; the lantern's top
                     // must reach it or fall at most one cell short.
                     var roof = courses * 4;
@@ -186,7 +186,7 @@ public static partial class PhysicsSelfTest
 
                 var bracket = assets.Find("wall_lantern_bracket");
                 // Wall brackets keep their own mount height; only ceiling-hung assets are lifted.
-                if (bracket is not null && Room(FlaxBlockSize).MountFor(bracket) != bracket.MountCells)
+                if (bracket is not null && Room(FlaxBlockSize).MountFor(bracket, false) != bracket.MountCells)
                 { Console.WriteLine("    a wall bracket was lifted to the ceiling too"); return false; }
                 return true;
             });
@@ -467,6 +467,12 @@ public static partial class PhysicsSelfTest
 
                     var roofed = new Dictionary<ChunkPos, Chunk>();
                     var bare = new Dictionary<ChunkPos, Chunk>();
+                    var lightCheck = new DungeonLightCheck { room = room, roofed = roofed, bare = bare, feature = feature, x0 = wx, y0 = fy, z0 = wz };
+                    int LitIn(bool substrateRoofed)
+                    {
+                        var a = new cna { tall = tall };
+                        return lightCheck.CountSkyLit(substrateRoofed, ref a);
+                    }
 
                     // First counts daylit cells with no roof recorded, then with one; only the
                     // roofed count must be zero.

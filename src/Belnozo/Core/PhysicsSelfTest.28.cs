@@ -141,7 +141,7 @@ public static partial class PhysicsSelfTest
 
                 // The floor: the player armed with a sword, the mob in front of it reached and struck.
                 var front = new System.Numerics.Vector3(1, 0, 0);
-                var (_, entities) = AchievementRig();
+                var (_, entities, _) = AchievementRig();
                 var player = new Player { Position = new Vector3(200, 64, 200) };
                 player.Equipment.Equip(ItemDefinition.NewWeapon(Archetype.Sword));
                 var mob = new Mob(howler, player.Position + front * WorldScale.ToVoxels(1.5f), 1, new Random(5));
@@ -156,7 +156,7 @@ public static partial class PhysicsSelfTest
 
                 // Cleared so names from the first swing cannot satisfy or spoil the kill check.
                 heard.Names.Clear();
-                (_, entities) = AchievementRig();
+                (_, entities, _) = AchievementRig();
                 player = new Player { Position = new Vector3(200, 64, 200) };
                 player.Equipment.Equip(ItemDefinition.NewWeapon(Archetype.Sword));
                 var doomed = OnLastLegs(entities, howler, player.Position + front * WorldScale.ToVoxels(1.5f));
@@ -168,7 +168,7 @@ public static partial class PhysicsSelfTest
 
                 // And a wolf killed is heard with no death cry and nothing of a monkey's.
                 heard.Names.Clear();
-                (_, entities) = AchievementRig();
+                (_, entities, _) = AchievementRig();
                 player = new Player { Position = new Vector3(200, 64, 200) };
                 player.Equipment.Equip(ItemDefinition.NewWeapon(Archetype.Sword));
                 var wolf = OnLastLegs(entities, MobKind.Wolf, player.Position + front * WorldScale.ToVoxels(1.5f));
@@ -193,9 +193,9 @@ public static partial class PhysicsSelfTest
             Animation.AnimationLibrary.Load(Path.Combine(Paths.ContentRoot, "animations"), bank.Has);
 
             // Each result is a comma-separated list of names, which the Split calls below rely on.
-            string monkey = mxt(howler);
-            string wolf = mxt(MobKind.Wolf);
-            string kingsCry = mxt(king);
+            string monkey = ShriekSounds(howler);
+            string wolf = ShriekSounds(MobKind.Wolf);
+            string kingsCry = ShriekSounds(king);
             if (!monkey.Contains("monkey_howler_big") || monkey.Contains("brute_roar"))
                 return NotSo("a howler's shriek was heard as: " + monkey);
             if (!wolf.Contains("brute_roar"))

@@ -36,7 +36,7 @@ public static partial class PhysicsSelfTest
                     var cell = design.Cells.Keys.First();
                     return Floor($"only {toCover.Count} of {design.Cells.Count} squares could be pressed" +
                         $" - the box is {x:0},{y:0} {w:0}x{h:0}, and the first square is drawn at" +
-                        $" {CellAt(cell.X, cell.Y, cell.Z).X:0},{CellAt(cell.X, cell.Y, cell.Z).Y:0}");
+                        $" {CellAt(cell.X, cell.Y, cell.S).X:0},{CellAt(cell.X, cell.Y, cell.S).Y:0}");
                 }
                 (int X, int Y, int Z) facing = toCover[0];
                 MobMaterial was = design.Cells[facing];
@@ -72,10 +72,10 @@ public static partial class PhysicsSelfTest
 
                 // The person's back: out of reach while they face forward, within reach once a drag has turned them
                 // half round.
-                int near = design.Cells.Keys.Min(k => k.Z);
+                int near = design.Cells.Keys.Min(k => k.S);
                 // The back is every square at least 7 deeper in Z than the nearest square. If the
                 // design is shallower than that, there is no back to test.
-                List<(int X, int Y, int Z)> minded = design.Cells.Keys.Where(k => k.Z >= near + 7).ToList();
+                List<(int X, int Y, int Z)> minded = design.Cells.Keys.Where(k => k.S >= near + 7).ToList();
                 if (minded.Count == 0) return Floor("the person has no back to turn to");
                 // The person is reset to face forward, and one frame is run so FacingNow reads the
                 // reset pose before the back is tested.
@@ -112,7 +112,7 @@ public static partial class PhysicsSelfTest
                 // Each square's own screen point is picked. A null means nothing answered there,
                 // and those squares are dropped.
                 List<(int X, int Y, int Z)> onBody = design.Cells.Keys
-                    .Select(p => ((int, int, int)?)ScreenCell(CharacterBrush.At(p.X, p.Y, p.Z))).Where(p => p != null).Select(p => p!.Value)
+                    .Select(p => ((int, int, int)?)ScreenCell(CharacterBrush.At(p.X, p.Y, p.S))).Where(p => p != null).Select(p => p!.Value)
                     .Where(p => CharacterBrush.PartOf(p.Item1, p.Item2, p.Item3) != VillagerBodies.Part.None).ToList();
                 // With reach set to Body, any pick that resolves to a part other than None counts
                 // as landing on a limb.
@@ -126,7 +126,7 @@ public static partial class PhysicsSelfTest
                 screen.ReachForChecks = CharacterBrush.Reach.Limbs;
                 frame.Invoke();
                 List<(int X, int Y, int Z)> onLimbs = design.Cells.Keys
-                    .Select(p => ((int, int, int)?)ScreenCell(CharacterBrush.At(p.X, p.Y, p.Z))).Where(p => p != null).Select(p => p!.Value)
+                    .Select(p => ((int, int, int)?)ScreenCell(CharacterBrush.At(p.X, p.Y, p.S))).Where(p => p != null).Select(p => p!.Value)
                     .ToList();
                 // With reach set to Limbs, at least one pick must land, and none may resolve to
                 // the torso.
@@ -141,7 +141,7 @@ public static partial class PhysicsSelfTest
                 // common colour that has at least one square whose screen point picks that same
                 // square back, so a square hidden behind another is never the one pressed.
                 var common = design.Cells.GroupBy(c => c.Value).OrderByDescending(g => g.Count())
-                    .FirstOrDefault(g => g.Any(c => ScreenCell(CharacterBrush.At(c.Key.X, c.Key.Y, c.Key.Z)) == c.Key));
+                    .FirstOrDefault(g => g.Any(c => ScreenCell(CharacterBrush.At(c.Key.X, c.Key.Y, c.Key.S)) == c.Key));
                 if (common == null) return Floor("no colour on the person had a square that could be pressed");
                 int wasCount = common.Count();
                 var at = common.First(c => ScreenCell(CharacterBrush.At(c.Key.X, c.Key.Y, c.Key.Z)) == c.Key).Key;

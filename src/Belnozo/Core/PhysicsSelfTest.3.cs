@@ -24,10 +24,10 @@ public static partial class PhysicsSelfTest
     static (AchievementKeeper keeper, EntityManager entities, VoxelWorld world) AchievementRig()
     {
         var world = new VoxelWorld(null, 4242);
-        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_achkill_" + Guid.NewGuid()), dumpIcons: true);
+        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_achkill_" + Guid.NewGuid()));
         // With wild spawns suppressed, any MobKilled event must come from a mob the check added
         // itself.
-        var entities = new EntityManager(world, items, 7, weather: null) { SuppressWildSpawns = true };
+        var entities = new EntityManager(world, items, 7, mobs: null) { SuppressWildSpawns = true };
         var keeper = new AchievementKeeper(ScratchBook());
         entities.MobKilled += keeper.OnMobKilled;
         return (keeper, entities, world);
@@ -41,7 +41,7 @@ public static partial class PhysicsSelfTest
         entities.AddMobForChecks(mob);
         // Taking Health - 1 leaves exactly one hit point; a mob at 10 health drops to 1, so any
         // later blow of at least one point kills it.
-        mob.ApplyDamage(mob.Health - 1f, Vector3.Zero, attackerKind: null);
+        mob.ApplyDamage(mob.Health - 1f, Vector3.Zero, source: null);
         return mob;
     }
 

@@ -175,8 +175,8 @@ public static partial class PhysicsSelfTest
         failures += Check("the opening sweep reaches a target on the right before one on the left", () =>
         {
             // A negative yaw is the character's right.
-            var firstRightHit = FirstContact(default(SwingSet), 0, -0.9f, _ => 3f, reach: 5f, swingDuration: 0.1f);
-            var firstLeftHit = FirstContact(default(SwingSet), 0, 0.9f, _ => 3f, reach: 5f, swingDuration: 0.1f);
+            var firstRightHit = FirstContact(default(SwingSet), 0, -0.9f, _ => 3f, reach: 5f, halfWidth: 0.1f);
+            var firstLeftHit = FirstContact(default(SwingSet), 0, 0.9f, _ => 3f, reach: 5f, halfWidth: 0.1f);
             return firstRightHit > 0f && firstLeftHit > firstRightHit;
         });
 
@@ -186,8 +186,8 @@ public static partial class PhysicsSelfTest
             // of 5. At a yaw of 1.2 the blade does not arrive in time, so this is a miss, shown by
             // a negative result. The control run keeps the target at 3 throughout and shows the
             // same yaw does connect.
-            var missed = FirstContact(default(SwingSet), 0, 1.2f, p => p < 0.25f ? 3f : 9f, reach: 5f, swingDuration: 0.1f);
-            var hitWhileInReach = FirstContact(default(SwingSet), 0, 1.2f, _ => 3f, reach: 5f, swingDuration: 0.1f);
+            var missed = FirstContact(default(SwingSet), 0, 1.2f, p => p < 0.25f ? 3f : 9f, reach: 5f, halfWidth: 0.1f);
+            var hitWhileInReach = FirstContact(default(SwingSet), 0, 1.2f, _ => 3f, reach: 5f, halfWidth: 0.1f);
             return missed < 0 && hitWhileInReach >= 0;
         });
 
@@ -196,7 +196,7 @@ public static partial class PhysicsSelfTest
             // The target sits at 9, beyond reach, until 30% of the swing and then moves to 3. The
             // blade has not swept past a yaw of 1.2 by then, so the target is hit partway through
             // the swing.
-            var clipped = FirstContact(default(SwingSet), 0, 1.2f, p => p < 0.3f ? 9f : 3f, reach: 5f, swingDuration: 0.1f);
+            var clipped = FirstContact(default(SwingSet), 0, 1.2f, p => p < 0.3f ? 9f : 3f, reach: 5f, halfWidth: 0.1f);
             return clipped >= 0;
         });
 
@@ -262,7 +262,7 @@ public static partial class PhysicsSelfTest
             // The knock vector's X is KnockbackBackBlocks, so its length is the distance the
             // creature should travel back.
             var towardPlusX = new Vector3(c.KnockbackBackBlocks, 0f, 0f);
-            mob.ApplyDamage(amount: 5f, knockbackDirection: towardPlusX);
+            mob.ApplyDamage(amount: 5f, knockback: towardPlusX);
 
             // The gravity is 30 m/s² converted into voxels. The apex is v²/2g and the flight time
             // is 2v/g; the sideways speed multiplied by that time gives the distance back. For
@@ -279,8 +279,8 @@ public static partial class PhysicsSelfTest
             var c = CombatTuning.Current;
             var soft = new Mob(MobKind.Slime, new Vector3(8f, 41f, 8f), tier: 1, new Random(7));
             var hard = new Mob(MobKind.Slime, new Vector3(8f, 41f, 8f), tier: 1, new Random(7));
-            soft.ApplyDamage(amount: 5f, knockbackDirection: new Vector3(1f, 0f, 0f));
-            hard.ApplyDamage(amount: 5f, knockbackDirection: new Vector3(3f, 0f, 0f));
+            soft.ApplyDamage(amount: 5f, knockback: new Vector3(1f, 0f, 0f));
+            hard.ApplyDamage(amount: 5f, knockback: new Vector3(3f, 0f, 0f));
 
             // A vector three times as long gives the same upward speed and a sideways speed 3× as
             // large. Height is fixed by the tuning, while distance grows with the length of the
@@ -294,7 +294,7 @@ public static partial class PhysicsSelfTest
         {
             var mob = new Mob(MobKind.Slime, new Vector3(8f, 41f, 8f), tier: 1, new Random(7));
             // A zero knock vector must not produce even the fixed upward hop.
-            mob.ApplyDamage(amount: 5f, knockbackDirection: Vector3.Zero);
+            mob.ApplyDamage(amount: 5f, knockback: Vector3.Zero);
             return Near(mob.Velocity.Y, 0f, 1e-3f) && Near(new Vector3(mob.Velocity.X, 0f, mob.Velocity.Z).Length(), 0f, 1e-3f);
         });
 
@@ -307,11 +307,11 @@ public static partial class PhysicsSelfTest
             // and not Strike when it is hit.
             var player = new Player { Position = new Vector3(8f + WorldScale.ToVoxels(6f), 41f, 8f) }; // out of attack range: Chase, not Strike
             // One update beforehand lets the wolf pick its state before the hit.
-            mob.Update(world, dt: 1f / 60f, player, approachOpen: true);
+            mob.Update(world, dt: 1f / 60f, player, loaded: true);
 
             var blow = WorldScale.ToVoxels(15f);
-            mob.ApplyDamage(amount: 2f, knockbackDirection: new Vector3(-blow, 0f, 0f), attacker: player);
-            mob.Update(world, dt: 1f / 60f, player, approachOpen: true);
+            mob.ApplyDamage(amount: 2f, knockback: new Vector3(-blow, 0f, 0f), source: player);
+            mob.Update(world, dt: 1f / 60f, player, loaded: true);
 
             // After a single update the hit-react timer must be running and the velocity must
             // still point along the −X knock. If steering ran, it would pull the wolf back toward
@@ -336,8 +336,8 @@ public static partial class PhysicsSelfTest
                     EntityManager.SetStateForChecks(mob, state);
 
                     var blow = WorldScale.ToVoxels(15f);
-                    mob.ApplyDamage(amount: 2f, knockbackDirection: new Vector3(-blow, 0f, 0f), attacker: player);
-                    mob.Update(world, dt: 1f / 60f, player, approachOpen: true);
+                    mob.ApplyDamage(amount: 2f, knockback: new Vector3(-blow, 0f, 0f), source: player);
+                    mob.Update(world, dt: 1f / 60f, player, loaded: true);
 
                     // The blow points along −X, so a velocity at or above zero means the state's
                     // own steering overrode the knock.
@@ -366,11 +366,11 @@ public static partial class PhysicsSelfTest
             // The loop waits at most 2.5 s for the creature to settle back into Chase after its
             // first attack; a creature that never does fails the check.
             for (var t = 0f; t < 2.5f && mob.State != MobState.Chase; t += 1f / 60f)
-                mob.Update(world, dt: 1f / 60f, player, approachOpen: true);
+                mob.Update(world, dt: 1f / 60f, player, loaded: true);
             if (mob.State != MobState.Chase) return false;
 
             var before = Vector3.Distance(mob.Position, player.Position);
-            for (var i = 0; i < 30; i++) mob.Update(world, dt: 1f / 60f, player, approachOpen: true);
+            for (var i = 0; i < 30; i++) mob.Update(world, dt: 1f / 60f, player, loaded: true);
             var after = Vector3.Distance(mob.Position, player.Position);
 
             // Without the hold it closes its own standoff gap during this window.
@@ -386,14 +386,14 @@ public static partial class PhysicsSelfTest
             // timer is involved.
             var far = new Player { Position = new Vector3(200f, 42f, 200f) };
 
-            mob.ApplyDamage(amount: 1f, knockbackDirection: Vector3.Zero);
+            mob.ApplyDamage(amount: 1f, knockback: Vector3.Zero);
             if (mob.HitFlashStrength < 0.99f) return false;
 
             var elapsed = CombatTuning.Current.HitFlashSeconds;
             // The loop runs the whole flash time plus 0.1 s, which allows for the float step
             // building up error.
             for (var t = 0f; t <= elapsed + 0.1f; t += 1f / 60f)
-                mob.Update(world, dt: 1f / 60f, far, approachOpen: true);
+                mob.Update(world, dt: 1f / 60f, far, loaded: true);
             return mob.HitFlashStrength <= 1e-3f;
         });
 
@@ -502,17 +502,17 @@ public static partial class PhysicsSelfTest
             // to land between the base and the tip.
             var dirk = SceneRenderer.TrailSpan(dirkBase, dirkTip, dirkBase + 2f);
             var great = SceneRenderer.TrailSpan(greatBase, greatTip, greatBase + 2f);
-            if (dirk.tip != dirkTip) { Console.WriteLine($"    the dagger's trail ends at row {dirk.tip}, its tip is at {dirkTip}"); return false; }
-            if (great.tip != greatTip) { Console.WriteLine($"    the greatsword's trail ends at row {great.tip}, its tip is at {greatTip}"); return false; }
-            if (dirk.tip >= great.tip) { Console.WriteLine("    the dagger's trail is as long as the greatsword's"); return false; }
-            if (dirk.root <= dirkBase || dirk.root >= dirk.tip)
-            { Console.WriteLine($"    the dagger's trail runs {dirk.root}..{dirk.tip}"); return false; }
+            if (dirk.high != dirkTip) { Console.WriteLine($"    the dagger's trail ends at row {dirk.high}, its tip is at {dirkTip}"); return false; }
+            if (great.high != greatTip) { Console.WriteLine($"    the greatsword's trail ends at row {great.high}, its tip is at {greatTip}"); return false; }
+            if (dirk.high >= great.high) { Console.WriteLine("    the dagger's trail is as long as the greatsword's"); return false; }
+            if (dirk.low <= dirkBase || dirk.low >= dirk.high)
+            { Console.WriteLine($"    the dagger's trail runs {dirk.low}..{dirk.high}"); return false; }
 
             // A two-row blade still gets a trail of its own.
             var short_ = SceneRenderer.TrailSpan(0f, 2f, 0f);
-            if (short_.tip <= short_.root)
-            { Console.WriteLine($"    a two-row blade's trail collapsed to {short_.root}..{short_.tip}"); return false; }
-            Console.WriteLine($"    dagger trail to row {dirk.tip}, greatsword to {great.tip}, of a {32}-row grid");
+            if (short_.high <= short_.low)
+            { Console.WriteLine($"    a two-row blade's trail collapsed to {short_.low}..{short_.high}"); return false; }
+            Console.WriteLine($"    dagger trail to row {dirk.high}, greatsword to {great.high}, of a {32}-row grid");
             return true;
         });
 
@@ -525,7 +525,7 @@ public static partial class PhysicsSelfTest
             // if none does.
             if (!SwingWithStyle(player, world, SwingStyle.Stab)) return false;
             var c = CombatTuning.Current;
-            var rest = DrawnArm(player).arm;
+            var rest = DrawnArm(player).Elevation;
 
             // ~0.26 of the way in is the wind: the trunk wound back, the arm still near where it started.
             var wind = SwingPose(0.26f, player, world);
@@ -562,7 +562,7 @@ public static partial class PhysicsSelfTest
             var world = new TestTerrain(int.MaxValue, 0);
             var player = new Player { Position = new Vector3(8f, 42f, 8f) };
             // The shipped hand axe, a one-handed axe.
-            var rigs = new ItemDatabase(Paths.Items, seedStarters: true); rigs.Load();
+            var rigs = new ItemDatabase(Paths.Items, seedDerived: true); rigs.Load();
             var axe = rigs.Find("flint_hand_axe")?.Clone();
             if (axe == null || SwingSets.Of(axe) != SwingSet.Axe1H) { Console.WriteLine("    the shipped hand axe is not a one-handed axe"); return false; }
             player.Equipment.Equip(axe);
@@ -648,13 +648,13 @@ public static partial class PhysicsSelfTest
         failures += Check("an axe is carried by its haft, the handle starting from the fist and the head clear of it", () =>
         {
             // An axe's grip sits on the haft, short of the head.
-            var g = CharacterRig.GripOffset(CharacterRig.HeldStyle.AxeRest, 32f, scale: 1f);
+            var g = CharacterRig.GripOffset(CharacterRig.HeldStyle.AxeRest, 32f, itemScale: 1f);
             if (g < 0f) { Console.WriteLine($"    the grip is off the end of the haft: {g:F1} units"); return false; }
             // 15 units on a 32-unit model is where the grip has to stay below, so the fist sits on
             // the haft and not the head.
             if (g >= 15f) { Console.WriteLine($"    the fist is in the axe's head: grip {g:F1}, head from {WallRise}"); return false; }
             // Every other style keeps the grip-scoot margin.
-            if (MathF.Abs(CharacterRig.GripOffset(CharacterRig.HeldStyle.Standard, 32f, scale: 1f) - WorldScale.ToVoxels(CombatTuning.Current.GripScootMetres)) >= 1e-4f) return false;
+            if (MathF.Abs(CharacterRig.GripOffset(CharacterRig.HeldStyle.Standard, 32f, itemScale: 1f) - WorldScale.ToVoxels(CombatTuning.Current.GripScootMetres)) >= 1e-4f) return false;
             // The axe's carry move is level; a sword has none.
             var nudge = CharacterRig.CarryNudge(CharacterRig.HeldStyle.AxeRest);
             if (nudge.X < 0f || nudge.Y != 0f || nudge.Z != 0f) { Console.WriteLine($"    the axe's carry move is {nudge}, not a level move"); return false; }
@@ -674,14 +674,14 @@ public static partial class PhysicsSelfTest
             if (CombatTuning.Current.GripDepthMetres <= 0f) { Console.WriteLine("    the grip depth is zero: the handle end shows under the fist"); return false; }
 
             // The carry weight: whole at rest, nothing mid-swing, easing back to whole at the swing's ends.
-            if (CharacterRig.CarryWeight(mid: false, progress: 0f) != 1f) { Console.WriteLine("    the carry is not whole at rest"); return false; }
+            if (CharacterRig.CarryWeight(swinging: false, swingProgress: 0f) != 1f) { Console.WriteLine("    the carry is not whole at rest"); return false; }
             // The carry weight is 1 at rest and at progress 0 and 1 of a swing, 0 at the middle,
             // and strictly between 0 and 1 at 0.1.
-            if (CharacterRig.CarryWeight(mid: true, progress: 0.5f) != 0f) { Console.WriteLine($"    mid-swing the carry still applies at {CharacterRig.CarryWeight(mid: true, progress: 0.5f):F2}"); return false; }
-            var early = CharacterRig.CarryWeight(mid: true, progress: 0.1f);
+            if (CharacterRig.CarryWeight(swinging: true, swingProgress: 0.5f) != 0f) { Console.WriteLine($"    mid-swing the carry still applies at {CharacterRig.CarryWeight(swinging: true, swingProgress: 0.5f):F2}"); return false; }
+            var early = CharacterRig.CarryWeight(swinging: true, swingProgress: 0.1f);
             if (early <= 0f || early >= 1f) { Console.WriteLine($"    the carry jumps rather than eases: {early:F2} a tenth in"); return false; }
-            if (MathF.Abs(CharacterRig.CarryWeight(mid: true, progress: 0f) - 1f) > 1e-5f ||
-                MathF.Abs(CharacterRig.CarryWeight(mid: true, progress: 1f) - 1f) > 1e-5f)
+            if (MathF.Abs(CharacterRig.CarryWeight(swinging: true, swingProgress: 0f) - 1f) > 1e-5f ||
+                MathF.Abs(CharacterRig.CarryWeight(swinging: true, swingProgress: 1f) - 1f) > 1e-5f)
             { Console.WriteLine("    the carry does not meet the rest pose at the swing's ends"); return false; }
 
             return true;

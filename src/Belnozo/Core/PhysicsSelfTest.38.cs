@@ -49,7 +49,7 @@ public static partial class PhysicsSelfTest
                     {
                         // Every cell that is not air counts, whatever block it holds, so a part
                         // painted in any material still adds to the total.
-                        if (canvas.Get(x, y, z) != BlockId.Air)
+                        if (canvas.Get(x, y, z) != BlockType.Air)
                         {
                             painted++;
                         }
@@ -253,7 +253,7 @@ public static partial class PhysicsSelfTest
                         {
                             for (var x = 0; x < canvas.SizeX; x++)
                             {
-                                if (canvas.Get(x, y, z) == BlockId.Air)
+                                if (canvas.Get(x, y, z) == BlockType.Air)
                                 {
                                     continue;
                                 }
@@ -322,7 +322,7 @@ public static partial class PhysicsSelfTest
                     return false;
                 }
 
-                var car = keeper.Place(VehicleKind.Car, player.Position, 0, saveNow: false);
+                var car = keeper.Place(VehicleKind.Car, player.Position, 0);
                 if (car is null)
                 {
                     Console.WriteLine("    the library had no car to place");
@@ -337,7 +337,7 @@ public static partial class PhysicsSelfTest
 
                 // Interact toggles. The first call climbs aboard and the second, further down,
                 // steps off. The order of these checks depends on that.
-                if (!keeper.Interact(player, outdoors: true))
+                if (!keeper.Interact(player, aground: true))
                 {
                     Console.WriteLine("    could not climb aboard");
                     return false;
@@ -372,7 +372,7 @@ public static partial class PhysicsSelfTest
                     return false;
                 }
 
-                if (!keeper.Interact(player, outdoors: true))
+                if (!keeper.Interact(player, aground: true))
                 {
                     Console.WriteLine("    could not step off");
                     return false;
@@ -690,8 +690,8 @@ public static partial class PhysicsSelfTest
                 var keeper = new VehicleKeeper(database);
                 // The two placements use different facings and positions, one of them negative, so
                 // a save that swaps or drops fields would show up.
-                keeper.Place(VehicleKind.Balloon, new Vector3(120, 88, -40), 1.25f, saveNow: false);
-                keeper.Place(VehicleKind.Plane, new Vector3(-7, 200, 3), -0.5f, saveNow: false);
+                keeper.Place(VehicleKind.Balloon, new Vector3(120, 88, -40), 1.25f);
+                keeper.Place(VehicleKind.Plane, new Vector3(-7, 200, 3), -0.5f);
 
                 var saved = new List<SavedVehicle>();
                 keeper.CaptureTo(saved);
@@ -778,7 +778,7 @@ public static partial class PhysicsSelfTest
                 {
                     var assets = new AssetDatabase(Paths.AssetDesigns);
                     assets.Load();
-                    var db = new ItemDatabase(dir, seedSamples: true);
+                    var db = new ItemDatabase(dir, seedDerived: true);
                     db.EnsureAssetItems(assets);
 
                     var spec = new MerchantSpec { Kind = MerchantKind.Assets };
@@ -837,7 +837,7 @@ public static partial class PhysicsSelfTest
                         return false;
                     }
 
-                    var items = new ItemDatabase(dir, seedSamples: true);
+                    var items = new ItemDatabase(dir, seedDerived: true);
                     items.EnsureAssetItems(assets);
 
                     // An asset is carryable exactly when it belongs on a shelf.
@@ -977,29 +977,29 @@ public static partial class PhysicsSelfTest
             + Check("a car labours uphill in the mountains, and only there", () =>
             {
                 // Level going costs nothing.
-                if (VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: 0f, verticalFactor: 6f) < 1f)
+                if (VehicleKeeper.ClimbDragFor(mountainous: true, rise: 0f, run: 6f) < 1f)
                 {
                     Console.WriteLine("    a level pass through the mountains slowed the car");
                     return false;
                 }
 
                 // Going down does not cost it either.
-                if (VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: -4f, verticalFactor: 6f) < 1f)
+                if (VehicleKeeper.ClimbDragFor(mountainous: true, rise: -4f, run: 6f) < 1f)
                 {
                     Console.WriteLine("    driving downhill slowed the car");
                     return false;
                 }
 
                 // And off the mountains, a rise costs it nothing.
-                if (VehicleKeeper.ClimbDragFor(mountainous: false, metersPerSecond: 4f, verticalFactor: 6f) < 1f)
+                if (VehicleKeeper.ClimbDragFor(mountainous: false, rise: 4f, run: 6f) < 1f)
                 {
                     Console.WriteLine("    a rise outside the mountains slowed the car");
                     return false;
                 }
 
                 // Uphill in the mountains: a real climb is real slowing, and a steeper one more of it.
-                var gentle = VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: 1f, verticalFactor: 6f);
-                var steep = VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: 4f, verticalFactor: 6f);
+                var gentle = VehicleKeeper.ClimbDragFor(mountainous: true, rise: 1f, run: 6f);
+                var steep = VehicleKeeper.ClimbDragFor(mountainous: true, rise: 4f, run: 6f);
                 if (gentle >= 1f)
                 {
                     Console.WriteLine("    a climb in the mountains cost nothing at all");
@@ -1013,7 +1013,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 // Bounded well short of a stop, so a car driven up a mountain slows rather than halting.
-                var worst = VehicleKeeper.ClimbDragFor(mountainous: true, metersPerSecond: 100f, verticalFactor: 6f);
+                var worst = VehicleKeeper.ClimbDragFor(mountainous: true, rise: 100f, run: 6f);
                 // 0.339 is the lowest factor allowed, even at an extreme 100 m/s climb, so the
                 // drag keeps some movement.
                 if (worst < 0.339f || worst <= 0f)
@@ -1132,7 +1132,7 @@ public static partial class PhysicsSelfTest
                 var npc = new MobBlueprint { Id = "someone", Name = "Someone", IsNpc = true };
                 // Dressing an NPC must leave the mount that was already equipped in place, the
                 // same object, and not swap it out or move it to a hand.
-                MobDatabase.Dress(gear, npc, new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_mount_" + Guid.NewGuid()), seedSamples: true));
+                MobDatabase.Dress(gear, npc, new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_mount_" + Guid.NewGuid()), seedDerived: true));
                 return ReferenceEquals(gear.Get(EquipSlot.Mount), buble);
             })
             + Check("a machine still knows which machine it is after a trip through the library", () =>
@@ -1141,11 +1141,11 @@ public static partial class PhysicsSelfTest
                 try
                 {
                     // Seed the machines, as a first run does...
-                    var db = new ItemDatabase(dir, seedSamples: true);
+                    var db = new ItemDatabase(dir, seedDerived: true);
                     db.EnsureVehicles();
 
                     // ... and reload from disk, as every run but the first does.
-                    var reloaded = new ItemDatabase(dir, seedSamples: true);
+                    var reloaded = new ItemDatabase(dir, seedDerived: true);
                     reloaded.Load();
                     foreach (var kind in VehicleBodies.All)
                     {

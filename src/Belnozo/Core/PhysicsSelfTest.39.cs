@@ -119,7 +119,7 @@ public static partial class PhysicsSelfTest
         }
     }
 
-    private static bool Near(float a, float b, float tolerance)
+    private static bool Near(float a, float b, float tolerance = 0.001f)
     {
         return MathF.Abs(a - b) <= tolerance;
     }

@@ -146,7 +146,7 @@ public static partial class PhysicsSelfTest
             // Learning the rung and then being watched is the other route to the same achievement,
             // and it must also pay nothing.
             character.Learn(GearTier.LearnId(GearUse.Wield, 4));
-            keeper.Watch(character);
+            keeper.Watch(character, null, false, false);
             if (character.Coins != coinsAfter || totalExperience(character) != experienceAfter
                 || character.Attributes.Unspent != pointsAfter || raised != 1)
             { System.Console.WriteLine($"    earned again: {character.Coins - coinsAfter} more coins, raised {raised} times"); return false; }
@@ -231,22 +231,22 @@ public static partial class PhysicsSelfTest
         {
             var keeper = new AchievementKeeper(ScratchBook());
             var character = new Player();
-            keeper.Watch(character);
+            keeper.Watch(character, null, false, false);
             if (keeper.Count != 0) { System.Console.WriteLine("    a new character earned something for nothing"); return false; }
             character.Learn(GearTier.LearnId(GearUse.Wield, 1));
             character.Learn(GearTier.LearnId(GearUse.Wield, 2));
             character.Learn(GearTier.LearnId(GearUse.Wear, 1));
-            keeper.Watch(character);
+            keeper.Watch(character, null, false, false);
             if (!keeper.Has(Achievements.Learn(GearUse.Wield, 1)) || !keeper.Has(Achievements.Learn(GearUse.Wield, 2))
                 || !keeper.Has(Achievements.Learn(GearUse.Wear, 1)) || keeper.Count != 3)
             { System.Console.WriteLine($"    three rungs learnt earned {keeper.Count}"); return false; }
-            keeper.Watch(character, VehicleKind.Balloon);
+            keeper.Watch(character, VehicleKind.Balloon, false, false);
             if (!keeper.Has(Achievements.Ride(VehicleKind.Balloon)) || keeper.Has(Achievements.Ride(VehicleKind.Plane))
                 || keeper.Has(Achievements.Ride(VehicleKind.Car)) || keeper.Has(Achievements.Ride(VehicleKind.Boat)))
             { System.Console.WriteLine("    riding a balloon earned the wrong machines"); return false; }
             // The third argument alone earns the house; the fourth, given at 208, earns the
             // mayor's chain.
-            keeper.Watch(character, null, true);
+            keeper.Watch(character, null, true, false);
             if (!keeper.Has("town.house") || keeper.Has("town.mayor"))
             { System.Console.WriteLine("    a deed did not earn the house, or earned the chain besides"); return false; }
             int coinsBefore = character.Coins;
@@ -269,7 +269,7 @@ public static partial class PhysicsSelfTest
             // holds both restored and newly earned state.
             keeper.RestoreFrom([], new Dictionary<string, int> { ["kills"] = 37, ["furniture"] = 4 }, [Achievements.BossKey(vault.Id, "brute")]);
             keeper.Earn(Achievements.KillWith(Archetype.Bow), character);
-            keeper.Watch(character, null, true);
+            keeper.Watch(character, null, true, false);
             var data = SaveSystem.Capture(character, 0, 0, 1, 1f, "T", [], null, 16);
             // The keeper writes into the save data's own collections, and those are what Write
             // serialises.
@@ -292,7 +292,7 @@ public static partial class PhysicsSelfTest
             int coinsBefore = character.Coins;
             // The house was earned before the save, so watching for it again must neither raise
             // the event nor pay coins.
-            kept.Watch(character, null, true);
+            kept.Watch(character, null, true, false);
             if (raised != 0 || character.Coins != coinsBefore) { System.Console.WriteLine("    a house already paid for paid again after the load"); return false; }
             // an older save, which never recorded this, opens with empty lists
             string older = Path.Combine(path, "save_old.json");

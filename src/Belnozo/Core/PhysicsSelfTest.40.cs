@@ -923,11 +923,11 @@ public static partial class PhysicsSelfTest
             // A footprint is measured in quarter-cells: the greatest cell index plus one, divided
             // by 4, gives its size in blocks, and half of that is the offset to its centre. For
             // example, a footprint with a greatest x of 7 is 2 blocks wide, so mx is 1.
-            float mx = (footprint.Max(c => c.x) + 1) * 0.5f / 4f;
-            float mz = (footprint.Max(c => c.z) + 1) * 0.5f / 4f;
+            float mx = (footprint.Max(c => c.X) + 1) * 0.5f / 4f;
+            float mz = (footprint.Max(c => c.Z) + 1) * 0.5f / 4f;
 
             var drawn = keeper.Props().FirstOrDefault();
-            if (drawn.name != piece.Id)
+            if (drawn.Asset != piece.Id)
             {
                 Console.WriteLine("    the piece is not drawn");
                 return false;
@@ -936,21 +936,21 @@ public static partial class PhysicsSelfTest
             // Its footprint's CENTRE is where it must be drawn.
             const int cx = 43;
             const int cz = 65;
-            if (MathF.Abs(drawn.position.X - (cx + mx)) > 0.001f ||
-                MathF.Abs(drawn.position.Z - (cz + mz)) > 0.001f)
+            if (MathF.Abs(drawn.At.X - (cx + mx)) > 0.001f ||
+                MathF.Abs(drawn.At.Z - (cz + mz)) > 0.001f)
             {
-                Console.WriteLine($"    drawn at {drawn.position.X:0.###},{drawn.position.Z:0.###} " +
+                Console.WriteLine($"    drawn at {drawn.At.X:0.###},{drawn.At.Z:0.###} " +
                                   $"but its footprint is centred on {cx + mx:0.###},{cz + mz:0.###}");
                 return false;
             }
 
             // And that point is inside the footprint, so walking straight at
             // the object walks into what it draws.
-            int fcx = (int)MathF.Floor(drawn.position.X);
-            int fcz = (int)MathF.Floor(drawn.position.Z);
+            int fcx = (int)MathF.Floor(drawn.At.X);
+            int fcz = (int)MathF.Floor(drawn.At.Z);
             // The footprint measured in whole blocks, rounded up: a greatest quarter-cell of 7
             // gives 7/4+1 = 2 blocks.
-            int w = footprint.Max(c => c.x) / 4 + 1, d = footprint.Max(c => c.z) / 4 + 1;
+            int w = footprint.Max(c => c.X) / 4 + 1, d = footprint.Max(c => c.Z) / 4 + 1;
             if (fcx < cx || fcx >= cx + w || fcz < cz || fcz >= cz + d)
             {
                 Console.WriteLine($"    centre {fcx},{fcz} falls outside the footprint {cx}..{cx + w - 1} x {cz}..{cz + d - 1}");
@@ -959,9 +959,9 @@ public static partial class PhysicsSelfTest
 
             // The saved home's GroundY is 64, so a ground-floor piece is expected to stand at y
             // 66.
-            if (MathF.Abs(drawn.position.Y - 66f) > 0.001f)
+            if (MathF.Abs(drawn.At.Y - 66f) > 0.001f)
             {
-                Console.WriteLine($"    standing at y {drawn.position.Y}, not {66}");
+                Console.WriteLine($"    standing at y {drawn.At.Y}, not {66}");
                 return false;
             }
             return true;

@@ -567,8 +567,7 @@ public static partial class PhysicsSelfTest
     }
     internal static MobBlueprint HandedCreatureForChecks(bool rightHand = true, bool leftHand = false)
     {
-        return HandedCreature(rightHand, toAxe: false, toSignal: false, toTreasure: true, toFrog: false, body: 2f,
-            holdInLeftHand: leftHand);
+        return HandedCreature(rightHand, heightMetres: 2f, leftHand: leftHand);
     }
 
     internal static MobBlueprint HangingArmCreatureForChecks()

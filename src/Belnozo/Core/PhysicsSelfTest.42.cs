@@ -103,7 +103,7 @@ public static partial class PhysicsSelfTest
         print.RangedInterval = 0.5f;
 
         var spot = new Vector3(0f, 160f, 0f);
-        var entities = new EntityManager(world, items);
+        var entities = new EntityManager(world, items, 7);
         var kind = MobKind.FromBlueprint(print);
         var shooter = new Mob(kind, spot, 1, new Random(3)) { Facing = 0f };
         // The player's height offset is the shooter's eye height above its spot, so the shot is
@@ -130,7 +130,8 @@ public static partial class PhysicsSelfTest
             // null.
             if (weapon == null) return null;
             var frame = new CreatureHold.ShooterState(m.Facing, m.VisualScale, m.WalkPhase, m.WalkIntensity, m.Aiming,
-                weapon.Archetype, false, m.AimPitch, m.FireRecoil, m.ThrowProgress);
+                weapon.Archetype, false, m.AimPitch, m.FireRecoil, m.ThrowProgress,
+                default, 0f, false, false, 0f, default, null, m.ReloadProgress);
 
             var muzzle = CreatureHold.MuzzleWorld(in grip, in frame, in body, SceneRenderer.CarryStyleFor(weapon, m.Aiming, false, false),
                 RangedHold.ReleaseUnits(weapon), RangedHold.ModelHeightVoxels,
@@ -205,7 +206,8 @@ public static partial class PhysicsSelfTest
     private static CreatureHold.ShooterState ShooterFrame(
         Archetype held, bool aiming, float facing = 0f, float aimPitch = 0f, float fireRecoil = 0f,
         float walkPhase = 0f, float walkIntensity = 0f, float scale = 1f, bool pistol = false)
-        => new(facing, scale, walkPhase, walkIntensity, aiming, held, pistol, aimPitch, fireRecoil);
+        => new(facing, scale, walkPhase, walkIntensity, aiming, held, pistol, aimPitch, fireRecoil,
+            0f, default, 0f, false, false, 0f, default, null, 0f);
 
     /// <summary>
     /// The rotation is about Y by the negated facing, followed by a shift to the feet; a facing of
@@ -251,7 +253,7 @@ public static partial class PhysicsSelfTest
     {
         if (asBuilt)
         {
-            var cells = StructureCells.Replay(StructureLibrary.Find(structure).Ops).Where(kv => string.Equals(kv.Value, "FLOOR", StringComparison.OrdinalIgnoreCase)).Select(kv => kv.Key).ToList();
+            var cells = StructureCells.Replay(StructureLibrary.Find(structure).Ops, false).Where(kv => string.Equals(kv.Value, "FLOOR", StringComparison.OrdinalIgnoreCase)).Select(kv => kv.Key).ToList();
             // Cell keys are tuples whose first and third items are X and Z, so the second item,
             // the height, is ignored.
             return (cells.Min(c => c.Item1), cells.Min(c => c.Item3));

@@ -748,7 +748,7 @@ public static partial class PhysicsSelfTest
                     }
 
                     var itemsDirectory = Path.Combine(probeDirectory, "items");
-                    var items = new ItemDatabase(itemsDirectory, editable: true);
+                    var items = new ItemDatabase(itemsDirectory);
                     items.Load();
                     // The probe item is saved so that the drop resolves to a real item definition.
                     items.Save(new ItemDefinition
@@ -760,7 +760,7 @@ public static partial class PhysicsSelfTest
 
                     // Wild spawns are suppressed, so every drop and mob the manager holds comes
                     // from the probe.
-                    var manager = new EntityManager(world, items, worldSeed: 1, mobs)
+                    var manager = new EntityManager(world, items, seed: 1, mobs)
                                    {
                                        SuppressWildSpawns = true,
                                    };
@@ -1019,12 +1019,12 @@ public static partial class PhysicsSelfTest
                 }
 
                 var itemsDirectory = Path.Combine(probeDirectory, "items");
-                var items = new ItemDatabase(itemsDirectory, editable: true);
+                var items = new ItemDatabase(itemsDirectory);
                 items.Load();
                 var mobs = new MobDatabase(Path.Combine(probeDirectory, "mobs"));
                 mobs.Load();
 
-                var manager = new EntityManager(world, items, worldSeed: 1, mobs)
+                var manager = new EntityManager(world, items, seed: 1, mobs)
                                {
                                    SuppressWildSpawns = true,
                                };
@@ -1072,7 +1072,7 @@ public static partial class PhysicsSelfTest
 
             try
             {
-                var items = new ItemDatabase(Path.Combine(probeDirectory, "items"), editable: true);
+                var items = new ItemDatabase(Path.Combine(probeDirectory, "items"));
                 items.Load();
 
                 var plantedWeapons = new[]
@@ -1144,7 +1144,7 @@ public static partial class PhysicsSelfTest
                     ],
                 };
 
-                var dungeonManager = new EntityManager(world, items, worldSeed: 2, mobs)
+                var dungeonManager = new EntityManager(world, items, seed: 2, mobs)
                                       {
                                           SuppressWildSpawns = true,
                                       };
@@ -1180,7 +1180,7 @@ public static partial class PhysicsSelfTest
                     ],
                 };
 
-                var campManager = new EntityManager(world, items, worldSeed: 3, mobs)
+                var campManager = new EntityManager(world, items, seed: 3, mobs)
                                    {
                                        SuppressWildSpawns = true,
                                    };
@@ -1269,7 +1269,7 @@ public static partial class PhysicsSelfTest
 
             try
             {
-                var items = new ItemDatabase(Path.Combine(probeDirectory, "items"), editable: true);
+                var items = new ItemDatabase(Path.Combine(probeDirectory, "items"));
                 items.Load();
 
                 var planted = new List<(string Id, string Name)>
@@ -1300,6 +1300,23 @@ public static partial class PhysicsSelfTest
 
                 var panel = new LootPanel(widgets, items);
                 var chest = new List<LootEntry>();
+                // One frame of the open panel at the full screen its clicks are measured against.
+                void Settle()
+                {
+                    ui.Begin(1920, 1080);
+                    widgets.BeginFrame(new System.Numerics.Vector2(-1f, -1f));
+                    panel.Draw(1920, 1080);
+                }
+                // Each finding is kept to be printed at the end; one that does not hold fails the check.
+                void Show(string line, bool holds)
+                {
+                    lines.Add(line + (holds ? "" : " - WRONG"));
+                    ok &= holds;
+                }
+                static string Ids(IReadOnlyList<string> shown) => "[" + string.Join(", ", shown) + "]";
+                // The rows shown are exactly these, in any order.
+                static bool Same(IReadOnlyList<string> shown, params string[] ids) =>
+                    shown.Count == ids.Length && ids.All(shown.Contains);
                 panel.Open(chest, "CHEST HOLDS");
                 Settle();
 
@@ -1366,6 +1383,12 @@ public static partial class PhysicsSelfTest
                     new DungeonDatabase(Path.Combine(probeDirectory, "dungeons")),
                     new MobDatabase(Path.Combine(probeDirectory, "mobs")),
                     items, new AssetDatabase(Path.Combine(probeDirectory, "assets")));
+                void SettleBench()
+                {
+                    ui.Begin(1920, 1080);
+                    widgets.BeginFrame(new System.Numerics.Vector2(-1f, -1f));
+                    bench.Draw(1920, 1080);
+                }
 
                 // A rolled entry, opened where it is.
                 var moneyEntry = new LootEntry { ItemId = "rolled", Chance = 50 };

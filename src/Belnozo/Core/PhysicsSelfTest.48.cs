@@ -107,7 +107,7 @@ public static partial class PhysicsSelfTest
         // text is read back.
         widgets.BeginFrame(new Vector2(-1f, -1f));
         screen.Draw(w, h, keeper, items.All, shelf, quests, spot, player,
-            beginning: null, lit: null, boards: null);
+            boards: null);
         var says = string.Join(" | ", ReadBack(ui).Select(t => t.Text));
         // The page names its sections, the quest told and the one next, says
         // where the next one begins and how far off it is.

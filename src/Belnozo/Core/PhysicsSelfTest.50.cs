@@ -255,7 +255,7 @@ public static partial class PhysicsSelfTest
                         }
 
                         var world = new VoxelWorld(null, 6);
-                        var items = new ItemDatabase(Path.Combine(serpentsFolder, "items"), create: true);
+                        var items = new ItemDatabase(Path.Combine(serpentsFolder, "items"));
                         items.Load();
                         var entities = new EntityManager(world, items, 2, library) { SuppressWildSpawns = true };
                         var keeper = new DungeonKeeper(world, entities, items, library, 2);
@@ -411,7 +411,7 @@ public static partial class PhysicsSelfTest
                     var rig = new SerpentBody(kind.Serpent, kind.StrideMetres);
                     // spread: true lays the body out before Length is read, and the length figure
                     // depends on that.
-                    rig.Reset(global::System.Numerics.Vector3.Zero, 0f, kind.Serpent.Scale, spread: true);
+                    rig.Reset(global::System.Numerics.Vector3.Zero, 0f, kind.Serpent.Scale, straight: true);
                     // The model is read as half the rig's length plus 1.5 scale units. At the
                     // card's scale this must come to between 23 m and 29 m for the check to pass.
                     var length = rig.Length * 0.5f + 1.5f * kind.Serpent.Scale;

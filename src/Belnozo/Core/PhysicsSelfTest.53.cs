@@ -352,7 +352,7 @@ public static partial class PhysicsSelfTest
             () =>
             {
                 var world = new VoxelWorld(null, 4242);
-                var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_swim_" + Guid.NewGuid()), useDefaults: true);
+                var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_swim_" + Guid.NewGuid()), seedDerived: true);
                 // Wild spawns are suppressed so only the splash particles are counted.
                 var entities = new EntityManager(world, items, seed: 7, null) { SuppressWildSpawns = true };
 

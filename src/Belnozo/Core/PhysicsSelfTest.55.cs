@@ -559,7 +559,7 @@ public static partial class PhysicsSelfTest
                 || !Trainings.Gated(BenchKind.Drafting)
                 || Trainings.Gated(BenchKind.Oven)
                 || Neighbours("plan_cottage_small", BenchKind.Office).Kind != TrainingKind.Plan)
-                return Negative("    FLOOR: the office is gated, the drafting table is not, or plan_cottage_small is not read as a plan - this check was built on the opposite");
+                return Fail("    FLOOR: the office is gated, the drafting table is not, or plan_cottage_small is not read as a plan - this check was built on the opposite");
 
             string rung = GearTier.LearnId(GearUse.Wear, 1);
             (TrainingOffer risky, bool planLooking, string says)[] cases =
@@ -590,14 +590,14 @@ public static partial class PhysicsSelfTest
 
             foreach ((TrainingOffer offer, bool planLooking, string says) in cases)
                 if ((TrainingMisfiled(offer) is not null) != planLooking)
-                    return Negative($"    {offer.Id} on the {offer.Bench} bench: {(planLooking ? "passed the training check" : "failed it")} - {says}");
+                    return Fail($"    {offer.Id} on the {offer.Bench} bench: {(planLooking ? "passed the training check" : "failed it")} - {says}");
 
             // The real catalogue must also pass the same misfiling test.
             foreach (TrainingOffer offer in Trainings.All)
             {
                 string misfiled = TrainingMisfiled(offer);
                 if (misfiled != null)
-                    return Negative($"    {misfiled}");
+                    return Fail($"    {misfiled}");
             }
 
             return true;
@@ -619,7 +619,7 @@ public static partial class PhysicsSelfTest
             // Plans line up with the catalogue by position, so both the counts and the order must
             // match; fewer than six plans is treated as a broken setup.
             if (catalogue.Count < 6 || plans.Count != catalogue.Count)
-                return Failed($"    FLOOR: the catalogue sells {catalogue.Count} plans and the training list holds {plans.Count}");
+                return Fail($"    FLOOR: the catalogue sells {catalogue.Count} plans and the training list holds {plans.Count}");
 
             // The catalogue's prices are its own, so the drafter cannot
             // quietly undercut or gouge it; and nobody but him teaches one.
@@ -629,10 +629,10 @@ public static partial class PhysicsSelfTest
                 TrainingOffer offer = plans[i];
 
                 if (offer.Id != listing.Id || offer.Display != listing.Display || offer.Price != listing.Price)
-                    return Failed($"    plan {i} is {offer.Id} '{offer.Display}' at {offer.Price}, not the catalogue's {listing.Id} '{listing.Display}' at {listing.Price}");
+                    return Fail($"    plan {i} is {offer.Id} '{offer.Display}' at {offer.Price}, not the catalogue's {listing.Id} '{listing.Display}' at {listing.Price}");
 
                 if (offer.Teacher != Teacher.Drafter || offer.Bench != BenchKind.Office)
-                    return Failed($"    {offer.Id} is {offer.Teacher}'s on the {offer.Bench} bench - a plan is the drafter's, on the office");
+                    return Fail($"    {offer.Id} is {offer.Teacher}'s on the {offer.Bench} bench - a plan is the drafter's, on the office");
             }
 
             // Kind is read off the id, so nothing else reads as a plan -
@@ -646,13 +646,13 @@ public static partial class PhysicsSelfTest
                     : HomesteadPlans.IsPlanTraining(offer.Id) ? TrainingKind.Plan : TrainingKind.Forge;
 
                 if (offer.Kind != kind)
-                    return Failed($"    {offer.Id} reads as {offer.Kind} training, not {kind}");
+                    return Fail($"    {offer.Id} reads as {offer.Kind} training, not {kind}");
             }
 
             if (Trainings.Find("learn_draft").Kind != TrainingKind.Forge
                 || Trainings.Find(Trainings.For(ForgeWeaponKind.Sword)).Kind != TrainingKind.Forge
                 || Trainings.Find(GearTier.LearnId(GearUse.Wear, 1)).Kind != TrainingKind.Gear)
-                return Failed("    the drafting lesson, a sword or a rung of gear changed kind");
+                return Fail("    the drafting lesson, a sword or a rung of gear changed kind");
 
             // Teaching opens nothing: every plan at once leaves the
             // drafting table shut, and only the lesson opens it.
@@ -660,14 +660,14 @@ public static partial class PhysicsSelfTest
             // Holding every plan at once must leave the drafting table shut, so only learn_draft
             // opens it.
             if (Trainings.BenchOpen(BenchKind.Drafting, everyPlan))
-                return Failed("    holding every plan opened the drafting table");
+                return Fail("    holding every plan opened the drafting table");
 
             if (!Trainings.BenchOpen(BenchKind.Drafting, new HashSet<string> { "learn_draft" }))
-                return Failed("    the drafting lesson did not open the drafting table");
+                return Fail("    the drafting lesson did not open the drafting table");
 
             foreach (BenchKind bench in Enum.GetValues<BenchKind>())
                 if (bench != BenchKind.Office && Trainings.Gated(bench) && Trainings.BenchOpen(bench, everyPlan))
-                    return Failed($"    holding every plan opened the {bench} bench");
+                    return Fail($"    holding every plan opened the {bench} bench");
 
             // Every plan is sold in every ring, costs what the catalogue
             // says, is charged for once, and teaches the plan and nothing
@@ -676,52 +676,52 @@ public static partial class PhysicsSelfTest
                 for (int tier = 1; tier <= WorldRings.Count; tier++)
                 {
                     if (!Trainings.TaughtIn(offer, tier) || !Trainings.OfferedBy("drafter", tier).Contains(offer))
-                        return Failed($"    ring {tier} does not offer {offer.Id} (a plan is sold in every ring)");
+                        return Fail($"    ring {tier} does not offer {offer.Id} (a plan is sold in every ring)");
 
                     // A buyer one coin short must be refused, keep all their coins, and learn
                     // nothing.
-                    Player broke = Player(offer.Price - 1);
+                    Player broke = PlayerWith(offer.Price - 1);
                     if (Trainings.Teach(broke, offer, tier) != Lesson.ShortOfCoin || broke.Coins != offer.Price - 1 || broke.KnowsTraining(offer.Id))
-                        return Failed($"    {offer.Price - 1} coin bought {offer.Id} in ring {tier}, or was taken for it");
+                        return Fail($"    {offer.Price - 1} coin bought {offer.Id} in ring {tier}, or was taken for it");
 
                     // A margin of GroundY coins is added above the price, so after buying exactly
                     // GroundY coins should be left; a second purchase must leave that balance
                     // unchanged.
-                    Player buyer = Player(offer.Price + GroundY);
+                    Player buyer = PlayerWith(offer.Price + GroundY);
                     if (Trainings.Teach(buyer, offer, tier) != Lesson.Learned || buyer.Coins != GroundY || !buyer.KnowsTraining(offer.Id))
-                        return Failed($"    {offer.Price} coin did not buy {offer.Id} in ring {tier} ({buyer.Coins} left)");
+                        return Fail($"    {offer.Price} coin did not buy {offer.Id} in ring {tier} ({buyer.Coins} left)");
                     if (Trainings.Teach(buyer, offer, tier) != Lesson.AlreadyKnown || buyer.Coins != GroundY)
-                        return Failed($"    {offer.Id} was charged for twice");
+                        return Fail($"    {offer.Id} was charged for twice");
                     // Exactly one plan is known afterwards, since each buyer is new for every tier
                     // and offer.
                     if (Trainings.BenchOpen(BenchKind.Drafting, buyer) || buyer.KnowsTraining("learn_draft") || plans.Count(o => buyer.KnowsTraining(o.Id)) != 1)
-                        return Failed($"    buying {offer.Id} opened the drafting table or taught something besides itself");
+                        return Fail($"    buying {offer.Id} opened the drafting table or taught something besides itself");
                 }
 
             // Through BenchRequests, the online lesson door, the same
             // lesson is sold for its price.
             foreach (TrainingOffer offer in plans)
             {
-                Player buyer = Player(offer.Price);
+                Player buyer = PlayerWith(offer.Price);
                 // A buyer with exactly the price must end at zero coins, which catches a charge
                 // that is off by one coin.
                 Made made = BenchRequests.Teach(buyer, offer.Id, "drafter", 1);
-                if (made.Outcome != BenchRequests.Outcome.Done || buyer.Coins != 0 || !buyer.KnowsTraining(offer.Id))
-                    return Failed($"    the online lesson door did not sell {offer.Id} ({made.Outcome}, {made.Line})");
+                if (made.Outcome != Belnozo.Online.ItemOutcome.Done || buyer.Coins != 0 || !buyer.KnowsTraining(offer.Id))
+                    return Fail($"    the online lesson door did not sell {offer.Id} ({made.Outcome}, {made.Line})");
             }
 
             // And no other trade sells a plan.
             foreach (string trade in new[] { "mayor", "mayor_assistant", "blacksmith", "armorer", "carpenter", "engineer", "merchant" })
             {
                 if (Trainings.TaughtBy(trade).Any(static o => o.Kind == TrainingKind.Plan))
-                    return Failed($"    '{trade}' has plans on his board");
+                    return Fail($"    '{trade}' has plans on his board");
                 foreach (TrainingOffer offer in plans)
                 {
-                    Player buyer = Player(offer.Price);
+                    Player buyer = PlayerWith(offer.Price);
                     // A refusal here must leave the coins and the known trainings untouched.
-                    if (BenchRequests.Teach(buyer, offer.Id, trade, 1).Outcome == BenchRequests.Outcome.Done
+                    if (BenchRequests.Teach(buyer, offer.Id, trade, 1).Outcome == Belnozo.Online.ItemOutcome.Done
                         || buyer.Coins != offer.Price || buyer.KnowsTraining(offer.Id))
-                        return Failed($"    a '{trade}' sold {offer.Id}");
+                        return Fail($"    a '{trade}' sold {offer.Id}");
                 }
             }
 
@@ -730,7 +730,7 @@ public static partial class PhysicsSelfTest
             string taught = BenchRequests.LessonSays(Lesson.Learned, bought, new Player());
             string keen = BenchRequests.LessonSays(Lesson.AlreadyKnown, plans.First(static o => o.Id == "plan_cottage_small"), new Player());
             if (taught != "THERE. NOW YOU KNOW HOW TO BUILD A GREAT WINDMILL." || keen != "YOU ALREADY KNOW HOW TO BUILD A SMALL COTTAGE.")
-                return Failed($"    the drafter's words are '{taught}' and '{keen}'");
+                return Fail($"    the drafter's words are '{taught}' and '{keen}'");
             foreach (TrainingOffer offer in plans)
             {
                 string display = offer.Display.ToUpperInvariant();
@@ -738,20 +738,20 @@ public static partial class PhysicsSelfTest
                 // "GREAT WINDMILL" gives "A GREAT WINDMILL".
                 string expected = $"THERE. NOW YOU KNOW HOW TO BUILD {("AEIOU".Contains(display[0]) ? "AN" : "A")} {display}.";
                 if (BenchRequests.LessonSays(Lesson.Learned, offer, new Player()) != expected)
-                    return Failed($"    the drafter says '{BenchRequests.LessonSays(Lesson.Learned, offer, new Player())}' of {offer.Id}, not '{expected}'");
+                    return Fail($"    the drafter says '{BenchRequests.LessonSays(Lesson.Learned, offer, new Player())}' of {offer.Id}, not '{expected}'");
             }
 
             // A save written before trainings were kept (Trained == null)
             // is granted the whole catalogue, and that grant must cover the
             // drafting lesson and every plan.
             if (!TrainingSource("Core/SaveGame.cs").Contains("player.RestoreTraining(data.Player.Trained ?? [.. Items.Trainings.All.Select(t => t.Id)]);", StringComparison.Ordinal))
-                return Failed("    SaveGame no longer grants a legacy save (Trained == null) the whole catalogue - the plans-for-free note in HR51 needs reading again");
+                return Fail("    SaveGame no longer grants a legacy save (Trained == null) the whole catalogue - the plans-for-free note in HR51 needs reading again");
             Player legacy = new();
             // Restoring every id must also include learn_draft and every plan, since both are in
             // Trainings.All.
             legacy.RestoreTraining(new WireList<string>([.. Trainings.All.Select(t => t.Id)]));
             if (!legacy.KnowsTraining("learn_draft") || plans.Any(o => !legacy.KnowsTraining(o.Id)))
-                return Failed("    a legacy grant of the whole catalogue left out drafting or a plan");
+                return Fail("    a legacy grant of the whole catalogue left out drafting or a plan");
 
             Console.WriteLine($"    {plans.Count} plans {catalogue.Min(static l => l.Price):N0} to {catalogue.Max(static l => l.Price):N0}, each bought once in {WorldRings.Count} rings; the table opens for the lesson alone");
             return true;

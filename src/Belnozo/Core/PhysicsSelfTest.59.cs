@@ -70,7 +70,7 @@ public static partial class PhysicsSelfTest
                 {
                     var block = worlds.Block(seed, markout);
                     if (block == null) { Console.WriteLine($"    seed {seed} has no {markout} all of one kind to survey"); return false; }
-                    Console.WriteLine($"    {block} (round {block.Site.cx},{block.Site.cz})");
+                    Console.WriteLine($"    {block} (round {block.Site.X},{block.Site.Z})");
                     // The audit reads a generator separate from the one that sowed the block, so a
                     // plant stands only if the world as generated bears it out again.
                     var fresh = worlds.Open(seed);
@@ -155,7 +155,7 @@ public static partial class PhysicsSelfTest
             for (int dz = -288; dz <= 288; dz += 9)
                 for (int dx = -288; dx <= 288; dx += 9)
                 {
-                    int x = plains.Value.cx + dx, z = plains.Value.cz + dz;
+                    int x = plains.Value.X + dx, z = plains.Value.Z + dz;
                     if (generator.NaturalBiome(x, z) != Biome.WickedPlains) continue;
                     columns++;
                     if (WildFlax.Judge(generator, ground, x, z, out _, WildFlax.Gates.Road) == WildFlax.Verdict.Grows) restored++;
@@ -171,7 +171,7 @@ public static partial class PhysicsSelfTest
             var generator = worlds.Open(seed);
             // The desert site is found before the desert is switched off, because FlaxSite needs
             // it to still read as desert.
-            if (FlaxSite(generator, "desert") is not var site || site == null) { Console.WriteLine($"    seed {seed} has no desert all of one kind"); return false; }
+            if (FlaxSite(generator, "desert") is var site && site == null) { Console.WriteLine($"    seed {seed} has no desert all of one kind"); return false; }
 
             string folder = Path.Combine(Path.GetTempPath(), "belnozo_flax_biomes_" + Guid.NewGuid());
             Directory.CreateDirectory(folder);
@@ -191,10 +191,10 @@ public static partial class PhysicsSelfTest
                     for (int dx = -288; dx <= 288; dx += 16)
                     {
                         cols++;
-                        if (generator.NaturalBiome(site.Value.cx + dx, site.Value.cz + dz) == Biome.Plains
-                            && generator.LandformBiome(site.Value.cx + dx, site.Value.cz + dz) == Biome.Desert) reads++;
+                        if (generator.NaturalBiome(site.Value.X + dx, site.Value.Z + dz) == Biome.Plains
+                            && generator.LandformBiome(site.Value.X + dx, site.Value.Z + dz) == Biome.Desert) reads++;
                     }
-                Console.WriteLine($"    {reads} of {cols} columns round ({site.Value.cx},{site.Value.cz}) read as plains over desert");
+                Console.WriteLine($"    {reads} of {cols} columns round ({site.Value.X},{site.Value.Z}) read as plains over desert");
                 // At least half the sampled columns must show the turn, so the survey below is
                 // taken over ground that really was changed.
                 if (reads < cols / 2) return false;
@@ -214,7 +214,7 @@ public static partial class PhysicsSelfTest
                 for (int dz = -288; dz <= 288; dz += 9)
                     for (int dx = -288; dx <= 288; dx += 9)
                     {
-                        int x = site.Value.cx + dx, z = site.Value.cz + dz;
+                        int x = site.Value.X + dx, z = site.Value.Z + dz;
                         if (generator.NaturalBiome(x, z) != Biome.Plains || generator.LandformBiome(x, z) != Biome.Desert) continue;
                         turned++;
                         if (WildFlax.Judge(generator, ground, x, z, out _, WildFlax.Gates.Road) == WildFlax.Verdict.Grows) grows++;
@@ -345,7 +345,7 @@ public static partial class PhysicsSelfTest
             var blueprint = new PoiBlueprint { Id = "poi_flax_probe", Name = "Flax Probe Camp", Tier = 1,
                 Blocks = [new() { X = -100, Y = 0, Z = 0, Block = BlockType.Cobble }, new() { X = 100, Y = 0, Z = 0, Block = BlockType.Cobble }] };
             var generator = new TerrainGenerator(seed);
-            var camp = new PoiFeature(blueprint, block.Site.cx, block.Site.cz, generator.NaturalHeight(block.Site.cx, block.Site.cz), generator);
+            var camp = new PoiFeature(blueprint, block.Site.X, block.Site.Z, generator.NaturalHeight(block.Site.X, block.Site.Z), generator);
             // The camp is overlaid on a new generator so the cached worlds other checks use are
             // left without it.
             generator.Features.Overlay([camp]);
@@ -672,10 +672,10 @@ public static partial class PhysicsSelfTest
             var resources = field.Resources;
             var cell = FlaxAlone(plants);
             var plant = cell.Plant;
-            Console.WriteLine($"    a plant with {cell.Clear:0} voxels to itself, of {plants.Count}");
+            Console.WriteLine($"    a plant with {cell.Nearest:0} voxels to itself, of {plants.Count}");
             // The plant must have at least 8 clear voxels around it, so no neighbour can take the
             // press meant for it.
-            if (cell.Clear < 8f) return false;
+            if (cell.Nearest < 8f) return false;
             var player = new Player { Position = plant.At };
             if (keeper.Prompt(player) != "GATHER FLAX  E") return false;
 

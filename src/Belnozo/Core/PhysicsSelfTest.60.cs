@@ -30,7 +30,7 @@ public static partial class PhysicsSelfTest {
         "monkey_king"
     };
 
-    private static readonly (int X, int Z) HangingHand = (35, 13);
+    private static readonly (int X, int Y) HangingHand = (35, 13);
 
     private static readonly string[] LiftGoldenPlaces =
     {

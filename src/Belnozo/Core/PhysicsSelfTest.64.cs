@@ -53,7 +53,7 @@ public static partial class PhysicsSelfTest
         float strike = t;
         BlowPose rest = default;
         var sample = SwingContact.Sample(set, index, strike, rest,
-            0f, CombatTuning.Current, new BodyContext(1f, false), 0);
+            0f, CombatTuning.Current, new BodyContext(1f, false, false), 0);
         // The guard takes half the hand cell's posed height at the same blow and t, so the table's
         // blade is floored against the same frame the held model uses.
         var guarded = CreatureBlowSelfTest.Guarded(sample, PhysicsSelfTest.mzp(blow, t, ref a), a.lengthMetres, CombatTuning.Current.FloorClearanceMetres);
@@ -222,7 +222,7 @@ public static partial class PhysicsSelfTest
         float height = RangedHold.ModelHeightVoxels / unitScale;
         var which = PhysicsSelfTest.ShooterFrame(archetype, aiming: false, facing: 1.3f, aimPitch: 0f, fireRecoil: 0f, walkPhase: walkPhase, walkIntensity: 1f);
         var held = CreatureHold.HeldItemTransform(in a.swingerGrip, in which, in a.swingerBody,
-            SceneRenderer.CarryStyleFor(gun), RangedHold.ModelHeightVoxels, onBlock, VoxelModel.Pivot, unitScale, null, null);
+            SceneRenderer.CarryStyleFor(gun, false, false), RangedHold.ModelHeightVoxels, onBlock, VoxelModel.Pivot, unitScale, null, null);
         // The turn uses the same 1.3 rad facing as the frame, putting pivot and tip into the
         // holder's facing, while the hand comes back from WeaponHand without that turn.
         var turn = Matrix4x4.CreateRotationY(1.3f);
@@ -281,11 +281,13 @@ public static partial class PhysicsSelfTest
             var frame = new CreatureHold.ShooterState(
                 Facing: m.Facing, Scale: m.VisualScale, WalkPhase: m.WalkPhase,
                 WalkIntensity: m.WalkIntensity, Aiming: m.Aiming,
-                HeldArchetype: weapon.Archetype, IsRolling: false,
-                AimPitch: m.AimPitch, FireRecoil: m.FireRecoil, ThrowProgress: m.ThrowProgress);
+                Held: weapon.Archetype, Pistol: false,
+                AimPitch: m.AimPitch, FireRecoil: m.FireRecoil, ThrowProgress: m.ThrowProgress,
+                Clip: default, ClipWeight: 0f, ClipReplaces: false, Swinging: false, SwingProgress: 0f,
+                SwingStyle: default, OffHand: null, ReloadProgress: m.ReloadProgress);
             renderedMuzzle = CreatureHold.MuzzleWorld(
                 grip.Value, in frame, in body,
-                SceneRenderer.CarryStyleFor(weapon, m.Aiming),
+                SceneRenderer.CarryStyleFor(weapon, m.Aiming, false),
                 RangedHold.ReleaseUnits(weapon), RangedHold.ModelHeightVoxels,
                 RangedHold.ItemScaleFor(weapon) * CreatureHold.WeaponSizeFor(print),
                 VoxelModel.Pivot, RangedHold.ModelUnitScaleOf(weapon),
@@ -327,7 +329,7 @@ public static partial class PhysicsSelfTest
         var frame = PhysicsSelfTest.ShooterFrame(Archetype.Musket, aiming: true, facing: 0.7f);
         var feet = new Vector3(5f, 60f, -3f);
         var at = CreatureHold.MuzzleWorld(
-            in grip, in frame, in body, SceneRenderer.CarryStyleFor(weapon, true),
+            in grip, in frame, in body, SceneRenderer.CarryStyleFor(weapon, true, false),
             RangedHold.ReleaseUnits(weapon), RangedHold.ModelHeightVoxels, onBlock,
             VoxelModel.Pivot, RangedHold.ModelUnitScaleOf(weapon), feet);
         // The hand is moved into the world with the same 0.7 facing and feet as the muzzle, so the

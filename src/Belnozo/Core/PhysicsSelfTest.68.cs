@@ -40,10 +40,10 @@ public static partial class PhysicsSelfTest
             MaxX = MathF.Max(MaxX, point.X);
             // The bounds are taken from the point before rotation, so they describe model space
             // rather than the rotated view.
-            return PoiForgeScreen.Rotate(point, 0.8f, 1f);
+            return SettlementForgeScreen.Rotate(point, 0.8f, 1f);
         }
 
-        public Vector3 RotateDir(Vector3 direction) => PoiForgeScreen.Rotate(direction, 0.8f, 1f);
+        public Vector3 RotateDir(Vector3 direction) => SettlementForgeScreen.Rotate(direction, 0.8f, 1f);
 
         /// <summary>
         /// Y is negated for the 2D projection; X passes through unchanged and Z is dropped.

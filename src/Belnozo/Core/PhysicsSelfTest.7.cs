@@ -72,9 +72,9 @@ public static partial class PhysicsSelfTest
             {
                 // Separate saver and reader instances force the reader to come from disk rather
                 // than from anything the saver still holds in memory.
-                var saver = new ItemDatabase(dir, seedIfMissing: false);
+                var saver = new ItemDatabase(dir, seedDerived: false);
                 saver.Save(item);
-                var reader = new ItemDatabase(dir, seedIfMissing: false);
+                var reader = new ItemDatabase(dir, seedDerived: false);
                 reader.Load();
                 var back = reader.Find(item.Id);
                 if (back == null) { Console.WriteLine("    the pinned sword did not come back from disk"); return false; }
@@ -178,7 +178,7 @@ public static partial class PhysicsSelfTest
 
                 // The portal gets its items library under the temporary root, so this check never
                 // writes to the real library.
-                source.portal = new Portal(new ItemDatabase(Path.Combine(root, "items"), seedIfMissing: false), new UiRenderer())
+                source.portal = new Portal(new ItemDatabase(Path.Combine(root, "items"), seedDerived: false), new UiRenderer())
                 {
                     UnlockAll = source.player.ToggleUnlockAll,
                     AllUnlocked = source.IsUnlocked,
@@ -251,7 +251,7 @@ public static partial class PhysicsSelfTest
         // library must hold at least one of each kind, or the check proves nothing.
         failures += Check("the Portal offers EDIT DESIGN for every piece with a drawing, and for nothing else", () =>
         {
-            var db = new ItemDatabase(Paths.Items, seedIfMissing: true);
+            var db = new ItemDatabase(Paths.Items, seedDerived: true);
             db.Load();
             int weapons = 0, armour = 0;
             foreach (var item in db.All)
@@ -275,9 +275,9 @@ public static partial class PhysicsSelfTest
 
         failures += Check("every workbench files on the BENCHES shelf", () =>
         {
-            foreach (var (kind, name) in Benches.All())
+            foreach (var (kind, name) in Belnozo.Items.Benches.All())
             {
-                string given = AssetCatalogue.CategoryOf(Benches.Build(kind, name));
+                string given = AssetCatalogue.CategoryOf(Belnozo.Items.Benches.Build(kind, name));
                 if (given != "BENCHES") { Console.WriteLine($"    {name} filed under {given}, not BENCHES"); return false; }
             }
             return AssetCatalogue.Categories.Contains("BENCHES");
@@ -287,7 +287,7 @@ public static partial class PhysicsSelfTest
         {
             var db = new AssetDatabase(Paths.AssetDesigns);
             db.Load();
-            foreach (var (_, file) in Benches.All())
+            foreach (var (_, file) in Belnozo.Items.Benches.All())
             {
                 var bench = db.Find(file);
                 if (bench == null)
@@ -657,7 +657,7 @@ public static partial class PhysicsSelfTest
         // drawing.
         failures += Check("the plate sets climb brass to skysteel in every slot, and weigh more for it", () =>
         {
-            var db = new ItemDatabase(Paths.Items, seedIfMissing: true);
+            var db = new ItemDatabase(Paths.Items, seedDerived: true);
             db.Load();
             string[] material = { "brass", "iron", "steel", "skysteel" };
 
@@ -695,12 +695,12 @@ public static partial class PhysicsSelfTest
                 // Saved with 0 armour, so the drawing has to supply the value on reload.
                 drawn.SetStat(StatKind.Armour, 0f);
 
-                var saver = new ItemDatabase(probe, seedIfMissing: false);
+                var saver = new ItemDatabase(probe, seedDerived: false);
                 saver.Save(typed);
                 saver.Save(stale);
                 saver.Save(drawn);
 
-                var back = new ItemDatabase(probe, seedIfMissing: false);
+                var back = new ItemDatabase(probe, seedDerived: false);
                 back.Load();
 
                 var typedBack = back.Find("typed_probe");
@@ -726,7 +726,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("the deep rings drop armour in their own metal, and it is real forged armour", () =>
         {
-            var db = new ItemDatabase(Paths.Items, seedIfMissing: true);
+            var db = new ItemDatabase(Paths.Items, seedDerived: true);
             db.Load();
             // A fixed seed keeps the 200 rolls the same every run, so a failure here is
             // repeatable.
@@ -753,7 +753,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("restating armour keeps the drawing and recomputes from it", () =>
         {
-            var db = new ItemDatabase(Paths.Items, seedIfMissing: true);
+            var db = new ItemDatabase(Paths.Items, seedDerived: true);
             db.Load();
             var piece = db.All.FirstOrDefault(i => i.Category == ItemCategory.Armour && i.ArmourForge is { Cells.Count: > 0 });
             if (piece == null) return false;
@@ -817,7 +817,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("every drawn weapon's pace follows the curve, not the one it was saved under", () =>
         {
-            var db = new ItemDatabase(Paths.Items, seedIfMissing: true);
+            var db = new ItemDatabase(Paths.Items, seedDerived: true);
             db.Load();
             int checked_ = 0;
             foreach (var saved in db.Weapons)
@@ -1042,7 +1042,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("a new character is handed a weapon the gate will let them hold", () =>
         {
-            var db = new ItemDatabase(Paths.Items, seedIfMissing: true);
+            var db = new ItemDatabase(Paths.Items, seedDerived: true);
             db.Load();
             var all = db.Weapons.Where(w => GearTier.Demands(w) is null).ToList();
             if (all.Count == 0) { Console.WriteLine("    no weapon in the library is made only of free material"); return false; }
@@ -1125,11 +1125,11 @@ public static partial class PhysicsSelfTest
 
         failures += Check("a post gives what its ring allows, never twice, and says so when it is out", () =>
         {
-            var db = new ItemDatabase(Paths.Items, seedIfMissing: true);
+            var db = new ItemDatabase(Paths.Items, seedDerived: true);
             db.Load();
             // The shelf starts seeded in a temporary folder. The finally block removes it and
             // ignores any error from the delete.
-            var shelf = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo-blueprint-" + Guid.NewGuid().ToString("N")), seedIfMissing: true);
+            var shelf = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo-blueprint-" + Guid.NewGuid().ToString("N")), seedDerived: true);
             try
             {
                 var firstRing = Blueprints.Eligible(db.All, BlueprintKind.Sword, 1);
@@ -1170,18 +1170,18 @@ public static partial class PhysicsSelfTest
             string dir = Path.Combine(Path.GetTempPath(), "belnozo-shelf-" + Guid.NewGuid().ToString("N"));
             try
             {
-                var library = new ItemDatabase(Paths.Items, seedIfMissing: true);
+                var library = new ItemDatabase(Paths.Items, seedDerived: true);
                 library.Load();
                 // This shelf is not seeded, so after one grant it must hold exactly that one helm
                 // and no material items.
-                var shelf = new ItemDatabase(dir, seedIfMissing: false);
+                var shelf = new ItemDatabase(dir, seedDerived: false);
                 var pick = Blueprints.Pick(library.All, shelf, BlueprintKind.Helmet, 1);
                 if (pick == null)
                 { Console.WriteLine("    the first ring has no helm design to hand out"); return false; }
                 Blueprints.Grant(shelf, pick);
 
                 // A separate instance reloads from disk, the way the bench would read the shelf.
-                var bench = new ItemDatabase(dir, seedIfMissing: false);
+                var bench = new ItemDatabase(dir, seedDerived: false);
                 bench.Load();
                 if (bench.Find(pick.Id) == null)
                 { Console.WriteLine($"    {pick.Id} was granted but the bench cannot see it"); return false; }
@@ -1520,7 +1520,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("every material is a thing a player can hold and buy", () =>
         {
-            var db = new ItemDatabase(Paths.Items, seedIfMissing: true);
+            var db = new ItemDatabase(Paths.Items, seedDerived: true);
             db.Load();
             db.EnsureMaterialItems();
             foreach (ForgeMaterial material in Enum.GetValues<ForgeMaterial>())
@@ -1547,7 +1547,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("every resource in the library is one the game knows", () =>
         {
-            var db = new ItemDatabase(Paths.Items, seedIfMissing: true);
+            var db = new ItemDatabase(Paths.Items, seedDerived: true);
             db.Load();
             var known = Enum.GetValues<ForgeMaterial>().Select(m => ItemDefinition.MaterialId(m)).ToHashSet();
             foreach (var item in db.All.Where(i => i.Category == ItemCategory.Material))

@@ -18,7 +18,7 @@ public static partial class PhysicsSelfTest
         string tmp = Path.Combine(Path.GetTempPath(), "belnozo_numbers_" + Guid.NewGuid());
         try
         {
-            var items = new ItemDatabase(Path.Combine(tmp, "items"), seedSamples: false);
+            var items = new ItemDatabase(Path.Combine(tmp, "items"), seedDerived: false);
             items.Save(NumbersSword("numbers_sword", 10));
             items.Load();
 
@@ -125,7 +125,7 @@ public static partial class PhysicsSelfTest
             var widgets = new Widgets(ui);
             var mobs = new MobDatabase(Path.Combine(tmp, "mobs"));
             mobs.Load();
-            var items = new ItemDatabase(Path.Combine(tmp, "items"), seedSamples: true);
+            var items = new ItemDatabase(Path.Combine(tmp, "items"), seedDerived: true);
             items.Load();
             var types = new NpcTypeDatabase(Path.Combine(tmp, "npc-types"));
             types.Load();

@@ -514,7 +514,7 @@ public static partial class PhysicsSelfTest
         {
             if (it.Asset.StartsWith("loot_chest", StringComparison.Ordinal))
             {
-                var (bx0, bx1, bz0, bz1) = ChestClearBox(it);
+                var (bx0, bx1, bz0, bz1) = FrontClearance(it);
                 // The chest itself is excluded by value comparison; two identical pieces on the
                 // same floor would also exclude each other.
                 var others = bodies.Where(o => o != it && o.Floor == it.Floor &&
@@ -540,7 +540,7 @@ public static partial class PhysicsSelfTest
                 foreach (var chest in bodies.Where(o => o.Floor == it.Floor
                     && o.Asset.StartsWith("loot_chest", StringComparison.Ordinal)))
                 {
-                    var (bx0, bx1, bz0, bz1) = ChestClearBox(chest);
+                    var (bx0, bx1, bz0, bz1) = FrontClearance(chest);
                     // The 0.05 shrink lets a lamp touch the edge of a chest's clear box without
                     // counting as inside it.
                     if (it.X0 < bx1 - .05f && bx0 < it.X1 - .05f

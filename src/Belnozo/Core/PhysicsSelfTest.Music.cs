@@ -520,7 +520,7 @@ public static partial class PhysicsSelfTest
                 // The menu folder's songs must not appear in AllTracks, so the playlist builder
                 // never offers them.
                 if (lib.AllTracks.Any(t => Path.GetDirectoryName(t) == dir)) { Console.WriteLine("    the title's song is offered in the playlist builder"); return false; }
-                var music = new MusicManager(menu);
+                var music = new MusicManager(menu, null);
                 var titleLists = music.TitlePlaylists;
                 if (titleLists is null || !titleLists.TryGetValue(MusicCategory.Explore, out var titleList) || !titleList.SequenceEqual(lib.MenuTracks))
                 { Console.WriteLine("    the title's peace list is not the menu folder"); return false; }
@@ -536,7 +536,7 @@ public static partial class PhysicsSelfTest
                 Directory.CreateDirectory(empty);
                 // An empty library must give a null title list rather than an empty one. Building
                 // it must still create the menu folder, as the return checks.
-                if (new MusicManager(empty).TitlePlaylists is not null)
+                if (new MusicManager(empty, null).TitlePlaylists is not null)
                 { Console.WriteLine("    an empty menu folder still made a title list"); return false; }
                 return Directory.Exists(Path.Combine(empty, "menu"));
             }
@@ -579,38 +579,38 @@ public static partial class PhysicsSelfTest
         bad += Check("the music director switches to combat immediately and holds briefly after it ends", () =>
         {
             var director = new MusicDirector(1f);
-            if (director.Update(0.1f, enemyInCombat: false) != MusicCategory.Explore) return false;
-            if (director.Update(0.1f, enemyInCombat: true) != MusicCategory.Combat) return false;       // instant switch to combat
-            if (director.Update(0.1f, enemyInCombat: false) != MusicCategory.Combat) return false;      // still holding
+            if (director.Update(0.1f, playerInCombat: false) != MusicCategory.Explore) return false;
+            if (director.Update(0.1f, playerInCombat: true) != MusicCategory.Combat) return false;       // instant switch to combat
+            if (director.Update(0.1f, playerInCombat: false) != MusicCategory.Combat) return false;      // still holding
             // Twenty steps of 0.1 s is 2 s, twice the 1 s hold, so the hold has surely expired
             // before the last update.
-            for (int i = 0; i < 20; i++) director.Update(0.1f, enemyInCombat: false);                    // let the hold expire
-            return director.Update(0.1f, enemyInCombat: false) == MusicCategory.Explore;                 // back to exploring
+            for (int i = 0; i < 20; i++) director.Update(0.1f, playerInCombat: false);                    // let the hold expire
+            return director.Update(0.1f, playerInCombat: false) == MusicCategory.Explore;                 // back to exploring
         });
         bad += Check("a single flickered frame of combat does not get swallowed by the hold", () =>
         {
             var director = new MusicDirector(2f);
-            director.Update(0.1f, enemyInCombat: false);
+            director.Update(0.1f, playerInCombat: false);
             // Combat wins on the very first frame it is reported, whatever the hold length. Only
             // leaving combat waits.
-            return director.Update(0.1f, enemyInCombat: true) == MusicCategory.Combat;
+            return director.Update(0.1f, playerInCombat: true) == MusicCategory.Combat;
         });
         bad += Check("a won story fight forgets the combat hold at once, and a fight still on takes it back on the next frame", () =>
         {
             // Winning a story fight must not keep the battle track going for
             // the whole hold, into the congratulations.
             var director = new MusicDirector(4f);
-            director.Update(0.1f, enemyInCombat: true);
+            director.Update(0.1f, playerInCombat: true);
             // Forget clears only the hold. The next frame that still reports combat must switch
             // back at once.
             director.Forget();
-            if (director.Update(0.1f, enemyInCombat: false) != MusicCategory.Explore) return false;
+            if (director.Update(0.1f, playerInCombat: false) != MusicCategory.Explore) return false;
 
             // Forgetting is only the instant switch, not a pass on fighting: a
             // controller that is still calling for the music gets it back.
-            director.Update(0.1f, enemyInCombat: true);
+            director.Update(0.1f, playerInCombat: true);
             director.Forget();
-            return director.Update(0.1f, enemyInCombat: true) == MusicCategory.Combat;
+            return director.Update(0.1f, playerInCombat: true) == MusicCategory.Combat;
         });
         bad += Check("a track that ends a whisker short of its length still counts as finished", () =>
         {
@@ -693,7 +693,7 @@ public static partial class PhysicsSelfTest
                 File.WriteAllText(Path.Combine(combat, "Fight.mp3"), "");
 
                 var lib = new MusicLibrary(root);
-                var music = new MusicManager(root);
+                var music = new MusicManager(root, null);
 
                 // One song, the one the world knows, and nothing for combat.
                 var lists = music.FarmPlaylists;
@@ -722,7 +722,7 @@ public static partial class PhysicsSelfTest
                 // A library without the song has nothing to carry, so it gets
                 // no farm list at all.
                 Directory.CreateDirectory(bare);
-                if (new MusicManager(bare).FarmPlaylists is not null) { Console.WriteLine("    a library without the song still made a farm list"); return false; }
+                if (new MusicManager(bare, null).FarmPlaylists is not null) { Console.WriteLine("    a library without the song still made a farm list"); return false; }
 
                 // And the real library, so a rename that breaks the pin is
                 // caught here rather than only in a running game.
@@ -733,10 +733,10 @@ public static partial class PhysicsSelfTest
 
                 // The ring's extent, either side of its edge.
                 float edge = 110f, radius = 30f;
-                bool onSong = InFarmRing(false, edge);
-                bool justPast = InFarmRing(false, edge + 1f);
-                bool inCombat = InFarmRing(true, edge + radius - 1f);
-                bool outOfIt = InFarmRing(true, edge + radius + 1f);
+                bool onSong = Game.FarmSongHolds(false, edge);
+                bool justPast = Game.FarmSongHolds(false, edge + 1f);
+                bool inCombat = Game.FarmSongHolds(true, edge + radius - 1f);
+                bool outOfIt = Game.FarmSongHolds(true, edge + radius + 1f);
                 if (!onSong || justPast || !inCombat || outOfIt) { Console.WriteLine("    the farm's ring does not hold its song across its edge"); return false; }
                 return true;
             }
@@ -762,21 +762,21 @@ public static partial class PhysicsSelfTest
             string dir = Path.Combine(Path.GetTempPath(), "belnozo_selftest_level_" + Guid.NewGuid());
             try
             {
-                var music = new MusicManager(dir);
+                var music = new MusicManager(dir, null);
                 music.StoryLevel = level;
-                music.Update(0.1f, enemyInCombat: false);
+                music.Update(0.1f, playerInCombat: false);
                 float after = music.StoryLevelNow;
                 // A tenth of a second after asking for 0.3, the level must still be above 0.85. An
                 // instant drop would land at 0.3 and fail.
                 if (after >= 1f || after <= 0.85f) { Console.WriteLine($"    one frame on, the music was at {music.StoryLevelNow:0.00} - not eased down"); return false; }
                 // Twenty further steps of 0.1 s, 2 s in all, must land within 0.001 of the target.
-                for (int i = 0; i < 20; i++) music.Update(0.1f, enemyInCombat: false);     // two seconds, and it lands
+                for (int i = 0; i < 20; i++) music.Update(0.1f, playerInCombat: false);     // two seconds, and it lands
                 if (MathF.Abs(music.StoryLevelNow - level) > 0.001f) { Console.WriteLine($"    two seconds on, the music was at {music.StoryLevelNow:0.00}, not {level}"); return false; }
 
                 // Dropping the jacket hands it back on the same ramp, not by
                 // stopping it.
                 music.StoryLevel = 1f;
-                for (int i = 0; i < 20; i++) music.Update(0.1f, enemyInCombat: false);
+                for (int i = 0; i < 20; i++) music.Update(0.1f, playerInCombat: false);
                 // Exactly 1 after the ramp back, so the level reaches full volume rather than
                 // stopping just short of it.
                 if (music.StoryLevelNow != 1f) return false;

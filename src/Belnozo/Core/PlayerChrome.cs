@@ -98,7 +98,7 @@ public static class PlayerChrome
             // Clipped to the gap before it: a long fraktur title must not run
             // under the tab strip on one side or the close box on the other.
             string shown = Widgets.Fit(subtitle.ToUpperInvariant(),
-                closeX - 12 - (x + 12), 1).Shown;
+                closeX - 12 - (x + 12), 1).Text;
             // Fit may leave nothing when the gap is too narrow, and then no label is drawn.
             if (shown.Length > 0)
                 w.LabelRight(closeX - 12,

@@ -119,9 +119,9 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
             cy += 4f + 20f;
             // A STAMP IS 1 TO 24 WIDE, 1 TO 20 TALL AND 1 TO 24 DEEP. ONLY THE DIALS THE SHAPE
             // USES ARE SHOWN.
-            if (used.Wide) { Step(x + 10f, cy, $"WIDE {_stampW}", () => _stampW = Math.Max(1, _stampW - 1), () => _stampW = Math.Min(24, _stampW + 1)); cy += 4f + 16f; }
-            if (used.Tall) { Step(x + 10f, cy, $"TALL {_stampH}", () => _stampH = Math.Max(1, _stampH - 1), () => _stampH = Math.Min(20, _stampH + 1)); cy += 4f + 16f; }
-            if (used.Deep) { Step(x + 10f, cy, $"DEEP {_stampD}", () => _stampD = Math.Max(1, _stampD - 1), () => _stampD = Math.Min(24, _stampD + 1)); cy += 4f + 16f; }
+            if (used.Width) { Step(x + 10f, cy, $"WIDE {_stampW}", () => _stampW = Math.Max(1, _stampW - 1), () => _stampW = Math.Min(24, _stampW + 1)); cy += 4f + 16f; }
+            if (used.Height) { Step(x + 10f, cy, $"TALL {_stampH}", () => _stampH = Math.Max(1, _stampH - 1), () => _stampH = Math.Min(20, _stampH + 1)); cy += 4f + 16f; }
+            if (used.Depth) { Step(x + 10f, cy, $"DEEP {_stampD}", () => _stampD = Math.Max(1, _stampD - 1), () => _stampD = Math.Min(24, _stampD + 1)); cy += 4f + 16f; }
         }
 
         // THE TIER BLOCK IS PINNED 228 PX ABOVE THE BOTTOM. THE HABITAT LINES SIT ABOVE IT, SO

@@ -20,7 +20,7 @@ public sealed partial class PoiForgeScreen : PoiPieces.IView
         // A held building overrides every tool's preview.
         if (_held is { } held)
         {
-            AddBuilding(held.Item1, sx, sz, held.Item2);
+            AddBuilding(held.Item1, sx, sz, held.Item2, null, false);
             return;
         }
         switch (_tool)

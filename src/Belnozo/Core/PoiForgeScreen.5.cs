@@ -26,9 +26,9 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         // Each island button takes an undo snapshot and then swaps in a changed copy of the nudges
         // record. The lambda closes over n from this frame, so a click changes the values that
         // were drawn.
-        _w.Button(x + 8, row, w, 20, "STYLE: " + StyleName(n.Style), () => { Snapshot(); poi.IslandNudges = n with { Style = (PoiIslandStyle)Cycle((int)n.Style, 1, StyleNames.Length) }; }, Widgets.PanelLight); row += 22;
-        _w.Button(x + 8, row, w, 20, "ALTITUDE: " + BandName(n.Altitude), () => { Snapshot(); poi.IslandNudges = n with { Altitude = (PoiIslandAltitude)Cycle((int)n.Altitude, 1, BandCount) }; }, Widgets.PanelLight); row += 22;
-        _w.Button(x + 8, row, w, 20, "DEPTH: " + DepthName(n.Depth), () => { Snapshot(); poi.IslandNudges = n with { Depth = (PoiIslandMass)Cycle((int)n.Depth, 1, DepthNames.Length) }; }, Widgets.PanelLight); row += 22;
+        _w.Button(x + 8, row, w, 20, "STYLE: " + StyleName(n.Style), () => { Snapshot(); poi.IslandNudges = n with { Style = NextStyle(n.Style) }; }, Widgets.PanelLight); row += 22;
+        _w.Button(x + 8, row, w, 20, "ALTITUDE: " + BandName(n.Altitude), () => { Snapshot(); poi.IslandNudges = n with { Altitude = (IslandBand)Cycle((int)n.Altitude, 1, BandCount) }; }, Widgets.PanelLight); row += 22;
+        _w.Button(x + 8, row, w, 20, "DEPTH: " + DepthName(n.Depth), () => { Snapshot(); poi.IslandNudges = n with { Depth = (IslandDepth)Cycle((int)n.Depth, 1, DepthNames.Length) }; }, Widgets.PanelLight); row += 22;
         // The pad grows one block at a time, from 0 to 10.
         Step(x + 8, row, $"PAD +{n.Pad}", () => { Snapshot(); poi.IslandNudges = n with { Pad = Math.Min(10, n.Pad + 1) }; },
                             () => { Snapshot(); poi.IslandNudges = n with { Pad = Math.Max(0, n.Pad - 1) }; });
@@ -40,7 +40,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         _w.Button(x + 8, row, w, 20, n.Satellites != false ? "ROCKS: DRIFTING BESIDE" : "ROCKS: NONE",
                   () => { Snapshot(); poi.IslandNudges = n with { Satellites = n.Satellites == false }; }, Widgets.PanelLight); row += 22;
         _w.Button(x + 8, row, w, 20, $"LOOSE BLOCKS: {n.Debris.ToString().ToUpperInvariant()}",
-                  () => { Snapshot(); poi.IslandNudges = n with { Debris = (IslandDebris)Cycle((int)n.Debris, 1, DebrisNames.Length) }; }, Widgets.PanelLight); row += 24;
+                  () => { Snapshot(); poi.IslandNudges = n with { Debris = (PoiIslandDebris)Cycle((int)n.Debris, 1, DebrisNames.Length) }; }, Widgets.PanelLight); row += 24;
 
         // THREE DRAWINGS OF THE SAME GROUND
         float pw = (w - 8) / 3;
@@ -100,10 +100,10 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
             string name = names[i];
             var def = StructureLibrary.Find(name);
             float cx = startX + c * 120, cy = top + row * 148;
-            bool chosen = _held is { } had && had.Id == name;
+            bool chosen = _held is { } had && had.Structure == name;
             bool hot = _w.Hovered(cx, cy, 110, 138);
             _w.Ui.Rect(cx, cy, 110, 138, chosen ? Widgets.AccentSelect : hot ? Widgets.AccentWash : Widgets.Panel);
-            _w.Ui.RectOutline(cx, cy, 110, 138, 1, chosen || hot ? Widgets.Accent : Widgets.Fade(Widgets.Border));
+            _w.Ui.RectOutline(cx, cy, 110, 138, 1, chosen || hot ? Widgets.Accent : Widgets.Fade(Widgets.Border, 0.5f));
             StructureThumbnail.Draw(_w, name, cx + 6, cy + 4, 98);
             string shown = name.Replace('_', ' ').ToUpperInvariant();
             if (shown.Length > 16) shown = shown.Substring(0, 16);
@@ -150,8 +150,8 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
             bool hot = _w.Hovered(px + 16, cy, panelW - 32, 66);
             float bandH = 66;
             if (hot) _w.Ui.Rect(px + 16, cy, panelW - 32, bandH, Widgets.AccentWash);
-            _w.Ui.Rect(px + 16, cy, 3, bandH, hot ? Widgets.Accent : Widgets.Fade(Widgets.Border));
-            _w.Ui.Rect(px + 16, cy + bandH - 1, panelW - 32, 1, Widgets.Fade(Widgets.Border));
+            _w.Ui.Rect(px + 16, cy, 3, bandH, hot ? Widgets.Accent : Widgets.Fade(Widgets.Border, 0.5f));
+            _w.Ui.Rect(px + 16, cy + bandH - 1, panelW - 32, 1, Widgets.Fade(Widgets.Border, 0.5f));
             StructureThumbnail.Draw(_w, placed.Structure, px + 22, cy + 4, 58);
             float nx = px + 22 + 74 - 8;
             _w.Label(nx, cy + 10, 1, placed.Structure.Replace('_', ' ').ToUpperInvariant(), Widgets.White);
@@ -185,7 +185,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
             ? _assets.All.Where(a => a.IsChest).OrderBy(a => a.Name.Length > 0 ? a.Name : a.Id, StringComparer.Ordinal).ToList()
             : (from a in _assets.All where !a.IsChest select a).ToList();
         _w.Dimmer(width, height);
-        _w.Hot(0, 0, width, height, () => { _pickingChest = false; _pickingShape = false; });
+        _w.Hot(0, 0, width, height, () => { _pickingChest = false; _pickingAsset = false; });
         float panelW = GmTools.PanelW - 32, panelH = GmTools.PanelH - 32;
         float px = GmTools.PanelX + GmTools.Origin(width) + 16;
         float py = GmTools.PanelY + 16;
@@ -223,21 +223,20 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
             bool holding = asset.Id == (_pickingChest ? _heldChestId : asset.IsOre ? _heldPitAsset : _heldAssetId);
             bool hot = _w.Hovered(cx, cy, 96, 112);
             _w.Ui.Rect(cx, cy, 96, 112, holding ? Widgets.AccentSelect : hot ? Widgets.AccentWash : Widgets.Panel);
-            _w.Ui.RectOutline(cx, cy, 96, 112, 1, holding || hot ? Widgets.Accent : Widgets.Fade(Widgets.Border));
+            _w.Ui.RectOutline(cx, cy, 96, 112, 1, holding || hot ? Widgets.Accent : Widgets.Fade(Widgets.Border, 0.5f));
             AssetThumbnail.Draw(_w, asset, cx + 6, cy + 4, 84);
             string name = (asset.Name.Length > 0 ? asset.Name : asset.Id).ToUpperInvariant();
             if (name.Length > 15) name = name.Substring(0, 15);
             _w.LabelCentred(cx + 48, cy + 96 + 2, 1, name, asset.IsChest ? Widgets.WarnText : asset.IsOre ? Widgets.GoodText : Widgets.Dim);
             _w.Hot(cx, cy, 96, 112, () =>
             {
-                // Whatever kind was picked, the Pieces tool comes up and both the chest and shape
-                // pickers close.
+                // The tool for the kind that was picked comes up and the picker closes.
                 if (_pickingChest) _heldChestId = asset.Id;
                 else if (asset.IsOre) _heldPitAsset = asset.Id;
                 else _heldAssetId = asset.Id;
-                _tool = PoiTool.Props;
+                _tool = _pickingChest ? PoiTool.Chests : asset.IsOre ? PoiTool.Resources : PoiTool.Props;
                 _pickingChest = false;
-                _pickingShape = false;
+                _pickingAsset = false;
             });
         }
         _w.ScrollTrack(px + panelW - 14, gridY, rows * cellH - 10, rows, totalRows, _assetScroll);
@@ -270,7 +269,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
             bool chosen = shape == _shape;
             bool hot = _w.Hovered(cx, cy, 96, 112);
             _w.Ui.Rect(cx, cy, 96, 112, chosen ? Widgets.AccentSelect : hot ? Widgets.AccentWash : Widgets.Panel);
-            _w.Ui.RectOutline(cx, cy, 96, 112, 1, chosen || hot ? Widgets.Accent : Widgets.Fade(Widgets.Border));
+            _w.Ui.RectOutline(cx, cy, 96, 112, 1, chosen || hot ? Widgets.Accent : Widgets.Fade(Widgets.Border, 0.5f));
             AssetThumbnail.Draw(_w, DungeonShapes.Portrait(shape, _stampBlock), cx + 6, cy + 4, 84);
             _w.LabelCentred(cx + 48, cy + 96 + 2, 1, label, Widgets.Dim);
             var captured = shape;
@@ -313,8 +312,8 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
     {
         const float rowW = 398, mini = 32;
         var (standing, valueX) = GmTools.RowStart(_w, formX, row, rowW, LootLabel(entry.ItemId));
-        var ink = GmTools.ValueInk();
-        var keep = GmTools.BoxEdge(standing);
+        var ink = GmTools.ValueInk(false, true);
+        var keep = GmTools.BoxEdge(standing, false, true);
         // THE NAME OPENS THE SEARCH
         GmTools.LabelPick(_w, formX, row, () => ChooseLoot(entry));
         float x = valueX;

@@ -24,11 +24,17 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
     private bool MatchesAssetFilter(AssetBlueprint a) =>
         !a.IsChest && AssetCatalogue.Matches(a, _assetFilter);
 
-    /// <summary>Shuts both pickers.</summary>
-    private void ClosePickers()
+    /// <summary>Shuts every picker; whether one was open.</summary>
+    private bool ClosePickers()
     {
+        bool open = AnyPickerOpen;
         _pickingAsset = false;
         _pickingChest = false;
+        _pickingShape = false;
+        _pickingBuilding = false;
+        _pickingInterior = false;
+        _pickingLoot = null;
+        return open;
     }
 
     internal static readonly Vector4 SkyStripe = new(0.2f, 0.42f, 0.64f, 1f);

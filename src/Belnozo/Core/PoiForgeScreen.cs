@@ -52,7 +52,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
 
     private ResourceKind _heldResource;
     private PoiForgeScreen.PoiTool _tool;
-    private (string, int)? _held;
+    private (string Structure, int Rotation)? _held;
 
     // The spot under the shoulder's eye, on the plan.
     private (int, int)? _cursor;

@@ -20,7 +20,7 @@ internal static class MerchantLooksShot
         // three rows of six.
         int requested = args.Length > 2 && int.TryParse(args[2], out int n) ? Math.Clamp(n, 1, 16) : 12;
 
-        var items = new ItemDatabase(Paths.Items, loadLibraryAccessories: true);
+        var items = new ItemDatabase(Paths.Items, true);
         items.Load();
         var mobs = new MobDatabase(Paths.Mobs);
         mobs.Load();
@@ -88,13 +88,13 @@ internal static class MerchantLooksShot
         for (int y = 0; y < Height; y++)
             soft.Rect(0, y, Width, y + 1, System.Numerics.Vector3.Lerp(
                 new System.Numerics.Vector3(0.20f, 0.24f, 0.30f), new System.Numerics.Vector3(0.10f, 0.12f, 0.15f),
-                y / (float)Height), smooth: true);
+                y / (float)Height));
 
         var writer = new UiRenderer();
         writer.Begin(Width, Height);
         foreach (Villager person in people)
         {
-            var rig = CharacterRig.Headless(Villager.Height, AvatarOf(person, mobs), detail: true);
+            var rig = CharacterRig.Headless(Villager.Height, AvatarOf(person, mobs), dressed: true);
             CharacterState state = SceneRenderer.StateOf(person, rig);
             // Set before each draw because Observe captures it; it points from the figure's middle
             // toward the camera.
@@ -104,7 +104,7 @@ internal static class MerchantLooksShot
             // The observer is static, so it is always cleared in finally; a throwing draw would
             // otherwise leave later model draws routed here.
             VoxelModel.DrawObserver = Observe;
-            try { rig.Draw(shader: null, state, person.Equipment, movingCamera: false); }
+            try { rig.Draw(shader: null, state, person.Equipment, holdingItem: false); }
             finally { VoxelModel.DrawObserver = null; }
 
             // Labels hang below the feet, so they sit under the figure whatever its height.

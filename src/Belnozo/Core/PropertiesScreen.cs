@@ -277,10 +277,10 @@ public sealed class PropertiesScreen
             y + (h - 420f) * 0.5f - 20f, 420f,
             false);
         float nx = x + 12f;
-        nx += GmTools.Readout(_w, nx, y + h - 32f, $"{home.X}, {home.Z}", lit: false);
-        nx += GmTools.Readout(_w, nx, y + h - 32f, town.ToUpperInvariant(), lit: false);
-        nx += GmTools.Readout(_w, nx, y + h - 32f, country.ToUpperInvariant(), lit: false);
-        GmTools.Readout(_w, nx, y + h - 32f, $"WORTH {HomeKeeper.ValueOf(home)}", lit: true);
+        nx += GmTools.Readout(_w, nx, y + h - 32f, $"{home.X}, {home.Z}", accent: false);
+        nx += GmTools.Readout(_w, nx, y + h - 32f, town.ToUpperInvariant(), accent: false);
+        nx += GmTools.Readout(_w, nx, y + h - 32f, country.ToUpperInvariant(), accent: false);
+        GmTools.Readout(_w, nx, y + h - 32f, $"WORTH {HomeKeeper.ValueOf(home)}", accent: true);
     }
 
     // The right column: the portfolio's numbers, the picked home's numbers,
@@ -331,7 +331,7 @@ public sealed class PropertiesScreen
         if (_confirming != _selected)
         {
             GmTools.Foot(_w, x, GmTools.FootY, 408f, $"SELL FOR {value}", () => _confirming = _selected,
-                style: Widgets.Danger);
+                tint: Widgets.Danger);
             return;
         }
 
@@ -344,7 +344,7 @@ public sealed class PropertiesScreen
             _deeds.RemoveAt(_selected);
             _confirming = -1;
             _selected = Math.Clamp(_selected, 0, Math.Max(0, _deeds.Count - 1));
-        }, style: Widgets.Danger);
+        }, tint: Widgets.Danger);
         GmTools.Foot(_w, x + 196f + 8f, GmTools.FootY, 204f, "KEEP IT",
             () => _confirming = -1);
     }
@@ -412,8 +412,8 @@ public sealed class PropertiesScreen
         // The lattice must not be empty, since Min and Max throw on an empty sequence. Callers
         // only reach this with a picked land. The span counts tiles, so cx from -1 to 2 gives
         // spanX 4.
-        int minCx = row.Lattice.Min(l => l.CX), spanX = row.Lattice.Max(l => l.CX) - minCx + 1;
-        int minCz = row.Lattice.Min(l => l.CZ), spanZ = row.Lattice.Max(l => l.CZ) - minCz + 1;
+        int minCx = row.Lattice.Min(l => l.AnchorX), spanX = row.Lattice.Max(l => l.AnchorX) - minCx + 1;
+        int minCz = row.Lattice.Min(l => l.AnchorZ), spanZ = row.Lattice.Max(l => l.AnchorZ) - minCz + 1;
         // The larger span sets the scale, and margins are held back for the readouts. With w 600,
         // h 500 and a span of 4, min(520, 360) / 4 gives 90 per tile. The result is kept between
         // 24 and 240 so a single square does not flood the frame and a sprawling one stays
@@ -516,11 +516,11 @@ public sealed class PropertiesScreen
 
         float readX = x + 12f;
         readX += GmTools.Readout(_w, readX, y + h - 32f,
-            $"{land.FounderX}, {land.FounderZ}", lit: false);
+            $"{land.FounderX}, {land.FounderZ}", accent: false);
         readX += GmTools.Readout(_w, readX, y + h - 32f,
-            land.Town.Length > 0 ? land.Town.ToUpperInvariant() : "OPEN COUNTRY", lit: false);
-        readX += GmTools.Readout(_w, readX, y + h - 32f, land.Biome.ToUpperInvariant(), lit: false);
-        GmTools.Readout(_w, readX, y + h - 32f, $"{land.Squares} SQUARES", lit: true);
+            land.Town.Length > 0 ? land.Town.ToUpperInvariant() : "OPEN COUNTRY", accent: false);
+        readX += GmTools.Readout(_w, readX, y + h - 32f, land.Biome.ToUpperInvariant(), accent: false);
+        GmTools.Readout(_w, readX, y + h - 32f, $"{land.Squares} SQUARES", accent: true);
     }
 
     /// <summary>
@@ -607,13 +607,13 @@ public sealed class PropertiesScreen
                 if (!asked) { _confirmSquare = key; return; }
                 _confirmSquare = "";
                 GiveUpSquareRequested?.Invoke(land.Id, chosen.CX, chosen.CZ);
-            }, picked is not null && atDesk, style: Widgets.Danger);
+            }, picked is not null && atDesk, tint: Widgets.Danger);
         }
         // Take back the pieces that were set aside - only a land with some
         // carries the row.
         if (land.Suspended > 0 && TakeBackRequested != null)
             row = GmTools.Action(_w, x, row, pw, "SET ASIDE", $"TAKE {land.Suspended} PIECES BACK",
-                () => TakeBackRequested?.Invoke(land.Id), enabled: atDesk, style: Widgets.Warn);
+                () => TakeBackRequested?.Invoke(land.Id), enabled: atDesk, tint: Widgets.Warn);
         row += 8f;
 
         DrawOwedRows(x, row, pw);
@@ -628,7 +628,7 @@ public sealed class PropertiesScreen
                 _w.Label(x + 12f, GmTools.FootY - 18f, 1,
                     "GIVING UP IS DONE AT THE LAND'S OWN DESK", Widgets.Dim);
             GmTools.Foot(_w, x, GmTools.FootY, 408f, "GIVE UP THIS LAND",
-                () => _confirmGiveUp = land.Id, enabled: atDesk, style: Widgets.Danger);
+                () => _confirmGiveUp = land.Id, enabled: atDesk, tint: Widgets.Danger);
             return;
         }
         string ask = "GIVE UP " + land.Name.ToUpperInvariant() + "? YOUR DEEDS AND PIECES COME BACK";
@@ -640,7 +640,7 @@ public sealed class PropertiesScreen
         {
             _confirmGiveUp = "";
             GiveUpRequested?.Invoke(land.Id);
-        }, style: Widgets.Danger);
+        }, tint: Widgets.Danger);
         GmTools.Foot(_w, x + 196f + 8f, GmTools.FootY, 204f, "KEEP IT",
             () => _confirmGiveUp = "");
     }
@@ -670,7 +670,7 @@ public sealed class PropertiesScreen
             () => PutStoneByRequested?.Invoke(), enabled: _stoneBag > 0 && _visitorOf.Length == 0);
         if (!_owed.IsEmpty)
             row = GmTools.Action(_w, x, row, pw, "WHAT IS OWED", "COLLECT WHAT YOU ARE OWED",
-                () => CollectRequested?.Invoke(), enabled: _visitorOf.Length == 0, style: Widgets.Good);
+                () => CollectRequested?.Invoke(), enabled: _visitorOf.Length == 0, tint: Widgets.Good);
     }
 
     // The founding date, or "LONG AGO" when none was recorded (0).

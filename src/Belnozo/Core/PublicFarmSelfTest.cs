@@ -285,7 +285,7 @@ public static class PublicFarmSelfTest
         if (diagonal.FieldOf(0, 0) == diagonal.FieldOf(1, 1)) return Say("    two cells touching only at a corner are one field");
 
         // A homestead's field is laid of runs; it is one field, and it is not public.
-        var homestead = new FarmPlotFeature(RunSet.FromRuns([new CellRun(0, 0, 5), new CellRun(9, 0, 5)]));
+        var homestead = new FarmPlotFeature(RunSet.FromRuns([new CellRun(0, 0, 5), new CellRun(9, 0, 5)], 0, 0));
         if (homestead.Public) return Say("    a field made of runs (a homestead's) is public");
         if (homestead.FieldOf(2, 0) != 0 || homestead.FieldOf(2, 9) != 0) return Say("    a homestead's field is not one field");
 
@@ -664,11 +664,11 @@ public static class PublicFarmSelfTest
         }, plot, new(-4, -4, 27, 27), Top + 2);
         if (cells.Count == 0) return Say("    the plot read off the world has no bed");
         if (cells.Values.Any(b => b != BlockType.Dirt)) return Say("    the bed is not soil");
-        if (cells.Keys.Any(c => !plot.Contains(BuildingDetail.FloorDiv(c.X, Q), BuildingDetail.FloorDiv(c.Z, Q))))
+        if (cells.Keys.Any(c => !plot.Contains(BuildingDetail.FloorDiv(c.wx, Q), BuildingDetail.FloorDiv(c.wz, Q))))
             return Say("    the bed lies off the plot");
-        if (cells.Keys.Any(c => BuildingDetail.FloorDiv(c.X, Q) == 5 && BuildingDetail.FloorDiv(c.Z, Q) == 2))
+        if (cells.Keys.Any(c => BuildingDetail.FloorDiv(c.wx, Q) == 5 && BuildingDetail.FloorDiv(c.wz, Q) == 2))
             return Say("    a built-on column has a bed");
-        if (cells.Keys.Any(c => BuildingDetail.FloorDiv(c.X, Q) == 3 && BuildingDetail.FloorDiv(c.Z, Q) == 2 && c.Y >= (Top + 1) * Q))
+        if (cells.Keys.Any(c => BuildingDetail.FloorDiv(c.wx, Q) == 3 && BuildingDetail.FloorDiv(c.wz, Q) == 2 && c.wy >= (Top + 1) * Q))
             return Say("    a dug-out column has a bed at the old height");
 
         Console.WriteLine($"    {cells.Count} quarter cells of bed on a 12 x 6 plot; {clodded} of {furrow} furrow blocks hold a clod");

@@ -294,7 +294,7 @@ public sealed class SettingsPage
         _w.Tip(raytraceX, rowY, halfWidth, Row, new Widgets.TipText(
             "WATER RAYTRACED REFLECTIONS",
             "REFLECTIONS TRACED THROUGH THE BLOCKS AROUND YOU, SO WHAT IS OFF THE SCREEN SHOWS TOO.",
-            preview: "NEEDS HIGH DEFINITION WATER."), !water);
+            WhyNot: "NEEDS HIGH DEFINITION WATER."), !water);
         if (water)
         {
             var line = !raytraced
@@ -460,7 +460,7 @@ public sealed class SettingsPage
         _w.Tip(keyX, rowY, modeWidth, Row, new Widgets.TipText(
             "PUSH-TO-TALK KEY",
             "HOLD IT TO TALK. PRESS THIS, THEN THE KEY YOU WANT.",
-            preview: "ONLY FOR PUSH TO TALK."), !enabled || open);
+            WhyNot: "ONLY FOR PUSH TO TALK."), !enabled || open);
         var line = !enabled ? "NO ONE HEARS YOU AND YOU HEAR NO ONE."
             : AwaitingTalkKey ? "PRESS THE KEY YOU WANT. ESC CANCELS. GAME KEYS ARE REFUSED."
             : open ? "OTHERS HEAR YOU WHEN YOU SPEAK UP, AND A MOMENT AFTER."

@@ -130,16 +130,16 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         // A locked desk passes a null click, so the tabs still draw but cannot change the page.
         bool canged = !d.Locked; // the tabs are out of reach while the desk is locked
         // The village and its tier: the desk's two pages, as tabs in the bar.
-        ForgeChrome.TabCell(_w, _w.Hot, tabsX, "THE VILLAGE", Belnozo.Rendering.Icon.Map, selected: !d.TierPanel,
-            click: canged ? () => d.TierPanel = false : null);
+        ForgeChrome.TabCell(_w, _w.Hot, tabsX, "THE VILLAGE", Belnozo.Rendering.Icon.Map, active: !d.TierPanel,
+            go: canged ? () => d.TierPanel = false : null);
         Seen("tab_village", tabsX, 0f, tabW, h);
         ForgeChrome.TabCell(_w, _w.Hot, tabsX + tabW, $"VILLAGE TIER {d.View.EffectiveTier}",
-            Belnozo.Rendering.Icon.Trophy, selected: d.TierPanel,
-            click: canged ? () => d.TierPanel = true : null);
+            Belnozo.Rendering.Icon.Trophy, active: d.TierPanel,
+            go: canged ? () => d.TierPanel = true : null);
         Seen("tab_tier", tabsX + tabW, 0f, tabW, h);
         // The close button lives in the tab band, at the right edge of the bar.
         float closeX = width - tabW;
-        ForgeChrome.TabCell(_w, _w.Hot, closeX, "CLOSE", Belnozo.Rendering.Icon.Close, click: RequestLeave);
+        ForgeChrome.TabCell(_w, _w.Hot, closeX, "CLOSE", Belnozo.Rendering.Icon.Close, active: false, go: RequestLeave);
         Seen("close", closeX, 0f, tabW, h);
         // THE PURSE, read off the game rather than kept in a second number.
         string money = Belnozo.Items.MayorTaxes.Money(d.View.Purse);
@@ -240,7 +240,7 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         bool can = why == null;
         bool sel;
         string name;
-        if (_held != null && string.Equals(_held.Value.Kind, row.Structure, StringComparison.Ordinal))
+        if (_held != null && string.Equals(_held.Value.Name, row.Structure, StringComparison.Ordinal))
             sel = true; else sel = false;
         name = DeskName(row.Structure);
         GmTools.ListRow(_w, x, y, 410f, IconOf(row.Class), name, "", sel, null, can);

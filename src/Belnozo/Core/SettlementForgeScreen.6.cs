@@ -88,8 +88,8 @@ public sealed partial class SettlementForgeScreen : IForgeTab
                 // existing chances as they were.
                 _layout.Chance = 0;
             });
-        }, hot: true, icon: Icon.Craft);
-        GmTools.Foot(_w, x + 156f, GmTools.FootY, 148f, "BACK", ReturnToMenu, hot: true);
+        }, enabled: true, icon: Icon.Craft);
+        GmTools.Foot(_w, x + 156f, GmTools.FootY, 148f, "BACK", ReturnToMenu, enabled: true);
     }
 
     /// <summary>
@@ -117,7 +117,7 @@ public sealed partial class SettlementForgeScreen : IForgeTab
                 // A blank or whitespace-only name is ignored and the old one kept.
                 Edit("THE NAME", () => { if (_renameText.Trim().Length > 0) _editingName = _renameText.Trim(); });
                 _renaming = false;
-            }, hot: true, tint: Widgets.Good);
+            }, enabled: true, tint: Widgets.Good);
         }
         fy = GmTools.ReadOnly(_w, x, fy, fw, "SHARE", $"{_database.ChanceOf(layout)}%",
             _database.ChancesBalanced() ? "OF 100" :
@@ -150,14 +150,14 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         fy = GmTools.Stepper(_w, x, fy, fw, "WIDTH", $"{_brush}",
             () => _brush = BrushSizes[Math.Max(0, Array.IndexOf(BrushSizes, _brush) - 1)],
             () => _brush = BrushSizes[Math.Min(BrushSizes.Length - 1, Array.IndexOf(BrushSizes, _brush) + 1)],
-            "CELLS", live: _drawingRoads);
+            "CELLS", enabled: _drawingRoads);
 
         fy = GmTools.Group(_w, x, fy, fw, "ON THE CURSOR");
         if (_held.HasValue)
         {
             (string held, int facing) = _held.Value;
             fy = GmTools.ReadOnly(_w, x, fy, fw, "CARRYING", Title(held));
-            StructureThumbnail.Draw(_w, held, x + (fw - 180f) * 0.5f, fy + 8f, 180f, clip: false);
+            StructureThumbnail.Draw(_w, held, x + (fw - 180f) * 0.5f, fy + 8f, 180f);
         }
         else
         {
@@ -166,8 +166,8 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         }
 
         DrawNotice(x + w * 0.5f, GmTools.FootY - 18f);
-        GmTools.Foot(_w, x, GmTools.FootY, 124f, "SAVE LAYOUT", SaveLayout, hot: true, tint: Widgets.Good);
-        GmTools.Foot(_w, x + 124f + 8f, GmTools.FootY, 128f, "START INSTANCE", StartInstance, hot: true);
+        GmTools.Foot(_w, x, GmTools.FootY, 124f, "SAVE LAYOUT", SaveLayout, enabled: true, tint: Widgets.Good);
+        GmTools.Foot(_w, x + 124f + 8f, GmTools.FootY, 128f, "START INSTANCE", StartInstance, enabled: true);
         // Reloading the saved database throws away every unsaved edit, hence the hold rather than
         // a click.
         GmTools.HoldFoot(_w, "village_start_over", x + 124f + 8f + 128f + 8f, GmTools.FootY, 140f, "HOLD TO START OVER", () => { _database.Load(); ReturnToMenu(); });
@@ -393,6 +393,45 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         else
             (erase ? (Action<List<SettlementLayoutCell>, int, int>)Bite : Lay)(layout.Cliffs, cx, cz);
         _cliffFrom = (cx, cz);
+    }
+
+    /// <summary>Lays one cell into a list of cells, unless it is there already.</summary>
+    private static void Lay(List<SettlementLayoutCell> cells, int x, int z)
+    {
+        if (!cells.Any(c => c.X == x && c.Z == z)) cells.Add(new SettlementLayoutCell { X = x, Z = z });
+    }
+
+    /// <summary>Takes the cell at (x, z) out of a list of cells.</summary>
+    private static void Bite(List<SettlementLayoutCell> cells, int x, int z) => cells.RemoveAll(c => c.X == x && c.Z == z);
+
+    /// <summary>Lays every cell on the straight line between two cells, both ends included.</summary>
+    private static void LayLine(List<SettlementLayoutCell> cells, (int, int) from, (int, int) to)
+    {
+        foreach (var (x, z) in Line(from, to)) Lay(cells, x, z);
+    }
+
+    /// <summary>Takes every cell on the straight line between two cells out, both ends included.</summary>
+    private static void BiteLine(List<SettlementLayoutCell> cells, (int, int) from, (int, int) to)
+    {
+        foreach (var (x, z) in Line(from, to)) Bite(cells, x, z);
+    }
+
+    /// <summary>The cells of a straight line, end to end, each touching the one before it at a side or a corner.</summary>
+    private static IEnumerable<(int X, int Z)> Line((int, int) from, (int, int) to)
+    {
+        var (x, z) = from;
+        var (tx, tz) = to;
+        int dx = Math.Abs(tx - x), dz = -Math.Abs(tz - z);
+        int sx = Math.Sign(tx - x), sz = Math.Sign(tz - z);
+        int err = dx + dz;
+        while (true)
+        {
+            yield return (x, z);
+            if (x == tx && z == tz) yield break;
+            int e2 = 2 * err;
+            if (e2 >= dz) { err += dz; x += sx; }
+            if (e2 <= dx) { err += dx; z += sz; }
+        }
     }
 
     /// <summary>Places the balloon station on the cell the cursor is over, or clears the override.</summary>

@@ -31,6 +31,33 @@ public sealed partial class SettlementForgeScreen : IForgeTab
 		_roadFrom = to;
 	}
 
+	/// <summary>The road brush's stroke from one square to the next, a step at a time along one axis or the
+	/// other, so every square painted touches the one before it.</summary>
+	private void Path((int X, int Z) from, (int X, int Z) to, bool erase, List<SettlementLayoutCell> cells)
+	{
+		(int x, int z) = from;
+		while (x != to.X || z != to.Z)
+		{
+			// The axis with farther to go takes the step.
+			if (Math.Abs(to.X - x) >= Math.Abs(to.Z - z)) x += Math.Sign(to.X - x);
+			else z += Math.Sign(to.Z - z);
+			CellAt((x, z), cells, erase);
+		}
+	}
+
+	/// <summary>The road brush at one square: a square of brush-width cells centred on it, laid or erased.</summary>
+	private void CellAt((int X, int Z) at, List<SettlementLayoutCell> cells, bool erase)
+	{
+		int width = Math.Max(1, _brush);
+		int low = -(width - 1) / 2;
+		for (int dz = 0; dz < width; dz++)
+			for (int dx = 0; dx < width; dx++)
+			{
+				if (erase) Bite(cells, at.X + low + dx, at.Z + low + dz);
+				else Lay(cells, at.X + low + dx, at.Z + low + dz);
+			}
+	}
+
 	/// <summary>What the forge currently shows, flattened to a comparable string: the whole layout (via
 	/// <see cref="ForgeChrome.Fingerprint"/>) plus the two things it does not keep — the name and the id.</summary>
 	private string Print() => $"{ForgeChrome.Fingerprint(_layout)}\n{_editingName}\n{_editingId}";
@@ -428,8 +455,8 @@ public sealed partial class SettlementForgeScreen : IForgeTab
 			// the desk's build step.
 			Action? pick = _desk is null && _held is null && !_drawingRoads && !_plantingTrees && !_placingProps && !_markingGates && !_drawingCliffs && !_drawingPlots
 				? () => Lift(index) : null;
-			Action? tear = _desk is not null && _desk.Asking == NpcSlot.Build && !_desk.Locked && _held is null && !_drawingRoads && !_markingStation
-				? () => Dismantle(index) : null;
+			Action? tear = _desk is not null && _desk.Asking == MayorAsk.None && !_desk.Locked && _held is null && !_drawingRoads && !_markingStation
+				? () => Select(index) : null;
 			if (drawn == 0)
 			{
 				// Remember where this building's facets and quads began, so a detailed draw that
@@ -579,7 +606,7 @@ public sealed partial class SettlementForgeScreen : IForgeTab
 				if (at < 0) continue;
 				// The gatehouse is 15 along the run and 7 across it, so its long side follows the
 				// direction the wall runs.
-				bool alongX = VillageWall.Bearing(cut, at).Along != 0;
+				bool alongX = VillageWall.Bearing(cut, at).X != 0;
 				float len = alongX ? 15f : gateLen;
 				float wid = alongX ? gateLen : 15f;
 				AddBox(g.X - len / 2f, 0, g.Z - wid / 2f, len, ruined ? 11 : 15, wid,
@@ -637,6 +664,28 @@ public sealed partial class SettlementForgeScreen : IForgeTab
 		                                                 // a flat slab that reads as missing
 		AddBox(x, 0, z, sizeX, h, sizeZ, fill, rightClick, outlineOnly, click);
 		AddFacingMark(cx, cz, sizeX, sizeZ, rotation);
+	}
+
+	/// <summary>A box from its low corner across its size, in layout squares: its faces toward the eye, shaded
+	/// like the world's. An outline-only box draws its edges and no fill; the clicks go on every face.</summary>
+	private void AddBox(float x, float y, float z, float w, float h, float d, Vector4 fill, Action? rightClick = null,
+		bool outlineOnly = false, Action? click = null)
+	{
+		Span<Vector3> v = stackalloc Vector3[8];
+		for (int i = 0; i < 8; i++)
+			v[i] = ToView(new Vector3(
+				x + ((i & 1) == 0 ? 0f : w),
+				y + ((i & 2) == 0 ? 0f : h),
+				z + ((i & 4) == 0 ? 0f : d)));
+		foreach (var (dir, a, b, c, e) in CellFaces)
+		{
+			if (RotateDir(dir).Z <= 0.02f) continue;
+			float shade = FaceShade(dir);
+			_facets.Add(new Facet((v[a].Z + v[b].Z + v[c].Z + v[e].Z) * MinPitch,
+				new[] { Project(v[a]), Project(v[b]), Project(v[c]), Project(v[e]) },
+				new Vector4(fill.X * shade, fill.Y * shade, fill.Z * shade, outlineOnly ? 0f : fill.W),
+				outlineOnly, click, rightClick));
+		}
 	}
 
 	/// <summary>The footprint of a structure <i>as oriented</i>: a stamp rotated by 1 or 3 turns (90°, 270°)

@@ -87,6 +87,38 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         return _facets.Count - before;
     }
 
+    // One voxel of a ghost at its world cell: the faces toward the eye that no
+    // neighbour covers, the neighbour looked up in the structure's own frame.
+    void AddVoxelCell(int worldX, int worldY, int worldZ, Dictionary<(int, int, int), BlockType> voxels,
+        int x, int y, int z, BlockType block, int rotation, Action rightClick, Action click)
+    {
+        Vector3 colour = Blocks.Palette[(int)block];
+        Span<Vector3> v = stackalloc Vector3[8];
+        for (int i = 0; i < 8; i++)
+        {
+            v[i] = ToView(new Vector3(worldX + (i & 1), worldY + ((i >> 1) & 1), worldZ + ((i >> 2) & 1)));
+        }
+
+        foreach (var (normal, a, b, c, d) in CellFaces)
+        {
+            if (RotateDir(normal).Z <= 0.02f)
+            {
+                continue;
+            }
+
+            (int nx, int nz) = UnrotateNormal(normal, rotation);
+            if (voxels.ContainsKey((x + nx, y + (int)normal.Y, z + nz)))
+            {
+                continue;
+            }
+
+            float shade = FaceShade(normal);
+            _facets.Add(new Facet((v[a].Z + v[b].Z + v[c].Z + v[d].Z) * MinPitch,
+                [Project(v[a]), Project(v[b]), Project(v[c]), Project(v[d])],
+                new Vector4(colour * shade, 1f), false, click, rightClick));
+        }
+    }
+
     // Turns a world-space face normal back into the structure's own frame.
     static (int, int) UnrotateNormal(Vector3 normal, int rotation)
     {

@@ -21,9 +21,9 @@ namespace Belnozo.Core
         private IMayorHost _deskHost;
 
         private readonly Dictionary<string, Vector2> _seen = new();
-        private readonly List<(float, float, float, float)> _badgesDrawn = new();
+        private readonly List<(float X, float Y, float W, float H)> _badgesDrawn = new();
         private bool _drawingPlots;
-        private (int, int)? _plotFrom;
+        private (int X, int Z)? _plotFrom;
         internal const int MaxPlotBox = 1600;
         private bool _placingProps;
         private bool _pickingProp;
@@ -34,7 +34,7 @@ namespace Belnozo.Core
         private const int PropPickRadius = 3;
         private const int PropBoxQuads = 3;
         private const int PropPanelMaxRun = 8;
-        private readonly Dictionary<(string, int), (AssetBlueprint, PropPanel[], Vector3)> _propSurfaces = new();
+        private readonly Dictionary<(string, int), (AssetBlueprint Asset, PropPanel[] Panels, Vector3 Size)> _propSurfaces = new();
         private string _savedPrint;
         private readonly Widgets _w;
         private readonly SettlementLayoutDatabase _database;
@@ -44,9 +44,9 @@ namespace Belnozo.Core
         private bool _showLoadList;
         private int _loadScroll;
         private int _listScroll;
-        private (float, float, float, float) _listRect;
-        private (string, int)? _held;
-        private (int, int)? _cursor;
+        private (float X, float Y, float W, float H) _listRect;
+        private (string Name, int Rotation)? _held;
+        private (int X, int Z)? _cursor;
         private readonly TimedNotice _notice;
         private bool _renaming;
         private string _renameText;
@@ -57,7 +57,7 @@ namespace Belnozo.Core
         private Vector2 _viewOrigin;
         private float _viewScale;
         private float _zoom;
-        private (float, float, float, float) _viewport;
+        private (float X, float Y, float W, float H) _viewport;
         private const float DefaultYaw = 0.8f;
         private const float DefaultPitch = 1f;
         private float _yaw;
@@ -70,14 +70,14 @@ namespace Belnozo.Core
         private bool _drawingRoads;
         private bool _plantingTrees;
         private bool _drawingCliffs;
-        private (int, int)? _cliffFrom;
+        private (int X, int Z)? _cliffFrom;
         private bool _drawingWalls;
-        private (int, int)? _wallFrom;
+        private (int X, int Z)? _wallFrom;
         private bool _markingWallGates;
         private bool _markingGates;
         private bool _markingStation;
         private int _brush;
-        private (int, int)? _roadFrom;
+        private (int X, int Z)? _roadFrom;
         private readonly List<UndoStep> _undo = new();
         internal const int UndoDepth = 64;
         private UndoStep _openStep;

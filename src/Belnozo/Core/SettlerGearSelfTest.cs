@@ -443,7 +443,7 @@ public static class SettlerGearSelfTest
     /// <summary>The library: a raider with no armour to offer, and a carpenter whose design wears a trade hat.</summary>
     private static (ItemDatabase Items, PoiFeature Feature, EntityManager Entities, PoiKeeper Keeper) Fixture(string directory)
     {
-        var items = new ItemDatabase(Path.Combine(directory, "items"), seedDefaults: true);
+        var items = new ItemDatabase(Path.Combine(directory, "items"));
         items.Load();
         // The trade hat is saved as a real item so that the carpenter's ArmourItemIds resolve,
         // making the stripping check meaningful.

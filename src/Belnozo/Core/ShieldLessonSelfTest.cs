@@ -94,7 +94,7 @@ public static class ShieldLessonSelfTest
     {
         // The game's own item library, created if it is missing, so the chest is checked against
         // the content a fresh install would load.
-        var items = new ItemDatabase(Paths.Items, create: true);
+        var items = new ItemDatabase(Paths.Items);
         items.Load();
         return items;
     }
@@ -188,7 +188,7 @@ public static class ShieldLessonSelfTest
         var folder = Path.Combine(Path.GetTempPath(), "bw-shield-lesson-" + Guid.NewGuid().ToString("N"));
         try
         {
-            var cached = new ItemDatabase(folder, create: false);
+            var cached = new ItemDatabase(folder);
             cached.Save(items.Find("forged_sword_3")!.Clone());
             cached.Load();
             var cachedChest = WreckChest.Contents(cached);
@@ -457,7 +457,7 @@ public static class ShieldLessonSelfTest
         var meal = player.Inventory.Items.First(i => i.Food is { Raw: false });
         // Starts a real meal so the character's hands are busy. This is the condition in which the
         // bag's own COMBINE must refuse.
-        if (player.Eat(meal, true) is not OrderOutcome.Done || !player.IsEating)
+        if (player.Eat(meal, true) is not Meal.Eaten || !player.IsEating)
             bad.Add("the staging did not leave a mouthful on its way");
         // Combine is called twice. The first result must not be done, and the second must carry
         // the HandsBusy refusal, so the refusal is stable rather than a one-off.
@@ -577,7 +577,7 @@ public static class ShieldLessonSelfTest
         // before the first frame, so the card and the flash are already up when a check reads
         // them.
         var card = new LessonCard();
-        card.Show(ShieldLesson.Pack, text: false);
+        card.Show(ShieldLesson.Pack, held: false);
         card.Update(0.6f);
         if (shieldLesson) rig.Screen.BeginShieldLesson(card);
         else rig.Screen.BeginFoodLesson(card);
@@ -682,7 +682,7 @@ public static class ShieldLessonSelfTest
             rigged.Player.Inventory.Place(2, swordOne);
             rigged.Player.Inventory.Place(4, shieldOne);
             var card = new LessonCard();
-            card.Show(ShieldLesson.Pack, text: false);
+            card.Show(ShieldLesson.Pack, held: false);
             rigged.Screen.BeginShieldLesson(card);
             rigged.Frame();
             rigged.Drag(Centre(rigged, 4), Centre(rigged, 2), true);
@@ -1129,13 +1129,13 @@ public static class ShieldLessonSelfTest
         for (int i = 0; i < 3; i++) keeper.Advance("kill_the_pack", i == 2);
         keeper.Give();
         keeper.Complete("defeat_the_skeleton", true); keeper.Give();
-        if (StoryCheckpoints.At(keeper, wren: false) != StoryPoint.Meal) bad.Add("the bite is not THE MEAL");
+        if (StoryCheckpoints.At(keeper, ambushPlaced: false) != StoryPoint.Meal) bad.Add("the bite is not THE MEAL");
         keeper.Complete("eat_something", true);
-        if (StoryCheckpoints.At(keeper, wren: false) != StoryPoint.Shield) bad.Add("the lesson held back is not THE SHIELD");
+        if (StoryCheckpoints.At(keeper, ambushPlaced: false) != StoryPoint.Shield) bad.Add("the lesson held back is not THE SHIELD");
         keeper.Give();
-        if (StoryCheckpoints.At(keeper, wren: false) != StoryPoint.Shield) bad.Add("the lesson given is not THE SHIELD");
+        if (StoryCheckpoints.At(keeper, ambushPlaced: false) != StoryPoint.Shield) bad.Add("the lesson given is not THE SHIELD");
         keeper.Complete("pair_the_shield", true);
-        if (StoryCheckpoints.At(keeper, wren: false) != StoryPoint.Wren) bad.Add("the pair made is not WREN COMES RUNNING");
+        if (StoryCheckpoints.At(keeper, ambushPlaced: false) != StoryPoint.Wren) bad.Add("the pair made is not WREN COMES RUNNING");
 
         // THE SCENE is the meal's until the pair is made, and the girl's once she is queued.
         foreach (var stage in Enum.GetValues<ShieldStage>())
@@ -1154,7 +1154,7 @@ public static class ShieldLessonSelfTest
         var meal = StoryScenes.Find("meal");
         if (meal is null || !meal.Quests.Contains("shipwrecked") || meal.AnyQuest || meal.ByTicket) bad.Add("the meal scene is not the first quest's");
         var ledger = new StoryLedger(0);
-        ledger.Start("shipwrecked", false, 1, Vector3.Zero);
+        ledger.Start("shipwrecked", false, 1, Vector3.Zero, null);
         if (meal is null || !ledger.SceneAllowed(meal, 2)) bad.Add("the server's ledger does not allow the meal's scene while the first quest is on");
 
         var saved = new QuestKeeper();
@@ -1202,22 +1202,22 @@ public static class ShieldLessonSelfTest
 
         // SINGLE PLAYER: teaches at its moment; another hold, a body not on its
         // feet, or an early fight waits.
-        Is("single player at its moment", ShieldLesson.Due(Moment, alone: true, heldByAnother: false, inCombat: false, online: false, taken: false), ShieldLesson.DueVerdict.Begin);
-        Is("single player before its moment", ShieldLesson.Due(Moment - 0.1f, alone: true, heldByAnother: false, inCombat: false, online: false, taken: false), ShieldLesson.DueVerdict.Wait);
-        Is("single player with another hold on the world", ShieldLesson.Due(Moment + 5f, alone: true, heldByAnother: true, inCombat: false, online: false, taken: false), ShieldLesson.DueVerdict.Wait);
-        Is("single player not on foot / not alive", ShieldLesson.Due(Moment + 5f, alone: false, heldByAnother: false, inCombat: false, online: false, taken: false), ShieldLesson.DueVerdict.Wait);
-        Is("single player in a fight, early", ShieldLesson.Due(Moment + 5f, alone: true, heldByAnother: false, inCombat: true, online: false, taken: false), ShieldLesson.DueVerdict.Wait);
-        Is("single player in a fight, late (not for ever)", ShieldLesson.Due(Asked, alone: true, heldByAnother: false, inCombat: true, online: false, taken: false), ShieldLesson.DueVerdict.Begin);
+        Is("single player at its moment", ShieldLesson.Due(Moment, free: true, otherHold: false, inFight: false, online: false, sceneHeld: false), ShieldLesson.DueVerdict.Begin);
+        Is("single player before its moment", ShieldLesson.Due(Moment - 0.1f, free: true, otherHold: false, inFight: false, online: false, sceneHeld: false), ShieldLesson.DueVerdict.Wait);
+        Is("single player with another hold on the world", ShieldLesson.Due(Moment + 5f, free: true, otherHold: true, inFight: false, online: false, sceneHeld: false), ShieldLesson.DueVerdict.Wait);
+        Is("single player not on foot / not alive", ShieldLesson.Due(Moment + 5f, free: false, otherHold: false, inFight: false, online: false, sceneHeld: false), ShieldLesson.DueVerdict.Wait);
+        Is("single player in a fight, early", ShieldLesson.Due(Moment + 5f, free: true, otherHold: false, inFight: true, online: false, sceneHeld: false), ShieldLesson.DueVerdict.Wait);
+        Is("single player in a fight, late (not for ever)", ShieldLesson.Due(Asked, free: true, otherHold: false, inFight: true, online: false, sceneHeld: false), ShieldLesson.DueVerdict.Begin);
 
         // ONLINE: begins once the server has taken the scene; a scene it never
         // takes, asked long past its moment, is not taught.
-        Is("ONLINE with the scene taken, at its moment", ShieldLesson.Due(Moment, alone: true, heldByAnother: false, inCombat: false, online: true, taken: true), ShieldLesson.DueVerdict.Begin);
-        Is("ONLINE with the scene NOT taken: waits", ShieldLesson.Due(Moment + 5f, alone: true, heldByAnother: false, inCombat: false, online: true, taken: false), ShieldLesson.DueVerdict.Wait);
-        Is("ONLINE with the scene never taken, past the time it may wait: not taught", ShieldLesson.Due(Asked, alone: true, heldByAnother: false, inCombat: false, online: true, taken: false), ShieldLesson.DueVerdict.SkipForTheScene);
-        Is("ONLINE in a fight with the scene taken, late", ShieldLesson.Due(Asked, alone: true, heldByAnother: false, inCombat: true, online: true, taken: true), ShieldLesson.DueVerdict.Begin);
+        Is("ONLINE with the scene taken, at its moment", ShieldLesson.Due(Moment, free: true, otherHold: false, inFight: false, online: true, sceneHeld: true), ShieldLesson.DueVerdict.Begin);
+        Is("ONLINE with the scene NOT taken: waits", ShieldLesson.Due(Moment + 5f, free: true, otherHold: false, inFight: false, online: true, sceneHeld: false), ShieldLesson.DueVerdict.Wait);
+        Is("ONLINE with the scene never taken, past the time it may wait: not taught", ShieldLesson.Due(Asked, free: true, otherHold: false, inFight: false, online: true, sceneHeld: false), ShieldLesson.DueVerdict.SkipForTheScene);
+        Is("ONLINE in a fight with the scene taken, late", ShieldLesson.Due(Asked, free: true, otherHold: false, inFight: true, online: true, sceneHeld: true), ShieldLesson.DueVerdict.Begin);
         // Any time at all, even 10000 seconds, with the scene never taken still ends in a skip,
         // never a begin.
-        Is("ONLINE: never begins in the shared world, whatever else is true", ShieldLesson.Due(10000, alone: true, heldByAnother: false, inCombat: false, online: true, taken: false), ShieldLesson.DueVerdict.SkipForTheScene);
+        Is("ONLINE: never begins in the shared world, whatever else is true", ShieldLesson.Due(10000, free: true, otherHold: false, inFight: false, online: true, sceneHeld: false), ShieldLesson.DueVerdict.SkipForTheScene);
 
         // THE HOLD: a single player's own; online, held ONLY while the scene is taken.
         if (!ShieldLesson.MayHold(false, false) || !ShieldLesson.MayHold(true, true)

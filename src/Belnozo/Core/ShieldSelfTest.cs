@@ -177,10 +177,10 @@ public static class ShieldSelfTest
         {
             // Two separate databases share the folder, so the loaded item comes from disk and not
             // from the saver's memory.
-            var saver = new ItemDatabase(root, autoSave: false);
+            var saver = new ItemDatabase(root);
             forged.Name = "Test Buckler";
             saver.Save(forged);
-            var loader = new ItemDatabase(root, autoSave: false);
+            var loader = new ItemDatabase(root);
             loader.Load();
             var loaded = loader.Find(forged.Id);
             // Returning true here still fails the check, because the added line makes the list
@@ -303,7 +303,7 @@ public static class ShieldSelfTest
         var root = Path.Combine(Path.GetTempPath(), "belnozo_shield_" + Guid.NewGuid().ToString("N"));
         try
         {
-            var library = new ItemDatabase(root, autoSave: false);
+            var library = new ItemDatabase(root);
             // The library is asked to mint its forge examples into an empty folder, then loaded,
             // so every shipped shield must come from that minting.
             library.EnsureForgeExamples();
@@ -422,12 +422,12 @@ public static class ShieldSelfTest
         if (!state.Shield || state.DualBlades) bad.Add("the rig is not told there is a shield on the left arm");
         if (Sheaths.SlotFor(shield) != SheathSlot.Back) bad.Add($"a lone shield is put away at {Sheaths.SlotFor(shield)}, not on the back");
 
-        var rig = CharacterRig.Headless(Player.Height, VillagerBodies.PlayerLook(), player: false);
+        var rig = CharacterRig.Headless(Player.Height, VillagerBodies.PlayerLook());
         var frame = ItemFrames.Of(shield);
         var raised = state;
         // BlockGuard 1 is the fully raised guard.
         raised.BlockGuard = 1f;
-        var pose = CharacterRig.PoseFor(raised, flat: false);
+        var pose = CharacterRig.PoseFor(raised, holdingItem: false);
         var transform = rig.ShieldItemTransform(frame, raised, pose, 1.4f, 0f);
         // The shield face is its local +Z; after the transform it should point along +X, the
         // character's front here.
@@ -465,7 +465,7 @@ public static class ShieldSelfTest
 
             if (Sheaths.SlotFor(pair) != SheathSlot.Hip) bad.Add($"the {what} and shield is put away at {Sheaths.SlotFor(pair)}");
             if (!Near(Sheaths.LengthFraction(pair), Sheaths.LengthFraction(weapon))) bad.Add($"the {what} and shield measures {Sheaths.LengthFraction(pair):0.##} long, the {what} {Sheaths.LengthFraction(weapon):0.##}");
-            if (DualPairs.MicroFamily(pair) != MicroWeaponFamily.None) bad.Add($"the {what} and shield reads as a micro blade");
+            if (DualPairs.MicroFamily(pair) != BladeFamily.None) bad.Add($"the {what} and shield reads as a micro blade");
             // The rung is checked only when the shield demands one; a shield with no demand puts
             // no rule on the pair.
             if (GearTier.Demands(pair)?.Item2 != GearTier.Demands(shield)?.Item2)
@@ -521,7 +521,7 @@ public static class ShieldSelfTest
                 bad.Add($"{what}: separating did not give back the very sword and shield");
             if (player.Inventory.IndexOf(made) >= 0) bad.Add($"{what}: the pair is still in the bag after separating");
         }
-        if (InventoryScreen.CombineWords(MicroBladeFixture.Sword(4, ForgeMaterial.Iron), MicroBladeFixture.Sword(4, ForgeMaterial.Iron)).Verb != "COMBINE FOR DUAL WIELD")
+        if (InventoryScreen.CombineWords(MicroBladeFixture.Sword(4, ForgeMaterial.Iron), MicroBladeFixture.Sword(4, ForgeMaterial.Iron)).Title != "COMBINE FOR DUAL WIELD")
             bad.Add("two daggers no longer ask COMBINE FOR DUAL WIELD");
         return true;
     }
@@ -607,17 +607,16 @@ public static class ShieldSelfTest
     // ------------------------------------------------------------- the body
 
     private static CharacterState StateOf(ItemDefinition weapon, float guard) => new(
-        Stand: Vector3.Zero, YawRadians: 0f, LimbSwing: 0f, LimbTimer: 0f, HorizontalSpeed: 0f,
-        Grounded: false, VelocityY: 0f, Style: SwingStyle.Overhead, SwingPhase: 0f, FirstPerson: false,
-        Held: weapon.Archetype, LimbShare: 0f, SecondArm: 0f, Hurt: 0f, Dead: false,
-        HandScale: 0f, BowRest: 0f, Ride: RidePose.None, SitPhase: 0f, IdlePhase: 0f, Override: default,
-        Stagger: 0f, Breath: 0f, Sheath: Sheaths.SlotFor(weapon), DualBlades: DualPairs.IsBladePair(weapon), Shield: Shields.Carries(weapon))
+        Position: Vector3.Zero, Facing: 0f, Lean: 0f, WalkPhase: 0f, WalkIntensity: 0f,
+        IsSwinging: false, SwingProgress: 0f, SwingStyle: SwingStyle.Overhead,
+        Held: weapon.Archetype, Ride: RidePose.None,
+        Sheath: Sheaths.SlotFor(weapon), DualBlades: DualPairs.IsBladePair(weapon), Shield: Shields.Carries(weapon))
     { BlockGuard = guard };
 
     /// <summary>S9</summary>
     private static bool S9TheRig(List<string> bad)
     {
-        var rig = CharacterRig.Headless(Player.Height, VillagerBodies.PlayerLook(), player: false);
+        var rig = CharacterRig.Headless(Player.Height, VillagerBodies.PlayerLook());
         var blade = OneHandSword();
         var pair = DualPairs.Join(blade, Shield("iron_heater_shield"));
         // The shield frame comes from the pair's left half and the sword frame from the bare
@@ -628,14 +627,14 @@ public static class ShieldSelfTest
 
         var resting = StateOf(pair, 0f);
         var guarding = StateOf(pair, 1f);
-        var pose0 = CharacterRig.PoseFor(resting, flat: true);
-        var pose1 = CharacterRig.PoseFor(guarding, flat: true);
+        var pose0 = CharacterRig.PoseFor(resting, holdingItem: true);
+        var pose1 = CharacterRig.PoseFor(guarding, holdingItem: true);
         // Exact equality is intended: the guard must leave the sword arm's pose unchanged, not
         // merely close.
         if (pose0.ArmRight != pose1.ArmRight || pose0.ArmYaw != pose1.ArmYaw)
             bad.Add($"the guard moved the sword arm: {pose0.ArmRight:0.###}/{pose0.ArmYaw:0.###} at rest, {pose1.ArmRight:0.###}/{pose1.ArmYaw:0.###} guarding");
-        var swordAt0 = rig.HeldItemTransform(alone, resting, flat: true, swordScale, haft);
-        var swordAt1 = rig.HeldItemTransform(alone, guarding, flat: true, swordScale, haft);
+        var swordAt0 = rig.HeldItemTransform(alone, resting, holdingItem: true, swordScale, haft);
+        var swordAt1 = rig.HeldItemTransform(alone, guarding, holdingItem: true, swordScale, haft);
         if (!MatricesAlike(swordAt0, swordAt1)) bad.Add("the guard moved the sword in the hand");
         // The left arm must rise by more than 0.6 between rest and guard.
         if (!(pose1.ArmLeft > pose0.ArmLeft + 0.6f)) bad.Add($"the left arm rose only from {pose0.ArmLeft:0.##} to {pose1.ArmLeft:0.##}");
@@ -663,7 +662,7 @@ public static class ShieldSelfTest
         foreach (var (what, state, pose, transform, tolerance) in new (string, CharacterState, CharacterRig.Pose, Matrix4x4, float)[]
             { ("at rest", resting, pose0, shieldAt0, 0.05f), ("in the guard", guarding, pose1, shieldAt1, 0.03f) })
         {
-            var matrices = rig.Matrices(state, pose, equipment, flat: true);
+            var matrices = rig.Matrices(state, pose, equipment, holdingItem: true);
             Vector3 fistAt = (Vector3.Transform(ModelLibrary.HandLeft, matrices.ArmLeft) + matrices.Position) / 2f;
             Vector3 shoulderAt = (Vector3.Transform(ModelLibrary.ShoulderLeft, matrices.ArmLeft) + matrices.Position) / 2f;
             Vector3 holding = fistAt + Vector3.Normalize(shoulderAt - fistAt) * tolerance;
@@ -682,27 +681,27 @@ public static class ShieldSelfTest
 
         var turning = StateOf(pair, 1f);
         turning.Cue = new SwingCue(false, default, 0, default, 0f, default, 0f, 0f, default, 0f,
-            AnchorStance: 0.5f);
-        float raised = CharacterRig.PoseFor(turning, flat: true).ArmLeft;
+            GuardRaise: 0.5f, Aloft: false);
+        float raised = CharacterRig.PoseFor(turning, holdingItem: true).ArmLeft;
         if (!(raised > pose0.ArmLeft && raised < pose1.ArmLeft))
             bad.Add($"half raised, the left arm is at {raised:0.##}, not between {pose0.ArmLeft:0.##} and {pose1.ArmLeft:0.##}");
 
         var sword = StateOf(blade, 1f);
-        var guardingSword = CharacterRig.PoseFor(sword, flat: true);
+        var guardingSword = CharacterRig.PoseFor(sword, holdingItem: true);
         // These fixed values are the bare sword's guard pose, held exactly so the shield work
         // cannot move it.
         if (guardingSword.ArmRight != 1.34f || guardingSword.ArmYaw != -0.42f)
             bad.Add($"a sword alone guards at {guardingSword.ArmRight:0.###}/{guardingSword.ArmYaw:0.###}, not {1.34f}/{-0.42f}");
         if (MatricesAlike(
-                rig.HeldItemTransform(alone, StateOf(blade, 0f), flat: true, swordScale, CharacterRig.RestStyleFor(blade)),
-                rig.HeldItemTransform(alone, sword, flat: true, swordScale, CharacterRig.RestStyleFor(blade))))
+                rig.HeldItemTransform(alone, StateOf(blade, 0f), holdingItem: true, swordScale, CharacterRig.RestStyleFor(blade)),
+                rig.HeldItemTransform(alone, sword, holdingItem: true, swordScale, CharacterRig.RestStyleFor(blade))))
             bad.Add("a sword alone no longer raises its blade");
-        float armAlone = CharacterRig.PoseFor(StateOf(blade, 0f), flat: true).ArmLeft;
+        float armAlone = CharacterRig.PoseFor(StateOf(blade, 0f), holdingItem: true).ArmLeft;
         var bareOff = StateOf(blade, 0f);
         bareOff.Shield = false;
         // Clearing the shield flag must not change the bare blade's left arm, so the carry pose is
         // tied to the flag alone.
-        if (armAlone != CharacterRig.PoseFor(bareOff, flat: true).ArmLeft) bad.Add("the shield's carry reached a weapon without one");
+        if (armAlone != CharacterRig.PoseFor(bareOff, holdingItem: true).ArmLeft) bad.Add("the shield's carry reached a weapon without one");
         return true;
     }
 
@@ -717,13 +716,13 @@ public static class ShieldSelfTest
     /// <summary>S10</summary>
     private static bool S10PutAway(List<string> bad)
     {
-        var rig = CharacterRig.Headless(Player.Height, VillagerBodies.PlayerLook(), player: false);
+        var rig = CharacterRig.Headless(Player.Height, VillagerBodies.PlayerLook());
         var pair = DualPairs.Join(OneHandSword(), Shield("skysteel_aegis"));
         ItemFrame frame = ItemFrames.Of(pair.Pair!.Left);
 
         var stowed = StateOf(pair, 0f);
         stowed.Stowed = true;
-        var backAt = rig.ShieldItemTransform(frame, stowed, CharacterRig.PoseFor(stowed, flat: false), 1.4f, 0f);
+        var backAt = rig.ShieldItemTransform(frame, stowed, CharacterRig.PoseFor(stowed, holdingItem: false), 1.4f, 0f);
         Vector3 facing = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitZ, backAt));
         Vector3 up = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitY, backAt));
         Vector3 middle = Vector3.Transform(CharacterRig.ShieldBackAnchor(frame), backAt);

@@ -241,7 +241,7 @@ public sealed partial class SkillsScreen
             var clip = AnimationLibrary.TryGet(id);
             // A clip with no attack move is not an ability. Creature cuts are left out even when
             // they carry a move.
-            if (clip is { Move: not AttackMove.None } && !SpecialMoves.IsCreatureCut(id)) found.Add(id);
+            if (clip is { Move: not MoveKind.None } && !SpecialMoves.IsCreatureCut(id)) found.Add(id);
         }
         found.Sort(StringComparer.OrdinalIgnoreCase);
         return found;
@@ -599,6 +599,26 @@ public sealed partial class SkillsScreen
         // Playback progress: the footage's own, or a five-second loop for the preview.
         float t = !filmed ? (FrozenAt ?? (float)_clock.Elapsed.TotalSeconds) % 5f / 5f : _footage.Progress;
         _w.Ui.Rect(rx, ry + rh - 4, rw * t, 3, CharacterTheme.Gold with { W = 0.8f });
+    }
+
+    /// <summary>
+    /// Puts the skill on F or Q. Pressed on the key it is already on, the key lets it go; a skill
+    /// on the other key swaps over, so the other key takes what this one held.
+    /// </summary>
+    private static void Bind(Player player, string ability, bool f)
+    {
+        string held = f ? player.SkillF : player.SkillQ;
+        string other = f ? player.SkillQ : player.SkillF;
+        if (string.Equals(held, ability, StringComparison.OrdinalIgnoreCase))
+        {
+            if (f) player.SkillF = ""; else player.SkillQ = "";
+            return;
+        }
+        if (string.Equals(other, ability, StringComparison.OrdinalIgnoreCase))
+        {
+            if (f) player.SkillQ = held; else player.SkillF = held;
+        }
+        if (f) player.SkillF = ability; else player.SkillQ = ability;
     }
 
     private void BindButton(

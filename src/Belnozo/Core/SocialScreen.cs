@@ -507,7 +507,7 @@ internal sealed class SocialScreen
         if (tip.title != null)
             _w.Tip(bx, by, w, 24,
                    new(tip.title, tip.body, "", whyNot),
-                   force: !enabled);
+                   dead: !enabled);
 
         return w + 6;
     }

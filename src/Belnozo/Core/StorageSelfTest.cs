@@ -506,7 +506,7 @@ public static class StorageSelfTest
             int quoted;
             // With no home and no homestead the sale is refused, and neither the coins nor the bag
             // may change.
-            return StorageRules.BuyChest(player, style, "Chest", homes: 0, homesteads: 0, out quoted) == ChestSale.NoHome &&
+            return StorageRules.BuyChest(player, style, "Chest", homesOwned: 0, homesteadsOwned: 0, out quoted) == ChestSale.NoHome &&
                    player.Coins == 10_000 && !player.Inventory.Items.Any();
         });
 
@@ -515,8 +515,8 @@ public static class StorageSelfTest
             var afterHome = Rich(1000);
             var afterStead = Rich(1000);
             int quoted;
-            var phoned = StorageRules.BuyChest(afterHome, style, "Chest", homes: 1, homesteads: 0, out quoted);
-            var strong = StorageRules.BuyChest(afterStead, style, "Chest", homes: 0, homesteads: 2, out _);
+            var phoned = StorageRules.BuyChest(afterHome, style, "Chest", homesOwned: 1, homesteadsOwned: 0, out quoted);
+            var strong = StorageRules.BuyChest(afterStead, style, "Chest", homesOwned: 0, homesteadsOwned: 2, out _);
             // The quote comes out of the first sale only; the second passes a discard. Both purses
             // drop from 1000 to 750.
             return phoned == ChestSale.Sold && strong == ChestSale.Sold && quoted == 250 &&

@@ -164,7 +164,7 @@ public static class StoryCamp
             // step.
             if (++planned > PlansPerLook) { Said("the look gave up planning"); break; }
             // The burned camp is planned at the same place, turned the same way.
-            List<WorldFeature> liveFeatures = source.PlanStory(live.Turned(look.Turn), x, z, strict: true, note: a => Said(a));
+            List<WorldFeature> liveFeatures = source.PlanStory(live.Turned(look.Turn), x, z, vetted: true, refused: a => Said(a));
             if (liveFeatures == null) continue;
             var liveSite = liveFeatures.OfType<PoiFeature>().FirstOrDefault();
             if (liveSite == null) { Said("it has no ground of its own"); continue; }
@@ -172,7 +172,7 @@ public static class StoryCamp
             if (WildWithheld(g, x, z, spread)) { Said("a wild place would be taken away for it"); continue; }
             // The burned camp only has to stand somewhere, so it is planned without strictness,
             // but it must still succeed for the place to be taken.
-            if (source.PlanStory(burned.Turned(look.Turn), x, z, strict: false) == null) { Said("the burned camp will not stand there"); continue; }
+            if (source.PlanStory(burned.Turned(look.Turn), x, z, vetted: false) == null) { Said("the burned camp will not stand there"); continue; }
             float metres = NumericsVector2.Distance(home, new NumericsVector2(x + 0.5f, z + 0.5f)) * 0.5f;
             Console.WriteLine($"Story: Blackstake Hold's place chosen {metres:F0} m out of {town.Name}, at {x}, {z}, turned {look.Turn} ({watch.Elapsed.TotalSeconds:F1} s).");
             return new SavedStorySite { Poi = LiveId, X = x, Z = z, Turn = look.Turn };
@@ -225,7 +225,7 @@ public static class StoryCamp
             PoiBlueprint blueprint = Blueprint(poi);
             var source = blueprint != null ? StoryFarmstead.Source(g) : null;
             placed = blueprint == null || source == null ? Array.Empty<WorldFeature>()
-                : (source.PlanStory(blueprint.Turned(site.Turn), site.X, site.Z, strict: false) ?? new List<WorldFeature>()).ToArray();
+                : (source.PlanStory(blueprint.Turned(site.Turn), site.X, site.Z, vetted: false) ?? new List<WorldFeature>()).ToArray();
             if (placed.Length == 0) Console.WriteLine($"Story: {poi} could not be planned at {site.X}, {site.Z}.");
             // Empty results are cached too, so a spot that failed to plan is neither planned nor
             // logged again.

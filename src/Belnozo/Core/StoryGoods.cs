@@ -72,8 +72,8 @@ public static class StoryGoods
     /// blueprints on both ends, per <c>serverplan.md</c>. <c>null</c> is no scene.</summary>
     public static SpawnKind? SpawnKindFor(StoryKind kind, string objective) => (kind, objective) switch
     {
-        (StoryKind.Step, "sleep_in_the_big_bed") => SpawnKind.Ambusher,
-        (StoryKind.Give, "report_the_incident") => SpawnKind.WarParty,
+        (StoryKind.Step, "sleep_in_the_big_bed") => SpawnKind.Wren,
+        (StoryKind.Give, "report_the_incident") => SpawnKind.Wagon,
         _ => null,
     };
 

@@ -51,7 +51,7 @@ public static class StoryJourneySelfTest
             var held = new QuestKeeper();
             // Started held, nothing is current yet and the first objective waits in Next until
             // Give.
-            if (!held.Start(Quests.BackOnYourFeet, held: true) || held.Objective is not null
+            if (!held.Start(Quests.BackOnYourFeet, holdFirst: true) || held.Objective is not null
                 || held.Next?.Id != "harvest_flax")
                 return Say("    the first objective was not held back");
             var heldSaved = new List<SavedQuest>();
@@ -73,7 +73,7 @@ public static class StoryJourneySelfTest
             // rebuild the scene from that.
             var keeper = new QuestKeeper();
             // Not held, so each step below needs Give before it becomes current.
-            keeper.Start(Quests.Shipwrecked, held: false);
+            keeper.Start(Quests.Shipwrecked, holdFirst: false);
             // The steps before the farm door are done first.
             foreach (var done in Quests.Shipwrecked.Objectives.TakeWhile(o => o.Id != "gather_wood"))
             {
@@ -107,7 +107,7 @@ public static class StoryJourneySelfTest
             var ride = Journey.Restored(keeper);
             if (ride is null || ride.Stage != JourneyStage.Start) return Say("    her question mark is not up after the first quest");
             // The second quest starts held, which the journey reads as the errand talk.
-            keeper.Start(Quests.BackOnYourFeet, held: true);
+            keeper.Start(Quests.BackOnYourFeet, holdFirst: true);
             var run = Journey.Restored(keeper);
             if (run is null || run.Stage != JourneyStage.Errand) return Say("    a save in her jacket talk does not bring the errand back");
             keeper.Give();
@@ -270,7 +270,7 @@ public static class StoryJourneySelfTest
         {
             var mobs = new MobDatabase(Paths.Mobs);
             mobs.Load();
-            var items = new ItemDatabase(Paths.Items, loadConventional: true);
+            var items = new ItemDatabase(Paths.Items);
             items.Load();
             // EnsureFood uses the mob list, so the wolf meat exists only after the mobs are
             // loaded.
@@ -660,7 +660,7 @@ public static class StoryJourneySelfTest
             if (Ambush.Measure("settler") != (12f, 0f) || Ambush.Measure("blacksmith_2") != (18f, 1f)
                 || Ambush.Measure("bandit") != (24f, 1f))
                 return Say("    the bandits are not 12 and 0, 18 and 1, 24 and 1 - the Gamemaker's blows lighter by one twice over");
-            var items = new ItemDatabase(Paths.Items, loadConventional: true);
+            var items = new ItemDatabase(Paths.Items);
             items.Load();
             if (items.Find("steel_jaeger_rifle") is null)
                 return Say("    no steel_jaeger_rifle for the rifleman");
@@ -680,7 +680,7 @@ public static class StoryJourneySelfTest
 
         fail += Check("the ambush drops nothing but the bandit helm: every bandit's loot emptied as he is stood, the field held to the song's end and the helm falling - once - from the nearest of those who break and run, or lying by the captain with none left to run; the helm is headgear of soft leather a ring-one body may drop", () =>
         {
-            var items = new ItemDatabase(Paths.Items, loadConventional: true);
+            var items = new ItemDatabase(Paths.Items);
             items.Load();
             var helm = items.Find("bandit_helm");
             if (helm is null) return Say("    no bandit_helm in the library");
@@ -711,7 +711,7 @@ public static class StoryJourneySelfTest
 
         fail += Check("Wren's blood on the jacket she made: at the shot the captain's worn jacket is swapped for one with crimson velvet over part of its front - some of it, never most, only where it faces her, the same every time - under an id of its own, the library's clean jacket untouched, a quest item still", () =>
         {
-            var lookup = new ItemDatabase(Paths.Items, loadConventional: true);
+            var lookup = new ItemDatabase(Paths.Items);
             lookup.Load();
             var clean = lookup.Find("linen_jacket");
             // The clean drawing is the base the stain is measured against.
@@ -765,7 +765,7 @@ public static class StoryJourneySelfTest
             if (GearTier.Of(ForgeMaterial.LinenCream) != 0 || GearTier.Of(ForgeMaterial.VelvetCrimson) != 0)
                 return Say("    linen or velvet still asks to be taught");
             // The real item: its own drawing, and not one thing in it asks.
-            var items = new ItemDatabase(Paths.Items, loadConventional: true);
+            var items = new ItemDatabase(Paths.Items);
             items.Load();
             if (items.Find("linen_jacket") is not { } clean
                 || Intro.JacketBlood.Stained(clean) is not { } stained)
@@ -809,7 +809,7 @@ public static class StoryJourneySelfTest
                 // 360 frames at sixty a second is six seconds.
                 for (var t = 0; t < 360; t++)
                 {
-                    bandit.Update(ground, Tick, captain, playerSeen: true);
+                    bandit.Update(ground, Tick, captain, true);
                     // Backing off or going back to patrol counts as giving the chase up.
                     if (bandit.State is MobState.Backoff or MobState.Patrol) escapedHits = true;
                 }
@@ -1046,7 +1046,7 @@ public static class StoryJourneySelfTest
 
         fail += Check("WREN'S JACKET is handed over by ONE rule, on whichever copy of the captain the story plays on - the game's scene and (online) the server's character: a captain with none is GIVEN it, worn on the chest; one who carries it has THAT put on; one who wears it (clean or with her blood) is left as they are; another chest piece goes into the bag - and never a second jacket, however often the hand-over is played", () =>
         {
-            var items = new ItemDatabase(Paths.Items, loadConventional: true);
+            var items = new ItemDatabase(Paths.Items);
             items.Load();
             var jacket = items.Find("linen_jacket");
             if (jacket is null) return Say("    no jacket in the library");
@@ -1128,7 +1128,7 @@ public static class StoryJourneySelfTest
 
         fail += Check("the step GET IN THE WAGON hands the jacket over on the server's character by the same rule, once - and the ambush's step stains it - and a character past the step without it is caught up, once: StoryGoods.Hand, PaysOnce, CatchUp (the server's own checks run it over the wire: selftest jacket)", () =>
         {
-            var items = new ItemDatabase(Paths.Items, loadConventional: true);
+            var items = new ItemDatabase(Paths.Items);
             items.Load();
             if (items.Find("linen_jacket") is null) return Say("    no jacket in the library");
             // Boarding pays once; only the ambush's step stains.

@@ -228,7 +228,7 @@ internal sealed class TerrainPatch
     }
 
     /// <summary>Every floor cell, fine and coarse, as it will be drawn: corner, stride, cover, shade.</summary>
-    internal IEnumerable<(int X, int Z, int Stride, BlockType Cover, System.Numerics.Vector3 Shade)> CellsForChecks()
+    internal IEnumerable<(int X, int Z, int Size, BlockType Block, System.Numerics.Vector3 Shade)> CellsForChecks()
     {
         foreach (var tile in _tiles)
             for (int j = 0; j < tile.Nz; j++) for (int i = 0; i < tile.Nx; i++)
@@ -305,10 +305,10 @@ internal sealed class TerrainPatch
             float maxY = NumericsMath.Max(NumericsMath.Max(a.Y, b.Y), NumericsMath.Max(c.Y, d.Y));
             // Cells entirely outside the viewport are dropped, and only those that cross its edge
             // go through ClipPolygon.
-            if (maxX < viewport.X || minX > viewport.X + viewport.Width || maxY < viewport.Y || minY > viewport.Y + viewport.Height)
+            if (maxX < viewport.X || minX > viewport.X + viewport.W || maxY < viewport.Y || minY > viewport.Y + viewport.H)
                 continue;
-            bool whole = minX >= viewport.X && maxX <= viewport.X + viewport.Width
-                           && minY >= viewport.Y && maxY <= viewport.Y + viewport.Height;
+            bool whole = minX >= viewport.X && maxX <= viewport.X + viewport.W
+                           && minY >= viewport.Y && maxY <= viewport.Y + viewport.H;
             // Fade and tints are judged at the cell's centre in world coordinates.
             var shade = Blend(t.Shade[cell], t.X0 + cx * t.Stride + t.Stride / 2, t.Z0 + cz * t.Stride + t.Stride / 2, tints);
             var fill = new System.Numerics.Vector4(shade, 1);

@@ -68,7 +68,7 @@ public sealed class TitleBridge : IFeatureSource
         RectI chunk = new(context.MinX, context.MinZ,
             context.MinX + context.CellSize - 1, context.MinZ + context.CellSize - 1);
         RoadFeature road = new(_lane, _heights, chunk, BlockType.Gravel, _seed, 92)
-            { Bridged = _bridged };
+            { Bridged = [_bridged] };
         // An empty bounds means the lane does not touch this cell, so no road is added.
         if (road.Bounds.MinX <= road.Bounds.MaxX && road.Bounds.MinZ <= road.Bounds.MaxZ)
             into.Add(road);

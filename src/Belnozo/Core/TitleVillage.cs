@@ -14,11 +14,14 @@ namespace Belnozo.Core;
 public static class TitleVillage
 {
     /// <summary>A village worth framing: its settlement cell and site, its two peaks and how high
-    /// each stands over it in degrees, and how low the ridge between them falls.</summary>
+    /// each stands over it in degrees, how low the ridge between them falls, its score (how far
+    /// the lower peak stands over the ridge) and the share of the ground toward the peaks that is
+    /// wooded.</summary>
     public sealed record Choice(
         (int X, int Z) Cell, SettlementSite Site,
         Vector3 LeftPeak, Vector3 RightPeak,
-        float LeftElevation, float RightElevation, float GapElevation);
+        float LeftElevation, float RightElevation, float GapElevation,
+        float Score = 0f, float Woods = 0f);
 
     /// <summary>How many settlement cells out from the middle villages are looked for.</summary>
     public const int ReachCells = 8;
@@ -167,10 +170,31 @@ public static class TitleVillage
                 if (score <= chosenScore) continue;
                 chosenScore = score;
                 // Seen from the far side, looking at the village, the bearing further round is on the left.
-                chosen = new Choice(cell, site, peaks[b], peaks[a], elevations[b], elevations[a], gap);
+                chosen = new Choice(cell, site, peaks[b], peaks[a], elevations[b], elevations[a], gap, score);
             }
         }
-        return chosen;
+        return chosen is null ? null : chosen with { Woods = WoodsToward(world, chosen) };
+    }
+
+    /// <summary>The share of the ground on the two lines from the village to its peaks, read every
+    /// 32 voxels, where trees grow.</summary>
+    private static float WoodsToward(TerrainGenerator world, Choice village)
+    {
+        int read = 0, wooded = 0;
+        foreach (var peak in new[] { village.LeftPeak, village.RightPeak })
+        {
+            var from = new Vector2(village.Site.X, village.Site.Z);
+            var to = new Vector2(peak.X, peak.Z);
+            int steps = Math.Max(1, (int)(Vector2.Distance(from, to) / 32f));
+            for (int i = 1; i <= steps; i++)
+            {
+                var at = Vector2.Lerp(from, to, i / (float)steps);
+                int x = (int)MathF.Floor(at.X), z = (int)MathF.Floor(at.Y);
+                read++;
+                if (world.HasTrees(new RectI(x - 8, z - 8, x + 8, z + 8))) wooded++;
+            }
+        }
+        return read == 0 ? 0f : wooded / (float)read;
     }
 
     private static float AngleBetween(Vector3 from, Vector3 a, Vector3 b)

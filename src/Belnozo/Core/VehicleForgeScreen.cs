@@ -545,7 +545,7 @@ public sealed class VehicleForgeScreen : IForgeTab
             1, "NOTHING ON THE BENCH", Widgets.Fade(Widgets.Dim, 0.55f));
 
         float fx = GmTools.FormX + at;
-        GmTools.Heading(_w, fx, GmTools.HeadY, GmTools.FormW, "THE SHELF");
+        GmTools.Heading(_w, fx, GmTools.HeadY, GmTools.FormW, "THE SHELF", "");
         _w.Ui.Rect(fx, GmTools.FormY, GmTools.FormW, GmTools.FormH, Widgets.PanelLight);
         _w.Ui.RectOutline(fx, GmTools.FormY, GmTools.FormW, GmTools.FormH, 1f, Widgets.Border);
         float y = GmTools.Group(_w, fx, GmTools.FormY, GmTools.FormW - 10f, "WHAT IS BUILT");
@@ -576,7 +576,7 @@ public sealed class VehicleForgeScreen : IForgeTab
         {
             var kind = made[i];
             GmTools.Foot(_w, x + i * (bw + 8f), y, bw, "NEW " + kind.ToString().ToUpperInvariant(),
-                () => StartVariant(kind), disabled: false, fill: true, fillColor: Widgets.Good);
+                () => StartVariant(kind), tint: Widgets.Good);
         }
     }
 
@@ -792,21 +792,21 @@ public sealed class VehicleForgeScreen : IForgeTab
         rx += GmTools.Readout(_w, rx, ry, $"{machine.Cells.Count} BLOCKS");
         if (_marking != Mark.None)
         {
-            GmTools.Readout(_w, rx, ry, "CLICK THE MACHINE", warn: true);
+            GmTools.Readout(_w, rx, ry, "CLICK THE MACHINE", accent: true);
         }
 
         float nx = GmTools.CanvasX + x;
         GmTools.Foot(_w, nx, GmTools.FootY, 120f, "FIRST SLICE", () => _slice = 0,
-            disabled: _slice == 0);
+            enabled: _slice != 0);
         GmTools.Foot(_w, nx + 128f, GmTools.FootY, 120f, "PREVIOUS", () => _slice = Math.Max(0, _slice - 1),
-            disabled: false, fill: _slice > 0);
+            selected: _slice > 0);
         GmTools.Foot(_w, nx + 256f, GmTools.FootY, 120f, $"{_slice + 1} OF {span.Height}", () => { },
-            disabled: true);
+            enabled: false);
         GmTools.Foot(_w, nx + 384f, GmTools.FootY, 120f, "NEXT",
             () => _slice = Math.Min(span.Height - 1, _slice + 1),
-            disabled: false, fill: _slice < span.Height - 1);
+            selected: _slice < span.Height - 1);
         GmTools.Foot(_w, nx + 512f, GmTools.FootY, 120f, "LAST SLICE", () => _slice = span.Height - 1,
-            disabled: _slice == span.Height - 1);
+            enabled: _slice != span.Height - 1);
         if (!BenchSession.Active)
         {
             GmTools.Foot(_w, GmTools.CanvasX + x + GmTools.CanvasW - 150f,
@@ -816,7 +816,7 @@ public sealed class VehicleForgeScreen : IForgeTab
                     // The stored entry is handed on rather than the editor's working copy, so
                     // further editing does not change the spawned machine.
                     SpawnRequested?.Invoke(Library.Find(_openedAs) ?? machine);
-                }, fill: true, fillColor: Widgets.Good);
+                }, tint: Widgets.Good);
         }
 
         DrawTools(GmTools.FormX + x, GmTools.FormY, GmTools.FormW, GmTools.FormH, machine, span);
@@ -862,7 +862,7 @@ public sealed class VehicleForgeScreen : IForgeTab
             bool hanging = _marking == Mark.Lantern;
             GmTools.ListRow(_w, libX, y, GmTools.LibW - 10f, Icon.Lantern,
                 hanging ? "HANGING LANTERN - CLICK A BLOCK" : "HANGING LANTERN",
-                $"{machine.Lanterns.Count} OF 4", on: hanging);
+                $"{machine.Lanterns.Count} OF 4", selected: hanging);
             _w.Hot(libX, y, GmTools.LibW - 10f, 28f,
                 () => _marking = _marking == Mark.Lantern ? Mark.None : Mark.Lantern);
             y += 28f;
@@ -897,7 +897,7 @@ public sealed class VehicleForgeScreen : IForgeTab
         bool lit = _marking == mark;
         Mark chosen = mark;
         GmTools.ListRow(_w, x, rowY, GmTools.LibW - 10f, Icon.Equip,
-            lit ? label + " - CLICK IT" : label, at, on: lit);
+            lit ? label + " - CLICK IT" : label, at, selected: lit);
         _w.Hot(x, rowY, GmTools.LibW - 10f, 28f, () => _marking = _marking == chosen ? Mark.None : chosen);
         return rowY + 28f;
     }
@@ -916,7 +916,7 @@ public sealed class VehicleForgeScreen : IForgeTab
         gy = GmTools.ReadOnly(_w, x, gy, cw, "EXTENT", $"{span.Width}X{span.Depth}X{span.Height}", "CELLS");
         gy = GmTools.Stepper(_w, x, gy, cw, "WORKING SLICE", $"{_slice + 1}",
             () => _slice = Math.Max(0, _slice - 1), () => _slice = Math.Min(span.Height - 1, _slice + 1),
-            sub: $"OF {span.Height}");
+            unit: $"OF {span.Height}");
         gy = GmTools.Swatch(_w, x, gy, cw, "PAINT",
             new Vector4(Blocks.Palette[(byte)Palette[_material].Block], 1f),
             Palette[_material].Name,
@@ -939,15 +939,15 @@ public sealed class VehicleForgeScreen : IForgeTab
             gy = GmTools.Stepper(_w, x, gy, cw, "MAST HEIGHT", $"{rig.MastHeight}",
                 () => TryRig(machine, sail => sail.MastHeight = Math.Max(20, sail.MastHeight - 2)),
                 () => TryRig(machine, sail => sail.MastHeight = Math.Min(96, sail.MastHeight + 2)),
-                sub: "CELLS");
+                unit: "CELLS");
             gy = GmTools.Stepper(_w, x, gy, cw, "BOOM HEIGHT", $"{rig.BoomHeight}",
                 () => TryRig(machine, sail => sail.BoomHeight = Math.Max(2, sail.BoomHeight - 1)),
                 () => TryRig(machine, sail => sail.BoomHeight = Math.Min(sail.MastHeight - 12, sail.BoomHeight + 1)),
-                sub: "CELLS");
+                unit: "CELLS");
             gy = GmTools.Stepper(_w, x, gy, cw, "BOOM", $"{rig.Boom}",
                 () => TryRig(machine, sail => sail.Boom = Math.Max(10, sail.Boom - 2)),
                 () => TryRig(machine, sail => sail.Boom = Math.Min(80, sail.Boom + 2)),
-                sub: "CELLS");
+                unit: "CELLS");
             // A cloth outside the list counts as its first entry, so the swatch always shows
             // something. The next click moves the index to 1.
             int cloth = Math.Max(0, Array.FindIndex(Cloths, c => c.Block == rig.Cloth));
@@ -959,7 +959,7 @@ public sealed class VehicleForgeScreen : IForgeTab
         if (machine.Kind == VehicleKind.Boat)
         {
             gy = GmTools.Stepper(_w, x, gy, cw, "LANTERN CHAIN", $"{_lanternChain}",
-                () => TryChain(machine, -1), () => TryChain(machine, 1), sub: "CELLS");
+                () => TryChain(machine, -1), () => TryChain(machine, 1), unit: "CELLS");
         }
 
         if (machine.Wheels.Count == 0 && machine.Propeller == null && machine.Sail == null)
@@ -986,7 +986,7 @@ public sealed class VehicleForgeScreen : IForgeTab
             GmTools.Note(_w, x, gy, cw, "THE WATER COMES UP TO THE TOP OF THE BOTTOM.");
         }
 
-        BenchStock.Draw(_w, x, GmTools.FootY - BenchStock.Height(2) - 10f, w, stock: 2);
+        BenchStock.Draw(_w, x, GmTools.FootY - BenchStock.Height(2) - 10f, w, columns: 2);
         if (BenchSession.Active)
         {
             GmTools.Foot(_w, x, GmTools.FootY, 196f, "CRAFT", () =>
@@ -1006,12 +1006,12 @@ public sealed class VehicleForgeScreen : IForgeTab
                 // The stored entry is handed on when one exists, so the crafted machine is not the
                 // copy the editor keeps changing.
                 CraftRequested?.Invoke(Library.Find(_openedAs) ?? machine);
-            }, fill: true, fillColor: Widgets.Good);
+            }, tint: Widgets.Good);
         }
         else
         {
             GmTools.Foot(_w, x, GmTools.FootY, 196f, "SAVE",
-                () => Save(), fill: true, fillColor: Widgets.Good);
+                () => Save(), tint: Widgets.Good);
         }
 
         GmTools.HoldFoot(_w, "vehicle_reset", x + 196f + 8f, GmTools.FootY, 204f,
@@ -1025,7 +1025,7 @@ public sealed class VehicleForgeScreen : IForgeTab
                 _marking = Mark.None;
                 _slice = Span(fresh).Height / 2;
                 _notice.Show("FACTORY MACHINE LOADED - SAVE TO KEEP IT", 2.8f);
-            }, confirms: true);
+            });
     }
 
     /// <summary>The whole body must stop short of the propeller, in x and

@@ -1449,7 +1449,7 @@ public static partial class VillageTiersSelfTest
 
             Made closed = BenchRequests.Teach(pupil, "craft_weapon_bow", "blacksmith", VillageTiers.Of(kingsStead.X, kingsStead.Z));
             // A refused lesson must not be marked learnt and must not take any coin.
-            if (closed.Outcome == BenchOutcome.Done || pupil.KnowsTraining("craft_weapon_bow") || pupil.Coins != before)
+            if (closed.Outcome == Belnozo.Online.ItemOutcome.Done || pupil.KnowsTraining("craft_weapon_bow") || pupil.Coins != before)
             {
                 return Say("    a first-ring smith taught a bow");
             }
@@ -1457,14 +1457,14 @@ public static partial class VillageTiersSelfTest
             VillageTiers.Install(new Dictionary<(int, int), int> { [kingsStead] = 4 });
             // The neighbour is still at tier 1 and refuses, so the coin is unchanged before the
             // open lesson.
-            if (BenchRequests.Teach(pupil, "craft_weapon_bow", "blacksmith", VillageTiers.Of(ashHold.X, ashHold.Z)).Outcome == BenchOutcome.Done || pupil.KnowsTraining("craft_weapon_bow"))
+            if (BenchRequests.Teach(pupil, "craft_weapon_bow", "blacksmith", VillageTiers.Of(ashHold.X, ashHold.Z)).Outcome == Belnozo.Online.ItemOutcome.Done || pupil.KnowsTraining("craft_weapon_bow"))
             {
                 return Say("    the neighbouring village taught a bow");
             }
             Made open = BenchRequests.Teach(pupil, "craft_weapon_bow", "blacksmith", VillageTiers.Of(kingsStead.X, kingsStead.Z));
             // The coin after learning must equal the coin before minus the lesson's own price, and
             // nothing more.
-            return open.Outcome == BenchOutcome.Done && pupil.KnowsTraining("craft_weapon_bow") && pupil.Coins == before - Trainings.Find("craft_weapon_bow")!.Price
+            return open.Outcome == Belnozo.Online.ItemOutcome.Done && pupil.KnowsTraining("craft_weapon_bow") && pupil.Coins == before - Trainings.Find("craft_weapon_bow")!.Price
                 || Say($"    the raised village's smith: {open.Outcome} / {open.Line}");
         });
 
@@ -1761,6 +1761,84 @@ public static partial class VillageTiersSelfTest
     {
         Console.WriteLine(why);
         return false;
+    }
+
+    /// <summary>
+    /// VillagerSpawner.Forget lets exactly one village go: its people and townsfolk out of the
+    /// list, its day dismissed (every hold forgotten at the desk's port), exactly those taken out
+    /// handed back, the next Populate standing it from what it is now - and the neighbour untouched.
+    /// </summary>
+    private static bool ForgetStandsOneVillage()
+    {
+        Fixture land = Land;
+        if (land.Problem is { } problem)
+        {
+            return Say("    " + problem);
+        }
+
+        WorldRings.Reset();
+        VillageTiers.Clear();
+
+        SettlementSite a = land.A;
+        SettlementSite b = land.B;
+        var ground = new Flat();
+        bool seated = false;
+        var port = new ForgettingPort();
+        var desk = new NpcDoorDesk();
+        desk.Use(port);
+        var spawner = new VillagerSpawner(land.Generator, Library, land.Mobs, land.Types)
+        {
+            Mayored = (x, z) => seated && x == a.X && z == a.Z,
+            Doors = desk,
+        };
+
+        var into = new List<Villager>();
+        spawner.Populate(new Vector3(a.X, 70f, a.Z), into, ground);
+        spawner.Populate(new Vector3(b.X, 70f, b.Z), into, ground);
+        List<Villager> ofA = into.Where(v => v.Site == (a.X, a.Z)).ToList();
+        List<Villager> ofB = into.Where(v => v.Site == (b.X, b.Z)).ToList();
+        if (ofA.Count == 0 || ofB.Count == 0)
+        {
+            return Say($"    FLOOR: the two villages stand {ofA.Count} and {ofB.Count} people");
+        }
+        if (!ofA.Any(IsTownsfolk))
+        {
+            return Say("    FLOOR: the first village stands no townsfolk");
+        }
+
+        List<Villager> gone = spawner.Forget(a.X, a.Z, into);
+        if (gone.Count != ofA.Count || !ofA.All(v => gone.Any(g => ReferenceEquals(g, v))))
+        {
+            return Say($"    Forget handed back {gone.Count} people, not the village's {ofA.Count}");
+        }
+        if (into.Any(v => v.Site == (a.X, a.Z)))
+        {
+            return Say("    the forgotten village's people still stand");
+        }
+        if (into.Count != ofB.Count || !ofB.All(into.Contains))
+        {
+            return Say("    the neighbour's people were touched");
+        }
+        if (spawner.Lives.Any(l => l.Site == (a.X, a.Z)))
+        {
+            return Say("    the forgotten village's day was kept");
+        }
+        // Every townsperson and guard of the day was let go at the port.
+        if (!ofA.Where(IsTownsfolk).All(v => port.Forgotten.Any(f => ReferenceEquals(f, v))))
+        {
+            return Say("    the forgotten village's townsfolk were not let go at the desk's port");
+        }
+
+        // The next Populate stands it again from what it is now: the seat has been taken.
+        seated = true;
+        spawner.Populate(new Vector3(a.X, 70f, a.Z), into, ground);
+        if (into.Any(v => v.TypeId == "mayor" && v.Site == (a.X, a.Z))
+            || !into.Any(v => v.TypeId == "mayor_assistant" && v.Site == (a.X, a.Z)))
+        {
+            return Say("    the village stood again as it was, not as it is now (the seat is taken)");
+        }
+        return ofB.All(into.Contains) && into.Count(v => v.Site == (b.X, b.Z)) == ofB.Count
+            || Say("    the neighbour's people were stood again");
     }
 
     /// <summary>A door port that opens nothing and remembers whom it was told to forget.</summary>

@@ -23,7 +23,7 @@ internal static class WarmControls {
         float iconSpace = icon == null ? 0 : 20;
         // The label is scaled between 1 and 2 to fit inside 8 blocks of padding each side and the
         // icon's room.
-        var (scale, text) = Widgets.Fit(label, width - 16 - iconSpace, scale: 2, minScale: 1);
+        var (scale, text) = Widgets.Fit(label, width - 16 - iconSpace, scale: 2, floor: 1);
         // Icon and text are centred together as one block, not the text alone.
         float contentX = x + (width - (iconSpace + BitmapFont.Measure(text, scale))) / 2;
         if (icon is { } glyph) Icons.Draw(w.Ui, glyph, contentX, y + (height - 12) / 2, 12, content);

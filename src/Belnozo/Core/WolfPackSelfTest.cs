@@ -209,7 +209,7 @@ public static partial class WolfPackSelfTest
             Dummy player = new Dummy { Position = new Vector3(100, 64, 100) };
 
             // Right beside the player - a free wolf would already be biting here.
-            Mob held = new Mob(MobKind.Wolf, new Vector3(100 + V(1.2f), 66, 100), Difficulty.Easy, new Random(3))
+            Mob held = new Mob(MobKind.Wolf, new Vector3(100 + V(1.2f), 66, 100), 1, new Random(3))
             {
                 // Scripted is what holds the wolf. It spawns 2 voxels up so the check also sees
                 // that it falls to the ground.
@@ -260,7 +260,7 @@ public static partial class WolfPackSelfTest
             // tested.
             if (clip == null) return Say("    the leap's clip is missing, and with it the pose");
 
-            if (clip.Move != MoveStyle.Free) return Say("    the pose still carries the leap's move - the body would be the clip's");
+            if (clip.Move != MoveKind.None) return Say("    the pose still carries the leap's move - the body would be the clip's");
 
             // Decal and Mechanic events would crack the ground or move the body. The pounce has to
             // keep neither.
@@ -384,8 +384,8 @@ public static partial class WolfPackSelfTest
 
             // The same mob twice - one at the ring's own scales, one through the pack's - so the
             // only thing in it is what Scales puts on.
-            Mob ring = entities.SpawnAt(MobKind.Wolf, spot, Difficulty.Easy, wild: true, scales: (1f, 1f, 1f));
-            Mob pack = entities.SpawnAt(MobKind.Wolf, spot, Difficulty.Easy, wild: true,
+            Mob ring = entities.SpawnAt(MobKind.Wolf, spot, 1, wild: true, scales: (1f, 1f, 1f));
+            Mob pack = entities.SpawnAt(MobKind.Wolf, spot, 1, wild: true,
                 scales: WolfPack.Scales((1f, 1f, 1f)));
 
             // Ratios against the same kind at unit scales leave only what Scales adds: health
@@ -415,7 +415,7 @@ public static partial class WolfPackSelfTest
             // Each mob is placed on the X axis, metres out from the player. All of them share one
             // seeded Random, so the run repeats exactly.
             Mob Near(MobKind kind, float metres, bool ally = false) =>
-                new Mob(kind, player + new Vector3(V(metres), 0, 0), Difficulty.Easy, rng) { Ally = ally };
+                new Mob(kind, player + new Vector3(V(metres), 0, 0), 1, rng) { Ally = ally };
 
             // The pack's own wolves are left in the field while it charges.
             List<Mob> band = new List<Mob> { Near(MobKind.Wolf, 6f), Near(MobKind.Wolf, 9f) };
@@ -504,7 +504,7 @@ public static partial class WolfPackSelfTest
             // dry land.
             static bool Island(float x, float z) => MathF.Abs(x) > V(5) || MathF.Abs(z) > V(5);
 
-            Den? found = WolfPack.ChooseDen(player, WolfPack.DenMetres, Ground, Water, Covered, wide: (_, _) => true);
+            Den? found = WolfPack.ChooseDen(player, WolfPack.DenMetres, Ground, Water, Covered, loaded: (_, _) => true);
             // ChooseDen returns null when no ring has a spot. The open beach must give one.
             if (found is not { } den) return Say("    no den on an open beach");
 
@@ -531,7 +531,7 @@ public static partial class WolfPackSelfTest
                 return Say("    the den does not face the player");
 
             // On a small island, with water all round, there is no place for the pack at all.
-            found = WolfPack.ChooseDen(player, WolfPack.DenMetres, Ground, Island, Covered, wide: (_, _) => true);
+            found = WolfPack.ChooseDen(player, WolfPack.DenMetres, Ground, Island, Covered, loaded: (_, _) => true);
             return found == null || Say("    the pack stood on water round an island");
         });
 
@@ -561,7 +561,7 @@ public static partial class WolfPackSelfTest
 
             // With no water the den is always found. If Value did throw, Check would report it as
             // a FAIL with where it was thrown.
-            Den den = WolfPack.ChooseDen(player, WolfPack.DenMetres, Ground, (_, _) => false, Covered, wide: (_, _) => true).Value;
+            Den den = WolfPack.ChooseDen(player, WolfPack.DenMetres, Ground, (_, _) => false, Covered, loaded: (_, _) => true).Value;
 
             (CameraPose Watching, Vector3 Coming) shots = WolfPack.Shots(den, player, Ground, Covered);
 
@@ -860,19 +860,19 @@ public static partial class WolfPackSelfTest
             player.UseHotbarSlot(2);
 
             // Dragged from the grid onto the highlighted cell.
-            if (!BagRequests.Move(player, player.Inventory.IndexOf(sword), Inventory.ReserveIndex(2), wield: false, follow: true).Done)
+            if (!BagRequests.Move(player, player.Inventory.IndexOf(sword), Inventory.ReserveIndex(2), noMerge: false, follow: true).Done)
                 return Say("    the sword was refused the highlighted cell");
             if (player.Wielded != sword) return Say("    a sword dragged from the grid onto the highlighted cell is not in the hand");
 
             // Dragged off it - the hand is let go.
-            if (!BagRequests.Move(player, Inventory.ReserveIndex(2), Inventory.ReserveIndex(5), wield: false, follow: true).Done)
+            if (!BagRequests.Move(player, Inventory.ReserveIndex(2), Inventory.ReserveIndex(5), noMerge: false, follow: true).Done)
                 return Say("    the sword was refused another cell");
             // Moving the sword off the highlighted cell must empty the hand, because the highlight
             // stays on cell 2.
             if (player.Wielded != null) return Say("    a sword dragged off the highlighted cell is still in the hand");
 
             // And dragged onto it again from another cell.
-            if (!BagRequests.Move(player, Inventory.ReserveIndex(5), Inventory.ReserveIndex(2), wield: false, follow: true).Done)
+            if (!BagRequests.Move(player, Inventory.ReserveIndex(5), Inventory.ReserveIndex(2), noMerge: false, follow: true).Done)
                 return Say("    the sword was refused the highlighted cell from another cell");
             if (player.Wielded != sword || player.Hotbar.IndexOf(sword) != 2)
                 return Say("    a sword dragged from another cell onto the highlighted cell is not in the hand");
@@ -883,7 +883,7 @@ public static partial class WolfPackSelfTest
             player.Inventory.TryAdd(spare);
             // Cell 4 is not highlighted, so this move must not take the hand from the sword on
             // cell 2.
-            if (!BagRequests.Move(player, player.Inventory.IndexOf(spare), Inventory.ReserveIndex(4), wield: false, follow: true).Done)
+            if (!BagRequests.Move(player, player.Inventory.IndexOf(spare), Inventory.ReserveIndex(4), noMerge: false, follow: true).Done)
                 return Say("    the second sword was refused a cell");
             return player.Wielded == sword
                    || Say("    a second sword dragged onto another cell took the hand from the highlighted one");
@@ -1007,7 +1007,7 @@ public static partial class WolfPackSelfTest
         // A fresh GUID folder for each call means earlier runs or parallel runs never share the
         // item database.
         string root = Path.Combine(Path.GetTempPath(), "belnozo_" + named + "_" + Guid.NewGuid());
-        Items.ItemDatabase items = new Items.ItemDatabase(root, allowWrites: true);
+        Items.ItemDatabase items = new Items.ItemDatabase(root);
         return (new EntityManager(world, items, 7) { SuppressWildSpawns = true }, new Player
         {
             Position = new Vector3(200f, 120f, 200f)
@@ -1135,7 +1135,7 @@ public static partial class WolfPackSelfTest
         }
 
         Mob wolf = new Mob(MobKind.Wolf, stand + new Vector3(V(4.5f), 0, V(2.2f)),
-                           Difficulty.Easy, new Random(11)) { Scripted = true };
+                           1, new Random(11)) { Scripted = true };
 
         // A beat of standing off, so the wolf has a ground position to spring from.
         for (int i = 0; i < 30; i++) wolf.Update(ground, Step, player, true);

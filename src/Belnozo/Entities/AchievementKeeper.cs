@@ -259,7 +259,7 @@ public sealed class AchievementKeeper
     public List<string> BossesStanding() => Achievements
         .BossesIn(Dungeons())
         .Where(b => !_bosses.Contains(b.Key))
-        .Select(b => b.Mob)
+        .Select(b => b.Line)
         .ToList();
 
     /// <summary>

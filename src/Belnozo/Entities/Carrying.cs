@@ -35,6 +35,9 @@ namespace Belnozo.Entities
                 return 1f;
             }
         }
+
+        /// <summary>Whether the crop is on its rot clock.</summary>
+        public bool Rotting => RotsIn is not null;
     }
 
     /// <summary>Whether what the boy is carrying can be put down where he is

@@ -445,9 +445,9 @@ public sealed partial class EntityManager
         mob.StanceBlend = Player.EaseStance(mob.StanceBlend,
             mob.Aiming && style == RangedStyle.Bow, dt);
 
-        // Scripted mobs still get their clocks and reload settled above, but never aim or fire on
-        // their own.
-        if (mob.Scripted) return;
+        // Scripted mobs, and mobs held in their aim, still get their clocks and reload settled
+        // above, but never aim or fire on their own.
+        if (mob.Scripted || mob.FreezeAim) return;
 
         mob.Aiming = false;
         mob.ShotLined = false;

@@ -431,11 +431,12 @@ public sealed partial class EntityManager
 
     // ── Floating words ────────────────────────────────────────────────────
 
-    /// <summary>A word floats up from a point: a hit's number, a notice over a head.</summary>
-    public void AddText(Vector3 at, string text, Vector4 colour)
+    /// <summary>A word floats up from a point: a hit's number, a notice over a head; it shows for
+    /// <paramref name="seconds"/>.</summary>
+    public void AddText(Vector3 at, string text, Vector4 colour, float seconds = 1.5f)
     {
         if (_texts.Count >= MaxTexts) _texts.RemoveAt(0);
-        _texts.Add(new FloatingText { Position = at, Text = text, Colour = colour });
+        _texts.Add(new FloatingText { Position = at, Text = text, Colour = colour, Seconds = seconds });
     }
 
     private void TickTexts(float dt)

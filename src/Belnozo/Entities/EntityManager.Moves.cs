@@ -157,6 +157,16 @@ public sealed partial class EntityManager
         return true;
     }
 
+    /// <summary>
+    /// Starts the player's plain shriek, taught or not and with no cooldown or cost: its wail,
+    /// shove and slow land through the clip's "shriek" beat like any other cast's.
+    /// </summary>
+    public void CastShriek(Player player)
+    {
+        if (!player.IsAlive || AnimationLibrary.TryGet("shriek") is not { } clip) return;
+        player.Animation.Start(clip, null);
+    }
+
     /// <summary>The nearest mob within <paramref name="metres"/> ahead of the player; only his foes when <paramref name="foesOnly"/>.</summary>
     private Mob? NearestMobInFront(Player player, float metres, bool foesOnly)
     {

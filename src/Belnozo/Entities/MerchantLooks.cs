@@ -15,9 +15,9 @@ public static class MerchantLooks
 	const char Mark = '~';
 	const int BrowRow = 19;
 
-	/// <summary>Proprietor with no hand look: the shop's own type, kind <see cref="NpcKind"/> and not the pawn's.</summary>
+	/// <summary>Proprietor with no hand look: a type that keeps a shop (its <see cref="MerchantKind"/> is not None).</summary>
 	public static bool Varies(NpcTypeBlueprint type, MobBlueprint? design)
-		=> type.Merchant.Kind is not NpcKind.Pawn
+		=> type.Merchant.Kind is not MerchantKind.None
 			&& (design == null || design.HairStyle.Trim().Length == 0 && design.PersonName.Trim().Length == 0);
 
 	public static bool IsMens(string styleId) => styleId.StartsWith("hair_m_", StringComparison.OrdinalIgnoreCase);

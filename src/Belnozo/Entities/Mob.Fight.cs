@@ -21,6 +21,9 @@ public sealed partial class Mob
     /// <summary>Whether the aim is drawn: aiming, or a throw on its way.</summary>
     public bool AimShown => Aiming || ThrowProgress > 0f;
     public float AimPitch { get; set; }
+
+    /// <summary>Held in its aim: the fight leaves its aim and line as they stand.</summary>
+    public bool FreezeAim { get; set; }
     public float AimBlend { get; set; }
     public float FireRecoil { get; set; }
     public float OffFireRecoil { get; set; }

@@ -314,6 +314,9 @@ public sealed partial class Mob : ICombatTarget
         _statuses.Add(new Status(kind, magnitude, duration));
     }
 
+    /// <summary>A lasting poison, as the footage's foes carry into a scene: one a second for 40 seconds.</summary>
+    public void Poison() => AddStatus(StatusKind.Poisoned, 1f, 40f);
+
     public bool HasStatus(StatusKind kind) => _statuses.Exists(s => s.Kind == kind && s.Left > 0f);
 
     /// <summary>What a slow leaves of its pace: one less the strongest slow on it.</summary>
@@ -709,6 +712,14 @@ public sealed partial class Mob : ICombatTarget
         FallCasts = 0;
         Aiming = false;
         _route = null;
+    }
+
+    /// <summary>Breaks off the fight and runs: it stands down, hunts nobody, and flees.</summary>
+    public void BreakAndRun()
+    {
+        StandDown();
+        Hunts = false;
+        State = MobState.Flee;
     }
 
     /// <summary>Wakes it: it is in the fight, as if it had noticed the player.</summary>

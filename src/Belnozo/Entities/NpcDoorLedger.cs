@@ -185,7 +185,7 @@ public sealed class NpcDoorLedger
         {
             // Only X and Z are tested against the footprints, so a leaf is dropped whatever its
             // height.
-            if (record.Leaf.Voxels.Any(c => footprints.Any(f => f.Contains(c.X, c.Z))))
+            if (record.Leaf.Voxels.Any(c => footprints.Any(f => f.Contains(c.Item1, c.Item3))))
             {
                 _scratch.Add(record);
             }

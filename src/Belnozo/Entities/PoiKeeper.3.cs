@@ -385,7 +385,7 @@ public sealed partial class PoiKeeper
     }
 
     /// <summary>Who is in it.</summary>
-    public IReadOnlyList<(int Gene, Mob Person)> PeopleOf(PoiFeature feature)
+    public IReadOnlyList<(int Index, Mob Mob)> PeopleOf(PoiFeature feature)
     {
         if (!_holds.TryGetValue((feature.SiteX, feature.SiteZ), out var hold)) return Array.Empty<(int, Mob)>();
         var alive = new List<(int, Mob)>();

@@ -701,7 +701,7 @@ public sealed partial class PoiKeeper
     /// <summary>
     /// When the site has no hold, empty lists and nulls are returned.
     /// </summary>
-    internal (List<Mob>, Mob, Villager, List<Mob>) HoldOfForChecks(PoiFeature feature)
+    internal (List<Mob> People, Mob TraderMob, Villager Trader, List<Mob> Besiegers) HoldOfForChecks(PoiFeature feature)
     {
         if (!_holds.TryGetValue((feature.SiteX, feature.SiteZ), out Hold hold))
         {

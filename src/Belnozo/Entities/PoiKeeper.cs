@@ -490,7 +490,7 @@ public sealed partial class PoiKeeper
         // The tier is taken from where the boss actually stands, after any door or saved-position
         // move.
         int tier = _entities.TierFor((int)position.X, (int)position.Z);
-        Mob resurrected = _entities.SpawnAt(sized, position, tier, persist: true);
+        Mob resurrected = _entities.SpawnAt(sized, position, tier, persistent: true);
         // An empty loot list becomes null rather than an empty table.
         resurrected.LootTable = card.Loot.Count > 0 ? card.Loot : null;
         resurrected.KinPrint = print;

@@ -259,6 +259,23 @@ public sealed class ResourceKeeper
         return new Gathered(material, landed, centre, block, cells.Count);
     }
 
+    /// <summary>
+    /// E at what the eye is on: the sighted node is worked — rock through <see cref="Mine"/>, which may hold it to a
+    /// pickaxe's swing, anything else at once. False when no node is in sight or nothing came of it.
+    /// </summary>
+    public bool Gather(Player player, Vector3 eye, Vector3 forward)
+    {
+        if (Sighted(eye, forward) is not { } at || Yield(_world.GetBlock(at.X, at.Y, at.Z)) is not { } material)
+        {
+            return false;
+        }
+
+        bool Finish() => GatherAt(player, at) is not null;
+        return RockOf(material) is { } rock
+            ? Mine(rock, new Vector3(at.X + 0.5f, at.Y + 0.5f, at.Z + 0.5f), Finish)
+            : Finish();
+    }
+
     /// <summary>How big the puff is for a node of so many blocks.</summary>
     public static float PuffSize(int blocks) =>
         MathF.Min(2f, 0.6f + blocks * 0.12f);

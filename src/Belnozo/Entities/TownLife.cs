@@ -649,7 +649,7 @@ public sealed class TownLife
             MobPath.ReadBlock read = _manners is { Ready: true } man && !_searching.Person.OpensDoors
                 ? plain.GetBlock : open.GetBlock; // see DoorsOpen
             _search = new MobPath.Search(read, _searching.Person.Feet, _searching.Goal, Villager.Height, Villager.Width,
-                SearchBudget, 150, walkOver: false);
+                SearchBudget, 150);
         }
         var agent = _searching;
         // Advance returns false while the search still has nodes left to work; the same agent is

@@ -72,7 +72,7 @@ public sealed class VillageReports
                 people.Add(PersonKey(npcTypeBlueprint.Display));
         }
 
-        return (new am<string>(System.Linq.Enumerable.ToArray(stalls)), new am<string>(System.Linq.Enumerable.ToArray(people)));
+        return (System.Linq.Enumerable.ToArray(stalls), System.Linq.Enumerable.ToArray(people));
     }
 
     /// <summary>

@@ -45,11 +45,10 @@ public static class FishBook
     public const float FightGraceSeconds = 0.6f;
 
     /// <summary>
-    /// Plains and shallow caves share the plains unique; every other biome is its own home.
+    /// Every land biome is its own home.
     /// </summary>
     public static Belnozo.World.Biome FreshHome(
-        Belnozo.World.Biome biome) => biome is Belnozo.World.Biome.Plains or
-        Belnozo.World.Biome.CavesShallow ? Belnozo.World.Biome.Plains : biome;
+        Belnozo.World.Biome biome) => biome;
     public static FishSpecies UniqueTo(
         Belnozo.World.Biome biome) {
         Belnozo.World.Biome Home = FreshHome(biome);
@@ -89,16 +88,16 @@ public static class FishBook
         Catfish = new("catfish", "Catfish", 1, 0.92f, FishPlan.Fish, "#5A5248", "#C8BEA8", "#3A342E");
         Walleye = new("walleye", "Walleye", 1, 0.76f, FishPlan.Fish, "#B8A050", "#F0EAD0", "#6A5A2A");
         Bonefin = new("bonefin", "Bonefin", 2, 1.25f, FishPlan.Fish, "#D8D2C0", "#EFEADC", "#8A8274",
-            Home: Belnozo.World.Biome.Tundra, Skeleton: true);
+            Home: Belnozo.World.Biome.Hollows, Skeleton: true);
         Uniques =
         [
             new("golden_trout", "Golden Trout", 2, 1.22f, FishPlan.Fish, "#C99A2E", "#F2D57A", "#E07B39", Home: Belnozo.World.Biome.Forest),
-            new("mossback_pike", "Mossback Pike", 2, 1.42f, FishPlan.Fish, "#4F6B2E", "#C9C79A", "#2F4A1E", Home: Belnozo.World.Biome.Rainforest),
+            new("mossback_pike", "Mossback Pike", 2, 1.42f, FishPlan.Fish, "#4F6B2E", "#C9C79A", "#2F4A1E", Home: Belnozo.World.Biome.Plains),
             new("dune_gar", "Dune Gar", 2, 1.50f, FishPlan.Eel, "#C2A06A", "#EAD9B0", "#8A6A3A", Home: Belnozo.World.Biome.WickedPlains),
             new("ridge_char", "Ridge Char", 2, 1.26f, FishPlan.Fish, "#5B6E7A", "#E86A4A", "#F0F0EA", Home: Belnozo.World.Biome.MegaMountains),
-            new("frostfin_salmon", "Frostfin Salmon", 2, 1.32f, FishPlan.Fish, "#8FB3C9", "#E6F0F5", "#FFFFFF", Home: Belnozo.World.Biome.Alpine),
+            new("frostfin_salmon", "Frostfin Salmon", 2, 1.32f, FishPlan.Fish, "#8FB3C9", "#E6F0F5", "#FFFFFF", Home: Belnozo.World.Biome.Tundra),
             new("summit_sturgeon", "Summit Sturgeon", 2, 1.80f, FishPlan.Fish, "#6B6E70", "#C9C2B0", "#3D3F40", Home: Belnozo.World.Biome.Mountains),
-            new("duskfin", "Duskfin", 2, 1.30f, FishPlan.Fish, "#4A3560", "#8D7AA8", "#C59BE8", Home: Belnozo.World.Biome.Woodland),
+            new("duskfin", "Duskfin", 2, 1.30f, FishPlan.Fish, "#4A3560", "#8D7AA8", "#C59BE8", Home: Belnozo.World.Biome.Scourlands),
             new("glowcap_eel", "Glowcap Eel", 2, 1.60f, FishPlan.Eel, "#3E5C4A", "#B8E0A0", "#D7F25A", Home: Belnozo.World.Biome.Sporewood),
             new("dustjaw", "Dustjaw", 2, 1.30f, FishPlan.Fish, "#8C6A4A", "#D1B28A", "#5A4030", Home: Belnozo.World.Biome.Desert),
             new("salt_ghost", "Salt Ghost", 2, 1.20f, FishPlan.Fish, "#E8E4DA", "#FFFFFF", "#B8B0A0", Home: Belnozo.World.Biome.Whitepan),

@@ -188,7 +188,7 @@ public sealed class MobDatabase
     }
 
     /// <summary>A person's cells where its avatar draws them, its hair in the colour it chose.</summary>
-    public static IEnumerable<(int, int, int, BlockType)> AvatarCells(MobBlueprint print)
+    public static IEnumerable<(int X, int Y, int Z, BlockType B)> AvatarCells(MobBlueprint print)
     {
         var chosen = Hairstyles.ChosenColour(print);
         var cells = print.Cells.Count == 0 && print.CellsPacked is { Length: > 0 } packed ? MobCellPacking.Unpack(packed) : print.Cells;

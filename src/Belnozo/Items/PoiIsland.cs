@@ -4,7 +4,7 @@ using Belnozo.World.Farlands;
 namespace Belnozo.Items;
 
 /// <summary>How a point of interest's island is shaped.</summary>
-public sealed class PoiIsland
+public sealed record PoiIsland
 {
     /// <summary>The most cells <see cref="Pad"/> may be.</summary>
     public const int MaxPad = 16;

@@ -234,7 +234,7 @@ public sealed partial class CharacterRig : IDisposable
 		_pivot = body.LocalPivot;
 	}
 
-	internal (VoxelModel, VoxelModel, VoxelModel, VoxelModel, VoxelModel, VoxelModel) Parts
+	internal (VoxelModel Body, VoxelModel Hair, VoxelModel LegLeft, VoxelModel LegRight, VoxelModel ArmLeft, VoxelModel ArmRight) Parts
 		=> (_body, _hair, _legLeft, _legRight, _armLeft, _armRight);
 
 	/// <summary>Hair shows only while nothing is worn on the head.</summary>

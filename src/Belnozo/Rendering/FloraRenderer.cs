@@ -392,6 +392,23 @@ public sealed partial class FloraRenderer : IDisposable
         FarInstances = _main.FarCount;
     }
 
+    /// <summary>
+    /// The clutter of a run that straddles the clutter reach: only the instances inside it are
+    /// kept, and the shader fades those in the last stretch before it.
+    /// </summary>
+    private void AddClutter(Bucket bucket, ReadOnlySpan<FloraInstance> instances)
+    {
+        var reachSq = _clutterReach * _clutterReach;
+        foreach (ref readonly var instance in instances)
+        {
+            var dx = instance.X + 0.5f - _eye.X;
+            var dy = instance.Y + 0.5f - _eye.Y;
+            var dz = instance.Z + 0.5f - _eye.Z;
+            if (dx * dx + dy * dy + dz * dz < reachSq)
+                bucket.Add(instance);
+        }
+    }
+
     private static void Clear(Pass pass)
     {
         pass.Runs.Clear();

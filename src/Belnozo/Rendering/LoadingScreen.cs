@@ -63,7 +63,7 @@ public static class LoadingScreen
         alpha = MathF.Min(alpha, 1f);
         // Clamped so the fill can never run past the bar's end.
         done = Math.Clamp(done, 0f, 1f);
-        w.Ui.Rect(0, 0, width, height, MainMenu.PlateWith(alpha));
+        w.Ui.Rect(0, 0, width, height, Core.MainMenu.PlateWith(alpha));
 
         var cx = width * 0.5f;
         var cy = height * 0.5f;

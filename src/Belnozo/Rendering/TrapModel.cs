@@ -111,7 +111,7 @@ public static class TrapPose
     public static bool AllModelsPresent()
     {
         foreach (string id in Assets)
-            if (BlockArtContract.AssetReachable(id) is null) return false;
+            if (BuildingDesign.ResolveAsset(id) is null) return false;
         return true;
     }
 

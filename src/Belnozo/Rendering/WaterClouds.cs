@@ -31,6 +31,43 @@ public sealed partial class WaterClouds : IDisposable
     public bool Fresh { get; private set; }
 
     /// <summary>
+    /// The cube the clouds are captured into, one colour face at a time, with a shared depth
+    /// buffer so the cloud boxes sort among themselves.
+    /// </summary>
+    public unsafe WaterClouds(GL gl)
+    {
+        _gl = gl;
+        _cube = gl.GenTexture();
+        gl.BindTexture(TextureTarget.TextureCubeMap, _cube);
+        // All six faces get storage, including the one below that is never drawn, so the cube is
+        // complete and samples as transparent there.
+        for (int i = 0; i < 6; i++)
+            gl.TexImage2D(TextureTarget.TextureCubeMapPositiveX + i, 0, InternalFormat.Rgba8,
+                Size, Size, 0, PixelFormat.Rgba, PixelType.UnsignedByte, null);
+        gl.TexParameter(TextureTarget.TextureCubeMap, TextureParameterName.TextureMinFilter, (int)GLEnum.Linear);
+        gl.TexParameter(TextureTarget.TextureCubeMap, TextureParameterName.TextureMagFilter, (int)GLEnum.Linear);
+        gl.TexParameter(TextureTarget.TextureCubeMap, TextureParameterName.TextureWrapS, (int)GLEnum.ClampToEdge);
+        gl.TexParameter(TextureTarget.TextureCubeMap, TextureParameterName.TextureWrapT, (int)GLEnum.ClampToEdge);
+        gl.TexParameter(TextureTarget.TextureCubeMap, TextureParameterName.TextureWrapR, (int)GLEnum.ClampToEdge);
+        gl.BindTexture(TextureTarget.TextureCubeMap, 0);
+
+        _depth = gl.GenRenderbuffer();
+        gl.BindRenderbuffer(RenderbufferTarget.Renderbuffer, _depth);
+        gl.RenderbufferStorage(RenderbufferTarget.Renderbuffer, InternalFormat.DepthComponent24, Size, Size);
+        gl.BindRenderbuffer(RenderbufferTarget.Renderbuffer, 0);
+
+        gl.GetInteger(GetPName.DrawFramebufferBinding, out int prior);
+        _fbo = gl.GenFramebuffer();
+        gl.BindFramebuffer(FramebufferTarget.Framebuffer, _fbo);
+        gl.FramebufferTexture2D(FramebufferTarget.Framebuffer, FramebufferAttachment.ColorAttachment0,
+            Faces[0].Item1, _cube, 0);
+        gl.FramebufferRenderbuffer(FramebufferTarget.Framebuffer, FramebufferAttachment.DepthAttachment,
+            RenderbufferTarget.Renderbuffer, _depth);
+        _complete = gl.CheckFramebufferStatus(FramebufferTarget.Framebuffer) == GLEnum.FramebufferComplete;
+        gl.BindFramebuffer(FramebufferTarget.Framebuffer, (uint)prior);
+    }
+
+    /// <summary>
     /// Right-handed perspective with a 90-degree field and square aspect, so each face covers
     /// exactly one cube side; near must differ from far.
     /// </summary>

@@ -23,6 +23,10 @@ public sealed class Widgets
     public const float SlotGap = 6f;
     public const float SlotPitch = 82f;
 
+    /// <summary>Text scales: a window's title, and the words of its rows.</summary>
+    public const int Large = 3;
+    public const int Body = 2;
+
     /// <summary>Panel colours. One accent, used for the one thing that matters: what is selected.</summary>
     public static readonly Vector4 Panel = new(0.06f, 0.07f, 0.09f, 0.94f);
     public static readonly Vector4 PanelLight = new(0.12f, 0.13f, 0.17f, 0.95f);

@@ -276,7 +276,7 @@ public sealed class WorldBossRig : IDisposable
     /// every skull on a green eye-glow the player never printed, for as long as one lived.</summary>
     public static float[] GlowTable(float level)
     {
-        var glow = EmissiveSpan.ToArray();
+        var glow = Blocks.EmissiveSpan.ToArray();
         foreach (var t in new[] { BlockType.Bone, BlockType.CrystalBloom, BlockType.Lava, BlockType.Eye })
             glow[(byte)t] = Math.Clamp(level, 0f, 1f);
         return glow;

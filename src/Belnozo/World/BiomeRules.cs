@@ -29,8 +29,8 @@ public static class BiomeRules
         var t = new Entry[System.Enum.GetValues<Biome>().Length];
         for (int i = 0; i < t.Length; i++)
             t[i] = new Entry(true, 0, [], [], [], 5, 5, 5);
-        // Void is the one opt-in.
-        t[(byte)Biome.Void] = t[(byte)Biome.Void] with { Rings = [1, 2, 3, 4] };
+        // The floating islands are the one opt-in.
+        t[(byte)Biome.FloatingIslands] = t[(byte)Biome.FloatingIslands] with { Rings = [1, 2, 3, 4] };
         return t;
     }
 

@@ -38,4 +38,7 @@ public enum BlockType : byte
     /// them.
     /// </summary>
     Brick, Flax, FlaxBloom,
+    /// <summary>The cells of a machine that moves in the world, its body to its legs; kept
+    /// together, since a tear checks them as one range.</summary>
+    MovingCell, MovingCellLeg,
 }

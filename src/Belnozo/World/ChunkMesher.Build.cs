@@ -11,7 +11,7 @@ public static partial class ChunkMesher
     /// <paramref name="size"/> tall, read through <paramref name="n"/> in window coordinates. The
     /// origin is the window's world position, which seeds each cell's tint.
     /// </summary>
-    private static MeshData Build<TVoxels, TLight>(TVoxels n, int size, int originX, int originY, int originZ, TLight light,
+    internal static MeshData Build<TVoxels, TLight>(TVoxels n, int size, int originX, int originY, int originZ, TLight light,
         int layers, FloraLibrary flora, IWaterCurrent current)
         where TVoxels : struct, IVoxelReader
         where TLight : struct, ILightReader

@@ -265,7 +265,7 @@ public static class FisherHutSelfTest
             }
         // The dock starts at x 97 on the west bank at row z 16 and runs +x for 8 columns, to x
         // 104. It comes down from 106 to a deck at 102.
-        var pier = new PierFeature(start: 97, drift: 16, dirX: 1, dirZ: 0, top: 106, deck: 102, length: 8);
+        var pier = new PierFeature(x: 97, z: 16, dx: 1, dz: 0, top: 106, deck: 102, head: 8);
         pier.Stamp(chunk);
         for (int i = 0; i < pier.Length; i++)
         {
@@ -395,10 +395,10 @@ public static class FisherHutSelfTest
         if (StructureLibrary.Find("cottage_small") == null) return Say("FLOOR: no cottage_small");
         var land = new HillLand();
         PoiBlueprint hut = Hut("fisherman");
-        // chosenSide (1, 0) opens the yard's east side, the bank. `reaches` lets the ground ease
+        // openSide (1, 0) opens the yard's east side, the bank. `smooth` lets the ground ease
         // into the hill instead of terracing it.
-        var smooth = new PoiFeature(hut, 0, 0, 120, land, 120, reaches: true, chosenSide: (1, 0));
-        var rough = new PoiFeature(hut, 0, 0, 120, land, 120, reaches: false);
+        var smooth = new PoiFeature(hut, 0, 0, 120, land, 120, smooth: true, openSide: (1, 0));
+        var rough = new PoiFeature(hut, 0, 0, 120, land, 120, smooth: false);
         int easedStep = 0, claiming = 0;
         // The loop compares neighbouring columns from x -40 up to the pair (-9, -8), which covers
         // the hill and the yard's west edge.
@@ -439,10 +439,10 @@ public static class FisherHutSelfTest
         string dir = Path.Combine(Path.GetTempPath(), "belnozo-fisherhut-keeper-" + Guid.NewGuid().ToString("N"));
         try
         {
-            var items = new ItemDatabase(Path.Combine(dir, "items"), seedDefaults: true); items.Load();
+            var items = new ItemDatabase(Path.Combine(dir, "items"), seedDerived: true); items.Load();
             var mobs = new MobDatabase(Path.Combine(dir, "mobs")); mobs.Load();
             var world = new VoxelWorld(null!, 6);
-            var entities = new EntityManager(world, items, hostileRadius: 3, mobs) { SuppressWildSpawns = true };
+            var entities = new EntityManager(world, items, seed: 3, mobs) { SuppressWildSpawns = true };
             var keeper = new PoiKeeper(world, entities, items, mobs, 1);
             var all = new List<Villager>(); keeper.Villagers = all;
             var land = new FlatLand(120);
@@ -500,11 +500,11 @@ public static class FisherHutSelfTest
         string dir = Path.Combine(Path.GetTempPath(), "belnozo-fisherhut-portal-" + Guid.NewGuid().ToString("N"));
         try
         {
-            var items = new ItemDatabase(Path.Combine(dir, "items"), seedDefaults: true); items.Load();
+            var items = new ItemDatabase(Path.Combine(dir, "items"), seedDerived: true); items.Load();
             var mobs = new MobDatabase(Path.Combine(dir, "mobs")); mobs.Load();            // the shipped creature library: no merchant mob
             var npcs = new NpcTypeDatabase(Path.Combine(dir, "types")); npcs.Load();
             var world = new VoxelWorld(null!, 6);
-            var entities = new EntityManager(world, items, hostileRadius: 3, mobs) { SuppressWildSpawns = true };
+            var entities = new EntityManager(world, items, seed: 3, mobs) { SuppressWildSpawns = true };
             var land = new FlatLand(120);
             var hut = new PoiFeature(Hut("fisherman"), 3000, 3000, 120, land);
             int tier = WorldRings.TierAt(3000, 3000);

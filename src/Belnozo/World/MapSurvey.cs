@@ -34,6 +34,7 @@ public sealed class MapSurvey
 
         int count = Cells * Cells;
         var heights = new int[count];
+        var inks = new CellInk[count];
         _biome = new Biome[count];
         _tree = new bool[count];
         Parallel.For(0, Cells, cz =>
@@ -44,20 +45,23 @@ public sealed class MapSurvey
                 int i = cx + cz * Cells;
                 heights[i] = generator.NaturalHeight(wx, wz);
                 _biome[i] = generator.GetBiome(wx, wz);
-                _tree[i] = heights[i] > generator.SeaLevel && TreeChance(_biome[i]) > Noise(wx, wz);
+                inks[i] = InkCell(generator, wx, wz, Stride);
+                _tree[i] = !inks[i].Sea && !inks[i].Lake && inks[i].Cover != RoadCover
+                    && TreeChance(_biome[i]) > Noise(wx, wz);
             }
         });
         int sea = generator.SeaLevel;
         BaseY = Math.Min(sea, heights.Min());
-        int highest = Math.Max(sea, heights.Max());
+        int highest = Math.Max(sea, inks.Max(ink => ink.Shown));
         Layers = (highest - BaseY) / VerticalStride + 1;
         _top = new int[count];
         _cover = new BlockType[count];
         for (int i = 0; i < count; i++)
         {
-            bool wet = heights[i] < sea;
-            _top[i] = (Math.Max(heights[i], wet ? sea : heights[i]) - BaseY) / VerticalStride;
-            _cover[i] = wet ? SeaCover : CoverOf(_biome[i], heights[i]);
+            _top[i] = (inks[i].Shown - BaseY) / VerticalStride;
+            _cover[i] = inks[i].Cover;
+            if (inks[i].Lake) RiverCells++;
+            else if (inks[i].Cover == RoadCover) RoadCells++;
         }
         Villages = FindVillages();
         Pois = FindPlaces();
@@ -77,6 +81,12 @@ public sealed class MapSurvey
     /// <summary>The world column the survey was taken round.</summary>
     public int CentreX { get; }
     public int CentreZ { get; }
+
+    /// <summary>Cells inked as fresh water, rivers and lakes alike.</summary>
+    public int RiverCells { get; }
+
+    /// <summary>Cells inked as road.</summary>
+    public int RoadCells { get; }
 
     /// <summary>The world height of layer 0.</summary>
     public int BaseY { get; }
@@ -217,6 +227,86 @@ public sealed class MapSurvey
         Biome.Ocean => SeaCover,
         _ => BlockType.GrassPlains,
     };
+
+    /// <summary>
+    /// What the map inks for one cell: its cover block, the height it is drawn at in voxels, and
+    /// whether it is inked as the sea or as fresh water (a river or a lake).
+    /// </summary>
+    public readonly record struct CellInk(BlockType Cover, int Shown, bool Sea, bool Lake);
+
+    /// <summary>The block the map paints fresh water in, rivers and lakes alike.</summary>
+    public const BlockType FreshCover = BlockType.ClothBolt;
+
+    /// <summary>The block the map paints a road in.</summary>
+    public const BlockType RoadCover = BlockType.Cobble;
+
+    /// <summary>
+    /// The map's ink for the cell of <paramref name="stride"/> voxels round (<paramref name="x"/>,
+    /// <paramref name="z"/>): fresh water where any river or lake lies in the cell, drawn at its
+    /// surface and never under the sea's; else the sea where the ground is under it; else a road
+    /// where one crosses the cell; else the biome's ground, drawn at its natural height.
+    /// </summary>
+    public static CellInk InkCell(TerrainGenerator generator, int x, int z, int stride)
+    {
+        int height = generator.NaturalHeight(x, z);
+        if (IsWaterCell(generator, x, z, stride, out bool sea, out bool lake, out int surface))
+        {
+            return lake
+                ? new CellInk(FreshCover, Math.Max(surface, generator.SeaLevel), false, true)
+                : new CellInk(SeaCover, generator.SeaLevel, true, false);
+        }
+        if (generator.Plans && generator.Roads.RoadWithin(x + 0.5f, z + 0.5f, Math.Max(1, stride) / 2f))
+            return new CellInk(RoadCover, height, false, false);
+        return new CellInk(CoverOf(generator.GetBiome(x, z), height), height, false, false);
+    }
+
+    /// <summary>
+    /// Whether the map inks the cell of <paramref name="stride"/> voxels round (<paramref name="x"/>,
+    /// <paramref name="z"/>) as water: <paramref name="lake"/> where a river's or a lake's water
+    /// lies anywhere in it, <paramref name="sea"/> where there is none and the ground at the
+    /// point is under the sea. Fresh water wins, so a lake whose bed is under the sea is a lake.
+    /// </summary>
+    public static bool IsWaterCell(TerrainGenerator generator, int x, int z, int stride, out bool sea, out bool lake)
+        => IsWaterCell(generator, x, z, stride, out sea, out lake, out _);
+
+    private static bool IsWaterCell(TerrainGenerator generator, int x, int z, int stride, out bool sea, out bool lake, out int surface)
+    {
+        int half = Math.Max(1, stride) / 2;
+        surface = -1;
+        lake = false;
+        if (generator.RiversIfReady() is { } network)
+        {
+            // The lake at the point itself gives the surface; else any lake cell in the square
+            // does. Lake cells are 4 voxels wide, so a sample every 4 voxels meets each of them.
+            int level = network.LakeLevel(x, z);
+            for (int dz = -half; level < 0 && dz <= half; dz += 4)
+                for (int dx = -half; level < 0 && dx <= half; dx += 4)
+                    level = network.LakeLevel(x + dx, z + dz);
+            if (level >= 0)
+            {
+                surface = level;
+                lake = true;
+            }
+            else
+            {
+                // The grid lists a channel up to GridReach past its edge, so the square is read
+                // in pieces whose corners lie within that reach of their middle: a channel's
+                // edge nearer the middle than its corner is in the piece.
+                int piece = Math.Min(Math.Max(1, stride), 32);
+                float corner = piece / 2 * MathF.Sqrt(2f);
+                for (int pz = -half + piece / 2; !lake && pz <= half; pz += piece)
+                    for (int px = -half + piece / 2; !lake && px <= half; px += piece)
+                    {
+                        var sample = network.Sample(x + px, z + pz);
+                        if (sample.Clearance >= 0f && sample.Clearance > corner) continue;
+                        lake = true;
+                        surface = sample.Surface;
+                    }
+            }
+        }
+        sea = !lake && generator.NaturalHeight(x, z) < generator.SeaLevel;
+        return lake || sea;
+    }
 
     private static float TreeChance(Biome biome) => biome switch
     {

@@ -177,7 +177,7 @@ public static class ParallelPlanningSelfTest
                 planner.Register(gated);
                 // A window of 3 gives 49 cells, more than enough to keep four threads busy at
                 // once.
-                if (!planner.PlanAhead(0, 0, window: 3, default).Wait(TimeSpan.FromSeconds(30)))
+                if (!planner.PlanAhead(0, 0, radiusCells: 3, default).Wait(TimeSpan.FromSeconds(30)))
                 {
                     Console.WriteLine("    planning 7x7 cells ahead did not finish inside 30 s");
                     return false;
@@ -200,7 +200,7 @@ public static class ParallelPlanningSelfTest
                     var spin = new FeaturePlanner(seed: 4242 + trial, new LevelGround(64));
                     spin.Register(new CountingSource());
                     // A window of 1 is 3x3, the 9 cells named in the message.
-                    if (!spin.PlanAhead(0, 0, window: 1, default).Wait(TimeSpan.FromSeconds(5)))
+                    if (!spin.PlanAhead(0, 0, radiusCells: 1, default).Wait(TimeSpan.FromSeconds(5)))
                     {
                         Console.WriteLine($"    FLOOR: all {50} plan-aheads of 9 empty cells finish inside "
                             + $"5 s; number {trial + 1} never finished at all");
@@ -228,7 +228,7 @@ public static class ParallelPlanningSelfTest
                 planner.Register(gated);
 
                 using var cancellation = new CancellationTokenSource();
-                var ahead = planner.PlanAhead(0, 0, window: 3, cancellation.Token);
+                var ahead = planner.PlanAhead(0, 0, radiusCells: 3, cancellation.Token);
                 // Cancelling is pointless until all four threads are inside a cell. Waiting for
                 // the countdown makes the cancellation land while exactly four cells are in hand.
                 if (!mustered.Wait(TimeSpan.FromSeconds(20)))
@@ -274,7 +274,7 @@ public static class ParallelPlanningSelfTest
                     var parallel = new TerrainGenerator(seed);
                     var serial = new TerrainGenerator(seed);
                     // A window of 2 is 5x5, giving the 25 cells this check counts.
-                    if (!parallel.Features.PlanAhead(0, 0, window: 2, default).Wait(TimeSpan.FromSeconds(120)))
+                    if (!parallel.Features.PlanAhead(0, 0, radiusCells: 2, default).Wait(TimeSpan.FromSeconds(120)))
                     {
                         Console.WriteLine($"    seed {seed}: planning 25 cells on {4} threads did not finish "
                             + "inside 120 s - which is what a memo waiting on itself looks like");

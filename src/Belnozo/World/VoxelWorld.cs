@@ -223,6 +223,9 @@ public sealed partial class VoxelWorld : IVoxelEditor, IWeatherGround, IDisposab
     /// <summary>The water surface over a column, or -1 where it is dry.</summary>
     public int WaterSurface(int wx, int wz) => _generator.WaterSurface(wx, wz);
 
+    /// <summary>The height of the ground the terrain itself laid down.</summary>
+    public int GroundHeight(int wx, int wz) => _generator.NaturalHeight(wx, wz);
+
     /// <summary>The share of the open sea's swell that reaches a place: all of it but for a river's own flow.</summary>
     public float SwellShareAt(float x, float z)
     {

@@ -102,6 +102,12 @@ public readonly struct BiomeInfo
     /// doesn't, so no reader above ever branches on which kind of biome this is.
     /// </summary>
     public CoverMix CoverInForce => Cover.IsDefault ? CoverMix.Default : Cover;
+
+    /// <summary>
+    /// The highest ground the sea still covers: a column whose top is at or under this stands
+    /// in water.
+    /// </summary>
+    public const int WaterWhenBelow = TerrainGenerator.Sea - 1;
 }
 
 public static class Biomes

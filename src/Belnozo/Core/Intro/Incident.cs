@@ -48,7 +48,7 @@ public sealed class IncidentRun : StoryRun
 
     public float InBeat => Clock - BeatAt;
 
-    public List<(int X, int Z, string Id)> Towns { get; } = new();
+    public List<(int X, int Z, string Name)> Towns { get; } = new();
 
     public Dictionary<(int, int), int> Radii { get; } = new();
 
@@ -88,7 +88,7 @@ public sealed class IncidentRun : StoryRun
 
     public Villager? Reported { get; set; }
 
-    public (int X, int Z, string Id)? Town { get; set; }
+    public (int X, int Z, string Name)? Town { get; set; }
 
     public Mob? Mayor { get; set; }
 
@@ -399,7 +399,7 @@ public static class Incident
     public static float LineWaitSeconds(string text) =>
         MathF.Max(MinLineWaitSeconds, Ambush.ReadingSeconds(text) - WaitShortenedSeconds);
 
-    public static bool MayorOf(Villager person, IEnumerable<(int X, int Z, string Id)> towns) =>
+    public static bool MayorOf(Villager person, IEnumerable<(int X, int Z, string Name)> towns) =>
         person.TypeId == MayorType
         && towns.Any(t => t.X == person.Site.Item1 && t.Z == person.Site.Item2);
 

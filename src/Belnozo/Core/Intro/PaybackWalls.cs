@@ -28,7 +28,7 @@ public sealed class PaybackWalls
     public StoryWalls Walls { get; }
 
     /// <summary>The gateway's cells, in world columns.</summary>
-    public IReadOnlyList<(int, int)> GateCells { get; }
+    public IReadOnlyList<(int X, int Z)> GateCells { get; }
 
     /// <summary>The middle of the fence, in world columns.</summary>
     public Vector2 Middle { get; }

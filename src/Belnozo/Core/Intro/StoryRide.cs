@@ -71,10 +71,10 @@ public sealed class StoryRide
     }
 
     /// <summary>The pose at the body's place along the road.</summary>
-    public (Vector3 Point, float Yaw, float Pitch) Car => PoseAt(Along);
+    public (Vector3 Feet, float Facing, float Pitch) Car => PoseAt(Along);
 
     /// <summary>The wagon's pose, a hitch behind.</summary>
-    public (Vector3 Point, float Yaw, float Pitch) Wagon => PoseAt(Along - WagonGap);
+    public (Vector3 Feet, float Facing, float Pitch) Wagon => PoseAt(Along - WagonGap);
 
     /// <summary>A way laid on terrain: the corners rounded by two passes of
     /// Chaikin's rounding, points set <paramref name="step"/> metres apart on the

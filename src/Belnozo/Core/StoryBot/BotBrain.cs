@@ -353,11 +353,11 @@ internal sealed class BotBrain {
     public float TalkBlockedFor;
     public double ScreenSince = -1, ClickAt = -100;
     public int ClickStep;
-    public readonly List<(string, Vector2)> Buttons = new();
+    public readonly List<(string label, Vector2 at)> Buttons = new();
     /// <summary>
     /// The previous frame's buttons, kept to tell a screen whose layout has changed.
     /// </summary>
-    public List<(string, Vector2)> LastButtons = new();
+    public List<(string label, Vector2 at)> LastButtons = new();
     public string SkipWhy = "";
     public double SkipSaidAt = -100;
     public string LastDoing = "", LoggedDoing = "";

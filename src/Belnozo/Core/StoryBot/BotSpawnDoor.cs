@@ -105,8 +105,8 @@ internal sealed class BotSpawnRun
 	public readonly System.Collections.Generic.HashSet<(int X, int Y)> BadBeds = [];
 	public readonly System.Collections.Generic.HashSet<string> NoBed = [];
 	public System.Numerics.Vector3 Stand;
-	public (float X, float Y, float Z, string Scene)? Before;
-	public (float X, float Y, float Z, string Scene)? Known;
+	public (float x, float y, float z, string kind)? Before;
+	public (float x, float y, float z, string kind)? Known;
 	public bool KnownSet;
 	public System.Numerics.Vector3 LastSetPos;
 	/// <summary>
@@ -116,7 +116,7 @@ internal sealed class BotSpawnRun
 	public string LastSetKey = "";
 	public (string Key, System.Numerics.Vector3 Spot, string Name, double At)? Answer;
 	public System.Numerics.Vector3? WorldSpawn;
-	public (float X, float Y, float Z, string Scene)? DiedSpawn;
+	public (float x, float y, float z, string kind)? DiedSpawn;
 	public System.Numerics.Vector3 DiedAt;
 	public bool DiedChecked;
 	public bool DiedInFight;

@@ -99,4 +99,72 @@ internal static partial class D3D11Interop {
         /// </summary>
         public uint Width, Height, MipLevels, ArraySize, Format, SampleCount, SampleQuality, Usage, BindFlags, CpuAccessFlags, MiscFlags;
     }
+
+    /// <summary>
+    /// The first NVIDIA adapter DXGI lists, with its name and LUID. The adapter is held (its
+    /// reference is the caller's to release); false with <paramref name="why"/> when there is none.
+    /// </summary>
+    public static unsafe bool FindNvidia(out Adapter adapter, out string why) {
+        adapter = default;
+        nint factory;
+        try {
+            int hr = CreateDXGIFactory1(in IidDxgiFactory1, out factory);
+            if (hr < 0 || factory == nint.Zero) { why = $"CreateDXGIFactory1 failed (0x{hr:X8})"; return false; }
+        } catch (Exception ex) { why = $"DXGI unavailable ({ex.Message})"; return false; }
+
+        try {
+            // IDXGIFactory1::EnumAdapters1 is slot 12; it fails once the index passes the last adapter.
+            var enumAdapters = (delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)VTable(factory)[12];
+            for (uint i = 0; ; i++) {
+                nint found;
+                if (enumAdapters(factory, i, &found) < 0 || found == nint.Zero) break;
+                // IDXGIAdapter1::GetDesc1 is slot 10.
+                var getDesc = (delegate* unmanaged[Stdcall]<nint, nint, int>)VTable(found)[10];
+                nint raw = Marshal.AllocHGlobal(Marshal.SizeOf<AdapterDesc1>());
+                try {
+                    if (getDesc(found, raw) >= 0) {
+                        var desc = Marshal.PtrToStructure<AdapterDesc1>(raw);
+                        if (desc.VendorId == NvidiaVendorId) {
+                            ulong luid = (ulong)(uint)desc.LuidHigh << 32 | desc.LuidLow;
+                            adapter = new Adapter(found, desc.Description.TrimEnd('\0'), luid);
+                            why = "";
+                            return true;
+                        }
+                    }
+                } finally { Marshal.FreeHGlobal(raw); }
+                Release(found);
+            }
+        } finally { Release(factory); }
+        why = "no NVIDIA adapter was found";
+        return false;
+    }
+
+    /// <summary>
+    /// A 2D texture of one level and one slice on <paramref name="device"/>, in the given DXGI
+    /// format with the given bind flags; zero when the device refuses it.
+    /// </summary>
+    public static unsafe nint CreateTexture(nint device, int width, int height, uint format, uint bindFlags) {
+        if (device == nint.Zero || width <= 0 || height <= 0) return nint.Zero;
+        var desc = new Texture2DDesc {
+            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1, Format = format,
+            SampleCount = 1, SampleQuality = 0, Usage = 0, BindFlags = bindFlags, CpuAccessFlags = 0, MiscFlags = 0,
+        };
+        // ID3D11Device::CreateTexture2D is slot 5, after IUnknown's three, CreateBuffer and CreateTexture1D.
+        var create = (delegate* unmanaged[Stdcall]<nint, Texture2DDesc*, nint, nint*, int>)VTable(device)[5];
+        nint texture;
+        int hr = create(device, &desc, nint.Zero, &texture);
+        return hr < 0 ? nint.Zero : texture;
+    }
+
+    /// <summary>Sends the context's queued commands to the GPU (ID3D11DeviceContext::Flush, slot 111).</summary>
+    public static unsafe void Flush(nint context) {
+        if (context == nint.Zero) return;
+        ((delegate* unmanaged[Stdcall]<nint, void>)VTable(context)[111])(context);
+    }
+
+    /// <summary>Drops one reference to a COM object (IUnknown::Release, slot 2); zero is let through.</summary>
+    public static unsafe void Release(nint com) {
+        if (com == nint.Zero) return;
+        ((delegate* unmanaged[Stdcall]<nint, uint>)VTable(com)[2])(com);
+    }
 }

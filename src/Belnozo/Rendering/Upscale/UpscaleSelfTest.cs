@@ -18,7 +18,7 @@ public static class UpscaleSelfTest
     /// no DLSS, so --self-test stays the build's CI.
     /// </summary>
     [System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "ArrangeObjectCreationWhenTypeEvident")]
-    public static int Run()
+    public static unsafe int Run()
     {
         var failed = 0;
 

@@ -129,6 +129,55 @@ public sealed partial class Upscaler : IDisposable
 
     private static Session? Fail(string why) { Unavailable = why; Log($"DLSS unavailable: {why}"); return null; }
 
+    /// <summary>
+    /// Loads and starts Streamline, finds the NVIDIA adapter and makes the D3D11 device DLSS runs
+    /// on. Null, with <see cref="Unavailable"/> set, when any step fails.
+    /// </summary>
+    private static unsafe Session? Prepare()
+    {
+        if (!OperatingSystem.IsWindows()) return Fail("DLSS needs Windows");
+
+        string directory = AppContext.BaseDirectory;
+        if (!Streamline.Load(directory, out string loadFailure)) return Fail(loadFailure);
+
+        var init = Streamline.Init(directory, (nint)(delegate* unmanaged<uint, byte*, void>)&OnStreamlineLog);
+        if (init != Streamline.Result.Ok) return Fail($"Streamline did not start ({init})");
+
+        if (!D3D11Interop.FindNvidia(out var adapter, out string adapterFailure))
+        {
+            Streamline.Shutdown();
+            return Fail(adapterFailure);
+        }
+
+        var supported = Streamline.IsDlssSupported(adapter.Luid);
+        if (supported != Streamline.Result.Ok)
+        {
+            D3D11Interop.Release(adapter.Native);
+            Streamline.Shutdown();
+            return Fail($"DLSS is not supported on {adapter.Name} ({supported})");
+        }
+
+        bool made = D3D11Interop.CreateDevice(adapter.Native, out nint device, out nint context, out string deviceFailure);
+        D3D11Interop.Release(adapter.Native);
+        if (!made)
+        {
+            Streamline.Shutdown();
+            return Fail(deviceFailure);
+        }
+
+        var set = Streamline.SetDevice(device);
+        if (set != Streamline.Result.Ok)
+        {
+            Streamline.Shutdown();
+            D3D11Interop.Release(context);
+            D3D11Interop.Release(device);
+            return Fail($"Streamline refused the D3D11 device ({set})");
+        }
+
+        Log($"Streamline started on {adapter.Name}");
+        return new Session(device, context, adapter.Name);
+    }
+
     // -------- sizes
 
     public string Description { get; }

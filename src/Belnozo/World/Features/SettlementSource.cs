@@ -384,7 +384,7 @@ public sealed class SettlementSource : IFeatureSource
         // ground height.
         if (feature.SaleSignWorld() is var (postX, postZ, postY, postDirX, postDirZ))
             return new HomeSignFeature(prefab.Name, feature.OriginX, feature.OriginZ, postX, postZ,
-                feature.GroundY + postY, postDirX, postDirZ, feature.Rotation, Placed: postY == 0);
+                feature.GroundY + postY, postDirX, postDirZ, feature.Rotation, planted: postY == 0);
 
         int signX, signZ, dirX, dirZ;
         if (feature.DoorWorld() is var (doorX, doorZ, doorDirX, doorDirZ, _))
@@ -414,7 +414,7 @@ public sealed class SettlementSource : IFeatureSource
         }
 
         return new HomeSignFeature(prefab.Name, feature.OriginX, feature.OriginZ, signX, signZ,
-            feature.GroundY, dirX, dirZ, feature.Rotation, Placed: true);
+            feature.GroundY, dirX, dirZ, feature.Rotation, planted: true);
     }
 
     /// <summary>
@@ -521,8 +521,7 @@ public sealed class SettlementSource : IFeatureSource
             pool,
             n => n,
             _ => 1.0,
-            seed: StableChoice.SiteKey((int)random.Next()),
-            label: null);
+            siteKey: random.Next());
 
         return pick is null ? null : StructureLibrary.Prefab(pick, style);
     }

@@ -143,6 +143,10 @@ public sealed class StructureDefinition
     public List<StructureDoor> Doors { get; set; } = new();
 
     public string Role { get; set; } = "";
+
+    /// <summary>Whether a block material is a barrier: the invisible CLIP that stands where a
+    /// building's walls and furniture stop a walker.</summary>
+    public static bool IsBarrier(string material) => material is "CLIP";
 }
 
 // The structure files on disk, loaded once and cached. Special buildings

@@ -25,6 +25,9 @@ public sealed class StructureRandom
         return _state * 0x2545F4914F6CDD1DUL;
     }
 
+    /// <summary>A whole 64-bit draw, for seeding the next stream down.</summary>
+    public ulong Next() => NextBits();
+
     /// <summary>A draw in [0, <paramref name="max"/>); 0 when max is 0 or less.</summary>
     public int Next(int max) => max <= 0 ? 0 : (int)((NextBits() >> 33) % (ulong)max);
 

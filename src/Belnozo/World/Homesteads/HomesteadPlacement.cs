@@ -699,7 +699,7 @@ public static class HomesteadPlacement
         WildProviders.Features(found, Array.Empty<SettlementSite>(), rules, strokes);
         var public_ = new List<IWildKeepOut>();
         public_.AddRange(strokes.Where(k => k.Shape.Type == KeepOutKind.Stroke
-            && (k.Kind is OffenderKind.Wall or OffenderKind.Path or OffenderKind.Road
+            && (k.Kind is OffenderKind.Bridge or OffenderKind.Tunnel or OffenderKind.Road
                 or OffenderKind.Travel)));
         return public_;
     }
