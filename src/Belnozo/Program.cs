@@ -1993,7 +1993,7 @@ internal partial class Program
                     site.X + site.Radius, site.Z + site.Radius);
                 gen.Features.Collect(area, buf);
                 // A site counts as walled if any wall feature lies in that square.
-                bool walled = buf.Any(f => f is SiteWallFeature);
+                bool walled = buf.Any(f => f is VillageWallFeature);
                 Console.WriteLine($"  {site.Name} at ({site.X},{site.Z}), radius {site.Radius}, biome {site.Biome}: {(walled ? "WALLED" : "no wall")}");
             }
             return 0;

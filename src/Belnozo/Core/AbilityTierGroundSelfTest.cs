@@ -102,7 +102,7 @@ public static class AbilityTierGroundSelfTest
             foreach (var mob in held) mob.Halt();
         }
 
-        player.Update(yard.World, Dt, wish, wishJump: false, wishDashWhileHeldJump: false, wishDrop: false);
+        player.Update(yard.World, Dt, wish, jump: false, sprintHeld: false, dodge: false);
         entities.Update(Dt, player);
     }
 
@@ -321,7 +321,7 @@ public static class AbilityTierGroundSelfTest
 
             // -Z by ToVoxels(12) places the creature 12 m behind the captain along Z.
             var wolf = Wolf(entities, player.Position + new Vector3(0f, 0f, -WorldScale.ToVoxels(12f)));
-            wolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.Fissure, thrownSpear: false), player);
+            wolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.Fissure), player);
             Run(yard, entities, player, seconds: 2.2f, held: new[] { wolf });
 
             var drawn = cues.Where(c => c.Kind == CueKind.Crack).ToList();
@@ -347,7 +347,7 @@ public static class AbilityTierGroundSelfTest
                 }
             };
             var bossWolf = Wolf(entities2, player2.Position + new Vector3(0f, 0f, -WorldScale.ToVoxels(12f)), kind: boss);
-            bossWolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.Fissure, thrownSpear: false), player2);
+            bossWolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.Fissure), player2);
             Run(yard, entities2, player2, seconds: 2.2f, held: new[] { bossWolf });
             var bossCrack = cues2.FirstOrDefault(c => c.Kind == CueKind.Crack);
             return bossCrack.Kind != default && Near(bossCrack.C, 20f, 0.001f)
@@ -501,7 +501,7 @@ public static class AbilityTierGroundSelfTest
             var farBefore = far.Health;
             var farFeet = far.Feet.Y;
 
-            summoner.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, thrownSpear: false), player);
+            summoner.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam), player);
             var rooted = 0f;
             var farRose = 0f;
             var onLineRose = 0f;
@@ -699,7 +699,7 @@ public static class AbilityTierGroundSelfTest
             var farBefore = far.Health;
             var playerBefore = player.Health;
 
-            summoner.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.BoulderHeave, thrownSpear: false), player);
+            summoner.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.BoulderHeave), player);
             Projectile? boulder = null;
             var stunned = 0f;
             for (var elapsed = 0f; elapsed < 5f; elapsed += Dt)
@@ -848,7 +848,7 @@ public static class AbilityTierGroundSelfTest
                 if (killed)
                 {
                     // A huge blow with no attacker kills the kin outright, to set off the burst.
-                    kin[0].ApplyDamage(1000000f, Vector3.Zero, attacker: null);
+                    kin[0].ApplyDamage(1000000f, Vector3.Zero, source: null);
                     Run(yard, entities, player, seconds: 0.2f, held: new[] { standing });
                 }
                 else
@@ -872,7 +872,7 @@ public static class AbilityTierGroundSelfTest
             var (entities, player, kin) = CallKin(yard, 5);
             var between = Wolf(entities, kin[0].Feet + AcrossOf(player) * WorldScale.ToVoxels(2f));
             var beforeOne = between.Health;
-            kin[0].ApplyDamage(1000000f, Vector3.Zero, attacker: null);
+            kin[0].ApplyDamage(1000000f, Vector3.Zero, source: null);
             Run(yard, entities, player, seconds: 0.3f, held: new[] { between });
             var once = Lost(between, beforeOne);
             Run(yard, entities, player, seconds: 0.5f, held: new[] { between });
@@ -890,7 +890,7 @@ public static class AbilityTierGroundSelfTest
             var kind = MobKind.Wolf with { SpecialAttacks = new[] { MobSpecialAttack.SummonKin } };
 
             var summoner = Wolf(entities, player.Position + new Vector3(0f, 0f, -WorldScale.ToVoxels(12f)), kind: kind);
-            summoner.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.SummonKin, thrownSpear: false), player);
+            summoner.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.SummonKin), player);
             Run(yard, entities, player, seconds: 1.6f, held: new[] { summoner });
 
             var kin = entities.Mobs.Where(m => m.Summoned && m.SummonedBy == summoner).ToList();
@@ -977,7 +977,7 @@ public static class AbilityTierGroundSelfTest
 
                     // The captain hits across the chains harder.
                     var before = near.Health;
-                    near.ApplyDamage(10f, Vector3.Zero, attacker: player);
+                    near.ApplyDamage(10f, Vector3.Zero, source: player);
                     var taken = before - near.Health;
                     if (!Near(taken, 10f * (1f + row.Vulnerable), 0.01f))
                         return Say($"    a blow of 10 took {taken:0.00} off a bound creature, " +
@@ -994,7 +994,7 @@ public static class AbilityTierGroundSelfTest
                         return Say("    the chain let go and left its bonds on the creature");
 
                     var after = near.Health;
-                    near.ApplyDamage(10f, Vector3.Zero, attacker: player);
+                    near.ApplyDamage(10f, Vector3.Zero, source: player);
                     return Near(after - near.Health, 10f, 0.01f)
                         ? true
                         : Say($"    a freed creature still takes {after - near.Health:0.00} for a blow of 10");
@@ -1211,7 +1211,7 @@ public static class AbilityTierGroundSelfTest
             player.TeachAbility("venomspit", 5);
             var wolf = Wolf(entities, player.Position + new Vector3(0f, 0f, -WorldScale.ToVoxels(10f)));
             wolf.Facing = MathF.PI / 2f;
-            wolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.VenomSpit, thrownSpear: false), player);
+            wolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.VenomSpit), player);
 
             var counted = 0;
             Projectile? glob = null;
@@ -1312,10 +1312,10 @@ public static class AbilityTierGroundSelfTest
             // Half its health gone, so the mend has room.
             var wolf = Wolf(entities, player.Position + new Vector3(0f, 0f, -WorldScale.ToVoxels(12f)));
             // Half health is taken so the mend is not capped at full.
-            wolf.ApplyDamage(wolf.MaxHealth * 0.5f, Vector3.Zero, attacker: player);
+            wolf.ApplyDamage(wolf.MaxHealth * 0.5f, Vector3.Zero, source: player);
             var before = wolf.Health;
 
-            wolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.Regenerate, thrownSpear: false), player);
+            wolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.Regenerate), player);
             Run(yard, entities, player, seconds: 2.5f, held: new[] { wolf });
             var after = wolf.Health;
 
@@ -1528,7 +1528,7 @@ public static class AbilityTierGroundSelfTest
 
             var wolf = Wolf(entities, player.Position + Ahead(player) * WorldScale.ToVoxels(10f));
             var bystander = Wolf(entities, player.Position - Ahead(player) * WorldScale.ToVoxels(3f), ally: true);
-            wolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.Burrow, thrownSpear: false), player);
+            wolf.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.Burrow), player);
 
             var sent = 0f;
             for (var elapsed = 0f; elapsed < 2f; elapsed += Dt)

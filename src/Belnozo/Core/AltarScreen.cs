@@ -201,7 +201,7 @@ internal sealed class AltarScreen
         if (learned.Count == 0)
         {
             var (ns, nl) = Widgets.Fit("YOU KNOW NO ABILITY YET - A BOSS MUST TEACH YOU ONE", lw - 20f, 2);
-            _w.LabelCentred(centre, iy + MathF.Floor((RowHeight - GlyphAtlas.Height * ns) * 0.5f), ns, nl,
+            _w.LabelCentred(centre, iy + MathF.Floor((RowHeight - BitmapFont.Height * ns) * 0.5f), ns, nl,
                 CharacterTheme.Future);
         }
         else
@@ -272,14 +272,14 @@ internal sealed class AltarScreen
         {
             bool hot = _w.Hovered(bx, by, btnW, 34f);
             CharacterTheme.GoldButton(_w.Ui, bx, by, btnW, 34f, hot);
-            _w.LabelCentred(bx + btnW * 0.5f, by + MathF.Floor((34f - GlyphAtlas.Height * 2) * 0.5f), 2,
+            _w.LabelCentred(bx + btnW * 0.5f, by + MathF.Floor((34f - BitmapFont.Height * 2) * 0.5f), 2,
                 label, CharacterTheme.GoldInk);
             _w.Hot(bx, by, btnW, 34f, () => Raise(ability));
         }
         else
         {
             CharacterTheme.Raised(_w.Ui, bx, by, btnW, 34f);
-            _w.LabelCentred(bx + btnW * 0.5f, by + MathF.Floor((34f - GlyphAtlas.Height * 2) * 0.5f), 2,
+            _w.LabelCentred(bx + btnW * 0.5f, by + MathF.Floor((34f - BitmapFont.Height * 2) * 0.5f), 2,
                 label, CharacterTheme.Future);
         }
     }

@@ -182,7 +182,7 @@ public sealed class ArmourShellView
     }
 
     // What the cursor is over, for checks: its kind, cell and face direction. Null when nothing is.
-    internal (FacetKind Kind, ArmourSide Side, int X, int Y, int Z, int Nx, int Ny, int Nz)? HoveredForChecks
+    internal (FacetKind Kind, ArmourSide Side, int X, int Y, int Z, int Dx, int Dy, int Dz)? HoveredForChecks
     {
         get
         {
@@ -211,12 +211,27 @@ public sealed class ArmourShellView
         return null;
     }
 
-    // Every drawn face's kind (body, block or detail), the cell it belongs to, its direction and how
-    // it is drawn — read here, not by a test reaching into `_facets` directly.
-    internal IReadOnlyList<(FacetKind Kind, ArmourSide Side, int X, int Y, int Z, int Nx, int Ny, int Nz, bool Outline, Vector4 Fill)> FacetsForChecks =>
+    // The face drawn on top at a point, detail skipped, as FacetsForChecks reads it; null where
+    // there is none.
+    internal (FacetKind Kind, ArmourSide Side, int X, int Y, int Z, int Dx, int Dy, int Dz, bool Builds)? TopFacetForChecks(Vector2 point)
+    {
+        for (int i = _facets.Count - 1; i >= 0; i--)
+        {
+            var f = _facets[i];
+            if (f.Kind == FacetKind.Detail || !Widgets.InQuad(f.Quad, point)) continue;
+            return (f.Kind, f.Source.Side, f.Source.X, f.Source.Y, f.Source.Z, f.Normal.X, f.Normal.Y, f.Normal.Z, f.Target != null);
+        }
+
+        return null;
+    }
+
+    // Every drawn face's kind (body, block or detail), the cell it belongs to, its direction,
+    // whether a click on it builds, and its colour — read here, not by a test reaching into
+    // `_facets` directly.
+    internal IReadOnlyList<(FacetKind Kind, ArmourSide Side, int X, int Y, int Z, int Dx, int Dy, int Dz, bool Builds, Vector4 Colour)> FacetsForChecks =>
         [.. _facets.Select(f =>
             (f.Kind, f.Source.Side, f.Source.X, f.Source.Y, f.Source.Z, f.Normal.X, f.Normal.Y, f.Normal.Z,
-                f.Outline, f.Fill))];
+                f.Target != null, f.Fill))];
 
     // A fixed hue per layer; layers past the last share its hue.
     internal static Vector4 LayerTint(int layer)
@@ -255,7 +270,7 @@ public sealed class ArmourShellView
     }
 
     // The current pose, so a caller can put it back after TurnForChecks.
-    internal (float yaw, float pitch) TurnedForChecks => (_yaw, _pitch);
+    internal (float Yaw, float Pitch) TurnedForChecks => (_yaw, _pitch);
 
     // Where a point of the given side lands on screen in the last drawn frame, spread included.
     internal Vector2 ScreenOfForChecks(ArmourSide side, Vector3 point)
@@ -414,11 +429,11 @@ public sealed class ArmourShellView
     private void AddDetailQuad(Vector3 centre, Vector3 normal, Vector4 colour)
         => AddCellFace(centre, normal, colour, outline: false, FacetKind.Detail, default, default, null, null, null);
 
-    // A face looking at you: two dark patches on the front of the body, drawn only for the visuals
-    // kind and only while the front faces the eye.
+    // A face looking at you: two dark patches on the front of the body, drawn only for the helmet
+    // and only while the front faces the eye.
     private void AddEyes(ArmourForgeDesign design)
     {
-        if (design.Kind != MountArmourKind.Visuals) return;
+        if (design.Kind != ArmourPieceKind.Helmet) return;
 
         var front = RotateDir(new Vector3(0f, 0f, 1f));
         if (front.Z <= 0f) return; // facing away — nothing here for it

@@ -334,7 +334,7 @@ public static class DaggerSetSelfTest
         }
 
         // Every shipped weapon: the micro test and the classification agree.
-        var db = new ItemDatabase(Paths.Items, useEmbeddedFallback: true);
+        var db = new ItemDatabase(Paths.Items);
         db.Load();
         var daggers = new List<string>();
         foreach (var weapon in db.Weapons)
@@ -556,7 +556,7 @@ public static class DaggerSetSelfTest
         // Every shipped micro sword against the stock dagger's Reach, and whether its Lunge strikes a creature
         // 0.8 m past that reach.
         var stockReach = ItemDefinition.NewWeapon(Archetype.Dagger).Stat(StatKind.Reach);
-        var shipped = new ItemDatabase(Paths.Items, useEmbeddedFallback: true);
+        var shipped = new ItemDatabase(Paths.Items);
         shipped.Load();
         foreach (var weapon in shipped.Weapons.Where(w => DualPairs.MicroFamily(w) == BladeFamily.Sword))
         {

@@ -45,7 +45,7 @@ public static class DungeonPitSelfTest
             bool again = keeper.Interact(player);
             int paidAgain = player.MaterialCount(ForgeMaterial.CopperOre) - before - paid;
 
-            bool drawnOut = keeper.VisibleProps().Any(p => p.Asset == dungeon.Blueprint.Resources[0].AssetFor() && p.Worked);
+            bool drawnOut = keeper.VisibleProps().Any(p => p.AssetId == dungeon.Blueprint.Resources[0].AssetFor() && p.Spent);
 
             return near == "E  MINE COPPER" && far == null && mined && paid == 3
                    && rig.Ledger.IsWorked(ore) && after == null && !again && paidAgain == 0 && drawnOut
@@ -68,12 +68,12 @@ public static class DungeonPitSelfTest
             // crosses the wait at 30.5 s.
             rig.Ledger.Update(29f);
             bool stillWorked = rig.Ledger.IsWorked(ore) && keeper.Prompt(player) == null
-                && keeper.VisibleProps().Any(p => p.Asset == dungeon.Blueprint.Resources[0].AssetFor() && p.Worked);
+                && keeper.VisibleProps().Any(p => p.AssetId == dungeon.Blueprint.Resources[0].AssetFor() && p.Spent);
 
             rig.Ledger.Update(1.5f);
             bool backAgain = !rig.Ledger.IsWorked(ore)
                 && keeper.Prompt(player) == "E  MINE COPPER"
-                && keeper.VisibleProps().All(p => !p.Worked);
+                && keeper.VisibleProps().All(p => !p.Spent);
 
             int before = player.MaterialCount(ForgeMaterial.CopperOre);
             bool mined = keeper.Interact(player) && player.MaterialCount(ForgeMaterial.CopperOre) - before == 3;
@@ -439,7 +439,7 @@ public static class DungeonPitSelfTest
 
         var mobs = new MobDatabase(Path.Combine(game, "mobs"));
         mobs.Load();
-        var items = new ItemDatabase(Path.Combine(game, "items"), ensureDefaults: true);
+        var items = new ItemDatabase(Path.Combine(game, "items"), true);
         items.Load();
         // gl is null so the voxel world builds no GPU resources; the checks only ask for positions
         // and counts.
@@ -459,7 +459,7 @@ public static class DungeonPitSelfTest
         // openCopy is true so the copy can be entered straight away; the null-forgiving operator
         // means a failed build shows up as a null dereference, caught by Check as a failure.
         var copy = DungeonCopies.Build("dp_probe", 60_000, 60_000, 97,
-            bottomRing: 11, topRing: 13, leftRing: 11, rightRing: 13, openCopy: true, out _)!;
+            11, 13, 11, 13, true, out _)!;
         var player = new Player();
         keeper.Enter(copy, player);
         return new Rig { Dir = game, Keeper = keeper, Feature = copy, Ledger = ledger, Player = player };

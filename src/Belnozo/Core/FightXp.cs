@@ -75,11 +75,11 @@ public static class FightXp
         switch (objective)
         {
             case "kill_the_pack":
-                foes.Add(new Foe("wolf", 1, WorldRings.MobScalesAt(x, z).XpScale,
+                foes.Add(new Foe("wolf", 1, WorldRings.MobScalesAt(x, z).Xp,
                     RewardOf("wolf", mobs, MobKind.Wolf.ExperienceReward), 3));
                 break;
             case "defeat_the_skeleton":
-                foes.Add(new Foe("skeleton", 1, WorldRings.MobScalesAt(x, z).XpScale,
+                foes.Add(new Foe("skeleton", 1, WorldRings.MobScalesAt(x, z).Xp,
                     RewardOf("skeleton", mobs, MobKind.Skeleton.ExperienceReward), 1));
                 break;
             case "survive_the_ambush":
@@ -95,7 +95,7 @@ public static class FightXp
                 if (pois.Find("poi_blackstake_hold") is { } hold)
                 {
                     int tier = WorldRings.TierAt(x, z);
-                    float scale = WorldRings.MobScalesAt(x, z).XpScale;
+                    float scale = WorldRings.MobScalesAt(x, z).Xp;
                     foreach (var spawner in hold.Spawners)
                     {
                         // A spawner whose design is unknown or is a world boss adds no foe and
@@ -120,7 +120,7 @@ public static class FightXp
                         // Every boss counts once, and like the spawners it is priced at the
                         // player's tier and scale.
                         foes.Add(new Foe(boss.Card.Mob, WorldRings.TierAt(x, z),
-                            WorldRings.MobScalesAt(x, z).XpScale,
+                            WorldRings.MobScalesAt(x, z).Xp,
                             Math.Max(0, boss.Card.Override.Apply(blueprint).ExperienceReward), 1));
                     }
                 }

@@ -228,7 +228,7 @@ public static class FishingSelfTest
     {
         foreach (FishSpecies fish in FishBook.All)
         {
-            IReadOnlyList<(int X, int Y, int Z, BlockType Material)> cells = FishModels.Cells(fish);
+            IReadOnlyList<(int X, int Y, int Z, BlockType Material)> cells = FishModels.Cells(fish).ToList();
             // Too few cells to be a drawing of a fish at all.
             if (cells.Count < 40) return Say($"the {fish.Name} is {cells.Count} cells");
             // Every cell must lie inside a 32-block cube on each axis.
@@ -244,7 +244,7 @@ public static class FishingSelfTest
             // Every drawing rests on its canvas floor.
             if (cells.Min(c => c.Y) > 1) return Say($"the {fish.Name} floats {cells.Min(c => c.Y)} cells over its canvas floor");
         }
-        int sharkCells = FishModels.Cells(FishBook.Shark).Count, whaleCells = FishModels.Cells(FishBook.Whale).Count;
+        int sharkCells = FishModels.Cells(FishBook.Shark).Count(), whaleCells = FishModels.Cells(FishBook.Whale).Count();
         // Only the counts are compared, so two drawings of equal cell count would fail.
         if (sharkCells == whaleCells) return Say("the shark and the whale are the same drawing");
         return true;
@@ -252,7 +252,7 @@ public static class FishingSelfTest
 
     private static ItemDatabase Library()
     {
-        ItemDatabase database = new(Paths.Items, savePersistence: true);
+        ItemDatabase database = new(Paths.Items);
         database.Load();
         return database;
     }
@@ -274,7 +274,7 @@ public static class FishingSelfTest
             // The player is hurt first, so a refused raw fish cannot be read as a full player.
             player.ApplyDamage(50f, Vector3.Zero);
             if (player.Eat(raw) != Meal.StillRaw) return Say("raw " + fish.Name + " was not refused as raw");
-            if (!Oven.CanCook(raw)) return Say("the oven will not take a raw " + fish.Name);
+            if (!Oven.CanCook(raw, player.Attributes.Cooking)) return Say("the oven will not take a raw " + fish.Name);
         }
         return true;
     }
@@ -384,7 +384,7 @@ public static class FishingSelfTest
         // The character state IS the creature's: standing where its captain stands,
         // facing as they face and walking as they walk.
         Player player = new() { Position = new Vector3(10f, 200f, -4f) };
-        (CreatureHold.ShooterState body, Vector3 at) = SceneRenderer.SkeletonFrameOf(player, aiming: true, attacking: true, handled: null);
+        (CreatureHold.ShooterState body, Vector3 at) = SceneRenderer.SkeletonFrameOf(player, hasLegs: true, hasArms: true, grip: null);
         CharacterState captain = CharacterState.Of(player);
         // The skeleton is drawn at the player's own position to within a ten-thousandth.
         if (Vector3.Distance(at, captain.Position) > 0.0001f) return Say("the skeleton does not stand where the captain stands");
@@ -394,15 +394,15 @@ public static class FishingSelfTest
         // A pole in the hand is no weapon, and the creature does not swing one.
         ItemDatabase database = Library();
         player.EquipDirect(database.Find("fishing_pole")!.Clone());
-        (body, _) = SceneRenderer.SkeletonFrameOf(player, aiming: true, attacking: true, handled: null);
+        (body, _) = SceneRenderer.SkeletonFrameOf(player, hasLegs: true, hasArms: true, grip: null);
         if (body.Held is not null) return Say("the skeleton holds the pole as a weapon");
 
         // And when the captain lands a catch, the catch clip turns the skeleton too.
         AnimationLibrary.Load(Path.Combine(Paths.ContentRoot, "animations"), new SoundBank(Paths.Sfx).Has);
-        player.Animation.Start(AnimationLibrary.TryGet("fish-catch")!, onFinished: null);
+        player.Animation.Start(AnimationLibrary.TryGet("fish-catch")!);
         // 1.5 s into the clip is when the turn ends, with the catch held up.
         player.Animation.Tick(1.5f, []); // the turn and the catch held up
-        (CreatureHold.ShooterState posed, _) = SceneRenderer.SkeletonFrameOf(player, aiming: true, attacking: true, handled: null);
+        (CreatureHold.ShooterState posed, _) = SceneRenderer.SkeletonFrameOf(player, hasLegs: true, hasArms: true, grip: null);
         // Half round either way - the answer can be pi by either way.
         float turned = MathF.IEEERemainder(posed.Facing - player.VisualFacing, 2f * MathF.PI);
         // IEEERemainder folds the turn into minus pi to pi, where half a turn can come out as
@@ -435,16 +435,16 @@ public static class FishingSelfTest
     {
         int sea = 92;
         // A pond four blocks at its deepest, above the sea - fresh, and the plains' own.
-        FishingSpot pond = FishingWaters.Classify(Basin(sea + 20, sea + 16), biome: null, 0, 0, sea + 20);
+        FishingSpot pond = FishingWaters.Classify(Basin(sea + 20, sea + 16), generator: null, 0, 0, sea + 20);
         // Basin(sea + 20, sea + 16) holds water from sea + 16 to sea + 19, so the pond is four
         // blocks deep.
         if (pond.Water != FishWater.Fresh || pond.Biome != Biome.Plains || pond.DepthVoxels != 4)
             return Say($"the pond reads {pond.Water} {pond.Biome} {pond.DepthVoxels} deep");
         // At the sea's own level, both ways: the deep sea begins about ten metres down.
         int ten = (int)MathF.Ceiling(V(10f));
-        FishingSpot shallow = FishingWaters.Classify(Basin(sea, sea - ten + 3), biome: null, 0, 0, sea);
+        FishingSpot shallow = FishingWaters.Classify(Basin(sea, sea - ten + 3), generator: null, 0, 0, sea);
         if (shallow.Water != FishWater.Beach) return Say($"shallow sea reads {shallow.Water}");
-        FishingSpot deep = FishingWaters.Classify(Basin(sea, sea - ten - 2), biome: null, 0, 0, sea);
+        FishingSpot deep = FishingWaters.Classify(Basin(sea, sea - ten - 2), generator: null, 0, 0, sea);
         return deep.Water == FishWater.DeepSea || Say($"deep sea reads {deep.Water}");
     }
 
@@ -457,7 +457,7 @@ public static class FishingSelfTest
         Vector3 eyes = new(-V(8f), sea + 20 + 1, 0f);
         Vector3 origin = eyes + new Vector3(-V(3f), V(2.5f), 0f);
         Vector3 onTheCross = new(eyes.X + V(6f), sea + 20, 0f);
-        FishingSpot? hit = FishingWaters.CastTarget(world, null, origin, onTheCross - origin, eyes, within: true);
+        FishingSpot? hit = FishingWaters.CastTarget(world, null, origin, onTheCross - origin, eyes, classify: true);
         if (hit is not { } spot) return Say("no cast onto open water");
         if (spot.Water != FishWater.Fresh || spot.Top != sea + 20)
             return Say($"it landed in {spot.Water} at {spot.Top}");
@@ -468,11 +468,11 @@ public static class FishingSelfTest
 
         // A bank square between the caster and the lure: nothing goes through the land.
         FishingSpot? blocked = FishingWaters.CastTarget(
-            Basin(sea + 20, sea + 10, wallAtX: (int)(eyes.X + V(2f))), null, origin, onTheCross - origin, eyes, within: true);
+            Basin(sea + 20, sea + 10, wallAtX: (int)(eyes.X + V(2f))), null, origin, onTheCross - origin, eyes, classify: true);
         if (blocked is not null) return Say("a cast went through a bank");
 
         // And it stops at the cast's reach whatever the look, if the caster looks out.
-        FishingSpot? far = FishingWaters.CastTarget(world, null, origin, new(1f, 0.02f, 0f), eyes, within: true);
+        FishingSpot? far = FishingWaters.CastTarget(world, null, origin, new(1f, 0.02f, 0f), eyes, classify: true);
         if (far is not { } reached) return Say("no cast to the horizon");
         float toTheHorizon = (reached.Surface.X - eyes.X) / 2f;
         return MathF.Abs(toTheHorizon - 13f) <= 0.6f || Say($"the long cast went {toTheHorizon:0.0} m");
@@ -854,7 +854,7 @@ public static class FishingSelfTest
         foreach (string clip in Game.RodClips)
         {
             Player angler = new() { Position = new Vector3(0f, 200f, 0f) };
-            angler.Animation.Start(AnimationLibrary.TryGet(clip) ?? throw new InvalidOperationException("no " + clip + " clip"), onFinished: null);
+            angler.Animation.Start(AnimationLibrary.TryGet(clip) ?? throw new InvalidOperationException("no " + clip + " clip"));
             angler.Animation.Tick(0.3f, []); // the arms hold the rod's pose
             Game.LetGoOfTheRod(angler, true); // still fishing: nothing to say of it
             angler.Animation.Tick(Tick, []);

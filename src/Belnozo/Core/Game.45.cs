@@ -130,7 +130,7 @@ public sealed partial class Game : IDisposable
         run.Taught = true;
         // The stage moves to Slam whether or not the dodge was taken, so a refused flip is judged
         // by health like any other.
-        var flipped = _player.TryDodge(SkeletonFight.BackFlip(_facingYaw), viewYaw: _facingYaw);
+        var flipped = _player.TryDodge(SkeletonFight.BackFlip(_facingYaw), _facingYaw, taught: true);
         run.Enter(SkeletonStage.Slam);
         Console.WriteLine($"Quest: the back flip - {(flipped ? "taken" : "refused")}.");
     }

@@ -381,7 +381,7 @@ namespace Belnozo.Core
             var grudge = BotGrudgeFoe(bot);
             var near = BotHostile(BotV(scripted.Length > 0 || ArenaRing != null ? 40f : 14f));
             bool must = BotFightRules.MustFight(
-                FreePoint.FightObjectives.Contains(_quests.Objective?.Id ?? ""), scripted.Length > 0,
+                FightPoints.InAFight(_quests), scripted.Length > 0,
                 StoryHoldsThePlayer, ArenaRing != null, grudge != null);
             var foe = grudge ?? near;
             if (foe is null || !must && near is null || bot.Unreachable.Ignored(foe, bot.Clock))

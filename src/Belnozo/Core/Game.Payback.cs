@@ -534,10 +534,22 @@ public sealed partial class Game
     /// <summary>PAYBACK's frame: its clocks, and the stage's own tick.</summary>
     private void TickPayback(float dt)
     {
+        // The raid won in this sitting: PAYBACK waits for its turn.
+        if (_payback is null && Payback.RestoredStage(_quests) == PaybackStage.Waiting)
+            _payback = new PaybackRun(PaybackStage.Waiting) { Town = RaidTown() };
         if (_payback is not { } run) return;
         run.Tick(dt);
         switch (run.Stage)
         {
+            case PaybackStage.Waiting:
+                TickPaybackWaiting(run);
+                break;
+            case PaybackStage.Huddle:
+                TickPaybackHuddle(run, dt);
+                break;
+            case PaybackStage.Talk:
+                TickPaybackTalk(run, dt);
+                break;
             case PaybackStage.Away:
                 TickPaybackAway(run, dt);
                 break;
@@ -566,6 +578,77 @@ public sealed partial class Game
         }
     }
 
+    /// <summary>PAYBACK's turn come - every quest before it done and nothing else on - the watch
+    /// gathers in a huddle out from the mayor's door, once the mayor is drawn.</summary>
+    private void TickPaybackWaiting(PaybackRun run)
+    {
+        if (!Quests.AllBeforeFinished(_quests, Quests.PaybackId) || _quests.Finished(Quests.PaybackId)
+            || _quests.Active is not null || _questCards.Card is not null || StoryScenePlaying) return;
+        run.Town ??= RaidTown();
+        if (TheMayorOf(run.Town) is not { } mayor) return;
+        var outward = new Vector3(MathF.Cos(mayor.Facing), 0f, MathF.Sin(mayor.Facing));
+        run.HallDoor = (mayor.Feet, mayor.Feet + outward * V(1f));
+        run.Huddle = Payback.HuddleMiddle(mayor.Feet, outward);
+        var places = Payback.HuddlePlaces(run.Huddle, outward);
+        for (int i = 0; i < places.Count && i < Payback.Designs.Length; i++)
+        {
+            var (spot, facing) = places[i];
+            spot.Y = SurfaceTopAt(spot.X, spot.Z, mayor.Feet.Y + 2f);
+            if (SpawnStoryPerson(Payback.Designs[i], spot, facing, Payback.GuardHealthTimes) is not { } guard) continue;
+            guard.Scripted = true;
+            run.Guards.Add(guard);
+            run.Posts[guard] = spot;
+        }
+        if (run.Guards.Count == 0) return;
+        run.Enter(PaybackStage.Huddle);
+        Console.WriteLine($"Quest: the watch huddles out from the mayor's door in {run.Town?.Name ?? "the town"} - {run.Guards.Count} of them.");
+    }
+
+    /// <summary>The huddle holds: each of the watch on his spot, turned in to the others, until the
+    /// captain comes to the sergeant.</summary>
+    private void TickPaybackHuddle(PaybackRun run, float dt)
+    {
+        foreach (var guard in run.Guards.Where(g => g.IsAlive))
+        {
+            guard.Halt();
+            guard.SprintBlend = 0f;
+            // The captain near enough to be heard turns the watch to him.
+            var look = WolfPack.FlatMetres(guard.Feet, _player.Position) <= Payback.TalkStandMetres
+                ? _player.Position : run.Huddle;
+            guard.TurnToward(look, dt, 4f);
+        }
+    }
+
+    /// <summary>The watch asks the captain in: their lines, ending on the sergeant's question.
+    /// I'M IN sends the party to the camp; NOT YET leaves them in the huddle to ask again.</summary>
+    private void TickPaybackTalk(PaybackRun run, float dt)
+    {
+        if (_cutscene is not { Name: "payback_talk", Talk: { } talk } cutscene)
+        {
+            // The talk was cut short: the watch is still in its huddle.
+            run.Enter(PaybackStage.Huddle);
+            return;
+        }
+        float unanswered = run.Unanswered;
+        Incident.MoveOnUnanswered(ref unanswered, talk, dt);
+        run.Unanswered = unanswered;
+        if (!talk.Over) return;
+        run.Chosen = talk.Chosen;
+        cutscene.Close();
+        _storyFacing = null;
+        if (run.Chosen != 0)
+        {
+            run.Declined = true;
+            run.Enter(PaybackStage.Huddle);
+            Console.WriteLine("Quest: PAYBACK - not yet; the watch stays in its huddle.");
+            return;
+        }
+        if (!_quests.IsOn(Quests.PaybackId)) _quests.Start(Quests.Payback);
+        if (_storyCamp is { } camp) run.Camp ??= (camp.X, camp.Z);
+        run.Enter(PaybackStage.Away);
+        Console.WriteLine("Quest: PAYBACK - the captain is in; away to the camp.");
+    }
+
     /// <summary>The guards walk home; they are gone once there, or out of sight, or walking too long.</summary>
     private void TickPaybackHomeward(PaybackRun run, float dt)
     {
@@ -588,7 +671,8 @@ public sealed partial class Game
         }
     }
 
-    /// <summary>E by the sergeant at the huddle: the captain is in, and the party goes under the black to the camp.</summary>
+    /// <summary>E by the sergeant at the huddle: the watch asks the captain to come with them -
+    /// the whole ask the first time, the shorter one once he has said no.</summary>
     private (string Label, Action Use)? PaybackUse()
     {
         if (_payback is not { Stage: PaybackStage.Huddle } run || !_player.IsAlive) return null;
@@ -597,9 +681,19 @@ public sealed partial class Game
         return (Payback.TalkPrompt, () =>
         {
             run.Speaker = sergeant;
-            if (!_quests.IsOn(Quests.PaybackId)) _quests.Start(Quests.Payback);
-            run.Enter(PaybackStage.Away);
-            Console.WriteLine("Quest: PAYBACK - the captain is in; away to the camp.");
+            var lines = run.Declined ? Payback.AskAgainLines(_player.Level) : Payback.AskLines(_player.Level);
+            var bodies = run.Guards.Where(g => g.IsAlive && !ReferenceEquals(g, sergeant))
+                .Select(g => (g.Feet, g.Height)).Append((_player.Position, Player.Height)).ToList();
+            sergeant.Facing = MathF.Atan2(_player.Position.Z - sergeant.Feet.Z, _player.Position.X - sergeant.Feet.X);
+            var cutscene = OpenCutscene("payback_talk");
+            cutscene.Talk = GuardsTalk(run, lines);
+            cutscene.Pose = TalkShotOn(sergeant.Feet, EyeOf(sergeant), sergeant.Facing, sergeant.Height, bodies);
+            cutscene.Subject = EyeOf(sergeant);
+            var toHim = WrenScene.Flat(sergeant.Feet - _player.Position);
+            if (toHim.LengthSquared() > 0.0001f) _storyFacing = MathF.Atan2(toHim.Z, toHim.X);
+            run.Unanswered = 0f;
+            run.Enter(PaybackStage.Talk);
+            Console.WriteLine($"Quest: PAYBACK - the watch asks the captain in{(run.Declined ? " again" : "")}.");
         });
     }
 

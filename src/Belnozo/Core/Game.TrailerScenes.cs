@@ -434,6 +434,32 @@ public sealed partial class Game : IDisposable
             MathF.Min(reach[(int)(reach.Count * 0.75f)], 300));
     }
 
+    /// <summary>The lit gatehouses over one column: the village walls whose arches, lanterns on
+    /// either side, stand on it.</summary>
+    private readonly record struct GateLamps(IReadOnlyList<World.Features.WorldFeature> Walls)
+    {
+        public bool Empty => Walls.Count == 0;
+    }
+
+    private static GateLamps GateLampPosts(World.TerrainGenerator generator, int x, int z) =>
+        new(generator.Features.At(x, z).Where(f => f is World.Features.VillageWallFeature).ToList());
+
+    /// <summary>Whether a column lies inside a clearing cut across the land: within a laid
+    /// stroke's radius of the line from its one end to the other.</summary>
+    private static bool WithinACutAcross(World.TerrainGenerator generator, int x, int z)
+    {
+        var at = new Vector2(x, z);
+        foreach (var stroke in generator.Features.ClearingStrokes)
+        {
+            var line = stroke.B - stroke.A;
+            float length = line.LengthSquared();
+            // A stroke from a point to itself is a round clearing about that point.
+            float t = length > 0f ? Math.Clamp(Vector2.Dot(at - stroke.A, line) / length, 0f, 1f) : 0f;
+            if (Vector2.DistanceSquared(at, stroke.A + line * t) <= stroke.Radius * stroke.Radius) return true;
+        }
+        return false;
+    }
+
     /// <summary>Walk outwards from a spot in rings of points until one fits.</summary>
     private static (int X, int Z)? WalkOut(int x, int z, int step, int rings, Func<int, int, bool> fits)
     {

@@ -597,6 +597,7 @@ public sealed partial class Game : IDisposable
             if (JourneyOffer(person) is not null) JourneyChosen(person);
             else if (IncidentOffer(person) is not null) IncidentChosen(person);
             else if (GearOffer(person) is not null) GearChosen(person);
+            else if (RaidOffer(person) is not null) RaidChosen(person);
             else if (LeatherOffer(person) is not null) LeatherChosen(person);
         };
         _dialogue.CaptainLevel = () => _player.Level;
@@ -710,8 +711,42 @@ public sealed partial class Game : IDisposable
         _skills = new SkillsScreen(_widgets);
         _properties = new PropertiesScreen(_widgets);
         _properties.CloseRequested += CloseScreen;
+        _properties.SellRequested += deed =>
+        {
+            if (FightRefusesInTheOffice()) return;
+            // Online the host settles the sale and sends the deeds back as they stand.
+            if (Online) { OnlineSell(deed); return; }
+            if (!_homes.Sell(_player, deed)) return;
+            CloseScreen();
+            OpenBench(BenchKind.Office);
+        };
         _deed = new HomeDeedScreen(_widgets);
         _deed.CloseRequested += CloseScreen;
+        _deed.PurchaseRequested += sign =>
+        {
+            if (FightRefusesOnTheCard()) return;
+            // Online the host settles the purchase, and its answer closes the card.
+            if (Online) { OnlineHomePurchase(sign); return; }
+            if (!_homes.Buy(_player, sign)) return;
+            Sfx.Play("coins");
+            Sfx.Play("level_up", volume: GravesLookAside);
+            CloseScreen();
+        };
+        _deed.RenameRequested += name =>
+        {
+            if (_deed.Sign is not { } sign) return;
+            if (FightRefusesOnTheCard(reopen: sign)) return;
+            if (_homes.DeedFor(sign) is { } deed) _homes.Rename(deed, name);
+            OnlineHomeSay(HomeAsk.Rename, sign, name.Trim());
+            OpenDeed(sign);
+        };
+        _deed.RespawnRequested += sign =>
+        {
+            if (_homes.DeedFor(sign) is not { } deed) return;
+            _homes.SetRespawn(deed, sign);
+            OnlineHomeSay(HomeAsk.Respawn, sign);
+            OpenDeed(sign);
+        };
         _townBoard = new TownBoardScreen(_widgets);
         _townBoard.CloseRequested += CloseScreen;
         _amount = new AmountScreen(_widgets);

@@ -232,7 +232,7 @@ namespace Belnozo.Core
                 }
                 // The farm keeper beside the planner (HR53): handed the world's feature list, it finds the field the planner laid
                 // and takes a seed from a hand standing in it - and not from one just outside it.
-                var items = new ItemDatabase(Paths.Items, logCounts: true);
+                var items = new ItemDatabase(Paths.Items);
                 items.Load();
                 ItemDefinition pack = items.Find("seed_corn").Clone(); pack.Count = 3;
                 var keeper = new FarmKeeper(new PlotsDirtFloor(90), baked.Features, items);

@@ -59,7 +59,7 @@ internal static partial class HomesteadSelfTest
             Book.Load();
             if (withItems)
             {
-                Items = new ItemDatabase(Path.Combine(Folder, "items"), onlyCurrent: true);
+                Items = new ItemDatabase(Path.Combine(Folder, "items"));
                 Items.Load();
             }
 

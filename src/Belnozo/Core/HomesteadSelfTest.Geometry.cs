@@ -45,7 +45,7 @@ internal static partial class HomesteadSelfTest
             BuildingDesign.ResolveAsset = assets.Find;
             Bench = new PoiForgeScreen(Widgets, new PoiDatabase(Path.Combine(_dir, "pois")),
                 new DungeonDatabase(Path.Combine(_dir, "dungeons")), new MobDatabase(Path.Combine(_dir, "mobs")),
-                new ItemDatabase(Path.Combine(_dir, "items"), onlyCurrent: true), assets);
+                new ItemDatabase(Path.Combine(_dir, "items")), assets);
         }
 
         public UiRenderer Ui { get; } = new();

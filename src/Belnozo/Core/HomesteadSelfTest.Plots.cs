@@ -99,15 +99,15 @@ internal static partial class HomesteadSelfTest
             "room for one more; below the cap nothing is said", () => PlotsWithBook(
             rules => rules, () =>
         {
-            ItemDatabase store = new(Paths.Items, skipModWork: true);
+            ItemDatabase store = new(Paths.Items);
             store.Load();
             // The floor is at 10, which is why Plant, Harvest and the player's y of 11 all use 10
             // as the height of the soil.
             PlotsDirtFloor floor = new(10);
-            FarmKeeper keep = new(floor, crops: null, items: store);
+            FarmKeeper keep = new(floor, planner: null, items: store);
             // a field of 64 cells a line and 40 lines, 2,560 cells - the
             // 2,049th crop has a soil to land on, so the refusal is the cap
-            keep.UsePlots([new FarmPlotFeature(RunSet.FromRuns(PlotsBox(0, 0, 64, 40)))], Vector3.Zero);
+            keep.UsePlots([new FarmPlotFeature(RunSet.FromRuns(PlotsBox(0, 0, 64, 40), 0, 0))], Vector3.Zero);
             List<string> told = [];
             keep.Announce += told.Add;
             Player player = new() { Position = new Vector3(1.5f, 11f, 1.5f) };
@@ -160,7 +160,7 @@ internal static partial class HomesteadSelfTest
             "in at once, and the keeper's limit is the book in force - not a number written beside " +
             "the planting", () =>
         {
-            ItemDatabase store = new(Paths.Items, skipModWork: true);
+            ItemDatabase store = new(Paths.Items);
             store.Load();
             // Each pair is a cap and a number of tries, with the tries above the cap where
             // possible. A cap of 0 must refuse every seed, and 300 against 300 checks the limit
@@ -168,8 +168,8 @@ internal static partial class HomesteadSelfTest
             if (!PlotsSowsToCap(store, 5, 12) || !PlotsSowsToCap(store, 0, 4) || !PlotsSowsToCap(store, 1, 3) ||
                 !PlotsSowsToCap(store, 300, 300) || !PlotsSowsToCap(store, 7, 12))
                 return false;
-            FarmKeeper keep = new(new PlotsDirtFloor(10), crops: null, items: store);
-            keep.UsePlots([new FarmPlotFeature(RunSet.FromRuns(PlotsBox(0, 0, 20, 20)))], Vector3.Zero);
+            FarmKeeper keep = new(new PlotsDirtFloor(10), planner: null, items: store);
+            keep.UsePlots([new FarmPlotFeature(RunSet.FromRuns(PlotsBox(0, 0, 20, 20), 0, 0))], Vector3.Zero);
             Player farmer = new() { Position = new Vector3(1.5f, 11f, 1.5f) };
             // The same keeper lives across both books, so the second book raises the cap on crops
             // that were already planted.
@@ -210,11 +210,11 @@ internal static partial class HomesteadSelfTest
             rules => rules with { MaxSownCrops = 1 },
             () =>
             {
-                ItemDatabase store = new(Paths.Items, skipModWork: true);
+                ItemDatabase store = new(Paths.Items);
                 store.Load();
                 PlotsDirtFloor floor = new(10);
-                FarmKeeper keep = new(floor, crops: null, items: store);
-                keep.UsePlots([new FarmPlotFeature(RunSet.FromRuns(PlotsBox(0, 0, 6, 6)))], Vector3.Zero);
+                FarmKeeper keep = new(floor, planner: null, items: store);
+                keep.UsePlots([new FarmPlotFeature(RunSet.FromRuns(PlotsBox(0, 0, 6, 6), 0, 0))], Vector3.Zero);
                 List<string> told = [];
                 keep.Announce += told.Add;
                 Player player = new() { Position = new Vector3(1.5f, 11f, 1.5f) };

@@ -174,6 +174,13 @@ public static partial class MayorRulesSelfTest
         public MayorVerdict Tier(bool mayor = true, bool story = false, int? revision = null, MayorKeeper keeper = null, Player player = null, int steps = int.MaxValue, AwardReputation award = null)
             => MayorRequests.BuyTier(player ?? Player, keeper ?? Keeper, Site.X, Site.Z, revision ?? Revision, mayor, story, () => Now, Hook, steps, award);
 
+        /// <summary>
+        /// A climb as a host asks it: online and not unlimited, the cap handed in binds; single
+        /// player, or no cap given, climbs the whole ladder.
+        /// </summary>
+        public MayorVerdict Tier(bool online, bool unlimited, int? cap = null)
+            => Tier(steps: online && !unlimited && cap is { } steps ? steps : int.MaxValue);
+
         /// <summary>The mutable state after a test, condensed for the failure report.</summary>
         public string Snapshot()
             => $"{Player.Coins} | {Json(Keeper.Towns)} | {Json(Keeper.Holdings)} | told {Told.Count} | settled {Settled.Count}";

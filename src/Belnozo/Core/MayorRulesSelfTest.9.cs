@@ -70,4 +70,33 @@ public static partial class MayorRulesSelfTest
             }
         }
     }
+
+    private sealed partial class PlanFuzzer(ulong seed)
+    {
+        /// <summary>Coordinates a corruption picks from: in reach, at its edges and past them.</summary>
+        private readonly int[] coords = [0, 12, -75, 256, 257, -257, int.MaxValue, int.MinValue];
+
+        /// <summary>Turns a corruption picks from: the four quarter turns and some that are none.</summary>
+        private readonly int[] turns = [0, 1, 3, 4, -1, int.MaxValue];
+
+        /// <summary>Names a corruption picks from: sold, not sold, not in the library, empty.</summary>
+        private readonly string[] names = ["cottage_small", "church", "town_hall", "lamp_post", "no_such_building", ""];
+
+        private ulong _state = seed == 0 ? 0x9E3779B97F4A7C15UL : seed;
+
+        /// <summary>The next draw of the fuzzer's own xorshift stream, so a seed replays its plans.</summary>
+        private uint Next()
+        {
+            _state ^= _state << 13;
+            _state ^= _state >> 7;
+            _state ^= _state << 17;
+            return (uint)(_state >> 32);
+        }
+
+        private int Pick(int[] from) => from[Next() % (uint)from.Length];
+
+        /// <summary>A building of any name, anywhere, at any turn.</summary>
+        private SettlementLayoutBuilding Building()
+            => new() { Structure = names[Next() % names.Length], X = Pick(coords), Z = Pick(coords), Rotation = Pick(turns) };
+    }
 }

@@ -151,10 +151,10 @@ internal static class MenuShot
             "proving.example.org", 24642, 2);
         // The official server is online with 3 of 20 places taken and matches the game's wire
         // number.
-        ServerStatus officialStatus = new ServerStatus(ServerState.Online, 3, 20, 3, wire, compatible: true);
+        ServerStatus officialStatus = new ServerStatus(ServerState.Online, 3, 20, 3, wire, true);
         // The proving server needs an update but is still marked compatible, so the list shows it
         // as joinable after updating.
-        ServerStatus provingStatus = new ServerStatus(ServerState.UpdateRequired, 7, 20, 5, wire, compatible: true);
+        ServerStatus provingStatus = new ServerStatus(ServerState.UpdateRequired, 7, 20, 5, wire, true);
         // The end of the ban the banned page shows.
         DateTimeOffset restart = new DateTimeOffset(2026, 10, 14, 18, 30, 0, TimeSpan.Zero);
         switch (page.ToLowerInvariant())
@@ -172,7 +172,7 @@ internal static class MenuShot
                 online.UpdateOffered = true;
                 online.ForShot(OnlineStep.Servers, new[] { (official, officialStatus),
                     (weekend, ServerStatus.Offline), (proving, provingStatus) },
-                    chosen: 2);
+                    selected: 2);
                 return true;
             case "online-servers-checking":
                 // The proving server is left out so the checking page shows two rows.
@@ -184,7 +184,7 @@ internal static class MenuShot
                 return true;
             case "online-confirm-holding":
                 // 0.6 is how far along the hold is, partway through the confirm wait.
-                online.ForShot(OnlineStep.Confirm, new[] { (official, officialStatus) }, wait: 0.6f);
+                online.ForShot(OnlineStep.Confirm, new[] { (official, officialStatus) }, hold: 0.6f);
                 return true;
             case "online-name":
                 online.ForShot(OnlineStep.Name, new[] { (official, officialStatus) });
@@ -195,17 +195,17 @@ internal static class MenuShot
                 return true;
             case "online-name-free":
                 online.ForShot(OnlineStep.Name, new[] { (official, officialStatus) },
-                    name: "Wren_2", status: NameStatus.Free);
+                    name: "Wren_2", nameState: NameStatus.Free);
                 return true;
             case "online-name-taken":
                 online.ForShot(OnlineStep.Name, new[] { (official, officialStatus) },
-                    name: "Wren", status: NameStatus.Taken,
-                    detail: "THAT NAME IS TAKEN");
+                    name: "Wren", nameState: NameStatus.Taken,
+                    nameReason: "THAT NAME IS TAKEN");
                 return true;
             case "online-name-notallowed":
                 online.ForShot(OnlineStep.Name, new[] { (official, officialStatus) },
-                    name: "Gamemaker", status: NameStatus.NotAllowed,
-                    detail: "THAT NAME IS NOT ALLOWED");
+                    name: "Gamemaker", nameState: NameStatus.NotAllowed,
+                    nameReason: "THAT NAME IS NOT ALLOWED");
                 return true;
             case "online-name-invalid":
                 online.ForShot(OnlineStep.Name, new[] { (official, officialStatus) },
@@ -213,145 +213,145 @@ internal static class MenuShot
                 return true;
             case "online-name-unchecked":
                 online.ForShot(OnlineStep.Name, new[] { (official, officialStatus) },
-                    name: "Wren_2", status: NameStatus.NotAsked);
+                    name: "Wren_2", nameState: NameStatus.NotAsked);
                 return true;
             case "online-name-limit":
                 online.ForShot(OnlineStep.Name, new[] { (official, officialStatus) },
-                    name: "Wren_2", status: NameStatus.Free,
+                    name: "Wren_2", nameState: NameStatus.Free,
                     note: OnlineAccounts.Voice("This address has made all the new characters it may for today - try again tomorrow."));
                 return true;
             case "online-name-working":
                 online.ForShot(OnlineStep.Name, new[] { (official, officialStatus) },
-                    name: "Wren_2", status: NameStatus.Free, working: true);
+                    name: "Wren_2", nameState: NameStatus.Free, working: true);
                 return true;
             case "online-carry":
-                online.ForShot(OnlineStep.Carry, new[] { (official, officialStatus) }, carryName: "Wren_2", level: 9);
+                online.ForShot(OnlineStep.Carry, new[] { (official, officialStatus) }, legacyName: "Wren_2");
                 return true;
             case "online-carry-wrong":
                 online.ForShot(OnlineStep.Carry, new[] { (official, officialStatus) },
-                    note: "THAT IS NOT THE PASSWORD FOR WREN_2", carryName: "Wren_2", level: 6);
+                    note: "THAT IS NOT THE PASSWORD FOR WREN_2", legacyName: "Wren_2");
                 return true;
             case "online-connecting-reach":
                 // Connecting pages pass no server list. The stage picks which step is shown and
                 // phase gives the status shown beside it.
                 online.ForShot(OnlineStep.Connecting, null,
-                    stage: OnlineStage.Reach, characterText: "",
-                    phase: ServerStatus.Checking, joinName: "Wren_2");
+                    stage: OnlineStage.Reach, note: "",
+                    status: ServerStatus.Checking, identityName: "Wren_2");
                 return true;
             case "online-connecting-version":
                 online.ForShot(OnlineStep.Connecting, null,
                     stage: OnlineStage.Version,
-                    phase: officialStatus, joinName: "Wren_2");
+                    status: officialStatus, identityName: "Wren_2");
                 return true;
             case "online-connecting-signin":
                 online.ForShot(OnlineStep.Connecting, null,
                     stage: OnlineStage.SignIn,
-                    phase: officialStatus, joinName: "Wren_2");
+                    status: officialStatus, identityName: "Wren_2");
                 return true;
             case "online-connecting-character":
                 online.ForShot(OnlineStep.Connecting, null,
-                    stage: OnlineStage.Character, characterText: "THE GROUND IS BEING MADE",
-                    phase: officialStatus, joinName: "Wren_2");
+                    stage: OnlineStage.Character, note: "THE GROUND IS BEING MADE",
+                    status: officialStatus, identityName: "Wren_2");
                 return true;
             case "online-connecting-migrating":
                 online.ForShot(OnlineStep.Connecting, null,
-                    stage: OnlineStage.Upgrade, characterText: "",
-                    moving: true,
-                    phase: ServerStatus.Checking, joinName: "Wren_2");
+                    stage: OnlineStage.Upgrade, note: "",
+                    migrating: true,
+                    status: ServerStatus.Checking, identityName: "Wren_2");
                 return true;
             case "online-failed-unreachable":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.Unreachable,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-update":
                 online.UpdateOffered = true;
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.ClientOutdated,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-update-site":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.UpdateAtSite,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-updating":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.ServerOutdated,
-                    last: Plate() with { ServerRelease = 2, MyRelease = 3 });
+                    facts: Plate() with { ServerRelease = 2, MyRelease = 3 });
                 return true;
             case "online-failed-wire":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.ProtocolTooOld,
-                    last: Plate() with { ServerRelease = 0, MyRelease = 0, ServerProtocol = wire + 1 });
+                    facts: Plate() with { ServerRelease = 0, MyRelease = 0, ServerProtocol = wire + 1 });
                 return true;
             case "online-failed-devbuild":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.VersionMismatch,
-                    last: Plate() with { MyRelease = 0 });
+                    facts: Plate() with { MyRelease = 0 });
                 return true;
             case "online-failed-banned":
                 online.ForShot(OnlineStep.Failed, null, failure: OnlineFailure.Banned,
-                    last: Plate() with { Reason = "SPAMMING THE WORLD CHAT", Until = restart });
+                    facts: Plate() with { Reason = "SPAMMING THE WORLD CHAT", Until = restart });
                 return true;
             case "online-failed-unknown":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.UnknownCharacter,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-full":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.Full,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-restarting":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.Restarting,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-elsewhere":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.SignedInElsewhere,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-kicked":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.Kicked,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-busy":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.ShuttingDown,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-unreadable":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.LocalIdentityUnreadable,
-                    last: Plate() with { Detail = "CONTENT/SAVES/ONLINE/IDENTITY.JSON: IT IS NOT READABLE" });
+                    facts: Plate() with { Detail = "CONTENT/SAVES/ONLINE/IDENTITY.JSON: IT IS NOT READABLE" });
                 return true;
             case "online-failed-cannotsave":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.LocalIdentityUnsaveable,
-                    last: Plate() with { Detail = "ACCESS TO THE PATH IS DENIED" });
+                    facts: Plate() with { Detail = "ACCESS TO THE PATH IS DENIED" });
                 return true;
             case "online-failed-notsaved":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.LocalIdentityDiskFull,
-                    last: Plate() with { Detail = "THERE IS NOT ENOUGH SPACE ON THE DISK" });
+                    facts: Plate() with { Detail = "THERE IS NOT ENOUGH SPACE ON THE DISK" });
                 return true;
             case "online-failed-oldserver":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.IdentityTooOld,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-changed":
                 online.ForShot(OnlineStep.Failed, null,
                     failure: OnlineFailure.IdentityChanged,
-                    last: Plate());
+                    facts: Plate());
                 return true;
             case "online-failed-generic":
                 online.ForShot(OnlineStep.Failed, null, failure: OnlineFailure.Other,
-                    last: Plate() with { Said = "THE SERVER STOPPED ANSWERING" });
+                    facts: Plate() with { Said = "THE SERVER STOPPED ANSWERING" });
                 return true;
             default:
                 return false;

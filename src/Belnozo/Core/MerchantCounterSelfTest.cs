@@ -16,7 +16,7 @@ namespace Belnozo.Core
         {
             var failures = 0;
 
-            var items = new ItemDatabase(Paths.Items, developmentBuild: true);
+            var items = new ItemDatabase(Paths.Items);
             items.Load();
             var measured = items.All
                 .Where(i => i.Pair == null && (i.Forge != null || i.ArmourForge != null))
@@ -35,8 +35,8 @@ namespace Belnozo.Core
 
                 var shortest = swords[0];
                 var tallest = swords[^1];
-                var shortRows = CounterLayout.Span(shortest.shape).Rows;
-                var tallRows = CounterLayout.Span(tallest.shape).Rows;
+                var shortRows = CounterLayout.Span(shortest.shape, CounterLayout.MaxColumns).Rows;
+                var tallRows = CounterLayout.Span(tallest.shape, CounterLayout.MaxColumns).Rows;
                 // Rows are only compared when the tallest sword is more than 1.5 times the height
                 // of the shortest. Close heights may round to the same number of rows.
                 if (tallest.shape.Height > shortest.shape.Height * 1.5f && tallRows <= shortRows)
@@ -44,14 +44,14 @@ namespace Belnozo.Core
 
                 foreach (var m in guns)
                 {
-                    var (columns, rows) = CounterLayout.Span(m.shape);
+                    var (columns, rows) = CounterLayout.Span(m.shape, CounterLayout.MaxColumns);
                     if (columns <= rows)
                         return Say($"    {m.item.Id}, laid level, is {columns} wide by {rows} tall - a gun stood on its butt");
                 }
 
                 foreach (var m in measured)
                 {
-                    var (columns, rows) = CounterLayout.Span(m.shape);
+                    var (columns, rows) = CounterLayout.Span(m.shape, CounterLayout.MaxColumns);
                     if (columns < 2 || rows < 2)
                         return Say($"    {m.item.Id} has a {columns} x {rows} box");
                     if (m.item.Forge?.Kind == ForgeWeaponKind.Sword && rows < columns)
@@ -67,7 +67,7 @@ namespace Belnozo.Core
 
                 foreach (var (item, shape) in measured)
                 {
-                    var (columns, rows) = CounterLayout.Span(shape);
+                    var (columns, rows) = CounterLayout.Span(shape, CounterLayout.MaxColumns);
                     var (wellX, wellY) = CounterLayout.Well(columns, rows);
                     var scale = CounterLayout.Scale(shape, wellX, wellY);
                     // A box six cells either way is let off the scale floor. 84.47 is 12% under
@@ -120,7 +120,7 @@ namespace Belnozo.Core
             failures += Check("THE STACK PACKS ITSELF: boxes never overlap and never leave the side's columns, the same list always packs the same way, and short pieces drop into the hole beside a long one", () =>
             {
                 var packed = CounterLayout.Pack(new List<(int, int)> { (2, 4), (4, 2), (2, 2), (2, 2) }, 6);
-                var placed = packed.Placed;
+                var placed = packed.Bricks;
                 // With 6 columns, the 2×4 takes columns 0–1 and the 4×2 takes 2–5 on rows 0–1. The
                 // two 2×2 boxes should then fill the hole below the 4×2 at columns 2 and 4, row 2,
                 // so the whole stack takes 4 rows.
@@ -139,7 +139,7 @@ namespace Belnozo.Core
                     var (batch, rows) = CounterLayout.Pack(pieces, columns);
                     // Packing the same list a second time has to give the same placements in the
                     // same order. Boxes that reshuffled would jump about between frames.
-                    if (!batch.SequenceEqual(CounterLayout.Pack(pieces, columns).Placed))
+                    if (!batch.SequenceEqual(CounterLayout.Pack(pieces, columns).Bricks))
                         return Say("    the same list packed two ways");
 
                     // This grid marks each cell as it is taken, so any overlap is found on the
@@ -191,7 +191,7 @@ namespace Belnozo.Core
                 if (seller is null) return Say("    FLOOR: no merchant among the shipped people");
                 Frame(nowhere);
                 var bag = screen.WellForChecks(false);
-                if (bag.MaxScroll <= 0f) return Say($"    FLOOR: a bag of {player.Inventory.Items.Count} things fits its side without scrolling");
+                if (bag.Max <= 0f) return Say($"    FLOOR: a bag of {player.Inventory.Items.Count} things fits its side without scrolling");
                 var overBag = new Vector2(bag.X + bag.W * 0.5f, bag.Y + bag.H * 0.5f);
                 Frame(overBag);
                 screen.OnScroll(-1f);

@@ -78,9 +78,9 @@ public static class OfficialScreensSelfTest
 
                     setup.journal.StageForShot(6, new OfficialNotice("SAVED TO THE SERVER - IRON SWORD - REVISION 6", false, true));
                     Frame(0.016f, ref setup, out var card);
-                    if (!heard.Played.SequenceEqual(new[] { Sfx.OfficialSaved }))
+                    if (!heard.Played.SequenceEqual(new[] { OfficialWindow.SavedSound }))
                     {
-                        return Say($"    a save the library took played [{string.Join(", ", heard.Played)}], not {Sfx.OfficialSaved} once");
+                        return Say($"    a save the library took played [{string.Join(", ", heard.Played)}], not {OfficialWindow.SavedSound} once");
                     }
 
                     if (!card.Any(w => w.Scale == 2 && w.Text.Contains("SAVED TO THE SERVER")))
@@ -160,13 +160,13 @@ public static class OfficialScreensSelfTest
                     // Writes the library's sounds to scratch; only official_saved may come back,
                     // and the bank's copy must match it byte for byte.
                     var written = SoundSmith.WriteOfficialSounds(scratch);
-                    if (!written.SequenceEqual([Sfx.OfficialSaved]))
+                    if (!written.SequenceEqual([OfficialWindow.SavedSound]))
                     {
                         return Say("    the library's sounds are [" + string.Join(", ", written) + "]");
                     }
 
-                    var bank = Path.Combine(Paths.Sfx, Sfx.OfficialSaved + ".wav");
-                    var made = Path.Combine(scratch, Sfx.OfficialSaved + ".wav");
+                    var bank = Path.Combine(Paths.Sfx, OfficialWindow.SavedSound + ".wav");
+                    var made = Path.Combine(scratch, OfficialWindow.SavedSound + ".wav");
                     if (!File.Exists(bank))
                     {
                         return Say("    official_saved.wav is not in content/sfx (Belnozo --makesounds official writes it)");
@@ -182,7 +182,7 @@ public static class OfficialScreensSelfTest
                     // sound under a second.
                     if (length is < 40000 or > 88244)
                     {
-                        return Say($"    {Sfx.OfficialSaved}.wav is {length} bytes (want a short sound, under a second)");
+                        return Say($"    {OfficialWindow.SavedSound}.wav is {length} bytes (want a short sound, under a second)");
                     }
 
                     // Source pins: the full regeneration must call WriteOfficialSounds, and

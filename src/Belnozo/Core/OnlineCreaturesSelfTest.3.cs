@@ -18,7 +18,7 @@ public static partial class OnlineCreaturesSelfTest
     public static bool PersonalHandsStillDoWhatTheBodyDid()
     {
         var flat = new Flat();
-        var items = new ItemDatabase(Paths.Items, validate: true);
+        var items = new ItemDatabase(Paths.Items);
         items.Load();
         var sword = items.Weapons.First(w => GearTier.Demands(w) == null && w.Archetype == Archetype.Sword);
         // The same run is checked twice: once as a plain creature drawn by the creature frame,
@@ -84,7 +84,7 @@ public static partial class OnlineCreaturesSelfTest
 
     public static bool CrowdCreaturesAppearWganderAndSpeakForWhatTheyDo()
     {
-        var items = new ItemDatabase(Paths.Items, validate: true);
+        var items = new ItemDatabase(Paths.Items);
         items.Load();
         using var yard = new DrawnStruckSelfTest.Yard();
         // Only puppets are spawned, so every creature counted below came from a server message
@@ -176,7 +176,7 @@ public static partial class OnlineCreaturesSelfTest
     /// </summary>
     public static bool CrowdCreaturesAreClearedWhenTheYardChanges()
     {
-        var items = new ItemDatabase(Paths.Items, validate: true);
+        var items = new ItemDatabase(Paths.Items);
         items.Load();
         using var first = new DrawnStruckSelfTest.Yard();
         using var second = new DrawnStruckSelfTest.Yard();

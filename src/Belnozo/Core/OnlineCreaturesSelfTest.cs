@@ -352,7 +352,7 @@ using Belnozo.World;
                 ? true : Say("    " + string.Join(", ", ids.Select(i => (byte)i)));
             })
           + Check("an outfit piece the library holds travels by its id alone; one it does not (a stock weapon a design asked for by its shape) travels whole and comes back the same weapon", () => {
-              var database = new ItemDatabase(Paths.Items, pristine: true);
+              var database = new ItemDatabase(Paths.Items);
               database.Load();
               var library = database.Weapons.First();                                             // an authored piece: it has an id, and the library is what the receiver builds it from
               var stock = ItemDefinition.NewWeapon(Archetype.Bow);                                // a piece a design asked for by its shape: it has no id

@@ -515,8 +515,8 @@ public static class OnlineDungeonsSelfTest
             keeper.MirrorOpened(new System.Collections.Generic.List<int> { 0 });
             // An opened chest offers no prompt.
             string? afterOpen = keeper.Prompt(player);
-            // An opened lid shows as Shut on the prop.
-            bool lidUp = keeper.VisibleProps().Any(p => p.Shut);
+            // An opened lid shows as Spent on the prop.
+            bool lidUp = keeper.VisibleProps().Any(p => p.Spent);
             // After leaving, no props of the copy remain visible.
             keeper.LeaveMirror();
             return inside && prompt == "LEAVE THE DUNGEON  E"
@@ -543,7 +543,7 @@ public static class OnlineDungeonsSelfTest
             keeper.LeaveMirror();
             // Entering the same copy again still starts with nothing opened.
             keeper.EnterMirror(s.Feature);
-            return mirrored && quiet && told && keeper.OpenedDoorsNow.Count == 0 && keeper.VisibleProps().All(p => !p.Shut)
+            return mirrored && quiet && told && keeper.OpenedDoorsNow.Count == 0 && keeper.VisibleProps().All(p => !p.Spent)
                 || Say($"    boss {mirrored}, quiet {quiet}, told {told}");
         }) +
         Check("dungeons: a client's mirror offers a copy's ORE PIT as the SERVER says it stands - the prompt while it is full, drawn worked out from the server's pit state (as the game applies it), whole again when told back - and the copy's pits are forgotten with the copy and no other", () =>
@@ -568,17 +568,17 @@ public static class OnlineDungeonsSelfTest
             string expected = s.Feature.PitArt(spot);
             // Held on the gem it offers the press, drawn whole.
             string? full = keeper.Prompt(player);
-            bool wholeAtFull = keeper.VisibleProps().Where(p => p.Art == expected).All(p => !p.Shut);
+            bool wholeAtFull = keeper.VisibleProps().Where(p => p.AssetId == expected).All(p => !p.Spent);
             // The server says the pit has been worked, applied as the game applies it.
             OnlineEdits.Apply(s.World, resources,
                 new EditBatch { Pits = new System.Collections.Generic.List<PitState> { new(digX, digY, digZ, true) } });
             string? spent = keeper.Prompt(player);
-            bool greyAtNone = keeper.VisibleProps().Where(p => p.Art == expected).All(p => p.Shut);
+            bool greyAtNone = keeper.VisibleProps().Where(p => p.AssetId == expected).All(p => p.Spent);
             // Back: the server says it full again - the prompt is offered again, the drawing whole again.
             OnlineEdits.Apply(s.World, resources,
                 new EditBatch { Pits = new System.Collections.Generic.List<PitState> { new(digX, digY, digZ, false) } });
             string? back = keeper.Prompt(player);
-            bool wholeAgain = keeper.VisibleProps().Where(p => p.Art == expected).All(p => !p.Shut);
+            bool wholeAgain = keeper.VisibleProps().Where(p => p.AssetId == expected).All(p => !p.Spent);
             // The copy's ledger is wiped with it (the next copy stands full again) and no other.
             OnlineEdits.Apply(s.World, resources, new EditBatch { Pits = new System.Collections.Generic.List<PitState>
                 { new(digX, digY, digZ, true), new(digX + 5000, digY, digZ, true) } });
@@ -1025,7 +1025,7 @@ public static class OnlineDungeonsSelfTest
         widgets.BeginFrame(System.Numerics.Vector2.Zero);
         ui.Begin(width, height);
         // Player 99 with a sample group is enough for the tab to draw its dungeon rows.
-        screen.Draw(width, height, new SocialView(GroupShot.Sample("group"), Me: 99, MyName: "KESTREL", Now: 100, System.Numerics.Vector3.Zero, Quest: null, Dungeons: offers));
+        screen.Draw(width, height, new SocialView(GroupShot.Sample("group"), SelfNetId: 99, SelfName: "KESTREL", Now: 100, System.Numerics.Vector3.Zero, Party: null, Dungeons: offers));
         // A one-pixel tolerance on each edge. A quad outside it adds -1, which every expected list
         // rejects.
         var off = ui.QueuedForChecks().FirstOrDefault(q => q.X + q.W > width + 1f || q.Y + q.H > height + 1f || q.X < -1f);

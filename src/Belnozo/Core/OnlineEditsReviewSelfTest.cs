@@ -212,6 +212,23 @@ public static partial class OnlineEditsReviewSelfTest
                 || Say("    Game.StartWorld does not set TearsTheGround from Online");
         });
 
+    /// <summary>A summoned funnel walked over the flat floor for twenty seconds, the keeper told
+    /// whether it may tear the ground: the cells it tore, and whether the funnel stood.</summary>
+    private static int ozm(bool tears, out bool funnel)
+    {
+        var ground = new Flat(64);
+        var keeper = new WeatherKeeper(ground, new Random(4242), WeatherTerrain.Level(Biome.Plains, 64)) { TearsTheGround = tears };
+        var player = new Player { Position = new Vector3(0.5f, 65f, 0.5f) };
+        keeper.Summon(WeatherKind.Tornado, player.Position, Vector3.UnitX);
+        funnel = false;
+        for (int tick = 0; tick < 200; tick++)
+        {
+            keeper.Update(0.1f, player, null!, false, player.Position);
+            funnel |= keeper.Funnel is not null;
+        }
+        return ground.Overrides.Count;
+    }
+
     private sealed class Ground : IVoxelEditor
     {
         public readonly Dictionary<(int, int, int), BlockType> Blocks = new();

@@ -615,7 +615,7 @@ public static class OnlineFishingSelfTest
             {
                 // writeManifest false keeps the database from writing back, so the install's data
                 // is left as it was.
-                ItemDatabase library = new(scratch, writeManifest: false);
+                ItemDatabase library = new(scratch);
                 library.EnsureFishing();
                 Player player = new() { Position = Vector3.Zero };
                 var medium = library.Find("bait_medium").Clone(); medium.Count = 2;
@@ -686,7 +686,7 @@ public static class OnlineFishingSelfTest
     /// <summary>A live item database with the cookery data laid onto it - a temp manifest, the game's own reader, no write back into the install.</summary>
     private static ItemDatabase Larder(string scratch)
     {
-        ItemDatabase library = new(scratch, writeManifest: false);
+        ItemDatabase library = new(scratch);
         library.EnsureFishing();
         return library;
     }
@@ -1040,7 +1040,7 @@ public static class OnlineFishingSelfTest
                 MobDatabase mobs = new(Path.Combine(scratch, "mobs"));
                 mobs.Load();
                 FlatLand land = new(120);
-                var hut = new PoiFeature(Hut(), worldX: 3000, worldZ: 3000, height: 120, land);
+                var hut = new PoiFeature(Hut(), 3000, 3000, 120, land);
 
                 // the keeper the client stands up, and a second keeper whose own visit stands the man
                 PoiKeeper client = Keeper(out var people);
@@ -1093,7 +1093,7 @@ public static class OnlineFishingSelfTest
                 {
                     // The world is never meshed, so no GL context is given. It is only needed to
                     // work out where a man may stand.
-                    VoxelWorld voxels = new((GL)null!, viewChunks: 6);     // never meshed; a world is here for who may stand
+                    VoxelWorld voxels = new((GL)null!, 4242, viewChunks: 6);     // never meshed; a world is here for who may stand
                     EntityManager entities = new(voxels, items, 3, mobs) { SuppressWildSpawns = true };
                     // Only the probe hut is returned as a feature, so nothing else can add
                     // villagers to the count.
@@ -1120,10 +1120,10 @@ public static class OnlineFishingSelfTest
                 remote.Visible = true;
 
                 // Player.Height is passed as the rig's height, the same as the captain's rig.
-                var rig = CharacterRig.Headless(Player.Height, RemoteLook.AvatarOf(remote), randomised: true);
+                var rig = CharacterRig.Headless(Player.Height, RemoteLook.AvatarOf(remote));
                 var outfit = RemoteFigures<CharacterRig>.OutfitOf(remote.Gear);
                 var state = CharacterState.Of(p);
-                var model = VoxelModel.Headless(VoxelModel.Bake(c => FishModels.BuildPole(c.SoleChunk)),
+                var model = VoxelModel.Headless(VoxelModel.Bake(c => FishModels.BuildPole(c.SoleChunk), 1, 1, 1),
                     32, WorldScale.ToVoxels(2.3f));
 
                 // the transform carrying the pole: the captain's own, at rest
@@ -1140,7 +1140,7 @@ public static class OnlineFishingSelfTest
                 Matrix4x4 expected = state.Anim.WeaponAngle is null
                     ? Matrix4x4.CreateRotationZ(1.2f, VoxelModel.Pivot)            // a still man: up and a touch forward
                     : Matrix4x4.Identity;                                          // ... a man with a clip has it as the clip says
-                expected *= rig.HeldItemTransform(model, in state, mainHand: true, 1f, CharacterRig.HeldStyle.Standard);
+                expected *= rig.HeldItemTransform(model, state, holdingItem: true, 1f, CharacterRig.HeldStyle.Standard);
                 if (carried[0].Transform != expected)
                     return Say("    the pole is not held as the captain's own is");
 
@@ -1384,9 +1384,9 @@ public static class OnlineFishingSelfTest
             }
             // The global fish floor is 2.55 from the cast. The global strike floor is 1.0 from its
             // shadow's arrival, not from the cast.
-            return MathF.Abs(FishingRules.GlobalEarliestFish - 2.55f) < 1e-4f
-                && MathF.Abs(FishingRules.GlobalEarliestStrike - 1f) < 1e-4f
-                || Say($"    the global floors are {FishingRules.GlobalEarliestFish} and {FishingRules.GlobalEarliestStrike}, not 2.55 and 1.0");
+            return MathF.Abs(FishingRules.FirstFishAfter - 2.55f) < 1e-4f
+                && MathF.Abs(FishingRules.StrikeAfterFish - 1f) < 1e-4f
+                || Say($"    the global floors are {FishingRules.FirstFishAfter} and {FishingRules.StrikeAfterFish}, not 2.55 and 1.0");
         });
         return failures;
     }

@@ -566,7 +566,7 @@ public static class OnlineGroupsSelfTest
             widgets.BeginFrame(Vector2.Zero);
             ui.Begin(width, height);
             screen.Draw(width, height, new SocialView(GroupShot.Sample(mode), SelfNetId: 99, SelfName: "KESTREL",
-                Now: 100, Position: Vector3.Zero));
+                Now: 100, SelfPosition: Vector3.Zero));
         }
     }
 
@@ -727,7 +727,7 @@ public static class OnlineGroupsSelfTest
     {
         var items = new ItemDatabase(Paths.Items);
         items.Load();
-        var world = new VoxelWorld(null);
+        var world = new VoxelWorld(null, 0);
         var at = new Vector3(0, 64, 0);
 
         // a manager with no wild spawns holding one wolf of the tier at the point
@@ -894,9 +894,9 @@ public static class OnlineGroupsSelfTest
             box.SocialAsked += (k, n) => asked.Add((k, n));
             box.Sent += (_, _, _) => sent++;
             // The first Enter opens the box.
-            box.OnKeyDown(Silk.NET.Input.Key.Enter, shift: false, control: false, null);
+            box.OnKeyDown(Silk.NET.Input.Key.Enter, ctrl: false, shift: false, null);
             foreach (char c in "/invite bramble") box.OnCharacter(c);
-            box.OnKeyDown(Silk.NET.Input.Key.Enter, shift: false, control: false, null);
+            box.OnKeyDown(Silk.NET.Input.Key.Enter, ctrl: false, shift: false, null);
             // The name is sent in upper case and nothing goes out as a line. The box closes
             // afterward.
             bool asks = asked.Count == 1 && asked[0] is { kind: GroupCommandKind.Invite, name: "BRAMBLE" } && sent == 0
@@ -971,7 +971,7 @@ public static class OnlineGroupsSelfTest
     {
         box.Open();
         foreach (char c in text) box.OnCharacter(c);
-        box.OnKeyDown(Silk.NET.Input.Key.Enter, shift: false, control: false, null);
+        box.OnKeyDown(Silk.NET.Input.Key.Enter, ctrl: false, shift: false, null);
     }
 
     /// <summary>What the chat box parses a line typed in the world chat as.</summary>
@@ -1037,7 +1037,7 @@ public static class OnlineGroupsSelfTest
         });
         failed += Check("single-player: nothing of groups runs in a game that is not a server's - the manager's group is null and the map has no members by default - and the server, not the client, is where a group is decided (the game never creates a GroupBook)", () =>
         {
-            var entities = new EntityManager(new VoxelWorld(null), new ItemDatabase(Paths.Items), seed: 3);
+            var entities = new EntityManager(new VoxelWorld(null, 0), new ItemDatabase(Paths.Items), seed: 3);
             var map = new MapScreen(new Widgets(new UiRenderer()));
             // The obj folders and this file are skipped. This file names GroupBook in its own
             // text.

@@ -310,11 +310,11 @@ public static class OnlineHomesteadsSelfTest
                      // and nothing from other families. ForClient must be true only for the
                      // server-to-client ids.
                      return (HsMsg.Handles(HsMsg.Ask) && HsMsg.Handles((Msg)49)
-                          && !HsMsg.Handles(Msg.ShopList) && !HsMsg.Handles(Msg.RosterReplace)
+                          && !HsMsg.Handles(Msg.TownRequest) && !HsMsg.Handles(Msg.GroupRoster)
                           && HsMsg.ForClient(HsMsg.Result) && HsMsg.ForClient(HsMsg.Ledger)
-                          && HsMsg.ForClient(HsMsg.Square)
-                          && !HsMsg.ForClient(HsMsg.Ask) && !HsMsg.ForClient(HsMsg.JobStart)
-                          && !HsMsg.ForClient(HsMsg.JobProgress))
+                          && HsMsg.ForClient(HsMsg.Content)
+                          && !HsMsg.ForClient(HsMsg.Ask) && !HsMsg.ForClient(HsMsg.PlanAsk)
+                          && !HsMsg.ForClient(HsMsg.PlanUpload))
                           && family && mine && kinds && outcomes
                           || Say($"    nobody else {family} ({ids.Count} constants), mine {mine}, kinds {kinds}, outcomes {outcomes}, version 42");
                  })

@@ -1,5 +1,6 @@
 using System.Numerics;
 using Belnozo.Online;
+using Belnozo.World;
 
 namespace Belnozo.Core;
 

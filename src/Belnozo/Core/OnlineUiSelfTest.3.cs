@@ -147,7 +147,7 @@ public static partial class OnlineUiSelfTest
         // standing, each with the models and the things in hand they should have.
         failures += Check("picture: three players - default body, the wardrobe look in armour with a sword, a worn hairstyle with a bow - are each fully drawn on their own body, in front of the ground, and the armour is only on the one who wears it", () =>
         {
-            var database = new ItemDatabase(Paths.Items, suppressUnknownAssetWarnings: true);
+            var database = new ItemDatabase(Paths.Items);
             database.Load();
             var mobs = new MobDatabase(Paths.Mobs);
             mobs.Load();
@@ -225,7 +225,7 @@ public static partial class OnlineUiSelfTest
                 var world = new VoxelWorld(null!, 4242);
                 // The item path points into a scratch directory that may never be created. The
                 // finally block deletes it only if something made it.
-                hud.entities = new EntityManager(world, new ItemDatabase(scratch, suppressUnknownAssetWarnings: true), 7) { SuppressWildSpawns = true };
+                hud.entities = new EntityManager(world, new ItemDatabase(scratch), 7) { SuppressWildSpawns = true };
                 // The eye stands 1 m up with no yaw or pitch, and At places players along +X at
                 // ground level. The distances below are therefore straight-line ranges from the
                 // eye.

@@ -312,9 +312,9 @@ public static partial class PhysicsSelfTest
                 var loaded = new VehicleDatabase(folder);
                 loaded.Load();
                 var back = loaded.ForKind(VehicleKind.Boat).Lanterns;
-                if (Signature(back) != Signature(catboat.Lanterns))
+                if (LanternList(back) != LanternList(catboat.Lanterns))
                 {
-                    Console.WriteLine("    saved " + Signature(catboat.Lanterns) + ", loaded " + Signature(back));
+                    Console.WriteLine("    saved " + LanternList(catboat.Lanterns) + ", loaded " + LanternList(back));
                     return false;
                 }
             }

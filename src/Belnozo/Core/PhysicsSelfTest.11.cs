@@ -190,8 +190,8 @@ public static partial class PhysicsSelfTest
     public static int RunBossFightChecks()
     {
         var failed = 0;
-        failed += Check("a fight door is the boss room's own wall layer, one voxel thick, on every side", FightDoorIsWallLayer);
-        failed += Check("a boss fight shuts every doorway of its room with dark plank, and nothing else", FightShutsDoorwaysWithDarkPlank);
+        failed += Check("a fight door is the boss room's own wall layer, one voxel thick, on every side", DoorwaySealsAreOneLayer);
+        failed += Check("a boss fight shuts every doorway of its room with dark plank, and nothing else", BossRoomSealsBehindThePlayer);
         failed += Check("a room set against the boss room's wall gets a door through it, and the fight shuts that door with the rest", AdjoiningRoomGetsFightDoor);
         failed += Check("a room grows up to the click that sets it against another, and every click past that is refused with the reason", RoomGrowsToAdjoiningClick);
         failed += Check("a door waits for the body in it and shuts the tick it steps clear", DoorWaitsForBodyInIt);
@@ -200,20 +200,20 @@ public static partial class PhysicsSelfTest
         failed += Check("the last fighter on a threshold whose way in is blocked is left in the fight, not put out of it", BlockedThresholdKeepsLastFighter);
         failed += Check("a staged boss that leaves its room is put back, before the doors shut and while they are shut", WanderingBossPutBack);
         failed += Check("a boss-door rule met mid-fight waits for the fight to end", DoorRuleWaitsForFightEnd);
-        failed += Check("a lever pulled inside the fight opens its door when the fight ends, not before", LeverOpensAfterFight);
+        failed += Check("a lever pulled inside the fight opens its door when the fight ends, not before", FightDoorStillShuts);
         failed += Check("ending a fight writes every door back exactly as it stood", FightEndRestoresDoors);
-        failed += Check("the doors open and the boss goes a quarter second after the last player in the room dies", DoorsOpenAfterLastDeath);
-        failed += Check("a boss that falls a moment after the player still counts as a kill", LateBossDeathStillCounts);
+        failed += Check("the doors open and the boss goes a quarter second after the last player in the room dies", FightDeathEndsFight);
+        failed += Check("a boss that falls a moment after the player still counts as a kill", FightBossFallsAfterPlayer);
         failed += Check("a body lying in the boss room wakes nothing while it waits to respawn", DeadBodyWakesNothing);
         failed += Check("a player killed standing in a doorway is never sealed over", DoorwayDeathNeverSealed);
         failed += Check("dying in the boss fight never asks for the clear-all twice", DeathClearsOnce);
-        failed += Check("with DEATH set to BEFORE BOSS a captain who reached the room before the boss and dies to it wakes by the boss's door in that room - on its floor, clear of the fight - one who has not wakes in the antechamber, and AT THE START always does; START BOSS FIGHT stands the Gamemaker just inside the boss room by its door; and a party member wakes at their own checkpoint", BeforeBossRespawnPoints);
-        failed += Check("a dungeon's creatures hunt whoever stands in their room - its boss too - however far off and out of sight, and go back to their own notice when the room is empty", RoomCreaturesHuntOccupants);
-        failed += Check("a brawler's charge ends in its fist: the player is hurled on along the charge and up, the boom sounds and a ring of dust is thrown out - and a charge with no fists in it shoves as it always did", BrawlerChargeEndsInFist);
-        failed += Check("stepping back out before the doors shut calls the fight off", SteppingOutCallsFightOff);
-        failed += Check("a floor pit and the room's own threshold are still the room", PitAndThresholdAreRoom);
-        failed += Check("falling out of the room ends the fight", FallingOutEndsFight);
-        failed += Check("a reset basin inside a shut fight sends the fighter back into the room", ResetBasinReturnsFighter);
+        failed += Check("with DEATH set to BEFORE BOSS a captain who reached the room before the boss and dies to it wakes by the boss's door in that room - on its floor, clear of the fight - one who has not wakes in the antechamber, and AT THE START always does; START BOSS FIGHT stands the Gamemaker just inside the boss room by its door; and a party member wakes at their own checkpoint", CheckpointProbe);
+        failed += Check("a dungeon's creatures hunt whoever stands in their room - its boss too - however far off and out of sight, and go back to their own notice when the room is empty", CloserFightProbe);
+        failed += Check("a brawler's charge ends in its fist: the player is hurled on along the charge and up, the boom sounds and a ring of dust is thrown out - and a charge with no fists in it shoves as it always did", ForemanChargeProbe);
+        failed += Check("stepping back out before the doors shut calls the fight off", CorridorStepOutProbe);
+        failed += Check("a floor pit and the room's own threshold are still the room", FloorPitProbe);
+        failed += Check("falling out of the room ends the fight", UnderFloorProbe);
+        failed += Check("a reset basin inside a shut fight sends the fighter back into the room", ResetBasinProbe);
         failed += Check("leaving by the boss room's own exit portal ends the fight like a death", ExitPortalEndsFight);
         failed += Check("leaving by any other road ends the fight the same", OtherRoadsEndFight);
         failed += Check("a save taken after a teleport out of the dungeon, before the world ticks again, carries the forfeit", TeleportSaveCarriesForfeit);
@@ -221,10 +221,10 @@ public static partial class PhysicsSelfTest
         failed += Check("only a boss actually staged shuts a room: an unresolvable creature or a beaten boss leaves it open", OnlyStagedBossShutsRoom);
         failed += Check("two bosses in one room: the doors, the card and the credit wait for the last to fall", TwoBossesWaitForLast);
         failed += Check("a boss already felled pays nothing when a lost fight stages it again", FelledBossPaysNothingAgain);
-        failed += Check("a save taken mid-fight carries no shut door and loads as a death", MidFightSaveLoadsAsDeath);
-        failed += Check("after that reload the boss room still stages its fight", ReloadedRoomStillStages);
-        failed += Check("a save in a boss doorway nobody went through loads where it was taken; one down the room's floor pit mid-fight loads as a death", DoorwaySaveLoadsInPlace);
-        failed += Check("a room reloaded into is held quiet only until the player steps out of it", ReloadedRoomQuietUntilLeft);
+        failed += Check("a save taken mid-fight carries no shut door and loads as a death", MidFightSaveKeepsSlabLayer);
+        failed += Check("after that reload the boss room still stages its fight", ReloadedFightRestagesBoss);
+        failed += Check("a save in a boss doorway nobody went through loads where it was taken; one down the room's floor pit mid-fight loads as a death", ThresholdAndPitSaves);
+        failed += Check("a room reloaded into is held quiet only until the player steps out of it", ReloadedHallStaysQuiet);
         failed += Check("torn ground never writes a dungeon doorway", TornGroundSparesDoorways);
         failed += Check("a winner standing on a floor hatch is not dropped through it", WinnerNotDroppedThroughHatch);
         failed += Check("a winner saved standing on a held floor hatch reloads standing on it, and it opens to what it was once they step off", WinnerReloadsOnHeldHatch);

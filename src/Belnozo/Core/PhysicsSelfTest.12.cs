@@ -119,6 +119,10 @@ public static partial class PhysicsSelfTest
             }
         });
 
+    /// <summary>The one renderer the dialogue checks draw through, set by their runner.</summary>
+    private static UiRenderer? ui;
+    private static UiRenderer Ui => ui!;
+
     /// <summary>Runs the dialogue checks against one UI renderer and
     /// reports how many of them failed.</summary>
     public static int RunDialogueChecks()
@@ -128,14 +132,14 @@ public static partial class PhysicsSelfTest
         // left by earlier checks.
         WorldRings.Reset();
         WorldRings.BiomeAt = null;
-        UiRenderer ui = new UiRenderer();
-        failed += Check("a teacher's lessons are lines of the conversation, each with its price, FREE, KNOWN or NOT HERE where the price goes", () => TestTeacherLessonRows(ui));
+        ui = new UiRenderer();
+        failed += Check("a teacher's lessons are lines of the conversation, each with its price, FREE, KNOWN or NOT HERE where the price goes", () => ProveTrainingDoors(ui));
         failed += Check("pressing a lesson pays for it and teaches it; short of coin or not taught here it takes nothing, and the teacher says why", () => TestBuyingALesson(ui));
-        failed += Check("the dialogue box grows to hold what is said and offered: nothing overlaps, nothing leaves the panel, the way out is always on it", () => TestDialogueBoxFitsItsWords(ui));
-        failed += Check("every option speaks at one size: a line too long for the panel wraps at scale 2 - never shrinks - and a quest's line wears [STARTS QUEST] after its words", () => TestOptionsWrapAtOneSize(ui));
-        failed += Check("the story's line that begins a quest wears [STARTS QUEST]; one that asks first puts CONTINUE? over the talk - the talk under it deaf to the pointer, NOT YET or ESC back to the talk with nothing begun, CONTINUE the line said once", () => TestQuestGateMarksTheLine(ui));
-        failed += Check("the drafter's greeting asks about DRAFTING and PLANS in place of forge training - and where land is not sold (online with the homestead switch off) he asks about neither, while every other teacher's questions stand as they were", () => TestDrafterRoster(ui));
-        failed += Check("the drafter teaches drafting from his DRAFTING page: Learn to Draft is 2,500, red with a purse a coin short and green without, paid for once, KNOWN after - and it opens the drafting table", () => TestDraftingIsTaughtAndPaid(ui));
+        failed += Check("the dialogue box grows to hold what is said and offered: nothing overlaps, nothing leaves the panel, the way out is always on it", npc_page_stays_inside_the_page);
+        failed += Check("every option speaks at one size: a line too long for the panel wraps at scale 2 - never shrinks - and a quest's line wears [STARTS QUEST] after its words", way_out_clears_wrapped_line);
+        failed += Check("the story's line that begins a quest wears [STARTS QUEST]; one that asks first puts CONTINUE? over the talk - the talk under it deaf to the pointer, NOT YET or ESC back to the talk with nothing begun, CONTINUE the line said once", starting_a_quest_is_asked_first);
+        failed += Check("the drafter's greeting asks about DRAFTING and PLANS in place of forge training - and where land is not sold (online with the homestead switch off) he asks about neither, while every other teacher's questions stand as they were", CheckTheDrafterServesTheOrders);
+        failed += Check("the drafter teaches drafting from his DRAFTING page: Learn to Draft is 2,500, red with a purse a coin short and green without, paid for once, KNOWN after - and it opens the drafting table", CheckTheDrafterWhoDraws);
         failed += Check("the plans page: the drafter's buildings, six to a page, each with a portrait drawn beside its name and a price on a row 72 high - the pages turned by MORE PLANS and EARLIER PLANS and nothing scrolled, KNOWN once bought, the table untouched - and online the server is asked, not the purse", () => TestThePlansPage(ui));
         Console.WriteLine(failed == 0 ? "All dialogue checks passed." : $"{failed} dialogue check(s) FAILED.");
         return failed;

@@ -275,11 +275,12 @@ public static partial class PhysicsSelfTest
                 return false;
             }
             string game = File.ReadAllText(Path.Combine(root, nameof(Belnozo), nameof(Belnozo.Core), "Game.cs"));
+            var source = new GameTextScope { game = game };
             // Each slice runs from one marker to the next; an empty slice means a marker was not
             // found, which is reported as a floor failure.
-            string made = Between(game, "private bool MadeAtBench(", "private void CloseScreen()");
-            string carpenter = Between(game, "_assetForge.GiveRequested +=", "_assetForge.PlaceRequested +=");
-            string wright = Between(game, "_vehicleForge.CraftRequested +=", "_vehicleForge.SpawnRequested +=");
+            string made = Between("private bool MadeAtBench(", "private void CloseScreen()", ref source);
+            string carpenter = Between("_assetForge.GiveRequested +=", "_assetForge.PlaceRequested +=", ref source);
+            string wright = Between("_vehicleForge.CraftRequested +=", "_vehicleForge.SpawnRequested +=", ref source);
             if (made.Length == 0 || carpenter.Length == 0 || wright.Length == 0)
             {
                 Console.WriteLine("    FLOOR: Game.cs has no MadeAtBench, no carpenter's GIVE or no wright's CRAFT to read");

@@ -208,7 +208,7 @@ public static partial class PhysicsSelfTest
             }
         });
 
-        failures += Check("a line's rarity is written only when it is held, and reads back through the dungeon and POI libraries", RarityReadsBack);
+        failures += Check("a line's rarity is written only when it is held, and reads back through the dungeon and POI libraries", HeldRarityRoundTrips);
 
         failures += Check("the loot list offers a rarity on rolled lines only, steps it both ways, and says when nothing can pay", () =>
         {
@@ -239,10 +239,9 @@ public static partial class PhysicsSelfTest
                 // positions read back in one stable space, so clicks aimed at them land.
                 List<Written> Frame()
                 {
-                    ui.Begin();
-                    ui.UiCamera = Matrix4x4.CreateOrthographicOffCenter(0f, TalkWidth, TalkHeight, 0f, 0f, 1000f);
-                    panel.Draw();
-                    return Drawn(ui);
+                    ui.Begin(TalkWidth, TalkHeight);
+                    panel.Draw(TalkWidth, TalkHeight);
+                    return ReadBack(ui);
                 }
 
                 void Check2(string what, bool want)
@@ -369,7 +368,7 @@ public static partial class PhysicsSelfTest
             }
         });
 
-        failures += Check("the POI bench gives a rolled line a RARITY row of its own, undoable, and a named item drops it", PoiBenchRarityRow);
+        failures += Check("the POI bench gives a rolled line a RARITY row of its own, undoable, and a named item drops it", RarityRowOnBench);
 
         failures += Check("a POI's contents scroll all the way down to the last rolled line's RARITY row", () =>
         {
@@ -424,11 +423,10 @@ public static partial class PhysicsSelfTest
 
                 List<Written> Layout()
                 {
-                    ui.Begin();
-                    ui.UiCamera = Matrix4x4.CreateOrthographicOffCenter(0f, TalkWidth, TalkHeight, 0f, 0f, 1000f);
-                    widgets.Mouse = over;
-                    bench.Draw();
-                    return Drawn(ui);
+                    ui.Begin(TalkWidth, TalkHeight);
+                    widgets.SetMouse(over);
+                    bench.Draw(TalkWidth, TalkHeight);
+                    return ReadBack(ui);
                 }
 
                 // A first layout pass runs before any scrolling, so the scroll steps act on a list
@@ -459,7 +457,7 @@ public static partial class PhysicsSelfTest
             }
         });
 
-        failures += Check("a creature's old gear line is still taken off, but never one the Gamemaker held to a rarity", CrewGearRarityHold);
+        failures += Check("a creature's old gear line is still taken off, but never one the Gamemaker held to a rarity", CreatureHeldRarity);
 
         Console.WriteLine(failures == 0 ? "All loot rarity checks passed." : $"{failures} loot rarity check(s) FAILED.");
         // The count of failed checks is returned, so a caller can add it to the failures from

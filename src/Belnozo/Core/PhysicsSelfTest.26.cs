@@ -86,15 +86,15 @@ namespace Belnozo.Core
         public static int RunMapPoiChecks()
         {
             int num = 0;
-            num += Check("every kind of point of interest stands on the map as its own glyph, in opaque cubes, under the marker", PoiKindsHaveGlyphs);
-            num += Check("a place's resources are each kind its nodes yield where they stand, once, in order - ring ore by its ring", PlaceResourcesFollowNodes);
-            num += Check("the resource filter shows every place with nothing ticked, and only FOUND places holding a ticked kind otherwise", ResourceFilterShowsFoundPlaces);
-            num += Check("the shipped places say what they hold: the farms wood and flax, the logging camps wood, the mine stone and ore", ShippedPlacesListHoldings);
-            num += Check("a biome's resources are its wild - logs where clutter lies, flax where wild flax grows - and never ore without a place", BiomeResourcesAreWild);
-            num += Check("a biome adds what every place that can stand in it holds - by the POI draw's own filter, ring ore by the ring there", BiomeAddsPlaceResources);
-            num += Check("every material and gathered kind falls in a map good, and every good's icon is drawn in a material of its own family", MaterialsFallInMapGoods);
-            num += Check("a zone's creatures drop what their loot tables name, raw materials only, through the ring's gate - and meat where the flesh rule butchers", ZoneCreatureDrops);
-            num += Check("a place lists what its KEPT creatures drop - both sheep farms say wool - and never what its foes carry", PlaceListsKeptCreatureDrops);
+            num += Check("every kind of point of interest stands on the map as its own glyph, in opaque cubes, under the marker", PoiGlyphsDistinct);
+            num += Check("a place's resources are each kind its nodes yield where they stand, once, in order - ring ore by its ring", TestMapGoods);
+            num += Check("the resource filter shows every place with nothing ticked, and only FOUND places holding a ticked kind otherwise", TestMapFilters);
+            num += Check("the shipped places say what they hold: the farms wood and flax, the logging camps wood, the mine stone and ore", TestShippedPois);
+            num += Check("a biome's resources are its wild - logs where clutter lies, flax where wild flax grows - and never ore without a place", TestBiomeResources);
+            num += Check("a biome adds what every place that can stand in it holds - by the POI draw's own filter, ring ore by the ring there", TestJobLists);
+            num += Check("every material and gathered kind falls in a map good, and every good's icon is drawn in a material of its own family", TestGoodIcons);
+            num += Check("a zone's creatures drop what their loot tables name, raw materials only, through the ring's gate - and meat where the flesh rule butchers", TestMobsMapGoods);
+            num += Check("a place lists what its KEPT creatures drop - both sheep farms say wool - and never what its foes carry", TestPlaceGoods);
             // The return value is the sum of every Check result, in the order the checks are
             // listed.
             return num + Check("a material the ring has not reached is not promised by the zone: the same entry shows where the ring allows it", UnreachedMaterialNotPromised);

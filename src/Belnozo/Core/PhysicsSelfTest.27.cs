@@ -222,8 +222,8 @@ public static partial class PhysicsSelfTest
 
         fail += Check("a struck skittish creature bolts, and outruns one that was not", () =>
         {
-            float unstruck = Escaping(false, 2f);
-            float struck = Escaping(true, 2f);
+            float unstruck = SheepDrift(false, 2f);
+            float struck = SheepDrift(true, 2f);
             // Being struck must add at least 20% to the distance gained. For example, 5 voxels
             // unstruck needs more than 6 struck.
             if (struck <= unstruck * 1.2f)
@@ -677,15 +677,15 @@ public static partial class PhysicsSelfTest
         {
             // A one-voxel step needs no hop. A three-voxel ledge needs the assisted hop, and four
             // voxels must stay out of reach.
-            if (!HopsUp(1))
+            if (!WolfClimbs(1))
             {
                 Console.WriteLine("    could not even walk up a one-voxel step, which needs no jump at all"); return false;
             }
-            if (!HopsUp(3))
+            if (!WolfClimbs(3))
             {
                 Console.WriteLine("    could not hop a three-voxel ledge - the assisted hop is not engaging"); return false;
             }
-            if (HopsUp(4))
+            if (WolfClimbs(4))
             {
                 Console.WriteLine("    scaled a four-voxel ledge - every dungeon room built to be mob-proof at that height (see room_ledge_gallery) stops working"); return false;
             }
@@ -694,11 +694,11 @@ public static partial class PhysicsSelfTest
 
         fail += Check("a creature its spawner keeps on the ground never hops: a three-voxel fence holds it, a step does not, and the POI keeper sets it from the spawner", () =>
         {
-            if (!GetsUpLedge(1, true))
+            if (!WolfClimbs(1, true))
             {
                 Console.WriteLine("    kept on the ground, it could not even walk up a one-voxel step"); return false;
             }
-            if (GetsUpLedge(3, true))
+            if (WolfClimbs(3, true))
             {
                 Console.WriteLine("    kept on the ground, it still got over a three-voxel fence - the pen holds nothing"); return false;
             }
@@ -873,7 +873,7 @@ public static partial class PhysicsSelfTest
             Vector3 target = new(30.5f, 41f, 10.5f);
             // A budget of 1200 and the height limit GroundY are the near-search settings used by
             // the other routing checks.
-            List<Vector3>? route = MobPath.Find(Wall, origin, target, WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY);
+            List<Vector3>? route = MobPath.Find(WallWithGap, origin, target, WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY);
             if (route == null || route.Count == 0)
             {
                 Console.WriteLine("    no way round a wall with a door in it");
@@ -905,7 +905,7 @@ public static partial class PhysicsSelfTest
             }
 
             // And up a staircase.
-            List<Vector3>? up = MobPath.Find(Staircase, new Vector3(10.5f, 41f, 0.5f), new Vector3(24.5f, 47f, 0.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY);
+            List<Vector3>? up = MobPath.Find(Ramp, new Vector3(10.5f, 41f, 0.5f), new Vector3(24.5f, 47f, 0.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY);
             if (up == null || up.Count == 0 || MathF.Abs(up[^1].Y - 47f) > 0.51f)
             {
                 Console.WriteLine($"    no route up a staircase ({up?.Count ?? -1} points," +
@@ -960,13 +960,13 @@ public static partial class PhysicsSelfTest
             "bot stood on a terrace's rail in Far Morford, the route's first point a drop under its own feet)", () =>
         {
             Vector3 edge = new(4.5f, 46f, 0.5f);
-            List<Vector3>? route = MobPath.Find(Terrace, edge, new Vector3(6.5f, 41f, 0.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY);
+            List<Vector3>? route = MobPath.Find(TestWorld, edge, new Vector3(6.5f, 41f, 0.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY);
             if (route == null || route.Count == 0)
             {
                 Console.WriteLine("    no route from the deck to the open ground under it, round by the rim");
                 return false;
             }
-            string? broken = TakesADrop(Terrace, edge, route);
+            string? broken = UnderfootProblem(TestWorld, edge, route);
             if (broken != null)
             {
                 Console.WriteLine("    a route from the deck to the ground under its crate drops through the deck (" + broken + ")");
@@ -975,7 +975,7 @@ public static partial class PhysicsSelfTest
 
             // And the drop this rule must still allow: off the rim, onto the
             // ground, in open air.
-            List<Vector3>? off = MobPath.Find(Terrace, edge, new Vector3(14.5f, 41f, 0.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY);
+            List<Vector3>? off = MobPath.Find(TestWorld, edge, new Vector3(14.5f, 41f, 0.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY);
             if (off == null || off.Count == 0)
             {
                 Console.WriteLine("    no route off the deck's rim to the ground beyond it: a drop through open air was refused");
@@ -988,13 +988,13 @@ public static partial class PhysicsSelfTest
         {
             // The target lies outside the sealed box, so any route found means the search got
             // through a wall.
-            if (MobPath.Find(SealedBox, new Vector3(10.5f, 41f, 10.5f), new Vector3(30.5f, 41f, 30.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY) is { Count: > 0 })
+            if (MobPath.Find(WallTerrain, new Vector3(10.5f, 41f, 10.5f), new Vector3(30.5f, 41f, 30.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY) is { Count: > 0 })
             {
                 Console.WriteLine("    a creature sealed in a box found a way out of it"); return false;
             }
             // A target this far away must give null even before any search is tried, because it is
             // outside the near search's range.
-            if (MobPath.Find(SealedBox, new Vector3(10.5f, 41f, 10.5f), new Vector3(60.5f, 41f, 10.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY) != null)
+            if (MobPath.Find(WallTerrain, new Vector3(10.5f, 41f, 10.5f), new Vector3(60.5f, 41f, 10.5f), WorldScale.ToVoxels(1f), MobKind.Wolf.Width, 1200, GroundY) != null)
             {
                 Console.WriteLine("    a route was worked out to something far outside routing range"); return false;
             }
@@ -1004,7 +1004,7 @@ public static partial class PhysicsSelfTest
         fail += Check("a creature does not bounce at a wall taller than its own hop, and walks round the " +
             "thing instead", () =>
         {
-            float peak = Bounce(3);
+            float peak = FlatReachOf(3);
             if (peak < 1f)
             {
                 Console.WriteLine($"    at a three-voxel ledge it rose {peak:0.##} voxels - the hop it " +
@@ -1012,7 +1012,7 @@ public static partial class PhysicsSelfTest
                 return false;
             }
 
-            float wallPeak = Bounce(8);
+            float wallPeak = FlatReachOf(8);
             // At an 8-voxel wall the wolf may rise only 0.25, which is too little to count as a
             // real jump.
             if (wallPeak > 0.25f)
@@ -1179,9 +1179,9 @@ public static partial class PhysicsSelfTest
             MobKind kind = MobKind.Wolf with { HeightMetres = 2.85f, WidthMetres = 1.71f, AttackRangeMetres = 3.3f, AggroRangeMetres = 100f };
             Vector3 start = new(40.5f, 41f, 12.5f);
             float reach = kind.AttackRange * CombatTuning.Current.MobAttackRangeScale;
-            Vector3 stair = HallSpot(36.5f, 58.5f);
-            Vector3 gallery = HallSpot(57.5f, 40.5f);
-            Vector3 nook = HallSpot(57.5f, 2.5f);
+            Vector3 stair = ArcStart(36.5f, 58.5f);
+            Vector3 gallery = ArcStart(57.5f, 40.5f);
+            Vector3 nook = ArcStart(57.5f, 2.5f);
             // This needs three things: the near search fails to reach the stair, the wide search
             // reaches it, and no route ever fits the body into the nook.
             if (MobPath.Find(hall.GetBlock, start, stair, kind.Height, kind.Width, 1200, GroundY) != null
@@ -1198,7 +1198,7 @@ public static partial class PhysicsSelfTest
                 & ClimbsAfter(hall, kind, start, reach, lines, "on the east gallery", _ => gallery, gallery.Y - start.Y - 2f)
                 & ClimbsAfter(hall, kind, start, reach, lines, "in the nook it cannot fit", _ => nook, nook.Y - start.Y - 2f)
                 & ClimbsAfter(hall, kind, start, reach, lines, "walking up the north stair and along the gallery",
-                    t => t < 12f ? HallSpot(30.5f + t * 1.5f, 58.5f) : HallSpot(55.5f, MathF.Max(20.5f, 58.5f - (t - 12f) * 2f)), 14f);
+                    t => t < 12f ? ArcStart(30.5f + t * 1.5f, 58.5f) : ArcStart(55.5f, MathF.Max(20.5f, 58.5f - (t - 12f) * 2f)), 14f);
             foreach (string line in lines) Console.WriteLine("    " + line);
             return ok;
         });
@@ -1211,21 +1211,23 @@ public static partial class PhysicsSelfTest
             float deepest = 8f + Mob.StepHeight;
             List<string> lines = new();
             bool ok = true;
-            (_, bool heldAtLip, _, _) = FollowsOffLevel(hall, kind, deepest, lines, ref ok, "down off the west gallery by its pillar, to the floor",
-                SpiralHall.Feet(5.5f, 11, 18.5f), SpiralHall.Feet(31.5f, 0, 22.5f), null);
-            (_, bool heldAtSide, _, _) = FollowsOffLevel(hall, kind, deepest, lines, ref ok, "down the south stair to the floor past the west stair",
-                SpiralHall.Feet(35.5f, 24, 65.5f), SpiralHall.Feet(13.5f, 0, 40.5f), null);
-            FollowsOffLevel(hall, kind, deepest, lines, ref ok, "out of the corner of the north gallery's rim, to the west gallery",
-                SpiralHall.Feet(40.5f, 42, 5.5f), SpiralHall.Feet(1.5f, 11, 19.5f), null);
-            FollowsOffLevel(hall, kind, deepest, lines, ref ok, "up to the west gallery from the middle of the floor",
-                SpiralHall.Feet(36.5f, 1, 36.5f), SpiralHall.Feet(4.5f, 11, 22.5f), null);
-            FollowsOffLevel(hall, kind, deepest, lines, ref ok, "off the west gallery to a player on the lip of the west stair's side",
-                SpiralHall.Feet(5.5f, 11, 18.5f), SpiralHall.Feet(16.5f, 5, 27.95f), null);
-            (_, _, float spiral, _) = FollowsOffLevel(hall, kind, deepest, lines, ref ok, "round the spiral from the top of the west stair to the stair off the east gallery",
-                SpiralHall.Feet(12.5f, 10, 33.5f), SpiralHall.Feet(55.5f, GroundY, 1.5f), null);
-            (_, _, _, bool knocked) = FollowsOffLevel(hall, kind, deepest, lines, ref ok, "knocked off the south stair onto the floor under it",
+            var boss = new PhysicsSelfTestState.BossState { hall = hall, kind = kind, deepest = deepest, lines = lines, ok = true };
+            (_, bool heldAtLip, _, _) = BossOverhead("down off the west gallery by its pillar, to the floor",
+                SpiralHall.Feet(5.5f, 11, 18.5f), SpiralHall.Feet(31.5f, 0, 22.5f), null, ref boss);
+            (_, bool heldAtSide, _, _) = BossOverhead("down the south stair to the floor past the west stair",
+                SpiralHall.Feet(35.5f, 24, 65.5f), SpiralHall.Feet(13.5f, 0, 40.5f), null, ref boss);
+            BossOverhead("out of the corner of the north gallery's rim, to the west gallery",
+                SpiralHall.Feet(40.5f, 42, 5.5f), SpiralHall.Feet(1.5f, 11, 19.5f), null, ref boss);
+            BossOverhead("up to the west gallery from the middle of the floor",
+                SpiralHall.Feet(36.5f, 1, 36.5f), SpiralHall.Feet(4.5f, 11, 22.5f), null, ref boss);
+            BossOverhead("off the west gallery to a player on the lip of the west stair's side",
+                SpiralHall.Feet(5.5f, 11, 18.5f), SpiralHall.Feet(16.5f, 5, 27.95f), null, ref boss);
+            (_, _, float spiral, _) = BossOverhead("round the spiral from the top of the west stair to the stair off the east gallery",
+                SpiralHall.Feet(12.5f, 10, 33.5f), SpiralHall.Feet(55.5f, GroundY, 1.5f), null, ref boss);
+            (_, _, _, bool knocked) = BossOverhead("knocked off the south stair onto the floor under it",
                 SpiralHall.Feet(40.5f, 26, 65.5f), SpiralHall.Feet(13.5f, 0, 45.5f),
-                mob => mob.Feet.X < 16f && mob.Feet.Y > 50f ? SpiralHall.Feet(14.5f, 0, 62.5f) : null);
+                mob => mob.Feet.X < 16f && mob.Feet.Y > 50f ? SpiralHall.Feet(14.5f, 0, 62.5f) : null, ref boss);
+            ok &= boss.ok;
             // These outcomes must all hold: the boss was held at both the lip and the side, the
             // spiral took it more than 1.6 times its sight range away, and it was actually knocked
             // off.
@@ -1244,18 +1246,20 @@ public static partial class PhysicsSelfTest
             MobKind crawler = MobKind.Wolf with { ChaseSpeedMetres = 1.5f };
             List<string> lines = new();
             bool ok = true;
-            StopsAtLip(lines, ref ok, "lava three down, six wide", wolf, 6, 3, BlockType.Lava, false);
-            StopsAtLip(lines, ref ok, "spikes three down, six wide", wolf, 6, 3, BlockType.Spikes, false);
-            StopsAtLip(lines, ref ok, "lava let into the floor, six wide", wolf, 6, 0, BlockType.Lava, false);
-            StopsAtLip(lines, ref ok, "stone twenty down, deeper than a creature drops", wolf, 6, 20, BlockType.Stone, false);
-            StopsAtLip(lines, ref ok, "no bottom at all", wolf, 6, 60, BlockType.Air, false);
-            StopsAtLip(lines, ref ok, "a crawler at a three-wide gap over lava its hop falls short of", crawler, 3, 3, BlockType.Lava, false);
+            var pond = new PhysicsSelfTestState.PondState { lines = lines, ok = true };
+            PondCase("lava three down, six wide", wolf, 6, 3, BlockType.Lava, false, ref pond);
+            PondCase("spikes three down, six wide", wolf, 6, 3, BlockType.Spikes, false, ref pond);
+            PondCase("lava let into the floor, six wide", wolf, 6, 0, BlockType.Lava, false, ref pond);
+            PondCase("stone twenty down, deeper than a creature drops", wolf, 6, 20, BlockType.Stone, false, ref pond);
+            PondCase("no bottom at all", wolf, 6, 60, BlockType.Air, false, ref pond);
+            PondCase("a crawler at a three-wide gap over lava its hop falls short of", crawler, 3, 3, BlockType.Lava, false, ref pond);
             // Cases marked FLOOR must be crossed or entered, the last argument being true. This
             // shows the stops in the other cases come from the hazard and not from refusing every
             // lip.
-            StopsAtLip(lines, ref ok, "FLOOR stone three down", wolf, 6, 3, BlockType.Stone, true);
-            StopsAtLip(lines, ref ok, "FLOOR a wolf at the same gap over lava", wolf, 3, 3, BlockType.Lava, true);
-            StopsAtLip(lines, ref ok, "FLOOR lava let into the floor, two wide", wolf, 2, 0, BlockType.Lava, true);
+            PondCase("FLOOR stone three down", wolf, 6, 3, BlockType.Stone, true, ref pond);
+            PondCase("FLOOR a wolf at the same gap over lava", wolf, 3, 3, BlockType.Lava, true, ref pond);
+            PondCase("FLOOR lava let into the floor, two wide", wolf, 2, 0, BlockType.Lava, true, ref pond);
+            ok &= pond.ok;
             foreach (string line in lines) Console.WriteLine("    " + line);
             return ok;
         });
@@ -1266,24 +1270,26 @@ public static partial class PhysicsSelfTest
             MobKind leaper = plain with { BigLeaps = true };
             List<string> lines = new();
             bool ok = true;
-            (float down, float hurt) = LeapDown(leaper, 20, BlockType.Stone);
+            var arc = new PhysicsSelfTestState.ArcState { lines = lines, ok = true };
+            (float down, float hurt) = TrenchDip(leaper, 20, BlockType.Stone);
             // A creature with big leaps must drop at least 19 of the 20 voxels and take no damage.
-            Expect(lines, ref ok, down >= 19f && hurt == 0f, $"leaper off a 20-voxel drop onto stone: went down {down:0.#}, hurt {hurt:0.#}");
-            (float plainDown, _) = LeapDown(plain, 20, BlockType.Stone);
-            Expect(lines, ref ok, plainDown < 0.5f, $"FLOOR the same body without big leaps at that lip: went down {plainDown:0.#}");
-            (float lavaDown, float lavaHurt) = LeapDown(leaper, 3, BlockType.Lava);
-            Expect(lines, ref ok, lavaDown < 0.5f && lavaHurt == 0f, $"leaper at a lip over lava three down: went down {lavaDown:0.#}, hurt {lavaHurt:0.#}");
-            (float voidDown, _) = LeapDown(leaper, 60, BlockType.Air);
-            Expect(lines, ref ok, voidDown < 0.5f, $"leaper at a pit with no bottom: went down {voidDown:0.#}");
+            Expect(down >= 19f && hurt == 0f, $"leaper off a 20-voxel drop onto stone: went down {down:0.#}, hurt {hurt:0.#}", ref arc);
+            (float plainDown, _) = TrenchDip(plain, 20, BlockType.Stone);
+            Expect(plainDown < 0.5f, $"FLOOR the same body without big leaps at that lip: went down {plainDown:0.#}", ref arc);
+            (float lavaDown, float lavaHurt) = TrenchDip(leaper, 3, BlockType.Lava);
+            Expect(lavaDown < 0.5f && lavaHurt == 0f, $"leaper at a lip over lava three down: went down {lavaDown:0.#}, hurt {lavaHurt:0.#}", ref arc);
+            (float voidDown, _) = TrenchDip(leaper, 60, BlockType.Air);
+            Expect(voidDown < 0.5f, $"leaper at a pit with no bottom: went down {voidDown:0.#}", ref arc);
             float tall = leaper.Height;
-            Expect(lines, ref ok, LeapsUp(leaper, 8), $"leaper ({tall:0} voxels tall) up an 8-voxel ledge");
-            Expect(lines, ref ok, !LeapsUp(plain, 8), "FLOOR the same body without big leaps stopped by that ledge");
+            Expect(ClimbsLedge(leaper, 8), $"leaper ({tall:0} voxels tall) up an 8-voxel ledge", ref arc);
+            Expect(!ClimbsLedge(plain, 8), "FLOOR the same body without big leaps stopped by that ledge", ref arc);
             // A ledge three voxels taller than the leaper's own height must stop it.
-            Expect(lines, ref ok, !LeapsUp(leaper, (int)tall + 3), $"leaper stopped by a ledge taller than itself ({(int)tall + 3})");
-            float onto = LeapOnto(leaper);
-            float plainOnto = LeapOnto(plain);
-            Expect(lines, ref ok, Near(onto, 8f, 0.6f), $"leaper's Leap at a spot on an 8-voxel ledge: came down {onto:0.#} up");
-            Expect(lines, ref ok, plainOnto < 1f, $"FLOOR the same Leap without big leaps: came down {plainOnto:0.#} up");
+            Expect(!ClimbsLedge(leaper, (int)tall + 3), $"leaper stopped by a ledge taller than itself ({(int)tall + 3})", ref arc);
+            float onto = LeapHeight(leaper);
+            float plainOnto = LeapHeight(plain);
+            Expect(Near(onto, 8f, 0.6f), $"leaper's Leap at a spot on an 8-voxel ledge: came down {onto:0.#} up", ref arc);
+            Expect(plainOnto < 1f, $"FLOOR the same Leap without big leaps: came down {plainOnto:0.#} up", ref arc);
+            ok &= arc.ok;
             foreach (string line in lines) Console.WriteLine("    " + line);
             return ok;
         });
@@ -1329,15 +1335,17 @@ public static partial class PhysicsSelfTest
             MobKind wolf = MobKind.Wolf;
             List<string> lines = new();
             bool ok = true;
+            var route = new PhysicsSelfTestState.RouteState { from = from, wolf = wolf, lines = lines, ok = true };
             // The bool is whether a route is wanted, and the number is the height the landing must
             // be at. Crossing onto lower ground over lava must be refused.
-            RouteOverHazard(from, wolf, lines, ref ok, "FLOOR a pit two down, stone", new Trench(20, 4, 2, BlockType.Stone).GetBlock, true, 41f);
-            RouteOverHazard(from, wolf, lines, ref ok, "a pit two down, lava", new Trench(20, 4, 2, BlockType.Lava).GetBlock, false, 41f);
-            RouteOverHazard(from, wolf, lines, ref ok, "a pit two down, spikes", new Trench(20, 4, 2, BlockType.Spikes).GetBlock, false, 41f);
-            RouteOverHazard(from, wolf, lines, ref ok, "lava let into the floor two wide, jumped level", new Trench(20, 2, 0, BlockType.Lava).GetBlock, true, 41f);
-            RouteOverHazard(from, wolf, lines, ref ok, "lava three down, six wide, with a bridge four off the line", BridgedLava, true, 41f);
-            RouteOverHazard(from, wolf, lines, ref ok, "FLOOR a gap over stone to lower ground", LowerGround(BlockType.Stone), true, 40f);
-            RouteOverHazard(from, wolf, lines, ref ok, "a gap over lava to lower ground", LowerGround(BlockType.Lava), false, 40f);
+            RouteCase("FLOOR a pit two down, stone", new Trench(20, 4, 2, BlockType.Stone).GetBlock, true, 41f, ref route);
+            RouteCase("a pit two down, lava", new Trench(20, 4, 2, BlockType.Lava).GetBlock, false, 41f, ref route);
+            RouteCase("a pit two down, spikes", new Trench(20, 4, 2, BlockType.Spikes).GetBlock, false, 41f, ref route);
+            RouteCase("lava let into the floor two wide, jumped level", new Trench(20, 2, 0, BlockType.Lava).GetBlock, true, 41f, ref route);
+            RouteCase("lava three down, six wide, with a bridge four off the line", LavaPit, true, 41f, ref route);
+            RouteCase("FLOOR a gap over stone to lower ground", StepTrench(BlockType.Stone), true, 40f, ref route);
+            RouteCase("a gap over lava to lower ground", StepTrench(BlockType.Lava), false, 40f, ref route);
+            ok &= route.ok;
             foreach (string line in lines) Console.WriteLine("    " + line);
             return ok;
         });
@@ -1371,11 +1379,13 @@ public static partial class PhysicsSelfTest
         {
             List<string> lines = new();
             bool ok = true;
-            ChargeAtLip(lines, ref ok, "at lava, sixty frames a second", BlockType.Lava, Frame, true);
+            var edge = new PhysicsSelfTestState.EdgeState { lines = lines, ok = true };
+            EdgeCase("at lava, sixty frames a second", BlockType.Lava, Frame, true, ref edge);
             // The same charge at double the frame time, to check the lip stop holds even when each
             // step is larger.
-            ChargeAtLip(lines, ref ok, "at lava, thirty frames a second", BlockType.Lava, Frame * 2, true);
-            ChargeAtLip(lines, ref ok, "FLOOR at a stone pit", BlockType.Stone, Frame, false);
+            EdgeCase("at lava, thirty frames a second", BlockType.Lava, Frame * 2, true, ref edge);
+            EdgeCase("FLOOR at a stone pit", BlockType.Stone, Frame, false, ref edge);
+            ok &= edge.ok;
             foreach (string line in lines) Console.WriteLine("    " + line);
             return ok;
         });
@@ -1413,13 +1423,15 @@ public static partial class PhysicsSelfTest
         fail += Check("a creature does not notice or bolt from a player behind a wall, but does through glass, and a hunter needs no sight", () =>
         {
             bool ok = true;
-            ExpectHidden("a wolf behind a stone wall", Noticed(MobKind.Wolf, BlockType.Stone, false), true, ref ok);
-            ExpectHidden("a sheep behind a stone wall", Noticed(MobKind.Sheep, BlockType.Stone, false), true, ref ok);
-            ExpectHidden("a wolf behind a glass wall", Noticed(MobKind.Wolf, BlockType.Glass, false), false, ref ok);
-            ExpectHidden("a sheep behind a glass wall", Noticed(MobKind.Sheep, BlockType.Glass, false), false, ref ok);
+            var calm = new PhysicsSelfTestState.CalmState { ok = true };
+            CalmCase("a wolf behind a stone wall", WallReaction(MobKind.Wolf, BlockType.Stone, false), true, ref calm);
+            CalmCase("a sheep behind a stone wall", WallReaction(MobKind.Sheep, BlockType.Stone, false), true, ref calm);
+            CalmCase("a wolf behind a glass wall", WallReaction(MobKind.Wolf, BlockType.Glass, false), false, ref calm);
+            CalmCase("a sheep behind a glass wall", WallReaction(MobKind.Sheep, BlockType.Glass, false), false, ref calm);
             // A hunting creature notices the player even through stone.
-            ExpectHidden("a hunting wolf behind a stone wall", Noticed(MobKind.Wolf, BlockType.Stone, true), false, ref ok);
-            ExpectHidden("a wolf with no wall at all", Noticed(MobKind.Wolf, BlockType.Air, false), false, ref ok);
+            CalmCase("a hunting wolf behind a stone wall", WallReaction(MobKind.Wolf, BlockType.Stone, true), false, ref calm);
+            CalmCase("a wolf with no wall at all", WallReaction(MobKind.Wolf, BlockType.Air, false), false, ref calm);
+            ok &= calm.ok;
             OneBlock block = new(5, 70, 5);
             // A diagonal line straight through the block at (5, 70, 5) must be blocked.
             if (Mob.ClearSight(block, new Vector3(0.5f, 65.5f, 0.5f), new Vector3(10.5f, 75.5f, 10.5f)))

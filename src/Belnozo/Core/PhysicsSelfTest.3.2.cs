@@ -22,8 +22,8 @@ public static partial class PhysicsSelfTest
             return false;
         }
 
-        (Vector3 thrown, bool boom, int motes) charged = ChargeOf(MobKind.FromBlueprint(foreman, null));
-        (Vector3 thrown, bool boom, int motes) shoved = ChargeOf(MobKind.Stag);
+        (Vector3 thrown, bool boom, int motes) charged = ChargeOutcome(MobKind.FromBlueprint(foreman, null));
+        (Vector3 thrown, bool boom, int motes) shoved = ChargeOutcome(MobKind.Stag);
         // Targets are converted with WorldScale, so the check follows the design numbers of 24
         // along and 10 up, whatever the voxel scale.
         float wantAlong = WorldScale.ToVoxels(24f);

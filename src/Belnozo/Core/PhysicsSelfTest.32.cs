@@ -147,7 +147,7 @@ namespace Belnozo.Core
 
 				// The sun is above the horizon, so the player and the blocks under them throw shadows,
 				// and therefore sit in the part of the map that was actually rendered.
-				if (!Visible(ShadowMap.ToNdc(lightProjection, frustumCentre))) return false;
+				if (!InsideClip(ShadowMap.ToNdc(lightProjection, frustumCentre))) return false;
 
 				// And not only at the centre, but all the way round the sphere that surrounds it.
 				for (int step = 0; step < 64; step++)
@@ -164,7 +164,7 @@ namespace Belnozo.Core
 					// Points at 98% of the radius stay just inside the sphere, so rounding at its
 					// very edge cannot fail the check.
 					Vector3 cornerOfSphere = frustumCentre + direction * 84f * 0.98f;
-					if (!Visible(ShadowMap.ToNdc(lightProjection, cornerOfSphere))) return false;
+					if (!InsideClip(ShadowMap.ToNdc(lightProjection, cornerOfSphere))) return false;
 				}
 
 				// Light travels towards the ground, so along the light is depth, and the end the light
@@ -180,7 +180,7 @@ namespace Belnozo.Core
 
 				// A point four radii away must fall outside clip space, so the projection actually
 				// bounds the lit region rather than covering everything.
-				return !Visible(ShadowMap.ToNdc(lightProjection,
+				return !InsideClip(ShadowMap.ToNdc(lightProjection,
 					frustumCentre + new Vector3(336f, 0f, 0f)));
 			});
 

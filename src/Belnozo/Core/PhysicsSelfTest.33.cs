@@ -206,8 +206,8 @@ public static partial class PhysicsSelfTest
             // Dividing the per-hit bonus by the swing time gives its worth per second. For the
             // value to be equal, the slow weapon's per-hit bonus has to grow in proportion to its
             // longer swing.
-            float onFast = strong.AttributeDamagePerHit(fast) / Seconds(fast);
-            float onSlow = strong.AttributeDamagePerHit(slow) / Seconds(slow);
+            float onFast = strong.AttributeDamagePerHit(fast) / SwingDuration(fast);
+            float onSlow = strong.AttributeDamagePerHit(slow) / SwingDuration(slow);
             if (MathF.Abs(onFast - onSlow) > 0.05f)
             {
                 Console.WriteLine($"    ten points of Damage is worth {onFast:F2} a second on a fast " +

@@ -412,13 +412,13 @@ public static partial class PhysicsSelfTest
             design.TryPlace(design.Width - 3, 10, ForgeLayer.Middle, ForgeMaterial.Iron);
             // ShaftColumn returns the leftmost column of the finished model at row 3, and it has
             // to line up with the voxel model's pivot, where the hand grips.
-            var minCol = ShaftColumn(design, 3);
+            var minCol = ColumnOfRow(design, 3);
             if (minCol != (int)VoxelModel.Pivot.X)
             { Console.WriteLine($"    the axe's shaft stands at column {minCol}, the pivot is {VoxelModel.Pivot.X}"); return false; }
 
             var sword = new ForgeDesign(ForgeWeaponKind.Sword);
             for (var i = 0; i < 8; i++) sword.TryPlace(sword.Width / 2, i, ForgeLayer.Middle, ForgeMaterial.Wood);
-            var swordCol = ShaftColumn(sword, 3);
+            var swordCol = ColumnOfRow(sword, 3);
             if (swordCol != (int)VoxelModel.Pivot.X)
             { Console.WriteLine($"    the sword's grip stands at column {swordCol}, the pivot is {VoxelModel.Pivot.X}"); return false; }
             return true;
@@ -426,7 +426,7 @@ public static partial class PhysicsSelfTest
 
         failures += Check("a turning preview stops for the hand that takes it, turns with the drag, and RESET SPIN sets it going again", () =>
         {
-            var preview = new PreviewTurn(rate: 0.9f, baseTilt: -0.35f, maxTilt: 1.35f);
+            var preview = new PreviewTurn(rate: 0.9f, homeTilt: -0.35f, tiltLimit: 1.35f);
             // The hole covers 100..200 on both axes. Presses at (50,50) fall outside it and
             // presses at (150,150) fall inside it.
             preview.SetHole(100f, 100f, 200f, 200f);
@@ -491,8 +491,8 @@ public static partial class PhysicsSelfTest
         failures += Check("the swing trail is as long as the blade that is drawn, not the grid", () =>
         {
             // The trail runs to the drawn blade's own tip, so a dagger's is shorter than a greatsword's.
-            var (dirkBase, dirkTip) = StockBladeRows(Archetype.Dagger);
-            var (greatBase, greatTip) = StockBladeRows(Archetype.Greatsword);
+            var (dirkBase, dirkTip) = WeaponSpan(Archetype.Dagger);
+            var (greatBase, greatTip) = WeaponSpan(Archetype.Greatsword);
             // The dagger's tip must lie under row 26 in the 32-row grid. If it did not, a trail
             // that ran to the top of the grid could still pass the length comparison.
             if (dirkTip >= 26f)
@@ -526,21 +526,22 @@ public static partial class PhysicsSelfTest
             if (!SwingWithStyle(player, world, SwingStyle.Stab)) return false;
             var c = CombatTuning.Current;
             var rest = DrawnArm(player).Elevation;
+            var a = new cpg { player = player, world = world };
 
             // ~0.26 of the way in is the wind: the trunk wound back, the arm still near where it started.
-            var wind = SwingPose(0.26f, player, world);
+            var wind = PoseAt(0.26f, ref a);
             if (!player.IsSwinging) return false;
             if (wind.WaistTwist >= -0.1f) { Console.WriteLine($"    no coil: the waist turned {wind.WaistTwist:F2}, not wound to the right"); return false; }
             if (wind.Shift >= 0f) { Console.WriteLine($"    no coil: the body is drawn {wind.Shift:F2} voxels, not back"); return false; }
             // At the wind the arm may move no more than 0.35 from its rest angle; the coil comes
             // from the trunk.
-            if (MathF.Abs(ArmNow(player).Item1 - rest) > 0.35f)
-            { Console.WriteLine($"    the wind takes the arm {ArmNow(player).Item1:F2} from {rest:F2}: not a little"); return false; }
+            if (MathF.Abs(ArmNow(ref a).Item1 - rest) > 0.35f)
+            { Console.WriteLine($"    the wind takes the arm {ArmNow(ref a).Item1:F2} from {rest:F2}: not a little"); return false; }
 
             // ~0.55 is the hold: the arm straight out past the contact angle, the trunk leaned forward into it.
-            var hold = SwingPose(0.55f, player, world);
+            var hold = PoseAt(0.55f, ref a);
             if (!player.IsSwinging) return false;
-            var holdArm = ArmNow(player).Item1;
+            var holdArm = ArmNow(ref a).Item1;
             if (holdArm < c.StabContactAngle) { Console.WriteLine($"    at the hold the arm was {holdArm:F2}, short of the contact angle {c.StabContactAngle:F2}"); return false; }
             // 1.25 is taken as a fully straight arm, which is stricter than only reaching the
             // contact angle.
@@ -549,11 +550,11 @@ public static partial class PhysicsSelfTest
             if (hold.Shift <= 0f) { Console.WriteLine($"    the body slid {hold.Shift:F2}, not forward"); return false; }
 
             // Still held at 0.7.
-            var held = SwingPose(0.7f, player, world);
+            var held = PoseAt(0.7f, ref a);
             if (!player.IsSwinging) return false;
             // From 0.55 to 0.7 the arm may not move by more than 0.05, so the extension holds.
-            if (MathF.Abs(ArmNow(player).Item1 - holdArm) > 0.05f)
-            { Console.WriteLine($"    the arm left full extension early: {ArmNow(player).Item1:F2} from {holdArm:F2}"); return false; }
+            if (MathF.Abs(ArmNow(ref a).Item1 - holdArm) > 0.05f)
+            { Console.WriteLine($"    the arm left full extension early: {ArmNow(ref a).Item1:F2} from {holdArm:F2}"); return false; }
             return held.WaistBend > 0.1f;
         });
 
@@ -569,7 +570,8 @@ public static partial class PhysicsSelfTest
             Simulate(player, world, Vector3.Zero, 0.5f);
             if (!SwingWithStyle(player, world, SwingStyle.Overhead)) return false;
 
-            var atFirst = WrappedArm(player);
+            var arm = new cph { player = player };
+            var atFirst = ArmAngle(ref arm);
             var peak = atFirst; var peakAt = 0f;
             // About 60% of the swing is stepped in 1/60 s frames, and always at least one frame.
             var frames = Math.Max(1, (int)(player.SwingDuration * 0.6f / (1f / 60f))); // six tenths of the swing
@@ -577,10 +579,10 @@ public static partial class PhysicsSelfTest
             {
                 player.Update(world, 1f / 60f, Vector3.Zero, jump: false, dodge: false, sprintHeld: false, viewYaw: null);
                 if (!player.IsSwinging) return false;
-                var a = WrappedArm(player);
+                var a = ArmAngle(ref arm);
                 if (a > peak) { peak = a; peakAt = player.SwingProgress; }
             }
-            var later = WrappedArm(player);
+            var later = ArmAngle(ref arm);
 
             if (peak <= 1.6f || peak <= atFirst) { Console.WriteLine($"    the chop never winds up over the head: {atFirst:F2} -> peak {peak:F2}"); return false; }
             // The peak has to come before the last progress sampled, so the arm is on its way down
@@ -608,7 +610,7 @@ public static partial class PhysicsSelfTest
         failures += Check("strafing sidesteps: the legs scissor sideways instead of striding", () =>
         {
             static CharacterRig.Pose Pose(float facing, float sideward)
-                => CharacterRig.PoseFor(new CharacterState(Vector3.Zero, 0f, 0f, facing, 1f, false, 0f, SwingStyle.Stab, 0f, false, null, 0f, 0f, 0f, false, 0f, 0f, RidePose.None, 0f, 0f, default, sideward, 0f, SheathSlot.None, isSwimming: false, 0f, 1f, false, 0f, Repose.Standing, 0f, default, false, default, isSwimLeading: false, 1f, false), false);
+                => CharacterRig.PoseFor(new CharacterState(Vector3.Zero, 0f, 0f, facing, 1f, false, 0f, SwingStyle.Stab, 0f, false, null, 0f, 0f, 0f, false, 0f, 0f, RidePose.None, 0f, 0f, default, sideward, 0f, SheathSlot.None, Stowed: false, 0f, 1f, false, 0f, Repose.Standing, 0f, default, false, default, DualBlades: false, 1f, false), false);
 
             const float east = MathF.PI / 2f;
             // 4.712389 is 3π/2, so facing west with a sideward of −1 is the mirror of the east
@@ -693,12 +695,13 @@ public static partial class PhysicsSelfTest
             var player = new Player { Position = new Vector3(8f, 42f, 8f) };
             Simulate(player, world, Vector3.Zero, 0.5f);
 
+            var cuts = new cpi { player = player, world = world };
             var arc = CombatTuning.Current.SweepYawArc;
             // SweepLeft winds to a negative yaw and SweepRight to a positive one, each within 10%
             // of SweepYawArc.
-            var left = Peak(SwingStyle.SweepLeft, player, world);
+            var left = PostDrawAt(SwingStyle.SweepLeft, ref cuts);
             Simulate(player, world, Vector3.Zero, 0.9f);
-            var right = Peak(SwingStyle.SweepRight, player, world);
+            var right = PostDrawAt(SwingStyle.SweepRight, ref cuts);
             if (left >= 0f || right <= 0f
                 || MathF.Abs(left) <= arc * 0.9f || MathF.Abs(right) <= arc * 0.9f
                 || MathF.Abs(left) >= arc * 1.1f || MathF.Abs(right) >= arc * 1.1f)
@@ -715,7 +718,7 @@ public static partial class PhysicsSelfTest
                 // under the narrower arc.
                 player.ResetChain();
                 Simulate(player, world, Vector3.Zero, 0.9f);
-                var again = Peak(SwingStyle.SweepLeft, player, world);
+                var again = PostDrawAt(SwingStyle.SweepLeft, ref cuts);
                 // Halving the arc must halve the wind, which shows the wind scales in direct
                 // proportion to the configured arc.
                 if (MathF.Abs(again - left * 0.5f) > 0.02f)
@@ -838,7 +841,7 @@ public static partial class PhysicsSelfTest
             {
                 // DesignOfHeight makes a design whose fraction lies inside the band given by each
                 // of these values.
-                var design = DesignOfHeight(fractions[i]);
+                var design = WoodenSword(fractions[i]);
                 var spec = design.ToItemDefinition().Stat(StatKind.AttackSpeed);
 
                 // The bands are built from the numbers above, so this is the mapping itself, not a calibrated value.
@@ -866,9 +869,10 @@ public static partial class PhysicsSelfTest
             if (c.SmallSwingBoost <= 1f)
             { Console.WriteLine($"    the boost is {c.SmallSwingBoost}, which boosts nothing"); return false; }
 
-            var shortSword = SpeedAtFloor(ForgeWeaponKind.Sword, Archetype.Sword, c);
-            var shortAxe = SpeedAtFloor(ForgeWeaponKind.Axe, Archetype.Axe, c);
-            var shortSpear = SpeedAtFloor(ForgeWeaponKind.Spear, Archetype.Spear, c);
+            var small = new cpj { tuning = c };
+            var shortSword = SpeedRatio(ForgeWeaponKind.Sword, Archetype.Sword, ref small);
+            var shortAxe = SpeedRatio(ForgeWeaponKind.Axe, Archetype.Axe, ref small);
+            var shortSpear = SpeedRatio(ForgeWeaponKind.Spear, Archetype.Spear, ref small);
             if (float.IsNaN(shortSword) || float.IsNaN(shortAxe) || float.IsNaN(shortSpear)) return false;
 
             var band0 = c.SwingBandSpeeds[0];

@@ -45,8 +45,8 @@ public static partial class PhysicsSelfTest
                     Console.WriteLine("    " + name + " did not re-import");
                     return false;
                 }
-                Dictionary<(int, int, int), BlockType> before = BlueprintVoxels(first);
-                Dictionary<(int, int, int), BlockType> after = BlueprintVoxels(second);
+                Dictionary<(int, int, int), BlockType> before = BuiltCells(first);
+                Dictionary<(int, int, int), BlockType> after = BuiltCells(second);
                 if (before.Count != after.Count)
                 {
                     Console.WriteLine($"    {name} drifted on round trip: {before.Count} blocks became {after.Count}");
@@ -87,9 +87,10 @@ public static partial class PhysicsSelfTest
                     return false;
                 }
                 StructureDefinition published = BuildingExport.ToStructure(new BuildingDesign(blueprint), name);
-                HashSet<(int, int, int)> authoredCells = ShellVoxels(authored, out var authoredSpawn, style);
-                HashSet<(int, int, int)> publishedCells = ShellVoxels(published, out var publishedSpawn, style);
-                var derived = DerivedVoxels(authored, style);
+                var shell = new cpv { style = style };
+                HashSet<(int, int, int)> authoredCells = PrefabCells(authored, out var authoredSpawn, ref shell);
+                HashSet<(int, int, int)> publishedCells = PrefabCells(published, out var publishedSpawn, ref shell);
+                var derived = DerivedCells(authored, style);
                 List<(int, int, int)> lost = authoredCells.Except(publishedCells)
                     .Where(c => CountsAsLost(c, authoredSpawn, publishedSpawn, derived)).ToList();
                 List<(int, int, int)> invented = publishedCells.Except(authoredCells)
@@ -119,8 +120,9 @@ public static partial class PhysicsSelfTest
         e += Check("a decorative band at the eaves does not grow the wall into the roof", () =>
         {
             BuildStyle style = BuildStyle.ForBiome(Biome.Plains);
-            int without = WallTopCensus(false, style);
-            int with = WallTopCensus(true, style);
+            var banded = new cpy { style = style };
+            int without = BandedWallTop(false, ref banded);
+            int with = BandedWallTop(true, ref banded);
             if (without < 1)
             {
                 Console.WriteLine("    the synthetic house did not census at all");
@@ -237,7 +239,7 @@ public static partial class PhysicsSelfTest
             // The roof starts at y=6 because the ground walls end at y=5 and the roof sits one
             // course above them. Several checks below hardcode this same value.
             int roofBase = 6;
-            Dictionary<(int, int, int), BlockType> castle = BuildVoxels(ConditionedDesign(BuildingRoofStyle.Castle,
+            Dictionary<(int, int, int), BlockType> castle = BuildVoxels(RoofedDesign(BuildingRoofStyle.Castle,
                 BuildingCondition.Intact, 1, BuildingCondition.Intact, 1));
             if (!castle.TryGetValue((10, roofBase, 10), out BlockType deck) || deck != BlockType.Cobble) return false;
             if (!castle.TryGetValue((4, roofBase + 1, 10), out BlockType parapet) || parapet != BlockType.Plaster) return false;
@@ -251,17 +253,17 @@ public static partial class PhysicsSelfTest
 
             // Two builds with the same condition and variant must match voxel for voxel. Ruin
             // decay has to be seeded from the design itself, not from any outside randomness.
-            Dictionary<(int, int, int), BlockType> ruinA = BuildVoxels(ConditionedDesign(BuildingRoofStyle.Gable,
+            Dictionary<(int, int, int), BlockType> ruinA = BuildVoxels(RoofedDesign(BuildingRoofStyle.Gable,
                 BuildingCondition.Destroyed, 2, BuildingCondition.Destroyed, 2));
-            Dictionary<(int, int, int), BlockType> ruinB = BuildVoxels(ConditionedDesign(BuildingRoofStyle.Gable,
+            Dictionary<(int, int, int), BlockType> ruinB = BuildVoxels(RoofedDesign(BuildingRoofStyle.Gable,
                 BuildingCondition.Destroyed, 2, BuildingCondition.Destroyed, 2));
             if (ruinA.Count != ruinB.Count
                 || ruinA.Any(kv => !ruinB.TryGetValue(kv.Key, out BlockType m) || m != kv.Value))
                 return false;
 
-            Dictionary<(int, int, int), BlockType> intact = BuildVoxels(ConditionedDesign(BuildingRoofStyle.Gable,
+            Dictionary<(int, int, int), BlockType> intact = BuildVoxels(RoofedDesign(BuildingRoofStyle.Gable,
                 BuildingCondition.Intact, 1, BuildingCondition.Intact, 1));
-            Dictionary<(int, int, int), BlockType> abandoned = BuildVoxels(ConditionedDesign(BuildingRoofStyle.Gable,
+            Dictionary<(int, int, int), BlockType> abandoned = BuildVoxels(RoofedDesign(BuildingRoofStyle.Gable,
                 BuildingCondition.Abandoned, 1, BuildingCondition.Abandoned, 1));
             // Each level of decay must strictly remove blocks: intact has more than abandoned, and
             // abandoned has more than destroyed.
@@ -269,15 +271,15 @@ public static partial class PhysicsSelfTest
             // A destroyed gable must not keep anything higher than one course above the roof base.
             if (ruinA.Keys.Any(k => k.Item2 > roofBase + 1)) return false;
 
-            Dictionary<(int, int, int), BlockType> ruin1 = BuildVoxels(ConditionedDesign(BuildingRoofStyle.Gable,
+            Dictionary<(int, int, int), BlockType> ruin1 = BuildVoxels(RoofedDesign(BuildingRoofStyle.Gable,
                 BuildingCondition.Destroyed, 1, BuildingCondition.Destroyed, 1));
-            Dictionary<(int, int, int), BlockType> ruin3 = BuildVoxels(ConditionedDesign(BuildingRoofStyle.Gable,
+            Dictionary<(int, int, int), BlockType> ruin3 = BuildVoxels(RoofedDesign(BuildingRoofStyle.Gable,
                 BuildingCondition.Destroyed, 3, BuildingCondition.Destroyed, 3));
             // Changing the variant number must change which blocks survive. Otherwise variants 1,
             // 2 and 3 would all be the same ruin.
             if (ruin1.Keys.ToHashSet().SetEquals(ruinA.Keys) || ruin1.Keys.ToHashSet().SetEquals(ruin3.Keys)) return false;
 
-            BuildingDesign original = ConditionedDesign(BuildingRoofStyle.Castle,
+            BuildingDesign original = RoofedDesign(BuildingRoofStyle.Castle,
                 BuildingCondition.Abandoned, 3, BuildingCondition.Destroyed, 2);
             // Mixes roof and wall conditions and variants on purpose, so a field lost or swapped
             // in ToBlueprint is caught.
@@ -300,14 +302,15 @@ public static partial class PhysicsSelfTest
             if (design.RoofStyle != BuildingRoofStyle.Gable) return false;
             Dictionary<(int, int, int), BlockType> voxels = BuildVoxels(design);
             int roofBase = 6;
+            var roof = new cqa { roofBase = roofBase, voxels = voxels };
             // The foundation runs x 4..17, so its midline sits at x=10 or 11. The ridge is sampled
             // at 10.
             int ridgeX = 10;
             // Samples the front, middle and back along z. A gable keeps the ridge level along its
             // whole length, while a hip would be lower at the ends.
-            int front = RoofTopAt(voxels, roofBase, ridgeX, 6);
-            int middle = RoofTopAt(voxels, roofBase, ridgeX, 13);
-            int back = RoofTopAt(voxels, roofBase, ridgeX, 21);
+            int front = ThatchTop(ridgeX, 6, ref roof);
+            int middle = ThatchTop(ridgeX, 13, ref roof);
+            int back = ThatchTop(ridgeX, 21, ref roof);
             if (front < roofBase || middle < roofBase || back < roofBase)
             {
                 Console.WriteLine("    the ridge is not roofed end to end");
@@ -318,7 +321,7 @@ public static partial class PhysicsSelfTest
                 Console.WriteLine($"    ridge heights differ along its length: {front}/{middle}/{back} — that is a hip");
                 return false;
             }
-            if (RoofTopAt(voxels, roofBase, 4, 13) >= middle)
+            if (ThatchTop(4, 13, ref roof) >= middle)
             {
                 Console.WriteLine("    the roof does not slope across the building");
                 return false;
@@ -354,9 +357,10 @@ public static partial class PhysicsSelfTest
             hip.PaintFoundationRect(4, 4, 17, 23, true);
             hip.ConfirmFoundation(BuildingMaterial.Plank);
             Dictionary<(int, int, int), BlockType> hipVoxels = BuildVoxels(hip);
+            roof.hipVoxels = hipVoxels;
             // On a hip roof the same ridge line has to drop toward the end (z=6) compared with the
             // middle (z=13).
-            return HipRoofTopAt(hipVoxels, roofBase, ridgeX, 6) < HipRoofTopAt(hipVoxels, roofBase, ridgeX, 13);
+            return HipThatchTop(ridgeX, 6, ref roof) < HipThatchTop(ridgeX, 13, ref roof);
         });
 
         e += Check("a forged design exports to a world building and rebuilds identically", () =>
@@ -927,7 +931,7 @@ public static partial class PhysicsSelfTest
             BuildStyle style = BuildStyle.ForBiome(Biome.Plains);
             StructureDefinition church = StructureLibrary.ShellEra("church");
             if (church == null) return false;
-            int churchSpecials = SpecialBlockCount(church, style, "church");
+            int churchSpecials = ExtraCount(church, style, "church");
             if (churchSpecials < 100)
             {
                 Console.WriteLine($"    church kept only {churchSpecials} special blocks — the spire is missing");
@@ -935,7 +939,7 @@ public static partial class PhysicsSelfTest
             }
             StructureDefinition house = StructureLibrary.ShellEra("house_gable");
             if (house == null) return false;
-            int houseSpecials = SpecialBlockCount(house, style, "house_gable");
+            int houseSpecials = ExtraCount(house, style, "house_gable");
             if (houseSpecials > 0)
             {
                 Console.WriteLine($"    house_gable froze {houseSpecials} blocks out of the editor for no reason");
@@ -963,12 +967,14 @@ public static partial class PhysicsSelfTest
                 if (blueprint == null) continue;
                 imported++;
                 BuildingDesign design = new BuildingDesign(blueprint);
+                var named = new cpo { name = name };
+                var walls = new cpp { design = design };
                 for (int y = BuildingDesign.GroundWallBottom; y <= design.GroundWallTop; y++)
-                    if (!WallRowFilled(design, name, y)) return false;
+                    if (!WallRowFilled(y, ref named, ref walls)) return false;
                 if (design.HasUpperFloor)
                 {
                     for (int y = design.UpperWallBottom; y <= design.UpperWallTop; y++)
-                        if (!WallRowFilled(design, name, y)) return false;
+                        if (!WallRowFilled(y, ref named, ref walls)) return false;
                 }
                 bool hasWindow = design.WallCells.Any(w => w.Value == BuildingMaterial.Window);
                 if (SettlementSource.StreetHomes.Contains(name) && !hasWindow)
@@ -1180,10 +1186,11 @@ public static partial class PhysicsSelfTest
             design.ConfirmFoundation(BuildingMaterial.Plank);
             Dictionary<(int, int, int), BlockType> voxels = BuildVoxels(design);
             int roofBase = 6;
+            var hipRoof = new cqa { roofBase = roofBase, voxels = voxels };
             foreach ((int x, int z) in design.FoundationCells)
-                if (HipTopAt(voxels, roofBase, x, z) < roofBase) return false;
+                if (ThatchTop(x, z, ref hipRoof) < roofBase) return false;
             if (voxels.Any(kv => HipVoxelMisplaced(kv, voxels, roofBase))) return false;
-            if (HipTopAt(voxels, roofBase, 5, 5) <= HipTopAt(voxels, roofBase, 2, 2)) return false;
+            if (ThatchTop(5, 5, ref hipRoof) <= ThatchTop(2, 2, ref hipRoof)) return false;
             // The eave at x=1 sits one block outside the foundation edge at x=2, which shows the
             // hip overhangs too.
             return voxels.TryGetValue((1, roofBase, 5), out BlockType eave) && eave == BlockType.Thatch;

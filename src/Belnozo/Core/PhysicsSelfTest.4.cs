@@ -21,7 +21,7 @@ public static partial class PhysicsSelfTest
             {
                 // A null list means the rig never killed the creature, which is a floor failure
                 // and not a wrong attribution.
-                IReadOnlyList<string>? earned = killWith(weapon);
+                IReadOnlyList<string>? earned = AchievementsAfterKill(weapon);
                 if (earned == null)
                 { System.Console.WriteLine($"    FLOOR: the {weapon} never killed its creature in the rig"); return false; }
                 string expected = Achievements.KillWith(weapon);
@@ -125,21 +125,21 @@ public static partial class PhysicsSelfTest
             if (reward.Experience <= 0 || reward.Points <= 0 || reward.Coins <= 0)
             { System.Console.WriteLine($"    FLOOR: the fourth rung pays {reward.Line()} - nothing to measure"); return false; }
             int coinsBefore = character.Coins;
-            int experienceBefore = totalExperience(character);
+            int experienceBefore = TotalExperience(character);
             // Points are taken as unspent minus spent both before and after, so the difference is
             // exactly what the earning paid.
-            int pointsBefore = character.Attributes.Unspent - spent(character);
+            int pointsBefore = character.Attributes.Unspent - PointsEarned(character);
             int raised = 0;
             // The Unlocked event must fire once for the first earning and never again.
             keeper.Unlocked += (_, _) => raised++;
             if (!keeper.Earn(first.Id, character)) { System.Console.WriteLine("    the first earning was refused"); return false; }
-            if (character.Coins - coinsBefore != reward.Coins || totalExperience(character) - experienceBefore != reward.Experience
-                || character.Attributes.Unspent - spent(character) - pointsBefore != reward.Points)
-            { System.Console.WriteLine($"    paid {character.Coins - coinsBefore} coins, {totalExperience(character) - experienceBefore} XP and "
-                + $"{character.Attributes.Unspent - spent(character) - pointsBefore} points for {reward.Line()}"); return false; }
+            if (character.Coins - coinsBefore != reward.Coins || TotalExperience(character) - experienceBefore != reward.Experience
+                || character.Attributes.Unspent - PointsEarned(character) - pointsBefore != reward.Points)
+            { System.Console.WriteLine($"    paid {character.Coins - coinsBefore} coins, {TotalExperience(character) - experienceBefore} XP and "
+                + $"{character.Attributes.Unspent - PointsEarned(character) - pointsBefore} points for {reward.Line()}"); return false; }
             // earning it again - by hand, or by learning the rung and being watched - pays nothing
             int coinsAfter = character.Coins;
-            int experienceAfter = totalExperience(character);
+            int experienceAfter = TotalExperience(character);
             int pointsAfter = character.Attributes.Unspent;
             // A second Earn of the same id must return false.
             if (keeper.Earn(first.Id, character)) { System.Console.WriteLine("    the same achievement was earned twice"); return false; }
@@ -147,7 +147,7 @@ public static partial class PhysicsSelfTest
             // and it must also pay nothing.
             character.Learn(GearTier.LearnId(GearUse.Wield, 4));
             keeper.Watch(character, null, false, false);
-            if (character.Coins != coinsAfter || totalExperience(character) != experienceAfter
+            if (character.Coins != coinsAfter || TotalExperience(character) != experienceAfter
                 || character.Attributes.Unspent != pointsAfter || raised != 1)
             { System.Console.WriteLine($"    earned again: {character.Coins - coinsAfter} more coins, raised {raised} times"); return false; }
             return true;
@@ -309,7 +309,7 @@ public static partial class PhysicsSelfTest
             { System.Console.WriteLine("    a save without the lists did not open with empty ones"); return false; }
             return true;
         });
-        f += Check("the journal reads back: every achievement named, earned ones marked, blueprints counted off the shelf", AchievementJournalChecks.Passed);
+        f += Check("the journal reads back: every achievement named, earned ones marked, blueprints counted off the shelf", JournalReadsBack);
         f += Check("the quest bench pays achievements: a held draft, capped at the stepper, written only by SAVE", () =>
         {
             var fixture = new QuestBenchFixture();
@@ -341,7 +341,7 @@ public static partial class PhysicsSelfTest
             // raise a sword's kill - held only, until SAVE
             Belnozo.Items.Achievement sword = Achievements.Find(Achievements.KillWith(Archetype.Sword));
             int written = seen.RewardFor(sword).Coins;
-            Written? coinsRow = coinsRowOf(now);
+            Written? coinsRow = CoinsLine(now);
             if (coinsRow == null) { System.Console.WriteLine("    the form has no COINS row"); return false; }
             // The stepper's position is worked out from the COINS row, so a change to the form's
             // column widths or row heights moves it.

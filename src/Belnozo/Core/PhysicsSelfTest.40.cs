@@ -33,13 +33,13 @@ public static partial class PhysicsSelfTest
         var previousResolver = BuildingDesign.ResolveAsset;
         var library = new Dictionary<string, AssetBlueprint>
         {
-            ["chair"] = Piece("chair", new[] { (0, 0, 0), (0, 1, 0) }),
-            ["bench"] = Piece("bench", new[] { (0, 0, 0), (1, 0, 0), (2, 0, 0) }),
+            ["chair"] = BlueprintOf("chair", new[] { (0, 0, 0), (0, 1, 0) }),
+            ["bench"] = BlueprintOf("bench", new[] { (0, 0, 0), (1, 0, 0), (2, 0, 0) }),
             // Six blocks: taller than a storey has room for.
-            ["pillar"] = Piece("pillar", new[] { (0, 0, 0), (0, 1, 0), (0, 2, 0),
+            ["pillar"] = BlueprintOf("pillar", new[] { (0, 0, 0), (0, 1, 0), (0, 2, 0),
                 (0, 3, 0), (0, 4, 0), (0, 5, 0) }),
             // A fitting meant for a wall: it needs the wall beside it, not a floor under it.
-            ["bracket"] = Mounted(Piece("bracket", new[] { (0, 0, 0) }), 11),
+            ["bracket"] = Mounted(BlueprintOf("bracket", new[] { (0, 0, 0) }), 11),
         };
 
         // From here until the finally block, only the four pieces in this library resolve; any
@@ -49,7 +49,7 @@ public static partial class PhysicsSelfTest
         {
             fail += Check("furniture stands on open interior floor and nowhere else", () =>
             {
-                var design = OpenStall(false);
+                var design = Design(false);
                 if (!design.PlaceFurniture("chair", FlaxBlockSize, FlaxBlockSize, 0, false, out _))
                     return false;
 
@@ -74,7 +74,7 @@ public static partial class PhysicsSelfTest
             fail += Check("an open stall takes fittings on its rim, a walled room only takes what hangs", () =>
             {
                 // A walled ring cell refuses a chair by name.
-                var walled = OpenStall(false);
+                var walled = Design(false);
                 if (walled.PlaceFurniture("chair", 10, FlaxBlockSize, 0, false, out string onWall)
                     || !onWall.Contains("IS WALL"))
                 {
@@ -112,7 +112,7 @@ public static partial class PhysicsSelfTest
                 // Six blocks of pillar has no room under the storey's ceiling.
                 // The name is the whole point: a grid refusal with no reason
                 // is the game looking broken.
-                var design = OpenStall(false);
+                var design = Design(false);
                 return !design.PlaceFurniture("pillar", FlaxBlockSize, FlaxBlockSize, 0, false, out var named)
                     && named.Contains("TOO TALL");
             });
@@ -121,12 +121,12 @@ public static partial class PhysicsSelfTest
             {
                 // A 3x1 bench fits unrotated; rotated at the same spot it is
                 // refused, and rotated further in it fits again.
-                var design = OpenStall(false);
+                var design = Design(false);
                 // At (22, 24), unrotated, the bench runs along x, and its cells stay inside the
                 // floor.
                 if (!design.PlaceFurniture("bench", 22, 24, 0, false, out _)) return false;
 
-                design = OpenStall(false);
+                design = Design(false);
                 // Rotation 1 turns the bench to run along z, so from z 24 it reaches the rim and
                 // is refused; starting at z 20 it fits again. If only the label were turned, both
                 // placements would act the same.
@@ -138,7 +138,7 @@ public static partial class PhysicsSelfTest
             {
                 // A 3x1 bench claims exactly its own cells - not the walls,
                 // not the floor beside it.
-                var design = OpenStall(false);
+                var design = Design(false);
                 if (!design.PlaceFurniture("bench", FlaxBlockSize, FlaxBlockSize, 0, false, out _)) return false;
                 var claimed = design.Furniture.SelectMany(design.FurnitureClip)
                     .Select(c => (c.x, c.z)).Distinct().ToList();
@@ -175,7 +175,7 @@ public static partial class PhysicsSelfTest
 
             fail += Check("a placed piece is invisible in the grid and still stops you", () =>
             {
-                var design = OpenStall(false);
+                var design = Design(false);
                 if (!design.PlaceFurniture("chair", FlaxBlockSize, FlaxBlockSize, 0, false, out _)) return false;
 
                 var voxels = new Dictionary<(int x, int y, int z), BlockType>();
@@ -222,7 +222,7 @@ public static partial class PhysicsSelfTest
 
             fail += Check("a placement is drawn on its own storey, not built into the walls", () =>
             {
-                var design = OpenStall(true);
+                var design = Design(true);
                 if (!design.PlaceFurniture("chair", FlaxBlockSize, FlaxBlockSize, 0, false, out _)) return false;
                 if (!design.PlaceFurniture("chair", 14, 14, 0, true, out _)) return false;
 
@@ -306,7 +306,7 @@ public static partial class PhysicsSelfTest
 
             fail += Check("placements survive the blueprint round trip; orphans drop out", () =>
             {
-                var design = OpenStall(true);
+                var design = Design(true);
                 // The return values are not checked here; the count of 3 on the blueprint below is
                 // what shows all three placements were accepted.
                 design.PlaceFurniture("chair", FlaxBlockSize, FlaxBlockSize, 0, false, out _);
@@ -331,13 +331,13 @@ public static partial class PhysicsSelfTest
                     var orphaned = new BuildingDesign(structure);
                     return orphaned.Furniture.Count == 2;
                 }
-                finally { library["bench"] = Piece("bench", new[] { (0, 0, 0), (1, 0, 0), (2, 0, 0) }); }
+                finally { library["bench"] = BlueprintOf("bench", new[] { (0, 0, 0), (1, 0, 0), (2, 0, 0) }); }
             });
 
             fail += Check("a published structure carries placements, not furniture blocks", () =>
             {
-                var bare = OpenStall(false);
-                var furnished = OpenStall(false);
+                var bare = Design(false);
+                var furnished = Design(false);
                 if (!furnished.PlaceFurniture("chair", FlaxBlockSize, FlaxBlockSize, 0, false, out _))
                 {
                     Console.WriteLine("    the chair would not place at all");
@@ -371,7 +371,7 @@ public static partial class PhysicsSelfTest
 
             fail += Check("tearing a floor down takes its furniture with it", () =>
             {
-                var design = OpenStall(true);
+                var design = Design(true);
                 design.PlaceFurniture("chair", FlaxBlockSize, FlaxBlockSize, 0, false, out _);
                 design.PlaceFurniture("chair", 14, 14, 0, true, out _);
 
@@ -387,14 +387,14 @@ public static partial class PhysicsSelfTest
 
             fail += Check("the stair refuses to stand through furniture, on either floor", () =>
             {
-                var design = OpenStall(true);
+                var design = Design(true);
                 if (!design.PlaceFurniture("chair", 14, FlaxBlockSize, 0, false, out _)) return false;
                 // The stair starts at the rim cell and runs along x, so a chair at 14 on the lower
                 // floor is in its path.
                 if (design.StairFits(FlaxBlockSize, FlaxBlockSize, 0)) return false;
 
                 // A piece on the landing itself is refused too.
-                design = OpenStall(true);
+                design = Design(true);
                 // The landing is the cell one stair length past the start of the stair, on the
                 // upper floor.
                 int landing = FlaxBlockSize + design.StairSteps;
@@ -402,11 +402,11 @@ public static partial class PhysicsSelfTest
                 if (design.StairFits(FlaxBlockSize, FlaxBlockSize, 0)) return false;
 
                 // Upstairs too: a piece on the upper deck over the run stops it.
-                design = OpenStall(true);
+                design = Design(true);
                 if (!design.PlaceFurniture("chair", 14, FlaxBlockSize, 0, true, out _)) return false;
                 if (design.StairFits(FlaxBlockSize, FlaxBlockSize, 0)) return false;
 
-                return OpenStall(true).StairFits(FlaxBlockSize, FlaxBlockSize, 0);
+                return Design(true).StairFits(FlaxBlockSize, FlaxBlockSize, 0);
             });
 
             fail += Check("the stair landing stays clear of upstairs furniture", () =>
@@ -414,7 +414,7 @@ public static partial class PhysicsSelfTest
                 // The other direction of the conflict: a piece may not be shelved
                 // over the landing either, since the air above it is what lets you
                 // walk off onto the upper deck.
-                var design = OpenStall(true);
+                var design = Design(true);
                 if (!design.PlaceStair(FlaxBlockSize, FlaxBlockSize, 0)) return false;
                 int top = FlaxBlockSize + design.StairSteps;
                 // After the stair is placed, its landing must not be counted as upper floor, and
@@ -428,7 +428,7 @@ public static partial class PhysicsSelfTest
                 // A piece on the spawn would put the NPC inside a collider at load.
                 // The grid must refuse the spawn cell and AGREE that the cell
                 // beside it is free.
-                var design = OpenStall(false);
+                var design = Design(false);
                 if (!design.PlaceNpcSpawn(18, 18)) return false;
                 // Cell (17, 18) next to it must stay free; this shows the spawn blocks only its
                 // own cell and does not block the cells around it.
@@ -439,7 +439,7 @@ public static partial class PhysicsSelfTest
             fail += Check("removing a carried feature frees its column for furniture", () =>
             {
                 // A solid extra block takes its column out of use until it is removed.
-                var design = OpenStall(false);
+                var design = Design(false);
                 // A solid block placed at the bottom of the ground-floor wall fills the floor
                 // column at (13, 13) until it is taken away.
                 design.ImportExtra(13, BuildingDesign.GroundWallBottom, 13, BlockType.Cobble);
@@ -455,7 +455,7 @@ public static partial class PhysicsSelfTest
                 // A rafter above the chair's height leaves the floor in use;
                 // a beam at the chair's own height is in the way.
                 var overhead = BuildingDesign.GroundWallBottom + 5 - 1;
-                var design = OpenStall(false);
+                var design = Design(false);
                 design.ImportExtra(14, overhead, 14, BlockType.Plank);
                 if (!design.InteriorFloorCell(14, 14, false))
                 {
@@ -468,7 +468,7 @@ public static partial class PhysicsSelfTest
                     return false;
                 }
 
-                design = OpenStall(false);
+                design = Design(false);
                 // One block above the wall bottom is at the chair's second cell, so the floor
                 // still counts as free but the chair must be refused because the beam is in the
                 // way.
@@ -489,7 +489,7 @@ public static partial class PhysicsSelfTest
 
             fail += Check("a load that drops furniture says how much it dropped", () =>
             {
-                var design = OpenStall(false);
+                var design = Design(false);
                 design.PlaceFurniture("chair", FlaxBlockSize, FlaxBlockSize, 0, false, out _);
                 design.PlaceFurniture("chair", 20, 20, 0, false, out _);
                 var structure = design.ToBlueprint("t", "Test");
@@ -501,12 +501,12 @@ public static partial class PhysicsSelfTest
                     var restored = new BuildingDesign(structure);
                     return restored.DroppedFurniture == 2 && restored.Furniture.Count == 0;
                 }
-                finally { library["chair"] = Piece("chair", new[] { (0, 0, 0), (0, 1, 0) }); }
+                finally { library["chair"] = BlueprintOf("chair", new[] { (0, 0, 0), (0, 1, 0) }); }
             });
 
             fail += Check("the villager and the wardrobe refuse to share a cell", () =>
             {
-                var design = OpenStall(false);
+                var design = Design(false);
                 if (!design.PlaceNpcSpawn(18, 18)) return false;
 
                 if (design.PlaceFurniture("chair", 18, 18, 0, false, out var onNpc)
@@ -1057,6 +1057,7 @@ public static partial class PhysicsSelfTest
                     {
                         // A grid building's rooms hold no blocks but lights.
                         var plan = blueprint.Foundation.Select(c => (c.X, c.Z)).ToHashSet();
+                        var spanned = new DesignPlan { plan = plan };
                         asked++;
                         foreach (var cell in blueprint.Interior)
                         {
@@ -1064,7 +1065,7 @@ public static partial class PhysicsSelfTest
                             // space; anything outside that range is not inside the rooms.
                             if (cell.Y < 1 || cell.Y > blueprint.WallHeight) continue;
                             bool light = cell.Block is BlockType.Lantern or BlockType.Lantern or BlockType.Lantern;
-                            if (!light && InsidePlan(cell.X, cell.Z, plan))
+                            if (!light && Spanned(cell.X, cell.Z, ref spanned))
                             {
                                 Console.WriteLine($"    {blueprint.Id} still has {cell.Block} at {cell.X},{cell.Y},{cell.Z}");
                                 stranded++;

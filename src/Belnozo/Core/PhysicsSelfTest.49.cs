@@ -120,7 +120,7 @@ public static partial class PhysicsSelfTest
             string tmp = Path.Combine(Path.GetTempPath(), "bw-biome-rings-" + Guid.NewGuid().ToString("N"));
 
             // Both halves in one: the rings' table in the folder quiet, a broken biome loud.
-            string realBiomes = BiomeLoadOutput(Paths.Biomes);
+            string realBiomes = LoadOutput(Paths.Biomes);
             // The real biomes folder holds rings.json as well, so a "failed to load" here would
             // mean the rings' table is mistaken for a biome.
             if (realBiomes.Contains("failed to load", StringComparison.OrdinalIgnoreCase))
@@ -137,7 +137,7 @@ public static partial class PhysicsSelfTest
                 // be reported just as a stray copy of the rings' table would be.
                 File.WriteAllText(Path.Combine(tmp, "Broken.json"), "{ \"rings\": [ { \"index\": 0 } ] }");
 
-                string mixed = BiomeLoadOutput(tmp);
+                string mixed = LoadOutput(tmp);
                 // Matches on the file name alone, because the copy keeps the name Paths.Rings
                 // uses.
                 if (mixed.Contains(Path.GetFileName(Paths.Rings), StringComparison.OrdinalIgnoreCase))
@@ -247,13 +247,13 @@ public static partial class PhysicsSelfTest
 
         failed += Check("no later tier takes more kills than the first", () =>
         {
-            float firstTierKills = KillsToFillTier(1);
+            float firstTierKills = ExperienceOverCurve(1);
             for (int tier = 2; tier <= WorldRings.Count; tier++)
             {
                 // Allows 0.1% slack for float rounding, so equal kill counts never fail on noise.
-                if (KillsToFillTier(tier) > firstTierKills * 1.001f)
+                if (ExperienceOverCurve(tier) > firstTierKills * 1.001f)
                 {
-                    Console.WriteLine($"    tier {tier} is {KillsToFillTier(tier) / firstTierKills:0.00}x the first tier's kills");
+                    Console.WriteLine($"    tier {tier} is {ExperienceOverCurve(tier) / firstTierKills:0.00}x the first tier's kills");
                     return false;
                 }
             }
@@ -554,7 +554,7 @@ public static partial class PhysicsSelfTest
                 (5, ForgeMaterial.Steel, true),
             })
             {
-                var item = SwordOf(material);
+                var item = ProbeSword(material);
                 // The material has to be read back from the item itself, or the tier gate below
                 // would test nothing.
                 if (RingGear.MaterialOf(item) != material)

@@ -62,11 +62,13 @@ namespace Belnozo.Core
                     }
 
                     string game = File.ReadAllText(Path.Combine(root, "Belnozo", "Core", "Game.cs"));
+
+                    var source = new GameFileScope { game = game };
                     // Each piece of text runs from one marker to the next in Game.cs, so renaming
                     // or moving either marker empties it and trips the guard below.
-                    string made = Method(game, "private bool MadeAtBench(", "private void CloseScreen()");
-                    string weapon = Method(game, "_forge.ForgeCompleted +=", "_armourForge = new ArmourForgeScreen(");
-                    string armour = Method(game, "_armourForge.ForgeCompleted +=", "_assetDatabase = new AssetDatabase(");
+                    string made = Between("private bool MadeAtBench(", "private void CloseScreen()", ref source);
+                    string weapon = Between("_forge.ForgeCompleted +=", "_armourForge = new ArmourForgeScreen(", ref source);
+                    string armour = Between("_armourForge.ForgeCompleted +=", "_assetDatabase = new AssetDatabase(", ref source);
                     if (made.Length == 0 || weapon.Length == 0 || armour.Length == 0)
                     {
                         Console.WriteLine("    FLOOR: Game.cs has no MadeAtBench, or no ForgeCompleted handler for one of the two forges, to read");

@@ -172,41 +172,41 @@ public static partial class PhysicsSelfTest
         return Check("every ability has five tiers: five rows in its table, five lines of words " +
             "and a scene in the preview", Skill_EveryAbilityHasFiveTiers) +
             Check("the ladders start where the Gamemaker said: ground slam at four rings, fissure " +
-            "at 18 blocks then 36, a star at the top", Skill_LaddersStartWhereTheyWereSaid) +
+            "at 18 blocks then 36, a star at the top", Back_ability_tiers_match_the_plan) +
             Check("a ladder only climbs: reach, count and length never fall from one tier to the next",
-                Skill_ALadderOnlyClimbs) +
+                Back_shout_and_shackle_and_the_rest_lie_on_five_steps) +
             Check("a tier is only ever raised: a lower country takes nothing back, a higher one " +
-            "raises it, and the keys are bound once", Skill_ATierIsOnlyEverRaised) +
+            "raises it, and the keys are bound once", Back_the_altar_teaches_a_country_at_the_tier_the_player_stood_on) +
             Check("tiers survive a save, an old save reads as tier 1, and a tampered tier is held " +
-            "to the ladder", Skill_TiersSurviveASave) +
+            "to the ladder", Back_tiers_and_bindings_survive_a_save) +
             Check("a boss teaches its ability at TIER 1 wherever it falls - a tier 3 country teaches " +
             "tier 1 - and beating it again in a higher tier raises nothing",
-                Skill_ABossTeachesAtTierOne) +
+                Back_altar_scene_finds_its_lesson_by_the_tier_the_player_stands_on) +
             Check("binding a skill swaps it across rather than binding it twice, and lets go of it " +
-            "on a second press", Skill_BindingSwapsAcross) +
+            "on a second press", Back_the_skills_screen_is_one_bind_over_the_save) +
             Check("the skills screen draws every ability at every tier inside the window, and the " +
-            "preview draws something for each", Skill_SkillsScreenDrawsEveryTier) +
+            "preview draws something for each", Back_every_ability_draws_at_every_tier_at_the_size_it_is_bound_at) +
             Check("the preview sits inside its box: nothing it draws lands outside the picture",
-                Skill_PreviewSitsInsideItsBox) +
+                Back_the_growing_never_reached_past_the_slab_it_grows_from) +
             Check("the recorded footage: a film for every ability at every tier, each one plays at " +
             "the size it was packed at, and what it shows is a picture and not a blank",
-                Skill_RecordedFootagePlays) +
+                Back_every_ability_has_a_film_at_every_tier) +
             Check("the Skills tab shows the film of the tier it is looking at, in the preview's box; " +
             "with none, or a broken one, it shows the sketch instead",
-                Skill_SkillsTabShowsTheFilm) +
+                Back_the_skills_screen_plays_the_film_of_the_tier_shown) +
             Check("ONLINE: the Daze and Wail cues and the new pose tail survive the wire, a forged " +
             "one is dropped, and the protocol version moved with the layout",
-                Skill_OnlineCuesSurviveTheWire) +
+                Back_cues_and_poses_cross_the_wire) +
             Check("ONLINE: the game dazes ITS OWN captain on a Daze cue (held to what a daze can " +
             "be), ignores one that is not for it, and a server's daze is a cue to that player alone",
-                Skill_OnlineDazeIsForItsOwnCaptain) +
+                DazeCueCoversItsPlayer) +
             Check("ONLINE: the pose of a player under the ground says so, a tiered whirlwind's pose " +
             "carries its turns, and the game that reads it turns the body that many times",
-                Skill_OnlinePoseCarriesItsTurns) +
+                SpinTravelsInThePose) +
             Check("ONLINE: a lesson, a raise, a forgetting and a restore each move the ability " +
             "revision (what makes a server send the whole character), and a lesson that changes " +
             "nothing does not",
-                Skill_OnlineRevisionMoves);
+                SkillRevisionCountsEdits);
     }
 
     /// <summary>
@@ -304,105 +304,105 @@ public static partial class PhysicsSelfTest
     {
         return Check("after the skeleton the quest waits on the food lesson (EAT SOME FOOD " +
             "held back), then on her words (FOLLOW WREN held back), and her door finishes it - " +
-            "QUEST COMPLETE, and remembered as finished across a save", Story_FoodLessonTutorialLandingBookkeeping) +
+            "QUEST COMPLETE, and remembered as finished across a save", ObjectiveCardReportsTheQuest) +
             Check("the landing holds the captain from the first objective until they are told to " +
             "follow the girl home - and never without a wreck, or after",
-                Story_LandedHoldsTheCaptainUntilTalk) +
+                LandingLetsGo) +
             Check("the landing's edge sets a captain carried past it back onto it and takes off only " +
             "what carried them out, so they slide along it; inside, nothing is touched",
-                Story_WreckLipKeepsACaptainOnTheBeach) +
+                LandingHoldsOnlyCapturedPlayers) +
             Check("the captain is held in place while the wolves and the skeleton come on - from " +
             "control back to each fight, the lessons' own holds aside - and never in a cutscene, a fight " +
             "or before or after them; the game takes their feet, their hands and their view for it",
-                Story_CaptainFrozenWhileTheStoryHasThem) +
+                PackHoldsTheCaptain) +
             Check("the landing sends away every creature that hunts near the captain - not the story's " +
             "own, not the sheep and stags that only run, not what is far off - from the minute they " +
-            "have the beach", Story_LandingSendsEveryHuntingThingAway) +
+            "have the beach", LandingLeavesOnlyWhatWouldFindIt) +
             Check("the farm is kept calm through the tutorial (the Gamemaker: \"the mob spawning around the " +
             "farm needs to stop during tutorial\"): from the wood for the oven until the wagon drives " +
             "off, within the farm's ring nothing spawns in the wild and what hunts is sent away - with " +
             "the last say over the other hushes",
-                                 Story_FarmIsKeptCalmDuringTheTutorial) +
+                                 FarmCalmHoldsToTheRoad) +
             Check("the wreck - the boat's pieces and the chest - is out of sight from the pack's " +
             "BLOCK lesson to its ATTACK lesson and through the skeleton's DODGE lesson and its " +
             "slam, and back for each fight; one rule hides both",
-                Story_WreckIsHiddenThroughTheBlockingLesson) +
+                EveryBeatHidesTheWreck) +
             Check("the wolves' and the skeleton's legs go round half as quick again for the ground " +
             "they cover, the girl the story walks strides as the captain does at her paces, and " +
             "every other creature - a person the wilds move among them - as it always did",
-                Story_StoryCreaturesWalkAtTheirOwnPace) +
+                CheckMobStrides) +
             Check("the girl waits for a captain fallen behind her along her way home, never for one " +
             "who walked on past her - past a point of it too - and hurries after one on ahead",
-                Story_GirlWaitsForTheCaptainBehind) +
+                CheckBehindHer) +
             Check("a captain who beats her to the farm finds her stood at her place by the door - " +
             "her words framed on the two of them and the house; one she would reach in the beat " +
             "before her words walks the rest",
-                Story_GirlMeetsACaptainAtTheDoor) +
+                CheckWrenArrivesHome) +
             Check("the review's small doors are shut: a bag too full for the lesson's meal drops it " +
             "and asks for the bite, a farm that would not lay keeps its place in the save, the forge says " +
             "a story place is laid by the story, and a girl who cannot come still has a door to walk " +
             "to",
-                Story_ReviewsSmallDoorsAreShut) +
+                CheckMealAndFarmSources) +
             Check("the food lesson flashes food ready to eat and never raw, finds a meal on the bar " +
             "(the one in hand first), and asks for its square's key and then the click - or for the " +
             "bag, with none on the bar",
-                Story_FoodLessonThreadsAMealCalledForByItsName) +
+                CheckEatCard) +
             Check("over the bag the food lesson keeps the meal off the ground and off the sword's " +
             "square: a drop or an equip goes back, a full square of the bar goes back, an empty one " +
             "takes it, and the grid rearranges as ever",
-                Story_FoodLessonHoldsTheMealOverTheBag) +
+                CheckInventoryLessonOutcome) +
             Check("a meal is taken at full health when the lesson asks for one - and refused ALREADY AT " +
             "FULL HEALTH as ever when it does not",
-                Story_FoodLessonEatsAMealWhenTheLessonAsksForIt) +
+                CheckFullCaptainEats) +
             Check("her words type at the villagers' pace in her own voice, say themselves all at " +
             "once on a press, take the answer only once said, one line after another - and the " +
             "line she calls running down has no answer to give",
-                Story_WrensWordsTypeAndSayThemselves) +
+                CheckHailTalk) +
             Check("her bar says who is speaking, what she says as far as it has typed, and her " +
             "answer with its key only once it is said",
-                Story_WrensBarSaysWhoIsSpeaking) +
+                CheckTalkDrawing) +
             Check("every word the girl, her father, the food lesson and the boat's bar put on " +
             "screen is one the font can draw - contractions and all, the plain apostrophe being drawn",
-                Story_WrensWordsUseCharactersTheFontHas) +
+                CheckStoryGlyphs) +
             Check("OUTRUN THE STORM stands across the top of the boat's run, over a bar filled as " +
             "far as the run has gone",
-                Story_BoatLessonStandsAboveTheRun) +
+                CheckOutrunBar) +
             Check("a story place is never one of the wilds' draw and has no share, standing beside " +
             "one costs a lone wild place nothing, it cannot be deleted, and turned a quarter at a time " +
             "it stands as drawn",
-                Story_StoryPlaceIsNeverDrawnAndCostsNoShare) +
+                StoryPoisLive) +
             Check("what the story lays over the planned world is handed to whatever asks about its " +
             "ground, after the cells' own - and to nothing elsewhere",
-                Story_StoryShapeSnapsTerrainHeightWhereItStands) +
+                StoryPoisCollectChecksBandsEverywhere) +
             Check("the wheat stands where dry tufts are stacked two or three high - which nature " +
             "never sows - and a dry tuft on its own is still straw, on sand too",
                 Story_WheatIsDetectedFromThePileItIsLaidAs) +
             Check("the girl's way home runs up the farm's road from its gate to her place before the " +
             "door - from the nearest point of it on - and sixty metres inland where there is no farm",
-                Story_GirlsPathRunsFromTheFarmGateSoThereIsNoWaiting) +
+                WalkStaysOnTheShore) +
             Check("the girl's cutscene is framed over the captain's shoulder up the way she comes, " +
             "following her in - then beside the two of them, on the side away from what their " +
             "right hand holds, once she is near",
-                Story_WrensConversationIsFramedOverTheCaptainsShoulder) +
+                StoryReachesFrameTheCaptainRunning) +
             Check("the story farm is laid up from a new game's beach and turned to face it, clear " +
             "of the sand, its road drawn on the ground from its gate up the yard to the farmhouse " +
             "door, nothing of it standing where the girl and her father wait or between them " +
             "and the captain at the door, its flax in the ground and never in its gravel - and laid again " +
             "from the save as it was",
-                Story_ReviewsFarmIsWhereTheSaveSaysAndFaces) +
+                StoryFarmStandsOnItsOneLevel) +
             Check("only Bramble Hill stands in the tutorial's country: a place of the wilds (a bandit " +
             "farm, a dead one) whose grounds would reach the farm, the beach or the walk between them " +
             "is withheld whole - and the same country is kept when the save lays the farm again",
-                Story_LoneWildFarmStillRises) +
+                StoryFarmIsLaidClearOfWildPlaces) +
             Check("the farm always stands: where no walk from the first beach reaches a place for it " +
             "(seed 24's, cut off by water) the landing moves to another stretch of coast a walk from " +
             "which does, and round a landing that cannot move the farm is laid wherever it will stand",
-                Story_StoryFarmStandsOnItsOwnGround) +
+                NewGameLeavesTheCutOffCoast) +
             Check("the story farmhouse is its own: the wing's stair gone and its floor whole over " +
             "it, a design naming it, and its interior standing as the forge would let it - the " +
             "cooking range (the oven) in the kitchen downstairs, the two beds upstairs; a piece in a wall or " +
             "over the stairwell is refused",
-                Story_StoryHouseIsItsOwn) +
+                FarmhouseStairAndFurnitureStand) +
             Check("the story farmhouse's stair is clear to climb (the Gamemaker, 2026-10-08: \"the " +
             "bot is struggling with the stairs in the wren house and its loosing a ton of time. Remove " +
             "the ball thing at the bottom of the stairs and make the stairs ceiling opening one more " +
@@ -410,16 +410,16 @@ public static partial class PhysicsSelfTest
             "stand clear over every tread - the top one too, the ceiling opening running on over it " +
             "- and the game's own body walks the flight up and down; and the check tells a sack pile " +
             "at the foot and a slab over the top tread from a clear stair",
-                Story_StoryHouseStairIsClear) +
+                FarmStairIsClear) +
             Check("a chest stands on the windmill's balcony (the Gamemaker, 2026-10-04: \"20 coins " +
             "and a farming sombrero made out of linen and felt\"): on the stage's boards as the forge " +
             "would let it, its binding where the piece stands, the stretcher kept below - and the " +
             "hat a linen and felt one for the head",
-                Story_SombreroStandsOnTheMillBalcony) +
+                WindmillChestHoldsTheSombrero) +
             Check("the game hands the landing, the meal, the girl and the farm their parts: the " +
             "edge after the step, the bag's lesson while it is open, her words on E and the button, " +
             "the step after the nod, the farm laid with the beach and from the save",
-                Story_GameStepsTheStoryNow);
+                PhysicsSelfTestStoryIsWired);
     }
     private static System.Nullable<WrenStage> WrenRestored(QuestKeeper quests)
     {

@@ -558,33 +558,33 @@ public static partial class PhysicsSelfTest
             if (Trainings.Gated(BenchKind.Office)
                 || !Trainings.Gated(BenchKind.Drafting)
                 || Trainings.Gated(BenchKind.Oven)
-                || Neighbours("plan_cottage_small", BenchKind.Office).Kind != TrainingKind.Plan)
+                || Offer("plan_cottage_small", BenchKind.Office).Kind != TrainingKind.Plan)
                 return Fail("    FLOOR: the office is gated, the drafting table is not, or plan_cottage_small is not read as a plan - this check was built on the opposite");
 
             string rung = GearTier.LearnId(GearUse.Wear, 1);
             (TrainingOffer risky, bool planLooking, string says)[] cases =
             [
-                (Neighbours("plan_cottage_small", BenchKind.Office), false,
+                (Offer("plan_cottage_small", BenchKind.Office), false,
                     "a plan on the office is how every plan is filed"),
-                (Neighbours("plan_farm_windmill_great", BenchKind.Office), false,
+                (Offer("plan_farm_windmill_great", BenchKind.Office), false,
                     "and so is the dearest"),
-                (Neighbours("craft_asset_seating", BenchKind.Office), true,
+                (Offer("craft_asset_seating", BenchKind.Office), true,
                     "an OFFICE offer that is not a plan teaches no gated bench"),
-                (Neighbours("learn_to_juggle", BenchKind.Oven), true,
+                (Offer("learn_to_juggle", BenchKind.Oven), true,
                     "nor does an oven offer"),
-                (Neighbours("plan_cottage_small", BenchKind.Oven), true,
+                (Offer("plan_cottage_small", BenchKind.Oven), true,
                     "a plan belongs on the office and nowhere else ungated"),
-                (Neighbours("plan_cottage_small", BenchKind.Drafting), true,
+                (Offer("plan_cottage_small", BenchKind.Drafting), true,
                     "a plan filed under the drafting table would open it - the 2,500 lesson's door and nobody else's"),
-                (Neighbours("plan_cottage_small", BenchKind.Weapon), true,
+                (Offer("plan_cottage_small", BenchKind.Weapon), true,
                     "nor may a plan open the weapon forge"),
-                (Neighbours("plan_the_moon", BenchKind.Office), true,
+                (Offer("plan_the_moon", BenchKind.Office), true,
                     "a plan_ id the drafter does not sell is not a plan, so it cannot borrow the exemption"),
-                (Neighbours("learn_draft", BenchKind.Drafting), false, "the drafting lesson opens its gated bench"),
-                (Neighbours(Trainings.For(ForgeWeaponKind.Sword), BenchKind.Weapon), false,
+                (Offer("learn_draft", BenchKind.Drafting), false, "the drafting lesson opens its gated bench"),
+                (Offer(Trainings.For(ForgeWeaponKind.Sword), BenchKind.Weapon), false,
                     "a craft opens its gated bench"),
-                (Neighbours(rung, BenchKind.Armour), false, "so does a rung of gear"),
-                (Neighbours(Trainings.ForAssets(Trainings.AssetCategories[0]), BenchKind.Carpenter), false,
+                (Offer(rung, BenchKind.Armour), false, "so does a rung of gear"),
+                (Offer(Trainings.ForAssets(Trainings.AssetCategories[0]), BenchKind.Carpenter), false,
                     "so does a shelf of furniture"),
             ];
 

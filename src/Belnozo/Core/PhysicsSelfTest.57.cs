@@ -25,12 +25,12 @@ public static partial class PhysicsSelfTest
                 layout.Gates.Add(new SettlementLayoutCell { X = 0, Z = 90 });
                 layout.Props.Add(new SettlementLayoutProp { AssetId = "hay_cart", X = 12, Z = -7, Rotation = 3 });
                 layout.Props.Add(new SettlementLayoutProp { AssetId = "storage_barrel", X = -4, Z = 20, Rotation = 1 });
-                string wanted = Describe(layout);
+                string wanted = PropsKey(layout);
 
                 SettlementLayout copy = layout.Copy();
-                if (Describe(copy) != wanted)
+                if (PropsKey(copy) != wanted)
                 {
-                    Console.WriteLine($"    the copy holds [{Describe(copy)}], the layout [{wanted}]");
+                    Console.WriteLine($"    the copy holds [{PropsKey(copy)}], the layout [{wanted}]");
                     return false;
                 }
                 // Matching values are not enough: the copy must own its own list and its own prop
@@ -50,9 +50,9 @@ public static partial class PhysicsSelfTest
                 reread.Load();
                 SettlementLayout? stored = reread.All.FirstOrDefault(l => l.Id == "dressed");
 
-                if (stored is null || Describe(stored) != wanted)
+                if (stored is null || PropsKey(stored) != wanted)
                 {
-                    Console.WriteLine($"    saved [{wanted}], read back [{(stored is null ? "nothing" : Describe(stored))}]");
+                    Console.WriteLine($"    saved [{wanted}], read back [{(stored is null ? "nothing" : PropsKey(stored))}]");
                     return false;
                 }
                 return true;

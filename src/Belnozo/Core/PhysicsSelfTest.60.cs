@@ -490,4 +490,84 @@ public static partial class PhysicsSelfTest {
         SaveSystem.Write(SaveLikeGame(rig), path);
         return SaveSystem.Read(path);
     }
+
+    // The locals each split check hands to its pieces above, one struct a check.
+
+    /// <summary>The kill checks' captain, world and the seed each new wolf takes.</summary>
+    internal struct KillScope
+    {
+        public Player player;
+        public int seed;
+        public EntityManager entities;
+    }
+
+    /// <summary>The game's source, read once, for the hand-over check.</summary>
+    internal struct GameFileScope
+    {
+        public string game;
+    }
+
+    /// <summary>The game's source, read once, for the fight experience check.</summary>
+    internal struct GameTextScope
+    {
+        public string game;
+    }
+
+    /// <summary>The boat the sail checks trim.</summary>
+    internal struct SailScope
+    {
+        public VehicleBlueprint design;
+    }
+
+    /// <summary>The boat, its lantern and where it floats, for the lantern reach check.</summary>
+    internal struct LanternReachScope
+    {
+        public VehicleBlueprint design;
+        public VehicleLanternData lantern;
+        public Vector3 at;
+    }
+
+    /// <summary>The boat the lantern swing checks rock.</summary>
+    internal struct LanternSwingScope
+    {
+        public VehicleBlueprint design;
+    }
+
+    /// <summary>The room-joint check's lines.</summary>
+    internal struct JointScope
+    {
+        public List<string> lines;
+    }
+
+    /// <summary>The room check's verdict, its lines and the dungeon it walks.</summary>
+    internal struct RoomCheckScope
+    {
+        public bool ok;
+        public List<string> lines;
+        public DungeonFeature f;
+    }
+
+    /// <summary>The reset basin the basin checks lay in the boss room.</summary>
+    internal struct BasinScope
+    {
+        public RoomMarker basin;
+    }
+
+    /// <summary>The fight the payout check is in.</summary>
+    internal struct FightScope
+    {
+        public FightRig rig;
+    }
+
+    /// <summary>The creatures the payout check has seen paid for.</summary>
+    internal struct PayoutScope
+    {
+        public List<Mob> paidFor;
+    }
+
+    /// <summary>The scratch library the save checks write to.</summary>
+    internal struct LibraryScope
+    {
+        public string library;
+    }
 }

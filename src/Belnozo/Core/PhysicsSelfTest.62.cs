@@ -666,3 +666,70 @@ public static partial class PhysicsSelfTest
         return design.BlockCount() > 0;
     }
 }
+
+/// <summary>
+/// The locals each split physics check hands by reference to its pieces in
+/// <see cref="PhysicsSelfTest"/>: what the check was given, the lines it has to say,
+/// and whether it still holds.
+/// </summary>
+internal static class PhysicsSelfTestState
+{
+    /// <summary>The boss-follow check: its hall, its boss, the deepest fall allowed.</summary>
+    internal struct BossState
+    {
+        public IVoxelSource hall;
+        public MobKind kind;
+        public float deepest;
+        public List<string> lines;
+        public bool ok;
+    }
+
+    /// <summary>The lip check: a creature at a pit it should cross or stop at.</summary>
+    internal struct PondState
+    {
+        public List<string> lines;
+        public bool ok;
+    }
+
+    /// <summary>The leaper check.</summary>
+    internal struct ArcState
+    {
+        public List<string> lines;
+        public bool ok;
+    }
+
+    /// <summary>The hazard-route check: where the routes start, and the body that walks them.</summary>
+    internal struct RouteState
+    {
+        public Vector3 from;
+        public MobKind wolf;
+        public List<string> lines;
+        public bool ok;
+    }
+
+    /// <summary>The charge-at-a-lip check.</summary>
+    internal struct EdgeState
+    {
+        public List<string> lines;
+        public bool ok;
+    }
+
+    /// <summary>The notice-through-a-wall check.</summary>
+    internal struct CalmState
+    {
+        public bool ok;
+    }
+
+    /// <summary>The step-up seam check's lines.</summary>
+    internal struct CoverState
+    {
+        public List<string> lines;
+    }
+
+    /// <summary>The boot-print check: the boots, and the underside cells that must print.</summary>
+    internal struct BootsState
+    {
+        public ArmourForgeDesign boots;
+        public List<(int X, int Y, int Z, ForgeMaterial Material)> underside;
+    }
+}

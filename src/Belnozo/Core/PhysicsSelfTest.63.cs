@@ -241,7 +241,7 @@ public static partial class PhysicsSelfTest
 
         // The reserved rectangle (18,-4)-(22,4) covers x=20, z=0, so the street must leave that
         // column's height and claim alone.
-        var reserved = new VillageRoadFeature(site, cells, style, slope, new ap<RectI>(new RectI(18, -4, 22, 4)));
+        var reserved = new VillageRoadFeature(site, cells, style, slope, new[] { new RectI(18, -4, 22, 4) });
         var inAYard = new ColumnShape { Height = 77, Surface = BlockType.Dirt };
         reserved.ShapeColumn(20, 0, ref inAYard);
         if (inAYard.Height != 77 || inAYard.Claimed)
@@ -513,5 +513,78 @@ public static partial class PhysicsSelfTest
         state.SwingProgress = t;
         state.SwingStyle = blow;
         return state;
+    }
+
+    // The locals each split check hands to its pieces above, one struct a check.
+
+    /// <summary>The thrust check's captain and ground.</summary>
+    internal struct cpg
+    {
+        public Player player;
+        public IVoxelSource world;
+    }
+
+    /// <summary>The overhead chop's captain.</summary>
+    internal struct cph
+    {
+        public Player player;
+    }
+
+    /// <summary>The opposite cuts' captain and ground.</summary>
+    internal struct cpi
+    {
+        public Player player;
+        public IVoxelSource world;
+    }
+
+    /// <summary>The small-swing check's tuning.</summary>
+    internal struct cpj
+    {
+        public CombatConfig tuning;
+    }
+
+    /// <summary>The wall-fill check's building name, for its report.</summary>
+    internal struct cpo
+    {
+        public string name;
+    }
+
+    /// <summary>The wall-fill check's design.</summary>
+    internal struct cpp
+    {
+        public BuildingDesign design;
+    }
+
+    /// <summary>The publish check's building style.</summary>
+    internal struct cpv
+    {
+        public BuildStyle style;
+    }
+
+    /// <summary>The eaves-band check's building style.</summary>
+    internal struct cpy
+    {
+        public BuildStyle style;
+    }
+
+    /// <summary>The thatch check's roof base and the two roofs' voxels.</summary>
+    internal struct cqa
+    {
+        public int roofBase;
+        public Dictionary<(int, int, int), BlockType> voxels;
+        public Dictionary<(int, int, int), BlockType> hipVoxels;
+    }
+
+    /// <summary>The arrow check's library and ground.</summary>
+    internal struct cqi
+    {
+        public ItemDatabase items;
+        public VoxelWorld world;
+    }
+
+    /// <summary>The walking blow check's grip.</summary>
+    internal struct cqu
+    {
+        public MobGrip grip;
     }
 }

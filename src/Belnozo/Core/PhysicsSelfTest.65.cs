@@ -367,4 +367,10 @@ public static partial class PhysicsSelfTest
     /// Alpha is ignored, so faded warning text still counts as warning text.
     /// </summary>
     internal static bool IsWarnText(Vector4 c) => c.X == Widgets.WarnText.X && c.Y == Widgets.WarnText.Y && c.Z == Widgets.WarnText.Z;
+
+    /// <summary>The grid-room check's floor plan: the foundation's columns.</summary>
+    internal struct DesignPlan
+    {
+        public HashSet<(int, int)> plan;
+    }
 }

@@ -23,9 +23,10 @@ public static partial class PhysicsSelfTest
             // One marker object serves both fixtures, and MarkerWorld resolves it separately for
             // each feature.
             var basin = new RoomMarker { Kind = "resetBasin", X = 3, Y = 0, Z = 9 };
+            var basinScope = new BasinScope { basin = basin };
 
             // The boss beaten: the basin sends the player to room 0.
-            (DungeonBlueprint bp, List<DungeonRoomBlueprint> rooms) = BasinFixture(basin);
+            (DungeonBlueprint bp, List<DungeonRoomBlueprint> rooms) = FixtureWithBasin(ref basinScope);
             beaten = FightRigFor(bp, rooms, 14600);
             beaten.Keeper.Enter(beaten.Feature, beaten.Player);
             FightTicks(beaten, 1);
@@ -47,7 +48,7 @@ public static partial class PhysicsSelfTest
             beaten = null;
 
             // In the fight: the basin keeps the player in the fight box.
-            (DungeonBlueprint fightBp, List<DungeonRoomBlueprint> fightRooms) = BasinFixture(basin);
+            (DungeonBlueprint fightBp, List<DungeonRoomBlueprint> fightRooms) = FixtureWithBasin(ref basinScope);
             // A fresh fixture, since the first blueprint and rooms were used by the beaten rig.
             fighting = FightRigFor(fightBp, fightRooms, 14650);
             DungeonFeature f = fighting.Feature;

@@ -374,7 +374,7 @@ public static partial class PhysicsSelfTest
         // An empty block: the test needs an entity manager, not a stocked world.
         var world            = new VoxelWorld(null, 4242);
         var itemDb           = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_drops_" + Guid.NewGuid()));
-        var entities         = new Entities.EntityManager(world, itemDb, worldSeed: 7, lifeLoadFailed: null);
+        var entities         = new Entities.EntityManager(world, itemDb, seed: 7, mobs: null);
 
         // A bandit whose design drops a coin purse.
         var drop = new MobBlueprint

@@ -338,7 +338,7 @@ public static partial class PhysicsSelfTest
                     stage.Read(buf, 0, buf.Length);
                     // Only the last buffer is kept, because what matters is whether the sound has
                     // gone by the end, not whether it ever sounded.
-                    silent = Loudest(buf);
+                    silent = PeakMagnitude(buf);
                 }
                 if (silent > 1e-4f) { Console.WriteLine("    a one-shot was still sounding long past its end"); return false; }
 
@@ -351,38 +351,38 @@ public static partial class PhysicsSelfTest
                     // A later step shows that a loop left alone lapses.
                     stage.Loop("test_vehicle", "car_idle", Vector3.Zero, 1f, 1f);
                     stage.Read(buf, 0, buf.Length);
-                    loudest = MathF.Min(loudest, Loudest(buf));
+                    loudest = MathF.Min(loudest, PeakMagnitude(buf));
                 }
                 if (loudest <= 1e-4f) { Console.WriteLine("    the loop fell silent somewhere inside three clip lengths"); return false; }
 
                 // And it retunes without starting over.
                 stage.Loop("test_vehicle", "car_idle", Vector3.Zero, 1f, pitch: 1.4f);
                 stage.Read(buf, 0, buf.Length);
-                if (Loudest(buf) <= 1e-4f) { Console.WriteLine("    retuning the loop silenced it"); return false; }
+                if (PeakMagnitude(buf) <= 1e-4f) { Console.WriteLine("    retuning the loop silenced it"); return false; }
 
                 // A loop nobody renews lapses.
                 stage.Update(1f);
                 stage.Read(buf, 0, buf.Length);
-                if (Loudest(buf) > 1e-4f) { Console.WriteLine("    a neglected loop kept sounding"); return false; }
+                if (PeakMagnitude(buf) > 1e-4f) { Console.WriteLine("    a neglected loop kept sounding"); return false; }
 
                 // A lapsed loop can be started again.
                 stage.Loop("test_vehicle", "car_idle", Vector3.Zero, 1f, 1f);
                 stage.Read(buf, 0, buf.Length);
-                if (Loudest(buf) <= 1e-4f) { Console.WriteLine("    the loop would not restart"); return false; }
+                if (PeakMagnitude(buf) <= 1e-4f) { Console.WriteLine("    the loop would not restart"); return false; }
 
                 stage.StopLoop("test_vehicle");
                 stage.Read(buf, 0, buf.Length);
-                if (Loudest(buf) > 1e-4f) { Console.WriteLine("    StopLoop did not stop it"); return false; }
+                if (PeakMagnitude(buf) > 1e-4f) { Console.WriteLine("    StopLoop did not stop it"); return false; }
 
                 // Two loops sound side by side.
                 stage.Loop("other_vehicle", "plane_idle", Vector3.Zero, 1f, 1f);
                 stage.Loop("test_vehicle", "car_idle", Vector3.Zero, 1f, 1f);
                 stage.Read(buf, 0, buf.Length);
-                if (Loudest(buf) <= 1e-4f) { Console.WriteLine("    two loops would not sound"); return false; }
+                if (PeakMagnitude(buf) <= 1e-4f) { Console.WriteLine("    two loops would not sound"); return false; }
 
                 stage.StopAllLoops();
                 stage.Read(buf, 0, buf.Length);
-                if (Loudest(buf) > 1e-4f) { Console.WriteLine("    StopAllLoops left something sounding"); return false; }
+                if (PeakMagnitude(buf) > 1e-4f) { Console.WriteLine("    StopAllLoops left something sounding"); return false; }
 
                 // A burst of one-shots outlasts the clip it holds, and a frame
                 // later the car is still driving. A loop may not lose its place
@@ -402,7 +402,7 @@ public static partial class PhysicsSelfTest
                 }
                 // Only the final buffer is measured, and the engine loop must still be audible in
                 // it once the one-shots are gone.
-                if (Loudest(buf) <= 1e-4f) { Console.WriteLine("    a burst of one-shots stole the engine's voice"); return false; }
+                if (PeakMagnitude(buf) <= 1e-4f) { Console.WriteLine("    a burst of one-shots stole the engine's voice"); return false; }
 
                 return true;
             }
@@ -733,10 +733,10 @@ public static partial class PhysicsSelfTest
 
                 // The ring's extent, either side of its edge.
                 float edge = 110f, radius = 30f;
-                bool onSong = Game.FarmSongHolds(false, edge);
-                bool justPast = Game.FarmSongHolds(false, edge + 1f);
-                bool inCombat = Game.FarmSongHolds(true, edge + radius - 1f);
-                bool outOfIt = Game.FarmSongHolds(true, edge + radius + 1f);
+                bool onSong = SongHolds(false, edge);
+                bool justPast = SongHolds(false, edge + 1f);
+                bool inCombat = SongHolds(true, edge + radius - 1f);
+                bool outOfIt = SongHolds(true, edge + radius + 1f);
                 if (!onSong || justPast || !inCombat || outOfIt) { Console.WriteLine("    the farm's ring does not hold its song across its edge"); return false; }
                 return true;
             }

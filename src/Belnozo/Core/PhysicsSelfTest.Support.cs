@@ -25,51 +25,6 @@ public static partial class PhysicsSelfTest
         forge.Draw(TalkWidth, TalkHeight);
     }
 
-    /// <summary>Whether a point in normalised device coordinates lies inside the clip box; NaN never does.</summary>
-    private static bool Visible(Vector3 ndc) =>
-        ndc.X >= -1f && ndc.X <= 1f && ndc.Y >= -1f && ndc.Y <= 1f && ndc.Z >= -1f && ndc.Z <= 1f;
-
-    /// <summary>How long one swing of this weapon takes, at its own attack speed.</summary>
-    private static float Seconds(ItemDefinition weapon) =>
-        Player.SwingSecondsFor(weapon, weapon.Stat(StatKind.AttackSpeed));
-
-    /// <summary>A forged sword laid in one material, as the bench would hand it out.</summary>
-    private static ItemDefinition SwordOf(ForgeMaterial material)
-    {
-        ForgeDesign design = new ForgeDesign(ForgeWeaponKind.Sword);
-        Fill(design, material, 6);
-        return design.ToItemDefinition();
-    }
-
-    /// <summary>What loading a biome folder says on the console, and nothing else.</summary>
-    private static string BiomeLoadOutput(string folder)
-    {
-        TextWriter realOut = Console.Out;
-        StringWriter written = new StringWriter();
-        Console.SetOut(written);
-        try { new BiomeDatabase(folder).Load(); }
-        finally { Console.SetOut(realOut); }
-        return written.ToString();
-    }
-
-    /// <summary>
-    /// How many kills of its own tier's creatures a captain needs to climb through every level of
-    /// a tier, each kill paid at that tier's experience scale and capped as a kill is.
-    /// </summary>
-    private static float KillsToFillTier(int tier)
-    {
-        const int Bounty = 20;
-        (int min, int max) = WorldRings.LevelsForTier(tier);
-        int reward = (int)MathF.Round(Bounty * WorldRings.MobScalesForTier(tier).Xp);
-        float kills = 0f;
-        for (int level = min; level <= max; level++)
-        {
-            int size = Player.ExperienceForLevel(level);
-            kills += size / (float)Math.Max(1, Player.XpFromKill(reward, tier, tier, size));
-        }
-        return kills;
-    }
-
     /// <summary>Whether a species' drop table holds the given material.</summary>
     private static bool mur(MobSpecies species, ForgeMaterial material) =>
         MobDrops.For(species).Any(e => e.ItemId == ItemDefinition.MaterialId(material));
@@ -132,21 +87,6 @@ public static partial class PhysicsSelfTest
         return false;
     }
 
-    /// <summary>All the experience a captain has earned: every level climbed, and the bar toward the next.</summary>
-    private static int totalExperience(Player player)
-    {
-        int total = player.Experience;
-        for (int level = 1; level < player.Level; level++) total += Player.ExperienceForLevel(level);
-        return total;
-    }
-
-    /// <summary>The attribute points a captain has put into attributes.</summary>
-    private static int spent(Player player) => player.Attributes.Spent;
-
-    /// <summary>The offer of this id as a master teaches it, filed on the given bench instead; an id nobody teaches is offered free.</summary>
-    private static TrainingOffer Neighbours(string id, BenchKind bench) =>
-        (Trainings.Find(id) ?? new TrainingOffer(id, id, 0, default, bench)) with { Bench = bench };
-
     /// <summary>
     /// Open ground for a keeper to dig in: nothing stands anywhere until something is set, and
     /// every block set stays where it was put.
@@ -174,17 +114,8 @@ public static partial class PhysicsSelfTest
 
     /// <summary>Marks a self-check method of the back book, one that takes nothing and says whether it held.</summary>
     [AttributeUsage(AttributeTargets.Method)]
-    internal sealed class SelfAttribute : Attribute
+    internal sealed class SelfAttribute : System.Attribute
     {
-    }
-
-    /// <summary>The text from one marker up to the next one after it; empty when either is missing.</summary>
-    private static string Method(string text, string from, string to)
-    {
-        int start = text.IndexOf(from, StringComparison.Ordinal);
-        if (start < 0) return "";
-        int end = text.IndexOf(to, start + from.Length, StringComparison.Ordinal);
-        return end < 0 ? "" : text[start..end];
     }
 
     /// <summary>A room exactly as the room bench leaves a new one: the given id, the blank label and category, and nothing in it.</summary>
@@ -235,12 +166,96 @@ public static partial class PhysicsSelfTest
             entities.Update(Frame, walker);
     }
 
-    /// <summary>The loudest sample in a buffer, either way from silence.</summary>
-    private static float Loudest(float[] samples) => samples.Length == 0 ? 0f : samples.Max(MathF.Abs);
+    /// <summary>What one fall into a tier teacher's country left behind: the cards laid, the lines said, the sounds played, and the tier the player holds after.</summary>
+    private sealed record LessonFall(List<string> Cards, List<string> Said, List<string> Sounds, int Tier);
 
-    /// <summary>Every prop of a layout, each field of it, in order, so a copy or a save that drops or swaps one reads differently.</summary>
-    private static string Describe(SettlementLayout layout) =>
-        string.Join("; ", layout.Props.Select(p => $"{p.AssetId} at ({p.X}, {p.Z}) turned {p.Rotation}"));
+    /// <summary>Adds one box of a material to a structure, from corner to corner.</summary>
+    private static void AddOp(StructureDefinition definition, int x0, int x1, int y0, int y1, int z0, int z1, string material) =>
+        definition.Ops.Add(new StructureOp { Op = "box", X0 = x0, X1 = x1, Y0 = y0, Y1 = y1, Z0 = z0, Z1 = z1, Material = material });
+
+    /// <summary>
+    /// An authored voxel the published building lacks counts as lost, unless the style derives it
+    /// or a villager's spawn, authored or published, stands in its column.
+    /// </summary>
+    private static bool CountsAsLost((int X, int Y, int Z) cell, (int X, int Z)? authoredSpawn, (int X, int Z)? publishedSpawn,
+        HashSet<(int, int, int)> derived) =>
+        !derived.Contains(cell) && !InSpawnColumn(cell, authoredSpawn) && !InSpawnColumn(cell, publishedSpawn);
+
+    /// <summary>A published voxel the author never laid counts as invented, on the same terms as a lost one.</summary>
+    private static bool CountsAsInvented((int X, int Y, int Z) cell, (int X, int Z)? authoredSpawn, (int X, int Z)? publishedSpawn,
+        HashSet<(int, int, int)> derived) =>
+        CountsAsLost(cell, authoredSpawn, publishedSpawn, derived);
+
+    private static bool InSpawnColumn((int X, int Y, int Z) cell, (int X, int Z)? spawn) =>
+        spawn is { } at && at.X == cell.X && at.Z == cell.Z;
+
+    /// <summary>A thatch voxel above the roof base with nothing under it: a hip roof rises a course at a time, each on the one below.</summary>
+    private static bool HipVoxelMisplaced(KeyValuePair<(int, int, int), BlockType> voxel, Dictionary<(int, int, int), BlockType> voxels, int roofBase)
+    {
+        (int x, int y, int z) = voxel.Key;
+        return voxel.Value == BlockType.Thatch && y > roofBase && !voxels.ContainsKey((x, y - 1, z));
+    }
+
+    /// <summary>Whether a wolf-sized route runs from the ground up onto a ledge of the given height.</summary>
+    private static bool RoutesUp(int height) =>
+        MobPath.Find(new TestTerrain(20, height).GetBlock, new Vector3(14.5f, GroundY + 1f, 0.5f),
+            new Vector3(30.5f, GroundY + 1f + height, 0.5f), MobKind.Wolf.Height, MobKind.Wolf.Width, 1200, GroundY) is { Count: > 0 };
+
+    /// <summary>A wolf-sized route across a chasm of the given width, too deep to climb out of; null or empty when there is none.</summary>
+    private static List<Vector3>? RouteOverTrench(int width) =>
+        MobPath.Find(new Trench(20, width, 20, BlockType.Stone).GetBlock, new Vector3(12.5f, GroundY + 1f, 0.5f),
+            new Vector3(30.5f + width, GroundY + 1f, 0.5f), MobKind.Wolf.Height, MobKind.Wolf.Width, 1200, GroundY);
+
+    /// <summary>
+    /// A wolf chasing prey across a gap of the given width in the floor, too deep to climb out
+    /// of: the height its feet end at, and whether it got over to the far side.
+    /// </summary>
+    private static float Stand(int gap, ref bool jumped)
+    {
+        var ground = new Trench(20, gap, 20, BlockType.Stone);
+        var wolf = new Mob(MobKind.Wolf, new Vector3(14.5f, GroundY + 1f, 0.5f), 1, new Random(7));
+        var prey = new Dummy { Position = new Vector3(20 + gap + 8f, GroundY + 1f, 0.5f) };
+        EntityManager.SetStateForChecks(wolf, MobState.Chase);
+        for (float t = 0f; t < 4f; t += Frame)
+            wolf.Update(ground, Frame, prey, true);
+        jumped = wolf.Feet.X - MobKind.Wolf.Width * 0.5f >= 20 + gap;
+        return wolf.Feet.Y;
+    }
+
+    /// <summary>Notes a stretch of a blow through which the creature fell behind its chasing pace.</summary>
+    private static void KeptPace(List<string> lines, string what, float share)
+    {
+        if (share < 0.9f) lines.Add($"through {what} it kept only {share:P0} of its pace");
+    }
+
+    /// <summary>Where a press on drawn words lands: their middle.</summary>
+    private static Vector2 ClickSpot(Written words) =>
+        new(words.X + (words.Right - words.X) * 0.5f, words.Y + (words.Bottom - words.Y) * 0.5f);
+
+    /// <summary>The words reading exactly text on the same line as a label, nearest it first; null when there are none.</summary>
+    private static Written? Pair(List<Written> drawn, Written label, string text) =>
+        drawn.Where(w => w.Text == text && MathF.Abs(w.Y - label.Y) < 1f)
+            .OrderBy(w => MathF.Abs(w.X - label.X))
+            .Cast<Written?>()
+            .FirstOrDefault();
+
+    /// <summary>The quest bench's pay-table check: the bench, what it draws on, and the names it tabled.</summary>
+    private sealed class QuestBenchFixture
+    {
+        public UiRenderer ui = null!;
+        public Widgets widgets = null!;
+        public QuestForgeScreen bench = null!;
+        public HashSet<string> tabled = new();
+
+        /// <summary>One frame of the bench at the talk size, read back as the words on it.</summary>
+        public List<Written> writtenNow()
+        {
+            ui.Begin(TalkWidth, TalkHeight);
+            widgets.BeginFrame(new Vector2(-1f, -1f));
+            bench.Draw(TalkWidth, TalkHeight);
+            return ReadBack(ui);
+        }
+    }
 
     /// <summary>
     /// The village editor open on one layout over a scratch shelf: it draws at the talk size,
@@ -337,7 +352,7 @@ public static partial class PhysicsSelfTest
                     Cells(layout.Roads), Cells(layout.Gates), Cells(layout.Walls), Cells(layout.WallGates),
                     Cells(layout.Plots), Cells(layout.Cliffs), Cells(layout.Trees),
                     string.Join(";", layout.Buildings.Select(b => $"{b.Structure},{b.X},{b.Z},{b.Rotation}")),
-                    Describe(layout));
+                    PropsKey(layout));
             }
         }
 

@@ -161,7 +161,7 @@ public static class PickaxeMiningSelfTest
             return Say("    the bench offers " + string.Join(", ", offered));
         if (ForgeMaterials.ForKind(ForgeWeaponKind.Sword).Any(m => m.Material == ForgeMaterial.Brass))
             return Say("    a sword is offered brass");
-        if (!ForgeScreen.Shapes.Any(s => s.Kind == ForgeWeaponKind.Pickaxe && s.Name == "PICKAXE"))
+        if (!ForgeScreen.Shapes.Any(s => s.Kind == ForgeWeaponKind.Pickaxe && s.Label == "PICKAXE"))
             return Say("    the bench does not list the pickaxe");
         var ring = RingBook.Default().Rings[0].Archetypes;
         if (ring is null || !ring.Contains("Pickaxe")) return Say("    the first ring does not allow a pickaxe");
@@ -547,12 +547,12 @@ public static class PickaxeMiningSelfTest
     private static bool PM10Dial()
     {
         // the reading itself: the bar's words and the share of the job the dial lights
-        var rock = MiningReading.Of("COPPER", done: 1, seconds: 4);
+        var rock = MiningReading.Of("COPPER", elapsed: 1, seconds: 4);
         // Done 1 of 4 s is 0.25 of the job, with 3 s left.
         if (MathF.Abs(rock.Done - 0.25f) > 1e-4f || MathF.Abs(rock.SecondsLeft - 3f) > 1e-4f)
             return Say($"    a quarter through a 4 s job reads {rock}");
         // past its seconds is a completed job, and an empty job reads no share
-        if (MiningReading.Of("COPPER", done: 9, seconds: 4) != new MiningReading("COPPER", 1, 0) ||
+        if (MiningReading.Of("COPPER", elapsed: 9, seconds: 4) != new MiningReading("COPPER", 1, 0) ||
             MiningReading.Of("COPPER", 0, 0).Done != 0f) return Say("    the reading runs past its ends");
 
         // the timer's own word for the seconds the dial reads
@@ -580,9 +580,9 @@ public static class PickaxeMiningSelfTest
         }
 
         // empty at the first strike, a quarter round a quarter through, whole at the end
-        var first = Drawn(MiningReading.Of("COPPER", done: 0, seconds: 4));
+        var first = Drawn(MiningReading.Of("COPPER", elapsed: 0, seconds: 4));
         var quarter = Drawn(rock);
-        var whole = Drawn(MiningReading.Of("COPPER", done: 4, seconds: 4));
+        var whole = Drawn(MiningReading.Of("COPPER", elapsed: 4, seconds: 4));
         // The ring has 48 segments: 0 lit at the start, 12 (a quarter) a quarter through, and all
         // 48 at the end. The lit and faint counts always add to 48.
         if (first.lit != 0 || first.dim != 48 || quarter.lit != 12 || quarter.dim != 36 || whole.lit != 48 || whole.dim != 0)

@@ -725,7 +725,7 @@ public static class PickaxeSetSelfTest
             // Wild spawns are off, so the only creature near the player is the dummy the test
             // places.
             Entities = new EntityManager(new VoxelWorld(null!, seed: 4242),
-                new ItemDatabase(_scratch, bootstrap: true), seed: 7) { SuppressWildSpawns = true };
+                new ItemDatabase(_scratch), seed: 7) { SuppressWildSpawns = true };
             Player = new Player { Position = new Vector3(200f, 64f, 200f) };
             Player.Inventory.TryAdd(pick);
             Player.Hotbar.Store(0, pick);

@@ -27,8 +27,8 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         // record. The lambda closes over n from this frame, so a click changes the values that
         // were drawn.
         _w.Button(x + 8, row, w, 20, "STYLE: " + StyleName(n.Style), () => { Snapshot(); poi.IslandNudges = n with { Style = NextStyle(n.Style) }; }, Widgets.PanelLight); row += 22;
-        _w.Button(x + 8, row, w, 20, "ALTITUDE: " + BandName(n.Altitude), () => { Snapshot(); poi.IslandNudges = n with { Altitude = (IslandBand)Cycle((int)n.Altitude, 1, BandCount) }; }, Widgets.PanelLight); row += 22;
-        _w.Button(x + 8, row, w, 20, "DEPTH: " + DepthName(n.Depth), () => { Snapshot(); poi.IslandNudges = n with { Depth = (IslandDepth)Cycle((int)n.Depth, 1, DepthNames.Length) }; }, Widgets.PanelLight); row += 22;
+        _w.Button(x + 8, row, w, 20, "ALTITUDE: " + BandName(n.Altitude), () => { Snapshot(); poi.IslandNudges = n with { Altitude = (Belnozo.World.Farlands.IslandBand)Cycle((int)n.Altitude, 1, BandCount) }; }, Widgets.PanelLight); row += 22;
+        _w.Button(x + 8, row, w, 20, "DEPTH: " + DepthName(n.Depth), () => { Snapshot(); poi.IslandNudges = n with { Depth = (Belnozo.World.Farlands.IslandDepth)Cycle((int)n.Depth, 1, DepthNames.Length) }; }, Widgets.PanelLight); row += 22;
         // The pad grows one block at a time, from 0 to 10.
         Step(x + 8, row, $"PAD +{n.Pad}", () => { Snapshot(); poi.IslandNudges = n with { Pad = Math.Min(10, n.Pad + 1) }; },
                             () => { Snapshot(); poi.IslandNudges = n with { Pad = Math.Max(0, n.Pad - 1) }; });

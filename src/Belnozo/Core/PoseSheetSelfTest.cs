@@ -435,7 +435,7 @@ public static partial class PoseSheetSelfTest
 
         Matrix4x4 With(float? glide) => rig.Matrices(state, equipment, true,
             new CharacterRig.WeaponInHand(frame, scale, CharacterRig.HeldStyle.Standard,
-                Top: top, Behind: behind, Turned: turned, Glide: glide)).Weapon!.Value;
+                TopRaised: top, ArmourBehind: behind, Turned: turned, Glide: glide)).Weapon!.Value;
         // Where the two poses keep the same pivot-top point apart.
         float Apart(Matrix4x4 a, Matrix4x4 b)
         {

@@ -1,3 +1,4 @@
+using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World.Homesteads;
 using static Belnozo.Core.GmTools;

@@ -61,8 +61,6 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
     /// <summary>The book of what play earns; the page is shut without it.</summary>
     public PlayXpBook? XpBook { get; set; }
 
-    public event Action? CloseRequested;
-
     /// <summary>While the item list is up, keys go to its search.</summary>
     public bool IsTyping => _picking;
 
@@ -195,15 +193,12 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
 
     // ------------------------------------------------------------------ input
 
+    /// <summary>Keys while the item list is up: Escape shuts it, Backspace takes a letter back.</summary>
     public void OnKeyDown(Key key)
     {
-        if (_picking)
-        {
-            if (key == Key.Escape) _picking = false;
-            else if (key == Key.Backspace) _search.Erase();
-            return;
-        }
-        if (key == Key.Escape) CloseRequested?.Invoke();
+        if (!_picking) return;
+        if (key == Key.Escape) _picking = false;
+        else if (key == Key.Backspace) _search.Erase();
     }
 
     public void OnCharacter(char c)
@@ -275,8 +270,7 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
     {
         Foot(_w, LibX, FootY, 120f, "SAVE", SaveAll, enabled: HasUnsavedWork, tint: Widgets.Good);
         Foot(_w, LibX + 128f, FootY, 120f, "REVERT", DiscardWork, enabled: HasUnsavedWork);
-        Foot(_w, LibX + 256f, FootY, 120f, "CLOSE", () => CloseRequested?.Invoke());
-        if (HasUnsavedWork) _w.Label(LibX + 392f, FootY + 8f, 1, "UNSAVED", Widgets.WarnText);
+        if (HasUnsavedWork) _w.Label(LibX + 264f, FootY + 8f, 1, "UNSAVED", Widgets.WarnText);
     }
 
     /// <summary>A scrolling list in the library; the rows that fit from the scroll down.</summary>
@@ -302,10 +296,14 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
     private void DrawNeeds(float top)
     {
         var all = _needs.All;
-        DrawList(top, all, n => n.Name.ToUpperInvariant(), n => (NeedDraft(n.Id)?.Enabled ?? n.Enabled) ? n.Kind.ToString().ToUpperInvariant() : "OFF",
+        DrawList(top, all, n => n.Name.ToUpperInvariant(), n => (_needDrafts.TryGetValue(n.Id, out var held) ? held.Enabled : n.Enabled) ? n.Kind.ToString().ToUpperInvariant() : "OFF",
             n => n.Id == _needOpen, n => _needOpen = n.Id);
 
         float y = FormY;
+        y = Group(_w, FormX, y, FormRowW, "THE BOARD");
+        y = Real(y, "RESTOCK HOURS", () => _board.RestockHours, v => { _board.RestockHours = v; _boardTouched = true; }, 0.5f, 48f, 0.5f);
+        y = Whole(y, "SLOTS", () => _board.Slots, v => { _board.Slots = v; _boardTouched = true; }, 1, 24, 1);
+        y = Real(y, "HOURS TO REVERED", () => _board.HoursToRevered, v => { _board.HoursToRevered = v; _boardTouched = true; }, 0.5f, 48f, 0.5f);
         y = Group(_w, FormX, y, FormRowW, "WHAT A TOWN ASKS FOR");
         if (_needOpen.Length == 0 || NeedDraft(_needOpen) is not { } need)
         {

@@ -1075,7 +1075,7 @@ namespace Belnozo.Core
                 {
                     var items = new Belnozo.Items.ItemDatabase(Paths.Items, true);
                     items.Load();
-                    if (items.Find("stone_longsword") is not { Category: Items.ItemCategory.Weapon, Archetype: ForgeArchetype.Sword, Forge: { } forge } sword)
+                    if (items.Find("stone_longsword") is not { Category: Items.ItemCategory.Weapon, Archetype: Items.Archetype.Sword, Forge: { } forge } sword)
                         return Say("    no sword 'stone_longsword' with a forge design");
                     if (!sword.Name.Contains("Stone", StringComparison.OrdinalIgnoreCase) || !sword.Name.Contains("Long", StringComparison.OrdinalIgnoreCase))
                         return Say("    the sword is called " + sword.Name);

@@ -5,6 +5,7 @@ using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Belnozo.World.Features;
+using Belnozo.Online;
 
 namespace Belnozo.Core;
 
@@ -94,7 +95,7 @@ public static partial class RelicSelfTest
         return Say("Ensure drew over the Gamemaker's relic");
 
       // The item MINTED with the furnishings, sized and shelved and carded as a special.
-      ItemDatabase items = new(lib, onDisk: false);
+      ItemDatabase items = new(lib, false);
       items.EnsureAssetItems(assets);
       ItemDefinition? made = items.Find("asset_relic");
       if (made == null) return Say("no relic item is minted with the furnishings");
@@ -474,6 +475,55 @@ public static partial class RelicSelfTest
       return Say("the church's other furniture moved");
 
     Console.WriteLine($"    the altar at {altar.X},{altar.Z} turned {altar.Rotation}; the church saves back to its structure");
+    return true;
+  }
+
+  // ---------------- RL7: THE WIRE ----------------
+
+  private static bool Wire()
+  {
+    // The block: 60 to 63, ending one below the inputs, and no id of the game's own list inside it.
+    if (RelicMsg.First != 60 || RelicMsg.Last != 63
+        || (byte)RelicMsg.TakeRelic != 60 || (byte)RelicMsg.RelicsTaken != 61
+        || (byte)RelicMsg.OfferRelic != 62 || (byte)RelicMsg.AltarAnswer != 63)
+      return Say("the relic messages are not ids 60-63 in order");
+    var clash = Enum.GetValues<Belnozo.Online.Msg>().Where(m => (byte)m >= RelicMsg.First && (byte)m <= RelicMsg.Last).ToList();
+    if (clash.Count > 0) return Say("the game's own ids use the relic block: " + string.Join(", ", clash));
+
+    // Every message comes back as it went, behind its own id.
+    static LiteNetLib.Utils.NetDataReader Sent(Action<LiteNetLib.Utils.NetDataWriter> write, Belnozo.Online.Msg id, out bool tagged)
+    {
+      var w = new LiteNetLib.Utils.NetDataWriter();
+      write(w);
+      var r = new LiteNetLib.Utils.NetDataReader(w.CopyData());
+      tagged = r.GetByte() == (byte)id;
+      return r;
+    }
+    var take = TakeRelic.Read(Sent(new TakeRelic { Key = "w:10,-4", X = 10.5f, Y = 70f, Z = -3.5f }.Write, RelicMsg.TakeRelic, out bool t1));
+    if (!t1 || take.Key != "w:10,-4" || take.X != 10.5f || take.Y != 70f || take.Z != -3.5f)
+      return Say("TakeRelic does not round-trip");
+    var taken = RelicsTaken.Read(Sent(new RelicsTaken { Replace = true, Outcome = RelicOutcome.Taken, Line = "A RELIC", Keys = ["w:1,2", "w:3,4"] }.Write,
+      RelicMsg.RelicsTaken, out bool t2));
+    if (!t2 || !taken.Replace || taken.Outcome != RelicOutcome.Taken || taken.Line != "A RELIC" || !taken.Keys.SequenceEqual(new[] { "w:1,2", "w:3,4" }))
+      return Say("RelicsTaken does not round-trip");
+    var offer = OfferRelic.Read(Sent(new OfferRelic { Ability = "Leap" }.Write, RelicMsg.OfferRelic, out bool t3));
+    if (!t3 || offer.Ability != "Leap") return Say("OfferRelic does not round-trip");
+    var answer = AltarAnswer.Read(Sent(new AltarAnswer { Outcome = AltarOutcome.Raised, Ability = "Leap", Tier = 3, Line = "RAISED" }.Write,
+      RelicMsg.AltarAnswer, out bool t4));
+    if (!t4 || answer.Outcome != AltarOutcome.Raised || answer.Ability != "Leap" || answer.Tier != 3 || answer.Line != "RAISED")
+      return Say("AltarAnswer does not round-trip");
+
+    if (NetProtocol.Version < 42) return Say($"the protocol is version {NetProtocol.Version}, before the relics");
+
+    // The client hears the two answers and nothing it sends; the server hears the two asks.
+    if (!RemoteRelics.Handles(RelicMsg.RelicsTaken) || !RemoteRelics.Handles(RelicMsg.AltarAnswer)
+        || RemoteRelics.Handles(RelicMsg.TakeRelic) || RemoteRelics.Handles(RelicMsg.OfferRelic))
+      return Say("the client's relic routing takes the wrong messages");
+    if (!Read("Online", "OnlineSession.cs").Contains("RemoteRelics.Handles(msg)", StringComparison.Ordinal))
+      return Say("the client's dispatcher does not route the relic answers");
+    string host = ReadServer("GameHost.cs");
+    if (!host.Contains("RelicMsg.TakeRelic", StringComparison.Ordinal) || !host.Contains("RelicMsg.OfferRelic", StringComparison.Ordinal))
+      return Say("the server's host does not route a take and an offer");
     return true;
   }
 

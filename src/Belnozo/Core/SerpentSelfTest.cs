@@ -89,6 +89,19 @@ public static partial class SerpentSelfTest
     /// </summary>
     private static bool Say(string why) { Console.WriteLine("    " + why); return false; }
 
+    /// <summary>The plan is the original's sized by the ratio: the same designs and numbers, its scale
+    /// the original's times the ratio.</summary>
+    private static bool PlanIs(SerpentPlan? plan, SerpentPlan original, float ratio) =>
+        plan is not null
+        && plan.SegmentDesign == original.SegmentDesign && plan.TailDesign == original.TailDesign
+        && plan.SegmentCount == original.SegmentCount
+        && plan.SegmentSpacingMetres == original.SegmentSpacingMetres && plan.SegmentTaper == original.SegmentTaper
+        && plan.SegmentLeadMetres == original.SegmentLeadMetres
+        && plan.WaveAmplitudeMetres == original.WaveAmplitudeMetres && plan.WaveLengthMetres == original.WaveLengthMetres
+        && plan.RiseMetres == original.RiseMetres && plan.RiseLengthMetres == original.RiseLengthMetres
+        && plan.TurnRate == original.TurnRate
+        && MathF.Abs(plan.Scale - original.Scale * ratio) < 0.001f;
+
     // ------------------------------------------------------------------
     // The library the way the game loads it, and a Serpent 105% the height
     // the Molten Grid's warden asks for (the card's x1.05).
@@ -430,7 +443,7 @@ public static partial class SerpentSelfTest
         // made from a start of zero whichever way the head went.
         float snakeTurned = MathF.Abs(MathF.IEEERemainder(head.Facing, MathF.Tau));
 
-        var wolf = stage.Entities.SpawnAt(MobKind.Wolf, stage.Stand(0f, 30f), aggressive: true);
+        var wolf = stage.Entities.SpawnAt(MobKind.Wolf, stage.Stand(0f, 30f));
         wolf.Scripted = true;
         wolf.Facing = 0f;
         for (int i = 0; i < 30; i++) wolf.TurnToward(wolf.Feet + new Vector3(-200f, 0f, 1f), 1f / 30f, 8f);
@@ -541,7 +554,7 @@ public static partial class SerpentSelfTest
         // A special move's clip raises it even from idle.
         EntityManager.SetStateForChecks(riser, MobState.Idle);
         // A move's clip started while idle must override the idle rule.
-        riser.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.VenomSpit, forSquatter: false), stage.Player);
+        riser.Animation.Start(SpecialMoves.CreatureClipFor(MobSpecialAttack.VenomSpit), stage.Player);
         if (!riser.Rearing) return Say("    a snake in the middle of a move's clip does not rear");
         return true;
     }

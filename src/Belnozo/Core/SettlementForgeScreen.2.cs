@@ -50,6 +50,9 @@ public sealed partial class SettlementForgeScreen : IForgeTab
 
     internal float YawForChecks => _yaw;
 
+    /// <summary>Whether a building is on the cursor.</summary>
+    internal bool CarryingForChecks => _held != null;
+
     internal IReadOnlyDictionary<string, Vector2> SeenForChecks => _seen;
 
     private void Seen(string name, float x, float y, float w, float h) => _seen[name] = new Vector2(x + w * 0.5f, y + h * 0.5f);

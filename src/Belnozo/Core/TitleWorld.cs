@@ -91,7 +91,7 @@ public sealed class TitleWorld
         // five scenes and a match at index 2, the order becomes 2, 3, 4, 0, 1.
         ordered.AddRange(scenes.Skip(start));
         ordered.AddRange(scenes.Take(start));
-        return new TitleWorld(new TrailList<TitleScene>(ordered));
+        return new TitleWorld(ordered.AsReadOnly());
     }
 
     /// <summary>

@@ -108,7 +108,7 @@ public static partial class TwoHandSelfTest
             // The item library is read from content once and reused. It is loaded with watching
             // off, so files changing mid-run are not picked up.
             if (_library != null) return _library;
-            ItemDatabase items = new ItemDatabase(System.IO.Path.Combine(Paths.ContentRoot, "items"), watch: false);
+            ItemDatabase items = new ItemDatabase(System.IO.Path.Combine(Paths.ContentRoot, "items"));
             items.Load();
             return _library = items;
         }

@@ -384,8 +384,8 @@ public static partial class WolfPackSelfTest
 
             // The same mob twice - one at the ring's own scales, one through the pack's - so the
             // only thing in it is what Scales puts on.
-            Mob ring = entities.SpawnAt(MobKind.Wolf, spot, 1, wild: true, scales: (1f, 1f, 1f));
-            Mob pack = entities.SpawnAt(MobKind.Wolf, spot, 1, wild: true,
+            Mob ring = entities.SpawnAt(MobKind.Wolf, spot, 1, scales: (1f, 1f, 1f));
+            Mob pack = entities.SpawnAt(MobKind.Wolf, spot, 1,
                 scales: WolfPack.Scales((1f, 1f, 1f)));
 
             // Ratios against the same kind at unit scales leave only what Scales adds: health

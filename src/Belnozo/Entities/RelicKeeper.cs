@@ -25,7 +25,7 @@ public sealed class RelicKeeper
     /// Does the rule hide this relic from this spot? [bookmark:keeper-taken] Only when something
     /// has been taken at all, the asset is a relic, and its key at this place is among the taken.
     /// </summary>
-    public bool Hides(string assetId, Vector3 at, DungeonFeature inside) =>
+    public bool Hides(string assetId, Vector3 at, DungeonFeature? inside = null) =>
         _taken.Count > 0 && Relics.Is(assetId) && _taken.Contains(Relics.KeyOf(at, inside));
 
     /// <summary>

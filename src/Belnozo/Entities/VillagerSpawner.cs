@@ -149,11 +149,11 @@ public sealed class VillagerSpawner
     /// buildings stand from the well: the same people, names and places on every call.
     /// </summary>
     public List<Villager> For(SettlementSite site)
-    {
-        int tier = VillageTiers.Of(site.X, site.Z);
-        bool mayored = Mayored?.Invoke(site.X, site.Z) ?? false;
-        return People(site, tier, AssistantStandsIn(_types, mayored));
-    }
+        => For(site, Mayored?.Invoke(site.X, site.Z) ?? false);
+
+    /// <summary>The people a village stands with its mayor's seat held, or not, as asked.</summary>
+    public List<Villager> For(SettlementSite site, bool mayored)
+        => People(site, VillageTiers.Of(site.X, site.Z), AssistantStandsIn(_types, mayored));
 
     private List<Villager> People(SettlementSite site, int tier, bool assistant)
     {

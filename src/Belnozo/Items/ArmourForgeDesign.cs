@@ -182,7 +182,7 @@ public sealed class ArmourForgeDesign
 
     /// <summary>The box of ring <paramref name="layer"/> around the whole body block;
     /// layer 0 sits one cell out from it.</summary>
-    public (int minX, int maxX, int minY, int maxY, int minZ, int maxZ) LayerBox(int layer)
+    public (int MinX, int MaxX, int MinY, int MaxY, int MinZ, int MaxZ) LayerBox(int layer)
     {
         // Ring n sits n + 1 cells out. The helmet body spans x -5..5, so layer 0 spans x -6..6 and
         // layer 3 spans x -9..9. This overload ignores the split into sides.
@@ -191,7 +191,7 @@ public sealed class ArmourForgeDesign
     }
 
     /// <summary>The box of ring <paramref name="layer"/> around one side's body block.</summary>
-    public (int minX, int maxX, int minY, int maxY, int minZ, int maxZ) LayerBox(ArmourSide side, int layer)
+    public (int MinX, int MaxX, int MinY, int MaxY, int MinZ, int MaxZ) LayerBox(ArmourSide side, int layer)
     {
         var (minX, maxX, minY, maxY, minZ, maxZ) = BodyOf(side);
         // Grows the single piece's box, not the whole-part box. For the left leg (x -4..-1), layer
@@ -916,7 +916,7 @@ public sealed class ArmourForgeDesign
     /// <summary>
     /// Each id must follow the "villager_{trade}_{part}" form that VillagerOutfit builds.
     /// </summary>
-    public static IEnumerable<(string id, string name, ArmourForgeDesign design)> VillagersSets()
+    public static IEnumerable<(string Id, string Name, ArmourForgeDesign Design)> VillagersSets()
     {
         yield return ("villager_blacksmith_head", "Smith's Leather Cap", BlacksmithHead());
         yield return ("villager_blacksmith_jacket", "Smith's Apron", BlacksmithJacket());

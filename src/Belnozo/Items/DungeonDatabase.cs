@@ -50,6 +50,14 @@ public sealed class DungeonDatabase(string folder)
         Put(dungeon);
     }
 
+    /// <summary>Takes the dungeon's file off the disk and out of the library.</summary>
+    public void Delete(string id)
+    {
+        string path = Path.Combine(Folder, id + ".json");
+        if (File.Exists(path)) File.Delete(path);
+        _all.RemoveAll(d => string.Equals(d.Id, id, StringComparison.OrdinalIgnoreCase));
+    }
+
     private void Put(DungeonBlueprint dungeon)
     {
         int at = _all.FindIndex(d => string.Equals(d.Id, dungeon.Id, StringComparison.OrdinalIgnoreCase));

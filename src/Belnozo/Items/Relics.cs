@@ -158,7 +158,7 @@ public static class Relics
 
     /// <summary>The key a Relic's place in the world is stored under: the whole block it is in, or, inside a
     /// dungeon, the blueprint and the offset from its site, so a copy keys the same as the site it clones.</summary>
-    public static string KeyOf(Vector3 at, DungeonFeature? inside)
+    public static string KeyOf(Vector3 at, DungeonFeature? inside = null)
     {
         // Flooring, not truncating, keeps negative positions in the right block: -0.5 lands in
         // block -1, not 0.

@@ -63,7 +63,7 @@ public sealed class RemoteGraves
     // ── what the renderer reads ──────────────────────────────────────────────────
 
     /// <summary>Every grave worth drawing near <paramref name="near"/>.</summary>
-    public IEnumerable<(string MeshRef, Vector3 At, bool Hue, int Turn)> Props(Vector3 near, float radius)
+    public IEnumerable<(string AssetId, Vector3 Position, bool Open, int Rotation)> Props(Vector3 near, float radius)
     {
         foreach (GraveEntry g in _graves.Values)
         {

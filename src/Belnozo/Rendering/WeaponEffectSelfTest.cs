@@ -863,11 +863,11 @@ public static partial class WeaponEffectSelfTest
         foreach (var line in new[]
         {
             Table("FX_ORIGIN", f => ChunkMesher.FaceFrame(f).Origin),
-            Table("FX_U", f => ChunkMesher.FaceFrame(f).U),
-            Table("FX_V", f => ChunkMesher.FaceFrame(f).V),
+            Table("FX_U", f => ChunkMesher.FaceFrame(f).AxisU),
+            Table("FX_V", f => ChunkMesher.FaceFrame(f).AxisV),
             "const vec2 FX_CORNER[4] = vec2[4]("
                 + string.Join(", ", Enumerable.Range(0, 4).Select(k =>
-                    $"vec2({ChunkMesher.CornerOf(k).U}, {ChunkMesher.CornerOf(k).V})")) + ");",
+                    $"vec2({ChunkMesher.CornerOf(k).I}, {ChunkMesher.CornerOf(k).J})")) + ");",
         })
             if (!shader.Contains(Squash(line), StringComparison.Ordinal))
                 fails.Add("weaponfx.glsl does not say: " + line);
@@ -1030,7 +1030,7 @@ public static partial class WeaponEffectSelfTest
         try
         {
             string items = Path.Combine(scratch, "items");
-            var library = new ItemDatabase(items, saveDefaults: false);
+            var library = new ItemDatabase(items, false);
             var breaking = EffectSword("fx_breaking");
             breaking.VisualEffect = WeaponEffect.BreakApart;
             library.Save(breaking);
@@ -1084,7 +1084,7 @@ public static partial class WeaponEffectSelfTest
             page.Saved += authored => adventurer.FollowAuthored(authored);
             // Open starts the page over from the item in hand each time, so each toggle below
             // works on the state that was saved last.
-            page.Open(adventurer.Equipment.MainHand, forge: null);
+            page.Open(adventurer.Equipment.MainHand);
             foreach (var effect in WeaponEffects.All)
                 WeaponEffects.Toggle(page.CurrentForChecks, effect);
             page.SaveForChecks();
@@ -1099,14 +1099,14 @@ public static partial class WeaponEffectSelfTest
             if (library.Find("fx_still")?.VisualEffect != all)
                 fails.Add("read back, the sword wears " + library.Find("fx_still")?.VisualEffect + ", not all three");
 
-            page.Open(adventurer.Equipment.MainHand, forge: null);
+            page.Open(adventurer.Equipment.MainHand);
             WeaponEffects.Toggle(page.CurrentForChecks, WeaponEffect.BreakApart);
             page.SaveForChecks();
             if (wielded.VisualEffect != (WeaponEffect.PopBlocks | WeaponEffect.Burst))
                 fails.Add("BREAK APART switched off, the sword in the hand shows " + wielded.VisualEffect
                     + ", not POP BLOCKS and BURST");
 
-            page.Open(adventurer.Equipment.MainHand, forge: null);
+            page.Open(adventurer.Equipment.MainHand);
             WeaponEffects.Toggle(page.CurrentForChecks, WeaponEffect.PopBlocks);
             WeaponEffects.Toggle(page.CurrentForChecks, WeaponEffect.Burst);
             page.SaveForChecks();

@@ -10,23 +10,20 @@ namespace Belnozo.Rendering;
 /// </summary>
 public sealed class WeaponMotion
 {
-    /// <summary>Seconds between one block's pops, before the shader spreads them per block.</summary>
-    const float PopEvery = 6f;
-
-    /// <summary>Seconds a burst takes to spread out and come back together.</summary>
-    const float BurstBreath = 4f;
-
     WeaponMotion(BladeBreak? blade, ModelBlocks? blocks)
     {
         Blade = blade;
         Blocks = blocks;
         _cells = blade?.Cells();
         _pops = blocks?.All.Any(b => b.PopFace >= 0) ?? false;
+        _popEvery = blocks is null ? 0f : BlockPop.Of(blocks).Every;
         _bursts = blocks?.All.Any(b => b.Bursts) ?? false;
     }
 
     readonly int[]? _cells;
     readonly bool _pops;
+    /// <summary>Mean seconds between one block's pops, before the shader spreads them per block.</summary>
+    readonly float _popEvery;
     readonly bool _bursts;
 
     /// <summary>The motion of a breaking blade and of popping or bursting blocks; null when there is neither.</summary>
@@ -70,8 +67,8 @@ public sealed class WeaponMotion
         }
         float scale = Blocks?.Scale ?? 1f;
         // The pop clock is the rest's own; the shader staggers each block by its hash.
-        shader.SetVector4("uFxPop", _pops ? new Vector4(1f, (float)now, PopEvery, scale) : Vector4.Zero);
-        float breath = (float)(0.5 - 0.5 * Math.Cos(2 * Math.PI * (now % BurstBreath) / BurstBreath));
+        shader.SetVector4("uFxPop", _pops ? new Vector4(1f, (float)now, _popEvery, scale) : Vector4.Zero);
+        float breath = BurstLaw.Apart(now);
         shader.SetVector4("uFxBurst", _bursts ? new Vector4(1f, breath, 0f, 0f) : Vector4.Zero);
         shader.SetVector3("uFxCentre", Blocks?.Centre ?? Vector3.Zero);
         return true;

@@ -66,7 +66,11 @@ public sealed class MapSurvey
         Villages = FindVillages();
         Pois = FindPlaces();
         BiomeRegions = FindRegions();
+        Buildings = Stride <= CloseStride ? FindBuildings() : [];
     }
+
+    /// <summary>The coarsest stride the buildings are read at; a wider one steps over them.</summary>
+    public const int CloseStride = 4;
 
     /// <summary>Cells across, on each side.</summary>
     public int Cells { get; }
@@ -102,6 +106,31 @@ public sealed class MapSurvey
 
     /// <summary>The places in the survey: their cell, name and mark, what is gathered there and which creatures live there, and their tier.</summary>
     public IReadOnlyList<(int X, int Z, string Name, PoiIcon Icon, IReadOnlyList<ResourceKind> Resources, IReadOnlyList<string> Creatures, int Tier)> Pois { get; }
+
+    /// <summary>
+    /// The buildings in a close survey (<see cref="CloseStride"/> or finer), a column a cell: the
+    /// world column, how high its roof stands and what the roof is built of. Empty in a coarser one.
+    /// </summary>
+    public IReadOnlyList<(int Wx, int Wz, int Height, BlockType Block)> Buildings { get; }
+
+    /// <summary>The lens islands that hang over the survey.</summary>
+    public int IslandCount
+    {
+        get
+        {
+            var isles = new List<SkyIsle>();
+            _generator.Isles.Near(new RectI(OriginX, OriginZ, OriginX + Cells * Stride - 1, OriginZ + Cells * Stride - 1), isles);
+            return isles.Count;
+        }
+    }
+
+    /// <summary>Whether a lens island hangs over the cell, and its top and underside.</summary>
+    public bool IsleAt(int cx, int cz, out int top, out int bottom)
+    {
+        top = bottom = -1;
+        var (wx, wz) = WorldOf(cx, cz);
+        return Inside(cx, cz) && _generator.Isles.Span(wx, wz, out top, out bottom);
+    }
 
     /// <summary>The regions the biomes make, each named over its middle cell.</summary>
     public IReadOnlyList<(string Name, int X, int Z)> BiomeRegions { get; }
@@ -156,6 +185,43 @@ public sealed class MapSurvey
             places.Add((cx, cz, poi.Name, poi.Blueprint.Icon, ResourcesOf(poi.Blueprint, poi.SiteX, poi.SiteZ), creatures, poi.Tier));
         }
         return places;
+    }
+
+    // The roofs of the buildings planned in the survey: each building stamped into scratch chunks
+    // and every survey column over its footprint read from the top down.
+    private List<(int Wx, int Wz, int Height, BlockType Block)> FindBuildings()
+    {
+        var features = new List<WorldFeature>();
+        _generator.Features.Collect(new RectI(OriginX, OriginZ, OriginX + Cells * Stride - 1, OriginZ + Cells * Stride - 1), features);
+        var roofs = new List<(int, int, int, BlockType)>();
+        foreach (var building in features.OfType<StructureFeature>().Distinct())
+        {
+            var area = building.Footprint;
+            int y0 = Math.Max(0, building.GroundY - 2), y1 = Math.Min(VoxelWorld.Height - 1, building.GroundY + building.Prefab.SizeY + 2);
+            var chunks = new Dictionary<(int, int, int), Chunk>();
+            Chunk ChunkAt(int cx, int cy, int cz)
+            {
+                if (chunks.TryGetValue((cx, cy, cz), out var chunk)) return chunk;
+                chunk = new Chunk(new ChunkPos(cx, cy, cz));
+                building.Stamp(chunk);
+                return chunks[(cx, cy, cz)] = chunk;
+            }
+            for (int cz = 0; cz < Cells; cz++)
+                for (int cx = 0; cx < Cells; cx++)
+                {
+                    var (wx, wz) = WorldOf(cx, cz);
+                    if (!area.Contains(wx, wz)) continue;
+                    for (int y = y1; y >= y0; y--)
+                    {
+                        var chunk = ChunkAt(VoxelWorld.FloorDiv(wx, Chunk.Size), y / Chunk.Size, VoxelWorld.FloorDiv(wz, Chunk.Size));
+                        var block = chunk.Get(wx - chunk.OriginX, y - chunk.OriginY, wz - chunk.OriginZ);
+                        if (block == BlockType.Air || !Blocks.IsOpaque(block)) continue;
+                        roofs.Add((wx, wz, y, block));
+                        break;
+                    }
+                }
+        }
+        return roofs;
     }
 
     /// <summary>

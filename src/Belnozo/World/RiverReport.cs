@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics;
+using Belnozo.World.Features;
 using Belnozo.World.Rivers;
 
 namespace Belnozo.World;

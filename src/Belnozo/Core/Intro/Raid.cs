@@ -714,6 +714,19 @@ public static class Raid
         return standingGuns + 1 <= most;
     }
 
+    /// <summary>A bandit who would stand as one gun too many on the field is handed his design's
+    /// camp blade instead - the brute the heavier one. True when he was.</summary>
+    public static bool KeepToTheBlade(Belnozo.Entities.Mob bandit, string design, int standing, int standingGuns, ItemDatabase items)
+    {
+        if (Payback.CarriesABlade(bandit) || GunAllowed(standing, standingGuns)) return false;
+        string id = Payback.CampBlades[design == Ambush.BruteDesign ? 1 : 0];
+        if (items.Find(id) is not { } blade) return false;
+        bandit.Outfit ??= new Equipment();
+        bandit.Outfit.Equip(blade);
+        bandit.Shoots = Belnozo.Entities.RangedStyle.None;
+        return true;
+    }
+
     /// <summary>Whether a man coming up should have the rifle.</summary>
     public static bool RifleHanded(bool turn, int standing, int standingGuns)
         => turn && GunAllowed(standing, standingGuns);

@@ -60,7 +60,8 @@ public sealed class IslandGhost
         // Each sample sits in its own cell, 11,5 then 18,8 then 25,11, with the centre 500 blocks
         // into that 1024-block cell.
         int icx = 11 + 7 * sample, icz = 5 + 3 * sample;
-        return body.Build(icx, icz, icx * 1024 + 500, icz * 1024 + 500, spec);
+        int cx = icx * 1024 + 500, cz = icz * 1024 + 500;
+        return body.Build(icx, icz, cx, cz, spec, body.PadHeight(icx, icz, cx, cz, spec.Altitude));
     }
 
     /// <summary>The extent of the island's solid ground in one sample, in blocks.</summary>

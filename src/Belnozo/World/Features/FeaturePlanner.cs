@@ -629,6 +629,27 @@ public sealed class FeaturePlanner
         return list;
     }
 
+    /// <summary>What the world has at one block on top: the feature laid last there, which stamps
+    /// over the rest; null where nothing stands.</summary>
+    public WorldFeature? Get(int wx, int wz) => At(wx, wz) is { Count: > 0 } here ? here[^1] : null;
+
+    /// <summary>The columns that fence an area of a Farlands plate: its rim, one column deep, each
+    /// column once. Whatever stands on them is what breaks the plate's barrier.</summary>
+    public static IEnumerable<(int X, int Z)> FarlandBarriersTouching(RectI area)
+    {
+        for (int x = area.MinX; x <= area.MaxX; x++)
+        {
+            yield return (x, area.MinZ);
+            if (area.MaxZ != area.MinZ) yield return (x, area.MaxZ);
+        }
+        // The corners came with the two long rows, so the sides run between them.
+        for (int z = area.MinZ + 1; z < area.MaxZ; z++)
+        {
+            yield return (area.MinX, z);
+            if (area.MaxX != area.MinX) yield return (area.MaxX, z);
+        }
+    }
+
     /// <summary>
     /// Plans ahead of the walker: the unplanned cells within <paramref name="radiusCells"/> of the player's cell, nearest first, on up to <see cref="PlanAheadThreads"/> background threads. Returns at once; the task completes when the threads finish or are cancelled.
     /// </summary>

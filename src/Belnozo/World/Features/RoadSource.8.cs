@@ -114,6 +114,15 @@ public sealed partial class RoadSource : IFeatureSource
 
     // ---- emitting ----------------------------------------------------------------
 
+    /// <summary>Everything one pair's road puts into a window: its pieces, tunnels, bridges and ramps.</summary>
+    internal List<WorldFeature> FeaturesFor(SettlementSite first, SettlementSite second, RectI window)
+    {
+        var into = new List<WorldFeature>();
+        if (Built(first, second) is { } road)
+            Emit(road, first, second, window, into, [(first, second, road)]);
+        return into;
+    }
+
     /// <summary>The ramp that meets a trunk at one of its ends, as the ground it covers there; none where no ramp meets it.</summary>
     private static Vector2[] EndFootprint(Vector2 end, BuiltRoad built)
     {

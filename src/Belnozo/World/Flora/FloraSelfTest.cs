@@ -106,9 +106,9 @@ public static class FloraSelfTest
             fail("a plant four metres under the feet - under a bridge - is trodden");
 
         // Standing up: flat until the hold is out, up again once the rise is over.
-        if (feet.TroddenAt(-3, 5, 40f, 100f + FloraTread.Hold) < 0.999f)
+        if (feet.TroddenAt(-3, 5, 40f, 100f + FloraTread.HoldSeconds) < 0.999f)
             fail("standing again before the hold is out");
-        if (feet.TroddenAt(-3, 5, 40f, 100f + FloraTread.Hold + FloraTread.Rise) != 0f)
+        if (feet.TroddenAt(-3, 5, 40f, 100f + FloraTread.HoldSeconds + FloraTread.RiseSeconds) != 0f)
             fail("still down after the rise");
 
         // The dirty set: the bend, then the release, and nothing once it is still.
@@ -138,7 +138,7 @@ public static class FloraSelfTest
         var sizeLine = $"const int size = {FloraTread.Size};";
         // Invariant formatting keeps the decimal point a dot whatever the machine's culture,
         // matching the shader's text.
-        var timing = FormattableString.Invariant($"const float hold = {FloraTread.Hold:0.0}, rise = {FloraTread.Rise:0.0};");
+        var timing = FormattableString.Invariant($"const float hold = {FloraTread.HoldSeconds:0.0}, rise = {FloraTread.RiseSeconds:0.0};");
         // The shader must hold the same grid size, timings and 4096 encoding, or it would read
         // footprints differently from the code.
         const string encoding = "* 4096.0";

@@ -349,7 +349,8 @@ public sealed class LodField : IDisposable
                         double distance = Distance(eyeX, eyeZ, cx, cz);
                         if (distance >= _horizon || distance >= band.OuterChunks) continue;
                         if (!owner.TryAdd((cx, cz), entry)) continue;
-                        entry.GroupDraw[x + z * per] = 1;
+                        // Inside the band's inner ring the column is a finer band's, so this tile stands in for it.
+                        entry.GroupDraw[x + z * per] = distance >= band.InnerChunks ? LodRenderer.DrawOwn : LodRenderer.DrawStandIn;
                         entry.DrawsAnything = true;
                     }
                 }
@@ -370,7 +371,7 @@ public sealed class LodField : IDisposable
                     int cx = entry.Key.TileX * per + x, cz = entry.Key.TileZ * per + z;
                     if (!owner.TryGetValue((cx, cz), out var taker) || ReferenceEquals(taker, entry)) continue;
                     if (taker.Band.Level >= entry.Band.Level || !Fading(taker)) continue;
-                    entry.GroupDraw[slot] = 1;
+                    entry.GroupDraw[slot] = LodRenderer.DrawStandIn;
                     entry.GroupOwner[slot] = taker;
                     entry.DrawsAnything = true;
                 }

@@ -25,6 +25,9 @@ public sealed class LodRenderer : IDisposable
     private const float WaterAlpha = 0.88f;
     // LOD ground meshes sit this many voxels down so gentle LOD terrain does not float. Water stays put.
     public const float GroundSinkVoxels = 0.25f;
+    /// <summary>What a tile's GroupDraw says of a column: not drawn (0), drawn as its own band's
+    /// ground, or drawn standing in for a finer tile that is not up or is still fading in.</summary>
+    public const byte DrawOwn = 1, DrawStandIn = 2;
     /// <summary>
     /// The null-forgiving operator holds because _hdPass is set only after both HD programs are
     /// checked to exist.

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
+using Belnozo.World.Farlands;
+using Belnozo.World.Features;
 
 namespace Belnozo.World.Lod;
 
