@@ -39,88 +39,88 @@ public static partial class AbilitySelfTest
 			AbilitySelfTest.AnAbilityIsSavedAndAnOldSaveClearsTheKey);
 		failures += Check(
 			"the skills board names every boss that teaches an ability, and says when none do",
-			AbilitySelfTest.CopiedAbilitiesAreListedWithTheirBoss);
+			AbilitySelfTest.A7_TeachersNameOnlyTheBossesWhoTeachThePlayerTheirKind);
 		failures += Check(
 			"every ability has a drawing on the skills board, and so does a locked one",
-			AbilitySelfTest.EveryAbilityHasAnIcon);
+			AbilitySelfTest.A8_EverySkillHasADrawingAndTheLockedPlateHasNone);
 		failures += Check(
 			"a skill set on Q or F wears its own drawing in the slot, the one the skills board shows",
-			AbilitySelfTest.SkillSlotShowsTheDrawingTheSkillsBoardShows);
+			AbilitySelfTest.A9_AnAbilityCastsADrawingInsteadOfASilhouette);
 		failures += Check(
 			"a creature saves its reaching moves for a player it cannot simply bite",
-			AbilitySelfTest.RetrievalWaitsUntilThePlayerHasANormalMoveLeft);
+			AbilitySelfTest.A10_ReachingMovesRunInsteadOfCowering);
 		failures += Check(
 			"a boss with every move on reaches for a player who keeps away - every retrieving move in turn, before it hurls anything",
-			AbilitySelfTest.EveryRetrievingMoveIsSavedForAnEvasiveBoss);
+			AbilitySelfTest.TheBruteOpensThenRetrievesWithEveryMoveOnce);
 		failures += Check(
 			"a boss holds its retrieving moves for the opening of a fight, and reaches for the player the moment it is over",
-			AbilitySelfTest.AnOpeningDelayHoldsRetrievingMovesForTheFight);
+			AbilitySelfTest.A11_WildCreaturesDoNotWindUpAtTheirOpenings);
 		failures += Check(
 			"a boss takes its slowing and retrieving moves in turn all fight, and opens with none of them",
-			AbilitySelfTest.NoOpeningDelayLeavesEveryMoveOnAFullClock);
+			AbilitySelfTest.TheGlareSkeletonThrowsItsCardAtTheDistanceItFights);
 		failures += Check(
 			"a boss throws a move as far as its own card says the move reaches",
-			AbilitySelfTest.TheSkillsBoardNamesAteachingBossAndAskedMoveAcrossAChunk);
+			AbilitySelfTest.AShriekReachesTheRadiusItsCardGivesIt);
 		failures += Check(
 			"a leg never takes the weapon swing, whatever its order",
-			AbilitySelfTest.LegMoveNeverBecomesTheWeaponSwing);
+			AbilitySelfTest.LegStaysOutOfTheSwing);
 		failures += Check(
 			"an armed creature swings the player's own chain, shortened to its run - right-to-left, left-to-right, then its weapon's finisher, a one-handed weapon's four-blow chain included",
-			AbilitySelfTest.AnArmedCreatureSwingsTheChainShortenedToItsRun);
+			AbilitySelfTest.BruteGripSwingsEveryWeapon);
 		failures += Check(
 			"the brute's arms hinge at the shoulder, and the forge refuses a joint with nothing beyond it",
-			AbilitySelfTest.ArmsMayStopAtTheShoulder);
+			AbilitySelfTest.ShippedJointsHingeLimbs);
 		failures += Check(
 			"A FLOATING PIECE GOES WITH THE LIMB IT HANGS BEYOND (the Gamemaker, 2026-10-14, the brute's big floating fists): a lump beyond an arm's cut is that arm's, the hand on it is the weapon hand, a lump beyond no cut is body, the forge's prune keeps a held lump and sheds a stray one; A FIST WITH NO ARM - a joint marked in the air - takes the fist; and the shipped brute's two fists float free, each its own arm",
-			AbilitySelfTest.LumpsWithNoLimbBeyondThemGoWithTheBodyAndAHandOnAFloatingArm);
+			AbilitySelfTest.BodyPartedShownByTheUnits);
 		failures += Check(
 			"THE FOREMAN (the Gamemaker, 2026-10-14): his own design with no weapon (\"his fists are his weapon\"), a lamp on his hat and two floating fists; a clip's armsBoth swings both fists the same way and armDrop lowers a floating fist but never an attached arm; and the creature's slam and leap both bring both fists down onto the ground at the moment they land",
-			AbilitySelfTest.TheForemanSwingsBothFists);
+			new cgu().aixy);
 		failures += Check(
 			"THE FOREMAN BRAWLS (the Gamemaker, 2026-10-14): \"His punches should come forward (one for each fist) and then a third attack is the fists slamming on the ground\" - every blow of his run but the last drives one fist out in front, the first fist and then the other, and the finisher swings both up and brings them down onto the ground; his body does not wheel round a sword's cut; and \"Let's have him grunt when he swings his fist\" - a giant's grunt, made, shipped, and on the COMBAT GRUNTS dial",
-			AbilitySelfTest.TheForemanBrawlsWithHisFists);
+			new cgu().aiyb);
 		failures += Check(
 			"THE FOREMAN CHARGES ON HIS FISTS (the Gamemaker, 2026-10-28: \"both fists need to be touching the ground with him bent forward like he is leaning on them. Then his legs run and he moves fast across the floor\"): a brawler is handed its own cut of the charge (charge-brawl; every other creature keeps charge-mob) - both floating fists planted on the ground and hanging straight from the plant to the halt, the trunk bowed well past the usual limit all the way, the legs RUNNING (wide, and alternating), a big grunt gathering into the launch; and the rig bows the trunk about the HIPS, leaves the legs under it, and carries the planted fists ahead with the shoulders",
-			AbilitySelfTest.TheForemanChargesLeaningOnHisFists);
+			AbilitySelfTest.TestBrawlerCharge);
 		failures += Check(
 			"THE FOREMAN'S CHARGE CROSSES THE FLOOR AND SPLITS IT (the Gamemaker, 2026-10-14: \"the charge is too slow\", \"have him give a big grunt when he charges\"; 2026-10-28: \"his legs run and he moves fast across the floor. Leaving a massive fissure behind as well as the fissue sound\"): thrown by his own driver at a player across his hall, the brawler's charge clip plays and he RUNS the whole of its run at a brawler's pace - five times his chase - on his fists, legs running, giving his big grunt and the fissure's own sound, and leaves a fissure behind him the length of the run, as wide as his shoulders, told to the clients; he stops dead at its halt, and the player he meets is thrown",
-			AbilitySelfTest.TheForemanChargeCrossesTheFloorAndSplitsIt);
+			AbilitySelfTest.TestBrawlerChargeRuns);
 		failures += Check(
 			"THE FOREMAN'S GROUND SLAM RAISES, PAUSES AND COMES DOWN HARD AND FAST (the Gamemaker, 2026-10-28: \"his fist needs to raise then pause for a half second the come down hard and fast\"): a brawler's cut of the slam hoists both fists over his head and holds them there for at least half a second, then brings them onto the ground inside an eighth of one - and lands the rings on the ground; other creatures keep their quick slam",
-			AbilitySelfTest.TheForemanStabsTheGroundWithBothFists);
+			new cgu().aiyl);
 		failures += Check(
 			"THE FOREMAN'S BIG GRUNT (the Gamemaker, 2026-10-14: \"have him give a big grunt when he charges\"): a designed creature's own voice has its _big companion, made and shipped and on the COMBAT GRUNTS dial, and bigVoice is a creature's cry no clip check asks the bank for",
-			AbilitySelfTest.TheForemanGrowlsOnHisBigClips);
+			new cgu().aiym);
 		failures += Check(
 			"a creature takes a clip's telegraph from whichever side the humanoid clip drew it on",
-			AbilitySelfTest.ACreatureTakesAClipOnTheSideTheHumanoidClipTookIt);
+			new cgu().aiyq);
 		failures += Check(
 			"in reach a boss swings first and on the interval it was set to, and a close move only rides on a landed blow",
-			AbilitySelfTest.ABossCastsInSwingRangeAndOnItsInterval);
+			new cgu().aiyr);
 		failures += Check(
 			"a sized-up boss bites a player standing where its arm reaches, and the arm it is drawn with swings the weapon",
-			AbilitySelfTest.ABossBitesAPlayerTheBrutesArmCannotOtherwiseReach);
+			AbilitySelfTest.Playing);
 		failures += Check(
 			"every move offers the dials it actually has, and none it does not",
-			AbilitySelfTest.TheGroundDialsShowOnlyAGround);
+			AbilitySelfTest.DialTable);
 		failures += Check(
 			"a boss's own shackle holds longer, slows harder and reaches further than the move's own",
-			AbilitySelfTest.ABossShackleKeepsItsOwnNumbers);
+			AbilitySelfTest.DialledShackle);
 		failures += Check(
 			"a light slow landing on a heavy one never holds the heavy one past its own clock",
-			AbilitySelfTest.ALightSlowCannotHoldAHeavyOneForever);
+			AbilitySelfTest.ClipCases);
 		failures += Check(
 			"a shackle's slow ends with its chain, and takes no other slow with it",
-			AbilitySelfTest.AShacklesSlowEndsWithItsChain);
+			AbilitySelfTest.ChainSlowOnDeath);
 		failures += Check(
 			"statuses stack each on its own clock: two burns burn as the hotter while it runs, and a slow landing every blow keeps one entry",
-			AbilitySelfTest.StatusesStackEachOnItsOwnClockTheHotterReadsFirst);
+			AbilitySelfTest.BurnStacking);
 		failures += Check(
 			"a shriek sends a train of rings out of the mouth, flying the way the caster faces and widening to the end of its reach",
-			AbilitySelfTest.AShriekSendsAMovingTrainFromTheMouth);
+			AbilitySelfTest.WailCases);
 		failures += Check(
 			"every ability a boss is set to teach is one the game actually has",
-			AbilitySelfTest.TheBossesTeachOnlyMovesTheyCanActuallyUse);
+			AbilitySelfTest.BossTeachings);
 		failures += RunMobFlinchChecks();
 
 		Console.WriteLine(failures == 0 ? "All ability checks passed." : $"{failures} ability check(s) FAILED.");
@@ -158,7 +158,7 @@ public static partial class AbilitySelfTest
 				AbilitySelfTest.AFlinchStopsASwingInItsTelegraph)
 			+ Check(
 				"a flinch stops a special move in its telegraph and throws it again from the top; a move already landing is cut short and not thrown again",
-				AbilitySelfTest.AFlinchStopsASpecialMoveInItsTelegraph)
+				new FlinchCheck().Run)
 			+ Check(
 				"a flinching archer holds its fire: hit as its shot comes due, it neither aims nor shoots while frozen, and shoots again after",
 				AbilitySelfTest.AFlinchingArcherHoldsItsFire)
@@ -326,8 +326,8 @@ public static partial class AbilitySelfTest
 
 	private static bool AFlinchStopsASwingInItsTelegraph()
 	{
-		return SwingStopsAndStartsAgain("a stock sword", () => FlinchRig.Armed(null, null), SwingSets.OfStock(Archetype.Sword))
-			& SwingStopsAndStartsAgain("two micro swords", () => FlinchRig.Armed(MicroBladeFixture.Sword(ForgeMaterial.Iron), MicroBladeFixture.Sword(ForgeMaterial.Wood)), SwingSet.DualDaggers);
+		return FlinchRestartsSameBlow("a stock sword", () => FlinchRig.Armed(null, null), SwingSets.OfStock(Archetype.Sword))
+			& FlinchRestartsSameBlow("two micro swords", () => FlinchRig.Armed(MicroBladeFixture.Sword(ForgeMaterial.Iron), MicroBladeFixture.Sword(ForgeMaterial.Wood)), SwingSet.DualDaggers);
 	}
 
 	private static bool AFlinchingArcherHoldsItsFire()
@@ -337,8 +337,8 @@ public static partial class AbilitySelfTest
 		CombatConfig saved = CombatTuning.Swap(new CombatConfig { MobFlinchChance = 1f });
 		try
 		{
-			var alone = ArcherAtItsShot(false);
-			var hit = ArcherAtItsShot(true);
+			var alone = BowFlinchProbe(false);
+			var hit = BowFlinchProbe(true);
 			// Item4 says the shot actually came due, and left alone the archer must fire inside
 			// the window. Without both, "it loosed nothing while frozen" would prove nothing.
 			if (!alone.Item4 || !hit.Item4 || alone.Item1 == 0)
@@ -377,7 +377,7 @@ public static partial class AbilitySelfTest
 			FlinchRig rig = FlinchRig.Armed(null, null);
 			int clock = 0;
 			var hits = new List<(float, bool)>();
-			bool swung = HitTheNextSwingHalfway(rig, ref clock, hits) && HitTheNextSwingHalfway(rig, ref clock, hits);
+			bool swung = FlinchHalfway(rig, ref clock, hits) && FlinchHalfway(rig, ref clock, hits);
 			if (swung)
 			{
 				// Ticks run at 60 a second. This waits until the first stop's five-second window
@@ -390,7 +390,7 @@ public static partial class AbilitySelfTest
 					rig.TickUntil(_ => false, wait);
 					clock += wait;
 				}
-				swung = HitTheNextSwingHalfway(rig, ref clock, hits);
+				swung = FlinchHalfway(rig, ref clock, hits);
 			}
 
 			FlinchRig bossRig = FlinchRig.Armed(null, null);
@@ -497,4 +497,24 @@ public static partial class AbilitySelfTest
 	/// each creature at a block's centre. For example, i = 200 gives (118.5, 65, 106.5).
 	/// </summary>
 	private static Vector3 FlinchFeet(int i) => new(100.5f + (i % 97) * 3f, 65f, 100.5f + (i / 97) * 3f);
+
+	/// <summary>
+	/// Whether the last hit froze the creature for a whole flinch: its freeze is the length the
+	/// tuning gives, to within a tick, and not a stray or shorter one.
+	/// </summary>
+	private static bool Froze(Mob mob, float freeze) => mob.FlinchFor > 0f && MathF.Abs(mob.FlinchFor - freeze) <= 1f / 60f;
+
+	/// <summary>
+	/// One creature of the herd, handed the shared dice as its world's: its spot from FlinchFeet
+	/// past the other checks' spots. A flinch rolled on these dice would show in the check.
+	/// </summary>
+	private static Mob HerdMob(int i, Random shared) =>
+		new(MobKind.Brute, FlinchFeet(9000 + i), 1, shared, null);
+
+	/// <summary>One tick of a chase at 60 a second: the runner comes on at the quarry, which stands still.</summary>
+	private static void ChaseOneTick(FlinchFloor floor, Mob runner, Player quarry)
+	{
+		quarry.Position = runner.Feet + new Vector3(WorldScale.ToVoxels(20f), 0f, 0f);
+		runner.Update(floor, 1f / 60f, quarry, false);
+	}
 }

@@ -312,7 +312,7 @@ public static class DaggerSetSelfTest
             var wanted = string.Join(", ", Enumerable.Repeat("Jab, Cross Jab, Lunge", 4));
             if (wind.Count < 12) bad.Add($"{who} with a micro sword wound up only {wind.Count} of 12 blows");
             else if (wind.Any(w => w.Set != SwingSet.Dagger) || wound != wanted) bad.Add($"{who} with a micro sword walked: {wound}; wanted {wanted}");
-            else if (wind.Any(w => w.Style != Physics1H.SwingStyle.Stab)) bad.Add($"{who} with a micro sword: a blow's mirrored style is not Stab");
+            else if (wind.Any(w => w.Style != SwingStyle.Stab)) bad.Add($"{who} with a micro sword: a blow's mirrored style is not Stab");
         }
 
         // The chain's timing, printed at the shipped dial for the forged micro sword and the stock dagger:

@@ -96,7 +96,7 @@ public static partial class DualPairSelfTest
             bad.Add("the long-hafted axe is not carried on the back in two hands");
         }
         // A small head does not make an axe micro when its haft is long, so it must never pair.
-        if (DualPairs.MicroFamily(microAxe) != MicroFamilyResult.No)
+        if (DualPairs.MicroFamily(microAxe) != BladeFamily.None)
         {
             bad.Add("the long-hafted axe is micro: a tall handle with a small head would be held with two hands");
         }

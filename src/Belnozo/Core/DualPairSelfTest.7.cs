@@ -86,7 +86,7 @@ public static partial class DualPairSelfTest
         string scratch = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "belnozo_pairlib_" + System.Guid.NewGuid().ToString("N"));
         try
         {
-            var library = new ItemDatabase(scratch, seedStarters: false);
+            var library = new ItemDatabase(scratch, seedDerived: false);
             var libraryRight = MicroSword("lib_dagger", "Library Dagger", ForgeMaterial.Wood);
             // The copy is taken before the library blade is pinned, so the staged half still
             // carries the drawn wood speed and FollowLibrary has something to change.

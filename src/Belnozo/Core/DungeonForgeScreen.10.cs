@@ -17,5 +17,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         Lever,
         Exit,
         Trap,
+        Bridge,
+        Slab,
     }
 }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
@@ -159,7 +161,11 @@ public sealed partial class DungeonForgeScreen : IForgeTab
 
     public bool IsTyping => _renaming || _roomNameDraft is not null || _namingBoss is not null || _lootPanel.IsTyping;
 
-    public void Update(float dt) => _notice.Tick(dt);
+    public void Update(float dt)
+    {
+        _notice.Tick(dt);
+        TakeGeneration(dt);
+    }
 
     public void ShowNotice(string line) => _notice.Show(line, 3f);
 
@@ -291,5 +297,185 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         if (built.Rooms.Count == 0) return "THE DUNGEON HAS NO ROOMS";
         if (built.Problems.Count > 0) return built.Problems[0].ToUpperInvariant();
         return DungeonFeature.WhyItWillNotFit(built);
+    }
+
+    /// <summary>The faces each furniture model is drawn with, worked out once per blueprint.</summary>
+    private static readonly ConditionalWeakTable<AssetBlueprint, ModelFaces> FaceCache = new();
+
+    /// <summary>Steps a value round 1..max.</summary>
+    private static class Stat
+    {
+        public static int Wrap(int value, int max, int step) => ((value - 1 + step) % max + max) % max + 1;
+    }
+
+    /// <summary>The tiers a dungeon can be set to: the overworld's rings.</summary>
+    private static class Tiering
+    {
+        public const int OverworldMax = 5;
+    }
+
+    /// <summary>The furniture the overview draws bigger than one cell.</summary>
+    private static class AssetCatalog
+    {
+        public const string Island = "island";
+        public const string Altar = "relic_altar";
+    }
+
+    /// <summary>A blank room, written to the room library, for a dungeon to hang where no saved
+    /// room was chosen; its id.</summary>
+    private string NewBlankRoom()
+    {
+        string id = "room_blank";
+        for (int n = 2; _rooms.Find(id) != null || _rooms.OnDisk(id); n++) id = $"room_blank_{n}";
+        _rooms.Save(new DungeonRoomBlueprint { Id = id, Name = "Blank Room", Type = "fight", InSavedRooms = false });
+        return id;
+    }
+
+    /// <summary>A room moved up or down: kept where it stands, or put back with the reason when
+    /// the dungeon will not stand with it there.</summary>
+    private void NudgeLevel(DungeonBlueprint open, int index, int oldY)
+    {
+        _layoutCache = null;
+        if (WhyItCannotStand(out _) is { } why)
+        {
+            open.Rooms[index].ShiftY = oldY;
+            _layoutCache = null;
+            _notice.Show("IT WILL NOT STAND THERE: " + why, 3f);
+            return;
+        }
+        _notice.Show($"ROOM {index} AT LEVEL {open.Rooms[index].ShiftY}", 1.5f);
+    }
+
+    // ---- the boss card ----
+
+    private void DrawBoss(float x, float row, float rowW, DungeonBlueprint open)
+    {
+        row = GmTools.Group(_w, x, row, rowW, "THE BOSS");
+        if (open.Bosses.Count == 0)
+        {
+            // The boss waits in the last room, so a dungeon of one room has nowhere to put him.
+            GmTools.Action(_w, x, row, rowW, "BOSS", "ADD A BOSS",
+                () => open.Bosses.Add(new DungeonBoss { Room = BossRoomIndex(open) }), open.Rooms.Count > 1);
+            _bossListRect = (x, row + GmTools.RowH, rowW, 0f);
+            _bossRowCount = 0;
+            return;
+        }
+        var boss = open.Bosses[0];
+        row = GmTools.Choice(_w, x, row, rowW, "ROOM", BossRoomLabel(open, boss),
+            () => WalkBossRoom(open, boss, -1), () => WalkBossRoom(open, boss, 1));
+        row = GmTools.Choice(_w, x, row, rowW, "MOB", MobLabel(boss.Mob), () => WalkBoss(boss, -1), () => WalkBoss(boss, 1));
+        row = GmTools.Field(_w, x, row, rowW, "NAME", (boss.Override.Name ?? "").ToUpperInvariant(),
+            () => _namingBoss = boss, _namingBoss == boss, $"{BossNameMax} MAX");
+        if (BossHasHands(boss))
+        {
+            row = GmTools.Choice(_w, x, row, rowW, "WEAPON", BossWeaponLabel(boss),
+                () => WalkBossWeapon(boss, -1), () => WalkBossWeapon(boss, 1));
+            row = GmTools.Choice(_w, x, row, rowW, "OFF HAND", BossOffHandLabel(boss),
+                () => WalkBossOffHand(boss, -1), () => WalkBossOffHand(boss, 1));
+        }
+        row = GmTools.Choice(_w, x, row, rowW, "TEACHES", boss.Teaches.Length > 0 ? boss.Teaches.ToUpperInvariant() : "NOTHING",
+            () => WalkTeaches(boss, -1), () => WalkTeaches(boss, 1));
+        if (BossDesign(boss) is { } design)
+        {
+            BossAttackRowForChecks = row;
+            _w.Label(x + 12f, row + 10f, 1, "ATTACK", Widgets.Dim);
+            AttackStep(x + 162f, row + 4f, boss.Override, design);
+            row += GmTools.RowH;
+        }
+        row = GmTools.Action(_w, x, row, rowW, "LOOT", boss.Loot.Count == 1 ? "1 LINE" : $"{boss.Loot.Count} LINES",
+            () => _lootPanel.Open(boss.Loot, "THE BOSS DROPS"));
+
+        // The moves he fights with, five rows at a time; the wheel over them scrolls the rest.
+        var moves = Enum.GetValues<MobSpecialAttack>();
+        _bossRowCount = moves.Length;
+        _bossScroll = Math.Clamp(_bossScroll, 0, Math.Max(0, _bossRowCount - 5));
+        _bossListRect = (x, row, rowW, 5 * GmTools.RowH);
+        for (int i = 0; i < 5 && i + _bossScroll < moves.Length; i++)
+        {
+            var move = moves[i + _bossScroll];
+            string id = move.ToString();
+            GmTools.Toggle(_w, x, row + i * GmTools.RowH, rowW, MobSpecialAttacks.Label(move), boss.Abilities.Contains(id),
+                () => { if (!boss.Abilities.Remove(id)) boss.Abilities.Add(id); });
+        }
+    }
+
+    // ---- generating a dungeon ----
+
+    private Task<DungeonBlueprint?>? _generation;
+    private float _generatingFor;
+
+    /// <summary>A dungeon is being drawn up off the frame.</summary>
+    private bool Generating => _generation is { IsCompleted: false };
+
+    /// <summary>GENERATE DUNGEON: an entrance, rooms chained east from it, the boss room last, from
+    /// the saved rooms - tried until the layout stands, then opened on the bench unsaved.</summary>
+    private void BeginGeneration()
+    {
+        if (Generating) return;
+        var saved = RoomCopies.Saved(_rooms.All).ToList();
+        var entrances = saved.Where(r => r.Type == "antechamber").ToList();
+        var bosses = saved.Where(r => r.Type == "boss").ToList();
+        var middles = saved.Where(r => r.Type is not ("antechamber" or "boss")).ToList();
+        if (entrances.Count == 0 || middles.Count == 0)
+        {
+            _notice.Show("SAVE AN ANTECHAMBER AND A ROOM FIRST - THE GENERATOR BUILDS FROM SAVED ROOMS", 4f);
+            return;
+        }
+        int seed = Environment.TickCount;
+        _generatingFor = 0f;
+        _generation = Task.Run(() =>
+        {
+            var random = new Random(seed);
+            for (int attempt = 0; attempt < 64; attempt++)
+            {
+                var print = new DungeonBlueprint { Id = "", Name = "Generated Dungeon" };
+                print.Rooms.Add(new DungeonRoomRef { Ref = entrances[random.Next(entrances.Count)].Id });
+                int length = 2 + random.Next(3);
+                for (int i = 0; i < length; i++) Chain(print, middles[random.Next(middles.Count)].Id);
+                if (bosses.Count > 0)
+                {
+                    Chain(print, bosses[random.Next(bosses.Count)].Id);
+                    print.Bosses.Add(new DungeonBoss { Room = print.Rooms.Count - 1 });
+                }
+                var layout = DungeonLayout.Assemble(print, r => DungeonPlacementSource.Resolve(r, new StructureRandom(42)));
+                if (layout.Rooms.Count > 0 && layout.Problems.Count == 0 && DungeonFeature.WhyItWillNotFit(layout) is null)
+                    return print;
+            }
+            return (DungeonBlueprint?)null;
+        });
+    }
+
+    /// <summary>Hangs a room off the last one's east wall.</summary>
+    private static void Chain(DungeonBlueprint print, string room)
+    {
+        print.Rooms[^1].Sockets["east"] = print.Rooms.Count;
+        print.Rooms.Add(new DungeonRoomRef { Ref = room });
+    }
+
+    /// <summary>Takes a finished generation onto the bench.</summary>
+    private void TakeGeneration(float dt)
+    {
+        if (_generation is null) return;
+        if (!_generation.IsCompleted) { _generatingFor += dt; return; }
+        var made = _generation.IsCompletedSuccessfully ? _generation.Result : null;
+        _generation = null;
+        if (made is null) { _notice.Show("NO LAYOUT OF THE SAVED ROOMS WOULD STAND - TRY AGAIN", 4f); return; }
+        _open = made;
+        _editingId = null;
+        _savedPrint = "";
+        Opened();
+        _notice.Show("GENERATED - SAVE IT TO KEEP IT", 2.5f);
+    }
+
+    private void DrawGenerationBar(int width, int height)
+    {
+        _w.Dimmer(width, height);
+        float w = 420f, h = 64f, x = (width - w) * 0.5f, y = (height - h) * 0.5f;
+        _w.Frame(x, y, w, h);
+        _w.LabelCentred(x + w * 0.5f, y + 12f, 2, "GENERATING A DUNGEON", Widgets.White);
+        // The bar runs round while the layouts are tried; how many remain is not known.
+        float run = (_generatingFor * 0.6f) % 1f;
+        _w.Ui.Rect(x + 12f, y + 40f, w - 24f, 10f, Widgets.Panel);
+        _w.Ui.Rect(x + 12f + (w - 24f) * run * 0.75f, y + 40f, (w - 24f) * 0.25f, 10f, Widgets.Accent);
     }
 }

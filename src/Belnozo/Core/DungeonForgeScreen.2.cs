@@ -69,7 +69,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         var r = open.Rooms[_selectedRoom];
         var room = _rooms.Find(r.Ref);
         row = GmTools.Group(_w, x, row, rowW,
-            GmTools.Fit($"ROOM {_selectedRoom} - {(room?.Name ?? r.Ref).ToUpperInvariant()}"));
+            GmTools.Fit($"ROOM {_selectedRoom} - {(room?.Name ?? r.Ref).ToUpperInvariant()}", 1, rowW - 24f));
 
         if (room == null)
         {
@@ -409,7 +409,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
             $"{open.Rooms.Count} ROOMS", $"{open.Spawners.Count} PACKS");
 
         row = GmTools.Action(_w, x, row, rowW, "MUSIC", MusicSummary(open.Playlist),
-            () => _lootPanel.OpenMusic(open.Playlist));
+            () => _musicPanel.Open(open.Playlist, "MUSIC"));
         row = DrawRoomDetail(x, row, rowW, open);
         DrawBoss(x, row, rowW, open);
 

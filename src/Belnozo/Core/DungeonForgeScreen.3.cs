@@ -205,7 +205,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         return ny * sp + right * cp;
     }
 
-    private void AddBox(Vector3 min, Vector3 max, Vector4 fill, bool outline, Action? click, Action? rightClick,
+    private void AddBox(Vector3 min, Vector3 max, Vector4 fill, bool outline = false, Action? click = null, Action? rightClick = null,
         float depthBias = 0, bool skipTop = false)
     {
         Span<Vector3> corners = stackalloc Vector3[8]

@@ -48,9 +48,9 @@ public sealed partial class DungeonForgeScreen : IForgeTab
             var tint = Blocks.Palette[(byte) soil];
             _facets.Add(new Facet(FloorDepth,
                 new[] { Project(corners[0]), Project(corners[1]), Project(corners[2]), Project(corners[3]) },
-                new Vector4(tint.X, tint.Y, tint.Z, 1f), invert: false,
+                new Vector4(tint.X, tint.Y, tint.Z, 1f), false,
                 // A floor cell under the pointer takes the pointer's own editing.
-                place: () =>
+                () =>
                 {
                     // One facet covers a whole run, so it can't hold a single cell. The cell is
                     // taken from the pointer when clicked. Place fills y = 0 above the tile, and
@@ -58,7 +58,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
                     var under = FloorCellUnderMouse(0f);
                     if (under is var (ux, uz) && GeomInBounds(ux, 0, uz)) GeomPlace(ux, 0, uz);
                 },
-                carve: () =>
+                () =>
                 {
                     var under = FloorCellUnderMouse(0f);
                     if (under is var (ux, uz) && GeomInBounds(ux, -1, uz)) GeomCarve(ux, -1, uz);
@@ -234,7 +234,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         };
         // Slightly above the grid planes, so a floor tile shows rather than the grid it is cut from.
         var depth = (View(x, y, z).Z + View(x + 1, y, z + 1).Z) * 0.5f - 0.01f;
-        _facets.Add(new Facet(depth, corners, fill, invert: true, click, rightClick));
+        _facets.Add(new Facet(depth, corners, fill, true, click, rightClick));
     }
 
     /// <summary>
@@ -273,8 +273,8 @@ public sealed partial class DungeonForgeScreen : IForgeTab
             }
 
             _facets.Add(new Facet(depth, quad,
-                new Vector4(tint.X * bright, tint.Y * bright, tint.Z * bright, tint.W), invert: false,
-                place: () => build(nx, ny, nz), carve: carve));
+                new Vector4(tint.X * bright, tint.Y * bright, tint.Z * bright, tint.W), false,
+                () => build(nx, ny, nz), carve));
         }
     }
 
@@ -359,7 +359,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
 
     internal void DrawGeomSideForChecks(float x, float y, float w, float h) => DrawGeomSide(x, y, w, h);
 
-    internal IReadOnlyList<(BlockType Block, float Surface, float Cost)> ShelfForChecks => _geomShelfShown;
+    internal IReadOnlyList<(BlockType Block, float Y, float H)> ShelfForChecks => _geomShelfShown;
 
     internal float ShelfFootYForChecks => _geomShelfFootY;
 

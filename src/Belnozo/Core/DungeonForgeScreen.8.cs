@@ -363,11 +363,11 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         {
             case TrapKind.Geyser:
                 (var gLo, var gHi) = TrapLaw.GeyserBox(trap);
-                AddBox(gLo, gHi, new Vector4(1f, 0.5f, 0.12f, 0.16f), onTop: true, pick: null, rightClick);
+                AddBox(gLo, gHi, new Vector4(1f, 0.5f, 0.12f, 0.16f), true, null, rightClick);
                 break;
             case TrapKind.Axe:
                 AddBox(trap.SweepMin, trap.SweepMax, new Vector4(0.3f, 0.8f, 1f, 0.07f),
-                    onTop: true, pick: null, rightClick);
+                    true, null, rightClick);
                 // The blade ghost is posed at the negated representative angle, so it shows the
                 // far side of the swing from the solid blade.
                 var forSweep = TrapLaw.AxePoseAt(trap, -state.Angle);
@@ -377,7 +377,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
                 break;
             default:
                 AddBox(trap.SweepMin, trap.SweepMax, new Vector4(1f, 0.25f, 0.2f, 0.12f),
-                    onTop: true, pick: null, rightClick);
+                    true, null, rightClick);
                 break;
         }
     }
@@ -428,7 +428,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
             float depth = (corners[0].Z + corners[1].Z + corners[2].Z + corners[3].Z) * 0.25f;
             _facets.Add(new Facet(depth, projected,
                 new Vector4(colour.X * light, colour.Y * light, colour.Z * light, alpha),
-                onTop: false, pick: null, rightClick));
+                false, null, rightClick));
             TrapQuadsForChecks++;
         }
     }
@@ -468,7 +468,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
             float light = n.Y > 0.5f ? 1f : n.Y < -0.5f ? 0.45f : 0.72f;
             _facets.Add(new Facet(depth, projected,
                 new Vector4(fill.X * light, fill.Y * light, fill.Z * light, fill.W),
-                onTop: true, pick: null, rightClick));
+                true, null, rightClick));
             TrapQuadsForChecks++;
         }
     }

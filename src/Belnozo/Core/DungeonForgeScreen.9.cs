@@ -173,14 +173,14 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         var pa = along ? new Vector3(corner.X, y0, lo) : new Vector3(lo, y0, corner.Z);
         var pb = along ? new Vector3(corner.X, y1, hi) : new Vector3(hi, y1, corner.Z);
         // The count goes up only when AddWallRect reports that it drew the rectangle.
-        if (AddWallRect(pa, pb, nx, nz, neon, false, ShellLineDepth)) _shellBands++;
+        if (AddWallRect(pa, pb, (int)nx, (int)nz, neon, false, ShellLineDepth)) _shellBands++;
     }
 
     /// <summary>Place at the floor cell under the mouse.</summary>
     private void PlaceUnderMouse()
     {
-        if (FloorCellUnderMouse(0f) is var fl && fl.HasValue && GeomInBounds(fl.Value.x, 0, fl.Value.y))
-            GeomPlace(fl.Value.x, 0, fl.Value.y);
+        if (FloorCellUnderMouse(0f) is var fl && fl.HasValue && GeomInBounds(fl.Value.X, 0, fl.Value.Z))
+            GeomPlace(fl.Value.X, 0, fl.Value.Z);
     }
 
     /// <summary>Carve the floor cell under the mouse, one below ground.</summary>
@@ -188,7 +188,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     {
         // Carving works on layer −1, the cell below ground, so its bounds are checked at that
         // layer and not at 0.
-        if (FloorCellUnderMouse(0f) is var fl && fl.HasValue && GeomInBounds(fl.Value.x, -1, fl.Value.y))
-            GeomCarve(fl.Value.x, -1, fl.Value.y);
+        if (FloorCellUnderMouse(0f) is var fl && fl.HasValue && GeomInBounds(fl.Value.X, -1, fl.Value.Z))
+            GeomCarve(fl.Value.X, -1, fl.Value.Z);
     }
 }

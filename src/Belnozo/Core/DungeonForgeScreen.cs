@@ -275,8 +275,8 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         }
         GmTools.Track(_w, lx + libW - 10f, GmTools.ListY, GmTools.ListH - 2f, rows, all.Count, _listScroll);
         if (all.Count == 0) { _w.LabelCentred(lx + 210f, GmTools.ListY + 20f, 1, "NO DUNGEONS YET", Widgets.Dim); }
-        GmTools.Foot(_w, lx, GmTools.FootY, 148f, "NEW DUNGEON", StartNew, dark: false, color: Widgets.Good, icon: Icon.Craft);
-        GmTools.Foot(_w, lx + 148f + 8f, GmTools.FootY, 190f, "GENERATE DUNGEON", BeginGeneration, dark: false, color: Widgets.Warn, icon: Icon.Forging);
+        GmTools.Foot(_w, lx, GmTools.FootY, 148f, "NEW DUNGEON", StartNew, tint: Widgets.Good, icon: Icon.Craft);
+        GmTools.Foot(_w, lx + 148f + 8f, GmTools.FootY, 190f, "GENERATE DUNGEON", BeginGeneration, tint: Widgets.Warn, icon: Icon.Forging);
 
         GmTools.Hint(_w, GmTools.CanvasX + ox, GmTools.HeadY, GmTools.CanvasW, "PICK A DUNGEON ON THE LEFT - ROOMS INTO RUNS, TABLES INTO TREASURE");
 
@@ -296,7 +296,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         y = GmTools.Note(_w, cx, y, 398f, "ROOMS INTO RUNS, SPAWNERS INTO");
         GmTools.Note(_w, cx, y, 398f, "FIGHTS, TABLES INTO TREASURE.");
 
-        GmTools.Foot(_w, cx + 408f - 130f, GmTools.FootY, 130f, "BACK", () => CloseRequested?.Invoke(), dark: false);
+        GmTools.Foot(_w, cx + 408f - 130f, GmTools.FootY, 130f, "BACK", () => CloseRequested?.Invoke());
     }
 
     // The geometry bench is one view: no library, no rail, no sheet.
@@ -328,18 +328,18 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         DrawOverview(GmTools.ViewX + ox, GmTools.ViewY, GmTools.ViewW, GmTools.ViewH, open);
         GmTools.Brackets(_w, GmTools.ViewX + ox, GmTools.ViewY, GmTools.ViewW, GmTools.ViewH);
         float actions = GmTools.CanvasX + ox;
-        GmTools.Foot(_w, actions, GmTools.FootY, 120f, "OVERVIEW", () => { }, dark: true, enabled: true);
-        GmTools.Foot(_w, actions + 128f, GmTools.FootY, 120f, "EDIT GEOMETRY", () => { if (room is not null) { OpenGeometry(room); } }, dark: false, enabled: room is not null);
+        GmTools.Foot(_w, actions, GmTools.FootY, 120f, "OVERVIEW", () => { }, selected: true, enabled: true);
+        GmTools.Foot(_w, actions + 128f, GmTools.FootY, 120f, "EDIT GEOMETRY", () => { if (room is not null) { OpenGeometry(room); } }, enabled: room is not null);
         GmTools.Foot(_w, actions + 256f, GmTools.FootY, 120f, "START INSTANCE", () =>
         {
             // A test run starts only after a save succeeds and the dungeon has an id.
             if (SaveCurrent() && _editingId is { } run) { StartInstanceRequested?.Invoke(run); }
-        }, dark: false, color: Widgets.Warn);
+        }, tint: Widgets.Warn);
         GmTools.Foot(_w, actions + 384f, GmTools.FootY, 150f, "START BOSS FIGHT", () =>
         {
             if (SaveCurrent() && _editingId is { } run) { StartBossFightRequested?.Invoke(run); }
-        }, dark: false, enabled: open.Bosses.Count > 0, color: Widgets.Warn);
-        GmTools.Foot(_w, actions + 542f, GmTools.FootY, 120f, "BACK", ReturnToList, dark: false);
+        }, enabled: open.Bosses.Count > 0, tint: Widgets.Warn);
+        GmTools.Foot(_w, actions + 542f, GmTools.FootY, 120f, "BACK", ReturnToList);
 
         DrawDials(GmTools.FormX + ox, GmTools.FormY, 408f, GmTools.FormH, open);
     }
@@ -382,7 +382,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
                 open.Rooms.Add(new DungeonRoomRef { Ref = pick ?? NewBlankRoom() });
                 _selectedRoom = open.Rooms.Count - 1;
             });
-        }, dark: false, color: Widgets.Good, icon: Icon.Craft);
+        }, tint: Widgets.Good, icon: Icon.Craft);
         bool afterOk = _selectedRoom >= 0 && _selectedRoom < open.Rooms.Count;
         GmTools.Foot(_w, x + across, GmTools.FootY, card, "INSERT AFTER", () =>
         {
@@ -394,7 +394,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
                 _selectedRoom = at;
                 _notice.Show(at < open.Rooms.Count - 1 ? $"A ROOM STANDS BETWEEN {at - 1} AND {at + 1}" : "A ROOM STANDS AT THE END OF THE WALK", 4f);
             });
-        }, dark: false, enabled: afterOk, color: Widgets.Good, icon: Icon.Craft);
+        }, enabled: afterOk, tint: Widgets.Good, icon: Icon.Craft);
         bool removeOk = _selectedRoom > 0 && _selectedRoom < open.Rooms.Count;
         GmTools.HoldFoot(_w, "dungeon_room", x + across * 2f, GmTools.FootY, card, "HOLD: REMOVE", () =>
         {

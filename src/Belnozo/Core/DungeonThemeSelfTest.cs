@@ -1039,6 +1039,51 @@ public static partial class DungeonThemeSelfTest
         return failed;
     }
 
+    /// <summary>
+    /// The room editor in its dungeon's theme: the default floor as the theme lays it, the walls in
+    /// the theme's shell with the trim's bands, and the default floor kept out of what is saved.
+    /// </summary>
+    private static bool RoomEditorDrawsTheme()
+    {
+        using var rig = new BenchRig();
+        bool Case(string? theme, out string said)
+        {
+            var room = Room("dt_drawn_" + (theme ?? "stone"), 16, 8, 16);
+            var dungeon = new DungeonBlueprint { Id = "dt_drawn_dungeon", Name = "Drawn" };
+            SetTheme(dungeon, theme);
+            rig.Bench.OpenRoomForChecks(room, dungeon, 0);
+            rig.Frame(() => rig.Bench.DrawGeometryEditorForChecks(1920, 1080));
+            var look = DungeonTheme.For(theme);
+            // Every default floor column is the theme's own: the grid's dim line on every 12th row
+            // and column, panel between; stone's cobble throughout.
+            for (int x = 0; x < room.InteriorX; x++)
+                for (int z = 0; z < room.InteriorZ; z++)
+                    if (rig.Bench.FloorBlockForChecks(x, z) != look.FloorAt(x, z))
+                    {
+                        said = $"{theme ?? "stone"}: the floor at ({x}, {z}) shows {rig.Bench.FloorBlockForChecks(x, z)}, not {look.FloorAt(x, z)}";
+                        return false;
+                    }
+            if (rig.Bench.FloorColumnSavedForChecks(0, 0) || rig.Bench.FloorColumnSavedForChecks(5, 5))
+            {
+                said = $"{theme ?? "stone"}: the default floor would be saved with the room";
+                return false;
+            }
+            var (fill, bands) = rig.Bench.ShellForChecks;
+            bool trimmed = look.Trim is not null;
+            // A trimmed shell is the shell block brightened and banded; stone's is the plain dark
+            // grey with no bands.
+            var wanted = trimmed
+                ? new Vector4(Vector3.Min(Blocks.Palette[(int)look.Shell] * 1.5f, Vector3.One), 1)
+                : new Vector4(0.16f, 0.165f, 0.19f, 1f);
+            said = $"{theme ?? "stone"}: walls {fill} with {bands} bands";
+            return fill == wanted && (trimmed ? bands > 0 : bands == 0);
+        }
+        bool grid = Case("grid", out string gridSaid);
+        bool stone = Case(null, out string stoneSaid);
+        Console.WriteLine($"    {gridSaid}; {stoneSaid}");
+        return grid && stone;
+    }
+
     // Where the dungeon card's column is drawn, and where its last row must end
     private const float CardX = 1336f, CardY = 140f, CardW = 408f, CardH = 792f;
     /// <summary>
@@ -1074,7 +1119,7 @@ public static partial class DungeonThemeSelfTest
             mobs.Load();
             Widgets = new Widgets(Ui);
             Bench = new DungeonForgeScreen(Widgets, Dungeons, Rooms, mobs,
-                new ItemDatabase(Path.Combine(Dir, "items"), seedIfMissing: true),
+                new ItemDatabase(Path.Combine(Dir, "items"), true),
                 new AssetDatabase(Path.Combine(Dir, "assets")));
             // The shared tool layout is set for a 1920 by 1080 screen, which the footer y used by
             // the save click depends on.

@@ -322,25 +322,6 @@ public sealed partial class Game : IDisposable
         if (toThem.X * toThem.X + toThem.Z * toThem.Z > 0.01f) _storyFacing = MathF.Atan2(toThem.Z, toThem.X);
     }
 
-    private void GiveTheReport(IncidentRun run)
-    {
-        // Whether the scene ended on the bodies with her alive is read before the stage is changed
-        // below.
-        var clear = run.Stage == IncidentStage.Bodies && _player.IsAlive;
-        _storyFacing = null;
-        run.WalkTo = run.Via = run.StareAt = null;
-        run.Running = false;
-        // Plumes are cleared as the report begins, whatever the rise had placed.
-        _entities.ClearPlumes();
-        // Hand over the report quest if it's next.
-        if (_quests.Next?.Id == DawnIncident) _quests.Give();
-        run.Enter(IncidentStage.Report);
-        // Having seen it through alive, she respawns here from now on.
-        if (clear) SetSpawn(_player.Position, "wagon", announce: true);
-        _quests.Target = ReportTarget(run);
-        Console.WriteLine($"Quest: report the incident in town - " + string.Join(", ", run.Towns.Select(t => t.Name)) + ".");
-    }
-
     private void TickTheReport(IncidentRun run)
     {
         // Once no cutscene is playing, the report quest is handed over if it's next.

@@ -351,24 +351,6 @@ public sealed partial class Game : IDisposable
         return list;
     }
 
-    private void EndTheIncident(IncidentRun run, Cutscene cut)
-    {
-        cut.Talk = null; cut.Close();
-        _storyFacing = null; run.StareAt = null;
-        QuietTheMusic(run, false);
-        // Closing, the music and the quest state come first; the vigil and the gear hand-over
-        // follow.
-        _quests.Complete("report_the_incident", false); _quests.Finish();
-        run.Enter(IncidentStage.Done);
-        Console.WriteLine("Quest: the second body - NO, only one. IT WAS AN AMBUSH! is over.");
-        BeginTheVigil(run);
-        // When the hand-over is held for the group, the gear begins through the callback, not
-        // directly.
-        if (GroupHandOverHeld(Quests.AFullSetOfGear, () => BeginTheGear((run.Town ?? _journey?.Ambush?.Reported)!)))
-            return;
-        BeginTheGear((run.Town ?? _journey?.Ambush?.Reported)!);
-    }
-
     /// <summary>
     /// Whether the player is at the report stage in a dialogue with someone who offers the incident.
     /// </summary>

@@ -673,30 +673,6 @@ namespace Belnozo.Core
 
         // ------------------------------------------------------- YOUR KIT, YOUR PAYBACK
 
-        /// <summary>No payback yet: its cast is dismissed and its state cleared.</summary>
-        private void ResetPayback()
-        {
-            if (_payback != null)
-                foreach (var mob in _payback.Cast.ToArray()) _entities?.Dismiss(mob);
-            _payback = null;
-            _paybackWalls = null;
-            WearTheWalls();
-            _campFired = false;
-        }
-
-        /// <summary>
-        /// Rebuilds the payback from the quests, keeping the captain's kit from the run being replaced.
-        /// </summary>
-        private void RestorePayback()
-        {
-            // The kit is read before the reset clears the run, so it survives into the restored
-            // payback.
-            var kit = _payback?.Kit;
-            ResetPayback();
-            // RaidTown() is evaluated only after the reset has run.
-            _payback = Intro.Payback.Restore(_quests, _player, kit, RaidTown());
-        }
-
         /// <summary>
         /// Whether the payback hides the chests of this feature: the known camp, or - with no camp known
         /// and nothing searched yet - the bandits' hold.

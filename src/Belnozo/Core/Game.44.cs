@@ -510,65 +510,6 @@ public sealed partial class Game : IDisposable
         Console.WriteLine($"Quest: the shield lesson is not taught - {why}; on to the girl from the farm.");
     }
 
-    /// <summary>Clears every quest and every story beat back to a fresh start.</summary>
-    private void ResetQuests()
-    {
-        // Unhooked first, so a second reset never doubles the handlers.
-        _quests.Started -= _questCards.QuestStarted;
-        // Removing before adding leaves exactly one subscription however many resets run.
-        _quests.Started += _questCards.QuestStarted;
-        _quests.ObjectiveGiven -= _questCards.ObjectiveGiven;
-        _quests.ObjectiveGiven += _questCards.ObjectiveGiven;
-        _quests.ObjectiveDone -= _questCards.ObjectiveDone;
-        _quests.ObjectiveDone += _questCards.ObjectiveDone;
-        _quests.Progressed -= _questCards.ObjectiveProgressed;
-        _quests.Progressed += _questCards.ObjectiveProgressed;
-        _quests.Ended -= _questCards.QuestEnded;
-        _quests.Ended += _questCards.QuestEnded;
-        _quests.Ended -= PayQuest;
-        _quests.Ended += PayQuest;
-        _quests.ObjectiveDone -= FreeStepDone;
-        _quests.ObjectiveDone += FreeStepDone;
-        _free.Reset();
-        _arrivalKit = null;
-        _questCards.XpOf = quest => _questRewards.RewardFor(quest).Experience;
-        // Handlers are hooked before the clear, so the card keeper hears everything after it.
-        _quests.Clear();
-        _questCards.Clear();
-        _wreckChest = null;
-        _chestToss = null;
-        ResetPack();
-        ResetSkeleton();
-        ResetMeal();
-        ResetShield();
-        ResetWren();
-        ResetSupper();
-        ResetDeath();
-        ResetMapMarker();
-        ResetJourney();
-        ResetIncident();
-        ResetGear();
-        ResetRaid();
-        ResetPayback();
-        ResetLeatherStone();
-        ResetMillBeat();
-        _savedAmbush = null;
-        _layAmbushPending = false;
-        _layMorningPending = false;
-        _rideAgainPending = false;
-        ResetAutosave();
-        _cutscene = null;
-        _storyTimeScale = 1f;
-        _storyFarm = null;
-        _storyTown = null;
-        _storyMills = null;
-        _storySites = new List<SavedStorySite>();
-        ResetStoryCamp();
-        _landingHushed = false;
-        _landingInside = false;
-        _landingClearIn = 0f;
-    }
-
     /// <summary>Where the wreck's chest lands: among the wreck's pieces if there is room, else inland
     /// of the landfall - and the rotation facing the landfall.</summary>
     private (Vector3, int) WreckChestSpot(LandfallSite site, IReadOnlyList<(Vector3, float, float, bool)> rests)

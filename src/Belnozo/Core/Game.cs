@@ -691,6 +691,14 @@ public sealed partial class Game : IDisposable
         };
         _questForge.ClearingBook = _areaClearing;
         _homeForge = new HomeForgeScreen(_widgets, _assetDatabase);
+        _homeForge.Finished += (deed, arranged) =>
+        {
+            if (FightRefuses()) { CloseScreen(); return; }
+            // Online the host settles the pieces; offline the keeper lays them and the bag pays.
+            if (Online) OnlineFurnished(deed, arranged);
+            else { _homeForge.Settle(); _homes.Refurnish(deed, arranged); }
+            CloseScreen();
+        };
         _ovenScreen = new OvenScreen(_widgets, _items);
         _ovenScreen.CloseRequested += CloseScreen;
         _ovenScreen.Took += OvenTookForTheStory;
@@ -722,6 +730,14 @@ public sealed partial class Game : IDisposable
         };
         _deed = new HomeDeedScreen(_widgets);
         _deed.CloseRequested += CloseScreen;
+        _deed.ManageRequested += sign =>
+        {
+            if (FightRefusesOnTheCard()) return;
+            if (_homes.DeedFor(sign) is not { } deed) return;
+            CloseScreen();
+            _homeForge.Open(deed, _player);
+            OpenScreen(Screen.HomeForge);
+        };
         _deed.PurchaseRequested += sign =>
         {
             if (FightRefusesOnTheCard()) return;

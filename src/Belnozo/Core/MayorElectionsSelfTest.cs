@@ -302,7 +302,7 @@ public static class MayorElectionsSelfTest
                 }
 
                 // A STANDING ADOPTED FROM THE SERVER
-                keeper.AdoptStanding(site.X, site.Z, site.Name, -9, forwarded: true, towardsUs: false);
+                keeper.AdoptStanding(site.X, site.Z, site.Name, -9, true, false);
                 if (StandingIs() != 0)
                 {
                     Console.WriteLine($"    the server's -9 came in at {StandingIs()}");
@@ -311,7 +311,7 @@ public static class MayorElectionsSelfTest
 
                 // A standing at the very top is kept as told, which shows that the server's intake
                 // floors at nought but puts no cap on top.
-                keeper.AdoptStanding(site.X, site.Z, site.Name, int.MaxValue, forwarded: true, towardsUs: false);
+                keeper.AdoptStanding(site.X, site.Z, site.Name, int.MaxValue, true, false);
                 if (StandingIs() != int.MaxValue)
                 {
                     Console.WriteLine($"    a standing at the top of an int was not kept as it was told");
@@ -462,10 +462,10 @@ public static class MayorElectionsSelfTest
                 // The standing is set through AdoptStanding because Sound lets a value at or above
                 // nought through as it is; full + 250 is then the only difference between the two
                 // reports.
-                boards.AdoptStanding(site.X, site.Z, site.Name, full, forwarded: true, towardsUs: false);
+                boards.AdoptStanding(site.X, site.Z, site.Name, full, true, false);
                 var atFull = reports.For(site.X, site.Z);
 
-                boards.AdoptStanding(site.X, site.Z, site.Name, full + 250, forwarded: true, towardsUs: false);
+                boards.AdoptStanding(site.X, site.Z, site.Name, full + 250, true, false);
                 var pastFull = reports.For(site.X, site.Z);
 
                 if (atFull is null || pastFull is null)

@@ -352,7 +352,7 @@ public static partial class OnlineBenchesSelfTest
                 draw(screen.DesignForChecks);
                 // The tally is taken from the drawn cells just before crafting, as the screen
                 // would do it.
-                BenchSession.Tally(screen.DesignForChecks.FilledCells().Select(c => c.material));
+                BenchSession.Tally(screen.DesignForChecks.FilledCells().Select(c => c.Material));
                 screen.CraftForChecks();
                 // If the screen never raised ForgeCompleted, nothing was made and no hand-over is
                 // attempted.
@@ -373,7 +373,7 @@ public static partial class OnlineBenchesSelfTest
                 screen.ReloadMine();
                 screen.StartDesignForChecks(ArmourPieceKind.Helmet);
                 draw(screen.DesignForChecks);
-                BenchSession.Tally(screen.DesignForChecks.FilledCells().Select(c => c.material));
+                BenchSession.Tally(screen.DesignForChecks.FilledCells().Select(c => c.Material));
                 screen.CraftForChecks();
                 return made == null ? null! : SinglePlayerHandOver(player, made);
             });

@@ -81,7 +81,7 @@ public static partial class OnlineNpcDoorsSelfTest
             var reader = new LiteNetLib.Utils.NetDataReader(writer);
             // The message opens with its packet id byte, which is read off here before Read is
             // given the rest.
-            if (reader.GetByte() != (byte)PacketId.NpcDoor) return Fail($"{op}: the message does not begin with its own id");
+            if (reader.GetByte() != (byte)Msg.NpcDoor) return Fail($"{op}: the message does not begin with its own id");
             var back = NpcDoorRequest.Read(reader);
             if (back.Op != op || back.WantOpen != written.WantOpen || back.Walker != written.Walker ||
                 back.X != written.X || back.Y != written.Y || back.Z != written.Z ||
@@ -93,7 +93,7 @@ public static partial class OnlineNpcDoorsSelfTest
         }
         // A kind of request that does not exist is not misread as a door.
         var bad = new LiteNetLib.Utils.NetDataWriter();
-        bad.Put((byte)PacketId.NpcDoor);
+        bad.Put((byte)Msg.NpcDoor);
         // Kind 9 is past the three kinds, and the rest of the message is filled in so the refusal
         // comes from the kind and not from running short.
         bad.Put((byte)9);
@@ -291,7 +291,7 @@ public static partial class OnlineNpcDoorsSelfTest
         var pass = new Passage();
         // With no link MayGo must let the walker go and leave the passage inactive, so the walk is
         // the one without doors.
-        if (!rig.Manners.MayGo(pass, walker.Person, rig.Link.Client, new Ref<Vector3>(NpcDoorsSelfTest.Right(18.5f)), Dt) || pass.Active)
+        if (!rig.Manners.MayGo(pass, walker.Person, rig.Link.Client, new SingleItemList<Vector3>(NpcDoorsSelfTest.Right(18.5f)), Dt) || pass.Active)
             return Fail("a village with no link looked for a door");
         return rig.Link.Sent.Count == 0 || Fail("a request was said with the link down");
     }
@@ -637,7 +637,7 @@ public static partial class OnlineNpcDoorsSelfTest
                 // An arrived walker is still updated each step so they keep standing; Far3 is
                 // passed as a target they never walk toward.
                 if (walker.Arrived) { person.Update(dt, Link.Client, Far3); continue; }
-                if (Manners.MayGo(walker.Pass, person, Link.Client, new Ref<Vector3>(walker.To), dt))
+                if (Manners.MayGo(walker.Pass, person, Link.Client, new SingleItemList<Vector3>(walker.To), dt))
                 {
                     person.WalkToward(Link.Client, walker.To, TownLife.Stroll, dt);
                     var gap = walker.To - person.Feet;

@@ -221,13 +221,13 @@ public static partial class OnlineStorySelfTest
                 StoryScene raid = StoryScenes.Find("raid")!;
                 StoryScene cutscene = StoryScenes.Find("cutscene")!;          // no quest of its own: a cutscene is under every quest now on
                 if (book.SceneAllowed(pack, 0) || book.SceneAllowed(cutscene, 0)) return Say("    a scene was allowed with no quest at all");
-                book.Start("shipwrecked", false, 1, Vector3.Zero);
+                book.Start("shipwrecked", false, 1, Vector3.Zero, null);
                 if (!book.SceneAllowed(pack, 2) || !book.SceneAllowed(cutscene, 2)) return Say("    the first quest's own scene (or a cutscene) was refused while it is on");
                 if (book.SceneAllowed(raid, 2)) return Say("    the raid's scene was allowed under the first quest");
                 book.MinScale = 0;
                 // Every objective is stepped in order so that Finish sees the whole quest done.
                 for (int i = 0; i < Quests.Shipwrecked.Objectives.Count; i++)
-                    book.Step("shipwrecked", Quests.Shipwrecked.Objectives[i].Id, i, false, 3 + i, Vector3.Zero);
+                    book.Step("shipwrecked", Quests.Shipwrecked.Objectives[i].Id, i, false, 3 + i, Vector3.Zero, null);
                 book.Finish("shipwrecked", 10, out _);
                 // At 11, just after finishing, the quest's own scene is still allowed. At 911 that
                 // window has passed.

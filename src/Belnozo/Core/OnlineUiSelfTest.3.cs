@@ -217,7 +217,7 @@ public static partial class OnlineUiSelfTest
             var scratch = Path.Combine(Path.GetTempPath(), $"bw_plates_{Guid.NewGuid():N}");
             try
             {
-                var hud = new OnlineUiSelfTest.PlateRig();
+                var hud = new OnlineUiSelfTest.PlateScope();
                 hud.ui = new UiRenderer();
                 hud.hud = new Hud(hud.ui);
                 // A fixed seed keeps the world the same on every run. Wild spawns are suppressed

@@ -266,7 +266,7 @@ public static partial class OnlineUiSelfTest
             using (var session = new OnlineSession(new OnlineSignIn("127.0.0.1", 1, "t", "T"), new RemotePlayers()))
             {
                 // The Welcome id followed by one int ends before its fields, so reading it fails.
-                Receive(session, w => { w.Put((byte)MessageKind.Welcome); w.Put(1); });  // a welcome with nothing in it
+                Receive(session, w => { w.Put((byte)Msg.Welcome); w.Put(1); });  // a welcome with nothing in it
                 if (session.Now is not OnlineSession.Phase.Failed || session.Failure is null)
                     return Say($"    a Welcome that would not read left the join in {session.Now}");
             }
@@ -290,7 +290,7 @@ public static partial class OnlineUiSelfTest
             {
                 // After joining, a snapshot that breaks off mid-vector is dropped and the session
                 // stays Joined.
-                Receive(session, w => { w.Put((byte)MessageKind.Snapshot); w.Put(1); });   // ends inside a vector
+                Receive(session, w => { w.Put((byte)Msg.Snapshot); w.Put(1); });   // ends inside a vector
                 return session.Now is OnlineSession.Phase.Joined || Say($"    a snapshot that would not read took a joined player to {session.Now}");
             }
         });
@@ -368,11 +368,17 @@ public static partial class OnlineUiSelfTest
             foreach (var showing in new[] { OnlineOverlayMode.Connecting, OnlineOverlayMode.Joining,
                 OnlineOverlayMode.FailedAtTitle, OnlineOverlayMode.FailedInGame })
             {
-                var (menu, _, widgets) = Menu();
+                var (menu, ui, widgets) = Menu();
                 var newGame = false;
                 var left = false;
                 var quit = false;
                 menu.NewGameRequested += () => newGame = true;
+                // A frame of the title with the plate drawn over it; the plate's button leaves or quits.
+                void Show(OnlineOverlayMode mode, string host, string name)
+                {
+                    Draw(menu, ui, widgets);
+                    OnlineOverlay.Draw(widgets, Width, Height, mode, host, name, "", "", () => left = true, () => quit = true);
+                }
                 Show(showing, "the captain", "WREN");
 
                 // A click where NEW GAME is, under the plate - it must not be taken
@@ -428,7 +434,7 @@ public static partial class OnlineUiSelfTest
                     "Autosave is shut online"),
             ];
             foreach (var (source, text, against) in guards)
-                if (!Present(source, text)) return Say($"    not found: {against}");
+                if (!ContainsText(source, text)) return Say($"    not found: {against}");
 
             // Comment lines are dropped so that a mention of _worldStarted in a comment does not
             // fail the check.
@@ -436,35 +442,35 @@ public static partial class OnlineUiSelfTest
                 .Where(line => !line.TrimStart().StartsWith("//") && !line.TrimStart().StartsWith("///")));
             if (textOnly.Contains("_worldStarted", StringComparison.Ordinal))
                 return Say("    GameOnlineSession.cs asks _worldStarted, which is true on the title screen");
-            if (!Present(online, "_mainMenu?.Online.Observe(_online, _onlineStarted, _onlineNote);"))
+            if (!ContainsText(online, "_mainMenu?.Online.Observe(_online, _onlineStarted, _onlineNote);"))
                 return Say("    the online screen is not told how the session it handed over is getting on (a refusal at the door would never be a plate)");
-            if (!Present(online, "private bool OnlineOverlayUp => !(_mainMenu?.Online.Showing ?? false) &&"))
+            if (!ContainsText(online, "private bool OnlineOverlayUp => !(_mainMenu?.Online.Showing ?? false) &&"))
                 return Say("    the small plate is drawn and listened to under the online screen's own");
-            if (!Present(online, "private bool OnlineInPlay => _onlineStarted && WorldInPlay && _intro is null"))
+            if (!ContainsText(online, "private bool OnlineInPlay => _onlineStarted && WorldInPlay && _intro is null"))
                 return Say("    the personal record is not held back until the world is in play");
             // At least two places must gate sending on OnlineInPlay.
             var gated = Regex.Matches(textOnly, "if \\(OnlineInPlay\\)|!OnlineInPlay|OnlineInPlay \\?").Count;
             if (gated < 2) return Say("    the personal record is sent from somewhere other than the world in play");
 
-            if (!Present(game, "if (captured && OnlineLost) captured = false;"))
+            if (!ContainsText(game, "if (captured && OnlineLost) captured = false;"))
                 return Say("    a lost connection does not hold the mouse free");
-            if (!Present(game, "if (OnlineLost) return;\n\n        // Any key ends the maker's card."))
+            if (!ContainsText(game, "if (OnlineLost) return;\n\n        // Any key ends the maker's card."))
                 return Say("    a lost connection still takes keys");
-            if (!Present(game, "if (OnlineLost)\n        {\n            if (button == MouseButton.Left) _widgets.Click(ToUiSpace(mouse.Position));"))
+            if (!ContainsText(game, "if (OnlineLost)\n        {\n            if (button == MouseButton.Left) _widgets.Click(ToUiSpace(mouse.Position));"))
                 return Say("    a lost connection does not route a click to its plate");
-            if (!Present(game, "if (OnlineLost) handsOff = true;"))
+            if (!ContainsText(game, "if (OnlineLost) handsOff = true;"))
                 return Say("    a lost connection leaves the captain their hands");
-            if (!Present(game, "if (OnlineOverlayUp)\n            {\n                if (key == Key.Escape) ForgetOnline();"))
+            if (!ContainsText(game, "if (OnlineOverlayUp)\n            {\n                if (key == Key.Escape) ForgetOnline();"))
                 return Say("    the joining plate does not take the title's keyboard");
-            if (!Present(game, "if (WorldBossTakesTheDeath) _respawnTimer = MathF.Min(_respawnTimer, 3f);\n\n            // ONLINE, A DEATH THE SERVER HAS TOO is stood up by the server (its Teleported), not at a bed of this machine's: the respawn waits (GameOnlineSession).\n            HoldRespawnForTheServer(dt);"))
+            if (!ContainsText(game, "if (WorldBossTakesTheDeath) _respawnTimer = MathF.Min(_respawnTimer, 3f);\n\n            // ONLINE, A DEATH THE SERVER HAS TOO is stood up by the server (its Teleported), not at a bed of this machine's: the respawn waits (GameOnlineSession).\n            HoldRespawnForTheServer(dt);"))
                 return Say("    the game's own respawn does not wait for the server's");
-            if (!Present(game, "if (_respawnTimer > 3f && !AmbushTakesTheDeath && !RaidTakesTheDeath)\n            {"))
+            if (!ContainsText(game, "if (_respawnTimer > 3f && !AmbushTakesTheDeath && !RaidTakesTheDeath)\n            {"))
                 return Say("    the respawn's own door was reworded (the raid's check reads it)");
-            if (!Present(File.ReadAllText(Path.Combine(root, "Core", "GameDeath.cs")),
+            if (!ContainsText(File.ReadAllText(Path.Combine(root, "Core", "GameDeath.cs")),
                     "and give them back to nobody (GameOnlineSession).\n        if (Online) return;")) return Say("    a grave is dug online");
 
-            if (!Present(online, "_player.Respawn(CorrectedSpot(moved.Feet));")) return Say("    the server's teleport does not stand a dead captain up");
-            if (!Present(online, "FloatRemoteSwimmers();")) return Say("    other players' swimmers are not floated up to the surface");
+            if (!ContainsText(online, "_player.Respawn(CorrectedSpot(moved.Feet));")) return Say("    the server's teleport does not stand a dead captain up");
+            if (!ContainsText(online, "FloatRemoteSwimmers();")) return Say("    other players' swimmers are not floated up to the surface");
 
             // The overlay must be drawn once, and after the loading screen so that it lies over
             // it.
@@ -474,12 +480,12 @@ public static partial class OnlineUiSelfTest
                 || game.IndexOf("DrawOnlineOverlay(uiWidth, uiHeight);", drawnOverSeed + 10, StringComparison.Ordinal) >= 0)
                 return Say("    the online plate is drawn under the loading screen, or twice");
 
-            if (!Present(online, "if (done.IsCompletedSuccessfully && done.Result is { } signIn) BeginOnline(signIn);"))
+            if (!ContainsText(online, "if (done.IsCompletedSuccessfully && done.Result is { } signIn) BeginOnline(signIn);"))
                 return Say("    a faulted automatic sign-in task would be read for its result");
-            if (!Present(online, "if (_online is { Now: not (OnlineSession.Phase.Failed or OnlineSession.Phase.Closed) }) return;"))
+            if (!ContainsText(online, "if (_online is { Now: not (OnlineSession.Phase.Failed or OnlineSession.Phase.Closed) }) return;"))
                 return Say("    a second sign-in replaces a session still being made");
 
-            if (!Present(game, "if (Online)\n        {\n            if (_onlineDayLength is { } serverDay && !IntroHoldsTheClock) _day.Advance(dt, serverDay);"))
+            if (!ContainsText(game, "if (Online)\n        {\n            if (_onlineDayLength is { } serverDay && !IntroHoldsTheClock) _day.Advance(dt, serverDay);"))
                 return Say("    the day does not run at the server's length");
 
             // Input must be recorded after KeepToTheArena, so the prediction sees where the

@@ -45,7 +45,7 @@ public static partial class OnlineUiSelfTest
 
     internal static int Find(string text, string needle, int from = 0) => text.IndexOf(needle, from, StringComparison.Ordinal);
 
-    private static List<(string Text, float X, float Y, float Width)> DrawPlates(RemotePlayer[] remotes, ref PlateScope scope)
+    private static List<(string Text, float X, float Y, float Height)> DrawPlates(RemotePlayer[] remotes, ref PlateScope scope)
     {
         scope.ui.Begin(Width, Height);
         scope.hud.DrawWorldOverlays(Width, Height, scope.eye, scope.entities, Array.Empty<Villager>(), remotes);

@@ -547,5 +547,188 @@ namespace Belnozo.Core
             }
             return Report(bad);
         }
+        // B5: the box keeps itself honest.  A blade that leaves its square while the box is
+        // up closes the box and says so, and the words are still up a frame later; COMBINE
+        // pressed with busy hands leaves the box up with the reason in it and makes nothing;
+        // a pair the gate keeps out of the hand still lands, and the refusal is said.
+        private static bool B5Honest()
+        {
+            List<string> bad = new List<string>();
+            {
+                BagRig rig = new BagRig();
+                Player player = rig.Player;
+                ItemDefinition target = Dagger("target", "Target Dagger");
+                ItemDefinition dragged = Dagger("dragged", "Dragged Dagger");
+                player.Inventory.Place(7, target);
+                player.Inventory.Place(3, dragged);
+                rig.Frame();
+                DragAndDrop(rig, 3, 7);
+                if (rig.Screen.CombineBox is null) bad.Add("the moved blade: no box opened to close");
+                player.RelinquishItem(dragged);
+                rig.Frame();
+                if (rig.Screen.CombineBox != null) bad.Add("a blade left its square and the box stayed up");
+                rig.Frame();
+                if (rig.Screen.Notice?.Line != PairDoors.BladesMovedNotice || !Said(rig, PairDoors.BladesMovedNotice))
+                    bad.Add("a frame after the box closed on a moved blade, the notice '" + PairDoors.BladesMovedNotice + "' is not up");
+                if (AnyPair(player)) bad.Add("a box closed on a moved blade made a pair");
+            }
+            {
+                BagRig rig = new BagRig();
+                Player player = rig.Player;
+                ItemDefinition sword = Dagger("hand", "Hand Dagger");
+                ItemDefinition target = Dagger("target", "Target Dagger");
+                ItemDefinition dragged = Dagger("dragged", "Dragged Dagger");
+                Hold(player, 0, sword);
+                player.Inventory.Place(7, target);
+                player.Inventory.Place(3, dragged);
+                rig.Frame();
+                DragAndDrop(rig, 3, 7);
+                if (!player.TryAttack()) bad.Add("busy hands: the swing did not start");
+                string before = Layout(player, target, dragged);
+                (_, InventoryScreen.DialogRect yes, _) = BoxAt(rig);
+                rig.Click(yes.Centre);
+                rig.Frame();
+                if (rig.Screen.CombineBox is not { } box) bad.Add("COMBINE with busy hands closed the box");
+                else if (box.Problem != PairDoors.HandsBusyNotice || !Said(rig, PairDoors.HandsBusyNotice))
+                    bad.Add($"COMBINE with busy hands: the box says '{box.Problem}', not '{PairDoors.HandsBusyNotice}'");
+                if (AnyPair(player) || Layout(player, target, dragged) != before)
+                    bad.Add("COMBINE with busy hands made a pair or moved a blade");
+            }
+            CombatConfig gate = CombatTuning.Swap(new CombatConfig { EquipTierGate = true });
+            try
+            {
+                BagRig rig = new BagRig();
+                Player player = rig.Player;
+                player.Refused += item => rig.Screen.Refuse(item, GearTier.Refusal(item));
+                ItemDefinition held = Dagger("iron", "Iron Dagger", ForgeMaterial.Iron);
+                ItemDefinition dragged = Dagger("wood", "Wood Dagger");
+                player.Inventory.Place(Cell(2), held);
+                player.Hotbar.Select(2);
+                player.Inventory.Place(5, dragged);
+                rig.Frame();
+                DragAndDrop(rig, 5, Cell(2));
+                (_, InventoryScreen.DialogRect yes, _) = BoxAt(rig);
+                rig.Click(yes.Centre);
+                rig.Frame();
+                ItemDefinition pair = PairAt(player, Cell(2));
+                if (pair is null) bad.Add("the gated pair did not land on the held cell");
+                else
+                {
+                    if (player.Equipment.MainHand != null) bad.Add("the gate let an iron pair into an untaught hand");
+                    if (rig.Screen.Notice?.Title != InventoryScreen.RefusalTitle(pair))
+                        bad.Add("the hand refused the pair and the screen says nothing of it");
+                }
+            }
+            finally
+            {
+                CombatTuning.Swap(gate);
+            }
+            return Report(bad);
+        }
+
+        // B6: a right-click on a pair is the separate door - in a bag square the right blade
+        // keeps the square and the left goes into the bag, on a bar cell the same; a plain
+        // blade under a right-click answers nothing; a full bag refuses and moves nothing.
+        private static bool B6Separate()
+        {
+            List<string> bad = new List<string>();
+            foreach (int cell in new[] { 7, Cell(3) })
+            {
+                BagRig rig = new BagRig();
+                Player player = rig.Player;
+                ItemDefinition right = Dagger("r", "Right Dagger");
+                ItemDefinition left = Dagger("l", "Left Dagger");
+                ItemDefinition pair = DualPairs.Make(right, left);
+                player.Inventory.Place(cell, pair);
+                rig.Frame();
+                if (!rig.ClickRight(Centre(rig, cell))) bad.Add($"a right-click on the pair in cell {cell} answered nothing");
+                rig.Frame();
+                if (!ReferenceEquals(player.Inventory.At(cell), right)) bad.Add($"separated in cell {cell}, the right blade is not in the pair's cell");
+                if (player.HomesOf(left).Count != 1) bad.Add($"separated in cell {cell}, the left blade is in [{string.Join(", ", player.HomesOf(left))}]");
+                if (AnyPair(player) || rig.Floor.Count != 0) bad.Add($"separated in cell {cell}, a pair is left or something fell to the ground");
+            }
+            {
+                BagRig rig = new BagRig();
+                Player player = rig.Player;
+                ItemDefinition plain = Dagger("p", "Plain Dagger");
+                player.Inventory.Place(8, plain);
+                rig.Frame();
+                string before = Layout(player, plain);
+                if (rig.ClickRight(Centre(rig, 8))) bad.Add("a right-click on a plain dagger answered");
+                rig.Frame();
+                if (Layout(player, plain) != before) bad.Add("a right-click on a plain dagger moved it");
+            }
+            {
+                BagRig rig = new BagRig();
+                Player player = rig.Player;
+                ItemDefinition pair = DualPairs.Make(Dagger("r", "Right Dagger"), Dagger("l", "Left Dagger"));
+                player.Inventory.Place(0, pair);
+                for (int i = 1; i < Inventory.Capacity; i++) player.Inventory.Place(i, Filler("stone" + i));
+                rig.Frame();
+                string before = Layout(player, pair);
+                rig.ClickRight(Centre(rig, 0));
+                rig.Frame();
+                if (!ReferenceEquals(player.Inventory.At(0), pair) || Layout(player, pair) != before)
+                    bad.Add("a full bag separated the pair or moved it");
+                if (rig.Screen.Notice?.Line != PairDoors.NoRoomNotice) bad.Add("a full bag refused the separate without saying '" + PairDoors.NoRoomNotice + "'");
+            }
+            return Report(bad);
+        }
+
+        // B7: while a box is up nothing behind it answers - a drag does not begin, a press
+        // on a square selects nothing, a right-press does not separate, a ctrl-press does not
+        // split - for the combine box and the split box alike; and every character of the
+        // box's own words is one the bitmap font draws.
+        private static bool B7Isolation()
+        {
+            List<string> bad = new List<string>();
+            foreach (string which in new[] { "the combine box", "the split box" })
+            {
+                BagRig rig = new BagRig();
+                Player player = rig.Player;
+                ItemDefinition target = Dagger("target", "Target Dagger");
+                ItemDefinition dragged = Dagger("dragged", "Dragged Dagger");
+                ItemDefinition loose = Dagger("loose", "Loose Dagger");
+                ItemDefinition pair = DualPairs.Make(Dagger("r", "Right Dagger"), Dagger("l", "Left Dagger"));
+                ItemDefinition stack = ItemDefinition.NewMaterial(ForgeMaterial.Stone);
+                stack.Id = "stones";
+                stack.Count = 8;
+                player.Inventory.Place(7, target);
+                player.Inventory.Place(3, dragged);
+                player.Inventory.Place(9, loose);
+                player.Inventory.Place(11, pair);
+                player.Inventory.Place(12, stack);
+                rig.Frame();
+                if (which == "the combine box")
+                {
+                    DragAndDrop(rig, 3, 7);
+                    if (rig.Screen.CombineBox is null) { bad.Add("no combine box opened"); continue; }
+                }
+                else
+                {
+                    rig.Click(Centre(rig, 12), ctrl: true);
+                    rig.Frame();
+                    if (!rig.Screen.SplitBoxUp) { bad.Add("no split box opened"); continue; }
+                }
+                string before = Layout(player, target, dragged, loose, pair, stack);
+                rig.Drag(Centre(rig, 9), Centre(rig, 10), false);
+                if (rig.Screen.IsDragging) bad.Add($"{which}: a drag began behind it");
+                rig.Screen.OnPointerUp(Centre(rig, 10), player);
+                rig.Frame();
+                rig.ClickRight(Centre(rig, 11));
+                rig.Frame();
+                if (which == "the combine box") rig.Click(Centre(rig, 12), ctrl: true);
+                rig.Frame();
+                if (which == "the combine box" && rig.Screen.SplitBoxUp) bad.Add("the combine box: a ctrl-press behind it opened the split");
+                if (Layout(player, target, dragged, loose, pair, stack) != before)
+                    bad.Add($"{which}: something behind it moved ({before} -> {Layout(player, target, dragged, loose, pair, stack)})");
+                if (pair.Pair is null || !ReferenceEquals(player.Inventory.At(11), pair)) bad.Add($"{which}: a right-press behind it separated the pair");
+            }
+            int blank = Rendering.BitmapFont.IndexOf(' ');
+            foreach (string word in InventoryScreen.CombineOwnWords)
+                foreach (char ch in word)
+                    if (ch != ' ' && Rendering.BitmapFont.IndexOf(ch) == blank) bad.Add($"'{ch}' in \"{word}\" is not drawn by the font");
+            return Report(bad);
+        }
     }
 }

@@ -20,6 +20,7 @@ public static partial class PhysicsSelfTest
         // A dummy target 5000 m off along Z, so no strider ever treats it as close while its legs
         // are measured.
         Dummy far = new() { Position = new Vector3(0f, 64f, WorldScale.ToVoxels(5000f)) };
+        var strides = new cwn { world = world, far = far };
         MobDatabase mobs = new(Paths.Mobs);
         mobs.Load();
         if (mobs.Find("wolf") is not { } wolfDesign || mobs.Find("skeleton") is not { } skeletonDesign || mobs.Find("wren") is not { } girlDesign)
@@ -39,7 +40,7 @@ public static partial class PhysicsSelfTest
             (MobKind.Skeleton, 3f, "the built-in skeleton"),
         })
         {
-            (float rate, _, _) = Stride(kind, speed, world, far);
+            (float rate, _, _) = Stride(kind, speed, ref strides);
             // Each listed stride rate must come out 1.5 times the old fixed rate of 1.1, so about
             // 1.65, within 3%.
             if (MathF.Abs(rate / before - 1.5f) > 0.03f)
@@ -49,13 +50,13 @@ public static partial class PhysicsSelfTest
         // 1.1 rate, so the faster stride applies only to the listed wolf and skeleton cases.
         foreach (MobKind kind in new[] { MobKind.Boar, MobKind.Brute, MobKind.Sheep, MobKind.Stag })
         {
-            (float rate, _, _) = Stride(kind, kind.WalkSpeedMetres * 1.5f, world, far);
+            (float rate, _, _) = Stride(kind, kind.WalkSpeedMetres * 1.5f, ref strides);
             if (MathF.Abs(rate / before - 1f) > 0.03f)
                 return StorySay($"    a {kind.Name} strides {rate / before:F2}x as quick as before");
         }
         foreach (float metres in new[] { 4.3f, 5.4f })
         {
-            (float rate, float speed, float intensity) = Stride(girl, metres, world, far);
+            (float rate, float speed, float intensity) = Stride(girl, metres, ref strides);
             // The captain's rate is a full leg cycle (Tau radians) over his stride length at the
             // same run blend, so the girl is held to the player's own gait and not to a mob
             // tuning.
@@ -79,32 +80,32 @@ public static partial class PhysicsSelfTest
         List<Vector3> path =
         [
             new Vector3(0f, 64f, 0f),
-            new Vector3(Voxels(40f), 64f, 0f),
-            new Vector3(Voxels(40f), 64f, Voxels(20f)),
+            new Vector3(Metres(40f), 64f, 0f),
+            new Vector3(Metres(40f), 64f, Metres(20f)),
         ];
-        Vector3 girl = new(Voxels(10f), 64f, 0f);
+        Vector3 girl = new(Metres(10f), 64f, 0f);
         // Her path index 1 is the 40 m leg along X. She stands at 10 m and the captain at -5 m, so
         // he is 15 m behind along her way and the reading is +15.
-        float behind = WrenScene.BehindHer(path, 1, girl, new Vector3(Voxels(-5f), 64f, 0f));
+        float behind = WrenScene.BehindHer(path, 1, girl, new Vector3(Metres(-5f), 64f, 0f));
         if (MathF.Abs(behind - 15f) > 0.5f)
             return StorySay($"    a captain 15 m behind her reads {behind:F1}");
         // A captain at 28 m is 18 m ahead of her on the same leg, which reads negative, -18.
-        float ahead = WrenScene.BehindHer(path, 1, girl, new Vector3(Voxels(28f), 64f, 0f));
+        float ahead = WrenScene.BehindHer(path, 1, girl, new Vector3(Metres(28f), 64f, 0f));
         if (MathF.Abs(ahead + 18f) > 0.5f)
             return StorySay($"    a captain 18 m on ahead of her reads {ahead:F1}");
         // At the corner and 8 m up the next leg he is 30 m on from her (30 along X plus 8 along
         // Z), so the reading must be at most -30, counted along the path, not in a straight line.
-        float past = WrenScene.BehindHer(path, 1, girl, new Vector3(Voxels(40f), 64f, Voxels(8f)));
+        float past = WrenScene.BehindHer(path, 1, girl, new Vector3(Metres(40f), 64f, Metres(8f)));
         if (past > -30f)
             return StorySay($"    a captain past her next point, on up the way, reads {past:F1}");
         // Standing 2 m to her side along Z adds nothing along the way, so the reading stays near
         // zero.
-        float beside = WrenScene.BehindHer(path, 1, girl, new Vector3(Voxels(10f), 64f, Voxels(2f)));
+        float beside = WrenScene.BehindHer(path, 1, girl, new Vector3(Metres(10f), 64f, Metres(2f)));
         if (MathF.Abs(beside) > 2.5f)
             return StorySay($"    a captain beside her reads {beside:F1}");
         // With the waypoint past the last point, nothing is left to follow, and the reading falls
         // back to the plain distance, here 7 m.
-        float home = WrenScene.BehindHer(path, path.Count, path[path.Count - 1], path[path.Count - 1] + new Vector3(Voxels(7f), 0f, 0f));
+        float home = WrenScene.BehindHer(path, path.Count, path[path.Count - 1], path[path.Count - 1] + new Vector3(Metres(7f), 0f, 0f));
         if (MathF.Abs(home - 7f) > 0.1f)
             return StorySay($"    at her place, a captain 7 m off reads {home:F1}");
         // These checks read the game source as text, so the quoted lines must match byte for byte,
@@ -357,10 +358,11 @@ public static partial class PhysicsSelfTest
         ui.Begin(TalkWidth, TalkHeight);
         Game.DrawOutrun(ui, TalkWidth, 0.25f, 1f, 1f, "OUTRUN THE STORM");
         Written title = ReadBack(ui).FirstOrDefault(w => w.Text == "OUTRUN THE STORM");
+        var bar = new cwo { ui = ui };
         if (title.Text == null || title.Y > 120f)
             return StorySay("    no OUTRUN THE STORM across the top");
-        float quarter = BarFill(0.25f, ui);
-        float fourFifths = BarFill(0.8f, ui);
+        float quarter = OutrunBar(0.25f, ref bar);
+        float fourFifths = OutrunBar(0.8f, ref bar);
         // The bar's fill at four fifths must be well over twice the fill at a quarter, so it grows
         // with the run.
         return quarter > 100f && fourFifths > quarter * 2.5f

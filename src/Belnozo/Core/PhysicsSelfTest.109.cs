@@ -96,7 +96,7 @@ public static partial class PhysicsSelfTest
                         // footprint of the turned building; this holds only when positions and
                         // rotations turn together.
                         if (Footprint(piece.Buildings[i], structure)
-                                .Select(c => Rotate90(c, quarter2))
+                                .Select(c => Turn(c, quarter2))
                                 .ToHashSet() is var atQuarter &&
                             !atQuarter.SetEquals(Footprint(turns.Buildings[i], structure)))
                             return StorySay($"    {piece.Id}'s {piece.Buildings[i].Structure} turned {quarter2} quarter(s) stands off its own footprint turned");

@@ -150,7 +150,7 @@ namespace Belnozo.Core
             foreach (var (item, problem) in fitted)
                 if (problem != null)
                     return StorySay($"    the {item.AssetId} at {item.X}, {item.Z}{(item.Upper ? " upstairs" : "")} would be refused: {problem}");
-            string oven = Benches.AssetOf(BenchKind.Oven);
+            string oven = Belnozo.Items.Benches.AssetOf(BenchKind.Oven);
             if (!farmhouse.Furniture.Any(f => f.AssetId == oven && !f.Upper))
                 return StorySay("    no " + oven + " (the oven) downstairs");
             if (farmhouse.Furniture.Count(f => f.Upper && f.AssetId.Contains("bed", StringComparison.Ordinal)) < 2)
@@ -222,7 +222,7 @@ namespace Belnozo.Core
             foreach (var (item, problem) in fitted)
                 if (problem != null)
                     return StorySay($"    the {item.AssetId} at {item.X}, {item.Z} would be refused: {problem}");
-            if (!mill.Furniture.Any(f => f.AssetId == Benches.AssetOf(BenchKind.Mill) && !f.Upper))
+            if (!mill.Furniture.Any(f => f.AssetId == Belnozo.Items.Benches.AssetOf(BenchKind.Mill) && !f.Upper))
                 return StorySay("    the flax stretcher is gone from the meal floor");
 
             List<PoiChest> bound = farmBlueprint.Chests.Where(c => c.InteriorBuilding == index).ToList();

@@ -433,12 +433,7 @@ namespace Belnozo.Core
                     var widgets = new Widgets(ui);
                     var forge = new SettlementForgeScreen(widgets, new SettlementLayoutDatabase(dir));
                     // One frame of the village bench at the talk size, with the pointer resting off screen.
-                    void Redraw(UiRenderer on)
-                    {
-                        on.Begin(TalkWidth, TalkHeight);
-                        widgets.BeginFrame(new Vector2(-1f, -1f));
-                        forge.Draw(TalkWidth, TalkHeight);
-                    }
+                    void Redraw(UiRenderer on) => new SettlementForgeFrame { ui = on, widgets = widgets, forge = forge }.Draw();
                     var layout = new SettlementLayout { Id = "held_village", Name = "Held Village" };
                     layout.Roads.Add(new SettlementLayoutCell { X = 4, Z = 0 });
                     forge.EditForChecks(layout);
@@ -476,12 +471,7 @@ namespace Belnozo.Core
                     var widgets = new Widgets(ui);
                     var forge = new SettlementForgeScreen(widgets, db);
                     // One frame of the village bench at the talk size, with the pointer resting off screen.
-                    void Redraw(UiRenderer on)
-                    {
-                        on.Begin(TalkWidth, TalkHeight);
-                        widgets.BeginFrame(new Vector2(-1f, -1f));
-                        forge.Draw(TalkWidth, TalkHeight);
-                    }
+                    void Redraw(UiRenderer on) => new SettlementForgeFrame { ui = on, widgets = widgets, forge = forge }.Draw();
                     forge.OpenedFromPortal();
                     Redraw(ui);
                     Vector2? edit = CentreOf(ui, "EDIT LAYOUTS (3)");

@@ -30,7 +30,7 @@ public static partial class PhysicsSelfTest
                 new BuildingDatabase(Path.Combine(root, "buildings")),
                 new AssetDatabase(Path.Combine(root, "assets")));
 
-            void Frame() => DrawFrame(ui, widgets, forge);
+            void Frame() => new BuildingForgeFrame { ui = ui, widgets = widgets, forge = forge }.Draw();
 
             Frame();
             if (CentreOf(ui, "NEW BUILDING") is not Vector2 newBuilding)

@@ -554,7 +554,7 @@ public static partial class PhysicsSelfTest {
     }
 
     /// <summary>The fight the payout check is in.</summary>
-    internal struct FightScope
+    private struct FightScope
     {
         public FightRig rig;
     }

@@ -373,4 +373,92 @@ public static partial class PhysicsSelfTest
     {
         public HashSet<(int, int)> plan;
     }
+
+    /// <summary>The seam check's hand grips, body and limb scale.</summary>
+    private struct LimbCtx
+    {
+        public MobGrip grip;
+        public MobGrip? other;
+        public CreatureHold.Metrics body;
+        public float limbScale;
+    }
+
+    /// <summary>The grip checks' hands, body and growth, with their verdict and lines.</summary>
+    private struct GripCtx
+    {
+        public MobGrip grip;
+        public MobGrip? other;
+        public CreatureHold.Metrics body;
+        public float growth;
+        public bool ok;
+        public List<string> lines;
+    }
+
+    /// <summary>The furniture check's building.</summary>
+    private struct FurnitureCtx
+    {
+        public BuildingBlueprint design;
+    }
+
+    /// <summary>The playlist check's music folder.</summary>
+    private struct MusicCtx
+    {
+        public string root;
+    }
+
+    /// <summary>The boss health check's design.</summary>
+    private struct HealthCtx
+    {
+        public MobBlueprint design;
+    }
+
+    /// <summary>The boss reach check's design.</summary>
+    private struct ReachCtx
+    {
+        public MobBlueprint design;
+    }
+
+    /// <summary>The room-removal check's open dungeon.</summary>
+    private struct RoomCtx
+    {
+        public DungeonBlueprint open;
+    }
+
+    /// <summary>The room-insertion check's open dungeon.</summary>
+    private struct OpeningCtx
+    {
+        public DungeonBlueprint open;
+    }
+
+    /// <summary>The loot picker checks' screen, panel and bench, with their verdict and lines.</summary>
+    private struct TalkCtx
+    {
+        public bool ok;
+        public List<string> lines;
+        public UiRenderer ui;
+        public Widgets widgets;
+        public LootPanel panel;
+        public PoiForgeScreen bench;
+    }
+
+    /// <summary>The lift check's structure and the land under it.</summary>
+    private struct LiftCtx
+    {
+        public StructureDefinition def;
+        public ITerrainSampler terrain;
+    }
+
+    /// <summary>The bench list check's screen and bench.</summary>
+    private struct BenchCtx
+    {
+        public UiRenderer ui;
+        public Widgets widgets;
+        public PoiForgeScreen bench;
+    }
+
+    /// <summary>The boss bar check's captain.</summary>
+    private struct BossLaunchCtx
+    {
+        public Player player;
+    }
 }

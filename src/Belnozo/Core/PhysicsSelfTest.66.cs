@@ -525,3 +525,19 @@ public static partial class PhysicsSelfTest
         private readonly float width, height, cost;
     }
 }
+
+public static partial class PhysicsSelfTest
+{
+    /// <summary>The stride check's flat ground and the far-off target its creatures are kept from.</summary>
+    internal struct cwn
+    {
+        public IVoxelSource world;
+        public ICombatTarget far;
+    }
+
+    /// <summary>The storm bar check's renderer.</summary>
+    internal struct cwo
+    {
+        public UiRenderer ui;
+    }
+}

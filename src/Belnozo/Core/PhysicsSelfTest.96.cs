@@ -285,7 +285,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 var counters = new MerchantCounters(db);
-                var merchant = Keeper(Stall(false), "Steady");
+                var merchant = VillagerOf(TraderType(false), "Steady");
 
                 var first = counters.Goods(merchant).Select(i => i.Id).ToList();
 
@@ -325,7 +325,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 var rotating = new MerchantCounters(db);
-                var shifty = Keeper(Stall(true), "Rotating");
+                var shifty = VillagerOf(TraderType(true), "Rotating");
 
                 var before = rotating.Goods(shifty).Select(i => i.Id).ToList();
 
@@ -387,8 +387,8 @@ public static partial class PhysicsSelfTest
                 // Two merchants never share a counter, and a fresh counter stocks a merchant the same way again.
                 var other = new MerchantCounters(db);
 
-                var ansel = Keeper(Stall(false), "Ansel");
-                var bryn = Keeper(Stall(false), "Bryn");
+                var ansel = VillagerOf(TraderType(false), "Ansel");
+                var bryn = VillagerOf(TraderType(false), "Bryn");
 
                 if (other.Goods(ansel).Select(i => i.Id).SequenceEqual(other.Goods(bryn).Select(i => i.Id)))
                 {
@@ -409,13 +409,13 @@ public static partial class PhysicsSelfTest
 
     internal static bool FurnishingsShelvesCountStock()
     {
-        var (tankard, folder) = FreshLibrary();
+        var (tankard, folder) = ShelfDatabase();
 
         try
         {
             var counters = new MerchantCounters(tankard);
-            var furnisher = Merchants(MerchantKind.Assets, true, "Wynn");
-            var general = Merchants(MerchantKind.Anything, true, "Hale");
+            var furnisher = ShelfSeller(MerchantKind.Assets, true, "Wynn");
+            var general = ShelfSeller(MerchantKind.Anything, true, "Hale");
 
             var stock = counters.Goods(furnisher);
 
@@ -471,11 +471,11 @@ public static partial class PhysicsSelfTest
     internal static bool SoldOutShelfRefusesSale()
     {
         // Buying out one shelf leaves the one beside it untouched, and the screen tells a sold-out shelf apart.
-        var (tankard, folder) = FreshLibrary();
+        var (tankard, folder) = ShelfDatabase();
 
         try
         {
-            var furnisher = Merchants(MerchantKind.Assets, true, "Wynn");
+            var furnisher = ShelfSeller(MerchantKind.Assets, true, "Wynn");
             var renderer = new UiRenderer();
             var widgets = new Widgets(renderer);
             var screen = new TradeScreen(widgets, tankard);
@@ -580,7 +580,7 @@ public static partial class PhysicsSelfTest
             }
 
             // And the general store sells as many times as it is asked.
-            var generals = Merchants(MerchantKind.Anything, true, "Hale");
+            var generals = ShelfSeller(MerchantKind.Anything, true, "Hale");
 
             for (int bought = 0; bought < 10; bought++)
             {

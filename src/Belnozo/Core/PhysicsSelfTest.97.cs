@@ -17,13 +17,13 @@ public static partial class PhysicsSelfTest
     {
         // The temp root is deleted in the finally block even when a check fails. Any error from
         // that delete is swallowed so that it cannot hide the test's own result.
-        var (db, root) = TempDb();
+        var (db, root) = ShelfDatabase();
         try
         {
             var counters   = new MerchantCounters(db);
             var player = new Player();
             player.GiveCoins(100_000);
-            var furnisher = FurnisherAt(MerchantKind.Assets, protect: true, name: "Wynn");
+            var furnisher = ShelfSeller(MerchantKind.Assets, true, "Wynn");
 
             var firstRun = counters.Goods(furnisher).Select(i => i.Id).ToList();
             // BuyAllOf returns how many were bought. The first shelf is expected to start with one
@@ -64,7 +64,7 @@ public static partial class PhysicsSelfTest
             // The other half of the rule, watched the same way: a furnisher who is
             // not rotating keeps what is on the shelves and refills them when the
             // clock comes round.
-            var settled     = FurnisherAt(MerchantKind.Assets, protect: false, name: "Orla");
+            var settled     = ShelfSeller(MerchantKind.Assets, false, "Orla");
             var settledRun  = counters.Goods(settled).Select(i => i.Id).ToList();
             BuyAllOf(settled, 0);
             // Even a furnisher who is not rotating has to report a countdown once bought out. A
@@ -101,11 +101,11 @@ public static partial class PhysicsSelfTest
     /// </summary>
     static bool CheckShelvesAcrossTheSave()
     {
-        var (db, root) = TempDb();
+        var (db, root) = ShelfDatabase();
         try
         {
             var counters   = new MerchantCounters(db);
-            var furnisher  = FurnisherAt(MerchantKind.Assets, protect: true, name: "Wynn");
+            var furnisher  = ShelfSeller(MerchantKind.Assets, true, "Wynn");
             var player = new Player();
             player.GiveCoins(100_000);
             // This loop buys slot 0 until the purchase stops returning Bought, so the first shelf
@@ -127,7 +127,7 @@ public static partial class PhysicsSelfTest
             // handed back to RestoreFrom for the countdown to line up.
             counters.CaptureTo(saved, out var savedElapsed);
             var back   = new MerchantCounters(db);
-            back.RestoreFrom(Rehydrated(saved), savedElapsed);
+            back.RestoreFrom(RoundTrip(saved), savedElapsed);
             // A difference of 0.01 seconds is allowed for float drift across the round trip.
             if (MathF.Abs((back.RotatesIn(furnisher) ?? -1) - savedWait) > 0.01f)
             {
@@ -140,7 +140,7 @@ public static partial class PhysicsSelfTest
             var savedAgain = new List<SavedMerchantCounter>();
             back.CaptureTo(savedAgain, out var elapsedAgain);
             var again   = new MerchantCounters(db);
-            again.RestoreFrom(Rehydrated(savedAgain), elapsedAgain);
+            again.RestoreFrom(RoundTrip(savedAgain), elapsedAgain);
 
             var aBought = again.Goods(furnisher).Select(i => i.Id).ToList();
             var aLeft   = Enumerable.Range(0, aBought.Count).Select(i => again.Left(furnisher, i)).ToList();

@@ -17,14 +17,6 @@ namespace Belnozo.Core;
 /// </summary>
 public static partial class PhysicsSelfTest
 {
-    /// <summary>One frame of a building bench at the talk size, with the pointer resting off screen.</summary>
-    private static void DrawFrame(UiRenderer ui, Widgets widgets, BuildingForgeScreen forge)
-    {
-        ui.Begin(TalkWidth, TalkHeight);
-        widgets.BeginFrame(new Vector2(-1f, -1f));
-        forge.Draw(TalkWidth, TalkHeight);
-    }
-
     /// <summary>Whether a species' drop table holds the given material.</summary>
     private static bool mur(MobSpecies species, ForgeMaterial material) =>
         MobDrops.For(species).Any(e => e.ItemId == ItemDefinition.MaterialId(material));

@@ -502,8 +502,8 @@ public sealed partial class Player : ICombatTarget
 
     public StandIn? Stand { get; set; }
 
-    /// <summary>Said after each blow the rules land, with what got through.</summary>
-    public event Action<float>? Hurt;
+    /// <summary>Said after each blow the rules land: what kind of take it was, and whether it had a source and pushed.</summary>
+    public event Action<HurtReport>? Hurt;
 
     // The flinch of the last blow; the shove of a knock runs while it lasts.
     float _hurtFor;
@@ -526,11 +526,13 @@ public sealed partial class Player : ICombatTarget
         var tuning = CombatTuning.Current;
         TimeSinceCombat = 0f;
         float mitigated = amount;
+        var kind = HurtKind.Hurt;
         if (Blocking && CanBlock)
         {
             float preBlock = mitigated;
             bool perfect = BlockHeldFor >= tuning.PerfectBlockEarliestSeconds && BlockHeldFor <= tuning.PerfectBlockLatestSeconds;
             JustBlockedPerfectly = perfect;
+            kind = perfect ? HurtKind.Perfect : HurtKind.Blocked;
             float share = perfect ? 1f : Equipment.MainHand is { } held ? Shields.GuardShare(held, tuning) : tuning.BlockMitigation;
             mitigated = preBlock * (1f - Math.Clamp(share, 0f, 1f));
             // ENRAGED: the bar stands full, whatever is being done with it
@@ -541,7 +543,8 @@ public sealed partial class Player : ICombatTarget
         if (mitigated > 0f) _damageFlash = BlowFlash;
         Health = MathF.Max(0f, Health - mitigated);
         _hurtFor = 0.4f;
-        if (!Unmovable && knockback != Vector3.Zero)
+        bool felt = !Unmovable && knockback != Vector3.Zero;
+        if (felt)
         {
             _body.Velocity += knockback;
             _knockFor = 0.3f;
@@ -549,9 +552,9 @@ public sealed partial class Player : ICombatTarget
         if (mitigated > 0f)
         {
             if (playHurtSound) Audio.Sfx.PlayVaried("player_hurt", criticalHit ? 1f : 0.8f);
-            Hurt?.Invoke(mitigated);
             HurtSeen?.Invoke(this, mitigated, source);
         }
+        Hurt?.Invoke(new HurtReport(kind, 0f, source is not null, felt));
         if (!IsAlive) Die();
     }
 

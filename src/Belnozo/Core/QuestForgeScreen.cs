@@ -19,8 +19,7 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
 {
     private enum BenchPage { Needs, Quests, Achievements, Clearing, PlayXp, Homestead }
 
-    private const float SwitchW = 99f, SwitchGap = 8f;
-    private const int SwitchesPerRow = 4;
+    private const float SwitchGap = 8f;
     private const int CoinStep = 5, ExperienceStep = 5;
 
     private readonly Widgets _w = widgets;
@@ -234,8 +233,8 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
         }
     }
 
-    /// <summary>The library's list starts under the rows of switches.</summary>
-    private float ListTop => SearchY + ((Pages().Length + SwitchesPerRow - 1) / SwitchesPerRow) * (SearchH + 4f) + 8f;
+    /// <summary>The library's list starts under the row of switches.</summary>
+    private static float ListTop => ListY;
 
     /// <summary>The pages this bench has books for, in the order their switches stand.</summary>
     private (BenchPage Page, string Text, Icon Mark)[] Pages()
@@ -249,20 +248,26 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
         return pages;
     }
 
+    /// <summary>The page switches share the search row across the library, as wide as their count allows.</summary>
     private void DrawSwitches()
     {
         var pages = Pages();
+        float w = (LibW - SwitchGap * (pages.Length - 1)) / pages.Length;
         for (int i = 0; i < pages.Length; i++)
         {
             var (page, text, _) = pages[i];
-            float x = LibX + i % SwitchesPerRow * (SwitchW + SwitchGap);
-            float y = SearchY + i / SwitchesPerRow * (SearchH + 4f);
-            _w.Button(x, y, SwitchW, SearchH, text, () =>
+            float x = LibX + i * (w + SwitchGap);
+            bool on = _page == page, hover = _w.Hovered(x, SearchY, w, SearchH);
+            _w.Ui.Rect(x, SearchY, w, SearchH, on ? Widgets.AccentSelect : hover ? Widgets.AccentWash : Widgets.PanelLight);
+            _w.Ui.RectOutline(x, SearchY, w, SearchH, 1f, on || hover ? Widgets.Accent : Widgets.Border);
+            var (scale, label) = Widgets.Fit(text, w - 4f, 2);
+            _w.LabelCentred(x + w * 0.5f, SearchY + (SearchH - scale * 7) * 0.5f, scale, label, on ? Widgets.White : Widgets.Dim);
+            _w.Hot(x, SearchY, w, SearchH, () =>
             {
                 _page = page;
                 _scroll = 0;
                 _picking = false;
-            }, _page == page ? Widgets.AccentSelect : null);
+            });
         }
     }
 
@@ -330,7 +335,7 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
     {
         if (_rewards is null) return;
         var quests = QuestRewardBook.Payable.ToList();
-        DrawList(top, quests, q => q.Title.ToUpperInvariant(),
+        DrawList(top, quests, q => q.Title,
             q => _rewards.IsSet(q) || _questDrafts.ContainsKey(q.Id) ? "SET" : "",
             q => _questOpen == q, q => _questOpen = q);
 
@@ -378,7 +383,7 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
                 () => { thing.Count = Math.Min(QuestReward.MaxCount, thing.Count + 1); Touch(); });
         }
         if (_items is not null && reward.Items.Count < QuestReward.MaxItems)
-            GmTools.Action(_w, FormX, y, FormRowW, "+ ADD AN ITEM", "PICK FROM THE LIST", () =>
+            _w.Button(FormX + 12f, y + 4f, FormRowW - 24f, 24f, "+ ADD AN ITEM", () =>
             {
                 _picking = true;
                 _search.Reset();
@@ -404,6 +409,8 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
     {
         if (_achievements is null) return;
         var all = Achievements.All;
+        // The page opens on the first achievement, so its pay is on the form at once.
+        _achievementOpen ??= all.FirstOrDefault();
         DrawList(top, all, a => a.Name, a => _achievements.IsSet(a) || _achievementDrafts.ContainsKey(a.Id) ? "SET" : "",
             a => _achievementOpen == a, a => _achievementOpen = a);
 

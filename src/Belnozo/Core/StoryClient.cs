@@ -182,7 +182,7 @@ public sealed class StoryClient
         {
             // Each queued report is stamped with the current position before sending, overwriting
             // the one taken when it was queued.
-            foreach (QuestReport r in _outbox) { r.Feet = feet; s.SendQuestReport(r); }
+            foreach (QuestReport r in _outbox) s.SendQuestReport(r with { Feet = feet });
             _outbox.Clear();
         }
 
@@ -195,12 +195,12 @@ public sealed class StoryClient
             case StoryPhaseTracker.Edge.Enter:
                 // A scene whose quest is not yet in hand is entered unsynced.
                 _sceneUnsent = SceneWaitsForItsQuest(_quests, Phase.Scene);
-                s.BeginScene(Phase.Seq, Phase.Scene, feet, synced: !_sceneUnsent);
+                s.BeginScene(Phase.Seq, Phase.Scene, feet, send: !_sceneUnsent);
                 _posIn = PosSeconds;
                 break;
             case StoryPhaseTracker.Edge.Switch:
                 _sceneUnsent = SceneWaitsForItsQuest(_quests, Phase.Scene);
-                s.ChangeScene(Phase.Seq, Phase.Scene, feet, synced: !_sceneUnsent);
+                s.ChangeScene(Phase.Seq, Phase.Scene, feet, send: !_sceneUnsent);
                 break;
             case StoryPhaseTracker.Edge.Leave:
                 _sceneUnsent = false; // leaving answers it, and what it expected never came
@@ -216,7 +216,7 @@ public sealed class StoryClient
             _sceneUnsent = false;
             // Renew gives a fresh sequence, so the synced resend is not mistaken for the earlier
             // unsynced entry.
-            s.ChangeScene(Phase.Renew(), waiting, feet, synced: true);
+            s.ChangeScene(Phase.Renew(), waiting, feet, send: true);
             _posIn = PosSeconds;
         }
         // The timer stays negative when nothing is pending; it is decremented only while armed and
@@ -225,7 +225,7 @@ public sealed class StoryClient
             && Phase.Scene is string again && s.InScene)
         {
             SceneAsksRepeated++;
-            s.ChangeScene(Phase.Renew(), again, feet, synced: true);
+            s.ChangeScene(Phase.Renew(), again, feet, send: true);
         }
 
         // Where a person is while in one, said now and then so it survives the five

@@ -660,6 +660,56 @@ public static partial class SwingFlowSelfTest
     }
 
     /// <summary>
+    /// S3: a press inside the last blow's lead-out enters from that blow's end at a weight short of 1 - the later the
+    /// press, the less of it - and one after the lead has run enters from the carry; a blow nothing follows leads
+    /// out over its lead, a frame at a time, from its own end.
+    /// </summary>
+    private static bool S3LateAndLeadOut()
+    {
+        var lead = CombatTuning.Current.SwingLeadSecondsOneHand;
+        // The blow pressed after the first has run out and <paramref name="late"/> seconds more have gone by.
+        SwingCue PressedAfter(float late)
+        {
+            var stage = new Stage(Item("stone_shortsword"));
+            if (!stage.Press()) return default;
+            stage.RunOut();
+            stage.Wait(late);
+            return stage.Press() ? stage.Player.Cue : default;
+        }
+
+        var early = PressedAfter(lead * 0.25f);
+        var later = PressedAfter(lead * 0.75f);
+        var past = PressedAfter(lead + 0.1f);
+        if (!early.Active || !later.Active || !past.Active) return Say("    a press after the blow ran out threw nothing");
+        if (early.Entry.Kind != EntryKind.Blow || later.Entry.Kind != EntryKind.Blow)
+            return Say($"    a press inside the lead does not enter from the last blow ({early.Entry.Kind}, {later.Entry.Kind})");
+        if (!(early.EntryWeight > 0f && early.EntryWeight < 1f) || !(later.EntryWeight > 0f && later.EntryWeight < early.EntryWeight))
+            return Say($"    pressed a quarter and three quarters into the lead the entry weights are {early.EntryWeight:0.000} and {later.EntryWeight:0.000} - not part way, and less the later");
+        if (SwingContact.EntryChain(in past) != 0f || past.Entry.Kind == EntryKind.Blow)
+            return Say($"    a press after the lead still enters from the last blow ({past.Entry.Kind}, weight {past.EntryWeight:0.000})");
+
+        // A blow nothing follows: the lead-out starts at its end and ages a frame at a time up to its lead.
+        var alone = new Stage(Item("stone_shortsword"));
+        if (!alone.Press()) return Say("    the lone blow did not start");
+        alone.RunOut();
+        var first = alone.Player.Cue;
+        if (first.Last.Kind != EntryKind.Blow || MathF.Abs(first.LeadSeconds - lead) > 1e-6f)
+            return Say($"    a blow nothing follows leaves {first.Last.Kind} with a lead of {first.LeadSeconds:0.000} s, not its blow and {lead:0.000} s");
+        var age = first.LeadAge;
+        for (var f = 0; f < (int)MathF.Ceiling(lead / Frame60) + 2; f++)
+        {
+            alone.Step();
+            var cue = alone.Player.Cue;
+            if (cue.LeadAge < age || cue.LeadAge - age > Frame60 + 1e-4f)
+                return Say($"    the lead-out went from {age:0.0000} s to {cue.LeadAge:0.0000} s in a frame");
+            age = cue.LeadAge;
+        }
+        if (age < lead - 1e-4f) return Say($"    the lead-out stopped at {age:0.000} s of its {lead:0.000}");
+        Console.WriteLine($"    entry weights {early.EntryWeight:0.000} and {later.EntryWeight:0.000} a quarter and three quarters into a {lead:0.00} s lead, from the carry after it; the lone blow led out over {age:0.00} s");
+        return true;
+    }
+
+    /// <summary>
     /// S4: the press-edge buffer. A press 0.12 s before a blow ends is kept and starts the next blow on the end
     /// frame; one 0.20 s before is not kept; two presses in the window throw one blow; a guard, a dodge, a weapon
     /// change or an aim lets go of the kept press; a held button and a meal in the hand never feed it.

@@ -284,7 +284,7 @@ public sealed class TitleScene
             if (seed == TitleWorld.VillageSeed)
                 TitleLayouts.Apply(use, TitleWorld.VillageLayout, Name);
             (int vx, int vz) = village.Cell;
-            use.Features.Register(new SettlementSource(use.Settlements, use, siting: null));
+            use.Features.Register(new SettlementSource(use.Settlements, use, roads: null));
             // Only the candidate's own cell passes the fence, so the staged village is the only
             // settlement made.
             use.Features.Fence = (x, z) => x == vx && z == vz;

@@ -35,6 +35,87 @@ public static partial class TwoHandSelfTest
   private static readonly Dictionary<string, Kit> Kits = new();
   private static readonly FlatStone Stone = new();
 
+  /// <summary>The corners of the kit's solid voxels in its model's own space, baked once per kit.</summary>
+  private static Vector3[] SolidPoints(Kit kit)
+  {
+    if (SolidCache.TryGetValue(kit.Id, out Vector3[] known)) return known;
+    VoxelModel.Baked mesh = HeadlessModels.Weapon(kit.Item).Mesh
+      ?? throw new InvalidOperationException(kit.Id + ": no mesh");
+    // Faces share their corners, so the set keeps each one once.
+    var points = new HashSet<Vector3>();
+    foreach (var (part, offset) in mesh.Parts)
+      foreach (uint packed in part.OpaqueVertices)
+        points.Add(new Vector3(packed & 63u, (packed >> 6) & 63u, (packed >> 12) & 63u) + offset);
+    return SolidCache[kit.Id] = points.ToArray();
+  }
+
+  /// <summary>The height of the kit's lowest solid point as the rig draws it; MaxValue with no weapon drawn.</summary>
+  private static float LowestSolid(Kit kit, CharacterRig.RigMatrices m)
+  {
+    if (m.Weapon is not Matrix4x4 weapon) return float.MaxValue;
+    float lowest = float.MaxValue;
+    foreach (Vector3 p in SolidPoints(kit)) lowest = MathF.Min(lowest, (Vector3.Transform(p, weapon) + m.WeaponOrigin).Y);
+    return lowest;
+  }
+
+  /// <summary>
+  /// H8: every axe head through the rig - every blow, its lead-out, a guard raised from the carry and a guard cut
+  /// at every point of a blow - stays out of the floor (within H9's 5 cm), and against the same frame with the
+  /// guard off only the weapon's own matrix moves: the body, the arms and the grip are where they were.
+  /// </summary>
+  private static bool HeadStaysOutOfTheFloor()
+  {
+    var config = CombatTuning.Current;
+    var off = System.Text.Json.JsonSerializer.Deserialize<CombatConfig>(System.Text.Json.JsonSerializer.Serialize(config))!;
+    off.FloorClearanceMetres = -100f;
+    off.SmashBiteMetres = 100f;
+    static bool Same(Matrix4x4 a, Matrix4x4 b)
+    {
+      for (int r = 0; r < 4; r++)
+        for (int c = 0; c < 4; c++)
+          if (MathF.Abs(a[r, c] - b[r, c]) > 1e-4f) return false;
+      return true;
+    }
+    foreach (var kit in new[] { Shipped("iron_felling_axe"), Shipped("flint_hand_axe"), Stock(Archetype.Axe) })
+    {
+      var frames = new List<(string What, CharacterState State)>();
+      int length = ChainLengths(kit.Set)[0];
+      for (int blow = 0; blow < SwingContact.BlowCount(kit.Set); blow++)
+      {
+        for (int f = 0; f <= 48; f++)
+          frames.Add(($"{Name(kit.Set, blow)} at {f / 48f:0.00}", StateOf(kit, BlowCue(kit.Set, blow, length, null), 0f, true, f / 48f)));
+        float lead = SwingSets.TwoHanded(kit.Set) ? config.SwingLeadSecondsTwoHand : config.SwingLeadSecondsOneHand;
+        for (int f = 0; f <= 24; f++)
+          frames.Add(($"{Name(kit.Set, blow)}'s lead-out at {f / 24f:0.00}", StateOf(kit, LeadCue(kit.Set, blow, 1f, lead * f / 24f, lead, 0f))));
+        foreach (float cutAt in new[] { 0.1f, 0.4f, 0.7f, 1f })
+          for (int f = 0; f <= 12; f++)
+            frames.Add(($"{Name(kit.Set, blow)} cut at {cutAt:0.0}, {f / 12f:0.00} of its lead", StateOf(kit,
+              LeadCue(kit.Set, blow, cutAt, config.SwingCutLeadSeconds * f / 12f, config.SwingCutLeadSeconds), 0f, false, 0f, 1f)));
+      }
+      for (int f = 0; f <= 24; f++)
+        frames.Add(($"the guard raised {f / 24f:0.00}", StateOf(kit, RaiseCue(kit.Set, MathF.Max(0.0001f, f / 24f)), 0f, false, 0f, f / 24f)));
+
+      float worst = float.MaxValue;
+      string worstAt = "";
+      foreach (var (what, state) in frames)
+      {
+        var guarded = Draw(kit, state);
+        float lowest = LowestSolid(kit, guarded);
+        if (lowest < worst) { worst = lowest; worstAt = what; }
+        var saved = CombatTuning.Swap(off);
+        CharacterRig.RigMatrices bare;
+        try { bare = Draw(kit, state); }
+        finally { CombatTuning.Swap(saved); }
+        if (!Same(guarded.Body, bare.Body) || !Same(guarded.ArmRight, bare.ArmRight) || !Same(guarded.ArmLeft, bare.ArmLeft)
+            || Vector3.Distance(guarded.WeaponOrigin, bare.WeaponOrigin) > 1e-4f)
+          return Fail($"{kit.Id}, {what}: the floor guard moved the body, an arm or the grip, not the weapon's pitch alone");
+      }
+      Console.WriteLine($"    {kit.Id}: the head's lowest solid point over {frames.Count} frames is {worst:0.000} m ({worstAt})");
+      if (worst < -0.05f) return Fail($"{kit.Id}: the head sinks {-worst * 100:0.0} cm into the floor ({worstAt})");
+    }
+    return true;
+  }
+
   /// <summary>
   /// Every back-slung ranged weapon is checked drawn and put away, standing and walking. At each glide
   /// frame the weapon must be the straight glide from the fist to the place, and Route with the ranged

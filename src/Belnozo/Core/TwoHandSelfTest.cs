@@ -96,6 +96,52 @@ public static partial class TwoHandSelfTest
     }
 
     /// <summary>
+    /// H7: the floor guard that sees a head, swept over every pitch and hand height: a straight blade's head (its
+    /// tip alone) gives the spine's old guard to the bit, a head that clears gives the spine's answer untouched, a
+    /// head that a pitch can clear is never left under the floor, no corner is ever put lower than the spine's guard
+    /// put it, and a step of a thousandth of a radian in the pitch never jumps the answer.
+    /// </summary>
+    private static bool HeadGuardIsOneRule()
+    {
+        const float length = 1.1f, floor = 0.05f;
+        (float, float)[] straight = { (length, 0f) };
+        (float, float)[] head = { (0.85f, -0.18f), (length, -0.18f), (0.85f, 0.06f), (length, 0.06f) };
+        (float, float)[] clear = { (0.2f, 0f) };
+        static float Lowest(float hand, (float, float)[] corners, float pitch)
+        {
+            var lowest = float.MaxValue;
+            foreach (var (x, h) in corners) lowest = MathF.Min(lowest, hand + x * MathF.Cos(pitch) + h * MathF.Sin(pitch));
+            return lowest;
+        }
+        int swept = 0;
+        foreach (float hand in new[] { 0.3f, 0.6f, 0.9f, 1.2f })
+        {
+            float before = float.NaN;
+            for (float pitch = -MathF.PI; pitch <= MathF.PI; pitch += 0.001f)
+            {
+                swept++;
+                float spine = SwingContact.FloorGuardPitch(hand, length, pitch, floor);
+                float old = SwingContact.FloorGuardPitch(hand, length, straight, pitch, floor);
+                if (BitConverter.SingleToInt32Bits(old) != BitConverter.SingleToInt32Bits(spine))
+                    return Fail($"at hand {hand} pitch {pitch:0.000} a straight blade's head guard gives {old:R}, the spine's {spine:R}");
+                if (SwingContact.FloorGuardPitch(hand, length, clear, pitch, floor) != spine)
+                    return Fail($"at hand {hand} pitch {pitch:0.000} a head clear of the floor moved the spine's pitch");
+                float guarded = SwingContact.FloorGuardPitch(hand, length, head, pitch, floor);
+                if (Lowest(hand, head, guarded) < Lowest(hand, head, spine) - 1e-4f)
+                    return Fail($"at hand {hand} pitch {pitch:0.000} the head guard lowered the head ({Lowest(hand, head, guarded):0.0000} m, the spine's {Lowest(hand, head, spine):0.0000} m)");
+                if (hand - 0.2f > floor && Lowest(hand, head, guarded) < floor - 1e-3f)
+                    return Fail($"at hand {hand} pitch {pitch:0.000} a head corner is left {floor - Lowest(hand, head, guarded):0.0000} m under the floor");
+                if (!float.IsNaN(before) && MathF.Abs(MathF.IEEERemainder(guarded - before, MathF.Tau)) > 0.05f
+                    && MathF.Abs(MathF.IEEERemainder(spine - SwingContact.FloorGuardPitch(hand, length, pitch - 0.001f, floor), MathF.Tau)) <= 0.05f)
+                    return Fail($"at hand {hand} pitch {pitch:0.000} the head guard steps by {guarded - before:0.0000} rad in a thousandth");
+                before = guarded;
+            }
+        }
+        System.Console.WriteLine($"    {swept} pitches and hands: the straight head is the old guard to the bit, a clear head the identity, no corner under the floor or lowered, no step");
+        return true;
+    }
+
+    /// <summary>
     /// One rig is built lazily and shared by every check. Any state the rig keeps carries from one
     /// check into the next.
     /// </summary>

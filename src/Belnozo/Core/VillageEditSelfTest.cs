@@ -231,7 +231,7 @@ public static partial class VillageEditSelfTest
                 // from the recorded numbers fails the row, but the loop goes on to the remaining
                 // rows.
                 foreach ((int seed, string? pin, int village, int originX, int originZ, string layout,
-                    int chunks, ulong groundHash, ulong buildingHash) in Golden)
+                    int chunks, (ulong groundHash, ulong buildingHash)) in Golden)
                 {
                     VillageEditHarness.Standing? stood = VillageEditHarness.Stand(seed, pin, village, banner: null);
                     if (stood is null)

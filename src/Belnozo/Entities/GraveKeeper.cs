@@ -36,6 +36,19 @@ public sealed class Grave
     public Vector3 Position => new(X, Y, Z);
     [JsonIgnore]
     public bool Empty => Items.Count == 0 && Coins <= 0;
+
+    /// <summary>The turn as an angle, a quarter of a circle a turn.</summary>
+    [JsonIgnore]
+    public float Rot
+    {
+        get => Turn * MathF.Tau / GraveRules.RotationCount;
+        set => Turn = ((int)MathF.Round(value / (MathF.Tau / GraveRules.RotationCount)) % GraveRules.RotationCount
+                       + GraveRules.RotationCount) % GraveRules.RotationCount;
+    }
+
+    /// <summary>The middle of the column the stone stands in, where the reach is measured from.</summary>
+    [JsonIgnore]
+    public Vector3 Feet => new(MathF.Floor(X) + 0.5f, Y, MathF.Floor(Z) + 0.5f);
 }
 
 /// <summary>One thing he was carrying, and where it came from — a bag slot
@@ -140,6 +153,9 @@ public sealed class GraveKeeper
 /// </summary>
 public static class GraveRules
 {
+    /// <summary>How many ways a stone can face: quarter-turns.</summary>
+    public const int RotationCount = 4;
+
     /// <summary>Strips the body at the moment of death: everything carried
     /// and worn, and the coins.</summary>
     public static List<GraveItem> Strip(Player player, out int coins)

@@ -8,7 +8,7 @@ namespace Belnozo.Entities;
 /// <summary>
 /// NPC manners at doors.
 /// </summary>
-public sealed class NpcDoorManners(NpcDoorDesk desk, Func<int, int, int, DoorRegion> regionAt)
+public sealed class NpcDoorManners(NpcDoorDesk desk, Func<int, int, int, DoorRegion> regionAt = null)
 {
 	/// <summary>
 	/// Horizontal distance from the leaf's box past which a walker drops its claim on the door.
@@ -297,4 +297,4 @@ public sealed class NpcDoorManners(NpcDoorDesk desk, Func<int, int, int, DoorReg
 /// <summary>
 /// A body measure, enough to say whether a person would shut a door on it.
 /// </summary>
-public readonly record struct DoorBody(Vector3 Feet, float Width, float Height, object Owner);
+public readonly record struct DoorBody(Vector3 Feet, float Width, float Height, object Owner = null);

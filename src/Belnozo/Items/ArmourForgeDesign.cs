@@ -144,7 +144,7 @@ public sealed class ArmourForgeDesign
     private readonly (int, int, int, int, int, int)[] _bodies = new (int, int, int, int, int, int)[3];
 
     /// <summary>The inner body block of the piece on <paramref name="side"/>.</summary>
-    public (int minX, int maxX, int minY, int maxY, int minZ, int maxZ) BodyOf(ArmourSide side)
+    public (int MinX, int MaxX, int MinY, int MaxY, int MinZ, int MaxZ) BodyOf(ArmourSide side)
         => _bodies[(int)Resolve(side, 0)];
 
     /// <summary>Which ends of a part are open: (top, bottom).</summary>

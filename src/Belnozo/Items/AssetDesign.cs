@@ -5,7 +5,7 @@ namespace Belnozo.Items;
 public sealed class AssetDesign
 {
     public const int Size = 32;
-    readonly Dictionary<(int, int, int), BlockType> _cells = new();
+    readonly Dictionary<(int x, int y, int z), BlockType> _cells = new();
 
     public static readonly BlockType[] Palette =
     {

@@ -56,6 +56,9 @@ public static class TradeJobs {
         _ => null
     };
 
+    /// <summary>Whether an NPC type offers a day's work at a trade.</summary>
+    public static bool Hires(string npcTypeId) => TradeOf(npcTypeId) != null;
+
     /// <summary>What a flawless day pays at the stockpile: a fixed amount of coins and notes
     /// per trade.</summary>
     public static (int Coins, int Notes) FullPay(JobTrade trade) => trade switch {

@@ -431,7 +431,7 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
 
     private readonly NetDataWriter _writer = new();
     private readonly List<InputFrame> _unacked = new();
-    private readonly Queue<Predicted> _predicted = new();
+    private readonly Queue<PredictedFrame> _predicted = new();
     private readonly Dictionary<int, List<(double At, RemotePose Pose)>> _tracks = new();
 
     public OnlineSession(OnlineSignIn signIn, RemotePlayers remotes,
@@ -570,7 +570,8 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
         { Seq = ++_seq, Dt = dt, Wish = wish, Flags = flags, FaceYaw = faceYaw, Pitch = pitch,
             Keys = keys, Slot = slot };
         _unacked.Add(frame);
-        _predicted.Enqueue(new Predicted(frame.Seq, feetAfter, _applied));
+        _predicted.Enqueue(new PredictedFrame(frame.Seq, feetAfter, _applied));
+        Predicted = feetAfter;
         while (_unacked.Count > 256) _unacked.RemoveAt(0);
         while (_predicted.Count > 512) _predicted.Dequeue();
     }
@@ -670,7 +671,7 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
         // back frames already acknowledged.
         _acked = Math.Max(_acked, snap.AckSeq);
         _unacked.RemoveAll(f => f.Seq <= _acked);
-        Predicted? acked = null;
+        PredictedFrame? acked = null;
         // Snapshots acknowledge frames in order, so every prediction up to the acknowledged frame
         // is dropped; only the exact frame gives the comparison, and when it was already dropped
         // (a late or repeated answer) nothing is corrected.
@@ -715,6 +716,26 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
     }
 
     internal Vector3 OwedForChecks => _owed;
+
+    /// <summary>Where the captain was last predicted to stand: the last frame recorded, or the place it was moved to.</summary>
+    public Vector3 Predicted { get; private set; }
+
+    /// <summary>The feet predicted for a frame not yet answered, if it is still kept.</summary>
+    public Vector3? KnownFor(uint seq)
+    {
+        foreach (var p in _predicted)
+            if (p.Seq == seq) return p.Feet;
+        return null;
+    }
+
+    /// <summary>The game moved the captain outright (a landing, a respawn): what was owed and every
+    /// prediction made before the move no longer count.</summary>
+    public void JumpTo(Vector3 feet)
+    {
+        _predicted.Clear();
+        _owed = Vector3.Zero;
+        Predicted = feet;
+    }
 
     public Vector3 PredictionError => _owed;
 
@@ -2294,7 +2315,7 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
 
     private static readonly List<ChatEvent> Nothing = new();
 
-    private readonly record struct Predicted(uint Seq, Vector3 Feet, Vector3 Applied);
+    private readonly record struct PredictedFrame(uint Seq, Vector3 Feet, Vector3 Applied);
 
     private readonly record struct RodeNumbers(uint Seq, float Speed, float Pitch, float TakenSpeed, float TakenPitch);
 

@@ -50,7 +50,7 @@ public static class ArmourForgeModelBuilder
     {
         var cells = design.FilledCells().ToList();
         var bodies = design.Sides.Select(design.BodyOf).ToList();
-        int floor = Math.Min(cells.Count == 0 ? int.MaxValue : cells.Min(c => c.y), bodies.Min(b => b.minY));
+        int floor = Math.Min(cells.Count == 0 ? int.MaxValue : cells.Min(c => c.y), bodies.Min(b => b.MinY));
         var block = design.BodyBlock;
         return new VoxelModel(gl, chunk =>
         {

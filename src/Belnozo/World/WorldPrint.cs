@@ -142,7 +142,7 @@ public static class WorldPrint
                 if (h > top) { top = h; highest = (x, z); }
             }
 
-        (int X, int Z) hollows = Nearest((x, z) => generator.GetBiome(x, z) == Biome.Hollows);
+        (int X, int Z) hollows = Nearest((x, z) => generator.NaturalBiome(x, z) == Biome.Hollows);
         (int X, int Z) shaft = hollows;
         bool found = false;
         for (int r = 0; r <= 256 && !found; r += 4)
@@ -163,7 +163,7 @@ public static class WorldPrint
             Named("river", Nearest((x, z) => generator.IsRiver(x, z) && !generator.IsLake(x, z))),
             Named("lake", Nearest(generator.IsLake)),
             Named("coast", Nearest((x, z) => generator.NaturalHeight(x, z) < sea - 8 && generator.WaterSurface(x, z) == -1)),
-            Named("forest", Nearest((x, z) => generator.GetBiome(x, z) == Biome.Forest && generator.WaterSurface(x, z) == -1
+            Named("forest", Nearest((x, z) => generator.NaturalBiome(x, z) == Biome.Forest && generator.WaterSurface(x, z) == -1
                 && generator.NaturalHeight(x, z) > sea)),
         ];
     }

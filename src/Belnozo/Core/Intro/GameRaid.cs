@@ -1,4 +1,5 @@
 using Belnozo.Animation;
+using Belnozo.Audio;
 using System.Numerics;
 using Belnozo.Core.Intro;
 using Belnozo.Entities;
@@ -11,8 +12,7 @@ namespace Belnozo.Core;
 public sealed partial class Game
 {
     /// <summary>The town the raid comes to: the one the captain reported to.</summary>
-    private (int x, int z, string biome)? RaidTown() =>
-        _storyTown is { } town ? (town.X, town.Z, town.Name) : null;
+    private (int X, int Z, string Name)? RaidTown() => _gear?.Town ?? ReportedTown();
 
     /// <summary>The town's own who fight in the raid: its guards and the townsfolk standing with them.</summary>
     private IEnumerable<Mob> TownFighters(RaidRun run) => run.Guards.Concat(run.Townsfolk.Keys).Distinct();
@@ -95,13 +95,14 @@ public sealed partial class Game
     private string? RaidOffer(Villager person)
     {
         if (_raid is not null || RaidTown() is not { } town) return null;
-        if (person.TypeId != Incident.MayorType || person.Site.X != town.x || person.Site.Z != town.z) return null;
-        bool due = _quests.IsOn(Quests.BanditRaidId)
-            || (_quests.Active is null && _quests.Finished(Quests.AFullSetOfGearId) && !_quests.Finished(Quests.BanditRaidId));
-        bool free = due
-            && _gear is null && _questCards.Card is null && !StoryScenePlaying;
-        return free ? Raid.AskLine : null;
+        if (person.TypeId != Incident.MayorType || person.Site.X != town.X || person.Site.Z != town.Z) return null;
+        bool cutShort = _quests.IsOn(Quests.BanditRaidId) && _gear is null && _questCards.Card is null && !StoryScenePlaying;
+        return RaidDue || cutShort ? Raid.AskLine : null;
     }
+
+    /// <summary>RELENTLESS is next: every quest before it done, none on, and the gear's ending has had its say.</summary>
+    private bool RaidDue => Quests.AllBeforeFinished(_quests, Quests.BanditRaidId) && !_quests.Finished(Quests.BanditRaidId) && _quests.Active is null
+        && _gear is null && _questCards.Card is null && !StoryScenePlaying;
 
     /// <summary>E beside one of the town lying knocked out helps them back up.</summary>
     private (string Label, Action Use)? RaidUse()
@@ -196,7 +197,13 @@ public sealed partial class Game
     private void RaidChosen(Villager person)
     {
         if (RaidOffer(person) is null) return;
-        if (!_quests.IsOn(Quests.BanditRaidId) && !_quests.Start(Quests.BanditRaid)) return;
+        // A save cut short in the fight has the quest on already: only the raid is stood again.
+        if (!_quests.IsOn(Quests.BanditRaidId))
+        {
+            // A held group start calls this again once the party has answered.
+            if (GroupStartHeld(Quests.BanditRaid, () => RaidChosen(person))) return;
+            if (!_quests.Start(Quests.BanditRaid, holdFirst: true)) return;
+        }
         _raid = new RaidRun(RaidStage.Fight) { Town = RaidTown(), MayorVillager = person, OpeningPending = true, Kit = TakeTheCaptainsKit() };
         var shot = WrenScene.Shots(_player.Position, person.Feet, person.Feet,
             (x, z, y) => SurfaceTopAt(x, z, y), IsCameraBlocked).twoShot;
@@ -409,6 +416,20 @@ public sealed partial class Game
     private static float Toward(float from, float to, float step) =>
         from < to ? MathF.Min(to, from + step) : MathF.Max(to, from - step);
 
+    /// <summary>The raid survived at the song's end: those still standing break and run, and the
+    /// town stands down; the field is the bandits' rout for a moment.</summary>
+    private void WinTheRaid(RaidRun run)
+    {
+        foreach (var bandit in run.Bandits.Where(b => b.IsAlive).ToList())
+        {
+            bandit.BreakAndRun();
+            run.Fled.Add(bandit);
+        }
+        foreach (var fighter in run.Guards.Concat(run.Townsfolk.Keys)) fighter.StandDown();
+        run.Enter(RaidStage.Rout);
+        Console.WriteLine($"Quest: the town held to the song's end - {run.Fled.Count} bandit(s) break and run.");
+    }
+
     /// <summary>The raid's frame: its clocks, and the stage's own tick.</summary>
     private void TickRaid(float dt)
     {
@@ -423,11 +444,23 @@ public sealed partial class Game
             case RaidStage.Fight:
             case RaidStage.Rout:
                 run.FightClock += dt;
-                TownFights(run, dt);
+                run.SongClock += dt;
+                if (run.Stage == RaidStage.Fight) TownFights(run, dt);
                 TickTheDowned(run, dt);
                 KnockOutTheBeaten(run);
                 // The fight is won when no bandit stands.
-                if (run.Bandits.Count > 0 && run.Bandits.All(b => !b.IsAlive)) BeginTheShock(run);
+                if (run.Bandits.Count > 0 && run.Bandits.All(b => !b.IsAlive)) { BeginTheShock(run); break; }
+                if (run.Stage == RaidStage.Fight)
+                {
+                    // Or survived: the town held until the song played out.
+                    float song = RaidSongSeconds(run), length = RaidSongLength(run);
+                    if (!run.Scored && run.FightClock > 120f || run.Scored && !_music.ScoreActive || Ambush.Survived(song, length)) WinTheRaid(run);
+                }
+                else if (run.InStage >= Raid.RoutSeconds)
+                {
+                    BeginTheShock(run);
+                    Console.WriteLine("Quest: the bandits are gone into the trees - the field stands in shock.");
+                }
                 break;
             case RaidStage.Shock:
                 TickRaidShock(run, dt);

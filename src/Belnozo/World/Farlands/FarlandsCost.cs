@@ -190,7 +190,7 @@ public static class FarlandsCost
                 var c = model.At(x2, z2, in nat);
                 // The digit or letter is top/40 clamped to 0..9, so a top of 130 prints 3 attached
                 // or d hanging; a top of 400 still prints 9 or j.
-                line.Append(c.Kind == ColumnKind.Untouched ? '='
+                line.Append(c.Kind == FarKind.Natural ? '='
                     : !c.Solid ? '.'
                     : (char)((c.Floor > 0 ? 'a' : '0') + Math.Clamp(c.Top / 40, 0, 9)));
             }

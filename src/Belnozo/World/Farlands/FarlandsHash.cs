@@ -120,7 +120,7 @@ public static class FarlandsHash
             bool cliff = (raw >> 20) % 4 == 0 && nature < 92;
             // Both branches of the cliff choice give 92. The draw is kept only so the stream stays
             // in step.
-            var nat = new FarNature(nature, cliff ? 92 : 92, hilly: false, varied: false);
+            var nat = new FarNature(nature, cliff ? 92 : 92, River: false, Lake: false);
 
             FarColumn c = height.Seat(wx, wz, r, t, fate, plate, nat);
             h2 = Mix(h2, (byte)c.Kind);
@@ -182,7 +182,7 @@ public static class FarlandsHash
             // The feature list is reused and cleared for every column, so entries never carry over
             // from one column to the next.
             features.Clear();
-            var isle = new IsleContext(isle: false, default);
+            var isle = new IsleContext(present: false, default);
             terrain.ShapeColumn(wx, wz, features, book, in isle, out ColumnShape s, out Biome biome, out _);
             h = Mix(h, (uint)s.Height);
             h = Mix(h, (uint)s.Floor);

@@ -645,8 +645,8 @@ internal static class FarlandsLodChecks
             // The map's top at the survey's centre is turned back into a world height, layer times
             // stride plus base.
             var cell16 = at.TopAt(mid, mid) * at.VerticalStride + at.BaseY;
-            var drawn = at.Villages.FirstOrDefault(v => v.Name == village.Name);
-            Console.WriteLine($"    the village {village.Name} on its island, pad {village.GroundY}: the map's ground under it {cell16}, its marker's top {drawn.Top} (layer {at.VerticalStride})");
+            var marker = at.Villages.FirstOrDefault(v => v.Name == village.Name);
+            Console.WriteLine($"    the village {village.Name} on its island, pad {village.GroundY}: the map's ground under it {cell16}, its marker's top {marker.Top} (layer {at.VerticalStride})");
             if (Math.Abs(cell16 - village.GroundY) > at.VerticalStride) { Console.WriteLine("    the ground the map draws under the village is not its island's pad"); ok = false; }
 
             // And the red: with the nature field on, the tops read the ground, the sky cells vanish - the audit sees it.

@@ -79,7 +79,7 @@ internal static class FarlandsPoiTools
                     // Locate reports the plate-field distance only inside the belt; outside it T
                     // stays NaN, and because NaN >= 0 is false the plate lookup below is skipped
                     // and the plate is -1.
-                    float t = field.Locate(place.SiteX, place.SiteZ, out RingPos pos, out float t0) ? t0 : float.NaN;
+                    float t = field.Locate(place.SiteX, place.SiteZ, out float pos, out float t0) ? t0 : float.NaN;
                     int plate = t >= 0f
                         && field.Position(place.SiteX, place.SiteZ, pos, t, out PlateHit hit) == 0 ? hit.Id : -1;
                     found.Add(new SkySite(place.SiteX, place.SiteZ, place.Blueprint.Id, place.Name, t, plate,
@@ -114,7 +114,7 @@ internal static class FarlandsPoiTools
             long h = 0, s = 0, belt = 0;
             for (int x = minX; x <= maxX; x += step)
             {
-                if (!field.Locate(x, z, out RingPos pos, out float t)) continue; // outside the belt
+                if (!field.Locate(x, z, out float pos, out float t)) continue; // outside the belt
                 belt++;
                 if (t < 540f
                     || field.Position(x, z, pos, t, out PlateHit hit) != 0 || !hit.Host) continue;

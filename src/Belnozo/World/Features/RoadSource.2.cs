@@ -333,10 +333,10 @@ public sealed partial class RoadSource : IFeatureSource
         var pairs = new List<(SettlementSite, SettlementSite)>();
         var seen = new HashSet<(int, int, int, int)>();
         foreach (SettlementSite other in neighbours) {
-            // Skips the village itself. The pair is ordered by IsCanonical, so a neighbour listed
+            // Skips the village itself. The pair is ordered by IsCanonicalPair, so a neighbour listed
             // twice is added only once.
             if (other.X == village.X && other.Z == village.Z) continue;
-            var (a, b) = IsCanonical(village, other) ? (village, other) : (other, village);
+            var (a, b) = IsCanonicalPair(village, other) ? (village, other) : (other, village);
             if (seen.Add((a.X, a.Z, b.X, b.Z)) && !HasSettlementBetween(a, b)) pairs.Add((a, b));
         }
         pairs.Sort((p, q) => (p.Item1.X, p.Item1.Z, p.Item2.X, p.Item2.Z).CompareTo((q.Item1.X, q.Item1.Z, q.Item2.X, q.Item2.Z)));

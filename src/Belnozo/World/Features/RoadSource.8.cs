@@ -95,13 +95,17 @@ public sealed partial class RoadSource : IFeatureSource
         return StraightenCrossings(raw, new List<SettlementSite> { village }, [Berth.OwnGroundAndTaper], null, true, raw[^1]);
     }
 
+    /// <summary>The ramp into <paramref name="home"/> on its road to <paramref name="partner"/>, whichever of the two names the pair.</summary>
+    internal List<Vector2>? RampLineFor(SettlementSite home, SettlementSite partner)
+        => IsCanonicalPair(home, partner) ? RampLine(home, partner, true) : RampLine(partner, home, false);
+
     /// <summary>
     /// The bearing a village's recorded ramp towards another runs out by, from its gate to the
     /// trunk; null where no ramp has been drawn between them yet.
     /// </summary>
     internal Vector2? RampBearingFor(SettlementSite site, SettlementSite other)
     {
-        var (first, second) = IsCanonical(site, other) ? (site, other) : (other, site);
+        var (first, second) = IsCanonicalPair(site, other) ? (site, other) : (other, site);
         bool atFirst = first.X == site.X && first.Z == site.Z;
         var key = (first.X, first.Z, second.X, second.Z, atFirst);
         // Only a ramp already drawn is read: asking for one here would plan roads from inside the

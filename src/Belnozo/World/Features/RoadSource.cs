@@ -180,7 +180,7 @@ namespace Belnozo.World.Features
                 foreach (var other in neighbours)
                 {
                     // A pair already answered is not tried again.
-                    var (first, second) = IsCanonical(site, other) ? (site, other) : (other, site);
+                    var (first, second) = IsCanonicalPair(site, other) ? (site, other) : (other, site);
                     // Add returns false for a key already present, so each pair is tested for a
                     // village between once per cell.
                     if (!tried.Add((first.X, first.Z, second.X, second.Z))) continue;
@@ -276,7 +276,7 @@ namespace Belnozo.World.Features
         }
 
         /// <summary>One of each pair answers for it.</summary>
-        private static bool IsCanonical(in SettlementSite a, in SettlementSite b)
+        internal static bool IsCanonicalPair(in SettlementSite a, in SettlementSite b)
             => a.X == b.X ? a.Z < b.Z : a.X < b.X;
 
         /// <summary>The widest a road reaches to either side of its centre line.</summary>

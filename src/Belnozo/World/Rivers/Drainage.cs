@@ -56,9 +56,9 @@ public sealed class DrainageStats
 	public int PrunePasses;
 	public bool PrunesConverged;
 	/// <summary>
-	/// Holds one entry per prune pass, giving the nodes refilled and dropped in that pass.
+	/// Holds one entry per prune pass, giving the nodes the stub rule and the sea-fed prune took in that pass.
 	/// </summary>
-	public readonly List<(int Refilled, int Dropped)> PrunePassTook = new();
+	public readonly List<(int Stub, int SeaFed)> PrunePassTook = new();
 
 	public int SeaFedChains;
 	public int SeaFedNodes;
