@@ -329,6 +329,9 @@ public static partial class AbilitySelfTest
             return true;
         }
 
+        // A voxel distance in metres, for the lines a failure prints.
+        private static float Metres(float voxels) => voxels / WorldScale.VoxelsPerMetre;
+
         internal bool IsShriekCube(FxParticle p)
         {
             // Cubes are picked out by the direction of their colour only, so a shriek cube still
@@ -346,5 +349,38 @@ public static partial class AbilitySelfTest
         public float melee;
         public CombatConfig tuning;
         public List<string> lines;
+
+        // A minute of the boss with its card fighting a player held the distance off; what it threw
+        // must be the wanted moves, every one of them and no other.
+        internal bool ThrowsAt(float metres, MobSpecialAttack[] wanted)
+        {
+            var world = new VoxelWorld(null, 4242);
+            var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_card_" + Guid.NewGuid()), true);
+            var entities = new EntityManager(world, items, 7) { SuppressWildSpawns = true };
+            var start = new Vector3(200f, 612f, 200f);
+            var caster = entities.SpawnAt(kind, start);
+            caster.IsBoss = true;
+            if (print != null) entities.ApplyDesign(caster, print);
+            caster.Abilities.Clear();
+            caster.Abilities.AddRange(card);
+            var player = new Player();
+            var gap = new Vector3(WorldScale.ToVoxels(metres), 0f, 0f);
+            var seen = new Dictionary<MobSpecialAttack, float>();
+            for (int tick = 0; tick < 3600; tick++)
+            {
+                caster.PlaceFeet(start);
+                player.Position = start + gap;
+                player.Heal(player.MaxHealth);
+                entities.Update(1f / 60f, player);
+                foreach (var move in Enum.GetValues<MobSpecialAttack>())
+                    if (caster.LastCastOf(move) >= 0f) seen[move] = caster.LastCastOf(move);
+            }
+            var thrown = seen.Keys.OrderBy(m => m).ToList();
+            bool ok = thrown.SequenceEqual(wanted.OrderBy(m => m));
+            lines.Add($"at {metres} m ({WorldScale.ToVoxels(metres) / melee:0.0} of its {melee:0.#}-voxel reach) it threw "
+                + (thrown.Count == 0 ? "nothing" : string.Join(", ", thrown))
+                + (ok ? "" : $", not {string.Join(", ", wanted)}"));
+            return ok;
+        }
     }
 }

@@ -218,30 +218,30 @@ public static partial class AbilitySelfTest
     private static CreatureHold.ShooterState WindupState(
         int blow, float progress, int fistCount, ref FistBoundsParams a)
         => new(
-            LimbSwing: 0f,
-            LimbSwingMax: 2.4f,
-            SwingHeight: 0f,
-            SwingBias: 0f,
-            HasTarget: false,
-            ShooterArchetype: null,
-            Back: false,
-            Spellcasting: 0f,
-            Addressed: 0f,
-            AttackCycle: 0f,
-            VocalizationOverlay: default,
-            SpecialAttack: 0f,
-            Windup: false,
-            Swinging: true,
-            SwingStartedRatio: progress,
-            SwingStyle: SwingStyle.Stab,
-            FullArchetype: null,
-            BarrierParry: 0f,
-            DrawnWeapon: null,
-            SlashSweep: 0f,
-            Cue: new SwingCue(true, a.set, blow, default, 0f, default, 0f, 0f, default, 0f, 0f, false, 0f, a.run),
-            WieldProgress: 1f,
-            OverlayFists: fistCount,
-            VowAt: 0f);
+            0f,
+            2.4f,
+            0f,
+            0f,
+            false,
+            null,
+            false,
+            0f,
+            0f,
+            0f,
+            default,
+            0f,
+            false,
+            true,
+            progress,
+            SwingStyle.Stab,
+            null,
+            0f,
+            null,
+            0f,
+            new SwingCue(true, a.set, blow, default, 0f, default, 0f, 0f, default, 0f, 0f, false, 0f, a.run),
+            1f,
+            fistCount,
+            0f);
 
     /// <summary>
     /// The lowest point of this fist under <paramref name="a"/>'s arm pose at
@@ -453,4 +453,74 @@ public static partial class AbilitySelfTest
 
     /// <summary>The blocks a voxel count stands for: two to the block.</summary>
     internal static float Blocks(float voxels) => voxels * 0.5f;
+    // The locals one split check hands its pieces, by ref.
+
+    /// <summary>The caster a Shriek count is run on: its kind and, when it has one, its design.</summary>
+    private struct AbilityReachParams
+    {
+        public MobKind kind;
+        public MobBlueprint? print;
+    }
+
+    /// <summary>The creature a combo routine is run on, the grip its weapon is held in, and the lines it reports.</summary>
+    private struct ComboRoutineParams
+    {
+        public List<string> lines;
+        public MobGrip grip;
+        public MobKind kind;
+    }
+
+    /// <summary>The set and run a stab wind-up is posed on, and the body and grip its fists hang from.</summary>
+    private struct FistBoundsParams
+    {
+        public SwingSet set;
+        public int run;
+        public MobGrip? grip;
+        public CreatureHold.Metrics metrics;
+        public float scale;
+    }
+
+    /// <summary>The folder a made sound is read from.</summary>
+    private struct AssetAudioParams
+    {
+        public string dir;
+    }
+
+    /// <summary>One sample of a clip's channels.</summary>
+    private struct MilestoneParams
+    {
+        public ChannelValues v;
+    }
+
+    /// <summary>The shackle and shriek clips a slow's timing is read with, and the lines it reports.</summary>
+    private struct ShackleTimingParams
+    {
+        public List<string> lines;
+        public AnimationClip shackle;
+        public AnimationClip shriek;
+    }
+
+    /// <summary>The player's pace, sampled through a run: the second, the pace.</summary>
+    private struct DebuffParams
+    {
+        public List<(float, float)> paces;
+    }
+
+    /// <summary>A boss's Shriek casts in a minute with the card's radius (or none), fifteen metres from a witness.</summary>
+    private static int ShrieksThrown(float? radius, CombatConfig tuning, MobKind kind, MobBlueprint? print)
+    {
+        var a = new AbilityReachParams { kind = kind, print = print };
+        return RunRadiusDial(radius, ref a);
+    }
+
+    /// <summary>The radius in metres a move is thrown to: the card's where it gives one, else the tuning's.</summary>
+    private static float RadiusOf(MobSpecialAttack move, float? card, CombatConfig tuning)
+        => SpecialMoves.ReachOf(move, 0f, 0f, tuning, card).Max / WorldScale.ToVoxels(1f);
+
+    /// <summary>One weapon in the creature's grip, through its combo routine.</summary>
+    private static bool WeaponSwings(string label, ItemDefinition item, MobGrip grip, MobKind kind, List<string> lines)
+    {
+        var a = new ComboRoutineParams { lines = lines, grip = grip, kind = kind };
+        return RunComboRoutine(label, item, ref a);
+    }
 }

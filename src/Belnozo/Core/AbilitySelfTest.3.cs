@@ -224,7 +224,7 @@ public static partial class AbilitySelfTest
         float bowHigh = 612f;
         var World = new VoxelWorld(null, 93);
         var items = new ItemDatabase(System.IO.Path.Combine(System.IO.Path.GetTempPath(),
-            "belnozo_flinchbow_" + System.Guid.NewGuid().ToString("N")), persist: true);
+            "belnozo_flinchbow_" + System.Guid.NewGuid().ToString("N")), true);
         var Entities = new EntityManager(World, items, 9, null)
         {
             SuppressWildSpawns = true,
@@ -241,6 +241,17 @@ public static partial class AbilitySelfTest
         var player = new Player { Position = new Vector3(0.5f, bowHigh, 0.5f) };
         Entities.AddMobForChecks(archer);
         EntityManager.SetStateForChecks(archer, MobState.Chase);
+
+        // One tick at 60 a second; what comes back is the shots the archer loosed in it.
+        var loosed = new HashSet<Projectile>();
+        int Step()
+        {
+            Entities.Update(1f / 60f, player);
+            int fresh = 0;
+            foreach (var shot in Entities.Projectiles)
+                if (loosed.Add(shot)) fresh++;
+            return fresh;
+        }
 
         int relaxedCues = 0;
         // Ticks until the archer plays its first cue, or 360 ticks (six seconds) have run. When no
@@ -355,13 +366,13 @@ public static partial class AbilitySelfTest
         {
             var World = new VoxelWorld(null, 4242);
             var items = new ItemDatabase(System.IO.Path.Combine(System.IO.Path.GetTempPath(),
-                "belnozo_flinch_" + System.Guid.NewGuid().ToString()), persist: true);
+                "belnozo_flinch_" + System.Guid.NewGuid().ToString()), true);
             var Entities = new EntityManager(World, items, 7, null)
             {
                 SuppressWildSpawns = true,
             };
             var stand = new Vector3(200f, 612f, 200f);
-            var mob = Entities.SpawnAt(BruteKind(), stand, seed: 2);
+            var mob = Entities.SpawnAt(BruteKind(), stand, 2);
             // Already chasing before the first update, so it goes straight for the player.
             EntityManager.SetStateForChecks(mob, MobState.Chase);
             var rig = new FlinchRig

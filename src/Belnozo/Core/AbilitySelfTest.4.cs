@@ -559,4 +559,60 @@ public static partial class AbilitySelfTest
         Console.WriteLine($"    fifteen metres off, a shriek its card gives 20 m was thrown {tuned} time(s) in a minute");
         return false;
     }
+    /// <summary>
+    /// A minute of the creature fighting a player held twelve metres off with only <paramref name="moves"/>
+    /// on, a boss or not, the opening dial at <paramref name="dial"/>: the tick of its first throw and the
+    /// move, and the tick of its first retrieving move (-1 for none).
+    /// </summary>
+    private static (int Tick, MobSpecialAttack? First, int Retrieve) Watch(IEnumerable<MobSpecialAttack> moves, float dial,
+        bool boss, CombatConfig tuning, MobKind kind)
+    {
+        tuning.RetrieveAfterSeconds = dial;
+        var world = new VoxelWorld(null, 4242);
+        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_opening_" + Guid.NewGuid()), true);
+        var entities = new EntityManager(world, items, 7) { SuppressWildSpawns = true };
+        var pos = new System.Numerics.Vector3(200f, 612f, 200f);
+        var creature = entities.SpawnAt(kind, pos, 2, true);
+        creature.IsBoss = boss;
+        var watched = moves.ToList();
+        creature.Abilities.Clear();
+        foreach (var move in watched) creature.Abilities.Add(move.ToString());
+        EntityManager.SetStateForChecks(creature, MobState.Chase);
+        var player = new Player();
+        var range = WorldScale.ToVoxels(12f);
+        var seen = new Dictionary<MobSpecialAttack, float>();
+        int first = -1, retrieve = -1;
+        MobSpecialAttack? opener = null;
+        // Twelve seconds at 60 a tick; the creature and the player are put back every tick.
+        for (int tick = 0; tick < 720; tick++)
+        {
+            creature.PlaceFeet(pos);
+            player.Position = pos + new System.Numerics.Vector3(range, 0f, 0f);
+            player.Heal(player.MaxHealth);
+            entities.Update(1f / 60f, player);
+            foreach (var move in watched)
+            {
+                float at = creature.LastCastOf(move);
+                if (at < 0f || seen.TryGetValue(move, out float was) && was == at) continue;
+                seen[move] = at;
+                if (first < 0) { first = tick; opener = move; }
+                if (retrieve < 0 && SpecialMoves.Retrieves(move)) retrieve = tick;
+            }
+        }
+        return (first, opener, retrieve);
+    }
+
+    /// <summary>The card's moves a creature throws at a player held <paramref name="metres"/> off: exactly <paramref name="wanted"/>.</summary>
+    private static bool ThrowsAt(float metres, MobSpecialAttack[] wanted, CombatConfig tuning, MobKind kind, MobBlueprint print,
+        float melee, string[] card, List<string> lines)
+        => new CreatureCard { kind = kind, print = print, card = card, melee = melee, tuning = tuning, lines = lines }
+            .ThrowsAt(metres, wanted);
+    /// <summary>The quads the HUD lays for one skill slot on Q wearing <paramref name="ability"/>.</summary>
+    private static int PlateQuads(UiRenderer ui, Hud hud, string ability)
+    {
+        ui.Begin(1920, 1080);
+        int before = ui.QueuedForChecks().Count;
+        hud.DrawAbilitySlot(100f, 100f, 64f, "Q", ability, new Player());
+        return ui.QueuedForChecks().Count - before;
+    }
 }

@@ -282,8 +282,8 @@ public static partial class AbilitySelfTest
         {
             // Each brute arm must be one connected lump, apart from the body and hinged no lower
             // than its top row.
-            if (Lumps(limb.Cells) != 1)
-                return Fail($"    a brute arm is {Lumps(limb.Cells)} lump(s), not one floating fist");
+            if (CountComponents(limb.Cells) != 1)
+                return Fail($"    a brute arm is {CountComponents(limb.Cells)} lump(s), not one floating fist");
             if (limb.Cells.Any(c => bodyCells.Contains((c.X, c.Y, c.S))))
                 return Fail("    a brute fist touches the body - it would not float");
             if (limb.PivotY < limb.Cells.Max(c => c.Y)) return Fail("    a brute fist is hinged below its own top");

@@ -26,13 +26,13 @@ public static partial class AbilitySelfTest
             db.Load();
             if (db.Find("foreman") is not { } forman)
             {
-                return AbilitySelfTest.msb("    there is no foreman design");
+                return AbilitySelfTest.Fail("    there is no foreman design");
             }
 
             // He carries no weapon: he fights with his fists.
             if (!string.IsNullOrEmpty(forman.WeaponItemId) || !string.IsNullOrEmpty(forman.RangedWeapon))
             {
-                return AbilitySelfTest.msb($"    the foreman carries {forman.WeaponItemId}{forman.RangedWeapon}");
+                return AbilitySelfTest.Fail($"    the foreman carries {forman.WeaponItemId}{forman.RangedWeapon}");
             }
 
             List<MobPart> parts = MobParts.Split(forman);
@@ -40,7 +40,7 @@ public static partial class AbilitySelfTest
             // The lamp on his trunk.
             if (!parts[0].Cells.Any(c => c.Material == MobMaterial.Lamp))
             {
-                return AbilitySelfTest.msb("    the foreman's trunk carries no lamp");
+                return AbilitySelfTest.Fail("    the foreman's trunk carries no lamp");
             }
 
             // Two fists, with a hand on them ...
@@ -49,7 +49,7 @@ public static partial class AbilitySelfTest
             // rely on it.
             if (arms.Count != 2 || MobArms.WeaponGrip(forman) is null)
             {
-                return AbilitySelfTest.msb($"    the foreman has {arms.Count} fist(s), or no hand on them");
+                return AbilitySelfTest.Fail($"    the foreman has {arms.Count} fist(s), or no hand on them");
             }
 
             // ... and the overlay an arms_both bellow plays on him, with his
@@ -78,16 +78,16 @@ public static partial class AbilitySelfTest
             // the ground, and an attached arm left on its shoulder.
             if (MathF.Abs(left.Swing - 1.2f) > 0.001f || MathF.Abs(right.Swing - 1.2f) > 0.001f)
             {
-                return AbilitySelfTest.msb($"    armsBoth swung the fists {left.Swing:0.##} and {right.Swing:0.##}");
+                return AbilitySelfTest.Fail($"    armsBoth swung the fists {left.Swing:0.##} and {right.Swing:0.##}");
             }
             // At armDrop 1 the fist drops its whole hang, so FloatBy.Y must be -6.
             if (MathF.Abs(left.FloatBy.Y + 6f) > 0.001f) // armDrop 1: all 6 voxels, down to the hem
             {
-                return AbilitySelfTest.msb($"    a fist hanging 6 voxels up dropped {-left.FloatBy.Y:0.##} at armDrop 1");
+                return AbilitySelfTest.Fail($"    a fist hanging 6 voxels up dropped {-left.FloatBy.Y:0.##} at armDrop 1");
             }
             if (uphill.FloatBy.Y != 0f)
             {
-                return AbilitySelfTest.msb($"    an attached arm was dropped off its shoulder");
+                return AbilitySelfTest.Fail($"    an attached arm was dropped off its shoulder");
             }
 
             // Halfway there is halfway.
@@ -97,7 +97,7 @@ public static partial class AbilitySelfTest
             // The drop scales linearly: armDrop 0.5 of a 6-voxel hang is 3.
             if (MathF.Abs(halfway.FloatBy.Y + 3f) > 0.001f)
             {
-                return AbilitySelfTest.msb($"    armDrop 0.5 dropped the fist {-halfway.FloatBy.Y:0.##} of its 6");
+                return AbilitySelfTest.Fail($"    armDrop 0.5 dropped the fist {-halfway.FloatBy.Y:0.##} of its 6");
             }
 
             // ... and the BOB counts as well as the drop, or the fist that
@@ -109,7 +109,7 @@ public static partial class AbilitySelfTest
             // wants FloatBy.Y + 6 + ToVoxels(-0.35) to be zero, within 0.001.
             if (MathF.Abs(crouched.FloatBy.Y + 6f + WorldScale.ToVoxels(-0.35f)) > 0.001f)
             {
-                return AbilitySelfTest.msb($"    a crouching creature's fist dropped {-crouched.FloatBy.Y:0.##}: the bob was not counted");
+                return AbilitySelfTest.Fail($"    a crouching creature's fist dropped {-crouched.FloatBy.Y:0.##}: the bob was not counted");
             }
 
             // Each slam clip hangs both fists straight and lowers them to the
@@ -128,23 +128,23 @@ public static partial class AbilitySelfTest
                 AnimationClip? clip = AnimationLibrary.TryGet(clipName);
                 if (clip is null)
                 {
-                    return AbilitySelfTest.msb("    no " + clipName + " clip");
+                    return AbilitySelfTest.Fail("    no " + clipName + " clip");
                 }
                 if (clip.Moment(moment) is not float at)
                 {
-                    return AbilitySelfTest.msb($"    {clipName} has no {moment} moment");
+                    return AbilitySelfTest.Fail($"    {clipName} has no {moment} moment");
                 }
                 ChannelValues values = ClipSampler.Sample(clip, at);
                 // Straight means |ArmsBoth| of at most 0.05 rad. An unwritten channel fails too,
                 // and the message shows NaN for it.
                 if (!values.Written(Channel.ArmsBoth) || MathF.Abs(values[Channel.ArmsBoth]) > 0.05f)
                 {
-                    return AbilitySelfTest.msb($"    {clipName}: the fists are swung {(values.Written(Channel.ArmsBoth) ? values[Channel.ArmsBoth] : float.NaN):0.##} at the {moment}, not hanging straight");
+                    return AbilitySelfTest.Fail($"    {clipName}: the fists are swung {(values.Written(Channel.ArmsBoth) ? values[Channel.ArmsBoth] : float.NaN):0.##} at the {moment}, not hanging straight");
                 }
                 // The drop must be nearly full, at least 0.98, and written by the clip.
                 if (!values.Written(Channel.ArmDrop) || values[Channel.ArmDrop] < 0.98f)
                 {
-                    return AbilitySelfTest.msb("    " + clipName + ": the fists are not lowered to the ground at the " + moment);
+                    return AbilitySelfTest.Fail("    " + clipName + ": the fists are not lowered to the ground at the " + moment);
                 }
 
                 CreatureOverlay overlay = values.ForCreature(true, true);
@@ -169,11 +169,11 @@ public static partial class AbilitySelfTest
                     float hang = CreatureHold.HangOf(parts, i);
                     if (hang <= 0f)
                     {
-                        return AbilitySelfTest.msb($"    {clipName}: fist {parts[i].Order} does not float");
+                        return AbilitySelfTest.Fail($"    {clipName}: fist {parts[i].Order} does not float");
                     }
                     Vector3 pivot = CreatureHold.CellCentre(parts[i].PivotX, parts[i].PivotY, parts[i].PivotS);
                     Matrix4x4 limb = CreatureHold.LimbMatrixFor(
-                        pivot, MobPartKind.Arm, parts[i].Order, in grip, in landed, in plan,
+                        pivot, MobPartKind.Arm, parts[i].Order, grip, in landed, in plan,
                         scale, null, hang * scale, null, null);
 
                     // The lowest corner of the fist's lowest cell.
@@ -194,7 +194,7 @@ public static partial class AbilitySelfTest
                     float offGround = lowest + PoseOverlay.BobVoxels(in overlay, 1f);
                     if (MathF.Abs(offGround) > 0.25f)
                     {
-                        return AbilitySelfTest.msb($"    {clipName}: fist {parts[i].Order} is {offGround:0.##} voxels off the ground at the {moment}");
+                        return AbilitySelfTest.Fail($"    {clipName}: fist {parts[i].Order} is {offGround:0.##} voxels off the ground at the {moment}");
                     }
                 }
 
@@ -208,7 +208,7 @@ public static partial class AbilitySelfTest
                 }
                 if (highest < 2.5f)
                 {
-                    return AbilitySelfTest.msb($"    {clipName}: the fists never go up overhead ({highest:0.##})");
+                    return AbilitySelfTest.Fail($"    {clipName}: the fists never go up overhead ({highest:0.##})");
                 }
             }
             return true;
@@ -232,19 +232,19 @@ public static partial class AbilitySelfTest
             db.Load();
             if (db.Find("foreman") is not { } forman)
             {
-                return AbilitySelfTest.msc("    there is no foreman design");
+                return AbilitySelfTest.Fail2("    there is no foreman design");
             }
 
             MobKind kind = MobKind.FromBlueprint(forman);
             if (kind.Fists != 2 || !kind.BigLeaps || kind.Voice != "brute_grunt")
             {
-                return AbilitySelfTest.msc($"    the foreman: {kind.Fists} fists, big leaps {kind.BigLeaps}, voice {kind.Voice}");
+                return AbilitySelfTest.Fail2($"    the foreman: {kind.Fists} fists, big leaps {kind.BigLeaps}, voice {kind.Voice}");
             }
 
             // ... and the shipped bandit is no brawler.
             if (db.Find("bandit") is { } bandit && MobKind.FromBlueprint(bandit).Fists != 0)
             {
-                return AbilitySelfTest.msc("    a bandit is counted a brawler");
+                return AbilitySelfTest.Fail2("    a bandit is counted a brawler");
             }
 
             // ... and the forge's own paths keep his big leaps and voice:
@@ -265,7 +265,7 @@ public static partial class AbilitySelfTest
             {
                 if (!blueprint.BigLeaps || blueprint.Voice != "brute_grunt")
                 {
-                    return AbilitySelfTest.msc($"    the foreman came out of {route} with big leaps {blueprint.BigLeaps} and voice '{blueprint.Voice}'");
+                    return AbilitySelfTest.Fail2($"    the foreman came out of {route} with big leaps {blueprint.BigLeaps} and voice '{blueprint.Voice}'");
                 }
             }
 
@@ -275,13 +275,17 @@ public static partial class AbilitySelfTest
             MobGrip? grip = MobArms.WeaponGrip(forman);
             if (grip is not { } weaponGrip)
             {
-                return AbilitySelfTest.msc("    the foreman has no hand on his fists");
+                return AbilitySelfTest.Fail2("    the foreman has no hand on his fists");
             }
             float scale = metrics.Scale * 2.4f; // the chase's 2.4 voxels a metre
             float height = metrics.WorldHeight * 2.4f;
 
             SwingSet set = SwingSet.Sword1H;
             int run = Mob.RunLength(set, CombatTuning.Current);
+            // The stab wind-ups and the fists' lowest points are read on this set, run and body.
+            var bounds = new FistBoundsParams { set = set, run = run, grip = grip, metrics = metrics, scale = scale };
+            CreatureHold.ShooterState Pose(int blow, float progress, int fistCount) => WindupState(blow, progress, fistCount, ref bounds);
+            float MinHeightOf(in CreatureHold.ShooterState state, (int Index, Vector3 Shoulder, float Tilt, MobPart Part) fist) => LowestFistPoint(in state, fist, ref bounds);
 
             // ... and the two floating fists.
             List<(int Order, Vector3 Pivot, float Hang, MobPart Part)> fists = new();
@@ -297,7 +301,7 @@ public static partial class AbilitySelfTest
             }
             if (fists.Count != 2 || fists.Any(f => f.Hang <= 0f))
             {
-                return AbilitySelfTest.msc($"    the foreman has {fists.Count} fists, not two floating ones");
+                return AbilitySelfTest.Fail2($"    the foreman has {fists.Count} fists, not two floating ones");
             }
 
             // Each fist, each blow, sampled where the hit lands: the blows
@@ -318,27 +322,27 @@ public static partial class AbilitySelfTest
                 foreach ((int order, Vector3 pivot, float hang, MobPart part) in fists)
                 {
                     CreatureHold.LimbPose tracks = CreatureHold.PoseLimb(
-                        MobPartKind.Arm, order, in grip, in posed, null, metrics, false, hang);
+                        MobPartKind.Arm, order, grip, in posed, null, metrics, false, hang);
 
                     if (finisherIsDue)
                     {
                         // The finisher brings the fist up before it comes
                         // down.
                         CreatureHold.LimbPose coiled = CreatureHold.PoseLimb(
-                            MobPartKind.Arm, order, in grip,
+                            MobPartKind.Arm, order, grip,
                             Pose(at, SwingContact.WindFraction(set, at), 2), null, metrics, false, hang);
                         // 2.43 rad is about 139°, measured at the finisher's wind-up point rather
                         // than at its impact.
                         if (coiled.Swing < 2.43f) // 139 degrees, over his head
                         {
-                            return AbilitySelfTest.msc($"    the finisher swung fist {order} up {coiled.Swing:0.##} rad, not over his head");
+                            return AbilitySelfTest.Fail2($"    the finisher swung fist {order} up {coiled.Swing:0.##} rad, not over his head");
                         }
                         // This is measured at the impact pose, with the same quarter-voxel
                         // tolerance as the slam clips.
                         float leftAtTheGround = MinHeightOf(in posed, (order, pivot, hang, part));
                         if (MathF.Abs(leftAtTheGround) > 0.25f)
                         {
-                            return AbilitySelfTest.msc($"    the finisher left fist {order} {leftAtTheGround:0.##} voxels off the ground as it landed");
+                            return AbilitySelfTest.Fail2($"    the finisher left fist {order} {leftAtTheGround:0.##} voxels off the ground as it landed");
                         }
                         log.Add($"blow {blow + 1}: fist {order} up {coiled.Swing:0.##} rad, then down to {leftAtTheGround:0.##} off the ground");
                     }
@@ -348,13 +352,13 @@ public static partial class AbilitySelfTest
                         float reach = 0.5f * height;
                         if (tracks.FloatBy.X < 0.95f * reach)
                         {
-                            return AbilitySelfTest.msc($"    blow {blow + 1}: fist {order} came out {tracks.FloatBy.X:0.#} voxels, not its punch's {reach:0.#}");
+                            return AbilitySelfTest.Fail2($"    blow {blow + 1}: fist {order} came out {tracks.FloatBy.X:0.#} voxels, not its punch's {reach:0.#}");
                         }
                         log.Add($"blow {blow + 1}: fist {order} out {tracks.FloatBy.X:0.#} voxels");
                     }
                     else if (tracks.FloatBy.Length() > 0.01f * height || MathF.Abs(tracks.Swing) > 0.2f) // the other fist at rest: nothing
                     {
-                        return AbilitySelfTest.msc($"    blow {blow + 1}: fist {order} moved ({tracks.FloatBy.Length():0.#} voxels, {tracks.Swing:0.##} rad) with the other's punch");
+                        return AbilitySelfTest.Fail2($"    blow {blow + 1}: fist {order} moved ({tracks.FloatBy.Length():0.#} voxels, {tracks.Swing:0.##} rad) with the other's punch");
                     }
                 }
             }
@@ -371,19 +375,19 @@ public static partial class AbilitySelfTest
             // required of the brawler would prove nothing.
             if (MathF.Abs(body0) < 0.05f) // it must turn, or this assertion is empty
             {
-                return AbilitySelfTest.msc($"    FLOOR: the opener's sword turn is {body0:0.##} - nothing to hold the brawler's against");
+                return AbilitySelfTest.Fail2($"    FLOOR: the opener's sword turn is {body0:0.##} - nothing to hold the brawler's against");
             }
             // Zero here means exactly zero, not within a tolerance.
             if (body2 != 0f)
             {
-                return AbilitySelfTest.msc($"    the brawler's body turned {body2:0.##} rad into a punch");
+                return AbilitySelfTest.Fail2($"    the brawler's body turned {body2:0.##} rad into a punch");
             }
 
             // The grunt's voice is on the COMBAT GRUNTS dial, and each of its
             // three variants is shipped as SoundSmith makes it now.
             if (SoundGroups.Of("brute_grunt_1") != SoundGroup.Grunts)
             {
-                return AbilitySelfTest.msc("    brute_grunt is not on the COMBAT GRUNTS dial");
+                return AbilitySelfTest.Fail2("    brute_grunt is not on the COMBAT GRUNTS dial");
             }
             // A fresh GUID-named folder keeps parallel runs from sharing files. The finally block
             // removes it whatever the outcome.
@@ -397,20 +401,20 @@ public static partial class AbilitySelfTest
                 {
                     // SoundSmith's output is compared against the shipped bank, so a missing
                     // shipped grunt fails before any comparison.
-                    return AbilitySelfTest.msc("    the sound bank has no brute_grunt - content/sfx is missing it (Belnozo --makesounds writes it)");
+                    return AbilitySelfTest.Fail2("    the sound bank has no brute_grunt - content/sfx is missing it (Belnozo --makesounds writes it)");
                 }
                 int hz = AudioEngine.Format.SampleRate;
                 foreach (string name in new[] { "brute_grunt_1", "brute_grunt_2", "brute_grunt_3" })
                 {
                     if (!made.Contains(name))
                     {
-                        return AbilitySelfTest.msc("    SoundSmith makes no " + name);
+                        return AbilitySelfTest.Fail2("    SoundSmith makes no " + name);
                     }
                     SoundBank.Clip? got = mine.Variants("brute_grunt").FirstOrDefault(c => c.Name == name);
                     SoundBank.Clip? on = shipped.Variants("brute_grunt").FirstOrDefault(c => c.Name == name);
                     if (got is null || on is null)
                     {
-                        return AbilitySelfTest.msc("    " + name + " is not in " + (got is null ? "what SoundSmith makes" : "content/sfx"));
+                        return AbilitySelfTest.Fail2("    " + name + " is not in " + (got is null ? "what SoundSmith makes" : "content/sfx"));
                     }
                     // A length mismatch is forced to MaxValue so it always fails. Two empty clips
                     // compare as 0 through DefaultIfEmpty. Samples may differ by at most 0.001
@@ -419,7 +423,7 @@ public static partial class AbilitySelfTest
                             ? got.Samples.Zip(on.Samples, (a, b) => MathF.Abs(a - b)).DefaultIfEmpty(0f).Max()
                             : float.MaxValue) > 0.001f)
                     {
-                        return AbilitySelfTest.msc("    content/sfx/" + name + ".wav is not what SoundSmith makes now - run --makesounds");
+                        return AbilitySelfTest.Fail2("    content/sfx/" + name + ".wav is not what SoundSmith makes now - run --makesounds");
                     }
 
                     // The grunt has to sound like a giant's grunt: over in a
@@ -466,22 +470,22 @@ public static partial class AbilitySelfTest
                     // A grunt may last at most 0.6 s.
                     if (length > 0.6f)
                     {
-                        return AbilitySelfTest.msc($"    {name} lasts {length:0.00} s - a grunt is over in a breath");
+                        return AbilitySelfTest.Fail2($"    {name} lasts {length:0.00} s - a grunt is over in a breath");
                     }
                     // At least 70% of the energy must lie in the first half.
                     if (heavy / whole < 0.7)
                     {
-                        return AbilitySelfTest.msc($"    {name} has {heavy / whole:P0} of its sound in its first half - the effort is up front");
+                        return AbilitySelfTest.Fail2($"    {name} has {heavy / whole:P0} of its sound in its first half - the effort is up front");
                     }
                     // The 600-2500 Hz band must hold at least 15% of the band total.
                     if (chorus / bands < 0.15)
                     {
-                        return AbilitySelfTest.msc($"    {name} has {chorus / bands:P0} of its sound in 600-2500 Hz - a voice's vowel");
+                        return AbilitySelfTest.Fail2($"    {name} has {chorus / bands:P0} of its sound in 600-2500 Hz - a voice's vowel");
                     }
                     // The band under 150 Hz must hold at least 20% of the band total.
                     if (below150 / bands < 0.2)
                     {
-                        return AbilitySelfTest.msc($"    {name} has {below150 / bands:P0} of its sound under 150 Hz - a giant's weight");
+                        return AbilitySelfTest.Fail2($"    {name} has {below150 / bands:P0} of its sound under 150 Hz - a giant's weight");
                     }
                     log.Add($"{name} {length:0.00} s, {heavy / whole:P0} up front, {below150 / bands:P0} weight, {chorus / bands:P0} vowel");
                 }

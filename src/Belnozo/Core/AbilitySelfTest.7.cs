@@ -66,7 +66,7 @@ public static partial class AbilitySelfTest
         for (int i = 0; i <= steps; i++)
         {
             var v = ClipSampler.Sample(brawl, runStart + (runEnd - runStart) * i / steps);
-            var c = v.ForCreature(attacking: true, isBrawler: true);
+            var c = v.ForCreature(true, true);
             minLegs = MathF.Min(minLegs, c.Legs);
             maxLegs = MathF.Max(maxLegs, c.Legs);
             // A frame with no pitch track counts as 0 (upright), so any frame that is not bowed
@@ -108,7 +108,7 @@ public static partial class AbilitySelfTest
         // Sampled midway between the charge moment and the halt, a point the 240-step sweep above
         // also covered, so the rig checks below pose the body as the run draws it.
         var mid = ClipSampler.Sample(brawl, (chargeAt + haltAt) / 2f);
-        var o = mid.ForCreature(attacking: true, isBrawler: true);
+        var o = mid.ForCreature(true, true);
         var state = new CreatureHold.ShooterState(0f, 2.4f, 0f, 0f, false, null, false, 0f, 0f, 0f, o, 1f, true,
                                                   false, 0f, SwingStyle.Stab, null, 0f, null, 0f, default, 1f, 2, 0f);
         // The same state with no clip and zero clip weight is the pose at rest; comparing the two
@@ -289,7 +289,7 @@ public static partial class AbilitySelfTest
                 // The first 0.1 s is the launch out of rest and not the running gait, so it is
                 // left out of the pose figures, just as the clip sweep trims it.
                 if (thrown <= 0.1f) continue;   // the locomotion is what this is about
-                var o = brawler.Animation.Overlay.Values.ForCreature(attacking: true, isBrawler: true);
+                var o = brawler.Animation.Overlay.Values.ForCreature(true, true);
                 peakPitch = MathF.Max(peakPitch, o.HasPitch ? o.Pitch : 0f);
                 leanedDrop = MathF.Min(leanedDrop, o.HasArmDrop ? o.ArmDrop : 0f);
                 minLegs = MathF.Min(minLegs, o.Legs);

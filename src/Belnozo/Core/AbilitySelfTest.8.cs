@@ -29,11 +29,11 @@ public static partial class AbilitySelfTest
         internal bool aiyl()
         {
             var slam = SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, brawler: true);
-            if (slam is null || slam.Id != "groundslam-brawl") return msi($"    a brawler is not handed {"groundslam-brawl"}");
+            if (slam is null || slam.Id != "groundslam-brawl") return Fail3($"    a brawler is not handed {"groundslam-brawl"}");
 
             var impact = slam.Moment("rings");
             if (impact is not null) { }
-            else return msi($"    {"groundslam-brawl"} has no rings moment");
+            else return Fail3($"    {"groundslam-brawl"} has no rings moment");
 
             var lifted = -1f;
             var down = -1f;
@@ -55,7 +55,7 @@ public static partial class AbilitySelfTest
                 if (raised && lifted < 0) lifted = t;
                 if (raised) down = t;
             }
-            if (lifted < 0) return msi("    the fists are never held over his head");
+            if (lifted < 0) return Fail3("    the fists are never held over his head");
 
             // Times here are fractions of the clip, so they are scaled by Duration into seconds;
             // for example a gap of 0.25 in a 2.4 s clip is 0.6 s held.
@@ -64,23 +64,23 @@ public static partial class AbilitySelfTest
             // still raised at impact gives zero or less and passes.
             var descent = (impact.Value - down) * slam.Duration;
             if (held < 0.5f)
-                return msi($"    the fists are held up for {held:0.00} s - a half second is asked");
+                return Fail3($"    the fists are held up for {held:0.00} s - a half second is asked");
             if (descent > 0.125f)
-                return msi($"    the fists take {descent:0.000} s to come down - hard and fast is asked");
+                return Fail3($"    the fists take {descent:0.000} s to come down - hard and fast is asked");
 
             // and the blow falls once he is down
             var struck = ClipSampler.Sample(slam, impact.Value);
             // At the rings the drop must be almost full and the swing channel close to zero, which
             // means the fists are straight down rather than caught mid-swing.
             if (!struck.Written(Channel.ArmDrop) || struck[Channel.ArmDrop] < 0.98f)
-                return msi("    the fists are not on the ground at the rings");
+                return Fail3("    the fists are not on the ground at the rings");
             if (!struck.Written(Channel.ArmsBoth) || MathF.Abs(struck[Channel.ArmsBoth]) > 0.05f)
-                return msi("    the fists are swung at the rings, not hanging straight");
+                return Fail3("    the fists are swung at the rings, not hanging straight");
 
             var db = new MobDatabase(Paths.Mobs);
             db.Load();
             var foreman = db.Find("foreman");
-            if (foreman is null) return msi("    there is no foreman design");
+            if (foreman is null) return Fail3("    there is no foreman design");
 
             var parts = MobParts.Split(foreman);
             var figure = CreatureHold.MeasureBody(foreman);
@@ -122,14 +122,14 @@ public static partial class AbilitySelfTest
             // Because topmost is the minimum over every arm cell, the whole arm has to sit above
             // 80 % of his height, not just the fist tips.
             if (topmost < top * 0.8f)
-                return msi($"    held up, the fists' lowest point is {topmost:0.##} voxels of his {top:0.##}-voxel height - not over his head");
+                return Fail3($"    held up, the fists' lowest point is {topmost:0.##} voxels of his {top:0.##}-voxel height - not over his head");
 
             // the fold touches only his own rig, by the creature's dial
             var normal = SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, brawler: false);
             // The brawler's slower slam must stay his alone; if the shared creature slam grew as
             // long as his, the brawler dial would be leaking into it.
             if (normal.Duration >= slam.Duration)
-                return msi("    every creature's slam has been slowed to the Foreman's");
+                return Fail3("    every creature's slam has been slowed to the Foreman's");
 
             Console.WriteLine(
                 $"    the fists are over his head for {held:0.00} s, then down onto the ground in {descent:0.000} s; " +
@@ -153,38 +153,38 @@ public static partial class AbilitySelfTest
             // the foreman is expected to have one.
             var voiced = db.All.Where(d => !string.IsNullOrEmpty(d.Voice)).ToList();
             if (voiced.Count == 0)
-                return msj("    no design has its own voice - the foreman should");
+                return Fail4("    no design has its own voice - the foreman should");
 
             foreach (var blueprint in voiced)
             {
                 // Every voiced design must map to a sound that exists in the bank and plays on the
                 // grunts dial, or its cry would be silent or tied to the wrong volume.
                 var id = EntityManager.BigVoiceOf(MobKind.FromBlueprint(blueprint, null));
-                if (!bank.Has(id)) return msj($"    {blueprint.Id}'s voice {blueprint.Voice} has no {id} in content/sfx");
+                if (!bank.Has(id)) return Fail4($"    {blueprint.Id}'s voice {blueprint.Voice} has no {id} in content/sfx");
                 if (SoundGroups.Of(id) != SoundGroup.Grunts)
-                    return msj($"    {id} is not on the COMBAT GRUNTS dial");
+                    return Fail4($"    {id} is not on the COMBAT GRUNTS dial");
             }
 
             // Each run gets its own folder from a fresh GUID, so runs never read each other's
             // generated sounds; the finally block deletes it.
-            var scratch = new chf { dir = Path.Combine(Path.GetTempPath(), "belnozo_biggrunt_" + Guid.NewGuid().ToString("N")) };
+            var scratch = new AssetAudioParams { dir = Path.Combine(Path.GetTempPath(), "belnozo_biggrunt_" + Guid.NewGuid().ToString("N")) };
             try
             {
                 if (!SoundSmith.WriteVehicleSounds(scratch.dir).Any(n => n.StartsWith("brute_grunt_big", StringComparison.Ordinal)))
-                    return msj("    the sound maker makes no brute_grunt_big");
+                    return Fail4("    the sound maker makes no brute_grunt_big");
 
                 // Compares the generated big grunt with the swing grunt and needs a ratio of at
                 // least 1.5; for example 3.0 against 1.5 gives 2.0 and passes.
-                var ratio = (float)msk("brute_grunt_big_1", ref scratch) / (float)msk("brute_grunt_1", ref scratch);
-                if (ratio < 1.5f) return msj($"    the big grunt is only {ratio:0.0}x the swing's grunt - not a big one");
+                var ratio = (float)WavBytes("brute_grunt_big_1", ref scratch) / (float)WavBytes("brute_grunt_1", ref scratch);
+                if (ratio < 1.5f) return Fail4($"    the big grunt is only {ratio:0.0}x the swing's grunt - not a big one");
 
                 // a design with the cry is not overwritten
                 if (EntityManager.BigVoiceOf(MobKind.Wolf) != MobKind.Wolf.Voice)
-                    return msj("    a wolf's big cry is not its own cry");
+                    return Fail4("    a wolf's big cry is not its own cry");
 
                 // and the animation library reads the event the pack writes
                 if (!AnimationLibrary.IsVoice("bigVoice") || AnimationLibrary.IsVoice("brute_grunt_big"))
-                    return msj("    bigVoice is not read as a creature's cry");
+                    return Fail4("    bigVoice is not read as a creature's cry");
 
                 Console.WriteLine(
                     $"    {string.Join(", ", voiced.Select(d => $"{d.Id} -> {EntityManager.BigVoiceOf(MobKind.FromBlueprint(d, null))}"))}; " +
@@ -222,11 +222,11 @@ public static partial class AbilitySelfTest
                 // that falls between samples can be missed.
                 for (var step = 0; step <= 100; step++)
                 {
-                    var sample = new chg { v = ClipSampler.Sample(clip, step / 100f) };
-                    leftPeak = MathF.Max(leftPeak, msl(Channel.LegLeft, ref sample));
-                    rightPeak = MathF.Max(rightPeak, msl(Channel.LegRight, ref sample));
-                    leftArm = MathF.Max(leftArm, msl(Channel.ArmLeft, ref sample));
-                    rightArm = MathF.Max(rightArm, msl(Channel.ArmRight, ref sample));
+                    var sample = new MilestoneParams { v = ClipSampler.Sample(clip, step / 100f) };
+                    leftPeak = MathF.Max(leftPeak, TurnSize(Channel.LegLeft, ref sample));
+                    rightPeak = MathF.Max(rightPeak, TurnSize(Channel.LegRight, ref sample));
+                    leftArm = MathF.Max(leftArm, TurnSize(Channel.ArmLeft, ref sample));
+                    rightArm = MathF.Max(rightArm, TurnSize(Channel.ArmRight, ref sample));
 
                     var folded = sample.v.ForCreature(hasLegs: true, hasArms: true);
                     // Takes the magnitude of the folded value, so a fold that keeps the stronger
@@ -271,7 +271,7 @@ public static partial class AbilitySelfTest
         {
             var world = new VoxelWorld(null!, 4242);
             var dir = Path.Combine(Path.GetTempPath(), "belnozo_rhythm_" + Guid.NewGuid());
-            var items = new ItemDatabase(dir, resetOnNewSchema: true);
+            var items = new ItemDatabase(dir, true);
             var entities = new EntityManager(world, items, seed: 7) { SuppressWildSpawns = true };
 
             // the brute as the authored library holds him, grown to twice his size
@@ -285,7 +285,7 @@ public static partial class AbilitySelfTest
             // The spot is placed high and far from the origin, and the feet are pinned back there
             // every tick, so terrain and movement cannot change the distance.
             var clear = new Vector3(200, 612, 200);
-            var mob = entities.SpawnAt(kind, clear, seed: 2);
+            var mob = entities.SpawnAt(kind, clear, 2);
             mob.Outfit = new Equipment();
             mob.Outfit.Equip(ItemDefinition.NewWeapon(Archetype.Sword));
             foreach (var a in Enum.GetValues<MobSpecialAttack>()) mob.Abilities.Add(a.ToString());

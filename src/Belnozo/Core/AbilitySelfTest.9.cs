@@ -25,7 +25,7 @@ public static partial class AbilitySelfTest
     private static bool Playing()
     {
         var world = new VoxelWorld(null, 4242);
-        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_bite_" + Guid.NewGuid()), erase: true);
+        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_bite_" + Guid.NewGuid()), true);
         var em = new EntityManager(world, items, seed: 7) { SuppressWildSpawns = true };
 
         var library = new MobDatabase(Paths.Mobs);
@@ -43,7 +43,7 @@ public static partial class AbilitySelfTest
         { Console.WriteLine("    the shipped brute has no grip - no arm joint with a hand marked on it - so nothing could swing"); return false; }
 
         var spawn = new Vector3(200f, 512f + 100f, 200f);
-        var mob = em.SpawnAt(kin, spawn, level: 2, gamemaker: true);
+        var mob = em.SpawnAt(kin, spawn, 2, true);
         mob.Outfit = new Equipment();
         mob.Outfit.Equip(ItemDefinition.NewWeapon(Archetype.Sword));
         // Every special move is added so the brute carries the whole set while the check runs.
@@ -152,24 +152,24 @@ public static partial class AbilitySelfTest
         foreach (var move in new[] { MobSpecialAttack.Charge, MobSpecialAttack.BoulderHeave, MobSpecialAttack.VenomSpit,
                      MobSpecialAttack.Leap, MobSpecialAttack.Whirlwind, MobSpecialAttack.GroundSlam,
                      MobSpecialAttack.Fissure, MobSpecialAttack.Shriek })
-            if (!OffersDial(move, AbilityDial.Damage)) faults.Add($"{move} deals damage and has no damage dial");
+            if (!Uses(move, AbilityDial.Damage)) faults.Add($"{move} deals damage and has no damage dial");
 
         foreach (var move in new[] { MobSpecialAttack.Shackle, MobSpecialAttack.Chains })
-            if (OffersDial(move, AbilityDial.Damage)) faults.Add($"{move} is a hold and offers a damage dial");
+            if (Uses(move, AbilityDial.Damage)) faults.Add($"{move} is a hold and offers a damage dial");
 
         foreach (var move in new[] { MobSpecialAttack.Shackle, MobSpecialAttack.Chains, MobSpecialAttack.Shriek,
                      MobSpecialAttack.GroundSlam, MobSpecialAttack.Fissure, MobSpecialAttack.SummonKin })
-            if (!OffersDial(move, AbilityDial.Duration)) faults.Add($"{move} leaves something behind and cannot say for how long");
+            if (!Uses(move, AbilityDial.Duration)) faults.Add($"{move} leaves something behind and cannot say for how long");
 
         foreach (var move in new[] { MobSpecialAttack.Shackle, MobSpecialAttack.Shriek, MobSpecialAttack.Chains })
-            if (!OffersDial(move, AbilityDial.Speed)) faults.Add($"{move} slows and has no speed dial");
+            if (!Uses(move, AbilityDial.Speed)) faults.Add($"{move} slows and has no speed dial");
 
-        if (!OffersDial(MobSpecialAttack.Shackle, AbilityDial.Radius) || !OffersDial(MobSpecialAttack.Shriek, AbilityDial.Radius))
+        if (!Uses(MobSpecialAttack.Shackle, AbilityDial.Radius) || !Uses(MobSpecialAttack.Shriek, AbilityDial.Radius))
             faults.Add("a move that sweeps the room cannot say how far");
 
         // Enrage is the only move allowed no cooldown dial.
         foreach (var move in MobSpecialAttacks.All)
-            if (move != MobSpecialAttack.Enrage && !OffersDial(move, AbilityDial.Cooldown))
+            if (move != MobSpecialAttack.Enrage && !Uses(move, AbilityDial.Cooldown))
                 faults.Add($"{move} has no cooldown dial");
 
         // Guards against a table that copies one mask to every move, which would pass each
@@ -208,13 +208,13 @@ public static partial class AbilitySelfTest
         // reach; if the plain shackle catches here the dialled check below would pass without
         // proving the dial.
         float beyond = WorldScale.ToVoxels(tuning.ShackleRadiusMetres) + WorldScale.ToVoxels(4f);
-        if (ShackleHold(null, beyond) != 0f)
+        if (ShackleTier(null, beyond) != 0f)
         {
             Console.WriteLine($"    the move's own shackle already reaches {beyond:0.#} voxels, so the fixture proves nothing");
             return false;
         }
 
-        float dialled = ShackleHold(new AbilityTuning { Duration = 30f, Speed = 0.7f, Radius = 20f }, beyond);
+        float dialled = ShackleTier(new AbilityTuning { Duration = 30f, Speed = 0.7f, Radius = 20f }, beyond);
         if (dialled <= 0f)
         {
             Console.WriteLine("    a shackle dialled out to twenty metres still caught nobody at twelve");
@@ -233,7 +233,7 @@ public static partial class AbilitySelfTest
 
         // Half the move's own radius is well inside it, so the undialled shackle has to catch here
         // and both halves of the packed value come from the tuning alone.
-        float plain = ShackleHold(null, WorldScale.ToVoxels(tuning.ShackleRadiusMetres) * 0.5f);
+        float plain = ShackleTier(null, WorldScale.ToVoxels(tuning.ShackleRadiusMetres) * 0.5f);
         float plainFor = MathF.Floor(plain / 1000f);
         float plainTook = plain - plainFor * 1000f;
         if (MathF.Abs(plainFor - tuning.ShackleSeconds) > 0.01f || MathF.Abs(plainTook - tuning.ShackleSlow) > 0.01f)
@@ -251,7 +251,7 @@ public static partial class AbilitySelfTest
     /// <summary>The shackle and the shriek clips, each case run both ways.</summary>
     private static bool ClipCases()
     {
-        ClipProbe probe = default;
+        ShackleTimingParams probe = default;
         probe.shackle = AnimationLibrary.TryGet("shackle");
         // The shriek is only looked up once the shackle is found; either missing fails the check.
         if (probe.shackle is not null) probe.shriek = AnimationLibrary.TryGet("shriek");
@@ -264,7 +264,7 @@ public static partial class AbilitySelfTest
         probe.lines = new List<string>();
         // The non-short-circuit & runs both cases even when the first fails, so both sets of lines
         // are printed.
-        bool ok = ClipCase(true, ref probe) & ClipCase(false, ref probe);
+        bool ok = Resolve(true, ref probe) & Resolve(false, ref probe);
         foreach (var line in probe.lines) Console.WriteLine("    " + line);
         return ok;
     }
@@ -277,7 +277,7 @@ public static partial class AbilitySelfTest
     private static bool ChainSlowOnDeath()
     {
         var world = new VoxelWorld(null, 4242);
-        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_chainslow_" + Guid.NewGuid()), erase: true);
+        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_chainslow_" + Guid.NewGuid()), true);
         var em = new EntityManager(world, items, seed: 7) { SuppressWildSpawns = true };
 
         var caster = new Mob(MobKind.Wolf, new Vector3(0f, 120f, 0f), 1, new Random(5));
@@ -430,7 +430,7 @@ public static partial class AbilitySelfTest
     /// <summary>The shriek's wail, read at three settings against the wail's own green.</summary>
     private static bool WailCases()
     {
-        var probe = new WailProbe();
+        var probe = new ShriekCheck();
         probe.shriek = AnimationLibrary.TryGet("shriek");
         if (probe.shriek is null)
         {
@@ -441,7 +441,7 @@ public static partial class AbilitySelfTest
         probe.green = Vector3.Normalize(EntityManager.WailGreen);
         probe.lines = new List<string>();
         // The single & runs all three settings so every line is gathered even after a failure.
-        bool ok = probe.Probe(0f, false) & probe.Probe(12f, false) & probe.Probe(0f, true);
+        bool ok = probe.Run(0f, false) & probe.Run(12f, false) & probe.Run(0f, true);
         foreach (var line in probe.lines) Console.WriteLine("    " + line);
         return ok;
     }

@@ -127,6 +127,75 @@ public static partial class AbilitySelfTest
 		return failures;
 	}
 
+	/// <summary>A new player knows nothing, and neither key wears anything.</summary>
+	private static bool AbilitySkills()
+	{
+		var player = new Player();
+		if (player.Learned.Count != 0 || player.AbilityTiers.Count != 0)
+		{
+			Console.WriteLine($"    a new player already knows {string.Join(", ", player.Learned)}");
+			return false;
+		}
+		if (player.SkillF.Length != 0 || player.SkillQ.Length != 0)
+		{
+			Console.WriteLine($"    a new player wears '{player.SkillF}' on F and '{player.SkillQ}' on Q");
+			return false;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// The first ability learned takes F, the second Q, a third neither; the same ability learned again
+	/// is no lesson and takes no key.
+	/// </summary>
+	private static bool LearnedAbilityBindsAFreeKey()
+	{
+		var player = new Player();
+		bool first = player.LearnAbility("shriek");
+		bool again = player.LearnAbility("shriek");
+		if (!first || again || player.SkillF != "shriek" || player.SkillQ.Length != 0)
+		{
+			Console.WriteLine($"    learned once ({first}) and again ({again}): F wears '{player.SkillF}', Q '{player.SkillQ}'");
+			return false;
+		}
+		player.LearnAbility("shackle");
+		player.LearnAbility("leap");
+		if (player.SkillF != "shriek" || player.SkillQ != "shackle" || player.Learned.Count != 3 || !player.Knows("leap"))
+		{
+			Console.WriteLine($"    three abilities learned: F wears '{player.SkillF}', Q '{player.SkillQ}', known {string.Join(", ", player.Learned)}");
+			return false;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// An ability learned, its tier and its key come back through a save; a save that wears a key for an
+	/// ability it never knew loads with the key empty.
+	/// </summary>
+	private static bool AnAbilityIsSavedAndAnOldSaveClearsTheKey()
+	{
+		var player = new Player();
+		player.TeachAbility("shriek", 3);
+		var data = SaveSystem.FromJson(SaveSystem.ToJson(SaveSystem.Capture(player, 0, 0, 1, 1, "Abilities", [], null, 16)))!;
+		var back = new Player();
+		SaveSystem.Restore(data, back);
+		if (!back.Knows("shriek") || back.TierOf("shriek") != 3 || back.SkillF != "shriek")
+		{
+			Console.WriteLine($"    saved knowing shriek at tier 3 on F, loaded knowing {string.Join(", ", back.Learned)} (tier {back.TierOf("shriek")}), F '{back.SkillF}'");
+			return false;
+		}
+		data.Player.Abilities = new List<string>();
+		data.Player.SkillQ = "leap";
+		var old = new Player();
+		SaveSystem.Restore(data, old);
+		if (old.SkillF.Length != 0 || old.SkillQ.Length != 0)
+		{
+			Console.WriteLine($"    an old save knowing nothing loaded wearing '{old.SkillF}' on F and '{old.SkillQ}' on Q");
+			return false;
+		}
+		return true;
+	}
+
 	/// <summary>
 	/// A check that throws counts as one failure and prints its exception. The run then carries on
 	/// through the rest of the checks.

@@ -2374,9 +2374,7 @@ public static class AbilityTierMovesSelfTest
             {
                 return Say($"    a daze in a dungeon (no fog at all) leaves the window {dungeon.PlaceEnd:0.#}");
             }
-            var shorter = clear;
-            shorter.PlaceStart = 1f;
-            shorter.PlaceEnd = 3f;
+            var shorter = clear with { PlaceStart = 1f, PlaceEnd = 3f };
             var kept = Game.DazeFog(shorter, 1f);
             // A window already shorter than the daze's must come back no longer, with a thousandth
             // of slack.

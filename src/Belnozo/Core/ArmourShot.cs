@@ -71,7 +71,7 @@ internal static class ArmourShot
             }
         bool built = parts.Contains("built"), hover = parts.Contains("hover"), stack = parts.Contains("stack");
 
-        var items = new ItemDatabase(Paths.Items, loadArt: true);
+        var items = new ItemDatabase(Paths.Items, true);
         items.Load();
         var ui = new UiRenderer();
         var widgets = new Widgets(ui);

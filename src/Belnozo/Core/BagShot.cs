@@ -321,6 +321,34 @@ internal static partial class BagShot
         return rig.Screen.SplitBoxUp ? 0 : 1;
     }
 
+    /// <summary>
+    /// The shield shots, two files under one stem: a shield lifted over a sword
+    /// (<c>_drag.png</c>) and, once dropped, the combine box in its sword-and-shield words
+    /// (<c>_box.png</c>).
+    /// </summary>
+    static int Shield(string stem)
+    {
+        var rig = new BagRig();
+        Player player = rig.Player;
+        // A full sword, not a micro-blade: a shield only joins a sword or an axe of full size.
+        ItemDefinition sword = ItemDefinition.NewWeapon(Archetype.Sword);
+        ItemDefinition shield = Shields.NewShield();
+        player.Inventory.Place(2, sword);
+        player.Inventory.Place(9, shield);
+        rig.Frame();
+        Vector2 from = rig.Screen.SquareCentre(9).Value, to = rig.Screen.SquareCentre(2).Value;
+        rig.Drag(from, to, release: false);
+        rig.Save(stem + "_drag.png");
+        Console.WriteLine($"Wrote {stem}_drag.png: {shield.Name} lifted over {sword.Name} - the drag is {(rig.Screen.IsDragging ? "live" : "NOT live")}, they {(Shields.CanJoin(sword, shield) ? "join" : "do NOT join")}.");
+        // Dropped on the sword, the shield raises the combine box in its shield words.
+        rig.Drag(from, to);
+        rig.Save(stem + "_box.png");
+        var box = rig.Screen.CombineBox;
+        string title = box is { } up ? InventoryScreen.CombineWords(up.Target, up.Dragged).Title : "NOT up";
+        Console.WriteLine($"Wrote {stem}_box.png: the combine box is {title}.");
+        return box != null && Shields.CanJoin(sword, shield) ? 0 : 1;
+    }
+
     /// <summary>A new armour piece for <paramref name="slot"/>, at the given rarity.</summary>
     internal static ItemDefinition nhg(EquipSlot slot, Rarity rarity = Rarity.Common)
     {

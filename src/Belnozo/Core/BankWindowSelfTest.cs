@@ -757,7 +757,7 @@ public static class BankWindowSelfTest
                     {
                         Frame();
                         var next = ButtonNamed("NEXT")!.Value;
-                        Widgets.Click(new Vector2(next.X + next.W * 0.5f, next.Y + next.H * 0.5f), hovering: false);
+                        Widgets.Click(new Vector2(next.X + next.W * 0.5f, next.Y + next.H * 0.5f));
                     }
                     break;
                 case "shop":
@@ -811,14 +811,14 @@ public static class BankWindowSelfTest
         public void Click(string seen)
         {
             Frame();
-            Widgets.Click(Seen[seen], hovering: false);
+            Widgets.Click(Seen[seen]);
             Frame();
         }
 
         public void ClickAt(Vector2 position)
         {
             Frame();
-            Widgets.Click(position, hovering: false);
+            Widgets.Click(position);
             Frame();
         }
 

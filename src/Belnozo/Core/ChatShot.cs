@@ -52,7 +52,7 @@ internal static class ChatShot
         string scratch = Path.Combine(Path.GetTempPath(), "belnozo_chatshot_" + Guid.NewGuid());
         // SuppressWildSpawns keeps creatures from appearing, so the frame holds only the scene's
         // players.
-        var entities = new EntityManager(world, new ItemDatabase(scratch, createMissing: true), seed: 7)
+        var entities = new EntityManager(world, new ItemDatabase(scratch, true), seed: 7)
             { SuppressWildSpawns = true };
 
         var me = new Player();
@@ -79,7 +79,7 @@ internal static class ChatShot
                 if (mode == "typing")
                 {
                     // Scrolled back, then a whisper typed glyph by glyph.
-                    chat.OnScroll(y: 2f);
+                    chat.OnScroll(wheel: 2f);
                     foreach (char c in "/w ashfell-9 meet me at the well by the old mill - bring the flax, "
                                      + "and the spare cart if you can find it")
                         chat.OnCharacter(c);

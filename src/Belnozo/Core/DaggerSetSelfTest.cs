@@ -672,16 +672,16 @@ public static class DaggerSetSelfTest
         var all = ForgeScreen.ReadoutRows(design);
         // Rule rows whose label holds UNDER come first as label, value and suffix, then the labels
         // of every non-rule row, which hold the title.
-        return all.Where(r => r.Rule == ForgeScreen.RuleMark.Rule && r.Label.Contains("UNDER")).Select(r => $"{r.Label} {r.Value} {r.Suffix}".TrimEnd())
-            .Concat(all.Where(r => r.Rule != ForgeScreen.RuleMark.Rule).Select(r => r.Label)).ToArray();
+        return all.Where(r => r.Rule != ForgeScreen.RuleTone.None && r.Label.Contains("UNDER")).Select(r => $"{r.Label} {r.Value} {r.Suffix}".TrimEnd())
+            .Concat(all.Where(r => r.Rule == ForgeScreen.RuleTone.None).Select(r => r.Label)).ToArray();
     }
 
     // G6
     internal static string ComboIds(ItemDefinition? weapon)
         => string.Join(" > ", PoseSheet.ComboOf(weapon).Select(b => $"{b.Set}:{b.Name}"));
 
-    private static readonly BodyContext Standing = new(speed01: 0f, falling: false, airborne: false);
-    private static readonly BodyContext Sprinting = new(speed01: 1f, falling: false, airborne: false);
+    private static readonly BodyContext Standing = new(0f, false, false);
+    private static readonly BodyContext Sprinting = new(1f, false, false);
 
     private static bool G6PoseSheet()
     {

@@ -50,7 +50,7 @@ public static class DeathSelfTest
                 return Say($"    the grave holds {stripped.Count} things");
 
             var keeper = new GraveKeeper();
-            var grave = keeper.Dig(new Vector3(10, 64, 10), facing: 1, stripped, buried, gameHour: 0);
+            var grave = keeper.Dig(new Vector3(10, 64, 10), turn: 1, stripped, buried, 0);
 
             if (grave is null || keeper.All.Count != 1) return Say("    no grave was dug");
             // Digging with no items and no coins must return null, so an empty grave is never
@@ -110,7 +110,7 @@ public static class DeathSelfTest
             var (player, _) = Kitted(out _, out _, out _, out _);
             var stripped = Game.StripForTheGrave(player, out int buried);
             var keeper = new GraveKeeper();
-            keeper.Dig(new Vector3(3.5f, 70, -9.5f), facing: 2, stripped, buried, gameHour: 12);
+            keeper.Dig(new Vector3(3.5f, 70, -9.5f), turn: 2, stripped, buried, 12);
 
             var save = new SaveData
             {
@@ -263,7 +263,7 @@ public static class DeathSelfTest
             var saved = CombatTuning.Swap(new CombatConfig { EquipTierGate = true });
             try
             {
-                var items = new ItemDatabase(Paths.Items, autoWriteDocs: true);
+                var items = new ItemDatabase(Paths.Items, true);
                 items.Load();
                 var sword = items.Find("stone_shortsword")?.Clone();
                 // Demands returning null means the sword has no gate, and then the check below

@@ -71,7 +71,7 @@ internal static class DialogueShot
             // Press the one choice asked for, where it ACTUALLY is - on this
             // person, at this slot, as it is drawn now.
             (DialogueScreen.Choice Option, float Y) shown = box.DrawnForChecks
-                .FirstOrDefault(r => r.Option.Label == ask);
+                .FirstOrDefault(r => r.Choice.Label == ask);
             // The click lands at x 145, one pixel below the drawn row's top; the row must come
             // from the frame already drawn, since DrawnForChecks reflects the last Draw.
             if (shown.Option is null || !widgets.Click(new Vector2(145f, shown.Y + 1), false))

@@ -44,7 +44,7 @@ public static partial class DrawnStruckSelfTest
         /// <summary>Where the player stood once settled: the middle the checks place bodies around.</summary>
         public readonly Vector3 Centre;
 
-        public Yard(ItemDefinition? weapon)
+        public Yard(ItemDefinition? weapon = null)
         {
             _previousSink = Sfx.Override;
             Sfx.Override = new Hush();

@@ -11,6 +11,133 @@ namespace Belnozo.Core;
 
 public static partial class DrawnStruckSelfTest
 {
+    /// <summary>
+    /// Every check of the suite: the loose ones in the order their pieces stand, then the three
+    /// fixes' own sections. The result is the number that failed, as Program sums it.
+    /// </summary>
+    public static int Run() =>
+        Check("a fighting pose must not be drawn over a channel animation that keys the limbs itself", FightingPoseLeavesWhatIsNotItsOwn)
+        + Check("every smash pose the helper hands the game stands, and every cut strike's interrupted pose does - and the helper hands the game what the contact pass reports, exactly", SmashPosesAreSmashPose)
+        + Check("the smash's shape, at the impact and in the held recovery: a blade points down and ahead of the feet, the axe's haft lies level or below, its far end ahead of the feet", SmashBladePointsDownAheadOfTheFeet)
+        + Check("a smash cue's body is its blow's: its legs are the keys, the body drops by the blow's own measure, never the walk's stride", SmashLegsAndDrop)
+        + Check("the smash's seams: the gather starts on the carry and on the blow it cut short, gather, dive and impact meet, a short dive lands without a jump, and the recovery ends on the carry or the guard", SmashJoinsWhatComesBeforeAndAfter)
+        + Check("the smash carries the weapon's weight", SmashCarryWeight)
+        + Check("the pose sheet's states render", SheetStatesRender)
+        + Check("the hit test strikes what the table says", HitTestStrikesTheTable)
+        + Check("a real held chain strikes once per blow", RealChainStrikesOncePerBlow)
+        + Check("the old swing curves are gone", OldCurvesAreGone)
+        + Check("the hit test samples what the rig draws", HitTestSamplesWhatTheRigDraws)
+        + Check("the sample the hit test makes of the swing does not depend on the blow that played before it", SampleDoesNotDependOnTheStart)
+        + Check("the blade surface draws where the hit test says: the origin is the drawn displacement", OriginIsTheDrawnDisplacement)
+        + Check("the blows stay out of the floor", BlowsStayOutOfTheFloor)
+        + Check("the tables alone stay out of the floor", TablesAloneStayOutOfTheFloor)
+        + Check("D8 the blow's guard sees the weapon's silhouette", BlowGuardSeesTheSilhouette)
+        + Check("D8 the guard's edge silhouette keeps the model's own lowest point at every attitude", EdgeCornersKeepTheLowestPoint)
+        + Check("D8 no shipped melee weapon's solid goes into the floor beyond the allowance at any attitude the game draws it in", EveryShippedWeaponStaysOutOfTheFloor)
+        + Check("D8 every shipped blade is a continuous motion across every blow of every wind-up length", ShippedBladesDoNotPop)
+        + RunFixA()
+        + RunFix4R()
+        + RunFixB();
+
+    /// <summary>One frame at 60 Hz.</summary>
+    private const float Frame60 = 1f / 60f;
+
+    // A weapon on the floor: which item it is. The rest of the record stands in its other part.
+    private sealed partial record FloorWeapon
+    {
+        public string Id { get; init; }
+        public ItemDefinition Item { get; init; }
+
+        public FloorWeapon(string id, ItemDefinition item, Kit kit, SwingSet set, float lengthMetres)
+        {
+            Id = id;
+            Item = item;
+            Kit = kit;
+            Set = set;
+            LengthMetres = lengthMetres;
+        }
+    }
+
+    private static string Name(SwingSet set, int blow) => $"{set}.{blow + 1} {SwingContact.BlowName(set, blow)}";
+
+    /// <summary>The angle between two directions, in radians.</summary>
+    private static float AngleBetween(Vector3 a, Vector3 b) =>
+        MathF.Acos(Math.Clamp(Vector3.Dot(Vector3.Normalize(a), Vector3.Normalize(b)), -1f, 1f));
+
+    /// <summary>The angle of the turn that takes one drawn attitude to the other, in radians.</summary>
+    private static float RotationAngle(Matrix4x4 a, Matrix4x4 b)
+    {
+        // Decomposed, so a weapon drawn at its own scale turns by its rotation alone.
+        Matrix4x4.Decompose(a, out _, out Quaternion qa, out _);
+        Matrix4x4.Decompose(b, out _, out Quaternion qb, out _);
+        return 2f * MathF.Acos(Math.Clamp(MathF.Abs(Quaternion.Dot(qa, qb)), 0f, 1f));
+    }
+
+    /// <summary>Every swing set, in the enum's order.</summary>
+    private static readonly SwingSet[] Sets = Enum.GetValues<SwingSet>();
+
+    /// <summary>Every blow of every set's table.</summary>
+    private static IEnumerable<(SwingSet set, int blow)> EveryBlow()
+    {
+        foreach (SwingSet set in Sets)
+            for (int blow = 0; blow < SwingContact.BlowCount(set); blow++)
+                yield return (set, blow);
+    }
+
+    /// <summary>How many blows all the sets' tables hold together.</summary>
+    private static int BlowTotal => EveryBlow().Count();
+
+    /// <summary>How many of those blows are spins.</summary>
+    private static int SpinBlowCount => EveryBlow().Count(b => SwingContact.Table(b.set)[b.blow].Spins);
+
+    /// <summary>
+    /// Where a blow is cut in the checks: at its wind-up key, its impact and 0.9 - and a spin also
+    /// where its turn first reaches each of the pocket turns, so it is cut facing aside and away.
+    /// </summary>
+    private static IEnumerable<float> CutPoints(SwingSet set, int blow)
+    {
+        yield return SwingContact.WindFraction(set, blow);
+        yield return SwingContact.ImpactFraction(set, blow);
+        yield return 0.9f;
+        if (!SwingContact.Table(set)[blow].Spins) yield break;
+
+        CombatConfig tuning = CombatTuning.Current;
+        const int Steps = 240;
+        float start = SwingContact.Sample(set, blow, 0f, default, 0f, tuning).Turn;
+        int next = 0;
+        for (int i = 0; i <= Steps && next < WideSweepSelfTest.PocketTurns.Length; i++)
+        {
+            float p = i / (float)Steps;
+            float share = MathF.Abs(SwingContact.Sample(set, blow, p, default, 0f, tuning).Turn - start) / MathF.Tau;
+            for (; next < WideSweepSelfTest.PocketTurns.Length && share >= WideSweepSelfTest.PocketTurns[next]; next++)
+                yield return p;
+        }
+    }
+
+    /// <summary>One check: its line, pass or FAIL; a throw fails it. 0 or 1, so the sections sum.</summary>
+    private static int Check(string name, Func<bool> test)
+    {
+        bool passed;
+        try
+        {
+            passed = test();
+        }
+        catch (Exception exception)
+        {
+            Console.WriteLine("    threw " + exception.GetType().Name + ": " + exception.Message);
+            passed = false;
+        }
+        Console.WriteLine("  " + (passed ? "pass" : "FAIL") + "  " + name);
+        return passed ? 0 : 1;
+    }
+
+    /// <summary>Prints why a check failed and fails it, in one expression.</summary>
+    private static bool Fail(string why)
+    {
+        Console.WriteLine("    " + why);
+        return false;
+    }
+
     // ---- A fighting cue gives over to what keys the limbs itself ------------
 
     /// <summary>

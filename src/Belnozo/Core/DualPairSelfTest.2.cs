@@ -250,4 +250,6 @@ public static partial class DualPairSelfTest {
 
         return Report(bad);
     }
+    /// <summary>The test's own handle zone for a sword: the bottom six rows, whatever the blade's length.</summary>
+    private static bool InHandleZone(int x, int y) => y < 6;
 }

@@ -57,7 +57,7 @@ public static partial class DualPairSelfTest
                         length = blade.Count == 0 ? 0 : blade.Max() - blade.Min() + 1;
                         lengthRows = 22;
                         if (design.HandleRows != 6) issues.Add($"{item.Id}'s handle band is {design.HandleRows} rows, not 6");
-                        if (cells.Any(c => design.IsHandleCell(c.x, c.y) != (c.y < 6)))
+                        if (cells.Any(c => design.IsHandleCell(c.X, c.Y) != (c.Y < 6)))
                             issues.Add($"{item.Id}'s handle is not its bottom 6 rows");
                     }
                     else

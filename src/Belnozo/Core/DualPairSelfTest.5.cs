@@ -169,7 +169,7 @@ public static partial class DualPairSelfTest
             // 11-wide grid moves 2 columns, and integer division rounds an odd growth down.
             int shift = (reopened.Width - payload.Width) / 2;
             HashSet<(int X, int Y, ForgeLayer Layer, ForgeMaterial Material)> saidCells =
-                new(CellsOf(payload).Select(c => (c.X + shift, c.Y, c.Layer, c.Material)));
+                new(CellsOf(payload).Select(c => (c.x + shift, c.y, c.layer, c.material)));
             HashSet<(int X, int Y, ForgeLayer Layer, ForgeMaterial Material)> reopenedCells =
                 new(reopened.FilledCells());
             var lost = saidCells.Where(c => !reopenedCells.Contains(c)).ToList();

@@ -238,7 +238,7 @@ public static partial class DualPairSelfTest
                 int wage = TradeScreen.BuybackOf(sold);
                 // One item, one buy-back, whether it was sold from the hand or from
                 // a bag square.
-                int count = TradeScreen.Sell(who, sold);
+                int count = TradeScreen.Sell(who, sold, 1);
                 string from = twoHeld ? "from the hand" : "from a bag square";
                 if (count != 1) failures.Add($"a pair sold {from} sold {count}, not 1");
                 if (who.Coins != before + wage) failures.Add($"a pair sold {from} paid {who.Coins - before}c, not its buy-back {wage}c");

@@ -117,11 +117,11 @@ public static partial class DualPairSelfTest
             var fresh = new ForgeDesign(ForgeWeaponKind.Axe);
             var freshCells = fresh.FilledCells().ToList();
             if (freshCells.Count != 4
-                || !freshCells.All(c => c.x == 1 && c.layer == ForgeLayer.Middle
-                    && fresh.At(c.x, c.y, c.layer) is { IsCore: true })
-                || !Enumerable.Range(0, 4).All(y => freshCells.Any(c => c.y == y)))
+                || !freshCells.All(c => c.X == 1 && c.Layer == ForgeLayer.Middle
+                    && fresh.At(c.X, c.Y, c.Layer) is { IsCore: true })
+                || !Enumerable.Range(0, 4).All(y => freshCells.Any(c => c.Y == y)))
             {
-                bad.Add($"a fresh axe holds {freshCells.Count} cells (rows {string.Join(",", freshCells.Select(c => c.y).Distinct().Order())}), not the 4-row core on column 1 rows 0-3");
+                bad.Add($"a fresh axe holds {freshCells.Count} cells (rows {string.Join(",", freshCells.Select(c => c.Y).Distinct().Order())}), not the 4-row core on column 1 rows 0-3");
             }
 
             var micro = MicroBladeFixture.Axe(ForgeMaterial.Iron);

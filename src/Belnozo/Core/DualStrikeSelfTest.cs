@@ -130,7 +130,7 @@ public static class DualStrikeSelfTest
             Sfx.Override = Sounds;
             // Each yard gets its own item database under a fresh temp folder, so runs never share
             // stored items.
-            Entities = new EntityManager(new VoxelWorld(null, 4242), new ItemDatabase(_scratch, fresh: true), 7)
+            Entities = new EntityManager(new VoxelWorld(null, 4242), new ItemDatabase(_scratch, true), 7)
             {
                 SuppressWildSpawns = true,
             };

@@ -28,11 +28,11 @@ internal static class FarmCardShot
         float rot = (float)FarmKeeper.RotAfter.TotalSeconds;
         var rows = new (string Label, CropReading Reading)[]
         {
-            ("GROWING", new CropReading(CropKind.Corn, Growth: 750f, Maturity: 1800f, Rotted: null, RotTime: 0f, Tended: true)),
+            ("GROWING", new CropReading(CropKind.Corn, 750f, 1800f, null, 0f, true)),
             ("RIPE, PUBLIC", new CropReading(CropKind.Corn, 0f, 1800f, rot - 60f, rot, true)),
             ("40% OF ITS DAY", new CropReading(CropKind.Corn, 0f, 1800f, rot * 0.4f, rot, true)),
             ("LAST HOURS", new CropReading(CropKind.Corn, 0f, 1800f, rot * 0.08f, rot, true)),
-            ("RIPE, HOMESTEAD", new CropReading(CropKind.Corn, 0f, 1800f, Rotted: null, RotTime: 0f, Tended: true)),
+            ("RIPE, HOMESTEAD", new CropReading(CropKind.Corn, 0f, 1800f, null, 0f, true)),
         };
 
         const float colW = 248f;           // generous, so five card glyphs do not sit on each other

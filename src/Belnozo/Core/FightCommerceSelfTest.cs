@@ -336,7 +336,7 @@ public static class FightCommerceSelfTest
                 var card = new HomeDeedScreen(widgets);
                 // The deed card is opened with the price 1250 and 5000 credit. The check needs
                 // only that it draws; the numbers themselves are not asserted.
-                card.Open(sign, 1250, owned: false, credit: 5000);
+                card.Open(sign, 1250, owned: false, coins: 5000);
                 if (Screen(() => card.Draw(1920, 1080)).Contains("NOT NOW - THE FIGHT IS ON", StringComparison.Ordinal))
                     return Say("    the deed card says the words before a fight refused anything");
                 card.Say("NOT NOW - THE FIGHT IS ON");
@@ -344,7 +344,7 @@ public static class FightCommerceSelfTest
                     return Say("    the deed card does not say the words it was told to");
                 // Reopening must clear a note set by Say. The check would fail if the words
                 // outlived the next Open.
-                card.Open(sign, 1250, owned: false, credit: 5000);
+                card.Open(sign, 1250, owned: false, coins: 5000);
                 if (Screen(() => card.Draw(1920, 1080)).Contains("NOT NOW - THE FIGHT IS ON", StringComparison.Ordinal))
                     return Say("    the deed card still says the words when it is opened again");
                 // The properties tab: its hint line shows the words until the tab is

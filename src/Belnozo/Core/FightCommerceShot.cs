@@ -168,7 +168,7 @@ internal static class FightCommerceShot
         {
             // The first carried item goes into the basket with a count of 1.
             screen.FillForChecks(player.Inventory.Items.Take(1).Select(i => (i, 1)),
-                new ap<System.ValueTuple<int, int>>((0, 1)));
+                new SingleItemList<System.ValueTuple<int, int>>((0, 1)));
             // One frame is drawn with the basket filled before it is confirmed. The frame after
             // the confirm shows the counter's answer.
             Frame();

@@ -139,7 +139,7 @@ public static class FightXpSelfTest
                 return full;
             }
 
-            int Kill(string fight) => FightXp.Kills(fight, at, pois, mobs).Sum(k => k.Experience);
+            int Kill(string fight) => FightXp.Kills(fight, at, pois, mobs).Sum(k => k.Reward);
         });
 
         failed += Check("paying a fight is banking its kills one by one through Player.BankKill,"
@@ -236,7 +236,7 @@ public static class FightXpSelfTest
             // A fresh temporary folder per run keeps the item database from reading or sharing
             // another run's files.
             var scrolls = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_fightxp_"
-                + Guid.NewGuid()), loadDisk: true);
+                + Guid.NewGuid()), true);
             // Wild spawns are suppressed so the only mobs and texts are the wolves added here.
             var entities = new EntityManager(container, scrolls, 7) { SuppressWildSpawns = true };
             var ring = WorldRings.MobScalesAt((int)at.X, (int)at.Z);
@@ -354,7 +354,7 @@ public static class FightXpSelfTest
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
 
-            int Solo(string fight) => FightXp.Kills(fight, at, pois, mobs).Sum(k => k.Experience);
+            int Solo(string fight) => FightXp.Kills(fight, at, pois, mobs).Sum(k => k.Reward);
 
             MobKind KindOf(string design) => MobKind.FromBlueprint(mobs.Find(design)!);
         });

@@ -52,7 +52,7 @@ public static class FishermanHutSelfTest
                     // Remembered only for the report, so a failure shows which sweep step planned
                     // the hut.
                     site = t;
-                    var made = source.PlanStory(hut.Turned(turn), siteX, siteZ);
+                    var made = source.PlanStory(hut.Turned(turn), siteX, siteZ, vetted: true);
                     plan = made?.OfType<PoiFeature>().FirstOrDefault();
                 }
 

@@ -465,7 +465,7 @@ public static class FlaxMillSelfTest
                     // ToUpperInvariant form.
                     bool Drawable(string words) => words == words.ToUpperInvariant()
                         && words.All(c => c == ' ' || Rendering.BitmapFont.IndexOf(c) != blank);
-                    foreach (var line in Intro.Journey.FarLandsLines.Concat(Intro.Journey.LinenLines).Concat(Intro.Journey.JacketLines).Append(Intro.Journey.WrenCalls))
+                    foreach (var line in Intro.Journey.FarLandsLines.Concat(Intro.Journey.LinenLines).Concat(Intro.Journey.JacketLines).Concat(Intro.Journey.WrenCalls))
                         foreach (var words in new[] { line.Text, line.Reply })
                             if (!Drawable(words)) return Say("    the font cannot draw: " + words);
 

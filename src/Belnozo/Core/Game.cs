@@ -467,6 +467,7 @@ public sealed partial class Game : IDisposable
                 LaunchProgress.Plan[(int)LaunchProgress.Step.World].Line);
             _screen = Screen.None;
             SetMouseCaptured(true);
+            if (Probe != null) StartProbe();
         }
         else
         {

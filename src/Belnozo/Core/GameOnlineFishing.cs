@@ -16,7 +16,6 @@ namespace Belnozo.Core;
 /// session's word on the line, the kitchen and the residents heard each frame.</summary>
 public sealed partial class Game
 {
-
 	/// <summary>One line's fishing flow: the cast is asked of the host first, then the shadows arrive from the
 	/// host's clock and the verdict at the landing. Live only while joined.</summary>
 	private bool OnlineFishingLive => this.Online && OnlineInPlay && _online is { Now: OnlineSession.Phase.Joined };

@@ -26,7 +26,7 @@ internal static class GroupShot
         // The mode: "open" opens the chat input line, "dead" shows one member dead, "quest" adds an
         // objective card; anything else leaves the chat box idle.
         string mode = args.Length > 0 ? args[^1].ToLowerInvariant() : "";
-        ItemDatabase items = new ItemDatabase(Paths.Items, writeFiles: true);
+        ItemDatabase items = new ItemDatabase(Paths.Items, true);
         items.Load();
         MobDatabase mobs = new MobDatabase(Paths.Mobs);
         mobs.Load();
@@ -44,8 +44,8 @@ internal static class GroupShot
         string contentPath = Path.Combine(Path.GetTempPath(), "belnozo_partyshot_" + Guid.NewGuid());
         EntityManager entities = new EntityManager(
             world,
-            new ItemDatabase(contentPath, writeFiles: true),
-            dropSeed: 7)
+            new ItemDatabase(contentPath, true),
+            seed: 7)
         { SuppressWildSpawns = true };
         Player bystander = new Player();
         ui.Begin(width, height);

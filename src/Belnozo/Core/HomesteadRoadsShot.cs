@@ -131,7 +131,7 @@ internal static class HomesteadRoadsShot
         UiShot.Write(ui, Width, Height, outPath, null);
 
         // A close look at the first bend the advice found, or at the corner when it found none.
-        var bend = advice.Bends.Count > 0 ? advice.Bends[0] : at(-44, 3);
+        (int x, int z) bend = advice.Bends.Count > 0 ? advice.Bends[0] : at(-44, 3);
         screen.EditViewForChecks.SetCentre(new System.Numerics.Vector3(bend.x + 0.5f,
             screen.GroundForChecks(bend.x, bend.z) * 1.5f, bend.z + 0.5f));
         screen.EditViewForChecks.Zoomed(3.2f);

@@ -40,13 +40,13 @@ internal static partial class HomesteadSelfTest
                 "quarters of what a smaller room can give - clear of every " +
                 "piece, looking across open floor at the door - and the " +
                 "structure and its forge design say the same spot",
-                () => HomesteadSelfTest.DrafterTest.ChairChecks())
+                () => HomesteadSelfTest.DrafterFreeOfTheTable())
             + Check("E at the table is never answered by the drafter (QV): " +
                 "from everywhere in reach of the table (4.5 blocks of its " +
                 "middle, on the floor), looking at any part of it, the talk " +
                 "ray - a villager under the crosshair wins E before any bench " +
                 "- never finds him; and it does find him when he is looked at",
-                () => HomesteadSelfTest.DrafterTable.ECheck())
+                () => HomesteadSelfTest.TaskingDoesNotGoToTheCrowd())
             + Check("the pencil hand is AT THE BOARD (QV): through the real " +
                 "rig and the real clips, at the table's front the right hand " +
                 "is a hand's reach from the rim and between a pencil's lean " +
@@ -54,7 +54,7 @@ internal static partial class HomesteadSelfTest
                 "read from the table's own cells) - at the ready pose and at " +
                 "every moment of a stroke - and it crosses the board, left to " +
                 "right, over its width",
-                () => HomesteadSelfTest.DrafterTable.PenCheck())
+                () => HomesteadSelfTest.TheDraftingPosesWork())
             + Check("the game stands the player where the staging says " +
                 "(QV, by the text): StandAtOwnBench asks the staging for the " +
                 "stance - the stand, the facing and the camera's view - and " +
@@ -62,7 +62,7 @@ internal static partial class HomesteadSelfTest
                 "body fit' and 'has the camera air' as the body and the " +
                 "camera do, and the pinned lines of the old stance are still " +
                 "the ones that run for a job bench",
-                () => HomesteadSelfTest.StanceInGame())
+                () => HomesteadSelfTest.StandingAtTheBenchIsStaged())
             + Check("the table's stance holds where the ground is not the " +
                 "office's (QV review): a front walled in is stood at from the " +
                 "side the player came from, pushed out until the body fits; a " +
@@ -70,14 +70,14 @@ internal static partial class HomesteadSelfTest
                 "body that fits nowhere stays where it stood - each clear of " +
                 "the table, on its ground after the body's own falls, looking " +
                 "at the table, with the camera behind it in clear air",
-                () => HomesteadSelfTest.TableStanceGround())
+                () => HomesteadSelfTest.CheckBenchStance())
             + Check("the game finds the table's turn in the prop list (QV " +
                 "review): the prop of the table's asset that stands exactly at " +
                 "the bench's middle gives its quarter turns, whatever else is " +
                 "listed - another piece at the same spot, the same asset " +
                 "elsewhere, the id spelled in capitals - and a table that is " +
                 "not listed is turn 0",
-                () => HomesteadSelfTest.TableTurnFinds());
+                () => HomesteadSelfTest.CheckTableTurn());
 
     /// <summary>
     /// Pins the drafting table's wiring by reading the game's own source text. Each fragment must
@@ -383,7 +383,7 @@ internal static partial class HomesteadSelfTest
         // Starting from 0 gives the whole sum type int. Each section returns its number of
         // failures.
         var failed = 0 + EditParity() + EditPlacement() + EditOffice() + EditScreen() + EditWiring()
-            + EditReview() + EditPopup() + EditWorld() + EditWorldScreen() + EditWorldWiring() + EditWorldReview();
+            + EditReview() + EditPopup() + EditWorld() + EditWorldScreen() + EditWorldWiring() + EditWorldReviewPieces();
         if (_editSkipped > 0)
         {
             // BW_HS_ONLY is named when it is set. Otherwise the skips are blamed on BW_HS_RECORD,

@@ -125,7 +125,7 @@ internal static partial class HomesteadSelfTest
                 "THE FARM PLOT TOOL IS ON THE RAIL (HR35): the rail of the edit lists PIECES first and FARM PLOTS " +
                 "after them in the order of the tools - with the tools of the packages that have landed - and the " +
                 "tool is the one the rail arms",
-                PlotsOrder)
+                PlotToolSitsOnRail)
             + PlotsRoomCheck(
                 "THE HINT SAYS WHY A CELL CANNOT BE TILLED, THE LIBRARY LISTS THE FIELDS, THE BRUSH IS ON THE STRIP " +
                 "(HR35): over a cell off the owner's land the hint line is red with IT MUST STAND ON YOUR LAND, " +
@@ -133,20 +133,20 @@ internal static partial class HomesteadSelfTest
                 "the reserve, it is clear; fields apart are listed, a press on a row puts the view on that field " +
                 "(the founder is not the origin: the view goes where the field IS), and a press on the strip over " +
                 "the list switches TILL and LIFT",
-                PlotsInformation)
+                PlotHintsAndFieldList)
             + PlotsRoomCheck(
                 "THE FIELDS ARE DRAWN WITHIN THE BUDGET AND THE CANVAS (HR15, HR79): a field the size of a square " +
                 "is one rectangle of about six hundred quads at the finest cell, a comb of four thousand separate " +
                 "runs stays well under the renderer's cap with the land's patch still under its quarter, and no " +
                 "slanted face or line lies outside the land's window pulled all the way out or zoomed all the way " +
                 "in; a box in hand is in hand until it is let go",
-                PlotsBudget)
+                PlotDrawingStaysInBudget)
             + PlotsRoomCheck(
                 "A FIELD IS WHAT IS JOINED EDGE TO EDGE (HR35): of the runs in the plan, a block, an L, a ring " +
                 "round a hole, a stair of two-wide steps and two rows that overlap at one column are one field " +
                 "each; two runs that only meet at a corner, or lie a row apart, are two; and the sweep of one row " +
                 "against the row above it joins every run it overlaps and none it misses",
-                PlotsAdjacency);
+                PlotFieldsCountedAsShapes);
 
     /// <summary>A picture of the plot tool: a rigged land's page is opened, fields are dragged and part of one lifted, a box is held under the cursor, and UiShot draws it to path.</summary>
     private static void PlotsShot(string path)

@@ -25,13 +25,13 @@ namespace Belnozo.Core
                 runs.Add(new CellRun(100, 190, 30));           // a run that leaves the land: cut at its edge
                 runs.Add(new CellRun(300, 5, 10));             // a run off the land: dropped
                 var record = PlotsRecAt(ox, oz, [.. runs], new[] { new Lattice(0, 0) });
-                List<WorldFeature> laid = HomesteadPlanner.Plan(record, world, ShippedPlans.Instance, withLots: false);
+                List<WorldFeature> laid = HomesteadPlanner.Plan(record, world, ShippedPlans.Instance);
                 List<FarmPlotFeature> fields = laid.OfType<FarmPlotFeature>().ToList();
                 if (fields.Count != 1) return Say($"    {fields.Count} farm plot features were laid, one wanted");
                 FarmPlotFeature field = fields[0];
                 // The field comes after the squares and before the props.
                 int index = laid.IndexOf(field);
-                // With withLots false the planner lays only squares, then the field, then props,
+                // With no building, road or wall on the record the planner lays only squares, then the field, then props,
                 // so the field's index must equal the square count and the last feature must be a
                 // prop.
                 if (!laid.Take(index).All(f => f is HomesteadSquareFeature) || index != record.Squares.Count
@@ -50,9 +50,9 @@ namespace Belnozo.Core
                         int column = r.X0 + i;
                         // The expected set applies the same cut the planner must: a column counts
                         // only when both its x and its row fall inside the square of
-                        // HomesteadRecord.Size, so the run at column 300 adds nothing and the run
+                        // WildBook.Span, so the run at column 300 adds nothing and the run
                         // at column 190 keeps only the columns below the size.
-                        if (column >= 0 && column < HomesteadRecord.Size && r.Z >= 0 && r.Z < HomesteadRecord.Size) { want.Add((ox + r.X0 + i, oz + r.Z)); }
+                        if (column >= 0 && column < WildBook.Span && r.Z >= 0 && r.Z < WildBook.Span) { want.Add((ox + r.X0 + i, oz + r.Z)); }
                     }
                 var random = new Random(53);
                 for (int i = 0; i < 160; i++)                      // the footprint and its surroundings, with hits more likely
@@ -71,22 +71,22 @@ namespace Belnozo.Core
                 if (field.Bounds != new RectI(ox + 10, oz + 20, ox + 199, oz + 100) || field.Contains(ox + 200, oz + 100) || !field.Contains(ox + 199, oz + 100))
                     return Say($"    the field's bounds are {field.Bounds}, not the runs' cut to the square");
                 // A record whose footprint has no field plans none, and the plan is value-equal, so the diff is no change.
-                IReadOnlyList<WorldFeature> bare = HomesteadPlanner.Plan(PlotsRecAt(ox, oz, Array.Empty<CellRun>(), new[] { new Lattice(0, 0) }), world, ShippedPlans.Instance, withLots: false);
+                IReadOnlyList<WorldFeature> bare = HomesteadPlanner.Plan(PlotsRecAt(ox, oz, Array.Empty<CellRun>(), new[] { new Lattice(0, 0) }), world, ShippedPlans.Instance);
                 if (bare.OfType<FarmPlotFeature>().Any()) return Say("    a record with no field laid one");
-                FeatureSwap? same = FeatureSwap.Diff(laid, HomesteadPlanner.Plan(record, world, ShippedPlans.Instance, withLots: false));
+                FeatureSwap? same = FeatureSwap.Diff(laid, HomesteadPlanner.Plan(record, world, ShippedPlans.Instance));
                 // Diff may return null for equal plans; either null or a swap without changes
                 // passes.
                 if (same != null && same.Changes) return Say("    the same record planned twice is a change");
                 // Runs wholly off the land are dropped, so the record plans no field.
                 return !HomesteadPlanner.Plan(PlotsRecAt(ox, oz,
-                    [new CellRun(250, 0, 20), new CellRun(10, 300, 20)], new[] { new Lattice(0, 0) }), world, ShippedPlans.Instance, withLots: false)
+                    [new CellRun(250, 0, 20), new CellRun(10, 300, 20)], new[] { new Lattice(0, 0) }), world, ShippedPlans.Instance)
                     .OfType<FarmPlotFeature>().Any() || Say("    a field wholly off the land was laid");
             });
             failures += PlotsCheck("THE VALUE DIFF IS TOLD WHAT A FIELD IS (HR30): a field moved sideways remakes the two strips that came and went and one column round each (plot reach 1) - two rectangles, nothing solid goes or comes - a field taken away remakes its own rectangle and a column round it, the same field again is no change, and the diff never LISTS a field's columns to compare it (the planner said what it is)", delegate
             {
                 TerrainGenerator world = EngineWorld();
                 List<WorldFeature> Laid(CellRun[] runs) =>
-                    HomesteadPlanner.Plan(PlotsRecAt(4000, -2000, runs, new[] { new Lattice(0, 0) }), world, ShippedPlans.Instance, withLots: false);
+                    HomesteadPlanner.Plan(PlotsRecAt(4000, -2000, runs, new[] { new Lattice(0, 0) }), world, ShippedPlans.Instance);
                 static RectI Strip(int fromX, int toX) =>
                     new RectI(4000 + fromX - 1, -1981, 4000 + toX + 1, -1950);
                 List<WorldFeature> atOrigin = Laid(PlotsBox(20, 20, 40, 30).ToArray());          // x 20..59
@@ -199,8 +199,8 @@ namespace Belnozo.Core
                 const int Side = 6;
                 // The search keeps 24 columns from every edge of the square and steps by 6, so the
                 // six-by-six block and its one-column ring stay inside the square.
-                for (int offZ = 24; offZ < HomesteadRecord.Size - 24 && spot == null; offZ += 6)
-                    for (int offX = 24; offX < HomesteadRecord.Size - 24 && spot == null; offX += 6)
+                for (int offZ = 24; offZ < WildBook.Span - 24 && spot == null; offZ += 6)
+                    for (int offX = 24; offX < WildBook.Span - 24 && spot == null; offX += 6)
                     {
                         bool all = true;
                         // The loops run from -1 to Side so the ring round the block must be
@@ -218,7 +218,7 @@ namespace Belnozo.Core
                 for (int dz = -1; dz <= Side; dz++) for (int dx = -1; dx <= Side; dx++)
                     before[(at.X + dx, at.Z + dz)] = PlotsShape(baked, at.X + dx, at.Z + dz);
                 var home = PlotsRecAt(square.MinX, square.MinZ, PlotsBox(at.X - square.MinX, at.Z - square.MinZ, Side, Side), new[] { new Lattice(0, 0) });
-                baked.Features.SetLayer(home.LayerKey, HomesteadPlanner.Plan(home, baked, ShippedPlans.Instance, withLots: false));
+                baked.Features.SetLayer(home.LayerKey, HomesteadPlanner.Plan(home, baked, ShippedPlans.Instance));
                 for (int dz = -1; dz <= Side; dz++) for (int dx = -1; dx <= Side; dx++)
                 {
                     ColumnShape now = PlotsShape(baked, at.X + dx, at.Z + dz), was = before[(at.X + dx, at.Z + dz)];
@@ -250,7 +250,7 @@ namespace Belnozo.Core
                 // Planting outside the field must fail and leave the pack at two.
                 return !keeper.Plant(hand, CropKind.Corn, at.X + 7, 90, at.Z + 2, pack) && pack.Count == 2 || Say("    a seed went into the ground beside the field");
             });
-            failures += PlotsCheck("A FIELD IS DIRT IN THE VOXELS WHEN IT IS LAID, AND THE LAND AGAIN WHEN IT IS LIFTED (HR30, HR53, K1 deviation 20): in a world streamed from the fixture seed, committing a homestead with a field of twelve by nine makes the surface of exactly those columns dirt - the columns round them keep the surface they had - remaking only a few chunk columns; lifting the field through the same door puts back the surface each column had", PlotsVoxels);
+            failures += PlotsCheck("A FIELD IS DIRT IN THE VOXELS WHEN IT IS LAID, AND THE LAND AGAIN WHEN IT IS LIFTED (HR30, HR53, K1 deviation 20): in a world streamed from the fixture seed, committing a homestead with a field of twelve by nine makes the surface of exactly those columns dirt - the columns round them keep the surface they had - remaking only a few chunk columns; lifting the field through the same door puts back the surface each column had", PlotFieldTillsGround);
             failures += PlotsCheck("THE RULE READS THE REAL GROUND, A WHOLE SQUARE AT A TIME (HR7, HR53): a box dragged over a whole square of the fixture world - the one of its dry squares with the most water in it - tills exactly the columns the generator calls standable, leaves the water and the unstandable bare and counted, in runs the office accepts; what it costs to read forty thousand columns is told", PlotsWholeSquare);
             return failures;
         }

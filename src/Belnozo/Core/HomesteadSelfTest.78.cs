@@ -23,7 +23,7 @@ internal static partial class HomesteadSelfTest
     private sealed partial class FixedPlans : IPlanResolver
     {
         public StructureDefinition? Structure(string plan) =>
-            bcqz.FirstOrDefault(d => d.Name == plan);
+            definitions.FirstOrDefault(d => d.Name == plan);
     }
 
     private sealed class AskBox
@@ -301,7 +301,7 @@ internal static partial class HomesteadSelfTest
         /// Relative offsets are taken from the founder cell of the rig's record, e.g. (2,-1) from
         /// founder (10,20) gives (12,19).
         /// </summary>
-        public (int, int) World((int, int) rel) => (Rig.Record.FounderX + rel.Item1, Rig.Record.FounderZ + rel.Item2);
+        public (int x, int z) World((int, int) rel) => (Rig.Record.FounderX + rel.Item1, Rig.Record.FounderZ + rel.Item2);
         /// <summary>
         /// Moves the pointer before the press so the screen knows the hovered cell when the click
         /// lands, then draws one frame so the result is visible to the next check.

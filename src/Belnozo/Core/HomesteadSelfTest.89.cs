@@ -167,7 +167,7 @@ internal static partial class HomesteadSelfTest
         var road = Rec(fx, fz, (4, 100, span - 5, 100, 3));
         var roadDone = HomesteadWorks.Commit(voxels, HomesteadWorks.Prepare(generator, road, null), null, null, null);
         var roadGround = RoadsGround(generator, reach, true, 16, 48);
-        var roadChanged = ChangedChunks(standing, roadGround);
+        var roadChanged = RoadsDiffer(standing, roadGround);
         if (roadChanged.Count == 0)
         {
             return Say("    FLOOR: the road painted changes no chunk column - nothing to prove");
@@ -183,7 +183,7 @@ internal static partial class HomesteadSelfTest
         var spur = Rec(fx, fz, (4, 100, span - 5, 100, 3), (span - 20, 100, span - 20, 110, 3));
         var spurDone = HomesteadWorks.Commit(voxels, HomesteadWorks.Prepare(generator, spur, null), null, null, null);
         var spurGround = RoadsGround(generator, reach, true, 16, 48);
-        var spurChanged = ChangedChunks(roadGround, spurGround);
+        var spurChanged = RoadsDiffer(roadGround, spurGround);
         if (spurChanged.Count == 0)
         {
             return Say("    FLOOR: the spur changes no chunk column - nothing to prove");
@@ -205,7 +205,7 @@ internal static partial class HomesteadSelfTest
         // equal the snapshot taken before the road was laid.
         var upDone = HomesteadWorks.Commit(voxels, HomesteadWorks.Prepare(generator, claim, null), null, null, null);
         var upGround = RoadsGround(generator, reach, true, 16, 48);
-        var upChanged = ChangedChunks(spurGround, upGround);
+        var upChanged = RoadsDiffer(spurGround, upGround);
         if (!upChanged.IsSubsetOf(ColumnsOf(upDone.Ground, 0)))
         {
             return Say($"    taking the road up changes {upChanged.Except(ColumnsOf(upDone.Ground, 0)).Count()} chunk columns its commit does not make again");

@@ -35,7 +35,7 @@ internal static partial class HomesteadSelfTest
             assets.Load();
             Database = new BuildingDatabase(Path.Combine(Dir, "world"));
             Forge = new BuildingForgeScreen(Draw, Database, assets);
-            Shelf = new PlanShelf(Path.Combine(Dir, "shelf"), seed: 0);
+            Shelf = new PlanShelf(Path.Combine(Dir, "shelf"), owner: 0);
             Forge.ShelfForChecks(Shelf);
             Forge.Struck += () => Struck++;
             Forge.LeaveRequested += () => Left++;

@@ -24,4 +24,8 @@ public static class MayorDeskAnswer
                 : new Answer(Acts.Open, null, site);
         return new Answer(Acts.Nothing, null, null);
     }
+
+    /// <summary>The same, for an answer read straight off the wire.</summary>
+    public static Answer Of(Belnozo.Online.MayorWireOutcome outcome, bool stillThere, bool free, Func<MayorSiteView?> view)
+        => Of(new Belnozo.Online.MayorReply { Outcome = outcome }.ToResult(), stillThere, free, view);
 }

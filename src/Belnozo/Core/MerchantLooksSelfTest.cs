@@ -11,7 +11,7 @@ public static class MerchantLooksSelfTest
     public static int Run()
     {
         int failures = 0;
-        var items = new ItemDatabase(Paths.Items, seedDefaults: true); items.Load();
+        var items = new ItemDatabase(Paths.Items, true); items.Load();
         var mobs = new MobDatabase(Paths.Mobs); mobs.Load();
         var types = new NpcTypeDatabase(Paths.NpcTypes);
         if (Directory.Exists(Paths.NpcTypes)) types.Load();

@@ -36,7 +36,7 @@ public static class MobInfightSelfTest
         var world = new World.VoxelWorld(gl: null, seed: 4242);
         string temp = System.IO.Path.GetTempPath();
         string itemsDir = System.IO.Path.Combine(temp, "belnozo_infight_" + Guid.NewGuid());
-        var items = new Items.ItemDatabase(itemsDir, ensureDefaultMaterials: true);
+        var items = new Items.ItemDatabase(itemsDir, true);
         var entities = new EntityManager(world, items, seed: 7) { SuppressWildSpawns = true };
         var landing = world.FindSpawn();
 
@@ -55,7 +55,7 @@ public static class MobInfightSelfTest
             // seven spans 9 along x before the conversion to voxels.
             var at = landing + new Vector3(World.WorldScale.ToVoxels(1.5f * i), 0f,
                 World.WorldScale.ToVoxels(i % 2 == 0 ? 0.8f : -0.8f));
-            var mob = new Mob(kinds[i], at, combatLevel: 1, new Random(100 + i));
+            var mob = new Mob(kinds[i], at, tier: 1, new Random(100 + i));
             entities.AddMobForChecks(mob);
             mobs.Add(mob);
         }

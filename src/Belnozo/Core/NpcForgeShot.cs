@@ -32,7 +32,7 @@ namespace Belnozo.Core
             var widgets = new Widgets(ui);
 
             var mobs = new MobDatabase(Paths.Mobs); mobs.Load();
-            var items = new ItemDatabase(Paths.Items, loadBundled: true); items.Load();
+            var items = new ItemDatabase(Paths.Items, true); items.Load();
             var types = new NpcTypeDatabase(Paths.NpcTypes); types.Load();
             Hairstyles.Load(Paths.Hairstyles);
 

@@ -373,7 +373,7 @@ public static partial class OnlineBenchesSelfTest
                 screen.ReloadMine();
                 screen.StartDesignForChecks(ArmourPieceKind.Helmet);
                 draw(screen.DesignForChecks);
-                BenchSession.Tally(screen.DesignForChecks.FilledCells().Select(c => c.Material));
+                BenchSession.Tally(screen.DesignForChecks.FilledCells().Select(c => c.material));
                 screen.CraftForChecks();
                 return made == null ? null! : SinglePlayerHandOver(player, made);
             });

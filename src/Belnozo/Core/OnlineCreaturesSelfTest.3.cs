@@ -36,7 +36,7 @@ public static partial class OnlineCreaturesSelfTest
             string first = "";
             for (int i = 0; i < 60 * 6; i++) // six seconds: approach, windup, blow, recover
             {
-                mob.Update(flat, 1f / 60f, target, explore: true);
+                mob.Update(flat, 1f / 60f, target, loaded: true);
                 // Healing every frame keeps the target alive for all six seconds, so the wolf or
                 // skeleton keeps chasing and striking. If the target died, the windup count could
                 // stay zero.
@@ -98,7 +98,7 @@ public static partial class OnlineCreaturesSelfTest
             remote.Receive((Msg)r.GetByte(), r, at);
         }
 
-        Send(w => { w.Put((byte)Msg.MobPoses); w.Put(1u); w.Put((ushort)1);
+        Send(w => { w.Put((byte)MobMsg.Snapshot); w.Put(1u); w.Put((ushort)1);
             new MobPose{ NetId = 5, Feet = new Vector3(95, 70, 100), Facing = 1, Health = 30, Clip = "" }.Write(w); },
             0.5);
         // A pose that arrives before its creature is announced must be held, not dropped. The
@@ -125,7 +125,7 @@ public static partial class OnlineCreaturesSelfTest
         foreach (var (at, x) in new[] { (1.0, 100f), (1.1, 110f), (1.2, 120f) })
         {
             var pose = new MobPose{ NetId = 5, Feet = new Vector3(x, 70, 100), Facing = 1, Health = 30, Clip = "" };
-            Send(w => { w.Put((byte)Msg.MobPoses); w.Put(1u); w.Put((ushort)1); pose.Write(w); }, at);
+            Send(w => { w.Put((byte)MobMsg.Snapshot); w.Put(1u); w.Put((ushort)1); pose.Write(w); }, at);
         }
         remote.Sync(entities, null, items, 1.25);
         if (puppet.Unseen) return Say("    the puppet is still hidden after a pose");
@@ -135,7 +135,7 @@ public static partial class OnlineCreaturesSelfTest
         if (MathF.Abs(puppet.Feet.X - 115f) > 0.01f)
             return Say($"    at 1.25 s the puppet stands at x {puppet.Feet.X:F2}, not 115 (between the 1.1 and 1.2 s poses)");
         int before = entities.Particles.Count;
-        Send(w => MobMessages.WriteGone(w, 5, dissolve: true), 1.3);
+        Send(w => MobMessages.WriteGone(w, 5, died: true), 1.3);
         remote.Sync(entities, null, items, 1.3);
         // A dissolving death must both remove the puppet and leave new particle cubes behind.
         // Counting the particles from before the message keeps older cubes from passing the check.
@@ -198,7 +198,7 @@ public static partial class OnlineCreaturesSelfTest
         void Pose(int id, float x, double at)
         {
             var pose = new MobPose{ NetId = id, Feet = new Vector3(x, 70, 100), Facing = 0, Health = 20, Clip = "" };
-            Send(w => { w.Put((byte)Msg.MobPoses); w.Put(1u); w.Put((ushort)1); pose.Write(w); }, at);
+            Send(w => { w.Put((byte)MobMsg.Snapshot); w.Put(1u); w.Put((ushort)1); pose.Write(w); }, at);
         }
 
         Creature(11, MobSpecies.Wolf, 100f);
@@ -232,7 +232,7 @@ public static partial class OnlineCreaturesSelfTest
 
         Creature(13, MobSpecies.Slime, 108f);
         Pose(13, 108f, 1.3);
-        Send(w => MobMessages.WriteGone(w, 12, dissolve: false), 1.3);
+        Send(w => MobMessages.WriteGone(w, 12, died: false), 1.3);
         Send(w => MobMessages.WriteDropGone(w, 42, true), 1.3);
         remote.Sync(b, null, items, 1.35);
         // The creature announced after the change, the death and the drop removal must all land in
@@ -265,7 +265,7 @@ public static partial class OnlineCreaturesSelfTest
         var bandit = new Mob(MobKind.Wolf, player.Position + new Vector3(30, 0, 0), 1, new Random(4));
         entities.AddMobForChecks(bandit);
         var at = puppet.Feet; float hurt = player.Health;
-        entities.AddPuppetDrop(3, ItemDefinition.NewWeapon(Archetype.Sword), player.Position);
+        entities.AddPuppetDrop(3, ItemDefinition.NewWeapon(Archetype.Sword), player.Position, 0f);
         // 200 updates of 0.05 s give ten seconds in which a locally driven creature would have
         // walked, struck or let the player pick up the sword.
         for (int i = 0; i < 200; i++)

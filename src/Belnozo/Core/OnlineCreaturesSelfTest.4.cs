@@ -22,7 +22,7 @@ public static partial class OnlineCreaturesSelfTest
         using var arena = new Arena(151);
         var world = arena.World;
 
-        Out.Line("live creatures, several people at once:");
+        Console.WriteLine("live creatures, several people at once:");
 
         Vector3 StandFloor(Vector3 p) => new(p.X, world.Generator.GetHeight((int)p.X, (int)p.Z) + 1f, p.Z);
 
@@ -30,14 +30,10 @@ public static partial class OnlineCreaturesSelfTest
         Vector3 nearB = new(-14f, 0f, 6f);
         Vector3 farA = new(220f, 0f, 8f);
         Vector3 farB = new(-230f, 0f, 8f);
-        // Ask for the column under each of the four spots so their chunks are queued before any
-        // creature is checked.
-        foreach (var p in new[] { nearA, nearB, farA, farB })
-            world.GetColumn(ChunkPos.FromWorldVoxel(new Vox(p.X, 70f, p.Z)).X, ChunkPos.FromWorldVoxel(new Vox(p.X, 70f, p.Z)).Z);
-        // Generation runs in the background. Tick until the queue drains, for at most 6000 rounds,
-        // and fail rather than test creatures on half-loaded ground.
-        for (int i = 0; i < 6000 && world.PendingJobs > 0; i++) world.WorldTicks(1, 8f);
-        if (world.PendingJobs > 0)
+        // The ground under each of the four spots is streamed in before any creature is checked;
+        // generation runs in the background, and the check fails rather than test creatures on
+        // half-loaded ground.
+        if (!arena.Stream([StandFloor(nearA), StandFloor(nearB), StandFloor(farA), StandFloor(farB)]))
             return Say($"    {arena.World.LoadedChunks} chunks loaded, {arena.World.PendingJobs} still pending");
 
         // Two people well apart: the roaming population caps at twenty-two for each person, so the

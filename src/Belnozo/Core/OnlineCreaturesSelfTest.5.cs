@@ -19,14 +19,14 @@ public static partial class OnlineCreaturesSelfTest
         /// </summary>
         internal bool ShackleSlowsThePartner()
         {
-            Player first = Stand(brfd.brfb(nearA));
-            Player second = Stand(brfd.brfb(new Vector3(nearA.X + 5f, 0f, nearA.Z)));
+            Player first = Stand(brfd.Ground(nearA));
+            Player second = Stand(brfd.Ground(new Vector3(nearA.X + 5f, 0f, nearA.Z)));
             List<Player> players = [first, second];
             EntityManager entities = new(brfd.arena.World, brfd.arena.Items, 17, null)
             {
                 SuppressWildSpawns = true,
             };
-            Mob binder = new(MobKind.Skeleton, brfd.brfb(new Vector3(nearA.X + 2f, 0f, nearA.Z)), 1, new Random(1));
+            Mob binder = new(MobKind.Skeleton, brfd.Ground(new Vector3(nearA.X + 2f, 0f, nearA.Z)), 1, new Random(1));
             binder.Abilities.Add(MobSpecialAttack.Shackle.ToString());
             entities.AddMobForChecks(binder);
             // One update before the shackle lets the manager register both players before the
@@ -52,8 +52,8 @@ public static partial class OnlineCreaturesSelfTest
         /// </summary>
         internal bool WanderersKeepTheirDistance()
         {
-            Player first = Stand(brfd.brfb(farA));
-            Player second = Stand(brfd.brfb(new Vector3(farA.X + 90f, 0f, farA.Z)));
+            Player first = Stand(brfd.Ground(farA));
+            Player second = Stand(brfd.Ground(new Vector3(farA.X + 90f, 0f, farA.Z)));
             List<Player> players = [first, second];
             EntityManager entities = new(brfd.arena.World, brfd.arena.Items, 24, null)
             {
@@ -111,9 +111,9 @@ public static partial class OnlineCreaturesSelfTest
             gta scope = default;
             scope.designs = new MobDatabase(Paths.Mobs);
             scope.designs.Load();
-            Player first = Stand(brfd.brfb(farA));
-            Player second = Stand(brfd.brfb(new Vector3(farA.X + 14f, 0f, farA.Z + 6f)));
-            Player third = Stand(brfd.brfb(new Vector3(farA.X - 9f, 0f, farA.Z + 12f)));
+            Player first = Stand(brfd.Ground(farA));
+            Player second = Stand(brfd.Ground(new Vector3(farA.X + 14f, 0f, farA.Z + 6f)));
+            Player third = Stand(brfd.Ground(new Vector3(farA.X - 9f, 0f, farA.Z + 12f)));
             List<Player> players = [first, second, third];
             scope.entities = new EntityManager(brfd.arena.World, brfd.arena.Items, 41, scope.designs)
             {
@@ -144,7 +144,7 @@ public static partial class OnlineCreaturesSelfTest
                 foreach (Player body in players)
                 {
                     body.Heal(10000f);
-                    body.Position = brfd.brfb(
+                    body.Position = brfd.Ground(
                         new Vector3(
                             body.Position.X + ((float)scope.rng.NextDouble() - 0.5f),
                             0f,
@@ -209,7 +209,7 @@ public static partial class OnlineCreaturesSelfTest
         {
             // The offset runs from -14 to 14 inclusive because the upper bound of Next is
             // exclusive.
-            return brfd.brfb(
+            return brfd.Ground(
                 new Vector3(farA.X + scope.rng.Next(-14, 15), 0f, farA.Z + scope.rng.Next(-14, 15)));
         }
 
@@ -233,7 +233,7 @@ public static partial class OnlineCreaturesSelfTest
         internal bool WolfHuntsTheOneInTheOpen()
         {
             gtb wall = default;
-            Vector3 centre = brfd.brfb(nearA);
+            Vector3 centre = brfd.Ground(nearA);
             wall.baseX = (int)centre.X;
             // The wall site sits 60 units from the usual spot, away from the ground other checks
             // change.
@@ -292,7 +292,7 @@ public static partial class OnlineCreaturesSelfTest
         internal bool ChargeStrikesItsPath()
         {
             gtc field = default;
-            Vector3 centre = brfd.brfb(nearA);
+            Vector3 centre = brfd.Ground(nearA);
             field.baseX = (int)centre.X;
             // The field sits 70 units the other way from the usual spot; its x span of -14 to 24
             // covers the charge path toward the bystander at 12.
@@ -350,7 +350,7 @@ public static partial class OnlineCreaturesSelfTest
         /// </summary>
         internal bool ScarsHealInAGameOnly()
         {
-            Vector3 spot = brfd.brfb(nearA);
+            Vector3 spot = brfd.Ground(nearA);
             int x = (int)spot.X;
             int y = (int)spot.Y - 1;
             int z = (int)spot.Z;
@@ -390,14 +390,14 @@ public static partial class OnlineCreaturesSelfTest
         /// </summary>
         internal bool ClearKeepsThePartysCreatures()
         {
-            Player first = Stand(brfd.brfb(nearA));
-            Player second = Stand(brfd.brfb(nearB));
+            Player first = Stand(brfd.Ground(nearA));
+            Player second = Stand(brfd.Ground(nearB));
             List<Player> players = [first, second];
             EntityManager party = new(brfd.arena.World, brfd.arena.Items, 18, null)
             {
                 SuppressWildSpawns = true,
             };
-            party.AddMobForChecks(new Mob(MobKind.Wolf, brfd.brfb(first.Position + new Vector3(10f, 0f, 0f)), 1, new Random(1)));
+            party.AddMobForChecks(new Mob(MobKind.Wolf, brfd.Ground(first.Position + new Vector3(10f, 0f, 0f)), 1, new Random(1)));
             // The update with two players makes this manager a party, which the clear must
             // respect; the single manager never updates and so has no party.
             party.UpdateMany(0.05f, players);
@@ -406,7 +406,7 @@ public static partial class OnlineCreaturesSelfTest
             {
                 SuppressWildSpawns = true,
             };
-            single.AddMobForChecks(new Mob(MobKind.Wolf, brfd.brfb(first.Position + new Vector3(10f, 0f, 0f)), 1, new Random(1)));
+            single.AddMobForChecks(new Mob(MobKind.Wolf, brfd.Ground(first.Position + new Vector3(10f, 0f, 0f)), 1, new Random(1)));
             single.ClearMobsFor(first);
             return party.Mobs.Count == 1 && single.Mobs.Count == 0
                 || Say($"    the party's creatures after a respawn: {party.Mobs.Count}; the single player's: {single.Mobs.Count}");
@@ -418,13 +418,13 @@ public static partial class OnlineCreaturesSelfTest
         /// </summary>
         internal bool SinglePlayerKillIsPaid()
         {
-            Player player = Stand(brfd.brfb(nearA));
+            Player player = Stand(brfd.Ground(nearA));
             EntityManager entities = new(brfd.arena.World, brfd.arena.Items, 20, null)
             {
                 SuppressWildSpawns = true,
             };
             ItemDefinition prize = Felt(brfd.arena);
-            Mob wolf = new(MobKind.Wolf, brfd.brfb(new Vector3(player.Position.X + 10f, 0f, player.Position.Z)), 1, new Random(1))
+            Mob wolf = new(MobKind.Wolf, brfd.Ground(new Vector3(player.Position.X + 10f, 0f, player.Position.Z)), 1, new Random(1))
             {
                 LootTable = [new LootEntry { ItemId = prize.Id, Chance = 100f }],
             };

@@ -21,7 +21,7 @@ namespace Belnozo.Core
             {
                 // -- The bite as the game alone makes it --
                 var (gamePlayer, _, gameEntities, gameStart) = WolfFight(false);
-                List<Heard> gameHeard = Listen(() => brgp.LetTheWolfBite(gamePlayer, gameEntities, false, gameStart));
+                List<Heard> gameHeard = Listen(() => brgp.WaitForHit(gamePlayer, gameEntities, false, gameStart));
                 var gameNumbers = gameEntities.Texts.Where(t => Regex.IsMatch(t.Text, @"^-\d+$")).Select(t => t.Text).ToList();
 
                 // -- The same bite with a party, its cues and texts caught on the way out --
@@ -32,7 +32,7 @@ namespace Belnozo.Core
                 partyEntities.PlayerSaid += (who, at, text, colour) => spoken.Add((who, at, text, colour));
                 HurtReport? grunt = null;
                 partyPlayer.Hurt += r => grunt = r;
-                Listen(() => brgp.LetTheWolfBite(partyPlayer, partyEntities, true, partyStart));
+                Listen(() => brgp.WaitForHit(partyPlayer, partyEntities, true, partyStart));
 
                 // The solo run must itself snarl and hurt the player. Otherwise the party
                 // comparison below would have nothing to test against.
@@ -102,7 +102,7 @@ namespace Belnozo.Core
             internal bool ProjectilesMirror()
             {
                 var world = brgp.arena.World;
-                var captain = Stand(brgp.ManOnTheIsland(land));
+                var captain = Stand(brgp.Ground(land));
                 var client = new EntityManager(world, brgp.arena.Items, 7, null!)
                     { SuppressWildSpawns = true, PuppetsOnly = true };
 

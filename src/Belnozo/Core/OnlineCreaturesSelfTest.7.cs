@@ -114,9 +114,9 @@ public static partial class OnlineCreaturesSelfTest
 		wolf.PlaceFeet(st.FlatFoot(new Vector3(first.Position.X - 3, 0, first.Position.Z)));
 		// Twenty ticks to settle after the move. Health is measured from there, and the next 100
 		// ticks must not change it.
-		Tick(entities, players, 20);
+		RunTicks(entities, players, 20);
 		float settled = first.Health;
-		Tick(entities, players, 100);
+		RunTicks(entities, players, 100);
 		bool leftAlone = first.Health == settled && entities.Mobs.Contains(wolf) && wolf.State is MobState.Idle or MobState.Wander;
 		if (!leftAlone)
 			return Say($"    with the other dead the calm player {settled}->{first.Health}; the wolf {(entities.Mobs.Contains(wolf) ? "stands" : "is gone")} in state {wolf.State}");

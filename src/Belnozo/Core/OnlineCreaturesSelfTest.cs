@@ -272,7 +272,7 @@ using Belnozo.World;
                 NetId = 77001,
                 Feet = new Vector3(1234.5f, 70.25f, -987.75f),
                 Facing = -2.4f,
-                State = MobStatesId.Dead,
+                State = (byte)MobState.Dead,
                 Flags = MobPoseFlags.BlowDrawn | MobPoseFlags.Aiming | MobPoseFlags.Aloft,
                 WalkPhase = 5.9f, WalkIntensity = 1.2f, Sidestep = -0.6f, SprintBlend = 0.4f,
                 Windup = 0.5f, Recover = 0.25f, SwingSet = 3, SwingBlow = 2,

@@ -289,6 +289,9 @@ public sealed class OnlineMayorBook
 
     public IReadOnlyList<DeskSeat> Seats => _desk?.Seats ?? new List<DeskSeat>();
 
+    /// <summary>Whether any desk word has come yet: before one, no seat is known either way.</summary>
+    public bool DeskKnown => _desk is not null;
+
     /// <summary>The desk's cap and day length; (0, 86400) until the first
     /// desk word.</summary>
     public (int cap, int dayLength) Chest => _desk is { } d ? (d.Cap, d.DayLength) : (0, 86400);

@@ -46,7 +46,7 @@ public static partial class OnlineMayorSelfTest
     fails += Check("A WORD OLDER THAN THE LAST OF ITS KIND NEVER TAKES THE TOWN BACK (decisions R32; the fixer's F2): an edit, a tier or a book entry whose revision is below the last word of its own kind for the town is not taken - in a later frame, in the same frame (the session's edit book) or folded past the queue's bound - so the mirror never wears an older village under a newer revision; a word of ANOTHER kind is not judged by it (a seat's Book word moves the revision alone); and a Replace starts its table afresh",
       OnlineVillageSwaps.OldWordsSelfTest);
     fails += Check("A SEAT TAKEN OR LOST IS NEWS, ONCE, FROM THE SERVER'S DESK WORD: the first Desk word of a session is the baseline and makes none; a seat that appears is gained and one that goes is lost, in the order of the towns; the notices say YOU ARE MAYOR OF X and X IS NO LONGER YOURS; and the same line the server told as a notice of its own is not told again within its echo",
-      DeskNews.SelfTest);
+      ClientSeats);
     fails += Check("THE MAYOR'S ASSISTANT FOLLOWS THE PUBLIC BOOK: where the server's town book says a PLAYER holds the seat the village stands the mayor's assistant in the mayor's place - never the mayor - and where the seat was vacated in a town a player has held (the book's Assistant) the assistant STAYS (R38 amended); where no player ever held it, the mayor; the story's town never; and the question is safe to ask from the thread that builds a village while the book is being rewritten",
       OnlineMayorSelfTest.AssistantSelfTest);
     return fails;
@@ -196,8 +196,8 @@ public static partial class OnlineMayorSelfTest
         info.MayorSince = 604700L;
         string[] texts = Texts(Card(info));
         return texts.Contains("2D 5H")
-            && texts.Contains($"IN OFFICE SINCE {DateStamp(604700L)} - 3 DAYS")
-            && texts.Contains($"MONDAY {DateStamp(1055400L)} - 00:00 UTC")
+            && texts.Contains($"IN OFFICE SINCE {TownBoardScreen.DateOf(604700L)} - 3 DAYS")
+            && texts.Contains($"MONDAY {TownBoardScreen.DateOf(1055400L)} - 00:00 UTC")
           || Say("    " + string.Join(" | ", texts));
       });
     // The overflow is read on the podium only: the map's village card reads 100%, the
@@ -207,7 +207,7 @@ public static partial class OnlineMayorSelfTest
     fails += Check("THE OVERFLOW IS SHOWN ON THE PODIUM AND NOWHERE ELSE (decisions R44, R48): a player far past 100% reads 100% and the band on the map's village card (which has no field for the overflow at all), and the town board's chip says min(points, full) over full online (single player's chip is unchanged: the points as they are); and in the game's own sources the overflow - PodiumRow, YourOverflow, OverflowOf - is named only by the wire's messages, the rule that counts it and the podium's card and its picture, never by the map, the board or the village report",
       () =>
       {
-        using OnlineTown town = new(seated: false);
+        using OnlineTown town = new();
         // Each run gets its own folder under a fresh Guid, so parallel or repeated runs never
         // share a town need database.
         string root = Path.Combine(Path.GetTempPath(), "belnozo_online_mayor_" + Guid.NewGuid().ToString());
@@ -220,7 +220,7 @@ public static partial class OnlineMayorSelfTest
           // Full is read before AdoptStanding sets the reputation to 1000000. That value is far
           // past any full, so the map card is tested at a large overflow.
           int forFull = keeper.PointsForFullAt(town.X, town.Z);
-          keeper.AdoptStanding(town.X, town.Z, town.Site.Name, 1000000, hasSeat: true);
+          keeper.AdoptStanding(town.X, town.Z, town.Site.Name, 1000000, visited: true, mayor: true);
           VillageReport low = new VillageReports(town.Generator, MayorIntegrationSelfTest.Types, keeper,
             new HomeKeeper(town.World)).For(town.X, town.Z);
           // The card must read exactly 100% and the standing of 100, however far past full the
@@ -233,18 +233,19 @@ public static partial class OnlineMayorSelfTest
                   || p.Name.Contains("Points", StringComparison.OrdinalIgnoreCase));
           (TownBoardKeeper deskKeeper, TownBoardFeature board, Player player) = TownBoardShot.Fixture();
           int fullHere = deskKeeper.PointsForFullAt(board.SiteX, board.SiteZ);
+          var reader = new BoardScreenReader { keeper = deskKeeper, board = board, player = player, fullHere = fullHere };
           // Three times full puts the player past 100%. Authoritative, the chip must read
           // full/full. Not authoritative, it must read 3×full/full. For example, with full at 200
           // the chip reads 200/200 online and 600/200 in single player.
           deskKeeper.StateOf(board.SiteX, board.SiteZ, "Ashby").Reputation = fullHere * 3;
           // Authoritative: the chip's count is capped at full.
           deskKeeper.Authoritative = true;
-          string[] chip = ChipTexts(deskKeeper, board, player);
+          string[] chip = reader.DrawTexts();
           string frame = $"{Reputation.NameAt(100)} 100% - {fullHere}/{fullHere}";
           bool desk = chip.Contains(frame) && !chip.Any(x => x.Contains("LOREFALL"));
           // With no authoritative board the chip reads the points as they are.
           deskKeeper.Authoritative = false;
-          string[] local = ChipTexts(deskKeeper, board, player);
+          string[] local = reader.DrawTexts();
           bool kept = local.Contains($"{Reputation.NameAt(100)} 100% - {fullHere * 3}/{fullHere}");
           desk &= kept;
           // And the negative - the overflow is shown only on the podium: nothing outside
@@ -308,7 +309,7 @@ public static partial class OnlineMayorSelfTest
     fails += Check("THE MAP'S VILLAGE CARD NAMES THE PLAYER WHO IS MAYOR (decisions R40, R48): a town the server's book gives to a player shows that player's name on the card - a name, never a standing; a town given up, and the story's town, name none; and in the game's code the name is wired only online, the story's towns say none, and the card draws a MAYOR row",
       () =>
       {
-        using OnlineTown town = new(seated: false);
+        using OnlineTown town = new();
         string root = Path.Combine(Path.GetTempPath(), "belnozo_online_mayor_" + Guid.NewGuid().ToString());
         try
         {
@@ -387,9 +388,9 @@ public static partial class OnlineMayorSelfTest
   {
     // Coins are given before the frame, so the desk is opened by a player who holds them.
     t.Player.GiveCoins(50000);
-    // The seat carries revision 150 and is stamped at the same server clock. One frame is enough
+    // The seat takes a rate of 150 and is stamped at the same server clock. One frame is enough
     // for the host to take it before its view is read.
-    t.Server.Desk(ServerClock, new[] { t.Seat(0, ServerClock, revision: 150) });
+    t.Server.Desk(ServerClock, new[] { t.Seat(0, ServerClock, rate: 150) });
     t.Frame();
     return new DeskBench(t.Host, t.Host.ViewOf(t.X, t.Z), 1920, 1080, null);
   }

@@ -27,7 +27,7 @@ public static partial class OnlineMayorSelfTest
                        "the region's tier and the one rung above it at the book's price - with the purse the player's coin and no seat; the server's Desk word makes the viewer the mayor " +
                        "(and only that: the boards' flag is not read); a town that keeps its own mayor, a well that is no village and a stranger are each refused in the rules' own words", () =>
         {
-            using var t = new OnlineTown(withMayor: false);
+            using var t = new OnlineTown();
             t.Player.GiveCoins(4321);
             int purse = t.Player.Coins;
             MayorSiteView strangerView = t.Host.ViewOf(t.X, t.Z);
@@ -78,7 +78,7 @@ public static partial class OnlineMayorSelfTest
                        "server's Desk word lists no seat of theirs, or before any Desk word has come, gives no desk: not the mayor, ONLY THE MAYOR CAN DO THAT, " +
                        "no chest; only the Desk word's seat makes the viewer the mayor", () =>
         {
-            using var t = new OnlineTown(withMayor: false);
+            using var t = new OnlineTown();
             // The book names TESTER, the viewer's own name, as mayor. Even so, DeskKnown stays
             // false and no seat is granted: a name in the public book is never a seat.
             t.Server.Book(true, t.Entry(true, "TESTER", 1));
@@ -112,7 +112,7 @@ public static partial class OnlineMayorSelfTest
                        "otherwise); a seat that flipped while the answer came is refused in the view's words; and the game acts on exactly that, with the press's own " +
                        "reach asked again (source pins)", () =>
         {
-            using var t = new OnlineTown(withMayor: false);
+            using var t = new OnlineTown();
             // The seat is given a last levy of 0, far in the past, so only the seat itself matters
             // here, not the chest.
             t.Server.Desk(ServerClock, t.Seat(0, 0, 150));
@@ -187,7 +187,7 @@ public static partial class OnlineMayorSelfTest
                        "once the server's tier table says it was bought the village trades at that tier, the next rung is none and the line says it is the most it can be; the " +
                        "same word again changes nothing; and a tier of nought, which is the server's way to say it was never bought, takes it back", () =>
         {
-            using var t = new OnlineTown(withMayor: false);
+            using var t = new OnlineTown();
             int region = WorldRings.TierAt(t.X, t.Z);
             MayorSiteView before = t.Host.ViewOf(t.X, t.Z);
             // The server bought the ladder's next rung for this village, and the mirror rides the next bulk word.
@@ -219,7 +219,7 @@ public static partial class OnlineMayorSelfTest
                        "server told (the church gone), the base layout is the drawn one, the revision is the mirror's - never the newest word's before the mirror " +
                        "has it - and an edit made against a layout the Gamemaker has since redrawn is SUSPENDED (the effective layout is the base)", () =>
         {
-            using var t = new OnlineTown(withMayor: false);
+            using var t = new OnlineTown();
             bool drawn = t.Host.ViewOf(t.X, t.Z).EffectiveLayout!.Buildings.Any(b => b.Structure == "church");
             VillageEdit church = t.ChurchDown();
             t.Server.Edit(church, 4, true);
@@ -259,7 +259,7 @@ public static partial class OnlineMayorSelfTest
                        "time to the next levy - three days owed pay three days, and as this machine's time moves on the chest fills on schedule - whatever this " +
                        "machine's own clock says, and up to the cap; the prompt's words are the shared ones", () =>
         {
-            using var t = new OnlineTown(withMayor: false);
+            using var t = new OnlineTown();
             // This moves only this machine's wall clock. Every chest figure below must come from
             // the server's clock in the Desk word, so any change here has to leave them untouched.
             t.Utc = 12_345;                              // this machine's clock has nothing to do with it

@@ -103,7 +103,7 @@ public static partial class OnlineMayorSelfTest
         // damaged and leave the revision 3 edit in place.
         town.Server.Say(w =>
         {
-            w.Put((byte)MayorWire.TownEdit);
+            w.Put((byte)Msg.VillageEditChunk);
             w.Put(town.X);
             w.Put(town.Z);
             w.Put(4);
@@ -142,10 +142,11 @@ public static partial class OnlineMayorSelfTest
     public static bool ClientTiers()
     {
         using var town = new OnlineTown(false);
+        var probe = new HostTierProbe { t = town };
         int stalls = town.Base.Buildings.Count(b => b.Structure.StartsWith("merchant_stall", StringComparison.Ordinal));
 
         town.Server.Edit(town.ChurchDown(0), 5, false);
-        bool arrived = town.Until(() => EditHeard(town));
+        bool arrived = town.Until(() => probe.AtRevision5());
         // An edit at revision 3 after revision 5 arrives in a later frame and is dropped as stale,
         // so the church stays down and the stalls stay whole.
         town.Server.Edit(town.StallDown(0), 3, false);
@@ -153,18 +154,19 @@ public static partial class OnlineMayorSelfTest
         {
             town.Frame();
         }
-        bool later = arrived && town.Revision == 5 && town.Host.ViewOf(town.X, town.Z).Revision == 5 && !ChurchStands(town) && StallsStanding(town) == stalls && town.Client.Told.StaleWords == 1;
+        bool later = arrived && town.Revision == 5 && town.Host.ViewOf(town.X, town.Z).Revision == 5 && !probe.HasChurch() && probe.StallCount() == stalls && town.Client.Told.StaleWords == 1;
 
         // Both edits arrive in one frame; the book keeps revision 7 (a stall down) and counts the
         // revision 6 edit as stale, so the church stands.
         town.Server.Edit(town.StallDown(0), 7, false);
         town.Server.Edit(town.ChurchDown(0), 6, false);
-        bool sameFrame = town.Until(() => LaterEditHeard(town)) && ChurchStands(town) && StallsStanding(town) == stalls - 1 && town.Session.MayorEdits.Stale == 1;
+        bool sameFrame = town.Until(() => probe.AtRevision7()) && probe.HasChurch() && probe.StallCount() == stalls - 1 && town.Session.MayorEdits.Stale == 1;
 
         int region = WorldRings.TierAt(town.X, town.Z);
+        probe.region = region;
         town.Server.Tiers(false, [new TierEntry { SiteX = town.X, SiteZ = town.Z, Tier = (byte)(region + 1), Revision = 8 }]);
         town.Server.Book(false, [town.Entry(true, "MIRA", region + 1, 9)]);
-        bool told = town.Until(() => TierAndBookHeard(town, region));
+        bool told = town.Until(() => probe.AtRevision9WithTier());
 
         // Tier and book words older than revision 9 must leave the stored tier, mayor and revision
         // untouched.
@@ -198,14 +200,14 @@ public static partial class OnlineMayorSelfTest
         // An edit at revision 8 is a different kind from the tier and book words, so it is heard
         // even though the town revision is 21.
         town.Server.Edit(town.ChurchDown(0), 8, false);
-        bool kind = town.Until(() => OtherKindHeard(town, region)) && StallsStanding(town) == stalls && town.Revision == 21;
+        bool kind = town.Until(() => probe.ChurchGone()) && probe.StallCount() == stalls && town.Revision == 21;
 
         // A replacing tier list restarts revisions, so revision 1 and then 2 are adopted even
         // though 21 came before.
         town.Server.Tiers(true, [new TierEntry { SiteX = town.X, SiteZ = town.Z, Tier = 0, Revision = 1 }]);
-        bool replaced = town.Until(() => ScrubHeard(town, region));
+        bool replaced = town.Until(() => probe.TierUnset());
         town.Server.Tiers(false, [new TierEntry { SiteX = town.X, SiteZ = town.Z, Tier = (byte)(region + 1), Revision = 2 }]);
-        replaced &= town.Until(() => TierReplaced(town, region));
+        replaced &= town.Until(() => probe.TierRaised());
 
         return later & sameFrame & tiersAndBook & folded & kind & replaced || Say($"    a later frame {later} (revision {town.Revision}, stale {town.Client.Told.StaleWords}), the same frame {sameFrame} (edit book stale {town.Session.MayorEdits.Stale}), tiers and book {tiersAndBook}, folded {folded} (book words {town.Session.TownBookWords.Count}), another kind {kind}, replace {replaced}");
     }

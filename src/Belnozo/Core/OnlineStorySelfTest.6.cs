@@ -210,7 +210,7 @@ public static partial class OnlineStorySelfTest
                 return Say("    the ambush does not pay the bandit helm");
             // Each pair is a right objective under a wrong kind, so loot must hang on the step
             // kind and not on the objective alone.
-            foreach (var (k, o) in new[] { (StoryKind.Order, "see_the_armorer"), (StoryKind.Order, "survive_the_raid"),
+            foreach (var (k, o) in new[] { (StoryKind.Give, "see_the_armorer"), (StoryKind.Give, "survive_the_raid"),
                 (StoryKind.Finish, "clear_the_bandit_camp"), (StoryKind.Abandon, "defeat_the_gunslinger"), (StoryKind.Start, "survive_the_ambush") })
                 if (StoryGoods.SceneLoot(k, o, pois, mobs, items, 2, rng).Count > 0)
                     return Say($"    {k} {o} paid the fight's drops");
@@ -327,8 +327,8 @@ public static partial class OnlineStorySelfTest
         => (new Vector3(1, 2, 3), 1);
     internal static string SceneAt<T>(Func<StoryFacts, T, StoryFacts> @set, T stage)
         where T : struct => @set(default, stage).Scene();
-    private static void ClassifyStages<T>(string run, IEnumerable<T> scene, IEnumerable<T> free, string id,
-        Func<StoryFacts, T, StoryFacts> @set, List<string> bad) where T : struct, Enum
+    private static void CheckStages<T>(string run, IEnumerable<T> scene, IEnumerable<T> free, string id,
+        Func<StoryFacts, T, StoryFacts> @set, ref List<string> bad) where T : struct, Enum
     {
         // Every value of the enum must be listed as a scene or a free stretch, so a new stage that
         // is not placed in either is reported.

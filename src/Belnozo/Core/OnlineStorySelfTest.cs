@@ -173,16 +173,16 @@ public static partial class OnlineStorySelfTest
             // CRLF.
             var host = File.ReadAllText(Path.Combine(SourceRoot(), "..", "Belnozo.Server", "ServerStory.Abandon.cs")).Replace("\r\n", "\n");
             var story = File.ReadAllText(Path.Combine(SourceRoot(), "..", "Belnozo.Server", "ServerStory.cs")).Replace("\r\n", "\n");
-            var early = pdn(host, "SettleEarlyReports(s, now, \"abandoned a quest\");", 0);
-            var which = pdn(host, "if (keeper.Active is not { } quest || quest.Id != named)", 0);
-            var group = pdn(host, "Party?.OnAbandoning(s);", 0);
-            var rewind = pdn(host, "bool rewind = inScene && free is not null && FightPoints.Applies(free, keeper);", 0);
-            var kit = pdn(host, "if (rewind) free!.Kit?.PutBack(s.Player, keepExperience: true);", 0);
-            var ledger = pdn(host, "st.Ledger.Restore(saved, now);", 0);
-            var verdict = pdn(host, "Answer(s, StoryAnswers.Quest, StoryVerdict.Abandoned, 0, named, back, QuestAbandon.Marker);", 0);
-            var scene = pdn(host, "if (inScene) EndScene(s, rewind ? free!.Feet : st.Anchor, rewind ? free!.Facing : s.Player.Facing, now, st.SceneSeq, ended: true);", 0);
-            var place = pdn(host, "if (!rewind) BeginPlacing(s, quest.Id, now);", 0);
-            var tell = pdn(host, "SendQuestState(s);\n        _save(s);\n    }", 0);
+            var early = OnlineUiSelfTest.Find(host, "SettleEarlyReports(s, now, \"abandoned a quest\");", 0);
+            var which = OnlineUiSelfTest.Find(host, "if (keeper.Active is not { } quest || quest.Id != named)", 0);
+            var group = OnlineUiSelfTest.Find(host, "Party?.OnAbandoning(s);", 0);
+            var rewind = OnlineUiSelfTest.Find(host, "bool rewind = inScene && free is not null && FightPoints.Applies(free, keeper);", 0);
+            var kit = OnlineUiSelfTest.Find(host, "if (rewind) free!.Kit?.PutBack(s.Player, keepExperience: true);", 0);
+            var ledger = OnlineUiSelfTest.Find(host, "st.Ledger.Restore(saved, now);", 0);
+            var verdict = OnlineUiSelfTest.Find(host, "Answer(s, StoryAnswers.Quest, StoryVerdict.Abandoned, 0, named, back, QuestAbandon.Marker);", 0);
+            var scene = OnlineUiSelfTest.Find(host, "if (inScene) EndScene(s, rewind ? free!.Feet : st.Anchor, rewind ? free!.Facing : s.Player.Facing, now, st.SceneSeq, ended: true);", 0);
+            var place = OnlineUiSelfTest.Find(host, "if (!rewind) BeginPlacing(s, quest.Id, now);", 0);
+            var tell = OnlineUiSelfTest.Find(host, "SendQuestState(s);\n        _save(s);\n    }", 0);
             // Missing steps are reported apart from misordered ones, so the message says which
             // went wrong.
             if (new[] { early, which, group, rewind, kit, ledger, verdict, scene, place, tell }.Any(i => i < 0))
@@ -193,9 +193,9 @@ public static partial class OnlineStorySelfTest
                 && ledger < verdict && verdict < scene && scene < place && place < tell))
                 return Say("    the server's abandon does its steps in another order");
 
-            var route = pdn(story, "a quest report at a place that is not a number", 0);
-            var routed = pdn(story, "if (m.Kind == StoryKind.Abandon)", 0);
-            var judged = pdn(story, "if (!TakePlace(s, m.Feet, now, out var why))\n            {\n                Strike(s, why, \"a quest report's place\");", 0);
+            var route = OnlineUiSelfTest.Find(story, "a quest report at a place that is not a number", 0);
+            var routed = OnlineUiSelfTest.Find(story, "if (m.Kind == StoryKind.Abandon)", 0);
+            var judged = OnlineUiSelfTest.Find(story, "if (!TakePlace(s, m.Feet, now, out var why))\n            {\n                Strike(s, why, \"a quest report's place\");", 0);
             // The abandon must branch off after the number check on the place and before
             // TakePlace. A rejected place would otherwise strike the sender before the abandon is
             // even routed.
@@ -208,10 +208,10 @@ public static partial class OnlineStorySelfTest
                 return Say("    the story's tick does not put a waiting body where its quest starts");
             // A step's pay is read before it is judged and marked only afterwards. Rewards and
             // drops are skipped when the step paid before, so a second judging pays nothing twice.
-            return pdn(story, "bool paidBefore = pays && st.Ledger.Keeper.StepPaid(quest, objective);", 0) > 0
-                && pdn(story, "rewards: !paidBefore);", 0) > 0
-                && pdn(story, "if (!paidBefore) PayTheFightsDrops(s, m.Kind, objective, feet);", 0) > 0
-                && pdn(story, "if (pays && !paidBefore) st.Ledger.Keeper.MarkStepPaid(quest, objective);", 0) > 0
+            return OnlineUiSelfTest.Find(story, "bool paidBefore = pays && st.Ledger.Keeper.StepPaid(quest, objective);", 0) > 0
+                && OnlineUiSelfTest.Find(story, "rewards: !paidBefore);", 0) > 0
+                && OnlineUiSelfTest.Find(story, "if (!paidBefore) PayTheFightsDrops(s, m.Kind, objective, feet);", 0) > 0
+                && OnlineUiSelfTest.Find(story, "if (pays && !paidBefore) st.Ledger.Keeper.MarkStepPaid(quest, objective);", 0) > 0
                 || Say("    Judge pays a step that paid before, or never marks one paid");
         });
 }

@@ -32,7 +32,7 @@ public static partial class PairDragSelfTest
 			problems.Add($"the fixtures' damage ({woodDamage}, {ironDamage}, mean {pairDamage}) cannot tell the blades and their mean apart - the check's premise is wrong");
 		var card = TradeScreen.CardContents(pair, 1, 1, false, 1);
 		var rows = card.Rows;
-		string shown = string.Join(" | ", rows.Select(r => r.Key + " " + r.Value));
+		string shown = string.Join(" | ", rows.Select(r => r.Label + " " + r.Value));
 
 		// What the pair is goes where a plain blade says it, and it says both names.
 		if (!rows.Contains(("KIND", "DUAL DAGGERS")))
@@ -40,23 +40,23 @@ public static partial class PairDragSelfTest
 		string pace = ItemFacts.Format(StatKind.AttackSpeed, pair.Stat(StatKind.AttackSpeed));
 		// Only the key is matched loosely, so the pace row can be worded freely as long as it says
 		// BOTH; the value must equal the pair's own formatted attack speed.
-		if (!rows.Any(r => r.Key.Contains("BOTH") && r.Value == pace))
+		if (!rows.Any(r => r.Label.Contains("BOTH") && r.Value == pace))
 			problems.Add("the merchant's card of a pair does not say the pace both blades swing at (" + pace + "): " + shown);
 
-		var rightRow = rows.FirstOrDefault(r => r.Key.StartsWith("RIGHT") && r.Key.Contains("WOODEN DAGGER"));
-		var leftRow = rows.FirstOrDefault(r => r.Key.StartsWith("LEFT") && r.Key.Contains("IRON DAGGER"));
+		var rightRow = rows.FirstOrDefault(r => r.Label.StartsWith("RIGHT") && r.Label.Contains("WOODEN DAGGER"));
+		var leftRow = rows.FirstOrDefault(r => r.Label.StartsWith("LEFT") && r.Label.Contains("IRON DAGGER"));
 		// FirstOrDefault on a list of tuples yields a default tuple when nothing matches, so a
 		// null Key means the blade's row is absent.
-		if (rightRow.Key == null) problems.Add("the merchant's card does not name the RIGHT blade: " + shown);
+		if (rightRow.Label == null) problems.Add("the merchant's card does not name the RIGHT blade: " + shown);
 		else if (rightRow.Value != "DAMAGE " + woodDamage) problems.Add($"the merchant's card gives the right blade '{rightRow.Value}', not its own DAMAGE {woodDamage}");
-		if (leftRow.Key == null) problems.Add("the merchant's card does not name the LEFT blade: " + shown);
+		if (leftRow.Label == null) problems.Add("the merchant's card does not name the LEFT blade: " + shown);
 		else if (leftRow.Value != "DAMAGE " + ironDamage) problems.Add($"the merchant's card gives the left blade '{leftRow.Value}', not its own DAMAGE {ironDamage}");
 		// The pair's averaged fixture damage must not appear as a row of its own.
-		if (rows.Any(r => r.Key == "DAMAGE")) problems.Add("the merchant's card shows the pair's averaged DAMAGE " + pairDamage + " as if one blade dealt it: " + shown);
+		if (rows.Any(r => r.Label == "DAMAGE")) problems.Add("the merchant's card shows the pair's averaged DAMAGE " + pairDamage + " as if one blade dealt it: " + shown);
 
 		// The pair's rows must not push IN BASKET or YOU HAVE off the card.
-		if (!rows.Any(r => r.Key == "IN BASKET")) problems.Add("the pair's rows push IN BASKET off the card: " + shown);
-		if (!rows.Any(r => r.Key == "YOU HAVE")) problems.Add("the pair's rows push YOU HAVE off the card: " + shown);
+		if (!rows.Any(r => r.Label == "IN BASKET")) problems.Add("the pair's rows push IN BASKET off the card: " + shown);
+		if (!rows.Any(r => r.Label == "YOU HAVE")) problems.Add("the pair's rows push YOU HAVE off the card: " + shown);
 
 		// Each line still fits the card: key + gap + value.
 		float width = 254f;
@@ -78,7 +78,7 @@ public static partial class PairDragSelfTest
 		var plainRows = TradeScreen.CardContents(wood, 1, 0, false, 1).Rows;
 		if (!plainRows.Contains(("DAMAGE", woodDamage)))
 			problems.Add("a plain dagger's merchant card lost its DAMAGE row");
-		if (plainRows.Any(r => r.Key.StartsWith("RIGHT") || r.Key.StartsWith("LEFT") || r.Key.Contains("BOTH")))
+		if (plainRows.Any(r => r.Label.StartsWith("RIGHT") || r.Label.StartsWith("LEFT") || r.Label.Contains("BOTH")))
 			problems.Add("a plain dagger's merchant card grew a pair's rows");
 		// Every failure is collected rather than stopping at the first, so one run names all
 		// broken rows.

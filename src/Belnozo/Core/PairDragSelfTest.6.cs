@@ -41,6 +41,31 @@ public static partial class PairDragSelfTest {
         return Report(bad);
     }
 
+    /// <summary>
+    /// The box's own fill - a solid quad the size of the box (not the screen's dimmer) - in the
+    /// dialog's panel colour, at full strength, so nothing drawn before it shows through.
+    /// </summary>
+    private static void AssertBoxesAreOpaque(List<string> bad, float solid, string what, BagRig rig, InventoryScreen.DialogRect box)
+    {
+        var fills = rig.Ui.QueuedForChecks()
+            .Where(q => q.U == solid && q.X <= box.X + 1f && q.Y <= box.Y + 1f
+                        && q.X + q.W >= box.X + box.W - 1f && q.Y + q.H >= box.Y + box.H - 1f
+                        && q.W <= box.W + 2f && q.H <= box.H + 2f)
+            .ToList();
+        if (fills.Count == 0)
+        {
+            bad.Add($"{what}: no fill covers its {box.W:0} x {box.H:0} box");
+            return;
+        }
+        foreach (var q in fills)
+        {
+            if (q.Colour.W < 0.999f)
+                bad.Add($"{what}: its {q.W:0} x {q.H:0} fill is {q.Colour.W:0.00} opaque - the words under it show through");
+            else if (Vector4.Distance(q.Colour, InventoryScreen.DialogFill) > 0.01f)
+                bad.Add($"{what}: its fill is {q.Colour}, not the panel's {InventoryScreen.DialogFill}");
+        }
+    }
+
     private static bool B15ForgeChipNamesTheBlade()
     {
         // The chip is the dim word written left of the size on the size's row.

@@ -22,7 +22,7 @@ public static partial class PairDragSelfTest
         {
             Directory.CreateDirectory(_dir);
             _widgets = new Widgets(_ui);
-            Screen = new ForgeScreen(_widgets, new ItemDatabase(_dir, subtypes: false));
+            Screen = new ForgeScreen(_widgets, new ItemDatabase(_dir, seedDerived: false));
             Screen.EditDesign(item);
         }
 

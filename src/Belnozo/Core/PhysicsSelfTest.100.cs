@@ -388,12 +388,12 @@ public static partial class PhysicsSelfTest
             // next. The second frame lays out the row text that the next lookup reads.
             void Settle()
             {
-                widgets.BeginFrame();
-                bench.Draw(new Rendering.UiDrawList());
-                widgets.Draw();
-                widgets.BeginFrame();
-                bench.Draw(new Rendering.UiDrawList());
-                widgets.Draw();
+                ui.Begin(TalkWidth, TalkHeight);
+                widgets.BeginFrame(new Vector2(-1f, -1f));
+                bench.Draw(TalkWidth, TalkHeight);
+                ui.Begin(TalkWidth, TalkHeight);
+                widgets.BeginFrame(new Vector2(-1f, -1f));
+                bench.Draw(TalkWidth, TalkHeight);
             }
 
             bench.EditForChecks(new PoiBlueprint { Id = "lifted", Name = "Lifted",

@@ -452,11 +452,12 @@ public static partial class PhysicsSelfTest
     {
         var player = new Player { Position = new Vector3(100f, 64f, 100f) };
         ICombatTarget target = player;
+        var launch = new BossLaunchCtx { player = player };
 
         // The hunter is chasing but is not a boss, and the idle boss is a boss but is not hunting.
         // The bar needs both conditions, so neither may show it.
-        Mob hunter = BossAt(player, 4f, false, MobState.Chase);
-        Mob idleBoss = BossAt(player, 4f, true, MobState.Idle);
+        Mob hunter = StalkerAt(4f, false, MobState.Chase, ref launch);
+        Mob idleBoss = StalkerAt(4f, true, MobState.Idle, ref launch);
         Mob shown = Hud.BossOnShow([hunter, idleBoss], target);
         if (shown != null)
         {
@@ -464,10 +465,10 @@ public static partial class PhysicsSelfTest
             return false;
         }
 
-        Mob farBoss = BossAt(player, 30f, true, MobState.Chase);
+        Mob farBoss = StalkerAt(30f, true, MobState.Chase, ref launch);
         // Windup counts as hunting here, and the 9-voxel boss must win over the 30-voxel one
         // purely by distance.
-        Mob nearBoss = BossAt(player, 9f, true, MobState.Windup);
+        Mob nearBoss = StalkerAt(9f, true, MobState.Windup, ref launch);
         Mob picked = Hud.BossOnShow([hunter, idleBoss, farBoss, nearBoss], target);
         if (picked == null)
         {
@@ -481,7 +482,7 @@ public static partial class PhysicsSelfTest
         }
 
         // Four voxels beyond BossBarRange has to be out of range, even for a chasing boss.
-        if (Hud.BossOnShow([BossAt(player, Hud.BossBarRange + 4f, true, MobState.Chase)], target) != null)
+        if (Hud.BossOnShow([StalkerAt(Hud.BossBarRange + 4f, true, MobState.Chase, ref launch)], target) != null)
         {
             Console.WriteLine($"    a boss {Hud.BossBarRange + 4f:0.#} voxels away took the top of the screen");
             return false;

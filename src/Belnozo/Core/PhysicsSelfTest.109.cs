@@ -268,7 +268,7 @@ public static partial class PhysicsSelfTest
 
         // every column inside the farm's line, bar its cliff and its buildings,
         // stands at the farm's level
-        RunRegion? level = PoiGround.Enclosed([.. ground.Blueprint.Cliffs.Select(c => (farm.Site.X + c.X, farm.Site.Z + c.Z))]);
+        RunRegion? level = PoiGround.Enclosed([.. ground.Blueprint.Cliffs.Select(c => (farm.Site.X + c.X, farm.Site.Z + c.Z))], 0);
         if (level is null) return StorySay("    the farm's line encloses nothing");
         List<RectI> walls = farm.Features.OfType<StructureFeature>().Select(b => b.Footprint).ToList();
         HashSet<(int, int)> fence = ground.Blueprint.Cliffs

@@ -413,4 +413,12 @@ public static partial class PhysicsSelfTest
             catch { }
         }
     }
+
+    /// <summary>A fresh mob of the kind, killed by the player, so a board counts it as the player's kill.</summary>
+    private static Mob Minted(MobKind kind, int seed)
+    {
+        var mob = new Mob(kind, new Vector3(1f, 120f, 1f), 1, new Random(seed), null);
+        mob.ApplyDamage(mob.Health + 1000f, Vector3.Zero, new Player());
+        return mob;
+    }
 }

@@ -28,8 +28,8 @@ public static partial class PhysicsSelfTest
         foreach (var type in Belnozo.Items.NpcTypeDatabase.Shipped())
         foreach (var kind in Enum.GetValues<TrainingKind>())
         {
-            var taught = Belnozo.Items.Trainings.TaughtBy(type.Id).Where(o => o.Teaches == kind).ToList();
-            string teaching = TrainingRow(type.Id, kind);
+            var taught = Belnozo.Items.Trainings.TaughtBy(type.Id).Where(o => o.Kind == kind).ToList();
+            string teaching = DialogueScreen.AskLabel(type.Id, kind);
 
             for (int ring = 1; ring <= WorldRings.Count; ring++)
             {

@@ -332,6 +332,13 @@ public static partial class PhysicsSelfTest
         talk.Box.StoryStartsQuest = _ => true;
         talk.Box.StoryConfirm = _ => advice;
         talk.Box.StoryChosen += _ => said++;
+        // Clicks the middle of a button the box recorded, then draws the frame that shows it.
+        bool press_the((float X, float Y, float W, float H) button)
+        {
+            bool was = talk.Widgets.Click(new System.Numerics.Vector2(button.X + button.W * 0.5f, button.Y + button.H * 0.5f), false);
+            talk.Frame();
+            return was;
+        }
         talk.Box.SayItAll();
         talk.Frame();
 

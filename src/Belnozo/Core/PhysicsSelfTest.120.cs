@@ -147,4 +147,19 @@ public static partial class PhysicsSelfTest
 
         return true;
     }
+
+    /// <summary>Draws a frame and lists the INQUIRE ABOUT lines the person offers, in the order drawn.</summary>
+    private static List<string> Asks(Talk talk)
+    {
+        talk.Frame();
+        return talk.Box.DrawnForChecks.Select(d => d.Choice.Label)
+            .Where(l => l.StartsWith("INQUIRE ABOUT ", StringComparison.Ordinal)).ToList();
+    }
+
+    /// <summary>What the person last said back.</summary>
+    private static string Reply(Talk talk) => talk.Box.AnswerForChecks;
+
+    /// <summary>The price drawn beside a line and its colour, or null when the line is not drawn.</summary>
+    private static (string Price, Vector4 Colour)? PriceTag(Talk talk, string label) =>
+        talk.Row(label) is ({ } choice, _) ? (choice.Price, choice.PriceColour) : null;
 }

@@ -272,23 +272,23 @@ public static partial class PhysicsSelfTest
 
         int failures = 0;
         failures += Check("the Ember Spire takes its tier from the ring like every other place: in a ring-1 area its chests pay no bow and nothing the first ring may not have",
-            () => IsRingAware(place));
+            () => new EmberSpireScene { place = place }.LootRingHolds());
         failures += Check("the Ember Spire's chambers are furnished as the dungeons taught: chests flush with a clear box before them, chairs facing their tables, no lamp in a piece or a chest's box, the Keeper's roof bare",
-            () => DungeonsAreFurnished(place));
+            () => new EmberSpireScene { place = place }.IsFurnished());
         failures += Check("the Ember Spire is forty-eight forge-sized buildings stacked on four levels by lifts of 0, 64, 128 and 192, each over one of the level below",
-            () => StackAndLift(place));
+            () => new EmberSpireScene { place = place }.PiecesStack());
         failures += Check("the Beaconkeeper stands on the roof, higher than every other floor of the place, and is the place's only boss",
-            () => BossIsOnTheRoof(place));
+            () => new EmberSpireScene { place = place }.BossStandsOnRoof());
         failures += Check("every pack, chest and the boss of the Ember Spire stands on a floor of the whole tower with room for a body over it",
-            () => EveryTargetIsAStandingBody(place));
+            () => new EmberSpireScene { place = place }.PacksStandOnFloors());
         failures += Check("the game's own body can walk from the road outside the gate up every stair and across every terrace to every chest, every pack's floor and the Beaconkeeper on his dais",
-            () => TheBodyCanReachEachTarget(place));
+            () => new EmberSpireScene { place = place }.EverythingReachable());
         failures += Check("every piece of furniture in the Ember Spire stands whole on its floor, inside its room's walls and clear of the others, and a chest is the one piece on its block",
             () => FurnitureHoldsStill(place));
         failures += Check("the Cinderwatch is whole: every creature the Ember Spire names is a design that exists, and the faction's six are armed PEOPLE (NPCs) on the game's own body, wearing four real armour pieces each - nothing painted on",
             () => TheCinderwatchIsWhole(place));
         failures += Check("the Cinderwatch's plate is theirs alone: the generated steel and skysteel armour the shops and drops carry is not restated from it",
-            TheArmourIsDrawnNotRestated);
+            new ckf().annr);
         failures += Check("the Ember Spire's loot and cards are in range: its boss drops an epic at the least, every chest is a real chest with a table, and the packs are never more than eight",
             () => LootIsInRange(place));
         return failures;

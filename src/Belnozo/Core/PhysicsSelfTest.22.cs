@@ -21,15 +21,15 @@ namespace Belnozo.Core
             int f = 0;
             // The sum counts failures across every check, since all of them run even after one
             // fails.
-            f = Check("leggings and boots are built on a box per leg, and each box is the body's own leg or foot", LegsArmourIsBuiltOnEachLeg)
-              + Check("the space between the legs and the inside of each foot can be armoured, by both legs at once", TheGapBetweenTheLegsCanBeArmoured)
-              + Check("a thick shell on the inside of one leg may run through the other leg - the overlap is allowed", ArmourThroughTheOtherLegIsAllowed)
-              + Check("a leg holds up its own blocks and never the other leg's", ALegHoldsItsOwnBlocks)
-              + Check("every pair of leggings and boots already made comes across with every block it had", ExistingLegPiecesStillCarryEverything)
-              + Check("on the bench, the inside of each leg and each foot can be built on, layer by layer, by clicking the face that looks at the camera, and the block lands on that leg", LegsArmourCanBeBuilt)
-              + Check("the worn rig carries each block on the leg it was built on, and drops none", ARigHasOnePieceOfArmourPerSolidBlocksLeg)
-              + Check("where a shirt and trousers share a block, the shirt's is the one drawn - on the rig and in the painter's preview", WhereItemsShareABlockTheShirtsAreDrawn)
-              + Check("a job copying leggings asks for both legs' blocks, and a plate on the wrong leg is a plate in the wrong place", ACopySeesEveryLegAndAPlateOnTheWrongLegIsUnsafe);
+            f = Check("leggings and boots are built on a box per leg, and each box is the body's own leg or foot", TwoLegsAreTwoBoxesAndTheGapBetweenThemIsNeverArmour)
+              + Check("the space between the legs and the inside of each foot can be armoured, by both legs at once", GapBetweenLegsHoldsWhileTheyWalk)
+              + Check("a thick shell on the inside of one leg may run through the other leg - the overlap is allowed", RoomsTellEachOtherTheirPlacesWhileTheyMove)
+              + Check("a leg holds up its own blocks and never the other leg's", ShellsComeOutFromTheInsideAndOnlyWhilePhysicsBackItUp)
+              + Check("every pair of leggings and boots already made comes across with every block it had", OldLegPiecesMigrateOntoLegs)
+              + Check("on the bench, the inside of each leg and each foot can be built on, layer by layer, by clicking the face that looks at the camera, and the block lands on that leg", InsideFacesClickableAtBenchTilt)
+              + Check("the worn rig carries each block on the leg it was built on, and drops none", WornLegsDealtToBothLegs)
+              + Check("where a shirt and trousers share a block, the shirt's is the one drawn - on the rig and in the painter's preview", ShirtWinsSharedBlock)
+              + Check("a job copying leggings asks for both legs' blocks, and a plate on the wrong leg is a plate in the wrong place", LegJobKeepsPlatesOnTheirLegs);
             return f;
         }
 

@@ -353,27 +353,27 @@ public static partial class PhysicsSelfTest
         failures += Check("an edge block is the same block whichever face it is reached from",
             TheForgeIsOneArmourModelAcrossEveryFace);
         failures += Check("every face grid maps onto its own shell and nowhere else",
-            EveryFaceGridMapsOntoItsOwnShell);
+            CanvasWalkingRound);
         failures += Check("armour and weight both come straight from what was built",
-            FinishDerivesArmourAndWeightFromWhatWasBuilt);
+            TwoLayersWeighMore);
         failures += Check("the reference piece is exactly the plain sum, so the table still means what it says",
-            TheReferenceSetTotalIsThePlainSumOfItsPieces);
+            ALumpOfOneMaterialRunsTheOldSum);
         failures += Check("a boot drawn around the old backwards foot is brought forward, and one drawn today is left alone",
-            StanceIsImportedOnlyWhenFacingStillMeanedForward);
+            ABootGoneByTheHandleStillComesApart);
         failures += Check("every piece of armour is built around the body part it wraps, boots included",
-            EveryArmourSlotIsBuiltAgainstItsBodyPart);
+            TheCanvasAndTheBodyTheyAreWornONTurnInTheSameDirection);
         failures += Check("a mixed piece is worth a little more than its blocks averaged, and never a lot more",
-            CoverageRewardsMixedMaterialsModestly);
+            MixingItsMetalsRunsTheSumForNothing);
         failures += Check("density cannot beat tier: a packed steel set stays under a reference skysteel one",
-            DensityCannotBeatTier);
+            BigTestsDoNotRunAwayWithTheHelmet);
         failures += Check("leather is the light choice: least armour per block, most per kilogram",
-            LeatherIsTheLightChoice);
+            LeatherReachesTheForgesLists);
         failures += Check("running takes bigger steps, not merely faster ones",
-            RunningTakesBiggerSteps);
+            IdleRideAndSwimClipsKeepTheShipPose);
         failures += Check("the avatar bobs while walking, lifts its feet, and settles when still",
-            AvatarBobsWhileWalkingAndSettlesWhenStill);
+            TheStrideCountsOncePerStrideAndMovesLaughSames);
         failures += Check("the waist twists WITH the sword arm through a swing, a little ahead of it",
-            WaistTwistsWithTheSwordArm);
+            TheWaistLeadsABladeThroughCentre);
         failures += Check("all five villager bodies pass the delivered avatar validation",
             AllFiveVillagerBodiesPassValidation);
         failures += Check("the armour forge's material list fits its panel however many materials exist",

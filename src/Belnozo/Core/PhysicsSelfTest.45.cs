@@ -333,7 +333,7 @@ public static partial class PhysicsSelfTest
             });
 
         fails += Check("the POI bench's LIFT row: none, then joined, then a voxel at a time to the most and no further, and back down to none - and what it sets is saved",
-            CheckBenchLiftRow);
+            LiftStaircaseCycleIsBounded);
 
         fails += Check("a pack and a boss may stand past 64 up (the stack's upper floors): a rise to the most is written, read back, and stood",
             () =>
@@ -373,10 +373,10 @@ public static partial class PhysicsSelfTest
     /// how many failed.</summary>
     public static int RunRaisedPackChecks()
         => Check("a pack and a boss on the ground write no rise, so every place drawn before is byte for byte what it was",
-              CheckGroundPackWritesNoRise)
+              PackWritesNoRise)
         + Check("a pack and a boss stand their rise over where they would stand on the ground",
-              CheckPackStandsItsRise)
+              RiseLiftsPackAndBossStraightUp)
         + Check("every raised pack and boss of a shipped place stands on a floor of its building, with room to stand",
-              CheckShippedRaisedPacksStand)
+              RaisedSpawnsHaveGround)
         + RunLiftChecks();
 }

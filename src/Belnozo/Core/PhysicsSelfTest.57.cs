@@ -157,7 +157,7 @@ public static partial class PhysicsSelfTest
             return true;
         });
 
-        fails += Check("a prop's merged surface covers exactly the faces a face-per-cell drawing would, in every colour and turn", PropModelFidelityChecks.RunPropModelFidelityChecks);
+        fails += Check("a prop's merged surface covers exactly the faces a face-per-cell drawing would, in every colour and turn", TurnedAssetSurfacesMatchCells);
 
         fails += Check("a village drawn with props carries them into the world, and no wild tree grows up through one", () =>
         {

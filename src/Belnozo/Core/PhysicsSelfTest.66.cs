@@ -55,7 +55,7 @@ public static partial class PhysicsSelfTest
         // Console output is redirected only for the length of the load, and the finally puts the
         // real writer back even if the load throws, so later checks still print.
         Console.SetOut(written);
-        try { _ = new BiomeDatabase(folder).Load(); }
+        try { new BiomeDatabase(folder).Load(); }
         finally { Console.SetOut(realOut); }
         return written.ToString();
     }
@@ -305,14 +305,14 @@ public static partial class PhysicsSelfTest
         for (int frame = 0; frame < 60; frame++)
         {
             mob.Stalk(outer.world, goal, blocksPerSecond, Frame);
-            mob.Update(outer.world, Frame, outer.far, lit: true);
+            mob.Update(outer.world, Frame, outer.far, loaded: true);
         }
         Vector3 began = mob.Feet;
         float phase = mob.WalkPhase;
         for (int frame = 0; frame < 180; frame++)
         {
             mob.Stalk(outer.world, goal, blocksPerSecond, Frame);
-            mob.Update(outer.world, Frame, outer.far, lit: true);
+            mob.Update(outer.world, Frame, outer.far, loaded: true);
         }
         float travelled = Vector2.Distance(new Vector2(began.X, began.Z), new Vector2(mob.Feet.X, mob.Feet.Z));
         // Stride is taken as half the ground distance covered. Phase per stride is reported only
@@ -328,7 +328,7 @@ public static partial class PhysicsSelfTest
     static float OutrunBar(float fill, ref cwo outer)
     {
         outer.ui.Begin(TalkWidth, TalkHeight);
-        Game.DrawOutrun(outer.ui, width: TalkWidth, fill: fill, wobble: 1f, wet: 1f, label: "OUTRUN THE STORM");
+        Game.DrawOutrun(outer.ui, w: TalkWidth, fill: fill, alpha: 1f, clock: 1f, title: "OUTRUN THE STORM");
         // Only quads 11 to 13 units tall and above y = 120 are read as the bar. If there are none,
         // the width is 0.
         return outer.ui.QueuedForChecks().Where(q => q.H is >= 11f and <= 13f && q.Y < 120f)
@@ -419,7 +419,7 @@ public static partial class PhysicsSelfTest
     static bool KillWolf(ref cyd outer)
     {
         // Each wolf spawns six cells further along z than the one before, so kills don't overlap.
-        Mob beast = outer.entities.SpawnAt(outer.wolf, new Vector3(6f, 64f, outer.killed * 6f), 1, aggressive: true);
+        Mob beast = outer.entities.SpawnAt(outer.wolf with { Aggressive = true }, new Vector3(6f, 64f, outer.killed * 6f), 1);
         if (!KilledByPlayer(outer.entities, outer.player, beast)) return false;
         outer.killed++;
         return true;
@@ -535,9 +535,120 @@ public static partial class PhysicsSelfTest
         public ICombatTarget far;
     }
 
+    /// <summary>Level land at the ground course, for a wall probe given no ground of its own.</summary>
+    private static int Ground(int x, int z) => GroundY;
+
     /// <summary>The storm bar check's renderer.</summary>
     internal struct cwo
     {
         public UiRenderer ui;
+    }
+
+    /// <summary>The curtain wall check's ground and blocks.</summary>
+    private struct cwg
+    {
+        public Func<int, int, int> Ground;
+        public Func<int, int, int, BlockType> At;
+    }
+
+    /// <summary>The wall-on-a-slope check's ground and blocks.</summary>
+    private struct cvq
+    {
+        public Func<int, int, int> Ground;
+        public Func<int, int, int, BlockType> At;
+    }
+
+    /// <summary>The wall head check's ground and blocks.</summary>
+    private struct cvs
+    {
+        public Func<int, int, int> Ground;
+        public Func<int, int, int, BlockType> At;
+    }
+
+    /// <summary>The tower head check's ground.</summary>
+    private struct cvu
+    {
+        public Func<int, int, int> Ground;
+    }
+
+    /// <summary>The village plane budget check's bench, the quads each structure costs, and the layout it packs.</summary>
+    private struct cvv
+    {
+        public EditorBench measure;
+        public List<(string Structure, int Quads)> costs;
+        public SettlementLayout packed;
+    }
+
+    /// <summary>The skills screen check's captain.</summary>
+    private struct cwk
+    {
+        public Player player;
+    }
+
+    /// <summary>The road treatment check's metre.</summary>
+    private struct cwz
+    {
+        public float metre;
+    }
+
+    /// <summary>The road treatment check's stretches, and where the walk entered and left each.</summary>
+    private struct cxa
+    {
+        public float[] entered;
+        public float[] left;
+        public (float Untreated, float Treated)[] stretches;
+    }
+
+    /// <summary>The splash check's world.</summary>
+    private struct cxd
+    {
+        public EntityManager entities;
+    }
+
+    /// <summary>The cull checks' board, world, the wolf they kill and how many are down.</summary>
+    private struct cyd
+    {
+        public TownBoardKeeper keeper;
+        public EntityManager entities;
+        public MobKind wolf;
+        public Player player;
+        public int killed;
+    }
+
+    /// <summary>The camp missions check's three missions.</summary>
+    private struct cyf
+    {
+        public SavedTownJob first;
+        public SavedTownJob second;
+        public SavedTownJob elsewhere;
+    }
+
+    /// <summary>The jobs page check's board and captain.</summary>
+    private struct cyg
+    {
+        public TownBoardKeeper keeper;
+        public Player player;
+    }
+
+    /// <summary>The standing check's board and town.</summary>
+    private struct cxi
+    {
+        public TownBoardKeeper keeper;
+        public TownBoardFeature town;
+    }
+
+    /// <summary>The job piece check's piece.</summary>
+    private struct cxv
+    {
+        public JobPiece piece;
+    }
+
+    /// <summary>The flax gate check's generator, ground and column.</summary>
+    private struct cza
+    {
+        public TerrainGenerator generator;
+        public IVoxelSource ground;
+        public int x;
+        public int z;
     }
 }

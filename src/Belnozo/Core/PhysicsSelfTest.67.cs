@@ -85,7 +85,7 @@ sealed class Talk
     public readonly Villager Person;
     public readonly Player Player = new();
 
-    public Talk(UiRenderer ui, NpcTypeBlueprint type, int ring, int coins)
+    public Talk(UiRenderer ui, NpcTypeBlueprint type, int ring = 1, int coins = 0)
     {
         Ui = ui;
         Widgets = new Widgets(ui);

@@ -393,4 +393,14 @@ public static partial class PhysicsSelfTest
         }
         return ok;
     }
+
+    /// <summary>Draws the journal once, off the mouse, and reads back what it wrote, runs joined by " | ".</summary>
+    private static string ReadJournal(UiRenderer ui, Widgets widgets, JournalScreen journal,
+        AchievementKeeper keeper, ItemDatabase items, ItemDatabase shelf)
+    {
+        ui.Begin(TalkWidth, TalkHeight);
+        widgets.BeginFrame(new Vector2(-1f, -1f));
+        journal.Draw(TalkWidth, TalkHeight, keeper, items.All, shelf);
+        return string.Join(" | ", ReadBack(ui).Select(w => w.Text));
+    }
 }

@@ -304,7 +304,7 @@ public static partial class PhysicsSelfTest
                 checker.forge = new DungeonForgeScreen(checker.widgets,
                     new DungeonDatabase(Path.Combine(folder, "dungeons")),
                     new DungeonRoomDatabase(Path.Combine(folder, "rooms")), bloodhounds,
-                    new ItemDatabase(Path.Combine(folder, "items"), seedShippedContent: true),
+                    new ItemDatabase(Path.Combine(folder, "items"), seedDerived: true),
                     new AssetDatabase(Path.Combine(folder, "assets")));
                 checker.open = new DungeonBlueprint { Name = "Checked" };
                 checker.spawner = new DungeonSpawner { Mob = "brute" };
@@ -433,7 +433,7 @@ public static partial class PhysicsSelfTest
         {
             MobDatabase mobs = new MobDatabase(Paths.Mobs);
             mobs.Load();
-            ItemDatabase items = new ItemDatabase(Paths.Items, seedShippedContent: true);
+            ItemDatabase items = new ItemDatabase(Paths.Items, seedDerived: true);
             items.Load();
 
             // The set counts each piece once, even if two of the six creatures share it. A
@@ -442,7 +442,7 @@ public static partial class PhysicsSelfTest
             {
                 "cinder_pikeman", "cinder_lamper", "cinder_bellringer",
                 "cinder_maul", "cinder_captain", "cinder_beaconkeeper",
-            }.SelectMany(id => mobs.Find(id)?.ArmourItemIds ?? Array.Empty<string>()));
+            }.SelectMany(id => mobs.Find(id)?.ArmourItemIds ?? new List<string>()));
             if (worn.Count != 24)
             {
                 return PhysicsSelfTest.RiseSay($"    the faction wears {worn.Count} pieces, not 24");

@@ -255,7 +255,7 @@ public static partial class PhysicsSelfTest
                 return false;
             }
 
-            var legBox = ArmourForgeDesign.BodyBox(piece);
+            (int MinX, int MaxX, int MinY, int MaxY, int MinZ, int MaxZ) legBox = ArmourForgeDesign.BodyBox(piece);
             // The gap cell must fall inside the piece's combined box; otherwise the shell and
             // placement checks below would test a cell outside the design.
             if (legBox.MinX > 0 || legBox.MaxX < 0 || legBox.MinY > y || legBox.MaxY < y
@@ -383,5 +383,24 @@ public static partial class PhysicsSelfTest
             return false;
         }
         return true;
+    }
+
+    /// <summary>Draws the person forge and reads its GENDER row: the value shown, and the middle of
+    /// the row's forward arrow, where a press turns it. Null when no such row is drawn.</summary>
+    private static (string Value, Vector2 Arrow)? GenderRow(MobForgeScreen forge, Widgets widgets)
+    {
+        widgets.Ui.Begin(TalkWidth, TalkHeight);
+        widgets.BeginFrame(new Vector2(-1f, -1f));
+        forge.Draw(TalkWidth, TalkHeight);
+        var written = ReadBack(widgets.Ui);
+        var label = written.FirstOrDefault(w => w.Text == "GENDER");
+        if (label.Text == null) return null;
+        var row = written.Where(w => w.X > label.X && MathF.Abs(w.Y - label.Y) < 16f).ToList();
+        var value = row.FirstOrDefault(w => w.Text is "MALE" or "FEMALE");
+        var arrow = row.FirstOrDefault(w => w.Text.EndsWith('>'));
+        if (value.Text == null || arrow.Text == null) return null;
+        // The arrow is the run's last glyph, five wide and seven high at its scale.
+        float x = arrow.X + (arrow.Text.Length - 1) * 6 * arrow.Scale + 2.5f * arrow.Scale;
+        return (value.Text, new Vector2(x, arrow.Y + 3.5f * arrow.Scale));
     }
 }

@@ -356,8 +356,7 @@ var laidRight = piece.Cells.ToList();
 // block should be counted off.
 var wrongLeg = piece.Cells.Select(c =>
 {
-var moved = c;
-moved.Side = ArmourSide.Left;
+var moved = c with { Side = ArmourSide.Left };
 return moved;
 }).ToList();
 var rightOff = TradeJobs.BlocksOff(piece.Cells, laidRight);
@@ -369,4 +368,8 @@ return false;
 }
 return true;
 }
+
+/// <summary>Each material with how many blocks of it there are, in a fixed order, so two tallies compare as text.</summary>
+private static string MaterialTally(IEnumerable<ForgeMaterial> materials) =>
+    string.Join(", ", materials.GroupBy(m => m).OrderBy(g => g.Key).Select(g => $"{g.Key} x{g.Count()}"));
 }

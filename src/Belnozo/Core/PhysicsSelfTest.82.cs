@@ -21,7 +21,7 @@ public static partial class PhysicsSelfTest
         string scratch = RarityScratch("json");
         try
         {
-            Tally tally = new Tally { lines = new List<string>(), ok = true };
+            var tally = new PhysicsSelfTestState.ArcState { lines = new List<string>(), ok = true };
 
             string dungeonDir = Path.Combine(scratch, "dungeons");
             var dungeons = new DungeonDatabase(dungeonDir);
@@ -308,5 +308,28 @@ public static partial class PhysicsSelfTest
             seen[key] = icon;
         }
         return true;
+    }
+
+    /// <summary>Fails the line unless its condition held; the line first, as the rarity checks read.</summary>
+    private static void Expect(string line, bool right, ref PhysicsSelfTestState.ArcState t) => Expect(right, line, ref t);
+
+    /// <summary>The middle of a run of text, where a click on it lands.</summary>
+    private static Vector2 CentreOf(Written w) => new(w.X + (w.Right - w.X) * 0.5f, w.Y + (w.Bottom - w.Y) * 0.5f);
+
+    /// <summary>A chest's loot of three lines, only the first held to a rarity.</summary>
+    private static List<LootEntry> LootWithOneHeldLine() =>
+    [
+        new LootEntry { ItemId = "rolled:sword", Chance = 40f, Rarity = Rarity.Uncommon },
+        new LootEntry { ItemId = "rolled", Chance = 20f },
+        new LootEntry { ItemId = "coin_purse", Chance = 60f },
+    ];
+
+    /// <summary>True when the loot reads back as <see cref="LootWithOneHeldLine"/> wrote it.</summary>
+    private static bool IsLootWithOneHeldLine(List<LootEntry>? loot)
+    {
+        var want = LootWithOneHeldLine();
+        return loot != null && loot.Count == want.Count
+            && loot.Zip(want).All(p => p.First.ItemId == p.Second.ItemId && p.First.Chance == p.Second.Chance
+                && p.First.Rarity == p.Second.Rarity);
     }
 }

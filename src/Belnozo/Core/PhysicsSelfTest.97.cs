@@ -24,6 +24,13 @@ public static partial class PhysicsSelfTest
             var player = new Player();
             player.GiveCoins(100_000);
             var furnisher = ShelfSeller(MerchantKind.Assets, true, "Wynn");
+            // Buys the shelf until it sells no more, and counts what was bought.
+            int BuyAllOf(Villager merchant, int shelf)
+            {
+                int n = 0;
+                while (TradeScreen.Buy(player, counters, merchant, shelf, out _, out _) == TradeScreen.Purchase.Bought) n++;
+                return n;
+            }
 
             var firstRun = counters.Goods(furnisher).Select(i => i.Id).ToList();
             // BuyAllOf returns how many were bought. The first shelf is expected to start with one
@@ -38,7 +45,7 @@ public static partial class PhysicsSelfTest
 
             // The clock is thirty seconds short of a rotation here, so RotatesIn should read about
             // 30. The window of 29 to 31 allows for float rounding.
-            counters.Tick(MerchantCounters.RotateSeconds - 30);
+            counters.Tick(MerchantCounters.RotationSeconds - 30);
             if (counters.Left(furnisher, 0) != 0 ||
                 counters.RotatesIn(furnisher) is not (> 29f and < 31f))
             {
@@ -77,7 +84,7 @@ public static partial class PhysicsSelfTest
             }
             // One second past a full rotation. For this furnisher the same ids must come back in
             // the same order, with the first shelf refilled to one to three.
-            counters.Tick(MerchantCounters.RotateSeconds + 1);
+            counters.Tick(MerchantCounters.RotationSeconds + 1);
             if (!counters.Goods(settled).Select(i => i.Id).SequenceEqual(settledRun) ||
                 counters.Left(settled, 0) is not (>= 1 and <= 3))
             {
@@ -111,11 +118,11 @@ public static partial class PhysicsSelfTest
             // This loop buys slot 0 until the purchase stops returning Bought, so the first shelf
             // ends empty. Slot 1 is then bought once, leaving a partial count to carry through the
             // saves.
-            while (TradeScreen.Buy(player, counters, furnisher, 0, out _, out _) == TradeOutcome.Bought) { }
+            while (TradeScreen.Buy(player, counters, furnisher, 0, out _, out _) == TradeScreen.Purchase.Bought) { }
             TradeScreen.Buy(player, counters, furnisher, 1, out _, out _);
 
             // Part of a rotation has passed while the world is still in memory.
-            counters.Tick(MerchantCounters.RotateSeconds / 3);
+            counters.Tick(MerchantCounters.RotationSeconds / 3);
             var bought = counters.Goods(furnisher).Select(i => i.Id).ToList();
             var left   = Enumerable.Range(0, bought.Count).Select(i => counters.Left(furnisher, i)).ToList();
             // A missing countdown becomes -1 here so that it can be compared by number. If both
@@ -386,7 +393,7 @@ public static partial class PhysicsSelfTest
             Loot    = [new LootEntry { ItemId = "coin_purse", Chance = 80f }],
         };
         var kind = Entities.MobKind.FromBlueprint(drop);
-        var mob  = new Entities.Mob(kind, Vector3.Zero, seed: 1, rng: new Random(1), null);
+        var mob  = new Entities.Mob(kind, Vector3.Zero, 1, new Random(1), null);
         // ApplyDesign copies the blueprint's loot onto the mob only when the mob has no table of
         // its own.
         entities.ApplyDesign(mob, drop);
@@ -397,7 +404,7 @@ public static partial class PhysicsSelfTest
         }
 
         // A table the spawner already set wins over the design's.
-        var prize = new Entities.Mob(kind, Vector3.Zero, seed: 1, rng: new Random(2), null)
+        var prize = new Entities.Mob(kind, Vector3.Zero, 1, new Random(2), null)
         {
             LootTable = [new LootEntry { ItemId = "dungeon_prize", Chance = 100f }],
         };
@@ -411,7 +418,7 @@ public static partial class PhysicsSelfTest
         // A creature nobody wrote a drop table for is left without one.
         var plain = new MobBlueprint { Id = "wolfish", Name = "Wolfish" };
         var wolf  = new Entities.Mob(Entities.MobKind.FromBlueprint(plain), Vector3.Zero,
-                                     seed: 1, rng: new Random(3), null);
+                                     1, new Random(3), null);
         entities.ApplyDesign(wolf, plain);
         // A blueprint with no loot must leave LootTable null, not an empty list.
         if (wolf.LootTable != null)

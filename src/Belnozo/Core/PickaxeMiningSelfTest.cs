@@ -591,7 +591,7 @@ public static class PickaxeMiningSelfTest
             return Say("    the dial wrote: " + string.Join(" | ", quarter.writing));
 
         // over a crop the mining dial takes the crop dial's place, and the crop's shows without it
-        var cropped = new CropReading(CropKind.Corn, Age: 90, Ripe: 600, Grows: null, Heat: 0, Watered: true);
+        var cropped = new CropReading(CropKind.Corn, 90, 600, null, 0, true);
         var both = Drawn(rock, cropped);
         var cropper = Drawn(null, cropped);
         if (both.writing.Contains("1:30") || !both.writing.Contains("COPPER")) return Say("    over a crop the dials wrote: " + string.Join(" | ", both.writing));

@@ -291,8 +291,8 @@ public static class PickaxeSetSelfTest
             bad.Add($"a pickaxe charges as {ChargeStyles.Of(forged)}");
 
         // Never a pair: no blade family, no smallsword fold, and two picks never pair.
-        if (DualPairs.FamilyOf(Archetype.Pickaxe) != DualPairs.BladeFamily.None
-            || DualPairs.MicroFamily(forged) != DualPairs.BladeFamily.None)
+        if (DualPairs.FamilyOf(Archetype.Pickaxe) != BladeFamily.None
+            || DualPairs.MicroFamily(forged) != BladeFamily.None)
             bad.Add("a pickaxe is in a blade family");
         // Tested both forged to forged and hand-built to hand-built, so pairing is refused
         // whichever path builds the items.
@@ -741,7 +741,7 @@ public static class PickaxeSetSelfTest
         public void Frame(bool held = false, bool press = false)
         {
             // A press goes in before the aim and step, in the same order as a frame in the game.
-            if (press) PlayerCombat.Press(Player, _aim);
+            if (press) PlayerCombat.Press(Player, _aim, false);
             var hands = new CombatHands(true, held, false, false, false, false);
             AimState aim = PlayerCombat.TakeAim(Player, hands, 0f);
             Player.Update(Flat, Frame60, Vector3.Zero, false, false, false, 0f);
@@ -758,7 +758,7 @@ public static class PickaxeSetSelfTest
             // FlatAim faces.
             Vector3 at = Player.Position + new Vector3(WorldScale.ToVoxels(gapMetres) + width, 0, 0);
             var mob = new Mob(MobKind.Skeleton, at with { Y = 64f }, 1, new Random(5),
-                canonical: (400f, 1f, 1f));
+                ringScales: (400f, 1f, 1f));
             Entities.AddMobForChecks(mob);
             return mob;
         }
@@ -854,7 +854,7 @@ public static class PickaxeSetSelfTest
                 { bad.Add($"frame {frames}: the strike stopped being a work strike while it swung"); break; }
                 // Counts frames with a fighting pose; the check below needs at least half of them
                 // drawn for the swing to be visible.
-                if (CharacterRig.FightingPose(CharacterState.Of(player), full: true) is not null) drawn++;
+                if (CharacterRig.FightingPose(CharacterState.Of(player), true) is not null) drawn++;
                 lastT = player.SwingProgress;
             }
         }
@@ -873,11 +873,11 @@ public static class PickaxeSetSelfTest
         // A strike begun the moment the last one ended starts from the pose that
         // one ended on: no snap between strikes at a rock.
         float seam = float.NaN;
-        var endPose = CharacterRig.FightingPose(CharacterState.Of(player), full: true);
+        var endPose = CharacterRig.FightingPose(CharacterState.Of(player), true);
         // The second strike starts on the very frame the first ended, with no frames between; the
         // seam is the total absolute difference across seven angles.
         if (endPose is BlowPose end && player.BeginWorkStrike(0.6f)
-            && CharacterRig.FightingPose(CharacterState.Of(player), full: true) is BlowPose startPose)
+            && CharacterRig.FightingPose(CharacterState.Of(player), true) is BlowPose startPose)
         {
             seam = MathF.Abs(end.A - startPose.A) + MathF.Abs(end.Yw - startPose.Yw)
                    + MathF.Abs(end.Pitch - startPose.Pitch) + MathF.Abs(end.Roll - startPose.Roll)
@@ -1040,7 +1040,7 @@ public static class PickaxeSetSelfTest
                         {
                             float progress = f / 40f;
                             var m = Rig.Matrices(StateOf(kit, BlowCue(current, chain, previous), progress),
-                                kit.Equipment, worn: true, kit.InHand);
+                                kit.Equipment, true, kit.InHand);
                             Frame(kit, m, $"{kit.Id} {Name(current)} of {chain}, {(chained ? "chained" : "from the carry")}, at {progress:0.000}");
                             frames++;
                         }
@@ -1054,7 +1054,7 @@ public static class PickaxeSetSelfTest
                 // Cued as blow index 3 with no previous blow, so the charge always starts from the
                 // carry.
                 var cue = BlowCue(rockbreaker, 3, null);
-                var m = Rig.Matrices(StateOf(kit, cue, f / 40f), kit.Equipment, worn: true, kit.InHand);
+                var m = Rig.Matrices(StateOf(kit, cue, f / 40f), kit.Equipment, true, kit.InHand);
                 Frame(kit, m, $"{kit.Id} Rockbreaker at {f / 40f:0.000}");
                 frames++;
             }
@@ -1125,7 +1125,7 @@ public static class PickaxeSetSelfTest
         for (int f = 0; f <= 6; f++)
         {
             var m = Rig.Matrices(StateOf(pick, BlowCue(rockbreaker, 3, null),
-                float.Lerp(rockbreakerTimes.Item2, rockbreakerTimes.Item3, f / 6f)), pick.Equipment, worn: true, pick.InHand);
+                float.Lerp(rockbreakerTimes.Item2, rockbreakerTimes.Item3, f / 6f)), pick.Equipment, true, pick.InHand);
             Vector3 low = (LeftHand(m) - m.Position) / Metre, high = (RightHand(m) - m.Position) / Metre;
             float call = MathF.Abs(low.Y - high.Y) + MathF.Abs(low.X - high.X);
             // Every sample must pass; a single frame with the fists apart fails the whole window.
@@ -1188,7 +1188,7 @@ public static class PickaxeSetSelfTest
         }
 
         CharacterRig.RigMatrices Mid(int blow, float p, int? from = null)
-            => Rig.Matrices(StateOf(pick, BlowCue(blow, 3, from), p), pick.Equipment, worn: true, pick.InHand);
+            => Rig.Matrices(StateOf(pick, BlowCue(blow, 3, from), p), pick.Equipment, true, pick.InHand);
     }
 
     #endregion

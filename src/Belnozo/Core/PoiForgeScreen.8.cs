@@ -148,7 +148,6 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
     private void DrawContents(PoiBlueprint poi, float fx, float top, float bottom)
     {
         const float rowW = GmTools.FormRowW;
-        GmTools.Heading(_w, fx, GmTools.HeadY + 20f, GmTools.FormW, "CONTENTS", "");
         _w.Ui.Rect(fx, top, GmTools.FormW, bottom - top, Widgets.PanelLight);
         _w.Ui.RectOutline(fx, top, GmTools.FormW, bottom - top, 1f, Widgets.Border);
 

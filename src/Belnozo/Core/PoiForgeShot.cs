@@ -35,9 +35,8 @@ internal static class PoiForgeShot
             var preexisting = new PoiDatabase(Paths.Pois);
             preexisting.Load();
 
-            // overwrite: true lets a folder left by an earlier run with the same process id be
-            // written again rather than failing.
-            var db = FarlandsProbeLibrary.Write(temporary, PoiHabitat.Sky, overwrite: true, includeHuts: true, includeIslands: true);
+            // Write clears a folder left by an earlier run with the same process id first.
+            var db = FarlandsProbeLibrary.Write(temporary, PoiHabitat.Sky, fallenWatch: true, cairn: true, shrine: true);
             // Places already on disk are saved after the probes, so one with the same name as a
             // probe takes the place of the probe.
             foreach (PoiBlueprint b in preexisting.All)

@@ -262,30 +262,11 @@ public static partial class PoseSheet
         }
     }
 
-    /// <summary>
-    /// The blow a --style names: a set and its blow (Sword1H.2), a <see cref="SwingStyle"/> in the
-    /// weapon's own set, or a blow's name (<see cref="ResolveBlow"/>).
-    /// </summary>
-    static (SwingSet Set, int Blow) BlowNamed(string text, ItemDefinition? item)
-    {
-        string[] dotted = text.Split('.');
-        if (dotted.Length == 2)
-        {
-            if (Enum.TryParse(dotted[0], true, out SwingSet s) && int.TryParse(dotted[1], out int n)
-                && n >= 1 && n <= SwingContact.BlowCount(s))
-                return (s, n - 1);
-            throw new ArgumentException($"--style {text} is not a swing style: a set's blows run from {dotted[0]}.1");
-        }
-        if (Enum.TryParse(text, true, out SwingStyle legacy))
-        {
-            SwingSet own = SwingSets.Of(item);
-            for (int blow = 0; blow < SwingContact.BlowCount(own); blow++)
-                if (SwingSets.ContactClass(own, blow) == legacy) return (own, blow);
-        }
-        // A blow's name may come in its token's spelling, cross_cut for Cross Cut.
-        if ((ResolveBlow(text, item) ?? ResolveBlow(text.Replace('_', ' '), item)) is { } named) return (named.Set, named.Blow);
-        throw new ArgumentException($"--style {text} is not a swing style, a set's blow (Sword1H.2) or a blow's name");
-    }
+    /// <summary>The blow a --style names (<see cref="ResolveBlow"/>), or a sentence turning it away.</summary>
+    static (SwingSet Set, int Blow) BlowNamed(string text, ItemDefinition? item) =>
+        ResolveBlow(text, item) is { } named
+            ? (named.Set, named.Blow)
+            : throw new ArgumentException($"--style {text} is not a swing style, a set's blow (Sword1H.2), a blow's name or a charged move's");
 
     /// <summary>How high a leaping clip throws the body at this moment: the arc <see cref="Player.LeapToward"/> launches.</summary>
     static float LeapLift(AnimationClip clip, float t)

@@ -68,26 +68,70 @@ public static partial class PoseSheet
     }
 
     /// <summary>
-    /// The blow a --style name means, looked for first in the weapon's own set, then in every
-    /// set in turn; case is ignored. Null when no set has a blow of that name.
+    /// The blow a --style names: a set and its blow counted from one (Dagger.2), a
+    /// <see cref="SwingStyle"/> in the weapon's own set, a blow's name (cross_cut spelling
+    /// Cross Cut), or a charged move's name; names are looked for first in the weapon's own set,
+    /// then in every set in turn, and case is ignored. Null when nothing has that name.
     /// </summary>
     public static BlowRef? ResolveBlow(string text, ItemDefinition? weapon)
     {
+        text = text.Trim();
         SwingSet own = SwingSets.Of(weapon);
-        foreach (SwingSet set in Enum.GetValues<SwingSet>().Where(s => s != own).Prepend(own))
+        string[] dotted = text.Split('.');
+        if (dotted.Length == 2)
+        {
+            return Enum.TryParse(dotted[0], true, out SwingSet named) && int.TryParse(dotted[1], out int number)
+                && number >= 1 && number <= SwingContact.BlowCount(named)
+                ? new BlowRef(named, number - 1, SwingContact.BlowName(named, number - 1))
+                : null;
+        }
+        if (Enum.TryParse(text, true, out SwingStyle style) && !int.TryParse(text, out _))
+        {
+            for (int blow = 0; blow < SwingContact.BlowCount(own); blow++)
+            {
+                if (SwingSets.ContactClass(own, blow) == style)
+                {
+                    return new BlowRef(own, blow, SwingContact.BlowName(own, blow));
+                }
+            }
+        }
+        static bool Same(string a, string b) => string.Equals(a.Replace('_', ' '), b.Replace('_', ' '), StringComparison.OrdinalIgnoreCase);
+        var sets = Enum.GetValues<SwingSet>().Where(s => s != own).Prepend(own).ToList();
+        foreach (SwingSet set in sets)
         {
             int count = SwingContact.BlowCount(set);
             for (int blow = 0; blow < count; blow++)
             {
                 string name = SwingContact.BlowName(set, blow);
-                if (string.Equals(name, text.Trim(), StringComparison.OrdinalIgnoreCase))
+                if (Same(name, text))
                 {
                     return new BlowRef(set, blow, name);
                 }
             }
         }
+        foreach (SwingSet set in sets)
+        {
+            if (ChargeOf(set) is { } charge && Same(SwingContact.ChargeName(charge), text))
+            {
+                int blow = SwingContact.ChargeBlowOf(charge);
+                return new BlowRef(set, blow, SwingContact.BlowName(set, blow));
+            }
+        }
         return null;
     }
+
+    /// <summary>The charged move a set's wind-up draws, as the player charges it: a pair charges as its own blade does.</summary>
+    static ChargeStyle? ChargeOf(SwingSet set) => set switch
+    {
+        SwingSet.Dagger or SwingSet.DualDaggers => ChargeStyle.Dagger,
+        SwingSet.Axe1H or SwingSet.DualAxes => ChargeStyle.ShortAxe,
+        SwingSet.Sword1H => ChargeStyle.Sword,
+        SwingSet.Spear => ChargeStyle.Spear,
+        SwingSet.Axe2H => ChargeStyle.Axe,
+        SwingSet.Sword2H => ChargeStyle.LongSword,
+        SwingSet.Pickaxe => ChargeStyle.Pickaxe,
+        _ => null,
+    };
 
     /// <summary>
     /// The options of a --posesheet command line. An unknown flag, or a flag with no value after

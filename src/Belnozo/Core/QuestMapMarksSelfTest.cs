@@ -96,7 +96,7 @@ public static class QuestMapMarksSelfTest
             // A held-back objective gets no mark.
             QuestKeeper held = new();
             held.Start(Quests.Shipwrecked);
-            held.Complete("loot_the_chest", finished: true);
+            held.Complete("loot_the_chest", holdNext: true);
             return QuestMapMarks.Goal(held, null, flax) is null || Say("    a held-back objective was marked");
         });
         return failures;

@@ -185,7 +185,7 @@ static class QuestShot
                         cards.Update(tick);
 
                     ui.Begin(1920, 1080);
-                    cards.Draw(ui, 1920, 1080, 32f);
+                    cards.Draw(ui, 1920, 1080, 32f, null);
                     return Written(ui, 1920, 1080, path);
                 }
             case "complete":
@@ -213,7 +213,7 @@ static class QuestShot
                     for (var moved = 0f; moved < 2.3000002f; moved += (float)tick)
                         cards.Update((float)tick);
                     ui.Begin(1920, 1080);
-                    cards.Draw(ui, 1920, 1080, 32f);
+                    cards.Draw(ui, 1920, 1080, 32f, null);
                     return Written(ui, 1920, 1080, path);
                 }
             default:

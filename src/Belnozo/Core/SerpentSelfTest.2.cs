@@ -348,7 +348,7 @@ public static partial class SerpentSelfTest
 
         // A client mirrors it the way it mirrors every shot of a mob: the boulder and its lumps its own, flown
         // without a report of its own, and landing without making its splash again.
-        var entities = new EntityManager(stage.World, new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_serpent_client_" + Guid.NewGuid()), true), mobCap: 8)
+        var entities = new EntityManager(stage.World, new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_serpent_client_" + Guid.NewGuid()), true), seed: 8)
         { SuppressWildSpawns = true, PuppetsOnly = true };
         // The wolf is a puppet on the client, so any harm done to it would have to come from the
         // mirrored glob.
@@ -388,7 +388,7 @@ public static partial class SerpentSelfTest
     {
         using var stage = new Stage();
         var snake = stage.Snake(stage.Stand(0f, 0f), 0f);
-        var clip = SpecialMoves.CreatureClipFor(MobSpecialAttack.VenomFall, forMob: false);
+        var clip = SpecialMoves.CreatureClipFor(MobSpecialAttack.VenomFall, brawler: false);
         if (clip == null) return Say("    no venom fall clip");
 
         var player = stage.Player;
@@ -403,7 +403,7 @@ public static partial class SerpentSelfTest
         snake.Animation.Start(clip, player);
         // Two seconds past landing, plus a little spare, is when the spots are treated as puddles.
         for (float t = 0; t < landed + 2.0f + 0.4f; t += Dt) { clock += Dt; stage.Entities.Update(Dt, player); }
-        if (!stage.Entities.VenomZonesForChecks.Any(v => Flat(player.Position, v.Centre) <= v.Radius))
+        if (!stage.Entities.VenomZonesForChecks.Any(v => Flat(player.Position, v.Item1) <= v.Item2))
             return Say("    no puddle lies under the captain");
 
         // Three seconds standing in the venom take twice what they used to.

@@ -84,6 +84,62 @@ public static partial class SerpentSelfTest
     }
 
     /// <summary>
+    /// The tail swipe's ring: the flat band about the head between its inner and outer radius,
+    /// no taller than the swipe reaches. A captain standing in it is hurt and hurled away from
+    /// the head; the same captain under god mode is neither hurt nor thrown.
+    /// </summary>
+    static bool TheTailSwipeRing()
+    {
+        float inner = V(SerpentMoves.SwipeInnerMetres), outer = V(SerpentMoves.SwipeOuterMetres);
+        float tall = V(EntityManager.SwipeTallMetres);
+        if (SerpentMoves.InSwipeRing(Vector3.Zero, new Vector3(V(1), 0, 0), inner, outer, tall))
+            return Say("    a point inside the ring, a metre from the head, is swept");
+        if (!SerpentMoves.InSwipeRing(Vector3.Zero, new Vector3(V(6), 0, 0), inner, outer, tall))
+            return Say("    a point in the ring, six metres from the head, is not swept");
+        if (SerpentMoves.InSwipeRing(Vector3.Zero, new Vector3(V(12), 0, 0), inner, outer, tall))
+            return Say("    a point past the ring, twelve metres from the head, is swept");
+        if (SerpentMoves.InSwipeRing(Vector3.Zero, new Vector3(V(6), V(8), 0), inner, outer, tall))
+            return Say("    a point eight metres above the ring is swept");
+        return Swiped(god: false) && Swiped(god: true);
+
+        // One swipe at a captain six metres off, the boss held on its spot; true when the captain
+        // is hurt and thrown outward, or, under god mode, neither.
+        bool Swiped(bool god)
+        {
+            using var stage = new Stage();
+            var feet = stage.Stand(0, 0);
+            var boss = stage.Entities.SpawnAt(BossKind(1.05f, null), feet, 1, true);
+            boss.IsBoss = true;
+            boss.Abilities.Add(MobSpecialAttack.TailSwipe.ToString());
+            var player = new Player { Position = feet + new Vector3(V(6), 0, 0) };
+            float thrownAt = -1, clock = 0;
+            stage.Entities.MoveStarted += (_, move) => { if (move == MobSpecialAttack.TailSwipe && thrownAt < 0) thrownAt = clock; };
+            var clip = SpecialMoves.CreatureClipFor(MobSpecialAttack.TailSwipe)!;
+            float before = player.Health, outward = 0;
+            bool wasGod = Player.GodMode;
+            Player.GodMode = god;
+            try
+            {
+                // Runs until the first swipe's clip has played out, or a minute with none thrown.
+                for (int i = 0; i < 3600 && (thrownAt < 0 || clock < thrownAt + clip.Duration + 0.2f); i++)
+                {
+                    clock = i * Dt;
+                    boss.PlaceFeet(feet);
+                    stage.Entities.Update(Dt, player);
+                    outward = MathF.Max(outward, player.Velocity.X);
+                }
+            }
+            finally { Player.GodMode = wasGod; }
+            if (thrownAt < 0) return Say($"    {(god ? "under god mode " : "")}the boss threw no swipe at a captain in its ring");
+            bool hurt = before - player.Health > CrawlAllowedShare;
+            bool hurled = outward > V(1);
+            if (god)
+                return !hurt && !hurled || Say($"    a captain nothing can hurt was {(hurt ? "hurt" : "")}{(hurt && hurled ? " and " : "")}{(hurled ? "thrown" : "")} by the swipe");
+            return hurt && hurled || Say($"    the swipe {(hurt ? "hurt" : "did not hurt")} the captain in its ring and {(hurled ? "threw" : "did not throw")} him away");
+        }
+    }
+
+    /// <summary>
     /// The venom fall marks twelve circles, one of them on the captain. The fountain's globs
     /// come down into the circles as the venom lands. The circles become puddles that poison
     /// whoever stands in them for fifteen seconds and spare a captain who stepped out. They

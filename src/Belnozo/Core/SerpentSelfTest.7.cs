@@ -373,7 +373,7 @@ public static partial class SerpentSelfTest
         {
             stage.Entities.Update(Dt, stage.Player);
             var sample = Through(snake.NetPose());
-            puppet.ApplyNet(in sample, Dt);
+            puppet.ApplyNet(sample, Dt);
         }
     }
 
@@ -507,7 +507,7 @@ public static partial class SerpentSelfTest
             {
                 Walls = new StoryWalls(cells, Array.Empty<(int, int)>(), FloorY, FloorY),
             };
-            Entities = new EntityManager(World, new ItemDatabase(_scratch, fresh: true), seed: 7) { SuppressWildSpawns = true };
+            Entities = new EntityManager(World, new ItemDatabase(_scratch, true), seed: 7) { SuppressWildSpawns = true };
             Player.Position = Stand(-60f, 90f);
         }
 

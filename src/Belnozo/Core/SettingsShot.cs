@@ -45,7 +45,7 @@ internal static class SettingsShot
 		ui.Begin(width, height);
 		// A cursor at (-1, -1) is off the screen, so no control is drawn hovered.
 		widgets.BeginFrame(new Vector2(-1f, -1f));
-		menu.Draw(width, height, new Player(), waves: 0, timeOfDay: 1f, hotbarKeyLabels: 16, craftingSupply: 384);
+		menu.Draw(width, height, new Player(), seed: 0, uiScale: 1f, viewChunks: 16, machineMaxChunks: 384);
 		UiShot.Write(ui, width, height, path);
 		Console.WriteLine("wrote " + path);
 		return 0;

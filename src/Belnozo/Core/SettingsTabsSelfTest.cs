@@ -294,7 +294,7 @@ public static class SettingsTabsSelfTest
 		ui.Begin(Width, Height);
 		// The off-screen cursor keeps hover from touching any control.
 		widgets.BeginFrame(new Vector2(-1, -1));
-		menu.Draw(Width, Height, player, waves: 0, timeOfDay: 1, hotbarKeyLabels: 16, craftingSupply: 384);
+		menu.Draw(Width, Height, player, seed: 0, uiScale: 1, viewChunks: 16, machineMaxChunks: 384);
 	}
 
 	// Every event the page can raise for a click, each reported under the name of the control that raised it.

@@ -472,11 +472,11 @@ public static partial class SwingFlowSelfTest
             var cue = player.Cue;
             var started = player.SwingId != seen;
             if (started) { seen = player.SwingId; count++; }
-            var fight = CharacterRig.FightingPose(in state, heldTwoHanded: true)
+            var fight = CharacterRig.FightingPose(in state, true)
                 ?? throw new InvalidOperationException("a held chain had a frame with no fighting pose");
             return new Look(player.IsSwinging, started, player.SwingSet, player.SwingBlow, player.SwingProgress,
-                fight, CharacterRig.PoseFor(state, heldTwoHanded: true), cue,
-                new BodyContext(player.WalkIntensity, cue.Aloft));
+                fight, CharacterRig.PoseFor(state, true), cue,
+                new BodyContext(player.WalkIntensity, cue.Aloft, false, cue.Air));
         }
         var clear = 0;
         stage.Press();
@@ -1041,13 +1041,13 @@ public static partial class SwingFlowSelfTest
 
             var shape = HeadlessModels.Weapon(weapon).Frame;
             var scale = RangedHold.ItemScaleFor(weapon);
-            var style = SceneRenderer.CarryStyleFor(weapon, wielded: false, aimed: false, deflected: false);
+            var style = SceneRenderer.CarryStyleFor(weapon, false, false, false);
             var top = Sheaths.TopRaised(weapon.Archetype, slot);
             var turned = Sheaths.Turned(weapon.Archetype, slot);
             var behind = SheathHold.ArmourBehind(player.Equipment, Player.Height);
             // Everything but the glide term is fixed per weapon. Each frame reads the live state
             // and the live SceneRenderer.WeaponGlide, so one matrix traces the whole draw.
-            Matrix4x4 InHand() => _rig.Matrices(CharacterState.Of(player), player.Equipment, heldTwoHanded: true,
+            Matrix4x4 InHand() => _rig.Matrices(CharacterState.Of(player), player.Equipment, true,
                 new CharacterRig.WeaponInHand(shape, scale, style, top, behind, turned, SceneRenderer.WeaponGlide(player)))
                 .Weapon!.Value;
             Matrix4x4 Sheathed() => _rig.SheathedItemTransform(shape, CharacterState.Of(player), scale, slot, top, behind, turned);
@@ -1256,7 +1256,7 @@ public static partial class SwingFlowSelfTest
 
     private static Fist FistFor(ItemDefinition weapon) =>
         new(_rig ??= RigGolden.NewRig(), HeadlessModels.Weapon(weapon).Frame, RangedHold.ItemScaleFor(weapon),
-            SceneRenderer.CarryStyleFor(weapon, wielded: false, aimed: false, deflected: false));
+            SceneRenderer.CarryStyleFor(weapon, false, false, false));
 
     /// <summary>
     /// S5, end to end: a guard raised inside a held chain's second blow cuts it, and the frame the guard goes up the
@@ -1395,7 +1395,7 @@ public static partial class SwingFlowSelfTest
     private static (Vector3 Arm, Matrix4x4 Blade) Drawn(Fist fist, Player player)
     {
         var state = CharacterState.Of(player);
-        var ball = fist.Rig.Matrices(state, player.Equipment, heldTwoHanded: true,
+        var ball = fist.Rig.Matrices(state, player.Equipment, true,
             new CharacterRig.WeaponInHand(fist.Shape, fist.Scale, fist.Style, false, 0, false, null));
         // The arm's direction is the right arm matrix applied to -Y, its local down. The blade is
         // taken from the held-item transform, not the rig's weapon slot.
@@ -1446,9 +1446,9 @@ public static partial class SwingFlowSelfTest
     /// <summary>The channels the air can move, in <see cref="AirChannels"/>' order: the blade pose's and the drawn pose's.</summary>
     private static float[] AirValues(CharacterState state)
     {
-        var fight = CharacterRig.FightingPose(in state, heldTwoHanded: true)
+        var fight = CharacterRig.FightingPose(in state, true)
             ?? throw new InvalidOperationException("a held chain had a frame with no fighting pose");
-        var pose = CharacterRig.PoseFor(state, heldTwoHanded: true);
+        var pose = CharacterRig.PoseFor(state, true);
         return new[]
         {
             fight.A, fight.Yw, fight.Pitch, fight.Roll, fight.Twist, fight.Bend, fight.Turn, fight.DipMetres,
@@ -1721,7 +1721,7 @@ public static partial class SwingFlowSelfTest
                 player.TryAttack();
                 if (SceneRenderer.TrailGate(player.Cue, player.SwingProgress))
                 {
-                    var pose = CharacterRig.FightingPose(CharacterState.Of(player), heldTwoHanded: true)
+                    var pose = CharacterRig.FightingPose(CharacterState.Of(player), true)
                         ?? throw new InvalidOperationException("a swing with its trail gate open has no fighting pose");
                     // The sample's base carries the blow's SwingId in X and its progress in Y.
                     // This is not a position: it lets samples be told apart by stroke below.
@@ -1897,7 +1897,7 @@ public static partial class SwingFlowSelfTest
     }
 
     /// <summary>What the player's grip reads right now, off the rig's own drawn pose.</summary>
-    private static float GripOf(Player player) => CharacterRig.PoseFor(CharacterState.Of(player), heldTwoHanded: true).Grip;
+    private static float GripOf(Player player) => CharacterRig.PoseFor(CharacterState.Of(player), true).Grip;
 
     /// <summary>forged_sword_3 with forged_sword_4's attack speed, pinned.</summary>
     private static ItemDefinition FastestSword()

@@ -47,7 +47,7 @@ public static class TitleSpotProbe
         // says it is laid in both.
         spot.ApplyPin(real);
         clock.Restart();
-        var title = TitleWorld.LandPlanned(spot.Seed, halfExtent).World;
+        var title = TitleWorld.LandPlanned(spot.Seed, halfExtent).Generator;
         spot.Fence(title, fenceRadius);
         log.WriteLine(
             $"title world, rivers over +-{halfExtent}: drawn in {clock.Elapsed.TotalSeconds:F2} s (fence radius {fenceRadius})");

@@ -849,7 +849,7 @@ public static class TitleWorldSelfTest
             TitleSpot holder = TitleSpot.Named("Woods") with { Id = "Buried" };
             var buried = holder.Eye;
             buried.Y = 100f;
-            holder.Eye = buried;
+            holder = holder with { Eye = buried };
 
             var scene = new TitleScene(holder);
             var console = new StringWriter();

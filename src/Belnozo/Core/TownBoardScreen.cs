@@ -529,7 +529,7 @@ public sealed class TownBoardScreen
     /// Unix seconds to a UTC date in a fixed culture, so the format does not follow the user's
     /// locale.
     /// </summary>
-    private static string DateOf(long unix)
+    internal static string DateOf(long unix)
         => DateTimeOffset.FromUnixTimeSeconds(unix).UtcDateTime.ToString("yyyy-MM-dd",
             System.Globalization.CultureInfo.InvariantCulture);
 

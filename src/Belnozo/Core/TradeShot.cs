@@ -42,7 +42,7 @@ internal static class TradeShot
         args = [.. args.Where(a => !a.StartsWith("hover=", StringComparison.OrdinalIgnoreCase))];
         string output = args.Length > (buy ? 2 : 1) ? args[buy ? 2 : 1] : $"trade_{(buy ? mode : "weapons")}.png";
 
-        ItemDatabase items = new(Paths.Items, writeJson: true);
+        ItemDatabase items = new(Paths.Items, true);
         items.Load();
         // Six counters, one shelf apiece: `--trade-shot wright` opens the
         // shelf of vehicles, `furnish` the assets, `armour` the armour.
@@ -168,7 +168,7 @@ internal static class TradeShot
             // A named hover searches counter and bag alike and overrides the first-card pick; an
             // unmatched name leaves the pointer off-screen.
             blade = screen.BoxesForChecks(true).Concat(screen.BoxesForChecks(false))
-                .FirstOrDefault(b => string.Equals(b.definition?.Id, hover, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(b => string.Equals(b.Item?.Id, hover, StringComparison.OrdinalIgnoreCase));
         }
         // A pointer at (-1, -1) rests over nothing, so no card shows a hover.
         Vector2 pointer = blade.definition is null

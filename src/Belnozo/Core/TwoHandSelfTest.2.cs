@@ -28,7 +28,7 @@ public static partial class TwoHandSelfTest
         foreach (var kit in TwoHanders())
         {
             foreach (var walking in new[] { false, true })
-            foreach (var (release, states) in GuardReleases(kit, walking))
+            foreach (var (release, states) in GuardTimelines(kit, walking))
             {
                 // A frame is guarded when no swing runs or the swing has not yet reached the
                 // blade's hit start; only guarded-to-guarded steps get the turn pop check.
@@ -37,7 +37,7 @@ public static partial class TwoHandSelfTest
                     var state = states[frame];
                     return !state.IsSwinging ||
                            state.SwingProgress <
-                           SwingContact.KeyTimes(state.Cue.Set, state.Cue.Blow, BlowGroup.Blade, tuning).HitStart;
+                           SwingContact.KeyTimes(state.Cue.Set, state.Cue.Blow, BlowGroup.Blade, tuning).From;
                 }
 
                 var hands = new List<Vector3>();
@@ -47,7 +47,7 @@ public static partial class TwoHandSelfTest
                 var blades = new List<Vector3>();
                 foreach (var state in states)
                 {
-                    var matrices = Draw(kit, state, solveLegs: true);
+                    var matrices = Draw(kit, state, true);
                     hands.Add(LeftHand(matrices));
                     windings.Add(RightHand(matrices));
                     spines.Add(SpineBelowFist(kit, matrices, Span(kit, matrices.Pose.Grip, SlideOf(state)), 0f));
@@ -147,10 +147,10 @@ public static partial class TwoHandSelfTest
         // Thirty frames settle the player before the guard is raised, and sixty hold it, so the
         // release starts from a full guard.
         for (int i = 0; i < 30; i++)
-            player.Update(Stone, Frame60, Vector3.Zero, false, false, false, forwardOverride: 0f);
+            player.Update(Stone, Frame60, Vector3.Zero, false, false, false, 0f);
         player.HoldBlock(true);
         for (int i = 0; i < 60; i++)
-            player.Update(Stone, Frame60, Vector3.Zero, false, false, false, forwardOverride: 0f);
+            player.Update(Stone, Frame60, Vector3.Zero, false, false, false, 0f);
         player.HoldBlock(false);
         if (player.Blocking)
             return Fail("let go, the player still blocks - the guard's drawing must not hold it up");
@@ -162,7 +162,7 @@ public static partial class TwoHandSelfTest
         int lowered = -1;
         for (int frame = 1; frame <= 30 && lowered < 0; frame++)
         {
-            player.Update(Stone, Frame60, Vector3.Zero, false, false, false, forwardOverride: 0f);
+            player.Update(Stone, Frame60, Vector3.Zero, false, false, false, 0f);
             sample = CharacterState.Of(player);
             if (sample.BlockGuard == 0f)
                 lowered = frame;
@@ -238,12 +238,12 @@ public static partial class TwoHandSelfTest
                 // Bit 1 marks a hip slot, bit 2 any other; the run demands both kinds, checked as
                 // kinds == 3 at the end.
                 kinds |= sheath == SheathSlot.Hip ? 1 : 2;
-                var rested = CharacterRig.PoseFor(StateOf(kit, new SwingCue(), walking), solveLegs: true);
+                var rested = CharacterRig.PoseFor(StateOf(kit, new SwingCue(), walking), true);
 
                 // The waist at every reach is the sheath's own weighted mix.
                 foreach (float reach in new[] { HandCeilingMetres, 0.45f, 0.7f, 1f })
                 {
-                    var pose = CharacterRig.PoseFor(StateOf(kit, new SwingCue(), walking, false, 0f, 0f, reach), solveLegs: true);
+                    var pose = CharacterRig.PoseFor(StateOf(kit, new SwingCue(), walking, false, 0f, 0f, reach), true);
                     string where = $"{kit.Id} ({sheath}) reaching at {reach:0.00}, walking {walking}";
                     float twist, bend, side;
                     if (sheath == SheathSlot.Hip)
@@ -292,10 +292,10 @@ public static partial class TwoHandSelfTest
                             // end, so any step at the hand-over shows between them.
                             var end = CharacterRig.PoseFor(
                                 StateOf(kit, LeadCue(kit.Set, blow, 1f, lead - 1e-4f, lead), walking, false, 0f, 0f, reach),
-                                solveLegs: true);
+                                true);
                             var held = CharacterRig.PoseFor(
                                 StateOf(kit, LeadCue(kit.Set, blow, 1f, lead, lead), walking, false, 0f, 0f, reach),
-                                solveLegs: true);
+                                true);
                             foreach (var (what, leaving, arriving) in new (string, float, float)[] {
                                 ("waist twist", end.WaistTwist, held.WaistTwist),
                                 ("waist bend", end.WaistBend, held.WaistBend),
@@ -331,7 +331,7 @@ public static partial class TwoHandSelfTest
                         float h = 1f - MathF.Abs(1f - i / 13.5f);
                         bool draw = drawing ? i < 14 : i >= 14;
                         track.Add(CharacterRig.PoseFor(StateOf(kit, new SwingCue(), walking, false, 0f, 0f, h, draw),
-                            solveLegs: !draw).ArmLeft);
+                            !draw).ArmLeft);
                     }
                     for (int i = 1; i < track.Count; i++)
                         if (MathF.Abs(track[i] - track[i - 1]) > (i is 13 or 14 ? 0.05f : HandCeilingMetres))
@@ -350,8 +350,8 @@ public static partial class TwoHandSelfTest
                     // The stowed pose solves no legs, as the press frame's pose would before the
                     // draw.
                     var hidden = CharacterRig.PoseFor(StateOf(kit, new SwingCue(), walking, false, 0f, 0f, 0f,
-                        true), solveLegs: false);
-                    var drawn = CharacterRig.PoseFor(StateOf(kit, drew, walking, true), solveLegs: true);
+                        true), false);
+                    var drawn = CharacterRig.PoseFor(StateOf(kit, drew, walking, true), true);
                     if (MathF.Abs(hidden.ArmLeft - drawn.ArmLeft) > 0.02f)
                         return Fail($"{kit.Id} ({sheath}) drawn by an attack, walking {walking}: the left arm " +
                             $"goes {hidden.ArmLeft:0.000} -> {drawn.ArmLeft:0.000} on the press frame");
@@ -366,9 +366,9 @@ public static partial class TwoHandSelfTest
                 {
                     const int steps = 7;
                     var resting = CharacterRig.PoseFor(StateOf(kit, new SwingCue(), walking, false, 0f, 0f, 0f,
-                        true), solveLegs: false);
+                        true), false);
                     var resheathing = CharacterRig.PoseFor(StateOf(kit, RaiseCue(kit.Set, 1f),
-                        walking, false, 0f, 1f), solveLegs: true);
+                        walking, false, 0f, 1f), true);
                     float previous = resting.ArmLeft;
                     for (int step = 0; step <= steps; step++)
                     {
@@ -377,7 +377,7 @@ public static partial class TwoHandSelfTest
                         float left = MathF.Max(0f, 1f - step / (float)(steps - 1));
                         var drew = RaiseCue(kit.Set, 1f) with { DrawGlide = left };
                         var held = CharacterRig.PoseFor(StateOf(kit, drew,
-                            walking, false, 0f, 1f), solveLegs: true);
+                            walking, false, 0f, 1f), true);
                         // The first frame must match the stowed hand exactly, and each step may
                         // move the left arm at most 0.12.
                         if (step == 0 && MathF.Abs(held.ArmLeft - resting.ArmLeft) > 1e-5f)
@@ -489,7 +489,7 @@ public static partial class TwoHandSelfTest
                 for (int i = 0; i <= 20; i++)
                 {
                     float progress = i / 20f;
-                    var pose = Draw(shipped, StateOf(shipped, BlowCue(shipped.Set, blow, 4), 0f, true, progress), true).Pose;
+                    var pose = Draw(shipped, StateOf(shipped, BlowCue(shipped.Set, blow, 4, null), 0f, true, progress), true).Pose;
                     if (pose.Grip != 0f)
                         return Fail(shipped.Id + " " + Name(shipped.Set, blow) +
                             ": a one-handed blow has a grip");

@@ -86,7 +86,7 @@ public static partial class TwoHandSelfTest
 
                                 : default, gait, false, 0f, 1f, 0f, false, null);
 
-                            float floor = LowestSolid(kit, Draw(kit, state, solo: true));
+                            float floor = LowestSolid(kit, Draw(kit, state, true));
 
                             frames++;
 
@@ -252,9 +252,9 @@ public static partial class TwoHandSelfTest
 
 
 
-                        var posture = CharacterRig.PoseFor(hand, solo: true);
+                        var posture = CharacterRig.PoseFor(hand, true);
 
-                        var soloPosture = CharacterRig.PoseFor(loose, solo: true);
+                        var soloPosture = CharacterRig.PoseFor(loose, true);
 
                         if (posture != soloPosture)
 
@@ -266,11 +266,11 @@ public static partial class TwoHandSelfTest
 
 
 
-                        var heldHammer = Rig.HeldItemTransform(hammer, hand, solo: true, scale, CharacterRig.HeldStyle.Standard);
-                        var reconciledHeld = Rig.HeldItemTransform(hammer, loose, solo: true, scale, CharacterRig.HeldStyle.Standard);
+                        var heldHammer = Rig.HeldItemTransform(hammer, hand, true, scale, CharacterRig.HeldStyle.Standard);
+                        var reconciledHeld = Rig.HeldItemTransform(hammer, loose, true, scale, CharacterRig.HeldStyle.Standard);
 
-                        var heldBoth = Rig.Matrices(hand, kit.Equipment, solo: true);
-                        var heldLoose = Rig.Matrices(loose, kit.Equipment, solo: true);
+                        var heldBoth = Rig.Matrices(hand, kit.Equipment, true);
+                        var heldLoose = Rig.Matrices(loose, kit.Equipment, true);
 
                         if (heldHammer != reconciledHeld)
 
@@ -289,7 +289,7 @@ public static partial class TwoHandSelfTest
 
                         }
 
-                        if (Rig.SupportHandOf(hand, posture, kit.Equipment, solo: true) != null)
+                        if (Rig.SupportHandOf(hand, posture, kit.Equipment, true, null) != null)
 
                         {
 
@@ -438,11 +438,11 @@ public static partial class TwoHandSelfTest
 
 
 
-    static float SlideOf(CharacterState state) => CharacterRig.FightingPose(in state, solo: true)?.Slide ?? 0f;
+    static float SlideOf(CharacterState state) => CharacterRig.FightingPose(in state, true)?.Slide ?? 0f;
 
     static float PlungeOf(Kit kit, CharacterState state)
 
-        => CharacterRig.FightingPose(in state, solo: true) is { Plunge: > 0f } pose
+        => CharacterRig.FightingPose(in state, true) is { Plunge: > 0f } pose
 
             ? CharacterRig.PlungeShift(kit.Frame, kit.Scale, Scoot(kit), pose.Plunge) : 0f;
 
@@ -572,7 +572,7 @@ public static partial class TwoHandSelfTest
                 // The gather is also entered mid-cut from the first blow at 0.5 and from the last
                 // blow at 0.6. The other phases only use the default entry.
                 var entries = phase == SmashPhase.Gather
-                    ? new[] { default, new BlowEntry(EntryKind.Blow, set, 0, 0.5f), new BlowEntry(EntryKind.Blow, set, SwingContact.BlowCount(set) - 1, 0.6f) }
+                    ? new[] { default, new BlowEntry(EntryKind.Blow, set, 0, 0.5f, SheathSlot.None, 0f, 0f), new BlowEntry(EntryKind.Blow, set, SwingContact.BlowCount(set) - 1, 0.6f, SheathSlot.None, 0f, 0f) }
                     : new[] { default(BlowEntry) };
                 foreach (var entry in entries)
                 for (int frame = 0; frame <= 50; frame++)
@@ -600,5 +600,35 @@ public static partial class TwoHandSelfTest
         // A pass needs more than 10000 frames with the hand fully on the haft, so a sweep that
         // seldom grips cannot pass just by staying under the limit.
         return tally.held > 10000 && largest < tally.limit;
+    }
+    /// <summary>
+    /// One frame of H2: the kit drawn in the state, and where the off hand is. A frame with the hand on the haft
+    /// counts its float into the census under its kind; one with the hand fully on it must have the left wrist on
+    /// the spine (within 1 cm) and the left arm aimed at it from its own shoulder. False, with the reason printed,
+    /// at the first frame that breaks either.
+    /// </summary>
+    static bool Held(string kind, string where, Kit kit, CharacterState state,
+        ref (float limit, Dictionary<string, (float Float, string WhereAndWhen, int Frames)> census, int frames, int held,
+            float worstWrist, float worstAim, string wristAt, string aimAt) tally)
+    {
+        var m = Draw(kit, state);
+        tally.frames++;
+        if (Rig.SupportHandOf(state, m.Pose, kit.Equipment, true, kit.InHand) is not { } hand || hand.Weight <= 0f) return true;
+        var was = tally.census.GetValueOrDefault(kind);
+        tally.census[kind] = was.Frames == 0 || hand.FloatMetres > was.Float
+            ? (hand.FloatMetres, where, was.Frames + 1)
+            : (was.Float, was.WhereAndWhen, was.Frames + 1);
+        if (hand.Weight < 1f) return true;
+        tally.held++;
+
+        Vector3 wrist = LeftHand(m);
+        float off = SpineSamples(kit, m).Min(p => Vector3.Distance(p, wrist)) / Metre;
+        if (off > tally.worstWrist) { tally.worstWrist = off; tally.wristAt = $"{kind}: {where}"; }
+        if (off > 0.01f) return Fail($"{kind}: {where}: the left wrist is {off * 100f:0.00} cm off the spine");
+
+        float aim = AngleBetween(AxisOf(m.ArmLeft), wrist - LeftShoulder(m));
+        if (aim > tally.worstAim) { tally.worstAim = aim; tally.aimAt = $"{kind}: {where}"; }
+        if (aim > 0.05f) return Fail($"{kind}: {where}: the left arm points {aim:0.000} rad off the wrist it holds");
+        return true;
     }
 }

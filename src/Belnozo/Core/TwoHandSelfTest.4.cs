@@ -30,15 +30,15 @@ public static partial class TwoHandSelfTest
             {
                 var o = kit;
                 var carried = StateOf(o, walk: walk);
-                var a = Draw(o, carried, carried: true);
+                var a = Draw(o, carried, true);
                 // This is the reference arm, drawn with nothing equipped. The carry's left arm
                 // must equal it exactly.
-                var r = Draw(kit, StateOf(kit, walk: walk, equipped: SheathSlot.None), carried: true);
+                var r = Draw(kit, StateOf(kit, walk: walk, sheath: SheathSlot.None), true);
                 if (a.Pose.Grip != 0f)
                     return Fail($"{id}: the carry has a grip of {a.Pose.Grip}");
                 // In the carry no support-hand solve may come back, even when interacting is asked
                 // for.
-                if (Rig.SupportHandOf(carried, a.Pose, kit.Equipment, interacting: true, kit.InHand) is not null)
+                if (Rig.SupportHandOf(carried, a.Pose, kit.Equipment, true, kit.InHand) is not null)
                     return Fail($"{id}: the off hand is solved onto a weapon in the carry");
                 if (a.ArmLeft != r.ArmLeft)
                     return Fail($"{id}: the left arm in the carry is not the walking arm (walking {walk})");
@@ -48,14 +48,14 @@ public static partial class TwoHandSelfTest
             // way, and is full at the end of it.
             for (int b = 0; b < SwingContact.BlowCount(kit.Set); b++)
             {
-                var (attack, _) = SwingContact.KeyTimes(kit.Set, b, BlowGroup.Blade, config);
+                var (attack, _, _) = SwingContact.KeyTimes(kit.Set, b, BlowGroup.Blade, config);
                 // Starting at -1 lets the first sample pass the never-lets-go check whatever its
                 // grip.
                 float lastGrip = -1f;
                 for (int i = 0; i <= 120; i++)
                 {
                     var age = i / 120f;
-                    var m = Draw(kit, StateOf(kit, cue: BlowCue(kit.Set, b), blowAge: age, blowActive: true), carried: true);
+                    var m = Draw(kit, StateOf(kit, cue: BlowCue(kit.Set, b, ChainLengths(kit.Set)[0], null), swinging: true, progress: age), true);
                     var grip = m.Pose.Grip;
                     // The expected grip is the smooth ramp over the wind-up time. For example, at
                     // age 0.2 with a wind-up of 0.4 it is Smooth(0.5).
@@ -79,7 +79,7 @@ public static partial class TwoHandSelfTest
                 var prev = SwingSets.BlowAt(kit.Set, k - 1, chain);
                 for (int i = 0; i <= 60; i++)
                 {
-                    var m = Draw(kit, StateOf(kit, cue: BlowCue(kit.Set, c, chain, prev), blowAge: i / 60f, blowActive: true), carried: true);
+                    var m = Draw(kit, StateOf(kit, cue: BlowCue(kit.Set, c, chain, prev), swinging: true, progress: i / 60f), true);
                     // Every sample of a chained blow must stay at a full grip, from age 0 on,
                     // because the hand never leaves between blows.
                     if (m.Pose.Grip < 0.9999f)
@@ -131,7 +131,7 @@ public static partial class TwoHandSelfTest
             // A fresh blow cut by the guard blends from its own grip toward a full grip over the
             // guard's grip time.
             {
-                var (attack, _) = SwingContact.KeyTimes(kit.Set, SwingSets.BlowAt(kit.Set, 0, chain), BlowGroup.Blade, config);
+                var (attack, _, _) = SwingContact.KeyTimes(kit.Set, SwingSets.BlowAt(kit.Set, 0, chain), BlowGroup.Blade, config);
                 // The blow is cut at 40% of its wind-up, where its own ramp gives Smooth(0.4).
                 var age = 0.4f * attack;
                 var expected = Smooth(age / attack);
@@ -160,7 +160,7 @@ public static partial class TwoHandSelfTest
                 for (int i = 0; i <= 26; i++)
                 {
                     var age = lead * i / 26f;
-                    var m = Draw(kit, StateOf(kit, cue: LeadCue(kit.Set, b, 1f, age, lead)), carried: true);
+                    var m = Draw(kit, StateOf(kit, cue: LeadCue(kit.Set, b, 1f, age, lead)), true);
                     var grip = m.Pose.Grip;
                     if (grip > last + 1e-6f)
                         return Fail($"{id} {Name(kit.Set, b)}: the grip comes back during a lead-out to the carry (age {age:0.000})");
@@ -180,7 +180,7 @@ public static partial class TwoHandSelfTest
             // A stowed weapon has no grip, and while the weapon is reached to its place the grip only
             // loosens and is gone at the top.
             {
-                var away = Draw(kit, StateOf(kit, stowed: true), carried: false);
+                var away = Draw(kit, StateOf(kit, stowed: true), false);
                 if (away.Pose.Grip != 0f)
                     return Fail($"{id}: a stowed weapon has a grip");
                 // -1 marks "no previous sample", and the check below skips it.
@@ -203,7 +203,7 @@ public static partial class TwoHandSelfTest
             // closes on does, it never pops against its neighbouring frames, and its way to the haft
             // changes gradually.
             foreach (var walk in new[] { 0f, 1f })
-                foreach (var (name, sequence) in Sequences(kit, walk))
+                foreach (var (name, sequence) in Frames(kit, walk))
                 {
                     var left = new List<Vector3>();
                     var right = new List<Vector3>();

@@ -106,7 +106,7 @@ public static partial class TwoHandSelfTest
                     }
 
                     // The guard sets the other hand on the hilt, and its wrist is on it there.
-                    CharacterRig.SupportHand? support = Rig.SupportHandOf(state, m.Pose, kit.Equipment, rightHeld: true,
+                    CharacterRig.SupportHand? support = Rig.SupportHandOf(state, m.Pose, kit.Equipment, true,
                         inHand: kit.InHand);
                     // Only a full weight counts; a hand still blending onto the hilt, or no
                     // support hand at all, fails.

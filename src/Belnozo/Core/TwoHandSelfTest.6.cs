@@ -88,7 +88,7 @@ public static partial class TwoHandSelfTest
                             CharacterState noReachState = state;
                             noReachState.SheathReach = 0f;
                             CharacterRig.WeaponInHand noGlide = hold;
-                            noGlide.Glide = null;
+                            noGlide = noGlide with { Glide = null };
                             ReachLook bare = LookAt(kit, Rig.Matrices(noReachState, kit.Equipment, true, noGlide, null), boxes);
                             // Reaches from the carry are held to the rule; reaches pressed inside
                             // a blow's lead-out only count toward the printed line.

@@ -221,7 +221,7 @@ public static partial class TwoHandSelfTest
         {
           // Passing drawn false and any anchor must not matter for these slots. The result must be
           // the plain Between on the weapon's filled centre.
-          if (SheathHold.Route(rest, place, butt, t, sheath, anchor, kit.Frame, drawn: false)
+          if (SheathHold.Route(rest, place, butt, t, sheath, anchor, kit.Frame, false)
               != SheathHold.Between(rest, place, kit.Frame.FilledCentre, t))
             return Fail($"{kit.Id} in the {sheath} slot, {t:0.00} of the way: the glide is not the "
               + "straight glide on the weapon's middle");
@@ -229,8 +229,8 @@ public static partial class TwoHandSelfTest
         }
         // The ends are checked separately. At 0 the result must be the rest matrix and at 1 the
         // place matrix, both exactly.
-        if (SheathHold.Route(rest, place, butt, 0f, sheath, anchor, kit.Frame, drawn: false) != rest
-            || SheathHold.Route(rest, place, butt, 1f, sheath, anchor, kit.Frame, drawn: false) != place)
+        if (SheathHold.Route(rest, place, butt, 0f, sheath, anchor, kit.Frame, false) != rest
+            || SheathHold.Route(rest, place, butt, 1f, sheath, anchor, kit.Frame, false) != place)
           return Fail($"{kit.Id} in the {sheath} slot: the glide's ends are not the fist and the place");
       }
     Console.WriteLine($"    {checks} glides (three weapons, the hip and no slot, five points each) are the "
@@ -255,12 +255,12 @@ public static partial class TwoHandSelfTest
     {
       // Frame 0 is the reference every later step is measured against. Its walk phase is set to 0
       // so the stride starts from the same point for every kit.
-      var start = StateOf(kit, default, 1f, stowed: false, 0f, 0f, 0f, false, null);
+      var start = StateOf(kit, default, 1f, false, 0f, 0f, 0f, false, null);
       start.WalkPhase = 0f;
       var matrices0 = Draw(kit, start);
       for (int s = 1; s < stepsPerStride; s++)
       {
-        var walking = StateOf(kit, default, 1f, stowed: false, 0f, 0f, 0f, false, null);
+        var walking = StateOf(kit, default, 1f, false, 0f, 0f, 0f, false, null);
         // There are 24 steps over one turn of 2π, so each step moves the phase by about 0.262 rad.
         // Step 0 is the reference, so the loop starts at 1.
         walking.WalkPhase = s * (MathF.PI * 2f) / stepsPerStride;

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Numerics;
+using Belnozo.Items;
 using Belnozo.Rendering;
 
 namespace Belnozo.Core;
@@ -76,4 +78,37 @@ public static partial class TwoHandSelfTest
             }, 60 + after + 40));
         }
     }
+    /// <summary>
+    /// A real player on flat stone with the kit's weapon in hand, standing or walking, run frame by frame at 60 a
+    /// second with <paramref name="script"/> pressing what it presses on each frame: the body's state every frame.
+    /// </summary>
+    private static List<CharacterState> Play(Kit kit, bool walking, Action<Player, int> script, int frames)
+    {
+        var player = new Player { Position = new Vector3(0.5f, FlatStone.Top, 0.5f) };
+        player.Equipment.Equip(kit.Item);
+        // A few frames to stand on the stone before the script begins.
+        for (int f = 0; f < 10; f++) player.Update(Stone, Frame60, Vector3.Zero, false, false, false, 0f);
+        var states = new List<CharacterState>(frames);
+        for (int f = 0; f < frames; f++)
+        {
+            script(player, f);
+            player.Update(Stone, Frame60, walking ? Vector3.UnitX : Vector3.Zero, false, false, false, 0f);
+            states.Add(CharacterState.Of(player));
+        }
+        return states;
+    }
+
+    /// <summary>The angle in radians between two matrices' rotations, whatever their scale or place.</summary>
+    private static float RotationApart(Matrix4x4 a, Matrix4x4 b)
+    {
+        Matrix4x4.Decompose(a, out _, out Quaternion qa, out _);
+        Matrix4x4.Decompose(b, out _, out Quaternion qb, out _);
+        float dot = MathF.Min(1f, MathF.Abs(Quaternion.Dot(Quaternion.Normalize(qa), Quaternion.Normalize(qb))));
+        return 2f * MathF.Acos(dot);
+    }
+    /// <summary>
+    /// The style the rig takes the kit's weapon up in when it rides in <paramref name="sheath"/> (null: its own slot):
+    /// its rest style reconciled with a body in that state.
+    /// </summary>
+    private static CharacterRig.HeldStyle HeldStyleOf(Kit kit, SheathSlot? sheath) => CharacterRig.Reconciled(StateOf(kit, sheath: sheath), kit.Style);
 }

@@ -15,7 +15,7 @@ namespace Belnozo.Core
 		/// chain and home, a chained blow and fresh blows cut by the guard, guards raised into a
 		/// blow's lead-out, and the raise itself.
 		/// </summary>
-		public static IEnumerable<(string, List<CharacterState>)> Frames(Kit kit, float walk)
+		private static IEnumerable<(string, List<CharacterState>)> Frames(Kit kit, float walk)
 		{
 			// Each sequence opens with three resting frames (empty cue, no guard) so the pose
 			// settles before the first blow starts.
@@ -95,7 +95,7 @@ namespace Belnozo.Core
 						// guarded frame, where the smoothed ramp starts at 0.
 						float uncut = MathF.Max(0.0001f, Smooth(remaining / tuning.GuardRaiseSeconds));
 						var cue = LeadCue(set, at, 1f, now, lead, uncut, default, 0f);
-						cue.GuardHeld = remaining;
+						cue = cue with { GuardHeld = remaining };
 						beats.Add(StateOf(kit, cue, walk, false, 0f, 1f, 0f, false));
 					}
 				}
@@ -141,7 +141,7 @@ namespace Belnozo.Core
 					{
 						// GuardHeld follows the time elapsed in the lead-out, so the guard ramps
 						// up from the start of the cut.
-						cue.GuardHeld = elapsed;
+						cue = cue with { GuardHeld = elapsed };
 					}
 					strike.Add(StateOf(kit, cue, walk, false, 0f, guarded ? 1f : 0f, 0f, false));
 				}
@@ -154,7 +154,7 @@ namespace Belnozo.Core
 				float lead = tuning.SwingLeadSecondsTwoHand;
 				int at = SwingSets.BlowAt(set, 0, length);
 				var cue = LeadCue(set, at, 1f, elapsed, lead, MathF.Max(0.0001f, Smooth(elapsed / tuning.GuardRaiseSeconds)), default, 0f);
-				cue.GuardHeld = elapsed;
+				cue = cue with { GuardHeld = elapsed };
 				return StateOf(kit, cue, walk, false, 0f, 1f, 0f, false);
 			}
 		}
@@ -165,7 +165,7 @@ namespace Belnozo.Core
 		/// hand's glide and the walk phase advanced each step. <paramref name="cue"/>, when given,
 		/// drives each step's swing.
 		/// </summary>
-		public static IEnumerable<ReachFrame> Reaching(Kit kit, bool drawing, float walk, float phase,
+		private static IEnumerable<ReachFrame> Reaching(Kit kit, bool drawing, float walk, float phase,
 			Func<int, SwingCue>? cue, int perFrame)
 		{
 			// The reach is 27 frames at 60 a second. Each frame is split into perFrame steps, and
@@ -198,7 +198,7 @@ namespace Belnozo.Core
 		/// A weapon's whole reach, frame by frame, with the rig's matrices for each frame: the
 		/// half that is not being played holds the weapon, the other glides it.
 		/// </summary>
-		public static IEnumerable<(float progress, Matrix4x4 weapon, Vector3 origin, bool falling, float? fallTilt,
+		private static IEnumerable<(float progress, Matrix4x4 weapon, Vector3 origin, bool falling, float? fallTilt,
 			CharacterRig.RigMatrices rig)> ReachingWithPose(Kit kit, bool drawing, float walk, float phase, int perFrame)
 		{
 			int frames = (int)MathF.Ceiling(27f) * perFrame;
@@ -224,9 +224,9 @@ namespace Belnozo.Core
 		/// Shipped back-carried kits, outside the two-hand checks, whose solid pieces come within
 		/// two centimetres of the floor at some point of a stand or a walk.
 		/// </summary>
-		public static IEnumerable<Kit> GroundedBackCarries()
+		private static IEnumerable<Kit> GroundedBackCarries()
 		{
-			foreach (var item in Library.Weapons.Where(weapon => weapon.Hands == 2).OrderBy(weapon => weapon.Id))
+			foreach (var item in Library.Weapons.Where(weapon => SwingSets.TwoHanded(SwingSets.Of(weapon))).OrderBy(weapon => weapon.Id))
 			{
 				item.Resolve();
 				if (Sheaths.SlotFor(item) != SheathSlot.Back)
@@ -249,9 +249,9 @@ namespace Belnozo.Core
 						CharacterState state = StateOf(kit, new SwingCue(), walk, false, 0f, 0f, 0f, true);
 						state.WalkPhase = step * 6.2831855f / 12f;
 						var inHand = kit.InHand;
-						inHand.TopRaised = Sheaths.TopRaised(kit.Held, kit.Sheath);
-						inHand.ArmourBehind = SheathHold.ArmourBehind(kit.Equipment, Player.Height);
-						inHand.Turned = Sheaths.Turned(kit.Held, kit.Sheath);
+						inHand = inHand with { TopRaised = Sheaths.TopRaised(kit.Held, kit.Sheath) };
+						inHand = inHand with { ArmourBehind = SheathHold.ArmourBehind(kit.Equipment, Player.Height) };
+						inHand = inHand with { Turned = Sheaths.Turned(kit.Held, kit.Sheath) };
 						lowest = MathF.Min(lowest, LowestSolid(kit, Rig.Matrices(state, kit.Equipment, false, inHand, null)));
 					}
 				}

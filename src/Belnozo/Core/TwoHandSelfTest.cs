@@ -376,8 +376,7 @@ public static partial class TwoHandSelfTest
         // A frame whose filled length is exactly half a metre: Y runs from 0 to 1/unit, and times
         // the frame's scale and the item's scale that is 1 rig unit, which is 0.5 m at 2 units a
         // metre.
-        halfMetre.FilledLow = sword.Frame.LocalPivot with { Y = 0f };
-        halfMetre.FilledHigh = sword.Frame.FilledHigh with { Y = 1f / unit };
+        halfMetre = halfMetre with { FilledLow = sword.Frame.LocalPivot with { Y = 0f }, FilledHigh = sword.Frame.FilledHigh with { Y = 1f / unit } };
         foreach (CharacterRig.HeldStyle twoHand in new[] { CharacterRig.HeldStyle.TwoHandSword, CharacterRig.HeldStyle.TwoHandAxe })
         {
             // 0.40 of a 1-unit length is 0.4 units, or 0.20 m. This holds only while both dials

@@ -23,6 +23,9 @@ public static class VillageEditHarness
     {
         public required TerrainGenerator Generator { get; init; }
         public required SettlementSite Site { get; init; }
+
+        /// <summary>The key the village's layout is pinned under; null where the world drew it itself.</summary>
+        public string? PinnedKey { get; init; }
     }
 
     /// <summary>
@@ -59,7 +62,7 @@ public static class VillageEditHarness
             site = generator.Settlements.Handed(site);
         }
         if (banner is not null) site = site with { Name = banner };
-        return new Standing { Generator = generator, Site = site };
+        return new Standing { Generator = generator, Site = site, PinnedKey = pinned is null ? null : PinPrefix + pinned.Id };
     }
 
     /// <summary>The columns the village's own features cover: its ground, streets, walls and buildings.</summary>
@@ -110,11 +113,11 @@ public static class VillageEditHarness
         return blocks;
     }
 
-    /// <summary>How many voxels, and how many columns, differ between two reads; a chunk one read lacks is air.</summary>
-    public static (int Voxels, int Columns) Diff(Dictionary<ChunkPos, BlockType[]> a, Dictionary<ChunkPos, BlockType[]> b)
+    /// <summary>How many voxels, and which columns, differ between two reads; a chunk one read lacks is air.</summary>
+    public static (int Voxels, HashSet<(int X, int Z)> Columns) Diff(Dictionary<ChunkPos, BlockType[]> a, Dictionary<ChunkPos, BlockType[]> b)
     {
         int voxels = 0;
-        var columns = new HashSet<(int, int)>();
+        var columns = new HashSet<(int X, int Z)>();
         foreach (var pos in a.Keys.Union(b.Keys))
         {
             a.TryGetValue(pos, out var left);
@@ -128,7 +131,7 @@ public static class VillageEditHarness
                 columns.Add((pos.X * Chunk.Size + x, pos.Z * Chunk.Size + z));
             }
         }
-        return (voxels, columns.Count);
+        return (voxels, columns);
     }
 
     /// <summary>A read's fingerprint: FNV-1a over its chunks in order and every block in them.</summary>

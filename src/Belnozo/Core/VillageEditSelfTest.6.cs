@@ -34,7 +34,7 @@ public static partial class VillageEditSelfTest
                 // Each spot is tried on a copy, so a cottage that moves a neighbour never reaches
                 // the edit that is kept.
                 var probe = edit.Copy();
-                probe.Added = new List<SettlementLayoutBuilding> { Building("cottage_small", bx, bz, turns: 1) };
+                probe.Added = new List<SettlementLayoutBuilding> { Building("cottage_small", bx, bz, rotation: 1) };
                 var plan = left.Generator.Features.PlanTrial(site.X, site.Z, probe);
                 // The spot is taken only when the trial moves nothing and brings in exactly one
                 // building, the cottage itself.
@@ -81,17 +81,14 @@ public static partial class VillageEditSelfTest
         }
         // What the planner stands over the window, feature by feature - the village the swap will hand the
         // game, and the check that the swap moved NOTHING of its neighbours'.
-        var left0 = left.Generator.Features.AllFeatures;
-        var before1 = before.Generator.Features.AllFeatures;
-        var after1 = after.Generator.Features.AllFeatures;
+        var left0 = Planned(left, window);
+        var before1 = Planned(before, window);
+        var after1 = Planned(after, window);
         // Village-wide features: the ground, roads, wall, every building kind and anything
-        // FeatureLife files under a site. These must stay identical across all three. Whatever
+        // the planner files under a village. These must stay identical across all three. Whatever
         // fails this test is what the edit is allowed to change.
         var signature = new Func<WorldFeature, bool>(f => f is VillageGroundFeature or RoadFeature or VillageWallFeature
-            or BldgCottageFeature or BldgHouse2HFeature or BldgHouse3HFeature or BldgHouse3HExtFeature
-            or BldgFarmFeature or BldgWorkshopFeature or BldgTowerFeature or BldgManorFeature
-            or BldgSchoolHouseFeature or BldgTavernHouseFeature or BldgStationFeature or BldgHubFeature
-            or BldgMillFeature or BldgBarnFeature or BldgSmithyFeature || FeatureLife.SiteOf(f) != null);
+            or StructureFeature || f.Village != null);
         var villageBefore = Signatures(left0.Where(signature));
         var villageAfterEdit = Signatures(before1.Where(signature));
         var villageAfterSwap = Signatures(after1.Where(signature));
@@ -106,7 +103,7 @@ public static partial class VillageEditSelfTest
         var envelopePlan = VillageEnvelope.Of(site);
         // Counts features whose read window meets the envelope widened by the dressing reach plus
         // 16 blocks.
-        var reaching = left0.Count(f => ConformFeature.ReadWindow(f).Overlaps(envelopePlan.Expanded(FeatureLife.DressingReach + 16)));
+        var reaching = left0.Count(f => f.Bounds.Overlaps(envelopePlan.Expanded(VillageGroundFeature.TaperBand + 16)));
         System.Console.WriteLine($"    (seed {seed}, {layoutId} at {site.X},{site.Z}: 49 cells planned in {planningMs:F0} s, {left0.Count} features, {roads} roads of which {reaching} meet the village; the envelope reaches {envelopePlan.MaxX - site.X}, the rim {VillageGroundFeature.MaxRim(site):F0})");
         // Fewer than 4 roads, or none reaching the village, means no neighbour exists to show that
         // the gate held still.
@@ -169,10 +166,10 @@ public static partial class VillageEditSelfTest
         // Compares squared distances in double arithmetic, so squaring the margins cannot overflow
         // int.
         var beyondCliff = columns.Count(c => new RectI(envelopePlan.MinX, envelopePlan.MinZ, envelopePlan.MaxX, envelopePlan.MaxZ)
-            .DistanceSquaredTo(c.X, c.Z) > VillageEnvelope.CliffMargin * 1.0 * (VillageEnvelope.CliffMargin * 1.0));
+            .DistanceSquaredTo(c.X, c.Z) > VillageGroundFeature.CliffGap * 1.0 * (VillageGroundFeature.CliffGap * 1.0));
         // This count only appears in the report and never fails the test.
         var beyondCliffLine = columns.Count(c => new RectI(envelopePlan.MinX, envelopePlan.MinZ, envelopePlan.MaxX, envelopePlan.MaxZ)
-            .DistanceSquaredTo(c.X, c.Z) > (VillageEnvelope.CliffMargin + ConformFeature.GroundMargin + VillageGroundFeature.RampReach) * 1.0 * (VillageEnvelope.CliffMargin + ConformFeature.GroundMargin + VillageGroundFeature.RampReach));
+            .DistanceSquaredTo(c.X, c.Z) > (VillageGroundFeature.CliffGap + VillageGroundFeature.TaperBand) * 1.0 * (VillageGroundFeature.CliffGap + VillageGroundFeature.TaperBand));
         var wandered = columns.Count(c => swap.Area is not { } area || area.DistanceSquaredTo(c.X, c.Z) > 0);
         System.Console.WriteLine($"    ({voxels:N0} voxels in {columns.Count} columns differ; {outOfEnvelope} outside the envelope, {beyondCliff} beyond the cliff's foot ({beyondCliffLine} past the rim line itself), {wandered} outside the ground the swap said it changes; {timer.Elapsed.TotalSeconds:F0} s in all)");
         if (outOfEnvelope > 0)

@@ -345,7 +345,7 @@ public static partial class VillageEditSelfTest
         if (!ground.Contains(was.Footprint.Expanded(10)) || !ground.Contains(gone.Footprint.Expanded(10)))
             return Say("    a body is not set down from the moved building, or from the one taken away");
 
-        using VoxelWorld world = new(gl: null!, stand.Generator, seed: 3);
+        using VoxelWorld world = new(null!, stand.Generator, 3);
 
         var forgotten = new List<RectI>();
 

@@ -303,15 +303,15 @@ public static partial class VillageEditSelfTest
 
             // These checks read the game's own source text, so a pass depends on the lines
             // matching exactly, including spacing.
-            if (!qhg(self, ["var changing = VillageWorks.Changing(swap);",
+            if (!InOrder(self, ["var changing = VillageWorks.Changing(swap);",
                     "if (!Online && VillageWorks.InsideAny(_player.Position, changing))",
                     "if (VillageWorks.SetDownSpot(_world, _player.Position, Player.Width, Player.Height, changing) is { } spot) _player.TeleportTo(spot);",
                     "var done = VillageWorks.Commit(_world, swap, doors: _npcDoorLedger);"]))
                 return Say("    the game does not set its player down from the changing footprints before the commit, or does not hand the commit its door ledger");
-            if (!qhg(self, ["_villageRetells.Add(area, VillageRetellSeconds);"])
+            if (!InOrder(self, ["_villageRetells.Add(area, VillageRetellSeconds);"])
                 || !self.Contains("private void TickVillageEdits(float dt) => _villageRetells.Tick(dt, again => _lodField?.InvalidateArea(again));", System.StringComparison.Ordinal))
                 return Say("    the game does not keep every change's far-country retell");
-            return qhg(server, ["var changing = VillageWorks.Changing(swap);",
+            return InOrder(server, ["var changing = VillageWorks.Changing(swap);",
                     "if (!VillageWorks.InsideAny(feet, changing)) continue;",
                     "if (VillageWorks.SetDownSpot(voxels, feet, Player.Width, Player.Height, changing) is { } spot) body.PutAt(spot);",
                     "var done = VillageWorks.Commit(voxels, swap, forget, doors);"])

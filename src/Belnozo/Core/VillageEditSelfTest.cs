@@ -377,14 +377,14 @@ public static partial class VillageEditSelfTest
             + "up just past the rim and the balloon moved past it - all inside the square - leave every column past "
             + "the rim line as the village was drawn, the street kept only inside the rim, the cottage and the "
             + "balloon refused",
-            NothingEditDrawsReachesCliff);
+            Take_a_building_away_and_only_that);
 
         failureCount += Check(
             "the rim's own questions are EXACT (VillageEnvelope.AdmitsBuilding/AdmitsStreet/AdmitsBalloon - what the "
             + "desk asks too): along the shortest rim, a footprint is admitted exactly when every column of it with "
             + "the margin a building writes lies inside the rim, a street cell exactly when every column it writes "
             + "does, a balloon exactly when its cell does",
-            RimQuestionsAreExact);
+            Bounded_to_the_village);
 
         failureCount += Check(
             "NO NEIGHBOUR'S FLOOR MOVES, ON ANY GROUND (decisions R4: a removal must not repaint a neighbour): on the "
@@ -392,7 +392,7 @@ public static partial class VillageEditSelfTest
             + "20260821 and seed 1's copy of the small layout, seed 777's village-layout-1-2), every building taken "
             + "down on its own, and a cottage put up at every spot of a grid, leaves every building the village was "
             + "drawn with on the very origin, turn, floor and seed it had",
-            NoNeighbourFloorMoves);
+            Edits_are_applied_to_every_base_of_the_village);
 
         failureCount += Check(
             "A BUILDING THAT ONLY MOVED IS NOT GONE AND COME (decisions R3: forget the players' block edits in every "
@@ -400,14 +400,14 @@ public static partial class VillageEditSelfTest
             + "and another is taken away says the moved one MOVED, not gone or come; its footprint is ground a body "
             + "is set down from; and a commit forgets the block edits, and lets the doors go, only where a building "
             + "went or came",
-            MovedBuildingIsNotGoneAndCome);
+            Footprint_is_the_village_as_it_stands);
 
         failureCount += Check(
             "A BASE REDRAWN UNDER A STANDING EDIT SUSPENDS IT (decisions R6; a Settlement Forge save hands out new "
             + "layout objects while the world's edit object stays): the very edit applied over the base is judged "
             + "again over the redrawn one - SUSPENDED when it no longer matches - and applied again when a base that "
             + "matches comes back; a site of another radius is judged for itself",
-            RedrawnBaseSuspendsEdit);
+            The_edit_and_the_base_both_follow_a_registered_base);
 
         failureCount += Check(
             "AN EDIT SET WHILE ITS VILLAGE'S CELL IS BEING PLANNED IS NOT LOST (decisions R3, R34): the cell's plan "

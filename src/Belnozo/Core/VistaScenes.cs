@@ -96,9 +96,9 @@ public static class VistaScenes {
         // still: the same bearing, the same body, no wander at all.
         float sweep = SweepFor(world, chosen, standOff);
         var shot = new VistaShot("BENEATH THE PEAK",
-            Radius: standOff, Height: FootEyeLift, Framing: .5f, FramingEnds: SkylineHigh,
-            Swing: sweep, Seconds: SweepSeconds,
-            Start: chosen.Bearing, FromOverride: null);
+            StandOff: standOff, EyeLift: FootEyeLift, FrameX: .5f, FrameY: SkylineHigh,
+            SweepRadians: sweep, SweepSeconds: SweepSeconds,
+            Bearing: chosen.Bearing, FixedEyeY: null);
 
         Vector3 foot = new(chosen.FootX, chosen.Ground, chosen.FootZ);
         Vector3 look = new(chosen.LookX, chosen.LookHeight, chosen.LookZ);

@@ -16,7 +16,7 @@ public static partial class WorldBossSelfTest
     {
         internal bool HeardWhatItDoes()
         {
-            string text = ReadScript("Core", "GameWorldBossFight.cs");
+            string text = ReadSource("Core", "GameWorldBossFight.cs");
             // The body of HearAndSee is cut from the source text itself, from its signature to the
             // first line holding only a four-space closing brace, so a change in indentation or
             // layout there makes this check fail.
@@ -327,8 +327,8 @@ public static partial class WorldBossSelfTest
                             return $"pillars {j} and {i} have no air between them";
                     if (i >= 2)
                     {
-                        Vector2 before = Vector2.Normalize(Centre(stair[i - 1]) - Centre(stair[i - 2]));
-                        Vector2 after = Vector2.Normalize(Centre(pillar) - Centre(stair[i - 1]));
+                        Vector2 before = Vector2.Normalize(PillarMiddle(stair[i - 1]) - PillarMiddle(stair[i - 2]));
+                        Vector2 after = Vector2.Normalize(PillarMiddle(pillar) - PillarMiddle(stair[i - 1]));
                         // Three pillars in a row may not keep the same heading within 0.4 radians,
                         // so the stair must turn.
                         if (Vector2.Dot(before, after) > MathF.Cos(0.4f))

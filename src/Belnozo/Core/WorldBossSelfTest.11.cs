@@ -33,7 +33,7 @@ public static partial class WorldBossSelfTest
         // RestartIsle must clear the pillars and the orb as well as the stage; a leftover pillar
         // or orb fails the check even when the stage is back to Isle.
         fight.RestartIsle();
-        if (fight.Stage != FightStage.Isle || fight.Pillars.Count != 0 || fight.Orb != PillarKind.None)
+        if (fight.Stage != FightStage.Isle || fight.Pillars.Count != 0 || fight.Orb != WorldBossFight.OrbState.None)
             return Say("    not begun again, the stair down");
         // A restart on the island resumes at half of MaxHealth, within half a point; with
         // MaxHealth 400 the health must land between 199.5 and 200.5.

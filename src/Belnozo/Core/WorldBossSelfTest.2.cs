@@ -16,7 +16,8 @@ public static partial class WorldBossSelfTest
     {
         // The state carries the scratch folder and the source root to the checks that are named
         // methods rather than inline lambdas.
-        var state = new CanvasCheckState { scratch = scratch };
+        var state = new State { scratch = scratch };
+        var canvas = new ixa { scratch = scratch };
         int f = 0;
         state.root = SourceRoot();
         f += Check("a detail-2 design is a 128 x 128 x 64 canvas whose middle is still " +
@@ -72,12 +73,12 @@ public static partial class WorldBossSelfTest
             int filled = boss.Fill(100, 100, 300, 300, 63, MobMaterial.HairBlack);
             // The box clamps to 100..127 on both axes, which is 28 x 28 = 784 cells; one of them
             // already held the corner block, so 783 are newly filled.
-            if (filled != 28 * 28 - 1 || boss.Cells.Keys.Any(c => c.x > 127 || c.y > 127 || c.s > 63))
+            if (filled != 28 * 28 - 1 || boss.Cells.Keys.Any(c => c.X > 127 || c.Y > 127 || c.S > 63))
                 return Say($"    a box dragged past the corner filled {filled} blocks, not {28 * 28 - 1}");
             // The plain slice is 64 x 64 = 4096 cells; the block already painted at 63,63,31
             // leaves 4095 for the fill to add.
             if (plain.Fill(0, 0, 200, 200, 31, MobMaterial.HairBlack) != 4095 ||
-                plain.Cells.Keys.Any(c => c.x > 63 || c.y > 63))
+                plain.Cells.Keys.Any(c => c.X > 63 || c.Y > 63))
                 return Say("    the plain canvas's box strayed past its edge");
             // Slice 63 now holds exactly the 784 clamped cells, so a whole-canvas recolour and
             // erase must each touch 784 and leave the design empty.
@@ -152,16 +153,16 @@ public static partial class WorldBossSelfTest
         f += Check("a detail-2 boss round-trips through MobDesign - every cell, mark, joint and the " +
                    "card - plain, and packed the way the forge's undo holds it; the far corner" +
                    " survives",
-            new Func<bool>(CanvasLambdas.Instance.DetailTwoRoundTrip));
+            new Func<bool>(CanvasRoundTrips));
         f += Check("a detail-2 boss is saved PACKED - four bytes a cell, an empty list - and loads " +
                    "back exactly: cells, marks, joints, card, canvas; the file is stable, and a " +
-                   "file with both reads the list", state.PackedSaveLoadsBack);
+                   "file with both reads the list", () => SavesAndLoads(scratch));
         f += Check("packed materials: a packed cell keeps its material as MobMaterial's NUMBER, so " +
                    "the numbers are pinned (append only); every material packs and unpacks as " +
                    "itself, and a number the enum does not have fails the file instead of " +
-                   "loading it as fur", state.PackedMaterialsPinned);
+                   "loading it as fur", () => MaterialTableIsFrozen(scratch));
         f += Check("a detail-1 design file is byte for byte what it was: no Detail, no packed " +
-                   "cells, and a load then a save of the whole library writes the same bytes", state.DetailOneFileUnchanged);
+                   "cells, and a load then a save of the whole library writes the same bytes", state.CanvasDiff);
         f += Check("the migration chain never moves a detail-2 design - it is stamped, not shifted " +
                    "- while a detail-1 design of an old canvas is still re-centred", () =>
         {
@@ -204,7 +205,7 @@ public static partial class WorldBossSelfTest
                 ? true
                 : Say($"    an old detail-1 design was moved to {old.Cells[0].X},{old.Cells[0].S}, not re-centred");
         });
-        f += Check("BOSSSHOT reads a packed file as it reads a listed one", state.BossShotReadsPacked);
+        f += Check("BOSSSHOT reads a packed file as it reads a listed one", state.ReadbackDraws);
         f += Check("the seed sculptor works on the canvas of its own detail: a detail-2 sculpt keeps " +
                    "the far corner, falls back to slice 32 and reads out at detail 2, and a " +
                    "joint is read outward from x=64 - while a detail-1 sculpt is the 64 x 64 x 32 " +
@@ -216,20 +217,20 @@ public static partial class WorldBossSelfTest
             {
                 sculptType = typeof(WorldBossSeeds).GetNestedType("Sculpt", System.Reflection.BindingFlags.NonPublic),
             };
-            object wide = Make(2, ref sculpt);
-            Fill(wide, 120, 127, 120, 127, 56, 63, ref sculpt);
-            var cells = CellsOf(wide, ref sculpt);
+            object wide = New(sculpt.sculptType, 2);
+            Box(sculpt.sculptType, wide, 120, 127, 120, 127, 56, 63);
+            var cells = Cells(sculpt.sculptType, wide);
             // The box 120..127 x 120..127 x 56..63 is 8 x 8 x 8 = 512 cells, and only a detail-2
             // sculpt can hold all of it.
             if (cells.Count != 8 * 8 * 8 || !cells.Any(c => c is { X: 127, Y: 127, S: 63 }))
                 return Say($"    a detail-2 sculpt kept {cells.Count} of the 512 cells of a box at its far corner");
-            if (SliceOf(Make(2, ref sculpt), 0, 0, ref sculpt) != 32)
-                return Say($"    a detail-2 sculpt falls back to slice {SliceOf(Make(2, ref sculpt), 0, 0, ref sculpt)}, not 32");
-            object ordinary = Make(1, ref sculpt);
-            Fill(ordinary, 120, 127, 120, 127, 56, 63, ref sculpt);
+            if (FrontAt(sculpt.sculptType, New(sculpt.sculptType, 2), 0, 0) != 32)
+                return Say($"    a detail-2 sculpt falls back to slice {FrontAt(sculpt.sculptType, New(sculpt.sculptType, 2), 0, 0)}, not 32");
+            object ordinary = New(sculpt.sculptType, 1);
+            Box(sculpt.sculptType, ordinary, 120, 127, 120, 127, 56, 63);
             // The same box lies wholly off the 64 x 64 x 32 canvas, so a detail-1 sculpt keeps
             // none of it and falls back to slice 16, its middle.
-            if (CellsOf(ordinary, ref sculpt).Count != 0 || SliceOf(ordinary, 0, 0, ref sculpt) != 16)
+            if (Cells(sculpt.sculptType, ordinary).Count != 0 || FrontAt(sculpt.sculptType, ordinary, 0, 0) != 16)
                 return Say("    a detail-1 sculpt is not the creature's canvas any more");
             // A joint is read OUTWARD of x=64 - the joint really is an x,
             // so the midline is the volume's middle - straight off a
@@ -313,7 +314,7 @@ public static partial class WorldBossSelfTest
                 var at = boss.Cells.Keys.ElementAt(rng.Next(boss.Cells.Count));
                 var delta = new[] { (1, 0, 0), (-1, 0, 0), (0, 1, 0), (0, -1, 0), (0, 0, 1), (0, 0, -1) };
                 var step = delta[rng.Next(6)];
-                var into = (at.x + step.Item1, at.y + step.Item2, at.s + step.Item3);
+                var into = (at.X + step.Item1, at.Y + step.Item2, at.S + step.Item3);
                 boss.Paint(into.Item1, into.Item2, into.Item3, MobMaterial.HairBlack);
                 reference.Paint(into.Item1, into.Item2, into.Item3, MobMaterial.HairBlack);
             }
@@ -326,8 +327,8 @@ public static partial class WorldBossSelfTest
                 // Erase checks locally whether the cut splits the shape; EraseRegion on the
                 // reference runs the full prune. After every cut, both must hold the same set of
                 // cells.
-                boss.Erase(at.x, at.y, at.s);
-                reference.EraseRegion(at.x, at.y, at.x, at.y, at.s);
+                boss.Erase(at.X, at.Y, at.S);
+                reference.EraseRegion(at.X, at.Y, at.X, at.Y, at.S);
                 cuts++;
                 // A drop of more than one block means the cut separated a piece. At least a few
                 // such cuts are needed for the agreement to prove anything.
@@ -467,27 +468,32 @@ public static partial class WorldBossSelfTest
                 : Say($"    the fallback is {asSaved}, not the middle of the top front row (column {expect})");
         });
         f += Check("the rig is built over the volume of the boss's own detail, faces and veins reach " +
-                   "as far in the world, and it draws about the frame's pivot", state.RigOverOwnVolume);
+                   "as far in the world, and it draws about the frame's pivot", state.RigReadsTheFrame);
         f += Check("a world boss is in no spawnable roster: no pack, no biome list, no dungeon or POI " +
-                   "spawner, no flesh, and no wild creature is stood up from its name", state.BossInNoRoster);
+                   "spawner, no flesh, and no wild creature is stood up from its name", state.StaysOffTheRoster);
         f += Check("NEW BOSS opens a detail-2 canvas - a boss's first block goes in the middle of a " +
                    "128 x 128 x 64 plane - and a pointer paints, marks and cuts at its far " +
-                   "corner, SAVE writes it, a reload reads it and START FIGHT stands it up", state.NewBossOpensFineCanvas);
+                   "corner, SAVE writes it, a reload reads it and START FIGHT stands it up", state.FineBench);
         f += Check("the forge keeps its facet list while nothing it is built from moves - a still " +
                    "frame, a moving pointer and a hover rebuild nothing; a stroke, a slice and " +
-                   "an orbit do - and a press lands on the nearest facet", state.ForgeKeepsFacets);
+                   "an orbit do - and a press lands on the nearest facet", canvas.cibg);
         f += Check("a box dragged off the fine canvas reaches its last column and row: the far corner " +
                    "clamps to 127 when the pointer overshoots the edge, and the release fills " +
                    "to it", state.BoxReachesFarCorner);
         f += Check("the facets take what the UI buffer has left, less the room kept for what follows " +
                    "the canvas: a 91,000-block boss is painted whole with its ground; squeezed, " +
                    "it loses its FARTHEST faces but never the ground or the form; and a wide " +
-                   "creature keeps its ground a square a cell", state.FacetsFitUiBuffer);
+                   "creature keeps its ground a square a cell", canvas.cibi);
         f += Check("the forge draws a 60,000-block boss within a frame's budget - a solid one and a " +
                    "ribbed one with twice the surface, timed headless: a still frame and an " +
                    "orbit frame under 40 ms (median), a stroke or a cut WITH the frame after it " +
-                   "under 80 ms (median)", state.ForgeWithinFrameBudget);
+                   "under 80 ms (median)", canvas.cibj);
         // The failure count; 0 means every canvas check passed.
         return f;
+    }
+    /// <summary>The seed sculptor's own type, reached by reflection for the sculpt checks.</summary>
+    private struct SculptReflection
+    {
+        public Type sculptType;
     }
 }

@@ -42,55 +42,64 @@ public static partial class WorldBossSelfTest
 		var root = SourceRoot();
 		var mobs = new MobDatabase(Path.Combine(scratch, "mobs"));
 		mobs.Load();
+		// The holders the checks are written on share the run's folders and library; the arena and
+		// the two cards are handed them once they stand.
+		var fight = new ixp { root = root, mobs = mobs, scratch = scratch };
+		var bossChecks = new BossChecks { mobs = mobs, scratch = scratch };
+		var patch = new Patch { mobs = mobs };
+		var attempt = new Attempt { scratch = scratch };
 		var wbFailures = 0;
-		wbFailures += Check("the Mob library seeds THE HOLLOW TEMPEST as a world boss - a card, four weak points (three faces and its heart), tentacles on both kinds of joint, faces lit in bone and crystal - and its SHARDWING flyer, add-only", WorldBossSeeded);
-		wbFailures += Check("a world boss's card and weak points go through the canvas and back whole (MobDesign), and the frame finds its crown face highest and keeps its heart out of the beams", WorldBossWraps);
-		wbFailures += Check("the round heads reach a library that holds an older factory cut - the fine cut or the snouted one: a factory DRAWING is told by its print (a dial turned does not change it, one cell does), it is REDRAWN keeping its name and every dial of its card, and a cut the Gamemaker has redrawn is left as it is", OutdatedFaceIsRedrawn);
-		wbFailures += Check("its three heads are DOGS' (the Gamemaker, 2026-10-06): each mouth stands out of the face on a snout, eight cells or more in front of its eyes, with the teeth burning in it, violet nostrils over it - and every lit cell of a face within the rig's reach of its mouth", FaceReadsAsADog);
-		wbFailures += Check("its TENTACLES BEND ALONG THEIR LENGTH (the Gamemaker, 2026-10-06: \"The tentacles need to move and sway\"): every limb is cut into four links or more, each hung from the one before and overlapping it, and over a minute of the fight's sway every tip travels further than the stiff swing it replaced took it (six cells at the least), and further than its root", TentaclesBend);
-		wbFailures += Check("as it MOVES its tentacles TRAIL behind it and writhe the harder (the Gamemaker, 2026-10-06: \"I need way more tenticle movement, like lots of movement as it moves\"): driven forward at full speed, the hanging tentacles' tips hang well back of where they hang standing still and sweep further over a minute - and no tip, an arm's beside the heads either, hangs forward of where it would", TentaclesTrailWhenItMoves);
-		wbFailures += Check("no tentacle ever swings through a FACE: over a minute of the fight's sway no limb cell comes within three cells of a face's lit cells or within fourteen of a mouth, and over a minute of its fiercest (TentacleChain.DyingSway, as it dies, the guns done) none touches a face", TentaclesKeepOffFaces);
-		wbFailures += Check("the vehicle library seeds the GUNSHIP - the biplane with a gatling on each lower wing - and every plane the world asks for is still the biplane", GunshipSeeded);
-		wbFailures += Check("the Mob forge's WORLD BOSSES roster lists the world bosses and nothing else, CREATURES never lists one, NEW BOSS starts one that flies with a card, and START FIGHT saves it and asks for its fight", WorldBossRoster);
-		wbFailures += Check("the fight's kit is a skysteel piece for every slot, the musket with the heaviest shot that is not a pistol, the sword called god skimmy and a stack of lead balls", KitIsComplete);
+		wbFailures += Check("the Mob library seeds THE HOLLOW TEMPEST as a world boss - a card, four weak points (three faces and its heart), tentacles on both kinds of joint, faces lit in bone and crystal - and its SHARDWING flyer, add-only", fight.cibz);
+		wbFailures += Check("a world boss's card and weak points go through the canvas and back whole (MobDesign), and the frame finds its crown face highest and keeps its heart out of the beams", fight.cica);
+		wbFailures += Check("the round heads reach a library that holds an older factory cut - the fine cut or the snouted one: a factory DRAWING is told by its print (a dial turned does not change it, one cell does), it is REDRAWN keeping its name and every dial of its card, and a cut the Gamemaker has redrawn is left as it is", fight.cicb);
+		wbFailures += Check("its three heads are DOGS' (the Gamemaker, 2026-10-06): each mouth stands out of the face on a snout, eight cells or more in front of its eyes, with the teeth burning in it, violet nostrils over it - and every lit cell of a face within the rig's reach of its mouth", bossChecks.CheckFaces);
+		wbFailures += Check("its TENTACLES BEND ALONG THEIR LENGTH (the Gamemaker, 2026-10-06: \"The tentacles need to move and sway\"): every limb is cut into four links or more, each hung from the one before and overlapping it, and over a minute of the fight's sway every tip travels further than the stiff swing it replaced took it (six cells at the least), and further than its root", bossChecks.CheckTentacles);
+		wbFailures += Check("as it MOVES its tentacles TRAIL behind it and writhe the harder (the Gamemaker, 2026-10-06: \"I need way more tenticle movement, like lots of movement as it moves\"): driven forward at full speed, the hanging tentacles' tips hang well back of where they hang standing still and sweep further over a minute - and no tip, an arm's beside the heads either, hangs forward of where it would", bossChecks.CheckTrailing);
+		wbFailures += Check("no tentacle ever swings through a FACE: over a minute of the fight's sway no limb cell comes within three cells of a face's lit cells or within fourteen of a mouth, and over a minute of its fiercest (TentacleChain.DyingSway, as it dies, the guns done) none touches a face", bossChecks.CheckMouthsClear);
+		wbFailures += Check("the vehicle library seeds the GUNSHIP - the biplane with a gatling on each lower wing - and every plane the world asks for is still the biplane", bossChecks.CheckGunship);
+		wbFailures += Check("the Mob forge's WORLD BOSSES roster lists the world bosses and nothing else, CREATURES never lists one, NEW BOSS starts one that flies with a card, and START FIGHT saves it and asks for its fight", bossChecks.CheckForge);
+		wbFailures += Check("the fight's kit is a skysteel piece for every slot, the musket with the heaviest shot that is not a pistol, the sword called god skimmy and a stack of lead balls", bossChecks.CheckKit);
 
 		var island = new Vector3(0.5f, 401f, 0.5f);
 		// The arena is built once, from a default card's size, with the island's surface at 400
 		// and the island point a block over it. The checks after this line share that arena.
 		var arena = WorldBossArena.For(new WorldBossCard().SizeMetres, island, surfaceY: 400);
-		wbFailures += Check("the arena island's deck is flat grass out to near its rim, a fat lens of stone under it, its pillars on its flanks - never between the island's camera and the boss", ArenaBuilds);
+		wbFailures += Check("the arena island's deck is flat grass out to near its rim, a fat lens of stone under it, its pillars on its flanks - never between the island's camera and the boss", fight.Arena);
 
 		// Both lookups assume the library seeds these ids. If one is missing the null surfaces
 		// inside whichever check uses it.
 		var boss = mobs.Find("hollow_tempest")!;
 		var wing = mobs.Find("shardwing")!;
+		fight.arena = patch.arena = attempt.arena = arena;
+		fight.boss = patch.boss = attempt.boss = boss;
+		fight.wing = patch.wing = wing;
 
 		// The air checks come before the grab, island and loss checks, so the order of the list
 		// follows the fight from start to finish.
-		wbFailures += Check("IN THE AIR the gatlings break its faces one by one while the gunship holds its fire on each, and with the last it is at HALF - and the grab begins", WorldBossSE_GunshipBreaksBoss);
-		wbFailures += Check("a round on its HIDE does nothing but spark: an air spent firing into its body leaves the bar where it was", WorldBossSE_HideRoundsDoNothing);
-		wbFailures += Check("the gatlings heat as they fire, LOCK at the top until they have cooled, and spin up before the first round", WorldBossSE_GatlingsHeat);
-		wbFailures += Check("THE LEASH: a gunship run off past its reach is taken in a beam and dragged back toward it, and let go well inside it", WorldBossSE_LeashDragsItBack);
-		wbFailures += Check("its thrown stone and its beam wear down a gunship that holds still, the hull BREAKS at nothing and the air is lost - and begun again it is whole, with every face back", WorldBossSE_HullAndGrab);
-		wbFailures += Check("its FLYERS come out at the gunship, hunt it, and burst to the gatlings", WorldBossSE_FlyersComeAndDie);
-		wbFailures += Check("THE FIGHT'S SONGS (the Gamemaker, 2026-10-06: \"Add this song for the boss fight and when it ends transition into Tileted V1 and when that ends transition back to trumpets\"): with no song on its card it plays Trumpet Hop V3 then Tilted Instrumental V1, both shipped, and round again; a card's song is found by its path - a story-folder song the forge offers too (it was never found, and Shadow Protocol played) - and played alone; with nothing there, Shadow Protocol", FightSongsEndToEnd);
-		wbFailures += Check("THE FLYERS MAKE PASSES (the Gamemaker, 2026-10-06: \"They seem to stick with the plane perfectly rather than chasing ... When they are fixed with the plane this is too hard\"): at a gunship flying a gentle weave they wheel out ahead of it and come at it head-on down its nose - in its sights for seconds on end - miss now and then, overshoot and come round again; they never ride along at one place beside it", FlyersMakePasses);
-		wbFailures += Check("a round into a FLYER is SEEN (the Gamemaker, 2026-10-06: \"we need bullet impacts on the little flying helpers\"): every round that finds one raises a strike for the game to draw - the round that bursts it too - and knocks it the way the round was going", RoundsIntoFlyersAreSeen);
-		wbFailures += Check("its HEADS MOVE (the Gamemaker, 2026-10-06: \"We need [the heads] to whip attacks out or lean forward when they do a beem\"): each face's head is cut from its body on a neck behind its mouth - every lit cell of its face on it in it, nothing of a limb - a thrown stone WHIPS the head that threw it, further than the others move, a burning beam LEANS its head all the way in, its weak point goes where its head goes, and lying stunned its heads are still", FaceHeadsMove);
-		wbFailures += Check("ON THE ISLAND it SPITS HOUNDS in place of its diving flyers (the Gamemaker, 2026-10-06: \"The flying enemies need swapped for ground enemies that ATTACK the player\"): out of its mouths, a few at a time, each coming down on a free spot of the deck - never on a pillar, never on the captain, inside the rim - never more on the deck than the card allows, and nothing ever flies over the island", IslandHoundsAreSpat);
-		wbFailures += Check("THE HOLLOW HOUND is what it spits: the library seeds it - the wolf's own body and its four leg joints, black with violet eyes, a white jaw and a violet ridge, aggressive, a fight's seed and no spawnable species - and the game stands a real creature where each lands, sets it on the captain, keeps it from every scene's sweep, counts the living into the fight, and calls them all off when the fight ends or the island begins again", HollowHoundsRoundTrip);
-		wbFailures += Check("ITS ABILITIES ARE HEARD (the Gamemaker, 2026-10-06: \"the island fight needs sound effects for the boss abilities\"): every sound it plays for what it does is heard at the range it is fought - none placed, the bank's placing falling silent at forty-five metres, but the gatlings at the ear - and the new ones are written: the spit, the landing, the slam's rolling shockwave, the rain's whistle, the ground splitting, and the hum held under every burning beam, which loops without a seam", BossSoundsAreHeard);
-		wbFailures += Check("THE GRAB holds the gunship in its beams, throws it, and it CRASHES on the arena where it should - and then the island's half begins, full, with the captain on the deck", WorldBossSE_GrabAndCrash);
-		wbFailures += Check("ON THE ISLAND its attacks HIT a captain who stands still on the deck - a share of their health, and a throw", WorldBossSE_AttackHitsCaptain);
-		wbFailures += Check("IT BACKS AWAY in the air (the Gamemaker, 2026-10-06: \"backing up at a little slower than the plane's max speed\"): chased, it backs straight away from the gunship at 85 per cent of the gunship's best (38 m/s) and never faster; flown at flat out the gunship closes on it, while one at the fight's least speed (22 m/s) is held off as long as it has sky to back into; it hovers when the gunship is far off, and keeps to its sky out past the far rim - never over the deck, never on the real island's side", BossBacksAway);
-		wbFailures += Check("ITS HOWL (the Gamemaker, 2026-10-06: \"If the plane gets too close have the boss do a massive howl to push it back\"): a gunship held inside the howl's reach of its heart sets it howling - the push straight away from it, out and a little up, easing to nothing over the howl - and not again until it has rested; one held at two hundred metres never hears it", BossHowls);
-		wbFailures += Check("THE STAIR (the Gamemaker, 2026-10-06): a few seconds into the island the card's number of pillars rises out of the deck one after another, each two blocks over the last - under the captain's own jump - with air between each and the next and more between the rest, every step turned off the one before (never three in a line), all on the deck; and the orb hangs over the highest only once the whole stair is up", StairIsClimbable);
-		wbFailures += Check("the ORB brings it down: E out of its reach does nothing; from the top of the stair it is struck, flies at its face and BURSTS, and it FALLS STUNNED onto the far rim, the stair sinking away - only then can it be hurt, until it rises, comes again quicker, and a longer stair rises", OrbBringsItDown);
-		wbFailures += Check("struck down through enough stuns it is BEATEN: it shudders, BURSTS into its blocks, and the fight is won", SecondSceneRuns);
-		wbFailures += Check("a death on the island loses it - nothing more thrown - and begun again its half is full, no stair up, the captain stood on the near half of the deck", WorldBossSE_Loss);
-		wbFailures += Check("falling off the island is a death there - AT ONCE (the Gamemaker, 2026-10-06: \"if the player jumps off the edge of the platform during the second scene its instant death\"): a step off the deck's edge is death the moment the feet are further under its top than its rim's bevel goes (it waited for eight metres of falling), and standing on the bevel at the lip is not", IslandEndsByTheRim);
-		wbFailures += Check("THE GUNSHIP INTO THE GROUND (the Gamemaker, 2026-10-06: \"if the plane touches the ground it explodes and player dies including water (but in water it just sinks and its over)\"): flown into anything solid the air is lost at once, whatever the hull had left - in pieces, at a crash's strength; into water it goes under; and the game says when it has touched", GunshipHitTheGround);
-		wbFailures += Check("the game: START FIGHT unlocks everything, kits the captain out, raises the arena and puts them in the gunship; the fight is ticked, holds the view and the clock, takes its own deaths, refuses saves and autosaves, can be left from the pause menu, and puts the island and the kit back when it ends", WhereTheGameIsTested);
+		wbFailures += Check("IN THE AIR the gatlings break its faces one by one while the gunship holds its fire on each, and with the last it is at HALF - and the grab begins", fight.SteelLimitsHoldForTheWholeFight);
+		wbFailures += Check("a round on its HIDE does nothing but spark: an air spent firing into its body leaves the bar where it was", fight.TheBodyIsShotTooAndTheDeadSteelStaysDown);
+		wbFailures += Check("the gatlings heat as they fire, LOCK at the top until they have cooled, and spin up before the first round", fight.FireHeldTooLongLocksTheGunsAndAGoodSixSecondsGivesThemOver);
+		wbFailures += Check("THE LEASH: a gunship run off past its reach is taken in a beam and dragged back toward it, and let go well inside it", fight.AChainCludesHerAndPullsHerCrashwardOffTheHook);
+		wbFailures += Check("its thrown stone and its beam wear down a gunship that holds still, the hull BREAKS at nothing and the air is lost - and begun again it is whole, with every face back", fight.SheFliesOffAndTheVigilBeginsAgain);
+		wbFailures += Check("its FLYERS come out at the gunship, hunt it, and burst to the gatlings", fight.TheWingsCommeUpAndAreForcedDownAndHeIsHadOnTheDeck);
+		wbFailures += Check("THE FIGHT'S SONGS (the Gamemaker, 2026-10-06: \"Add this song for the boss fight and when it ends transition into Tileted V1 and when that ends transition back to trumpets\"): with no song on its card it plays Trumpet Hop V3 then Tilted Instrumental V1, both shipped, and round again; a card's song is found by its path - a story-folder song the forge offers too (it was never found, and Shadow Protocol played) - and played alone; with nothing there, Shadow Protocol", fight.FightsAndClubsAlsoPlaySongsAtTheirOwnGain);
+		wbFailures += Check("THE FLYERS MAKE PASSES (the Gamemaker, 2026-10-06: \"They seem to stick with the plane perfectly rather than chasing ... When they are fixed with the plane this is too hard\"): at a gunship flying a gentle weave they wheel out ahead of it and come at it head-on down its nose - in its sights for seconds on end - miss now and then, overshoot and come round again; they never ride along at one place beside it", fight.AFlyerIsNotSpareOnASlotAndGoesHeadOn);
+		wbFailures += Check("a round into a FLYER is SEEN (the Gamemaker, 2026-10-06: \"we need bullet impacts on the little flying helpers\"): every round that finds one raises a strike for the game to draw - the round that bursts it too - and knocks it the way the round was going", patch.FlyersHitWhereTheVictimsRound);
+		wbFailures += Check("its HEADS MOVE (the Gamemaker, 2026-10-06: \"We need [the heads] to whip attacks out or lean forward when they do a beem\"): each face's head is cut from its body on a neck behind its mouth - every lit cell of its face on it in it, nothing of a limb - a thrown stone WHIPS the head that threw it, further than the others move, a burning beam LEANS its head all the way in, its weak point goes where its head goes, and lying stunned its heads are still", patch.HeadsBindPerFaceAndTurnApart);
+		wbFailures += Check("ON THE ISLAND it SPITS HOUNDS in place of its diving flyers (the Gamemaker, 2026-10-06: \"The flying enemies need swapped for ground enemies that ATTACK the player\"): out of its mouths, a few at a time, each coming down on a free spot of the deck - never on a pillar, never on the captain, inside the rim - never more on the deck than the card allows, and nothing ever flies over the island", patch.HoundsComeOffThePitAndCountToEight);
+		wbFailures += Check("THE HOLLOW HOUND is what it spits: the library seeds it - the wolf's own body and its four leg joints, black with violet eyes, a white jaw and a violet ridge, aggressive, a fight's seed and no spawnable species - and the game stands a real creature where each lands, sets it on the captain, keeps it from every scene's sweep, counts the living into the fight, and calls them all off when the fight ends or the island begins again", patch.HoundIsHoundShaped);
+		wbFailures += Check("ITS ABILITIES ARE HEARD (the Gamemaker, 2026-10-06: \"the island fight needs sound effects for the boss abilities\"): every sound it plays for what it does is heard at the range it is fought - none placed, the bank's placing falling silent at forty-five metres, but the gatlings at the ear - and the new ones are written: the spit, the landing, the slam's rolling shockwave, the rain's whistle, the ground splitting, and the hum held under every burning beam, which loops without a seam", attempt.HeardWhatItDoes);
+		wbFailures += Check("THE GRAB holds the gunship in its beams, throws it, and it CRASHES on the arena where it should - and then the island's half begins, full, with the captain on the deck", attempt.TheGrabAndTheDriveLand);
+		wbFailures += Check("ON THE ISLAND its attacks HIT a captain who stands still on the deck - a share of their health, and a throw", attempt.TheBloodlettersAreFelt);
+		wbFailures += Check("IT BACKS AWAY in the air (the Gamemaker, 2026-10-06: \"backing up at a little slower than the plane's max speed\"): chased, it backs straight away from the gunship at 85 per cent of the gunship's best (38 m/s) and never faster; flown at flat out the gunship closes on it, while one at the fight's least speed (22 m/s) is held off as long as it has sky to back into; it hovers when the gunship is far off, and keeps to its sky out past the far rim - never over the deck, never on the real island's side", attempt.BacksAwayFromTheGunship);
+		wbFailures += Check("ITS HOWL (the Gamemaker, 2026-10-06: \"If the plane gets too close have the boss do a massive howl to push it back\"): a gunship held inside the howl's reach of its heart sets it howling - the push straight away from it, out and a little up, easing to nothing over the howl - and not again until it has rested; one held at two hundred metres never hears it", attempt.TheHowlPushesTheGunshipAway);
+		wbFailures += Check("THE STAIR (the Gamemaker, 2026-10-06): a few seconds into the island the card's number of pillars rises out of the deck one after another, each two blocks over the last - under the captain's own jump - with air between each and the next and more between the rest, every step turned off the one before (never three in a line), all on the deck; and the orb hangs over the highest only once the whole stair is up", attempt.TheStairIsClimbable);
+		wbFailures += Check("the ORB brings it down: E out of its reach does nothing; from the top of the stair it is struck, flies at its face and BURSTS, and it FALLS STUNNED onto the far rim, the stair sinking away - only then can it be hurt, until it rises, comes again quicker, and a longer stair rises", attempt.TheOrbOpensTheStun);
+		wbFailures += Check("struck down through enough stuns it is BEATEN: it shudders, BURSTS into its blocks, and the fight is won", attempt.TheFightCanBeWon);
+		wbFailures += Check("a death on the island loses it - nothing more thrown - and begun again its half is full, no stair up, the captain stood on the near half of the deck", () => CheckIsleLost(arena, boss));
+		wbFailures += Check("falling off the island is a death there - AT ONCE (the Gamemaker, 2026-10-06: \"if the player jumps off the edge of the platform during the second scene its instant death\"): a step off the deck's edge is death the moment the feet are further under its top than its rim's bevel goes (it waited for eight metres of falling), and standing on the bevel at the lip is not", () => CheckFall(arena, boss));
+		wbFailures += Check("THE GUNSHIP INTO THE GROUND (the Gamemaker, 2026-10-06: \"if the plane touches the ground it explodes and player dies including water (but in water it just sinks and its over)\"): flown into anything solid the air is lost at once, whatever the hull had left - in pieces, at a crash's strength; into water it goes under; and the game says when it has touched", () => CheckGround(arena, boss));
+		wbFailures += Check("the game: START FIGHT unlocks everything, kits the captain out, raises the arena and puts them in the gunship; the fight is ticked, holds the view and the clock, takes its own deaths, refuses saves and autosaves, can be left from the pause menu, and puts the island and the kit back when it ends", CheckWiring);
 		wbFailures += CanvasChecks(scratch);
 		wbFailures += WorldBossStageSelfTest.Run(scratch, mobs);
 		return wbFailures;
@@ -101,7 +110,7 @@ public static partial class WorldBossSelfTest
 	{
 		// The card goes through the canvas and back into a new blueprint, so raising this hull
 		// leaves the library's own card as it was.
-		var sturdy = MobDesign.FromBlueprint(boss).ToBlueprint(boss.Id, boss, curled: false);
+		var sturdy = MobDesign.FromBlueprint(boss).ToBlueprint(boss.Id, boss, false);
 		// A hull of a million makes sure the gunship outlasts any run of fire. Without it the air
 		// could be lost before the grab, and the helpers below would give back null.
 		sturdy.WorldBoss!.PlaneHull = 1_000_000f;
@@ -128,14 +137,14 @@ public static partial class WorldBossSelfTest
 			if (target < 0) break;
 			var aim = fight.WeakAt(target);
 			var frame = new SkyFrame(
-				eye: captain,
-				velocity: Vector3.Zero,
-				aim: Vector3.Normalize(aim - captain),
-				weaponsFree: true,
-				sight: aim,
-				captain: captain,
-				horizon: captain,
-				guns: true);
+				captain,
+				Vector3.Zero,
+				Vector3.Normalize(aim - captain),
+				true,
+				aim,
+				captain,
+				captain,
+				true);
 			fight.Tick(1f / 60f, frame, IsleFrame.None);
 			// Events are cleared every tick so they cannot pile up over thousands of ticks.
 			fight.ClearEvents();
@@ -370,6 +379,102 @@ public static partial class WorldBossSelfTest
 		// gives the average and the worst frame.
 		return (Median(still), Median(dragging), Median(stroked), Median(cut));
 	}
+
+	private sealed partial class BossChecks
+	{
+		public MobDatabase mobs = null!;
+		public string scratch = null!;
+	}
+
+	private sealed partial class State
+	{
+		public string scratch = null!;
+		public string root = null!;
+
+		// A box pressed near the fine canvas's far corner and dragged out past its edge holds its
+		// corner at 127, 127, and the release fills the box to it.
+		internal bool BoxReachesFarCorner()
+		{
+			var dir = Path.Combine(scratch, "forge-box");
+			var ui = new UiRenderer();
+			var widgets = new Widgets(ui);
+			var mobs = new MobDatabase(Path.Combine(dir, "mobs"));
+			mobs.Load();
+			var items = new ItemDatabase(Path.Combine(dir, "items"), false);
+			items.Load();
+			var npcs = new NpcTypeDatabase(Path.Combine(dir, "npc-types"));
+			npcs.Load();
+			var forge = new MobForgeScreen(widgets, mobs, items, npcs);
+			var drive = new ixo { ui = ui, widgets = widgets, screen = forge };
+			forge.PickRosterForChecks(false, true);
+			forge.StartNewForChecks();
+			var boss = forge.DesignForChecks;
+			if (boss == null || boss.Detail != 2) return Say("    NEW BOSS did not open the fine canvas");
+			int slice = forge.SliceForChecks;
+			forge.PickToolForChecks("Paint");
+			forge.BoxForChecks = true;
+			drive.cibu();
+			var from = forge.CellScreenForChecks(120, 120);
+			var corner = forge.CellScreenForChecks(127, 127);
+			// Well past the corner, the way the far corner lies from the box's first cell.
+			var past = corner + (corner - from) * 0.5f + new Vector2(MathF.Sign(corner.X - from.X), MathF.Sign(corner.Y - from.Y)) * 200f;
+			forge.OnPointerMove(from);
+			forge.OnPointerDown(from);
+			drive.cibu(from);
+			forge.OnPointerMove(past);
+			drive.cibu(past);
+			if (forge.BoxCornerForChecks != (127, 127))
+				return Say($"    dragged past the edge, the box's corner is {forge.BoxCornerForChecks?.ToString() ?? "none"}, not 127, 127");
+			forge.OnPointerUp(past);
+			int filled = 0;
+			for (int x = 120; x <= 127; x++)
+				for (int y = 120; y <= 127; y++)
+					if (boss.Filled(x, y, slice)) filled++;
+			return filled == 64 && boss.Filled(127, 127, slice)
+				? true
+				: Say($"    the release filled {filled} of the box's 64 cells on slice {slice}");
+		}
+	}
+
+	private sealed partial class ixa
+	{
+		public string scratch = null!;
+	}
+
+	private sealed partial class Patch
+	{
+		public MobDatabase mobs = null!;
+		public WorldBossArena arena = null!;
+		public MobBlueprint boss = null!;
+		public MobBlueprint wing = null!;
+	}
+
+	private sealed partial class Attempt
+	{
+		public string scratch = null!;
+		public WorldBossArena arena = null!;
+		public MobBlueprint boss = null!;
+	}
+
+	/// <summary>Which face a lit cell is: the nearest weak point within the reach, -1 past every one.</summary>
+	private sealed class FaceReach
+	{
+		public MobBlueprint boss = null!;
+		public float reach;
+		internal int FaceOf(MobCellData c) => NearestWeakPoint(boss, reach, c);
+	}
+
+	/// <summary>One face's mouth, and what its lit cells are to it: eyes over it, its bone teeth, its crystal nostrils.</summary>
+	private sealed class FaceMouth
+	{
+		public MobMarkData w = null!;
+		internal bool IsEye(MobCellData c) => IsAbove(w, c);
+		internal bool IsMouthCell(MobCellData c) => IsBoneBeside(w, c);
+		internal bool IsNostril(MobCellData c) => IsCrystalOver(w, c);
+	}
+
+	/// <summary>A source file of the game, its line endings made \n, for the checks that read the code itself.</summary>
+	internal static string ReadSource(params string[] parts) => ReadText(SourceRoot(), parts);
 
 	internal static double Median(List<double> samples)
 	{

@@ -287,6 +287,10 @@ public static partial class WorldBossSelfTest
             npcs.Load();
 
             var forge = new MobForgeScreen(widgets, mobs, items, npcs);
+            // A frame of the forge at rest, and a press and release on a point of it.
+            var drive = new ixo { ui = ui, widgets = widgets, screen = forge };
+            void NextFrame() => drive.cibu();
+            void ClickAt(Vector2 at) => drive.cibv(at);
             forge.PickRosterForChecks(false, false);
             forge.StartNewForChecks();
             var now = forge.DesignForChecks;

@@ -120,7 +120,7 @@ public static partial class WorldBossSelfTest
             var ui = new UiRenderer(); var widgets = new Widgets(ui);
             string cache = Path.Combine(scratch, "forge-cache");
             var mobs = new MobDatabase(Path.Combine(cache, "mobs"));
-            var items = new ItemDatabase(Path.Combine(cache, "items"), saveChanges: false); items.Load();
+            var items = new ItemDatabase(Path.Combine(cache, "items"), seedDerived: false); items.Load();
             var npcTypes = new NpcTypeDatabase(Path.Combine(cache, "npc-types")); npcTypes.Load();
             var screen = new MobForgeScreen(widgets, mobs, items, npcTypes);
             var boss = CanvasBossPrint(CanvasBoss(2, 7, 40, 8), "canvas_boss", 76f);
@@ -205,7 +205,7 @@ public static partial class WorldBossSelfTest
             screen.SliceForChecks = 32;
             // The first frame builds the facets and the second draws from the cache, so the counts
             // describe the steady state.
-            SqueezedFrame(ui, widgets, screen, 0); SqueezedFrame(ui, widgets, screen, 0);
+            FrameHeadless(ui, widgets, screen, 0); FrameHeadless(ui, widgets, screen, 0);
             var (facets, painted, onePlate, groundPainted) = screen.FacetsPaintedForChecks;
             // Everything queued after the canvas, such as panels and the form, has to fit in the
             // 8000 quads held back at the end of the 131072-quad buffer.
@@ -223,7 +223,7 @@ public static partial class WorldBossSelfTest
             // reserve under that load.
             for (int i = 0; i < 40; i++) screen.StatsForChecks.Loot.Add(new LootEntry { ItemId = "rolled", Chance = 50f });
             screen.OpenLootForChecks();
-            SqueezedFrame(ui, widgets, screen, 0);
+            FrameHeadless(ui, widgets, screen, 0);
             int afterLoot = ui.QuadsQueued - screen.QuadsAfterFacetsForChecks;
             Console.WriteLine($"    with the DROPS bench open over it: {afterLoot:N0} drawn after the canvas, {ui.QuadsQueued:N0} in all");
             if (afterLoot > 8000) return Say($"    the DROPS bench draws {afterLoot:N0} quads after the canvas, more than the {8000:N0} kept for it");
@@ -231,14 +231,14 @@ public static partial class WorldBossSelfTest
 
             // Passing 40000 squeezes the buffer, so far faces must be dropped while the ground
             // plate is still painted and the buffer is never filled.
-            SqueezedFrame(ui, widgets, screen, 40000);
+            FrameHeadless(ui, widgets, screen, 40000);
             var squeezed = screen.FacetsPaintedForChecks;
             if (squeezed.Item2 >= squeezed.Item1) return Say("    squeezed, every facet was still painted - the squeeze proves nothing");
             if (!squeezed.Item4) return Say("    squeezed, the ground was the first thing dropped");
             if (ui.QuadsQueued >= 131072) return Say("    squeezed, the frame ran out of buffer - the form was dropped instead of the far faces");
 
             screen.OpenForChecks(WorldBossSeeds.FirstCut());
-            SqueezedFrame(ui, widgets, screen, 0); SqueezedFrame(ui, widgets, screen, 0);
+            FrameHeadless(ui, widgets, screen, 0); FrameHeadless(ui, widgets, screen, 0);
             var tempest = screen.FacetsPaintedForChecks;
             // The Tempest's first cut is drawn with ground squares, not the single plate, and
             // every one of its facets must be painted.
@@ -277,7 +277,7 @@ public static partial class WorldBossSelfTest
                 double still = double.MaxValue, orbit = double.MaxValue, stroke = double.MaxValue, cut = double.MaxValue;
                 for (int pass = 1; pass <= passes; pass++)
                 {
-                    var timed = TimeCanvas(name, print, first, last, pass, dir, items, types, shots);
+                    var timed = OpenAndTime(name, print, first, last, pass, dir, (w, m) => new MobForgeScreen(w, m, items, types), shots);
                     still = Math.Min(still, timed.Item1);
                     orbit = Math.Min(orbit, timed.Item2);
                     stroke = Math.Min(stroke, timed.Item3);

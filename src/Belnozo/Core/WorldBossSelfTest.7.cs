@@ -140,8 +140,8 @@ public static partial class WorldBossSelfTest
                     .MaxBy(i => chain.Links[i].Depth);
                 // The tip and root are measured at their cells' rest centres. Each sample's
                 // distance is taken from that rest point.
-                Vector3 tipPoint = CellCenter(chain.Links[tip]);
-                Vector3 rootPoint = CellCenter(chain.Links[0]);
+                Vector3 tipPoint = LinkCenter(chain.Links[tip]);
+                Vector3 rootPoint = LinkCenter(chain.Links[0]);
                 Matrix4x4[] model = new Matrix4x4[chain.Links.Count];
                 float swing = 0f;
                 float root = 0f;

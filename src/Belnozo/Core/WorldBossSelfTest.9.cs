@@ -32,7 +32,7 @@ public static partial class WorldBossSelfTest
                 // before it count as struck. A flyer spawned during the tick is skipped.
                 var before = fight.Flyers.ToDictionary(f => f, f => f.Velocity);
                 int rounds = fight.RoundsOnFlyer;
-                fight.Tick(1f / 60f, new SkyFrame(plane, Vector3.Zero, Vector3.UnitX, flyer != null, victim, plane, plane, Visible: true), IsleFrame.None);
+                fight.Tick(1f / 60f, new SkyFrame(plane, Vector3.Zero, Vector3.UnitX, flyer != null, victim, plane, plane, true), IsleFrame.None);
                 var hits = fight.Events.Where(e => e.Kind == FightEventKind.FlyerHit).ToList();
                 strikes += hits.Count;
                 bursts += fight.Events.Count(e => e.Kind == FightEventKind.FlyerDie);
@@ -63,7 +63,7 @@ public static partial class WorldBossSelfTest
 
         internal bool HeadsBindPerFaceAndTurnApart()
         {
-            var frame = new WorldBossFrame(boss, arming: true);
+            var frame = new WorldBossFrame(boss, heads: true);
 
             // Cells and heads, every one accounted for. A head took a whole face's cells or it is empty, as must
             // the heart. Nothing of a limb may lie in one: that cell would hang in the air as its head turns.
@@ -110,7 +110,7 @@ public static partial class WorldBossSelfTest
                                                           WorldScale.ToVoxels(-150f));
             // The player holds still straight ahead of the arena and never fires, so any head
             // movement comes from the boss's own actions.
-            var steady = new SkyFrame(ahead, Vector3.Zero, Vector3.UnitX, false, ahead, ahead, ahead, Visible: true);
+            var steady = new SkyFrame(ahead, Vector3.Zero, Vector3.UnitX, false, ahead, ahead, ahead, true);
             int   thrower = -1;
             var   most = new float[4];
             float redHandSince = -1f;
@@ -161,7 +161,7 @@ public static partial class WorldBossSelfTest
             if (atIsle is null) return Say("    never reached the island");
             atIsle.SkipToFall();
             var feetUp = new IsleFrame(arena.Middle + new Vector3(0, WorldScale.ToVoxels(4f), 0),
-                                       grounded: false, alive: true, hounds: 0);
+                                       false, true, 0);
             // Waits up to twelve seconds for the stun to open, then two more seconds so the heads
             // can settle back.
             for (int i = 0; i < 60 * 12 && !atIsle.StunOpen; i++)
@@ -207,7 +207,7 @@ public static partial class WorldBossSelfTest
             {
                 // deckFull is fed back as the hound count, so the fight sees every landed hound as
                 // still standing.
-                fight.Tick(1f / 60f, SkyFrame.None, new IsleFrame(feet, grounded: false, alive: true, hounds: deckFull));
+                fight.Tick(1f / 60f, SkyFrame.None, new IsleFrame(feet, false, true, deckFull));
                 if (fight.Flyers.Count > 0) return Say($"    a flyer is up over the island at {fight.Clock:0.0} s");
                 foreach (FightEvent e in fight.Events)
                 {
@@ -252,7 +252,7 @@ public static partial class WorldBossSelfTest
             float quietSince = fight.Clock;
             for (int i = 0; i < 40 * 60 && fight.Stage == FightStage.Isle; i++)
             {
-                fight.Tick(1f / 60f, SkyFrame.None, new IsleFrame(feet, grounded: false, alive: true, hounds: 0));
+                fight.Tick(1f / 60f, SkyFrame.None, new IsleFrame(feet, false, true, 0));
                 bool cameBack = fight.Events.Any(e => e.Kind == FightEventKind.Spit);
                 fight.ClearEvents();
                 if (cameBack) { Console.WriteLine($"    (all put down, the next spat {fight.Clock - quietSince:0.0} s later)"); return true; }
@@ -296,7 +296,7 @@ public static partial class WorldBossSelfTest
             if (WolfPack.Clears(enemy, [], here)) return Say("    a scene's sweep sends a kept hound away");
 
             // The game keeps a landed hound, sets it on the captain, counts the hounds up and calls them off.
-            string game = WorldBossSelfTest.Source("Core", "GameWorldBossFight.cs");
+            string game = ReadSource("Core", "GameWorldBossFight.cs");
             // Checks the game's source text word for word. Renaming or reformatting any of these
             // lines fails the test even if the behaviour stays the same.
             return game.Contains("hound.Kept = true;", StringComparison.Ordinal)

@@ -75,4 +75,5 @@ public enum MobPoseFlags : ushort
     Clip = 1 << 4,
     Leading = 1 << 5,
     Stunned = 1 << 6,
+    Frightened = 1 << 7,
 }

@@ -121,7 +121,7 @@ public static class FarCountrySelfTest
             {
                 // A find is re-checked against GetBiome so that a returned position actually holds
                 // the biome.
-                if (BiomeForgeScreen.FindBiome(generator, b) is { } found && generator.GetBiome(found.x, found.z) == b)
+                if (BiomeForgeScreen.FindBiome(generator, b) is { } found && generator.GetBiome(found.X, found.Z) == b)
                 {
                     continue;
                 }

@@ -349,7 +349,7 @@ public static partial class WeatherSelfTest
         public readonly HashSet<(int, int)> Unloaded = new();
         public bool LoadsAfterForget;
         public int SetBlocksCalls;
-        public List<(int, int, int, BlockType)> LastBatch = new();
+        public List<(int x, int y, int z, BlockType)> LastBatch = new();
         public int WorldCalls;
 
         public Ground(int floorY)

@@ -13,7 +13,6 @@ namespace Belnozo.Core;
 /// walked to town, and the mayor's word that hands on to A FULL SET OF GEAR.</summary>
 public sealed partial class Game
 {
-
     /// <summary>
     /// Marks the incident once every quest before it is finished and none is active, keeps the HUD and map markers,
     /// and ticks the current stage.

@@ -12,7 +12,6 @@ namespace Belnozo.Core;
 /// own things, and the night in the big bed.</summary>
 public sealed partial class Game
 {
-
     /// <summary>WREN's far-lands line: the quest opens on it (World-3A).</summary>
     private void BeginFarLandsTalk(Villager wren)
     {

@@ -13,30 +13,29 @@ namespace Belnozo.Core;
 /// and its ask, the camp's walls kept, and each stage's tick.</summary>
 public sealed partial class Game
 {
+    /// <summary>No payback yet: its cast is dismissed and its state cleared.</summary>
+    private void ResetPayback()
+    {
+        if (_payback != null)
+            foreach (var mob in _payback.Cast.ToArray()) _entities?.Dismiss(mob);
+        _payback = null;
+        _paybackWalls = null;
+        WearTheWalls();
+        _campFired = false;
+    }
 
-        /// <summary>No payback yet: its cast is dismissed and its state cleared.</summary>
-        private void ResetPayback()
-        {
-            if (_payback != null)
-                foreach (var mob in _payback.Cast.ToArray()) _entities?.Dismiss(mob);
-            _payback = null;
-            _paybackWalls = null;
-            WearTheWalls();
-            _campFired = false;
-        }
-
-        /// <summary>
-        /// Rebuilds the payback from the quests, keeping the captain's kit from the run being replaced.
-        /// </summary>
-        private void RestorePayback()
-        {
-            // The kit is read before the reset clears the run, so it survives into the restored
-            // payback.
-            var kit = _payback?.Kit;
-            ResetPayback();
-            // RaidTown() is evaluated only after the reset has run.
-            _payback = Intro.Payback.Restore(_quests, _player, kit, RaidTown());
-        }
+    /// <summary>
+    /// Rebuilds the payback from the quests, keeping the captain's kit from the run being replaced.
+    /// </summary>
+    private void RestorePayback()
+    {
+        // The kit is read before the reset clears the run, so it survives into the restored
+        // payback.
+        var kit = _payback?.Kit;
+        ResetPayback();
+        // RaidTown() is evaluated only after the reset has run.
+        _payback = Intro.Payback.Restore(_quests, _player, kit, RaidTown());
+    }
 
     /// <summary>The camp's walls, kept every frame of PAYBACK: built from the camp's site once the
     /// fight is the stage, the gate shut behind the captain, strays set back inside, and worn by
@@ -147,7 +146,7 @@ public sealed partial class Game
     /// I'M IN sends the party to the camp; NOT YET leaves them in the huddle to ask again.</summary>
     private void TickPaybackTalk(PaybackRun run, float dt)
     {
-        if (_cutscene is not { Name: "payback_talk", Talk: { } talk } cutscene)
+        if (_cutscene is not { Name: "payback_talk", Closing: false, Talk: { } talk } cutscene)
         {
             // The talk was cut short: the watch is still in its huddle.
             run.Enter(PaybackStage.Huddle);
@@ -167,37 +166,48 @@ public sealed partial class Game
             Console.WriteLine("Quest: PAYBACK - not yet; the watch stays in its huddle.");
             return;
         }
-        if (!_quests.IsOn(Quests.PaybackId)) _quests.Start(Quests.Payback);
-        // The camp the story laid for the town; laid now when the save came without one.
-        if (_storyCamp is null && _storyTown is { } town) _storyCamp = StoryCamp.Keep(_world.Generator, town, Array.Empty<SavedStorySite>());
-        if (_storyCamp is { } camp) run.Camp ??= (camp.X, camp.Z);
-        run.Enter(PaybackStage.Away);
-        Console.WriteLine("Quest: PAYBACK - the captain is in; away to the camp.");
+        AwayToTheCamp(run);
     }
 
-    /// <summary>E by the sergeant at the huddle: the watch asks the captain to come with them -
-    /// the whole ask the first time, the shorter one once he has said no.</summary>
+    /// <summary>E by the sergeant at the huddle: the watch asks the captain to come with them.</summary>
     private (string Label, Action Use)? PaybackUse()
     {
         if (_payback is not { Stage: PaybackStage.Huddle } run || !_player.IsAlive) return null;
         var sergeant = run.Guards.FirstOrDefault(g => g.IsAlive);
         if (sergeant is null || WolfPack.FlatMetres(sergeant.Feet, _player.Position) > Payback.TalkMetres) return null;
-        return (Payback.TalkPrompt, () =>
-        {
-            run.Speaker = sergeant;
-            var lines = run.Declined ? Payback.AskAgainLines(_player.Level) : Payback.AskLines(_player.Level);
-            var bodies = run.Guards.Where(g => g.IsAlive && !ReferenceEquals(g, sergeant))
-                .Select(g => (g.Feet, g.Height)).Append((_player.Position, Player.Height)).ToList();
-            sergeant.Facing = MathF.Atan2(_player.Position.Z - sergeant.Feet.Z, _player.Position.X - sergeant.Feet.X);
-            var cutscene = OpenCutscene("payback_talk");
-            cutscene.Talk = GuardsTalk(run, lines);
-            cutscene.Pose = TalkShotOn(sergeant.Feet, EyeOf(sergeant), sergeant.Facing, sergeant.Height, bodies);
-            cutscene.Subject = EyeOf(sergeant);
-            var toHim = WrenScene.Flat(sergeant.Feet - _player.Position);
-            if (toHim.LengthSquared() > 0.0001f) _storyFacing = MathF.Atan2(toHim.Z, toHim.X);
-            run.Unanswered = 0f;
-            run.Enter(PaybackStage.Talk);
-            Console.WriteLine($"Quest: PAYBACK - the watch asks the captain in{(run.Declined ? " again" : "")}.");
-        });
+        return (Payback.TalkPrompt, () => BeginThePaybackTalk(run, sergeant));
+    }
+
+    /// <summary>The watch's ask, filmed on the sergeant: the whole of it the first time, the shorter
+    /// one once the captain has said no; its question ends it.</summary>
+    private void BeginThePaybackTalk(PaybackRun run, Mob sergeant)
+    {
+        run.Speaker = sergeant;
+        var lines = run.Declined ? Payback.AskAgainLines(_player.Level) : Payback.AskLines(_player.Level);
+        var bodies = run.Guards.Where(g => g.IsAlive && !ReferenceEquals(g, sergeant))
+            .Select(g => (g.Feet, g.Height)).Append((_player.Position, Player.Height)).ToList();
+        sergeant.Facing = MathF.Atan2(_player.Position.Z - sergeant.Feet.Z, _player.Position.X - sergeant.Feet.X);
+        var cutscene = OpenCutscene("payback_talk");
+        cutscene.Talk = GuardsTalk(run, lines);
+        cutscene.Pose = TalkShotOn(sergeant.Feet, EyeOf(sergeant), sergeant.Facing, sergeant.Height, bodies);
+        cutscene.Subject = EyeOf(sergeant);
+        var toHim = WrenScene.Flat(sergeant.Feet - _player.Position);
+        if (toHim.LengthSquared() > 0.0001f) _storyFacing = MathF.Atan2(toHim.Z, toHim.X);
+        run.Unanswered = 0f;
+        run.Enter(PaybackStage.Talk);
+        Console.WriteLine($"Quest: PAYBACK - the watch asks the captain in{(run.Declined ? " again" : "")}.");
+    }
+
+    /// <summary>I'M IN: PAYBACK begins, and the party goes under the black to the camp. A held
+    /// group start comes back here once the party has answered.</summary>
+    private void AwayToTheCamp(PaybackRun run)
+    {
+        if (GroupStartHeld(Quests.Payback, () => AwayToTheCamp(run))) return;
+        if (!_quests.IsOn(Quests.PaybackId) && !_quests.Start(Quests.Payback)) return;
+        // The camp the story laid for the town; laid now when the save came without one.
+        if (_storyCamp is null && _storyTown is { } town) _storyCamp = StoryCamp.Keep(_world.Generator, town, Array.Empty<SavedStorySite>());
+        if (_storyCamp is { } camp) run.Camp ??= (camp.X, camp.Z);
+        run.Enter(PaybackStage.Away);
+        Console.WriteLine("Quest: PAYBACK - the captain is in; away to the camp.");
     }
 }

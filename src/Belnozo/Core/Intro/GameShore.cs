@@ -12,7 +12,6 @@ namespace Belnozo.Core;
 /// quest's frame, the quests reset, saved and brought back, and each quest's reward paid.</summary>
 public sealed partial class Game
 {
-
     /// <returns>True when the chest was opened.</returns>
     private bool OpenWreckChest()
     {

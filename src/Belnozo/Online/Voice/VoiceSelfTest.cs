@@ -1448,7 +1448,7 @@ public static class VoiceSelfTest
         {
             if (SoundGroups.Of("voice_hail") != SoundGroup.Voice || SoundGroups.Of("VOICE_walk") != SoundGroup.Voice)
                 return Say("    a sound named voice_* is not in the voice family");
-            if (SoundGroups.Of("npc_babble_male_a") != SoundGroup.Babble || SoundGroups.Of("hit_hard") != SoundGroup.Effect)
+            if (SoundGroups.Of("npc_babble_male_a") != SoundGroup.Babble || SoundGroups.Of("hit_hard") != SoundGroup.Other)
                 return Say("    the voice family took a sound that is not its own");
 
             string dir = Path.Combine(Path.GetTempPath(), "bw-voice-audio-" + Guid.NewGuid().ToString("N")[..8]);

@@ -467,7 +467,7 @@ internal static class FarlandsLodChecks
                         foreach (var (column, trunk) in LodTileBuilder.DebugTreeOverlay(g, stride, x, z, new LodTreeTemplates(), null, full.TopCell))
                         {
                             int top = full.TopCell[column];
-                            if (trunk.Values.Any(t => t is BlockType.BarkOak or BlockType.BarkBirch or BlockType.BarkBlue))
+                            if (trunk.Values.Any(t => t is BlockType.BarkOak or BlockType.Wood or BlockType.PineWood))
                             {
                                 rooted++;
                                 if (top < 0)
@@ -646,7 +646,7 @@ internal static class FarlandsLodChecks
             // stride plus base.
             var cell16 = at.TopAt(mid, mid) * at.VerticalStride + at.BaseY;
             var marker = at.Villages.FirstOrDefault(v => v.Name == village.Name);
-            Console.WriteLine($"    the village {village.Name} on its island, pad {village.GroundY}: the map's ground under it {cell16}, its marker's top {marker.Top} (layer {at.VerticalStride})");
+            Console.WriteLine($"    the village {village.Name} on its island, pad {village.GroundY}: the map's ground under it {cell16}, its marker's top {at.TopAt(marker.X, marker.Z) * at.VerticalStride + at.BaseY} (layer {at.VerticalStride})");
             if (Math.Abs(cell16 - village.GroundY) > at.VerticalStride) { Console.WriteLine("    the ground the map draws under the village is not its island's pad"); ok = false; }
 
             // And the red: with the nature field on, the tops read the ground, the sky cells vanish - the audit sees it.

@@ -371,7 +371,7 @@ public static partial class RiverNetworkSelfTest
                 bool overWater = natural > land;
                 if (overWater)
                 {
-                    network.CollectDryBankTerms(X, Z, out float blend, out float crest, out bool _);
+                    network.CollectDryBankTerms(X, Z, out _, out float crest, out _, out _);
                     // A crest of negative infinity means no river bank term applies. A lift is
                     // blamed first on a river, then on a basin raise above the landform. Anything
                     // else is recorded, with a flag for the slot-like shape.

@@ -264,7 +264,7 @@ public static partial class RiverNetworkSelfTest
 
         var generator = new TerrainGenerator(seed);
         var supply = new SettlementSites(seed, generator.LandformSampler, generator.Isles,
-            supplyOnly: true);
+            contentFreeIsles: true);
         var reference = new SettlementSites(seed, generator, generator.Isles);
         int reach = 15;
         // live counts the generator's own sites, refCells the supply-only siting and carved the

@@ -684,7 +684,7 @@ public static partial class RiverNetworkSelfTest
         return picked;
     }
 
-    private static System.ValueTuple<Drainage, RiverNetwork, TerrainGenerator> Draw(int seed, int threads = 0)
+    private static (Drainage Drainage, RiverNetwork River, TerrainGenerator Generator) Draw(int seed, int threads = 0)
     {
         TerrainGenerator generator = new(seed);
         RingsSnapshot snapshot = WorldRings.Snapshot;

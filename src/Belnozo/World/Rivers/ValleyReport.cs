@@ -1243,7 +1243,7 @@ public static class ValleyReport
                 WaterSample w = network.Sample(x, z);
                 // Only the last two digits are shown, so every cell is three characters wide. A
                 // "~" marks a wet column showing its water surface.
-                line.Append(w.Clearance < 0 ? $"{w.Surface % 100,2}~" : $"{generator.NaturalHeight(x, z, rings) % 100,2} ");
+                line.Append(w.Clearance < 0 ? $"{w.Surface % 100,2}~" : $"{generator.NaturalHeight(x, z) % 100,2} ");
             }
             Console.WriteLine(line);
         }
