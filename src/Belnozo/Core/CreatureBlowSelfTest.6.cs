@@ -196,6 +196,12 @@ public static partial class CreatureBlowSelfTest
         finally { CombatTuning.Swap(saved); }
     }
 
+    /// <summary>The chain check's count of blows walked, across its fights.</summary>
+    internal struct dtk
+    {
+        public int walked;
+    }
+
     static readonly SwingSet[] Sets = [SwingSet.Sword1H, SwingSet.Sword2H, SwingSet.Axe1H, SwingSet.Axe2H, SwingSet.Dagger, SwingSet.Spear];
 
     /// <summary>

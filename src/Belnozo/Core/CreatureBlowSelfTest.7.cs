@@ -243,9 +243,58 @@ public static partial class CreatureBlowSelfTest {
             localPivot, modelScale, null, filledHighY);
     }
 
+    // The rotation alone of a transform: its axes cut to unit length, its offset dropped.
+    private static Matrix4x4 RotationOf(Matrix4x4 m) {
+        Vector3 x = Vector3.Normalize(new Vector3(m.M11, m.M12, m.M13));
+        Vector3 y = Vector3.Normalize(new Vector3(m.M21, m.M22, m.M23));
+        Vector3 z = Vector3.Normalize(new Vector3(m.M31, m.M32, m.M33));
+        return new Matrix4x4(x.X, x.Y, x.Z, 0f, y.X, y.Y, y.Z, 0f, z.X, z.Y, z.Z, 0f, 0f, 0f, 0f, 1f);
+    }
+
+    // How far two rotations are turned apart: the widest angle, in radians, between an axis of one
+    // and the same axis of the other.
+    private static float Apart(Matrix4x4 a, Matrix4x4 b) {
+        float widest = 0f;
+        a = RotationOf(a);
+        b = RotationOf(b);
+        for (int i = 0; i < 3; i++) {
+            var u = i == 0 ? new Vector3(a.M11, a.M12, a.M13) : i == 1 ? new Vector3(a.M21, a.M22, a.M23) : new Vector3(a.M31, a.M32, a.M33);
+            var v = i == 0 ? new Vector3(b.M11, b.M12, b.M13) : i == 1 ? new Vector3(b.M21, b.M22, b.M23) : new Vector3(b.M31, b.M32, b.M33);
+            // The chord between the two unit axes gives the angle exactly, and stays exact near zero.
+            widest = MathF.Max(widest, 2f * MathF.Asin(MathF.Min(1f, Vector3.Distance(u, v) / 2f)));
+        }
+        return widest;
+    }
+
+    /// <summary>The ground slam fixture's parts, shared by its creature and person runs.</summary>
+    private struct BlowDriverCase {
+        public CombatConfig tuning;
+        public MobBlueprint print;
+        public MobGrip grip;
+        public CreatureHold.Metrics body;
+        public ItemDefinition item;
+        public ItemFrame model;
+        public float itemScale;
+        public CharacterRig.HeldStyle style;
+        public string[] creatureChannels, personChannels;
+        public List<string> summary;
+    }
+
+    // The ground slam thrown from the recovery, on a person or on the designed creature.
+    private static bool SlamFromTheRecovery(bool asPerson, CombatConfig tuning, MobBlueprint print, MobGrip grip,
+        CreatureHold.Metrics body, ItemDefinition item, ItemFrame model, float itemScale, CharacterRig.HeldStyle style,
+        string[] creatureChannels, string[] personChannels, List<string> summary) {
+        var a = new BlowDriverCase {
+            tuning = tuning, print = print, grip = grip, body = body, item = item, model = model,
+            itemScale = itemScale, style = style, creatureChannels = creatureChannels,
+            personChannels = personChannels, summary = summary,
+        };
+        return SlamOnBlowBack(asPerson, ref a);
+    }
+
     // The bare state with the clip's arm laid over it at a weight, the clip replacing the blow.
     private static CreatureHold.ShooterState ClipAlone(float weight, CreatureHold.ShooterState bare,
-        float[] clipArm, in MobGrip grip) {
+        float clipArm, in MobGrip grip) {
         var state = bare;
         state.Clip = new CreatureOverlay { Arms = clipArm, HasArms = true };
         state.ClipWeight = weight;

@@ -204,7 +204,7 @@ namespace Belnozo.Core
                 .Concat(twoHeld)
                 .ToList();
 
-            int walked = 0;
+            var tally = new dtk();
             var failures = new List<string>();
             foreach (var (what, kind, held, offhand, run, combo, expected) in fights)
             {
@@ -223,7 +223,7 @@ namespace Belnozo.Core
                 // fights and checks see the unchanged config.
                 try
                 {
-                    string? failure = WalkTheRun(what, kind, held, offhand, run, expected, ref walked);
+                    string? failure = CheckChainRuns(what, kind, held, offhand, run, expected, ref tally);
                     if (failure != null)
                         failures.Add(failure);
                 }
@@ -240,7 +240,93 @@ namespace Belnozo.Core
             // just the first.
             if (failures.Count > 0)
                 return false;
-            Console.WriteLine($"    {walked} blows across {fights.Count} fights, every one the chain's own at its run");
+            Console.WriteLine($"    {tally.walked} blows across {fights.Count} fights, every one the chain's own at its run");
+            return true;
+        }
+
+        /// <summary>
+        /// A flinch caught halfway through the windup cuts the blow where it stood: the cue keeps
+        /// that blow at that progress and leads out of it over swingCutLeadSeconds, and the
+        /// person's first lead-out frame is the windup's last.
+        /// </summary>
+        private static bool AFlinchLeadsOutOfTheCut()
+        {
+            // Every hit flinches; the tuning is put back in finally even when a check throws.
+            CombatConfig saved = CombatTuning.Swap(FlinchEveryHit());
+            try
+            {
+                float lead = CombatTuning.Current.SwingCutLeadSeconds;
+                foreach (bool asPerson in new[] { true, false })
+                {
+                    string what = asPerson ? "a person" : "a creature";
+                    var fighter = new Fighter(asPerson ? PersonKind(2f) : CreatureKind(1.9f, 2f), Item("stone_shortsword"));
+                    Mob m = fighter.Mob;
+                    // 7200 ticks at 60 a second is two minutes to reach the middle of a windup.
+                    if (!fighter.Until(f => f.Mob.State == MobState.Windup && f.Mob.IsBlowing
+                            && f.Mob.WindupProgress >= 0.5f * f.Mob.WindupDuration, 7200))
+                        return Fail($"{what}: never reached the middle of a drawn windup");
+                    float caught = m.BlowProgress;
+                    BlowPose? before = asPerson ? PersonPose(m) : null;
+                    m.ApplyDamage(0.01f, Vector3.Zero, fighter.Walker);
+                    if (m.FlinchFor <= 0f)
+                        return Fail($"{what}: the hit mid-windup did not flinch it");
+                    SwingCue cue = m.BlowCue;
+                    if (cue.Last.Kind != EntryKind.Blow || MathF.Abs(cue.Last.Progress - caught) > 1e-4f
+                        || MathF.Abs(cue.LeadSeconds - lead) > 1e-6f)
+                        return Fail($"{what}: the cut kept {cue.Last.Kind} at {cue.Last.Progress:0.0000} over {cue.LeadSeconds:0.000} s, the windup was at {caught:0.0000} and the lead is {lead:0.000} s");
+                    if (before is BlowPose poise && PersonPose(m) is BlowPose cut
+                        && (MathF.Abs(cut.A - poise.A) > 1e-3f || MathF.Abs(cut.Yw - poise.Yw) > 1e-3f
+                            || MathF.Abs(cut.Twist - poise.Twist) > 1e-3f || MathF.Abs(cut.Turn - poise.Turn) > 1e-3f))
+                        return Fail($"{what}: the lead-out's first pose is not the windup's last - it pops on the cut");
+                    // The cut blow stays the cue's last entry, at the progress it was caught, while
+                    // the lead-out runs.
+                    while (m.BlowCue.LeadAge < lead - fighter.Dt)
+                    {
+                        fighter.Tick();
+                        if (m.BlowCue.Last.Kind != EntryKind.Blow || MathF.Abs(m.BlowCue.Last.Progress - caught) > 1e-4f)
+                            return Fail($"{what}: {m.BlowCue.LeadAge:0.000} s into the lead-out the cue no longer holds the cut blow at {caught:0.0000}");
+                        if (fighter.Ticks > 14_400)
+                            return Fail($"{what}: the lead-out never ran");
+                    }
+                }
+                return true;
+            }
+            finally { CombatTuning.Swap(saved); }
+        }
+
+        /// <summary>
+        /// A person is drawn as the player is: on every frame of a fight, its pose is the one the
+        /// player's state gives for the same cue, weapon and sheath rule - the waist, the turn and
+        /// the grip of a one-handed sword and of a stock two-hander alike.
+        /// </summary>
+        private static bool APersonIsDrawnAsThePlayerIs()
+        {
+            foreach (ItemDefinition weapon in new[] { Item("stone_shortsword"), ItemDefinition.NewWeapon(Archetype.Sword) })
+            {
+                var fighter = new Fighter(PersonKind(), weapon);
+                int drawn = 0;
+                // 1200 ticks at 60 a second is twenty seconds of blows.
+                for (int tick = 0; tick < 1200; tick++)
+                {
+                    fighter.Tick();
+                    Belnozo.Rendering.CharacterState person = Belnozo.Rendering.SceneRenderer.PersonStateForChecks(fighter.Mob);
+                    var player = new Belnozo.Rendering.CharacterState
+                    {
+                        IsSwinging = person.IsSwinging, UseTime = person.UseTime, Style = person.Style,
+                        MainHand = weapon.Archetype, Sheath = Sheaths.SlotFor(weapon), Cue = person.Cue,
+                    };
+                    BlowPose? got = Belnozo.Rendering.CharacterRig.FightingPose(in person, true);
+                    BlowPose? wanted = Belnozo.Rendering.CharacterRig.FightingPose(in player, true);
+                    if ((got is null) != (wanted is null))
+                        return Fail($"{weapon.Id}, tick {tick}: the person is {(got is null ? "not " : "")}drawn fighting, the player {(wanted is null ? "is not" : "is")}");
+                    if (got is not BlowPose p || wanted is not BlowPose q) continue;
+                    drawn++;
+                    if (MathF.Abs(p.Twist - q.Twist) > 1e-4f || MathF.Abs(p.Turn - q.Turn) > 1e-4f || MathF.Abs(p.Grip - q.Grip) > 1e-4f)
+                        return Fail($"{weapon.Id}, tick {tick}: the person's waist {p.Twist:0.000}, turn {p.Turn:0.000} and grip {p.Grip:0.000} are not the player's {q.Twist:0.000}, {q.Turn:0.000}, {q.Grip:0.000}");
+                }
+                if (drawn == 0)
+                    return Fail($"{weapon.Id}: the person never drew a blow in twenty seconds");
+            }
             return true;
         }
 

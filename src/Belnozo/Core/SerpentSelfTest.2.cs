@@ -455,6 +455,48 @@ public static partial class SerpentSelfTest
     // Metres into the voxel scale the boss fixtures are laid out in.
     static float V(float metres) => WorldScale.ToVoxels(metres);
 
+    /// <summary>The body laid out by a pose: the rise lifts the neck, the lunge carries it, the swipe winds it into its ring.</summary>
+    static bool TheBodyFollowsThePose()
+    {
+        var boss = BossKind();
+        var plan = boss.Serpent!;
+        float size = plan.Scale;
+        SerpentBody Posed(SerpentPose pose)
+        {
+            var body = new SerpentBody(plan, boss.StrideMetres);
+            body.Reset(Vector3.Zero, 0f, size, straight: true);
+            // Three seconds at 60 a second lets the eased values settle on the pose.
+            for (int i = 0; i < 180; i++) body.Advance(Vector3.Zero, 0f, size, 0f, 0f, in pose, Dt);
+            return body;
+        }
+        static int Lifted(SerpentBody body) => body.Pieces.Count(p => p.Feet.Y > V(0.05f));
+        static float Farthest(SerpentBody body) => body.Pieces.Max(p => MathF.Sqrt(p.Feet.X * p.Feet.X + p.Feet.Z * p.Feet.Z));
+
+        var floor = Posed(SerpentPose.Flat);
+        if (MathF.Abs(floor.HeadLift) > CrawlAllowedShare || Lifted(floor) > 0)
+            return Say($"    a head on the floor still lifts {Lifted(floor)} pieces and the head {Metres(floor.HeadLift):0.00} m");
+
+        var raised = Posed(SerpentPose.Raised);
+        var ceiling = Posed(SerpentPose.Raised with { Rise = 3f });
+        if (ceiling.HeadLift <= raised.HeadLift || Lifted(ceiling) <= Lifted(raised))
+            return Say($"    a head at the ceiling lifts {Lifted(ceiling)} pieces {Metres(ceiling.HeadLift):0.00} m, raised it lifts {Lifted(raised)} pieces {Metres(raised.HeadLift):0.00} m - the neck is no longer");
+
+        // Facing 0 is along +X, so a lunge of 2 must carry the head and the neck at least a metre that way.
+        var lunged = Posed(SerpentPose.Raised with { Lunge = 2f });
+        float headGain = lunged.Head.Feet.X - raised.Head.Feet.X;
+        float neckGain = lunged.Pieces[0].Feet.X - raised.Pieces[0].Feet.X;
+        if (headGain < V(1f * size) || neckGain < V(1f * size))
+            return Say($"    a bite's lunge carries the head {Metres(headGain):0.00} m and the neck {Metres(neckGain):0.00} m - it leaves them behind");
+
+        // Laid straight the body runs far past the ring; swiped, every piece is wound inside it.
+        var swiped = Posed(SerpentPose.Flat with { Swipe = 1f, Sweep = 1f });
+        if (Farthest(floor) <= V(8.8f))
+            return Say($"    the laid body reaches only {Metres(Farthest(floor)):0.00} m - the fixture cannot tell a wound body from it");
+        if (Farthest(swiped) > V(8.8f) + V(0.05f))
+            return Say($"    a swipe leaves a piece {Metres(Farthest(swiped)):0.00} m from the head, past the {8.8f:0.0} m ring it sweeps");
+        return true;
+    }
+
     // The snake's moves: their poses, blows and sounds, the way it crosses its boss room, and their wiring.
     static int RunMoveChecks() => 0
         + Check("THE BITE LURCHES: every style begins at the raised head, coils back, strikes forward in the last of the windup to the bite's reach, and retreats to the raised head - and the four styles are not one", TheBiteLurches)

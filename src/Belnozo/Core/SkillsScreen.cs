@@ -605,7 +605,7 @@ public sealed partial class SkillsScreen
     /// Puts the skill on F or Q. Pressed on the key it is already on, the key lets it go; a skill
     /// on the other key swaps over, so the other key takes what this one held.
     /// </summary>
-    private static void Bind(Player player, string ability, bool f)
+    internal static void Bind(Player player, string ability, bool f)
     {
         string held = f ? player.SkillF : player.SkillQ;
         string other = f ? player.SkillQ : player.SkillF;

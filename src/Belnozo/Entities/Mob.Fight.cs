@@ -68,8 +68,7 @@ public sealed partial class Mob
     public void NoteCast(MobSpecialAttack attack)
     {
         LastMove = attack;
-        _castAt[attack] = _clock;
-        _casts++;
+        _castAt[attack] = ++_casts;
         float clip = SpecialMoves.ClipFor(attack)?.Duration ?? 0f;
         float wait = TuningFor(attack) is { Cooldown: > 0f } dials ? dials.Cooldown : CombatTuning.Current.SpecialMoveCooldownSeconds;
         AbilityCooldown = clip + wait;
@@ -78,7 +77,10 @@ public sealed partial class Mob
 
     private int _casts;
 
-    /// <summary>When a move was last begun, on its own clock; below zero for never.</summary>
+    /// <summary>How many moves it has begun.</summary>
+    public int Casts => _casts;
+
+    /// <summary>When a move was last begun, as its cast number; below zero for never.</summary>
     public float LastCastOf(MobSpecialAttack attack) => _castAt.TryGetValue(attack, out float at) ? at : -1f;
 
     // ── The gunslinger ──────────────────────────────────────────────────

@@ -13,7 +13,7 @@ namespace Belnozo.Items;
 /// </summary>
 public sealed class MerchantCounters
 {
-    private const float RotationSeconds = 1800f;
+    internal const float RotationSeconds = 1800f;
     /// <summary>
     /// MaxStockSize caps the number of goods drawn for one counter, whatever the merchant's data
     /// asks for.

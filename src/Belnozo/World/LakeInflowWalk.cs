@@ -130,6 +130,76 @@ internal static partial class LakeInflowWalk
         return best == float.MaxValue ? best : MathF.Sqrt(best);
     }
 
+    /// <summary>Every trunk the network roots in a drawn lake whose drawn end lies within
+    /// halfExtent of the origin, by course: its segments in the order they were laid, the trailing
+    /// run flagged as the lake inflow being its bed, its start StartBack before that run.</summary>
+    internal static List<Inflow> LakeInflows(TerrainGenerator generator, Rivers.RiverNetwork network, int halfExtent)
+    {
+        var lakeOf = new Dictionary<int, int>();
+        for (int i = 0; i < network.Lakes.Length; i++) lakeOf.TryAdd(network.Lakes[i].Depression, i);
+        var segmentsOf = new Dictionary<int, List<int>>();
+        for (int s = 0; s < network.Segments.Length; s++)
+        {
+            int owner = network.Segments[s].Course;
+            if (owner < 0) continue;
+            if (!segmentsOf.TryGetValue(owner, out var list)) segmentsOf[owner] = list = [];
+            list.Add(s);
+        }
+        var inflows = new List<Inflow>();
+        var courses = network.Drainage.Courses;
+        for (int c = 0; c < courses.Length; c++)
+        {
+            var course = courses[c];
+            if (!course.IsTrunk || course.Root != Rivers.CourseRoot.Lake || !lakeOf.TryGetValue(course.RootBody, out int lake)) continue;
+            if (!segmentsOf.TryGetValue(c, out var own) || own.Count == 0) continue;
+            ref readonly var last = ref network.Segments[own[^1]];
+            if (MathF.Abs(last.BX) > halfExtent || MathF.Abs(last.BZ) > halfExtent) continue;
+            ref readonly var water = ref network.Lakes[lake];
+            // The bed is the trailing run of segments flagged as flowing into the lake.
+            int bedAt = own.Count;
+            while (bedAt > 0 && (network.Segments[own[bedAt - 1]].Flags & Rivers.SegmentFlags.LakeInflow) != 0) bedAt--;
+            // The start lies StartBack back along the course from where the bed begins.
+            float startX = bedAt < own.Count ? network.Segments[own[bedAt]].AX : last.BX;
+            float startZ = bedAt < own.Count ? network.Segments[own[bedAt]].AZ : last.BZ;
+            float back = StartBack;
+            for (int k = bedAt - 1; k >= 0 && back > 0; k--)
+            {
+                ref readonly var s = ref network.Segments[own[k]];
+                float length = MathF.Sqrt((s.BX - s.AX) * (s.BX - s.AX) + (s.BZ - s.AZ) * (s.BZ - s.AZ));
+                float t = length <= back ? 1f : back / length;
+                startX = s.BX + (s.AX - s.BX) * t;
+                startZ = s.BZ + (s.AZ - s.BZ) * t;
+                back -= length;
+            }
+            // Drawn on: the length of course after the first of its points that stands within a
+            // cell of the lake's water.
+            float drawn = 0;
+            bool reached = false;
+            foreach (int index in own)
+            {
+                ref readonly var s = ref network.Segments[index];
+                if (!reached && NearestWater(generator, network, in water, s.AX, s.AZ, 4) <= 4) reached = true;
+                if (reached) drawn += MathF.Sqrt((s.BX - s.AX) * (s.BX - s.AX) + (s.BZ - s.AZ) * (s.BZ - s.AZ));
+            }
+            inflows.Add(new Inflow
+            {
+                Course = c,
+                Lake = lake,
+                Level = WaterTop(water.Level),
+                EndX = last.BX,
+                EndZ = last.BZ,
+                StartX = startX,
+                StartZ = startZ,
+                Drawn = drawn,
+                Nearest = NearestWet(network, in water, last.BX, last.BZ),
+                BedFirst = bedAt < own.Count ? own[bedAt] : 0,
+                BedLast = bedAt < own.Count ? own[^1] : -1,
+                OwnLastWater = bedAt > 0 ? network.Segments[own[bedAt - 1]].SB : network.Segments[own[0]].SA,
+            });
+        }
+        return inflows;
+    }
+
     internal sealed class BedBanks
     {
         public int WetColumns, Pairs, Leaks, Thin, ThinDeep, LeaksOverAVoid, ThinOverAVoid;

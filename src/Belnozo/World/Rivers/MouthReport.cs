@@ -253,6 +253,37 @@ public static partial class MouthReport
         }
     }
 
+    /// <summary>
+    /// The census of the sea-bound ends over the whole lattice, one row per kind: how far each is drawn on from its
+    /// channel's end to the sea it is rooted at (0 where it ends in that water already). A trunk rooted at a lagoon
+    /// that holds no strait has no way on, and counts as a body with no such node.
+    /// </summary>
+    private static void Census(RiverNetwork network)
+    {
+        var mouths = MouthWalk.SeaBoundMouths(network, network.Lattice.HalfExtent);
+        static double Drawn(MouthWalk.MouthCase m)
+        {
+            double length = 0;
+            float x = m.EndX, z = m.EndZ;
+            for (int i = 0; i < m.PastX.Length; i++)
+            {
+                length += MathF.Sqrt(Sq(m.PastX[i] - x) + Sq(m.PastZ[i] - z));
+                (x, z) = (m.PastX[i], m.PastZ[i]);
+            }
+            return length;
+        }
+        List<double> Of(MouthWalk.MouthKind kind) => mouths.Where(m => m.Kind == kind).Select(Drawn).ToList();
+        CensusRow("ocean mouths", Of(MouthWalk.MouthKind.OceanMouth));
+        CensusRow("lagoon straits", Of(MouthWalk.MouthKind.Inlet));
+        var arrivals = Of(MouthWalk.MouthKind.LagoonArrival);
+        var drainage = network.Drainage;
+        foreach (var course in drainage.Courses)
+            if (course is { IsTrunk: true, Root: CourseRoot.LagoonInlet }
+                && (course.RootBody < 0 || drainage.SeaBodies[course.RootBody].Inlet < 0))
+                arrivals.Add(double.PositiveInfinity);
+        CensusRow("rivers into a lagoon", arrivals);
+    }
+
     private static string Describe(MouthWalk.Outcome o)
     {
         string end = $"{(o.Mouth.Kind == MouthWalk.MouthKind.Inlet ? "inlet" : o.Mouth.Kind == MouthWalk.MouthKind.LagoonArrival ? "lagoon-fed course" : "course")} {o.Mouth.Id} " +
