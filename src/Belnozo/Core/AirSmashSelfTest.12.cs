@@ -361,7 +361,7 @@ public static partial class AirSmashSelfTest
             // enforces this.
             if (gatherCue.Last.Kind == EntryKind.Blow) cutBlows++; else windUps++;
 
-            float seam = PoseApart(gathered, impacted);
+            float seam = DrawnStruckSelfTest.PoseApart(gathered, impacted).Gap;
             // Beyond ImpactSecondsForTheCheck, the fields that moved by more than 0.02 are listed
             // to show where the pose jumped.
             if (seam > ImpactSecondsForTheCheck)

@@ -278,7 +278,7 @@ public static partial class AirSmashSelfTest
                 {
                     return Say($"{id} from {height:0} m: the impact's entry says the dive had got to {impact.Entry.Progress:0.000}, it had got to {diveProgress:0.000}");
                 }
-                float apart = PoseApart(in shown, in dived);
+                float apart = DrawnStruckSelfTest.PoseApart(in shown, in dived).Gap;
                 // The pose-distance check applies only while the smash is still early, under 0.2.
                 // Later frames are expected to have moved away from the dive pose.
                 if (p.SmashProgress < 0.2f && apart > SeekDigMetres)

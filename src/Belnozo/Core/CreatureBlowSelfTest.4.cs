@@ -69,6 +69,20 @@ public static partial class CreatureBlowSelfTest
                 var lead = SwingSets.BothHands(set) ? tuning.SwingLeadSecondsTwoHand : tuning.SwingLeadSecondsOneHand;
                 var archetype = definition.Archetype;
                 var key = $"{bodyName} / {kindName}";
+                // One frame checked by CheckGuardedFrame, with this fixture's body and weapon; its
+                // counts and lowest tips are carried back into the run's totals.
+                void despatch(CreatureHold.ShooterState state, string what)
+                {
+                    var tally = new dts { tuning = tuning, floorMetres = floorMetres, knee = knee, lowestGuarded = lowestGuarded,
+                        lowestFree = lowestFree, biggest = biggest, frames = frames, clear = clear, engaged = engaged,
+                        lowestWhere = lowestWhere, freeWhere = freeWhere, lowestPer = lowestPer };
+                    var limb = new dtt { grip = grip, body = m, joint = joint, handCell = handCell };
+                    var held = new dtu { key = key, frame = frame, itemScale = itemScale, farUnits = farUnits, lengthMetres = lengthMetres,
+                        tip = tip, style = style, oneHand = !CharacterRig.IsTwoHand(oneHand) };
+                    CheckGuardedFrame(state, what, ref tally, ref limb, ref held);
+                    (lowestGuarded, lowestFree, biggest, frames, clear, engaged, lowestWhere, freeWhere) =
+                        (tally.lowestGuarded, tally.lowestFree, tally.biggest, tally.frames, tally.clear, tally.engaged, tally.lowestWhere, tally.freeWhere);
+                }
                 try
                 {
                     var chainLength = SwingSets.ChainLength(set, tuning);

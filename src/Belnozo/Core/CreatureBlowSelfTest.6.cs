@@ -84,7 +84,7 @@ public static partial class CreatureBlowSelfTest
                     {
                         if (PersonPose(m) is not BlowPose cut)
                             throw new InvalidOperationException(what + ": no lead-out pose on the cut frame - the body snapped to the carry");
-                        (float drift, string wheres) = PoseApart(poise, cut);
+                        (float drift, string wheres) = DrawnStruckSelfTest.PoseApart(poise, cut);
                         if (drift > 1e-3f)
                             return Fail($"{what}: the lead-out's first pose is {drift:0.0000} off the last recovery frame's ({wheres}) - it pops on the cut");
                         freeze.AddRange(recovery.TakeLast(5));
@@ -200,6 +200,32 @@ public static partial class CreatureBlowSelfTest
     internal struct dtk
     {
         public int walked;
+    }
+
+    internal struct dts
+    {
+        public CombatConfig tuning;
+        public float floorMetres, knee, lowestGuarded, lowestFree, biggest;
+        public int frames, clear, engaged;
+        public string lowestWhere, freeWhere;
+        public Dictionary<string, (float Guarded, float Free)> lowestPer;
+    }
+
+    internal struct dtt
+    {
+        public MobGrip grip;
+        public CreatureHold.Metrics body;
+        public Vector3 joint, handCell;
+    }
+
+    internal struct dtu
+    {
+        public string key;
+        public ItemFrame frame;
+        public float itemScale, farUnits, lengthMetres;
+        public Vector3 tip;
+        public CharacterRig.HeldStyle style;
+        public bool oneHand;
     }
 
     static readonly SwingSet[] Sets = [SwingSet.Sword1H, SwingSet.Sword2H, SwingSet.Axe1H, SwingSet.Axe2H, SwingSet.Dagger, SwingSet.Spear];

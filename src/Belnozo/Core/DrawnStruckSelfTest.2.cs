@@ -404,4 +404,35 @@ public static partial class DrawnStruckSelfTest
         }
         return item;
     }
+
+    /// <summary>
+    /// How far two poses are apart: the widest gap between one of their knobs and the same knob of the
+    /// other, and that knob's name.
+    /// </summary>
+    internal static (float Gap, string Knob) PoseApart(in BlowPose a, in BlowPose b)
+    {
+        (string Knob, float From, float To)[] knobs =
+        {
+            ("A", a.A, b.A), ("Yw", a.Yw, b.Yw), ("Pitch", a.Pitch, b.Pitch), ("Roll", a.Roll, b.Roll),
+            ("Twist", a.Twist, b.Twist), ("Bend", a.Bend, b.Bend), ("Side", a.Side, b.Side), ("Turn", a.Turn, b.Turn),
+            ("DipMetres", a.DipMetres, b.DipMetres), ("ShiftMetres", a.ShiftMetres, b.ShiftMetres),
+            ("StanceLeft", a.StanceLeft, b.StanceLeft), ("StanceRight", a.StanceRight, b.StanceRight),
+            ("FreeArm", a.FreeArm, b.FreeArm), ("FreeYaw", a.FreeYaw, b.FreeYaw), ("Grip", a.Grip, b.Grip),
+            ("WeaponYaw", a.WeaponYaw, b.WeaponYaw), ("OffA", a.OffA, b.OffA), ("OffYw", a.OffYw, b.OffYw),
+            ("OffPitch", a.OffPitch, b.OffPitch), ("OffRoll", a.OffRoll, b.OffRoll),
+            ("OffWeaponYaw", a.OffWeaponYaw, b.OffWeaponYaw), ("Off", a.Off, b.Off),
+            ("Slide", a.Slide, b.Slide), ("Plunge", a.Plunge, b.Plunge),
+        };
+        float widest = 0f;
+        string knob = "nothing";
+        foreach (var (name, from, to) in knobs)
+        {
+            if (MathF.Abs(from - to) > widest)
+            {
+                widest = MathF.Abs(from - to);
+                knob = name;
+            }
+        }
+        return (widest, knob);
+    }
 }

@@ -67,7 +67,7 @@ public static partial class PhysicsSelfTest
         // The cast truncates, so a fractional ReferenceCellsPerPiece is rounded down; at exactly
         // the reference count the square-root curve meets the plain sum n * ArmourPerBlock.
         int n = (int)CombatTuning.Current.ReferenceCellsPerPiece;
-        if (!Slab(d, ForgeMaterial.Steel, n)) return false;
+        if (!FillDesign(d, ForgeMaterial.Steel, n)) return false;
         if (d.BlockCount() != n) return false;
         float expect = n * ForgeMaterials.Get(ForgeMaterial.Steel).ArmourPerBlock;
         return Near(d.ComputeArmour(), expect, 0.01f);
@@ -168,7 +168,7 @@ public static partial class PhysicsSelfTest
             Console.WriteLine($"    the body has {soles.Count} boxes standing on the floor, not two feet");
             return false;
         }
-        var foot = Span(soles);
+        var foot = BoundsOf(soles);
         var bootSpan = ArmourForgeDesign.BodyBox(ArmourPieceKind.Boots);
         // The boot's Z range has to match the foot exactly; a reversed or offset range means the
         // canvas faces the opposite way from the body.
@@ -201,7 +201,7 @@ public static partial class PhysicsSelfTest
                 .Where(b => b.Item2[2] <= row && b.Item2[3] >= row)
                 .Select(b => b.Item2).ToList();
             if (worn.Count == 0) continue;
-            var body = Span(worn);
+            var body = BoundsOf(worn);
             // The piece runs the whole length of whatever it is worn over.
             if (box.Item5 > body.Item5 || box.Item6 < body.Item6)
             {
@@ -222,9 +222,9 @@ public static partial class PhysicsSelfTest
         var p = new ArmourForgeDesign(ArmourPieceKind.Helmet);
         var mix = new ArmourForgeDesign(ArmourPieceKind.Helmet);
         const int n = 200;
-        if (!Slab(s, ForgeMaterial.Steel, n)) return false;
-        if (!Slab(p, ForgeMaterial.Iron, n)) return false;
-        if (!Mix(mix, ForgeMaterial.Steel, ForgeMaterial.Iron, n)) return false;
+        if (!FillDesign(s, ForgeMaterial.Steel, n)) return false;
+        if (!FillDesign(p, ForgeMaterial.Iron, n)) return false;
+        if (!FillDesignAlternating(mix, ForgeMaterial.Steel, ForgeMaterial.Iron, n)) return false;
 
         if (s.BlockCount() != n || p.BlockCount() != n) return false;
         if (mix.BlockCount() != n) return false; // nothing vanished into the border
@@ -260,9 +260,9 @@ public static partial class PhysicsSelfTest
     private static bool BigTestsDoNotRunAwayWithTheHelmet()
     {
         var test = new ArmourForgeDesign(ArmourPieceKind.Helmet);
-        // Passing int.MaxValue relies on Slab stopping at the canvas size, which leaves more cells
+        // Passing int.MaxValue relies on FillDesign stopping at the canvas size, which leaves more cells
         // than ReferenceCellsPerPiece.
-        if (!Slab(test, ForgeMaterial.Steel, int.MaxValue)) return false; // the draw caps itself
+        if (!FillDesign(test, ForgeMaterial.Steel, int.MaxValue)) return false; // the draw caps itself
         float refCells = CombatTuning.Current.ReferenceCellsPerPiece;
         var m = ForgeMaterials.Get(ForgeMaterial.Steel);
         if (test.BlockCount() <= refCells) return false; // more volume than one helmet
@@ -316,10 +316,10 @@ public static partial class PhysicsSelfTest
 
     private static bool IdleRideAndSwimClipsKeepTheShipPose()
     {
-        float refYaw = MeanYawError(5.2f, 0f);
-        float sink = MeanYawError(9.5f, 1f);
+        float refYaw = SpeedFraction(5.2f, 0f);
+        float sink = SpeedFraction(9.5f, 1f);
         // At 9.5 speed against 5.2, a cadence tied to speed would step about 1.83 times faster;
-        // the fourth argument of 1 must keep the measured ratio at least 0.2 below that, yet above
+        // the sprint blend of 1 must keep the measured ratio at least 0.2 below that, yet above
         // 1.05.
         float predicted = 9.5f / 5.2f;
         float measured = sink / refYaw;
@@ -409,8 +409,8 @@ public static partial class PhysicsSelfTest
         {
             float phase = s / 10f;
             var p = CharacterRig.PoseFor(
-                PoseStateFor(SwingStyle.SweepLeft, phase), true);
-            float blade = BladeTurnFor(SwingStyle.SweepLeft, phase);
+                SwingingState(SwingStyle.SweepLeft, phase), true);
+            float blade = FightingYawAt(SwingStyle.SweepLeft, phase);
             // Only once the blade is past 1.2 rad either way must the waist point the same way;
             // close to centre its sign is left free.
             if (MathF.Abs(blade) > 1.2f
@@ -443,28 +443,28 @@ public static partial class PhysicsSelfTest
         for (int s = 1; s <= 400 && lead == 0f; s++)
         {
             float phase = s / 400f;
-            if (BladeTurnFor(SwingStyle.SweepLeft, phase) > 0f) lead = phase;
+            if (FightingYawAt(SwingStyle.SweepLeft, phase) > 0f) lead = phase;
         }
         // A point 0.03 phase before the crossing, at which the blade is still negative but the
         // waist already has to be positive.
         float through = lead - 0.03f;
-        if (lead == 0f || BladeTurnFor(SwingStyle.SweepLeft, through) >= 0f
-            || WaistTurnFor(SwingStyle.SweepLeft, through) <= 0f)
+        if (lead == 0f || FightingYawAt(SwingStyle.SweepLeft, through) >= 0f
+            || WaistTwistAt(SwingStyle.SweepLeft, through) <= 0f)
         {
-            Console.WriteLine($"    the waist ({WaistTurnFor(SwingStyle.SweepLeft, through):F2}) does not lead the blade "
-                + $"({BladeTurnFor(SwingStyle.SweepLeft, through):F2}) through centre at {lead:F2}");
+            Console.WriteLine($"    the waist ({WaistTwistAt(SwingStyle.SweepLeft, through):F2}) does not lead the blade "
+                + $"({FightingYawAt(SwingStyle.SweepLeft, through):F2}) through centre at {lead:F2}");
             return false;
         }
 
         // and the two sides mirror it
-        if (MathF.Sign(WaistTurnFor(SwingStyle.SweepLeft, 0.20f))
-            == MathF.Sign(WaistTurnFor(SwingStyle.SweepRight, 0.20f)))
+        if (MathF.Sign(WaistTwistAt(SwingStyle.SweepLeft, 0.20f))
+            == MathF.Sign(WaistTwistAt(SwingStyle.SweepRight, 0.20f)))
         {
             return false;
         }
 
         // a stab turns the waist too, and at rest there is no twist at all
-        if (CharacterRig.PoseFor(PoseStateFor(SwingStyle.Stab, 0.3f)
+        if (CharacterRig.PoseFor(SwingingState(SwingStyle.Stab, 0.3f)
             , true).WaistTwist == 0f) return false;
 
         var rest = CharacterRig.PoseFor(new CharacterState(

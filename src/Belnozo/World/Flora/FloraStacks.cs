@@ -15,7 +15,7 @@ public static class FloraStacks
     /// blocks `FloraItemKey` binds to a FloraFlower item.</summary>
     public static bool IsFlower(BlockType block) =>
         block is BlockType.FlowerRed or BlockType.FlowerGold
-              or BlockType.FlowerWhite or BlockType.MushroomCap;
+              or BlockType.FlowerWhite or BlockType.FlowerViolet or BlockType.MushroomCap;
 
     /// <summary>A run's ground cover — every cover but the bush canopy,
     /// which rides its own run (DESIGN.txt §33.7).</summary>
@@ -43,9 +43,9 @@ public static class FloraStacks
             return true;
         }
         // The top cell decides flowers first, so a flower over fern or grass still reads as a
-        // flower, not as what lies below it.
+        // flower, not as what lies below it. A cap on top is a mushroom's, not a bloom.
         var top = stack[^1];
-        if (IsFlower(top))
+        if (IsFlower(top) && top != BlockType.MushroomCap)
             return stack.Length == 1 ? FloraKind.FlowerLow : FloraKind.FlowerStemmed;
         // Either mushroom part anywhere in the run makes the whole stack Mushrooms, ahead of fern,
         // reed and grass.
@@ -62,6 +62,45 @@ public static class FloraStacks
                 ? FloraKind.Wheat : FloraKind.DryTuft;
         // Cells that are no recognized plant part, such as bush leaves alone, name no kind.
         return FloraKind.None;
+    }
+
+    /// <summary>
+    /// Reads the plant the voxel at (x, y, z) belongs to: the run of stems
+    /// around it, named by KindOf and then by the ground it stands on. A
+    /// leaf voxel is a clump of its own; a flower alone on leaves is the
+    /// bush's bloom; flowers, ferns and grass on desert ground are desert
+    /// plants when the library grows them. A run longer than MaxRun reads
+    /// as no plant.
+    /// </summary>
+    public static FloraStack Classify(IVoxelReader voxels, int x, int y, int z, FloraLibrary library)
+    {
+        var cell = voxels.Get(x, y, z);
+        if (cell == BlockType.BushLeaves)
+            return new FloraStack(FloraKind.LeafClump, FloraCategory.Bushes, y, 1, cell);
+        if (!IsStem(cell)) return FloraStack.None;
+
+        // Each end walks at most MaxRun cells, so a longer run shows as one cell too many.
+        var bottom = y;
+        while (y - bottom < MaxRun && IsStem(voxels.Get(x, bottom - 1, z))) bottom--;
+        var top = y;
+        while (top - bottom < MaxRun && IsStem(voxels.Get(x, top + 1, z))) top++;
+        var height = top - bottom + 1;
+        if (height > MaxRun) return FloraStack.None;
+
+        Span<BlockType> stack = stackalloc BlockType[MaxRun];
+        for (var i = 0; i < height; i++) stack[i] = voxels.Get(x, bottom + i, z);
+        var kind = KindOf(stack[..height]);
+
+        var ground = voxels.Get(x, bottom - 1, z);
+        if (kind == FloraKind.FlowerLow && ground == BlockType.BushLeaves)
+            kind = FloraKind.BushBloom;
+        else if (IsDesertGround(ground) && Stocked(FloraKind.DesertPlant, library)
+            && kind is FloraKind.GrassTuft or FloraKind.GrassTall or FloraKind.Fern
+                or FloraKind.FlowerLow or FloraKind.FlowerStemmed)
+            kind = FloraKind.DesertPlant;
+
+        if (kind == FloraKind.None) return FloraStack.None;
+        return new FloraStack(kind, CategoryOf(kind), bottom, height, stack[height - 1]);
     }
 
     /// <summary>Desert ground: sand and dune sand.</summary>
