@@ -1902,7 +1902,7 @@ public sealed partial class Player : ICombatTarget
     }
 
     // The charge each set draws: a pair charges as its own blade does.
-    static ChargeStyle? ChargeStyleOf(SwingSet set) => set switch
+    internal static ChargeStyle? ChargeStyleOf(SwingSet set) => set switch
     {
         SwingSet.Dagger or SwingSet.DualDaggers => ChargeStyle.Dagger,
         SwingSet.Axe1H or SwingSet.DualAxes => ChargeStyle.ShortAxe,

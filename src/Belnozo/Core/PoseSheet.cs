@@ -111,7 +111,7 @@ public static partial class PoseSheet
         }
         foreach (SwingSet set in sets)
         {
-            if (ChargeOf(set) is { } charge && Same(SwingContact.ChargeName(charge), text))
+            if (Player.ChargeStyleOf(set) is { } charge && Same(SwingContact.ChargeName(charge), text))
             {
                 int blow = SwingContact.ChargeBlowOf(charge);
                 return new BlowRef(set, blow, SwingContact.BlowName(set, blow));
@@ -119,19 +119,6 @@ public static partial class PoseSheet
         }
         return null;
     }
-
-    /// <summary>The charged move a set's wind-up draws, as the player charges it: a pair charges as its own blade does.</summary>
-    static ChargeStyle? ChargeOf(SwingSet set) => set switch
-    {
-        SwingSet.Dagger or SwingSet.DualDaggers => ChargeStyle.Dagger,
-        SwingSet.Axe1H or SwingSet.DualAxes => ChargeStyle.ShortAxe,
-        SwingSet.Sword1H => ChargeStyle.Sword,
-        SwingSet.Spear => ChargeStyle.Spear,
-        SwingSet.Axe2H => ChargeStyle.Axe,
-        SwingSet.Sword2H => ChargeStyle.LongSword,
-        SwingSet.Pickaxe => ChargeStyle.Pickaxe,
-        _ => null,
-    };
 
     /// <summary>
     /// The options of a --posesheet command line. An unknown flag, or a flag with no value after
