@@ -53,7 +53,7 @@ private static bool TheGuardFollowsTheButton()
 				for (int frame = 0; frame < 240 && (player.Smash != reached
 					|| (reached == SmashPhase.Recover && player.SmashSeconds <= ImpactSecondsForTheCheck)); frame++)
 				{
-					yard.Frame(Frame60, jumpPressed: true);
+					yard.Frame(Frame60, jump: true);
 				}
 
 				if (player.Smash != reached)
@@ -66,7 +66,7 @@ private static bool TheGuardFollowsTheButton()
 				{
 					// Both settings of the per-frame ask are tried, so a weapon that cannot guard
 					// is refused through the press edge and through the repeated ask alike.
-					yard.Frame(Frame60, jumpPressed: true, guard: perFrameAsk);
+					yard.Frame(Frame60, jump: true, guard: perFrameAsk);
 					if (player.Blocking)
 					{
 						return Say($"{name} (guard pressed {asked}, per-frame ask"
@@ -111,7 +111,7 @@ private static bool TheGuardFollowsTheButton()
 				for (int frame = 0; frame < 240 && (player.Smash != reached
 					|| (reached == SmashPhase.Recover && player.SmashSeconds <= ImpactSecondsForTheCheck)); frame++)
 				{
-					yard.Frame(Frame60, jumpPressed: true);
+					yard.Frame(Frame60, jump: true);
 				}
 
 				if (player.Smash != reached)
@@ -132,7 +132,7 @@ private static bool TheGuardFollowsTheButton()
 				float heldAt = -1;
 				for (int frame = 0; frame < 240; frame++)
 				{
-					yard.Frame(Frame60, jumpPressed: true, guard: perFrameAsk);
+					yard.Frame(Frame60, jump: true, guard: perFrameAsk);
 					if (player.Blocking && gatheringFrame < 0)
 					{
 						gatheringFrame = frame;
@@ -313,7 +313,7 @@ private static bool TheGuardFollowsTheButton()
 
 		// A zero direction and zero span keep the body in place. The point is only the dodge's
 		// state, not its movement.
-		if (!player.TryDodge(Vector3.Zero, span: 0, full: false))
+		if (!player.TryDodge(Vector3.Zero, viewYaw: 0, taught: false))
 		{
 			return Say("FLOOR: " + name + ": the dodge was refused");
 		}

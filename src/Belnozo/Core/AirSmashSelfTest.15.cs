@@ -52,7 +52,7 @@ public static partial class AirSmashSelfTest
 
     private static readonly Dictionary<string, ItemDefinition> Weapons = new Dictionary<string, ItemDefinition>();
 
-    private static readonly (float, float)[] Compass = { (1f, 0f), (-1f, 0f), (0f, 1f), (0f, -1f) };
+    private static readonly (float X, float Z)[] Compass = { (1f, 0f), (-1f, 0f), (0f, 1f), (0f, -1f) };
 
     private static readonly string[] ReferenceIds =
     {
@@ -446,7 +446,7 @@ public static partial class AirSmashSelfTest
             int begun = -1, gatherFrames = 0;
             bool drewBefore = false;
 
-            Play(yard, new Script(Press: 6, Release: int.MaxValue, JumpAt: 0, EndAt: 60, false), null,
+            Play(yard, new Script(PressAt: 6, ReleaseAt: int.MaxValue, JumpAt: 0, Frames: 60, false), null,
                 delegate (Yard y, int f)
                 {
                     positions.Add(y.Player.Position);

@@ -78,6 +78,23 @@ public static partial class AirSmashSelfTest
         public bool IsLoaded(int wx, int wy, int wz) => true;
     }
 
+    /// <summary>
+    /// Flat ground at y = 64 that goes down a block every <paramref name="run"/> X cells past x = 200 (no stair
+    /// at 0), and from <paramref name="edgeX"/> on drops a further <paramref name="drop"/> blocks sheer.
+    /// </summary>
+    private sealed class DropWorld(int edgeX, int drop, int run = 0) : IVoxelSource
+    {
+        public BlockType GetBlock(int wx, int wy, int wz)
+        {
+            // Example: edgeX 202, drop 4, run 0 gives stone below y=64 west of 202 and below y=60
+            // from 202 on; run 1 with no edge sinks one block a column from 201.
+            int stair = run > 0 ? Math.Max(0, (wx - 200) / run) : 0;
+            int top = 64 - stair - (wx >= edgeX ? drop : 0);
+            return wy < top ? BlockType.Stone : BlockType.Air;
+        }
+        public bool IsLoaded(int wx, int wy, int wz) => true;
+    }
+
     /// <summary>A hillside falling by <paramref name="riser"/> blocks per <paramref name="run"/> cells along both X and Z past 200.</summary>
     private sealed class Hillside(int run = 1, int riser = 1) : IVoxelSource
     {

@@ -135,7 +135,7 @@ public static partial class AirSmashSelfTest
             // Each weapon falls the same 12 m twice, with the smash and without it. Health lost
             // must match to within 0.001, so the smash can neither add fall damage nor absorb it.
             float takenWithSmash;
-            using (var yard = new Yard(Weapon(name), world: null, dropMetres: 12f))
+            using (var yard = new Yard(Weapon(name), world: null, startHeightMetres: 12f))
             {
                 float before = yard.Player.Health;
                 Play(yard, new Script(0, int.MaxValue, -1, 160, false));
@@ -144,7 +144,7 @@ public static partial class AirSmashSelfTest
                 takenWithSmash = before - yard.Player.Health;
             }
             float takenWithout;
-            using (var yard = new Yard(Weapon(name), world: null, dropMetres: 12f))
+            using (var yard = new Yard(Weapon(name), world: null, startHeightMetres: 12f))
             {
                 float before = yard.Player.Health;
                 Play(yard, new Script(-1, int.MaxValue, -1, 160, false));
@@ -192,7 +192,7 @@ public static partial class AirSmashSelfTest
         // Each ending gets a fresh 8 m drop, so one ending's state cannot carry into the next.
         foreach ((string name, SmashPhase at, Action<Yard> act) in ends)
         {
-            using var yard = new Yard(weapon, dropMetres: 8f);
+            using var yard = new Yard(weapon, startHeightMetres: 8f);
             bool done = false;
             float stamina = 0;
             for (int frame = 0; frame < 160; frame++)
@@ -208,7 +208,7 @@ public static partial class AirSmashSelfTest
                 }
                 // Settling is allowed only for the first 100 frames. After that, the run must land
                 // by itself.
-                yard.Frame(Frame60, settleWhileFalling: frame < 100);
+                yard.Frame(Frame60, held: frame < 100);
                 if (done && yard.Player.Smash != SmashPhase.None)
                     return Say($"{name}: the smash was still {yard.Player.Smash} a frame after it");
             }
@@ -222,7 +222,7 @@ public static partial class AirSmashSelfTest
 
         // A 30 m drop kills on landing. Death must win over the impact, so no impact and no global
         // smash count change.
-        using (var yard = new Yard(weapon, dropMetres: 30f))
+        using (var yard = new Yard(weapon, startHeightMetres: 30f))
         {
             int before = EntityManager.AirSmashCount;
             Play(yard, new Script(0, int.MaxValue, -1, 200, false));
@@ -234,19 +234,19 @@ public static partial class AirSmashSelfTest
             if (yard.Player.Smash != SmashPhase.None) return Say("a dead body still shows a smash");
         }
 
-        using (var yard = new Yard(weapon, dropMetres: 8f))
+        using (var yard = new Yard(weapon, startHeightMetres: 8f))
         {
             yard.Press();
             for (int i = 0; i < 60 && yard.Player.Smash != SmashPhase.Gather; i++)
                 yard.Frame(Frame60,
-                    settleWhileFalling: true);
+                    held: true);
             if (yard.Player.Smash != SmashPhase.Gather) return Say("FLOOR: the gather was never reached");
             yard.Player.UnequipToInventory(EquipSlot.MainHand);
             // After the weapon is put down mid-gather, six frames of held forward input must
             // produce both normal falling and air steering again.
             for (int i = 0; i < 6; i++)
                 yard.Frame(Frame60,
-                    settleWhileFalling: true, wish: new Vector3(0, 0, 1));
+                    held: true, wish: new Vector3(0, 0, 1));
             // The vertical speed must be below -2 m/s, converted to voxels, so gravity is acting
             // again.
             if (yard.Player.Velocity.Y > -WorldScale.ToVoxels(2f))
@@ -331,7 +331,7 @@ public static partial class AirSmashSelfTest
     /// A frame rate is added to the label only when dt is more than one and a half 60 fps frames,
     /// so normal runs keep short labels.
     /// </summary>
-    private static string Pace(bool sprint, bool enraged, float dt) =>
+    private static string Pace(bool sprint, bool enraged = false, float dt = Frame60) =>
         (sprint ? enraged ? "sprinted enraged" : "sprinted" : "walked") +
         (dt > 1.5f * Frame60 ? $" at {1f / dt:0} fps" : "");
 }

@@ -53,12 +53,12 @@ public static partial class AirSmashSelfTest
                         + (dir.Z > 0 ? $" at 45 degrees (z {zAt:0.0})" : "");
                     string name = $"{word}, {Pace(sprint)}";
                     var fell = Walk(yard, rec, dir, sprint,
-                        steps: 120, dt: Frame60);
+                        frames: 120, dt: Frame60);
                     // Exactly one touchdown is required: none means the ledge was never left, and
                     // more means the fixture bounced or stepped twice, so the counts below would
                     // mean nothing.
-                    if (fell.Items.Count != 1) return Say($"FLOOR: {name}: {fell.Items.Count} touchdowns");
-                    var foot = fell.Items[0];
+                    if (fell.Steps.Count != 1) return Say($"FLOOR: {name}: {fell.Steps.Count} touchdowns");
+                    var foot = fell.Steps[0];
                     // Under 3 m/s the thump stays quiet for speed alone, so a silent result would
                     // prove nothing about the step-down rule.
                     if (foot.SpeedIn < 3f) return Say($"FLOOR: {name}: it came in at {foot.SpeedIn:0.0} m/s,"
@@ -92,9 +92,9 @@ public static partial class AirSmashSelfTest
                     using var yard = StoodAt(sword, new DropWorld(202, drop), zAt);
                     string name = $"a drop of {drop} blocks"
                         + (dir.Z > 0 ? $" at 45 degrees (z {zAt:0.0})" : "") + $", {Pace(sprint)}";
-                    var fell = Walk(yard, rec, dir, sprint, steps: 120, dt: Frame60);
-                    if (fell.Items.Count != 1) return Say($"FLOOR: {name}: {fell.Items.Count} touchdowns");
-                    var foot = fell.Items[0];
+                    var fell = Walk(yard, rec, dir, sprint, frames: 120, dt: Frame60);
+                    if (fell.Steps.Count != 1) return Say($"FLOOR: {name}: {fell.Steps.Count} touchdowns");
+                    var foot = fell.Steps[0];
                     // A drop of three must be both past the grace and at thump speed; otherwise a
                     // missing thump could come from the grace or the speed floor rather than the
                     // rule.
@@ -122,13 +122,13 @@ public static partial class AirSmashSelfTest
                 string name = "the course, " + Pace(sprint);
                 // Walking takes more frames than sprinting to cover the whole course: 400 against
                 // 240.
-                var walked = Walk(yard, rec, Vector3.UnitX, sprint, steps: sprint ? 240 : 400, dt: Frame60);
+                var walked = Walk(yard, rec, Vector3.UnitX, sprint, frames: sprint ? 240 : 400, dt: Frame60);
                 // The touchdowns are sorted by where they land in x. The bands, 204 to 216, 216 to
                 // 228, 228 to 248, then 248 on, follow the course's layout.
-                var firstLedge = walked.Items.Where(f => f.X >= 204f && f.X < 216f).ToList();
-                var stepOfTwo = walked.Items.Where(f => f.X >= 216f && f.X < 228f).ToList();
-                var stair = walked.Items.Where(f => f.X >= 228f && f.X < 248f).ToList();
-                var lastLedge = walked.Items.Where(f => f.X >= 248f).ToList();
+                var firstLedge = walked.Steps.Where(f => f.X >= 204f && f.X < 216f).ToList();
+                var stepOfTwo = walked.Steps.Where(f => f.X >= 216f && f.X < 228f).ToList();
+                var stair = walked.Steps.Where(f => f.X >= 228f && f.X < 248f).ToList();
+                var lastLedge = walked.Steps.Where(f => f.X >= 248f).ToList();
                 if (firstLedge.Count != 1 || lastLedge.Count != 1)
                     return Say($"FLOOR: {name}: {firstLedge.Count} touchdown(s) after the first ledge and"
                         + $" {lastLedge.Count} after the last - one each");
@@ -180,12 +180,12 @@ public static partial class AirSmashSelfTest
                     descend ? new DropWorld(int.MaxValue, 0, tread ? 1 : 0) : new DropWorld(202, drop), 200);
                 string name = (descend ? "the 1:1 stair walked" : $"a drop of {drop} block{(drop > 1 ? "s" : "")} walked");
                 // The stair gets 150 frames to the ledge's 120.
-                var fell = Walk(yard, rec, Vector3.UnitX, sprint: false, steps: descend ? 150 : 120, dt: Frame60);
-                if (fell.Items.Count == 0)
+                var fell = Walk(yard, rec, Vector3.UnitX, sprint: false, frames: descend ? 150 : 120, dt: Frame60);
+                if (fell.Steps.Count == 0)
                     return Say($"FLOOR: landStepDownBlocks {steps}: {name}: the body never left the ground");
                 // A drop of two or more has to be past the grace; a quiet run inside the grace
                 // would mean the dial was never consulted.
-                if (drop >= 2 && fell.Items.Max(f => f.AirSeconds) <= grace)
+                if (drop >= 2 && fell.Steps.Max(f => f.AirSeconds) <= grace)
                     return Say($"FLOOR: landStepDownBlocks {steps}: {name}: inside the grace"
                         + " - the dial is never asked");
                 // Rows marked tread must thump and hunch at least once; all other rows must do
@@ -208,7 +208,7 @@ public static partial class AirSmashSelfTest
                 using var yard = StoodAt(sword, new DropWorld(int.MaxValue, 0), 200);
                 // With a zero direction the body never walks, so the only way into the air is the
                 // placement made on frame 0.
-                var fell = Walk(yard, rec, Vector3.Zero, sprint: false, steps: 120, dt: Frame60, frame: (y, frame, off) =>
+                var fell = Walk(yard, rec, Vector3.Zero, sprint: false, frames: 120, dt: Frame60, during: (y, frame, off) =>
                 {
                     // The body is placed only on the first frame, then left to fall on its own.
                     if (frame != 0) return;
@@ -216,8 +216,8 @@ public static partial class AirSmashSelfTest
                     else if (how.StartsWith("respawned", StringComparison.Ordinal)) y.Player.Respawn(up);
                     else y.Player.Position = new Vector3(210, 72, 200);
                 });
-                if (fell.Items.Count != 1) return Say($"FLOOR: a body {how}: {fell.Items.Count} touchdowns");
-                var foot = fell.Items[0];
+                if (fell.Steps.Count != 1) return Say($"FLOOR: a body {how}: {fell.Steps.Count} touchdowns");
+                var foot = fell.Steps[0];
                 if (foot.AirSeconds < grace || foot.SpeedIn < 3f)
                     return Say($"FLOOR: a body {how}: {foot.AirSeconds:0.000} s in the air at {foot.SpeedIn:0.0} m/s"
                         + " - not a fall the thump is for");
@@ -263,7 +263,7 @@ public static partial class AirSmashSelfTest
                 string clip = "";
                 for (int tick = 0; tick < 120 && !pressed; tick++)
                 {
-                    yard.Frame(Frame60, jump: tick == 5, player: null);
+                    yard.Frame(Frame60, jump: tick == 5);
                     yard.Tick(Frame60);
                     if (!body.OnGround) left = true;
                     // A landing counts only once the body has left the ground, so standing still
@@ -317,7 +317,7 @@ public static partial class AirSmashSelfTest
                 // playing.
                 for (int at = 0; at < 15; at++)
                 {
-                    gated.Frame(Frame60, jump: at == 5, player: null);
+                    gated.Frame(Frame60, jump: at == 5);
                     gated.Tick(Frame60);
                 }
                 if (!body.Animation.Is("jump"))
@@ -334,7 +334,7 @@ public static partial class AirSmashSelfTest
                 // Cooldowns are cleared so the second try can only be refused because the
                 // ability's own clip is playing, not because it is on cooldown.
                 body.ClearCooldowns();
-                grounded.Frame(Frame60, jump: false, player: null);
+                grounded.Frame(Frame60, jump: false);
                 grounded.Tick(Frame60);
                 if (!body.Animation.Is(pull)) return Say($"FLOOR: {pull}'s clip is not playing a frame on");
                 if (grounded.Entities.TryCast(body, pull))
@@ -357,7 +357,7 @@ public static partial class AirSmashSelfTest
     private static bool TheSmashNeverPops()
     {
         var database = new ItemDatabase(
-            Path.Combine(Paths.ContentRoot, "items"), Log: false);
+            Path.Combine(Paths.ContentRoot, "items"), false);
         database.Load();
         // The recover window's own span, scaled into the row's ticks.
         var tuning = CombatTuning.Current;

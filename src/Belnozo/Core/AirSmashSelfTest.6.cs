@@ -40,9 +40,7 @@ namespace Belnozo.Core
             state.Facing = RigFacing;
             state.Cue = default;
             state = CharacterRig.StepClip(state, 0f, verbs: false);
-            var overlay = state.Anim;
-            overlay.Weight = 1f;
-            state.Anim = overlay;
+            state.Anim = state.Anim with { Weight = 1f };
             var frame = Draw(kit, state);
             return new DrawnFrame(Vector3.Normalize(Vector3.TransformNormal(-Vector3.UnitY, frame.ArmRight)),
                 frame.Weapon, p.WeaponStowed, "the clip alone", frame.Pose.Grip);

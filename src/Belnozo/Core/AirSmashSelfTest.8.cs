@@ -18,7 +18,7 @@ public static partial class AirSmashSelfTest
         // entries.
         foreach (var entry in new[] { FourWeapons[0], FourWeapons[1], FourWeapons[4] })
         {
-            var weapon = entry.Weapon;
+            var weapon = entry.Id;
             var set = entry.Set;
             // The zero here is overwritten before use. Every distance is measured from the
             // player's position in the yard.
@@ -167,7 +167,7 @@ public static partial class AirSmashSelfTest
 
         // The whole drop across the floor: every frame of the plunge left a mark, and the
         // plunge's marks are all fine.
-        using (var yard = new Yard(Weapon("stone_shortsword"), targetHeightMetres: 6f))
+        using (var yard = new Yard(Weapon("stone_shortsword"), startHeightMetres: 6f))
         {
             yard.Press();
             var step = new List<int>();
@@ -205,7 +205,7 @@ public static partial class AirSmashSelfTest
 
         // A low drop: run the smash for a second and a half, then a second more - every cube
         // it threw is gone by then.
-        using var quietLow = new Yard(Weapon("stone_shortsword"), targetHeightMetres: 2f);
+        using var quietLow = new Yard(Weapon("stone_shortsword"), startHeightMetres: 2f);
         quietLow.Press();
         // 90 held frames (1.5 s) carry a 2 m drop through its impact, then 60 idle ticks (1 s)
         // must remove every cube it raised.
@@ -269,7 +269,7 @@ public static partial class AirSmashSelfTest
                 return Say("the Skills board lists a smash: " + string.Join(", ", abilities));
 
             // While the smash is under way, a cast is refused.
-            using (var smashing = new Yard(Weapon("stone_shortsword"), targetHeightMetres: 5f))
+            using (var smashing = new Yard(Weapon("stone_shortsword"), startHeightMetres: 5f))
             {
                 SmashAndLand(smashing, 12);
                 // The player is held for up to 30 frames until the Gather phase. Reaching any
@@ -293,7 +293,7 @@ public static partial class AirSmashSelfTest
     /// one frame.</summary>
     static Yard Landed(ItemDefinition weapon)
     {
-        var yard = new Yard(weapon, targetHeightMetres: 5f);
+        var yard = new Yard(weapon, startHeightMetres: 5f);
         yard.Press();
         for (int i = 0; i < 120 && yard.Impacts == 0; i++)
             yard.Frame(Frame60, held: true, jump: false);

@@ -178,7 +178,7 @@ public static partial class AirSmashSelfTest
             }
         }
 
-        using (var host = new Yard(Weapon("stone_shortsword"), seekElevation: 5f))
+        using (var host = new Yard(Weapon("stone_shortsword"), startHeightMetres: 5f))
         {
             var phases = new HashSet<SmashPhase>();
             host.Press();
@@ -233,7 +233,7 @@ public static partial class AirSmashSelfTest
             foreach (float height in new float[] { 0f, 5f })
             {
                 using var host = new Yard(Weapon(id),
-                    seekElevation: height > 0f ? (float?)height : null);
+                    startHeightMetres: height > 0f ? (float?)height : null);
                 KitOf(Weapon(id));
                 Player p = host.Player;
                 float diveProgress = -1f;
@@ -289,7 +289,7 @@ public static partial class AirSmashSelfTest
         }
 
         // NOTHING OF THE BLOW IS LEFT once the smash has ended.
-        using (var host = new Yard(Weapon("stone_shortsword"), seekElevation: 3f))
+        using (var host = new Yard(Weapon("stone_shortsword"), startHeightMetres: 3f))
         {
             host.Press();
             bool began = false;
@@ -453,7 +453,7 @@ public static partial class AirSmashSelfTest
         int total = 0;
         foreach ((string id, SwingSet set) in FourWeapons)
         {
-            using var host = new Yard(Weapon(id), seekElevation: 6f);
+            using var host = new Yard(Weapon(id), startHeightMetres: 6f);
             // The yard must already have rested before the smash. Without that, a clock stuck at
             // zero could not show that the smash is what holds it.
             float idleAfterSwing = host.Player.WeaponIdleSeconds;

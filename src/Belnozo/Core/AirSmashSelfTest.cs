@@ -8,6 +8,169 @@ using Belnozo.World;
 // The tap-or-hold air smash.
 public static partial class AirSmashSelfTest
 {
+    /// <summary>One fixed step at 60 frames a second.</summary>
+    private const float Frame60 = 1f / 60f;
+
+    /// <summary>Runs every air smash check in order and returns how many failed.</summary>
+    public static int Run()
+    {
+        int failed = 0;
+        failed += Check("A1 the trigger: a tap in the air swings on its release, a hold is the smash, and the bar pays for it", A1Trigger);
+        failed += Check("A1 the gates: the height window, the bar, the grace and the landing", A1Gates);
+        failed += Check("A1 refusals: no condition that forbids a smash arms it, spends on it or is refused", A1Exclusions);
+        failed += Check("A1 the hold a smash consumes throws no ground swing; a fresh press is refused before the recovery's commit and hurries it after", A1ConsumedHold);
+        failed += Check("A2 the flight: the dive seeks the ground", A2Flight);
+        failed += Check("A2 the endings: how a dive ends", A2Endings);
+        failed += Check("stairs at any pace are no landing", StairsAtAnyPace);
+        failed += Check("a step down of a block or two is no landing; more, or a body put in the air, comes down a landing", AStepDownIsNoLanding);
+        failed += Check("the hunch gives way to a cast, while mid-jump the cast is refused", TheHunchGivesWayToACast);
+        failed += Check("THE SMASH NEVER POPS, pose by pose through the impact and the recovery", TheSmashNeverPops);
+        failed += Check("A5 hand-offs at every seam: a press, a tap, a guard, a sheathe, a jump and a dodge past the commit", A5HandOff);
+        failed += Check("A5 the hurried recovery runs out on the ground", A5GroundUnderTheRecovery);
+        failed += Check("A3 the impact", A3Impact);
+        failed += Check("A3 the dust", A3Dust);
+        failed += Check("A4 the smash is not an ability", A4NotAnAbility);
+        failed += Check("THE CUE, PER WEAPON AND PER PHASE", CueContract);
+        failed += Check("THE WORDS, PINNED: the game's hand-offs to the smash", SourcePins);
+        failed += Check("THE SMASH HOLDS THE WEAPON'S REST", TheSmashHoldsTheWeaponsRest);
+        failed += Check("the guard follows the button, and only on the weapons that can guard", TheGuardFollowsTheButton);
+        failed += Check("the world asks for the guard once a frame, after the smash and before the held button's blow", TheGuardIsAskedEveryFrame);
+        failed += Check("real landings sound and hunch", RealLandingsSoundAndHunch);
+        failed += Check("the seek's pitch is the rule", SeekPitchIsTheRule);
+        failed += Check("the smash lands once", TheSmashLandsOnce);
+        failed += Check("the hull of every melee weapon is its drawn silhouette", TheHullIsTheSilhouette);
+        failed += Check("the stagger", TheStagger);
+        failed += Check("a running smash lands and slides, braked at airSmashSlideBrake", TheSlidingLanding);
+        failed += Check("a smash fired low lands while it still gathers", TheGatherLands);
+        failed += Check("the strike point rule", TheStrikePointRule);
+        failed += Check("the dust comes from the strike point, not the feet", TheDustComesFromTheStrike);
+        failed += Check("the two-hander is bigger: its cubes, its damage and its circle", TheTwoHanderIsBigger);
+        failed += Check("the strike point follows the drawn tip", TheRuleFollowsTheDrawnTip);
+        failed += Check("the landing thud is made", TheThudIsMade);
+        failed += Check("A6 SwingBlockedBy is None exactly when a press starts a blow", A6WhyNoBlow);
+        failed += Check("the wind-up, and the animation clock's fade-out", TheWindUp);
+        Console.WriteLine(failed == 0 ? "All air smash checks passed." : $"{failed} air smash check(s) FAILED.");
+        return failed;
+    }
+
+    private static int Check(string what, Func<bool> check)
+    {
+        bool passed;
+        try
+        {
+            passed = check();
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine($"  FAIL  {what} - threw {e.GetType().Name}: {e.Message}");
+            return 1;
+        }
+        Console.WriteLine((passed ? "  pass  " : "  FAIL  ") + what);
+        return passed ? 0 : 1;
+    }
+
+    private static bool Say(string why)
+    {
+        Console.WriteLine("    " + why);
+        return false;
+    }
+
+    /// <summary>How far past a mark a dig into the ground, or a drift of the body, may go, in metres.</summary>
+    private const float SeekDigMetres = 0.05f;
+
+    /// <summary>The share of its speed a landing may float off what it came in at.</summary>
+    private const float SeekFloatMetres = 0.05f;
+
+    /// <summary>The seconds of slack a check of the impact allows; also a coarse frame it runs at.</summary>
+    private const float ImpactSecondsForTheCheck = 0.05f;
+
+    /// <summary>The share of the sword's reach a shorter blade must fall under.</summary>
+    private const float RigFacing = 0.9f;
+
+    /// <summary>The weapons of <see cref="FourWeapons"/> whose right button is a guard.</summary>
+    private static IEnumerable<(string Id, SwingSet Set)> Guarders =>
+        FourWeapons.Where(w =>
+        {
+            var holder = new Player();
+            holder.Equipment.Equip(Weapon(w.Id));
+            return holder.CanBlock;
+        });
+
+    /// <summary>
+    /// Plays a script on the yard frame by frame: <paramref name="before"/> runs ahead of each frame, the
+    /// press is made on its frame and held until its release, the jump asked on its frame, and
+    /// <paramref name="trace"/> reads the frame once it has run.
+    /// </summary>
+    private static void Play(Yard yard, Script script, Action<Yard, int>? before = null, Action<Yard, int>? trace = null)
+    {
+        for (int f = 0; f < script.Frames; f++)
+        {
+            before?.Invoke(yard, f);
+            // Hands held by a cutscene neither press nor hold.
+            bool free = !script.CutsceneHands;
+            if (free && f == script.PressAt) yard.Press();
+            bool held = free && script.PressAt >= 0 && f >= script.PressAt && f < script.ReleaseAt;
+            yard.Frame(Frame60, held, f == script.JumpAt);
+            trace?.Invoke(yard, f);
+        }
+    }
+
+    /// <summary>The frame a jump made on frame 0 comes down on, on the flat with the shortsword.</summary>
+    private static int LandingFrame()
+    {
+        using var yard = new Yard(Weapon("stone_shortsword"));
+        for (int f = 0; f < 600; f++)
+        {
+            yard.Frame(Frame60, false, f == 0);
+            if (f > 0 && yard.Player.OnGround) return f;
+        }
+        throw new InvalidOperationException("a jump on the flat never came down");
+    }
+
+    /// <summary>A stamina spend as the messages print it.</summary>
+    private static string Cost(float spend) => $"{spend:0.##}";
+
+    /// <summary>The speed across the ground, up and down left out.</summary>
+    private static float Horizontal(Vector3 velocity) => new Vector2(velocity.X, velocity.Z).Length();
+
+    /// <summary>Which quarter of the circle about a point an offset lies in, 0 to 3.</summary>
+    private static int QuarterOf((float X, float Z) offset) => (offset.X >= 0f ? 0 : 1) + (offset.Z >= 0f ? 0 : 2);
+
+    /// <summary>Whether two readings agree to within <paramref name="by"/>.</summary>
+    private static bool Near(float a, float b, float by = 0.0001f) => MathF.Abs(a - b) <= by;
+
+    /// <summary>A shipped item by its id, read once from content/items and kept.</summary>
+    private static ItemDefinition Weapon(string id)
+    {
+        lock (Weapons)
+        {
+            if (Weapons.TryGetValue(id, out var known)) return known;
+            var database = new ItemDatabase(Path.Combine(Paths.ContentRoot, "items"), false);
+            database.Load();
+            var item = database.Find(id) ?? throw new InvalidOperationException("no item " + id + " in content/items");
+            return Weapons[id] = item;
+        }
+    }
+
+    /// <summary>The tuning in force with <paramref name="change"/> made to a copy of it.</summary>
+    private static CombatConfig With(Action<CombatConfig> change)
+    {
+        var copy = System.Text.Json.JsonSerializer.Deserialize<CombatConfig>(System.Text.Json.JsonSerializer.Serialize(CombatTuning.Current))!;
+        change(copy);
+        return copy;
+    }
+
+    /// <summary>Runs <paramref name="body"/> with <paramref name="config"/> in force, and puts the tuning back after.</summary>
+    private static T Under<T>(CombatConfig config, Func<T> body)
+    {
+        var saved = CombatTuning.Swap(config);
+        try { return body(); }
+        finally { CombatTuning.Swap(saved); }
+    }
+
+    /// <summary>Runs <paramref name="body"/> with <paramref name="config"/> in force, and puts the tuning back after.</summary>
+    private static void Under(CombatConfig config, Action body) => Under(config, () => { body(); return true; });
+
     private static bool A1Trigger()
     {
         foreach (var (identity, set) in FourWeapons)

@@ -177,7 +177,7 @@ public sealed partial class BuildingForgeScreen : IForgeTab {
     internal void StartNamingForChecks() => _naming = true;
     internal string ToolNameForChecks => _tool.ToString();
     internal IReadOnlyList<string> PaletteForChecks => [.. PaletteFor().Select(e => e.Name)];
-    internal IReadOnlyList<(string, bool)> LibraryForChecks =>
+    internal IReadOnlyList<(string Label, bool Open)> LibraryForChecks =>
         [.. TableRows(Shelf.All, OwnedCopies().ToList()).Select(r => (r.Left, r.Go != null))];
     internal void OpenRowForChecks(int index) => TableRows(Shelf.All, OwnedCopies().ToList())[index].Go?.Invoke();
     internal void NewPlanForChecks() => StartNewPlan();

@@ -445,14 +445,52 @@ public static partial class CreatureBlowSelfTest
     }
 
     /// <summary>
+    /// A creature in the middle of blow <paramref name="blow"/> of a set, at <paramref name="progress"/>
+    /// of its table, with the cue a creature's own blow carries (Mob.BeginBlow) and the entry given.
+    /// </summary>
+    internal static Belnozo.Rendering.CreatureHold.ShooterState Swinging(Archetype held, SwingSet set, int blow,
+        float progress, float walk, float facing, int run, BlowEntry entry = default, float entryWeight = 0f)
+    {
+        SwingStyle contact = SwingSets.ContactClass(set, blow);
+        var cue = new SwingCue(true, set, blow, entry, entryWeight, default, 0f, 0f,
+            SmashPhase.None, 0f, 0f, false, ChainLength: run);
+        return new Belnozo.Rendering.CreatureHold.ShooterState(facing, 1f, 0.7f, walk, false, held, false,
+            0f, 0f, 0f, default, 0f, false, true, progress, contact, null, 0f, null, 0f, cue, 1f, 0, 0f);
+    }
+
+    /// <summary>
+    /// A creature of <paramref name="heightMetres"/> with a torso and one arm: the arm joins the torso at
+    /// row <paramref name="shoulder"/> and hangs straight down to the hand at row <paramref name="hand"/>.
+    /// A blueprint, so each check places and builds its own.
+    /// </summary>
+    internal static MobBlueprint Hanger(float heightMetres, int shoulder, int hand)
+    {
+        var design = new MobDesign { Name = "Hanger" };
+        for (int y = 0; y <= 20; y++)
+            for (int x = 30; x <= 33; x++)
+                design.Paint(x, y, 16, MobMaterial.Bone);
+        design.Paint(34, shoulder, 16, MobMaterial.Bone); // the connection to the torso
+        for (int y = shoulder; y >= hand; y--) design.Paint(35, y, 16, MobMaterial.Bone);
+        design.MarkFoot(30, 0, 16);
+        design.MarkJoint(MobJointKind.Arm, 34, shoulder, 16, 34, hand);
+        design.MarkHand(35, hand, 16);
+        return design.ToBlueprint("hanger", new MobBlueprint
+        {
+            HeightMetres = heightMetres, HealthPoints = 40, DamagePoints = 4,
+            WalkSpeedMetres = 1.5f, ChaseSpeedMetres = 3f, AttackRangeMetres = 1f,
+            AttackInterval = 1f, RangedInterval = 1f,
+            Aggressive = true, Temper = MobTemper.Aggressive
+        });
+    }
+
+    /// <summary>
     /// The pose with its pitch raised by the floor guard for a hand at the given height,
     /// a weapon of the given length and the given floor.
     /// </summary>
     internal static BlowPose Guarded(in BlowPose pose, float handMetres, float lengthMetres, float floorMetres)
     {
-        var folded = pose;
         // Only the pitch is replaced. All other fields of the pose are kept as given.
-        folded.Pitch = CombatModel.FloorGuardPitch(handMetres, lengthMetres, pose.Pitch, floorMetres);
+        var folded = pose with { Pitch = CombatModel.FloorGuardPitch(handMetres, lengthMetres, pose.Pitch, floorMetres) };
         return folded;
     }
 }

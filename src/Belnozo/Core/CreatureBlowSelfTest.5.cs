@@ -204,7 +204,7 @@ public static partial class CreatureBlowSelfTest
     {
         LoadClips();
         // The move: one replace-blend clip that holds the body while it plays (CharacterRig.Move).
-        AnimationClip move = SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, grounded: false);
+        AnimationClip move = SpecialMoves.CreatureClipFor(MobSpecialAttack.GroundSlam, brawler: false);
         // The fixture needs a clip that both holds the body and replaces the arms. Without one the
         // rest would test nothing, so it fails outright.
         if (move is null || move.Move == MoveKind.None || move.Blend != BlendMode.Replace)
@@ -227,7 +227,7 @@ public static partial class CreatureBlowSelfTest
         ItemDefinition item = Item("stone_shortsword");
         ItemFrame model = HeadlessModels.Weapon(item).Frame;
         float itemScale = RangedHold.ItemScaleFor(item) * CreatureHold.WeaponSizeFor(print);
-        Held style = SceneRenderer.CarryStyleFor(item, held: false, walking: false, twoHanded: false);
+        Held style = SceneRenderer.CarryStyleFor(item, aiming: false, reloading: false, throwing: false);
         string[] creatureChannels = { "arm", "arm yaw", "blade" };
         string[] personChannels = { "arm", "arm yaw", "waist twist", "turn", "shift" };
         var summary = new List<string>();
@@ -341,7 +341,7 @@ public static partial class CreatureBlowSelfTest
             });
             ItemFrame model = HeadlessModels.Weapon(one).Frame;
             float itemScale = RangedHold.ItemScaleFor(one) * CreatureHold.WeaponSizeFor(print);
-            CharacterRig.HeldStyle style = SceneRenderer.CarryStyleFor(one, held: false, walking: false, twoHanded: false);
+            CharacterRig.HeldStyle style = SceneRenderer.CarryStyleFor(one, aiming: false, reloading: false, throwing: false);
 
             // The weapon as the creature's rig holds it
             Matrix4x4 Held(CreatureHold.ShooterState shooter) => CreatureHold.HeldItemTransform(in grip, in shooter, in body, style,

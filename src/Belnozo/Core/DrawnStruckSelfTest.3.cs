@@ -29,7 +29,7 @@ public static partial class DrawnStruckSelfTest
     internal static Mob AddDummy(EntityManager entities, Vector3 feet)
     {
         // The seed and Random are fixed so every dummy is built the same way from run to run.
-        var mob = new Mob(MobKind.Skeleton, feet, seed: 1, new Random(5), (400f, 1f, 1f));
+        var mob = new Mob(MobKind.Skeleton, feet, 1, new Random(5), (400f, 1f, 1f));
         entities.AddMobForChecks(mob);
         return mob;
     }

@@ -162,7 +162,7 @@ public static partial class DrawnStruckSelfTest
             // Each cue is first drawn with no overlay, so a later null pose is known to come from
             // the overlay and not from the cue itself.
             CharacterState alone = IdleOf(kit, set, cue, progress, walkSpeedVoxels: 0f);
-            if (CharacterRig.FightingPose(in alone, followHead: true) is null)
+            if (CharacterRig.FightingPose(in alone, holdingItem: true) is null)
                 return Fail(label + " has no fighting pose with nothing in the way - the fixture measures nothing");
         }
 
@@ -170,14 +170,14 @@ public static partial class DrawnStruckSelfTest
         AnimationOverlay replace = new(default(ChannelValues), 1f, BlendMode.Replace, true, 0f);
         (string label, Func<CharacterState, CharacterState> over)[] overs =
         {
-            ("a replace clip", s => s with { Replace = replace }),
-            ("an aim", s => s with { AimOverlay = replace, CarriedAimOverlay = replace, LowAimOverlay = replace }),
-            ("a throw", s => s with { ThrowOverlay = replace }),
-            ("a reload", s => s with { ReloadOverlay = replace, ReloadPhase = 0.5f }),
-            ("a mouthful", s => s with { ConsumingOverlay = replace, ConsumingInFaceHand = true }),
-            ("a weapon put away", s => s with { SheatheOverlay = new AnimationOverlay(default, 1f, BlendMode.Add, true) }),
-            ("a bow in the hand", s => s with { InHandItem = InHandItemVisual.Bow }),
-            ("a musket in the hand", s => s with { InHandItem = InHandItemVisual.Musket })
+            ("a replace clip", s => s with { Anim = replace }),
+            ("an aim", s => s with { IsAiming = true, AimBlend = 1f }),
+            ("a throw", s => s with { ThrowProgress = 0.5f }),
+            ("a reload", s => s with { ReloadProgress = 0.5f }),
+            ("a mouthful", s => s with { EatProgress = 0.5f }),
+            ("a weapon put away", s => s with { SheathReach = 1f }),
+            ("a bow in the hand", s => s with { Held = Archetype.Bow }),
+            ("a musket in the hand", s => s with { Held = Archetype.Musket })
         };
 
         foreach ((string setLabel, SwingCue cue, float progress) in cut)
@@ -191,14 +191,14 @@ public static partial class DrawnStruckSelfTest
                 {
                     // The lead-out is the one exception checked here: it must still be drawn, and
                     // the loop moves on without comparing poses.
-                    if (CharacterRig.FightingPose(in composed, followHead: true) is null)
+                    if (CharacterRig.FightingPose(in composed, holdingItem: true) is null)
                         return Fail("a lead-out is not drawn under a replace clip - the clip would fade from the carry and the cut pose snap");
                     continue;
                 }
 
                 // Any fighting pose at all over these channels fails: the channel keys the limbs,
                 // so a cue drawn on top would fight it.
-                if (CharacterRig.FightingPose(in composed, followHead: true) is { } stolen)
+                if (CharacterRig.FightingPose(in composed, holdingItem: true) is { } stolen)
                     return Fail(setLabel + " is drawn over " + overLabel);
 
                 // Giving over means the cut pose is gone: with the cue stripped the composition
@@ -206,8 +206,8 @@ public static partial class DrawnStruckSelfTest
                 CharacterState inPlace = over(IdleOf(kit, set, default, progress, 0f));
                 // Both compositions run through the full mix; if the cue still left a trace, the
                 // arm, yaw, leg or bob would differ by more than 1e-5.
-                CharacterRig.Pose was = CharacterRig.PoseFor(composed, followHead: true);
-                CharacterRig.Pose now = CharacterRig.PoseFor(inPlace, followHead: true);
+                CharacterRig.Pose was = CharacterRig.PoseFor(composed, holdingItem: true);
+                CharacterRig.Pose now = CharacterRig.PoseFor(inPlace, holdingItem: true);
                 if (MathF.Abs(was.ArmRight - now.ArmRight) > 1e-5f || MathF.Abs(was.ArmYaw - now.ArmYaw) > 1e-5f
                     || MathF.Abs(was.LegLeft - now.LegLeft) > 1e-5f || MathF.Abs(was.Bob - now.Bob) > 1e-5f)
                     return Fail(setLabel + " changes the pose drawn over " + overLabel);
@@ -277,7 +277,7 @@ public static partial class DrawnStruckSelfTest
                 {
                     string where = $"{set} {label}";
                     CharacterState posed = IdleOf(kit, set, cue, progress: 0f, walkSpeedVoxels: 0f);
-                    if (CharacterRig.FightingPose(in posed, followHead: true) is not { } shown)
+                    if (CharacterRig.FightingPose(in posed, holdingItem: true) is not { } shown)
                         return Fail(where + ": the rig draws no fighting pose for a smash cue");
 
                     (float bar, string piece) = PoseApart(shown, want);
@@ -405,7 +405,7 @@ public static partial class DrawnStruckSelfTest
             // The walk's bob with no cue is the baseline; the smash's drop is measured against it,
             // so a stride left in the mix shows up as a difference.
             float walkStride = CharacterRig.PoseFor(
-                IdleOf(kit, set, default, 0f, walkSpeedVoxels: 0.6f), followHead: true).Bob;
+                IdleOf(kit, set, default, 0f, walkSpeedVoxels: 0.6f), holdingItem: true).Bob;
 
             (string label, SwingCue cue, bool inTheAir)[] cut =
             {
@@ -419,8 +419,8 @@ public static partial class DrawnStruckSelfTest
             foreach ((string label, SwingCue cue, bool inTheAir) in cut)
             {
                 CharacterState posed = IdleOf(kit, set, cue, progress: 0f, walkSpeedVoxels: 0.6f);
-                CharacterRig.Pose mixed = CharacterRig.PoseFor(posed, followHead: true);
-                BlowPose want = CharacterRig.FightingPose(in posed, followHead: true)!.Value;
+                CharacterRig.Pose mixed = CharacterRig.PoseFor(posed, holdingItem: true);
+                BlowPose want = CharacterRig.FightingPose(in posed, holdingItem: true)!.Value;
                 string where = $"{set} {label}";
 
                 if (!want.LegsReplace

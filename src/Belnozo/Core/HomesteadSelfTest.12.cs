@@ -18,7 +18,7 @@ internal static partial class HomesteadSelfTest
 {
     private const float StanceFloor = 50f;
 
-    private static HomesteadRules ClaimBook { get; } = new(SemanticTuning.Defaults.Keeps.Claim);
+    private static HomesteadRules ClaimBook { get; } = HomesteadRules.Default;
 
     /// <summary>Hilly ground, twenty-five blocks to either side of a hundred,
     /// enough that a patch this checks has slopes in it.</summary>
@@ -312,7 +312,7 @@ internal static partial class HomesteadSelfTest
                 // from an empty wash.
                 return changed == under && under > 1000 || Say($"    {changed} cells went red, {under} have their middle in the tint");
             }) +
-        ClaimCheck("A CELL THAT FOLDS ON A STEEP SLOPE IS DRAWN AS TWO TRIANGLES ALONG ITS INSIDE DIAGONAL (the renderer splits a polygon along one diagonal; the wrong one on a concave quad leaves a hole): a convex quad is one polygon, a concave one is two whose areas add up to the quad's", FoldedCellCheck) +
+        ClaimCheck("A CELL THAT FOLDS ON A STEEP SLOPE IS DRAWN AS TWO TRIANGLES ALONG ITS INSIDE DIAGONAL (the renderer splits a polygon along one diagonal; the wrong one on a concave quad leaves a hole): a convex quad is one polygon, a concave one is two whose areas add up to the quad's", HQ8_Concave_Quads_Convex_Cells) +
         ClaimCheck("THE VIEWPORT CUTS SEGMENTS AND POLYGONS (the renderer has no clip rectangle): a segment inside is untouched, one across an edge ends ON it, one outside is gone; a polygon across an edge keeps exactly its inside's area",
             () =>
             {

@@ -120,4 +120,72 @@ internal static partial class HomesteadSelfTest
 		for (int i = 0; i < squares; i++) record.Squares.Add(new Lattice((short)i, 0));
 		return record;
 	}
+
+	/// <summary>The metric checks' one founding square and the two checks that measure from it.</summary>
+	private sealed class fpx
+	{
+		/// <summary>The founding square at the origin, 200 across.</summary>
+		public SquareBox home;
+
+		/// <summary>The metric between two squares: touching, on an axis, on a diagonal.</summary>
+		internal bool biwt()
+		{
+			// A square beside the founding one shares its edge: the gap is 0, and 0 is reported.
+			SquareBox beside = new SquareKey(200, 0).Box(200);
+			if (SquareGeometry.Gap(home, beside) != 0 || SquareGeometry.Reported(SquareGeometry.Gap(home, beside)) != 0)
+				return Say("    two touching squares are not 0 apart");
+			// On an axis the gap is the plain distance between the facing edges: the far square's
+			// corner at 200 + 992 is 992 off, and 992 does not clear 1000; at 200 + 1000 it does.
+			double near = SquareGeometry.Gap(home, new SquareKey(1192, 0).Box(200));
+			double far = SquareGeometry.Gap(home, new SquareKey(1200, 0).Box(200));
+			if (near != 992 || SquareGeometry.Passes(near, 1000) || far != 1000 || !SquareGeometry.Passes(far, 1000))
+				return Say($"    on an axis the gaps are {near} and {far}: 992 must not clear 1000 and 1000 must");
+			double shortNear = SquareGeometry.Gap(home, new SquareKey(0, 592).Box(200));
+			double shortFar = SquareGeometry.Gap(home, new SquareKey(0, 600).Box(200));
+			if (shortNear != 392 || SquareGeometry.Passes(shortNear, 400) || shortFar != 400 || !SquareGeometry.Passes(shortFar, 400))
+				return Say($"    along z the gaps are {shortNear} and {shortFar}: 392 must not clear 400 and 400 must");
+			// On a diagonal the gap is Euclidean: 599.88 across and 799.84 down is 999.8, which does
+			// not clear 1000 as a double and is reported 999, never rounded up to 1000.
+			SquareBox corner = new(200 + 599.88, 200 + 799.84, 400 + 599.88, 400 + 799.84);
+			double diagonal = SquareGeometry.Gap(home, corner);
+			if (Math.Abs(diagonal - 999.8) > 1e-6)
+				return Say($"    the diagonal gap is {diagonal}, not 999.8");
+			if (SquareGeometry.Passes(diagonal, 1000) || SquareGeometry.Reported(diagonal) != 999)
+				return Say($"    999.8 clears 1000 or is reported {SquareGeometry.Reported(diagonal)}, not 999");
+			// Overlap is no negative distance: it is 0, and it is reported 0.
+			return SquareGeometry.Gap(home, new SquareKey(100, 100).Box(200)) == 0 && SquareGeometry.Reported(-5) == 0
+				|| Say("    overlapping squares are not 0 apart, or a negative gap is not reported 0");
+		}
+
+		/// <summary>The metric from a square to a shape's drawn edge: a road, a segment, a disc, a polygon.</summary>
+		internal bool biwv()
+		{
+			// A north-south road whose centreline is 78 off the square's east edge: the pavement is
+			// the half-width nearer, 75, and clears 75; at 77 it is 74 and does not.
+			KeepOutShape clear = KeepOutShape.Stroke([new(200 + 78, -100), new(200 + 78, 300)], RoadFeature.HalfWidth);
+			KeepOutShape close = KeepOutShape.Stroke([new(200 + 77, -100), new(200 + 77, 300)], RoadFeature.HalfWidth);
+			if (clear.Gap(home) != 75 || !SquareGeometry.Passes(clear.Gap(home), 75))
+				return Say($"    a road 78 from the centreline is {clear.Gap(home)} from the pavement, not 75 clearing 75");
+			if (close.Gap(home) != 74 || SquareGeometry.Passes(close.Gap(home), 75))
+				return Say($"    a road 77 from the centreline is {close.Gap(home)} from the pavement, not 74 short of 75");
+			// A segment across the square, one along its edge and one parallel ten off.
+			if (SquareGeometry.GapSegment(home, -50, 100, 250, 100) != 0)
+				return Say("    a segment crossing the square is not 0 from it");
+			if (SquareGeometry.GapSegment(home, 200, -50, 200, 250) != 0)
+				return Say("    a segment along the square's edge is not 0 from it");
+			if (SquareGeometry.GapSegment(home, 210, -50, 210, 250) != 10)
+				return Say($"    a segment parallel 10 off is {SquareGeometry.GapSegment(home, 210, -50, 210, 250)} from it");
+			// A disc's edge, not its centre: a centre 100 off with a radius of 40 is 60 away.
+			if (KeepOutShape.Disc(300, 100, 40).Gap(home) != 60)
+				return Say($"    a disc of 40 centred 100 off is {KeepOutShape.Disc(300, 100, 40).Gap(home)} away, not 60");
+			// A polygon that holds the square is 0 from it; one beside it is its edge's distance.
+			KeepOutShape round = KeepOutShape.Polygon([new(-10, -10), new(210, -10), new(210, 210), new(-10, 210)]);
+			KeepOutShape aside = KeepOutShape.Polygon([new(250, 0), new(300, 0), new(300, 100), new(250, 100)]);
+			if (round.Gap(home) != 0 || aside.Gap(home) != 50)
+				return Say($"    a polygon round the square is {round.Gap(home)} away and one 50 off is {aside.Gap(home)}");
+			// An empty stroke has nothing to be near.
+			return double.IsPositiveInfinity(SquareGeometry.GapStroke(home, [], RoadFeature.HalfWidth))
+				|| Say("    an empty stroke is not infinitely far");
+		}
+	}
 }

@@ -20,6 +20,34 @@ internal static partial class HomesteadSelfTest
     private static ItemDefinition DeedOtherTool() =>
         new() { Id = "some_other_tool", Name = "Some Other Tool", Category = ItemCategory.Tool, Slot = EquipSlot.MainHand };
 
+    /// <summary>The game's own shelf as content/items holds it, read once and never written.</summary>
+    private static ItemDatabase DeedLibrary
+    {
+        get
+        {
+            if (_deedLibrary == null)
+            {
+                var shelf = new ItemDatabase(Path.Combine(Paths.ContentRoot, "items"), false);
+                shelf.Load();
+                _deedLibrary = shelf;
+            }
+            return _deedLibrary;
+        }
+    }
+
+    /// <summary>A copy of the shelf's stone shortsword - the control a deed is held against; null when the content
+    /// has none.</summary>
+    private static ItemDefinition? DeedSword() => DeedLibrary.Find("stone_shortsword")?.Clone();
+
+    /// <summary>What the bag's icon of <paramref name="item"/> queues: each quad's place, size and colour.</summary>
+    private static List<(float, float, float, float, Vector4)> DeedIcon(ItemDefinition item)
+    {
+        var ui = new Belnozo.Rendering.UiRenderer();
+        ui.Begin(512, 512);
+        Belnozo.Rendering.ItemIcon.Draw(ui, 16f, 16f, 64f, item, 1f);
+        return ui.QueuedForChecks().Select(q => (q.X, q.Y, q.W, q.H, q.Colour)).ToList();
+    }
+
     /// <summary>A player dropped where ground is, standing with a held item in the hand (HR12/HR13).</summary>
     private static Player DeedStanding(ItemDefinition? held)
     {
@@ -193,7 +221,7 @@ internal static partial class HomesteadSelfTest
             var sword = DeedSword();
             if (sword == null) return Say("    FLOOR: no stone_shortsword in content/items to hold the controls against");
             var shelf = DeedLibrary;
-            var monsters = new EntityManager(new VoxelWorld(null), shelf, seed: 7) { SuppressWildSpawns = true };
+            var monsters = new EntityManager(new VoxelWorld(null, 7), shelf, seed: 7) { SuppressWildSpawns = true };
             // Each row is what is held, a forced busy flag (null means ask HeldTools.Busy), and
             // whether the hand should be busy. The last row forces a sword busy, so the busy flag
             // alone is proven to stop a blow.

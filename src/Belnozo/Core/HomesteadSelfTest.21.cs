@@ -335,9 +335,48 @@ internal static partial class HomesteadSelfTest
 
     private static int DialsTable()
     {
-        return 0 + Check("THE PAGE'S DIALS ARE THE BOOK'S (HR75): every settable dial of HomesteadRules is exactly one row of exactly one group - bar HomesteadXp, which is the PLAY XP page's and whose reason is said - no row names a dial the record lacks, a label fits the label column and is used once, every word is one the font draws in capitals, and no lesson or plan price is a dial (HR2)", DialsEveryDial)
-            + Check("EACH ROW IS ITS DIAL'S ALONE: a row's number is read off, and a press and a reset are written to, the one property of the record it names - pressing it changes that property and, but for the two that make the square's side follow (the corner snap and the sample step), nothing else; a reset puts only its own dial back; the keys the file will hold are the record's camel-cased names", DialsOnlyItsOwn)
+        return 0 + Check("THE PAGE'S DIALS ARE THE BOOK'S (HR75): every settable dial of HomesteadRules is exactly one row of exactly one group - bar HomesteadXp, which is the PLAY XP page's and whose reason is said - no row names a dial the record lacks, a label fits the label column and is used once, every word is one the font draws in capitals, and no lesson or plan price is a dial (HR2)", Dial_In_Page_And_Book)
+            + Check("EACH ROW IS ITS DIAL'S ALONE: a row's number is read off, and a press and a reset are written to, the one property of the record it names - pressing it changes that property and, but for the two that make the square's side follow (the corner snap and the sample step), nothing else; a reset puts only its own dial back; the keys the file will hold are the record's camel-cased names", Dials_Lesson_Overhead)
             + Check("A SENTENCE WRAPS WHOLE: the middle column's wrap breaks only at spaces, makes no line longer than the room it is told, keeps every word in order (a word longer than a line is cut across lines, never dropped), leaves no line empty or padded, and gives nothing no lines", DialsWholeWords);
+    }
+
+    /// <summary>The middle column's wrap (HomesteadDials.Wrap) over every group's sentence at the widths the page
+    /// can give, and over the edges: a word longer than a line, runs of spaces, an empty text.</summary>
+    private static bool DialsWholeWords()
+    {
+        var texts = HomesteadDials.Groups.Select(g => g.Blurb)
+            .Append("A SQUARE IS UNSTANDABLEWHEREVERITSGROUNDISSTEEP  AND   DRY").ToList();
+        foreach (string text in texts)
+        {
+            var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            foreach (int width in new[] { 8, 12, 20, 34, 60 })
+            {
+                var lines = HomesteadDials.Wrap(text, width);
+                if (lines.Any(l => l.Length == 0 || l.Length > width || l != l.Trim() || l.Contains("  ")))
+                    return Say($"    at {width} letters a line of '{text}' is empty, too long or padded: [{string.Join(" | ", lines)}]");
+                // Joined back, the lines must be the words in order: a line broken inside a word only
+                // where that word is longer than the whole line.
+                var pieces = lines.SelectMany(l => l.Split(' ')).ToList();
+                var rebuilt = new List<string>();
+                int at = 0;
+                foreach (string word in words)
+                {
+                    string whole = "";
+                    while (whole.Length < word.Length && at < pieces.Count)
+                    {
+                        if (whole.Length > 0 && word.Length <= width)
+                            return Say($"    at {width} letters the word {word} was broken though it fits a line");
+                        whole += pieces[at++];
+                    }
+                    rebuilt.Add(whole);
+                }
+                if (at != pieces.Count || !rebuilt.SequenceEqual(words))
+                    return Say($"    at {width} letters the words of '{text}' came back as [{string.Join(" ", rebuilt)}]");
+            }
+        }
+        // Nothing gives no lines, and neither do spaces alone.
+        return HomesteadDials.Wrap("", 20).Count == 0 && HomesteadDials.Wrap("    ", 20).Count == 0
+            || Say("    an empty sentence gave lines");
     }
 
     /// <summary>The names of the settable dials whose values differ between two records.</summary>

@@ -206,8 +206,8 @@ internal static partial class HomesteadSelfTest
                     return Say("    the drafter is listed as a craftsman who hires");
                 // The drafter must carry the teacher badge with the PIECE mark when recruited,
                 // even though he has no trade and does not hire.
-                if (NpcBadges.For(drafter, "drafter", recruited: true) is not { Kind: BadgeKind.Teacher, Mark: Icon.Piece })
-                    return Say($"    the drafter wears {NpcBadges.For(drafter, "drafter", recruited: true)?.Mark.ToString() ?? "nothing"} and not the teacher's PIECE mark");
+                if (NpcBadges.For(drafter, "drafter", landOpen: true) is not { Kind: BadgeKind.Teacher, Mark: Icon.Piece })
+                    return Say($"    the drafter wears {NpcBadges.For(drafter, "drafter", landOpen: true)?.Mark.ToString() ?? "nothing"} and not the teacher's PIECE mark");
                 return true;
             }
         );
@@ -303,14 +303,14 @@ internal static partial class HomesteadSelfTest
                 // The online door takes the teacher's id as text and goes through the same purse
                 // rule, so the buyer again ends with 0 coin.
                 Made made = BenchRequests.Teach(online, "learn_draft", "drafter", 1);
-                if (made.Outcome != BenchRequests.Made || online.Coins != 0 || !online.KnowsTraining("learn_draft"))
+                if (made.Outcome != Belnozo.Online.ItemOutcome.Done || online.Coins != 0 || !online.KnowsTraining("learn_draft"))
                     return Say($"    the online door did not teach it ({made.Outcome}, {made.Line})");
                 // Each refusing teacher gets a fresh purse of 2,500, so a charge from one cannot
                 // hide behind another's.
                 foreach (string refuser in new[] { "mayor", "mayor_assistant", "blacksmith" })
                 {
                     Player turned = DrafterPurse(2500);
-                    if (BenchRequests.Teach(turned, "learn_draft", refuser, 1).Outcome == BenchRequests.Made
+                    if (BenchRequests.Teach(turned, "learn_draft", refuser, 1).Outcome == Belnozo.Online.ItemOutcome.Done
                         || turned.Coins != 2500 || turned.KnowsTraining("learn_draft"))
                         return Say($"    a '{refuser}' taught the drafting lesson");
                 }

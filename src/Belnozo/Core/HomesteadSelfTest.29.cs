@@ -112,7 +112,7 @@ internal static partial class HomesteadSelfTest
             // The office shape and the table layout come from shared helpers, so every check in
             // this file places the same building.
             var house = TableOfficeShape();
-            var layout = TableLayout("open", buildings: 10);
+            var layout = TableLayout("open", chance: 10);
 
             // the constants, written out where the rules are argued
             foreach (var (what, got, wanted) in new (string, int, int)[]
@@ -210,7 +210,7 @@ internal static partial class HomesteadSelfTest
             // "street" in the messages would break these checks.
             if (DrafterOffices.Find(grown, house, TableSizeOf, out refusal) is not null || !refusal!.Contains("already", StringComparison.Ordinal))
                 return Say($"    a layout with an office is given another ('{refusal}')");
-            if (DrafterOffices.Find(TableLayout("streetless", roads: false), house, TableSizeOf, out refusal) is not null
+            if (DrafterOffices.Find(TableLayout("streetless", street: false), house, TableSizeOf, out refusal) is not null
                 || !refusal!.Contains("street", StringComparison.Ordinal))
                 return Say($"    a layout with no street is given an office ('{refusal}')");
 
@@ -614,4 +614,27 @@ internal static partial class HomesteadSelfTest
             Console.WriteLine($"    ({done} group(s) would be given an office, {already} hold one already)");
             return true;
         });
+
+    /// <summary>A library of village layouts as the drafter's offices read it, and the ids that must never be
+    /// handed an office.</summary>
+    private sealed class FakeLayouts
+    {
+        public List<SettlementLayout> library = new();
+        public string?[] pinned = Array.Empty<string?>();
+
+        /// <summary>Why the layout of this id is no candidate for an office in the library, or null when it is.</summary>
+        public string? CandidateRefusal(string id) =>
+            DrafterOffices.NotACandidate(library.First(l => l.Id == id), library);
+    }
+
+    /// <summary>A scratch folder the script writes into, read back whole so two readings compare byte for byte.</summary>
+    private sealed class FakeFolder
+    {
+        public string dir = "";
+
+        /// <summary>Every file under the folder, by its path relative to it, with its bytes.</summary>
+        public Dictionary<string, byte[]> Read() =>
+            Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories)
+                .ToDictionary(f => Path.GetRelativePath(dir, f), File.ReadAllBytes);
+    }
 }

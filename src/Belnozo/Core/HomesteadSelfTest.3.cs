@@ -220,14 +220,14 @@ internal static partial class HomesteadSelfTest
                 probe.worldZ = -1940;
 
                 // Wet: one wet column of the pad refuses it, its far corner included; one just off the pad does not.
-                if (StationWords(EditCtx(EditRec(), column: probe.FarCornerWet), plan, 60, 60) != "THERE IS NO DRY GROUND FOR IT THERE")
+                if (StationWords(EditCtx(EditRec(), standable: probe.FarCornerWet), plan, 60, 60) != "THERE IS NO DRY GROUND FOR IT THERE")
                     return Say("    a wet column at the pad's far corner did not refuse the station");
                 // A wet column just beyond the pad's edge must not count, which fixes the exact
                 // area being checked.
-                string? edge = StationWords(EditCtx(EditRec(), column: probe.JustOffPadWet), plan, 60, 60);
+                string? edge = StationWords(EditCtx(EditRec(), standable: probe.JustOffPadWet), plan, 60, 60);
                 if (edge != null)
                     return Say($"    a wet column just off the pad refused the station: {edge}");
-                if (StationWords(EditCtx(EditRec(), column: probe.BasketWet), plan, 60, 60) != "THERE IS NO DRY GROUND FOR IT THERE")
+                if (StationWords(EditCtx(EditRec(), standable: probe.BasketWet), plan, 60, 60) != "THERE IS NO DRY GROUND FOR IT THERE")
                     return Say("    a wet basket did not refuse the station");
 
                 // Steepness: the basket's 3 x 3 and the balloonist's column must rise no more than two voxels; a hill
@@ -250,11 +250,11 @@ internal static partial class HomesteadSelfTest
                     return Say($"    a host with no ground to ask refused the station: {noGround}");
                 // A distance of three is inclusive and four stands, which fixes the obstacle
                 // radius at three.
-                if (StationWords(EditCtx(EditRec(), obstacle: probe.Lying(3, ObstacleKind.Grave)), plan, 60, 60) != "SOMETHING LIES HERE - A GRAVE")
+                if (StationWords(EditCtx(EditRec(), obstacles: probe.Lying(3, ObstacleKind.Grave)), plan, 60, 60) != "SOMETHING LIES HERE - A GRAVE")
                     return Say("    a grave three off the pad did not refuse the station");
-                if (StationWords(EditCtx(EditRec(), obstacle: probe.Lying(3, ObstacleKind.Machine)), plan, 60, 60) != "SOMETHING LIES HERE - A MACHINE")
+                if (StationWords(EditCtx(EditRec(), obstacles: probe.Lying(3, ObstacleKind.Machine)), plan, 60, 60) != "SOMETHING LIES HERE - A MACHINE")
                     return Say("    a machine three off the pad did not refuse the station");
-                return StationWords(EditCtx(EditRec(), obstacle: probe.Lying(4, ObstacleKind.Grave)), plan, 60, 60) == null ||
+                return StationWords(EditCtx(EditRec(), obstacles: probe.Lying(4, ObstacleKind.Grave)), plan, 60, 60) == null ||
                        Say("    a grave four off the pad refused the station");
             }) +
         BalloonCheck("THE FIRST SPOT IS THE NEAREST CLEAR ONE (HR57): on an open land the station is put 24 from the desk (north of it: nearest first, ties by z then x, so two machines choose the same); a building, a wall or a road in the way moves it to the nearest spot that stands - and EVERY lattice spot nearer than the one chosen is refused (counted independently); the book's StationFromDesk moves the whole search; a land with nowhere dry has none",
@@ -308,7 +308,7 @@ internal static partial class HomesteadSelfTest
                 if (!OnClearSpot(shorter, new HomesteadPlan(), nearer, out bad)) return Say($"    {bad}");
 
                 // A land with no dry ground has no station.
-                return FirstStation(EditCtx(EditRec(), column: (_, _) => false, plans: fixedPlans), new HomesteadPlan()) == null ||
+                return FirstStation(EditCtx(EditRec(), standable: (_, _) => false, plans: fixedPlans), new HomesteadPlan()) == null ||
                        Say("    a land with no dry ground was given a station");
             }) +
         BalloonCheck("A PLAN IS JUDGED AGAINST THE STATION THAT STANDS (HR57, the placement's last hook): with a balloonist hired, a plan that brings a building, a wall, a wall gate, a road, a field or a piece within what the station needs is refused naming THAT piece (its kind and its index in its own list, so the screen washes it red); the same pieces a column farther are accepted; a land with no balloonist judges nothing; a set-aside piece is not judged",
@@ -416,4 +416,141 @@ internal static partial class HomesteadSelfTest
                     .Select(p => (p.AssetId, p.X, p.Z, p.Rotation)).SequenceEqual(stationed.Props.Select(p => (p.AssetId, p.X, p.Z, p.Rotation))) ||
                        Say("    the plan is not the same on a generator that has planned nothing");
             });
+
+    /// <summary>The words of the station's refusal for standing <paramref name="fromDesk"/> from the desk where the
+    /// book needs <paramref name="needs"/>: the distance reported rounded down, as the office reports a gap.</summary>
+    private static string StationDistanceWords(double fromDesk, int needs) =>
+        $"TOO NEAR THE PROPERTY DESK - {SquareGeometry.Reported(fromDesk)} BLOCKS, NEEDS {needs}";
+
+    /// <summary>The whole door's verdict on a plan built by <paramref name="build"/> - the station that stands is
+    /// its last hook.</summary>
+    private static PlacementFailure? Judge(PlacementContext context, Action<HomesteadPlan> build)
+    {
+        var plan = new HomesteadPlan();
+        build(plan);
+        return HomesteadPlacement.Validate(context, plan);
+    }
+
+    /// <summary>The context of the fixture land whose ground is everywhere dry, with its heights read from
+    /// <paramref name="natural"/>.</summary>
+    private static PlacementContext SlopedCtx(Func<int, int, int> natural)
+    {
+        var dry = EditCtx(EditRec(), standable: (_, _) => true);
+        return new PlacementContext
+        {
+            Record = dry.Record, Rules = dry.Rules, Standable = dry.Standable, NaturalHeight = natural,
+            Obstacles = dry.Obstacles, Strokes = dry.Strokes, AssetOf = dry.AssetOf, Placeable = dry.Placeable,
+            Plans = dry.Plans,
+        };
+    }
+
+    /// <summary>Whether <paramref name="spot"/> is the search's rightful answer, counted independently of it: on the
+    /// snap grid round the desk, standing, and with every grid spot nearer the desk (ties by z then x) refused.</summary>
+    private static bool OnClearSpot(PlacementContext context, HomesteadPlan plan, BalloonStation spot, out string bad)
+    {
+        var index = HomesteadPlacement.IndexOf(context, plan);
+        var desk = context.Record.Desk;
+        int snap = Math.Max(1, context.Rules.Snap);
+        int dx = spot.X - desk.X, dz = spot.Z - desk.Z;
+        if (dx % snap != 0 || dz % snap != 0)
+        {
+            bad = $"the spot {spot.X}, {spot.Z} is off the {snap}-grid round the desk";
+            return false;
+        }
+        if (HomesteadPlacement.CheckStation(index, plan, spot.X, spot.Z) is { } why)
+        {
+            bad = $"the spot chosen, {spot.X}, {spot.Z}, is refused: {why}";
+            return false;
+        }
+        long chosen = (long)dx * dx + (long)dz * dz;
+        int reach = (int)Math.Ceiling(Math.Sqrt(chosen)) / snap + 1;
+        int nearer = 0;
+        for (int sz = -reach; sz <= reach; sz++)
+            for (int sx = -reach; sx <= reach; sx++)
+            {
+                int ox = sx * snap, oz = sz * snap;
+                long d = (long)ox * ox + (long)oz * oz;
+                if (d > chosen || d == chosen && (oz > dz || oz == dz && ox >= dx))
+                    continue;
+                nearer++;
+                if (HomesteadPlacement.CheckStation(index, plan, desk.X + ox, desk.Z + oz) is null)
+                {
+                    bad = $"the spot {desk.X + ox}, {desk.Z + oz} is nearer the desk than {spot.X}, {spot.Z} and stands (of {nearer} nearer)";
+                    return false;
+                }
+            }
+        bad = "";
+        return true;
+    }
+
+    /// <summary>The station's plan-rule probe: a plan of one part judged against a station at the yard's cell.</summary>
+    private sealed class RulesProbe
+    {
+        public PlacementContext ctx = null!;
+        public PlacedBuilding aside = null!;
+        public RectI pad;
+
+        /// <summary>The station's words on a plan holding what <paramref name="build"/> puts in it.</summary>
+        public string? BalloonWords(Action<HomesteadPlan> build, PlacementContext? context = null)
+        {
+            var plan = new HomesteadPlan();
+            build(plan);
+            return StationWords(context ?? ctx, plan, StationAtX, StationAtZ);
+        }
+
+        /// <summary>Puts the set-aside building in the plan.</summary>
+        public void AddAside(HomesteadPlan plan) => plan.Buildings.Add(aside);
+
+        /// <summary>The station's words on a road across the whole side of the pad, <paramref name="beyond"/> columns
+        /// past its <paramref name="side"/> edge (0 is the edge row itself).</summary>
+        public string? BalloonRoadWords(PlacementContext context, string side, int beyond)
+        {
+            int across = pad.MaxX - pad.MinX + 21;
+            return BalloonWords(p =>
+            {
+                switch (side)
+                {
+                    case "north": p.Roads.Add(new CellRun(pad.MinZ - beyond, pad.MinX - 10, across)); break;
+                    case "south": p.Roads.Add(new CellRun(pad.MaxZ + beyond, pad.MinX - 10, across)); break;
+                    default:
+                        int x = side == "west" ? pad.MinX - beyond : pad.MaxX + beyond;
+                        for (int z = pad.MinZ - 10; z <= pad.MaxZ + 10; z++) p.Roads.Add(new CellRun(z, x, 1));
+                        break;
+                }
+            }, context);
+        }
+    }
+
+    /// <summary>The station's ground probe: wet columns, heights and things lying round a station whose centre is at
+    /// the world cell (<see cref="worldX"/>, <see cref="worldZ"/>).</summary>
+    private sealed class GroundProbe
+    {
+        public int worldX, worldZ;
+
+        private RectI Pad => HomesteadPlacement.StationPad(worldX, worldZ);
+
+        /// <summary>Dry but for the pad's far corner.</summary>
+        public bool FarCornerWet(int x, int z) => !(x == Pad.MaxX && z == Pad.MaxZ);
+
+        /// <summary>Dry but for the column just east of the pad's far corner.</summary>
+        public bool JustOffPadWet(int x, int z) => !(x == Pad.MaxX + 1 && z == Pad.MaxZ);
+
+        /// <summary>Dry but for the basket's own column.</summary>
+        public bool BasketWet(int x, int z) => !(x == worldX && z == worldZ);
+
+        /// <summary>Level at 100 but for the balloonist's column, three up.</summary>
+        public int EastThreeUp(int x, int z) => x == worldX + HomesteadPlacement.StationPadRadius && z == worldZ ? 103 : 100;
+
+        /// <summary>Level at 100 but for the balloonist's column, two up.</summary>
+        public int EastTwoUp(int x, int z) => x == worldX + HomesteadPlacement.StationPadRadius && z == worldZ ? 102 : 100;
+
+        /// <summary>Level at 100 but for a corner of the basket's 3 x 3, three up.</summary>
+        public int BasketHigh(int x, int z) => x == worldX + 1 && z == worldZ + 1 ? 103 : 100;
+
+        /// <summary>Level at 100 but for a hill along the pad's west edge.</summary>
+        public int WestHill(int x, int z) => x == Pad.MinX ? 110 : 100;
+
+        /// <summary>One thing of <paramref name="kind"/> lying <paramref name="gap"/> east of the pad.</summary>
+        public IReadOnlyList<Obstacle> Lying(int gap, ObstacleKind kind) => [new Obstacle(Pad.MaxX + gap, worldZ, kind)];
+    }
 }

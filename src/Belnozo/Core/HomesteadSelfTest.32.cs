@@ -19,7 +19,7 @@ internal static partial class HomesteadSelfTest
         // An unset or empty variable means no shots, and then no rig, folder or world is built.
         if (folder == null || folder.Length == 0) return;
         Directory.CreateDirectory(folder);
-        using var rig = new TableRig(shotMode: true);
+        using var rig = new TableRig(craftingOpen: true);
         void Shoot(string name)
         {
             // Two frames: the first rebuilds the list from the shelf.

@@ -63,7 +63,7 @@ internal static partial class HomesteadSelfTest
                     if (staging is null) return Say("    the drafting table has no staging: the player would stand at it empty-handed");
                     if (staging.Tool.Id != BenchStaging.PencilId || staging.Tool.Id != BenchStaging.PencilId)
                         return Say($"    the table's tool is '{staging.Tool.Id}', not the pencil");
-                    if (staging.ReadyClip != BenchArm.DraftReadyClip || staging.StrikeClip != BenchArm.DraftClip)
+                    if (staging.ReadyClip != BenchStaging.DraftReadyClip || staging.StrikeClip != BenchStaging.DraftClip)
                         return Say($"    the table's clips are {staging.ReadyClip}/{staging.StrikeClip}, not draft-ready/draft");
                     if (staging.Tool.Archetype != ToolArchetype.Scribe)
                         return Say($"    the pencil is carried as a {staging.Tool.Archetype}: a thin tool pointing forward is a blade to the hand");
@@ -89,9 +89,9 @@ internal static partial class HomesteadSelfTest
             // The library is loaded from the content directory before any lookup, so the clips are
             // read from disk rather than from whatever a prior check left.
             AnimationLibrary.Load(Path.Combine(Paths.ContentRoot, "animations"), null);
-            var ready = AnimationLibrary.TryGet(BenchArm.DraftReadyClip);
+            var ready = AnimationLibrary.TryGet(BenchStaging.DraftReadyClip);
             if (ready is null) return Say("    no draft-ready clip - the drafter's arm would hang at their side");
-            var stroke = AnimationLibrary.TryGet(BenchArm.DraftClip);
+            var stroke = AnimationLibrary.TryGet(BenchStaging.DraftClip);
             if (stroke is null) return Say("    no draft clip - the table would be silent and still");
             // A clip that does not hold releases the arm between strokes, so both clips must hold.
             if (!ready.Hold || !stroke.Hold) return Say("    a drafting clip does not hold - the arm would drop between strokes");
@@ -152,14 +152,14 @@ internal static partial class HomesteadSelfTest
 
             // The stroke is HEARD: one stroke is one sound, and it lands inside the sweep.
             var heard = stroke.Events.Where(e => e.Kind == EventKind.Sound).ToList();
-            if (heard.Count != 1 || heard[0].Name != BenchArm.DraftSound)
-                return Say($"    the stroke sounds {heard.Count} time(s), not once as {BenchArm.DraftSound}");
+            if (heard.Count != 1 || heard[0].Name != BenchStaging.DraftSound)
+                return Say($"    the stroke sounds {heard.Count} time(s), not once as {BenchStaging.DraftSound}");
             // The sound must land between the sweep's first and last key, so the scratch is heard
             // while the pencil moves.
             if (heard[0].T < back.T || heard[0].T > reach.T)
                 return Say($"    the stroke is heard at {heard[0].T:0.00}, outside the sweep ({back.T:0.00} to {reach.T:0.00})");
             // The sound is the bank's: a name the bank does not hold would fail silently.
-            if (!new SoundBank(Paths.Sfx).Has(BenchArm.DraftSound)) return Say($"    {BenchArm.DraftSound} is not in the bank");
+            if (!new SoundBank(Paths.Sfx).Has(BenchStaging.DraftSound)) return Say($"    {BenchStaging.DraftSound} is not in the bank");
             var landing = BenchArm.Landing(stroke);
             // The landing must fall strictly between 0.05 and 0.9. Later than that, a restart of
             // the clip would come before the sound had played.
@@ -184,8 +184,8 @@ internal static partial class HomesteadSelfTest
                         return Say($"    content/sfx/{name}.wav is not what SoundSmith makes - run --makesounds");
                 }
                 var bank = new SoundBank(Paths.Sfx);
-                var strokes = bank.Variants(BenchArm.DraftSound);
-                if (strokes.Count != 2) return Say($"    the bank answers {BenchArm.DraftSound} with {strokes.Count} variant(s), not two");
+                var strokes = bank.Variants(BenchStaging.DraftSound);
+                if (strokes.Count != 2) return Say($"    the bank answers {BenchStaging.DraftSound} with {strokes.Count} variant(s), not two");
                 foreach (var clip in strokes)
                 {
                     // Length in seconds is the sample count over the engine's sample rate. The
@@ -198,7 +198,7 @@ internal static partial class HomesteadSelfTest
                 }
                 // Both the base name and its _2 variant are checked, because each file is routed
                 // to a dial separately.
-                return SoundGroups.Of(BenchArm.DraftSound) is BankGroup.Sfx && SoundGroups.Of(BenchArm.DraftSound + "_2") is BankGroup.Sfx
+                return SoundGroups.Of(BenchStaging.DraftSound) is Belnozo.Audio.SoundGroup.Other && SoundGroups.Of(BenchStaging.DraftSound + "_2") is Belnozo.Audio.SoundGroup.Other
                     || Say("    the stroke answers to a voice dial, not the effects one");
             }
             finally { TableClean(dir); }

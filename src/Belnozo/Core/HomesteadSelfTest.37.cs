@@ -45,7 +45,7 @@ internal static partial class HomesteadSelfTest
             Rules = rules ?? ClaimBook,
             // Land certified as a measured stair head is clear; any other
             // natural block is not.
-            Standable = standable ?? ((x, z) => TerrainHostedSite.StairHeadTopOrNull(x, z) is not null),
+            Standable = standable ?? ((int x, int z) => TerrainHostedSite.StairHeadTopOrNull(x, z) is not null),
             AssetOf = read,
             Placeable = id => read(id) is not null,
             Plans = plans ?? ShippedPlans.Instance,

@@ -209,7 +209,7 @@ internal static partial class HomesteadSelfTest
             "that was not dragged and refuses one that was",
             () => WithParityAssets(() =>
             {
-                var rig = NewEditRig(dx: 0, dz: 0);
+                var rig = NewEditRig();
                 PurseOf(rig.Host, rig.Host.Rules.BalloonHire);
                 if (!HomesteadOffice.Hire(rig.Host, rig.Id).Ok)
                 {
@@ -292,7 +292,7 @@ internal static partial class HomesteadSelfTest
             "about there is none to read; a homestead's pilot is still a pilot (the dialogue offers passage) but never a village pilot, and a homestead's balloon is never a town's",
             () => WithParityAssets(() =>
             {
-                var yard = NewYard(useRec: true, off: 4);
+                var yard = NewYard(seed: 4);
                 var (baseX, baseZ) = yard.Cell;
                 // The captain stands 10 voxels along X from the yard's base cell, close to the
                 // homestead's pilot.
@@ -461,5 +461,21 @@ internal static partial class HomesteadSelfTest
         }
         // Braces that never balance give an empty string.
         return "";
+    }
+
+    /// <summary>A station spot on the rig's land the office takes, other than <paramref name="first"/>: the free cell
+    /// nearest the desk that is more than eight off the first and that CheckStation passes; null when there is none.</summary>
+    private static BalloonStation? AnotherSpot(EditRig rig, BalloonStation? first)
+    {
+        var record = rig.Record;
+        var index = HomesteadPlacement.IndexOf(HomesteadOffice.PlacementFor(rig.Host, record, null), record.Plan);
+        foreach (var (x, z) in rig.Cells)
+        {
+            if (first != null && Math.Abs(x - first.X) <= 8 && Math.Abs(z - first.Z) <= 8)
+                continue;
+            if (HomesteadPlacement.CheckStation(index, record.Plan, x, z) == null)
+                return new BalloonStation { X = x, Z = z, Rotation = first?.Rotation ?? 0 };
+        }
+        return null;
     }
 }

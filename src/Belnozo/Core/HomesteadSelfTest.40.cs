@@ -20,7 +20,7 @@ internal static partial class HomesteadSelfTest
             {
                 // A rig that is not attached supplies only a forge bench for the prompts to point
                 // at. Disposing it at the end of the check drops that bench.
-                using var rig = new TableRig(attached: false);
+                using var rig = new TableRig(craftingOpen: false);
                 var edit = NewEditRig(2);
                 var room = OpenEditRoom(4, rig: edit);
                 var screen = room.Screen;

@@ -228,12 +228,12 @@ internal static partial class HomesteadSelfTest
                         "click lifts that chair (what the facets' hot quads did, with a ray and a box); over bare " +
                         "ground it lifts nothing; the property desk answers THE PROPERTY DESK STAYS WHERE IT STANDS and " +
                         "is not lit as a piece; lifting a laid chair does not bring it back into the world's own list; " +
-                        "and of two pieces on one ray the nearer is the one lifted", () => RightClickLifts())
+                        "and of two pieces on one ray the nearer is the one lifted", () => ChecksLiftingAChair())
             + EditCheck("A HOUSE IS DRAWN BY THE WORLD OR BY THE EDIT, NEVER BOTH (package RE): a house the record has " +
                         "laid is in the world's own chunks, so the scene does not draw it again; a house in hand is " +
                         "drawn whole where the pointer is; a laid house the plan has lifted is hidden of its quarter " +
                         "detail and stood round with a red curtain until DONE; taking the lift back takes the curtain down",
-                () => HousesDrawnOnce());
+                () => ChecksLiftingACottage());
 
     /// <summary>
     /// What the plan lays on the land is on the land (package RE): roads and fields washed on the real ground, the
@@ -243,24 +243,24 @@ internal static partial class HomesteadSelfTest
         EditCheck("WHAT THE PLAN LAYS AND WHAT IT TAKES UP IS WASHED ON THE REAL GROUND (package RE): a road the " +
                   "plan has is a wash of the road's colour over exactly its cells and a field the field's colour, each " +
                   "quad on the surface of the columns under it; a road the record laid that the working plan has taken " +
-                  "up is washed red until DONE and the working plan's road is no longer drawn there", () => LandWashed())
+                  "up is washed red until DONE and the working plan's road is no longer drawn there", () => ChecksRoadWash())
         + EditCheck("THE REAL SHELL LEAVES A HOLE FOR THE WORLD (package RE): the patch is drawn on a dark ground " +
                     "that fills the screen, the real world is not - so in the real view the panels stand round the " +
                     "canvas and nothing the shell queued covers the canvas' middle, the middles of its sides or its " +
-                    "lower quarter; the patch's own shell still fills the screen", () => ShellLeavesHole())
+                    "lower quarter; the patch's own shell still fills the screen", () => RealShellWarier())
         + EditCheck("THE SCENE STAYS WITHIN ITS BUDGETS WITH A CROWDED LAND (package RE): twelve hundred pieces, a big " +
                     "field and a long wall, looked at from the plain view and pulled all the way out, hand the world " +
                     "pass the pieces the plan stands and no more, no more washes than the batch holds and a bounded " +
-                    "number of faces; a frame of it costs the processor a few milliseconds, not a stall", () => SceneBudgets())
+                    "number of faces; a frame of it costs the processor a few milliseconds, not a stall", () => CrowdedRealViewWarier())
         + EditCheck("AN ONLINE EDIT IS THE SAME REAL VIEW (package RE): a session that ASKS the server " +
                     "instead of settling - the packaged plan sent, the screen SETTLING... until the word comes - is " +
                     "shown in the world, picks through its ray, puts a chair down and holds the screen up while it " +
-                    "waits; the word that comes closes it, with the chair filed and paid for by the office", () => OnlineEditShown())
+                    "waits; the word that comes closes it, with the chair filed and paid for by the office", () => OnlineEditWarier())
         + EditCheck("A WALL IS DRAWN BY THE WORLD OR BY THE EDIT, NEVER BOTH (package RE): a wall the record has laid " +
                     "and the working plan has not changed is the world's own stone - nothing of it in the scene; one the " +
                     "plan changed or added is a wall of the scene, keyed as the planner keys it, with its stand-in boxes " +
                     "a range of the faces and nothing stood yet; put back as it was the world has it again; taken up, " +
-                    "the world's stone stands until DONE and the cells are washed red", () => WallsDrawnOnce());
+                    "the world's stone stands until DONE and the cells are washed red", () => LaidWallWarier());
 
     /// <summary>
     /// The game's wiring of the edit, pinned as code (package RE): the world pass is handed the edit, the pictures are
@@ -531,10 +531,10 @@ internal static partial class HomesteadSelfTest
             var features = new List<WorldFeature>();
             world.Features.Collect(big, features);
             // A site counts only when two or more features map to it; sites with a single feature
-            // are dropped. The sort by label and then by X makes the list's order the same from
+            // are dropped. The sort by X and then by Z makes the list's order the same from
             // run to run, whatever order Collect gives.
             _wildSites = features.Where(f => WildPoiSite.For(f) is not null).GroupBy(f => WildPoiSite.For(f)!).Where(g => g.Skip(1).Any())
-                .OrderBy(g => (int)g.Key.Place.Label).ThenBy(g => g.Key.Place.X).Select(g => (g.Key, g.ToList())).ToList();
+                .OrderBy(g => g.Key.X).ThenBy(g => g.Key.Z).Select(g => (g.Key, g.ToList())).ToList();
             return _wildSites;
         }
     }

@@ -348,13 +348,12 @@ internal static partial class HomesteadSelfTest
         var widgets = new Widgets(ui);
         var room = new EditRoom { Screen = new HomesteadScreen(widgets), Ui = ui, Widgets = widgets,
             Rig = rig };
-        room.Screen.CloseRequested += () => room.Closed = true;
+        room.Screen.CloseRequested += () => room.Closes++;
         // Settled defaults to never true, so a room opened without it stays at BUILDING after a
         // changing answer.
         room.Screen.OpenEdit(new EditSession { Host = rig.Host, Id = rig.Id, Ask = ask,
             Answer = answer, BuildStrokes = _ => [], Settled = settled ?? (() => false),
-            SamplePatch = (cx, cz) => new TerrainPatch(cx, cz,
-                WorldGenerator.GetHeightMap(cx, cz)!, rig.Built.Surface, null) }, null);
+            SamplePatch = (cx, cz) => TerrainPatch.Sample(rig.World, cx, cz, rig.Host.Rules) }, null);
         // The survey's checks must finish before the first frame is drawn, within the limit passed
         // here.
         room.Screen.EditSurveyAndWaitForChecks(20000);
@@ -447,9 +446,9 @@ internal static partial class HomesteadSelfTest
                 // A move that took the plan and changed the land: BUILDING..., then the screen
                 // closes once the told land stands.
                 word = new HomesteadOffice.ArrangeResult(true,
-                    "YOUR LAND IS ARRANGED", null, Retained: true, null, null, null);
+                    "YOUR LAND IS ARRANGED", null, Changed: true, null, null, null);
                 room.Frame();
-                // Retained: true means the land changed, so the screen stays at BUILDING until
+                // Changed: true means the land changed, so the screen stays at BUILDING until
                 // Settled returns true.
                 var building = !screen.AskingForChecks && screen.BuildingForChecks
                     && room.Closes == 0;
@@ -461,10 +460,10 @@ internal static partial class HomesteadSelfTest
                 // A successful move that changed nothing closes at once, asking nothing more.
                 var roomTwo = OpenOnlineEditRoom(rig, (_, _) => null,
                     () => new HomesteadOffice.ArrangeResult(true, "NOTHING CHANGED", null,
-                        Retained: false, null, null, null), () => false);
+                        Changed: false, null, null, null), () => false);
                 roomTwo.Screen.DoneForChecks();
                 roomTwo.Frame();
-                // Retained: false closes the screen on the first frame after DONE, without waiting
+                // Changed: false closes the screen on the first frame after DONE, without waiting
                 // for Settled.
                 var nothingChanged = roomTwo.Closes == 1
                     && !roomTwo.Screen.AskingForChecks && !roomTwo.Screen.BuildingForChecks;

@@ -251,7 +251,7 @@ namespace Belnozo.Core
                 return !keeper.Plant(hand, CropKind.Corn, at.X + 7, 90, at.Z + 2, pack) && pack.Count == 2 || Say("    a seed went into the ground beside the field");
             });
             failures += PlotsCheck("A FIELD IS DIRT IN THE VOXELS WHEN IT IS LAID, AND THE LAND AGAIN WHEN IT IS LIFTED (HR30, HR53, K1 deviation 20): in a world streamed from the fixture seed, committing a homestead with a field of twelve by nine makes the surface of exactly those columns dirt - the columns round them keep the surface they had - remaking only a few chunk columns; lifting the field through the same door puts back the surface each column had", PlotFieldTillsGround);
-            failures += PlotsCheck("THE RULE READS THE REAL GROUND, A WHOLE SQUARE AT A TIME (HR7, HR53): a box dragged over a whole square of the fixture world - the one of its dry squares with the most water in it - tills exactly the columns the generator calls standable, leaves the water and the unstandable bare and counted, in runs the office accepts; what it costs to read forty thousand columns is told", PlotsWholeSquare);
+            failures += PlotsCheck("THE RULE READS THE REAL GROUND, A WHOLE SQUARE AT A TIME (HR7, HR53): a box dragged over a whole square of the fixture world - the one of its dry squares with the most water in it - tills exactly the columns the generator calls standable, leaves the water and the unstandable bare and counted, in runs the office accepts; what it costs to read forty thousand columns is told", TestTillableSquare);
             return failures;
         }
 

@@ -139,7 +139,7 @@ internal static partial class HomesteadSelfTest
             // The 220-block square around the village centre is taken as wide enough to hold the
             // cleared lot the office leaves; a lot outside it would read as not cleared.
             rig.Generator.Features.Collect(new RectI(rig.X - 220, rig.Z - 220, rig.X + 220, rig.Z + 220), features);
-            if (!features.OfType<ClearedLotFeature>().Any(lot => lot.Footprint.Equals(were)))
+            if (!features.OfType<ClearedLotFeature>().Any(lot => lot.Area.Equals(were)))
                 return Say("    the lot the Gamemaker's office left is not cleared (decisions R21)");
             if (rig.Spawner.For(rig.Site).Any(v => v.TypeId == "drafter"))
                 return Say("    a drafter stands in a village whose office was taken down");
@@ -178,7 +178,7 @@ internal static partial class HomesteadSelfTest
                 // Only features inside the office footprint are collected, and the table must
                 // stand at the office's own ground height.
                 rig.Generator.Features.Collect(were, near);
-                return near.OfType<StructureFeature>().Any(f => f.Structure == "drafting_table" && f.GroundY == groundY);
+                return near.OfType<StructureFeature>().Any(f => f.Prefab.Name == "drafting_table" && f.GroundY == groundY);
             }
         }));
 
@@ -287,7 +287,7 @@ internal static partial class HomesteadSelfTest
             "card (DRAFTERS OFFICE, SPECIAL BUILDING) with REMOVE, REMOVE asks first and changes " +
             "nothing, KEEP IT keeps it, and only REMOVE BUILDING takes it out of the plan - free, " +
             "one undoable step",
-            new Func<bool>(SpecialDeskTest));
+            new Func<bool>(TheDraftersOfficeOnTheDeskAndInAPlan));
 
     /// <summary>The special-building list and the wright's rule, pinned by what a line means,
     /// and the office housed by the drafter alone.</summary>

@@ -211,7 +211,7 @@ internal static partial class HomesteadSelfTest
             .ToList();
     }
 
-    private static void WallLine((int, int) from, (int, int) to, Belnozo.Items.PoiPool poi)
+    private static void ParityRun((int, int) from, (int, int) to, Belnozo.Items.PoiPool poi)
     {
         // The step count is the larger of the two axis distances, so a diagonal or straight line
         // gets one cell per step along its longer axis, ends included.

@@ -48,7 +48,7 @@ internal static partial class HomesteadSelfTest
             // A step that changes no column would pass every later check with nothing tested, so
             // it fails instead.
             if (changed.Count == 0) return Say($"    FLOOR: a house {name} changes no chunk column - nothing to prove");
-            var past = changed.Except(ColumnsOf(write.Ground)).ToList();
+            var past = changed.Except(ColumnsOf(write.Ground, 0)).ToList();
             // Every column whose ground changed must be among those the commit rebuilt. A changed
             // column outside that set means the diff missed it.
             if (past.Count > 0) return Say($"    a house {name}: {past.Count} of the {changed.Count} chunk columns it changes are not made again by its commit (first {past[0]}) - the diff is too tight");
@@ -59,7 +59,7 @@ internal static partial class HomesteadSelfTest
             // This is the union of the previous pose's bounds, which is empty before the first
             // step, and the new pose's bounds, widened by 32.
             var earned = ColumnsOf(moved.Concat(came), 32);
-            var made = ColumnsOf(write.Ground);
+            var made = ColumnsOf(write.Ground, 0);
             // The sets must match exactly, so a commit that rebuilds more than the union also
             // fails.
             if (!made.SetEquals(earned))
@@ -230,4 +230,17 @@ internal static partial class HomesteadSelfTest
         }
         return true;
     }
+
+    /// <summary>
+    /// The record's ground laid in the running world as the game lays it: planned against the
+    /// plain resolver the check reads its poses with, and committed over what the world holds.
+    /// </summary>
+    private static HomesteadWorks.Done RealizeDeed(HomesteadRecord record, VoxelWorld world) =>
+        HomesteadWorks.Commit(world, HomesteadWorks.Prepare(world.Generator, record, PlainResolver(null)));
+
+    /// <summary>The chunk columns whose digest is not the same in both readings of the ground.</summary>
+    private static HashSet<(int X, int Z)> ColumnsChanged(Dictionary<(int Cx, int Cz), ulong> before,
+        Dictionary<(int Cx, int Cz), ulong> after) =>
+        after.Where(p => !before.TryGetValue(p.Key, out ulong was) || was != p.Value)
+            .Select(p => (p.Key.Cx, p.Key.Cz)).ToHashSet();
 }

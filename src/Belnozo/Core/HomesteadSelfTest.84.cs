@@ -345,4 +345,13 @@ internal static partial class HomesteadSelfTest
             return true;
         });
     }
+
+    /// <summary>A claim square <paramref name="span"/> across whose corner nearest the site is
+    /// <paramref name="corner"/>: it runs away from the site's middle on both axes.</summary>
+    private static RectI ClaimSquareAt((int X, int Z) corner, int span, WildPoiSite site)
+    {
+        int minX = corner.X >= site.X ? corner.X : corner.X - span + 1;
+        int minZ = corner.Z >= site.Z ? corner.Z : corner.Z - span + 1;
+        return new RectI(minX, minZ, minX + span - 1, minZ + span - 1);
+    }
 }

@@ -212,7 +212,7 @@ internal static partial class HomesteadSelfTest
 
                           bool longId = ContentRefuses<HsContent>(w =>
                                                                           {
-                                                                              w.Put((byte)Msg.HsContent);
+                                                                              w.Put((byte)HsMsg.Content);
                                                                               // The fields are written by hand, in the order
                                                                               // HsContent.Write is expected to use: id, revision,
                                                                               // blob, then the Same flag. This lets the test send
@@ -229,7 +229,7 @@ internal static partial class HomesteadSelfTest
                                                                           }, HsContent.Read);
                           bool bigBlob = ContentRefuses<HsContent>(w =>
                                                                            {
-                                                                               w.Put((byte)Msg.HsContent);
+                                                                               w.Put((byte)HsMsg.Content);
                                                                                w.Put("hs_x", 0);
                                                                                w.Put(1);
                                                                                // An oversized blob written past Write's own check,
@@ -264,7 +264,7 @@ internal static partial class HomesteadSelfTest
 
                           bool sameRead = ContentRefuses<HsContent>(w =>
                                                                            {
-                                                                               w.Put((byte)Msg.HsContent);
+                                                                               w.Put((byte)HsMsg.Content);
                                                                                w.Put("hs_x", 0);
                                                                                w.Put(1);
                                                                                w.PutBlob([1, 2, 3]);
@@ -274,9 +274,9 @@ internal static partial class HomesteadSelfTest
                                                                                w.Put(true);
                                                                            }, HsContent.Read);
                           // HsContent must be a server-to-client message that the family handles.
-                          // HsRename stays a message that does not go to the client.
-                          bool theWay = HsMsg.ForClient(Msg.HsContent) && HsMsg.Handles(Msg.HsContent) &&
-                                        !HsMsg.ForClient(Msg.HsRename);
+                          // The ask (a rename among its kinds) stays a message that does not go to the client.
+                          bool theWay = HsMsg.ForClient(HsMsg.Content) && HsMsg.Handles(HsMsg.Content) &&
+                                        !HsMsg.ForClient(HsMsg.Ask);
 
                           return
                               same && forget && reused && sameWrite && sameRead && tooBig && longId && bigBlob && theWay ||
@@ -304,15 +304,15 @@ internal static partial class HomesteadSelfTest
                                                                             "\"walls\":[{\"z\":1,\"x0\":2,\"len\":3}]}"), out var lib, out _) &&
                                          lib.Props.Count == 1 && lib.Props[0].Asset == "a" &&
                                          lib.Roads.Count == 0 && lib.Walls.Count == 1 && lib.Buildings.Count == 0;
-                          // The whitespace packs very small but unpacks past MaxJsonBytes. The
+                          // The whitespace packs very small but unpacks past MaxUnpacked. The
                           // refusal must come from the unpacked size, and the out plan must still
                           // be usable and empty.
-                          bool bomb = !HsPlans.TryUnpack(NetProtocol.Pack(new string(' ', HsPlans.MaxJsonBytes + 100)), out var bad,
+                          bool bomb = !HsPlans.TryUnpack(NetProtocol.Pack(new string(' ', HsPlans.MaxUnpacked + 100)), out var bad,
                                                          out string reason) && reason == "TOO BIG" && bad.Props.Count == 0;
-                          // The braces add 2 bytes to MaxJsonBytes - 4 spaces, which lands 2 bytes
+                          // The braces add 2 bytes to MaxUnpacked - 4 spaces, which lands 2 bytes
                           // under the bound. This checks that the bound is not off by a small
                           // amount.
-                          bool inside = HsPlans.TryUnpack(NetProtocol.Pack("{" + new string(' ', HsPlans.MaxJsonBytes - 4) + "}"),
+                          bool inside = HsPlans.TryUnpack(NetProtocol.Pack("{" + new string(' ', HsPlans.MaxUnpacked - 4) + "}"),
                                                           out _, out _);
                           bool notJson = !HsPlans.TryUnpack([1, 2, 3, 4, 5, 6, 7, 8], out _, out string burned) &&
                                          burned == "NOT A PLAN";
@@ -407,4 +407,9 @@ internal static partial class HomesteadSelfTest
 
         return fail;
     }
+
+    /// <summary>A plan document holding one list: <paramref name="count"/> copies of <paramref name="one"/> under
+    /// <paramref name="name"/>.</summary>
+    private static string Document(string name, int count, string one) =>
+        "{\"" + name + "\":[" + string.Join(",", Enumerable.Repeat(one, count)) + "]}";
 }

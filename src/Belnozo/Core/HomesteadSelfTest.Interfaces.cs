@@ -48,7 +48,7 @@ internal static partial class HomesteadSelfTest
         public required TerrainGenerator World { get; init; }
         public required ClaimHost Host { get; init; }
         public required string Id { get; init; }
-        public required List<(int X, int Y)> Cells { get; init; }
+        public required List<(int X, int Z)> Cells { get; init; }
 
         /// <summary>
         /// Looked up on every access, so it always reflects the keeper's latest record after an

@@ -142,10 +142,10 @@ internal static partial class HomesteadSelfTest
 
   // One shared world, one hired balloonist + fleet. The purse is set to exactly the hire fee
   // before the balloonist is hired.
-  private static StationYard NewYard(bool mine = true, int square = 0)
+  private static StationYard NewYard(bool mine = true, int seed = 0)
   {
     var w = BalloonWorld();
-    var rig = NewEditRig(0, 0, square, w);
+    var rig = NewEditRig(0, 0, seed, w);
     // The purse is set to exactly the hire fee so a successful hire leaves it empty.
     PurseOf(rig.Host, rig.Host.Rules.BalloonHire);
     // A failed hire aborts the whole yard, since every balloon wiring check assumes a hired

@@ -255,7 +255,7 @@ internal static partial class HomesteadSelfTest
             // The noisy fixture is built once, and the same drawing is measured and then
             // re-checked under each size cap.
             FreeBuilding noisy = TableNoisy(2000);
-            Belnozo.Items.WorldPlayerPlans? stored = null;
+            SavedPlan? stored = null;
             Note(TableWithBook(r => r, () =>
             {
                 stored = PlayerPlans.Make(noisy, "noisy", 0, out string? scrap);
@@ -263,7 +263,7 @@ internal static partial class HomesteadSelfTest
             }));
             if (stored != null)
             {
-                Belnozo.Items.WorldPlayerPlans kept = stored;
+                SavedPlan kept = stored;
                 // Packed is Base64, so the cap is compared against the decoded byte count, not the
                 // text length.
                 int packedBytes = Convert.FromBase64String(kept.Packed).Length;
@@ -284,12 +284,12 @@ internal static partial class HomesteadSelfTest
                             ? $"MaxPackedBytes = {packedBytes:N0}: a plan packing to {packedBytes:N0} bytes is refused ('{refusal}')" : null));
                     // The same inclusive bound is tested for the unpacked text, using its measured
                     // length.
-                    Note(TableWithBook(r => r with { MaxDocumentChars = textBytes - 1 }, () =>
+                    Note(TableWithBook(r => r with { MaxUnpackedBytes = textBytes - 1 }, () =>
                         PlayerPlans.Problem(noisy) == null
-                            ? $"MaxDocumentChars = {textBytes - 1:N0}: a plan of {textBytes:N0} characters is still a plan" : null));
-                    Note(TableWithBook(r => r with { MaxDocumentChars = textBytes }, () =>
+                            ? $"MaxUnpackedBytes = {textBytes - 1:N0}: a plan of {textBytes:N0} characters is still a plan" : null));
+                    Note(TableWithBook(r => r with { MaxUnpackedBytes = textBytes }, () =>
                         PlayerPlans.Problem(noisy) is { } refusal
-                            ? $"MaxDocumentChars = {textBytes:N0}: a plan of {textBytes:N0} characters is refused ('{refusal}')" : null));
+                            ? $"MaxUnpackedBytes = {textBytes:N0}: a plan of {textBytes:N0} characters is refused ('{refusal}')" : null));
                 }
             }
             Note(TableDialShelf());

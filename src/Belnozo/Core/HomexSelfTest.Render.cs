@@ -28,7 +28,7 @@ internal static partial class HomesteadSelfTest
         public static readonly Vector2 Away = new(-1f, -1f);
         public const int Width = 1920, Height = 1080;
 
-        public TableRig(bool session)
+        public TableRig(bool craftingOpen)
         {
             Draw = new Widgets(Ui);
             AssetDatabase assets = new(Paths.AssetDesigns);
@@ -43,7 +43,7 @@ internal static partial class HomesteadSelfTest
             Forge.BackRequested += () => Back++;
             Forge.PlanKept += plan => Kept.Add(plan);
             // Optional so checks can run the forge with and without an open drafting session.
-            if (session)
+            if (craftingOpen)
                 BenchSession.Open(BenchKind.Drafting, Who);
         }
 

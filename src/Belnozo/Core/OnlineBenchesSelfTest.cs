@@ -25,6 +25,11 @@ public static partial class OnlineBenchesSelfTest
         WireChecks() + SameRuleChecks() + RefusalChecks() + ModifyChecks() + SessionChecks()
         + WiringChecks() + PointsChecks() + PointsWiringChecks() + SkillChecks();
 
+    /// <summary>A piece reworked order after order: what the bench took is what the piece remembers, and salvage never comes out ahead.</summary>
+    private static int ModifyChecks() =>
+        Check("A CHAIN OF REWORKS STAYS BEHIND: nine chains of orders, each a few metals more, record every material the bench took and salvage gives back at most half; the record survives a clone and a save, and a piece with no record is taken to have cost its drawing",
+            ChainsOfOrdersStayBehind);
+
     /// <summary>
     /// Always returns false, so a test can print its reason and fail in one statement.
     /// </summary>

@@ -44,9 +44,10 @@ public static partial class PhysicsSelfTest
             // Now the maths by hand: however the mast tips, the flame burns straight down.
             VehicleLanternData lantern = design.Lanterns[0];
             var at = new Vector3(100.5f, 92f, 40.5f);
-            float shipHeel = FlameDropForTest(0, 0.2f, new(0.2f, 0));
-            float probePitch = FlameDropForTest(0.15f, 0, new(0, -0.15f));
-            float alongTheMast = FlameDropForTest(0, 0.2f, default);
+            var reach = new LanternReachScope { design = design, lantern = lantern, at = at };
+            float shipHeel = HookToLantern(0, 0.2f, new(0.2f, 0), ref reach);
+            float probePitch = HookToLantern(0.15f, 0, new(0, -0.15f), ref reach);
+            float alongTheMast = HookToLantern(0, 0.2f, default, ref reach);
             Console.WriteLine($"    flame off plumb: heeled {shipHeel:0.00000}, pitched {probePitch:0.00000}, hanging along a heeled mast {alongTheMast:0.000} voxels");
             // The first two must stay plumb in the world. The third deliberately hangs along the
             // heeled mast, so it must be visibly off plumb, which shows the measure can detect a
@@ -100,11 +101,12 @@ public static partial class PhysicsSelfTest
         failed += Check("a turn flings a lantern outward, gathering way swings it aft, and slowing swings it forward", () =>
         {
             VehicleBlueprint design = VehicleBodies.Factory(VehicleKind.Boat);
+            var swing = new LanternSwingScope { design = design };
 
-            float hardOver = HangInTurn(0.5f);
-            float hardOver2 = HangInTurn(-0.5f);
-            float onHeadway = ForeAfterTime(0, 2f);
-            float stopping = ForeAfterTime(10f, -2f);
+            float hardOver = MeanSideSwing(0.5f, ref swing);
+            float hardOver2 = MeanSideSwing(-0.5f, ref swing);
+            float onHeadway = PeakForeSwing(0, 2f, ref swing);
+            float stopping = PeakForeSwing(10f, -2f, ref swing);
             Console.WriteLine($"    turning to starboard it hangs at {hardOver:0.00}, to port {hardOver2:0.00}; speeding up it swings to {onHeadway:0.00}, slowing to {stopping:0.00}");
             return hardOver < -0.3f && hardOver2 > 0.3f && onHeadway < -0.12f && stopping > 0.12f;
         });
@@ -157,8 +159,8 @@ public static partial class PhysicsSelfTest
         // it rather than passing through.
         failed += Check("a lantern swung into the boat knocks on her and bounces off, and never swings through her", () =>
         {
-            var offWall = LaneBoat(FlaxBlockSize);
-            var flush = LaneBoat(11);
+            var offWall = BoomWithWall(FlaxBlockSize);
+            var flush = BoomWithWall(11);
             var a = ShipLantern.StopsFor(offWall, offWall.Lanterns[0]);
             var b = ShipLantern.StopsFor(flush, flush.Lanterns[0]);
             Console.WriteLine($"    a cell off the wall: fore up to {a.ForeHigh:0.00}; flush against it: {b.ForeHigh:0.00}; open sides {a.SideLow:0.00}..{a.SideHigh:0.00}, aft {a.ForeLow:0.00}");

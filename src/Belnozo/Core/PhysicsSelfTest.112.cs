@@ -61,13 +61,15 @@ public static partial class PhysicsSelfTest
                     keeper.RestoreFrom(boards, reloaded, played);
                     entities.MobKilled += keeper.OnMobKilled;
                 }
-                if (!KillWolf(entities, wolf, player, ref killed))
+                var hunt = new cyd { keeper = keeper, entities = entities, wolf = wolf, player = player, killed = killed };
+                if (!KillWolf(ref hunt))
                 {
                     Console.WriteLine($"    FLOOR: wolf {wolfNumber} did not die in this rig");
                     return false;
                 }
-                int zealmoorProgress = LedgerJob(keeper, "Zealmoor").Progress;
-                int ashbyProgress = LedgerJob(keeper, "Ashby").Progress;
+                killed = hunt.killed;
+                int zealmoorProgress = JobFor("Zealmoor", ref hunt).Progress;
+                int ashbyProgress = JobFor("Ashby", ref hunt).Progress;
                 // One kill may feed at most one job. If the summed progress exceeds the kills, a
                 // single wolf was counted twice.
                 if (zealmoorProgress + ashbyProgress > killed)
@@ -162,9 +164,9 @@ public static partial class PhysicsSelfTest
     static bool FloorOneClearingFinishesOneCampMission()
     {
         var keeper = new TownBoardKeeper(new VoxelWorld((GL)null!, 7), ScratchNeeds());
-        keeper.Accept(CampMission("Zealmoor", 9000, 700));
-        keeper.Accept(CampMission("Ashby", 4000, 700));
-        keeper.Accept(CampMission("Ashby", 4000, 1900));
+        keeper.Accept(CampJob("Zealmoor", 9000, 700));
+        keeper.Accept(CampJob("Ashby", 4000, 700));
+        keeper.Accept(CampJob("Ashby", 4000, 1900));
         if (keeper.Ledger.Count != 3)
         {
             Console.WriteLine($"    FLOOR: {keeper.Ledger.Count} camp missions taken, not 3");
@@ -175,17 +177,18 @@ public static partial class PhysicsSelfTest
         SavedTownJob first = keeper.Ledger[0];
         SavedTownJob second = keeper.Ledger[1];
         SavedTownJob elsewhere = keeper.Ledger[2];
+        var camps = new cyf { first = first, second = second, elsewhere = elsewhere };
         // No mission names camp 5555, so this clearing must finish nothing.
         keeper.OnPoiCleared(5555, 500);
         if (first.Complete || second.Complete || elsewhere.Complete)
         {
-            Console.WriteLine("    a camp nobody was sent to finished something: " + DescribeCampMissions(first, second, elsewhere));
+            Console.WriteLine("    a camp nobody was sent to finished something: " + Progress(ref camps));
             return false;
         }
         keeper.OnPoiCleared(700, 500);
         if (!first.Complete || second.Complete || elsewhere.Complete)
         {
-            Console.WriteLine("    one clearing of the shared camp left " + DescribeCampMissions(first, second, elsewhere) + " - it should finish Zealmoor's alone");
+            Console.WriteLine("    one clearing of the shared camp left " + Progress(ref camps) + " - it should finish Zealmoor's alone");
             return false;
         }
         // Zealmoor's mission on camp 700 is already complete, so this second clearing of the same
@@ -193,13 +196,13 @@ public static partial class PhysicsSelfTest
         keeper.OnPoiCleared(700, 500);
         if (!second.Complete || elsewhere.Complete)
         {
-            Console.WriteLine("    the shared camp cleared again left " + DescribeCampMissions(first, second, elsewhere));
+            Console.WriteLine("    the shared camp cleared again left " + Progress(ref camps));
             return false;
         }
         keeper.OnPoiCleared(1900, 500);
         if (!elsewhere.Complete)
         {
-            Console.WriteLine("    the other camp cleared left " + DescribeCampMissions(first, second, elsewhere));
+            Console.WriteLine("    the other camp cleared left " + Progress(ref camps));
             return false;
         }
         Console.WriteLine("    two clearings of one camp finished Zealmoor's mission then Ashby's, in the order taken; a camp nobody was sent to finished nothing");
@@ -226,7 +229,8 @@ public static partial class PhysicsSelfTest
                               + $"Zealmoor on {keeper.Ahead(zealmoor)?.Village ?? "nobody"}");
             return false;
         }
-        string before = JobsScreen(keeper, player);
+        var page = new cyg { keeper = keeper, player = player };
+        string before = JobsText(ref page);
         if (!before.Contains("WORK IN HAND"))
         {
             Console.WriteLine("    FLOOR: the JOBS screen did not read back at all: " + before);
@@ -247,7 +251,7 @@ public static partial class PhysicsSelfTest
             wolf.ApplyDamage(wolf.Health + 1000f, Vector3.Zero, player);
             keeper.OnMobKilled(wolf);
         }
-        string after = JobsScreen(keeper, player);
+        string after = JobsText(ref page);
         // Once Zealmoor is full, Ashby must have nothing ahead and no WAITING text may remain
         // anywhere on the screen.
         if (!zealmoor.Complete || keeper.Ahead(ashby) != null || after.Contains("WAITING"))
@@ -505,11 +509,12 @@ public static partial class PhysicsSelfTest
         }
         var keeper = new TownBoardKeeper(new VoxelWorld((GL)null!, 11), ScratchNeeds());
         TownBoardFeature town = LoneBoard(4000, 4000, "Testholme");
+        var meter = new cxi { keeper = keeper, town = town };
         keeper.StateOf(town.SiteX, town.SiteZ, town.Village).Reputation = 30;
         // Thirty points read as 30 of 100 (30%) in a village and 30 of 300 (10%) in a city.
-        int village = PercentWithBuildings(keeper, town, 10);
-        int townPercent = PercentWithBuildings(keeper, town, 20);
-        int city = PercentWithBuildings(keeper, town, GroundY);
+        int village = PercentWith(10, ref meter);
+        int townPercent = PercentWith(20, ref meter);
+        int city = PercentWith(GroundY, ref meter);
         if (village != 30 || townPercent != WallRise || city != 10)
         {
             Console.WriteLine($"    thirty points reads {village}% in a village, {townPercent}% in a town and {city}% in a city");
@@ -517,9 +522,9 @@ public static partial class PhysicsSelfTest
         }
         // Three hundred points exactly fill a city's meter.
         keeper.StateOf(town.SiteX, town.SiteZ, town.Village).Reputation = 300;
-        if (PercentWithBuildings(keeper, town, GroundY) != 100)
+        if (PercentWith(GroundY, ref meter) != 100)
         {
-            Console.WriteLine($"    three hundred points in a city reads {PercentWithBuildings(keeper, town, GroundY)}%, not a full meter");
+            Console.WriteLine($"    three hundred points in a city reads {PercentWith(GroundY, ref meter)}%, not a full meter");
             return false;
         }
         Console.WriteLine($"    thirty points: {village}% of a village, {townPercent}% of a town, {city}% of a city");

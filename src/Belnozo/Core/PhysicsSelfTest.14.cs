@@ -80,28 +80,29 @@ public static partial class PhysicsSelfTest
         return failures;
     }
 
-    /// <summary>One staged dungeon, with wild encounters held off.</summary>
-    static (DungeonKeeper keeper, Player target, EntityManager mgr) StagedDungeon(string tag)
+    /// <summary>Draws the dungeon bench's dial plate in a fresh frame, so the DEATH row stands where a press can find it.</summary>
+    static void OpenDeathRow(UiRenderer ui, Widgets widgets, DungeonForgeScreen forge, Belnozo.Items.DungeonBlueprint open)
     {
-        // The world is dropped for callers that only need the keeper, player and manager.
-        var (keeper, target, mgr, _) = StagedDungeonWorld(tag);
-        return (keeper, target, mgr);
+        ui.Begin(TalkWidth, TalkHeight);
+        widgets.BeginFrame(new System.Numerics.Vector2(-1f, -1f));
+        forge.DrawDialsForChecks(100f, 100f, 420f, 900f, open);
     }
 
-    static (DungeonKeeper keeper, Player target, EntityManager mgr, VoxelWorld world) StagedDungeonWorld(string tag)
+    /// <summary>
+    /// Presses the forward arrow on the DEATH row and returns what the row reads after the
+    /// press, its words joined by spaces.
+    /// </summary>
+    static string PressDeathRow(UiRenderer ui, Widgets widgets, DungeonForgeScreen forge, Belnozo.Items.DungeonBlueprint open)
     {
-        // The tag names the temp folder, so callers using different tags get separate mob and item
-        // stores.
-        string mobDir = Path.Combine(Path.GetTempPath(), tag);
-        var mobs = new MobDatabase(mobDir);
-        mobs.Load();
-        var world = new VoxelWorld(null, 6);
-        var items = new ItemDatabase(Path.Combine(mobDir, "items"), seedDerived: true);
-        items.Load();
-        // Wild spawns are held off so that the only creatures present are the ones a test stages.
-        var mgr = new EntityManager(world, items, 2, mobs) { SuppressWildSpawns = true };
-        var keeper = new DungeonKeeper(world, mgr, items, mobs, 2);
-        var target = new Player();
-        return (keeper, target, mgr, world);
+        OpenDeathRow(ui, widgets, forge, open);
+        float row = forge.DeathRowForChecks;
+        bool OnTheRow(Written w) => w.Y >= row && w.Y < row + GmTools.RowH;
+        // The row's arrows are "<" and ">", and the last ">" on it is the forward one.
+        if (ReadBack(ui).Where(w => OnTheRow(w) && w.Text == ">").Select(w => (Written?)w).LastOrDefault() is not { } forward)
+            return "";
+        widgets.Click(new System.Numerics.Vector2((forward.X + forward.Right) * 0.5f, (forward.Y + forward.Bottom) * 0.5f), false);
+        OpenDeathRow(ui, widgets, forge, open);
+        row = forge.DeathRowForChecks;
+        return string.Join(" ", ReadBack(ui).Where(OnTheRow).Select(w => w.Text));
     }
 }

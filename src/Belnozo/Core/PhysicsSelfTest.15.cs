@@ -441,6 +441,10 @@ public static partial class PhysicsSelfTest
                     Markers = [new RoomMarker { Kind = "chest", X = 5, Y = 1, Z = 5, Asset = "loot_chest_common" }],
                 };
 
+                // Whether a probe dungeon of this room forgets its opened chest once left.
+                bool Forfeits(string id, bool bossAlive, int siteX) =>
+                    new ForfeitScene { room = room, keeper = keeper, player = player }.ChestReopens(id, bossAlive, siteX);
+
                 // A dungeon with a boss: the chest is lost.
                 if (!Forfeits("d_forfeit_boss", bossAlive: true, 9500))
                 {
@@ -725,5 +729,45 @@ public static partial class PhysicsSelfTest
 
         Console.WriteLine(failures == 0 ? "All dungeon exit checks passed." : $"{failures} dungeon exit check(s) FAILED.");
         return failures;
+    }
+
+    /// <summary>
+    /// The corner that says a game will not be saved, read back the two ways a player meets it:
+    /// the HUD's plate as the renderer draws it over the world, and the pause menu's save row,
+    /// which carries the same words in place of SAVE GAME.
+    /// </summary>
+    private static class SaveRefusalCorner
+    {
+        private const int Width = 1920, Height = 1080;
+
+        /// <summary>The words the HUD draws on its refusal plate across the top, or null when it draws none.</summary>
+        public static string? RendererText(string? refusal)
+        {
+            UiRenderer ui = new UiRenderer();
+            Hud hud = new Hud(ui);
+            VoxelWorld world = new VoxelWorld(null, 4242);
+            ItemDatabase items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_corner_" + Guid.NewGuid().ToString("N")), true);
+            EntityManager entities = new EntityManager(world, items, 7, null) { SuppressWildSpawns = true };
+            ui.Begin(Width, Height);
+            hud.Draw(Width, Height, new Player(), entities, new Camera(), world, 60, 0f, new TitleCard(), null, 0, null, null,
+                [], [], null, refusal, null, null, null);
+            // The plate stands 32 to 66 down from the top, its words centred on the screen.
+            List<string> plate = ReadBack(ui)
+                .Where(w => w.Y >= 32f && w.Y < 66f && MathF.Abs((w.X + w.Right) * 0.5f - Width * 0.5f) < 2f)
+                .Select(w => w.Text).ToList();
+            return plate.Count == 0 ? null : string.Join(" ", plate);
+        }
+
+        /// <summary>The refusal as the pause menu's save row shows it, or null when the row offers to save.</summary>
+        public static string? MirroredText(string? refusal)
+        {
+            UiRenderer ui = new UiRenderer();
+            Widgets widgets = new Widgets(ui);
+            PauseMenu menu = new PauseMenu(widgets, new SettingsPage(widgets)) { SaveRefusal = refusal };
+            ui.Begin(Width, Height);
+            widgets.BeginFrame(new Vector2(-1f, -1f));
+            menu.Draw(Width, Height, new Player(), 4242, 1f);
+            return ReadBack(ui).Select(w => w.Text).FirstOrDefault(text => refusal is not null && text == refusal);
+        }
     }
 }

@@ -7,6 +7,7 @@ using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
+using Silk.NET.Input;
 
 namespace Belnozo.Core;
 
@@ -59,6 +60,65 @@ public static partial class PhysicsSelfTest
         // The header click handler starts out null, and a null value after StartFirst means the
         // header line cannot be clicked.
         Action rename = null;
+
+        // The player steps up to the bench: the session opens on their bag, and the bench reads
+        // their shelf afresh. Whatever design was left on the bench stays there.
+        void StartDesign()
+        {
+            BenchSession.Open(bench.Bench, player);
+            bench.ReloadMine();
+        }
+
+        // One frame of the bench, and the line its header shows; the header's click handler is
+        // kept in rename.
+        string Header()
+        {
+            ui.Begin(TalkWidth, TalkHeight);
+            widgets.BeginFrame(new Vector2(-1f, -1f));
+            bench.Draw(TalkWidth, TalkHeight);
+            rename = ForgeChrome.BenchLineAction;
+            return ForgeChrome.BenchLine ?? "";
+        }
+
+        // Clicks the header line and types the name over whatever was there, pressing Enter
+        // only when asked to. False when the header line could not be clicked.
+        bool ClickForName(string name, string what, bool enter)
+        {
+            Header();
+            if (rename == null)
+            {
+                lines.Add(what + " has a header line that cannot be clicked to name it");
+                return false;
+            }
+            rename();
+            // Twenty-two is the longest name a bench takes, so this many backspaces clear any.
+            for (int i = 0; i < 22; i++)
+                bench.Press(Key.Backspace);
+            foreach (char letter in name)
+                bench.Type(letter);
+            if (enter)
+                bench.Press(Key.Enter);
+            return true;
+        }
+
+        // CRAFT on what is on the bench, and the item it made, or null when it made nothing.
+        ItemDefinition FinishedItem()
+        {
+            finished.Clear();
+            bench.Craft();
+            return finished.Count > 0 ? finished[^1] : null;
+        }
+
+        // The name an id has on the player's shelf, read back from its file.
+        string Reread(string id)
+        {
+            var shelf = new ItemDatabase(Paths.PlayerItems, false);
+            shelf.Load();
+            return shelf.Find(id)?.Name;
+        }
+
+        bool IsHeirloom(ItemDefinition item) => item.Id == heirloom.Id;
+
         StartDesign();
 
         bench.StartFirst();
@@ -272,10 +332,18 @@ public static partial class PhysicsSelfTest
                     Print = item => ForgeChrome.Fingerprint(item.Forge),
                     Tab = forge,
                     ReloadMine = forge.ReloadMine,
-                    StartNew = forge.StartDesign,
+                    StartNew = () => forge.StartDesignForChecks(ForgeWeaponKind.Sword),
                     EditDesign = forge.EditDesign,
                     SaveDesign = forge.SaveDesignForChecks,
-                    Lay = wanted => Fill(forge.DesignForChecks, ForgeMaterial.Wood, wanted),
+                    Lay = wanted =>
+                    {
+                        var design = forge.DesignForChecks;
+                        if (design == null)
+                            return 0;
+                        int before = design.BlockCount();
+                        Fill(design, ForgeMaterial.Wood, wanted);
+                        return design.BlockCount() - before;
+                    },
                     OnBench = () => forge.DesignForChecks?.BlockCount() ?? 0,
                     BenchPrint = () => ForgeChrome.Fingerprint(forge.DesignForChecks?.ToBlueprint()),
                     Pick = forge.PickForChecks,
@@ -297,7 +365,7 @@ public static partial class PhysicsSelfTest
                     Drawing = (id, name, blocks) =>
                     {
                         var drawing = new ArmourForgeDesign(ArmourPieceKind.Helmet);
-                        FillArmour(drawing, blocks);
+                        LayOnInnerShell(drawing, blocks);
                         var item = drawing.ToItemDefinition();
                         item.Id = id;
                         item.Name = name;
@@ -311,7 +379,7 @@ public static partial class PhysicsSelfTest
                     StartNew = () => forge.StartDesignForChecks(ArmourPieceKind.Helmet),
                     EditDesign = forge.EditDesign,
                     SaveDesign = forge.SaveDesignForChecks,
-                    Lay = wanted => { var design = forge.DesignForChecks; return design == null ? 0 : FillArmour(design, wanted); },
+                    Lay = wanted => { var design = forge.DesignForChecks; return design == null ? 0 : LayOnInnerShell(design, wanted); },
                     OnBench = () => forge.DesignForChecks?.BlockCount() ?? 0,
                     BenchPrint = () => ForgeChrome.Fingerprint(forge.DesignForChecks?.ToBlueprint()),
                     Pick = forge.PickForChecks,
@@ -405,6 +473,20 @@ public static partial class PhysicsSelfTest
 
         var shelf = new ItemDatabase(Paths.PlayerItems, false);
         var lines = new List<string>();
+
+        // The player steps up to their own bench: the session opens on their bag, and the bench
+        // reads their shelf afresh. Whatever design was left on the bench stays there.
+        void StartDesign()
+        {
+            BenchSession.Open(bench.Bench, player);
+            bench.ReloadMine();
+        }
+
+        // The walk back to the Portal: the player's session ends, and the design stays parked.
+        void ReturnToScreen() => BenchSession.Close();
+
+        // The id a shelf would give a third drawing under the bench's own name for this shape.
+        string MintId(ItemDatabase db) => db.MakeId(bench.Natural());
 
         // The clashing id is minted from the bench's own name for this shape, so the library
         // and the player's shelf hold different designs under the same id.

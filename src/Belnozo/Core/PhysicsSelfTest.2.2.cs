@@ -24,7 +24,7 @@ public static partial class PhysicsSelfTest
     /// <summary>A posted town board to toil at: only its writing has to resolve, in a test that
     /// hands the board to the keeper directly.</summary>
     private static TownBoardFeature LoneBoard(int siteX = 4000, int siteZ = 4000, string name = "Testholme")
-        => new TownBoardFeature(name, siteX, siteZ, siteX + 6, siteZ, groundY: 100, seat: null);
+        => new TownBoardFeature(name, siteX, siteZ, siteX + 6, siteZ, groundY: 100, top: null);
 
     /// <summary>Every need on the network switched off but the wolf clearing, set to <paramref name="amount"/> -
     /// isolates the kill-counting toil from the gather orders the default network also carries.</summary>

@@ -24,13 +24,14 @@ public static partial class PhysicsSelfTest
             const int target = 500;
             // Seeding the tally at target - 2 (498) means only two counted kills are needed: the
             // weaponless one takes it to 499, the brute's to 500.
-            words.RestoreFrom([], new() { ["kills"] = target - 2 });
+            words.RestoreFrom([], new Dictionary<string, int> { ["kills"] = target - 2 });
             var forward = new Vector3(1, 0, 0);
             // A long way from everything, so the brute's own chase does nothing to
             // the player the blow under test was meant for.
             var player = new Player { Position = new Vector3(200, 64, 200) };
             player.Equipment.Equip(ItemDefinition.NewWeapon(Archetype.Sword));
             const int killerSeed = 10;
+            var kills = new KillScope { player = player, seed = killerSeed, entities = entities };
 
             // A death nothing was meant to cost: lava underfoot, a shot that was a
             // rival's, a blow on an ally.
@@ -41,9 +42,9 @@ public static partial class PhysicsSelfTest
             // Each Kill call must report that the death happened, or a count that did not move
             // would prove nothing; a false result is reported as a floor failure, not a counting
             // fault.
-            if (!Kill(null, false, ref entities, ref player, killerSeed) ||
-                !Kill(slain, false, ref entities, ref player, killerSeed) ||
-                !Kill(player, true, ref entities, ref player, killerSeed))
+            if (!KillsTestWolf(null, false, ref kills) ||
+                !KillsTestWolf(slain, false, ref kills) ||
+                !KillsTestWolf(player, true, ref kills))
             {
                 Console.WriteLine("    FLOOR: a death under test did not happen");
                 return false;
@@ -55,7 +56,7 @@ public static partial class PhysicsSelfTest
                 Console.WriteLine($"    lava, a rival and an ally's death moved the count from {target - 2} to {words.Tally("kills")}");
                 return false;
             }
-            if (!Kill(player, false, ref entities, ref player, killerSeed))
+            if (!KillsTestWolf(player, false, ref kills))
             {
                 Console.WriteLine("    FLOOR: the bare blow did not kill");
                 return false;
@@ -108,6 +109,7 @@ public static partial class PhysicsSelfTest
             // The settled bill here is two entries of the default material, read as wood by the
             // floor message below; it is reused later as the rest of a re-forged sword's bill.
             ForgeMaterial[] settled = new ForgeMaterial[2];
+            var bench = new CraftRun { player = player };
 
             foreach (var archetype in Achievements.Weapons)
             {
@@ -127,7 +129,7 @@ public static partial class PhysicsSelfTest
                     Console.WriteLine($"    FLOOR: the forge's {kind} came out a {made.Category} {made.Archetype}");
                     return false;
                 }
-                if (Forge(keeper, BenchKind.Weapon, made, settled) is null)
+                if (bench.Craft(keeper, BenchKind.Weapon, made, settled) is null)
                 {
                     Console.WriteLine("    FLOOR: two wood was short");
                     return false;
@@ -154,7 +156,7 @@ public static partial class PhysicsSelfTest
             int ironWas = player.MaterialCount(ForgeMaterial.Iron);
             // The bill, not the design, decides the metal: the iron count must drop, or the
             // achievement check after it would prove nothing.
-            if (Forge(keeper, BenchKind.Weapon, sword,
+            if (bench.Craft(keeper, BenchKind.Weapon, sword,
                     [ForgeMaterial.Wood, ForgeMaterial.Iron, ForgeMaterial.Iron, ForgeMaterial.Iron]) is null ||
                 player.MaterialCount(ForgeMaterial.Iron) >= ironWas)
             {
@@ -172,7 +174,7 @@ public static partial class PhysicsSelfTest
             var wright = new AchievementKeeper(ScratchBook()) { Dungeons = () => [] };
             // A separate keeper is used so that its Count can show that a two-iron car earned the
             // iron achievement and nothing else, exactly one.
-            if (Forge(wright, BenchKind.Vehicle, ItemDefinition.NewVehicle(VehicleKind.Car),
+            if (bench.Craft(wright, BenchKind.Vehicle, ItemDefinition.NewVehicle(VehicleKind.Car),
                     [ForgeMaterial.Iron, ForgeMaterial.Iron]) is null)
             {
                 Console.WriteLine("    FLOOR: a car's bill of two iron was short at the wright's bench");
@@ -190,7 +192,7 @@ public static partial class PhysicsSelfTest
             ForgeMaterial[] newGrip = [ForgeMaterial.Iron, ForgeMaterial.Iron, ForgeMaterial.Iron];
             // Passing the new grip as material already on the item should leave only the settled
             // part billed, so the returned bill must hold wood and no iron.
-            List<ForgeMaterial>? refit = Forge(modifier, BenchKind.Weapon, sword,
+            List<ForgeMaterial>? refit = bench.Craft(modifier, BenchKind.Weapon, sword,
                 [.. newGrip, .. settled], newGrip);
             if (refit is null || refit.Contains(ForgeMaterial.Iron) || !refit.Contains(ForgeMaterial.Wood))
             {
@@ -211,7 +213,7 @@ public static partial class PhysicsSelfTest
                 Console.WriteLine($"    FLOOR: the armour forge's helm is a {helmet.Category}");
                 return false;
             }
-            if (Forge(keeper, BenchKind.Armour, helmet,
+            if (bench.Craft(keeper, BenchKind.Armour, helmet,
                     [ForgeMaterial.Leather, ForgeMaterial.Brass, ForgeMaterial.Copper, ForgeMaterial.Steel]) is null)
             {
                 Console.WriteLine("    FLOOR: the helm's bill was short");
@@ -232,7 +234,7 @@ public static partial class PhysicsSelfTest
             int copperWas = player.MaterialCount(ForgeMaterial.Copper);
             // Skysteel was never given, so this forge must return null, leave copper untouched and
             // earn no skysteel achievement.
-            if (Forge(keeper, BenchKind.Armour, helmet, [ForgeMaterial.Copper, ForgeMaterial.Skysteel]) is not null ||
+            if (bench.Craft(keeper, BenchKind.Armour, helmet, [ForgeMaterial.Copper, ForgeMaterial.Skysteel]) is not null ||
                 player.MaterialCount(ForgeMaterial.Copper) != copperWas ||
                 keeper.Has(Achievements.CraftWith(ForgeMaterial.Skysteel)))
             {
@@ -248,7 +250,7 @@ public static partial class PhysicsSelfTest
             // fifty-piece one may appear only on chair fifty.
             for (int made = 1; made <= lots; made++)
             {
-                if (Forge(keeper, BenchKind.Carpenter, chair, [ForgeMaterial.Wood]) is null)
+                if (bench.Craft(keeper, BenchKind.Carpenter, chair, [ForgeMaterial.Wood]) is null)
                 {
                     Console.WriteLine($"    FLOOR: chair {made} was short of wood");
                     return false;
@@ -342,6 +344,7 @@ public static partial class PhysicsSelfTest
                 // that the achievement is present.
                 dungeons.Completed += (_, _) => finished++;
 
+                var run = new DungeonRun { room = room, dungeons = dungeons, player = player, entities = entities };
                 var griefSounds = new SoundLog();
                 // The sound override is always reset in the finally block, so a failing check
                 // cannot leave later checks writing to this log.
@@ -349,7 +352,7 @@ public static partial class PhysicsSelfTest
                 string? failure;
                 try
                 {
-                    failure = EnterAndAnnihilate(vault, dungeons, player, entities, room, 12_000);
+                    failure = run.ClearBoss(vault, 12_000);
                     if (failure is not null) { Console.WriteLine($"    FLOOR: {failure}"); return false; }
                     if (!keeper.Has("dungeon.complete") || finished != 1)
                     {
@@ -380,7 +383,7 @@ public static partial class PhysicsSelfTest
 
                     // Felling the other one, the same creature in another dungeon,
                     // makes every boss.
-                    failure = EnterAndAnnihilate(crypt, dungeons, player, entities, room, 16_000);
+                    failure = run.ClearBoss(crypt, 16_000);
                     if (failure is not null) { Console.WriteLine($"    FLOOR: {failure}"); return false; }
                     // The same creature in a second dungeon counts as a second boss: (2, 2), and
                     // the dungeon must have finished twice in total.

@@ -97,7 +97,7 @@ namespace Belnozo.Core
             num += Check("a place lists what its KEPT creatures drop - both sheep farms say wool - and never what its foes carry", TestPlaceGoods);
             // The return value is the sum of every Check result, in the order the checks are
             // listed.
-            return num + Check("a material the ring has not reached is not promised by the zone: the same entry shows where the ring allows it", UnreachedMaterialNotPromised);
+            return num + Check("a material the ring has not reached is not promised by the zone: the same entry shows where the ring allows it", new SelfChecks().FirstRingWithholdsFloorMaterial);
         }
 
         // ============================================================

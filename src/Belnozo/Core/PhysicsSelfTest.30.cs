@@ -85,7 +85,12 @@ public static partial class PhysicsSelfTest
             screen.OpenForChecks(person);
             // The frame draws at 1280x720, the same rectangle the tapped points are measured
             // against.
-            void frame() => ui.Render(1, 720, () => widgets.Frame(() => screen.Draw(widgets, new Rect(0, 0, 1280, 720))));
+            void frame()
+            {
+                ui.Begin(1280, 720);
+                widgets.BeginFrame(new Vector2(-1f, -1f));
+                screen.Draw(1280, 720);
+            }
             frame();
             if (!screen.PaintingPerson)
             {
@@ -308,7 +313,7 @@ public static partial class PhysicsSelfTest
 
         failed += Check("falls and settles on flat ground", () =>
         {
-            VoxelWorld world = FlatWorld(3);
+            WalkingGround world = FlatWorld(3);
             PlayerBody body = BodyAt(world, 3.5f, 8f, 3.5f);
             Settle(world, ref body);
             // FlatWorld(3) puts its top at y = 4, so a settled body should have its feet at 4
@@ -330,7 +335,7 @@ public static partial class PhysicsSelfTest
 
         failed += Check("walks up a single-voxel ledge without jumping", () =>
         {
-            VoxelWorld world = FlatWorld(3);
+            WalkingGround world = FlatWorld(3);
             for (int z = 0; z <= 7; z++)
                 for (int x = 3; x <= 12; x++)
                     world.SetBlock(x, 4, z, BlockType.Stone);
@@ -343,7 +348,7 @@ public static partial class PhysicsSelfTest
             body.Velocity.X = 4f;
             for (int i = 0; i < 120; i++) // two seconds, no jump input.
             {
-                Step(world, ref body, new StepInput { MoveX = 1f, Jump = false });
+                StepBody(world, ref body, new StepInput { MoveX = 1f, Jump = false });
             }
 
             // The ledge block is placed at y = 4, so standing on it puts the feet at 5.
@@ -353,7 +358,7 @@ public static partial class PhysicsSelfTest
 
         failed += Check("walks up a full one-block (2-voxel) rise without jumping", () =>
         {
-            VoxelWorld world = FlatWorld(3);
+            WalkingGround world = FlatWorld(3);
             for (int z = 0; z <= 7; z++)
                 for (int x = 3; x <= 12; x++)
                     world.SetBlock(x, 4, z, BlockType.Stone);
@@ -364,7 +369,7 @@ public static partial class PhysicsSelfTest
             body.Velocity.X = 4f;
             for (int i = 0; i < 120; i++) // two seconds, no jump input.
             {
-                Step(world, ref body, new StepInput { MoveX = 1f, Jump = false });
+                StepBody(world, ref body, new StepInput { MoveX = 1f, Jump = false });
             }
 
             return body.Position.X > 7.5f
@@ -404,7 +409,7 @@ public static partial class PhysicsSelfTest
 
         failed += Check("a kerb climbed at speed costs no speed", () =>
         {
-            VoxelWorld world = FlatWorld(3);
+            WalkingGround world = FlatWorld(3);
             // The kerb blocks sit at y = 3 + 8, and a settled body there has its feet at 4 + 8.
             const int kerb = 8;
 
@@ -420,7 +425,7 @@ public static partial class PhysicsSelfTest
 
             for (int i = 0; i < 120; i++)
             {
-                Step(world, ref body, new StepInput { MoveX = 1f, Jump = false });
+                StepBody(world, ref body, new StepInput { MoveX = 1f, Jump = false });
                 peakSpeed = Math.Max(peakSpeed, body.Velocity.X);
             }
 
@@ -433,7 +438,7 @@ public static partial class PhysicsSelfTest
 
         failed += Check("a wall still stops a body dead", () =>
         {
-            VoxelWorld world = FlatWorld(3);
+            WalkingGround world = FlatWorld(3);
             for (int z = 0; z <= 7; z++)
                 world.SetBlock(6, 6, z, BlockType.Stone);   // two voxels up: not a step.
 
@@ -444,7 +449,7 @@ public static partial class PhysicsSelfTest
             float peakSpeed = 0f;
             for (int i = 0; i < 120; i++)
             {
-                Step(world, ref body, new StepInput { MoveX = 1f, Jump = false });
+                StepBody(world, ref body, new StepInput { MoveX = 1f, Jump = false });
                 peakSpeed = Math.Max(peakSpeed, body.Velocity.X);
             }
             return body.Position.X < 6f           // never got over it.
@@ -454,7 +459,7 @@ public static partial class PhysicsSelfTest
 
         failed += Check("sliding along a cliff while climbing a kerb keeps only the speed that climbed", () =>
         {
-            VoxelWorld world = FlatWorld(3);
+            WalkingGround world = FlatWorld(3);
             const int kerb = 8;
 
             // The kerb runs along z = 8 and the body walks diagonally. One part of its motion
@@ -613,12 +618,12 @@ public static partial class PhysicsSelfTest
         {
             Player woundUp = new Player
             {
-                Health = Player.MaxHealth / 2,
                 StepPhase = 40f,
                 StepStrideTimer = 6f,
                 StepSplashTimer = 6f,
                 StepWasMoving = true,
             };
+            woundUp.SetHealthForTest(woundUp.MaxHealth / 2);
 
             Player atRest = new Player();
             (int Calls, float Current, float Gait) seated = default;
@@ -676,7 +681,7 @@ public static partial class PhysicsSelfTest
             // away from this +x staircase and never reaches it, proving nothing about the climb.
             const float Yaw = 90f * (MathF.PI / 180f);
 
-            VoxelWorld world = FlatWorld(3);
+            WalkingGround world = FlatWorld(3);
 
             for (int tread = 0; tread < 5; tread++)
             {
@@ -695,7 +700,7 @@ public static partial class PhysicsSelfTest
             body.Velocity.X = 4f;
             for (int i = 0; i < 120; i++) // two seconds: enough to climb all five, and then some.
             {
-                Step(world, ref body, new StepInput { CameraYaw = Yaw, MoveX = 1f, Jump = false });
+                StepBody(world, ref body, new StepInput { CameraYaw = Yaw, MoveX = 1f, Jump = false });
             }
 
             return body.Position.X > 7.5f
@@ -716,9 +721,9 @@ public static partial class PhysicsSelfTest
                 const int Run = 2; // beyond the apron each side.
                 const int Centre = 3;
 
-                VoxelWorld ground(bool stepsUp)
+                Diggings ground(bool stepsUp)
                 {
-                    VoxelWorld world = new VoxelWorld(null, 12345, 300);
+                    Diggings world = new Diggings();
 
                     for (int x = -Run; x <= LastStep + Run; x++)
                     {
@@ -737,7 +742,7 @@ public static partial class PhysicsSelfTest
 
                 (bool kept, bool full, bool angleClear, bool eyeOnFloor, bool foot, bool canStop, bool canHover) descend(bool stepsUp, bool faceTheTread)
                 {
-                    VoxelWorld world = ground(stepsUp);
+                    Diggings world = ground(stepsUp);
                     // A descent starts on the last tread, so its feet are raised by
                     // LastStepSeated.
                     Vector3 start = stepsUp ? new Vector3(0.5f, 4f, Centre + 0.5f) : new Vector3(LastStep + 0.5f, 4f + height.LastStepSeated, Centre + 0.5f);
@@ -752,7 +757,7 @@ public static partial class PhysicsSelfTest
 
                             for (int i = 0; i < 180; i++)
                             {
-                                Step(world, ref body, new StepInput { CameraYaw = Yaw, MoveX = 1f, Jump = false });
+                                StepBody(world, ref body, new StepInput { CameraYaw = Yaw, MoveX = 1f, Jump = false });
                             }
                         }
                         else
@@ -769,7 +774,7 @@ public static partial class PhysicsSelfTest
 
                         for (int i = 0; i < 180; i++)
                         {
-                            Step(world, ref body, new StepInput { CameraYaw = Yaw, MoveX = stepsUp ? -1f : 1f, Jump = false });
+                            StepBody(world, ref body, new StepInput { CameraYaw = Yaw, MoveX = stepsUp ? -1f : 1f, Jump = false });
                         }
                     }
 
@@ -853,7 +858,7 @@ public static partial class PhysicsSelfTest
         failed += Check("stops at a wall too tall to step onto", () =>
         {
             const float Yaw = 90f * (MathF.PI / 180f);
-            VoxelWorld world = FlatWorld(3);
+            WalkingGround world = FlatWorld(3);
 
             // One wall three voxels up, four voxels to the right: too tall to step onto.
             for (int y = 5; y <= 7; y++)
@@ -865,7 +870,7 @@ public static partial class PhysicsSelfTest
 
             for (int i = 0; i < 120; i++)
             {
-                Step(world, ref body, new StepInput { CameraYaw = Yaw, MoveX = 1f });
+                StepBody(world, ref body, new StepInput { CameraYaw = Yaw, MoveX = 1f });
             }
 
             return body.Position.X < 7f
@@ -874,7 +879,7 @@ public static partial class PhysicsSelfTest
 
         failed += Check("does not climb while jumping upward", () =>
         {
-            VoxelWorld world = FlatWorld(3);
+            WalkingGround world = FlatWorld(3);
             for (int z = 0; z <= 7; z++)
                 for (int x = 3; x <= 12; x++)
                     world.SetBlock(x, 4, z, BlockType.Stone);
@@ -883,7 +888,7 @@ public static partial class PhysicsSelfTest
             Settle(world, ref body);
 
             body.Velocity.X = 4f;
-            Step(world, ref body, new StepInput { MoveX = 1f, Jump = true });
+            StepBody(world, ref body, new StepInput { MoveX = 1f, Jump = true });
 
             return body.Velocity.Y > 0f          // the jump actually fired...
                 && body.Position.X < 5.1f;        // ...and barely got sideways before going back up.

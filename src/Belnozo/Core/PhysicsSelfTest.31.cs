@@ -249,27 +249,119 @@ public static partial class PhysicsSelfTest
         return item;
     }
 
+    /// <summary>
+    /// A fresh sword holds its core and nothing else: every filled cell is a core cell, all on
+    /// the middle sheet of the core column, running unbroken up from row 0.
+    /// </summary>
+    private static bool FreshDesignIsConnectedAndMinimal()
+    {
+        var d = new ForgeDesign(ForgeWeaponKind.Sword);
+        var cells = d.FilledCells().ToList();
+        if (cells.Count == 0) { Console.WriteLine("    a fresh design holds no core at all"); return false; }
+        if (cells.Any(c => c.Item1 != d.CoreColumn || c.Item3 != ForgeLayer.Middle || d.At(c.Item1, c.Item2, c.Item3)?.IsCore != true))
+        { Console.WriteLine($"    a fresh design holds {cells.Count} cell(s), not only its core column"); return false; }
+        // Rows 0 up to the count, each one filled, is a core with no gap in it.
+        return cells.Select(c => c.Item2).OrderBy(y => y).SequenceEqual(Enumerable.Range(0, cells.Count));
+    }
+
+    /// <summary>Beside the core, on either side, a block goes down.</summary>
+    private static bool PlaceTouchingTheCoreIsAccepted()
+    {
+        var d = new ForgeDesign(ForgeWeaponKind.Sword);
+        int col = d.CoreColumn;
+        return d.CanPlace(col - 1, 0, ForgeLayer.Middle) && d.TryPlace(col - 1, 0, ForgeLayer.Middle, ForgeMaterial.Iron)
+            && d.CanPlace(col + 1, 0, ForgeLayer.Middle) && d.TryPlace(col + 1, 0, ForgeLayer.Middle, ForgeMaterial.Iron)
+            && d.At(col - 1, 0, ForgeLayer.Middle) != null && d.At(col + 1, 0, ForgeLayer.Middle) != null;
+    }
+
+    /// <summary>The tip of a run of blocks comes off alone: nothing under it goes with it.</summary>
+    private static bool RemovingALeafPrunesNothingElse()
+    {
+        var d = new ForgeDesign(ForgeWeaponKind.Sword);
+        int col = d.CoreColumn;
+        int y = 0;
+        while (d.At(col, y, ForgeLayer.Middle) != null) y++;
+        if (!d.TryPlace(col, y, ForgeLayer.Middle, ForgeMaterial.Iron) || !d.TryPlace(col, y + 1, ForgeLayer.Middle, ForgeMaterial.Iron))
+        { Console.WriteLine($"    FLOOR: two blocks would not go down above the core at row {y}"); return false; }
+        int before = d.FilledCells().Count();
+        if (!d.TryRemove(col, y + 1, ForgeLayer.Middle, out var pruned)) return false;
+        return pruned.Count == 0 && d.At(col, y, ForgeLayer.Middle) != null && d.FilledCells().Count() == before - 1;
+    }
+
+    /// <summary>A print whose cell at the top corner touches nothing, as an old save could hold.</summary>
+    private static ForgeDesign WithLegacyIsland(out (int X, int Y) island)
+    {
+        var fresh = new ForgeDesign(ForgeWeaponKind.Sword);
+        var print = fresh.ToBlueprint();
+        island = (0, fresh.Height - 1);
+        print.Cells.Add(new ForgeCellData { X = island.X, Y = island.Y, Layer = ForgeLayer.Middle, Material = ForgeMaterial.Steel });
+        return new ForgeDesign(ForgeWeaponKind.Sword, print);
+    }
+
+    /// <summary>An island reopened from an old print stays through a removal far from it.</summary>
+    private static bool IslandSurvivesUnrelatedRemoval()
+    {
+        var d = WithLegacyIsland(out var island);
+        if (d.At(island.X, island.Y, ForgeLayer.Middle) == null)
+        { Console.WriteLine("    FLOOR: the old print's island did not come back with it"); return false; }
+        int col = d.CoreColumn;
+        int y = 0;
+        while (d.At(col, y, ForgeLayer.Middle) != null) y++;
+        if (!d.TryPlace(col, y, ForgeLayer.Middle, ForgeMaterial.Iron))
+        { Console.WriteLine($"    FLOOR: no block would go down above the core at row {y}"); return false; }
+        if (!d.TryRemove(col, y, ForgeLayer.Middle, out var pruned)) return false;
+        return !pruned.Contains((island.X, island.Y, ForgeLayer.Middle)) && d.At(island.X, island.Y, ForgeLayer.Middle) != null;
+    }
+
+    /// <summary>Taking the island's own cell takes that cell alone, and the core stays whole.</summary>
+    private static bool RemovingTheOnlyLegacyIslandCellRemovesJustThatCell()
+    {
+        var d = WithLegacyIsland(out var island);
+        int before = d.FilledCells().Count();
+        if (!d.TryRemove(island.X, island.Y, ForgeLayer.Middle, out var pruned)) return false;
+        return pruned.Count == 0 && d.At(island.X, island.Y, ForgeLayer.Middle) == null && d.FilledCells().Count() == before - 1;
+    }
+
+    /// <summary>
+    /// A column laid up through three shells of a helmet comes down with the inner block it
+    /// stands on, while an inner block beside it stays.
+    /// </summary>
+    private static bool RemovingAnArmourBlockBringsDownWhatItWasHoldingUp()
+    {
+        var d = new ArmourForgeDesign(ArmourPieceKind.Helmet);
+        int inner = d.LayerBox(0).MaxY, outer = d.LayerBox(1).MaxY, outmost = d.LayerBox(2).MaxY;
+        if (!d.TryPlace(0, inner, 0, ForgeMaterial.Iron) || !d.TryPlace(0, outer, 0, ForgeMaterial.Iron)
+            || !d.TryPlace(0, outmost, 0, ForgeMaterial.Iron) || !d.TryPlace(1, inner, 0, ForgeMaterial.Iron))
+        { Console.WriteLine("    FLOOR: a column through three shells and a block beside it would not go down"); return false; }
+        if (!d.TryRemove(0, inner, 0, out var pruned)) return false;
+        var fell = pruned.ToHashSet();
+        return fell.SetEquals(new[] { (0, outer, 0), (0, outmost, 0) })
+            && d.At(0, outer, 0) == null && d.At(0, outmost, 0) == null && d.At(1, inner, 0) != null;
+    }
+
     /// <summary>Runs the weapon forge and loot checks and prints a summary. Returns the number of failures.</summary>
     public static int RunForgeChecks()
     {
         var failures = 0;
+        var forge = new ForgeChecks();
+        var cases = new Cases();
 
         failures += Check("a fresh design starts with a connected core and nothing else",
             FreshDesignIsConnectedAndMinimal);
         failures += Check("a block touching the core can be placed",
             PlaceTouchingTheCoreIsAccepted);
         failures += Check("a block touching nothing cannot be placed",
-            PlaceTouchingNothingIsRejected);
+            forge.TopCornerRefusesPlacement);
         failures += Check("an already-filled cell (the core) refuses a second placement",
-            PlaceOverAFilledCellIsRejected);
+            forge.CoreColumnRefusesPlacement);
         failures += Check("placement chains transitively away from the core",
-            PlaceChainsTransitivelyAwayFromTheCore);
+            forge.HandleCellsEndBelowRowSix);
         failures += Check("the starting handle takes the material you are holding, and keeps it through a reopen",
-            FreshDesignStartsInTheCarriedMaterial);
+            forge.CoreRepaintsButStays);
         failures += Check("the core cannot be removed",
-            CoreCannotBeRemoved);
+            forge.CoreCannotBeRemoved);
         failures += Check("removing a bridge cell prunes everything stranded beyond it",
-            RemovingABridgeCellPrunesWhatItStranded);
+            forge.RemovalCascadesToSupportedBlocks);
         failures += Check("removing a leaf prunes nothing else",
             RemovingALeafPrunesNothingElse);
         failures += Check("a pre-existing disconnected island (a legacy blueprint reopened) survives an unrelated removal",
@@ -277,45 +369,45 @@ public static partial class PhysicsSelfTest
         failures += Check("removing a cell from a pre-existing disconnected island only removes that one cell",
             RemovingTheOnlyLegacyIslandCellRemovesJustThatCell);
         failures += Check("damage and durability only ever come from their own zone",
-            ArchetypeProfilesMapEachZoneOwnedByItsKind);
+            forge.DamageNeedsBladeDurabilityGrowsWithHandle);
         failures += Check("sword and axe map to themselves; both spear kinds - and legacy mace - make spears",
-            ResolveArchetypeMapsKindsToZones);
+            forge.ArchetypeFollowsWeaponKind);
         failures += Check("the axe's handle is a column strip on the left, not a row band at the bottom",
-            AxeHandleIsAColumnStripOnTheLeft);
+            forge.AxeHandleGrowsSideways);
         failures += Check("a saved blueprint reopens in the forge with exactly the same filled cells",
-            BlueprintReopensWithTheSameFilledCells);
+            forge.ItemRoundTripKeepsCells);
         failures += Check("editing a saved design keeps its identity and overrides, updating only what the forge owns",
-            LoadIntoEditsAnExistingItemInPlace);
+            forge.ReforgeKeepsIdentity);
         failures += Check("re-saving an edited design never compounds the height-speed slowdown",
-            ResavingAnEditedDoesNotCompoundHeightSpeed);
+            forge.OversizedWeaponKeepsAttackSpeed);
         failures += Check("a blueprint round-trips the exact same filled cells",
-            BlueprintRoundTripsTheFilledCells);
+            forge.BlueprintMatchesCells);
         failures += Check("a finished design becomes an item carrying the same stats and shape",
-            FinishMintsAnItemWithTheSameStatsAndShape);
+            forge.ItemDefinitionMatchesDesign);
         failures += Check("applying a forge style to a plain weapon and saving it preserves its shape",
-            ApplyToSelectedPreservesAPlainWeaponsShape);
+            forge.SecondItemSavesUnderOwnId);
         failures += Check("styling and saving a new weapon does not corrupt an unrelated item sharing its generated id",
-            ApplyToSelectedDoesNotSynthesiseAnIdAndClobberAnUnrelatedItem);
+            forge.ForgedCopyDoesNotOverwriteOriginal);
         failures += Check("the model builder places each cell at its mapped voxel",
-            BuilderPlacesTheShapeAtTheMappedPositions);
+            forge.ModelPlacesHandleAndBlade);
         failures += Check("a cell can be placed behind or in front of one that already fills that column",
-            ALayerCanReachSideways);
+            forge.BlocksStackAcrossLayers);
         failures += Check("a layer with no depth or in-plane neighbour cannot be placed",
-            AlayerCanReachSidewaysRejectsIsolatedPlacement);
+            forge.FrontCornerRefusesPlacement);
         failures += Check("removing a cell prunes what depended on it through the depth axis too",
-            PruningFollowsTheDepthAxis);
+            forge.RemovalCarriesLayerCells);
         failures += Check("damage sums across every filled layer at a position, not just one",
-            MultipleLayersAtTheSamePositionAddDamage);
+            forge.ThickeningRaisesDamage);
         failures += Check("a cell's layer defaults to Middle when not specified",
-            DefaultLayerIsMiddle);
+            forge.CellDataDefaultsToMiddleLayer);
         failures += Check("back, middle and front map to three distinct, non-overlapping voxel ranges",
-            DepthRangesAreDistinctAndOrdered);
+            forge.ModelFillsThreeLayers);
 
         // The loot checks are part of this group, so their failures count in the forge summary.
         failures += Check("a drop is exactly an item the Gamemaker made - its name, its rarity and its numbers, never a variant",
-            DropsAreTheMakersItemsExactly);
+            forge.LootDropsMatchForgedFiles);
         failures += Check("an item comes up in rolled loot as often as the rarity its maker gave it",
-            ChosenTemplateHonoursItsRarity);
+            cases.RaritySpread);
 
         Console.WriteLine(failures == 0 ? "All forge checks passed." : $"{failures} forge check(s) FAILED.");
         return failures;
@@ -328,30 +420,33 @@ public static partial class PhysicsSelfTest
     public static int RunArmourForgeChecks()
     {
         var failures = 0;
+        var cases = new Cases();
+        var villagers = new SelfTestCases();
+        var shells = new TestCases();
         failures += Check("mixing materials in a piece of armour pays a little, leaves a single material alone, and never climbs a tier",
-            MixedMaterialIsRecognisedAndPricedSoftly);
+            cases.ArmourMixRating);
         failures += Check("a worn boot keeps its sole, which the rig canvas has no room for until it is lifted",
-            WornBootKeepsItsSoleUntilLifted);
+            cases.BootSoleSurvivesLift);
         failures += Check("a change to the armour rule reaches the piece already on the player's back, not just the one in the library",
-            RecomputeDynamicArmourRefreshesTheWornPiece);
+            cases.WornPieceRatedOnLoad);
         failures += Check("every drawn piece of armour is worth what its own blocks say, so a change to the rule reaches the pieces already forged",
-            EveryForgedArmourItemCarriesItsBlockToShapeCountAndLayerCount);
+            cases.DrawnPiecesMatchBlocks);
         failures += Check("the shells tile every position around the body exactly once, and never the body itself",
-            ArmorShellsTileExactlyTheBodyVolumesOuterSurface);
+            cases.HelmetBodyHasNoLayer);
         failures += Check("each shell sits one voxel further out than the last, on all six sides",
-            ArmorShellsGrowOneVoxelAtATimeOnEveryFacing);
+            cases.HelmetLayersGrowByOne);
         failures += Check("the neck opening keeps only a two-deep rim of the underside buildable",
-            ArmorShellsSealTheNeckOpeningOntoARim);
+            cases.HelmetUndersideEditable);
         failures += Check("each piece opens at the ends a limb passes through, and is closed at the others",
-            EachPieceOpensWhereItsLimbPasses);
+            cases.SideRimsEditable);
         failures += Check("every piece wraps its own body part and lands in its own equipment slot",
-            EachPieceWrapsItsOwnBodyPartOntoItsOwnSlot);
+            cases.PieceKindsHaveOwnSlotAndBody);
         failures += Check("the innermost shell places freely; an outer shell block needs something to hold it",
-            OnlyTheInnermostShellPlacesFreely);
+            cases.OuterLayerNeedsInner);
         failures += Check("removing a block brings down what it was holding up, and nothing else",
             RemovingAnArmourBlockBringsDownWhatItWasHoldingUp);
         failures += Check("an edge block is the same block whichever face it is reached from",
-            TheForgeIsOneArmourModelAcrossEveryFace);
+            cases.FacesShareCornerCell);
         failures += Check("every face grid maps onto its own shell and nowhere else",
             CanvasWalkingRound);
         failures += Check("armour and weight both come straight from what was built",
@@ -375,37 +470,37 @@ public static partial class PhysicsSelfTest
         failures += Check("the waist twists WITH the sword arm through a swing, a little ahead of it",
             TheWaistLeadsABladeThroughCentre);
         failures += Check("all five villager bodies pass the delivered avatar validation",
-            AllFiveVillagerBodiesPassValidation);
+            villagers.VillagerBodiesAreDistinct);
         failures += Check("the armour forge's material list fits its panel however many materials exist",
-            ArmourForgeMaterialListFitsItsPanel);
+            villagers.ForgeMaterialListScrolls);
         failures += Check("every shipped villager design names the trade it fills",
-            EveryVillagerDesignNamesItsTrade);
+            villagers.ShippedVillagersHaveTrades);
         failures += Check("winding up the view distance loads the new ground where you stand",
-            RaisingViewDistanceLoadsTheNewGround);
+            villagers.WidestRungWidensWorld);
         failures += Check("view distance climbs the ladder to 6 km, and survives the save",
-            ViewDistanceClimbsTheLadderAndSurvivesTheSave);
+            villagers.ViewLadderIsConsistent);
         failures += Check("every villager material's block colour matches its own swatch",
-            VillagerMaterialColoursMatchTheirSwatches);
+            villagers.PainterSwatchesMatchBlocks);
         failures += Check("the villager sets transcribed clean and pass their delivered budgets",
-            VillagerSetsTranscribeCleanWithinBudget);
+            villagers.VillagerArmourSetsAreWearable);
         failures += Check("the villager wardrobe seeds once into the item library",
-            VillagerWardrobeSeedsOnce);
+            villagers.VillagerOutfitsAreSeeded);
         failures += Check("the Miner's set is four legal, supported, leather-and-iron pieces, and the forge refuses nothing in it",
-            MinersSetIsLegalAndSupported);
+            villagers.MinersSetIsForgeLegal);
         failures += Check("the Miner's boots are drawn around the foot they are worn on, and would not fit the foot behind it",
-            MinersBootsFitTheFootTheyAreWornOn);
+            villagers.BootsRegisteredOnFoot);
         failures += Check("coverage measures the innermost shell only, so outer bulk cannot fake protection",
-            ArmourCoverageCapsAtOneOverTheHostileHits);
+            villagers.CoverageHeldAcrossLayers);
         failures += Check("a saved piece reopens with exactly the same blocks",
-            ArmourBlueprintRoundTripsTheGrid);
+            villagers.DesignRoundTrips);
         failures += Check("forging writes armour, weight and the shape onto the item, and cloning keeps them",
-            ApplyFinishAndCloneTravelTogether);
+            villagers.ForgedItemCarriesStats);
         failures += Check("the avatar's hard hat imports as a legal, fully supported helmet across several shells",
-            AvatarHardHatImportsAsALegalAdvancedArmourHelmet);
+            villagers.HardHatIsValid);
         failures += Check("every armour slot has geometry to show, forged or not",
-            EveryWornSlotBuildsAHeldPaneGeometry);
+            shells.ArmourShellsAreEditable);
         failures += Check("a real piece lands in a sane balance range, so the per-block rates stay calibrated",
-            TheReferenceSetLandsBetweenALeatherAndASkysteel);
+            shells.HardHatMatchesArmourRate);
 
         // The leg armour failures are added before the summary is printed, so the count shown
         // already includes them.

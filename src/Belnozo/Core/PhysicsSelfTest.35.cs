@@ -40,22 +40,24 @@ public static partial class PhysicsSelfTest
     {
         // Each Check adds to the total, so the sum is the failure count; the editor checks'
         // failures are included too.
-        return Check("the square paves up to a building, and never over its floor", SquareChecks.SquarePavesUpToABuilding)
-            + Check("a village street holds the village's level instead of climbing out of it", SquareChecks.AStreetHoldsTheVillagesLevel)
-            + Check("a building's paved doorstep never swallows a hand-drawn street", SquareChecks.ABuildingsGroundNeverSwallowsAStreet)
-            + Check("a planted tree grows even where a building banned trees", SquareChecks.ATreeGrowsWhereABuildingBannedThem)
-            + Check("a building's yard is surfaced on the door side only", SquareChecks.ABuildingsYardIsSurfacedOnTheDoorSideOnly)
-            + Check("a village street is surfaced like a road, not one flat colour", SquareChecks.AVillageStreetIsSurfacedLikeADirtRoad)
-            + Check("the square fills around what a layout drew, rather than over it", SquareChecks.TheSquareFillsAroundWhatALayoutDrew)
-            + Check("a road between villages ends where the village's own road does", SquareChecks.ARoadStopsWhereTheVillagesRoadEnds)
-            + Check("every building in a layout is built, including on the square", SquareChecks.AllBuildingsIncludingTheSquareAreBuilt)
-            + Check("a roof the shell cannot describe is kept, not replaced", SquareChecks.ANonPrimaryRoofIsKeptNotReplaced)
-            + Check("a full village of real buildings fits the renderer's budget", SquareChecks.AFullVillageOfRealBuildingsFitsTheRenderer)
-            + Check("spawn chances decide which layout a village gets", SquareChecks.SpawnChancesDecideWhichLayoutAVillageGets)
-            + Check("neighbouring villages avoid repeating a layout", SquareChecks.NeighbouringVillagesAvoidRepeatingALayout)
-            + Check("the cursor lands on the plane point it is over", SquareChecks.TheCursorLandsOnThePlanePointItIsOver)
-            + Check("a layout survives being saved and reopened", SquareChecks.ALayoutSurvivesBeingSavedAndReopened)
-            + Check("a laid-out building lands where the layout put it", SquareChecks.ALaidOutBuildingLandsWhereTheLayoutPutsIt)
+        var cases = new TestCases();
+        var game = new GameChecks();
+        return Check("the square paves up to a building, and never over its floor", cases.PlazaPavesYardsButNotFloors)
+            + Check("a village street holds the village's level instead of climbing out of it", cases.StreetWithoutLayoutsIsPlanned)
+            + Check("a building's paved doorstep never swallows a hand-drawn street", cases.RoadPaintsOnlyItsDrawnTile)
+            + Check("a planted tree grows even where a building banned trees", cases.VillageTreeSkipsClaimedGround)
+            + Check("a building's yard is surfaced on the door side only", cases.DoorstepBlendsIntoYard)
+            + Check("a village street is surfaced like a road, not one flat colour", cases.StreetSurfaceVaries)
+            + Check("the square fills around what a layout drew, rather than over it", cases.PlazaKeepsDrawnBuildings)
+            + Check("a road between villages ends where the village's own road does", cases.StreetEndMeetsHighway)
+            + Check("every building in a layout is built, including on the square", cases.FullLayoutKeepsEveryBuilding)
+            + Check("a roof the shell cannot describe is kept, not replaced", cases.ImportedBuildingsKeepTheirRoofs)
+            + Check("a full village of real buildings fits the renderer's budget", cases.VillageFitsQuadBudget)
+            + Check("spawn chances decide which layout a village gets", cases.LayoutChanceIsHonoured)
+            + Check("neighbouring villages avoid repeating a layout", game.SettlementLayoutsVary)
+            + Check("the cursor lands on the plane point it is over", game.ForgeScreenPlaneRoundTrips)
+            + Check("a layout survives being saved and reopened", game.LayoutLibraryNamesAndPersists)
+            + Check("a laid-out building lands where the layout put it", game.StructureBuildsWhereDrawn)
             + RunSettlementEditorChecks();
     }
 }

@@ -130,29 +130,32 @@ public static partial class PhysicsSelfTest
     /// </summary>
     public static int RunRangedChecks()
     {
+        var game = new GameChecks();
+        var ranged = new RangedChecks();
+        var held = new Checks();
         int ammoAndBows = 0
-            + Check("a stack pours into the bag, splits without re-merging, and counts true", Check_ammo_stacks_split_and_count)
-            + Check("ammo wears on no body slot, however it is pushed there", Check_ammo_wears_on_no_body_slot)
-            + Check("the bow's grid holds the string's ground: three columns behind, three rows past each end", Check_bow_grid_holds_string_ground)
-            + Check("every block on a bow raises damage AND durability; a musket splits stock from barrel", Check_bow_blocks_raise_damage_and_durability)
-            + Check("the built-in ranged designs assemble under the forge's own rules", Check_builtin_ranged_designs_assemble)
-            + Check("a ranged weapon never swings - its trigger is the aim", Check_ranged_weapon_never_swings)
-            + Check("an arrow flies from the bag: one round per shot, an arc in the air, a hit that knocks", Check_arrow_flies_from_the_bag)
-            + Check("an enemy shoots the player, never its own kin, and the player never shoots back into itself", Check_enemy_shoots_player_not_kin)
-            + Check("a shot grazing a slim enemy lands, a wide one still misses, and a wolf's box is untouched", Check_shot_grazing_slim_enemy_lands)
-            + Check("a swung blade gets no aim forgiveness - shooting only", Check_swung_blade_gets_no_aim_forgiveness)
-            + Check("an aiming person brings the WEAPON up, not just the arms", Check_aiming_person_raises_the_weapon)
-            + Check("an enemy's shot leaves the gun, not the top of its head", Check_enemy_shot_leaves_the_gun)
-            + Check("one enemy person spotting the player brings the whole camp", Check_spotting_enemy_brings_the_camp)
-            + Check("an enemy shoots UPWARD at a player above it, and leads the drop", Check_enemy_shoots_upward_and_leads_drop)
-            + Check("a plain arrow carries FLAT: near level at twenty metres, the arc only after", Check_plain_arrow_carries_flat)
-            + Check("the musket lives by its ramrod: no shot unloaded, R takes two seconds and a ball, no shove on the hit", Check_musket_lives_by_its_ramrod)
-            + Check("a shot spends a point of the forged weapon's durability, and a spent weapon refuses", Check_shot_spends_durability);
+            + Check("a stack pours into the bag, splits without re-merging, and counts true", game.ArrowsStack)
+            + Check("ammo wears on no body slot, however it is pushed there", game.AmmoCannotBeEquipped)
+            + Check("the bow's grid holds the string's ground: three columns behind, three rows past each end", game.BowDesignLeavesRoomForString)
+            + Check("every block on a bow raises damage AND durability; a musket splits stock from barrel", game.ForgeMaterialsChangeStats)
+            + Check("the built-in ranged designs assemble under the forge's own rules", game.SeedDesignsBecomeItems)
+            + Check("a ranged weapon never swings - its trigger is the aim", game.BowDoesNotSwing)
+            + Check("an arrow flies from the bag: one round per shot, an arc in the air, a hit that knocks", game.ArrowsFlyAndHit)
+            + Check("an enemy shoots the player, never its own kin, and the player never shoots back into itself", game.ArcherShootsPlayer)
+            + Check("a shot grazing a slim enemy lands, a wide one still misses, and a wolf's box is untouched", game.GrazingShotsHitPeople)
+            + Check("a swung blade gets no aim forgiveness - shooting only", game.SwingArcUsesTrueWidth)
+            + Check("an aiming person brings the WEAPON up, not just the arms", game.CarryStylesMatch)
+            + Check("an enemy's shot leaves the gun, not the top of its head", ranged.MusketBallLeavesTheBarrel)
+            + Check("one enemy person spotting the player brings the whole camp", ranged.ShoutRalliesCompanions)
+            + Check("an enemy shoots UPWARD at a player above it, and leads the drop", ranged.ArchersLeadAndMusketsAimStraight)
+            + Check("a plain arrow carries FLAT: near level at twenty metres, the arc only after", ranged.ArrowFliesFlat)
+            + Check("the musket lives by its ramrod: no shot unloaded, R takes two seconds and a ball, no shove on the hit", ranged.MusketReloadsAndHits)
+            + Check("a shot spends a point of the forged weapon's durability, and a spent weapon refuses", ranged.BowWearsOutWithUse);
         int spearsAndPoses = ammoAndBows
-            + Check("the spear replaced the mace: half the canvas, and the old designs still open", Check_spear_replaced_the_mace)
-            + Check("a thrown spear leaves the hand, plants itself, and comes back with E", Check_thrown_spear_plants_and_returns)
-            + Check("a thrown spear is nobody's until it is pulled back out of the ground", Check_thrown_spear_is_nobodys)
-            + Check("dropping a spear is not throwing it - a drop is ordinary ground loot", Check_dropped_spear_is_ground_loot)
+            + Check("the spear replaced the mace: half the canvas, and the old designs still open", ranged.MaceForgesAsWideSpear)
+            + Check("a thrown spear leaves the hand, plants itself, and comes back with E", ranged.ThrownSpearCanBeRetrieved)
+            + Check("a thrown spear is nobody's until it is pulled back out of the ground", ranged.SpearThrownFromEveryHeldState)
+            + Check("dropping a spear is not throwing it - a drop is ordinary ground loot", ranged.DroppedSpearLandsAsDrop)
             + Check("a spear in flight strikes what it passes through and flies on, robbed of its pace", Check_spear_in_flight_strikes_through)
             + Check("a short barrel makes a pistol: the half-zone boundary, the muzzle, and the quicker reload", Check_short_barrel_makes_a_pistol)
             + Check("a faster arrow hits harder and shoves further, in exact proportion", Check_faster_arrow_hits_harder)
@@ -165,23 +168,23 @@ public static partial class PhysicsSelfTest
             + Check("a shooting creature's arms leave the walk cycle outright, and come back after", AimingArmIgnoresTheWalk)
             + Check("the arm the RENDERER draws holds the aim, and the weapon hangs off that arm", DrawnArmHoldsTheAim)
             + Check("an aiming creature's arms EASE into a special attack and back out, never snapping", AimFadesUnderAClip)
-            + Check("a weapon's release point is the shape its own painter paints, stock or forged", Check_release_point_is_painted_shape);
+            + Check("a weapon's release point is the shape its own painter paints, stock or forged", ranged.ReleaseMatchesModel);
         return spearsAndPoses
-            + Check("the recoil bump drags the arms back and eases out of it, sharp then soft", Check_recoil_bump_drags_arms_back)
+            + Check("the recoil bump drags the arms back and eases out of it, sharp then soft", ranged.RecoilKicksArms)
             + Check("a creature's weapon hand rides the arm that holds it, not the trunk", HeldBladeFollowsTheArm)
-            + Check("a creature's ball leaves the end of ITS barrel, and a longer barrel puts it further out", Check_ball_leaves_the_barrel_end)
-            + Check("turn a creature round and its muzzle turns with it, and aim up and the muzzle rises", Check_muzzle_turns_and_rises)
-            + Check("aim up and the WEAPON ITSELF turns, not just the fist carrying it", Check_weapon_turns_with_aim)
-            + Check("a creature's arrow leaves the CENTRE of its bow, not its chest", Check_arrow_leaves_bow_centre)
+            + Check("a creature's ball leaves the end of ITS barrel, and a longer barrel puts it further out", ranged.MuzzleReadsDesign)
+            + Check("turn a creature round and its muzzle turns with it, and aim up and the muzzle rises", ranged.MuzzleTurnsWithBody)
+            + Check("aim up and the WEAPON ITSELF turns, not just the fist carrying it", ranged.WeaponFollowsAim)
+            + Check("a creature's arrow leaves the CENTRE of its bow, not its chest", ranged.ArrowLeavesBowMiddle)
             + Check("every weapon the bench can hand a creature is drawn in its fist, tipped toward the ground, and a spear leaves the point", Check_every_bench_weapon_drawn_in_fist)
             + Check("a THROWN SPEAR leaves the middle of the spear the running game drew (the point that spear in the air is drawn about)", Check_thrown_spear_leaves_drawn_middle)
             + Check("a creature's weapon and its shot are folded with the very clip the body is", Check_weapon_and_shot_folded_with_body)
             + Check("a creature shooter fires from the muzzle, and one with no hands never fires at all", Check_creature_shooter_fires_from_muzzle)
-            + Check("a big creature's gun stays a gun, never fires from past you, and never through a wall", Check_big_creature_gun_stays_a_gun)
-            + Check("an ordinary tall shooter still shoots you at fighting range, and at point-blank its barrel is past you and its fists are not", Check_tall_shooter_at_fighting_range)
-            + Check("a creature handed a bow, a musket or a spear shoots it - plain arrows, lead balls, its spear - with no end to them, and reloads a musket as the player does", Check_creature_shoots_handed_weapons)
-            + Check("a creature with a shot lined up for its bow or musket stands its ground and never swings it, while a spear-carrier closes and thrusts", Check_creature_with_shot_stands_ground)
-            + Check("a creature reloads a musket with the player's own reload - gun stood on end, the other hand patting the muzzle - and lets go of a spear it throws", Check_creature_reloads_like_player)
-            + Check("a creature at the aim holds a bow and a gun as the player does - the other hand on the bow's grip or under the barrel, reached for from its own shoulder, the arms turned and the body bent into the shot", Check_creature_holds_bow_and_gun_like_player);
+            + Check("a big creature's gun stays a gun, never fires from past you, and never through a wall", held.GiantBarrelGuard)
+            + Check("an ordinary tall shooter still shoots you at fighting range, and at point-blank its barrel is past you and its fists are not", held.PointBlankCreature)
+            + Check("a creature handed a bow, a musket or a spear shoots it - plain arrows, lead balls, its spear - with no end to them, and reloads a musket as the player does", held.HeldRangedWeapons)
+            + Check("a creature with a shot lined up for its bow or musket stands its ground and never swings it, while a spear-carrier closes and thrusts", held.RangedStandOff)
+            + Check("a creature reloads a musket with the player's own reload - gun stood on end, the other hand patting the muzzle - and lets go of a spear it throws", held.GunHeldAndReloaded)
+            + Check("a creature at the aim holds a bow and a gun as the player does - the other hand on the bow's grip or under the barrel, reached for from its own shoulder, the arms turned and the body bent into the shot", held.OffHandReachesWeapon);
     }
 }

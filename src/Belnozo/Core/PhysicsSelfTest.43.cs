@@ -787,7 +787,7 @@ public static partial class PhysicsSelfTest
                     // Before any interaction, none of the nearby pieces may read open. Otherwise
                     // the later open check would prove nothing.
                     if (furniture.Near(player.Position, keeper.OpenInteriorChestCells(player.Position), null)
-                         .Any(prop => prop.Open))
+                         .Any(prop => prop.Item3))
                     {
                         Console.WriteLine("    the chest reads open before it was ever interacted with");
                         return false;
@@ -850,7 +850,7 @@ public static partial class PhysicsSelfTest
                     // The opened chest's own furniture piece must be drawn, and drawn open.
                     var openPieces = furniture.Near(player.Position,
                                                      keeper.OpenInteriorChestCells(player.Position), null)
-                                               .Where(p => p.AssetId == "loot_chest_common")
+                                               .Where(p => p.Item1 == "loot_chest_common")
                                                .ToList();
                     if (openPieces.Count == 0)
                     {
@@ -858,7 +858,7 @@ public static partial class PhysicsSelfTest
                             "    the opened chest's own furniture piece is not drawn at all");
                         return false;
                     }
-                    if (!openPieces.Any(p => p.Open))
+                    if (!openPieces.Any(p => p.Item3))
                     {
                         Console.WriteLine(
                             "    the chest was opened but every drawn piece still reads closed - " +
@@ -1154,10 +1154,10 @@ public static partial class PhysicsSelfTest
                     new World.Features.DungeonFeature(
                         dungeon,
                         DungeonLayout.Assemble(dungeon, r => r.Ref == hall.Id ? hall : null),
-                        hallMinX: 9950, hallMinZ: 9950,
-                        sizeX: 120,
-                        lit: false,
-                        whole: false),
+                        siteX: 9950, siteZ: 9950,
+                        groundY: 120,
+                        instance: false,
+                        reachable: false),
                     player);
 
                 // One frame, so the staggered spawn actually materialises.

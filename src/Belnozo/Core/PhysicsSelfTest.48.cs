@@ -2,6 +2,7 @@ using System.Numerics;
 using System.Text.Json;
 using System.IO.Compression;
 using Belnozo.Entities;
+using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
 
@@ -146,233 +147,283 @@ public static partial class PhysicsSelfTest
     public static int RunResourceChecks()
     {
         int failures = 0;
-        failures += Check("only fallen timber is wood - a standing trunk yields nothing", () =>
-        {
-            var world = FlatWorld();
-            world.SetTree(1, 32, 2, HalfGrown(), TreeKind.Meadowlark,
-                new Int3(3, GroundLayer + 1, 3));
-            // The harvest aims at a canopy block of a standing tree. It must yield nothing and
-            // leave the canopy in place.
-            var found = TreeGathering.Harvest(world, 1, new Int3(4, GroundLayer + 5, 8),
-                new Int3(0, -1, 0), PhysicsCheck.Defs());
-            return found.Total == 0 &&
-                   world.GetBlock(4, GroundLayer + 5, 8) is Blocks.TreeCanopy;
-        });
+        var cases = new Cases();
+        var people = new Checks();
+        failures += Check("only fallen timber is wood - a standing trunk yields nothing", ResourceSpotsYieldTheirMaterial);
 
-        failures += Check("gathering a log leaves the tree beside it standing", () =>
-        {
-            var world = FlatWorld();
-            world.TryFellTree(1, 32, new Int3(3, GroundLayer + 1, 3), TreeKind.Meadowlark,
-                3f, Vector3.UnitX, out var fallen);
-            if (fallen is null)
-                return false;
-            // Picks the first block of the fallen tree that is still a trunk. Chopping it must not
-            // touch the standing trunk at (3, GroundLayer+1, 3).
-            var trunk = fallen.Rest.Select(r => r.Block)
-                .First(b => world.GetBlock(b.X, b.Y, b.Z) is Blocks.TreeTrunk);
-            Chop(world, trunk);
-            return world.GetBlock(3, GroundLayer + 1, 3) is Blocks.TreeTrunk;
-        });
+        failures += Check("gathering a log leaves the tree beside it standing", GatheringTakesTheFallenLog);
 
         failures += Check("a worked rock goes grey, pays out, and cannot be worked twice", () =>
         {
-            var world = FlatWorld();
-            var rock = new Int3(6, GroundLayer, 6);
-            world.PlaceBlock(rock, Blocks.Stone);
-            Chop(world, rock);
-            // Work pays CopiesPerSeam in total and turns the rock to Rubble at once. A second Work
-            // at the same instant must pay 0.
-            var first = RockWorking.Work(world, RockSeams, rock, PhysicsCheck.Defs(), 1, 0f);
-            bool greyAtOnce = world.GetBlock(rock) is Blocks.Rubble;
-            // Worked again before it has grown back: nothing more.
-            var second = RockWorking.Work(world, RockSeams, rock, PhysicsCheck.Defs(), 1, 0f);
-            return first.Total == RockWorking.CopiesPerSeam &&
-                   second.Total == 0 && greyAtOnce;
+            var world = new Diggings();
+            var keeper = new ResourceKeeper(world);
+            var (player, _) = WithGround();
+            world.SetBlock(6, 64, 6, BlockType.OreCopper);
+            // Working pays the ore and turns the rock to its worked-out grey at once. A second
+            // work on the same rock before it has grown back must pay nothing.
+            var first = keeper.GatherAt(player, (6, 64, 6));
+            bool greyAtOnce = world.GetBlock(6, 64, 6) == BlockType.OreSpent;
+            var second = keeper.GatherAt(player, (6, 64, 6));
+            return first is { } paid && paid.Material == ForgeMaterial.CopperOre && paid.Landed.Kept > 0 &&
+                   player.MaterialCount(ForgeMaterial.CopperOre) == paid.Landed.Kept &&
+                   second is null && greyAtOnce;
         });
 
         failures += Check("a harvest a full bag cannot take lands at the player's feet, all of it", () =>
         {
-            var player = new PlayerController { Position = new Vector3(20f, GroundY, 20f) };
-            var inv = new Inventory();
-            // Fills each of the SlotCount slots with a different placeable block at a full stack,
-            // so no slot has room for anything gathered.
-            for (int i = 0; i < Inventory.SlotCount; i++)
-                inv.TryAdd(Blocks.Placeable[i], Inventory.StackCap);
-
-            // With every slot filled to StackCap the bag takes none of this. Wood handed over at
-            // Elapsed 0 comes back as the five dropped, and copper handed over at Elapsed 12 comes
-            // back as none. Both deliveries still count as in flight, two in all, and neither is
-            // marked Drop.
-            var dropped = HarvestDelivery.Deliver(inv, [(ItemId.Wood, 5)], Elapsed: 0f);
-            var died = HarvestDelivery.Deliver(inv, [(ItemId.Copper, 5)], Elapsed: 12f);
-
-            return dropped == 5 && inv.CountOf(ItemId.Wood) == 0 &&
-                   died == 0 && inv.CountOf(ItemId.Copper) == 0 &&
-                   HarvestDelivery.InFlightCount == 2
-                   && HarvestDelivery.All.All(d => !d.Drop);
+            var world = new Diggings();
+            var keeper = new ResourceKeeper(world);
+            var (player, floor) = WithGround();
+            // Every square of the bag holds a weapon of its own, so nothing gathered can stack in.
+            Ballast(player, 30);
+            if (!player.Inventory.IsFull)
+            {
+                Console.WriteLine("    the bag was not actually full, so this proves nothing");
+                return false;
+            }
+            world.SetBlock(6, 64, 6, BlockType.OreIron);
+            var got = keeper.GatherAt(player, (6, 64, 6));
+            // The bag takes none of it, and all that was paid is on the ground, none destroyed.
+            return got is { } g && g.Landed.Kept == 0 && g.Landed.Dropped > 0 &&
+                   player.MaterialCount(ForgeMaterial.IronOre) == 0 &&
+                   Everywhere(player, floor, ForgeMaterial.IronOre) == g.Landed.Dropped;
         });
 
         failures += Check("a rock comes back on its own clock, and not before", () =>
         {
-            var world = FlatWorld();
-            var rock = new Int3(6, GroundLayer, 6);
-            world.PlaceBlock(rock, Blocks.Stone);
-            Chop(world, rock);
-            RockWorking.Work(world, RockSeams, rock, PhysicsCheck.Defs(), 1, 0f);
+            var world = new Diggings();
+            var keeper = new ResourceKeeper(world);
+            var (player, _) = WithGround();
+            world.SetBlock(6, 64, 6, BlockType.OreCopper);
+            keeper.GatherAt(player, (6, 64, 6));
 
-            // At RegrowsAt + 1 the rock must still be Rubble. That shows regrowth waits on
-            // RespawnDelay and not only on RegrowsAt.
-            int before = RockWorking.Regrow(world, RockSeams,
-                RockWorking.RegrowsAt + 1f, RockSeams.Count);
-            bool stillGrey = world.GetBlock(rock) is Blocks.Rubble;
+            // Copper waits its kind's default, unless the place was given a patience of its own.
+            float clock = keeper.RemainingAt(6, 64, 6) ?? 0f;
+            float wanted = ResourceSpots.PatienceAt(6, 64, 6) ?? ResourceSpots.DefaultRespawnSeconds(ResourceKind.Copper);
+            // A second short of its clock the rock must still be grey.
+            keeper.Update(clock - 1f);
+            bool stillGrey = world.GetBlock(6, 64, 6) == BlockType.OreSpent && keeper.IsWorked(6, 64, 6);
 
-            // The second call runs past RespawnDelay plus RegrowsAt. Exactly the one seam worked
-            // at time 0 should come back, and it comes back as Stone, not Rubble.
-            int after = RockWorking.Regrow(world, RockSeams,
-                RockWorking.RespawnDelay + RockWorking.RegrowsAt + 1f, RockSeams.Count);
-            return before == 0 && stillGrey && after == 1 &&
-                   world.GetBlock(rock) is Blocks.Stone;
+            // Past its clock it comes back as the ore it was, not as the grey rock.
+            keeper.Update(2f);
+            return clock == wanted && stillGrey &&
+                   world.GetBlock(6, 64, 6) == BlockType.OreCopper && !keeper.IsWorked(6, 64, 6);
         });
 
         failures += Check("a rebuilt instance does not hand back a seam whose timer is running", () =>
         {
-            var world = FlatWorld();
-            var rock = new Int3(6, GroundLayer, 6);
-            world.PlaceBlock(rock, Blocks.Stone);
-            Chop(world, rock);
-            RockWorking.Work(world, RockSeams, rock, PhysicsCheck.Defs(), 1, 0f);
+            var world = new Diggings();
+            var keeper = new ResourceKeeper(world);
+            var (player, _) = WithGround();
+            world.SetBlock(6, 64, 6, BlockType.OreCopper);
+            world.SetBlock(9, 64, 6, BlockType.OreCopper);
+            keeper.GatherAt(player, (6, 64, 6));
+            keeper.Update(30f);
 
-            var reloaded = new List<RockNode>();
-            int restored = 0;
-            // Every seam is rebuilt from its saved WorkedAt and Dug. Only the one worked keeps a
-            // WorkedAt other than Sound, and the copies handed back must equal CopiesPerSeam, so a
-            // running timer is not reset by a reload.
-            foreach (var node in RockSeams.Select(s => s.Node!))
-                restored += RockWorking.Rebuild(node.X, node.Z, 1,
-                    loaded: true, node.WorkedAt, node.Dug, reloaded);
+            // The save is written and read into a new keeper over the same ground, as a reload does.
+            var saved = new List<SavedResource>();
+            keeper.CaptureTo(saved);
+            var reloaded = new ResourceKeeper(world);
+            reloaded.RestoreFrom(saved.Select(s =>
+                new SavedResource { X = s.X, Y = s.Y, Z = s.Z, Block = s.Block, Remaining = s.Remaining }));
 
-            return restored == RockWorking.CopiesPerSeam &&
-                   reloaded.Count == RockSeams.Count &&
-                   reloaded.Count(n => n.WorkedAt != RockWorking.Sound) == 1 &&
-                   reloaded.Count(n => n.IsWorked) == RockWorking.CopiesPerSeam;
+            // Only the seam worked keeps a clock, and it keeps the time it had left, so a running
+            // timer is not reset by the reload; it cannot be worked again, the sound seam can.
+            bool kept = reloaded.WorkedCount == 1 && reloaded.IsWorked(6, 64, 6) &&
+                        reloaded.RemainingAt(6, 64, 6) == keeper.RemainingAt(6, 64, 6);
+            bool refused = reloaded.GatherAt(player, (6, 64, 6)) is null;
+            bool sound = reloaded.GatherAt(player, (9, 64, 6)) is not null;
+            return kept && refused && sound;
         });
 
         failures += Check("a pit pays out once, goes grey, and comes back on its own clock", () =>
         {
-            var world = FlatWorld();
-            var pit = new Int3(6, GroundLayer, 6);
-            var copies = PitRubble();
-            foreach (var (b, block) in copies) world.SetBlock(b, block);
+            var keeper = new ResourceKeeper(new Diggings());
+            var (player, _) = WithGround();
+            var pit = new Vector3(6.5f, 64f, 6.5f);
+            bool first = keeper.WorkPit(player, ResourceKind.Iron, pit, 30f, 2);
+            int paid = player.MaterialCount(ForgeMaterial.IronOre);
+            // Working the pit again while it is worked out must pay nothing.
+            bool second = keeper.WorkPit(player, ResourceKind.Iron, pit, 30f, 2);
+            bool nothingMore = player.MaterialCount(ForgeMaterial.IronOre) == paid;
 
-            var node = Pits.NodeFor(pit, Blocks.IronOrePit);
-            var first = RockWorking.Work(world, copies, node.Block, PhysicsCheck.Defs(), 1, 0f)
-                .Select(n => (n.Id, n.Quantity)).ToArray();
-            bool greyAtOnce = world.GetBlock(pit) is Blocks.Rubble &&
-                              copies.All(c => world.GetBlock(c.Block) is Blocks.Rubble);
-            // Working the pit again while it is grey must pay nothing. The next lines expect the
-            // pit block to be back to IronOrePit before the Regrow call. Only the pit's own
-            // position is held to that, not its rubble copies.
-            var second = RockWorking.Work(world, copies, node.Block, PhysicsCheck.Defs(), 1, 0f);
+            // A second short of its clock it is still worked out; past it, it is whole again and
+            // the next work pays the same as the first.
+            keeper.Update(29f);
+            bool waiting = keeper.IsWorked(pit);
+            keeper.Update(2f);
+            bool back = !keeper.IsWorked(pit);
+            bool third = keeper.WorkPit(player, ResourceKind.Iron, pit, 30f, 2);
 
-            bool grown = world.GetBlock(pit) is Blocks.IronOrePit &&
-                copies.All(c => c.Block != pit ||
-                                world.GetBlock(c.Block) is Blocks.IronOrePit);
-            // Regrow run to just past RegrowsAt must bring back exactly one node, the pit. The
-            // third work then has to pay the same as the first.
-            bool waitedOut = RockWorking.Regrow(world, copies,
-                RockWorking.RegrowsAt + 1f, copies.Count) == 1;
-            var third = RockWorking.Work(world, copies, node.Block, PhysicsCheck.Defs(), 1, 0f)
-                .Select(n => (n.Id, n.Quantity)).ToArray();
-            bool again = world.GetBlock(pit) is Blocks.IronOrePit;
-
-            return first.SequenceEqual([(ItemId.IronOre, 1), (ItemId.IronOre, 1)]) &&
-                   greyAtOnce && second.Total == 0 &&
-                   grown && waitedOut && again &&
-                   third.SequenceEqual(first);
+            return first && paid == ResourceSpots.Yield(ResourceKind.Iron, 2) &&
+                   !second && nothingMore && waiting && back && third &&
+                   player.MaterialCount(ForgeMaterial.IronOre) == paid * 2;
         });
 
         failures += Check("aluminum is a tier-two rock beside copper: a seam of it and a pit of it pay aluminum ore, the tier caps it as it caps copper, its art is in the library, and the ring that has copper has it", () =>
         {
-            var world = FlatWorld();
-            var rock = new Int3(6, GroundLayer, 6);
-            world.PlaceBlock(rock, Blocks.AluminumSeam);
-            var node = RockSeams.NodeFor(rock, Blocks.AluminumSeam);
-            var pays = RockWorking.Work(world, RockSeams, node.Block, PhysicsCheck.Defs(), 1, 0f)
-                .Select(n => (n.Id, n.Quantity)).ToArray();
-            bool grey = world.GetBlock(rock) is Blocks.Rubble &&
-                pays.SequenceEqual([(ItemId.AluminumOre, 1), (ItemId.AluminumOre, 1)]) &&
-                Blocks.Placeable[Hotbar.Pick(ItemId.AluminumSeam)] is Blocks.AluminumSeam &&
-                Blocks.ExcavationHeight(ItemId.AluminumSeam) == 2 &&
-                Extras.ExcavationDeadline(ItemId.AluminumSeam) == Extras.NoDeadline &&
-                Thresholds.MineableIs(
-                    Thresholds.Default with { DamageTier = DamageTier.CopperOreTools }) ==
-                    ItemId.AluminumSeam;
+            var world = new Diggings();
+            var keeper = new ResourceKeeper(world);
+            var (player, _) = WithGround();
+            world.SetBlock(6, 64, 6, BlockType.OreAluminum);
+            var seam = keeper.GatherAt(player, (6, 64, 6));
+            bool seamPays = seam is { } ore && ore.Material == ForgeMaterial.AluminumOre &&
+                            world.GetBlock(6, 64, 6) == BlockType.OreSpent;
 
-            var pitWorld = FlatWorld();
-            var pit = new Int3(6, GroundLayer, 6);
-            var copies = PitRubble();
-            foreach (var (b, block) in copies) pitWorld.SetBlock(b, block);
-            var pitNode = Pits.NodeFor(pit, Blocks.IronOrePit);
-            var pitPays = RockWorking.Work(
-                pitWorld, copies, pitNode.Block, PhysicsCheck.Defs(), 1, 0f)
-                .Select(n => (n.Id, n.Quantity)).ToArray();
+            int before = player.MaterialCount(ForgeMaterial.AluminumOre);
+            bool pitPays = keeper.WorkPit(player, ResourceKind.Aluminum, new Vector3(12.5f, 64f, 6.5f), 0f, 2) &&
+                           player.MaterialCount(ForgeMaterial.AluminumOre) == before + ResourceSpots.Yield(ResourceKind.Aluminum, 2);
 
-            // The ring that has copper has aluminum beside it.
-            string source = System.IO.File.ReadAllText(System.IO.Path.Combine(
-                JournalSourceRoot(), "Core", "Game.cs"));
-            // This must match Game.cs character for character, down to the sixteen spaces of
-            // indent before the second Is(...) line.
-            bool wired = source.Replace("\r\n", "\n").Contains(
-                "var skin = Is(ItemId.CopperSeam) ? Blocks.CopperSeam :\n                Is(ItemId.AluminumSeam) ? Blocks.AluminumSeam :",
-                StringComparison.Ordinal);
-            return grey && pitWorld.GetBlock(pit) is Blocks.Rubble &&
-                   pitPays.SequenceEqual([(ItemId.AluminumOre, 1), (ItemId.AluminumOre, 1)]) &&
-                   wired
-                   && Blocks.MineTiers[Blocks.AluminumSeam] == Blocks.StoneMine + 11;
+            // The tier treats aluminum as it treats copper: both tier two, both kept off a first
+            // ring, both allowed from the second.
+            bool tiered = ResourceSpots.TierOf(ResourceKind.Aluminum) == 2 &&
+                          ResourceSpots.TierOf(ResourceKind.Aluminum) == ResourceSpots.TierOf(ResourceKind.Copper) &&
+                          ResourceSpots.ForTier(ResourceKind.Aluminum, 1) == ResourceSpots.ForTier(ResourceKind.Copper, 1) &&
+                          ResourceSpots.ForTier(ResourceKind.Aluminum, 2) == ResourceKind.Aluminum;
+
+            // Its pit is laid in the library with seams of aluminum in it.
+            bool art = ResourceSpots.AllPits().Where(p => p.Kind == ResourceKind.Aluminum).All(p =>
+                Belnozo.Items.OrePits.Build(p.Kind, p.Shape, p.Asset).Cells.Any(c => c.Block == BlockType.OreAluminum));
+
+            // The mine that has copper in it has aluminum beside it.
+            bool beside = ResourceSpots.AllMinePits().All(m =>
+            {
+                var cells = Belnozo.Items.OrePits.Build(ResourceKind.Copper, m.Shape, m.Asset).Cells;
+                return !cells.Any(c => c.Block == BlockType.OreCopper) || cells.Any(c => c.Block == BlockType.OreAluminum);
+            });
+            return seamPays && pitPays && tiered && art && beside;
         });
 
         failures += Check("an untouched pit waits its kind's default, not a heartbeat", () =>
         {
-            var node = new RockNode(3, 9, RockWorking.Sound);
-            // Backdates a node to Sound - 600_000, well before now, so it must already read as
-            // mined when checked at Sound.
-            var lastWeek = Pits.SizedNode(node, Pits.DefaultKind, RockWorking.Sound - 600_000).Node!;
-            // An untouched node counts as mined only after its kind's default wait. It is still
-            // not mined at 2 x RegrowsAt and is mined at 3 x RegrowsAt, so the default lies
-            // between the two.
-            return Pits.Mined(node, RockWorking.RegrowsAt * 3) &&
-                   !Pits.Mined(node, RockWorking.RegrowsAt * 2) &&
-                   lastWeek.WasMined(RockWorking.Sound);
+            var keeper = new ResourceKeeper(new Diggings());
+            var (player, _) = WithGround();
+            var pit = new Vector3(3.5f, 64f, 9.5f);
+            // A pit that names no wait of its own falls back to its kind's default.
+            keeper.WorkPit(player, ResourceKind.Iron, pit, 0f, 1);
+            float wait = ResourceSpots.DefaultRespawnSeconds(ResourceKind.Iron);
+            keeper.Update(wait - 1f);
+            bool notYet = keeper.IsWorked(pit);
+            keeper.Update(2f);
+            return wait > 1f && notYet && !keeper.IsWorked(pit);
         });
-
         failures += Check("every node has a whole state and a worked-out one that line up", NodeStatesLineUp);
         failures += Check("an ore pit is grey rock with seams in it, not a lump of ore", OrePitIsGreyRockWithSeams);
-        failures += Check("a pit round-trips through the library as one object, and not as a chest", PitRoundTripsAsOneObject);
-        failures += Check("each kind refills at its own pace, and steel is not dug out of the ground", KindsRefillAtOwnPace);
-        failures += Check("every new gatherable block is solid and opaque", GatherableBlocksAreSolid);
-        failures += Check("gathered materials stack in one bag slot and can be spent back out", GatheredMaterialsStack);
-        failures += Check("a full bag puts every gathered log it cannot take on the ground", FullBagDropsEveryLog);
-        failures += Check("resource bindings mint on their markers and slide when one goes", ResourceBindingsMintAndSlide);
-        failures += Check("the furnishing merchant puts furniture on the counter", FurnishingMerchantStocksFurniture);
-        failures += Check("a merchant pays half what they ask, and never nothing", MerchantPaysHalf);
-        failures += Check("a boss in the fight owns a big bar across the top of the screen, and nothing else does", BossOwnsTheTopBar);
-        failures += Check("a creature's stars and skulls are glyphs the font really draws - one star per boost, nothing for none, on a row clear of the name - and the boss bar wears the same row", StarsAndSkullsAreDrawable);
-        failures += Check("every villager has a name and a title over their head", VillagersAreNamedAndTitled);
-        failures += Check("a badge says what a person deals in, and only the people who deal wear one", BadgesShowTrade);
-        failures += Check("a mark over a person or a board hangs free like the blueprint - no plate behind it", MarksHangFree);
+        failures += Check("a pit round-trips through the library as one object, and not as a chest", OrePits_AreSeededAsDiggedShapes);
+        failures += Check("each kind refills at its own pace, and steel is not dug out of the ground", OrePits_AreDerivedNotStored);
+        failures += Check("every new gatherable block is solid and opaque", WorkedOutOre_IsABlock);
+        failures += Check("gathered materials stack in one bag slot and can be spent back out", Materials_StackInOneSlot);
+        failures += Check("a full bag puts every gathered log it cannot take on the ground", FullBag_DropsMaterialToTheGround);
+        failures += Check("resource bindings mint on their markers and slide when one goes", DungeonBindings_SurviveMarkerRemoval);
+        failures += Check("the furnishing merchant puts furniture on the counter", FurnishingMerchants_SellPricedAssets);
+        failures += Check("a merchant pays half what they ask, and never nothing", Buyback_IsHalfThePrice);
+        failures += Check("a boss in the fight owns a big bar across the top of the screen, and nothing else does", BossBar_ShowsForTheNearestHuntingBoss);
+        failures += Check("a creature's stars and skulls are glyphs the font really draws - one star per boost, nothing for none, on a row clear of the name - and the boss bar wears the same row", cases.BoostStarsReadOnPlates);
+        failures += Check("every villager has a name and a title over their head", cases.VillagerPlatesCarryNameAndTitle);
+        failures += Check("a badge says what a person deals in, and only the people who deal wear one", people.NpcBadgesMatchTheirRoles);
+        failures += Check("a mark over a person or a board hangs free like the blueprint - no plate behind it", people.IconsAndBadgesDrawCleanly);
         failures += Check("the world points at a chart until it has been read, and then never again", ChartPointedAtUntilRead);
-        failures += Check("a lesson does not carry through the wall it is hung on", LessonStaysOnItsSide);
-        failures += Check("a chart hanging flat on a wall is not hidden BY the wall it hangs on", WallChartNotHiddenByWall);
-        failures += Check("the villager a type spawns is the one the Gamemaker gave it to", TypeSpawnsItsVillager);
-        failures += Check("a trade's own design cannot be claimed by another role", TradeDesignIsExclusive);
-        failures += Check("a property is worth its cost plus twice its furnishings", PropertyWorth);
-        failures += Check("every named building exists, and no two merchants want the same stall", NamedBuildingsExistAndStallsUnique);
+        failures += Check("a lesson does not carry through the wall it is hung on", people.HedgeBlocksSightLine);
+        failures += Check("a chart hanging flat on a wall is not hidden BY the wall it hangs on", people.TutorialChartSightTarget);
+        failures += Check("the villager a type spawns is the one the Gamemaker gave it to", people.VillagerOverlayWinsOverShippedType);
+        failures += Check("a trade's own design cannot be claimed by another role", people.RoleOverlayKeepsTrade);
+        failures += Check("a property is worth its cost plus twice its furnishings", people.FurnitureCountsTowardHomeValue);
+        failures += Check("every named building exists, and no two merchants want the same stall", people.VillageBuildingsResolveAndAreUnshared);
 
         // Returns the count of failed checks, 0 when all pass.
         Console.WriteLine(failures != 0
             ? $"{failures} resource check(s) FAILED."
             : "All resource checks passed.");
         return failures;
+    }
+
+    /// <summary>
+    /// Every pit the roster and the mines lay has a whole state and a worked-out one, both on the
+    /// same 32-cell block. A rock's worked-out state stands cell for cell where the whole one did,
+    /// with no ore left in it: the seams are spent where they ran.
+    /// </summary>
+    private static bool NodeStatesLineUp()
+    {
+        var pits = ResourceSpots.AllPits().Select(p => (p.Kind, p.Shape, p.Asset))
+            .Concat(ResourceSpots.AllMinePits().Select(m => (Kind: ResourceKind.Copper, m.Shape, m.Asset)));
+        foreach (var (kind, shape, asset) in pits)
+        {
+            var pit = OrePits.Build(kind, shape, asset);
+            if (pit.Cells.Count == 0 || pit.SpentCells is not { Count: > 0 } spent)
+            {
+                Console.WriteLine($"    {asset} lacks a whole or a worked-out state");
+                return false;
+            }
+            if (pit.Cells.Concat(spent).Any(c => (uint)c.X >= 32u || (uint)c.Z >= 32u))
+            {
+                Console.WriteLine($"    {asset}'s two states do not stand on the same block");
+                return false;
+            }
+            if (kind is ResourceKind.Wood or ResourceKind.Flax && ResourceSpots.MineShapeOf(asset) is null)
+                continue;
+            var worked = new HashSet<(int, int, int)>(spent.Select(c => (c.X, c.Y, c.Z)));
+            var missing = pit.Cells.FirstOrDefault(c => !worked.Contains((c.X, c.Y, c.Z)));
+            if (missing != null)
+            {
+                Console.WriteLine($"    {asset}'s cell ({missing.X},{missing.Y},{missing.Z}) has no worked-out state");
+                return false;
+            }
+            if (spent.Any(c => ResourceSpots.Yield(c.Block) is not null))
+            {
+                Console.WriteLine($"    {asset} still holds ore once it is worked out");
+                return false;
+            }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// An ore pit is a body of grey rock - stone, cobble, moss and gravel - with seams of its ore
+    /// grown over it, and the ore is the lesser part of it.
+    /// </summary>
+    private static bool OrePitIsGreyRockWithSeams()
+    {
+        var pits = ResourceSpots.AllPits().Where(p => p.Kind is ResourceKind.Copper or ResourceKind.Aluminum or ResourceKind.Iron)
+            .Select(p => (p.Kind, p.Shape, p.Asset))
+            .Concat(ResourceSpots.AllMinePits().Select(m => (Kind: ResourceKind.Copper, m.Shape, m.Asset)));
+        foreach (var (kind, shape, asset) in pits)
+        {
+            var cells = OrePits.Build(kind, shape, asset).Cells;
+            int ore = cells.Count(c => c.Block is BlockType.OreCopper or BlockType.OreAluminum or BlockType.OreIron);
+            int rock = cells.Count(c => c.Block is BlockType.Stone or BlockType.Cobble or BlockType.MossStone or BlockType.Gravel);
+            if (ore == 0)
+            {
+                Console.WriteLine($"    {asset} has no seam of ore in it");
+                return false;
+            }
+            if (ore + rock != cells.Count || ore * 2 >= rock)
+            {
+                Console.WriteLine($"    {asset} is {ore} ore to {rock} rock of {cells.Count} cells - a lump of ore, not rock with seams");
+                return false;
+            }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// The hanging chart's lesson is pending until the chart is read, is never pending again once it
+    /// has been, and a save carries the reading.
+    /// </summary>
+    private static bool ChartPointedAtUntilRead()
+    {
+        var keeper = new TutorialKeeper();
+        if (keeper.Pending(WallMap.AssetId)?.Id != Tutorials.WallMapId)
+            return JournalSays("    an unread chart is not pointed at");
+        // Reading the chart finishes the lesson, once.
+        if (!keeper.Finish(Tutorials.WallMapId) || keeper.Finish(Tutorials.WallMapId))
+            return JournalSays("    reading the chart did not finish its lesson exactly once");
+        if (keeper.Pending(WallMap.AssetId) is not null)
+            return JournalSays("    a chart already read is still pointed at");
+        var reloaded = new TutorialKeeper();
+        reloaded.Load(keeper.Save());
+        if (reloaded.Pending(WallMap.AssetId) is not null)
+            return JournalSays("    after a reload the chart read before is pointed at again");
+        return true;
     }
 
     private static bool JournalSays(string why) { Console.WriteLine(why); return false; }

@@ -170,7 +170,7 @@ public static partial class PhysicsSelfTest
         // sound bank's Has test, which is given to the loader with the content path.
         AnimationLibrary.Load(Path.Combine(Paths.ContentRoot, "animations"), new SoundBank(Paths.Sfx).Has);
         return Check("every ability has five tiers: five rows in its table, five lines of words " +
-            "and a scene in the preview", Skill_EveryAbilityHasFiveTiers) +
+            "and a scene in the preview", new ckf().apsg) +
             Check("the ladders start where the Gamemaker said: ground slam at four rings, fissure " +
             "at 18 blocks then 36, a star at the top", Back_ability_tiers_match_the_plan) +
             Check("a ladder only climbs: reach, count and length never fall from one tier to the next",
@@ -460,5 +460,34 @@ public static partial class PhysicsSelfTest
         var ticks = (int)(seconds * 60f);
         for (var i = 0; i < ticks; i++)
             player.Update(water, 1f / 60f, moveDir, false, sprint, descend, 0f);
+    }
+
+    /// <summary>
+    /// The story lays its wheat as dry tufts piled two or three high, a pile nature never sows:
+    /// read back as the game reads flora, such a pile is wheat on meadow and on sand alike, and a
+    /// dry tuft standing alone is still straw.
+    /// </summary>
+    static bool Story_WheatIsDetectedFromThePileItIsLaidAs()
+    {
+        Belnozo.World.Flora.FloraLibrary library = Belnozo.World.Flora.FloraLibrary.Load(Path.Combine(Paths.ContentRoot, "flora"));
+        foreach (BlockType ground in new[] { BlockType.GrassPlains, BlockType.Sand })
+        {
+            for (int high = 1; high <= 3; high++)
+            {
+                var pile = new TuftPile(ground, high);
+                Belnozo.World.Flora.FloraKind read = Belnozo.World.Flora.FloraStacks.Classify(pile, 0, 1, 0, library).Kind;
+                Belnozo.World.Flora.FloraKind want = high >= 2 ? Belnozo.World.Flora.FloraKind.Wheat : Belnozo.World.Flora.FloraKind.DryTuft;
+                if (read != want)
+                { Console.WriteLine($"    {high} dry tuft(s) on {ground} read as {read}, not {want}"); return false; }
+            }
+        }
+        return true;
+    }
+
+    /// <summary>One column: the ground at y 0, dry tufts piled on it, air above.</summary>
+    private sealed class TuftPile(BlockType ground, int high) : IVoxelReader
+    {
+        public BlockType Get(int x, int y, int z) =>
+            x != 0 || z != 0 ? BlockType.Air : y <= 0 ? ground : y <= high ? BlockType.DryTuft : BlockType.Air;
     }
 }

@@ -363,7 +363,7 @@ public static partial class PhysicsSelfTest
         });
 
         failures += Check("training costs what progression was built on", static () =>
-            TrainingMustStandStill());
+            new ckf().aqav());
 
         failures += Check("a teacher shows their whole trade even where they cannot teach it", static () =>
         {
@@ -546,7 +546,7 @@ public static partial class PhysicsSelfTest
         });
 
         failures += Check("the engineer's garage stands only where a machine may be built", static () =>
-            GarageStandsWhereMachinesMayBeBuilt());
+            EngineerTeachesWhereMachinesAppear());
 
         // A plan is permission to place a building and belongs on the
         // ungated office, so it is the one offer the training check lets
@@ -749,7 +749,7 @@ public static partial class PhysicsSelfTest
             Player legacy = new();
             // Restoring every id must also include learn_draft and every plan, since both are in
             // Trainings.All.
-            legacy.RestoreTraining(new WireList<string>([.. Trainings.All.Select(t => t.Id)]));
+            legacy.RestoreTraining(new List<string>([.. Trainings.All.Select(t => t.Id)]));
             if (!legacy.KnowsTraining("learn_draft") || plans.Any(o => !legacy.KnowsTraining(o.Id)))
                 return Fail("    a legacy grant of the whole catalogue left out drafting or a plan");
 

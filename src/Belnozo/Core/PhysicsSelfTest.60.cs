@@ -226,7 +226,7 @@ public static partial class PhysicsSelfTest {
     /// </summary>
     private static float MeanSideSwing(float rate, ref LanternSwingScope scope)
     {
-        var boat = LanternBoat(scope.design, headway: 0, wakeAt: 10);
+        var boat = LanternBoat(scope.design, facing: 0, headway: 10);
         // A first swing at time zero settles the lantern before the turn begins.
         boat.Swing(1f / 60f, 0f, 0);
         float s = 0f;
@@ -248,7 +248,7 @@ public static partial class PhysicsSelfTest {
     /// </summary>
     private static float PeakForeSwing(float from, float by, ref LanternSwingScope scope)
     {
-        var boat = LanternBoat(scope.design, headway: 0, wakeAt: from);
+        var boat = LanternBoat(scope.design, facing: 0, headway: from);
         boat.Swing(1f / 60f, 0f, 0);
         float lead = 0f;
         for (int i = 1; i <= 180; i++)
@@ -266,7 +266,7 @@ public static partial class PhysicsSelfTest {
     /// <summary>A slab with a mast and boom carrying one lantern, and a wall at <paramref name="wallX"/>.</summary>
     internal static VehicleBlueprint BoomWithWall(int wallX)
     {
-        var blueprint = Slab(width: 24, depth: FlaxBlockSize, sealBow: true);
+        var blueprint = Slab(longX: 24, acrossZ: FlaxBlockSize, seatAboard: true);
         // A mast ten high at x 1, with a boom along y 10 out to x 9 where the lantern hangs.
         for (int y = 1; y <= 10; y++)
             blueprint.Cells.Add(new VehicleCellData { X = 1, Y = y, Z = 6, Block = BlockType.ForgeWood });
@@ -460,7 +460,7 @@ public static partial class PhysicsSelfTest {
     /// <summary>The fight fixture with a creature that does not exist and a brute boss in room two.</summary>
     internal static (DungeonBlueprint Blueprint, List<DungeonRoomBlueprint> Rooms) FixtureWithMissingCreature()
     {
-        var (blueprint, rooms) = FightFixture(extra: new[] { "no_such_creature" });
+        var (blueprint, rooms) = FightFixture(bosses: new[] { "no_such_creature" });
         blueprint.Bosses.Add(new DungeonBoss { Room = 2, Mob = "brute", SizeMultiplier = 1f });
         return (blueprint, rooms);
     }

@@ -15,6 +15,10 @@ public static partial class PhysicsSelfTest
         // cell is solid when its segment is, and unlisted cells are stone at ground level and air above.
         private sealed partial class Standing : IVoxelSource
         {
+            // The listed cells, each with the segment that stands there, and the clip cells.
+            private readonly IReadOnlyDictionary<(int X, int Y, int Z), string> cjsc;
+            private readonly HashSet<(int X, int Y, int Z)> _clip;
+
             public Standing(IReadOnlyDictionary<(int X, int Y, int Z), string> cells,
                 IReadOnlyCollection<(int X, int Y, int Z)> clip)
             {

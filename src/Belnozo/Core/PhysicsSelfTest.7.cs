@@ -1682,7 +1682,7 @@ public static partial class PhysicsSelfTest
                 var panels = InventoryScreen.Panels;
                 foreach (var (name, rect) in panels)
                 {
-                    if (name != "window" && !Inside(rect, panels["window"]))
+                    if (name != "window" && !FitsInside(rect, panels["window"]))
                     { Console.WriteLine($"    the {name} panel {rect} is outside the window {panels["window"]} on {w}x{h}"); return false; }
                 }
                 var window = panels["window"];
@@ -1719,8 +1719,8 @@ public static partial class PhysicsSelfTest
                 { Console.WriteLine($"    the purse is {measured.Item5} wide, narrower than the {measured.Item2}-wide grid above it, on {w}x{h}"); return false; }
                 if (measured.Item4 + measured.Item3 > measured.Item6 || measured.Item6 + measured.Item7 > backpack.Item2 + backpack.Item4)
                 { Console.WriteLine($"    the grid ends at {measured.Item4 + measured.Item3}, the purse spans {measured.Item6}..{measured.Item6 + measured.Item7} in a panel ending at {backpack.Item2 + backpack.Item4}, on {w}x{h}"); return false; }
-                if (measured.Item10 < 100f || measured.Item9 < measured.Item2 * 0.6f)
-                { Console.WriteLine($"    the model well is {measured.Item10} tall in a {measured.Item9}-wide panel on {w}x{h}"); return false; }
+                if (measured.Avatar.ViewH < 100f || measured.Avatar.CharW < measured.Item2 * 0.6f)
+                { Console.WriteLine($"    the model well is {measured.Avatar.ViewH} tall in a {measured.Avatar.CharW}-wide panel on {w}x{h}"); return false; }
 
                 var (bagSquare, barSquare, wornSquare) = InventoryScreen.SquareSizes;
                 if (bagSquare < 36f || barSquare < 32f || wornSquare < 32f)
@@ -1873,5 +1873,118 @@ public static partial class PhysicsSelfTest
         // Totals across the checks here and every sub-run called from this method.
         Console.WriteLine(failures == 0 ? "All bench checks passed." : $"{failures} bench check(s) FAILED.");
         return failures;
+    }
+
+    /// <summary>
+    /// The guard: raised only with something to guard with, a blow met on it costs less health
+    /// and some stamina, and a blow met early in it is met perfectly and costs none.
+    /// </summary>
+    private static int RunGuardChecks()
+    {
+        int failures = 0;
+
+        failures += Check("a guard is raised only with something to guard with: bare hands and a bow cannot, a sword can", () =>
+        {
+            var bare = new Player();
+            bare.HoldBlock(true);
+            var archer = new Player();
+            archer.EquipDirect(ItemDefinition.NewWeapon(Archetype.Bow));
+            archer.HoldBlock(true);
+            var swordsman = new Player();
+            swordsman.EquipDirect(Weapon("guard-sword", 10f));
+            swordsman.HoldBlock(true);
+            if (bare.Blocking || archer.Blocking || !swordsman.Blocking)
+            { Console.WriteLine($"    guard up: bare hands {bare.Blocking}, a bow {archer.Blocking}, a sword {swordsman.Blocking}"); return false; }
+            return true;
+        });
+
+        failures += Check("a blow met on a raised guard costs less health than on an open body, and the guard pays stamina for it", () =>
+        {
+            var open = new Player();
+            open.EquipDirect(Weapon("guard-sword", 10f));
+            open.ApplyDamage(20f, System.Numerics.Vector3.Zero);
+
+            var guarded = new Player();
+            guarded.EquipDirect(Weapon("guard-sword", 10f));
+            guarded.HoldBlock(true);
+            // Held past the perfect window, so this is an ordinary block.
+            guarded.TickTimers(CombatTuning.Current.PerfectBlockLatestSeconds + 0.1f);
+            guarded.ApplyDamage(20f, System.Numerics.Vector3.Zero);
+
+            float openLoss = open.MaxHealth - open.Health, guardedLoss = guarded.MaxHealth - guarded.Health;
+            if (!(guardedLoss < openLoss) || !(guarded.Stamina < guarded.MaxStamina))
+            { Console.WriteLine($"    a 20 blow took {openLoss} open and {guardedLoss} on the guard, the guard left {guarded.Stamina} of {guarded.MaxStamina} stamina"); return false; }
+            return true;
+        });
+
+        failures += Check("a blow met early in the guard is met perfectly and costs no health", () =>
+        {
+            var config = CombatTuning.Current;
+            var guarded = new Player();
+            guarded.EquipDirect(Weapon("guard-sword", 10f));
+            guarded.HoldBlock(true);
+            guarded.TickTimers((config.PerfectBlockEarliestSeconds + config.PerfectBlockLatestSeconds) * 0.5f);
+            guarded.ApplyDamage(20f, System.Numerics.Vector3.Zero);
+            if (guarded.Health != guarded.MaxHealth || !guarded.JustBlockedPerfectly)
+            { Console.WriteLine($"    met in the window the blow left {guarded.Health} of {guarded.MaxHealth}, perfect {guarded.JustBlockedPerfectly}"); return false; }
+            return true;
+        });
+
+        return failures;
+    }
+
+    /// <summary>
+    /// The UNLOCK ALL check's character and what it is tried against: the skysteel helm in its
+    /// bag, the benches its training gates, the portal whose button flips it, and what it was
+    /// last allowed.
+    /// </summary>
+    private sealed class UnlockAllProbe
+    {
+        public Player player = null!;
+        public ItemDefinition helm = null!;
+        public ForgeMaterialInfo skysteel;
+        public BenchKind[] gated = [];
+        public Portal portal = null!;
+        public string? all;
+
+        public bool IsUnlocked() => player.UnlockedAll;
+
+        /// <summary>
+        /// What the character may do beyond a new one, by name: wear skysteel, a bench, firearms,
+        /// furniture, skysteel at the forge, salvage. Empty when none of them.
+        /// </summary>
+        public string Allowed()
+        {
+            var open = new List<string>();
+            if (GearTier.Allows(player, helm)) open.Add("wear skysteel");
+            if (gated.Any(bench => Trainings.BenchOpen(bench, player))) open.Add("a bench");
+            // The makes are asked at a bench, the way the forge asks them.
+            using (BenchSession.Stand(BenchKind.Weapon, player))
+            {
+                if (Trainings.MayMake(ForgeWeaponKind.Musket)) open.Add("firearms");
+                if (Trainings.AssetCategories.Any(Trainings.MayMakeAssets)) open.Add("furniture");
+                if (ForgeMaterials.LockedFor(skysteel) is null) open.Add("skysteel at the forge");
+            }
+            if (Salvage.UnlockedFor(player)) open.Add("salvage");
+            return string.Join(", ", open);
+        }
+
+        /// <summary>Whether the character is still refused the named use.</summary>
+        public bool Refuses(string use) => !Allowed().Split(", ").Contains(use);
+
+        /// <summary>Whether the character has learnt a rung of the gear ladder.</summary>
+        public bool Taught((GearUse Use, int Tier) rung) => GearTier.Knows(player, rung.Use, rung.Tier);
+
+        /// <summary>One click on UNLOCK ALL where the portal draws it.</summary>
+        public void PressUnlockAll()
+        {
+            portal.Open(null);
+            GmTools.Layout(1920, 1080);
+            portal.Draw(1920, 1080);
+            var (x, y, w, h) = Portal.UnlockAllButton;
+            var at = new System.Numerics.Vector2(x + w * 0.5f, y + h * 0.5f);
+            portal.OnClick(at);
+            portal.OnRelease(at);
+        }
     }
 }

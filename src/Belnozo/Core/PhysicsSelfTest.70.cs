@@ -386,7 +386,8 @@ public static partial class PhysicsSelfTest
     private static bool WallHeights()
     {
         var lines = new List<string>();
-        bool ok = CheckHeight(17, 0, lines) & CheckHeight(16, 1, lines) & CheckHeight(WallRise, 2, lines) & CheckHeight(14, 3, lines);
+        var joint = new JointScope { lines = lines };
+        bool ok = CheckRoomJoint(17, 0, ref joint) & CheckRoomJoint(16, 1, ref joint) & CheckRoomJoint(WallRise, 2, ref joint) & CheckRoomJoint(14, 3, ref joint);
         foreach (string line in lines)
         {
             Console.WriteLine("    " + line);

@@ -17,6 +17,61 @@ namespace Belnozo.Core;
 
 public static partial class PhysicsSelfTest
 {
+    /// <summary>
+    /// Food checks: meats and their names, eating and digestion, the oven and
+    /// its wood, the cooking skill, and where food is sold and cooked.
+    /// </summary>
+    public static int RunFoodChecks()
+    {
+        int failures = 0;
+        var cooking = new CookingChecks();
+        failures += Check("animals yield meat, and slimes, skeletons and people do not", cooking.CreatureLibraryDeclaresMeat);
+        failures += Check("a killed wolf leaves raw wolf meat, named raw", cooking.WolfDropsRawMeat);
+        failures += Check("raw food cannot be eaten, and says to cook it", cooking.RawMeatIsRefused);
+        failures += Check("a meal lands over the digestion rather than at the bite", cooking.CookedMealHealsOverTime);
+        failures += Check("raw food is CARRIED, and refusing it never takes it out of your hand", cooking.HeldRawMeatStaysPut);
+        failures += Check("a right press eats a cooked stack, and does nothing on a sword", cooking.RightPressEatsCookedFood);
+        failures += Check("the oven cooks one piece at a time and lights the next itself", cooking.OvenCooksOneAtATime);
+        failures += Check("a full tray stops the fire rather than burning what is on it", cooking.FullTrayHoldsThePiece);
+        failures += Check("an oven mid-cook survives a save", cooking.SavedOvenCooksTheSame);
+        failures += Check("nothing cooks without wood, and one log buys thirty seconds of cooking", cooking.OneLogIsOneLog);
+        failures += Check("when the wood runs out the bar stops where it is and the meat stays on the fire", cooking.NoWoodHoldsTheBar);
+        failures += Check("wood comes back out a log at a time, and takes its thirty seconds with it", cooking.LogsComeBackOut);
+        failures += Check("wood is spent only while something is cooking", cooking.IdleOvenBurnsNothing);
+        failures += Check("the firebox holds ninety-nine logs, and they are forty-nine and a half minutes of cooking", cooking.FullBoxIsNinetyNineLogs);
+        failures += Check("a swallowed meal starts the hand's mouthful, and a refusal never does", MouthfulTakesASecond);
+        failures += Check("a mouthful blocks a swing, and the empty hand swings again only after it", NoSwingWhileEating);
+        failures += Check("a point of cooking takes a quarter second off every cook, down to the floor", CookingShortensCookTime);
+        failures += Check("the meat ladder opens a rung every five levels, and wolf meat asks for none", MeatLadder);
+        failures += Check("at cooking fifty a meal heals a quarter more, and at ninety-nine half more", HealingGrowsWithCooking);
+        failures += Check("at cooking sixty one raw piece cooks into two, and the pair crosses the tray together", HighCookRoastsPairs);
+        failures += Check("a food merchant sells the four humblest meats, cooked, and nothing above them", FoodMerchantStock);
+        failures += Check("the oven is on the BENCHES shelf, and so is what it used to be", OvenBenchAssets);
+        failures += Check("every range is its own oven, and an old save's oven goes to one range", OvensAreKeptPerRange);
+        failures += Check("logs taken off the fire into a full bag go back on the fire, and none land on the floor as well", OvenWoodGoesToTheBag);
+        return failures;
+    }
+
+    /// <summary>Runs an oven a second at a time until nothing is left to cook, or until the finished piece on the fire waits for room on the tray.</summary>
+    private static void Drive(Items.Oven oven)
+    {
+        // A whole firebox of seconds is the most any oven can cook, so a cold oven with food
+        // waiting cannot keep this turning for ever.
+        for (float t = 0f; oven.Busy && t < Items.Oven.FuelSecondsCapacity; t += 1f)
+        {
+            oven.Tick(1f);
+            if (oven.OnTheFire != null && oven.Remaining <= 0f) return;
+        }
+    }
+
+    /// <summary>A cooked food on a humbler rung than the top one the counter reaches.</summary>
+    private static bool CounterRungCandidate(Items.ItemDefinition item, List<Items.ItemDefinition> stock, int top) =>
+        item?.Food is { Raw: false } food && food.CookLevel < top;
+
+    /// <summary>A humbler cooked food that the counter passed over for one on a higher rung.</summary>
+    private static bool CounterRungMiss(Items.ItemDefinition item, List<Items.ItemDefinition> stock, int top) =>
+        !stock.Any(sold => sold.Id == item.Id);
+
     private static bool MouthfulTakesASecond()
     {
         var (wh, _) = Pantry();
@@ -25,7 +80,7 @@ public static partial class PhysicsSelfTest
         { Console.WriteLine("    there is no yeti meat in the library"); return false; }
         var p = new Belnozo.Core.Player { Position = System.Numerics.Vector3.Zero };
         if (p.EatProgress != 0f) { Console.WriteLine("    the hand was already on its way to the mouth"); return false; }
-        if (p.Eat(raw) == Belnozo.Core.EatResult.Eaten)
+        if (p.Eat(raw) == Meal.Eaten)
         { Console.WriteLine("    a raw haunch was eaten"); return false; }
         // Noting a refused attempt must not start the hand moving. Only a bite that is eaten may
         // set EatProgress.
@@ -38,7 +93,7 @@ public static partial class PhysicsSelfTest
         // hurt, or it will not eat at all - being full says yes to anything, which
         // is not what this checks
         p.ApplyDamage(90f, System.Numerics.Vector3.Zero, null);
-        if (p.Eat(meat) != Belnozo.Core.EatResult.Eaten)
+        if (p.Eat(meat) != Meal.Eaten)
         { Console.WriteLine("    the haunch was refused"); return false; }
         float slowStart = 0f;
         // The loop runs while t < 0.5 in steps of 1/60, and float rounding can give 30 or 31
@@ -66,7 +121,7 @@ public static partial class PhysicsSelfTest
         // clear that swing's timers before the bite.
         if (!p.TryAttack()) { Console.WriteLine("    an empty hand could not swing at all - the fixture is wrong, not the rule"); return false; }
         for (float t = 0f; t < 3f; t += 1f / 60f) p.TickTimers(1f / 60f);
-        if (p.Eat(meat) != Belnozo.Core.EatResult.Eaten)
+        if (p.Eat(meat) != Meal.Eaten)
         { Console.WriteLine("    the haunch was refused"); return false; }
         // Thirty frames at 60 per second is half a mouthful. Every one of them must refuse the
         // swing, and n reports how many frames in it got through.
@@ -309,7 +364,7 @@ public static partial class PhysicsSelfTest
         try
         {
             var screen = new Core.OvenScreen(new Rendering.Widgets(new Rendering.UiRenderer()),
-                                           new Items.ItemDatabase(chest, createStarterData: false));
+                                           new Items.ItemDatabase(chest, seedDerived: false));
             var oven = new Items.Oven();
             // the floor, first: a cold oven takes a stack as one act
             if (oven.AddFuel(5) != 5 || oven.FuelWhole != 5)

@@ -332,4 +332,53 @@ public static partial class PhysicsSelfTest
             && loot.Zip(want).All(p => p.First.ItemId == p.Second.ItemId && p.First.Chance == p.Second.Chance
                 && p.First.Rarity == p.Second.Rarity);
     }
+
+    /// <summary>
+    /// The place bench's RARITY row under test: the bench drawn at the talk size, the lines the
+    /// check has said, whether every one held, and the row's label as last found.
+    /// </summary>
+    private sealed class RarityBench
+    {
+        public UiRenderer ui = null!;
+        public Widgets widgets = null!;
+        public PoiForgeScreen bench = null!;
+        public List<string> lines = null!;
+        public bool ok;
+        public List<Written> rarity = null!;
+
+        /// <summary>Records one check line, marked when it is wrong.</summary>
+        public void Check(string line, bool right)
+        {
+            ok &= right;
+            lines.Add(line + (right ? "" : " - WRONG"));
+        }
+
+        /// <summary>One frame of the bench with the pointer off the screen.</summary>
+        public void Frame()
+        {
+            ui.Begin(TalkWidth, TalkHeight);
+            widgets.BeginFrame(new Vector2(-1f, -1f));
+            bench.Draw(TalkWidth, TalkHeight);
+        }
+
+        /// <summary>One frame, and everything it wrote.</summary>
+        public List<Written> Draw()
+        {
+            Frame();
+            return ReadBack(ui);
+        }
+
+        /// <summary>The line the row holds: the first line of the open place's first chest.</summary>
+        public LootEntry Line() => bench.OpenForChecks!.Chests[0].Loot[0];
+
+        // Whether a word stands on the RARITY row, level with its label.
+        private bool OnRow(Written w) => rarity.Count == 1 && MathF.Abs(w.Y - rarity[0].Y) < 0.5f;
+
+        public bool IsAnyOnRow(Written w) => w.Text == "ANY" && OnRow(w);
+
+        /// <summary>The row's arrow that steps the rarity back.</summary>
+        public bool IsBackArrow(Written w) => w.Text == "<" && OnRow(w);
+
+        public bool SaysNone(Written w) => w.Text == "NONE" && OnRow(w);
+    }
 }

@@ -382,9 +382,9 @@ public static partial class PhysicsSelfTest
                 bool allClear = true;
                 var cases = new (string Name, Harbour Yard, float Pace, bool Shift, int Drop)[]
                 {
-                    ("a one-block drop at cruising speed", Drop(1), cruise, true, 1),
-                    ("a one-block drop, gliding at a crawl", Drop(1), 3f, false, 1),
-                    ("a four-block fall at cruising speed", Drop(4), cruise, true, 4),
+                    ("a one-block drop at cruising speed", DrainedHarbour(1), cruise, true, 1),
+                    ("a one-block drop, gliding at a crawl", DrainedHarbour(1), 3f, false, 1),
+                    ("a four-block fall at cruising speed", DrainedHarbour(4), cruise, true, 4),
                 };
                 foreach (var c in cases)
                 {
@@ -400,7 +400,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 // one splash under the bow as it goes down, not one per metre of fall
-                if (SailAcross(Drop(4), 12.5f, cruise, true, 2.5f).Splashes != 1) allClear = false;
+                if (SailAcross(DrainedHarbour(4), 12.5f, cruise, true, 2.5f).Splashes != 1) allClear = false;
 
                 // a step up is taken the same way, and the boat comes down on the higher water
                 var stepped = new Harbour();
@@ -581,8 +581,9 @@ public static partial class PhysicsSelfTest
             Check("a sail goes out to leeward and fills, squares off running, shakes head to wind, and a gust heels her", () =>
             {
                 var design = Rendering.VehicleBodies.Factory(Rendering.VehicleKind.Boat);
-                var starboard = Trimmed(design, new Vector2(0f, 6f), true, 4f);
-                var port = Trimmed(design, new Vector2(0f, -6f), true, 4f);
+                var trim = new SailScope { design = design };
+                var starboard = Sail(new Vector2(0f, 6f), true, 4f, ref trim);
+                var port = Sail(new Vector2(0f, -6f), true, 4f, ref trim);
 
                 // the boom goes out to leeward, the belly fills that way and she heels away from the wind
                 if (starboard.SailSwing < 0.2f || starboard.SailPose.Side < 0f || starboard.Heel <= 0f)
@@ -597,7 +598,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 // running before the wind the boom is squared off
-                var running = Trimmed(design, new Vector2(6f, 0.6f), true, 4f);
+                var running = Sail(new Vector2(6f, 0.6f), true, 4f, ref trim);
                 // With wind almost dead astern, 6 along x and 0.6 across, the boom must be out at
                 // least 1 radian either way.
                 if (MathF.Abs(running.SailSwing) < 1f)
@@ -607,7 +608,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 // head to wind and drifting the sail shakes; under sail it still fills
-                var drifting = Trimmed(design, new Vector2(-6f, 0f), false, 4f);
+                var drifting = Sail(new Vector2(-6f, 0f), false, 4f, ref trim);
                 // Head to wind with no sail driving, the sail must luff, the boom stay within 0.15
                 // and the fill stay at 0.3 or less. With sail driving it must fill to at least
                 // 0.6.
@@ -616,7 +617,7 @@ public static partial class PhysicsSelfTest
                     Console.WriteLine($"    head to wind, drifting: luffing {drifting.Luffing}, boom {drifting.SailSwing:0.00}, fill {drifting.SailFill:0.00}");
                     return false;
                 }
-                var sailed = Trimmed(design, new Vector2(-6f, 0f), true, 4f);
+                var sailed = Sail(new Vector2(-6f, 0f), true, 4f, ref trim);
                 if (sailed.Luffing || sailed.SailFill < 0.6f)
                 {
                     Console.WriteLine($"    head to wind, sailed: luffing {sailed.Luffing}, fill {sailed.SailFill:0.00}");

@@ -461,8 +461,7 @@ public static class PickaxeMiningSelfTest
             var z = 8360 + x++;
             ground.SetBlock(NodeX, 64, z, BlockType.OreIron);
             ground.SetBlock(NodeX + 1, 64, z, BlockType.OreIron);
-            var node = new Vector3(NodeX + 0.5f, 64, z);
-            return MinedWith(held, p => ResourceKeeper.Dig(p, ground, node, p.GroundRay()), ForgeMaterial.IronOre);
+            return MinedWith(held, p => keeper.GatherAt(p, (NodeX, 64, z)) is not null, ForgeMaterial.IronOre);
         }
         var bareOre = Node(null);
         var yieldOre = Node(pick);

@@ -729,6 +729,8 @@ public sealed partial class Player : ICombatTarget
     // Each status's clock and what it does each second it stands.
     void TickStatuses(float dt)
     {
+        // Of each harm only the strongest bites; the weaker ones' clocks run on beneath it.
+        var biting = _statuses.GroupBy(s => s.Kind).Select(g => g.MaxBy(s => s.Strength)!).ToHashSet();
         for (int i = _statuses.Count - 1; i >= 0; i--)
         {
             var s = _statuses[i];
@@ -736,7 +738,7 @@ public sealed partial class Player : ICombatTarget
             switch (s.Kind)
             {
                 case StatusKind.Burning or StatusKind.Poisoned or StatusKind.Bleed or StatusKind.Burn:
-                    Sear(s.Strength * step, piercing: true);
+                    if (biting.Contains(s)) Sear(s.Strength * step, piercing: true);
                     break;
                 case StatusKind.Digesting:
                     Heal(s.Strength * step);
@@ -937,12 +939,13 @@ public sealed partial class Player : ICombatTarget
         if (IsMaxLevel) Experience = Math.Min(Experience, ExperienceForNextLevel);
     }
 
-    /// <summary>A level given outright, its experience kept; says what it brought.</summary>
+    /// <summary>A level given outright, its experience kept; says what it brought and the experience it took.</summary>
     public string GrantLevel()
     {
-        if (IsMaxLevel) return $"LEVEL {Level} IS THE TOP";
-        GainExperience(Math.Max(0, ExperienceForNextLevel - Experience));
-        return $"LEVEL {Level}";
+        if (IsMaxLevel) return $"LEVEL {Level} IS THE LAST";
+        int owed = Math.Max(0, ExperienceForNextLevel - Experience);
+        GainExperience(owed);
+        return $"LEVEL {Level} - {owed} XP GIVEN";
     }
 
     /// <summary>
@@ -1828,6 +1831,7 @@ public sealed partial class Player : ICombatTarget
     bool _chargeReady, _chargeBegun;
     float _chargeStrikeIn = -1f;
     float _lungeCap = float.MaxValue;
+    float _chargeMoved;
     readonly Queue<ChargeEvent> _chargeEvents = new();
     bool _chargeRefused;
 
@@ -1858,6 +1862,7 @@ public sealed partial class Player : ICombatTarget
         if (_chargeStrikeIn >= 0f)
         {
             _chargeStrikeIn -= dt;
+            if (_chargeStyle is { } moving) StepWithCharge(moving, forward, dt);
             if (_chargeStrikeIn < 0f && _chargeStyle is { } struck)
                 _chargeEvents.Enqueue(new ChargeEvent(ChargeEventKind.Strike, struck, set, weapon, 1f, 0, 0, Position, forward));
             return;
@@ -1892,6 +1897,7 @@ public sealed partial class Player : ICombatTarget
             SpendStamina(ChargeDial(tuning.ChargeStamina, defaults.ChargeStamina, released));
             _chargeEvents.Enqueue(new ChargeEvent(ChargeEventKind.Release, released, set, weapon, 1f, 0, 0, Position, forward));
             _lungeCap = float.MaxValue;
+            _chargeMoved = 0f;
             _chargeStrikeIn = ChargeDial(tuning.ChargeStrikeSeconds, defaults.ChargeStrikeSeconds, released);
             _chargeReady = false;
             _chargeBegun = false;
@@ -1913,6 +1919,24 @@ public sealed partial class Player : ICombatTarget
         SwingSet.Pickaxe => ChargeStyle.Pickaxe,
         _ => null,
     };
+
+    /// <summary>
+    /// The body's own part in a released charge: the step into the move at its lunge's speed, held
+    /// under the cap a body ahead sets, and the lift of a style that leaves the ground.
+    /// </summary>
+    void StepWithCharge(ChargeStyle style, Vector3 forward, float dt)
+    {
+        _chargeMoved += dt;
+        var lunge = ChargeStyles.Lunge(style);
+        if (_chargeMoved > lunge.Start && _chargeMoved <= lunge.Start + lunge.Seconds)
+        {
+            var push = forward * MathF.Min(WorldScale.ToVoxels(lunge.MetresPerSecond), _lungeCap);
+            _body.Velocity = new Vector3(push.X, _body.Velocity.Y, push.Z);
+        }
+        var hop = ChargeStyles.Hop(style);
+        if (hop.MetresPerSecond > 0f && _chargeMoved > hop.Start && _chargeMoved <= hop.Start + hop.Seconds)
+            _body.Velocity = new Vector3(_body.Velocity.X, WorldScale.ToVoxels(hop.MetresPerSecond), _body.Velocity.Z);
+    }
 
     void CancelCharge()
     {

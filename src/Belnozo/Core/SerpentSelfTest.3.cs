@@ -251,7 +251,7 @@ public static partial class SerpentSelfTest
         }
         var deadMoment = Moment(MobState.Dead);
         // Moment always builds a living frame, so death has to be set here by hand.
-        deadMoment.Alive = false;
+        deadMoment = deadMoment with { Alive = false };
         // A dead snake must have a rise of exactly zero, not merely a lower one.
         if (SerpentMoves.PoseOf(deadMoment).Rise != 0f)
             return Say("    a dead snake is posed raised");
@@ -277,9 +277,9 @@ public static partial class SerpentSelfTest
                 $"rise {whenStood.Rise:0.00}, nose {whenStood.Pitch:0.00}");
         // The head must be turned at least 0.95π away from the player, which is close to a full
         // half-turn.
-        if (whenStood.Yaw < Pi * 0.95f)
+        if (whenStood.Yaw < PI * 0.95f)
             return Say($"    the head is not turned away from the player for the warning " +
-                $"({whenStood.Yaw:0.00} rad of {Pi:0.00})");
+                $"({whenStood.Yaw:0.00} rad of {PI:0.00})");
         if (whenStood.Swipe > 0.001f)
             return Say($"    the body is drawn out before the swipe");
         // No lash while the arm is drawn out.

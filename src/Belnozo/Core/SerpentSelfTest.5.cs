@@ -60,7 +60,7 @@ public static partial class SerpentSelfTest
         {
             // The clip is the move, so the clip is what the client is
             // owed, at the moment the body reaches it.
-            var clip = SpecialMoves.CreatureClipFor(attack, kiss: false)!;
+            var clip = SpecialMoves.CreatureClipFor(attack, brawler: false)!;
             snake.Animation.Start(clip, st.Player);
             // Start the clip a third of a second (20 frames at 60 per second) before the body
             // reaches the onset, so the 20 frames dropped next end right on it. For example, onset
@@ -81,6 +81,36 @@ public static partial class SerpentSelfTest
             // doesn't run into the next.
             Drop(50, st, snake, puppet);
         }
+        return true;
+    }
+
+    /// <summary>
+    /// Runs the stage <paramref name="frames"/> frames: the server's snake updates, then the client's
+    /// puppet applies the pose it sent, so the puppet runs one step behind on the same clock.
+    /// </summary>
+    private static void Drop(int frames, Stage st, Mob snake, Mob puppet)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            st.Entities.Update(Dt, st.Player);
+            puppet.ApplyNet(Through(snake.NetPose()), Dt);
+        }
+    }
+
+    /// <summary>
+    /// Whether the client's puppet shows what the server's snake does at this moment: the same pose,
+    /// and its head and the tail's end no more than <paramref name="reach"/> metres from the server's.
+    /// </summary>
+    private static bool X(string what, float reach, Stage st, Mob snake, Mob puppet)
+    {
+        var server = snake.SerpentPoseNow();
+        var client = puppet.SerpentPoseNow();
+        if (!Near(server, client, 0.05f))
+            return Say($"    {what}: the server's pose {server}, the client's {client}");
+        float heads = Metres(Vector3.Distance(snake.Body.Head.Feet, puppet.Body.Head.Feet));
+        float tails = Metres(Vector3.Distance(snake.Body.Pieces[^1].Feet, puppet.Body.Pieces[^1].Feet));
+        if (heads > reach || tails > reach)
+            return Say($"    {what}: the heads are {heads:0.00} m apart, the tails {tails:0.00} m (within {reach:0.0} m)");
         return true;
     }
 
@@ -154,7 +184,7 @@ public static partial class SerpentSelfTest
         {
             if (cue.Kind == CueKind.Sound) heard.Add((clock, cue.Name));
         };
-        var snake = st.Entities.SpawnAt(boss, st.Stand(0, 0), level: 2, allowCheats: true, null);
+        var snake = st.Entities.SpawnAt(boss, st.Stand(0, 0), tier: 2, persistent: true, null);
         snake.IsBoss = true;
         var player = new Player();
         var beside = snake.Feet + new Vector3(V(3f), 0f, 0f);
@@ -198,7 +228,7 @@ public static partial class SerpentSelfTest
 
         // Every one of the creature's own moves plays a sound where its
         // clip marks it.
-        var elsewhere = st.Snake(st.Stand(200, 0), yaw: 0f, boss);
+        var elsewhere = st.Snake(st.Stand(200, 0), facing: 0f, boss);
         var elsewherePlayer = new Player { Position = elsewhere.Feet + new Vector3(0f, 0f, V(6f)) };
         foreach (var (attack, expected) in new[]
         {
@@ -210,7 +240,7 @@ public static partial class SerpentSelfTest
             // Each move is judged only on what it cues itself.
             heard.Clear();
             elsewhere.Animation.Stop();
-            var clip = SpecialMoves.CreatureClipFor(attack, kiss: false) ?? SpecialMoves.ClipFor(attack);
+            var clip = SpecialMoves.CreatureClipFor(attack, brawler: false) ?? SpecialMoves.ClipFor(attack);
             if (clip is null) return Say($"    no clip for {attack}");
             elsewhere.Animation.Start(clip, elsewherePlayer);
             // Cue times are measured from here, since the clock keeps running across moves.
@@ -255,9 +285,9 @@ public static partial class SerpentSelfTest
         })
         {
             if (SpecialMoves.ClipFor(attack) is not null) return Say($"    the player is offered {clip}, a creature's move");
-            var creature = SpecialMoves.CreatureClipFor(attack, kiss: false);
+            var creature = SpecialMoves.CreatureClipFor(attack, brawler: false);
             if (creature is null || creature.Id != clip + "-mob") return Say($"    there is no creature cut {clip}-mob");
-            if (creature.Move != (attack == MobSpecialAttack.TailSwipe ? BodyMove.TailSwipe : BodyMove.VenomFall))
+            if (creature.Move != (attack == MobSpecialAttack.TailSwipe ? MoveKind.TailSwipe : MoveKind.VenomFall))
                 return Say($"    {creature.Id} drives the move {creature.Move}");
             if (SpecialMoves.AttackFor(creature.Move) != attack) return Say($"    the move {creature.Move} is not the special attack {attack}");
             // The marked moment must fall at least 0.35 s into the clip. A mark at 0.3 of a 1.0 s
@@ -291,12 +321,12 @@ public static partial class SerpentSelfTest
         if (headlong is < 5.5f or > 9f) return Say($"    the boss chases at {headlong:0.0} m/s: it should be faster than a walk (5.2) and slower than a sprint (9.5)");
 
         var root = SourceRoot();
-        var manager = S(root, "Entities", "EntityManager.cs");
-        var abilities = S(root, "Entities", "EntityManagerAbilities.Tiers.cs");
-        var mob = S(root, "Entities", "Mob.cs");
-        var wire = S(root, "Entities", "Mob.Net.cs");
-        var sceneRenderer = S(root, "Rendering", "SceneRendererSerpent.cs");
-        var game = S(root, "Core", "Game.cs");
+        var manager = ReadSource(root, "Entities", "EntityManager.cs");
+        var abilities = ReadSource(root, "Entities", "EntityManagerAbilities.Tiers.cs");
+        var mob = ReadSource(root, "Entities", "Mob.cs");
+        var wire = ReadSource(root, "Entities", "Mob.Net.cs");
+        var sceneRenderer = ReadSource(root, "Rendering", "SceneRendererSerpent.cs");
+        var game = ReadSource(root, "Core", "Game.cs");
         // These checks look for exact source text, compared ordinally. Renaming, reformatting or
         // respacing any of these lines fails the check even if the behaviour is unchanged.
         return Pins(manager, ("else if (e.Name == \"swipe\") ResolveTailSwipe(caster, player);", "the clip's swipe marker does not land the tail swipe"),

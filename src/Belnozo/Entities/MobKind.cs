@@ -266,6 +266,10 @@ public sealed record MobKind(
     public static bool SpawnsIn(MobSpecies species, Biome biome)
         => species != MobSpecies.Sheep || biome is Biome.Beach or Biome.Forest;
 
+    /// <summary>The kind a point of interest's spawner is given when it stands a boss rather
+    /// than a pack (<see cref="Belnozo.Items.PoiSpawner.Kind"/>).</summary>
+    public const string SpawnerBoss = "boss";
+
     /// <summary>
     /// Repeating a kind in a biome's list gives it more weight. If a draw picks uniformly, Forest
     /// rolls Wolf 2 times in 6. A biome left out of the switch still gets a one-entry list, so a

@@ -223,6 +223,23 @@ public sealed class ItemDefinition
         return item;
     }
 
+    /// <summary>A cooked meal held in the hand: a bite heals <paramref name="heals"/>, and it cooks into nothing.</summary>
+    public static ItemDefinition Meal(string id, string name, float heals)
+    {
+        var item = new ItemDefinition
+        {
+            Id = id,
+            Name = name,
+            Category = ItemCategory.Food,
+            Slot = EquipSlot.MainHand,
+            Rarity = Rarity.Common,
+            MaxStack = 20,
+            Food = new FoodBlueprint { Raw = false, Heals = heals, EatSeconds = 1f, CookSeconds = 0, Becomes = "" },
+        };
+        item.Resolve();
+        return item;
+    }
+
     /// <summary>A forge material as something that can be held, coloured with the material's swatch.</summary>
     public static ItemDefinition NewMaterial(ForgeMaterial material)
     {

@@ -32,6 +32,9 @@ public static class Meat
         return Larder.CutFor(print.HeightMetres);
     }
 
+    /// <summary>Whether a creature yields meat at all.</summary>
+    public static bool Yields(MobBlueprint print) => CutFrom(print) != null;
+
     /// <summary>Whether a species is flesh.</summary>
     public static bool IsFlesh(MobSpecies species) => species is
         MobSpecies.Wolf or MobSpecies.Brute or MobSpecies.Sheep or

@@ -35,6 +35,7 @@ public static class NpcBadges
                 Teacher.Armorer => Icon.Armour,
                 Teacher.Engineer => Icon.Vehicle,
                 Teacher.Carpenter => Icon.Furniture,
+                Teacher.Drafter => Icon.Piece,
                 _ => Icon.Craft,
             };
             return new Badge(craft, BadgeKind.Teacher);

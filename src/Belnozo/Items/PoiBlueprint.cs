@@ -447,6 +447,15 @@ public sealed class PoiSpawner
 
     /// <summary>Stat changes applied to the monsters this point puts down.</summary>
     public MobStatOverride Override { get; set; } = new();
+
+    /// <summary>How its monsters are held: loose, or penned in. Written out only where penned.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public Entities.MobHarness Harness { get; set; }
+
+    /// <summary>What the point stands: a pack where unset, or a boss
+    /// (<see cref="Entities.MobKind.SpawnerBoss"/>). Written out only where set.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public string? Kind { get; set; }
 }
 
 /// <summary>A chest placed in a point of interest - and inside a building the point of interest

@@ -435,6 +435,9 @@ public sealed partial class SceneRenderer : IDisposable
             CreatureHold.WeaponSizeFor(mob.Kind.HeightMetres));
     }
 
+    /// <summary>A mob's frame with no fold on its limbs, at its own size and with no grip.</summary>
+    internal static CreatureFrame CreatureFrameOf(Mob mob) => CreatureFrameOf(mob, default(CreatureOverlay));
+
     /// <summary>Whichever body a mob is made of, as one animation frame, lifted by the overlay's bob.</summary>
     internal static CreatureFrame CreatureFrameOf(Mob mob, in CreatureOverlay folded,
         float builtHeightVoxels = 0f, MobGrip? grip = null)

@@ -101,8 +101,15 @@ public static partial class ChunkMesher
 
         var voxels = new ChunkVoxels(chunk, n);
         if (light is not null)
-            return Build(voxels, Chunk.Size, chunk.OriginX, chunk.OriginY, chunk.OriginZ, new FieldLight(light), 1, flora, current);
-        return Build(voxels, Chunk.Size, chunk.OriginX, chunk.OriginY, chunk.OriginZ, new NoLight(), 1, flora, current);
+        {
+            var lit = Build(voxels, Chunk.Size, chunk.OriginX, chunk.OriginY, chunk.OriginZ, new FieldLight(light), 1, flora, current);
+            // The stamped plants ride with the mesh whose cards they replace.
+            lit.Flora = FloraBuilder.Build(chunk, voxels, new FieldLight(light), flora);
+            return lit;
+        }
+        var mesh = Build(voxels, Chunk.Size, chunk.OriginX, chunk.OriginY, chunk.OriginZ, new NoLight(), 1, flora, current);
+        mesh.Flora = FloraBuilder.Build(chunk, voxels, new NoLight(), flora);
+        return mesh;
     }
 
     /// <summary>Mesh every block as a cube, skipping air, flames and the two skipped kinds; opaque output only.

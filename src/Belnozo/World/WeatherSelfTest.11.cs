@@ -41,9 +41,9 @@ public static partial class WeatherSelfTest
             return false;
         }
 
-        // Searing the whole health with ignoreCooldown kills the player in mid-air without any
+        // Searing the whole health, piercing, kills the player in mid-air without any
         // landing.
-        rising.Sear(rising.Health, ignoreCooldown: true);
+        rising.Sear(rising.Health, piercing: true);
         if (rising.IsAlive)
         {
             Console.WriteLine("    the player survived a sear of their whole health");
@@ -207,8 +207,8 @@ public static partial class WeatherSelfTest
 
             // The second sear lands on a dead player and must leave health at zero, not take it
             // below.
-            underTheSky.Sear(underTheSky.Health, ignoreCooldown: true);
-            underTheSky.Sear(5f, ignoreCooldown: true);
+            underTheSky.Sear(underTheSky.Health, piercing: true);
+            underTheSky.Sear(5f, piercing: true);
             if (underTheSky.Health != 0f)
             {
                 Console.WriteLine($"    searing a dead player left health at {underTheSky.Health}");
@@ -623,7 +623,7 @@ public static partial class WeatherSelfTest
                      })
             {
                 SetRoof(roof, ground, head);
-                SetWalls(walls, ground, head);
+                WallPlate(ground, head, walls);
                 // A 0.6 s update lets the keeper pick up the new roof and walls; the calls are
                 // then cleared, so RenewBeds records only this case's bed.
                 keeper.Update(0.6f, player, null, false, ears);

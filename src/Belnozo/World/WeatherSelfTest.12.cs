@@ -22,8 +22,8 @@ public static partial class WeatherSelfTest
                     // dx) finds the pillar lattice the grove is built on.
                     if ((1 + dx) % spacing == 0 && dz % spacing == 0) pillarWeight += SkyCover.ColumnWeight(i);
                 }
-                float pillars = SkyCover.Shelter(PillarGrove(spacing, 69), 1, 66, 0);
-                float crates = SkyCover.Shelter(PillarGrove(spacing, 67), 1, 66, 0);
+                float pillars = SkyCover.Shelter(OpenPostField(spacing, 69), 1, 66, 0);
+                float crates = SkyCover.Shelter(OpenPostField(spacing, 67), 1, 66, 0);
                 // The pillar and crate groves differ only in height, so the difference is the rain
                 // on the crate tops, which is the over-the-top share of the pillar columns.
                 // Multiplying by the disc weight turns the shelter fraction back into raw column
@@ -50,11 +50,11 @@ public static partial class WeatherSelfTest
                     var (dx, dz) = SkyCover.ColumnOffset(i);
                     float weight = SkyCover.ColumnWeight(i);
                     bool behindWall = false;
-                    foreach (var (sx, sz) in SightLine(dx, dz)) behindWall |= IsWall(sx, sz, ref ring);
+                    foreach (var (sx, sz) in SightLine(dx, dz)) behindWall |= OnWall(sx, sz, ring.wall);
                     // The wall's own columns count as neither open nor over the top. The
                     // sight-line test runs first so that columns beyond the wall are still marked
                     // as behind it.
-                    if (IsWall(dx, dz, ref ring)) continue;
+                    if (OnWall(dx, dz, ring.wall)) continue;
                     if (behindWall) overTop += weight;
                     else open += weight;
                     // Only unscreened columns within 3 voxels feed the heard ratio. Both sums add
@@ -67,7 +67,7 @@ public static partial class WeatherSelfTest
                         nearHeard += Loudness(dx, dz);
                     }
                 }
-                float yard = SkyCover.Shelter(WalledYard(across), 0, 66, 0);
+                float yard = SkyCover.Shelter(OpenCourt(across), 0, 66, 0);
                 float heardRatio = nearHeard / nearAll;
                 // The yard's unsheltered part, in weight units, minus the fully heard open rain,
                 // leaves the heard share of the rain over the walls.
@@ -82,11 +82,11 @@ public static partial class WeatherSelfTest
             var scenes = new (string Name, float Reads, float Written)[]
             {
                 ("an open field", SkyCover.Shelter(new Ground(63), 0, 66, 0), 0f),
-                ("a roofless walled ruin 3 across", SkyCover.Shelter(WalledYard(3), 0, 66, 0), 0.328f),
-                ("a roofless walled ruin 11 across", SkyCover.Shelter(WalledYard(11), 0, 66, 0), 0.302f),
-                ("a roofless walled ruin 25 across", SkyCover.Shelter(WalledYard(25), 0, 66, 0), 0.14f),
-                ("a field of shoulder-high crates a metre apart", SkyCover.Shelter(PillarGrove(2, 67), 1, 66, 0), 0.28f),
-                ("a grove of six-metre pillars a metre apart", SkyCover.Shelter(PillarGrove(2, 69), 1, 66, 0), 0.424f),
+                ("a roofless walled ruin 3 across", SkyCover.Shelter(OpenCourt(3), 0, 66, 0), 0.328f),
+                ("a roofless walled ruin 11 across", SkyCover.Shelter(OpenCourt(11), 0, 66, 0), 0.302f),
+                ("a roofless walled ruin 25 across", SkyCover.Shelter(OpenCourt(25), 0, 66, 0), 0.14f),
+                ("a field of shoulder-high crates a metre apart", SkyCover.Shelter(OpenPostField(2, 67), 1, 66, 0), 0.28f),
+                ("a grove of six-metre pillars a metre apart", SkyCover.Shelter(OpenPostField(2, 69), 1, 66, 0), 0.424f),
                 ("a bandstand 13 across", SkyCover.Shelter(Lid(63, 66, 6, 5, BlockType.Plank), 0, 66, 0), 0.361f),
                 ("an open-sided barn 25 across", SkyCover.Shelter(Lid(63, 66, 12, 5, BlockType.Plank), 0, 66, 0), 0.83f),
             };
@@ -500,7 +500,7 @@ public static partial class WeatherSelfTest
             };
             foreach (var (name, ground, x, z) in scenes)
             {
-                if (!GuessHolds(name, ground, x, 66, z, ref scratch)) return false;
+                if (!WalkReadsRoofs(name, ground, x, 66, z, scratch.seen)) return false;
             }
 
             if (!StructureLibrary.All.TryGetValue("ruined_town_hall", out StructureDefinition hall))
@@ -539,7 +539,7 @@ public static partial class WeatherSelfTest
                 return false;
             }
             var cell = found.Value;
-            return GuessHolds($"ruined_town_hall at {cell.X},{cell.Y},{cell.Z}", stamped, cell.X, cell.Y, cell.Z, ref scratch);
+            return WalkReadsRoofs($"ruined_town_hall at {cell.X},{cell.Y},{cell.Z}", stamped, cell.X, cell.Y, cell.Z, scratch.seen);
         }
     }
 }

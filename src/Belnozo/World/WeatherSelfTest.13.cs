@@ -60,9 +60,9 @@ public static partial class WeatherSelfTest
             ("a dense canopy", canopy),
             ("a roof of lace", LaceRoof(groundLevel: 63, floorY: 66, halfSize: 3, ceilingY: 20)),
             ("a bandstand", Lid(groundLevel: 63, floorY: 66, halfSize: 6, ceilingY: 5)),
-            ("a field of shoulder-high crates", Field(2)),
-            ("a lattice of posts one voxel past a wall's height", Field(3)),
-            ("a grove of six-metre pillars", Field(12)),
+            ("a field of shoulder-high crates", PostGrove(2)),
+            ("a lattice of posts one voxel past a wall's height", PostGrove(3)),
+            ("a grove of six-metre pillars", PostGrove(12)),
             ("a roofless walled yard", openWalls),
             ("a ring of stall counter at ear height", stall),
             ("a field with half its columns still arriving", unarrived)
@@ -121,9 +121,9 @@ public static partial class WeatherSelfTest
         // A column nobody hears must have something standing on the straight line from it to the ears.
         foreach ((string name, Ground ground, int fromX, int fromZ) in new (string, Ground, int, int)[]
         {
-            ("a field with one crate beside the head", Crate(63, 66, 1, 0, 1), 0, 0),
-            ("a field with a post beside the head", Crate(63, 66, 1, 0, 2), 0, 0),
-            ("a field with a post one step round", Crate(63, 66, 1, 1, 2), 0, 0),
+            ("a field with one crate beside the head", Post(1, 0, 1), 0, 0),
+            ("a field with a post beside the head", Post(1, 0, 2), 0, 0),
+            ("a field with a post one step round", Post(1, 1, 2), 0, 0),
             ("a room with its door open", Hut(63, 66, 5, 69, doorOpen: true), 0, 0),
             ("a lean-to", LeanTo(63, 66, 5, 69), 0, -4),
             ("a bandstand", Lid(63, 66, 6, 5), 0, 0),
@@ -139,7 +139,7 @@ public static partial class WeatherSelfTest
                 if (sheltered[i] != default) continue;
                 (int dx, int dz) = SkyCover.ColumnOffset(i);
                 bool straightLine = false;
-                foreach ((int lx, int lz) in StraightLine(dx, dz))
+                foreach ((int lx, int lz) in SightLine(dx, dz))
                     straightLine |= Screening(ground, fromX + lx, 66, fromZ + lz) >= 1f;
                 if (!straightLine)
                 {
@@ -184,9 +184,9 @@ public static partial class WeatherSelfTest
 
         foreach ((string name, Ground ground, int fromX, int fromZ) in new (string, Ground, int, int)[]
         {
-            ("a field with one crate beside the head", Crate(63, 66, 1, 0, 1), 0, 0),
-            ("a field with a post beside the head", Crate(63, 66, 1, 0, 2), 0, 0),
-            ("a field with a post one step round", Crate(63, 66, 1, 1, 2), 0, 0),
+            ("a field with one crate beside the head", Post(1, 0, 1), 0, 0),
+            ("a field with a post beside the head", Post(1, 0, 2), 0, 0),
+            ("a field with a post one step round", Post(1, 1, 2), 0, 0),
             ("a room with its door open", Hut(63, 66, 5, 69, doorOpen: true), 0, 0),
             ("a shut room", Hut(63, 66, 5, 69, doorOpen: false), 0, 0),
             ("a lean-to", LeanTo(63, 66, 5, 69), 0, -4),
@@ -351,7 +351,7 @@ public static partial class WeatherSelfTest
         float full = 1f * cfg.WeatherVolume;
         // The shut-room bed is thirty percent of the open-field volume.
         float half = full * 0.3f;
-        float measured = RainBed(loops, keeper, listener);
+        float measured = RainVolume(loops, keeper, listener);
         if (MathF.Abs(measured - full) > 0.0001f)
         {
             Console.WriteLine($"    standing in a field the rain bed was {measured:0.000}; {full:0.000} was due");
@@ -368,7 +368,7 @@ public static partial class WeatherSelfTest
         for (int frame = 0; frame < 120; frame++)
         {
             keeper.Update(1f / 60f, player, null, false, listener);
-            float now = RainBed(loops, keeper, listener);
+            float now = RainVolume(loops, keeper, listener);
             float jump = MathF.Abs(now - previous);
             if (jump > 1e-6f) fadingFrames++;
             largestJump = MathF.Max(largestJump, jump);
@@ -415,14 +415,14 @@ public static partial class WeatherSelfTest
         // The true flag makes every update treat the player as under a dungeon roof, and the rain
         // bed must then be fully silent.
         for (int i = 0; i < 120; i++) keeper.Update(1f / 60f, player, null, true, listener);
-        if (!keeper.Inside || RainBed(loops, keeper, listener) != 0f)
+        if (!keeper.Inside || RainVolume(loops, keeper, listener) != 0f)
         {
-            Console.WriteLine($"    under a dungeon roof the keeper reads {keeper.Shelter:0.000} sheltered and the rain bed is {RainBed(loops, keeper, listener):0.0000} - silence was due");
+            Console.WriteLine($"    under a dungeon roof the keeper reads {keeper.Shelter:0.000} sheltered and the rain bed is {RainVolume(loops, keeper, listener):0.0000} - silence was due");
             return false;
         }
 
         for (int i = 0; i < 120; i++) keeper.Update(1f / 60f, player, null, false, listener);
-        if (RainBed(loops, keeper, listener) <= 0f)
+        if (RainVolume(loops, keeper, listener) <= 0f)
         {
             Console.WriteLine("    back up from the dungeon the rain never came back");
             return false;

@@ -297,7 +297,7 @@ public static partial class WeatherSelfTest
                     var plan = CloudField.Plan(new WeatherConfig { CloudRadiusMetres = radiusMetres, CloudFineRadiusMetres = bandMetres }, 512f, new Camera().FarPlane);
                     // Full coverage with no cap fills every cell, so the boxes must tile the deck
                     // exactly.
-                    plan.MaxCoverage = 1f;
+                    plan = plan with { MaxCoverage = 1f };
                     CloudField.Boxes(31f, 1f, in plan, 470, 0f, 0f, boxes);
                     // At 16384 the buffer may have cut the list short, so a gap could not be told
                     // from a lost box.

@@ -36,11 +36,11 @@ public static partial class WeatherSelfTest
                 for (int cells = 3; cells * coarse <= ceiling; cells++)
                 {
                     int radiusVoxels = cells * coarse;
-                    CloudPlan taken = Kept(cellMetres, radiusVoxels, fine, far, camFar);
+                    CloudPlan taken = PlanFor(cellMetres, radiusVoxels, fine, far, camFar);
                     // The smallest dial in the same coarse cell as radiusVoxels. With a 12-voxel
                     // coarse cell and a 36-voxel dial this is 25, and every dial from 25 to 36 has
                     // to plan the same deck.
-                    CloudPlan pointless = Kept(cellMetres, radiusVoxels - coarse + 1, fine, far, camFar);
+                    CloudPlan pointless = PlanFor(cellMetres, radiusVoxels - coarse + 1, fine, far, camFar);
                     // Both plans have to match in reach, fine reach and ring count. If they
                     // differed, a walk that steps one fine cell at a time could jump past a change
                     // in the deck.
@@ -76,7 +76,7 @@ public static partial class WeatherSelfTest
                 }
 
                 // Beyond the ceiling the deck is unmoved, so a dial of four times the ceiling still reaches it.
-                CloudPlan huge = Kept(cellMetres, 4 * ceiling, fine, far, camFar);
+                CloudPlan huge = PlanFor(cellMetres, 4 * ceiling, fine, far, camFar);
                 if (huge.ReachVoxels != ceiling)
                 {
                     Console.WriteLine($"    with a {cellMetres} m cell and a {fine}-voxel fine window a dial of {4 * ceiling} voxels reaches " +
@@ -183,7 +183,7 @@ public static partial class WeatherSelfTest
         // MaxCoverage.
         for (float cover = 0.05f; cover <= plan.MaxCoverage + 0.0001f; cover += 0.05f)
         {
-            double filled = CoveredFraction(plan, cover, boxes);
+            double filled = CoverOverReach(plan, cover, boxes);
             // The shipped dials are held to a fixed 0.03. The wider envelope below uses each
             // deck's own tolerance instead.
             if (Math.Abs(filled - cover) > 0.03f)
@@ -207,7 +207,7 @@ public static partial class WeatherSelfTest
                 float tolerance = CloudField.CoverTolerance(deck);
                 for (float cover = 0.025f; cover <= deck.MaxCoverage + 0.0001f; cover += 0.025f)
                 {
-                    double filled = CoveredFraction(deck, cover, boxes);
+                    double filled = CoverOverReach(deck, cover, boxes);
                     if (Math.Abs(filled - cover) > tolerance)
                     {
                         Console.WriteLine($"    on a deck of {cell} m cells reaching {deck.ReachVoxels} voxels, which may miss by {tolerance:0.000}, " +
@@ -241,7 +241,7 @@ public static partial class WeatherSelfTest
                     // The strength can overshoot 1 to 1.0001 through float accumulation, so it is
                     // clamped before the lerp.
                     float target = float.Lerp(clear.CloudCover, look.CloudCover, Math.Clamp(strength, 0f, 1f));
-                    double filled = CoveredFraction(plan, target, boxes, square);
+                    double filled = CoverPerCell(target, plan, boxes, square);
                     // Nearly empty (0.01 or less) and nearly lidded (over 0.92) both fail,
                     // whatever the look asks for.
                     if (filled <= 0.01 || filled > 0.92)
@@ -256,7 +256,7 @@ public static partial class WeatherSelfTest
 
         foreach (float high in new[] { 0.95f, 0.99f, 1f })
         {
-            double filled = CoveredFraction(plan, high, boxes, square);
+            double filled = CoverPerCell(high, plan, boxes, square);
             // Covers asked for above the cap may fill at most 0.02 past MaxCoverage.
             if (filled > plan.MaxCoverage + 0.02)
             {
@@ -305,8 +305,8 @@ public static partial class WeatherSelfTest
         }
 
         // A storm is the layered deck: it stands on more cloud bottoms than a clear sky does.
-        int stormBottoms = CloudBottoms(storm.CloudCover, plan, boxes);
-        int clearBottoms = CloudBottoms(clear.CloudCover, plan, boxes);
+        int stormBottoms = BaseHeights(storm.CloudCover, plan, boxes);
+        int clearBottoms = BaseHeights(clear.CloudCover, plan, boxes);
         // The storm needs at least three bottoms, and strictly more than the clear sky, so two
         // flat decks can't pass.
         if (stormBottoms < 3 || stormBottoms <= clearBottoms)

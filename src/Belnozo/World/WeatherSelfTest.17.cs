@@ -58,7 +58,7 @@ public static partial class WeatherSelfTest
         // before any flash is tested.
         for (int frame = 0; frame < 1200; frame++)
         {
-            keeper.Update(1f / 60f, player, null, underRoof: false, player.Position);
+            keeper.Update(1f / 60f, player, null, inDungeon: false, player.Position);
         }
         // This is a precondition. If the storm did not change the open air, an unchanged air under
         // a roof would prove nothing.
@@ -85,7 +85,7 @@ public static partial class WeatherSelfTest
             {
                 keeper.NoteBiomeFlash();
             }
-            keeper.Update(1f / 60f, player, null, underRoof: true, player.Position);
+            keeper.Update(1f / 60f, player, null, inDungeon: true, player.Position);
             struck |= keeper.Striking;
             // The gains are compared exactly against 1. Any change at all under the roof fails.
             if (keeper.LightGain != 1f || keeper.FogGain != 1f)
@@ -260,9 +260,9 @@ public static partial class WeatherSelfTest
                 // A cell is two voxels wide, so cell n is read at its centre voxel 2n + 1. The
                 // read is clamped up to level 40 and lifted by one, so ground at 12 becomes
                 // max(12, 40) + 1 = 41, which is the value line 303 expects.
-                float under = Math.Max((int)FloorOf(sampleX * 2 + 1, sampleZ * 2 + 1), 40) + 1f;
+                float under = Math.Max((int)RelaySurface(sampleX * 2 + 1, sampleZ * 2 + 1), 40) + 1f;
                 float between = grid.HeightAt(x + 1f, z);
-                float across = Math.Max((int)FloorOf((sampleX + 1) * 2 + 1, sampleZ * 2 + 1), 40) + 1f;
+                float across = Math.Max((int)RelaySurface((sampleX + 1) * 2 + 1, sampleZ * 2 + 1), 40) + 1f;
                 float measured = grid.HeightAt(x, z);
                 if (MathF.Abs(measured - under) > 1e-4f || MathF.Abs(between - 0.5f * (under + across)) > 1e-4f)
                 {
@@ -315,7 +315,7 @@ public static partial class WeatherSelfTest
                 }
                 else
                 {
-                    float own = Math.Max((int)FloorOf(cellX * 2 + 1, cellZ * 2 + 1), 40) + 1f;
+                    float own = Math.Max((int)RelaySurface(cellX * 2 + 1, cellZ * 2 + 1), 40) + 1f;
                     if (held != own)
                     {
                         Console.WriteLine($"    after a teleport cell {column},{row} from the eye holds {held}, not its own {own}");
@@ -354,23 +354,25 @@ public static partial class WeatherSelfTest
     /// </summary>
     internal static bool TheHazeDoesNotEndInABox()
     {
-        FogFrame frame = FogFrame.None;
-        frame.EmissivePierce = 0.5f;
         WeatherLook look = WeatherLook.Of(WeatherKind.LightningStorm, 1f);
-        frame.GroundHaze = look.GroundHazeAlpha;
-        frame.GroundHazeDepth = WorldScale.ToVoxels(WeatherTuning.Current.GroundHazeDepthMetres);
-        frame.GroundHazeReach = WorldScale.ToVoxels(WeatherTuning.Current.GroundHazeReachMetres);
-        frame.GroundHazeSpan = 256f;
-        frame.GroundHazeRadius = 126f;
-        frame.GroundHazeEye = 100f;
+        FogFrame frame = FogFrame.None with
+        {
+            EmissivePierce = 0.5f,
+            GroundHaze = look.GroundHazeAlpha,
+            GroundHazeDepth = WorldScale.ToVoxels(WeatherTuning.Current.GroundHazeDepthMetres),
+            GroundHazeReach = WorldScale.ToVoxels(WeatherTuning.Current.GroundHazeReachMetres),
+            GroundHazeSpan = 256f,
+            GroundHazeRadius = 126f,
+            GroundHazeEye = 100f,
+        };
 
         // The eye stands 3.2 m above the haze plane at 100.
         HazeProbe context = new() { frame = frame, eye = new Vector3(0.5f, 100f + WorldScale.ToVoxels(3.2f), 0.5f) };
 
         // Up a wall: the old plate shows an edge there, the haze must not.
-        List<Vector3> up = ThroughTheWall(0.02f).ToList();
-        float wallJump = ContinuityJump(ThroughTheWall, context.UpWall, out Vector3 wallAt, out float wallCrossing);
-        float foundryJump = ContinuityJump(ThroughTheWall, OldPlate, out _, out _);
+        List<Vector3> up = RisingPath(0.02f).ToList();
+        float wallJump = Discontinuity(RisingPath, context.UpWall, out Vector3 wallAt, out float wallCrossing);
+        float foundryJump = Discontinuity(RisingPath, SteppedLaw, out _, out _);
         // This guards the measure itself. If the same jump test cannot see the old plate's edge,
         // the haze passing it would mean nothing.
         if (foundryJump <= 0.002f)
@@ -402,7 +404,7 @@ public static partial class WeatherSelfTest
             return false;
         }
 
-        float groundJump = ContinuityJump(AlongTheGround, context.AcrossGround, out Vector3 groundAt, out float groundCrossing);
+        float groundJump = Discontinuity(FlatPath, context.AcrossGround, out Vector3 groundAt, out float groundCrossing);
         if (groundJump > 0.002f)
         {
             Console.WriteLine($"    across the ground the haze has an edge of {groundJump:0.####} at {(groundAt.X - context.eye.X) * 0.5f:0.#} m");
@@ -425,12 +427,12 @@ public static partial class WeatherSelfTest
         while (!context.grid.Complete)
         {
             // The level is 0 here, so the cliff's own heights are not clamped up by water.
-            context.grid.Update(context.eye.X, context.eye.Z, CliffHeight, 0, 512);
+            context.grid.Update(context.eye.X, context.eye.Z, StepSurface, 0, 512);
         }
         // The with-copy keeps the shared frame as it was. Only the cliff frame measures its haze
         // from the grid's height under the eye.
         context.cliffFrame = context.frame with { GroundHazeEye = context.grid.HeightAt(context.eye.X, context.eye.Z) };
-        float cliffJump = ContinuityJump(UpThePlate, context.OverCliff, out Vector3 climb, out float cliffCrossing);
+        float cliffJump = Discontinuity(StepPath, context.OverCliff, out Vector3 climb, out float cliffCrossing);
         if (cliffJump > 0.002f)
         {
             Console.WriteLine($"    over the cliff the haze has an edge of {cliffJump:0.####} at {climb.X:0.##},{climb.Y - 100f:0.##}");
@@ -590,7 +592,7 @@ public static partial class WeatherSelfTest
                 ramped.RampSeconds = ramp;
                 ramped.StrikeMeanSeconds = new StrikingKinds(0f, 0f, 0f);
                 WeatherTuning.Swap(ramped);
-                LensContext context = new() { cfg = WeatherTuning.Current, g = GraphicsTuning.Current, farVoxels = 512f,
+                EyeRun context = new() { cfg = WeatherTuning.Current, g = GraphicsTuning.Current, farVoxels = 512f,
                     n = EyeNames.Length, lookAllowance = 0.004375f,
                     driftAllowance = 0.009722222f, floorAllowance = WorldScale.ToVoxels(30f) * (1f / 60f) * 1.05f };
 
@@ -598,17 +600,17 @@ public static partial class WeatherSelfTest
                     WeatherKind.Tornado, WeatherKind.LightningStorm, WeatherKind.AcidRain };
                 foreach (WeatherKind kind in weathers)
                 {
-                    RampWeather weather = new() { kind = kind };
+                    ChargeScope weather = new() { kind = kind };
                     foreach (float at in new[] { 0.3f, 0.35f, 0.5f, 0.7f })
                     {
-                        RampHour hour = new() { hour = at };
-                        List<float[]> held = Ramp(false, ref context, ref weather, ref hour);
-                        float[] ownMax = BoundAgainst(held, ref context);
+                        HourScope hour = new() { hour = at };
+                        List<float[]> held = HeldRun(false, ref context, ref weather, ref hour);
+                        float[] ownMax = WitnessedSwing(held, ref context);
                         foreach (bool clearedEarly in new[] { false, true })
                         {
-                            List<float[]> frames = clearedEarly ? Ramp(true, ref context, ref weather, ref hour) : held;
+                            List<float[]> frames = clearedEarly ? HeldRun(true, ref context, ref weather, ref hour) : held;
                             string because = $"{weather.kind} (ramp asked {ramp:0.##} s, hour {hour.hour:0.##}{(clearedEarly ? ", cleared early" : "")})";
-                            if (!Extremum(because, frames, ownMax, ref context))
+                            if (!FrameStepHeld(because, frames, ownMax, ref context))
                             {
                                 return false;
                             }
@@ -657,10 +659,10 @@ public static partial class WeatherSelfTest
                         {
                             keeper.Summon(weather, player.Position, Vector3.UnitX);
                         }
-                        keeper.Update(1f / 60f, player, null, underRoof: false, player.Position);
+                        keeper.Update(1f / 60f, player, null, inDungeon: false, player.Position);
                         ascent.Add(eye.Sample(keeper, wall, context.g, context.farVoxels, 1f / 60f, context.cfg));
                     }
-                    aloft[weather] = BoundAgainst(ascent, ref context);
+                    aloft[weather] = WitnessedSwing(ascent, ref context);
                 }
                 foreach (WeatherKind first in weathers)
                 {
@@ -689,11 +691,11 @@ public static partial class WeatherSelfTest
                                 {
                                     keeper.Summon(second, player.Position, Vector3.UnitX);
                                 }
-                                keeper.Update(1f / 60f, player, null, underRoof: false, player.Position);
+                                keeper.Update(1f / 60f, player, null, inDungeon: false, player.Position);
                                 ascent.Add(eye.Sample(keeper, wall, context.g, context.farVoxels, 1f / 60f, context.cfg));
                             }
                             string layered = $"{second} summoned over {first} at frame {summon} (ramp asked {ramp:0.##} s)";
-                            float[] reaches = BoundAgainst(ascent, ref context);
+                            float[] reaches = WitnessedSwing(ascent, ref context);
                             for (int eyeIndex = 0; eyeIndex < context.n; eyeIndex++)
                             {
                                 // When one weather is summoned over another, the bound is widened
@@ -701,7 +703,7 @@ public static partial class WeatherSelfTest
                                 // by eye.
                                 reaches[eyeIndex] = MathF.Max(reaches[eyeIndex], MathF.Max(aloft[first][eyeIndex], aloft[second][eyeIndex]));
                             }
-                            if (!Extremum(layered, ascent, reaches, ref context))
+                            if (!FrameStepHeld(layered, ascent, reaches, ref context))
                             {
                                 return false;
                             }
@@ -768,7 +770,7 @@ public static partial class WeatherSelfTest
             }
         }
 
-        int worst = WorstSecond(hits, interval);
+        int worst = MostWithin(hits, interval);
         // This is a precondition. If no second ever held three strikes, the gate was never made to
         // refuse one, and a pass would prove nothing.
         if (worst < 3)
@@ -778,7 +780,7 @@ public static partial class WeatherSelfTest
         }
 
         int budget = 2;
-        int brightened = WorstSecond(seen, interval);
+        int brightened = MostWithin(seen, interval);
         if (brightened > budget)
         {
             Console.WriteLine($"    the screen brightened {brightened} times inside one second (the sky struck {worst} times in its worst second, " +

@@ -46,64 +46,64 @@ public static partial class WeatherSelfTest
             // therefore starts from whatever state the one before it left behind. When reordering,
             // adding or removing checks, each one has to set up what it relies on itself.
             failures += Check("severity climbs ring by ring and never falls",
-                () => WeatherSelfTest.SeverityClimbsRing());
+                () => WeatherSelfTest.SeverityNeverFallsGoingOutward());
 
             failures += Check("past the edge of the world the severity clamps at the last ring's",
-                () => WeatherSelfTest.SeverityClampsAtTheEdge());
+                () => WeatherSelfTest.SeverityLadderClampsAtBothEnds());
 
             failures += Check("a blizzard is offered only where it snows",
-                () => WeatherSelfTest.BlizzardNeedsTheColdForIt());
+                () => WeatherSelfTest.BlizzardFollowsSnowyGround());
 
             failures += Check("no tornado is ever offered in the mountains",
-                () => WeatherSelfTest.TornadoesStayOutOfTheHighGround());
+                () => WeatherSelfTest.TornadoStaysOffMountains());
 
             failures += Check("the weather file wins over the code",
-                () => WeatherSelfTest.TheWeatherFileTunesTheSeverity());
+                () => WeatherSelfTest.Configuration());
 
             failures += Check("a biome's weather choices round-trip through its file and the rules",
-                () => WeatherSelfTest.BiomeWeatherRoundTrips());
+                () => WeatherSelfTest.RuleFile());
 
             failures += Check("calm weather leaves the world's air byte-identical",
-                () => WeatherSelfTest.CalmIsANoOp());
+                () => WeatherSelfTest.Overriding());
 
             failures += Check("a weather overlay resolves the graphics sentinels before it blends, so fog never snaps",
-                () => WeatherSelfTest.OverlayResolvesFogSentinelsBeforeBlending());
+                () => WeatherSelfTest.SettingOnlyTravels());
 
             failures += Check("every dial the look does not author keeps the graphics value at full strength",
-                () => WeatherSelfTest.UnauthoredDialsCountAsTheirGraphicsValue());
+                () => WeatherSelfTest.FullStrengthIsTheStorm());
 
             failures += Check("the biome's own lightning survives a storm overlay",
-                () => WeatherSelfTest.ALightningBiomeKeepsItsOwnLightningUnderAStorm());
+                () => WeatherSelfTest.FlashIsTheKeepers());
 
             failures += Check("a haze that follows the ground follows it from the first frame",
-                () => WeatherSelfTest.AGroundBoundHazeDoesNotBeginConflatedOrZero());
+                () => WeatherSelfTest.FogFloorFollowsAtFull());
 
             // This is a data guard. It compares two authored values, the blizzard's view distance
             // and Rimefall's own air, so it can fail because of a content edit even when no code
             // has changed.
             failures += Check("(data guard) the authored blizzard sees less far than Rimefall's own air",
-                () => WeatherSelfTest.TheBlizzardSeesLessFarThanTheBiome());
+                () => WeatherSelfTest.OwnedPartsAreNotTouched());
 
             failures += Check("the lightning storm's haze is blue and the acid rain's is red, and the ground haze carries the strength",
-                () => WeatherSelfTest.TheClearingLooksDoNotRegress());
+                () => WeatherSelfTest.NewLooks());
 
             failures += Check("the clock rolls only what the biome allows",
-                () => WeatherSelfTest.TheClockCannotRainInTheWrongBiome());
+                () => WeatherSelfTest.SpawnsArePhysical());
 
             failures += Check("a listed clear is a weight, so a country can be calmed",
-                () => WeatherSelfTest.AListedClearIsAWeightAndCanBeOfZero());
+                () => WeatherSelfTest.GuaranteedCalm());
 
             failures += Check("a Gamemaker dial of zero means never, and ten is twice as often",
-                () => WeatherSelfTest.GamemakerWeightsScaleTheRolls());
+                () => WeatherSelfTest.DialZero());
 
             failures += Check("a mild ring never rolls a tornado and the rim may",
-                () => WeatherSelfTest.TheRimMayHaveATornado());
+                () => WeatherSelfTest.HomeRingIsStorms());
 
             failures += Check("a summoned condition starts now and the clock cannot end it early",
-                () => WeatherSelfTest.SummoningHoldsUntilSaidOtherwise());
+                () => WeatherSelfTest.SummonHoldsTheSky());
 
             failures += Check("a summoned tornado refuses mountain ground and nothing else refuses a summon (keeper clause: the Storm stands in)",
-                () => WeatherSelfTest.ATornadoIsRefusedWhereItCannotStand());
+                () => WeatherSelfTest.MountainRefusal());
 
             failures += Check("summoning clear skies ends the weather",
                 () => WeatherSelfTest.SummoningClearSkiesClears());
@@ -136,112 +136,112 @@ public static partial class WeatherSelfTest
                 () => WeatherSelfTest.TheHazeIsWholeWhereTheWorldStopsBeingDrawn());
 
             failures += Check("under a dungeon roof there is no fog: no haze at any distance, at any view distance, and no fog banks",
-                () => WeatherSelfTest.DungeonsHaveNoFog());
+                () => new WeatherChecks().ScatteringLocalisesFog());
 
             failures += Check("a preview is handed the same fog uniforms the world is, and every one of them says no fog",
-                () => WeatherSelfTest.APreviewIsHandedTheWorldsOwnFogUniforms());
+                () => new WeatherChecks().PreviewsClearTheFog());
 
             failures += Check("the shader preprocessor keeps #version first and puts the defines directly after it",
-                () => WeatherSelfTest.TheShaderPreprocessorKeepsVersionFirst());
+                () => new WeatherChecks().DefinesFollowTheVersion());
 
             failures += Check("the fog law is spliced into every program that reads it, exactly once, and an unknown include throws at startup",
-                () => WeatherSelfTest.TheFogLawIsSplicedIntoEveryProgram());
+                () => new WeatherChecks().FogLawIsSplicedOnce());
 
             failures += Check("thunder arrives after the flash, later the further the strike, and is placed only for its pan",
-                () => WeatherSelfTest.thunderArrivesAfterTheFlash());
+                () => new WeatherChecks().ThunderArrivesAtTheSpeedOfSound());
 
             failures += Check("the funnel turns away from mountain ground and lifts when it is boxed in",
-                () => WeatherSelfTest.TheFunnelDodgesMountainGround());
+                () => new WeatherChecks().FunnelTurnsAtMountains());
 
             failures += Check("the funnel turns back at the leash",
-                () => WeatherSelfTest.TheFunnelTurnsBack());
+                () => new WeatherChecks().LeashHoldsWithoutSeek());
 
             failures += Check("the funnel stands from the ground to the top of the world and above",
-                () => WeatherSelfTest.TheFunnelStandsFromTheGroundToTheTop());
+                () => new WeatherChecks().FunnelWidensUpward());
 
             failures += Check("the orbiting blocks keep to the funnel's wall and turn the way it turns",
-                () => WeatherSelfTest.OrbitingBlocksFollowTheFunnel());
+                () => new WeatherChecks().DebrisOrbitsWithTheFunnel());
 
             failures += Check("a bite takes only what a tornado may take",
-                () => WeatherSelfTest.ABiteTakesOnlyWhatACanMayTake());
+                () => WeatherSelfTest.BiteSparesFeatures());
 
             failures += Check("every block flying round the funnel is a block it actually took",
-                () => WeatherSelfTest.EveryFlyingBlockIsATornTake());
+                () => WeatherSelfTest.LedgerNamesOnlyWhatItTook());
 
             failures += Check("a bite stays inside one chunk column and one vertical chunk",
-                () => WeatherSelfTest.ABiteStaysInItsChunkColumn());
+                () => WeatherSelfTest.BiteStaysInOneChunk());
 
             failures += Check("a bite is one batched write, and none while every worker is busy",
-                () => WeatherSelfTest.ABiteIsOneBatchedWriteAndGivesWayToAFullWorker());
+                () => WeatherSelfTest.BiteWaitsForAWorkerSlot());
 
             failures += Check("torn ground heals to exactly what it was and leaves no trace in the overrides",
-                () => WeatherSelfTest.TornGroundHealsToWhatItWasAndLeavesNoTrace());
+                () => WeatherSelfTest.HealRestoresAndForgets());
 
             failures += Check("a wall built into the hole is left alone by the heal, and its override survives the save",
-                () => WeatherSelfTest.WorkBuiltIntoTheHoleIsNotDestroyed());
+                () => WeatherSelfTest.HealSparesAWall());
 
             failures += Check("an unloaded hole is forgotten, not written - unless the chunk landed in the gap",
-                () => WeatherSelfTest.AHoleInAChunkThatLeftIsForgottenNotWritten());
+                () => new Checks().UnloadedColumnIsHealedWhenItLoads());
 
             failures += Check("a full ledger stops tearing rather than healing early",
-                () => WeatherSelfTest.ALedgerThatIsFullStopsTearing());
+                () => new Checks().FullLedgerRefusesNewCells());
 
             failures += Check("a save written under a tornado carries no hole and no ghost",
-                () => WeatherSelfTest.ASaveMadeUnderATornadoCarriesNothingForIt());
+                () => new Checks().CleanSaveDropsTheScars());
 
             failures += Check("the tornado throws the player and the ground charges for the fall",
-                () => WeatherSelfTest.ATornadoThrowsAndTheGroundHitsBack());
+                () => new Checks().ThrowCostsTheFallAndSteeringReturns());
 
             // This is also a data guard. It runs the shipped fall ladder against the shipped
             // plate, so retuning either one in data can turn this check red without any code
             // change.
             failures += Check("(data guard) the shipped ladder kills from its top through the shipped plate and spares at its foot",
-                () => WeatherSelfTest.TheShippedLadderKillsFromItsTopAndNotItsFoot());
+                () => new Checks().TopCarryKillsThroughArmourAndFootIsSurvivable());
 
             failures += Check("the launch never reaches above the top of the world",
-                () => WeatherSelfTest.TheLaunchIsCappedAtTheTopOfTheWorld());
+                () => new Checks().GrabCarryStaysUnderTheLid());
 
             failures += Check("a low roof refuses the grab, a high one shortens it, and so does a balloon",
-                () => WeatherSelfTest.ALowRoofRefusesTheGrabAndAHighOneShortensIt());
+                () => new Checks().GrabRowsRefuseForTheirReasons());
 
             failures += Check("a driver is ejected without the LAND FIRST refusal and the car stays where it was",
-                () => WeatherSelfTest.ADriverIsEjectedWithoutTheLandFirstRefusal());
+                () => new Checks().EjectLeavesCarAndRideFieldsClear());
 
             failures += Check("climbing in a machine is not a fall, and stepping out of one still is",
-                () => WeatherSelfTest.ClimbingInAMachineIsNotAFall());
+                () => new Checks().RiddenFlightIsFreeButSteppingOutIsNot());
 
             failures += Check("a thrown player who lands in deep water pays nothing",
-                () => WeatherSelfTest.AThrownPlayerWhoLandsInDeepWaterIsNotFallDamaged());
+                () => new Checks().DeepWaterForgivesTheFall());
 
             failures += Check("a dying leap does not charge the fall twice, and neither does a teleport",
-                () => WeatherSelfTest.ADyingLeapDoesNotChargeTheFallAgain());
+                () => WeatherSelfTest.TestFallingKills());
 
             failures += Check("acid rain sears only the unroofed, and does it quietly",
-                () => WeatherSelfTest.AcidRainSearsOnlyTheUnroofed());
+                () => WeatherSelfTest.TestAcidBurn());
 
             failures += Check("the hiss is rate-limited",
-                () => WeatherSelfTest.TheHissIsRateLimited());
+                () => WeatherSelfTest.TestSirenCooldown());
 
             failures += Check("an open sky is checked to the top of the world, glass is a roof, and an unloaded column is shelter",
-                () => WeatherSelfTest.AnOpenSkyIsCheckedToTheTopOfTheWorld());
+                () => WeatherSelfTest.TestSkyCover());
 
             failures += Check("the one roof question covers the cell a reader stands in as well as the sky above it, and stops where the drops start",
-                () => WeatherSelfTest.TheRoofQuestionCoversTheReaderAsWellAsTheSky());
+                () => WeatherSelfTest.TestRoofed());
 
             failures += Check("a canopy is a lid to everything but the rain: it still shades a burn and it still stops the older walk",
                 () => WeatherSelfTest.ACanopyIsALidToEverythingButTheRain());
 
             failures += Check("a canopy is never a building, and a wall and not a roof is what closes one",
-                () => WeatherSelfTest.ACanopyIsNeverABuildingAndAWallIsWhatClosesOneOff());
+                () => WeatherSelfTest.TestInsideAWalledBuilding());
 
             failures += Check("no drop falls inside a roofed room, and none is kept off by a tree",
-                () => WeatherSelfTest.NoDropFallsInsideAnyDungeonRoom());
+                () => WeatherSelfTest.TestDropsIndoors());
 
             failures += Check("the rain is muffled indoors, and a canopy leaves it at full volume",
-                () => WeatherSelfTest.ActiveRainIsMuffledIndoorsButAgainstACanopy());
+                () => WeatherSelfTest.TestRainBedVolume());
 
             failures += Check("the keeper reads the rain at the ears, not at the boots",
-                () => WeatherSelfTest.TheRainIsServedToTheHead());
+                () => WeatherSelfTest.TestParapet());
 
             failures += Check("a room is a room however high its ceiling, and the drops read that ceiling too",
                 () => WeatherSelfTest.ARoofIsWhatMakesARoom());
@@ -265,193 +265,193 @@ public static partial class WeatherSelfTest
                 () => WeatherSelfTest.AWalledYardIsOutdoorsAndARoofIsNot());
 
             failures += Check("how loud rain heard over the top of a wall is can be measured back out of the world, and it is two thirds",
-                () => WeatherSelfTest.WhatAWallStopsIsTheSameAsWhatANearnessHedgeCosts());
+                () => new ShelterChecks().ShareMatchesShipped());
 
             failures += Check("rain a metre from the ears with nothing whatever in the way of it is heard in full, so no board a head hears under can seal it in",
-                () => WeatherSelfTest.RainAtTheEarsIsAlwaysReachedAndAWallNeverWidensIt());
+                () => new ShelterChecks().StallIsHeardOpen());
 
             failures += Check("every cell of every shipped dungeon room is fully inside, and the walk reaches the places that are not buildings",
-                () => WeatherSelfTest.EveryShippedRoomConfirmsItsReachAndTheWalkIsBroad());
+                () => new ShelterChecks().DungeonRoomsAreInside());
 
             failures += Check("nothing in the grade is a gate: no voxel of travel through the shipped buildings moves it faster than the ear follows",
-                () => WeatherSelfTest.MovingAlongAWallIsHeldToAWalkingStep());
+                () => new ShelterChecks().WalkingHasNoCliffs());
 
             failures += Check("a stride onto a block moves the grade no further than the world round the head moved: there is no gate anywhere in it",
-                () => WeatherSelfTest.ACliffStrideMovesTheGradeNoFurtherThanTheHeadDid());
+                () => new ShelterChecks().StridesAreNoGates());
 
             failures += Check("a jump cannot lag and may not lie: no head rise through the shipped buildings lands on shelter the rain is not keeping off it",
-                () => WeatherSelfTest.AHeadRiseThroughTheShippedBuildingsLandsTrueAndLandsFast());
+                () => new ShelterChecks().JumpsFindNoMoreWorld());
 
             failures += Check("nearer rain is louder, and the disc's own table says so",
-                () => WeatherSelfTest.NearerRainIsLouder());
+                () => new ShelterChecks().NearerRainWeighsMore());
 
             failures += Check("a hole in a roof costs a room the columns it opens and no more, wherever it is put",
-                () => WeatherSelfTest.AHoleCostsTheColumnsItOpensAndNoMoreWhereverItIsPut());
+                () => new ShelterChecks().RoofHolesAreHeard());
 
             failures += Check("no roof laid out as lace can read as shut",
-                () => WeatherSelfTest.NoRoofLaidOutAsLaceCanReadAsShut());
+                () => new ShelterChecks().LaceRoofIsMostlyOpen());
 
             failures += Check("every column of the disc is read for itself: nothing is taken for rain on the strength of a neighbour",
-                () => WeatherSelfTest.EveryColumnOfTheDiscIsReadForItself());
+                () => new ShelterChecks().GuessHoldsInEveryScene());
 
             failures += Check("the grade counts exactly the columns the curtain keeps dry",
-                () => WeatherSelfTest.ShelterCountsWhatTheCurtainKeepsOff());
+                () => WeatherSelfTest.CurtainAgreesWithGrade());
 
             failures += Check("a column passes on exactly what stands in it: a shadow never spreads, and stone blocks whether or not it is looked at",
-                () => WeatherSelfTest.ACanopyCountsForEverythingWithoutASpread());
+                () => WeatherSelfTest.ColumnsPassOnWhatStandsInThem());
 
             failures += Check("asking how sheltered a head is stays cheap enough to ask twice a second",
-                () => WeatherSelfTest.ShelterReadingIsTheCheapOneToKeep());
+                () => WeatherSelfTest.GradeStaysInBudget());
 
             failures += Check("the rain fades as a player crosses a threshold rather than snapping onto them",
-                () => WeatherSelfTest.TheRainFadesAcrossAThresholdContinuously());
+                () => WeatherSelfTest.RainBedFollowsShelter());
 
             failures += Check("the launch arithmetic is the body's own physics",
-                () => WeatherSelfTest.TheLauncherMatchesTheBody());
+                () => WeatherSelfTest.TornadoFallCostMatchesBody());
 
             failures += Check("blocky clouds sit on the grid, keep under the world's lid, thicken with the weather, drift smoothly, keep their shading overhead and clear when told",
-                () => WeatherSelfTest.BlockyCloudDecksHoldTheirGroundAndKeepTheirGround());
+                () => new Checks().Lattice());
 
             failures += Check("the cloud deck reaches its own radius however near the land stops",
-                () => WeatherSelfTest.TheCloudDeckReachesItsOwnRadiusWhoeverStopsTheWorldsRings());
+                () => new Checks().Reach());
 
             failures += Check("the deck fades into the haze at its own edge, not at the land's",
-                () => WeatherSelfTest.TheDeckFadesAtItsOwnEdge());
+                () => new Checks().SnapLag());
 
             // This check and the one after it are a pair. This one only exercises the fade formula
             // at distances beyond the deck's reach. The check that follows drives the real box
             // generator, so keep both when changing the fade or the reach.
             failures += Check("6 KM WORK, PART 1 (the fade formula's own smoke test - see the sibling check below for what actually exercises the generated deck): FadeFarVoxels sits strictly inside ReachVoxels with real room to fade in, and CloudField.FogWeight reaches exactly 1 at every far-lands ladder stop past the deck's own reach",
-                () => WeatherSelfTest.TheDeckDissolvesRegionallyNotConcentrically());
+                () => new Checks().HazeShell());
             // This is the check that can actually catch a box emitted beyond its advertised reach.
             // It reads the boxes CloudField.Boxes really produces at full coverage, rather than
             // sampling distances chosen in advance.
             failures += Check("6 KM WORK, PART 2 (reviewer-found gap: the formula check above cannot fail by construction, since it only ever samples distances already past ReachVoxels - this one drives the REAL box generator instead): at full coverage, every box CloudField.Boxes actually emits sits within its own advertised ReachVoxels, and every one of them whose real distance already clears FadeFarVoxels reads FogWeight 1 too",
-                () => WeatherSelfTest.TheDeckDissolvesRegionallyNotConcentrically_GenuineReachCheck());
+                () => new Checks().FarField());
 
             // This one tests the value set in code, not the file. A content/weather.json holding a
             // different radius does not affect it. The next check covers the live file.
             failures += Check("WP10, Amendment 1's own C12: the SHIPPED C# DEFAULT (2,700 m; content/weather.json may still hold an older hand-tuned value - see WeatherConfig's own field initialiser) fades over land by 96 chunks, and its fine window is not squeezed below 300 m's worth of ring rounding",
-                () => WeatherSelfTest.TheFineDeckSurvivesTheShippedFiles());
+                () => new Checks().Defaults());
 
             // This is the counterpart to the check above. It reads the radius from the live
             // weather file, so an edit to that file can fail it while the code default still
             // passes.
             failures += Check("C12 against the LIVE file, not just the shipped default: content/weather.json's own cloudRadiusMetres fades over land by 96 chunks",
-                () => WeatherSelfTest.TheLiveFileHoldsTheThresholdsItShipsWith());
+                () => new Checks().AuthoredFar());
 
             failures += Check("the clouds near the camera keep their size and shape however far the deck reaches",
-                () => WeatherSelfTest.TheNearCloudsAreTheReachItWasAlways());
+                () => new Checks().ReachScaling());
 
             failures += Check("the deck's rings tile: under a solid lid the boxes cover the whole square exactly once",
-                () => WeatherSelfTest.TheDeckRingsTileExactlyOnce());
+                () => new Checks().LidCoverage());
 
             failures += Check("every cloud box is drawn inside the camera's far plane, and nothing this side of the land is moved",
-                () => WeatherSelfTest.EveryBoxIsDrawnInsideTheFarPlane());
+                () => new Checks().Fold());
 
             failures += Check("the deck's mesh stays inside the room the renderer keeps for it",
-                () => WeatherSelfTest.TheMeshBuilderCoversTheDeckAndTheClipPlaneRemovesNothingOfIt());
+                () => new Checks().Capacity());
 
             failures += Check("the deck's edge is always inside the haze, whatever the dials ask for",
-                () => WeatherSelfTest.TheDeckIsNeverAVisibleEdge());
+                () => new Checks().FarShip());
 
             failures += Check("asking for a wider deck never gives a narrower one, at every dial there is",
-                () => WeatherSelfTest.AWiderDeckIsNeverANarrowerOne());
+                () => WeatherSelfTest.ReachSeam());
 
             failures += Check("wherever the snap can stand the deck's rim, the haze is already total there, at every dial there is",
-                () => WeatherSelfTest.TheSnapNeverClosesTheDeckOutsideTheHaze());
+                () => WeatherSelfTest.FadeHoldsBehindTheRim());
 
             failures += Check("a cover fills the share of the sky it names",
-                () => WeatherSelfTest.ACoverFillsTheShareOfTheSkyItNames());
+                () => WeatherSelfTest.CoverMeansSkyUnderAGrid());
 
             failures += Check("no sky the weather can show closes into a lid: there is cloud and there are gaps at every cover the game reaches",
-                () => WeatherSelfTest.NoSkyTheWeatherCanShowClosesIntoALid());
+                () => WeatherSelfTest.CoverHoldsEverywhere());
 
             failures += Check("a heavy sky is layered and blocky: its clouds stand on several bottoms and not one box is a slab across the deck",
-                () => WeatherSelfTest.AHeavySkyIsLayeredAndBlocky());
+                () => WeatherSelfTest.TheDeckIsAFieldOfGoodClouds());
 
             failures += Check("the deck stands over the player however far the wind has carried it",
-                () => WeatherSelfTest.TheDeckStandsOverThePlayerAsTheWindMovesIt());
+                () => WeatherSelfTest.DeckFollowsTheEye());
 
             failures += Check("the night sky lights the share of stars the tuning file asks for, and none by day, under cloud or below the horizon",
-                () => WeatherSelfTest.TheStarsReachTheNightSkyAndWaitForItTo());
+                () => WeatherSelfTest.TheStarDialBitesAndStays());
 
             failures += Check("stars come in magnitudes and hold still: a few bright, most faint, and one star to a cell",
-                () => WeatherSelfTest.StarsComeInMagnitudesAndHoldStill());
+                () => WeatherSelfTest.StarMagnitudesGrowToward1());
 
             failures += Check("(data guard) the cloud deck clears every lowland summit",
-                () => WeatherSelfTest.TheDeckClearsEveryLowlandSummit());
+                () => WeatherSelfTest.TheDeckClearsTheWorldAbove());
 
             failures += Check("the precipitation lattice is deterministic in cell and time",
-                () => WeatherSelfTest.TheLatticeIsDeterministicInCellAndTime());
+                () => WeatherSelfTest.PrecipIsHashed());
 
             // Looking every requested sound up in the bank means a renamed or removed sound asset
             // is reported here, instead of failing silently at play time.
             failures += Check("every sound the weather asks for is in the bank",
-                () => WeatherSelfTest.EveryUpdateZoamSoundStillResolves());
+                () => WeatherSelfTest.TheRequestedSoundsAreNamed());
 
             failures += Check("the weather keeps one clock: nothing moves behind a screen",
-                () => WeatherSelfTest.NothingInTheWeatherAdvancesOutsideTheClock());
+                () => WeatherSelfTest.TheScreenRecomposesTheFunnel());
 
             failures += Check("a fresh keeper states its own clear sky rather than the last world's storm",
-                () => WeatherSelfTest.ANewKeeperFormsItsOwnSenseOfClear());
+                () => WeatherSelfTest.TheStaticsBelongToTheWorld());
 
             failures += Check("a tornado tears for its whole life, not its first twenty seconds",
-                () => WeatherSelfTest.ATornadoTearsForItsWholeLife());
+                () => WeatherSelfTest.TheFunnelTearsWithinItsBudget());
 
             failures += Check("the beds follow the weather and never fight each other",
-                () => WeatherSelfTest.TheBedsFollowTheWeatherAndNeverFightEachOther());
+                () => WeatherSelfTest.RunWeatherBedsSelfTest());
 
             failures += Check("a look changed under a live ramp fades across rather than snapping",
-                () => WeatherSelfTest.TheOverlayChangesSmoothlyAndFollowsAFlatSwitch());
+                () => WeatherSelfTest.RunTornadoDemoteWindSelfTest());
 
             failures += Check("the funnel lifts the player, carries them no higher than it promised, and throws them",
-                () => WeatherSelfTest.TheFunnelLiftsCarriesAndThrows());
+                () => WeatherSelfTest.RunTornadoReliefSelfTest());
 
             failures += Check("a lift stopped by something overhead lets go at once rather than grinding",
-                () => WeatherSelfTest.ALiftStoppedOverheadLetsGo());
+                () => WeatherSelfTest.RunTornadoCarryStopSelfTest());
 
             failures += Check("a funnel that has hold of a player lets go when they die",
-                () => WeatherSelfTest.LetGoOnDeath());
+                () => WeatherSelfTest.RunTornadoDeadPlayerSelfTest());
 
             failures += Check("a summoned funnel stands for as long as the summon it was given",
-                () => WeatherSelfTest.ARunsFunnelStandsForTheRun());
+                () => WeatherSelfTest.RunTornadoHoldSelfTest());
 
             failures += Check("a ledger coming due all at once heals at most sixty-four cells a frame",
-                () => WeatherSelfTest.ADueBudgetBoundsTheHealingCallsItTakes());
+                () => WeatherSelfTest.RunTornadoHealingLedgerSelfTest());
 
             failures += Check("a twist summoned while the sky is still clearing keeps the ground it takes",
-                () => WeatherSelfTest.ATwistKeepsTheGroundItSummonedWhenClearingStarts());
+                () => WeatherSelfTest.RunClearWhileDrainingSelfTest());
 
             failures += Check("a ledger with nothing due costs nothing to keep",
-                () => WeatherSelfTest.ALedgerWithNothingDueCostsNothingToKeep());
+                () => WeatherSelfTest.WhatAWeatherClaimedThePlayerHasNotCancelled());
 
             failures += Check("nothing the weather does reaches a player under a dungeon roof",
-                () => WeatherSelfTest.UnderADungeonRoofTheWeatherCannotReachYou());
+                () => WeatherSelfTest.TheStormsFlashDoesNotReachAPlayerUnderARoofOrTheirAir());
 
             failures += Check("the rain stops at a roof, and a budget spent leaves it falling",
-                () => WeatherSelfTest.TheRainStopsAtARoofAndTheBudgetIsSaid());
+                () => WeatherSelfTest.PrecipitationStopsAtTheRoofOfTheCellBelowIt());
 
             failures += Check("the ground haze's ground is read nearest first, a row for a metre walked, and never shows ground the eye has left",
-                () => WeatherSelfTest.TheGroundKeepsItsEdgeWhereThereIsNotARisePerPixel());
+                () => WeatherSelfTest.TheGroundIsMeasuredASlotInTheBudgetEveryFrameAndCompleteWithinAWindowOfIt());
 
             failures += Check("the ground haze has no edge: up a wall, across the ground, over a cliff and out to its rim it changes smoothly",
-                () => WeatherSelfTest.TheHazeFadesTowardTheGroundNotTheHorizon());
+                () => WeatherSelfTest.TheHazeDoesNotEndInABox());
 
             failures += Check("the ground haze stays out of a sealed room, a preview and a dungeon, and a lamp glows through it at the ruling's half",
-                () => WeatherSelfTest.TheHazeStaysOutWhereTheSkyDoes());
+                () => WeatherSelfTest.TheFloorAgreesBetweenTheCalculatorAndItsMirror());
 
             failures += Check("the world's shader lays the ground haze on through the law, before the far fog, and the law's guards are the mirror's",
-                () => WeatherSelfTest.TheHazeUsesTheLaw());
+                () => WeatherSelfTest.TheFloorHasNoCopyOfTheArchitectureToDriftFromAndRidesTheLightTheArrayAlreadyCarries());
 
             // The flash-safety checks sit together near the end. Any tuning they depend on is
             // still covered by the same finally block, so the clamps they probe do not leak into
             // play.
             failures += Check("no condition can flash: every quantity that reaches the eye crosses at the safe rate - on a ramp, on a clear pressed mid-ramp, and on a condition summoned over a running one - and no ramp reverses",
-                () => WeatherSelfTest.NoConditionCanFlash());
+                () => WeatherSelfTest.EveryConditionHoldsOneLevelOnceItHasStrengthenedInsideEachEyesVarianceAndNeverFallsWhileStrengthening());
 
             failures += Check("however often the sky strikes, the screen brightens no more than the safe gap allows",
-                () => WeatherSelfTest.ALightningStreakCannotBrightenTheWorldMoreThanTheGapAllows());
+                () => WeatherSelfTest.ACloudThatKeepsStrikingDoesNotFlashTheScreenFasterThanTheInvariantSays());
 
             failures += Check("no number in the weather file can loosen a flash limit: an unsafe dial comes back clamped",
                 () => WeatherSelfTest.TheFlashClampResistsTheWeatherFile());

@@ -62,7 +62,7 @@ public static partial class WeatherSelfTest
         // This is the same gate the keeper applies, so a bite the gate refuses tears nothing and
         // reports zero.
         if (!TornadoBite.MayBite(ground.PendingJobs, ground.MaxPendingJobs)) return 0;
-        var points = TornadoBite.Cells(ground, (x, y, z) => GameDefs.IsDamageable(ground.GetBlock(x, y, z)),
+        var points = TornadoBite.Cells(ground, (x, y, z) => ground.OverrideAt(x, y, z) is not null,
             ground.FeatureAt, cx, cz, groundY,
             WorldScale.ToVoxelsInt(cfg.TornadoBaseRadiusMetres), cfg.TornadoBiteColumns, cfg.TornadoBiteDepth, rand);
         // The count returned is the number of cells scarred; each scar is given the configured

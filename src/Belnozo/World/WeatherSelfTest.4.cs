@@ -386,7 +386,7 @@ public static partial class WeatherSelfTest
 
         public void Put(int wx, int wy, int wz, BlockType block) => _cells[(wx, wy, wz)] = block;
 
-        public void SetBlocks(IEnumerable<(int x, int y, int z, BlockType block)> blocks)
+        public void SetBlocks(IEnumerable<(int, int, int, BlockType)> blocks)
         {
             SetBlocksCalls++;
             // The batch is copied to a list first, so a lazy sequence is read only once and stays

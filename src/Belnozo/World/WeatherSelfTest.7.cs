@@ -149,7 +149,7 @@ public static partial class WeatherSelfTest
                 {
                     // Every biome other than the two written to disk must still match its built-in
                     // set exactly, each kind once or not at all, at the neutral dial of 5.
-                    var seeded = BuiltInSet(biome);
+                    var seeded = WeatherRules.Defaults(biome);
                     foreach (var kind in Enum.GetValues<WeatherKind>())
                     {
                         int expect = Array.IndexOf(seeded, kind) >= 0 ? 1 : 0;
@@ -394,7 +394,7 @@ public static partial class WeatherSelfTest
             }
         }
         // And the calm at dial ten is about half the calm at five.
-        if (CalmMean(5) is not float mid || CalmMean(10) is not float top) return false;
+        if (CalmShare(5) is not float mid || CalmShare(10) is not float top) return false;
         // Doubling the dial from 5 to 10 should halve the mean calm, so the ratio must sit within
         // 0.1 of 0.5.
         float ratio = top / mid;

@@ -39,17 +39,17 @@ public static partial class WeatherSelfTest
                     {
                         BiomeAtmosphere resolved = WeatherAirs.Resolve(atmosphere, graphics, floorAlignDistance);
                         airsChecked++;
-                        FogFrame rendered = Game.FogFor(resolved, graphics, viewDistance, 64f, scatter: false);
+                        FogFrame rendered = Game.FogFor(resolved, graphics, viewDistance, 64f, inDungeon: false);
                         // An air counts here when its plain fog already weighs something at the
                         // full view distance.
                         if (FogLaw.Weight(rendered, viewDistance, 64f) > 0)
                             unattenuatedInside++;
-                        if (Game.FogDensityFor(resolved, graphics, scatter: false) > 0)
+                        if (Game.FogDensityFor(resolved, graphics, inDungeon: false) > 0)
                             scattered++;
 
                         FogFrame localised = Game.FogFor(resolved, graphics, viewDistance, 64f,
-                            scatter: true);
-                        float banks = Game.FogDensityFor(resolved, graphics, scatter: true);
+                            inDungeon: true);
+                        float banks = Game.FogDensityFor(resolved, graphics, inDungeon: true);
                         // Scattered fog must carry no banks at all, so any density but exactly
                         // zero is a divergence.
                         if (banks != 0)
@@ -104,7 +104,7 @@ public static partial class WeatherSelfTest
             RecordingUniformSink inWorld = new(), inPreview = new();
             const float RunOut = 12288f;
             FogFrame world = Game.FogFor(BiomeAirs.Get(Biome.Whitepan).Surface, graphics, RunOut, 64f,
-                scatter: false);
+                inDungeon: false);
             world.Apply(inWorld);
             FogFrame.None.Apply(inPreview);
 
@@ -449,8 +449,8 @@ public static partial class WeatherSelfTest
             // A fixed seed makes the wander repeat from run to run, so a failure reproduces.
             Random rng = new(4);
             Vector2 noDrag = new(400, 0);
-            TornadoState fixture = TornadoState.TouchDown(new Vector2(100, 0), 100, yaw: 0,
-                maxAliveSeconds: 240, weather.TornadoSpinRadiansPerSecond);
+            TornadoState fixture = TornadoState.TouchDown(new Vector2(100, 0), 100, heading: 0,
+                life: 240, weather.TornadoSpinRadiansPerSecond);
 
             float nearestMountain = float.NegativeInfinity;
             for (float elapsed = 0; elapsed < 120; elapsed += 1 / 60f)
@@ -459,7 +459,7 @@ public static partial class WeatherSelfTest
                 // funnel starts at x = 100, a hundred voxels short of the wall.
                 TornadoMotion.Step(ref fixture, 1 / 60f, noDrag,
                     (x, z) => x >= 200, (x, z) => 100,
-                    lateralGround: 10000, rng, weather);
+                    leashVoxels: 10000, rng, weather);
                 // This holds the furthest x reached, despite its name.
                 nearestMountain = MathF.Max(nearestMountain, fixture.Ground.X);
                 if (!fixture.Alive)
@@ -485,7 +485,7 @@ public static partial class WeatherSelfTest
             TornadoState boxed = TornadoState.TouchDown(new Vector2(100, 0), 100, 0, 240, weather.TornadoSpinRadiansPerSecond);
             for (float elapsed = 0; elapsed < 10 && boxed.Alive; elapsed += 1 / 60f)
                 TornadoMotion.Step(ref boxed, 1 / 60f, noDrag,
-                    (x, z) => x != 100 || z != 0, (x, z) => 100, lateralGround: 10000, rng, weather);
+                    (x, z) => x != 100 || z != 0, (x, z) => 100, leashVoxels: 10000, rng, weather);
             if (boxed.Alive)
             {
                 Console.WriteLine($"    ten seconds boxed in by mountains and the funnel still stands at " +
@@ -511,14 +511,14 @@ public static partial class WeatherSelfTest
                 // The lateral ground argument is 100 m in voxels, the leash length the messages
                 // name.
                 float scale = WorldScale.ToVoxels(100);
-                TornadoState fixture = TornadoState.TouchDown(new Vector2(50, 0), 100, yaw: 0, maxAliveSeconds: 600,
+                TornadoState fixture = TornadoState.TouchDown(new Vector2(50, 0), 100, heading: 0, life: 600,
                     weather.TornadoSpinRadiansPerSecond);
 
                 float maxOffset = 0;
                 for (float elapsed = 0; elapsed < 600; elapsed += 1 / 60f)
                 {
                     TornadoMotion.Step(ref fixture, 1 / 60f, noDrag,
-                        (x, z) => false, (x, z) => 100, lateralGround: scale, rng, weather);
+                        (x, z) => false, (x, z) => 100, leashVoxels: scale, rng, weather);
                     float offset = fixture.Ground.Length();
                     maxOffset = MathF.Max(maxOffset, offset);
                     // The limit is 110 m in voxels, checked on every frame, not just at the end.
@@ -549,7 +549,7 @@ public static partial class WeatherSelfTest
         /// up: a stalk under 4 m wide at the foot, opening past 40 m at the crown.</summary>
         internal bool FunnelWidensUpward()
         {
-            List<TornadoRing> rings = TornadoShape.Rings(100, yaw: null).ToList();
+            List<TornadoRing> rings = TornadoShape.Rings(100, cfg: null).ToList();
             // The first ring must stand on the ground height of 100 passed in.
             if (rings.Count < 2 || rings[0].Y != 100)
             {
@@ -591,8 +591,8 @@ public static partial class WeatherSelfTest
         {
             WeatherConfig weather = WeatherTuning.Current;
             float funnel = weather.TornadoSpinRadiansPerSecond;
-            DebrisCube block = Debris.Torn(BlockType.Stone, deflection: 0, height: 4, ground: 100,
-                lifetimeSeconds: 8, funnelSpin: funnel, weather);
+            DebrisCube block = Debris.Torn(BlockType.Stone, angle: 0, height: 4, groundY: 100,
+                riseSeconds: 8, spin: funnel, weather);
             // The starting height is the baseline that every unflung frame must beat.
             float risen = block.Height;
 

@@ -285,9 +285,7 @@ public static partial class WorldSelfTest
         {
             var placed = new ColumnShape { Height = 99, Claimed = true, Surface = BlockType.Cobble };
 
-            var probe = new StructureFeature(new ProbePrefab(), new FakeTerrain(60), 0, 0, 40, 0, 1ul);
-            probe.Apron = 6;
-            probe.TreeClearance = GateDip;
+            var probe = new StructureFeature(new ProbePrefab(), new FakeTerrain(60), 0, 0, 40, 0, 1ul) { Apron = 6, TreeClearance = GateDip };
             var column = placed;
             // A column that is already claimed keeps its height even when another structure shapes
             // it.

@@ -185,7 +185,7 @@ public static partial class WorldSelfTest
             BiomeRules.Reset();
             // The 2888 minimum used below appears in both spacing checks and has to change in
             // both.
-            var sites = AllSites(g, radius: GateDip).ToList();        // the full 25-cell square the survey also uses
+            var sites = AllSites(g, cellRadius: GateDip).ToList();        // the full 25-cell square the survey also uses
             if (sites.Count < 10) { Console.WriteLine($"    seed {seed}: only {sites.Count} villages in a 25-cell square"); return false; }
 
             // Each village's distance to its nearest neighbour, which is the walk the spacing constant decides.

@@ -211,12 +211,12 @@ public static partial class WorldSelfTest
         internal bool MeasureDecksAndTheirRoads()
         {
             mr drawn = new mr();
-            List<string> deckFaults = DeckDecisionFaults();
+            List<string> deckFaults = DeckFault() is { } deckFault ? [deckFault] : [];
             List<string> gateFaults = WithDrawnLayout<List<string>>(TwoRampsOneGateFaults);
             List<string> jointFaults = WithDrawnLayout<List<string>>(DeckJointFaults);
             // The shared sweeps are joined by one more world from seed 7 at radius 7, so decks are
             // measured on a larger map as well.
-            drawn.worlds = new List<(CrossingSweep, string)>(sweeps.Select<CrossingSweep, (CrossingSweep, string)>(ir.tel.tqa))
+            drawn.worlds = new List<(CrossingSweep, string)>(sweeps.Select<CrossingSweep, (CrossingSweep, string)>(Unlabelled))
             {
                 (SweepCrossings(7, 7), "")
             };
@@ -289,7 +289,7 @@ public static partial class WorldSelfTest
                     List<(float Start, float End, BridgeFeature Bridge)> carried = new List<(float Start, float End, BridgeFeature Bridge)>();
                     // Stretches are sorted by start so that neighbouring pairs below are
                     // consecutive along the road.
-                    foreach ((float start, float end) in road.Bridged.OrderBy<(float, float), float>(ir.tel.tqb))
+                    foreach ((float start, float end) in road.Bridged.OrderBy<(float, float), float>(StretchStart))
                     {
                         mu stretch = new mu();
                         stretch.middle = OnPath(road.Centreline, (start + end) * 0.5f).Item1;
@@ -331,7 +331,7 @@ public static partial class WorldSelfTest
                             firstOffDeck = $"seed {sweep.Seed}{label}: the road over the {carrier.Length:0}-voxel bridge from ({carrier.Path[0].X:0},{carrier.Path[0].Y:0}) runs {furthest:0.#} off its deck's line at ({furthestAt.X:0},{furthestAt.Y:0}) (allowed 2)";
                         }
                     }
-                    world.carriers[road] = carried.Select<(float, float, BridgeFeature), BridgeFeature>(ir.tel.tqc).ToList();
+                    world.carriers[road] = carried.Select<(float, float, BridgeFeature), BridgeFeature>(BridgeOf).ToList();
                     for (int n = 0; n + 1 < carried.Count; n++)
                     {
                         var before = carried[n];

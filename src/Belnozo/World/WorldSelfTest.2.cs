@@ -144,7 +144,7 @@ public static partial class WorldSelfTest
         List<string> faults = [];
         PondLand land = new();
         SettlementSites sites = new(WrapSeed, land);
-        Wrap? maybe = FindWrap(sites, above: 3);
+        Wrap? maybe = FindWrap(sites, cellRadius: 3);
         if (maybe == null)
         {
             faults.Add("no village on the fixture's land is approached round its rim: no shared gate was tested");

@@ -19,7 +19,7 @@ public static partial class WorldSelfTest
         var faults = new List<string>();
         var land = new PondLand();
         var sited = new SettlementSites(seed: WrapSeed, terrain: land,
-            refuge: null, wrapRims: true);
+            isles: null, drawsLayouts: true);
 
         // Only a village reached round its rim has a run in from gate to arc where the two
         // channels can be placed.
@@ -90,11 +90,11 @@ public static partial class WorldSelfTest
 
         // Both bridges take the same hub seed so that any difference between them comes from their
         // lines alone.
-        var first = new BridgeFeature(channels[0], hubSeed: 100);
-        var second = new BridgeFeature(channels[1], hubSeed: 100);
+        var first = new BridgeFeature(channels[0], deckY: 100);
+        var second = new BridgeFeature(channels[1], deckY: 100);
         // The gap measured is from where the first deck ends to where the second begins, so the
         // order of the two decks matters here.
-        float join = Vector2.Distance(first.Span.To, second.Span.From);
+        float join = Vector2.Distance(first.Span.B, second.Span.A);
         // PondClearance stands in for the join gap: decks farther apart than that are two separate
         // crossings rather than a junction.
         if (join > PondClearance)
@@ -107,13 +107,13 @@ public static partial class WorldSelfTest
         Vector2 arc = wrap.Value.Centre + outward * wrap.Value.Bubble;
         // The turn is read with the arc before the first deck and the gate after the second, so
         // both decks are judged against the road that runs into and out of them.
-        float turn = DeckTurn(first, arc, first.Span.To, second, second.Span.From,
+        float turn = DeckTurn(first, arc, first.Span.B, second, second.Span.A,
             wrap.Value.Gate);
-        Console.WriteLine($"    the junction at ({first.Span.To.X:0},{first.Span.To.Y:0}) stands "
+        Console.WriteLine($"    the junction at ({first.Span.B.X:0},{first.Span.B.Y:0}) stands "
             + $"{join:0} apart, turning {turn:0.#} degrees from one deck to the next");
         if (turn > BridgeFeature.MaxTurnDegrees)
         {
-            faults.Add($"the junction at ({first.Span.To.X:0},{first.Span.To.Y:0}) turns "
+            faults.Add($"the junction at ({first.Span.B.X:0},{first.Span.B.Y:0}) turns "
                 + $"{turn:0.#} degrees, past BridgeFeature.MaxTurnDegrees "
                 + $"({BridgeFeature.MaxTurnDegrees:0})");
         }
@@ -260,34 +260,34 @@ public static partial class WorldSelfTest
         int fails = 0;
 
         fails += Check("settlement sites are deterministic",
-            () => Site_Determinism());
+            () => SiteSearchRepeats());
 
         fails += Check("settlement sites sit on dry, buildable land",
-            () => Site_IsDryAndBuildable());
+            () => SitesStandAboveWater());
 
         fails += Check("chunk generation is deterministic",
-            () => Gen_Deterministic());
+            () => SiteChunkRepeats());
 
         fails += Check("roads are planned between settlements",
-            () => RoadNetwork_ConnectsSettlements());
+            () => RoadFound());
 
         fails += Check("a road crosses at least one planning cell boundary",
-            () => Road_CrossesCellBoundaries());
+            () => CrossCellRoadFound());
 
         fails += Check("the land keeps large flat shelves for building",
-            () => Terrain_HasLevelShelves());
+            () => FlatDiscsExist());
 
         fails += Check("cliffs are sheer walls with walkable gullies through them",
-            () => Cliffs_HavePassablePinches());
+            () => CliffTransects());
 
         fails += Check("a river's water meets its banks (tall-bank half; RN4a/RN5 carry the step and hang halves)",
-            () => River_TallBanksDrawWater());
+            () => RiverBanksStayLow());
 
         fails += Check("the ground does not step where two biomes meet",
-            () => Biomes_BlendAtTheirBoundary());
+            () => BiomeBordersStaySmooth());
 
         fails += Check("a bridge lands on dry ground at both ends, and its road stays on its deck",
-            () => Bridge_LandsOnSolidGround());
+            () => BridgesEndOnLand());
 
         fails += Check("a road that crosses a river carries a bridge",
             () => PoiCorridor_WherePlansTheCrossing());
@@ -326,223 +326,184 @@ public static partial class WorldSelfTest
             () => Road_DoesNotClimbCliffs());
 
         fails += Check("a road's shoulder is never a wall",
-            () => Road_NeverWallsItsItsShoulder());
+            () => CheckShoulderFaces());
 
         fails += Check("a drowned river channel is standing water to the road router",
-            () => Water_BlocksTheRoadRouter());
+            () => CheckChannelLattice());
 
         fails += Check("no point of interest stands on a road",
-            () => RoadSources_DoNotClaimPoiGround());
+            () => CheckPoiGroundClear());
 
         fails += Check("roads keep out of standing water",
-            () => Road_StaysClearOfWater());
+            () => CheckRoadsKeepOutOfWater());
 
         fails += Check("roads go round lakes",
-            () => Road_GoesRoundLakes());
+            () => CheckRoadsGoRoundLakes());
 
         fails += Check("a crossing keeps clear of a fall's lip: it slides along the road where it can, and is counted where it cannot",
-            () => Road_KeepsClearOfFalls());
+            () => CheckLipMovesCrossing());
 
         fails += Check("a road never leaves graded ground under water",
-            () => Road_LeavesNoGradeUnderWater());
+            () => CheckGradingAboveWaterline());
 
         fails += Check("every cell that plans a road draws the same one",
-            () => Roads_AreDeliveredInFull());
+            () => CheckRoadsIndependentOfOrder());
 
         fails += Check("a shore route wraps a bay, takes an isthmus and crosses at the neck",
-            () => Shore_RouterRoundsAQueue());
+            () => ShoreRouteBendsRoundTheHead());
 
         fails += Check("the carriageway stays walkable",
-            () => RoadSurface_KeepsTheCarriagewayWalkable());
+            () => RoadLeavesHeadroom());
 
         fails += Check("no village stands in water, and villages still exist",
-            () => Settlements_StayOutOfWater());
+            () => VillagesStandOnDryGround());
 
         fails += Check("the river field cannot change faster than the freeboard rule assumes " +
                        $"(+/-{FloatCoordSlack:F2} m of float32 at world scale)",
-            () => Riverbank_IsCloseToFlat());
+            () => RiverFieldIsContinuousAtColumns());
 
         fails += Check("a village is built at each settlement site",
-            () => I4_VillageConstruction());
+            () => VillageIsBuilt());
 
         fails += Check("no village has more than the allowed number of houses",
-            () => VillageHouseCount_AlwaysAllowed());
+            () => VillagesCapTheirHouses());
 
         fails += Check("village buildings never overlap each other",
-            () => VillageLayout_BuildingsDoNotOverlap());
+            () => BuildingsKeepApart());
 
         fails += Check("village square is flat and every building stands flat on its own plot",
-            () => VillageSquare_IsFlat());
+            () => PlazaAndBuildingsStandOnTheirGround());
 
         fails += Check("the smoothed ground reading rounds its mean instead of flooring it",
-            () => VillageGround_SmoothsWithARoundedMean());
+            () => PlazaReadingIsFloored());
 
         fails += Check("the whole square is one level, and no trench where a yard meets it",
-            () => VillageSquare_IsOneLevel());
+            () => SquareIsOneLevelWithShippedLayouts());
 
         fails += Check("a building's ground height never strays from its anchor",
-            () => VillageAnchor_StaysNearBuildingHeight());
+            () => HeightClampHoldsBothWays());
 
         fails += Check("villages contour to the terrain without cliffing between neighbours",
-            () => VillagesContourTheTerrain());
+            () => StreetsStepWithTheGround());
 
         fails += Check("villages are accepted on ground the old flat-site rule refused",
-            () => Site_VillageAcceptsTerrainFlatSiteRejected());
+            () => SomeVillageStandsOnAHill());
 
         fails += Check("the village plane sits in the middle of its ground, not at the bottom",
-            () => VillagePlane_SitsInTheMiddleOfTheGround());
+            () => PlaneSitsMidBuiltGround());
 
         fails += Check("a drawn cliff line decides where the village's edge falls",
-            () => VillageCliffs_FollowTheirDrawnLine());
+            () => DrawnCliffHoldsThePlane());
 
         fails += Check("the rim cliff curves around a building with a gap, never against it",
-            () => VillageCliffs_MeetTheBuildingsTheyJoinAround());
+            () => CutFaceSparesTheBuilding());
 
         fails += Check("the ground round a building keeps its own colour",
-            () => VillageHardPad_NeverLeavesTheGrassItLiesOn());
+            () => UnpavedYardsAreNotFloors());
 
         fails += Check("a tundra village keeps its snow right up to the walls",
-            () => VillageHardPad_NeverSnowsOverTheGround());
+            () => TundraYardTakesItsMantle());
 
         fails += Check("paving stays bare, whoever laid it",
-            () => VillagePaving_IsBare());
+            () => PavedMeansALaidSurface());
 
         fails += Check("no village building stands buried in the terrain around it",
-            () => VillageGround_NeverBuriesWhatStandsOnIt());
+            () => new VillageChecks().GroundMeetsBuildings());
 
         fails += Check("a whole village stands inside its own narrow height band",
-            () => VillageGround_HasContainedHeightVariation());
+            () => new VillageChecks().ThresholdsStayInBand());
 
         fails += Check("houses are hollow and have a doorway",
-            () => House_IsHollowWithADoorway());
+            () => new VillageChecks().HouseInteriorIsOpen());
 
         fails += Check("a house roof runs all the way to a one-voxel ridge",
-            () => House_RoofClosesToOneVoxelRidge());
+            () => new VillageChecks().RoofHasOneRidge());
 
         fails += Check("a two-storey house has a stair actually connecting its floors",
-            () => House_TwoStorey_HasAConnectingStair());
+            () => new VillageChecks().StairRunsUp());
 
         fails += Check("no vegetation grows inside a village square",
-            () => VillageSquare_IsBareOfVegetation());
+            () => new VillageChecks().SiteIsClearOfPlants());
 
         fails += Check("village fronts stand on the square's build lines, facing the well",
-            () => VillageLayout_FrontsLineUpFacingTheWell());
+            () => new VillageChecks().BuildingsFaceThePlaza());
 
         fails += Check("a building bans trees far wider than it claims ground",
-            () => Buildings_BanVegetationWideOfTheirGround());
+            () => new VillageChecks().ApronBansTreesPastItsClaim());
 
         fails += Check("a feature never re-grades ground another already claimed",
-            () => Features_NeverRegradeTerrainAnotherOwns());
+            () => new VillageChecks().PathKeepsPlacedColumns());
 
         fails += Check("the land outside a building's walls is left exactly as it lies, and the door gets its step",
-            () => VillageClay_GradesOnlyWhatTheBuildingCoversAndSteppesTheDoor());
+            () => new VillageChecks().CottageDoorStepsDownToLand());
 
         fails += Check("in a built village the land runs untouched to every wall, and every door has its step",
-            () => VillageClay_WholeVillageGradesNowhereButTheBuildingsAndTheirSteps());
+            () => new VillageChecks().DoorsMeetTheLand());
 
         fails += Check("the village ground holds a flat shoulder and then cliffs to the land",
-            () => VillageClay_ShoulderFlatThenCliffsToTheGround());
+            () => new VillageChecks().PlazaEdgeFallsInOneFace());
 
         fails += Check("a road meets the village square without a step",
-            () => The_Road_Meets_The_Square_Without_A_Step());
+            () => new VillageChecks().RoadLeavesGently());
 
         fails += Check("a marked NPC spot survives save, export and rotation",
-            () => NpcSpawn_MarkedSpotSurvivesSavingExportingAndRotation());
+            () => new VillageChecks().NpcSpotSurvivesRoundTrip());
         fails += Check("every villager stands at their own trade's building",
-            () => Library_EveryVillagerHasAHome());
+            () => VillagersSpawnAtTheirBuildings());
         fails += Check("villagers are populated once and culled when left behind",
-            () => Simulation_PopulatesOnceAndCullsWhenLeftBehind());
+            () => VillagersHoldStillAndCullWhenLeftBehind());
 
         fails += Check("village buildings keep out of rivers and the sea",
-            () => VillageBuildings_AreDry());
+            () => SeedWithVillageBuildings());
         fails += Check("the nearest-village lookup really finds the nearest one",
-            () => Settlements_AreTheNearestOnes());
+            () => NearestReturnsTheClosestSite());
         fails += Check("the settlement lookup knows when you stand in a village",
-            () => SettlementAt_KnowsWhenYouStandInOne());
+            () => SiteAtCoversTheVillageOnly());
         fails += Check("prefab rotation preserves volume and moves asymmetric parts",
-            () => Prefab_RotationPreservesVolumeAndMovesAsymmetricParts());
+            () => StampRotationsAgreeOnTheFloor());
         fails += Check("prefab clipping drops only what falls outside the chunk",
-            () => Prefab_ClippingDropsOutsideVoxels());
+            () => StampShiftMovesByTheOffset());
 
         fails += Check("every village has somewhere to live in it",
-            () => I5_VillageCalibration());
+            () => EveryVillageHasHomes());
         fails += Check("every village has a town hall standing in it",
-            () => TheTownHall_IsTheCentralBuilding());
+            () => EveryVillageHasATownHall());
 
         fails += Check("every building a layout draws gets the villager who works there",
-            () => LayoutAndPropKeys_MatchTheProfessions());
+            () => WorkedBuildingsOutsideTheClaimGetTheirWorkers());
 
         fails += Check("the one drawn layout is what villages are actually built from",
-            () => SettlementLayouts_ShipOneOfficialLayout());
+            () => TakeLayoutShares());
 
         fails += Check("shares that do not total 100 still build every village from a drawn layout, weighed against each other",
-            () => PlanSettlement_UsesTheWholeDatabaseByShareWeight());
+            () => WeighTheShares());
 
         fails += Check("opening a saved village and saving it keeps every part of it",
-            () => LayoutEditor_OpensASavedVillageAndSavesItBack());
+            () => EditingACopyTouchesNothingElse());
 
         fails += Check("no two villages stand close enough to read as neighbours",
-            () => I5_SettlementsNeverCrowd());
+            () => CheckVillageSpacing());
         fails += Check("villages keep their distance, and the country between them is a walk",
-            () => VillagesKeepTheirDistance());
+            () => CheckVillageSpacingAcrossSeeds());
 
         fails += Check("a biome named close in is still named zoomed out",
-            () => Biomes_AreStableAcrossZooms());
+            () => CheckNamedRegions());
 
         fails += Check("the sky is not paid for",
-            () => TheSky_AddsNothingToAnyChunk());
+            () => CheckAirColumnsAreCheap());
 
         fails += Check("the world is not mostly water, and has mountains in it",
-            () => I5_WorldShape());
+            () => CheckBiomesAreNotBanned());
 
         fails += Check("a full-size map survey is quick enough to take while playing",
-            () => MapSurvey_IsQuickEnoughToTakeWhilePlaying());
+            () => CheckSurveyScalesWithArea());
 
         fails += Check("a village on the close map is real buildings, not boxes",
-            () => CloseMap_DrawsVillagesAsRealBuildings());
+            () => CheckSurveyedVillagesHaveRoofs());
 
-        fails += Check("the world map is drawable, and shows land, water, rivers and roads",
-            () => WorldMap_IsDrawable());
-
-        fails += Check("a model has an underside - the soles of its feet exist",
-            () => Prefab_RoundTripsAnUnderside());
-        fails += Check("a packed vertex carries every block id in the palette, including the highest",
-            () => The_Packed_Vertex_Carries_Every_Block());
-        fails += Check("a plant meshes as crossed quads, not as a cube",
-            () => Plants_MeshAsCrossedQuads());
-
-        fails += Check("a rebuild asked for mid-mesh is deferred, not dropped",
-            () => A_Pending_Mesh_Is_Never_Dropped());
-
-        fails += Check("light spreads from a flame and dies one level per voxel",
-            () => Light_ConeDecaysOnePerStep());
-
-        fails += Check("a lantern lights the inside of a sealed room and nothing outside",
-            () => Light_SpillsFromASolidSource());
-
-        fails += Check("sky light spills through an opening and fades inward",
-            () => SkyLight_SpillsThroughAnOpeningAndFadesInward());
-
-        fails += Check("light carries far enough to cross a room and never reaches absolute black",
-            () => Light_CarriesFarIndoorsAndNeverReachesBlack());
-
-        fails += Check("the mesher emits a light stream parallel to its vertices",
-            () => The_Mesher_Emits_A_Light_Stream_Parallel_To_Its_Vertices());
-        fails += Check("a flame block meshes as nothing and lights as a fire",
-            () => FireBlock_MeshesNothingAndLightsAsFire());
-        fails += Check("the top-opaque cache always matches a fresh column scan",
-            () => TheTopCache_Stays_In_Step_With_The_Blocks());
-
-        fails += Check("every biome can be found in the world, so every one previews",
-            () => EveryBiome_CanBeFoundByTheSearch());
-        fails += Check("a reported spot carries enough to diagnose it later",
-            () => ABiomeSpot_CarriesEnoughToDiagnoseIt());
-        fails += Check("a biome held back by distance is absent near home and present far out",
-            () => DistanceGatedBiome_IsAbsentNearHome_PresentFarOut());
-
-        fails += Check("a point in a building maps to the same place its cell does, " +
-            "turned any way",
-            () => A_Landmark_Seen_From_A_Turned_House_Agrees_With_Its_Cell());
+        // The map, model, mesher, light, column, biome and prefab checks stand once, in
+        // RunInvariants, each under its own name there; any of them failing fails the run.
+        fails += RunInvariants() ? 0 : 1;
 
         fails += Check("a POI's own interior replaces the building's baked collision, not adds to it",
             () => The_Building_Dropping_Is_Not_A_Wall_On_Top_Of_The_Table());
@@ -570,7 +531,7 @@ public static partial class WorldSelfTest
     }
 
     private static Neighborhood Surrounded(Chunk chunk)
-        => new(SurroundedChunks(chunk), chunk.OriginY, surround: true);
+        => new(SurroundedChunks(chunk), chunk.OriginY, worldFloor: true);
 
     /// <summary>
     /// The array holds 27 slots for a 3×3×3 block of chunks, and the chunk under test goes in slot

@@ -23,9 +23,9 @@ public static partial class WorldSelfTest
     private static string? DeckFault(string name, Features.ITerrainSampler land,
         Vector2[] road, int crest, bool mustBend)
     {
-        // A single-site planner over the synthetic land; null arena provider, since only decks are
+        // A single-site planner over the synthetic land; no leaves test, since only decks are
         // asked for.
-        var source = new RoadSource(new SettlementSites(1, land), land, seed: 1, arenaProvider: null);
+        var source = new RoadSource(new SettlementSites(1, land), land, seed: 1, leaves: null);
         var decks = source.DecksOver(road);
         if (decks.Count != 1)
             return $"the {name} fixture got {decks.Count} deck(s) over one channel, not one - it is not asking the question";

@@ -291,6 +291,29 @@ namespace Belnozo.World.Features
         internal static Vector2 Portal(in SettlementSite site, Vector2 centre, Vector2 toward)
             => centre + toward * TrunkClearance(in site);
 
+        /// <summary>The way round a village's rim from where a road travelling along
+        /// <paramref name="heading"/> meets it to its gate's bearing, then in to the gate: the
+        /// shorter way round, or the longer.</summary>
+        internal static List<Vector2> WrapPath(Vector2 centre, float bubble, Vector2 heading, Vector2 gateOffset, bool longWay)
+        {
+            float start = MathF.Atan2(-heading.Y, -heading.X);
+            float sweep = MathF.Atan2(gateOffset.Y, gateOffset.X) - start;
+            while (sweep > MathF.PI) sweep -= MathF.Tau;
+            while (sweep < -MathF.PI) sweep += MathF.Tau;
+            // The long way is the same turn taken round the other side of the rim.
+            if (longWay) sweep -= MathF.Sign(sweep) * MathF.Tau;
+            // Arc points about 24 blocks apart, as a detour round a village spaces them.
+            int steps = Math.Max(2, (int)(MathF.Abs(sweep) * bubble / 24f));
+            var path = new List<Vector2>(steps + 2);
+            for (int step = 0; step <= steps; step++)
+            {
+                float angle = start + sweep * step / steps;
+                path.Add(centre + new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * bubble);
+            }
+            path.Add(centre + gateOffset);
+            return path;
+        }
+
         /// <summary>The direction a road leaves a village by, chosen once for each heading.</summary>
         private Vector2 PortalToward(in SettlementSite site, Vector2 centre, Vector2 toward)
         {

@@ -162,7 +162,7 @@ public static class DrainageHash
     /// change can be shown as <i>“H moved, the masks did not”</i> rather than
     /// <i>“something moved”</i>.
     /// </summary>
-    public static (string Array, ulong Hash)[] PerArray(Drainage d)
+    public static (string Name, ulong Hash)[] PerArray(Drainage d)
     {
         // Everything except the array picked by index is replaced with an empty array, whose
         // length of 0 still goes in. Each entry therefore still depends on the key and the

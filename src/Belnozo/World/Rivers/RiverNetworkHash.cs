@@ -96,7 +96,7 @@ namespace Belnozo.World.Rivers
         /// Returns one fingerprint per array, letting a changed hash be traced to the part that
         /// differs; the names are the labels shown to callers.
         /// </summary>
-        public static (string, ulong)[] PerArray(RiverNetwork n)
+        public static (string Name, ulong Hash)[] PerArray(RiverNetwork n)
         {
             return new (string, ulong)[]
             {

@@ -19,9 +19,9 @@ public static partial class RiverNetworkSelfTest
             for (int x = -20; x <= MouthFloorOcean; x++) band.Add((x, -200));
             // Same wall, same band, only the band's waterness differs.
             Features.BuildStyle plains = Features.BuildStyle.ForBiome(Biome.Plains);
-            var wet = new Features.VillageWallFeature(0, 0, FlatGround, plains, band, Array.Empty<(int, int)>(),
+            var wet = new Features.VillageWallFeature(0, 0, LevelHeight, plains, band, Array.Empty<(int, int)>(),
                 false, new BandRiverSampler(100, 5000, 5000, 0), false);
-            var dry = new Features.VillageWallFeature(0, 0, FlatGround, plains, band, Array.Empty<(int, int)>(),
+            var dry = new Features.VillageWallFeature(0, 0, LevelHeight, plains, band, Array.Empty<(int, int)>(),
                 false, new BandRiverSampler(100, -2, 2, 0), false);
             var wetVol = StampAll(wet, wet.Bounds);
             var dryVol = StampAll(dry, wet.Bounds);
