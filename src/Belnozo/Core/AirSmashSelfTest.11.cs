@@ -349,7 +349,7 @@ public static partial class AirSmashSelfTest
 	/// Each point sits at hand + x·cos + height·sin. At pitch 0 with hand 1.0 and x = -0.2 it is
 	/// 0.8. At pitch π with x = 1.5 it is -0.5. Returns float.MaxValue for an empty silhouette.
 	/// </summary>
-	private static float LowestOf(float hand, (float X, float Height)[] solid, float pitch)
+	internal static float LowestOf(float hand, (float X, float Height)[] solid, float pitch)
 	{
 		float c = MathF.Cos(pitch);
 		float s = MathF.Sin(pitch);

@@ -93,7 +93,7 @@ public static partial class AirSmashSelfTest
                     // Two-handed sets widen the splash, so the edge ring and the outside foe scale
                     // with the same radius the smash uses.
                     float radius = tuning.AirSmashRadiusMetres * (both ? tuning.AirSmashTwoHandSplashScale : 1f);
-                    using Yard yard = new(Weapon(item), Radius: 5f);
+                    using Yard yard = new(Weapon(item), startHeightMetres: 5f);
                     Vector3 strike = StrikeOf(yard, built, Weapon(item));
                     // the compass at the radius's edge, one close in; one just outside the radius
                     Mob[] foes = Compass
@@ -153,7 +153,7 @@ public static partial class AirSmashSelfTest
         // sprinting - the drive keys are held through the whole fall
         foreach ((string item, _) in new[] { FourWeapons[0], FourWeapons[3], FourWeapons[4] })
         {
-            using Yard yard = new(Weapon(item), Radius: 4f);
+            using Yard yard = new(Weapon(item), startHeightMetres: 4f);
             float intoGather = -1f, landed = -1f, slid = 0f, stoppedAt = 0f, afterStop = 0f, walk = 0f;
             int landFrame = -1, stopFrame = -1, dustOwn = 0, dustStood = 0, steps = 0, footfalls = 0;
             bool airborne = false;
@@ -238,7 +238,7 @@ public static partial class AirSmashSelfTest
         }
 
         // standing: what lands does not slide
-        using (Yard rig = new(Weapon("stone_shortsword"), Radius: 5f))
+        using (Yard rig = new(Weapon("stone_shortsword"), startHeightMetres: 5f))
         {
             SmashAndLand(rig, 120);
             if (rig.Impacts != 1) return Say("FLOOR: the standing smash did not land");
@@ -252,14 +252,14 @@ public static partial class AirSmashSelfTest
         // the dial at nought: the ground's own braking alone remains
         if (!Under(With(c => c.AirSmashSlideBrake = 0f), delegate
         {
-            using Yard yard = new(Weapon("stone_shortsword"), Radius: 4f);
+            using Yard yard = new(Weapon("stone_shortsword"), startHeightMetres: 4f);
             float baseline = -1f;
             int landFrame = -1;
             for (int i = 0; i < 120; i++)
             {
                 if (i == 4) yard.Press();
                 // It runs without capture so the ground's normal friction acts on the landing.
-                yard.Frame(Frame60, i is >= 4 and < 70, captured: false, east, null, false, true);
+                yard.Frame(Frame60, i is >= 4 and < 70, jump: false, east, null, false, true);
                 if (yard.Player.Sliding) return Say("with airSmashSlideBrake 0 the landing slides");
                 if (landFrame < 0 && yard.Impacts == 1) { landFrame = i; baseline = Horizontal(yard.Player.Velocity) * MetresPerVoxel; }
                 if (landFrame >= 0 && i == landFrame + 12)
@@ -276,7 +276,7 @@ public static partial class AirSmashSelfTest
         // with airSmashGatherHangs the gather holds its height
         if (!Under(With(c => c.AirSmashGatherHangs = true), delegate
         {
-            using Yard rig = new(Weapon("stone_shortsword"), Radius: 6f);
+            using Yard rig = new(Weapon("stone_shortsword"), startHeightMetres: 6f);
             List<float> heights = new();
             rig.Press();
             // The loop ends at the first impact, so only heights recorded before the landing are
@@ -305,7 +305,7 @@ public static partial class AirSmashSelfTest
         foreach (bool pressedInFlight in new[] { false, true })
         {
             string who = $"{item}, {(pressedInFlight ? "pressed in the air" : "pressed at the drop")}";
-            using Yard yard = new(Weapon(item), Radius: 1.8f);
+            using Yard yard = new(Weapon(item), startHeightMetres: 1.8f);
 
             BlowPose? fresh = null, reached = null;
             List<string> walk = new();

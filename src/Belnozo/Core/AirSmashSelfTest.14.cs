@@ -214,6 +214,45 @@ namespace Belnozo.Core
                 }
             Console.WriteLine($"    {jumps} jumps of the five weapons and {compared} asks of TryAttack ({refused} refused, for {reasons.Count} reasons: {string.Join(", ", reasons.OrderBy(r => r))}): Player.SwingBlockedBy is None exactly when the press starts a blow; and {states.Length} single states name what they should");
             return true;
+
+            // A press asked of TryAttack: what SwingBlockedBy said just before it, and whether
+            // it started a blow, must agree; each ask and its reason are counted for the floors.
+            bool Asked(Yard yard, string where)
+            {
+                SwingBlock said = yard.Player.SwingBlockedBy();
+                int id = yard.Player.SwingId;
+                yard.Press();
+                bool started = yard.Player.SwingId != id;
+                compared++;
+                reasons.Add(said);
+                if (said != SwingBlock.None) refused++;
+                return started == (said == SwingBlock.None)
+                    || Say($"{where}: Player.SwingBlockedBy said {said} and the press {(started ? "started a blow" : "started none")}");
+            }
+
+            // The frame a press begins in the sweep.
+            bool SwingPressIsAnswered(Yard yard, string where) => Asked(yard, where);
+
+            // One frame of the sweep: the yard steps (the smash held while the button is), and a
+            // held button asks TryAttack again after it, as the game retries it.
+            bool Press(Yard yard, bool held, bool jump, string where)
+            {
+                yard.Frame(Frame60, false, jump, null, held);
+                return !held || Asked(yard, where);
+            }
+
+            // A single held state, pressed once.
+            bool StateIsAnswered(Yard yard, string what) => Asked(yard, what);
+
+            // The meal taken into the weapon hand.
+            void HandTheMeal(Yard yard) => yard.Player.Equipment.Equip(meal);
+
+            // The meal in the hand and a mouthful of it on its way.
+            void BiteTheMeal(Yard yard)
+            {
+                HandTheMeal(yard);
+                yard.Player.Eat(meal, content: true);
+            }
         }
 
         /// <summary>The two legs' directions from the hip, as drawn facing <see cref="RigFacing"/> at the origin.</summary>

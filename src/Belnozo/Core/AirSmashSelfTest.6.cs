@@ -28,10 +28,10 @@ namespace Belnozo.Core
                 frame.Weapon, p.WeaponStowed, what, frame.Pose.Grip);
         }
 
-        // The same build with the state's clip signal cleared - `StepClip` 1s
-        // the authored drive so the arm rests at the toggle weight (1). This is
-        // the dodge's (and run-on-clip's) own pose: the target the hand-off
-        // eases the drawn pose toward from the recovery's pose.
+        // The same build with the state's swing cue cleared and its clip at
+        // full weight (1). This is the dodge's (and run-on-clip's) own pose:
+        // the target the hand-off eases the drawn pose toward from the
+        // recovery's pose.
         private static DrawnFrame DrawnClipAlone(Yard yard, Kit kit)
         {
             var p = yard.Player;
@@ -39,7 +39,6 @@ namespace Belnozo.Core
             state.Position = Vector3.Zero;
             state.Facing = RigFacing;
             state.Cue = default;
-            state = CharacterRig.StepClip(state, 0f, verbs: false);
             state.Anim = state.Anim with { Weight = 1f };
             var frame = Draw(kit, state);
             return new DrawnFrame(Vector3.Normalize(Vector3.TransformNormal(-Vector3.UnitY, frame.ArmRight)),
@@ -238,8 +237,8 @@ namespace Belnozo.Core
                             // owns the body throughout (R-d's owner overlay)
                             if (action == HandOffAction.Dodge) yard.Tick(1f / 60f);
                             frames.Add(DrawnNow(yard, kit));
-                            // the first frame of the dodge's own clip (`StepClip`
-                            // 1s the authored drive, like R7's clip owner) - its
+                            // the first frame of the dodge's own clip (at full
+                            // weight, like R7's clip owner) - its
                             // pose is the target the fade eases toward from the
                             // recovery's pose
                             if (action == HandOffAction.Dodge && f == 1) dodgeClip = DrawnClipAlone(yard, kit);
@@ -424,7 +423,7 @@ namespace Belnozo.Core
                     {
                         var weapon = Weapon(item);
                         var kit = KitOf(weapon);
-                        using var yard = new Yard(weapon, new Edge(step), 5f);
+                        using var yard = new Yard(weapon, new DropWorld(201, step), 5f);
                         // The yard's start position is overwritten, placing the player just short
                         // of the edge and 5 m up in voxels.
                         yard.Player.TeleportTo(new Vector3(200.3f, 64f + WorldScale.ToVoxels(5f), 200.5f));

@@ -161,6 +161,7 @@ public sealed class CombatConfig
     public float AirSmashWindUpShare { get; set; } = 0.3f;
     public float AirSmashGatherSeconds { get; set; } = 0.2f;
     public float AirSmashAirKeep { get; set; } = 1f;
+    public bool AirSmashGatherHangs { get; set; }
     public float AirSmashPlungeMetresPerSecond { get; set; } = 18f;
     public float AirSmashStrikeAheadMetres { get; set; } = 0.9f;
     public float AirSmashRadiusMetres { get; set; } = 2.4f;

@@ -430,6 +430,9 @@ public static partial class CreatureBlowSelfTest
         return poses == 2 * 6;
     }
 
+    /// <summary>The fixed step the fighters here are ticked at: sixty to the second.</summary>
+    private const float dt = 1f / 60f;
+
     internal static Belnozo.Rendering.CreatureHold.ShooterState LeadingOut(Archetype held, SwingSet set, int last,
         float progress, float age, float seconds, int run, float walk = 0f, float facing = 0.8f,
         BlowEntry entry = default, float entryWeight = 0f)

@@ -164,7 +164,7 @@ public static partial class CreatureBlowSelfTest
         float TurnAtTheCommit(float standY)
         {
             // The check waits until the windup is 60% done, within a cap of 4 × 60 × 15 ticks.
-            var fighter = new Fighter(PersonKind(1.9f), Item("stone_shortsword"), dt, attack: 0.4f, 1, standY, null);
+            var fighter = new Fighter(PersonKind(1.9f), Item("stone_shortsword"), dt, settle: 0.4f, 1, standY, null);
             if (!fighter.Until(candidate => candidate.Mob.State == MobState.Windup
                 && candidate.Mob.WindupProgress >= candidate.Mob.WindupDuration * 0.6f, 4 * 60 * 15))
             {
@@ -175,7 +175,7 @@ public static partial class CreatureBlowSelfTest
             {
                 throw new InvalidOperationException("a blow's cue carries no air");
             }
-            var pose = CharacterRig.PoseFor(SceneRenderer.PersonStateForChecks(fighter.Mob), swinging: true);
+            var pose = CharacterRig.PoseFor(SceneRenderer.PersonStateForChecks(fighter.Mob), holdingItem: true);
             // The check sums the size of the turn and the shift, ignoring their sign.
             return MathF.Abs(pose.Turn) + MathF.Abs(pose.Shift);
         }
@@ -189,7 +189,7 @@ public static partial class CreatureBlowSelfTest
         // A creature dropped three metres: the cue's air rises to the whole of it and settles back
         // after the landing, never moving faster than the ease allows.
         var fighter = new Fighter(CreatureKind(1.9f, 2f), Item("stone_shortsword"), dt,
-            attack: 5f, 1, 64f + WorldScale.ToVoxels(3f), null) { Pin = false };
+            settle: 5f, 1, 64f + WorldScale.ToVoxels(3f), null) { Pin = false };
         EntityManager.SetStateForChecks(fighter.Mob, MobState.Idle);
         // The walker is put 60 m along X from the stand.
         fighter.Walker.Position = fighter.Stand + new Vector3(WorldScale.ToVoxels(60f), 0f, 0f);
@@ -258,7 +258,7 @@ public static partial class CreatureBlowSelfTest
 
         // A creature swimming carries the whole air.
         var swimmer = new Fighter(CreatureKind(1.9f, 2f), Item("stone_shortsword"), dt,
-            attack: 5f, 1, 60f, null) { Pin = false, World = new Pool() }; // one all-flowing column: no floor to stand on
+            settle: 5f, 1, 60f, null) { Pin = false, World = new Pool() }; // one all-flowing column: no floor to stand on
         EntityManager.SetStateForChecks(swimmer.Mob, MobState.Idle);
         swimmer.Walker.Position = swimmer.Stand + new Vector3(WorldScale.ToVoxels(60f), 0f, 0f);
 
@@ -300,7 +300,7 @@ public static partial class CreatureBlowSelfTest
     static bool AStoryCreatureRecoversOnItsOwnClock()
     {
         var tuning = CombatTuning.Current;
-        var fighter = new Fighter(PersonKind(1.2f), Item("stone_shortsword"), dt, attack: 0.4f, 1, 64f, null);
+        var fighter = new Fighter(PersonKind(1.2f), Item("stone_shortsword"), dt, settle: 0.4f, 1, 64f, null);
         var mob = fighter.Mob;
         mob.Scripted = true;
         mob.BeginScriptedSwing();
@@ -443,7 +443,7 @@ public static partial class CreatureBlowSelfTest
         }
 
         // Released mid-recovery: the follow-through runs on in even steps and is led out once.
-        var releasedFighter = new Fighter(PersonKind(1.2f), Item("stone_shortsword"), dt, attack: 0.4f, 1, 64f, null);
+        var releasedFighter = new Fighter(PersonKind(1.2f), Item("stone_shortsword"), dt, settle: 0.4f, 1, 64f, null);
         var releasedMob = releasedFighter.Mob;
         releasedMob.Scripted = true;
         releasedMob.BeginScriptedSwing();
@@ -510,7 +510,7 @@ public static partial class CreatureBlowSelfTest
         }
 
         // A blow begun mid-recovery starts from the pose the recovery had reached.
-        var beginning = new Fighter(PersonKind(1.2f), Item("stone_shortsword"), dt, attack: 0.4f, 1, 64f, null);
+        var beginning = new Fighter(PersonKind(1.2f), Item("stone_shortsword"), dt, settle: 0.4f, 1, 64f, null);
         var beginningMob = beginning.Mob;
         beginningMob.Scripted = true;
         beginningMob.BeginScriptedSwing();

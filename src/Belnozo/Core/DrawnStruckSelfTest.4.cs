@@ -67,7 +67,7 @@ namespace Belnozo.Core
                                 float at = windAt + (1f - windAt) * i / 40f;
                                 var s = blade.At(at);
                                 var state = StateOf(kit, set, blow, at, walk, airborne, from);
-                                var pose = CharacterRig.FightingPose(in state, loaded: true);
+                                var pose = CharacterRig.FightingPose(in state, holdingItem: true);
                                 // A missing fighting pose is a failure in its own right, since
                                 // there would be nothing to measure the hit test's sample against.
                                 if (pose is not { } p)
@@ -103,8 +103,8 @@ namespace Belnozo.Core
         {
             var kit = KitFor(SwingSet.Sword1H);
             CharacterRig.RigMatrices Drawn(CharacterState state, CharacterRig.Pose pose) =>
-                kit.Rig.Matrices(state, pose, kit.Equipment, loaded: true, kit.InHand, null);
-            var held = kit.Rig.Parts.Weapon.LocalPivot;
+                kit.Rig.Matrices(state, pose, kit.Equipment, holdingItem: true, kit.InHand, null);
+            var held = kit.InHand.Frame.LocalPivot;
             // The probes include points off the pivot and at the joints, so a rotation about the
             // wrong centre would show up as a gap that varies from probe to probe.
             var probes = new[]
@@ -207,7 +207,7 @@ namespace Belnozo.Core
         {
             // The catalog is loaded only once; later calls return the same cached list.
             if (_floorWeapons != null) return _floorWeapons;
-            var database = new ItemDatabase(Paths.Items, loadThrowables: true);
+            var database = new ItemDatabase(Paths.Items, seedDerived: true);
             database.Load();
             FloorWeapon longest = null;
             foreach (var item in database.Weapons)
@@ -326,9 +326,9 @@ namespace Belnozo.Core
 
         static CharacterState BlowStateAt(FloorWeapon w, int blow, int length, int? from, float walk, float progress)
         {
-            // Sets struck with both blades sheathe both hands, so the state matches what the floor
-            // swing draws.
-            var sheath = SwingSets.BothHands(w.Set) ? SheathSlot.Both : SheathSlot.Main;
+            // Sets struck with both hands sheathe on the back and all others at the hip, so the
+            // state matches what the floor swing draws.
+            var sheath = SwingSets.BothHands(w.Set) ? SheathSlot.Back : SheathSlot.Hip;
             return new CharacterState(Vector3.Zero, Facing, 0f, 0.9f, walk, true, progress,
                 SwingSets.ContactClass(w.Set, blow), 0f, false, w.Kit.Held, 0f, 0f, 0f, false, 0f, 0f,
                 RidePose.None, 0f, 0f, default, 0f, 0f, sheath, false, 0f, 1f, false, 0f,

@@ -191,8 +191,7 @@ public static partial class DrawnStruckSelfTest
                     CharacterState clipOwn = IdleOf(kit, set, default(SwingCue), 0f, 0f);
                     // Index 4 is the clip's own pose at full weight with no blow, which is the
                     // target the fade heads toward.
-                    AnimationOverlay full = overlay;
-                    full.Weight = 1f;
+                    AnimationOverlay full = overlay with { Weight = 1f };
                     clipOwn.Anim = full;
                     Frame(clipOwn);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Numerics;
 using Belnozo.Entities;
 using Belnozo.Items;
@@ -252,5 +253,105 @@ public static partial class DrawnStruckSelfTest
                 _health[i] = now;
             }
         }
+    }
+
+    /// <summary>How far under the floor a weapon's drawn solid may reach (ruling 13: the head near the ground, never in it), in metres.</summary>
+    private const float SolidDrawn = -0.05f;
+
+    /// <summary>How far under the floor the tables alone, with the guard removed, may put a weapon's solid, in metres.</summary>
+    private const float TablesAlone = -0.10f;
+
+    /// <summary>The lowest box corner of the weapon last measured through its blows, overall and by blow.</summary>
+    private static readonly Dictionary<int, float> _cornerByBlow = new();
+    private static float _lowestCorner = float.MaxValue;
+
+    /// <summary>The shipped melee weapons that strike, read once.</summary>
+    private static List<FloorWeapon>? _shipped;
+
+    /// <summary>Each weapon's solid points - the vertices of its baked model - by weapon id, baked once.</summary>
+    private static readonly Dictionary<string, Vector3[]> _solidPoints = new();
+
+    /// <summary>The height of the lowest of a blade's corners (along, across) held at a hand height and tilted by a pitch.</summary>
+    private static float LowestOf(float hand, (float X, float Height)[] corners, float pitch) =>
+        AirSmashSelfTest.LowestOf(hand, corners, pitch);
+
+    /// <summary>How long a blow that ran out leads back to the carry: the two-handed lead for a set struck with both hands.</summary>
+    private static float LeadSecondsOf(SwingSet set, CombatConfig tuning) =>
+        SwingSets.BothHands(set) ? tuning.SwingLeadSecondsTwoHand : tuning.SwingLeadSecondsOneHand;
+
+    /// <summary>A body turn folded into one turn about zero, so a spin's whole turns do not count as a change.</summary>
+    private static float FoldTurn(float turn) => MathF.IEEERemainder(turn, MathF.Tau);
+
+    /// <summary>A kit as the reports name it: its weapon's id.</summary>
+    private static string KitName(Kit kit) => kit.Weapon.Id;
+
+    /// <summary>The kits a carry is measured with: every set's own kit, one- and two-handed, single and paired.</summary>
+    private static IEnumerable<Kit> CarryKits()
+    {
+        foreach (SwingSet set in Sets)
+            yield return KitFor(set);
+    }
+
+    /// <summary>
+    /// The smash from a weapon's carry, standing over a level floor: every phase from the gather to
+    /// the recovery, sampled at 13 even progresses.
+    /// </summary>
+    private static IEnumerable<FloorCase> SmashCases(FloorWeapon w, CombatConfig tuning)
+    {
+        foreach (SmashPhase phase in new[] { SmashPhase.Gather, SmashPhase.Dive, SmashPhase.Impact, SmashPhase.Recover })
+            for (int i = 0; i <= 12; i++)
+            {
+                float progress = i / 12f;
+                var state = IdleOf(w.Kit, w.Set, SmashCue(w.Set, phase, progress, default, default, true), 0f, 0f);
+                yield return new FloorCase($"smash {phase} at {progress:0.00}", state, 0f);
+            }
+    }
+
+    /// <summary>
+    /// A blow's pose with the floor guard applied as the rig applies it to the drawn blade: the
+    /// hand's height is the drawn fist seated a grip deep toward the shoulder, the blade's length and
+    /// its head or edge corners are the kit's frame past its grip, and the floor is the cue's - then
+    /// a biting smash seeks its pitch and a diving one keeps its hull on the solid floor.
+    /// </summary>
+    private static BlowPose Guarded(Kit kit, CharacterRig.RigMatrices drawn, in BlowPose pose, in SwingCue cue)
+    {
+        CombatConfig tuning = CombatTuning.Current;
+        ItemFrame item = kit.InHand.Frame;
+        float unit = item.Scale * kit.InHand.ItemScale;
+        float grip = CharacterRig.GripOf(kit.InHand.Style, item, kit.InHand.ItemScale, pose, drawn.Pose.Grip);
+        float length = ((item.FilledHigh.Y - item.LocalPivot.Y) * unit - grip) / 2f;
+        if (!(length > 0f)) return pose;
+
+        Vector3 fist = Vector3.Transform(ModelLibrary.HandRight, drawn.ArmRight);
+        Vector3 shoulder = Vector3.Transform(ModelLibrary.ShoulderRight, drawn.ArmRight);
+        float hand = CharacterRig.SeatInHand(fist, shoulder, WorldScale.ToVoxels(tuning.GripDepthMetres)).Y / 2f;
+
+        (float, float)[] Metres((float Width, float Height)[] corners) =>
+            corners.Select(c => ((c.Width * unit - grip) / 2f, c.Height * unit / 2f)).ToArray();
+        float bite = SwingContact.SmashBiteWeight(in cue);
+        bool smashing = cue.Smash != SmashPhase.None || bite > 0f;
+        bool quiet = cue.Smash is SmashPhase.None or SmashPhase.Gather && !(bite > 0f);
+        (float, float)[] head = item.HasHead && !smashing ? Metres(item.HeadCorners(pose.Roll)) : [];
+        (float, float)[] edge = !item.HasHead && quiet && item.Solid != null ? Metres(item.EdgeCorners(pose.Roll)) : [];
+
+        BlowPose guarded = pose with
+        {
+            Pitch = SwingContact.FloorGuardBlowPitch(hand, length, head, edge, pose.Pitch, SwingContact.GuardFloorMetres(in cue, tuning)),
+        };
+        float solidFloor = SwingContact.SmashSolidFloor(in cue, tuning);
+        if ((bite > 0f || !float.IsNaN(solidFloor)) && item.Hull is { } hull)
+        {
+            (float, float)[] smashHull = Metres(hull);
+            SwingSet hold = cue.Smash != SmashPhase.None ? cue.Set : cue.Last.Set;
+            if (bite > 0f)
+                guarded = guarded with
+                {
+                    Pitch = float.Lerp(guarded.Pitch, SwingContact.SeekPitchFrom(hand, smashHull,
+                        SwingContact.SmashKeys(hold).I.Pitch, -MathF.Abs(tuning.SmashBiteMetres)), Math.Clamp(bite, 0f, 1f)),
+                };
+            if (!float.IsNaN(solidFloor))
+                guarded = guarded with { Pitch = SwingContact.FloorSolidPitch(hand, smashHull, guarded.Pitch, solidFloor) };
+        }
+        return guarded;
     }
 }

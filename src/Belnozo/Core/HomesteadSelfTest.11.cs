@@ -29,7 +29,7 @@ internal static partial class HomesteadSelfTest
             // Planned with defer off, so the features come back complete and can be diffed
             // straight away.
             var record = (params PlacedBuilding[] buildings) => HomesteadPlanner.Plan(
-                LandRecord(sx, sz, buildings), world, resolver, defer: false);
+                LandRecord(sx, sz, buildings), world, resolver, heights: false);
 
             // One record one place; the plan's own house counted in it.
             var before = record(House("cottage_small", 0, 0, flat), House(plan.Id, 40, 0, 0));
@@ -109,7 +109,7 @@ internal static partial class HomesteadSelfTest
         // The whole of it, on real ground: laid once, then each single
         // change committed through the commit's own path, and the chunk
         // columns of all before and all after diffed.
-        failed += BuildingsCheck("A COMMIT MAKES AGAIN ALL THE GROUND A HOUSE CHANGES AND NO MORE (HR30; K1's too-tight diff, now with houses): on ground laid before any chunk of it, a cottage put up, moved, turned, swapped for another plan and taken down - each through the commit's own path - changes no chunk column the commit does not make again, and each changes some; a house put up makes again exactly the columns its Bounds and a chunk reach; and the bodies to set down are the footprint grown by the doorstep's margin", HomesteadSelfTest.BuildingsWorldCommit);
+        failed += BuildingsCheck("A COMMIT MAKES AGAIN ALL THE GROUND A HOUSE CHANGES AND NO MORE (HR30; K1's too-tight diff, now with houses): on ground laid before any chunk of it, a cottage put up, moved, turned, swapped for another plan and taken down - each through the commit's own path - changes no chunk column the commit does not make again, and each changes some; a house put up makes again exactly the columns its Bounds and a chunk reach; and the bodies to set down are the footprint grown by the doorstep's margin", HomesteadSelfTest.HR3_KeepOn_Blocks_ClearsAtSeven);
 
         // A mill on the homestead's plans turns, and its bench is there:
         // a homestead's mill is a structure feature with a rotor, its
@@ -132,7 +132,7 @@ internal static partial class HomesteadSelfTest
             // Set in mixed case on purpose, so the later NameAt check shows that the heading comes
             // back in capitals.
             record.Name = "Mill Acre";
-            var planned = HomesteadPlanner.Plan(record, world, PlainResolver(), defer: false);
+            var planned = HomesteadPlanner.Plan(record, world, PlainResolver(), heights: false);
             // The layer is cleared at the end of the check; a failing early return leaves it in
             // place on this fresh world.
             world.Features.SetLayer(record.LayerKey, planned);
@@ -238,7 +238,7 @@ internal static partial class HomesteadSelfTest
             using (var volume = new VoxelWorld(null, world))
             {
                 var record = LandRecord(sx, sz, House(drawn.Id, 0, 0));
-                var planned = HomesteadPlanner.Plan(record, world, PlainResolver(null, drawn), defer: false);
+                var planned = HomesteadPlanner.Plan(record, world, PlainResolver(null, drawn), heights: false);
                 world.Features.SetLayer(record.LayerKey, planned);
                 // Withholds farm_windmill within a radius of 300, which covers both the drawn
                 // house and the real mill at the same spot.
@@ -269,7 +269,7 @@ internal static partial class HomesteadSelfTest
                 // house; the withholding is still looked up on the first world.
                 using var libraryVolume = new VoxelWorld(null, libraryWorld);
                 var beside = LandRecord(sx, sz, House("farm_windmill", 0, 0));
-                var laid = HomesteadPlanner.Plan(beside, libraryWorld, PlainResolver(), defer: false);
+                var laid = HomesteadPlanner.Plan(beside, libraryWorld, PlainResolver(), heights: false);
                 libraryWorld.Features.SetLayer(beside.LayerKey, laid);
                 var real = laid.OfType<StructureFeature>().Single();
                 var realFurniture = new Belnozo.Entities.BuildingFurniture(libraryVolume, templates);
@@ -309,7 +309,7 @@ internal static partial class HomesteadSelfTest
             using var volume = new VoxelWorld(null, world);
             var drawn = KeptPlan("DRAWN", 8);
             var record = LandRecord(sx, sz, House("cottage_small", 0, 0, flat), House(drawn.Id, 60, 0));
-            var planned = HomesteadPlanner.Plan(record, world, PlainResolver(null, drawn), defer: false);
+            var planned = HomesteadPlanner.Plan(record, world, PlainResolver(null, drawn), heights: false);
             world.Features.SetLayer(record.LayerKey, planned);
             var cottage = planned.OfType<StructureFeature>().First(f => f.Name == "cottage_small");
             var house = planned.OfType<StructureFeature>().First(f => f.Name == drawn.Id);

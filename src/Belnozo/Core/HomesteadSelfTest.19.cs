@@ -12,8 +12,8 @@ internal static partial class HomesteadSelfTest
         0
         + Check("the wire ids are reserved (HR67): HsMsg is 40-47 as written, 48-49 held, the block's First 40 and Last 49; it claims exactly its own ids, speaks to the client with the five that go that way, and shares no id with any other family or with the core's messages", () =>
         {
-            var expected = new (Msg, byte)[] { (Msg.HsOption, 40), (Msg.HsQuote, 41), (Msg.HsOfferClose, 42),
-                (Msg.HsFoundAt, 43), (Msg.HsFoundReply, 44), (Msg.HsGoTo, 45), (Msg.HsAsk, 46), (Msg.HsMarks, 47) };
+            var expected = new (Msg, byte)[] { (HsMsg.Ask, 40), (HsMsg.Result, 41), (HsMsg.Ledger, 42),
+                (HsMsg.Content, 43), (HsMsg.PlanIs, 44), (HsMsg.PlanAsk, 45), (HsMsg.PlanUpload, 46), (HsMsg.PlanResult, 47) };
             foreach (var (message, id) in expected)
                 if ((byte)message != id) return Say($"    {message} is {(byte)message}, not {id}");
             // These are const locals, not plain reads, because the relational pattern on the
@@ -57,12 +57,12 @@ internal static partial class HomesteadSelfTest
             if (declarations.Count(c => c.Item1 == typeof(HsMsg)) != 8) return Say("    HsMsg does not declare exactly its eight messages");
             // The && binds tighter than the ||, so Say runs only when a number is wrong or the
             // kind count is not exactly ten.
-            return (new (HsAskKind, byte)[] { (HsAskKind.Sell, 1), (HsAskKind.Offer, 2), (HsAskKind.Accept, 3), (HsAskKind.Counter, 4), (HsAskKind.Disable, 5), (HsAskKind.Order, 6), (HsAskKind.Style, 7), (HsAskKind.Housekeep, 8), (HsAskKind.Assign, 9), (HsAskKind.Buy, 10) }).All(k => (byte)k.Item1 == k.Item2)
+            return (new (HsAskKind, byte)[] { (HsAskKind.Claim, 1), (HsAskKind.Arrange, 2), (HsAskKind.Rename, 3), (HsAskKind.Hire, 4), (HsAskKind.Relinquish, 5), (HsAskKind.BuyDeed, 6), (HsAskKind.TakeBack, 7), (HsAskKind.GiveUpSquare, 8), (HsAskKind.Collect, 9), (HsAskKind.PutStoneBy, 10) }).All(k => (byte)k.Item1 == k.Item2)
                 && Enum.GetValues<HsAskKind>().Length == 10 || Say("    an ask kind moved, or one was added without a number being decided");
         })
         + Check("the land deed's two tests (HR68): Is is true for the item whose id is land_deed and for nothing else (null, other ids, a lookalike, another case); SoldBy is true for the town's mayor AND for the mayor's assistant, whatever the case, and for nobody else", () =>
         {
-            if (Items.LandDeeds.DeedId != "land_deed") return Say("    the deed's id is not land_deed");
+            if (Items.LandDeeds.Id != "land_deed") return Say("    the deed's id is not land_deed");
             if (!Items.LandDeeds.Is(new Items.ItemDefinition { Id = "land_deed" })) return Say("    the deed is not a deed");
             // "Land_Deed" must fail: the item test is case-sensitive, while the seller test above
             // is not.

@@ -43,9 +43,9 @@ internal static partial class HomesteadSelfTest
             // Both benches are read at 1920 x 1080 and sorted by X, so the comparison is of
             // left-to-right reading order, not of draw order.
             List<PhysicsSelfTest.Written> without, with;
-            using (var rig = new DialsRig(withHomestead: false))
+            using (var rig = new DialsRig(withBook: false))
                 without = rig.Frame(1920, 1080).Where(rig.InStrip).OrderBy(w => w.X).ToList();
-            using (var rig = new DialsRig(withHomestead: true))
+            using (var rig = new DialsRig(withBook: true))
                 with = rig.Frame(1920, 1080).Where(rig.InStrip).OrderBy(w => w.X).ToList();
             // The bench without the book must read exactly the first five words, so adding the
             // HOMESTEAD switch must not move, rename or drop any of the switches before it.
@@ -253,6 +253,14 @@ internal static partial class HomesteadSelfTest
             // over the code defaults every sentence is the game's own number
             using var rig = new DialsRig();
             rig.OpenPage();
+            // What a frame writes with the group of this id picked in the library (nothing when no group has it).
+            List<PhysicsSelfTest.Written> OpenedGroup(string id)
+            {
+                int group = HomesteadDials.Groups.ToList().FindIndex(g => g.Id == id);
+                if (group < 0) return [];
+                rig.PickGroup(group);
+                return rig.Frame(1920, 1080);
+            }
             // Each entry is "group id|sentence"; Split('|') takes the first part as the group to
             // open and the second as text that must appear in its middle column, so a sentence
             // must not hold '|'.
@@ -314,7 +322,7 @@ internal static partial class HomesteadSelfTest
                 return Say($"    FLOOR: pressed down, the picture's reach is {r.PatchExtent}, not below its fine part ({r.PatchFineExtent})");
             if (stride < fine)
                 return Say($"    FLOOR: the strides draw a picture of {stride} with a fine part of {fine}");
-            string claiming = OpenedGroup("claiming");
+            string claiming = Middle(OpenedGroup("claiming"));
             // The page must not repeat the small reach that was set, but what the strides say the
             // picture is drawn to.
             if (claiming.Contains($"REACHES {r.PatchExtent}.", StringComparison.Ordinal))

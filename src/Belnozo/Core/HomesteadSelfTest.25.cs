@@ -165,7 +165,7 @@ namespace Belnozo.Core
                 + "change nothing until SAVE; then the book in force is the draft and the library's deed holds the new stack and - being minted and never priced - "
                 + "the new price; a deed the Gamemaker priced elsewhere keeps his price while the stack follows", () =>
             {
-                using (DialsRig rig = new DialsRig(withPlans: true))
+                using (DialsRig rig = new DialsRig(withItems: true))
                 {
                     ItemDefinition deed = rig.Items.Find("land_deed");
                     // The checks below rely on the default deed being 20 deep at 5,000, so any
@@ -401,7 +401,7 @@ namespace Belnozo.Core
                     }
                 }
                 // A hand-edited file the clamp must fix (a square of 201, unit 0 of a non-grid mode): the page opens on 208 and unit 1 - the book's reading - and does not open dirty.
-                using (DialsRig rig = new DialsRig(savedBytes: "{ \"squareBlocks\": 201, \"voxelsPerBlock\": 0, \"villageBorder\": \"WorstLayout\" }"))
+                using (DialsRig rig = new DialsRig(raw: "{ \"squareBlocks\": 201, \"voxelsPerBlock\": 0, \"villageBorder\": \"WorstLayout\" }"))
                 {
                     rig.OpenPage();
                     if (rig.Draft.VoxelsPerBlock != 1 || rig.Draft.SquareBlocks != 208

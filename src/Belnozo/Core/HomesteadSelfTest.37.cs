@@ -43,9 +43,9 @@ internal static partial class HomesteadSelfTest
         {
             Record = record,
             Rules = rules ?? ClaimBook,
-            // Land certified as a measured stair head is clear; any other
-            // natural block is not.
-            Standable = standable ?? ((int x, int z) => TerrainHostedSite.StairHeadTopOrNull(x, z) is not null),
+            // The shipped world's own reading: dry, walkable ground of the
+            // fixture world.
+            Standable = standable ?? HomesteadPlacement.StandableOn(EngineWorld()),
             AssetOf = read,
             Placeable = id => read(id) is not null,
             Plans = plans ?? ShippedPlans.Instance,

@@ -221,7 +221,7 @@ internal static partial class HomesteadSelfTest
 						|| Say($"    a DONE that changed nothing waited for the ground ({idleRoom.Closes} closes, building {idleRoom.Screen.BuildingForChecks})");
 				}))
 			+ EditCheck("THE PUBLIC STROKES ARE THE PLANNER'S ROADS, BRIDGES, TUNNELS AND TRAVEL LINES AND NOTHING ELSE (HR37, review MINOR-2): handed a road in two pieces, two bridges, a tunnel in two pieces, a line of a future railway, a place, a stray thing, a rectangle of railway and a road a homestead laid, PublicStrokesOf keeps one road, two bridges, one tunnel and the line and nothing drawn as a rectangle; a piece seven voxels off the paved edge of each is refused with its words and eight stands; the window the edit reads them in reaches the pad past every square; and laid in the world's own planner a road and a bridge are found by PublicStrokes and refuse a chair at the door",
-				() => WithParityAssets(PublicStrokesCheck));
+				() => WithParityAssets(CheckPublicStrokes));
 	}
 
 	/// <summary>Polygons of the built window lying outside it (with a ±4 px allowance for the
@@ -266,30 +266,24 @@ internal static partial class HomesteadSelfTest
 		var room = new EditRoom { Screen = new HomesteadScreen(widgets), Ui = ui, Widgets = widgets, Rig = editRig };
 		// Closes counts close requests so checks can tell a kept screen from one that asked to go.
 		room.Screen.CloseRequested += () => room.Closes++;
-		// the edit holds the place's own pad (what the game hands it); the resident, by the
-		// place's one rule, the cell past it - the cell the game's cheap rule calls the door
+		// The edit settles through the land office itself, as the game's own session does; the
+		// room counts each settlement and each patch the screen samples.
 		room.Screen.OpenEdit(new EditSession
 		{
 			Host = editRig.Host, Id = editRig.Id,
-			Arrange = (space, plan) =>
+			Arrange = (revision, plan) =>
 			{
 				room.Arranges++;
-				// Each settlement stages the plan on the pad and reports land, resident and
-				// padding back from the office.
-				var (pad, door) = PlanEditorLand(editRig.Host, plan);
-				editRig.Office.Stage(pad, space, plan);
-				return new HomesteadOffice.ArrangeResult
-				{
-					Land = editRig.Office.Land(pad),
-					Resident = editRig.Office.Resident(pad, door),
-					Padding = editRig.Office.Padding(pad),
-				};
+				return HomesteadOffice.Arrange(editRig.Host, editRig.Id, revision, plan);
 			},
-			BuildStrokes = strokes ?? (r => HomesteadChecks.EmptyStrokes),
-			Settled = settled ?? RespawnSettled,
-			SamplePatch = (tx, tz)
-				=> editRig.Office.SamplePatch(WorldFeatures.PoiPadFor(editRig.Host, tx, tz)),
-		});
+			BuildStrokes = strokes ?? (_ => []),
+			Settled = settled ?? (() => true),
+			SamplePatch = (tx, tz) =>
+			{
+				room.PatchSamples++;
+				return TerrainPatch.Sample(editRig.World, tx, tz, editRig.Host.Rules);
+			},
+		}, null);
 		// the first survey rides a worker (HR37): let it land before anything reads the roads
 		room.Screen.EditSurveyAndWaitForChecks(20000);
 		// One frame after the survey lets the screen take in its result before the caller acts.

@@ -345,11 +345,11 @@ internal static partial class HomesteadSelfTest
                 string session = CodeOf("Core", "GameHomesteads.Edit.cs");
                 // The regex pins that DrawClouds is reached only inside the branch where the edit
                 // does not hide the clouds.
-                if (!PinOnce(game,
+                if (!Once(game,
                         @"if \(!EditHidesTheClouds\(WorldScale\.ToVoxels\(_weather\.DeckMetres\)\)\)\s*\{\s*_sky\.DrawClouds\(",
                         "the game draws the cloud deck without asking the edit"))
                     return false;
-                return PinOnce(session,
+                return Once(session,
                     @"private bool EditHidesTheClouds\(float deckVoxels\) => " +
                     @"HomesteadEditIsLive && WorldLandView\.HidesClouds\(_camera\.Position\.Y, deckVoxels\);",
                     "the edit's answer is not the camera's height against the deck, while the edit is up");
@@ -441,11 +441,11 @@ internal static partial class HomesteadSelfTest
         {
             Host = rig.Host,
             Id = rig.Id,
-            Arrange = (id, plan) => rig.Host.Arrange(id, plan),
+            Arrange = (revision, plan) => HomesteadOffice.Arrange(rig.Host, rig.Id, revision, plan),
             Extras = extras,
             BuildStrokes = _ => [],
             Settled = settled ?? (() => true),
-            SamplePatch = (x, z) => PatchOf(rig.World, x, z),
+            SamplePatch = (x, z) => TerrainPatch.Sample(rig.World, x, z, rig.Host.Rules),
             World = new RealView(smooth, keys, solid, RealGround),
         });
         // The survey must finish before frames are drawn; it is given 20000 to settle.
@@ -461,4 +461,24 @@ internal static partial class HomesteadSelfTest
     /// </summary>
     private static double DecalArea(LandScene scene, Vector4 ink) =>
         scene.Decals.Where(d => d.Fill == ink).Sum(d => (double)(d.B.X - d.A.X) * (d.D.Z - d.A.Z));
+
+    /// <summary>Whether the pattern stands in the code exactly once (a dot spans lines); says why when it does not.</summary>
+    private static bool Once(string code, string pattern, string why)
+    {
+        int found = System.Text.RegularExpressions.Regex.Matches(code, pattern,
+            System.Text.RegularExpressions.RegexOptions.Singleline).Count;
+        return found == 1 || Say($"    {why} ({found} matches)");
+    }
+
+    /// <summary>Runs <paramref name="body"/> with the parity pieces and the shipped designs (the station's lamp posts
+    /// among them) as the asset resolver; the resolver in force before is put back.</summary>
+    private static bool WithLampAssets(Func<bool> body)
+    {
+        var shipped = new Belnozo.Items.AssetDatabase(Paths.AssetDesigns);
+        shipped.Load();
+        var resolve = Belnozo.Items.BuildingDesign.ResolveAsset;
+        Belnozo.Items.BuildingDesign.ResolveAsset = id => ParityOf(id) ?? shipped.Find(id);
+        try { return body(); }
+        finally { Belnozo.Items.BuildingDesign.ResolveAsset = resolve; }
+    }
 }

@@ -538,4 +538,57 @@ internal static partial class HomesteadSelfTest
             return _wildSites;
         }
     }
+
+    /// <summary>
+    /// The pieces in the real view: the laid chairs are props of the scene at their cells' middles in their own
+    /// turns, made of no facet, and hidden of the world's own list exactly as the record lays them; the chair in
+    /// hand is washed red with the door's words where it may not stand and clean where it may.
+    /// </summary>
+    private static bool PiecesHanded() => WithParityAssets(() =>
+    {
+        EditRig rig = NewEditRig(4, 0, 0, null, 0);
+        HomesteadPlan plan = rig.Plan();
+        plan.Props.Add(ChairAt(rig, 0, 0));
+        plan.Props.Add(ChairAt(rig, 1, 1));
+        if (!rig.Arrange(plan, null, null).Ok)
+            return Say("    FLOOR: the laid chairs were not filed");
+        EditRoom room = OpenRealRoom(rig, false, null, false, null, null);
+        HomesteadScreen screen = room.Screen;
+        HomesteadRecord record = rig.Record;
+        if (screen.RealScene is not { } scene)
+            return Say("    FLOOR: the edit opened in the real view has no scene");
+        // The world hides exactly the record's chairs, and keeps hiding them while the edit is open.
+        var laid = record.Plan.Props.Select(p => (p.Asset, record.FounderX + p.X, record.FounderZ + p.Z)).ToHashSet();
+        if (!screen.RealHiddenProps.SetEquals(laid))
+            return Say($"    the world's own list hides {screen.RealHiddenProps.Count} pieces, the record lays {laid.Count}");
+        // Each laid chair is a prop of the scene: the very asset, at its cell's middle, in its turn.
+        foreach (PlacedProp chair in screen.WorkForChecks.Props)
+        {
+            float x = record.FounderX + chair.X + 0.5f, z = record.FounderZ + chair.Z + 0.5f;
+            if (!scene.Props.Any(p => p.Asset == chair.Asset && MathF.Abs(p.X - x) < 0.01f
+                    && MathF.Abs(p.Z - z) < 0.01f && p.Rotation == (chair.Rotation & 3)))
+                return Say($"    the laid {chair.Asset} at {chair.X}, {chair.Z} turned {chair.Rotation} is not a prop of the scene at its cell's middle");
+        }
+        if (screen.EditFacetsForChecks != 0)
+            return Say($"    the real view made {screen.EditFacetsForChecks} facets of the pieces");
+        if (!screen.RealHiddenProps.SetEquals(laid))
+            return Say("    what the world hides changed while the edit was open");
+
+        // The chair in hand: over the desk it is refused in the door's words and washed red; over a free cell, clean.
+        screen.SetToolForChecks(EditTool.Prop);
+        screen.ChooseForChecks("pp_chair");
+        int deskX = record.FounderX + record.Desk.X, deskZ = record.FounderZ + record.Desk.Z;
+        screen.OnPointerMove(room.At(deskX, deskZ));
+        room.Frame(null, 0.016f);
+        string? refused = screen.HintReasonForChecks;
+        SceneProp? heldOnDesk = scene.Props.FirstOrDefault(p => MathF.Abs(p.X - (deskX + 0.5f)) < 0.01f && MathF.Abs(p.Z - (deskZ + 0.5f)) < 0.01f);
+        if (refused == null || heldOnDesk?.Tint is not { } red || !(red.X > red.Y + 0.3f))
+            return Say($"    the chair in hand over the desk: the hint '{refused}', {(heldOnDesk == null ? "no prop" : "tint " + heldOnDesk.Tint)}");
+        (int freeX, int freeZ) = room.World(rig.Cells[2]);
+        screen.OnPointerMove(room.At(freeX, freeZ));
+        room.Frame(null, 0.016f);
+        SceneProp? heldFree = scene.Props.FirstOrDefault(p => MathF.Abs(p.X - (freeX + 0.5f)) < 0.01f && MathF.Abs(p.Z - (freeZ + 0.5f)) < 0.01f);
+        return screen.HintReasonForChecks == null && heldFree != null && !(heldFree.Tint is { } tint && tint.X > tint.Y + 0.3f)
+            || Say($"    the chair in hand over a free cell: the hint '{screen.HintReasonForChecks}', {(heldFree == null ? "no prop" : "tint " + heldFree.Tint)}");
+    });
 }

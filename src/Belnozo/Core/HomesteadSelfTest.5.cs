@@ -596,4 +596,70 @@ internal static partial class HomesteadSelfTest
 
     private static HomesteadPlanResolver PlainResolver(Player? player = null, params SavedPlan[] snapshots) =>
         new(player ?? new Player(), 0L, () => snapshots, null, null);
+
+    /// <summary>The houses on the land: the planner stands what the record lays, and the record keeps what cannot
+    /// stand.</summary>
+    private static int BuildingsLand() => 0
+        + BuildingsCheck("THE PLANNER STANDS WHAT THE RECORD LAYS AND NOTHING ELSE (HR50, HR52): of a cottage laid, a wide " +
+                         "cottage set aside and a house of a plan nobody knows, the land stands exactly one building - the " +
+                         "cottage, of its own plan, on the record's square - while the record keeps all three; planned again " +
+                         "the land stands the same", () =>
+        {
+            var world = EngineWorld();
+            var (sx, sz, _, _) = SlopeSpot();
+            var record = LandRecord(sx, sz, House("cottage_small", 0, 0), House("cottage_wide", 60, 0, suspended: true),
+                House("no_such_plan", 0, 60));
+            List<StructureFeature> Stood() => HomesteadPlanner.Plan(record, world, PlainResolver())
+                .OfType<StructureFeature>().ToList();
+            var stood = Stood();
+            if (stood.Count != 1 || stood[0].Prefab.Name != "cottage_small")
+                return Say($"    the land stands {stood.Count} buildings ({string.Join(", ", stood.Select(s => s.Prefab.Name))}), not the one cottage");
+            int span = HomesteadBook.Current.Span;
+            var square = record.SquareRects(span)[0];
+            var foot = stood[0].Footprint;
+            if (foot.MinX < square.MinX || foot.MaxX > square.MaxX || foot.MinZ < square.MinZ || foot.MaxZ > square.MaxZ)
+                return Say($"    the cottage stands at {foot}, off the record's square {square}");
+            if (record.Plan.Buildings.Count != 3)
+                return Say($"    planning left the record {record.Plan.Buildings.Count} houses of its three");
+            var again = Stood();
+            return again.Count == 1 && again[0].Footprint == foot && again[0].Prefab.Name == stood[0].Prefab.Name
+                || Say("    the same record planned again stands another land");
+        });
+
+    /// <summary>The door's rules for a house, asked as the ghost and the door ask them (CheckBuildingCandidate): a plan
+    /// nobody knows, a square full of houses and a land full of houses, each by the book.</summary>
+    private static int BuildingsRules() => 0
+        + BuildingsCheck("A HOUSE WHOSE PLAN NOBODY KNOWS IS NO HOUSE (HR50): against the shipped plans a house of a " +
+                         "plan the catalogue does not list is refused THAT PLAN IS NOT KNOWN HERE, and a shipped cottage " +
+                         "is not refused for its plan", () =>
+        {
+            var shipped = EditCtx(EditRec(), standable: (_, _) => true);
+            var plan = new HomesteadPlan();
+            string? unknown = HomesteadPlacement.CheckBuildingCandidate(HomesteadPlacement.IndexOf(shipped, plan), plan,
+                House("no_such_plan", 60, 60));
+            string? cottage = HomesteadPlacement.CheckBuildingCandidate(HomesteadPlacement.IndexOf(shipped, plan), plan,
+                House("cottage_small", 60, 60));
+            return unknown == HomesteadPlacement.PlanUnknownWords && cottage != HomesteadPlacement.PlanUnknownWords
+                || Say($"    an unknown plan: '{unknown}', a shipped cottage: '{cottage}'");
+        })
+        + BuildingsCheck("A SQUARE AND A LAND HOLD NO MORE HOUSES THAN THE BOOK LETS THEM (HR37): with one house a square " +
+                         "a second on the same square is refused THIS SQUARE HOLDS AS MANY HOUSES AS IT MAY, and with one " +
+                         "house a land the second is refused THIS LAND HOLDS AS MANY HOUSES AS IT MAY; with room for two " +
+                         "neither cap refuses it", () =>
+        {
+            var fixedPlans = new FixedPlans(BalloonHall);
+            var plan = new HomesteadPlan { Buildings = [House("pp_hall", 40, 40)] };
+            var second = House("pp_hall", 150, 150);
+            string? Words(HomesteadRules rules)
+            {
+                var context = EditCtx(EditRec(), standable: (_, _) => true, rules: rules, plans: fixedPlans);
+                return HomesteadPlacement.CheckBuildingCandidate(HomesteadPlacement.IndexOf(context, plan), plan, second);
+            }
+            string? squareFull = Words(ClaimBook with { MaxBuildingsPerSquare = 1 });
+            string? landFull = Words(ClaimBook with { MaxBuildings = 1 });
+            string? room = Words(ClaimBook with { MaxBuildingsPerSquare = 2, MaxBuildings = 2 });
+            return squareFull == HomesteadPlacement.HouseSquareFullWords && landFull == HomesteadPlacement.HousesFullWords
+                   && room != HomesteadPlacement.HouseSquareFullWords && room != HomesteadPlacement.HousesFullWords
+                || Say($"    one to a square: '{squareFull}', one to a land: '{landFull}', room for two: '{room}'");
+        });
 }

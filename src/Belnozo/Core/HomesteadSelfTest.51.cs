@@ -23,6 +23,10 @@ internal static partial class HomesteadSelfTest
         {
             TerrainGenerator g = EngineWorld();
             HomesteadRecord record = EngineRecord(0, 2, 10);
+            // The record again with one edit made, and a prop's own reach on the record's land.
+            HomesteadRecord Dragged(Action<HomesteadRecord> edit) { HomesteadRecord copy = record.Copy(); edit(copy); return copy; }
+            RectI Reach(PlacedProp prop) => VillagePropFeature.ReachOf(
+                new VillagePropFeature.Placed(prop.Asset, record.FounderX + prop.X, record.FounderZ + prop.Z, prop.Rotation & 3));
 
             List<WorldFeature> shown = HomesteadPlanner.Plan(record, g, ShippedPlans.Instance);
             // Planning the same record twice must give equal features. Otherwise every commit
@@ -115,6 +119,15 @@ internal static partial class HomesteadSelfTest
         {
             TerrainGenerator g = EngineWorld();
             StructureFeature first = Cottage(g, 5000, 5000, 120, 0, "cottage_small");
+            // A cottage changed in one way is a change that sends the first's footprint away and
+            // its own in, and changes both whole bounds; a throw says which way failed.
+            void Moved(string what, StructureFeature other)
+            {
+                FeatureSwap swap = FeatureSwap.Diff([first], [other]);
+                bool Covered(RectI b) => swap.Areas.Any(a => a.MinX <= b.MinX && a.MaxX >= b.MaxX && a.MinZ <= b.MinZ && a.MaxZ >= b.MaxZ);
+                if (!swap.Changes || swap.Gone.Count != 1 || swap.Came.Count != 1 || !Covered(first.Bounds) || !Covered(other.Bounds))
+                    throw new InvalidOperationException($"a cottage {what}: change {swap.Changes}, {swap.Gone.Count} gone, {swap.Came.Count} came, {swap.Areas.Count} areas");
+            }
             FeatureSwap same = FeatureSwap.Diff(
                 [first],
                 [Cottage(g, 5000, 5000, 120, 0, "cottage_small")]);
@@ -372,4 +385,12 @@ internal static partial class HomesteadSelfTest
         }
         return made;
     }
+
+    /// <summary>The cells of a rectangle <paramref name="width"/> by <paramref name="depth"/> from (x, z), row by row.</summary>
+    private static IEnumerable<(int X, int Z)> Block(int x, int z, int width, int depth) =>
+        from dz in Enumerable.Range(0, depth) from dx in Enumerable.Range(0, width) select (x + dx, z + dz);
+
+    /// <summary>A farm plot painted over exactly these cells.</summary>
+    private static FarmPlotFeature Painted(IEnumerable<(int X, int Z)> cells) =>
+        new(cells.Select(c => (c.X, c.Z)).ToList());
 }

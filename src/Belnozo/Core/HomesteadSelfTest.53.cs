@@ -110,7 +110,7 @@ internal static partial class HomesteadSelfTest
                 VillageClass classified = VillageCatalogue.Classify(def);
                 // Only a home that a street builds and that is for sale is classed Home;
                 // everything else, even if priced, must be classed Plan.
-                var should = onStreet && SettlementSource.ForSale(def) ? VillageClass.Home : VillageClass.Plan;
+                var should = onStreet && SettlementSource.ForSale(def) ? VillageClass.Home : VillageClass.NotOffered;
                 if (classified != should)
                     return Say($"    {home.Structure} (role '{def.Role}', price {def.Price}) is offered to a mayor as a {classified}, not {should}: a home is offered only when a street builds it and it is priced, and a plan is no stall, trade or fixture");
                 // Counts the homes left purely as plans: not built by a street and with price

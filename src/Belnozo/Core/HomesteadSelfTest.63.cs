@@ -214,8 +214,8 @@ internal static partial class HomesteadSelfTest
         var near = new BuildingFurniture(t.World, SpecialDesigns()).Near(a);
         // Floor rather than a cast keeps negative coordinates in the right cell. -0.5 floors to
         // -1, while a cast would give 0 and shift the cell by one.
-        return near.Any(p => Benches.KindOf(p.Id) == BenchKind.Drafting && footprint.Contains(
-            (int)MathF.Floor(p.At.X), (int)MathF.Floor(p.At.Z)));
+        return near.Any(p => Benches.KindOf(p.Asset) == BenchKind.Drafting && footprint.Contains(
+            (int)MathF.Floor(p.Position.X), (int)MathF.Floor(p.Position.Z)));
     }
 
     /// <summary>A second spot in the same village for one more copy of the same
@@ -346,7 +346,7 @@ internal static partial class HomesteadSelfTest
                 // village as it stood before the buy.
                 t.CountBeforeBuy = before;
                 t.BuildingsBeforeBuy = t.Buildings();
-                var outcome = t.Office.Commit(t.X, t.Z, edit);
+                var outcome = t.Office.Commit(t.X, t.Z, edit, t.Revision);
                 // Bought is set only on an Ok commit, and before the result is checked, so later
                 // steps see the office as bought even when this step goes on to report a wrong
                 // price or revision.

@@ -465,4 +465,130 @@ internal static partial class HomesteadSelfTest
             if (WlAt(chunks, x, y, z) != BlockType.Air) { columns.Add((x, z)); break; }
         return columns;
     }
+
+    /// <summary>Stamps every feature into one sparse chunk map over the area (a missing chunk is all air).</summary>
+    private static Dictionary<(int, int, int), Chunk> WlStampAll(IReadOnlyList<WorldFeature> features, RectI area,
+        int lowY, int highY)
+    {
+        var chunks = new Dictionary<(int, int, int), Chunk>();
+        for (int cy = VoxelWorld.FloorDiv(lowY, 32); cy <= VoxelWorld.FloorDiv(highY, 32); cy++)
+        for (int cz = VoxelWorld.FloorDiv(area.MinZ, 32); cz <= VoxelWorld.FloorDiv(area.MaxZ, 32); cz++)
+        for (int cx = VoxelWorld.FloorDiv(area.MinX, 32); cx <= VoxelWorld.FloorDiv(area.MaxX, 32); cx++)
+        {
+            var chunk = new Chunk(new ChunkPos(cx, cy, cz));
+            Array.Fill(chunk.Raw, BlockType.Air);
+            foreach (var feature in features) feature.Stamp(chunk);
+            chunks[(cx, cy, cz)] = chunk;
+        }
+        return chunks;
+    }
+
+    /// <summary>The planner's wall feature for one piece, standing on flat ground at <paramref name="groundY"/>, in the
+    /// plains' stone; <paramref name="water"/> is the sampler it asks about water, if any.</summary>
+    private static VillageWallFeature WlFeatureOf(WallPiece piece, int groundY, ITerrainSampler? water)
+        => new(piece.CentreX, piece.CentreZ, (_, _) => groundY, BuildStyle.ForBiome(Biome.Plains),
+            piece.Cells, piece.Gates, false, water, false);
+
+    /// <summary>The fixture land whose walls stand in stone: the edit's own record.</summary>
+    private static HomesteadRecord WlStoneHome() => EditRec();
+
+    /// <summary>The pieces WallLine makes of these wall cells and gates on the home's land, under the claim book.</summary>
+    private static IReadOnlyList<WallPiece> WlPiecesOf(HomesteadRecord home, IEnumerable<(int, int)> cells,
+        IEnumerable<(int, int)> gates)
+        => WallLine.Pieces(home, new HomesteadPlan
+        {
+            Walls = WlRuns(cells.Select(c => (c.Item1, c.Item2))),
+            WallGates = gates.Select(g => new Cell(g.Item1, g.Item2)).ToList(),
+        }, ClaimBook);
+
+    // ---- the walls on the edit's screen: a room with the wall tools, and what it draws ----------------
+
+    /// <summary>An edit room on a fresh rig with <paramref name="tool"/> armed: the bag holds exactly
+    /// <paramref name="stone"/> stone, the purse owes <paramref name="owed"/>, the book is <paramref name="book"/> when given,
+    /// and one frame is drawn.</summary>
+    private static EditRoom WlRoom(EditTool tool, int stone = 0, int owed = 0,
+        Func<HomesteadRecord, IReadOnlyList<IWildKeepOut>>? strokes = null, HomesteadRules? book = null)
+    {
+        EditRig rig = NewEditRig();
+        if (book != null) rig.Host.Rules = book;
+        int held = rig.Host.Player.MaterialCount(ForgeMaterial.Stone);
+        if (stone > held) rig.Host.Player.GiveMaterial(ForgeMaterial.Stone, stone - held);
+        if (rig.Host.Player.MaterialCount(ForgeMaterial.Stone) != stone)
+            throw new InvalidOperationException($"the wall room's bag holds {rig.Host.Player.MaterialCount(ForgeMaterial.Stone)} stone, not {stone}");
+        rig.Host.SetOwed(new HomesteadOwed { Stone = owed });
+        EditRoom room = OpenEditRoom(4, 0, strokes, rig);
+        room.Screen.SetToolForChecks(tool);
+        room.Frame();
+        return room;
+    }
+
+    /// <summary>The property desk's place on the rig's land, founder-relative.</summary>
+    private static (int X, int Y) WlDesk(EditRig rig) => (rig.Record.Desk.X, rig.Record.Desk.Z);
+
+    /// <summary>Whether the pointer, moved over each founder-relative cell, reads that very cell.</summary>
+    private static bool WlReaches(EditRoom room, params (int, int)[] cells)
+    {
+        foreach (var cell in cells)
+        {
+            room.Hover(cell);
+            if (room.Screen.HoverForChecks != room.World(cell))
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>Every cell the working plan's walls hold, founder-relative.</summary>
+    private static List<(int X, int Y)> WlWorkCells(EditRoom room) =>
+        WallLine.CellsOf(RunSet.FromRuns(room.Screen.WorkForChecks.Walls, 0, 0)).Select(c => (c.X, c.Z)).ToList();
+
+    /// <summary>A right-click over a founder-relative cell, and one frame after it.</summary>
+    private static void WlRight(EditRoom room, (int, int) cell)
+    {
+        (int wx, int wz) = room.World(cell);
+        Vector2 at = room.At(wx, wz);
+        room.Screen.OnPointerMove(at);
+        room.Screen.OnPointerRightDown(at);
+        room.Frame();
+    }
+
+    /// <summary>The faces of the last frame washed red: red well above green and blue.</summary>
+    private static int WlReds(EditRoom room) =>
+        room.Ui.QueuedForChecks().Count(q => q.Colour.X > q.Colour.Y + 0.3f && q.Colour.X > q.Colour.Z + 0.3f);
+
+    /// <summary>The faces of the last frame drawn in <paramref name="ink"/> (each channel within a hundredth).</summary>
+    private static int WlInk(EditRoom room, Vector3 ink) =>
+        room.Ui.QueuedForChecks().Count(q => MathF.Abs(q.Colour.X - ink.X) < 0.01f
+            && MathF.Abs(q.Colour.Y - ink.Y) < 0.01f && MathF.Abs(q.Colour.Z - ink.Z) < 0.01f);
+
+    /// <summary>The walls on the plan of the edit: a line drawn between two anchors and what it costs, a closed
+    /// ring and its gate, and the gates' own rules.</summary>
+    private static int WallsPlan() => 0
+        + WallsCheck("A WALL LINE IS PRICED UNDER THE POINTER AND PAID ONLY AT DONE: a line between two anchors shows " +
+                     "its stone as it is drawn, the bill rises by exactly that, the purse's stone is spent before the " +
+                     "bag's, a line the bag cannot buy is refused at DONE and costs nothing, and a right-click lifts the " +
+                     "line whole and DONE pays its cells back",
+            WallLineDrawsAndPays)
+        + WallsCheck("A CLOSED RING OF WALL NEEDS A GATE: the ring is washed red and refused at DONE until it carries a " +
+                     "gate; with one it is admitted and paid for",
+            ClosedWallNeedsGate)
+        + WallsCheck("A GATE SNAPS TO ITS WALL AND KEEPS THE BOOK'S RULES: a gate snaps to a wall up to nine rows off, " +
+                     "keeps its distance from other gates, respects the claim's gate cap, is lifted by a right-click " +
+                     "near it, goes with the wall under it, and a gate off every wall is refused at DONE",
+            GateSnapsToWall);
+
+    /// <summary>A picture of the wall tools at work, written to <paramref name="path"/>: a line drawn west of the desk
+    /// and a second one in hand under the pointer. It never adds to the failures.</summary>
+    private static void WallsShot(string path)
+    {
+        EditRoom room = WlRoom(EditTool.Wall, 500);
+        (int X, int Y) desk = WlDesk(room.Rig);
+        room.ClickRel((desk.X - 40, desk.Y + 30));
+        room.ClickRel((desk.X - 10, desk.Y + 30));
+        (int wx, int wz) = room.World((desk.X - 40, desk.Y - 20));
+        Vector2 pointer = room.At(wx, wz);
+        room.Screen.OnPointerMove(pointer);
+        room.Frame(pointer);
+        Belnozo.Rendering.UiShot.Write(room.Ui, 1920, 1080, path);
+        Console.WriteLine($"    (BW_HS_SHOT: wrote {path}: {WlWorkCells(room).Count} wall cells, {room.Ui.QuadsQueued} quads queued)");
+    }
 }

@@ -18,7 +18,7 @@ internal static partial class HomesteadSelfTest
     private static HomesteadRecord WlHome(int index = 51, params Lattice[] squares)
     {
         var (ox, oz) = EngineSpot();
-        var record = HomesteadCost.Synthetic(index, ox, oz, daisIndex: 1, planRadius: 0);
+        var record = HomesteadCost.Synthetic(index, ox, oz, squares: 1, props: 0);
         record.Plan.TreeClear.Clear();
         // An empty squares array keeps the grant's own squares.
         if (squares.Length != 0)

@@ -85,13 +85,13 @@ internal static partial class HomesteadSelfTest
             var floating = rig.Plan();
             // The spot is the wide cottage's first spot, still empty because the refusal above
             // filed nothing. Setting the house aside must not skip the plan check.
-            floating.Buildings.Add(House("cottage_wide", wideSpots[0].X, wideSpots[0].Z, kind: 0, aside: true));
+            floating.Buildings.Add(House("cottage_wide", wideSpots[0].X, wideSpots[0].Z, rotation: 0, suspended: true));
             var floatingRefusal = rig.Arrange(floating, extras: RigExtras(rig, null));
             if (floatingRefusal == null || floatingRefusal.Ok || floatingRefusal.Line != "YOU DO NOT HOLD THAT PLAN" || floatingRefusal.Failure is not { Kind: PieceKind.Building }) return Say("    a new house of an unbought plan was filed by arriving set aside");
             var hallFloating = rig.Plan();
             // A town hall sent as a new set-aside house gets the same line as a name that is not
             // known, the same as an unknown plan.
-            hallFloating.Buildings.Add(House("town_hall", wideSpots[0].X, wideSpots[0].Z, kind: 0, aside: true));
+            hallFloating.Buildings.Add(House("town_hall", wideSpots[0].X, wideSpots[0].Z, rotation: 0, suspended: true));
             var hallRefusal = rig.Arrange(hallFloating, extras: RigExtras(rig, null));
             if (hallRefusal == null || hallRefusal.Ok || hallRefusal.Line != "THAT PLAN IS NOT KNOWN HERE") return Say("    a house of the town hall was filed by arriving set aside");
             if (rig.Record.ToJson() != recordBeforeFloating) return Say("    a refused set-aside house changed the land");

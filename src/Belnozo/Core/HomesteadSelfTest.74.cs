@@ -1,6 +1,7 @@
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
+using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
 using System.Numerics;
@@ -360,4 +361,42 @@ internal static partial class HomesteadSelfTest
     {
         return SquareGeometry.GapStroke(new SquareKey(0, minZ).Box(200), locals.road, 3);
     }
+
+    // The locals the helpers above share with the checks that call them, passed by ref.
+
+    /// <summary>Two claimers, each with its land, what its record read before and the price of a deed.</summary>
+    private struct fbs
+    {
+        public ClaimHost host, host3;
+        public EditRig rig, rig3;
+        public string before, before3;
+        public int price;
+    }
+
+    /// <summary>The free cells huts are stood on.</summary>
+    private struct fnu { public List<(int, int)> cells; }
+
+    /// <summary>The context advice is asked in and the feet of the house already standing.</summary>
+    private struct fnv { public PlacementContext c; public RectI standingFeet; }
+
+    /// <summary>The edit screen whose working plan a candidate is judged against.</summary>
+    private struct foq { public HomesteadScreen screen; }
+
+    /// <summary>The source folder tokens are counted under.</summary>
+    private struct fou { public string root; }
+
+    /// <summary>The game's type and the flags its private members are found by.</summary>
+    private struct fox { public Type type; public System.Reflection.BindingFlags instance; }
+
+    /// <summary>The live world, its generator, the plans a layout is planned with and the square's span.</summary>
+    private struct fpa { public VoxelWorld world; public TerrainGenerator g; public IPlanResolver plain; public int span; }
+
+    /// <summary>The claimer, the square it founds on and the play XP the foundings paid.</summary>
+    private struct fpg { public ClaimHost host; public SquareKey a; public int xp; }
+
+    /// <summary>The claimer, its desk, its homestead and the deeds it held.</summary>
+    private struct fpi { public ClaimHost host; public int deskX, deskZ; public string id; public int deeds; }
+
+    /// <summary>The road's centre line a square's gap is measured to.</summary>
+    private struct fpy { public IReadOnlyList<Vector2> road; }
 }

@@ -185,8 +185,8 @@ internal static partial class HomesteadSelfTest
     /// </summary>
     internal static WildScene.LandSample LandSample50(int x, int z, int count) => new(true, (z - 4) / 8 * 50 + (x - 4) / 8 < count);
     private static bool LedgerHolds(int x, int z, int margin, ref fnf state) => state.ledger.Contains(x, z, margin);
-    internal static bool IsWildPolygon(Offender o) => o.Kind == OffenderKind.Wild && o.Shape?.Type == KeepOutKind.Polygon;
-    internal static bool IsWildDisc(Offender o) => o.Kind == OffenderKind.Wild && o.Shape?.Type == KeepOutKind.Disc;
+    internal static bool IsWildPolygon(Offender o) => o.Kind == OffenderKind.Poi && o.Shape?.Type == KeepOutKind.Polygon;
+    internal static bool IsWildDisc(Offender o) => o.Kind == OffenderKind.Poi && o.Shape?.Type == KeepOutKind.Disc;
 
     // Collects what a HomesteadStory contributes into a fresh list.
     private static List<IWildKeepOut> StoryKeepOuts(HomesteadStory s, ref fnp state)
@@ -247,7 +247,7 @@ internal static partial class HomesteadSelfTest
             var plans = new List<HeldPlan>();
             plans.AddRange(_definitions.Where(d => Held_ == null || Held_.Contains(d.Name)).Select(d =>
                 new HeldPlan(d.Name, d.Name, false, d)));
-            return new an<HeldPlan>(plans);
+            return plans.AsReadOnly();
         }
         public int? KeelOver(RectI area) => Keel;
     }
@@ -295,7 +295,7 @@ internal static partial class HomesteadSelfTest
         {
             var found = new List<Obstacle>();
             found.AddRange(Obstacles.Where(o => rect.Contains(o.X, o.Z)));
-            return new an<Obstacle>(found);
+            return found.AsReadOnly();
         }
 
         public TerrainGenerator Generator { get; }
@@ -483,4 +483,45 @@ internal static partial class HomesteadSelfTest
         private readonly AreaClearingBook _clearing;
         private readonly bool _withBook;
     }
+
+    /// <summary>The world cell of the record's balloon station: the founder's corner plus the station's place.</summary>
+    private static (int X, int Z) StationCell(HomesteadRecord record) =>
+        (record.FounderX + (record.Station?.X ?? 0), record.FounderZ + (record.Station?.Z ?? 0));
+
+    // The locals the wall, tree, ledger and story helpers above share with the checks that call them, passed by ref.
+
+    /// <summary>The context a wall line's words are judged in (a land with roads).</summary>
+    private struct flo { public PlacementContext roads; }
+
+    /// <summary>The context and the one wall the gates are judged on.</summary>
+    private struct flp { public PlacementContext ctx; public CellRun wall; }
+
+    /// <summary>The context wall cells are judged in.</summary>
+    private struct flq { public PlacementContext ctx; }
+
+    /// <summary>The world, the style and the open piece's cells and gates an open wall is stood with.</summary>
+    private struct flt
+    {
+        public TerrainGenerator g;
+        public BuildStyle style;
+        public (IReadOnlyList<(int X, int Z)> Cells, IReadOnlyList<(int X, int Z)> Gates) openPiece;
+    }
+
+    /// <summary>The world a wall's commonest block is read in.</summary>
+    private struct flv { public TerrainGenerator g; }
+
+    /// <summary>The world the planner counts walls in.</summary>
+    private struct flw { public TerrainGenerator g; }
+
+    /// <summary>The context a gap in a box of wall is judged in.</summary>
+    private struct fml { public PlacementContext ctx; }
+
+    /// <summary>The founder's corner and the tree a clearing is centred on.</summary>
+    private struct fms { public int fx, fz; public (int, int) tree; }
+
+    /// <summary>The ledger a claim is held against.</summary>
+    private struct fnf { public ClaimLedger ledger; }
+
+    /// <summary>The wild context a story contributes its keep-outs to.</summary>
+    private struct fnp { public WildContext context; }
 }

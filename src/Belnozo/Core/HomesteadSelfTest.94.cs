@@ -147,7 +147,7 @@ internal static partial class HomesteadSelfTest
     /// </summary>
     internal static bool ClosedWallNeedsGate()
     {
-        EditRoom room = WlRoom(EditTool.Wall, x: 700);
+        EditRoom room = WlRoom(EditTool.Wall, stone: 700);
         HomesteadScreen screen = room.Screen;
         EditRig rig = room.Rig;
         ClaimHost host = rig.Host;

@@ -533,8 +533,8 @@ internal static partial class HomesteadSelfTest
     {
         return 0 +
                EditCheck("THE GROUND UNDER THE EDIT IS THE WORLD'S OWN (package RE): before the survey a column is the landform's height plus the surface above it; once the survey has planned the land it is the SHAPED ground (what a feature raised) inside the window and the landform's outside it; the version moves when the ground may have changed, so a wash laid on it is made again, and no height of the cheap kind outlives the exact one", () =>
-                   FieldGround(edit: true)) +
+                   CheckLandGround()) +
                EditCheck("WASHES LAID ON THE GROUND FOLLOW ITS STEPS (package RE): over land that steps, a wash is a row of quads each at the height of the columns under it (a little above the top, never below), equal heights joined into one quad; the same wash asked again every frame is made once and the same; the wash over a vast land is made of coarser blocks that are never below the highest column under them, and the frame's washes never pass the batch's budget", () =>
-                   FieldWash());
+                   ChecksTerrainWash());
     }
 }

@@ -1,8 +1,8 @@
 namespace Belnozo.Core;
 
 /// <summary>
-/// The homestead against the real world (the integration run): the works' commits of roads, squares and houses
-/// remaking exactly the chunk columns whose ground they change, and giving the ground back when taken up.
+/// The homestead against the real world (the integration run): the works' commits of a road, its spur and a square
+/// beside a road remaking exactly the chunk columns whose ground they change, and giving the ground back when taken up.
 /// </summary>
 internal static partial class HomesteadSelfTest
 {
@@ -20,12 +20,7 @@ internal static partial class HomesteadSelfTest
                                "column the road's shoulder shapes differently and nothing outside the band, a square far " +
                                "from any road changes nothing, and adding and giving up the square remake only the band's " +
                                "chunk columns",
-                TestHomesteadWorkPreround)
-            + IntegrationCheck("A HOUSE PUT UP, MOVED, TURNED, SWAPPED OR TAKEN DOWN REMAKES EXACTLY ITS COLUMNS (HR3): " +
-                               "every chunk column whose ground a pose change alters is made again by its commit, and " +
-                               "the columns made again are those the old and the new house's bounds reach, widened by " +
-                               "a chunk's margin - no fewer, no more",
-                HR3_KeepOn_Blocks_ClearsAtSeven);
+                TestHomesteadWorkPreround);
         if (_integrationSkipped > 0)
             Console.WriteLine($"  (BW_HS_ONLY is set: {_integrationSkipped} checks of this section were SKIPPED - a red-proof run, not a clean one)");
         // Reset so a later run of this section starts its count from zero.

@@ -29,7 +29,7 @@ static partial class HomesteadSelfTest
             if (mayor is null) return Say("    the world ships no mayor");
             // the floor: with land sold the mayor wears the deed, or the lines
             // below would prove nothing
-            if (NpcBadges.For(mayor, mayor.Id, sellsLand: true) is not { } deed || deed.Mark != Icon.Deed)
+            if (NpcBadges.For(mayor, mayor.Id, landOpen: true) is not { } deed || deed.Mark != Icon.Deed)
                 return Say("    FLOOR: with land sold the mayor does not wear the deed - this check would prove nothing");
             // the sellers - the mayor and his assistant, under both spellings -
             // wear no deed where none is sold
@@ -38,12 +38,12 @@ static partial class HomesteadSelfTest
                 // t may be null for a spelling not shipped; NpcBadges.For is called with that null
                 // and the seller's id string.
                 NpcTypeBlueprint t = all.FirstOrDefault(n => n.Id == seller);
-                if (NpcBadges.For(t, seller, sellsLand: false) is { Mark: Icon.Deed })
+                if (NpcBadges.For(t, seller, landOpen: false) is { Mark: Icon.Deed })
                     return Say($"    '{seller}' wears the deed where no land is sold");
             }
             // With no jobs and no land sold the mayor should wear no badge at all, not merely no
             // deed.
-            if (NpcBadges.For(mayor, mayor.Id, sellsLand: false) is { } gone)
+            if (NpcBadges.For(mayor, mayor.Id, landOpen: false) is { } gone)
                 return Say($"    the job-less mayor wears {gone.Mark} where no land is sold");
             // nobody who sells no land has a badge that follows the switch
             foreach (NpcTypeBlueprint t in all.Where(t => !LandDeeds.SoldBy(t.Id)))
@@ -54,7 +54,7 @@ static partial class HomesteadSelfTest
                     return Say($"    the {t.Id}'s badge changes with the land switch");
             }
             // ...and with land sold the mayor wears it again
-            if (NpcBadges.For(mayor, mayor.Id, sellsLand: true) is not { Mark: Icon.Deed })
+            if (NpcBadges.For(mayor, mayor.Id, landOpen: true) is not { Mark: Icon.Deed })
                 return Say("    a call that says nothing of land does not sell it");
             return true;
         })
@@ -137,4 +137,26 @@ static partial class HomesteadSelfTest
         });
         return f;
     }
+
+    /// <summary>The mayor's first check: his code-default jobs are empty, and with land sold the deed - the
+    /// merchant's badge - marks him and his assistant, even over a list of jobs.</summary>
+    private static readonly Func<bool>? jobs_deeds = () =>
+    {
+        List<NpcTypeBlueprint> all = NpcTypeDatabase.Shipped();
+        NpcTypeBlueprint? mayor = all.FirstOrDefault(t => t.Id == "mayor");
+        if (mayor is null) return Say("    the world ships no mayor");
+        if (mayor.Jobs is { Count: > 0 })
+            return Say($"    the mayor's code-default jobs are [{string.Join(", ", mayor.Jobs)}], not empty");
+        foreach (string seller in new[] { "mayor", "mayor_assistant" })
+        {
+            NpcTypeBlueprint? t = all.FirstOrDefault(n => n.Id == seller);
+            if (NpcBadges.For(t, seller, landOpen: true) is not { Mark: Icon.Deed, Kind: BadgeKind.Merchant })
+                return Say($"    with land sold '{seller}' does not wear the deed in the merchant's colour");
+        }
+        // A list of jobs is a WORK badge anywhere else; the deed wins over it.
+        NpcTypeBlueprint busy = mayor.Copy();
+        busy.Jobs = ["errand"];
+        return NpcBadges.For(busy, busy.Id, landOpen: true) is { Mark: Icon.Deed }
+            || Say("    a mayor with jobs wears the work badge, not the deed");
+    };
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Belnozo.Items;
 using Belnozo.Online;
+using LiteNetLib.Utils;
 
 namespace Belnozo.Core;
 
@@ -27,6 +28,14 @@ public static partial class OnlineBenchesSelfTest
         session.JoinForChecks();
         session.SentForChecks = sent.Add;
         return session;
+    }
+
+    /// <summary>An answer as the wire hands it: the same bytes, read by the session's own dispatcher.</summary>
+    private static void Hear(OnlineSession session, Action<NetDataWriter> write)
+    {
+        NetDataWriter buffer = new();
+        write(buffer);
+        session.ReceiveForChecks(new NetDataReader(buffer));
     }
 
     /// <summary>Notes in <paramref name="missing"/> when <paramref name="first"/> is not found in <paramref name="text"/> before

@@ -28,7 +28,7 @@ public static partial class OnlineBenchesSelfTest
                 // A sword drawn with 9 copper, 5 iron and 2 steel has 16 cells; with the Forging
                 // discount the bill must come to fewer than 16 materials.
                 var cost = reference.Item.Forge.Cells.Count;
-                var spent = reference.Spent.Sum(s => s.Quantity);
+                var spent = reference.Spent.Sum(s => s.Item2);
                 if (spent >= cost || reference.Xp <= 0 || reference.Item.Stat(StatKind.Damage) <= 0f)
                     return Say($"    FLOOR: the reference did not exercise the rule - {cost} cells cost {spent}, earned {reference.Xp} xp, damage {reference.Item.Stat(StatKind.Damage):0.#} (the Forging discount and the dearest rung should show)");
 
@@ -66,17 +66,17 @@ public static partial class OnlineBenchesSelfTest
 
             fails += Check("a FURNISHING at the carpenter's, billed and paid the way Game writes it: the same bill, experience, line and bag - and the piece is minted exactly as a game on its own mints it (a price of no one's saying: a merchant scores it), whatever the client believes its chair is worth", () =>
             {
-                // The chair is 4 by 4 by 2 lamp blocks (32), then four gold along the top edge and
-                // one sofa: 37 blocks in all, which is over the minimum, so it earns experience.
+                // The chair is 4 by 4 by 2 planks (32), then four red awning along the top edge and
+                // one cobble: 37 blocks in all, which is over the minimum, so it earns experience.
                 var chair = new List<(int x, int y, int z, BlockType block)>();
                 for (var x = 0; x < 4; x++)
                     for (var z = 0; z < 4; z++)
                         for (var y = 0; y < 2; y++)
-                            chair.Add((x, y, z, BlockType.Lantern));
-                for (var x = 0; x < 4; x++) chair.Add((x, 2, 0, BlockType.ForgeCopper));
-                chair.Add((0, 3, 0, BlockType.ClothBolt));
+                            chair.Add((x, y, z, BlockType.Plank));
+                for (var x = 0; x < 4; x++) chair.Add((x, 2, 0, BlockType.AwningRed));
+                chair.Add((0, 3, 0, BlockType.Cobble));
 
-                var game = Carpenter();
+                var game = StockedCarpenter();
                 // Single-player billing reads a shared bench session. It must be opened before the
                 // tally and closed on every path, which is what the finally below does.
                 BenchSession.Open(BenchKind.Carpenter, game);
@@ -106,7 +106,7 @@ public static partial class OnlineBenchesSelfTest
                     // second time.
                     BenchSession.Close();
 
-                    var server = Carpenter();
+                    var server = StockedCarpenter();
                     var made = BenchRequests.Apply(server, BenchRequests.AssetOrder(stool), Context);
                     var difference = Differences(reference, game, made, server);
                     if (difference != null) return Say("    " + difference);
@@ -135,7 +135,7 @@ public static partial class OnlineBenchesSelfTest
                     // by its own change and not by a running total.
                     var wood = a.MaterialCount(ForgeMaterial.Wood);
                     var xp = a.Experience;
-                    var made = BenchRequests.Apply(a, BenchRequests.AssetOrder(Chair(cells)), Context);
+                    var made = BenchRequests.Apply(a, BenchRequests.AssetOrder(ProbeChair(cells)), Context);
                     if (!made.Done) { done.Add($"    the chair of {cells} blocks was refused: {made.Line}"); continue; }
                     if (made.Xp != pays || a.Experience - xp != pays)
                         done.Add($"    a chair of {cells} blocks paid {made.Xp} (banked {a.Experience - xp}), not {pays}");
@@ -227,7 +227,7 @@ public static partial class OnlineBenchesSelfTest
                         Block = x % 3 == 0 ? BlockType.ForgeIron : x % 3 == 1 ? BlockType.Dark : BlockType.ForgeWood,
                     });
                 card.Cells.Add(new VehicleCellData { X = 0, Y = 1, Z = 0, Block = BlockType.Canvas });
-                var game = Vehicler();
+                var game = StockedWright();
                 BenchSession.Open(BenchKind.Vehicle, game);
                 try
                 {
@@ -237,7 +237,7 @@ public static partial class OnlineBenchesSelfTest
                 }
                 finally { BenchSession.Close(); }
 
-                var server = Vehicler();
+                var server = StockedWright();
                 var served = BenchRequests.Apply(server, BenchRequests.MachineOrder(card), Context);
                 // A machine's id has the blueprint id plus a suffix, and it must equal "vehicle_"
                 // plus its Vehicle field. Machines never earn experience.
@@ -252,7 +252,7 @@ public static partial class OnlineBenchesSelfTest
                 // A boat three planks long and one high fails the flat-bottom rule. Its refusal
                 // must take nothing, so the holdings are compared before and after.
                 for (var x = 0; x < 3; x++) raft.Cells.Add(new VehicleCellData { X = x, Y = 0, Z = 0, Block = BlockType.ForgeWood });
-                var player = Vehicler();
+                var player = StockedWright();
                 var wood = Holdings(player);
                 var refused = BenchRequests.Apply(player, BenchRequests.MachineOrder(raft), Context);
                 var stillWood = Holdings(player);
@@ -276,8 +276,8 @@ public static partial class OnlineBenchesSelfTest
                 // Two identical smiths and two identical swords, each in slot 4. Salvage.Break on
                 // one must match the server's order on the other, bag for bag.
                 var b = Smith(40, Trainings.For(ForgeWeaponKind.Sword));
-                var sword = ForgedSword();
-                var alsoSword = ForgedSword();
+                var sword = SalvagePiece();
+                var alsoSword = SalvagePiece();
                 a.Inventory.Place(4, sword);
                 b.Inventory.Place(4, alsoSword);
                 var (returned, items) = Salvage.Break(a, sword);
@@ -287,7 +287,7 @@ public static partial class OnlineBenchesSelfTest
                     return Say($"    done {made.Done} '{made.Line}' vs '{BenchRequests.SalvageLine(returned, items)}'\n      single-player {Holdings(a)}\n      shared rule   {Holdings(b)}");
 
                 var early = Smith(5, Trainings.For(ForgeWeaponKind.Sword));
-                var tooEarly = ForgedSword();
+                var tooEarly = SalvagePiece();
                 early.Inventory.Place(4, tooEarly);
                 var bag = Holdings(early);
                 var refusedYoung = BenchRequests.Apply(early, BenchRequests.SalvageOrder(early, tooEarly), Context);
@@ -304,7 +304,7 @@ public static partial class OnlineBenchesSelfTest
                 // slot 4.
                 var neverForged = refusedBought != null && !refusedBought.Done && mine.Inventory.IndexOf(bought) == 4;
 
-                var given = ForgedSword();
+                var given = SalvagePiece();
                 // A piece marked as a quest item is refused even though it was forged like the
                 // others.
                 given.Quest = true;
@@ -370,8 +370,8 @@ public static partial class OnlineBenchesSelfTest
                 // ForgeQualityMax. The rookie is at Forging 0, so its quality is 1.
                 var quality = 1f + 40f * CombatTuning.Current.ForgeQualityPerPoint;
                 var ratio = masterBlade.Item.Stat(StatKind.Damage) / rookieBlade.Item.Stat(StatKind.Damage);
-                var paidC = rookieBlade.Spent.Sum(s => s.Quantity);
-                var paidB = masterBlade.Spent.Sum(s => s.Quantity);
+                var paidC = rookieBlade.Spent.Sum(s => s.Drawn);
+                var paidB = masterBlade.Spent.Sum(s => s.Drawn);
                 var dealt = Math.Abs(ratio - Math.Min(quality, CombatTuning.Current.ForgeQualityMax)) < 1e-3f && paidB < paidC;
                 // A session closed on every path: a leaked one would make the next request nobody's.
                 var closed = !BenchSession.Active && BenchSession.Player == null;

@@ -44,14 +44,9 @@ public static partial class OnlineBenchesSelfTest
     {
         List<string> bad = new();
         ItemDefinition good = Drawing();
-        BenchOrder Order(Edit edit)
-        {
-            // Each call builds a fresh order from the same drawing, so one case's edit never leaks
-            // into the next.
-            BenchOrder order = BenchRequests.WeaponOrder(good, null, "");
-            edit(order);
-            return order;
-        }
+        // Each call builds a fresh order from the same drawing, so one case's edit never leaks
+        // into the next.
+        BenchOrder Order(Edit edit) => EditedWeaponOrder(edit, good);
         BenchOrder base_ = BenchRequests.WeaponOrder(good, null, "");
         // This is the floor check. If the unedited order fails for a fully able smith, every
         // refusal below would pass for the wrong reason, so the check stops here.
@@ -65,38 +60,36 @@ public static partial class OnlineBenchesSelfTest
             p => Stock(p, (ForgeMaterial.Wood, 60), (ForgeMaterial.Copper, 2))), base_, bad, "NEEDS");
         Refused("copper before the smith's Forging has opened it", Swordsmith(10), base_, bad,
             "COPPER NEEDS FORGING 20");
-        // Adding 2 to the first cell's part turns it into leather. Leather exists as a material
-        // but is not offered at this bench, which is a different case from part 99 below.
-        Refused("a leather sword (leather is armour's)", Swordsmith(50), Order(b => b.Cells[0].Part += 2), bad, "LEATHER");
-        Refused("a cell off the canvas", Swordsmith(50), Order(b => b.Cells[0].X += 100), bad);
-        Refused("a cell below the canvas", Swordsmith(50), Order(b => b.Cells[0].Y -= 100), bad);
-        Refused("a material that is not one", Swordsmith(50), Order(b => b.Cells[0].Part = 99), bad);
-        Refused("a depth layer that is not one", Swordsmith(50), Order(b => b.Cells[0].Kind = 99), bad);
-        Refused("a shape that is not one", Swordsmith(50), Order(b => b.Shape = 99), bad);
-        Refused("a bench that is not one", Swordsmith(50), Order(b => b.Bench = 99), bad);
-        Refused("a sword ordered at the armour bench", Swordsmith(50), Order(b => b.Bench = 1), bad,
+        // Every cell's material is set to leather. Leather exists as a material but is not
+        // offered at this bench, which is a different case from material 250 below.
+        Refused("a leather sword (leather is armour's)", Swordsmith(50), Order(SetEveryCellKind), bad, "LEATHER");
+        Refused("a cell off the canvas", Swordsmith(50), Order(AddFarCell), bad);
+        Refused("a cell below the canvas", Swordsmith(50), Order(AddCellBelowFloor), bad);
+        Refused("a material that is not one", Swordsmith(50), Order(SetFirstKindOutOfRange), bad);
+        Refused("a depth layer that is not one", Swordsmith(50), Order(SetFirstPartUnknown), bad);
+        Refused("a shape that is not one", Swordsmith(50), Order(SetUnknownShape), bad);
+        Refused("a bench that is not one", Swordsmith(50), Order(SetBenchOutOfRange), bad);
+        Refused("a sword ordered at the armour bench", Swordsmith(50), Order(SetNoBench), bad,
             "NOT WORK FOR THAT BENCH");
         Refused("a grip and no blade", Swordsmith(50), BenchRequests.WeaponOrder(
             Sword(Array.Empty<(ForgeMaterial, int)>()).ToItemDefinition(), null, ""), bad, "BLADE");
-        // Canvas 4 is smaller than the drawing's cells, so the drawing claims a size it cannot
-        // hold.
-        Refused("a drawing that says it is bigger than its canvas", Swordsmith(50), Order(
-            b => b.Canvas = 4), bad, "BIGGER");
+        // The sender marks the drawing overfull: its map held more than the wire may carry.
+        Refused("a drawing that says it is bigger than its canvas", Swordsmith(50), Order(MarkOverfull), bad, "BIGGER");
         // The spear-taught smith has wood, so the refusal here comes from drawing the legacy mace
         // id as a new shape, not from training or stock.
         Refused("a legacy mace drawn new", PlayerStaging.With(Smith(40, Trainings.For(ForgeWeaponKind.Spear)),
-            p => Stock(p, (ForgeMaterial.Wood, 60))), Order(b =>
+            p => Stock(p, (ForgeMaterial.Wood, 60))), Order((ref BenchOrder b) =>
         {
-            b.PieceId = "wooden_mace";
-            b.Shape = (int)ForgeWeaponKind.Mace;
+            b.BroughtId = "wooden_mace";
+            b.Shape = (byte)ForgeWeaponKind.Mace;
         }), bad);
-        Refused("a piece to redraw that is not there", Swordsmith(50), Order(b => b.PieceId = "no_such_piece"), bad);
+        Refused("a piece to redraw that is not there", Swordsmith(50), Order(BringMissingPiece), bad);
 
         Player archer = Smith(40, Trainings.For(ForgeWeaponKind.Bow));
         Stock(archer, (ForgeMaterial.Wood, 60));
         // This hand-built bow has string cells in one column, X = 2 with Y from 8 through 13, and
         // no limb touches them. That makes the string loose and the order refused.
-        BenchOrder bow = new() { Work = BenchWork.Weapon, Bench = 1, Shape = 3 };
+        BenchOrder bow = new() { Work = BenchWork.Weapon, Bench = 1, Shape = (byte)ForgeWeaponKind.Bow };
         for (int y = 8; y < 14; y++) bow.Cells.Add(new() { X = 2, Y = (sbyte)y, Part = 0, Kind = 0 });
         Refused("a bow whose string is not tied to it", archer, bow, bad);
 
@@ -110,41 +103,35 @@ public static partial class OnlineBenchesSelfTest
     {
         List<string> bad = new();
         ItemDefinition helm = Helm((ForgeMaterial.Leather, 12), (ForgeMaterial.Steel, 4)).ToItemDefinition();
-        BenchOrder ArmourOrder(Edit edit)
-        {
-            BenchOrder order = BenchRequests.ArmourOrder(helm, null, "");
-            edit(order);
-            return order;
-        }
+        BenchOrder ArmourOrder(Edit edit) => EditedArmourOrder(edit, helm);
         // This is the floor check for armour, matching the weapon one.
         if (!BenchRequests.Apply(Armourer(50), BenchRequests.ArmourOrder(helm, null, ""), Context).Done)
             return Say("    FLOOR: the base helm was not made by a player who may make it");
         Refused("a player taught no armour", PlayerStaging.With(Smith(40, Array.Empty<string>()),
-            p => Stock(p, (ForgeMaterial.Leather, 60), (ForgeMaterial.Steel, 40))), ArmourOrder(b => { }), bad, "SPEAK WITH");
+            p => Stock(p, (ForgeMaterial.Leather, 60), (ForgeMaterial.Steel, 40))), ArmourOrder(LeaveAsIs), bad, "SPEAK WITH");
         Refused("a smith taught boots ordering a helm", PlayerStaging.With(Smith(40, Trainings.For(ArmourPieceKind.Boots)),
-            p => Stock(p, (ForgeMaterial.Leather, 60), (ForgeMaterial.Steel, 40))), ArmourOrder(b => { }), bad, "TAUGHT");
+            p => Stock(p, (ForgeMaterial.Leather, 60), (ForgeMaterial.Steel, 40))), ArmourOrder(LeaveAsIs), bad, "TAUGHT");
         Refused("a bag with no steel", PlayerStaging.With(Smith(40, Trainings.For(ArmourPieceKind.Helmet)),
-            p => Stock(p, (ForgeMaterial.Leather, 60))), ArmourOrder(b => { }), bad, "NEEDS");
+            p => Stock(p, (ForgeMaterial.Leather, 60))), ArmourOrder(LeaveAsIs), bad, "NEEDS");
         // The steel line is opened on its own schedule, so this names whatever it is rather than
         // a number that would have to follow the file.
-        Refused("steel before the smith's Forging has opened it", Armourer(40), ArmourOrder(b => { }), bad,
+        Refused("steel before the smith's Forging has opened it", Armourer(40), ArmourOrder(LeaveAsIs), bad,
             $"STEEL NEEDS FORGING {ForgeMaterials.Get(ForgeMaterial.Steel).RequiredForgingLevel}");
-        // Moving the first block down 10 puts it inside the head, where there is no shell to wear
-        // it.
-        Refused("a block that is on no shell (inside the head)", Armourer(50), ArmourOrder(b => b.Cells[0].Y += 10), bad);
-        Refused("a block far outside the helm", Armourer(50), ArmourOrder(b => b.Cells[0].X += 3), bad);
+        // A leather block added 17 up lands where the helm has no shell to wear it.
+        Refused("a block that is on no shell (inside the head)", Armourer(50), ArmourOrder(AddCellAboveForge), bad);
+        Refused("a block far outside the helm", Armourer(50), ArmourOrder(AddCellFarOutside), bad);
         // Placing a second block on an occupied spot counts as one block, so the order is refused
         // rather than merged.
         Refused("a block repeated (a second block in one place is one block)", Armourer(50),
-            ArmourOrder(b => b.Cells.Add(new() { X = b.Cells[0].X, Y = b.Cells[0].Y, Part = 1, Kind = 3 })), bad);
-        Refused("a helm of no blocks", Armourer(50), ArmourOrder(b => b.Cells.Clear()), bad);
-        Refused("a piece that is not a piece of armour", Armourer(50), ArmourOrder(b => b.Shape = -1), bad);
-        Refused("a leg-side that is not one", Armourer(50), ArmourOrder(b => b.X = 99), bad);
-        Refused("a helm ordered at the weapon bench", Armourer(50), ArmourOrder(b => b.Bench = 0), bad,
+            ArmourOrder(RepeatFirstCell), bad);
+        Refused("a helm of no blocks", Armourer(50), ArmourOrder(ClearCells), bad);
+        Refused("a piece that is not a piece of armour", Armourer(50), ArmourOrder(SetAnotherUnknownShape), bad);
+        Refused("a leg-side that is not one", Armourer(50), ArmourOrder(SetFirstPartUnknown), bad);
+        Refused("a helm ordered at the weapon bench", Armourer(50), ArmourOrder(SetFirstBench), bad,
             "NOT WORK FOR THAT BENCH");
-        // Lossy 1 with canvas 0 is the smallest drawing the wire can state, and the helm will not
-        // fit in it.
-        Refused("a wire-sized drawing", Armourer(50), ArmourOrder(b => { b.Lossy = 1; b.Canvas = 0; }), bad, "BIGGER");
+        // A drawing the sender marks overfull held more than the wire may carry, and the helm is
+        // refused whole.
+        Refused("a wire-sized drawing", Armourer(50), ArmourOrder(MarkOverfull), bad, "BIGGER");
         foreach (string line in bad) Console.WriteLine("    " + line);
         return bad.Count == 0;
     })
@@ -155,52 +142,51 @@ public static partial class OnlineBenchesSelfTest
       + "not there", () =>
     {
         List<string> bad = new();
-        Player f = Carpenter();
-        BenchOrder base_ = FurnishingOrder(null);
+        Player f = BasicCarpenter();
+        BenchOrder base_ = StoolOrder();
         if (!BenchRequests.Apply(f, base_, Context).Done)
             return Say("    FLOOR: the base stool was not made by a carpenter who may make it");
         // A workbench id would rewrite a game's own piece of furniture, which no player may do.
         string gamesAsset = GameAssets.Value.FirstOrDefault(n => !AssetBlueprint.IsSecondStateId(n)) ?? "chest_wood";
-        Refused("a furnishing wearing the id of one of the game's", Carpenter(),
-            FurnishingOrder(b => b.Id = gamesAsset), bad, "GAME");
-        Refused("a furnishing wearing the id of a workbench", Carpenter(),
-            FurnishingOrder(b => b.Id = "campfire"), bad, "GAME");
-        Refused("a block the carpenter does not paint (a crate of produce)", Carpenter(),
-            FurnishingOrder(b => b.Cells[0].Part = 99), bad);
-        Refused("a block that is not one", Carpenter(), FurnishingOrder(b => b.Cells[0].Part = 255), bad);
-        // The canvas is 32 across, so X runs from 0 to 31 and 32 is the first cell off it.
-        Refused("a cell off the canvas (the canvas is 32 across)", Carpenter(),
-            FurnishingOrder(b => b.Cells[0].X = 32), bad);
-        Refused("a block repeated", Carpenter(), FurnishingOrder(
-            b => b.Cells.Add(new() { X = b.Cells[0].X, Y = b.Cells[0].Y })), bad);
-        Refused("no blocks", Carpenter(), FurnishingOrder(b => b.Cells.Clear()), bad);
-        Refused("no name", Carpenter(), FurnishingOrder(b => b.Name = "   "), bad);
+        Refused("a furnishing wearing the id of one of the game's", BasicCarpenter(),
+            StoolOrder(DesignedAs(gamesAsset)), bad, "GAME");
+        Refused("a furnishing wearing the id of a workbench", BasicCarpenter(),
+            StoolOrder(NameWeaponBenchDesign), bad, "GAME");
+        Refused("a block the carpenter does not paint (a crate of produce)", BasicCarpenter(),
+            StoolOrder(SetFirstKindForeign), bad);
+        Refused("a block that is not one", BasicCarpenter(), StoolOrder(SetFirstKindUnset), bad);
+        // The canvas is 32 across, so X runs from 0 to 31 and 40 lies off it.
+        Refused("a cell off the canvas (the canvas is 32 across)", BasicCarpenter(),
+            StoolOrder(AddDistantCell), bad);
+        Refused("a block repeated", BasicCarpenter(), StoolOrder(RepeatFirstCell), bad);
+        Refused("no blocks", BasicCarpenter(), StoolOrder(ClearCells), bad);
+        Refused("no name", BasicCarpenter(), StoolOrder(SetBlankName), bad);
         // Gating is the carpentry's own training, not a tolerance to smithing.
         Refused("a furnishing for a player taught no carpentry", PlayerStaging.With(Smith(0, Array.Empty<string>()),
-            p => Stock(p, (ForgeMaterial.Wood, 30))), FurnishingOrder(null), bad, "SPEAK WITH");
-        // Cell (31, 0) lies on the canvas and is not a repeat, so the only thing wrong is the
-        // extra stone it costs.
-        Refused("a furnishing that costs more stone than they carry", Carpenter(),
-            FurnishingOrder(b => b.Cells.Add(new() { X = 31, Y = 0 })), bad, "NEEDS");
+            p => Stock(p, (ForgeMaterial.Wood, 30))), StoolOrder(), bad, "SPEAK WITH");
+        // Twelve stone blocks in a row lie on the canvas and repeat no cell, so the only thing
+        // wrong is the stone they cost past the ten carried.
+        Refused("a furnishing that costs more stone than they carry", BasicCarpenter(),
+            StoolOrder(AddRowOfTwelve), bad, "NEEDS");
 
-        Player w = Wright();
-        if (!BenchRequests.Apply(w, MachineOrder(null), Context).Done)
+        Player w = BasicWright();
+        if (!BenchRequests.Apply(w, CarOrder(), Context).Done)
             return Say("    FLOOR: the base car was not made by a wright who may make it");
-        Refused("a machine wearing the world boss's gunship id", Wright(),
-            MachineOrder(b => b.Id = ColossusGunship.WorldBossMachineId), bad, "GAME");
+        Refused("a machine wearing the world boss's gunship id", BasicWright(),
+            CarOrder(NameWarbirdDesign), bad, "GAME");
         // Even the name of a machine kind is treated as one of the game's own ids.
-        Refused("a machine wearing the name of a kind", Wright(),
-            MachineOrder(b => b.Id = Machines.GunshipMachineId), bad, "GAME");
-        Refused("a machine of a kind the player was not taught (a plane)", Wright(),
-            MachineOrder(b => b.Shape = MachineKinds.Get("plane").Id), bad, "TAUGHT");
-        Refused("a machine built of a block the brush does not lay", Wright(),
-            MachineOrder(b => b.Cells[0].Shape = 99), bad);
-        // A second valid cell is added so the order is not refused for being empty. The negative X
+        Refused("a machine wearing the name of a kind", BasicWright(),
+            CarOrder(NameCarDesign), bad, "GAME");
+        Refused("a machine of a kind the player was not taught (a plane)", BasicWright(),
+            CarOrder(SetOtherShape), bad, "TAUGHT");
+        Refused("a machine built of a block the brush does not lay", BasicWright(),
+            CarOrder(SetFirstKindForeign), bad);
+        // The car keeps its six cells, so the order is not refused for being empty. The negative X
         // must be what causes the refusal.
-        Refused("a machine with a negative cell", Wright(),
-            MachineOrder(b => { b.Cells[0].X = -1; b.Cells.Add(new() { X = 1, Y = 0, Shape = (int)CarriageShape.Flat, Material = 11 }); }), bad);
-        Refused("a machine with a repeated cell", Wright(),
-            MachineOrder(b => b.Cells.Add(new() { X = b.Cells[0].X, Y = b.Cells[0].Y, Shape = 0, Material = 11 })), bad);
+        Refused("a machine with a negative cell", BasicWright(),
+            CarOrder(AddCellLeftOfOrigin), bad);
+        Refused("a machine with a repeated cell", BasicWright(),
+            CarOrder(RepeatFirstCell), bad);
 
         Player salvager = Smith(40, Trainings.For(ForgeWeaponKind.Sword));
         // Square 9 holds nothing in this player's bag, so there is nothing to salvage.

@@ -19,17 +19,17 @@ public static partial class OnlineBenchesSelfTest
         string? source = SourceFolder();
 
         failures += Check("online, every press that MAKES something says the order before it banks anything: the bench's finished piece, the carpenter's CRAFT, the wright's CRAFT and the salvage box each ask OnlineBenchOrder ahead of the experience, the journal and the toast - and a lesson is asked of the server ahead of the purse",
-            () => OrdersComeFirst(source));
+            () => AsksTheServerAtEveryWorkshop(source));
         failures += Check("the carpenter's GIVE mints a player's own furnishing bare - NewAsset(print.Id, print.Name), a price of no one's saying - and the shared rule mints the same: the reference the parity check is made against is read out of Game.cs, not copied",
-            () => GiveMintsBare(source));
+            () => MintsTheCarpentersPieceBare(source));
         failures += Check("an answer with no words is never silent: a flood is SLOW DOWN, a scene or a death NOT NOW, a piece that was not where it was said THAT IS NOT WHERE YOU LEFT IT, a bare refusal says so; the server's own words are kept as they came; a piece made adds none - and the game's answer handler says them for a bench, a salvage and a lesson",
-            () => AnswersNeverSilent(source));
+            () => SaysEveryOutcomesWords(source));
         failures += Check("single-player is untouched by the online half: OnlineBenchOrder and OnlineLesson answer false before they do anything when the game is not online; and what the client does with the server's answer applies NOTHING locally (no experience, no item, no coin, no lesson)",
-            () => SinglePlayerUntouched(source));
+            () => LeavesTheWorkToTheServer(source));
         failures += Check("the dispatcher hands the bench messages to the bench's reader and the game takes the answers every frame; the server's bot and host speak the same ids",
-            () => DispatcherRoutesBenches(source));
+            () => RoutesTheBenchMessages(source));
         failures += Check("the Gamemaker's bench buttons stay hidden online: TAKE and CLONE sit behind the Gamemaker's flag (a player at a bench has a session), SPAWN IT behind 'no session', GEN TIER is the Portal's alone, and the Portal opens online only for the Gamemaker the server has told so (as the live screen, not the editor) - and no order has a work for any of them",
-            () => GamemakerButtonsHidden(source));
+            () => KeepsTheGamemakersToolsBehindTheFlag(source));
         failures += Check("the salvage box names the piece by its place BEFORE the mirror lets go of it, and writes the server's word where it wrote its guess", () =>
         {
             Player smith = Smith(40, new[] { Trainings.For(ForgeWeaponKind.Sword) });
@@ -105,8 +105,8 @@ public static partial class OnlineBenchesSelfTest
                 BenchOrder order = BenchRequests.WeaponOrder(Sword(new[] { (ForgeMaterial.Steel, 4) }).ToItemDefinition(), null, "Steel");
                 Made refused = BenchRequests.Apply(smith, in order, Context);
                 // A refused order must come back not Done and leave Forging experience at zero.
-                if (refused.Done || ForgingXp(smith) != 0)
-                    return Say($"    a refused order paid {ForgingXp(smith)} ({refused.Line})");
+                if (refused.Done || ForgingXpOf(smith)() != 0)
+                    return Say($"    a refused order paid {ForgingXpOf(smith)()} ({refused.Line})");
 
                 order = BenchRequests.WeaponOrder(Sword(new[] { (ForgeMaterial.Wood, 8) }).ToItemDefinition(), null, "Plank");
                 Made wooden = BenchRequests.Apply(smith, in order, Context);
@@ -114,10 +114,10 @@ public static partial class OnlineBenchesSelfTest
                     return Say("    FLOOR: the wooden sword was " + (wooden.Done ? $"paid {wooden.Xp}" : "refused (" + wooden.Line + ")"));
                 // At the default dial, Forging must equal both ForCraft of the character's pay and
                 // that pay itself, so the default dial works out to one.
-                if (ForgingXp(smith) != LifeSkillXp.ForCraft(wooden.Xp) || ForgingXp(smith) != wooden.Xp)
-                    return Say($"    the craft paid the character {wooden.Xp} and Forging {ForgingXp(smith)}");
+                if (ForgingXpOf(smith)() != LifeSkillXp.ForCraft(wooden.Xp) || ForgingXpOf(smith)() != wooden.Xp)
+                    return Say($"    the craft paid the character {wooden.Xp} and Forging {ForgingXpOf(smith)()}");
 
-                long afterWooden = ForgingXp(smith);
+                long afterWooden = ForgingXpOf(smith)();
                 // Swap hands back the tuning it replaced. That lets line 114 restore the defaults
                 // before the salvage step, so only this one craft runs at three. For example, a
                 // craft paying 5 must add 15.
@@ -125,15 +125,15 @@ public static partial class OnlineBenchesSelfTest
                 order = BenchRequests.WeaponOrder(Sword(new[] { (ForgeMaterial.Wood, 9) }).ToItemDefinition(), null, "Board");
                 Made tripled = BenchRequests.Apply(smith, in order, Context);
                 LifeSkillTuning.Swap(plain);
-                if (!tripled.Done || tripled.Xp <= 0 || ForgingXp(smith) - afterWooden != 3 * tripled.Xp)
-                    return Say($"    with the dial at three a craft that paid the character {tripled.Xp} paid Forging {ForgingXp(smith) - afterWooden}");
+                if (!tripled.Done || tripled.Xp <= 0 || ForgingXpOf(smith)() - afterWooden != 3 * tripled.Xp)
+                    return Say($"    with the dial at three a craft that paid the character {tripled.Xp} paid Forging {ForgingXpOf(smith)() - afterWooden}");
 
-                long beforeSalvage = ForgingXp(smith);
+                long beforeSalvage = ForgingXpOf(smith)();
                 // Salvages the piece that the tripled craft just made. Forging must not move.
                 order = BenchRequests.SalvageOrder(smith, tripled.Item);
                 Made salvaged = BenchRequests.Apply(smith, in order, Context);
-                if (ForgingXp(smith) != beforeSalvage)
-                    return Say($"    salvaging a piece paid Forging {ForgingXp(smith) - beforeSalvage} ({salvaged.Line})");
+                if (ForgingXpOf(smith)() != beforeSalvage)
+                    return Say($"    salvaging a piece paid Forging {ForgingXpOf(smith)() - beforeSalvage} ({salvaged.Line})");
 
                 Player learner = Swordsmith(0);
                 learner.SkillLevelled += (skill, level) => told.Add((skill, level));

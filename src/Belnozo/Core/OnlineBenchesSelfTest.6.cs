@@ -37,8 +37,8 @@ public static partial class OnlineBenchesSelfTest
         if (Reread(w => new SpawnSet { At = new(float.NaN, float.PositiveInfinity, 2), Line = "" }.Write(w), SpawnSet.Read).At != new System.Numerics.Vector3(0, 0, 2)) bad.Add("a spot that is not a number was kept");
 
         // Every field each message holds.
-        if (Fields(typeof(AttributeSpend)) != "Attribute,Seq") bad.Add($"a spend has fields {Fields(typeof(AttributeSpend))}");
-        if (Fields(typeof(SleepReport)) != "Seq") bad.Add($"a sleep has fields {Fields(typeof(SleepReport))}");
+        if (FieldNames(typeof(AttributeSpend)) != "Attribute,Seq") bad.Add($"a spend has fields {FieldNames(typeof(AttributeSpend))}");
+        if (FieldNames(typeof(SleepReport)) != "Seq") bad.Add($"a sleep has fields {FieldNames(typeof(SleepReport))}");
 
         // The four numbers lie in the bench range, and no other package claims them.
         foreach (Msg number in new[] { Msg.BenchAttribute, Msg.BenchAttributed, Msg.BenchSleep, Msg.BenchSlept })
@@ -103,20 +103,20 @@ public static partial class OnlineBenchesSelfTest
     {
         Player player = new Player();
         player.Attributes.Unspent = 60;
-        // Locked counts 1 for each closed metal, so a sum of 3 means copper, iron and steel are
+        // TooHardFor counts 1 for each closed metal, so a sum of 3 means copper, iron and steel are
         // all closed on a new character.
-        if (Locked(player, ForgeMaterial.Copper) + Locked(player, ForgeMaterial.Iron) + Locked(player, ForgeMaterial.Steel) != 3) return Say("    FLOOR: a new character has the metals open");
+        if (TooHardFor(ForgeMaterial.Copper, player) + TooHardFor(ForgeMaterial.Iron, player) + TooHardFor(ForgeMaterial.Steel, player) != 3) return Say("    FLOOR: a new character has the metals open");
         if (AttributeRequests.Spend(player, Attribute.Forging).Done || player.Attributes.Forging != 0 || player.Attributes.Unspent != 60) return Say("    a point opened a bench: Forging is a life skill");
         // XpForLevel gives the total experience for a level, so granting it from zero lands
         // exactly on level 49.
         player.GainSkillXp(Attribute.Forging, LifeSkills.XpForLevel(49));
-        if (player.Attributes.Forging != 49 || Locked(player, ForgeMaterial.Steel) != 1 || Locked(player, ForgeMaterial.Iron) != 0)
-            return Say($"    at Forging {player.Attributes.Forging}: iron {Locked(player, ForgeMaterial.Iron)}, steel {Locked(player, ForgeMaterial.Steel)}");
+        if (player.Attributes.Forging != 49 || TooHardFor(ForgeMaterial.Steel, player) != 1 || TooHardFor(ForgeMaterial.Iron, player) != 0)
+            return Say($"    at Forging {player.Attributes.Forging}: iron {TooHardFor(ForgeMaterial.Iron, player)}, steel {TooHardFor(ForgeMaterial.Steel, player)}");
         // Granting only the gap between the two totals lifts Forging from 49 to exactly 50.
         player.GainSkillXp(Attribute.Forging, LifeSkills.XpForLevel(50) - LifeSkills.XpForLevel(49));
         // Unspent must still be 60, because skill experience never draws on attribute points.
-        return (Locked(player, ForgeMaterial.Copper) + Locked(player, ForgeMaterial.Iron) + Locked(player, ForgeMaterial.Steel) == 0 && player.Attributes.Unspent == 60 && Salvage.UnlockedFor(player))
-            || Say($"    forging {player.Attributes.Forging}, copper {Locked(player, ForgeMaterial.Copper)}, iron {Locked(player, ForgeMaterial.Iron)}, steel {Locked(player, ForgeMaterial.Steel)}");
+        return (TooHardFor(ForgeMaterial.Copper, player) + TooHardFor(ForgeMaterial.Iron, player) + TooHardFor(ForgeMaterial.Steel, player) == 0 && player.Attributes.Unspent == 60 && Salvage.UnlockedFor(player))
+            || Say($"    forging {player.Attributes.Forging}, copper {TooHardFor(ForgeMaterial.Copper, player)}, iron {TooHardFor(ForgeMaterial.Iron, player)}, steel {TooHardFor(ForgeMaterial.Steel, player)}");
     }
 
     /// <summary>The client numbers its spend and sleep requests each in their own sequence, frames them under the bench

@@ -38,26 +38,26 @@ public static partial class OnlineBenchesSelfTest
         float offsetVox = WorldScale.ToVoxels(reachUnits) * 0.8f;
         (string Id, Vector3 At, bool Sleeping, int UnitYaw)[] entries =
         {
-            Far(angled.Id, stood + new Vector3(WorldScale.ToVoxels(reachUnits) * 0.9f, 0f, 0f), 2),
-            Far(bed.Id, stood + new Vector3(0f, 0f, offsetVox * 0.5f), 1),
-            Far(bed.Id, stood + new Vector3(0f, 0f, offsetVox * 3f), 0),
-            Far(bed.Id, stood + new Vector3(1f, WorldScale.ToVoxels(1.5f), 0f), 0),
-            Far("gravestone_large", stood + new Vector3(0.1f, 0f, 0.1f), 0),
-            Far(cradles.First(b => !Beds.IsNapping(b)).Id, stood + new Vector3(0.2f, 0f, 0.2f), 0),
+            Placed(angled.Id, stood + new Vector3(WorldScale.ToVoxels(reachUnits) * 0.9f, 0f, 0f), 2),
+            Placed(bed.Id, stood + new Vector3(0f, 0f, offsetVox * 0.5f), 1),
+            Placed(bed.Id, stood + new Vector3(0f, 0f, offsetVox * 3f), 0),
+            Placed(bed.Id, stood + new Vector3(1f, WorldScale.ToVoxels(1.5f), 0f), 0),
+            Placed("gravestone_large", stood + new Vector3(0.1f, 0f, 0.1f), 0),
+            Placed(cradles.First(b => !Beds.IsNapping(b)).Id, stood + new Vector3(0.2f, 0f, 0.2f), 0),
         };
         // The angled bed sits at 0.9 of the reach and the near bed at 0.4, so the nearer one must
         // win, with its own yaw of 1 and its exact position.
         var delta = Beds.Nearest(entries, stood, find, reachUnits);
-        if (delta == null || delta.Value.Id != bed.Id || delta.Value.UnitYaw != 1
-            || delta.Value.At != stood + new Vector3(0f, 0f, offsetVox * 0.5f))
+        if (delta == null || delta.Value.Def != bed.Id || delta.Value.Yaw != 1
+            || delta.Value.Cell != stood + new Vector3(0f, 0f, offsetVox * 0.5f))
             return Say($"    the nearest bed was {delta}");
         // 5000 voxels off is far beyond any reach in use, so nothing may come back.
         if (Beds.Nearest(entries, stood + new Vector3(5000f, 0f, 0f), find, reachUnits) != null)
             return Say("    a bed was found 5000 voxels off");
         // One bed just past the reach: found with the margin, not without it.
-        var widened = Beds.Nearest(new[] { Far(bed.Id, stood + new Vector3(WorldScale.ToVoxels(reachUnits + 1f), 0f, 0f), 0) },
+        var widened = Beds.Nearest(new[] { Placed(bed.Id, stood + new Vector3(WorldScale.ToVoxels(reachUnits + 1f), 0f, 0f), 0) },
             stood, find, reachUnits + 1.5f);
-        var plain = Beds.Nearest(new[] { Far(bed.Id, stood + new Vector3(WorldScale.ToVoxels(reachUnits + 1f), 0f, 0f), 0) },
+        var plain = Beds.Nearest(new[] { Placed(bed.Id, stood + new Vector3(WorldScale.ToVoxels(reachUnits + 1f), 0f, 0f), 0) },
             stood, find, reachUnits);
         return widened != null && plain == null || Say("    the margin does not widen the reach");
     }
@@ -170,6 +170,28 @@ public static partial class OnlineBenchesSelfTest
 
         return lines > 0 && caughtUp && leatherOnly && untouched
             || Say($"    finished: {lines} lines, level {finisher.Level}, wear {GearTier.Knows(finisher, GearUse.Wear, 1)}, wield {GearTier.Knows(finisher, GearUse.Wield, 1)}; midway leather only {leatherOnly}; newcomer untouched {untouched}");
+    }
+
+    public static bool StorySpawnsAreTheirSteps()
+    {
+        // Only the two steps set a spawn, each under its own kind: the same objective under any
+        // other kind, and any other objective under any kind, sets none.
+        var bad = new List<string>();
+        if (StoryGoods.SpawnKindFor(StoryKind.Step, "sleep_in_the_big_bed") != SpawnKind.Wren)
+            bad.Add($"SLEEP done sets {StoryGoods.SpawnKindFor(StoryKind.Step, "sleep_in_the_big_bed")}");
+        if (StoryGoods.SpawnKindFor(StoryKind.Give, "report_the_incident") != SpawnKind.Wagon)
+            bad.Add($"REPORT THE INCIDENT given sets {StoryGoods.SpawnKindFor(StoryKind.Give, "report_the_incident")}");
+        foreach (StoryKind kind in Enum.GetValues<StoryKind>())
+        {
+            foreach (string step in new[] { "sleep_in_the_big_bed", "report_the_incident", "see_the_armorer", "learn_to_wear_leather", "loot_the_chest" })
+            {
+                bool sets = (kind, step) is (StoryKind.Step, "sleep_in_the_big_bed") or (StoryKind.Give, "report_the_incident");
+                if (!sets && StoryGoods.SpawnKindFor(kind, step) is { } spawn)
+                    bad.Add($"a {kind} of {step} sets {spawn}");
+            }
+        }
+        foreach (string line in bad) Console.WriteLine("    " + line);
+        return bad.Count == 0;
     }
 
     // ---- salvage -----------------------------------------------------------------

@@ -26,7 +26,7 @@ public static partial class PhysicsSelfTest
                 .Select(s => (s.Mob, s.X, s.Z, s.Rise))
                 .Concat(place.Bosses
                     .Where(b => b.Rise > 0 && !b.Building.HasValue)
-                    .Select(b => (b.Mob, b.X, b.Z, b.Rise))))
+                    .Select(b => (b.Card.Mob, b.X, b.Z, b.Rise))))
             {
                 // Counts every raised spawn read, so a run with none can be reported apart from a
                 // run that passed.

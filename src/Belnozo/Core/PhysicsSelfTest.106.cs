@@ -334,10 +334,11 @@ public static partial class PhysicsSelfTest
         if (!SkillFootage.Start()) { Console.WriteLine("    (Media Foundation is not here: nothing to play)"); return true; }
         var player = new Player();
         player.TeachAbility("groundslam", 3);
+        var outer = new cwk { player = player };
 
         // Each tier's page draws its own film, once.
-        var (drawn1, picture1, _) = FilmOnScreen(player, "groundslam", 1);
-        var (drawn5, picture5, _) = FilmOnScreen(player, "groundslam", 5);
+        var (drawn1, picture1, _) = DrawSkill("groundslam", 1, ref outer);
+        var (drawn5, picture5, _) = DrawSkill("groundslam", 5, ref outer);
         if (drawn1 != 1 || drawn5 != 1 || picture1 == null || picture5 == null)
         { Console.WriteLine($"    the film was drawn {drawn1} / {drawn5} times (once each is right)"); return false; }
         // Two tiers of one ability must differ pixel for pixel, or the screen is showing one film
@@ -354,14 +355,14 @@ public static partial class PhysicsSelfTest
         {
             Directory.CreateDirectory(empty);
             Paths.SkillFootageOverride = empty;
-            var (noneDrawn, _, noneQuads) = FilmOnScreen(player, "groundslam", 3);
+            var (noneDrawn, _, noneQuads) = DrawSkill("groundslam", 3, ref outer);
             if (noneDrawn != 0 || noneQuads <= 0)
             { Console.WriteLine($"    with no film the screen drew {noneDrawn} pictures and {noneQuads} quads"); return false; }
 
             // 4096 bytes laid out as (i * 31 + 7) give a file under the film's expected name that
             // cannot decode, so the broken-film path is taken.
             File.WriteAllBytes(Path.Combine(empty, "groundslam-3.mp4"), Enumerable.Range(0, 4096).Select(i => (byte)(i * 31 + 7)).ToArray());
-            var (brokenDrawn, _, brokenQuads) = FilmOnScreen(player, "groundslam", 3);
+            var (brokenDrawn, _, brokenQuads) = DrawSkill("groundslam", 3, ref outer);
             if (brokenDrawn != 0 || brokenQuads <= 0)
             { Console.WriteLine($"    with a broken film the screen drew {brokenDrawn} pictures and {brokenQuads} quads"); return false; }
         }

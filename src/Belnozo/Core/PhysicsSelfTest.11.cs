@@ -239,8 +239,8 @@ public static partial class PhysicsSelfTest
         failed += Check("a boss with no summon clip still takes the kin it called away with it when the fight is lost", floor.KinWithoutClipLeaveWithBoss);
         failed += Check("a lost fight takes what its boss summoned away with it", floor.CastKinLeaveWithBoss);
         failed += Check("a dungeon's creatures wake wearing the stars their cards earned - a dealt pack, a plain pack, a sized boss - and staging never writes into the blueprint", probes.angq);
-        failed += Check("kin are born at their summoner's tier, trim and stars, not the ground's they climb out of", KinInheritSummonerTier);
-        failed += Check("a lost fight takes what the room's own creatures summoned away with it, whether the caller still stands or has fallen", LostFightTakesRoomSummons);
+        failed += Check("kin are born at their summoner's tier, trim and stars, not the ground's they climb out of", probes.angw);
+        failed += Check("a lost fight takes what the room's own creatures summoned away with it, whether the caller still stands or has fallen", probes.angy);
         Console.WriteLine(failed == 0
             ? "All boss fight door checks passed."
             : $"{failed} boss fight door check(s) FAILED.");
@@ -317,6 +317,13 @@ public static partial class PhysicsSelfTest
             save.Blocks.Add(new SavedBlock { X = x, Y = y, Z = z, Block = block });
         rig.Keeper.CaptureTo(save.Dungeons);
         return save;
+    }
+
+    /// <summary>A save of this rig written to <paramref name="path"/> the way the game writes one, and read back as a reload finds it.</summary>
+    static SaveData? SaveLikeGame(FightRig rig, string path)
+    {
+        SaveSystem.Write(SaveLikeGame(rig), path);
+        return SaveSystem.Read(path);
     }
 
     /// <summary>A fresh rig over <paramref name="planned"/>, loaded from <paramref name="back"/>.</summary>
@@ -418,6 +425,118 @@ public static partial class PhysicsSelfTest
             // Any early return above leaves one or both rigs still live, so they are closed here.
             // CloseRigs is handed the pair as it stands, and either entry may be null.
             if (before is not null || after is not null) CloseRigs(new[] { before, after });
+        }
+    }
+
+    /// <summary>
+    /// Every cell of the boss room's doorway layers reads after the fight what it read before it:
+    /// the open doorways open again, and a cell built over before the fight stays what was built.
+    /// </summary>
+    static bool FightEndRestoresDoors()
+    {
+        FightRig? rig = null;
+        try
+        {
+            var (blueprint, rooms) = FightFixture("open");
+            rig = FightRigFor(blueprint, rooms, 14400);
+            var layer = FightSlabCells(rig.Feature, 1);
+            // One cell of the far doorway's layer is built over with cobble before the fight.
+            var built = SlabTowards(rig.Feature, 1, 2).Cells().First();
+            rig.World.SetBlocks(new[] { (built.Item1, built.Item2, built.Item3, BlockType.Cobble) });
+            var before = layer.ToDictionary(c => c, c => DoorAt(rig, c));
+            if (!ShutInBossRoom(rig))
+                return false;
+            var shut = layer.Count(c => DoorAt(rig, c) == BlockType.DarkPlank);
+            KillMob(LiveBosses(rig).Single());
+            FightTicks(rig, 1);
+            var changed = layer.Where(c => DoorAt(rig, c) != before[c]).ToList();
+            Console.WriteLine($"    shut: {shut} of {layer.Count} layer cells dark plank; the boss falls: {changed.Count} cells not as they stood " +
+                              $"({DescribeOverrides(rig, changed)}), the built cell {DoorAt(rig, built)}");
+            return shut == layer.Count && changed.Count == 0 && DoorAt(rig, built) == BlockType.Cobble;
+        }
+        finally
+        {
+            CloseRigs(rig);
+        }
+    }
+
+    /// <summary>
+    /// The player dies in the shut boss room. Once the lost fight has closed, the body lying there
+    /// for the rest of the wait stages no boss, shuts no door and wakes no creature.
+    /// </summary>
+    static bool DeadBodyWakesNothing()
+    {
+        FightRig? rig = null;
+        try
+        {
+            var (blueprint, rooms) = FightFixture("open");
+            rig = FightRigFor(blueprint, rooms, 14500);
+            var feature = rig.Feature;
+            if (!ShutInBossRoom(rig))
+                return false;
+            KillPlayer(rig.Player);
+            var body = rig.Player.Position;
+            if (rig.Player.IsAlive || feature.RoomAtWorld(body.X, body.Y, body.Z) != 1)
+            {
+                Console.WriteLine("    FLOOR: the player is not lying dead in the boss room");
+                return false;
+            }
+            // The lost fight closes a quarter second after the death; the watch starts after it.
+            FightTicks(rig, Ticks(0.3f));
+            int bossed = 0, shut = 0, woken = 0;
+            FightTicks(rig, Ticks(2.7f), () =>
+            {
+                if (LiveBosses(rig).Count > 0) bossed++;
+                if (rig.Keeper.IsSealed(1)) shut++;
+                if (rig.Entities.Mobs.Any(m => m.IsAlive && !m.IsBoss)) woken++;
+            });
+            Console.WriteLine($"    the body lay in the boss room {Ticks(2.7f)} ticks after the lost fight closed: a boss on {bossed}, " +
+                              $"the doors shut on {shut}, a creature awake on {woken}");
+            return bossed == 0 && shut == 0 && woken == 0;
+        }
+        finally
+        {
+            CloseRigs(rig);
+        }
+    }
+
+    /// <summary>
+    /// The player is killed with their feet in the boss room and their body in its doorway. No
+    /// tick after that writes dark plank into the body, and the doorway ends open.
+    /// </summary>
+    static bool DoorwayDeathNeverSealed()
+    {
+        FightRig? rig = null;
+        try
+        {
+            var (blueprint, rooms) = FightFixture("open");
+            rig = FightRigFor(blueprint, rooms, 14600);
+            var feature = rig.Feature;
+            var window = SlabTowards(feature, 1, 0);
+            rig.Keeper.Enter(feature, rig.Player);
+            FightTicks(rig, 1);
+            var doorway = AcrossSlab(window, 0.3f);
+            rig.Player.TeleportTo(doorway);
+            FightTicks(rig, 1);
+            if (LiveBosses(rig).Count != 1 || feature.RoomAtWorld(doorway.X, doorway.Y, doorway.Z) != 1
+                || !DungeonKeeper.Touches(window, doorway, Player.Width, Player.Height))
+            {
+                Console.WriteLine("    FLOOR: the player is not standing in the doorway of a staged fight");
+                return false;
+            }
+            KillPlayer(rig.Player);
+            var cells = BodyCells(rig.Player.Position, Player.Width, Player.Height);
+            var worst = 0;
+            FightTicks(rig, Ticks(1f), () => worst = Math.Max(worst, CountOverride(rig, cells, BlockType.DarkPlank)));
+            var windowCells = window.Cells().ToList();
+            var open = windowCells.Count(c => DoorAt(rig, c) == BlockType.Air);
+            Console.WriteLine($"    killed in the doorway: at most {worst} dark plank cells in the body over 1 s; " +
+                              $"{open} of {windowCells.Count} doorway layer cells open after it");
+            return worst == 0 && open == windowCells.Count;
+        }
+        finally
+        {
+            CloseRigs(rig);
         }
     }
 }

@@ -303,5 +303,98 @@ namespace Belnozo.Core
                 return StorySay("    some of the sombrero is drawn where the forge cannot draw");
             return true;
         }
+
+        /// <summary>A fresh world of seed 24, whose first beach is cut off by water from any ground a farm could take.</summary>
+        private static TerrainGenerator NoGroundWorld() => new TerrainGenerator(24);
+
+        private static partial class FarmStair
+        {
+            /// <summary>The cells the pieces of a design's furniture block, in the building's own frame.</summary>
+            internal static List<(int X, int Y, int Z)> ClipOf(BuildingBlueprint design, IEnumerable<BuildingFurnitureItem> furniture)
+                => furniture.SelectMany(item => BuildingFurniture.ClipFor(design, item)).ToList();
+
+            /// <summary>
+            /// Why the game's own body cannot walk the house's flight up from the ground to its upper
+            /// floor and down again, with the clip cells solid; null when it can. The upper floor is
+            /// the course most FLOOR cells above the ground lie on.
+            /// </summary>
+            internal static string Why(IReadOnlyDictionary<(int X, int Y, int Z), string> cells, IReadOnlyCollection<(int X, int Y, int Z)> clip)
+            {
+                var storey = cells.Where(c => c.Key.Y > 0 && c.Value == "FLOOR").GroupBy(c => c.Key.Y)
+                    .OrderByDescending(g => g.Count()).FirstOrDefault();
+                if (storey == null) return "the house has no upper floor to climb to";
+                int upper = storey.Key + 1;
+                var source = new Standing(cells, clip);
+                const int Pad = 3;
+                int minX = cells.Keys.Min(c => c.X) - Pad, maxX = cells.Keys.Max(c => c.X) + Pad;
+                int minZ = cells.Keys.Min(c => c.Z) - Pad, maxZ = cells.Keys.Max(c => c.Z) + Pad;
+                var body = new VoxelBody(Player.Width, Player.Height, Player.StepHeight);
+
+                // Up: from every open spot on the ground round the house.
+                var starts = new List<(int, int, int)>();
+                for (int x = minX; x < maxX; x++)
+                    for (int z = minZ; z < maxZ; z++)
+                        if ((x <= minX + 1 || z <= minZ + 1 || x >= maxX - 2 || z >= maxZ - 2)
+                            && !body.IsColliding(source, new Vector3(x + 1f, 1f, z + 1f)))
+                            starts.Add((x, 1, z));
+                var up = Walk(source, body, starts, minX, maxX, minZ, maxZ);
+                var landing = up.Where(s => s.Item2 == upper).ToList();
+                if (landing.Count == 0)
+                    return $"nobody walks up to the upper floor on course {upper - 1}: the walk stood only on courses "
+                        + string.Join(", ", up.Select(s => s.Item2 - 1).Distinct().OrderBy(y => y));
+                // Down: from where the climb came out, back to the ground.
+                var down = Walk(source, body, [landing[0]], minX, maxX, minZ, maxZ);
+                return down.Any(s => s.Item2 == 1) ? null : "the body that walked up cannot walk the flight down again";
+            }
+
+            /// <summary>
+            /// Every spot the body reaches from the starts, one cell's stride at a time along X or Z, as
+            /// (x, feet course, z); a spot puts the body at (x + 1, course, z + 1).
+            /// </summary>
+            private static HashSet<(int, int, int)> Walk(IVoxelSource source, VoxelBody body, List<(int, int, int)> starts,
+                int minX, int maxX, int minZ, int maxZ)
+            {
+                const float Gravity = -0.32666668f, Tick = 0.016666668f;
+                var seen = new HashSet<(int, int, int)>(starts);
+                var queue = new Queue<(int, int, int)>(starts);
+                (int dx, int dz)[] steps = [(1, 0), (-1, 0), (0, 1), (0, -1)];
+                while (queue.Count > 0)
+                {
+                    var (x, y, z) = queue.Dequeue();
+                    foreach (var (dx, dz) in steps)
+                    {
+                        int nx = x + dx, nz = z + dz;
+                        if (nx < minX || nz < minZ || nx >= maxX || nz >= maxZ) continue;
+                        body.Position = new Vector3(x + 1f, y, z + 1f);
+                        body.Velocity = Vector3.Zero;
+                        float travelled = 0f;
+                        for (int frame = 0; frame < 60 && travelled < 0.999f; frame++)
+                        {
+                            float stride = MathF.Min(0.075f, 1f - travelled);
+                            body.Velocity = new Vector3(dx * 4.5f, body.Velocity.Y + Gravity, dz * 4.5f);
+                            Vector3 from = body.Position;
+                            body.Move(source, new Vector3(dx * stride, body.Velocity.Y * Tick, dz * stride));
+                            float moved = MathF.Abs((body.Position - from).X * dx + (body.Position - from).Z * dz);
+                            travelled += moved;
+                            if (body.WalledHorizontally && moved < 0.0001f) break;
+                        }
+                        for (int frame = 0; frame < 90 && !body.OnGround; frame++)
+                        {
+                            body.Velocity = new Vector3(0f, body.Velocity.Y + Gravity, 0f);
+                            body.Move(source, new Vector3(0f, body.Velocity.Y * Tick, 0f));
+                        }
+                        var landed = body.Position;
+                        if (MathF.Abs(landed.X - (nx + 1f)) > 0.02f || MathF.Abs(landed.Z - (nz + 1f)) > 0.02f || !body.OnGround)
+                            continue;
+                        int level = (int)MathF.Round(landed.Y);
+                        // A body caught between whole courses, on a slab edge or a step, is no spot.
+                        if (MathF.Abs(landed.Y - level) > 0.02f || level < 1) continue;
+                        if (seen.Add((nx, level, nz)))
+                            queue.Enqueue((nx, level, nz));
+                    }
+                }
+                return seen;
+            }
+        }
     }
 }

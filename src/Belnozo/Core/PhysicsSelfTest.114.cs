@@ -84,7 +84,7 @@ public static partial class PhysicsSelfTest
                     // nee reports a count through armourChecked. The message reads it as the
                     // number of blocks that no order of placing can get down under the bench's
                     // rules.
-                    if (!PhysicsSelfTest.nee(piece.Cells, c => bench.TryPlace(c.Side, c.X, c.Y, c.Z, (ForgeMaterial)c.Paint), out int armourChecked))
+                    if (!PhysicsSelfTest.LaysOut(piece.Cells, c => bench.TryPlace(c.Side, c.X, c.Y, c.Z, (ForgeMaterial)c.Paint), out int armourChecked))
                     {
                         Console.WriteLine($"    {piece.ItemId}: {armourChecked} blocks can never be placed under the forge's rules");
                         return false;
@@ -118,7 +118,7 @@ public static partial class PhysicsSelfTest
                     AssetDesign bench = new AssetDesign();
                     // The paint value narrows to a byte before becoming a BlockType. This mirrors
                     // the byte cast used when the furniture cells were built on line 48.
-                    if (!PhysicsSelfTest.nee(piece.Cells, c => bench.Paint(c.X, c.Y, c.Z, (BlockType)(byte)c.Paint), out int furnitureChecked))
+                    if (!PhysicsSelfTest.LaysOut(piece.Cells, c => bench.Paint(c.X, c.Y, c.Z, (BlockType)(byte)c.Paint), out int furnitureChecked))
                     {
                         Console.WriteLine($"    {piece.ItemId}: {furnitureChecked} blocks can never be placed under the forge's rules");
                         return false;
@@ -205,7 +205,7 @@ public static partial class PhysicsSelfTest
                 return false;
             }
 
-            int backZ = PhysicsSelfTest.nef(10, ref probe), middleZ = PhysicsSelfTest.nef(11, ref probe), frontZ = PhysicsSelfTest.nef(FlaxBlockSize, ref probe);
+            int backZ = PhysicsSelfTest.DepthAt(10, ref probe), middleZ = PhysicsSelfTest.DepthAt(11, ref probe), frontZ = PhysicsSelfTest.DepthAt(FlaxBlockSize, ref probe);
             Console.WriteLine($"    back at z={backZ}, middle at z={middleZ}, front at z={frontZ}");
             // Back, middle and front must land at z 0, 1 and 2. Any other order would stack the
             // layers the wrong way round in the job.
@@ -361,10 +361,10 @@ public static partial class PhysicsSelfTest
             {
                 var buttons = queue.Where(q => q.X >= tile.X && q.Y >= tile.Y &&
                                                q.X + q.W <= tile.X + tile.W && q.Y + q.H <= tile.Y + tile.H &&
-                                               q.W == inner && q.H == TownBoardScreen.ButtonH && q.Colour == Widgets.PanelLight).ToList();
+                                               q.W == inner && q.H == Widgets.ButtonHeight && q.Colour == Widgets.PanelLight).ToList();
                 var progress = queue.Where(q => q.X >= tile.X && q.Y >= tile.Y &&
                                                 q.X + q.W <= tile.X + tile.W && q.Y + q.H <= tile.Y + tile.H &&
-                                                q.W == inner && q.H == TownBoardScreen.BarH && q.Colour == Widgets.Track).ToList();
+                                                q.W == inner && q.H == TownBoardScreen.BarHeight && q.Colour == Widgets.Track).ToList();
                 if (buttons.Count != 1)
                 {
                     Console.WriteLine($"    the tile at {tile.X},{tile.Y} has {buttons.Count} buttons along its foot");

@@ -36,7 +36,7 @@ public static partial class PhysicsSelfTest
             // placed.
             foreach (var sp in place.Spawners.Where(s => s.Mob != null))
                 mvo($"a {sp.Mob} pack", sp.X, sp.Z, sp.Rise, ref walk);
-            foreach (var bs in place.Bosses.Where(b => b.Boss != null))
+            foreach (var bs in place.Bosses.Where(b => b.Card != null))
                 mvo("the boss", bs.X, bs.Z, bs.Rise, ref walk);
             foreach (var c in place.Chests.Where(c => c.InteriorBuilding != null))
             {

@@ -11,6 +11,12 @@ public static partial class PhysicsSelfTest
 {
     private sealed partial class MobBoostCheck
     {
+        public int judged;
+        public List<string> wrong;
+        public Belnozo.Entities.MobKind plainStarling;
+        public Belnozo.Items.MobBlueprint plainPrint;
+        public Belnozo.Entities.MobKind plainMeek;
+
         /// <summary>
         /// Counts every judgement made. A mismatch adds a line naming the boost that was produced
         /// and the one expected.
@@ -18,7 +24,7 @@ public static partial class PhysicsSelfTest
         internal void Judge(string what, Belnozo.Items.MobBlueprint print, Belnozo.Items.MobStatOverride card, Belnozo.Entities.MobBoost expected)
         {
             judged++;
-            Belnozo.Entities.MobBoost boost = PhysicsSelfTest.nbe(print, card);
+            Belnozo.Entities.MobBoost boost = PhysicsSelfTest.FoldedBoosts(print, card);
             if (boost != expected)
             {
                 wrong.Add($"{what} wore {boost}, not {expected}");
@@ -425,7 +431,7 @@ public static partial class PhysicsSelfTest
             int paid;
             // Buying stops at the first result other than Sold, such as stock running out, or
             // after 10 purchases. The count returned is the number actually sold, from 0 to 10.
-            while (bought < 10 && TradeScreen.Buy(player, counters, seller, index, out item, out paid) == PurchaseResult.Sold)
+            while (bought < 10 && TradeScreen.Buy(player, counters, seller, index, out item, out paid) == TradeScreen.Purchase.Bought)
             {
                 bought++;
             }
@@ -794,7 +800,7 @@ public static partial class PhysicsSelfTest
 
         internal (Belnozo.World.Features.PoiFeature, Belnozo.World.Features.VillageWallFeature, Func<int, int, int, Belnozo.World.BlockType>) BuildWall(string id)
         {
-            PhysicsSelfTest.cug cells = new();
+            SingleRoomWorld cells = new();
             // Manual placements are shared across callers, so they are cleared and refilled under
             // one lock. Without the lock, another check could add or clear sites between the Clear
             // and the Add.
@@ -844,7 +850,7 @@ public static partial class PhysicsSelfTest
                 }
             }
 
-            return (poi, villageWall, cells.aqtc);
+            return (poi, villageWall, cells.BlockAt);
         }
 
         internal bool IsSitePoi(Belnozo.World.Features.PoiFeature f)

@@ -233,4 +233,118 @@ public static partial class PhysicsSelfTest
             .Where(w => w.Scale == 2 && w.Y >= layout.SpeechY - 0.5f
                         && w.Bottom <= layout.ChoicesY)
             .OrderBy(w => w.Y).ThenBy(w => w.X).Select(w => w.Text));
+
+    /// <summary>
+    /// Pressing a priced lesson where it is taught pays for it and teaches it; a purse a coin
+    /// short, or a lesson taught in another ring, takes nothing and teaches nothing, and the
+    /// teacher answers with why.
+    /// </summary>
+    static bool TestBuyingALesson(UiRenderer ui)
+    {
+        // The first priced lesson, not a plan (plans are paged), taught or not taught in a ring.
+        (NpcTypeBlueprint Type, TrainingOffer Offer, int Ring)? Find(bool taughtThere)
+        {
+            foreach (var type in NpcTypeDatabase.Shipped())
+                foreach (var offer in Trainings.TaughtBy(type.Id).Where(o => o.Kind != TrainingKind.Plan && o.Price > 0))
+                    for (int ring = 1; ring <= WorldRings.Count; ring++)
+                        if (Trainings.TaughtIn(offer, ring) == taughtThere) return (type, offer, ring);
+            return null;
+        }
+
+        // Asks the teacher about the lesson's kind and presses the lesson, with the purse given.
+        (bool Pressed, bool Learned, int Coins, string Said) Buy((NpcTypeBlueprint Type, TrainingOffer Offer, int Ring) at, int coins)
+        {
+            var talk = new Talk(ui, at.Type, at.Ring, coins);
+            talk.Frame();
+            bool pressed = talk.Press(DialogueScreen.AskLabel(at.Type.Id, at.Offer.Kind))
+                && talk.Press(at.Offer.Display.ToUpperInvariant());
+            return (pressed, talk.Player.KnowsTraining(at.Offer.Id), talk.Player.Coins, talk.Box.AnswerForChecks);
+        }
+
+        if (Find(true) is not { } here)
+        { Console.WriteLine("    FLOOR: no priced lesson is taught anywhere"); return false; }
+        int price = here.Offer.Price;
+
+        var paid = Buy(here, price + 100);
+        if (!paid.Pressed || !paid.Learned || paid.Coins != 100 || paid.Said.Length == 0)
+        { Console.WriteLine($"    {here.Offer.Id} at {price} from a purse of {price + 100}: pressed {paid.Pressed}, learned {paid.Learned}, {paid.Coins} left, said \"{paid.Said}\""); return false; }
+
+        var shortOf = Buy(here, price - 1);
+        if (!shortOf.Pressed || shortOf.Learned || shortOf.Coins != price - 1 || shortOf.Said.Length == 0 || shortOf.Said == paid.Said)
+        { Console.WriteLine($"    {here.Offer.Id} at {price} from a purse of {price - 1}: learned {shortOf.Learned}, {shortOf.Coins} left, said \"{shortOf.Said}\""); return false; }
+
+        if (Find(false) is { } away)
+        {
+            int purse = away.Offer.Price + 100;
+            var elsewhere = Buy(away, purse);
+            if (!elsewhere.Pressed || elsewhere.Learned || elsewhere.Coins != purse || elsewhere.Said.Length == 0 || elsewhere.Said == paid.Said)
+            { Console.WriteLine($"    {away.Offer.Id}, taught in another ring than {away.Ring}: learned {elsewhere.Learned}, {elsewhere.Coins} of {purse} left, said \"{elsewhere.Said}\""); return false; }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// The drafter's plans page: six plans a page, each row with a portrait and a price and the
+    /// rows a portrait's height apart, turned by MORE PLANS and EARLIER PLANS; a plan bought
+    /// reads KNOWN; and online the press asks the server and leaves the purse alone.
+    /// </summary>
+    static bool TestThePlansPage(UiRenderer ui)
+    {
+        NpcTypeBlueprint? drafter = NpcTypeDatabase.Shipped().FirstOrDefault(t => Trainings.TeacherOf(t.Id) == Teacher.Drafter);
+        if (drafter is null) { Console.WriteLine("    FLOOR: nobody the world ships is a drafter"); return false; }
+        List<TrainingOffer> plans = Trainings.TaughtBy(drafter.Id).Where(o => o.Kind == TrainingKind.Plan).ToList();
+        if (plans.Count == 0) { Console.WriteLine("    FLOOR: the drafter draws no plans"); return false; }
+        int ring = Enumerable.Range(1, WorldRings.Count).FirstOrDefault(r => Trainings.TaughtIn(plans[0], r));
+        if (ring == 0) { Console.WriteLine($"    FLOOR: {plans[0].Id} is taught in no ring"); return false; }
+
+        string ask = DialogueScreen.AskLabel(drafter.Id, TrainingKind.Plan);
+        var talk = new Talk(ui, drafter, ring, 10_000_000);
+        talk.Frame();
+        if (!talk.Press(ask)) { Console.WriteLine($"    the drafter could not be asked \"{ask}\""); return false; }
+
+        int pages = DialogueScreen.PlanPages(plans.Count);
+        for (int page = 0; page < pages; page++)
+        {
+            var shown = plans.Skip(page * DialogueScreen.PlansPerPage).Take(DialogueScreen.PlansPerPage).ToList();
+            var rows = talk.Box.DrawnForChecks.Take(shown.Count).ToList();
+            if (!rows.Select(r => r.Choice.Label).SequenceEqual(shown.Select(o => o.Display.ToUpperInvariant())))
+            { Console.WriteLine($"    page {page + 1} of {pages} shows [{string.Join(", ", rows.Select(r => r.Choice.Label))}]"); return false; }
+            for (int i = 0; i < rows.Count; i++)
+            {
+                if (rows[i].Choice.Portrait.Length == 0 || rows[i].Choice.Price.Length == 0)
+                { Console.WriteLine($"    {rows[i].Choice.Label} has no portrait or no price"); return false; }
+                if (i > 0 && rows[i].Y - rows[i - 1].Y < DialogueScreen.PortraitRow - 0.5f)
+                { Console.WriteLine($"    {rows[i].Choice.Label} stands {rows[i].Y - rows[i - 1].Y} under the row above, not {DialogueScreen.PortraitRow}"); return false; }
+            }
+            if (page + 1 < pages && !talk.Press("MORE PLANS")) { Console.WriteLine($"    page {page + 1} has no MORE PLANS"); return false; }
+        }
+        if (pages > 1)
+        {
+            if (!talk.Press("EARLIER PLANS")) { Console.WriteLine("    the last page has no EARLIER PLANS"); return false; }
+            string first = plans[(pages - 2) * DialogueScreen.PlansPerPage].Display.ToUpperInvariant();
+            if (talk.Box.DrawnForChecks.FirstOrDefault().Choice?.Label != first)
+            { Console.WriteLine($"    EARLIER PLANS did not turn back to the page that starts with {first}"); return false; }
+        }
+
+        // Bought on its page, a plan is paid for once and reads KNOWN.
+        var bought = new Talk(ui, drafter, ring, 10_000_000);
+        bought.Frame();
+        bought.Press(ask);
+        string label = plans[0].Display.ToUpperInvariant();
+        if (!bought.Press(label) || !bought.Player.KnowsTraining(plans[0].Id) || bought.Player.Coins != 10_000_000 - plans[0].Price)
+        { Console.WriteLine($"    {plans[0].Id}: learned {bought.Player.KnowsTraining(plans[0].Id)}, purse {bought.Player.Coins}"); return false; }
+        if (bought.Row(label)?.Choice.Price != "KNOWN")
+        { Console.WriteLine($"    bought, {label} reads \"{bought.Row(label)?.Choice.Price}\", not KNOWN"); return false; }
+
+        // Online the server is asked, and the purse is not touched here.
+        var online = new Talk(ui, drafter, ring, 10_000_000);
+        TrainingOffer? asked = null;
+        online.Box.AskTheServer = (_, offer) => { asked = offer; return true; };
+        online.Frame();
+        online.Press(ask);
+        online.Press(label);
+        if (asked?.Id != plans[0].Id || online.Player.Coins != 10_000_000 || online.Player.KnowsTraining(plans[0].Id))
+        { Console.WriteLine($"    online the press asked the server for {asked?.Id ?? "nothing"} and left {online.Player.Coins} in the purse"); return false; }
+        return true;
+    }
 }

@@ -12,6 +12,11 @@ public static partial class PhysicsSelfTest
 {
     private sealed partial class JournalScene
     {
+        public DungeonBlueprint vault;
+        public AchievementKeeper keeper;
+        public ItemDatabase items;
+        public ItemDatabase shelf;
+
         internal IEnumerable<DungeonBlueprint> Vaults()
         {
             return [vault];
@@ -339,7 +344,7 @@ public static partial class PhysicsSelfTest
                     PoiBuilding building = place.Buildings[bid];
                     // The chest's asset is matched to furniture by name, ignoring case; the first
                     // match is used.
-                    BuildingFurnitureItem piece = building.Furniture.FirstOrDefault(delegate(BuildingFurnitureItem f) { return string.Equals(f.Asset, chest.Asset, StringComparison.OrdinalIgnoreCase); });
+                    BuildingFurnitureItem piece = building.Furniture.FirstOrDefault(delegate(BuildingFurnitureItem f) { return string.Equals(f.AssetId, chest.Asset, StringComparison.OrdinalIgnoreCase); });
                     if (piece == null)
                     {
                         tower.missed.Add($"a {chest.Asset} at ({chest.InteriorLocalX},{chest.InteriorLocalZ}) of building {bid} has no furniture to stand on");
@@ -389,5 +394,102 @@ public static partial class PhysicsSelfTest
                 }
                 return tower.missed.Count == 0;
     }
+    }
+
+    /// <summary>The screens one journal draw reads.</summary>
+    private struct dcy
+    {
+        internal UiRenderer ui;
+        internal Widgets widgets;
+        internal JournalScreen journal;
+    }
+
+    /// <summary>What each refused save answered.</summary>
+    private struct ddn
+    {
+        internal List<string> answers;
+    }
+
+    /// <summary>The blocks of the whole tower, and what stands on none of its floors.</summary>
+    private struct ddy
+    {
+        internal (StructureDefinition Whole, int X, int Z) whole;
+        internal IReadOnlyDictionary<(int, int, int), string> cells;
+        internal List<string> bad;
+    }
+
+    /// <summary>
+    /// Whether a thing placed at the place's (<paramref name="x"/>, <paramref name="z"/>) with its
+    /// feet <paramref name="rise"/> over the ground stands on a solid block of the tower with room
+    /// for a body over it, and notes it bad when not.
+    /// </summary>
+    private static void muy(string what, int x, int z, int rise, ref ddy tower)
+    {
+        int tx = x - tower.whole.X, tz = z - tower.whole.Z;
+        if (!Solid(tx, rise, tz, ref tower))
+        {
+            tower.bad.Add($"{what} at tower cell ({tx},{tz}) has no floor on course {rise}");
+            return;
+        }
+        // The body is as tall as the player, in whole blocks.
+        int room = (int)MathF.Ceiling(Player.Height);
+        for (int h = 1; h <= room; h++)
+            if (Solid(tx, rise + h, tz, ref tower))
+            {
+                tower.bad.Add($"{what} at tower cell ({tx},{tz}) on course {rise}: a block {h} over its floor leaves no room for a body");
+                return;
+            }
+
+        static bool Solid(int x, int y, int z, ref ddy tower)
+            => tower.cells.TryGetValue((x, y, z), out string? material) && material != "DOOR" && BuildingPalette.IsSolid(material);
+    }
+
+    /// <summary>The walk of the whole tower, and what of it could not be stood beside.</summary>
+    private struct ddz
+    {
+        internal (StructureDefinition Whole, int X, int Z) whole;
+        internal HashSet<(int, int, int)> reached;
+        internal List<string> missed;
+    }
+
+    /// <summary>
+    /// Whether the walk stood a body within three cells of a thing placed at the place's
+    /// (<paramref name="x"/>, <paramref name="z"/>) with its feet <paramref name="rise"/> over the
+    /// ground - the walk's course one above the ground's - and notes it missed when not.
+    /// </summary>
+    private static void muz(string what, int x, int z, int rise, ref ddz tower)
+    {
+        int tx = x - tower.whole.X, tz = z - tower.whole.Z, level = rise + 1;
+        for (int dz = -3; dz <= 3; dz++)
+            for (int dx = -3; dx <= 3; dx++)
+                if (tower.reached.Contains((tx + dx, level, tz + dz))) return;
+        tower.missed.Add($"{what} at tower cell ({tx},{tz}) on course {level}: nobody can stand beside it");
+    }
+
+    /// <summary>
+    /// What a place's chests would pay wrongly in a ring-1 area, where the place takes the ring's
+    /// tier unless it fixes a higher one of its own: a bow, or anything the first ring may not
+    /// have. Null when every roll holds.
+    /// </summary>
+    private static string? RingOneLootProblem(PoiBlueprint? place)
+    {
+        if (place == null) return "no place";
+        // The origin lies in the first ring; the tier is taken as PoiFeature.Tier takes it.
+        int ringTier = Belnozo.World.WorldRings.TierAt(0, 0);
+        int tier = Math.Max(place.Tier, ringTier);
+        if (tier != ringTier) return $"the place fixes its own tier at {place.Tier}, past the first ring's {ringTier}";
+        var items = new ItemDatabase(Paths.Items, seedDerived: true);
+        items.Load();
+        var random = new Random(20260101);
+        for (int i = 0; i < place.Chests.Count; i++)
+            for (int roll = 0; roll < 40; roll++)
+                foreach (ItemDefinition item in LootTable.Roll(place.Chests[i].Loot, items, tier, random))
+                {
+                    if (item.Category == ItemCategory.Weapon && item.Archetype == Archetype.Bow)
+                        return $"the chest at ({place.Chests[i].X},{place.Chests[i].Z}) pays a bow, {item.Id}";
+                    if (!RingGear.Allowed(item, ringTier))
+                        return $"the chest at ({place.Chests[i].X},{place.Chests[i].Z}) pays {item.Id}, which the first ring may not have";
+                }
+        return null;
     }
 }

@@ -16,33 +16,9 @@ public static partial class PhysicsSelfTest
     {
         // Each Check adds its count to the total, and the method returns that sum.
         int failures = 0;
-        failures += Check("a dungeon card sets how often its creatures swing - a spawner's and the boss's, a tenth a press, back to the design's own", () =>
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "belnozo_attcard_" + Guid.NewGuid());
-            try
-            {
-                var mobs = new MobDatabase(Paths.Mobs);
-                mobs.Load();
-                Belnozo.Items.DungeonBlueprint open = new Belnozo.Items.DungeonBlueprint { Name = "Checked" };
-                open.Spawners.Add(new Belnozo.Items.DungeonSpawner { Mob = "imp" });
-                open.Bosses.Add(new Belnozo.Items.DungeonBoss { Mob = "cave_crawler", Attack = new() { Damage = 11, Speed = 2.0f } });
-                string writer = BuildForgeScreen(mobs, open);
-                float a = AttackTextBox(writer, "open.Bosses[0].Attack.Speed");
-                AttackTextBox(writer, "open.Bosses[0].Attack.Damage");
-                float b = AttackTextBox(writer, "open.Spawners[0].Attack.Speed");
-                Console.WriteLine($"    open: Damage '{AttackTextBox(writer, "open.Bosses[0].Attack.Damage")}'  boss Speed '{a}'  imp's '{b}'");
-                // The boss was given Speed 2.0 and must keep it. The spawner was given no Attack,
-                // so its speed must match the design default for "imp".
-                return a == 2.0f && b == Belnozo.Items.DungeonAttack.DefaultFor("imp").Speed;
-            }
-            finally
-            {
-                // A failed delete is swallowed so that cleanup can never turn a passing check into
-                // a thrown error.
-                try { Directory.Delete(dir, true); }
-                catch { }
-            }
-        });
+        // The card's attack pace, stepped on the shipped brute's spawner and boss cards, is
+        // checked by the bench's own probe.
+        failures += Check("a dungeon card sets how often its creatures swing - a spawner's and the boss's, a tenth a press, back to the design's own", new ckf().anlu);
         failures += Check("the dungeon's DEATH row sets where a death wakes you - AT THE START, or BEFORE BOSS - a press each way", () =>
         {
             string dir = Path.Combine(Path.GetTempPath(), "belnozo_deathrow_" + Guid.NewGuid());

@@ -284,7 +284,7 @@ public static partial class PhysicsSelfTest
         failures += Check("the game's own body can walk from the road outside the gate up every stair and across every terrace to every chest, every pack's floor and the Beaconkeeper on his dais",
             () => new EmberSpireScene { place = place }.EverythingReachable());
         failures += Check("every piece of furniture in the Ember Spire stands whole on its floor, inside its room's walls and clear of the others, and a chest is the one piece on its block",
-            () => FurnitureHoldsStill(place));
+            () => new clj { place = place }.FurnitureRestsOnFloors());
         failures += Check("the Cinderwatch is whole: every creature the Ember Spire names is a design that exists, and the faction's six are armed PEOPLE (NPCs) on the game's own body, wearing four real armour pieces each - nothing painted on",
             () => TheCinderwatchIsWhole(place));
         failures += Check("the Cinderwatch's plate is theirs alone: the generated steel and skysteel armour the shops and drops carry is not restated from it",
@@ -434,5 +434,69 @@ public static partial class PhysicsSelfTest
             mobs.Save(new MobBlueprint { Id = "aa_raider", Name = "Raider", IsNpc = true, Hostile = true });
         }
         return mobs;
+    }
+
+    /// <summary>
+    /// The Ember Spire's creatures: every one it names is a design the library holds, and the
+    /// Cinderwatch's six are armed people wearing four real armour pieces each.
+    /// </summary>
+    private static bool TheCinderwatchIsWhole(PoiBlueprint? place)
+    {
+        if (place == null) return RiseSay("    no place");
+        var mobs = new MobDatabase(Paths.Mobs);
+        mobs.Load();
+        var items = new ItemDatabase(Paths.Items, seedDerived: true);
+        items.Load();
+
+        foreach (string id in place.Spawners.Select(s => s.Mob).Concat(place.Bosses.Select(b => b.Card.Mob)).Distinct())
+        {
+            if (mobs.Find(id) == null && !Enum.TryParse<MobSpecies>(id, true, out _))
+                return RiseSay($"    the place names '{id}', which is no design");
+        }
+
+        foreach (string id in new[] { "cinder_pikeman", "cinder_lamper", "cinder_bellringer", "cinder_maul", "cinder_captain", "cinder_beaconkeeper" })
+        {
+            MobBlueprint? person = mobs.Find(id);
+            if (person == null) return RiseSay($"    no {id} in the creature library");
+            if (!person.IsNpc) return RiseSay($"    {id} is not a person");
+            if (!MobArms.CanHoldWeapon(person) || person.WeaponItemId.Length == 0 && person.RangedWeapon.Length == 0)
+                return RiseSay($"    {id} carries no weapon");
+            List<string> unreal = person.ArmourItemIds.Where(a => items.Find(a)?.Category != ItemCategory.Armour).ToList();
+            if (person.ArmourItemIds.Count != 4 || unreal.Count > 0)
+                return RiseSay($"    {id} wears {person.ArmourItemIds.Count} pieces, {unreal.Count} of them no armour the library holds");
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// The Ember Spire's loot and packs: its boss drops an epic at the least, every chest is a
+    /// real chest with a loot table, and no pack is more than eight.
+    /// </summary>
+    private static bool LootIsInRange(PoiBlueprint? place)
+    {
+        if (place == null) return RiseSay("    no place");
+        var items = new ItemDatabase(Paths.Items, seedDerived: true);
+        items.Load();
+        bool EpicOrBetter(LootEntry line) =>
+            line.Rarity is Rarity.Epic or Rarity.Legendary || items.Find(line.ItemId)?.Rarity >= Rarity.Epic;
+
+        foreach (PoiBoss boss in place.Bosses)
+        {
+            if (!boss.Card.Loot.Any(EpicOrBetter))
+                return RiseSay($"    the boss {boss.Card.Mob} drops nothing epic or better");
+        }
+        foreach (PoiChest chest in place.Chests)
+        {
+            if (!chest.Asset.StartsWith("loot_chest", StringComparison.Ordinal) || BuildingDesign.ResolveAsset(chest.Asset) == null)
+                return RiseSay($"    the chest at ({chest.X},{chest.Z}) is a '{chest.Asset}', no chest the game has");
+            if (chest.Loot.Count == 0)
+                return RiseSay($"    the chest at ({chest.X},{chest.Z}) has no loot table");
+        }
+        foreach (PoiSpawner pack in place.Spawners)
+        {
+            if (pack.Count < 1 || pack.Count > 8)
+                return RiseSay($"    a {pack.Mob} pack at ({pack.X},{pack.Z}) is {pack.Count} strong");
+        }
+        return true;
     }
 }

@@ -1457,4 +1457,99 @@ public static partial class PhysicsSelfTest
         Console.WriteLine(fail == 0 ? "All mob AI checks passed." : $"{fail} mob AI check(s) FAILED.");
         return fail;
     }
+
+    /// <summary>How many of the cubes thrown up into the air stand within a metre and a half of a point.</summary>
+    private static int BlocksAround(EntityManager entities, Vector3 at)
+    {
+        float near = WorldScale.ToVoxels(1.5f);
+        return entities.Particles.Count(p => Vector3.Distance(p.Position, at) <= near);
+    }
+
+    /// <summary>
+    /// Ten seconds of a creature of this kind chasing a target that starts just inside where its
+    /// blows land, stands still for <paramref name="still"/> seconds and then walks off at a
+    /// walking pace - straight away from it, or across its front. Returns the blows that landed.
+    /// </summary>
+    private static int BlowsTaken(IVoxelSource world, MobKind kind, float landRange, float still, bool away)
+    {
+        var mob = new Mob(kind, new Vector3(20.5f, 64f, 20.5f), 1, new Random(7));
+        EntityManager.SetStateForChecks(mob, MobState.Chase);
+        var target = new Dummy { Position = mob.Feet + new Vector3(landRange * 0.8f, 0f, 0f) };
+        var walk = (away ? Vector3.UnitX : Vector3.UnitZ) * (Player.WalkSpeedVoxels * Frame);
+        int blows = 0;
+        for (float t = 0f; t < 10f; t += Frame)
+        {
+            // Update says whether a blow landed on the target this frame.
+            if (mob.Update(world, Frame, target, loaded: true)) blows++;
+            if (t >= still) target.Position += walk;
+        }
+        return blows;
+    }
+
+    /// <summary>
+    /// Ten seconds of a creature chasing a player who walks straight away from it at
+    /// <paramref name="walk"/> voxels a second, with the tuning's swing pace set to
+    /// <paramref name="pace"/>: the blows it lands, the share of its chasing pace it keeps through
+    /// its windups and through the pauses after its blows, the nearest it came and its arm's length.
+    /// </summary>
+    private static (int Blows, float Windup, float Pause, float Nearest, float Reach) SwingsOnTheMove(
+        IVoxelSource world, MobKind kind, float pace, float walk)
+    {
+        var tuning = CombatTuning.Current;
+        float shipped = tuning.MobSwingPace;
+        tuning.MobSwingPace = pace;
+        try
+        {
+            var mob = new Mob(kind, new Vector3(20.5f, 64f, 20.5f), 1, new Random(7));
+            EntityManager.SetStateForChecks(mob, MobState.Chase);
+            float reach = kind.AttackRange * tuning.MobAttackRangeScale;
+            // The player starts just inside arm's length, so the first windup starts at once.
+            var player = new Dummy { Position = mob.Feet + new Vector3(reach * 0.9f, 0f, 0f) };
+            int blows = 0;
+            float windupMoved = 0f, windupTime = 0f, pauseMoved = 0f, pauseTime = 0f;
+            float nearest = float.MaxValue;
+            for (float t = 0f; t < 10f; t += Frame)
+            {
+                var before = mob.Feet;
+                var state = mob.State;
+                if (mob.Update(world, Frame, player, loaded: true)) blows++;
+                player.Position += new Vector3(walk * Frame, 0f, 0f);
+                float moved = Vector2.Distance(new Vector2(before.X, before.Z), new Vector2(mob.Feet.X, mob.Feet.Z));
+                if (state == MobState.Windup) { windupMoved += moved; windupTime += Frame; }
+                else if (state == MobState.Recover) { pauseMoved += moved; pauseTime += Frame; }
+                nearest = MathF.Min(nearest, mob.ReachTo(player.Position));
+            }
+            // A stretch it never spent time in cannot have slowed it.
+            float Kept(float moved, float time) => time <= 0f ? 1f : moved / (kind.ChaseSpeed * time);
+            return (blows, Kept(windupMoved, windupTime), Kept(pauseMoved, pauseTime), nearest, reach);
+        }
+        finally
+        {
+            tuning.MobSwingPace = shipped;
+        }
+    }
+
+    /// <summary>
+    /// Thirty seconds of a creature chasing a player whose feet stand at <paramref name="at"/> after
+    /// so many seconds: it has climbed after them when its feet end at least <paramref name="rise"/>
+    /// above where it started. Adds a line saying how far it rose and how near it came.
+    /// </summary>
+    private static bool ClimbsAfter(IVoxelSource hall, MobKind kind, Vector3 start, float reach, List<string> lines,
+        string what, Func<float, Vector3> at, float rise)
+    {
+        var mob = new Mob(kind, start, 1, new Random(7));
+        EntityManager.SetStateForChecks(mob, MobState.Chase);
+        var player = new Dummy { Position = at(0f) };
+        float nearest = float.MaxValue;
+        for (float t = 0f; t < 30f; t += Frame)
+        {
+            player.Position = at(t);
+            mob.Update(hall, Frame, player, loaded: true);
+            nearest = MathF.Min(nearest, mob.ReachTo(player.Position));
+        }
+        float rose = mob.Feet.Y - start.Y;
+        bool ok = rose >= rise;
+        lines.Add($"{what}: rose {rose:0.#} of the {rise:0.#} wanted, at best {nearest:0.##} off against a reach of {reach:0.##}{(ok ? "" : " - WRONG")}");
+        return ok;
+    }
 }

@@ -177,7 +177,7 @@ public static partial class PhysicsSelfTest
             + Check("aim up and the WEAPON ITSELF turns, not just the fist carrying it", ranged.WeaponFollowsAim)
             + Check("a creature's arrow leaves the CENTRE of its bow, not its chest", ranged.ArrowLeavesBowMiddle)
             + Check("every weapon the bench can hand a creature is drawn in its fist, tipped toward the ground, and a spear leaves the point", Check_every_bench_weapon_drawn_in_fist)
-            + Check("a THROWN SPEAR leaves the middle of the spear the running game drew (the point that spear in the air is drawn about)", Check_thrown_spear_leaves_drawn_middle)
+            + Check("a THROWN SPEAR leaves the middle of the spear the running game drew (the point that spear in the air is drawn about)", SpearThrowSelfTest.TheReleaseIsTheSpawn)
             + Check("a creature's weapon and its shot are folded with the very clip the body is", Check_weapon_and_shot_folded_with_body)
             + Check("a creature shooter fires from the muzzle, and one with no hands never fires at all", Check_creature_shooter_fires_from_muzzle)
             + Check("a big creature's gun stays a gun, never fires from past you, and never through a wall", held.GiantBarrelGuard)

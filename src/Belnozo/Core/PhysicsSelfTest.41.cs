@@ -445,7 +445,7 @@ public static partial class PhysicsSelfTest
         failures += Check("a joint really cuts a limb loose, and only that limb", CheckJointCutsOneLimb);
         failures += Check("a joint marked as a run claims exactly what it was dragged across", CheckJointRunClaimsDrag);
         failures += Check("an arm comes away whole: a joint marked on a thick arm is caught, and one just inside takes the arm beside it", CheckArmComesAwayWhole);
-        failures += Check("no shipped creature swings an arm with part of it left on the body", CheckShippedArmsSwingWhole);
+        failures += Check("no shipped creature swings an arm with part of it left on the body", ArmsKeepTheirLength);
         failures += Check("a built-in creature spawns from the design the forge edits", WildBruteWearsItsEditedDesign);
         failures += Check("a peaceful creature never starts a fight, and an NPC never can", PeacefulDesignsStayArmed);
         failures += Check("a hostile NPC keeps its teeth, and a peaceful one never grows any", VillagersDisarmedEnemiesNot);

@@ -26,9 +26,16 @@ namespace Belnozo.Core
                         Name = "weapon bench", Bench = BenchKind.Weapon, Training = Trainings.For(ForgeWeaponKind.Sword),
                         Drawn = item => item.Forge != null, Blocks = item => item.Forge?.Cells.Count ?? 0,
                         ReloadMine = () => forge.ReloadMine(),
-                        StartNew = () => forge.StartNew(), EditDesign = item => forge.EditDesign(item),
-                        OnBench = () => forge.CellCount(), Lay = n => forge.LayBlocksForChecks(n),
-                        Recount = () => forge.RecountForChecks(),
+                        StartNew = () => forge.StartDesignForChecks(ForgeWeaponKind.Sword), EditDesign = item => forge.EditDesign(item),
+                        OnBench = () => forge.DesignForChecks?.FilledCells().Count() ?? 0,
+                        Lay = n =>
+                        {
+                            if (forge.DesignForChecks is not { } design) return 0;
+                            int before = design.FilledCells().Count();
+                            Fill(design, ForgeMaterial.Wood, n);
+                            return design.FilledCells().Count() - before;
+                        },
+                        Recount = () => BenchSession.Tally(forge.DesignForChecks?.FilledCells().Select(c => c.Material) ?? []),
                         Pick = (carried, finds) => forge.PickForChecks(carried, finds),
                         Craft = () => forge.CraftForChecks(), SaveWork = () => forge.TrySaveWork(),
                         Finished = saved => forge.ForgeCompleted += saved,
@@ -42,9 +49,10 @@ namespace Belnozo.Core
                         Name = "armour bench", Bench = BenchKind.Armour, Training = Trainings.For(ArmourPieceKind.Helmet),
                         Drawn = item => item.ArmourForge != null, Blocks = item => item.ArmourForge?.Cells.Count ?? 0,
                         ReloadMine = () => forge.ReloadMine(),
-                        StartNew = () => forge.StartNew(), EditDesign = item => forge.EditDesign(item),
-                        OnBench = () => forge.CellCount(), Lay = n => forge.LayBlocksForChecks(n),
-                        Recount = () => forge.RecountForChecks(),
+                        StartNew = () => forge.StartDesignForChecks(ArmourPieceKind.Helmet), EditDesign = item => forge.EditDesign(item),
+                        OnBench = () => forge.DesignForChecks?.BlockCount() ?? 0,
+                        Lay = n => forge.DesignForChecks is { } design ? LayOnInnerShell(design, n) : 0,
+                        Recount = () => BenchSession.Tally(forge.DesignForChecks?.FilledCells().Select(c => c.material) ?? []),
                         Pick = (carried, finds) => forge.PickForChecks(carried, finds),
                         Craft = () => forge.CraftForChecks(), SaveWork = () => forge.TrySaveWork(),
                         Finished = saved => forge.ForgeCompleted += saved,
@@ -169,7 +177,7 @@ namespace Belnozo.Core
                 // Settle decides whether the craft finished at all; a null result from here means
                 // no bill was paid and no piece arrived, so every later comparison is skipped
                 // rather than read as zero.
-                bool arrived = BenchSession.Settle(player);
+                bool arrived = BenchSession.Ledger.Spend(player);
                 settled = arrived;
                 // The bench's cell count after settling stands for the wood the player felt taken;
                 // it is compared with the blocks laid before the craft, so a new design of 6

@@ -291,7 +291,7 @@ public static partial class PhysicsSelfTest
         // course, and a walk behind the parapet ---
         failed += Check("a drawn wall is built out of the delivered kit: plinth, body, string course, and a walk behind the parapet", () =>
         {
-            var (wall, at, ground) = MeasureVillageWall(false, null);
+            var (wall, at, ground) = StraightWall(false, null);
             if (wall.ColumnCount < 81)
             {
                 Console.WriteLine($"    an 81-cell wall stands on {wall.ColumnCount} columns");
@@ -358,14 +358,15 @@ public static partial class PhysicsSelfTest
         // --- THE CURTAIN'S MERLONS: a CRENELLATED PARAPET, one period across every seam ---
         failed += Check("the curtain's merlons keep one period across every seam, and they face out of the village", () =>
         {
-            var (_, at, ground) = MeasureVillageWall(false, null);
+            var (_, at, ground) = StraightWall(false, null);
+            var rows = new cvq { Ground = ground, At = at };
 
             // How high the parapet tops out at each cell, above the curtain's base.
             var top = new Dictionary<int, int>();
             for (int x = -27; x <= -9; x++)
             {
                 int surface = CurtainBase(at, ground, x);
-                int parapetTop = ColumnTop(at, ground, x, -31);
+                int parapetTop = HighestSolid(x, -31, ref rows);
                 if (surface == int.MinValue || parapetTop == int.MinValue)
                 { Console.WriteLine($"    no curtain at all at ({x},{-31})"); return false; }
 
@@ -404,11 +405,11 @@ public static partial class PhysicsSelfTest
                 int surface = CurtainBase(at, ground, x);
                 // The village-side row, z = -29, must never rise past the deck plus two (8 above
                 // the base), so the merlons can only be on the field side at z = -31.
-                if (ColumnTop(at, ground, x, -29) > surface + 6 + 2)
-                { Console.WriteLine($"    the village side at {x} tops out {ColumnTop(at, ground, x, -29) - surface} courses up: " +
+                if (HighestSolid(x, -29, ref rows) > surface + 6 + 2)
+                { Console.WriteLine($"    the village side at {x} tops out {HighestSolid(x, -29, ref rows) - surface} courses up: " +
                     $"this wall is crenellated on the wrong side"); return false; }
 
-                if (ColumnTop(at, ground, x, -31) > surface + 6 + 2) merlons++;
+                if (HighestSolid(x, -31, ref rows) > surface + 6 + 2) merlons++;
             }
             if (merlons < 8)
             { Console.WriteLine($"    only {merlons} of {top.Count} cells stand a merlon over the field"); return false; }
@@ -422,7 +423,7 @@ public static partial class PhysicsSelfTest
         // the walk carried over it and its own towers above ---
         failed += Check("a gateway is a whole gatehouse: an arch to ride through, standing open in a town (\"if the town is a walled town the gates need to be open\"), and the walk carried over", () =>
         {
-            var (_, at, ground) = MeasureVillageWall(false, null);
+            var (_, at, ground) = StraightWall(false, null);
             var kit = BuildStyle.ForBiome(Biome.Plains);
 
             // The gatehouse's foundation: the first course of stone at the marked gate.
@@ -463,7 +464,7 @@ public static partial class PhysicsSelfTest
             // gatehouse hangs a door one course up in its arch, unlike the open village gate
             // checked above.
             for (int x = -40; x <= GroundY; x++) line.Add((x, -30));
-            var (_, gateAt, _) = MeasureDrawnWall(line, [(0, -30)], false, null, false);
+            var (_, gateAt, _) = WallProbe(line, [(0, -30)], false, null, false);
             if (gateAt(0, foundation + 1, -30) != BlockType.Door)
             {
                 Console.WriteLine($"    a point of interest's gatehouse hangs no gate: {gateAt(0, foundation + 1, -30)} in its arch");
@@ -520,12 +521,12 @@ public static partial class PhysicsSelfTest
         // --- A TOWER STANDS OVER THE CURTAIN, and the curtain butts it with no daylight between them ---
         failed += Check("a tower stands over the curtain, and the curtain butts it with no daylight between them", () =>
         {
-            if (!TowerStandsUpAndButts("flat ground", null))
+            if (!TowerMeetsCurtain("flat ground", null))
                 return false;
 
             // The second run raises the ground one voxel under x 13 to 19, so the tower and the
             // curtain butt at different base heights.
-            return TowerStandsUpAndButts("a one-voxel step under the tower",
+            return TowerMeetsCurtain("a one-voxel step under the tower",
                 (x, _) => x >= 13 && x <= 19 ? 65 : 64);
         });
 
@@ -533,20 +534,21 @@ public static partial class PhysicsSelfTest
         // opened at its head ---
         failed += Check("the wall-walk can be climbed: a stair beside the gate, a course a step, and the kerb opened at its head", () =>
         {
-            var (_, at, ground) = MeasureVillageWall(false, null);
+            var (_, at, ground) = StraightWall(false, null);
+            var heads = new cvs { Ground = ground, At = at };
 
             int x0 = -8;
             // The stair head is the flight's first cell, x0 - 6, on the village side at z = -27.
             // Each of the seven cells after it must top out exactly one course lower than the one
             // before.
-            int tread = StairTop(at, ground, x0 - 7 + 1, -27);
+            int tread = WallHead(x0 - 7 + 1, -27, ref heads);
 
             // The stair goes down a course a step from its head.
             int steps = 0;
             for (int i = 0; i < 7; i++)
             {
                 int expect = tread - i;
-                int rises = StairTop(at, ground, x0 - 7 + 1 + i, -27);
+                int rises = WallHead(x0 - 7 + 1 + i, -27, ref heads);
                 if (rises != expect)
                 {
                     Console.WriteLine($"    the step at {x0 - 7 + 1 + i} tops out at {rises}, " +
@@ -587,7 +589,7 @@ public static partial class PhysicsSelfTest
         {
             var cells = new List<(int X, int Z)>();
             for (int i = 0; i < GroundY; i++) cells.Add((-20 + i, -44 + i));
-            var (wall, at, ground) = MeasureDrawnWall(cells, [], false, null, true);
+            var (wall, at, ground) = WallProbe(cells, [], false, null, true);
 
             // Flood four ways from the first cell over the wall's walkable cells.
             var reached = new HashSet<(int X, int Z)> { cells[0] };
@@ -620,8 +622,8 @@ public static partial class PhysicsSelfTest
         // --- A RUINED WALL: broken, mossed over, its towers snapped and its gate standing open ---
         failed += Check("a wall can be a RUIN: breached, mossed over, its towers snapped and its gate standing open", () =>
         {
-            var (kept, keptAt, ground) = MeasureVillageWall(false, null);
-            var (ruined, ruinAt, _) = MeasureVillageWall(true, null);
+            var (kept, keptAt, ground) = StraightWall(false, null);
+            var (ruined, ruinAt, _) = StraightWall(true, null);
 
             // The ruin is breached in places; the kept wall nowhere.
             int breached = 0, keptBreached = 0;
@@ -711,8 +713,8 @@ public static partial class PhysicsSelfTest
         {
             // Two builds with the same inputs must match voxel for voxel, so the ruin's breaks and
             // moss must come only from those inputs.
-            var (wallA, atA, groundA) = MeasureVillageWall(true, null);
-            var (wallB, atB, _) = MeasureVillageWall(true, null);
+            var (wallA, atA, groundA) = StraightWall(true, null);
+            var (wallB, atB, _) = StraightWall(true, null);
             if (wallA.PieceCount != wallB.PieceCount || wallA.ColumnCount != wallB.ColumnCount)
             {
                 Console.WriteLine($"    one build laid {wallA.PieceCount} pieces on {wallA.ColumnCount} columns " +
@@ -747,20 +749,21 @@ public static partial class PhysicsSelfTest
             // The bench is disposed by hand rather than by `using`, because it is released before
             // the two larger benches are built.
             var measure = new EditorBench(new SettlementLayout { Name = "The Well" });
-            int bare = EditorQuads(new SettlementLayout { Name = "The Well" }, measure);
+            var outer = new cvv { measure = measure };
+            int bare = PlaneQuads(new SettlementLayout { Name = "The Well" }, ref outer);
 
             // What one building of each kind in the library costs on its own.
-            var costs = new List<(string Structure, int Quads)>();
+            var costs = outer.costs = new List<(string Structure, int Quads)>();
             // Each structure's cost is its frame minus an empty layout's, taken in ordinal order
             // so that ties between equal costs come out the same on every run.
             foreach (var structure in StructureLibrary.All.Keys.Where(n => n != "well")
                 .OrderBy(n => n, StringComparer.Ordinal))
             {
-                int cost = EditorQuads(new SettlementLayout
+                int cost = PlaneQuads(new SettlementLayout
                 {
                     Name = "One",
                     Buildings = { new SettlementLayoutBuilding { Structure = structure, X = 0, Z = 60 } },
-                }, measure) - bare;
+                }, ref outer) - bare;
                 if (cost > 0) costs.Add((structure, cost));
             }
             if (costs.Count == 0)
@@ -769,7 +772,7 @@ public static partial class PhysicsSelfTest
                 return false;
             }
 
-            int cover = EditorQuads(GroundCoverLikeTheirs(), measure) - bare;
+            int cover = PlaneQuads(GroundCoverLikeTheirs(), ref outer) - bare;
 
             // What the plane leaves for buildings once their ground cover is drawn.
             int headroom = SettlementForgeScreen.PlaneBudget - cover - bare;
@@ -781,7 +784,7 @@ public static partial class PhysicsSelfTest
                 return false;
             }
 
-            var full = new EditorBench(AtCap(88000, costs));
+            var full = new EditorBench(WorstLayout(88000, ref outer));
             int frame = full.Frame();
             int quads = full.Forge.PlaneQuadsLastFrame;
             int boxed = full.Forge.MassedLastFrame;
@@ -807,14 +810,14 @@ public static partial class PhysicsSelfTest
             // Room for one of the largest kind is held back, so that the packing stops one largest
             // building short of the headroom.
             int budget = headroom - largest.Quads;
-            var packed = GroundCoverLikeTheirs();
+            var packed = outer.packed = GroundCoverLikeTheirs();
             int spent = 0;
             foreach (var (structure, cost) in byCost)
                 for (; spent + cost <= budget && packed.Buildings.Count < 200; spent += cost)
-                    Pack(packed, structure);
+                    Pack(structure, ref outer);
             int gap = budget - spent;
             for (int i = 0; i < GroundY; i++)
-                Pack(packed, largest.Structure);
+                Pack(largest.Structure, ref outer);
             // A gap of 600 or more would mean the extra largest buildings could still fit in full,
             // so the overflow would not force any boxes.
             if (gap >= 600)
@@ -959,5 +962,98 @@ public static partial class PhysicsSelfTest
         });
 
         return failed;
+    }
+
+    /// <summary>Adds every cell of a straight line from one point to another, both ends included.</summary>
+    private static void DrawLine(List<(int X, int Z)> cells, int x0, int z0, int x1, int z1)
+    {
+        int dx = Math.Abs(x1 - x0), dz = -Math.Abs(z1 - z0);
+        int sx = x0 < x1 ? 1 : -1, sz = z0 < z1 ? 1 : -1;
+        int err = dx + dz;
+        while (true)
+        {
+            cells.Add((x0, z0));
+            if (x0 == x1 && z0 == z1) return;
+            int e2 = 2 * err;
+            if (e2 >= dz) { err += dz; x0 += sx; }
+            if (e2 <= dx) { err += dx; z0 += sz; }
+        }
+    }
+
+    /// <summary>Where a cell stands along a run, or -1 when the run does not hold it.</summary>
+    private static int RunIndex(IReadOnlyList<(int X, int Z)> run, (int X, int Z) cell)
+    {
+        for (int i = 0; i < run.Count; i++)
+            if (run[i] == cell) return i;
+        return -1;
+    }
+
+    /// <summary>
+    /// How many cells along the run a cell stands from a run index, negative before it. A run
+    /// whose ends touch is a ring, and is walked round whichever way is shorter.
+    /// </summary>
+    private static int StepsFrom(IReadOnlyList<(int X, int Z)> run, (int X, int Z) cell, int from)
+    {
+        int at = RunIndex(run, cell);
+        if (at < 0 || from < 0) return int.MinValue;
+        int steps = at - from;
+        bool ring = run.Count > 2 && Math.Max(Math.Abs(run[0].X - run[^1].X), Math.Abs(run[0].Z - run[^1].Z)) <= 1;
+        if (ring && Math.Abs(steps) > run.Count / 2) steps -= Math.Sign(steps) * run.Count;
+        return steps;
+    }
+
+    /// <summary>Whether a tower stands within the gatehouse's reach of the gate at run index gate.</summary>
+    private static bool BesideGate(IReadOnlyList<(int X, int Z)> run, (int X, int Z) tower, int gate) =>
+        StepsFrom(run, tower, gate) is int steps && steps != int.MinValue && Math.Abs(steps) <= VillageWall.GatehouseReach;
+
+    /// <summary>Whether a tower stands before the gate at run index gate, walking the run.</summary>
+    private static bool StandsBefore(IReadOnlyList<(int X, int Z)> run, (int X, int Z) tower, int gate) =>
+        StepsFrom(run, tower, gate) is int steps && steps != int.MinValue && steps < 0;
+
+    /// <summary>Whether a tower stands after the gate at run index gate, walking the run.</summary>
+    private static bool StandsAfter(IReadOnlyList<(int X, int Z)> run, (int X, int Z) tower, int gate) =>
+        StepsFrom(run, tower, gate) > 0;
+
+    /// <summary>
+    /// The course a wall column stands from: the first over its footing, found by climbing from
+    /// below the footing to the column's lowest block. int.MinValue when nothing stands there.
+    /// </summary>
+    private static int WallBase(Func<int, int, int, BlockType> at, Func<int, int, int> ground, int x, int z)
+    {
+        for (int y = ground(x, z) - 2 * VillageWall.Footing; y <= ground(x, z) + VillageWall.Height; y++)
+            if (at(x, y, z) != BlockType.Air) return y + VillageWall.Footing;
+        return int.MinValue;
+    }
+
+    /// <summary>The course the curtain stands from at a cell of its field-side row.</summary>
+    private static int CurtainBase(Func<int, int, int, BlockType> at, Func<int, int, int> ground, int x) =>
+        WallBase(at, ground, x, -31);
+
+    /// <summary>
+    /// The highest block a column stands to, up to a tower's top, or int.MinValue when nothing
+    /// stands over the plinth and the one course a breach leaves on it.
+    /// </summary>
+    private static int CrownOf(Func<int, int, int, BlockType> at, Func<int, int, int> ground, int x, int z)
+    {
+        for (int y = ground(x, z) + VillageWall.Height + VillageWall.TowerRise; y > ground(x, z) + 2; y--)
+            if (at(x, y, z) != BlockType.Air) return y;
+        return int.MinValue;
+    }
+
+    /// <summary>Whether the wall's walk runs over a column: its deck course stands solid.</summary>
+    private static bool Open(Func<int, int, int, BlockType> at, Func<int, int, int> ground, int x, int z) =>
+        at(x, ground(x, z) + VillageWall.Deck, z) != BlockType.Air;
+
+    /// <summary>Takes the plane an edit left as the next step to undo, or fails when it changed nothing.</summary>
+    private static bool Placed(EditorBench bench, List<(string Label, string Plane)> prints, string label)
+    {
+        string plane = bench.Print;
+        if (plane == prints[^1].Plane)
+        {
+            Console.WriteLine($"    FLOOR: {label} changed nothing on the plane");
+            return false;
+        }
+        prints.Add((label, plane));
+        return true;
     }
 }

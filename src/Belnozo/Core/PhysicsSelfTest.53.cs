@@ -42,13 +42,13 @@ public static partial class PhysicsSelfTest
             () =>
             {
                 // The swimmer starts out deep, past where the bed rises towards the shore.
-                var beach = new Beach(deepFrom: 44, claw: 6, corner: 3);
+                var beach = new Beach(surfaceY: 44, shoreX: 6, rises: 3);
                 var player = new Player { Position = new Vector3(0.5f, 41.5f, 0.5f) };
                 Swim(player, beach, 2f, false, false, false);
                 bool liesDownOutDeep = player.SwimsFlat && player.SwimBlend >= 1f;
                 // Six seconds of holding swim carries her past x 14, onto bed shallow enough that
                 // she has to stand back up.
-                Swim(player, beach, 6f, holdSwim: true, false, false);
+                Swim(player, beach, 6f, ahead: true, false, false);
                 Console.WriteLine($"    lay down out deep: {liesDownOutDeep}; at x {player.Position.X:F1}: feet {player.WaterDepth:F2} under, lying {player.SwimBlend:F2}");
                 // Reaching past x 14 shows that she really swam in, rather than standing up while
                 // still out deep.
@@ -61,7 +61,7 @@ public static partial class PhysicsSelfTest
                 // Three depths along x: open swimming, then a two-deep stretch, then one deep near
                 // the shore.
                 var shore = new Steps(44, (20, 42), (44, 43));
-                int metre = WorldScale.ToVoxels(1f);
+                float metre = WorldScale.ToVoxels(1f);
                 bool strokeSaysSo = true;
                 // Run once plain and once with Shift, so standing up never buys a burst of speed
                 // in either gait.
@@ -123,7 +123,7 @@ public static partial class PhysicsSelfTest
                 {
                     // Space is held every frame. A swimmer who stands up whenever her feet rise
                     // would flip back and forth here.
-                    player.Update(lake, 1f / 60f, Vector3.UnitX, jumpHeld: true, false, false, 0f);
+                    player.Update(lake, 1f / 60f, Vector3.UnitX, jump: true, false, false, 0f);
                     // Every change of the flat flag is counted, so even a single frame of standing
                     // fails the test.
                     if (player.SwimsFlat != lying) flips++;
@@ -231,7 +231,7 @@ public static partial class PhysicsSelfTest
                 {
                     // Steps are 1/30 s over 90 iterations, three seconds in all, enough to cover
                     // several full strokes.
-                    Swim(player, new Lake(70), 1f / 30f, holdSwim: true, false, false);
+                    Swim(player, new Lake(70), 1f / 30f, ahead: true, false, false);
 
                     // The hand's centre rides worked out of the posed arm: its joint, its hang
                     // under it and the sprite's shoulder/hand split.
@@ -356,9 +356,10 @@ public static partial class PhysicsSelfTest
                 // Wild spawns are suppressed so only the splash particles are counted.
                 var entities = new EntityManager(world, items, seed: 7, null) { SuppressWildSpawns = true };
 
-                var ruffle = Ripples(SwimStroke.SplashScale(0f, 0f), entities);
-                var stroke = Ripples(SwimStroke.SplashScale(1f, 0f), entities);
-                var kick = Ripples(SwimStroke.SplashScale(1f, 1f), entities);
+                var splashing = new cxd { entities = entities };
+                (float drops, float rise, float size) ruffle = Splash(SwimStroke.SplashScale(0f, 0f), ref splashing);
+                (float drops, float rise, float size) stroke = Splash(SwimStroke.SplashScale(1f, 0f), ref splashing);
+                (float drops, float rise, float size) kick = Splash(SwimStroke.SplashScale(1f, 1f), ref splashing);
                 Console.WriteLine($"    drift {ruffle.drops:F1} drops rising {ruffle.rise:F2}, size {ruffle.size:F3}; swim {stroke.drops:F1}, {stroke.rise:F2}, {stroke.size:F3}; " +
                     $"Shift {kick.drops:F1}, {kick.rise:F2}, {kick.size:F3}");
                 // All three splash measures must rise strictly from drift to swim to Shift kick.
@@ -377,7 +378,7 @@ public static partial class PhysicsSelfTest
 
                 // The swimmer comes about, swimming back the way she came.
                 for (int i = 0; i < 180; i++)
-                    player.Update(lake, 1f / 60f, -Vector3.UnitX, false, backpedal: true, false, 0f);
+                    player.Update(lake, 1f / 60f, -Vector3.UnitX, false, sprintHeld: true, false, 0f);
                 float metre = WorldScale.ToVoxels(1f);
                 float backwards = (startX - player.Position.X) / metre / 3f;
                 // IEEERemainder folds the angle into [-π, π], so an angle like 2π-0.05 reads as
@@ -417,4 +418,11 @@ public static partial class PhysicsSelfTest
 
         return failures;
     }
+
+    /// <summary>
+    /// The pace over one timed stretch of x, in metres a second: its length over the time from
+    /// entering it to leaving it. 0 when the swimmer never crossed it.
+    /// </summary>
+    private static float MetresPerSecond((float min, float max) stretch, float entered, float left, float metre) =>
+        left > entered ? (stretch.max - stretch.min) / metre / (left - entered) : 0f;
 }

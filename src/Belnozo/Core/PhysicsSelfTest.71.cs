@@ -441,4 +441,107 @@ public static partial class PhysicsSelfTest
             }
         }
     }
+
+    /// <summary>The locals of <see cref="FightChecks.WideGrowthStopsAtNeighbour"/>: the fixture's rooms, the boss room being grown, and the size its growth was refused at.</summary>
+    private sealed class dbt
+    {
+        public List<DungeonRoomBlueprint> rooms;
+        public DungeonRoomBlueprint boss;
+        public DungeonRoomBlueprint overgrown;
+
+        /// <summary>Each room reference as the fixture holds it, the boss room at its kept size.</summary>
+        internal DungeonRoomBlueprint arfs(DungeonRoomRef r) => rooms.FirstOrDefault(x => x.Id == r.Ref);
+
+        /// <summary>The same, with the boss room at the size its growth was refused at.</summary>
+        internal DungeonRoomBlueprint arft(DungeonRoomRef r) => r.Ref == boss.Id ? overgrown : arfs(r);
+    }
+
+    /// <summary>The locals of <see cref="FightChecks.SealAloneAndWithPartner"/>: the rig of the case last run, closed by the caller.</summary>
+    private sealed class czs
+    {
+        public FightRig rig;
+
+        /// <summary>
+        /// One case: a fighter on the boss room's threshold, inside the fight, with stone filling
+        /// the way in. Alone, the last fighter is left where they stand and that doorway waits
+        /// for them; with a partner at the boss, they may be put out into the corridor, and the
+        /// doors shut behind the partner.
+        /// </summary>
+        internal bool arbs(string label, bool partner, int site)
+        {
+            CloseRigs(rig);
+            var fixture = FightFixture("open", null);
+            rig = FightRigFor(fixture.Item1, fixture.Item2, site);
+            var feature = rig.Feature;
+            var slab = SlabTowards(feature, 1, 0);
+            var other = new Player();
+            IReadOnlyList<Player> players = partner ? [rig.Player, other] : [rig.Player];
+            rig.Keeper.Enter(feature, rig.Player);
+            other.TeleportTo(rig.Player.Position);
+            FightTicks(rig, 1, null, players);
+            if (partner) WalkToBossCentre(rig, other);
+            rig.Player.TeleportTo(AcrossSlab(slab, 0.3f));
+            FightTicks(rig, 1, null, players);
+            if (LiveBosses(rig).Count != 1)
+            {
+                Console.WriteLine($"    FLOOR ({label}): walking in did not stage one boss");
+                return false;
+            }
+
+            // On the corridor side of the layer but inside the fight box, with the spot a nudge
+            // inward would put the body filled with stone.
+            var threshold = AcrossSlab(slab, -0.8f);
+            rig.Player.TeleportTo(threshold);
+            var wayIn = BodyCells(AcrossSlab(slab, Player.Width * 0.5f + 0.1f), Player.Width, Player.Height);
+            rig.World.SetBlocks(wayIn.Select(c => (c.Item1, c.Item2, c.Item3, BlockType.Stone)));
+            if (!feature.InFightBox(1, threshold.X, threshold.Y, threshold.Z)
+                || !DungeonKeeper.Touches(slab, threshold, Player.Width, Player.Height)
+                || CountOverride(rig, wayIn, BlockType.Stone) != wayIn.Count)
+            {
+                Console.WriteLine($"    FLOOR ({label}): the player is not on the threshold, or the way in is not stone");
+                return false;
+            }
+            FightTicks(rig, Ticks(0.6f) + 2, null, players);
+
+            var feet = rig.Player.Position;
+            var inFight = feature.InFightBox(1, feet.X, feet.Y, feet.Z);
+            var onThreshold = DungeonKeeper.Touches(slab, feet, Player.Width, Player.Height);
+            var shut = rig.Keeper.IsSealed(1);
+            Console.WriteLine($"    {label}: after 0.6 s the threshold player is {(inFight ? "in" : "out of")} the fight, "
+                + $"on the threshold {onThreshold}, {Vector3.Distance(feet, threshold):0.00} from where they stood; sealed {shut}");
+            return partner
+                ? !inFight && !onThreshold && shut
+                : inFight && onThreshold && !shut && Vector3.Distance(feet, threshold) < 0.01f;
+        }
+    }
+
+    /// <summary>The locals of <see cref="FightChecks.ClearAllRuleKeepsLayerShut"/> that its finally reads: the rig.</summary>
+    private sealed class czu
+    {
+        public FightRig rig;
+
+        /// <summary>Whether a cell is anything but the bare stamped dark plank.</summary>
+        internal bool arby((int, int, int) c) => OverrideOf(rig, c).HasValue || StampAt(rig, c) != BlockType.DarkPlank;
+    }
+
+    /// <summary>The rest of its locals: the A-B doorway, room A's layer on it, and the ticks that layer read open.</summary>
+    private sealed class czv
+    {
+        public czu arcb;
+        public int ab;
+        public List<(int, int, int)> abSlab;
+        public int open;
+
+        /// <summary>Whether a seal slab stands on the A-B doorway.</summary>
+        internal bool arcc(DungeonFeature.SealSlab s) => s.Door == ab;
+
+        /// <summary>Counts this tick when any cell of A's layer on that doorway reads open.</summary>
+        internal void arcd()
+        {
+            if (abSlab.Any(c => DoorAt(arcb.rig, c) == BlockType.Air)) open++;
+        }
+
+        /// <summary>The same count, for the ticks after the rule fired.</summary>
+        internal void arce() => arcd();
+    }
 }

@@ -413,4 +413,25 @@ public static partial class PhysicsSelfTest
             finally { CloseRigs(rig); }
         }
     }
+
+    /// <summary>
+    /// The fight fixture with a boss room whose boss names no creature the library holds, so it
+    /// never resolves, and a brute standing in the vault past it, so walking into the vault
+    /// still starts a fight there.
+    /// </summary>
+    private static (DungeonBlueprint, List<DungeonRoomBlueprint>) UnresolvedBossFixture()
+    {
+        var (bp, rooms) = FightFixture("open", ["no_such_creature"]);
+        bp.Bosses.Add(new DungeonBoss { Room = 2, Mob = "brute", SizeMultiplier = 1f });
+        return (bp, rooms);
+    }
+
+    /// <summary>Kills a boss and ticks the fight once; whether that kill was paid for, as the mob-killed event records it.</summary>
+    private static bool TryKillAndBeat(Mob boss, ref FightRig rig, ref List<Mob> paidFor)
+    {
+        int before = paidFor.Count;
+        KillMob(boss);
+        FightTicks(rig, 1);
+        return paidFor.Skip(before).Contains(boss);
+    }
 }

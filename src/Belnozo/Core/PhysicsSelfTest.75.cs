@@ -186,9 +186,8 @@ public static partial class PhysicsSelfTest
                 var cellSet = cells.ToHashSet();
                 int OpenCells(FightRig on) => CountOverride(on, cells, BlockType.Air);
                 int DarkCells(FightRig on) => cells.Count(c => on.Feature.At(c.Item1, c.Item2, c.Item3) != BlockType.Air);
-                // An override row holds x, y, z, then the block type byte. Any DarkPlank row on a
-                // hatch cell means a sealing plank was written to disk.
-                int PlankOnDisk(SaveData save) => save.Overrides.Count(o => o[3] == (byte)BlockType.DarkPlank && cellSet.Contains((o[0], o[1], o[2])));
+                // Any DarkPlank block saved on a hatch cell means a sealing plank was written to disk.
+                int PlankOnDisk(SaveData save) => save.Blocks.Count(o => o.Block == BlockType.DarkPlank && cellSet.Contains((o.X, o.Y, o.Z)));
                 SaveData? SaveAndRead(FightRig from, string tag) => SaveLikeGame(from, Path.Combine(library, $"{mode}-{tag}"));
 
                 Vector3 standing = new((hatch.X0 + hatch.X1 + 1) * 0.5f, hatch.Y0 + 1.001f, (hatch.Z0 + hatch.Z1 + 1) * 0.5f);

@@ -628,4 +628,177 @@ public static partial class PhysicsSelfTest
             return true;
         }
     }
+
+    /// <summary>The locals of <see cref="ckf.anlu"/>'s bench half: the dungeon bench drawn headless, the open dungeon, its spawner and boss cards, and the spawner card's attack row.</summary>
+    private sealed class ddj
+    {
+        /// <summary>Where the cards are drawn for the presses.</summary>
+        private const float CardX = 100f, CardY = 100f, CardW = 360f;
+
+        public UiRenderer ui;
+        public Widgets widgets;
+        public DungeonForgeScreen forge;
+        public DungeonBlueprint open;
+        public DungeonSpawner spawner;
+        public DungeonBoss boss;
+        public (string Id, float X, float Y, float W, float H) attack;
+
+        /// <summary>A press <paramref name="along"/> across the spawner card's attack row; the pace the card then holds.</summary>
+        internal float? ario(float along)
+        {
+            ui.Begin(TalkWidth, TalkHeight);
+            widgets.BeginFrame(new System.Numerics.Vector2(-1f, -1f));
+            forge.DrawSpawnerCardForChecks(CardX, CardY, CardW, open, spawner);
+            widgets.Click(new System.Numerics.Vector2(CardX + attack.X + along, CardY + attack.Y + attack.H * 0.5f), false);
+            return spawner.Override.AttackInterval;
+        }
+
+        /// <summary>
+        /// A press <paramref name="along"/> the boss card's attack row, counted from two past the
+        /// row's control column (the stepper's "-" spans 10 to 24 of it, its "+" 88 to 102); the
+        /// pace the boss card then holds.
+        /// </summary>
+        internal float? ariq(float along)
+        {
+            ui.Begin(TalkWidth, TalkHeight);
+            widgets.BeginFrame(new System.Numerics.Vector2(-1f, -1f));
+            forge.DrawBossForChecks(CardX, CardY, GmTools.FormRowW, open);
+            widgets.Click(new System.Numerics.Vector2(CardX + GmTools.LabelCol + 2f + along, forge.BossAttackRowForChecks + 4f + 7f), false);
+            return boss.Override.AttackInterval;
+        }
+    }
+
+    /// <summary>The notes <see cref="ckf.angw"/>'s two runs share: each run's report line, in order.</summary>
+    private struct dbl
+    {
+        public List<string> said;
+    }
+
+    /// <summary>
+    /// One summoner calls its kin in an instanced dungeon whose card tier is away from the
+    /// ground's: a maid fighting at the player's side, or the dungeon's own boss. Each kin must
+    /// be born at its summoner's tier, ring trim and stars, not at the ground's. The report goes
+    /// on <paramref name="notes"/>.
+    /// </summary>
+    private static bool mtz(bool maid, ref dbl notes)
+    {
+        string who = maid ? "a maid" : "an enemy boss";
+        FightRig? rig = null;
+        try
+        {
+            // The summon cast needs its clip.
+            AnimationLibrary.Load(Path.Combine(Paths.ContentRoot, "animations"), null);
+            int site = maid ? 16900 : 16950;
+            var (blueprint, rooms) = FightFixture("open", null);
+            blueprint.Tier = Belnozo.World.WorldRings.TierAt(site, site) >= 4 ? 1 : 5;
+            // A card boost, so the boss wears a star its kin can inherit.
+            blueprint.Bosses[0].Override.HealthPoints = 5000f;
+            rig = FightRigOver(new Belnozo.World.Features.DungeonFeature(blueprint, AssembleFight(blueprint, rooms), site, site, 120, true));
+            Mob summoner;
+            if (maid)
+            {
+                rig.Keeper.Enter(rig.Feature, rig.Player);
+                FightTicks(rig, 1, null, null);
+                MobDatabase library = new MobDatabase(rig.Dir);
+                library.Load();
+                if (library.Find("brute") is not { } design)
+                {
+                    Console.WriteLine("    FLOOR: no brute design to make the maid from");
+                    return false;
+                }
+                MobKind kind = new MobStatOverride { HealthPoints = 5000f }.Place(design, null, out _);
+                summoner = new Mob(kind, RoomPoint(rig.Feature, 0, 5.5f, 0f, 5.5f), rig.Feature.Tier, new Random(4), rig.Feature.MobScales) { Ally = true };
+                rig.Entities.AddMobForChecks(summoner);
+            }
+            else
+            {
+                if (!ShutInBossRoom(rig)) return false;
+                summoner = LiveBosses(rig).Single();
+            }
+
+            int x = (int)MathF.Floor(summoner.Feet.X), z = (int)MathF.Floor(summoner.Feet.Z);
+            int groundTier = rig.Entities.TierFor(x, z);
+            var groundTrim = Belnozo.World.WorldRings.MobScalesAt(x, z);
+            int stars = MobBoosts.Stars(summoner.Kind.Boosts);
+            if (summoner.Tier == groundTier || summoner.RingScales == groundTrim || stars == 0)
+            {
+                Console.WriteLine($"    FLOOR: {who} stands at tier {summoner.Tier}, trim {summoner.RingScales}, on tier {groundTier} ground trimmed {groundTrim}, wearing {stars} stars");
+                return false;
+            }
+            if (!SpecialMoves.TryStart(summoner, MobSpecialAttack.SummonKin, rig.Player))
+            {
+                Console.WriteLine($"    FLOOR: {who} has no summon clip to cast");
+                return false;
+            }
+            var kin = new List<Mob>();
+            for (int frame = 0; frame < 240 && kin.Count < 2; frame++)
+            {
+                rig.Entities.Update(1f / 60f, rig.Player);
+                rig.Keeper.Update(1f / 60f, rig.Player);
+                kin = rig.Entities.Mobs.Where(m => m.Summoned && m.IsAlive && ReferenceEquals(m.SummonedBy, summoner)).ToList();
+            }
+            if (kin.Count == 0)
+            {
+                Console.WriteLine($"    FLOOR: {who}'s cast called no kin");
+                return false;
+            }
+            notes.said.Add($"{who} at tier {summoner.Tier}, trim {summoner.RingScales}, {stars} stars, on tier {groundTier} ground: its {kin.Count} kin "
+                + string.Join(", ", kin.Select(m => $"tier {m.Tier}, trim {m.RingScales}, {MobBoosts.Stars(m.Kind.Boosts)} stars")));
+            return kin.All(m => m.Tier == summoner.Tier && m.RingScales == summoner.RingScales && MobBoosts.Stars(m.Kind.Boosts) == stars);
+        }
+        finally
+        {
+            CloseRigs(rig);
+        }
+    }
+
+    /// <summary>
+    /// A creature of the boss room's own calls its kin, then the player loses the fight, with the
+    /// caller standing or fallen first: whether the kin went with the lost fight, and the report
+    /// line. Null, with the reason written, when the fight could not be set up.
+    /// </summary>
+    private static (bool, string)? mua(bool callerFallen, int site)
+    {
+        string label = callerFallen ? "the caller fallen" : "the caller standing";
+        FightRig? rig = null;
+        try
+        {
+            var (blueprint, rooms) = FightFixture("open", null);
+            rooms[1].Markers.Add(new RoomMarker { Kind = "spawner", X = 3, Y = 1, Z = 3 });
+            blueprint.Spawners.Add(new DungeonSpawner { Room = 1, Marker = rooms[1].MarkersOf("spawner").Count() - 1, Mob = "brute", Count = 1 });
+            rig = FightRigFor(blueprint, rooms, site);
+            if (!ShutInBossRoom(rig)) return null;
+            Mob? caller = rig.Entities.Mobs.FirstOrDefault(m => m.IsAlive && !m.IsBoss);
+            if (caller == null || !SpecialMoves.TryStart(caller, MobSpecialAttack.SummonKin, rig.Player))
+            {
+                Console.WriteLine($"    FLOOR ({label}): the boss room woke {(caller == null ? "no creature" : "a creature with no summon clip")}");
+                return null;
+            }
+            var kin = new List<Mob>();
+            for (int frame = 0; frame < 240 && kin.Count < 2; frame++)
+            {
+                rig.Entities.Update(1f / 60f, rig.Player);
+                rig.Keeper.Update(1f / 60f, rig.Player);
+                kin = rig.Entities.Mobs.Where(m => m.Summoned && m.IsAlive && ReferenceEquals(m.SummonedBy, caller)).ToList();
+            }
+            if (kin.Count == 0 || !rig.Keeper.IsSealed(1))
+            {
+                Console.WriteLine($"    FLOOR ({label}): the room's creature called {kin.Count} kin with the doors shut {rig.Keeper.IsSealed(1)}");
+                return null;
+            }
+            if (callerFallen)
+            {
+                KillMob(caller);
+                FightTicks(rig, 1, null, null);
+            }
+            KillPlayer(rig.Player);
+            FightTicks(rig, Ticks(0.3f), null, null);
+            int left = kin.Count(m => m.IsAlive && rig.Entities.Mobs.Contains(m));
+            return (left == 0, $"{label}: {kin.Count} kin called, {left} still standing 0.3 s after the player died");
+        }
+        finally
+        {
+            CloseRigs(rig);
+        }
+    }
 }

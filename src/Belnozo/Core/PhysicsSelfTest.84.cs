@@ -39,7 +39,7 @@ public static partial class PhysicsSelfTest
                                      && Belnozo.Items.RingGear.Allowed(b, int.MaxValue));
             if (floor == null)
             {
-                return Check("    FLOOR: no material is held back by the first ring - nothing to prove");
+                return Fail("    FLOOR: no material is held back by the first ring - nothing to prove");
             }
 
             // A made-up creature that drops the floor material half the time, so a drop table
@@ -52,12 +52,12 @@ public static partial class PhysicsSelfTest
             // known to be held back early.
             if (MapGoods.Drops([kind], 1, items).Contains(good))
             {
-                return Check("    " + floor.Id + " is promised in the first ring");
+                return Fail("    " + floor.Id + " is promised in the first ring");
             }
-            // The "||" turns a missing late-ring promise into a printed failure, since Check's
+            // The "||" turns a missing late-ring promise into a printed failure, since Fail's
             // result becomes the return value.
             return MapGoods.Drops([kind], int.MaxValue, items).Contains(good)
-                || Check("    " + floor.Id + " is never promised");
+                || Fail("    " + floor.Id + " is never promised");
         }
         internal bool SettlesOnFlatGround()
         {
@@ -201,8 +201,8 @@ public static partial class PhysicsSelfTest
             for (int i = 0; i < 4 * 60 && stepTick < 0; i++)
             {
                 float wasY = player.Position.Y;
-                player.Update(world, 1f / 60f, new Vector3(1f, 0f, 0f), sprintPressed: false,
-                    jumpPressed: false, crouchPressed: false);
+                player.Update(world, 1f / 60f, new Vector3(1f, 0f, 0f), sprintHeld: false,
+                    jump: false, dodge: false);
 
                 if (player.EyeLag < 0f)
                 {
@@ -247,8 +247,8 @@ public static partial class PhysicsSelfTest
             // most 40% of the rise may still be owed; for a 2-voxel rise that is 0.8.
             for (int tick = 1; tick <= 30; tick++)
             {
-                player.Update(world, 1f / 60f, new Vector3(1f, 0f, 0f), sprintPressed: false,
-                    jumpPressed: false, crouchPressed: false);
+                player.Update(world, 1f / 60f, new Vector3(1f, 0f, 0f), sprintHeld: false,
+                    jump: false, dodge: false);
 
                 if (player.EyeLag > before + 1e-4f)
                 {
@@ -429,8 +429,8 @@ public static partial class PhysicsSelfTest
             for (int i = 0; i < 60; i++)
             {
                 flyer.Facing += 2f / 60f;
-                flyer.Fly(1f / 60f, rideForward: false, rideBack: false, aloft: true,
-                    ridePitch: 0f, grounded: true);
+                flyer.Fly(1f / 60f, false, false, true,
+                    0f, true);
                 flyer.Advance(1f / 60f, 0f, 0f);
             }
             if (MathF.Abs(flyer.Bank) > 1e-4f)
@@ -445,8 +445,8 @@ public static partial class PhysicsSelfTest
             for (int i = 0; i < 60; i++)
             {
                 flyer.Facing += 2f / 60f;
-                flyer.Fly(1f / 60f, rideForward: true, rideBack: false, aloft: false,
-                    ridePitch: 0f, grounded: true);
+                flyer.Fly(1f / 60f, true, false, false,
+                    0f, true);
                 flyer.Advance(1f / 60f, 0f, 0f);
             }
             float banked = flyer.Bank;
@@ -466,8 +466,8 @@ public static partial class PhysicsSelfTest
             for (int i = 0; i < 60; i++)
             {
                 flyer.Facing -= 2f / 60f;
-                flyer.Fly(1f / 60f, rideForward: true, rideBack: false, aloft: false,
-                    ridePitch: 0f, grounded: true);
+                flyer.Fly(1f / 60f, true, false, false,
+                    0f, true);
                 flyer.Advance(1f / 60f, 0f, 0f);
             }
             if (flyer.Bank >= -0.05f)
@@ -478,8 +478,8 @@ public static partial class PhysicsSelfTest
 
             for (int i = 0; i < 3 * 60; i++)
             {
-                flyer.Fly(1f / 60f, rideForward: true, rideBack: false, aloft: false,
-                    ridePitch: 0f, grounded: true);
+                flyer.Fly(1f / 60f, true, false, false,
+                    0f, true);
                 flyer.Advance(1f / 60f, 0f, 0f);
             }
             if (MathF.Abs(flyer.Bank) > 0.02f)
@@ -562,10 +562,10 @@ public static partial class PhysicsSelfTest
                 }
 
                 var rigPose = Belnozo.Rendering.CharacterRig.PoseFor(
-                    new Belnozo.Rendering.CharacterState(Vector3.Zero, 0f, 0f, 1.2f, 1f)
+                    new Belnozo.Rendering.CharacterState(Vector3.Zero, 0f, 0f, 1.2f, 1f, false, 0f, default)
                     {
                         Ride = pose
-                    });
+                    }, false);
                 if (MathF.Abs(rigPose.LegLeft - rigPose.LegRight) > 1e-4f || MathF.Abs(rigPose.Bob) > 1e-4f)
                 {
                     System.Console.WriteLine($"    a {kind} rider was still walking: {rigPose.LegLeft:0.000}/{rigPose.LegRight:0.000}");
@@ -576,8 +576,8 @@ public static partial class PhysicsSelfTest
         }
         internal bool RidePosesHoldLegs()
         {
-            var walking = new Belnozo.Rendering.CharacterState(Vector3.Zero, 0f, 0f, 1.2f, 1f);
-            var afoot = Belnozo.Rendering.CharacterRig.PoseFor(walking);
+            var walking = new Belnozo.Rendering.CharacterState(Vector3.Zero, 0f, 0f, 1.2f, 1f, false, 0f, default);
+            var afoot = Belnozo.Rendering.CharacterRig.PoseFor(walking, false);
             // The walking pose must swing its legs to start with, or the still-leg checks after it
             // would prove nothing.
             if (MathF.Abs(afoot.LegLeft) < 0.05f)
@@ -589,7 +589,7 @@ public static partial class PhysicsSelfTest
             var onABalloon = Belnozo.Rendering.CharacterRig.PoseFor(walking with
             {
                 Ride = RidePose.Standing
-            });
+            }, false);
             if (MathF.Abs(onABalloon.LegLeft) > 1e-4f || MathF.Abs(onABalloon.LegRight) > 1e-4f
                 || MathF.Abs(onABalloon.Bob) > 1e-4f)
             {
@@ -600,7 +600,7 @@ public static partial class PhysicsSelfTest
             var seated = Belnozo.Rendering.CharacterRig.PoseFor(walking with
             {
                 Ride = RidePose.Seated
-            });
+            }, false);
             // A seated rider bends both legs the same, by more than 0.5. Pitching up (RidePitch
             // 0.4) must bend them further and tilt the torso forward.
             if (seated.LegLeft <= 0.5f || MathF.Abs(seated.LegLeft - seated.LegRight) > 1e-4f)
@@ -612,7 +612,7 @@ public static partial class PhysicsSelfTest
             var climbing = Belnozo.Rendering.CharacterRig.PoseFor(walking with
             {
                 Ride = RidePose.Seated, RidePitch = 0.4f
-            });
+            }, false);
             if (climbing.LegLeft <= seated.LegLeft || climbing.BodyPitch <= 0f)
             {
                 System.Console.WriteLine($"    a climbing rider sat level: legs {climbing.LegLeft:0.00}, torso {climbing.BodyPitch:0.00}");
@@ -666,8 +666,8 @@ public static partial class PhysicsSelfTest
                     int insideSteps = 0;
                     for (int tick = 0; tick < 4 * 60; tick++)
                     {
-                        player.Update(world, 1f / 60f, new Vector3(0f, 0f, c.forward), sprintPressed: false,
-                            jumpPressed: false, crouchPressed: false, moveYaw: c.facing);
+                        player.Update(world, 1f / 60f, new Vector3(0f, 0f, c.forward), sprintHeld: false,
+                            jump: false, dodge: false, viewYaw: c.facing);
                         if (InsideABlock(world, player.Position))
                         {
                             insideSteps++;
@@ -754,5 +754,80 @@ public static partial class PhysicsSelfTest
             var cell = design.At(centre, 4, Belnozo.Items.ForgeLayer.Middle);
             return cell is { IsCore: false } && cell.Value.Material == Belnozo.Items.ForgeMaterial.Iron;
         }
+    }
+
+    /// <summary>How far a player on flat ground, facing along +X, carries in one second of a push, with sprint held or not.</summary>
+    private static float DistanceCoveredIn(Vector3 wish, bool sprint)
+    {
+        var flat = new TestTerrain(int.MaxValue, 0);
+        var player = new Player { Position = new Vector3(0.5f, 41f, 0.5f) };
+        Vector3 start = player.Position;
+        for (int i = 0; i < 60; i++)
+            player.Update(flat, Step, wish, false, sprint, false, 0f);
+        return Vector2.Distance(new Vector2(start.X, start.Z), new Vector2(player.Position.X, player.Position.Z));
+    }
+
+    /// <summary>The drawn-feet check's findings, each a line to print.</summary>
+    private struct Findings
+    {
+        public List<string> lines;
+    }
+
+    /// <summary>
+    /// Walks a player up a climb, facing one way and pushed another, and notes in c where the
+    /// feet it is drawn on stop gliding after the body.
+    /// </summary>
+    private static void Climbing(string what, IVoxelSource world, Vector3 start, Vector3 wish, float facing,
+        bool sprint, int ticks, ref Findings c)
+    {
+        var player = new Player();
+        player.TeleportTo(start);
+        var tracked = new List<(float actual, float shown)> { (player.Position.Y, player.VisualFeet.Y) };
+        for (int i = 0; i < ticks; i++)
+        {
+            player.Update(world, Step, wish, false, sprint, false, facing);
+            tracked.Add((player.Position.Y, player.VisualFeet.Y));
+        }
+        if (player.Position.Y < start.Y + 1f)
+        {
+            c.lines.Add($"{what}: never climbed, ended {player.Position.Y - start.Y:0.00} up");
+            return;
+        }
+        Gliding(what, tracked, ref c);
+    }
+
+    /// <summary>
+    /// Reads a climb frame by frame: the drawn feet never stand over the body's, never snap up
+    /// with a step but take it over frames, and have caught the body up by the end.
+    /// </summary>
+    private static void Gliding(string what, List<(float actual, float shown)> tracked, ref Findings c)
+    {
+        int steps = 0, snapped = 0, above = 0;
+        for (int i = 1; i < tracked.Count; i++)
+        {
+            var (wasActual, wasShown) = tracked[i - 1];
+            var (actual, shown) = tracked[i];
+            if (shown > actual + 1e-3f) above++;
+            // A rise of half a voxel or more in one frame is a step; the drawn feet take less
+            // than half of it at once.
+            float rise = actual - wasActual;
+            if (rise >= 0.5f)
+            {
+                steps++;
+                if (shown - wasShown >= rise * 0.5f) snapped++;
+            }
+        }
+        if (steps == 0)
+        {
+            c.lines.Add($"{what}: FLOOR: no step up was ever taken");
+            return;
+        }
+        if (above > 0)
+            c.lines.Add($"{what}: the drawn feet stood over the body in {above} frame(s)");
+        if (snapped > 0)
+            c.lines.Add($"{what}: the drawn feet snapped up with {snapped} of {steps} step(s) instead of gliding");
+        var (lastActual, lastShown) = tracked[^1];
+        if (MathF.Abs(lastActual - lastShown) > 0.05f)
+            c.lines.Add($"{what}: the drawn feet ended {lastActual - lastShown:0.00} behind the body");
     }
 }

@@ -427,7 +427,7 @@ ArmourPieceKind kind = entry.Item1;
 bool topRim = entry.Item2;
 bool bottomRim = entry.Item3;
 ArmourForgeDesign armourForgeDesign = new ArmourForgeDesign(kind);
-ArmourSide[] sides = armourForgeDesign.Sides;
+IReadOnlyList<ArmourSide> sides = armourForgeDesign.Sides;
 foreach (ArmourSide armourSide in sides)
 {
 (int MinX, int MaxX, int MinY, int MaxY, int MinZ, int MaxZ) box = armourForgeDesign.LayerBox(armourSide, 0);
@@ -525,5 +525,112 @@ return false;
 armourForgeDesign.TryPlace(X2, Y2, Z2, ForgeMaterial.Steel);
 return armourForgeDesign.At(X, Y, Z) == ForgeMaterial.Steel;
 }
+	}
+
+	/// <summary>What one block of this mix rates, by the forge's own per-block rule.</summary>
+	private static float Smelt(params (ForgeMaterial Material, int Count)[] mix)
+	{
+		var counts = new Dictionary<ForgeMaterial, int>();
+		foreach (var (material, count) in mix)
+			counts[material] = counts.GetValueOrDefault(material) + count;
+		return ArmourForgeDesign.PerBlockRate(counts);
+	}
+
+	/// <summary>Each rarity's chance at a tier, read off the loot roll itself by feeding it evenly spaced draws.</summary>
+	private static Dictionary<Rarity, double> RollChances(int tier)
+	{
+		const int steps = 100000;
+		var chances = Enum.GetValues<Rarity>().ToDictionary(r => r, _ => 0d);
+		var draws = new EvenDraws(steps);
+		for (int i = 0; i < steps; i++)
+			chances[LootGenerator.RollRarity(tier, draws)] += 1d / steps;
+		return chances;
+	}
+
+	/// <summary>A Random whose NextDouble walks 0, 1/n, 2/n ... so each band of a roll is met in its exact share.</summary>
+	private sealed class EvenDraws(int steps) : Random
+	{
+		private int _next;
+		public override double NextDouble() => _next++ % steps / (double)steps;
+	}
+
+	/// <summary>
+	/// A scratch library of one weapon of each rarity given, in a shape the tier's ring allows,
+	/// rolled at that tier as a kill's loot is; each rarity's share of the drops. Null when the
+	/// ring allows no weapon shape. A drop that is none of the library's pieces is a stray.
+	/// </summary>
+	private static Dictionary<Rarity, double>? MakeLibrary(int tier, Rarity[] rarities, string scratch, List<string> lines, ref int strays)
+	{
+		var probe = new ItemDefinition { Category = ItemCategory.Weapon, Slot = EquipSlot.MainHand };
+		Archetype? shape = null;
+		foreach (var archetype in Enum.GetValues<Archetype>())
+		{
+			probe.Archetype = archetype;
+			if (RingGear.Allowed(probe, tier)) { shape = archetype; break; }
+		}
+		if (shape == null)
+		{
+			lines.Add($"tier {tier}: the ring allows no weapon shape");
+			return null;
+		}
+		var library = new ItemDatabase(Path.Combine(scratch, $"tier{tier}_" + string.Join("_", rarities)), seedDerived: false);
+		foreach (var rarity in rarities)
+			library.Save(new ItemDefinition { Id = "rarity_probe_" + rarity.ToString().ToLowerInvariant(), Name = rarity + " Probe", Category = ItemCategory.Weapon, Archetype = shape.Value, Slot = EquipSlot.MainHand, Rarity = rarity });
+		// Read back from the files, as the game's library is.
+		library.Load();
+		const int rolls = 40000;
+		var random = new Random(20260829 + tier * 31 + rarities.Length);
+		var shares = rarities.ToDictionary(r => r, _ => 0d);
+		for (int i = 0; i < rolls; i++)
+		{
+			var drop = LootGenerator.Roll(library, tier, random);
+			if (drop == null || library.Find(drop.Id) is not { } made || made.Rarity != drop.Rarity || !shares.ContainsKey(drop.Rarity))
+			{
+				strays++;
+				continue;
+			}
+			shares[drop.Rarity] += 1d / rolls;
+		}
+		return shares;
+	}
+
+	/// <summary>Whether each expected rarity's share of the drops lies within a point of its chance; a line for each.</summary>
+	private static bool CheckShares(Dictionary<Rarity, double> shares, Dictionary<Rarity, double> expected, string label, List<string> lines, ref int strays)
+	{
+		bool ok = true;
+		foreach (var (rarity, chance) in expected)
+		{
+			if (!shares.TryGetValue(rarity, out var share))
+			{
+				strays++;
+				lines.Add($"{label}: no {rarity} piece was made to drop");
+				ok = false;
+				continue;
+			}
+			bool near = Math.Abs(share - chance) <= 0.01;
+			lines.Add($"{label}: {rarity} dropped {share:P1} against a chance of {chance:P1}{(near ? "" : " - OFF")}");
+			ok &= near;
+		}
+		return ok;
+	}
+
+	/// <summary>How many of the sole's blocks show when the whole boot is painted on a leg canvas lifted this many rows.</summary>
+	private static int SoleSurvivors(int lift, ArmourForgeDesign boots, List<(int X, int Y, int Z, ForgeMaterial Material)> sole)
+	{
+		var canvas = new MicroCanvas(ModelLibrary.PlayerChunksX, ModelLibrary.PlayerChunksY, ModelLibrary.PlayerChunksZ);
+		foreach (var (x, y, z, material) in boots.FilledCells())
+			ModelLibrary.PaintDesignVoxel(canvas, x, y, z, ForgeMaterials.Get(material).Block, lift);
+		int kept = 0;
+		foreach (var cell in sole)
+		{
+			var (x0, x1, y0, y1, z0, z1) = ModelLibrary.DesignVoxelBox(cell.X, cell.Y, cell.Z, lift);
+			bool shows = false;
+			for (int y = y0; y <= y1 && !shows; y++)
+				for (int z = z0; z <= z1 && !shows; z++)
+					for (int x = x0; x <= x1 && !shows; x++)
+						shows = canvas.Get(x, y, z) != Belnozo.World.BlockType.Air;
+			if (shows) kept++;
+		}
+		return kept;
 	}
 }

@@ -679,4 +679,60 @@ public static partial class PhysicsSelfTest
             }
         }
     }
+
+    /// <summary>A plain test site on the plains at a world place, for the layout draws.</summary>
+    private static SettlementSite SiteAt(int x, int z) =>
+        new(x, z, 60, 100, "Test", Biome.Plains, float.PositiveInfinity);
+
+    /// <summary>
+    /// With no layout to draw a street from, the village on climbing land is planned: a square and
+    /// footpaths in the style's path, and no street. Each footpath runs from its building's floor
+    /// to the village's ground and never climbs out of that span with the land.
+    /// </summary>
+    private static bool PredatesTheStreetWhenThereIsNoStreetToDraw(BuildStyle style)
+    {
+        var terrain = new Slope(60, 1);
+        var site = new SettlementSite(0, 0, 60, 100, "Test", Biome.Plains, float.PositiveInfinity);
+        var sites = new SettlementSites(1, terrain, sited: (cx, cz) => cx == 0 && cz == 0 ? site : null);
+        var planned = new SettlementSource(sites, terrain).PlanVillageIn(0, 0);
+        if (planned == null)
+        {
+            Console.WriteLine("    no village was planned on the test site");
+            return false;
+        }
+        if (planned.OfType<VillageRoadFeature>().Any())
+        {
+            Console.WriteLine("    a street was laid with no layout to draw it from");
+            return false;
+        }
+        var paths = planned.OfType<PathFeature>().ToList();
+        var floors = planned.OfType<StructureFeature>().Where(b => b.Name != "Well").ToList();
+        if (paths.Count == 0 || paths.Count != floors.Count)
+        {
+            Console.WriteLine($"    the planned village has {floors.Count} buildings and {paths.Count} footpaths");
+            return false;
+        }
+        for (int i = 0; i < paths.Count; i++)
+        {
+            var from = floors[i];
+            int low = Math.Min(from.GroundY, site.GroundY), high = Math.Max(from.GroundY, site.GroundY);
+            // Walk the path's centreline from the building to the square, on land as it lies.
+            int steps = Math.Max(Math.Abs(from.Footprint.CentreX - site.X), Math.Abs(from.Footprint.CentreZ - site.Z));
+            for (int step = 0; step <= steps; step++)
+            {
+                float t = steps == 0 ? 1f : step / (float)steps;
+                int x = (int)MathF.Round(from.Footprint.CentreX + (site.X - from.Footprint.CentreX) * t);
+                int z = (int)MathF.Round(from.Footprint.CentreZ + (site.Z - from.Footprint.CentreZ) * t);
+                var column = new ColumnShape { Height = terrain.NaturalHeight(x, z), Surface = BlockType.GrassPlains };
+                if (!paths[i].ShapeColumn(x, z, ref column)) continue;
+                if (column.Surface != style.Path || column.Height < low || column.Height > high)
+                {
+                    Console.WriteLine($"    the footpath from {from.Name} stands at {column.Height} in {column.Surface} at ({x}, {z}), " +
+                                      $"where the land is {terrain.NaturalHeight(x, z)} and the path runs {low} to {high}");
+                    return false;
+                }
+            }
+        }
+        return true;
+    }
 }

@@ -734,4 +734,44 @@ public static partial class PhysicsSelfTest
             return true;
         }
     }
+
+    /// <summary>What <see cref="GameChecks.GrazingShotsHitPeople"/> takes each shot in: the world and the item library.</summary>
+    private struct GrazeScene
+    {
+        public VoxelWorld world;
+        public ItemDatabase items;
+    }
+
+    /// <summary>
+    /// Whether the player's arrow, loosed straight ahead along +Z, hurts a creature of this kind
+    /// standing off the line of flight by <paramref name="offset"/> voxels, at its middle height.
+    /// </summary>
+    private static bool ShotConnects(MobKind kind, float offset, ref GrazeScene scene)
+    {
+        EntityManager entities = new EntityManager(scene.world, scene.items, 7, null);
+        Player player = new Player { Position = new Vector3(0f, 120f, 0f) };
+        ItemDefinition bow = ItemDefinition.NewWeapon(Archetype.Bow);
+        player.Inventory.TryAdd(bow);
+        player.EquipFromInventory(bow);
+        ItemDefinition arrows = ItemDefinition.NewAmmo(AmmoKind.Arrow);
+        arrows.Id = "arrow";
+        arrows.Count = 1;
+        player.Inventory.TryAdd(arrows);
+
+        Vector3 eye = player.Position + new Vector3(0f, 1.5f, 0f);
+        // Tier 1 keeps the creature at its kind's own size.
+        Mob target = new Mob(kind, new Vector3(offset, eye.Y - kind.Height * 0.5f, 12f), 1, new Random(11), null);
+        entities.AddMobForChecks(target);
+        Single health = target.Health;
+        if (!entities.FireRanged(player, eye, Vector3.UnitZ, out _))
+        {
+            Console.WriteLine("    the player could not fire");
+            return false;
+        }
+        for (Int32 tick = 0; tick < 90 && entities.Projectiles.Any(p => p.Shooter == null); tick++)
+        {
+            entities.Update(1f / 60f, player);
+        }
+        return target.Health < health;
+    }
 }

@@ -216,7 +216,7 @@ public sealed partial class Player : ICombatTarget
         bool steers = StunnedFor <= 0f && _smash == SmashPhase.None && !_dodging && !Animation.HoldsBody;
         if (!steers) flat = Vector3.Zero;
         bool moving = flat.LengthSquared() > 1e-4f;
-        bool canSprint = sprintHeld && moving && !IsAiming && !Blocking && !IsEating;
+        bool canSprint = sprintHeld && moving && !IsAiming && !Blocking && !IsEating && !BackingUp(flat, Facing);
         _sprinting = canSprint && Stamina > 0f;
 
         float speed = PaceNow(canSprint);
@@ -288,7 +288,9 @@ public sealed partial class Player : ICombatTarget
                 velocity.Y = JumpSpeed * FarmJumpSpeedMultiplier * JumpSnap;
                 _fallFrom = Position.Y;
             }
-            velocity.Y = MathF.Max(velocity.Y - Gravity * dt, -TerminalVelocity);
+            // A gather the tuning hangs is not pulled down while it lasts.
+            if (!(_smash == SmashPhase.Gather && CombatTuning.Current.AirSmashGatherHangs))
+                velocity.Y = MathF.Max(velocity.Y - Gravity * dt, -TerminalVelocity);
         }
         _body.Velocity = velocity;
 
@@ -1450,19 +1452,17 @@ public sealed partial class Player : ICombatTarget
         if (IsSwinging) AttackBuffered = true;
     }
 
-    /// <summary>Why a swing would be refused now, or null when it would go.</summary>
-    public string? SwingBlockedBy()
+    /// <summary>Why a swing would be refused now, or None when it would go.</summary>
+    public SwingBlock SwingBlockedBy()
     {
-        if (!IsAlive) return "dead";
-        if (StunnedFor > 0f) return "stunned";
-        if (_dodging) return "dodging";
-        if (_smash != SmashPhase.None) return "smashing";
-        if (Blocking) return "guarding";
-        if (IsEating) return "eating";
-        if (_throwing) return "throwing";
-        if (Sheathing) return "sheathing";
-        if (IsSwinging) return "swinging";
-        return null;
+        if (!IsAlive || StunnedFor > 0f) return SwingBlock.Senseless;
+        if (_dodging) return SwingBlock.Dodging;
+        if (_smash != SmashPhase.None) return SwingBlock.UnderASmash;
+        if (Blocking) return SwingBlock.Guarding;
+        if (IsEating) return SwingBlock.Eating;
+        if (_throwing || Sheathing) return SwingBlock.UnderAMove;
+        if (IsSwinging) return SwingBlock.InABlow;
+        return SwingBlock.None;
     }
 
     /// <summary>
@@ -1477,7 +1477,7 @@ public sealed partial class Player : ICombatTarget
             if (SwingDuration - SwingTimer <= CombatTuning.Current.SwingBufferSeconds) AttackBuffered = true;
             return false;
         }
-        if (SwingBlockedBy() is not null) return false;
+        if (SwingBlockedBy() != SwingBlock.None) return false;
         var tuning = CombatTuning.Current;
         var weapon = Equipment.MainHand;
         if (WeaponStowed) DrawWeapon();
@@ -1757,8 +1757,9 @@ public sealed partial class Player : ICombatTarget
                 break;
             case SmashPhase.Gather:
                 _smashFor += dt;
-                // The gather hangs the body in the air.
-                _body.Velocity = _body.Velocity with { Y = MathF.Max(_body.Velocity.Y, -tuning.AirSmashAirKeep) };
+                // The gather hangs the body in the air: held still where the tuning hangs it, else
+                // kept from falling faster than the air keep.
+                _body.Velocity = _body.Velocity with { Y = tuning.AirSmashGatherHangs ? 0f : MathF.Max(_body.Velocity.Y, -tuning.AirSmashAirKeep) };
                 if (_smashFor >= tuning.AirSmashGatherSeconds)
                 {
                     _smash = SmashPhase.Dive;

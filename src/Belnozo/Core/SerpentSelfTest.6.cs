@@ -321,7 +321,7 @@ public static partial class SerpentSelfTest
 
         // Three blows beside the tail's end bring a whack, soon, and the whack's own blow
         // lands at the clip's "whack" moment.
-        var (back, blows, blow, note) = Whacks(BesideTheTail, (tick, _) => tick is 6 or 12 or 18, 6f, kind);
+        var (back, blows, blow, note) = PlaysATailWhackOut(kind, BesideTheTail, (tick, _) => tick is 6 or 12 or 18, 6f);
         if (back.Count == 0) return Say($"    three blows from beside the tail's end brought no whack ({note})");
         if (back[0] > 1.5f) return Say($"    the whack began {back[0]:0.0} s after the third blow: a snake that answers late");
         var whackClip = SpecialMoves.CreatureClipFor(MobSpecialAttack.TailWhack)!;
@@ -341,7 +341,7 @@ public static partial class SerpentSelfTest
             ("blows from far from the tail", FarFromTheTail),
         })
         {
-            var away = Whacks(on, (tick, _) => tick % 6 == 0, 8f, kind).Item1;
+            var away = PlaysATailWhackOut(kind, on, (tick, _) => tick % 6 == 0, 8f).Item1;
             if (away.Count > 0) return Say($"    {name} brought a tail whack at {away[0]:0.0} s");
         }
 
@@ -388,7 +388,7 @@ public static partial class SerpentSelfTest
 
         // And the whack comes round again, but not at once: a player hammering the end of
         // the tail for 18 s is whacked at least twice, about seven seconds apart.
-        var repeat = Whacks(BesideTheTail, (tick, _) => tick % 6 == 0 && tick >= 6, 18f, kind).Item1;
+        var repeat = PlaysATailWhackOut(kind, BesideTheTail, (tick, _) => tick % 6 == 0 && tick >= 6, 18f).Item1;
         if (repeat.Count < 2) return Say($"    a player hammering the tail for 18 s was whacked {repeat.Count} time(s): the whack comes round again");
         float spacing = repeat[1] - repeat[0];
         // 6.95 s, a little under seven, allows for a tick's rounding in when each whack begins.

@@ -528,7 +528,7 @@ public static class SpearThrowSelfTest
     }
 
     /// <summary>The spear that leaves is the spear that was drawn: the flight starts from the drawn spear's middle, flies turned as the flying spear is turned, and flies point first.</summary>
-    private static bool TheReleaseIsTheSpawn()
+    internal static bool TheReleaseIsTheSpawn()
     {
         var kit = Spears()[0];
         // In voxels here, because it is compared with the rig's SpearCentre and SpearThrow.Plan,

@@ -178,7 +178,7 @@ public sealed class TownBoardScreen
     /// Where its reward sits, down from the tile's top edge - above the button.
     private const float PayTop = TileHeight - 72;
 
-    private const float BarHeight = 4f;
+    internal const float BarHeight = 4f;
 
     /// Where a taken chore's progress bar sits, below its head.
     private const float BarTop = 52f;

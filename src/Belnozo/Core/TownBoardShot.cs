@@ -107,4 +107,10 @@ internal static class TownBoardShot
         };
         return job;
     }
+
+    /// <summary>
+    /// Whether a job of the fixture's ledger is one of Ashby's, whose board the fixture opens: the
+    /// Zealmoor job is held too, but is no tile there.
+    /// </summary>
+    internal static bool IsAJobInTheLedger(SavedTownJob job) => job.VillageX == 4000 && job.VillageZ == 4000;
 }

@@ -166,7 +166,7 @@ public static partial class TwoHandSelfTest
         string denseMoveAt = "";
         // Weapons slung near the floor join the later passes because their glide starts nearest
         // the floor limit.
-        List<Kit> slung = SlungNearTheFloor().ToList();
+        List<Kit> slung = GroundedBackCarries().ToList();
         foreach (Kit kit in TwoHanders().Concat(slung))
         {
             foreach ((float walk, float phase) in new (float, float)[] { (0f, 0.9f), (1f, 0.9f), (1f, 4.0415926f) })
@@ -178,7 +178,7 @@ public static partial class TwoHandSelfTest
                     var moves = new List<float>();
                     Vector3[] points = SolidPoints(kit);
                     string what = $"{kit.Id} {(drawn ? "drawn" : "put away")}, walking {walk}{(walk > 0f ? $" from phase {phase:0.00}" : "")}";
-                    var frames = WholeReach(kit, drawn, walk, phase, 8).ToList();
+                    var frames = ReachingWithPose(kit, drawn, walk, phase, 8).ToList();
                     // Item5 is the glide value; the dense pass needs one frame before the first
                     // glide frame and one after the last so both hand-overs are measured.
                     int first = frames.FindIndex(f => f.Item5.HasValue);
@@ -334,7 +334,7 @@ public static partial class TwoHandSelfTest
                 foreach (bool drawn in new[] { false, true })
                 {
                     Vector3[] points = SolidPoints(kit);
-                    var frames60 = WholeReach(kit, drawn, walk, phase, 1).ToList();
+                    var frames60 = ReachingWithPose(kit, drawn, walk, phase, 1).ToList();
                     var turns = new List<float>();
                     var moves = new List<float>();
                     string what = $"{kit.Id} {(drawn ? "drawn" : "put away")} at 60 fps, walking {walk}{(walk > 0f ? $" from phase {phase:0.00}" : "")}";

@@ -139,7 +139,7 @@ public static partial class TwoHandSelfTest
       // put away, so every back-slung kit gets four sequences.
       foreach (float walk in new[] { 0f, 1f })
       foreach (bool drawn in new[] { false, true })
-        foreach (var (_, state, inHand) in SheatheFrames(kit, drawn, walk, 0.9f, null, 4))
+        foreach (var (_, state, inHand) in Reaching(kit, drawn, walk, 0.9f, null, 4))
         {
           // Only frames that are partway through a glide are checked. A frame with no glide value
           // is at the fist or the place and has no line to test.

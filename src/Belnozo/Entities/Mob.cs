@@ -851,7 +851,7 @@ public sealed partial class Mob : ICombatTarget
     private void BeginBlow()
     {
         var tuning = CombatTuning.Current;
-        var set = SwingSets.Of(Outfit?.MainHand);
+        var set = SwingSets.Of(Outfit?.MainHand, OffHand);
         int run = RunLength(set, tuning);
         int blow = SwingSets.BlowAt(set, RunPosition(_blows, run, Math.Max(1, tuning.MobBlowsBeforeBreather)), run);
         SwingSet = set;
@@ -871,7 +871,7 @@ public sealed partial class Mob : ICombatTarget
 
     private void StartBlowQuietly()
     {
-        SwingSet = SwingSets.Of(Outfit?.MainHand);
+        SwingSet = SwingSets.Of(Outfit?.MainHand, OffHand);
         SwingBlow = 0;
         SwingStyle = SwingSets.ContactClass(SwingSet, 0);
         IsBlowing = true;

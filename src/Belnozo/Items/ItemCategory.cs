@@ -11,4 +11,7 @@ public enum ItemCategory
     Ammo,
     Vehicle,
     Tool,
+    BladeInsert,
+    LeatherInsert,
+    EmbroideryInsert,
 }

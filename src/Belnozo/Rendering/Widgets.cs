@@ -37,6 +37,8 @@ public sealed class Widgets
     public static readonly Vector4 Danger = new(0.62f, 0.22f, 0.20f, 1f);
     public static readonly Vector4 Good = new(0.22f, 0.46f, 0.28f, 1f);
     public static readonly Vector4 Shade = new(0.02f, 0.03f, 0.05f, 0.82f);
+    /// <summary>The empty track a bar fills.</summary>
+    public static readonly Vector4 Track = new(0.08f, 0.08f, 0.1f, 0.9f);
 
     /// <summary>An amber for things that want attention without being a success or a failure.</summary>
     public static readonly Vector4 Warn = new(0.44f, 0.32f, 0.13f, 1f);
@@ -368,7 +370,7 @@ public sealed class Widgets
     {
         // The fraction is clamped, so the fill never draws past the track or with negative width.
         fraction = Math.Clamp(fraction, 0f, 1f);
-        Ui.Rect(x, y, w, h, new Vector4(0.08f, 0.08f, 0.1f, 0.9f));
+        Ui.Rect(x, y, w, h, Track);
         Ui.Rect(x + 1, y + 1, (w - 2) * fraction, h - 2, colour);
     }
 

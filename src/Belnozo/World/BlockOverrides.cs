@@ -27,17 +27,17 @@ public sealed class BlockOverrides
     }
 
     /// <summary>Every edit, as ((x, y, z), block); a snapshot, so the table may change while it is walked.</summary>
-    public IEnumerable<KeyValuePair<(int, int, int), BlockType>> All
+    public IReadOnlyDictionary<(int, int, int), BlockType> All
     {
         get
         {
-            var all = new List<KeyValuePair<(int, int, int), BlockType>>();
+            var all = new Dictionary<(int, int, int), BlockType>();
             lock (_gate)
             {
                 foreach (var ((cx, cz), chunks) in _columns)
                     foreach (var (cy, cells) in chunks)
                         foreach (var (index, entry) in cells)
-                            all.Add(new(WorldCell(cx, cy, cz, index), entry.Block));
+                            all.Add(WorldCell(cx, cy, cz, index), entry.Block);
             }
             return all;
         }

@@ -236,6 +236,24 @@ public sealed class MapSurvey
         return [.. kinds];
     }
 
+    /// <summary>
+    /// What a biome gives up round (<paramref name="x"/>, <paramref name="z"/>): logs where its
+    /// trees are wood, flax where wild flax grows, and the goods of every place that may stand
+    /// there; each kind once, in the kinds' own order.
+    /// </summary>
+    public static IReadOnlyList<ResourceKind> BiomeResources(Biome biome, int x, int z, PoiDatabase pois)
+    {
+        var kinds = new SortedSet<ResourceKind>();
+        var info = Biomes.Get(biome);
+        if (info.TreeDensity > 0f && info.Shape != TreeShape.None && info.Trunk is BlockType.Wood or BlockType.PineWood)
+            kinds.Add(ResourceKind.Wood);
+        if (Entities.WildFlax.Grows(biome, biome))
+            kinds.Add(ResourceKind.Flax);
+        foreach (var place in PoiPlacementSource.CanStand(pois, x, z, biome))
+            kinds.UnionWith(ResourcesOf(place, x, z));
+        return [.. kinds];
+    }
+
     // The biomes' connected regions, each named over the cell nearest its middle.
     private List<(string Name, int X, int Z)> FindRegions()
     {

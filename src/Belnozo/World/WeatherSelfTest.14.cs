@@ -423,7 +423,7 @@ public static partial class WeatherSelfTest
                     var window = CloudField.Plan(new WeatherConfig { CloudFineRadiusMetres = fineMetres }, 512f, far);
                     // Without a cap the window is filled completely, so its span should reach the
                     // full reach on every side.
-                    window.MaxCoverage = 1f;
+                    window = window with { MaxCoverage = 1f };
                     CloudField.Boxes(17f, cover, in window, 430, 0f, 0f, boxes);
                     float lX = float.MaxValue, hX = float.MinValue, lZ = float.MaxValue, hZ = float.MinValue;
                     foreach (var box in boxes)
@@ -461,7 +461,7 @@ public static partial class WeatherSelfTest
                         float drift = 17f;
                         float cover = 1f;
                         var full = plan;
-                        full.MaxCoverage = 1f;
+                        full = full with { MaxCoverage = 1f };
                         CloudField.Boxes(drift, cover, in full, 430, 0f, 0f, boxes);
                         // Zero boxes, or a full buffer, at full cover means the span check below
                         // would prove nothing.

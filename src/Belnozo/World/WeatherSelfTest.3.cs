@@ -269,16 +269,7 @@ public static partial class WeatherSelfTest
     };
 
     /// <summary>The kinds of weather a biome may roll.</summary>
-    private static WeatherKind[] PickableKinds(Biome b)
-    {
-        var list = new List<WeatherKind> { WeatherKind.Raining, WeatherKind.Snowing, WeatherKind.Foggy };
-        // Sleet is added only in the mountain and rime biomes.
-        if (b is Biome.Mountains or Biome.MegaMountains or Biome.Rimefall) list.Add(WeatherKind.Sleeting);
-        // Lightning is left out over water, beaches and the peak biomes.
-        if (b is not (Biome.Ocean or Biome.Beach or Biome.Mountains or Biome.MegaMountains or Biome.Ashpeaks or Biome.Stormcrown)) list.Add(WeatherKind.Lightning);
-        if (b is not (Biome.Ocean or Biome.Beach)) list.Add(WeatherKind.SandStorm);
-        return list.ToArray();
-    }
+    private static WeatherKind[] PickableKinds(Biome b) => WeatherRules.Defaults(b);
 
     /// <summary>The mean calm over a thousand rolls at the given dial, or null when a roll
     /// drew clear from a list that holds no clear.</summary>

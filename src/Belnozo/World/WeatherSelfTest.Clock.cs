@@ -191,4 +191,59 @@ public static partial class WeatherSelfTest
         }
         return true;
     }
+
+    /// <summary>Six hours of frames on, one more frame still moves the fog's drift by exactly the
+    /// step it asks for, so the field does not settle into steps over a long session.</summary>
+    private static bool TheFogDriftIsExactSixHoursIn()
+    {
+        var cfg = WeatherTuning.Current;
+        const float dt = 1f / 60f;
+        var speed = 0.5f;
+        var cap = WeatherSafety.PhaseCapCellsPerSecond(cfg);
+        double drift = 0d;
+        for (var frame = 0; frame < 6 * 3600 * 60; frame++)
+            drift = WeatherSafety.AdvanceFogDrift(drift, speed, dt, cfg);
+        var before = drift;
+        drift = WeatherSafety.AdvanceFogDrift(drift, speed, dt, cfg);
+        double due = Math.Clamp(speed * 0.5f, -cap, cap) * dt;
+        var moved = drift - before;
+        if (!(due > 0d) || Math.Abs(moved - due) > due * 1e-6)
+        { Console.WriteLine($"    six hours in the drift stands at {before:0.###} cells and one frame moves it {moved:0.#########}; {due:0.#########} was due"); return false; }
+        return true;
+    }
+
+    /// <summary>Walking over the line between two biomes, the air shown slides from one to the other
+    /// no faster than the safe fraction a frame, and arrives.</summary>
+    private static bool ABiomeCrossingOnOneBoardingBlendsTheAir()
+    {
+        var cfg = WeatherTuning.Current;
+        var a = new AirScope
+        {
+            airs = new[]
+            {
+                (Biome.Rimefall, BiomeAirs.Get(Biome.Rimefall).Surface),
+                (Biome.WickedPlains, BiomeAirs.Get(Biome.WickedPlains).Surface),
+            },
+        };
+        const float reach = 300f;
+        const float dt = 1f / 60f;
+        var shown = AirAt(-1, ref a);
+        var far = AirAt(1, ref a);
+        if (!(WeatherSafety.AirDistance(shown, far, reach) > 0f))
+        { Console.WriteLine("    the two biomes' airs are alike, so crossing between them proves nothing"); return false; }
+        var most = MathF.Max(0f, cfg.SafeLookFractionPerSecond) * dt + 1e-5f;
+        // A walk from 30 voxels short of the line at three voxels a second, for a minute.
+        for (var frame = 0; frame < 3600; frame++)
+        {
+            var x = -30f + frame * 3f * dt;
+            var next = WeatherSafety.EaseAir(shown, AirAt((int)MathF.Floor(x), ref a), dt, cfg, reach);
+            var step = WeatherSafety.AirDistance(shown, next, reach);
+            if (step > most)
+            { Console.WriteLine($"    at {x:0.0} voxels the air stepped {step:0.####} in one frame; {most:0.####} is the most a frame may move it"); return false; }
+            shown = next;
+        }
+        if (WeatherSafety.AirDistance(shown, far, reach) > 1e-4f)
+        { Console.WriteLine("    a minute after the crossing the air had not arrived at the new biome's"); return false; }
+        return true;
+    }
 }

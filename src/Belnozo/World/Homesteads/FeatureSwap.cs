@@ -322,6 +322,10 @@ public sealed class FeatureSwap
         return new FeatureSwap(Stacked(areas), Stacked(gone), Stacked(came), true, Same);
     }
 
+    /// <summary>A swap of changed ground alone: the areas given, nothing gone and nothing come.</summary>
+    public static FeatureSwap From(IReadOnlyList<RectI> areas) =>
+        areas.Count == 0 ? None : new FeatureSwap(Stacked([.. areas]), [], [], true, 0);
+
     /// <summary>A run's row as a rect, grown by reach on every side.</summary>
     private static RectI Widened(CellRun run, int reach) => new(
         run.X0 - reach, run.Z - reach, run.X0 + run.Len - 1 + reach, run.Z + reach);

@@ -46,8 +46,10 @@ public static class WallLine
 
     /// <summary>The cells of the line from <paramref name="from"/> to <paramref name="to"/>, one
     /// per step along the longer axis; only <paramref name="to"/> when there is no start, the
-    /// two coincide, or the line runs more than <paramref name="maxSteps"/> steps.</summary>
-    public static List<(int X, int Z)> Cells((int X, int Z)? from, (int X, int Z) to, int maxSteps)
+    /// two coincide, or the line runs more than <paramref name="maxSteps"/> steps - by default the POI bench's own
+    /// cap, whose raster this copies.</summary>
+    public static List<(int X, int Z)> Cells((int X, int Z)? from, (int X, int Z) to,
+        int maxSteps = Belnozo.Items.PoiBlueprint.MaxWallSteps)
     {
         // The arithmetic is in long so differences between far-apart int coordinates cannot
         // overflow.
