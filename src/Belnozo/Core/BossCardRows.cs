@@ -48,7 +48,7 @@ internal static class BossCardRows
                     if (boss.Abilities.RemoveAll(s => string.Equals(s, ability, StringComparison.OrdinalIgnoreCase)) == 0)
                         boss.Abilities.Add(ability);
                 },
-                "ON", "OFF", "", reversed: false, enabled: true));
+                "ON", "OFF", "", enabled: true));
 
             // Only ON abilities get dial rows, so the number of rows changes with each toggle.
             if (!on) continue;
@@ -65,8 +65,8 @@ internal static class BossCardRows
                     var shown = boss.AbilityTuning.TryGetValue(ability, out var t) ? t : DefaultTuning;
                     bool damage = (dials & AbilityDial.Damage) != 0;
                     var (rowIn, end) = GmTools.RowStart(w, x, at, rowW, damage ? "  DAMAGE / EVERY" : "  EVERY",
-                        indented: false, meta: false, enabled: true);
-                    var box = GmTools.BoxEdge(rowIn);
+                        false, false, true);
+                    var box = GmTools.BoxEdge(rowIn, false, true);
                     float slot = end;
                     if (damage)
                     {
@@ -147,8 +147,8 @@ internal static class BossCardRows
                 rows.Add(at =>
                 {
                     var (rowIn, end) = GmTools.RowStart(w, x, at, rowW, "  " + string.Join(" / ", pair.Select(dial => dial.Label)),
-                        indented: false, meta: false, enabled: true);
-                    var box = GmTools.BoxEdge(rowIn);
+                        false, false, true);
+                    var box = GmTools.BoxEdge(rowIn, false, true);
                     for (int d = 0; d < pair.Count; d++)
                         pair[d].Step(end + d * 100f, at, box);
                     return at + 28f;

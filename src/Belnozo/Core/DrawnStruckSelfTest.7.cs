@@ -422,4 +422,161 @@ public static partial class DrawnStruckSelfTest
             yard.Player.TryAttack();
         yard.Entities.TickPlayerSwing(yard.Player, Ahead);
     }
+
+    /// <summary>
+    /// A blow that runs out between two looks is finished on the frame it ends. A reference swing at
+    /// 60 Hz names the frame each target of a ring is struck on; the same swing is run again up to the
+    /// first frame a hitch of 0.1 s runs it out, where some target is still to be struck, and that one
+    /// frame is a hitch. The targets of the stretch the hitch skipped - those and only those - are
+    /// struck on it, each once, whether the blow is held into the next or let go; a blow the guard cut
+    /// there strikes nothing more.
+    /// </summary>
+    private static bool RanOutBlowIsFinished()
+    {
+        const float Hitch = 0.1f;
+        int cases = 0;
+        var seen = new List<string>();
+        foreach ((string weapon, SwingSet set) in FourWeapons)
+        {
+            // The reference: the first blow at 60 Hz, each strike with the frame it fell on.
+            List<(int Target, float Frame)> reference;
+            var progress = new List<float>();
+            float duration;
+            using (var yard = new Yard(Reference(weapon)))
+            {
+                Mob[] ring = AddRing(yard, WorldScale.ToVoxels(0.9f));
+                if (!yard.Player.TryAttack()) return Fail($"{weapon}: the swing was refused");
+                duration = yard.Player.SwingDuration;
+                var watch = new Watch(ring);
+                for (int frame = 0; frame < 600 && yard.Player.IsSwinging; frame++)
+                {
+                    progress.Add(yard.Player.SwingProgress);
+                    GameFrame(yard, Frame60, false);
+                    watch.Look(frame);
+                }
+                reference = watch.Strikes;
+            }
+
+            // The first frame a hitch runs the blow out from, and it must leave a target to strike.
+            int hitchAt = progress.FindIndex(p => p >= 1f - Hitch / duration);
+            if (hitchAt < 0 || !reference.Any(s => s.Frame >= hitchAt)) continue;
+            var early = reference.Where(s => s.Frame < hitchAt).Select(s => s.Target).ToHashSet();
+            var late = reference.Where(s => s.Frame >= hitchAt).Select(s => s.Target).ToHashSet();
+            late.ExceptWith(early);
+
+            foreach (RunOutEnd end in Enum.GetValues<RunOutEnd>())
+            {
+                string what = $"{weapon} {Name(set, SwingSets.BlowAt(set, 0, ChainOf(set)))} ({end}), a hitch of {Hitch:0.0} s at {progress[hitchAt]:0.000} of the blow";
+                using var yard = new Yard(Reference(weapon));
+                Mob[] ring = AddRing(yard, WorldScale.ToVoxels(0.9f));
+                if (!yard.Player.TryAttack()) return Fail($"{what}: the swing was refused");
+                int id = yard.Player.SwingId;
+                var watch = new Watch(ring);
+                for (int frame = 0; frame < hitchAt; frame++)
+                {
+                    GameFrame(yard, Frame60, false);
+                    watch.Look(frame);
+                }
+                var before = watch.Strikes.Select(s => s.Target).ToHashSet();
+                if (!before.SetEquals(early))
+                    return Fail($"{what}: before the hitch the blow struck {before.Count} targets, the reference {early.Count} - the two swings are not the same");
+
+                if (end == RunOutEnd.GuardCut) yard.Player.HoldBlock(true);
+                GameFrame(yard, Hitch, end == RunOutEnd.HeldIntoTheNext);
+                if (end != RunOutEnd.GuardCut && yard.Player.RanOutSwingId != id)
+                    return Fail($"FLOOR: {what}: the hitch did not run the blow out");
+                if (end == RunOutEnd.HeldIntoTheNext && yard.Player.SwingId == id)
+                    return Fail($"FLOOR: {what}: the held button started no next blow");
+                int struckBefore = watch.Strikes.Count;
+                watch.Look(hitchAt);
+                var onHitch = watch.Strikes.Skip(struckBefore).Select(s => s.Target).ToList();
+
+                if (onHitch.Distinct().Count() != onHitch.Count || onHitch.Any(before.Contains))
+                    return Fail($"{what}: the finish struck a target twice - it did not keep the blow's own struck set");
+                if (end == RunOutEnd.GuardCut)
+                {
+                    if (onHitch.Count != 0)
+                        return Fail($"{what}: a blow the guard cut was finished - {onHitch.Count} target(s) struck after the cut");
+                }
+                else if (!onHitch.ToHashSet().SetEquals(late))
+                {
+                    return Fail($"{what}: the frame the blow ran out struck {string.Join(", ", onHitch.OrderBy(t => t))}, " +
+                        $"the stretch it skipped reaches {string.Join(", ", late.OrderBy(t => t))}");
+                }
+                cases++;
+            }
+            seen.Add($"{weapon} at {progress[hitchAt]:0.00} ({late.Count} left to strike)");
+        }
+
+        if (cases == 0) return Fail("FLOOR: no weapon's first blow leaves a target to strike in its last 0.1 s - nothing was finished");
+        Console.WriteLine($"    {cases} hitches over the end of a blow ({string.Join("; ", seen)}): held into the next and let go, the stretch skipped is struck on the frame the blow ends, each target once; cut by the guard, nothing more");
+        return true;
+    }
+
+    /// <summary>
+    /// The hit test does not depend on the frame rate: a chain held through on each of six shipped
+    /// weapons, against a ring of 24 in reach, strikes the same targets blow by blow at 30 and 60
+    /// frames a second as at 240.
+    /// </summary>
+    private static bool HitTestIgnoresTheFrameRate()
+    {
+        int blows = 0;
+        foreach (string weapon in ReferenceIds.Take(6))
+        {
+            List<StruckBy> fine = HeldChain(weapon, 240);
+            if (fine.Count == 0 || fine.All(b => b.Mobs.Count == 0))
+                return Fail($"FLOOR: {weapon}: a held chain at 240 fps struck none of a ring of 24 in reach");
+            foreach (int fps in new[] { 60, 30 })
+            {
+                List<StruckBy> coarse = HeldChain(weapon, fps);
+                if (coarse.Count != fine.Count)
+                    return Fail($"{weapon}: the held chain is {coarse.Count} blows at {fps} fps and {fine.Count} at 240");
+                for (int b = 0; b < fine.Count; b++)
+                {
+                    if (coarse[b].Set != fine[b].Set || coarse[b].Blow != fine[b].Blow)
+                        return Fail($"{weapon}: blow {b + 1} of the chain is {Name(coarse[b].Set, coarse[b].Blow)} at {fps} fps and {Name(fine[b].Set, fine[b].Blow)} at 240");
+                    if (!coarse[b].Mobs.SetEquals(fine[b].Mobs))
+                        return Fail($"{weapon}: {Name(fine[b].Set, fine[b].Blow)} struck targets {string.Join(", ", coarse[b].Mobs)} at {fps} fps " +
+                            $"and {string.Join(", ", fine[b].Mobs)} at 240 - the hit test depends on the frame rate");
+                }
+            }
+            blows += fine.Count;
+        }
+        Console.WriteLine($"    six weapons, {blows} blows of held chains: at 30 and 60 fps each blow strikes exactly the targets of the ring it strikes at 240 fps");
+        return true;
+
+        // The chain held through at a frame rate, then let go and run out: each blow with the
+        // targets of the ring it struck, a strike on the frame a blow ends counted to that blow.
+        static List<StruckBy> HeldChain(string weapon, int fps)
+        {
+            using var yard = new Yard(Reference(weapon));
+            Mob[] ring = AddRing(yard, WorldScale.ToVoxels(0.9f));
+            float[] health = ring.Select(m => m.Health).ToArray();
+            int length = ChainOf(SwingSets.Of(yard.Player.Equipment.MainHand));
+            var chain = new List<StruckBy>();
+            var ids = new List<int>();
+            float dt = 1f / fps;
+            for (int frame = 0; frame < fps * 20; frame++)
+            {
+                bool held = ids.Count < length;
+                int swinging = yard.Player.IsSwinging ? yard.Player.SwingId : 0;
+                GameFrame(yard, dt, held);
+                if (yard.Player.IsSwinging && !ids.Contains(yard.Player.SwingId))
+                {
+                    ids.Add(yard.Player.SwingId);
+                    chain.Add(new StruckBy(yard.Player.SwingSet, yard.Player.SwingBlow, new SortedSet<int>()));
+                }
+                // What a frame strikes is the blow that was swinging as it began, if that one ended in it.
+                int owner = swinging != 0 && swinging != (yard.Player.IsSwinging ? yard.Player.SwingId : 0) ? swinging
+                    : yard.Player.IsSwinging ? yard.Player.SwingId : 0;
+                for (int i = 0; i < ring.Length; i++)
+                {
+                    if (ring[i].Health < health[i] && ids.IndexOf(owner) is int at and >= 0) chain[at].Mobs.Add(i);
+                    health[i] = ring[i].Health;
+                }
+                if (!held && !yard.Player.IsSwinging && swinging == 0) break;
+            }
+            return chain;
+        }
+    }
 }

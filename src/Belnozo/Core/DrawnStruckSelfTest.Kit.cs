@@ -6,6 +6,7 @@ using System.Numerics;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
+using Belnozo.World;
 
 namespace Belnozo.Core;
 

@@ -47,10 +47,10 @@ internal static partial class HomesteadSelfTest
                     .Where(listing => listing.Structure is "cottage_small" or "farm_windmill")
                     .Select(listing => (listing.Structure, drawn: false))
                     .Append((KeptPlan("MY HOUSE").Id, drawn: true)).ToArray();
-                if (!listed.Select(p => (p.Id, p.Drawn)).SequenceEqual(expected))
+                if (!listed.Select(p => (p.Id, p.Drafted)).SequenceEqual(expected))
                 {
                     return Say($"    the shelf lists {string.Join(", ",
-                        listed.Select(p => p.Id + (p.Drawn ? " (drawn)" : "")))}; the plans held are " +
+                        listed.Select(p => p.Id + (p.Drafted ? " (drawn)" : "")))}; the plans held are " +
                         $"{string.Join(", ", expected.Select(w => w.Item1))}");
                 }
                 // Index 2 is the drawn plan, which follows the two shipped ones.
@@ -78,8 +78,8 @@ internal static partial class HomesteadSelfTest
                 // The frame time of 0.7 lets the listing pick up the toggled unlock. The toggle is
                 // undone straight after, so the checks that follow see only learnt plans.
                 room.Frame(dt: 0.7f);
-                if (screen.PlansForChecks.Count(p => !p.Drawn) != PlanNames.Length)
-                    return Say($"    UNLOCK ALL lists {screen.PlansForChecks.Count(p => !p.Drawn)} of the " +
+                if (screen.PlansForChecks.Count(p => !p.Drafted) != PlanNames.Length)
+                    return Say($"    UNLOCK ALL lists {screen.PlansForChecks.Count(p => !p.Drafted)} of the " +
                                $"drafter's plans, not all {PlanNames.Length}");
                 rig.Host.Player.ToggleUnlockAll();
 
@@ -107,7 +107,7 @@ internal static partial class HomesteadSelfTest
         {
             return WithParityAssets(() =>
             {
-                var rig = NewEditRig(columns: 2);
+                var rig = NewEditRig(2);
                 rig.Host.Player.Learn("plan_cottage_small");
 
                 var reserved = new List<RectI>();
@@ -139,8 +139,8 @@ internal static partial class HomesteadSelfTest
                 var b = room.World((free[0].X, free[0].Z));
                 // Hover reads in world cells, so it is compared with the world translation of the
                 // land offset.
-                if (screen.HoverForChecks != (b.X, b.Z))
-                    return Say($"    the pointer over ({b.X}, {b.Z}) reads as {screen.HoverForChecks}");
+                if (screen.HoverForChecks != (b.x, b.z))
+                    return Say($"    the pointer over ({b.x}, {b.z}) reads as {screen.HoverForChecks}");
                 if (screen.HouseGhostReasonForChecks is not null || screen.HintReasonForChecks is not null)
                     return Say("    a cottage that may stand is refused: " + screen.HouseGhostReasonForChecks);
 
@@ -369,7 +369,7 @@ internal static partial class HomesteadSelfTest
         {
             return WithParityAssets(() =>
             {
-                var rig = NewEditRig(columns: 1);
+                var rig = NewEditRig(1);
                 rig.Host.Player.Learn("plan_cottage_small");
                 var reserved = new List<RectI>();
                 var free = HouseSpots(rig, "cottage_small", 3, 0, 4, reserved);
@@ -530,7 +530,7 @@ internal static partial class HomesteadSelfTest
                 // A crowded frame must stay well under the cap, not merely inside it.
                 if (quads >= 78643)
                     return Say($"    the crowded frame queued {quads} quads of 131072");
-                var pulled = PolygonsOutside(room.Ui, screen.EditViewForChecks.Viewport, bleed: 4f);
+                var pulled = PolygonsOutside(room.Ui, screen.EditViewForChecks.Viewport, slack: 4f);
                 if (pulled > 0)
                 {
                     return Say($"    pulled all the way out, {pulled} slanted faces or lines were drawn " +
@@ -539,7 +539,7 @@ internal static partial class HomesteadSelfTest
 
                 screen.EditViewForChecks.Zoomed(3.2f);
                 room.Frame();
-                var beside = PolygonsOutside(room.Ui, screen.EditViewForChecks.Viewport, bleed: 4f);
+                var beside = PolygonsOutside(room.Ui, screen.EditViewForChecks.Viewport, slack: 4f);
                 if (beside > 0)
                 {
                     return Say($"    zoomed in, {beside} faces or lines were drawn over the columns " +
@@ -576,7 +576,7 @@ internal static partial class HomesteadSelfTest
                 rig.Host.Keeper.PlanSource = id => shelf.Find(id);
                 var resolver = new HomesteadPlanResolver(rig.Host.Player, 0L,
                     () => rig.Host.Keeper.Snapshot.Plans,
-                    specimen: null,
+                    keel: null,
                     refresh: () => HomesteadPlanSync.Sync(rig.Host.Keeper, shelf.All));
 
                 var spots = new List<RectI>();
@@ -592,7 +592,7 @@ internal static partial class HomesteadSelfTest
                 var screen = room.Screen;
                 screen.SetToolForChecks(EditTool.Building);
                 room.Frame();
-                if (!screen.PlansForChecks.Any(p => p.Id == drawn.Id && p.Drawn && p.Name == "MY HOUSE"))
+                if (!screen.PlansForChecks.Any(p => p.Id == drawn.Id && p.Drafted && p.Name == "MY HOUSE"))
                     return Say("    the tool does not list the player's drawing");
                 if (rig.Host.Keeper.Snapshot.Plan(drawn.Id) is null)
                     return Say("    listing the plans did not bring the drawing into the keeper");
@@ -671,12 +671,11 @@ internal static partial class HomesteadSelfTest
             StructureThumbnail.Reset();
             static int DrawnBy(Action<Widgets> draw)
             {
-                var ui = new UiLayer(new GpuDevice(256, 144));
-                ui.Frame(Window.Size);
-                // The quad count is zeroed after the frame begins, so only the thumbnail's own
-                // quads are counted.
-                ui.QuadsQueued = 0;
-                draw(new Widgets(ui, (0, 0, Window.Width, Window.Height), focused: false));
+                var ui = new UiRenderer();
+                // Beginning the frame zeroes the quad count, so only the thumbnail's own quads
+                // are counted.
+                ui.Begin(256, 144);
+                draw(new Widgets(ui));
                 return ui.QuadsQueued;
             }
 
@@ -699,4 +698,11 @@ internal static partial class HomesteadSelfTest
 
         return failures;
     }
+
+    /// <summary>
+    /// The door's words for one more house on the screen's work as it stands now, or null where
+    /// it may stand - what the ghost would say over it, without moving the pointer.
+    /// </summary>
+    private static string? PlacementReason(HomesteadScreen screen, PlacedBuilding house) =>
+        HomesteadPlacement.CheckBuildingCandidate(screen.IndexForChecks, screen.WorkForChecks, house);
 }

@@ -18,6 +18,7 @@ internal static partial class HomesteadSelfTest {
 			+ "(a dial saved off its default stays 'set' but is no longer 'moved')",
 			() => {
 				using DialsRig rig = new(null, true, false, null);
+				var dots = new DotsCheck { rig = rig };
 				rig.OpenPage();
 				HomesteadDial village = HomesteadDials.Find("VillageMargin")!;
 				HomesteadDial border = HomesteadDials.Find("VillageBorder")!;
@@ -28,47 +29,47 @@ internal static partial class HomesteadSelfTest {
 				string wrong;
 				// The first check is on the untouched defaults: no row may wear a dot before
 				// anything is pressed.
-				if ((wrong = Moved(rig)) != "") return Say("    over the defaults: " + wrong);
+				if ((wrong = dots.DotsAgree()) != "") return Say("    over the defaults: " + wrong);
 
 				rig.Press(village, 1);
-				if ((wrong = Moved(rig, village)) != "") return Say("    a stepper moved: " + wrong);
+				if ((wrong = dots.DotsAgree(village)) != "") return Say("    a stepper moved: " + wrong);
 
 				rig.Press(border, 1);
-				if ((wrong = Moved(rig, village, border)) != "") return Say("    a stepper and a choice moved: " + wrong);
+				if ((wrong = dots.DotsAgree(village, border)) != "") return Say("    a stepper and a choice moved: " + wrong);
 
 				// two groups each with a choice moved: only the page behind the click wears
 				// its own dots - the other group's are on another page entirely
 				rig.PickGroup(online.Group);
 				rig.Press(online, 1);
-				if ((wrong = Moved(rig, online)) != "") return Say("    the online switch moved: " + wrong);
+				if ((wrong = dots.DotsAgree(online)) != "") return Say("    the online switch moved: " + wrong);
 				// Coming back to the margins page must show the margins' dots, and not the online
 				// switch's.
 				rig.PickGroup(village.Group);
-				if ((wrong = Moved(rig, village, border)) != "")
+				if ((wrong = dots.DotsAgree(village, border)) != "")
 					return Say("    back on the margins, after another group's switch was moved: " + wrong);
 
 				// putting a dial's own value back takes its dot away
 				rig.Press(village, -1);
 				// With the village stepper pressed back, only the border choice still differs from
 				// the baseline.
-				if ((wrong = Moved(rig, border)) != "") return Say("    the stepper pressed back to where it was: " + wrong);
+				if ((wrong = dots.DotsAgree(border)) != "") return Say("    the stepper pressed back to where it was: " + wrong);
 
 				if (!rig.Save()) return Say("    FLOOR: SAVE could not be pressed with a choice and a switch unsaved");
-				if ((wrong = Moved(rig)) != "") return Say("    after SAVE: " + wrong);
+				if ((wrong = dots.DotsAgree()) != "") return Say("    after SAVE: " + wrong);
 				// After SAVE the dots are gone, but the dials stay off their defaults, so the
 				// group list must still count them as set.
-				if (!rig.Frame(1920, 1080).Any(w => SetCounted(rig, w)))
+				if (!rig.Frame(1920, 1080).Any(w => dots.IsSetInLibrary(w)))
 					return Say("    FLOOR: after SAVE the dials stand off their defaults and the group list counts none set");
 
 				// the new baseline: a dial moved off it again wears its dot once more
 				rig.Press(road, 1);
 				// SAVE moved the baseline, so a new press is measured against the saved values and
 				// not the code defaults.
-				if ((wrong = Moved(rig, road)) != "") return Say("    a stepper moved after SAVE: " + wrong);
+				if ((wrong = dots.DotsAgree(road)) != "") return Say("    a stepper moved after SAVE: " + wrong);
 
 				if (!rig.Revert()) return Say("    FLOOR: REVERT could not be pressed with a stepper unsaved");
 				// This is true only if no dots remain; otherwise Say reports the stray rows.
-				return (wrong = Moved(rig)) == "" || Say("    after REVERT: " + wrong);
+				return (wrong = dots.DotsAgree()) == "" || Say("    after REVERT: " + wrong);
 			});
 		return failures;
 	}

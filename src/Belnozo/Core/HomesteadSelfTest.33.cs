@@ -65,7 +65,7 @@ internal static partial class HomesteadSelfTest
                         return Say($"    the table's tool is '{staging.Tool.Id}', not the pencil");
                     if (staging.ReadyClip != BenchStaging.DraftReadyClip || staging.StrikeClip != BenchStaging.DraftClip)
                         return Say($"    the table's clips are {staging.ReadyClip}/{staging.StrikeClip}, not draft-ready/draft");
-                    if (staging.Tool.Archetype != ToolArchetype.Scribe)
+                    if (staging.Tool.Archetype != Archetype.Sword)
                         return Say($"    the pencil is carried as a {staging.Tool.Archetype}: a thin tool pointing forward is a blade to the hand");
                     if (string.IsNullOrEmpty(staging.Tool.Visual.Primary) ||
                         string.IsNullOrEmpty(staging.Tool.Visual.Secondary) ||

@@ -146,7 +146,7 @@ internal static partial class HomesteadSelfTest
             var cottage = StructureLibrary.Find("cottage_small");
             var wide = StructureLibrary.Find("cottage_wide");
             StructureFeature Built(StructureDefinition definition, int x, int z, int turn)
-                => new StructureFeature(definition, x, 60, z, turn, new AuthoredPrefab(definition, style), Array.Empty<TerrainZone>(), flat);
+                => new StructureFeature(new AuthoredPrefab(definition, style), flat, x, z, 60, turn, (ulong)(x * 31 + z) | 1ul);
             var lifted = Built(cottage, 300, 300, 1);
             var stands = Built(wide, 340, 300, 0);
             var near = Built(cottage, 380, 300, 2);
@@ -298,23 +298,10 @@ internal static partial class HomesteadSelfTest
             var scene = new LandScene();
             var fill = new Vector4(0.5f, 0.5f, 0.5f, 1f);
             var next = 0;
-            // Boxes are laid one unit wide along x from next, so each face's A.X tells which box
-            // it came from; AddBox here makes one quad per box only if count is the box width, so
-            // the numbers below rest on the face counts this scene gives.
-            void Box(int count)
-            {
-                PoiPieces.AddBox(scene, next, 0, 0, count, 1, 1, fill);
-                next += count;
-            }
-            SceneWall Wall(string piece, int count)
-            {
-                var before = scene.Quads.Count;
-                PoiPieces.AddWall(scene, piece, 0, 0, 0);
-                // The wall's range is padded with one-unit boxes until it holds count faces after
-                // the wall was added, so each wall owns a known run of faces.
-                while (next < before + count) { PoiPieces.AddBox(scene, next++, 0, 0, 1, 1, 1, fill); }
-                return scene.Walls[^1];
-            }
+            // Faces are laid one unit wide along x from next, so each face's A.X tells which one
+            // it is; a wall owns exactly the run of faces laid with it.
+            void Box(int count) => AddFaces(count, scene, ref next, fill);
+            SceneWall Wall(string piece, int count) => AddWallOf(piece, count, scene, ref next, fill);
             Box(2);
             var first = Wall("one", 5);
             Box(1);

@@ -25,7 +25,7 @@ namespace Belnozo.Core
                 var crowd = Enumerable.Range(0, 40).Select(index =>
                     index % 6 == 0 ? Box(2400 + index * 90, 63, 320, 320, "wall " + index)
                         : index % 6 == 1 ? Box(2400 + (index - 1) * 90 + 320, 63, 60, 320, "corner " + index)
-                        : Rect(2400 + (index / 6 * 12 + index % 6) * 120, -1040 + (index % 5) * 120, 44, 44, "row " + index)).ToList();
+                        : Box(2400 + (index / 6 * 12 + index % 6) * 120, -1040 + (index % 5) * 120, 44, 44, "row " + index)).ToList();
                 var lone = new List<WorldFeature> { Box(500, 500, 21, 21, "lone") };
                 // A RectI of (0, 0, -1, -1) has MaxX below MinX, so it covers no voxel. It must
                 // still not upset the layer's hull or the skip.
@@ -144,6 +144,20 @@ namespace Belnozo.Core
                 areas.Add(new RectI(1030, 1030, 1020, 1020));
 
                 var got = new List<WorldFeature>();
+                // Collect over every area must name exactly the features that touch it, tested one
+                // by one: each layer's in the order laid, then the thread's own layer last.
+                bool Agrees(string when, List<(string Layer, List<WorldFeature> Features)> laid, List<WorldFeature>? mine)
+                {
+                    foreach (var area in areas)
+                    {
+                        planner.Collect(area, got);
+                        var expected = laid.SelectMany(l => l.Features).Concat(mine ?? new List<WorldFeature>())
+                            .Where(f => f.Touches(area)).ToList();
+                        if (!SameFeatures(got, expected))
+                            return Say($"    {when}: Collect over {area} answers {got.Count} features, feature by feature {expected.Count}");
+                    }
+                    return true;
+                }
                 // The third argument to Agrees is a thread-local layer's features. Null means no
                 // substitute layer is in force.
                 if (!Agrees("with four layers laid", layered, null))
@@ -292,11 +306,11 @@ namespace Belnozo.Core
                 var squares = world.Features.ClearSquareCount;
                 // Each Collect result is materialised before Install runs, so the comparison uses
                 // answers from before the call.
-                var as_planned = areas.Select(area => world.Features.Collect(area, FeatureKind.All)).ToList();
+                var as_planned = areas.Select(area => CollectAll(world.Features, area)).ToList();
 
                 var installed = HomesteadWorks.Install(world, Array.Empty<HomesteadRecord>(), null);
 
-                var after = areas.Select(area => world.Features.Collect(area, FeatureKind.All)).ToList();
+                var after = areas.Select(area => CollectAll(world.Features, area)).ToList();
                 if (installed.Laid != 0 || installed.Squares != 0 || installed.AuditDue.Count != 0)
                     return Say("    Install of nothing laid something");
                 if (world.Features.Version != before || world.Features.ColdPlans != cold || world.Features.ClearSquareCount != squares)

@@ -301,6 +301,8 @@ internal static partial class HomesteadSelfTest
                 var span = HomesteadBook.Current.Span;
                 var margin = HomesteadBook.Current.PoiMarginVoxels;
                 var checked_ = 0;
+                // The corner of the square whose middle stands on the given column.
+                (int X, int Z) MidCell(int x, int z) => (x - span / 2, z - span / 2);
                 foreach (var (site, pieces) in WildSites())
                 {
                     var dungeon = pieces.FirstOrDefault(p => p is DungeonFeature);

@@ -104,7 +104,7 @@ internal static partial class HomesteadSelfTest
             {
                 new CellRun(int.MaxValue, 5, 10), new CellRun(3, int.MinValue, int.MaxValue),
                 new CellRun(1_500_000_000, 0, 5), new CellRun(2, 0, -3),
-            }, founderX: 17, founderZ: 23);
+            }, offsetX: 17, offsetZ: 23);
             // The founder offset here differs from the record's, so the rule does not depend on
             // where the homestead stands.
             if (!far.IsEmpty) return Say("    a run past a billion voxels, or of no length, is ground");
@@ -150,16 +150,16 @@ internal static partial class HomesteadSelfTest
                 || !second.TreeClear.Contains(x + 200, z + 30) || second.TreeClear.Contains(x + 270, z + 30))
                 return Say("    the brush is not cut at the seam, or runs past its own end");
 
-            var cleared = ShapeOf(first, x + 180, z + 30, out bool inside);
+            var cleared = ShapedColumn(first, x + 180, z + 30, out bool inside);
             if (!inside || !cleared.TreesBanned) return Say("    a cleared column does not ban trees");
             // These are the generator's base values at that column; the ban may change only
             // TreesBanned.
             if (cleared.Height != 77 || cleared.Surface != BlockType.GrassPlains || cleared.Filler != BlockType.Dirt
                 || cleared.Claimed || cleared.WaterLevel != 3 || !cleared.River || cleared.PlantTree)
                 return Say("    a cleared column was shaped past the ban");
-            var clear = ShapeOf(first, x + 180, z + 90, out bool insideClear);
+            var clear = ShapedColumn(first, x + 180, z + 90, out bool insideClear);
             if (insideClear || clear.TreesBanned) return Say("    a column the owner did not clear bans trees");
-            ShapeOf(first, x + 250, z + 30, out bool outside);
+            ShapedColumn(first, x + 250, z + 30, out bool outside);
             if (outside) return Say("    a square shapes a column outside itself");
 
             // The land is claimed.

@@ -307,4 +307,66 @@ internal static partial class HomesteadSelfTest
             Console.WriteLine($"    ({verified} homes laid on slopes of the fixture world: every doorstep level at its threshold, every footing column at its floor)");
             return true;
         });
+
+    // The slope found for each home, by its structure: the search is as costly as SlopeSpot's.
+    private static readonly Dictionary<string, (int, int, int, int)> _homeSlopeSpots = new(StringComparer.Ordinal);
+
+    /// <summary>The nearest spot to the origin of the fixture world where a home's doorstep lies
+    /// on ground that falls at least two blocks, with the home and its doorstep on dry standable
+    /// land and no feature within 90 blocks: (x, z, rotation, drop under the doorstep). Found once
+    /// for each home and kept.</summary>
+    private static (int, int, int, int) HomeSlopeSpot(string structure)
+    {
+        // Cached under EngineGate, as SlopeSpot is, so concurrent callers share one search.
+        lock (EngineGate)
+        {
+            if (_homeSlopeSpots.TryGetValue(structure, out var kept)) return kept;
+            TerrainGenerator world = EngineWorld();
+            StructureDefinition home = StructureLibrary.Find(structure)
+                ?? throw new InvalidOperationException(structure + " is not shipped");
+            var prefab = new AuthoredPrefab(home, BuildStyle.ForBiome(Biome.Plains));
+            Func<int, int, bool> standable = HomesteadPlacement.StandableOn(world);
+            var features = new List<WorldFeature>();
+            // The same grid as SlopeSpot's, every 24 blocks from -2400 to 2400, nearest the origin
+            // first.
+            var candidates = new List<(int X, int Z)>();
+            for (int z = -2400; z <= 2400; z += 24)
+                for (int x = -2400; x <= 2400; x += 24)
+                    candidates.Add((x, z));
+            foreach ((int cx, int cz) in candidates.OrderBy(c => (long)c.X * c.X + (long)c.Z * c.Z))
+            {
+                for (int rotation = 0; rotation < 4; rotation++)
+                {
+                    if (SettlementSource.DoorstepOf(prefab, cx, cz, rotation) is not { } doorstep) continue;
+                    // The drop is the spread of the natural ground under the doorstep itself, the
+                    // ground the threshold is levelled from.
+                    int lo = int.MaxValue, hi = int.MinValue;
+                    for (int wz = doorstep.MinZ; wz <= doorstep.MaxZ; wz++)
+                        for (int wx = doorstep.MinX; wx <= doorstep.MaxX; wx++)
+                        {
+                            int h = world.NaturalHeight(wx, wz);
+                            lo = Math.Min(lo, h);
+                            hi = Math.Max(hi, h);
+                        }
+                    if (hi - lo < 2) continue;
+
+                    (int ax, int az, int sx, int sz) = StructureFeature.Anchor(cx, cz, home.SizeX, home.SizeZ, rotation);
+                    RectI lot = RectI.FromSize(ax, az, sx, sz);
+                    bool dry = true;
+                    for (int wz = Math.Min(lot.MinZ, doorstep.MinZ); wz <= Math.Max(lot.MaxZ, doorstep.MaxZ) && dry; wz++)
+                        for (int wx = Math.Min(lot.MinX, doorstep.MinX); wx <= Math.Max(lot.MaxX, doorstep.MaxX) && dry; wx++)
+                            dry = standable(wx, wz) && world.NaturalHeight(wx, wz) > 95;
+                    if (!dry) continue;
+
+                    features.Clear();
+                    world.Features.Collect(lot.Expanded(90), features);
+                    if (features.Count > 0) continue;
+
+                    _homeSlopeSpots[structure] = (cx, cz, rotation, hi - lo);
+                    return _homeSlopeSpots[structure];
+                }
+            }
+            throw new InvalidOperationException("no open dry slope for " + structure + " near the origin of the fixture world");
+        }
+    }
 }

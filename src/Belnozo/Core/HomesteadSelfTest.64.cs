@@ -85,13 +85,13 @@ internal static partial class HomesteadSelfTest
                 if (mark == null || !standing.Footprint.Contains(mark.Value.X, mark.Value.Z))
                     return Say($"    turn {turn}: the drafter's marked spot {standing.NpcSpawnWorld()} is not inside the office {standing.Footprint}");
                 if (standing.DoorWorld() is not { } door) return Say($"    turn {turn}: the turned office has no front door");
-                // With integer normals, Nx² + Nz² == 1 allows only the four axis directions. The
+                // With integer normals, StepX² + StepZ² == 1 allows only the four axis directions. The
                 // dot product of (door - centre) with the normal must be positive for the door to
                 // face out. For example, centre (10,10), door (10,21) and normal (0,1) give 11 >
                 // 0. A door on the centre line with a sideways normal gives 0 and is refused.
-                if (door.Nx * door.Nx + door.Nz * door.Nz != 1
-                    || (door.X - standing.Footprint.CentreX) * door.Nx + (door.Z - standing.Footprint.CentreZ) * door.Nz <= 0)
-                    return Say($"    turn {turn}: the door at ({door.X},{door.Z}) faces ({door.Nx},{door.Nz}), not out of the office {standing.Footprint}");
+                if (door.StepX * door.StepX + door.StepZ * door.StepZ != 1
+                    || (door.X - standing.Footprint.CentreX) * door.StepX + (door.Z - standing.Footprint.CentreZ) * door.StepZ <= 0)
+                    return Say($"    turn {turn}: the door at ({door.X},{door.Z}) faces ({door.StepX},{door.StepZ}), not out of the office {standing.Footprint}");
                 // The squared distance is worked in long so the products cannot overflow int, and
                 // it is compared exactly, with no square-root rounding between turns.
                 long d = (long)(mark.Value.X - door.X) * (mark.Value.X - door.X) + (long)(mark.Value.Z - door.Z) * (mark.Value.Z - door.Z);
@@ -140,7 +140,7 @@ internal static partial class HomesteadSelfTest
             // office's ground, and the furniture is searched around it.
             Vector3 around = new(office.Footprint.CentreX + 0.5f, office.GroundY + 2f, office.Footprint.CentreZ + 0.5f);
             var near = furniture.Near(around);
-            var draftingTables = near.Where(p => Benches.KindOf(p.Type) == BenchKind.Drafting
+            var draftingTables = near.Where(p => Benches.KindOf(p.Asset) == BenchKind.Drafting
                                                   && office.Footprint.Contains((int)MathF.Floor(p.Position.X), (int)MathF.Floor(p.Position.Z))).ToList();
             // Exactly one drafting table must be inside the footprint. Tables near the office but
             // outside its lot do not count, and neither none nor two pass.
@@ -153,7 +153,7 @@ internal static partial class HomesteadSelfTest
             Player player = new() { Position = table.Position };
             // The keeper reads the same furniture search as above, so it sees the table the test
             // found.
-            BenchKeeper keeper = new(() => furniture.Near(around).Select(p => (p.Type, p.Position, p.Quarters, p.Height)));
+            BenchKeeper keeper = new(() => furniture.Near(around).Select(p => (p.Asset, p.Position, p.Surface, p.Rotation)));
             if (keeper.Reachable(table.Position) is not ({ } reached, _) || reached != BenchKind.Drafting)
                 return Say("    the table inside the office is not a bench of the drafting kind within reach");
             // The prompt is the bench's verb followed by two spaces and E.
@@ -292,7 +292,7 @@ internal static partial class HomesteadSelfTest
             town.Heard.Clear();
             // The revision read before the removal is passed in, and the filed revision must be
             // exactly one past it.
-            MayorResult done = town.Office.Commit(town.X, town.Z, town.Plan(l => SpecialTakeDown(l, bought0)), committed);
+            MayorResult done = town.Office.Commit(town.X, town.Z, town.Plan(l => SpecialWithoutOffice(l, bought0)), committed);
             if (!done.Ok || done.Spent != 0 || done.Reputation != 0 || done.Revision != committed + 1)
                 return Say($"    taking the office down: {done.Outcome} '{done.Line}' {done.Spent} coin, +{done.Reputation}, revision {done.Revision}");
             if (town.Player.Coins != coins || town.Boards.ReputationAt(town.X, town.Z) != standing)
@@ -345,4 +345,13 @@ internal static partial class HomesteadSelfTest
             town.Spawner.Populate(town.Well, town.Villagers);
             return SpecialHas(town, "drafter") || Say("    the drafter did not come back with the office");
         });
+
+    /// <summary>The layout with the office the mayor bought taken out of it: every building of its
+    /// structure standing on its spot.</summary>
+    private static void SpecialWithoutOffice(SettlementLayout layout, SettlementLayoutBuilding bought) =>
+        layout.Buildings.RemoveAll(b => b.Structure == bought.Structure && b.X == bought.X && b.Z == bought.Z);
+
+    /// <summary>The layout with the office the mayor bought put back on its spot, turned as it was.</summary>
+    private static void SpecialPutBack(SettlementLayout layout, SettlementLayoutBuilding bought) =>
+        layout.Buildings.Add(bought.Copy());
 }

@@ -505,9 +505,9 @@ internal static partial class HomesteadSelfTest
 
     /// <summary>An edit room on a fresh rig with <paramref name="tool"/> armed: the bag holds exactly
     /// <paramref name="stone"/> stone, the purse owes <paramref name="owed"/>, the book is <paramref name="book"/> when given,
-    /// and one frame is drawn.</summary>
-    private static EditRoom WlRoom(EditTool tool, int stone = 0, int owed = 0,
-        Func<HomesteadRecord, IReadOnlyList<IWildKeepOut>>? strokes = null, HomesteadRules? book = null)
+    /// the wild strokes are <paramref name="strokes"/>'s, and one frame is drawn.</summary>
+    private static EditRoom WlRoom(EditTool tool, int stone = 0, int owed = 0, HomesteadRules? book = null,
+        Func<HomesteadRecord, IReadOnlyList<IWildKeepOut>>? strokes = null)
     {
         EditRig rig = NewEditRig();
         if (book != null) rig.Host.Rules = book;

@@ -20,7 +20,7 @@ internal static partial class HomesteadSelfTest
         // or not (review E2, MAJOR-2).
         + BuildingsCheck("A HOUSE COSTS ONLY ITS PLAN, AND THE PLAN IS HELD (HR38, HR50): at the door a cottage is refused YOU DO NOT HOLD THAT PLAN until its plan is bought, with nothing filed or spent; bought, it is filed with the revision counted and a FREE bill (the bag, the purse and the wall stone untouched); the same plan again is another house (buy once, place many); a case variant is nobody's; UNLOCK ALL opens a plan nobody bought - and switched off again, the standing houses are not asked for their plans (an edit of the land still goes through) but a new house of an unbought plan is refused - and a new house filed SET ASIDE dodges nothing, a cottage of an unbought plan or a town hall alike (review E2, MAJOR-2)", () => WithParityAssets(() =>
         {
-            var rig = NewEditRig(playerX: 2, gold: 0, wood: 0);
+            var rig = NewEditRig(2, 0, 0);
             // One list is handed to both spot searches, so the wide cottages are sought with the
             // small cottages' rectangles already in it.
             var hold = new List<RectI>();
@@ -138,7 +138,7 @@ internal static partial class HomesteadSelfTest
             var plan = StructureLibrary.Find("cottage_small")!;
             // wallMinX and wallMinZ are the world corner of the cottage's walls for kind 0.
             // longSide / 2 puts a test obstacle halfway along that side.
-            var (wallMinX, wallMinZ, _, longSide) = StructureFeature.Anchor(site.rig.Record.FounderX + site.x, site.rig.Record.FounderZ + site.z, plan.SizeX, plan.SizeZ, kind: 0);
+            var (wallMinX, wallMinZ, _, longSide) = StructureFeature.Anchor(site.rig.Record.FounderX + site.x, site.rig.Record.FounderZ + site.z, plan.SizeX, plan.SizeZ, rotation: 0);
             var recordAtStart = site.rig.Record.ToJson();
             // The grave sits three cells west of the wall. For example, with wallMinX 40 a grave
             // at 37 refuses the cottage, and one at 36 (four off) lets it stand.
@@ -192,7 +192,7 @@ internal static partial class HomesteadSelfTest
         {
             // The furnished snapshot is hand-packed to a shape the player's own table refuses: this
             // file is no plan to anyone.
-            var rig = NewEditRig(playerX: 0, gold: 0, wood: 0);
+            var rig = NewEditRig(0, 0, 0);
             var spots = HouseSpots(rig, "cottage_small", 1, 0, 4);
             if (spots.Count < 1) return Say("    FLOOR: no room on the rig's land");
             var spot = spots[0];
@@ -391,4 +391,26 @@ internal static partial class HomesteadSelfTest
                 var reborn = HomesteadPlanner.Plan(restored.Get(rig.Id), rig.World, resolverOf).OfType<StructureFeature>().SingleOrDefault();
                 return reborn != null && FeatureSwap.StructureKey(reborn) == FeatureSwap.StructureKey(stands) || Say("    a keeper restored from the save does not plan the same house");
             })));
+
+    /// <summary>
+    /// The door check's rig and the cottage spot it found: a cottage is put down by adding it to
+    /// the plan as it stands and handing the whole plan to the door.
+    /// </summary>
+    private sealed class DoorSite
+    {
+        public EditRig rig;
+        public int x, z;
+
+        /// <summary>The plan as it stands with one more small cottage at (cx, cz), judged at the door.</summary>
+        public HomesteadOffice.ArrangeResult PutCottage(int cx, int cz)
+        {
+            var plan = rig.Plan();
+            plan.Buildings.Add(House("cottage_small", cx, cz));
+            return rig.Arrange(plan, extras: RigExtras(rig, null));
+        }
+
+        /// <summary>The i-th small cottage of a row running east from the spot, one footprint and a gap apart.</summary>
+        public PlacedBuilding CottageInRow(int i) =>
+            House("cottage_small", x + i * (StructureLibrary.Find("cottage_small")!.SizeX + 4), z);
+    }
 }

@@ -70,8 +70,8 @@ internal static partial class HomesteadSelfTest
                 return Say($"    {why}: the lines did not stay: [{string.Join(" | ", DeedLines(talk))}]");
             if (closed != 0)
                 return Say("    " + why + ": a refusal closed the conversation");
-            if (talk.Player.Coins != coins || DeedHeld(talk.Player) != 0)
-                return Say($"    {why}: a refusal charged {coins - talk.Player.Coins} or handed over {DeedHeld(talk.Player)}");
+            if (talk.Player.Coins != coins || HomesteadOffice.DeedsHeld(talk.Player) != 0)
+                return Say($"    {why}: a refusal charged {coins - talk.Player.Coins} or handed over {HomesteadOffice.DeedsHeld(talk.Player)}");
         }
         // After the refusals, an unrequested line is said and shown in full; the visit must
         // survive it with the greeting still up and no close.
@@ -105,7 +105,7 @@ internal static partial class HomesteadSelfTest
         return Middle(rig.Frame(1920, 1080));
     }
 
-    private static bool FitsGrid(int blocks, long snap, long stride, long unit)
+    private static bool WorksOut(int blocks, long snap, long stride, long unit)
     {
         // A run of blocks fits only if its length in units is a whole multiple of both the snap
         // and the stride; for example 6 blocks of unit 10 give 60, which fits snap 20 and stride
@@ -171,7 +171,7 @@ internal static partial class HomesteadSelfTest
         return (bool)shuts.Invoke(null, new object[] { Enum.Parse(screens, name) });
     }
 
-    private static Belnozo.World.Homesteads.HomesteadPlan PlanWithRun(int cells, TableRig rig)
+    private static Belnozo.World.Homesteads.HomesteadPlan PlanWithRun(int cells, EditRig rig)
     {
         Belnozo.World.Homesteads.HomesteadPlan plan = rig.Plan();
         plan.Walls = cells != 0
@@ -180,7 +180,7 @@ internal static partial class HomesteadSelfTest
         return plan;
     }
 
-    private static Belnozo.World.Homesteads.HomesteadPlan PlanWithWallRun(int cells, TableRig rig)
+    private static Belnozo.World.Homesteads.HomesteadPlan PlanWithWallRun(int cells, EditRig rig)
     {
         Belnozo.World.Homesteads.HomesteadPlan plan = rig.Plan();
         plan.Walls = cells != 0
@@ -189,12 +189,12 @@ internal static partial class HomesteadSelfTest
         return plan;
     }
 
-    private static bool ChairsUntouched(TableRig rig, string before)
+    private static bool ChairsUntouched(EditRig rig, string before)
     {
         return rig.Record.ToJson() == before && rig.Count("pp_chair") == 2;
     }
 
-    private static bool NothingTaken(TableRig rig, string before, int inBag)
+    private static bool NothingTaken(EditRig rig, string before, int inBag)
     {
         return rig.Record.ToJson() == before
             && rig.Count("pp_chair") == inBag
@@ -211,7 +211,7 @@ internal static partial class HomesteadSelfTest
             .ToList();
     }
 
-    private static void ParityRun((int, int) from, (int, int) to, Belnozo.Items.PoiPool poi)
+    private static void ParityRun((int, int) from, (int, int) to, Belnozo.Items.PoiBlueprint poi)
     {
         // The step count is the larger of the two axis distances, so a diagonal or straight line
         // gets one cell per step along its longer axis, ends included.
@@ -292,7 +292,7 @@ internal static partial class HomesteadSelfTest
         return Enumerable.Repeat(100f, n).ToArray();
     }
 
-    internal static string ChairWordsBeforeStroke(Belnozo.World.Homesteads.IWildKeepOut stroke, int gap)
+    internal static string ChairRefusal(Belnozo.World.Homesteads.IWildKeepOut stroke, int gap)
     {
         // West is the road's centre line minus its half-width, rounded to a whole block.
         int west = (int)Math.Round(stroke.Shape.Points[0].X - stroke.Shape.HalfWidth);
@@ -315,7 +315,7 @@ internal static partial class HomesteadSelfTest
         return new Vector2(x + 20f, y + 20f);
     }
 
-    private static void ClickAt(Vector2 at, BuildingForgeScreen screen, TableRig room)
+    private static void ClickAt(Vector2 at, HomesteadScreen screen, EditRoom room)
     {
         screen.OnPointerMove(at);
         screen.OnPointerDown(at);
@@ -328,7 +328,7 @@ internal static partial class HomesteadSelfTest
         return Regex.IsMatch(text, pattern, RegexOptions.Singleline) || Say($"    {why} (/{pattern}/)");
     }
 
-    private static int StandHeight(int cx, int cz, int height, Belnozo.World.VoxelWorld world)
+    private static int SurfaceAt(Belnozo.World.TerrainGenerator world, int cx, int cz, int height)
     {
         // The standing height is one above the highest of the column height, the water surface and
         // 92, so a column at 80 with water at 90 stands at 93.
@@ -381,7 +381,7 @@ internal static partial class HomesteadSelfTest
         return 100f + Math.Clamp(z - 30f, 0f, 90f);
     }
 
-    private static Belnozo.World.BlockType GeneratedBlock(int x, int y, int z, Dictionary<(int, int, int), Belnozo.World.Chunk> made, Belnozo.World.WorldGenerator world)
+    private static Belnozo.World.BlockType GeneratedBlock(int x, int y, int z, Dictionary<(int, int, int), Belnozo.World.Chunk> made, Belnozo.World.TerrainGenerator world)
     {
         // Chunks are 32 blocks on each side; FloorDiv keeps negative coordinates in the chunk
         // below, so -1 falls in chunk -1.
@@ -420,7 +420,7 @@ internal static partial class HomesteadSelfTest
         return new BoxFeature(Belnozo.World.Features.RectI.FromSize(x, z, w, d), name);
     }
 
-    private static bool Withheld(int x, int z, int reach, Belnozo.World.Features.WildPoiPlanner planner)
+    private static bool Withheld(int x, int z, int reach, Belnozo.World.Features.FeaturePlanner planner)
     {
         return planner.Withheld(new Belnozo.World.Features.WildPoiSite(x, z, reach));
     }
@@ -488,7 +488,7 @@ internal static partial class HomesteadSelfTest
         return ColumnsOf([Belnozo.World.Features.VillagePropFeature.ReachOf(new Belnozo.World.Features.VillagePropFeature.Placed(p.Asset, record.FounderX + p.X, record.FounderZ + p.Z, p.Rotation & 3))], 32);
     }
 
-    private static bool LayerUnchanged(Belnozo.World.Homesteads.HomesteadRecord r, Belnozo.World.Homesteads.HomesteadRecord record, Belnozo.World.WorldGenerator g)
+    private static bool LayerUnchanged(Belnozo.World.Homesteads.HomesteadRecord r, Belnozo.World.Homesteads.HomesteadRecord record, Belnozo.World.TerrainGenerator g)
     {
         return !Belnozo.World.Homesteads.FeatureSwap.Diff(
             g.Features.Layer(record.LayerKey),
@@ -528,7 +528,7 @@ internal static partial class HomesteadSelfTest
         return MathF.Abs(a - b) < 0.001f;
     }
 
-    private static Vector2 RoomAt(int x, int z, TableRig room, int fx, int fz)
+    private static Vector2 RoomAt(int x, int z, EditRoom room, int fx, int fz)
     {
         return room.At(fx + x, fz + z, 0f);
     }

@@ -25,6 +25,7 @@ internal static partial class HomesteadSelfTest
         (float halfX, float halfZ) = BuildingDesign.FurnitureHalfExtent(asset, 0);
         Vector3 centre = new Vector3(20f + halfX, StanceFloor, 20f + halfZ);
         var bench = new BenchStaging.BenchPlace(centre, 0, halfX, halfZ);
+        var check = new TableStanceCheck { centre = centre };
         StanceWorld walled = StanceFlatWorld();
         StanceTable(walled, asset, 0, 20, 20);
         // A stone wall across every x at z = 18, from y 50 to 61, just in front of the table at z
@@ -54,7 +55,7 @@ internal static partial class HomesteadSelfTest
                 return Say("    " + label + ": the place pressed from is not one a body fits - this check proves nothing");
             }
             BenchStaging.Stance stance = staging.StanceAt(bench, pressedFrom, f => StanceFits(walled, f), p => StanceAir(walled, p));
-            if (!StanceHolds(walled, stance, StanceFloor, label, out string problem))
+            if (!check.StanceHolds(walled, stance, StanceFloor, label, out string problem))
             {
                 return Say(problem);
             }
@@ -116,7 +117,7 @@ internal static partial class HomesteadSelfTest
                 return Say("    " + label + ": the place pressed from is not one a body fits - this check proves nothing");
             }
             BenchStaging.Stance stance = staging.StanceAt(bench, pressedFrom, f => StanceFits(stepped, f), p => StanceAir(stepped, p));
-            if (!StanceHolds(stepped, stance, ground, label, out string problem))
+            if (!check.StanceHolds(stepped, stance, ground, label, out string problem))
             {
                 return Say(problem);
             }
@@ -231,15 +232,16 @@ internal static partial class HomesteadSelfTest
         var ownRail = new RailFeature(new RectI(4080, -1990, 4090, -1980), 120) { Homestead = "hs_fixture" };
         WorldFeature[] features = { road, sameRoad, ownRoad, shortBridge, longBridge, tunnelSouth, tunnelNorth, railway, rail, stray, ownRail };
         var strokes = HomesteadPlacement.PublicStrokesOf(features, rules);
+        var held = new KeepOutStrokes { strokes = strokes };
         // Two identical roads must give one stroke. The road, rail and rail-like feature marked
         // with a homestead must give none. Both bridges count. The two tunnel halves share one
         // bore and must give one stroke. Only one travel stroke comes from the rails and the stray
         // feature. That makes 5 in all, each a stroke shape.
-        if (StrokeCount(strokes, OffenderKind.Road) != 1 || StrokeCount(strokes, OffenderKind.Bridge) != 2
-            || StrokeCount(strokes, OffenderKind.Tunnel) != 1 || StrokeCount(strokes, OffenderKind.Travel) != 1
+        if (held.CountOf(OffenderKind.Road) != 1 || held.CountOf(OffenderKind.Bridge) != 2
+            || held.CountOf(OffenderKind.Tunnel) != 1 || held.CountOf(OffenderKind.Travel) != 1
             || strokes.Count != 5 || strokes.Any(k => k.Shape.Type != KeepOutKind.Stroke))
         {
-            return Say($"    the strokes: roads {StrokeCount(strokes, OffenderKind.Road)}, bridges {StrokeCount(strokes, OffenderKind.Bridge)}, tunnels {StrokeCount(strokes, OffenderKind.Tunnel)}, travel {StrokeCount(strokes, OffenderKind.Travel)} of {strokes.Count} (want 1, 2, 1, 1 of 5, every one a stroke)");
+            return Say($"    the strokes: roads {held.CountOf(OffenderKind.Road)}, bridges {held.CountOf(OffenderKind.Bridge)}, tunnels {held.CountOf(OffenderKind.Tunnel)}, travel {held.CountOf(OffenderKind.Travel)} of {strokes.Count} (want 1, 2, 1, 1 of 5, every one a stroke)");
         }
         foreach (IWildKeepOut stroke in strokes)
         {
@@ -279,6 +281,8 @@ internal static partial class HomesteadSelfTest
         // The chair's block spans footX to footX + 1. Adding 7 blocks of clearance and then the
         // half width puts the bridge's centre line where its edge sits 7 blocks off the chair.
         int bridgeX = footX + 1 + 7 + measure.HalfWidth;
+        held.footX = footX;
+        held.bridgeX = bridgeX;
         var bridge = new BridgeFeature(new[] { new Vector2(bridgeX, footZ - 200), new Vector2(bridgeX, footZ + 200) }, 100);
         Vector2[] laidLine = Vertical(footX + 40, footZ - 200, footZ + 200, 40);
         var laidRoad = new RoadFeature(laidLine, FlatHeights(laidLine.Length),
@@ -290,8 +294,8 @@ internal static partial class HomesteadSelfTest
         {
             IReadOnlyList<IWildKeepOut> laid = HomesteadPlacement.PublicStrokes(
                 world, HomesteadPlacement.StrokeWindow(rig.Record, rig.Host.Rules), rig.Host.Rules);
-            bool foundRoad = laid.Any(k => IsLaidRoad(k, footX));
-            bool foundBridge = laid.Any(k => IsLaidBridge(k, bridgeX));
+            bool foundRoad = laid.Any(held.IsFootRoad);
+            bool foundBridge = laid.Any(held.IsBridge);
             if (!foundRoad || !foundBridge)
             {
                 return Say($"    PublicStrokes over the planner found the laid road: {foundRoad}, the laid bridge: {foundBridge} (of {laid.Count} strokes)");

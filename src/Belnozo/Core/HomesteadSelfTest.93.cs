@@ -24,7 +24,7 @@ internal static partial class HomesteadSelfTest
             WlSampler wm = new WlSampler(100, 1062, 1065);
             BuildStyle fg = BuildStyle.ForBiome(Biome.Plains);
             /* a ring with a gate in one side */
-            List<(int X, int Z)> ringCells = WlBox(10, 10, 90, 60).Select(c => (c.X + 1000, c.Z + 1000)).ToList();
+            List<(int X, int Z)> ringCells = WlBox(10, 10, 90, 60).Select(c => (c.x + 1000, c.z + 1000)).ToList();
             (int, int)[][] ringGates = { new[] { (1050, 1010) } };
             foreach ((string Name, List<(int X, int Z)> Cells, (int X, int Z)[] Gates) in new[]
             {
@@ -66,7 +66,7 @@ internal static partial class HomesteadSelfTest
             }
 
             /* The standing verdict holds on a ring too, gate and all. */
-            List<(int X, int Z)> memberCells = WlBox(10, 10, 90, 60).Select(c => (c.X + 1000, c.Z + 1000)).ToList();
+            List<(int X, int Z)> memberCells = WlBox(10, 10, 90, 60).Select(c => (c.x + 1000, c.z + 1000)).ToList();
             // Passing int.MaxValue then int.MinValue gives an empty river range, so no column of
             // this ring is wet and only the ring's shape decides its stone.
             VillageWallFeature ring = new VillageWallFeature(1050, 1035, (_, _) => 100,
@@ -290,7 +290,7 @@ internal static partial class HomesteadSelfTest
             string runs = screen.WorkForChecks.Walls.Count.ToString();
             // The run count is captured beforehand so a refused line can be shown to have laid
             // nothing at all.
-            if (screen.LayWallForChecks(room.World((deskX + 30, deskZ - 40)).X + 400, room.World((deskX + 30, deskZ - 40)).Z) ||
+            if (screen.LayWallForChecks(room.World((deskX + 30, deskZ - 40)).x + 400, room.World((deskX + 30, deskZ - 40)).z) ||
                 screen.WorkForChecks.Walls.Count.ToString() != runs)
                 return Say("    a line of 400 steps was laid");
             if (screen.BannerForChecks != "THAT LINE IS TOO LONG - CLICK A CORNER NEARER")
@@ -307,7 +307,7 @@ internal static partial class HomesteadSelfTest
             if (screen.WallVerdictForChecks(pen.X + side2 + 1, pen.Z) != "THAT LINE IS TOO LONG - CLICK A CORNER NEARER")
                 return Say("    a line of a square's side and one step was not too long");
             /* A stretch of 400 steps is not lifted either. */
-            return !screen.LiftWallForChecks(room.World((deskX + 30, deskZ - 40)).X + 400, room.World((deskX + 30, deskZ - 40)).Z) ||
+            return !screen.LiftWallForChecks(room.World((deskX + 30, deskZ - 40)).x + 400, room.World((deskX + 30, deskZ - 40)).z) ||
                 Say("    a stretch of 400 steps was lifted");
         }
     }

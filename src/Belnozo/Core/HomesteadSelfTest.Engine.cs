@@ -215,11 +215,11 @@ internal static partial class HomesteadSelfTest
                     // worked out on the layer as first laid.
                     var lamps = HomesteadWorks.Prepare(
                         gen,
-                        RecordWith(record, 2, [lamp])
+                        RecordWith(2, [lamp], record)
                     );
                     var crates = HomesteadWorks.Prepare(
                         gen,
-                        RecordWith(record, 3, [crate])
+                        RecordWith(3, [crate], record)
                     );
                     HomesteadWorks.Commit(world, lamps);
                     // Revision 3 must be laid against the layer revision 2 left, not the one it
@@ -228,7 +228,7 @@ internal static partial class HomesteadSelfTest
                     var done = HomesteadWorks.Commit(world, crates);
                     if (done.Refused != null || !done.Changed)
                         return Say("    the later change was not laid (" + done.Refused + ")");
-                    if (!LayerHolds(RecordWith(record, 3, [crate]), gen))
+                    if (!LayerUnchanged(RecordWith(3, [crate], record), record, gen))
                         return Say(
                             "    after both, the layer is not what the later change says (a "
                                 +"crate, and no lamp)"
@@ -236,25 +236,25 @@ internal static partial class HomesteadSelfTest
                     // ColumnsOf with 0 because the ground rectangles already include their chunk
                     // margin.
                     if (
-                        !PropGround(lamp, gen).IsSubsetOf(ColumnsOf(done.Ground, 0))
+                        !PropColumns(lamp, record).IsSubsetOf(ColumnsOf(done.Ground, 0))
                     )
                         return Say(
                             "    the lamp the first change set down and the later one does not "
                                 +"hold is not made again: the later change was laid against the "
                                 +"layer it was worked out on, which was gone"
                         );
-                    if (!PropGround(crate, gen).IsSubsetOf(ColumnsOf(done.Ground, 0)))
+                    if (!PropColumns(crate, record).IsSubsetOf(ColumnsOf(done.Ground, 0)))
                         return Say("    the crate's ground is not made again");
 
                     // The record as laid, worked out BEFORE another change landed, is no
                     // change when it is worked out - but it is laid against the layer as it
                     // stands then, which lifts the lamp the other change set down; and the
                     // ground the lamp was made on is made again.
-                    var stand = HomesteadWorks.Prepare(gen, RecordWith(record, 4, [crate, lamp]));
+                    var stand = HomesteadWorks.Prepare(gen, RecordWith(4, [crate, lamp], record));
                     // Revision 5 repeats the crate-only layer as it stands now, so at prepare time
                     // it is no change. By the time it is committed, revision 4 has set the lamp
                     // down, and it must lift it.
-                    var askedFirst = HomesteadWorks.Prepare(gen, RecordWith(record, 5, [crate]));
+                    var askedFirst = HomesteadWorks.Prepare(gen, RecordWith(5, [crate], record));
                     if (askedFirst.Swap.Changes)
                         return Say("    FLOOR: the record as laid is a change when it is worked out");
                     // The commit order is the opposite of the prepare order, which is the case
@@ -263,8 +263,8 @@ internal static partial class HomesteadSelfTest
                     var later = HomesteadWorks.Commit(world, askedFirst);
                     if (
                         !later.Changed
-                        || !LayerHolds(RecordWith(record, 5, [crate]), gen)
-                        || !PropGround(lamp, gen).IsSubsetOf(ColumnsOf(later.Ground, 0))
+                        || !LayerUnchanged(RecordWith(5, [crate], record), record, gen)
+                        || !PropColumns(lamp, record).IsSubsetOf(ColumnsOf(later.Ground, 0))
                     )
                         return Say(
                             "    a change worked out as nothing before another landed left the "
@@ -272,8 +272,8 @@ internal static partial class HomesteadSelfTest
                         );
 
                     // An older revision that finishes last is dropped.
-                    var older = HomesteadWorks.Prepare(gen, RecordWith(record, 6, [crate, lamp]));
-                    var newer = HomesteadWorks.Prepare(gen, RecordWith(record, 7, [crate]));
+                    var older = HomesteadWorks.Prepare(gen, RecordWith(6, [crate, lamp], record));
+                    var newer = HomesteadWorks.Prepare(gen, RecordWith(7, [crate], record));
                     // Newer first, older second: the older revision arrives after a higher one is
                     // laid and must be refused without touching version or layer.
                     HomesteadWorks.Commit(world, newer);
@@ -284,19 +284,19 @@ internal static partial class HomesteadSelfTest
                         || dropped.Changed
                         || dropped.Columns != 0
                         || gen.Features.Version != version
-                        || !LayerHolds(RecordWith(record, 7, [crate]), gen)
+                        || !LayerUnchanged(RecordWith(7, [crate], record), record, gen)
                     )
                         return Say("    an older revision that finished last was laid over the newer one");
 
                     // A change worked out in ANOTHER world is dropped the same way.
-                    var elsewhere = HomesteadWorks.Prepare(EngineWorld(), RecordWith(record, 8, [lamp]));
+                    var elsewhere = HomesteadWorks.Prepare(EngineWorld(), RecordWith(8, [lamp], record));
                     var stray = HomesteadWorks.Commit(world, elsewhere);
                     if (stray.Refused == null || gen.Features.Version != version
-                        || !LayerHolds(RecordWith(record, 7, [crate]), gen))
+                        || !LayerUnchanged(RecordWith(7, [crate], record), record, gen))
                         return Say("    a change worked out for another world was laid in this one");
 
                     // And taken away: a change prepared before lays nothing on its layer.
-                    var third = HomesteadWorks.Prepare(gen, RecordWith(record, 9, [crate, lamp]));
+                    var third = HomesteadWorks.Prepare(gen, RecordWith(9, [crate, lamp], record));
                     var removal = HomesteadWorks.PrepareRemoval(gen, record.Id);
                     var gone = HomesteadWorks.Commit(world, removal);
                     if (gone.Refused != null || gen.Features.Layer(record.LayerKey).Count != 0)
@@ -425,7 +425,7 @@ internal static partial class HomesteadSelfTest
                     + "and set down, other trees cleared), is block for block the ground of a "
                     + "world that was laid the finished homestead before a chunk of it was made; "
                     + "and the cleared trees really were trees",
-                RegenerateRemakesLikeAFirstMake
+                new Checks().ClearedTreesStayCleared
             )
             + EngineCheck(
                 "every kind of change makes again all the ground it changes (HR30; the K1 "
@@ -435,7 +435,7 @@ internal static partial class HomesteadSelfTest
                     + "each ALONE, through the commit's own path - changes no chunk column the "
                     + "commit does not make again, and each that shapes the ground changes some; "
                     + "the same layer laid again makes the same ground",
-                EveryChangeRemakesItsChunks
+                new Checks().ChangesRemakeTheirColumns
             )
             + EngineCheck(
                 "the bodies in the way are set down outside (HR30): whoever stands where a "
@@ -492,7 +492,7 @@ internal static partial class HomesteadSelfTest
                         return Say("    FLOOR: the three spots are not inside, on the doorstep and clear");
                     var placed = new Dictionary<string, Vector3>();
                     var taken = 0;
-                    var solid = new FlatGround(100, solid: true);
+                    var solid = new FlatGround(100, loaded: true);
                     var fixedSolid = HomesteadWorks.SetDownIn(
                         solid,
                         changing,
@@ -533,7 +533,7 @@ internal static partial class HomesteadSelfTest
 
                     // With nowhere to go the creature goes and the player stays.
                     placed.Clear();
-                    var none = new FlatGround(100, solid: false);
+                    var none = new FlatGround(100, loaded: false);
                     // With ground that is not solid there is nowhere to stand, so the paths for no
                     // place to go are exercised.
                     var cramped = HomesteadWorks.SetDownIn(
@@ -570,6 +570,28 @@ internal static partial class HomesteadSelfTest
                     + "kept: a door left open in a building taken down, a rock gathered where one "
                     + "is put up - gone with the commit, in the footprint alone; a homestead's "
                     + "far country is told once now and again after the retell time",
-                EditsInAChangingFootprintAreForgotten
+                new Checks().RemovalForgetsFootprintEdits
             );
+
+    /// <summary>
+    /// The pieces of the wild place whose centre is the middle of the area, as the planner
+    /// reads them there now: a place kept out by a claim reads as none.
+    /// </summary>
+    private static List<WorldFeature> Pieces(TerrainGenerator g, RectI area)
+    {
+        var found = new List<WorldFeature>();
+        g.Features.Collect(area, found);
+        // The area is drawn round the place's centre, so its middle names the place; a
+        // neighbouring place that reaches into the area is not counted.
+        int midX = (area.MinX + area.MaxX) / 2, midZ = (area.MinZ + area.MaxZ) / 2;
+        return found.Where(f => WildPoiSite.For(f) is { } site && site.X == midX && site.Z == midZ).ToList();
+    }
+
+    /// <summary>
+    /// A body standing at fixed feet: where it is set down is noted under its name, and one that
+    /// may be taken out counts on <paramref name="taken"/> when it is.
+    /// </summary>
+    private static HomesteadWorks.Body FixedBody(string name, Vector3 feet, float width, float height, bool removable,
+        Dictionary<string, Vector3> placed, Action taken) =>
+        new(name, feet, width, height, at => placed[name] = at, removable ? taken : null);
 }

@@ -111,12 +111,12 @@ internal static partial class HomesteadSelfTest
                 return Say($"    WallBuildingReserve ({WallBuildingReserve}) is not what StructureFeature.Reserved grows a footprint by");
 
             // a road: eight off the stone's edge stands, seven is refused
-            var onRoad = WlCtx(EditRec(Array.Empty<Lattice>()), null, new FixedSet<IWildKeepOut>(RoadAt(4120, -3000, 0, 75)), null, null);
-            if (WlNearRoad(onRoad, 105) is not null)
-                return Say($"    a wall whose stone ends eight from the road: '{WlNearRoad(onRoad, 105)?.Words}'");
+            var onRoad = new flo { roads = WlCtx(EditRec(Array.Empty<Lattice>()), null, [RoadAt(4120, -3000, 0, 75)], null, null) };
+            if (WallWords(105, ref onRoad) is not null)
+                return Say($"    a wall whose stone ends eight from the road: '{WallWords(105, ref onRoad)}'");
 
-            if (WlNearRoad(onRoad, 106)?.Words != "TOO NEAR A ROAD - 7 BLOCKS, NEEDS 8")
-                return Say($"    a wall whose stone ends seven from the road: '{WlNearRoad(onRoad, 106)?.Words}'");
+            if (WallWords(106, ref onRoad) != "TOO NEAR A ROAD - 7 BLOCKS, NEEDS 8")
+                return Say($"    a wall whose stone ends seven from the road: '{WallWords(106, ref onRoad)}'");
 
             // the cells keep three off a grave and a machine
             Obstacle[] graveNear = new[] { new Obstacle(4073, -1950, ObstacleKind.Grave) };    // three cells past the wall's last cell
@@ -422,7 +422,7 @@ internal static partial class HomesteadSelfTest
 
                 return true;
             })
-            + WallsCheck("THE GHOST AND THE DOOR AGREE (HR37): over a hundred seeded lines on a land with a desk, a house, a road and a grave, a line is refused as candidate cells by CheckWallCells exactly when the plan with the line added is refused by the whole validator (Validate: props first, then the hook of every package - a closed ring, which is judged on DONE, aside); a prop beside a line is the line's refusal A PIECE OF YOURS STANDS THERE; cells already wall, and cells in the book's cap, are no new cells", GhostAndDoorAgree)
+            + WallsCheck("THE GHOST AND THE DOOR AGREE (HR37): over a hundred seeded lines on a land with a desk, a house, a road and a grave, a line is refused as candidate cells by CheckWallCells exactly when the plan with the line added is refused by the whole validator (Validate: props first, then the hook of every package - a closed ring, which is judged on DONE, aside); a prop beside a line is the line's refusal A PIECE OF YOURS STANDS THERE; cells already wall, and cells in the book's cap, are no new cells", new WallChecks().DoorRefusesAsTheGhost)
             + WallsCheck("THE WHOLE VALIDATOR ASKS THE WALLS (HR37, section 4): a plan with a ring and no gate is refused by Validate as the wall - the first piece that fails, props first; the door of the land office refuses it with the same words and spends and files nothing; with a gate in it the same plan is settled and the stone is paid", () => WithParityAssets(() =>
             {
                 PlacementContext c3 = WlCtx(EditRec(Array.Empty<Lattice>()), null, null, null, null);
@@ -472,5 +472,44 @@ internal static partial class HomesteadSelfTest
 
                 return true;
             }));
+    }
+
+    /// <summary>The margin the walls keep round a building's footprint: the placement's own.</summary>
+    private const int WallBuildingReserve = HomesteadPlacement.WallBuildingReserve;
+
+    /// <summary>The verdict on one run of walls alone, <paramref name="length"/> cells along row
+    /// <paramref name="z"/> from <paramref name="x"/> (one cell when no length is given).</summary>
+    private static PlacementFailure WlJudge(PlacementContext context, int x, int z, int length = 1)
+        => WlJudge(context, new HomesteadPlan { Walls = [new CellRun(z, x, length)] });
+
+    /// <summary>The verdict on a wall along the south side of the check's hut (wl_hut at 50, 150), from
+    /// footprint column <paramref name="x0"/> to <paramref name="x1"/>, <paramref name="clear"/> rows past its
+    /// last row <paramref name="z1"/>; the hut is set aside when <paramref name="setAside"/>.</summary>
+    private static PlacementFailure WlNearHouse(PlacementContext context, int x0, int x1, int z1, int clear, bool setAside)
+        => WlJudge(context, new HomesteadPlan
+        {
+            Buildings = [new PlacedBuilding { Plan = "wl_hut", X = 50, Z = 150, Rotation = 0, Suspended = setAside }],
+            Walls = [new CellRun(z1 + clear, x0, x1 - x0 + 1)],
+        });
+
+    /// <summary>The verdict on these gates in the one wall <paramref name="wall"/>.</summary>
+    private static PlacementFailure WlGates(PlacementContext context, CellRun wall, (int, int)[] gates)
+    {
+        var state = new flp { ctx = context, wall = wall };
+        return JudgeGatesOnWall(gates, ref state);
+    }
+
+    /// <summary>The verdict on these gates in a wall that runs north to south.</summary>
+    private static PlacementFailure WlGatesNorthSouth(PlacementContext context, CellRun wall, (int, int)[] gates)
+    {
+        var state = new flp { ctx = context, wall = wall };
+        return JudgeGatesOnLongWall(gates, ref state);
+    }
+
+    /// <summary>The verdict on the walls these cells make, with these gates.</summary>
+    private static PlacementFailure WlRingJudge(IEnumerable<(int, int)> cells, (int, int)[] gates, PlacementContext context)
+    {
+        var state = new flq { ctx = context };
+        return JudgeCells(cells, gates, ref state);
     }
 }

@@ -12,7 +12,7 @@ public static partial class OnlineBenchesSelfTest
     /// <summary>The client's side of the benches: its requests numbered and framed, a remote order that leaves the screen's session
     /// as it was, and the workshops asked of the server rather than worked at home.</summary>
     private static int SessionChecks() =>
-        Check("the client numbers its bench requests, frames them under the bench ids and queues the answers it hears", RunFraming)
+        Check("the client numbers its bench requests, frames them under the bench ids and queues the answers it hears", Leaves)
         + Check("another player's orders, good and faulting, leave a player's open bench session with its ledger, player, bench and bill",
             RemoteOrderLeavesScreenSession)
         + Check("online, a client asks at the bench it stands at, the server does the work, and the client's own source never applies the answer itself",

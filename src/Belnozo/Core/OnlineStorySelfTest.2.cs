@@ -131,7 +131,7 @@ public static partial class OnlineStorySelfTest
             rings.Load();
             WorldRings.Adopt(rings);
 
-            var gen = Terrain();
+            var gen = TerrainWithRivers();
 
             // landed on the landward side - so the town's road is not asked for
             var world = Belnozo.Core.Intro.StoryWorld.LayNew(gen, new Vector2(-0.936f, -0.352f),
@@ -154,19 +154,19 @@ public static partial class OnlineStorySelfTest
                 || recorded.ToJson().Contains("story_mill", StringComparison.Ordinal))
                 return Say($"    the record laid names {string.Join(", ", recorded.Mills.Select(m => m.Poi))}, not the old mill alone");
 
-            // Relay takes a fresh Terrain() rather than the generator already used, so no state
+            // Relay takes a fresh TerrainWithRivers() rather than the generator already used, so no state
             // left over from LayNew can make the two worlds agree.
-            var relaid = Belnozo.Core.Intro.StoryWorld.Relay(Terrain(), another);
+            var relaid = Belnozo.Core.Intro.StoryWorld.Relay(TerrainWithRivers(), another);
             if (relaid.Farm == null || relaid.Mills?.Old == null)
                 return Say("    the record laid no farm or old mill again");
 
-            string a = Normal(world.Farm, "flax_stretcher"), b = Normal(relaid.Farm, "flax_stretcher");
+            string a = DescribeFarm(world.Farm, "flax_stretcher"), b = DescribeFarm(relaid.Farm, "flax_stretcher");
             if (a != b) return Say($"    the farm differs: {a} / {b}");
             if (world.Town.Name != relaid.Town.Name || world.Town.X != relaid.Town.X)
                 return Say("    the town differs");
             if (world.Mills.Old.MillPiece("flax_stretcher_small") is null)
                 return Say("    the old mill the world laid has no stretcher");
-            a = Normal(world.Mills.Old, "flax_stretcher_small"); b = Normal(relaid.Mills.Old, "flax_stretcher_small");
+            a = DescribeFarm(world.Mills.Old, "flax_stretcher_small"); b = DescribeFarm(relaid.Mills.Old, "flax_stretcher_small");
             if (a != b) return Say("    the old mill differs");
             // the felt chest must stand where the model the client opens has it, or
             // asking the server to take a handful opens a chest that is not there
@@ -190,9 +190,9 @@ public static partial class OnlineStorySelfTest
             {
                 Poi = "story_mill", X = another.Mills![0]!.X + 150, Z = another.Mills[0]!.Z + 90, Turn = 1,
             });
-            var inheriting = Belnozo.Core.Intro.StoryWorld.Relay(Terrain(), stale);
+            var inheriting = Belnozo.Core.Intro.StoryWorld.Relay(TerrainWithRivers(), stale);
             if (inheriting.Mills?.Old is not { } oldMill
-                || Normal(oldMill, "flax_stretcher_small") != Normal(world.Mills.Old, "flax_stretcher_small"))
+                || DescribeFarm(oldMill, "flax_stretcher_small") != DescribeFarm(world.Mills.Old, "flax_stretcher_small"))
                 return Say("    a record that names the retired new mill lays the old mill elsewhere");
             // The stale record written out again must match the clean one exactly, so the retired
             // id never comes back after a round trip.
@@ -278,14 +278,14 @@ public static partial class OnlineStorySelfTest
             int sent = rig.Sent.Count;
             // While the game's reports are still unjudged there is nothing to measure the
             // difference against, so Diverged must give null even though the quests differ.
-            if (rig.Client.Diverged(Saved(ledger, 1), sent, 1) != null)
+            if (rig.Client.Diverged(StateOf(1, ledger), sent, 1) != null)
                 return Say("    the game was put back with its reports still in flight");
             // and quests two steps and one apart do not agree
-            if (StoryClient.Agrees(rig.Keeper, Saved(ledger, 1)))
+            if (StoryClient.Agrees(rig.Keeper, StateOf(1, ledger)))
                 return Say("    quests two steps and one apart agree");
             // Once Judged equals the number sent, the server's state is returned and Resyncs goes
             // up by one.
-            if (rig.Client.Diverged(Saved(ledger, (ushort)sent), sent, 1) is not { } theirs)
+            if (rig.Client.Diverged(StateOf((ushort)sent, ledger), sent, 1) is not { } theirs)
                 return Say("    the game kept quests the server does not hold");
             if (rig.Client.Resyncs != 1) return Say("    the roll back was not counted");
             rig.Keeper.RestoreFrom(StoryClient.SavedOf(theirs, rig.Keeper));
@@ -293,7 +293,7 @@ public static partial class OnlineStorySelfTest
                 return Say($"    the keeper did not go back to the server's step ({rig.Keeper.Step}, waiting {rig.Keeper.Waiting})");
             // After taking the server's quests, the same server state must not cause a second roll
             // back.
-            if (rig.Client.Diverged(Saved(ledger, (ushort)sent), sent, 1) != null)
+            if (rig.Client.Diverged(StateOf((ushort)sent, ledger), sent, 1) != null)
                 return Say("    the game was put back twice for one difference");
 
             // a report waiting to be sent leaves its number behind the server's -
@@ -305,7 +305,7 @@ public static partial class OnlineStorySelfTest
             rig.Keeper.Complete("kill_the_pack", true);
             rig.InPlay = true;
             if (rig.Client.Waiting.Count == 0) return Say("    (the check wanted a report waiting)");
-            return rig.Client.Diverged(Saved(ledger, (ushort)sent), sent, 10) == null
+            return rig.Client.Diverged(StateOf((ushort)sent, ledger), sent, 10) == null
                 || Say("    quests were compared with a report waiting to be sent");
         });
 
@@ -409,7 +409,7 @@ public static partial class OnlineStorySelfTest
                         // held == 1 is skipped for that step.
                         if (held == 1 && step == q.Objectives.Count) continue;
                         // the side quest comes after the quest it is taken with
-                        var a = q.Side ? Ledger(Quests.LeatherAndStone, world) : Ledger(q, world);
+                        var a = q.Side ? LedgerUpTo(Quests.LeatherAndStone, world) : LedgerUpTo(q, world);
                         double at = 1000;
                         if (q.Side)
                         {
@@ -532,6 +532,17 @@ public static partial class OnlineStorySelfTest
             // The meal is the first cooked food in the wreck chest's contents, the same one the
             // lesson expects.
             var meal = Belnozo.Core.Intro.WreckChest.Contents(idb).First(i => i.Food is { Raw: false });
+            // A bare character with so many of that meal in one stack, taken up in the hand.
+            Player Boot(int meals)
+            {
+                var p = new Player();
+                p.ClearForLoad();
+                var stack = meal.Clone();
+                stack.Count = meals;
+                p.GiveOrDrop(stack);
+                p.TakeUpInHand(stack);
+                return p;
+            }
 
             // the step that ate, the give that ate not, the step that ate nothing
             if (StoryGoods.Eats(StoryKind.Give, "eat_something") || StoryGoods.Eats(StoryKind.Step, "kill_the_pack")
@@ -543,15 +554,15 @@ public static partial class OnlineStorySelfTest
             // Only a Step of eat_something eats. The Give and the kill_the_pack step afterwards
             // must leave the count at 2.
             StoryGoods.Hand(a, StoryKind.Step, "eat_something", idb, null, true);
-            if (Meals(a) != 2) return Say($"    {Meals(a)} meals left of three");
+            if (EdibleCount(a) != 2) return Say($"    {EdibleCount(a)} meals left of three");
             StoryGoods.Hand(a, StoryKind.Give, "eat_something", idb, null, true);
             StoryGoods.Hand(a, StoryKind.Step, "kill_the_pack", idb, null, true);
-            if (Meals(a) != 2) return Say("    a step that eats nothing ate");
+            if (EdibleCount(a) != 2) return Say("    a step that eats nothing ate");
 
             // the last bite lets go of the stack, so the bag has none; the next breaks nothing
             var b = Boot(1);
             StoryGoods.Hand(b, StoryKind.Step, "eat_something", idb, null, true);
-            if (Meals(b) != 0 || b.Inventory.Items.Any(Belnozo.Core.Intro.MealLesson.Edible))
+            if (EdibleCount(b) != 0 || b.Inventory.Items.Any(Belnozo.Core.Intro.MealLesson.Edible))
                 return Say("    the last meal was not let go of");
             // A second bite with no meal left must neither throw nor take anything.
             StoryGoods.Hand(b, StoryKind.Step, "eat_something", idb, null, true);
@@ -562,7 +573,7 @@ public static partial class OnlineStorySelfTest
             // the one on the bar is eaten first, from its own hand - after the
             // hand's, which is tried first and holds none here
             var c = Boot(2);
-            var extra = idb.All.First(IsMeal).Clone();
+            var extra = idb.All.First(Belnozo.Core.Intro.MealLesson.Edible).Clone();
             extra.Count = 1;
             // GiveOrDrop puts the extra meal in the pockets, because the hand already holds a meal
             // stack.
@@ -572,7 +583,7 @@ public static partial class OnlineStorySelfTest
             c.Hotbar.Store(2, extra);
             if (!ReferenceEquals(StoryGoods.MealIn(c), extra)) return Say("    the bar's meal was not the lesson's");
             StoryGoods.Hand(c, StoryKind.Step, "eat_something", idb, null, true);
-            int barsLeft = c.Inventory.Items.Where(IsMeal).Sum(i => i.Count);
+            int barsLeft = c.Inventory.Items.Where(Belnozo.Core.Intro.MealLesson.Edible).Sum(i => i.Count);
             // the meal on the bar was the one that was eaten, not the stack's
             return barsLeft == 2 && !c.Inventory.Items.Contains(extra)
                    || Say("    the bite was not of the meal on the bar");
@@ -653,7 +664,7 @@ public static partial class OnlineStorySelfTest
             if (Belnozo.Core.Intro.OnlineBeach.QuestMissing(keeper, true)) return Say("    SHIPWRECKED is begun over itself");
 
             // closed and whole while the step is not done - at the place it was left
-            var closed = Belnozo.Core.Intro.OnlineBeach.ChestFor(keeper, lastSaw, FindWreckChest);
+            var closed = Belnozo.Core.Intro.OnlineBeach.ChestFor(keeper, lastSaw, SomeDoor);
             // While the loot step is open, the last-seen position and rotation are kept but the
             // chest is made closed and full again, even though the record says it was opened and
             // looted.
@@ -662,7 +673,7 @@ public static partial class OnlineStorySelfTest
                 return Say("    the chest the player had opened is not whole again while the loot step is not done");
 
             // where the intro would have stood it, for this beach, with no record of it
-            var stood = Belnozo.Core.Intro.OnlineBeach.ChestFor(keeper, null, FindWreckChest);
+            var stood = Belnozo.Core.Intro.OnlineBeach.ChestFor(keeper, null, SomeDoor);
             // With no record, FindWreckChest gives the place the intro would use, expected here at
             // 1, 2, 3 with rotation 1.
             if (stood == null || stood.X != 1 || stood.Y != 2 || stood.Z != 3 || stood.Rotation != 1 || stood.Opened || stood.Looted)
@@ -672,14 +683,14 @@ public static partial class OnlineStorySelfTest
 
             // the step done - opened, and its loot taken out - wherever it is, this beach or not
             keeper.Complete("loot_the_chest", true);
-            var opened = Belnozo.Core.Intro.OnlineBeach.ChestFor(keeper, lastSaw, FindWreckChest);
+            var opened = Belnozo.Core.Intro.OnlineBeach.ChestFor(keeper, lastSaw, SomeDoor);
             if (opened == null || !opened.Opened || !opened.Looted) return Say("    the chest is whole after its step was taken");
 
             // the quest over and paid - still opened, its loot taken out
             keeper.Give();
             foreach (var o in Quests.Shipwrecked.Objectives.Skip(1)) keeper.Complete(o.Id, false);
             keeper.Finish();
-            opened = Belnozo.Core.Intro.OnlineBeach.ChestFor(keeper, lastSaw, FindWreckChest);
+            opened = Belnozo.Core.Intro.OnlineBeach.ChestFor(keeper, lastSaw, SomeDoor);
             return opened != null && opened.Opened && opened.Looted && !Belnozo.Core.Intro.OnlineBeach.QuestMissing(keeper, true)
                    || Say("    after the quest the chest is whole, or the quest is begun again");
         });

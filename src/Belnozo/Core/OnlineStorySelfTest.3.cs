@@ -242,43 +242,12 @@ public static partial class OnlineStorySelfTest
     static int FactsChecks() => 0
         + Check("scenes: every stage of every run is either a scene (and the one the table has) or a free " +
                 "stretch of the shared world - none unclassified",
-            () =>
-            {
-                foreach (string stage in StoryFacts.Stages)
-                {
-                    string? id = StoryFacts.Scene(stage);
-                    bool scene = id != null;
-                    // The two answers are equal only when a stage is both a scene and free, or
-                    // neither. Each stage must be exactly one of the two.
-                    if (scene == StoryFacts.IsFree(stage)) return Say($"    '{stage}' is neither (or both) a scene and a free stretch");
-                    // A stage that names a scene the table lacks would send the server an id it
-                    // would not know.
-                    if (scene && StoryScenes.Find(id) == null) return Say($"    stage '{stage}' begins no scene the server has");
-                }
-                return true;
-            })
+            SayStoryMapAgrees)
         + Check("scenes: underground or in a world boss's fight no scene of the story plays; the first of " +
                 "two that hold wins (the raid over a cutscene, a chapter over the one before it)",
-            () =>
-            {
-                bool Cases()
-                {
-                    // An empty stage must cover nothing.
-                    if (StoryFacts.CoveringScene("", 9) != null) return Say("    a stage bookkeeping does not begin covered something");
-                    // Where two scenes hold at once, the first listed wins, so the raid covers a
-                    // cutscene.
-                    if (StoryFacts.CoveringScene(StoryFacts.Scene(StoryFacts.Raid)!, 9) != StoryScenes.Find(StoryScenes.FirstRaid)) return Say("    the raid is not over a cutscene");
-                    if (StoryFacts.CoveringScene(StoryFacts.Scene(StoryFacts.Second)!, 5) != StoryScenes.Find("pack")) return Say("    the second chapter is not over the one before it");
-                    return true;
-                }
-                return Cases();
-            })
+            SayTheNextChapterWins)
         + Check("scenes: every scene the facts can name is a scene the server has",
-            () =>
-            {
-                return StoryFacts.Scene(StoryFacts.Raid) is { } raid && StoryScenes.Find(raid) != null
-                    || Say("    the raid names no scene the server has");
-            });
+            SayServerKnowsTheStretches);
 
     static int TrackerChecks() => 0
         + Check("phase: a scene begun is an Enter, the same scene going on nothing, a different one a Switch " +

@@ -22,7 +22,7 @@ public static partial class OnlineStorySelfTest
             using var rig = new Rig();
             var quest = Quests.Shipwrecked;
 
-            rig.Keeper.Start(quest, releaseFirst: true);
+            rig.Keeper.Start(quest, holdFirst: true);
             rig.Keeper.Give();
             rig.Keeper.Complete("loot_the_chest", holdNext: true);
             rig.Keeper.Give();
@@ -40,7 +40,7 @@ public static partial class OnlineStorySelfTest
             var kinds = string.Join(" ", System.Linq.Enumerable.Select(told, g => $"{g.@event.Kind}:{g.@event.Objective}#{g.@event.Index}{(g.@event.Held ? "H" : "")}"));
             // and each is told as a quest message, with the place the captain stood at
             if (kinds != "Start:#0H Give:loot_the_chest#0 Step:loot_the_chest#0H Give:kill_the_pack#0 Step:kill_the_pack#1" ||
-                !System.Linq.Enumerable.All(told, g => g.kind == (byte)ClientMessage.Quest && g.@event.Feet == rig.Feet && g.@event.Quest == quest.Id))
+                !System.Linq.Enumerable.All(told, g => g.kind == (byte)Msg.QuestReport && g.@event.Feet == rig.Feet && g.@event.Quest == quest.Id))
                 return Say($"    got '{kinds}', wanted '{"Start:#0H Give:loot_the_chest#0 Step:loot_the_chest#0H Give:kill_the_pack#0 Step:kill_the_pack#1"}'");
             return true;
         });
@@ -103,16 +103,16 @@ public static partial class OnlineStorySelfTest
                 return Say($"    {rig.Sent.Count} sent and {rig.Client.Waiting.Count} waiting while the world was not the captain's");
 
             // a frame outside play sends nothing
-            if (rig.Client.Tick("shore", 0f, 0.016f, in_play: false) != StoryAsk.None || rig.Sent.Count != 0)
+            if (rig.Client.Tick("shore", 0f, 0.016f, freeStretch: false) != StoryPhaseTracker.Edge.None || rig.Sent.Count != 0)
                 return Say("    a frame outside play sent something");
 
             rig.InPlay = true;
-            // in_play is false here, yet the waiting reports still go out once the rig's InPlay is
-            // true. The rig's flag decides when the world is the captain's, not the argument.
-            rig.Client.Tick("shore", 0f, 0.016f, in_play: false);
+            // The last argument is only the free stretch; the waiting reports go out once the rig's
+            // InPlay is true. The rig's flag decides when the world is the captain's.
+            rig.Client.Tick("shore", 0f, 0.016f, freeStretch: false);
             // The order is the thing under test: both waiting Quest reports go out before the
             // SceneEnter asked for on that same frame.
-            if (!System.Linq.Enumerable.SequenceEqual(rig.Ids, new[] { (byte)ClientMessage.Quest, (byte)ClientMessage.Quest, (byte)ClientMessage.SceneEnter }) ||
+            if (!System.Linq.Enumerable.SequenceEqual(rig.Ids, new[] { (byte)Msg.QuestReport, (byte)Msg.QuestReport, (byte)Msg.SceneEnter }) ||
                 rig.Client.Waiting.Count != 0 ||
                 // the others went first: the start, then the objective's release - not the scene's beat
                 QuestReport.Read(rig.Reader(0)).Kind != StoryKind.Start ||
@@ -127,14 +127,14 @@ public static partial class OnlineStorySelfTest
         {
             using var rig = new Rig();
 
-            rig.Keeper.Start(Quests.Shipwrecked, releaseFirst: false);
+            rig.Keeper.Start(Quests.Shipwrecked, holdFirst: false);
             // The start's own report is cleared, so the scene's messages are counted from index 0.
             rig.Sent.Clear();
 
-            rig.Client.Tick("pack", 0.4f, 0.016f, in_play: false);
+            rig.Client.Tick("pack", 0.4f, 0.016f, freeStretch: false);
 
             if (!rig.Session.InScene || rig.Session.SceneName != "pack" ||
-                !System.Linq.Enumerable.SequenceEqual(rig.Ids, new[] { (byte)ClientMessage.SceneEnter }))
+                !System.Linq.Enumerable.SequenceEqual(rig.Ids, new[] { (byte)Msg.SceneEnter }))
                 return Say("    the scene was not begun: [" + string.Join(",", rig.Ids) + "]");
 
             var entered = SceneEnter.Read(rig.Reader(0));
@@ -144,11 +144,11 @@ public static partial class OnlineStorySelfTest
             // nine seconds of the scene: the place said every four seconds, so twice
             for (var i = 0; i < 9; i++)
                 rig.Client.Tick("pack", 0.4f, 1f, false);
-            if (System.Linq.Enumerable.Count(rig.Ids, id => id == (byte)ClientMessage.Scene) != 2)
-                return Say($"    {System.Linq.Enumerable.Count(rig.Ids, id => id == (byte)ClientMessage.Scene)} places said in nine seconds (two wanted): [{string.Join(",", rig.Ids)}]");
+            if (System.Linq.Enumerable.Count(rig.Ids, id => id == (byte)Msg.ScenePos) != 2)
+                return Say($"    {System.Linq.Enumerable.Count(rig.Ids, id => id == (byte)Msg.ScenePos)} places said in nine seconds (two wanted): [{string.Join(",", rig.Ids)}]");
 
             // the next chapter sends its beat
-            rig.Client.Tick("skeleton", 0.4f, 0.016f, in_play: false);
+            rig.Client.Tick("skeleton", 0.4f, 0.016f, freeStretch: false);
             // The last send has to be the chapter's SceneEnter, because reading it as SceneEnter
             // depends on that order.
             var nextChapter = SceneEnter.Read(rig.Reader(rig.Sent.Count - 1));
@@ -158,12 +158,12 @@ public static partial class OnlineStorySelfTest
             // the end: the captain has moved, and SceneLeave carries the place and the facing
             rig.Feet = new Vector3(300f, 21f, 400f);
             // Eight one-second frames with no scene let the beat run out. The leave is sent with
-            // the place the rig has by then, and the elapsed 1.5 is sent as the facing.
+            // the place the rig has by then, and the 1.5 is sent as the facing.
             for (var i = 0; i < 8; i++)
-                rig.Client.Tick(null, elapsed: 1.5f, dt: 1f, in_play: false);
+                rig.Client.Tick(null, facing: 1.5f, dt: 1f, freeStretch: false);
             var left = SceneLeave.Read(rig.Reader(rig.Sent.Count - 1));
             // The numbers run on across one stay: enter 1, next chapter 2, leave 3.
-            if (rig.Ids[^1] != (byte)ClientMessage.SceneLeave || rig.Session.InScene || left.Seq != 3 || left.Feet != rig.Feet || left.Facing != 1.5f)
+            if (rig.Ids[^1] != (byte)Msg.SceneLeave || rig.Session.InScene || left.Seq != 3 || left.Feet != rig.Feet || left.Facing != 1.5f)
                 return Say("    the scene did not end with a SceneLeave at the right place: [" + string.Join(",", rig.Ids) + "]");
             return true;
         });
@@ -191,17 +191,17 @@ public static partial class OnlineStorySelfTest
             // the quest begins where the captain stands now - and the scene is asked
             // for then, once, from there
             rig.Feet = new Vector3(111f, 22f, 333f);
-            rig.Keeper.Start(Quests.Find("payback"), releaseFirst: false);
+            rig.Keeper.Start(Quests.Find("payback"), holdFirst: false);
             rig.Client.Tick("payback", 0f, 0.016f);
-            if (System.Linq.Enumerable.Count(rig.Ids, id => id == (byte)ClientMessage.SceneEnter) != 1)
+            if (System.Linq.Enumerable.Count(rig.Ids, id => id == (byte)Msg.SceneEnter) != 1)
                 return Say("    the scene was not asked for once the quest was on: [" + string.Join(",", rig.Ids) + "]");
-            var asked = SceneEnter.Read(rig.Reader(rig.Sent.FindLastIndex(b => b[0] == (byte)ClientMessage.SceneEnter)));
+            var asked = SceneEnter.Read(rig.Reader(rig.Sent.FindLastIndex(b => b[0] == (byte)Msg.SceneEnter)));
             // The number here is 2, not 1, even though nothing was sent before it. The unreported
             // play of the scene has already used number 1.
             if (asked.Scene != "payback" || asked.Seq != 2 || asked.Feet != rig.Feet)
                 return Say("    the scene was not asked for once the quest was on: [" + string.Join(",", rig.Ids) + "]");
             // and the quest's start went first
-            if (rig.Ids.IndexOf((byte)ClientMessage.Quest) > rig.Ids.IndexOf((byte)ClientMessage.SceneEnter))
+            if (rig.Ids.IndexOf((byte)Msg.QuestReport) > rig.Ids.IndexOf((byte)Msg.SceneEnter))
                 return Say("    the quest's start went after the scene");
 
             // the boat intro, which any quest may own, is asked at once
@@ -212,7 +212,7 @@ public static partial class OnlineStorySelfTest
                 // and so is a quest's aftermath
                 using (var after = new Rig())
                 {
-                    after.Keeper.Start(Quests.BanditRaid, releaseFirst: false);
+                    after.Keeper.Start(Quests.BanditRaid, holdFirst: false);
                     after.Keeper.Complete("survive_the_raid", false);
                     after.Keeper.Finish();
                     // The quest's own reports are cleared, so only the aftermath scene's
@@ -222,8 +222,8 @@ public static partial class OnlineStorySelfTest
                     after.Client.Tick("raid", 0f, 0.016f);
                     // Both rigs are checked inside the innermost using, while they are still
                     // alive. They are checked together so that one failure message covers both.
-                    if (System.Linq.Enumerable.Count(boat.Ids, id => id == (byte)ClientMessage.SceneEnter) != 1 ||
-                        System.Linq.Enumerable.Count(after.Ids, id => id == (byte)ClientMessage.SceneEnter) != 1 ||
+                    if (System.Linq.Enumerable.Count(boat.Ids, id => id == (byte)Msg.SceneEnter) != 1 ||
+                        System.Linq.Enumerable.Count(after.Ids, id => id == (byte)Msg.SceneEnter) != 1 ||
                         StoryClient.SceneWaitsForItsQuest(rig.Keeper, "payback") ||
                         !StoryClient.SceneWaitsForItsQuest(new QuestKeeper(), "payback") ||
                         StoryClient.SceneWaitsForItsQuest(new QuestKeeper(), "cutscene") ||
@@ -244,12 +244,12 @@ public static partial class OnlineStorySelfTest
 
                 // a scene owned by a quest is run with that quest begun
                 if (!scene.AnyQuest && !scene.ByTicket)
-                    rig.Keeper.Start(Quests.Find(scene.Quests[0]), releaseFirst: false);
+                    rig.Keeper.Start(Quests.Find(scene.Quests[0]), holdFirst: false);
 
                 rig.Sent.Clear();
                 rig.Client.Tick(scene.Id, 0f, 0.016f);
                 if (!rig.Session.InScene || rig.Session.SceneName != scene.Id ||
-                    !System.Linq.Enumerable.SequenceEqual(rig.Ids, new[] { (byte)ClientMessage.SceneEnter }))
+                    !System.Linq.Enumerable.SequenceEqual(rig.Ids, new[] { (byte)Msg.SceneEnter }))
                     return Say($"    '{scene.Id}' did not enter: [{string.Join(",", rig.Ids)}]");
                 var enter = SceneEnter.Read(rig.Reader(0));
                 string id = enter.Scene;
@@ -263,14 +263,14 @@ public static partial class OnlineStorySelfTest
                 // then takes number 2, after the enter's 1.
                 rig.Client.Tick(null, 0.5f, 7f);
                 if (rig.Session.InScene ||
-                    rig.Ids[^1] != (byte)ClientMessage.SceneLeave ||
+                    rig.Ids[^1] != (byte)Msg.SceneLeave ||
                     SceneLeave.Read(rig.Reader(rig.Sent.Count - 1)).Seq != 2)
                     return Say($"    '{scene.Id}' did not leave: [{string.Join(",", rig.Ids)}]");
 
                 // Every id the story sends lies from SceneEnter up to 239; anything below or above
                 // is some other part of the game's traffic, so one stray send from inside a scene
                 // fails the scene by name.
-                if (System.Linq.Enumerable.Any(rig.Ids, id => id is < (byte)ClientMessage.SceneEnter or > 239))
+                if (System.Linq.Enumerable.Any(rig.Ids, id => id is < (byte)Msg.SceneEnter or > 239))
                     return Say($"    '{scene.Id}' said something that is not the story's: [{string.Join(",", rig.Ids)}]");
             }
             return true;
@@ -288,7 +288,7 @@ public static partial class OnlineStorySelfTest
             rig.InPlay = true;
             // The report made at (1, 2, 3) is stamped when it is sent, so it has to carry the
             // place at that moment.
-            rig.Client.Tick(null, 0f, 0.016f, in_play: false);
+            rig.Client.Tick(null, 0f, 0.016f, freeStretch: false);
 
             if (rig.Sent.Count != 1 || QuestReport.Read(rig.Reader(0)).Feet != new Vector3(500f, 60f, 700f))
                 return Say("    a report that waited kept the place it was made at");
@@ -318,7 +318,7 @@ public static partial class OnlineStorySelfTest
             // and a scene played through sends only the story's ids
             using (var rig = new Rig())
             {
-                rig.Keeper.Start(Quests.Shipwrecked, releaseFirst: false);
+                rig.Keeper.Start(Quests.Shipwrecked, holdFirst: false);
                 rig.Client.Tick("pack", 0f, 0.016f);
                 for (var i = 0; i < 10; i++) rig.Client.Tick("pack", 0f, 1f);
                 rig.Client.Tick(null, 0f, 7f);
@@ -326,7 +326,7 @@ public static partial class OnlineStorySelfTest
                 var sent = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Order(System.Linq.Enumerable.Distinct(rig.Ids)));
                 // Ids 90 to 109 are kept out on top of the story's range, so a scene that let any
                 // of them through fails here even if the range check alone would pass.
-                if (!System.Linq.Enumerable.All(sent, id => id is >= (byte)ClientMessage.SceneEnter and <= 239) ||
+                if (!System.Linq.Enumerable.All(sent, id => id is >= (byte)Msg.SceneEnter and <= 239) ||
                     System.Linq.Enumerable.Any(sent, id => id >= 90 && id <= 109))
                     return Say("    the traffic was [" + string.Join(",", sent) + "]");
             }

@@ -44,7 +44,7 @@ public static partial class OnlineStorySelfTest
         {
             using var rig = new Rig();
             var s = rig.Session;
-            s.BeginScene(1, "payback", new Vector3(10, 5, 10), dream: true);
+            s.BeginScene(1, "payback", new Vector3(10, 5, 10), send: true);
             if (!s.InScene) return Say("    the scene did not begin");
             Receive(s, w => new StoryAnswer
             {
@@ -94,7 +94,7 @@ public static partial class OnlineStorySelfTest
             // Outside a scene the verdict still reaches the game's queue once, but the session has
             // nothing to leave.
             if (s.InScene || s.StoryAnswers.Count != 1) return Say("    the verdict outside a scene did something");
-            s.BeginScene(1, "shore", new Vector3(10, 5, 10), dream: true);
+            s.BeginScene(1, "shore", new Vector3(10, 5, 10), send: true);
             Receive(s, w => new StoryAnswer
             {
                 About = StoryAnswers.Quest, Verdict = StoryVerdict.Accepted,
@@ -120,7 +120,7 @@ public static partial class OnlineStorySelfTest
             // judged nothing must still not follow, because the started quest is newer than what
             // the server holds.
             rig.InPlay = false; // the pause menu's window: no take
-            rig.Keeper.Start(Quests.Shipwrecked, dream: false);
+            rig.Keeper.Start(Quests.Shipwrecked, holdFirst: false);
             return !rig.Client.Follows(beat, 0) || Say("    a state follows reports that have not been sent");
         })
         + Check("abandon: the game's wiring, each where it must be - the pause menu's ABANDON online sends the request naming the quest on (one at a time) and does nothing else of the quest's; the answer with the marker is the abandon's own; the server's yes holds the story's scenes and the quests it holds are taken the moment they follow it, before the comparison's own gap, with the road's ambush forgotten while the story is not past it; a request never answered is let go", () =>

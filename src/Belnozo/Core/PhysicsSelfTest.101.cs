@@ -189,11 +189,11 @@ public static partial class PhysicsSelfTest
     {
         List<(string Name, PoiBlueprint Place, float Slope)> cases = new()
         {
-            ("three cottages astride a 0.6 slope", Cottages("three", [(-70, 0, 0), (70, 30, 0), (70, -30, 2)]), 0.6f),
-            ("one cottage 30 from the middle of a 0.6 slope", Cottages("one", [(30, 0, 0)]), 0.6f),
-            ("one cottage 30 from the middle of a slope of one", Cottages("one steep", [(30, 0, 0)]), 1f),
-            ("two cottages 20 apart on a 0.6 slope", Cottages("pair", [(60, 0, 0), (80, 0, 0)]), 0.6f),
-            ("two cottages 24 apart on a slope of one", Cottages("pair steep", [(60, 0, 0), (84, 0, 0)]), 1f),
+            ("three cottages astride a 0.6 slope", PoiOf("three", [(-70, 0, 0), (70, 30, 0), (70, -30, 2)]), 0.6f),
+            ("one cottage 30 from the middle of a 0.6 slope", PoiOf("one", [(30, 0, 0)]), 0.6f),
+            ("one cottage 30 from the middle of a slope of one", PoiOf("one steep", [(30, 0, 0)]), 1f),
+            ("two cottages 20 apart on a 0.6 slope", PoiOf("pair", [(60, 0, 0), (80, 0, 0)]), 0.6f),
+            ("two cottages 24 apart on a slope of one", PoiOf("pair steep", [(60, 0, 0), (84, 0, 0)]), 1f),
             ("a drawn cliff line with a cottage, a chest and a gate outside it, on a slope of one", LoopFixture(50, true), 1f),
             ("a castle wall and its gateway on a 0.8 slope", FortFixture(), 0.8f),
             ("stamped shapes, a chest and a gate on a 0.7 slope", ShapesFixture(), 0.7f),
@@ -223,7 +223,7 @@ public static partial class PhysicsSelfTest
             return false;
         }
 
-        PoiBlueprint camp = Cottages("real hillside camp", [(-45, -20, 0), (-15, 30, 1), (30, -25, 2), (55, 25, 3)]);
+        PoiBlueprint camp = PoiOf("real hillside camp", [(-45, -20, 0), (-15, 30, 1), (30, -25, 2), (55, 25, 3)]);
         camp.Chests.Add(new PoiChest
         {
             X = 0, Z = 0, Asset = "loot_chest_common",

@@ -36,7 +36,7 @@ public static partial class PhysicsSelfTest
                 so_far |= flags[n - 1];
                 if (Hud.StarRow(so_far) != new string('\u0005', n))
                 {
-                    Console.WriteLine($"    {n} boosts drew '{Spaced(Hud.StarRow(so_far))}', not {n} stars");
+                    Console.WriteLine($"    {n} boosts drew '{AsciiWide(Hud.StarRow(so_far))}', not {n} stars");
                     return false;
                 }
             }
@@ -45,17 +45,17 @@ public static partial class PhysicsSelfTest
             // The font's index for a space counts as the blank cell. Any character that maps to
             // the same index would draw nothing, so it fails the ink check below.
             rig.blank = BitmapFont.IndexOf(' ');
-            string plain = Hud.CreatureName(PlainKind(1));
-            string dealt = Hud.CreatureName(PlainKind(4));
+            string plain = Hud.CreatureName(Scaled(1));
+            string dealt = Hud.CreatureName(Scaled(4));
             // Brute plates at tiers 1, 4 and 9 are built here. Tier 1 must read as the bare
             // upper-cased name, tier 4 must start with three skulls and a space, and tier 9 must
             // end in " T9".
-            string next_tier = Hud.CreatureName(PlainKind(9));
+            string next_tier = Hud.CreatureName(Scaled(9));
             foreach (string drawn in new[] { full, plain, dealt, next_tier })
             {
                 if (!drawn.All(rig.DrawsInk))
                 {
-                    Console.WriteLine($"    '{Spaced(drawn)}' has a character the font draws as its blank cell");
+                    Console.WriteLine($"    '{AsciiWide(drawn)}' has a character the font draws as its blank cell");
                     return false;
                 }
             }
@@ -97,7 +97,7 @@ public static partial class PhysicsSelfTest
                 || !dealt.StartsWith(new string('\u0004', 3) + " ")
                 || !next_tier.EndsWith(" T9"))
             {
-                Console.WriteLine($"    the plates read '{Spaced(plain)}', '{Spaced(dealt)}' and '{Spaced(next_tier)}'");
+                Console.WriteLine($"    the plates read '{AsciiWide(plain)}', '{AsciiWide(dealt)}' and '{AsciiWide(next_tier)}'");
                 return false;
             }
 
@@ -132,7 +132,7 @@ public static partial class PhysicsSelfTest
             }
             float boss_top = Hud.BossStarsTop(TalkWidth);
 
-            Console.WriteLine($"    {flags.Count} boosts draw {full.Length} stars {star_px} px wide; the star cell has {star_pixels} inked pixels and the skull cell {skull_pixels}, {disagreements} apart; the row's shadow clears the name by {shadow_edge:0} px; the plates read '{Spaced(plain)}', '{Spaced(dealt)}', '{Spaced(next_tier)}'; under a 1920 boss bar the row runs y {boss_top:0} to {boss_top + 14f + 2f:0}");
+            Console.WriteLine($"    {flags.Count} boosts draw {full.Length} stars {star_px} px wide; the star cell has {star_pixels} inked pixels and the skull cell {skull_pixels}, {disagreements} apart; the row's shadow clears the name by {shadow_edge:0} px; the plates read '{AsciiWide(plain)}', '{AsciiWide(dealt)}', '{AsciiWide(next_tier)}'; under a 1920 boss bar the row runs y {boss_top:0} to {boss_top + 14f + 2f:0}");
 
             // Then through the HUD's own queued quads.
             rig.starCell = UiRenderer.CellU('\u0005');
@@ -315,5 +315,134 @@ public static partial class PhysicsSelfTest
             var (blankName, blankTitle) = Hud.VillagerPlate(new Villager(null, "gone", "Nobody", "Testholm", (0, 0), Vector3.Zero, 0f, "", Gender.Male, null));
             return blankName == "NOBODY" && blankTitle.Length == 0;
         }
+    }
+
+    /// <summary>Where a creature's plate hangs, as the HUD hangs it: just over its head.</summary>
+    private static Vector3 PositionOf(Mob mob) => mob.Position + new Vector3(0f, mob.Height + WorldScale.ToVoxels(0.3f), 0f);
+
+    /// <summary>The middle of the span a row of quads covers, left edge to right edge.</summary>
+    private static float CentreX(IReadOnlyCollection<UiRenderer.QueuedQuad> row)
+        => (row.Min(q => q.X) + row.Max(q => q.X + q.W)) * 0.5f;
+
+    /// <summary>
+    /// The HUD under test and the atlas cells the plate checks tell its quads apart by: the star,
+    /// the skull and the solid cell rectangles are filled from, and the font's blank cell.
+    /// </summary>
+    private sealed class OverlayRig
+    {
+        public int blank;
+        public float starCell;
+        public float skullCell;
+        public float solidCell;
+        public UiRenderer ui;
+        public Hud hud;
+
+        /// <summary>A space is meant to be blank; any other character must have a cell of its own.</summary>
+        internal bool DrawsInk(char c) => c == ' ' || BitmapFont.IndexOf(c) != blank;
+
+        /// <summary>Whether a quad was drawn in the ink of a colour, whatever its fade; shadows are black.</summary>
+        internal static bool Inked(UiRenderer.QueuedQuad q, Vector4 colour)
+            => q.Colour.X == colour.X && q.Colour.Y == colour.Y && q.Colour.Z == colour.Z && q.Colour.W > 0f;
+
+        /// <summary>A star of a plate's row, in its warning ink (its shadow left out).</summary>
+        internal bool IsStarQuad(UiRenderer.QueuedQuad q) => q.U == starCell && Inked(q, Widgets.WarnText);
+
+        /// <summary>Any quad of a star row, its shadow too.</summary>
+        internal bool IsStarRowQuad(UiRenderer.QueuedQuad q) => q.U == starCell;
+
+        /// <summary>A skull of the plain brute's name, in the name's white (its shadow left out).</summary>
+        internal bool IsPlainSkull(UiRenderer.QueuedQuad q) => q.U == skullCell && Inked(q, Widgets.White);
+
+        /// <summary>A skull of the dealt brute's name, in the name's white (its shadow left out).</summary>
+        internal bool IsDealtSkull(UiRenderer.QueuedQuad q) => q.U == skullCell && Inked(q, Widgets.White);
+
+        /// <summary>A letter of a plate's name: a one-scale glyph that is no star and no solid fill.</summary>
+        internal bool IsNameGlyph(UiRenderer.QueuedQuad q) => q.U != solidCell && q.U != starCell && q.H == 7f;
+
+        /// <summary>Any star quad drawn from far off.</summary>
+        internal bool IsFarStar(UiRenderer.QueuedQuad q) => q.U == starCell;
+
+        /// <summary>A star of the boss bar's row: two-scale, in the warning ink.</summary>
+        internal bool IsBossStar(UiRenderer.QueuedQuad q) => q.U == starCell && q.H == 14f && Inked(q, Widgets.WarnText);
+
+        /// <summary>Any star under a plain boss's bar, shadow or ink.</summary>
+        internal bool IsPlainBossStar(UiRenderer.QueuedQuad q) => q.U == starCell && q.H == 14f;
+    }
+
+    /// <summary>
+    /// Two brutes' plates and a boss's bar as the HUD draws them, and where on the screen each
+    /// should stand.
+    /// </summary>
+    private sealed class PlateScene
+    {
+        public OverlayRig rig;
+        public VoxelWorld world;
+        public ItemDatabase items;
+        public Vector2 plainAt;
+        public Vector2 dealtAt;
+        public float plateRow;
+        public List<UiRenderer.QueuedQuad> far;
+        public Player player;
+        public float barTop;
+        public float barTall;
+        public float barRow;
+
+        /// <summary>An entity manager holding only these creatures.</summary>
+        internal EntityManager Host(IEnumerable<Mob> mobs)
+        {
+            var entities = new EntityManager(world, items, 7) { SuppressWildSpawns = true };
+            entities.Mobs.AddRange(mobs);
+            return entities;
+        }
+
+        /// <summary>Whether a glyph quad is in the name row of a plate hung at <paramref name="at"/>, shadow or ink.</summary>
+        private bool InNameRow(UiRenderer.QueuedQuad q, Vector2 at)
+            => q.U != rig.solidCell && q.H == 7f && q.Y >= at.Y - 16f - 0.5f && q.Y <= at.Y - 15f + 0.5f
+               && MathF.Abs(q.X + q.W * 0.5f - at.X) <= 60f;
+
+        internal bool IsPlainName(UiRenderer.QueuedQuad q) => InNameRow(q, plainAt);
+
+        internal bool IsDealtName(UiRenderer.QueuedQuad q) => InNameRow(q, dealtAt);
+
+        /// <summary>A star off the dealt plate's row, or not at one scale.</summary>
+        internal bool IsStrayStar(UiRenderer.QueuedQuad q) => MathF.Abs(q.Y - plateRow) > 0.5f || q.H != 7f;
+
+        internal string Describe(UiRenderer.QueuedQuad q)
+            => $"({q.X:0.#},{q.Y:0.#}) {q.H:0.#} px tall" + (OverlayRig.Inked(q, Widgets.WarnText) ? "" : $" in {q.Colour}");
+
+        /// <summary>The far frame's bar quads of a plate hung at <paramref name="at"/>: its track and its fill.</summary>
+        internal List<UiRenderer.QueuedQuad> BarsAt(Vector2 at)
+            => far.Where(q => q.U == rig.solidCell && q.Y >= at.Y - 6f - 0.5f && q.Y + q.H <= at.Y - 1f + 0.5f
+                              && q.X >= at.X - 25f - 0.5f && q.X + q.W <= at.X + 25f + 0.5f).ToList();
+
+        /// <summary>
+        /// One HUD frame with a tier-three brute boss, dealt <paramref name="boosts"/>, hunting the
+        /// player from four voxels off; the eye stands far off, so no creature plate joins the bar.
+        /// </summary>
+        internal List<UiRenderer.QueuedQuad> QueueBossBar(MobBoost boosts)
+        {
+            var boss = new Mob(MobKind.Brute with { Boosts = boosts }, player.Position + new Vector3(4f, 0f, 0f), 3, new Random(7)) { IsBoss = true };
+            EntityManager.SetStateForChecks(boss, MobState.Chase);
+            var entities = Host(new[] { boss });
+            var eye = new Camera { Position = player.Position + new Vector3(0f, 0f, WorldScale.ToVoxels(1000f)) };
+            rig.ui.Begin(TalkWidth, TalkHeight);
+            rig.hud.Draw(TalkWidth, TalkHeight, player, entities, eye, world, 60, 0f, new TitleCard(), null, 0, null, null,
+                [], [], null, null, null, null, null);
+            return rig.ui.QueuedForChecks();
+        }
+
+        /// <summary>A star off the row under the bar, or not at the bar's two scales.</summary>
+        internal bool IsStrayBossStar(UiRenderer.QueuedQuad q) => MathF.Abs(q.Y - barRow) > 0.5f || q.H != 14f;
+
+        /// <summary>Whether a glyph quad is in the boss's name row over the bar, ink only.</summary>
+        internal bool IsBossNameGlyph(UiRenderer.QueuedQuad q)
+            => q.U != rig.solidCell && q.H == 14f && MathF.Abs(q.Y - (barTop - 22f)) <= 0.5f;
+
+        /// <summary>A skull of the boss's name over the bar, in the name's white.</summary>
+        internal bool IsBossSkull(UiRenderer.QueuedQuad q) => IsBossNameGlyph(q) && q.U == rig.skullCell && OverlayRig.Inked(q, Widgets.White);
+
+        /// <summary>Whether a glyph quad is in the health reading written on the bar, ink only.</summary>
+        internal bool IsBossReadingGlyph(UiRenderer.QueuedQuad q)
+            => q.U != rig.solidCell && q.H == 7f && MathF.Abs(q.Y - (barTop + (barTall - 7f) * 0.5f)) <= 0.5f;
     }
 }

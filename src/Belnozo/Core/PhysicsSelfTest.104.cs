@@ -60,7 +60,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 // A type that neither trades nor teaches is not checked in this loop.
-                if (Items.Trainings.TeacherOf(type.Id) != Items.TrainingSchool.None)
+                if (Items.Trainings.TeacherOf(type.Id) != Items.Teacher.Nobody)
                 {
                     if (badge is null || badge.Value.Kind != Items.BadgeKind.Teacher)
                     {
@@ -137,11 +137,11 @@ public static partial class PhysicsSelfTest
             {
                 // Quads are tested at pixel centres (x + 0.5), so a quad edge that lands on a
                 // whole number belongs to exactly one cell.
-                var baked = Capture(ui => Rendering.Icons.Draw(ui, icon, 20f, 20f, 12f, System.Numerics.Vector4.One));
+                var baked = QuadsOf(ui => Rendering.Icons.Draw(ui, icon, 20f, 20f, 12f, System.Numerics.Vector4.One));
 
                 for (int grow = 1; grow <= 4; grow++)
                 {
-                    var grown = Capture(ui => Rendering.Icons.DrawGrown(ui, icon, 20f, 20f, 12f, grow, System.Numerics.Vector4.One));
+                    var grown = QuadsOf(ui => Rendering.Icons.DrawGrown(ui, icon, 20f, 20f, 12f, grow, System.Numerics.Vector4.One));
 
                     // The plain icon is 12 wide at 20, so it covers cells 20 to 31. The grown
                     // figure may reach grow cells past that on each side, and the scan covers that
@@ -203,7 +203,7 @@ public static partial class PhysicsSelfTest
                     // if float steps drift slightly above it.
                     for (float near = 0f; near <= 1.0001f; near += 0.5f)
                     {
-                        var jitter = Capture(ui => Hud.DrawBadge(ui, 100f, 140f, new Items.Badge(mark, kind), near, 1f, 0f));
+                        var jitter = QuadsOf(ui => Hud.DrawBadge(ui, 100f, 140f, new Items.Badge(mark, kind), near, 1f, 0f));
                         var want = Items.NpcBadges.Colour(kind);
 
                         // How far a dark pixel may sit from the glyph and still be its outline.
@@ -219,7 +219,7 @@ public static partial class PhysicsSelfTest
                         {
                             for (int x = 50; x < 150; x++)
                             {
-                                var pixel = Ink(jitter, x, y);
+                                var pixel = ColourAt(jitter, x, y);
 
                                 // A pixel whose brightest channel is under 0.3 counts as dark,
                                 // whatever its hue.
@@ -266,9 +266,9 @@ public static partial class PhysicsSelfTest
             // The work badge must draw exactly the quads of the board's notice, only moved.
             foreach (var near in new[] { 0f, 1f })
             {
-                var alone = Capture(ui => Hud.DrawBadge(ui, 100f, 140f,
+                var alone = QuadsOf(ui => Hud.DrawBadge(ui, 100f, 140f,
                     new Items.Badge(Rendering.Icon.Jobs, Items.BadgeKind.Work), near, 1f, 0f));
-                var onBoard = Capture(ui => Hud.DrawBoardMark(ui, 100f, 100f, near, 1f, 0f));
+                var onBoard = QuadsOf(ui => Hud.DrawBoardMark(ui, 100f, 100f, near, 1f, 0f));
 
                 // Zero quads is rejected as well, because otherwise two empty draws would compare
                 // equal.
@@ -296,7 +296,7 @@ public static partial class PhysicsSelfTest
                 }
 
                 // Paper, not a box: the notice is light in its middle.
-                var middle = Ink(onBoard, 94, 96);
+                var middle = ColourAt(onBoard, 94, 96);
 
                 // Average brightness of the notice's centre pixel must reach 0.7.
                 if ((middle.X + middle.Y + middle.Z) / 3f < 0.7f)
@@ -321,7 +321,7 @@ public static partial class PhysicsSelfTest
             }
 
             // But not once something stands between them.
-            var behind = Entities.EntityManager.Sighted(from, toward, BlockedByHedge);
+            var behind = Entities.EntityManager.Sighted(from, toward, ColumnThree);
 
             // Passes only when the hedge makes the line unseen. The open-space check above rules
             // out a line that is always blocked.
@@ -334,21 +334,21 @@ public static partial class PhysicsSelfTest
             var notice = new Vector3(2.5f, 3.5f, 22f);
 
             // Aimed straight at the chart, the sight line is blocked.
-            if (Entities.EntityManager.Sighted(facing, notice, Blocked))
+            if (Entities.EntityManager.Sighted(facing, notice, FirstThreeColumns))
             {
                 Console.WriteLine("    the naive sight line already passes, so this proves nothing");
                 return false;
             }
 
             // A chart on an open wall is seen at its sight target.
-            if (!Entities.EntityManager.Sighted(facing, Tutorials.SightTarget(notice, facing, 1.5f), Blocked))
+            if (!Entities.EntityManager.Sighted(facing, Tutorials.SightTarget(notice, facing, 1.5f), FirstThreeColumns))
             {
                 Console.WriteLine("    a chart on an open wall is still reported as out of sight");
                 return false;
             }
 
             // And a wall standing between the player and it still blocks it.
-            if (Entities.EntityManager.Sighted(facing, Tutorials.SightTarget(notice, facing, 1.5f), BlockedByWall))
+            if (Entities.EntityManager.Sighted(facing, Tutorials.SightTarget(notice, facing, 1.5f), FirstThreeColumnsAndSix))
             {
                 Console.WriteLine("    a wall standing between the player and the chart no longer blocks it");
                 return false;

@@ -311,7 +311,7 @@ namespace Belnozo.Core
         {
             /// <summary>The cells the pieces of a design's furniture block, in the building's own frame.</summary>
             internal static List<(int X, int Y, int Z)> ClipOf(BuildingBlueprint design, IEnumerable<BuildingFurnitureItem> furniture)
-                => furniture.SelectMany(item => BuildingFurniture.ClipFor(design, item)).ToList();
+                => furniture.SelectMany(item => Belnozo.Entities.BuildingFurniture.ClipFor(design, item)).ToList();
 
             /// <summary>
             /// Why the game's own body cannot walk the house's flight up from the ground to its upper

@@ -49,9 +49,9 @@ public static partial class PhysicsSelfTest
                     .Select(p => p.Choice.Label)
                     .Where(l => l.EndsWith(" PLANS", StringComparison.Ordinal)
                              || l is "OTHER NEWS" or "MORE PLANS" or "EARLIER PLANS").ToList();
-                // The greeting offers one PLANS topic for every kind except LevelUp, in enum
-                // order, whether or not this type teaches that kind.
-                var expected = Enum.GetValues<TrainingKind>().Where(k => k != TrainingKind.LevelUp).Select(k => k + " PLANS").ToList();
+                // The greeting offers one PLANS topic for every kind, in enum order, whether or
+                // not this type teaches that kind.
+                var expected = Enum.GetValues<TrainingKind>().Select(k => k + " PLANS").ToList();
                 if (!asked.SequenceEqual(expected))
                 {
                     Console.WriteLine($"    a {type.Id}'s greeting in ring {ring} asks [{string.Join(", ", asked)}], not [{string.Join(", ", expected)}]");

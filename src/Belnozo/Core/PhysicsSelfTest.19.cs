@@ -375,6 +375,23 @@ public static partial class PhysicsSelfTest
         return seconds;
     }
 
+    // The seconds a sword swings at an attack speed under a cap on swing time: a speed the
+    // Gamemaker ruled (pinned) is swung as slow as it was set, an unruled one stops at the cap.
+    static float RuledPart(bool ruled, float cap, float attackSpeed)
+    {
+        ItemDefinition sword = NumbersSword("ruled_sword", 6);
+        sword.UnpinAll();
+        if (ruled) sword.Override(StatKind.AttackSpeed, attackSpeed);
+        else sword.SetStat(StatKind.AttackSpeed, attackSpeed);
+        // A copy of the live tuning carries the cap, and the live one is put back whatever happens.
+        var capped = System.Text.Json.JsonSerializer.Deserialize<CombatConfig>(
+            System.Text.Json.JsonSerializer.Serialize(CombatTuning.Current))!;
+        capped.MaxSwingDurationSeconds = cap;
+        CombatConfig previous = CombatTuning.Swap(capped);
+        try { return Player.SwingSecondsFor(sword, sword.Stat(StatKind.AttackSpeed)); }
+        finally { CombatTuning.Swap(previous); }
+    }
+
     static bool FurnishedByTheTeachings(PoiBlueprint? place, int arenaFloor, float arenaRadius)
     {
         (StructureDefinition definition, int x, int z)? whole = place is null ? null : GreatBoughWhole(place);

@@ -24,6 +24,10 @@ public static partial class PhysicsSelfTest
             return Check("a person on the Gamemaker's mob bench takes the brush where the body is clicked, turns under a drag, and never changes shape", () =>
             WithPersonBench((screen, frame, person) =>
             {
+                // Where a square's centre is drawn in the person's well, and whether a press there lands on that square.
+                Vector2 CellAt(int x, int y, int s) =>
+                    CharacterBrush.SquarePoint(x, y, s, screen.PersonWell(TalkWidth), screen.PersonFacing, screen.PersonTip);
+                bool FacingNow((int X, int Y, int Z) cell) => screen.SquareAtForChecks(CellAt(cell.X, cell.Y, cell.Z)) == cell;
                 List<string> wrong = new();
                 MobDesign design = screen.DesignForChecks;
                 int start = design.Cells.Count;
@@ -101,6 +105,10 @@ public static partial class PhysicsSelfTest
             + Check("the mob bench's brush can be aimed at the body or the limbs, and REPLACE ALL takes every square of a colour at once", () =>
             WithPersonBench((screen, frame, person) =>
             {
+                // Where a square's centre is drawn in the person's well, and the square a press on a screen point lands on.
+                Vector2 CellAt(int x, int y, int s) =>
+                    CharacterBrush.SquarePoint(x, y, s, screen.PersonWell(TalkWidth), screen.PersonFacing, screen.PersonTip);
+                (int X, int Y, int S)? ScreenCell(Vector2 at) => screen.SquareAtForChecks(at);
                 List<string> wrong = new();
                 MobDesign design = screen.DesignForChecks;
 
@@ -112,10 +120,10 @@ public static partial class PhysicsSelfTest
                 // Each square's own screen point is picked. A null means nothing answered there,
                 // and those squares are dropped.
                 List<(int X, int Y, int Z)> onBody = design.Cells.Keys
-                    .Select(p => ((int, int, int)?)ScreenCell(CharacterBrush.At(p.X, p.Y, p.S))).Where(p => p != null).Select(p => p!.Value)
-                    .Where(p => CharacterBrush.PartOf(p.Item1, p.Item2, p.Item3) != VillagerBodies.Part.None).ToList();
-                // With reach set to Body, any pick that resolves to a part other than None counts
-                // as landing on a limb.
+                    .Select(p => ((int, int, int)?)ScreenCell(CellAt(p.X, p.Y, p.S))).Where(p => p != null).Select(p => p!.Value)
+                    .Where(p => CharacterBrush.PartOf(p.Item1, p.Item2, p.Item3) != VillagerBodies.Part.Body).ToList();
+                // With reach set to Body, any pick that resolves to a part other than the body
+                // counts as landing on a limb.
                 if (onBody.Count > 0)
                 {
                     var (x, y, z) = onBody[0];
@@ -126,7 +134,7 @@ public static partial class PhysicsSelfTest
                 screen.ReachForChecks = CharacterBrush.Reach.Limbs;
                 frame.Invoke();
                 List<(int X, int Y, int Z)> onLimbs = design.Cells.Keys
-                    .Select(p => ((int, int, int)?)ScreenCell(CharacterBrush.At(p.X, p.Y, p.S))).Where(p => p != null).Select(p => p!.Value)
+                    .Select(p => ((int, int, int)?)ScreenCell(CellAt(p.X, p.Y, p.S))).Where(p => p != null).Select(p => p!.Value)
                     .ToList();
                 // With reach set to Limbs, at least one pick must land, and none may resolve to
                 // the torso.
@@ -141,14 +149,14 @@ public static partial class PhysicsSelfTest
                 // common colour that has at least one square whose screen point picks that same
                 // square back, so a square hidden behind another is never the one pressed.
                 var common = design.Cells.GroupBy(c => c.Value).OrderByDescending(g => g.Count())
-                    .FirstOrDefault(g => g.Any(c => ScreenCell(CharacterBrush.At(c.Key.X, c.Key.Y, c.Key.S)) == c.Key));
+                    .FirstOrDefault(g => g.Any(c => ScreenCell(CellAt(c.Key.X, c.Key.Y, c.Key.S)) == c.Key));
                 if (common == null) return Floor("no colour on the person had a square that could be pressed");
                 int wasCount = common.Count();
-                var at = common.First(c => ScreenCell(CharacterBrush.At(c.Key.X, c.Key.Y, c.Key.Z)) == c.Key).Key;
+                var at = common.First(c => ScreenCell(CellAt(c.Key.X, c.Key.Y, c.Key.S)) == c.Key).Key;
                 // Iron is used unless he already wears it, in which case Gold is used instead.
                 MobMaterial fresh = design.Cells.Values.Contains(MobMaterial.Iron) ? MobMaterial.Gold : MobMaterial.Iron;
                 screen.PickColourForChecks(fresh);
-                Press(screen, frame, CharacterBrush.At(at.X, at.Y, at.Z));
+                Press(screen, frame, CellAt(at.X, at.Y, at.S));
                 // The single press must already have recoloured the chosen square. Otherwise
                 // REPLACE ALL would have no change to repeat.
                 if (design.Cells[at] != fresh) return Floor($"the square to work REPLACE ALL from would not take a colour: it is {design.Cells[at]}");
@@ -350,5 +358,17 @@ public static partial class PhysicsSelfTest
                 }
                 finally { try { Directory.Delete(folder, true); } catch { } }
             });
+        }
+
+        // A person's design as a map from each square to its colour, read off the packed cells when the file
+        // keeps them packed; a design with no squares at all is said, since every comparison with it is empty.
+        private static Dictionary<(int X, int Y, int Z), MobMaterial> AvatarFor(MobBlueprint person, string who)
+        {
+            var cells = person.Cells.Count == 0 && person.CellsPacked is { Length: > 0 } packed
+                ? MobCellPacking.Unpack(packed) : person.Cells;
+            Dictionary<(int X, int Y, int Z), MobMaterial> squares = new();
+            foreach (MobCellData cell in cells) squares[(cell.X, cell.Y, cell.S)] = cell.Material;
+            if (squares.Count == 0) Console.WriteLine($"    {who} has no squares to compare");
+            return squares;
         }
 }

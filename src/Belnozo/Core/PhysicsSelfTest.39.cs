@@ -1,6 +1,7 @@
 using System;
 using System.Numerics;
 using Belnozo.Entities;
+using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Silk.NET.Input;
@@ -186,5 +187,236 @@ public static partial class PhysicsSelfTest
             + Check("a creature with a shot lined up for its bow or musket stands its ground and never swings it, while a spear-carrier closes and thrusts", held.RangedStandOff)
             + Check("a creature reloads a musket with the player's own reload - gun stood on end, the other hand patting the muzzle - and lets go of a spear it throws", held.GunHeldAndReloaded)
             + Check("a creature at the aim holds a bow and a gun as the player does - the other hand on the bow's grip or under the barrel, reached for from its own shoulder, the arms turned and the body bent into the shot", held.OffHandReachesWeapon);
+    }
+    /// <summary>
+    /// An aiming creature's weapon arm takes the player's own aim: the swing and the turn the
+    /// shooting pose gives the player's rig, for a bow, a musket and a pistol, at every pitch and
+    /// recoil, the turn mirrored to the side the creature holds its weapon on.
+    /// </summary>
+    private static bool Check_player_and_creature_share_aim_angles()
+    {
+        MobBlueprint creature = HangingArmCreature(2f);
+        MobGrip grip = MobArms.WeaponGrip(creature).Value;
+        float side = CreatureHold.WeaponSide(in grip);
+        int compared = 0;
+        foreach (var (held, pistol) in new[] { (Archetype.Bow, false), (Archetype.Musket, false), (Archetype.Musket, true) })
+        {
+            foreach (float pitch in new[] { -0.4f, 0f, 0.5f })
+            {
+                foreach (float recoil in new[] { 0f, 0.6f })
+                {
+                    // The player's rig lifts its arm to exactly what the shooting pose gives.
+                    ShootingPose.AimArms player = ShootingPose.Aim(held, pistol, pitch, recoil).Value;
+                    CreatureHold.ShooterState frame = ShooterFrame(held, true, 0f, pitch, recoil, 0f, 0f, 1f, pistol);
+                    CreatureHold.LimbPose arm = CreatureHold.PoseLimb(MobPartKind.Arm, grip.ArmOrder, grip, in frame);
+                    if (!Near(arm.Swing, player.ArmRight) || !Near(arm.Yaw, side * player.ArmYawRight))
+                    {
+                        Console.WriteLine($"    {held}{(pistol ? " as a pistol" : "")} at pitch {pitch:0.##}, recoil {recoil:0.##}: the creature's arm swings " +
+                            $"{arm.Swing:0.###} turned {arm.Yaw:0.###}, the player's {player.ArmRight:0.###} turned {side * player.ArmYawRight:0.###}");
+                        return false;
+                    }
+                    compared++;
+                }
+            }
+        }
+        Console.WriteLine($"    {compared} aims: the creature's weapon arm reads the player's own angles");
+        return true;
+    }
+
+    /// <summary>
+    /// An armed creature's blow is the player's blade sampled from the same cue - the sweeps and the
+    /// stab at every point of the swing - and the weapon in its fist is drawn on that blow, folded
+    /// as a creature's blows are.
+    /// </summary>
+    private static bool Check_armed_creature_swings_player_blow()
+    {
+        MobBlueprint creature = HangingArmCreature(2f);
+        CreatureHold.Metrics body = CreatureHold.MeasureBody(creature);
+        MobGrip grip = MobArms.WeaponGrip(creature).Value;
+        // Standing still: the creature samples its blow on a body of no stride.
+        var still = new BodyContext(0f, false, false, 0f);
+        int compared = 0;
+        foreach (SwingStyle style in new[] { SwingStyle.SweepLeft, SwingStyle.SweepRight, SwingStyle.Stab })
+        {
+            SwingCue cue = SwingContact.LegacyCue(Archetype.Sword, SheathSlot.None, style);
+            var blade = new EntityManager.PlayerBlade(cue, still, CombatTuning.Current);
+            for (float progress = 0.1f; progress < 1f; progress += 0.2f)
+            {
+                BlowPose player = blade.At(progress);
+                CreatureHold.ShooterState frame = ShooterFrame(Archetype.Sword, false)
+                    with { Swinging = true, SwingProgress = progress, SwingStyle = style, Cue = cue };
+                // Held in both hands the blow is taken as it is, unfolded.
+                if (CreatureHold.FightingOf(in frame, 0f, false) is not { } swung
+                    || !Near(swung.A, player.A) || !Near(swung.Yw, player.Yw) || !Near(swung.Pitch, player.Pitch) || !Near(swung.Roll, player.Roll))
+                {
+                    Console.WriteLine($"    {style} at {progress:0.0}: the creature's blow is not the player's blade");
+                    return false;
+                }
+                Matrix4x4 held = CreatureHold.HeldItemTransform(in grip, in frame, in body, CharacterRig.HeldStyle.TwoHandSword,
+                    RangedHold.ModelHeightVoxels, 1f, Vector3.Zero, 1f);
+                Vector3 drawn = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitY, held));
+                Vector3 wanted = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitY, SwingContact.BladeWorld(SwingContact.Folded(in player))));
+                if (Vector3.Distance(drawn, wanted) > 0.001f)
+                {
+                    Console.WriteLine($"    {style} at {progress:0.0}: the weapon in the creature's fist points {drawn}, the player's blade {wanted}");
+                    return false;
+                }
+                compared++;
+            }
+        }
+        Console.WriteLine($"    {compared} points of three blows: the creature's blow and its weapon are the player's blade");
+        return true;
+    }
+
+    /// <summary>
+    /// A creature's sword as it is drawn in its fist rolls its flat into each cut - the two sweeps
+    /// hold it half a radian apart at mid-swing - and a sweep carries it across the body.
+    /// </summary>
+    private static bool Check_creature_weapon_rolled_into_cut()
+    {
+        MobBlueprint creature = HangingArmCreature(2f);
+        CreatureHold.Metrics body = CreatureHold.MeasureBody(creature);
+        MobGrip grip = MobArms.WeaponGrip(creature).Value;
+        ItemDefinition sword = ItemDefinition.NewWeapon(Archetype.Sword);
+        CharacterRig.HeldStyle carry = SceneRenderer.CarryStyleFor(sword, false, false);
+        Matrix4x4 Held(SwingStyle style, float progress)
+        {
+            SwingCue cue = SwingContact.LegacyCue(Archetype.Sword, SheathSlot.None, style);
+            CreatureHold.ShooterState frame = ShooterFrame(Archetype.Sword, false)
+                with { Swinging = true, SwingProgress = progress, SwingStyle = style, Cue = cue };
+            return CreatureHold.HeldItemTransform(in grip, in frame, in body, carry, RangedHold.ModelHeightVoxels,
+                RangedHold.ItemScaleFor(sword), Vector3.Zero, RangedHold.ModelUnitScaleOf(sword));
+        }
+        // The flat faces along the model's X; its length runs up its Y.
+        Vector3 Flat(Matrix4x4 held) => Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitX, held));
+        Vector3 Along(Matrix4x4 held) => Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitY, held));
+
+        float rolled = MathF.Acos(Math.Clamp(Vector3.Dot(Flat(Held(SwingStyle.SweepLeft, 0.5f)), Flat(Held(SwingStyle.SweepRight, 0.5f))), -1f, 1f));
+        if (rolled < 0.5f)
+        {
+            Console.WriteLine($"    at mid-swing the two sweeps hold the drawn sword's flat only {rolled:0.###} rad apart - waved flat, not rolled into the cut");
+            return false;
+        }
+        SwingSet set = SwingSets.Of(Archetype.Sword, SheathSlot.None);
+        int blow = SwingContact.LegacyCue(Archetype.Sword, SheathSlot.None, SwingStyle.SweepLeft).Blow;
+        var (from, _, to) = SwingContact.KeyTimes(set, blow, BlowGroup.Blade, CombatTuning.Current);
+        float across = MathF.Abs(Along(Held(SwingStyle.SweepLeft, from)).Z - Along(Held(SwingStyle.SweepLeft, to)).Z);
+        if (across < 0.5f)
+        {
+            Console.WriteLine($"    over the blade's window of a sweep the drawn sword moved {across:0.###} across the body - the arm swept and the weapon did not");
+            return false;
+        }
+        Console.WriteLine($"    the drawn sword's flat turns {rolled:0.##} rad between the sweeps, and a sweep carries it {across:0.##} across");
+        return true;
+    }
+
+    /// <summary>
+    /// Every weapon the mob bench can give a creature to shoot with - a bow, a musket, a spear - is
+    /// drawn with its grip in the creature's fist, carried at rest tipped toward the ground, and a
+    /// spear's throw leaves from its point, out past the fist.
+    /// </summary>
+    private static bool Check_every_bench_weapon_drawn_in_fist()
+    {
+        MobBlueprint creature = HangingArmCreature(2f);
+        CreatureHold.Metrics body = CreatureHold.MeasureBody(creature);
+        MobGrip grip = MobArms.WeaponGrip(creature).Value;
+        foreach (Archetype kind in new[] { Archetype.Bow, Archetype.Musket, Archetype.Spear })
+        {
+            ItemDefinition weapon = ItemDefinition.NewWeapon(kind);
+            CharacterRig.HeldStyle carry = SceneRenderer.CarryStyleFor(weapon, false, false);
+            CreatureHold.ShooterState rest = ShooterFrame(kind, false);
+            float itemScale = RangedHold.ItemScaleFor(weapon);
+            float unitScale = RangedHold.ModelUnitScaleOf(weapon);
+            Matrix4x4 held = CreatureHold.HeldItemTransform(in grip, in rest, in body, carry, RangedHold.ModelHeightVoxels,
+                itemScale, Vector3.Zero, unitScale);
+            // The grip sits the handle's length up the model; that point must land in the fist.
+            float handle = CharacterRig.GripOffset(carry, RangedHold.ModelHeightVoxels, itemScale);
+            Vector3 gripped = Vector3.Transform(new Vector3(0f, handle / (unitScale * itemScale), 0f), held);
+            Vector3 fist = CreatureHold.WeaponHand(in grip, in rest, in body);
+            if (Vector3.Distance(gripped, fist) > 0.01f)
+            {
+                Console.WriteLine($"    the {kind} is held {Vector3.Distance(gripped, fist):0.###} voxels from the creature's fist");
+                return false;
+            }
+            Vector3 along = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitY, held));
+            if (along.Y >= 0f)
+            {
+                Console.WriteLine($"    at rest the {kind} points {along.Y:0.##} upward, not tipped toward the ground");
+                return false;
+            }
+            if (kind == Archetype.Spear)
+            {
+                Vector3 leaves = CreatureHold.MuzzleWorld(in grip, in rest, in body, carry, RangedHold.ReleaseUnits(weapon),
+                    RangedHold.ModelHeightVoxels, itemScale, Vector3.Zero, unitScale, Vector3.Zero);
+                if (Vector3.Dot(leaves - fist, along) <= 0f)
+                {
+                    Console.WriteLine("    the spear's throw leaves from behind the fist, not from its point");
+                    return false;
+                }
+            }
+        }
+        Console.WriteLine("    a bow, a musket and a spear each drawn in the fist, tipped toward the ground, the spear thrown from its point");
+        return true;
+    }
+
+    /// <summary>
+    /// A clip folded over an aiming creature's arms carries its weapon and its shot with them: at
+    /// every weight the gun's grip is in the clipped arm's hand and the ball leaves the gun as it is
+    /// drawn, and the clip really moves both.
+    /// </summary>
+    private static bool Check_weapon_and_shot_folded_with_body()
+    {
+        MobBlueprint creature = HangingArmCreature(2f);
+        CreatureHold.Metrics body = CreatureHold.MeasureBody(creature);
+        MobGrip grip = MobArms.WeaponGrip(creature).Value;
+        ItemDefinition musket = ItemDefinition.NewWeapon(Archetype.Musket);
+        CharacterRig.HeldStyle carry = SceneRenderer.CarryStyleFor(musket, true, false);
+        float itemScale = RangedHold.ItemScaleFor(musket);
+        float unitScale = RangedHold.ModelUnitScaleOf(musket);
+        float handle = CharacterRig.GripOffset(carry, RangedHold.ModelHeightVoxels, itemScale);
+        Vector3 firstHand = Vector3.Zero;
+        Vector3 firstShot = Vector3.Zero;
+        float handMoved = 0f;
+        float shotMoved = 0f;
+        for (int step = 0; step <= 4; step++)
+        {
+            CreatureHold.ShooterState frame = ShooterFrame(Archetype.Musket, true, 0.8f)
+                with { Clip = ArmClip(0.9f), ClipWeight = step / 4f, ClipReplaces = true };
+            float scale = body.Scale * frame.VisualScale;
+            Vector3 hand = Vector3.Transform(CreatureHold.HandOf(in grip),
+                CreatureHold.LimbMatrixFor(CreatureHold.JointOf(in grip), MobPartKind.Arm, grip.ArmOrder, grip, in frame, in body, scale));
+            Matrix4x4 held = CreatureHold.HeldItemTransform(in grip, in frame, in body, carry, RangedHold.ModelHeightVoxels,
+                itemScale, Vector3.Zero, unitScale);
+            Vector3 gripped = Vector3.Transform(new Vector3(0f, handle / (unitScale * itemScale), 0f), held);
+            if (Vector3.Distance(gripped, hand) > 0.01f)
+            {
+                Console.WriteLine($"    under the clip at {step / 4f:0.##} the gun is held {Vector3.Distance(gripped, hand):0.###} voxels from the hand the arm is drawn with");
+                return false;
+            }
+            float release = RangedHold.ReleaseUnits(musket);
+            Vector3 shot = CreatureHold.MuzzleWorld(in grip, in frame, in body, carry, release, RangedHold.ModelHeightVoxels,
+                itemScale, Vector3.Zero, unitScale, Vector3.Zero);
+            Vector3 barrel = Vector3.Transform(new Vector3(0f, release, 0f), held);
+            if (Vector3.Distance(shot, barrel) > 0.01f)
+            {
+                Console.WriteLine($"    under the clip at {step / 4f:0.##} the ball leaves {Vector3.Distance(shot, barrel):0.###} voxels from the barrel as drawn");
+                return false;
+            }
+            if (step == 0)
+            {
+                firstHand = hand;
+                firstShot = shot;
+            }
+            handMoved = Vector3.Distance(hand, firstHand);
+            shotMoved = Vector3.Distance(shot, firstShot);
+        }
+        // A clip that moved nothing would prove nothing.
+        if (handMoved < 0.1f || shotMoved < 0.1f)
+        {
+            Console.WriteLine($"    the clip moved the hand {handMoved:0.###} and the shot {shotMoved:0.###} voxels - nothing was folded");
+            return false;
+        }
+        Console.WriteLine($"    the clip carried the gun's hand {handMoved:0.##} and its shot {shotMoved:0.##} voxels, the two together at every weight");
+        return true;
     }
 }

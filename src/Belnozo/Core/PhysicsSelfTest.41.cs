@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Numerics;
+using Belnozo.Animation;
 using Belnozo.Entities;
 using Belnozo.Items;
+using Belnozo.Rendering;
 using Belnozo.World;
 
 namespace Belnozo.Core;
@@ -576,5 +579,141 @@ public static partial class PhysicsSelfTest
     internal static MobBlueprint HangingArmCreatureForChecks()
     {
         return HangingArmCreature(2f);
+    }
+    /// <summary>
+    /// A trunk with a thick arm three rows deep off its side. A joint marked on the arm, on its
+    /// middle row only, catches the arm's whole thickness past it; a joint marked just inside the
+    /// arm, on the trunk's edge, takes the whole arm beside it, and the bench finds none of it left
+    /// on the body.
+    /// </summary>
+    private static bool CheckArmComesAwayWhole()
+    {
+        MobDesign Thick()
+        {
+            MobDesign design = new() { Name = "Thick" };
+            design.Fill(30, 0, 33, 20, 16, MobMaterial.Bone);   // the trunk
+            design.Fill(26, 6, 29, 8, 16, MobMaterial.Bone);    // the arm, three rows deep
+            design.MarkFoot(30, 0, 16);
+            return design;
+        }
+        System.Collections.Generic.HashSet<(int, int)> Arm(MobDesign design, string id, out bool cutShort)
+        {
+            MobBlueprint print = design.ToBlueprint(id, new MobBlueprint());
+            var parts = MobParts.Split(print);
+            cutShort = MobParts.ArmsCutDownTheirLength(parts, print.Detail).Count > 0;
+            var arms = parts.Where(p => p.Kind == MobPartKind.Arm).ToList();
+            return arms.Count == 1 ? arms[0].Cells.Select(c => (c.X, c.Y)).ToHashSet() : new();
+        }
+
+        MobDesign on = Thick();
+        if (!on.MarkJoint(MobJointKind.Arm, 28, 7, 16))
+        {
+            Console.WriteLine("    a joint marked on the middle row of a thick arm was refused");
+            return false;
+        }
+        var caught = Arm(on, "on_probe", out _);
+        var past = (from x in Enumerable.Range(26, 2) from y in Enumerable.Range(6, 3) select (x, y)).ToHashSet();
+        if (!caught.SetEquals(past))
+        {
+            Console.WriteLine($"    a joint on the arm's middle row parted off {caught.Count} cells, not the {past.Count} of all three rows past it");
+            return false;
+        }
+
+        MobDesign inside = Thick();
+        if (!inside.MarkJoint(MobJointKind.Arm, 30, 7, 16))
+        {
+            Console.WriteLine("    a joint marked just inside the arm was refused");
+            return false;
+        }
+        var whole = Arm(inside, "inside_probe", out bool cutShort);
+        var arm = (from x in Enumerable.Range(26, 4) from y in Enumerable.Range(6, 3) select (x, y)).ToHashSet();
+        if (!whole.SetEquals(arm))
+        {
+            Console.WriteLine($"    a joint just inside the arm parted off {whole.Count} cells, not the whole arm's {arm.Count}");
+            return false;
+        }
+        if (cutShort)
+        {
+            Console.WriteLine("    the whole arm came away, and the bench still says part of it stays on the body");
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// A boss with every special attack on shows every dial row; each dial, its label and its
+    /// steppers, is drawn inside the card's width.
+    /// </summary>
+    private static bool CheckBossDialsFitCard()
+    {
+        var ui = new UiRenderer();
+        var widgets = new Widgets(ui);
+        var boss = new DungeonBoss();
+        foreach (MobSpecialAttack attack in MobSpecialAttacks.All)
+            boss.Abilities.Add(attack.ToString());
+
+        const float Left = 40f;
+        float width = GmTools.FormRowW;
+        GmTools.Layout(TalkWidth, TalkHeight);
+        ui.Begin(TalkWidth, TalkHeight);
+        widgets.BeginFrame(new Vector2(-1f, -1f));
+        float at = 60f;
+        int rows = 0;
+        foreach (Func<float, float> row in BossCardRows.Abilities(widgets, Left, width, boss))
+        {
+            at = row(at);
+            rows++;
+        }
+        // One toggle per attack; with all of them on there must be dial rows besides.
+        if (rows <= MobSpecialAttacks.All.Length)
+        {
+            Console.WriteLine($"    FLOOR: every attack on drew {rows} rows, no dials among them");
+            return false;
+        }
+        var outside = ui.QueuedForChecks().Where(q => q.X < Left - 0.5f || q.X + q.W > Left + width + 0.5f).ToList();
+        if (outside.Count > 0)
+        {
+            var worst = outside.MaxBy(q => q.X + q.W);
+            Console.WriteLine($"    {outside.Count} piece(s) of the dials stand past the card ({Left:0} to {Left + width:0}), " +
+                $"the furthest from {worst.X:0} to {worst.X + worst.W:0} at row {worst.Y:0}");
+            return false;
+        }
+        Console.WriteLine($"    {rows} rows of toggles and dials, all inside the card's {width:0} units");
+        return true;
+    }
+
+    /// <summary>
+    /// A boss three times its species' size is drawn three times as tall, the fist carrying its
+    /// weapon stands three times as far out, and the weapon in it is drawn three times the size.
+    /// </summary>
+    private static bool CheckBossDrawnBigger()
+    {
+        MobBlueprint design = HangingArmCreature(2f);
+        MobGrip grip = MobArms.WeaponGrip(design).Value;
+        CreatureHold.Metrics body = CreatureHold.MeasureBody(design);
+        ItemDefinition spear = ItemDefinition.NewWeapon(Archetype.Spear);
+        var plain = new Mob(MobKind.FromBlueprint(design), Vector3.Zero, 1, new Random(1));
+        var boss = new Mob(MobKind.FromBlueprint(new MobStatOverride { SizeMultiplier = 3f }.Apply(design)), Vector3.Zero, 1, new Random(1)) { IsBoss = true };
+        float grew = boss.Height / plain.Height;
+        if (grew < 2f)
+        {
+            Console.WriteLine($"    FLOOR: sized x3 the boss only grew x{grew:0.##}");
+            return false;
+        }
+        // The rig is built once from the design at its own height; each frame fits it to the mob.
+        CreatureHold.ShooterState Frame(Mob mob) => SceneRenderer.CreatureFrameOf(mob, default(CreatureOverlay), body.WorldHeight, grip).State;
+        float drawn = Frame(boss).VisualScale / Frame(plain).VisualScale;
+        float fist = CreatureHold.WeaponHand(in grip, Frame(boss), in body).Length() / CreatureHold.WeaponHand(in grip, Frame(plain), in body).Length();
+        float weapon = SceneRenderer.CreatureWeaponScale(spear, boss) / SceneRenderer.CreatureWeaponScale(spear, plain);
+        foreach (var (what, factor) in new[] { ("the body", drawn), ("the fist", fist), ("the weapon", weapon) })
+        {
+            if (MathF.Abs(factor - grew) > grew * 0.01f)
+            {
+                Console.WriteLine($"    the boss grew x{grew:0.##} and {what} is drawn x{factor:0.##}");
+                return false;
+            }
+        }
+        Console.WriteLine($"    the boss grew x{grew:0.##}: its body, its fist and the spear in it are drawn x{drawn:0.##}, x{fist:0.##} and x{weapon:0.##}");
+        return true;
     }
 }

@@ -164,14 +164,22 @@ public static partial class PhysicsSelfTest
                 int StandsOn(int lift)
                 {
                     int off = 0;
-                    foreach ((int x, int z) in FootprintColumnsFor(structure, 1000, 1000))
-                    {
-                        StructurePlan fillers = structure.PlanColumn(x, z);
-                        if (fillers == null) continue;
-                        // A column counts as moved when its height with a lift differs from its
-                        // height with no lift passed at all.
-                        if (StandsAt(fillers, land) != StandsAt(fillers, land, lift)) off++;
-                    }
+                    // The building as a place stands it: its floor the lift over the place's
+                    // ground, and floating when the lift is above it.
+                    IPrefab prefab = StructureLibrary.Prefab(ChestTestStructure, BuildStyle.ForBiome(Biome.Plains))!;
+                    StructureFeature fillers = new StructureFeature(prefab, land, 1000, 1000,
+                        land.NaturalHeight(1000, 1000) + lift - 1, 0, 1UL) { Floating = lift > 0 };
+                    RectI footprint = fillers.Footprint;
+                    for (int z = footprint.MinZ; z <= footprint.MaxZ; z++)
+                        for (int x = footprint.MinX; x <= footprint.MaxX; x++)
+                        {
+                            if (!fillers.StandsOn(x, z)) continue;
+                            // A column counts as moved when its height with a lift differs from its
+                            // height with no lift passed at all.
+                            ColumnShape shape = new ColumnShape { Height = land.NaturalHeight(x, z) };
+                            fillers.ShapeColumn(x, z, ref shape);
+                            if (shape.Height != land.NaturalHeight(x, z)) off++;
+                        }
                     return off;
                 }
                 // A lift of SizeY puts the building clear of the ground, so no column under it may

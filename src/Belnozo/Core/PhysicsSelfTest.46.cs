@@ -242,7 +242,7 @@ public static partial class PhysicsSelfTest
                     return false;
                 }
 
-                GeneratedWorld world = new GeneratedWorld(generator);
+                FlaxGround world = new FlaxGround(generator);
                 // Shrunk by 2 so the standing map stays inside the POI's bounds.
                 RectI region = feature.Bounds.Expanded(-2);
                 StandingMap map = new StandingMap(world, region, (x, z) => generator.GetHeight(x, z));
@@ -381,7 +381,7 @@ public static partial class PhysicsSelfTest
                         return false;
                     }
 
-                    GeneratedWorld world = new GeneratedWorld(generator);
+                    FlaxGround world = new FlaxGround(generator);
                     StandingMap map = new StandingMap(world,
                         new RectI(hillX - 90, hillZ - 90, hillX + 90, hillZ + 90),
                         (x, z) => generator.GetHeight(x, z));
@@ -473,6 +473,19 @@ public static partial class PhysicsSelfTest
             blueprint.Chests.Add(new PoiChest { X = -radius - 25, Z = 10, Asset = "loot_chest_common", Loot = [new LootEntry { ItemId = "rolled", Chance = 100f }] });
             blueprint.Gates.Add(new PoiCell { X = 0, Z = -radius });
         }
+        return blueprint;
+    }
+
+    /// <summary>
+    /// A building in the middle of a closed cliff ring 32 out, its ground levelled dead flat, so the
+    /// whole yard 19 each way round the building lies well inside the ring.
+    /// </summary>
+    private static PoiBlueprint FlatFixture()
+    {
+        PoiBlueprint blueprint = LoopFixture(32, outside: false);
+        blueprint.Id = "poi_terraceflat_probe";
+        blueprint.Name = "Flat Probe";
+        blueprint.Flat = true;
         return blueprint;
     }
 
@@ -570,6 +583,32 @@ public static partial class PhysicsSelfTest
             }
         }
         return new ValueTuple<int, ValueTuple<int, int>, int>(worst, at, worstLand);
+    }
+
+    /// <summary>
+    /// How far the POI's ground drops across <paramref name="over"/>: -1 when every column stands
+    /// at one level, otherwise the fall from its highest column to its lowest, with the lowest
+    /// column in <paramref name="at"/>.
+    /// </summary>
+    private static int SpanWithin(PoiFeature feature, RectI over, out ValueTuple<int, int> at)
+    {
+        int highest = int.MinValue;
+        int lowest = int.MaxValue;
+        at = new ValueTuple<int, int>(over.MinX, over.MinZ);
+        for (int z = over.MinZ; z <= over.MaxZ; z++)
+        {
+            for (int x = over.MinX; x <= over.MaxX; x++)
+            {
+                int height = feature.HeightAt(x, z);
+                highest = Math.Max(highest, height);
+                if (height < lowest)
+                {
+                    lowest = height;
+                    at = new ValueTuple<int, int>(x, z);
+                }
+            }
+        }
+        return highest == lowest ? -1 : highest - lowest;
     }
 
     /// <summary>

@@ -228,6 +228,11 @@ public static partial class PhysicsSelfTest
                 new ItemDatabase(Path.Combine(dir, "items"), true),
                 new AssetDatabase(Path.Combine(dir, "assets")));
             bench.EditForChecks(new PoiBlueprint { Id = "walled", Name = "Walled", Size = PoiSize.Full });
+            // A frame of the bench, a press on its plane and the gate test, through the check's holder.
+            var screen = new ForgeScreenCheck { ui = ui, widgets = widgets, bench = bench };
+            List<Written> Stamp() => screen.Redraw();
+            (int X, int Z)? PressPlane(Vector2 at) => screen.ClickAt(at);
+            bool OnGate(PoiCell cell) => screen.IsGate(cell);
 
             // The CASTLE WALL tool stands on the rack beside the gate.
             var rack = Stamp();
@@ -266,6 +271,7 @@ public static partial class PhysicsSelfTest
             // wall.
             var span = Math.Max(Math.Abs(b.Value.Item1 - a.Value.Item1), Math.Abs(b.Value.Item2 - a.Value.Item2)) + 1;
             var open = bench.OpenForChecks;
+            screen.open = open;
             if (span < 8)
             {
                 Console.WriteLine($"    FLOOR: two presses a quarter of the plane apart landed {span} cells apart");
@@ -361,6 +367,11 @@ public static partial class PhysicsSelfTest
 
             var northSouth = Math.Abs(siteX) >= Math.Abs(siteZ);
             var side = northSouth ? -Math.Sign(siteX) : -Math.Sign(siteZ);
+            // The wall runs 30 out on the side facing the origin; the site's holder lays and plants it.
+            var wallSite = new WallSite { northSouth = northSouth, siteX = siteX, siteZ = siteZ, side = side };
+            PoiBlueprint WalledProbe(string id, bool ruined) => wallSite.WallBlueprint(id, ruined);
+            (PoiFeature Place, VillageWallFeature Wall, Func<int, int, int, BlockType> At) Plant(string id) => wallSite.BuildWall(id);
+            (int X, int Z) Point(int along, int across) => wallSite.CellAt(along, across);
 
             database.Save(WalledProbe("poi_walled_probe", false));
             database.Save(WalledProbe("poi_walled_ruin", true));
@@ -391,6 +402,38 @@ public static partial class PhysicsSelfTest
             try
             {
                 var (place, wall, At) = Plant("poi_walled_probe");
+                // Cells are named along the wall and across it, outward positive: 1 is the wilds'
+                // row, 0 the walk's, -1 the place's own.
+                int Ground(int along, int across)
+                {
+                    var (x, z) = Point(along, across);
+                    return place.HeightAt(x, z);
+                }
+                int Top(int along, int across)
+                {
+                    var (x, z) = Point(along, across);
+                    return CrownOf(At, place.HeightAt, x, z);
+                }
+                int CurtainBase(int along)
+                {
+                    var (x, z) = Point(along, 1);
+                    return WallBase(At, place.HeightAt, x, z);
+                }
+                // Every voxel of wall standing over the run and eight past each end, three rows
+                // either side of its line, from its footing to the tops of its towers.
+                int WallVoxels(Func<int, int, int, BlockType> at)
+                {
+                    var kept = 0;
+                    for (var along = -48; along <= GroundY + 8; along++)
+                        for (var across = -3; across <= 3; across++)
+                        {
+                            var (x, z) = Point(along, across);
+                            var ground = Ground(along, across);
+                            for (var y = ground - 2 * VillageWall.Footing; y <= ground + VillageWall.Height + VillageWall.TowerRise; y++)
+                                if (at(x, y, z) != BlockType.Air) kept++;
+                        }
+                    return kept;
+                }
                 if (place is null)
                 {
                     Console.WriteLine($"    FLOOR: the walled probe was never planted at ({siteX},{siteZ})");

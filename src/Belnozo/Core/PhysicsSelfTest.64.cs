@@ -16,19 +16,19 @@ namespace Belnozo.Core;
 public static partial class PhysicsSelfTest
 {
     /// <summary>Half the height of the hand cell, posed through its limb at the blow's frame.</summary>
-    private static float mzp(SwingStyle blow, float t, ref cqx a)
+    private static float mzp(SwingStyle blow, float t, ref BladeFixture a)
     {
-        var frame = mzo(blow, t);
+        var frame = SwordShooter(blow, t);
         var hand = CreatureHold.LimbMatrixFor(a.joint, MobPartKind.Head, a.grip.ArmOrder, a.grip, frame, a.body, a.body.Scale);
         return Vector3.Transform(a.handCell, hand).Y / 2f;
     }
 
     /// <summary>Where a weapon model's pivot, a point its units above the pivot, and a point along
     /// its axis end up when it is posed the way a character holds it, turned by the back view.</summary>
-    private static (Vector3 At, Vector3 Above, Vector3 Along) mzq(SwingStyle blow, float t, ref cqx a)
+    private static (Vector3 At, Vector3 Above, Vector3 Along) BladeAt(SwingStyle blow, float t, ref BladeFixture a)
     {
         const float back = 0.8f;
-        var frame = mzo(blow, t);
+        var frame = SwordShooter(blow, t);
         var held = CreatureHold.HeldItemTransform(in a.grip, in frame, in a.body, a.style,
             RangedHold.ModelHeightVoxels, a.scale, VoxelModel.Pivot, a.unitScale, null, a.units);
         // Both poses pass through the same back-view turn of 0.8 rad; the angle checks depend on
@@ -45,7 +45,7 @@ public static partial class PhysicsSelfTest
 
     /// <summary>The blade's spine and flat directions as the swing table draws the blow at t,
     /// guarded against the floor.</summary>
-    private static (Vector3 Spine, Vector3 Flat) mzs(SwingStyle blow, float t, ref cqx a)
+    private static (Vector3 Spine, Vector3 Flat) CutAt(SwingStyle blow, float t, ref BladeFixture a)
     {
         var cue = SwingContact.LegacyCue(Archetype.Sword, SheathSlot.None, blow);
         var set = cue.Set;
@@ -67,12 +67,12 @@ public static partial class PhysicsSelfTest
 
     /// <summary>The angle between two directions, in radians, with the dot product clamped so
     /// rounding never leaves Acos's domain.</summary>
-    internal static float mzt(Vector3 a, Vector3 b)
+    internal static float AngleBetween(Vector3 a, Vector3 b)
         => MathF.Acos(Math.Clamp(Vector3.Dot(Vector3.Normalize(a), Vector3.Normalize(b)), -1f, 1f));
 
     /// <summary>Whether the held blade lines up with the swing table's along both sweeps and the
     /// stab, recording the worst spine and flat angles seen.</summary>
-    private static bool mzu(string whose, ref cqx a)
+    private static bool BladesFollowTheTable(string whose, ref BladeFixture a)
     {
         foreach (var step in new[] { SwingStyle.SweepLeft, SwingStyle.SweepRight, SwingStyle.Stab })
         {
@@ -80,10 +80,10 @@ public static partial class PhysicsSelfTest
             // earlier wind-up frames are never compared.
             foreach (float t in new[] { 0.50f, 0.58f, 0.66f, 0.74f, 0.82f, 0.90f, 1.00f })
             {
-                var (fist, guard, tip) = mzq(step, t, ref a);
-                var (soldOn, span) = mzs(step, t, ref a);
-                float aboutCell = PhysicsSelfTest.mzt(guard - fist, soldOn);
-                float aboutEdge = PhysicsSelfTest.mzt(tip - fist, span);
+                var (fist, guard, tip) = BladeAt(step, t, ref a);
+                var (soldOn, span) = CutAt(step, t, ref a);
+                float aboutCell = PhysicsSelfTest.AngleBetween(guard - fist, soldOn);
+                float aboutEdge = PhysicsSelfTest.AngleBetween(tip - fist, span);
 
                 a.worstSpine = MathF.Max(a.worstSpine, aboutCell);
                 a.worstFlat = MathF.Max(a.worstFlat, aboutEdge);
@@ -106,7 +106,7 @@ public static partial class PhysicsSelfTest
     }
 
     /// <summary>The greatest distance between any two of the points.</summary>
-    internal static float mzv(List<Vector3> at)
+    internal static float Travel(List<Vector3> at)
     {
         var worst = 0f;
         for (int a = 0; a < at.Count; a++)
@@ -116,10 +116,10 @@ public static partial class PhysicsSelfTest
     }
 
     /// <summary>Where the hand cell lands through its limb at a frame.</summary>
-    private static Vector3 mzw(CreatureHold.ShooterState frame, ref cqz a)
+    private static Vector3 DrawnHand(CreatureHold.ShooterState frame, ref DrawnHandFixture a)
         => Vector3.Transform(a.handCell, CreatureHold.LimbMatrixFor(a.joint, MobPartKind.Head, a.grip.ArmOrder, a.grip, frame, a.body, a.scale));
 
-    internal static (int Lo, int Hi)? mzx(Archetype archetype)
+    internal static (int Lo, int Hi)? PaintedRows(Archetype archetype)
     {
         var sprite = new Chunk(default);
         ModelLibrary.Weapon(archetype)(sprite);
@@ -142,12 +142,12 @@ public static partial class PhysicsSelfTest
     }
 
     /// <summary>The right arm's raise in the musket's aim pose at a recoil.</summary>
-    internal static float mzy(float recoil)
+    internal static float ArmPitchAtRecoil(float recoil)
         => ShootingPose.Aim(Archetype.Musket, false, 0f, recoil).Value.ArmRight;
 
     /// <summary>How far the gun's muzzle sits from the fist, checked against the barrel's release
     /// length; -1 when the two disagree.</summary>
-    private static float mzz(ItemDefinition gun, out float release, ref cra a)
+    private static float MuzzleReach(ItemDefinition gun, out float release, ref MuzzleRig a)
     {
         release = RangedHold.ReleaseUnits(gun);
         float onBlock = RangedHold.ItemScaleFor(gun) * a.size;
@@ -171,14 +171,14 @@ public static partial class PhysicsSelfTest
 
     /// <summary>Where the musket's muzzle is, in the world, with its holder facing a given way and
     /// aiming at a given pitch.</summary>
-    private static Vector3 naa(float facing, float pitch, ref crb a)
+    private static Vector3 MuzzleAt(float facing, float pitch, ref TurnRig a)
         => CreatureHold.MuzzleWorld(in a.grip,
             PhysicsSelfTest.ShooterFrame(Archetype.Musket, aiming: true, facing: facing, aimPitch: pitch, fireRecoil: 0f),
             a.body, CharacterRig.HeldStyle.Ranged, a.release, RangedHold.ModelHeightVoxels,
             a.itemScale, VoxelModel.Pivot, RangedHold.ModelUnitScaleOf(a.gun), a.feet);
 
     /// <summary>The angle an aimed weapon's axis makes in the back view, and its length there.</summary>
-    private static float nab(ItemDefinition weapon, CharacterRig.HeldStyle style, bool pistol, float pitch, out float span, ref crd a)
+    private static float AimedPitch(ItemDefinition weapon, CharacterRig.HeldStyle style, bool pistol, float pitch, out float span, ref AimRig a)
     {
         float unitScale = RangedHold.ModelUnitScaleOf(weapon);
         float onBlock = RangedHold.ItemScaleFor(weapon) * a.size;
@@ -198,7 +198,7 @@ public static partial class PhysicsSelfTest
         return MathF.Atan2(direction.Y, direction.X);
     }
 
-    private static Vector3 nac(float fireRecoil, ref cre a)
+    private static Vector3 ReleaseAt(float fireRecoil, ref BowRig a)
     {
         var which = PhysicsSelfTest.ShooterFrame(Archetype.Bow, aiming: true, facing: 0.4f, aimPitch: 0f, fireRecoil: fireRecoil);
         return CreatureHold.MuzzleWorld(in a.grip, which, a.body, CharacterRig.HeldStyle.Bow,
@@ -206,7 +206,7 @@ public static partial class PhysicsSelfTest
     }
 
     /// <summary>The bow hand in world space, at the same facing and recoil.</summary>
-    private static Vector3 nad(float fireRecoil, ref cre a)
+    private static Vector3 DrawHandAt(float fireRecoil, ref BowRig a)
     {
         var which = PhysicsSelfTest.ShooterFrame(Archetype.Bow, aiming: true, facing: 0.4f, aimPitch: 0f, fireRecoil: fireRecoil);
         return PhysicsSelfTest.IntoWorld(CreatureHold.WeaponHand(in a.grip, which, a.body), 0.4f, a.feet);
@@ -313,12 +313,12 @@ public static partial class PhysicsSelfTest
     }
 
     /// <summary>The weapon size of a 1.8 m hanging-arm creature.</summary>
-    internal static float nai()
+    internal static float PersonWeaponScale()
         => CreatureHold.WeaponSizeFor(HangingArmCreature(1.8f));
 
     /// <summary>How far an aimed musket's muzzle sits from the gripping hand of a hanging-arm
     /// creature of the given height.</summary>
-    internal static float naj(float heightMetres)
+    internal static float BarrelReach(float heightMetres)
     {
         var mobby = HangingArmCreature(heightMetres);
         var body = CreatureHold.MeasureBody(mobby);
@@ -343,7 +343,7 @@ public static partial class PhysicsSelfTest
     internal static bool nak(Vector3 at, int x, int y, int z)
         => x == (int)MathF.Floor(at.X) && y == (int)MathF.Floor(at.Y) && z == (int)MathF.Floor(at.Z);
 
-    private static void nal(string what, bool right, ref cqs a)
+    private static void Report(string what, bool right, ref StandOffState a)
     {
         // One wrong result leaves the overall flag false for good, while every line is still
         // logged with its verdict.
@@ -352,12 +352,12 @@ public static partial class PhysicsSelfTest
     }
 
     /// <summary>The horizontal distance from a mob's feet to a point.</summary>
-    internal static float nam(Mob mob, Vector3 feet)
+    internal static float GapTo(Mob mob, Vector3 feet)
         => Vector2.Distance(new Vector2(mob.Feet.X, mob.Feet.Z), new Vector2(feet.X, feet.Z));
 
     /// <summary>How far a chasing mob closes on the player over 360 ticks, and whether it ever
     /// winds up a shot.</summary>
-    private static (float Closed, bool Fired) nan(Archetype weapon, bool lined, [Optional, DefaultParameterValue(false)] bool reloading, ref cqs a)
+    private static (float Closed, bool Fired) CloseIn(Archetype weapon, bool lined, [Optional, DefaultParameterValue(false)] bool reloading, ref StandOffState a)
     {
         var kind = MobKind.FromBlueprint(new MobBlueprint
         {
@@ -372,7 +372,7 @@ public static partial class PhysicsSelfTest
         EntityManager.SetStateForChecks(mob, MobState.Chase);
         // Distance is measured on the ground plane only, so height changes while chasing don't
         // count as closing in.
-        float began = PhysicsSelfTest.nam(mob, player.Position);
+        float began = PhysicsSelfTest.GapTo(mob, player.Position);
         bool fired = false;
         for (int i = 0; i < 360; i++)
         {
@@ -387,7 +387,7 @@ public static partial class PhysicsSelfTest
             // Firing is taken as entering Windup on any tick, not as a projectile being spawned.
             fired |= mob.State == MobState.Windup;
         }
-        return (began - PhysicsSelfTest.nam(mob, player.Position), fired);
+        return (began - PhysicsSelfTest.GapTo(mob, player.Position), fired);
     }
 
     private static void nao(string what, bool right, ref cqv a)
@@ -402,4 +402,117 @@ public static partial class PhysicsSelfTest
         => new(0f, 1f, 0f, 0f, false, Archetype.Musket, pistol, 0f, 0f, 0f,
             default, 0f, false, false, 0f, SwingStyle.Stab, null,
             progress, a.gun, 0f, default, 1f, 0, 0f);
+
+    // The locals each split check hands to its pieces above, one struct a check.
+
+    /// <summary>The held-blade check's creature, its sword as drawn, and the worst angles seen.</summary>
+    internal struct BladeFixture
+    {
+        public CreatureHold.Metrics body;
+        public MobGrip grip;
+        public Vector3 joint;
+        public Vector3 handCell;
+        public float scale;
+        public float unitScale;
+        public float units;
+        public float lengthMetres;
+        public CharacterRig.HeldStyle style;
+        public float guardEngaged;
+        public int compared;
+        public float worstSpine;
+        public float worstFlat;
+    }
+
+    /// <summary>The clip-fade check's creature and its hand cell.</summary>
+    internal struct DrawnHandFixture
+    {
+        public CreatureHold.Metrics body;
+        public MobGrip grip;
+        public Vector3 joint;
+        public Vector3 handCell;
+        public float scale;
+    }
+
+    /// <summary>The barrel-length check's creature, its aimed frame and fist in the world.</summary>
+    internal struct MuzzleRig
+    {
+        public CreatureHold.Metrics body;
+        public MobGrip grip;
+        public Vector3 feet;
+        public CreatureHold.ShooterState frame;
+        public Vector3 handWorld;
+        public float size;
+    }
+
+    /// <summary>The turning-muzzle check's creature and gun.</summary>
+    internal struct TurnRig
+    {
+        public CreatureHold.Metrics body;
+        public MobGrip grip;
+        public Vector3 feet;
+        public ItemDefinition gun;
+        public float itemScale;
+        public float release;
+    }
+
+    /// <summary>The aim-follow check's creature and back view.</summary>
+    internal struct AimRig
+    {
+        public CreatureHold.Metrics body;
+        public MobGrip grip;
+        public Matrix4x4 back;
+        public float size;
+    }
+
+    /// <summary>The bow-middle check's creature and bow.</summary>
+    internal struct BowRig
+    {
+        public CreatureHold.Metrics body;
+        public MobGrip grip;
+        public ItemDefinition bow;
+        public Vector3 feet;
+        public float height;
+        public float itemScale;
+        public float unitScale;
+    }
+
+    /// <summary>The stand-off check's ground and its running verdict.</summary>
+    internal struct StandOffState
+    {
+        public IVoxelSource ground;
+        public List<string> lines;
+        public bool ok;
+    }
+
+    /// <summary>The carried-weapon check's swinger.</summary>
+    internal struct cqk
+    {
+        public CreatureHold.Metrics swingerBody;
+        public MobGrip swingerGrip;
+        public float swingerSize;
+    }
+
+    /// <summary>The drawn-gun check's creature and gun.</summary>
+    internal struct cqm
+    {
+        public CreatureHold.Metrics body;
+        public MobGrip grip;
+        public ItemDefinition gun;
+        public MobBlueprint print;
+    }
+
+    /// <summary>The muzzle-fire check's library and ground.</summary>
+    internal struct cqn
+    {
+        public ItemDatabase items;
+        public VoxelWorld world;
+    }
+
+    /// <summary>The still-musket check's gun and its running verdict.</summary>
+    internal struct cqv
+    {
+        public ItemDefinition gun;
+        public List<string> lines;
+        public bool ok;
+    }
 }

@@ -213,7 +213,7 @@ public static partial class PhysicsSelfTest
 		float aimedHigh = float.MinValue;
 		float walkLow = float.MaxValue;
 		float walkHigh = float.MinValue;
-		ShootingPose.AimArms? stance;
+		CreatureHold.Stance stance;
 		// Sample 24 evenly spaced phases across one full stride, recording the bare walk swing
 		// alongside the arm angle it produces while aiming.
 		for (int step = 0; step < 24; step++)
@@ -291,7 +291,7 @@ public static partial class PhysicsSelfTest
 		MobGrip? heldGrip = grip;
 		MobGrip? noOffhand = null;
 		Vector3 Placed(MobPartKind kind, in CreatureHold.ShooterState frame) =>
-			Vector3.Transform(hand, CreatureHold.LimbMatrixFor(joint, kind, grip.ArmOrder, in heldGrip, in frame, in body, scale, in noOffhand, 0f, null, null));
+			Vector3.Transform(hand, CreatureHold.LimbMatrixFor(joint, kind, grip.ArmOrder, heldGrip, in frame, in body, scale, noOffhand, 0f, null, null));
 
 		float worstOff = 0f;
 		var drawnHands = new List<Vector3>();

@@ -431,4 +431,145 @@ public static partial class PhysicsSelfTest
             return c.ok;
         }
     }
+
+    private readonly partial record struct CreatureShot
+    {
+        /// <summary>
+        /// How far along the eye-to-target line the muzzle stands, as a share of that line: 1 is
+        /// level with the target, past 1 the barrel reaches beyond it.
+        /// </summary>
+        public float Overshoot
+        {
+            get
+            {
+                var line = Target - Eye;
+                return Vector3.Dot(Muzzle - Eye, Vector3.Normalize(line)) / line.Length();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The giant's-barrel check's world and library, the muzzle distance it aims the near misses
+    /// by, and the two points it blocks the shot line at.
+    /// </summary>
+    private sealed class GiantShotFixture
+    {
+        public VoxelWorld world = null!;
+        public ItemDatabase items = null!;
+        public float aim;
+        public Vector3 inside;
+        public Vector3 outside;
+        private float _height;
+
+        /// <summary>A musket creature of the given height shooting a player standOff away at its eye level.</summary>
+        public CreatureShot Shoot(float heightMetres, float standOff, int ticks)
+        {
+            _height = heightMetres;
+            return ShootAtEyeLevel(world, items, heightMetres, standOff, ticks);
+        }
+
+        /// <summary>
+        /// The last creature again, with the player stood so that its barrel, <see cref="aim"/> out
+        /// along the line, reaches the given fraction of the way to them.
+        /// </summary>
+        public CreatureShot ShootPast(float fraction)
+            => ShootAtEyeLevel(world, items, _height, aim / fraction);
+
+        public bool BlockInside(int x, int y, int z) => nak(inside, x, y, z);
+
+        public bool BlockOutside(int x, int y, int z) => nak(outside, x, y, z);
+    }
+
+    /// <summary>
+    /// The held-ranged check's world and library, the spear thrower it last ran, and its running
+    /// verdict.
+    /// </summary>
+    private sealed class HeldRangedFixture
+    {
+        public VoxelWorld world = null!;
+        public ItemDatabase items = null!;
+        public List<string> lines = null!;
+        public bool ok;
+        public Mob thrower = null!;
+
+        /// <summary>Saves an item into the library under the given id.</summary>
+        public void Register(ItemDefinition item, string id)
+        {
+            item.Id = id;
+            items.Save(item);
+        }
+
+        public void Check(string what, bool right)
+        {
+            // A failure sticks, and each line is kept.
+            ok &= right;
+            lines.Add(what + (right ? "" : " - WRONG"));
+        }
+
+        /// <summary>
+        /// Runs a creature card holding <paramref name="held"/> and declaring it shoots
+        /// <paramref name="shoots"/> for twenty seconds against a player ten metres off, and
+        /// returns every shot it loosed (with the time and the speed it left at), the creature,
+        /// each reload's start and end, and the kick on its arms a tenth of a second after its
+        /// first shot.
+        /// </summary>
+        public (List<(Projectile Shot, float At, float Speed)> Shots, Mob Owner, List<(float Began, float Ended)> Reloads, float Kick)
+            RunCard(string held, string shoots)
+        {
+            const float Tick = 1f / 60f;
+            MobBlueprint card = HangingArmCreature(2f);
+            card.WeaponItemId = held;
+            card.RangedWeapon = shoots;
+            card.RangedRangeMetres = 30f;
+            card.AggroRangeMetres = 40f;
+            var entities = new EntityManager(world, items, 11) { SuppressWildSpawns = true };
+            var spot = new Vector3(0.5f, 160f, 0.5f);
+            var owner = new Mob(MobKind.FromBlueprint(card), spot, 1, new Random(7)) { Facing = 0f };
+            var player = new Player { Position = spot + new Vector3(WorldScale.ToVoxels(10f), 0f, 0f) };
+            entities.ApplyDesign(owner, card);
+            entities.AddMobForChecks(owner);
+            EntityManager.SetStateForChecks(owner, MobState.Chase);
+
+            var shots = new List<(Projectile Shot, float At, float Speed)>();
+            var reloads = new List<(float Began, float Ended)>();
+            float clock = 0f;
+            entities.ProjectileLoosed += p =>
+            {
+                if (ReferenceEquals(p.Shooter, owner)) shots.Add((p, clock, p.Velocity.Length()));
+            };
+            float kick = 0f;
+            int firstShotTick = -1;
+            float reloadBegan = -1f;
+            for (int tick = 0; tick < 1200; tick++)
+            {
+                clock = (tick + 1) * Tick;
+                bool wasReloading = owner.ReloadProgress > 0f;
+                player.Heal(player.MaxHealth);
+                entities.Update(Tick, player);
+                // The feet are pinned so the card neither falls through the unloaded world nor
+                // walks in on the player, and the range stays the one it started at.
+                owner.PlaceFeet(spot);
+                if (firstShotTick < 0 && shots.Count > 0) firstShotTick = tick;
+                // Six ticks at 60 Hz is a tenth of a second; both barrels' kick is summed.
+                if (firstShotTick >= 0 && tick == firstShotTick + 6) kick = owner.FireRecoil + owner.OffFireRecoil;
+                // A reload began during the tick its progress first shows, and ended during the
+                // tick it drops back to nothing.
+                if (!wasReloading && owner.ReloadProgress > 0f) reloadBegan = clock - Tick;
+                else if (wasReloading && owner.ReloadProgress <= 0f && reloadBegan >= 0f)
+                {
+                    reloads.Add((reloadBegan, clock));
+                    reloadBegan = -1f;
+                }
+            }
+            return (shots, owner, reloads, kick);
+        }
+
+        /// <summary>Whether a thrown spear is the very spear its thrower holds.</summary>
+        public bool SpearInHand((Projectile Shot, float At, float Speed) thrown)
+            => thrown.Shot.Item is { } spear && ReferenceEquals(spear, thrower.Outfit?.MainHand);
+
+        /// <summary>Whether the mob forge offers its shooting dials for a card holding and declaring these.</summary>
+        public bool OffersShooting(string held, string shoots)
+            => MobForgeScreen.ShootingDialsMatter(new MobBlueprint { WeaponItemId = held, RangedWeapon = shoots }, items);
+    }
 }

@@ -199,12 +199,12 @@ public static partial class PhysicsSelfTest
             // yaw mirrored. The player's yaws must exceed 0.05, or a creature that never turns
             // would pass. A bow draw must leave the trunk untouched.
             ExpectAim($"turned: the trigger arm {turnedArm.Yaw:0.###} of the player's {side * player.ArmYaw:0.###}; " +
-                $"the trunk at {trunk.AimLean:0.###}/{trunk.AimYaw:0.###} of {player.BodyPitch:0.###}/{side * player.TorsoYaw:0.###}, " +
-                $"and {bowTrunk.AimLean:0.###}/{bowTrunk.AimYaw:0.###} drawing a bow",
+                $"the trunk at {trunk.Pitch:0.###}/{trunk.Yaw:0.###} of {player.BodyPitch:0.###}/{side * player.TorsoYaw:0.###}, " +
+                $"and {bowTrunk.Pitch:0.###}/{bowTrunk.Yaw:0.###} drawing a bow",
                 MathF.Abs(player.ArmYaw) > 0.05f && MathF.Abs(turnedArm.Yaw - side * player.ArmYaw) < 0.001f &&
-                MathF.Abs(trunk.AimLean - player.BodyPitch) < 0.001f &&
-                MathF.Abs(trunk.AimYaw - side * player.TorsoYaw) < 0.001f &&
-                MathF.Abs(player.TorsoYaw) > 0.05f && (bowTrunk is { AimLean: 0f, AimYaw: 0f }), ref state);
+                MathF.Abs(trunk.Pitch - player.BodyPitch) < 0.001f &&
+                MathF.Abs(trunk.Yaw - side * player.TorsoYaw) < 0.001f &&
+                MathF.Abs(player.TorsoYaw) > 0.05f && (bowTrunk is { Pitch: 0f, Yaw: 0f }), ref state);
 
             // And it has to turn the other way on a mirrored body.
             if (MobArms.WeaponGrip(HandedCreature(
@@ -346,9 +346,9 @@ public static partial class PhysicsSelfTest
                 SpecialAttacks = [MobSpecialAttack.Burrow, MobSpecialAttack.Shriek],
             };
 
-            // loadIt is false so the blueprint is not registered anywhere. Only conversion and the
-            // return trip are tested.
-            var blueprint = design.ToBlueprint("round_tripper", tuned, loadIt: false);
+            // ToBlueprint registers the blueprint nowhere. Only conversion and the return trip are
+            // tested.
+            var blueprint = design.ToBlueprint("round_tripper", tuned);
             var back = MobDesign.FromBlueprint(blueprint);
 
             if (back.Cells.Count != design.Cells.Count)
@@ -425,6 +425,105 @@ public static partial class PhysicsSelfTest
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, recursive: true);
             }
+        }
+
+        /// <summary>The gun-hold check's locals: the measured fixture, its two grips, the musket as drawn, the limb scale and the lines so far.</summary>
+        private struct GunHoldScratch
+        {
+            public CreatureHold.Metrics body;
+            public MobGrip grip, other;
+            public CreatureHold.DrawnWeapon gun;
+            public float limbScale;
+            public List<string> lines;
+            public bool ok;
+        }
+
+        /// <summary>The off-hand check's locals: the measured fixture, its two grips, the size it holds a weapon at, the weapon aimed and the lines so far.</summary>
+        private struct OffHandScratch
+        {
+            public CreatureHold.Metrics body;
+            public MobGrip grip, other;
+            public float growth;
+            public ItemDefinition? weapon;
+            public List<string> lines;
+            public bool ok;
+        }
+
+        /// <summary>The fixture standing still with the musket in hand, <paramref name="reload"/> of the way through a reload (a pistol's when <paramref name="pistol"/>).</summary>
+        private static CreatureHold.ShooterState ShooterAt(float reload, bool pistol, ref GunHoldScratch t) =>
+            new(0f, 1f, 0f, 0f, false, Archetype.Musket, pistol, 0f, 0f, 0f,
+                default, 0f, false, false, 0f, default, null, reload, t.gun);
+
+        /// <summary>Where one of the fixture's hands is in that frame, from the feet: posed on its arm at the measured limb scale.</summary>
+        private static Vector3 HandAt(MobGrip hand, CreatureHold.ShooterState frame, ref GunHoldScratch t)
+        {
+            bool offHand = hand != t.grip;
+            var pose = CreatureHold.PoseLimb(MobPartKind.Arm, hand.ArmOrder, offHand ? t.grip : hand, in frame,
+                offHand ? hand : t.other, t.body, offHand);
+            return CreatureHold.PointOnLimb(CreatureHold.HandOf(in hand), CreatureHold.JointOf(in hand), pose.Swing,
+                in t.body, t.limbScale * frame.VisualScale, pose.Yaw) + pose.FloatBy;
+        }
+
+        /// <summary>Keeps the line, failing the check unless its condition held.</summary>
+        private static void Expect(string line, bool right, ref GunHoldScratch t)
+        {
+            t.ok &= right;
+            t.lines.Add(line + (right ? "" : " - WRONG"));
+        }
+
+        /// <summary>
+        /// The fixture standing still aiming <paramref name="weapon"/> at <paramref name="pitch"/>, the weapon drawn in
+        /// its hand at the fixture's size when <paramref name="drawn"/>.
+        /// </summary>
+        private static CreatureHold.ShooterState AimingWith(ItemDefinition weapon, float pitch, bool drawn, ref OffHandScratch t)
+        {
+            t.weapon = weapon;
+            CreatureHold.DrawnWeapon? model = drawn
+                ? new CreatureHold.DrawnWeapon(RangedHold.ModelHeightVoxels, VoxelModel.Pivot, RangedHold.ModelUnitScaleOf(weapon),
+                    RangedHold.ItemScaleFor(weapon) * t.growth, RangedHold.ReleaseUnits(weapon), 1f)
+                : null;
+            return new(0f, 1f, 0f, 0f, true, weapon.Archetype, Guns.IsPistol(weapon), pitch, 0f, 0f,
+                default, 0f, false, false, 0f, default, null, 0f, model);
+        }
+
+        /// <summary>Where the weapon drawn in that frame is held, in the given style.</summary>
+        private static Matrix4x4 HeldTransform(CreatureHold.ShooterState frame, CharacterRig.HeldStyle style, ref OffHandScratch t)
+        {
+            var drawn = frame.Weapon!.Value;
+            return CreatureHold.HeldItemTransform(in t.grip, in frame, in t.body, style,
+                drawn.WorldHeight, drawn.Scale, drawn.Pivot, drawn.UnitScale, t.other);
+        }
+
+        /// <summary>
+        /// Where a hand is drawn in that frame (its arm posed as the renderer poses it, trunk and all), and how many
+        /// degrees its arm is off pointing at the nearest point of the weapon's held line, from its butt to where a shot
+        /// leaves; with no weapon drawn there is nothing to point at and the angle is NaN.
+        /// </summary>
+        private static (Vector3 Hand, float DegreesOff) ReachOf(MobGrip hand, CreatureHold.ShooterState frame, ref OffHandScratch t)
+        {
+            bool offHand = hand != t.grip;
+            var arm = CreatureHold.LimbMatrixFor(CreatureHold.JointOf(in hand), MobPartKind.Arm, hand.ArmOrder,
+                offHand ? t.grip : hand, in frame, in t.body, t.body.Scale * frame.VisualScale, offHand ? hand : t.other);
+            var joint = Vector3.Transform(CreatureHold.JointOf(in hand), arm);
+            var at = Vector3.Transform(CreatureHold.HandOf(in hand), arm);
+            if (frame.Weapon is not { } drawn || t.weapon is null) return (at, float.NaN);
+            var held = HeldTransform(frame, SceneRenderer.CarryStyleFor(t.weapon, frame.Aiming, frame.ReloadProgress > 0f), ref t);
+            var butt = Vector3.Transform(new Vector3(drawn.Pivot.X, 0f, drawn.Pivot.Z), held);
+            var tip = Vector3.Transform(new Vector3(drawn.Pivot.X, drawn.ReleaseUnits, drawn.Pivot.Z), held);
+            var line = tip - butt;
+            float along = Math.Clamp(Vector3.Dot(at - butt, line) / line.LengthSquared(), 0f, 1f);
+            var target = butt + line * along;
+            var reach = Vector3.Normalize(at - joint);
+            var toward = Vector3.Normalize(target - joint);
+            float degrees = MathF.Acos(Math.Clamp(Vector3.Dot(reach, toward), -1f, 1f)) * 180f / MathF.PI;
+            return (at, degrees);
+        }
+
+        /// <summary>Keeps the line, failing the check unless its condition held.</summary>
+        private static void ExpectAim(string line, bool right, ref OffHandScratch t)
+        {
+            t.ok &= right;
+            t.lines.Add(line + (right ? "" : " - WRONG"));
         }
     }
 }

@@ -205,6 +205,22 @@ public static partial class PhysicsSelfTest
             return true;
         }
 
+        /// The turned-room check's locals: the room library it reads and
+        /// the two-room dungeon it lays out from it.
+        private struct csg
+        {
+            public DungeonRoomDatabase rooms;
+            public DungeonBlueprint dungeon;
+
+            /// The dungeon laid out with its rooms looked up in the
+            /// library by id, each turned by its own quarters.
+            public readonly DungeonLayout aqpq()
+            {
+                DungeonRoomDatabase library = rooms;
+                return DungeonLayout.Assemble(dungeon, r => library.Find(r.Ref));
+            }
+        }
+
         /// A lopsided room hung off an antechamber, laid out once as it
         /// is and once turned a quarter: the turned room has to stand with
         /// its footprint swapped and still be the same room.

@@ -601,8 +601,22 @@ public sealed partial class Player : ICombatTarget
         Health = MathF.Min(MaxHealth, Health + amount);
     }
 
-    /// <summary>The mend of a regenerate: a heal over time that lingers after the cast.</summary>
-    public void MendLinger(float seconds, float perSecond) => AddStatus(StatusKind.Digesting, perSecond, seconds);
+    /// <summary>The mend of a regenerate: a heal over time that lingers after the cast. Asked every
+    /// tick of the mend, it tops the one linger back up rather than laying another beside it; its
+    /// share a second is of the captain's own health.</summary>
+    public void MendLinger(float seconds, float perSecond)
+    {
+        if (_mendLinger is null || !_statuses.Contains(_mendLinger))
+        {
+            if (!IsAlive || seconds <= 0f) return;
+            _mendLinger = new Affliction { Kind = StatusKind.Digesting };
+            _statuses.Add(_mendLinger);
+        }
+        _mendLinger.Left = _mendLinger.Total = seconds;
+        _mendLinger.Strength = MaxHealth * perSecond;
+    }
+
+    Affliction? _mendLinger;
 
     /// <summary>Sets health from outside the rules: tests and the Gamemaker.</summary>
     public void SetHealthForTest(float health) => Health = Math.Clamp(health, 0f, MaxHealth);

@@ -1110,6 +1110,28 @@ public static partial class WolfPackSelfTest
     private static float Cross(Vector2 a, Vector2 b) => a.X * b.Y - a.Y * b.X;
 
     /// <summary>
+    /// Whether the fight's music plays on the pack's word for one frame, asked the way the game's
+    /// tick asks it: the run's stage and its wolves put to <see cref="WolfPack.Near(PackStage, IEnumerable{Vector3}, Vector3?, Vector3)"/>,
+    /// and that answer handed to the music's own director while the world's music is on
+    /// (<paramref name="socket"/>).
+    /// </summary>
+    /// <param name="distance">Metres from the player to the <paramref name="count"/> wolves still standing.</param>
+    /// <param name="fighting">The run is at its fight: still coming on when <paramref name="ahead"/>, else turned back for home.</param>
+    /// <param name="cutscene">The run is at its cutscene; with neither this nor fighting, it is at the lessons.</param>
+    /// <param name="close">The last place a wolf was seen is with them; else it is well out of earshot.</param>
+    private static bool FightMusicHolds(float distance, int count, bool fighting, bool ahead, bool cutscene, bool close, bool socket = true)
+    {
+        Vector3 player = new Vector3(200f, 64f, 200f);
+        PackStage stage = cutscene ? PackStage.Scene
+            : fighting ? (ahead ? PackStage.Fight : PackStage.Returning)
+            : PackStage.BlockLesson;
+        Vector3 pack = player + new Vector3(V(distance), 0, 0);
+        Vector3 lastSeen = close ? pack : player + new Vector3(V(WolfPack.HushMetres + distance), 0, 0);
+        bool calls = WolfPack.Near(stage, Enumerable.Repeat(pack, count), lastSeen, player);
+        return new MusicDirector().Update(Step, socket && calls) == MusicCategory.Combat;
+    }
+
+    /// <summary>
     /// The pounce, timed and performed the way the engine meets it: held in the air at the
     /// moment <paramref name="held"/>, nearing the player - with the player's guard raised or not.
     /// </summary>

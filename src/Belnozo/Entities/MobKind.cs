@@ -174,6 +174,7 @@ public sealed record MobKind(
             print.AttackRangeMetres, print.AttackInterval, print.AggroRangeMetres, print.ExperienceReward, print.DropChance)
         {
             DesignId = print.Id,
+            DrawnMeat = Belnozo.Items.Meat.CutFrom(print),
             IsNpc = print.IsNpc,
             Temper = print.Nature,
             Hostile = print.Hostile,

@@ -186,6 +186,32 @@ public static class SpecialMoves
             : 0.5f; // no moments authored: a fixed flight rather than none
     }
 
+    /// <summary>The regenerate's runoff: the seconds its clip plays on after the `mend` window
+    /// closes; 0 with no clip or no window.</summary>
+    public static float RegenerateRunoff =>
+        ClipFor(MobSpecialAttack.Regenerate) is { } clip && clip.Window("mend") is { Until: { } until }
+            ? MathF.Max(0f, 1f - until) * clip.Duration
+            : 0f;
+
+    /// <summary>
+    /// The share of a regenerate cast's ticks, at <paramref name="hz"/> a second, that fall
+    /// inside its clip's `mend` window - the ticks that heal - read the way the clock reads the
+    /// window (fractions of the clip, both ends in).
+    /// </summary>
+    public static float RegenerateChannel(float hz)
+    {
+        if (ClipFor(MobSpecialAttack.Regenerate) is not { } clip || clip.Window("mend") is not { Until: { } until } window)
+            return 0f;
+        int ticks = Math.Max(1, (int)MathF.Round(clip.Duration * hz));
+        int mending = 0;
+        for (int i = 0; i < ticks; i++)
+        {
+            float progress = (float)i / ticks;
+            if (progress >= window.T && progress <= until) mending++;
+        }
+        return (float)mending / ticks;
+    }
+
     /// <summary>
     /// The leap's takeoff for either body: toward the target where one is given, else in the
     /// FACING direction; a caster with an ability tier takes the tier's reach instead.

@@ -37,7 +37,7 @@ public sealed class DungeonRoomDatabase(string folder)
         {
             try
             {
-                DungeonRoomBlueprint? room = Parse(File.ReadAllText(path));
+                DungeonRoomBlueprint? room = Parse(DungeonFiles.ReadWhole(path));
                 if (room is null) continue;
                 if (room.Id.Length == 0) room.Id = Path.GetFileNameWithoutExtension(path);
                 Put(room);
@@ -61,7 +61,7 @@ public sealed class DungeonRoomDatabase(string folder)
     {
         RoomTraps.Normalise(room);
         Directory.CreateDirectory(Folder);
-        File.WriteAllText(Path.Combine(Folder, room.Id + ".json"), JsonSerializer.Serialize(room, Json));
+        DungeonFiles.WriteWhole(Path.Combine(Folder, room.Id + ".json"), JsonSerializer.Serialize(room, Json));
         Put(room);
     }
 

@@ -133,10 +133,10 @@ public static class Relighting
             }
             report.Replaced++;
         }
-        // A building whose walls or roof are not Complete gets no perimeter lamps; carved lights
+        // A building whose walls or roof are not Intact gets no perimeter lamps; carved lights
         // are still converted.
-        bool walkway = print.WallCondition != ConditionState.Complete
-            || print.RoofCondition != ConditionState.Complete;
+        bool walkway = print.WallCondition != BuildingCondition.Intact
+            || print.RoofCondition != BuildingCondition.Intact;
         if (hangPerimeter && !walkway)
         {
             // Only floors that were dark before reseating get wall lamps, and HangRound stops once

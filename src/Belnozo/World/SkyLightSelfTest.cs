@@ -150,8 +150,8 @@ public static class SkyLightSelfTest
     }
 
     /// <summary>
-    /// Over every column of the square round the site, the air from forty blocks over the ground
-    /// to the top of the world is full sky with no block light, in a world that has lit it.
+    /// Over every ready column of the square round the site, the air from the top of the world
+    /// down to the first block in the way is full sky with no block light.
     /// </summary>
     private static bool OpenAirIsDaylight()
     {
@@ -166,15 +166,15 @@ public static class SkyLightSelfTest
                 if (!world.IsColumnDetailReady(VoxelWorld.FloorDiv(x, Chunk.Size), VoxelWorld.FloorDiv(z, Chunk.Size)))
                     continue;
                 columns++;
-                for (int y = world.Generator.GetHeight(x, z) + 40; y < VoxelWorld.Height; y++)
+                for (int y = VoxelWorld.Height - 1; y >= 0 && world.GetBlock(x, y, z) == BlockType.Air; y--)
                 {
                     var (sky, block) = world.SampleLight(new Vector3(x + 0.5f, y + 0.5f, z + 0.5f));
                     if (sky == 1f && block == 0f) continue;
-                    if (++dim <= 3) Console.WriteLine($"    ({x},{y},{z}) in open air reads sky {sky}, block {block}");
+                    if (++dim <= 3) Console.WriteLine($"    ({x},{y},{z}) under open sky reads sky {sky}, block {block}");
                     break;
                 }
             }
-        Console.WriteLine($"    filled in {seconds:F1} s; {columns - dim} of {columns} ready columns full daylight over the ground");
+        Console.WriteLine($"    filled in {seconds:F1} s; {columns - dim} of {columns} ready columns full daylight down to the ground");
         // A square with no ready column proves nothing.
         if (columns == 0) { Console.WriteLine("    FLOOR: no column round the site was ready to read"); return false; }
         return dim == 0;

@@ -10,7 +10,7 @@ namespace Belnozo.World;
 /// The tunnels the generator plans round a spot, <c>radius</c> planner cells each way: listed
 /// portal to portal, or audited for how the bore meets and runs under the ground.
 /// </summary>
-public static class TunnelInspection
+public static partial class TunnelInspection
 {
     /// <summary>Every tunnel in the area: its portals, their floors and the ground at each, and its length.</summary>
     public static void List(int seed, int x, int z, int radius)

@@ -231,5 +231,116 @@ namespace Belnozo.World
             // torchlight must be at least MinTorchlight.
             return report.Sound && longestOver < 32 && !mountainFooting && !(report.DimmestLight < MinTorchlight);
         }
+
+        /// <summary>Flat country at 100 with one range at 200 across it: every column within
+        /// <see cref="RangeFixture.HalfWidth"/> of the range's spine.</summary>
+        private sealed class RangeLand(Vector2 from, Vector2 to) : ITerrainSampler
+        {
+            private readonly Vector2[] _spine = [from, to];
+            public int SeaLevel => 92;
+            public Biome NaturalBiome(int wx, int wz) => Biome.Plains;
+            public bool IsRiver(int wx, int wz) => false;
+            public int NaturalHeight(int wx, int wz) =>
+                RoadSource.DistanceToLine(new Vector2(wx + 0.5f, wz + 0.5f), _spine) <= RangeFixture.HalfWidth ? 200 : 100;
+            public bool High(Vector2 p) => NaturalHeight((int)MathF.Floor(p.X), (int)MathF.Floor(p.Y)) > 160;
+        }
+
+        /// <summary>Two partner villages sited on flat land, and a range laid square across the
+        /// straight way between them at its middle: short enough to go round, or too long for any.</summary>
+        private sealed class RangeFixture
+        {
+            /// <summary>Half the range's thickness across the road.</summary>
+            public const float HalfWidth = 40f;
+            public SettlementSites Sites;
+            public SettlementSite A, B;
+            public RangeLand Land;
+            public float HalfLength;
+            private RoadSource _roads;
+            /// <summary>The router over the range; one for the fixture, so its roads are laid once.</summary>
+            public RoadSource Roads => _roads ??= new RoadSource(Sites, Land, WrapSeed);
+        }
+
+        /// <summary>
+        /// The first village near the origin of the fixture's land with a partner out past both
+        /// bubbles, and a range across their way: a quarter of their distance either side of the
+        /// line with a way round, four times it without one. Null where no such pair stands.
+        /// </summary>
+        private static RangeFixture RangeFixtureFor(bool wayRound)
+        {
+            var sites = new SettlementSites(WrapSeed, new PondLand());
+            var partners = new List<SettlementSite>();
+            for (int cz = -3; cz <= 3; cz++)
+                for (int cx = -3; cx <= 3; cx++)
+                {
+                    if (sites.In(cx, cz) is not { } home) continue;
+                    sites.NeighboursOf(home, partners);
+                    foreach (var partner in partners)
+                    {
+                        Vector2 a = new(home.X, home.Z), b = new(partner.X, partner.Z);
+                        float distance = Vector2.Distance(a, b);
+                        if (distance <= RoadSource.TrunkClearance(in home) + RoadSource.TrunkClearance(in partner) + 64f) continue;
+                        // Roads are built from the pair's canonical end.
+                        var (first, second) = RoadSource.IsCanonicalPair(home, partner) ? (home, partner) : (partner, home);
+                        Vector2 middle = (a + b) * 0.5f;
+                        Vector2 across = Vector2.Normalize(new Vector2(-(b - a).Y, (b - a).X));
+                        float half = distance * (wayRound ? 0.25f : 4f);
+                        return new RangeFixture
+                        {
+                            Sites = sites, A = first, B = second, HalfLength = half,
+                            Land = new RangeLand(middle - across * half, middle + across * half),
+                        };
+                    }
+                }
+            return null;
+        }
+
+        /// <summary>
+        /// The fixture's road as the router lays it: the bores on its whole roads, the road columns
+        /// over the mountain line outside them and the longest stretch of those along one road; and
+        /// whether the router's last look - the shore search with high country free - crosses the
+        /// range, and whether the toll alone does with the whole window to go round in.
+        /// </summary>
+        private static (List<TunnelBore> Bores, int OverColumns, int LongestOver, bool Crosses, bool TollCrosses) RangeRoad(RangeFixture fixture)
+        {
+            var roads = fixture.Roads.WholeRoadsFor(fixture.A, fixture.B).ToList();
+            var bores = roads.SelectMany(r => r.Bores).ToList();
+            var columns = new HashSet<(int, int)>();
+            int over = 0, longest = 0;
+            foreach (var road in roads)
+            {
+                int run = 0;
+                foreach (Vector2 point in WalkLine(road.Points))
+                {
+                    if (road.Bores.Any(b => b.Contains(point))) { run = 0; continue; }
+                    int x = (int)MathF.Floor(point.X), z = (int)MathF.Floor(point.Y);
+                    if (!fixture.Land.High(point)) { run = 0; continue; }
+                    // A column is counted once however many points fall in it, and the stretch
+                    // grows by the columns it newly enters.
+                    if (columns.Add((x, z))) { over++; run++; }
+                    longest = Math.Max(longest, run);
+                }
+            }
+
+            var field = new WaterLattice(fixture.Land);
+            Vector2 from = new(fixture.A.X, fixture.A.Z), to = new(fixture.B.X, fixture.B.Z);
+            var start = (WaterLattice.NearestNode(from.X), WaterLattice.NearestNode(from.Y));
+            var goal = (WaterLattice.NearestNode(to.X), WaterLattice.NearestNode(to.Y));
+            // The window holds the straight way and a range's length of room either side of it.
+            int pad = (int)MathF.Ceiling(Vector2.Distance(from, to) * 0.75f / WaterLattice.Spacing);
+            var rect = new RectI(Math.Min(start.Item1, goal.Item1) - pad, Math.Min(start.Item2, goal.Item2) - pad,
+                Math.Max(start.Item1, goal.Item1) + pad, Math.Max(start.Item2, goal.Item2) + pad);
+            long budget = ShoreRoute.DryCeiling(field, new[] { from, to }, 0, 1);
+            bool CrossesRange(bool highFree) =>
+                ShoreRoute.Find(field, start, goal, rect, true, budget, null, highFree, false) is { } nodes
+                && nodes.Any(n => field.IsHigh(n.X, n.Y));
+            return (bores, over, longest, CrossesRange(true), CrossesRange(false));
+        }
+
+        /// <summary>The fixture's land with its road's features built into it, and the road's own pieces.</summary>
+        private static (IVoxelSource World, IReadOnlyList<RoadFeature> Roads) RangeWorld(RangeFixture fixture)
+        {
+            var features = fixture.Roads.FeaturesFor(fixture.A, fixture.B, new RectI(-10000000, -10000000, 10000000, 10000000));
+            return (new TunnelInspection.SyntheticWorld(fixture.Land, features), features.OfType<RoadFeature>().ToList());
+        }
     }
 }

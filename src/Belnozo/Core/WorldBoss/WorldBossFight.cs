@@ -657,6 +657,23 @@ public sealed class WorldBossFight
     public float HullMax => Card.PlaneHull;
     public float Heat { get; private set; }
     public bool Overheated { get; private set; }
+
+    /// <summary>The doors over the gun bays: they swing open while the guns are locked, and shut again once the guns have cooled.</summary>
+    public GunDoors Doors { get; } = new();
+
+    /// <summary>How far open the gun-bay doors stand, from 0 shut to 1 wide; they swing at one rate either way.</summary>
+    public sealed class GunDoors
+    {
+        public const float SwingSeconds = 0.4f;
+
+        public float Progress { get; private set; }
+
+        public bool Closed => Progress <= 0f;
+
+        /// <summary>Swings the doors toward open or shut for <paramref name="dt"/> seconds.</summary>
+        internal void Swing(float dt, bool open) =>
+            Progress = Math.Clamp(Progress + ((open ? dt : -dt) / SwingSeconds), 0f, 1f);
+    }
     public float Spin { get; private set; }
     public float BarrelAngle { get; private set; }
     public float HullLost { get; private set; }
@@ -3910,6 +3927,7 @@ public sealed class WorldBossFight
         {
             Heat = MathF.Max(0, Heat - (dt * CoolPerSecond));
         }
+        Doors.Swing(dt, Overheated);
 
         if (!firing || Spin < 1f)
         {

@@ -52,6 +52,13 @@ public sealed class PoiFeature : WorldFeature, IIslandFeature
     public int Tier => Math.Max(Blueprint.Tier, WorldRings.TierAt(SiteX, SiteZ));
 
     public int GroundY { get; }
+
+    /// <summary>
+    /// The buildings planted on this site, each standing on its own base; null until the site is
+    /// planted into the world.
+    /// </summary>
+    public List<StructureFeature>? StructureBase { get; internal set; }
+
     public bool DrewItsLine => _ground.Loop != null;
     public int ContentReach { get; }
 

@@ -716,6 +716,7 @@ public sealed partial class PoiPlacementSource : IFeatureSource
                 Floating = placement.Lift is > 0,
             });
         }
+        poi.StructureBase = ownStructures;
         foreach (var structure in ownStructures)
         {
             into.Add(structure);

@@ -141,12 +141,32 @@ public sealed partial class RiverNetwork
                 bestT = t;
             }
         }
-        if (bestSegment < 0) return new WaterSample(float.MaxValue, -1, 0, WaterFlags.None, -1);
+        if (bestSegment < 0) return new WaterSample(float.MaxValue, -1, 0, WaterFlags.None, -1) { ReachFirst = -1, ReachLast = -1 };
         ref readonly RiverSegment near = ref Segments[bestSegment];
         short surface = (short)MathF.Round(near.SA + (near.SB - near.SA) * bestT);
         var flags = best < 0f ? WaterFlags.Channel : WaterFlags.None;
         if (FallWithin(wx, wz, 2f)) flags |= WaterFlags.FallNear;
-        return new WaterSample(best, surface, near.Depth, flags, bestSegment);
+        // Downstream runs from a segment's A end to its B end.
+        float fx = near.BX - near.AX, fz = near.BZ - near.AZ;
+        int flowX = 0, flowZ = 0;
+        if (MathF.Abs(fx) >= MathF.Abs(fz)) flowX = fx > 0f ? 1 : fx < 0f ? -1 : 0;
+        else flowZ = fz > 0f ? 1 : -1;
+        // Only a column in the water lies in a reach: every channel holding it at its surface.
+        int reachFirst = -1, reachLast = -1;
+        if (best < 0f)
+            foreach (int item in ItemsAt(wx, wz))
+            {
+                if (item < 0) continue;
+                ref readonly RiverSegment s = ref Segments[item];
+                float t = Along(in s, px, pz, out float distance);
+                if (distance - s.Width >= 0f || (short)MathF.Round(s.SA + (s.SB - s.SA) * t) != surface) continue;
+                if (reachFirst < 0 || item < reachFirst) reachFirst = item;
+                reachLast = Math.Max(reachLast, item);
+            }
+        return new WaterSample(best, surface, near.Depth, flags, bestSegment)
+        {
+            FlowX = flowX, FlowZ = flowZ, ReachFirst = reachFirst, ReachLast = reachLast,
+        };
     }
 
     /// <summary>Where along a segment the nearest point to (px, pz) lies, 0 to 1, and how far it is.</summary>

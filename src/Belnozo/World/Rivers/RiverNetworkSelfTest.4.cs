@@ -159,22 +159,22 @@ namespace Belnozo.World.Rivers
                     Parallel.For(0, d.Inlets.Length, i =>
                     {
                         var inlet = d.Inlets[i];
-                        // Inlets with no surface carry no strait water and are neither swept nor
-                        // counted.
-                        if (inlet.Surface == Drainage.SurfaceNone) return;
-                        var a = inlet.CellA; var b = inlet.CellB;
-                        // Cell indices are row-major over GridSide. Scaling by StraitCells and
-                        // subtracting HalfExtent gives world coordinates, and the sweep is centred
-                        // on the midpoint of the inlet's two cells.
-                        var ax = (a % d.GridSide) * WaterField.StraitCells - d.Lattice.HalfExtent;
-                        var az = (a / d.GridSide) * WaterField.StraitCells - d.Lattice.HalfExtent;
-                        var bx = (b % d.GridSide) * WaterField.StraitCells - d.Lattice.HalfExtent;
-                        var bz = (b / d.GridSide) * WaterField.StraitCells - d.Lattice.HalfExtent;
+                        // An inlet's strait runs over its nodes from the lagoon out to the ocean.
+                        // One of fewer than two nodes draws no strait water and is neither swept
+                        // nor counted.
+                        var nodes = d.NodesOf(inlet);
+                        if (nodes.Length < 2) return;
+                        var a = nodes[0]; var b = nodes[^1];
+                        // Node indices are row-major over the lattice's side, and the sweep is
+                        // centred on the midpoint of the strait's two ends, 32 voxels each way.
+                        const int AccountLand = 32;
+                        var ax = d.Lattice.WorldX(a); var az = d.Lattice.WorldZ(a);
+                        var bx = d.Lattice.WorldX(b); var bz = d.Lattice.WorldZ(b);
                         var cx = (ax + bx) / 2; var cz = (az + bz) / 2;
                         long pairs = 0; var localSteps = 0;
                         var localWater = false;
-                        for (var z = cz - WaterField.StraitAccountLand; z <= cz + WaterField.StraitAccountLand; z++)
-                            for (var x = cx - WaterField.StraitAccountLand; x <= cx + WaterField.StraitAccountLand; x++)
+                        for (var z = cz - AccountLand; z <= cz + AccountLand; z++)
+                            for (var x = cx - AccountLand; x <= cx + AccountLand; x++)
                             {
                                 var wx = network.Sample(x, z);
                                 if (wx.Clearance >= 0f || wx.Surface < 0) continue;
@@ -382,6 +382,32 @@ namespace Belnozo.World.Rivers
                 { Console.WriteLine("      TOO LITTLE TO MEAN ANYTHING: too few wet blocks, or never deeper than the remodel's own margin"); ok = false; }
                 return ok;
             });
+
+        /// <summary>
+        /// The top of the water in a column as the generator really lays it: the highest Water voxel
+        /// within two of the query's surfaces there (<paramref name="lo"/> to <paramref name="hi"/>),
+        /// or -1 where the column holds none. Chunks are generated once per seed and position, and
+        /// each column's answer is kept in <paramref name="tops"/>.
+        /// </summary>
+        private static int WaterTopIn(Dictionary<(int, ChunkPos), Chunk> chunks, TerrainGenerator generator, RiverNetwork network,
+            Dictionary<(int, int), int> tops, int lo, int hi, int x, int z)
+        {
+            if (tops.TryGetValue((x, z), out var known)) return known;
+            var top = -1;
+            for (var y = hi + 2; y >= Math.Max(0, lo - 2) && top < 0; y--)
+            {
+                var pos = new ChunkPos(VoxelWorld.FloorDiv(x, Chunk.Size), VoxelWorld.FloorDiv(y, Chunk.Size), VoxelWorld.FloorDiv(z, Chunk.Size));
+                if (!chunks.TryGetValue((generator.Seed, pos), out var chunk))
+                {
+                    chunk = new Chunk(pos);
+                    generator.Generate(chunk);
+                    chunks[(generator.Seed, pos)] = chunk;
+                }
+                if (chunk.Get(x - chunk.OriginX, y - chunk.OriginY, z - chunk.OriginZ) == BlockType.Water) top = y;
+            }
+            tops[(x, z)] = top;
+            return top;
+        }
 
         private static float ShoreOf(RiverNetwork network, Drainage d, LakeWater lake, int x, int z)
         {

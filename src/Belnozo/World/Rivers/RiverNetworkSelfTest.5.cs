@@ -589,7 +589,7 @@ public static partial class RiverNetworkSelfTest
             () => DungeonRoofsClearLand(planted));
         n += Check("WP-D1: a dungeon's entrance pad clears its own stale water rather than standing "
                    + "in the network's - fixture",
-            DungeonPadClearsStaleWater);
+            AssertPadClaimsWater);
         n += Check("WP-D1: the village wall's river skip leaves a GAP - its river columns stamp nothing, "
                    + "and every other voxel is the dry wall's",
             VillageWallLeavesRiverGap);

@@ -120,7 +120,7 @@ public static partial class RiverNetworkSelfTest
             + " no tile build reaches its source until the generator that source reads has published its network,"
             + " and then every build finishes with no further Update (LodField.AwaitSourceReady / LodSource.WhenReadyToBuild;"
             + " design section 4.5, 'tile workers start only once CanGenerate is true')",
-            () => FarCountrySelectedBeforeRiversBuild());
+            () => GateHoldsBuildsUntilRiversPublish());
         failures += Check("a far-country field DISPOSED while its builds still wait for rivers that have not come"
             + " lets go at once, and builds nothing it was waiting for - a world closed during its own network"
             + " build never holds Dispose for the rest of that build",
@@ -178,10 +178,10 @@ public static partial class RiverNetworkSelfTest
         failures += Check("V3 (column half) a lake lowered for a village stands at its"
             + " lowered level on the ground the carve leaves - its rim solid, none"
             + " of its water inside a keep-out, the village its freeboard above it",
-            () => LakeSheetSelfTest.RunLoweredLakeColumnSweep());
+            () => LoweredLakesHoldTheirRims());
         failures += Check("V1 (wall) a village's castle wall never stands on water - the"
             + " wall's river skip is never needed at a village",
-            () => NoWallStandsOnWaterAtAVillage());
+            () => AssertWalledVillagesStayDry());
         return failures;
     }
 
@@ -204,10 +204,10 @@ public static partial class RiverNetworkSelfTest
 
     private static int RunBendChecks()
     {
-        var tally = new BendTally();
+        var tally = new BendSweep { swept = new List<int>() };
         int failures = 0;
         foreach (int seed in VillageSeeds)
-            SweepBends(tally, seed);
+            tally.SweepSeed(seed);
         // The named village seeds are swept first; extra candidates are swept only when bends were
         // found but none ended at a mouth, and the search stops at the first seed that yields one.
         if (tally.totalMouths == 0 && tally.totalBends > 0)
@@ -217,7 +217,7 @@ public static partial class RiverNetworkSelfTest
                 // Skips seeds already in the tally so no seed's bends or columns are counted
                 // twice.
                 if (tally.swept.Contains(seed)) continue;
-                SweepBends(tally, seed);
+                tally.SweepSeed(seed);
                 if (tally.totalMouths > 0) break;
             }
         }
@@ -326,13 +326,13 @@ public static partial class RiverNetworkSelfTest
     private static int RunNetworkChecks()
     {
         int failures = 0;
-        // All three rules read the first fast seed, so they check the same terrain.
+        // The terminal rule reads the first seed; the head and desert rules read their own seeds.
         failures += Check("RN1  every river runs downhill to the sea or a lake that drains",
-            () => TerminalRule(TileChecks.FastSeeds[0]));
+            () => TerminalRule(Seeds[0]));
         failures += Check("RN2  rivers come off the high ground: the rain puts the heads there, and a uniform rain does not",
-            () => HeadRule(TileChecks.FastSeeds[0]));
+            () => AssertHeadsFollowTheRain());
         failures += Check("RN9  no river rises in a desert, and a river may cross one",
-            () => DesertRule(TileChecks.FastSeeds[0]));
+            () => AssertDesertHeadsAndCrossing());
         failures += RunGeometryChecks();
         return failures;
     }

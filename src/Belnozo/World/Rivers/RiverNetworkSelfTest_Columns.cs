@@ -41,7 +41,7 @@ public static partial class RiverNetworkSelfTest
     {
         return Check(
             "RN17 a river that reaches the sea opens into it: water joined from its channel to open sea in generated chunks, gap 0, on every sea-bound mouth in the window",
-            Test_Rn17_A_river_that_reaches_the_sea_opens_into_it_water_joined_from_its_channel_to_open_sea_in_generated_chunks);
+            AssertMouthWalk);
     }
 
     private static bool Test_Rn10_Rivers_clear_the_rock_ceiling_and_never_drop_below_sea_level()
