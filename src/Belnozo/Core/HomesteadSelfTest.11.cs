@@ -70,10 +70,10 @@ internal static partial class HomesteadSelfTest
             var bounds = FeatureSwap.Diff(
                 new[] { cottage },
                 new[] { dented }).Areas;
-            // Each remade area may be no wider than twice the InhabitArea margin plus two on
+            // Each remade area may be no wider than twice the commit's ground margin plus two on
             // either axis. For example, a margin of 8 allows 18 voxels, which is the house's own
             // ground and not the whole homestead.
-            if (moved.Areas.Count == 0 || moved.Areas.Any(a => a.MaxX - a.MinX + 1 > InhabitArea.Margin * 2 + 2 || a.MaxZ - a.MinZ + 1 > InhabitArea.Margin * 2 + 2))
+            if (moved.Areas.Count == 0 || moved.Areas.Any(a => a.MaxX - a.MinX + 1 > HomesteadWorks.GroundMargin * 2 + 2 || a.MaxZ - a.MinZ + 1 > HomesteadWorks.GroundMargin * 2 + 2))
                 return Say($"    a house moved a voxel changes {moved.Areas.Count} areas wider than its own Bounds, e.g. {moved.Areas.FirstOrDefault()} (a square is {span} across)");
             // SequenceEqual compares order as well as content, so the diff must list its areas in
             // the same order whether or not the other houses are present.

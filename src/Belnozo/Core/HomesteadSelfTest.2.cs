@@ -385,7 +385,7 @@ internal static partial class HomesteadSelfTest
 
         failures += BalloonCheck("A STATION WHOSE NEIGHBOURING COUNTRY IS STILL COLD IS NOT BUILT, AND THE FRAME PLANS NOTHING FOR IT (HR31, HR57; review B1, M1): the ground under the basket and under the pilot is GetHeight, which reads the 3 x 3 planning cells round each column - not its own cell alone - so with the basket's own cell planned (a player standing in the next cell east planned it) and the cells west of it cold, the keeper moors and staffs nobody and plans no cell; so too with the balloonist standing in the next cell east of the basket, whichever of the two the planned cells reach; once the rest are planned the pair stands, and building it plans nothing", () =>
         {
-            var rig = new ColdCountryRig
+            var rig = new ColdFloorCase
             {
                 world = BalloonWorld(),
                 library = new VehicleDatabase(Paths.Vehicles),
@@ -396,17 +396,17 @@ internal static partial class HomesteadSelfTest
             rig.midZ = (293 << 10) | 512;
 
             // Pass 1: the cells west of the station cold.
-            string leak = rig.Probe("the cells west of a station are cold", 293, (293 << 10) | 512, (294 << 10) | 512, rig.midZ, 292);
+            string leak = rig.Run("the cells west of a station are cold", 293, (293 << 10) | 512, (294 << 10) | 512, rig.midZ, 292);
             if (leak != null) return Say("    " + leak);
 
             // Pass 2: the cells east of the balloonist cold.
             int balloonCell = 305150;
             int planCell = 309246;
-            string held = rig.Probe("the balloonist's cells east are cold", 297, balloonCell, balloonCell, rig.midZ, 299);
+            string held = rig.Run("the balloonist's cells east are cold", 297, balloonCell, balloonCell, rig.midZ, 299);
             if (held != null) return Say("    " + held);
 
             // Pass 3: the cells west of the basket cold.
-            string planned = rig.Probe("the basket's cells west are cold", 301, planCell, planCell + 3, rig.midZ, 300);
+            string planned = rig.Run("the basket's cells west are cold", 301, planCell, planCell + 3, rig.midZ, 300);
             return planned == null || Say("    " + planned);
         });
 

@@ -20,7 +20,7 @@ internal static partial class HomesteadSelfTest
                 "edge (worked out here, not asked of the code), looking at " +
                 "the board with the lamp behind it - and the old stance, on " +
                 "a table that size, stood the player ON it, up in the air",
-                () => HomesteadSelfTest.TableStance())
+                () => HomesteadSelfTest.TableStandsAtItsFront())
             + Check("the three job benches are stood at EXACTLY as before " +
                 "(QV): their stance is TradeJobs.BenchStance to the bit - the " +
                 "stand, the facing and the camera on the line of sight - and " +
@@ -78,6 +78,112 @@ internal static partial class HomesteadSelfTest
                 "elsewhere, the id spelled in capitals - and a table that is " +
                 "not listed is turn 0",
                 () => HomesteadSelfTest.CheckTableTurn());
+
+    /// <summary>The drafting table's stance from every side and at every quarter turn: one stand,
+    /// at the nearest place the body fits off the front edge, where the old stance stood the body
+    /// inside the table.</summary>
+    private static bool TableStandsAtItsFront()
+    {
+        BenchStaging staging = BenchStaging.Of(BenchKind.Drafting);
+        AssetBlueprint? asset = BuildingDesign.ResolveAsset(Benches.AssetOf(BenchKind.Drafting));
+        if (asset == null) return Say("    the table's asset is not in the library");
+        bool oldOnIt = false;
+        for (int turn = 0; turn < 4; turn++)
+        {
+            (float halfX, float halfZ) = BuildingDesign.FurnitureHalfExtent(asset, turn);
+            var centre = new System.Numerics.Vector3(20f + halfX, StanceFloor, 20f + halfZ);
+            var bench = new BenchStaging.BenchPlace(centre, turn, halfX, halfZ);
+            var check = new TableStanceCheck { centre = centre };
+            StanceWorld world = StanceFlatWorld();
+            StanceTable(world, asset, turn, 20, 20);
+            var (cos, sin) = BenchStaging.FrontOf(turn);
+            float halfDepth = MathF.Abs(cos) * halfX + MathF.Abs(sin) * halfZ;
+            // The nearest place off the front edge the body fits, walked out here in 0.01 steps.
+            float nearest = float.NaN;
+            for (int i = 0; i < 300 && float.IsNaN(nearest); i++)
+            {
+                float gap = Player.Width / 2f + i * 0.01f;
+                if (StanceFits(world, centre + new System.Numerics.Vector3(cos, 0f, sin) * (halfDepth + gap))) nearest = gap;
+            }
+            System.Numerics.Vector3? first = null;
+            foreach (var side in new[] { (0f, -4.5f), (4.5f, 0f), (0f, 4.5f), (-4.5f, 0f) })
+            {
+                string label = $"at turn {turn}, pressed from ({side.Item1}, {side.Item2})";
+                var from = centre + new System.Numerics.Vector3(side.Item1, 0f, side.Item2);
+                BenchStaging.Stance stance = staging.StanceAt(bench, from, f => StanceFits(world, f), p => StanceAir(world, p));
+                if (!check.StanceHolds(world, stance, StanceFloor, label, out string problem)) return Say(problem);
+                first ??= stance.Stand;
+                if (System.Numerics.Vector3.Distance(first.Value, stance.Stand) > 0.001f)
+                    return Say($"    {label}, the player is stood at ({stance.Stand.X:0.00}, {stance.Stand.Z:0.00}), not the one place ({first.Value.X:0.00}, {first.Value.Z:0.00})");
+                float offFront = (stance.Stand.X - centre.X) * cos + (stance.Stand.Z - centre.Z) * sin - halfDepth;
+                if (float.IsNaN(nearest) || offFront < nearest - 0.011f || offFront > nearest + 0.05f + 0.011f)
+                    return Say($"    {label}, the player stands {offFront:0.00} blocks off the front edge, not at the nearest place the body fits ({nearest:0.00})");
+                oldOnIt |= !StanceFits(world, TradeJobs.BenchStance(centre, from).Item1);
+            }
+        }
+        return oldOnIt || Say("    the old stance fits the body beside the table from every side - this check proves nothing about the new one");
+    }
+
+    /// <summary>The job benches keep TradeJobs.BenchStance to the bit, and never ask the world.</summary>
+    private static bool BenchStanceEqualsLaw()
+    {
+        int benches = 0;
+        var at = new System.Numerics.Vector3(30.5f, StanceFloor, 40.5f);
+        foreach (var kind in Enum.GetValues<BenchKind>())
+        {
+            if (TradeJobs.TradeOf(kind) == null) continue;
+            benches++;
+            BenchStaging staging = BenchStaging.Of(kind);
+            foreach (var from in new[] { at + new System.Numerics.Vector3(3f, 0f, 1f), at + new System.Numerics.Vector3(-2f, 0f, -4f) })
+            {
+                bool asked = false;
+                var stance = staging.StanceAt(new BenchStaging.BenchPlace(at, 1, 1f, 0.5f), from,
+                    _ => asked = true, _ => asked = true);
+                var (stand, facing) = TradeJobs.BenchStance(at, from);
+                if (asked) return Say($"    the {kind} bench asks the world where to stand");
+                if (stance.Stand != stand || stance.Facing != facing || stance.View != facing)
+                    return Say($"    the {kind} bench stands the player at ({stance.Stand.X:0.00}, {stance.Stand.Z:0.00}) facing {stance.Facing:0.00}, view {stance.View:0.00}, not BenchStance's ({stand.X:0.00}, {stand.Z:0.00}) facing {facing:0.00}");
+            }
+        }
+        return benches > 0 || Say("    FLOOR: no job bench has a trade - this check proves nothing");
+    }
+
+    /// <summary>The table's camera: straight behind the player in the open, turned to an open side
+    /// when walled in behind, never to the table's side; the eye a boom's length back.</summary>
+    private static bool TableStanceCamera()
+    {
+        BenchStaging staging = BenchStaging.Of(BenchKind.Drafting);
+        AssetBlueprint? asset = BuildingDesign.ResolveAsset(Benches.AssetOf(BenchKind.Drafting));
+        if (asset == null) return Say("    the table's asset is not in the library");
+        (float halfX, float halfZ) = BuildingDesign.FurnitureHalfExtent(asset, 0);
+        var centre = new System.Numerics.Vector3(20f + halfX, StanceFloor, 20f + halfZ);
+        var bench = new BenchStaging.BenchPlace(centre, 0, halfX, halfZ);
+        var from = centre + new System.Numerics.Vector3(0f, 0f, -4.5f);
+        StanceWorld open = StanceFlatWorld();
+        StanceTable(open, asset, 0, 20, 20);
+        var stance = staging.StanceAt(bench, from, f => StanceFits(open, f), p => StanceAir(open, p));
+        var eye = BenchStaging.EyeFor(stance.Stand, stance.View);
+        if (MathF.Abs(StanceTurn(stance.View, stance.Facing + MathF.PI)) > 0.001f)
+            return Say($"    in the open the camera hangs at {stance.View:0.00}, not straight behind the player ({stance.Facing + MathF.PI:0.00})");
+        // Behind the player is away from the table: the eye is farther from the table's middle than the stand.
+        if (MathF.Abs(System.Numerics.Vector2.Distance(new(eye.X, eye.Z), new(stance.Stand.X, stance.Stand.Z)) - BenchStaging.BoomVoxels) > 0.01f
+            || System.Numerics.Vector2.Distance(new(eye.X, eye.Z), new(centre.X, centre.Z)) <= System.Numerics.Vector2.Distance(new(stance.Stand.X, stance.Stand.Z), new(centre.X, centre.Z)))
+            return Say("    the camera's eye is not a boom's length behind the player, away from the table");
+        // A wall straight behind the stand, one block back, across the whole room.
+        StanceWorld walled = StanceFlatWorld();
+        StanceTable(walled, asset, 0, 20, 20);
+        int wallZ = (int)MathF.Floor(stance.Stand.Z) - 2;
+        for (int x = 0; x < 48; x++)
+        for (int y = 50; y < 62; y++)
+        for (int dx = -1; dx <= 1; dx++)
+            if ((int)MathF.Floor(stance.Stand.X) + dx == x) walled.Set(x, y, wallZ, BlockType.Stone);
+        var turned = staging.StanceAt(bench, from, f => StanceFits(walled, f), p => StanceAir(walled, p));
+        if (!StanceAir(walled, BenchStaging.EyeFor(turned.Stand, turned.View)))
+            return Say("    walled in behind, the camera's eye is inside a wall");
+        // Never to the table's side: the view is more than a quarter turn from the facing.
+        return MathF.Cos(turned.View - turned.Facing) < 0.001f
+            || Say($"    walled in behind, the camera turns to {turned.View:0.00}, toward the table's side (facing {turned.Facing:0.00})");
+    }
 
     /// <summary>
     /// Pins the drafting table's wiring by reading the game's own source text. Each fragment must

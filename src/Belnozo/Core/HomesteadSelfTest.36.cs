@@ -426,18 +426,4 @@ internal static partial class HomesteadSelfTest
     {
         return ParityMap.GetValueOrDefault(id);
     }
-
-    /// <summary>One straight run of the place's wall, from one cell to another, ends included:
-    /// a cell a step along the longer axis; a cell the wall already holds is not added again.</summary>
-    private static void ParityRun((int, int) from, (int, int) to, PoiBlueprint poi)
-    {
-        int steps = Math.Max(Math.Abs(to.Item1 - from.Item1), Math.Abs(to.Item2 - from.Item2));
-        for (int step = 0; step <= steps; step++)
-        {
-            int x = steps == 0 ? from.Item1 : from.Item1 + (to.Item1 - from.Item1) * step / steps;
-            int z = steps == 0 ? from.Item2 : from.Item2 + (to.Item2 - from.Item2) * step / steps;
-            if (!poi.Walls.Any(c => c.X == x && c.Z == z))
-                poi.Walls.Add(new PoiCell { X = x, Z = z });
-        }
-    }
 }

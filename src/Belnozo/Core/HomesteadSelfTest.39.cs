@@ -239,14 +239,14 @@ internal static partial class HomesteadSelfTest
             {
                 var popup = OpenPopup();
                 HomesteadScreen screen = popup.Screen;
-                // span is read here but not used by any later step shown.
+                // span puts the square's screen point at its middle.
                 float span = popup.Host.Rules.Span;
                 var box = new AskBox { CloseOnAnswer = true };
                 bool BoxUp() => box.Up;
                 void Settle() => popup.Frame();
                 // The square's screen point is worked out again at each use, because every drag
                 // moves the square and so moves the point.
-                Vector2 SquarePoint() => ScreenOfCell(popup, screen.SquareForChecks, 0f);
+                Vector2 SquarePoint() => screen.ScreenOfForChecks(screen.SquareForChecks.MinX + span / 2f, screen.SquareForChecks.MinZ + span / 2f);
                 var hands = new Hands(box.GuardFor(popup.Widgets, screen), popup.Widgets)
                 {
                     OnDown = screen.OnPointerDown, OnUp = screen.OnPointerUp,

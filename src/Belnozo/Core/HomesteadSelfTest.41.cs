@@ -35,7 +35,7 @@ internal static partial class HomesteadSelfTest
             // the box on and off without touching the screen.
             screen.Asking = () => asked;
             /* Pair first (unasked): a real click puts a piece down. */
-            room.Click(aimedAtOne);
+            room.Click(oneX, oneZ);
             if (screen.WorkForChecks.Props.Count != 1)
                 return Say($"    FLOOR: with nothing asking a click put {screen.WorkForChecks.Props.Count} piece(s) down");
             var tools = screen.ToolPointersForChecks;
@@ -89,7 +89,7 @@ internal static partial class HomesteadSelfTest
             /* Floor (unguarded again): with nothing asking, the same calls
                lay a piece, hand the tool an event, turn the piece and zoom. */
             asked = false;
-            room.Click(aimedAtTwo);
+            room.Click(twoX, twoZ);
             screen.OnKeyDown(Key.R, false, false);
             screen.OnScroll(3);
             // The floor proves the blocking above was the box and not a dead screen: the second
@@ -281,9 +281,10 @@ internal static partial class HomesteadSelfTest
                 var real = new QuestionGame(rig.Draw, new HomesteadScreen(rig.Draw));
                 real.Show("BuildingForge");
                 real.Set("_buildingForge", rig.Forge);
-                var saves = 0; var discards = 0; var stays = 0; var probe = 0; var moves = 0;
+                var moves = 0;
                 Action leave = () => moves++;
-                void drawPrompt() => ForgeChrome.DrawUnsavedPrompt(rig.Draw, () => saves++, () => discards++, () => stays++);
+                var prompt = new PendingMovePrompt { rig = rig, game = real, leave = leave };
+                void drawPrompt() => ForgeChrome.DrawUnsavedPrompt(rig.Draw, 1920, 1080, "a plan is part-drawn", () => prompt.saves++, () => prompt.discards++, () => prompt.stays++);
                 // The DISCARD button's position is read from a draw of the prompt, so the click
                 // lands exactly where the prompt would be answered.
                 if (!ButtonsDrawn(drawPrompt).TryGetValue("DISCARD", out var discardAt))
@@ -298,10 +299,10 @@ internal static partial class HomesteadSelfTest
                 };
                 rig.Forge.MaterialForChecks("FLOOR");
                 /* Floor, unguarded: with no prompt up the click lays the block. */
-                rig.Aim(discardAt);
+                prompt.Frame(discardAt);
                 hands.Press(discardAt, MouseButton.Left);
                 hands.Release(discardAt, MouseButton.Left);
-                rig.Aim(discardAt);
+                prompt.Frame(discardAt);
                 var block = design.BlockCount;
                 if (block != 1 || !rig.Forge.HasUnsavedForChecks)
                     return Say($"    FLOOR: with no prompt up a click at the DISCARD point laid {block} block(s)");
@@ -312,30 +313,30 @@ internal static partial class HomesteadSelfTest
                     return Say("    FLOOR: LEAVE with a plan part-drawn did not put the prompt up");
                 /* The click on DISCARD answers the prompt once, goes on to the
                    waiting move, and lays nothing under it. */
-                rig.Aim(discardAt);
+                prompt.Frame(discardAt);
                 hands.Move(discardAt);
-                rig.Aim(discardAt);
+                prompt.Frame(discardAt);
                 var failures = new List<string>();
                 hands.Press(discardAt, MouseButton.Left);
-                rig.Aim(discardAt);
+                prompt.Frame(discardAt);
                 hands.Release(discardAt, MouseButton.Left);
-                rig.Aim(discardAt);
+                prompt.Frame(discardAt);
                 // The failures are gathered together so one run reports every way the click went
                 // wrong, not only the first.
-                if (discards != 1) failures.Add($"the press on DISCARD answered it {discards} times ({saves} SAVE, {stays} STAY)");
+                if (prompt.discards != 1) failures.Add($"the press on DISCARD answered it {prompt.discards} times ({prompt.saves} SAVE, {prompt.stays} STAY)");
                 if (moves != 1) failures.Add($"DISCARD did not go on to the move that was waiting ({moves} times)");
                 if (design.BlockCount != block) failures.Add($"the press that was aimed at DISCARD laid {design.BlockCount - block} block(s) under it");
-                if (probe != 0) failures.Add($"the release went on to click {probe} thing(s) the prompt had covered");
+                if (prompt.probe != 0) failures.Add($"the release went on to click {prompt.probe} thing(s) the prompt had covered");
                 if (failures.Count != 0) return Say("    " + string.Join("; ", failures));
                 /* A fresh prompt: a right-click takes no block away, and the
                    wheel does not zoom the drawing. */
                 real.Call("Guarded", new object[] { leave });
-                rig.Aim(discardAt);
+                prompt.Frame(discardAt);
                 var outside = rig.Forge.ScreenForChecks(new Vector3(24, 0, 24));
                 hands.Press(discardAt, MouseButton.Right);
                 hands.Release(discardAt, MouseButton.Right);
                 hands.Turn(4);
-                rig.Aim(discardAt);
+                prompt.Frame(discardAt);
                 if (design.BlockCount != block) return Say("    a right-click on the prompt took the block under it away");
                 if (rig.Forge.ScreenForChecks(new Vector3(24, 0, 24)) != outside)
                     return Say("    the wheel over the prompt zoomed or moved the drawing");

@@ -226,6 +226,207 @@ internal static partial class HomesteadSelfTest
         }
     }
 
+    /// <summary>A whole all-standable square tilled by one drag, corner to corner: every column but the
+    /// desk's seven by seven reserve, one step of the undo, nothing spent; DONE files it; a right-click lifts it whole.</summary>
+    private static bool PlotsSquare()
+    {
+        int at = PlotsAllDrySquare(EngineWorld());
+        if (at < 0) return Say("    FLOOR: none of the fixture world's dry squares is standable throughout - this check proves nothing");
+        var rig = NewEditRig(0, 0, at);
+        var room = OpenEditRoom(4, 0, null, rig);
+        var screen = room.Screen;
+        screen.SetToolForChecks(EditTool.Plot);
+        var square = DrySquares(EngineWorld())[at];
+        int span = ClaimBook.Span;
+        string before = rig.Record.ToJson();
+        PlotsDrag(room, (square.MinX, square.MinZ), (square.MinX + span - 1, square.MinZ + span - 1));
+        var work = screen.WorkForChecks;
+        long tilled = PlotsColumns(rig.Record, work).Count;
+        // The desk's reserve is seven by seven, left bare, and the seven rows across it are split in two.
+        if (tilled != (long)span * span - 49 || work.Plots.Count != span + 7 || work.Plots.Select(r => r.Z).Distinct().Count() != span)
+            return Say($"    a drag over the whole square tilled {tilled:N0} columns in {work.Plots.Count} runs");
+        if (screen.UndoDepthForChecks != 1 || rig.Record.ToJson() != before || room.Arranges != 0)
+            return Say($"    the square's drag was {screen.UndoDepthForChecks} steps of the undo, or changed the land before DONE");
+        if (screen.PlotFieldCountForChecks != 1) return Say($"    the square's ground is {screen.PlotFieldCountForChecks} fields, not one");
+        var runs = work.Plots.ToList();
+        screen.DoneForChecks();
+        room.Frame();
+        if (!rig.Record.Plan.Plots.SequenceEqual(runs)) return Say($"    DONE filed {rig.Record.Plan.Plots.Count} runs of the {runs.Count} tilled");
+        var lifting = OpenEditRoom(4, 0, null, rig);
+        lifting.Screen.SetToolForChecks(EditTool.Plot);
+        var (fx, fz) = lifting.World((runs[0].X0, runs[0].Z));
+        lifting.Screen.OnPointerRightDown(lifting.At(fx, fz));
+        lifting.Frame();
+        return lifting.Screen.WorkForChecks.Plots.Count == 0 && lifting.Screen.UndoDepthForChecks == 1
+            || Say($"    a right-click on the square's field left {lifting.Screen.WorkForChecks.Plots.Count} runs");
+    }
+
+    /// <summary>A box across a road leaves the band by the road bare and says so, tills either side, and
+    /// DONE files what it tilled; a box of nothing tillable changes nothing and says why.</summary>
+    private static bool PlotsRoads()
+    {
+        var rig = PlotsRig(3);
+        var (cx, cz) = (rig.Record.FounderX + rig.Cells[0].X, rig.Record.FounderZ + rig.Cells[0].Z);
+        // A road of one row, forty long, across the middle of the box.
+        IReadOnlyList<IWildKeepOut> Road(HomesteadRecord _) => [new WildKeepOut(KeepOutShape.Rect(new RectI(cx - 20, cz, cx + 19, cz)), IWildKeepOut.UseBook, OffenderKind.Road, "A ROAD")];
+        var room = OpenEditRoom(4, 0, Road, rig);
+        var screen = room.Screen;
+        screen.SetToolForChecks(EditTool.Plot);
+        PlotsDrag(room, (cx - 3, cz - 12), (cx + 3, cz + 12));
+        var columns = PlotsColumns(rig.Record, screen.WorkForChecks);
+        if (columns.Count == 0 || columns.Any(c => Math.Abs(c.z - cz) <= 8))
+            return Say($"    a box across a road tilled {columns.Count} columns, some within eight of the road");
+        if (!columns.Any(c => c.z < cz) || !columns.Any(c => c.z > cz))
+            return Say("    a box across a road did not till the ground on both sides of it");
+        if (!screen.PlotLastForChecks.Contains("BY A ROAD", StringComparison.Ordinal))
+            return Say($"    the box across the road said '{screen.PlotLastForChecks}', not BY A ROAD");
+        int revision = rig.Record.Revision;
+        var runs = screen.WorkForChecks.Plots.ToList();
+        // A box on the road's band alone has nothing to till.
+        PlotsDrag(room, (cx - 2, cz - 1), (cx + 2, cz + 1));
+        if (!screen.WorkForChecks.Plots.SequenceEqual(runs) || !screen.BannerForChecks.Contains("BY A ROAD", StringComparison.Ordinal))
+            return Say($"    a box on the road changed the field or said '{screen.BannerForChecks}'");
+        screen.DoneForChecks();
+        room.Frame();
+        return rig.Record.Plan.Plots.SequenceEqual(runs) && rig.Record.Revision == revision + 1 && rig.Count("pp_chair") == 3
+            || Say($"    DONE filed {rig.Record.Plan.Plots.Count} runs at revision {rig.Record.Revision} (was {revision}), or spent a piece");
+    }
+
+    /// <summary>A right-click lifts one field whole, the LIFT brush a box of one, a box of no field changes nothing; Ctrl-Z puts each back.</summary>
+    private static bool PlotsLifting()
+    {
+        var rig = PlotsRig();
+        var room = OpenEditRoom(4, 0, null, rig);
+        var screen = room.Screen;
+        screen.SetToolForChecks(EditTool.Plot);
+        var (cx, cz) = room.World(rig.Cells[0]);
+        PlotsDrag(room, (cx - 2, cz - 2), (cx + 2, cz + 2));
+        PlotsDrag(room, (cx + 8, cz - 2), (cx + 12, cz + 2));
+        var work = screen.WorkForChecks;
+        var both = PlotsColumns(rig.Record, work);
+        if (screen.PlotFieldCountForChecks != 2) return Say($"    two boxes apart are {screen.PlotFieldCountForChecks} fields");
+        int depth = screen.UndoDepthForChecks;
+        screen.OnPointerRightDown(room.At(cx, cz));
+        room.Frame();
+        var left = PlotsColumns(rig.Record, work);
+        if (left.Any(c => c.x <= cx + 2) || left.Count != both.Count(c => c.x >= cx + 8) || screen.UndoDepthForChecks != depth + 1)
+            return Say($"    a right-click on one field left {left.Count} columns, {screen.UndoDepthForChecks - depth} steps of the undo");
+        screen.PlotLiftingForChecks = true;
+        PlotsDrag(room, (cx + 8, cz - 2), (cx + 9, cz + 2));
+        var cut = PlotsColumns(rig.Record, work);
+        if (cut.Any(c => c.x <= cx + 9) || cut.Count != left.Count(c => c.x >= cx + 10))
+            return Say($"    the LIFT brush's box left {cut.Count} columns");
+        int steps = screen.UndoDepthForChecks;
+        PlotsDrag(room, (cx - 30, cz - 30), (cx - 25, cz - 25));
+        if (PlotsColumns(rig.Record, work).Count != cut.Count || screen.UndoDepthForChecks != steps)
+            return Say("    a LIFT box over no field changed the plan");
+        screen.KeyForChecksEdit(Silk.NET.Input.Key.Z, true, false);
+        if (!PlotsColumns(rig.Record, work).SetEquals(left)) return Say("    Ctrl-Z did not put back the columns the LIFT box took");
+        screen.KeyForChecksEdit(Silk.NET.Input.Key.Z, true, false);
+        return PlotsColumns(rig.Record, work).SetEquals(both) || Say("    Ctrl-Z did not put back the field the right-click lifted");
+    }
+
+    /// <summary>The book's row cap refuses a box that would take the plan past it, and a box larger than
+    /// the line allows is refused as too big.</summary>
+    private static bool PlotsCaps()
+    {
+        var rig = PlotsRig();
+        rig.Host.Rules = ClaimBook with { MaxRuns = 6 };
+        var room = OpenEditRoom(4, 0, null, rig);
+        var screen = room.Screen;
+        screen.SetToolForChecks(EditTool.Plot);
+        var (cx, cz) = room.World(rig.Cells[0]);
+        PlotsDrag(room, (cx - 2, cz - 2), (cx + 2, cz + 2));
+        var work = screen.WorkForChecks;
+        if (work.Plots.Count != 5) return Say($"    under a cap of six runs a five by five tilled {work.Plots.Count} runs");
+        var runs = work.Plots.ToList();
+        PlotsDrag(room, (cx + 8, cz - 2), (cx + 12, cz + 2));
+        if (!work.Plots.SequenceEqual(runs) || screen.BannerForChecks != "THIS LAND HOLDS AS MUCH AS IT MAY")
+            return Say($"    a box past the cap left {work.Plots.Count} runs and said '{screen.BannerForChecks}'");
+        long line = HomesteadPlacement.PlotCellLimit(rig.Host.Rules);
+        int side = (int)Math.Ceiling(Math.Sqrt(line)) + 1;
+        PlotsDrag(room, (cx - side / 2, cz - side / 2), (cx + side / 2, cz + side / 2));
+        return work.Plots.SequenceEqual(runs) && screen.BannerForChecks == HomesteadScreen.PlotTooBigWords
+            || Say($"    a box of more than {line:N0} columns said '{screen.BannerForChecks}'");
+    }
+
+    /// <summary>An edit screen over the rig whose road survey waits on a gate, opened without waiting for it.</summary>
+    private static EditRoom PlotsRoomUnsurveyed(EditRig rig, Func<HomesteadRecord, IReadOnlyList<IWildKeepOut>> strokes)
+    {
+        var ui = new UiRenderer();
+        var widgets = new Widgets(ui);
+        var room = new EditRoom { Screen = new HomesteadScreen(widgets), Ui = ui, Widgets = widgets, Rig = rig };
+        room.Screen.OpenEdit(new EditSession
+        {
+            Host = rig.Host, Id = rig.Id,
+            Arrange = (revision, plan) => { room.Arranges++; return HomesteadOffice.Arrange(rig.Host, rig.Id, revision, plan); },
+            BuildStrokes = strokes,
+            Settled = () => true,
+            SamplePatch = (tx, tz) => TerrainPatch.Sample(rig.World, tx, tz, rig.Host.Rules),
+        }, null);
+        room.Frame();
+        return room;
+    }
+
+    /// <summary>While the roads are being measured a drag tills nothing; once the survey is in, the same drag tills.</summary>
+    private static bool PlotsTiming()
+    {
+        var rig = PlotsRig();
+        using var gate = new System.Threading.ManualResetEventSlim(false);
+        var room = PlotsRoomUnsurveyed(rig, _ => { gate.Wait(20000); return []; });
+        var screen = room.Screen;
+        try
+        {
+            screen.SetToolForChecks(EditTool.Plot);
+            var (cx, cz) = room.World(rig.Cells[0]);
+            if (screen.EditSurveyedForChecks) return Say("    FLOOR: the survey was in before the gate opened - this check proves nothing");
+            PlotsDrag(room, (cx - 2, cz - 2), (cx + 2, cz + 2));
+            if (screen.WorkForChecks.Plots.Count != 0 || screen.PlotDraggingForChecks)
+                return Say($"    before the survey a drag tilled {screen.WorkForChecks.Plots.Count} runs");
+            gate.Set();
+            screen.EditSurveyAndWaitForChecks(20000);
+            room.Frame();
+            PlotsDrag(room, (cx - 2, cz - 2), (cx + 2, cz + 2));
+            return screen.WorkForChecks.Plots.Count == 5 || Say($"    once surveyed the same drag tilled {screen.WorkForChecks.Plots.Count} runs");
+        }
+        finally { gate.Set(); }
+    }
+
+    /// <summary>A land whose roads could not be surveyed tills nothing new and says so, lifting still works, and DONE is refused.</summary>
+    private static bool PlotsLostSurvey()
+    {
+        var rig = PlotsRig();
+        // The field is tilled and filed first, through a room whose survey is in.
+        var tilling = OpenEditRoom(4, 0, null, rig);
+        tilling.Screen.SetToolForChecks(EditTool.Plot);
+        var (tx, tz) = tilling.World(rig.Cells[0]);
+        PlotsDrag(tilling, (tx - 2, tz - 2), (tx + 2, tz + 2));
+        tilling.Screen.DoneForChecks();
+        tilling.Frame();
+        var room = PlotsRoomUnsurveyed(rig, _ => throw new InvalidOperationException("the survey is lost"));
+        var screen = room.Screen;
+        screen.EditSurveyAndWaitForChecks(20000);
+        room.Frame();
+        if (!screen.SurveyFailedForChecks) return Say("    FLOOR: the survey did not fail - this check proves nothing");
+        screen.SetToolForChecks(EditTool.Plot);
+        var (cx, cz) = room.World(rig.Cells[0]);
+        int had = screen.WorkForChecks.Plots.Count;
+        PlotsDrag(room, (cx + 10, cz + 10), (cx + 14, cz + 14));
+        const string lost = "THE ROADS NEAR YOUR LAND COULD NOT BE SURVEYED";
+        if (screen.WorkForChecks.Plots.Count != had || !screen.BannerForChecks.StartsWith(lost, StringComparison.Ordinal))
+            return Say($"    with the survey lost a drag left {screen.WorkForChecks.Plots.Count} runs (had {had}) and said '{screen.BannerForChecks}'");
+        room.Hover(rig.Cells[0]);
+        if (!screen.HintForChecks.StartsWith(lost, StringComparison.Ordinal)) return Say($"    with the survey lost the hint says '{screen.HintForChecks}'");
+        screen.OnPointerRightDown(room.At(cx, cz));
+        room.Frame();
+        if (had == 0 || screen.WorkForChecks.Plots.Count != 0) return Say($"    with the survey lost a right-click left {screen.WorkForChecks.Plots.Count} of the field's runs");
+        int revision = rig.Record.Revision;
+        screen.DoneForChecks();
+        room.Frame();
+        return rig.Record.Revision == revision && rig.Record.Plan.Plots.Count == had
+            || Say("    with the survey lost DONE filed the changed plan");
+    }
+
     // ------------------------------------------- FIXTURE PLUMBING --------------------------------------------
 
     /// <summary>A record at the given founder corner whose plan holds the given plot runs.</summary>

@@ -334,5 +334,54 @@ namespace Belnozo.Core
 
         private static bool AdviceNear(IReadOnlyList<(int X, int Z)> found, (int X, int Z) at, int within) =>
             found.Any(f => Math.Max(Math.Abs(f.X - 500 - at.X), Math.Abs(f.Z - 500 - at.Z)) <= within);
+
+        /// <summary>The road a homestead paints is a path of the world's own kind: the planner lays one over the painted columns, and none where nothing is painted.</summary>
+        private static int RoadsPoi() =>
+            RoadCheck("THE PAINTED ROAD IS A PATH OF THE WORLD (HR54): a homestead with a road painted on it is planned with one path whose bounds hold every painted column and its shoulders; one with no road painted is planned with none", () =>
+            {
+                var rig = NewEditRig();
+                var record = rig.Record.Copy();
+                record.Plan.Roads = [];
+                if (RoadOf(record, rig.World) != null) return Say("    a homestead with no road painted is planned with a path");
+                var cell = rig.Cells[0];
+                record.Plan.Roads = [new CellRun(cell.Z, cell.X, 20)];
+                var road = RoadOf(record, rig.World);
+                if (road == null) return Say("    a painted road is planned with no path");
+                // Every painted column lies inside the path's bounds, the two-block shoulder included.
+                for (int d = 0; d < 20; d++)
+                {
+                    int x = record.FounderX + cell.X + d, z = record.FounderZ + cell.Z;
+                    if (x - 2 < road.Bounds.MinX || x + 2 > road.Bounds.MaxX || z - 2 < road.Bounds.MinZ || z + 2 > road.Bounds.MaxZ)
+                        return Say($"    the painted column ({x}, {z}) lies outside the path's bounds {road.Bounds}");
+                }
+                return true;
+            });
+
+        /// <summary>The roads are the plan's: a copy of the plan keeps them as they were, and the planner reads the same path from the same plan.</summary>
+        private static int RoadsPlan() =>
+            RoadCheck("THE ROADS ARE THE PLAN'S (HR54): a copy of the plan holds the same road runs and is its own list - a run added to the copy is not in the record - and the same plan planned twice lays the same path", () =>
+            {
+                var rig = NewEditRig();
+                var record = rig.Record.Copy();
+                var cell = rig.Cells[0];
+                record.Plan.Roads = [new CellRun(cell.Z, cell.X, 12), new CellRun(cell.Z + 1, cell.X, 12)];
+                var copy = record.Plan.Copy();
+                if (!copy.Roads.SequenceEqual(record.Plan.Roads)) return Say("    the plan's copy does not hold its road runs");
+                copy.Roads.Add(new CellRun(cell.Z + 2, cell.X, 12));
+                if (record.Plan.Roads.Count != 2) return Say("    a run added to the copy went into the record's roads");
+                var first = RoadOf(record, rig.World);
+                var again = RoadOf(record, rig.World);
+                return first != null && again != null && first.Bounds == again.Bounds
+                    || Say("    the same plan planned twice does not lay the same path");
+            });
+
+        /// <summary>The review's road checks, through HomesteadScreen's own surface (the land's roads).</summary>
+        private static int RoadsReview()
+        {
+            var land = new ezm();
+            return RoadCheck("A STROKE IS THE BRUSH'S OWN LINE (review): a drag lays the brush's cells along the line it travelled as one undo step, and the same drag again is the same stamp", land.RoadsStroke)
+                + RoadCheck("THE BAND AND THE LAND'S EDGE HOLD (review): a stroke within the obstruct pad of a road is refused and said, and the brush never lays a cell beyond the land", land.RoadsReserveAndEdge)
+                + RoadCheck("A ROAD IS TAKEN UP AS ONE STEP (review): a right-button press takes up what it lies on, an erasing drag is one step, and one undo puts each back", land.RoadsTakeUp);
+        }
     }
 }

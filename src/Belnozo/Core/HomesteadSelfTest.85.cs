@@ -19,7 +19,7 @@ internal static partial class HomesteadSelfTest
         /// </summary>
         internal bool ClearedTreesStayCleared()
         {
-            var scene = new ClaimScene();
+            var scene = new ClearingScene();
             var spot = HomesteadSelfTest.EngineSpot();
             scene.fx = spot.Item1;
             scene.fz = spot.Item2;
@@ -150,8 +150,8 @@ internal static partial class HomesteadSelfTest
                             // from outside, are left out.
                             bool standing = cleared.Contains(x - 2, z - 2) && cleared.Contains(x + 2, z - 2) && cleared.Contains(x - 2, z + 2) && cleared.Contains(x + 2, z + 2);
                             int ground = atCleared.GetHeight(x, z);
-                            if (standing && HomesteadSelfTest.RootedAt(unmade, x, z, ground)) planted++;
-                            if (standing && HomesteadSelfTest.RootedAt(before, x, z, ground)) survived++;
+                            if (standing && HomesteadSelfTest.TrunkNear(unmade, x, z, ground)) planted++;
+                            if (standing && HomesteadSelfTest.TrunkNear(before, x, z, ground)) survived++;
                             for (int y = minName; y <= maxName + 30; y++)
                             {
                                 if (Blocks.IsTreePart(unmade.GetBlock(x, y, z))) freed++;
@@ -225,7 +225,7 @@ internal static partial class HomesteadSelfTest
                 var wentOver = scene.FeaturesFor(merchant, true, false);
                 var done = scene.CommitChange(merchant, wentOver);
                 var blocks = scene.ScanColumns(false);
-                var touched = HomesteadSelfTest.ChangedColumns(bare, blocks);
+                var touched = HomesteadSelfTest.ColumnsChanged(bare, blocks);
                 if (touched.Count == 0) return HomesteadSelfTest.Say("    FLOOR: the homestead claimed changes no chunk column");
                 // Every changed column must lie in the commit's rebuilt ground, or the feature
                 // diff misses columns it changes.
@@ -248,7 +248,7 @@ internal static partial class HomesteadSelfTest
                     var commit = scene.CommitChange(current, toBe);
                     var madeNow = scene.ScanColumns(false);
                     var madeAgain = scene.CommitChange(merchant, wentOver);
-                    var anywhere = HomesteadSelfTest.ChangedColumns(blocks, madeNow);
+                    var anywhere = HomesteadSelfTest.ColumnsChanged(blocks, madeNow);
                     sizes.Add($"{label} {anywhere.Count}/{commit.Columns}");
                     // Moving a farm plot and adding a square may leave the blocks unchanged, so
                     // only the other cases must change a column.
@@ -262,7 +262,7 @@ internal static partial class HomesteadSelfTest
                 Console.WriteLine($"    (changed / made again, chunk columns: claim {touched.Count}/{done.Columns}, {string.Join(", ", sizes)}; {scene.keys.Count} columns x {scene.cy1 - scene.cy0 + 1} layers a pass, {clock.Elapsed.TotalSeconds:0.0} s)");
                 // After every undo the ground must be block for block the same as after the first
                 // claim.
-                return HomesteadSelfTest.ChangedColumns(blocks, again).Count == 0 || HomesteadSelfTest.Say("    the homestead laid again does not make the ground it made the first time");
+                return HomesteadSelfTest.ColumnsChanged(blocks, again).Count == 0 || HomesteadSelfTest.Say("    the homestead laid again does not make the ground it made the first time");
             }
             finally { scene.world.Dispose(); }
         }
@@ -274,8 +274,8 @@ internal static partial class HomesteadSelfTest
         internal bool RemovalForgetsFootprintEdits()
         {
             var atMade = HomesteadSelfTest.FreshEngineWorld();
-            var cottage = HomesteadSelfTest.Cottage(atMade, 7400, 7400, height: 100, rot: 0, id: "cottage_small");
-            var belongs = HomesteadSelfTest.EngineRecord(number: 13);
+            var cottage = HomesteadSelfTest.Cottage(atMade, 7400, 7400, groundY: 100, rotation: 0, name: "cottage_small");
+            var belongs = HomesteadSelfTest.EngineRecord(index: 13);
             using var world = new VoxelWorld(null!, atMade, viewChunks: 1);
             var footprint = new List<WorldFeature> { cottage };
             cottage.Homestead = belongs.Id;
@@ -289,8 +289,8 @@ internal static partial class HomesteadSelfTest
             world.Overrides.Set(beside.X, beside.Y, beside.Z, BlockType.Air);
             var removal = HomesteadWorks.PrepareRemoval(atMade, belongs.Id, maxRects: int.MaxValue);
             var wasTold = new List<RectI>();
-            var done = HomesteadWorks.Commit(world, removal, remove: null, wentOver: wasTold.AddRange, felled: null);
-            // The wentOver callback must get exactly the removed footprint, and only once.
+            var done = HomesteadWorks.Commit(world, removal, forget: rect => { wasTold.Add(rect); return world.ForgetOverridesIn(rect); }, doors: null, told: null);
+            // The forget callback must be handed exactly the removed footprint, and only once.
             if (wasTold.Count != 1 || wasTold[0] != cottage.Footprint)
                 return HomesteadSelfTest.Say("    the door ledger is not told the footprint that went");
             if (done.Forgotten != 2) return HomesteadSelfTest.Say($"    {done.Forgotten} block edits forgotten, want the two in the footprint");
@@ -300,10 +300,10 @@ internal static partial class HomesteadSelfTest
             // A new edit in the same spot checks that putting a building up also clears edits
             // under its footprint.
             world.Overrides.Set(door.X, door.Y, door.Z, BlockType.Stone);
-            var toBe = HomesteadSelfTest.EngineRecord(number: 14);
+            var toBe = HomesteadSelfTest.EngineRecord(index: 14);
             var planted = new HomesteadWorks.Prepared(toBe.Id, toBe.LayerKey, footprint, Array.Empty<RectI>(), FeatureSwap.Diff(Array.Empty<WorldFeature>(), footprint));
             var standing = HomesteadWorks.Commit(world, planted,
-                remove: rect => { wasTold.Add(rect); return world.ForgetOverridesIn(rect); });
+                forget: rect => { wasTold.Add(rect); return world.ForgetOverridesIn(rect); });
             if (standing.Forgotten != 1 || world.Overrides.TryGet(door.X, door.Y, door.Z, out _))
                 return HomesteadSelfTest.Say("    an edit in the footprint of a building put up was kept");
             var retells = new HomesteadRetells();
@@ -311,12 +311,12 @@ internal static partial class HomesteadSelfTest
             // still pending.
             retells.Add(standing.Ground, 3f);
             var laidOut = new List<RectI>();
-            retells.Tick(elapsed: 2, laidOut.Add);
+            retells.Tick(dt: 2, laidOut.Add);
             if (laidOut.Count != 0 || retells.Count != standing.Ground.Count) return HomesteadSelfTest.Say("    the far country was told again before its time");
             // 2 + 1.5 = 3.5 passes the 3-second delay; the later tick of 10 must send nothing
             // more, so each rectangle goes out once.
-            retells.Tick(elapsed: 1.5f, laidOut.Add);
-            retells.Tick(elapsed: 10, laidOut.Add);
+            retells.Tick(dt: 1.5f, laidOut.Add);
+            retells.Tick(dt: 10, laidOut.Add);
             // Both layers are cleared so the shared engine terrain carries no homestead into later
             // checks.
             atMade.Features.SetLayer(belongs.LayerKey, Array.Empty<WorldFeature>());
@@ -326,5 +326,132 @@ internal static partial class HomesteadSelfTest
             return laidOut.OrderBy(r => r.MinX).ThenBy(r => r.MinZ).SequenceEqual(standing.Ground.OrderBy(r => r.MinX).ThenBy(r => r.MinZ))
                 && retells.Count == 0 || HomesteadSelfTest.Say("    the far country is not told each rectangle once, after the retell time");
         }
+    }
+
+    /// <summary>
+    /// The locals of <see cref="Checks.ClearedTreesStayCleared"/>: where the homestead lies, how
+    /// wide it is, and the tree its clearing is laid round.
+    /// </summary>
+    private sealed class ClearingScene
+    {
+        public int fx, fz, span;
+        public (int, int) tree;
+
+        /// <summary>
+        /// The homestead at (fx, fz): one square, trees cleared 12 blocks round the thickest tree,
+        /// and a small cottage in the middle. Both versions carry one Id; the second has the
+        /// cottage taken down.
+        /// </summary>
+        public HomesteadRecord MakeRecord(bool takenDown)
+        {
+            var record = HomesteadCost.Synthetic(0, fx, fz, 1, 0);
+            record.Plan.TreeClear.Clear();
+            int x0 = Math.Max(0, tree.Item1 - fx - 12), x1 = Math.Min(span - 1, tree.Item1 - fx + 12);
+            for (int z = Math.Max(0, tree.Item2 - fz - 12); z <= Math.Min(span - 1, tree.Item2 - fz + 12); z++)
+                if (x1 >= x0) record.Plan.TreeClear.Add(new CellRun(z, x0, x1 - x0 + 1));
+            if (!takenDown) record.Plan.Buildings.Add(new PlacedBuilding { Plan = "cottage_small", X = span / 2, Z = span / 2 });
+            return record;
+        }
+
+        /// <summary>
+        /// The record's features: its building only while it is standing, its tree clearing only
+        /// once it is cleared.
+        /// </summary>
+        public List<WorldFeature> GroundFeatures(TerrainGenerator g, HomesteadRecord record, bool standing, bool cleared)
+        {
+            var laid = record.Copy();
+            if (!standing) laid.Plan.Buildings.Clear();
+            if (!cleared) laid.Plan.TreeClear.Clear();
+            return HomesteadPlanner.Plan(laid, g, PlainResolver(null));
+        }
+
+        /// <summary>The change to lay, with how it differs from what the terrain holds now.</summary>
+        public HomesteadWorks.Prepared Prepare(TerrainGenerator g, HomesteadRecord record, bool standing, bool cleared) =>
+            HomesteadWorks.Rebased(g, new HomesteadWorks.Prepared(record.Id, record.LayerKey,
+                GroundFeatures(g, record, standing, cleared), record.SquareRects(span)), out _)!;
+    }
+
+    /// <summary>
+    /// The locals of <see cref="Checks.ChangesRemakeTheirColumns"/>: the homestead's spot, the
+    /// terrain and live world, the chunk columns and layers scanned, the tree counts of the bare
+    /// scan, and the cottage and two farm plots the changes move about.
+    /// </summary>
+    private sealed class ColumnScene
+    {
+        public int fx, fz, span, cy0, cy1;
+        public TerrainGenerator terrain = null!;
+        public VoxelWorld world = null!;
+        public List<(int Cx, int Cz)> keys = null!;
+        public ConcurrentDictionary<(int, int), int> trees = null!;
+        public (int, int) tree;
+        public StructureFeature cottage = null!;
+        public FarmPlotFeature plotHere = null!, plotThere = null!;
+
+        /// <summary>
+        /// One digest per scanned chunk column of freshly generated ground, over layers cy0..cy1;
+        /// the bare scan also counts each block column's tree voxels into <see cref="trees"/>.
+        /// </summary>
+        public Dictionary<(int Cx, int Cz), ulong> ScanColumns(bool bare)
+        {
+            var digests = new ulong[keys.Count];
+            Parallel.For(0, keys.Count, k =>
+            {
+                ulong d = 14695981039346656037UL;
+                var parts = bare ? new int[Chunk.Size * Chunk.Size] : null;
+                for (int cy = cy0; cy <= cy1; cy++)
+                {
+                    var made = new Chunk(new ChunkPos(keys[k].Cx, cy, keys[k].Cz));
+                    terrain.Generate(made);
+                    d = (d ^ ChunkDigest(made)) * 1099511628211UL;
+                    if (parts == null) continue;
+                    for (int y = 0; y < Chunk.Size; y++)
+                    for (int z = 0; z < Chunk.Size; z++)
+                    for (int x = 0; x < Chunk.Size; x++)
+                        if (Blocks.IsTreePart(made.Get(x, y, z))) parts[x + z * Chunk.Size]++;
+                }
+                digests[k] = d;
+                if (parts == null) return;
+                for (int i = 0; i < parts.Length; i++)
+                    if (parts[i] > 0) trees[(keys[k].Cx * Chunk.Size + i % Chunk.Size, keys[k].Cz * Chunk.Size + i / Chunk.Size)] = parts[i];
+            });
+            return keys.Select((key, i) => (key, i)).ToDictionary(p => p.key, p => digests[p.i]);
+        }
+
+        /// <summary>
+        /// The homestead at (fx, fz): a lamp by the desk or none, trees cleared 12 blocks round the
+        /// largest tree or 20 blocks east of it, and one square or two.
+        /// </summary>
+        public HomesteadRecord MakeRecord(bool lamp, bool treesMoved, bool squareAdded)
+        {
+            var record = HomesteadCost.Synthetic(0, fx, fz, squareAdded ? 2 : 1, 0);
+            record.Plan.TreeClear.Clear();
+            int shift = treesMoved ? 20 : 0;
+            for (int z = tree.Item2 - fz - 12; z <= tree.Item2 - fz + 12; z++)
+                record.Plan.TreeClear.Add(new CellRun(z, tree.Item1 - fx - 12 + shift, 25));
+            if (lamp) record.Plan.Props.Add(new PlacedProp { Asset = "square_lamp", X = span / 2 + 6, Z = span / 2 });
+            return record;
+        }
+
+        /// <summary>The record's features, with the cottage while it stands and one of the two plots.</summary>
+        public List<WorldFeature> FeaturesFor(HomesteadRecord record, bool standing, bool plotMoved)
+        {
+            var features = HomesteadPlanner.Plan(record, terrain, PlainResolver(null));
+            var extra = new List<WorldFeature>();
+            if (standing) extra.Add(cottage);
+            extra.Add(plotMoved ? plotThere : plotHere);
+            foreach (var feature in extra) feature.Homestead = record.Id;
+            features.AddRange(extra);
+            return features;
+        }
+
+        /// <summary>Lays the features as the record's layer in the live world.</summary>
+        public HomesteadWorks.Done CommitChange(HomesteadRecord record, List<WorldFeature> features) =>
+            HomesteadWorks.Commit(world, new HomesteadWorks.Prepared(record.Id, record.LayerKey, features, record.SquareRects(span)));
+
+        /// <summary>Cell i of the plot that stays: 28 cells a row, 22 rows, 20 blocks in from the corner.</summary>
+        public (int, int) PlotHereCell(int i) => (fx + 20 + i % 28, fz + 20 + i / 28);
+
+        /// <summary>Cell i of the moved plot: the same shape one homestead span east.</summary>
+        public (int, int) PlotThereCell(int i) => (fx + span + 20 + i % 28, fz + 20 + i / 28);
     }
 }

@@ -35,20 +35,27 @@ internal static partial class HomesteadSelfTest
             Widgets = widgets,
             Rig = rig,
         };
-        if (again == null) room.Screen.CloseRequested += () => CloseEdit = true;
-        else room.Screen.CloseRequested += () => CloseEdit = true;
-        // Computed once so Extras and SamplePatch share the same value for the whole session.
+        if (again == null) room.Screen.CloseRequested += () => room.Closes++;
+        else room.Screen.CloseRequested += () => room.Closes++;
+        // Computed once so Extras and Arrange share the same value for the whole session.
         var extras = RigExtras(rig, plans);
         room.Screen.OpenEdit(new EditSession
         {
             Host = rig.Host,
             Id = rig.Id,
-            Arrange = (slots, pool) => HomesteadOffice.Arrange(rig.Record, pool,
-                plans: new RigPlans(rig)),
+            Arrange = (revision, plan) =>
+            {
+                room.Arranges++;
+                return HomesteadOffice.Arrange(rig.Host, rig.Id, revision, plan, extras);
+            },
             Extras = extras,
             BuildStrokes = strokes ?? (_ => Array.Empty<IWildKeepOut>()),
             Settled = () => true,
-            SamplePatch = (cx, cz) => EditHome.ReplanSample(extras, rig.Host, cx, cz),
+            SamplePatch = (cx, cz) =>
+            {
+                room.PatchSamples++;
+                return TerrainPatch.Sample(rig.World, cx, cz, rig.Host.Rules);
+            },
         });
         // The deferred work settles first, and only then does this first
         // repaint run, so the room opens — and the camera homes on the

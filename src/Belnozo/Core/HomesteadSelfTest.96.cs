@@ -66,7 +66,8 @@ internal static partial class HomesteadSelfTest
             }
         (int, int) tree = thickest ?? (centre.X, centre.Z);
         Console.WriteLine($"    (the bare ground: heights {low}..{high}; the thickest tree at {tree}, {thickness} voxels of it in the column)");
-        HomesteadRecord first = PlaceHomestead(false, fx, fz, tree), changed = PlaceHomestead(true, fx, fz, tree);
+        var place = new fms { fx = fx, fz = fz, tree = tree };
+        HomesteadRecord first = TreeRecord(false, ref place), changed = TreeRecord(true, ref place);
 
         using var live = new VoxelWorld(null, liveGround, 6);
         if (!EnginePump(live, eye, probes)) return Say("    the live world's bare ground never came in");
@@ -156,17 +157,17 @@ internal static partial class HomesteadSelfTest
                 if (cleared.Contains(x, z) && cleared.Contains(x - 2, z - 2) && cleared.Contains(x + 2, z - 2) &&
                     cleared.Contains(x - 2, z + 2) && cleared.Contains(x + 2, z + 2) && !wallColumns.Contains((x, z)))
                 {
-                    if (TrunkRooted(bare, x, z, ground)) bareTrunks++;
-                    if (TrunkRooted(fresh, x, z, ground)) laidTrunks++;
+                    if (TreeNear(bare, x, z, ground)) bareTrunks++;
+                    if (TreeNear(fresh, x, z, ground)) laidTrunks++;
                 }
                 // Only columns inside the ten-column skirt but at least three columns from the
                 // wall and brush reach here; trees rooted there must be neither removed nor added
                 // by the homestead.
                 if (!near.Contains(x, z))
                 {
-                    bool rooted = TrunkRooted(bare, x, z, ground);
+                    bool rooted = TreeNear(bare, x, z, ground);
                     if (rooted) edgeTrunks++;
-                    if (rooted != TrunkRooted(fresh, x, z, ground)) edgeChanged++;
+                    if (rooted != TreeNear(fresh, x, z, ground)) edgeChanged++;
                 }
                 if (wallColumns.Contains((x, z)))
                     for (int y = ground; y <= ground + 12; y++)
@@ -217,7 +218,7 @@ internal static partial class HomesteadSelfTest
         var rectBox = new SquareBox(-300, 100, 250, 420);
         (string name, KeepOutShape shape, Func<SquareBox, double> truth)[] all =
         {
-            ("rect", KeepOutShape.Rect(rectBox), b => SquareGeometry.GapRect(b, rectBox)),
+            ("rect", KeepOutShape.Rect(rectBox), b => SquareGeometry.Gap(b, rectBox)),
             ("disc", KeepOutShape.Disc(-100, 200, 140), DiscBrute),
             ("stroke", KeepOutShape.Stroke(walk, 3), b => SquareGeometry.GapStroke(b, walk, 3)),
             ("polygon", KeepOutShape.Polygon(ring), b => SquareGeometry.GapPolygon(b, ring)),

@@ -298,4 +298,21 @@ internal static partial class HomesteadSelfTest
         // it.
         return fails;
     }
+
+    // THE REVIEW'S PLOT CHECKS: what a box leaves bare is said the way the
+    // tool says it - in the order worth saying, and nothing of what is not there.
+    private static int PlotsReview() =>
+        PlotsCheck("WHAT A BOX LEFT BARE IS SAID IN ORDER (HR37 review): water first, then what is under a building, " +
+            "by the desk, by a road and off the land - a kind with none bare is not said - and the bare count is the " +
+            "sum of them all", () =>
+        {
+            var all = new HomesteadPlacement.TillResult([], 0, OffTheLand: 5, UnderBuildings: 2, NearStrokes: 12, Wet: 3, ByTheDesk: 4);
+            if (all.Bare != 26)
+                return Say($"    a box with 26 columns bare counts {all.Bare}");
+            string words = HomesteadScreen.PlotBareWordsForChecks(all);
+            if (words != "3 WET, 2 UNDER A BUILDING, 4 BY THE DESK, 12 BY A ROAD, 5 OFF YOUR LAND")
+                return Say($"    the bare columns are said '{words}'");
+            string road = HomesteadScreen.PlotBareWordsForChecks(new HomesteadPlacement.TillResult([], 9, 0, 0, 7, 0));
+            return road == "7 BY A ROAD" || Say($"    a box left bare only by a road is said '{road}'");
+        });
 }

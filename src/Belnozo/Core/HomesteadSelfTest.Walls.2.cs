@@ -225,18 +225,7 @@ internal static partial class HomesteadSelfTest
         "with no homestead at all the stone stands on the wall's columns and the trees are gone from the brush and " +
         "only from it - trunks rooted outside the brush and the stone stand as they did, and no voxel past ten " +
         "columns of either is different (the wall levels no land); the change remakes exactly the chunk columns its diff names",
-        () =>
-    {
-        var jobs = new List<Func<bool>>();
-        jobs.AddRange(WlLine());
-        jobs.AddRange(WlDeletableFixture());
-        jobs.AddRange(WlBrush());
-        jobs.AddRange(WlLauncherSpans());
-        // The ground jobs are added only when world rings are off.
-        if (WorldRings.State == WorldRingsState.Off)
-            jobs.AddRange(WlGround());
-        return Many(jobs);
-    });
+        CheckRemadeGround);
 
     internal static int RunWild()
     {
@@ -247,6 +236,22 @@ internal static partial class HomesteadSelfTest
         WorldRings.Reset();
         return passed;
     }
+
+    /// <summary>The keep-out shapes themselves: each shape's gap and nearest contact against the
+    /// brute-force metric, and the degenerate shapes.</summary>
+    private static int WildShapes() => 0
+        + Check("EACH KEEP-OUT SHAPE MEASURES AS THE BRUTE FORCE DOES: a disc, a stroke, a polygon and a rectangle, " +
+                "against random squares, give the gap and the nearest contact the brute-force metric gives", CheckKeepOuts)
+        + Check("THE DEGENERATE SHAPES ARE WHAT THEY SAY: an empty stroke or polygon is infinitely far, a one-point " +
+                "stroke is a disc round that point, a two-point polygon is the segment, and a rectangle flush against " +
+                "the square touches it without intruding while one a voxel nearer intrudes", CheckKeepOutDegenerates);
+
+    /// <summary>The real wild places on the land: how far each shapes the ground, and the claim
+    /// squares that keep off it.</summary>
+    private static int WildLand() =>
+        Check("EVERY REAL WILD PLACE IS KEPT OFF AS FAR AS IT SHAPES THE GROUND: a claim square whose near corner " +
+              "touches the farthest ground the place shapes withholds it, one whose corner lies past its reach and " +
+              "the slack does not", WildPlacesWarier);
 
     /// <summary>
     /// By default the window spans -8000 to 8000 on both axes, which holds the test strokes below:

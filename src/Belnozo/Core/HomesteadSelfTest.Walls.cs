@@ -512,4 +512,10 @@ internal static partial class HomesteadSelfTest
         var state = new flq { ctx = context };
         return JudgeCells(cells, gates, ref state);
     }
+
+    /// <summary>How many walls these cells make, joining only cells that touch by an edge or a corner.</summary>
+    private static int WlComponentCount(IEnumerable<(int, int)> cells) => WallLine.Components(WlSet(cells), 1).Count;
+
+    /// <summary>How many walls these cells make with a link of three: what lies up to three apart is one wall.</summary>
+    private static int WlLinkedComponentCount(IEnumerable<(int, int)> cells) => WallLine.Components(WlSet(cells), 3).Count;
 }

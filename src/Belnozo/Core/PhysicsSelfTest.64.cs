@@ -19,7 +19,7 @@ public static partial class PhysicsSelfTest
     private static float mzp(SwingStyle blow, float t, ref BladeFixture a)
     {
         var frame = SwordShooter(blow, t);
-        var hand = CreatureHold.LimbMatrixFor(a.joint, MobPartKind.Head, a.grip.ArmOrder, a.grip, frame, a.body, a.body.Scale);
+        var hand = CreatureHold.LimbMatrixFor(a.joint, MobPartKind.Arm, a.grip.ArmOrder, a.grip, frame, a.body, a.body.Scale);
         return Vector3.Transform(a.handCell, hand).Y / 2f;
     }
 
@@ -117,7 +117,7 @@ public static partial class PhysicsSelfTest
 
     /// <summary>Where the hand cell lands through its limb at a frame.</summary>
     private static Vector3 DrawnHand(CreatureHold.ShooterState frame, ref DrawnHandFixture a)
-        => Vector3.Transform(a.handCell, CreatureHold.LimbMatrixFor(a.joint, MobPartKind.Head, a.grip.ArmOrder, a.grip, frame, a.body, a.scale));
+        => Vector3.Transform(a.handCell, CreatureHold.LimbMatrixFor(a.joint, MobPartKind.Arm, a.grip.ArmOrder, a.grip, frame, a.body, a.scale));
 
     internal static (int Lo, int Hi)? PaintedRows(Archetype archetype)
     {
@@ -188,7 +188,7 @@ public static partial class PhysicsSelfTest
         float height = RangedHold.ModelHeightVoxels / unitScale;
         var which = PhysicsSelfTest.ShooterFrame(weapon.Archetype, aiming: true, facing: 0.7f, aimPitch: pitch, fireRecoil: 0f, pistol: pistol);
         var held = CreatureHold.HeldItemTransform(in a.grip, in which, in a.body, style,
-            RangedHold.ModelHeightVoxels, onBlock, VoxelModel.Pivot, unitScale, null, null);
+            RangedHold.ModelHeightVoxels, onBlock, VoxelModel.Pivot, unitScale, null, 0f);
         var axis = Vector3.Transform(VoxelModel.Pivot, held);
 
         // Only the pivot-to-top vector is turned by the back view, as a direction, so the result's
@@ -222,7 +222,7 @@ public static partial class PhysicsSelfTest
         float height = RangedHold.ModelHeightVoxels / unitScale;
         var which = PhysicsSelfTest.ShooterFrame(archetype, aiming: false, facing: 1.3f, aimPitch: 0f, fireRecoil: 0f, walkPhase: walkPhase, walkIntensity: 1f);
         var held = CreatureHold.HeldItemTransform(in a.swingerGrip, in which, in a.swingerBody,
-            SceneRenderer.CarryStyleFor(gun, false, false), RangedHold.ModelHeightVoxels, onBlock, VoxelModel.Pivot, unitScale, null, null);
+            SceneRenderer.CarryStyleFor(gun, false, false), RangedHold.ModelHeightVoxels, onBlock, VoxelModel.Pivot, unitScale, null, 0f);
         // The turn uses the same 1.3 rad facing as the frame, putting pivot and tip into the
         // holder's facing, while the hand comes back from WeaponHand without that turn.
         var turn = Matrix4x4.CreateRotationY(1.3f);
@@ -508,10 +508,10 @@ public static partial class PhysicsSelfTest
         public VoxelWorld world;
     }
 
-    /// <summary>The still-musket check's gun and its running verdict.</summary>
+    /// <summary>The still-musket check's gun as drawn and its running verdict.</summary>
     internal struct cqv
     {
-        public ItemDefinition gun;
+        public CreatureHold.DrawnWeapon gun;
         public List<string> lines;
         public bool ok;
     }

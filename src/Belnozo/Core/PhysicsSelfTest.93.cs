@@ -406,7 +406,7 @@ public static partial class PhysicsSelfTest
             CreatureHold.ShooterState frame = ShooterFrame(Archetype.Bow, true, 0.4f, 0f, 0f, 0f, 0f, 1f, false);
             Matrix4x4 held = CreatureHold.HeldItemTransform(
                 in rig.grip, in frame, in rig.body, CharacterRig.HeldStyle.BowAim, rig.height, rig.itemScale,
-                VoxelModel.Pivot, rig.unitScale, null, null, false);
+                VoxelModel.Pivot, rig.unitScale, null, 0f, false);
             Vector3 release = Vector3.Transform(
                 new Vector3(VoxelModel.Pivot.X, RangedHold.ReleaseUnits(rig.bow), VoxelModel.Pivot.Z), held) + rig.feet;
             // The middle and tip are worked out in model units, which is height divided by

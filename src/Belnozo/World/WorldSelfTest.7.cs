@@ -309,14 +309,16 @@ namespace Belnozo.World
             foreach (var road in roads)
             {
                 int run = 0;
+                var walked = new HashSet<(int, int)>();
                 foreach (Vector2 point in WalkLine(road.Points))
                 {
                     if (road.Bores.Any(b => b.Contains(point))) { run = 0; continue; }
                     int x = (int)MathF.Floor(point.X), z = (int)MathF.Floor(point.Y);
                     if (!fixture.Land.High(point)) { run = 0; continue; }
-                    // A column is counted once however many points fall in it, and the stretch
-                    // grows by the columns it newly enters.
-                    if (columns.Add((x, z))) { over++; run++; }
+                    // A column is counted once however many points fall in it: once over all the
+                    // roads, and once in the stretch of its own road it lies on.
+                    if (columns.Add((x, z))) over++;
+                    if (walked.Add((x, z))) run++;
                     longest = Math.Max(longest, run);
                 }
             }

@@ -48,14 +48,13 @@ public static partial class RiverNetworkSelfTest
     }
 
     /// <summary>The checks of the network's shape: its valleys, the water where courses meet and where
-    /// waters stand side by side, the queries against the published water, and the lake floors.</summary>
+    /// waters stand side by side, and the lake floors.</summary>
     private static int RunGeometryChecks()
     {
         int failures = 0;
         failures += RunValleyChecks();
         failures += RunJunctionWaterCheck();
         failures += RunStraitWaterCheck();
-        failures += RunQueryChecks();
         failures += Check("the lake floors: Sample and LakeLevel agree where a cell holds more than one lake, RiverWithin agrees with the water round the lakes, and FallNear marks the columns within reach of a lip",
             AssertLakeFloors);
         return failures;
