@@ -27,7 +27,7 @@ public static class PrecipCurtain
         var look = frame.Look;
         // Indoors (in a dungeon) nothing falls.
         if (frame.Indoors || look.Precip == Precip.None) return;
-        int count = (int)(Math.Max(0, cfg.PrecipMaxDrops) * Math.Clamp(look.PrecipDensity * frame.Strength, 0f, 1f));
+        int count = PrecipLattice.Count(cfg.PrecipMaxDrops, look.PrecipDensity, frame.Strength);
         if (count <= 0) return;
 
         float reach = MathF.Max(1f, WorldScale.ToVoxels(cfg.PrecipRadiusMetres));
