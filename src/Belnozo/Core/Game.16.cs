@@ -536,7 +536,7 @@ public sealed partial class Game : IDisposable
         if (session.Dungeons.PromptAt(now) is { } offer)
         {
             double left = session.Dungeons.SecondsLeft(offer, now);
-            DungeonPromptCard.Draw(_widgets, uiWidth, uiHeight, offer, left, offer.Seconds, _screen != Screen.None,
+            DungeonPromptCard.Draw(_widgets, uiWidth, uiHeight, offer, left, offer.Seconds, mouseFree: _screen != Screen.None,
                 () => JoinDungeon(offer), () => DeclineDungeon(offer));
             return;
         }

@@ -30,7 +30,7 @@ public sealed partial class Game
         if (_online is not { } session) return;
         if (session.Group.InviteAt(session.ClockNow) is not { } invite) return;
         GroupInvitePopup.Draw(_widgets, uiWidth, uiHeight, invite.From,
-            invite.ExpiresAt - session.ClockNow, _screen != Screen.None,
+            invite.ExpiresAt - session.ClockNow, mouseFree: _screen != Screen.None,
             () => session.AcceptInvite(), () => session.DeclineInvite(),
             // The popup never takes the keyboard; the keys answer only where they are free.
             socialKey: SocialKeyLive);

@@ -44,7 +44,7 @@ public sealed partial class Game
         if (_online is not { } session) return;
         if (session.Party.InviteAt(session.ClockNow) is not { } invite) return;
         QuestInvitePopup.Draw(_widgets, uiWidth, uiHeight, invite,
-            session.Party.InviteExpiresAt - session.ClockNow, _screen != Screen.None,
+            session.Party.InviteExpiresAt - session.ClockNow, mouseFree: _screen != Screen.None,
             () => session.PartyCommand(GqCommandKind.Accept),
             () => session.PartyCommand(GqCommandKind.Decline));
     }

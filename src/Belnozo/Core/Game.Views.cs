@@ -14,7 +14,10 @@ public sealed partial class Game
     /// <summary>A fishing pole in the hand owns the mouse's buttons: no swing and no guard.</summary>
     private bool PoleInHand => Tackle.IsPole(_player.Wielded);
 
-    /// <summary>An offer from the server waits for an answer on screen (a dungeon to join).</summary>
+    /// <summary>An offer from the server is drawn as a panel over a screen and waits for an answer
+    /// (a group, a quest or a dungeon to join); over the world it is a card the keys answer.</summary>
     private bool OnlineOfferUp =>
-        Online && OnlineInPlay && _online is { } session && session.Dungeons.PromptAt(session.ClockNow) is not null;
+        _screen != Screen.None && Online && OnlineInPlay && _online is { } session
+        && (session.Group.InviteAt(session.ClockNow) is not null || session.Party.InviteAt(session.ClockNow) is not null
+            || session.Dungeons.PromptAt(session.ClockNow) is not null);
 }

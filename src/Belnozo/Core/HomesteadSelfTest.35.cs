@@ -125,28 +125,28 @@ internal static partial class HomesteadSelfTest
                 var keeper = rig.Host;
                 keeper.Keeper.SetOwed(new HomesteadOwed { Stone = 40 });
                 keeper.Player.GiveMaterial(ForgeMaterial.Stone, 30);
-                var bill12 = HomesteadOffice.BillFor(keeper, rig.Record.Plan, Walled(rig, 12));
+                var bill12 = HomesteadOffice.BillFor(keeper, rig.Record.Plan, PlanWithWallRun(12, rig));
                 if (bill12.StoneToPay != 60 || bill12.StoneHeld != 70 || !bill12.Affordable)
                     return Say($"    the bill of 12 cells: {bill12.StoneToPay} stone, {bill12.StoneHeld} held");
-                var ok = rig.Arrange(Walled(rig, 12));
+                var ok = rig.Arrange(PlanWithWallRun(12, rig));
                 if (!ok.Ok || keeper.Keeper.Owed.Stone != 0 || keeper.Player.MaterialCount(ForgeMaterial.Stone) != 10)
                     return Say($"    12 cells: ok {ok.Ok}, purse {keeper.Keeper.Owed.Stone}, bag {keeper.Player.MaterialCount(ForgeMaterial.Stone)} (want 0 and 10) '{ok.Line}'");
                 // 20 put by and 10 in the bag against twelve cells more (a bill of 60) is refused
                 // whole; nothing the bag or the purse held is spent.
                 keeper.Keeper.SetOwed(new HomesteadOwed { Stone = 20 });
                 var shortBefore = rig.Record.ToJson();
-                var short_ = rig.Arrange(Walled(rig, 24));
+                var short_ = rig.Arrange(PlanWithWallRun(24, rig));
                 if (short_.Ok || short_.Line != "YOU HAVE 30 STONE (BAG + PUT BY) - THIS NEEDS 60" || keeper.Keeper.Owed.Stone != 20 || keeper.Player.MaterialCount(ForgeMaterial.Stone) != 10 || rig.Record.ToJson() != shortBefore)
                     return Say($"    a short bill: ok {short_.Ok}, '{short_.Line}', purse {keeper.Keeper.Owed.Stone}, bag {keeper.Player.MaterialCount(ForgeMaterial.Stone)}");
                 // Four cells come down into the bag first; with the bag FULL the rest waits in the
                 // owed purse - nothing is dropped.
-                var half = rig.Arrange(Walled(rig, 8));
+                var half = rig.Arrange(PlanWithWallRun(8, rig));
                 if (!half.Ok || keeper.Player.MaterialCount(ForgeMaterial.Stone) != 30 || keeper.Keeper.Owed.Stone != 20)
                     return Say($"    4 cells down: ok {half.Ok}, bag {keeper.Player.MaterialCount(ForgeMaterial.Stone)} (want 30), purse {keeper.Keeper.Owed.Stone}");
                 foreach (var mat in keeper.Player.Inventory.Items.Where(i => i.Category == ItemCategory.Material).ToList()) keeper.Player.RelinquishItem(mat);
                 FillTheBag(keeper.Player, 0);
                 keeper.Dropped.Clear();
-                var spilled = rig.Arrange(Walled(rig, 0));
+                var spilled = rig.Arrange(PlanWithWallRun(0, rig));
                 if (!spilled.Ok || keeper.Keeper.Owed.Stone != 60 || keeper.Dropped.Count != 0 || spilled.Back is not { Owed.Stone: 40 })
                     return Say($"    all taken down with a full bag: ok {spilled.Ok}, purse {keeper.Keeper.Owed.Stone} (want 60), dropped {keeper.Dropped.Count}");
                 return true;
@@ -158,11 +158,11 @@ internal static partial class HomesteadSelfTest
                 var rig = NewEditRig();
                 rig.Host.Rules = ClaimBook with { VoxelsPerBlock = 2 };
                 rig.Host.Player.GiveMaterial(ForgeMaterial.Stone, 30);
-                if (HomesteadOffice.BillFor(rig.Host, rig.Record.Plan, Walled(rig, 3)).StoneToPay != 8) return Say("    three cells at 2.5 are not billed 8");
+                if (HomesteadOffice.BillFor(rig.Host, rig.Record.Plan, PlanWithWallRun(3, rig)).StoneToPay != 8) return Say("    three cells at 2.5 are not billed 8");
                 for (var round = 1; round <= 3; round++)
                 {
                     var before = rig.Host.Player.MaterialCount(ForgeMaterial.Stone);
-                    if (!rig.Arrange(Walled(rig, 3)).Ok || !rig.Arrange(Walled(rig, 0)).Ok) return Say($"    round {round}: the wall was not drawn and lifted");
+                    if (!rig.Arrange(PlanWithWallRun(3, rig)).Ok || !rig.Arrange(PlanWithWallRun(0, rig)).Ok) return Say($"    round {round}: the wall was not drawn and lifted");
                     var after = rig.Host.Player.MaterialCount(ForgeMaterial.Stone);
                     if (after != before - 1) return Say($"    round {round}: drawn and lifted, the bag went from {before} to {after} stone (8 paid, 7 back: one lost)");
                 }
@@ -174,19 +174,19 @@ internal static partial class HomesteadSelfTest
             {
                 var rig = NewEditRig(3);
                 var desk = Benches.AssetOf(BenchKind.Office);
-                if (rig.Record.Plan.Props.Any(p => p.Asset == desk) || FirstLayerProp(rig) != desk)
+                if (rig.Record.Plan.Props.Any(p => p.Asset == desk) || new DeskPlan { rig = rig }.PlannedAsset() != desk)
                     return Say("    the desk is among the owner's pieces, or is not the planned layer's first prop");
                 var plan = rig.Plan();
                 plan.Props.Add(ChairAt(rig, 0, 0));
-                if (!rig.Arrange(plan).Ok || FirstLayerProp(rig) != desk || rig.Record.Plan.Props.Any(p => p.Asset == desk))
+                if (!rig.Arrange(plan).Ok || new DeskPlan { rig = rig }.PlannedAsset() != desk || rig.Record.Plan.Props.Any(p => p.Asset == desk))
                     return Say("    an arrangement moved or lifted the desk");
                 var onDesk = rig.Plan();
                 onDesk.Props.Add(Prop("pp_chair", rig.Record.Desk.X + 2, rig.Record.Desk.Z, 0, false));
                 var fail = rig.Arrange(onDesk);
-                if (fail.Ok || fail.Line != "THE PROPERTY DESK STANDS THERE" || fail.Failure is not { Kind: PlacementRule.Occupied, Index: 1 })
+                if (fail.Ok || fail.Line != "THE PROPERTY DESK STANDS THERE" || fail.Failure is not { Kind: PieceKind.Prop, Index: 1 })
                     return Say($"    a chair beside the desk: ok {fail.Ok}, '{fail.Line}'");
                 // The plan never names the desk: an empty plan takes down only the chairs.
-                return rig.Arrange(new HomesteadPlan()).Ok && FirstLayerProp(rig) == desk && rig.Count("pp_chair") == 3
+                return rig.Arrange(new HomesteadPlan()).Ok && new DeskPlan { rig = rig }.PlannedAsset() == desk && rig.Count("pp_chair") == 3
                     || Say("    an empty plan lifted the desk or spent a chair");
             }))
         + EditCheck(
@@ -200,7 +200,7 @@ internal static partial class HomesteadSelfTest
                 var fz = rig.Record.FounderZ + rig.Cells[0].Item2;
                 rig.Host.Obstacles.Add(new Obstacle(fw + 3, fz, ObstacleKind.Grave));
                 var refused = rig.Arrange(plan);
-                if (refused.Ok || refused.Line != "SOMETHING LIES HERE - A GRAVE" || refused.Failure is not { Kind: PlacementRule.Occupied, Index: 0 } || rig.Count("pp_chair") != 2)
+                if (refused.Ok || refused.Line != "SOMETHING LIES HERE - A GRAVE" || refused.Failure is not { Kind: PieceKind.Prop, Index: 0 } || rig.Count("pp_chair") != 2)
                     return Say($"    a grave three off: ok {refused.Ok}, '{refused.Line}', {refused.Failure}");
                 // A parked machine on the same ring refuses too.
                 rig.Host.Obstacles.Clear();
@@ -229,7 +229,7 @@ internal static partial class HomesteadSelfTest
                 // A road stroke drawn across the chair refuses the settlement, naming the road.
                 IWildKeepOut road = new WildKeepOut(KeepOutShape.Stroke([new Vector2(fw + 0.5f, fz - 300f), new Vector2(fw + 0.5f, fz + 300f)], RoadFeature.HalfWidth), 75, OffenderKind.Road, "A ROAD");
                 var walled2 = rig.Arrange(plan, null, new HomesteadOffice.PlacementExtras { Strokes = [road] });
-                return !walled2.Ok && walled2.Line.StartsWith("TOO NEAR A ROAD", StringComparison.Ordinal) && walled2.Failure is { Kind: PlacementRule.Occupied, Index: 0 } && rig.Count("pp_chair") == 1
+                return !walled2.Ok && walled2.Line.StartsWith("TOO NEAR A ROAD", StringComparison.Ordinal) && walled2.Failure is { Kind: PieceKind.Prop, Index: 0 } && rig.Count("pp_chair") == 1
                     || Say($"    a road through the chair at the door: ok {walled2.Ok}, '{walled2.Line}'");
             }))
         + EditCheck(
@@ -246,13 +246,13 @@ internal static partial class HomesteadSelfTest
                 rig.Host.Player.FightProbe = () => true;
                 var byProbe = rig.Arrange(plan);
                 rig.Host.Player.FightProbe = null;
-                if (byHost.Ok || byHost.Line != "NOT NOW - THE FIGHT IS ON" || byProbe.Ok || byProbe.Line != "NOT NOW - THE FIGHT IS ON" || !Unchanged(rig, before))
+                if (byHost.Ok || byHost.Line != "NOT NOW - THE FIGHT IS ON" || byProbe.Ok || byProbe.Line != "NOT NOW - THE FIGHT IS ON" || !ChairsUntouched(rig, before))
                     return Say($"    a fight: '{byHost.Line}' / '{byProbe.Line}'");
                 // 6.9 m off the desk is not at it; the server's reading slack lets it through.
                 var land = rig.Record;
                 rig.Host.Feet = new Vector3(land.FounderX + land.Desk.X + 0.5f + 6.9f, 130f, land.FounderZ + land.Desk.Z + 0.5f);
                 var away = rig.Arrange(plan);
-                if (away.Ok || away.Line != "EDITING IS DONE AT THE LAND'S OWN DESK" || !Unchanged(rig, before)) return Say($"    6.9 from the desk: ok {away.Ok}, '{away.Line}'");
+                if (away.Ok || away.Line != "EDITING IS DONE AT THE LAND'S OWN DESK" || !ChairsUntouched(rig, before)) return Say($"    6.9 from the desk: ok {away.Ok}, '{away.Line}'");
                 rig.Host.ReachSlack = 2.5f;
                 var slack = rig.Arrange(plan);
                 rig.Host.ReachSlack = 0f;
@@ -286,18 +286,18 @@ internal static partial class HomesteadSelfTest
                 one.Props.Add(ChairAt(rig, 0, 0));
                 one.Walls = [new CellRun(60, 30, 10)];
                 var noStone = rig.Arrange(one);
-                if (noStone.Ok || !noStone.Line.StartsWith("YOU HAVE 0 STONE", StringComparison.Ordinal) || !Unchanged(rig, before, inBag))
+                if (noStone.Ok || !noStone.Line.StartsWith("YOU HAVE 0 STONE", StringComparison.Ordinal) || !NothingTaken(rig, before, inBag))
                     return Say($"    a wall with no stone: ok {noStone.Ok}, '{noStone.Line}'");
                 var four = rig.Plan();
                 for (var i = 0; i < 4; i++) four.Props.Add(ChairAt(rig, i, 0));
                 var fourAnswer = rig.Arrange(four);
-                if (fourAnswer.Ok || !fourAnswer.Line.StartsWith("YOU HAVE 3 OF", StringComparison.Ordinal) || !Unchanged(rig, before, inBag))
+                if (fourAnswer.Ok || !fourAnswer.Line.StartsWith("YOU HAVE 3 OF", StringComparison.Ordinal) || !NothingTaken(rig, before, inBag))
                     return Say($"    four chairs from a bag of three: ok {fourAnswer.Ok}, '{fourAnswer.Line}'");
                 var good = rig.Plan();
                 good.Props.Add(ChairAt(rig, 0, 0));
                 good.Props.Add(Prop("pp_chair", rig.Record.Desk.X, rig.Record.Desk.Z, 0, false));
                 var air = rig.Arrange(good);
-                if (air.Ok || air.Failure is not { Index: 1 } || !Unchanged(rig, before, inBag))
+                if (air.Ok || air.Failure is not { Index: 1 } || !NothingTaken(rig, before, inBag))
                     return Say($"    a good chair and a bad one: ok {air.Ok}, {air.Failure}");
                 // A cap a real arrangement crosses: 256 KB is many thousands of cells, so the test
                 // turns the shared book's limit down.
@@ -307,7 +307,7 @@ internal static partial class HomesteadSelfTest
                 overflow.TreeClear = Enumerable.Range(0, 40).Select(z => new CellRun(z, 0, 7)).ToList();
                 var tooBig = rig.Arrange(overflow);
                 rig.Host.Rules = ClaimBook;
-                if (tooBig.Ok || tooBig.Line != "THIS LAND HOLDS AS MUCH AS IT MAY" || !Unchanged(rig, before, inBag))
+                if (tooBig.Ok || tooBig.Line != "THIS LAND HOLDS AS MUCH AS IT MAY" || !NothingTaken(rig, before, inBag))
                     return Say($"    a record over its cap: ok {tooBig.Ok}, '{tooBig.Line}'");
                 // A keeper that will not file the record refuses the arrangement whole.
                 rig.Host.Keeper.Authoritative = false;
@@ -315,18 +315,18 @@ internal static partial class HomesteadSelfTest
                 nokeeper.Props.Add(ChairAt(rig, 0, 0));
                 var refused = rig.Arrange(nokeeper);
                 rig.Host.Keeper.Authoritative = true;
-                if (refused.Ok || refused.Line != "THE LAND OFFICE CANNOT KEEP THAT" || !Unchanged(rig, before, inBag)) return Say($"    a keeper that will not file the record: ok {refused.Ok}, '{refused.Line}'");
+                if (refused.Ok || refused.Line != "THE LAND OFFICE CANNOT KEEP THAT" || !NothingTaken(rig, before, inBag)) return Say($"    a keeper that will not file the record: ok {refused.Ok}, '{refused.Line}'");
                 // Every count cap refuses whole.
                 var roads = rig.Plan();
-                roads.Roads = TooManyRuns();
+                roads.Roads = RunsPastCap();
                 var plots = rig.Plan();
-                plots.Plots = TooManyRuns();
+                plots.Plots = RunsPastCap();
                 var walls = rig.Plan();
-                walls.Walls = TooManyRuns();
+                walls.Walls = RunsPastCap();
                 var trees = rig.Plan();
-                trees.TreeClear = TooManyRuns();
+                trees.TreeClear = RunsPastCap();
                 var setAside = rig.Plan();
-                setAside.SuspendedWalls = TooManyRuns();
+                setAside.SuspendedWalls = RunsPastCap();
                 var gates = rig.Plan();
                 gates.WallGates = Enumerable.Range(0, ClaimBook.MaxWallGates + 1).Select(i => new Cell(i, i)).ToList();
                 var buildings = rig.Plan();
@@ -334,7 +334,7 @@ internal static partial class HomesteadSelfTest
                 foreach (var (name, tooMany) in new[] { ("road runs", roads), ("plot runs", plots), ("wall runs", walls), ("tree runs", trees), ("set-aside wall runs", setAside), ("gates", gates), ("buildings", buildings) })
                 {
                     var capped = rig.Arrange(tooMany);
-                    if (capped.Ok || capped.Line != "THIS LAND HOLDS AS MUCH AS IT MAY" || !Unchanged(rig, before, inBag))
+                    if (capped.Ok || capped.Line != "THIS LAND HOLDS AS MUCH AS IT MAY" || !NothingTaken(rig, before, inBag))
                         return Say($"    too many {name}: ok {capped.Ok}, '{capped.Line}'");
                 }
                 return true;

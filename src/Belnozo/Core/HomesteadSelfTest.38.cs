@@ -31,19 +31,19 @@ internal static partial class HomesteadSelfTest
             {
                 // A chair with no span is its own cell, so the expected rectangle is the single
                 // cell (50, 60) repeated as both corners; the rectangle is inclusive at both ends.
-                if (FootprintOf("pp_chair", 0, 50, 60) != new RectI(50, 60, 50, 60)) return Say($"    chair {FootprintOf("pp_chair", 0, 50, 60)}");
-                if (FootprintOf("pp_lamp", 0, 50, 60) != new RectI(50, 60, 50, 60)) return Say($"    lamp {FootprintOf("pp_lamp", 0, 50, 60)}");
+                if (PropFootprint("pp_chair", 0, 50, 60) != new RectI(50, 60, 50, 60)) return Say($"    chair {PropFootprint("pp_chair", 0, 50, 60)}");
+                if (PropFootprint("pp_lamp", 0, 50, 60) != new RectI(50, 60, 50, 60)) return Say($"    lamp {PropFootprint("pp_lamp", 0, 50, 60)}");
                 // A table reaches one cell each way from its middle: 50 plus or minus 1 and 60
                 // plus or minus 1 give (49, 59) to (51, 61), three by three.
-                if (FootprintOf("pp_table", 0, 50, 60) != new RectI(49, 59, 51, 61)) return Say($"    table {FootprintOf("pp_table", 0, 50, 60)}");
+                if (PropFootprint("pp_table", 0, 50, 60) != new RectI(49, 59, 51, 61)) return Say($"    table {PropFootprint("pp_table", 0, 50, 60)}");
                 // Unturned, the bench spans x only: 49 to 51 on row 60. One quarter turn swaps the
                 // axes so it spans z 59 to 61 on column 50.
-                if (FootprintOf("pp_bench", 0, 50, 60) != new RectI(49, 60, 51, 60)) return Say($"    bench {FootprintOf("pp_bench", 0, 50, 60)}");
-                if (FootprintOf("pp_bench", 1, 50, 60) != new RectI(50, 59, 50, 61)) return Say($"    bench turned a quarter {FootprintOf("pp_bench", 1, 50, 60)}");
+                if (PropFootprint("pp_bench", 0, 50, 60) != new RectI(49, 60, 51, 60)) return Say($"    bench {PropFootprint("pp_bench", 0, 50, 60)}");
+                if (PropFootprint("pp_bench", 1, 50, 60) != new RectI(50, 59, 50, 61)) return Say($"    bench turned a quarter {PropFootprint("pp_bench", 1, 50, 60)}");
                 // The half turn must match the unturned bench and the three-quarter turn must
                 // match the quarter turn, because a footprint symmetric about its middle only
                 // swaps axes with odd turns.
-                if (FootprintOf("pp_bench", 2, 50, 60) != new RectI(49, 60, 51, 60) || FootprintOf("pp_bench", 3, 50, 60) != new RectI(50, 59, 50, 61)) return Say("    the half and the three-quarter turns are not the bench's own");
+                if (PropFootprint("pp_bench", 2, 50, 60) != new RectI(49, 60, 51, 60) || PropFootprint("pp_bench", 3, 50, 60) != new RectI(50, 59, 50, 61)) return Say("    the half and the three-quarter turns are not the bench's own");
                 // The fallback for a drawing with no cells is the standing cell itself, here (7,
                 // 9), so an empty piece still has a footprint one cell wide.
                 return HomesteadPlacement.PropFootprint(new AssetBlueprint { Id = "none" }, 0, 7, 9) == new RectI(7, 9, 7, 9)
@@ -64,28 +64,28 @@ internal static partial class HomesteadSelfTest
                 // These are the last middles that still keep the whole footprint inside: x 1 and
                 // 198 along x, and z 0 and 199 along z, because an unturned bench has no span in
                 // z.
-                if (BenchAt(one, 1, 50, 0) is not null || BenchAt(one, 198, 50, 0) is not null || BenchAt(one, 50, 0, 0) is not null || BenchAt(one, 50, 199, 0) is not null)
+                if (BenchPropWords(one, 1, 50, 0) is not null || BenchPropWords(one, 198, 50, 0) is not null || BenchPropWords(one, 50, 0, 0) is not null || BenchPropWords(one, 50, 199, 0) is not null)
                     return Say("    a bench just inside an edge was refused");
                 // A middle at 0 puts the west end at column -1. The refusal comes from the
                 // footprint, since the middle itself is on the land.
-                if (BenchAt(one, 0, 50, 0) != "IT MUST STAND ON YOUR LAND") return Say($"    a bench a column over the west edge: '{BenchAt(one, 0, 50, 0)}'");
-                if (BenchAt(one, 199, 50, 0) != "IT MUST STAND ON YOUR LAND") return Say($"    a bench a column over the east edge: '{BenchAt(one, 199, 50, 0)}'");
+                if (BenchPropWords(one, 0, 50, 0) != "IT MUST STAND ON YOUR LAND") return Say($"    a bench a column over the west edge: '{BenchPropWords(one, 0, 50, 0)}'");
+                if (BenchPropWords(one, 199, 50, 0) != "IT MUST STAND ON YOUR LAND") return Say($"    a bench a column over the east edge: '{BenchPropWords(one, 199, 50, 0)}'");
                 // An unturned bench is one cell deep in z, so the north and south test cells are
                 // the first cells off the land, -1 and 200.
-                if (BenchAt(one, 50, -1, 0) != "IT MUST STAND ON YOUR LAND" || BenchAt(one, 50, 200, 0) != "IT MUST STAND ON YOUR LAND") return Say("    a bench off the north or south edge was not refused");
+                if (BenchPropWords(one, 50, -1, 0) != "IT MUST STAND ON YOUR LAND" || BenchPropWords(one, 50, 200, 0) != "IT MUST STAND ON YOUR LAND") return Say("    a bench off the north or south edge was not refused");
                 // Turned a quarter, the span moves to z: a middle at z 0 reaches -1 and is
                 // refused, z 1 fits, and x 0 now fits because the bench has no span in x.
-                if (BenchAt(one, 50, 0, 1) != "IT MUST STAND ON YOUR LAND" || BenchAt(one, 50, 1, 1) is not null || BenchAt(one, 0, 50, 1) is not null)
+                if (BenchPropWords(one, 50, 0, 1) != "IT MUST STAND ON YOUR LAND" || BenchPropWords(one, 50, 1, 1) is not null || BenchPropWords(one, 0, 50, 1) is not null)
                     return Say("    a bench turned a quarter does not stand on the land by its own footprint");
                 // Two squares of one homestead make up one piece of land - the bench may cross the seam.
                 var joined = EditCtx(EditRec(new Lattice(0, 0), new Lattice(1, 0)));
                 // With squares (0, 0) and (1, 0) the land runs unbroken from x 0 to 399, so a
                 // bench covering 198 to 200 stands on the two squares together.
-                if (BenchAt(joined, 199, 50, 0) is not null) return Say($"    a bench across the seam of two squares of one homestead: '{BenchAt(joined, 199, 50, 0)}'");
+                if (BenchPropWords(joined, 199, 50, 0) is not null) return Say($"    a bench across the seam of two squares of one homestead: '{BenchPropWords(joined, 199, 50, 0)}'");
                 // Squares (0, 0) and (2, 0) leave x 200 to 399 unowned, so the same bench's end at
                 // 200 lands in the gap.
                 var gap = EditCtx(EditRec(new Lattice(0, 0), new Lattice(2, 0)));
-                return BenchAt(gap, 199, 50, 0) == "IT MUST STAND ON YOUR LAND"
+                return BenchPropWords(gap, 199, 50, 0) == "IT MUST STAND ON YOUR LAND"
                     || Say("    a bench across the gap between two squares was not refused");
             })
 
@@ -95,13 +95,13 @@ internal static partial class HomesteadSelfTest
         + EditCheck("EVERY COLUMN OF A PROP IS STANDABLE GROUND (HR37, HR7): a river, a lake or the sea under any ONE column of the footprint - the edge of a bench, not only its middle - is refused THERE IS NO DRY GROUND FOR IT THERE; the column just outside the footprint does not matter",
             () =>
             {
-                // Each dry-ground predicate is given world columns, not local ones. DryButBenchEnd
+                // Each dry-ground predicate is given world columns, not local ones. ClearOfObstacle
                 // wets only a column under one end of the bench set at local (50, 50).
-                if (Words(EditCtx(EditRec(), DryButBenchEnd), Prop("pp_bench", 50, 50)) != "THERE IS NO DRY GROUND FOR IT THERE")
+                if (Words(EditCtx(EditRec(), ClearOfObstacle), Prop("pp_bench", 50, 50)) != "THERE IS NO DRY GROUND FOR IT THERE")
                     return Say("    a wet column at the bench's end did not refuse it");
                 // The wet column just outside the footprint must be ignored. Only the footprint's
                 // own columns are tested, not a margin around it.
-                var outside = Words(EditCtx(EditRec(), DryButBesideBench), Prop("pp_bench", 50, 50));
+                var outside = Words(EditCtx(EditRec(), ClearOfNeighbour), Prop("pp_bench", 50, 50));
                 if (outside is not null) return Say($"    a wet column outside the bench refused it: {outside}");
                 // Local x 50 is world x 4050 here, which puts the square's origin at world (4000,
                 // -2000); wetting every column at x 4050 wets the bench's middle.
@@ -153,7 +153,7 @@ internal static partial class HomesteadSelfTest
                 // 55 and z 46 to 54, which matches the borders probed below.
                 var context = EditCtx(EditRec(), plans: new FixedPlans(new[] { new StructureDefinition { Name = "pp_hall", SizeX = 11, SizeY = 8, SizeZ = 9 } }));
                 var hall = new HomesteadPlan { Props = [Prop("pp_chair", 50, 50)], Buildings = [new PlacedBuilding { Plan = "pp_hall", X = 50, Z = 50, Rotation = 0 }] };
-                if (HomesteadPlacement.Validate(context, hall) is not { Kind: PlacementKind.Prop, Index: 0, Words: "A BUILDING STANDS THERE" })
+                if (HomesteadPlacement.Validate(context, hall) is not { Kind: PieceKind.Prop, Index: 0, Words: "A BUILDING STANDS THERE" })
                     return Say("    a chair inside a house's footprint stood");
                 // The cells just past each side stand: x 44 and 56, z 45 and 55. The two inside
                 // corners, (55, 54) and (45, 46), are refused, so the footprint is the whole
@@ -171,6 +171,7 @@ internal static partial class HomesteadSelfTest
                 // One run of wall cells along row 100: a chair on it, on a cell to either side of it or
                 // on the cell past either end is refused; two cells off it stands.
                 var walled = new HomesteadPlan { Walls = [new CellRun(100, 30, 40)] };
+                string? ChairByWall(int x, int z) => ChairWords(x, z, walled, context);
                 if (ChairByWall(50, 100) != "THE WALL IS IN THE WAY" || ChairByWall(50, 101) != "THE WALL IS IN THE WAY"
                     || ChairByWall(50, 99) != "THE WALL IS IN THE WAY")
                     return Say("    a chair on the wall or beside it within its spread stood");
@@ -189,22 +190,22 @@ internal static partial class HomesteadSelfTest
                 // The road's paved edge is eight columns from local x 101, so a chair at 109 is
                 // seven away and refused, and one at 108 is eight away and stands. A smaller local
                 // x is farther from this road.
-                if (ChairNearRoads(109, [RoadStroke()]) != "TOO NEAR A ROAD - 7 BLOCKS, NEEDS 8") return Say($"    7 off: '{ChairNearRoads(109, [RoadStroke()])}'");
-                var edge = ChairNearRoads(108, [RoadStroke()]);
+                if (ChairWordsBeside(109, [RoadKeepOut()]) != "TOO NEAR A ROAD - 7 BLOCKS, NEEDS 8") return Say($"    7 off: '{ChairWordsBeside(109, [RoadKeepOut()])}'");
+                var edge = ChairWordsBeside(108, [RoadKeepOut()]);
                 if (edge is not null) return Say($"    8 off was refused: {edge}");
                 // The number in the words is the measured distance, so a chair at 111 reads 5 and
                 // not a fixed seven.
-                if (ChairNearRoads(111, [RoadStroke()]) != "TOO NEAR A ROAD - 5 BLOCKS, NEEDS 8") return Say($"    a chair 5 off the road: '{ChairNearRoads(111, [RoadStroke()])}'");
+                if (ChairWordsBeside(111, [RoadKeepOut()]) != "TOO NEAR A ROAD - 5 BLOCKS, NEEDS 8") return Say($"    a chair 5 off the road: '{ChairWordsBeside(111, [RoadKeepOut()])}'");
                 // With an empty list of keep-outs, road spacing refuses nothing.
-                if (ChairNearRoads(109, Array.Empty<IWildKeepOut>()) is not null) return Say("    with no stroke a chair was refused");
+                if (ChairWordsBeside(109, Array.Empty<IWildKeepOut>()) is not null) return Say("    with no stroke a chair was refused");
                 // A bridge names its own kind and is measured from its own paved edge.
                 var bridge = new WildKeepOut(KeepOutShape.Stroke([new(4120, -2500), new(4120, -1500)], 5), 75, OffenderKind.Bridge, "A BRIDGE");
-                if (ChairNearRoads(106, [bridge]) is not null || ChairNearRoads(107, [bridge]) != "TOO NEAR A BRIDGE - 7 BLOCKS, NEEDS 8") return Say($"    a bridge's paved edge: '{ChairNearRoads(106, [bridge])}' / '{ChairNearRoads(107, [bridge])}'");
+                if (ChairWordsBeside(106, [bridge]) is not null || ChairWordsBeside(107, [bridge]) != "TOO NEAR A BRIDGE - 7 BLOCKS, NEEDS 8") return Say($"    a bridge's paved edge: '{ChairWordsBeside(106, [bridge])}' / '{ChairWordsBeside(107, [bridge])}'");
                 // With ObstructPad 12, the chair at 105 is eleven from the road and refused with
                 // NEEDS 12, and the one at 104 is twelve away and stands.
-                var pad = Words(EditCtx(EditRec(), roads: [RoadStroke()], claims: ClaimBook with { ObstructPad = 12 }), Prop("pp_chair", 105, 50));
+                var pad = Words(EditCtx(EditRec(), strokes: [RoadKeepOut()], rules: ClaimBook with { ObstructPad = 12 }), Prop("pp_chair", 105, 50));
                 return pad == "TOO NEAR A ROAD - 11 BLOCKS, NEEDS 12"
-                    && Words(EditCtx(EditRec(), roads: [RoadStroke()], claims: ClaimBook with { ObstructPad = 12 }), Prop("pp_chair", 104, 50)) is null
+                    && Words(EditCtx(EditRec(), strokes: [RoadKeepOut()], rules: ClaimBook with { ObstructPad = 12 }), Prop("pp_chair", 104, 50)) is null
                     || Say($"    the pad is not the book's: '{pad}'");
             })
 
@@ -214,24 +215,24 @@ internal static partial class HomesteadSelfTest
         + EditCheck("NOTHING OF ANYONE'S UNDER A PIECE (HR37): a grave or a parked machine within three columns of the footprint refuses it - SOMETHING LIES HERE - A GRAVE, - A MACHINE - at three away; four away it stands; a wide piece is measured from its edge, not its middle",
             () =>
             {
-                // ObstaclesOff places the obstacle the given count of columns from the footprint
+                // Lying places the obstacle the given count of columns from the footprint
                 // along x, on either side. Three away refuses, whichever side it is on.
-                if (BenchAmong(ObstaclesOff(3, ObstacleKind.Grave)) != "SOMETHING LIES HERE - A GRAVE" || BenchAmong(ObstaclesOff(-3, ObstacleKind.Grave)) != "SOMETHING LIES HERE - A GRAVE")
+                if (ChairWordsAmong(Lying(3, ObstacleKind.Grave)) != "SOMETHING LIES HERE - A GRAVE" || ChairWordsAmong(Lying(-3, ObstacleKind.Grave)) != "SOMETHING LIES HERE - A GRAVE")
                     return Say("    a grave three off did not refuse the chair");
                 // A machine uses the same three-column reach as a grave and names its own kind in
                 // the words.
-                if (BenchAmong(ObstaclesOff(3, ObstacleKind.Machine)) != "SOMETHING LIES HERE - A MACHINE") return Say("    a machine three off did not refuse the chair");
-                if (BenchAmong(ObstaclesOff(4, ObstacleKind.Grave)) is not null
-                    || BenchAmong(ObstaclesOff(-4, ObstacleKind.Machine)) is not null)
+                if (ChairWordsAmong(Lying(3, ObstacleKind.Machine)) != "SOMETHING LIES HERE - A MACHINE") return Say("    a machine three off did not refuse the chair");
+                if (ChairWordsAmong(Lying(4, ObstacleKind.Grave)) is not null
+                    || ChairWordsAmong(Lying(-4, ObstacleKind.Machine)) is not null)
                     return Say("    a grave four off refused the chair");
                 // World z -1947 is three columns along z from the bench's row at local z 50 (world
                 // -1950), so the reach applies on both axes.
-                if (BenchAmong(new[] { new Obstacle(4050, -1947, ObstacleKind.Grave) }) != "SOMETHING LIES HERE - A GRAVE")
+                if (ChairWordsAmong(new[] { new Obstacle(4050, -1947, ObstacleKind.Grave) }) != "SOMETHING LIES HERE - A GRAVE")
                     return Say("    a grave three off along z did not refuse the chair");
                 // A grave four from the bench's middle is within three of a table's edge, since
                 // the table reaches one column further. The table must be refused, which proves
                 // the edge is measured and not the middle.
-                return Words(EditCtx(EditRec(), null, grave: ObstaclesOff(4, ObstacleKind.Grave)), Prop("pp_table", 50, 50)) == "SOMETHING LIES HERE - A GRAVE"
+                return Words(EditCtx(EditRec(), null, obstacles: Lying(4, ObstacleKind.Grave)), Prop("pp_table", 50, 50)) == "SOMETHING LIES HERE - A GRAVE"
                     || Say("    a wide piece is not measured from its edge");
             })
 
@@ -263,6 +264,11 @@ internal static partial class HomesteadSelfTest
                 var bench = Benches.AssetOf(BenchKind.Carpenter);
                 blueprints[bench] = new AssetBlueprint { Id = bench, Name = "CARPENTER", Cells = column.ToList() };
                 blueprints["empty"] = new AssetBlueprint { Id = "empty", Name = "EMPTY", Cells = new List<AssetCellData>() };
+                // The kinds are the game's own test (PlaceableAsset) over these blueprints, not the
+                // fixture's every-known-id-stands.
+                var basis = EditCtx(EditRec(), assetOf: id => blueprints.GetValueOrDefault(id));
+                var kinds = new PlacementContext { Record = basis.Record, Rules = basis.Rules, Standable = basis.Standable, AssetOf = basis.AssetOf, Placeable = id => HomesteadPlacement.PlaceableAsset(id, basis.AssetOf), Plans = basis.Plans };
+                string? PropWords(string id) => Words(kinds, Prop(id, 50, 50));
 
                 // The Carpenter bench is the workbench that must be allowed. Being a bench kind
                 // alone does not make a piece refused, though the Office desk is.
@@ -296,7 +302,7 @@ internal static partial class HomesteadSelfTest
                 var fail = HomesteadPlacement.Validate(twoSquares, square);
                 // The chair at index 3 is the one named, not the whole plan. The earlier three
                 // pass, and the piece that crosses the cap is reported.
-                if (fail is not { Kind: PlacementKind.Prop, Index: 3, Words: "THIS SQUARE HOLDS AS MANY PIECES AS IT MAY" })
+                if (fail is not { Kind: PieceKind.Prop, Index: 3, Words: "THIS SQUARE HOLDS AS MANY PIECES AS IT MAY" })
                     return Say($"    the fourth piece of a square: {HomesteadPlacement.Validate(twoSquares, square)}");
                 var both = PlanOf(new[] { Prop("pp_chair", 20, 20), Prop("pp_chair", 30, 20), Prop("pp_chair", 40, 20), Prop("pp_chair", 220, 20), Prop("pp_chair", 230, 20) });
                 if (HomesteadPlacement.Validate(twoSquares, both) is not null) return Say("    five pieces over two squares were refused");
@@ -316,7 +322,7 @@ internal static partial class HomesteadSelfTest
                 if (other is not null) return Say($"    the ghost in the second square was refused: {other}");
                 // Set-aside pieces count toward the caps - they are still the player's: two set aside
                 // and two standing make a fourth in the square that fails.
-                var mixed = PlanOf(new[] { Prop("pp_chair", 20, 20, set: true), Prop("pp_chair", 30, 20, set: true), Prop("pp_chair", 40, 20), Prop("pp_chair", 50, 20) });
+                var mixed = PlanOf(new[] { Prop("pp_chair", 20, 20, suspended: true), Prop("pp_chair", 30, 20, suspended: true), Prop("pp_chair", 40, 20), Prop("pp_chair", 50, 20) });
                 // Set-aside pieces are skipped for ground and clearance but still counted, so the
                 // fourth entry fails the square cap even though only two pieces stand.
                 fail = HomesteadPlacement.Validate(twoSquares, mixed);
@@ -335,10 +341,10 @@ internal static partial class HomesteadSelfTest
                 var rec = EditCtx(EditRec(), (x, z) => x != 4150 || z != -1950);
                 var props = PlanOf(new[] { Prop("pp_chair", 30, 30), Prop("pp_chair", 40, 40), Prop("pp_chair", 150, 50), Prop("pp_chair", 100, 100) });
                 var fail = HomesteadPlacement.Validate(rec, props);
-                if (fail is not { Kind: PlacementKind.Prop, Index: 2, Words: "THERE IS NO DRY GROUND FOR IT THERE" }) return Say($"    {HomesteadPlacement.Validate(rec, props)}");
+                if (fail is not { Kind: PieceKind.Prop, Index: 2, Words: "THERE IS NO DRY GROUND FOR IT THERE" }) return Say($"    {HomesteadPlacement.Validate(rec, props)}");
                 // Pass over the wet one by setting it aside: the desk's reserve is named next, at the
                 // plan's own index.
-                props.Props![2] = Prop("pp_chair", 150, 50, set: true);
+                props.Props![2] = Prop("pp_chair", 150, 50, suspended: true);
                 fail = HomesteadPlacement.Validate(rec, props);
                 if (fail is not { Index: 3, Words: "THE PROPERTY DESK STANDS THERE" }) return Say($"    with the wet one set aside: {HomesteadPlacement.Validate(rec, props)}");
                 // A null entry is refused as unknown at its own index; with it taken out the plan is good.

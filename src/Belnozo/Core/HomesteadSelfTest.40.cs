@@ -27,11 +27,12 @@ internal static partial class HomesteadSelfTest
                 // The game is never started. The guard under test is the game's own question
                 // guard, driven through its fields, not a copy.
                 var game = new QuestionGame(room.Widgets, screen);
+                var amounts = new AmountButtons { room = room, game = game };
                 var player = new Player();
                 Action noop = () => { };
                 // Every check starts on the inventory. There the forge prompts cannot show, so the
                 // floor below holds only when no box is open.
-                game.Show(nameof(CallbackScreen.Inventory));
+                game.Show("Inventory");
                 // The floor: with nothing asking, the guard has no box.
                 if (game.Up) return Say("    FLOOR: a game with nothing asking has a box up");
                 // The draw's tests, one by one: first the unsaved prompt.
@@ -39,16 +40,16 @@ internal static partial class HomesteadSelfTest
                 // The unsaved prompt needs both a waiting move and a bench. Each part is set on
                 // its own so the screen test alone decides the outcome.
                 game.Set("_buildingForge", rig.Forge);
-                foreach (var (s, up) in new[] { (nameof(CallbackScreen.BuildingForge), true), (nameof(CallbackScreen.Portal), false),
-                    (nameof(CallbackScreen.None), false), (nameof(CallbackScreen.Inventory), false),
-                    (nameof(CallbackScreen.Homestead), false) })
+                foreach (var (s, up) in new[] { ("BuildingForge", true), ("Portal", false),
+                    ("None", false), ("Inventory", false),
+                    ("Homestead", false) })
                 {
                     game.Show(s);
                     // Only the forge screen draws the prompt. The Portal, the screen with no tab
                     // bar, the inventory and the land must all leave the guard down.
                     if (game.Up != up) return Say($"    a move waiting at {s}: the guard is {(game.Up ? "up" : "down")} (the draw shows the unsaved prompt {(up ? "there" : "nowhere")})");
                 }
-                game.Show(nameof(CallbackScreen.BuildingForge));
+                game.Show("BuildingForge");
                 // If the bench is taken away while a move still waits, the draw shows nothing, so
                 // the guard must be down as well.
                 game.Set("_buildingForge", null);
@@ -56,14 +57,14 @@ internal static partial class HomesteadSelfTest
                 // Then the scrap prompt.
                 game.Set("_pendingMove", null);
                 game.Set("_scrapMove", noop);
-                foreach (var (s, up) in new[] { (nameof(CallbackScreen.BuildingForge), true), (nameof(CallbackScreen.Portal), false),
-                    (nameof(CallbackScreen.None), false), (nameof(CallbackScreen.Inventory), false) })
+                foreach (var (s, up) in new[] { ("BuildingForge", true), ("Portal", false),
+                    ("None", false), ("Inventory", false) })
                 {
                     game.Show(s);
                     if (game.Up != up) return Say($"    a scrap move waiting at {s}: the guard is {(game.Up ? "up" : "down")} (the draw shows the scrap prompt {(up ? "there" : "nowhere")})");
                 }
                 game.Set("_scrapMove", null);
-                game.Show(nameof(CallbackScreen.Inventory));
+                game.Show("Inventory");
                 game.Amount.Open("PU", 10, _ => { }, "TAKE");
                 // Each box is read on its own and shut right away. After that the closing test can
                 // show that none of them keeps the guard up once it is closed.
@@ -75,7 +76,7 @@ internal static partial class HomesteadSelfTest
 
                 // Escape closes the topmost first.
                 var guard = game.Guard;
-                game.Show(nameof(CallbackScreen.BuildingForge));
+                game.Show("BuildingForge");
                 game.Set("_buildingForge", rig.Forge);
                 // Both prompts are open at once. The scrap prompt is set last and is the topmost,
                 // so one Escape must clear it and leave the unsaved prompt.
@@ -88,7 +89,7 @@ internal static partial class HomesteadSelfTest
                 // The second Escape stands for STAY. It drops the waiting move, and with it the
                 // last reason for the guard to be up.
                 if (game.Get<Action?>("_pendingMove") != null || game.Up) return Say("    Escape over the unsaved prompt did not drop the move it waits on (STAY)");
-                game.Show(nameof(CallbackScreen.Inventory));
+                game.Show("Inventory");
                 game.Amount.Open("PU", 10, _ => { }, "TAKE");
                 // The salvage box opens after the amount box and sits on top, so it is the one
                 // Escape closes first.
@@ -102,16 +103,16 @@ internal static partial class HomesteadSelfTest
                 game.Amount.Open("PU", 10, _ => { }, "TAKE");
                 // The amount box is opened with 10. Its widgets are read here at a pointer of zero
                 // to get the label and the point of HALF.
-                var global = Drawn(room, game, Vector2.Zero);
-                if (Snap(global) != "TAKE 10" || !global.ContainsKey("HALF"))
-                    return Say("    FLOOR: the amount box drew " + Snap(global));
+                var global = amounts.Buttons(Vector2.Zero);
+                if (TakeButton(global) != "TAKE 10" || !global.ContainsKey("HALF"))
+                    return Say("    FLOOR: the amount box drew " + TakeButton(global));
                 // One wheel step down takes 10 to 9. HALF then halves 9 to 5 under the box's own
                 // rounding, which the check expects as TAKE 5.
                 guard.Wheel(-1f);
-                global = Drawn(room, game, Vector2.Zero);
-                if (Snap(global) != "TAKE 9") return Say("    the wheel over the amount box: it reads " + Snap(global) + " (want TAKE 9)");
+                global = amounts.Buttons(Vector2.Zero);
+                if (TakeButton(global) != "TAKE 9") return Say("    the wheel over the amount box: it reads " + TakeButton(global) + " (want TAKE 9)");
                 guard.Press(MouseButton.Left, global["HALF"]);
-                var after = Snap(Drawn(room, game, Vector2.Zero));
+                var after = TakeButton(amounts.Buttons(Vector2.Zero));
                 if (after != "TAKE 5") return Say("    a press on HALF did not click the box's own widgets: it reads " + after + " (want TAKE 5)");
                 // The press was taken by the box, so the box must also swallow its release. A
                 // release that reached the screen would end a drag the screen never began.
@@ -179,12 +180,13 @@ internal static partial class HomesteadSelfTest
                 var screen = room.Screen;
                 var game = new QuestionGame(room.Widgets, screen);
                 var guard = game.Guard;
+                var drawn = new DrawButtons { room = room, game = game };
 
                 // Over the land edit: a press at the button of each drawn panel is answered once and puts no piece down,
                 // and Escape reaches none of the edit's keys under the offer and does not answer it.
-                var panels = new (string Name, string Draw, string Label)[] { ("the group invitation", nameof(OnlineGame.DrawGroupInvite), "JOIN"),
-                    ("the invitation to a quest", nameof(OnlineGame.DrawQuestInvite), "JOIN"),
-                    ("the dungeon prompt", nameof(OnlineGame.DrawDungeonCards), "JOIN") };
+                var panels = new (string Name, string Draw, string Label)[] { ("the group invitation", "DrawGroupInvite", "JOIN"),
+                    ("the invitation to a quest", "DrawQuestInvite", "JOIN"),
+                    ("the dungeon prompt", "DrawDungeonCards", "JOIN") };
                 for (int n = 0; n < panels.Length; n++)
                 {
                     var (name, draw, label) = panels[n];
@@ -193,10 +195,10 @@ internal static partial class HomesteadSelfTest
                     // answer sent is recorded, so answers given and answers not given can be
                     // counted.
                     using var session = QuestionSession(n, seconds: 60, answers);
-                    game.Show(nameof(CallbackScreen.Homestead));
-                    game.GoOnline(session, questionPossible: true);
+                    game.Show("Homestead");
+                    game.GoOnline(session, started: true);
                     screen.ChooseForChecks("pp_chair");
-                    if (!DrawPanel(room, game, draw, null).TryGetValue(label, out var button)) return Say($"    FLOOR: {name} drew no {label} over the land edit");
+                    if (!drawn.Buttons(draw, null).TryGetValue(label, out var button)) return Say($"    FLOOR: {name} drew no {label} over the land edit");
                     // Settle the camera until the button's point lies on the second cell of the land.
                     var view = screen.EditViewForChecks; var patch = screen.EditPatchForChecks;
                     var (cellX, cellZ) = room.World(edit.Cells[1]);
@@ -213,16 +215,17 @@ internal static partial class HomesteadSelfTest
                     }
                     room.Frame(null, 0.016f);
                     var hands = LandHands(room, guard);
+                    var clicker = new Clicker { draw = draw, hands = hands };
 
                     // With no offer up a press at that point puts the control's piece down.
-                    game.GoOnline(null, questionPossible: true);
-                    PressAt(room, game, draw, hands, button);
+                    game.GoOnline(null, started: true);
+                    drawn.Click(button, ref clicker);
                     if (screen.WorkForChecks.Props.Count != 1) return Say($"    FLOOR: with no offer up a press at the {label} point put {screen.WorkForChecks.Props.Count} piece(s) down (the point is not a free cell of the land)");
                     screen.OnKeyDown(Key.Z, true, false);
                     if (screen.WorkForChecks.Props.Count != 0) return Say("    FLOOR: Ctrl-Z did not take the control's piece back");
 
-                    game.GoOnline(session, questionPossible: true);
-                    DrawPanel(room, game, draw, button);
+                    game.GoOnline(session, started: true);
+                    drawn.Buttons(draw, button);
                     // Undo depth and zoom are taken before the stray input. Any change after it
                     // means input leaked through to the land.
                     var depth = screen.UndoDepthForChecks;
@@ -241,7 +244,7 @@ internal static partial class HomesteadSelfTest
 
                     // The same point now sits under the button. The press must answer exactly once
                     // and must leave no piece, no undo step and no held press.
-                    PressAt(room, game, draw, hands, button);
+                    drawn.Click(button, ref clicker);
                     var found = new List<string>();
                     if (answers.Count != 1)
                         found.Add($"the press on {label} answered it {answers.Count} times");
@@ -256,7 +259,7 @@ internal static partial class HomesteadSelfTest
                         return Say($"    {name}: answered, and the guard is still up (every press of the land would be swallowed for nothing)");
                     // With no box up, the press places a piece again, and the tool stays on Place
                     // as it was. The undo after it keeps the land empty for the next panel.
-                    PressAt(room, game, draw, hands, button); // and over again, with no box: the control puts its piece down again
+                    drawn.Click(button, ref clicker); // and over again, with no box: the control puts its piece down again
                     if (screen.WorkForChecks.Props.Count != 1 || screen.ToolForChecks != EditTool.Prop)
                         return Say($"    {name}: after the offer was over a press put {screen.WorkForChecks.Props.Count} piece(s) down (want 1), tool {screen.ToolForChecks}");
                     screen.OnKeyDown(Key.Z, true, false);
@@ -265,7 +268,7 @@ internal static partial class HomesteadSelfTest
                 for (int n = 0; n < panels.Length; n++)
                 {
                     var (name, draw, label) = panels[n];
-                    foreach (var onScreen in new[] { nameof(CallbackScreen.Inventory), nameof(CallbackScreen.Homestead), nameof(CallbackScreen.BuildingForge) })
+                    foreach (var onScreen in new[] { "Inventory", "Homestead", "BuildingForge" })
                     {
                         game.Show(onScreen);
                         using var open = QuestionSession(n, seconds: 60, null);
@@ -275,7 +278,7 @@ internal static partial class HomesteadSelfTest
                         foreach (var (state, live, inPlay, seen) in new[] { ("open", open, true, true), ("run out", ended, true, false), ("open, the world not in play", open, false, false), ("with no session", (OnlineSession?)null, true, false) })
                         {
                             game.GoOnline(live, inPlay);
-                            var drew = DrawPanel(room, game, draw, null).ContainsKey(label);
+                            var drew = drawn.Buttons(draw, null).ContainsKey(label);
                             var asked = game.Up;
                             if (drew != seen) return Say($"    FLOOR: {name} ({state}) over {onScreen}: the panel was {(drew ? "drawn" : "not drawn")} (want {(seen ? "drawn" : "not drawn")})");
                             // The guard and the draw are compared in both directions. Up without a
@@ -284,11 +287,11 @@ internal static partial class HomesteadSelfTest
                         }
                     }
                     // and not over the card on the world, which answers Y and N - a box up there would steal them
-                    game.Show(nameof(CallbackScreen.None));
+                    game.Show("None");
                     using (var live = QuestionSession(n, seconds: 60, null))
                     {
-                        game.GoOnline(live, questionPossible: true);
-                        if (DrawPanel(room, game, draw, null).ContainsKey(label)) return Say($"    FLOOR: {name} on the world (nothing up) drew its panel and not a card");
+                        game.GoOnline(live, started: true);
+                        if (drawn.Buttons(draw, null).ContainsKey(label)) return Say($"    FLOOR: {name} on the world (nothing up) drew its panel and not a card");
                         if (game.Up) return Say($"    {name} on the world (nothing up) is a card that takes no click, and the guard is up for it - every press, key and swing of the world would be swallowed");
                     }
                 }

@@ -246,7 +246,7 @@ internal static partial class HomesteadSelfTest
             IWildKeepOut road = new WildKeepOut(
                 KeepOutShape.Stroke([new Vector2(roadX + 0.5f, roadZ - 300f), new Vector2(roadX + 0.5f, roadZ + 300f)], RoadFeature.HalfWidth),
                 75, OffenderKind.Road, "A ROAD");
-            var room2 = OpenEditRoom(4, wildOffenders: _ => [road], rig: rig);
+            var room2 = OpenEditRoom(4, strokes: _ => [road], rig: rig);
             room2.Screen.ChooseForChecks("pp_chair");
             room2.Hover(rig.Cells[0]);
             room2.Frame();
@@ -530,4 +530,13 @@ internal static partial class HomesteadSelfTest
             return Math.Abs(view.Yaw - yaw) < 1e-3 && Math.Abs(view.Zoom - zoom) < 1e-3 ? true
                 : Say($"    RESET VIEW left yaw {view.Yaw:0.00} (was {yaw:0.00}), zoom {view.Zoom:0.00} (was {zoom:0.00})");
         }));
+
+    /// <summary>A tap on the view button of the edit's rail named: RESET VIEW stands in its first
+    /// slot, TO THE DESK in its second.</summary>
+    private static void TapUnder(EditRoom room, string button) => PressAt(room, RailSlotPoint(button switch
+    {
+        "EditReset" => 0,
+        "EditToDesk" => 1,
+        _ => throw new ArgumentException($"the rail has no view button {button}", nameof(button)),
+    }));
 }

@@ -244,8 +244,8 @@ internal static partial class HomesteadSelfTest
                 // road. It must raise TooBig without stopping the small road from being read: two
                 // ends, one of them near (0, 0).
                 RunSet huge = HomesteadRoads.SetOf(HomesteadRoads.Stroke((5500, 500), (8500, 3500), 1));
-                RoadAdvice literal = HomesteadRoadAdvice.Advise(RunSet.Union(huge,
-                    AdviceRoad(3, new (int, int)[] { (0, 0), (60, 0) })), AdviceNoAnchor);
+                RoadAdvice literal = HomesteadRoadAdvice.Advise(RunSet.Union([huge,
+                    AdviceRoad(3, new (int, int)[] { (0, 0), (60, 0) })]), AdviceNoAnchor);
                 return literal.TooBig && literal.DeadEnds.Count == 2
                        && AdviceNear(literal.DeadEnds, (0, 0), 5)
                     ? true
@@ -480,5 +480,58 @@ internal static partial class HomesteadSelfTest
             })
         ;
         return failures;
+    }
+
+    /// <summary>A quarter turn at the given radius: forty cells east, the arc round to the south,
+    /// and forty cells south, as points for <see cref="AdviceRoad"/>.</summary>
+    private static (int X, int Z)[] AdviceArc(double radius) =>
+        new[] { (0, 0) }.Concat(AdviceArc(40, radius, radius, 270, 360))
+            .Append(((int)Math.Round(40 + radius), (int)Math.Round(radius) + 40)).ToArray();
+
+    /// <summary>How many bends the reader finds in a road of the lane's width that runs forty cells
+    /// east and then forty more turned by the given angle.</summary>
+    private static int AdviceSweepDegrees(double degrees)
+    {
+        double turn = degrees * Math.PI / 180;
+        (int X, int Z) end = ((int)Math.Round(40 + 40 * Math.Cos(turn)), (int)Math.Round(40 * Math.Sin(turn)));
+        return HomesteadRoadAdvice.Advise(AdviceRoad(3, (0, 0), (40, 0), end), AdviceNoAnchor).Bends.Count;
+    }
+
+    /// <summary>Whether a column, taken back by the 500 <see cref="AdviceRoad"/> adds, lies within
+    /// the reach of an anchor at the given cell (a chessboard distance, as the placement's own).</summary>
+    private static bool AdviceOn((int X, int Z) at, int reach, int x, int z) =>
+        Math.Max(Math.Abs(x - 500 - at.X), Math.Abs(z - 500 - at.Z)) <= reach;
+
+    /// <summary>A plan with one road of the lane's width along z = 30, from x = 30 to x = 100, clear
+    /// of the desk and of every edge, changed by <paramref name="edit"/>.</summary>
+    private static HomesteadPlan AdvicePlan(Action<HomesteadPlan> edit)
+    {
+        HomesteadPlan plan = new HomesteadPlan
+        {
+            Roads = HomesteadRoads.Canonical(HomesteadRoads.Stroke((30, 30), (100, 30), 3)),
+        };
+        edit(plan);
+        return plan;
+    }
+
+    /// <summary>The advice on a plan, read the way the screen reads it: through the plan's index.</summary>
+    private static RoadAdvice RoadAdvice(PlacementContext ctx, HomesteadPlan plan) =>
+        HomesteadPlacement.RoadAdviceFor(HomesteadPlacement.IndexOf(ctx, plan), plan);
+
+    /// <summary>The dead ends of a plan with the pp_hall standing at (150, 50) and a road of the
+    /// lane's width running east towards it along z = 50, its last cell the given number of cells
+    /// short of the hall's footprint.</summary>
+    private static int DeadEndsShortOfHall(PlacementContext ctx, int cells)
+    {
+        PlacedBuilding hall = new PlacedBuilding { Plan = "pp_hall", X = 150, Z = 50 };
+        RectI feet = HomesteadPlacement.FootprintOf(ctx, hall)!.Value;
+        // The brush of three reaches one cell past the point it is drawn to.
+        int end = feet.MinX - ctx.Record.FounderX - cells - 1;
+        HomesteadPlan plan = new HomesteadPlan
+        {
+            Buildings = { hall },
+            Roads = HomesteadRoads.Canonical(HomesteadRoads.Stroke((end - 50, 50), (end, 50), 3)),
+        };
+        return RoadAdvice(ctx, plan).DeadEnds.Count;
     }
 }

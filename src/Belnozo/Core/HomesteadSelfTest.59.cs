@@ -485,4 +485,64 @@ internal static partial class HomesteadSelfTest
             var stale = b.Arrange(drawn, b.Record.Revision - 1);
             return !stale.Ok && stale.Line == "YOUR LAND CHANGED - OPEN IT AGAIN" || Say($"    a stale road: '{stale.Line}'");
         });
+
+    /// <summary>The door's words for one road run - row <paramref name="z"/>,
+    /// <paramref name="len"/> cells from column <paramref name="x0"/>, founder-relative -
+    /// over <paramref name="plan"/>'s houses (none when it is null), or null when it stands.</summary>
+    private static string? Rule(PlacementContext context, int z, int x0, int len, HomesteadPlan? plan) =>
+        HomesteadPlacement.RoadRunWords(HomesteadPlacement.IndexOf(context, plan ?? new HomesteadPlan()), new CellRun(z, x0, len));
+
+    /// <summary>The world x of a founder-relative column of the test holm (<see cref="EditRec"/>'s founder is 4000).</summary>
+    private static int ColumnX(int column) => 4000 + column;
+
+    /// <summary>Whether a set's cells are one piece: a cell joins the eight
+    /// around it, so a diagonal that touches only at corners is whole.</summary>
+    private static bool RoadsOnePiece(RunSet set)
+    {
+        var runs = set.Runs.ToList();
+        var byRow = new Dictionary<int, List<int>>();
+        for (int i = 0; i < runs.Count; i++)
+        {
+            if (!byRow.TryGetValue(runs[i].Z, out var row)) { byRow[runs[i].Z] = row = []; }
+            row.Add(i);
+        }
+        // Flood from the first run through the rows above and below; a run reaches
+        // another when their columns overlap or meet at a corner.
+        var reached = new bool[runs.Count];
+        var open = new Stack<int>();
+        if (runs.Count > 0) { reached[0] = true; open.Push(0); }
+        int count = open.Count;
+        while (open.Count > 0)
+        {
+            var run = runs[open.Pop()];
+            foreach (int dz in new[] { -1, 1 })
+            {
+                if (!byRow.TryGetValue(run.Z + dz, out var row)) { continue; }
+                foreach (int j in row)
+                {
+                    var next = runs[j];
+                    if (reached[j] || (long)next.X0 > (long)run.X0 + run.Len || (long)run.X0 > (long)next.X0 + next.Len) { continue; }
+                    reached[j] = true;
+                    count++;
+                    open.Push(j);
+                }
+            }
+        }
+        return count == runs.Count;
+    }
+
+    /// <summary>The road of the fuzz: a public road bent across the second square, east of
+    /// the house, so its pad refuses a band of both rows and columns.</summary>
+    private static IWildKeepOut FuzzKeepOut() =>
+        new WildKeepOut(KeepOutShape.Stroke([new Vector2(4180f, -2050f), new Vector2(4220f, -1900f), new Vector2(4300f, -1750f)], RoadFeature.HalfWidth), 75, OffenderKind.Road, "A ROAD");
+
+    /// <summary>A plan whose roads are <paramref name="runs"/> rows of <paramref name="length"/>
+    /// cells, from the founder's corner down.</summary>
+    private static HomesteadPlan Square(int runs, int length) =>
+        new() { Roads = Enumerable.Range(0, runs).Select(z => new CellRun(z, 0, length)).ToList() };
+
+    /// <summary>The runs of a square of road <paramref name="half"/> cells to every side of a
+    /// founder-relative cell.</summary>
+    private static List<CellRun> RoadsSquare(int x, int z, int half) =>
+        Enumerable.Range(z - half, 2 * half + 1).Select(row => new CellRun(row, x - half, 2 * half + 1)).ToList();
 }

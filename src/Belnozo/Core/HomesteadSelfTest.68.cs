@@ -191,7 +191,7 @@ internal static partial class HomesteadSelfTest
             var push = WildBook.EdgeMargin;
 
             var window = new RectI((int)rEdge - 1500, -800, (int)rEdge + 600, 800);
-            var scene = Pure([], window: window, edge: warp);
+            var scene = Pure([], window: window, rings: warp);
             // This is the largest x whose far corner, pushed out by the margin, still lies within
             // rEdge. The square spans z from -100 to 100, so that corner sits at |z| = 100 + push.
             int inside = (int)Math.Floor(Math.Sqrt(rEdge * rEdge - Math.Pow(100 + push, 2)) - push);
@@ -241,7 +241,7 @@ internal static partial class HomesteadSelfTest
                 // walk from rEdge - 700 to rEdge + 100, plus the square and its pad.
                 var (cellX, cellZ) = ((int)Math.Round(dirX * rEdge), (int)Math.Round(dirZ * rEdge));
                 var window = new RectI(cellX - 1500, cellZ - 1500, cellX + 1500, cellZ + 1500);
-                var scene = Pure([], window: window, edge: warp);
+                var scene = Pure([], window: window, rings: warp);
 
                 var crossed = 0;
                 var settled = 0;
@@ -414,5 +414,18 @@ internal static partial class HomesteadSelfTest
         });
         // Zero means every case in this group passed.
         return failed;
+    }
+
+    /// <summary>
+    /// Whether any of the square's four corners, each pushed out by the margin away from the square,
+    /// lies past the rim of the rings: worked from the edge radius alone, not through the scene.
+    /// </summary>
+    private static bool CornersBeyondEdge(RingsSnapshot rings, double push, double span, SquareKey at)
+    {
+        double radius = rings.EdgeRadiusVoxels;
+        foreach (double x in new[] { at.MinX - push, at.MinX + span + push })
+        foreach (double z in new[] { at.MinZ - push, at.MinZ + span + push })
+            if (x * x + z * z > radius * radius) return true;
+        return false;
     }
 }

@@ -2,7 +2,6 @@ using Belnozo.Core;
 using Belnozo.World;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
-using Claims = Belnozo.World.Homesteads.HomesteadClaims;
 
 namespace Belnozo.Core;
 
@@ -139,143 +138,117 @@ internal static partial class HomesteadSelfTest
         if (nearest is not { } site) return Check("a village stands within four cells of the origin on the fixture seed", () => false);
         var name = site.Name.ToUpperInvariant();
         var keepOut = WildProviders.KeepOutOf(site);
+        var border = WildProviders.VillageBorder(site, VillageBorderMode.CliffFoot);
 
         failures += Check("A VILLAGE'S BORDER IS ITS CLIFF FOOT, bearing by bearing: a 128-vertex polygon, every vertex as far from the well as VillageGroundFeature.CliffFootToward says; the other dial is the disc of the worst layout (KeepOut less two road cross-sections)", () =>
         {
-            // Only a generator that exposes settlement forces can give the layout that the polygon
-            // is compared against.
-            var forceGround = terrain as ISettlementForceGround ?? throw new InvalidOperationException("the golden terrain carries its forces");
-            var layout = forceGround.SettlementFormAt(site.X, site.Z);
-            var polygon = new KeepOutShape.Polygon(keepOut.Shape);
-            var errors = PolygonVertexErrors(polygon, layout, worst: out var drift);
-            // The disc radius is one road cross-section pair smaller per layout step than the
-            // worst case, and the worst drift of a vertex from the cliff foot must stay near 1.78.
-            return polygon.Vertices.Length == VillageGroundFeature.CliffFootVertices && errors == 0 && keepOut.Radius
-                   == (HomesteadRules.WorstCaseVillageRadius(site.Population) - 1) * RoadFeature.StampRadius * 2 && Math.Abs(drift - 1.78d) < 0.01d || Say($"    {polygon.Vertices.Length} vertices, {errors} off, worst drift {drift:F3}, disc {keepOut.Radius} wanted {HomesteadRules.WorstCaseVillageRadius(site.Population) * RoadFeature.StampRadius * 2}");
+            // Each vertex is measured from the well on its own bearing: its distance must be the
+            // cliff foot the ground gives toward it, and the bearings must step evenly round from
+            // due east. The worst drift of a vertex from the foot is reported.
+            var errors = 0;
+            var drift = 0d;
+            for (var index = 0; index < border.Points.Count; index++)
+            {
+                float dx = border.Points[index].X - site.X, dz = border.Points[index].Y - site.Z;
+                var off = Math.Abs(Math.Sqrt((double)dx * dx + (double)dz * dz) - VillageGroundFeature.CliffFootToward(site, dx, dz));
+                var bearing = Math.Atan2(dz, dx);
+                var turn = Math.Abs(Math.IEEERemainder(bearing - index * 2 * Math.PI / border.Points.Count, 2 * Math.PI));
+                drift = Math.Max(drift, off);
+                if (off > 0.05d || turn > 1e-3d) errors++;
+            }
+            // The worst-layout disc is centred on the well and never falls inside the site's own
+            // radius.
+            var disc = WildProviders.VillageBorder(site, VillageBorderMode.WorstLayout);
+            var radius = Math.Max(site.Radius, keepOut - VillageFootprint.KeepOutMargin);
+            return border.Type == KeepOutKind.Polygon && border.Points.Count == WildProviders.PolygonVertices && border.Points.Count == 128 && errors == 0
+                   && disc.Type == KeepOutKind.Disc && disc.CentreX == site.X && disc.CentreZ == site.Z && Math.Abs(disc.Radius - radius) < 1e-4d
+                   || Say($"    {border.Type} of {border.Points.Count} vertices, {errors} off, worst drift {drift:F3}, disc {disc.Type} {disc.Radius:F2} wanted {radius:F2}");
         });
 
         var window = new RectI(site.X - 900, site.Z - 900, site.X + 900, site.Z + 900);
         // A 1800-wide window around the well, wide enough for the polygon and the hundred-block
         // margin past it.
         var scene = WildScene.Build(terrain, window, (IReadOnlyList<IWildSource>?)null, rules, 0L);
-        var polygonShape = scene.KeepOuts.Where(each => each.Shape is KeepOutShape.Polygon).Select(each => each.Shape).FirstOrDefault();
+        var polygonShape = scene.KeepOuts.Where(each => each.Shape.Type == KeepOutKind.Polygon && each.Label == name).Select(each => each.Shape).FirstOrDefault();
 
         failures += Check("THE CLIFF FOOT KEEPS A HUNDRED: east of the village's furthest-east vertex a square a hundred out clears the polygon, one a step (8) nearer is named by the village - 'TOO NEAR <NAME> - n BLOCKS, NEEDS 100' - and is its polygon", () =>
         {
-            var vertices = new KeepOutShape.Polygon(keepOut.Shape).Vertices;
-            var eastmost = vertices.MaxBy(vertex => vertex.X)!;
-            // Snapping the eastmost vertex up to the grid before adding the clearance puts the
-            // clear square at least a full hundred blocks past the foot.
-            var clear = new SquareKey(SnapUp8(eastmost.X) + FeatureConstants.KeepOutClearanceVoxels, site.Z);
-            // One square (8) nearer, so the distance reported is short by exactly 8.
-            var beside = new SquareKey(clear.X - VoxelCell.SquareSize, site.Z);
-            var verdict = MeritSelfTest.MeritOf(MeritSelfTest.SceneAt(new RectI(site.X - 176, site.Z - 24, site.X + 464, site.Z + 24), new[] { site }, WildBook, UnusedGenerator()), clear, Claims.It, (_, _) => true);
-            var nearer = beside.Nearest;
-            var rim = WildScene.FromShapes(new RectI(beside.X - 200, beside.Z, clear.X + 200, beside.Z),
-                System.Linq.Enumerable.Concat<IWildKeepOut>(new[] { keepOut with { Shape = new KeepOutShape.Polygon(keepOut.Shape) } }, WildScene.HomesteadKeepOuts(Array.Empty<IWildMerit>(), WildBook)).ToArray(),
-                WildBook, null, UnusedGenerator(), Array.Empty<IWildSource>());
-            // Every square from beside out to clear in steps of 8 along the village's Z row. All
-            // of them must lie inside the border test, using a half-square tolerance, and still
-            // score positively in the rim scene.
-            var squares = new[] { beside }.Concat(Enumerable.Range(0, (clear.X - beside.X) / VoxelCell.SquareSize).Select(step => new SquareKey(clear.X - step * VoxelCell.SquareSize, site.Z))).ToArray();
-            return !verdict.DoesFit && nearer is { Kind: OffenderKind.Homestead, Name: var n, Metres: 8, Target: var t } && n == name && t == VillageRules.ClearanceBlocks * VoxelCell.SquareSize && t == HomesteadRules.VillageKeepOutWidth
-                   && rim.KeepOuts.Any(each => each.Offender(beside) is { Kind: OffenderKind.Homestead } again && again == keepOut.Offender(beside))
-                   && squares.All(each => HomesteadClaims.WithinVillageBorder(each, site.X, site.Z, VillageRules.ClearanceBlocks * VoxelCell.SquareSize - VoxelCell.SquareSize / 2)) && squares.Min(each => MeritSelfTest.MeritOf(rim, each, Claims.It, (_, _) => true)) > 0 || Say($"    beside '{Describe(verdict)}' nearer '{Describe(nearer)}' rim window {squares.Min(each => MeritSelfTest.MeritOf(rim, each, Claims.It, (_, _) => true))}");
+            if (polygonShape is null) return Say($"    the scene holds no polygon named {name}");
+            var eastmost = polygonShape.Points.MaxBy(vertex => vertex.X);
+            // The squares straddle the vertex's row, so the vertex is the polygon's nearest point
+            // to them. Snapping the vertex up to the grid before adding the margin puts the clear
+            // square at least a full hundred blocks past the foot.
+            var row = SnapDown8(eastmost.Y) - rules.Span / 2;
+            var clear = new SquareKey(SnapUp8(eastmost.X) + rules.VillageMarginVoxels, row);
+            // One square step (8) nearer, so the gap falls short of the hundred by less than a step.
+            var beside = new SquareKey(clear.MinX - rules.Snap, row);
+            var verdict = scene.Check(clear);
+            var nearer = scene.Check(beside).Offenders.FirstOrDefault(each => each.Shape == polygonShape);
+            var gap = SquareGeometry.Reported(beside.MinX - (double)eastmost.X);
+            return polygonShape.Points.SequenceEqual(border.Points) && !verdict.Offenders.Any(each => each.Shape == polygonShape)
+                   && nearer is { Kind: OffenderKind.Village, Needed: 100 } && nearer.Label == name && nearer.Gap == gap && nearer.Words == $"TOO NEAR {name} - {gap} BLOCKS, NEEDS 100"
+                   || Say($"    clear '{Describe(verdict)}' beside '{nearer?.Words ?? "nothing"}', wanted a gap of {gap}");
         });
 
         failures += Check("THE BALLOON STATION is a disc of 8 round the pilot's spot, a hundred off like the village", () =>
         {
-            var station = FeatureConstants.DefaultBalloonStation;
-            var verdict = MeritSelfTest.MeritOf(MeritSelfTest.SceneAt(WindowFor(station.X >> VoxelCell.SquareBits, station.Z >> VoxelCell.SquareBits, 20, edge: 2), new[] { new SquareKey(station.X - FeatureConstants.KeepOutClearanceVoxels, station.Z) }, WildBook, UnusedGenerator()), new SquareKey(station.X - FeatureConstants.KeepOutClearanceVoxels, station.Z), Claims.It, (_, _) => true);
-            return !verdict.DoesFit && verdict.Nearest is { Kind: OffenderKind.BalloonStation, Metres: 8 } || Say($"    station '{Describe(verdict)}'");
+            var station = Belnozo.Entities.TravelKeeper.StationAt(terrain, site);
+            var disc = scene.KeepOuts.FirstOrDefault(each => each.Label == name && each.Shape.Type == KeepOutKind.Disc);
+            if (disc is null) return Say($"    the scene holds no station named {name}");
+            // The squares lie west of the station on its row, alone with its disc: the far one
+            // ends a hundred past the rim and clears it, the near one a step (8) nearer is named.
+            var lone = Pure([disc], window: new RectI((int)station.X - 1000, (int)station.Z - 1000, (int)station.X + 1000, (int)station.Z + 1000));
+            var row = SnapDown8(station.Z) - rules.Span / 2;
+            var far = new SquareKey(SnapDown8(station.X - WildProviders.StationRadius - rules.VillageMarginVoxels) - rules.Span, row);
+            var near = new SquareKey(far.MinX + rules.Snap, row);
+            var verdict = lone.Check(near);
+            var gap = SquareGeometry.Reported(station.X - (double)(near.MinX + rules.Span) - WildProviders.StationRadius);
+            return disc is { Kind: OffenderKind.Village, Margin: 100 } && disc.Shape.CentreX == station.X && disc.Shape.CentreZ == station.Z && disc.Shape.Radius == WildProviders.StationRadius
+                   && lone.Check(far).Ok && verdict.Nearest is { Kind: OffenderKind.Village, Needed: 100 } named && named.Label == name && named.Gap == gap
+                   || Say($"    station at ({station.X:F1}, {station.Z:F1}) radius {disc.Shape.Radius}: near '{Describe(verdict)}', far '{Describe(lone.Check(far))}'");
         });
 
         failures += Check("THE VILLAGE'S WORKS PAST ITS FOOT keep a hundred too: a board standing between the cliff foot and the keep-out is the village's (its name, a rectangle); the village's own plaza and ground are the polygon's and add nothing; a plaza that belongs to no village is DEFAULT DENY", () =>
         {
-            var vertices = new KeepOutShape.Polygon(keepOut.Shape).Vertices;
-            var eastmost = vertices.MaxBy(vertex => vertex.X)!;
-            return System.Linq.Enumerable.Range(0, vertices.Length).All(index =>
-            {
-                var vertex = vertices[index];
-                var eastward = vertex.X == eastmost.X;
-                var eightSquares = index < 8;
-                var straightCrossStretch = index == 0;
-                var footprint = (eastward, eightSquares, straightCrossStretch) switch
-                {
-                    (true, true, _) => HomesteadRules.EightSquareFootprintWidth,
-                    (true, _, true) => HomesteadRules.StraightCrossSectionFootprintWidth,
-                    (true, _, _) => HomesteadRules.CrossSectionFootprintWidth,
-                    _ when vertex.X > 0 != vertex.Z > 0 => 4,
-                    _ => 7,
-                };
-                // East vertices test a magistrate's office footprint. The others use a standard
-                // expansion placed west and south of the well.
-                var island = eastward ? new BuildingIsland(new SquareKey(0, -1), MagistratesOffice.Footprint) : new BuildingIsland(new SquareKey((site.X - 7 * HomesteadRules.FootprintWidth) >> VoxelCell.SquareBits, (site.Z - 2 * HomesteadRules.FootprintWidth) >> VoxelCell.SquareBits), BuildingExpansion.Standard);
-                var townHall = eastward ? new WorldFeature(site with { Kind = FeatureConstants.WellKind, Layout = 0, X = site.X - 5 * VoxelCell.SquareSize, Z = site.Z }, null, 0, null, FeatureConstants.MagistratesOfficeKind, FootprintLandingsOf(island)) : new WorldFeature(site, null, 0, null, FeatureConstants.TownHallKind, FootprintLandingsOf(island));
-                var extra = eastward switch
-                {
-                    true when eightSquares => new[] { WildScene.WorksOf(new WorldFeature(site, null, 0))[3] },
-                    true when straightCrossStretch => WildScene.WorksOf(new WorldFeature(new SettlementSite(vertex.X / 32, vertex.Z / 32, 1), null, 0)),
-                    true => new[] { townHall },
-                    false => WildScene.WorksOf(new WorldFeature(new SettlementSite(vertex.X / 32, vertex.Z / 32, 1), null, 0)),
-                };
-                // The first eight vertices carry a shaft on the eight-square footprint. The choice
-                // of layout 1 or 2 is taken modulo the site's layout count, so it stays in range.
-                var over = eightSquares ? new[] { new WorldFeature(site, null, (eastward ? 1 : 2) % site.Layouts, null, FeatureConstants.ShaftKind, FootprintLandingsOf(new BuildingIsland(new SquareKey(site.X >> VoxelCell.SquareBits, site.Z >> VoxelCell.SquareBits), HomesteadRules.EightSquareFootprint))) }
-                              : straightCrossStretch ? WildScene.HistoryFeatures(site, new[] { new WorldFeature(site, null, 0) })
-                              : (eastward ? new[] { new WorldFeature(site, null, 2, null, FeatureConstants.ShaftKind, FootprintLandingsOf(new BuildingIsland(new SquareKey(vertex.X >> VoxelCell.SquareBits, (vertex.Z - 4 * HomesteadRules.FootprintWidth) >> VoxelCell.SquareBits), HomesteadRules.CrossSectionFootprint))) }
-                              : vertex.X > 0 != vertex.Z > 0
-                                ? new[] { new WorldFeature(site, null, 0, null, FeatureConstants.TownHallKind, FootprintLandingsOf(new BuildingIsland(new SquareKey((site.X - (footprint + 2) * HomesteadRules.FootprintWidth) >> VoxelCell.SquareBits, (site.Z - 2 * HomesteadRules.FootprintWidth) >> VoxelCell.SquareBits), HomesteadRules.EightSquareFootprint))) }
-                                : WildScene.HistoryFeatures(site, new[] { new WorldFeature(site, null, 0), new WorldFeature(site with { Kind = FeatureConstants.WellKind, Layout = 0, X = 0, Z = 0 }, null, 0, null, FeatureConstants.TownHallKind) }));
-                var claims = HomesteadClaims.GroundOf(new[] { site }, System.Linq.Enumerable.Concat(over, extra));
-                // The window runs east only up to vertex.X - 1 and spans footprint widths in Z
-                // either side of the well row.
-                var world = WildScene.FromShapes(new RectI(vertex.X - footprint * HomesteadRules.FootprintWidth, site.Z - footprint * HomesteadRules.FootprintWidth, vertex.X - 1, site.Z + footprint * HomesteadRules.FootprintWidth - 1),
-                    System.Linq.Enumerable.Concat<IWildKeepOut>(new[] { keepOut with { Shape = new KeepOutShape.Polygon(keepOut.Shape) } }, WildScene.HomesteadKeepOuts(claims, WildBook)).ToArray(), WildBook, null, UnusedGenerator(), Array.Empty<IWildSource>(), announce: false);
-                if (eightSquares)
-                {
-                    var lower = MeritSelfTest.MeritOf(world, new SquareKey((vertex.X - 2 * HomesteadRules.FootprintWidth + 8) >> VoxelCell.SquareBits, (site.Z - HomesteadRules.FootprintWidth + 8) >> VoxelCell.SquareBits), Claims.It, (_, _) => true);
-                    var squares = Enumerable.Range(-4, 12).SelectMany(northSouth => Enumerable.Range(-2, 12).Select(eastWest => (northSouth, eastWest))).ToArray();
-                    var buildings = squares.Count(each => MeritSelfTest.MeritOf(world, new SquareKey((vertex.X - 4 * HomesteadRules.FootprintWidth + each.eastWest * HomesteadRules.FootprintWidth + 8) >> VoxelCell.SquareBits, (site.Z - 2 * HomesteadRules.FootprintWidth + each.northSouth * HomesteadRules.FootprintWidth + 8) >> VoxelCell.SquareBits), Claims.It, (_, _) => true) >= 0);
-                    // The square two footprints in scores -3, and exactly 12 of the 144 grid
-                    // squares score zero or more.
-                    return lower == -3 && buildings == 12;
-                }
-                if (straightCrossStretch)
-                {
-                    var offenders = Enumerable.Range(0, 5).Select(each => new SquareKey(vertex.X - 5 + each, site.Z)).Select(each => world.Check(each).Nearest?.Kind).ToArray();
-                    return offenders.All(each => each == OffenderKind.Homestead);
-                }
-                var court = (vertex.X - 4 * HomesteadRules.FootprintWidth + 8) >> VoxelCell.SquareBits;
-                // The span from the court row down to the nearest claim-radius boundary below it,
-                // counted in squares. The mask rounds down only because MinimumHouseClaimRadius is
-                // a power of two.
-                var width = (vertex.Z - 3 * HomesteadRules.FootprintWidth + 8 - ((vertex.Z - 2 * HomesteadRules.FootprintWidth + 8) & ~(HomesteadRules.MinimumHouseClaimRadius - 1))) / VoxelCell.SquareSize;
-                var near = Enumerable.Range(0, width).Select(each => new SquareKey(court, ((vertex.Z - 2 * HomesteadRules.FootprintWidth + 8) & ~(HomesteadRules.MinimumHouseClaimRadius - 1)) + each * VoxelCell.SquareSize)).Min(each => MeritSelfTest.MeritOf(world, each, Claims.It, (_, _) => true));
-                return width == HomesteadRules.CrossSectionFootprintWidth / VoxelCell.SquareSize && near < 0;
-            }) || Say("    a vertex's works diverge");
+            // The board stands due east, halfway from the cliff foot to the keep-out's rim: past
+            // the polygon, still in the village.
+            var foot = VillageGroundFeature.CliffFootToward(site, 1, 0);
+            var board = new TownBoardFeature(site.Name, site.X, site.Z, site.X + (int)((foot + keepOut) / 2), site.Z, site.GroundY);
+            var style = BuildStyle.ForBiome(site.Biome);
+            // The stray plaza's own site lies twenty thousand blocks off, in no village the list
+            // holds.
+            var stray = new PlazaFeature(site with { X = site.X + 20000, Z = site.Z + 20000 }, 20, style, terrain);
+            var works = new List<IWildKeepOut>();
+            WildProviders.Features(new WorldFeature[] { board, new PlazaFeature(site, 20, style, terrain), new VillageGroundFeature(site, terrain), stray }, new[] { site }, rules, works);
+            var own = works.Where(each => each.Label == name).ToArray();
+            var deny = works.Where(each => each.Kind == OffenderKind.Unknown).ToArray();
+            // East of the board on its row, alone with the village's keep-outs: the square a
+            // hundred off its column clears it, the one a step (8) nearer is the village's.
+            var row = SnapDown8(board.Z) - rules.Span / 2;
+            var clear = new SquareKey(SnapUp8(board.X + 1) + rules.VillageMarginVoxels, row);
+            var beside = new SquareKey(clear.MinX - rules.Snap, row);
+            var lone = Pure(own, window: new RectI(board.X - 1000, board.Z - 1000, board.X + 1000, board.Z + 1000));
+            var named = OffenderOf(lone.Check(beside), OffenderKind.Village);
+            return foot < keepOut && works.Count == 2 && own.Length == 1 && own[0] is { Kind: OffenderKind.Village, Margin: 100 } && own[0].Shape.Type == KeepOutKind.Rect
+                   && deny.Length == 1 && deny[0].Margin == rules.UnknownMarginVoxels && deny[0].Shape.Bounds == SquareBox.OfRect(stray.Bounds)
+                   && lone.Check(clear).Ok && named is { Needed: 100 } && named.Label == name && named.Gap == SquareGeometry.Reported(beside.MinX - (board.X + 1d))
+                   || Say($"    foot {foot:F1} keep-out {keepOut:F1}: {works.Count} keep-outs ({string.Join(", ", works.Select(each => $"{each.Kind} {each.Label}"))}), beside '{Describe(lone.Check(beside))}'");
         });
 
         failures += Check("THE OTHER DIAL: with the border set to the worst layout the village is a disc round its well and the polygon is gone", () =>
         {
-            // Layout 0 stands for the worst case, so the keep-out becomes a disc and not the
+            // WorstLayout stands for the worst case, so the keep-out becomes a disc and not the
             // polygon.
-            var worstSite = new SettlementSite(site.X / VoxelCell.SquareSize, site.Z / VoxelCell.SquareSize, 0, site.Name);
-            var worstKeepOut = WildProviders.KeepOutOf(worstSite);
-            // The probe square lies half a square inside the disc's rim, so it is named by the
-            // village at a distance of exactly one square.
-            var worst = MeritSelfTest.MeritOf(MeritSelfTest.SceneAt(WindowFor(worstSite.X >> VoxelCell.SquareBits, worstSite.Z >> VoxelCell.SquareBits, 20, edge: 2),
-                    new[] { new SquareKey((worstSite.X + worstKeepOut.Radius - VoxelCell.SquareSize / 2) >> VoxelCell.SquareBits, worstSite.Z >> VoxelCell.SquareBits) }, WildBook, UnusedGenerator()),
-                new SquareKey((worstSite.X + worstKeepOut.Radius - VoxelCell.SquareSize / 2) >> VoxelCell.SquareBits, worstSite.Z >> VoxelCell.SquareBits), Claims.It, (_, _) => true);
-            var cornerSite = new SettlementSite(HomesteadRules.FeatureSeed % 997 - 498, HomesteadRules.FeatureSeed % 991 - 495, 1);
-            var cornerScene = MeritSelfTest.SceneAt(new RectI(0, 0, HomesteadRules.CrossSectionFootprintWidth - 1, HomesteadRules.MinimumHouseClaimSpan - 1), new[] { cornerSite }, WildBook, UnusedGenerator());
-            var nearCorner = new SquareKey(0, 0);
-            var farCorner = new SquareKey(-HomesteadRules.CrossSectionFootprintWidth - VoxelCell.SquareSize, 0);
-            // Scores rise by one for each footprint step away from the corner village: -3 at the
-            // corner, -2 and -1 one and two steps out, and 1 one cross-section past it.
-            return !worst.DoesFit && worst.Nearest is { Kind: OffenderKind.Homestead, Name: var n, Metres: VoxelCell.SquareSize } && n == worstSite.Name.ToUpperInvariant()
-                   && System.Linq.Enumerable.Range(1, 2).All(step => System.Linq.Enumerable.Range(0, MeritSelfTest.DeadHousePaddedBlocks / VoxelCell.SquareSize).All(offset => MeritSelfTest.MeritOf(cornerScene, new SquareKey(-step * HomesteadRules.FootprintWidth, (cornerSite.Z + (MeritSelfTest.DeadHousePaddedBlocks / VoxelCell.SquareSize - 1 - offset) * VoxelCell.SquareSize) & ~(VoxelCell.SquareSize - 1)), Claims.It, (_, _) => true) == -(3 - step))) && MeritSelfTest.MeritOf(cornerScene, nearCorner, Claims.It, (_, _) => true) == -3
-                   && MeritSelfTest.MeritOf(cornerScene, farCorner, Claims.It, (_, _) => true) == 1 || Say($"    worst '{Describe(worst)}' nearCorner {MeritSelfTest.MeritOf(cornerScene, nearCorner, Claims.It, (_, _) => true)} farCorner {MeritSelfTest.MeritOf(cornerScene, farCorner, Claims.It, (_, _) => true)}");
+            var worstScene = WildScene.Build(terrain, window, (IReadOnlyList<IWildSource>?)null, rules with { VillageBorder = VillageBorderMode.WorstLayout }, 0L);
+            var radius = Math.Max(site.Radius, keepOut - VillageFootprint.KeepOutMargin);
+            var wells = worstScene.KeepOuts.Where(each => each.Label == name && each.Shape.Type == KeepOutKind.Disc && each.Shape.CentreX == site.X && each.Shape.CentreZ == site.Z).ToArray();
+            // The probe square's west edge lies half a step inside the disc's rim on the well's
+            // row, so the village names it at a gap of nothing.
+            var probe = new SquareKey(SnapDown8(site.X + radius - rules.Snap / 2), SnapDown8(site.Z) - rules.Span / 2);
+            var worst = worstScene.Check(probe).Offenders.FirstOrDefault(each => wells.Length == 1 && each.Shape == wells[0].Shape);
+            return wells.Length == 1 && Math.Abs(wells[0].Shape.Radius - radius) < 1e-4d && !worstScene.KeepOuts.Any(each => each.Label == name && each.Shape.Type == KeepOutKind.Polygon)
+                   && worst is { Kind: OffenderKind.Village, Gap: 0 } && worst.Label == name
+                   || Say($"    {wells.Length} discs round the well, radius wanted {radius:F2}; probe '{Describe(worstScene.Check(probe))}'");
         });
         return failures;
     }

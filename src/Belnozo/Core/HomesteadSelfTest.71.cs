@@ -212,7 +212,7 @@ internal static partial class HomesteadSelfTest
             var w = new TerrainGenerator(4242);
             w.PrepareRivers().Wait();
             var rail = new RectI(6000, -100, 6200, 100);
-            w.Features.Overlay([new RailFeature(rail, ownMargin: 1000)]);
+            w.Features.Overlay([new RailFeature(rail, margin: 1000)]);
             // The wide window holds the railway; the narrow one ends 500 short of it.
             var built_wide = WildScene.Build(w,
                 new RectI(rail.MinX - 1500, -1500, rail.MaxX + 1500, 1500), null, WildBook, 0);
@@ -266,9 +266,9 @@ internal static partial class HomesteadSelfTest
             var scene = WildScene.Build(w, new RectI(-1500, -1500, 1500, 1500), null, WildBook, 0);
             int roads = scene.KeepOuts.Count(k => k.Kind == Belnozo.World.Homesteads.OffenderKind.Road
                 && k.Shape.Points.Count == points.Length && k.Shape.Points[0] == points[0]);
-            // The place must come in as a circle whose bounds equal the camp feature's own bounds.
+            // The place must come in as the rectangle of the camp feature's own bounds.
             int places = scene.KeepOuts.Count(k => k.Kind == OffenderKind.Poi
-                && k.Shape.Type == KeepOutKind.Circle
+                && k.Shape.Type == KeepOutKind.Rect
                 && k.Shape.Bounds == SquareBox.OfRect(camp.Bounds));
             int strokes = scene.KeepOuts.Count(k => k.Kind == OffenderKind.Story
                 && k.Shape.Type == KeepOutKind.Stroke
@@ -281,7 +281,7 @@ internal static partial class HomesteadSelfTest
             return roads == 1 && places == 1 && strokes == 1
                    && near.Offenders.Any(o => o is { Kind: Belnozo.World.Homesteads.OffenderKind.Road,
                        Gap: 74, Shape.Points.Count: var paths } && paths == points.Length)
-                   && story.Offenders.Any(IsActiveStoryGap)
+                   && story.Offenders.Any(IsStoryOffender)
                 ? true : Say($"    roads {roads}, places {places}, strokes {strokes}; near '{Describe(near)}'; story '{Describe(story)}'");
         });
 

@@ -31,7 +31,7 @@ internal static partial class HomesteadSelfTest
             if (area is null) return Say("    FLOOR: the fixture camp planned no features");
             if (planned.Features.Layer("blackstake_hold").Count != 0)
                 return Say("    the camp is laid - this check is about the state where it is not");
-            WildScene scene = WildScene.Build(planned, window, [HomesteadStory.ForSave(new[] { camp })], rules, plan: 0);
+            WildScene scene = WildScene.Build(planned, window, [HomesteadStory.ForSave(new[] { camp })], rules, ledgerVersion: 0);
             // The first square past the camp's ground starts one voxel beyond MaxX. If MaxX is
             // 2699, onEdge is 2700 and the first probe sits at 2800, exactly the margin away.
             int onEdge = ground.MaxX + 1;
@@ -87,7 +87,7 @@ internal static partial class HomesteadSelfTest
             LandingRecord broken = record with { Rest = new[] { 1f, 2f } };
             RectI window = new(-3_800, 2_400, -2_200, 4_000);
             WildScene scene = WildScene.Build(planned, window,
-                [new HomesteadStory(null, record)], rules, plan: 0);
+                [new HomesteadStory(null, record)], rules, ledgerVersion: 0);
             // The beach edge is at -3000 + 120 = -2880 and the margin ends at -2780. Snapping up
             // keeps the square's west side at or past that line, so it must be clear.
             int east = SnapUp8(-2_780);
@@ -97,7 +97,7 @@ internal static partial class HomesteadSelfTest
             WildVerdict onTheBeach = scene.Check(new SquareKey(east - 8, SnapDown8(3_100)));
             // The measure again, with the one number missing: no story keep-out is laid at all.
             WildScene none = WildScene.Build(planned, window,
-                [new HomesteadStory(null, broken)], rules, plan: 0);
+                [new HomesteadStory(null, broken)], rules, ledgerVersion: 0);
             return OffenderOf(inside, OffenderKind.Story) is null &&
                    OffenderOf(onTheBeach, OffenderKind.Story) is { } off && off.Label == "THE LANDING BEACH" && off.Gap is >= 92 and <= 99 &&
                    none.KeepOuts.All(k => k.Kind != OffenderKind.Story)
@@ -136,7 +136,7 @@ internal static partial class HomesteadSelfTest
             // The two windows overlap only in part; squares outside either are skipped below, not
             // counted.
             var windowSecond = new RectI(site.X - 1_000, site.Z - 1_250, site.X + 1_700, site.Z + 1_100);
-            WildScene A = WildScene.Build(first, windowFirst, null, rules, plan: 0), B = WildScene.Build(second, windowSecond, null, rules, plan: 0);
+            WildScene A = WildScene.Build(first, windowFirst, null, rules, ledgerVersion: 0), B = WildScene.Build(second, windowSecond, null, rules, ledgerVersion: 0);
             int compared = 0, agreed = 0, refused = 0; var kindsMet = new HashSet<OffenderKind>();
             for (int x = site.X - 900; x <= site.X + 900; x += 56)
                 for (int z = site.Z - 900; z <= site.Z + 900; z += 56)
@@ -165,7 +165,7 @@ internal static partial class HomesteadSelfTest
         {
             SettlementSite site = NearestSite(first, 4)!.Value;
             RectI window = WildScene.WindowAround(site.X, site.Z, rules);
-            WildScene scene = WildScene.Build(first, window, null, rules, plan: 0), keyedAgain = WildScene.Build(first, window, null, rules, plan: 0);
+            WildScene scene = WildScene.Build(first, window, null, rules, ledgerVersion: 0), keyedAgain = WildScene.Build(first, window, null, rules, ledgerVersion: 0);
             var rng = new Random(77);
             var probes = new List<SquareKey>();
             while (probes.Count < 20_000)

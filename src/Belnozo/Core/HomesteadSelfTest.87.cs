@@ -25,13 +25,17 @@ internal static partial class HomesteadSelfTest
     {
         // The rig starts with three chairs, and the cottage plan is learned first because the
         // building tool can only place a known plan.
-        var rig = NewEditRig(props: 3);
+        var rig = NewEditRig(chairs: 3);
         rig.Host.Player.Learn("plan_cottage_small");
         var record = rig.Record;
-        var room = OpenRealRoom(rig, showGround: true);
+        var room = OpenRealRoom(rig);
         var screen = room.Screen;
         var cam = screen.RealCamera;
-        long fx = record.FounderX, fz = record.FounderZ;
+        int fx = record.FounderX, fz = record.FounderZ;
+        // The cells below are the founder's own, so each is moved onto the world before it is
+        // aimed at: a stroke is pressed, dragged and released through the screen's entry points.
+        Vector2 Fld(int x, int z) => room.At(fx + x, fz + z);
+        void Stroke((int X, int Z)[] cells) => RoadsDrag(room, cells.Select(c => (fx + c.X, fz + c.Z)).ToArray());
         cam.TopView();
         // The camera is centred between the furthest probes, (150, 60) and (170, 150), so all of
         // them fall inside one top view.
@@ -112,7 +116,7 @@ internal static partial class HomesteadSelfTest
             return Say($"    a drag with the tree brush cleared {swept} cells in {work.TreeClear.Count} runs ("
                 + string.Join(" ", work.TreeClear.Take(4).Select(r => $"[z{r.Z} x{r.X0}+{r.Len}]")) + $"), {HintForChecks(screen)}");
         depth = screen.UndoDepthForChecks;
-        float chairH = LandScene.PropExtent("pp_chair").Item2;
+        float chairH = LandScene.PropExtent("pp_chair", 0).Item2;
         screen.SetToolForChecks(EditTool.Prop);
         // The pointer is aimed at half the chair's height so the ray hits the chair itself, not
         // the ground cell under it.
@@ -203,4 +207,7 @@ internal static partial class HomesteadSelfTest
         // one undo step.
         return work.Plots.Count == 0 && screen.UndoDepthForChecks == 0 || Say("    the undo did not take the first box back");
     }
+
+    /// <summary>The screen's hint line, for a failed check's message.</summary>
+    private static string HintForChecks(HomesteadScreen screen) => $"the hint says '{screen.HintForChecks}'";
 }

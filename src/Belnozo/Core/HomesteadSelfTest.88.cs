@@ -231,6 +231,15 @@ internal static partial class HomesteadSelfTest
             || Say($"    two fields of different sizes: {screen.PlotFieldCountForChecks} fields, {rects.Count} rectangles");
     }
 
+    /// <summary>Puts the runs in the screen's plan as its fields, as an edit behind its back would,
+    /// and counts the fields the screen makes of them.</summary>
+    private static int PlotFieldsOf(CellRun[] runs, HomesteadScreen screen)
+    {
+        screen.WorkForChecks.Plots = runs.ToList();
+        screen.PlotChangedForChecks();
+        return screen.PlotFieldCountForChecks;
+    }
+
     private static bool PlotFieldTillsGround()
     {
         var (ox, oz) = EngineSpot();

@@ -83,7 +83,7 @@ internal static partial class HomesteadSelfTest {
     /// </summary>
     private static int RoadStroke()
         => RoadCheck("A STROKE PAINTS THE LINE THE BRUSH TRAVELLED, ONE GESTURE, AND THE PRESS IS THE BRUSH'S (HR35, HR54): a drag with the road tool armed lays the cells of the line - the width the brush has, the lane's 3 and then 1 and 5 - exactly as the pure brush works them out; the view does not turn under it; the whole drag is ONE undo step; nothing is spent, filed or settled before DONE; painting the same stroke again changes nothing and takes no undo step; and the stroke is canonical in the plan",
-            StrokeLaysTheLine);
+            new ezm().RoadsStroke);
 
     // ---- the rule: the brush leaves bare what it refuses, and says why ----------------------------------------------------------
 
@@ -93,7 +93,7 @@ internal static partial class HomesteadSelfTest {
     /// </summary>
     private static int RoadTooNearToSay()
         => RoadCheck("THE BRUSH LEAVES BARE WHAT THE RULE REFUSES, AND SAYS WHY (HR37, HR54): a drag across a public road lays the cells the pad takes and not those within eight voxels of its paved edge - exactly the cells whose gap to it is eight or more - and the plan it makes is one the door takes; a drag over the edge of the land lays only what lies on the land; the ghost over a refused cell is red and the hint line says TOO NEAR A ROAD - n BLOCKS, NEEDS 8, or IT MUST STAND ON YOUR LAND",
-            BrushLeavesBareWhatIsRefused);
+            new ezm().RoadsReserveAndEdge);
 
     // ---- erase takes the road up as it goes: one step, held or dragged -------------------------------------------------------
 
@@ -103,7 +103,7 @@ internal static partial class HomesteadSelfTest {
     /// </summary>
     private static int RoadErasesAndRestores()
         => RoadCheck("A BRUSH TAKES UP AS IT PAINTS (HR35, HR54): a right-click takes a brush of road up - one undo step; the ERASE setting does it by dragging along a line; HOLD TO TAKE UP ALL THE ROAD clears the list, one undo step; erasing where there is no road changes nothing and takes no step; and the undo of each puts the road back as it was",
-            BrushTakesUpAsItPaints);
+            new ezm().RoadsTakeUp);
 
     // ---- the field-survey failure reaches the road tool's clicks and its DONE (review E1's MINOR-2) -----------------------------
 
@@ -120,7 +120,7 @@ internal static partial class HomesteadSelfTest {
                 // later step runs against that state.
                 var survey = new Func<HomesteadRecord, IReadOnlyList<IWildKeepOut>>(_ =>
                     throw new InvalidOperationException("the roads could not be read (this check's own)"));
-                var room = OpenEditRoom(4, 0, survey: survey, rig: rig);
+                var room = OpenEditRoom(4, 0, strokes: survey, rig: rig);
                 var screen = room.Screen;
                 var founder = rig.Record.FounderX;
                 var founderZ = rig.Record.FounderZ;
@@ -496,7 +496,7 @@ internal static partial class HomesteadSelfTest {
                 // would not give these widths.
                 foreach (var (libraryRow, want) in new[] { (0, 1), (2, 5), (1, 3) })
                 {
-                    RoadPanelPress(room, RoadPanelRow(libraryRow));
+                    PressAt(room, RoadPanelRow(libraryRow));
                     if (screen.RoadBrushForChecks != want)
                         return Say($"    pressing the library's row {libraryRow} picked a brush of {screen.RoadBrushForChecks}, want {want}");
                 }
@@ -510,7 +510,7 @@ internal static partial class HomesteadSelfTest {
                 var goodChip = Widgets.Fade(Widgets.GoodText, 0.14f);
                 if (RoadChips(room, warnChip) != 0 || RoadChips(room, goodChip) != 0 || RoadMarkers(room) != 0)
                     return Say($"    with no road the panel shows {RoadChips(room, warnChip)} warning chips, {RoadChips(room, goodChip)} good chips and {RoadMarkers(room)} markers");
-                var (minX, minZ) = RoadsDryRect(rig, 61, 61, needDry: true);
+                var (minX, minZ) = RoadsDryRect(rig, 61, 61, clear: true);
                 RoadsLook(room, minX + 30, minZ + 30);
                 // Three points make an L: two dead ends and a bend, which the advice must report
                 // before anything is counted on screen.
@@ -564,7 +564,7 @@ internal static partial class HomesteadSelfTest {
                 var screen = room.Screen;
                 var founder = rig.Record.FounderX;
                 var founderZ = rig.Record.FounderZ;
-                var (minX, minZ) = RoadsDryRect(rig, 61, 61, needDry: true);
+                var (minX, minZ) = RoadsDryRect(rig, 61, 61, clear: true);
                 screen.SetToolForChecks(EditTool.Road);
                 screen.RoadBrushForChecks = 3;
                 RoadsLook(room, minX + 30, minZ + 30);
@@ -615,4 +615,61 @@ internal static partial class HomesteadSelfTest {
                 var queued = room.Ui.QueuedForChecks().Count(q => q.Colour == HomesteadScreen.RoadInkForChecks);
                 return queued == 0 ? true : Say($"    the new edit drew {queued} polygons of the last edit's road");
             }));
+
+    // ---- the road panel and the advice, as the frame drew them -------------------------------------------------------------------
+
+    /// <summary>The middle of a row of the road panel's library: the rows sit 28 pixels apart from ListY.</summary>
+    private static Vector2 RoadPanelRow(int row) => new(GmTools.LibX + 60f, GmTools.ListY + 14f + 28f * row);
+
+    /// <summary>The chips of the last frame filled with <paramref name="fill"/> (a chip is filled with its ink faded to 0.14).</summary>
+    private static int RoadChips(EditRoom room, Vector4 fill) =>
+        room.Ui.QueuedForChecks().Count(q => q.Colour == fill);
+
+    /// <summary>The advice's marker lines of the last frame: quads in the warning ink that start inside the land's window.</summary>
+    private static int RoadMarkers(EditRoom room)
+    {
+        var (x, y, w, h) = room.Screen.EditViewForChecks.Viewport;
+        return room.Ui.QueuedForChecks().Count(q => q.Colour == Widgets.WarnText
+            && q.X >= x && q.X <= x + w && q.Y >= y && q.Y <= y + h);
+    }
+
+    // ---- the roads' rig ------------------------------------------------------------------------------------------------------------
+
+    /// <summary>The dry square the roads' rig stands on, found once; -1 until then.</summary>
+    private static int _roadsRigSquare = -1;
+
+    /// <summary>
+    /// A rig on the first of the fixture world's dry squares whose homestead holds every dry stretch the road checks paint on - a square of 61
+    /// clear of the desk and the edges, a street of 73 by 13, a block of 63 by 33, and a strip of 50 by 15 against the west edge from row 30 -
+    /// with nothing in the bag; which square it took is told once.
+    /// </summary>
+    private static EditRig RoadsRig()
+    {
+        var squares = DrySquares(EngineWorld());
+        for (var at = Math.Max(0, _roadsRigSquare); at < squares.Length; at++)
+        {
+            var rig = NewEditRig(0, 0, at);
+            // A square is taken only when every stretch is there, so no check fails later on a
+            // fixture that has no room for its stroke.
+            try
+            {
+                RoadsDryRect(rig, 61, 61, clear: true);
+                RoadsDryRect(rig, 73, 13);
+                RoadsDryRect(rig, 63, 33);
+                RoadsDryRect(rig, 50, 15, 0, 30, 0);
+            }
+            catch (InvalidOperationException)
+            {
+                continue;
+            }
+            _roadsRigSquare = at;
+            if (!_roadsRigTold)
+            {
+                _roadsRigTold = true;
+                Console.WriteLine($"    (the roads' rig stands on the dry square at ({squares[at].MinX}, {squares[at].MinZ}), number {at} of {squares.Length})");
+            }
+            return rig;
+        }
+        throw new InvalidOperationException("FLOOR: none of the fixture world's dry squares holds the dry stretches the road checks paint on");
+    }
 }

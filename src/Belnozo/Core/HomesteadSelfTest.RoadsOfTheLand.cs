@@ -19,6 +19,20 @@ namespace Belnozo.Core;
 // the land.
 internal static partial class HomesteadSelfTest
 {
+	/// <summary>A public road's band: as wide as the footprint it starts from, running south from
+	/// that footprint's row for twice the book's square side, so it crosses a land whose north edge
+	/// lies near it.</summary>
+	private sealed class WildBandOfFootprint(CellRun footprint) : IWildKeepOut
+	{
+		public KeepOutShape Shape { get; } = KeepOutShape.Stroke(
+			[new Vector2(footprint.X0 + footprint.Len / 2f, footprint.Z),
+				new Vector2(footprint.X0 + footprint.Len / 2f, footprint.Z + 2 * ClaimBook.Span)],
+			footprint.Len / 2.0);
+		public int Margin => IWildKeepOut.UseBook;
+		public OffenderKind Kind => OffenderKind.Road;
+		public string Label => "A ROAD";
+	}
+
 	private sealed partial class ezm
 	{
 		internal bool RoadsStroke()
@@ -126,6 +140,8 @@ internal static partial class HomesteadSelfTest
 			IWildKeepOut KeepOut(HomesteadRecord _) => new WildBandOfFootprint(new CellRun(fz - 32, wx0AtNorth, 13));
 			EditRoom room = OpenEditRoom(4, 0, record => new[] { KeepOut(record) }, rig);
 			var screen = room.Screen;
+			// The ghost's cells of one colour in the last frame drawn.
+			int GhostCells(Vector4 colour) => room.Ui.QueuedForChecks().Count(q => q.Colour == colour);
 			screen.SetToolForChecks(EditTool.Road);
 			screen.RoadBrushForChecks = 3;
 			const int nz = 6;

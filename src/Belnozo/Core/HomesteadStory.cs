@@ -63,6 +63,15 @@ public sealed class HomesteadStory : IWildSource
         }
     }
 
+    /// <summary>The keep-outs the story's places give over the context's window, as
+    /// <see cref="Contribute"/> adds them.</summary>
+    public List<IWildKeepOut> KeepOuts(WildContext context)
+    {
+        var into = new List<IWildKeepOut>();
+        Contribute(context, into);
+        return into;
+    }
+
     /// <summary>The story places in fixed format: the camp site, then the landing. Absent places
     /// print as '-'.</summary>
     public string Print

@@ -16,7 +16,7 @@ public static partial class PhysicsSelfTest {
 		var scratchDb = Path.Combine(Path.GetTempPath(), "bw_jobs_" + Guid.NewGuid().ToString("N"));
 
 		try {
-			var items = new ItemDatabase(scratchDb, skipLibraryImport: true);
+			var items = new ItemDatabase(scratchDb);
 			items.Load();
 			items.EnsureForgeExamples();
 

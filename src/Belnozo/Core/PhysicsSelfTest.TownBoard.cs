@@ -28,6 +28,7 @@ public static partial class PhysicsSelfTest
         failed += Check("a bigger town takes more winning over: a hundred points to a village, two hundred to a town, three hundred to a city", FloorPointsForFullGrowWithTheTown);
         failed += Check("how big a town is, is how many buildings its layout draws", FloorTownSizeCountsDrawnBuildings);
         failed += Check("every job set at a bench is one its own clock could actually finish", Jobs);
+        failed += Check("every piece a trade offers is a real item allowed at its tier and lies within its own bounds", EveryOfferIsWorthItsGear);
         failed += Check("a job stands the player in front of the right bench, facing it", Benches);
         failed += Check("the arm rests ready at every bench, and each stroke lands and is heard", TradeArms);
         failed += Check("the arm rests ready and each stroke lands and is heard at every staged bench, their clip names asked of the bench and not the trade", Swings);
