@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Belnozo.Tests;
 
-/// <summary>Tools of Program.cs whose classes are in the build: --makesounds and --shadercheck.</summary>
+/// <summary>--makesounds, and the tools that open a GL window: --shadercheck and --skillgl.</summary>
 public class ToolTests
 {
     [Fact]
@@ -36,5 +36,15 @@ public class ToolTests
     {
         // Needs a display: .ci/run runs the tests under xvfb.
         Assert.Equal(0, ShaderCheck.Run());
+    }
+
+    [Fact]
+    public void SkillGlFilmsTheSkillsPageAndSeesTheFilmMove()
+    {
+        // Needs a display, as above.
+        var run = ToolRun.Run("--skillgl", "shriek", "3", "sg");
+        Assert.True(run.Code == 0, run.Output);
+        Assert.Contains("The film's box changed between the two pictures: yes", run.Output);
+        Assert.True(File.Exists(run.File("sg_1.png")) && File.Exists(run.File("sg_2.png")), run.Output);
     }
 }

@@ -410,13 +410,19 @@ internal static partial class HomesteadSelfTest
 
     /// <summary>The bridges, walls, tunnel portals, signs and notice boards of the window judged by the same comparison: a
     /// bridge's deck claims no column and moves no height, yet its columns are built by its made blocks; every kind's
-    /// columns built, and how many only their blocks show, are counted.</summary>
+    /// columns built, and how many only their blocks show, are counted. A kind the window holds none of is sought farther
+    /// out, up to 6,000 past it.</summary>
     private static bool MethodSeesUnclaimed(TerrainGenerator planned, TerrainGenerator bare, RectI window)
     {
-        RectI inner = window.Expanded(-64);
-        var found = new List<WorldFeature>();
-        planned.Features.Collect(inner, found);
-        found = found.Where(f => f.Homestead is null).OrderBy(f => f.Bounds.MinX).ThenBy(f => f.Bounds.MinZ).ToList();
+        const int farthest = 6000, stride = 3000;
+        var sought = new Dictionary<int, List<WorldFeature>>();
+        List<WorldFeature> Within(int grow)
+        {
+            if (sought.TryGetValue(grow, out List<WorldFeature>? known)) return known;
+            var found = new List<WorldFeature>();
+            planned.Features.Collect(window.Expanded(grow - 64), found);
+            return sought[grow] = found.Where(f => f.Homestead is null).OrderBy(f => f.Bounds.MinX).ThenBy(f => f.Bounds.MinZ).ToList();
+        }
         // Each kind is read round the point where it stands out of the ground: a bridge's middle over the water, a wall's
         // first cell, a tunnel's entry portal, a sign's and a board's own column.
         var kinds = new (string Name, Func<WorldFeature, Vector2?> At)[]
@@ -430,39 +436,47 @@ internal static partial class HomesteadSelfTest
         var counted = new List<string>();
         foreach ((string name, Func<WorldFeature, Vector2?> at) in kinds)
         {
-            int built = 0, onlyBlocks = 0, features = 0;
-            foreach (WorldFeature feature in found)
+            int built = 0, onlyBlocks = 0, features = 0, grew = 0;
+            for (int grow = 0; grow <= farthest && features == 0; grow += stride)
             {
-                if (features == 2) break;
-                if (at(feature) is not { } point || !inner.Contains((int)Math.Floor(point.X), (int)Math.Floor(point.Y))) continue;
-                features++;
-                SquareBox region = BoxRound(point.X, point.Y, 64, feature.Bounds);
-                List<(int X, int Z)> columns = BuiltColumns(planned, bare, region, out _);
-                foreach ((int x, int z) in columns)
+                grew = grow;
+                RectI inner = window.Expanded(grow - 64);
+                foreach (WorldFeature feature in Within(grow))
                 {
-                    ColumnShape shape = planned.ShapedColumn(x, z);
-                    if (!shape.Claimed && Math.Abs(shape.Height - planned.NaturalHeight(x, z)) <= 2) onlyBlocks++;
+                    if (features == 2) break;
+                    if (at(feature) is not { } point || !inner.Contains((int)Math.Floor(point.X), (int)Math.Floor(point.Y))) continue;
+                    features++;
+                    SquareBox region = BoxRound(point.X, point.Y, 64, feature.Bounds);
+                    List<(int X, int Z)> columns = BuiltColumns(planned, bare, region, out _);
+                    int only = 0;
+                    foreach ((int x, int z) in columns)
+                    {
+                        ColumnShape shape = planned.ShapedColumn(x, z);
+                        if (!shape.Claimed && Math.Abs(shape.Height - planned.NaturalHeight(x, z)) <= 2) only++;
+                    }
+                    built += columns.Count;
+                    onlyBlocks += only;
+                    if (feature is BridgeFeature bridge)
+                    {
+                        // The deck shapes no column: whatever it is asked, it claims none and leaves the height as it was.
+                        for (int x = (int)region.MinX; x < (int)region.MaxX; x++)
+                            for (int z = (int)region.MinZ; z < (int)region.MaxZ; z++)
+                            {
+                                var shape = new ColumnShape { Height = 90 };
+                                bridge.ShapeColumn(x, z, ref shape);
+                                if (shape.Claimed || shape.Height != 90)
+                                    return Say($"    the bridge at ({point.X:0},{point.Y:0}) claims or moves the column ({x},{z})");
+                            }
+                        if (columns.Count == 0 || only == 0)
+                            return Say($"    the bridge at ({point.X:0},{point.Y:0}): {columns.Count} columns built, {only} by their blocks alone - the comparison does not see the deck");
+                    }
+                    else if (columns.Count == 0)
+                        return Say($"    the {name} at ({point.X:0},{point.Y:0}) reads no column built - the comparison is blind to it");
                 }
-                built += columns.Count;
-                if (feature is BridgeFeature bridge)
-                {
-                    // The deck shapes no column: whatever it is asked, it claims none and leaves the height as it was.
-                    for (int x = (int)region.MinX; x < (int)region.MaxX; x++)
-                        for (int z = (int)region.MinZ; z < (int)region.MaxZ; z++)
-                        {
-                            var shape = new ColumnShape { Height = 90 };
-                            bridge.ShapeColumn(x, z, ref shape);
-                            if (shape.Claimed || shape.Height != 90)
-                                return Say($"    the bridge at ({point.X:0},{point.Y:0}) claims or moves the column ({x},{z})");
-                        }
-                    if (columns.Count == 0 || onlyBlocks == 0)
-                        return Say($"    the bridge at ({point.X:0},{point.Y:0}): {columns.Count} columns built, {onlyBlocks} by their blocks alone - the comparison does not see the deck");
-                }
-                else if (columns.Count == 0)
-                    return Say($"    the {name} at ({point.X:0},{point.Y:0}) reads no column built - the comparison is blind to it");
             }
-            counted.Add(features == 0 ? $"no {name} in the window" : $"{name}s {built} columns ({onlyBlocks} by their blocks alone)");
-            if (name == "bridge" && features == 0) return Say("    FLOOR: the window holds no bridge");
+            counted.Add(features == 0 ? $"no {name} within {farthest} of the window"
+                : $"{name}s{(grew > 0 ? $" ({grew} past the window)" : "")} {built} columns ({onlyBlocks} by their blocks alone)");
+            if (name == "bridge" && features == 0) return Say($"    FLOOR: no bridge within {farthest} of the window");
         }
         Console.WriteLine($"    built, by the same blocks: {string.Join("; ", counted)}");
         return true;

@@ -316,7 +316,8 @@ public static partial class PoseSheet
         var rigParts = rig.Parts;
         void Add(VoxelModel? part, Matrix4x4 matrix, Vector3 at, int index)
         {
-            if (part?.Mesh is { } mesh) parts.Add((mesh, matrix, at + lift, index));
+            // A part with no filled voxel (a bald head's hair) has no bounds to frame: it is left out.
+            if (part?.Mesh is { Any: true } mesh) parts.Add((mesh, matrix, at + lift, index));
         }
         Add(rigParts.Body, m.Body, m.Position, 0);
         if (CharacterRig.ShowsHair(equipment)) Add(rigParts.Hair, m.Body, m.Position, 1);

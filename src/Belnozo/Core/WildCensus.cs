@@ -400,10 +400,10 @@ internal static partial class WildCensus
                     // Rounds the tile's edge up to a multiple of step, so candidates sit on one
                     // world-wide lattice and no two tiles count the same point. With step 64 and
                     // MinZ -4096 this gives -4096; with MinZ 4096 it gives 4096.
-                    int from = (tile.MinZ + step - 1) / step * step;
+                    int from = (int)Math.Ceiling(tile.MinZ / (double)step) * step;
                     for (int z = from; z <= tile.MaxZ; z += step)
                     {
-                        int startX = (tile.MinX + step - 1) / step * step;
+                        int startX = (int)Math.Ceiling(tile.MinX / (double)step) * step;
                         for (int x = startX; x <= tile.MaxX; x += step)
                         {
                             // Cut at the exact disc per candidate, since the tile test above only

@@ -49,9 +49,11 @@ public static class Achievements
     public static string Learn(GearUse use, int tier) => $"learn.{(use == GearUse.Wear ? "wear" : "wield")}.{tier}";
 
     /// <summary>
-    /// Every achievement the game has, in one list.
+    /// Every achievement the game has, in one list. It is built on first use, once every field
+    /// initialiser of the class (Metals among them) has run.
     /// </summary>
-    public static IReadOnlyList<Achievement> All { get; } = Build();
+    public static IReadOnlyList<Achievement> All => all ??= Build();
+    private static IReadOnlyList<Achievement>? all;
 
     public static Achievement? Find(string id)
     {
@@ -260,8 +262,7 @@ public static class Achievements
     };
 
     /// <summary>
-    /// This field initialiser runs before the All initialiser earlier in the class, and Build
-    /// relies on that, since it reads Metals.
+    /// Build reads this, so All is built lazily rather than by an initialiser above it.
     /// </summary>
     public static readonly ForgeMaterial[] Metals =
         new[] { ForgeMaterial.Iron, ForgeMaterial.Copper, ForgeMaterial.Brass, ForgeMaterial.Steel, ForgeMaterial.Skysteel }

@@ -530,11 +530,11 @@ public sealed partial class CharacterRig : IDisposable
 		return PoseFor(CharacterState.Of(player), holdingItem);
 	}
 
-	/// <summary>A mounted body takes no stride, and an animation that replaces the pose stops every
+	/// <summary>A seated or free-riding body takes no stride (on foot or standing on a ride it walks), and an animation that replaces the pose stops every
 	/// combat motion, keeping at most a lead-out that is still running.</summary>
 	private static CharacterState Settled(CharacterState player)
 	{
-		if (player.Ride != Belnozo.Core.RidePose.Standing)
+		if (player.Ride is not (Belnozo.Core.RidePose.None or Belnozo.Core.RidePose.Standing))
 		{
 			player.WalkIntensity = 0f;
 			player.SprintBlend = 0f;

@@ -18,7 +18,7 @@ internal static class WallReport
 	public static void Draw(int cells, int gate, bool ruined)
 	{
 		TerrainGenerator generator = new(90210);
-		Features.SettlementSite site = new() { X = 0, Z = 0, Radius = 100, GroundY = 64, Biome = Biome.Plains, Name = "Walled" };
+		Features.SettlementSite site = new() { X = 0, Z = 0, Radius = 100, GroundY = generator.NaturalHeight(0, -30), Biome = Biome.Plains, Name = "Walled" };
 
 		// Cells run from -cells/2 to cells/2 along x, all at z -30
 		int half = cells / 2;

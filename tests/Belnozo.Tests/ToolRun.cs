@@ -1,0 +1,33 @@
+using System.Diagnostics;
+
+namespace Belnozo.Tests;
+
+/// <summary>What one run of the game's binary left: its exit code, everything it printed, and the
+/// scratch folder it ran in (where a tool writes the files it is given no path for).</summary>
+internal sealed record ToolResult(int Code, string Output, string Folder)
+{
+    public string File(string name) => Path.Combine(Folder, name);
+}
+
+/// <summary>Runs <c>Belnozo.dll</c>, built beside the tests, as Program.cs is run from a shell: a
+/// child process, in a fresh working folder, its content found from the repository's
+/// <c>Belnozo.slnx</c>.</summary>
+internal static class ToolRun
+{
+    public static ToolResult Run(params string[] args)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "belnozo_tool_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Belnozo.dll"));
+        foreach (string arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        Task<string> output = process.StandardOutput.ReadToEndAsync(), errors = process.StandardError.ReadToEndAsync();
+        if (!process.WaitForExit(TimeSpan.FromMinutes(5)))
+        {
+            process.Kill(entireProcessTree: true);
+            throw new TimeoutException(string.Join(' ', args) + " ran past five minutes");
+        }
+        return new ToolResult(process.ExitCode, output.Result + errors.Result, folder);
+    }
+}
