@@ -1,4 +1,6 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
+using Xunit;
 
 namespace Belnozo.Tests;
 
@@ -29,5 +31,16 @@ internal static class ToolRun
             throw new TimeoutException(string.Join(' ', args) + " ran past five minutes");
         }
         return new ToolResult(process.ExitCode, output.Result + errors.Result, folder);
+    }
+
+    /// <summary>The width and height a PNG's header holds; fails when the file is not a PNG.</summary>
+    public static (int Width, int Height) PngSize(string path)
+    {
+        Assert.True(File.Exists(path), path + " was not written");
+        byte[] bytes = File.ReadAllBytes(path);
+        Assert.True(bytes.Length > 33, path + " is too short for a PNG");
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, bytes[..8]);
+        Assert.Equal("IHDR", System.Text.Encoding.ASCII.GetString(bytes, 12, 4));
+        return (BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20)));
     }
 }

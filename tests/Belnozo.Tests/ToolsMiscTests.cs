@@ -8,16 +8,6 @@ namespace Belnozo.Tests;
 /// and generate files, and the game's own start, run through the binary as a shell runs them.</summary>
 public class ToolsMiscTests
 {
-    /// <summary>The width and height a PNG's header holds; fails when the file is not a PNG.</summary>
-    private static (int Width, int Height) PngSize(string path)
-    {
-        byte[] bytes = File.ReadAllBytes(path);
-        Assert.True(bytes.Length > 33, path + " is too short for a PNG");
-        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, bytes[..8]);
-        Assert.Equal("IHDR", System.Text.Encoding.ASCII.GetString(bytes, 12, 4));
-        return (BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20)));
-    }
-
     /// <summary>A WAV file's sample count; fails when it is not a RIFF WAVE or holds only silence.</summary>
     private static int HeardSamples(string path)
     {
@@ -44,7 +34,7 @@ public class ToolsMiscTests
         var run = ToolRun.Run(args);
         Assert.True(run.Code == 0, run.Output);
         Assert.Contains(said, run.Output);
-        Assert.Equal((width, height), PngSize(run.File(file)));
+        Assert.Equal((width, height), ToolRun.PngSize(run.File(file)));
     }
 
     [Theory]
@@ -56,7 +46,7 @@ public class ToolsMiscTests
         var run = ToolRun.Run(args);
         Assert.True(run.Code == 0, run.Output);
         Assert.Contains(said, run.Output);
-        var (width, height) = PngSize(run.File(file));
+        var (width, height) = ToolRun.PngSize(run.File(file));
         // Each sheet prints the size it drew: the file must be that picture.
         Assert.Contains($"{width} x {height}", run.Output);
     }
@@ -88,7 +78,7 @@ public class ToolsMiscTests
         Assert.True(shot.Code == 0, shot.Output);
         string cells = System.Text.RegularExpressions.Regex.Match(sculpt.Output, @"--sculptboss: (\d+) cells").Groups[1].Value;
         Assert.Contains($"The Hollow Tempest, {cells} cells, 4 weak points -> boss.png", shot.Output);
-        Assert.Equal((400, 200), PngSize(shot.File("boss.png")));
+        Assert.Equal((400, 200), ToolRun.PngSize(shot.File("boss.png")));
     }
 
     [Fact]
@@ -110,7 +100,7 @@ public class ToolsMiscTests
         foreach (string image in written)
         {
             int size = int.Parse(Path.GetFileNameWithoutExtension(image)["app-icon-".Length..]);
-            Assert.Equal((size, size), PngSize(image));
+            Assert.Equal((size, size), ToolRun.PngSize(image));
             Assert.Contains("wrote " + Path.Combine("icons", Path.GetFileName(image)), run.Output);
         }
     }

@@ -8,17 +8,6 @@ namespace Belnozo.Tests;
 /// held to running and reporting, never to a time.</summary>
 public class ToolsProbeTests
 {
-    /// <summary>The width and height a PNG's header holds; fails when the file is not a PNG.</summary>
-    private static (int Width, int Height) PngSize(string path)
-    {
-        Assert.True(File.Exists(path), path + " was not written");
-        byte[] bytes = File.ReadAllBytes(path);
-        Assert.True(bytes.Length > 33, path + " is too short for a PNG");
-        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, bytes[..8]);
-        Assert.Equal("IHDR", System.Text.Encoding.ASCII.GetString(bytes, 12, 4));
-        return (BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20)));
-    }
-
     [Theory]
     [InlineData("143 chunks hold blocks", "--columncost", "4242", "0", "0", "3", "1")]
     [InlineData("1 windows, 3658 quads", "--lodtile", "4242", "0", "0", "2")]
@@ -59,7 +48,7 @@ public class ToolsProbeTests
             var run = ToolRun.Run(args);
             Assert.True(run.Code == 0, run.Output);
             Assert.Contains(said, run.Output);
-            Assert.Equal((width, height), PngSize(run.File(file)));
+            Assert.Equal((width, height), ToolRun.PngSize(run.File(file)));
         }
     }
 }
