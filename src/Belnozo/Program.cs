@@ -3159,15 +3159,19 @@ internal partial class Program
                 string notes = "";
                 try
                 {
-                    var structure = building.IsFreeForm
-                        ? BuildingExport.ToStructure(FreeBuilding.Open(building), building.Id)
+                    var free = building.IsFreeForm ? FreeBuilding.Open(building) : null;
+                    var structure = free != null
+                        ? BuildingExport.ToStructure(free, building.Id)
                         : BuildingExport.ToStructure(new BuildingDesign(building), building.Id);
                     int ops = structure.Ops.Count;
-                    int foot = building.Foundation.Count;
+                    // A free-form design keeps no foundation and publishes boxes of many cells: its
+                    // plan is the columns its blocks stand on, and it is measured by the cells it builds.
+                    int foot = free != null ? free.BlockCells.Keys.Select(c => (c.x, c.z)).Distinct().Count() : building.Foundation.Count;
+                    int built = free != null ? StructureCells.Of(structure).Blocks.Count : ops;
                     // "NO PLAN" and "BARELY BUILT" exclude each other, but "FLAT" is tested on its
                     // own. A single design can therefore add two to the trouble count.
                     if (foot == 0) { notes += "NO PLAN "; trouble++; }
-                    else if (ops < foot) { notes += "BARELY BUILT "; trouble++; }
+                    else if (built < foot) { notes += "BARELY BUILT "; trouble++; }
                     if (structure.SizeY <= 1) { notes += "FLAT "; trouble++; }
                     Console.WriteLine($"{building.Id,-26} {foot,6} {building.WallHeight,6} {building.Roof,-8} {ops,7}  {notes}");
                 }

@@ -139,6 +139,7 @@ public static partial class SoundSmith
         PutSnakeSounds(Put);
         PutMonkeySmallSounds(Put);
         PutMonkeyBigSounds(Put);
+        PutBabbleSounds(Put);
         return written;
     }
 

@@ -17,7 +17,9 @@ public readonly record struct ChatLayout(
     {
         int scale = canvasHeight >= 1000 ? 2 : 1;
         const float pad = 8f;
-        const int openRows = 12, closedRows = 6;
+        // A short canvas opens fewer rows, so the party's four frames still fit above the box.
+        int openRows = canvasHeight >= 720 ? 12 : 10;
+        const int closedRows = 6;
         float cell = 6f * scale;
         float lineHeight = 7f * scale + 5f;
         float inputHeight = 7f * scale + 12f;

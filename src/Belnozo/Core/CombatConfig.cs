@@ -25,9 +25,9 @@ public sealed class CombatConfig
     // Armour.
     public float ArmourConstant { get; set; } = 100f;
     public float MitigationCap { get; set; } = 0.8f;
-    public float ArmourMixCap { get; set; } = 1.2f;
+    public float ArmourMixCap { get; set; } = 1.75f;
     public float DensityBonusCap { get; set; } = 1.5f;
-    public float ReferenceCellsPerPiece { get; set; } = 16f;
+    public float ReferenceCellsPerPiece { get; set; } = 370f;
     public float ShieldDurabilityScale { get; set; } = 1f;
     public float ShieldWeightPerBlock { get; set; } = 0.05f;
 
@@ -48,19 +48,19 @@ public sealed class CombatConfig
     public float MobSwingPace { get; set; } = 1f;
 
     // Bosses.
-    public float BossStunFraction { get; set; } = 0.2f;
-    public float BossStunWindowSeconds { get; set; } = 6f;
+    public float BossStunFraction { get; set; } = 0.08f;
+    public float BossStunWindowSeconds { get; set; } = 5f;
     public float BossStunSeconds { get; set; } = 3f;
     public float BossStunCooldownSeconds { get; set; } = 20f;
     public float RetrieveAfterSeconds { get; set; } = 8f;
 
     // The swing's pace.
-    public float SwingSpeedScale { get; set; } = 1f;
-    public float MaxSwingDurationSeconds { get; set; } = 1.2f;
+    public float SwingSpeedScale { get; set; } = 0.88f;
+    public float MaxSwingDurationSeconds { get; set; } = 0.8f;
     public float MinBlowSeconds { get; set; } = 0.22f;
     public float[] SwingHeightBands { get; set; } = [0.35f, 0.6f, 0.85f];
-    public float[] SwingBandSpeeds { get; set; } = [1.15f, 1f, 0.9f, 0.8f];
-    public float SmallSwingBoost { get; set; } = 1.1f;
+    public float[] SwingBandSpeeds { get; set; } = [1.25f, 1.2f, 1.15f, 1.1f];
+    public float SmallSwingBoost { get; set; } = 1.2f;
     public float SizeSpeedReferenceFraction { get; set; } = 0.5f;
     public int ComboBlowsOneHand { get; set; } = 4;
     public int ComboBlowsTwoHand { get; set; } = 3;
@@ -119,8 +119,8 @@ public sealed class CombatConfig
     public float HatchetLengthFraction { get; set; } = 0.2f;
 
     // Blocking.
-    public float BlockMitigation { get; set; } = 0.6f;
-    public float ShieldBlock { get; set; } = 0.8f;
+    public float BlockMitigation { get; set; } = 0.5f;
+    public float ShieldBlock { get; set; } = 0.55f;
     public float BlockStaminaBase { get; set; } = 5f;
     public float BlockStaminaPerDamage { get; set; } = 0.5f;
     public float PerfectBlockEarliestSeconds { get; set; } = 0.1f;

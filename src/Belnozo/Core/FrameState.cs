@@ -1,11 +1,12 @@
 namespace Belnozo.Core;
 
-/// <summary>How a party frame shows a member: close by, far off, dead, in another place, or settled at home.</summary>
+/// <summary>How a party frame shows a member: close by, far off, dead, or in another place. A
+/// member settled within reach is shown as one close by.</summary>
 public enum FrameState
 {
     Near,
     Far,
     Dead,
     Elsewhere,
-    Settled,
+    Settled = Near,
 }

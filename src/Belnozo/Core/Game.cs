@@ -221,6 +221,8 @@ public sealed partial class Game : IDisposable
         _immediateSeed = seed;
         _spawnOverride = spawnOverride;
         _vehicles = new VehicleKeeper(_machines);
+        // What a full bag turns away goes down at the player's feet, in whatever world is current.
+        _player.Ground = spilled => _entities.DropLoose(_player, spilled);
     }
 
     public void Run()
@@ -450,7 +452,16 @@ public sealed partial class Game : IDisposable
 
         Booting(LaunchProgress.Step.Creatures);
         _mobForge = new MobForgeScreen(_widgets, _mobDatabase, _items, _npcTypes);
-        _biomeForge = new BiomeForgeScreen(_widgets, new BiomeDatabase(Paths.Biomes), _mobDatabase, pois, new RingDatabase(Paths.Rings), _items, _assetDatabase);
+        // Every world, the title's too, is made from the shipped biome and ring libraries, the
+        // ones the biome forge saves and adopts.
+        var biomes = new BiomeDatabase(Paths.Biomes);
+        biomes.Load();
+        BiomeRules.Adopt(biomes);
+        WeatherRules.Adopt(biomes);
+        var rings = new RingDatabase(Paths.Rings);
+        rings.Load();
+        WorldRings.Adopt(rings);
+        _biomeForge = new BiomeForgeScreen(_widgets, biomes, _mobDatabase, pois, rings, _items, _assetDatabase);
         _vehicleForge = new VehicleForgeScreen(_widgets, _machines);
 
         Booting(LaunchProgress.Step.Benches);

@@ -49,7 +49,6 @@ namespace Belnozo.Core
             _entities.TearsTheGround = !this.Online;
             _entities.MoveAllowed = RaidAllowsMove;
             _entities.MoveStarted = RaidMoveStarted;
-            _player.Ground = spilled => _entities.DropLoose(_player, spilled);
             _player.FightProbe = () => ScriptedFightOn;
             // XOR with a constant keeps the weather stream from repeating the entity stream that
             // uses the raw seed.

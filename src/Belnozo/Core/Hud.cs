@@ -379,7 +379,8 @@ public sealed class Hud
     /// <summary>The place card at the bottom left: where the player is, its tier, and what he holds.</summary>
     public static (float X, float Y, float W, float H) WherePanelRect(int width, int height)
     {
-        float w = Math.Clamp(width * 0.22f, 220f, 340f);
+        // Never narrower than a long weapon name needs at the smallest scale.
+        float w = Math.Clamp(width * 0.22f, 260f, 340f);
         const float h = 96f;
         return (16f, height - 16f - h, w, h);
     }

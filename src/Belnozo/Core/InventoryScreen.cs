@@ -2078,14 +2078,18 @@ public sealed partial class InventoryScreen
     }
 
     /// <summary>
-    /// The item card's lines as plain text, without the marked ones.
+    /// The item card's lines as plain text, without the marked hints; what the item itself does
+    /// is marked on the card too, and stays.
     /// </summary>
     internal static List<string> Describe(ItemDefinition item)
     {
         var lines = new List<string>();
+        var does = ItemFacts.Special(item).Select(special => "* " + special).ToHashSet();
         foreach (var (text, _) in ItemCard.Lines(item))
             if (!text.StartsWith('*'))
                 lines.Add(text);
+            else if (does.Contains(text))
+                lines.Add(text[2..]);
         return lines;
     }
 

@@ -77,7 +77,7 @@ public sealed class PauseMenu
 
     public PauseWorld Situation { get; set; }
 
-    internal bool ToolsOffered { get; set; }
+    internal bool ToolsOffered { get; set; } = Edition.GamemakerTools;
 
     public PauseMenu(Widgets widgets, SettingsPage settings)
     {

@@ -46,6 +46,9 @@ public sealed partial class Player : ICombatTarget
     /// <summary>Swimming goes at 45% of the legs' pace.</summary>
     public float SwimSpeedScale { get; set; } = 0.45f;
 
+    /// <summary>How much of the body a swimmer at rest has under the water: the chest rides at the surface.</summary>
+    const float FloatShare = 2f / 3f;
+
     /// <summary>Nobody is ever hurt while this is set (the trailers and the Gamemaker's tools).</summary>
     public static bool GodMode { get; set; }
 
@@ -134,9 +137,10 @@ public sealed partial class Player : ICombatTarget
     /// </summary>
     public static float FallCost(float metres) => Math.Clamp((metres - 6f) / 18f, 0f, float.MaxValue);
 
-    /// <summary>Blocks that ring like metal under a footfall.</summary>
+    /// <summary>Blocks that ring under a footfall: stone and the grid's panels and lines.</summary>
     public static bool RingsUnderfoot(BlockType block) =>
-        block is BlockType.GridPanel or BlockType.GridLine or BlockType.GridLineHot or BlockType.GridLineDim;
+        block is BlockType.Stone or BlockType.Cobble or BlockType.Granite or BlockType.Basalt or BlockType.MossStone
+            or BlockType.GridPanel or BlockType.GridLine or BlockType.GridLineHot or BlockType.GridLineDim;
 
     /// <summary>How hard the legs work at a ground speed, in voxels a second: 0 still, 1 at a walk and over.</summary>
     public static float WalkIntensityAt(float speed) => Math.Clamp(speed / WalkSpeed, 0f, 1f);
@@ -163,7 +167,7 @@ public sealed partial class Player : ICombatTarget
     public float PaceNow(bool canSprint)
     {
         float speed = canSprint && _sprinting ? SprintSpeed : WalkSpeed;
-        speed *= MoveBoost;
+        speed *= MoveBoost * (1f + GearPace);
         if (Enraged && !Riding) speed *= 1f + RageMoveBonus;
         // A bond slows the legs by its share.
         float slow = StrongestOf(StatusKind.Slowed);
@@ -172,9 +176,12 @@ public sealed partial class Player : ICombatTarget
     }
 
     /// <summary>The fastest the legs may ever carry the body: a sprint at the strongest rage.</summary>
-    public float FastestOnFoot => SprintSpeed * MoveBoost * (1f + MathF.Max(RageMoveBonus, CombatTuning.Current.PlayerEnrageMoveSpeedBonus));
+    public float FastestOnFoot => SprintSpeed * MoveBoost * (1f + GearPace) * (1f + MathF.Max(RageMoveBonus, CombatTuning.Current.PlayerEnrageMoveSpeedBonus));
 
     bool _sprinting;
+
+    /// <summary>What the worn gear adds to the legs (or takes off them), as a share.</summary>
+    float GearPace => Equipment.Totals[StatKind.MoveSpeedBonus];
 
     /// <summary>
     /// One frame of the body: the clocks, the legs, a jump, a dodge, the water and the fall,
@@ -184,6 +191,8 @@ public sealed partial class Player : ICombatTarget
         bool dodge = false, float? viewYaw = null)
     {
         TickTimers(dt);
+        // A piece held up off the bar is put away once it is worn or leaves its cell.
+        if (HeldArmourPreview is { } shown && !ReferenceEquals(Hotbar.Selected, shown)) HeldArmourPreview = null;
         if (dt <= 0f) return;
 
         // Nothing to stand on until the block at the feet is loaded.
@@ -276,8 +285,11 @@ public sealed partial class Player : ICombatTarget
         if (Riding) { }
         else if (IsSwimming)
         {
-            // Afloat: the water holds the body up and a held jump strokes up to the surface.
-            velocity.Y += (jump ? Gravity * 0.4f : -Gravity * 0.1f) * dt;
+            // Afloat: the water bears up the share of the body under it, so a swimmer left be
+            // rises and rides with FloatShare of herself under. A held jump strokes up to the
+            // surface; a held dodge dives.
+            float bear = Math.Clamp(Gravity * (Submersion / FloatShare - 1f), -Gravity * 0.1f, Gravity * 0.4f);
+            velocity.Y += (jump ? Gravity * 0.4f : dodge ? -Gravity * 0.1f : bear) * dt;
             velocity.Y *= MathF.Exp(-3f * dt);
             _fallFrom = null;
         }
@@ -313,6 +325,7 @@ public sealed partial class Player : ICombatTarget
         WalkPhase = (WalkPhase + carried * MathF.Tau / stride) % MathF.Tau;
         if (OnGround && !Sliding && carried > 0f && MathF.Floor(wasPhase / MathF.PI) != MathF.Floor(WalkPhase / MathF.PI))
             Stepped?.Invoke(Position, runBlend);
+        SendFootsteps(world, wasPhase, dt);
         WalkIntensity += ((Sliding ? 0f : WalkIntensityAt(groundSpeed)) - WalkIntensity) * (1f - MathF.Exp(-10f * dt));
         SprintBlend += ((_sprinting ? 1f : 0f) - SprintBlend) * (1f - MathF.Exp(-6f * dt));
         Lean = Math.Clamp(Vector3.Dot(_body.Velocity - velocity, new Vector3(-MathF.Sin(Facing), 0f, MathF.Cos(Facing))) * 0.02f, -0.3f, 0.3f);
@@ -348,6 +361,11 @@ public sealed partial class Player : ICombatTarget
         EyeLag = 0f;
         _dodging = false;
         _knockFor = 0f;
+        // Lifted out of the water, she arrives standing: the lie and the stroke do not follow.
+        WaterDepth = 0f;
+        WaterSurfaceY = feet.Y;
+        IsSwimming = SwimsFlat = false;
+        SwimBlend = SwimPhase = SwimEffort = SwimSprint = 0f;
     }
 
     /// <summary>Whether the body would stand inside anything solid with its feet at a point.</summary>
@@ -480,7 +498,8 @@ public sealed partial class Player : ICombatTarget
     public float Health { get; private set; } = BaseMaxHealth;
 
     /// <summary>The bar before a quest's cap.</summary>
-    public float RawMaxHealth => (BaseMaxHealth + Attributes.Health * CombatTuning.Current.HealthPerPoint) * FarmHealthMultiplier;
+    public float RawMaxHealth => (BaseMaxHealth + Attributes.Health * CombatTuning.Current.HealthPerPoint
+        + Equipment.Totals[StatKind.MaxHealthBonus]) * FarmHealthMultiplier;
 
     public float MaxHealth => QuestHealthCap is { } cap ? MathF.Min(cap, RawMaxHealth) : RawMaxHealth;
 
@@ -489,10 +508,10 @@ public sealed partial class Player : ICombatTarget
     /// <summary>Seconds since the captain last struck or was struck.</summary>
     public float TimeSinceCombat { get; private set; } = 1000f;
 
-    /// <summary>The red flash of a blow, 1 at the blow and fading.</summary>
+    /// <summary>The red flash of a blow, 0.35 at the blow and gone in as many seconds.</summary>
     public float DamageFlash => _damageFlash;
     float _damageFlash;
-    const float BlowFlash = 1f;
+    const float BlowFlash = 0.35f;
 
     /// <summary>A stand-in for a party member: it hears a blow instead of taking it.</summary>
     public sealed class StandIn(Action<float, Vector3, ICombatTarget?, bool> told)
@@ -537,9 +556,9 @@ public sealed partial class Player : ICombatTarget
             kind = perfect ? HurtKind.Perfect : HurtKind.Blocked;
             float share = perfect ? 1f : Equipment.MainHand is { } held ? Shields.GuardShare(held, tuning) : tuning.BlockMitigation;
             mitigated = preBlock * (1f - Math.Clamp(share, 0f, 1f));
-            // ENRAGED: the bar stands full, whatever is being done with it
+            // ENRAGED: the bar stands full, whatever is being done with it. A guard on an empty
+            // bar turns the blow just the same.
             SpendStamina(tuning.BlockStaminaBase + tuning.BlockStaminaPerDamage * preBlock);
-            if (Stamina <= 0f) { Blocking = false; mitigated = preBlock; }
             knockback *= 0.3f;
         }
         if (mitigated > 0f) _damageFlash = BlowFlash;
@@ -551,11 +570,9 @@ public sealed partial class Player : ICombatTarget
             _body.Velocity += knockback;
             _knockFor = 0.3f;
         }
-        if (mitigated > 0f)
-        {
-            if (playHurtSound) Audio.Sfx.PlayVaried("player_hurt", criticalHit ? 1f : 0.8f);
-            HurtSeen?.Invoke(this, mitigated, source);
-        }
+        // The one presenter a client's hurt cue sounds through: the wound, the guard's clang, the judged block.
+        if (playHurtSound) CombatPresent.Hurt(kind);
+        if (mitigated > 0f) HurtSeen?.Invoke(this, mitigated, source);
         Hurt?.Invoke(new HurtReport(kind, 0f, source is not null, felt));
         if (!IsAlive) Die();
     }
@@ -634,7 +651,8 @@ public sealed partial class Player : ICombatTarget
 
     public float Stamina { get; private set; } = BaseMaxStamina;
 
-    public float MaxStamina => BaseMaxStamina + Attributes.Stamina * CombatTuning.Current.StaminaPerPoint;
+    public float MaxStamina => BaseMaxStamina + Attributes.Stamina * CombatTuning.Current.StaminaPerPoint
+        + Equipment.Totals[StatKind.MaxStaminaBonus];
 
     /// <summary>The one door breath is spent through; a rage spends none.</summary>
     public void SpendStamina(float amount)
@@ -877,7 +895,8 @@ public sealed partial class Player : ICombatTarget
 
     // ------------------------------------------------------------------ clocks
 
-    /// <summary>Counts down the clocks alone: grace, stuns, dazes, cooldowns, the fight's.</summary>
+    /// <summary>Counts down the clocks a body keeps with or without a frame (the server ages a body
+    /// by them): grace, stuns, dazes, cooldowns, the fight's, the statuses, a reload, the mend.</summary>
     public void TickClocks(float dt)
     {
         if (dt <= 0f) return;
@@ -892,25 +911,25 @@ public sealed partial class Player : ICombatTarget
         JustStunned = false;
         TickCooldowns(dt);
         TickReLeap(dt);
+        TickStatuses(dt);
+        TickRanged(dt);
+        if (VenomLeft > 0 && !HasStatus(StatusKind.Poisoned)) VenomLeft = 0;
+        // Health comes back on its own a while after the fight: the tuning's per cent a second.
+        if (IsAlive && TimeSinceCombat > 5f && Health < MaxHealth)
+            Heal(MaxHealth * (CombatTuning.Current.RegenPercentPerSecond + Attributes.Health * CombatTuning.Current.RegenPercentPerPoint) / 100f * dt);
     }
 
-    /// <summary>Every timer the body keeps, for a frame: the clocks, the statuses, the swing, the guard, the bars.</summary>
+    /// <summary>Every timer the body keeps, for a frame: the clocks, the swing, the guard, the bars.</summary>
     public void TickTimers(float dt)
     {
         if (dt <= 0f) return;
         TickClocks(dt);
-        TickStatuses(dt);
         TickSwing(dt);
         TickGuard(dt);
         TickDodge(dt);
-        TickRanged(dt);
         TickEating(dt);
         TickSheath(dt);
         TickFarmBuff(dt);
-        if (VenomLeft > 0 && !HasStatus(StatusKind.Poisoned)) VenomLeft = 0;
-        // Health comes back on its own a while after the fight.
-        if (IsAlive && TimeSinceCombat > 5f && Health < MaxHealth)
-            Heal(MaxHealth * CombatTuning.Current.RegenPercentPerSecond * (1f + Attributes.Health * CombatTuning.Current.RegenPercentPerPoint) * dt);
     }
 
     // ------------------------------------------------------------------ levels
@@ -1018,7 +1037,8 @@ public sealed partial class Player : ICombatTarget
 
     // ------------------------------------------------------------------ the purse
 
-    public int Coins { get; private set; }
+    /// <summary>The purse; a new captain sets out with 120.</summary>
+    public int Coins { get; private set; } = 120;
 
     /// <summary>Takes coin from the purse; refused whole when there is not enough.</summary>
     public bool TrySpend(int amount)
@@ -1071,6 +1091,12 @@ public sealed partial class Player : ICombatTarget
     public Player()
     {
         Hotbar = new Hotbar(Inventory, Equipment);
+        // Gear that comes off takes its share of the bars with it.
+        Equipment.Changed += () =>
+        {
+            Health = MathF.Min(Health, MaxHealth);
+            Stamina = MathF.Min(Stamina, MaxStamina);
+        };
     }
 
     /// <summary>How many came to hand and how many had to go down at the feet.</summary>
@@ -1080,8 +1106,12 @@ public sealed partial class Player : ICombatTarget
         public int Count => Kept + Dropped;
     }
 
-    /// <summary>The item in the main hand.</summary>
-    public ItemDefinition? Wielded => Equipment.MainHand;
+    /// <summary>
+    /// The item in the hand: the main hand's, unless it was taken up off the bar and the
+    /// highlight has moved on to an empty cell, which shows empty hands while it stays worn.
+    /// </summary>
+    public ItemDefinition? Wielded => Equipment.MainHand is { } held && Hotbar.Selected is null
+        && Hotbar.IndexOf(held) >= 0 ? null : Equipment.MainHand;
 
     /// <summary>Every place an item is: bag squares, bar cells and body slots.</summary>
     public List<string> HomesOf(ItemDefinition item)
@@ -1090,7 +1120,7 @@ public sealed partial class Player : ICombatTarget
         for (int i = 0; i < Inventory.AddressableSlots; i++)
         {
             if (!ReferenceEquals(Inventory.At(i), item)) continue;
-            homes.Add(Inventory.IsReserve(i) ? $"bar cell {i - Inventory.Capacity + 1}" : $"bag square {i + 1}");
+            homes.Add(Inventory.IsReserve(i) ? $"bar cell {i - Inventory.Capacity}" : $"bag square {i + 1}");
         }
         foreach (var (slot, worn) in Equipment.Worn)
             if (ReferenceEquals(worn, item)) homes.Add($"body slot {slot}");
@@ -1109,10 +1139,12 @@ public sealed partial class Player : ICombatTarget
         return found;
     }
 
-    /// <summary>Into the bag, or down at the feet when it will not go.</summary>
+    /// <summary>Coin into the purse; the rest into the bag, or down at the feet when it will not go.</summary>
     public Granted GiveOrDrop(ItemDefinition item)
     {
         int count = item.Count;
+        // Coin is money, never a slot: it goes into the purse.
+        if (Items.Coins.Is(item.Id)) { GiveCoins(count); return new Granted(count, 0); }
         if (Inventory.TryAdd(item)) return new Granted(count, 0);
         // A stack that merged in part has already lost what the bag took.
         int dropped = item.Count;
@@ -1126,11 +1158,25 @@ public sealed partial class Player : ICombatTarget
         else Stranded.Add(item);
     }
 
-    /// <summary>Equips an item that is not in the bag, straight onto the body.</summary>
+    /// <summary>
+    /// Equips an item that is not in the bag, straight onto the body. A weapon takes a bar cell
+    /// (the highlighted one when it is free) and the highlight; what it displaces goes into the
+    /// bag, or down at the feet.
+    /// </summary>
     public void EquipDirect(ItemDefinition item)
     {
-        if (Inventory.Contains(item)) Inventory.Remove(item);
-        Equipment.Equip(item);
+        int cell = Hotbar.IndexOf(item);
+        if (cell < 0 && Inventory.Contains(item)) Inventory.Remove(item);
+        if (cell < 0 && Inventory.SlotOf(item) == EquipSlot.MainHand)
+        {
+            cell = Hotbar.Selected is null ? Hotbar.SelectedIndex : -1;
+            for (int i = 0; cell < 0 && i < Hotbar.Slots; i++) if (Hotbar[i] is null) cell = i;
+            if (cell >= 0 && !Inventory.Place(Inventory.ReserveIndex(cell), item)) cell = -1;
+        }
+        if (cell >= 0) Hotbar.Select(cell);
+        var was = Equipment.Equip(item);
+        if (was is not null && !ReferenceEquals(was, item) && Inventory.IndexOf(was) < 0) GiveOrDrop(was);
+        HeldArmourPreview = null;
     }
 
     /// <summary>Equips an item from the bag; an item no body slot takes is refused.</summary>
@@ -1139,12 +1185,18 @@ public sealed partial class Player : ICombatTarget
         if (!Items.Equipment.CanEquip(item) || !IsAlive || !GearTier.Allows(this, item)) { Refused?.Invoke(item); return false; }
         int at = Inventory.IndexOf(item);
         if (at < 0) return false;
-        // Gear worn off the bar stays in its bar cell; everything else leaves the bag.
-        if (!Inventory.IsReserve(at)) Inventory.Remove(item);
         var slot = Inventory.SlotOf(item);
         var was = Equipment.Get(slot);
+        // A weapon held off the bar stays in its bar cell; anything else leaves the bag or the bar.
+        bool stays = slot == EquipSlot.MainHand && Inventory.IsReserve(at);
+        bool homeless = was is not null && !ReferenceEquals(was, item) && Inventory.IndexOf(was) < 0;
+        // What comes off takes the square the new piece leaves, else a free square of the bag -
+        // never the bar; with neither, the swap is refused and both stay where they are.
+        int room = !homeless ? -1 : !stays && !Inventory.IsReserve(at) ? at : Inventory.FreeBagSlot();
+        if (homeless && room < 0) return false;
+        if (!stays) Inventory.Remove(item);
         Equipment.Equip(item);
-        if (was is not null && !ReferenceEquals(was, item) && Inventory.IndexOf(was) < 0) GiveOrDrop(was);
+        if (homeless) Inventory.Place(room, was!);
         return true;
     }
 
@@ -1228,8 +1280,9 @@ public sealed partial class Player : ICombatTarget
     }
 
     /// <summary>
-    /// Selects a bar cell and takes up what it holds: a weapon or tool is held, a worn piece
-    /// is put on, and an empty cell leaves the hand empty.
+    /// Selects a bar cell and takes up what it holds: a weapon or tool is held, a piece of
+    /// armour is held up to be looked at (not worn), a mount is put on. An empty cell shows empty
+    /// hands while the weapon stays worn, and a cell of things no body takes changes nothing.
     /// </summary>
     public void UseHotbarSlot(int index)
     {
@@ -1237,25 +1290,32 @@ public sealed partial class Player : ICombatTarget
         Hotbar.Select(index);
         var item = Hotbar[index];
         if (IsSwinging || _throwing) return;
+        HeldArmourPreview = null;
         if (item is null)
         {
-            if (Equipment.MainHand is { } held && Hotbar.IndexOf(held) >= 0) UnequipToInventory(EquipSlot.MainHand);
             HeldTool = null;
             return;
         }
-        // A pole or a deed is a tool in the hand; anything else that fits a body slot is put on.
+        if (item.Category == ItemCategory.Armour)
+        {
+            HeldArmourPreview = item;
+            HeldTool = null;
+            return;
+        }
+        if (!Items.Equipment.CanEquip(item)) return;
+        var was = Equipment.Get(Inventory.SlotOf(item));
+        // What the bar's piece displaces needs a square of the bag; a full bag keeps it on.
+        int room = was is null || ReferenceEquals(was, item) || Inventory.IndexOf(was) >= 0 ? -1 : Inventory.FreeBagSlot();
+        if (was is not null && !ReferenceEquals(was, item) && Inventory.IndexOf(was) < 0 && room < 0) return;
+        // A pole or a deed is a tool in the hand.
         HeldTool = HeldTools.Busy(item) ? item : null;
+        Equipment.Equip(item);
+        if (room >= 0) Inventory.Place(room, was!);
         if (Inventory.SlotOf(item) == EquipSlot.MainHand || item.Food is not null || HeldTool is not null)
         {
-            Equipment.Equip(item);
             WeaponStowed = false;
             WeaponIdleSeconds = 0f;
         }
-        else if (Items.Equipment.CanEquip(item))
-            Equipment.Equip(item);
-        // Anything else cannot be held: the hand is emptied of what the bar gave it.
-        else if (Equipment.MainHand is { } held && Hotbar.IndexOf(held) >= 0)
-            UnequipToInventory(EquipSlot.MainHand);
     }
 
     /// <summary>What the captain holds that is not a weapon: a tool on the bar.</summary>
@@ -1389,7 +1449,7 @@ public sealed partial class Player : ICombatTarget
     // ------------------------------------------------------------------ the swing
 
     /// <summary>The breath one swing costs.</summary>
-    public const float AttackStaminaCost = 10f;
+    public const float AttackStaminaCost = 12f;
 
     /// <summary>Counts every swing begun, so a blow is told from the one before.</summary>
     public int SwingId { get; private set; }
@@ -1443,9 +1503,12 @@ public sealed partial class Player : ICombatTarget
     // A finisher's hit stop holds the swing still for a moment.
     float _hitStop;
 
-    /// <summary>How long one swing of a weapon takes: a pair takes the mean of its halves.</summary>
+    /// <summary>How long one swing of a weapon takes: a pair takes the mean of its halves, a weapon
+    /// with a shield its own.</summary>
     public static float SwingSecondsFor(ItemDefinition? weapon, float attackSpeed)
     {
+        if (weapon?.Pair is { } carried && Shields.ShieldOf(weapon) is not null)
+            return SwingSecondsFor(carried.Right, carried.Right.Stat(StatKind.AttackSpeed));
         if (weapon?.Pair is not null)
         {
             var (right, left) = DualPairs.Halves(weapon);
@@ -1476,6 +1539,9 @@ public sealed partial class Player : ICombatTarget
         if (IsEating) return SwingBlock.Eating;
         if (_throwing || Sheathing) return SwingBlock.UnderAMove;
         if (IsSwinging) return SwingBlock.InABlow;
+        // A bow or a musket fires on the aim, and a meal in the hand is eaten, not swung.
+        if (Equipment.MainHand is { Category: ItemCategory.Weapon } held && Archetypes.IsRanged(held.Archetype)) return SwingBlock.RangedWeapon;
+        if (Equipment.MainHand is { Category: ItemCategory.Food }) return SwingBlock.MealInHand;
         return SwingBlock.None;
     }
 
@@ -1485,6 +1551,8 @@ public sealed partial class Player : ICombatTarget
     /// </summary>
     public bool TryAttack()
     {
+        // A blow puts away a piece held up to be looked at.
+        HeldArmourPreview = null;
         if (IsSwinging)
         {
             // A press near the end of a blow is kept for the next.
@@ -1493,11 +1561,12 @@ public sealed partial class Player : ICombatTarget
         }
         if (SwingBlockedBy() != SwingBlock.None) return false;
         var tuning = CombatTuning.Current;
-        var weapon = Equipment.MainHand;
+        var weapon = Wielded;
         if (WeaponStowed) DrawWeapon();
         var set = SwingSets.Of(weapon);
         int length = Math.Max(1, SwingSets.ChainLength(set, tuning));
-        if (_chainGrace <= 0f || SwingWeapon != weapon || SwingSet != set) _chain = 0;
+        // A chain runs on through a change of weapon within its set; a new set starts it over.
+        if (_chainGrace <= 0f || SwingSet != set) _chain = 0;
         SwingChainIndex = _chain % length;
         SwingBlow = SwingSets.BlowAt(set, SwingChainIndex, tuning);
         SwingSet = set;
@@ -1528,7 +1597,7 @@ public sealed partial class Player : ICombatTarget
         if (IsSwinging || !IsAlive || StunnedFor > 0f) return false;
         SwingSet = SwingSets.Of(Equipment.MainHand);
         SwingWeapon = Equipment.MainHand;
-        SwingDuration = MathF.Max(0.05f, period);
+        SwingDuration = MathF.Max(CombatTuning.Current.MinBlowSeconds, period);
         SwingTimer = 0f;
         IsSwinging = true;
         IsWorkStrike = true;
@@ -1694,6 +1763,7 @@ public sealed partial class Player : ICombatTarget
         if (!facingTaught) Facing = facing;
         SpendStamina(tuning.DodgeStaminaCost);
         EndSwing();
+        ResetChain();
         Blocking = false;
         _dodging = true;
         _dodgeFor = 0.38f;
@@ -2082,7 +2152,9 @@ public sealed partial class Player : ICombatTarget
     public void NoteShotFired()
     {
         FireRecoil = 1f;
-        FireCooldown = 0.5f;
+        // The wait between shots is the weapon's own pace: one over its attacks a second.
+        float pace = Equipment.MainHand?.Stat(StatKind.AttackSpeed) ?? 0f;
+        FireCooldown = pace > 0f ? 1f / pace : 0.5f;
         TimeSinceCombat = 0f;
     }
 
@@ -2100,19 +2172,21 @@ public sealed partial class Player : ICombatTarget
         LoadedBulletDamage = 0f;
     }
 
-    // The spear throw: a wind-up, then the release is due once.
+    // The spear throw: half a second from the draw to the follow-through, the release due once
+    // at ShootingPose.SpearReleaseProgress of it.
     bool _throwing;
     float _throwFor;
     const float ThrowWindSeconds = 0.5f;
 
-    public float ThrowTimer => _throwing ? _throwFor : 0f;
+    /// <summary>Seconds left of the throw; 0 when none is under way.</summary>
+    public float ThrowTimer => _throwing ? MathF.Max(0f, ThrowWindSeconds - _throwFor) : 0f;
     public float ThrowProgress => _throwing ? Math.Clamp(_throwFor / ThrowWindSeconds, 0f, 1f) : 0f;
     public bool SpearReleasePending { get; private set; }
     public bool SpearReleaseDue { get; private set; }
 
     public bool BeginSpearThrow()
     {
-        if (_throwing || !IsAlive || Equipment.MainHand?.Archetype != Archetype.Spear) return false;
+        if (_throwing || !IsAlive || !IsAiming || Equipment.MainHand?.Archetype != Archetype.Spear) return false;
         _throwing = true;
         _throwFor = 0f;
         SpearReleasePending = true;
@@ -2129,12 +2203,15 @@ public sealed partial class Player : ICombatTarget
         SpearReleaseDue = false;
     }
 
-    /// <summary>The spear left the hand: the throw ends.</summary>
+    /// <summary>The spear left the hand: the release is spent, and a throw with no wind-up
+    /// plays its gesture whole.</summary>
     public void NoteSpearThrown()
     {
         SpearReleasePending = false;
         SpearReleaseDue = false;
-        _throwFor = ThrowWindSeconds;
+        if (_throwing) return;
+        _throwing = true;
+        _throwFor = 0f;
     }
 
     void TickRanged(float dt)
@@ -2161,12 +2238,13 @@ public sealed partial class Player : ICombatTarget
         if (_throwing)
         {
             _throwFor += dt;
-            if (SpearReleasePending && _throwFor >= ThrowWindSeconds)
+            if (SpearReleasePending && Belnozo.Rendering.ShootingPose.SpearReleased(ThrowProgress))
             {
                 SpearReleasePending = false;
                 SpearReleaseDue = true;
             }
-            if (!SpearReleasePending && !SpearReleaseDue && _throwFor >= ThrowWindSeconds * 2f) _throwing = false;
+            // A throw run out ends, and a release it never let go of goes with it.
+            if (_throwFor >= ThrowWindSeconds) AbandonSpearThrow();
         }
     }
 
@@ -2209,6 +2287,8 @@ public sealed partial class Player : ICombatTarget
         WeaponStowed = false;
         _sheathFor = 0f;
         _drawGlideFor = CombatTuning.Current.DrawGlideSeconds;
+        // A drawn weapon opens its chain afresh.
+        ResetChain();
     }
 
     void TickSheath(float dt)

@@ -308,6 +308,8 @@ public sealed partial class EntityManager
         mob.Outfit = outfit;
         mob.OffHand = print.OffHandItemId.Length > 0 ? _items.Find(print.OffHandItemId) : null;
         mob.KinPrint = print;
+        // The design's own drop table, where no spawner gave the creature one.
+        if (mob.LootTable == null && print.Loot.Count > 0) mob.LootTable = print.Loot.ToList();
     }
 
     /// <summary>The ring tier of the ground at a column.</summary>
@@ -324,7 +326,8 @@ public sealed partial class EntityManager
         bool plain = Enum.TryParse(id, true, out MobSpecies species) && species != MobSpecies.Designed;
         if (mobs?.Find(id) is { } print)
         {
-            return MobKind.FromBlueprint(print, plain ? species : null);
+            // A world boss is fought in its own scene, never stood up by name.
+            return print.IsWorldBoss ? null : MobKind.FromBlueprint(print, plain ? species : null);
         }
         foreach (MobKind kind in MobKind.All)
         {

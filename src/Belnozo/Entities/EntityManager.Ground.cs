@@ -30,6 +30,8 @@ public sealed partial class EntityManager
             Position = GroundSpotFor(player, item),
             Age = -DiscardDelay,
             PutDownBy = player,
+            // A server's ground is owned: the drop is the dropper's. Single-player's has no owners.
+            Owner = AssignNetIds ? player : null,
         });
     }
 

@@ -53,7 +53,8 @@ public sealed partial class Mob : ICombatTarget
         Shoots = kind.Ranged;
         foreach (var attack in kind.SpecialAttacks) Abilities.Add(attack.ToString());
         foreach (var (name, dials) in kind.AbilityTuning) BossTuning[name] = dials;
-        LootTable = new List<LootEntry>(kind.Loot);
+        // A kind with no drop table leaves the creature without one, for its design or a spawner to give.
+        LootTable = kind.Loot.Count > 0 ? new List<LootEntry>(kind.Loot) : null;
         if (kind.Serpent is { } plan) Body = new SerpentBody(plan, kind.StrideMetres);
         // A creature's breather grows with its bulk: the lightest rests shortest.
         float bulk = Math.Clamp((kind.HeightMetres * kind.WidthMetres - 0.5f) / 3f, 0f, 1f);
@@ -241,7 +242,10 @@ public sealed partial class Mob : ICombatTarget
 
         if (knockback != Vector3.Zero && !Pinned && !IsBoss && StunnedFor <= 0f)
         {
-            _body.Velocity += knockback;
+            // The blow throws the creature on an arc: up as high as the tuning says, and back as
+            // far as the knock is long by the time it comes down.
+            float rise = MathF.Sqrt(2f * -Gravity * CombatTuning.Current.KnockbackUpBlocks);
+            _body.Velocity += new Vector3(knockback.X, 0f, knockback.Z) * (-Gravity / (2f * rise)) + new Vector3(0f, rise, 0f);
             HitReactTimer = 0.25f;
         }
 
@@ -974,9 +978,11 @@ public sealed partial class Mob : ICombatTarget
         {
             float slow = SlowShare;
             wish = HoldAtEdge(world, wish);
+            if (wish != Vector3.Zero) TurnToward(Feet + wish, dt, 8f);
+            // A serpent goes where its head points, never sideways.
+            if (Kind.Serpent != null && wish != Vector3.Zero) wish = new Vector3(MathF.Cos(Facing), 0f, MathF.Sin(Facing));
             v.X = wish.X * speed * slow;
             v.Z = wish.Z * speed * slow;
-            if (wish != Vector3.Zero) TurnToward(Feet + wish, dt, 8f);
         }
         v.Y = MathF.Max(v.Y + Gravity * dt, TerminalVelocity);
         _body.Velocity = v;
@@ -1147,7 +1153,8 @@ public sealed partial class Mob : ICombatTarget
         if (toward.X * toward.X + toward.Z * toward.Z < 1e-4f) return;
         float want = MathF.Atan2(toward.Z, toward.X);
         float gap = MathF.IEEERemainder(want - Facing, MathF.Tau);
-        float most = rate * dt;
+        // A serpent's head turns no faster than its plan's cap.
+        float most = (Kind.Serpent is { } plan ? MathF.Min(rate, plan.TurnRate) : rate) * dt;
         Facing = MathF.IEEERemainder(Facing + Math.Clamp(gap, -most, most), MathF.Tau);
     }
 

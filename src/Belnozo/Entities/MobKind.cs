@@ -168,18 +168,22 @@ public sealed record MobKind(
             width = Math.Clamp(height * across / up, 0.3f, MathF.Max(0.3f, height * 1.5f));
         }
         var parts = MobParts.Split(print);
-        var ranged = RangedOf(print.RangedWeapon);
+        // Only a body that can hold a weapon shoots one.
+        bool canHold = MobArms.CanHoldWeapon(print);
+        var ranged = canHold ? RangedOf(print.RangedWeapon) : RangedStyle.None;
+        // A person who is not hostile is disarmed: no blow, no notice of anyone, never aggressive.
+        bool disarmed = print.IsNpc && !print.Hostile;
         return new MobKind(species ?? MobSpecies.Designed, print.Name, height, width,
-            print.HealthPoints, print.DamagePoints, print.WalkSpeedMetres, print.ChaseSpeedMetres,
-            print.AttackRangeMetres, print.AttackInterval, print.AggroRangeMetres, print.ExperienceReward, print.DropChance)
+            print.HealthPoints, disarmed ? 0f : print.DamagePoints, print.WalkSpeedMetres, print.ChaseSpeedMetres,
+            print.AttackRangeMetres, print.AttackInterval, disarmed ? 0f : print.AggroRangeMetres, print.ExperienceReward, print.DropChance)
         {
             DesignId = print.Id,
             DrawnMeat = Belnozo.Items.Meat.CutFrom(print),
             IsNpc = print.IsNpc,
-            Temper = print.Nature,
+            Temper = disarmed ? MobTemper.Peaceful : print.Nature,
             Hostile = print.Hostile,
             Gender = print.Gender,
-            CanHoldWeapon = MobArms.CanHoldWeapon(print),
+            CanHoldWeapon = canHold,
             Fists = MobParts.FloatingFists(parts),
             BigLeaps = print.BigLeaps,
             AllFours = print.WalksOnAllFours,

@@ -74,15 +74,16 @@ public static partial class SwingContact
 
     private static readonly BlowDef[] Sword2H =
     {
-        new("Great Cleave", SwingStyle.Overhead, 1f, 1f, 1f, BladeStrikes.Right, 0.35f, 0.55f),
+        new("Great Cleave", SwingStyle.SweepLeft, 1f, 1f, 1f, BladeStrikes.Right, 0.35f, 0.55f),
         new("Mulinello", SwingStyle.SweepRight, 0.9f, 0.9f, 1.1f, BladeStrikes.Right, 0.3f, 0.5f),
         new("Whirl", SwingStyle.SweepLeft, 1.25f, 1.3f, 1.6f, BladeStrikes.Right, 0.4f, 0.6f, true, SpinStep),
     };
 
     private static readonly BlowDef[] Axe1H =
     {
-        new("Forehand Chop", SwingStyle.Overhead, 1f, 1f, 1f, BladeStrikes.Right, 0.32f, 0.52f),
+        new("Forehand Chop", SwingStyle.SweepLeft, 1f, 1f, 1f, BladeStrikes.Right, 0.32f, 0.52f),
         new("Hook", SwingStyle.SweepRight, 0.9f, 0.9f, 1.1f, BladeStrikes.Right, 0.3f, 0.5f),
+        new("Quick Hack", SwingStyle.SweepLeft, 0.85f, 0.9f, 1f, BladeStrikes.Right, 0.28f, 0.48f),
         new("Split", SwingStyle.Overhead, 1.2f, 1.3f, 1.5f, BladeStrikes.Right, 0.38f, 0.58f),
     };
 
@@ -107,13 +108,14 @@ public static partial class SwingContact
     {
         new("Quick Jab", SwingStyle.Stab, 1f, 1f, 1f, BladeStrikes.Right, 0.28f, 0.45f),
         new("Second Jab", SwingStyle.Stab, 0.9f, 0.95f, 1f, BladeStrikes.Right, 0.27f, 0.44f),
+        new("Driving Thrust", SwingStyle.Stab, 1.1f, 1.1f, 1.2f, BladeStrikes.Right, 0.32f, 0.5f),
         new("Impaling Lunge", SwingStyle.Stab, 1.25f, 1.3f, 1.6f, BladeStrikes.Right, 0.38f, 0.58f),
     };
 
     private static readonly BlowDef[] Pickaxe =
     {
         new("Pick Strike", SwingStyle.Overhead, 1f, 1f, 1f, BladeStrikes.Right, 0.35f, 0.55f),
-        new("Side Hook", SwingStyle.SweepRight, 0.95f, 0.9f, 1.1f, BladeStrikes.Right, 0.32f, 0.52f),
+        new("Side Hook", SwingStyle.SweepLeft, 0.95f, 0.9f, 1.1f, BladeStrikes.Right, 0.32f, 0.52f),
         new("Rockfall", SwingStyle.Overhead, 1.2f, 1.25f, 1.4f, BladeStrikes.Right, 0.4f, 0.6f),
     };
 

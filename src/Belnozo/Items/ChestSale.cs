@@ -4,10 +4,11 @@ namespace Belnozo.Items;
 public enum ChestSale
 {
     Bought,
-    Sold,
     NoHome,
     TooPoor,
     NoSuchStyle,
     NoBag,
     Fight,
+    // The carpenter's word for the same outcome: the chest sold to the player.
+    Sold = Bought,
 }

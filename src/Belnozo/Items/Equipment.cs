@@ -16,6 +16,9 @@ public sealed class Equipment
 
     public ItemDefinition? MainHand => Get(EquipSlot.MainHand);
 
+    /// <summary>Said each time the totals are summed again.</summary>
+    public event Action? Changed;
+
     public ItemDefinition? Get(EquipSlot slot) => _worn.GetValueOrDefault(slot);
 
     /// <summary>Every filled slot with what fills it, in slot order.</summary>
@@ -75,5 +78,6 @@ public sealed class Equipment
         var totals = new StatBlock();
         foreach (var item in _worn.Values) totals.Add(item.Resolved);
         Totals = totals;
+        Changed?.Invoke();
     }
 }

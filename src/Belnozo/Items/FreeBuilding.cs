@@ -169,6 +169,10 @@ public sealed class FreeBuilding
         foreach (var (cell, material) in cells.Blocks) design._blocks[cell] = material;
         foreach (var (cell, material) in cells.Quarters) design._quarters[cell] = material;
         design._doors.AddRange(definition.Doors.Select(Copy));
+        // A structure that marks no doors has only its DOOR blocks: each box of them is a doorway.
+        if (definition.Doors.Count == 0)
+            foreach (StructureOp box in StructureCells.Boxes(design._blocks.Where(c => c.Value == "DOOR").ToDictionary(c => c.Key, c => c.Value)))
+                design.AddDoor(new StructureDoor { X0 = box.X0, X1 = box.X1, Y0 = box.Y0, Y1 = box.Y1, Z0 = box.Z0, Z1 = box.Z1 }, out _);
         if (definition.GuardPosts is { } posts) design._guards.AddRange(posts.Select(g => g.Copy()));
         design.SaleSign = definition.SaleSign?.Copy();
         if (definition.NpcSpawnX is int sx && definition.NpcSpawnZ is int sz) design.NpcSpawn = (sx, sz);
@@ -194,8 +198,8 @@ public sealed class FreeBuilding
     };
 
     /// <summary>Every cell the design publishes: its blocks, the glow of its furniture where
-    /// nothing solid stands over the building's own columns, and a clear standing spot over a
-    /// cobbled floor at the settler's column.</summary>
+    /// nothing solid stands over the building's own columns, and a clear standing spot at the
+    /// settler's column, over its own floor or, where it has none, over cobble.</summary>
     public Dictionary<(int px, int py, int pz), string> PublishedCells()
     {
         var cells = _blocks.ToDictionary(c => (c.Key.x, c.Key.y, c.Key.z), c => c.Value);
@@ -208,7 +212,8 @@ public sealed class FreeBuilding
         if (NpcSpawn is (int sx, int sz))
         {
             for (int y = 1; y <= BuildingExport.StandingHeight; y++) cells.Remove((sx, y, sz));
-            cells[(sx, 0, sz)] = "COBBLE";
+            if (!cells.TryGetValue((sx, 0, sz), out string? floor) || !BuildingPalette.IsSolid(floor))
+                cells[(sx, 0, sz)] = "COBBLE";
         }
         return cells;
     }
@@ -292,13 +297,14 @@ public sealed class FreeBuilding
     /// stands in the way out, checked +X, -X, +Z, -Z; empty for a door between two rooms.</summary>
     public string FaceOf(StructureDoor door)
     {
-        bool acrossZ = door.X0 == door.X1;
+        // A door one block wide is one deep both ways, so it may open onto any of the four.
+        bool acrossZ = door.X0 == door.X1, acrossX = door.Z0 == door.Z1;
         if (acrossZ)
         {
             if (OpenToward(door, 1, 0)) return "+X";
             if (OpenToward(door, -1, 0)) return "-X";
         }
-        else
+        if (acrossX)
         {
             if (OpenToward(door, 0, 1)) return "+Z";
             if (OpenToward(door, 0, -1)) return "-Z";
@@ -336,9 +342,10 @@ public sealed class FreeBuilding
                         return "NOTHING THERE TO OPEN - LAY THE DOOR'S BLOCKS FIRST";
         for (int y = door.Y0; y <= door.Y1; y++)
         {
-            bool jambs = acrossZ
-                ? SolidAt(door.X0, y, door.Z0 - 1) && SolidAt(door.X0, y, door.Z1 + 1)
-                : SolidAt(door.X0 - 1, y, door.Z0) && SolidAt(door.X1 + 1, y, door.Z0);
+            // A door one block wide stands in a wall that runs either way: its jambs may be on
+            // either axis.
+            bool jambs = acrossZ && SolidAt(door.X0, y, door.Z0 - 1) && SolidAt(door.X0, y, door.Z1 + 1)
+                || acrossX && SolidAt(door.X0 - 1, y, door.Z0) && SolidAt(door.X1 + 1, y, door.Z0);
             if (!jambs) return "A DOOR NEEDS A JAMB ON BOTH SIDES";
         }
         foreach (StructureDoor other in _doors)

@@ -77,6 +77,24 @@ public sealed class MobDatabase
                 Console.WriteLine($"Mob design '{Path.GetFileName(file)}' failed to load: {ex.Message}");
             }
         }
+        // The world bosses stand beside them, add-only as WorldBossSeeds.SeedInto has it: a design
+        // that holds a seed's id or carries its source tag keeps its place.
+        foreach (var seed in WorldBosses())
+            if (!_byId.ContainsKey(seed.Id) && !_byId.Values.Any(m => m.Source == seed.Source)) _byId[seed.Id] = seed;
+    }
+
+    /// <summary>The world bosses' factory designs, sculpted once and read afresh, as from a file, for each library.</summary>
+    private static readonly Lazy<string[]> WorldBossFiles = new(() =>
+        [Serialize(WorldBossSeeds.Tempest()), Serialize(WorldBossSeeds.Shardwing()), Serialize(WorldBossSeeds.HollowHound())]);
+
+    private static IEnumerable<MobBlueprint> WorldBosses()
+    {
+        foreach (var text in WorldBossFiles.Value)
+        {
+            var print = JsonSerializer.Deserialize<MobBlueprint>(text, Json)!;
+            MobCellPacking.Materialize(print);
+            yield return print;
+        }
     }
 
     /// <summary>Writes a design to its file and keeps it. A fine canvas's file holds its cells packed.</summary>
@@ -198,13 +216,17 @@ public sealed class MobDatabase
     /// <summary>The cells the named armour pieces show on a person, on the canvas. An id no item has shows nothing.</summary>
     public static IEnumerable<(int, int, int, BlockType)> OutfitCells(IEnumerable<string> armourIds, ItemDatabase items)
     {
-        foreach (var id in armourIds)
+        // The leg pieces go down first, so where a body piece shares a block its own is drawn over
+        // them, as on the worn rig.
+        foreach (var item in armourIds.Select(id => items.Find(id)).OfType<ItemDefinition>()
+                     .OrderBy(piece => WornArmour.RidesTheLegs(piece.Slot) ? 0 : 1))
         {
-            if (items.Find(id) is not { } item) continue;
             var shell = item.ArmourForge ?? WornArmour.DefaultShellFor(item, item.Slot);
             if (shell == null) continue;
+            // Only what lands on the canvas is the outfit's: a sole under the feet has no cell there.
             foreach (var cell in shell.Cells)
-                yield return (cell.X + 32, cell.Y, cell.Z + 16, ForgeMaterials.Get(cell.Material).Block);
+                if (MobDesign.InBounds(cell.X + 32, cell.Y, cell.Z + 16))
+                    yield return (cell.X + 32, cell.Y, cell.Z + 16, ForgeMaterials.Get(cell.Material).Block);
         }
     }
 
@@ -228,6 +250,8 @@ public sealed class MobDatabase
     /// <summary>Puts on a body what a design wears and holds.</summary>
     public static void Dress(Equipment equipment, MobBlueprint print, ItemDatabase items)
     {
+        // What the last design put on comes off first, so a slot the new one leaves empty is bare.
+        foreach (var slot in equipment.Worn.Select(w => w.Slot).ToList()) equipment.Unequip(slot);
         var armour = print.ArmourItemIds.ToList();
         if (print.ArmourItemId.Length > 0 && !armour.Contains(print.ArmourItemId)) armour.Add(print.ArmourItemId);
         foreach (var id in armour)
@@ -251,7 +275,9 @@ public sealed class MobDatabase
                     if (block == BlockType.Air) continue;
                     design.Lay(z + 16, y, x, MobDesign.MaterialOf(block) ?? MobMaterial.Hide);
                 }
-        foreach (var ((x, y, s), _) in design.Cells.Where(c => c.Key.Y == 0).OrderBy(c => c.Key.S).ThenBy(c => c.Key.X))
+        // The feet go on the lowest row the model paints, which need not be the chunk's floor.
+        int lowest = design.Cells.Count == 0 ? 0 : design.Cells.Min(c => c.Key.Y);
+        foreach (var ((x, y, s), _) in design.Cells.Where(c => c.Key.Y == lowest).OrderBy(c => c.Key.S).ThenBy(c => c.Key.X))
             design.LayFoot(x, y, s);
         return design;
     }
@@ -301,5 +327,9 @@ public sealed class MobDatabase
                 Loot = new List<LootEntry>(),
             });
         }
+        // The world bosses and their flyers, as WorldBossSeeds draws them; a file of the same id wins.
+        yield return WorldBossSeeds.Tempest();
+        yield return WorldBossSeeds.Shardwing();
+        yield return WorldBossSeeds.HollowHound();
     }
 }

@@ -307,7 +307,7 @@ public sealed class MobDesign
 
     /// <summary>
     /// A joint from (x, y) to (toX, toY) on a slice, four of each kind at most. It must part off a limb
-    /// beyond it, and a joint dragged across more than one cell must lie on solid blocks.
+    /// beyond it, and a joint dragged across more than one cell must start and end on solid blocks.
     /// </summary>
     public bool MarkJoint(MobJointKind kind, int x, int y, int s, int? toX = null, int? toY = null)
     {
@@ -315,7 +315,7 @@ public sealed class MobDesign
         if (!Fits(joint.MinX, joint.MinY, s) || !Fits(joint.MaxX, joint.MaxY, s)) return false;
         if (_joints.Count(j => j.Kind == kind) >= MostMarks || _joints.Contains(joint)) return false;
         bool dragged = joint.MinX != joint.MaxX || joint.MinY != joint.MaxY;
-        if (dragged && joint.Cells().Any(c => !Filled(c.X, c.Y, s))) return false;
+        if (dragged && (!Filled(joint.X, joint.Y, s) || !Filled(joint.X2, joint.Y2, s))) return false;
         if (!LimbBeyond(kind, x, y, s, toX, toY)) return false;
         _joints.Add(joint);
         Revision++;
@@ -392,11 +392,14 @@ public sealed class MobDesign
     /// <summary>
     /// The design written onto a copy of <paramref name="old"/>'s stats under <paramref name="id"/>.
     /// <paramref name="existing"/> packs a fine canvas's cells as its file holds them; with
-    /// <paramref name="learnLimbs"/> false the body carries no joints and moves as one.
+    /// <paramref name="learnLimbs"/> false the body keeps the joints <paramref name="old"/> was given.
     /// </summary>
     public MobBlueprint ToBlueprint(string id, MobBlueprint old, bool existing = false, bool learnLimbs = true)
     {
         var print = old.ShallowCopy();
+        // The card and the plan are the copy's own, so an edit to it never reaches the design it came from.
+        print.Serpent = old.Serpent?.Clone();
+        print.WorldBoss = old.WorldBoss?.Clone();
         print.Id = id;
         print.Name = Name;
         print.IsNpc = IsNpc;
@@ -412,7 +415,7 @@ public sealed class MobDesign
         print.WeakPoints = _weakPoints.Select(m => new MobMarkData { X = m.x, Y = m.y, S = m.s }).ToList();
         print.Joints = learnLimbs
             ? _joints.Select(j => new MobJointData { Kind = j.Kind, X = j.X, Y = j.Y, S = j.S, X2 = j.X2, Y2 = j.Y2 }).ToList()
-            : new List<MobJointData>();
+            : old.Joints.Select(j => new MobJointData { Kind = j.Kind, X = j.X, Y = j.Y, S = j.S, X2 = j.X2, Y2 = j.Y2 }).ToList();
         return existing ? MobCellPacking.ForFile(print) : print;
     }
 

@@ -57,8 +57,8 @@ public sealed class RemoteEdits
         }
         if (msg is not (Msg.EditColumn or Msg.EditLive)) return;
 
-        // The flag tells the reader whether this is a live batch rather than a column batch.
-        var batch = EditBatch.Read(r, msg == Msg.EditLive);
+        // The flag tells the reader whether this is a column batch rather than a live one.
+        var batch = EditBatch.Read(r, msg == Msg.EditColumn);
         if (batch.IsColumn) ColumnsHeard++; else LiveHeard++;
         EditsHeard += batch.Edits.Count;
         PitsHeard += batch.Pits.Count;

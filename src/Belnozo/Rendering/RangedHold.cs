@@ -50,6 +50,9 @@ public static class RangedHold
     {
         Archetype.Musket => Guns.MuzzleUnits(weapon),
         Archetype.Spear => ModelLibrary.WeaponUnits - 1f,
+        // A forged bow looses from the middle of its string, which the trim shortens at both ends alike.
+        _ when weapon.Forge is { Kind: ForgeWeaponKind.Bow } bow =>
+            (ForgeDesign.BowStringBottomRow + ForgeDesign.BowStringTopRow(bow.Height) + 1) * 0.5f,
         _ => ModelLibrary.WeaponUnits * 0.5f,
     };
 

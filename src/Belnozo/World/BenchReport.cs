@@ -122,17 +122,17 @@ public static class BenchReport
             Console.WriteLine($"heightdiff: the dumps stand round other places:\n  {string.Join("; ", placesA)}\n  {string.Join("; ", placesB)}");
             return -1;
         }
-        int differ = 0, cells = 0;
+        int differ = 0, cells = 0, row = 0;
         string place = "";
-        for (int line = 1; line < a.Length; line++)
+        for (int line = 1; line < a.Length; line++, row++)
         {
-            if (a[line].StartsWith("place ", StringComparison.Ordinal)) { place = a[line]; continue; }
+            if (a[line].StartsWith("place ", StringComparison.Ordinal)) { place = a[line]; row = -1; continue; }
             string[] ca = a[line].Split(' '), cb = b[line].Split(' ');
             for (int i = 0; i < Math.Min(ca.Length, cb.Length); i++)
             {
                 cells++;
                 if (ca[i] == cb[i]) continue;
-                if (differ < 10) Console.WriteLine($"  {place}: cell {i} of its row {line}: {ca[i]} against {cb[i]}");
+                if (differ < 10) Console.WriteLine($"  {place}: cell {i} of its row {row}: {ca[i]} against {cb[i]}");
                 differ++;
             }
         }

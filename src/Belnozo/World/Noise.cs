@@ -40,16 +40,25 @@ public sealed class Noise
         var iz = (int)fz & 255;
         x -= fx;
         z -= fz;
-        var u = Fade(x);
-        var v = Fade(z);
-        var aa = _perm[_perm[ix] + iz];
-        var ab = _perm[_perm[ix] + iz + 1];
-        var ba = _perm[_perm[ix + 1] + iz];
-        var bb = _perm[_perm[ix + 1] + iz + 1];
-        var x1 = Lerp(Grad(aa, x, z), Grad(ba, x - 1f, z), u);
-        var x2 = Lerp(Grad(ab, x, z - 1f), Grad(bb, x - 1f, z - 1f), u);
+        // Every terrain sample runs through here some thirty times, so the fade, the four corner
+        // gradients and the blends are written out in place: the same sums in the same order.
+        var u = x * x * x * (x * (x * 6f - 15f) + 10f);
+        var v = z * z * z * (z * (z * 6f - 15f) + 10f);
+        var perm = _perm;
+        var gx = GradX;
+        var gz = GradZ;
+        int a = perm[ix], b = perm[ix + 1];
+        int aa = perm[a + iz] % 12, ab = perm[a + iz + 1] % 12;
+        int ba = perm[b + iz] % 12, bb = perm[b + iz + 1] % 12;
+        float xb = x - 1f, zb = z - 1f;
+        float gaa = gx[aa] * x + gz[aa] * z;
+        float gba = gx[ba] * xb + gz[ba] * z;
+        float gab = gx[ab] * x + gz[ab] * zb;
+        float gbb = gx[bb] * xb + gz[bb] * zb;
+        float x1 = gaa + (gba - gaa) * u;
+        float x2 = gab + (gbb - gab) * u;
         // The twelve-direction set peaks a little past 1/sqrt(2); the scale brings it to about ±1.
-        return Lerp(x1, x2, v) * 1.41f;
+        return (x1 + (x2 - x1) * v) * 1.41f;
     }
 
     /// <summary>
@@ -118,15 +127,5 @@ public sealed class Noise
         z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
         z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
         return z ^ (z >> 31);
-    }
-
-    private static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);
-
-    private static float Lerp(float a, float b, float t) => a + (b - a) * t;
-
-    private static float Grad(int hash, float x, float z)
-    {
-        var g = hash % 12;
-        return GradX[g] * x + GradZ[g] * z;
     }
 }

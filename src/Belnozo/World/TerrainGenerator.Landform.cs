@@ -142,9 +142,12 @@ public sealed partial class TerrainGenerator
         float px = wx * 0.5f, pz = wz * 0.5f;
         // A ridge is where the field crosses zero; its line wanders at a 4,000 m scale.
         float ridge = 1f - MathF.Abs(_range.Fbm2(px / 4000f + 3.3f, pz / 4000f - 7.9f, 3, 2f, 0.5f));
+        float crest = Smoothstep(0.93f, 0.985f, ridge);
+        // Off a ridge line nothing rises, whatever the second field says.
+        if (crest == 0f) return 0f;
         // Only some of the lines raise a range at all.
         float present = Smoothstep(0.05f, 0.3f, _range.Fbm2(px / 9000f - 11.1f, pz / 9000f + 5.2f, 2, 2f, 0.5f));
-        return Smoothstep(0.93f, 0.985f, ridge) * present;
+        return crest * present;
     }
 
     /// <summary>The mountain mask: the continent's mountain band or the range wall, whichever is higher.</summary>
@@ -200,9 +203,11 @@ public sealed partial class TerrainGenerator
                 ramp = Smoothstep(0.7f, 1f, along);
                 hills = (tread + ramp) * TerraceStep - warp;
             }
-            float ridge = 1f - MathF.Abs(_peaks.Fbm2(px / 900f, pz / 900f, 4, 2f, 0.5f));
-            float lift = MathF.Pow(mountain, 1.5f) * (70f + 160f * ridge * ridge);
             Corruption.DesertLandform(wx, wz, temperature, humidity, rings, out float pan, out float fin);
+            // The peaks' field only shapes a mountain or a fin: flat country lifts by nothing
+            // whatever it says, so there it is not read.
+            float ridge = mountain > 0f || fin > 0f ? 1f - MathF.Abs(_peaks.Fbm2(px / 900f, pz / 900f, 4, 2f, 0.5f)) : 0f;
+            float lift = MathF.Pow(mountain, 1.5f) * (70f + 160f * ridge * ridge);
             // A pan flattens the hills away; fins raise sharp ridges out of the desert.
             hills *= 1f - 0.8f * pan;
             lift += fin * 26f * ridge * ridge;

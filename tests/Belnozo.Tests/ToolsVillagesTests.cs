@@ -1,0 +1,48 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Belnozo.Tests;
+
+/// <summary>The village and building tools of Program.cs that read the shipped cottage, designs and
+/// layout, run as a shell runs them. They only read content/, so the class runs with the content
+/// tools, which leave it as it was.</summary>
+[Collection(nameof(ToolsContentTests))]
+public class ToolsVillagesTests
+{
+    /// <summary>--forgeshot with no arguments opens its default design, the village's small cottage,
+    /// in the building forge and pictures it.</summary>
+    [Fact]
+    public void ForgeshotPicturesTheDefaultCottage()
+    {
+        var run = ToolRun.Run("--forgeshot");
+        Assert.True(run.Code == 0, run.Output);
+        Assert.Matches(@"Wrote forge_village-cottage-small_block\.png\. [1-9]\d* quads\.", run.Output);
+        Assert.Equal((1920, 1080), ToolRun.PngSize(run.File("forge_village-cottage-small_block.png")));
+    }
+
+    /// <summary>--check-buildings measures every design, free-form ones by the columns their blocks
+    /// stand on: each row names a plan, and the run exits 0 only when no design is suspect.</summary>
+    [Fact]
+    public void CheckBuildingsMeasuresEveryDesignByItsPlan()
+    {
+        var run = ToolRun.Run("--check-buildings");
+        var rows = Regex.Matches(run.Output, @"\n(\S+)\s+(\d+)\s+\d+\s+\S+\s+(\d+)  (.*)");
+        Assert.Contains(rows, r => r.Groups[1].Value == "village-cottage-small" && int.Parse(r.Groups[2].Value) == 63);
+        Assert.All(rows, r => Assert.True(int.Parse(r.Groups[2].Value) > 0, r.Value));
+        bool suspect = rows.Any(r => r.Groups[4].Value.Trim().Length > 0);
+        Assert.Equal(suspect ? 1 : 0, run.Code);
+        Assert.Contains(suspect ? "designs are suspect." : "designs build.", run.Output);
+    }
+
+    /// <summary>--drafters check finds the shipped all-buildings layout's office where the rules
+    /// ask: the last building, its door on a street that joins the village.</summary>
+    [Fact]
+    public void DraftersCheckPassesTheShippedOffice()
+    {
+        var run = ToolRun.Run("--drafters", "check");
+        Assert.True(run.Code == 0, run.Output);
+        Assert.Contains("large--all-buildings", run.Output);
+        Assert.Contains("has an office, as the rules ask", run.Output);
+        Assert.Matches(@"[1-9]\d* of \d+ layouts hold an office; 0 wrong\.", run.Output);
+    }
+}
