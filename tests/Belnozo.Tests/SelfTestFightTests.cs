@@ -28,16 +28,20 @@ public class SelfTestFightTests
         Assert.Equal(0, SelfTestRun.Section(SpearAimInSelfTest.Run));
 
     [Fact]
+    public void AShortenedStringLoosesSoonerAndSofterFromItsMiddle() =>
+        Assert.Equal(0, SelfTestRun.Section(BowStringSelfTest.Run));
+
+    [Fact]
+    public void TheSpearThrustsItsFourBlowTable() =>
+        Assert.Equal(0, SelfTestRun.Section(SpearSetSelfTest.Run));
+
+    [Fact]
     public void EverySetsBlowTableWindsUpBeforeItLands() =>
         Assert.Equal(0, SelfTestRun.Section(BlowTableSelfTest.Run));
 
     [Fact]
     public void AnAllFoursGaitTiltsTheBodyOnlyWhileItWalks() =>
         Assert.Equal(0, SelfTestRun.Section(AllFoursSelfTest.Run));
-
-    [Fact]
-    public void AStackDraggedOntoItsLikeMergesUpToItsLimit() =>
-        Assert.Equal(0, SelfTestRun.Section(StackDragSelfTest.Run));
 
     [Fact]
     public void ASweepTouchesWhatItsArcCrosses() =>

@@ -40,6 +40,10 @@ public class SelfTestOnlineTests
         Assert.Equal(0, SelfTestRun.Section(SettingsKeptSelfTest.Run));
 
     [Fact]
+    public void OnlineBagRequestsConserveEveryThingAndTheServerOwnsItsGround() =>
+        Assert.Equal(0, SelfTestRun.Section(OnlineItemsSelfTest.Run));
+
+    [Fact]
     public void StoryBotHoldsGrudgesGivesUpAndKeepsItsCadence() =>
         Assert.Equal(0, SelfTestRun.Section(StoryBotSelfTest.Run));
 

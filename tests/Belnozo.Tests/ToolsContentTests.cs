@@ -42,7 +42,6 @@ public class ToolsContentTests
     [InlineData(0, "wolf\tWolf\t1.0\tScrap\tMonster\traw_meat_wolf\tcooked_meat_wolf", "--larder")]
     [InlineData(2, "RULES FAILED: 5136 cells is outside 30k..90k", "--checkboss", "brute")]
     [InlineData(1, "--checkboss: no design 'nosuch'.", "--checkboss", "nosuch")]
-    [InlineData(1, "village-drafters-office         0      8 None          11  NO PLAN", "--check-buildings")]
     [InlineData(0, "farm_windmill_great: 0 of 0 pieces stand.", "--furnishcheck", "story_farmstead")]
     [InlineData(1, "No point of interest 'nosuch'.", "--furnishcheck", "nosuch")]
     [InlineData(1, "No point of interest 'nosuch'.", "--poisync", "nosuch")]

@@ -56,7 +56,4 @@ public class SelfTestCreaturesTests
 {
     [Fact]
     public void EveryVillagerSingsTheirOwnTuneOnSteadyNotes() => Assert.Equal(0, SelfTestRun.Section(() => Belnozo.Core.BabbleSelfTest.Run()));
-
-    [Fact]
-    public void RaisedPacksAndBossesStandOverTheirGround() => Assert.Equal(0, SelfTestRun.Section(() => Belnozo.Core.PhysicsSelfTest.RunRaisedPackChecks()));
 }

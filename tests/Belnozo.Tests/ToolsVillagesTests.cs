@@ -46,3 +46,17 @@ public class ToolsVillagesTests
         Assert.Matches(@"[1-9]\d* of \d+ layouts hold an office; 0 wrong\.", run.Output);
     }
 }
+
+/// <summary>The `--selftest` suites of the building pieces and of free-form buildings in the world,
+/// run in this process through the methods Program.cs calls at their gates.</summary>
+[Collection(nameof(SelfTestRun))]
+public class SelfTestVillagesTests
+{
+    [Fact]
+    public void BuildingPiecesBuildWhatTheirDialsAsk() =>
+        Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.BuildingPiecesSelfTest.Run));
+
+    [Fact]
+    public void FreeFormBuildingsStandInTheWorldAtEveryTurn() =>
+        Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.FreeBuildingWorldSelfTest.Run));
+}

@@ -190,6 +190,8 @@ public sealed partial class Player : ICombatTarget
     public void Update(IVoxelSource world, float dt, Vector3 wish, bool jump = false, bool sprintHeld = false,
         bool dodge = false, float? viewYaw = null)
     {
+        // A swing overdrawn at the frame's start holds the breath through the frame it ends in.
+        _breathHeld = _swingOverdrawn;
         TickTimers(dt);
         // A piece held up off the bar is put away once it is worn or leaves its cell.
         if (HeldArmourPreview is { } shown && !ReferenceEquals(Hotbar.Selected, shown)) HeldArmourPreview = null;
@@ -225,6 +227,8 @@ public sealed partial class Player : ICombatTarget
         bool steers = StunnedFor <= 0f && _smash == SmashPhase.None && !_dodging && !Animation.HoldsBody;
         if (!steers) flat = Vector3.Zero;
         bool moving = flat.LengthSquared() > 1e-4f;
+        // A step starts the drawn weapon's idle count again.
+        if (moving) WeaponIdleSeconds = 0f;
         bool canSprint = sprintHeld && moving && !IsAiming && !Blocking && !IsEating && !BackingUp(flat, Facing);
         _sprinting = canSprint && Stamina > 0f;
 
@@ -673,10 +677,12 @@ public sealed partial class Player : ICombatTarget
     /// <summary>One step of the breath: a sprint spends it, anything else lets it come back.</summary>
     public void StepStamina(float dt, bool sprinting)
     {
+        bool held = _breathHeld;
+        _breathHeld = false;
         // ENRAGED: the bar stands full, whatever is being done with it
         if (Enraged) { Stamina = MaxStamina; return; }
         if (sprinting) { SpendStamina(12f * dt); return; }
-        if (Blocking || _swingOverdrawn) return;
+        if (Blocking || _swingOverdrawn || held) return;
         float regen = 18f * (1f + Attributes.Stamina * 0.02f);
         Stamina = MathF.Min(MaxStamina, Stamina + regen * dt);
     }
@@ -1482,6 +1488,7 @@ public sealed partial class Player : ICombatTarget
     /// <summary>Whether the swing began on a bar that could not pay for it.</summary>
     public bool SwingOverdrawn => _swingOverdrawn;
     bool _swingOverdrawn;
+    bool _breathHeld;
 
     /// <summary>A press made while a swing still runs, taken up as it ends.</summary>
     public bool AttackBuffered { get; private set; }
@@ -2286,6 +2293,8 @@ public sealed partial class Player : ICombatTarget
         if (!WeaponStowed) return;
         WeaponStowed = false;
         _sheathFor = 0f;
+        // The idle count starts over when the weapon comes out.
+        WeaponIdleSeconds = 0f;
         _drawGlideFor = CombatTuning.Current.DrawGlideSeconds;
         // A drawn weapon opens its chain afresh.
         ResetChain();
@@ -2295,5 +2304,10 @@ public sealed partial class Player : ICombatTarget
     {
         _sheathFor = MathF.Max(0f, _sheathFor - dt);
         _drawGlideFor = MathF.Max(0f, _drawGlideFor - dt);
+        // A weapon left out with nothing done is put away by itself, with the same reach as H.
+        if (!WeaponStowed && WeaponIdleSeconds >= IdleSheathSeconds) TryToggleSheathe();
     }
+
+    /// <summary>How long a drawn weapon waits with nothing done before it is put away.</summary>
+    const float IdleSheathSeconds = 15f;
 }

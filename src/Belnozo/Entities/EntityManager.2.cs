@@ -273,9 +273,9 @@ public sealed partial class EntityManager
             _struckRight.Clear();
             _struckLeft.Clear();
             _trackedStrike = new StruckBlow(player.SwingDamageScale, player.SwingKnockScale, player.SwingIsFinisher);
-            // The sweep starts at the contact window's opening, so a first tick already past it
-            // covers everything from there to the current progress; one short of it covers nothing.
-            _previousProgress = MathF.Min(contact.From, progress);
+            // The sweep starts at the contact window's opening, so the first tick covers
+            // everything from there to the current progress.
+            _previousProgress = contact.From;
         }
 
         float previous = _previousProgress;

@@ -65,9 +65,10 @@ public sealed partial class EntityManager
     // ── What callers read ─────────────────────────────────────────────────
 
     public List<Mob> Mobs => _mobs;
-    public IReadOnlyList<DroppedItem> Drops => _drops;
+    // The readers sweep what a kit took back before they answer.
+    public IReadOnlyList<DroppedItem> Drops { get { SweepPutDown(); return _drops; } }
     public IReadOnlyList<Projectile> Projectiles => _projectiles;
-    public IReadOnlyList<ThrownSpear> Spears => _spears;
+    public IReadOnlyList<ThrownSpear> Spears { get { SweepPutDown(); return _spears; } }
     public IReadOnlyList<FxParticle> Particles => _particles;
     public IReadOnlyList<FloatingText> Texts => _texts;
     public IReadOnlyList<ChainLink> Chains => _chains;

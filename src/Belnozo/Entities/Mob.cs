@@ -614,6 +614,9 @@ public sealed partial class Mob : ICombatTarget
             case MobState.Strike:
             case MobState.Striking:
                 TurnToward(target.Position, dt, 6f);
+                float struckAt = SerpentMoves.StrikeFrom * WindupDuration;
+                // A serpent's head is thrown at the strike's share of the windup, and heard there.
+                if (Body is not null && State == MobState.Windup && WindupProgress < struckAt && WindupProgress + dt >= struckAt) Sound("snake_strike", 0.9f, 0.08f);
                 WindupProgress += dt;
                 BlowProgress = BlowClock(SwingSet, SwingBlow, WindupProgress / MathF.Max(0.01f, WindupDuration));
                 if (WindupProgress < WindupDuration) break;
@@ -621,7 +624,6 @@ public sealed partial class Mob : ICombatTarget
                 float slack = CombatTuning.Current.MobHitRangeSlack;
                 hit = targetAlive && ReachTo(target.Position) <= Kind.AttackRange * slack && DelayFor <= 0f;
                 if (Body is not null) _biteCount++;
-                if (Body is not null) Sound("snake_strike", 0.9f, 0.08f);
                 LandBlow();
                 break;
             case MobState.Recover:
@@ -865,6 +867,8 @@ public sealed partial class Mob : ICombatTarget
         RecoverFraction = 0f;
         BlowProgress = 0f;
         BlowCue = new SwingCue(true, set, blow, default, 0f, default, 0f, 0f, default, 0f, 0f, !OnGround, ChainLength: run);
+        // A serpent hisses as it commits to the bite.
+        if (Body is not null) Sound(Kind.Voice, 1f, 0.08f);
     }
 
     /// <summary>For <see cref="ForceState"/>: a windup wants a blow on.</summary>

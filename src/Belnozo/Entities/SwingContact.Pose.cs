@@ -395,8 +395,10 @@ public static partial class SwingContact
     /// </summary>
     public static bool WindowSlice(in BlowContact contact, float previous, float progress, out float from, out float to)
     {
-        from = MathF.Max(MathF.Min(previous, progress), contact.From);
-        to = MathF.Min(MathF.Max(previous, progress), contact.To);
+        // The stretch runs forward from previous to progress: one that has not yet come up to
+        // the window's opening holds none of it.
+        from = MathF.Max(previous, contact.From);
+        to = MathF.Min(progress, contact.To);
         return from <= to;
     }
 

@@ -40,7 +40,8 @@ public sealed class BuildingBlueprint
     /// <summary>Blocks painted outside the walls.</summary>
     public List<BuildingExtraCell> Extras { get; set; } = new();
 
-    public BuildingRoofStyle Roof { get; set; }
+    /// <summary>None unless the shell model gives one: a free-form build has no shell roof.</summary>
+    public BuildingRoofStyle Roof { get; set; } = BuildingRoofStyle.None;
     public BuildingRidge? Ridge { get; set; }
     public int RoofOverhang { get; set; } = 1;
     public BuildingCondition RoofCondition { get; set; }

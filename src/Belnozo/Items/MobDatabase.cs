@@ -327,9 +327,5 @@ public sealed class MobDatabase
                 Loot = new List<LootEntry>(),
             });
         }
-        // The world bosses and their flyers, as WorldBossSeeds draws them; a file of the same id wins.
-        yield return WorldBossSeeds.Tempest();
-        yield return WorldBossSeeds.Shardwing();
-        yield return WorldBossSeeds.HollowHound();
     }
 }

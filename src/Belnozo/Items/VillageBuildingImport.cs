@@ -280,9 +280,9 @@ public static class VillageBuildingImport
 			var spanZ = cells.Max(c => c.z) - cells.Min(c => c.z);
 			// A square roof, or one spanning under MinRidgeSpan, gives no ridge at this course,
 			// and the search moves down. The ridge runs along the longer span: a roof wider in X
-			// than in Z gives AlongZ, matching how BuildingRidge is mapped here.
+			// than in Z gives AlongX, as GableRoof.RidgeFor does.
 			if (spanX != spanZ && Math.Max(spanX, spanZ) >= MinRidgeSpan)
-				return spanX > spanZ ? BuildingRidge.AlongZ : BuildingRidge.AlongX;
+				return spanX > spanZ ? BuildingRidge.AlongX : BuildingRidge.AlongZ;
 		}
 		return null;
 	}

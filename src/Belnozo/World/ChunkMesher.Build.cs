@@ -9,10 +9,12 @@ public static partial class ChunkMesher
     /// <summary>
     /// Mesh a window <paramref name="size"/> cells across and <paramref name="layers"/> chunks of
     /// <paramref name="size"/> tall, read through <paramref name="n"/> in window coordinates. The
-    /// origin is the window's world position, which seeds each cell's tint.
+    /// origin is the window's world position, which seeds each cell's tint. A <paramref name="groupCells"/>
+    /// above zero meshes the window in square columns that many cells a side, row by row (x fastest),
+    /// each column's opaque and water indices one group; otherwise the whole window is one group.
     /// </summary>
     internal static MeshData Build<TVoxels, TLight>(TVoxels n, int size, int originX, int originY, int originZ, TLight light,
-        int layers, FloraLibrary flora, IWaterCurrent current)
+        int layers, FloraLibrary flora, IWaterCurrent current, int groupCells = 0)
         where TVoxels : struct, IVoxelReader
         where TLight : struct, ILightReader
     {
@@ -30,9 +32,17 @@ public static partial class ChunkMesher
         try
         {
             Span<BlockType> stack = stackalloc BlockType[1];
+            int span = groupCells > 0 ? Math.Min(groupCells, size) : size;
+            int per = size / span;
+            var opaqueGroups = new (int Offset, int Count)[per * per];
+            var waterGroups = new (int Offset, int Count)[per * per];
+            for (var gz = 0; gz < per; gz++)
+            for (var gx = 0; gx < per; gx++)
+            {
+            int opaqueStart = opaqueIndices.Count, waterStart = waterIndices.Count;
             for (var y = 0; y < height; y++)
-            for (var z = 0; z < size; z++)
-            for (var x = 0; x < size; x++)
+            for (var z = gz * span; z < (gz + 1) * span; z++)
+            for (var x = gx * span; x < (gx + 1) * span; x++)
             {
                 var block = n.Get(x, y, z);
                 // Air, flames, embers and the invisible blocks get nothing here; flames are drawn
@@ -78,6 +88,9 @@ public static partial class ChunkMesher
                             x, y, z, ax, ay, az, face, block, tint, false, null);
                 }
             }
+            opaqueGroups[gx + gz * per] = (opaqueStart, opaqueIndices.Count - opaqueStart);
+            waterGroups[gx + gz * per] = (waterStart, waterIndices.Count - waterStart);
+            }
 
             result.OpaqueVertices = opaqueVerts.ToArray();
             result.OpaqueIndices = opaqueIndices.ToArray();
@@ -88,8 +101,8 @@ public static partial class ChunkMesher
             result.GlassVertices = glassVerts.ToArray();
             result.GlassIndices = glassIndices.ToArray();
             result.GlassLight = glassLights.ToArray();
-            result.OpaqueGroups = [(0, result.OpaqueIndices.Length)];
-            result.WaterGroups = [(0, result.WaterIndices.Length)];
+            result.OpaqueGroups = opaqueGroups;
+            result.WaterGroups = waterGroups;
             return result;
         }
         finally

@@ -39,12 +39,15 @@ public sealed record CaptainsKit(
     public bool Loaded { get; init; }
 
     // The bag. Thirty squares and all.
-    public static CaptainsKit Take(Player player) =>
+    public static CaptainsKit Take(Player player) => Take(player, Enumerable.Range(0, 30).Select(i => player.Inventory.At(i)?.Clone()).ToArray());
+
+    // A worn thing that is also in a square (the hand's bar cell) is the very same copy in both.
+    static CaptainsKit Take(Player player, ItemDefinition?[] bag) =>
         new(
-            Enumerable.Range(0, 30).Select(i => player.Inventory.At(i)?.Clone()).ToArray(),
+            bag,
             player.Equipment.Worn
                 .Where(w => w.Slot != EquipSlot.None)
-                .ToDictionary(w => w.Slot, w => w.Item.Clone()),
+                .ToDictionary(w => w.Slot, w => player.Inventory.IndexOf(w.Item) is int at and >= 0 and < 30 ? bag[at]! : w.Item.Clone()),
             player.Coins,
             player.Level,
             player.Experience,
@@ -98,7 +101,8 @@ public sealed record CaptainsKit(
             if (now == null || then == null || now.Id != then.Id)
             {
                 if (now != null) player.RelinquishItem(now);
-                if (then != null) player.Equipment.Equip(then.Clone());
+                // The hand's thing is the one put back in its square, never a second copy of it.
+                if (then != null) player.Equipment.Equip(Array.IndexOf(Bag, then) is int at and >= 0 && player.Inventory.At(at) is { } held && held.Id == then.Id ? held : then.Clone());
             }
         }
 

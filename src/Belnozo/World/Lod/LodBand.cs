@@ -11,7 +11,7 @@ public sealed class LodBand
     /// </summary>
     public required LodLevel Level;
     public required int Stride;
-    /// <summary>Grid tile span in chunks, constant across bands.</summary>
+    /// <summary>Grid tile span in chunks, the band's stride (32 cells of Stride blocks).</summary>
     public required int TileChunks;
     /// <summary>Hysteresis only. 0 for the inner band (always drawn)</summary>
     public required int InnerChunks;
@@ -24,7 +24,7 @@ public sealed class LodBand
     public int SelectInnerChunks => 0;
 
     /// <summary>
-    /// Only the two coarsest levels count as land-only. L1, L2 and L5 return false here.
+    /// Only the two coarsest levels count as land-only. L1, L2 and L3 return false here.
     /// </summary>
-    public bool LandOnly => Level is LodLevel.L3 or LodLevel.L4;
+    public bool LandOnly => Level is LodLevel.L4 or LodLevel.L5;
 }

@@ -13,9 +13,6 @@ namespace Belnozo.World.Lod;
 /// </summary>
 public sealed class LodField : IDisposable
 {
-    /// <summary>A tile's span in chunks, the same in every band.</summary>
-    public const int TileChunks = 4;
-
     // Where each band ends, in chunks from the eye; the last band always reaches the horizon.
     private static readonly (LodLevel Level, int Stride, int Outer)[] Ladder =
     [
@@ -31,6 +28,9 @@ public sealed class LodField : IDisposable
 
     // Full builds wait behind every quick build of the same distance by this much.
     private const double FullBuildLag = 1000.0;
+
+    // A land-only tile's quick build is its only build: it is tried this many times before the tile gives up with nothing to draw.
+    private const int MaxQuickBuildFailuresLandOnly = 3;
 
     private readonly ILodTileSource _source;
     private readonly LodWorkers _workers;
@@ -83,7 +83,8 @@ public sealed class LodField : IDisposable
         {
             int outer = Math.Min(horizon, stop);
             if (outer <= inner) continue;
-            bands.Add(new LodBand { Level = level, Stride = stride, TileChunks = TileChunks, InnerChunks = inner, OuterChunks = outer });
+            // A tile is 32 cells of stride blocks, so it spans stride chunks a side.
+            bands.Add(new LodBand { Level = level, Stride = stride, TileChunks = stride, InnerChunks = inner, OuterChunks = outer });
             inner = outer;
             if (outer >= horizon) break;
         }
@@ -163,14 +164,14 @@ public sealed class LodField : IDisposable
         var wanted = new HashSet<LodTileKey>();
         foreach (var band in _bands)
         {
-            int reach = band.OuterChunks + band.MarginChunks;
-            int tileLow = FloorDiv(eyeX - reach, TileChunks), tileHigh = FloorDiv(eyeX + reach, TileChunks);
-            int tileLowZ = FloorDiv(eyeZ - reach, TileChunks), tileHighZ = FloorDiv(eyeZ + reach, TileChunks);
+            int reach = band.OuterChunks + band.MarginChunks, per = band.TileChunks;
+            int tileLow = FloorDiv(eyeX - reach, per), tileHigh = FloorDiv(eyeX + reach, per);
+            int tileLowZ = FloorDiv(eyeZ - reach, per), tileHighZ = FloorDiv(eyeZ + reach, per);
             for (int tz = tileLowZ; tz <= tileHighZ; tz++)
             {
                 for (int tx = tileLow; tx <= tileHigh; tx++)
                 {
-                    double near = NearestDistance(eyeX, eyeZ, tx, tz);
+                    double near = NearestDistance(eyeX, eyeZ, tx, tz, per);
                     if (near >= band.OuterChunks) continue;
                     var key = new LodTileKey(band.Level, tx, tz);
                     wanted.Add(key);
@@ -180,10 +181,11 @@ public sealed class LodField : IDisposable
                         _tiles[key] = entry;
                         entry.Selected = true;
                         double priority = BuildPriority(band.Level, near, band.InnerChunks,
-                            tx * TileChunks - eyeX, tz * TileChunks - eyeZ,
+                            tx * per - eyeX, tz * per - eyeZ,
                             from is var (fx, fz) ? eyeX - fx : 0, from is var (gx, gz) ? eyeZ - gz : 0, from is null ? 0 : 1);
                         EnqueueQuickBuild(entry, priority);
-                        EnqueueBuild(entry, priority + FullBuildLag);
+                        // The land-only bands are drawn from the bare land alone: the quick build is the whole of it.
+                        if (!band.LandOnly) EnqueueBuild(entry, priority + FullBuildLag);
                     }
                     else
                     {
@@ -199,7 +201,7 @@ public sealed class LodField : IDisposable
             if (wanted.Contains(key)) continue;
             entry.Selected = false;
             var band = _bands.FirstOrDefault(b => b.Level == key.Level);
-            if (band is null || NearestDistance(eyeX, eyeZ, key.TileX, key.TileZ) >= band.OuterChunks + band.MarginChunks * 2)
+            if (band is null || NearestDistance(eyeX, eyeZ, key.TileX, key.TileZ, band.TileChunks) >= band.OuterChunks + band.MarginChunks * 2)
             {
                 entry.Evicted = true;
                 _tiles.TryRemove(key, out _);
@@ -207,11 +209,11 @@ public sealed class LodField : IDisposable
         }
     }
 
-    // The nearest column of a tile to the eye, in chunks.
-    private static double NearestDistance(int eyeX, int eyeZ, int tileX, int tileZ)
+    // The nearest column to the eye of a tile per chunks a side, in chunks.
+    private static double NearestDistance(int eyeX, int eyeZ, int tileX, int tileZ, int per)
     {
-        int x0 = tileX * TileChunks, z0 = tileZ * TileChunks;
-        int nx = Math.Clamp(eyeX, x0, x0 + TileChunks - 1), nz = Math.Clamp(eyeZ, z0, z0 + TileChunks - 1);
+        int x0 = tileX * per, z0 = tileZ * per;
+        int nx = Math.Clamp(eyeX, x0, x0 + per - 1), nz = Math.Clamp(eyeZ, z0, z0 + per - 1);
         return Distance(eyeX, eyeZ, nx, nz);
     }
 
@@ -239,7 +241,7 @@ public sealed class LodField : IDisposable
         var generator = _generator;
         if (generator is null) return;
         _source.WhenReadyToBuild().Wait();
-        if (!quick) entry.Status = LodTileStatus.Building;
+        if (!quick || entry.Band.LandOnly) entry.Status = LodTileStatus.Building;
         LodTileMesh mesh;
         try
         {
@@ -254,6 +256,19 @@ public sealed class LodField : IDisposable
             if (quick) entry.QuickBuildFailures++;
             else entry.BuildFailures++;
             Console.Error.WriteLine($"Belnozo: LOD tile {entry.Key} failed to build: {error.Message}");
+            if (quick && entry.Band.LandOnly)
+            {
+                // A land-only tile has no full build behind it: it tries again, and past the limit
+                // gives up to ReadyToUpload with no mesh, an honest hole.
+                if (entry.QuickBuildFailures < MaxQuickBuildFailuresLandOnly) { EnqueueQuickBuild(entry, entry.BuildPriority); return; }
+                using (entry.BuildLock.EnterScope())
+                {
+                    if (entry.Evicted) return;
+                    entry.PendingMesh = null;
+                    entry.Status = LodTileStatus.ReadyToUpload;
+                }
+                return;
+            }
             // A failed tile publishes nothing to draw, so it is not left Building for ever.
             mesh = new LodTileMesh();
         }
@@ -282,8 +297,10 @@ public sealed class LodField : IDisposable
             if (area.MaxX < x0 || area.MinX >= x0 + span || area.MaxZ < z0 || area.MinZ >= z0 + span) continue;
             entry.NeedsRebuild = true;
             using (entry.BuildLock.EnterScope()) entry.FullArrived = false;
-            double near = _eyeChunk is var (ex, ez) ? NearestDistance(ex, ez, entry.Key.TileX, entry.Key.TileZ) : 0;
-            EnqueueBuild(entry, near);
+            double near = _eyeChunk is var (ex, ez) ? NearestDistance(ex, ez, entry.Key.TileX, entry.Key.TileZ, entry.Band.TileChunks) : 0;
+            if (!entry.Band.LandOnly) { EnqueueBuild(entry, near); continue; }
+            entry.Status = LodTileStatus.Queued;
+            EnqueueQuickBuild(entry, near);
         }
     }
 
@@ -438,15 +455,15 @@ public sealed class LodField : IDisposable
 
     /// <summary>
     /// A self-check of the held tiles against the bands: each tile's band is the one its level
-    /// names, and no column is drawn by two tiles outside a handover. Empty when all agree.
+    /// names, and no column is drawn by two tiles outside a handover. Null when all agree.
     /// </summary>
-    public string BlockWalkDisagreement()
+    public string? BlockWalkDisagreement()
     {
         var seen = new HashSet<(int, int)>();
         foreach (var entry in _tiles.Values)
         {
             if (entry.Band.Level != entry.Key.Level) return $"{entry.Key} is held in a {entry.Band.Level} band";
-            if (entry.Band.TileChunks != TileChunks) return $"{entry.Key} spans {entry.Band.TileChunks} chunks, not {TileChunks}";
+            if (entry.Band.TileChunks != entry.Band.Stride) return $"{entry.Key} spans {entry.Band.TileChunks} chunks, not its stride {entry.Band.Stride}";
             if (!entry.DrawsAnything) continue;
             int per = entry.Band.TileChunks;
             for (int z = 0; z < per; z++)
@@ -459,7 +476,7 @@ public sealed class LodField : IDisposable
                         return $"column {entry.Key.TileX * per + x},{entry.Key.TileZ * per + z} is drawn by two tiles";
                 }
         }
-        return "";
+        return null;
     }
 
     public void Dispose()

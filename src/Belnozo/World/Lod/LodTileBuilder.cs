@@ -267,8 +267,9 @@ public static class LodTileBuilder
                             if (block != BlockType.Air) data.Set(col, y, row, block);
                         }
                     }
+                // One group per chunk column the tile covers: a column is 32 blocks, so 32 / stride cells.
                 var mesh = ChunkMesher.Build(new LodVolume(data), Core, tileOriginX, baseCell * stride, tileOriginZ, new NoLight(),
-                    sizeY <= Chunk.Size ? 1 : 2, null, null);
+                    sizeY <= Chunk.Size ? 1 : 2, null, null, Math.Max(1, Chunk.Size / stride));
                 windows.Add(new LodWindow(mesh, baseCell, sizeY));
             }
         }
