@@ -616,7 +616,7 @@ public sealed partial class Mob : ICombatTarget
                 TurnToward(target.Position, dt, 6f);
                 float struckAt = SerpentMoves.StrikeFrom * WindupDuration;
                 // A serpent's head is thrown at the strike's share of the windup, and heard there.
-                if (Body is not null && State == MobState.Windup && WindupProgress < struckAt && WindupProgress + dt >= struckAt) Sound("snake_strike", 0.9f, 0.08f);
+                if (Body is not null && WindupProgress < struckAt && WindupProgress + dt >= struckAt) Sound("snake_strike", 0.9f, 0.08f);
                 WindupProgress += dt;
                 BlowProgress = BlowClock(SwingSet, SwingBlow, WindupProgress / MathF.Max(0.01f, WindupDuration));
                 if (WindupProgress < WindupDuration) break;
@@ -867,8 +867,6 @@ public sealed partial class Mob : ICombatTarget
         RecoverFraction = 0f;
         BlowProgress = 0f;
         BlowCue = new SwingCue(true, set, blow, default, 0f, default, 0f, 0f, default, 0f, 0f, !OnGround, ChainLength: run);
-        // A serpent hisses as it commits to the bite.
-        if (Body is not null) Sound(Kind.Voice, 1f, 0.08f);
     }
 
     /// <summary>For <see cref="ForceState"/>: a windup wants a blow on.</summary>
