@@ -47,8 +47,8 @@ public class ToolsVillagesTests
     }
 }
 
-/// <summary>The `--selftest` suites of the building pieces and of free-form buildings in the world,
-/// run in this process through the methods Program.cs calls at their gates.</summary>
+/// <summary>The `--selftest` suites of the building pieces, of free-form buildings in the world and
+/// of the mayor's village, run in this process through the methods Program.cs calls at their gates.</summary>
 [Collection(nameof(SelfTestRun))]
 public class SelfTestVillagesTests
 {
@@ -59,4 +59,8 @@ public class SelfTestVillagesTests
     [Fact]
     public void FreeFormBuildingsStandInTheWorldAtEveryTurn() =>
         Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.FreeBuildingWorldSelfTest.Run));
+
+    [Fact]
+    public void AMayorsVillageLoadsItsBooksKeepsItsSeatAndRefusesASecondStall() =>
+        Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.MayorIntegrationSelfTest.Run));
 }

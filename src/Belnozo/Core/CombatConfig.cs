@@ -107,7 +107,7 @@ public sealed class CombatConfig
     public float GripDepthMetres { get; set; } = 0.04f;
     public float SpearOffHandMetres { get; set; } = 0.45f;
     public float TwoHandOffHandMetres { get; set; } = 0.2f;
-    public float TwoHandGripSwordMetres { get; set; } = 0.08f;
+    public float TwoHandGripSwordMetres { get; set; } = 0.25f;
     public float TwoHandGripAxeMetres { get; set; } = 0.25f;
     public float TwoHandGripLetGoMetres { get; set; } = 0.35f;
     public float TwoHandCarryArm { get; set; } = 0.6f;
@@ -245,7 +245,7 @@ public sealed class CombatConfig
     public float ForgeQualityPerPoint { get; set; } = 0.01f;
     public float ForgeQualityMax { get; set; } = 1.3f;
     public int[] ForgingDiscountLevels { get; set; } = [5, 10, 20, 30, 40];
-    public int SalvageForgingLevel { get; set; } = 10;
+    public int SalvageForgingLevel { get; set; } = 15;
     public int SalvageBlocksPerBlock { get; set; } = 2;
 
     // The bow's string.

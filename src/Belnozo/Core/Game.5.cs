@@ -957,6 +957,8 @@ public sealed partial class Game : IDisposable
             villager.TalkingWith = villager == listeningTo ? _player.Position : null;
         }
         UseNpcDoorPort();
+        // The villages within reach of the player are stood, and those left behind let go.
+        _villagerSpawner.Populate(_player.Position, _villagers, _world);
         _villagerSpawner.Live(dt, _day.TimeOfDay, _world, _villagers, _entities.Mobs);
     }
 

@@ -50,6 +50,8 @@ internal static class Gm
 
     public static void Panel(Widgets w, int width, int height)
     {
+        // The positions below read the layout, so it is laid out for this size first, as the shell does.
+        GmTools.Layout(width, height);
         w.Dimmer(width, height);
         w.Ui.Rect(PanelX, PanelY, PanelWidth(width), PanelHeight, Widgets.Panel);
         w.Ui.RectOutline(PanelX, PanelY, PanelWidth(width), PanelHeight, 1, Widgets.Border);

@@ -96,7 +96,7 @@ internal static partial class HomesteadSelfTest
 
             if (IsLeaf(got.GetType()) || kind.IsValueType)
             {
-                if (got.Equals(Activator.CreateInstance(got.GetType())))
+                if (got.GetType().IsValueType && got.Equals(Activator.CreateInstance(got.GetType())))
                 {
                     return at;
                 }

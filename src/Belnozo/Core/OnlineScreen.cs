@@ -1443,7 +1443,7 @@ public sealed class OnlineScreen
         _legacyLogin = login;
         // The official host maps to the built-in official entry. Any other host becomes a single
         // entry with the UDP port taken from the environment.
-        _chosen = SameHost(login.Host, "play.home-server.example") ? ServerDirectory.Official : ServerDirectory.ForOverride(login.Host, OverrideUdp());
+        _chosen = SameHost(login.Host, ServerDirectory.Official.Host) ? ServerDirectory.Official : ServerDirectory.ForOverride(login.Host, OverrideUdp());
         _nameAccounts = AccountsFor(_chosen);
         // With no token, the only way to carry the character over is its password.
         if (!login.HasToken) { StartCarry(); return true; }

@@ -15,7 +15,7 @@ public static partial class PhysicsSelfTest
 {
     /// <summary>
     /// A fresh library holds a design for every plain species, each with feet to stand on, writes
-    /// none of them to disk, and seeds the same designs again on a second load.
+    /// each to its file once, and a second load seeds nothing more.
     /// </summary>
     private static bool CheckDatabaseSeedsBuiltIns()
     {
@@ -38,17 +38,17 @@ public static partial class PhysicsSelfTest
                     Console.WriteLine($"    the seeded {species} has no feet");
                     return false;
                 }
+                if (!File.Exists(Path.Combine(dir, print.Id + ".json")))
+                {
+                    Console.WriteLine($"    the seeded {species} was not written to the library's folder");
+                    return false;
+                }
             }
-            if (Directory.GetFiles(dir, "*.json").Length != 0)
-            {
-                Console.WriteLine("    seeding the library wrote designs to disk");
-                return false;
-            }
-            int seeded = db.All.Count;
+            int seeded = db.All.Count, files = Directory.GetFiles(dir, "*.json").Length;
             db.Load();
-            if (db.All.Count != seeded)
+            if (db.All.Count != seeded || Directory.GetFiles(dir, "*.json").Length != files)
             {
-                Console.WriteLine($"    a second load holds {db.All.Count} designs where the first held {seeded}");
+                Console.WriteLine($"    a second load holds {db.All.Count} designs in {Directory.GetFiles(dir, "*.json").Length} files where the first held {seeded} in {files}");
                 return false;
             }
             return true;

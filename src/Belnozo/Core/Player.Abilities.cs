@@ -16,7 +16,8 @@ public sealed partial class Player
         Nothing,
         Learned,
         Raised,
-        AlreadyKnew,
+        // Nothing new was taught: the ability was already held at that tier or higher.
+        AlreadyKnew = Nothing,
     }
 
     readonly List<string> _learned = [];

@@ -224,7 +224,9 @@ public sealed partial class Player : ICombatTarget
         var flat = new Vector3(wish.X, 0f, wish.Z);
         if (flat.LengthSquared() > 1f) flat = Vector3.Normalize(flat);
         // A stunned, dazed-down or smashing body does not steer.
-        bool steers = StunnedFor <= 0f && _smash == SmashPhase.None && !_dodging && !Animation.HoldsBody;
+        // A whirlwind cast at a tier that walks lets the keys steer the spin, at the tier's share of the pace.
+        bool spinWalk = Animation.Clip is { Move: MoveKind.Whirlwind } && SpinMoveShare > 0f;
+        bool steers = StunnedFor <= 0f && _smash == SmashPhase.None && !_dodging && (!Animation.HoldsBody || spinWalk);
         if (!steers) flat = Vector3.Zero;
         bool moving = flat.LengthSquared() > 1e-4f;
         // A step starts the drawn weapon's idle count again.
@@ -236,6 +238,7 @@ public sealed partial class Player : ICombatTarget
         if (IsSwimming || SwimsFlat) speed *= SwimSpeedScale;
         else speed *= Entities.SwimStroke.WadePace(WaterDepth, SwimSpeedScale);
         speed *= StoryPace;
+        if (spinWalk) speed *= SpinMoveShare;
         if (IsAiming || Blocking) speed *= 0.5f;
 
         if (dodge) TryDodge(wish, viewYaw);
@@ -439,6 +442,7 @@ public sealed partial class Player : ICombatTarget
         _smash = SmashPhase.None;
         StunnedFor = 0f;
         DazedFor = 0f;
+        DazeAmount = 0f;
         Animation.Stop();
     }
 
@@ -544,7 +548,7 @@ public sealed partial class Player : ICombatTarget
         if (Stand is { } stand)
         {
             // A stand-in hears a blow someone struck; it takes nothing itself.
-            if (amount > 0f && source is not null) stand.Tell(amount, knockback, source, criticalHit);
+            if (amount > 0f) stand.Tell(amount, knockback, source, criticalHit);
             return;
         }
         if (!IsAlive || !(amount > 0f) || GodMode || Untouchable || _dodgeUntouchable > 0f) return;
@@ -788,7 +792,12 @@ public sealed partial class Player : ICombatTarget
             s.Left -= dt;
             if (s.Left <= 0f) _statuses.RemoveAt(i);
         }
-        if (TieredRage is not null && !Enraged) TieredRage = null;
+        // The cast's profile ends with the cast's own rage, whatever other rage stands on.
+        if (TieredRage is not null && (_tierRage is null || !_statuses.Contains(_tierRage)))
+        {
+            TieredRage = null;
+            _tierRage = null;
+        }
     }
 
     // ------------------------------------------------------------------ rage
@@ -805,12 +814,24 @@ public sealed partial class Player : ICombatTarget
     /// <summary>A cast rage: its own seconds, pace, swing, damage and knock.</summary>
     public void BeginTieredRage(AbilityTiers.EnrageTier row)
     {
+        if (!IsAlive || row.Seconds <= 0f) return;
         TieredRage = row;
         AddStatus(StatusKind.Enraged, 1f, row.Seconds);
+        _tierRage = _statuses[^1];
     }
 
-    public float RageMoveBonus => TieredRage is { } row ? row.MoveBonus : CombatTuning.Current.PlayerEnrageMoveSpeedBonus;
-    public float RageSwingBonus => TieredRage is { } row ? row.SwingBonus : CombatTuning.Current.PlayerEnrageSwingSpeedBonus;
+    // The status the cast's rage stands on; any other rage standing is a scripted one.
+    Affliction? _tierRage;
+
+    /// <summary>Whether a rage laid on without a cast stands: its legacy bonuses are never taken away by a cast.</summary>
+    bool ScriptedRage => _statuses.Exists(s => s.Kind == StatusKind.Enraged && !ReferenceEquals(s, _tierRage));
+
+    public float RageMoveBonus => TieredRage is { } row
+        ? ScriptedRage ? MathF.Max(row.MoveBonus, CombatTuning.Current.PlayerEnrageMoveSpeedBonus) : row.MoveBonus
+        : CombatTuning.Current.PlayerEnrageMoveSpeedBonus;
+    public float RageSwingBonus => TieredRage is { } row
+        ? ScriptedRage ? MathF.Max(row.SwingBonus, CombatTuning.Current.PlayerEnrageSwingSpeedBonus) : row.SwingBonus
+        : CombatTuning.Current.PlayerEnrageSwingSpeedBonus;
     public float RageDamageBonus => Enraged && TieredRage is { } row ? row.DamageBonus : 0f;
     public bool KnockbackImmune => Enraged && TieredRage is { NoKnockback: true };
     public bool HealsOnKill => Enraged && TieredRage is { HealOnKill: true };
@@ -881,12 +902,16 @@ public sealed partial class Player : ICombatTarget
     public float DazedFor { get; private set; }
     public bool IsDazed => DazedFor > 0f;
 
-    /// <summary>How strong the daze's fog is now: full while it lasts, fading in its last second.</summary>
-    public float DazeAmount => Math.Clamp(DazedFor, 0f, 1f);
+    /// <summary>How strong the daze's fog is now: eased in over <see cref="DazeEaseInSeconds"/> and out over a second once the daze ends.</summary>
+    public float DazeAmount { get; private set; }
+
+    const float DazeEaseInSeconds = 0.15f;
+    const float DazeEaseOutSeconds = 1f;
 
     public void ApplyDaze(float seconds)
     {
-        if (!IsAlive || seconds <= 0f) return;
+        // NaN fails the test as well as nought and below.
+        if (!IsAlive || !(seconds > 0f)) return;
         DazedFor = Math.Clamp(MathF.Max(DazedFor, seconds), 0f, 10f);
     }
 
@@ -913,6 +938,7 @@ public sealed partial class Player : ICombatTarget
         _knockFor = MathF.Max(0f, _knockFor - dt);
         StunnedFor = MathF.Max(0f, StunnedFor - dt);
         DazedFor = MathF.Max(0f, DazedFor - dt);
+        DazeAmount = DazedFor > 0f ? MathF.Min(1f, DazeAmount + dt / DazeEaseInSeconds) : MathF.Max(0f, DazeAmount - dt / DazeEaseOutSeconds);
         TimeSinceCombat += dt;
         JustStunned = false;
         TickCooldowns(dt);
@@ -1102,6 +1128,8 @@ public sealed partial class Player : ICombatTarget
         {
             Health = MathF.Min(Health, MaxHealth);
             Stamina = MathF.Min(Stamina, MaxStamina);
+            // A press kept for the next blow was kept for what the hand held.
+            AttackBuffered = false;
         };
     }
 
@@ -1533,7 +1561,9 @@ public sealed partial class Player : ICombatTarget
     public void AttackPressed()
     {
         WeaponIdleSeconds = 0f;
-        if (IsSwinging) AttackBuffered = true;
+        // Only a press near the end of a blow is kept for the next, and never one with a meal in the hand.
+        if (IsSwinging && SwingDuration - SwingTimer <= CombatTuning.Current.SwingBufferSeconds
+            && Wielded is not { Category: ItemCategory.Food }) AttackBuffered = true;
     }
 
     /// <summary>Why a swing would be refused now, or None when it would go.</summary>
@@ -1560,23 +1590,27 @@ public sealed partial class Player : ICombatTarget
     {
         // A blow puts away a piece held up to be looked at.
         HeldArmourPreview = null;
-        if (IsSwinging)
-        {
-            // A press near the end of a blow is kept for the next.
-            if (SwingDuration - SwingTimer <= CombatTuning.Current.SwingBufferSeconds) AttackBuffered = true;
-            return false;
-        }
+        if (IsSwinging) return false;
         if (SwingBlockedBy() != SwingBlock.None) return false;
         var tuning = CombatTuning.Current;
         var weapon = Wielded;
+        bool drawn = WeaponStowed;
         if (WeaponStowed) DrawWeapon();
         var set = SwingSets.Of(weapon);
         int length = Math.Max(1, SwingSets.ChainLength(set, tuning));
         // A chain runs on through a change of weapon within its set; a new set starts it over.
         if (_chainGrace <= 0f || SwingSet != set) _chain = 0;
         SwingChainIndex = _chain % length;
+        _chainLength = length;
         SwingBlow = SwingSets.BlowAt(set, SwingChainIndex, tuning);
         SwingSet = set;
+        // The blow starts where the body is: a draw-cut from the weapon's slot, a press in the last
+        // blow's lead-out from where that blow left off - whole on its end frame, less as the lead-out
+        // runs - else from the carry.
+        if (drawn) (_entry, _entryWeight) = (new BlowEntry(EntryKind.Slot, set, 0, 0f, Sheaths.SlotFor(weapon)), 1f);
+        else if (_last.Kind == EntryKind.Blow && _leadAge < _leadSeconds) (_entry, _entryWeight) = (_last, 1f - SwingContact.Ease(_leadAge / _leadSeconds));
+        else (_entry, _entryWeight) = (default, 0f);
+        (_last, _leadAge, _leadSeconds) = (default, 0f, 0f);
         SwingStyle = SwingSets.ContactClass(set, SwingBlow);
         SwingIsFinisher = SwingChainIndex == length - 1 && length > 1;
         SwingWeapon = weapon;
@@ -1625,8 +1659,11 @@ public sealed partial class Player : ICombatTarget
         _chainGrace = 0f;
     }
 
-    void EndSwing()
+    /// <summary>Ends the swing however it ends: the blow and how far it got are kept, and the body
+    /// leads out of it over <paramref name="lead"/> seconds.</summary>
+    void EndSwing(float lead = 0f)
     {
+        if (IsSwinging && !IsWorkStrike) (_last, _leadAge, _leadSeconds) = (new BlowEntry(EntryKind.Blow, SwingSet, SwingBlow, SwingProgress, SheathSlot.None), 0f, lead);
         IsSwinging = false;
         IsWorkStrike = false;
         SwingTimer = 0f;
@@ -1637,6 +1674,10 @@ public sealed partial class Player : ICombatTarget
     void TickSwing(float dt)
     {
         WeaponIdleSeconds += IsSwinging ? 0f : dt;
+        if (!IsSwinging) _leadAge += dt;
+        // The body's air as the swing reads it: eased over swingAirSeconds, not the bool.
+        float airOver = CombatTuning.Current.SwingAirSeconds;
+        _air = airOver > 0f ? Math.Clamp(_air + (OnGround ? -dt : dt) / airOver, 0f, 1f) : OnGround ? 0f : 1f;
         _chainGrace = MathF.Max(0f, _chainGrace - dt);
         if (!IsSwinging) return;
         if (_hitStop > 0f)
@@ -1648,7 +1689,7 @@ public sealed partial class Player : ICombatTarget
         SwingTimer += dt;
         if (SwingTimer < SwingDuration) return;
         RanOutSwingId = SwingId;
-        EndSwing();
+        EndSwing(SwingSets.BothHands(SwingSet) ? CombatTuning.Current.SwingLeadSecondsTwoHand : CombatTuning.Current.SwingLeadSecondsOneHand);
         _chainGrace = CombatTuning.Current.ComboResetSeconds;
         if (AttackBuffered)
         {
@@ -1659,10 +1700,21 @@ public sealed partial class Player : ICombatTarget
 
     /// <summary>The swing as the rig and the blade read it: the blow, the smash and the guard.</summary>
     public SwingCue Cue => new(
-        IsSwinging && !IsWorkStrike, SwingSet, SwingBlow, default, 0f, default,
-        SwingTimer, 0f, _smash, SmashProgress, GuardRaise, !OnGround,
-        DrawGlide ?? 0f, SwingChainIndex + 1, OnGround ? null : AirWeight,
-        Blocking ? GuardRaise : null, null);
+        IsSwinging && !IsWorkStrike, SwingSet, SwingBlow, _entry, _entryWeight, _last,
+        _leadAge, _leadSeconds, _smash, SmashProgress, CueGuardRaise, !OnGround,
+        DrawGlide is { } glide ? 1f - SwingContact.Ease(glide) : 0f, _chainLength, _air,
+        Blocking ? BlockHeldFor : null, null);
+
+    // What the cue says of the swing: the blow it entered from and how much, the blow it last
+    // ended and its lead-out, the chain's length and the eased air.
+    BlowEntry _entry, _last;
+    float _entryWeight, _leadAge, _leadSeconds, _air;
+    int _chainLength;
+
+    // A guard that cut a blow is up at once; one raised from rest or in a lead-out eases up.
+    bool _guardCut;
+    float CueGuardRaise => !Blocking || _guardCut ? 1f
+        : MathF.Max(1e-4f, SwingContact.Ease(Math.Clamp(BlockHeldFor / MathF.Max(1e-4f, CombatTuning.Current.GuardRaiseSeconds), 0f, 1f)));
 
     // ------------------------------------------------------------------ crits
 
@@ -1704,8 +1756,15 @@ public sealed partial class Player : ICombatTarget
     {
         if (held && (!IsAlive || !CanBlock || StunnedFor > 0f || _dodging || _smash != SmashPhase.None || IsEating))
             held = false;
-        // A guard raised over a swing cuts it.
-        if (held && IsSwinging) EndSwing();
+        // A guard raised over a swing cuts it, and keeps the chain; a raised guard lets go of a kept press.
+        if (held && IsSwinging)
+        {
+            EndSwing(CombatTuning.Current.SwingCutLeadSeconds);
+            _guardCut = true;
+            _chainGrace = CombatTuning.Current.ComboResetSeconds;
+        }
+        if (held) AttackBuffered = false;
+        else _guardCut = false;
         if (held && !Blocking) BlockHeldFor = 0f;
         Blocking = held;
     }
@@ -1757,6 +1816,8 @@ public sealed partial class Player : ICombatTarget
     public bool TryDodge(Vector3 wish, float? viewYaw = null, bool taught = false, bool held = false, bool facingTaught = false)
     {
         var tuning = CombatTuning.Current;
+        // A lesson that keeps the facing is a lesson all the same.
+        taught |= facingTaught;
         if (!IsAlive || _dodging || _dodgeCooldown > 0f || StunnedFor > 0f || Riding) return false;
         if (!OnGround && !IsSwimming) return false;
         if (!taught && !Enraged && Stamina < tuning.DodgeStaminaCost) return false;
@@ -1769,7 +1830,8 @@ public sealed partial class Player : ICombatTarget
         if (taught && DodgeStyle == DodgeStyle.Back) DodgeStyle = DodgeStyle.BackFlip;
         if (!facingTaught) Facing = facing;
         SpendStamina(tuning.DodgeStaminaCost);
-        EndSwing();
+        EndSwing(tuning.DodgeCutLeadSeconds);
+        AttackBuffered = false;
         ResetChain();
         Blocking = false;
         _dodging = true;
@@ -1816,7 +1878,7 @@ public sealed partial class Player : ICombatTarget
     };
 
     /// <summary>How much of the body's weight is in the air, for the cue.</summary>
-    public float AirWeight => OnGround ? 0f : Math.Clamp(-Velocity.Y / JumpSpeed * 0.5f + 0.5f, 0f, 1f);
+    public float AirWeight => _air;
 
     /// <summary>Whether the getting-up was cut short by a press.</summary>
     public bool RecoveryHurried { get; private set; }
@@ -2140,7 +2202,12 @@ public sealed partial class Player : ICombatTarget
     float _reloadFor;
     const float ReloadSeconds = 2.5f;
 
-    public void SetAiming(bool aiming) => IsAiming = aiming && IsAlive && Equipment.MainHand is { } held && Archetypes.CanAim(held.Archetype);
+    public void SetAiming(bool aiming)
+    {
+        IsAiming = aiming && IsAlive && Equipment.MainHand is { } held && Archetypes.CanAim(held.Archetype);
+        // An aim lets go of a kept press.
+        if (aiming) AttackBuffered = false;
+    }
 
     /// <summary>Begins loading the musket; says why not, or null when it began.</summary>
     public string? TryBeginReload()

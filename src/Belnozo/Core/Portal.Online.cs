@@ -20,6 +20,9 @@ public sealed partial class Portal
     /// <summary>How long an asked thing waits for its answer before giving up.</summary>
     private const float AnswerWait = 10f;
 
+    /// <summary>How often the list of players is asked again while it is shown.</summary>
+    private const double PlayersEvery = 3.0;
+
     private IGamemakerLink? _link;
     private int _countAt, _coinsAt = 2, _levelsAt;
     private GmKind? _startKind;
@@ -30,8 +33,9 @@ public sealed partial class Portal
     private string _popupVerb = "";
     private int _popupChoice = -1;
 
-    private ushort? _waitingFor;
-    private float _waited;
+    // Every asked thing still waiting, by its number, with how long it has waited.
+    private readonly Dictionary<ushort, float> _waiting = new();
+    private double _playersAskedAt;
 
     public bool IsLive => _link != null;
 
@@ -61,7 +65,7 @@ public sealed partial class Portal
         _renaming = false;
         ClosePopup();
         // Who is on and what can be started are asked once at once, unpressed.
-        link.AskPlayers();
+        AskPlayers();
         link.AskOptions();
     }
 
@@ -69,7 +73,7 @@ public sealed partial class Portal
     {
         _link = null;
         ClosePopup();
-        _waitingFor = null;
+        _waiting.Clear();
         LiveNoteForChecks = "";
         LiveNoteStatusForChecks = 0;
     }
@@ -87,7 +91,15 @@ public sealed partial class Portal
         _popupVerb = verb;
         _popupSend = send;
         _popupChoice = -1;
-        _link?.AskPlayers();
+        AskPlayers();
+    }
+
+    /// <summary>Asks the server who is on, and notes when, so a shown list is asked again in time.</summary>
+    private void AskPlayers()
+    {
+        if (_link is not { } link) return;
+        link.AskPlayers();
+        _playersAskedAt = link.Now;
     }
 
     /// <summary>A piece picked from the library while live starts its count again.</summary>
@@ -115,28 +127,32 @@ public sealed partial class Portal
 
     private void Wait(ushort seq)
     {
-        _waitingFor = seq;
-        _waited = 0f;
+        _waiting[seq] = 0f;
         LiveNoteForChecks = "ASKED - WAITING FOR THE SERVER";
         LiveNoteStatusForChecks = 102;
     }
 
     private void TickLive(float dt)
     {
-        if (_waitingFor is not { } seq || _link == null) return;
-        if (_link.ResultFor(seq) is { } answer)
+        if (_link is not { } link) return;
+        // A list that is shown (the popup, the PLAYERS page) is asked for again every few seconds.
+        if ((PopupOpen || LivePageName == "PLAYERS") && link.Now - _playersAskedAt >= PlayersEvery) AskPlayers();
+        foreach (var seq in _waiting.Keys.ToList())
         {
-            LiveNoteForChecks = answer.Text;
-            LiveNoteStatusForChecks = answer.Status;
-            _waitingFor = null;
-            return;
-        }
-        _waited += dt;
-        if (_waited >= AnswerWait)
-        {
-            LiveNoteForChecks = "THE SERVER DID NOT ANSWER";
-            LiveNoteStatusForChecks = 504;
-            _waitingFor = null;
+            if (link.ResultFor(seq) is { } answer)
+            {
+                LiveNoteForChecks = answer.Text;
+                LiveNoteStatusForChecks = answer.Status;
+                _waiting.Remove(seq);
+                continue;
+            }
+            _waiting[seq] += dt;
+            if (_waiting[seq] >= AnswerWait)
+            {
+                LiveNoteForChecks = "THE SERVER DID NOT ANSWER";
+                LiveNoteStatusForChecks = 504;
+                _waiting.Remove(seq);
+            }
         }
     }
 
@@ -163,7 +179,7 @@ public sealed partial class Portal
             Button(fx + 6f + i * (tabW + 4f), GmTools.FormY + 6f, tabW, "TAB " + page, () =>
             {
                 LivePageName = page;
-                if (page == "PLAYERS") link.AskPlayers();
+                if (page == "PLAYERS") AskPlayers();
             }, LivePageName == page ? Widgets.AccentSelect : null);
         }
         float r = GmTools.FormY + 6f + ButtonH + 10f;
@@ -269,8 +285,10 @@ public sealed partial class Portal
             bool muted = player.VoiceMuted;
             _w.Label(fx + 8f, r + 2f, 1, $"{name.ToUpperInvariant()}  LEVEL {player.Level}", player.Playing ? Widgets.White : Widgets.Dim);
             _w.Label(fx + 8f, r + 14f, 1, $"{player.Phase} AT {player.X}, {player.Y}, {player.Z} - {player.PingMs} MS", Widgets.Dim);
-            Button(fx + GmTools.FormW - 136f, r, 130f, (muted ? "UNMUTE " : "MUTE ") + name.ToUpperInvariant(),
-                () => Wait(link.Mute(name, !muted)));
+            // The Gamemaker's own row has no mute; a press asks the server, and the list again.
+            if (!player.You)
+                Button(fx + GmTools.FormW - 136f, r, 130f, muted ? "UNMUTE VOICE" : "MUTE VOICE",
+                    () => { Wait(link.Mute(name, !muted)); AskPlayers(); });
             r += RowH + 4f;
         }
         if (link.Players.Count == 0) _w.Label(fx + 8f, r, 1, "NOBODY IS ON", Widgets.Dim);

@@ -248,15 +248,18 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
         return pages;
     }
 
-    /// <summary>The page switches share the search row across the library, as wide as their count allows.</summary>
+    /// <summary>The page switches share the search row across the library: each as wide as its
+    /// word, and the room left over shared out evenly, so every word stays whole.</summary>
     private void DrawSwitches()
     {
         var pages = Pages();
-        float w = (LibW - SwitchGap * (pages.Length - 1)) / pages.Length;
+        float[] natural = pages.Select(p => BitmapFont.Measure(p.Text, 1) + 4f).ToArray();
+        float spare = (LibW - SwitchGap * (pages.Length - 1) - natural.Sum()) / pages.Length;
+        float x = LibX;
         for (int i = 0; i < pages.Length; i++)
         {
             var (page, text, _) = pages[i];
-            float x = LibX + i * (w + SwitchGap);
+            float w = natural[i] + spare;
             bool on = _page == page, hover = _w.Hovered(x, SearchY, w, SearchH);
             _w.Ui.Rect(x, SearchY, w, SearchH, on ? Widgets.AccentSelect : hover ? Widgets.AccentWash : Widgets.PanelLight);
             _w.Ui.RectOutline(x, SearchY, w, SearchH, 1f, on || hover ? Widgets.Accent : Widgets.Border);
@@ -268,6 +271,7 @@ public sealed partial class QuestForgeScreen(Widgets widgets, TownNeedDatabase n
                 _scroll = 0;
                 _picking = false;
             });
+            x += w + SwitchGap;
         }
     }
 

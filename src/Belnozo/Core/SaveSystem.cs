@@ -606,7 +606,9 @@ public static class SaveSystem
                 FishingXp = data.Player.AttrFishingXp,
                 FarmingXp = data.Player.AttrFarmingXp,
                 SmithingXp = data.Player.AttrSmithingXp,
-                LegacySkillPoints = data.Player.AttrLegacySkillPoints,
+                // A save from before the count was kept put its points into the skills as their levels.
+                LegacySkillPoints = data.Player.AttrLegacySkillPoints ?? data.Player.AttrForging + data.Player.AttrHarvesting
+                    + data.Player.AttrCooking + data.Player.AttrFishing + data.Player.AttrFarming + data.Player.AttrSmithing,
             });
 
         // Station states are kept per placed station, by map word. A save without any keeps

@@ -607,6 +607,8 @@ public sealed partial class SkillsScreen
     /// </summary>
     internal static void Bind(Player player, string ability, bool f)
     {
+        // An ability nobody taught wears no key.
+        if (!player.Knows(ability)) return;
         string held = f ? player.SkillF : player.SkillQ;
         string other = f ? player.SkillQ : player.SkillF;
         if (string.Equals(held, ability, StringComparison.OrdinalIgnoreCase))

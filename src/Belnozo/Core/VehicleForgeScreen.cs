@@ -16,7 +16,7 @@ public sealed class VehicleForgeScreen : IForgeTab
     static readonly (BlockType Block, string Name)[] Palette =
     [
         (BlockType.Dark, "BLACK"), (BlockType.ForgeIron, "IRON"), (BlockType.Metal, "ALUMINUM"),
-        (BlockType.Wood, "WOOD"), (BlockType.Brass, "BRASS"), (BlockType.Canvas, "CANVAS"),
+        (BlockType.ForgeWood, "WOOD"), (BlockType.Brass, "BRASS"), (BlockType.Canvas, "CANVAS"),
         (BlockType.Leather, "LEATHER"), (BlockType.Glass, "GLASS"), (BlockType.LinenCream, "CREAM"),
         (BlockType.AwningRed, "RED"), (BlockType.White, "WHITE"),
     ];

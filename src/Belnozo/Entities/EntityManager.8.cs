@@ -258,7 +258,8 @@ public sealed partial class EntityManager
             var cue = Cue;
             var body = Body;
             float entry = SwingContact.EntryChain(in cue);
-            return SwingContact.Sample(cue.Set, cue.Blow, progress, default(BlowPose), entry, Tuning, in body, cue.ChainLength);
+            var from = entry > 0f ? SwingContact.StartPose(in cue, default, default, Tuning, in body) : default(BlowPose);
+            return SwingContact.Sample(cue.Set, cue.Blow, progress, in from, entry, Tuning, in body, cue.ChainLength);
         }
 
         public BlowPose OffAt(float progress)

@@ -207,7 +207,8 @@ public sealed partial class EntityManager
             if (mob.BurstsOnDeath) KinBurst(mob, player);
             SpawnDeathBurst(mob);
             Dismiss(mob);
-            MobKilled?.Invoke(mob);
+            // A kill that was paid was told when it was paid.
+            if (!mob.Reaped) MobKilled?.Invoke(mob);
         }
     }
 

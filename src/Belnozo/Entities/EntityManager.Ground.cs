@@ -190,6 +190,8 @@ public sealed partial class EntityManager
     {
         if (mob.Reaped) return;
         mob.Reaped = true;
+        // The kill is told at the blow that made it, while the weapon that struck is still known.
+        MobKilled?.Invoke(mob);
         if (earner.HealsOnKill) earner.Heal(earner.MaxHealth * 0.1f);
         if (mob.Ally) return;
         int gained = earner.BankKill(mob.ExperienceReward, mob.Tier);

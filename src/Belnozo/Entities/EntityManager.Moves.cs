@@ -73,7 +73,8 @@ public sealed partial class EntityManager
         }
         foreach (Mob other in _mobs)
         {
-            if (other != self && other.IsAlive && !other.Ally && !other.Defends && !other.Spared && inside(other.Position))
+            // A serpent is caught where any piece of its body lies in the shape, not at its head alone.
+            if (other != self && other.IsAlive && !other.Ally && !other.Defends && !other.Spared && (inside(other.Position) || other.Body?.Covered(inside) == true))
             {
                 found.Add(other);
             }
@@ -126,7 +127,11 @@ public sealed partial class EntityManager
         if (string.IsNullOrEmpty(id) || !player.IsAlive || player.Smash != SmashPhase.None) return false;
         if (AnimationLibrary.TryGet(id) is not { } clip || SpecialMoves.IsCreatureCut(id)) return false;
         bool move = clip.Move != MoveKind.None;
-        if (move && !player.Knows(id) && !player.UnlockedAll) return false;
+        if (move && !player.Knows(id) && !player.UnlockedAll)
+        {
+            Say(player, player.Position + new Vector3(0f, Player.Height, 0f), "NOT LEARNED", new Vector4(0.9f, 0.6f, 0.3f, 1f));
+            return false;
+        }
         if (player.Animation.IsPlaying && !player.Animation.Is("land")) return false;
         bool reLeap = ReLeapOpen(player, id);
         if (player.CooldownOf(id) > 0f && !reLeap) return false;
@@ -278,6 +283,15 @@ public sealed partial class EntityManager
         if (p.Tier > 0)
         {
             BoulderLandedTiered(p, at, player);
+            return;
+        }
+        if (p.Cosmetic && PuppetsOnly)
+        {
+            // A client's picture of a shot lands for its own eyes alone: the splash is the server's, told by it.
+            bool was = _presenting;
+            _presenting = true;
+            try { ShatterBoulder(p, at); Kick(at, 0.035f); }
+            finally { _presenting = was; }
             return;
         }
         ShatterBoulder(p, at);

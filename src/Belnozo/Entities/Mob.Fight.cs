@@ -64,14 +64,11 @@ public sealed partial class Mob
 
     private readonly Dictionary<MobSpecialAttack, float> _castAt = new();
 
-    /// <summary>Records a move begun: the last move, when it was, and the cooldown that follows it.</summary>
+    /// <summary>Records a move begun: the last move and when it was. The cooldown that follows it is the start's (SpecialMoves.TryStart).</summary>
     public void NoteCast(MobSpecialAttack attack)
     {
         LastMove = attack;
         _castAt[attack] = ++_casts;
-        float clip = SpecialMoves.ClipFor(attack)?.Duration ?? 0f;
-        float wait = TuningFor(attack) is { Cooldown: > 0f } dials ? dials.Cooldown : CombatTuning.Current.SpecialMoveCooldownSeconds;
-        AbilityCooldown = clip + wait;
         if (attack == MobSpecialAttack.Chains && SlamsAfterChains) ChainPullSeen = true;
     }
 

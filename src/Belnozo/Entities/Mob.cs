@@ -107,7 +107,23 @@ public sealed partial class Mob : ICombatTarget
     public float LifeSeconds { get; set; } = float.PositiveInfinity;
     public string FolkLook { get; set; } = "";
 
-    public Equipment? Outfit { get; set; }
+    /// <summary>What the body wears and holds; a gun or bow put in its hand is what it shoots, a blade shoots nothing.</summary>
+    public Equipment? Outfit
+    {
+        get => _outfit;
+        set
+        {
+            if (_outfit is not null) _outfit.Changed -= ShootWhatIsHeld;
+            _outfit = value;
+            if (value is not null) value.Changed += ShootWhatIsHeld;
+            ShootWhatIsHeld();
+        }
+    }
+    private Equipment? _outfit;
+
+    private void ShootWhatIsHeld() =>
+        Shoots = _outfit?.MainHand is { } held && Kind.CanHoldWeapon ? MobKind.RangedOf(held.Archetype) : Kind.Ranged;
+
     public ItemDefinition? OffHand { get; set; }
     public string HeldItemId => Outfit?.MainHand?.Id ?? "";
     public List<LootEntry>? LootTable { get; set; }
@@ -206,7 +222,6 @@ public sealed partial class Mob : ICombatTarget
     public void ApplyDamage(float amount, Vector3 knockback, ICombatTarget? source = null)
     {
         if (!IsAlive || Spared || (Defends && source is Core.Player)) return;
-        if (Ally && source is Core.Player) return;
         if (source is Core.Player striker) amount *= striker.QuestDamageScale;
         if (IsPuppet)
         {
@@ -536,6 +551,8 @@ public sealed partial class Mob : ICombatTarget
                 if (RecoverFraction >= 1f) CutBlow();
             }
             if (loaded && !steered && !pin && !Pinned) Fall(world, dt);
+            // One no story walks this step is not walking, loaded ground under it or not.
+            else if (!steered) WalkIntensity *= MathF.Exp(-10f * dt);
             EaseVisuals(dt);
             return false;
         }
@@ -600,6 +617,8 @@ public sealed partial class Mob : ICombatTarget
                         WindupProgress = 0f;
                         if (IsBlowing) CutBlow();
                         BeginBlow();
+                        // A serpent hisses as it commits to its bite.
+                        if (Body is not null) Sound(Kind.Voice, 0.9f, 0.08f);
                     }
                     break;
                 }
@@ -716,6 +735,7 @@ public sealed partial class Mob : ICombatTarget
         _blowsSinceBreath = 0;
         _blows = 0;
         FallCasts = 0;
+        FallWait = 0f;
         Aiming = false;
         _route = null;
     }
@@ -765,7 +785,13 @@ public sealed partial class Mob : ICombatTarget
     public void StunByAbility(float seconds)
     {
         if (!IsAlive || seconds <= 0f) return;
-        StunnedFor = MathF.Max(StunnedFor, IsBoss ? seconds * 0.5f : seconds);
+        // A creature is frozen where it stands for the whole of it; a boss is only stunned, for half.
+        if (!IsBoss)
+        {
+            Flinch(seconds);
+            return;
+        }
+        StunnedFor = MathF.Max(StunnedFor, seconds * 0.5f);
         CutBlow();
         WindupProgress = 0f;
         if (State is not (MobState.Flee or MobState.Dead)) State = MobState.Chase;
@@ -914,7 +940,7 @@ public sealed partial class Mob : ICombatTarget
     /// <summary>A story's blow: it winds up at once, whatever it was doing.</summary>
     public void BeginScriptedSwing()
     {
-        if (!IsAlive) return;
+        if (!IsAlive || !Scripted) return;
         if (IsBlowing) CutBlow();
         State = MobState.Windup;
         WindupProgress = 0f;
@@ -932,7 +958,9 @@ public sealed partial class Mob : ICombatTarget
         State = MobState.Recover;
         RecoverFraction = 0f;
         BlowProgress = RecoverClock(SwingSet, SwingBlow, 0f);
+        SwingingScripted = false;
         _blows++;
+        if (Body is not null) _biteCount++;
         return true;
     }
 
@@ -1211,8 +1239,8 @@ public sealed partial class Mob : ICombatTarget
     /// <summary>How high its head is carried to reach a player standing high, in shares of a rise.</summary>
     public float StrikeLift { get; private set; }
 
-    /// <summary>Whether it travels with its head raised.</summary>
-    public bool Rearing => IsAlive && State != MobState.Idle;
+    /// <summary>Whether it carries its head raised: in a fight, in a move's clip or travelling; only one lying idle has it down.</summary>
+    public bool Rearing => IsAlive && (State != MobState.Idle || Animation.Clip is not null || WalkIntensity > 0.1f);
 
     private int _biteCount;
     private int _run;
@@ -1220,8 +1248,10 @@ public sealed partial class Mob : ICombatTarget
     /// <summary>The head's pose now, from its state, its clip and its lift.</summary>
     public SerpentPose SerpentPoseNow()
     {
+        // One lying idle keeps its head on the ground.
+        if (!Rearing) return SerpentPose.Flat;
         var clip = Animation.Clip;
-        float reachMetres = Kind.AttackRangeMetres * BodySize;
+        float reachMetres = Kind.AttackRangeMetres * CombatTuning.Current.MobAttackRangeScale;
         var moment = new SerpentMoment(IsAlive, State, WindupProgress / MathF.Max(0.01f, WindupDuration), RecoverFraction, _biteCount,
             clip?.Id ?? "", clip is null ? 0f : Animation.Progress, reachMetres, StrikeLift);
         return SerpentMoves.PoseOf(moment);

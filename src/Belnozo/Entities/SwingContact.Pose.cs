@@ -177,10 +177,15 @@ public static partial class SwingContact
 
         var start = keys.S.Pose;
         float chained = Math.Clamp(entry, 0f, 1f);
+        BlowPose entered = default;
         if (chained > 0f)
         {
-            var from = previous.Equals(default(BlowPose)) ? ChainedFrom(set, blow, tuning, chainLength) : previous;
-            start = Blend(in start, in from, chained);
+            entered = previous.Equals(default(BlowPose)) ? ChainedFrom(set, blow, tuning, chainLength) : previous;
+            // A spin ends a whole turn round, the blade with the body: both face where they faced,
+            // so the next blow starts from that facing and not from a turn and more.
+            float round = MathF.Tau * MathF.Round(entered.Turn / MathF.Tau);
+            entered = entered with { Turn = entered.Turn - round, Yw = entered.Yw - round };
+            start = Blend(in start, in entered, chained);
         }
 
         var blade = Walk(set, blow, BlowGroup.Blade, p, in start, in keys, tuning);
@@ -210,7 +215,7 @@ public static partial class SwingContact
             Math.Clamp(bend.Bend, -tuning.WaistBendLimit, tuning.WaistBendLimit),
             Math.Clamp(bend.Side, -tuning.WaistSideLimit, tuning.WaistSideLimit),
             turn, bend.DipMetres, shift, 0f, 0f, false,
-            twoHands ? 0f : free.FreeArm, twoHands ? 0f : free.FreeYaw, twoHands ? 1f : free.Grip,
+            twoHands ? 0f : free.FreeArm, twoHands ? 0f : free.FreeYaw, twoHands ? TwoHandGrip(set, blow, p, chained, tuning) : free.Grip,
             blade.WeaponYaw, Off: SwingSets.Dual(set) ? 1f : 0f);
 
         // The stance law, read against the shift the body has walked by now.
@@ -222,13 +227,22 @@ public static partial class SwingContact
         float air = Math.Clamp(body.Air ?? (body.Aloft ? 1f : 0f), 0f, 1f);
         float plant = (1f - RunningPlant * Math.Clamp(body.WalkIntensity, 0f, 1f)) * (1f - air) * (body.Riding ? 0f : 1f);
         bool leadsLeft = def.Style is SwingStyle.SweepLeft or SwingStyle.Overhead;
+        // The feet step out of the stance the blow entered from, by the entry's share.
         pose = pose with
         {
-            StanceLeft = (leadsLeft ? lead : trail) * plant,
-            StanceRight = (leadsLeft ? trail : lead) * plant,
+            StanceLeft = Mix(entered.StanceLeft * chained, (leadsLeft ? lead : trail) * plant, ramp),
+            StanceRight = Mix(entered.StanceRight * chained, (leadsLeft ? trail : lead) * plant, ramp),
         };
         if (body.Riding) pose = pose with { DipMetres = 0f, ShiftMetres = 0f };
         return pose;
+    }
+
+    /// <summary>How far the off hand holds a two-hander's haft: taken over the wind-up of a blow
+    /// from the carry, held whole through a chained one.</summary>
+    private static float TwoHandGrip(SwingSet set, int blow, float p, float chained, CombatConfig tuning)
+    {
+        var (wind, _, _) = KeyTimes(set, blow, BlowGroup.Blade, tuning);
+        return Mix(Ease(p / MathF.Max(1e-4f, wind)), 1f, chained);
     }
 
     /// <summary>The follow-through of the blow before <paramref name="blow"/> in its chain: where a chained blow comes from.</summary>
@@ -311,8 +325,8 @@ public static partial class SwingContact
     /// <summary>How far off the ground a cue's body is: its air weight, else whole in the air or none.</summary>
     public static float AirOf(in SwingCue cue) => Math.Clamp(cue.Air ?? (cue.Aloft ? 1f : 0f), 0f, 1f);
 
-    /// <summary>The same pose with its arm folded onto a forward swing and its yaw onto one turn, so
-    /// two poses that point the same way read the same.</summary>
+    /// <summary>The same pose with its arm folded onto a forward swing and its yaw and the body's turn
+    /// onto one turn, so two poses that point the same way read the same.</summary>
     public static BlowPose Folded(in BlowPose pose)
     {
         float a = pose.A, yaw = pose.Yw;
@@ -321,7 +335,7 @@ public static partial class SwingContact
             a = -a;
             yaw += MathF.PI;
         }
-        return pose with { A = a, Yw = MathF.IEEERemainder(yaw, MathF.Tau) };
+        return pose with { A = a, Yw = MathF.IEEERemainder(yaw, MathF.Tau), Turn = MathF.IEEERemainder(pose.Turn, MathF.Tau) };
     }
 
     /// <summary>

@@ -30,7 +30,12 @@ public static class WhirlwindClips
         {
             if (!byTurns.TryGetValue(turns, out AnimationClip? made))
             {
-                byTurns[turns] = made = Stretch(clip, window.T, until, turns / (float)own);
+                // Only the part of the window where the body turns is stretched; what is left of the
+                // window once it has come round keeps its length, so the last turn is struck inside it
+                // at any frame rate.
+                float turning = clip.Tracks[Channel.Spin].Where(k => k.T > window.T && k.T <= until)
+                    .Select(k => k.T).DefaultIfEmpty(until).Max();
+                byTurns[turns] = made = Stretch(clip, window.T, turning, turns / (float)own);
             }
             return made;
         }

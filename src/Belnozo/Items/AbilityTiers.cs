@@ -167,7 +167,7 @@ public static class AbilityTiers
         new(12f, 0.2f, 0.2f, 0f, false, false),
         new(15f, 0.25f, 0.25f, 0f, false, false),
         new(18f, 0.25f, 0.3f, 0.1f, false, false),
-        new(20f, 0.3f, 0.35f, 0.2f, true, true),
+        new(20f, 0.25f, 0.35f, 0.3f, true, true),
     };
 
     // The mend: a larger share a second, lingering from tier 3 with a creep, a cleanse from tier 4.

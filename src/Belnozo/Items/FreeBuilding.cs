@@ -346,7 +346,7 @@ public sealed class FreeBuilding
             // either axis.
             bool jambs = acrossZ && SolidAt(door.X0, y, door.Z0 - 1) && SolidAt(door.X0, y, door.Z1 + 1)
                 || acrossX && SolidAt(door.X0 - 1, y, door.Z0) && SolidAt(door.X1 + 1, y, door.Z0);
-            if (!jambs) return "A DOOR NEEDS A JAMB ON BOTH SIDES";
+            if (!jambs) return "A DOOR NEEDS A WALL BLOCK EITHER SIDE FOR ITS HINGES";
         }
         foreach (StructureDoor other in _doors)
         {
@@ -434,9 +434,15 @@ public sealed class FreeBuilding
         else if (mark.X0 > mark.X1 || mark.Z0 > mark.Z1 || !InBounds(mark.X0, mark.Y, mark.Z0) || !InBounds(mark.X1, mark.Y, mark.Z1))
             why = "THE FLOOR RUNS OFF THE GRID";
         else
-            for (int z = mark.Z0; z <= mark.Z1 && why == null; z++)
-                for (int x = mark.X0; x <= mark.X1 && why == null; x++)
-                    if (!SolidAt(x, mark.Y, z)) why = "MARK A FLOOR OF SOLID BLOCKS";
+        {
+            // As the plan's own check has it, the mark holds where any cell of it at its height
+            // is solid, not every one: the floor it hangs from need not fill it.
+            bool floor = false;
+            for (int z = mark.Z0; z <= mark.Z1 && !floor; z++)
+                for (int x = mark.X0; x <= mark.X1 && !floor; x++)
+                    floor = SolidAt(x, mark.Y, z);
+            if (!floor) why = "MARK A FLOOR OF SOLID BLOCKS";
+        }
         if (why != null) return false;
         UpperMark = mark.Copy();
         Changed();

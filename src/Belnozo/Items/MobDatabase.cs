@@ -8,9 +8,9 @@ namespace Belnozo.Items;
 
 /// <summary>
 /// The creature designs: one <c>id.json</c> a design in a folder. The shipped designs - a body for each
-/// plain species, lifted from its model, and a person for each villager trade - stand in memory beside
-/// whatever the folder holds, and a file of the same id wins. Loading never writes; a bad file is told
-/// of and skipped.
+/// plain species, lifted from its model, a person for each villager trade and the world bosses - are
+/// written into the folder once, by the first load that finds them missing, and a file of the same id
+/// wins. A bad file is told of and skipped.
 /// </summary>
 public sealed class MobDatabase
 {
@@ -25,7 +25,6 @@ public sealed class MobDatabase
 
     private readonly string _folder;
     private readonly Dictionary<string, MobBlueprint> _byId = new(StringComparer.Ordinal);
-    private readonly HashSet<string> _onDisk = new(StringComparer.Ordinal);
 
     public MobDatabase(string folder)
     {
@@ -40,25 +39,23 @@ public sealed class MobDatabase
     /// <summary>The design a plain species spawns from.</summary>
     public MobBlueprint? ForSpecies(MobSpecies species) => Find(species.ToString().ToLowerInvariant());
 
-    /// <summary>The person who fills a villager trade: a design of the player's own for it first, else the shipped one.</summary>
+    /// <summary>The person who fills a villager trade: a design of the player's own for it first, else the one named for the trade.</summary>
     public MobBlueprint? ForVillager(string trade)
     {
         MobBlueprint? shipped = null;
         foreach (var print in All)
         {
             if (!print.IsNpc || !string.Equals(TradeOfSource(print), trade, StringComparison.OrdinalIgnoreCase)) continue;
-            if (_onDisk.Contains(print.Id)) return print;
+            if (!string.Equals(print.Id, trade, StringComparison.OrdinalIgnoreCase)) return print;
             shipped ??= print;
         }
         return shipped;
     }
 
-    /// <summary>Reads the folder over the shipped designs.</summary>
+    /// <summary>Reads the folder, then seeds it with each shipped design it lacks and the world bosses.</summary>
     public void Load()
     {
         _byId.Clear();
-        _onDisk.Clear();
-        foreach (var print in Shipped()) _byId[print.Id] = print;
         Directory.CreateDirectory(_folder);
         foreach (var file in Directory.GetFiles(_folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
         {
@@ -70,31 +67,18 @@ public sealed class MobDatabase
                 MobCellPacking.Materialize(print);
                 Migrate(print);
                 _byId[print.Id] = print;
-                _onDisk.Add(print.Id);
             }
             catch (Exception ex) when (ex is JsonException or FormatException or IOException or NotSupportedException)
             {
                 Console.WriteLine($"Mob design '{Path.GetFileName(file)}' failed to load: {ex.Message}");
             }
         }
-        // The world bosses stand beside them, add-only as WorldBossSeeds.SeedInto has it: a design
-        // that holds a seed's id or carries its source tag keeps its place.
-        foreach (var seed in WorldBosses())
-            if (!_byId.ContainsKey(seed.Id) && !_byId.Values.Any(m => m.Source == seed.Source)) _byId[seed.Id] = seed;
-    }
-
-    /// <summary>The world bosses' factory designs, sculpted once and read afresh, as from a file, for each library.</summary>
-    private static readonly Lazy<string[]> WorldBossFiles = new(() =>
-        [Serialize(WorldBossSeeds.Tempest()), Serialize(WorldBossSeeds.Shardwing()), Serialize(WorldBossSeeds.HollowHound())]);
-
-    private static IEnumerable<MobBlueprint> WorldBosses()
-    {
-        foreach (var text in WorldBossFiles.Value)
-        {
-            var print = JsonSerializer.Deserialize<MobBlueprint>(text, Json)!;
-            MobCellPacking.Materialize(print);
-            yield return print;
-        }
+        // A shipped design is written once, when the folder has no file of its id.
+        foreach (var print in Shipped())
+            if (!_byId.ContainsKey(print.Id)) Save(print);
+        // The world bosses are seeded add-only: a design that holds a seed's id or carries its
+        // source tag keeps its place.
+        WorldBossSeeds.SeedInto(this);
     }
 
     /// <summary>Writes a design to its file and keeps it. A fine canvas's file holds its cells packed.</summary>
@@ -104,7 +88,6 @@ public sealed class MobDatabase
         print.CanvasVersion = Math.Max(print.CanvasVersion, MobBlueprint.CurrentCanvasVersion);
         File.WriteAllText(Path.Combine(_folder, print.Id + ".json"), Serialize(print));
         _byId[print.Id] = print;
-        _onDisk.Add(print.Id);
     }
 
     public void Delete(string id)
@@ -112,7 +95,6 @@ public sealed class MobDatabase
         string path = Path.Combine(_folder, id + ".json");
         if (File.Exists(path)) File.Delete(path);
         _byId.Remove(id);
-        _onDisk.Remove(id);
     }
 
     /// <summary>An id made from a name that no design has yet.</summary>

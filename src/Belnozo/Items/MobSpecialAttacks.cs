@@ -39,6 +39,7 @@ namespace Belnozo.Items
                 case MobSpecialAttack.SummonKin:
                     return AbilityDial.Cooldown | AbilityDial.Duration;
                 case MobSpecialAttack.Regenerate:
+                case MobSpecialAttack.Mend:
                 case MobSpecialAttack.Burrow:
                     return AbilityDial.Cooldown;
                 case MobSpecialAttack.TailSwipe:

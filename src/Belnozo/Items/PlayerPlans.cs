@@ -86,6 +86,9 @@ namespace Belnozo.Items
             // here stays within MaxBoxes on read.
             if (Boxes(design.BlockCells).Count + Boxes(design.QuarterCells).Count > MaxBoxes)
                 return $"THAT IS TOO MANY SEPARATE PIECES - A PLAN COMES TO {MaxBoxes:N0} AT MOST";
+            // The book's size caps hold the drawing too: one too big to pack may not be a plan.
+            if (PackText(Canonical(design)) == null)
+                return "THAT IS MORE THAN A PLAN CAN HOLD";
             return null;
         }
 
@@ -448,6 +451,12 @@ namespace Belnozo.Items
                             why = "A DOOR IN THE PLAN IS NOT A DOOR";
                             return null;
                         }
+                    if (Math.Min(at[0], at[1]) < 0 || Math.Max(at[0], at[1]) >= GridX || Math.Min(at[2], at[3]) < 0
+                        || Math.Max(at[2], at[3]) >= GridY || Math.Min(at[4], at[5]) < 0 || Math.Max(at[4], at[5]) >= GridZ)
+                    {
+                        why = "A DOOR IN THE PLAN RUNS OFF THE GRID";
+                        return null;
+                    }
                     var space = new StructureDoor { X0 = at[0], X1 = at[1], Y0 = at[2], Y1 = at[3], Z0 = at[4], Z1 = at[5] };
                     if (!design.AddDoor(space, out string doorWhy))
                     {

@@ -52,7 +52,7 @@ public sealed partial class OnlineIdentityStore
         // Trailing slashes are trimmed first, so "Host.Example/" and "host.example" share one
         // file.
         string h = host.Trim().TrimEnd('/');
-        if (h.Equals("play.gameserver.example", StringComparison.OrdinalIgnoreCase))
+        if (h.Equals(ServerDirectory.Official.Host, StringComparison.OrdinalIgnoreCase))
             return DefaultFileName;
 
         var safe = new StringBuilder();

@@ -60,7 +60,7 @@ public sealed class OnlineAccounts
     }
 
     private static string Clean(string? host) =>
-        string.IsNullOrWhiteSpace(host) ? "play.voxelhost.example" : host.Trim().TrimEnd('/');
+        string.IsNullOrWhiteSpace(host) ? ServerDirectory.Official.Host : host.Trim().TrimEnd('/');
 
     /// <summary>
     /// Splits "127.0.0.1:8095", 127.0.0.1 and "name:port". A single colon has to be a port; more

@@ -123,7 +123,7 @@ public sealed class OnlineLoginStore
             if (shape is null || string.IsNullOrWhiteSpace(shape.Name)) return null;
 
             return new RememberedLogin(
-                string.IsNullOrWhiteSpace(shape.Host) ? "play.gameserver.example" : shape.Host.Trim(),
+                string.IsNullOrWhiteSpace(shape.Host) ? ServerDirectory.Official.Host : shape.Host.Trim(),
                 shape.Name.Trim(), shape.Token ?? "");
         }
         catch (Exception) { return null; }

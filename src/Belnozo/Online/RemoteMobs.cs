@@ -335,7 +335,7 @@ public sealed class RemoteMobs
         // The body plan scales by the height ratio only; for example a type 2 m tall spawned at 3
         // m gets a plan at 1.5 times its scale. A type with no height keeps its plan as it is.
         if (base_.Serpent is { } plan && base_.HeightMetres > 0.01f)
-            kind = kind with { Serpent = SizedPlan(plan, height / base_.HeightMetres) };
+            kind = kind with { Serpent = SizedPlan(plan, height / base_.HeightMetres), AttackRangeMetres = base_.AttackRangeMetres * height / base_.HeightMetres };
         return kind;
     }
 

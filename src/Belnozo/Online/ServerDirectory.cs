@@ -26,7 +26,7 @@ public static class ServerDirectory
 
 	public static ServerEntry Official { get; } = new("official", "BELNOZO OFFICIAL ALPHA",
 		"THE MAIN WORLD, RUN BY ITS MAKER. EVERYONE STARTS HERE.",
-		"NORTH AMERICA", "game.example", 24642);
+		"NORTH AMERICA", "game.host.example", 24642);
 
 	public static IReadOnlyList<ServerEntry> BuiltIn { get; } = [Official];
 

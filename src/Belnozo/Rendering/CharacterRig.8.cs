@@ -52,7 +52,9 @@ public sealed partial class CharacterRig
         }
         var body = new BodyContext(state.WalkIntensity, cue.Aloft, false, cue.Air);
         float entry = SwingContact.EntryChain(in cue);
-        return SwingContact.Sample(cue.Set, cue.Blow, state.SwingProgress, default(BlowPose), entry, tuning, in body, cue.ChainLength);
+        // A chained blow starts from where the blow it enters from had got to.
+        var from = entry > 0f ? SwingContact.StartPose(in cue, default, default, tuning, in body) : default(BlowPose);
+        return SwingContact.Sample(cue.Set, cue.Blow, state.SwingProgress, in from, entry, tuning, in body, cue.ChainLength);
     }
 
     /// <summary>
@@ -129,5 +131,5 @@ public sealed partial class CharacterRig
         player.Cue.Smash != SmashPhase.None && player.Cue.Aloft;
 
     /// <summary>How far a shield is raised: the guard while it is held, else the raise the cue carries.</summary>
-    internal static float GuardRaiseOf(in SwingCue cue) => Math.Clamp(cue.GuardHeld ?? cue.GuardRaise, 0f, 1f);
+    internal static float GuardRaiseOf(in SwingCue cue) => cue.GuardHeld is null ? 0f : Math.Clamp(cue.GuardRaise, 0f, 1f);
 }

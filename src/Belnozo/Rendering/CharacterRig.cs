@@ -587,6 +587,19 @@ public sealed partial class CharacterRig : IDisposable
 			};
 		}
 
+		// A two-hander's off hand takes the haft as the guard comes up: over twoHandGuardGripSeconds
+		// of the time it has been held, else as far as it is raised.
+		if (player.BlockGuard > 0f && blow is null && TwoHanded(player))
+		{
+			var cue = player.Cue;
+			motion = motion with
+			{
+				Grip = cue.GuardHeld is { } held
+					? Entities.SwingContact.Ease(held / MathF.Max(1e-4f, CombatTuning.Current.TwoHandGuardGripSeconds))
+					: cue.GuardRaise > 0f ? Math.Clamp(cue.GuardRaise, 0f, 1f) : Math.Clamp(player.BlockGuard, 0f, 1f),
+			};
+		}
+
 		if (ShieldHeld(player, holdingItem))
 		{
 			motion = ShieldArm(motion, player);

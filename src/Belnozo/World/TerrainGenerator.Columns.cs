@@ -65,7 +65,7 @@ public sealed partial class TerrainGenerator
     /// <summary>The natural column, before any feature: ground, water, surface and what may grow.</summary>
     private void NaturalColumn(int wx, int wz, RingsSnapshot rings, out ColumnShape shape, out Biome biome)
     {
-        var network = _network;
+        var network = Network;
         int ground = CutHeight(network, wx, wz, rings);
         int chasm = ChasmCut(wx, wz, ground);
         int height = ground - chasm;

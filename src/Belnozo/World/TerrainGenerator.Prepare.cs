@@ -6,8 +6,8 @@ public sealed partial class TerrainGenerator
 {
     /// <summary>
     /// Builds the drainage network for the published rings on a worker and draws it into the
-    /// ground. Until it is drawn the ground is the bare landform and no river runs. Safe to call
-    /// again: the first call's task is handed back.
+    /// ground. The first ask of the ground starts it too, and waits until it is drawn. Safe to
+    /// call again: the first call's task is handed back.
     /// </summary>
     public Task PrepareRivers()
     {
@@ -18,6 +18,7 @@ public sealed partial class TerrainGenerator
             RingsSnapshot rings = WorldRings.Snapshot;
             _preparing = Task.Run(() =>
             {
+                Building.Value = true;
                 var network = RiverNetworkCache.Get(this, rings, NetworkLandform);
                 lock (_riversGate)
                 {

@@ -13,6 +13,24 @@ public sealed partial class TerrainGenerator
     private volatile RiverNetwork? _network;
     private Task? _preparing;
 
+    /// <summary>Set for the work a river build runs, and all it hands on: its asks read the bare ground.</summary>
+    private static readonly AsyncLocal<bool> Building = new();
+
+    /// <summary>
+    /// The drawn network. The first ask builds it (<see cref="PrepareRivers"/>) and waits for it to
+    /// be drawn; an ask the build makes itself, or one over an open sea, reads the bare ground.
+    /// </summary>
+    private RiverNetwork? Network
+    {
+        get
+        {
+            var network = _network;
+            if (network != null || _seaFloor >= 0 || Building.Value) return network;
+            PrepareRivers().Wait();
+            return _network;
+        }
+    }
+
     /// <summary>The rivers are drawn into the ground.</summary>
     public bool RiversReady => _network != null;
 
@@ -41,7 +59,7 @@ public sealed partial class TerrainGenerator
     }
 
     /// <summary>A river or a lake holds the column.</summary>
-    public bool IsRiver(int wx, int wz) => IsRiver(_network, wx, wz);
+    public bool IsRiver(int wx, int wz) => IsRiver(Network, wx, wz);
 
     private static bool IsRiver(RiverNetwork? network, int wx, int wz)
     {
@@ -50,22 +68,22 @@ public sealed partial class TerrainGenerator
     }
 
     /// <summary>A lake's basin holds the column.</summary>
-    public bool IsLake(int wx, int wz) => _network is { } network && network.LakeLevel(wx, wz) >= 0;
+    public bool IsLake(int wx, int wz) => Network is { } network && network.LakeLevel(wx, wz) >= 0;
 
     /// <summary>The ground under the water of a river or lake column: its bed.</summary>
     public int BedHeight(int wx, int wz) => NaturalHeightNoChasm(wx, wz);
 
     /// <summary>The surface of the lake holding the column, or -1.</summary>
-    public int LakeLevel(int wx, int wz) => _network?.LakeLevel(wx, wz) ?? -1;
+    public int LakeLevel(int wx, int wz) => Network?.LakeLevel(wx, wz) ?? -1;
 
     /// <summary>How far the ground round a basin is raised to hold its lake in, 0 elsewhere.</summary>
-    public int BasinRaise(int wx, int wz) => _network?.BasinRaise(wx, wz) ?? 0;
+    public int BasinRaise(int wx, int wz) => Network?.BasinRaise(wx, wz) ?? 0;
 
     /// <summary>
     /// The surface of the river or lake water over the column, or -1 where none stands. The sea is
     /// not counted: it stands at <see cref="SeaLevel"/> wherever the ground is under it.
     /// </summary>
-    public int WaterSurface(int wx, int wz) => WaterSurface(_network, wx, wz);
+    public int WaterSurface(int wx, int wz) => WaterSurface(Network, wx, wz);
 
     private static int WaterSurface(RiverNetwork? network, int wx, int wz)
     {
@@ -82,7 +100,7 @@ public sealed partial class TerrainGenerator
     /// </summary>
     public float RiverDistance(int wx, int wz)
     {
-        if (_network is not { } network) return float.PositiveInfinity;
+        if (Network is not { } network) return float.PositiveInfinity;
         if (network.LakeLevel(wx, wz) >= 0) return 0f;
         float clearance = network.Sample(wx, wz).Clearance;
         return clearance < 0f ? 0f : clearance;
@@ -91,7 +109,7 @@ public sealed partial class TerrainGenerator
     /// <summary>A river or lake lies within the disc.</summary>
     public bool RiverWithin(int wx, int wz, float radius)
     {
-        if (_network is not { } network) return false;
+        if (Network is not { } network) return false;
         if (IsRiver(network, wx, wz)) return true;
         if (radius <= 0f) return false;
         if (network.Sample(wx, wz).Clearance < radius) return true;
@@ -111,7 +129,7 @@ public sealed partial class TerrainGenerator
     }
 
     /// <summary>A waterfall drops within the disc.</summary>
-    public bool FallWithin(int wx, int wz, float radius) => _network?.FallWithin(wx, wz, radius) ?? false;
+    public bool FallWithin(int wx, int wz, float radius) => Network?.FallWithin(wx, wz, radius) ?? false;
 
     /// <summary>The highest water surface a straight span crosses, or -1 where it crosses none.</summary>
     public int MaxWaterSurfaceAlong(Vector2 a, Vector2 b, float halfWidth)
@@ -126,7 +144,7 @@ public sealed partial class TerrainGenerator
     /// The ground under the rings with the drawn rivers and lakes cut into it: a lake's basin
     /// under its surface, a channel's bed under its water, and banks sloping back up to the land.
     /// </summary>
-    private int CutHeight(int wx, int wz, RingsSnapshot rings) => CutHeight(_network, wx, wz, rings);
+    private int CutHeight(int wx, int wz, RingsSnapshot rings) => CutHeight(Network, wx, wz, rings);
 
     private int CutHeight(RiverNetwork? network, int wx, int wz, RingsSnapshot rings)
     {

@@ -97,7 +97,7 @@ public sealed partial class Game
     {
         // Whether the scene ended on the bodies with her alive is read before the stage is changed
         // below.
-        var clear = run.Stage == IncidentStage.Bodies && _player.IsAlive;
+        bool walkBegins = run.Stage == IncidentStage.Bodies && _player.IsAlive;
         _storyFacing = null;
         run.WalkTo = run.Via = run.StareAt = null;
         run.Running = false;
@@ -107,7 +107,7 @@ public sealed partial class Game
         if (_quests.Next?.Id == DawnIncident) _quests.Give();
         run.Enter(IncidentStage.Report);
         // Having seen it through alive, she respawns here from now on.
-        if (clear) SetSpawn(_player.Position, "wagon", announce: true);
+        if (walkBegins) SetSpawn(_player.Position, "wagon", announce: true);
         _quests.Target = ReportTarget(run);
         Console.WriteLine($"Quest: report the incident in town - " + string.Join(", ", run.Towns.Select(t => t.Name)) + ".");
     }

@@ -62,7 +62,7 @@ public sealed partial class Game
         _quests.Complete("sleep_in_the_big_bed", true);
         run.BedSide = BesideTheBed(bed);
         LayInTheBed(run, false);
-        SetSpawn(run.BedSide, "wren", true);
+        SetSpawn(run.BedSide, "wren", announce: true);
         var cut = OpenCutscene("night");
         run.Bedroom = BedroomShot(run);
         cut.Pose = run.Bedroom;

@@ -154,8 +154,7 @@ public sealed partial class Game
 
         // Copied to a list first because PayQuest marks quests paid, which can change Unpaid while
         // it is read.
-        foreach (var quest in _quests.Unpaid.ToList())
-            PayQuest(quest);
+        foreach (var unpaid in _quests.Unpaid.ToList()) PayQuest(unpaid);
 
         if (Online) BeginTheBeachQuestIfNone();
     }
@@ -190,6 +189,7 @@ public sealed partial class Game
 
         var reward = _questRewards.RewardFor(quest);
         var lines = new List<string>();
+        // Said on QUEST COMPLETE's list of rewards (QuestCards.QuestEnded), not floated over the captain's head.
         if (reward.Experience > 0) _player.GainExperience(reward.Experience);
         if (reward.Coins > 0)
         {

@@ -129,9 +129,9 @@ public static class Journey
         && quests.IsOn(Quests.BackOnYourFeetId)
         && (quests.Objective ?? quests.Next)?.Id == Quests.SurviveTheAmbushId;
 
-    /// <summary>Wear <paramref name="jacket"/> on the chest; what was there goes into the bag.</summary>
+    /// <summary>Wear <paramref name="jacket"/> on the chest; what was there goes into the bag, or down at the feet when it will not go.</summary>
     private static void PutOn(Player player, ItemDefinition jacket)
     {
-        if (player.Equipment.Equip(jacket) is { } displaced) player.Inventory.TryAdd(displaced);
+        if (player.Equipment.Equip(jacket) is { } displaced) player.GiveOrDrop(displaced);
     }
 }

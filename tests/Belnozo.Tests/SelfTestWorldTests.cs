@@ -1,0 +1,15 @@
+using Belnozo.World;
+using Xunit;
+
+namespace Belnozo.Tests;
+
+/// <summary>The world's `--selftest` suites, run in process as Program.cs runs them at their gates.</summary>
+[Collection(nameof(SelfTestRun))]
+public class SelfTestWorldTests
+{
+    [Fact]
+    public void TheSeaFloorLiesUnderTheWaterAndRepeats() => Assert.Equal(0, SelfTestRun.Section(SeaGroundSelfTest.Run));
+
+    [Fact]
+    public void FloatingIslandsHangOverTheirOwnGround() => Assert.Equal(0, SelfTestRun.Section(FloatingIslandSelfTest.Run));
+}
