@@ -12,4 +12,7 @@ public class SelfTestWorldTests
 
     [Fact]
     public void FloatingIslandsHangOverTheirOwnGround() => Assert.Equal(0, SelfTestRun.Section(FloatingIslandSelfTest.Run));
+
+    [Fact]
+    public void RiverCurrentRunsAlongItsCourseAndPacksToItsWord() => Assert.Equal(0, SelfTestRun.Section(RiverCurrentSelfTest.Run));
 }

@@ -270,8 +270,9 @@ public sealed partial class Player : ICombatTarget
         }
         else if (_knockFor > 0f)
         {
-            // A blow's shove runs its course before the legs take over again.
-            float drag = MathF.Exp(-4f * dt);
+            // A blow's shove runs its course before the legs take over again; a leap flies its
+            // arc undragged, as it was aimed.
+            float drag = _leapFor > 0f ? 1f : MathF.Exp(-4f * dt);
             velocity.X *= drag;
             velocity.Z *= drag;
         }
@@ -417,6 +418,7 @@ public sealed partial class Player : ICombatTarget
         float up = (target.Y - Position.Y) / airTime + 0.5f * Gravity * airTime;
         _body.Velocity = new Vector3(flat.X, up, flat.Z);
         _knockFor = airTime;
+        _leapFor = airTime;
         _fallFrom = null;
     }
 
@@ -537,6 +539,8 @@ public sealed partial class Player : ICombatTarget
     // The flinch of the last blow; the shove of a knock runs while it lasts.
     float _hurtFor;
     float _knockFor;
+    // The seconds left of a leap's flight, which no drag slows.
+    float _leapFor;
 
     /// <summary>
     /// A blow: a guard takes some of it and spends breath, the rest lands as health lost and
@@ -936,6 +940,7 @@ public sealed partial class Player : ICombatTarget
         _undergroundFor = MathF.Max(0f, _undergroundFor - dt);
         _dodgeUntouchable = MathF.Max(0f, _dodgeUntouchable - dt);
         _knockFor = MathF.Max(0f, _knockFor - dt);
+        _leapFor = MathF.Max(0f, _leapFor - dt);
         StunnedFor = MathF.Max(0f, StunnedFor - dt);
         DazedFor = MathF.Max(0f, DazedFor - dt);
         DazeAmount = DazedFor > 0f ? MathF.Min(1f, DazeAmount + dt / DazeEaseInSeconds) : MathF.Max(0f, DazeAmount - dt / DazeEaseOutSeconds);
@@ -1288,7 +1293,10 @@ public sealed partial class Player : ICombatTarget
             item.Count--;
             return true;
         }
-        return RelinquishItem(item);
+        // The last one leaves an empty stack, so a walk over the stack ends with it.
+        if (!RelinquishItem(item)) return false;
+        item.Count = 0;
+        return true;
     }
 
     /// <summary>Puts an item in the hand: it takes a bar cell if it has none, then is held.</summary>

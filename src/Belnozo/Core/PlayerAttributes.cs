@@ -189,13 +189,15 @@ namespace Belnozo.Core
         /// <summary>Raises each skill to the level its stored experience has earned.</summary>
         public void SettleSkills()
         {
-            // This only raises levels; a level above what the stored experience earns is kept.
+            // This only raises levels; a level above what the stored experience earns is kept,
+            // though never past the curve's top, and none below nought.
+            var top = LifeSkills.LevelAt(LifeSkills.MaxXp);
             foreach (var skill in LifeSkills.All)
             {
                 var level = Get(skill);
-                var earned = LifeSkills.LevelAt(StoredXp(skill));
-                if (earned > level)
-                    Set(skill, earned);
+                var settled = Math.Clamp(Math.Max(level, LifeSkills.LevelAt(StoredXp(skill))), 0, top);
+                if (settled != level)
+                    Set(skill, settled);
             }
         }
 

@@ -610,6 +610,8 @@ public static class SaveSystem
                 LegacySkillPoints = data.Player.AttrLegacySkillPoints ?? data.Player.AttrForging + data.Player.AttrHarvesting
                     + data.Player.AttrCooking + data.Player.AttrFishing + data.Player.AttrFarming + data.Player.AttrSmithing,
             });
+        // A save made under another curve reads as this one allows: a level behind its experience rises to it.
+        player.Attributes.SettleSkills();
 
         // Station states are kept per placed station, by map word. A save without any keeps
         // its single oven, which goes back at the empty word.

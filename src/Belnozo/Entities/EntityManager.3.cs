@@ -242,6 +242,8 @@ public sealed partial class EntityManager
             MoveStarted?.Invoke(mob, MobSpecialAttack.VenomFall);
             return;
         }
+        // The venom fall comes first: one that has it throws no other move until its first fall of the fight.
+        if (SpecialMoves.Has(mob, MobSpecialAttack.VenomFall) && mob.FallCasts == 0) return;
         // Early in a boss fight, moves that close in or grab are held back until
         // RetrieveAfterSeconds of engagement.
         bool contested = mob.IsBoss && mob.EngagedSeconds < tuning.RetrieveAfterSeconds;
@@ -337,7 +339,9 @@ public sealed partial class EntityManager
             float? radius = mob.TuningFor(attack) is { Radius: > 0f } own ? own.Radius : null;
             // A leap to a spot of its own choosing is aimed at the spot, not at the player.
             bool toSpot = attack == MobSpecialAttack.Leap && mob.LeapTo is not null;
-            if (!toSpot && !SpecialMoves.InReach(attack, distance, swing, mob.Kind.Height, dials, radius)) return false;
+            // The tail whack is thrown at whoever stands in its disc, measured from where the tail whips from.
+            float reachTo = attack == MobSpecialAttack.TailWhack && mob.Body is { Ready: true } whips ? FlatDistance(player.Position, whips.WhackPivot) : distance;
+            if (!toSpot && !SpecialMoves.InReach(attack, reachTo, swing, mob.Kind.Height, dials, radius)) return false;
             if (!SpecialMoves.TryStart(mob, attack, player)) return false;
             if (attack == MobSpecialAttack.TailWhack)
                 mob.TailWhackWait = mob.TuningFor(attack) is { Cooldown: > 0f } whack ? whack.Cooldown : SerpentMoves.WhackCooldownSeconds;

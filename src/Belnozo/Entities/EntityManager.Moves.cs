@@ -151,7 +151,8 @@ public sealed partial class EntityManager
         Mob? target = aim is { } metres ? NearestMobInFront(player, metres, true) : null;
         // A chain that catches nothing is no cast at all.
         if (clip.Move == MoveKind.Chains && target is null) return false;
-        if (move && !reLeap && !player.TrySpendSpecialMoveStamina()) return false;
+        // A re-leap is let past the cooldown, not past the bill: every cast pays its stamina.
+        if (move && !player.TrySpendSpecialMoveStamina()) return false;
 
         AnimationClip played = TieredClip(clip, tier);
         BeginTieredCast(player, played);

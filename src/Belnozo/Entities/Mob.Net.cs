@@ -56,7 +56,7 @@ public sealed partial class Mob
     }
 
     /// <summary>A puppet takes the server's pose: where it is, how it moves, the blow it is in. A serpent's
-    /// body follows its head over <paramref name="dt"/>.</summary>
+    /// body follows its head over <paramref name="dt"/>, first laid out as the server's was.</summary>
     public void ApplyNet(MobPose pose, float dt = 0f)
     {
         _body.Position = pose.Feet;
@@ -104,7 +104,6 @@ public sealed partial class Mob
         else if (Animation.IsPlaying) Animation.Stop();
         if (Body is { } snake)
         {
-            if (!snake.Ready) snake.Reset(pose.Feet, pose.Facing, BodySize, true);
             var posed = SerpentPoseNow();
             snake.Advance(pose.Feet, pose.Facing, BodySize, WalkPhase, WalkIntensity, posed, dt);
         }

@@ -548,6 +548,7 @@ public sealed partial class Mob : ICombatTarget
             if (State is MobState.Recover && RecoverDuration > 0f)
             {
                 RecoverFraction = MathF.Min(1f, RecoverFraction + dt / RecoverDuration);
+                BlowProgress = RecoverClock(SwingSet, SwingBlow, RecoverFraction);
                 if (RecoverFraction >= 1f) CutBlow();
             }
             if (loaded && !steered && !pin && !Pinned) Fall(world, dt);
@@ -940,7 +941,7 @@ public sealed partial class Mob : ICombatTarget
     /// <summary>A story's blow: it winds up at once, whatever it was doing.</summary>
     public void BeginScriptedSwing()
     {
-        if (!IsAlive || !Scripted) return;
+        if (!IsAlive) return;
         if (IsBlowing) CutBlow();
         State = MobState.Windup;
         WindupProgress = 0f;
@@ -1272,13 +1273,13 @@ public sealed partial class Mob : ICombatTarget
         StrikeLift += Math.Clamp(want - StrikeLift, -most, most);
     }
 
-    /// <summary>A blow near the tail scores toward its whack; one at the head wears it down.</summary>
+    /// <summary>A blow near the tail scores toward its whack; any other halves the score.</summary>
     private void NoteBlowOnSnake(ICombatTarget? source)
     {
         if (Body is not { Ready: true } snake || source is null) return;
         if (snake.NearestIsTail(source.Position)
             && Vector3.Distance(source.Position, snake.WhackPivot) <= WorldScale.ToVoxels(SerpentMoves.TailFocusReachMetres) * BodySize)
             TailFocus += 1f;
-        else TailFocus = MathF.Max(0f, TailFocus - SerpentMoves.TailFocusSlack);
+        else TailFocus *= SerpentMoves.TailFocusSlack;
     }
 }

@@ -57,7 +57,7 @@ public static class AbilityTiers
         new(10f, 1, 75f, 6f, 8f, 4f, 0f),
         new(12f, 2, 90f, 6f, 9f, 4.5f, 1.75f),
         new(14f, 2, 120f, 6f, 10f, 5f, 1.75f),
-        new(16f, 3, 180f, 6f, 11f, 5.5f, 3f),
+        new(16f, 3, 125f, 6f, 11f, 5.5f, 3f),
     };
 
     // The fissure: one crack, then a longer one, side branches, a fan and a star.

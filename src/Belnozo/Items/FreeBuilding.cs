@@ -430,7 +430,7 @@ public sealed class FreeBuilding
     public bool SetUpperMark(BuildingFloorMark mark, out string? why)
     {
         why = null;
-        if (mark.Y < LowestUpperFloor) why = "A SECOND FLOOR NEEDS THREE COURSES UNDER IT";
+        if (mark.Y < LowestUpperFloor) why = "THAT IS THE GROUND FLOOR - A SECOND FLOOR NEEDS THREE COURSES UNDER IT";
         else if (mark.X0 > mark.X1 || mark.Z0 > mark.Z1 || !InBounds(mark.X0, mark.Y, mark.Z0) || !InBounds(mark.X1, mark.Y, mark.Z1))
             why = "THE FLOOR RUNS OFF THE GRID";
         else
