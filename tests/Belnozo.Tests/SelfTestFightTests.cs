@@ -54,4 +54,8 @@ public class SelfTestFightTests
     [Fact]
     public void OnlyACreatureWithAPairSwingsThePairsChain() =>
         Assert.Equal(0, SelfTestRun.Section(DualCreatureSelfTest.Run));
+
+    [Fact]
+    public void AWeaponPutAwayMovesOnceWhenTheHandReachesItsPlace() =>
+        Assert.Equal(0, SelfTestRun.Section(SheathSelfTest.Run));
 }

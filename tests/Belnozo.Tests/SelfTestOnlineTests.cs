@@ -4,7 +4,7 @@ using Xunit;
 namespace Belnozo.Tests;
 
 /// <summary>
-/// The `--selftest` suites of the title, the settings, the window, the story bot and the updates,
+/// The `--selftest` suites of the title, the settings, the window, the online bag, voice, the story bot and the updates,
 /// run in this process through the methods Program.cs calls at their gates: each returns the
 /// number of its checks that failed.
 /// </summary>
@@ -42,6 +42,10 @@ public class SelfTestOnlineTests
     [Fact]
     public void OnlineBagRequestsConserveEveryThingAndTheServerOwnsItsGround() =>
         Assert.Equal(0, SelfTestRun.Section(OnlineItemsSelfTest.Run));
+
+    [Fact]
+    public void VoiceCarriesInOrderOverALossyLinkAndFallsSilentWhenTheSpeakerLetsGo() =>
+        Assert.Equal(0, SelfTestRun.Section(Belnozo.Online.Voice.VoiceSelfTest.Run));
 
     [Fact]
     public void StoryBotHoldsGrudgesGivesUpAndKeepsItsCadence() =>

@@ -4,9 +4,11 @@ using Xunit;
 namespace Belnozo.Tests;
 
 /// <summary>
-/// The `--selftest` suites of the story's fights - PAYBACK's camp and arena, and the camp that
-/// burns after it - run in this process through the methods Program.cs calls at their gates: each
-/// returns the number of its checks that failed.
+/// The `--selftest` suites of the story - PAYBACK's camp and arena, the camp that burns after it,
+/// the title's cards and screen, the intro, the gear errand, a fight resumed from a save, play
+/// experience, a villager's babble - and the bag window, nature's sounds and the gear's shine run
+/// in this process through the methods Program.cs calls at their gates: each returns the number of
+/// its checks that failed.
 /// </summary>
 [Collection(nameof(SelfTestRun))]
 public class SelfTestStoryTests
@@ -18,4 +20,44 @@ public class SelfTestStoryTests
     [Fact]
     public void TheHoldBurnsOnlyOnceThePaybackIsWon() =>
         Assert.Equal(0, SelfTestRun.Section(BurnedCampSelfTest.Run));
+
+    [Fact]
+    public void TheMakersNoteIsDrawableWrappedAndHeldLongEnoughToRead() =>
+        Assert.Equal(0, SelfTestRun.Section(MakerNoteSelfTest.Run));
+
+    [Fact]
+    public void TheTitleScreenAnswersOnlyThePageOverItAndPagesEverySave() =>
+        Assert.Equal(0, SelfTestRun.Section(TitleScreenSelfTest.Run));
+
+    [Fact]
+    public void TheIntroFollowsItsSongAndMakesAHandEditedFileSane() =>
+        Assert.Equal(0, SelfTestRun.Section(IntroSelfTest.Run));
+
+    [Fact]
+    public void TheBagWindowMovesStoresAndDropsWhatIsDragged() =>
+        Assert.Equal(0, SelfTestRun.Section(InventoryWindowSelfTest.Run));
+
+    [Fact]
+    public void TheGearErrandWalksItsStepsInOrderAndCountsOnlyWhatIsAsked() =>
+        Assert.Equal(0, SelfTestRun.Section(GearSelfTest.Run));
+
+    [Fact]
+    public void ASavedFightComesBackAsItsQuestsSayAndADeathRestartsItAfterItsFade() =>
+        Assert.Equal(0, SelfTestRun.Section(FightResumeSelfTest.Run));
+
+    [Fact]
+    public void PlayExperienceFollowsItsLadderAndItsBookKeepsOnlyWhatDiffers() =>
+        Assert.Equal(0, SelfTestRun.Section(PlayXpSelfTest.Run));
+
+    [Fact]
+    public void AVillagersBabbleSingsOnTheirOwnScaleTheSameWayEveryTime() =>
+        Assert.Equal(0, SelfTestRun.Section(BabbleSelfTest.Run));
+
+    [Fact]
+    public void NaturesBedsAndCallsRenderTheSameFromOneSeedAndNeverSilent() =>
+        Assert.Equal(0, SelfTestRun.Section(NatureSelfTest.Run));
+
+    [Fact]
+    public void GearShinesBackTheSkyAsItsMetalWould() =>
+        Assert.Equal(0, SelfTestRun.Section(Belnozo.Rendering.GearShineSelfTest.Run));
 }

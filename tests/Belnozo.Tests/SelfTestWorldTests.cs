@@ -1,3 +1,4 @@
+using Belnozo.Core;
 using Belnozo.World;
 using Xunit;
 
@@ -15,4 +16,10 @@ public class SelfTestWorldTests
 
     [Fact]
     public void RiverCurrentRunsAlongItsCourseAndPacksToItsWord() => Assert.Equal(0, SelfTestRun.Section(RiverCurrentSelfTest.Run));
+
+    [Fact]
+    public void TheSunCrossesTheSkyAndTheNightIsDarkButNeverBlack() => Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunDayCycleChecks));
+
+    [Fact]
+    public void WaterRaysStopAtSolidsAndOnlyAnOpenLanternLightsThem() => Assert.Equal(0, SelfTestRun.Section(WaterSelfTest.Run));
 }

@@ -63,4 +63,20 @@ public class SelfTestVillagesTests
     [Fact]
     public void AMayorsVillageLoadsItsBooksKeepsItsSeatAndRefusesASecondStall() =>
         Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.MayorIntegrationSelfTest.Run));
+
+    [Fact]
+    public void TheMayorsBookPricesEachBuildingAndRungAndHoldsAHostileFileToItsBounds() =>
+        Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.MayorContractSelfTest.Run));
+
+    [Fact]
+    public void TheMayorsDeskAnswersOnlyItsMayorAndStandsAsOnePiece() =>
+        Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.MayorDeskSelfTest.Run));
+
+    [Fact]
+    public void TheMayorsWireCarriesAsksAndPlansBackAsWrittenAndRefusesABrokenMessage() =>
+        Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.MayorWireSelfTest.Run));
+
+    [Fact]
+    public void AVillageBanksOnlyWholeDaysOfItsLevyAndNeverPastTheChestsCap() =>
+        Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.MayorTaxesSelfTest.Run));
 }

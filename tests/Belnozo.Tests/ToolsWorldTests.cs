@@ -33,4 +33,21 @@ public class ToolsWorldTests
         Assert.Equal(int.Parse(count.Groups[1].Value), lines.Length);
         Assert.All(lines, l => Assert.Matches(@"^-?\d+ -?\d+ \d+ \d+ \w+ \S+ \[.*\] \[.*\]$", l));
     }
+
+    [Fact]
+    public void WorldStartStreamsItsChunksAndEndsWhenTheirJobsDo()
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var run = ToolRun.Run("--worldstart", "4242", "0", "-512", "4", "64");
+        double seconds = clock.Elapsed.TotalSeconds;
+        Assert.True(run.Code == 0, run.Output);
+        Assert.Matches(@"READY \(CanGenerate first true\): \d+\.\d+ s", run.Output);
+        var first = Regex.Match(run.Output, @"FIRST64 \(chunks generated\): (\d+\.\d+) s");
+        Assert.True(first.Success, run.Output);
+        Assert.Matches(@"\d+ Update\(\) calls total; pending jobs at exit \d+", run.Output);
+        // The jobs still in flight at the count finish on their own: the report does not sit out
+        // its four-minute wait for them.
+        Assert.True(seconds < double.Parse(first.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) + 60,
+            $"ran {seconds:F0} s\n{run.Output}");
+    }
 }

@@ -203,8 +203,18 @@ public static class FightXp
     public static int Allowance(Player player, string objective, Vector3 at, PoiDatabase pois, MobDatabase mobs)
     {
         int granted = 0;
+        // The level is followed kill by kill as GainExperience moves it, so a fight that levels
+        // the captain up is worth here what banking it is worth.
+        int level = player.Level, experience = player.Experience;
         foreach (var (reward, tier) in Kills(objective, at, pois, mobs))
-            granted += Player.XpFromKill(reward, tier, player.Tier, player.ExperienceForNextLevel);
+        {
+            int gained = Player.XpFromKill(reward, tier, WorldRings.TierForLevel(level), Player.ExperienceForLevel(level));
+            if (gained <= 0) continue;
+            granted += gained;
+            experience += gained;
+            while (level < Player.MaxLevel && experience >= Player.ExperienceForLevel(level))
+                experience -= Player.ExperienceForLevel(level++);
+        }
         return granted;
     }
 }

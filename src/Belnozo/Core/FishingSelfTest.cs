@@ -560,7 +560,7 @@ public static class FishingSelfTest
     {
         List<FishingEvent> events = [];
         float shows = -1f;
-        for (float t = 0f; t < seconds && line.Now is FishingLine.Stage.Waiting or FishingLine.Stage.Waiting; t += Tick)
+        for (float t = 0f; t < seconds && line.Now is FishingLine.Stage.Flying or FishingLine.Stage.Waiting; t += Tick)
         {
             // The shadow's shown time restarts at zero when a new non-leaving shadow appears and
             // drops to -1 when none is shown or it is leaving, so the pull function only ever sees
@@ -595,7 +595,7 @@ public static class FishingSelfTest
             float lands = -1f, appears = -1f, moves = -1f, goes = -1f;
             Vector2 held = Vector2.Zero;
             int shadows = 0;
-            for (float t = 0f; t < 120f && line.Now is FishingLine.Stage.Waiting or FishingLine.Stage.Waiting; t += Tick)
+            for (float t = 0f; t < 120f && line.Now is FishingLine.Stage.Flying or FishingLine.Stage.Waiting; t += Tick)
             {
                 line.Tick(Tick, Vector2.Zero, 0);
                 if (line.Events.Contains(FishingEvent.Plop)) lands = t;
@@ -622,7 +622,7 @@ public static class FishingSelfTest
             float shark = -1f;
             Vector2 stood = Vector2.Zero;
             bool came = false;
-            for (float t = 0f; t < 40f && still.Now is FishingLine.Stage.Waiting or FishingLine.Stage.Waiting; t += Tick)
+            for (float t = 0f; t < 40f && still.Now is FishingLine.Stage.Flying or FishingLine.Stage.Waiting; t += Tick)
             {
                 still.Tick(Tick, Vector2.Zero, 0);
                 if (still.Events.Contains(FishingEvent.FishAppeared)) { stood = still.Shadow!.Position; came = true; }

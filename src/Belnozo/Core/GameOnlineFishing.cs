@@ -88,7 +88,7 @@ public sealed partial class Game
 		if (_residentsIn <= 0)
 		{
 			_residentsIn = 0.5f;
-			if (OnlineInPlay) _pois?.SeatResidentsNear(_player.Position);
+			if (OnlineInPlay) _pois.SeatResidentsNear(_player.Position);
 		}
 	}
 }

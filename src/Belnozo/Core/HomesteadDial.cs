@@ -96,7 +96,8 @@ internal sealed class HomesteadDial
     {
         object moved = Get(rules) switch
         {
-            bool b => !b,
+            // A plus flips the switch; a minus only shuts it, as a dial's minus never rises.
+            bool b => direction > 0 ? !b : false,
             VillageBorderMode mode => Cycle(mode, direction),
             double share when Unit == DialUnit.Percent => StepShare(share, direction),
             double real => StepReal(real, direction),
@@ -126,8 +127,8 @@ internal sealed class HomesteadDial
     {
         var modes = Enum.GetValues<VillageBorderMode>();
         int at = Array.IndexOf(modes, mode);
-        // The double modulo keeps the index non-negative when direction is negative.
-        return modes[((at + direction) % modes.Length + modes.Length) % modes.Length];
+        // A press stops at the first and the last mode, like any dial at its floor and ceiling.
+        return modes[Math.Clamp(at + direction, 0, modes.Length - 1)];
     }
 
     static object StepShare(double share, int direction)

@@ -345,7 +345,7 @@ public sealed partial class MapScreen : IDisposable
                 Put(-1, 0, 1, BlockType.Granite);
                 Put(1, 0, 1, BlockType.Granite);
                 for (int y = 0; y < 3; y++) Put(0, y, 0, BlockType.Sandstone);
-                Put(0, 3, 0, BlockType.Glass);
+                Put(0, 3, 0, BlockType.Brass);
                 break;
         }
     }

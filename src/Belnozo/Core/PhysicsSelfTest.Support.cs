@@ -151,11 +151,11 @@ public static partial class PhysicsSelfTest
         return boss;
     }
 
-    /// <summary>Lets the given seconds pass for the boss and everything around it, a sixtieth at a time.</summary>
+    /// <summary>Lets the given seconds pass for the boss alone, a sixtieth at a time, so each boss's clock is its own.</summary>
     private static void LetTimePass(Mob boss, float seconds, EntityManager entities, Vector3 stand, Player walker)
     {
         for (float t = 0f; t < seconds - Frame * 0.5f; t += Frame)
-            entities.Update(Frame, walker);
+            entities.StepMobForChecks(boss, Frame, walker);
     }
 
     /// <summary>What one fall into a tier teacher's country left behind: the cards laid, the lines said, the sounds played, and the tier the player holds after.</summary>

@@ -422,14 +422,18 @@ public sealed partial class Player : ICombatTarget
         _fallFrom = null;
     }
 
-    /// <summary>Keeps the body inside a circle; true when it had to be brought back in.</summary>
+    /// <summary>Keeps the body inside a circle; true when it had to be brought back in. Set back on the
+    /// edge, it loses only the push outward and slides on along the edge.</summary>
     public bool HoldInside(Vector3 middle, float radius)
     {
         var off = new Vector2(Position.X - middle.X, Position.Z - middle.Z);
         if (off.Length() <= radius) return false;
-        var back = Vector2.Normalize(off) * radius;
+        var outward = Vector2.Normalize(off);
+        var back = outward * radius;
         _body.Position = new Vector3(middle.X + back.X, Position.Y, middle.Z + back.Y);
-        _body.Velocity = _body.Velocity with { X = 0f, Z = 0f };
+        var flat = new Vector2(_body.Velocity.X, _body.Velocity.Z);
+        flat -= outward * MathF.Max(0f, Vector2.Dot(flat, outward));
+        _body.Velocity = _body.Velocity with { X = flat.X, Z = flat.Y };
         return true;
     }
 
@@ -1599,6 +1603,8 @@ public sealed partial class Player : ICombatTarget
         // A blow puts away a piece held up to be looked at.
         HeldArmourPreview = null;
         if (IsSwinging) return false;
+        // A click takes a ranged weapon out, ready to aim, though it swings nothing.
+        if (SwingBlockedBy() == SwingBlock.RangedWeapon && WeaponStowed) DrawWeapon();
         if (SwingBlockedBy() != SwingBlock.None) return false;
         var tuning = CombatTuning.Current;
         var weapon = Wielded;
@@ -1681,7 +1687,8 @@ public sealed partial class Player : ICombatTarget
 
     void TickSwing(float dt)
     {
-        WeaponIdleSeconds += IsSwinging ? 0f : dt;
+        // A raised guard is a fight too: the weapon does not rest under it.
+        WeaponIdleSeconds = Blocking ? 0f : WeaponIdleSeconds + (IsSwinging ? 0f : dt);
         if (!IsSwinging) _leadAge += dt;
         // The body's air as the swing reads it: eased over swingAirSeconds, not the bool.
         float airOver = CombatTuning.Current.SwingAirSeconds;
@@ -1773,6 +1780,8 @@ public sealed partial class Player : ICombatTarget
         }
         if (held) AttackBuffered = false;
         else _guardCut = false;
+        // A guard takes the weapon out first.
+        if (held) DrawWeapon();
         if (held && !Blocking) BlockHeldFor = 0f;
         Blocking = held;
     }
@@ -1849,6 +1858,9 @@ public sealed partial class Player : ICombatTarget
         _dodgeVelocity = along * WorldScale.ToVoxels(tuning.DodgeSpeedMetresPerSecond);
         _body.Velocity = new Vector3(_dodgeVelocity.X, WorldScale.ToVoxels(tuning.DodgeHopMetresPerSecond), _dodgeVelocity.Z);
         _fallFrom = null;
+        // The body plays the flip or the roll the keys asked for; a taught back flip is the back flip's.
+        var clip = DodgeStyle switch { DodgeStyle.Front => "dodge-front", DodgeStyle.Left => "dodge-left", DodgeStyle.Right => "dodge-right", _ => "dodge-back" };
+        if (AnimationLibrary.TryGet(clip) is { } flip) Animation.Start(flip);
         return true;
     }
 
@@ -2213,6 +2225,8 @@ public sealed partial class Player : ICombatTarget
     public void SetAiming(bool aiming)
     {
         IsAiming = aiming && IsAlive && Equipment.MainHand is { } held && Archetypes.CanAim(held.Archetype);
+        // Taking aim takes the weapon out first.
+        if (IsAiming) DrawWeapon();
         // An aim lets go of a kept press.
         if (aiming) AttackBuffered = false;
     }
@@ -2225,6 +2239,7 @@ public sealed partial class Player : ICombatTarget
         if (IsReloading) return "ALREADY LOADING";
         var balls = Inventory.AmmoOf(AmmoKind.Bullet).FirstOrDefault();
         if (balls is null) return "NO SHOT";
+        DrawWeapon();
         IsReloading = true;
         _reloadFor = 0f;
         ReloadProgress = 0f;
@@ -2332,18 +2347,28 @@ public sealed partial class Player : ICombatTarget
 
     // ------------------------------------------------------------------ the sheath
 
-    /// <summary>Whether the weapon is put away on the body.</summary>
-    public bool WeaponStowed { get; private set; }
-    public bool Sheathed => WeaponStowed;
+    /// <summary>Whether the weapon is on the body: it changes place once, when the hand reaches it;
+    /// what has no place on the body (a meal, an empty hand) is never away.</summary>
+    public bool WeaponStowed
+    {
+        get => _stowed && Sheaths.SlotFor(Equipment.MainHand) != SheathSlot.None;
+        private set => _stowed = value;
+    }
+    bool _stowed;
+
+    /// <summary>Whether the weapon is meant to be away: set by the press that puts it away, cleared by one that takes it out.</summary>
+    public bool Sheathed { get; private set; }
 
     /// <summary>Whether the weapon is on its way into or out of the sheath.</summary>
     public bool Sheathing => _sheathFor > 0f;
     float _sheathFor;
     const float SheathSeconds = 0.45f;
 
-    /// <summary>How far the hand has gone toward the sheath, 0 to 1.</summary>
-    public float SheathReach => Sheathing ? 1f - _sheathFor / SheathSeconds : 0f;
-    public float SheatheProgress => SheathReach;
+    /// <summary>How far the reach has gone, 0 to 1; the weapon changes place at half way.</summary>
+    public float SheatheProgress => Sheathing ? 1f - _sheathFor / SheathSeconds : 0f;
+
+    /// <summary>How far the hand has gone toward the sheath: there at half way, back by the end.</summary>
+    public float SheathReach => Sheathing ? MathF.Sin(MathF.PI * SheatheProgress) : 0f;
 
     /// <summary>The draw's glide, while it runs: how far along it is.</summary>
     public float? DrawGlide => _drawGlideFor > 0f ? 1f - _drawGlideFor / MathF.Max(0.01f, CombatTuning.Current.DrawGlideSeconds) : null;
@@ -2353,20 +2378,23 @@ public sealed partial class Player : ICombatTarget
     /// <summary>Puts the weapon away, or draws it; refused while busy.</summary>
     public bool TryToggleSheathe()
     {
-        if (!IsAlive || Sheathing || IsSwinging || Blocking || Equipment.MainHand is null) return false;
-        if (WeaponStowed) DrawWeapon();
-        else
+        if (!IsAlive || Sheathing || IsSwinging || Blocking || IsAiming || Sheaths.SlotFor(Equipment.MainHand) == SheathSlot.None) return false;
+        // The hand reaches for the weapon's place; the weapon goes there, or comes out, when it gets there.
+        Sheathed = !WeaponStowed;
+        _sheathFor = SheathSeconds;
+        if (!Sheathed)
         {
-            WeaponStowed = true;
-            _sheathFor = SheathSeconds;
+            WeaponIdleSeconds = 0f;
+            ResetChain();
         }
         return true;
     }
 
     public void DrawWeapon()
     {
-        if (!WeaponStowed) return;
+        if (!WeaponStowed && !Sheathed) return;
         WeaponStowed = false;
+        Sheathed = false;
         _sheathFor = 0f;
         // The idle count starts over when the weapon comes out.
         WeaponIdleSeconds = 0f;
@@ -2377,7 +2405,12 @@ public sealed partial class Player : ICombatTarget
 
     void TickSheath(float dt)
     {
-        _sheathFor = MathF.Max(0f, _sheathFor - dt);
+        if (Sheathing)
+        {
+            _sheathFor = MathF.Max(0f, _sheathFor - dt);
+            // The weapon changes place once, when the hand reaches it.
+            if (!Sheathing || SheatheProgress >= 0.5f) WeaponStowed = Sheathed;
+        }
         _drawGlideFor = MathF.Max(0f, _drawGlideFor - dt);
         // A weapon left out with nothing done is put away by itself, with the same reach as H.
         if (!WeaponStowed && WeaponIdleSeconds >= IdleSheathSeconds) TryToggleSheathe();

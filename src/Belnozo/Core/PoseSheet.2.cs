@@ -199,7 +199,7 @@ public static partial class PoseSheet
         }
 
         header.Add("state " + state);
-        bool needsWeapon = state is "sheathed" or "sheathe" or "draw" or "aim" or "throw" or "lead" or "smash";
+        bool needsWeapon = state is "sheathed" or "sheathe" or "draw" or "aim" or "throw";
         if (needsWeapon && item is null) throw new ArgumentException($"--state {state} needs a weapon");
         string name = "STATE " + state.ToUpperInvariant();
         Func<int, float> fixedOf(int n) => i => n == 1 ? 0f : i / (float)(n - 1);
@@ -247,18 +247,44 @@ public static partial class PoseSheet
             {
                 if (ranged) throw new ArgumentException($"--weapon {o.Weapon}: a {held} does not swing, so it has no lead-out");
                 float lead = SwingSets.BothHands(set) ? tuning.SwingLeadSecondsTwoHand : tuning.SwingLeadSecondsOneHand;
-                return ComboOf(item).Select(b => new Row($"LEAD {b.Name}", frames, even, t => new Posed(baseState with
+                float cutLead = tuning.SwingCutLeadSeconds;
+                var combo = ComboOf(item);
+                // Each blow led out of from its end; the opener and the finisher cut by the guard at
+                // their wind apex; and a guard raised as the opener leads out.
+                static BlowEntry Ended(BlowRef b, float at) => new(EntryKind.Blow, b.Set, b.Blow, at, SheathSlot.None);
+                var rows = combo.Select(b => new Row($"LEAD {b.Name}", frames, even, t => new Posed(baseState with
                 {
-                    Cue = new SwingCue(true, b.Set, b.Blow, default, 0f, default, t * lead, lead, SmashPhase.None, 0f, 0f, false),
+                    Cue = new SwingCue(false, b.Set, b.Blow, default, 0f, Ended(b, 1f), t * lead, lead, SmashPhase.None, 0f, 1f, false),
                 }, true))).ToList();
+                foreach (var b in new[] { combo[0], combo[^1] })
+                    rows.Add(new Row($"CUT {b.Name}", frames, even, t => new Posed(baseState with
+                    {
+                        BlockGuard = 1f,
+                        Cue = new SwingCue(false, b.Set, b.Blow, default, 0f, Ended(b, SwingContact.WindFraction(b.Set, b.Blow)), t * cutLead, cutLead, SmashPhase.None, 0f, 1f, false),
+                    }, true)));
+                rows.Add(new Row("RAISE", frames, even, t => new Posed(baseState with
+                {
+                    BlockGuard = t,
+                    Cue = new SwingCue(false, combo[0].Set, combo[0].Blow, default, 0f, Ended(combo[0], 1f), t * lead, lead, SmashPhase.None, 0f, MathF.Max(1e-4f, SwingContact.Ease(t)), false),
+                }, true)));
+                return rows;
             }
             default: // smash
                 if (ranged) throw new ArgumentException($"--weapon {o.Weapon}: a {held} does not swing, so it has no smash");
-                return new[] { SmashPhase.Gather, SmashPhase.Dive, SmashPhase.Impact, SmashPhase.Recover }
+            {
+                var rows = new[] { SmashPhase.Gather, SmashPhase.Dive, SmashPhase.Impact, SmashPhase.Recover }
                     .Select(phase => new Row(phase.ToString().ToUpperInvariant(), frames, even, t => new Posed(baseState with
                     {
-                        Cue = new SwingCue(true, set, 0, default, 0f, default, 0f, 0f, phase, t, 0f, false),
+                        Cue = new SwingCue(true, set, 0, default, 0f, default, 0f, 0f, phase, t, 0f, phase is SmashPhase.Gather or SmashPhase.Dive),
                     }, true))).ToList();
+                // The gather from a blow the smash cut short, at the blow's wind apex.
+                var cut = new BlowEntry(EntryKind.Blow, set, 0, SwingContact.WindFraction(set, 0), SheathSlot.None);
+                rows.Insert(1, new Row("GATHER FROM A CUT", frames, even, t => new Posed(baseState with
+                {
+                    Cue = new SwingCue(true, set, 0, cut, 1f, default, 0f, 0f, SmashPhase.Gather, t, 0f, true),
+                }, true)));
+                return rows;
+            }
         }
     }
 

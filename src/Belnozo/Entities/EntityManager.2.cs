@@ -362,7 +362,7 @@ public sealed partial class EntityManager
             float flatDistance = MathF.Max(0.01f, flat.Length());
             float lateral = SwingContact.LateralAngle(facingDirection, offset);
             float halfContactAngle = SwingAngularHalfWidth(halfWidth, flatDistance);
-            if (!SwingContact.Touches(contact, swept.Yaw, sweptEnd.Yaw, sweptEnd.ShiftMetres, distance,
+            if (!SwingContact.Touches(contact, swept.Yaw, sweptEnd.Yaw, sweptEnd.A, distance,
                 planarReach, lateral, halfContactAngle, tuning)) continue;
 
             // A mob the other blade already marked this swing takes the blow without its knockback.

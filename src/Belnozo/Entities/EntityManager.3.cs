@@ -541,6 +541,10 @@ public sealed partial class EntityManager
     }
     internal static float ChaseSpeedForChecks(Mob mob) => mob.ChaseSpeedNow;
 
+    /// <summary>One step of one mob alone, on the ground it stands on, the rest of the field held still.</summary>
+    internal void StepMobForChecks(Mob mob, float dt, Player player) =>
+        mob.Update(_world, dt, player, _world.IsLoaded((int)MathF.Floor(mob.Feet.X), (int)MathF.Floor(mob.Feet.Y), (int)MathF.Floor(mob.Feet.Z)));
+
     internal ICombatTarget QuarryForChecks(Mob mob, Player player)
     {
         CountTheHunted();

@@ -201,8 +201,10 @@ public sealed partial class EntityManager
         }
         ShareKill(mob, earner);
         PlayerChanged?.Invoke(earner);
-        if (mob.LootTable is not { Count: > 0 } table) return;
-        foreach (ItemDefinition item in LootTable.Roll(table, _items, mob.Tier, _random))
+        List<ItemDefinition> fallen = mob.LootTable is { Count: > 0 } table ? LootTable.Roll(table, _items, mob.Tier, _random) : [];
+        // The meat is the mob's own, not a line of its loot: it falls whatever the table holds.
+        if (mob.Kind.Meat is not null && _items.Find(Larder.RawIdFor(mob.Kind.MeatSourceId)) is { } meat) fallen.Add(meat.Clone());
+        foreach (ItemDefinition item in fallen)
         {
             float angle = (float)(_random.NextDouble() * MathF.Tau);
             Vector3 at = mob.Position + new Vector3(MathF.Cos(angle), 0f, MathF.Sin(angle)) * WorldScale.ToVoxels(0.4f);

@@ -153,6 +153,8 @@ public sealed partial class EntityManager
         if (clip.Move == MoveKind.Chains && target is null) return false;
         // A re-leap is let past the cooldown, not past the bill: every cast pays its stamina.
         if (move && !player.TrySpendSpecialMoveStamina()) return false;
+        // A move is done with the hands, so it takes the weapon out; an emote leaves it away.
+        if (move) player.DrawWeapon();
 
         AnimationClip played = TieredClip(clip, tier);
         BeginTieredCast(player, played);

@@ -49,7 +49,8 @@ public sealed partial class Mob : ICombatTarget
         var tuning = CombatTuning.Current;
         _baseMaxHealth = kind.BaseHealth * TierCurve(tuning.MobHealthTierCurve, Tier) * _ringScales.Health;
         Health = MaxHealth;
-        VisualScale = 1f + 0.35f * (1f - 1f / Tier);
+        // A creature grows with its tier; a person keeps the body their design gives them.
+        VisualScale = kind.IsNpc ? 1f : 1f + 0.35f * (1f - 1f / Tier);
         Shoots = kind.Ranged;
         foreach (var attack in kind.SpecialAttacks) Abilities.Add(attack.ToString());
         foreach (var (name, dials) in kind.AbilityTuning) BossTuning[name] = dials;
@@ -288,7 +289,7 @@ public sealed partial class Mob : ICombatTarget
     private void Flinch(float seconds)
     {
         FlinchFor = MathF.Max(FlinchFor, seconds);
-        CutBlow();
+        CutBlow(CombatTuning.Current.SwingCutLeadSeconds);
         WindupProgress = 0f;
         State = MobState.Chase;
     }
@@ -525,6 +526,8 @@ public sealed partial class Mob : ICombatTarget
     {
         _clock += dt;
         TickClocks(dt);
+        // A blow's lead-out runs on while nothing is swung.
+        if (!IsBlowing && BlowCue.LeadSeconds > 0f) BlowCue = BlowCue with { LeadAge = BlowCue.LeadAge + dt };
         if (!IsAlive)
         {
             State = MobState.Dead;
@@ -549,7 +552,7 @@ public sealed partial class Mob : ICombatTarget
             {
                 RecoverFraction = MathF.Min(1f, RecoverFraction + dt / RecoverDuration);
                 BlowProgress = RecoverClock(SwingSet, SwingBlow, RecoverFraction);
-                if (RecoverFraction >= 1f) CutBlow();
+                if (RecoverFraction >= 1f) CutBlow(RanOutLead);
             }
             if (loaded && !steered && !pin && !Pinned) Fall(world, dt);
             // One no story walks this step is not walking, loaded ground under it or not.
@@ -588,7 +591,6 @@ public sealed partial class Mob : ICombatTarget
                 (wish, speed) = Roam(dt);
                 break;
             case MobState.Chase:
-            case MobState.Aggro:
             case MobState.Chasing:
             case MobState.Hunt:
             case MobState.Seeking:
@@ -597,7 +599,7 @@ public sealed partial class Mob : ICombatTarget
             case MobState.Lunge:
                 EngagedSeconds += dt;
                 if (!targetAlive || Kind.Temper == MobTemper.Peaceful && LastAttacker is null
-                    || distance > Kind.AggroRange * 2.5f && !Hunts)
+                    || distance > Kind.AggroRange * 1.6f && !Hunts && !IsBoss)
                 {
                     StandDown();
                     break;
@@ -653,7 +655,7 @@ public sealed partial class Mob : ICombatTarget
                 RecoverFraction = MathF.Min(1f, RecoverFraction + dt / MathF.Max(0.01f, RecoverDuration));
                 BlowProgress = RecoverClock(SwingSet, SwingBlow, RecoverFraction);
                 if (RecoverFraction < 1f) break;
-                CutBlow();
+                CutBlow(RanOutLead);
                 State = MobState.Chase;
                 break;
             case MobState.Flee:
@@ -893,7 +895,11 @@ public sealed partial class Mob : ICombatTarget
         IsBlowing = true;
         RecoverFraction = 0f;
         BlowProgress = 0f;
-        BlowCue = new SwingCue(true, set, blow, default, 0f, default, 0f, 0f, default, 0f, 0f, !OnGround, ChainLength: run);
+        // A blow begun while the last leads out starts from where that one left off, less as the lead-out runs.
+        var led = BlowCue;
+        var (entry, weight) = led.Last.Kind == EntryKind.Blow && led.LeadAge < led.LeadSeconds
+            ? (led.Last, 1f - SwingContact.Ease(led.LeadAge / led.LeadSeconds)) : (default(BlowEntry), 0f);
+        BlowCue = new SwingCue(true, set, blow, entry, weight, default, 0f, 0f, default, 0f, 0f, !OnGround, ChainLength: run);
     }
 
     /// <summary>For <see cref="ForceState"/>: a windup wants a blow on.</summary>
@@ -928,17 +934,24 @@ public sealed partial class Mob : ICombatTarget
         }
     }
 
-    /// <summary>The blow is over: nothing is drawn swinging.</summary>
-    private void CutBlow()
+    /// <summary>The blow is over: nothing is drawn swinging, and the body leads out of where the blow
+    /// got to over <paramref name="lead"/> seconds (none: it is simply gone).</summary>
+    private void CutBlow(float lead = 0f)
     {
+        if (IsBlowing)
+            BlowCue = lead > 0f
+                ? BlowCue with { Active = false, Last = new BlowEntry(EntryKind.Blow, SwingSet, SwingBlow, BlowProgress, SheathSlot.None), LeadAge = 0f, LeadSeconds = lead }
+                : default;
         IsBlowing = false;
         SwingingScripted = false;
         BlowProgress = 0f;
         RecoverFraction = 0f;
-        BlowCue = default;
     }
 
-    /// <summary>A story's blow: it winds up at once, whatever it was doing.</summary>
+    /// <summary>How long a blow that ran out leads back to the carry: the two-handed lead for a set struck with both hands.</summary>
+    private float RanOutLead => SwingSets.BothHands(SwingSet) ? CombatTuning.Current.SwingLeadSecondsTwoHand : CombatTuning.Current.SwingLeadSecondsOneHand;
+
+    /// <summary>A story's blow: it winds up at once, whatever it was doing. Only a creature the story holds takes it.</summary>
     public void BeginScriptedSwing()
     {
         if (!IsAlive) return;

@@ -149,10 +149,14 @@ public sealed record MobKind(
     /// <summary>
     /// The kind a design stands up as: its own numbers, its stature held to the ceiling (a person always
     /// at a person's height), its width from how its cells are laid out, and its moves, loot and voice.
-    /// <paramref name="species"/> names the plain species it stands for, where it is one.
+    /// <paramref name="species"/> names the plain species it stands for, where it is one; left out, a
+    /// design under a plain species' own id (the body that species spawns from) stands for that species.
     /// </summary>
     public static MobKind FromBlueprint(MobBlueprint print, MobSpecies? species = null)
     {
+        foreach (MobSpecies plain in Enum.GetValues<MobSpecies>())
+            if (species is null && plain != MobSpecies.Designed && string.Equals(plain.ToString(), print.Id, StringComparison.OrdinalIgnoreCase))
+                species = plain;
         float height = print.IsNpc ? PersonHeightMetres : Math.Clamp(print.HeightMetres, 0.1f, MaxDesignedHeightMetres);
         float width = print.IsNpc ? 0.6f : height * 0.5f;
         if (!print.IsNpc && print.Cells.Count > 0)

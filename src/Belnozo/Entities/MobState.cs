@@ -14,7 +14,6 @@ public enum MobState
     Recover,
     Flee,
     Dead,
-    Aggro,
     Attack,
     Attacking,
     Backoff,
@@ -31,4 +30,6 @@ public enum MobState
     Strafe,
     Strike,
     Striking,
+    // The engaged moment the ranged fights read: the chase under another name.
+    Aggro = Chase,
 }

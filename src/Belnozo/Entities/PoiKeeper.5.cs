@@ -95,9 +95,11 @@ public sealed partial class PoiKeeper
         }
         foreach (LootEntry entry in loot)
         {
-            // Zero-chance entries and wildcard items are left out, so only concrete items are
-            // sold.
-            if (entry.Chance > 0f && LootTable.Wildcard(entry.ItemId) == null)
+            // Zero-chance entries, wildcard items and anything that is not a forge material (coin,
+            // gear) are left out, so only the place's own materials are sold.
+            if (entry.Chance > 0f && LootTable.Wildcard(entry.ItemId) == null
+                && _items.Find(entry.ItemId) is { Category: ItemCategory.Material } item
+                && Enum.TryParse(item.Material, true, out ForgeMaterial _))
             {
                 AddGood(goods, entry.ItemId);
             }

@@ -76,6 +76,8 @@ public sealed partial class PoiKeeper {
     {
         var library = NpcLibrary;
         if (library == null || !library.HasDesign(type)) return null;
+        // An enemy design stands nobody at the place: the person is drawn as the code draws him.
+        if (_mobs?.ForVillager(type.Id) is { Hostile: true }) return null;
         return library.PersonFor(type, (feature.SiteX, feature.SiteZ), feature.Blueprint.Name, feet, facing);
     }
 

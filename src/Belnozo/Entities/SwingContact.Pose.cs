@@ -52,7 +52,7 @@ public static partial class SwingContact
     private const float TrailTail = 0.06f;
 
     // How long the recovery holds the impact before it stands up, as a share of its progress.
-    private const float RecoverHold = 0.35f;
+    internal const float RecoverHold = 0.35f;
 
     // How many poses a cone's slice is read at, ends included.
     private const int ConeSamples = 9;
@@ -116,6 +116,10 @@ public static partial class SwingContact
             _ => throw new ArgumentOutOfRangeException(nameof(def), def.Style, "no such swing style"),
         };
         var start = def.Coiled ? CoiledStart : shape.S;
+        var wind = shape.W;
+        // A cut winds back to the tuning's arc, on the side it comes from.
+        if (def.Style is SwingStyle.SweepLeft or SwingStyle.SweepRight)
+            wind = wind with { Yw = MathF.CopySign(CombatTuning.Current.SweepYawArc, wind.Yw) };
         var impact = shape.I;
         var follow = shape.F;
         if (!float.IsNaN(def.Drive))
@@ -124,7 +128,7 @@ public static partial class SwingContact
             impact = impact with { ShiftMetres = def.Drive * 0.8f };
             follow = follow with { ShiftMetres = def.Drive };
         }
-        return (new BlowKey(0f, start), new BlowKey(def.Wind, shape.W), new BlowKey(def.Impact, impact),
+        return (new BlowKey(0f, start), new BlowKey(def.Wind, wind), new BlowKey(def.Impact, impact),
             new BlowKey(FollowOf(in def), follow));
     }
 
@@ -275,7 +279,7 @@ public static partial class SwingContact
     // Every number of a toward b by t; written so t = 1 gives b to the bit.
     private static float Mix(float a, float b, float t) => a * (1f - t) + b * t;
 
-    private static BlowPose Blend(in BlowPose a, in BlowPose b, float t) => new(
+    internal static BlowPose Blend(in BlowPose a, in BlowPose b, float t) => new(
         Mix(a.A, b.A, t), Mix(a.Yw, b.Yw, t), Mix(a.Pitch, b.Pitch, t), Mix(a.Roll, b.Roll, t),
         Mix(a.Twist, b.Twist, t), Mix(a.Bend, b.Bend, t), Mix(a.Side, b.Side, t), Mix(a.Turn, b.Turn, t),
         Mix(a.DipMetres, b.DipMetres, t), Mix(a.ShiftMetres, b.ShiftMetres, t),
@@ -397,8 +401,9 @@ public static partial class SwingContact
         float close = FollowOf(in def);
         return def.Style switch
         {
-            SwingStyle.Stab => new BlowContact(ContactKind.Depth, open, close, tuning.StabContactHalfArc),
-            SwingStyle.Overhead => new BlowContact(ContactKind.Strike, open, close, tuning.StabContactHalfArc),
+            SwingStyle.Stab => new BlowContact(ContactKind.Depth, open, close, tuning.StabContactHalfArc, tuning.StabContactAngle),
+            SwingStyle.Overhead => new BlowContact(ContactKind.Strike, open, close, tuning.StabContactHalfArc,
+                MathF.PI * 0.5f + tuning.OverheadContactAngle),
             _ => new BlowContact(ContactKind.Twist, open, close, tuning.SweepContactPadding),
         };
     }
@@ -464,7 +469,8 @@ public static partial class SwingContact
         float reach, float lateral, float halfContactAngle, CombatConfig tuning)
     {
         if (distance > reach) return false;
-        if (contact.Gate is { } gate && depth < gate) return false;
+        // The gate is the arm's angle: a thrust counts once driven out past it, a chop once come down under it.
+        if (contact.Gate is { } gate && (contact.Kind == ContactKind.Strike ? depth > gate : depth < gate)) return false;
         // A yaw to the left is a lateral angle to the right's opposite: the blade's yaw is the lateral negated.
         float target = -lateral;
         float widen = MathF.Max(0f, contact.HalfArc) + MathF.Max(0f, halfContactAngle);

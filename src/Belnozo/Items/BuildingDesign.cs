@@ -967,7 +967,7 @@ public sealed partial class BuildingDesign
         // stand on.
         foreach (var (x, z, s) in PlacedStairColumns(false))
             for (int y = 1; y <= s + 1; y++)
-                set(x, y, z, BlockType.BarkOak);
+                set(x, y, z, BlockType.DarkPlank);
 
         // Furniture goes in after the shell, so whatever it is set down over is already there.
         foreach (var item in _furniture)
@@ -1048,8 +1048,11 @@ public sealed partial class BuildingDesign
                         int rise = rises[i, j];
                         if (rise < 0 || !Wanted((i - 1, j - 1))) continue;
                         // With no overhang only cells on the plan are roofed.
+                        // Each column is roofed from the eave up to its rise, so every course
+                        // rests on the one below.
                         if (overhang != 0 || plan.Contains((i - 1, j - 1)))
-                            Put(i - 1, baseY + rise, j - 1, BlockType.Thatch);
+                            for (int y = baseY; y <= baseY + rise; y++)
+                                Put(i - 1, y, j - 1, BlockType.Thatch);
                     }
                 return;
             }

@@ -45,10 +45,11 @@ public static class FishBook
     public const float FightGraceSeconds = 0.6f;
 
     /// <summary>
-    /// Every land biome is its own home.
+    /// The ocean and the beach share the plains unique; every other biome is its own home.
     /// </summary>
     public static Belnozo.World.Biome FreshHome(
-        Belnozo.World.Biome biome) => biome;
+        Belnozo.World.Biome biome) => biome is Belnozo.World.Biome.Ocean or
+        Belnozo.World.Biome.Beach ? Belnozo.World.Biome.Plains : biome;
     public static FishSpecies UniqueTo(
         Belnozo.World.Biome biome) {
         Belnozo.World.Biome Home = FreshHome(biome);

@@ -41,6 +41,7 @@ public static class Meat
         MobSpecies.Boar or MobSpecies.Stag or MobSpecies.Vulture or
         MobSpecies.Yeti;
 
+    /// <summary>Whether a material is an animal's: its flesh, or a coat the creature palette paints (fur, dark fur, hide).</summary>
     private static bool IsFlesh(MobMaterial material) =>
-        material is MobMaterial.Leather or MobMaterial.Flesh or MobMaterial.Fur;
+        material is MobMaterial.Leather or MobMaterial.Flesh or MobMaterial.Fur or MobMaterial.FurDark or MobMaterial.Hide;
 }

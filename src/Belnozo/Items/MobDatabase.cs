@@ -255,7 +255,9 @@ public sealed class MobDatabase
                 {
                     var block = chunk.Get(x, y, z);
                     if (block == BlockType.Air) continue;
-                    design.Lay(z + 16, y, x, MobDesign.MaterialOf(block) ?? MobMaterial.Hide);
+                    // A block only a person's or a world boss's material draws (the sheep's fleece, the
+                    // yeti's coat), or none, is the animal's hide.
+                    design.Lay(z + 16, y, x, MobDesign.MaterialOf(block) is { } drawn && Array.IndexOf(Animal, drawn) >= 0 ? drawn : MobMaterial.Hide);
                 }
         // The feet go on the lowest row the model paints, which need not be the chunk's floor.
         int lowest = design.Cells.Count == 0 ? 0 : design.Cells.Min(c => c.Key.Y);
@@ -263,6 +265,14 @@ public sealed class MobDatabase
             design.LayFoot(x, y, s);
         return design;
     }
+
+    /// <summary>The materials a creature lifted off a model is painted in.</summary>
+    private static readonly MobMaterial[] Animal =
+    [
+        MobMaterial.Fur, MobMaterial.FurDark, MobMaterial.Hide, MobMaterial.Leather, MobMaterial.Flesh, MobMaterial.Bone,
+        MobMaterial.Chitin, MobMaterial.SlimeBody, MobMaterial.Eye, MobMaterial.EyeDark, MobMaterial.Claw, MobMaterial.Horn,
+        MobMaterial.Tooth, MobMaterial.Frost,
+    ];
 
     private static IEnumerable<MobBlueprint> Shipped()
     {

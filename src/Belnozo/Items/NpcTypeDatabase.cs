@@ -161,8 +161,14 @@ public sealed class NpcTypeDatabase(string directory)
         new()
         {
             Id = "engineer", Name = "Engineer", Building = "engineers_garage",
-            Merchant = new MerchantSpec { Kind = MerchantKind.Vehicles, StockSize = 4 },
+            Merchant = new MerchantSpec { Kind = MerchantKind.General, StockSize = 4 },
             Dialogue = ["WHEELS, WINGS OR HULLS - IF IT MOVES, I CAN TEACH YOU TO BUILD IT."],
+        },
+        new()
+        {
+            // The wright: he keeps the machines' stall, where the village's tier sells machines.
+            Id = "vehicle_merchant", Name = "Vehicle Merchant",
+            Merchant = new MerchantSpec { Kind = MerchantKind.Vehicles, StockSize = 4 },
         },
         new()
         {

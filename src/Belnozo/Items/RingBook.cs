@@ -47,15 +47,31 @@ public sealed class RingBook
             _ => [ResourceKind.Iron, ResourceKind.Aluminum],
         });
         // Each ring sells the shapes of the rings inside it and adds its own; the outer ring sells
-        // everything.
+        // everything. Bows and spears come in with the third ring.
         string[] shapes = i switch
         {
-            0 => ["Sword", "Axe", "Dagger", "Bow", "Shield", "Pickaxe"],
-            1 => ["Sword", "Axe", "Dagger", "Bow", "Shield", "Pickaxe", "Spear", "Hammer"],
+            0 => ["Sword", "Axe", "Dagger", "Shield", "Pickaxe"],
+            1 => ["Sword", "Axe", "Dagger", "Shield", "Pickaxe", "Hammer"],
             2 => ["Sword", "Axe", "Dagger", "Bow", "Shield", "Pickaxe", "Spear", "Hammer", "Staff", "Greatsword"],
             _ => [],
         };
         ring.Archetypes.AddRange(shapes);
+        // The metals climb a rung or two a ring; skysteel is sold in none.
+        ring.Materials.AddRange(i switch
+        {
+            0 => ["Wood", "Stone"],
+            1 => ["Wood", "Stone", "Copper", "Brass"],
+            2 => ["Wood", "Stone", "Copper", "Brass", "Iron"],
+            _ => ["Wood", "Stone", "Copper", "Brass", "Iron", "Steel"],
+        });
+        // No machine is sold in the first two rings, so no wright stands there.
+        ring.Vehicles.AddRange(i switch
+        {
+            0 or 1 => [],
+            2 => ["Car", "Boat"],
+            3 => ["Car", "Balloon", "Boat"],
+            _ => ["Car", "Balloon", "Plane", "Boat"],
+        });
         return ring;
     }
 

@@ -1,3 +1,4 @@
+using System.Numerics;
 using Belnozo.Core;
 using Belnozo.Entities;
 using Belnozo.Items;
@@ -21,12 +22,12 @@ public sealed partial class CharacterRig
     }
 
     /// <summary>
-    /// Whether the body can take a fighting pose at all: standing on its own feet, not riding,
-    /// and not holding a ranged weapon, which aims rather than swings.
+    /// Whether the body can take a fighting pose at all: standing on its own feet, not riding (a
+    /// person is drawn on foot as Free), and not holding a ranged weapon, which aims rather than swings.
     /// </summary>
     internal static bool CanFight(in CharacterState state) =>
         state.Repose == Entities.Repose.Standing
-        && state.Ride == RidePose.None
+        && state.Ride is RidePose.None or RidePose.Free
         && !(state.Held is { } held && Archetypes.IsRanged(held));
 
     /// <summary>
@@ -41,15 +42,17 @@ public sealed partial class CharacterRig
             return null;
         }
         var tuning = CombatTuning.Current;
-        var cue = CueOf(in state);
-        if (cue.Smash != SmashPhase.None && !state.Anim.Replaces)
+        // A smash and a lead-out are the state's own cue's; only a blow may be rebuilt from the older fields.
+        var own = state.Cue;
+        if (own.Smash != SmashPhase.None && !state.Anim.Replaces)
         {
-            return SwingContact.SmashPose(cue.Set, cue.Smash, cue.SmashProgress, default(BlowPose), tuning);
+            return SmashPoseOf(in state, holdingItem, in own, tuning);
         }
         if (!state.IsSwinging)
         {
-            return null;
+            return LeadOutPose(in state, holdingItem, in own, tuning);
         }
+        var cue = CueOf(in state);
         var body = new BodyContext(state.WalkIntensity, cue.Aloft, false, cue.Air);
         float entry = SwingContact.EntryChain(in cue);
         // A chained blow starts from where the blow it enters from had got to.
@@ -58,16 +61,141 @@ public sealed partial class CharacterRig
     }
 
     /// <summary>
-    /// The carry a blow starts from, as a blow pose: the weapon arm and its yaw, the waist and
-    /// the grip of the body at rest.
+    /// The smash's pose in its phase: the gather from the blow it cut short (else from the carry),
+    /// the impact from where a short dive stopped, and the recovery standing up into the carry or
+    /// the guard as the carry's weight comes back.
+    /// </summary>
+    private static BlowPose SmashPoseOf(in CharacterState state, bool holdingItem, in SwingCue cue, CombatConfig tuning)
+    {
+        var body = new BodyContext(state.WalkIntensity, cue.Aloft, false, cue.Air);
+        var previous = cue.Smash switch
+        {
+            SmashPhase.Gather => cue.Entry.Kind == EntryKind.Blow
+                ? SwingContact.Sample(cue.Entry.Set, cue.Entry.Blow, cue.Entry.Progress, default, 0f, tuning, in body)
+                : RestPose(in state, holdingItem),
+            SmashPhase.Impact when cue.Last.Kind != EntryKind.None
+                => SwingContact.SmashPose(cue.Set, SmashPhase.Dive, cue.Last.Progress, default, tuning),
+            _ => default(BlowPose),
+        };
+        var pose = SwingContact.SmashPose(cue.Set, cue.Smash, cue.SmashProgress, in previous, tuning);
+        return cue.Smash == SmashPhase.Recover ? Recovered(in pose, cue.SmashProgress, in state, holdingItem) : pose;
+    }
+
+    /// <summary>A smash's recovery taken toward the carry by the carry's own weight (see <see cref="CarryWeightOf"/>).</summary>
+    private static BlowPose Recovered(in BlowPose pose, float progress, in CharacterState state, bool holdingItem)
+    {
+        float back = Smooth01((progress - SwingContact.RecoverHold) / (1f - SwingContact.RecoverHold));
+        return back > 0f ? SwingContact.Blend(in pose, RestPose(in state, holdingItem), back) : pose;
+    }
+
+    /// <summary>
+    /// The lead-out of the blow or smash the cue last ended: that blow where it got to, sampled from
+    /// its own start as it was drawn, eased into the carry over the lead; null once the lead has run.
+    /// </summary>
+    private static BlowPose? LeadOutPose(in CharacterState state, bool holdingItem, in SwingCue cue, CombatConfig tuning)
+    {
+        if (!(cue.LeadSeconds > 0f) || cue.LeadAge >= cue.LeadSeconds)
+        {
+            return null;
+        }
+        var last = cue.Last;
+        BlowPose from;
+        if (last.Kind == EntryKind.Blow)
+        {
+            var body = new BodyContext(state.WalkIntensity, cue.Aloft, false, cue.Air);
+            float entry = SwingContact.EntryChain(in cue);
+            var start = entry > 0f ? SwingContact.StartPose(in cue, default, default, tuning, in body) : default(BlowPose);
+            from = SwingContact.Sample(last.Set, last.Blow, last.Progress, in start, entry, tuning, in body, cue.ChainLength);
+        }
+        else if (last.Kind == EntryKind.Smash)
+        {
+            from = Recovered(SwingContact.SmashPose(last.Set, SmashPhase.Recover, last.Progress, default, tuning), last.Progress, in state, holdingItem);
+        }
+        else
+        {
+            return null;
+        }
+        float age = Math.Clamp(MathF.Max(0f, cue.LeadAge) / cue.LeadSeconds, 0f, 1f);
+        return SwingContact.Blend(in from, RestPose(in state, holdingItem), SwingContact.Ease(age));
+    }
+
+    /// <summary>
+    /// The carry a blow starts from and leads out into, as a blow pose: the body as it stands with
+    /// nothing swung (the guard, the reach for a sheath and the two-handed grip in it), its weapon
+    /// arm and blade turned into the world so the blow's path draws them where the carry does.
     /// </summary>
     public static BlowPose RestPose(in CharacterState state, bool holdingItem)
     {
-        var pose = AtRestPose(in state, holdingItem);
+        var carry = state with
+        {
+            IsSwinging = false,
+            Cue = state.Cue with { Active = false, Smash = SmashPhase.None, SmashProgress = 0f, Last = default, LeadAge = 0f, LeadSeconds = 0f },
+        };
+        var pose = PoseFor(carry, holdingItem);
+        // A sheath's keys turn the waist over a blow as well; the carry's waist is the one before them.
+        var waist = CarryReachOf(carry) > 0f ? PoseFor(carry with { SheathReach = 0f }, holdingItem) : pose;
+        var frame = SwingContact.FrameRotation(new BlowPose(0f, 0f, 0f, 0f, waist.WaistTwist, waist.WaistBend, waist.WaistSide, waist.Turn,
+            0f, 0f, 0f, 0f, false, 0f, 0f, 0f));
+        float spin = waist.WaistTwist + waist.Turn;
+
+        // The arm: its direction in the world, read the way round nearest its own swing.
+        var arm = Vector3.TransformNormal(SwingContact.ArmDirection(pose.ArmRight, pose.ArmYaw), frame);
+        float a = MathF.Acos(Math.Clamp(-arm.Y, -1f, 1f));
+        float yw = MathF.Atan2(-arm.Z, arm.X);
+        // Of the readings of one direction (the swing a turn on, or the other way round with the
+        // yaw half a turn on) the one nearest the arm's own swing, so a blend into it takes the short way.
+        float same = pose.ArmRight + MathF.IEEERemainder(a - pose.ArmRight, MathF.Tau);
+        float other = pose.ArmRight + MathF.IEEERemainder(-a - pose.ArmRight, MathF.Tau);
+        (a, yw) = MathF.Abs(other - pose.ArmRight) < MathF.Abs(same - pose.ArmRight) ? (other, yw + MathF.PI) : (same, yw);
+        yw = pose.ArmYaw + spin + MathF.IEEERemainder(yw - pose.ArmYaw - spin, MathF.Tau);
+
+        // The blade as the carry draws it: the guard's, the two-handed carry's or the rest pitch.
+        var config = CombatTuning.Current;
+        var style = carry.Held is { } held ? Reconciled(in carry, RestStyleFor(held, carry.Sheath)) : HeldStyle.Standard;
+        float roll = 0f, pitch, yaw = pose.ArmYaw;
+        if (carry.BlockGuard > 0f && !ShieldState(in carry))
+        {
+            (roll, pitch, yaw) = (-1.22f, GuardPitch, pose.ArmYaw + MathF.PI / 2f);
+        }
+        else if (holdingItem && IsTwoHand(style))
+        {
+            pitch = pose.ArmRight + TwoHandCarryOffset(in carry, config, CarryReachOf(Settled(carry)));
+        }
+        else
+        {
+            float rest = config.RestWeaponPitchDegrees + (style == HeldStyle.AxeRest ? config.AxeRestPitchDegrees : 0f);
+            pitch = pose.ArmRight + GripAngle + rest * (MathF.PI / 180f);
+        }
+        var (bladeRoll, bladePitch, bladeYaw) = (roll, pitch, yaw + spin);
+        if (MathF.Abs(waist.WaistBend) > 1e-6f || MathF.Abs(waist.WaistSide) > 1e-6f)
+        {
+            (bladeRoll, bladePitch, bladeYaw) = YzyNear(
+                Matrix4x4.CreateRotationY(roll) * Matrix4x4.CreateRotationZ(pitch) * Matrix4x4.CreateRotationY(yaw) * frame,
+                roll, pitch, yaw + spin);
+        }
+
         return new BlowPose(
-            pose.ArmRight, pose.ArmYaw, pose.BodyPitch, 0f, pose.WaistTwist,
-            pose.WaistBend, pose.WaistSide, pose.Turn,
-            0f, 0f, 0f, 0f, false, 0f, 0f, pose.Grip);
+            a, yw, bladePitch, bladeRoll, waist.WaistTwist, waist.WaistBend, waist.WaistSide, waist.Turn,
+            0f, pose.Shift * Belnozo.World.WorldScale.MetresPerVoxel, 0f, 0f, false, 0f, 0f, pose.Grip, bladeYaw - yw);
+    }
+
+    /// <summary>
+    /// A rotation as turns about Y, Z and Y again (roll, pitch, yaw, the way
+    /// <see cref="SwingContact.BladeWorld"/> builds it), of its two readings the one nearest the angles given.
+    /// </summary>
+    private static (float Roll, float Pitch, float Yaw) YzyNear(in Matrix4x4 m, float roll, float pitch, float yaw)
+    {
+        var up = Vector3.TransformNormal(Vector3.UnitY, m);
+        float beta = MathF.Acos(Math.Clamp(up.Y, -1f, 1f));
+        float gamma = MathF.Atan2(up.Z, -up.X);
+        var left = m * Matrix4x4.CreateRotationY(-gamma) * Matrix4x4.CreateRotationZ(-beta);
+        float alpha = MathF.Atan2(-left.M13, left.M11);
+        static float Near(float angle, float to) => to + MathF.IEEERemainder(angle - to, MathF.Tau);
+        // The same turn read the other way: the pitch negated, the two yaws half a turn on.
+        var one = (Near(alpha, roll), Near(beta, pitch), Near(gamma, yaw));
+        var other = (Near(alpha + MathF.PI, roll), Near(-beta, pitch), Near(gamma + MathF.PI, yaw));
+        float Off((float R, float P, float Y) t) => MathF.Abs(t.R - roll) + MathF.Abs(t.P - pitch) + MathF.Abs(t.Y - yaw);
+        return Off(one) <= Off(other) ? one : other;
     }
 
     /// <summary>Whether the hands share a pair of blades, one in each.</summary>

@@ -146,7 +146,9 @@ public static class FishModels
                 break;
             }
         }
+        // Every drawing rests on its canvas floor: the plan is let down onto row 0.
+        int floor = cells.Count == 0 ? 0 : cells.Keys.Min(c => c.Item2);
         foreach (var ((x, y, z), block) in cells.OrderBy(c => c.Key.Item2).ThenBy(c => c.Key.Item3).ThenBy(c => c.Key.Item1))
-            yield return (x, y, z, block);
+            yield return (x, y - floor, z, block);
     }
 }

@@ -142,7 +142,7 @@ public static class Blocks
         Set(BlockType.Plaster, "#E4DCC8", Cube);
         Set(BlockType.RoofTile, "#A04A34", Cube);
         Set(BlockType.Window, "#BFD8E8", IsSolidFlag | DrawsFlag);
-        Set(BlockType.Lantern, "#FFD27A", IsSolidFlag | DrawsFlag, 230, 1f);
+        Set(BlockType.Lantern, "#FFD27A", Cube, 230, 1f);
         Set(BlockType.GridPanel, "#14161E", Cube, 0, 0.12f);
         Set(BlockType.GridLine, "#4FE0FF", Cube, 13, 1f);
         Set(BlockType.GridLineHot, "#FF5AD2", Cube, 13, 1f);

@@ -232,7 +232,7 @@ public sealed class MapSurvey
     {
         var kinds = new SortedSet<ResourceKind>();
         foreach (var node in blueprint.Resources)
-            kinds.Add(node.KindAt(x, z));
+            kinds.Add(node.KindAt(x + node.X, z + node.Z));
         return [.. kinds];
     }
 

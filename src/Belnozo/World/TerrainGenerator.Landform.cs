@@ -116,7 +116,8 @@ public sealed partial class TerrainGenerator
 
     /// <summary>
     /// The biome a column of this height and climate carries: sea and shore by height, then the
-    /// mountains, then the climate's lowland biome as the far rings corrupt it.
+    /// mountains, then the climate's lowland biome as the far rings corrupt it. A land biome the
+    /// biome rules do not allow here gives way to their substitute.
     /// </summary>
     private Biome ClassifyBiome(int height, float temperature, float humidity, int wx, int wz)
     {
@@ -125,12 +126,12 @@ public sealed partial class TerrainGenerator
         if (height >= MountainLine)
         {
             float mask = MountainMask(wx, wz);
-            if (Corruption.Crown(wx, wz, mask) > 0.3f) return Biome.Stormcrown;
-            if (Corruption.Beyond(wx, wz, 3)) return Biome.Ashpeaks;
-            return height >= PeakLine ? Biome.MegaMountains : Biome.Mountains;
+            if (Corruption.Crown(wx, wz, mask) > 0.3f) return BiomeRules.Substitute(Biome.Stormcrown, wx, wz);
+            if (Corruption.Beyond(wx, wz, 3)) return BiomeRules.Substitute(Biome.Ashpeaks, wx, wz);
+            return BiomeRules.Substitute(height >= PeakLine ? Biome.MegaMountains : Biome.Mountains, wx, wz);
         }
-        if (Corruption.Drowned(height, wx, wz)) return Biome.Shallows;
-        return Corruption.Corrupt(ClimateBiome(temperature, humidity), height, temperature, humidity, wx, wz);
+        if (Corruption.Drowned(height, wx, wz)) return BiomeRules.Substitute(Biome.Shallows, wx, wz);
+        return BiomeRules.Substitute(Corruption.Corrupt(ClimateBiome(temperature, humidity), height, temperature, humidity, wx, wz), wx, wz);
     }
 
     /// <summary>

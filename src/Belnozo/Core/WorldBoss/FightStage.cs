@@ -6,7 +6,15 @@ namespace Belnozo.Core.WorldBoss;
 /// </summary>
 public enum FightStage : byte
 {
+    // The fight's own stages: the isle reached is the isle, its loss and the win, three to five
+    // (WorldBossOnline.ReportsDue counts them by number).
     Intro,
+    Sky,
+    Grab,
+    Isle,
+    IsleLost,
+    Victory,
+    SkyLost,
     Waking,
     Swarm,
     Releasing,
@@ -16,19 +24,15 @@ public enum FightStage : byte
     Boat,
     Air,
     Limits,
-    Sky,
-    Grab,
     Opening,
     Howl,
-    Floes,
-    Horizon,
     Toward,
     Striking,
     Groundwork,
     Fight,
     Peak,
-    Isle,
-    SkyLost,
-    IsleLost,
-    Victory,
+
+    // The isle under its other names: the guns are manned until it.
+    Floes = Isle,
+    Horizon = IsleLost,
 }

@@ -465,6 +465,18 @@ public sealed class DungeonFeature : WorldFeature
                     for (int x = x0; x <= x1; x++)
                         if (StampedAt(x - WorldX, y - FloorY, z - WorldZ) is { } block)
                             chunk.Raw[Chunk.Index(x - chunk.OriginX, y - chunk.OriginY, z - chunk.OriginZ)] = block;
+        // Each room's ceiling is noted over its columns in every chunk under it, so a room taller
+        // than the light's reach is still dark under its own roof.
+        foreach (PlacedRoom placed in Layout.Rooms)
+        {
+            int roof = FloorY + placed.Y + placed.Room.InteriorY;
+            if (chunk.OriginY > roof) continue;
+            int rx0 = Math.Max(chunk.OriginX, WorldX + placed.X - 1), rx1 = Math.Min(chunk.OriginX + Chunk.Size - 1, WorldX + placed.X + placed.Room.InteriorX);
+            int rz0 = Math.Max(chunk.OriginZ, WorldZ + placed.Z - 1), rz1 = Math.Min(chunk.OriginZ + Chunk.Size - 1, WorldZ + placed.Z + placed.Room.InteriorZ);
+            for (int z = rz0; z <= rz1; z++)
+                for (int x = rx0; x <= rx1; x++)
+                    chunk.RoofOver(x - chunk.OriginX, z - chunk.OriginZ, roof);
+        }
         if (IsCopy) return;
         // The mouth: an arch over the pad at the site.
         for (int y = GroundY + 1; y <= GroundY + 5; y++)

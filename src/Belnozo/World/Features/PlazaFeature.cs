@@ -64,14 +64,13 @@ public sealed class PlazaFeature : WorldFeature
         long dx = wx - Site.X, dz = wz - Site.Z;
         if (dx * dx + dz * dz > (long)_radius * _radius)
             return false;
-        // A building's footprint is its own: the stone never goes under its floor.
-        foreach (RectI footprint in _reserved)
-            if (footprint.Contains(wx, wz))
-                return false;
-
         // A yard already levelled keeps its height and claim, and is paved with the square.
         if (shape.Claimed)
         {
+            // What a building drew on its footprint is its own: the square fills around it.
+            foreach (RectI footprint in _reserved)
+                if (footprint.Contains(wx, wz))
+                    return false;
             shape.Surface = BlockType.Cobble;
             return true;
         }

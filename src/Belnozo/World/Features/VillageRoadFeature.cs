@@ -75,7 +75,9 @@ public sealed class VillageRoadFeature : WorldFeature
         if (street)
         {
             shape.Height = deck;
-            shape.Surface = _style.Path;
+            // Worn like a road: the style's path, speckled with cobble and dirt, fixed per column.
+            float roll = Roll(wx, wz);
+            shape.Surface = roll < 0.12f ? BlockType.Cobble : roll < 0.32f ? BlockType.Dirt : _style.Path;
             shape.Filler = BlockType.Gravel;
             shape.Claimed = true;
             shape.TreesBanned = true;
@@ -91,6 +93,14 @@ public sealed class VillageRoadFeature : WorldFeature
         shape.Height = (int)MathF.Round(nearest + (shape.Height - nearest) * t);
         shape.TreesBanned = true;
         return true;
+    }
+
+    /// <summary>A roll in [0, 1) fixed per column.</summary>
+    private static float Roll(int wx, int wz)
+    {
+        int hash = wx * 73856093 ^ wz * 19349663;
+        int mixed = (hash ^ hash >>> 13) * 1540483477;
+        return (uint)((mixed ^ mixed >>> 15) & 0xFFFFFF) / 16777216f;
     }
 
     /// <summary>Chebyshev distance to the nearest street cell, or more than the shoulder for none within it.</summary>

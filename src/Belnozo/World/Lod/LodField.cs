@@ -47,6 +47,8 @@ public sealed class LodField : IDisposable
     private double _now;
     private float _crossfade;
     private bool _disposed;
+    /// <summary>Cancelled at Dispose, so a build still waiting for the rivers lets go.</summary>
+    private readonly CancellationTokenSource _closing = new();
 
     public LodField(ILodTileSource source, int? workerCount = null)
     {
@@ -240,7 +242,9 @@ public sealed class LodField : IDisposable
     {
         var generator = _generator;
         if (generator is null) return;
-        _source.WhenReadyToBuild().Wait();
+        try { _source.WhenReadyToBuild().Wait(_closing.Token); }
+        catch (OperationCanceledException) { return; }
+        if (_disposed) return;
         if (!quick || entry.Band.LandOnly) entry.Status = LodTileStatus.Building;
         LodTileMesh mesh;
         try
@@ -483,6 +487,7 @@ public sealed class LodField : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
+        _closing.Cancel();
         foreach (var entry in _tiles.Values) entry.Evicted = true;
         _tiles.Clear();
         _workers.Dispose();
