@@ -2,833 +2,833 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using System.Threading;
-using System.Threading.Tasks;
 using Belnozo.Rendering;
-using Silk.NET.Input;
-using Silk.NET.OpenGL;
 using Belnozo.World.Features;
 using Belnozo.World.Homesteads;
+using Silk.NET.Input;
 
 namespace Belnozo.Core;
 
 /// <summary>
-/// The homestead screen. In claiming mode it carries the patch the player stands on, the square they
-/// would take drawn over that ground, and the judgement of that square.
+/// The land office as its own window: the claim form over the wild, a name
+/// field for a deed, and the owner's editor once the land is held.
 /// </summary>
 internal sealed partial class HomesteadScreen
 {
-    // ------------------------------------------------------------------ claiming
-
-    private ClaimSession? _claim;
-    private ClaimPhase _phase;
-
-    private readonly PatchView _view;
-    private TerrainPatch? _patch;
-    private Task<TerrainPatch>? _patchTask;
-
-    private WildScene? _scene;
-    private Task<WildScene>? _sceneTask;
-
-    private SquareKey _square;
-
-    // The derived judgement, computed once per (square, land version, scene, deeds held, where the player
-    // stands, gate) rather than every time it is asked for.
-    private Judgement? _judged;
-    private (SquareKey Square, long Keeper, WildScene? Scene, int Deeds, int Fingerprint, string? Gate) _judgedFor;
-
-    // Whether the desk could stand on a square, cached for the scene it was asked against.
-    private readonly Dictionary<SquareKey, bool> _deskFits = new();
-    private WildScene? _deskFitsFor;
-
-    private double _sceneChecked;
-
-    private enum DragKind { None, Square, Ground, Orbit }
-    private DragKind _drag;
-    private Vector2 _dragFrom;
-    private Vector2 _dragStart;
-    private Vector2 _grab; // where on the square the drag took hold, in world blocks
-    private bool _dragMoved;
-
-    // The thing the player is waiting on, said in one line - because a button that silently refuses
-    // reads as a broken button. It fades after a few seconds.
-    private string _note = "";
-    private double _noteUntil;
-    private double _clock;
-
-    private enum ClaimPhase { Surveying, Ready, Settling }
-    private double _settledFor;
-    private string _settledLine = "";
-    private string _settledMode = "";
-
-    // Free squares beside the player's own land, refreshed when the land version changes.
-    private List<SquareKey> _magnets;
-    private long _magnetsFor;
-    private int _quadsDrawn;
-
-    private const float DragSlop = 5f;
-    private const float PostHeight = 26f;
-
-    // ------------------------------------------------------------------ the name
-
-    private RenameState? _rename;
-
-    private readonly Widgets _w;
-
-    // ------------------------------------------------------------------ editing
-
-    private const int EditRadiusBlocks = 110;
-    private const int PanMarginBlocks = 60;
-    private const int PanStepBlocks = 24;
-    private const int PanBigStepBlocks = 120;
-    private const float EditStartZoom = 2.2f;
-    private const int RealBaseBlocks = 175;
-    private const int UndoDepth = 32;
-    private const int PieceDetailBudget = 14000;
-
-    private EditSession? _edit;
-    private HomesteadRecord? _editRecord;
-    private HomesteadPlan? _work;
-    private int _baseRevision;
-    private readonly List<HomesteadPlan> _undo;
-    private readonly PatchView _eview;
-    private TerrainPatch? _epatch;
-    private bool _real;
-    private RealView _realOptions;
-    private WorldLandView _land;
-    private LandGround _ground;
-    private readonly LandScene _landScene;
-    private Task<TerrainPatch>? _epatchTask;
-    private Task<IReadOnlyList<IWildKeepOut>>? _strokesTask;
-    private IReadOnlyList<IWildKeepOut>? _strokes;
-    private bool _strokesFailed;
-    private EditPhase _ephase;
-    private EditTool _tool;
-    private (int X, int Z)? _hover;
-    private int _rotation;
-    private string _banner;
-    private double _bannerUntil;
-    private (PieceKind Kind, int Index)? _failed;
-    private bool _eSettling;
-    private bool _eAsking;
-    private bool _eBuilding;
-    private double _eBuiltFor;
-    private double _eclock;
-    private int _planVersion;
-    private PlacementContext _ctx;
-    private PlacementIndex _index;
-    private int _indexFor;
-    private double _ctxMade;
-    private HomesteadOffice.ArrangeBill _bill;
-    private int _billFor;
-    private double _billMade;
-    private int _equadsDrawn;
-    private int _efacetsDrawn;
-    private readonly List<PoiPieces.Facet> _facets;
-    private readonly PoiPieces.GhostCache _ghost;
-    private EditSurface _surfaceBacking;
-    private EditClip _clipBacking;
-    private EditDrag _edrag;
-    private Vector2 _edragFrom;
-    private Vector2 _edragStart;
-    private bool _edragMoved;
-    private bool _toolDragging;
-    private int _toolPointers;
-    private bool _strokesDone;
-    private Func<float, float, float>? _groundFunc;
-    private Task<LandGround.Prefilled>? _groundTask;
-    private const int GroundPrefillColumns = 600000;
-    private int _hoverFor;
-
-    public const string UnderAttackWords = "YOU ARE UNDER ATTACK - PRESS DONE WHEN YOU ARE READY TO LEAVE";
-
-    private Func<int, int, float>? _columnFunc;
-    private HashSet<(string, int, int)> _hiddenProps;
-    private HashSet<string> _laidWalls;
-    private int _removedFor;
-    private List<(PlacedBuilding, StructureDefinition, int, int, int, int)> _removed;
-    private HashSet<EditTool> _forcedTools;
-
-    // ------------------------------------------------------------------ plans and houses
-
-    private string? _planChosen;
-    private int _planScroll;
-    private int _planFilter;
-    private IReadOnlyList<HeldPlan>? _plansHeld;
-    private int _plansFor;
-    private double _plansMade;
-    private (int, int, int, string, int, double)? _houseGhostFor;
-    private string? _houseGhostReason;
-    private IReadOnlyList<string>? _houseGhostAdvice;
-    private IReadOnlyList<string>? _houseAdvice;
-
-    /// <summary>What a Make of a shell of this form needs, cached per form.</summary>
-    private readonly Dictionary<string, int> _houseCost = new();
-
-    private readonly Dictionary<(string Material, int Points, int S, int B), float> _houseFloors = new();
-
-    private EditSession? _houseSession;
-
-    // ------------------------------------------------------------------ fields
-
-    private const int PlotQuadBudget = 6000;
-
-    /// <summary>The fields' height above the ground.</summary>
-    private const float PlotLift = 0.45f;
-
-    /// <summary>Each plot's inset from its own square's footprint - a seam between neighbouring strips.</summary>
-    private const float PlotSeam = 0.06f;
-
-    private PlotBrush _plotBrush;
-    private (int X, int Z)? _plotFrom;
-    private (int, int) _plotTo;
-    private string? _plotLast;
-    private int _plotLastFor;
-    private PlotGround _plotGround;
-    private int _plotGroundFor;
-    private Vector2[]? _plotAbove;
-    private Vector2[]? _plotBelow;
-    private long _plotCorners;
-
-    public const string PlotTooBigWords = "THAT FIELD IS TOO BIG TO TILL AT ONCE - DRAG IT IN PARTS";
-    public const string PlotOnlineWords = "ONLINE A FIELD IS BARE DIRT - SOWING IS SINGLE PLAYER FOR NOW.";
-    internal const float PlotLiftForChecks = 0.45f;
-
-    // ------------------------------------------------------------------ the shelf
-
-    private List<ShelfEntry>? _shelf;
-    private int _shelfFor;
-    private double _shelfMade;
-    private int _shelfScroll;
-    private int _shelfFilter;
-    private string? _propChosen;
-    private string? _reason;
-    private (int, int, int, string, int, double)? _ghostFor;
-    private string? _ghostReason;
-
-    // ------------------------------------------------------------------ roads
-
-    private int _roadBrush;
-    private bool _roadErase;
-    private bool _roadOpen;
-    private (int X, int Z)? _roadLast;
-    private bool _roadSnapped;
-    private object? _roadSession;
-    private RunSet _roadSet;
-    private int _roadSetFor;
-    private List<RectI>? _roadRects;
-    private int _roadRectsFor;
-    private RoadAdvice _roadAdvice;
-    private int _roadAdviceFor;
-    private int _roadAdviceAsked;
-    private Task<RoadAdvice>? _roadAdviceTask;
-    private const int RoadQuadBudget = 3500;
-
-    // ------------------------------------------------------------------ stations
-
-    private System.Nullable<System.ValueTuple<int, int, int, int, double>> _stationGhostFor;
-    private string _stationReason;
-
-    // ------------------------------------------------------------------ trees
-
-    private int _treeBrush;
-    private bool _treeErase;
-    private bool _treeStroke;
-    private bool _treeSnapshotted;
-    private (int X, int Z)? _treeLast;
-    private RunSet _treeWorld;
-    private int _treeWorldFor;
-
-    // ------------------------------------------------------------------ walls
-
-    private const int WallDrawCeiling = 2400;
-    private const float WashLift = 13f;
-    private (int X, int Z)? _wallFrom;
-    private int _wallPenVersion;
-    private IReadOnlyList<WallPiece>? _wallPieces;
-    private int _wallPiecesFor;
-    private (int, int, bool, int, int, int, double)? _wallGhostFor;
-    private string? _wallGhostReason;
-    private List<(int, int)>? _wallGhostCells;
-    private int _wallGhostNew;
-    private (int, int, int, double)? _gateGhostFor;
-    private string? _gateGhostReason;
-    private (int X, int Z)? _gateGhostCell;
-    private (int, double)? _wallCheckFor;
-    private PlacementFailure _wallCheck;
-    private const string TooLongWords = "THAT LINE IS TOO LONG - CLICK A CORNER NEARER";
-
-    // ------------------------------------------------------------------ opening and closing a claim
-
-    public void OpenClaim(ClaimSession session)
+    public HomesteadScreen(Widgets widgets)
     {
-        Open(HomesteadMode.Claim);
-        _claim = session;
-        _phase = ClaimPhase.Surveying;
-        _patch = null;
-        _patchTask = null;
-        _scene = null;
-        _sceneTask = null;
-        _judged = null;
-        _drag = DragKind.None;
+        _view = new PatchView();
+        _deskFits = new Dictionary<SquareKey, bool>();
         _note = "";
-        _noteUntil = 0;
-        _clock = 0;
-        _settledFor = 0;
         _settledLine = "";
+        _settledMode = "";
         _magnets = new List<SquareKey>();
         _magnetsFor = -1;
-        _view.Reset();
-
-        HomesteadRules rules = session.Host.Rules;
-        Vector3 feet = session.Host.Feet;
-        // The player's feet become the square's centre, then snapped and clamped, so the first
-        // square shown is always within reach.
-        _square = ClampToReach(new SquareKey(
-            SquareGeometry.SnapNearest((int)MathF.Floor(feet.X) - rules.Span / 2, rules.Snap),
-            SquareGeometry.SnapNearest((int)MathF.Floor(feet.Z) - rules.Span / 2, rules.Snap)));
-        StartPatch();
-        StartScene();
+        _w = widgets;
+        _editRecord = new HomesteadRecord();
+        _work = new HomesteadPlan();
+        _undo = new List<HomesteadPlan>();
+        _eview = new PatchView();
+        _landScene = new LandScene();
+        _strokes = Array.Empty<IWildKeepOut>();
+        _banner = "";
+        _indexFor = -1;
+        _ctxMade = -10;
+        _billFor = -1;
+        _billMade = -10;
+        _facets = new List<PoiPieces.Facet>();
+        _ghost = new PoiPieces.GhostCache();
+        _hoverFor = -1;
+        _removedFor = -1;
+        _removed = new();
+        _planChosen = "datuk_pond_animal_shed";
+        _plansFor = -1;
+        _plansMade = -10;
+        _houseGhostAdvice = Array.Empty<string>();
+        _houseAdvice = Array.Empty<string>();
+        _houseCost = new(StringComparer.Ordinal);
+        _houseFloors = new();
+        _plotLast = "";
+        _plotLastFor = -1;
+        _plotGroundFor = -1;
+        _plotAbove = Array.Empty<Vector2>();
+        _plotBelow = Array.Empty<Vector2>();
+        _shelfFor = -1;
+        _shelfMade = -10;
+        _propChosen = "";
+        _roadBrush = 3;
+        _roadSetFor = -1;
+        _roadRects = new List<RectI>();
+        _roadRectsFor = -1;
+        _roadAdvice = RoadAdvice.None;
+        _roadAdviceFor = -1;
+        _roadAdviceAsked = -1;
+        _treeBrush = 2;
+        _treeWorld = RunSet.Empty;
+        _treeWorldFor = -1;
+        _wallPieces = Array.Empty<WallPiece>();
+        _wallPiecesFor = -1;
+        _wallGhostCells = new List<(int, int)>();
     }
 
-    private void CloseClaim()
+    public HomesteadMode Mode { get; private set; }
+
+    public bool IsOpen { get; private set; }
+
+    public event System.Action CloseRequested;
+
+    public bool IsTyping { get; private set; }
+
+    /// <summary>A name kept: the deed's id and the name typed for it.</summary>
+    public event System.Action<string, string> RenameDone;
+
+    /// <summary>The name field given up. Without a listener the window
+    /// asks to close instead.</summary>
+    public event System.Action RenameCancelled;
+
+    public void Open(HomesteadMode mode)
     {
+        Mode = mode;
+        IsOpen = true;
+        IsTyping = false;
         _claim = null;
-        _patch = null;
-        _scene = null;
-        _patchTask = null;
-        _sceneTask = null;
-        _judged = null;
+        _rename = null;
+        _edit = null;
     }
 
-    private void StartPatch()
+    public void Close()
     {
-        ClaimSession claim = _claim!;
-        IHomesteadHost host = claim.Host;
-        int x = (int)MathF.Floor(host.Feet.X);
-        int z = (int)MathF.Floor(host.Feet.Z);
-        // The sample runs off the main thread; x and z are copied first so the task uses the spot
-        // the player stood on when it began.
-        _patchTask = Task.Run(() =>
-        {
-            var sample = claim.SamplePatch;
-            if (sample != null)
-                return sample(x, z);
-            // Without a sampler given, terrain sampling waits until the generator's rivers are
-            // ready, polling every 15 ms.
-            while (!host.Generator.RiversReady)
-                Thread.Sleep(15);
-            return TerrainPatch.Sample(host.Generator, x, z, host.Rules);
-        });
+        IsOpen = false;
+        IsTyping = false;
+        _rename = null;
+        CloseClaim();
+        CloseEdit();
     }
 
-    private void StartScene()
+    public void OnScroll(float wheel)
     {
-        ClaimSession claim = _claim!;
-        IHomesteadHost host = claim.Host;
-        RectI window = WildScene.WindowAround((int)MathF.Floor(host.Feet.X), (int)MathF.Floor(host.Feet.Z), host.Rules);
-        // The land version is read now, so the scene is stamped with the version it was asked for
-        // and can be seen to go stale.
-        long land = host.Keeper.LandVersion;
-        _sceneTask = Task.Run(() =>
+        if (EditLive)
         {
-            var build = claim.BuildScene;
-            if (build != null)
-                return build(window, land);
-            while (!host.Generator.RiversReady)
-                Thread.Sleep(15);
-            return WildScene.Build(host.Generator, window, claim.Extra, host.Rules, land);
-        });
-    }
-
-    // ------------------------------------------------------------------ moving the square
-
-    /// <summary>Pulls a square back inside the claim reach of where the player stands, snapped to the grid.</summary>
-    private SquareKey ClampToReach(SquareKey wanted)
-    {
-        IHomesteadHost host = _claim!.Host;
-        HomesteadRules rules = host.Rules;
-        int span = rules.Span;
-        double centreX = wanted.MinX + span / 2d;
-        double centreZ = wanted.MinZ + span / 2d;
-        double dx = centreX - host.Feet.X;
-        double dz = centreZ - host.Feet.Z;
-        // The reach is shortened by three quarters of a snap step because snapping after clamping
-        // can push the centre up to half a step further out; the 1-block floor keeps the reach
-        // positive. Example: reach 64, snap 8 gives 58.
-        double reach = Math.Max(1d, rules.ClaimReach - rules.Snap * 0.75);
-        double distance = Math.Sqrt(dx * dx + dz * dz);
-        // Only a square whose centre lies beyond reach is pulled in, along the line from the feet
-        // toward where it was wanted.
-        if (distance > reach)
-        {
-            centreX = host.Feet.X + dx / distance * reach;
-            centreZ = host.Feet.Z + dz / distance * reach;
+            EditScroll(wheel);
         }
-        // Rounding and snapping happen after the pull, so the result is always on the grid.
-        return new SquareKey(
-            SquareGeometry.SnapNearest((int)Math.Round(centreX - span / 2d), rules.Snap),
-            SquareGeometry.SnapNearest((int)Math.Round(centreZ - span / 2d), rules.Snap));
-    }
 
-    private void MoveSquare(int minX, int minZ)
-    {
-        HomesteadRules rules = _claim!.Host.Rules;
-        SquareKey next = ClampToReach(new SquareKey(
-            SquareGeometry.SnapNearest(minX, rules.Snap),
-            SquareGeometry.SnapNearest(minZ, rules.Snap)));
-        // A nearby free square beside the player's land overrides the snapped spot, then is
-        // clamped again so the magnet cannot pull the square out of reach.
-        SquareKey? magnet = Magnet(next);
-        if (magnet.HasValue)
-            next = ClampToReach(magnet.Value);
-        // The note is cleared only on a real move, so a note about the current square survives a
-        // nudge that goes nowhere.
-        if (next != _square)
+        if (ClaimLive)
         {
-            _square = next;
-            _note = "";
+            ClaimScroll(wheel);
         }
     }
 
-    /// <summary>The free square beside the player's own land nearest to <paramref name="at"/>, if one is close enough to pull.</summary>
-    private SquareKey? Magnet(SquareKey at)
+    public void OnKeyDown(Key key, bool ctrl, bool shift = false)
     {
-        IHomesteadHost host = _claim!.Host;
-        long land = host.Keeper.LandVersion;
-        // The list of free neighbour squares is rebuilt only when the land version changes; -1
-        // forces the first build.
-        if (_magnetsFor != land)
+        // The editor takes keys only while no name field is over it; with the field open, every
+        // key goes to the field instead.
+        if (EditLive && _rename is null)
         {
-            _magnetsFor = land;
-            _magnets = new List<SquareKey>();
-            foreach (HomesteadRecord record in host.Keeper.Snapshot.Records.Where(r => r.Owner == host.Account))
+            EditKey(key, ctrl, shift);
+            return;
+        }
+
+        if (_rename is not null)
+        {
+            RenameKey(key);
+            return;
+        }
+
+        // Outside the editor and the name field, every key but Escape goes to the claim form, and
+        // never closes the window.
+        if (key != Key.Escape)
+        {
+            if (ClaimLive)
             {
-                foreach (Lattice free in SquareGeometry.FreeNeighbours(record.Squares))
-                {
-                    RectI rect = record.SquareRect(free, host.Rules.Span);
-                    _magnets.Add(new SquareKey(rect.MinX, rect.MinZ));
-                }
+                ClaimKey(key, shift);
             }
-        }
 
-        SquareKey? best = null;
-        int bestDistance = int.MaxValue;
-        foreach (SquareKey candidate in _magnets)
-        {
-            // Chebyshev distance in blocks: a magnet pulls when both axes are within 28 of the
-            // wanted corner.
-            int distance = Math.Max(Math.Abs(candidate.MinX - at.MinX), Math.Abs(candidate.MinZ - at.MinZ));
-            if (distance <= 28 && distance < bestDistance)
-            {
-                bestDistance = distance;
-                best = candidate;
-            }
-        }
-        return best;
-    }
-
-    private void Nudge(Vector2 direction, int steps)
-    {
-        HomesteadRules rules = _claim!.Host.Rules;
-        // Nudges go along whichever world axis the view direction leans toward most, so one key
-        // press moves exactly one grid step on one axis.
-        Vector2 axis = Math.Abs(direction.X) >= Math.Abs(direction.Y)
-            ? new Vector2(Math.Sign(direction.X), 0f)
-            : new Vector2(0f, Math.Sign(direction.Y));
-        MoveSquare(_square.MinX + (int)axis.X * rules.Snap * steps, _square.MinZ + (int)axis.Y * rules.Snap * steps);
-    }
-
-    private void OnMe()
-    {
-        IHomesteadHost host = _claim!.Host;
-        HomesteadRules rules = host.Rules;
-        MoveSquare((int)MathF.Floor(host.Feet.X) - rules.Span / 2, (int)MathF.Floor(host.Feet.Z) - rules.Span / 2);
-    }
-
-    private void BesideMyLand()
-    {
-        // Called for its side effect of refreshing the magnet list; its own answer is ignored.
-        Magnet(_square);
-        IHomesteadHost host = _claim!.Host;
-        SquareKey? best = null;
-        double bestDistance = double.MaxValue;
-        int span = host.Rules.Span;
-        foreach (SquareKey candidate in _magnets)
-        {
-            double dx = candidate.MinX + span / 2d - host.Feet.X;
-            double dz = candidate.MinZ + span / 2d - host.Feet.Z;
-            double reach = host.Rules.ClaimReach;
-            // Candidates are filtered by the full claim reach around the feet, then the one
-            // nearest the current square wins.
-            if (dx * dx + dz * dz > reach * reach)
-                continue;
-            double distance = Math.Pow(candidate.MinX - _square.MinX, 2d) + Math.Pow(candidate.MinZ - _square.MinZ, 2d);
-            if (distance < bestDistance)
-            {
-                bestDistance = distance;
-                best = candidate;
-            }
-        }
-        if (best.HasValue)
-        {
-            // Set directly without ClampToReach, so the square may sit slightly outside the
-            // shortened reach used when dragging.
-            _square = best.Value;
             return;
         }
-        Say("NO FREE EDGE OF YOUR LAND IS WITHIN REACH");
-    }
 
-    private void Say(string words)
-    {
-        _note = words;
-        _noteUntil = _clock + 5d;
-    }
-
-    private bool ClaimLive => Mode == HomesteadMode.Claim && _claim != null;
-
-    // ------------------------------------------------------------------ input
-
-    private void CancelClaimPointer()
-    {
-        _drag = DragKind.None;
-        _dragMoved = false;
-    }
-
-    private void ClaimKey(Key key, bool shift)
-    {
-        if (Asked)
-            return;
-        if (_phase == ClaimPhase.Settling)
-            return;
-        int steps = shift ? 5 : 1;
-        Vector2 forward = _view.Forward;
-        Vector2 right = _view.Right;
-        switch (key)
+        // A first Escape only leaves typing; only a second one asks the window to close.
+        if (IsTyping)
         {
-            case Key.W:
-            case Key.Up:
-                Nudge(forward, steps);
-                return;
-            case Key.S:
-            case Key.Down:
-                Nudge(-forward, steps);
-                return;
-            case Key.D:
-            case Key.Right:
-                Nudge(right, steps);
-                return;
-            case Key.A:
-            case Key.Left:
-                Nudge(-right, steps);
-                return;
-            case Key.R:
-                _view.Reset();
-                return;
+            IsTyping = false;
+            return;
+        }
+
+        CloseRequested?.Invoke();
+    }
+
+    public void OnCharacter(char c)
+    {
+        if (_rename is not null)
+        {
+            RenameChar(c);
         }
     }
 
-    private void ClaimDown(Vector2 position)
+    public void OnPointerDown(Vector2 position)
     {
-        if (Asked)
+        // The hold tracker sees every press, even one the name field or editor then takes, so a
+        // hold started anywhere stays counted until release.
+        GmHold.PointerDown(position);
+        if (_rename is not null)
         {
-            CancelPointer();
-            return;
-        }
-        _dragFrom = _dragStart = position;
-        _dragMoved = false;
-        _drag = DragKind.None;
-        // While settling, or outside the view, a press goes to the widgets instead of starting a
-        // drag.
-        if (_phase == ClaimPhase.Settling || !_view.Holds(position))
-        {
+            // While the name field is open its buttons are the only thing a click reaches; the
+            // editor and claim form underneath never see it.
             _w.Click(position, false);
             return;
         }
-        if (_patch != null && _view.Unproject(position, _patch.HeightAt, out float x, out float z))
+
+        if (EditLive)
         {
-            HomesteadRules rules = _claim!.Host.Rules;
-            // A press on the square itself drags the square; the grab offset keeps the same point
-            // of the square under the pointer while it moves.
-            if (_square.Rect(rules.Span).Contains((int)MathF.Floor(x), (int)MathF.Floor(z)))
-            {
-                _drag = DragKind.Square;
-                _grab = new Vector2(x - _square.MinX, z - _square.MinZ);
-                return;
-            }
+            EditDown(position);
+            return;
         }
-        // A press on open ground is a click unless it moves past DragSlop, when it becomes an
-        // orbit.
-        _drag = DragKind.Ground;
+
+        if (ClaimLive)
+        {
+            ClaimDown(position);
+            return;
+        }
+
+        _w.Click(position, false);
     }
 
-    private void ClaimMove(Vector2 position)
+    public void OnPointerMove(Vector2 position)
     {
-        if (Asked)
+        if (EditLive)
         {
-            CancelPointer();
-            return;
+            EditMove(position);
         }
-        if (_drag == DragKind.None)
-            return;
-        // Movement under DragSlop pixels is ignored so a slightly shaky click still counts as a
-        // click.
-        if (!_dragMoved && Vector2.Distance(position, _dragStart) > DragSlop)
-        {
-            _dragMoved = true;
-            if (_drag == DragKind.Ground)
-                _drag = DragKind.Orbit;
-        }
-        if (!_dragMoved)
-            return;
 
-        if (_drag == DragKind.Square)
+        if (ClaimLive)
         {
-            if (_patch != null && _view.Unproject(position, _patch.HeightAt, out float x, out float z))
-                MoveSquare((int)MathF.Round(x - _grab.X), (int)MathF.Round(z - _grab.Y));
-        }
-        else if (_drag == DragKind.Orbit)
-        {
-            _view.Turn(_view.Yaw + (position.X - _dragFrom.X) * 0.012f, _view.Pitch + (position.Y - _dragFrom.Y) * 0.008f);
-        }
-        _dragFrom = position;
-    }
-
-    private void ClaimUp(Vector2 position)
-    {
-        if (Asked)
-        {
-            CancelPointer();
-            return;
-        }
-        DragKind drag = _drag;
-        bool moved = _dragMoved;
-        _drag = DragKind.None;
-        // A ground press that never moved centres the square on the clicked point.
-        if (drag == DragKind.Ground && !moved && _patch != null
-            && _view.Unproject(position, _patch.HeightAt, out float x, out float z))
-        {
-            HomesteadRules rules = _claim!.Host.Rules;
-            MoveSquare((int)MathF.Round(x - rules.Span / 2f), (int)MathF.Round(z - rules.Span / 2f));
+            ClaimMove(position);
         }
     }
 
-    private void ClaimScroll(float wheel)
+    public void OnPointerUp(Vector2 position)
     {
-        if (Asked)
-            return;
-        if (!_view.Holds(_w.Mouse))
-            return;
-        // Each wheel notch scales zoom by 12 percent; two notches give about 1.25 times.
-        _view.Zoomed(_view.Zoom * MathF.Pow(1.12f, wheel));
+        // The hold is released before any handler runs, so a hold never stays armed past the
+        // release of the button.
+        GmHold.PointerUp();
+        if (EditLive)
+        {
+            EditUp(position);
+        }
+
+        if (ClaimLive)
+        {
+            ClaimUp(position);
+        }
     }
 
-    // ------------------------------------------------------------------ the tick
-
-    private void ClaimUpdate(float dt)
+    public void OnPointerRightDown(Vector2 position)
     {
-        if (Asked)
-            CancelPointer();
-        _clock += dt;
-        ClaimSession claim = _claim!;
-        IHomesteadHost host = claim.Host;
-
-        // The task is copied to a local so the field can be cleared before reading its result.
-        Task<TerrainPatch>? patchTask = _patchTask;
-        if (patchTask != null && patchTask.IsCompleted)
+        if (EditLive)
         {
-            _patchTask = null;
-            if (patchTask.IsCompletedSuccessfully)
-                _patch = patchTask.Result;
-            else
-                Console.WriteLine("Homesteads: the land patch failed - " + patchTask.Exception?.GetBaseException().Message);
+            EditRightDown(position);
+        }
+    }
+
+    public void Update(float dt)
+    {
+        if (EditLive)
+        {
+            EditUpdate(dt);
         }
 
-        Task<WildScene>? sceneTask = _sceneTask;
-        if (sceneTask != null && sceneTask.IsCompleted)
+        if (ClaimLive)
         {
-            _sceneTask = null;
-            if (sceneTask.IsCompletedSuccessfully)
-                _scene = sceneTask.Result;
-            else
-                Console.WriteLine("Homesteads: the country survey failed - " + sceneTask.Exception?.GetBaseException().Message);
+            ClaimUpdate(dt);
+        }
+    }
+
+    public void Draw(int width, int height)
+    {
+        // The name field draws over everything else, matching how it takes the pointer first, so
+        // what the player sees is what their click reaches.
+        if (_rename is not null)
+        {
+            DrawRename(width, height);
+            return;
         }
 
-        // The view centres on the patch only once, when both the patch and the scene have arrived.
-        if (_phase == ClaimPhase.Surveying && _patch != null && _scene != null)
+        if (EditLive)
         {
-            _phase = ClaimPhase.Ready;
-            _view.SetCentre(new Vector3(_patch.CentreX, _patch.HeightAt(_patch.CentreX, _patch.CentreZ) * 1.5f, _patch.CentreZ));
+            DrawEdit(width, height);
+            return;
         }
+
+        if (ClaimLive)
+        {
+            DrawClaim(width, height);
+            return;
+        }
+
+        // Fallback when neither the editor nor the claim form is live: a fixed 400 by 168 notice
+        // with a single Close button.
+        var (x, y) = SmallWindow.Place(width, height, 168);
+        _w.Dimmer(width, height);
+        _w.Frame(x, y, 400, 168);
+        SmallWindow.Head(_w, x, y, Mode == HomesteadMode.Claim ? "CLAIM LAND" : "YOUR LAND");
+        _w.Label(x + 12, y + 64, 2, "THE LAND OFFICE IS NOT OPEN YET", Widgets.White);
+        _w.Label(x + 12, y + 88, 1, "THIS WINDOW COMES WITH THE CLAIM", Widgets.Dim);
+        // The footer sits 24 below the button's 32-high row measured from the frame's bottom: 168
+        // - 24 - 32 = 112 from the top.
+        var footY = y + 168 - 24 - 32;
+        _w.Button(x + 12, footY, 376, 32, "CLOSE", () => CloseRequested?.Invoke());
+    }
+
+    /// <summary>Escape and Cancel do the same thing: the name field is handed
+    /// back to whoever listens, or else the window asks to close.</summary>
+    private void CancelRename()
+    {
+        // A listener takes the cancel as its own; only with none does the window ask to close, so
+        // the two never both happen.
+        if (RenameCancelled is { } cancelled)
+        {
+            cancelled();
+            return;
+        }
+
+        CloseRequested?.Invoke();
+    }
+
+    /// <summary>Opens the name field over a deed's current name.</summary>
+    public void OpenRename(string id, string current)
+    {
+        Open(HomesteadMode.Claim);
+        // The field starts from the current name upper-cased, since it accepts only capitals; the
+        // name as it was is kept beside it.
+        _rename = new RenameState { Id = id, Text = current.ToUpperInvariant(), Original = current };
+        IsTyping = true;
+    }
+
+    private void RenameChar(char c)
+    {
+        var rename = _rename;
+        // The cap reuses PanStepBlocks, the same constant the drawn counter shows as the limit;
+        // the field refuses any character once the text reaches it, so a name never grows past
+        // that count.
+        if (rename.Text.Length >= PanStepBlocks)
+        {
+            return;
+        }
+
+        var u = char.ToUpperInvariant(c);
+        // Only capital letters, digits, space and a few marks survive; the character is
+        // upper-cased first, so a typed 'a' arrives as 'A' and anything else is dropped without a
+        // word.
+        var keep = u is (>= 'A' and <= 'Z') or (>= '0' and <= '9') or ' ' or '!' or '&'
+            or '\'' or ',' or '-' or '.';
+        if (keep)
+        {
+            // The span over the local keeps the one-character append from going through a
+            // char-to-string call.
+            rename.Text = string.Concat(rename.Text, new ReadOnlySpan<char>(ref u));
+        }
+    }
+
+    private void RenameKey(Key key)
+    {
+        var rename = _rename;
+        switch (key)
+        {
+            case Key.Escape:
+                CancelRename();
+                break;
+
+            case Key.Backspace when rename.Text.Length > 0:
+                rename.Text = rename.Text[..^1];
+                break;
+
+            case Key.Enter or Key.KeypadEnter:
+                KeepName();
+                break;
+        }
+    }
+
+    private void KeepName()
+    {
+        var rename = _rename;
+        var name = rename.Text.Trim();
+        if (name.Length == 0)
+        {
+            // Trimming first means a name of only spaces counts as empty and is not kept; the Save
+            // button is greyed out by the same trimmed-length test.
+            return; // a name has to be SOMETHING - walk out to ESCAPE it
+        }
+
+        // The field stays open after this; closing or moving on is left to whoever listens to
+        // RenameDone.
+        RenameDone?.Invoke(rename.Id, name);
+    }
+
+    /// <summary>What the field reads, so a typed name is checkable from
+    /// outside the window.</summary>
+    internal string RenameTextForChecks => _rename?.Text ?? "";
+
+    /// <summary>Keeps the field's name through the same road the button does.</summary>
+    internal void KeepNameForChecks()
+    {
+        KeepName();
+    }
+
+    private void DrawRename(int width, int height)
+    {
+        var (x, y) = SmallWindow.Place(width, height, 214);
+        var rename = _rename;
+        // The clock assumes a steady 60 frames a second; at 0.016 per draw the cursor flips every
+        // half second.
+        _clock += 0.016;
+
+        _w.Dimmer(width, height);
+        _w.Frame(x, y, 400, 214);
+        SmallWindow.Head(_w, x, y, "NAME YOUR LAND");
+
+        _w.Label(x + 12, y + 62, 1, "TYPE A NAME - UP TO 24 LETTERS", Widgets.Dim);
+        var fieldX = x + 12;
+        var fieldY = y + 82;
+        var fieldW = 376f;
+        const float fieldH = 40;
+        _w.Ui.Rect(fieldX, fieldY, fieldW, fieldH, Widgets.PanelLight);
+        _w.Ui.RectOutline(fieldX, fieldY, fieldW, fieldH, 1, Widgets.Accent);
+
+        var text = rename.Text;
+        _w.Label(fieldX + 12, fieldY + 13, 2, text, Widgets.White);
+        // Floor of twice the clock, taken mod 2, shows the cursor for half of each second and
+        // hides it for the other half.
+        if ((int)(_clock * 2) % 2 == 0)
+        {
+            _w.Ui.Rect(fieldX + 12 + Rendering.BitmapFont.Measure(text, 2) + 2, fieldY + 9, 2, 22,
+                Widgets.Accent);
+        }
+
+        _w.Label(fieldX + fieldW - 12
+                 - Rendering.BitmapFont.Measure($"{rename.Text.Length}/{PanStepBlocks}", 1),
+            fieldY + fieldH + 6, 1, $"{rename.Text.Length}/{PanStepBlocks}",
+            Widgets.Dim);
+
+        var footY = y + 214 - 24 - 32;
+        // Two buttons share the 400-wide frame with an 8 gap: (400 - 8) / 2 - 12 = 184 each.
+        var halfW = (400 - 8) / 2f - 12;
+        _w.Button(x + 12, footY, halfW, 32, "SAVE THE NAME", KeepName, Widgets.Good,
+            enabled: rename.Text.Trim().Length > 0);
+        _w.Button(x + 12 + halfW + 8, footY, halfW, 32, "CANCEL",
+            CancelRename);
+    }
+
+    private void DrawClaimForm(float x, float y, float w, float h)
+    {
+        var host = _claim.Host;
+        var rules = host.Rules;
+
+        // No judgement is made while surveying; the verdict then shows CHECKING until the patch
+        // has landed.
+        var judgement = _phase == ClaimPhase.Surveying ? null : Judge();
+
+        var inner = w - 10;
+        _w.Ui.Rect(x, y, w, h, Widgets.PanelLight);
+        _w.Ui.RectOutline(x, y, w, h, 1, Widgets.Border);
+
+        var deeds = HomesteadOffice.DeedsHeld(host.Player);
+        var head = $"DEEDS {deeds}";
+
+        GmTools.Heading(_w, x, GmTools.HeadY, w,
+            "THE LAND OFFICE", head,
+            Widgets.Accent,
+            deeds > 0 ? Widgets.WarnText : Widgets.DangerText);
+
+        // -- the square
+        var rows = GmTools.Group(_w, x, y, inner, "THE SQUARE");
+        rows = GmTools.ReadOnly(_w, x, rows, inner, "MODE", ModeWords(judgement), "");
+        rows = GmTools.ReadOnly(_w, x, rows, inner, "SIZE",
+            $"{rules.SquareBlocks} X {rules.SquareBlocks}", "BLOCKS");
+        rows = GmTools.ReadOnly(_w, x, rows, inner, "CORNER",
+            $"{_square.MinX}, {_square.MinZ}");
+        // The place name is looked up at the square's middle, half a span from its corner on each
+        // axis.
+        var near = _claim.PlaceNear(_square.MinX + rules.Span / 2, _square.MinZ + rules.Span / 2);
+        if (near.Length > 0)
+        {
+            rows = GmTools.ReadOnly(_w, x, rows, inner, "NEAR", near.ToUpperInvariant());
+        }
+
+        if (judgement?.Wild is { } v)
+        {
+            // Shares are stored as fractions and shown as whole percents: 0.734 reads 73%.
+            rows = GmTools.ReadOnly(_w, x, rows, inner, "DRY LAND",
+                $"{(int)Math.Round(v.DryShare * 100)}%",
+                $"NEEDS {(int)Math.Round(rules.MinDryShare * 100)}%",
+                v.DryShare >= rules.MinDryShare ? Widgets.GoodText : Widgets.DangerText);
+        }
+
+        rows = GmTools.ReadOnly(_w, x, rows, inner, "DEEDS IN BAG", deeds.ToString(),
+            deeds == 1 ? "DEED" : "DEEDS", deeds > 0 ? Widgets.WarnText : Widgets.DangerText);
+
+        // -- the verdict, in words
+        rows += 10;
+        rows = GmTools.Group(_w, x, rows, inner, "THE VERDICT");
+        rows += 6;
 
         if (_phase == ClaimPhase.Settling)
         {
-            _settledFor += dt;
-            // Settling closes the screen when the claim reports settled, or after 12 seconds
-            // whatever happens.
-            if (claim.Settled() || _settledFor >= 12d)
-                CloseRequested?.Invoke();
-            return;
+            _w.Label(x + 12, rows + 2, 2, "THIS LAND IS YOURS", Widgets.GoodText);
+            rows += 28;
+            _w.Label(x + 12, rows, 1,
+                "THE DESK IS BEING SET DOWN AT ITS MIDDLE.", Widgets.Dim);
         }
-        if (_phase != ClaimPhase.Ready)
-            return;
-
-        // The player may walk away while the screen is open, so the square is pulled back within
-        // reach every tick.
-        SquareKey clamped = ClampToReach(_square);
-        if (clamped != _square)
-            _square = clamped;
-
-        // The scene is rechecked at most twice a second and never while a build is running.
-        if (_sceneTask == null && _clock - _sceneChecked > 0.5)
+        else if (judgement is null || judgement.Checking)
         {
-            _sceneChecked = _clock;
-            // A rebuild is needed when the square leaves the scene's window, or when the scene's
-            // key no longer matches the current land; the key check is skipped when a custom scene
-            // builder is given.
-            if (_scene != null
-                && (!_scene.Covers(_square)
-                    || (_scene.Key != WildScene.KeyFor(host.Generator, _scene.Window, host.Rules, host.Keeper.LandVersion, claim.Extra)
-                        && claim.BuildScene == null)))
-                StartScene();
+            _w.Label(x + 12, rows + 2, 2, "CHECKING...", Widgets.Dim);
+            rows += 28;
+            _w.Label(x + 12, rows, 1,
+                "THE COUNTRY ROUND THE SQUARE IS BEING MEASURED.", Widgets.Dim);
         }
-
-        string? heard = claim.Heard?.Invoke();
-        if (heard != null && heard.Length > 0)
-            Say(heard);
-
-        // Notes last five seconds from when they were said.
-        if (_note.Length > 0 && _clock > _noteUntil)
-            _note = "";
-    }
-
-    // ------------------------------------------------------------------ the judgement
-
-    private Judgement Judge()
-    {
-        IHomesteadHost host = _claim!.Host;
-        HomesteadRules rules = host.Rules;
-        int deeds = HomesteadOffice.DeedsHeld(host.Player);
-        // A cheap position fingerprint: x*31+z can collide for different blocks, so two standing
-        // spots may share a cached judgement; it only needs to change when the player steps to
-        // another block in the usual case.
-        int standing = (int)MathF.Floor(host.Feet.X) * 31 + (int)MathF.Floor(host.Feet.Z);
-        long land = host.Keeper.LandVersion;
-        string? gate = HomesteadOffice.MayClaimHere(host.Facts);
-
-        // The cache is reused only when every input matches; the scene is compared by reference,
-        // so a rebuilt scene with equal contents still forces a fresh judgement.
-        if (_judged != null)
+        else if (judgement.Ok)
         {
-            var was = _judgedFor;
-            if (was.Square == _square && was.Keeper == land && ReferenceEquals(was.Scene, _scene)
-                && was.Deeds == deeds && was.Fingerprint == standing && was.Gate == gate)
-                return _judged;
-        }
-
-        var judged = new Judgement { Gate = gate };
-        // Until a scene exists and covers the square, the judgement says only that it is still
-        // checking and carries no reasons, so Ok stays false.
-        if (_scene == null || !_scene.Covers(_square))
-        {
-            judged.Checking = true;
+            _w.Label(x + 12, rows + 2, 2, "THIS LAND IS GOOD", Widgets.GoodText);
+            rows += 28;
+            _w.Label(x + 12, rows, 1,
+                "NOTHING IS TOO NEAR AND THE GROUND IS DRY ENOUGH.", Widgets.Dim);
+            rows += 14;
+            _w.Label(x + 12, rows, 1,
+                judgement.Kind == ClaimKind.AddOn
+                    ? "IT JOINS YOUR HOMESTEAD."
+                    : "HOLD THE BUTTON BELOW TO CLAIM IT.", Widgets.Dim);
         }
         else
         {
-            judged.Wild = _scene.Check(_square);
-            judged.Ledger = host.Keeper.LedgerFor(rules).Judge(_square, host.Account, host.Mode, rules);
-            judged.Kind = judged.Ledger.Kind;
+            // A refusal with no gate of its own still gets a headline, fitted to the form's inner
+            // width.
+            var gate = GmTools.Fit(judgement.Gate ?? "THIS LAND IS REFUSED", 2, inner - 24);
+            _w.Label(x + 12, rows + 2, 2, gate, Widgets.DangerText);
+            rows += 28;
 
-            // Overlap refusals from the ledger are listed before the wild offenders and other
-            // ledger refusals after them, so an overlap with someone's land reads first.
-            if (!judged.Ledger.Ok && judged.Ledger.Refusal == LedgerRefusal.Overlaps)
+            // At most three reasons are listed, each word-wrapped; the rest are counted in one AND
+            // N MORE line.
+            var shown = 0;
+            foreach (var reason in judgement.Reasons)
             {
-                foreach (string words in judged.Ledger.Reasons)
-                    judged.Reasons.Add(new Reason(words, null, judged.Ledger));
+                if (shown >= 3)
+                {
+                    break;
+                }
+
+                // About six pixels a character at size 1: a 400-wide form gives (390 - 36) / 6 =
+                // 59 characters a line.
+                foreach (var line in Wrap(reason.Words, (int)((inner - 36) / 6f)))
+                {
+                    _w.Ui.Rect(x + 12, rows + 1, 3, 11, Widgets.Danger);
+                    // Only the first reason is in red, marking the one the player most needs.
+                    _w.Label(x + 22, rows + 3, 1, line, shown == 0 ? Widgets.DangerText : Widgets.White);
+                    rows += 15;
+                }
+
+                rows += 5;
+                shown++;
             }
-            foreach (Offender offender in judged.Wild.Offenders)
-                judged.Reasons.Add(new Reason(offender.Words, offender, null));
-            if (!judged.Ledger.Ok && judged.Ledger.Refusal != LedgerRefusal.Overlaps)
+
+            if (judgement.Reasons.Count > shown)
             {
-                foreach (string words in judged.Ledger.Reasons)
-                    judged.Reasons.Add(new Reason(words, null, judged.Ledger));
+                _w.Label(x + 22, rows, 1, $"AND {judgement.Reasons.Count - shown} MORE",
+                    Widgets.Dim);
             }
-            if (deeds <= 0)
-                judged.Reasons.Add(new Reason("YOU HAVE NO LAND DEED", null, null));
-
-            double dx = _square.MinX + rules.Span / 2d - host.Feet.X;
-            double dz = _square.MinZ + rules.Span / 2d - host.Feet.Z;
-            if (dx * dx + dz * dz > Math.Pow(rules.ClaimReach + host.ReachSlack, 2d))
-                judged.Reasons.Add(new Reason("THAT IS TOO FAR FROM WHERE YOU STAND", null, null));
-
-            // The desk check is skipped for add-ons, which need no new desk, and for squares
-            // already refused, since it samples the generator and would only add a reason to a
-            // failed claim.
-            if (judged.Wild.Ok && judged.Ledger.Ok && judged.Kind != ClaimKind.AddOn && !DeskFitsHere(host, rules, _square))
-                judged.Reasons.Add(new Reason("THERE IS NOWHERE LEVEL FOR THE DESK", null, null));
-
-            // Several sources can produce the same words; only the first reason with given words
-            // is kept, in the order added above.
-            judged.Reasons = judged.Reasons.DistinctBy(r => r.Words).ToList();
-            // The gate is not added as a reason, so Ok checks it separately even when the reason
-            // list is empty.
-            judged.Ok = judged.Wild.Ok && judged.Ledger.Ok && deeds > 0 && judged.Gate == null && judged.Reasons.Count == 0;
         }
 
-        _judged = judged;
-        _judgedFor = (_square, land, _scene, deeds, standing, gate);
-        return judged;
-    }
-
-    private bool DeskFitsHere(IHomesteadHost host, HomesteadRules rules, SquareKey square)
-    {
-        // Desk fits depend on the scene they were asked against, so a new scene object empties the
-        // cache.
-        if (!ReferenceEquals(_deskFitsFor, _scene))
+        // -- what holding it amounts to, under any verdict but the seal's own
+        if (_phase != ClaimPhase.Settling)
         {
-            _deskFits.Clear();
-            _deskFitsFor = _scene;
-        }
-        if (_deskFits.TryGetValue(square, out bool fits))
-            return fits;
-        return _deskFits[square] = HomesteadOffice.DeskFits(host.Generator, rules, square);
-    }
+            rows += 22;
+            rows = GmTools.Group(_w, x, rows, inner, "WHAT A CLAIM GIVES YOU");
 
-    private void PressClaim()
-    {
-        // Claiming needs a ready phase and a scene; otherwise the press does nothing.
-        if (_phase != ClaimPhase.Ready || _scene == null)
-            return;
-        HomesteadOffice.ClaimResult result = _claim!.Claim(_square, _scene);
-        if (!result.Ok)
+            void Say(string line)
+            {
+                // An empty line still takes its 14-pixel row, so "" in the list leaves a gap.
+                if (line.Length > 0)
+                {
+                    _w.Label(x + 12, rows + 6, 1, line, Widgets.Dim);
+                }
+
+                rows += 14;
+            }
+
+            var lines = new[]
+            {
+                "A PROPERTY DESK AT THE MIDDLE OF THE SQUARE",
+                "THE LAND LISTED UNDER OWNED LAND AT ANY DESK",
+                "A MARK ON YOUR MAP, AND YOUR LAND'S NAME ON",
+                "SCREEN WHEN YOU WALK ONTO IT",
+                "THE WILD KEEPS OFF - NOTHING SPAWNS THERE",
+                "",
+                $"MORE SQUARES JOIN EDGE TO EDGE, ONE DEED EACH,",
+                $"OR START A NEW HOMESTEAD {rules.SecondHomesteadGap:N0}+ BLOCKS OFF.",
+            };
+            foreach (var line in lines)
+            {
+                Say(line);
+            }
+        }
+
+        // -- the footer: the seal, then cancel
+        const float holdH = 48;
+        var holdY = GmTools.FootY - 8 - holdH;
+        var live = HoldLive;
+
+        // The note is hidden once settling, when the seal has already been pressed.
+        if (_note.Length > 0 && _phase != ClaimPhase.Settling)
         {
-            Say(result.Line);
-            // A failed claim drops the cached judgement so the next draw asks again.
-            _judged = null;
-            return;
+            _w.Label(x + 12, holdY - 20, 1,
+                GmTools.Fit(_note, 1, inner - 24), Widgets.DangerText);
         }
-        _phase = ClaimPhase.Settling;
-        _settledFor = 0;
-        _settledLine = result.Line;
-        // The settled heading follows the kind of claim made; an add-on names the record it joined
-        // when one is returned.
-        _settledMode = result.Kind == ClaimKind.AddOn
-            ? "ADDED TO " + (result.Record?.Name ?? "YOUR LAND")
-            : result.Kind == ClaimKind.NewHomestead ? "NEW HOMESTEAD" : "FIRST HOMESTEAD";
+
+        HoldClaim(x, holdY, 408, holdH, live,
+            judgement?.Kind == ClaimKind.AddOn ? "HOLD TO ADD THIS SQUARE" : "HOLD TO CLAIM THIS LAND");
+        GmTools.Foot(_w, x, GmTools.FootY, 408, "CANCEL", () => CloseRequested?.Invoke(),
+            enabled: _phase != ClaimPhase.Settling);
     }
 
-    // ------------------------------------------------------------------ drawing
-
-    private (float X, float Y, float W, float H) ViewRect()
-        => (GmTools.ViewX, GmTools.ViewY, GmTools.ViewW, GmTools.ViewH - 40f);
-
-    private void DrawClaim(int width, int height)
+    /// <summary>The seal, a declaration the player holds to make.</summary>
+    private void HoldClaim(float x, float y, float w, float h, bool live, string label)
     {
-        float shift = GmTools.Shell(_w, width, height);
-        DrawClaimHeader(width);
-        DrawClaimView(GmTools.ViewX + shift, GmTools.ViewY, GmTools.ViewW, GmTools.ViewH);
-        DrawClaimKey(GmTools.LibX + shift);
-        DrawClaimForm(GmTools.FormX + shift, GmTools.FormY, 408f, GmTools.FormH);
+        _w.Ui.Rect(x, y, w, h, Widgets.Panel);
+        // A dead button only draws faded and never starts GmHold, so no hold can build up while
+        // the land is refused.
+        if (!live)
+        {
+            _w.Ui.RectOutline(x, y, w, h, 1, Widgets.Fade(Widgets.Border, 0.6f));
+            _w.LabelCentred(x + w * 0.5f, y + (h - 14) * 0.5f, 2,
+                GmTools.Fit(label, 2, w - 16), Widgets.Fade(Widgets.Dim, 0.55f));
+            return;
+        }
+
+        // The key "claim-land" names this hold to GmHold; a full hold calls PressClaim, the same
+        // path the checks use.
+        var progress = GmHold.Progress("claim-land", x, y, w, h, PressClaim);
+        if (progress > 0)
+        {
+            _w.Ui.Rect(x + 1, y + 1, (w - 2) * progress, h - 2,
+                Widgets.Fade(Widgets.Good, 0.6f));
+        }
+        else
+        {
+            _w.Ui.Rect(x + 1, y + 1, w - 2, h - 2, Widgets.Fade(Widgets.Good, 0.22f));
+        }
+
+        _w.Ui.RectOutline(x, y, w, h, 1, Widgets.GoodText);
+        _w.LabelCentred(x + w * 0.5f, y + (h - 14) * 0.5f, 2,
+            GmTools.Fit(label, 2, w - 16), Widgets.GoodText);
+    }
+
+    private static List<string> Wrap(string text, int chars)
+    {
+        var lines = new List<string>();
+        var current = "";
+        foreach (var word in text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        {
+            // A word longer than the limit is never split; it goes on a line of its own and runs
+            // past the width.
+            if (current.Length > 0 && current.Length + 1 + word.Length > chars)
+            {
+                lines.Add(current);
+                current = word;
+            }
+            else
+            {
+                current = current.Length == 0 ? word : current + " " + word;
+            }
+        }
+
+        if (current.Length > 0)
+        {
+            lines.Add(current);
+        }
+
+        return lines;
+    }
+
+    /// <summary>Surveyed? Only for the state-dump probe and its checks.</summary>
+    internal SquareKey SquareForChecks => _square;
+    internal bool SurveyedForChecks => _phase != ClaimPhase.Surveying;
+    internal bool SettlingForChecks => _phase == ClaimPhase.Settling;
+    internal TerrainPatch PatchForChecks => _patch;
+    internal World.Homesteads.WildScene SceneForChecks => _scene;
+    internal int QuadsDrawnForChecks => _quadsDrawn;
+
+    /// <summary>The verdict said GOOD and the button currently holds.</summary>
+    private bool HoldLive => _phase == ClaimPhase.Ready && Judge() is { Ok: true };
+    internal bool VerdictOkForChecks => _phase == ClaimPhase.Ready && Judge().Ok;
+    internal bool HoldLiveForChecks => HoldLive;
+
+    /// <summary>The refusals as words, so the checks can read them without
+    /// poking the judgement's structure. Empty while the land is still
+    /// being surveyed.</summary>
+    internal IReadOnlyList<string> ReasonsForChecks => _phase == ClaimPhase.Surveying
+        ? Array.Empty<string>()
+        : Judge().Reasons.Select(r => r.Words).ToList();
+
+    /// <summary>What the footer line is saying, exactly - the checks must be
+    /// able to tell "checking" from "good" without reading pixels.</summary>
+    internal string NoteForChecks => _note;
+
+    /// <summary>The window's own view, for the checks' projection.</summary>
+    internal PatchView ViewForChecks => _view;
+
+    /// <summary>Moves the square over the wild, for checks that name a place
+    /// rather than aim at pixels.</summary>
+    internal void MoveSquareForChecks(int minX, int minZ)
+    {
+        MoveSquare(minX, minZ);
+    }
+
+    /// <summary>Whether the claim form is mid-drag - for the checks, which
+    /// release the button so one action never leaks into the next.</summary>
+    internal bool DraggingForChecks => _drag != DragKind.None;
+
+    /// <summary>Presses the office's own seal the same way a finished hold does.</summary>
+    internal void PressClaimForChecks() => PressClaim();
+
+    /// <summary>A key, through the claim form's own key handling.</summary>
+    internal void KeyForChecks(Key key, bool shift)
+    {
+        ClaimKey(key, shift);
+    }
+
+    /// <summary>Drags from one spot to another in one gesture - press, two
+    /// moves, release.</summary>
+    internal void DragForChecks(Vector2 from, Vector2 to)
+    {
+        ClaimDown(from);
+        // The halfway move makes the drag reach the handlers as more than a press and release.
+        ClaimMove(from + (to - from) * 0.5f);
+        ClaimMove(to);
+        ClaimUp(to);
+    }
+
+    /// <summary>A press and release in place.</summary>
+    internal void PressForChecks(Vector2 at)
+    {
+        ClaimDown(at);
+        ClaimUp(at);
+    }
+
+    /// <summary>Whether a screen point lands on ground inside the square,
+    /// without pressing.</summary>
+    internal bool SquareHoldsForChecks(float screenX, float screenY)
+    {
+        if (_patch is null
+            || !_view.Unproject(new Vector2(screenX, screenY), _patch.HeightAt, out var groundX, out var groundZ))
+        {
+            return false;
+        }
+
+        var rect = _square.Rect(_claim.Host.Rules.Span);
+        // Ground coordinates are floored, so a point at x = -0.5 falls in block -1, not 0.
+        return rect.Contains((int)System.MathF.Floor(groundX), (int)System.MathF.Floor(groundZ));
+    }
+
+    /// <summary>The window-space position of a block's ground point.</summary>
+    internal Vector2 ScreenOfForChecks(float x, float z) => OnLand(x, z);
+
+    /// <summary>Pumps the window until the survey has landed or the budget is
+    /// spent, sleeping between pumps so the patch can be filled.</summary>
+    internal void SurveyAndWaitForChecks(int milliseconds = 60000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        // The phase is rechecked before sleeping so a survey that lands ends the wait with no
+        // extra 10 ms.
+        while (_phase == ClaimPhase.Surveying && DateTime.UtcNow < deadline)
+        {
+            Update(0.016f);
+            if (_phase == ClaimPhase.Surveying)
+            {
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+    }
+
+    private void BuildingAvailable(ref bool available)
+    {
+        available = true;
+    }
+
+    /// <summary>The plan's buildings, nearest to the view's focus first:
+    /// set aside ones as a plain mass, the one that failed in red, the rest
+    /// as houses. Clicking any of them lifts it.</summary>
+    private void BuildingDraw()
+    {
+        HouseSessionCheck();
+        var buildings = _work.Buildings;
+        if (buildings.Count == 0)
+        {
+            return;
+        }
+
+        var plans = Placement().Plans;
+        var focus = View.Focus;
+        var visible = new List<(int Index, float Distance, StructureDefinition Definition, RectI Rect, float Base)>();
+        for (var i = 0; i < buildings.Count; i++)
+        {
+            var building = buildings[i];
+            if (building is null)
+            {
+                continue;
+            }
+
+            var definition = plans.Structure(building.Plan ?? "");
+            if (definition is null)
+            {
+                continue;
+            }
+
+            var worldX = FounderX + building.X;
+            var worldZ = FounderZ + building.Z;
+            // Rotation is masked to two bits, giving quarter turns 0 to 3 even if the stored value
+            // is larger.
+            var (minX, minZ, width, depth) = StructureFeature.Anchor(worldX, worldZ,
+                definition.SizeX, definition.SizeZ, building.Rotation & 3);
+            var rect = RectI.FromSize(minX, minZ, width, depth);
+            var baseY = HouseBase(building);
+            // Buildings off screen are skipped before sorting, so only the visible ones are
+            // ordered and drawn.
+            if (!HouseOnScreen(rect, baseY, definition.SizeY))
+            {
+                continue;
+            }
+
+            var dx = worldX - focus.X;
+            var dz = worldZ - focus.Z;
+            // Squared distance is enough for the order and spares a square root.
+            visible.Add((i, dx * dx + dz * dz, definition, rect, baseY));
+        }
+
+        // The nearest are drawn first, as the summary says; the sort is by distance from the
+        // view's focus to the building's anchor.
+        foreach (var (index, _, definition, _, baseY) in visible.OrderBy(v => v.Distance))
+        {
+            var building = buildings[index];
+            var x = FounderX + building.X;
+            var z = FounderZ + building.Z;
+            var rotation = building.Rotation & 3;
+            // Only a failed piece of the Building kind whose index matches is drawn red; a failure
+            // on any other kind of piece leaves all buildings drawn as usual.
+            var failed = _failed is (PieceKind.Building, var failedIndex) && failedIndex == index;
+            System.Action lift = () => LiftBuilding(building);
+
+            if (building.Suspended)
+            {
+                PoiPieces.AddMassing(Pieces, definition, x, z, rotation, HouseAside, lift, baseY);
+            }
+            else if (failed)
+            {
+                var red = HouseRed;
+                // The red is copied out first so the alpha change stays on this copy.
+                red.W = 0.7f;
+                PoiPieces.AddMassing(Pieces, definition, x, z, rotation, red, lift, baseY);
+            }
+            else
+            {
+                DrawHouse(definition, building.Plan ?? "", x, z, rotation, lift, baseY);
+            }
+        }
     }
 }

@@ -33,7 +33,7 @@ namespace Belnozo.Online;
 /// worked off smoothly, or at once when it is <see cref="SnapDistance"/> or more.
 /// </para>
 /// </summary>
-public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLink
+public sealed partial class OnlineSession : INetEventListener, IDisposable, IGamemakerLink
 {
     /// <summary>Boss messages held for the game.</summary>
     public const int BossQueueMax = 16;    /// <summary>Chat held between frames.</summary>
@@ -1572,42 +1572,6 @@ public sealed class OnlineSession : INetEventListener, IDisposable, IGamemakerLi
     public bool AddFriend(string name) => SendGroup(GroupCommandKind.FriendAdd, name);
     public bool RemoveFriend(string name) => SendGroup(GroupCommandKind.FriendRemove, name);
     public bool ListPlayers() => SendGroup(GroupCommandKind.ListPlayers);
-
-    // Homesteads
-
-    public const int HomesteadQueueMax = 64;
-
-    public int HomesteadAsksSent { get; private set; }
-    public int HomesteadWordsHeard { get; private set; }
-
-    public uint SendHomestead(HsAsk ask)
-    {
-        if (Now != Phase.Joined) return 0;
-        ask.Seq = Asked();
-        HomesteadAsksSent++;
-        SendControl(w => ask.Write(w));
-        return ask.Seq;
-    }
-
-    private void HearHomesteads(Msg msg, NetDataReader r)
-    {
-        if (msg == HsMsg.Result)
-        {
-            HomesteadWordsHeard++;
-            HomesteadResults.Enqueue(HsResult.Read(r));
-            while (HomesteadResults.Count > HomesteadQueueMax) HomesteadResults.Dequeue();
-        }
-        else if (msg == HsMsg.Ledger)
-        {
-            var ledger = HsLedger.Read(r);
-            Ledger.Take(in ledger);
-        }
-        else if (msg == HsMsg.Content)
-        {
-            var content = HsContent.Read(r);
-            Ledger.TakeContent(in content);
-        }
-    }
 
     // Items and trade
 
