@@ -45,6 +45,27 @@ public class ToolsVillagesTests
         Assert.Contains("has an office, as the rules ask", run.Output);
         Assert.Matches(@"[1-9]\d* of \d+ layouts hold an office; 0 wrong\.", run.Output);
     }
+
+    /// <summary>--villagers stands the people of every village near the origin from its buildings:
+    /// each village its one mayor, and never two people of one trade (a trade's name is drawn from
+    /// the village, so a second would be his twin).</summary>
+    [Fact]
+    public void VillagersToolStandsOneOfEachTradeAVillage()
+    {
+        var run = ToolRun.Run("--villagers", "4242", "2");
+        Assert.True(run.Code == 0, run.Output);
+        var villages = Regex.Split(run.Output.Replace("\r\n", "\n"), @"\n\s*\n")
+            .Where(block => Regex.IsMatch(block, @"^\S.* \(-?\d+, -?\d+\)\n"))
+            .ToList();
+        Assert.NotEmpty(villages);
+        foreach (var village in villages)
+        {
+            var trades = Regex.Matches(village, @"\n  (\S+)\s").Select(m => m.Groups[1].Value).ToList();
+            Assert.True(trades.Count(t => t == "mayor") == 1, village);
+            Assert.True(trades.Distinct().Count() == trades.Count, village);
+        }
+        Assert.Matches(@"\n[1-9]\d* villagers\.", run.Output);
+    }
 }
 
 /// <summary>The `--selftest` suites of the building pieces, of free-form buildings in the world and

@@ -18,7 +18,7 @@ public sealed class CombatConfig
     public float[] MobDamageTierCurve { get; set; } = [1f, 1.8f, 3f, 4.8f, 7.2f];
     public float[] MobXpTierCurve { get; set; } = [1f, 1.5f, 2.2f, 3.1f, 4.3f];
     public float OutOfTierXpFloor { get; set; } = 0.1f;
-    public float OutOfTierDurabilityPerTier { get; set; } = 0.5f;
+    public float OutOfTierDurabilityPerTier { get; set; } = 1f;
     public float SingleKillXpFraction { get; set; } = 0.25f;
     public bool EquipTierGate { get; set; } = true;
 
@@ -244,7 +244,7 @@ public sealed class CombatConfig
     public float ForgeWeightPerBlock { get; set; } = 0.05f;
     public float ForgeQualityPerPoint { get; set; } = 0.01f;
     public float ForgeQualityMax { get; set; } = 1.3f;
-    public int[] ForgingDiscountLevels { get; set; } = [5, 10, 20, 30, 40];
+    public int[] ForgingDiscountLevels { get; set; } = [5, 10, 20, 30, 40, 55, 70, 85, 98];
     public int SalvageForgingLevel { get; set; } = 15;
     public int SalvageBlocksPerBlock { get; set; } = 2;
 

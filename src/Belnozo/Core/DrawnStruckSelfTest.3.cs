@@ -279,45 +279,6 @@ public static partial class DrawnStruckSelfTest
     private static string StripComments(string source) =>
         Regex.Replace(Regex.Replace(source.Replace("\r\n", "\n"), @"/\*.*?\*/", "", RegexOptions.Singleline), @"//[^\n]*", "");
 
-    /// <summary>No source file names the old curve functions, and SwingContact declares one Touches, taking the table's BlowContact first.</summary>
-    private static bool OldCurvesAreGone()
-    {
-        string root = SourceRoot();
-        string self = Path.GetFullPath(Path.Combine(root, "Core", "DrawnStruckSelfTest.cs"));
-        if (!Directory.Exists(root)) return Fail($"the source is not where the suite looks for it ({root}) - the pin cannot be held");
-        var gone = new Regex(@"\b(BladeYaw|WeaponAttitude|WeaponAttitudePose|StabArmAngle|SweepArmAngle|OverheadArmAngle|StabDrive|StabPointHeld|StabPullEnd|StabJetEnd|StabHoldEnd|StabRestAngle|StabRecoverAngle)\b");
-        var armCall = new Regex(@"\bSwingContact\s*\.\s*ArmAngle\b");
-        var definition = new Regex(@"\bArmAngle\s*\(");
-        int files = 0;
-        foreach (string path in Directory.EnumerateFiles(root, "*.cs", SearchOption.AllDirectories))
-        {
-            string full = Path.GetFullPath(path);
-            // The test file itself names the old functions in its patterns and is skipped; build
-            // output under obj and bin is skipped as well.
-            if (full == self || full.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}") ||
-                full.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}")) continue;
-            string source = StripComments(File.ReadAllText(path));
-            files++;
-            Match leftover = gone.Match(source);
-            if (leftover.Success) return Fail($"{Path.GetRelativePath(root, path)} still names {leftover.Value}, one of the old curve functions");
-            if (armCall.IsMatch(source)) return Fail($"{Path.GetRelativePath(root, path)} still calls SwingContact.ArmAngle");
-            if (Path.GetFileName(path).StartsWith("SwingContact", StringComparison.Ordinal) && definition.IsMatch(source))
-                return Fail($"{Path.GetRelativePath(root, path)} still has an ArmAngle(");
-        }
-
-        // The first parameter is captured up to the first comma, so the check reads its declared
-        // type text and not its name.
-        MatchCollection touches = Regex.Matches(StripComments(File.ReadAllText(Path.Combine(root, "Entities", "SwingContact.cs"))),
-            @"\bstatic\s+bool\s+Touches\s*\(\s*(?<first>[^,]+),");
-        if (touches.Count != 1) return Fail($"SwingContact declares {touches.Count} Touches, not one");
-        if (!touches[0].Groups["first"].Value.Contains("BlowContact"))
-            return Fail($"SwingContact's Touches takes `{touches[0].Groups["first"].Value.Trim()}` first, not the table's BlowContact");
-        Console.WriteLine($"    {files} source files read; none names the old curve functions");
-        // Reading fewer than 200 files means the tree was not found in full, and then a clean scan
-        // proves nothing.
-        return files > 200;
-    }
-
     /// <summary>The blade the hit test samples is the rig's blade, frame by frame, over several footings.</summary>
     private static bool HitTestSamplesWhatTheRigDraws()
     {

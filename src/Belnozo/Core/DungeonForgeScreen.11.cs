@@ -184,7 +184,8 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     /// <summary>A new dungeon: one entrance, the newest saved antechamber or a blank room.</summary>
     private void StartNew()
     {
-        var entrance = RoomCopies.Saved(_rooms.All).LastOrDefault(r => r.Type == "antechamber")?.Id;
+        var entrance = RoomCopies.Saved(_rooms.All).Where(r => r.Type == "antechamber")
+            .OrderBy(r => r.SavedAt ?? DateTime.MinValue).LastOrDefault()?.Id;
         _open = new DungeonBlueprint { Id = "", Name = "New Dungeon" };
         _open.Rooms.Add(new DungeonRoomRef { Ref = entrance ?? NewBlankRoom() });
         _editingId = null;

@@ -225,6 +225,10 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         _open = dungeon;
         _geomRoomIndex = roomIndex;
         _geomCells = new Dictionary<(int, int, int), BlockType>();
+        // The floor is laid in the dungeon's theme, as opening the room lays it.
+        _geomPits.Clear();
+        _geomDefaultFloor.Clear();
+        MaterialiseFloor();
     }
 
     /// <summary>Headless checks only: place one of the Geometry Editor's own tools at a

@@ -918,31 +918,4 @@ public sealed partial class Game : IDisposable
         _player.GiveOrDrop(taken);
         return true;
     }
-
-    /// <summary>The bank, opened from a conversation - online, the server answers whether it opens.</summary>
-    private void OnlineOpenVault(Villager teller, ref bool handled)
-    {
-        // The request is marked handled at once, whatever the server says later.
-        handled = true;
-        if (!OnlineStorageAsk(new StAsk { Kind = StAskKind.OpenVault, Who = OnlineShopLink.Ref(teller) }, word =>
-        {
-            // The answer comes later, so it is ignored once the conversation screen has closed.
-            if (_screen != Screen.Dialogue)
-            {
-                return;
-            }
-            if (word.Outcome != StOutcome.Done)
-            {
-                _dialogue.Said(word.Line, false);
-                return;
-            }
-            _storagePerson = teller;
-            _storageScreen.OpenBank(_vault, _player);
-            OpenScreen(Screen.Storage);
-        }))
-        {
-            // A false return means the question was never sent, so no answer will arrive.
-            _dialogue.Said("THE BANK IS NOT ANSWERING", false);
-        }
-    }
 }

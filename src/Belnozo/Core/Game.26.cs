@@ -130,14 +130,6 @@ public sealed partial class Game : IDisposable
     }
 
     /// <summary>
-    /// Only the opening stages can be skipped, and online only by the gamemaker. The &amp;&amp;
-    /// binds tighter than the pattern's or, so the online check applies to the whole stage test.
-    /// </summary>
-    private bool WorldBossSkippable(WorldBossRun run) =>
-        run.Arrived && run.Fight.Stage is FightStage.Intro or FightStage.Waking or FightStage.Swarm
-        && (!run.Online || OnlineGamemaker);
-
-    /// <summary>
     /// Skips the fight straight to the island: the grab ends, the ship and the wreck go, and the
     /// player stands healed at the arena's start.
     /// </summary>

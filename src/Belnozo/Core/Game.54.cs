@@ -341,29 +341,6 @@ public sealed partial class Game : IDisposable
         public bool NoteHeld(int held) => false;
     }
 
-    private sealed class SkyShow(Game game) : OnlineSky.IShow
-    {
-        public void Struck()
-        {
-            CombatPresent.Hurt(HurtKind.Shock);
-            // A shock shows on screen, and the player takes the blow as one sent by the server.
-            game._player.FeelBlowFromServer(HurtKind.Hurt);
-        }
-
-        public void Seared(bool hiss)
-        {
-            // Reads the current tuning on each sting, so changes made while the storm runs take
-            // effect.
-            var w = WeatherTuning.Current;
-            game._player.Sting(w.AcidStingFlash);
-            // The hiss plays only when asked for, scaled by the weather volume with a little pitch
-            // variation.
-            if (hiss) Sfx.PlayVaried("acid_hiss", HowlNoseUp * w.WeatherVolume, 0.08f);
-        }
-
-        public void Caught() => game.Told("CAUGHT BY THE STORM");
-    }
-
     /// <summary>The sounds of a singleplayer session, caught by NAME and TIME rather than by event: the
     /// game says what it played and when, so a test asks "did the seam falter" not "did the counter tick".</summary>
     private sealed class SpSounds(Action<string> say) : Belnozo.Audio.ISoundSink

@@ -488,42 +488,6 @@ public sealed partial class Game : IDisposable
     }
 
     /// <summary>
-    /// Pays the clear's reward and the quest items it owes, and notes reputation and settlers.
-    /// </summary>
-    private void OnAreaCleared(PoiFeature feature)
-    {
-        var reward = _areaClearing.Rules.Reward;
-        var lines = new List<string>();
-        if (reward.Experience > 0)
-        {
-            _player.GainExperience(reward.Experience);
-            lines.Add($"+{reward.Experience} XP");
-        }
-        if (reward.Coins > 0)
-        {
-            _player.GiveCoins(reward.Coins);
-            lines.Add($"+{reward.Coins} COINS");
-        }
-
-        lines.AddRange(HandQuestItems(reward));
-
-        if (_boards.OnPlaceCleared(feature.SiteX, feature.SiteZ, _pois.MobsCleared(feature)) is { } standing)
-        {
-            lines.Add(AreaClearing.ReputationLine(standing.Points, standing.Village));
-        }
-
-        if (_pois.SettlersComing(feature))
-        {
-            lines.Add("SETTLERS ARE ON THEIR WAY TO SECURE THE AREA");
-        }
-
-        _questCards.AreaCleared(feature.Blueprint.Name, lines);
-        LiteConsole.WriteLine($"POI: AREA CLEARED at {feature.Blueprint.Name} - pays {reward.Line()}.");
-
-        BeginTheMillBeat(feature);
-    }
-
-    /// <summary>
     /// Opens the save named by BW_TESTSAVE straight into the world. Only when it is set, and only once.
     /// </summary>
     private void TryLoadTestSave()
@@ -694,34 +658,6 @@ public sealed partial class Game : IDisposable
         }
 
         return (anchor, ShowPlate: true);
-    }
-
-    private CombatHands CombatHandsNow(bool handsOff)
-    {
-        WireDeedDialogue();
-
-        return new CombatHands(
-            Free: _mouseCaptured && !handsOff,
-            Left: _mouse.IsButtonPressed(Silk.NET.Input.MouseButton.Left),
-            Right: _mouse.IsButtonPressed(Silk.NET.Input.MouseButton.Right),
-            Gunner: WorldBossGunner,
-            Pole: PoleInHand || DeedInHand,
-            StoryHolds: StoryHoldsControls);
-    }
-
-    /// <summary>
-    /// The aim the fight reads back: along the captain's own facing when the world boss turns him
-    /// to the way, otherwise along the camera's flat forward.
-    /// </summary>
-    private ICombatAim CombatAimNow(Vector3 flatForward)
-    {
-        // One aim object is reused and only its direction is updated each call.
-        var aim = _combatAim ??= new GameAim(this);
-
-        aim.Flat = WorldBossTurnsToTheWay
-            ? new Vector3(MathF.Cos(_player.Facing), 0f, MathF.Sin(_player.Facing))
-            : flatForward;
-        return aim;
     }
 
     /// <summary>Queues a combat key for the online host.</summary>

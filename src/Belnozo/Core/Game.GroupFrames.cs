@@ -26,54 +26,6 @@ public sealed partial class Game
         PartyFrames.Draw(_ui, uiWidth, uiHeight, rows);
     }
 
-    // ===================== One tick's group reading ==================
-
-    private void TickGroups(OnlineSession session, float dt)
-    {
-        RemoteGroup group = session.Group;
-        double now = session.ClockNow;
-        // An invite from a blocked player is declined the instant it is seen.
-        group.IsBlocked ??= name => _chat.Blocks.Contains(name);
-        while (group.TakeBlockedInvite()) session.DeclineInvite();
-
-        bool formedNow = group.Formed;
-        // The notice is shown only when the group really ends and the chat actually leaves the
-        // group channel.
-        if (_groupWasFormed && !formedNow && _chat.LeaveGroupChannel())
-            _chat.Notice("YOUR GROUP IS GONE - THE BOX IS BACK ON WORLD");
-        _groupWasFormed = formedNow;
-
-        // Every queued note is drained each tick, so none is carried over to the next one.
-        while (group.TakeNote(out var note))
-        {
-            _chat.Notice(note.Text);
-            _social.Say(note.Text, note.Kind == GroupNoteKind.Refused, now);
-            // And told where the game happens.
-            if (WorldInPlay) Told(note.Text);
-        }
-
-        if (group.InviteAt(now) is { } open)
-        {
-            // Comparing the invite object means each invitation is told once; a new invite object
-            // is told again.
-            if (_inviteTold != open && OnlineInPlay)
-            {
-                _inviteTold = open;
-                Audio.Sfx.Play("level_up", 0.5f, 1f);
-                Told($"{open.From.ToUpperInvariant()} INVITES YOU TO A GROUP - Y JOINS - N DECLINES");
-            }
-        }
-        else _inviteTold = null;
-
-        // The player list, every four seconds while the Social tab is open.
-        if (_screen == Screen.Social && now - _socialAskedAt >= 4.0)
-        { _socialAskedAt = now; session.ListPlayers(); }
-
-        // The full map's GROUP layer: only while the map is OPEN.
-        if (_screen == Screen.Map)
-            _map.Mates = MapMates(session);
-    }
-
     // Your group, for the map's layer: everyone but yourself with a pulse. The
     // colour is the state (DEAD, ELSEWHERE, GROUP); the spot is the visible remote's
     // feet, or else the member's last known position.

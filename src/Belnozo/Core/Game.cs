@@ -401,6 +401,8 @@ public sealed partial class Game : IDisposable
         _playerAssets.Load();
         _items = new ItemDatabase(Paths.Items, true);
         _items.Load();
+        _items.EnsureVehicles();
+        _items.EnsureForgeExamples();
         _items.EnsureAssetItems(_assetDatabase);
         _playerItems.Load();
         _mobDatabase = new MobDatabase(Paths.Mobs);
@@ -411,6 +413,7 @@ public sealed partial class Game : IDisposable
         _buildingDatabase.Load();
         _settlementLayouts = new SettlementLayoutDatabase(Paths.Settlements);
         _townNeeds.Load();
+        _areaClearing.Load();
 
         Booting(LaunchProgress.Step.Sound);
         _audio = new AudioEngine();

@@ -283,68 +283,6 @@ public sealed partial class Game : IDisposable
         return visitor;
     }
 
-    private void WireOnlineItems()
-    {
-        _inventory.Report = ReportItem;
-        _shopLink = new OnlineShopLink(
-            () => this.Online && OnlineInPlay ? _online : null,
-            _items);
-    }
-
-    private void OnlineShopOn()
-    {
-        _trade.Link = _shopLink;
-    }
-
-    private void OnlineShopOff()
-    {
-        _trade.Link = null;
-        // Turning the shop off also drops whatever the link holds, so nothing carries over to the
-        // next trade.
-        _shopLink?.Forget();
-    }
-
-    private void ReportItem(ItemRequest request)
-    {
-        if (!this.Online || !OnlineInPlay || _online is not { } session)
-        {
-            return;
-        }
-
-        // Item reports are not sent during the story phase.
-        if (InStoryPhase)
-        {
-            return;
-        }
-
-        session.SendItem(request);
-    }
-
-    private void TickOnlineItems(OnlineSession session)
-    {
-        while (session.ItemResults.TryDequeue(out ItemResult result))
-        {
-            // Results with the default outcome or an empty line are taken off the queue but not
-            // shown.
-            if (result.Outcome != default && result.Line.Length != 0)
-            {
-                if (_screen == Screen.Inventory)
-                {
-                    _inventory.Say(result.Line);
-                }
-                else
-                {
-                    Told(result.Line);
-                }
-            }
-        }
-
-        while (session.TradeResults.TryDequeue(out TradeResult trade))
-        {
-            _trade.Heard(trade);
-        }
-    }
-
     private MayorHostOnline _mayorHostOnline => _mayorClient.Host;
 
     private OnlineMayorBook _mayorTold => _mayorClient.Told;
@@ -474,181 +412,6 @@ public sealed partial class Game : IDisposable
         // Dropping the online mayors puts the locally loaded town needs back in place of the
         // server's rules.
         MayorBook.Adopt(MayorBook.Load(Paths.TownNeeds));
-    }
-
-    private bool OnlinePoiPress()
-    {
-        OnlineSession? session = _online;
-        if (session == null || !OnlineInPlay)
-        {
-            return false;
-        }
-
-        // With no chest in reach the press falls through to the pit.
-        if (_pois.ChestToOpen(_player) is not { } chest)
-        {
-            return OnlinePitPress(session);
-        }
-
-        session.SendOpenChest(PoiChests.SiteKey(chest.Item1), chest.Item2);
-        return true;
-    }
-
-    private void TickOnlinePois(OnlineSession session)
-    {
-        if (!OnlineInPlay)
-        {
-            return;
-        }
-
-        RemotePois places = session.Places;
-        while (places.TakeOpened(out ChestsOpened opened))
-        {
-            // A replace set clears every opened lid first, so the server's list becomes the whole
-            // truth.
-            if (opened.Replace)
-            {
-                _pois.ForgetOpened();
-            }
-
-            foreach ((string site, int[] indices) in opened.Places)
-            {
-                OpenLids(site, indices);
-            }
-        }
-
-        while (places.TakeResult(out ChestResult result))
-        {
-            // Any result clears the pending open; without one, it is dropped after 5 seconds so
-            // another chest can be tried.
-            places.Pending = null;
-            ShowChestResult(result);
-        }
-
-        if (places.Pending.HasValue && session.ClockNow - places.PendingSince >= 5d)
-        {
-            places.Pending = null;
-        }
-
-        while (places.TakeSettlerResult(out SettlerResult settler))
-        {
-            ShowSettlerResult(settler);
-        }
-
-        Vector3 above = _player.Position + new Vector3(0f, Player.Height + 0.6f, 0f);
-        while (places.TakeAnnounce(out PoiAnnounce announce))
-        {
-            if (announce.Kind == AnnounceKind.Cleared)
-            {
-                // The plain "AREA CLEARED" title is passed on as empty.
-                _questCards.AreaCleared(
-                    announce.Title == "AREA CLEARED" ? "" : announce.Title,
-                    announce.Lines);
-            }
-            else
-            {
-                _entities.AddText(above, announce.Title,
-                    new Vector4(1f, DazeMuffleShare, GrabBegins, 1f));
-            }
-        }
-    }
-
-    private void OpenLids(string site, int[] indices)
-    {
-        // Dungeon lids are tried first; only if none matched is the site read as a world place
-        // key.
-        if (OpenDungeonLids(site, indices))
-        {
-            return;
-        }
-
-        if (PoiChests.TryParseSiteKey(site, out string kind, out int x, out int z))
-        {
-            _pois.ApplyOpened(kind, x, z, indices);
-        }
-    }
-
-    private void ShowChestResult(ChestResult result)
-    {
-        switch (result.Outcome)
-        {
-        case ChestOutcome.Opened:
-        {
-            OpenLids(result.Site, new[] { result.Index });
-            Sfx.Play("door_open", 0.6f, 1f);
-            Vector3 above = _player.Position + new Vector3(0f, Player.Height + 0.6f, 0f);
-            if (result.Lines.Length == 0)
-            {
-                _entities.AddText(above, "THE CHEST IS EMPTY",
-                    new Vector4(1f, DazeMuffleShare, GrabBegins, 1f));
-            }
-
-            for (int i = 0; i < result.Lines.Length; i++)
-            {
-                _entities.AddText(
-                    above + new Vector3(0f, i * GravesLookAside, 0f),
-                    result.Lines[i],
-                    new Vector4(0.6f, 0.95f, 0.6f, 1f),
-                    RunnersLead);
-            }
-
-            return;
-        }
-        case ChestOutcome.InventoryFull:
-            Told("INVENTORY FULL");
-            return;
-        case ChestOutcome.OutOfReach:
-            Told("MOVE CLOSER TO THE CHEST");
-            return;
-        case ChestOutcome.NotOpenOnline:
-            Told("THIS CHEST IS NOT OPEN ONLINE YET");
-            return;
-        case ChestOutcome.NoSuchChest:
-            Told("THERE IS NO CHEST HERE");
-            return;
-        case ChestOutcome.AlreadyOpened:
-            // An already opened chest just gets its lid shown open, with no message.
-            OpenLids(result.Site, new[] { result.Index });
-            return;
-        default:
-            return;
-        }
-    }
-
-    private void TickOnlineProgress(OnlineSession session)
-    {
-        if (session.ServerAchievements is { } state &&
-            session.StatesHeard != _progressStatesTaken)
-        {
-            // Achievement state is applied only when the heard count has moved on, so the same
-            // state is not applied each frame.
-            _progressStatesTaken = session.StatesHeard;
-            _achievements.ApplyState(state.Earned, state.CountsByName(), state.Bosses);
-        }
-
-        while (session.Unlocks.TryDequeue(out AchievementUnlocked unlocked))
-        {
-            var reward = new AchievementReward
-            {
-                Experience = unlocked.Experience,
-                Points = unlocked.Points,
-                Coins = unlocked.Coins,
-            };
-            _achievements.ShowUnlocked(unlocked.Id, reward);
-        }
-
-        while (session.NoteOffers.TryDequeue(out NotesPending pending))
-        {
-            _updateNotes.Offer(pending.Versions);
-        }
-
-        while (session.NotePayments.TryDequeue(out NotesPaid paid))
-        {
-            foreach (string line in paid.Lines)
-            {
-                Told(line);
-            }
-        }
     }
 
     private bool OnlineRelicPress(Vector3 at, string key)
@@ -1035,5 +798,48 @@ public sealed partial class Game : IDisposable
             state.Swim = swim;
             remote.State = state;
         }
+    }
+
+    /// <summary>Opens the online session for a signed-in player. A ticket the handoff still holds is used for
+    /// this play; otherwise the accounts object asks for a fresh one.</summary>
+    private void BeginOnline(OnlineSignIn signIn, OnlineHandoff? handoff = null)
+    {
+        var existing = _online;
+        // A live session is kept as is. Only a failed or closed one is replaced, and it is
+        // disposed first.
+        if (existing is not null && existing.Now is not (OnlineSession.Phase.Failed or OnlineSession.Phase.Closed))
+        {
+            // A session is already running.
+            return;
+        }
+        _online?.Dispose();
+
+        // The handoff's accounts object is reused when there is one.
+        var accounts = handoff?.Accounts
+            ?? new OnlineAccounts(null, null, null);
+        _online = new OnlineSession(signIn, _remotes,
+            token =>
+            {
+                // A ticket held by the handoff is taken once. Any later ticket request goes to the
+                // accounts object.
+                var held = handoff?.TakeTicket();
+                return held is { } resolved
+                    ? Task.FromResult((resolved.Status, resolved.Ticket, resolved.Error))
+                    : accounts.TicketAsync(token);
+            });
+        _online.Connect();
+        // Resets the per-session state, so nothing from an earlier session carries into this one.
+        _onlineStarted = false;
+        _onlineLanding = null;
+        _onlinePersonalIn = 30f;
+        _onlineDayLength = null;
+        _onlineNote = "";
+        _handOver.Release();
+        _pause.Online = true;
+        _map.HidesGamemaker = true;
+        _player.FlyMode = false;
+        OnlineShopOn();
+        HookOnlineStory();
+        ResetOnlineDungeons();
     }
 }

@@ -21,130 +21,14 @@ public sealed partial class Game
 {
     // ---- the storage, online ---------------------------------------------------
 
-    private void OnlineBuyRowLine(Villager teller, ref bool handled)
-    {
-        handled = true;
-        if (!OnlineStorageAsk(new StAsk
-            {
-                Kind = StAskKind.BuyRow,
-                Who = OnlineShopLink.Ref(teller),
-            }, word =>
-            {
-                // The answer can arrive after the dialogue has closed, so it is only shown while
-                // the dialogue is still up.
-                if (_screen == Screen.Dialogue)
-                    _dialogue.Said(word.Line, word.Outcome == StOutcome.Done && word.Bought);
-            }))
-            _dialogue.Said("THE BANK IS NOT ANSWERING", false);
-    }
-
-    // Move one item one way, only when it is actually there - a miss sends nothing.
-    private void OnlineMove(StAskKind kind, Chest? chest, ItemDefinition item, ref bool sent)
-    {
-        var word = new StAsk { Kind = kind, Id = item.Id, Count = item.Count };
-        int found;
-        switch (kind)
-        {
-            case StAskKind.Deposit: case StAskKind.ChestDeposit:
-                word.Square = (short)_player.Inventory.IndexOf(item);
-                // Only the first 24 bag squares can be sent; an item outside them, or not in the
-                // bag at all, sends nothing.
-                if (word.Square is < 0 or >= 24) return;
-                break;
-            case StAskKind.Withdraw:
-                word.Slot = (short)_vault.Grid.IndexOf(item);
-                if (word.Slot < 0) return;
-                break;
-            case StAskKind.ChestWithdraw:
-                // Without a chest, IndexOf is never reached and the miss sends nothing.
-                found = chest?.Grid.IndexOf(item) ?? -1;
-                word.Slot = (short)found;
-                if (found < 0) return;
-                break;
-            case StAskKind.Collect:
-                // Waiting items are found by reference, so of two equal items only the one that
-                // was given is matched.
-                word.Slot = (short)_vault.Waiting.ToList().FindIndex(w => ReferenceEquals(w, item));
-                if (word.Slot < 0) return;
-                break;
-            default:
-                return;
-        }
-        // Bank moves need the teller who opened the vault, and chest moves need the chest; either
-        // one missing sends nothing.
-        if (kind is StAskKind.Deposit or StAskKind.Withdraw or StAskKind.Collect)
-        {
-            var villager = _storagePerson;
-            if (villager == null) return;
-            word.Who = OnlineShopLink.Ref(villager);
-        }
-        else
-        {
-            if (chest == null) return;
-            word.Chest = chest.Id;
-        }
-        sent = OnlineStorageAsk(word, SayOnTheWindow);
-    }
-
-    private void OnlineBuyRow(ref string said)
-    {
-        if (_storagePerson is not { } teller
-            || !OnlineStorageAsk(new StAsk
-            {
-                Kind = StAskKind.BuyRow,
-                Who = OnlineShopLink.Ref(teller),
-            }, SayOnTheWindow))
-        {
-            said = "THE BANK IS NOT ANSWERING";
-            return;
-        }
-        said = "ASKING THE TELLER...";
-    }
-
-    private void OnlineBuyChest(string styleAssetId, ref string said)
-    {
-        if (_storagePerson is not { } carpenter
-            || !OnlineStorageAsk(new StAsk
-                {
-                    Kind = StAskKind.BuyChest,
-                    Who = OnlineShopLink.Ref(carpenter),
-                    Text = styleAssetId,
-                }, SayOnTheWindow))
-        {
-            said = "THE CARPENTER IS NOT ANSWERING";
-            return;
-        }
-        said = "ASKING THE CARPENTER...";
-    }
-
-    private void OnlineOpenChest(string chestId, ref bool handled)
-    {
-        handled = true;
-        if (!OnlineStorageAsk(new StAsk { Kind = StAskKind.OpenChest, Chest = chestId }, word =>
-        {
-            // A late answer after the player has left play opens nothing.
-            if (_screen != Screen.None) return;
-            if (word.Outcome != StOutcome.Done)
-            {
-                // A refusal with no words is dropped quietly.
-                if (word.Line.Length > 0) Told(word.Line);
-                return;
-            }
-            _storageScreen.OpenChest(_chests.GetOrCreate(chestId), _player);
-            OpenScreen(Screen.Storage);
-        }))
-            Told("THE CHEST WILL NOT OPEN NOW");
-    }
-
-    private void OnlineChestWord(StAskKind kind, Chest chest, string text)
-    {
-        OnlineStorageAsk(new StAsk
-        {
-            Kind = kind,
-            Chest = chest.Id,
-            Text = text,
-        }, SayOnTheWindow);
-    }
+    // Each door of the storage asks the server first when online; the asks are in GameOnlineStorage.cs.
+    partial void OnlineOpenVault(Villager teller, ref bool handled);
+    partial void OnlineBuyRowLine(Villager teller, ref bool handled);
+    partial void OnlineMove(StAskKind kind, Chest? chest, ItemDefinition item, ref bool sent);
+    partial void OnlineBuyRow(ref string said);
+    partial void OnlineBuyChest(string styleAssetId, ref string said);
+    partial void OnlineOpenChest(string chestId, ref bool handled);
+    partial void OnlineChestWord(StAskKind kind, Chest chest, string text);
 
     // ---- the pack storage: the bank, and the storage chests ---------------------
 

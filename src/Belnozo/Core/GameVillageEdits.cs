@@ -93,62 +93,6 @@ public sealed partial class Game
         _camera.Jitter = Vector2.Zero;
     }
 
-    // Everything standing in the changing buildings - mobs, villagers, graves, drops and free vehicles -
-    // set down outside them before the ground is swapped.
-    private void SetDownTheBodiesIn(int siteX, int siteZ, IReadOnlyList<RectI> changing)
-    {
-        var parts = new System.Collections.Generic.List<VillageBodies.Body>();
-
-        // Mobs first: each is placed by its feet, or dismissed if there's nowhere to put it.
-        foreach (var m in _entities.Mobs)
-        {
-            var mob = m;
-
-            parts.Add(new VillageBodies.Body(
-                "mob",
-                mob.Feet,
-                mob.Kind.Width,
-                mob.Height,
-                mob.PlaceFeet,
-                () =>
-                {
-                    // The fallback when no clear spot is found: the mob is removed from the world
-                    // rather than left inside a building being swapped.
-                    _entities.Dismiss(mob);
-                }));
-        }
-
-        // The villagers, each released first.
-        parts.AddRange(VillageBodies.OfVillagers(_villagers, v => LetGoOf(new []{ v })));
-        parts.AddRange(VillageBodies.OfGraves(_graves.All));
-        parts.AddRange(VillageBodies.OfDrops(_world, _entities.Drops));
-
-        // Vehicles nobody rides and that aren't scenery, kept at their height above the ground.
-        foreach (var v in _vehicles.All)
-        {
-            var vehicle = v;
-            // A ridden vehicle goes with its rider, and scenery stays put.
-            if (vehicle.Ridden || vehicle.Scenery) continue;
-            var site = vehicle.Position;
-            var top = StoryFooting.GroundTop(_world, (int) float.Floor(site.X), (int) float.Floor(site.Z), site.Y);
-            // The height kept above the ground is held between 0 and 3. For example, a vehicle at
-            // y 66.5 over ground topped at 64 is set down 2.5 above its new spot, one 10 above is
-            // set down 3 above, and with no ground found the rise is 0.
-            var rise = top is { } t ? float.Clamp(site.Y - t, 0f, 3f) : 0f;
-
-            parts.Add(new VillageBodies.Body(
-                "vehicle",
-                site,
-                3f, 3f,
-                spot => vehicle.Position = new Vector3(spot.X, spot.Y + rise, spot.Z),
-                null));
-        }
-
-        // A line is printed only when the setting-down has something to report.
-        var said = VillageBodies.Say(VillageBodies.SetDownIn(_world, changing, parts), siteX, siteZ);
-        if (said is not null) Console.WriteLine(said);
-    }
-
     // Drops the previous session's hearers, then hears every village change: the ground swap first,
     // then the keepers that forget what they had cached near it.
     private void BeginVillageEdits()
@@ -241,52 +185,6 @@ public sealed partial class Game
         // Every column within 4 of the village centre must be ready; a ready share below 1 counts
         // as not made.
         return _world.ColumnsReadyAround(centre, 4) >= 1f;
-    }
-
-    // Who counts as a village's mayor, solo from the boards and online from the host's mayor book,
-    // and the villagers let go of whenever a village changes.
-    private void BeginVillagePeople()
-    {
-        if (!Online) _villagerSpawner.Mayored = _boards.MayorOf;
-        // Online, the story towns never count as mayored.
-        if (Online) _villagerSpawner.Mayored = (x, z) => _mayorTold.AssistantAt(x, z) && !IsStoryTown(x, z);
-        _villagerSpawner.TookOut = LetGoOf;
-        _dialogue.SpeaksToTheMayor = person => _boards.MayorOf(person.Site.Item1, person.Site.Item2);
-        _villageReports.Mayored = (x, z) => _villagerSpawner.Mayored(x, z);
-        if (Online) _villageReports.MayorNameOf = (x, z) => IsStoryTown(x, z) ? "" : _mayorTold.MayorNameAt(x, z);
-
-        // Removed before adding, so calling this again doesn't add the handler twice.
-        VillageChanges.Changed -= OnVillageChanged;
-        VillageChanges.Changed += OnVillageChanged;
-    }
-
-    private void OnVillageChanged(int siteX, int siteZ)
-    {
-        if (_villagerSpawner is null) return;
-        LetGoOf(_villagerSpawner.Forget(siteX, siteZ, _villagers));
-    }
-
-    internal int SwapTheMayorForTheAssistant(int siteX, int siteZ)
-    {
-        var gone = _villagerSpawner.SwapTheSeat(siteX, siteZ, _villagers, true);
-        LetGoOf(gone);
-        return gone.Count;
-    }
-
-    // Villagers leaving the world: the quest giver is forgotten, and a dialogue or trade with one of
-    // them is closed.
-    private void LetGoOf(IReadOnlyList<Villager> gone)
-    {
-        // An empty list changes nothing, so the HUD and screen checks are skipped.
-        if (gone.Count == 0) return;
-
-        var giver = _hud.QuestGiver;
-        if (giver is not null && gone.Contains(giver)) _hud.QuestGiver = null;
-
-        var speakerGone = _screen == Screen.Dialogue && _dialogue.Speaking is { } speaking && gone.Contains(speaking);
-        var traderGone = _screen == Screen.Trade && _trade.Trading is { } trading && gone.Contains(trading);
-        // The screen is closed only when the villager it was showing is among those gone.
-        if (speakerGone || traderGone) CloseScreen();
     }
 
     private void InitVoice()

@@ -13,7 +13,7 @@ internal sealed partial class HomesteadScreen
     // The Plot page - the FIELDS: drag a box of your own ground to plough
     // it, right-click a field to lift it all.
     // ------------------------------------------------------------------
-    private void PlotPanel(EditPanel panel)
+    partial void PlotPanel(EditPanel panel)
     {
         var view = PlotNow();
         var edit = _edit;
@@ -114,7 +114,7 @@ internal sealed partial class HomesteadScreen
         panel.Row = py + 8;
     }
 
-    private void PlotPointer(in EditPointer pointer, ref bool handled)
+    partial void PlotPointer(in EditPointer pointer, ref bool handled)
     {
         switch (pointer.Kind)
         {
@@ -145,7 +145,7 @@ internal sealed partial class HomesteadScreen
         }
     }
 
-    private void PlotGhost()
+    partial void PlotGhost()
     {
         // A box whose drag was ended elsewhere is dropped here, so no stale box is drawn or
         // applied.
@@ -191,9 +191,9 @@ internal sealed partial class HomesteadScreen
     // ==================================================================
     // WALLS
     // ==================================================================
-    private void WallAvailable(ref bool available) => available = true;
+    partial void WallAvailable(ref bool available) => available = true;
 
-    private void WallDraw()
+    partial void WallDraw()
     {
         // The pen is dropped when another tool is live or the plan changed under it.
         if (_tool != EditTool.Wall || _wallPenVersion != _planVersion) _wallFrom = null;
@@ -237,7 +237,7 @@ internal sealed partial class HomesteadScreen
                 0.4f, 8f, 0.4f, WallPenFill);
     }
 
-    private void WallPointer(in EditPointer pointer, ref bool handled)
+    partial void WallPointer(in EditPointer pointer, ref bool handled)
     {
         if (!pointer.OnLand) return;
         switch (pointer.Kind)
@@ -251,7 +251,7 @@ internal sealed partial class HomesteadScreen
         }
     }
 
-    private void WallGhost()
+    partial void WallGhost()
     {
         if (_hover is not { } cell) return;
         _reason = WallVerdict(cell.X, cell.Z);
@@ -276,9 +276,9 @@ internal sealed partial class HomesteadScreen
     // ==================================================================
     // GATES
     // ==================================================================
-    private void WallGateAvailable(ref bool available) => available = true;
+    partial void WallGateAvailable(ref bool available) => available = true;
 
-    private void WallGateDraw()
+    partial void WallGateDraw()
     {
         // Only a refused gate is drawn here.
         if (_failed is not {Kind: PieceKind.WallGate } f || f.Index < 0 || f.Index >= _work.WallGates.Count) return;
@@ -290,7 +290,7 @@ internal sealed partial class HomesteadScreen
             GhostRed with { W = 0.7f });
     }
 
-    private void WallGatePanel(EditPanel panel)
+    partial void WallGatePanel(EditPanel panel)
     {
         var rules = _edit.Host.Rules;
         float x = panel.LibX;
@@ -355,7 +355,7 @@ internal sealed partial class HomesteadScreen
         panel.Row = py + 8;
     }
 
-    private void WallGatePointer(in EditPointer pointer, ref bool handled)
+    partial void WallGatePointer(in EditPointer pointer, ref bool handled)
     {
         if (!pointer.OnLand) return;
         switch (pointer.Kind)
@@ -369,7 +369,7 @@ internal sealed partial class HomesteadScreen
         }
     }
 
-    private void WallGateGhost()
+    partial void WallGateGhost()
     {
         if (_hover is not { } cell) return;
         _reason = GateVerdict(cell.X, cell.Z);
@@ -386,146 +386,5 @@ internal sealed partial class HomesteadScreen
         // No gate spot in reach: a thin red marker at the pointer.
         PoiPieces.AddBox(Pieces, cell.X + 0.3f, GroundE(cell.X + 0.5f, cell.Z + 0.5f), cell.Z + 0.3f, 0.4f, 3f, 0.4f,
             GhostRed with { W = 0.6f });
-    }
-
-    // ------------------------------------------------------------------
-    // Clear trees - paint over wild growth to keep it off that ground,
-    // drag to clear a strip, right-click to let one cell grow back.
-    // ------------------------------------------------------------------
-    private void ClearTreesAvailable(ref bool available) => available = true;
-
-    private void ClearTreesDraw()
-    {
-        // A stroke that outlived its drag is ended here.
-        if (_treeStroke && !_toolDragging) EndTreeStroke();
-        if (_real) WashRemoved(_editRecord.Plan.TreeClear, _work.TreeClear);
-
-        // The cleared ground, live as the pointer moves.
-        var cleared = TreesNow();
-
-        // How many slabs the strip draws at a given slab length.
-        long StripsAt(int by) { long s = 0; foreach (var r in cleared.Runs) s += (r.Len + by - 1) / by; return s; }
-        if (cleared.IsEmpty) return;
-
-        if (_real)
-        {
-            // One wash per run, tied to the terrain.
-            var ink = TreeClearInk with { W = _tool == EditTool.ClearTrees ? 0.40f : 0.20f };
-            foreach (var r in cleared.Runs) WashLandReal(r.X0, r.Z, r.X0 + r.Len, r.Z + 1, ink);
-            return;
-        }
-        // Coarser slabs as the strip grows, until it draws no more than 6,000.
-        int by2 = 16;
-        while (by2 < 4096 && StripsAt(by2) > 6_000) by2 *= 2;
-        var inkC = TreeClearInk with { W = _tool == EditTool.ClearTrees ? 0.40f : 0.18f };
-        var vp = View.Viewport;
-        // One buffer for every slab.
-        var qq = new Vector2[4];
-        foreach (var run in cleared.Runs)
-        {
-            for (int ox = 0; ox < run.Len; ox += by2)
-            {
-                int x0 = run.X0 + ox, x1 = run.X0 + Math.Min(run.Len, ox + by2);
-                qq[0] = OnLandE(x0, run.Z, 0.30f); qq[1] = OnLandE(x1, run.Z, 0.30f);
-                qq[2] = OnLandE(x1, run.Z + 1, 0.30f); qq[3] = OnLandE(x0, run.Z + 1, 0.30f);
-                // Off-screen slabs are skipped whole.
-                float bx0 = MathF.Min(MathF.Min(qq[0].X, qq[1].X), MathF.Min(qq[2].X, qq[3].X));
-                float bx1 = MathF.Max(MathF.Max(qq[0].X, qq[1].X), MathF.Max(qq[2].X, qq[3].X));
-                float by0 = MathF.Min(MathF.Min(qq[0].Y, qq[1].Y), MathF.Min(qq[2].Y, qq[3].Y));
-                float by1 = MathF.Max(MathF.Max(qq[0].Y, qq[1].Y), MathF.Max(qq[2].Y, qq[3].Y));
-                // The slab's screen bounding box is checked against the viewport first. This
-                // rejects slabs wholly outside it before any clipping is done.
-                if (bx1 < vp.X || bx0 > vp.X + vp.W || by1 < vp.Y || by0 > vp.Y + vp.H) continue;
-                if (View.Holds(qq[0]) && View.Holds(qq[1]) && View.Holds(qq[2]) && View.Holds(qq[3]))
-                    _w.Ui.Polygon(qq[0], qq[1], qq[2], qq[3], inkC);
-                else
-                {
-                    // A slab partly outside the view: only its clipped part is drawn.
-                    var held = View.ClipPolygon(qq);
-                    // The clipped outline is drawn as a fan from its first corner. The last corner
-                    // is repeated so each triangle fits the four-point polygon call.
-                    for (int i = 1; i + 1 < held.Count; i++) _w.Ui.Polygon(held[0], held[i], held[i + 1], held[i + 1], inkC);
-                }
-            }
-        }
-    }
-
-    private void ClearTreesPanel(EditPanel panel)
-    {
-        float x = panel.LibX;
-        GmTools.Heading(_w, x, GmTools.HeadY, 420f, "THE BRUSH", $"{TreeSide} X {TreeSide}");
-
-        // A click picks the brush size.
-        GmTools.Search(_w, x, GmTools.SearchY, 420f, "PICK A SIZE", "", null);
-        GmTools.ListGround(_w, x, GmTools.ListY, 420f, GmTools.ListH);
-        float ly = GmTools.ListY;
-        for (int i = 0; i < TreeBrushes.Length; i++)
-        {
-            // The loop index is copied so each row's click picks its own brush.
-            int index = i;
-            GmTools.ListRow(_w, x, ly, 410f, Icon.Carve,
-                $"{TreeBrushes[i]} X {TreeBrushes[i]}",
-                TreeBrushes[i] == 1 ? "1 CELL" : $"{TreeBrushes[i] * TreeBrushes[i]} CELLS",
-                i == _treeBrush, null, true);
-            _w.Hot(x, ly, 410f, 28f, () => { _treeBrush = index; });
-            ly += 28;
-        }
-
-        float px = panel.FormX, pw = panel.FormW - 10;
-        float py = GmTools.Group(_w, px, panel.Row, pw, "CLEAR TREES");
-        py = GmTools.ReadOnly(_w, px, py, pw, "CLEARED", $"{TreesNow().Cells}", "CELLS");
-        py = GmTools.ReadOnly(_w, px, py, pw, "IT COSTS", "NOTHING", "");
-        py = GmTools.Toggle(_w, px, py, pw, "THE BRUSH", !_treeErase,
-            () => { _treeErase = !_treeErase; }, "PAINT", "ERASE", "", false, true);
-
-        py += 8;
-        foreach (string line in new[] {
-            "PAINT OVER THE TREES YOU DO NOT WANT: THE",
-            "WILD GROWTH IS KEPT OFF THAT GROUND. ERASE",
-            "OR RIGHT-CLICK LETS IT GROW BACK.",
-            "TREES ELSEWHERE STAY WHERE NATURE PUT",
-            "THEM. EVERY PIECE YOU PLACE CLEARS ITS OWN",
-            "GROUND. NOTHING CAN BE PLANTED HERE."})
-        {
-            _w.Label(px + 12, py + 4, 1, line, Widgets.Dim);
-            py += 14;
-        }
-        panel.Row = py + 8;
-    }
-
-    private void ClearTreesPointer(in EditPointer pointer, ref bool handled)
-    {
-        switch (pointer.Kind)
-        {
-            case EditPointerKind.Down when pointer.OnLand:
-                handled = true;
-                _treeStroke = true;
-                // Each new stroke clears the snapshot flag, so the first paint of the stroke can
-                // take a fresh snapshot.
-                _treeSnapshotted = false;
-                _treeLast = (pointer.X, pointer.Z);
-                PaintTrees(new[] { (pointer.X, pointer.Z) }, _treeErase);
-                break;
-            case EditPointerKind.Move when pointer.OnLand && _treeStroke:
-                if (_treeLast is { } from)
-                {
-                    // The line from the last point fills in cells skipped by a fast pointer, so
-                    // the stroke has no gaps.
-                    PaintTrees(WallLine.Cells(from, (pointer.X, pointer.Z), int.MaxValue), _treeErase);
-                    _treeLast = (pointer.X, pointer.Z);
-                }
-                break;
-            case EditPointerKind.Up:
-                EndTreeStroke();
-                break;
-            case EditPointerKind.Right when pointer.OnLand:
-                // A right-click erases one cell as a stroke of its own. The flag is cleared before
-                // and after, so it neither joins a running stroke's snapshot nor leaves its own
-                // behind.
-                _treeSnapshotted = false;
-                PaintTrees(new[] { (pointer.X, pointer.Z) }, true);
-                _treeSnapshotted = false;
-                break;
-        }
     }
 }

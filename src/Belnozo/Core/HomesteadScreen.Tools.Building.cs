@@ -12,7 +12,7 @@ internal sealed partial class HomesteadScreen
     /// <summary>The house in hand under the pointer, green where it may stand and red where it may
     /// not, with the reason as the hint and the guide's words about where it stands. The verdict is
     /// worked out again only when the cell, the facing, the plan or the draft moves.</summary>
-    private void BuildingGhost()
+    partial void BuildingGhost()
     {
         HouseSessionCheck();
         if (_hover is not { } cell || string.IsNullOrEmpty(_planChosen)) return;
@@ -45,7 +45,7 @@ internal sealed partial class HomesteadScreen
 
     /// <summary>The plans the player holds, filtered ALL, SHIPPED or DRAWN, a click choosing one;
     /// the house in hand with its facing; and the guide's words on where it stands.</summary>
-    private void BuildingPanel(EditPanel panel)
+    partial void BuildingPanel(EditPanel panel)
     {
         var plans = PlansFiltered();
         float x = panel.LibX;
@@ -109,7 +109,7 @@ internal sealed partial class HomesteadScreen
 
     /// <summary>A click on the land puts the house in hand down; the right button lifts the house
     /// standing on the cell.</summary>
-    private void BuildingPointer(in EditPointer pointer, ref bool handled)
+    partial void BuildingPointer(in EditPointer pointer, ref bool handled)
     {
         if (!pointer.OnLand) return;
         switch (pointer.Kind)

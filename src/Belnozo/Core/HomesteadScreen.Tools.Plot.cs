@@ -6,12 +6,12 @@ using Belnozo.World.Homesteads;
 /// <summary>The fields tool's door to the rail: the tilled ground on the land.</summary>
 internal sealed partial class HomesteadScreen
 {
-    private void PlotAvailable(ref bool available) => available = true;
+    partial void PlotAvailable(ref bool available) => available = true;
 
     /// <summary>The fields the plan tills, washed in the ploughed ink at the cell size their size
     /// allows; the row the office refused in red; on the real land what comes down in the removed
     /// ink.</summary>
-    private void PlotDraw()
+    partial void PlotDraw()
     {
         if (_real) WashRemoved(_editRecord.Plan.Plots, _work.Plots);
         var ground = PlotNow();

@@ -12,12 +12,12 @@ internal sealed partial class HomesteadScreen
     // Past this many tiles the roads draw in coarser tiles.
     private const long RoadTileBudget = 6_000;
 
-    private void RoadAvailable(ref bool available) => available = true;
+    partial void RoadAvailable(ref bool available) => available = true;
 
     /// <summary>The roads the plan holds, washed on the land in the painted ink; the one the office
     /// refused in red; on the real land what comes down in the removed ink; and, with the tool in
     /// hand, the advice's markers.</summary>
-    private void RoadDraw()
+    partial void RoadDraw()
     {
         RoadSessionCheck();
         // A press that outlived its drag is let go here.
@@ -45,7 +45,7 @@ internal sealed partial class HomesteadScreen
 
     /// <summary>The brush's stamp under the pointer, cell by cell: green where a road may go, red
     /// where it may not (with the reason as the hint), amber where the erasing brush takes road up.</summary>
-    private void RoadGhost()
+    partial void RoadGhost()
     {
         RoadSessionCheck();
         if (_hover is not { } cell) return;
@@ -73,7 +73,7 @@ internal sealed partial class HomesteadScreen
 
     /// <summary>The roads' pane: the brush widths to pick from, what the land holds, the brush's
     /// paint or erase, the advice with a way to each place it names, and the words.</summary>
-    private void RoadPanel(EditPanel panel)
+    partial void RoadPanel(EditPanel panel)
     {
         var rules = _edit.Host.Rules;
         float x = panel.LibX;
@@ -135,7 +135,7 @@ internal sealed partial class HomesteadScreen
     /// <summary>A press strokes the brush from cell to cell while it is held; the right button takes
     /// the road under it up. With the roads round the land unsurveyed nothing is painted, and the
     /// press is left to the view.</summary>
-    private void RoadPointer(in EditPointer pointer, ref bool handled)
+    partial void RoadPointer(in EditPointer pointer, ref bool handled)
     {
         RoadSessionCheck();
         switch (pointer.Kind)

@@ -39,7 +39,7 @@ internal sealed partial class HomesteadScreen
 
     /// <summary>The walls' pane: each wall of the plan, a click to go to it; the stone a cell costs,
     /// what the line in hand would cost and what is to hand; and the words.</summary>
-    private void WallPanel(EditPanel panel)
+    partial void WallPanel(EditPanel panel)
     {
         var rules = _edit.Host.Rules;
         var walls = WallsNow();

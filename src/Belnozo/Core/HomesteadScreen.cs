@@ -746,7 +746,7 @@ internal sealed partial class HomesteadScreen
         }
     }
 
-    private void BuildingAvailable(ref bool available)
+    partial void BuildingAvailable(ref bool available)
     {
         available = true;
     }
@@ -754,7 +754,7 @@ internal sealed partial class HomesteadScreen
     /// <summary>The plan's buildings, nearest to the view's focus first:
     /// set aside ones as a plain mass, the one that failed in red, the rest
     /// as houses. Clicking any of them lifts it.</summary>
-    private void BuildingDraw()
+    partial void BuildingDraw()
     {
         HouseSessionCheck();
         var buildings = _work.Buildings;

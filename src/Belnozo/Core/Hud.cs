@@ -47,7 +47,7 @@ public sealed class Hud
     public static readonly float BossBarRange = WorldScale.ToVoxels(24f);
 
     // Creatures wear their bars out to this distance; names and stars only nearer.
-    private static readonly float CreatureBarRange = WorldScale.ToVoxels(36f);
+    private static readonly float CreatureBarRange = WorldScale.ToVoxels(48f);
     private static readonly float CreatureNameRange = WorldScale.ToVoxels(20f);
     private static readonly float VillagerPlateRange = WorldScale.ToVoxels(14f);
     private static readonly float RemotePlateRange = WorldScale.ToVoxels(40f);

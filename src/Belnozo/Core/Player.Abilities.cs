@@ -168,7 +168,12 @@ public sealed partial class Player
     /// <summary>Everything open at once: the Gamemaker's switch.</summary>
     public bool UnlockedAll { get; private set; }
 
-    public void ToggleUnlockAll() => UnlockedAll = !UnlockedAll;
+    public void ToggleUnlockAll()
+    {
+        UnlockedAll = !UnlockedAll;
+        // Locked again, what only the unlock let on comes off into the bag.
+        if (!UnlockedAll) StowWhatIsNotLearned();
+    }
 
     /// <summary>Takes off what is worn without having learnt to use it; says what came off.</summary>
     public List<ItemDefinition> StowWhatIsNotLearned()

@@ -128,6 +128,11 @@ public sealed partial class Player : ICombatTarget
     // The height a fall began at, while the body is in the air.
     float? _fallFrom;
 
+    // How long the body has been off the ground, and the height it walked off a ledge at (null
+    // when it jumped or was put in the air): a short step down is steps, not a landing.
+    float _airSeconds;
+    float? _steppedOffAt;
+
     /// <summary>How far the last landing fell, in metres.</summary>
     public float FallDistance { get; set; }
 
@@ -227,6 +232,7 @@ public sealed partial class Player : ICombatTarget
         // A whirlwind cast at a tier that walks lets the keys steer the spin, at the tier's share of the pace.
         bool spinWalk = Animation.Clip is { Move: MoveKind.Whirlwind } && SpinMoveShare > 0f;
         bool steers = StunnedFor <= 0f && _smash == SmashPhase.None && !_dodging && (!Animation.HoldsBody || spinWalk);
+        bool jumped = false;
         if (!steers) flat = Vector3.Zero;
         bool moving = flat.LengthSquared() > 1e-4f;
         // A step starts the drawn weapon's idle count again.
@@ -307,6 +313,7 @@ public sealed partial class Player : ICombatTarget
             {
                 velocity.Y = JumpSpeed * FarmJumpSpeedMultiplier * JumpSnap;
                 _fallFrom = Position.Y;
+                jumped = true;
             }
             // A gather the tuning hangs is not pulled down while it lasts.
             if (!(_smash == SmashPhase.Gather && CombatTuning.Current.AirSmashGatherHangs))
@@ -316,11 +323,14 @@ public sealed partial class Player : ICombatTarget
 
         bool wasGround = _body.OnGround;
         var before = _body.Position;
+        float fallSpeed = -_body.Velocity.Y * WorldScale.MetresPerVoxel;
         _body.Move(world, _body.Velocity * dt);
         if (_body.StepRise > 0f) EyeLag += _body.StepRise;
         if (!_body.OnGround && !IsSwimming) _fallFrom ??= before.Y;
+        if (wasGround && !_body.OnGround) _steppedOffAt = jumped ? null : before.Y;
         if (_body.OnGround) Land(wasGround);
-        NoteGroundState(wasGround);
+        NoteGroundState(wasGround, fallSpeed);
+        _airSeconds = _body.OnGround ? 0f : _airSeconds + dt;
 
         // The stride wheel turns by the distance actually walked.
         var travelled = _body.Position - before;
@@ -352,11 +362,19 @@ public sealed partial class Player : ICombatTarget
         if (!wasGround && cost > 0f && !FlyMode) Sear(cost * MaxHealth, piercing: true);
     }
 
-    // On landing a body that fell far enough hunches, unless an air smash owns the landing.
-    void NoteGroundState(bool wasGround)
+    // A real landing thumps and hunches: a body that came down fast enough after longer than the
+    // air's grace, and not off a step of a block or two. Water takes it as a splash, and a rider, a
+    // dodge's flip and an air smash have landings of their own; a move holding the body thumps
+    // but does not hunch.
+    void NoteGroundState(bool wasGround, float fallSpeed)
     {
-        if (wasGround || !OnGround || FallDistance < 2f) return;
-        if (!Animation.HoldsBody && _smash == Entities.SmashPhase.None && AnimationLibrary.TryGet("land") is { } land)
+        if (wasGround || !OnGround) return;
+        var tuning = CombatTuning.Current;
+        bool stepDown = _steppedOffAt is { } ledge && ledge - Position.Y <= tuning.LandStepDownBlocks + 0.01f;
+        if (_airSeconds <= tuning.SwingAirGraceSeconds || fallSpeed < 3f || stepDown) return;
+        if (IsSwimming || WaterDepth > 0f || Riding || _dodging || _smash != Entities.SmashPhase.None) return;
+        Audio.Sfx.PlayVariedAt("land", Position, 0.8f, 0.06f);
+        if (!Animation.HoldsBody && AnimationLibrary.TryGet("land") is { } land)
             Animation.Start(land);
     }
 
@@ -564,7 +582,8 @@ public sealed partial class Player : ICombatTarget
         TimeSinceCombat = 0f;
         float mitigated = amount;
         var kind = HurtKind.Hurt;
-        if (Blocking && CanBlock)
+        // A critical hit - a shot, a bolt from the sky - comes past the guard whole.
+        if (Blocking && CanBlock && !criticalHit)
         {
             float preBlock = mitigated;
             bool perfect = BlockHeldFor >= tuning.PerfectBlockEarliestSeconds && BlockHeldFor <= tuning.PerfectBlockLatestSeconds;
@@ -1208,6 +1227,8 @@ public sealed partial class Player : ICombatTarget
     /// </summary>
     public void EquipDirect(ItemDefinition item)
     {
+        // Gear the captain has not learnt is pocketed, never put on the body.
+        if (!GearTier.Allows(this, item)) { if (Inventory.IndexOf(item) < 0) GiveOrDrop(item); Refused?.Invoke(item); return; }
         int cell = Hotbar.IndexOf(item);
         if (cell < 0 && Inventory.Contains(item)) Inventory.Remove(item);
         if (cell < 0 && Inventory.SlotOf(item) == EquipSlot.MainHand)
@@ -1272,7 +1293,7 @@ public sealed partial class Player : ICombatTarget
         while (Inventory.Contains(item)) { Inventory.Remove(item); held = true; }
         if (ReferenceEquals(HeldTool, item)) HeldTool = null;
         // The weapon let go cuts the swing it was striking.
-        if (held && ReferenceEquals(SwingWeapon, item)) EndSwing();
+        if (held && ReferenceEquals(SwingWeapon, item)) { EndSwing(); SwingWeapon = null; }
         return held;
     }
 
@@ -1303,7 +1324,8 @@ public sealed partial class Player : ICombatTarget
         return true;
     }
 
-    /// <summary>Puts an item in the hand: it takes a bar cell if it has none, then is held.</summary>
+    /// <summary>Puts an item in the hand: it takes the highlighted cell when that is empty, else the
+    /// first empty one, then is held; with the bar full it is held from the bag.</summary>
     public bool TakeUpInHand(ItemDefinition item)
     {
         if (!IsAlive) return false;
@@ -1311,7 +1333,13 @@ public sealed partial class Player : ICombatTarget
         if (cell < 0)
         {
             if (Inventory.IndexOf(item) < 0 && !Inventory.TryAdd(item)) return false;
-            if (!Hotbar.TryStoreInFirstEmpty(item)) return false;
+            bool stored = Hotbar.Selected is null ? Hotbar.Store(Hotbar.SelectedIndex, item) : Hotbar.TryStoreInFirstEmpty(item);
+            if (!stored)
+            {
+                if (IsSwinging || _throwing || !Items.Equipment.CanEquip(item)) return false;
+                Equipment.Equip(item);
+                return ReferenceEquals(Equipment.MainHand, item);
+            }
             cell = Hotbar.IndexOf(item);
         }
         UseHotbarSlot(cell);
@@ -1349,6 +1377,15 @@ public sealed partial class Player : ICombatTarget
             return;
         }
         if (!Items.Equipment.CanEquip(item)) return;
+        if (!GearTier.Allows(this, item))
+        {
+            // Unlearnt gear is never taken up: the hand lets go of what it held, and says why.
+            var let = Equipment.Unequip(Inventory.SlotOf(item));
+            if (let is not null && Inventory.IndexOf(let) < 0) GiveOrDrop(let);
+            HeldTool = null;
+            Refused?.Invoke(item);
+            return;
+        }
         var was = Equipment.Get(Inventory.SlotOf(item));
         // What the bar's piece displaces needs a square of the bag; a full bag keeps it on.
         int room = was is null || ReferenceEquals(was, item) || Inventory.IndexOf(was) >= 0 ? -1 : Inventory.FreeBagSlot();
@@ -1471,6 +1508,7 @@ public sealed partial class Player : ICombatTarget
         HeldTool = null;
         HeldArmourPreview = null;
         EndSwing();
+        SwingWeapon = null;
         _swingOverdrawn = false;
         Blocking = false;
         _dodging = false;
@@ -1641,6 +1679,9 @@ public sealed partial class Player : ICombatTarget
         IsWorkStrike = false;
         SwingId++;
         _chain++;
+        // The blow's one whoosh, timed to the blade coming through: the opening of its contact window.
+        Belnozo.Audio.Sfx.Cancel(_whooshTicket);
+        _whooshTicket = Belnozo.Audio.Sfx.PlayIn("swing", SwingDuration * SwingContact.ContactOf(set, SwingBlow, tuning).From, tuning.SwingWhooshVolume);
         TimeSinceCombat = 0f;
         WeaponIdleSeconds = 0f;
         return true;
@@ -1677,6 +1718,9 @@ public sealed partial class Player : ICombatTarget
     /// leads out of it over <paramref name="lead"/> seconds.</summary>
     void EndSwing(float lead = 0f)
     {
+        // A blow cut before its blade came through is not heard.
+        if (IsSwinging && !IsWorkStrike && SwingProgress < SwingContact.ContactOf(SwingSet, SwingBlow, CombatTuning.Current).From)
+            Belnozo.Audio.Sfx.Cancel(_whooshTicket);
         if (IsSwinging && !IsWorkStrike) (_last, _leadAge, _leadSeconds) = (new BlowEntry(EntryKind.Blow, SwingSet, SwingBlow, SwingProgress, SheathSlot.None), 0f, lead);
         IsSwinging = false;
         IsWorkStrike = false;
@@ -1724,6 +1768,7 @@ public sealed partial class Player : ICombatTarget
     // ended and its lead-out, the chain's length and the eased air.
     BlowEntry _entry, _last;
     float _entryWeight, _leadAge, _leadSeconds, _air;
+    int _whooshTicket;
     int _chainLength;
 
     // A guard that cut a blow is up at once; one raised from rest or in a lead-out eases up.

@@ -249,7 +249,8 @@ public sealed partial class Portal : IDisposable
     public void Open(ItemDefinition? item, ItemCategory? kind = null)
     {
         IsOpen = true;
-        _current = item;
+        // A roll of a library piece opens on the piece as it was made, never on the roll.
+        _current = item is not null && _database.Find(item.Id) is { } made && item.IsCopyOf(made) ? made : item;
         _kind = kind;
         _renaming = false;
         _scroll = 0;

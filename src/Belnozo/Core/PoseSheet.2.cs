@@ -236,6 +236,12 @@ public static partial class PoseSheet
                     true, state == "draw" ? 1f - t : t))];
             case "aim":
                 if (!ranged && held != Archetype.Spear) throw new ArgumentException($"--state aim needs a bow, a gun or a spear, not a {held}");
+                // A spear at the aim is drawn fully aimed at the three pitches it is thrown at: below, level and above.
+                if (held == Archetype.Spear)
+                    return [new Row(name, 3, fixedOf(3), t => new Posed(baseState with
+                    {
+                        IsAiming = true, AimPitch = -0.6f + 1.2f * t, AimBlend = 1f,
+                    }, true))];
                 return [new Row(name, 2, fixedOf(2), t => new Posed(baseState with
                 {
                     IsAiming = true, AimPitch = o.Pitch, AimBlend = t, IsPistol = Guns.IsPistol(item),
@@ -346,13 +352,14 @@ public static partial class PoseSheet
             if (part?.Mesh is { Any: true } mesh) parts.Add((mesh, matrix, at + lift, index));
         }
         Add(rigParts.Body, m.Body, m.Position, 0);
-        if (CharacterRig.ShowsHair(equipment)) Add(rigParts.Hair, m.Body, m.Position, 1);
-        Add(rigParts.LegLeft, m.LegLeft, m.Position, 2);
-        Add(rigParts.LegRight, m.LegRight, m.Position, 3);
-        Add(rigParts.ArmLeft, m.ArmLeft, m.Position, 4);
-        Add(rigParts.ArmRight, m.ArmRight, m.Position, 5);
+        // The hair rides the body's matrix and is counted as the body: a bald or cropped head has none.
+        if (CharacterRig.ShowsHair(equipment)) Add(rigParts.Hair, m.Body, m.Position, 0);
+        Add(rigParts.LegLeft, m.LegLeft, m.Position, 1);
+        Add(rigParts.LegRight, m.LegRight, m.Position, 2);
+        Add(rigParts.ArmLeft, m.ArmLeft, m.Position, 3);
+        Add(rigParts.ArmRight, m.ArmRight, m.Position, 4);
         Vector3 origin = weapon is null ? Vector3.Zero : (m.Weapon is null ? state.Position : m.WeaponOrigin);
-        if (weapon is { } w) Add(model, w, origin, 6);
+        if (weapon is { } w) Add(model, w, origin, 5);
         Matrix4x4? offWeapon = m.OffWeapon;
         Vector3 offOrigin = m.WeaponOrigin;
         if (offWeapon is null && offModel != null && state.Stowed)
@@ -361,7 +368,7 @@ public static partial class PoseSheet
                 state.Sheath, top, behind, turned);
             offOrigin = state.Position;
         }
-        if (offWeapon is { } ow) Add(offModel, ow, offOrigin, 6);
+        if (offWeapon is { } ow) Add(offModel, ow, offOrigin, 5);
 
         Vector3 Metres(Vector3 world) => (world - feet) / unit;
         Vector3 hand = Vector3.Transform(ModelLibrary.HandRight, m.ArmRight) + m.Position + lift;

@@ -13,7 +13,7 @@ namespace Belnozo.Core;
 public static partial class PoseSheet
 {
     /// <summary>The parts of the figure a sheet tells apart, in the order it counts them.</summary>
-    public static readonly string[] PartNames = ["body", "hair", "legLeft", "legRight", "armLeft", "armRight", "weapon"];
+    public static readonly string[] PartNames = ["body", "legLeft", "legRight", "armLeft", "armRight", "weapon"];
 
     /// <summary>One blow of a set's table, by the name the game gives it.</summary>
     public readonly record struct BlowRef(SwingSet Set, int Blow, string Name);

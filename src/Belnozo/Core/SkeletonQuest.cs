@@ -101,9 +101,9 @@ public static class SkeletonFight
     public static (float Health, float Damage, float Speed) Scales((float Health, float Damage, float Speed) ring) => (ring.Health * HealthScale, ring.Damage * DamageScale, ring.Speed);
 
     /// <summary>The stages in which the fight holds the player.</summary>
-    public static bool HoldsThePlayer(SkeletonStage stage) => stage is SkeletonStage.Faceoff or SkeletonStage.Fallen or SkeletonStage.Slam;
-    /// <summary>The stages in which the wreck is hidden.</summary>
-    public static bool HidesTheWreck(SkeletonStage stage) => stage is SkeletonStage.Rattled or SkeletonStage.Leaping;
+    public static bool HoldsThePlayer(SkeletonStage stage) => stage is SkeletonStage.Approach or SkeletonStage.Leap or SkeletonStage.Slam;
+    /// <summary>The stages in which the wreck is hidden: the dodge lesson and the slam it leads into.</summary>
+    public static bool HidesTheWreck(SkeletonStage stage) => stage is SkeletonStage.DodgeLesson or SkeletonStage.Slam;
 
     /// <summary>The take-off and slam moments of the leap in seconds, read from the clip rather than trusted - a missing or unordered moment is nothing happening.</summary>
     public static (float Takeoff, float Slam)? Moments(AnimationClip leap)

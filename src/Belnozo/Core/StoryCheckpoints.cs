@@ -217,9 +217,9 @@ public record struct StoryFacts
 
     // Away silences every scene except the World Boss, which is checked first.
     if (Away) return null;
-    // Payback only counts between Released and Camp inclusive, relying on the enum's declared
-    // order.
-    if (Payback is >= PaybackStage.Released and <= PaybackStage.Camp)
+    // Payback counts from the talk through the leaving of the camp inclusive, relying on the enum's
+    // declared order.
+    if (Payback is >= PaybackStage.Released and <= PaybackStage.Leaving)
       return "payback";
     if (RaidHolds) return "raid";
     // The Incident stretched out over bodies -> cover -> archers -> Sera -> inside -> help ->

@@ -278,13 +278,13 @@ public static class WolfPack
         // be zero or negative; any other case falls back to the fixed gather and air.
         if (leap?.Moment("takeoff") is not { } takeoff || leap.Moment("slam") is not { } land || land <= takeoff)
             return (null, DefaultGatherSeconds, DefaultAirSeconds);
-        // The copy keeps the leap's events up to takeoff but none of its movement, so the wolf's
-        // travel is driven here and not by the clip.
+        // The copy keeps the leap's telegraph and its snarl up to takeoff but none of its movement,
+        // so the wolf's travel is driven here and not by the clip.
         var clip = leap with
         {
             Id = leap.Id + ":pounce",
             Move = MoveKind.None,
-            Events = leap.Events.Where(e => e.Kind is EventKind.TelegraphOn or EventKind.TelegraphOff && e.T <= takeoff + 1e-4f).ToArray(),
+            Events = leap.Events.Where(e => e.Kind is EventKind.TelegraphOn or EventKind.TelegraphOff or EventKind.Sound && e.T <= takeoff + 1e-4f).ToArray(),
         };
         // Moments are fractions of the clip, so they are scaled by its duration. With takeoff 0.4,
         // slam 0.7 and a 1.5 second clip, the gather is 0.6 s and the air 0.45 s.
@@ -455,7 +455,8 @@ public static class WolfPack
 
     /// <summary>The stages in which the encounter holds the player.</summary>
     public static bool HoldsThePlayer(PackStage stage) =>
-        stage is PackStage.Approach or PackStage.Watched or PackStage.Coming or PackStage.Attack or PackStage.Score or PackStage.Taught;
+        stage is PackStage.Approach or PackStage.Watched or PackStage.Coming or PackStage.Attack or PackStage.Score or PackStage.Taught
+            or PackStage.Parted;
 
     /// <summary>The stages during which the wreck is kept out of view.</summary>
     public static bool HidesTheWreck(PackStage stage) =>

@@ -64,13 +64,13 @@ public static partial class WorldBossSelfTest
 		// The arena is built once, from a default card's size, with the island's surface at 400
 		// and the island point a block over it. The checks after this line share that arena.
 		var arena = WorldBossArena.For(new WorldBossCard().SizeMetres, island, surfaceY: 400);
+		fight.arena = patch.arena = attempt.arena = arena;
 		wbFailures += Check("the arena island's deck is flat grass out to near its rim, a fat lens of stone under it, its pillars on its flanks - never between the island's camera and the boss", fight.Arena);
 
 		// Both lookups assume the library seeds these ids. If one is missing the null surfaces
 		// inside whichever check uses it.
 		var boss = mobs.Find("hollow_tempest")!;
 		var wing = mobs.Find("shardwing")!;
-		fight.arena = patch.arena = attempt.arena = arena;
 		fight.boss = patch.boss = attempt.boss = boss;
 		fight.wing = patch.wing = wing;
 

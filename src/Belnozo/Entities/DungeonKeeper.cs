@@ -2185,7 +2185,8 @@ public sealed class DungeonKeeper(VoxelWorld world, EntityManager entities, Item
     {
         if (body.Player is Player player)
         {
-            player.ApplyDamage(damage, Vector3.Zero, null, false, true);
+            // No guard turns a trap, and its throw is the blow's push.
+            player.ApplyDamage(damage, throwing ?? Vector3.Zero, null, true, true);
             // Unmovable players take the damage but are not thrown.
             if (throwing is { } throws && !player.Unmovable) player.Hurl(throws);
             return;

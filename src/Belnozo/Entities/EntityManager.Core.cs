@@ -192,7 +192,7 @@ public sealed partial class EntityManager
             if (mob.Body is not null) ShoveFromBody(mob, prey);
             if (_dancing && mob.StunnedFor > 0f) DanceOver(mob);
 
-            inCombat |= mob.IsAlive && !mob.Ally && !mob.Defends
+            inCombat |= mob.IsAlive && !mob.Ally && !mob.Defends && !mob.Settles
                 && (mob.Hunting is null || ReferenceEquals(mob.Hunting, player))
                 && Vector3.Distance(mob.Position, player.Position) < hearing
                 && mob.State is MobState.Chase or MobState.Windup or MobState.Recover;

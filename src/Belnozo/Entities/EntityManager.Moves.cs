@@ -151,6 +151,12 @@ public sealed partial class EntityManager
         Mob? target = aim is { } metres ? NearestMobInFront(player, metres, true) : null;
         // A chain that catches nothing is no cast at all.
         if (clip.Move == MoveKind.Chains && target is null) return false;
+        // Nor is a burrow with no quarry to come up behind: it is refused, and said so.
+        if (clip.Move == MoveKind.Burrow && target is null)
+        {
+            Say(player, player.Position + new Vector3(0f, Player.Height, 0f), "NO TARGET", new Vector4(0.9f, 0.6f, 0.3f, 1f));
+            return false;
+        }
         // A re-leap is let past the cooldown, not past the bill: every cast pays its stamina.
         if (move && !player.TrySpendSpecialMoveStamina()) return false;
         // A move is done with the hands, so it takes the weapon out; an emote leaves it away.

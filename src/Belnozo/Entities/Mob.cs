@@ -39,12 +39,13 @@ public sealed partial class Mob : ICombatTarget
     {
         Kind = kind;
         Tier = Math.Max(1, tier);
-        _random = random;
+        // The creature draws its own dice from the world's once, so its rolls leave the world's alone.
+        _random = new Random(random.Next());
         _ringScales = ringScales ?? (1f, 1f, 1f);
         _body = new VoxelBody(kind.Width, kind.Height, StepHeight) { Position = feet };
         _home = feet;
         VisualFeet = feet;
-        Facing = (float)(random.NextDouble() * MathF.Tau);
+        Facing = (float)(_random.NextDouble() * MathF.Tau);
         VisualFacing = Facing;
         var tuning = CombatTuning.Current;
         _baseMaxHealth = kind.BaseHealth * TierCurve(tuning.MobHealthTierCurve, Tier) * _ringScales.Health;
@@ -60,7 +61,7 @@ public sealed partial class Mob : ICombatTarget
         // A creature's breather grows with its bulk: the lightest rests shortest.
         float bulk = Math.Clamp((kind.HeightMetres * kind.WidthMetres - 0.5f) / 3f, 0f, 1f);
         BreatherSeconds = tuning.MobBreatherShortest + (tuning.MobBreatherLongest - tuning.MobBreatherShortest) * bulk;
-        AttackTimer = kind.AttackInterval * (float)random.NextDouble();
+        AttackTimer = kind.AttackInterval * (float)_random.NextDouble();
     }
 
     // ── What it is ──────────────────────────────────────────────────────
@@ -224,6 +225,8 @@ public sealed partial class Mob : ICombatTarget
     {
         if (!IsAlive || Spared || (Defends && source is Core.Player)) return;
         if (source is Core.Player striker) amount *= striker.QuestDamageScale;
+        // A tier's shackle leaves what it binds open to more of every blow while it holds.
+        amount *= 1f + Vulnerable;
         if (IsPuppet)
         {
             // The server owns a puppet's health. A stand-in for a member shows the member's blow at
@@ -265,15 +268,27 @@ public sealed partial class Mob : ICombatTarget
             HitReactTimer = 0.25f;
         }
 
-        // A blow caught mid-windup may break it: the creature flinches and must wind up again.
+        // A hit from someone may make the creature flinch, on its own dice, but never the hit
+        // straight after a flinch; a hit in a swing's telegraph always stops it, though no more
+        // often than the tuning allows. A boss never flinches, nor does anyone for a burn with
+        // nobody behind it; the killing blow has returned above.
         var tuning = CombatTuning.Current;
-        if (State == MobState.Windup && !IsBoss && !Scripted && amount > 0f
-            && _hitsSinceFlinch >= tuning.MobFlinchCooldownHits && _random.NextDouble() < tuning.MobFlinchChance)
+        if (!IsBoss && !Scripted && amount > 0f && source is not null)
         {
-            _hitsSinceFlinch = 0;
-            Flinch(tuning.MobFlinchSeconds);
+            _swingStops.RemoveAll(at => _clock - at >= tuning.MobSwingInterruptWindowSeconds);
+            if (State == MobState.Windup && _swingStops.Count < tuning.MobSwingInterruptsMax)
+            {
+                _swingStops.Add(_clock);
+                _hitsSinceFlinch = 0;
+                Flinch(tuning.MobFlinchSeconds);
+            }
+            else if (_hitsSinceFlinch >= tuning.MobFlinchCooldownHits && _random.NextDouble() < tuning.MobFlinchChance)
+            {
+                _hitsSinceFlinch = 0;
+                Flinch(tuning.MobFlinchSeconds);
+            }
+            else _hitsSinceFlinch++;
         }
-        else _hitsSinceFlinch++;
 
         if (Scripted || amount <= 0f) return;
         Alerted = true;
@@ -366,6 +381,9 @@ public sealed partial class Mob : ICombatTarget
     private float _stunReadyAt;
     private int _hitsSinceFlinch = int.MaxValue / 2;
 
+    /// <summary>When a hit last stopped a swing in its telegraph, on the creature's clock.</summary>
+    private readonly List<float> _swingStops = new();
+
     /// <summary>Burns and poisons bite for their magnitude each second, the rest only wear off.</summary>
     private void TickStatuses(float dt)
     {
@@ -419,6 +437,7 @@ public sealed partial class Mob : ICombatTarget
     public float FlinchFor { get; private set; }
     public float StunnedFor { get; private set; }
     public float RootedFor { get; private set; }
+    /// <summary>The share more every blow takes while a tier's shackle binds it; the binds set and clear it.</summary>
     public float Vulnerable { get; set; }
     public float BreatherFor { get; private set; }
 
@@ -528,6 +547,10 @@ public sealed partial class Mob : ICombatTarget
         TickClocks(dt);
         // A blow's lead-out runs on while nothing is swung.
         if (!IsBlowing && BlowCue.LeadSeconds > 0f) BlowCue = BlowCue with { LeadAge = BlowCue.LeadAge + dt };
+        // The body's air as a blow reads it, as the player's: eased over swingAirSeconds, not the bool.
+        float airOver = CombatTuning.Current.SwingAirSeconds;
+        _air = airOver > 0f ? Math.Clamp(_air + (OnGround ? -dt : dt) / airOver, 0f, 1f) : OnGround ? 0f : 1f;
+        BlowCue = BlowCue with { Air = _air, Aloft = !OnGround };
         if (!IsAlive)
         {
             State = MobState.Dead;
@@ -618,6 +641,8 @@ public sealed partial class Mob : ICombatTarget
                     {
                         State = MobState.Windup;
                         WindupProgress = 0f;
+                        // Blows come an attack interval apart, counted from the windup's start.
+                        AttackTimer = Kind.AttackInterval;
                         if (IsBlowing) CutBlow();
                         BeginBlow();
                         // A serpent hisses as it commits to its bite.
@@ -815,7 +840,6 @@ public sealed partial class Mob : ICombatTarget
         RootedFor = MathF.Max(0f, RootedFor - dt);
         HitReactTimer = MathF.Max(0f, HitReactTimer - dt);
         BreatherFor = MathF.Max(0f, BreatherFor - dt);
-        Vulnerable = MathF.Max(0f, Vulnerable - dt);
         AttackTimer = MathF.Max(0f, AttackTimer - dt);
         DelayFor = MathF.Max(0f, DelayFor - dt);
         FallWait = MathF.Max(0f, FallWait - dt);
@@ -852,14 +876,27 @@ public sealed partial class Mob : ICombatTarget
 
     private int _blows;
     private int _blowsSinceBreath;
+    private float _air;
 
     /// <summary>How many blows a creature strings together before a breather, for a set.</summary>
     public static int RunLength(SwingSet set, CombatConfig tuning)
-        => Math.Max(1, Math.Min(SwingSets.ChainLength(set, tuning), Math.Max(1, tuning.MobBlowsBeforeBreather)));
+        => Math.Max(1, tuning.MobBlowsBeforeBreather);
 
     /// <summary>Where the <paramref name="blows"/>-th blow falls in a run of <paramref name="run"/> that rests every <paramref name="dial"/>.</summary>
     public static int RunPosition(int blows, int run, int dial)
         => Math.Max(0, blows) % Math.Max(1, Math.Min(run, Math.Max(1, dial)));
+
+    /// <summary>
+    /// The blow at <paramref name="position"/> of a walk of <paramref name="run"/> through the chain the
+    /// weapon swings in the player's hand: the finisher last, the chain's other blows in turn before it
+    /// (a run shorter than the chain drops them from the middle, a longer one repeats them).
+    /// </summary>
+    public static int RunBlow(SwingSet set, int position, int run, CombatConfig tuning)
+    {
+        int chain = SwingSets.ChainLength(set, tuning);
+        if (position == run - 1 && run > 1) return SwingSets.BlowAt(set, chain - 1, chain);
+        return SwingSets.BlowAt(set, position % Math.Max(1, chain - 1), chain);
+    }
 
     /// <summary>
     /// Where the blade is over a windup: at the wind apex at the commit (0.6), at the impact as the
@@ -888,7 +925,9 @@ public sealed partial class Mob : ICombatTarget
         var tuning = CombatTuning.Current;
         var set = SwingSets.Of(Outfit?.MainHand, OffHand);
         int run = RunLength(set, tuning);
-        int blow = SwingSets.BlowAt(set, RunPosition(_blows, run, Math.Max(1, tuning.MobBlowsBeforeBreather)), run);
+        // A run of one walks the opener and the finisher by turns: its count runs on past the breather.
+        int walk = Math.Max(Math.Min(2, SwingSets.ChainLength(set, tuning)), run);
+        int blow = RunBlow(set, RunPosition(_blows, walk, walk), walk, tuning);
         SwingSet = set;
         SwingBlow = blow;
         SwingStyle = SwingSets.ContactClass(set, blow);
@@ -899,7 +938,7 @@ public sealed partial class Mob : ICombatTarget
         var led = BlowCue;
         var (entry, weight) = led.Last.Kind == EntryKind.Blow && led.LeadAge < led.LeadSeconds
             ? (led.Last, 1f - SwingContact.Ease(led.LeadAge / led.LeadSeconds)) : (default(BlowEntry), 0f);
-        BlowCue = new SwingCue(true, set, blow, entry, weight, default, 0f, 0f, default, 0f, 0f, !OnGround, ChainLength: run);
+        BlowCue = new SwingCue(true, set, blow, entry, weight, default, 0f, 0f, default, 0f, 0f, !OnGround, ChainLength: run, Air: _air);
     }
 
     /// <summary>For <see cref="ForceState"/>: a windup wants a blow on.</summary>
@@ -923,7 +962,6 @@ public sealed partial class Mob : ICombatTarget
         State = MobState.Recover;
         RecoverFraction = 0f;
         BlowProgress = RecoverClock(SwingSet, SwingBlow, 0f);
-        AttackTimer = Kind.AttackInterval;
         _blows++;
         _blowsSinceBreath++;
         if (_blowsSinceBreath >= Math.Max(1, tuning.MobBlowsBeforeBreather))
@@ -941,7 +979,7 @@ public sealed partial class Mob : ICombatTarget
         if (IsBlowing)
             BlowCue = lead > 0f
                 ? BlowCue with { Active = false, Last = new BlowEntry(EntryKind.Blow, SwingSet, SwingBlow, BlowProgress, SheathSlot.None), LeadAge = 0f, LeadSeconds = lead }
-                : default;
+                : default(SwingCue) with { Air = _air, Aloft = !OnGround };
         IsBlowing = false;
         SwingingScripted = false;
         BlowProgress = 0f;
@@ -951,10 +989,11 @@ public sealed partial class Mob : ICombatTarget
     /// <summary>How long a blow that ran out leads back to the carry: the two-handed lead for a set struck with both hands.</summary>
     private float RanOutLead => SwingSets.BothHands(SwingSet) ? CombatTuning.Current.SwingLeadSecondsTwoHand : CombatTuning.Current.SwingLeadSecondsOneHand;
 
-    /// <summary>A story's blow: it winds up at once, whatever it was doing. Only a creature the story holds takes it.</summary>
+    /// <summary>A story's blow: it winds up at once, whatever it was doing. Only a creature the story holds, or one
+    /// that fights at the story's side, takes it.</summary>
     public void BeginScriptedSwing()
     {
-        if (!IsAlive) return;
+        if (!IsAlive || !Scripted && !Defends) return;
         if (IsBlowing) CutBlow();
         State = MobState.Windup;
         WindupProgress = 0f;

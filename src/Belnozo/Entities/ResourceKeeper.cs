@@ -199,7 +199,7 @@ public sealed class ResourceKeeper
     /// of 1, e.g. 7 blocks give 3 and 1 block gives 1.
     /// </summary>
     private static int YieldOf(ForgeMaterial material, int blocks) =>
-        material == ForgeMaterial.Stone
+        material is ForgeMaterial.Stone or ForgeMaterial.Wood
             ? 1
             : Math.Max(1, blocks / 2);
 

@@ -285,4 +285,27 @@ public static partial class SwingContact
         if (IsChargeBlow(blow)) return Charges[blow - ChargeBase];
         return table[((blow % table.Length) + table.Length) % table.Length];
     }
+
+    /// <summary>
+    /// Whether a body <paramref name="distance"/> off, at <paramref name="lateral"/> from the facing
+    /// and <paramref name="halfContactAngle"/> wide, is touched by a blade that turned from
+    /// <paramref name="yawFrom"/> to <paramref name="yawTo"/>: inside the reach, past the contact's
+    /// depth gate, and inside the arc widened by the contact's half arc and the body's width.
+    /// </summary>
+    public static bool Touches(in BlowContact contact, float yawFrom, float yawTo, float depth, float distance,
+        float reach, float lateral, float halfContactAngle, CombatConfig tuning)
+    {
+        if (distance > reach) return false;
+        // The gate is the arm's angle: a thrust counts once driven out past it, a chop once come down under it.
+        if (contact.Gate is { } gate && (contact.Kind == ContactKind.Strike ? depth > gate : depth < gate)) return false;
+        // A yaw to the left is a lateral angle to the right's opposite: the blade's yaw is the lateral negated.
+        float target = -lateral;
+        float widen = MathF.Max(0f, contact.HalfArc) + MathF.Max(0f, halfContactAngle);
+        float low = MathF.Min(yawFrom, yawTo) - widen;
+        float span = MathF.Abs(yawTo - yawFrom) + 2f * widen;
+        if (span >= MathF.Tau) return true;
+        float past = (target - low) % MathF.Tau;
+        if (past < 0f) past += MathF.Tau;
+        return past <= span;
+    }
 }

@@ -159,6 +159,9 @@ public sealed class VillagerSpawner
     {
         var people = new List<Villager>();
         var stallsTaken = new HashSet<string>(StringComparer.Ordinal);
+        // One person of a trade a village: his name is drawn from the village and the trade, so a
+        // second building of the same kind (the nearest the well stands first) would stand his twin.
+        var typesStood = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var stallKeepers = _types.All.Where(t => t.Building.Trim().Length == 0 && t.Merchant.Trades).ToList();
         var generator = _generator;
         foreach (StructureFeature building in BuildingsIn(generator, site, false))
@@ -170,6 +173,7 @@ public sealed class VillagerSpawner
                 if (!string.Equals(type.Building.Trim(), building.Name, StringComparison.OrdinalIgnoreCase)) continue;
                 if (PoiKeeper.KeepsAPlace(type.Id)) continue;
                 if (!Appears(type, tier)) continue;
+                if (!typesStood.Add(type.Id)) continue;
                 if (StandsDown(type.Id, assistant))
                 {
                     // The assistant stands in the mayor's place, under the mayor's name.

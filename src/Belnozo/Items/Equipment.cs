@@ -62,16 +62,20 @@ public sealed class Equipment
 
     /// <summary>
     /// The stats a blow struck with <paramref name="weapon"/> carries: everything worn, with the
-    /// weapon in place of whatever the main hand holds. A null weapon is an empty hand.
+    /// weapon in place of whatever the main hand holds. A null weapon is an empty hand, which
+    /// strikes with the bare fist's own numbers.
     /// </summary>
     public StatBlock StatsFor(ItemDefinition? weapon)
     {
         var stats = new StatBlock();
         foreach (var (slot, item) in _worn)
             if (slot != EquipSlot.MainHand) stats.Add(item.Resolved);
-        if (weapon != null) stats.Add(weapon.Resolved);
+        stats.Add(weapon?.Resolved ?? Fist);
         return stats;
     }
+
+    /// <summary>The bare fist: a light blow at a quick pace, and no reach beyond the arm's own.</summary>
+    private static readonly StatBlock Fist = new() { [StatKind.Damage] = 4f, [StatKind.AttackSpeed] = 1.4f };
 
     private void Recount()
     {

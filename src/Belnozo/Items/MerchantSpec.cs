@@ -24,9 +24,9 @@ public sealed class MerchantSpec
     /// <summary>Item ids he never sells, whatever his kind.</summary>
     public List<string> Blacklist { get; set; } = new();
 
-    /// <summary>He keeps a counter at all.</summary>
+    /// <summary>He keeps a counter at all: a supplier (the drafter) works from his table, not a counter.</summary>
     [JsonIgnore]
-    public bool Trades => Kind != MerchantKind.None;
+    public bool Trades => Kind is not (MerchantKind.None or MerchantKind.Supplier);
 
     /// <summary>His counter is a stall that sells: the same as keeping one.</summary>
     [JsonIgnore]

@@ -45,9 +45,12 @@ public sealed class MobDatabase
         MobBlueprint? shipped = null;
         foreach (var print in All)
         {
-            if (!print.IsNpc || !string.Equals(TradeOfSource(print), trade, StringComparison.OrdinalIgnoreCase)) continue;
-            if (!string.Equals(print.Id, trade, StringComparison.OrdinalIgnoreCase)) return print;
-            shipped ??= print;
+            if (!print.IsNpc) continue;
+            // A trade's own design serves that trade alone, whatever type it was given since.
+            if (string.Equals(print.Id, trade, StringComparison.OrdinalIgnoreCase)) { shipped ??= print; continue; }
+            if (ShippedTrades.Contains(print.Id, StringComparer.OrdinalIgnoreCase)
+                || !string.Equals(TradeOfSource(print), trade, StringComparison.OrdinalIgnoreCase)) continue;
+            return print;
         }
         return shipped;
     }

@@ -307,7 +307,8 @@ public sealed class MobDesign
 
     /// <summary>
     /// A joint from (x, y) to (toX, toY) on a slice, four of each kind at most. It must part off a limb
-    /// beyond it, and a joint dragged across more than one cell must start and end on solid blocks.
+    /// beyond it, and a joint dragged across more than one cell must cross a solid block: a drag over
+    /// empty canvas is refused.
     /// </summary>
     public bool MarkJoint(MobJointKind kind, int x, int y, int s, int? toX = null, int? toY = null)
     {
@@ -315,7 +316,7 @@ public sealed class MobDesign
         if (!Fits(joint.MinX, joint.MinY, s) || !Fits(joint.MaxX, joint.MaxY, s)) return false;
         if (_joints.Count(j => j.Kind == kind) >= MostMarks || _joints.Contains(joint)) return false;
         bool dragged = joint.MinX != joint.MaxX || joint.MinY != joint.MaxY;
-        if (dragged && (!Filled(joint.X, joint.Y, s) || !Filled(joint.X2, joint.Y2, s))) return false;
+        if (dragged && !joint.Cells().Any(c => Filled(c.X, c.Y, s))) return false;
         if (!LimbBeyond(kind, x, y, s, toX, toY)) return false;
         _joints.Add(joint);
         Revision++;
@@ -362,11 +363,10 @@ public sealed class MobDesign
         _weakPoints.Remove(cell);
     }
 
-    /// <summary>Whether it can be saved: a block, and feet to stand on - a flier a weak point instead.</summary>
+    /// <summary>Whether it can be saved: a block, and feet to stand on - a flier needs none.</summary>
     public bool Valid(out string reason)
     {
         if (_cells.Count == 0) reason = "PLACE AT LEAST ONE BLOCK";
-        else if (Flies && _weakPoints.Count == 0) reason = "MARK A WEAK POINT";
         else if (!Flies && _feet.Count == 0) reason = "MARK AT LEAST ONE FOOT";
         else reason = "";
         return reason.Length == 0;

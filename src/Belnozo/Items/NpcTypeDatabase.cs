@@ -173,7 +173,13 @@ public sealed class NpcTypeDatabase(string directory)
         new()
         {
             Id = "drafter", Name = "Drafter", Building = Trainings.DraftersOffice,
-            Dialogue = ["A HOUSE STANDS ON PAPER BEFORE IT STANDS ON THE GROUND."],
+            Merchant = new MerchantSpec { Kind = MerchantKind.Supplier },
+            Dialogue =
+            [
+                "A HOUSE STANDS ON PAPER BEFORE IT STANDS ON THE GROUND.",
+                "MEASURE TWICE, DRAW ONCE, BUILD FOREVER.",
+                "LEARN THE TABLE AND EVERY HOME YOU RAISE WILL BE YOUR OWN DESIGN.",
+            ],
         },
         new()
         {

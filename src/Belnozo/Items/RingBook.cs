@@ -41,7 +41,7 @@ public sealed class RingBook
         ring.Ores.AddRange(i switch
         {
             0 => [ResourceKind.Stone],
-            1 => [ResourceKind.Stone, ResourceKind.Copper],
+            1 => [ResourceKind.Stone, ResourceKind.Copper, ResourceKind.Aluminum],
             2 => [ResourceKind.Copper, ResourceKind.Iron],
             3 => [ResourceKind.Copper, ResourceKind.Iron],
             _ => [ResourceKind.Iron, ResourceKind.Aluminum],

@@ -90,7 +90,8 @@ public static partial class WorldBossSculpt
 
         /// <summary>
         /// The moon on it: the first cell the sky meets in every column is moonlit, unless it is
-        /// lit already; a cell under a tentacle is in its shadow and stays dark.
+        /// lit already; a cell under a tentacle is in its shadow and stays dark. Moonlight glows,
+        /// so it falls only within a face's lit reach - nothing lights far from a mouth.
         /// </summary>
         private void Moonlight()
         {
@@ -100,7 +101,7 @@ public static partial class WorldBossSculpt
                     for (int y = 127; y >= 0; y--)
                     {
                         if (!_g.Has(x, y, s)) continue;
-                        if (_g.At(x, y, s) == Base)
+                        if (_g.At(x, y, s) == Base && NearAFace(x, y, s))
                         {
                             _g.Paint(x, y, s, MobMaterial.Moon);
                             moonlit++;
@@ -108,6 +109,18 @@ public static partial class WorldBossSculpt
                         break;
                     }
             Log($"{moonlit} cells moonlit");
+        }
+
+        /// <summary>Whether a cell lies within <see cref="LitReach"/> of one of the three faces' weak points.</summary>
+        private bool NearAFace(int x, int y, int s)
+        {
+            for (int f = 0; f < 3; f++)
+            {
+                if (_weak[f] is not { } w) continue;
+                float dx = x - w.X, dy = y - w.Y, ds = s - w.S;
+                if (dx * dx + dy * dy + ds * ds <= LitReach * LitReach) return true;
+            }
+            return false;
         }
 
         /// <summary>

@@ -258,6 +258,6 @@ public sealed partial class CharacterRig
     private static bool SmashInTheAir(in CharacterState player) =>
         player.Cue.Smash != SmashPhase.None && player.Cue.Aloft;
 
-    /// <summary>How far a shield is raised: the guard while it is held, else the raise the cue carries.</summary>
-    internal static float GuardRaiseOf(in SwingCue cue) => cue.GuardHeld is null ? 0f : Math.Clamp(cue.GuardRaise, 0f, 1f);
+    /// <summary>How far a raised guard has come up: the raise the cue carries, whole when it carries none.</summary>
+    internal static float GuardRaiseOf(in SwingCue cue) => cue.GuardRaise > 0f ? Math.Clamp(cue.GuardRaise, 0f, 1f) : 1f;
 }

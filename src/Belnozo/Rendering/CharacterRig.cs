@@ -753,6 +753,12 @@ public sealed partial class CharacterRig : IDisposable
 			}
 		}
 
+		// A pair's left arm holds the second blade: its blow and its guard keep both arms over the overlay.
+		if ((blow is not null || player.BlockGuard > 0f) && !player.Anim.Replaces && PairState(player))
+		{
+			pose = pose with { ArmRight = motion.ArmRight, ArmYaw = motion.ArmYaw, ArmLeft = motion.ArmLeft, ArmYawLeft = motion.ArmYawLeft };
+		}
+
 		return pose;
 	}
 

@@ -157,18 +157,21 @@ public sealed partial class VoxelWorld : IVoxelEditor, IWeatherGround, IDisposab
 
     public void SetBlock(int wx, int wy, int wz, BlockType block)
     {
-        if (!Write(wx, wy, wz, block))
+        if ((uint)wy >= Height)
             return;
+        // Told before the write, so a listener that keeps what stood there (a scene's journal) reads it.
         OnBlockSet?.Invoke(wx, wy, wz, block);
+        Write(wx, wy, wz, block);
     }
 
     public void SetBlocks(IEnumerable<(int, int, int, BlockType)> blocks)
     {
         foreach (var (wx, wy, wz, block) in blocks)
         {
-            if (!Write(wx, wy, wz, block))
+            if ((uint)wy >= Height)
                 continue;
             OnBlockSet?.Invoke(wx, wy, wz, block);
+            Write(wx, wy, wz, block);
         }
     }
 

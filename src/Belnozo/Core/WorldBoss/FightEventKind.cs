@@ -14,7 +14,6 @@ public enum FightEventKind : byte
     Crack,
     Crash,
     Thud,
-    Splash,
     Shudder,
     Rise,
     Fell,
@@ -53,4 +52,7 @@ public enum FightEventKind : byte
     FlyerHit,
     FlyerDie,
     HoundLand,
+
+    /// <summary>The gunship gone under the water: its sinking, under the name the ditching raises.</summary>
+    Splash = PlaneSank,
 }

@@ -15,24 +15,30 @@ public enum FightStage : byte
     IsleLost,
     Victory,
     SkyLost,
-    Waking,
-    Swarm,
-    Releasing,
-    Falling,
-    Approach,
-    Gunship,
-    Boat,
-    Air,
-    Limits,
-    Opening,
-    Howl,
-    Toward,
-    Striking,
-    Groundwork,
-    Fight,
-    Peak,
+
+    // The sky under its other names: the gunship in the air, its guns on the faces.
+    Air = Sky,
+    Limits = Sky,
+    Boat = Sky,
+    Opening = Sky,
+    Approach = Sky,
+    Waking = Sky,
+    Groundwork = Sky,
+
+    // The grab under its other names.
+    Howl = Grab,
+    Swarm = Grab,
+    Fight = Grab,
+
+    // The gunship broken: the camera stays with the wreck.
+    Gunship = SkyLost,
 
     // The isle under its other names: the guns are manned until it.
     Floes = Isle,
+    Releasing = Isle,
+    Falling = Isle,
+    Toward = Isle,
+    Peak = Isle,
     Horizon = IsleLost,
+    Striking = Victory,
 }

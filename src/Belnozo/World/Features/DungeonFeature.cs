@@ -334,8 +334,10 @@ public sealed class DungeonFeature : WorldFeature
     public Vector3? ResourceWorld(DungeonResource spot)
     {
         if (spot.Room < 0 || spot.Room >= Layout.Rooms.Count) return null;
-        List<RoomMarker> markers = Layout.Rooms[spot.Room].Room.MarkersOf("resource").ToList();
-        if (spot.Marker < 0 || spot.Marker >= markers.Count) return null;
+        // A pit is keyed by its marker's index in the room's full list, as a chest is.
+        List<RoomMarker> markers = Layout.Rooms[spot.Room].Room.Markers;
+        if (spot.Marker < 0 || spot.Marker >= markers.Count
+            || !string.Equals(markers[spot.Marker].Kind, "resource", StringComparison.OrdinalIgnoreCase)) return null;
         Vector3Int cell = MarkerWorld(spot.Room, markers[spot.Marker]);
         return new Vector3(cell.X + 0.5f, cell.Y, cell.Z + 0.5f);
     }

@@ -52,6 +52,14 @@ public sealed partial class RoadSource : IFeatureSource
     /// </summary>
     internal static List<Vector2> ApproachPath(SettlementSite site, Vector2 centre, Vector2 direction)
     {
+        // A drawn street's open end facing this way (within sixty degrees) is where the road
+        // meets the village, rather than a point on its rim.
+        if (SettlementLayouts.LayoutOf(site)?.Exits()
+                .Select(e => new Vector2(e.X, e.Z))
+                .Where(e => e.LengthSquared() > 0f && Vector2.Dot(Vector2.Normalize(e), direction) >= 0.5f)
+                .OrderByDescending(e => Vector2.Dot(Vector2.Normalize(e), direction))
+                .Cast<Vector2?>().FirstOrDefault() is { } exit)
+            return [centre + exit];
         float rim = VillageGroundFeature.RimToward(in site, direction.X, direction.Y);
         float clearance = MathF.Max(rim, TrunkClearance(in site));
         var path = new List<Vector2>();
