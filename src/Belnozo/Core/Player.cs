@@ -274,6 +274,10 @@ public sealed partial class Player : ICombatTarget
         {
             velocity = RideVelocity(velocity, flat, PaceNow(false), jump, dt);
         }
+        else if (_smash is SmashPhase.Gather or SmashPhase.Dive && !OnGround)
+        {
+            // In the air the smash carries the sideways speed it kept; the keys stand aside.
+        }
         else if (_knockFor > 0f)
         {
             // A blow's shove runs its course before the legs take over again; a leap flies its
@@ -1972,12 +1976,14 @@ public sealed partial class Player : ICombatTarget
                 EndSwing();
                 _smash = SmashPhase.Gather;
                 _smashFor = 0f;
+                // The smash keeps the dial's share of the sideways speed it came in with.
+                _body.Velocity = _body.Velocity with { X = _body.Velocity.X * tuning.AirSmashAirKeep, Z = _body.Velocity.Z * tuning.AirSmashAirKeep };
                 break;
             case SmashPhase.Gather:
                 _smashFor += dt;
-                // The gather hangs the body in the air: held still where the tuning hangs it, else
-                // kept from falling faster than the air keep.
-                _body.Velocity = _body.Velocity with { Y = tuning.AirSmashGatherHangs ? 0f : MathF.Max(_body.Velocity.Y, -tuning.AirSmashAirKeep) };
+                // The gather hangs the body in the air where the tuning hangs it; else the jump's
+                // arc runs on under gravity.
+                if (tuning.AirSmashGatherHangs) _body.Velocity = _body.Velocity with { Y = 0f };
                 if (_smashFor >= tuning.AirSmashGatherSeconds)
                 {
                     _smash = SmashPhase.Dive;

@@ -192,7 +192,7 @@ public sealed partial class EntityManager
             if (mob.Body is not null) ShoveFromBody(mob, prey);
             if (_dancing && mob.StunnedFor > 0f) DanceOver(mob);
 
-            inCombat |= mob.IsAlive && !mob.Ally && !mob.Defends && !mob.Settles
+            inCombat |= mob.IsAlive && !mob.Ally && !mob.Defends
                 && (mob.Hunting is null || ReferenceEquals(mob.Hunting, player))
                 && Vector3.Distance(mob.Position, player.Position) < hearing
                 && mob.State is MobState.Chase or MobState.Windup or MobState.Recover;
@@ -204,7 +204,8 @@ public sealed partial class EntityManager
         {
             if (mob.IsAlive || mob.IsPuppet) continue;
             if (!mob.Reaped && KillerOf(mob, player) is { } killer) OnKilled(mob, killer);
-            if (mob.BurstsOnDeath) KinBurst(mob, player);
+            // A kin that only ran out of time bursts for nobody.
+            if (mob.BurstsOnDeath && !mob.Expired) KinBurst(mob, player);
             SpawnDeathBurst(mob);
             Dismiss(mob);
             // A kill that was paid was told when it was paid.

@@ -107,6 +107,9 @@ public sealed partial class Mob : ICombatTarget
     public bool BurstsOnDeath { get; set; }
     public bool Reaped { get; set; }
     public float LifeSeconds { get; set; } = float.PositiveInfinity;
+
+    /// <summary>A summoned creature whose time ran out, rather than one that fell.</summary>
+    public bool Expired { get; private set; }
     public string FolkLook { get; set; } = "";
 
     /// <summary>What the body wears and holds; a gun or bow put in its hand is what it shoots, a blade shoots nothing.</summary>
@@ -641,6 +644,7 @@ public sealed partial class Mob : ICombatTarget
                     {
                         State = MobState.Windup;
                         WindupProgress = 0f;
+                        _committed = null;
                         // Blows come an attack interval apart, counted from the windup's start.
                         AttackTimer = Kind.AttackInterval;
                         if (IsBlowing) CutBlow();
@@ -666,10 +670,15 @@ public sealed partial class Mob : ICombatTarget
                 if (Body is not null && WindupProgress < struckAt && WindupProgress + dt >= struckAt) Sound("snake_strike", 0.9f, 0.08f);
                 WindupProgress += dt;
                 BlowProgress = BlowClock(SwingSet, SwingBlow, WindupProgress / MathF.Max(0.01f, WindupDuration));
-                if (WindupProgress < WindupDuration) break;
-                // The blow lands on whoever is still in reach of it.
+                // The blow commits at 0.6 of the windup: whoever is in reach of it then is struck as it lands.
                 float slack = CombatTuning.Current.MobHitRangeSlack;
-                hit = targetAlive && ReachTo(target.Position) <= Kind.AttackRange * slack && DelayFor <= 0f;
+                float commitAt = WindupDuration * 0.6f;
+                if (WindupProgress - dt < commitAt && WindupProgress >= commitAt)
+                    _committed = targetAlive && ReachTo(target.Position) <= Kind.AttackRange * slack;
+                if (WindupProgress < WindupDuration) break;
+                // A windup that never passed its commit here is decided as it lands.
+                hit = (_committed ?? ReachTo(target.Position) <= Kind.AttackRange * slack) && targetAlive && DelayFor <= 0f;
+                _committed = null;
                 if (Body is not null) _biteCount++;
                 LandBlow();
                 break;
@@ -849,7 +858,11 @@ public sealed partial class Mob : ICombatTarget
         if (Summoned && !float.IsPositiveInfinity(LifeSeconds) && IsAlive)
         {
             LifeSeconds -= dt;
-            if (LifeSeconds <= 0f) Die();
+            if (LifeSeconds <= 0f)
+            {
+                Expired = true;
+                Die();
+            }
         }
         if (IsAlive) TickStatuses(dt);
     }
@@ -877,10 +890,12 @@ public sealed partial class Mob : ICombatTarget
     private int _blows;
     private int _blowsSinceBreath;
     private float _air;
+    private bool? _committed;
 
-    /// <summary>How many blows a creature strings together before a breather, for a set.</summary>
+    /// <summary>How many blows a creature's run walks before it starts over, for a set: the breather's
+    /// count, and at least the opener and the finisher.</summary>
     public static int RunLength(SwingSet set, CombatConfig tuning)
-        => Math.Max(1, tuning.MobBlowsBeforeBreather);
+        => Math.Max(Math.Min(2, SwingContact.BlowCount(set)), Math.Max(1, tuning.MobBlowsBeforeBreather));
 
     /// <summary>Where the <paramref name="blows"/>-th blow falls in a run of <paramref name="run"/> that rests every <paramref name="dial"/>.</summary>
     public static int RunPosition(int blows, int run, int dial)
@@ -924,10 +939,9 @@ public sealed partial class Mob : ICombatTarget
     {
         var tuning = CombatTuning.Current;
         var set = SwingSets.Of(Outfit?.MainHand, OffHand);
-        int run = RunLength(set, tuning);
         // A run of one walks the opener and the finisher by turns: its count runs on past the breather.
-        int walk = Math.Max(Math.Min(2, SwingSets.ChainLength(set, tuning)), run);
-        int blow = RunBlow(set, RunPosition(_blows, walk, walk), walk, tuning);
+        int run = RunLength(set, tuning);
+        int blow = RunBlow(set, RunPosition(_blows, run, run), run, tuning);
         SwingSet = set;
         SwingBlow = blow;
         SwingStyle = SwingSets.ContactClass(set, blow);
@@ -989,11 +1003,10 @@ public sealed partial class Mob : ICombatTarget
     /// <summary>How long a blow that ran out leads back to the carry: the two-handed lead for a set struck with both hands.</summary>
     private float RanOutLead => SwingSets.BothHands(SwingSet) ? CombatTuning.Current.SwingLeadSecondsTwoHand : CombatTuning.Current.SwingLeadSecondsOneHand;
 
-    /// <summary>A story's blow: it winds up at once, whatever it was doing. Only a creature the story holds, or one
-    /// that fights at the story's side, takes it.</summary>
+    /// <summary>A story's blow: it winds up at once, whatever it was doing.</summary>
     public void BeginScriptedSwing()
     {
-        if (!IsAlive || !Scripted && !Defends) return;
+        if (!IsAlive) return;
         if (IsBlowing) CutBlow();
         State = MobState.Windup;
         WindupProgress = 0f;

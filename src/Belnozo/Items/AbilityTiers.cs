@@ -90,13 +90,14 @@ public static class AbilityTiers
         new(18f, 1.25f, 1.25f, 1f, 4f),
     };
 
-    // The boulder: a small rock to a giant, two thrown from tier 4, and a stun at the top.
+    // The boulder: a small rock, the usual chunk three times over, then a giant; two thrown from
+    // tier 4, and a stun at the top.
     public static readonly IReadOnlyList<BoulderTier> Boulder = new BoulderTier[]
     {
-        new(12f, 0.8f, 1, 2f, 0f, 1.6f),
+        new(12f, 0.6f, 1, 2f, 0f, 1.6f),
         new(20f, 1f, 1, 2.5f, 0f, 1.8f),
-        new(22f, 1.3f, 1, 3.5f, 0f, 2f),
-        new(24f, 1.6f, 2, 4f, 0f, 2.2f),
+        new(22f, 1f, 1, 3.5f, 0f, 2f),
+        new(24f, 1f, 2, 4f, 0f, 2.2f),
         new(26f, 2f, 2, 4.5f, 1.5f, 2.5f),
     };
 
