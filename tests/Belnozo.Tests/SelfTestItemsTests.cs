@@ -17,4 +17,24 @@ public class SelfTestItemsTests
     [Fact]
     public void TheForgeKeepsItsShapesAndLootIsWhatTheGamemakerMade() =>
         Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunForgeChecks));
+
+    [Fact]
+    public void EachRingSellsDropsAndTeachesOnlyWhatItHasEarned() =>
+        Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunRingChecks));
+
+    [Fact]
+    public void ResourcesAreGatheredWhereTheirRingPutsThem() =>
+        Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunResourceChecks));
+
+    [Fact]
+    public void AFullSetOfGearIsMadeFromTheLinenAndFeltItComesTo() =>
+        Assert.Equal(0, SelfTestRun.Section(GearSelfTest.Run));
+
+    [Fact]
+    public void TheBagWindowShowsAndMovesEveryThing() =>
+        Assert.Equal(0, SelfTestRun.Section(InventoryWindowSelfTest.Run));
+
+    [Fact]
+    public void SmithingSkillRaisesTheSmeltAndTheDiscount() =>
+        Assert.Equal(0, SelfTestRun.Section(SmithingSkillSelfTest.Run));
 }

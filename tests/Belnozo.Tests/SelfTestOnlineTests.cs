@@ -58,4 +58,8 @@ public class SelfTestOnlineTests
     [Fact]
     public void TestBuildChannelNeedsAStampAndAnHttpsManifest() =>
         Assert.Equal(0, SelfTestRun.Section(GameUpdateSelfTest.RunTestBuilds));
+
+    [Fact]
+    public void MusicAndTheSoundBankPlayWhatTheGameAsksFor() =>
+        Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunMusicChecks));
 }

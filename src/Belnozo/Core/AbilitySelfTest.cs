@@ -581,9 +581,5 @@ public static partial class AbilitySelfTest
 		new(MobKind.Brute, FlinchFeet(9000 + i), 1, shared, null);
 
 	/// <summary>One tick of a chase at 60 a second: the runner comes on at the quarry, which stands still.</summary>
-	private static void ChaseOneTick(FlinchFloor floor, Mob runner, Player quarry)
-	{
-		quarry.Position = runner.Feet + new Vector3(WorldScale.ToVoxels(20f), 0f, 0f);
-		runner.Update(floor, 1f / 60f, quarry, false);
-	}
+	private static void ChaseOneTick(FlinchFloor floor, Mob runner, Player quarry) => StepQuarryAway(runner, quarry, floor);
 }

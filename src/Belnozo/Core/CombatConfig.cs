@@ -16,7 +16,7 @@ public sealed class CombatConfig
     // Mob strength by ring tier, entry 0 for tier 1. Past the table the curve carries on climbing.
     public float[] MobHealthTierCurve { get; set; } = [1f, 1.6f, 2.5f, 3.8f, 5.5f];
     public float[] MobDamageTierCurve { get; set; } = [1f, 1.8f, 3f, 4.8f, 7.2f];
-    public float[] MobXpTierCurve { get; set; } = [1f, 1.5f, 2.2f, 3.1f, 4.3f];
+    public float[] MobXpTierCurve { get; set; } = [1f, 1.5f, 2.3f, 3.2f, 4.3f];
     public float OutOfTierXpFloor { get; set; } = 0.1f;
     public float OutOfTierDurabilityPerTier { get; set; } = 1f;
     public float SingleKillXpFraction { get; set; } = 0.25f;
@@ -209,7 +209,7 @@ public sealed class CombatConfig
     public float ShriekLevel2KnockMetresPerSecond { get; set; } = 8f;
     public float ShriekLevel2LiftMetresPerSecond { get; set; } = 4f;
     public float KinSeconds { get; set; } = 30f;
-    public float KinSizeScale { get; set; } = 0.6f;
+    public float KinSizeScale { get; set; } = 0.5f;
     public float KinDamageScale { get; set; } = 0.5f;
     public float KinHealthScale { get; set; } = 0.25f;
     public float RegeneratePerSecond { get; set; } = 0.05f;

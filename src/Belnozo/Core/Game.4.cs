@@ -130,9 +130,6 @@ public sealed partial class Game : IDisposable
         }
     }
 
-    // One swing.
-    private void TryAttack() => PlayerCombat.Attack(_player, CombatAimNow(default), PoleInHand || DeedInHand);
-
     /// <summary>Takes a bite off the stack and says what came of it; the
     /// stack only shrinks when the bite was really eaten.</summary>
     private void EatFrom(ItemDefinition stack)

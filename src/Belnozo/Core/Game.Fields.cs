@@ -301,7 +301,6 @@ public sealed partial class Game
     private string? _mayorDeskWords;
     private string? _mayorEmptyLine;
     private SettlementForgeScreen _mayorForge = null!;
-    private MayorHostSp? _mayorHost;
     private BotKeyboard? _mayorKeys;
     private float _mayorLogIn;
     private BotMouse? _mayorMouse;

@@ -173,69 +173,6 @@ public sealed partial class Game
         Console.WriteLine($"Teleported to {found.Name} at ({found.X}, {found.Z}).");
     }
 
-    // The stuck lever on the pause screen. Lifts the player to a free spot above whatever they're standing in (or on
-    // top of), so someone clipped into their door, into a tree, or under the town can get back to open ground in
-    // one click.
-    private void Unstick()
-    {
-        if (Online) { OnlineUnstick(); return; }
-        // The cooldown, the story lock and an unstarted world each swallow the click silently.
-        // Only a failed search for a spot is reported.
-        if (!_worldStarted || _elapsed < _unstuckReadyAt || StoryHoldsControls) return;
-        _vehicles.Eject(_player);                     // never strand a machine where the player is about to stand
-        // The player is ejected before the search, so the spot is found for the player's own body
-        // and not for the machine.
-        if (Unstuck.SpotFor(_world, _player.Position, Player.Width, Player.Height) is not { } spot) { _pause.NoteUnstuckFailed(); return; }
-
-        _player.TeleportTo(spot);
-        _dungeons.SettleIfLeft(_player);                     // leaving a dungeon this way ends that visit
-        // The lift can't be used again for ten seconds of game time.
-        _unstuckReadyAt = _elapsed + 10f;                    // no second lift for the same click
-        CloseScreen();
-        Told("UNSTUCK");
-    }
-
-    private SaveData CaptureCurrentGame(string name)
-    {
-        long? fight = FightMarkForSave();
-        SaveData data = SaveSystem.Capture(_player, _camera.Yaw, _camera.Pitch, _seed, UiScaleFor(_window.FramebufferSize), name,
-            _entities.DropsToSave(_player, fight).Select(d => (d.Item, d.Position)), _entities.SpearsToSave(_player, fight), _viewChunks);
-        // The changed blocks, cleaned of what the dungeons, the weather and the villagers' doors put there for now.
-        foreach (var ((x, y, z), block) in _dungeons.CleanForSave(_weather.CleanForSave(NpcDoorsClean(OnlineEdits.Saved(Online, _world.Overrides.All)))))
-        {
-            data.Blocks.Add(new SavedBlock { X = x, Y = y, Z = z, Block = block });
-        }
-        _dungeons.CaptureTo(data.Dungeons);
-        _pois.CaptureTo(data.Pois);
-        _homes.CaptureTo(data.Homes, data.HomesBought);
-        data.Vault = _vault.Capture();
-        data.Chests = _chests.Capture();
-        CaptureDeath(data);
-        CaptureMillBeat(data);
-        CaptureMapMarker(data);
-        _travel.CaptureTo(data.Travel);
-        _explored.CaptureTo(data.Explored);
-        _posts.CaptureTo(data.Posts);
-        _relics.CaptureTo(data.Relics);
-        data.Learned = _tutorials.Save();                       // what's been learned, so the tips have a memory
-        _resources.CaptureTo(data.Resources);
-        _farm.CaptureTo(data.Crops);                            // what's growing in the yard
-        _vehicles.CaptureTo(data.Vehicles);                // so a machine stays where it was left
-        // Played time comes back through the town boards' capture, so it has to be copied out
-        // straight after.
-        _boards.CaptureTo(data.TownBoards, data.TownJobs, out double played);  // what's waiting in each town, and how long this character has played
-        data.PlayedSeconds = played;
-        CaptureHomesteads(data);
-        _mayors.CaptureTo(data.VillageTowns, data.MayorHoldings);             // every town's mayor, and the land held of them
-        // The merchant clock comes back the same way, as an out value.
-        _trade.Counters.CaptureTo(data.Merchants, out float clock);
-        data.MerchantClock = clock;
-        _achievements.CaptureTo(data.Achievements, data.AchievementCounts, data.BossesFelled);  // every badge kept, and the climb behind the next one
-        CaptureQuests(data);                                                  // the work taken on, and where the milestones had got to
-        CaptureUpdateNotes(data);                                             // what the update-notes screen has said, never twice
-        return data;
-    }
-
     // The screens that sit under the player's tab bar.
     private static bool IsPlayerTab(Screen screen) => screen is Screen.Inventory or Screen.Map or Screen.Levels or Screen.Jobs or Screen.Skills or Screen.Journal or Screen.Social;
 

@@ -313,6 +313,9 @@ public sealed partial class Game : IDisposable
         _world.RenderRadius = geometry;
     }
 
+    // One swing.
+    private void TryAttack() => PlayerCombat.Attack(_player, CombatAimNow(default), PoleInHand || DeedInHand);
+
     private bool CameraLooksUnderground()
     {
         if (!_worldStarted) return false;
@@ -399,6 +402,8 @@ public sealed partial class Game : IDisposable
         ItemIcon.Pieces = _assetDatabase;
         _playerAssets = new AssetDatabase(Paths.PlayerAssets);
         _playerAssets.Load();
+        // A piece resolves from the game's library first, then from the player's own drawings.
+        BuildingDesign.ResolveAsset = id => _assetDatabase.Find(id) ?? _playerAssets.Find(id);
         _items = new ItemDatabase(Paths.Items, true);
         _items.Load();
         _items.EnsureVehicles();
@@ -506,6 +511,8 @@ public sealed partial class Game : IDisposable
         bool handsOff = reporting || screenUp || _player.StunnedFor > 0f || StoryScenePlaying || StoryHoldsThePlayer;
         // A line in the water, or a catch coming in, holds the angler where she stands.
         if (FishingHoldsTheAngler) handsOff = true;
+        // A nap holds the captain in the bed: no steps, no swings.
+        if (Napping) handsOff = true;
 
         // The wish to move lies along the camera's flat ground.
         Vector3 wish = Vector3.Zero;
@@ -586,8 +593,27 @@ public sealed partial class Game : IDisposable
         OfferUpdateNotes(dt);
         TickAutosave(dt);
 
-        // A death is buried where it fell.
-        BuryTheDeath();
+        // A death: noted as the captain falls, and stood up again once they have lain three seconds -
+        // unless a fight that takes its own deaths (the road's ambush, the raid) stands them up itself.
+        if (!_player.IsAlive)
+        {
+            NoteTheDeath();
+            _respawnTimer += dt;
+            if (WorldBossTakesTheDeath) _respawnTimer = MathF.Min(_respawnTimer, 3f);
+
+            // ONLINE, A DEATH THE SERVER HAS TOO is stood up by the server (its Teleported), not at a bed of this machine's: the respawn waits (GameOnlineSession).
+            HoldRespawnForTheServer(dt);
+            if (_respawnTimer > 3f && !AmbushTakesTheDeath && !RaidTakesTheDeath)
+            {
+                _player.Respawn(AmbushRespawnAnchor() ?? OnTheSpotAnchor() ?? _dungeons.RespawnAnchor() ?? _homes.RespawnAnchor() ?? SpawnAnchor()
+                    ?? QuestRespawnAnchor() ?? WrensBedAnchor() ?? _world.FindSpawn());
+                _respawnTimer = 0f;
+            }
+        }
+        else _respawnTimer = 0f;
+
+        // A death is buried where it fell, on the first frame alive.
+        if (_player.IsAlive) BuryTheDeath();
 
         // The last land stood on, and the void's one rule (GameVoid)
         WatchTheVoid(dt);
@@ -689,17 +715,72 @@ public sealed partial class Game : IDisposable
         _assetForge.CloseRequested += LeaveForge;
         _assetForge.BackRequested += LeaveForge;
         _assetForge.Struck += OwnBenchStrike;
+        // The carpenter's CRAFT at a bench, and TAKE at the Gamemaker: the piece goes to the bag,
+        // paid for from the bench's ledger when there is one.
+        _assetForge.GiveRequested += print =>
+        {
+            ItemDefinition carried = _items.Find("asset_" + print.Id)?.Clone() ?? ItemDefinition.NewAsset(print.Id, print.Name);
+            bool brought = BenchSession.Ledger.Brought;
+            var spent = BenchSession.Active ? BenchSession.Ledger.Settle(_player) : null;
+            if (BenchSession.Active && spent is null)
+            {
+                Told("YOU ARE SHORT OF MATERIALS FOR THAT");
+                CloseScreen();
+                return;
+            }
+            // Online the host makes the piece; nothing is granted here.
+            if (Online && spent is not null)
+            {
+                OnlineBenchOrder(BenchRequests.AssetOrder(print));
+                CloseScreen();
+                return;
+            }
+            if (spent is not null) _achievements.OnCrafted(_player, carried, spent.Select(line => line.Material));
+            int xp = spent is null ? 0 : PlayXp.ForCraft(_playXp.Rules, carried, spent.Select(line => line.Material), brought, print.Cells.Count);
+            GrantPlayXp(xp);
+            _player.GainSkillXp(Attribute.Forging, LifeSkillXp.ForCraft(xp));
+            Told(BenchRequests.Stowed(carried.Name, GiveToPlayer(carried), xp));
+        };
         _buildingForge.CloseRequested += LeaveForge;
         _buildingForge.BackRequested += LeaveForge;
         _buildingForge.LeaveRequested += LeaveForge;
         _buildingForge.Struck += OwnBenchStrike;
         _mobForge.CloseRequested += LeaveForge;
         _mobForge.BackRequested += LeaveForge;
+        _mobForge.FightRequested += print => BeginWorldBossFight(print);
         _poiForge.CloseRequested += LeaveForge;
         _poiForge.BackRequested += LeaveForge;
         _settlementForge.CloseRequested += LeaveForge;
         _vehicleForge.CloseRequested += LeaveForge;
         _vehicleForge.BackRequested += LeaveForge;
+        // The wright's CRAFT: the machine goes to the bag as the item that calls it, paid for from
+        // the bench's ledger.
+        _vehicleForge.CraftRequested += design =>
+        {
+            ItemDefinition made = ItemDefinition.NewVehicle(design);
+            var bill = BenchSession.Active ? BenchSession.Ledger.Settle(_player) : null;
+            if (BenchSession.Active && bill is null)
+            {
+                Told("YOU ARE SHORT OF MATERIALS FOR THAT");
+                CloseScreen();
+                return;
+            }
+            if (Online && bill is not null)
+            {
+                OnlineBenchOrder(BenchRequests.MachineOrder(design));
+                CloseScreen();
+                return;
+            }
+            if (bill is not null) _achievements.OnCrafted(_player, made, bill.Select(line => line.Material));
+            Told(BenchRequests.Stowed(made.Name, GiveToPlayer(made), 0));
+        };
+        // SPAWN at the Gamemaker: the saved machine stands a stride ahead, ready to be tried.
+        _vehicleForge.SpawnRequested += design =>
+        {
+            Vector3 ahead = _player.Position + _camera.FlatForward * WorldScale.ToVoxels(4);
+            _vehicles.Place(design, new Vector3(MathF.Floor(ahead.X) + 0.5f, _player.Position.Y, MathF.Floor(ahead.Z) + 0.5f), _camera.Yaw + MathF.PI, false);
+            LeaveForge();
+        };
         _biomeForge.CloseRequested += LeaveForge;
         _questForge = new QuestForgeScreen(_widgets, _townNeeds, _achievementBook, _questRewards, _items)
         {
@@ -1207,16 +1288,24 @@ public sealed partial class Game : IDisposable
     /// with the pole over water.</summary>
     private void Interact()
     {
-        if (_sightedVillager is { } talkTo)
+        // The story's own E comes before any other, as its prompt does.
+        if (StoryUse() is { } storyUse)
+        {
+            storyUse.Use();
+        }
+        else if (_sightedVillager is { } talkTo)
         {
             _dialogue.Open(talkTo, _player);
             OpenScreen(Screen.Dialogue);
         }
+        else if (OpenWreckChest()) { }
+        else if (LootGrave()) { }
         else if (_benches.Interact(_player)) { }
         else if (_vehicles.Riding is { Kind: Rendering.VehicleKind.Boat } && TryCast()) { }
         else if (Online ? OnlineVehicleInteract() : _vehicles.Interact(_player, aground: _player.OnGround, world: _world)) { }
         else if (Online ? OnlineGatherPress() : _resources.Gather(_player, DoorEye, _camera.Forward)) { }
         else if (Online ? OnlineFlaxPress() : _wildFlax.Interact(_player)) { }
+        else if (NapUse()) { }
         else if (!Online && _pois.Interact(_player)) { }
         else if (Online && OnlinePoiPress()) { }
         else if (Online ? OnlineDungeonPress() : _dungeons.Interact(_player)) { }
@@ -1301,5 +1390,68 @@ public sealed partial class Game : IDisposable
             case Screen.Map: _map.OnPointerUp(ui); break;
             case Screen.MainMenu when _mainMenu is not null: _mainMenu.OnlinePointerUp(); break;
         }
+    }
+
+    // The stuck lever on the pause screen. Lifts the player to a free spot above whatever they're standing in (or on
+    // top of), so someone clipped into their door, into a tree, or under the town can get back to open ground in
+    // one click.
+    private void Unstick()
+    {
+        if (Online) { OnlineUnstick(); return; }
+        // The cooldown, the story lock and an unstarted world each swallow the click silently.
+        // Only a failed search for a spot is reported.
+        if (!_worldStarted || _elapsed < _unstuckReadyAt || StoryHoldsControls) return;
+        _vehicles.Eject(_player);                     // never strand a machine where the player is about to stand
+        // The player is ejected before the search, so the spot is found for the player's own body
+        // and not for the machine.
+        if (Unstuck.SpotFor(_world, _player.Position, Player.Width, Player.Height) is not { } spot) { _pause.NoteUnstuckFailed(); return; }
+
+        _player.TeleportTo(spot);
+        _dungeons.SettleIfLeft(_player);                     // leaving a dungeon this way ends that visit
+        // The lift can't be used again for ten seconds of game time.
+        _unstuckReadyAt = _elapsed + 10f;                    // no second lift for the same click
+        CloseScreen();
+        Told("UNSTUCK");
+    }
+
+    private SaveData CaptureCurrentGame(string name)
+    {
+        long? fight = FightMarkForSave();
+        SaveData data = SaveSystem.Capture(_player, _camera.Yaw, _camera.Pitch, _seed, UiScaleFor(_window.FramebufferSize), name,
+            _entities.DropsToSave(_player, fight).Select(d => (d.Item, d.Position)), _entities.SpearsToSave(_player, fight), _viewChunks);
+        // The changed blocks, cleaned of what the dungeons, the weather and the villagers' doors put there for now.
+        foreach (var ((x, y, z), block) in _dungeons.CleanForSave(_weather.CleanForSave(NpcDoorsClean(OnlineEdits.Saved(Online, _world.Overrides.All)))))
+        {
+            data.Blocks.Add(new SavedBlock { X = x, Y = y, Z = z, Block = block });
+        }
+        _dungeons.CaptureTo(data.Dungeons);
+        _pois.CaptureTo(data.Pois);
+        _homes.CaptureTo(data.Homes, data.HomesBought);
+        data.Vault = _vault.Capture();
+        data.Chests = _chests.Capture();
+        CaptureDeath(data);
+        CaptureMillBeat(data);
+        CaptureMapMarker(data);
+        _travel.CaptureTo(data.Travel);
+        _explored.CaptureTo(data.Explored);
+        _posts.CaptureTo(data.Posts);
+        _relics.CaptureTo(data.Relics);
+        data.Learned = _tutorials.Save();                       // what's been learned, so the tips have a memory
+        _resources.CaptureTo(data.Resources);
+        _farm.CaptureTo(data.Crops);                            // what's growing in the yard
+        _vehicles.CaptureTo(data.Vehicles);                // so a machine stays where it was left
+        // Played time comes back through the town boards' capture, so it has to be copied out
+        // straight after.
+        _boards.CaptureTo(data.TownBoards, data.TownJobs, out double played);  // what's waiting in each town, and how long this character has played
+        data.PlayedSeconds = played;
+        CaptureHomesteads(data);
+        _mayors.CaptureTo(data.VillageTowns, data.MayorHoldings);             // every town's mayor, and the land held of them
+        // The merchant clock comes back the same way, as an out value.
+        _trade.Counters.CaptureTo(data.Merchants, out float clock);
+        data.MerchantClock = clock;
+        _achievements.CaptureTo(data.Achievements, data.AchievementCounts, data.BossesFelled);  // every badge kept, and the climb behind the next one
+        CaptureQuests(data);                                                  // the work taken on, and where the milestones had got to
+        CaptureUpdateNotes(data);                                             // what the update-notes screen has said, never twice
+        return data;
     }
 }

@@ -87,23 +87,23 @@ public sealed partial class Game
             if (!_sleepPending.Remove(set.Seq)) continue;
             if (set.Outcome != ItemOutcome.Done) Told(set.Line.Length > 0 ? set.Line : BenchRequests.Words(set.Outcome));
         }
-        while (session.BenchResults.TryDequeue(out var r))
+        while (session.BenchResults.TryDequeue(out var result))
         {
-            string line = BenchRequests.Words(r.Outcome, r.Line);
-            if (r.Outcome == ItemOutcome.Done && r.Xp > 0)
-                _entities.AddText(_player.Position + new Vector3(0f, Player.Height + 1.4f, 0f), $"+{r.Xp} XP", XpInk, 2.5f);
+            string line = BenchRequests.Words(result.Outcome, result.Line);
+            if (result.Outcome == ItemOutcome.Done && result.Xp > 0)
+                _entities.AddText(_player.Position + new Vector3(0f, Player.Height + 1.4f, 0f), $"+{result.Xp} XP", XpInk, 2.5f);
             // A sequence of 0 never matches, so a result with no sequence cannot be taken for the
             // lesson's.
-            if (r.Seq != 0 && r.Seq == _lessonSeq)
+            if (result.Seq != 0 && result.Seq == _lessonSeq)
             {
                 _lessonSeq = 0;
-                if (_screen == Screen.Dialogue) _dialogue.Said(line, r.Outcome == ItemOutcome.Done);
+                if (_screen == Screen.Dialogue) _dialogue.Said(line, result.Outcome == ItemOutcome.Done);
                 else if (line.Length > 0) Told(line);
             }
             else
             {
                 // A salvage result is shown both in the salvage screen and as a told line.
-                if (r.Seq == _salvageSeq && line.Length > 0) _salvage.Said(line);
+                if (result.Seq == _salvageSeq && line.Length > 0) _salvage.Said(line);
                 if (line.Length > 0) Told(line);
             }
         }

@@ -24,12 +24,9 @@ public sealed partial class Game
         }
 
         // With no chest in reach the press falls through to the pit.
-        if (_pois.ChestToOpen(_player) is not { } chest)
-        {
-            return OnlinePitPress(session);
-        }
+        if (_pois.ChestToOpen(_player) is not { } found) return OnlinePitPress(session);
 
-        session.SendOpenChest(PoiChests.SiteKey(chest.Item1), chest.Item2);
+        session.SendOpenChest(PoiChests.SiteKey(found.Item1), found.Item2);
         return true;
     }
 

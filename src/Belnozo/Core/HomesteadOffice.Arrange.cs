@@ -118,12 +118,16 @@ public static partial class HomesteadOffice
         var work = Tidy(plan);
         var next = record.Copy();
         next.Plan = work;
-        if (next.SameAs(record))
-            return new ArrangeResult(true, NothingChangedWords, record, false, BillFor(host, record.Plan, work), Paid.Nothing, null);
-
+        // More houses than the book lets a land hold is refused whole, before any piece is judged.
+        if ((work.Buildings?.Count ?? 0) > rules.MaxBuildings)
+            return ArrangeResult.Refused(FullWords, null, null);
+        // The land's word comes first: a plan left as it was is still refused where the land has
+        // since changed under it (a road drawn through a piece).
         var context = PlacementFor(host, record, extras);
         if (HomesteadPlacement.Validate(context, work) is { } failure)
             return ArrangeResult.Refused(failure.Words, failure, null);
+        if (next.SameAs(record))
+            return new ArrangeResult(true, NothingChangedWords, record, false, BillFor(host, record.Plan, work), Paid.Nothing, null);
 
         var bill = BillFor(host, record.Plan, work);
         if (bill.Short is { } shortWords)

@@ -23,8 +23,8 @@ public static partial class HomesteadOffice
     public const string StaleWords = "YOUR LAND CHANGED - OPEN IT AGAIN";
     public const string NothingChangedWords = "NOTHING CHANGED";
     public const string NoDeedWords = "YOU HAVE NO LAND DEED - A MAYOR SELLS THEM";
-    public const string NoDeskWords = "NOWHERE ON THIS SQUARE IS LEVEL ENOUGH FOR THE PROPERTY DESK";
-    public const string FullWords = "YOUR LAND HOLDS AS MUCH AS IT MAY";
+    public const string NoDeskWords = "THERE IS NOWHERE LEVEL FOR THE DESK";
+    public const string FullWords = "THIS LAND HOLDS AS MUCH AS IT MAY";
     public const string NotFiledWords = "THE LAND OFFICE COULD NOT FILE THAT";
 
     /// <summary>What a claim came to: the kind it was, and the record filed when it went through.</summary>

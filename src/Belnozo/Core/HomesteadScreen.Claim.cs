@@ -766,7 +766,7 @@ internal sealed partial class HomesteadScreen
             // already refused, since it samples the generator and would only add a reason to a
             // failed claim.
             if (judged.Wild.Ok && judged.Ledger.Ok && judged.Kind != ClaimKind.AddOn && !DeskFitsHere(host, rules, _square))
-                judged.Reasons.Add(new Reason("THERE IS NOWHERE LEVEL FOR THE DESK", null, null));
+                judged.Reasons.Add(new Reason(HomesteadOffice.NoDeskWords, null, null));
 
             // Several sources can produce the same words; only the first reason with given words
             // is kept, in the order added above.

@@ -698,7 +698,8 @@ public sealed class Hud
     {
         _ui.Rect(0, 0, width, height, new Vector4(0.12f, 0f, 0f, 0.45f));
         _ui.TextCentred(width * 0.5f, height * 0.36f, 6, Widgets.DangerText, "YOU DIED");
-        string wait = respawnTimer > 0f ? $"BACK IN {MathF.Ceiling(respawnTimer):0}" : "GETTING UP";
+        // The timer counts the seconds lain dead; the game stands the captain up once it passes three.
+        string wait = respawnTimer < 3f ? $"BACK IN {MathF.Ceiling(3f - respawnTimer):0}" : "GETTING UP";
         _ui.TextCentred(width * 0.5f, height * 0.36f + 60f, 2, Widgets.White, wait);
         if (DeathNote is { Length: > 0 } note)
             _ui.TextCentred(width * 0.5f, height * 0.36f + 88f, 2, QuestGold, note);

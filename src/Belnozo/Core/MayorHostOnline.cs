@@ -136,7 +136,7 @@ public sealed partial class MayorHostOnline : IMayorHost
         var mayorName = _told.MayorNameAt(siteX, siteZ);
         // Seated with no name recorded yet means the seat is ours, so the local name is shown.
         if (seated && mayorName.Length == 0) mayorName = _me();
-        return new MayorSiteView(siteX, siteZ, site?.Name ?? "", seated, story, blocked ?? "",
+        return new MayorSiteView(siteX, siteZ, site?.Name ?? "", seated, story, blocked,
             mayorName,
             step.Region, tier, step.Open ? step.Next : 0,
             step.Open ? step.Price : 0, step.Open ? step.Reputation : 0, step.Why, TierSteps: 1,

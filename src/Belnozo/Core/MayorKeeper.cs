@@ -189,6 +189,7 @@ public sealed class MayorOffice : IMayorHost
                     : collected.Line == "THIS TOWN KEEPS ITS OWN MAYOR"  ? MayorOutcome.StoryTown
                     : collected.Line == "ONLY THE MAYOR HOLDS THE KEY" ? MayorOutcome.NotMayor
                     : collected.Line == "THE COFFER IS EMPTY"          ? MayorOutcome.Nothing
+                    : collected.Line == "NOT NOW - THE FIGHT IS ON"    ? MayorOutcome.NotNow
                     : MayorOutcome.Refused;
         return new MayorResult(saved, collected.Line, Earned: collected.Paid,
             Revision: _facts.Keeper.Town(siteX, siteZ)?.Revision ?? 0, Outcome: outcome);

@@ -247,7 +247,8 @@ public sealed partial class Player : ICombatTarget
         if (spinWalk) speed *= SpinMoveShare;
         if (IsAiming || Blocking) speed *= 0.5f;
 
-        if (dodge) TryDodge(wish, viewYaw);
+        // In deep water the dodge key dives (below), it does not hop.
+        if (dodge && !IsSwimming) TryDodge(wish, viewYaw);
 
         var velocity = _body.Velocity;
         float side = 0f;
@@ -1884,8 +1885,9 @@ public sealed partial class Player : ICombatTarget
         var tuning = CombatTuning.Current;
         // A lesson that keeps the facing is a lesson all the same.
         taught |= facingTaught;
-        if (!IsAlive || _dodging || _dodgeCooldown > 0f || StunnedFor > 0f || Riding) return false;
-        if (!OnGround && !IsSwimming) return false;
+        // A dodge a lesson asks for is thrown in the cooldown and off the ground; the keys wait for both.
+        if (!IsAlive || _dodging || (_dodgeCooldown > 0f && !taught) || StunnedFor > 0f || Riding) return false;
+        if (!taught && !OnGround && !IsSwimming) return false;
         if (!taught && !Enraged && Stamina < tuning.DodgeStaminaCost) return false;
         float facing = viewYaw ?? Facing;
         var flat = new Vector3(wish.X, 0f, wish.Z);
@@ -1915,8 +1917,8 @@ public sealed partial class Player : ICombatTarget
 
     void TickDodge(float dt)
     {
-        _dodgeCooldown = MathF.Max(0f, _dodgeCooldown - dt);
-        if (!_dodging) return;
+        // The cooldown runs from the end of the burst, not its start.
+        if (!_dodging) { _dodgeCooldown = MathF.Max(0f, _dodgeCooldown - dt); return; }
         _dodgeFor -= dt;
         if (_dodgeFor <= 0f) _dodging = false;
     }
@@ -2271,7 +2273,7 @@ public sealed partial class Player : ICombatTarget
     public float LoadedBulletDamage { get; private set; }
 
     float _reloadFor;
-    const float ReloadSeconds = 2.5f;
+    const float ReloadSeconds = 2f;
 
     public void SetAiming(bool aiming)
     {
@@ -2291,6 +2293,9 @@ public sealed partial class Player : ICombatTarget
         var balls = Inventory.AmmoOf(AmmoKind.Bullet).FirstOrDefault();
         if (balls is null) return "NO SHOT";
         DrawWeapon();
+        // The ball leaves the bag as the ramrod goes in, so a reload cut short has spent it.
+        LoadedBulletDamage = balls.Stat(StatKind.Damage);
+        Inventory.TakeFrom(balls, 1);
         IsReloading = true;
         _reloadFor = 0f;
         ReloadProgress = 0f;
@@ -2374,13 +2379,7 @@ public sealed partial class Player : ICombatTarget
             if (_reloadFor >= ReloadSeconds)
             {
                 IsReloading = false;
-                var balls = Inventory.AmmoOf(AmmoKind.Bullet).FirstOrDefault();
-                if (balls is not null)
-                {
-                    LoadedBulletDamage = balls.Stat(StatKind.Damage);
-                    Inventory.TakeFrom(balls, 1);
-                    MusketLoaded = true;
-                }
+                MusketLoaded = true;
             }
         }
         if (_throwing)

@@ -1338,7 +1338,7 @@ public sealed class DungeonKeeper(VoxelWorld world, EntityManager entities, Item
         }
         if (print == null) return null;
         MobBlueprint found = print;
-        return overlay.Place(found, species, out print);
+        return (overlay ?? new MobStatOverride()).Place(found, species, out print);
     }
 
     /// <summary>Writes what is worth keeping into the save's list.</summary>

@@ -164,7 +164,8 @@ public sealed partial class EntityManager
         {
             // A mob taken off by another's turn this frame is not stepped.
             if (!_mobs.Contains(mob)) continue;
-            bool loaded = _world.IsLoaded((int)MathF.Floor(mob.Feet.X), (int)MathF.Floor(mob.Feet.Y), (int)MathF.Floor(mob.Feet.Z));
+            // Open sky over the world's top is there as it is: nothing under it waits to load.
+            bool loaded = mob.Feet.Y >= VoxelWorld.Height || _world.IsLoaded((int)MathF.Floor(mob.Feet.X), (int)MathF.Floor(mob.Feet.Y), (int)MathF.Floor(mob.Feet.Z));
             if (mob.IsPuppet || !mob.IsAlive)
             {
                 mob.Update(_world, dt, player, loaded);
@@ -187,7 +188,8 @@ public sealed partial class EntityManager
             // The moves go first: a charge steers the body, and the step below then leaves it be.
             if (!mob.Ally && !mob.Scripted) DriveAbilities(mob, dt, prey, preyAlive);
             if (mob.Update(_world, dt, quarry, loaded)) LandBlow(mob, prey);
-            if (!mob.Ally && quarry is not Mob { Settles: true }) DriveRanged(mob, dt, prey, preyAlive);
+            // Only a creature with something to shoot aims and fires.
+            if (!mob.Ally && mob.Shoots != RangedStyle.None && quarry is not Mob { Settles: true }) DriveRanged(mob, dt, prey, preyAlive);
             SpreadTheWord(mob, preyAlive);
             if (mob.Body is not null) ShoveFromBody(mob, prey);
             if (_dancing && mob.StunnedFor > 0f) DanceOver(mob);

@@ -1,5 +1,7 @@
 using System.Numerics;
 using Belnozo.Animation;
+using Belnozo.Core;
+using Belnozo.Items;
 using Belnozo.Online;
 
 namespace Belnozo.Entities;
@@ -21,9 +23,13 @@ public sealed partial class Mob
         if (IsBlowing) flags |= MobPoseFlags.BlowDrawn;
         if (Aiming) flags |= MobPoseFlags.Aiming;
         if (OffHandFires) flags |= MobPoseFlags.OffHandFires;
-        if (!OnGround) flags |= MobPoseFlags.Aloft;
+        // Aloft as the blow reads it: the body's air when its step began.
+        if (BlowCue.Aloft) flags |= MobPoseFlags.Aloft;
         if (StunnedFor > 0f) flags |= MobPoseFlags.Stunned;
         var clip = Animation.Clip;
+        // A blow that ended still leads out: what it was, and how far the lead has run.
+        var cue = BlowCue;
+        bool leading = !IsBlowing && cue.LeadSeconds > 0f && cue.LeadAge < cue.LeadSeconds;
         return new MobPose
         {
             NetId = NetId,
@@ -35,10 +41,11 @@ public sealed partial class Mob
             WalkIntensity = WalkIntensity,
             Sidestep = Sidestep,
             SprintBlend = SprintBlend,
-            Windup = State == MobState.Windup ? Math.Clamp(WindupProgress / MathF.Max(0.01f, WindupDuration), 0f, 1f) : 0f,
+            Windup = Math.Clamp(WindupProgress / MathF.Max(0.01f, WindupDuration), 0f, 1f),
             Recover = RecoverFraction,
-            SwingSet = (byte)SwingSet,
-            SwingBlow = (byte)Math.Clamp(SwingBlow, 0, 255),
+            // Out of a blow the cue still names the one it was drawn from.
+            SwingSet = (byte)(IsBlowing ? SwingSet : cue.Set),
+            SwingBlow = (byte)Math.Clamp(IsBlowing ? SwingBlow : cue.Blow, 0, 255),
             Run = (byte)(Math.Clamp(_run, 0, 15) | ((_biteCount & 15) << 4)),
             AimPitch = Body is null ? AimPitch : LiftPitch(StrikeLift),
             AimBlend = AimBlend,
@@ -48,10 +55,15 @@ public sealed partial class Mob
             Reload = ReloadProgress,
             Stance = StanceBlend,
             HitFlash = HitFlashStrength,
-            Air = OnGround ? 0f : 1f,
+            Air = _air,
             Health = Health,
             Clip = clip?.Id ?? "",
             ClipTime = clip is null ? 0f : Animation.Elapsed,
+            LastSet = leading ? (byte)cue.Last.Set : (byte)0,
+            LastBlow = leading ? (byte)Math.Clamp(cue.Last.Blow, 0, 255) : (byte)0,
+            LastProgress = leading ? cue.Last.Progress : 0f,
+            LeadFraction = leading ? cue.LeadAge / cue.LeadSeconds : 0f,
+            LeadSeconds = leading ? cue.LeadSeconds : 0f,
         };
     }
 
@@ -80,6 +92,21 @@ public sealed partial class Mob
             SwingBlow = pose.SwingBlow;
             SwingStyle = SwingSets.ContactClass(SwingSet, SwingBlow);
         }
+        // The cue the body is drawn from: the blow on, or the one that ended leading out.
+        bool aloft = (pose.Flags & MobPoseFlags.Aloft) != 0;
+        _air = pose.Air;
+        if (drawn)
+            BlowCue = new SwingCue(true, SwingSet, SwingBlow, default, 0f, default, 0f, 0f, default, 0f, 0f, aloft,
+                ChainLength: RunLength(SwingSet, CombatTuning.Current), Air: pose.Air);
+        else if (pose.LeadSeconds > 0f)
+            BlowCue = default(SwingCue) with
+            {
+                Set = SwingSet, Blow = SwingBlow,
+                Last = new BlowEntry(EntryKind.Blow, (SwingSet)pose.LastSet, pose.LastBlow, pose.LastProgress, SheathSlot.None),
+                LeadAge = pose.LeadFraction * pose.LeadSeconds, LeadSeconds = pose.LeadSeconds, Air = pose.Air, Aloft = aloft,
+            };
+        else
+            BlowCue = default(SwingCue) with { Set = SwingSet, Blow = SwingBlow, Air = pose.Air, Aloft = aloft };
         WindupProgress = pose.Windup * WindupDuration;
         RecoverFraction = pose.Recover;
         BlowProgress = State == MobState.Recover ? RecoverClock(SwingSet, SwingBlow, RecoverFraction)

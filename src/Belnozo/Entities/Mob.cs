@@ -51,7 +51,7 @@ public sealed partial class Mob : ICombatTarget
         _baseMaxHealth = kind.BaseHealth * TierCurve(tuning.MobHealthTierCurve, Tier) * _ringScales.Health;
         Health = MaxHealth;
         // A creature grows with its tier; a person keeps the body their design gives them.
-        VisualScale = kind.IsNpc ? 1f : 1f + 0.35f * (1f - 1f / Tier);
+        VisualScale = kind.IsNpc ? 1f : 1f + 0.5f * (1f - 1f / Tier);
         Shoots = kind.Ranged;
         foreach (var attack in kind.SpecialAttacks) Abilities.Add(attack.ToString());
         foreach (var (name, dials) in kind.AbilityTuning) BossTuning[name] = dials;
@@ -227,6 +227,10 @@ public sealed partial class Mob : ICombatTarget
     public void ApplyDamage(float amount, Vector3 knockback, ICombatTarget? source = null)
     {
         if (!IsAlive || Spared || (Defends && source is Core.Player)) return;
+        // One plain creature's blow on another lands for nothing and draws no aggro; a summon, a
+        // cleared place's person, a story's defender and a creature sent at its quarry still fight.
+        if (source is Mob beast && !ReferenceEquals(beast, this) && !beast.Ally && !beast.Settles && !beast.Defends
+            && !Ally && !Settles && !Defends && !ReferenceEquals(beast.SentAt, this)) return;
         if (source is Core.Player striker) amount *= striker.QuestDamageScale;
         // A tier's shackle leaves what it binds open to more of every blow while it holds.
         amount *= 1f + Vulnerable;
@@ -303,13 +307,26 @@ public sealed partial class Mob : ICombatTarget
         else if (State is MobState.Idle or MobState.Wander or MobState.Patrol) State = MobState.Chase;
     }
 
-    /// <summary>Flinches for <paramref name="seconds"/>: the blow it was winding up is cut.</summary>
+    /// <summary>Flinches for <paramref name="seconds"/>: the blow it was winding up is cut, and given
+    /// back - its interval no longer runs, so the same blow winds up again once the flinch is over. A
+    /// move caught in its telegraph stops and is thrown again from the top; one already landing is cut
+    /// short.</summary>
     private void Flinch(float seconds)
     {
         FlinchFor = MathF.Max(FlinchFor, seconds);
+        if (State == MobState.Windup) AttackTimer = 0f;
+        if (Animation.HoldsBody && Animation.Clip is { } move)
+        {
+            float lands = move.Events.Where(e => e.Kind == EventKind.Mechanic).Select(e => e.T * move.Duration).DefaultIfEmpty(0f).Min();
+            MoveToRestart = Animation.Elapsed < lands ? LastMove : null;
+            Animation.Stop();
+        }
+        float recovered = RecoverFraction;
         CutBlow(CombatTuning.Current.SwingCutLeadSeconds);
         WindupProgress = 0f;
-        State = MobState.Chase;
+        // A recovery is the AI's own: the freeze holds it where it was, and it runs out after.
+        if (State == MobState.Recover) RecoverFraction = recovered;
+        else State = MobState.Chase;
     }
 
     /// <summary>A boss that takes its share of health inside the window is stunned, once per cooldown.</summary>
@@ -542,7 +559,8 @@ public sealed partial class Mob : ICombatTarget
     /// <summary>
     /// One step of the creature against <paramref name="player"/>. True when a blow of its lands this
     /// step; the caller hurts whoever it landed on. <paramref name="loaded"/> false holds it where the
-    /// world under it is not there; <paramref name="pin"/> holds it in place while it still fights.
+    /// world under it is not there - it neither steers nor falls, though a blow's impulse still carries
+    /// it; <paramref name="pin"/> holds it in place while it still fights.
     /// </summary>
     public bool Update(IVoxelSource world, float dt, ICombatTarget player, bool loaded = true, bool pin = false)
     {
@@ -551,9 +569,12 @@ public sealed partial class Mob : ICombatTarget
         // A blow's lead-out runs on while nothing is swung.
         if (!IsBlowing && BlowCue.LeadSeconds > 0f) BlowCue = BlowCue with { LeadAge = BlowCue.LeadAge + dt };
         // The body's air as a blow reads it, as the player's: eased over swingAirSeconds, not the bool.
+        // A body whose middle is in the water swims: off its feet, it carries the whole air.
         float airOver = CombatTuning.Current.SwingAirSeconds;
-        _air = airOver > 0f ? Math.Clamp(_air + (OnGround ? -dt : dt) / airOver, 0f, 1f) : OnGround ? 0f : 1f;
-        BlowCue = BlowCue with { Air = _air, Aloft = !OnGround };
+        var middle = Feet + new Vector3(0f, Height * VisualScale * 0.5f, 0f);
+        _aloft = !OnGround || world.GetBlock((int)MathF.Floor(middle.X), (int)MathF.Floor(middle.Y), (int)MathF.Floor(middle.Z)) == BlockType.Water;
+        _air = airOver > 0f ? Math.Clamp(_air + (_aloft ? dt : -dt) / airOver, 0f, 1f) : _aloft ? 1f : 0f;
+        BlowCue = BlowCue with { Air = _air, Aloft = _aloft };
         if (!IsAlive)
         {
             State = MobState.Dead;
@@ -573,8 +594,9 @@ public sealed partial class Mob : ICombatTarget
         _steered = false;
         if (Scripted)
         {
-            // A story moves it; the creature only serves out a blow the story began.
-            if (State is MobState.Recover && RecoverDuration > 0f)
+            // A story moves it; the creature only serves out a blow the story began, on the blow's
+            // own drawn clock: once that has run out, the AI's recovery is left whole for after.
+            if (State is MobState.Recover && RecoverDuration > 0f && IsBlowing)
             {
                 RecoverFraction = MathF.Min(1f, RecoverFraction + dt / RecoverDuration);
                 BlowProgress = RecoverClock(SwingSet, SwingBlow, RecoverFraction);
@@ -708,10 +730,10 @@ public sealed partial class Mob : ICombatTarget
                 break;
         }
 
-        if (loaded && !Pinned && !steered)
+        if (!Pinned && !steered)
         {
-            if (pin) wish = Vector3.Zero;
-            Step(world, wish, speed, dt);
+            if (pin || !loaded) wish = Vector3.Zero;
+            Step(world, wish, speed, dt, loaded);
         }
         EaseVisuals(dt);
         return hit;
@@ -890,6 +912,7 @@ public sealed partial class Mob : ICombatTarget
     private int _blows;
     private int _blowsSinceBreath;
     private float _air;
+    private bool _aloft;
     private bool? _committed;
 
     /// <summary>How many blows a creature's run walks before it starts over, for a set: the breather's
@@ -952,7 +975,7 @@ public sealed partial class Mob : ICombatTarget
         var led = BlowCue;
         var (entry, weight) = led.Last.Kind == EntryKind.Blow && led.LeadAge < led.LeadSeconds
             ? (led.Last, 1f - SwingContact.Ease(led.LeadAge / led.LeadSeconds)) : (default(BlowEntry), 0f);
-        BlowCue = new SwingCue(true, set, blow, entry, weight, default, 0f, 0f, default, 0f, 0f, !OnGround, ChainLength: run, Air: _air);
+        BlowCue = new SwingCue(true, set, blow, entry, weight, default, 0f, 0f, default, 0f, 0f, _aloft, ChainLength: run, Air: _air);
     }
 
     /// <summary>For <see cref="ForceState"/>: a windup wants a blow on.</summary>
@@ -993,7 +1016,7 @@ public sealed partial class Mob : ICombatTarget
         if (IsBlowing)
             BlowCue = lead > 0f
                 ? BlowCue with { Active = false, Last = new BlowEntry(EntryKind.Blow, SwingSet, SwingBlow, BlowProgress, SheathSlot.None), LeadAge = 0f, LeadSeconds = lead }
-                : default(SwingCue) with { Air = _air, Aloft = !OnGround };
+                : default(SwingCue) with { Air = _air, Aloft = _aloft };
         IsBlowing = false;
         SwingingScripted = false;
         BlowProgress = 0f;
@@ -1056,7 +1079,7 @@ public sealed partial class Mob : ICombatTarget
     }
 
     /// <summary>One physics step toward the wish: walking, falling, stepping up and hopping.</summary>
-    private void Step(IVoxelSource world, Vector3 wish, float speed, float dt)
+    private void Step(IVoxelSource world, Vector3 wish, float speed, float dt, bool loaded = true)
     {
         var v = _body.Velocity;
         if (HitReactTimer > 0f)
@@ -1080,7 +1103,8 @@ public sealed partial class Mob : ICombatTarget
             v.X = wish.X * speed * slow;
             v.Z = wish.Z * speed * slow;
         }
-        v.Y = MathF.Max(v.Y + Gravity * dt, TerminalVelocity);
+        // Where the world under it is not there, it keeps its height: a blow still carries it, but it does not fall.
+        v.Y = loaded ? MathF.Max(v.Y + Gravity * dt, TerminalVelocity) : 0f;
         _body.Velocity = v;
         var before = Feet;
         _body.Move(world, _body.Velocity * dt);
@@ -1282,10 +1306,14 @@ public sealed partial class Mob : ICombatTarget
 
     private void EaseVisuals(float dt)
     {
-        if (!IsPuppet) VisualFeet = Feet;
-        else VisualFeet = Vector3.Lerp(VisualFeet, Feet, 1f - MathF.Exp(-14f * dt));
-        float gap = MathF.IEEERemainder(Facing - VisualFacing, MathF.Tau);
-        VisualFacing = MathF.IEEERemainder(VisualFacing + gap * (1f - MathF.Exp(-14f * dt)), MathF.Tau);
+        // A creature of this game's own is drawn where and as it faces; only a puppet eases toward the server's.
+        if (!IsPuppet) { VisualFeet = Feet; VisualFacing = Facing; }
+        else
+        {
+            VisualFeet = Vector3.Lerp(VisualFeet, Feet, 1f - MathF.Exp(-14f * dt));
+            float gap = MathF.IEEERemainder(Facing - VisualFacing, MathF.Tau);
+            VisualFacing = MathF.IEEERemainder(VisualFacing + gap * (1f - MathF.Exp(-14f * dt)), MathF.Tau);
+        }
         if (Body is { } snake)
             snake.Advance(VisualFeet, Facing, BodySize, WalkPhase, WalkIntensity, SerpentPoseNow(), dt);
     }

@@ -81,7 +81,7 @@ public sealed partial class PoiKeeper
         if (print == null) return null;
         // The overlay is applied to a named print and to a species print alike, and the print
         // handed back is the overridden one.
-        var overridden = overlay.Apply(print);
+        var overridden = (overlay ?? new MobStatOverride()).Apply(print);
         print = overridden;
         return MobKind.FromBlueprint(overridden, species);
     }

@@ -281,7 +281,7 @@ public sealed class ResourceKeeper
         MathF.Min(2f, 0.6f + blocks * 0.12f);
 
     public static string SoundOf(BlockType node) =>
-        SpentForm(node) == BlockType.OreSpent ? "forge_hammer" : "pickup";
+        Yield(node) == ForgeMaterial.Wood || Blocks.IsTreePart(node) ? "pickup" : "forge_hammer";
 
     public static string SoundOf(ResourceKind kind) =>
         kind switch

@@ -226,7 +226,7 @@ public static class Achievements
                 var teacher = use == GearUse.Wear ? "an armorer" : "a blacksmith";
                 // Tier doubles as difficulty, so tier 5 pays the top default reward.
                 made.Add(new Achievement(Learn(use, tier), use == GearUse.Wear ? AchievementGroup.Wearing : AchievementGroup.Wielding,
-                    "Learn to " + wore + " " + Title(metals),
+                    "Learn to " + wore + " " + metals,
                     tier == 1 ? "Be taught it by " + teacher : $"Be taught it by {teacher} in ring {tier} or beyond",
                     use == GearUse.Wear ? Icon.Armour : Icon.Weapon, tier));
             }
@@ -238,22 +238,10 @@ public static class Achievements
         made.Add(new Achievement(PutDownRoots, AchievementGroup.Town, "Put Down Roots",
             "Claim your first homestead with a land deed", Icon.Deed, 3));
 
+        // Names are kept in capitals, as the book, the toasts and the bench's pay table print them.
         // OrderBy is stable, so within each group the order written above is kept; groups come out
         // in enum order, which the book follows when it prints.
-        return made.OrderBy(a => a.Group).ToList();
-    }
-
-    /// <summary>
-    /// Turns an upper-case metal line into title case, keeping "and" lower case.
-    /// </summary>
-    private static string Title(string shouted)
-    {
-        // Empty entries are removed first, so word[0] never meets an empty word even when spaces
-        // are doubled.
-        return string.Join(' ', shouted.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-            .Select(word => word.Equals("AND", StringComparison.OrdinalIgnoreCase)
-                ? "and"
-                : char.ToUpperInvariant(word[0]) + word[1..].ToLowerInvariant()));
+        return made.Select(a => a with { Name = a.Name.ToUpperInvariant() }).OrderBy(a => a.Group).ToList();
     }
 
     public static readonly Archetype[] Weapons =

@@ -21,7 +21,7 @@ public sealed class MobDatabase
     };
 
     /// <summary>The villager trades a person is shipped for.</summary>
-    private static readonly string[] ShippedTrades = ["mayor", "carpenter", "blacksmith", "merchant", "armorer"];
+    private static readonly string[] ShippedTrades = ["mayor", "carpenter", "blacksmith", "merchant", "armorer", "drafter"];
 
     private readonly string _folder;
     private readonly Dictionary<string, MobBlueprint> _byId = new(StringComparer.Ordinal);
@@ -235,8 +235,9 @@ public sealed class MobDatabase
     /// <summary>Puts on a body what a design wears and holds.</summary>
     public static void Dress(Equipment equipment, MobBlueprint print, ItemDatabase items)
     {
-        // What the last design put on comes off first, so a slot the new one leaves empty is bare.
-        foreach (var slot in equipment.Worn.Select(w => w.Slot).ToList()) equipment.Unequip(slot);
+        // What the last design put on comes off first, so a slot the new one leaves empty is bare;
+        // a design puts on no mount, so the one ridden stays in its slot.
+        foreach (var slot in equipment.Worn.Select(w => w.Slot).Where(s => s != EquipSlot.Mount).ToList()) equipment.Unequip(slot);
         var armour = print.ArmourItemIds.ToList();
         if (print.ArmourItemId.Length > 0 && !armour.Contains(print.ArmourItemId)) armour.Add(print.ArmourItemId);
         foreach (var id in armour)

@@ -160,7 +160,8 @@ public sealed class MobDesign
         if (box.Count == 0) return 0;
         if (_cells.Count > 0 && !box.Any(c => Filled(c.x, c.y, c.s) || Touches(c.x, c.y, c.s))) return 0;
         int added = 0;
-        foreach (var cell in box)
+        // Laid outward from where the box meets the body, so every block touches one laid before it.
+        foreach (var cell in _cells.Count > 0 ? Grown(box) : box)
         {
             if (!_cells.ContainsKey(cell)) added++;
             _cells[cell] = material;
@@ -183,7 +184,7 @@ public sealed class MobDesign
         return changed;
     }
 
-    /// <summary>Clears the filled cells of a box on one slice, and the marks on them. The count cleared.</summary>
+    /// <summary>Clears the filled cells of a box on one slice, and the marks on them, and whatever that strands: the count removed.</summary>
     public int EraseRegion(int x0, int y0, int x1, int y1, int s)
     {
         int removed = 0;
@@ -193,8 +194,9 @@ public sealed class MobDesign
             DropMarksOn(cell);
             removed++;
         }
-        if (removed > 0) Revision++;
-        return removed;
+        if (removed == 0) return 0;
+        Revision++;
+        return removed + PruneFloaters();
     }
 
     /// <summary>Erases one cell, and whatever that strands: the count removed.</summary>
@@ -252,6 +254,23 @@ public sealed class MobDesign
     {
         foreach (var n in Around(x, y, s)) if (_cells.ContainsKey(n)) return true;
         return false;
+    }
+
+    /// <summary>A box's cells in the order they grow out from the body: those touching it first, then their neighbours.</summary>
+    private List<(int x, int y, int s)> Grown(List<(int x, int y, int s)> box)
+    {
+        var inBox = new HashSet<(int, int, int)>(box);
+        var queue = new Queue<(int x, int y, int s)>(box.Where(c => Filled(c.x, c.y, c.s) || Touches(c.x, c.y, c.s)));
+        var seen = new HashSet<(int, int, int)>(queue);
+        var order = new List<(int x, int y, int s)>();
+        while (queue.Count > 0)
+        {
+            var cell = queue.Dequeue();
+            order.Add(cell);
+            foreach (var n in Around(cell.x, cell.y, cell.s))
+                if (inBox.Contains(n) && seen.Add(n)) queue.Enqueue(n);
+        }
+        return order;
     }
 
     private static IEnumerable<(int x, int y, int s)> Around(int x, int y, int s)

@@ -64,6 +64,9 @@ public sealed class RingBook
             2 => ["Wood", "Stone", "Copper", "Brass", "Iron"],
             _ => ["Wood", "Stone", "Copper", "Brass", "Iron", "Steel"],
         });
+        // The leathers, the wools and the free cloths climb no ladder: every ring works them.
+        ring.Materials.AddRange(["Leather", "LeatherTan", "LeatherDark", "WoolRust", "WoolBlue", "WoolGreen",
+            "LinenCream", "FeltBlack", "VelvetCrimson", "Soot", "Flax"]);
         // No machine is sold in the first two rings, so no wright stands there.
         ring.Vehicles.AddRange(i switch
         {

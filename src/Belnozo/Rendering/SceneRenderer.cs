@@ -552,4 +552,43 @@ public sealed partial class SceneRenderer : IDisposable
         // into the short-text grey.
         return $"#{Byte(colour.X):X2}{Byte(colour.Y):X2}{Byte(colour.Z):X2}";
     }
+
+    public void EnsureDesignedMob(MobBlueprint print, bool rebuild = false)
+    {
+        if (print.IsWorldBoss) return;
+        // Without rebuild, a blueprint already built as either a single model or a rig is left
+        // alone.
+        if (!rebuild && (_designedMobs.ContainsKey(print.Id) || _designedRigs.ContainsKey(print.Id))) return;
+        if (print.Cells.Count == 0) return;
+        // Old models are disposed before the new one is made, so a rebuild never leaves two GPU
+        // models for one id.
+        if (_designedMobs.Remove(print.Id, out var old)) old.Dispose();
+        if (_designedRigs.Remove(print.Id, out var oldRig)) oldRig.Dispose();
+        // A posed creature is its limbs joined at hinges, each on its own model. An unlimbed
+        // design is one model.
+        if (print.Joints.Count > 0)
+        {
+            var rig = new DesignedMobRig(_gl, print);
+            // A rig with joints but no limbs is thrown away and the design falls through to a
+            // single model.
+            if (rig.HasLimbs) _designedRigs[print.Id] = rig;
+            else rig.Dispose();
+            if (rig.HasLimbs) return;
+        }
+        // The model is sized to the design's detail and scaled to the creature's height in metres.
+        var (chunksX, chunksY, chunksZ) = MobDesign.ModelChunks(print.Detail);
+        var tall = 1;
+        // The height in cells is counted from the highest cell, at least one, so a design whose
+        // cells all sit at y 0 is one cell tall.
+        foreach (var c in print.Cells) tall = Math.Max(tall, c.Y + 1);
+        _designedMobs[print.Id] = new VoxelModel(_gl, canvas =>
+        {
+            foreach (var c in print.Cells)
+            {
+                // Each cell maps to its place in the model's micro-voxel grid.
+                var (mx, my, mz) = MobDesign.ChunkCellOf(c.X, c.Y, c.S);
+                canvas.Set(mx, my, mz, MobDesign.BlockOf(c.Material));
+            }
+        }, chunksX, chunksY, chunksZ, tall, WorldScale.ToVoxels(print.HeightMetres));
+    }
 }

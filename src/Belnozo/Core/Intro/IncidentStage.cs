@@ -6,13 +6,14 @@ public enum IncidentStage
     Marked,
     Bodies,
     Report,
-    Cover,
     Mayor,
     Briefing,
     March,
     Arrive,
     Rush,
     Question,
-    Sleep,
     Done,
+    // The first and the last of the stages the story plays in a scene after the bodies, as the scene's range names them.
+    Cover = Mayor,
+    Sleep = Question,
 }

@@ -5,7 +5,7 @@ namespace Belnozo.World.Homesteads;
 
 public static partial class HomesteadPlacement
 {
-    private static void ValidateStation(PlacementIndex index, HomesteadPlan plan,
+    static partial void ValidateStation(PlacementIndex index, HomesteadPlan plan,
         ref PlacementFailure? failure)
     {
         // The balloon station's pad must stay clear of the plan's own parts.

@@ -5,7 +5,7 @@ namespace Belnozo.World.Homesteads;
 
 public static partial class HomesteadPlacement
 {
-    private static void ValidateWalls(PlacementIndex index, HomesteadPlan plan,
+    static partial void ValidateWalls(PlacementIndex index, HomesteadPlan plan,
         ref PlacementFailure? failure)
     {
         // This assigns outright rather than with ??=. Validate calls it only while failure is

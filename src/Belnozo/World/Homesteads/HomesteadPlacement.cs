@@ -546,7 +546,7 @@ public static partial class HomesteadPlacement
 
 
 
-    private static void ValidateBuildings(PlacementIndex index, HomesteadPlan plan,
+    static partial void ValidateBuildings(PlacementIndex index, HomesteadPlan plan,
         ref PlacementFailure? failure)
     {
         var buildings = plan.Buildings;
@@ -613,7 +613,7 @@ public static partial class HomesteadPlacement
 
     /// <summary>The plan's roads: under the total road limit, each run on
     /// ground a road may take.</summary>
-    private static void ValidateRoads(PlacementIndex index, HomesteadPlan plan,
+    static partial void ValidateRoads(PlacementIndex index, HomesteadPlan plan,
         ref PlacementFailure? failure)
     {
         var roads = plan.Roads;
@@ -639,7 +639,7 @@ public static partial class HomesteadPlacement
         }
     }
 
-    private static void ValidatePlots(PlacementIndex index, HomesteadPlan plan,
+    static partial void ValidatePlots(PlacementIndex index, HomesteadPlan plan,
         ref PlacementFailure? failure)
     {
         // This only fills failure when nothing has refused yet.
@@ -770,12 +770,22 @@ public static partial class HomesteadPlacement
         => new(context, plan);
 
     /// <summary>
+    /// The hooks the other pieces judge the plan by, asked in this order once the props pass;
+    /// each package fills its own in a file of its own.
+    /// </summary>
+    static partial void ValidateBuildings(PlacementIndex index, HomesteadPlan plan, ref PlacementFailure? failure);
+    static partial void ValidateRoads(PlacementIndex index, HomesteadPlan plan, ref PlacementFailure? failure);
+    static partial void ValidatePlots(PlacementIndex index, HomesteadPlan plan, ref PlacementFailure? failure);
+    static partial void ValidateWalls(PlacementIndex index, HomesteadPlan plan, ref PlacementFailure? failure);
+    static partial void ValidateStation(PlacementIndex index, HomesteadPlan plan, ref PlacementFailure? failure);
+
+    /// <summary>
     /// The whole plan judged in order: props, buildings, roads, plots, walls,
     /// then the station.
     /// </summary>
     public static PlacementFailure? Validate(PlacementContext context, HomesteadPlan plan)
     {
-        var isle = IndexOf(context, plan);
+        var index = IndexOf(context, plan);
         var rules = context.Rules;
         var props = plan.Props ?? new List<PlacedProp>();
         var byLattice = new Dictionary<Lattice, int>();
@@ -787,9 +797,9 @@ public static partial class HomesteadPlacement
             int x = context.Record.FounderX + prop.X, z = context.Record.FounderZ + prop.Z;
             // A prop off the owned squares adds to no square's count but still counts towards the
             // homestead. CheckProp then refuses it as off the land.
-            if (isle.Owns(x, z))
+            if (index.Owns(x, z))
             {
-                var lattice = isle.LatticeOf(x, z);
+                var lattice = index.LatticeOf(x, z);
                 byLattice[lattice] = byLattice.GetValueOrDefault(lattice) + 1;
                 if (byLattice[lattice] > rules.MaxPropsPerSquare)
                     return new PlacementFailure(PieceKind.Prop, i, SquareFullWords);
@@ -799,19 +809,19 @@ public static partial class HomesteadPlacement
             if (counted > rules.MaxProps)
                 return new PlacementFailure(PieceKind.Prop, i, HomesteadFullWords);
             // Suspended props count towards both caps but are not judged for place.
-            if (!prop.Suspended && CheckProp(isle, prop) is { } why)
+            if (!prop.Suspended && CheckProp(index, prop) is { } why)
                 return new PlacementFailure(PieceKind.Prop, i, why);
         }
         PlacementFailure? failure = null;
-        ValidateBuildings(isle, plan, ref failure);
+        ValidateBuildings(index, plan, ref failure);
         if (failure is not null) return failure;
-        ValidateRoads(isle, plan, ref failure);
+        ValidateRoads(index, plan, ref failure);
         if (failure is not null) return failure;
-        ValidatePlots(isle, plan, ref failure);
+        ValidatePlots(index, plan, ref failure);
         if (failure is not null) return failure;
-        ValidateWalls(isle, plan, ref failure);
+        ValidateWalls(index, plan, ref failure);
         if (failure is not null) return failure;
-        ValidateStation(isle, plan, ref failure);
+        ValidateStation(index, plan, ref failure);
         return failure;
     }
 

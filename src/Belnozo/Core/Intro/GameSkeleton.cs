@@ -72,7 +72,7 @@ public sealed partial class Game : IDisposable
         if (dist <= 7f
             && bones.OnGround && _player.IsAlive
             && WolfPack.ClearLine(bones.Position, PlayerEye, IsCameraBlocked)
-            && SpecialMoves.TryStart(bones, MobSpecialAttack.Leap, _player))
+            && SpecialMoves.TryStart(bones, Items.MobSpecialAttack.Leap, _player))
         {
             bones.Halt();
             run.Enter(SkeletonStage.Leap);
@@ -92,20 +92,20 @@ public sealed partial class Game : IDisposable
         // strike moments) drops straight into the fight rather than leaving the scene stuck.
         if (bones is null || !bones.IsAlive
             || bones.Animation.Clip is not { Move: MoveKind.Leap } clip
-            || SkeletonFight.Moments(clip) is not ({ } dodge, { } strike))
+            || SkeletonFight.Moments(clip) is not { } moments)
         { StartSkeletonFight(run); return; }
 
-        var t = bones.Animation.Elapsed;
-        if (t < dodge) bones.Halt();
+        var elapsed = bones.Animation.Elapsed;
+        if (elapsed < moments.Takeoff) bones.Halt();
 
         // Play freezes for the lesson only in the hold window before the strike and only if the
         // player can flip on cue; otherwise the leap plays out as a normal hit.
-        if (SkeletonFight.HoldsForDodge(t, strike, !bones.OnGround) && _player.CanFlipOnCue)
+        if (SkeletonFight.HoldsForDodge(elapsed, moments.Slam, !bones.OnGround) && _player.CanFlipOnCue)
         { HoldForDodge(run, bones); return; }
 
         // After three leaps that passed without the lesson, the scene gives up teaching and starts
         // the fight.
-        if (t >= strike)
+        if (elapsed >= moments.Slam)
         {
             run.Tries++;
             if (run.Tries >= 3) StartSkeletonFight(run);
@@ -172,7 +172,7 @@ public sealed partial class Game : IDisposable
         run.Enter(SkeletonStage.Fight);
         // The quest is given here only if it is next, so a fight started from any path still hands
         // it out; FinishSkeleton does the same before completing it.
-        if (_quests.Next?.Id == "defeat_the_skeleton") _quests.Give();
+        if (_quests.Next?.Id == Quests.DefeatTheSkeletonId) _quests.Give();
         Console.WriteLine("Quest: the skeleton's fight is on.");
     }
 
@@ -197,7 +197,7 @@ public sealed partial class Game : IDisposable
     {
         run.Enter(SkeletonStage.Done);
         ClearLessonHold();
-        if (_quests.Next?.Id == "defeat_the_skeleton") _quests.Give();
+        if (_quests.Next?.Id == Quests.DefeatTheSkeletonId) _quests.Give();
         _quests.Complete("defeat_the_skeleton", holdNext: true);
         // Wild spawns are left off inside a dungeon, where the dungeon owns that setting.
         if (_dungeons.Inside is null) _entities.SuppressWildSpawns = false;
