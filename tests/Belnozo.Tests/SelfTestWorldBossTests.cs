@@ -11,6 +11,6 @@ namespace Belnozo.Tests;
 public class SelfTestWorldBossTests
 {
     [Fact]
-    public void EveryBoughMonkeyIsHeardInItsOwnVoice() =>
-        Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunMonkeyVoiceChecks));
+    public void OnePlainCreaturesBlowOnAnotherLandsForNothing() =>
+        Assert.Equal(0, SelfTestRun.Section(MobInfightSelfTest.Run));
 }

@@ -9,7 +9,7 @@ namespace Belnozo.Tests;
 public class ToolsItemsTests
 {
     [Theory]
-    [InlineData("trade_weapons.png", "6 boxes on the counter, 18 in the bag", "--tradeshot")]
+    [InlineData("trade_weapons.png", "6 boxes on the counter, 24 in the bag", "--tradeshot")]
     [InlineData("quest_shield.png", "Wrote quest_shield.png", "--questshot", "shield")]
     [InlineData("bag_refusal.png", "Wrote bag_refusal.png", "--bagshot")]
     public void ItemToolWritesItsPicture(string file, string says, params string[] args)

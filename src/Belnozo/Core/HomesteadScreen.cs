@@ -107,7 +107,10 @@ internal sealed partial class HomesteadScreen
 
     public void OnScroll(float wheel)
     {
-        if (EditLive) EditScroll(wheel);
+        if (EditLive)
+        {
+            EditScroll(wheel);
+        }
 
         if (ClaimLive)
         {
@@ -166,17 +169,35 @@ internal sealed partial class HomesteadScreen
         // The hold tracker sees every press, even one the name field or editor then takes, so a
         // hold started anywhere stays counted until release.
         GmHold.PointerDown(position);
-        // While the name field is open its buttons are the only thing a click reaches; the
-        // editor and claim form underneath never see it.
-        if (_rename is not null) _w.Click(position, false);
-        else if (EditLive) EditDown(position);
-        else if (ClaimLive) ClaimDown(position);
-        else _w.Click(position, false);
+        if (_rename is not null)
+        {
+            // While the name field is open its buttons are the only thing a click reaches; the
+            // editor and claim form underneath never see it.
+            _w.Click(position, false);
+            return;
+        }
+
+        if (EditLive)
+        {
+            EditDown(position);
+            return;
+        }
+
+        if (ClaimLive)
+        {
+            ClaimDown(position);
+            return;
+        }
+
+        _w.Click(position, false);
     }
 
     public void OnPointerMove(Vector2 position)
     {
-        if (EditLive) EditMove(position);
+        if (EditLive)
+        {
+            EditMove(position);
+        }
 
         if (ClaimLive)
         {
@@ -189,7 +210,10 @@ internal sealed partial class HomesteadScreen
         // The hold is released before any handler runs, so a hold never stays armed past the
         // release of the button.
         GmHold.PointerUp();
-        if (EditLive) EditUp(position);
+        if (EditLive)
+        {
+            EditUp(position);
+        }
 
         if (ClaimLive)
         {
@@ -199,12 +223,18 @@ internal sealed partial class HomesteadScreen
 
     public void OnPointerRightDown(Vector2 position)
     {
-        if (EditLive) EditRightDown(position);
+        if (EditLive)
+        {
+            EditRightDown(position);
+        }
     }
 
     public void Update(float dt)
     {
-        if (EditLive) EditUpdate(dt);
+        if (EditLive)
+        {
+            EditUpdate(dt);
+        }
 
         if (ClaimLive)
         {
