@@ -238,7 +238,7 @@ public static class ForgeChrome
     /// <summary>Whether a bench makes a thing OUT OF the player's materials - so whether the header
     /// shows the cost. Mills are never such benches.</summary>
     public static bool MakesFromMaterials(BenchKind bench)
-        => bench is not (BenchKind.Office or BenchKind.Oven or BenchKind.Drafting or BenchKind.Altar)
+        => bench is not (BenchKind.Office or BenchKind.Oven or BenchKind.Furnace or BenchKind.Drafting or BenchKind.Altar)
             && !Benches.IsMill(bench);
 
     /// <summary>

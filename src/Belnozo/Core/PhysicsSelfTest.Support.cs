@@ -344,7 +344,8 @@ public static partial class PhysicsSelfTest
                     Cells(layout.Roads), Cells(layout.Gates), Cells(layout.Walls), Cells(layout.WallGates),
                     Cells(layout.Plots), Cells(layout.Cliffs), Cells(layout.Trees),
                     string.Join(";", layout.Buildings.Select(b => $"{b.Structure},{b.X},{b.Z},{b.Rotation}")),
-                    PropsKey(layout));
+                    PropsKey(layout),
+                    layout.BalloonStation is { } station ? $"{station.X},{station.Z}" : "");
             }
         }
 

@@ -233,6 +233,11 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         GmHold.PointerDown(position);
         _dragFrom = position;
         _dragMoved = false;
+        // A press is where the pointer is, even when no move came before it.
+        if (_layout != null && InViewport(position))
+        {
+            _cursor = PlanePointUnder(position);
+        }
         // A drag only starts inside the plan while no prompt is open, so a press on the side
         // panels or a dialog never orbits or paints.
         _dragging = _layout != null && !AskingNow && InViewport(position);
@@ -315,6 +320,11 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         if (AskingNow)
         {
             return;
+        }
+        // A press is where the pointer is, even when no move came before it.
+        if (_layout != null && InViewport(position))
+        {
+            _cursor = PlanePointUnder(position);
         }
         _w.ClickRight(position);
     }

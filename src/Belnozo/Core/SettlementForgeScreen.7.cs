@@ -434,6 +434,12 @@ public sealed partial class SettlementForgeScreen : IForgeTab
 		int budget = PlaneBudget;
 		int spent = 0;
 		int counted = 0;
+		// The quads spent so far: the facets added since the last count are counted now.
+		int Spent()
+		{
+			for (; counted < _facets.Count; counted++) spent += QuadsOf(_facets[counted]);
+			return spent;
+		}
 		AddPlots(layout);
 		AddRoads(layout);
 		AddTrees(layout);
@@ -462,7 +468,7 @@ public sealed partial class SettlementForgeScreen : IForgeTab
 				// Remember where this building's facets and quads began, so a detailed draw that
 				// overruns the budget can be taken back exactly.
 				int mark = _facets.Count;
-				int spentBefore = spent;
+				int spentBefore = Spent();
 				AddBuilding(b.Structure, b.X, b.Z, b.Rotation, pick, true, tear);
 				// Five quads per massed box is the assumed cost of each building still to come,
 				// plus three for every prop. With 10 buildings and i = 3, that is 6 × MassingQuads
@@ -470,7 +476,7 @@ public sealed partial class SettlementForgeScreen : IForgeTab
 				int remaining = (layout.Buildings.Count - i - 1) * MassingQuads + layout.Props.Count * 3;
 				// Enough is left for the rest as boxes, so this building stays detailed and drawn
 				// stays at zero.
-				if (spent + remaining <= budget) continue;
+				if (Spent() + remaining <= budget) continue;
 				// Only the facets are trimmed here. counted is reset to the mark, and spent to its
 				// value before this building.
 				_facets.RemoveRange(mark, _facets.Count - mark);     // roll the partial one back
@@ -483,10 +489,10 @@ public sealed partial class SettlementForgeScreen : IForgeTab
 		}
 		// Props are charged against the same running spend through the getter and setter, so they
 		// box once the buildings have used the budget.
-		int props = AddPlacedProps(layout, () => spent, (s, c) => { spent = s; counted = c; });   // every prop in the layout
+		int props = AddPlacedProps(layout, Spent, (c, s) => { _facets.RemoveRange(c, _facets.Count - c); counted = c; spent = s; });   // every prop in the layout
 		MassedLastFrame = drawn;
 		PropsBoxedLastFrame = props;
-		PlaneQuadsLastFrame = spent;
+		PlaneQuadsLastFrame = Spent();
 		// Warns once per screen instance, the first frame anything is boxed.
 		if (drawn + props > 0 && !_toldAboutMassing)
 		{

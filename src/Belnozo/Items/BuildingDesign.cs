@@ -276,7 +276,7 @@ public sealed partial class BuildingDesign
         if (cached != null) return cached;
         int bottom = FurnitureBaseY(upper), top = upper ? UpperWallTop : GroundWallTop;
         var columns = new Dictionary<(int, int), HashSet<int>>();
-        foreach (var ((x, y, z), block) in _interior)
+        foreach (var ((x, y, z), block) in _interior.Concat(_extras))
         {
             if (y < bottom || y > top || !Blocks.IsSolid(block)) continue;
             if (!columns.TryGetValue((x, z), out var ys)) columns[(x, z)] = ys = new HashSet<int>();

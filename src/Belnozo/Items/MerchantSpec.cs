@@ -51,6 +51,8 @@ public sealed class MerchantSpec
     public bool Carries(ItemDefinition item)
     {
         if (item == null || Blacklist.Contains(item.Id, StringComparer.OrdinalIgnoreCase)) return false;
+        // A named stock is his whole range, whatever his kind.
+        if (Stock.Count > 0) return Stock.Contains(item.Id, StringComparer.OrdinalIgnoreCase);
         return Kind switch
         {
             MerchantKind.Anything or MerchantKind.General => true,

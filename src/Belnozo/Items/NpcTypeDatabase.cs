@@ -22,7 +22,7 @@ public sealed class NpcTypeDatabase(string directory)
     };
 
     /// <summary>The trades whose villagers wear forged kit; every other shipped type's outfit is paint.</summary>
-    private static readonly string[] KitWearers = ["mayor", "carpenter", "blacksmith", "merchant", "armorer"];
+    private static readonly string[] KitWearers = ["mayor", "carpenter", "blacksmith", "merchant", "armorer", "drafter"];
 
     private readonly List<NpcTypeBlueprint> _all = [];
 
@@ -122,7 +122,6 @@ public sealed class NpcTypeDatabase(string directory)
         new()
         {
             Id = "blacksmith", Name = "Blacksmith", Building = "blacksmith",
-            Merchant = new MerchantSpec { Kind = MerchantKind.Weapons, StockSize = 6, Rotates = true },
             Dialogue =
             [
                 "A GOOD BLADE IS WORTH MORE THAN ITS WEIGHT IN IRON.",
