@@ -226,7 +226,7 @@ public static partial class PhysicsSelfTest
 
     /// <summary>The words reading exactly text on the same line as a label, nearest it first; null when there are none.</summary>
     private static Written? Pair(List<Written> drawn, Written label, string text) =>
-        drawn.Where(w => w.Text == text && MathF.Abs(w.Y - label.Y) < 1f)
+        drawn.Where(w => w.Text == text && w.Y < label.Bottom && label.Y < w.Bottom)
             .OrderBy(w => MathF.Abs(w.X - label.X))
             .Cast<Written?>()
             .FirstOrDefault();

@@ -1302,13 +1302,15 @@ public sealed partial class Player : ICombatTarget
         return held;
     }
 
-    /// <summary>Brings every pair the captain holds up to a re-tuned blade; says how many halves followed.</summary>
+    /// <summary>Brings every copy the captain holds, and every pair's copied halves, up to a
+    /// re-tuned card; says how many copies followed.</summary>
     public int FollowAuthored(ItemDefinition authored)
     {
         int followed = 0;
-        foreach (var item in CarriedAndWorn(i => i.Pair is not null))
+        foreach (var item in CarriedAndWorn(i => i.Pair is not null || i.IsCopyOf(authored)))
         {
-            int halves = DualPairs.FollowAuthored(item, authored);
+            int halves = item.Pair is null ? 1 : DualPairs.FollowAuthored(item, authored);
+            if (item.Pair is null) item.FollowAuthored(authored);
             if (halves > 0) Equipment.RefreshIfEquipped(item);
             followed += halves;
         }
@@ -1696,9 +1698,20 @@ public sealed partial class Player : ICombatTarget
     public bool BeginWorkStrike(float period)
     {
         if (IsSwinging || !IsAlive || StunnedFor > 0f) return false;
+        var tuning = CombatTuning.Current;
         SwingSet = SwingSets.Of(Equipment.MainHand);
         SwingWeapon = Equipment.MainHand;
-        SwingDuration = MathF.Max(CombatTuning.Current.MinBlowSeconds, period);
+        // The opener of the tool's set, striking nothing; it starts where the last strike left off.
+        SwingChainIndex = 0;
+        SwingBlow = SwingSets.BlowAt(SwingSet, 0, tuning);
+        SwingStyle = SwingSets.ContactClass(SwingSet, SwingBlow);
+        SwingIsFinisher = false;
+        SwingDamageScale = 0f;
+        SwingKnockScale = 0f;
+        if (_last.Kind == EntryKind.Blow && _leadAge < _leadSeconds) (_entry, _entryWeight) = (_last, 1f - SwingContact.Ease(_leadAge / _leadSeconds));
+        else (_entry, _entryWeight) = (default, 0f);
+        (_last, _leadAge, _leadSeconds) = (default, 0f, 0f);
+        SwingDuration = MathF.Max(tuning.MinBlowSeconds, period);
         SwingTimer = 0f;
         IsSwinging = true;
         IsWorkStrike = true;
@@ -1726,7 +1739,7 @@ public sealed partial class Player : ICombatTarget
         // A blow cut before its blade came through is not heard.
         if (IsSwinging && !IsWorkStrike && SwingProgress < SwingContact.ContactOf(SwingSet, SwingBlow, CombatTuning.Current).From)
             Belnozo.Audio.Sfx.Cancel(_whooshTicket);
-        if (IsSwinging && !IsWorkStrike) (_last, _leadAge, _leadSeconds) = (new BlowEntry(EntryKind.Blow, SwingSet, SwingBlow, SwingProgress, SheathSlot.None), 0f, lead);
+        if (IsSwinging) (_last, _leadAge, _leadSeconds) = (new BlowEntry(EntryKind.Blow, SwingSet, SwingBlow, SwingProgress, SheathSlot.None), 0f, lead);
         IsSwinging = false;
         IsWorkStrike = false;
         SwingTimer = 0f;

@@ -69,7 +69,8 @@ public static partial class PoseSheet
 
     /// <summary>
     /// The blow a --style names: a set and its blow counted from one (Dagger.2), a
-    /// <see cref="SwingStyle"/> in the weapon's own set, a blow's name (cross_cut spelling
+    /// <see cref="SwingStyle"/> in the weapon's own set (its first blow of that style, else its
+    /// finisher), a blow's name (cross_cut spelling
     /// Cross Cut), or a charged move's name; names are looked for first in the weapon's own set,
     /// then in every set in turn, and case is ignored. Null when nothing has that name.
     /// </summary>
@@ -94,6 +95,8 @@ public static partial class PoseSheet
                     return new BlowRef(own, blow, SwingContact.BlowName(own, blow));
                 }
             }
+            int finisher = SwingContact.BlowCount(own) - 1;
+            return new BlowRef(own, finisher, SwingContact.BlowName(own, finisher));
         }
         static bool Same(string a, string b) => string.Equals(a.Replace('_', ' '), b.Replace('_', ' '), StringComparison.OrdinalIgnoreCase);
         var sets = Enum.GetValues<SwingSet>().Where(s => s != own).Prepend(own).ToList();
