@@ -1777,7 +1777,7 @@ public sealed partial class Player : ICombatTarget
 
     /// <summary>The swing as the rig and the blade read it: the blow, the smash and the guard.</summary>
     public SwingCue Cue => new(
-        IsSwinging && !IsWorkStrike, SwingSet, SwingBlow, _entry, _entryWeight, _last,
+        IsSwinging, SwingSet, SwingBlow, _entry, _entryWeight, _last,
         _leadAge, _leadSeconds, _smash, SmashProgress, CueGuardRaise, !OnGround,
         DrawGlide is { } glide ? 1f - SwingContact.Ease(glide) : 0f, _chainLength, _air,
         Blocking ? BlockHeldFor : null, null);
