@@ -733,6 +733,6 @@ namespace Belnozo.Core
         /// <summary>
         /// True while the payback is at a stage that takes over the player's death.
         /// </summary>
-        private bool PaybackTakesTheDeath => _payback is { Stage: PaybackStage.Briefing or PaybackStage.Promised or PaybackStage.Plunder };
+        private bool PaybackTakesTheDeath => _payback is { Stage: PaybackStage.Camp or PaybackStage.Promised or PaybackStage.Plunder };
     }
 }

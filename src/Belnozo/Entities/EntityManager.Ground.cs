@@ -163,7 +163,7 @@ public sealed partial class EntityManager
             return true;
         }
         bool blade = item.Category == ItemCategory.Weapon && Inventory.SlotOf(item) == EquipSlot.MainHand
-            && collector.Equipment.MainHand is null;
+            && !Items.Shields.IsShield(item) && collector.Equipment.MainHand is null;
         if ((drop.ToHand || blade) && collector.TakeUpInHand(item))
         {
             SoundFor(collector, "pickup", 0.5f);

@@ -183,10 +183,11 @@ public sealed record CaptainsKit(
         // dropped. If a square appears twice, the later item wins.
         for (var i = 0; i < saved.Items.Count && i < saved.Squares.Count; i++)
             if (saved.Squares[i] is >= 0 and < 30) bag[saved.Squares[i]] = saved.Items[i];
-        // ToDictionary throws if the save lists the same slot twice.
+        // ToDictionary throws if the save lists the same slot twice. The hand's thing comes back as
+        // the very same copy as its square's, as Take kept it, so PutBack never hands a second one.
         return new CaptainsKit(bag,
             saved.Worn.Where(w => w.Slot != EquipSlot.None)
-                .ToDictionary(w => w.Slot, w => w.Item),
+                .ToDictionary(w => w.Slot, w => w.Slot == EquipSlot.MainHand && Array.Find(bag, b => b?.Id == w.Item.Id) is { } square ? square : w.Item),
             saved.Coins, saved.Level, saved.Experience, saved.Attributes.Clone())
         {
             Ovens = saved.Ovens, Mills = saved.Mills, Furnaces = saved.Furnaces,
