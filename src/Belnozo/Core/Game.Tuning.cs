@@ -24,7 +24,7 @@ public sealed partial class Game
     internal const float HowlSpinRate = 6f;
     internal const float IntroFunnelBoost = 2.5f;
     internal const float RunnersLead = 3.5f;
-    internal const float ScourMetres = 16f;
+    internal const float ScourMetres = 24f;
     internal const float WordPixelMetres = 18f;
     internal const float SceneSeconds = 22f;
     internal const float ChestClearMetres = 1.1f;
