@@ -507,7 +507,7 @@ public sealed partial class Game : IDisposable
     private void UpdateGameplay(float dt)
     {
         bool reporting = _report.IsOpen;
-        bool screenUp = _screen != Screen.None;
+        bool screenUp = _screen != Screen.None || ModalOpen;
         bool handsOff = reporting || screenUp || _player.StunnedFor > 0f || StoryScenePlaying || StoryHoldsThePlayer;
         // A line in the water, or a catch coming in, holds the angler where she stands.
         if (FishingHoldsTheAngler) handsOff = true;
@@ -1199,6 +1199,13 @@ public sealed partial class Game : IDisposable
                 case Screen.DungeonForge: _dungeonForge.OnKeyDown(key, ctrl); return;
             }
             return;
+        }
+
+        // Enter on the title is the update banner's accept, once the online screen has had its keys.
+        if (_screen == Screen.MainMenu && _mainMenu is not null)
+        {
+            bool enterCounts = key is Key.Enter or Key.KeypadEnter && _mainMenu.Updater.EnterPressed();
+            if (enterCounts) _mainMenu.AcceptUpdate();
         }
 
         // The bag held open for a lesson keeps its tabs shut.

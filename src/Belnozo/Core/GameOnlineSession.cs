@@ -685,10 +685,7 @@ public sealed partial class Game : IDisposable
             session.Creatures.Sync(_entities, _mobDatabase, _items, session.ClockNow);
         }
 
-        if (session.ServerHealth is { } health && !InStoryPhase)
-        {
-            _player.SetHealthFromServer(health);
-        }
+        if (session.ServerHealth is { } health && !InStoryPhase) _player.SetHealthFromServer(health);
 
         TickOnlinePois(session);
         TickOnlineRelics(session);
@@ -818,15 +815,9 @@ public sealed partial class Game : IDisposable
         var accounts = handoff?.Accounts
             ?? new OnlineAccounts(null, null, null);
         _online = new OnlineSession(signIn, _remotes,
-            token =>
-            {
-                // A ticket held by the handoff is taken once. Any later ticket request goes to the
-                // accounts object.
-                var held = handoff?.TakeTicket();
-                return held is { } resolved
-                    ? Task.FromResult((resolved.Status, resolved.Ticket, resolved.Error))
-                    : accounts.TicketAsync(token);
-            });
+            // A ticket held by the handoff is taken once. Any later ticket request goes to the
+            // accounts object.
+            token => handoff?.TakeTicket() is { } held ? Task.FromResult((held.Status, held.Ticket, held.Error)) : accounts.TicketAsync(token));
         _online.Connect();
         // Resets the per-session state, so nothing from an earlier session carries into this one.
         _onlineStarted = false;

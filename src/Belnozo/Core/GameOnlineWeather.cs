@@ -49,7 +49,7 @@ public sealed partial class Game
     {
         public void Struck()
         {
-            CombatPresent.Hurt(HurtKind.Shock);
+            CombatPresent.Hurt(HurtKind.Hurt);
             // A shock shows on screen, and the player takes the blow as one sent by the server.
             game._player.FeelBlowFromServer(HurtKind.Hurt);
         }
@@ -58,11 +58,11 @@ public sealed partial class Game
         {
             // Reads the current tuning on each sting, so changes made while the storm runs take
             // effect.
-            var w = WeatherTuning.Current;
-            game._player.Sting(w.AcidStingFlash);
+            var cfg = WeatherTuning.Current;
+            game._player.Sting(cfg.AcidStingFlash);
             // The hiss plays only when asked for, scaled by the weather volume with a little pitch
             // variation.
-            if (hiss) Sfx.PlayVaried("acid_hiss", HowlNoseUp * w.WeatherVolume, 0.08f);
+            if (hiss) Sfx.PlayVaried("acid_hiss", HowlNoseUp * cfg.WeatherVolume, 0.08f);
         }
 
         public void Caught() => game.Told("CAUGHT BY THE STORM");

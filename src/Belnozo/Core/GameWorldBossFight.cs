@@ -231,7 +231,7 @@ public sealed partial class Game
         if (fight.PlayerHit > 0f && _player.IsAlive)
         {
             _player.Sear(_player.MaxHealth * fight.PlayerHit, true);
-            _player.Sting(GravesLookAside);
+            _player.Sting(0.9f);
             _player.Hurl(fight.PlayerThrow);
             Sfx.PlayVaried("player_hurt", GravesLookAside);
             Sfx.PlayVaried("hit_hard", 0.8f);

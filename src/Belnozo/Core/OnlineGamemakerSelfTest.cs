@@ -458,7 +458,7 @@ public static class OnlineGamemakerSelfTest
                 System.IO.Path.GetTempPath(), "belnozo_gmportal_" + System.Guid.NewGuid());
             Link = new FakeLink();
             // migrate: false keeps the library exactly as this rig saves it.
-            Library = new ItemDatabase(System.IO.Path.Combine(Scratch, "items"));
+            Library = new ItemDatabase(System.IO.Path.Combine(Scratch, "items"), seedDerived: false);
             var sword = ItemDefinition.NewWeapon(Archetype.Sword);
             sword.Id = "gm_sword"; sword.Name = "Gm Sword";
             Library.Save(sword);

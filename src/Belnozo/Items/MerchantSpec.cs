@@ -28,9 +28,9 @@ public sealed class MerchantSpec
     [JsonIgnore]
     public bool Trades => Kind is not (MerchantKind.None or MerchantKind.Supplier);
 
-    /// <summary>His counter is a stall that sells: the same as keeping one.</summary>
+    /// <summary>His kind is one that can be sold: every kind but none, a supplier's and the settled ones too.</summary>
     [JsonIgnore]
-    public bool Sellable => Trades;
+    public bool Sellable => Kind != MerchantKind.None;
 
     /// <summary>How many of each good a shelf holds, lowest and highest, for a furniture seller; null is no limit.</summary>
     [JsonIgnore]
