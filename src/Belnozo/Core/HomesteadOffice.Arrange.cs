@@ -121,6 +121,11 @@ public static partial class HomesteadOffice
         // More houses than the book lets a land hold is refused whole, before any piece is judged.
         if ((work.Buildings?.Count ?? 0) > rules.MaxBuildings)
             return ArrangeResult.Refused(FullWords, null, null);
+        // So is more runs of any one kind, or more gates, than the book lets a land hold.
+        if (work.Roads.Count > rules.MaxRuns || work.Plots.Count > rules.MaxRuns || work.Walls.Count > rules.MaxRuns
+            || work.TreeClear.Count > rules.MaxRuns || work.SuspendedWalls.Count > rules.MaxRuns
+            || work.WallGates.Count > rules.MaxWallGates)
+            return ArrangeResult.Refused(FullWords, null, null);
         // The land's word comes first: a plan left as it was is still refused where the land has
         // since changed under it (a road drawn through a piece).
         var context = PlacementFor(host, record, extras);

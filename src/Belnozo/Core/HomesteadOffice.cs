@@ -25,7 +25,7 @@ public static partial class HomesteadOffice
     public const string NoDeedWords = "YOU HAVE NO LAND DEED - A MAYOR SELLS THEM";
     public const string NoDeskWords = "THERE IS NOWHERE LEVEL FOR THE DESK";
     public const string FullWords = "THIS LAND HOLDS AS MUCH AS IT MAY";
-    public const string NotFiledWords = "THE LAND OFFICE COULD NOT FILE THAT";
+    public const string NotFiledWords = "THE LAND OFFICE CANNOT KEEP THAT";
 
     /// <summary>What a claim came to: the kind it was, and the record filed when it went through.</summary>
     public sealed record ClaimResult(bool Ok, string Line, ClaimKind Kind, HomesteadRecord? Record, bool Founded, bool PaysXp)

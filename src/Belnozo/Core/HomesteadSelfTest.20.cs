@@ -111,7 +111,7 @@ internal static partial class HomesteadSelfTest
             var seeded = DeedScratch(); // never the real library
             try
             {
-                var shelf = new ItemDatabase(seeded);
+                var shelf = new ItemDatabase(seeded, true);
                 shelf.Load();
                 var deed = shelf.Find("land_deed");
                 if (deed == null) return Say("    a seeded shelf has no land deed");
@@ -123,7 +123,7 @@ internal static partial class HomesteadSelfTest
                 {
                     // writable: false is the player's own shelf; it must come back without a deed,
                     // so only a writable shelf is seeded with one.
-                    var world = new ItemDatabase(fresh);
+                    var world = new ItemDatabase(fresh, false);
                     world.Load();
                     if (world.Find("land_deed") != null)
                         return Say("    a player's own shelf was handed a land deed");
@@ -153,7 +153,7 @@ internal static partial class HomesteadSelfTest
 
                 // A new ItemDatabase over the same folder reads the file back from disk, so the
                 // repair is proven on load and not on the object that was saved.
-                var reloaded = new ItemDatabase(seeded);
+                var reloaded = new ItemDatabase(seeded, true);
                 reloaded.Load();
                 var now = reloaded.Find("land_deed");
                 if (now == null) return Say("    the reloaded shelf lost the deed");
@@ -175,7 +175,7 @@ internal static partial class HomesteadSelfTest
                 // 5,000, unlike the 7,777 kept above.
                 stale.Price = 0;
                 shelf.Save(stale);
-                var priceless = new ItemDatabase(seeded);
+                var priceless = new ItemDatabase(seeded, true);
                 priceless.Load();
                 if (priceless.Find("land_deed")?.Price != 5_000)
                     return Say($"    a deed with no price was made {priceless.Find("land_deed")?.Price}c, not the book's 5,000");

@@ -80,7 +80,7 @@ public sealed class TownNeedDatabase(string directory)
 
         // The folder counts as empty when it holds no need file.
         bool empty = !Directory.Exists(directory)
-                     || !Directory.EnumerateFiles(directory, "*.json").Any(IsNeed);
+                     || !Directory.EnumerateFiles(directory, "*.json").Where(IsNeed).Any();
 
         if (Directory.Exists(directory))
             foreach (var path in Directory.EnumerateFiles(directory, "*.json").OrderBy(f => f, StringComparer.Ordinal))
@@ -112,7 +112,7 @@ public sealed class TownNeedDatabase(string directory)
         if (empty) Seed();
     }
 
-    private static bool IsNeed(string path) =>
+    private static bool IsNeed(string path, int index = 0) =>
         !string.Equals(Path.GetFileName(path), SettingsFile, StringComparison.OrdinalIgnoreCase)
         && !NotNeeds.Contains(Path.GetFileName(path), StringComparer.OrdinalIgnoreCase);
 
