@@ -241,7 +241,8 @@ public sealed partial class Player : ICombatTarget
         _sprinting = canSprint && Stamina > 0f;
 
         float speed = PaceNow(canSprint);
-        if (IsSwimming || SwimsFlat) speed *= SwimSpeedScale;
+        // Afloat the body goes as far a stroke whatever the cadence, so Shift's quicker stroke carries it faster.
+        if (IsSwimming || SwimsFlat) speed = PaceNow(false) * SwimSpeedScale * SwimStroke.StrokesPerSecond(1f, SwimSprint) / SwimStroke.StrokesSwim;
         else speed *= Entities.SwimStroke.WadePace(WaterDepth, SwimSpeedScale);
         speed *= StoryPace;
         if (spinWalk) speed *= SpinMoveShare;
@@ -298,7 +299,8 @@ public sealed partial class Player : ICombatTarget
 
         // The camera's yaw drives the facing when it is given; otherwise the legs steer it.
         if (RideCourse is not null) { }
-        else if (viewYaw is { } yaw) Facing = yaw;
+        // A swimmer swims head first: under way she faces her course, stopped the camera's way again.
+        else if (viewYaw is { } yaw) Facing = (IsSwimming || SwimsFlat) && moving && steers ? MathF.Atan2(flat.Z, flat.X) : yaw;
         else if (moving && steers) Facing = MathF.Atan2(flat.Z, flat.X);
 
         if (Riding) { }
