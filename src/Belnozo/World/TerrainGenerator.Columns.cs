@@ -107,10 +107,14 @@ public sealed partial class TerrainGenerator
             Strata = height >= MountainLine,
         };
         ShapeFarColumn(wx, wz, rings, ref shape);
+        DressFarColumn(wx, wz, rings, in shape, ref biome);
     }
 
     /// <summary>Reshapes a column the far lands reach; left alone where they do not.</summary>
     partial void ShapeFarColumn(int wx, int wz, RingsSnapshot rings, ref ColumnShape shape);
+
+    /// <summary>Plants a column of the far lands' plates as their dress says; left alone elsewhere.</summary>
+    partial void DressFarColumn(int wx, int wz, RingsSnapshot rings, in ColumnShape shape, ref Biome biome);
 
     /// <summary>A column shaped by every planned feature over it.</summary>
     public ColumnShape ShapedColumn(int wx, int wz)

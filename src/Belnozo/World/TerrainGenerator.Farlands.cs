@@ -6,9 +6,26 @@ namespace Belnozo.World;
 public sealed partial class TerrainGenerator
 {
     /// <summary>The far lands' field and height map, built for one ring snapshot.</summary>
-    private sealed record FarLayer(RingsSnapshot Rings, FarlandsField Field, FarlandsHeight Height);
+    private sealed record FarLayer(RingsSnapshot Rings, FarlandsField Field, FarlandsHeight Height)
+    {
+        /// <summary>The plates' dress, on the field's own seed as the far ground's is.</summary>
+        public FarlandsDress Dress { get; } = new(Field.Seed);
+    }
 
     private FarLayer? _far;
+
+    /// <summary>
+    /// A plate's column is planted as the dress reads it, the climate bending the row to desert or
+    /// tundra where it says so (unless a rig's fault takes the climate's say back).
+    /// </summary>
+    partial void DressFarColumn(int wx, int wz, RingsSnapshot rings, in ColumnShape shape, ref Biome biome)
+    {
+        if (shape.Height < 0 || !shape.Strata || FarFor(rings) is not { } far || !far.Field.Locate(wx, wz, out _, out float t)) return;
+        var row = far.Dress.At(wx, wz, t);
+        if ((FarlandsFault & FarFault.NoClimateDress) == 0)
+            row = far.Dress.WithClimate(row, wx, wz, GetTemperature(wx, wz), GetHumidity(wx, wz));
+        biome = FarlandsDress.BiomeOf(row);
+    }
 
     /// <summary>The far lands under the given rings, or null where they are off or the rings have no outer ring.</summary>
     private FarLayer? FarFor(RingsSnapshot rings)
