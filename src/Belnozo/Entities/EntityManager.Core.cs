@@ -164,8 +164,9 @@ public sealed partial class EntityManager
         {
             // A mob taken off by another's turn this frame is not stepped.
             if (!_mobs.Contains(mob)) continue;
-            // Open sky over the world's top is there where a story's walls stand in it: nothing under it waits to load.
-            bool loaded = mob.Feet.Y >= VoxelWorld.Height && _world.Walls is not null || _world.IsLoaded((int)MathF.Floor(mob.Feet.X), (int)MathF.Floor(mob.Feet.Y), (int)MathF.Floor(mob.Feet.Z));
+            // Open sky over the world's top is there where a story's walls stand in it, and for a creature a story
+            // holds there: nothing under it waits to load.
+            bool loaded = mob.Feet.Y >= VoxelWorld.Height && (_world.Walls is not null || mob.Scripted) || _world.IsLoaded((int)MathF.Floor(mob.Feet.X), (int)MathF.Floor(mob.Feet.Y), (int)MathF.Floor(mob.Feet.Z));
             if (mob.IsPuppet || !mob.IsAlive)
             {
                 mob.Update(_world, dt, player, loaded);
