@@ -60,4 +60,22 @@ public class SelfTestStoryTests
     [Fact]
     public void GearShinesBackTheSkyAsItsMetalWould() =>
         Assert.Equal(0, SelfTestRun.Section(Belnozo.Rendering.GearShineSelfTest.Run));
+    /// <summary>A fight's kit read back from a save gives the hand the very sword in its bar cell,
+    /// so putting the kit back never hands the captain a second one.</summary>
+    [Fact]
+    public void AFightKitReadBackFromASaveHandsTheBarCellsSwordBackOnce()
+    {
+        var captain = new Player();
+        var sword = Belnozo.Items.ItemDefinition.NewWeapon(Belnozo.Items.Archetype.Sword);
+        captain.Inventory.Place(0, sword);
+        captain.Equipment.Equip(sword);
+        var saved = Belnozo.Core.Intro.CaptainsKit.Take(captain).ToSaved("probe");
+        // A save read back from disk holds the worn sword as a copy of its own.
+        foreach (var worn in saved.Worn) worn.Item = worn.Item.Clone();
+
+        var back = new Player();
+        Belnozo.Core.Intro.CaptainsKit.FromSaved(saved).PutBack(back);
+
+        Assert.Same(back.Inventory.At(0), back.Equipment.MainHand);
+    }
 }

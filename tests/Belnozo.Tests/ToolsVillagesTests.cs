@@ -100,4 +100,26 @@ public class SelfTestVillagesTests
     [Fact]
     public void AVillageBanksOnlyWholeDaysOfItsLevyAndNeverPastTheChestsCap() =>
         Assert.Equal(0, SelfTestRun.Section(Belnozo.Core.MayorTaxesSelfTest.Run));
+    /// <summary>Every street home and corner building the villages stand has a doorway the captain
+    /// fits through, as it is built in the world.</summary>
+    [Fact]
+    public void EveryVillageDoorwayIsTallAndWideEnoughToWalkThrough()
+    {
+        var style = Belnozo.World.Features.BuildStyle.ForBiome(Belnozo.World.Biome.Plains);
+        int doorways = 0;
+        foreach (string name in Belnozo.World.Features.SettlementSource.StreetHomes.Concat(Belnozo.World.Features.SettlementSource.CornerBuildings))
+        {
+            if (Belnozo.World.Features.StructureLibrary.Prefab(name, style) is not { } prefab) continue;
+            var buffer = new Belnozo.World.Chunk(new Belnozo.World.ChunkPos(0, 0, 0));
+            prefab.Build(new Belnozo.World.Features.StructureWriter(buffer, prefab, 0, 0, 0, 0, new Belnozo.World.Features.StructureRandom(1)));
+            var doors = (from x in Enumerable.Range(0, 32) from y in Enumerable.Range(0, 32) from z in Enumerable.Range(0, 32)
+                         where buffer.Get(x, y, z) == Belnozo.World.BlockType.Door select (X: x, Y: y, Z: z)).ToList();
+            if (doors.Count == 0) continue;
+            doorways++;
+            int tall = doors.Max(d => d.Y) - doors.Min(d => d.Y) + 1;
+            int wide = Math.Max(doors.Max(d => d.X) - doors.Min(d => d.X), doors.Max(d => d.Z) - doors.Min(d => d.Z)) + 1;
+            Assert.True(tall >= MathF.Ceiling(Belnozo.Core.Player.Height) && wide >= MathF.Ceiling(Belnozo.Core.Player.Width), $"{name}: {wide} wide, {tall} tall");
+        }
+        Assert.True(doorways > 0);
+    }
 }
