@@ -198,11 +198,11 @@ public sealed partial class TerrainGenerator
                 // Terraces: treads every TerraceStep blocks joined by short risers; the riser's
                 // place along the hill field is warped so the steps do not run in contour rings.
                 float warp = 2f * _terrace.Fbm2(px / 150f, pz / 150f, 2, 2f, 0.5f);
-                float level = (hills + warp) / TerraceStep;
+                float level = (baseHeight + hills + warp) / TerraceStep;
                 float tread = MathF.Floor(level);
                 float along = level - tread;
                 ramp = Smoothstep(0.7f, 1f, along);
-                hills = (tread + ramp) * TerraceStep - warp;
+                hills = (tread + ramp) * TerraceStep - baseHeight;
             }
             Corruption.DesertLandform(wx, wz, temperature, humidity, rings, out float pan, out float fin);
             // The peaks' field only shapes a mountain or a fin: flat country lifts by nothing
