@@ -9,6 +9,9 @@ namespace Belnozo.Tests;
 public class SelfTestWorldTests
 {
     [Fact]
+    public void TheTerracesStepOnlyTheLandIntoLevelTreads() => Assert.Equal(0, SelfTestRun.Section(LandformSelfTest.Run));
+
+    [Fact]
     public void TheSeaFloorLiesUnderTheWaterAndRepeats() => Assert.Equal(0, SelfTestRun.Section(SeaGroundSelfTest.Run));
 
     [Fact]
