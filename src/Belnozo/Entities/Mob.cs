@@ -1169,11 +1169,11 @@ public sealed partial class Mob : ICombatTarget
         {
             // A held person walks to the captain's own gait at the pace it is making.
             float groundSpeed = carried / MathF.Max(dt, 1e-4f);
-            WalkPhase = (WalkPhase + carried * MathF.Tau / Player.StrideLength(Player.RunBlendAt(groundSpeed))) % MathF.Tau;
+            WalkPhase += carried * MathF.Tau / (2f * Player.StrideLength(Player.RunBlendAt(groundSpeed)));
             WalkIntensity += (Player.WalkIntensityAt(groundSpeed) - WalkIntensity) * (1f - MathF.Exp(-10f * dt));
             return;
         }
-        WalkPhase = (WalkPhase + carried * MathF.Tau / WorldScale.ToVoxels(Kind.StrideMetres * 0.5f)) % MathF.Tau;
+        WalkPhase += carried * MathF.Tau / WorldScale.ToVoxels(Kind.StrideMetres);
         float pace = Math.Clamp(carried / MathF.Max(dt, 1e-4f) / MathF.Max(Kind.WalkSpeed, 0.01f), 0f, 1.5f);
         WalkIntensity += (pace - WalkIntensity) * (1f - MathF.Exp(-10f * dt));
     }

@@ -66,7 +66,7 @@ public sealed record MobKind(
 
     /// <summary>The stride a body lays out, scaled up for a person taller than the norm.</summary>
     public float StrideMetres
-        => (Species is MobSpecies.Brute or MobSpecies.Yeti ? QuickStrideMetres : StrideMetresOfOld)
+        => (Species is MobSpecies.Wolf or MobSpecies.Skeleton ? QuickStrideMetres : StrideMetresOfOld)
             * (IsNpc ? MathF.Max(1f, HeightMetres / PersonHeightMetres) : 1f);
 
     /// <summary>Size a person by <paramref name="size"/>; only above 1 is it scaled up, and never past <see cref="PersonMaxSize"/>.</summary>

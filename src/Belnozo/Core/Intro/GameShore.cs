@@ -57,9 +57,9 @@ public sealed partial class Game
         // at once.
         if (!GroupHandOverHeld(Quests.Shipwrecked, HandOver)) HandOver();
 
-        // A zero timer makes the landing clear now rather than after a wait; SweepTheLanding
-        // relies on it being set first.
-        _landingClearIn = 0f;      // tear the pack's ground out now
+        // A zero timer makes the landing clear now rather than after a wait - the pack's ground
+        // torn out now; SweepTheLanding relies on it being set first.
+        _landingClearIn = 0f;
         SweepTheLanding();
         _entities.SuppressWildSpawns = true;
         Console.WriteLine($"Quest: {Quests.Shipwrecked.Title} begins - " +

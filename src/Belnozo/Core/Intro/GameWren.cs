@@ -336,10 +336,10 @@ public sealed partial class Game
     /// close to its target.</summary>
     private void TickWrenLead(WrenRun run, float dt)
     {
-        var me = _player.Position;
+        var player = _player.Position;
         // The quest ends as soon as the player is within 8 m of the target, whether or not the
         // girl has arrived.
-        if (_quests.Target is { } target && WolfPack.FlatMetres(target, me) < 8f)
+        if (_quests.Target is { } target && WolfPack.FlatMetres(target, player) < 8f)
         {
             ArriveAtTheFarm(run);
             return;
@@ -350,8 +350,8 @@ public sealed partial class Game
             // Spawn attempts are at least 2 s apart, and only while the story is free to run.
             if ((run.Retry -= dt) > 0f || !FreeForTheStory()) return;
             run.Retry = 2f;
-            var toFarm = WrenScene.Flat(FarmWay() - me);
-            if (ComeFromSpot(me, toFarm, 4f) is not { } spot) return;
+            var toFarm = WrenScene.Flat(FarmWay() - player);
+            if (ComeFromSpot(player, toFarm, 4f) is not { } spot) return;
             var spawned = SpawnWren(spot, toFarm);
             if (spawned == null) return;
             run.Girl = spawned;
@@ -364,7 +364,7 @@ public sealed partial class Game
             Console.WriteLine("Quest: Wren is back at the captain's side.");
             return;
         }
-        float behind = WrenScene.BehindHer(run.Path, run.Waypoint, girl.Feet, me);
+        float behind = WrenScene.BehindHer(run.Path, run.Waypoint, girl.Feet, player);
         if (run.Waiting)
         {
             // Once waiting, she resumes only when the player is within 6 m; she stops at 13 m, and
@@ -372,7 +372,7 @@ public sealed partial class Game
             if (behind > 6f)
             {
                 girl.Halt();
-                girl.TurnToward(me, dt, 8f);
+                girl.TurnToward(player, dt, 8f);
                 return;
             }
             run.Waiting = false;
@@ -385,7 +385,7 @@ public sealed partial class Game
             return;
         }
         // A player more than 3 m ahead of her makes her hurry.
-        if (WalkHome(run, girl, dt, behind < -3f)) girl.TurnToward(me, dt, 8f);
+        if (WalkHome(run, girl, dt, hurry: behind < -WrenScene.HurryMetres)) girl.TurnToward(player, dt, 8f);
     }
 
     /// <summary>One step along the girl's path home; true once she has reached its end. A girl
@@ -453,14 +453,14 @@ public sealed partial class Game
         var girl = run.Girl;
         // Only a girl more than 8 m from her last point is moved there; one nearly home keeps
         // walking.
-        if (girl != null && run.Path.Count > 0 && WolfPack.FlatMetres(girl.Feet, run.Path[^1]) > 8f)
+        if (girl != null && run.Path.Count > 0 && WolfPack.FlatMetres(girl.Feet, run.Path[^1]) > WrenScene.FetchHomeMetres)
         {
-            var spot = run.Path[^1];
-            spot.Y = SurfaceTopAt(spot.X, spot.Z, spot.Y);
-            girl.PlaceFeet(SettleFeet(spot, girl.Kind) + Vector3.UnitY * 0.05f);
+            var place = run.Path[^1];
+            place.Y = SurfaceTopAt(place.X, place.Z, place.Y);
+            girl.PlaceFeet(SettleFeet(place, girl.Kind) + Vector3.UnitY * 0.05f);
             girl.Halt();
             girl.SprintBlend = 0f;
-            girl.Facing = MathF.Atan2(_player.Position.Z - spot.Z, _player.Position.X - spot.X);
+            girl.Facing = MathF.Atan2(_player.Position.Z - place.Z, _player.Position.X - place.X);
             // Her path is marked finished so WalkHome halts her at once.
             run.Waypoint = run.Path.Count;
             run.Waiting = false;
