@@ -238,7 +238,7 @@ public sealed partial class Mob : ICombatTarget
         {
             // The server owns a puppet's health. A stand-in for a member shows the member's blow at
             // once and passes it on; any other puppet waits to be told.
-            if (HostedBlow is null || source is not Core.Player by || amount <= 0f) return;
+            if (HostedBlow is null || Ally || source is not Core.Player by || amount <= 0f) return;
             Health = MathF.Max(HealthFloor, Health - amount);
             HitFlashStrength = 1f;
             HostedBlow(this, amount, knockback, by);
