@@ -60,7 +60,7 @@ internal sealed class HomesteadDial
     public string Short(HomesteadRules rules) => Get(rules) switch
     {
         bool b => b ? "OPEN" : "SHUT",
-        VillageBorderMode mode => mode == VillageBorderMode.WorstLayout ? "DISC" : "CLIFF",
+        VillageBorderMode mode => mode == VillageBorderMode.Disc ? "DISC" : "CLIFF",
         double share when Unit == DialUnit.Percent => $"{Percent(share)}%",
         double real => real.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture),
         int days when Unit == DialUnit.Days => days == 0 ? "NEVER" : Compact(days),
@@ -75,7 +75,7 @@ internal sealed class HomesteadDial
         string text = Get(rules) switch
         {
             bool b => b ? "OPEN" : "SHUT",
-            VillageBorderMode mode => mode == VillageBorderMode.WorstLayout ? "A DISC ROUND THE WELL" : "THE CLIFF LINE",
+            VillageBorderMode mode => mode == VillageBorderMode.Disc ? "A DISC ROUND THE WELL" : "THE CLIFF LINE",
             double share when Unit == DialUnit.Percent => $"{Percent(share)}%",
             double real => $"{Number(real)} {Plural(real, UnitText)}",
             int days when Unit == DialUnit.Days => days == 0 ? "NEVER" : $"{days} {Plural(days, "DAYS")}",
@@ -125,7 +125,7 @@ internal sealed class HomesteadDial
 
     static VillageBorderMode Cycle(VillageBorderMode mode, int direction)
     {
-        var modes = Enum.GetValues<VillageBorderMode>();
+        var modes = Enum.GetValues<VillageBorderMode>().Distinct().ToArray();
         int at = Array.IndexOf(modes, mode);
         // A press stops at the first and the last mode, like any dial at its floor and ceiling.
         return modes[Math.Clamp(at + direction, 0, modes.Length - 1)];

@@ -478,7 +478,7 @@ internal static partial class HomesteadSelfTest
             int i => dial.Name is "Snap" or "SampleStride" ? i / 2 : i + 1,
             double d => d + 0.5,
             bool b => !b,
-            VillageBorderMode v => v != VillageBorderMode.CliffFoot ? VillageBorderMode.CliffFoot : VillageBorderMode.WorstLayout,
+            VillageBorderMode v => v != VillageBorderMode.CliffFoot ? VillageBorderMode.CliffFoot : VillageBorderMode.DropLine,
             _ => throw new InvalidOperationException($"a dial of type {dial.PropertyType.Name} ({dial.Name}) has no way to be nudged"),
         };
         dial.SetValue(copy, after);

@@ -158,14 +158,6 @@ public sealed class VillageWallFeature : WorldFeature
             shape.TreesBanned = true;
             return true;
         }
-        // Trees are kept back from the wall on either side.
-        for (int dz = -TreeReach; dz <= TreeReach; dz++)
-            for (int dx = -TreeReach; dx <= TreeReach; dx++)
-                if (_columns.ContainsKey((wx + dx, wz + dz)))
-                {
-                    shape.TreesBanned = true;
-                    return true;
-                }
         return false;
     }
 

@@ -37,7 +37,7 @@ public sealed record HomesteadRules
     /// Clamped falls back to this same value when the stored half width is NaN or infinite.
     /// </summary>
     private double _roadHalfWidth      = Features.RoadFeature.HalfWidth;
-    private VillageBorderMode _villageBorder = VillageBorderMode.CliffFoot;
+    private VillageBorderMode _villageBorder = VillageBorderMode.Preserve;
     /// <summary>
     /// Shares are fractions from 0 to 1. Clamped restores the default when a share is not finite.
     /// </summary>
@@ -681,7 +681,7 @@ public sealed record HomesteadRules
             EdgeMargin = Length(EdgeMargin),
             RoadHalfWidth = double.IsFinite(RoadHalfWidth)
                 ? Math.Clamp(RoadHalfWidth, 0, 64) : Features.RoadFeature.HalfWidth,
-            VillageBorder = Enum.IsDefined(VillageBorder) ? VillageBorder : VillageBorderMode.CliffFoot,
+            VillageBorder = Enum.IsDefined(VillageBorder) ? VillageBorder : VillageBorderMode.Preserve,
             MinDryShare = Share(MinDryShare, 0.6),
             MaxUnstandableShare = Share(MaxUnstandableShare, 0.25),
             SampleStride = Math.Clamp(SampleStride, 1, 64),

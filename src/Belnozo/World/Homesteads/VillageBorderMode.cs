@@ -6,5 +6,14 @@ public enum VillageBorderMode
     /// CliffFoot is zero, the default mode.
     /// </summary>
     CliffFoot,
-    WorstLayout
+    WorstLayout,
+
+    /// <summary>The village's own border kept where its cliff foot is: the default, CliffFoot.</summary>
+    Preserve = CliffFoot,
+
+    /// <summary>The disc round the well of the worst layout: WorstLayout.</summary>
+    Disc = WorstLayout,
+
+    /// <summary>The other mode than the cliff foot's line: WorstLayout.</summary>
+    DropLine = WorstLayout
 }
