@@ -73,13 +73,13 @@ public sealed class VillagePropFeature : WorldFeature
         return with;
     }
 
-    /// <summary>The columns a prop stands over: its asset's footprint at its turn, one round it.</summary>
+    /// <summary>The columns a prop keeps trees off: its asset's footprint at its turn, two round it.</summary>
     public static RectI ReachOf(Placed prop)
     {
         RectI foot = BuildingDesign.ResolveAsset(prop.AssetId) is { } asset && asset.Cells.Count > 0
             ? HomesteadPlacement.PropFootprint(asset, prop.Rotation & 3, prop.X, prop.Z)
             : new RectI(prop.X, prop.Z, prop.X, prop.Z);
-        return foot.Expanded(1);
+        return foot.Expanded(2);
     }
 
     /// <summary>The block a prop's base stands in: one above the ground under it.</summary>
