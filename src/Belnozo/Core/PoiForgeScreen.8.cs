@@ -262,6 +262,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         // The page never runs past the last row, and a page that was scrolled on a longer list
         // comes back.
         if (!more && index <= _contentsPage) _contentsPage = Math.Max(0, index - 1);
+        _contentsLastPage = Math.Max(0, index - (int)((bottom - top) / GmTools.RowH));
     }
 
     /// <summary>A table's lines, the rarity under each rolled one, and a row to add a line.</summary>

@@ -81,6 +81,8 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
     private int _interiorScroll;
     private string _assetFilter;
     private int _contentsPage;
+    /// <summary>The last page the contents scroll to: the one whose rows end the column.</summary>
+    private int _contentsLastPage;
     private Vector2 _viewOrigin;
     private float _viewScale;
     private float _zoom;
@@ -546,7 +548,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         if (_w.Mouse.X >= formX && _w.Mouse.X <= formX + 408f
             && _w.Mouse.Y >= GmTools.FormY && _w.Mouse.Y <= GmTools.FormY + GmTools.FormH)
         {
-            _contentsPage = Math.Max(0, _contentsPage - MathF.Sign(delta));
+            _contentsPage = Math.Clamp(_contentsPage - (int)MathF.Sign(delta), 0, _contentsLastPage);
             return;
         }
         // Islands may zoom out further as their reach grows; for example a reach of 160 allows 0.2

@@ -28,7 +28,7 @@ public static class SwingSets
             case BladeFamily.Sword:
                 return SwingSet.Dagger;
             case BladeFamily.Axe:
-                return SwingSet.Axe1H;
+                return Sheaths.SlotFor(item) == SheathSlot.Back ? SwingSet.Axe2H : SwingSet.Axe1H;
         }
         return Of(item.Archetype, Sheaths.SlotFor(item));
     }

@@ -69,6 +69,10 @@ public sealed class MobDatabase
                 if (print.Id.Length == 0) print.Id = Path.GetFileNameWithoutExtension(file);
                 MobCellPacking.Materialize(print);
                 Migrate(print);
+                // The old gear line every creature once carried is taken off; a line held to a
+                // rarity, or any other line, is the Gamemaker's own and stays.
+                print.Loot?.RemoveAll(e => e.Rarity is null && e.Chance == 4f && e.CountMin == 1 && e.CountMax == 1
+                    && LootTable.Wildcard(e.ItemId) is { Length: 0 });
                 _byId[print.Id] = print;
             }
             catch (Exception ex) when (ex is JsonException or FormatException or IOException or NotSupportedException)
@@ -305,7 +309,7 @@ public sealed class MobDatabase
                 ExperienceReward = kind.ExperienceReward,
                 DropChance = kind.DropChance,
                 Loot = kind.Loot.ToList(),
-                Source = "Monster",
+                Source = $"{kind.Species}/{kind.Species.ToString().ToLowerInvariant()}",
             });
         }
         foreach (var trade in ShippedTrades)
