@@ -15,7 +15,7 @@ public sealed class CombatConfig
 
     // Mob strength by ring tier, entry 0 for tier 1. Past the table the curve carries on climbing.
     public float[] MobHealthTierCurve { get; set; } = [1f, 1.6f, 2.5f, 3.8f, 5.5f];
-    public float[] MobDamageTierCurve { get; set; } = [1f, 1.8f, 3f, 4.8f, 7.2f];
+    public float[] MobDamageTierCurve { get; set; } = [1f, 1.5f, 3f, 4.8f, 7.2f];
     public float[] MobXpTierCurve { get; set; } = [1f, 1.5f, 2.3f, 3.2f, 4.3f];
     public float OutOfTierXpFloor { get; set; } = 0.1f;
     public float OutOfTierDurabilityPerTier { get; set; } = 1f;
@@ -155,8 +155,8 @@ public sealed class CombatConfig
     public float ChargeVolume { get; set; } = 0.8f;
 
     // The air smash.
-    public float AirSmashMinHeightMetres { get; set; } = 1.5f;
-    public float AirSmashPressGraceSeconds { get; set; } = 0.15f;
+    public float AirSmashMinHeightMetres { get; set; } = 1f;
+    public float AirSmashPressGraceSeconds { get; set; } = 0.12f;
     public float AirSmashHoldSeconds { get; set; } = 0.25f;
     public float AirSmashWindUpShare { get; set; } = 0.3f;
     public float AirSmashGatherSeconds { get; set; } = 0.2f;
@@ -171,7 +171,7 @@ public sealed class CombatConfig
     public float AirSmashDamageBonus { get; set; } = 0f;
     public float AirSmashKnockbackScale { get; set; } = 1.5f;
     public float AirSmashStaggerSeconds { get; set; } = 0.6f;
-    public float AirSmashStaminaCost { get; set; } = 25f;
+    public float AirSmashStaminaCost { get; set; } = 24f;
     public float AirSmashRecoverSeconds { get; set; } = 0.5f;
     public float AirSmashRecoverCommitSeconds { get; set; } = 0.25f;
     public float AirSmashSlideBrake { get; set; } = 12f;

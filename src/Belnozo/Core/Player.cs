@@ -32,7 +32,7 @@ public sealed partial class Player : ICombatTarget
     // A fall of v² / 60 metres from a launch of v m/s: gravity is 30 m/s².
     static readonly float Gravity = WorldScale.ToVoxels(30f);
     static readonly float TerminalVelocity = WorldScale.ToVoxels(60f);
-    static readonly float JumpSpeed = WorldScale.ToVoxels(8.5f);
+    static readonly float JumpSpeed = WorldScale.ToVoxels(9.2f);
     static readonly float FlySpeed = WorldScale.ToVoxels(20f);
 
     /// <summary>How quickly the legs take up the speed asked of them, a second.</summary>
@@ -323,7 +323,8 @@ public sealed partial class Player : ICombatTarget
                 jumped = true;
             }
             // A gather the tuning hangs is not pulled down while it lasts.
-            if (!(_smash == SmashPhase.Gather && CombatTuning.Current.AirSmashGatherHangs))
+            // A dive falls at its plunge, set by the smash, not under gravity.
+            if (!(_smash == SmashPhase.Gather && CombatTuning.Current.AirSmashGatherHangs) && _smash != SmashPhase.Dive)
                 velocity.Y = MathF.Max(velocity.Y - Gravity * dt, -TerminalVelocity);
         }
         _body.Velocity = velocity;
@@ -394,6 +395,11 @@ public sealed partial class Player : ICombatTarget
         EyeLag = 0f;
         _dodging = false;
         _knockFor = 0f;
+        // Put down somewhere new, the body is not known to stand until it next moves, and no smash
+        // or air press follows it there.
+        _body.OnGround = false;
+        _smash = SmashPhase.None;
+        _airPress = false;
         // Lifted out of the water, she arrives standing: the lie and the stroke do not follow.
         WaterDepth = 0f;
         WaterSurfaceY = feet.Y;
@@ -471,6 +477,7 @@ public sealed partial class Player : ICombatTarget
         ClearAllStatuses();
         EndSwing();
         _smash = SmashPhase.None;
+        _airPress = false;
         StunnedFor = 0f;
         DazedFor = 0f;
         DazeAmount = 0f;
@@ -650,6 +657,7 @@ public sealed partial class Player : ICombatTarget
         Blocking = false;
         _dodging = false;
         _smash = SmashPhase.None;
+        _airPress = false;
         IsAiming = false;
         _eatLeft = 0f;
     }
@@ -1522,6 +1530,7 @@ public sealed partial class Player : ICombatTarget
         Blocking = false;
         _dodging = false;
         _smash = SmashPhase.None;
+        _airPress = false;
         IsAiming = false;
         MusketLoaded = false;
         IsReloading = false;
@@ -1620,17 +1629,40 @@ public sealed partial class Player : ICombatTarget
     public void AttackPressed()
     {
         WeaponIdleSeconds = 0f;
+        _pressAge = 0f;
+        _pressPaid = 0f;
+        // A press under a smash: past the recovery's commit a fresh one hurries it home; any other
+        // joins the hold the smash consumed until it is let go.
+        if (_smash == SmashPhase.Recover && _smashFor >= CombatTuning.Current.AirSmashRecoverCommitSeconds && !_holdConsumed)
+            RecoveryHurried = true;
+        else if (_smash != SmashPhase.None) _holdConsumed = true;
+        // A press in the air waits on its hold: let go it is a blow, held it is the smash. A bar
+        // that cannot pay refuses the smash at the press, and the press is a blow.
+        else if (!_airPress && !_holdConsumed && SmashArmable)
+        {
+            if (!Enraged && Stamina < SmashPrice) _smashRefused = true;
+            else
+            {
+                (_airPress, _airHeld, _airPaid, _airSwung) = (true, 0f, 0f, false);
+                return;
+            }
+        }
         // Only a press near the end of a blow is kept for the next, and never one with a meal in the hand.
         if (IsSwinging && SwingDuration - SwingTimer <= CombatTuning.Current.SwingBufferSeconds
             && Wielded is not { Category: ItemCategory.Food }) AttackBuffered = true;
     }
 
     /// <summary>Why a swing would be refused now, or None when it would go.</summary>
-    public SwingBlock SwingBlockedBy()
+    public SwingBlock SwingBlockedBy() => BlockedBy(true);
+
+    // Why a swing is refused: asked for a press, an air press that would wait on its hold is one.
+    SwingBlock BlockedBy(bool press)
     {
         if (!IsAlive || StunnedFor > 0f) return SwingBlock.Senseless;
         if (_dodging) return SwingBlock.Dodging;
         if (_smash != SmashPhase.None) return SwingBlock.UnderASmash;
+        if (_holdConsumed) return SwingBlock.HoldConsumed;
+        if (_airPress) return SwingBlock.AirPressWaiting;
         if (Blocking) return SwingBlock.Guarding;
         if (IsEating) return SwingBlock.Eating;
         if (_throwing || Sheathing) return SwingBlock.UnderAMove;
@@ -1638,6 +1670,7 @@ public sealed partial class Player : ICombatTarget
         // A bow or a musket fires on the aim, and a meal in the hand is eaten, not swung.
         if (Equipment.MainHand is { Category: ItemCategory.Weapon } held && Archetypes.IsRanged(held.Archetype)) return SwingBlock.RangedWeapon;
         if (Equipment.MainHand is { Category: ItemCategory.Food }) return SwingBlock.MealInHand;
+        if (press && SmashArmable && (Enraged || Stamina >= SmashPrice)) return SwingBlock.AirPressWaiting;
         return SwingBlock.None;
     }
 
@@ -1652,7 +1685,7 @@ public sealed partial class Player : ICombatTarget
         if (IsSwinging) return false;
         // A click takes a ranged weapon out, ready to aim, though it swings nothing.
         if (SwingBlockedBy() == SwingBlock.RangedWeapon && WeaponStowed) DrawWeapon();
-        if (SwingBlockedBy() != SwingBlock.None) return false;
+        if (BlockedBy(false) != SwingBlock.None) return false;
         var tuning = CombatTuning.Current;
         var weapon = Wielded;
         bool drawn = WeaponStowed;
@@ -1681,7 +1714,10 @@ public sealed partial class Player : ICombatTarget
         SwingDuration = MathF.Max(tuning.MinBlowSeconds, pace * SwingSets.Tempo(set, SwingChainIndex, tuning));
         if (Enraged) SwingDuration /= 1f + RageSwingBonus;
         _swingOverdrawn = !Enraged && Stamina < AttackStaminaCost;
+        float paying = Stamina;
         SpendStamina(AttackStaminaCost);
+        // What a fresh press's own blow paid, for a smash it arms at the take-off.
+        if (_pressAge <= 0f) _pressPaid = paying - Stamina;
         SwingTimer = 0f;
         IsSwinging = true;
         AttackBuffered = false;
@@ -1752,7 +1788,7 @@ public sealed partial class Player : ICombatTarget
     void TickSwing(float dt)
     {
         // A raised guard is a fight too: the weapon does not rest under it.
-        WeaponIdleSeconds = Blocking ? 0f : WeaponIdleSeconds + (IsSwinging ? 0f : dt);
+        WeaponIdleSeconds = Blocking || _airPress || _smash != SmashPhase.None ? 0f : WeaponIdleSeconds + (IsSwinging ? 0f : dt);
         if (!IsSwinging) _leadAge += dt;
         // The body's air as the swing reads it: eased over swingAirSeconds, not the bool.
         float airOver = CombatTuning.Current.SwingAirSeconds;
@@ -1780,7 +1816,7 @@ public sealed partial class Player : ICombatTarget
     /// <summary>The swing as the rig and the blade read it: the blow, the smash and the guard.</summary>
     public SwingCue Cue => new(
         IsSwinging, SwingSet, SwingBlow, _entry, _entryWeight, _last,
-        _leadAge, _leadSeconds, _smash, SmashProgress, CueGuardRaise, !OnGround,
+        _leadAge, _leadSeconds, CueSmash, CueSmashProgress, CueGuardRaise, !OnGround,
         DrawGlide is { } glide ? 1f - SwingContact.Ease(glide) : 0f, _chainLength, _air,
         Blocking ? BlockHeldFor : null, null);
 
@@ -1948,6 +1984,27 @@ public sealed partial class Player : ICombatTarget
     SmashImpact? _smashImpact;
     bool _smashRefused;
 
+    // The press: seconds since the button last went down and what its own blow paid. An air press
+    // waiting on its hold: how long it has been held, what its blow paid and whether it swung. The
+    // hold a smash consumed throws nothing until it is let go.
+    float _pressAge = float.MaxValue, _pressPaid, _airHeld, _airPaid;
+    bool _airPress, _airSwung, _holdConsumed, _wasGrounded = true;
+
+    /// <summary>What a whole smash costs: a two-handed set's a quarter more.</summary>
+    float SmashPrice => CombatTuning.Current.AirSmashStaminaCost
+        * (SwingSets.BothHands(SwingSets.Of(Equipment.MainHand)) ? 1.25f : 1f);
+
+    /// <summary>Whether a press now would arm a smash: in the air with a melee weapon and free hands.</summary>
+    bool SmashArmable => !OnGround && IsAlive && StunnedFor <= 0f && !_dodging && _smash == SmashPhase.None
+        && !Blocking && !IsEating && !IsAiming && !_throwing && !Riding && !FlyMode && !IsSwimming && WaterDepth <= 0f
+        && HeldTool is null && Equipment.MainHand is { Category: ItemCategory.Weapon } held && !Archetypes.IsRanged(held.Archetype);
+
+    // The cue draws an air press waiting on its hold as the gather's wind-up.
+    SmashPhase CueSmash => _smash == SmashPhase.None && _airPress ? SmashPhase.Gather : _smash;
+    float CueSmashProgress => _smash == SmashPhase.None && _airPress
+        ? CombatTuning.Current.AirSmashWindUpShare * Math.Clamp(_airHeld / MathF.Max(1e-4f, CombatTuning.Current.AirSmashHoldSeconds), 0f, 1f)
+        : SmashProgress;
+
     public SmashPhase Smash => _smash;
 
     /// <summary>Seconds spent in the smash's current phase.</summary>
@@ -1956,7 +2013,8 @@ public sealed partial class Player : ICombatTarget
     /// <summary>How far the current phase has gone, 0 to 1.</summary>
     public float SmashProgress => _smash switch
     {
-        SmashPhase.Gather => Math.Clamp(_smashFor / MathF.Max(0.01f, CombatTuning.Current.AirSmashGatherSeconds), 0f, 1f),
+        SmashPhase.Gather => CombatTuning.Current.AirSmashWindUpShare + (1f - CombatTuning.Current.AirSmashWindUpShare)
+            * Math.Clamp(_smashFor / MathF.Max(0.01f, CombatTuning.Current.AirSmashGatherSeconds), 0f, 1f),
         SmashPhase.Recover => Math.Clamp(_smashFor / MathF.Max(0.01f, RecoverSeconds), 0f, 1f),
         SmashPhase.Impact => 1f,
         SmashPhase.Dive => Math.Clamp(_smashFor / 0.5f, 0f, 1f),
@@ -1979,18 +2037,52 @@ public sealed partial class Player : ICombatTarget
     public void TickAirSmash(float dt, bool held, IVoxelSource world)
     {
         var tuning = CombatTuning.Current;
+        // Let go, the hold a smash consumed is over.
+        if (!held) _holdConsumed = false;
+        Smashing(dt, held, world, tuning);
+        _pressAge += dt;
+        _wasGrounded = OnGround;
+    }
+
+    void Smashing(float dt, bool held, IVoxelSource world, CombatConfig tuning)
+    {
+        // Thrown, dodging, stunned, dead, flying or with the weapon put down, the body is out of
+        // a smash still in the air: it lands nothing.
+        if (_smash is SmashPhase.Gather or SmashPhase.Dive && (!IsAlive || StunnedFor > 0f || _dodging || FlyMode
+            || _knockFor > 0f || Equipment.MainHand is null))
+        {
+            _smash = SmashPhase.None;
+            _smashFor = 0f;
+            return;
+        }
         switch (_smash)
         {
             case SmashPhase.None:
-                if (!held || OnGround || IsSwimming || !IsAlive || Riding || Equipment.MainHand is null || StunnedFor > 0f) return;
-                if (HeightOverGround(world) < WorldScale.ToVoxels(tuning.AirSmashMinHeightMetres)) return;
-                if (!Enraged && Stamina < tuning.AirSmashStaminaCost)
+                // An air press let go before its hold is a blow, on the release; a landing disarms it.
+                if (_airPress && (!held || OnGround || !SmashArmable))
                 {
-                    _smashRefused = true;
-                    return;
+                    bool tap = !held && !OnGround && !_airSwung;
+                    _airPress = false;
+                    if (tap) TryAttack();
                 }
-                SpendStamina(tuning.AirSmashStaminaCost);
+                // A press made on the ground inside the grace, still held as the body leaves it, arms.
+                else if (!_airPress && held && !OnGround && _wasGrounded && !_holdConsumed
+                    && _pressAge <= tuning.AirSmashPressGraceSeconds + 1e-4f && SmashArmable)
+                {
+                    if (!Enraged && Stamina < SmashPrice - _pressPaid) _smashRefused = true;
+                    else (_airPress, _airHeld, _airPaid, _airSwung) = (true, _pressAge, _pressPaid, true);
+                }
+                if (!_airPress) break;
+                _airHeld += dt;
+                // The hold done, the smash waits for the height on the way up.
+                if (_airHeld < tuning.AirSmashHoldSeconds - 1e-4f) break;
+                if (HeightOverGround(world) < WorldScale.ToVoxels(tuning.AirSmashMinHeightMetres)) break;
+                SpendStamina(MathF.Max(0f, SmashPrice - _airPaid));
+                _airPress = false;
+                _holdConsumed = true;
                 EndSwing();
+                ResetChain();
+                AttackBuffered = false;
                 _smash = SmashPhase.Gather;
                 _smashFor = 0f;
                 // The smash keeps the dial's share of the sideways speed it came in with.
@@ -2005,6 +2097,7 @@ public sealed partial class Player : ICombatTarget
                 {
                     _smash = SmashPhase.Dive;
                     _smashFor = 0f;
+                    _body.Velocity = _body.Velocity with { Y = -WorldScale.ToVoxels(tuning.AirSmashPlungeMetresPerSecond) };
                 }
                 break;
             case SmashPhase.Dive:
@@ -2030,7 +2123,6 @@ public sealed partial class Player : ICombatTarget
                 break;
             case SmashPhase.Recover:
                 _smashFor += dt;
-                if (held && _smashFor >= tuning.AirSmashRecoverCommitSeconds) RecoveryHurried = true;
                 if (_smashFor >= RecoverSeconds || RecoveryHurried)
                 {
                     _smash = SmashPhase.None;
@@ -2046,7 +2138,12 @@ public sealed partial class Player : ICombatTarget
         int x = (int)MathF.Floor(Position.X), z = (int)MathF.Floor(Position.Z);
         int y = (int)MathF.Floor(Position.Y);
         for (int down = 0; down < 64; down++)
-            if (Blocks.IsSolid(world.GetBlock(x, y - down, z))) return Position.Y - (y - down + 1);
+        {
+            var block = world.GetBlock(x, y - down, z);
+            // Water under the feet is no ground to smash: the height never opens.
+            if (block == BlockType.Water) return -1f;
+            if (Blocks.IsSolid(block)) return Position.Y - (y - down + 1);
+        }
         return 64f;
     }
 

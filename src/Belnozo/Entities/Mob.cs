@@ -636,6 +636,9 @@ public sealed partial class Mob : ICombatTarget
                     else State = MobState.Chase;
                     break;
                 }
+                // Out of a fight, nothing of the last one is owed: the venom falls' count and wait go.
+                FallCasts = 0;
+                FallWait = 0f;
                 (wish, speed) = Roam(dt);
                 break;
             case MobState.Chase:
@@ -837,7 +840,8 @@ public sealed partial class Mob : ICombatTarget
 
     public void Stagger(float seconds)
     {
-        if (!IsAlive || seconds <= 0f) return;
+        // A boss is never made to flinch.
+        if (!IsAlive || seconds <= 0f || IsBoss) return;
         Flinch(seconds);
     }
 
