@@ -270,10 +270,10 @@ public sealed record MobKind(
     public float AttackRange => WorldScale.ToVoxels(AttackRangeMetres);
     public float AggroRange => WorldScale.ToVoxels(AggroRangeMetres);
 
-    /// <summary>Where a plain species belongs: Sheep only on the Beach and in the
+    /// <summary>Where a plain species belongs: Sheep never on the Beach or in the
     /// Forest, every other species anywhere.</summary>
     public static bool SpawnsIn(MobSpecies species, Biome biome)
-        => species != MobSpecies.Sheep || biome is Biome.Beach or Biome.Forest;
+        => species != MobSpecies.Sheep || biome is not (Biome.Beach or Biome.Forest);
 
     /// <summary>The kind a point of interest's spawner is given when it stands a boss rather
     /// than a pack (<see cref="Belnozo.Items.PoiSpawner.Kind"/>).</summary>

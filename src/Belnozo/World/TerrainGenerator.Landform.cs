@@ -89,7 +89,7 @@ public sealed partial class TerrainGenerator
 
     /// <summary>The biome the bare landform alone would carry.</summary>
     public Biome LandformBiome(int wx, int wz) =>
-        ClassifyBiome(LandformHeight(wx, wz), GetTemperature(wx, wz), GetHumidity(wx, wz), wx, wz);
+        BareBiome(LandformHeight(wx, wz), GetTemperature(wx, wz), GetHumidity(wx, wz), wx, wz);
 
     /// <summary>
     /// The climate's warmth at a column, about -0.6 (polar) to 0.6 (torrid): a field of its own,
@@ -121,17 +121,25 @@ public sealed partial class TerrainGenerator
     /// </summary>
     private Biome ClassifyBiome(int height, float temperature, float humidity, int wx, int wz)
     {
+        Biome bare = BareBiome(height, temperature, humidity, wx, wz);
+        return bare is Biome.Ocean or Biome.Beach ? bare : BiomeRules.Substitute(bare, wx, wz);
+    }
+
+    /// <summary>The biome a column's height and climate carry before the Gamemaker's biome
+    /// rules: a biome switched off still reads as itself here.</summary>
+    private Biome BareBiome(int height, float temperature, float humidity, int wx, int wz)
+    {
         if (height < Sea) return Biome.Ocean;
         if (height <= Sea + 2) return Biome.Beach;
         if (height >= MountainLine)
         {
             float mask = MountainMask(wx, wz);
-            if (Corruption.Crown(wx, wz, mask) > 0.3f) return BiomeRules.Substitute(Biome.Stormcrown, wx, wz);
-            if (Corruption.Beyond(wx, wz, 3)) return BiomeRules.Substitute(Biome.Ashpeaks, wx, wz);
-            return BiomeRules.Substitute(height >= PeakLine ? Biome.MegaMountains : Biome.Mountains, wx, wz);
+            if (Corruption.Crown(wx, wz, mask) > 0.3f) return Biome.Stormcrown;
+            if (Corruption.Beyond(wx, wz, 3)) return Biome.Ashpeaks;
+            return height >= PeakLine ? Biome.MegaMountains : Biome.Mountains;
         }
-        if (Corruption.Drowned(height, wx, wz)) return BiomeRules.Substitute(Biome.Shallows, wx, wz);
-        return BiomeRules.Substitute(Corruption.Corrupt(ClimateBiome(temperature, humidity), height, temperature, humidity, wx, wz), wx, wz);
+        if (Corruption.Drowned(height, wx, wz)) return Biome.Shallows;
+        return Corruption.Corrupt(ClimateBiome(temperature, humidity), height, temperature, humidity, wx, wz);
     }
 
     /// <summary>
