@@ -112,7 +112,7 @@ public sealed class WildFlax
         if ((skip & Gates.Claim) == 0 && (shape.Claimed || shape.TreesBanned))
             return Verdict.Claimed;
 
-        if ((skip & Gates.Water) == 0 && (y < gen.SeaLevel || gen.RiverWithin(x, z, RiverMargin)))
+        if ((skip & Gates.Water) == 0 && (y <= gen.SeaLevel + RiverMargin || gen.RiverWithin(x, z, RiverMargin)))
             return Verdict.Wet;
 
         // The whole scanned column up to SkyScan must be loaded, or the sky test would read
