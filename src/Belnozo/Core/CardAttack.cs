@@ -12,11 +12,11 @@ public static class CardAttack
 {
     public const float Step = 0.1f, Floor = 0.3f, Ceiling = 5f;
 
-    /// <summary>The design's own seconds between blows.</summary>
-    public static float DesignInterval(MobBlueprint design) => design.AttackInterval;
+    /// <summary>The design's own seconds between blows; a mob with no design in the library keeps a blueprint's stock pace.</summary>
+    public static float DesignInterval(MobBlueprint? design) => (design ?? new MobBlueprint()).AttackInterval;
 
     /// <summary>The pace the card fights at: its own, or the design's.</summary>
-    public static float Interval(MobStatOverride card, MobBlueprint design) =>
+    public static float Interval(MobStatOverride card, MobBlueprint? design) =>
         card.AttackInterval ?? DesignInterval(design);
 
     /// <summary>One press on the pace: null when it lands back on the design's own.</summary>

@@ -20,11 +20,11 @@ public static class CharacterBrush
     /// <summary>The share of the well's height the figure fills.</summary>
     const float Fill = 0.86f;
 
-    /// <summary>A design cell's centre, in design units; the figure's columns stand either side of x 0, so across it is the column itself.</summary>
-    public static Vector3 At(int x, int y, int z) => new(x, y + 0.5f, z + 0.5f);
+    /// <summary>A design cell's centre, in design units, moved off the canvas onto the figure the way the avatar's cells are (x - 32, z - 16); the figure's columns stand either side of x 0, so across it is the column itself.</summary>
+    public static Vector3 At(int x, int y, int z) => new(x - 32, y + 0.5f, z - 16 + 0.5f);
 
-    /// <summary>Which part of the body a design cell belongs to.</summary>
-    public static VillagerBodies.Part PartOf(int x, int y, int z) => VillagerBodies.PartOf(x, y, z);
+    /// <summary>Which part of the body a design cell (on the canvas) belongs to.</summary>
+    public static VillagerBodies.Part PartOf(int x, int y, int z) => VillagerBodies.PartOf(x - 32, y, z - 16);
 
     /// <summary>Where a square's centre lands on screen.</summary>
     public static Vector2 SquarePoint(int x, int y, int s, (float X, float Y, float W, float H) well, float facing, float tip)

@@ -490,7 +490,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         _w.Button(x + 62f, y, 16f, 16f, "+", up, Widgets.PanelLight, true);
     }
 
-    private void AttackStep(float x, float y, MobStatOverride card, MobBlueprint design)
+    private void AttackStep(float x, float y, MobStatOverride card, MobBlueprint? design)
     {
         float own = CardAttack.DesignInterval(design);
         _w.Button(x, y, 14f, 14f, "-",
