@@ -13,10 +13,11 @@ namespace Belnozo.World.Features;
 public sealed class VillageWallFeature : WorldFeature
 {
     /// <summary>What stands on one column of the wall's footprint.</summary>
-    private enum Part : byte { Middle, Inner, Outer, Tower, Gate }
+    private enum Part : byte { Middle, Inner, Outer, Stair, Tower, Gate }
 
     /// <summary>One column of the footprint: its part, the base its courses count from, the
-    /// row across the wall (outward positive), and for a gate the cell's place along it.</summary>
+    /// row across the wall (outward positive), and for a gate the cell's place along it (for a
+    /// stair's step its top course, for a kerb opened at a stair's head 1).</summary>
     private readonly record struct Column(Part Part, int Base, int Row, int Along, int Crenel, ulong Roll);
 
     /// <summary>How far from the wall trees are kept back.</summary>
@@ -133,6 +134,46 @@ public sealed class VillageWallFeature : WorldFeature
         }
         wet.ExceptWith(_columns.Keys);
         WetColumnCount = wet.Count;
+        foreach (List<(int X, int Z)> drawn in VillageWall.Runs(_cells))
+            LayStairs(VillageWall.Orient(drawn, centreX, centreZ), gates);
+    }
+
+    /// <summary>
+    /// Beside each gatehouse a flight of <see cref="VillageWall.StairLength"/> steps climbs the
+    /// village side of the wall, a course a step, from the ground by the gatehouse to the deck,
+    /// and the kerb is opened two cells wide at its head.
+    /// </summary>
+    private void LayStairs(List<(int X, int Z)> run, IReadOnlyList<(int X, int Z)> gates)
+    {
+        foreach (var g in gates)
+        {
+            int gate = VillageWall.NearestOn(run, g);
+            if (gate < 0) continue;
+            int first = gate + VillageWall.GatehouseReach + 1, last = first + VillageWall.StairLength - 1;
+            // A flight that would run off the run or into a tower or another gatehouse is not laid.
+            if (last >= run.Count || Enumerable.Range(first, VillageWall.StairLength)
+                    .Any(i => _columns.TryGetValue(run[i], out Column c) && c.Part is Part.Tower or Part.Gate))
+                continue;
+            for (int step = 0; step < VillageWall.StairLength; step++)
+            {
+                int i = first + step;
+                var (x, z) = run[i];
+                var (bx, bz) = VillageWall.Bearing(run, i);
+                var (ox, oz) = VillageWall.Outward(bx, bz);
+                int baseY = _height(x, z);
+                // The step by the gatehouse is one course high; the last stands level with the deck.
+                int top = DeckCourse - (VillageWall.StairLength - 1 - step);
+                for (int row = -3; row <= -2; row++)
+                {
+                    var at = (x + ox * row, z + oz * row);
+                    if (Wet(at.Item1, at.Item2) || _columns.ContainsKey(at)) continue;
+                    _columns[at] = new Column(Part.Stair, baseY, row, top, 0, Roll(at.Item1, at.Item2));
+                }
+                // The kerb opens over the last two steps, so the flight arrives on the walk.
+                if (step >= VillageWall.StairLength - 2 && _columns.TryGetValue((x - ox, z - oz), out Column kerb) && kerb.Part == Part.Inner)
+                    _columns[(x - ox, z - oz)] = kerb with { Along = 1 };
+            }
+        }
     }
 
     private bool Wet(int x, int z) => _water != null && (_water.IsRiver(x, z) || _water.IsLake(x, z));
@@ -196,6 +237,7 @@ public sealed class VillageWallFeature : WorldFeature
         BlockType? block = column.Part switch
         {
             Part.Gate => GateBlock(column, rel),
+            Part.Stair => rel == top ? BlockType.Cobble : BlockType.Stone,
             Part.Tower => rel <= PlinthTop ? BlockType.Cobble : BlockType.Stone,
             _ => rel <= PlinthTop || rel == DeckCourse ? BlockType.Cobble
                 : rel < DeckCourse ? BlockType.Stone
@@ -217,10 +259,12 @@ public sealed class VillageWallFeature : WorldFeature
             Part.Gate => Math.Abs(column.Along) >= VillageWall.GatehouseReach - 2 ? TowerTop
                 : column.Row == 0 ? DeckCourse : KerbTop,
             Part.Middle => DeckCourse,
-            Part.Inner => KerbTop,
+            Part.Stair => column.Along,
+            // The kerb at the head of a stair is opened down to the deck.
+            Part.Inner => column.Along != 0 ? DeckCourse : KerbTop,
             _ => column.Crenel == 0 ? MerlonTop : KerbTop,
         };
-        if (!_ruined) return top;
+        if (!_ruined || column.Part == Part.Stair) return top;
         // A ruin's crowns are broken to uneven heights, a breach here and there cut down to the
         // plinth, and its towers snapped below the curtain's height.
         int broken = (int)(column.Roll % 5);
