@@ -37,4 +37,26 @@ public class SelfTestItemsTests
     [Fact]
     public void SmithingSkillRaisesTheSmeltAndTheDiscount() =>
         Assert.Equal(0, SelfTestRun.Section(SmithingSkillSelfTest.Run));
+
+    [Fact]
+    public void ALoadedCreatureLosesOnlyTheOldGearLine()
+    {
+        string folder = Directory.CreateTempSubdirectory("belnozo_mobs_").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(folder, "old_wolf.json"), """
+                { "Id": "old_wolf", "Loot": [
+                  { "ItemId": "rolled", "Chance": 4, "CountMin": 1, "CountMax": 1 },
+                  { "ItemId": "rolled", "Chance": 4, "CountMin": 1, "CountMax": 1, "Rarity": "Epic" },
+                  { "ItemId": "material_feltblack", "Chance": 4, "CountMin": 1, "CountMax": 1 } ] }
+                """);
+            var mobs = new Belnozo.Items.MobDatabase(folder);
+            mobs.Load();
+            var loot = mobs.Find("old_wolf")!.Loot;
+            Assert.Equal(2, loot.Count);
+            Assert.Equal(Belnozo.Items.Rarity.Epic, loot[0].Rarity);
+            Assert.Equal("material_feltblack", loot[1].ItemId);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
 }
