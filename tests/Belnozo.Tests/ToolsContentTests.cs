@@ -39,7 +39,7 @@ public class ToolsContentTests
     [InlineData(0, "=== drafters_office: FORGE IMPORT ===", "--elevations", "drafters_office")]
     [InlineData(0, "Smelting Furnace [smelting_furnace] (1702 cells)", "--benches", "furnace")]
     [InlineData(0, "Timber Stack - WORKED OUT (63 cells)", "--pits", "wood")]
-    [InlineData(0, "wolf\tWolf\t1.0\tScrap\tMonster\traw_meat_wolf\tcooked_meat_wolf", "--larder")]
+    [InlineData(0, "wolf\tWolf\t1.0\tScrap\tWolf/wolf\traw_meat_wolf\tcooked_meat_wolf", "--larder")]
     [InlineData(2, "RULES FAILED: 5136 cells is outside 30k..90k", "--checkboss", "brute")]
     [InlineData(1, "--checkboss: no design 'nosuch'.", "--checkboss", "nosuch")]
     [InlineData(0, "farm_windmill_great: 0 of 0 pieces stand.", "--furnishcheck", "story_farmstead")]
