@@ -613,7 +613,7 @@ public sealed partial class EntityManager
         ApplyEffects(mainHand, context, false);
         player.StrikingWith = null;
         ShowHit(mob, mob.Position + new Vector3(0f, mob.Height * BoulderFringeShare, 0f), damage, critical, !mob.IsAlive, true);
-        NoteStrike(player, mob, damage, critical, wasHealth);
+        NoteStrike(player, mob, damage, critical, wasHealth, false, true);
 
         if (wasHealth > 0f && !mob.IsAlive)
         {
