@@ -56,7 +56,7 @@ public sealed partial class Game
                 while (session.HomesteadResults.TryDequeue(out var word)) HeardHomestead(word);
         }
 
-        void FeedTheLedger(OnlineSession session)
+        private void FeedTheLedger(OnlineSession session)
         {
             var told = session.Ledger;
             var keeper = _homesteads;
@@ -150,7 +150,7 @@ public sealed partial class Game
             return record;
         }
 
-        void OnlineLandChanged(string id)
+        private void OnlineLandChanged(string id)
         {
             var keeper = _homesteads;
             var record = keeper.Get(id);
