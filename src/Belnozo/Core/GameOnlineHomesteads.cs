@@ -101,7 +101,7 @@ public sealed partial class Game
         internal int OnlineRemovals { get; private set; }
         internal int OnlineForgets { get; private set; }
 
-        void LayTheTold(OnlineSession session)
+        private void LayTheTold(OnlineSession session)
         {
             if (!WorldInPlay || _homesteads is null) return;
             foreach (var step in _onlineLay.Take(session.ClockNow, _homesteads, session.Ledger))
@@ -170,7 +170,7 @@ public sealed partial class Game
             Assets = Enumerable.Repeat("?", Math.Clamp(word.OwedAssets, 0, 100_000)).ToList(),
         };
 
-        void HeardHomestead(HsResult word)
+        private void HeardHomestead(HsResult word)
         {
             var keeper = _homesteads;
             // Owed totals are adopted from every homestead result before it is routed, whatever

@@ -35,8 +35,7 @@ public sealed partial class OnlineSession
         }
         else if (msg == HsMsg.Content)
         {
-            var content = HsContent.Read(r);
-            Ledger.TakeContent(in content);
+            Ledger.TakeContent(HsContent.Read(r));
         }
     }
 }
