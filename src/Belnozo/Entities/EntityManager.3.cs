@@ -339,9 +339,10 @@ public sealed partial class EntityManager
             float? radius = mob.TuningFor(attack) is { Radius: > 0f } own ? own.Radius : null;
             // A leap to a spot of its own choosing is aimed at the spot, not at the player.
             bool toSpot = attack == MobSpecialAttack.Leap && mob.LeapTo is not null;
-            // The tail whack is thrown at whoever stands in its disc, measured from where the tail whips from.
-            float reachTo = attack == MobSpecialAttack.TailWhack && mob.Body is { Ready: true } whips ? FlatDistance(player.Position, whips.WhackPivot) : distance;
-            if (!toSpot && !SpecialMoves.InReach(attack, reachTo, swing, mob.Kind.Height, dials, radius)) return false;
+            // The tail whack is thrown at whoever stands in its disc about where the tail whips from, which
+            // TailWhackDue has measured already.
+            bool whips = attack == MobSpecialAttack.TailWhack && mob.Body is { Ready: true };
+            if (!toSpot && !whips && !SpecialMoves.InReach(attack, distance, swing, mob.Kind.Height, dials, radius)) return false;
             if (!SpecialMoves.TryStart(mob, attack, player)) return false;
             if (attack == MobSpecialAttack.TailWhack)
                 mob.TailWhackWait = mob.TuningFor(attack) is { Cooldown: > 0f } whack ? whack.Cooldown : SerpentMoves.WhackCooldownSeconds;
