@@ -1111,7 +1111,11 @@ public sealed partial class Mob : ICombatTarget
         v.Y = loaded ? MathF.Max(v.Y + Gravity * dt, TerminalVelocity) : 0f;
         _body.Velocity = v;
         var before = Feet;
+        // It steps up a ledge from its feet, not from the top of a hop: a hop clears ClimbCeiling and never four.
+        float stepHeight = _body.StepHeight;
+        if (!_body.OnGround) _body.StepHeight = 0f;
         _body.Move(world, _body.Velocity * dt);
+        _body.StepHeight = stepHeight;
         if (_body.WalledHorizontally && _body.OnGround && wish != Vector3.Zero && !NoHop && _leapFor <= 0f)
             _body.Velocity = _body.Velocity with { Y = HopSpeed };
         TendLeap(dt);
