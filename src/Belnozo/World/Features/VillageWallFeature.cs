@@ -20,7 +20,8 @@ public sealed class VillageWallFeature : WorldFeature
     /// stair's step its top course, for a kerb opened at a stair's head 1).</summary>
     private readonly record struct Column(Part Part, int Base, int Row, int Along, int Crenel, ulong Roll);
 
-    /// <summary>How far from the wall trees are kept back.</summary>
+    /// <summary>How far round the wall the feature's bounds reach; trees are banned on the wall's own
+    /// columns only.</summary>
     private const int TreeReach = 7;
 
     /// <summary>Courses of the curtain: the plinth's top, the string course (the deck), the kerb's top and a merlon's top.</summary>
