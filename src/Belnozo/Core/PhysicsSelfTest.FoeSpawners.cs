@@ -67,13 +67,15 @@ public static partial class PhysicsSelfTest
             Widgets widgets = new Widgets(ui);
             PoiForgeScreen screen = ScreenWithAReadyPoi(FoeLibrary(true), ui, widgets, folder);
             screen.Draw(0, 0);
+            // Each later frame begins afresh, as the game's own frame does, so no text is drawn twice over itself.
+            void Frame() { ui.Begin(TalkWidth, TalkHeight); widgets.BeginFrame(new Vector2(-1f, -1f)); screen.Draw(0, 0); }
             Vector2? spawnerTool = CentreOf(ui, "FOE SPAWNER");
             if (spawnerTool is null)
             {
                 Console.WriteLine("    the rack has no FOE SPAWNER");
                 return false;
             }
-            Shoot(screen, ui, widgets, () => screen.Draw(0, 0));
+            Shoot(screen, ui, widgets, Frame);
 
             PoiBlueprint placed = screen.OpenForChecks;
             if (placed.Spawners.Count != 1 || placed.Spawners[0].Mob != "zz_bandit")
@@ -88,7 +90,7 @@ public static partial class PhysicsSelfTest
             spawnerTool = CentreOf(ui, "BANDIT");
             if (spawnerTool is null) { Console.WriteLine("    the card does not name the bandit"); return false; }
             widgets.Click(spawnerTool.Value, false);
-            screen.Draw(0, 0);
+            Frame();
             if (pack.Mob != "aa_raider") { Console.WriteLine("    a press on the pack walked from the bandit to " + pack.Mob); return false; }
             // The health is set before the family is switched so the switch can be seen to keep
             // the pack's card numbers while it changes the mob.
@@ -96,7 +98,7 @@ public static partial class PhysicsSelfTest
             spawnerTool = CentreOf(ui, "NPC FOES");
             if (spawnerTool is null) { Console.WriteLine("    the card has no SPAWNS row"); return false; }
             widgets.Click(spawnerTool.Value, false);
-            screen.Draw(0, 0);
+            Frame();
             words = string.Join(" | ", ReadBack(ui).Select(w => w.Text));
             // Back among creatures the card drops the FOE prefix, so "SPAWNER 1" must show while
             // "FOE SPAWNER 1" must not.
