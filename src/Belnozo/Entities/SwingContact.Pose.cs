@@ -199,18 +199,20 @@ public static partial class SwingContact
         var free = Walk(set, blow, BlowGroup.FreeArm, p, in start, in keys, tuning);
 
         float yaw = blade.Yw, turn = waist.Turn;
+        // Off the ground the body has nothing to turn or shift against: the air's weight takes them away.
+        float air = Math.Clamp(body.Air ?? (body.Aloft ? 1f : 0f), 0f, 1f);
         if (def.Spins)
         {
             // A spin turns the whole body once round between its wind and its follow-through, the
             // blade with it.
             yaw += MathF.Tau * Along(set, blow, BlowGroup.Blade, p, tuning);
-            turn = Math.Clamp(turn, -tuning.SwingTurnLimit, tuning.SwingTurnLimit)
+            turn = Math.Clamp(turn, -tuning.SwingTurnLimit, tuning.SwingTurnLimit) * (1f - air)
                 + MathF.Tau * Along(set, blow, BlowGroup.Waist, p, tuning);
         }
-        else turn = Math.Clamp(turn, -tuning.SwingTurnLimit, tuning.SwingTurnLimit);
+        else turn = Math.Clamp(turn, -tuning.SwingTurnLimit, tuning.SwingTurnLimit) * (1f - air);
 
         float shiftLimit = MathF.Abs(tuning.SwingShiftLimitMetres);
-        float shift = Math.Clamp(bend.ShiftMetres * tuning.SwingShiftScale, -shiftLimit, shiftLimit);
+        float shift = Math.Clamp(bend.ShiftMetres * tuning.SwingShiftScale, -shiftLimit, shiftLimit) * (1f - air);
         bool twoHands = SwingSets.BothHands(set);
 
         var pose = new BlowPose(
@@ -228,7 +230,6 @@ public static partial class SwingContact
         float walked = MathF.Asin(MathF.Min(WalkedCap, MathF.Abs(shift) / HipHeightMetres));
         float lead = MathF.Max(walked, LeadStep * def.Step) * ramp;
         float trail = -MathF.Max(walked, TrailStep * def.Step) * ramp;
-        float air = Math.Clamp(body.Air ?? (body.Aloft ? 1f : 0f), 0f, 1f);
         float plant = (1f - RunningPlant * Math.Clamp(body.WalkIntensity, 0f, 1f)) * (1f - air) * (body.Riding ? 0f : 1f);
         bool leadsLeft = def.Style is SwingStyle.SweepLeft or SwingStyle.Overhead;
         // The feet step out of the stance the blow entered from, by the entry's share.
@@ -308,7 +309,8 @@ public static partial class SwingContact
         var entry = cue.Entry;
         return entry.Kind switch
         {
-            EntryKind.Blow => Sample(entry.Set, entry.Blow, entry.Progress, in rest, 0f, tuning, in body),
+            // Sampled on the ground: the blow it starts takes the air off the turn and the shift once, not twice.
+            EntryKind.Blow => Sample(entry.Set, entry.Blow, entry.Progress, in rest, 0f, tuning, body with { Aloft = false, Air = 0f }),
             EntryKind.Smash => SmashPose(entry.Set, SmashPhase.Recover, entry.Progress, default, tuning),
             EntryKind.Slot => otherRest,
             _ => rest,
@@ -620,7 +622,8 @@ public static partial class SwingContact
     public static float FloorGuardPitch(float hand, float length, ReadOnlySpan<(float, float)> head, float pitch, float floor)
     {
         float spine = FloorGuardPitch(hand, length, pitch, floor);
-        if (head.IsEmpty || Lowest(hand, head, spine) >= floor) return spine;
+        // A corner the spine's guard already stood on the floor (a straight blade's tip) is on it, to a float's rounding.
+        if (head.IsEmpty || Lowest(hand, head, spine) >= floor - 1e-5f) return spine;
         float cleared = LiftClear(hand, head, spine, floor);
         return float.IsNaN(cleared) ? spine : cleared;
     }

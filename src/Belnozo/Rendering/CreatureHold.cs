@@ -175,7 +175,7 @@ public static class CreatureHold
         var tuning = CombatTuning.Current;
         var rest = RestOf(in state, walk);
         var cue = state.Cue;
-        var body = new BodyContext(StrideOf(in state), false, false, 0f);
+        var body = new BodyContext(StrideOf(in state), cue.Aloft, false, cue.Air);
         var pose = SwingContact.Sample(cue.Set, cue.Blow, state.SwingProgress, in rest, 0f, tuning, in body, cue.ChainLength);
         return oneHand ? SwingContact.Folded(in pose) : pose;
     }
@@ -183,7 +183,12 @@ public static class CreatureHold
     /// <summary>The weapon arm's pose for the frame: the blow while one is thrown, the rest otherwise.</summary>
     public static BlowPose BlowOf(in ShooterState state, float walk, CharacterRig.HeldStyle style, bool offHand)
     {
-        if (!offHand && FightingOf(in state, walk, !CharacterRig.IsTwoHand(style)) is { } fighting) return fighting;
+        if (!offHand && FightingOf(in state, walk, !CharacterRig.IsTwoHand(style)) is { } fighting)
+        {
+            // A clip that replaces the arm takes the blow's line with it, by its weight.
+            float taken = ArmTaken(in state);
+            return taken > 0f ? SwingContact.Blend(in fighting, RestOf(in state, walk), taken) : fighting;
+        }
         return RestOf(in state, walk);
     }
 
@@ -210,7 +215,11 @@ public static class CreatureHold
         if (grip is { } held && state.Fists == 0)
         {
             float walk = WalkSwing(MobPartKind.Arm, held.ArmOrder, state.WalkPhase, StrideOf(in state));
-            if (FightingOf(in state, walk, true) is { } pose) return (pose.Twist, -pose.Bend);
+            if (FightingOf(in state, walk, true) is { } pose)
+            {
+                float kept = 1f - ArmTaken(in state);
+                return (pose.Twist * kept, -pose.Bend * kept);
+            }
         }
         if (fours is not null && state.AllFours > 0f) return (0f, fours.PitchAt(state.AllFours));
         var overlay = state.Clip;
@@ -336,7 +345,9 @@ public static class CreatureHold
             * Matrix4x4.CreateTranslation(joint);
         if (kind == MobPartKind.Leg)
             return limb * TrunkMatrix(body.Pivot, null, 0f, 0f, scale, facing) * Matrix4x4.CreateTranslation(pose.FloatBy);
-        var (trunkYaw, trunkPitch) = TrunkTurn(in state, grip, fours);
+        // The weapon arm in a blow is the table's own direction on the turned body: the trunk's twist and bow do not carry it.
+        bool blowArm = grip is { } g && g.ArmOrder == order && state.Held is not null && state.Swinging && state.Fists == 0;
+        var (trunkYaw, trunkPitch) = blowArm ? (0f, 0f) : TrunkTurn(in state, grip, fours);
         return limb * TrunkMatrix(body.Pivot, bowAbout, trunkYaw, trunkPitch, scale, facing) * Matrix4x4.CreateTranslation(pose.FloatBy);
     }
 
@@ -362,11 +373,22 @@ public static class CreatureHold
     public static Matrix4x4 HeldItemTransform(in MobGrip grip, in ShooterState state, in Metrics body, CharacterRig.HeldStyle style,
         float worldHeight, float itemScale, Vector3 localPivot, float unitScale, in MobGrip? off = null, float filledTop = 0f, bool offHand = false)
     {
+        // A designed creature has no second hand to grip a two-hander with: it holds every weapon one-handed.
+        style = CharacterRig.OneHanded(style);
         float scale = body.Scale * state.VisualScale;
         var arm = LimbMatrixFor(JointOf(in grip), MobPartKind.Arm, grip.ArmOrder, offHand ? null : grip, in state, in body, scale,
             offHand ? grip : off);
         var hand = Vector3.Transform(HandOf(in grip), arm);
         float walk = WalkSwing(MobPartKind.Arm, grip.ArmOrder, state.WalkPhase, StrideOf(in state));
+        float handle = CharacterRig.GripOffset(style, worldHeight, itemScale);
+        var blow = BlowOf(in state, walk, style, offHand);
+        // The player's own floor guard, for the weapon's real length (to its filled top) from the creature's own hand.
+        if (filledTop > 0f)
+        {
+            float length = ((filledTop - localPivot.Y) * unitScale * itemScale - handle) / WorldScale.VoxelsPerMetre;
+            float floor = SwingContact.GuardFloorMetres(state.Cue, CombatTuning.Current);
+            blow = blow with { Pitch = SwingContact.FloorGuardPitch(hand.Y / WorldScale.VoxelsPerMetre, length, blow.Pitch, floor) };
+        }
         Matrix4x4 attitude = style switch
         {
             CharacterRig.HeldStyle.BowAim or CharacterRig.HeldStyle.ArrowNocked or CharacterRig.HeldStyle.MusketAim
@@ -375,9 +397,8 @@ public static class CreatureHold
             CharacterRig.HeldStyle.MusketReload or CharacterRig.HeldStyle.PistolReload or CharacterRig.HeldStyle.ReloadingRanged
                 => Matrix4x4.CreateRotationZ(-MathF.PI * 0.25f),
             _ when state.ThrowProgress > 0f => Matrix4x4.CreateRotationZ(-MathF.PI * 0.5f),
-            _ => SwingContact.BladeWorld(BlowOf(in state, walk, CharacterRig.OneHanded(style), offHand)),
+            _ => SwingContact.BladeWorld(blow),
         };
-        float handle = CharacterRig.GripOffset(style, worldHeight, itemScale);
         return Matrix4x4.CreateTranslation(-localPivot)
             * Matrix4x4.CreateScale(unitScale * itemScale)
             * Matrix4x4.CreateTranslation(0f, -handle, 0f)
