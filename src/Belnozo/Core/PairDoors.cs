@@ -127,7 +127,7 @@ public static class PairDoors
         }
         // Checked before anything moves: the dual's seat holds one half, and the other half needs
         // a free slot, so a full bag refuses with no change.
-        if (inv.IsFull)
+        if (inv.FreeBagSlot() < 0)
         {
             return new PairResult(PairRefusal.NoRoom);
         }
