@@ -321,6 +321,9 @@ public sealed partial class Player : ICombatTarget
                 velocity.Y = JumpSpeed * FarmJumpSpeedMultiplier * JumpSnap;
                 _fallFrom = Position.Y;
                 jumped = true;
+                // The jump's tuck hangs on the body until it comes down, unless a move holds it.
+                if ((!Animation.IsPlaying || Animation.Is("land")) && AnimationLibrary.TryGet("jump") is { } tuck)
+                    Animation.Start(tuck);
             }
             // A gather the tuning hangs is not pulled down while it lasts.
             // A dive falls at its plunge, set by the smash, not under gravity.
@@ -371,18 +374,20 @@ public sealed partial class Player : ICombatTarget
     }
 
     // A real landing thumps and hunches: a body that came down fast enough after longer than the
-    // air's grace, and not off a step of a block or two. Water takes it as a splash, and a rider, a
-    // dodge's flip and an air smash have landings of their own; a move holding the body thumps
-    // but does not hunch.
+    // air's grace, and not off a step of a block or two. Water takes it as a splash, and a rider and
+    // a dodge's flip have landings of their own; an air smash and a move holding the body thump
+    // but do not hunch.
     void NoteGroundState(bool wasGround, float fallSpeed)
     {
         if (wasGround || !OnGround) return;
+        // Down again, the jump's tuck lets go.
+        if (Animation.Is("jump")) Animation.FadeOut(Animation.Clip!.Fade);
         var tuning = CombatTuning.Current;
         bool stepDown = _steppedOffAt is { } ledge && ledge - Position.Y <= tuning.LandStepDownBlocks + 0.01f;
         if (_airSeconds <= tuning.SwingAirGraceSeconds || fallSpeed < 3f || stepDown) return;
-        if (IsSwimming || WaterDepth > 0f || Riding || _dodging || _smash != Entities.SmashPhase.None) return;
+        if (IsSwimming || WaterDepth > 0f || Riding || _dodging) return;
         Audio.Sfx.PlayVariedAt("land", Position, 0.8f, 0.06f);
-        if (!Animation.HoldsBody && AnimationLibrary.TryGet("land") is { } land)
+        if (!Animation.HoldsBody && _smash == Entities.SmashPhase.None && AnimationLibrary.TryGet("land") is { } land)
             Animation.Start(land);
     }
 
@@ -1816,7 +1821,7 @@ public sealed partial class Player : ICombatTarget
     /// <summary>The swing as the rig and the blade read it: the blow, the smash and the guard.</summary>
     public SwingCue Cue => new(
         IsSwinging, SwingSet, SwingBlow, _entry, _entryWeight, _last,
-        _leadAge, _leadSeconds, CueSmash, CueSmashProgress, CueGuardRaise, !OnGround,
+        CueSmash == SmashPhase.None ? _leadAge : 0f, CueSmash == SmashPhase.None ? _leadSeconds : 0f, CueSmash, CueSmashProgress, CueGuardRaise, !OnGround,
         DrawGlide is { } glide ? 1f - SwingContact.Ease(glide) : 0f, _chainLength, _air,
         Blocking ? BlockHeldFor : null, null);
 
@@ -1888,7 +1893,11 @@ public sealed partial class Player : ICombatTarget
     }
 
     /// <summary>The guard held with the button rather than pressed.</summary>
-    public void KeepGuard(bool held) => HoldBlock(held);
+    public void KeepGuard(bool held)
+    {
+        // Held, it raises the guard the moment nothing forbids it; the release edge lowers it.
+        if (held && !Blocking) HoldBlock(true);
+    }
 
     void TickGuard(float dt)
     {
@@ -1983,6 +1992,7 @@ public sealed partial class Player : ICombatTarget
     float _smashFor;
     SmashImpact? _smashImpact;
     bool _smashRefused;
+    float _diveFrom, _diveDepth;
 
     // The press: seconds since the button last went down and what its own blow paid. An air press
     // waiting on its hold: how long it has been held, what its blow paid and whether it swung. The
@@ -2017,7 +2027,7 @@ public sealed partial class Player : ICombatTarget
             * Math.Clamp(_smashFor / MathF.Max(0.01f, CombatTuning.Current.AirSmashGatherSeconds), 0f, 1f),
         SmashPhase.Recover => Math.Clamp(_smashFor / MathF.Max(0.01f, RecoverSeconds), 0f, 1f),
         SmashPhase.Impact => 1f,
-        SmashPhase.Dive => Math.Clamp(_smashFor / 0.5f, 0f, 1f),
+        SmashPhase.Dive => _diveDepth > 0f ? Math.Clamp((_diveFrom - Position.Y) / _diveDepth, 0f, 1f) : 1f,
         _ => 0f,
     };
 
@@ -2085,6 +2095,8 @@ public sealed partial class Player : ICombatTarget
                 AttackBuffered = false;
                 _smash = SmashPhase.Gather;
                 _smashFor = 0f;
+                // The jump's tuck lets go over the gather.
+                if (Animation.Is("jump")) Animation.FadeOut(tuning.AirSmashGatherSeconds);
                 // The smash keeps the dial's share of the sideways speed it came in with.
                 _body.Velocity = _body.Velocity with { X = _body.Velocity.X * tuning.AirSmashAirKeep, Z = _body.Velocity.Z * tuning.AirSmashAirKeep };
                 break;
@@ -2097,6 +2109,9 @@ public sealed partial class Player : ICombatTarget
                 {
                     _smash = SmashPhase.Dive;
                     _smashFor = 0f;
+                    // The dive's progress is the share of the way down to the ground it has come.
+                    _diveFrom = Position.Y;
+                    _diveDepth = HeightOverGround(world);
                     _body.Velocity = _body.Velocity with { Y = -WorldScale.ToVoxels(tuning.AirSmashPlungeMetresPerSecond) };
                 }
                 break;
