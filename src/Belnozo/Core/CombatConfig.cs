@@ -177,7 +177,7 @@ public sealed class CombatConfig
     public float AirSmashSlideBrake { get; set; } = 12f;
     public float AirSmashTwoHandScale { get; set; } = 1.3f;
     public float AirSmashTwoHandDamageScale { get; set; } = 1.1f;
-    public float AirSmashTwoHandPuffScale { get; set; } = 1.8f;
+    public float AirSmashTwoHandPuffScale { get; set; } = 2f;
     public float AirSmashTwoHandSplashScale { get; set; } = 1.6f;
     public float AirSmashShake { get; set; } = 0.5f;
     public float AirSmashThudVolume { get; set; } = 0.9f;
