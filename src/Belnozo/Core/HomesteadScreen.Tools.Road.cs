@@ -102,7 +102,8 @@ internal sealed partial class HomesteadScreen
             () => { _roadErase = !_roadErase; }, "PAINT", "ERASE", "", false, true);
         py = GmTools.Action(_w, px, py, pw, "ALL OF IT", "TAKE THE ROADS UP", RoadTakeAllUp, _work.Roads.Count > 0);
 
-        // The advice: a chip for each dead end and each bend, each a way to the place it names.
+        // The advice: a chip for the dead ends and one for the bends, each a way to the first place it
+        // names; a road with nothing to say wears the good chip.
         var advice = RoadAdviceNow();
         if (advice.TooBig)
         {
@@ -112,10 +113,17 @@ internal sealed partial class HomesteadScreen
         else if (advice.Count > 0)
         {
             float cx = px + 12;
-            foreach (var end in advice.DeadEnds.Take(4))
-                cx += RoadChip(cx, py + 2, "DEAD END", Widgets.WarnText, end) + 6f;
-            foreach (var bend in advice.Bends.Take(4))
-                cx += RoadChip(cx, py + 2, "SHARP BEND", Widgets.WarnText, bend) + 6f;
+            if (advice.DeadEnds.Count > 0)
+                cx += RoadChip(cx, py + 2, advice.DeadEnds.Count == 1 ? "1 DEAD END" : $"{advice.DeadEnds.Count} DEAD ENDS",
+                    Widgets.WarnText, advice.DeadEnds[0]) + 6f;
+            if (advice.Bends.Count > 0)
+                cx += RoadChip(cx, py + 2, advice.Bends.Count == 1 ? "1 SHARP BEND" : $"{advice.Bends.Count} SHARP BENDS",
+                    Widgets.WarnText, advice.Bends[0]) + 6f;
+            py += 26;
+        }
+        else if (_work.Roads.Count > 0)
+        {
+            RoadChip(px + 12, py + 2, "EVERY ROAD LEADS ON", Widgets.GoodText, null);
             py += 26;
         }
 

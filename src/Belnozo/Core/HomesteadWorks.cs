@@ -75,7 +75,7 @@ public static class HomesteadWorks
     /// <summary>Plans a record's change without touching the world.</summary>
     public static Prepared Prepare(TerrainGenerator generator, HomesteadRecord record, IPlanResolver? plans = null)
     {
-        var features = HomesteadPlanner.Plan(record, generator, plans ?? ShippedPlans.Instance);
+        var features = HomesteadPlanner.Plan(record, generator, plans ?? ShippedPlans.Instance, true);
         var squares = record.SquareRects(HomesteadBook.Current.Span);
         var prepared = new Prepared(record.Id, record.LayerKey, features, squares)
         {

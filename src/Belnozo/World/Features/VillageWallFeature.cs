@@ -104,7 +104,8 @@ public sealed class VillageWallFeature : WorldFeature
             List<(int X, int Z)> run = VillageWall.Orient(drawn, centreX, centreZ);
             var gatesHere = gates.Where(g => VillageWall.NearestOn(run, g) >= 0).ToList();
             var gateAt = gatesHere.Select(g => VillageWall.NearestOn(run, g)).ToList();
-            var towers = VillageWall.Standing(run, gatesHere)
+            var standing = VillageWall.Standing(run, gatesHere);
+            var towers = standing
                 .Select(t => VillageWall.NearestOn(run, t)).Where(i => i >= 0).ToHashSet();
             PieceCount += (run.Count + VillageWall.PieceLength - 1) / VillageWall.PieceLength + towers.Count + gateAt.Count;
 
@@ -117,19 +118,49 @@ public sealed class VillageWallFeature : WorldFeature
                 // The parapet's merlons keep one period of four along the wall's own axis.
                 int along = bx != 0 ? x : z;
                 int crenel = ((along % 4) + 4) % 4 < 2 ? 0 : 1;
-                int gate = gateAt.Count == 0 ? -1 : gateAt.MinBy(g => Math.Abs(g - i));
-                bool inGate = gate >= 0 && Math.Abs(gate - i) <= VillageWall.GatehouseReach;
-                bool tower = !inGate && (towers.Contains(i) || towers.Contains(i - 1) || towers.Contains(i + 1));
-                int reach = inGate ? VillageWall.GateReach : 1;
-                for (int row = -reach; row <= reach; row++)
+                bool tower = towers.Contains(i) || towers.Contains(i - 1) || towers.Contains(i + 1);
+                for (int row = -1; row <= 1; row++)
                 {
                     var at = (x + ox * row, z + oz * row);
                     if (Wet(at.Item1, at.Item2)) { wet.Add(at); continue; }
-                    Part part = inGate ? Part.Gate : tower ? Part.Tower
+                    Part part = tower ? Part.Tower
                         : row > 0 ? Part.Outer : row < 0 ? Part.Inner : Part.Middle;
-                    var column = new Column(part, baseY, row, inGate ? i - gate : 0, crenel, Roll(at.Item1, at.Item2));
+                    var column = new Column(part, baseY, row, 0, crenel, Roll(at.Item1, at.Item2));
                     if (!_columns.TryGetValue(at, out Column held) || held.Part < part)
                         _columns[at] = column;
+                }
+            }
+            // Each tower stands square on its cell, TowerSpread to every side.
+            foreach (var (tx, tz) in standing)
+            {
+                if (VillageWall.NearestOn(run, (tx, tz)) < 0) continue;
+                int baseY = _height(tx, tz);
+                for (int dz = -VillageWall.TowerSpread; dz <= VillageWall.TowerSpread; dz++)
+                    for (int dx = -VillageWall.TowerSpread; dx <= VillageWall.TowerSpread; dx++)
+                    {
+                        var at = (tx + dx, tz + dz);
+                        if (Wet(at.Item1, at.Item2)) { wet.Add(at); continue; }
+                        if (!_columns.TryGetValue(at, out Column held) || held.Part < Part.Tower)
+                            _columns[at] = new Column(Part.Tower, baseY, 0, 0, 0, Roll(at.Item1, at.Item2));
+                    }
+            }
+            // Each gatehouse stands straight across its gate cell, GatehouseReach along the wall's
+            // bearing there to either side (past the end of an open wall too) and GateReach across.
+            foreach (int gate in gateAt.Distinct())
+            {
+                var (gx, gz) = run[gate];
+                var (bx, bz) = VillageWall.Bearing(run, gate);
+                var (ox, oz) = VillageWall.Outward(bx, bz);
+                for (int a = -VillageWall.GatehouseReach; a <= VillageWall.GatehouseReach; a++)
+                {
+                    int cx = gx + bx * a, cz = gz + bz * a;
+                    int baseY = _height(cx, cz);
+                    for (int row = -VillageWall.GateReach; row <= VillageWall.GateReach; row++)
+                    {
+                        var at = (cx + ox * row, cz + oz * row);
+                        if (Wet(at.Item1, at.Item2)) { wet.Add(at); continue; }
+                        _columns[at] = new Column(Part.Gate, baseY, row, a, 0, Roll(at.Item1, at.Item2));
+                    }
                 }
             }
         }
@@ -146,32 +177,37 @@ public sealed class VillageWallFeature : WorldFeature
     /// </summary>
     private void LayStairs(List<(int X, int Z)> run, IReadOnlyList<(int X, int Z)> gates)
     {
+        var along = VillageWall.Segments(run);
         foreach (var g in gates)
         {
             int gate = VillageWall.NearestOn(run, g);
             if (gate < 0) continue;
-            int first = gate + VillageWall.GatehouseReach + 1, last = first + VillageWall.StairLength - 1;
-            // A flight that would run off the run or into a tower or another gatehouse is not laid.
-            if (last >= run.Count || Enumerable.Range(first, VillageWall.StairLength)
-                    .Any(i => _columns.TryGetValue(run[i], out Column c) && c.Part is Part.Tower or Part.Gate))
-                continue;
+            // The flight climbs the straight stretch that carries the gate: past the gatehouse where
+            // it fits, else before it, and none where neither fits.
+            var carried = along.FirstOrDefault(s => gate >= s.Start && gate < s.Start + s.Count);
+            if (carried.DirX == 0 && carried.DirZ == 0) continue;
+            int from = gate - carried.Start + VillageWall.GatehouseReach + 1;
+            bool before = from + VillageWall.StairLength > carried.Count;
+            if (before) from = gate - carried.Start - VillageWall.GatehouseReach - VillageWall.StairLength;
+            if (from < 0 || from + VillageWall.StairLength > carried.Count) continue;
+            int first = carried.Start + from;
+            var (ox, oz) = VillageWall.Outward(carried.DirX, carried.DirZ);
             for (int step = 0; step < VillageWall.StairLength; step++)
             {
                 int i = first + step;
                 var (x, z) = run[i];
-                var (bx, bz) = VillageWall.Bearing(run, i);
-                var (ox, oz) = VillageWall.Outward(bx, bz);
                 int baseY = _height(x, z);
                 // The step by the gatehouse is one course high; the last stands level with the deck.
-                int top = DeckCourse - (VillageWall.StairLength - 1 - step);
-                for (int row = -3; row <= -2; row++)
+                int fromGate = before ? VillageWall.StairLength - 1 - step : step;
+                int top = DeckCourse - (VillageWall.StairLength - 1 - fromGate);
+                for (int row = -4; row <= -2; row++)
                 {
                     var at = (x + ox * row, z + oz * row);
                     if (Wet(at.Item1, at.Item2) || _columns.ContainsKey(at)) continue;
                     _columns[at] = new Column(Part.Stair, baseY, row, top, 0, Roll(at.Item1, at.Item2));
                 }
                 // The kerb opens over the last two steps, so the flight arrives on the walk.
-                if (step >= VillageWall.StairLength - 2 && _columns.TryGetValue((x - ox, z - oz), out Column kerb) && kerb.Part == Part.Inner)
+                if (fromGate >= VillageWall.StairLength - 2 && _columns.TryGetValue((x - ox, z - oz), out Column kerb) && kerb.Part == Part.Inner)
                     _columns[(x - ox, z - oz)] = kerb with { Along = 1 };
             }
         }
