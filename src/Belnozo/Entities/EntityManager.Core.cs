@@ -207,6 +207,8 @@ public sealed partial class EntityManager
         {
             if (mob.IsAlive || mob.IsPuppet) continue;
             if (!mob.Reaped && KillerOf(mob, player) is { } killer) OnKilled(mob, killer);
+            // A death nobody earned pays nobody, but what the body carried still falls.
+            else if (!mob.Reaped && !mob.Ally && !mob.Expired) DropLoot(mob, null);
             // A kin that only ran out of time bursts for nobody.
             if (mob.BurstsOnDeath && !mob.Expired) KinBurst(mob, player);
             SpawnDeathBurst(mob);
@@ -401,9 +403,11 @@ public sealed partial class EntityManager
         }
 
         Biome biome = _world.Generator.GetBiome(bx, bz);
-        if (near >= Balance.CapIn(biome, WildCapPerPlayer)) return false;
+        // A list the Gamemaker wrote for a biome is his: the rulings take neither room nor draws out of it.
+        bool his = BiomeRules.Mobs(biome).Length > 0;
+        if (near >= (his ? WildCapPerPlayer : Balance.CapIn(biome, WildCapPerPlayer))) return false;
         MobKind? drawn = DrawWild(biome);
-        if (drawn is null || !Balance.Keeps(biome, drawn.Species, _random)) return false;
+        if (drawn is null || !his && !Balance.Keeps(biome, drawn.Species, _random)) return false;
         MobKind kind = Balance.Adjusted(biome, drawn);
         var mob = new Mob(kind, new Vector3(bx + 0.5f, top + 1f, bz + 0.5f), TierFor(bx, bz), _random,
             WorldRings.MobScalesAt(bx, bz)) { Persistent = false };

@@ -303,6 +303,8 @@ public sealed partial class Mob : ICombatTarget
         {
             State = MobState.Flee;
             _fleeFor = FleeSeconds;
+            // Struck, it bolts: flat out, where one that only saw the player keeps off at a walk.
+            _bolting = true;
         }
         else if (State is MobState.Idle or MobState.Wander or MobState.Patrol) State = MobState.Chase;
     }
@@ -465,7 +467,7 @@ public sealed partial class Mob : ICombatTarget
     public float BreatherSeconds { get; }
 
     /// <summary>How fast it moves during a breather, against its chase.</summary>
-    public float BreatherPace => CombatTuning.Current.MobBreatherSlow;
+    public float BreatherPace => 1f - CombatTuning.Current.MobBreatherSlow;
     public float EngagedSeconds { get; private set; }
     public float? StunFraction { get; set; }
     public float? StunWindowSeconds { get; set; }
@@ -476,6 +478,7 @@ public sealed partial class Mob : ICombatTarget
     private float AttackTimer { get; set; }
     private float _clock;
     private float _fleeFor;
+    private bool _bolting;
     private const float FleeSeconds = 6f;
     private Vector3 _home;
     private Vector3? _wanderTo;
@@ -729,7 +732,7 @@ public sealed partial class Mob : ICombatTarget
                 away.Y = 0f;
                 if (away.LengthSquared() < 1e-4f) away = new Vector3(MathF.Cos(Facing), 0f, MathF.Sin(Facing));
                 wish = Vector3.Normalize(away);
-                speed = Kind.ChaseSpeed;
+                speed = Kind.Temper == MobTemper.Skittish && !_bolting ? Kind.WalkSpeed : Kind.ChaseSpeed;
                 break;
         }
 
@@ -791,6 +794,7 @@ public sealed partial class Mob : ICombatTarget
     {
         State = MobState.Idle;
         Alerted = false;
+        _bolting = false;
         Hunting = null;
         EngagedSeconds = 0f;
         CutBlow();
@@ -815,7 +819,13 @@ public sealed partial class Mob : ICombatTarget
     {
         if (!IsAlive) return;
         Alerted = true;
-        if (State is MobState.Idle or MobState.Wander or MobState.Patrol or MobState.Flee) State = MobState.Chase;
+        // A shout only sends a skittish creature running.
+        if (Kind.Temper == MobTemper.Skittish)
+        {
+            if (State is not MobState.Flee) _fleeFor = FleeSeconds;
+            State = MobState.Flee;
+        }
+        else if (State is MobState.Idle or MobState.Wander or MobState.Patrol or MobState.Flee) State = MobState.Chase;
     }
 
     /// <summary>Sets its state outright, for the checks.</summary>
@@ -874,7 +884,8 @@ public sealed partial class Mob : ICombatTarget
         StunnedFor = MathF.Max(0f, StunnedFor - dt);
         RootedFor = MathF.Max(0f, RootedFor - dt);
         HitReactTimer = MathF.Max(0f, HitReactTimer - dt);
-        BreatherFor = MathF.Max(0f, BreatherFor - dt);
+        // The breather is taken once the blow's recovery is over, not through it.
+        if (State != MobState.Recover) BreatherFor = MathF.Max(0f, BreatherFor - dt);
         AttackTimer = MathF.Max(0f, AttackTimer - dt);
         DelayFor = MathF.Max(0f, DelayFor - dt);
         FallWait = MathF.Max(0f, FallWait - dt);
@@ -1197,7 +1208,9 @@ public sealed partial class Mob : ICombatTarget
         if ((_body.WalledHorizontally || above || HeldAtEdge) && (_route is null || _routeAge > 1f
             || Vector3.DistanceSquared(goal, _routeGoal) > 4f))
         {
-            _route = MobPath.Find((x, y, z) => world.GetBlock(x, y, z), Feet, goal, Height, Kind.Width);
+            _route = MobPath.Find((x, y, z) => world.GetBlock(x, y, z), Feet, goal, Height, Kind.Width)
+                // Nothing near: it looks again, wider, rather than leaning on the wall.
+                ?? MobPath.Find((x, y, z) => world.GetBlock(x, y, z), Feet, goal, Height, Kind.Width, MobPath.WideBudget, MobPath.WideRange);
             _routeAge = 0f;
             _routeGoal = goal;
         }
