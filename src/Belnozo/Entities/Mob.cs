@@ -479,6 +479,8 @@ public sealed partial class Mob : ICombatTarget
     private float _clock;
     private float _fleeFor;
     private bool _bolting;
+    // Seconds since it last looked for a route wider than the near search.
+    private float _wideAge = 1f;
     private const float FleeSeconds = 6f;
     private Vector3 _home;
     private Vector3? _wanderTo;
@@ -1201,6 +1203,7 @@ public sealed partial class Mob : ICombatTarget
     private (Vector3 Wish, float Speed) ChaseStep(IVoxelSource world, Vector3 goal, float dt)
     {
         _routeAge += dt;
+        _wideAge += dt;
         var straight = goal - Feet;
         bool above = straight.Y > StepHeight;
         straight.Y = 0f;
@@ -1208,9 +1211,16 @@ public sealed partial class Mob : ICombatTarget
         if ((_body.WalledHorizontally || above || HeldAtEdge) && (_route is null || _routeAge > 1f
             || Vector3.DistanceSquared(goal, _routeGoal) > 4f))
         {
-            _route = MobPath.Find((x, y, z) => world.GetBlock(x, y, z), Feet, goal, Height, Kind.Width)
-                // Nothing near: it looks again, wider, rather than leaning on the wall.
-                ?? MobPath.Find((x, y, z) => world.GetBlock(x, y, z), Feet, goal, Height, Kind.Width, MobPath.WideBudget, MobPath.WideRange);
+            List<Vector3>? found = MobPath.Find((x, y, z) => world.GetBlock(x, y, z), Feet, goal, Height, Kind.Width);
+            // Nothing near: it looks again, wider, rather than leaning on the wall - once a second at most,
+            // keeping the way it has between looks.
+            if (found is null && _wideAge >= 1f)
+            {
+                _wideAge = 0f;
+                found = MobPath.Find((x, y, z) => world.GetBlock(x, y, z), Feet, goal, Height, Kind.Width, MobPath.WideBudget, MobPath.WideRange);
+            }
+            else if (found is null) found = _route;
+            _route = found;
             _routeAge = 0f;
             _routeGoal = goal;
         }
