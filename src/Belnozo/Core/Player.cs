@@ -829,8 +829,7 @@ public sealed partial class Player : ICombatTarget
             switch (s.Kind)
             {
                 case StatusKind.Burning or StatusKind.Poisoned or StatusKind.Bleed or StatusKind.Burn:
-                    // A venom's poison bites on the venom's own beat, not here.
-                    if (biting.Contains(s) && !(s.Kind == StatusKind.Poisoned && _venomFor > 0f)) Sear(s.Strength * step, piercing: true);
+                    if (biting.Contains(s)) Sear(s.Strength * step, piercing: true);
                     break;
                 case StatusKind.Digesting:
                     Heal(s.Strength * step);
@@ -966,46 +965,11 @@ public sealed partial class Player : ICombatTarget
     /// <summary>A venom touched: a poison on its own clock.</summary>
     public void TouchVenom(float seconds)
     {
-        _venomFor = MathF.Max(_venomFor, seconds);
-        _venomSpan = MathF.Max(_venomSpan, seconds);
         VenomLeft = Math.Max(VenomLeft, (int)MathF.Ceiling(seconds));
         AddStatus(StatusKind.Poisoned, 2f, seconds);
     }
 
     public int VenomLeft { get; private set; }
-
-    // The venom's own clock, its half-second beat and the longest touch it was laid for.
-    float _venomFor, _venomBeat, _venomSpan;
-
-    /// <summary>
-    /// The venom's clock, kept by the world's creatures: every half second it bites the poison's
-    /// share and the body grunts as a felt hurt; spent, the poison it laid goes with it.
-    /// </summary>
-    public void TickVenom(float dt)
-    {
-        if (_venomFor <= 0f) return;
-        _venomFor -= dt;
-        _venomBeat -= dt;
-        if (_venomBeat <= 0f && IsAlive && Stand is null && !GodMode)
-        {
-            _venomBeat = 0.5f;
-            float bite = StrongestOf(StatusKind.Poisoned) * 0.5f;
-            if (bite > 0f)
-            {
-                Health = MathF.Max(0f, Health - bite);
-                _damageFlash = MathF.Max(_damageFlash, BlowFlash);
-                TimeSinceCombat = 0f;
-                CombatPresent.Hurt(HurtKind.Plain);
-                HurtSeen?.Invoke(this, bite, null);
-                Hurt?.Invoke(new HurtReport(HurtKind.Plain, 0f, false, true));
-                if (!IsAlive) Die();
-            }
-        }
-        VenomLeft = (int)MathF.Ceiling(MathF.Max(0f, _venomFor));
-        if (_venomFor > 0f) return;
-        _statuses.RemoveAll(s => s.Kind == StatusKind.Poisoned && s.Holder is null && s.Total <= _venomSpan);
-        _venomFor = _venomBeat = _venomSpan = 0f;
-    }
 
     // ------------------------------------------------------------------ clocks
 

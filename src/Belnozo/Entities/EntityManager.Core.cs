@@ -207,8 +207,6 @@ public sealed partial class EntityManager
         {
             if (mob.IsAlive || mob.IsPuppet) continue;
             if (!mob.Reaped && KillerOf(mob, player) is { } killer) OnKilled(mob, killer);
-            // A death nobody earned pays nobody, but what the body carried still falls.
-            else if (!mob.Reaped && !mob.Ally && !mob.Expired) DropLoot(mob, null);
             // A kin that only ran out of time bursts for nobody.
             if (mob.BurstsOnDeath && !mob.Expired) KinBurst(mob, player);
             SpawnDeathBurst(mob);

@@ -201,15 +201,6 @@ public sealed partial class EntityManager
         }
         ShareKill(mob, earner);
         PlayerChanged?.Invoke(earner);
-        DropLoot(mob, earner);
-    }
-
-    /// <summary>
-    /// What the dead carried falls where it died: in a party the earner's own, else for whoever
-    /// walks over it - and with no earner at all, for anyone.
-    /// </summary>
-    private void DropLoot(Mob mob, Player? earner)
-    {
         List<ItemDefinition> fallen = mob.LootTable is { Count: > 0 } table ? LootTable.Roll(table, _items, mob.Tier, _random) : [];
         // The meat is the mob's own, not a line of its loot: it falls whatever the table holds.
         if (mob.Kind.Meat is not null && _items.Find(Larder.RawIdFor(mob.Kind.MeatSourceId)) is { } meat) fallen.Add(meat.Clone());
@@ -218,7 +209,7 @@ public sealed partial class EntityManager
             float angle = (float)(_random.NextDouble() * MathF.Tau);
             Vector3 at = mob.Position + new Vector3(MathF.Cos(angle), 0f, MathF.Sin(angle)) * WorldScale.ToVoxels(0.4f);
             // In a party the loot is the killer's own; alone it lies for whoever walks over it.
-            if (_party != null && earner is not null) DropForAt(earner, item, at);
+            if (_party != null) DropForAt(earner, item, at);
             else _drops.Add(new DroppedItem { Item = item, Position = at + new Vector3(0f, 0.4f, 0f), Age = -0.8f });
         }
     }

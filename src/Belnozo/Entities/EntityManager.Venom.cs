@@ -162,8 +162,6 @@ public sealed partial class EntityManager
         }
 
         TickVenomZones(dt, player);
-        // The venom a puddle laid bites on its own beat, in the puddle and the seconds after.
-        if (player is not null) foreach (Player touched in PlayersOf(player)) touched.TickVenom(dt);
     }
 
     // Spray from the mouth, plus one cosmetic glob lobbed at a still-falling circle.
