@@ -68,7 +68,7 @@ public static partial class PhysicsSelfTest
             PoiForgeScreen screen = ScreenWithAReadyPoi(FoeLibrary(true), ui, widgets, folder);
             screen.Draw(0, 0);
             // Each later frame begins afresh, as the game's own frame does, so no text is drawn twice over itself.
-            void Frame() { ui.Begin(TalkWidth, TalkHeight); widgets.BeginFrame(new Vector2(-1f, -1f)); screen.Draw(0, 0); }
+            void Frame() { ui.Begin(TalkWidth, TalkHeight); widgets.BeginFrame(new Vector2(-1f, -1f)); screen.Draw(TalkWidth, TalkHeight); }
             Vector2? spawnerTool = CentreOf(ui, "FOE SPAWNER");
             if (spawnerTool is null)
             {
