@@ -187,7 +187,8 @@ public sealed partial class EntityManager
             mob.Separation = ComputeSeparation(mob, _mobs);
 
             // The moves go first: a charge steers the body, and the step below then leaves it be.
-            if (!mob.Ally && !mob.Scripted) DriveAbilities(mob, dt, prey, preyAlive);
+            // A scripted creature starts no move of its own, but a charge it was set on runs its course.
+            if (!mob.Ally && (!mob.Scripted || mob.ChargeTime > 0f)) DriveAbilities(mob, dt, prey, preyAlive);
             if (mob.Update(_world, dt, quarry, loaded)) LandBlow(mob, prey);
             // Only a creature with something to shoot aims and fires.
             if (!mob.Ally && mob.Shoots != RangedStyle.None && quarry is not Mob { Settles: true }) DriveRanged(mob, dt, prey, preyAlive);

@@ -210,7 +210,7 @@ public sealed partial class EntityManager
             Vector3 at = mob.Position + new Vector3(MathF.Cos(angle), 0f, MathF.Sin(angle)) * WorldScale.ToVoxels(0.4f);
             // In a party the loot is the killer's own; alone it lies for whoever walks over it.
             if (_party != null) DropForAt(earner, item, at);
-            else _drops.Add(new DroppedItem { Item = item, Position = at + new Vector3(0f, 0.4f, 0f), Age = -0.8f });
+            else _drops.Add(new DroppedItem { Item = item, Position = at + new Vector3(0f, 0.4f, 0f) });
         }
     }
 }

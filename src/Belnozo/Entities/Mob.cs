@@ -82,7 +82,8 @@ public sealed partial class Mob : ICombatTarget
 
     /// <summary>Held where it stands: nothing moves it.</summary>
     public bool Pinned { get; set; }
-    public bool Persistent { get; set; } = true;
+    /// <summary>Placed to stay when everyone has walked away; a creature is wild (retired with distance) unless made so.</summary>
+    public bool Persistent { get; set; }
     public bool Kept { get; set; }
     public bool Unseen { get; set; }
     public bool StreamUnseen { get; set; }
@@ -642,10 +643,8 @@ public sealed partial class Mob : ICombatTarget
                 (wish, speed) = Roam(dt);
                 break;
             case MobState.Chase:
-            case MobState.Chasing:
             case MobState.Hunt:
             case MobState.Seeking:
-            case MobState.Circle:
             case MobState.Strafe:
             case MobState.Lunge:
                 EngagedSeconds += dt;
@@ -674,8 +673,9 @@ public sealed partial class Mob : ICombatTarget
                         AttackTimer = Kind.AttackInterval;
                         if (IsBlowing) CutBlow();
                         BeginBlow();
-                        // A serpent hisses as it commits to its bite.
+                        // A serpent hisses as it commits to its bite; any other creature gives its voice (a wolf's snarl).
                         if (Body is not null) Sound(Kind.Voice, 0.9f, 0.08f);
+                        else Sound(Kind.Voice, 0.85f, 0.1f);
                     }
                     break;
                 }
@@ -683,11 +683,7 @@ public sealed partial class Mob : ICombatTarget
                 if (BreatherFor > 0f) speed *= BreatherPace;
                 break;
             case MobState.Windup:
-            case MobState.Prepare:
-            case MobState.Channel:
             case MobState.Attack:
-            case MobState.Attacking:
-            case MobState.Strike:
             case MobState.Striking:
                 TurnToward(target.Position, dt, 6f);
                 float struckAt = SerpentMoves.StrikeFrom * WindupDuration;

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Belnozo.Entities;
 
 /// <summary>An owned home as written to the save file: where it stands, what it is, what was
@@ -18,6 +20,7 @@ public sealed class SavedHome
     /// <summary>What the home was bought for; zero falls back to its list cost.</summary>
     public int Paid { get; set; }
     /// <summary>Which doors stand open, one bit per door.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public int DoorsOpen { get; set; }
     /// <summary>Whether this is the home you wake up in, and where.</summary>
     public bool Respawn { get; set; }

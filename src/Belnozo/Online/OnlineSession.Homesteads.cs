@@ -30,8 +30,7 @@ public sealed partial class OnlineSession
         }
         else if (msg == HsMsg.Ledger)
         {
-            var ledger = HsLedger.Read(r);
-            Ledger.Take(in ledger);
+            Ledger.Take(HsLedger.Read(r));
         }
         else if (msg == HsMsg.Content)
         {
