@@ -296,7 +296,8 @@ public sealed partial class EntityManager
     public void ClearMobs()
     {
         while (_tethers.Count > 0) Untether(_tethers.Count - 1, null);
-        _mobs.Clear();
+        // The host's puppets are the host's to take off; only this game's own creatures go.
+        _mobs.RemoveAll(m => !m.IsPuppet);
         _wails.Clear();
         _venomZones.Clear();
         _chargeHooks.Clear();
