@@ -14,4 +14,8 @@ public class SelfTestDungeonTests
     [Fact]
     public void AnEditedRoomIsSavedAsANewRoomAndANewDungeonStartsInTheNewestEntrance() =>
         Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunRoomCopyChecks));
+
+    [Fact]
+    public void AFoeSpawnerOnTheBenchesPlacesAPackOfPeopleAndItsCardWalksTheirFamilyOnly() =>
+        Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunFoeSpawnerChecks));
 }

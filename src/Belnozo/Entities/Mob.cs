@@ -1042,7 +1042,7 @@ public sealed partial class Mob : ICombatTarget
     /// <summary>A story's blow: it winds up at once, whatever it was doing.</summary>
     public void BeginScriptedSwing()
     {
-        if (!IsAlive || !Scripted) return;
+        if (!IsAlive) return;
         if (IsBlowing) CutBlow();
         State = MobState.Windup;
         WindupProgress = 0f;
