@@ -994,9 +994,10 @@ public sealed partial class Player : ICombatTarget
         TickStatuses(dt);
         TickRanged(dt);
         if (VenomLeft > 0 && !HasStatus(StatusKind.Poisoned)) VenomLeft = 0;
-        // Health comes back on its own a while after the fight: the tuning's per cent a second.
+        // Health comes back on its own a while after the fight: the tuning's per cent a second,
+        // for the part of the tick past the five seconds.
         if (IsAlive && TimeSinceCombat > 5f && Health < MaxHealth)
-            Heal(MaxHealth * (CombatTuning.Current.RegenPercentPerSecond + Attributes.Health * CombatTuning.Current.RegenPercentPerPoint) / 100f * dt);
+            Heal(MaxHealth * (CombatTuning.Current.RegenPercentPerSecond + Attributes.Health * CombatTuning.Current.RegenPercentPerPoint) / 100f * MathF.Min(dt, TimeSinceCombat - 5f));
     }
 
     /// <summary>Every timer the body keeps, for a frame: the clocks, the swing, the guard, the bars.</summary>
