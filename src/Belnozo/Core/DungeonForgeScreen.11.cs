@@ -376,6 +376,18 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         }
         row = GmTools.Choice(_w, x, row, rowW, "TEACHES", boss.Teaches.Length > 0 ? boss.Teaches.ToUpperInvariant() : "NOTHING",
             () => WalkTeaches(boss, -1), () => WalkTeaches(boss, 1));
+        // How big he stands, warned where the game or his room cannot deliver it.
+        string sizeWarning = DungeonBoss.SizeWarning(BossDesign(boss), boss.SizeMultiplier, BossRoomHeight(open, boss));
+        row = GmTools.Stepper(_w, x, row, rowW, "SIZE", $"X{boss.SizeMultiplier:0.0#}",
+            () => boss.SizeMultiplier = MathF.Max(0.1f, boss.SizeMultiplier - 0.1f), () => boss.SizeMultiplier += 0.1f,
+            "", false, sizeWarning.Length > 0);
+        if (sizeWarning.Length > 0) row = GmTools.Note(_w, x, row, rowW, sizeWarning, Widgets.WarnText);
+        _w.Label(x + 12f, row + 10f, 1, "HEALTH", Widgets.Dim);
+        OverrideStep(x + 162f, row + 7f, "HP", boss.Override.HealthPoints, v => boss.Override.HealthPoints = v, 10f, 20f);
+        row += GmTools.RowH;
+        _w.Label(x + 12f, row + 10f, 1, "DAMAGE", Widgets.Dim);
+        OverrideStep(x + 162f, row + 7f, "DMG", boss.Override.DamagePoints, v => boss.Override.DamagePoints = v, 1f, 4f);
+        row += GmTools.RowH;
         if (BossDesign(boss) is { } design)
         {
             BossAttackRowForChecks = row;

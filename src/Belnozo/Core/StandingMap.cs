@@ -122,7 +122,7 @@ internal sealed class StandingMap
     public (float X, float Z) Centre(int node) => (_x[node], _z[node]);
 
     /// <summary>
-    /// The places within <paramref name="radius"/> of (x, z) whose feet stand within
+    /// The places within <paramref name="radius"/> of column (x, z)'s middle whose feet stand within
     /// <paramref name="tolerance"/> of <paramref name="feet"/>; int.MinValue takes every height.
     /// </summary>
     public IEnumerable<int> Near(int x, int z, float radius, int feet, int tolerance)
@@ -132,7 +132,7 @@ internal sealed class StandingMap
         {
             for (int cx = Math.Max(_region.MinX, x - reach); cx <= Math.Min(_region.MaxX, x + reach); cx++)
             {
-                if ((cx - x) * (cx - x) + (cz - z) * (cz - z) > radius * radius)
+                if ((cx - x - 0.5f) * (cx - x - 0.5f) + (cz - z - 0.5f) * (cz - z - 0.5f) > radius * radius)
                 {
                     continue;
                 }
