@@ -149,7 +149,7 @@ public static class MerchantLooks
 		// The list is copied because Equip changes what is worn while the loop below runs.
 		var worn = equipment.Worn.Where(w => w.Item2.ArmourForge != null).ToList();
 		Dictionary<ForgeMaterial, int> tally = [];
-		foreach ((var _, ItemDefinition item) in worn)
+		foreach ((var _, ItemDefinition item) in worn.Where(w => w.Slot != EquipSlot.Head))
 			foreach (var c in item.ArmourForge!.Cells)
 				if (Soft.Contains(c.Material)) tally[c.Material] = tally.GetValueOrDefault(c.Material) + 1;
 		if (tally.Count == 0) return;

@@ -119,12 +119,14 @@ public static partial class SwingContact
         new("Rockfall", SwingStyle.Overhead, 1.2f, 1.25f, 1.4f, BladeStrikes.Right, 0.4f, 0.6f),
     };
 
+    // A pair's finisher lands with both blades, so its damage share is the mean of the middle
+    // blows': four blows strike five times and a pair of like blades deals 5/4 of one a second.
     private static readonly BlowDef[] DualDaggers =
     {
         new("Quick Jab", SwingStyle.Stab, 1f, 1f, 1f, BladeStrikes.Right, 0.25f, 0.42f),
         new("Off Jab", SwingStyle.Stab, 0.8f, 0.85f, 0.9f, BladeStrikes.Left, 0.24f, 0.4f),
         new("Gut Stab", SwingStyle.Stab, 0.9f, 0.9f, 1f, BladeStrikes.Right, 0.26f, 0.44f),
-        new("Spinning Stab", SwingStyle.Stab, 1.3f, 1.25f, 1.4f, BladeStrikes.Both, 0.38f, 0.58f, true, SpinStep),
+        new("Spinning Stab", SwingStyle.Stab, 1.3f, 0.875f, 1.4f, BladeStrikes.Both, 0.38f, 0.58f, true, SpinStep),
     };
 
     private static readonly BlowDef[] DualAxes =
@@ -132,7 +134,7 @@ public static partial class SwingContact
         new("Forehand Chop", SwingStyle.Overhead, 1f, 1f, 1f, BladeStrikes.Right, 0.32f, 0.52f),
         new("Off Chop", SwingStyle.Overhead, 0.85f, 0.85f, 1f, BladeStrikes.Left, 0.3f, 0.5f),
         new("Quick Hack", SwingStyle.SweepRight, 0.85f, 0.9f, 1f, BladeStrikes.Right, 0.28f, 0.48f),
-        new("Twin Split", SwingStyle.Overhead, 1.3f, 1.3f, 1.5f, BladeStrikes.Both, 0.4f, 0.6f),
+        new("Twin Split", SwingStyle.Overhead, 1.3f, 0.875f, 1.5f, BladeStrikes.Both, 0.4f, 0.6f),
     };
 
     /// <summary>The first blow index that stands for a charged move rather than a blow of the set's

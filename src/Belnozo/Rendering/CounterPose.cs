@@ -16,15 +16,17 @@ public static class CounterPose
     static readonly float PairApart = WorldScale.ToVoxels(SceneRenderer.PairApartMetres);
 
     /// <summary>The turn a still is shown at: a little round, so a flat thing shows some depth.</summary>
-    const float StillTurn = 0.35f;
+    const float StillTurn = 0.4f;
 
     /// <summary>Whether the thing lies on its side: the long guns and the spears.</summary>
     public static bool Laid(ItemDefinition item) =>
         DualPairs.Drawn(item)!.Archetype is Archetype.Musket or Archetype.Spear
         && item.Category == ItemCategory.Weapon;
 
-    /// <summary>The turn a card's still holds the thing at; a laid thing is shown side on.</summary>
-    public static float StillYaw(ItemDefinition item) => Laid(item) ? 0f : StillTurn;
+    /// <summary>The turn a card's still holds the thing at; a laid thing is shown side on, armour
+    /// turned a quarter round to show its front.</summary>
+    public static float StillYaw(ItemDefinition item) => Laid(item) ? 0f
+        : item.Category == ItemCategory.Armour ? StillTurn - MathF.PI * 0.5f : StillTurn;
 
     /// <summary>Where a half of a pair stands from the middle, turned with the spin, at the drawn scale.</summary>
     public static Vector3 Apart(float turn, float spin, float scale) =>
