@@ -234,7 +234,7 @@ public sealed partial class Game
         {
             // The rule check comes before the session check so a closed server gets its own
             // message.
-            if (!HomesteadBook.Current.OnlineOpen) { Told("LAND CLAIMS ARE NOT OPEN ON THIS SERVER YET"); return; }
+            if (!HomesteadBook.Current.OnlineOpen) { Told(LandDeeds.NotOpenOnline); return; }
             if (_online is not { Now: OnlineSession.Phase.Joined, Ledger.Heard: true })
             {
                 Told("THE LAND OFFICE IS NOT ANSWERING");

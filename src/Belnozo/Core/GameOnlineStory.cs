@@ -31,25 +31,26 @@ public sealed partial class Game
     /// <summary>What the story needs to know of this machine's world right now.</summary>
     StoryFacts StoryFactsNow()
     {
-        var facts = default(StoryFacts);
-        facts.Away = _dungeons.Inside != null;
-        facts.WorldBoss = _worldBoss is { Ally: false };
-        facts.Payback = _payback?.Stage;
-        facts.RaidHolds = RaidHolds;
-        facts.Incident = _incident?.Stage;
-        facts.Vigil = _incident?.Vigil != null;
-        facts.Journey = _journey?.Stage;
-        facts.Aftermath = AftermathHolds;
-        facts.Supper = _supper?.Stage;
-        facts.Wren = _wren?.Stage;
-        facts.Meal = _meal?.Stage;
-        facts.Shield = _shield?.Stage;
-        facts.Skeleton = _skeleton?.Stage;
-        facts.Pack = _pack?.Stage;
-        facts.ChestUnlooted = _wreckChest is { Looted: false } || _chestToss != null;
-        facts.Cutscene = _cutscene != null;
-        facts.FreeStretch = StoryFacts.IsFree(_quests.Objective?.Id);
-        return facts;
+        return new StoryFacts
+        {
+            Away = _dungeons.Inside is not null,
+            WorldBoss = _worldBoss is { Ally: false },
+            Payback = _payback?.Stage,
+            RaidHolds = RaidHolds,
+            Incident = _incident?.Stage,
+            Vigil = _incident?.Vigil != null,
+            Journey = _journey?.Stage,
+            Aftermath = AftermathHolds,
+            Supper = _supper?.Stage,
+            Wren = _wren?.Stage,
+            Meal = _meal?.Stage,
+            Shield = _shield?.Stage,
+            Skeleton = _skeleton?.Stage,
+            Pack = _pack?.Stage,
+            ChestUnlooted = _wreckChest is { Looted: false } || _chestToss != null,
+            Cutscene = _cutscene != null,
+            FreeStretch = StoryFacts.IsFree(_quests.Objective?.Id),
+        };
     }
 
     /// <summary>Hears the story's answers, keeps the quests in step with the server's and moves the story's
@@ -248,9 +249,7 @@ public sealed partial class Game
         {
             // This case has to come before the general SceneEntered case, or a world boss
             // admission would fall into the plain break.
-            case StoryVerdict.SceneEntered
-                when answer.Name == "worldboss":
-                // The server has let the world boss fight start.
+            case StoryVerdict.SceneEntered when answer.Name == WorldBossOnline.SceneId:
                 WorldBossAdmitted();
                 break;
             // These verdicts need nothing beyond the taken mark above.

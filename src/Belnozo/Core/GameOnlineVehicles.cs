@@ -194,9 +194,11 @@ public sealed partial class Game
                     _freeLookReturning = true;
                 }
                 break;
-            // The filter covers both kinds. Only a dismount plays the stop sound; an eject is
+            // Both kinds put a rider off. Only a dismount plays the stop sound; an eject is
             // silent.
-            case VehicleAnswerKind.Dismounted or VehicleAnswerKind.Ejected when _vehicles.Riding is { } aboard:
+            case VehicleAnswerKind.Dismounted:
+            case VehicleAnswerKind.Ejected:
+                if (_vehicles.Riding is not { } aboard) break;
                 _vehicles.Eject(_player, announce: false);
                 _online?.ForgetRide();
                 if (answer.Kind == VehicleAnswerKind.Dismounted)

@@ -27,6 +27,9 @@ public sealed partial class Game
     /// </summary>
     private bool InOnlineWorldBoss => _worldBoss is { Online: true };
 
+    /// <summary>How long a fight taken up waits for the server to admit its scene before it is given up.</summary>
+    private const float WorldBossAdmitSeconds = 10f;
+
     /// <summary>
     /// One frame of the online world boss: the ally's side first, then the answers
     /// and the begins the server sent, then the wait for the server's admission -
@@ -55,13 +58,10 @@ public sealed partial class Game
             LaunchTheFight(run);
             return;
         }
-        // The wait adds up frame time. Past 10 seconds, about 600 frames at 60 per second, the
-        // fight is given up.
+        // The wait adds up frame time. Past the admit seconds, about 600 frames at 60 per second,
+        // the fight is given up.
         run.Waited += dt;
-        if (run.Waited > 10f)
-        {
-            AbandonTheFight(session, run, "THE SERVER WOULD NOT START THE FIGHT");
-        }
+        if (run.Waited > WorldBossAdmitSeconds) AbandonTheFight(session, run, "THE SERVER WOULD NOT START THE FIGHT");
     }
 
     /// <summary>
@@ -175,10 +175,7 @@ public sealed partial class Game
                 // The caption is held for 1000, so it stays until the player goes home.
                 run.CaptionFor = 1000f;
             }
-            foreach (string line in answer.Lines)
-            {
-                _chat.Notice(line);
-            }
+            foreach (string line in answer.Lines) _chat.Notice(line);
             Told(names.Length > 0 ? "THE FIGHT PAYS " + names : "THE FIGHT IS WON");
             return;
         }

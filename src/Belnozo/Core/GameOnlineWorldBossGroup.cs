@@ -268,17 +268,17 @@ public sealed partial class Game
             TakeTheCaptainsTelling(run);
             // Both the arena middle and the player's own column must be loaded; either one missing
             // counts as ground not yet there.
-            bool kharzolHere = _world.IsLoaded((int)arena.Middle.X, arena.DeckTop, (int)arena.Middle.Z)
+            bool loaded = _world.IsLoaded((int)arena.Middle.X, arena.DeckTop, (int)arena.Middle.Z)
                 && _world.IsLoaded(
                     (int)_player.Position.X, (int)_player.Position.Y, (int)_player.Position.Z);
-            if (WorldBossOnline.AllyMayShow(kharzolHere, run.TellsHeard, run.Arriving))
+            if (WorldBossOnline.AllyMayShow(loaded, run.TellsHeard, run.Arriving))
             {
                 run.Arrived = true;
                 StartTheSong(run);
                 // Says what the wait paid for - if the ground was not all in place.
                 Console.WriteLine(
                     $"World boss: on the island with {run.Captain} after "
-                    + $"{run.Arriving:F1} s{(kharzolHere ? "" : " (the ground not all there)")}.");
+                    + $"{run.Arriving:F1} s{(loaded ? "" : " (the ground not all there)")}.");
             }
             // Mirroring waits until arrival, so no events are played over unloaded ground.
             return;
@@ -319,8 +319,7 @@ public sealed partial class Game
         {
             return;
         }
-        var arriving = WorldBossOnline.NewTelling(
-            session.BossFramesHeard, ref run.TellsHeard, session.BossFrameLatest, run.Ticket);
+        var arriving = WorldBossOnline.NewTelling(session.BossFramesHeard, ref run.TellsHeard, session.BossFrameLatest, run.Ticket);
         if (arriving != null)
         {
             run.Fight.ApplyState(arriving);

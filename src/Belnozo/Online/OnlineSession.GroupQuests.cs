@@ -39,14 +39,10 @@ public sealed partial class OnlineSession
     public void SendHostMobs(GqHostMobs mobs)
     {
         if (Now != Phase.Joined) return;
-        if (mobs.Kind == GqMobsKind.Poses)
-        {
-            // Mob poses go sequenced on the motion channel, where the newest counts; other mob
-            // words go reliably in order.
-            SendMotion(mobs.Write);
-            return;
-        }
-        SendControl(mobs.Write);
+        // Mob poses go sequenced on the motion channel, where the newest counts; other mob
+        // words go reliably in order.
+        if (mobs.Kind == GqMobsKind.Poses) SendMotion(mobs.Write);
+        else SendControl(mobs.Write);
     }
 
     public void SendHostStrike(GqHostStrike strike)
