@@ -23,7 +23,7 @@ public sealed class FreeBuilding
     /// its slab.</summary>
     public const int LowestUpperFloor = 4;
 
-    /// <summary>How far from the building's blocks a board or a guard may stand.</summary>
+    /// <summary>How far from the building's blocks a board may stand.</summary>
     public const int YardReach = 2;
 
     /// <summary>Courses a FOR SALE board stands tall, and cells either side of its middle.</summary>
@@ -596,8 +596,8 @@ public sealed class FreeBuilding
     // MARK: The yard: board, guards, settler
 
     /// <summary>Whether a column lies within <see cref="YardReach"/> of the building's box.</summary>
-    private bool InYard(int x, int z) => Bounds() is { } b
-        && x >= b.X0 - YardReach && x <= b.X1 + YardReach && z >= b.Z0 - YardReach && z <= b.Z1 + YardReach;
+    private bool InYard(int x, int z, int reach = YardReach) => Bounds() is { } b
+        && x >= b.X0 - reach && x <= b.X1 + reach && z >= b.Z0 - reach && z <= b.Z1 + reach;
 
     /// <summary>Whether something may stand at a cell: on the ground at course 0 or on a solid
     /// block, with nothing solid in the cells it fills.</summary>
@@ -649,7 +649,8 @@ public sealed class FreeBuilding
     /// the ground or a solid block, with room for a body.</summary>
     public string? GuardProblem(int x, int y, int z)
     {
-        if (!InYard(x, z)) return "TOO FAR FROM THE BUILDING";
+        // A guard keeps to the ground a village holds round the building: its elbow room and yard.
+        if (!InYard(x, z, VillagePlacement.ElbowRoom + VillagePlacement.YardReach)) return "TOO FAR FROM THE BUILDING";
         if (y > 0 && !SolidAt(x, y - 1, z)) return "A GUARD STANDS ON SOMETHING";
         return StandProblem([(x, z)], y, GuardTall);
     }
