@@ -87,8 +87,7 @@ public sealed partial class Game
     /// </summary>
     private bool AnswerDungeonKey(Key key)
     {
-        if (_online is not { } session || !OnlineInPlay || _screen != Screen.None || ChatOpen || VoiceKeyIs(key)) return false;
-        if (DungeonPlateUp) return false;
+        if (_online is not { } session || !OnlineInPlay || _screen != Screen.None || ChatOpen || VoiceKeyIs(key) || DungeonPlateUp) return false;
         double now = session.ClockNow;
         // An offer prompt outranks the standing line. Any key other than Y declines it.
         if (session.Dungeons.PromptAt(now) is { } offer)
