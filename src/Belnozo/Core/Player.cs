@@ -2550,7 +2550,8 @@ public sealed partial class Player : ICombatTarget
 
     /// <summary>The draw's glide, while it runs: how far along it is.</summary>
     public float? DrawGlide => _drawGlideFor > 0f ? 1f - _drawGlideFor / MathF.Max(0.01f, CombatTuning.Current.DrawGlideSeconds) : null;
-    public float? DrawGlideShare => DrawGlide;
+    // The share of the way the drawn weapon still has to go from its place to the fist: 1 on the draw, 0 in the fist.
+    public float? DrawGlideShare => DrawGlide is { } glide ? 1f - SwingContact.Ease(glide) : null;
     float _drawGlideFor;
 
     /// <summary>Puts the weapon away, or draws it; refused while busy.</summary>

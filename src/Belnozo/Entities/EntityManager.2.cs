@@ -298,11 +298,29 @@ public sealed partial class EntityManager
             out float from, out float to)) return;
 
         var strikes = blade.Strikes;
-        if ((strikes & BladeStrikes.Right) != 0)
-            LastSlice = TestBlade(player, facingDirection, blade, BladeStrikes.Right, from, to, _struckRight, _struckLeft);
-        if ((strikes & BladeStrikes.Left) != 0)
-            LastSliceLeft = TestBlade(player, facingDirection, blade, BladeStrikes.Left, from, to, _struckLeft, _struckRight);
+        // The stretch is tested a piece of a fixed grid of the blow at a time, each from where its own
+        // end carries the body, so what a frame strikes does not hang on how long the frame was.
+        float start = from;
+        for (int piece = 0; ; piece++)
+        {
+            float end = MathF.Min(to, (MathF.Floor(start * HitGridSteps) + 1f) / HitGridSteps);
+            if (end <= start) end = MathF.Min(to, start + 1f / HitGridSteps);
+            if ((strikes & BladeStrikes.Right) != 0)
+                LastSlice = Joined(piece, LastSlice, TestBlade(player, facingDirection, blade, BladeStrikes.Right, start, end, _struckRight, _struckLeft));
+            if ((strikes & BladeStrikes.Left) != 0)
+                LastSliceLeft = Joined(piece, LastSliceLeft, TestBlade(player, facingDirection, blade, BladeStrikes.Left, start, end, _struckLeft, _struckRight));
+            if (end >= to) break;
+            start = end;
+        }
     }
+
+    // The steps of a blow's progress the hit test's pieces end on.
+    private const float HitGridSteps = 128f;
+
+    // The slice a run of pieces tested: the first one's start, the last one's end and body.
+    private static SwingSlice Joined(int piece, in SwingSlice sofar, in SwingSlice next)
+        => piece == 0 || !sofar.Tested || !next.Tested ? next
+            : sofar with { To = next.To, AtTo = next.AtTo, Origin = next.Origin };
 
     private SwingSlice TestBlade(Player player, Vector3 facingDirection, in PlayerBlade blade, BladeStrikes which,
         float from, float to, HashSet<Mob> struck, HashSet<Mob> struckByTheOther)

@@ -604,9 +604,9 @@ public sealed partial class Mob : ICombatTarget
             // own drawn clock: once that has run out, the AI's recovery is left whole for after.
             if (State is MobState.Recover && RecoverDuration > 0f && IsBlowing)
             {
-                RecoverFraction = MathF.Min(1f, RecoverFraction + dt / RecoverDuration);
-                BlowProgress = RecoverClock(SwingSet, SwingBlow, RecoverFraction);
-                if (RecoverFraction >= 1f) CutBlow(RanOutLead);
+                _drawnRecover = MathF.Min(1f, _drawnRecover + dt / RecoverDuration);
+                BlowProgress = RecoverClock(SwingSet, SwingBlow, _drawnRecover);
+                if (_drawnRecover >= 1f) CutBlow(RanOutLead);
             }
             if (loaded && !steered && !pin && !Pinned) Fall(world, dt);
             // One no story walks this step is not walking, loaded ground under it or not.
@@ -713,7 +713,19 @@ public sealed partial class Mob : ICombatTarget
             case MobState.Backoff:
             case MobState.Retreating:
                 RecoverFraction = MathF.Min(1f, RecoverFraction + dt / MathF.Max(0.01f, RecoverDuration));
-                BlowProgress = RecoverClock(SwingSet, SwingBlow, RecoverFraction);
+                // The blow is drawn on its own clock, which a story may have run on ahead of the AI's.
+                if (IsBlowing)
+                {
+                    _drawnRecover = MathF.Min(1f, _drawnRecover + dt / MathF.Max(0.01f, RecoverDuration));
+                    BlowProgress = RecoverClock(SwingSet, SwingBlow, _drawnRecover);
+                    if (_drawnRecover >= 1f)
+                    {
+                        // The blow runs out; the AI's recovery runs on where it was.
+                        float recovered = RecoverFraction;
+                        CutBlow(RanOutLead);
+                        RecoverFraction = recovered;
+                    }
+                }
                 if (RecoverFraction < 1f) break;
                 CutBlow(RanOutLead);
                 State = MobState.Chase;
@@ -909,6 +921,9 @@ public sealed partial class Mob : ICombatTarget
     public float RecoverDuration => MathF.Max(0.1f, Kind.AttackInterval * 0.55f);
     public float RecoverFraction { get; private set; }
 
+    // How far the blow's drawn recovery has run: the AI's own recovery, but for a story's, which runs it alone.
+    private float _drawnRecover;
+
     /// <summary>Where the blade is in its blow's table, 0 to 1.</summary>
     public float BlowProgress { get; private set; }
 
@@ -983,6 +998,7 @@ public sealed partial class Mob : ICombatTarget
         SwingStyle = SwingSets.ContactClass(set, blow);
         IsBlowing = true;
         RecoverFraction = 0f;
+        _drawnRecover = 0f;
         BlowProgress = 0f;
         // A blow begun while the last leads out starts from where that one left off, less as the lead-out runs.
         var led = BlowCue;
@@ -1011,6 +1027,7 @@ public sealed partial class Mob : ICombatTarget
         var tuning = CombatTuning.Current;
         State = MobState.Recover;
         RecoverFraction = 0f;
+        _drawnRecover = 0f;
         BlowProgress = RecoverClock(SwingSet, SwingBlow, 0f);
         _blows++;
         _blowsSinceBreath++;
@@ -1034,6 +1051,7 @@ public sealed partial class Mob : ICombatTarget
         SwingingScripted = false;
         BlowProgress = 0f;
         RecoverFraction = 0f;
+        _drawnRecover = 0f;
     }
 
     /// <summary>How long a blow that ran out leads back to the carry: the two-handed lead for a set struck with both hands.</summary>
@@ -1059,6 +1077,7 @@ public sealed partial class Mob : ICombatTarget
         if (WindupProgress < WindupDuration) return false;
         State = MobState.Recover;
         RecoverFraction = 0f;
+        _drawnRecover = 0f;
         BlowProgress = RecoverClock(SwingSet, SwingBlow, 0f);
         SwingingScripted = false;
         _blows++;

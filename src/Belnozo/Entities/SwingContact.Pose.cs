@@ -437,13 +437,47 @@ public static partial class SwingContact
         if (contact.Kind == ContactKind.Twist) return true;
         bool found = false;
         float least = 0f, most = 0f;
+        var kind = contact.Kind;
+        bool Out(in BlowPose pose) => kind == ContactKind.Depth
+            ? pose.A >= tuning.StabContactAngle
+            : pose.A <= MathF.PI * 0.5f + tuning.OverheadContactAngle;
+        // Where the arm crosses the gate between two samples: the pose on its out side, found by halving.
+        BlowPose Crossing(float inside, float outside)
+        {
+            var pose = blow(outside);
+            for (int step = 0; step < 16; step++)
+            {
+                float middle = (inside + outside) * 0.5f;
+                var there = blow(middle);
+                if (Out(there)) { outside = middle; pose = there; }
+                else inside = middle;
+            }
+            return pose;
+        }
+        float lastP = from;
+        bool lastOut = false;
         for (int i = 0; i < ConeSamples; i++)
         {
             float p = i == 0 ? from : i == ConeSamples - 1 ? to : from + (to - from) * i / (ConeSamples - 1);
             var pose = i == 0 ? start : i == ConeSamples - 1 ? end : blow(p);
-            bool armOut = contact.Kind == ContactKind.Depth
-                ? pose.A >= tuning.StabContactAngle
-                : pose.A <= MathF.PI * 0.5f + tuning.OverheadContactAngle;
+            bool armOut = Out(pose);
+            // The gate crossed between two samples is read where it crosses, not at whichever sample
+            // a frame's length happened to put after it.
+            if (i > 0 && armOut != lastOut)
+            {
+                var edge = armOut ? Crossing(lastP, p) : Crossing(p, lastP);
+                if (!found)
+                {
+                    swept = edge;
+                    least = most = edge.Yaw;
+                    found = true;
+                }
+                if (!armOut) sweptEnd = edge;
+                least = MathF.Min(least, edge.Yaw);
+                most = MathF.Max(most, edge.Yaw);
+            }
+            lastP = p;
+            lastOut = armOut;
             if (!armOut) continue;
             if (!found)
             {

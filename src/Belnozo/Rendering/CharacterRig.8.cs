@@ -116,7 +116,33 @@ public sealed partial class CharacterRig
             return null;
         }
         float age = Math.Clamp(MathF.Max(0f, cue.LeadAge) / cue.LeadSeconds, 0f, 1f);
-        return SwingContact.Blend(in from, RestPose(in state, holdingItem), SwingContact.Ease(age));
+        var led = SwingContact.Blend(in from, RestPose(in state, holdingItem), SwingContact.Ease(age));
+        // A two-hander's guard raised over the lead-out takes the haft from where the lead-out had it.
+        return state.BlockGuard > 0f && cue.GuardHeld is not null && TwoHanded(state) && last.Kind == EntryKind.Blow
+            ? led with { Grip = GuardGripOf(in state, tuning) }
+            : led;
+    }
+
+    /// <summary>
+    /// A two-hander's grip on the haft under its guard: from what the lead-out of the last blow was
+    /// drawing the instant the guard went up (LeadAge less GuardHeld into it; nothing for a guard raised
+    /// from rest or after the lead-out) up to the haft over twoHandGuardGripSeconds of the time it is held.
+    /// </summary>
+    internal static float GuardGripOf(in CharacterState state, CombatConfig tuning)
+    {
+        var cue = state.Cue;
+        float held = cue.GuardHeld ?? 0f;
+        float left = 0f;
+        if (cue.Last.Kind == EntryKind.Blow && cue.LeadSeconds > 0f && cue.LeadAge - held < cue.LeadSeconds)
+        {
+            var body = new BodyContext(state.WalkIntensity, cue.Aloft, false, cue.Air);
+            float entry = SwingContact.EntryChain(in cue);
+            var start = entry > 0f ? SwingContact.StartPose(in cue, default, default, tuning, in body) : default(BlowPose);
+            float grip = SwingContact.Sample(cue.Last.Set, cue.Last.Blow, cue.Last.Progress, in start, entry, tuning, in body, cue.ChainLength).Grip;
+            float raisedAt = Math.Clamp(MathF.Max(0f, cue.LeadAge - held) / cue.LeadSeconds, 0f, 1f);
+            left = Math.Clamp(grip, 0f, 1f) * (1f - SwingContact.Ease(raisedAt));
+        }
+        return left + (1f - left) * SwingContact.Ease(Math.Clamp(held / MathF.Max(1e-4f, tuning.TwoHandGuardGripSeconds), 0f, 1f));
     }
 
     /// <summary>

@@ -588,15 +588,17 @@ public sealed partial class CharacterRig : IDisposable
 		}
 
 		// A two-hander's off hand takes the haft as the guard comes up: over twoHandGuardGripSeconds
-		// of the time it has been held, else as far as it is raised.
+		// of the time it has been held, else as far as it is raised; it lets go again as the weapon is
+		// reached to its place.
 		if (player.BlockGuard > 0f && blow is null && TwoHanded(player))
 		{
 			var cue = player.Cue;
 			motion = motion with
 			{
-				Grip = cue.GuardHeld is { } held
-					? Entities.SwingContact.Ease(held / MathF.Max(1e-4f, CombatTuning.Current.TwoHandGuardGripSeconds))
-					: cue.GuardRaise > 0f ? Math.Clamp(cue.GuardRaise, 0f, 1f) : Math.Clamp(player.BlockGuard, 0f, 1f),
+				Grip = (cue.GuardHeld is not null
+					? GuardGripOf(in player, CombatTuning.Current)
+					: cue.GuardRaise > 0f ? Math.Clamp(cue.GuardRaise, 0f, 1f) : Math.Clamp(player.BlockGuard, 0f, 1f))
+					* (1f - CarryReachOf(player)),
 			};
 		}
 

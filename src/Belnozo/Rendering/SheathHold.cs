@@ -101,14 +101,19 @@ public static class SheathHold
     public static Matrix4x4 Route(Matrix4x4 hand, Matrix4x4 sheathed, Vector3 butt, float glide, SheathSlot slot,
         Matrix4x4 trunk, ItemFrame frame, bool ranged)
     {
+        // Off the back, or a bow or a gun on it, the weapon glides straight, about its own middle.
+        if (slot != SheathSlot.Back || ranged)
+        {
+            return Between(hand, sheathed, frame.FilledCentre, glide);
+        }
         var placed = Between(hand, sheathed, butt, glide);
-        if (slot != SheathSlot.Back || glide <= 0f || glide >= 1f)
+        if (glide <= 0f || glide >= 1f)
         {
             return placed;
         }
-        // The arc is measured against the weapon's own length, so a long gun clears the shoulder too.
+        // The arc is measured against the weapon's own length.
         float length = (frame.FilledHigh.Y - frame.FilledLow.Y) * frame.Scale;
-        float rise = MathF.Sin(MathF.PI * glide) * MathF.Min(WorldScale.ToVoxels(ranged ? 0.3f : 0.2f), length * 0.25f);
+        float rise = MathF.Sin(MathF.PI * glide) * MathF.Min(WorldScale.ToVoxels(0.2f), length * 0.25f);
         Vector3 up = Vector3.TransformNormal(Vector3.UnitY, trunk);
         up = up.LengthSquared() > 0f ? Vector3.Normalize(up) : Vector3.UnitY;
         return placed * Matrix4x4.CreateTranslation(up * rise);
