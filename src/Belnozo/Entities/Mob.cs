@@ -1061,7 +1061,8 @@ public sealed partial class Mob : ICombatTarget
     public void BeginScriptedSwing()
     {
         if (!IsAlive) return;
-        if (IsBlowing) CutBlow();
+        // A blow begun on one still drawn starts from where that one had got to.
+        if (IsBlowing) CutBlow(CombatTuning.Current.SwingCutLeadSeconds);
         State = MobState.Windup;
         WindupProgress = 0f;
         BeginBlow();
