@@ -50,7 +50,8 @@ public sealed partial class Mob
     public Vector3? ChargeFissureFrom { get; set; }
     public bool ChargeStruck { get; set; }
     public float SlamTime { get; set; }
-    public bool Brawls { get; set; }
+    /// <summary>Whether it fights with its fists: floating fists, and nothing in its hand.</summary>
+    public bool Brawls => Kind.Fists > 0 && Outfit?.MainHand is null;
     public bool Enraged { get; set; }
 
     /// <summary>Bound so that it may neither charge nor leap.</summary>
