@@ -39,7 +39,7 @@ public static class AutosaveSelfTest
             }
             keeper.Finish();
             sawHere();
-            keeper.Start(Quests.BackOnYourFeet);
+            keeper.Start(Quests.BackOnYourFeet, holdFirst: true);
             sawHere();                                       // the errand's first step, before the seeds are taken
             keeper.Give();
             sawHere();
@@ -47,15 +47,15 @@ public static class AutosaveSelfTest
             sawHere();                                       // the seeds in hand, before the flax is milled
             while (keeper.Objective?.Id == "mill_the_flax") keeper.Advance("mill_the_flax", false);
             sawHere();                                       // the linen, to bring to Wren
-            keeper.Complete("bring_wren_the_linen");
+            keeper.Complete("bring_wren_the_linen", holdNext: true);
             sawHere();
             keeper.Give();
             sawHere();
-            keeper.Complete("sleep_in_the_big_bed");
+            keeper.Complete("sleep_in_the_big_bed", holdNext: true);
             sawHere();
             keeper.Give();
             sawHere();
-            keeper.Complete("board_the_wagon");
+            keeper.Complete("board_the_wagon", holdNext: true);
             sawHere();                                       // the wagon, with the road still to come
             // Stopped but not yet given the fight, the checkpoint is still the road. Given the
             // fight with no place yet, it is the road too.
@@ -66,7 +66,7 @@ public static class AutosaveSelfTest
             keeper.Complete("survive_the_ambush");
             keeper.Finish();
             sawHere(placed: true);
-            keeper.Start(Quests.ItWasAnAmbush);
+            keeper.Start(Quests.ItWasAnAmbush, holdFirst: true);
             sawHere(placed: true);
             keeper.Give();
             sawHere(placed: true);
@@ -90,7 +90,7 @@ public static class AutosaveSelfTest
             keeper.Complete("bring_the_armorer_the_cloth");
             keeper.Finish();
             sawHere(placed: true);
-            keeper.Start(Quests.BanditRaid);
+            keeper.Start(Quests.BanditRaid, holdFirst: true);
             // Cutscenes and talk at a quest's start are never checkpoints: this and the PAYBACK
             // checks below assert null before Give.
             if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    the raid's cutscene is a checkpoint");
@@ -110,11 +110,11 @@ public static class AutosaveSelfTest
             }
             keeper.Finish();
             sawHere(placed: true);
-            keeper.Start(Quests.Payback);
+            keeper.Start(Quests.Payback, holdFirst: true);
             if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    PAYBACK's talk or briefing is a checkpoint");
             keeper.Give();
             sawHere(placed: true);
-            keeper.Complete("clear_the_bandit_camp");
+            keeper.Complete("clear_the_bandit_camp", holdNext: true);
             if (StoryCheckpoints.At(keeper, ambushPlaced: true) is not null) return Say("    the gunslinger's entrance is a checkpoint");
             keeper.Give();
             sawHere(placed: true);
@@ -132,7 +132,7 @@ public static class AutosaveSelfTest
             // order of these three inserts does not shift this index.
             order.Insert(order.IndexOf(StoryPoint.Meal) + 1, StoryPoint.Shield);
             if (!seen.SequenceEqual(order)) return Say("    the story reached " + string.Join(", ", seen));
-            keeper.Complete("defeat_the_gunslinger", holdNext: true);
+            keeper.Complete("defeat_the_gunslinger", holdNext: false);
             keeper.Finish();
             // Once the gunslinger is beaten and the story is finished, no checkpoint may remain.
             return StoryCheckpoints.At(keeper, ambushPlaced: true) is null || Say("    a checkpoint after the story");
@@ -427,19 +427,19 @@ public static class AutosaveSelfTest
         failures += Check("a save taken on the road before the car stopped comes back as the road again from the yard; after it stopped, as the fight at its place", () =>
         {
             var keeper = new QuestKeeper();
-            keeper.Start(Quests.BackOnYourFeet);
+            keeper.Start(Quests.BackOnYourFeet, holdFirst: true);
             keeper.Give();
             while (keeper.Objective?.Id == "harvest_flax") keeper.Advance("harvest_flax", false);
             while (keeper.Objective?.Id == "mill_the_flax") keeper.Advance("mill_the_flax", false);
-            keeper.Complete("bring_wren_the_linen");
+            keeper.Complete("bring_wren_the_linen", holdNext: true);
             keeper.Give();
             // Only once the wagon is boarded does a save come back as the road. Once the car has
             // stopped (true), it comes back as the fight at its place.
             if (Journey.RestoredOnTheRoad(keeper, false)) return Say("    the errand's end was the road");
-            keeper.Complete("sleep_in_the_big_bed");
+            keeper.Complete("sleep_in_the_big_bed", holdNext: true);
             keeper.Give();
             if (Journey.RestoredOnTheRoad(keeper, false)) return Say("    the wagon still to board was the road");
-            keeper.Complete("board_the_wagon");
+            keeper.Complete("board_the_wagon", holdNext: true);
             if (!Journey.RestoredOnTheRoad(keeper, false)) return Say("    on the road, the save does not come back as the road");
             if (Journey.RestoredOnTheRoad(keeper, true)) return Say("    the car stopped, the save still comes back as the road");
             keeper.Give();
