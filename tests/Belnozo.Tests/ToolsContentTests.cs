@@ -40,12 +40,12 @@ public class ToolsContentTests
     [InlineData(0, "Smelting Furnace [smelting_furnace] (1702 cells)", "--benches", "furnace")]
     [InlineData(0, "Timber Stack - WORKED OUT (63 cells)", "--pits", "wood")]
     [InlineData(0, "wolf\tWolf\t1.0\tScrap\tWolf/wolf\traw_meat_wolf\tcooked_meat_wolf", "--larder")]
-    [InlineData(2, "RULES FAILED: 5136 cells is outside 30k..90k", "--checkboss", "brute")]
+    [InlineData(2, "RULES FAILED: 5056 cells is outside 30k..90k", "--checkboss", "brute")]
     [InlineData(1, "--checkboss: no design 'nosuch'.", "--checkboss", "nosuch")]
     [InlineData(0, "bramble_farmhouse: 3 of 3 pieces stand.", "--furnishcheck", "story_farmstead")]
     [InlineData(1, "No point of interest 'nosuch'.", "--furnishcheck", "nosuch")]
     [InlineData(1, "No point of interest 'nosuch'.", "--poisync", "nosuch")]
-    [InlineData(0, "Weather walk of story_farmstead: 1 sites, 2 buildings, 0 dungeon rooms, 1908 standable cells (632 roofed)",
+    [InlineData(0, "Weather walk of story_farmstead: 1 sites, 3 buildings, 0 dungeon rooms, 2268 standable cells (632 roofed)",
         "--weatherwalk", "story_farmstead")]
     [InlineData(2, "No site of nosuch was walked.", "--weatherwalk", "nosuch")]
     [InlineData(1, "No structure 'nosuch'.", "--design-from-structure", "nosuch", "nosuch-design")]
