@@ -128,8 +128,9 @@ public sealed partial class Player : ICombatTarget
     // The height a fall began at, while the body is in the air.
     float? _fallFrom;
 
-    // How long the body has been off the ground, and the height it walked off a ledge at (null
-    // when it jumped or was put in the air): a short step down is steps, not a landing.
+    // How long the body has been off the ground, and the floor under it since it walked off a
+    // ledge (null when it jumped, was put in the air or the ground fell away more than a step):
+    // a walk down steps is not a landing.
     float _airSeconds;
     float? _steppedOffAt;
 
@@ -339,8 +340,13 @@ public sealed partial class Player : ICombatTarget
         if (_body.StepRise > 0f) EyeLag += _body.StepRise;
         if (!_body.OnGround && !IsSwimming) _fallFrom ??= before.Y;
         if (wasGround && !_body.OnGround) _steppedOffAt = jumped ? null : before.Y;
+        // Walked off, the watch follows the ground under the body, along X and then Z as the body
+        // moves: each drop of it no more than a step keeps the flight a walk down steps.
+        if (!_body.OnGround && _steppedOffAt is { } stood)
+            _steppedOffAt = FloorStepped(world, stood, new Vector3(Position.X, Position.Y, before.Z)) is { } half ? FloorStepped(world, half, Position) : null;
         if (_body.OnGround) Land(wasGround);
         NoteGroundState(wasGround, fallSpeed);
+        if (_body.OnGround) _steppedOffAt = null;
         _airSeconds = _body.OnGround ? 0f : _airSeconds + dt;
 
         // The stride wheel turns by the distance actually walked.
@@ -383,12 +389,25 @@ public sealed partial class Player : ICombatTarget
         // Down again, the jump's tuck lets go.
         if (Animation.Is("jump")) Animation.FadeOut(Animation.Clip!.Fade);
         var tuning = CombatTuning.Current;
-        bool stepDown = _steppedOffAt is { } ledge && ledge - Position.Y <= tuning.LandStepDownBlocks + 0.01f;
+        bool stepDown = _steppedOffAt is not null;
         if (_airSeconds <= tuning.SwingAirGraceSeconds || fallSpeed < 3f || stepDown) return;
         if (IsSwimming || WaterDepth > 0f || Riding || _dodging) return;
         Audio.Sfx.PlayVariedAt("land", Position, 0.8f, 0.06f);
         if (!Animation.HoldsBody && _smash == Entities.SmashPhase.None && AnimationLibrary.TryGet("land") is { } land)
             Animation.Start(land);
+    }
+
+    // The ground under the body's footprint at a point, when it lies no more than a step of
+    // landStepDownBlocks below the floor it had; null when the ground fell away further.
+    float? FloorStepped(IVoxelSource world, float floor, Vector3 feet)
+    {
+        int minX = (int)MathF.Floor(feet.X - Radius), maxX = (int)MathF.Floor(feet.X + Radius);
+        int minZ = (int)MathF.Floor(feet.Z - Radius), maxZ = (int)MathF.Floor(feet.Z + Radius);
+        for (int y = (int)MathF.Floor(feet.Y + 0.01f); y >= floor - CombatTuning.Current.LandStepDownBlocks - 0.01f; y--)
+            for (int z = minZ; z <= maxZ; z++)
+                for (int x = minX; x <= maxX; x++)
+                    if (Blocks.IsSolid(world.GetBlock(x, y - 1, z))) return y;
+        return null;
     }
 
     /// <summary>Puts the body down at a point at rest: no speed, no fall, nothing lagging behind.</summary>
@@ -403,6 +422,7 @@ public sealed partial class Player : ICombatTarget
         // Put down somewhere new, the body is not known to stand until it next moves, and no smash
         // or air press follows it there.
         _body.OnGround = false;
+        _steppedOffAt = null;
         _smash = SmashPhase.None;
         _airPress = false;
         // Lifted out of the water, she arrives standing: the lie and the stroke do not follow.
@@ -436,6 +456,7 @@ public sealed partial class Player : ICombatTarget
         _body.Velocity = velocity;
         _knockFor = 0.35f;
         _fallFrom ??= Position.Y;
+        _steppedOffAt = null;
     }
 
     /// <summary>Moves the body to a point at once, keeping how it was moving.</summary>
