@@ -262,8 +262,8 @@ public sealed partial class Player : ICombatTarget
             // The slide drags to a stop at the smash's brake, whatever the keys say.
             var slide = new Vector3(velocity.X, 0f, velocity.Z);
             float slideSpeed = slide.Length();
-            float braked = MathF.Max(0f, slideSpeed - WorldScale.ToVoxels(CombatTuning.Current.AirSmashSlideBrake + 2f) * dt);
-            if (braked < WorldScale.ToVoxels(0.5f)) { Sliding = false; braked = 0f; }
+            float braked = MathF.Max(0f, slideSpeed - WorldScale.ToVoxels(CombatTuning.Current.AirSmashSlideBrake) * dt);
+            if (braked <= 0f) Sliding = false;
             slide = slideSpeed > 0f ? slide / slideSpeed * braked : Vector3.Zero;
             velocity.X = slide.X;
             velocity.Z = slide.Z;
@@ -2142,9 +2142,10 @@ public sealed partial class Player : ICombatTarget
                 _body.Velocity = _body.Velocity with { Y = -WorldScale.ToVoxels(tuning.AirSmashPlungeMetresPerSecond) };
                 if (OnGround || IsSwimming)
                 {
-                    // Coming down with speed on, the body slides on past the strike.
+                    // Coming down with speed on, the body slides on past the strike, braked at the
+                    // dial; with no brake the ground's own braking has it.
                     var carried = new Vector3(_body.Velocity.X, 0f, _body.Velocity.Z);
-                    Sliding = !IsSwimming && carried.Length() > WorldScale.ToVoxels(1f);
+                    Sliding = !IsSwimming && tuning.AirSmashSlideBrake > 0f && carried.Length() > WorldScale.ToVoxels(1f);
                     if (!Sliding) _body.Velocity = Vector3.Zero;
                     _smash = SmashPhase.Impact;
                     _smashFor = 0f;
