@@ -2143,7 +2143,7 @@ public sealed partial class Player : ICombatTarget
                 if (OnGround || IsSwimming)
                 {
                     // Coming down with speed on, the body slides on past the strike, braked at the
-                    // dial; with no brake the ground's own braking has it.
+                    // dial; with no brake it stops where it strikes.
                     var carried = new Vector3(_body.Velocity.X, 0f, _body.Velocity.Z);
                     Sliding = !IsSwimming && tuning.AirSmashSlideBrake > 0f && carried.Length() > WorldScale.ToVoxels(1f);
                     if (!Sliding) _body.Velocity = Vector3.Zero;
