@@ -22,8 +22,10 @@ public sealed partial class TerrainGenerator
                 var network = RiverNetworkCache.Get(this, rings, NetworkLandform);
                 lock (_riversGate)
                 {
-                    // A network drawn by hand meanwhile wins over the prepared one.
-                    if (_network == null) Draw(network);
+                    // A network drawn by hand meanwhile wins over the prepared one. Every plan that
+                    // read the rivers waited for this first network, so none is stale: a cell whose
+                    // plan is waiting on it is kept, not forgotten as it lands.
+                    if (_network == null) Draw(network, forgetPlans: false);
                 }
             });
             return _preparing;

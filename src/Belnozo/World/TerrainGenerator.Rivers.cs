@@ -50,11 +50,11 @@ public sealed partial class TerrainGenerator
         }
     }
 
-    private void Draw(RiverNetwork network)
+    private void Draw(RiverNetwork network, bool forgetPlans = true)
     {
         _network = network;
         // Anything planned or shaped against the old ground is stale.
-        Features.Forget();
+        if (forgetPlans) Features.Forget();
         ForgetShapes();
     }
 
