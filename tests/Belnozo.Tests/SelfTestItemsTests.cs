@@ -11,6 +11,14 @@ public class SelfTestItemsTests
         Assert.Equal(0, SelfTestRun.Section(() => PhysicsSelfTest.RunPickupChecks() + PhysicsSelfTest.RunFullBagChecks()));
 
     [Fact]
+    public void AMerchantsCounterShowsArmourFromTheFrontAtTheStillTurn() =>
+        Assert.Equal(0, SelfTestRun.Section(MerchantCounterSelfTest.Run));
+
+    [Fact]
+    public void AMerchantsHatNeverSwaysTheColourOfHisClothes() =>
+        Assert.Equal(0, SelfTestRun.Section(MerchantLooksSelfTest.Run));
+
+    [Fact]
     public void HotbarArmourIsHeldUpAndAPortalEquipKeepsEveryWeapon() =>
         Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunHeldArmourChecks));
 
