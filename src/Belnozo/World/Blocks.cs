@@ -164,10 +164,10 @@ public static class Blocks
         Set(BlockType.GrassTuft, "#6AA84A", Plant);
         Set(BlockType.Fern, "#3F8A3A", Plant);
         Set(BlockType.Reed, "#8A9A4A", Plant);
-        Set(BlockType.FlowerRed, "#D23A3A", Plant);
-        Set(BlockType.FlowerGold, "#E8C23A", Plant);
-        Set(BlockType.FlowerWhite, "#F2F0E8", Plant);
-        Set(BlockType.FlowerViolet, "#8A5AC8", Plant);
+        Set(BlockType.FlowerRed, "#B4141E", Plant);
+        Set(BlockType.FlowerGold, "#F2C014", Plant);
+        Set(BlockType.FlowerWhite, "#FAF8F4", Plant);
+        Set(BlockType.FlowerViolet, "#2A30A8", Plant);
         Set(BlockType.BarkOak, "#5A4030", Cube | TreeFlag);
         Set(BlockType.LeavesCanopy, "#356E2A", Cube | TreeFlag);
         Set(BlockType.MossStone, "#6A7A5A", Cube);

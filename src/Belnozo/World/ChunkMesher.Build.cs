@@ -31,7 +31,6 @@ public static partial class ChunkMesher
         var glassLights = new PooledUintBuffer(64);
         try
         {
-            Span<BlockType> stack = stackalloc BlockType[1];
             int span = groupCells > 0 ? Math.Min(groupCells, size) : size;
             int per = size / span;
             var opaqueGroups = new (int Offset, int Count)[per * per];
@@ -55,9 +54,11 @@ public static partial class ChunkMesher
                 if (Blocks.IsGroundCover(block))
                 {
                     bool label = flora is not null;
-                    stack[0] = block;
-                    var category = label ? FloraStacks.CategoryOf(FloraStacks.KindOf(stack)) : default;
-                    EmitCross(ref opaqueVerts, ref opaqueIndices, ref opaqueLights, light, x, y, z, block, tint, label, category, 0);
+                    // The card names the plant it belongs to: the run's category, and how far above
+                    // the run's base it stands.
+                    var plant = label ? FloraStacks.Classify(n, x, y, z, flora) : FloraStack.None;
+                    EmitCross(ref opaqueVerts, ref opaqueIndices, ref opaqueLights, light, x, y, z, block, tint, label,
+                        plant.Category, plant.IsPlant ? y - plant.BaseY : 0);
                     continue;
                 }
 
