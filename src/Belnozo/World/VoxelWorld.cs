@@ -52,8 +52,9 @@ public sealed partial class VoxelWorld : IVoxelEditor, IWeatherGround, IDisposab
         ViewRadius = _renderRadius;
         _arena = gl is null ? null : new Rendering.TerrainArena(gl);
         // The river network is laid out on its own thread; chunk jobs wait for it before they
-        // generate, so a new world can queue work at once.
-        _rivers = Task.Factory.StartNew(() => generator.PrepareRivers().Wait(), TaskCreationOptions.LongRunning);
+        // generate, so a new world can queue work at once. A generator whose rivers are already
+        // drawn hands back a finished task, so such a world can generate at once.
+        _rivers = generator.PrepareRivers();
     }
 
     /// <summary>The generator this world's ground comes from.</summary>

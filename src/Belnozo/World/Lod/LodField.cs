@@ -17,9 +17,9 @@ public sealed class LodField : IDisposable
     private static readonly (LodLevel Level, int Stride, int Outer)[] Ladder =
     [
         (LodLevel.L1, 2, 32),
-        (LodLevel.L2, 4, 48),
-        (LodLevel.L3, 8, 96),
-        (LodLevel.L4, 16, 192),
+        (LodLevel.L2, 4, 64),
+        (LodLevel.L3, 8, 128),
+        (LodLevel.L4, 16, 256),
         (LodLevel.L5, 32, int.MaxValue),
     ];
 
@@ -460,9 +460,11 @@ public sealed class LodField : IDisposable
     /// <summary>
     /// A self-check of the held tiles against the bands: each tile's band is the one its level
     /// names, and no column is drawn by two tiles outside a handover. Null when all agree.
+    /// The draw is resolved afresh first, against each tile's readiness as it stands now.
     /// </summary>
     public string? BlockWalkDisagreement()
     {
+        ResolveDraw();
         var seen = new HashSet<(int, int)>();
         foreach (var entry in _tiles.Values)
         {
