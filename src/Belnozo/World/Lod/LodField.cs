@@ -13,13 +13,14 @@ namespace Belnozo.World.Lod;
 /// </summary>
 public sealed class LodField : IDisposable
 {
-    // Where each band ends, in chunks from the eye; the last band always reaches the horizon.
+    // Where each band ends, as a multiple of the detail dial (2D, 4D, 8D, 16D); the last band
+    // always reaches the horizon.
     private static readonly (LodLevel Level, int Stride, int Outer)[] Ladder =
     [
-        (LodLevel.L1, 2, 32),
-        (LodLevel.L2, 4, 64),
-        (LodLevel.L3, 8, 128),
-        (LodLevel.L4, 16, 256),
+        (LodLevel.L1, 2, 2),
+        (LodLevel.L2, 4, 4),
+        (LodLevel.L3, 8, 8),
+        (LodLevel.L4, 16, 16),
         (LodLevel.L5, 32, int.MaxValue),
     ];
 
@@ -83,7 +84,7 @@ public sealed class LodField : IDisposable
         int inner = detail;
         foreach (var (level, stride, stop) in Ladder)
         {
-            int outer = Math.Min(horizon, stop);
+            int outer = (int)Math.Min(horizon, (long)detail * stop);
             if (outer <= inner) continue;
             // A tile is 32 cells of stride blocks, so it spans stride chunks a side.
             bands.Add(new LodBand { Level = level, Stride = stride, TileChunks = stride, InnerChunks = inner, OuterChunks = outer });
