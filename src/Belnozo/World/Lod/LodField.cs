@@ -13,13 +13,14 @@ namespace Belnozo.World.Lod;
 /// </summary>
 public sealed class LodField : IDisposable
 {
-    // Where each band ends, in chunks from the eye; the last band always reaches the horizon.
+    // Where each band ends, as a multiple of the detail dial (2D, 4D, 8D, 16D); the last band
+    // always reaches the horizon.
     private static readonly (LodLevel Level, int Stride, int Outer)[] Ladder =
     [
-        (LodLevel.L1, 2, 32),
-        (LodLevel.L2, 4, 48),
-        (LodLevel.L3, 8, 96),
-        (LodLevel.L4, 16, 192),
+        (LodLevel.L1, 2, 2),
+        (LodLevel.L2, 4, 4),
+        (LodLevel.L3, 8, 8),
+        (LodLevel.L4, 16, 16),
         (LodLevel.L5, 32, int.MaxValue),
     ];
 
@@ -83,7 +84,7 @@ public sealed class LodField : IDisposable
         int inner = detail;
         foreach (var (level, stride, stop) in Ladder)
         {
-            int outer = Math.Min(horizon, stop);
+            int outer = (int)Math.Min(horizon, (long)detail * stop);
             if (outer <= inner) continue;
             // A tile is 32 cells of stride blocks, so it spans stride chunks a side.
             bands.Add(new LodBand { Level = level, Stride = stride, TileChunks = stride, InnerChunks = inner, OuterChunks = outer });
@@ -460,9 +461,11 @@ public sealed class LodField : IDisposable
     /// <summary>
     /// A self-check of the held tiles against the bands: each tile's band is the one its level
     /// names, and no column is drawn by two tiles outside a handover. Null when all agree.
+    /// The draw is resolved afresh first, against each tile's readiness as it stands now.
     /// </summary>
     public string? BlockWalkDisagreement()
     {
+        ResolveDraw();
         var seen = new HashSet<(int, int)>();
         foreach (var entry in _tiles.Values)
         {
