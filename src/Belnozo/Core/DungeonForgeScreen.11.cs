@@ -382,12 +382,6 @@ public sealed partial class DungeonForgeScreen : IForgeTab
             () => boss.SizeMultiplier = MathF.Max(0.1f, boss.SizeMultiplier - 0.1f), () => boss.SizeMultiplier += 0.1f,
             "", false, sizeWarning.Length > 0);
         if (sizeWarning.Length > 0) row = GmTools.Note(_w, x, row, rowW, sizeWarning, Widgets.WarnText);
-        _w.Label(x + 12f, row + 10f, 1, "HEALTH", Widgets.Dim);
-        OverrideStep(x + 162f, row + 7f, "HP", boss.Override.HealthPoints, v => boss.Override.HealthPoints = v, 10f, 20f);
-        row += GmTools.RowH;
-        _w.Label(x + 12f, row + 10f, 1, "DAMAGE", Widgets.Dim);
-        OverrideStep(x + 162f, row + 7f, "DMG", boss.Override.DamagePoints, v => boss.Override.DamagePoints = v, 1f, 4f);
-        row += GmTools.RowH;
         if (BossDesign(boss) is { } design)
         {
             BossAttackRowForChecks = row;
