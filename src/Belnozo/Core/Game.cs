@@ -1183,7 +1183,8 @@ public sealed partial class Game : IDisposable
                 menu.OnlineKeyDown(key, shift, ctrl, ctrl && key == Key.V ? ClipboardText(keyboard) : null);
                 return;
             case Screen.Storage:
-                _storageScreen.OnKeyDown(key);
+                if (_storageScreen.IsTyping) _storageScreen.OnKeyDown(key);
+                else if (key == Key.Escape) CloseScreen();
                 return;
         }
         if (TypingNow)

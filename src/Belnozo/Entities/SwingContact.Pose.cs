@@ -122,15 +122,38 @@ public static partial class SwingContact
             wind = wind with { Yw = MathF.CopySign(CombatTuning.Current.SweepYawArc, wind.Yw) };
         var impact = shape.I;
         var follow = shape.F;
+        if (def.Aside != 0f)
+        {
+            wind = wind with { Yw = wind.Yw - def.Aside };
+            impact = impact with { Yw = impact.Yw - def.Aside };
+        }
         if (!float.IsNaN(def.Drive))
         {
             // A driven blow carries the body out to its drive at the follow-through, most of it by the impact.
             impact = impact with { ShiftMetres = def.Drive * 0.8f };
             follow = follow with { ShiftMetres = def.Drive };
         }
+        // The pair's own blows: a left blow is the right's mirrored, so the left blade (the off blade,
+        // mirrored across the body's facing) lands where the right would; a both-blade blow squares
+        // the body, so the two blades lie either side of the facing.
+        if (def.Strikes == BladeStrikes.Left)
+            (start, wind, impact, follow) = (LeftHanded(start), LeftHanded(wind), LeftHanded(impact), LeftHanded(follow));
+        else if (def.Strikes == BladeStrikes.Both)
+            (start, wind, impact, follow) = (Squared(start), Squared(wind), Squared(impact), Squared(follow));
         return (new BlowKey(0f, start), new BlowKey(def.Wind, wind), new BlowKey(def.Impact, impact),
             new BlowKey(FollowOf(in def), follow));
     }
+
+    // A key struck with the left hand: the body turned the other way and the weapon arm put where the
+    // off blade's mirror brings the left blade to the right blade's place, mirrored.
+    private static BlowPose LeftHanded(in BlowPose pose)
+    {
+        float spin = pose.Twist + pose.Turn;
+        return pose with { Yw = pose.Yw - 2f * spin, Twist = -pose.Twist, Turn = -pose.Turn, Side = -pose.Side };
+    }
+
+    // A key struck with both blades: the body square to the facing.
+    private static BlowPose Squared(in BlowPose pose) => pose with { Twist = 0f, Turn = 0f };
 
     // Where the follow-through lands: the window's close, or a fixed stretch past the impact.
     private static float FollowOf(in BlowDef def)
@@ -274,6 +297,9 @@ public static partial class SwingContact
     private static float Along(SwingSet set, int blow, BlowGroup group, float p, CombatConfig tuning)
     {
         var (wind, _, follow) = KeyTimes(set, blow, group, tuning);
+        // A thrust's or a chop's turn is its wind-up: it is whole by the time the window opens.
+        if (Def(set, blow).Style is SwingStyle.Stab or SwingStyle.Overhead)
+            follow = Math.Clamp(ContactOf(set, blow, tuning).From + LeadOf(group), wind + 0.01f, follow);
         return Ease((p - wind) / (follow - wind));
     }
 

@@ -19,6 +19,8 @@ namespace Belnozo.Entities;
 /// the shape's own.</param>
 /// <param name="Coiled">Whether the blow starts from its own drawn-back S key rather than halfway
 /// between the guard and its wind.</param>
+/// <param name="Aside">How far round to the right of the facing the blade comes down, in radians, to
+/// its impact; the follow-through comes back across the front. A pair's chop lands on its own side.</param>
 public readonly record struct BlowDef(
     string Name,
     SwingStyle Style,
@@ -33,7 +35,8 @@ public readonly record struct BlowDef(
     float Open = float.NaN,
     float Close = float.NaN,
     float Drive = float.NaN,
-    bool Coiled = false)
+    bool Coiled = false,
+    float Aside = 0f)
 {
     /// <summary>The wind-up key: where the blade is drawn back to.</summary>
     public BlowKey W => SwingContact.KeysOf(in this).W;
@@ -63,6 +66,9 @@ public static partial class SwingContact
 
     // How far a lunge carries the body out at its follow-through, in metres.
     private const float LungeDrive = 0.245f;
+
+    // How far to its own side a pair's single chop comes down, in radians.
+    private const float PairChopAside = 0.8f;
 
     private static readonly BlowDef[] Sword1H =
     {
@@ -131,8 +137,8 @@ public static partial class SwingContact
 
     private static readonly BlowDef[] DualAxes =
     {
-        new("Forehand Chop", SwingStyle.Overhead, 1f, 1f, 1f, BladeStrikes.Right, 0.32f, 0.52f),
-        new("Off Chop", SwingStyle.Overhead, 0.85f, 0.85f, 1f, BladeStrikes.Left, 0.3f, 0.5f),
+        new("Forehand Chop", SwingStyle.Overhead, 1f, 1f, 1f, BladeStrikes.Right, 0.32f, 0.52f, Aside: PairChopAside),
+        new("Off Chop", SwingStyle.Overhead, 0.85f, 0.85f, 1f, BladeStrikes.Left, 0.3f, 0.5f, Aside: PairChopAside),
         new("Quick Hack", SwingStyle.SweepRight, 0.85f, 0.9f, 1f, BladeStrikes.Right, 0.28f, 0.48f),
         new("Twin Split", SwingStyle.Overhead, 1.3f, 0.875f, 1.5f, BladeStrikes.Both, 0.4f, 0.6f),
     };
