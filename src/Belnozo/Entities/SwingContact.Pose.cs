@@ -107,6 +107,21 @@ public static partial class SwingContact
     /// <summary>A blow's four keys at their places over its progress.</summary>
     internal static (BlowKey S, BlowKey W, BlowKey I, BlowKey F) KeysOf(in BlowDef def)
     {
+        var (start, wind, impact, follow) = ShapeKeysOf(in def);
+        // The pair's own blows: a left blow is the right's mirrored, so the left blade (the off blade,
+        // mirrored across the body's facing) lands where the right would; a both-blade blow squares
+        // the body, so the two blades lie either side of the facing.
+        if (def.Strikes == BladeStrikes.Left)
+            (start, wind, impact, follow) = (LeftHanded(start), LeftHanded(wind), LeftHanded(impact), LeftHanded(follow));
+        else if (def.Strikes == BladeStrikes.Both)
+            (start, wind, impact, follow) = (Squared(start), Squared(wind), Squared(impact), Squared(follow));
+        return (new BlowKey(0f, start), new BlowKey(def.Wind, wind), new BlowKey(def.Impact, impact),
+            new BlowKey(FollowOf(in def), follow));
+    }
+
+    // A blow's four poses as its shape draws them for the right hand.
+    private static (BlowPose S, BlowPose W, BlowPose I, BlowPose F) ShapeKeysOf(in BlowDef def)
+    {
         var shape = def.Style switch
         {
             SwingStyle.Stab => StabKeys,
@@ -133,23 +148,20 @@ public static partial class SwingContact
             impact = impact with { ShiftMetres = def.Drive * 0.8f };
             follow = follow with { ShiftMetres = def.Drive };
         }
-        // The pair's own blows: a left blow is the right's mirrored, so the left blade (the off blade,
-        // mirrored across the body's facing) lands where the right would; a both-blade blow squares
-        // the body, so the two blades lie either side of the facing.
-        if (def.Strikes == BladeStrikes.Left)
-            (start, wind, impact, follow) = (LeftHanded(start), LeftHanded(wind), LeftHanded(impact), LeftHanded(follow));
-        else if (def.Strikes == BladeStrikes.Both)
-            (start, wind, impact, follow) = (Squared(start), Squared(wind), Squared(impact), Squared(follow));
-        return (new BlowKey(0f, start), new BlowKey(def.Wind, wind), new BlowKey(def.Impact, impact),
-            new BlowKey(FollowOf(in def), follow));
+        return (start, wind, impact, follow);
     }
 
-    // A key struck with the left hand: the body turned the other way and the weapon arm put where the
-    // off blade's mirror brings the left blade to the right blade's place, mirrored.
+    // A pose struck with the left hand: the body turned the other way, the feet swapped, and the
+    // weapon arm put where the off blade's mirror brings the left blade to the right blade's place,
+    // mirrored. Done twice it gives the pose back.
     private static BlowPose LeftHanded(in BlowPose pose)
     {
         float spin = pose.Twist + pose.Turn;
-        return pose with { Yw = pose.Yw - 2f * spin, Twist = -pose.Twist, Turn = -pose.Turn, Side = -pose.Side };
+        return pose with
+        {
+            Yw = pose.Yw - 2f * spin, Twist = -pose.Twist, Turn = -pose.Turn, Side = -pose.Side,
+            StanceLeft = pose.StanceRight, StanceRight = pose.StanceLeft,
+        };
     }
 
     // A key struck with both blades: the body square to the facing.
@@ -199,7 +211,15 @@ public static partial class SwingContact
         CombatConfig tuning, in BodyContext body = default, int chainLength = 0)
     {
         var def = Def(set, blow);
+        // A left blow is walked as the right hand's shape and mirrored whole at the end, so the body
+        // and the blade are mirrored on the same clock.
+        bool leftHanded = def.Strikes == BladeStrikes.Left;
         var keys = KeysOf(in def);
+        if (leftHanded)
+        {
+            var (s, w, i, f) = ShapeKeysOf(in def);
+            keys = (keys.S with { Pose = s }, keys.W with { Pose = w }, keys.I with { Pose = i }, keys.F with { Pose = f });
+        }
         float p = Math.Clamp(progress, 0f, 1f);
 
         var start = keys.S.Pose;
@@ -212,6 +232,7 @@ public static partial class SwingContact
             // so the next blow starts from that facing and not from a turn and more.
             float round = MathF.Tau * MathF.Round(entered.Turn / MathF.Tau);
             entered = entered with { Turn = entered.Turn - round, Yw = entered.Yw - round };
+            if (leftHanded) entered = LeftHanded(in entered);
             start = Blend(in start, in entered, chained);
         }
 
@@ -262,7 +283,7 @@ public static partial class SwingContact
             StanceRight = Mix(entered.StanceRight * chained, (leadsLeft ? trail : lead) * plant, ramp),
         };
         if (body.Riding) pose = pose with { DipMetres = 0f, ShiftMetres = 0f };
-        return pose;
+        return leftHanded ? LeftHanded(in pose) : pose;
     }
 
     /// <summary>How far the off hand holds a two-hander's haft: taken over the wind-up of a blow

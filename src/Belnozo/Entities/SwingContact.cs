@@ -68,7 +68,7 @@ public static partial class SwingContact
     private const float LungeDrive = 0.245f;
 
     // How far to its own side a pair's single chop comes down, in radians.
-    private const float PairChopAside = 0.8f;
+    private const float PairChopAside = 1.2f;
 
     private static readonly BlowDef[] Sword1H =
     {
