@@ -242,8 +242,6 @@ public sealed partial class EntityManager
             MoveStarted?.Invoke(mob, MobSpecialAttack.VenomFall);
             return;
         }
-        // The venom fall comes first: one that has it throws no other move until its first fall of the fight.
-        if (SpecialMoves.Has(mob, MobSpecialAttack.VenomFall) && mob.FallCasts == 0) return;
         // Early in a boss fight, moves that close in or grab are held back until
         // RetrieveAfterSeconds of engagement.
         bool contested = mob.IsBoss && mob.EngagedSeconds < tuning.RetrieveAfterSeconds;
