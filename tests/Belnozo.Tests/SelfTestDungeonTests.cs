@@ -12,6 +12,10 @@ public class SelfTestDungeonTests
         Assert.Equal(0, SelfTestRun.Section(DungeonPitSelfTest.Run));
 
     [Fact]
+    public void TheEmberSpireStandsFourLevelsHighWithItsPacksOnTheirFloorsAndItsKeeperOnTheRoof() =>
+        Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunEmberSpireChecks));
+
+    [Fact]
     public void AnEditedRoomIsSavedAsANewRoomAndANewDungeonStartsInTheNewestEntrance() =>
         Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunRoomCopyChecks));
 
