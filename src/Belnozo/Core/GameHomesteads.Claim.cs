@@ -181,7 +181,7 @@ public sealed partial class Game
     // Refill the open page from the store as a command changed it.
     private void RefreshLandPage(string? line)
     {
-        _properties.SetLand(LandRowsNow(), _homesteads.Owed, _player.MaterialCount(ForgeMaterial.Stone), OnlineVisitorOf());
+        _properties.SetLand(LandRowsNow(), _homesteads.Owed, _player.MaterialCount(ForgeMaterial.Stone), visitorOf: OnlineVisitorOf());
         _properties.Say(line);
     }
 

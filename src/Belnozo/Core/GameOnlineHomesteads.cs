@@ -204,8 +204,7 @@ public sealed partial class Game
                 Sfx.Play("coins", 0.6f);
             if (_screen == Screen.Properties)
             {
-                _properties.SetLand(LandRowsNow(), keeper?.Owed ?? new HomesteadOwed(),
-                    _player.MaterialCount(ForgeMaterial.Stone), OnlineVisitorOf());
+                _properties.SetLand(LandRowsNow(), keeper?.Owed ?? new HomesteadOwed(), _player.MaterialCount(ForgeMaterial.Stone), visitorOf: OnlineVisitorOf());
                 _properties.Say(word.Line);
             }
             else Told(word.Line);

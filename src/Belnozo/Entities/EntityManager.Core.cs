@@ -182,8 +182,10 @@ public sealed partial class EntityManager
             }
 
             ICombatTarget quarry = Quarry(mob, prey) ?? prey;
-            mob.Hunting = quarry;
             bool preyAlive = prey.IsAlive && !Shields(prey, mob);
+            // A calm captain left as the only prey is nobody to hunt: the creature stands down on them.
+            if (ReferenceEquals(quarry, prey) && prey.IsAlive && !preyAlive && IsCalm(prey)) quarry = new Unhunted(prey);
+            mob.Hunting = quarry is Unhunted ? null : quarry;
             mob.Separation = ComputeSeparation(mob, _mobs);
 
             // The moves go first: a charge steers the body, and the step below then leaves it be.
@@ -215,6 +217,18 @@ public sealed partial class EntityManager
             // A kill that was paid was told when it was paid.
             if (!mob.Reaped) MobKilled?.Invoke(mob);
         }
+    }
+
+    /// <summary>A calm captain as a creature's step sees them: where they stand, and nobody to fight.</summary>
+    private sealed class Unhunted(Player player) : ICombatTarget
+    {
+        public Vector3 Position => player.Position;
+        public float Health => 0f;
+        public float MaxHealth => player.MaxHealth;
+        public bool IsAlive => false;
+        public void ApplyDamage(float amount, Vector3 knockback, ICombatTarget? source) { }
+        public void Heal(float amount) { }
+        public void AddStatus(StatusKind kind, float magnitude, float duration) { }
     }
 
     /// <summary>A mob's blow lands on whoever it was swinging at, unless the calm or the ground shields them.</summary>
