@@ -564,6 +564,8 @@ public sealed partial class Game : IDisposable
         float aimZoom = aimed.Aiming ? (heldArchetype == Archetype.Spear ? Camera.SpearAimZoom : 1f) : 0f;
         _aimZoom += (aimZoom - _aimZoom) * MathF.Min(1f, dt * 10f);
         UpdateFreeLook(dt);
+        // A screen up holds the captain's facing: a bench's camera does not turn them away from the bench.
+        if (_screen != Screen.None || ModalOpen) _facingYaw = _player.Facing;
 
         // The creatures and the keepers of the world about the captain.
         _entities.Update(dt, _player);
@@ -591,6 +593,9 @@ public sealed partial class Game : IDisposable
         TickWorldBossProbe(dt);
         TickTrailer(dt);
         OfferUpdateNotes(dt);
+        // What the captain's own state shows earns its achievements: gear learned, a ride, a house, a mayor's seat, the villages.
+        _achievements.Watch(_player, RideForTheJournal, _homes.Deeds.Any(), _boards.Boards.Any(b => b.Mayor),
+            _boards.Boards.Count(b => b.Visited), _dungeons.Memories);
         TickAutosave(dt);
 
         // A death: noted as the captain falls, and stood up again once they have lain three seconds -
@@ -648,6 +653,7 @@ public sealed partial class Game : IDisposable
         _inventory.EatRequested += EatFrom;
         _trade = new TradeScreen(_widgets, _items);
         _trade.CloseRequested += CloseScreen;
+        _trade.Measure = item => _scene.MeasureCounterItem(item);
         _map = new MapScreen(_widgets);
         _settingsPage = new SettingsPage(_widgets);
         _pause = new PauseMenu(_widgets, _settingsPage);
@@ -809,6 +815,7 @@ public sealed partial class Game : IDisposable
         _jobs = new JobsScreen(_widgets);
         _journal = new JournalScreen(_widgets);
         _journal.XpOf = quest => _questRewards.RewardFor(quest).Experience;
+        _journal.Measure = item => _scene.MeasureCounterItem(item);
         _character = new CharacterScreen(_widgets, _wardrobe) { GameLibrary = _mobDatabase };
         _character.CloseRequested += CloseScreen;
         _character.Saved += WearActiveDesign;
@@ -1290,9 +1297,10 @@ public sealed partial class Game : IDisposable
         }
     }
 
-    /// <summary>E at what the eye is on: a person first, then a bench, a cast from a boat, the ride,
-    /// what can be gathered, the flax, a place's chest or door, a dungeon's door, and last a cast
-    /// with the pole over water.</summary>
+    /// <summary>E at what the eye is on, in the order the HUD's prompts offer it: a person first, a
+    /// chest or a spear, then a bench, the mayor's pieces, a cast from a boat, the ride, what can be
+    /// gathered, the flax, a bed, a deed or a board, a place's chest or door, a dungeon's door, and
+    /// last a cast with the pole over water.</summary>
     private void Interact()
     {
         // The story's own E comes before any other, as its prompt does.
@@ -1305,14 +1313,26 @@ public sealed partial class Game : IDisposable
             _dialogue.Open(talkTo, _player);
             OpenScreen(Screen.Dialogue);
         }
+        else if (_sightedSettler is { } settler) TalkToSettler(settler);
+        else if (_screen == Screen.None && NearestStorageChest() is { } chest) OpenStorageChest(chest);
+        else if (_entities.SpearInReach(_player.Position) is { } spear) _entities.RetrieveSpear(_player, spear);
         else if (OpenWreckChest()) { }
         else if (LootGrave()) { }
+        else if (_farm is not null && _farm.Interact(_player, DoorEye, _camera.Forward)) { }
         else if (_benches.Interact(_player)) { }
+        else if (StandForMayor()) { }
+        else if (MayorDeskPress()) { }
+        else if (CollectTheMayorsChest()) { }
+        else if (ReadWallMap()) { }
+        else if (ReadBookPost()) { }
+        else if (TakeRelic()) { }
         else if (_vehicles.Riding is { Kind: Rendering.VehicleKind.Boat } && TryCast()) { }
         else if (Online ? OnlineVehicleInteract() : _vehicles.Interact(_player, aground: _player.OnGround, world: _world)) { }
         else if (Online ? OnlineGatherPress() : _resources.Gather(_player, DoorEye, _camera.Forward)) { }
         else if (Online ? OnlineFlaxPress() : _wildFlax.Interact(_player)) { }
         else if (NapUse()) { }
+        else if (_homes.Interact(_player)) { }
+        else if (OpenReachableTownBoard()) { }
         else if (!Online && _pois.Interact(_player)) { }
         else if (Online && OnlinePoiPress()) { }
         else if (Online ? OnlineDungeonPress() : _dungeons.Interact(_player)) { }
