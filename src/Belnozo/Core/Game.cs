@@ -586,6 +586,7 @@ public sealed partial class Game : IDisposable
 
         // The story, the quests and the fights it stages.
         TickQuests(dt);
+        TickFreePoint(dt);
         TickMining(dt);
         TickNap(dt);
         TickWorldBossFight(dt);
