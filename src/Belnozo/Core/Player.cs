@@ -281,11 +281,11 @@ public sealed partial class Player : ICombatTarget
         {
             // In the air the smash carries the sideways speed it kept; the keys stand aside.
         }
-        else if (_knockFor > 0f)
+        else if (_knockFor > 0f || _hurled)
         {
             // A blow's shove runs its course before the legs take over again; a leap flies its
-            // arc undragged, as it was aimed.
-            float drag = _leapFor > 0f ? 1f : MathF.Exp(-4f * dt);
+            // arc undragged, as it was aimed, and so does a throw until it comes down.
+            float drag = _leapFor > 0f || _hurled ? 1f : MathF.Exp(-4f * dt);
             velocity.X *= drag;
             velocity.Z *= drag;
         }
@@ -338,7 +338,9 @@ public sealed partial class Player : ICombatTarget
         float fallSpeed = -_body.Velocity.Y * WorldScale.MetresPerVoxel;
         _body.Move(world, _body.Velocity * dt);
         if (_body.StepRise > 0f) EyeLag += _body.StepRise;
-        if (!_body.OnGround && !IsSwimming) _fallFrom ??= before.Y;
+        // A fall is measured from the highest the body rose since it left the ground; a ride is no fall.
+        if (Riding) _fallFrom = null;
+        else if (!_body.OnGround && !IsSwimming) _fallFrom = MathF.Max(_fallFrom ?? before.Y, Position.Y);
         if (wasGround && !_body.OnGround) _steppedOffAt = jumped ? null : before.Y;
         // Walked off, the watch follows the ground under the body, along X and then Z as the body
         // moves: each drop of it no more than a step keeps the flight a walk down steps.
@@ -347,6 +349,7 @@ public sealed partial class Player : ICombatTarget
         if (_body.OnGround) Land(wasGround);
         NoteGroundState(wasGround, fallSpeed);
         if (_body.OnGround) _steppedOffAt = null;
+        if (_body.OnGround || IsSwimming) _hurled = false;
         _airSeconds = _body.OnGround ? 0f : _airSeconds + dt;
 
         // The stride wheel turns by the distance actually walked.
@@ -419,6 +422,7 @@ public sealed partial class Player : ICombatTarget
         EyeLag = 0f;
         _dodging = false;
         _knockFor = 0f;
+        _hurled = false;
         // Put down somewhere new, the body is not known to stand until it next moves, and no smash
         // or air press follows it there.
         _body.OnGround = false;
@@ -455,6 +459,7 @@ public sealed partial class Player : ICombatTarget
         if (Unmovable) return;
         _body.Velocity = velocity;
         _knockFor = 0.35f;
+        _hurled = true;
         _fallFrom ??= Position.Y;
         _steppedOffAt = null;
     }
@@ -603,6 +608,8 @@ public sealed partial class Player : ICombatTarget
     float _knockFor;
     // The seconds left of a leap's flight, which no drag slows.
     float _leapFor;
+    // Thrown and not yet down: the legs have let the body go, and its flight is not dragged.
+    bool _hurled;
 
     /// <summary>
     /// A blow: a guard takes some of it and spends breath, the rest lands as health lost and

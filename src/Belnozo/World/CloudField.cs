@@ -103,6 +103,8 @@ public static class CloudField
         int shift = WholeShift(driftMetres, fine);
         var (centreX, centreZ) = Centre(in plan, driftMetres, eyeX, eyeZ);
         long reachSq = (long)plan.ReachVoxels * plan.ReachVoxels;
+        // The world's lid caps the deck: a box keeps under it, thinned and lowered to the room left.
+        int room = Math.Max(1, VoxelWorld.Height - deckVoxels);
 
         int inner = 0;
         for (int ring = 0; ring <= plan.Rings; ring++)
@@ -143,6 +145,8 @@ public static class CloudField
                                 baseVoxels = (int)MathF.Round((1f - depth) * cover * steps) * tuning.CloudBaseStepVoxels;
                                 thickness = Math.Max(1, (int)MathF.Round(tuning.CloudThicknessVoxels
                                     * float.Lerp(1f, MathF.Max(1f, tuning.CloudHeavyThickness), depth * cover)));
+                                thickness = Math.Min(thickness, room);
+                                baseVoxels = Math.Min(baseVoxels, room - thickness);
                             }
                         }
                     }

@@ -51,14 +51,15 @@ public static class SkyCover
         return false;
     }
 
-    /// <summary>Whether the column above a head is open to the sky.</summary>
-    public static bool IsOpen(IVoxelSource world, int x, int y, int z) => !Roofed(world, x, y, z);
+    /// <summary>Whether the column above a head is open to the sky, checked to the top of the world.</summary>
+    public static bool IsOpen(IVoxelSource world, int x, int y, int z) =>
+        Probe(world, x, y, z, VoxelWorld.Height - 1, Overhead.AnythingSolid) == Cover.Open;
 
-    /// <summary>What stands over a place up to <paramref name="topY"/>: the first block that counts,
-    /// unknown where the world has not arrived, open otherwise.</summary>
+    /// <summary>What stands over a place, from its own cell up to <paramref name="topY"/>: the first
+    /// block that counts, unknown where the world has not arrived, open otherwise.</summary>
     public static Cover Probe(IVoxelSource world, int x, int y, int z, int topY, Overhead overhead)
     {
-        for (int at = y + 1; at <= topY; at++)
+        for (int at = y; at <= topY; at++)
         {
             if (!world.IsLoaded(x, at, z)) return Cover.Unknown;
             if (Counts(world.GetBlock(x, at, z), overhead)) return Cover.Sheltered;
@@ -66,12 +67,13 @@ public static class SkyCover
         return Cover.Open;
     }
 
-    /// <summary>The height of the first block that counts over a place, up to <paramref name="topY"/>; null for none.</summary>
+    /// <summary>The height of the first block that counts over a place, from its own cell up to
+    /// <paramref name="topY"/>, or of the first cell not yet arrived; null for none.</summary>
     public static int? RoofAbove(IVoxelSource world, int x, int y, int z, int topY, Overhead overhead)
     {
-        for (int at = y + 1; at <= topY; at++)
+        for (int at = y; at <= topY; at++)
         {
-            if (!world.IsLoaded(x, at, z)) return null;
+            if (!world.IsLoaded(x, at, z)) return at;
             if (Counts(world.GetBlock(x, at, z), overhead)) return at;
         }
         return null;

@@ -96,7 +96,9 @@ float fogNoise(vec2 p)
 float fogDensityAt(vec3 p)
 {
     float height = 1.0 - smoothstep(uFogBase, uFogBase + max(uFogFade, 1.0), p.y);
-    float bank = fogNoise((p.xz + vec2(uFogDrift, 0.0)) / max(uFogCloudSize, 1.0));
+    vec2 cell = (p.xz + vec2(uFogDrift, 0.0)) / max(uFogCloudSize, 1.0);
+    // The banks and a finer octave over them; the drift cap is derived from the finer one.
+    float bank = fogNoise(cell) * 0.7 + fogNoise(cell * 2.7) * 0.3;
     float cover = smoothstep(1.0 - uFogCoverage, 1.0 - uFogCoverage + 0.3, bank);
     return uFogDensity * height * cover;
 }
