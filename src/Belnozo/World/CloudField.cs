@@ -49,9 +49,11 @@ public static class CloudField
         // The fog takes the deck a coarsest cell inside its rim, and never nearer than half the reach.
         float fadeFar = MathF.Max(reach * 0.5f, reach - coarsest);
 
-        // Past the view's far distance the boxes are pulled in, and they never pass the far plane.
+        // Past the furthest land the eye can see - a chunk past the view's far distance, from as
+        // high as the world's lid - the boxes are pulled in, and they never pass the far plane.
         float limit = MathF.Max(1f, cameraFar * 0.95f);
-        float start = Math.Clamp(farVoxels, 1f, limit * 0.5f);
+        float land = farVoxels + Chunk.Size;
+        float start = Math.Clamp(MathF.Sqrt(land * land + (float)VoxelWorld.Height * VoxelWorld.Height), 1f, limit);
 
         return new CloudPlan(cell, coarsest, fineReach, reach, rings, fadeFar, start, limit,
             Math.Clamp(configuration.CloudMaxCoverage, 0f, 1f));
@@ -71,14 +73,14 @@ public static class CloudField
     }
 
     /// <summary>
-    /// Where the deck is centred: the eye snapped to the coarsest cell of the drifted grid, so the
-    /// rings only move when the eye crosses one.
+    /// Where the deck is centred, in the drifted grid (add the whole cells of drift for the world):
+    /// the eye snapped to its coarsest cell, so the rings only move when the eye crosses one.
     /// </summary>
     public static (int X, int Z) Centre(in CloudPlan plan, float driftMetres, float eyeX, float eyeZ)
     {
         int coarsest = Math.Max(1, plan.CoarsestCellVoxels);
         int shift = WholeShift(driftMetres, plan.FineCellVoxels);
-        int x = (int)MathF.Floor((eyeX - shift) / coarsest) * coarsest + shift;
+        int x = (int)MathF.Floor((eyeX - shift) / coarsest) * coarsest;
         int z = (int)MathF.Floor(eyeZ / coarsest) * coarsest;
         return (x, z);
     }
@@ -101,7 +103,8 @@ public static class CloudField
         int fine = Math.Max(1, plan.FineCellVoxels);
         int mass = fine * Math.Max(1, tuning.CloudMassCells);
         int shift = WholeShift(driftMetres, fine);
-        var (centreX, centreZ) = Centre(in plan, driftMetres, eyeX, eyeZ);
+        var (deckX, centreZ) = Centre(in plan, driftMetres, eyeX, eyeZ);
+        int centreX = deckX + shift;
         long reachSq = (long)plan.ReachVoxels * plan.ReachVoxels;
         // The world's lid caps the deck: a box keeps under it, thinned and lowered to the room left.
         int room = Math.Max(1, VoxelWorld.Height - deckVoxels);
