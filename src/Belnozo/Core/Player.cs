@@ -198,6 +198,8 @@ public sealed partial class Player : ICombatTarget
     {
         // A swing overdrawn at the frame's start holds the breath through the frame it ends in.
         _breathHeld = _swingOverdrawn;
+        // A dodge that runs out this frame still carries the body through it: the burst hands its speed back.
+        bool dodged = _dodging;
         TickTimers(dt);
         // A piece held up off the bar is put away once it is worn or leaves its cell.
         if (HeldArmourPreview is { } shown && !ReferenceEquals(Hotbar.Selected, shown)) HeldArmourPreview = null;
@@ -268,7 +270,7 @@ public sealed partial class Player : ICombatTarget
             velocity.X = slide.X;
             velocity.Z = slide.Z;
         }
-        else if (_dodging)
+        else if (_dodging || dodged)
         {
             velocity.X = _dodgeVelocity.X;
             velocity.Z = _dodgeVelocity.Z;

@@ -145,7 +145,6 @@ public sealed partial class EntityManager
             MoveKind.BoulderHeave => tier > 0 ? BoulderRangeOf(player, id) : 24f,
             MoveKind.Burrow => tier > 0 ? BurrowRangeOf(player, id) : 20f,
             MoveKind.VenomSpit => 18f,
-            MoveKind.Charge => 16f,
             _ => null,
         };
         Mob? target = aim is { } metres ? NearestMobInFront(player, metres, true) : null;

@@ -138,6 +138,13 @@ public sealed partial class Mob
     public void SuperLeap(Vector3 spot, float airSeconds = 1.6f, bool homeward = false)
     {
         if (!IsAlive) return;
+        // The leap ends a blow still drawn on the spot; the AI's recovery is kept for after.
+        if (IsBlowing)
+        {
+            float recovered = RecoverFraction;
+            CutBlow(CombatTuning.Current.SwingCutLeadSeconds);
+            RecoverFraction = recovered;
+        }
         LeapToward(spot, airSeconds);
         SuperLeaping = true;
         _superLeapHomeward = homeward;

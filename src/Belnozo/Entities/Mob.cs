@@ -574,6 +574,14 @@ public sealed partial class Mob : ICombatTarget
         TickClocks(dt);
         // A blow's lead-out runs on while nothing is swung.
         if (!IsBlowing && BlowCue.LeadSeconds > 0f) BlowCue = BlowCue with { LeadAge = BlowCue.LeadAge + dt };
+        // A move that takes the body, or a clip that keys the limbs itself, ends a blow still drawn:
+        // the body leads out of the cut, and the AI's recovery is kept where it was for after.
+        if ((Animation.HoldsBody || Animation.Replaces) && IsBlowing)
+        {
+            float recovered = RecoverFraction;
+            CutBlow(CombatTuning.Current.SwingCutLeadSeconds);
+            RecoverFraction = recovered;
+        }
         // The body's air as a blow reads it, as the player's: eased over swingAirSeconds, not the bool.
         // A body whose middle is in the water swims: off its feet, it carries the whole air.
         float airOver = CombatTuning.Current.SwingAirSeconds;
@@ -712,6 +720,8 @@ public sealed partial class Mob : ICombatTarget
             case MobState.Cooldown:
             case MobState.Backoff:
             case MobState.Retreating:
+                // A move holding the body holds the recovery too: it is served once the move is done.
+                if (Animation.HoldsBody) break;
                 RecoverFraction = MathF.Min(1f, RecoverFraction + dt / MathF.Max(0.01f, RecoverDuration));
                 // The blow is drawn on its own clock, which a story may have run on ahead of the AI's.
                 if (IsBlowing)

@@ -70,6 +70,8 @@ public sealed partial class CharacterRig
         var body = new BodyContext(state.WalkIntensity, cue.Aloft, false, cue.Air);
         var previous = cue.Smash switch
         {
+            // The blow the gather cut short, drawn where it had got to from its own start.
+            SmashPhase.Gather when cue.Last.Kind == EntryKind.Blow => CutPose(in cue, tuning, in body),
             SmashPhase.Gather => cue.Entry.Kind == EntryKind.Blow
                 ? SwingContact.Sample(cue.Entry.Set, cue.Entry.Blow, cue.Entry.Progress, default, 0f, tuning, in body)
                 : RestPose(in state, holdingItem),
@@ -79,6 +81,16 @@ public sealed partial class CharacterRig
         };
         var pose = SwingContact.SmashPose(cue.Set, cue.Smash, cue.SmashProgress, in previous, tuning);
         return cue.Smash == SmashPhase.Recover ? Recovered(in pose, cue.SmashProgress, in state, holdingItem) : pose;
+    }
+
+    /// <summary>The blow the cue last ended, where it got to, sampled from its own start as it was drawn.</summary>
+    private static BlowPose CutPose(in SwingCue cue, CombatConfig tuning, in BodyContext smashing)
+    {
+        // The blow is drawn on the air the cue eases, not on the smash's own aloft flag.
+        var body = smashing with { Aloft = false };
+        float entry = SwingContact.EntryChain(in cue);
+        var start = entry > 0f ? SwingContact.StartPose(in cue, default, default, tuning, in body) : default(BlowPose);
+        return SwingContact.Sample(cue.Last.Set, cue.Last.Blow, cue.Last.Progress, in start, entry, tuning, in body, cue.ChainLength);
     }
 
     /// <summary>A smash's recovery taken toward the carry by the carry's own weight (see <see cref="CarryWeightOf"/>).</summary>
