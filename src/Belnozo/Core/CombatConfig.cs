@@ -130,7 +130,7 @@ public sealed class CombatConfig
     public float TwoHandGuardGripSeconds { get; set; } = 0.25f;
 
     // The dodge.
-    public float DodgeSpeedMetresPerSecond { get; set; } = 9f;
+    public float DodgeSpeedMetresPerSecond { get; set; } = 18f;
     public float DodgeHopMetresPerSecond { get; set; } = 3f;
     public float DodgeInvulnerableSeconds { get; set; } = 0.4f;
     public float DodgeStaminaCost { get; set; } = 20f;
@@ -186,7 +186,7 @@ public sealed class CombatConfig
     // The special moves, the player's and the creatures'.
     public float SpecialMoveCooldownSeconds { get; set; } = 6f;
     public float SpecialMoveStaminaMultiplier { get; set; } = 1f;
-    public float PlayerChainReachMetres { get; set; } = 12f;
+    public float PlayerChainReachMetres { get; set; } = 24f;
     public float PlayerEnrageSeconds { get; set; } = 15f;
     public float PlayerEnrageMoveSpeedBonus { get; set; } = 0.25f;
     public float PlayerEnrageSwingSpeedBonus { get; set; } = 0.25f;
