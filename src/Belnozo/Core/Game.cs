@@ -101,7 +101,7 @@ public sealed partial class Game : IDisposable
     private string _hsId = "";
     private readonly List<float> _hsFrameMs = [];
     private readonly List<GuidePath.Mark> _markerMarks = [];
-    private readonly Dictionary<Vector3, (bool Open, long Seen)> _chestWaiting = new();
+    private readonly Dictionary<Vector3, (bool Open, long At)> _chestWaiting = new();
     private readonly List<(Vector3 Watched, float Until)> _chestGlow = new();
     private float _mayorSeenPiecesAt = -1f;
     private readonly List<string> _mayorVerdict = [];
@@ -1312,7 +1312,12 @@ public sealed partial class Game : IDisposable
         else if (Online ? OnlineVehicleInteract() : _vehicles.Interact(_player, aground: _player.OnGround, world: _world)) { }
         else if (Online ? OnlineGatherPress() : _resources.Gather(_player, DoorEye, _camera.Forward)) { }
         else if (Online ? OnlineFlaxPress() : _wildFlax.Interact(_player)) { }
+        else if (StandForMayor()) { }
+        else if (MayorDeskPress()) { }
+        else if (CollectTheMayorsChest()) { }
+        else if (ReadWallMap()) { }
         else if (NapUse()) { }
+        else if (OpenReachableTownBoard()) { }
         else if (!Online && _pois.Interact(_player)) { }
         else if (Online && OnlinePoiPress()) { }
         else if (Online ? OnlineDungeonPress() : _dungeons.Interact(_player)) { }

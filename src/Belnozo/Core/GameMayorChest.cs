@@ -19,12 +19,13 @@ public sealed partial class Game
     /// <summary>The mayor's anchored chest within open distance, if the player is beside one.</summary>
     private Vector3? NearMayorsChest()
     {
-        var player = _player.Position;
+        var feet = _player.Position;
         // The first matching chest in reach is returned, even if another is also in reach.
-        foreach (var (asset, position, _, _) in VisibleProps())
+        foreach (var (assetId, at, _, _) in VisibleProps())
         {
-            if (MayorsChest.Is(asset) && MayorPieceReach.Reaches(_world, player, asset, position, 0f))
-                return position;
+            if (!MayorsChest.Is(assetId)) continue;
+            if (!MayorPieceReach.Reaches(_world, feet, assetId, at)) continue;
+            return at;
         }
         return null;
     }
@@ -53,10 +54,7 @@ public sealed partial class Game
     /// </summary>
     private string? MayorsChestPrompt()
     {
-        if (MayorHost is not { } host || NearMayorsChest() is not { } chest)
-        {
-            return null;
-        }
+        if (MayorHost is not { } host || NearMayorsChest() is not { } chest) return null;
         long now = Environment.TickCount64;
         // The kept text is reused only for the same chest and within ChestPromptEveryMs; another
         // chest builds the text again.
@@ -82,10 +80,7 @@ public sealed partial class Game
     /// </summary>
     private IReadOnlyList<(Vector3 At, float Height)> WithTheMayorsChestGlow(IReadOnlyList<(Vector3 At, float Height)> dungeonSpots)
     {
-        if (MayorHost is not { } host || _dungeons?.Inside != null)
-        {
-            return dungeonSpots;
-        }
+        if (MayorHost is not { } host || _dungeons?.Inside is not null) return dungeonSpots;
         // The same list is cleared and filled on each call, so a list returned earlier changes
         // with the next call.
         _chestGlow.Clear();
@@ -98,17 +93,15 @@ public sealed partial class Game
             }
             // States are kept by chest position and looked up again once ChestGlowEveryMs has
             // passed.
-            if (!_chestWaiting.TryGetValue(position, out var cached) || now - cached.Seen >= ChestGlowEveryMs)
+            if (!_chestWaiting.TryGetValue(position, out var known) || now - known.At >= ChestGlowEveryMs)
             {
                 // A chest waits only for a village that has a mayor, is not the story town, and
                 // has a chest count above zero.
-                bool waiting = VillageOfProp(position) is { } village && host.ViewOf(village.X, village.Z) is
-                {
-                    IsMayor: true, StoryTown: false, ChestNow: > 0,
-                };
-                cached = _chestWaiting[position] = (waiting, now);
+                bool waiting = VillageOfProp(position) is { } village
+                    && host.ViewOf(village.X, village.Z) is { IsMayor: true, StoryTown: false, ChestNow: > 0 };
+                known = _chestWaiting[position] = (waiting, now);
             }
-            if (cached.Open)
+            if (known.Open)
             {
                 // The glow sits one cell above the blueprint's top at a quarter unit a cell; a top
                 // cell of Y 9 gives 2.5, the same as with no blueprint.
@@ -118,21 +111,21 @@ public sealed partial class Game
             }
         }
         // With no chest glowing, the dungeon spots are passed on as they came.
-        return _chestGlow.Count > 0 ? _chestGlow : dungeonSpots;
+        return _chestGlow.Count == 0 ? dungeonSpots : _chestGlow;
     }
 
     /// <summary>The mayor's chest within reach: takes what it holds, says so
     /// with the chest's own sound, and reports whether anything was taken.</summary>
     private bool CollectTheMayorsChest()
     {
-        if (NearMayorsChest() is not { } chestPos) return false;
-        var press = MayorChestPress.At(MayorHost, VillageOfProp(chestPos));
+        if (NearMayorsChest() is not { } chest) return false;
+        var press = MayorChestPress.At(MayorHost, VillageOfProp(chest));
         // The chest speaks only when the press has both a line and a sound. Whether anything was
         // taken is reported either way.
-        if (press.Line is { } line && press.Sound is { } sound)
+        if (press is { Line: { } line, Sound: { } sound })
         {
             Told(line);
-            Sfx.Play(sound);
+            Audio.Sfx.Play(sound, 0.8f);
             ForgetTheChestPrompt();
         }
         return press.Taken;

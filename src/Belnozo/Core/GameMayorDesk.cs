@@ -43,10 +43,9 @@ public sealed partial class Game
     private bool MayorDeskPress()
     {
         if (NearMayorDesk() is not { } piecePos) return false;
-        if (SiteUnder(piecePos) is not { } site) return DeskSaysNo("THIS DESK STANDS IN NO VILLAGE");
+        if (SiteUnder(piecePos) is not { } site) return DeskSaysNo(MayorDeskWords.NoVillageHere);
         if (MayorDeskWords.Refusal(IsStoryTown(site.X, site.Z)) is { } refusal) return DeskSaysNo(refusal);
-        var host = MayorHost;
-        if (host is null) return DeskSaysNo("THE MAYOR'S DESK CANNOT BE REACHED HERE");
+        if (MayorHost is not { } host) return DeskSaysNo(MayorDeskWords.NoOffice);
         // Online the desk opens only once the server answers, so the local view, fight check and
         // forge steps are skipped here.
         if (host is MayorHostOnline online) return AskToOpenTheDesk(online, site);
@@ -57,8 +56,7 @@ public sealed partial class Game
         if (FightRefuses()) return true;
         // Opening fails when the forge cannot place the view in a village, and that is said in the
         // same words as a desk outside any village.
-        if (!_mayorForge.OpenForMayor(host, view, SeededStation(view, site)))
-            return DeskSaysNo("THIS DESK STANDS IN NO VILLAGE");
+        if (!_mayorForge.OpenForMayor(host, view, SeededStation(view, site))) return DeskSaysNo(MayorDeskWords.NoVillageHere);
         OpenScreen(Screen.Mayor);
         return true;
     }
