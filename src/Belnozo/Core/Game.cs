@@ -101,7 +101,7 @@ public sealed partial class Game : IDisposable
     private string _hsId = "";
     private readonly List<float> _hsFrameMs = [];
     private readonly List<GuidePath.Mark> _markerMarks = [];
-    private readonly Dictionary<Vector3, (bool Open, long Seen)> _chestWaiting = new();
+    private readonly Dictionary<Vector3, (bool Open, long At)> _chestWaiting = new();
     private readonly List<(Vector3 Watched, float Until)> _chestGlow = new();
     private float _mayorSeenPiecesAt = -1f;
     private readonly List<string> _mayorVerdict = [];
