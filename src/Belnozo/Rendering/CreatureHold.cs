@@ -38,8 +38,8 @@ public static class CreatureHold
     /// <summary>One limb's pose: its forward swing, its turn, and how far a floating limb is carried off its joint.</summary>
     public readonly record struct LimbPose(float Swing, float Yaw, Vector3 FloatBy);
 
-    /// <summary>What the arms do when no blow is thrown: the carry, how far an aim is in, and the stride.</summary>
-    public readonly record struct Stance(bool Carrying, float Aim, float Stride);
+    /// <summary>What the arms do when no blow is thrown: the carry, how far an aim is in, the stride, and the arm's angle at the aim.</summary>
+    public readonly record struct Stance(bool Carrying, float Aim, float Stride, float AimArm = MathF.PI * 0.5f);
 
     /// <summary>
     /// One creature's frame: its heading and size, the walk, what it aims, throws, swings and
@@ -119,12 +119,15 @@ public static class CreatureHold
         return MathF.Sin(phase + offset) * amplitude * stride;
     }
 
-    /// <summary>How much of a stride the limbs take: the walk, eased off while a blow or an aim holds the body.</summary>
-    public static float StrideOf(in ShooterState state)
+    /// <summary>How much of a stride the limbs take: the walk. An aim holds the arms, never the legs.</summary>
+    public static float StrideOf(in ShooterState state) => Math.Clamp(state.WalkIntensity, 0f, 1f);
+
+    /// <summary>The weapon arm's swing and turn at the aim: the player's own shooting pose, or straight ahead where it has none.</summary>
+    public static (float Swing, float Yaw) AimArmOf(in ShooterState state, float side)
     {
-        float stride = Math.Clamp(state.WalkIntensity, 0f, 1f);
-        if (state.Aiming) stride *= 0.5f;
-        return stride;
+        if (state.Held is { } held && ShootingPose.Aim(held, state.Pistol, state.AimPitch, state.FireRecoil) is { } aim)
+            return (aim.ArmRight, side * aim.ArmYawRight);
+        return (MathF.PI * 0.5f + state.AimPitch - state.FireRecoil * 0.3f, 0f);
     }
 
     /// <summary>How far a four-footed walker is down on its hands: the walk's share, none while it swings or aims, less what a clip takes.</summary>
@@ -136,14 +139,14 @@ public static class CreatureHold
 
     /// <summary>What the arms do away from a blow.</summary>
     public static Stance StanceOf(in ShooterState state) =>
-        new(state.Held is not null, state.Aiming ? Math.Clamp(state.AimBlend, 0f, 1f) : 0f, StrideOf(in state));
+        new(state.Held is not null, state.Aiming ? Math.Clamp(state.AimBlend, 0f, 1f) : 0f, StrideOf(in state), AimArmOf(in state, 1f).Swing);
 
     /// <summary>An arm's swing in a stance: the walk, and for the weapon arm the carry, raised toward the aim.</summary>
     public static float ArmAngle(in Stance stance, bool weaponArm, float walk)
     {
         if (!weaponArm) return walk;
         float carry = stance.Carrying ? CarryArm + walk * 0.5f : walk;
-        return float.Lerp(carry, MathF.PI * 0.5f, stance.Aim);
+        return float.Lerp(carry, stance.AimArm, stance.Aim);
     }
 
     /// <summary>How much of the arms a clip that replaces the pose takes.</summary>
@@ -274,7 +277,9 @@ public static class CreatureHold
             {
                 if (state.Aiming)
                 {
-                    swing = MathF.PI * 0.5f + state.AimPitch - state.FireRecoil * 0.3f;
+                    // The player's own aim, its turn given up to a clip that takes the arm.
+                    (swing, yaw) = AimArmOf(in state, WeaponSide(grip!.Value));
+                    yaw *= 1f - ArmTaken(in state);
                 }
                 else if (state.ThrowProgress > 0f)
                 {
@@ -304,13 +309,14 @@ public static class CreatureHold
             }
             if (overlay.HasArms) swing = Fold(swing, overlay.Arms * (order % 2 == 0 ? 1f : -1f), fold, state.ClipReplaces);
             if (overlay.HasArmsBoth) swing = Fold(swing, overlay.ArmsBoth, fold, state.ClipReplaces);
-            if (overlay.HasArmDrop) swing -= overlay.ArmDrop * fold;
         }
         // A floating limb bobs on its own, below its joint, half a cycle off the walk.
         var floatBy = hang > 0f
             ? new Vector3(0f, -hang * 0.08f * (1f - MathF.Cos(state.WalkPhase + order * MathF.PI)), 0f)
             : Vector3.Zero;
         if (hang > 0f && overlay.HasFistOut) floatBy.X += overlay.FistOut * fold * hang;
+        // A clip's drop lowers a floating fist by its hang, and by the bob's depth, to the ground; an attached arm stays on its shoulder.
+        if (hang > 0f && overlay.HasArmDrop) floatBy.Y -= overlay.ArmDrop * fold * (hang + PoseOverlay.BobVoxels(in overlay, 1f));
         return new LimbPose(swing, yaw, floatBy);
     }
 
@@ -380,7 +386,10 @@ public static class CreatureHold
             offHand ? grip : off);
         var hand = Vector3.Transform(HandOf(in grip), arm);
         float walk = WalkSwing(MobPartKind.Arm, grip.ArmOrder, state.WalkPhase, StrideOf(in state));
-        float handle = CharacterRig.GripOffset(style, worldHeight, itemScale);
+        // A bow or gun at the aim is held at its pivot, as the player's rig holds it; anything else slid down by its grip.
+        bool aimed = style is CharacterRig.HeldStyle.BowAim or CharacterRig.HeldStyle.ArrowNocked or CharacterRig.HeldStyle.MusketAim
+            or CharacterRig.HeldStyle.PistolAim or CharacterRig.HeldStyle.Ranged;
+        float handle = aimed ? 0f : CharacterRig.GripOffset(style, worldHeight, itemScale);
         var blow = BlowOf(in state, walk, style, offHand);
         // The player's own floor guard, for the weapon's real length (to its filled top) from the creature's own hand.
         if (filledTop > 0f)

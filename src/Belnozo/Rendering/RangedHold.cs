@@ -49,7 +49,10 @@ public static class RangedHold
     public static float ReleaseUnits(ItemDefinition weapon) => weapon.Archetype switch
     {
         Archetype.Musket => Guns.MuzzleUnits(weapon),
-        Archetype.Spear => ModelLibrary.WeaponUnits - 1f,
+        // A spear leaves from its point: the top edge of the highest row it is painted to.
+        Archetype.Spear when weapon.Forge is { Kind: ForgeWeaponKind.Spear } spear && spear.Cells.Count > 0 =>
+            spear.Cells.Max(c => c.Y) + 1f,
+        Archetype.Spear => ModelLibrary.WeaponUnits,
         // A forged bow looses from the middle of its string, which the trim shortens at both ends alike.
         _ when weapon.Forge is { Kind: ForgeWeaponKind.Bow } bow =>
             (ForgeDesign.BowStringBottomRow + ForgeDesign.BowStringTopRow(bow.Height) + 1) * 0.5f,
