@@ -20,6 +20,9 @@ public static class CreatureHold
     private const float LegReach = 0.55f;
     private const float ArmReach = 0.45f;
 
+    // How far a brawler's finisher swings its fists up, over the head.
+    private const float FistsOverhead = 2.6f;
+
     // The carry: how far forward an arm holding something rests.
     private const float CarryArm = 0.3f;
 
@@ -224,6 +227,11 @@ public static class CreatureHold
                 return (pose.Twist * kept, -pose.Bend * kept);
             }
         }
+        // At the aim the trunk turns and bows into the shot as the player's does.
+        if (state.Aiming && grip is { } aimer && state.Held is { } aimed
+            && ShootingPose.Aim(aimed, state.Pistol, state.AimPitch, state.FireRecoil) is { } aim
+            && (aim.TorsoYaw != 0f || aim.BodyPitch != 0f))
+            return (WeaponSide(in aimer) * aim.TorsoYaw, aim.BodyPitch);
         if (fours is not null && state.AllFours > 0f) return (0f, fours.PitchAt(state.AllFours));
         var overlay = state.Clip;
         if (overlay.HasPitch && state.ClipWeight > 0f) return (0f, overlay.Pitch * state.ClipWeight);
@@ -262,7 +270,7 @@ public static class CreatureHold
     {
         float stride = StrideOf(in state);
         float walk = WalkSwing(kind, order, state.WalkPhase, stride);
-        float swing = walk, yaw = 0f;
+        float swing = walk, yaw = 0f, punch = 0f, slam = 0f;
         var overlay = state.Clip;
         float fold = Math.Clamp(state.ClipWeight, 0f, 1f);
         if (kind == MobPartKind.Leg)
@@ -287,7 +295,10 @@ public static class CreatureHold
                 }
                 else if (state.ReloadProgress > 0f)
                 {
-                    swing = 0.6f;
+                    // The player's own reload, taken over the walk by its weight.
+                    var reload = ShootingPose.Reload(state.Pistol, state.ReloadProgress);
+                    swing = float.Lerp(walk, reload.ArmRight, reload.Weight);
+                    yaw = WeaponSide(grip!.Value) * reload.ArmYawRight;
                 }
                 else
                 {
@@ -296,24 +307,50 @@ public static class CreatureHold
                     yaw = pose.Yw - state.SwingTurn;
                 }
             }
+            else if (state.ReloadProgress > 0f && state.Held is not null && other is { } loader && loader.ArmOrder == order)
+            {
+                // The other hand works the reload as the player's does.
+                var reload = ShootingPose.Reload(state.Pistol, state.ReloadProgress);
+                swing = float.Lerp(walk, reload.ArmLeft, reload.Weight);
+                yaw = (grip is { } held ? WeaponSide(in held) : -WeaponSide(in loader)) * reload.ArmYawLeft;
+            }
             else if (offArm || offHand)
             {
                 swing = CarryArm + walk * 0.5f;
             }
             else if (state.Fists > 0 && state.Swinging)
             {
-                // Fists take turns: the arm whose turn it is punches out and back.
-                bool punching = (order % 2) == (state.Cue.Blow % 2);
-                float reach = MathF.Sin(Math.Clamp(state.SwingProgress, 0f, 1f) * MathF.PI);
-                swing = punching ? float.Lerp(walk, MathF.PI * 0.5f, reach) : walk * 0.5f;
+                var set = state.Cue.Set;
+                int blow = state.Cue.Blow;
+                float progress = Math.Clamp(state.SwingProgress, 0f, 1f);
+                float wind = MathF.Max(0.001f, SwingContact.WindFraction(set, blow));
+                float impact = MathF.Max(wind + 0.001f, SwingContact.ImpactFraction(set, blow));
+                if (state.Cue.ChainLength > 1 && blow == SwingContact.BlowCount(set) - 1)
+                {
+                    // The finisher: both fists swung up over the head by the wind-up, then brought
+                    // straight down onto the ground by the impact.
+                    swing = progress <= wind ? float.Lerp(walk, FistsOverhead, progress / wind)
+                        : progress <= impact ? float.Lerp(FistsOverhead, 0f, (progress - wind) / (impact - wind)) : 0f;
+                    slam = progress <= wind ? 0f : progress <= impact ? (progress - wind) / (impact - wind) : 1f;
+                }
+                else if ((order % 2) == (blow % 2))
+                {
+                    // Fists take turns: the arm whose turn it is punches out in front, fully out at the impact, and back.
+                    punch = progress <= impact ? progress / impact : 1f - (progress - impact) / (1f - impact);
+                    swing = float.Lerp(walk, MathF.PI * 0.5f, punch);
+                }
+                else swing = walk * 0.5f;
             }
             if (overlay.HasArms) swing = Fold(swing, overlay.Arms * (order % 2 == 0 ? 1f : -1f), fold, state.ClipReplaces);
             if (overlay.HasArmsBoth) swing = Fold(swing, overlay.ArmsBoth, fold, state.ClipReplaces);
         }
-        // A floating limb bobs on its own, below its joint, half a cycle off the walk.
+        // A floating limb bobs below its joint as the body walks, half a cycle off the walk.
         var floatBy = hang > 0f
-            ? new Vector3(0f, -hang * 0.08f * (1f - MathF.Cos(state.WalkPhase + order * MathF.PI)), 0f)
+            ? new Vector3(0f, -hang * 0.08f * stride * (1f - MathF.Cos(state.WalkPhase + order * MathF.PI)), 0f)
             : Vector3.Zero;
+        // A floating fist's punch carries it out in front by half the body's height; the finisher's slam sets it on the ground.
+        if (hang > 0f && body is { } built) floatBy.X += punch * 0.5f * built.WorldHeight * state.VisualScale;
+        if (hang > 0f) floatBy.Y -= slam * hang;
         if (hang > 0f && overlay.HasFistOut) floatBy.X += overlay.FistOut * fold * hang;
         // A clip's drop lowers a floating fist by its hang, and by the bob's depth, to the ground; an attached arm stays on its shoulder.
         if (hang > 0f && overlay.HasArmDrop) floatBy.Y -= overlay.ArmDrop * fold * (hang + PoseOverlay.BobVoxels(in overlay, 1f));
@@ -351,8 +388,8 @@ public static class CreatureHold
             * Matrix4x4.CreateTranslation(joint);
         if (kind == MobPartKind.Leg)
             return limb * TrunkMatrix(body.Pivot, null, 0f, 0f, scale, facing) * Matrix4x4.CreateTranslation(pose.FloatBy);
-        // The weapon arm in a blow is the table's own direction on the turned body: the trunk's twist and bow do not carry it.
-        bool blowArm = grip is { } g && g.ArmOrder == order && state.Held is not null && state.Swinging && state.Fists == 0;
+        // The weapon arm in a blow or at the aim is the table's or the aim's own direction on the turned body: the trunk's twist and bow do not carry it.
+        bool blowArm = grip is { } g && g.ArmOrder == order && state.Held is not null && (state.Swinging && state.Fists == 0 || state.Aiming);
         var (trunkYaw, trunkPitch) = blowArm ? (0f, 0f) : TrunkTurn(in state, grip, fours);
         return limb * TrunkMatrix(body.Pivot, bowAbout, trunkYaw, trunkPitch, scale, facing) * Matrix4x4.CreateTranslation(pose.FloatBy);
     }
