@@ -75,10 +75,10 @@ public static class CreatureHold
         return new Metrics(height, tall, height / tall, new Vector3(cx * Chunk.Size / 2f, 0f, cz * Chunk.Size / 2f));
     }
 
-    /// <summary>How large a creature holds a weapon: in step with its height against a person's, within bounds.</summary>
+    /// <summary>How large a creature holds a weapon: growing with its height against a person's, but slower (an ogre's gun stays a gun), within bounds - about three times a person's at the most.</summary>
     public static float WeaponSizeFor(MobBlueprint print) => WeaponSizeFor(print.HeightMetres);
 
-    public static float WeaponSizeFor(float heightMetres) => Math.Clamp(heightMetres / MobKind.PersonHeightMetres, 0.5f, 4f);
+    public static float WeaponSizeFor(float heightMetres) => Math.Clamp(MathF.Sqrt(heightMetres / MobKind.PersonHeightMetres), 0.5f, 3f);
 
     /// <summary>How far a floating limb hangs below its joint, in model units; nothing for a limb that is joined on.</summary>
     public static float HangOf(IReadOnlyList<MobPart> parts, int index)
