@@ -80,14 +80,12 @@ public static class CreatureHold
 
     public static float WeaponSizeFor(float heightMetres) => Math.Clamp(MathF.Sqrt(heightMetres / MobKind.PersonHeightMetres), 0.5f, 3f);
 
-    /// <summary>How far a floating limb hangs below its joint, in model units; nothing for a limb that is joined on.</summary>
+    /// <summary>How high a floating limb hangs: its lowest point above the feet, in model units; nothing for a limb that is joined on.</summary>
     public static float HangOf(IReadOnlyList<MobPart> parts, int index)
     {
         var part = parts[index];
         if (part.Cells.Count == 0 || !MobParts.Floats(parts, index)) return 0f;
-        float joint = CellCentre(part.PivotX, part.PivotY, part.PivotS).Y;
-        float lowest = part.Cells.Min(c => c.Y) + 0.5f;
-        return MathF.Max(1f, joint - lowest);
+        return MathF.Max(1f, part.Cells.Min(c => c.Y));
     }
 
     /// <summary>Where the hips meet: the middle of the legs' joints, or none without legs.</summary>
