@@ -78,7 +78,7 @@ public static class CreatureHold
     /// <summary>How large a creature holds a weapon: growing with its height against a person's, but slower (an ogre's gun stays a gun), within bounds - about three times a person's at the most.</summary>
     public static float WeaponSizeFor(MobBlueprint print) => WeaponSizeFor(print.HeightMetres);
 
-    public static float WeaponSizeFor(float heightMetres) => Math.Clamp(MathF.Sqrt(heightMetres / MobKind.PersonHeightMetres), 0.5f, 3f);
+    public static float WeaponSizeFor(float heightMetres) => Math.Clamp(MathF.Sqrt(heightMetres / MobKind.PersonHeightMetres), 0.5f, 2.9f);
 
     /// <summary>How high a floating limb hangs: its lowest point above the feet, in model units; nothing for a limb that is joined on.</summary>
     public static float HangOf(IReadOnlyList<MobPart> parts, int index)
@@ -146,7 +146,7 @@ public static class CreatureHold
     public static float ArmAngle(in Stance stance, bool weaponArm, float walk)
     {
         if (!weaponArm) return walk;
-        float carry = stance.Carrying ? CarryArm + walk * 0.5f : walk;
+        float carry = stance.Carrying ? CarryArm + walk : walk;
         return float.Lerp(carry, stance.AimArm, stance.Aim);
     }
 
@@ -421,10 +421,8 @@ public static class CreatureHold
             offHand ? grip : off);
         var hand = Vector3.Transform(HandOf(in grip), arm);
         float walk = WalkSwing(MobPartKind.Arm, grip.ArmOrder, state.WalkPhase, StrideOf(in state));
-        // A bow or gun at the aim is held at its pivot, as the player's rig holds it; anything else slid down by its grip.
-        bool aimed = style is CharacterRig.HeldStyle.BowAim or CharacterRig.HeldStyle.ArrowNocked or CharacterRig.HeldStyle.MusketAim
-            or CharacterRig.HeldStyle.PistolAim or CharacterRig.HeldStyle.Ranged;
-        float handle = aimed ? 0f : CharacterRig.GripOffset(style, worldHeight, itemScale);
+        // A weapon in the plain ranged hold is held at its pivot, its shot leaving its full length from the fist; anything else slid down by its grip.
+        float handle = style == CharacterRig.HeldStyle.Ranged ? 0f : CharacterRig.GripOffset(style, worldHeight, itemScale);
         var blow = BlowOf(in state, walk, style, offHand);
         // The player's own floor guard, for the weapon's real length (to its filled top) from the creature's own hand.
         if (filledTop > 0f)
