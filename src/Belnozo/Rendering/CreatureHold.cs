@@ -20,6 +20,9 @@ public static class CreatureHold
     private const float LegReach = 0.55f;
     private const float ArmReach = 0.45f;
 
+    // How far a brawler's finisher swings its fists up, over the head.
+    private const float FistsOverhead = 2.6f;
+
     // The carry: how far forward an arm holding something rests.
     private const float CarryArm = 0.3f;
 
@@ -38,8 +41,8 @@ public static class CreatureHold
     /// <summary>One limb's pose: its forward swing, its turn, and how far a floating limb is carried off its joint.</summary>
     public readonly record struct LimbPose(float Swing, float Yaw, Vector3 FloatBy);
 
-    /// <summary>What the arms do when no blow is thrown: the carry, how far an aim is in, and the stride.</summary>
-    public readonly record struct Stance(bool Carrying, float Aim, float Stride);
+    /// <summary>What the arms do when no blow is thrown: the carry, how far an aim is in, the stride, and the arm's angle at the aim.</summary>
+    public readonly record struct Stance(bool Carrying, float Aim, float Stride, float AimArm = MathF.PI * 0.5f);
 
     /// <summary>
     /// One creature's frame: its heading and size, the walk, what it aims, throws, swings and
@@ -72,19 +75,17 @@ public static class CreatureHold
         return new Metrics(height, tall, height / tall, new Vector3(cx * Chunk.Size / 2f, 0f, cz * Chunk.Size / 2f));
     }
 
-    /// <summary>How large a creature holds a weapon: in step with its height against a person's, within bounds.</summary>
+    /// <summary>How large a creature holds a weapon: growing with its height against a person's, but slower (an ogre's gun stays a gun), within bounds - about three times a person's at the most.</summary>
     public static float WeaponSizeFor(MobBlueprint print) => WeaponSizeFor(print.HeightMetres);
 
-    public static float WeaponSizeFor(float heightMetres) => Math.Clamp(heightMetres / MobKind.PersonHeightMetres, 0.5f, 4f);
+    public static float WeaponSizeFor(float heightMetres) => Math.Clamp(MathF.Sqrt(heightMetres / MobKind.PersonHeightMetres), 0.5f, 2.9f);
 
-    /// <summary>How far a floating limb hangs below its joint, in model units; nothing for a limb that is joined on.</summary>
+    /// <summary>How high a floating limb hangs: its lowest point above the feet, in model units; nothing for a limb that is joined on.</summary>
     public static float HangOf(IReadOnlyList<MobPart> parts, int index)
     {
         var part = parts[index];
         if (part.Cells.Count == 0 || !MobParts.Floats(parts, index)) return 0f;
-        float joint = CellCentre(part.PivotX, part.PivotY, part.PivotS).Y;
-        float lowest = part.Cells.Min(c => c.Y) + 0.5f;
-        return MathF.Max(1f, joint - lowest);
+        return MathF.Max(1f, part.Cells.Min(c => c.Y));
     }
 
     /// <summary>Where the hips meet: the middle of the legs' joints, or none without legs.</summary>
@@ -119,12 +120,15 @@ public static class CreatureHold
         return MathF.Sin(phase + offset) * amplitude * stride;
     }
 
-    /// <summary>How much of a stride the limbs take: the walk, eased off while a blow or an aim holds the body.</summary>
-    public static float StrideOf(in ShooterState state)
+    /// <summary>How much of a stride the limbs take: the walk. An aim holds the arms, never the legs.</summary>
+    public static float StrideOf(in ShooterState state) => Math.Clamp(state.WalkIntensity, 0f, 1f);
+
+    /// <summary>The weapon arm's swing and turn at the aim: the player's own shooting pose, or straight ahead where it has none.</summary>
+    public static (float Swing, float Yaw) AimArmOf(in ShooterState state, float side)
     {
-        float stride = Math.Clamp(state.WalkIntensity, 0f, 1f);
-        if (state.Aiming) stride *= 0.5f;
-        return stride;
+        if (state.Held is { } held && ShootingPose.Aim(held, state.Pistol, state.AimPitch, state.FireRecoil) is { } aim)
+            return (aim.ArmRight, side * aim.ArmYawRight);
+        return (MathF.PI * 0.5f + state.AimPitch - state.FireRecoil * 0.3f, 0f);
     }
 
     /// <summary>How far a four-footed walker is down on its hands: the walk's share, none while it swings or aims, less what a clip takes.</summary>
@@ -136,14 +140,14 @@ public static class CreatureHold
 
     /// <summary>What the arms do away from a blow.</summary>
     public static Stance StanceOf(in ShooterState state) =>
-        new(state.Held is not null, state.Aiming ? Math.Clamp(state.AimBlend, 0f, 1f) : 0f, StrideOf(in state));
+        new(state.Held is not null, state.Aiming ? Math.Clamp(state.AimBlend, 0f, 1f) : 0f, StrideOf(in state), AimArmOf(in state, 1f).Swing);
 
     /// <summary>An arm's swing in a stance: the walk, and for the weapon arm the carry, raised toward the aim.</summary>
     public static float ArmAngle(in Stance stance, bool weaponArm, float walk)
     {
         if (!weaponArm) return walk;
-        float carry = stance.Carrying ? CarryArm + walk * 0.5f : walk;
-        return float.Lerp(carry, MathF.PI * 0.5f, stance.Aim);
+        float carry = stance.Carrying ? CarryArm + walk : walk;
+        return float.Lerp(carry, stance.AimArm, stance.Aim);
     }
 
     /// <summary>How much of the arms a clip that replaces the pose takes.</summary>
@@ -221,6 +225,11 @@ public static class CreatureHold
                 return (pose.Twist * kept, -pose.Bend * kept);
             }
         }
+        // At the aim the trunk turns and bows into the shot as the player's does.
+        if (state.Aiming && grip is { } aimer && state.Held is { } aimed
+            && ShootingPose.Aim(aimed, state.Pistol, state.AimPitch, state.FireRecoil) is { } aim
+            && (aim.TorsoYaw != 0f || aim.BodyPitch != 0f))
+            return (WeaponSide(in aimer) * aim.TorsoYaw, aim.BodyPitch);
         if (fours is not null && state.AllFours > 0f) return (0f, fours.PitchAt(state.AllFours));
         var overlay = state.Clip;
         if (overlay.HasPitch && state.ClipWeight > 0f) return (0f, overlay.Pitch * state.ClipWeight);
@@ -259,7 +268,7 @@ public static class CreatureHold
     {
         float stride = StrideOf(in state);
         float walk = WalkSwing(kind, order, state.WalkPhase, stride);
-        float swing = walk, yaw = 0f;
+        float swing = walk, yaw = 0f, punch = 0f, slam = 0f;
         var overlay = state.Clip;
         float fold = Math.Clamp(state.ClipWeight, 0f, 1f);
         if (kind == MobPartKind.Leg)
@@ -274,7 +283,9 @@ public static class CreatureHold
             {
                 if (state.Aiming)
                 {
-                    swing = MathF.PI * 0.5f + state.AimPitch - state.FireRecoil * 0.3f;
+                    // The player's own aim, its turn given up to a clip that takes the arm.
+                    (swing, yaw) = AimArmOf(in state, WeaponSide(grip!.Value));
+                    yaw *= 1f - ArmTaken(in state);
                 }
                 else if (state.ThrowProgress > 0f)
                 {
@@ -282,7 +293,10 @@ public static class CreatureHold
                 }
                 else if (state.ReloadProgress > 0f)
                 {
-                    swing = 0.6f;
+                    // The player's own reload, taken over the walk by its weight.
+                    var reload = ShootingPose.Reload(state.Pistol, state.ReloadProgress);
+                    swing = float.Lerp(walk, reload.ArmRight, reload.Weight);
+                    yaw = WeaponSide(grip!.Value) * reload.ArmYawRight;
                 }
                 else
                 {
@@ -291,26 +305,53 @@ public static class CreatureHold
                     yaw = pose.Yw - state.SwingTurn;
                 }
             }
+            else if (state.ReloadProgress > 0f && state.Held is not null && other is { } loader && loader.ArmOrder == order)
+            {
+                // The other hand works the reload as the player's does.
+                var reload = ShootingPose.Reload(state.Pistol, state.ReloadProgress);
+                swing = float.Lerp(walk, reload.ArmLeft, reload.Weight);
+                yaw = (grip is { } held ? WeaponSide(in held) : -WeaponSide(in loader)) * reload.ArmYawLeft;
+            }
             else if (offArm || offHand)
             {
                 swing = CarryArm + walk * 0.5f;
             }
             else if (state.Fists > 0 && state.Swinging)
             {
-                // Fists take turns: the arm whose turn it is punches out and back.
-                bool punching = (order % 2) == (state.Cue.Blow % 2);
-                float reach = MathF.Sin(Math.Clamp(state.SwingProgress, 0f, 1f) * MathF.PI);
-                swing = punching ? float.Lerp(walk, MathF.PI * 0.5f, reach) : walk * 0.5f;
+                var set = state.Cue.Set;
+                int blow = state.Cue.Blow;
+                float progress = Math.Clamp(state.SwingProgress, 0f, 1f);
+                float wind = MathF.Max(0.001f, SwingContact.WindFraction(set, blow));
+                float impact = MathF.Max(wind + 0.001f, SwingContact.ImpactFraction(set, blow));
+                if (state.Cue.ChainLength > 1 && blow == SwingContact.BlowCount(set) - 1)
+                {
+                    // The finisher: both fists swung up over the head by the wind-up, then brought
+                    // straight down onto the ground by the impact.
+                    swing = progress <= wind ? float.Lerp(walk, FistsOverhead, progress / wind)
+                        : progress <= impact ? float.Lerp(FistsOverhead, 0f, (progress - wind) / (impact - wind)) : 0f;
+                    slam = progress <= wind ? 0f : progress <= impact ? (progress - wind) / (impact - wind) : 1f;
+                }
+                else if ((order % 2) == (blow % 2))
+                {
+                    // Fists take turns: the arm whose turn it is punches out in front, fully out at the impact, and back.
+                    punch = progress <= impact ? progress / impact : 1f - (progress - impact) / (1f - impact);
+                    swing = float.Lerp(walk, MathF.PI * 0.5f, punch);
+                }
+                else swing = walk * 0.5f;
             }
             if (overlay.HasArms) swing = Fold(swing, overlay.Arms * (order % 2 == 0 ? 1f : -1f), fold, state.ClipReplaces);
             if (overlay.HasArmsBoth) swing = Fold(swing, overlay.ArmsBoth, fold, state.ClipReplaces);
-            if (overlay.HasArmDrop) swing -= overlay.ArmDrop * fold;
         }
-        // A floating limb bobs on its own, below its joint, half a cycle off the walk.
+        // A floating limb bobs below its joint as the body walks, half a cycle off the walk.
         var floatBy = hang > 0f
-            ? new Vector3(0f, -hang * 0.08f * (1f - MathF.Cos(state.WalkPhase + order * MathF.PI)), 0f)
+            ? new Vector3(0f, -hang * 0.08f * stride * (1f - MathF.Cos(state.WalkPhase + order * MathF.PI)), 0f)
             : Vector3.Zero;
+        // A floating fist's punch carries it out in front by half the body's height; the finisher's slam sets it on the ground.
+        if (hang > 0f && body is { } built) floatBy.X += punch * 0.5f * built.WorldHeight * state.VisualScale;
+        if (hang > 0f) floatBy.Y -= slam * hang;
         if (hang > 0f && overlay.HasFistOut) floatBy.X += overlay.FistOut * fold * hang;
+        // A clip's drop lowers a floating fist by its hang, and by the bob's depth, to the ground; an attached arm stays on its shoulder.
+        if (hang > 0f && overlay.HasArmDrop) floatBy.Y -= overlay.ArmDrop * fold * (hang + PoseOverlay.BobVoxels(in overlay, 1f));
         return new LimbPose(swing, yaw, floatBy);
     }
 
@@ -345,8 +386,8 @@ public static class CreatureHold
             * Matrix4x4.CreateTranslation(joint);
         if (kind == MobPartKind.Leg)
             return limb * TrunkMatrix(body.Pivot, null, 0f, 0f, scale, facing) * Matrix4x4.CreateTranslation(pose.FloatBy);
-        // The weapon arm in a blow is the table's own direction on the turned body: the trunk's twist and bow do not carry it.
-        bool blowArm = grip is { } g && g.ArmOrder == order && state.Held is not null && state.Swinging && state.Fists == 0;
+        // The weapon arm in a blow or at the aim is the table's or the aim's own direction on the turned body: the trunk's twist and bow do not carry it.
+        bool blowArm = grip is { } g && g.ArmOrder == order && state.Held is not null && (state.Swinging && state.Fists == 0 || state.Aiming);
         var (trunkYaw, trunkPitch) = blowArm ? (0f, 0f) : TrunkTurn(in state, grip, fours);
         return limb * TrunkMatrix(body.Pivot, bowAbout, trunkYaw, trunkPitch, scale, facing) * Matrix4x4.CreateTranslation(pose.FloatBy);
     }
@@ -380,7 +421,8 @@ public static class CreatureHold
             offHand ? grip : off);
         var hand = Vector3.Transform(HandOf(in grip), arm);
         float walk = WalkSwing(MobPartKind.Arm, grip.ArmOrder, state.WalkPhase, StrideOf(in state));
-        float handle = CharacterRig.GripOffset(style, worldHeight, itemScale);
+        // A weapon in the plain ranged hold is held at its pivot, its shot leaving its full length from the fist; anything else slid down by its grip.
+        float handle = style == CharacterRig.HeldStyle.Ranged ? 0f : CharacterRig.GripOffset(style, worldHeight, itemScale);
         var blow = BlowOf(in state, walk, style, offHand);
         // The player's own floor guard, for the weapon's real length (to its filled top) from the creature's own hand.
         if (filledTop > 0f)
