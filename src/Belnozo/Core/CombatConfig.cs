@@ -83,7 +83,7 @@ public sealed class CombatConfig
     // Where a blow touches.
     public float StabContactAngle { get; set; } = 0.6f;
     public float StabContactHalfArc { get; set; } = 0.35f;
-    public float OverheadContactAngle { get; set; } = 0.4f;
+    public float OverheadContactAngle { get; set; } = 1.97f;
     public float SweepContactPadding { get; set; } = 0.15f;
     public float SweepYawArc { get; set; } = 2.4f;
     public float FloorClearanceMetres { get; set; } = 0.05f;

@@ -452,7 +452,7 @@ public static partial class SwingContact
         {
             SwingStyle.Stab => new BlowContact(ContactKind.Depth, open, close, tuning.StabContactHalfArc, tuning.StabContactAngle),
             SwingStyle.Overhead => new BlowContact(ContactKind.Strike, open, close, tuning.StabContactHalfArc,
-                MathF.PI * 0.5f + tuning.OverheadContactAngle),
+                tuning.OverheadContactAngle),
             _ => new BlowContact(ContactKind.Twist, open, close, tuning.SweepContactPadding),
         };
     }
@@ -472,7 +472,7 @@ public static partial class SwingContact
 
     /// <summary>
     /// A cone's slice cut to where the blade is out: a thrust once the arm is driven past the stab
-    /// angle, a chop once it has come down to the overhead angle over level. The slice is read at a
+    /// angle, a chop once the arm has come down to the overhead angle. The slice is read at a
     /// run of poses, and the two handed back span the yaws the blade points at while it is out;
     /// false when it is out at none of them.
     /// </summary>
@@ -487,7 +487,7 @@ public static partial class SwingContact
         var kind = contact.Kind;
         bool Out(in BlowPose pose) => kind == ContactKind.Depth
             ? pose.A >= tuning.StabContactAngle
-            : pose.A <= MathF.PI * 0.5f + tuning.OverheadContactAngle;
+            : pose.A <= tuning.OverheadContactAngle;
         // Where the arm crosses the gate between two samples: the pose on its out side, found by halving.
         BlowPose Crossing(float inside, float outside)
         {
@@ -602,7 +602,7 @@ public static partial class SwingContact
     private static readonly SmashDef PickSmash = new(
         SmashKey(3.1f, 0.1f, 1.4f, -0.2f, -0.25f, 0f, 0f, 0.7f, 0.3f, 0.6f, 0.25f, 0f),
         SmashKey(1.6f, 0.05f, -1.8f, 0.1f, 0.35f, 0.05f, 0.05f, 0.4f, -0.1f, -0.3f, 0.3f, 0f),
-        SmashKey(0.95f, 0.05f, -2.3f, 0.1f, 0.5f, 0.28f, 0.1f, 0.6f, -0.4f, -0.5f, 0.4f, 0f),
+        SmashKey(0.95f, 0.05f, -2.3f, 0.1f, 0.5f, 0.38f, 0.25f, 0.6f, -0.4f, -0.5f, 0.4f, 0f),
         SmashKey(1.1f, 0.1f, -1.8f, 0.05f, 0.25f, 0.1f, 0.05f, 0.3f, -0.2f, -0.2f, 0.2f, 0f));
 
     /// <summary>The air smash keys <paramref name="set"/> smashes with: the dagger and the pair of
