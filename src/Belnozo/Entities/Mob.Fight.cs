@@ -139,12 +139,7 @@ public sealed partial class Mob
     {
         if (!IsAlive) return;
         // The leap ends a blow still drawn on the spot; the AI's recovery is kept for after.
-        if (IsBlowing)
-        {
-            float recovered = RecoverFraction;
-            CutBlow(CombatTuning.Current.SwingCutLeadSeconds);
-            RecoverFraction = recovered;
-        }
+        if (IsBlowing) CutDrawnBlow(CombatTuning.Current.SwingCutLeadSeconds);
         LeapToward(spot, airSeconds);
         SuperLeaping = true;
         _superLeapHomeward = homeward;

@@ -576,12 +576,7 @@ public sealed partial class Mob : ICombatTarget
         if (!IsBlowing && BlowCue.LeadSeconds > 0f) BlowCue = BlowCue with { LeadAge = BlowCue.LeadAge + dt };
         // A move that takes the body, or a clip that keys the limbs itself, ends a blow still drawn:
         // the body leads out of the cut, and the AI's recovery is kept where it was for after.
-        if ((Animation.HoldsBody || Animation.Replaces) && IsBlowing)
-        {
-            float recovered = RecoverFraction;
-            CutBlow(CombatTuning.Current.SwingCutLeadSeconds);
-            RecoverFraction = recovered;
-        }
+        if ((Animation.HoldsBody || Animation.Replaces) && IsBlowing) CutDrawnBlow(CombatTuning.Current.SwingCutLeadSeconds);
         // The body's air as a blow reads it, as the player's: eased over swingAirSeconds, not the bool.
         // A body whose middle is in the water swims: off its feet, it carries the whole air.
         float airOver = CombatTuning.Current.SwingAirSeconds;
@@ -731,9 +726,7 @@ public sealed partial class Mob : ICombatTarget
                     if (_drawnRecover >= 1f)
                     {
                         // The blow runs out; the AI's recovery runs on where it was.
-                        float recovered = RecoverFraction;
-                        CutBlow(RanOutLead);
-                        RecoverFraction = recovered;
+                        CutDrawnBlow(RanOutLead);
                     }
                 }
                 if (RecoverFraction < 1f) break;
@@ -1062,6 +1055,14 @@ public sealed partial class Mob : ICombatTarget
         BlowProgress = 0f;
         RecoverFraction = 0f;
         _drawnRecover = 0f;
+    }
+
+    /// <summary>Ends the blow drawn, leading out over <paramref name="lead"/>, and keeps the AI's recovery where it was.</summary>
+    private void CutDrawnBlow(float lead)
+    {
+        float recovered = RecoverFraction;
+        CutBlow(lead);
+        RecoverFraction = recovered;
     }
 
     /// <summary>How long a blow that ran out leads back to the carry: the two-handed lead for a set struck with both hands.</summary>
