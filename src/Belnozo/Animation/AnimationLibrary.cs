@@ -45,19 +45,30 @@ public static class AnimationLibrary
     static volatile Dictionary<string, AnimationClip> _clips = new(StringComparer.Ordinal);
     static volatile string[] _ids = [];
     static volatile List<string> _lastErrors = [];
+    // Whether a Load or a Clear has said what the library holds; until one has, the first look
+    // reads the shipped clips from content/animations.
+    static volatile bool _chosen;
+
+    static void Chosen()
+    {
+        if (!_chosen) Load(Path.Combine(Belnozo.Core.Paths.ContentRoot, "animations"));
+    }
 
     /// <summary>Every loaded clip by id.</summary>
-    public static IReadOnlyDictionary<string, AnimationClip> Clips => _clips;
+    public static IReadOnlyDictionary<string, AnimationClip> Clips { get { Chosen(); return _clips; } }
 
     /// <summary>The ids of every loaded clip, in name order.</summary>
-    public static IReadOnlyList<string> Ids => _ids;
+    public static IReadOnlyList<string> Ids { get { Chosen(); return _ids; } }
 
     /// <summary>What the last <see cref="Load"/> refused, one line per mistake, each led by its file.</summary>
     public static IReadOnlyList<string> LastErrors => _lastErrors;
 
     /// <summary>The clip of that id, or null when none is loaded.</summary>
-    public static AnimationClip? TryGet(string id) =>
-        id != null && _clips.TryGetValue(id, out AnimationClip? clip) ? clip : null;
+    public static AnimationClip? TryGet(string id)
+    {
+        Chosen();
+        return id != null && _clips.TryGetValue(id, out AnimationClip? clip) ? clip : null;
+    }
 
     /// <summary>
     /// Whether a sound name stands for the creature's own voice, which is chosen per creature
@@ -68,6 +79,7 @@ public static class AnimationLibrary
     /// <summary>Empties the library.</summary>
     public static void Clear()
     {
+        _chosen = true;
         _clips = new Dictionary<string, AnimationClip>(StringComparer.Ordinal);
         _ids = [];
         _lastErrors = [];
@@ -80,6 +92,7 @@ public static class AnimationLibrary
     /// </summary>
     public static void Load(string folder, Func<string, bool>? soundHas = null)
     {
+        _chosen = true;
         var clips = new Dictionary<string, AnimationClip>(StringComparer.Ordinal);
         var errors = new List<string>();
         if (Directory.Exists(folder))
