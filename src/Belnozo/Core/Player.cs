@@ -1670,7 +1670,7 @@ public sealed partial class Player : ICombatTarget
         // A press under a smash: past the recovery's commit a fresh one hurries it home; any other
         // joins the hold the smash consumed until it is let go.
         if (_smash == SmashPhase.Recover && _smashFor >= CombatTuning.Current.AirSmashRecoverCommitSeconds && !_holdConsumed)
-            RecoveryHurried = true;
+            (RecoveryHurried, _hurryLeft) = (true, MathF.Min(RecoverSeconds - _smashFor, CombatTuning.Current.SwingCutLeadSeconds));
         else if (_smash != SmashPhase.None) _holdConsumed = true;
         // A press in the air waits on its hold: let go it is a blow, held it is the smash. A bar
         // that cannot pay refuses the smash at the press, and the press is a blow.
@@ -2068,6 +2068,9 @@ public sealed partial class Player : ICombatTarget
     /// <summary>Whether the getting-up was cut short by a press.</summary>
     public bool RecoveryHurried { get; private set; }
 
+    // The seconds a hurried getting-up has left to run home in.
+    float _hurryLeft;
+
     float RecoverSeconds => CombatTuning.Current.AirSmashRecoverSeconds
         * (SwingSets.BothHands(SwingSets.Of(Equipment.MainHand)) ? CombatTuning.Current.AirSmashTwoHandScale : 1f);
 
@@ -2169,8 +2172,14 @@ public sealed partial class Player : ICombatTarget
                 RecoveryHurried = false;
                 break;
             case SmashPhase.Recover:
-                _smashFor += dt;
-                if (_smashFor >= RecoverSeconds || RecoveryHurried)
+                // Hurried, the rest of the getting-up runs home in what is left of the hurry.
+                if (RecoveryHurried)
+                {
+                    _smashFor = _hurryLeft > dt ? _smashFor + (RecoverSeconds - _smashFor) * dt / _hurryLeft : RecoverSeconds;
+                    _hurryLeft -= dt;
+                }
+                else _smashFor += dt;
+                if (_smashFor >= RecoverSeconds)
                 {
                     _smash = SmashPhase.None;
                     _smashFor = 0f;

@@ -160,10 +160,15 @@ public static class SwingSets
     /// </summary>
     public static float SmashStrikeAhead(SwingSet set, ItemDefinition? weapon) => set switch
     {
-        SwingSet.Dagger or SwingSet.DualDaggers => 0.7f,
-        SwingSet.Sword2H or SwingSet.Axe2H => 1.3f,
-        SwingSet.Spear => 1.6f,
-        SwingSet.Sword1H or SwingSet.Axe1H or SwingSet.Pickaxe or SwingSet.DualAxes => 1f,
+        // Each where the set's drawn weapon meets the floor at the held impact.
+        SwingSet.Dagger or SwingSet.DualDaggers => 0.84f,
+        SwingSet.Pickaxe => 0.81f,
+        SwingSet.Sword1H => 1.42f,
+        SwingSet.Axe1H => 1.13f,
+        SwingSet.Sword2H => 1.84f,
+        SwingSet.Axe2H => 1.52f,
+        SwingSet.Spear => 2.25f,
+        SwingSet.DualAxes => 1f,
         _ => throw new ArgumentOutOfRangeException(nameof(set), set, "no such swing set"),
     };
 

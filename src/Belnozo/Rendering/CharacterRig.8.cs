@@ -71,7 +71,7 @@ public sealed partial class CharacterRig
         var previous = cue.Smash switch
         {
             // The blow the gather cut short, drawn where it had got to from its own start.
-            SmashPhase.Gather when cue.Last.Kind == EntryKind.Blow => CutPose(in cue, tuning, in body),
+            SmashPhase.Gather when cue.Last.Kind == EntryKind.Blow => Aloft(CutPose(in cue, tuning, in body), cue.Aloft),
             SmashPhase.Gather => cue.Entry.Kind == EntryKind.Blow
                 ? SwingContact.Sample(cue.Entry.Set, cue.Entry.Blow, cue.Entry.Progress, default, 0f, tuning, in body)
                 : RestPose(in state, holdingItem),
@@ -86,12 +86,16 @@ public sealed partial class CharacterRig
     /// <summary>The blow the cue last ended, where it got to, sampled from its own start as it was drawn.</summary>
     private static BlowPose CutPose(in SwingCue cue, CombatConfig tuning, in BodyContext smashing)
     {
-        // The blow is drawn on the air the cue eases, not on the smash's own aloft flag.
-        var body = smashing with { Aloft = false };
+        // The blow is drawn on the body it was swung with.
+        var body = smashing;
         float entry = SwingContact.EntryChain(in cue);
         var start = entry > 0f ? SwingContact.StartPose(in cue, default, default, tuning, in body) : default(BlowPose);
         return SwingContact.Sample(cue.Last.Set, cue.Last.Blow, cue.Last.Progress, in start, entry, tuning, in body, cue.ChainLength);
     }
+
+    /// <summary>In the air a smash drops by its dip alone: the stance's sink of the blow it starts from is taken into the dip.</summary>
+    private static BlowPose Aloft(in BlowPose pose, bool aloft) =>
+        aloft ? pose with { DipMetres = SwingContact.BodyDropMetres(in pose) } : pose;
 
     /// <summary>A smash's recovery taken toward the carry by the carry's own weight (see <see cref="CarryWeightOf"/>).</summary>
     private static BlowPose Recovered(in BlowPose pose, float progress, in CharacterState state, bool holdingItem)
