@@ -17,6 +17,10 @@ public static class CloudField
     /// <summary>The fewest cells a deck reaches.</summary>
     private const int LeastCells = 3;
 
+    /// <summary>The fine window never reaches past this many of its cells, so the deck's boxes fit
+    /// the room the renderer keeps for them whatever the dial asks.</summary>
+    private const int FineCeilingCells = 32;
+
     /// <summary>An authored cell size in voxels, never under one.</summary>
     public static int CellVoxels(float cellMetres) => Math.Max(1, WorldScale.ToVoxelsInt(cellMetres));
 
@@ -34,10 +38,13 @@ public static class CloudField
         int ceiling = ReachCeiling(cell);
 
         int reach = Math.Clamp(WholeCells(WorldScale.ToVoxels(configuration.CloudRadiusMetres), cell), LeastCells * cell, ceiling);
-        int fineReach = Math.Clamp(WholeCells(WorldScale.ToVoxels(configuration.CloudFineRadiusMetres), cell), cell, reach);
+        // The fine window is a whole number of the first ring's cells, so that ring's cells start on
+        // its inner edge, and it never holds more than FineCeilingCells of its own cells out.
+        int fineReach = Math.Clamp(WholeCells(WorldScale.ToVoxels(configuration.CloudFineRadiusMetres), 2 * cell), 2 * cell, FineCeilingCells * cell);
 
         // Each ring doubles the cell and the distance covered, until the reach is covered.
         int rings = 0;
+        if (fineReach >= reach) fineReach = reach;
         long covered = fineReach;
         while (covered < reach)
         {
@@ -45,9 +52,12 @@ public static class CloudField
             rings++;
         }
         int coarsest = cell << rings;
+        // The reach is a whole number of the coarsest cells, so the last ring tiles out to it.
+        reach = Math.Min(WholeCells(reach, coarsest), ceiling / coarsest * coarsest);
 
-        // The fog takes the deck a coarsest cell inside its rim, and never nearer than half the reach.
-        float fadeFar = MathF.Max(reach * 0.5f, reach - coarsest);
+        // The fog takes the deck a coarsest cell inside its rim: as far as the snapped centre can
+        // leave the eye from it.
+        float fadeFar = reach - coarsest;
 
         // Past the furthest land the eye can see - a chunk past the view's far distance, from as
         // high as the world's lid - the boxes are pulled in, and they never pass the far plane.
@@ -90,7 +100,7 @@ public static class CloudField
 
     /// <summary>
     /// Lays the deck's boxes for this cover into <paramref name="into"/>: each ring's cloudy cells,
-    /// joined into runs along X, inside the reach around the eye.
+    /// joined into runs along X, over the square the reach spans round the snapped centre.
     /// </summary>
     public static void Boxes(float driftMetres, float coverage, in CloudPlan plan, int deckVoxels, float eyeX, float eyeZ,
         List<CloudBox> into)
@@ -105,7 +115,6 @@ public static class CloudField
         int shift = WholeShift(driftMetres, fine);
         var (deckX, centreZ) = Centre(in plan, driftMetres, eyeX, eyeZ);
         int centreX = deckX + shift;
-        long reachSq = (long)plan.ReachVoxels * plan.ReachVoxels;
         // The world's lid caps the deck: a box keeps under it, thinned and lowered to the room left.
         int room = Math.Max(1, VoxelWorld.Height - deckVoxels);
 
@@ -134,8 +143,7 @@ public static class CloudField
                         float ax = MathF.Abs(midX - centreX), az = MathF.Abs(midZ - centreZ);
                         // The ring is the square out to its outer edge less the inner rings' square.
                         bool inRing = MathF.Max(ax, az) < outer && MathF.Max(ax, az) >= inner;
-                        float dx = midX - eyeX, dz = midZ - eyeZ;
-                        if (inRing && dx * dx + dz * dz <= reachSq)
+                        if (inRing)
                         {
                             float noiseX = cx * cell + cell * 0.5f, noiseZ = midZ;
                             float value = Hash(FloorDiv((int)noiseX, mass), FloorDiv((int)noiseZ, mass));

@@ -11,16 +11,22 @@ namespace Belnozo.World;
 public static class SkyCover
 {
     /// <summary>How far round the head the shelter walk reaches, in voxels.</summary>
-    public const int ShelterRadius = 12;
+    public const int ShelterRadius = 16;
 
-    /// <summary>How much a column's weight falls with distance: it halves this many voxels out.</summary>
-    private const float WeightFalloffVoxels = 3f;
+    /// <summary>The head's own column's share of the whole disc's weight.</summary>
+    private const float HeadShare = 0.1f;
+
+    /// <summary>How much of the rain heard over the top of something standing in its way reaches
+    /// the ears.</summary>
+    private const float OverTheTop = 0.65f;
 
     private static readonly (int Dx, int Dz)[] Columns = BuildColumns();
-    private static readonly float[] Weights = Columns.Select(c => 1f / (1f + MathF.Sqrt(c.Dx * c.Dx + c.Dz * c.Dz) / WeightFalloffVoxels)).ToArray();
+    private static readonly float[] Weights = BuildWeights();
     private static readonly Dictionary<(int, int), int> IndexOf = Columns.Select((c, i) => (c, i)).ToDictionary(p => p.c, p => p.i);
+    private static readonly int[][] SightLines = Columns.Select(c => SightLine(c.Dx, c.Dz)).ToArray();
 
     [ThreadStatic] private static ColumnVerdict[]? _scratch;
+    [ThreadStatic] private static ColumnRead[]? _reads;
 
     /// <summary>How many columns the shelter walk weighs, the head's own first.</summary>
     public static int ShelterColumns => Columns.Length;
@@ -34,17 +40,19 @@ public static class SkyCover
     /// <summary>The highest a roof over a head at <paramref name="headY"/> is looked for: the top of the rain's curtain.</summary>
     public static int ShelterCeiling(int headY) => headY + WorldScale.ToVoxelsInt(WeatherTuning.Current.PrecipTopMetres);
 
-    /// <summary>A block that roofs what is under it and walls what is beside it.</summary>
-    public static bool IsRoof(BlockType block) => Blocks.IsSolid(block) && block is not (BlockType.Water or BlockType.WaterBlock);
+    /// <summary>A block that roofs what is under it and walls what is beside it: solid, and neither
+    /// water nor a tree's leaves and trunk, which the rain falls through.</summary>
+    public static bool IsRoof(BlockType block) =>
+        Blocks.IsSolid(block) && block is not (BlockType.Water or BlockType.WaterBlock) && !Blocks.IsTreePart(block);
 
     /// <summary>
-    /// Whether anything roofs the column above <paramref name="y"/>, up to the shelter ceiling. Ground
-    /// not yet arrived counts as roof, so rain is never drawn into a hole in the world.
+    /// Whether anything roofs the column at <paramref name="y"/>, from that cell up to the shelter
+    /// ceiling. Ground not yet arrived counts as roof, so rain is never drawn into a hole in the world.
     /// </summary>
     public static bool Roofed(IVoxelSource world, int x, int y, int z)
     {
         int top = ShelterCeiling(y);
-        for (int at = y + 1; at <= top; at++)
+        for (int at = y; at <= top; at++)
         {
             if (!world.IsLoaded(x, at, z) || IsRoof(world.GetBlock(x, at, z))) return true;
         }
@@ -83,90 +91,134 @@ public static class SkyCover
     public static float Shelter(IVoxelSource world, int x, int y, int z)
     {
         var scratch = _scratch ??= new ColumnVerdict[ShelterColumns];
-        return ShelterDetail(world, x, y, z, scratch, null);
+        return Weigh(world, x, y, z, scratch, null, out _);
     }
 
     /// <summary>
-    /// The shelter walk: from the head's column out over the columns round it, stepping only
-    /// through columns the head can pass at ear height. A column it cannot pass is walled; one it
-    /// reaches is dry under a roof and rained on without one; one it never reaches (behind a wall,
-    /// or not yet arrived) is unreached and weighs nothing. The shelter is the share of the weight
-    /// that is dry or walled. <paramref name="screening"/>, when given, gets what each column passes
-    /// on of what crosses it: one less the share of its ear height that stands in the way.
+    /// The shelter walk. Every column of the disc is read once, from the ears up to the shelter
+    /// ceiling: what stands at ear height and whether a roof keeps the rain off it. Rain in a
+    /// column with nothing standing on the straight line from it to the ears is heard in full; rain
+    /// behind something that fills the ears' height is heard over the top of it, at
+    /// <see cref="OverTheTop"/>, when the side of it nearer the head is open to the sky, and not at
+    /// all when that side is roofed. A dry column (<see cref="ColumnVerdict.Dry"/>) and a column not
+    /// yet arrived keep their weight; a column heard over the top is
+    /// <see cref="ColumnVerdict.Walled"/>; a column nobody hears is unreached and weighs nothing.
+    /// The shelter is the share of the weight heard that is kept. <paramref name="screening"/>, when
+    /// given, gets what each column passes on of what crosses it: one less the share of its ear
+    /// height that stands in the way.
     /// </summary>
     public static float ShelterDetail(IVoxelSource world, int x, int y, int z, ColumnVerdict[] verdicts,
-        float[]? screening = null)
+        float[]? screening = null) => Weigh(world, x, y, z, verdicts, screening, out _);
+
+    /// <summary>A room: a roof over the head, shelter nearly all round it, and walls that keep the
+    /// walk from ever seeing open ground at the edge of its reach.</summary>
+    public static bool Inside(IVoxelSource world, int x, int y, int z)
     {
-        Array.Clear(verdicts, 0, Math.Min(verdicts.Length, ShelterColumns));
-        if (screening is not null)
-        {
-            for (int i = 0; i < ShelterColumns && i < screening.Length; i++)
-            {
-                var (dx, dz) = Columns[i];
-                screening[i] = 1f - Screened(world, x + dx, y, z + dz);
-            }
-        }
+        if (!Roofed(world, x, y, z)) return false;
+        var scratch = _scratch ??= new ColumnVerdict[ShelterColumns];
+        return Weigh(world, x, y, z, scratch, null, out bool seesRim) >= 0.85f && !seesRim;
+    }
 
-        var open = new Queue<int>();
-        if (world.IsLoaded(x, y, z))
-        {
-            // The head's own column is always reached, whatever stands in it.
-            verdicts[0] = Roofed(world, x, y, z) ? ColumnVerdict.Dry : ColumnVerdict.Raining;
-            open.Enqueue(0);
-        }
-        while (open.Count > 0)
-        {
-            var (cx, cz) = Columns[open.Dequeue()];
-            foreach (var (sx, sz) in Steps)
-            {
-                if (!IndexOf.TryGetValue((cx + sx, cz + sz), out int next) || verdicts[next] != ColumnVerdict.Unreached) continue;
-                int wx = x + cx + sx, wz = z + cz + sz;
-                if (!world.IsLoaded(wx, y, wz)) continue;
-                if (Screened(world, wx, y, wz) > 0f)
-                {
-                    verdicts[next] = ColumnVerdict.Walled;
-                    continue;
-                }
-                verdicts[next] = Roofed(world, wx, y, wz) ? ColumnVerdict.Dry : ColumnVerdict.Raining;
-                open.Enqueue(next);
-            }
-        }
+    /// <summary>What one column holds at a head's height.</summary>
+    private struct ColumnRead
+    {
+        public bool Arrived;
+        public int Standing;
+        public bool Dry;
+    }
 
-        float kept = 0f, heard = 0f;
+    private static float Weigh(IVoxelSource world, int x, int y, int z, ColumnVerdict[] verdicts,
+        float[]? screening, out bool seesRim)
+    {
+        var reads = _reads ??= new ColumnRead[ShelterColumns];
+        int top = ShelterCeiling(y);
         for (int i = 0; i < ShelterColumns; i++)
         {
-            if (verdicts[i] == ColumnVerdict.Unreached) continue;
+            var (dx, dz) = Columns[i];
+            reads[i] = Read(world, x + dx, y, z + dz, top);
+            if (screening is not null && i < screening.Length) screening[i] = 1f - reads[i].Standing * 0.5f;
+        }
+
+        Array.Clear(verdicts, 0, Math.Min(verdicts.Length, ShelterColumns));
+        float kept = 0f, heard = 0f;
+        seesRim = false;
+        for (int i = 0; i < ShelterColumns; i++)
+        {
+            var read = reads[i];
+            // The first column on the straight line out that fills the ears' height, and the one
+            // before it: the side of it nearer the head.
+            int near = 0, blocker = -1;
+            foreach (int on in SightLines[i])
+            {
+                if (Stops(reads[on])) { blocker = on; break; }
+                near = on;
+            }
+            bool nearOpen = reads[near].Arrived && !reads[near].Dry;
+            ColumnVerdict verdict;
+            float share;
+            if (blocker >= 0 && !nearOpen)
+            {
+                // Behind a wall whose near side is roofed: nothing of it reaches the ears.
+                verdicts[i] = read.Arrived && read.Dry ? ColumnVerdict.Dry : ColumnVerdict.Unreached;
+                continue;
+            }
+            if (!read.Arrived) { verdict = ColumnVerdict.Walled; share = 0f; }
+            else if (read.Dry) { verdict = ColumnVerdict.Dry; share = 0f; }
+            else if (blocker >= 0 || (i > 0 && read.Standing >= 2))
+            {
+                // Rain behind something filling the ears' height, or landing on top of it, is heard
+                // over the top - where the near side is open.
+                verdict = ColumnVerdict.Walled;
+                share = blocker >= 0 || nearOpen ? OverTheTop : 0f;
+            }
+            else if (read.Standing >= 2) { verdict = ColumnVerdict.Walled; share = 1f; }
+            else { verdict = ColumnVerdict.Raining; share = 1f; }
+            verdicts[i] = verdict;
             heard += Weights[i];
-            if (verdicts[i] != ColumnVerdict.Raining) kept += Weights[i];
+            kept += Weights[i] * (1f - share);
+            if (blocker < 0 && i >= RimStart && !Stops(read)) seesRim = true;
         }
         return heard > 0f ? kept / heard : 0f;
     }
 
-    /// <summary>A room: a roof over the head and shelter nearly all round it.</summary>
-    public static bool Inside(IVoxelSource world, int x, int y, int z) =>
-        Roofed(world, x, y, z) && Shelter(world, x, y, z) >= 0.85f;
+    /// <summary>Whether a column stops what is heard through it: its whole ear height stands, or it
+    /// has not arrived.</summary>
+    private static bool Stops(ColumnRead read) => !read.Arrived || read.Standing >= 2;
 
-    /// <summary>The four steps the walk takes between columns.</summary>
-    private static readonly (int, int)[] Steps = [(1, 0), (-1, 0), (0, 1), (0, -1)];
-
-    /// <summary>The share of a column's ear height - the head's block and the one above - that stands in the way.</summary>
-    private static float Screened(IVoxelSource world, int x, int y, int z)
+    /// <summary>
+    /// One column at a head's height: what stands in its two ear cells, and whether a roof keeps the
+    /// rain off it - over the ears for an open column, above the ear height for one that fills it.
+    /// Ground not yet arrived is roof; a column whose ears have not arrived is not read further.
+    /// </summary>
+    private static ColumnRead Read(IVoxelSource world, int x, int y, int z, int top)
     {
-        int standing = 0;
+        var read = new ColumnRead { Arrived = true };
+        bool earRoof = false, overEars = false;
         for (int at = y; at <= y + 1; at++)
         {
-            if (world.IsLoaded(x, at, z) && IsRoof(world.GetBlock(x, at, z))) standing++;
+            if (!world.IsLoaded(x, at, z)) { read.Arrived = false; continue; }
+            if (!IsRoof(world.GetBlock(x, at, z))) continue;
+            read.Standing++;
+            if (at == y) earRoof = true; else overEars = true;
         }
-        return standing * 0.5f;
+        if (read.Arrived && !earRoof && overEars) { read.Dry = true; return read; }
+        for (int at = y + 2; at <= top; at++)
+        {
+            if (!world.IsLoaded(x, at, z) || IsRoof(world.GetBlock(x, at, z))) { read.Dry = true; break; }
+        }
+        return read;
     }
 
-    /// <summary>Whether a block counts over a place: anything solid, or only what a roof is built of
-    /// (not the trees' leaves and trunks).</summary>
+    /// <summary>Whether a block counts over a place: anything solid but water, or only what a roof
+    /// is built of (not the trees' leaves and trunks).</summary>
     private static bool Counts(BlockType block, Overhead overhead) => overhead switch
     {
-        Overhead.RoofsOnly => IsRoof(block) && !Blocks.IsTreePart(block),
-        _ => IsRoof(block),
+        Overhead.RoofsOnly => IsRoof(block),
+        _ => Blocks.IsSolid(block) && block is not (BlockType.Water or BlockType.WaterBlock),
     };
+
+    /// <summary>The first column of the disc's outer rim.</summary>
+    private static readonly int RimStart = Array.FindIndex(Columns, c => c.Dx * c.Dx + c.Dz * c.Dz > (ShelterRadius - 1) * (ShelterRadius - 1));
 
     private static (int, int)[] BuildColumns()
     {
@@ -176,5 +228,32 @@ public static class SkyCover
                 if (dx * dx + dz * dz <= ShelterRadius * ShelterRadius) columns.Add((dx, dz));
         // Nearest first, the head's own column at 0; ties keep a fixed order.
         return columns.OrderBy(c => c.Dx * c.Dx + c.Dz * c.Dz).ThenBy(c => c.Dz).ThenBy(c => c.Dx).ToArray();
+    }
+
+    /// <summary>Each column is weighed one over the root of one more than its distance; the head's own
+    /// column is <see cref="HeadShare"/> of the whole disc.</summary>
+    private static float[] BuildWeights()
+    {
+        var weights = Columns.Select(c => 1f / MathF.Sqrt(1f + MathF.Sqrt(c.Dx * c.Dx + c.Dz * c.Dz))).ToArray();
+        float rest = weights.Skip(1).Sum();
+        weights[0] = rest * HeadShare / (1f - HeadShare);
+        return weights;
+    }
+
+    /// <summary>The columns the straight line from the head's column to one at an offset passes over,
+    /// nearest first, neither end included.</summary>
+    private static int[] SightLine(int dx, int dz)
+    {
+        int steps = Math.Max(Math.Abs(dx), Math.Abs(dz));
+        var line = new List<int>();
+        (int, int) last = (0, 0);
+        for (int s = 1; s < steps; s++)
+        {
+            var at = ((int)MathF.Round(dx * (float)s / steps), (int)MathF.Round(dz * (float)s / steps));
+            if (at == last || at == (dx, dz)) continue;
+            last = at;
+            if (IndexOf.TryGetValue(at, out int index)) line.Add(index);
+        }
+        return line.ToArray();
     }
 }
