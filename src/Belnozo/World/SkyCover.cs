@@ -91,7 +91,7 @@ public static class SkyCover
     public static float Shelter(IVoxelSource world, int x, int y, int z)
     {
         var scratch = _scratch ??= new ColumnVerdict[ShelterColumns];
-        return Weigh(world, x, y, z, scratch, null, out _);
+        return Weigh(world, x, y, z, scratch, null);
     }
 
     /// <summary>
@@ -108,16 +108,28 @@ public static class SkyCover
     /// height that stands in the way.
     /// </summary>
     public static float ShelterDetail(IVoxelSource world, int x, int y, int z, ColumnVerdict[] verdicts,
-        float[]? screening = null) => Weigh(world, x, y, z, verdicts, screening, out _);
+        float[]? screening = null) => Weigh(world, x, y, z, verdicts, screening);
 
-    /// <summary>A room: a roof over the head, shelter nearly all round it, and walls that keep the
-    /// walk from ever seeing open ground at the edge of its reach.</summary>
+    /// <summary>A room: a roof over the head, shelter nearly all round it, and a wall met on every
+    /// side of it within the reach - a roof alone, however wide, closes nothing.</summary>
     public static bool Inside(IVoxelSource world, int x, int y, int z)
     {
         if (!Roofed(world, x, y, z)) return false;
         var scratch = _scratch ??= new ColumnVerdict[ShelterColumns];
-        return Weigh(world, x, y, z, scratch, null, out bool seesRim) >= 0.85f && !seesRim;
+        if (Weigh(world, x, y, z, scratch, null) < 0.85f) return false;
+        var reads = _reads!;
+        foreach (var (sx, sz) in Steps)
+        {
+            bool walled = false;
+            for (int k = 1; k <= ShelterRadius && !walled; k++)
+                walled = IndexOf.TryGetValue((sx * k, sz * k), out int at) && Stops(reads[at]);
+            if (!walled) return false;
+        }
+        return true;
     }
+
+    /// <summary>The four sides a room is walled on.</summary>
+    private static readonly (int, int)[] Steps = [(1, 0), (-1, 0), (0, 1), (0, -1)];
 
     /// <summary>What one column holds at a head's height.</summary>
     private struct ColumnRead
@@ -128,7 +140,7 @@ public static class SkyCover
     }
 
     private static float Weigh(IVoxelSource world, int x, int y, int z, ColumnVerdict[] verdicts,
-        float[]? screening, out bool seesRim)
+        float[]? screening)
     {
         var reads = _reads ??= new ColumnRead[ShelterColumns];
         int top = ShelterCeiling(y);
@@ -141,7 +153,6 @@ public static class SkyCover
 
         Array.Clear(verdicts, 0, Math.Min(verdicts.Length, ShelterColumns));
         float kept = 0f, heard = 0f;
-        seesRim = false;
         for (int i = 0; i < ShelterColumns; i++)
         {
             var read = reads[i];
@@ -176,7 +187,6 @@ public static class SkyCover
             verdicts[i] = verdict;
             heard += Weights[i];
             kept += Weights[i] * (1f - share);
-            if (blocker < 0 && i >= RimStart && !Stops(read)) seesRim = true;
         }
         return heard > 0f ? kept / heard : 0f;
     }
@@ -216,9 +226,6 @@ public static class SkyCover
         Overhead.RoofsOnly => IsRoof(block),
         _ => Blocks.IsSolid(block) && block is not (BlockType.Water or BlockType.WaterBlock),
     };
-
-    /// <summary>The first column of the disc's outer rim.</summary>
-    private static readonly int RimStart = Array.FindIndex(Columns, c => c.Dx * c.Dx + c.Dz * c.Dz > (ShelterRadius - 1) * (ShelterRadius - 1));
 
     private static (int, int)[] BuildColumns()
     {
