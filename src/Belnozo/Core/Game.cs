@@ -513,6 +513,9 @@ public sealed partial class Game : IDisposable
         if (FishingHoldsTheAngler) handsOff = true;
         // A nap holds the captain in the bed: no steps, no swings.
         if (Napping) handsOff = true;
+        // An ally waiting under the black to be stood on the island, or a lost connection, has no hands.
+        if (WorldBossAllyWaits) handsOff = true;
+        if (OnlineLost) handsOff = true;
 
         // The wish to move lies along the camera's flat ground.
         Vector3 wish = Vector3.Zero;

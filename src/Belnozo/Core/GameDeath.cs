@@ -159,7 +159,7 @@ public sealed partial class Game
     }
 
     // Solo, what was carried goes into a grave where the player fell - unless a dungeon or the fight keeps it.
-    void BuryTheDeath()
+    private void BuryTheDeath()
     {
         // Runs once per noted death; the flag is cleared before anything else so an early return
         // cannot bury twice.
@@ -174,14 +174,14 @@ public sealed partial class Game
             return;
         }
         if (_diedKeepingTheKit) return;
-        List<GraveItem> things = StripForTheGrave(_player, out int coins);
+        var items = StripForTheGrave(_player, out int coins);
         // With nothing carried and no coins, no empty grave is dug.
-        if (things.Count == 0 && coins <= 0) return;
+        if (items.Count == 0 && coins <= 0) return;
         // When no floor is found below, the grave sits at the death point itself.
         Vector3 floor = GraveFloorAt(_diedAt) ?? _diedAt;
-        Grave? grave = _graves.Dig(floor, GraveRules.TurnOf(_diedFacing), things, coins, _boards.PlayedSeconds);
+        Grave? grave = _graves.Dig(floor, GraveRules.TurnOf(_diedFacing), items, coins, _boards.PlayedSeconds);
         if (grave == null) return;
-        Console.WriteLine($"Death: a grave dug at {grave.X:F0},{grave.Y:F0},{grave.Z:F0} - {things.Count} things, {coins} coins.");
+        Console.WriteLine($"Death: a grave dug at {grave.X:F0},{grave.Y:F0},{grave.Z:F0} - {items.Count} things, {coins} coins.");
         Told("YOUR THINGS LIE IN YOUR GRAVE");
     }
 
@@ -228,7 +228,7 @@ public sealed partial class Game
         return _player.IsAlive && _graves.InReach(_player.Position) != null ? "LOOT GRAVE  E" : null;
     }
 
-    bool LootGrave()
+    private bool LootGrave()
     {
         if (Online) return LootOnlineGrave();
         if (!_player.IsAlive || _graves.InReach(_player.Position) is not { } grave) return false;

@@ -22,10 +22,8 @@ public sealed partial class Game
         return session.Graves.Props(_player.Position, 256f);
     }
 
-    private string OnlineGravePrompt() =>
-        _player.IsAlive && !InStoryPhase && _online?.Graves.InReach(_player.Position) is not null
-            ? "LOOT GRAVE  E"
-            : null;
+    private string? OnlineGravePrompt() =>
+        _player.IsAlive && !InStoryPhase && _online?.Graves.InReach(_player.Position) is not null ? "LOOT GRAVE  E" : null;
 
     /// <summary>Ask the host to loot the grave in reach; the loot arrives with its answer.</summary>
     private bool LootOnlineGrave()

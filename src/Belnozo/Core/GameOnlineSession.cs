@@ -501,6 +501,7 @@ public sealed partial class Game : IDisposable
                 return false;
             }
 
+            // A death only this game knows of (a story's fight) is not shared, and is this game's to answer.
             OnlineSession? session = _online;
             return session != null
                 && session.Now == OnlineSession.Phase.Joined
@@ -540,8 +541,7 @@ public sealed partial class Game : IDisposable
         TakeTheMayorWords(session);
         // The server's clock is not taken while the intro, story phase or a world boss ally holds
         // the clock.
-        if (!InStoryPhase && !IntroHoldsTheClock && !WorldBossAllyHoldsTheClock &&
-            session.TakeClock() is { } clock)
+        if (!InStoryPhase && !IntroHoldsTheClock && !WorldBossAllyHoldsTheClock && session.TakeClock() is { } clock)
         {
             // A day length of 0 or less is kept as null.
             _onlineDayLength = clock.Item2 > 0f ? clock.Item2 : null;
@@ -604,7 +604,7 @@ public sealed partial class Game : IDisposable
                 int selected = _player.Hotbar.SelectedIndex;
                 Action restoreChoice = _inventory.HoldChoice(_player);
                 Action restoreBasket = _trade.HoldBasket(_player);
-                Action restoreKitchen = HoldKitchenScreens();
+                var keepKitchen = HoldKitchenScreens();
                 if (_bot != null)
                 {
                     StoryBotSawCharacter(character);
@@ -630,7 +630,7 @@ public sealed partial class Game : IDisposable
                 _player.Position = position;
                 restoreChoice();
                 restoreBasket();
-                restoreKitchen();
+                keepKitchen();
                 if (selected != _player.Hotbar.SelectedIndex)
                 {
                     // The hotbar choice is put back only if the restore changed it.
@@ -645,20 +645,20 @@ public sealed partial class Game : IDisposable
             TickOnlineVehicles(session, dt);
             TickOnlineProgress(session);
             TickOnlineGraves(session);
-            if (session.TakeTeleport() is { } teleport)
+            if (session.TakeTeleport() is { } moved)
             {
                 if (_player.IsAlive)
                 {
-                    _player.TeleportTo(CorrectedSpot(teleport.Item1));
+                    _player.TeleportTo(CorrectedSpot(moved.Feet));
                 }
                 else
                 {
                     _vehicles.Eject(_player, false);
-                    _player.Respawn(CorrectedSpot(teleport.Item1));
+                    _player.Respawn(CorrectedSpot(moved.Feet));
                     _entities.ClearMobs();
                 }
 
-                _player.Facing = teleport.Item2;
+                _player.Facing = moved.Facing;
                 PlanAheadOf(_player.Position);
             }
 

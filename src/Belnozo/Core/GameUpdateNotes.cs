@@ -40,11 +40,7 @@ public sealed partial class Game
     {
         _updateNotes.Use(UpdateNotes.In(Paths.ContentRoot));
         _notesWait = 0f;
-        if (Online)
-        {
-            _updateNotes.Fresh();
-            return;
-        }
+        if (Online) { _updateNotes.Fresh(); return; }
         // A testing save shows every note afresh, as if no save had been read.
         if (save is null || (savePath is not null && SaveSystem.IsTesting(savePath)))
         {
@@ -133,10 +129,8 @@ public sealed partial class Game
         }
     }
 
-    /// <summary>
-    /// Draws the notes' gift item turning in place at the spot the page reserves for it: depth
-    /// cleared, a preview camera aimed at that point, and the item sized to the page's box.
-    /// </summary>
+    /// <summary>The gift's first item turning in place at the spot the page reserves for it: depth
+    /// cleared, a preview camera aimed at that point, and the item sized to the page's box.</summary>
     private void DrawGiftPreview(int uiWidth, int uiHeight)
     {
         if (_notesScreen.GiftPreview is not (var what, var cx, var cy, var side))
