@@ -11,38 +11,35 @@ public sealed partial class Game
     // set down outside them before the ground is swapped.
     private void SetDownTheBodiesIn(int siteX, int siteZ, IReadOnlyList<RectI> changing)
     {
-        var parts = new System.Collections.Generic.List<VillageBodies.Body>();
+        var bodies = new System.Collections.Generic.List<VillageBodies.Body>();
 
         // Mobs first: each is placed by its feet, or dismissed if there's nowhere to put it.
-        foreach (var m in _entities.Mobs)
+        foreach (var mob in _entities.Mobs)
         {
-            var mob = m;
+            var m = mob;
 
-            parts.Add(new VillageBodies.Body(
+            bodies.Add(new VillageBodies.Body(
                 "mob",
-                mob.Feet,
-                mob.Kind.Width,
-                mob.Height,
-                mob.PlaceFeet,
-                () =>
-                {
-                    // The fallback when no clear spot is found: the mob is removed from the world
-                    // rather than left inside a building being swapped.
-                    _entities.Dismiss(mob);
-                }));
+                m.Feet,
+                m.Kind.Width,
+                m.Height,
+                m.PlaceFeet,
+                // The fallback when no clear spot is found: the mob is removed from the world
+                // rather than left inside a building being swapped.
+                () => _entities.Dismiss(m)));
         }
 
         // The villagers, each released first.
-        parts.AddRange(VillageBodies.OfVillagers(_villagers, v => LetGoOf(new []{ v })));
-        parts.AddRange(VillageBodies.OfGraves(_graves.All));
-        parts.AddRange(VillageBodies.OfDrops(_world, _entities.Drops));
+        bodies.AddRange(VillageBodies.OfVillagers(_villagers, v => LetGoOf([v])));
+        bodies.AddRange(VillageBodies.OfGraves(_graves.All));
+        bodies.AddRange(VillageBodies.OfDrops(_world, _entities.Drops));
 
         // Vehicles nobody rides and that aren't scenery, kept at their height above the ground.
-        foreach (var v in _vehicles.All)
+        foreach (var machine in _vehicles.All)
         {
-            var vehicle = v;
             // A ridden vehicle goes with its rider, and scenery stays put.
-            if (vehicle.Ridden || vehicle.Scenery) continue;
+            if (machine.Ridden || machine.Scenery) continue;
+            var vehicle = machine;
             var site = vehicle.Position;
             var top = StoryFooting.GroundTop(_world, (int) float.Floor(site.X), (int) float.Floor(site.Z), site.Y);
             // The height kept above the ground is held between 0 and 3. For example, a vehicle at
@@ -50,8 +47,7 @@ public sealed partial class Game
             // set down 3 above, and with no ground found the rise is 0.
             var rise = top is { } t ? float.Clamp(site.Y - t, 0f, 3f) : 0f;
 
-            parts.Add(new VillageBodies.Body(
-                "vehicle",
+            bodies.Add(new VillageBodies.Body("vehicle",
                 site,
                 3f, 3f,
                 spot => vehicle.Position = new Vector3(spot.X, spot.Y + rise, spot.Z),
@@ -59,7 +55,7 @@ public sealed partial class Game
         }
 
         // A line is printed only when the setting-down has something to report.
-        var said = VillageBodies.Say(VillageBodies.SetDownIn(_world, changing, parts), siteX, siteZ);
+        var said = VillageBodies.Say(VillageBodies.SetDownIn(_world, changing, bodies), siteX, siteZ);
         if (said is not null) Console.WriteLine(said);
     }
 }

@@ -130,17 +130,17 @@ public sealed partial class Game
         if (!_worldStarted) return;
 
         var finding = _mayors.Town(x, z);
-        var choice = finding?.Edit;
+        var edit = finding?.Edit;
 
         // Online, the swap is prepared through the session's own swap store rather than straight
         // from the generator.
         var swap = Online
-                       ? _villageSwaps.Prepare(_world.Generator, x, z, choice)
-                       : VillageWorks.Prepare(_world.Generator, x, z, choice);
+                       ? _villageSwaps.Prepare(_world.Generator, x, z, edit)
+                       : VillageWorks.Prepare(_world.Generator, x, z, edit);
 
         if (swap is null)
         {
-            Console.WriteLine($"Villages: the village at {x}, {z} {(choice is null ? "stands as it was drawn" : "wears its mayor's edit")}; no ground to make again.");
+            Console.WriteLine($"Villages: the village at {x}, {z} {(edit is null ? "stands as it was drawn" : "wears its mayor's edit")}; no ground to make again.");
             return;
         }
 
@@ -158,7 +158,7 @@ public sealed partial class Game
         // Bodies are set down before the commit, while the old buildings still stand around them.
         if (!Online) SetDownTheBodiesIn(x, z, changing);
 
-        var done = VillageWorks.Commit(_world, swap, null, _npcDoorLedger);
+        var done = VillageWorks.Commit(_world, swap, doors: _npcDoorLedger);
 
         if (done.Area is { } area)
         {
