@@ -429,8 +429,7 @@ public static class CreatureHold
         {
             float length = ((filledTop - localPivot.Y) * unitScale * itemScale - handle) / WorldScale.VoxelsPerMetre;
             float floor = SwingContact.GuardFloorMetres(state.Cue, CombatTuning.Current);
-            float pitchZ = blow.Pitch;
-            blow = blow with { Pitch = SwingContact.FloorGuardPitch(hand.Y / WorldScale.VoxelsPerMetre, length, pitchZ, floor) };
+            blow = blow with { Pitch = SwingContact.FloorGuardPitch(hand.Y / WorldScale.VoxelsPerMetre, length, blow.Pitch, floor) };
         }
         Matrix4x4 attitude = style switch
         {
