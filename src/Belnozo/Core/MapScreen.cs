@@ -430,11 +430,21 @@ public sealed partial class MapScreen : IDisposable
     // ------------------------------------------------------------------ the names over the plate
 
     /// <summary>
+    /// What is laid over the plate: the names, then the map's own panels (<see cref="Draw"/> leaves
+    /// them to this pass while a plate is up, so the plate does not cover them).
+    /// </summary>
+    public void DrawNames(int width, int height, Camera camera)
+    {
+        DrawMarks(width, height, camera);
+        DrawChrome(width, height);
+    }
+
+    /// <summary>
     /// The names laid over the plate: the regions' placards with their tier, the villages, the
     /// places that pass the filter, the homesteads, the group, the graves, the pin, the quest's
     /// marker and the stops while choosing where to fly.
     /// </summary>
-    public void DrawNames(int width, int height, Camera camera)
+    private void DrawMarks(int width, int height, Camera camera)
     {
         _villageMarks.Clear();
         _travelMarks.Clear();
@@ -553,8 +563,17 @@ public sealed partial class MapScreen : IDisposable
 
     // ------------------------------------------------------------------ the chrome
 
-    /// <summary>The map's own panels: its legend, the filters, the card, the stops and the lesson.</summary>
+    /// <summary>
+    /// The map's own panels while no plate is up to draw over; once it is, the names pass
+    /// (<see cref="DrawNames"/>) draws them over it.
+    /// </summary>
     public void Draw(int width, int height, Camera camera)
+    {
+        if (_model is null) DrawChrome(width, height);
+    }
+
+    /// <summary>The map's own panels: its legend, the filters, the card, the stops and the lesson.</summary>
+    private void DrawChrome(int width, int height)
     {
         _panels.Clear();
         if (_surveying || _survey is null)

@@ -274,6 +274,50 @@ public sealed class MobDatabase
         return design;
     }
 
+    /// <summary>
+    /// A four-footed body's legs hinged where they meet it, so its walk swings them: the rows from
+    /// the ground up that hold four pieces apart are the legs, and the first row that does not is
+    /// the body they hang from. The walk swings legs of even order against those of odd order, in
+    /// the order their joints sort (first column, then slice): the hind right's joint takes only its
+    /// outer column, so it sorts after the fore right and the diagonal pairs step together.
+    /// </summary>
+    private static void JointFourFeet(MobDesign design)
+    {
+        int top = 0;
+        while (LegsOnRow(design, top) is { Count: 4 }) top++;
+        if (top == 0) return;
+        var legs = LegsOnRow(design, top - 1)!;
+        double middle = legs.Average(leg => leg.Average(c => c.S));
+        foreach (var leg in legs)
+        {
+            int left = leg.Min(c => c.X), right = leg.Max(c => c.X), slice = (int)MathF.Round((float)leg.Average(c => c.S));
+            bool hindRight = left >= design.CanvasWidth / 2 && leg.Average(c => c.S) < middle;
+            design.MarkJoint(MobJointKind.Leg, hindRight ? right : left, top, slice, right, top);
+        }
+    }
+
+    // The pieces a row of cells falls into, each a set joined side to side or front to back.
+    private static List<List<(int X, int S)>>? LegsOnRow(MobDesign design, int y)
+    {
+        var left = design.Cells.Keys.Where(c => c.Y == y).Select(c => (c.X, c.S)).ToHashSet();
+        if (left.Count == 0) return null;
+        var pieces = new List<List<(int X, int S)>>();
+        while (left.Count > 0)
+        {
+            var piece = new List<(int X, int S)>();
+            var queue = new Queue<(int X, int S)>([left.First()]);
+            left.Remove(queue.Peek());
+            while (queue.TryDequeue(out var at))
+            {
+                piece.Add(at);
+                foreach (var next in new[] { (at.X + 1, at.S), (at.X - 1, at.S), (at.X, at.S + 1), (at.X, at.S - 1) })
+                    if (left.Remove(next)) queue.Enqueue(next);
+            }
+            pieces.Add(piece);
+        }
+        return pieces;
+    }
+
     /// <summary>The materials a creature lifted off a model is painted in.</summary>
     private static readonly MobMaterial[] Animal =
     [
@@ -295,6 +339,7 @@ public sealed class MobDatabase
         {
             var design = LiftDesign(model);
             design.Name = kind.Name;
+            JointFourFeet(design);
             yield return design.ToBlueprint(kind.Species.ToString().ToLowerInvariant(), new MobBlueprint
             {
                 Nature = kind.Temper,

@@ -45,9 +45,11 @@ public static class CounterPose
     /// <summary>The thing's models with no GL behind them, each with its half's sign.</summary>
     public static IEnumerable<(VoxelModel Model, float Turn)> HeadlessBlades(ItemDefinition item)
     {
+        // As the scene's counter: a placeable's prop design stands for every half, else each half's own model.
+        VoxelModel? drawn = item.Category == ItemCategory.Asset ? HeadlessModels.Furniture(item) : null;
         foreach (var (blade, turn) in SceneRenderer.BladesOf(item))
         {
-            yield return (HeadlessModels.Weapon(blade), turn);
+            yield return (drawn ?? HeadlessModels.Item(blade), turn);
         }
     }
 

@@ -192,9 +192,18 @@ public sealed partial class SceneRenderer : IDisposable
         // Cached by blueprint id; ForgetVehicle drops this entry so an edited design is built
         // again.
         if (_machineItems.TryGetValue(machine.Id, out VoxelModel? existing)) return existing;
+        var (paint, cx, cy, cz, halfY) = MachineRecipe(machine);
+        var model = new VoxelModel(_gl, paint, cx, cy, cz, halfY, WorldScale.ToVoxels(1.1f));
+        _machineItems[machine.Id] = model;
+        return model;
+    }
+
+    /// <summary>A blueprint machine's body, wheels and rig, on a canvas of the chunks it spans.</summary>
+    internal static (Action<MicroCanvas> Paint, int ChunksX, int ChunksY, int ChunksZ, int UnitsTall) MachineRecipe(VehicleBlueprint machine)
+    {
         var (lx, ly, lz) = VehicleBodies.Span(machine);
         var (cx, cy, cz, offX, offZ, halfY) = DungeonFeature.PropCanvas(lx, ly, lz);
-        var model = new VoxelModel(_gl, (MicroCanvas canvas) =>
+        return (canvas =>
         {
             var brush = new VehicleBrush(canvas, offX, offZ);
             foreach (var cell in machine.Cells) brush.Set(cell.X, cell.Y, cell.Z, cell.Block);
@@ -202,9 +211,7 @@ public sealed partial class SceneRenderer : IDisposable
             if (machine.Propeller is { } drive) VehicleBodies.PaintPropeller(brush, drive);
             if (machine.Sail is { } mast) VehicleBodies.PaintSailRig(brush, mast);
             VehicleBodies.PaintLanterns(brush, machine);
-        }, cx, cy, cz, halfY, WorldScale.ToVoxels(1.1f));
-        _machineItems[machine.Id] = model;
-        return model;
+        }, cx, cy, cz, halfY);
     }
 
     /// <summary>The rig that draws a machine, built once per blueprint; null for no blueprint.</summary>
@@ -407,8 +414,17 @@ public sealed partial class SceneRenderer : IDisposable
         // A material name that does not parse falls back to the crate and is never cached.
         if (!Enum.TryParse(item.Material, true, out ForgeMaterial kind)) return _crate;
         if (_materialModels.TryGetValue(kind, out VoxelModel? existing)) return existing;
+        // Cached per material kind, so every item of one material shares a single model.
+        var model = new VoxelModel(_gl, MaterialRecipe(kind), BedTile, WorldScale.ToVoxels(0.45f));
+        _materialModels[kind] = model;
+        return model;
+    }
+
+    /// <summary>A material's heap: a log, rubble, ingots, a hide, soot or a bolt of cloth.</summary>
+    internal static Action<Chunk> MaterialRecipe(ForgeMaterial kind)
+    {
         BlockType block = ForgeMaterials.Get(kind).Block;
-        Action<Chunk> recipe = kind switch
+        return kind switch
         {
             ForgeMaterial.Wood => chunk => ModelLibrary.Log(chunk, block),
             ForgeMaterial.Stone or ForgeMaterial.CopperOre or ForgeMaterial.IronOre
@@ -421,10 +437,6 @@ public sealed partial class SceneRenderer : IDisposable
             ForgeMaterial.Soot => chunk => ModelLibrary.Heap(chunk, block),
             _ => chunk => ModelLibrary.Bolt(chunk, block),
         };
-        // Cached per material kind, so every item of one material shares a single model.
-        var model = new VoxelModel(_gl, recipe, BedTile, WorldScale.ToVoxels(0.45f));
-        _materialModels[kind] = model;
-        return model;
     }
 
     /// <summary>Draws one item at a point, the way it sits in the inventory's preview box.</summary>
@@ -465,7 +477,14 @@ public sealed partial class SceneRenderer : IDisposable
         // A design that is missing or not a meat is not cached, so it is looked up again on every
         // call.
         if (print == null || !Larder.IsMeatDesign(print)) return null;
-        var model = new VoxelModel(_gl, chunk =>
+        var model = new VoxelModel(_gl, MeatRecipe(print), BedTile, WorldScale.ToVoxels(1f));
+        _meatModels[design] = model;
+        return model;
+    }
+
+    /// <summary>A meat's larder design, its awning colours on the item's primary and accent slots.</summary>
+    internal static Action<Chunk> MeatRecipe(AssetBlueprint print) =>
+        chunk =>
         {
             foreach (AssetCellData cell in print.Cells)
             {
@@ -478,10 +497,7 @@ public sealed partial class SceneRenderer : IDisposable
                     : cell.Block is BlockType.AwningCream ? BlockType.MatAccent : cell.Block;
                 chunk.Raw[Chunk.Index(cell.X, cell.Y, cell.Z)] = block;
             }
-        }, BedTile, WorldScale.ToVoxels(1f));
-        _meatModels[design] = model;
-        return model;
-    }
+        };
 
     /// <summary>
     /// The model of a placeable item's prop design, loaded from the design shelf, or built
@@ -505,7 +521,14 @@ public sealed partial class SceneRenderer : IDisposable
         }
         AssetBlueprint? print = ItemIcon.Pieces?.Find(design);
         if (print == null) return null;
-        var model = new VoxelModel(_gl, chunk =>
+        var model = new VoxelModel(_gl, AssetRecipe(print), BedTile, WorldScale.ToVoxels(4f));
+        _furnitureModels[design] = model;
+        return model;
+    }
+
+    /// <summary>A prop design's cells, as it stands on the shelf.</summary>
+    internal static Action<Chunk> AssetRecipe(AssetBlueprint print) =>
+        chunk =>
         {
             foreach (AssetCellData cell in print.Cells)
             {
@@ -514,10 +537,7 @@ public sealed partial class SceneRenderer : IDisposable
                 if ((uint)cell.X < 32u && (uint)cell.Y < 32u && (uint)cell.Z < 32u)
                     chunk.Raw[Chunk.Index(cell.X, cell.Y, cell.Z)] = cell.Block;
             }
-        }, BedTile, WorldScale.ToVoxels(4f));
-        _furnitureModels[design] = model;
-        return model;
-    }
+        };
 
     /// <summary>
     /// The model drawn for an item: tackle, deeds and farm plots have their own, ammunition,
