@@ -42,18 +42,20 @@ public class HeadlessPicturesTests
     {
         const string word = "ARMORER'S";
         var white = new Vector4(1f, 1f, 1f, 1f);
-        float centre = 100f;
-        float left = centre - BitmapFont.Measure(word, 1) * 0.5f;
-        Assert.NotEqual(MathF.Floor(left), left);
-
         var centred = new UiRenderer();
-        centred.Begin(200, 20);
-        centred.TextCentred(centre, 5f, 1, white, word);
+        centred.Begin(400, 200);
         var whole = new UiRenderer();
-        whole.Begin(200, 20);
-        whole.TextShadowed(MathF.Floor(left), 5f, 1, white, word);
+        whole.Begin(400, 200);
+        // Odd-width text centred on whole pixels starts on half pixels, row after row across the frame.
+        for (int row = 0; row < 20; row++)
+        {
+            float centre = 40f + row * 17f, left = centre - BitmapFont.Measure(word, 1) * 0.5f;
+            Assert.NotEqual(MathF.Floor(left), left);
+            centred.TextCentred(centre, row * 10f, 1, white, word);
+            whole.TextShadowed(MathF.Floor(left), row * 10f, 1, white, word);
+        }
 
-        Assert.Equal(UiShot.Paint(whole, 200, 20), UiShot.Paint(centred, 200, 20));
+        Assert.Equal(UiShot.Paint(whole, 400, 200), UiShot.Paint(centred, 400, 200));
     }
 
     [Fact]
