@@ -3044,10 +3044,11 @@ internal partial class Program
                     Console.WriteLine($"  {home.Id,-26} keeps {home.Price}");
                     continue;
                 }
-                // A free-form home counts its barrier blocks, while a plain home counts its
+                // A free-form home keeps no foundation: its footprint is the columns its blocks
+                // stand on, as --check-buildings measures it, while a plain home counts its
                 // foundation cells.
                 int cells = home.IsFreeForm
-                    ? FreeBuilding.Open(home).BlockCells.Keys.Count(c => Belnozo.World.Features.StructureDefinition.IsBarrier(FreeBuilding.Open(home).BlockCells[c]))
+                    ? FreeBuilding.Open(home).BlockCells.Keys.Select(c => (c.x, c.z)).Distinct().Count()
                     : home.Foundation.Count;
                 int storeys = home.HasSecondFloor ? 2 : 1;
                 // 150 base, half a coin per cell, and 100 more for a second storey.
@@ -3304,7 +3305,7 @@ internal partial class Program
                 if (asset == null) continue;
                 int floorBase = design.FurnitureBaseY(piece.Upper);
                 foreach (var (x, z) in BuildingDesign
-                    .FurnitureCells(asset, piece.Rotation).Select(c => (piece.X * 4 + c.Item1, piece.Z * 4 + c.Item3)).Distinct())
+                    .FurnitureCells(asset, piece.Rotation).Select(c => (piece.X + c.Item1 / 4, piece.Z + c.Item3 / 4)).Distinct())
                     for (int y = floorBase; y <= floorBase + 12; y++)
                         if (design.BlockCells.TryGetValue((x, y, z), out string value)
                             && value is "CLIP" or "GLOW" && design.RemoveBlock(x, y, z))

@@ -197,13 +197,21 @@ public sealed class FreeBuilding
         Furniture = _furniture.Select(f => f.Copy()).ToList(),
     };
 
-    /// <summary>Every cell the design publishes: its blocks, the glow of its furniture where
-    /// nothing solid stands over the building's own columns, and a clear standing spot at the
-    /// settler's column, over its own floor or, where it has none, over cobble.</summary>
+    /// <summary>Every cell the design publishes: its blocks, the collision of its furniture and
+    /// then its glow where nothing solid stands over the building's own columns, and a clear
+    /// standing spot at the settler's column, over its own floor or, where it has none, over
+    /// cobble.</summary>
     public Dictionary<(int px, int py, int pz), string> PublishedCells()
     {
         var cells = _blocks.ToDictionary(c => (c.Key.x, c.Key.y, c.Key.z), c => c.Value);
         var columns = _blocks.Keys.Select(c => (c.x, c.z)).ToHashSet();
+        // The furniture's collision is baked over every block a piece fills, as the shell model
+        // bakes it (BuildingDesign.Build) and as --refit-design and DesignSync take it up, so a
+        // piece stops a walker in the world; its glow, below, may take a CLIP cell.
+        foreach (BuildingFurnitureItem item in _furniture.Where(f => !BuildingDesign.WalkedOver(f.AssetId)))
+            foreach (var p in FurnitureBlocks(item, _ => true))
+                if (columns.Contains((p.X, p.Z)) && !SolidAt(p.X, p.Y, p.Z))
+                    cells[p] = "CLIP";
         foreach (BuildingFurnitureItem item in _furniture)
             foreach (var p in FurnitureGlow(item))
                 if (columns.Contains((p.X, p.Z))
@@ -514,12 +522,16 @@ public sealed class FreeBuilding
 
     /// <summary>The blocks of a piece that hold a cell of fire.</summary>
     private IEnumerable<(int X, int Y, int Z)> FurnitureGlow(BuildingFurnitureItem item)
+        => FurnitureBlocks(item, block => Blocks.Emission(block) > 0);
+
+    /// <summary>The blocks of a piece that hold a cell the test passes.</summary>
+    private IEnumerable<(int X, int Y, int Z)> FurnitureBlocks(BuildingFurnitureItem item, Func<BlockType, bool> holds)
     {
         if (BuildingDesign.ResolveAsset(item.AssetId) is not { } asset) return [];
         int baseY = StandY(item), mount = MountFor(asset, item.Upper);
         var lit = new HashSet<(int X, int Y, int Z)>();
         foreach (var (x, y, z, block) in BuildingDesign.FurnitureCells(asset, item.Rotation))
-            if (Blocks.Emission(block) > 0)
+            if (holds(block))
                 lit.Add((item.X + x / BuildingDesign.CellsPerBlock, baseY + (y + mount) / BuildingDesign.CellsPerBlock,
                     item.Z + z / BuildingDesign.CellsPerBlock));
         return lit;

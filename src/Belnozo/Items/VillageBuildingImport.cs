@@ -26,8 +26,9 @@ public static class VillageBuildingImport
 			// Without replace, only ids that do not exist yet are added.
 			if (!replace && existing != null)
 				continue;
-			// A free-form build is kept even when replace is set.
-			if (existing is { IsFreeForm: true }) // never clobber a hand-made free-form build
+			// A free-form build is kept even when replace is set, under whatever id it is tied to
+			// this structure by Source, as Sync counts it.
+			if (existing is { IsFreeForm: true } || database.All.Any(d => d.IsFreeForm && d.Source == name)) // never clobber a hand-made free-form build
 				continue;
 			var converted = Convert(structure, style, id, Title(name));
 			if (converted == null)
