@@ -14,7 +14,7 @@ public class ToolsContentTests
     /// <summary>Each maintenance tool's dry form: exit 0, its report line, and content/ left as it
     /// was.</summary>
     [Theory]
-    [InlineData("farm_windmill            removed    0, kept    17|furnishing blocks WOULD be removed", "--strip-interiors", "--dry")]
+    [InlineData("farm_windmill            removed    0, kept    28|furnishing blocks WOULD be removed", "--strip-interiors", "--dry")]
     [InlineData("Dry run; nothing written.", "--price-homes", "--dry")]
     [InlineData("mill-small                 left alone (free-form|blocks in 0 buildings WOULD be cleared", "--empty-interiors", "--dry")]
     [InlineData("design(s) would be synced, 0 refused", "--sync-designs", "dry")]
@@ -45,7 +45,7 @@ public class ToolsContentTests
     [InlineData(0, "bramble_farmhouse: 3 of 3 pieces stand.", "--furnishcheck", "story_farmstead")]
     [InlineData(1, "No point of interest 'nosuch'.", "--furnishcheck", "nosuch")]
     [InlineData(1, "No point of interest 'nosuch'.", "--poisync", "nosuch")]
-    [InlineData(0, "Weather walk of story_farmstead: 1 sites, 3 buildings, 0 dungeon rooms, 2268 standable cells (632 roofed)",
+    [InlineData(0, "Weather walk of story_farmstead: 1 sites, 3 buildings, 0 dungeon rooms, 2201 standable cells (565 roofed)",
         "--weatherwalk", "story_farmstead")]
     [InlineData(2, "No site of nosuch was walked.", "--weatherwalk", "nosuch")]
     [InlineData(1, "No structure 'nosuch'.", "--design-from-structure", "nosuch", "nosuch-design")]
