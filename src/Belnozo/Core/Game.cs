@@ -1144,8 +1144,8 @@ public sealed partial class Game : IDisposable
         // The boxes with their own keys come before the guard.
         if (_report.IsOpen)
         {
-            if (key == Key.Escape) _report.Close();
-            else _report.OnKeyDown(key);
+            // Its own Escape steps back out of the review first, as its BACK  ESC says.
+            _report.OnKeyDown(key);
             return;
         }
         if (_amount.IsOpen)
@@ -1168,8 +1168,9 @@ public sealed partial class Game : IDisposable
         if (AnswerDesignKey(key)) return;
         if (AnswerDungeonKey(key)) return;
         if (WorldBossKey(key)) return;
+        // F12 takes a screenshot; Ctrl+F12 starts and stops a film, of the scenery alone with Shift.
+        if (key == Key.F12 && ctrl) { ToggleRecording(scenery: shift); return; }
         if (key == Key.F12) { RequestScreenshot(); return; }
-        if (key == Key.F9) { ToggleRecording(scenery: shift); return; }
 
         // A screen that takes typing has every key.
         switch (_screen)
@@ -1197,6 +1198,34 @@ public sealed partial class Game : IDisposable
                 if (_storageScreen.IsTyping) _storageScreen.OnKeyDown(key);
                 else if (key == Key.Escape) CloseScreen();
                 return;
+            // The benches whose help lines name their own keys (R turns, Ctrl-Z undoes, the arrows
+            // shift, Escape backs out a level) have them too.
+            case Screen.Settlements:
+                _settlementForge.OnKeyDown(key, ctrl);
+                return;
+            case Screen.Mayor:
+                _mayorForge.OnKeyDown(key, ctrl);
+                return;
+            case Screen.MobForge:
+                _mobForge.OnKeyDown(key, ctrl);
+                return;
+            case Screen.AssetForge:
+                _assetForge.OnKeyDown(key, ctrl);
+                return;
+            case Screen.DungeonForge when key != Key.Escape || _dungeonForge.IsTyping:
+                _dungeonForge.OnKeyDown(key, ctrl);
+                return;
+            case Screen.Vehicles:
+                _vehicleForge.OnKeyDown(key, ctrl);
+                return;
+            case Screen.BiomeForge:
+                // Its CLOSE  G.
+                if (key == Key.G) LeaveForge();
+                else _biomeForge.OnKeyDown(key);
+                return;
+            case Screen.JobBench:
+                _jobBench.OnKeyDown(key);
+                return;
         }
         if (TypingNow)
         {
@@ -1204,11 +1233,6 @@ public sealed partial class Game : IDisposable
             {
                 case Screen.Forge: _forge.OnKeyDown(key); return;
                 case Screen.ArmourForge: _armourForge.OnKeyDown(key); return;
-                case Screen.Settlements: _settlementForge.OnKeyDown(key); return;
-                case Screen.Mayor: _mayorForge.OnKeyDown(key); return;
-                case Screen.MobForge: _mobForge.OnKeyDown(key, ctrl); return;
-                case Screen.AssetForge: _assetForge.OnKeyDown(key, ctrl); return;
-                case Screen.DungeonForge: _dungeonForge.OnKeyDown(key, ctrl); return;
             }
             return;
         }
@@ -1238,6 +1262,8 @@ public sealed partial class Game : IDisposable
                     return;
                 }
                 if (_screen is Screen.Loading or Screen.Intro) return;
+                // On the settings page or a confirm, Escape goes back to the pause menu.
+                if (_screen == Screen.Pause && _pause.BackOut()) return;
                 if (_screen == Screen.None)
                 {
                     if (StoryHoldsControls) return;
@@ -1266,6 +1292,11 @@ public sealed partial class Game : IDisposable
             case Key.O:
                 ToggleSocial();
                 return;
+            case Key.F4 when _screen is Screen.None or Screen.Pause && _worldStarted:
+                // The pause menu's REPORT THIS SPOT row.
+                CloseScreen();
+                _report.Open(_player.Position, _camera.Forward);
+                return;
         }
 
         // What follows acts in the world, with no screen open and the hands free.
@@ -1282,11 +1313,21 @@ public sealed partial class Game : IDisposable
                 return;
             case Key.R:
                 if (PoleInHand) CycleBait();
+                else _entities.TryReload(_player);
+                return;
+            case Key.G:
+                // A demo leaves the Portal and its key out.
+                if (Edition.GamemakerTools) OpenScreen(Screen.Portal);
                 return;
             case Key.F:
-                ToggleSightedDoor();
+                // The abilities worn on F and Q.
+                _entities.TryCast(_player, _player.SkillF);
                 return;
-            case Key.H:
+            case Key.Q:
+                _entities.TryCast(_player, _player.SkillQ);
+                return;
+            case Key.H or Key.B:
+                // H, and the Mount slot's own  (B).
                 SummonMount();
                 return;
             case Key.T:
@@ -1354,10 +1395,11 @@ public sealed partial class Game : IDisposable
     private void OnKeyChar(IKeyboard keyboard, char c)
     {
         if (Probe is not null) return;
-        if (Question.Typed()) return;
+        // The boxes that take typing come before the guard, as their keys do.
         if (OfficialCharacter(c)) return;
         if (ChatOpen) { _chat.OnCharacter(c); return; }
         if (_report.IsOpen) { _report.OnCharacter(c); return; }
+        if (Question.Typed()) return;
         switch (_screen)
         {
             case Screen.BuildingForge: _buildingForge.OnCharacter(c); break;
