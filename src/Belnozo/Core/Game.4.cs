@@ -15,7 +15,7 @@ public sealed partial class Game : IDisposable
     {
         // Every input handler bails out first while a probe runs, before any other state is
         // consulted.
-        if (Probe is not null) return; // the rendered scene doesn't take clicks
+        if (Probe is not null || _booting) return; // the rendered scene doesn't take clicks
         // a lost link leaves only its own widgets to click
         if (OnlineLost)
         {
@@ -252,7 +252,7 @@ public sealed partial class Game : IDisposable
 
     private void OnMouseMove(IMouse mouse, Vector2 position)
     {
-        if (Probe is not null) return;
+        if (Probe is not null || _booting) return;
         if (OnlineLost)
         {
             _widgets.SetMouse(ToUiSpace(position));
@@ -325,7 +325,7 @@ public sealed partial class Game : IDisposable
 
     private void OnScroll(IMouse mouse, ScrollWheel wheel)
     {
-        if (Probe is not null) return;
+        if (Probe is not null || _booting) return;
         if (_screen == Screen.Intro) return;
         if (ChatOpen) { _chat.OnScroll(wheel.Y); return; }
         if (Question.Wheel(wheel.Y)) return;

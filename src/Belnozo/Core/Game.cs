@@ -877,6 +877,7 @@ public sealed partial class Game : IDisposable
         _salvage = new SalvageScreen(_widgets);
         _salvage.Told += Told;
         _report = new ReportScreen(_widgets);
+        _report.Submitted += FileSpotReport;
         _bedNote = new BedNoteScreen(_widgets);
         _bedNote.CloseRequested += CloseScreen;
 
@@ -1129,7 +1130,8 @@ public sealed partial class Game : IDisposable
     /// guard to the open screen, and only then to the world.</summary>
     private void OnKeyDown(IKeyboard keyboard, Key key, int _)
     {
-        if (Probe is not null) return;
+        // Until Boot has built the screens, a key (or the mouse) has nowhere to go.
+        if (Probe is not null || _booting) return;
         if (OnlineLost) return;
 
         // Any key ends the maker's card.
@@ -1394,7 +1396,7 @@ public sealed partial class Game : IDisposable
 
     private void OnKeyChar(IKeyboard keyboard, char c)
     {
-        if (Probe is not null) return;
+        if (Probe is not null || _booting) return;
         // The boxes that take typing come before the guard, as their keys do.
         if (OfficialCharacter(c)) return;
         if (ChatOpen) { _chat.OnCharacter(c); return; }
@@ -1421,7 +1423,7 @@ public sealed partial class Game : IDisposable
 
     private void OnMouseUp(IMouse mouse, MouseButton button)
     {
-        if (Probe is not null) return;
+        if (Probe is not null || _booting) return;
         // Letting go always drops the guard, even when a box swallows the release.
         _player?.HoldBlock(false);
         if (Question.Release(button)) return;
