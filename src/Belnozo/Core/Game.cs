@@ -1277,7 +1277,9 @@ public sealed partial class Game : IDisposable
                 else if (!BagLessonHolds) CloseScreen();
                 return;
             case Key.Tab:
-                TogglePlayerTab(Screen.Inventory);
+                // The pause menu's footer: ESC BACK  TAB INVENTORY  O SOCIAL  G PORTAL, as its rows.
+                if (_screen != Screen.Pause) TogglePlayerTab(Screen.Inventory);
+                else if (!StoryHoldsControls) OpenScreen(Screen.Inventory);
                 return;
             case Key.M:
                 TogglePlayerTab(Screen.Map);
@@ -1292,7 +1294,12 @@ public sealed partial class Game : IDisposable
                 TogglePlayerTab(Screen.Levels);
                 return;
             case Key.O:
-                ToggleSocial();
+                if (_screen == Screen.Pause) OpenSocialFromMenu();
+                else ToggleSocial();
+                return;
+            case Key.G when _screen is Screen.None or Screen.Pause && Edition.GamemakerTools && !StoryHoldsControls:
+                // A demo leaves the Portal and its key out.
+                OpenScreen(Screen.Portal);
                 return;
             case Key.F4 when _screen is Screen.None or Screen.Pause && _worldStarted:
                 // The pause menu's REPORT THIS SPOT row.
@@ -1316,10 +1323,6 @@ public sealed partial class Game : IDisposable
             case Key.R:
                 if (PoleInHand) CycleBait();
                 else _entities.TryReload(_player);
-                return;
-            case Key.G:
-                // A demo leaves the Portal and its key out.
-                if (Edition.GamemakerTools) OpenScreen(Screen.Portal);
                 return;
             case Key.F:
                 // The abilities worn on F and Q.
