@@ -84,6 +84,10 @@ public class KeysTests
         var rig = new Rig();
         rig.Strike(Key.G);
         Assert.Equal("Portal", rig.Screen);
+        // And from the pause menu, whose footer names it.
+        rig.Show("Pause");
+        rig.Strike(Key.G);
+        Assert.Equal("Portal", rig.Screen);
     }
 
     [Fact]
