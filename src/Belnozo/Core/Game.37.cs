@@ -434,6 +434,8 @@ public sealed partial class Game : IDisposable
         IntroConfig introCfg = IntroTuning.Current;
         var session = new IntroSession(seed, new IntroTimeline(introCfg))
         {
+            // The intro opens on its card (the enum's default is the title, the second cutscene).
+            Part = IntroPart.Card,
             Given = _online?.StoryWorld,
             ToldHomesteads = HomesteadsToldForTheIntro(),
         };
