@@ -14,6 +14,9 @@ public sealed class Table : INetEventListener
 {
     public const int Max = 64;
 
+    /// <summary>How often, in seconds, the clock is told to everyone in the world.</summary>
+    public const float ClockEvery = 10f;
+
     private sealed class Seat
     {
         public required NetPeer Peer;
@@ -50,11 +53,19 @@ public sealed class Table : INetEventListener
     public void Run()
     {
         var clock = System.Diagnostics.Stopwatch.StartNew();
+        float toldIn = ClockEvery;
         while (true)
         {
             _net.PollEvents();
-            _day.Advance((float)clock.Elapsed.TotalSeconds, _days.DayLengthSeconds);
+            float dt = (float)clock.Elapsed.TotalSeconds;
             clock.Restart();
+            _day.Advance(dt, _days.DayLengthSeconds);
+            // The clock is told again now and then, so every player's day stays the world's.
+            if ((toldIn -= dt) <= 0f)
+            {
+                toldIn = ClockEvery;
+                foreach (var seat in _seats.Values) Send(seat.Peer, w => NetMessages.WriteClock(w, _day.TimeOfDay, _days.DayLengthSeconds));
+            }
             Thread.Sleep(1000 / NetProtocol.TickRate);
         }
     }
