@@ -586,6 +586,12 @@ public sealed partial class Game : IDisposable
         TickRangeSteam(dt);
         TickTrapSounds();
         TickFishing(dt);
+        // What the eye rests on, now the captain and the people about him have moved: the door, the
+        // villager and the settler whose prompts the HUD offers and E and T act on.
+        _sightedDoor = Doors.Sighted(_world, DoorEye, _camera.Forward,
+            _world.Overrides.WasDoor, _doorRegistry.RegionAt);
+        _sightedVillager = NearestSightedVillager();
+        _sightedSettler = NearestSightedSettler();
 
         // The story, the quests and the fights it stages.
         TickQuests(dt);
@@ -890,6 +896,7 @@ public sealed partial class Game : IDisposable
         InitUpdateNotes();
         InitVoice();
         WireVoiceSettings();
+        WireGameSettings();
         WireOnlineItems();
         WireOnlineFishing();
     }
@@ -1303,7 +1310,7 @@ public sealed partial class Game : IDisposable
     }
 
     /// <summary>E at what the eye is on, in the order the HUD's prompts offer it: a person first, a
-    /// chest or a spear, then a bench, the mayor's pieces, a cast from a boat, the ride, what can be
+    /// chest or a spear, a door, then a bench, the mayor's pieces, a cast from a boat, the ride, what can be
     /// gathered, the flax, a bed, a deed or a board, a place's chest or door, a dungeon's door, and
     /// last a cast with the pole over water.</summary>
     private void Interact()
@@ -1323,6 +1330,7 @@ public sealed partial class Game : IDisposable
         else if (_entities.SpearInReach(_player.Position) is { } spear) _entities.RetrieveSpear(_player, spear);
         else if (OpenWreckChest()) { }
         else if (LootGrave()) { }
+        else if (_sightedDoor is not null) ToggleSightedDoor();
         else if (_farm is not null && _farm.Interact(_player, DoorEye, _camera.Forward)) { }
         else if (_benches.Interact(_player)) { }
         else if (StandForMayor()) { }

@@ -268,6 +268,69 @@ public sealed partial class Game
         _settingsPage.TalkKeyRebindRequested += () => _settingsPage.AwaitingTalkKey = true;
     }
 
+    // The page's other rows act on the spot and save at once too: the world takes the view
+    // distance, the renderer reads its switches from the graphics settings every frame, F11's
+    // switch takes fullscreen, and the sound stage, nature and the music take their dials.
+    private void WireGameSettings()
+    {
+        _settingsPage.ViewDistanceRequested += step =>
+        {
+            var chunks = ViewDistance.ClampForMachine(step > 0 ? ViewDistance.Next(_viewChunks) : ViewDistance.Prev(_viewChunks),
+                _reversedDepthCapable);
+            GraphicsTuning.SaveViewDistance(Paths.ContentRoot, chunks);
+            // The title's own scenes keep their radii; a world opens on the saved distance.
+            if (_worldStarted && !_menuVista) ApplyViewDistance(chunks);
+            else _viewChunks = chunks;
+        };
+        _settingsPage.UpscalerRequested += StepUpscaler;
+        _settingsPage.VolumetricFogToggled += () =>
+            GraphicsTuning.SaveVolumetricFog(Paths.ContentRoot, !GraphicsTuning.Current.VolumetricFogEnabled);
+        _settingsPage.DepthOfFieldToggled += () =>
+            GraphicsTuning.SaveDepthOfField(Paths.ContentRoot, !GraphicsTuning.Current.DepthOfFieldEnabled);
+        _settingsPage.AmbientOcclusionToggled += () =>
+            GraphicsTuning.SaveAmbientOcclusion(Paths.ContentRoot, !GraphicsTuning.Current.AmbientOcclusionEnabled);
+        _settingsPage.HdWaterToggled += () =>
+            GraphicsTuning.SaveHdWater(Paths.ContentRoot, !GraphicsTuning.Current.HdWater);
+        _settingsPage.WaterRaytracingToggled += () =>
+            GraphicsTuning.SaveWaterRaytracing(Paths.ContentRoot, !GraphicsTuning.Current.WaterRaytracedReflections);
+        _settingsPage.SunMoonRaysToggled += () =>
+            GraphicsTuning.SaveSunMoonRays(Paths.ContentRoot, !GraphicsTuning.Current.SunMoonRaysEnabled);
+        _settingsPage.FloraSettingToggled += setting =>
+        {
+            var now = GraphicsTuning.Current;
+            var on = setting switch
+            {
+                FloraSetting.Grass => now.HdGrass,
+                FloraSetting.Flowers => now.HdFlowers,
+                FloraSetting.Ferns => now.HdFerns,
+                FloraSetting.Mushrooms => now.HdMushrooms,
+                FloraSetting.Reeds => now.HdReeds,
+                FloraSetting.Bushes => now.HdBushes,
+                FloraSetting.GroundClutter => now.HdGroundClutter,
+                _ => now.FlowersSway,
+            };
+            GraphicsTuning.SaveFlora(Paths.ContentRoot, setting, !on);
+        };
+        _settingsPage.FullscreenToggled += ToggleFullscreen;
+
+        _settingsPage.MusicVolumeRequested += volume => { AudioTuning.SaveMusicVolume(Paths.ContentRoot, volume); TakeSoundDials(); };
+        _settingsPage.NatureVolumeRequested += volume => { AudioTuning.SaveNatureVolume(Paths.ContentRoot, volume); TakeSoundDials(); };
+        _settingsPage.BabbleVolumeRequested += volume => { AudioTuning.SaveBabbleVolume(Paths.ContentRoot, volume); TakeSoundDials(); };
+        _settingsPage.GruntVolumeRequested += volume => { AudioTuning.SaveGruntVolume(Paths.ContentRoot, volume); TakeSoundDials(); };
+        _settingsPage.SfxVolumeRequested += volume => { AudioTuning.SaveSfxVolume(Paths.ContentRoot, volume); TakeSoundDials(); };
+        // The music plays at its saved dial from the start, as the page shows it.
+        TakeSoundDials();
+    }
+
+    // The saved dials, taken by what plays under each.
+    private void TakeSoundDials()
+    {
+        var dials = AudioTuning.Current;
+        _stage.SetDials(dials);
+        _nature.Volume = dials.MasterVolume * dials.NatureVolume;
+        _music.Volume = dials.MasterVolume * dials.MusicVolume;
+    }
+
     // While the page waits for a talk key: Escape cancels, a refused key is swallowed, any other is bound.
     private bool TakeTalkKey(Key key)
     {

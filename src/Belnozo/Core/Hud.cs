@@ -787,7 +787,7 @@ public sealed class Hud
 
     /// <summary>
     /// Everything that hangs in the world: creatures' bars, villagers' names and badges, other
-    /// players' plates and their machines' cards.
+    /// players' plates and their machines' cards, and the words floating up from it.
     /// </summary>
     public void DrawWorldOverlays(int width, int height, Camera camera, EntityManager entities,
         IReadOnlyList<Villager> villagers, IReadOnlyCollection<RemotePlayer>? others = null, IReadOnlyList<Vehicle>? machines = null)
@@ -797,6 +797,19 @@ public sealed class Hud
         DrawVillagerPlates(width, height, camera, villagers);
         if (remotes is not null) DrawRemotePlates(width, height, camera, entities, villagers, remotes);
         if (machines is not null) DrawMachinePlates(width, height, camera, machines);
+        DrawFloatingTexts(width, height, camera, entities);
+    }
+
+    /// <summary>The words the world puts up (<see cref="EntityManager.AddText"/>) - a hit's number, a
+    /// notice over the captain - where they float, fading over the last half second they show.</summary>
+    private void DrawFloatingTexts(int width, int height, Camera camera, EntityManager entities)
+    {
+        foreach (var text in entities.Texts)
+        {
+            if (!Project(text.Position, camera.ViewProjection, width, height, out var at, out _)) continue;
+            float alpha = Math.Clamp((text.Seconds - text.Age) * 2f, 0f, 1f) * text.Colour.W;
+            _ui.TextCentred(at.X, at.Y, 2, Widgets.Fade(text.Colour, alpha), text.Text);
+        }
     }
 
     private void DrawCreaturePlates(int width, int height, Camera camera, EntityManager entities)

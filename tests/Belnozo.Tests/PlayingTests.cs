@@ -1,0 +1,108 @@
+using System.Numerics;
+using System.Reflection;
+using Belnozo.Audio;
+using Belnozo.Audio.Nature;
+using Belnozo.Core;
+using Belnozo.Entities;
+using Belnozo.Rendering;
+using Belnozo.World;
+using Xunit;
+
+namespace Belnozo.Tests;
+
+/// <summary>Playing, as the game's own handlers join it: what the HUD draws over the world, and the
+/// settings page's rows reaching what they name. The page's and the game's state is static, so this
+/// runs with the self-test sections, one at a time.</summary>
+[Collection(nameof(SelfTestRun))]
+public class PlayingTests
+{
+    const BindingFlags Inside = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    /// <summary>A notice put up in the world (as Told and a blow put theirs) is drawn where it floats,
+    /// by the HUD's world pass.</summary>
+    [Fact]
+    public void ANoticeIsDrawnWhereItFloats()
+    {
+        const string notice = "NOTHING IN THE MOUNT SLOT";
+        var ui = new UiRenderer();
+        var entities = new EntityManager(null!, null!, 7);
+        var camera = new Camera { Position = new Vector3(0f, 80f, 0f) };
+        var at = camera.Position + camera.Forward * 12f;
+        entities.AddText(at, notice, new Vector4(1f, 0.8f, 0.4f, 1f));
+
+        ui.Begin(1280, 720);
+        new Hud(ui).DrawWorldOverlays(1280, 720, camera, entities, []);
+
+        Assert.True(Hud.Project(at, camera.ViewProjection, 1280, 720, out var screen, out _));
+        // Each letter is a glyph and its shadow, on the notice's row, about its point.
+        var row = ui.QueuedForChecks().Where(q => MathF.Abs(q.Y - screen.Y) <= 4f && MathF.Abs(q.X - screen.X) < 200f).ToList();
+        Assert.Equal(2 * notice.Count(c => c != ' '), row.Count);
+    }
+
+    /// <summary>The page's rows reach their parts: the view distance the world's radii, fog and a plant
+    /// switch the graphics settings the renderer reads each frame, the dials the music, nature and the
+    /// sound stage; each is saved in the settings files.</summary>
+    [Fact]
+    public void EachSettingReachesWhatItNames()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "belnozo_settings_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var graphicsWere = GraphicsTuning.Swap(new GraphicsConfig());
+        var soundWere = AudioTuning.Swap(new AudioConfig());
+        try
+        {
+            var game = new Game(4242);
+            Paths.ContentRootOverride = folder;
+            var page = new SettingsPage(new Widgets(new UiRenderer()));
+            var world = new VoxelWorld(null, 4242);
+            var stage = new SoundStage(new SoundBank(folder));
+            var nature = new NatureStage();
+            var music = new MusicManager(folder, null!);
+            Set(game, "_settingsPage", page);
+            Set(game, "_world", world);
+            Set(game, "_worldStarted", true);
+            Set(game, "_viewChunks", 16);
+            Set(game, "_stage", stage);
+            Set(game, "_nature", nature);
+            Set(game, "_music", music);
+            typeof(Game).GetMethod("WireGameSettings", Inside)!.Invoke(game, null);
+
+            bool fog = GraphicsTuning.Current.VolumetricFogEnabled;
+            int plants = GraphicsTuning.Current.FloraMask;
+            Raise(page, "ViewDistanceRequested", 1);
+            Raise(page, "VolumetricFogToggled");
+            Raise(page, "FloraSettingToggled", FloraSetting.Grass);
+            Raise(page, "MusicVolumeRequested", 0.25f);
+            Raise(page, "NatureVolumeRequested", 0.4f);
+            Raise(page, "SfxVolumeRequested", 0.3f);
+
+            var (render, view) = ViewDistance.SplitRadii(24, GraphicsTuning.Current.DetailChunks);
+            Assert.Equal((render, view), (world.RenderRadius, world.ViewRadius));
+            Assert.Equal(!fog, GraphicsTuning.Current.VolumetricFogEnabled);
+            Assert.NotEqual(plants, GraphicsTuning.Current.FloraMask);
+            Assert.Equal(0.25f * AudioTuning.Current.MasterVolume, music.Volume, 3);
+            Assert.Equal(0.4f * AudioTuning.Current.MasterVolume, nature.Volume, 3);
+            Assert.Equal(0.3f, stage.OtherVolume, 3);
+
+            GraphicsTuning.Load(folder);
+            AudioTuning.Load(folder);
+            Assert.Equal(24, GraphicsTuning.Current.ViewChunks);
+            Assert.Equal(!fog, GraphicsTuning.Current.VolumetricFogEnabled);
+            Assert.False(GraphicsTuning.Current.HdGrass);
+            Assert.Equal(0.25f, AudioTuning.Current.MusicVolume, 3);
+        }
+        finally
+        {
+            Paths.ContentRootOverride = null;
+            GraphicsTuning.Swap(graphicsWere);
+            AudioTuning.Swap(soundWere);
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    static void Set(Game game, string field, object value) => typeof(Game).GetField(field, Inside)!.SetValue(game, value);
+
+    // What a press on the page's row raises.
+    static void Raise(SettingsPage page, string row, params object[] args) =>
+        ((Delegate)typeof(SettingsPage).GetField(row, Inside)!.GetValue(page)!).DynamicInvoke(args);
+}
