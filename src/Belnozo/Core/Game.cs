@@ -587,7 +587,9 @@ public sealed partial class Game : IDisposable
         TickTrapSounds();
         TickFishing(dt);
         // What the eye rests on, now the captain and the people about him have moved: the door, the
-        // villager and the settler whose prompts the HUD offers and E and T act on.
+        // villager and the settler whose prompts the HUD offers and E and T act on. The authored
+        // buildings' doors about the captain are planned first, so their leaves answer too.
+        _doorRegistry.Near(_player.Position);
         _sightedDoor = Doors.Sighted(_world, DoorEye, _camera.Forward,
             _world.Overrides.WasDoor, _doorRegistry.RegionAt);
         _sightedVillager = NearestSightedVillager();
