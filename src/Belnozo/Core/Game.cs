@@ -492,6 +492,7 @@ public sealed partial class Game : IDisposable
         else
         {
             StartVista();
+            _mainMenu.Refresh();
             _screen = Screen.MainMenu;
             _splash = MainMenu.SplashSeconds;
             _note = MakerNote.HoldSeconds;
@@ -686,7 +687,7 @@ public sealed partial class Game : IDisposable
         };
         _pause.QuitRequested += () => GuardedUnsaved(() => _window.Close());
         _mainMenu = new MainMenu(_widgets, _settingsPage);
-        _mainMenu.NewGameRequested += () => BeginArrival(Random.Shared.Next(), null, null);
+        _mainMenu.NewGameRequested += () => BeginIntro(Random.Shared.Next());
         _mainMenu.LoadRequested += path =>
         {
             var save = SaveSystem.Read(path);
