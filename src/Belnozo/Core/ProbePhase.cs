@@ -7,7 +7,5 @@ public enum ProbePhase
     Walk,
     Flight,
     Hover,
-    HoverSettle,
-    HoverSteady,
     Done,
 }

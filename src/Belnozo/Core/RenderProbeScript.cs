@@ -69,8 +69,8 @@ public static class RenderProbeScript
 
         seconds -= FlightSeconds;
         var hover = new Vector3(flightEnd.X, HoverY, flightEnd.Z);
-        // The first HoverSeconds of hovering are the settle phase, and every time after that is
-        // steady. The pose never ends, so times past TotalSeconds stay in HoverSteady.
-        return new ProbePose(seconds < HoverSeconds ? ProbePhase.HoverSettle : ProbePhase.HoverSteady, hover, Heading, DownPitch);
+        // The hover lasts HoverSeconds; from TotalSeconds on the pose stays where the hover left
+        // it and says Done, which ends the run.
+        return new ProbePose(seconds < HoverSeconds ? ProbePhase.Hover : ProbePhase.Done, hover, Heading, DownPitch);
     }
 }

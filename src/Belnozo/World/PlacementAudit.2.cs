@@ -193,9 +193,9 @@ public static partial class PlacementAudit
             // Nearest first, with ties broken by seed and then X, so the three lines printed do
             // not change from run to run.
             foreach ((int seed, string what, int x, int z, int gap) in dryBuildings.OrderBy(n => n.IntoWater).ThenBy(n => n.Seed).ThenBy(n => n.X).Take(3))
-                Console.WriteLine($"  seed {seed}: {what} centred ({x},{z}), river/lake {gap} voxel(s) from its walls - Belnozo --plot {seed} {x} {z} 30");
+                Console.WriteLine($"  seed {seed}: {what} centred ({x},{z}), river/lake {gap} voxel(s) from its walls - Belnozo --plot {seed} {x} {z} 2");
             foreach ((int seed, string what, int x, int z, int gap) in dryDungeons.OrderBy(n => n.IntoWater).ThenBy(n => n.Seed).ThenBy(n => n.X).Take(3))
-                Console.WriteLine($"  seed {seed}: {what} mouth ({x},{z}), river/lake {gap} voxel(s) away - Belnozo --plot {seed} {x} {z} 20");
+                Console.WriteLine($"  seed {seed}: {what} mouth ({x},{z}), river/lake {gap} voxel(s) away - Belnozo --plot {seed} {x} {z} 1");
         }
         return 0;
     }

@@ -78,8 +78,9 @@ public static partial class TunnelInspection
         int reach = (radius * FeaturePlanner.CellSize) + (FeaturePlanner.CellSize / 2);
         var found = new List<WorldFeature>();
         generator.Features.Collect(new RectI(x - reach, z - reach, x + reach, z + reach), found);
+        // The road source makes a tunnel feature for each cell its bore crosses: one bore, one key.
         var tunnels = found.OfType<TunnelFeature>()
-            .Distinct()
+            .GroupBy(t => t.Bore.Key).Select(g => g.First())
             .OrderBy(t => t.EntryPortal.Point.X).ThenBy(t => t.EntryPortal.Point.Y)
             .ToList();
         return (generator, tunnels);

@@ -229,27 +229,29 @@ public static partial class WorldReport
     }
 
     /// <summary>
-    /// A character plot of the square of <paramref name="radius"/> columns round
-    /// (<paramref name="x"/>, <paramref name="z"/>), north at the top: '@' the centre, '~' river,
-    /// 'o' lake, '=' other water, '#' a planned feature, '.' dry ground.
+    /// A character plot round (<paramref name="x"/>, <paramref name="z"/>), north at the top, one
+    /// character for every <paramref name="scale"/> columns and <see cref="PlotCells"/> characters
+    /// each side of the centre: '@' the centre, '~' river, 'o' lake, '=' other water, '#' a planned
+    /// feature, '.' dry ground.
     /// </summary>
-    public static void Plot(int seed, int x, int z, int radius)
+    public static void Plot(int seed, int x, int z, int scale)
     {
-        radius = Math.Max(0, radius);
+        scale = Math.Max(1, scale);
+        int radius = PlotCells * scale;
         var generator = new TerrainGenerator(seed);
         generator.PrepareRivers().Wait();
         int rivers = 0, lakes = 0, water = 0, built = 0;
-        Console.WriteLine($"plot: seed {seed}, centre ({x},{z}), radius {radius}; west ({x - radius}) to east ({x + radius})," +
+        Console.WriteLine($"plot: seed {seed}, centre ({x},{z}), one character every {scale} block(s); west ({x - radius}) to east ({x + radius})," +
             $" north ({z - radius}) at the top");
         var line = new System.Text.StringBuilder();
-        for (int wz = z - radius; wz <= z + radius; wz++)
+        for (int wz = z - radius; wz <= z + radius; wz += scale)
         {
             line.Clear();
-            for (int wx = x - radius; wx <= x + radius; wx++)
+            for (int wx = x - radius; wx <= x + radius; wx += scale)
             {
                 char c;
-                if (generator.IsRiver(wx, wz)) { c = '~'; rivers++; }
-                else if (generator.IsLake(wx, wz)) { c = 'o'; lakes++; }
+                if (generator.IsLake(wx, wz)) { c = 'o'; lakes++; }
+                else if (generator.IsRiver(wx, wz)) { c = '~'; rivers++; }
                 else if (generator.WaterSurface(wx, wz) > generator.GetHeight(wx, wz)) { c = '='; water++; }
                 else if (generator.Features.At(wx, wz).Count > 0) { c = '#'; built++; }
                 else c = '.';
@@ -258,10 +260,13 @@ public static partial class WorldReport
             Console.WriteLine($"{wz,7} {line}");
         }
         var here = generator.Features.At(x, z);
-        Console.WriteLine($"  river {rivers}, lake {lakes}, other water {water}, features {built} columns;" +
+        Console.WriteLine($"  river {rivers}, lake {lakes}, other water {water}, features {built} of {((2 * PlotCells) + 1) * ((2 * PlotCells) + 1)} characters;" +
             $" at the centre: ground {generator.GetHeight(x, z)}, {generator.GetBiome(x, z)}" +
             (here.Count > 0 ? $", {string.Join(", ", here.Select(f => f.Name))}" : ", no feature"));
     }
+
+    /// <summary>How many characters <see cref="Plot"/> draws each side of its centre.</summary>
+    private const int PlotCells = 20;
 
     /// <summary>
     /// <paramref name="count"/> columns eastward from (<paramref name="x"/>, <paramref name="z"/>),
@@ -278,7 +283,7 @@ public static partial class WorldReport
         {
             int wx = x + i;
             var features = generator.Features.At(wx, z);
-            string wet = generator.IsRiver(wx, z) ? "river" : generator.IsLake(wx, z) ? "lake" : "-";
+            string wet = generator.IsLake(wx, z) ? "lake" : generator.IsRiver(wx, z) ? "river" : "-";
             Console.WriteLine($"  {wx,7} {z,7} {generator.GetHeight(wx, z),6} {generator.NaturalHeight(wx, z),7}" +
                 $" {generator.WaterSurface(wx, z),5}  {generator.GetBiome(wx, z)} / {wet} / " +
                 (features.Count > 0 ? string.Join(", ", features.Select(f => f.Name)) : "-"));
@@ -330,8 +335,8 @@ public static partial class WorldReport
                 highest = Math.Max(highest, y);
                 string biome = generator.GetBiome(x, z).ToString();
                 biomes[biome] = biomes.GetValueOrDefault(biome) + 1;
-                if (generator.IsRiver(x, z)) rivers++;
-                else if (generator.IsLake(x, z)) lakes++;
+                if (generator.IsLake(x, z)) lakes++;
+                else if (generator.IsRiver(x, z)) rivers++;
                 else if (generator.NaturalHeight(x, z) < generator.SeaLevel) sea++;
             }
 
@@ -427,6 +432,8 @@ public static partial class WorldReport
     {
         var generator = new TerrainGenerator(seed);
         generator.PrepareRivers().Wait();
+        // The snap walks the biomes of the world measured, as the game has it walk its own.
+        WorldRings.BiomeAt = generator.NaturalBiome;
         var rings = WorldRings.Snapshot;
         ring = Math.Clamp(ring, 0, Math.Max(0, rings.Count - 1));
         int inner = ring == 0 ? 0 : rings.OuterRadiusVoxels(ring - 1);

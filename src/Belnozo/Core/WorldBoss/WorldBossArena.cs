@@ -103,6 +103,9 @@ public sealed record WorldBossArena(Vector3 Middle, int DeckTop, int Radius, Vec
         int lens = LensDepthFor(radius);
         float big = bossMetres / 38f;
         float rise = WorldScale.ToVoxels(MathF.Max(0f, legTop));
+        // The Farlands' BossNoProbe fault is the old search, by eye: the first side of an island
+        // is taken unjudged, and over the ground the deck is set by the column under its middle.
+        bool probe = (generator.FarlandsFault & Belnozo.World.Farlands.FarFault.BossNoProbe) == 0;
 
         if (NearestIsle(generator, point) is { } isle)
         {
@@ -119,12 +122,17 @@ public sealed record WorldBossArena(Vector3 Middle, int DeckTop, int Radius, Vec
                 var middle = from + heading * (edge + IsleGap + radius);
                 middle.Y = deck + 1;
                 var arena = new WorldBossArena(middle, deck, radius, heading, new Vector3(isle.X + 0.5f, deck + 1, isle.Z + 0.5f));
-                if (Clear(generator, arena, lens, rise, big)) return arena;
+                if (!probe || Clear(generator, arena, lens, rise, big)) return arena;
             }
         }
 
         // Over the ground: the heading with the lowest ground along its path, the deck over all of it.
         var centre = new Vector3(point.X, 0f, point.Z);
+        if (!probe)
+        {
+            int byEye = Math.Min(HighestDeck, generator.ShapedColumn((int)MathF.Floor(centre.X), (int)MathF.Floor(centre.Z)).Height + lens + GroundClearance);
+            return new WorldBossArena(new Vector3(centre.X, byEye + 1, centre.Z), byEye, radius, Vector3.UnitX, null);
+        }
         Vector3 best = Vector3.UnitX;
         int bestHigh = int.MaxValue;
         for (int turn = 0; turn < 8; turn++)
