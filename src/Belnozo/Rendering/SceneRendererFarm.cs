@@ -198,7 +198,8 @@ public sealed partial class SceneRenderer : IDisposable
         // negative layer; layers are clamped to 0..15.
         var low = Math.Max(0, (eyeY - BedRise) / BedTile);
         var high = Math.Min(15, (eyeY + BedRise) / BedTile);
-        var ground = new (ChunkPos pos, int stamp)[high - low + 1];
+        // An eye above the world's top layer reaches no layer at all: no stamps, not a negative count.
+        var ground = new (ChunkPos pos, int stamp)[Math.Max(0, high - low + 1)];
         for (var cy = low; cy <= high; cy++)
         {
             // The tile coordinates double as the chunk coordinates, so this holds only while bed

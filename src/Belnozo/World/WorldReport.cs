@@ -342,7 +342,7 @@ public static partial class WorldReport
 
         Console.WriteLine($"survey: seed {seed}, ({-range},{-range})..({range},{range}), every {step} blocks: {samples} samples");
         Console.WriteLine($"  ground {lowest}..{highest}, mean {(double)sum / Math.Max(1, samples):F1}, sea level {generator.SeaLevel}");
-        Console.WriteLine($"  river {rivers * 100.0 / samples:F1}%, lake {lakes * 100.0 / samples:F1}%, sea {sea * 100.0 / samples:F1}%");
+        Console.WriteLine($"  river {rivers * 100.0 / samples:F2}%, lake {lakes * 100.0 / samples:F2}%, sea {sea * 100.0 / samples:F2}%");
         foreach (var (biome, count) in biomes.OrderByDescending(b => b.Value).ThenBy(b => b.Key, StringComparer.Ordinal))
             Console.WriteLine($"  {biome,-16} {count * 100.0 / samples,5:F1}%");
 
