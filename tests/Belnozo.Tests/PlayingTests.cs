@@ -3,9 +3,12 @@ using System.Reflection;
 using Belnozo.Audio;
 using Belnozo.Audio.Nature;
 using Belnozo.Core;
+using Belnozo.Core.StoryBot;
 using Belnozo.Entities;
+using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
+using Silk.NET.Input;
 using Xunit;
 
 namespace Belnozo.Tests;
@@ -98,6 +101,80 @@ public class PlayingTests
             AudioTuning.Swap(soundWere);
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    /// <summary>E at the door the eye rests on opens it, and E at it again shuts it: the key handler's
+    /// Interact reaches the door's toggle, which writes the leaf's cells in the world.</summary>
+    [Fact]
+    public void EAtTheSightedDoorOpensAndShutsIt()
+    {
+        var (game, keys) = StandInTheWorld();
+        var world = (VoxelWorld)typeof(Game).GetField("_world", Inside)!.GetValue(game)!;
+        (int X, int Y, int Z)[] leaf = [(6, 70, 2), (6, 71, 2), (6, 72, 2)];
+
+        Set(game, "_sightedDoor", new DoorLeaf(leaf, IsOpen: false));
+        keys.Tap(Key.E);
+        Assert.Null(game.Faulted);
+        Assert.All(leaf, c => Assert.Equal(BlockType.Air, world.OverrideAt(c.X, c.Y, c.Z)));
+
+        Set(game, "_sightedDoor", new DoorLeaf(leaf, IsOpen: true));
+        keys.Tap(Key.E);
+        Assert.All(leaf, c => Assert.Equal(BlockType.Door, world.OverrideAt(c.X, c.Y, c.Z)));
+    }
+
+    /// <summary>E at the villager the eye rests on opens the talk; T at a trader opens the trade.</summary>
+    [Fact]
+    public void EAtTheSightedVillagerTalksAndTAtATraderTrades()
+    {
+        var (game, keys) = StandInTheWorld();
+        var trader = new NpcTypeBlueprint { Id = "playing_trader", Merchant = new MerchantSpec { Kind = MerchantKind.Anything } };
+        var ada = new Villager(trader, trader.Id, "Ada", "Testvale", (40, 40), new Vector3(40f, 70f, 40f), 0f);
+        var screen = typeof(Game).GetField("_screen", Inside)!;
+
+        Set(game, "_sightedVillager", ada);
+        keys.Tap(Key.E);
+        Assert.Null(game.Faulted);
+        Assert.Equal("Dialogue", screen.GetValue(game)!.ToString());
+
+        screen.SetValue(game, Enum.Parse(screen.FieldType, "None"));
+        keys.Tap(Key.T);
+        Assert.Null(game.Faulted);
+        Assert.Equal("Trade", screen.GetValue(game)!.ToString());
+        Assert.Same(ada, ((TradeScreen)typeof(Game).GetField("_trade", Inside)!.GetValue(game)!).Trading);
+    }
+
+    /// <summary>A game standing in its world with no window, its keys heard from the story bot's
+    /// keyboard through the game's own key handler (as KeysTests stands one).</summary>
+    static (Game Game, BotKeyboard Keys) StandInTheWorld()
+    {
+        var game = new Game(4242);
+        var ui = new UiRenderer();
+        var widgets = new Widgets(ui);
+        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_playing_" + Guid.NewGuid().ToString("N")));
+        var world = new VoxelWorld(null, 4242);
+        var keys = new BotKeyboard(null!);
+        Set(game, "_ui", ui);
+        Set(game, "_widgets", widgets);
+        Set(game, "_report", new ReportScreen(widgets));
+        Set(game, "_amount", new AmountScreen(widgets));
+        Set(game, "_salvage", new SalvageScreen(widgets));
+        Set(game, "_homestead", new HomesteadScreen(widgets));
+        var settings = new SettingsPage(widgets);
+        Set(game, "_settingsPage", settings);
+        Set(game, "_pause", new PauseMenu(widgets, settings));
+        Set(game, "_dialogue", new DialogueScreen(widgets));
+        Set(game, "_trade", new TradeScreen(widgets, items));
+        Set(game, "_world", world);
+        Set(game, "_doorRegistry", new BuildingDoorRegistry(world));
+        Set(game, "_homes", new HomeKeeper(world));
+        var entities = new EntityManager(world, items, 4242);
+        Set(game, "_entities", entities);
+        Set(game, "_dungeons", new DungeonKeeper(world, entities, items, null!, 4242));
+        Set(game, "_keyboard", keys);
+        Set(game, "_mouse", DispatchProxy.Create<IMouse, KeysTests.NoDevice>());
+        Set(game, "_worldStarted", true);
+        typeof(Game).GetMethod("HearInput", Inside)!.Invoke(game, null);
+        return (game, keys);
     }
 
     static void Set(Game game, string field, object value) => typeof(Game).GetField(field, Inside)!.SetValue(game, value);
