@@ -26,7 +26,7 @@ public class KeysTests
             : null;
     }
 
-    sealed class Rig
+    internal sealed class Rig
     {
         public readonly Game Game = new(4242);
         public readonly BotKeyboard Keys = new(null!);
@@ -34,13 +34,16 @@ public class KeysTests
         public readonly PauseMenu Pause;
         public readonly SettingsPage Settings;
         public readonly Player Player;
+        public readonly Widgets Widgets;
+        public readonly ItemDatabase Items;
+        public readonly VoxelWorld World = new(null, 4242);
 
         public Rig()
         {
             var ui = new UiRenderer();
-            var widgets = new Widgets(ui);
+            var widgets = Widgets = new Widgets(ui);
             string library = Path.Combine(Path.GetTempPath(), "belnozo_keys_" + Guid.NewGuid().ToString("N"));
-            var items = new ItemDatabase(library);
+            var items = Items = new ItemDatabase(library);
             Settings = new SettingsPage(widgets);
             Pause = new PauseMenu(widgets, Settings);
             Report = new ReportScreen(widgets);
@@ -54,7 +57,7 @@ public class KeysTests
             Set("_settingsPage", Settings);
             Set("_pause", Pause);
             Set("_portal", new Portal(items, ui));
-            Set("_entities", new EntityManager(new VoxelWorld(null, 4242), items, 4242));
+            Set("_entities", new EntityManager(World, items, 4242));
             Set("_keyboard", Keys);
             Set("_mouse", DispatchProxy.Create<IMouse, NoDevice>());
             Set("_worldStarted", true);

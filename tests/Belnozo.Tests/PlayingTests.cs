@@ -144,37 +144,18 @@ public class PlayingTests
     }
 
     /// <summary>A game standing in its world with no window, its keys heard from the story bot's
-    /// keyboard through the game's own key handler (as KeysTests stands one).</summary>
+    /// keyboard through the game's own key handler: KeysTests' rig, with the world, the talk, the
+    /// trade and the keepers E and T reach.</summary>
     static (Game Game, BotKeyboard Keys) StandInTheWorld()
     {
-        var game = new Game(4242);
-        var ui = new UiRenderer();
-        var widgets = new Widgets(ui);
-        var items = new ItemDatabase(Path.Combine(Path.GetTempPath(), "belnozo_playing_" + Guid.NewGuid().ToString("N")));
-        var world = new VoxelWorld(null, 4242);
-        var keys = new BotKeyboard(null!);
-        Set(game, "_ui", ui);
-        Set(game, "_widgets", widgets);
-        Set(game, "_report", new ReportScreen(widgets));
-        Set(game, "_amount", new AmountScreen(widgets));
-        Set(game, "_salvage", new SalvageScreen(widgets));
-        Set(game, "_homestead", new HomesteadScreen(widgets));
-        var settings = new SettingsPage(widgets);
-        Set(game, "_settingsPage", settings);
-        Set(game, "_pause", new PauseMenu(widgets, settings));
-        Set(game, "_dialogue", new DialogueScreen(widgets));
-        Set(game, "_trade", new TradeScreen(widgets, items));
-        Set(game, "_world", world);
-        Set(game, "_doorRegistry", new BuildingDoorRegistry(world));
-        Set(game, "_homes", new HomeKeeper(world));
-        var entities = new EntityManager(world, items, 4242);
-        Set(game, "_entities", entities);
-        Set(game, "_dungeons", new DungeonKeeper(world, entities, items, null!, 4242));
-        Set(game, "_keyboard", keys);
-        Set(game, "_mouse", DispatchProxy.Create<IMouse, KeysTests.NoDevice>());
-        Set(game, "_worldStarted", true);
-        typeof(Game).GetMethod("HearInput", Inside)!.Invoke(game, null);
-        return (game, keys);
+        var rig = new KeysTests.Rig();
+        rig.Set("_world", rig.World);
+        rig.Set("_dialogue", new DialogueScreen(rig.Widgets));
+        rig.Set("_trade", new TradeScreen(rig.Widgets, rig.Items));
+        rig.Set("_doorRegistry", new BuildingDoorRegistry(rig.World));
+        rig.Set("_homes", new HomeKeeper(rig.World));
+        rig.Set("_dungeons", new DungeonKeeper(rig.World, rig.Get<EntityManager>("_entities"), rig.Items, null!, 4242));
+        return (rig.Game, rig.Keys);
     }
 
     static void Set(Game game, string field, object value) => typeof(Game).GetField(field, Inside)!.SetValue(game, value);
