@@ -30,6 +30,7 @@ public class KeysTests
     {
         public readonly Game Game = new(4242);
         public readonly BotKeyboard Keys = new(null!);
+        public readonly BotMouse Mouse = new(DispatchProxy.Create<IMouse, NoDevice>());
         public readonly ReportScreen Report;
         public readonly PauseMenu Pause;
         public readonly SettingsPage Settings;
@@ -59,7 +60,7 @@ public class KeysTests
             Set("_portal", new Portal(items, ui));
             Set("_entities", new EntityManager(World, items, 4242));
             Set("_keyboard", Keys);
-            Set("_mouse", DispatchProxy.Create<IMouse, NoDevice>());
+            Set("_mouse", Mouse);
             Set("_worldStarted", true);
             Show("None");
             typeof(Game).GetMethod("HearInput", Hidden)!.Invoke(Game, null);

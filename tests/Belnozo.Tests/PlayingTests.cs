@@ -9,6 +9,7 @@ using Belnozo.Items;
 using Belnozo.Rendering;
 using Belnozo.World;
 using Silk.NET.Input;
+using Silk.NET.Windowing;
 using Xunit;
 
 namespace Belnozo.Tests;
@@ -141,6 +142,77 @@ public class PlayingTests
         Assert.Null(game.Faulted);
         Assert.Equal("Trade", screen.GetValue(game)!.ToString());
         Assert.Same(ada, ((TradeScreen)typeof(Game).GetField("_trade", Inside)!.GetValue(game)!).Trading);
+    }
+
+    /// <summary>F4's spot report frees the cursor: the view stays still behind the form, a click on its
+    /// verdict, REVIEW and CONFIRM acts, and CANCEL hands the cursor back to the world.</summary>
+    [Fact]
+    public void TheSpotReportTakesClicksWithTheViewStill()
+    {
+        var rig = new KeysTests.Rig();
+        rig.Set("_window", DispatchProxy.Create<IWindow, KeysTests.NoDevice>());
+        var camera = rig.Get<Camera>("_camera");
+        string? filed = null;
+        rig.Report.Submitted += (kind, verdict, note) => filed = verdict;
+        rig.Strike(Key.F4);
+        Assert.False(rig.Get<bool>("_mouseCaptured"));
+        var (yaw, pitch) = (camera.Yaw, camera.Pitch);
+        foreach (char c in "the road stops short of the bridge") rig.Keys.Type(c);
+        ClickTheReport(rig, "THIS ONE CAME OUT WELL");
+        ClickTheReport(rig, "REVIEW  ENTER");
+        ClickTheReport(rig, "CONFIRM  ENTER");
+        Assert.Equal("GOOD", filed);
+        Assert.Equal((yaw, pitch), (camera.Yaw, camera.Pitch));
+        ClickTheReport(rig, "BACK  ESC");
+        ClickTheReport(rig, "CANCEL  ESC");
+        Assert.False(rig.Report.IsOpen);
+        Assert.True(rig.Get<bool>("_mouseCaptured"));
+    }
+
+    /// <summary>A musket the captain has not learnt is refused the hand and says so: over the captain
+    /// for its bar key (2), on the bag's notice for the bag's equip.</summary>
+    [Fact]
+    public void UnlearntGearIsRefusedAloud()
+    {
+        var rig = new KeysTests.Rig();
+        var bag = new InventoryScreen(rig.Widgets);
+        rig.Set("_inventory", bag);
+        typeof(Game).GetMethod("WireBagEquip", Inside)!.Invoke(rig.Game, null);
+        var musket = ItemDefinition.NewWeapon(Archetype.Musket);
+        musket.Name = "Field Musket";
+        musket.Forge = new ForgeBlueprint { Kind = ForgeWeaponKind.Musket };
+        musket.Forge.Cells.Add(new ForgeCellData { Material = ForgeMaterial.Iron });
+        Assert.True(rig.Player.Inventory.TryAdd(musket) && rig.Player.Hotbar.Store(1, musket));
+
+        rig.Strike(Key.Number2);
+        Assert.Null(rig.Player.Equipment.MainHand);
+        Assert.Contains(rig.Get<EntityManager>("_entities").Texts,
+            t => t.Text == "CANNOT WIELD FIELD MUSKET - " + GearTier.Refusal(musket));
+
+        rig.Show("Inventory");
+        ((Delegate)typeof(InventoryScreen).GetField("EquipRequested", Inside)!.GetValue(bag)!).DynamicInvoke(musket);
+        Assert.Null(rig.Player.Equipment.MainHand);
+        Assert.Equal(("CANNOT WIELD FIELD MUSKET", GearTier.Refusal(musket)), bag.Notice!.Value);
+    }
+
+    // A left click on the report's button of that label, the form drawn as the game draws it and the
+    // pointer moved there on the window's mouse.
+    static void ClickTheReport(KeysTests.Rig rig, string label)
+    {
+        var buttons = new Dictionary<string, Vector2>();
+        Action<string, float, float, float, float> seen = (name, x, y, w, h) => buttons[name] = new Vector2(x + w / 2, y + h / 2);
+        Widgets.ButtonSeen += seen;
+        try
+        {
+            rig.Widgets.Ui.Begin(1280, 720);
+            rig.Widgets.BeginFrame(default);
+            rig.Report.Draw(1280, 720);
+        }
+        finally { Widgets.ButtonSeen -= seen; }
+        rig.Mouse.MoveTo(buttons[label] * WindowMode.UiScale(0, 0));
+        rig.Mouse.Press(MouseButton.Left);
+        rig.Mouse.Release(MouseButton.Left);
+        Assert.Null(rig.Game.Faulted);
     }
 
     /// <summary>A game standing in its world with no window, its keys heard from the story bot's

@@ -28,7 +28,12 @@ public sealed partial class Game : IDisposable
         if (NotingMaker) { _note = 0f; return; }
         if (ChatOpen) return;
         // With the report open only left clicks reach its widgets; anything else is swallowed.
-        if (_report.IsOpen) { if (button == MouseButton.Left) _widgets.Click(ToUiSpace(mouse.Position)); return; }
+        if (_report.IsOpen)
+        {
+            if (button == MouseButton.Left) _widgets.Click(ToUiSpace(mouse.Position));
+            if (!_report.IsOpen) SetMouseCaptured(true);   // CANCEL or CONFIRM closed it back to the world
+            return;
+        }
         // Official and question presses come before any screen routing, so they win over whatever
         // screen is open.
         if (button == MouseButton.Left && OfficialPress(ToUiSpace(mouse.Position))) return;

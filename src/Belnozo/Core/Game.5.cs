@@ -793,6 +793,18 @@ public sealed partial class Game : IDisposable
         _salvage.Open(ownerPlayer);
     }
 
+    /// <summary>The bag's equip goes through the bag's own doors; a thing refused the hand, from the bag
+    /// or a bar key, is said: on the bag's notice while the bag is open, over the captain while it is shut.</summary>
+    private void WireBagEquip()
+    {
+        _inventory.EquipRequested += item => BagRequests.EquipPressed(_player, item, ReportItem);
+        _player.Refused += item =>
+        {
+            if (_screen == Screen.Inventory) _inventory.Refuse(item, GearTier.Refusal(item));
+            else Told($"{InventoryScreen.RefusalTitle(item)} - {GearTier.Refusal(item)}");
+        };
+    }
+
     /// <summary>A snack eaten names itself over the player - and the farm buff it gives, if any.</summary>
     private void OnSnackEaten(ItemDefinition eaten)
     {

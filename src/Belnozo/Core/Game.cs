@@ -679,7 +679,7 @@ public sealed partial class Game : IDisposable
         _pause.TeleportRequested += () => { CloseScreen(); TeleportToNearestVillage(); };
         _pause.UnstuckRequested += () => { CloseScreen(); Unstick(); };
         _pause.AbandonRequested += AbandonCurrentQuest;
-        _pause.ReportRequested += () => { CloseScreen(); _report.Open(_player.Position, _camera.Forward); };
+        _pause.ReportRequested += () => { CloseScreen(); _report.Open(_player.Position, _camera.Forward); SetMouseCaptured(false); };
         _pause.LeaveFightRequested += () =>
         {
             CloseScreen();
@@ -902,6 +902,7 @@ public sealed partial class Game : IDisposable
         WireVoiceSettings();
         WireGameSettings();
         WireOnlineItems();
+        WireBagEquip();
         WireOnlineFishing();
     }
 
@@ -1158,6 +1159,7 @@ public sealed partial class Game : IDisposable
         {
             // Its own Escape steps back out of the review first, as its BACK  ESC says.
             _report.OnKeyDown(key);
+            if (!_report.IsOpen) SetMouseCaptured(true);   // closed back to the world
             return;
         }
         if (_amount.IsOpen)
@@ -1315,6 +1317,7 @@ public sealed partial class Game : IDisposable
                 // The pause menu's REPORT THIS SPOT row.
                 CloseScreen();
                 _report.Open(_player.Position, _camera.Forward);
+                SetMouseCaptured(false);
                 return;
         }
 
