@@ -150,6 +150,11 @@ public sealed class Table : INetEventListener
                 case Msg.ChatSend:
                     Chat(seat, ChatSend.Read(reader));
                     break;
+                case Msg.GroupCommand when GroupCommand.Read(reader).Kind == GroupCommandKind.ListPlayers:
+                    // The stand-in keeps no friends or groups, so the only flag is the asker's own.
+                    var players = _seats.Values.Select(s => new PlayerEntry(s.NetId, s.Account.Name, Level(s), s == seat ? PlayerFlags.Self : PlayerFlags.None)).ToList();
+                    Send(peer, w => new PlayerList { Players = players }.Write(w));
+                    break;
             }
         }
         catch (Exception e) when (e is InvalidDataException or ArgumentException or IndexOutOfRangeException or System.Text.Json.JsonException)
@@ -203,9 +208,11 @@ public sealed class Table : INetEventListener
 
     private static PlayerAppeared Appeared(Seat seat) => new()
     {
-        NetId = seat.NetId, Name = seat.Account.Name, Level = Math.Max(1, seat.Account.Kept?.Player.Level ?? 1),
+        NetId = seat.NetId, Name = seat.Account.Name, Level = Level(seat),
         Look = seat.Look, Gear = [],
     };
+
+    private static int Level(Seat seat) => Math.Max(1, seat.Account.Kept?.Player.Level ?? 1);
 
     private void Send(NetPeer peer, Action<NetDataWriter> write)
     {

@@ -11,7 +11,7 @@ namespace Belnozo.Tests;
 public class OnlineStandInTests
 {
     [Fact]
-    public async Task TwoSessionsJoinTheStandInsSeedAndHearEachOther()
+    public async Task TwoSessionsJoinTheStandInsSeedHearAndListEachOther()
     {
         int http, udp;
         using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); http = ((IPEndPoint)probe.LocalEndpoint).Port; }
@@ -58,6 +58,11 @@ public class OnlineStandInTests
             Assert.Contains(annRemotes.All, r => r.Name == "bob");
             ChatLine line = Assert.Single(heard).Line!.Value;
             Assert.Equal(("bob", "hello ann", bobSession.Welcome!.Value.NetId), (line.From, line.Text, line.FromNetId));
+
+            // The Social tab's question: the stand-in's answer names bob, at his level, to ann.
+            Assert.True(annSession.ListPlayers());
+            Poll(sessions, () => annSession.Group.Players.Count > 0);
+            Assert.Contains(new PlayerEntry(bobSession.Welcome!.Value.NetId, "bob", 1, PlayerFlags.None), annSession.Group.Players);
         }
         finally
         {
