@@ -193,6 +193,15 @@ public class PlayingTests
         ((Delegate)typeof(InventoryScreen).GetField("EquipRequested", Inside)!.GetValue(bag)!).DynamicInvoke(musket);
         Assert.Null(rig.Player.Equipment.MainHand);
         Assert.Equal(("CANNOT WIELD FIELD MUSKET", GearTier.Refusal(musket)), bag.Notice!.Value);
+
+        // A refusal of the bag's own says its words on the bag's notice too: another machine while one is out.
+        var ridden = ItemDefinition.NewVehicle(VehicleKind.Car);
+        var other = ItemDefinition.NewVehicle(VehicleKind.Car);
+        Assert.True(rig.Player.Inventory.TryAdd(other));
+        rig.Player.Equipment.Equip(ridden);
+        rig.Player.MountInUse = true;
+        ((Delegate)typeof(InventoryScreen).GetField("EquipRequested", Inside)!.GetValue(bag)!).DynamicInvoke(other);
+        Assert.Equal(BagRequests.MountOut, bag.Notice!.Value.Line);
     }
 
     // A left click on the report's button of that label, the form drawn as the game draws it and the

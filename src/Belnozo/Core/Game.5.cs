@@ -797,7 +797,12 @@ public sealed partial class Game : IDisposable
     /// or a bar key, is said: on the bag's notice while the bag is open, over the captain while it is shut.</summary>
     private void WireBagEquip()
     {
-        _inventory.EquipRequested += item => BagRequests.EquipPressed(_player, item, ReportItem);
+        _inventory.EquipRequested += item =>
+        {
+            // The bag's own refusals (a full bag, the mount out) say their words; the hand's are said below.
+            var verdict = BagRequests.EquipPressed(_player, item, ReportItem);
+            if (!verdict.Done && verdict.Line.Length > 0 && _inventory.Notice?.Line != verdict.Line) _inventory.Say(verdict.Line);
+        };
         _player.Refused += item =>
         {
             if (_screen == Screen.Inventory) _inventory.Refuse(item, GearTier.Refusal(item));
