@@ -514,10 +514,14 @@ public sealed partial class Game : IDisposable
                     // asks whether they are ready.
                     _arrivalPlanning = Task.Run(() =>
                     {
+                        InstallVillageEdits(world, villageTowns);
                         _arrivalFarm = RelayStory(world, sites);
-                        _arrivalTown = town;
-                        _arrivalMills = LayTheMills(world, town, sites);
+                        _arrivalTown = KeepTheStoryTown(world, _arrivalFarm, town);
+                        _arrivalMills = LayTheMills(world, _arrivalTown, sites);
                         PlanRound(world, x, z);
+                        // Alone the camp may be chosen round the town; online only a saved site is kept.
+                        (_arrivalCamp, _arrivalCampLaid) = LayTheStoryCamp(world, _arrivalTown, sites, saved.Quests, _online == null);
+                        InstallHomesteads(world);
                     });
                 }
                 else
@@ -547,7 +551,7 @@ public sealed partial class Game : IDisposable
                     _arrivalMills = null;
                     _storySites = save.StorySites.ToList();
                     // The story camp and its laid flag are taken from _arrivalCamp and
-                    // _arrivalCampLaid, which this stage does not set.
+                    // _arrivalCampLaid, which the Shaping stage's planning set.
                     _storyCamp = _arrivalCamp;
                     _campLaid = _arrivalCampLaid;
                     _arrivalCamp = null;

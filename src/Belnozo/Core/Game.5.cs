@@ -7,6 +7,7 @@ using Silk.NET.Windowing;
 using Belnozo.Audio;
 using Belnozo.Entities;
 using Belnozo.Items;
+using Belnozo.Online;
 using Belnozo.Rendering;
 using Belnozo.World;
 
@@ -803,6 +804,19 @@ public sealed partial class Game : IDisposable
             var verdict = BagRequests.EquipPressed(_player, item, ReportItem);
             if (!verdict.Done && verdict.Line.Length > 0 && _inventory.Notice?.Line != verdict.Line) _inventory.Say(verdict.Line);
         };
+        // UNEQUIP, DROP and the purse go through the same doors; a done one is told the server.
+        void Answer(BagRequests.Verdict verdict, ItemRequest request)
+        {
+            if (verdict.Done) ReportItem(request);
+            else if (verdict.Line.Length > 0) _inventory.Say(verdict.Line);
+        }
+        _inventory.UnequipRequested += slot => Answer(BagRequests.Unequip(_player, slot), BagRequests.UnequipOf(slot));
+        _inventory.DropRequested += item =>
+        {
+            var request = BagRequests.AtSquare(_player, ItemKind.Drop, item);
+            Answer(BagRequests.Drop(_player, item, _entities), request);
+        };
+        _inventory.DropCoinRequested += () => Answer(BagRequests.DropCoins(_player, 1, _entities), BagRequests.DropCoinsOf(1));
         _player.Refused += item =>
         {
             if (_screen == Screen.Inventory) _inventory.Refuse(item, GearTier.Refusal(item));

@@ -247,9 +247,9 @@ public sealed partial class Game : IDisposable {
                 var far = new FarCountryScope { field = field, crossfade = crossfade, pass = new WorldPassScope { graphics = graphics, fog = fog, hdWater = hdWater, frame = frame } };
                 drawFar = far.DrawFarCountry;
             }
-            // World uniforms are rebound through this callback after the scene draws something
-            // that changes shader state.
-            Action rebindWorld = () => BindWorldUniforms(_shader, graphics, fog, light, ambientSky, ambientGround, haze);
+            // The plants are drawn by this callback, on the flora's own program bound with the
+            // world's uniforms, while the voxel shader steps their cards aside.
+            Action drawFlora = new WorldPassScope { graphics = graphics, fog = fog, hdWater = hdWater, frame = new FrameScope { game = this, light = light, ambientSky = ambientSky, ambientGround = ambientGround, haze = haze } }.DrawFlora;
             // Detail stops one chunk short of the render edge, and never below zero, so a render
             // radius of 0 or 1 gives a reach of 0.
             float detailReach = Math.Max(0, _world.RenderRadius - 1) * 32;
@@ -262,7 +262,7 @@ public sealed partial class Game : IDisposable {
                 _scene.RenderWorld(_world, _camera, _player, _entities, DrawnVillagers,
                     _player.IsAlive && !_menuVista && !_screenshotPending && !RecordingScenery && !_storyAlone,
                     props, _vehicles.All, _vehicles.Riding, _gpuTimer, detailReach, drawFar, buildings, _flora.CardMask,
-                    rebindWorld, hdWater,
+                    drawFlora, hdWater,
                     _intro != null || _wreckage != null ? new Action(DrawIntroLoose)
                         : _worldBoss != null || _worldBossRig != null ? new Action(DrawWorldBossLoose) : null,
                     _dungeons.Inside == null ? _windmills.Drawn : null, homeSigns, RemotesDrawn);

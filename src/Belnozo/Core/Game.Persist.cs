@@ -241,6 +241,7 @@ public sealed partial class Game
             case Screen.Pause: _pause.Reset(); break;
             case Screen.Inventory: _inventory.Reset(); break;
             case Screen.Levels: _levels.Reset(); break;
+            case Screen.Character: _character.Open(); break;
             case Screen.Portal: _portal.Open(_player.Equipment.MainHand); OpenedPortal(); break;
             case Screen.Map:
                 _map.Open(_world.Generator, _player.Position, [.. _homes.Deeds.Select(d => (d.X, d.Z))], _explored, _player.Level);

@@ -382,6 +382,9 @@ public sealed partial class Game : IDisposable
         TakeTheInput();
 
         Booting(LaunchProgress.Step.Shaders);
+        // The render probe's options, render.log and the GPU pass timers; the upscaler starts on its own task.
+        StartMeasuring();
+        StartUpscaler();
         // Reversed depth needs the clip control of GL 4.5 or its extension; without it the scene
         // keeps the standard range, and the view distance is clamped for that.
         _reversedDepthCapable = _gl.IsExtensionPresent("GL_ARB_clip_control")
@@ -446,6 +449,7 @@ public sealed partial class Game : IDisposable
 
         Booting(LaunchProgress.Step.Props);
         _benches = new BenchKeeper(() => VisibleProps());
+        _benches.OpenRequested += OpenBench;
         _wardrobe = new CharacterWardrobe();
 
         Booting(LaunchProgress.Step.Buildings);
@@ -545,6 +549,8 @@ public sealed partial class Game : IDisposable
             if (Online) TakeOnlineRideCorrection(aboard, dt);
             _vehicles.SteerBoat(dt, _player, _world, keyAhead, keyAstern, press: sprint);
             _vehicles.Update(dt, _player, WheelRadiusVoxels);
+            // The story's wagon keeps its rider on the drive (Game.30.cs).
+            KeepToTheWagon();
             if (Online) RecordOnlineRide();
             DriveVehicleEffects(dt);
         }
@@ -696,6 +702,7 @@ public sealed partial class Game : IDisposable
         _mainMenu.CharacterRequested += () => OpenScreen(Screen.Character);
         _mainMenu.QuitRequested += () => _window.Close();
         _mainMenu.Online.SignedIn += (signIn, handoff) => BeginOnline(signIn, handoff);
+        _mainMenu.Online.SessionDiscarded += ForgetOnline;
         _portal = new Portal(_items, _ui);
         _portal.CloseRequested += CloseScreen;
         _portal.UnlockAll = _player.ToggleUnlockAll;
@@ -832,7 +839,13 @@ public sealed partial class Game : IDisposable
         _character = new CharacterScreen(_widgets, _wardrobe) { GameLibrary = _mobDatabase };
         _character.CloseRequested += CloseScreen;
         _character.Saved += WearActiveDesign;
+        _character.BenchChanged += () => { if (_character.Bench is { } bench) _scene.ForgetDesignRig(BenchRigKey(bench)); };
         _levels = new LevelsScreen(_widgets);
+        _levels.SpendRequested += which =>
+        {
+            if (!AttributeRequests.Spend(_player, which).Done) return;
+            OnlineSpend(which);
+        };
         _skills = new SkillsScreen(_widgets);
         _properties = new PropertiesScreen(_widgets);
         _properties.CloseRequested += CloseScreen;
@@ -1280,6 +1293,7 @@ public sealed partial class Game : IDisposable
                 if (_screen == Screen.Pause && _pause.BackOut()) return;
                 if (_screen == Screen.None)
                 {
+                    if (DeclineDesignInvitation()) break;
                     if (StoryHoldsControls) return;
                     OpenScreen(Screen.Pause);
                     SetMouseCaptured(false);
