@@ -227,7 +227,7 @@ public class PlayingTests
     /// <summary>A game standing in its world with no window, its keys heard from the story bot's
     /// keyboard through the game's own key handler: KeysTests' rig, with the world, the talk, the
     /// trade and the keepers E and T reach.</summary>
-    static (Game Game, BotKeyboard Keys) StandInTheWorld()
+    internal static (Game Game, BotKeyboard Keys) StandInTheWorld()
     {
         var rig = new KeysTests.Rig();
         rig.Set("_world", rig.World);

@@ -449,7 +449,6 @@ public sealed partial class Game : IDisposable
 
         Booting(LaunchProgress.Step.Props);
         _benches = new BenchKeeper(() => VisibleProps());
-        _benches.OpenRequested += OpenBench;
         _wardrobe = new CharacterWardrobe();
 
         Booting(LaunchProgress.Step.Buildings);
@@ -839,13 +838,7 @@ public sealed partial class Game : IDisposable
         _character = new CharacterScreen(_widgets, _wardrobe) { GameLibrary = _mobDatabase };
         _character.CloseRequested += CloseScreen;
         _character.Saved += WearActiveDesign;
-        _character.BenchChanged += () => { if (_character.Bench is { } bench) _scene.ForgetDesignRig(BenchRigKey(bench)); };
         _levels = new LevelsScreen(_widgets);
-        _levels.SpendRequested += which =>
-        {
-            if (!AttributeRequests.Spend(_player, which).Done) return;
-            OnlineSpend(which);
-        };
         _skills = new SkillsScreen(_widgets);
         _properties = new PropertiesScreen(_widgets);
         _properties.CloseRequested += CloseScreen;
@@ -917,6 +910,20 @@ public sealed partial class Game : IDisposable
         WireOnlineItems();
         WireBagEquip();
         WireOnlineFishing();
+        WireOwnPlay();
+    }
+
+    /// <summary>The captain's own benches and sheets: E at a bench opens it, LEVELS' + spends a point
+    /// by the one rule (and asks the server), and the mirror's figure follows a repainted look.</summary>
+    private void WireOwnPlay()
+    {
+        _benches.OpenRequested += OpenBench;
+        _levels.SpendRequested += which =>
+        {
+            if (!AttributeRequests.Spend(_player, which).Done) return;
+            OnlineSpend(which);
+        };
+        _character.BenchChanged += () => { if (_character.Bench is { } bench) _scene.ForgetDesignRig(BenchRigKey(bench)); };
     }
 
     /// <summary>Where a new world stands its captain: the spawn the command line asked for, or the
