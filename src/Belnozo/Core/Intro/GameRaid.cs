@@ -430,12 +430,307 @@ public sealed partial class Game
         Console.WriteLine($"Quest: the town held to the song's end - {run.Fled.Count} bandit(s) break and run.");
     }
 
+    /// <summary>Wren's face filmed with no one counted in its way: the memory holds only the two of them.</summary>
+    private static IReadOnlyList<(Vector3 Middle, float Height)> NoOneInTheWay => NoBodies;
+
+    private void PutBackTheCaptainsKit(RaidRun run) => StandTheKitBack("the raid", run.Kit);
+
+    /// <summary>How long each beat of the pin holds.</summary>
+    private static float PinSeconds(PinBeat beat) => beat switch
+    {
+        PinBeat.Leap => Raid.PinLeapSeconds,
+        PinBeat.Pinned => Raid.PinHeldSeconds,
+        PinBeat.Face => Raid.MemoryFaceSeconds,
+        PinBeat.Aim => Raid.MemoryAimSeconds,
+        PinBeat.Shot => Raid.MemoryShotSeconds,
+        PinBeat.Fall => Raid.MemoryFallSeconds,
+        PinBeat.ComeBack => Raid.ComeBackSeconds,
+        _ => Raid.LaunchSeconds,
+    };
+
+    /// <summary>THE PIN, thirty seconds into the fight: the brute leaps the captain and holds him
+    /// down, a memory of Wren plays drained and muffled, the captain's eyes flash red and the brute
+    /// is thrown along the open way. True while it holds the fight.</summary>
+    private bool TickThePin(RaidRun run, float dt)
+    {
+        if (run.Pin == PinBeat.Done || run.Stage != RaidStage.Fight) return false;
+        if (run.Pin == PinBeat.None)
+        {
+            if (run.FightClock < Raid.PinAt || _screen != Screen.None || run.Dying >= 0f) return false;
+            BeginThePin(run);
+        }
+        // The scene skipped: the fight is the captain's again, enraged.
+        if (_cutscene is not { Name: "raid_pin", Closing: false } cut)
+        {
+            EndThePin(run);
+            return false;
+        }
+        run.InPin += dt;
+        run.PinShake = MathF.Max(0f, run.PinShake - dt * Raid.ShakeMetres / Raid.ShakeSeconds);
+        cut.White = MathF.Max(0f, cut.White - dt / Raid.MemoryShotSeconds);
+        cut.Pose = Shaken(run.Shot, run.PinShake);
+        if (run.InPin < PinSeconds(run.Pin)) return true;
+        run.InPin = 0f;
+        switch (run.Pin)
+        {
+            case PinBeat.Leap:
+                PinTheCaptain(run);
+                break;
+            case PinBeat.Pinned:
+                BeginTheMemory(run, cut);
+                break;
+            case PinBeat.Face:
+                if (run.MemoryRifleman is { } rifleman)
+                {
+                    rifleman.Aiming = true;
+                    if (AnimationLibrary.TryGet(Raid.MemoryRiseClip) is { } rise) rifleman.Animation.Start(rise);
+                    var toHer = WrenScene.Flat(run.MemoryWren?.Feet - rifleman.Feet ?? run.Look);
+                    var his = rifleman.Feet + Vector3.UnitY * (rifleman.Height * EyeShareOf(rifleman));
+                    run.Shot = PeopleShot(his, toHer, Raid.MemoryFaceMetres, 0.05f, 40f, [his], NoOneInTheWay, "the memory - the rifleman", facing: -toHer);
+                }
+                run.Pin = PinBeat.Aim;
+                break;
+            case PinBeat.Aim:
+                FireTheMemory(run, cut);
+                break;
+            case PinBeat.Shot:
+                if (run.MemoryWren is { } wren && AnimationLibrary.TryGet(Raid.MemoryFallClip) is { } fall) wren.Animation.Start(fall);
+                run.Pin = PinBeat.Fall;
+                break;
+            case PinBeat.Fall:
+                ComeBackToThePin(run, cut);
+                break;
+            case PinBeat.ComeBack:
+                ThrowTheBrute(run);
+                break;
+            default:
+                cut.Close();
+                EndThePin(run);
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>The pin begun: the captain stood in a clearing off the well, the field held still
+    /// and clear of the way he will throw, and the brute in the air at him.</summary>
+    private void BeginThePin(RaidRun run)
+    {
+        run.PinClearing = FindClearing(_player.Position, Raid.ClearingMetres, well: run.Well) ?? FindClearing(run.Middle, Raid.ClearingMetres, well: run.Well);
+        if (run.PinClearing is { } clearing)
+        {
+            _player.TeleportTo(CaptainGround(clearing));
+            ClearTheGround(run, clearing, Raid.ClearingMetres);
+        }
+        HoldTheFieldStill(run);
+        var forward = new Vector3(MathF.Cos(_player.Facing), 0f, MathF.Sin(_player.Facing));
+        var (way, throwMetres, throwSide) = OpenestThrow(forward, run.Well);
+        run.PinForward = run.ThrowWay = way;
+        run.ThrowMetres = throwMetres;
+        run.ThrowSide = throwSide;
+        ClearTheLane(run, _player.Position, way, throwMetres + Raid.LandingRoomMetres);
+        ClearTheGround(run, ThrowEye(_player.Position, way, throwSide), Raid.ThrowEyeRoomMetres);
+        _storyFacing = _facingYaw = _player.Facing = MathF.Atan2(way.Z, way.X);
+        var from = _player.Position + way * V(Raid.PinLeapFromMetres);
+        from.Y = SurfaceTopAt(from.X, from.Z, _player.Position.Y);
+        run.Pinner = SpawnStoryPerson(Ambush.BruteDesign, from, -way);
+        if (run.Pinner is { } brute)
+            brute.LeapToward(new Vector3(_player.Position.X, brute.Feet.Y, _player.Position.Z), Raid.PinLeapSeconds);
+        var cut = OpenCutscene("raid_pin");
+        run.Shot = CameraPose.Looking(ThrowEye(_player.Position, way, throwSide), _player.Position + Vector3.UnitY * V(1f), 50f);
+        cut.Pose = run.Shot;
+        run.Pin = PinBeat.Leap;
+        run.InPin = 0f;
+        Console.WriteLine($"Quest: the pin - the brute leaps the captain {run.FightClock:F1} s into the fight, {(run.PinClearing is null ? "no clearing found" : "in a clearing")}.");
+    }
+
+    /// <summary>The brute down on the captain: the captain pinned on his back, the brute over his chest, the ground shaken.</summary>
+    private void PinTheCaptain(RaidRun run)
+    {
+        var forward = run.PinForward;
+        if (AnimationLibrary.TryGet(Raid.PinnedClip) is { } pinned) _player.Animation.Start(pinned);
+        if (run.Pinner is { } brute)
+        {
+            var chest = _player.Position - forward * V(Raid.PinChestMetres);
+            brute.PlaceFeet(chest + forward * V(Raid.PinStandMetres));
+            brute.Facing = MathF.Atan2(-forward.Z, -forward.X);
+            if (AnimationLibrary.TryGet(Raid.PinDownClip) is { } down) brute.Animation.Start(down);
+            Sfx.PlayAt("hit_flesh", chest, 1f);
+        }
+        run.PinShake = Raid.ShakeMetres;
+        run.Pin = PinBeat.Pinned;
+    }
+
+    /// <summary>The memory: the world drained and the song muffled, Wren in a clearing of her own
+    /// behind the middle and the bandit who shot her facing her, everyone else unseen.</summary>
+    private void BeginTheMemory(RaidRun run, Cutscene cut)
+    {
+        _storySaturation = Raid.MemorySaturation;
+        _music.ScoreMuffle = Raid.MemoryMuffle;
+        cut.Wash = Raid.MemoryWash;
+        var outward = run.Ways.Count > 0 ? run.Ways[0].Out : -run.Look;
+        var her = FindClearing(run.Middle - run.Look * V(Raid.MemoryBehindMetres), Raid.MemoryClearingMetres, run.PinClearing, run.Well) is { } open
+            ? open : RoadBeyondTheGate(run, run.Ways.FirstOrDefault(), outward);
+        run.MemoryWren = SpawnStoryPerson(WrenScene.DesignId, her, -outward);
+        var at = her - outward * V(Raid.MemoryRifleMetres);
+        at.Y = SurfaceTopAt(at.X, at.Z, her.Y);
+        run.MemoryRifleman = SpawnStoryPerson(Ambush.GruntDesign, at, outward);
+        if (run.MemoryRifleman?.Outfit is { } outfit && _items.Find(Ambush.RifleItem) is { } rifle) outfit.Equip(rifle.Clone());
+        foreach (var mob in _entities.Mobs.Where(m => m.IsAlive && !m.Unseen && !ReferenceEquals(m, run.MemoryWren) && !ReferenceEquals(m, run.MemoryRifleman)))
+        {
+            mob.Unseen = true;
+            run.MemoryHidden.Add(mob);
+        }
+        _storyAlone = true;
+        var front = -outward;
+        var face = run.MemoryWren is { } wren ? wren.Feet + Vector3.UnitY * (wren.Height * EyeShareOf(wren)) : her + Vector3.UnitY * V(1.5f);
+        run.Shot = PeopleShot(face, front, Raid.MemoryFaceMetres, 0.05f, 40f, [face], NoOneInTheWay, "the memory - Wren", facing: -front);
+        run.Pin = PinBeat.Face;
+        Console.WriteLine("Quest: the pin - the memory of Wren, drained and muffled.");
+    }
+
+    /// <summary>The memory's shot: heard, a flash, and Wren seen as it strikes.</summary>
+    private void FireTheMemory(RaidRun run, Cutscene cut)
+    {
+        if (run.MemoryRifleman is { } rifleman)
+        {
+            var aim = new Vector3(MathF.Cos(rifleman.Facing), 0f, MathF.Sin(rifleman.Facing));
+            var muzzle = _scene?.RangedMuzzleWorld(rifleman) ?? rifleman.Position + aim * V(0.7f) + Vector3.UnitY * V(0.25f);
+            rifleman.FireRecoil = 1f;
+            Sfx.PlayAt("musket_fire", muzzle, 1f);
+            _entities.SpawnSmoke(muzzle, aim + Vector3.UnitY * 0.2f, 1f, new Vector3(0.8f, 0.8f, 0.82f), 6);
+        }
+        cut.White = 1f;
+        if (run.MemoryWren is { } wren)
+        {
+            var face = wren.Feet + Vector3.UnitY * (wren.Height * EyeShareOf(wren));
+            var front = new Vector3(MathF.Cos(wren.Facing), 0f, MathF.Sin(wren.Facing));
+            run.Shot = PeopleShot(face, front, Raid.MemoryFaceMetres * 2f, 0.2f, 46f, [face], NoOneInTheWay, "the memory - Wren falls", facing: -front);
+        }
+        run.Pin = PinBeat.Shot;
+    }
+
+    /// <summary>Back under the brute: the memory put away, the colour and the song back, and the
+    /// captain's eyes flashing red, filmed from above - the brute kept out of the shot.</summary>
+    private void ComeBackToThePin(RaidRun run, Cutscene cut)
+    {
+        PutTheMemoryAway(run);
+        _storySaturation = 1f;
+        _music.ScoreMuffle = 0f;
+        cut.Wash = default;
+        _scene.PlayerRedEyes = true;
+        if (run.Pinner is { } hidden) hidden.Unseen = true;
+        var forward = run.PinForward;
+        var head = _player.Position - forward * V(Raid.PinHeadBackMetres) + Vector3.UnitY * V(Raid.PinHeadUpMetres);
+        var eye = head + forward * V(Raid.EyesShotAlongMetres) + Vector3.UnitY * V(Raid.EyesShotUpMetres);
+        run.Shot = CameraPose.Looking(eye, head - forward * V(Raid.EyesShotPastMetres), Raid.EyesShotFov);
+        run.Pin = PinBeat.ComeBack;
+        Console.WriteLine("Quest: the pin - the captain's eyes flash red.");
+    }
+
+    /// <summary>The brute thrown off along the open way, filmed from the side that sees him land.</summary>
+    private void ThrowTheBrute(RaidRun run)
+    {
+        var forward = run.ThrowWay;
+        var to = _player.Position + forward * V(run.ThrowMetres);
+        to.Y = SurfaceTopAt(to.X, to.Z, _player.Position.Y);
+        if (run.Pinner is { } brute)
+        {
+            brute.Unseen = false;
+            brute.Animation.Stop();
+            brute.LeapToward(new Vector3(to.X, brute.Feet.Y, to.Z), Raid.LaunchAirSeconds);
+            if (AnimationLibrary.TryGet(Raid.TumbleClip) is { } tumble) brute.Animation.Start(tumble);
+        }
+        if (AnimationLibrary.TryGet(Raid.ThrowOffClip) is { } throwOff) _player.Animation.Start(throwOff);
+        var landing = to + Vector3.UnitY * V(0.6f);
+        var eye = ThrowEye(_player.Position, forward, run.ThrowSide);
+        run.Shot = CameraPose.Looking(OpenEye(eye, _player.Position + Vector3.UnitY * V(1f), RaidBodies(run),
+            alsoSees: landing), _player.Position + forward * V(run.ThrowMetres * 0.5f), 50f);
+        run.PinShake = Raid.ShakeMetres * 0.5f;
+        run.Pin = PinBeat.Launch;
+        Console.WriteLine($"Quest: the pin - the brute thrown {run.ThrowMetres:F1} m.");
+    }
+
+    /// <summary>The rage the pin gives, held while the fight is live and the captain stands; let go
+    /// at the fight's end or a death.</summary>
+    private void KeepTheRaidRage(RaidRun run)
+    {
+        bool raging = run.Raging && run.Stage == RaidStage.Fight && run.Dying < 0f && _player.IsAlive;
+        if (raging)
+        {
+            if (!_player.EnragedBy(run)) _player.AddStatus(StatusKind.Enraged, 1f, Ambush.RageHoldSeconds, run);
+        }
+        else if (_player.EnragedBy(run))
+            _player.ReleaseStatuses(run);
+    }
+
+    /// <summary>The captain is down in the fight: the song fades after a hold, then the fight starts again.</summary>
+    private void TickRaidDeath(RaidRun run, float dt)
+    {
+        if (run.Dying < 0f)
+        {
+            run.Dying = 0f;
+            run.Reviving = -1f;
+            run.Deaths++;
+            Console.WriteLine($"Quest: the captain fell in the raid (death {run.Deaths}) - the fight starts again.");
+        }
+        run.Dying += dt;
+        var t = IntroTuning.Current;
+        if (run.Dying >= t.DeathHoldSeconds && run.Scored && _music.ScoreVolume > 0f)
+            _music.FadeScore(0f, t.DeathFadeSeconds);
+        if (Ambush.RestartDue(run.Dying, IntroTuning.Current)) RestartTheRaid(run);
+    }
+
+    /// <summary>The fight from its start: the captain stood back at the gathering with his kit as
+    /// the fight began, the pin and the rage called off - to play again at its second - and the song
+    /// back where the fight began.</summary>
+    private void RestartTheRaid(RaidRun run)
+    {
+        run.Dying = -1f;
+        run.Reviving = 0f;
+        var (_, _, captainAt) = Raid.Gathered(run.Middle, run.Look);
+        _player.Respawn(RaidGround(run, captainAt, 2f) ?? CaptainGround(captainAt));
+        PutBackTheCaptainsKit(run);
+        CallOffThePin(run);
+        TakeUpBlade();
+        _player.DrawWeapon();
+        _facingYaw = _player.Facing = MathF.Atan2(run.Look.Z, run.Look.X);
+        run.FightClock = 0f;
+        run.SongClock = run.FightSongStart;
+        if (run.Scored)
+        {
+            PlayTheRaidSongFrom(run, run.FightSongStart);
+            _music.FadeScore(1f, IntroTuning.Current.RestartFadeSeconds);
+        }
+        Console.WriteLine($"Quest: the raid starts again - the song back at {run.FightSongStart:F1} s.");
+    }
+
+    /// <summary>The raid's song from a second of it: sought back while it plays, begun there again once it has run out.</summary>
+    private void PlayTheRaidSongFrom(RaidRun run, float at)
+    {
+        if (_music.ScoreActive)
+        {
+            _music.SeekScore(TimeSpan.FromSeconds(at));
+            return;
+        }
+        string song = Path.Combine(Paths.Music, Raid.Song);
+        run.Scored = File.Exists(song) && _music.PlayScore(song, TimeSpan.FromSeconds(at), 0f, Raid.FightSongGain);
+    }
+
+    /// <summary>The bandits' rout run out: the field stands in shock.</summary>
+    private void EndTheRout(RaidRun run)
+    {
+        BeginTheShock(run);
+        Console.WriteLine("Quest: the bandits are gone into the trees - the field stands in shock.");
+    }
+
     /// <summary>The raid's frame: its clocks, and the stage's own tick.</summary>
     private void TickRaid(float dt)
     {
+        if (RaidTakesTheDeath) _hud.DeathNote = "THE FIGHT STARTS AGAIN";
         if (_raid is not { } run) return;
         run.Tick(dt);
         KeepTheRaidMix(run, dt);
+        KeepTheRaidRage(run);
         switch (run.Stage)
         {
             case RaidStage.Fight when run.OpeningPending:
@@ -443,8 +738,20 @@ public sealed partial class Game
                 break;
             case RaidStage.Fight:
             case RaidStage.Rout:
+                // A death takes the frame: the fight starts again once it has been seen.
+                if (run.Stage == RaidStage.Fight && (run.Dying >= 0f || !_player.IsAlive))
+                {
+                    TickRaidDeath(run, dt);
+                    break;
+                }
+                if (run.Reviving >= 0f)
+                {
+                    run.Reviving += dt;
+                    if (run.Reviving >= IntroTuning.Current.RestartFadeSeconds) run.Reviving = -1f;
+                }
                 run.FightClock += dt;
                 run.SongClock += dt;
+                if (TickThePin(run, dt)) return;
                 if (run.Stage == RaidStage.Fight) TownFights(run, dt);
                 TickTheDowned(run, dt);
                 KnockOutTheBeaten(run);
@@ -456,11 +763,7 @@ public sealed partial class Game
                     float song = RaidSongSeconds(run), length = RaidSongLength(run);
                     if (!run.Scored && run.FightClock > 120f || run.Scored && !_music.ScoreActive || Ambush.Survived(song, length)) WinTheRaid(run);
                 }
-                else if (run.InStage >= Raid.RoutSeconds)
-                {
-                    BeginTheShock(run);
-                    Console.WriteLine("Quest: the bandits are gone into the trees - the field stands in shock.");
-                }
+                else if (run.InStage >= Raid.RoutSeconds) EndTheRout(run);
                 break;
             case RaidStage.Shock:
                 TickRaidShock(run, dt);
