@@ -219,7 +219,7 @@ public sealed partial class Game : IDisposable
             rig.Draw(in fight.Pose, fight.SwayClock, 0f, lamp,
                 (v, pos, m) => VoxelMeshRenderer.Draw(v, _gl, _shader, m, pos),
                 nums => WorldBossPalette.Upload(_shader, nums),
-                material => WorldBossPalette.Multiply.AsSpan()[(int)material],
+                face => WorldBossFaceLevel(fight, face),
                 WorldBossVeinLevel(fight), fight.HeadTurns,
                 fight.Drift);
         }

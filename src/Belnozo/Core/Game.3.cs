@@ -161,6 +161,47 @@ public sealed partial class Game : IDisposable
         _camera.Pitch = -0.1f;
     }
 
+    /// <summary>The ways into the forges and their buttons that reach the world: the Portal's tab strip,
+    /// START INSTANCE, the POI interiors, SUMMON, the mob forge's SAVE, SPAWN and painter.</summary>
+    private void WireForgeWaysIn()
+    {
+        _portal.TabPicked += PickTab;
+        _poiForge.StartInstanceRequested += StartPoiInstance;
+        // FURNISH INTERIORS: the plot's room opens in the building forge, and comes back to the POI.
+        _poiForge.FurnishInteriorRequested += plot =>
+        {
+            if (BuildingDesign.ResolveDesign(plot.Structure) is not { } design) return;
+            _buildingForge.OpenPoiInterior(plot, design);
+            OpenScreen(Screen.BuildingForge);
+        };
+        _buildingForge.PoiInteriorClosed += plot =>
+        {
+            _poiForge.SyncInteriorChests(plot);
+            OpenScreen(Screen.PoiForge);
+        };
+        _dungeonForge.CloseRequested += LeaveForge;
+        _dungeonForge.BackRequested += LeaveForge;
+        _dungeonForge.StartInstanceRequested += StartDungeonInstance;
+        _dungeonForge.StartBossFightRequested += StartDungeonBossFight;
+        _settlementForge.StartInstanceRequested += StartVillageInstance;
+        // SUMMON ON THE SPOT: the weather comes over the captain, and the bench closes.
+        _biomeForge.SummonRequested += kind =>
+        {
+            _weather.Summon(kind, _player.Position, _camera.Forward);
+            CloseScreen();
+        };
+        _mobForge.Saved += print => _mobModelRefreshes.Add(print);
+        // SPAWN: the saved creature stands a stride ahead, ready to be tried.
+        _mobForge.SpawnRequested += print =>
+        {
+            Vector3 ahead = _player.Position + _camera.FlatForward * WorldScale.ToVoxels(4);
+            Mob mob = _entities.SpawnAt(MobKind.FromBlueprint(print), new Vector3(MathF.Floor(ahead.X) + 0.5f, _player.Position.Y, MathF.Floor(ahead.Z) + 0.5f), 1, true);
+            _entities.ApplyDesign(mob, print);
+            LeaveForge();
+        };
+        _mobForge.PersonChanged += () => _scene.ForgetDesignRig(MobForgeScreen.PersonRigKey);
+    }
+
     private static int TierOf(Villager person) => VillageTiers.Of(person.Site.Item1, person.Site.Item2);
 
     private bool GiveToPlayer(ItemDefinition item) => !_player.GiveOrDrop(item).Spilled;

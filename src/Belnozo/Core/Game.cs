@@ -433,6 +433,7 @@ public sealed partial class Game : IDisposable
 
         Booting(LaunchProgress.Step.Renderers);
         _scene = new SceneRenderer(_gl, _shader) { Machines = _machines };
+        _scene.ExtraFx = DrawWorldBossFx;
         _sky = new SkyRenderer(_gl, Paths.Shaders);
         _post = new PostProcess(_gl, Paths.Shaders, _reversedDepthCapable);
         _shadows = GraphicsTuning.Current.ShadowsEnabled ? new ShadowMap(_gl, GraphicsTuning.Current.ShadowResolution) : null;
@@ -544,6 +545,7 @@ public sealed partial class Game : IDisposable
             NoteRideKeys(keyAhead, keyAstern, AltIsDown());
             if (Online) TakeOnlineRideCorrection(aboard, dt);
             _vehicles.SteerBoat(dt, _player, _world, keyAhead, keyAstern, press: sprint);
+            WorldBossFlies(aboard);
             _vehicles.Update(dt, _player, WheelRadiusVoxels);
             if (Online) RecordOnlineRide();
             DriveVehicleEffects(dt);
@@ -760,6 +762,17 @@ public sealed partial class Game : IDisposable
             _player.GainSkillXp(Attribute.Forging, LifeSkillXp.ForCraft(xp));
             Told(BenchRequests.Stowed(carried.Name, GiveToPlayer(carried), xp));
         };
+        // PLACE at the Gamemaker: the saved piece stands where the captain looks, as a village's props stand.
+        _assetForge.PlaceRequested += print =>
+        {
+            Vector3 at = DoorEye;
+            for (float along = 0f; along <= WorldScale.ToVoxels(4) && !Blocks.IsSolid(_world.GetBlock((int)MathF.Floor(at.X), (int)MathF.Floor(at.Y), (int)MathF.Floor(at.Z))); along += 0.25f)
+                at = DoorEye + _camera.Forward * along;
+            int x = (int)MathF.Floor(at.X), z = (int)MathF.Floor(at.Z);
+            _world.Generator.Features.Overlay([new VillagePropFeature([new VillagePropFeature.Placed(print.Id, x, z, 0)], x, z, _world.Generator.GetHeight)]);
+            _villageProps.Forget();
+            CloseScreen();
+        };
         _buildingForge.CloseRequested += LeaveForge;
         _buildingForge.BackRequested += LeaveForge;
         _buildingForge.LeaveRequested += LeaveForge;
@@ -770,6 +783,7 @@ public sealed partial class Game : IDisposable
         _poiForge.CloseRequested += LeaveForge;
         _poiForge.BackRequested += LeaveForge;
         _settlementForge.CloseRequested += LeaveForge;
+        WireForgeWaysIn();
         _vehicleForge.CloseRequested += LeaveForge;
         _vehicleForge.BackRequested += LeaveForge;
         // The wright's CRAFT: the machine goes to the bag as the item that calls it, paid for from
@@ -799,6 +813,13 @@ public sealed partial class Game : IDisposable
             Vector3 ahead = _player.Position + _camera.FlatForward * WorldScale.ToVoxels(4);
             _vehicles.Place(design, new Vector3(MathF.Floor(ahead.X) + 0.5f, _player.Position.Y, MathF.Floor(ahead.Z) + 0.5f), _camera.Yaw + MathF.PI, false);
             LeaveForge();
+        };
+        // A machine saved in place: the world, the hand and the bag draw its new shape.
+        _vehicleForge.Rebuilt += design =>
+        {
+            _scene.ForgetVehicle(design);
+            ItemIcon.ForgetVehicle(design);
+            _thumbnails?.ForgetVehicle(design);
         };
         _biomeForge.CloseRequested += LeaveForge;
         _questForge = new QuestForgeScreen(_widgets, _townNeeds, _achievementBook, _questRewards, _items)

@@ -187,6 +187,9 @@ public sealed partial class Portal : IDisposable
     /// <summary>Fired with an item the card has just written to the library.</summary>
     public event Action<ItemDefinition>? Saved;
 
+    /// <summary>Fired with the forge tab picked on the strip over the portal.</summary>
+    public event Action<ForgeTab>? TabPicked;
+
     /// <summary>Opens or shuts every gate on the character for the session.</summary>
     public Action? UnlockAll { get; set; }
 
@@ -308,6 +311,8 @@ public sealed partial class Portal : IDisposable
                 return;
             }
         }
+        // The forge's tab strip answers when no popup covers it.
+        if (!popup) _w.Click(position);
     }
 
     private static bool Inside((string Label, float X, float Y, float W, float H, Action Press, bool Popup) b, Vector2 p) =>
@@ -364,6 +369,9 @@ public sealed partial class Portal : IDisposable
         if (_notice.Showing)
             _w.LabelCentred(GmTools.ViewX + o + GmTools.ViewW * 0.5f, GmTools.FootY - 20f, 1, _notice.Text,
                 Widgets.White with { W = _notice.Alpha });
+        // The forge's tab strip, the portal's tab lit, as over every forge screen.
+        _w.BeginFrame(_mouse);
+        ForgeChrome.DrawTabs(_w, width, ForgeTab.Portal, "Item Stats", tab => TabPicked?.Invoke(tab));
     }
 
     private void DrawLibrary(float o)
