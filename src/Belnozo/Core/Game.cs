@@ -432,7 +432,7 @@ public sealed partial class Game : IDisposable
         Animation.AnimationLibrary.Load(Path.Combine(Paths.ContentRoot, "animations"), Sfx.Has);
 
         Booting(LaunchProgress.Step.Renderers);
-        _scene = new SceneRenderer(_gl, _shader) { Machines = _machines };
+        _scene = new SceneRenderer(_gl, _shader) { Machines = _machines, FindDesign = _mobDatabase.Find };
         _sky = new SkyRenderer(_gl, Paths.Shaders);
         _post = new PostProcess(_gl, Paths.Shaders, _reversedDepthCapable);
         _shadows = GraphicsTuning.Current.ShadowsEnabled ? new ShadowMap(_gl, GraphicsTuning.Current.ShadowResolution) : null;
@@ -668,6 +668,7 @@ public sealed partial class Game : IDisposable
         _trade.CloseRequested += CloseScreen;
         _trade.Measure = item => _scene.MeasureCounterItem(item);
         _map = new MapScreen(_widgets);
+        WireVillageTrade();
         _settingsPage = new SettingsPage(_widgets);
         _pause = new PauseMenu(_widgets, _settingsPage);
         _pause.ResumeRequested += CloseScreen;
@@ -904,6 +905,81 @@ public sealed partial class Game : IDisposable
         WireOnlineItems();
         WireBagEquip();
         WireOnlineFishing();
+        WireVillageWork();
+    }
+
+    /// <summary>The village's counter and balloon: a bought piece into the bag, the talk's own
+    /// SEE WHAT THEY HAVE and ASK FOR PASSAGE, the flight picked on the map, and a story map's GOT IT.</summary>
+    private void WireVillageTrade()
+    {
+        _trade.PurchaseRequested += (item, _) => _player.GiveOrDrop(item);
+        _dialogue.TradeRequested += merchant =>
+        {
+            if (FightRefuses()) return;
+            _trade.Open(merchant);
+            OpenScreen(Screen.Trade);
+        };
+        _dialogue.TravelRequested += pilot =>
+        {
+            OpenScreen(Screen.Map);
+            _map.OpenForTravel(_travel.Known.Select(p => (p.X, p.Z, p.Name)), TravelKeeper.Fare, _player.Coins, pilot.Site);
+            TeachTheFlight();
+        };
+        _map.TravelPicked += (x, z, name) =>
+        {
+            CloseScreen();
+            if (Online) { OnlineTravel(x, z, name); return; }
+            bool free = LeatherFlightFree(x, z);
+            if (!free && !_travel.Pay(_player)) return;
+            _flying = (x, z, name);
+            _flightTime = 0;
+            PlanAheadOf(x, z);
+            Sfx.Play("coins", 0.7f);
+            Sfx.Play("balloon_ignite", volume: GravesLookAside);
+        };
+        _map.LessonDone += () =>
+        {
+            if (_screen == Screen.Map && !_map.Picking) CloseScreen();
+        };
+    }
+
+    /// <summary>The village's work: the town board's and the journal's chores (the board of the world
+    /// at the press), a trainer's lessons, and a craftsman's job at his bench and its wages.</summary>
+    private void WireVillageWork()
+    {
+        void Board(TownAsk ask, SavedTownJob job, Action offline)
+        {
+            if (Online) OnlineBoardSay(ask, job);
+            else offline();
+        }
+        _townBoard.AcceptRequested += job => Board(TownAsk.Accept, job, () => _boards.Accept(job));
+        _townBoard.ContributeRequested += job => Board(TownAsk.Contribute, job, () => _boards.Contribute(_player, job));
+        _townBoard.TurnInRequested += job => Board(TownAsk.TurnIn, job, () => _boards.TurnIn(_player, job));
+        _townBoard.AbandonRequested += job => Board(TownAsk.Abandon, job, () => _boards.Abandon(job));
+        _jobs.AbandonRequested += job => Board(TownAsk.Abandon, job, () => _boards.Abandon(job));
+
+        _dialogue.RingOf = TierOf;
+        _dialogue.AskTheServer = OnlineLesson;
+        _dialogue.OffersEmployment = person => TradeJobs.Hires(person.TypeId);
+        _dialogue.EmploymentOffer = person => TradeJobs.TradeOf(person.TypeId) is JobTrade trade ? TradeJobs.Offer(trade) : "";
+        _dialogue.EmploymentRequested += person =>
+        {
+            if (Online) { OnlineBeginJob(person); return; }
+            if (TradeJobs.TradeOf(person.TypeId) is not JobTrade trade) return;
+            _jobTrade = trade;
+            StandAtBench(person);
+            _jobEmployer = person;
+            _player.HeldTool = TradeJobs.ToolOf(trade);
+            BenchArm.Ready(_player.Animation, trade);
+            _jobBench.Open(person.Name, trade, TradeJobs.Pool(_items, _assetDatabase, trade, TierOf(person)), Random.Shared.Next());
+            OpenScreen(Screen.JobBench);
+        };
+        WireOnlineJobBench();
+        _jobBench.Paid += (coins, reputation) =>
+        {
+            _player.GiveCoins(coins);
+            if (_jobEmployer is { } employer) _boards.OnJobDone(employer.Site.X, employer.Site.Z, employer.Village, reputation);
+        };
     }
 
     /// <summary>Where a new world stands its captain: the spawn the command line asked for, or the
