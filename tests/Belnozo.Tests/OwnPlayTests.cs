@@ -30,9 +30,13 @@ public class OwnPlayTests
         typeof(Game).GetMethod("WireOwnPlay", Inside)!.Invoke(game, null);
         player.ToggleUnlockAll();
 
-        keys.Tap(Key.E);
-        Assert.Null(game.Faulted);
-        Assert.Equal("Vehicles", typeof(Game).GetField("_screen", Inside)!.GetValue(game)!.ToString());
+        try
+        {
+            keys.Tap(Key.E);
+            Assert.Null(game.Faulted);
+            Assert.Equal("Vehicles", typeof(Game).GetField("_screen", Inside)!.GetValue(game)!.ToString());
+        }
+        finally { BenchSession.Close(); }   // the bench's session is the game's, static: the next test starts without it
 
         player.Attributes.Unspent = 1;
         int health = player.Attributes.Get(Belnozo.Core.Attribute.Health);
