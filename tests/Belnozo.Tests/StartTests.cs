@@ -15,7 +15,7 @@ public class StartTests
     }
 
     /// <summary>A seed on the command line goes straight into its world: the boot ends, and the
-    /// game's own frames step the world and draw its ground and water (the hitch log, on at every frame,
+    /// game's own frames step the world and draw its ground, the flora pass lapping the opaque terrain (the hitch log, on at every frame,
     /// lists each frame's laps beside the binary).</summary>
     [Fact]
     public void ASeededStartStreamsAndDrawsItsWorld()
@@ -37,7 +37,7 @@ public class StartTests
             if (!File.Exists(log)) continue;
             using (var read = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 frames = new StreamReader(read).ReadToEnd();
-            if (frames.Contains("world update") && frames.Contains("world translucent")) break;
+            if (frames.Contains("world update") && frames.Contains("terrain opaque")) break;
         }
         bool exited = game.HasExited;
         if (!exited) game.Kill(entireProcessTree: true);
@@ -45,6 +45,6 @@ public class StartTests
         Assert.False(exited, output.Result + errors.Result);
         Assert.Contains("Seed 4242. Spawned at", output.Result);
         Assert.Contains("world update", frames);
-        Assert.Contains("world translucent", frames);
+        Assert.Contains("terrain opaque", frames);
     }
 }
