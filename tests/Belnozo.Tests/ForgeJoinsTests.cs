@@ -64,7 +64,7 @@ public class ForgeJoinsTests
 
     /// <summary>FURNISH INTERIORS opens the plot's room in the building forge and its close comes back to
     /// the POI forge; the dungeon forge's BACK leaves to the Portal; a village START INSTANCE of a layout
-    /// the library lacks is refused on the settlement forge.</summary>
+    /// the library lacks is refused on the settlement forge, and one it holds starts away from the captain.</summary>
     [Fact]
     public void ThePoiDungeonAndSettlementForgesAnswer()
     {
@@ -88,6 +88,15 @@ public class ForgeJoinsTests
         var village = Raise(rig, "_settlementForge", "StartInstanceRequested", "no_such_layout");
         var notice = (TimedNotice)typeof(SettlementForgeScreen).GetField("_notice", Inside)!.GetValue(village)!;
         Assert.Equal("THAT LAYOUT IS NOT IN THE LIBRARY", notice.Text);
+
+        // A layout the library holds starts on fresh ground away from the planned land round the captain.
+        rig.World.Generator.Features.Collect(new RectI(-8, -8, 8, 8), new List<WorldFeature>());
+        var layout = new SettlementLayout { Id = "forge_joins_village", Name = "Forge Joins Village" };
+        rig.Get<SettlementLayoutDatabase>("_settlementLayouts").Save(layout);
+        rig.Show("Settlements");
+        Raise(rig, "_settlementForge", "StartInstanceRequested", layout.Id);
+        Assert.Equal("None", rig.Screen);
+        Assert.True(Vector2.Distance(new(rig.Player.Position.X, rig.Player.Position.Z), Vector2.Zero) > 1000f);
     }
 
     /// <summary>SUMMON ON THE SPOT brings the weather over the captain and closes the bench.</summary>

@@ -22,7 +22,7 @@ public static class VillageInstance
     public sealed record Planted(SettlementSite Site, string Key, Vector3 Stand, float Yaw);
 
     /// <summary>
-    /// Plants a copy of <paramref name="layout"/> on the first unpinned village, past the last
+    /// Plants a copy of <paramref name="layout"/> on the first unpinned village nearest a try, past the last
     /// ring nowhere, whose cell and the eight round it are not planned yet. Each try moves a cell
     /// further east of <paramref name="near"/>; <paramref name="tries"/> carries across presses,
     /// so a second press finds other ground. Null when no try found any.
@@ -35,7 +35,7 @@ public static class VillageInstance
             // North of the player, off the rows the dungeon and place instances take.
             int x = (int)near.X + 1600 + tries * 1100;
             int z = (int)near.Z - 550;
-            if (generator.Settlements.Nearest(x, z, 1) is not { } site) continue;
+            if (generator.Settlements.Nearest(x, z) is not { } site) continue;
             if (site.Layout != null || WorldRings.Beyond(site.X, site.Z)) continue;
             int cellX = FeaturePlanner.CellOf(site.X), cellZ = FeaturePlanner.CellOf(site.Z);
             bool planned = false;
