@@ -541,13 +541,34 @@ public sealed partial class Game : IDisposable
         var hands = CombatHandsNow(handsOff);
         var aimed = PlayerCombat.TakeAim(_player, hands, _camera.Pitch);
         float? faceYaw = WorldBossTurnsToTheWay ? _camera.Yaw : null;
-        if (_vehicles.Riding is { } aboard)
+        Vehicle? aboard = _vehicles.Riding;
+        if (aboard is not null)
         {
             bool keyAhead = !handsOff && _keyboard.IsKeyPressed(Key.W);
             bool keyAstern = !handsOff && _keyboard.IsKeyPressed(Key.S);
             NoteRideKeys(keyAhead, keyAstern, AltIsDown());
             if (Online) TakeOnlineRideCorrection(aboard, dt);
             _vehicles.SteerBoat(dt, _player, _world, keyAhead, keyAstern, press: sprint);
+            // A machine's speed and climb go to the body before its step: Shift opens the throttle, Ctrl brakes.
+            _vehicles.Steer(dt, _player, sprint, descend, _camera.Pitch);
+        }
+        else
+        {
+            NoteRideKeys(false, false, false);
+            if (Online) RescueEmbeddedCaptain(dt);
+        }
+        ApplyMountainFooting();
+        // The body steps, on foot or carrying the machine it rides; the machine follows it below.
+        _player.Update(_world, dt, wish, jump, sprint, descend, viewYaw: WorldBossTurnsToTheWay ? faceYaw : null);
+        if (aboard is null)
+        {
+            // The beach's first quest holds the captain to the landing until the tutorial is over (GameLanding).
+            KeepToTheLanding();
+            KeepToTheArena();
+        }
+        if (Online) RecordOnlineInput(dt, wish, jump, sprint, descend, faceYaw, hands, aimed);
+        if (aboard is not null)
+        {
             WorldBossFlies(aboard);
             _vehicles.Update(dt, _player, WheelRadiusVoxels);
             // The story's wagon keeps its rider on the drive (Game.30.cs).
@@ -555,17 +576,6 @@ public sealed partial class Game : IDisposable
             if (Online) RecordOnlineRide();
             DriveVehicleEffects(dt);
         }
-        else
-        {
-            NoteRideKeys(false, false, false);
-            if (Online) RescueEmbeddedCaptain(dt);
-            _player.Update(_world, dt, wish, jump, sprint, descend, viewYaw: WorldBossTurnsToTheWay ? faceYaw : null);
-
-            // The beach's first quest holds the captain to the landing until the tutorial is over (GameLanding).
-            KeepToTheLanding();
-            KeepToTheArena();
-        }
-        if (Online) RecordOnlineInput(dt, wish, jump, sprint, descend, faceYaw, hands, aimed);
 
         // The blow, the guard, the shot and the throw, and the camera's shoulder for the held weapon.
         PlayerCombat.Step(_player, _entities, _world, hands, aimed, CombatAimNow(_camera.FlatForward), dt);
