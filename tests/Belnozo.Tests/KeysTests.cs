@@ -155,4 +155,24 @@ public class KeysTests
         rig.Strike(Key.Escape);
         Assert.Equal("None", rig.Screen);
     }
+
+    [Fact]
+    public void EAndTheNumbersAnswerAStorySceneAsTheBotStrikesThem()
+    {
+        var rig = new Rig();
+        var scene = new Belnozo.Core.Intro.Cutscene("mayor");
+        var talk = scene.Talk = new StoryTalk(
+            [new StoryLine("MAYOR", "Ready?", "YES") { Other = "NOT YET" }, new StoryLine("MAYOR", "Go on, then.", "GO")],
+            Gender.Male, 1f, 1);
+        rig.Set("_cutscene", scene);
+        rig.Strike(Key.E);
+        Assert.False(talk.Typing);
+        talk.Update(1f);
+        rig.Strike(Key.Number2);
+        Assert.Equal((1, 1), (talk.Chosen, talk.At));
+        talk.Update(1f);
+        talk.Update(1f);
+        rig.Strike(Key.Enter);
+        Assert.True(talk.Over);
+    }
 }

@@ -1,8 +1,10 @@
+using System.Numerics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Belnozo.Audio;
 using Belnozo.Core;
 using Belnozo.Core.Intro;
+using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
 using Xunit;
@@ -49,5 +51,70 @@ public class RaidPinTests
         for (int i = 0; i < 100 && run.Dying != -1f || i == 0; i++) Tick();
         Assert.True(player.IsAlive);
         Assert.Equal((PinBeat.None, false, level, experience), (run.Pin, player.EnragedBy(run), player.Level, player.Experience));
+    }
+
+    /// <summary>The mayor's words before the bell want no answer: they move on by themselves and
+    /// the raid's song scene opens.</summary>
+    [Fact]
+    public void TheMayorsWordsMoveOnAndTheBellRings()
+    {
+        var rig = new KeysTests.Rig();
+        string folder = Path.Combine(Path.GetTempPath(), "belnozo_bell_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        rig.Set("_world", rig.World);
+        rig.Set("_items", rig.Items);
+        rig.Set("_hud", new Hud(new UiRenderer()));
+        rig.Set("_music", new MusicManager(folder, null!));
+        rig.Set("_mobDatabase", new MobDatabase(folder));
+        var run = new RaidRun(RaidStage.Fight) { OpeningPending = true };
+        rig.Set("_raid", run);
+        var words = new Cutscene("mayor") { Talk = new StoryTalk(Raid.MayorLines("THE MAYOR"), Gender.Male, 1f, 1) };
+        rig.Set("_cutscene", words);
+        var tickRaid = typeof(Game).GetMethod("TickRaid", Inside)!;
+        for (int i = 0; i < 600 && run.Beat == 0; i++)
+        {
+            words.Update(0.1f, 0.1f);
+            tickRaid.Invoke(rig.Game, [0.1f]);
+        }
+        Assert.True(words.Closing);
+        Assert.Equal("raid", rig.Get<Cutscene>("_cutscene").Name);
+    }
+
+    /// <summary>Through the fight the field is kept full: each one cut down is answered by another
+    /// in by a way, out past the captain's reach, until the song is out.</summary>
+    [Fact]
+    public void TheFieldIsKeptFullUntilTheSongIsOut()
+    {
+        var rig = new KeysTests.Rig();
+        string folder = Path.Combine(Path.GetTempPath(), "belnozo_field_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        foreach (string design in Directory.GetFiles(Paths.Mobs, "*.json")) File.Copy(design, Path.Combine(folder, Path.GetFileName(design)));
+        var designs = new MobDatabase(folder);
+        designs.Load();
+        rig.Set("_world", rig.World);
+        rig.Set("_items", rig.Items);
+        rig.Set("_hud", new Hud(new UiRenderer()));
+        rig.Set("_music", new MusicManager(folder, null!));
+        rig.Set("_mobDatabase", designs);
+        rig.Set("_entities", new EntityManager(rig.World, rig.Items, 4242, designs));
+        var middle = new Vector3(0.5f, rig.World.Generator.GetHeight(0, 0) + 1f, 0.5f);
+        for (int wait = 0; wait < 600 && rig.World.ColumnsReadyAround(middle, 4) < 1f; wait++)
+        {
+            rig.World.Update(middle);
+            Thread.Sleep(50);
+        }
+        rig.Player.Position = middle;
+        var run = new RaidRun(RaidStage.Fight) { Middle = middle, FightClock = 5f, SongClock = 30f, Kit = CaptainsKit.Take(rig.Player) };
+        run.Ways.Add(new RaidWay(middle + new Vector3(80f, 0f, 0f), Vector3.UnitX, "gate"));
+        rig.Set("_raid", run);
+        var tickRaid = typeof(Game).GetMethod("TickRaid", Inside)!;
+        for (int i = 0; i < 10; i++) tickRaid.Invoke(rig.Game, [0.1f]);
+        Assert.NotEmpty(run.Bandits);
+        Assert.All(run.Bandits, b => Assert.True(Vector3.Distance(b.Feet, middle) > 20f));
+
+        run.Bandits.ForEach(b => b.ApplyDamage(b.MaxHealth * 10f, Vector3.Zero, null));
+        run.SongClock = 1000f;
+        tickRaid.Invoke(rig.Game, [0.1f]);
+        Assert.Empty(run.Bandits);
     }
 }

@@ -1392,6 +1392,13 @@ public sealed partial class Game : IDisposable
             WrenPress();
             return;
         }
+        // A scene's words take the same keys: E or 1/2 pick outright, the arrows move the pick.
+        if (_screen == Screen.None && _cutscene is { Listening: true, Talk: { } said })
+        {
+            if (key is Key.E or Key.Space or Key.Enter or Key.KeypadEnter) { _cutscene.Press(); return; }
+            if (key is Key.Number1 or Key.Number2 && said.Choosing) { said.Choose(key - Key.Number1); return; }
+            if (key is Key.Up or Key.Down or Key.Left or Key.Right) { said.Shift(key is Key.Up or Key.Left ? -1 : 1); return; }
+        }
         if (_screen == Screen.None && FishingKey(key)) return;
 
         switch (key)

@@ -225,6 +225,13 @@ public sealed partial class Game
             // The bell waits for the mayor's talk to be over.
             if (_cutscene is { Name: "mayor" } said)
             {
+                // His lines want no answer: each moves on once it has been read.
+                if (said.Talk is { } talk)
+                {
+                    float unanswered = run.Unanswered;
+                    Incident.MoveOnUnanswered(ref unanswered, talk, dt);
+                    run.Unanswered = unanswered;
+                }
                 if (said.Talk is { Over: false }) return;
                 said.Close();
             }
@@ -328,6 +335,41 @@ public sealed partial class Game
             }
         }
         Console.WriteLine($"Quest: the bell - {run.Guards.Count} guards at the line, {run.Bandits.Count} bandits at {run.Ways.Count} ways in.");
+    }
+
+    /// <summary>The field held as the wagon fight's is: the fallen taken off it, and a breath after each
+    /// one cut down another out of the trees, until the song is out.</summary>
+    private void KeepTheFieldFull(RaidRun run)
+    {
+        run.Bandits.RemoveAll(b => !b.IsAlive || !_entities.Mobs.Contains(b));
+        float song = RaidSongSeconds(run), length = RaidSongLength(run);
+        int due = Ambush.Survived(song, length) ? 0 : Raid.ArrivalsDue(run.Bandits.Count, run.FightClock, run.LastArrivalAt);
+        for (int i = 0; i < due; i++) SendRaider(run);
+    }
+
+    /// <summary>One bandit of the fight in by a way - most often the one nearest the captain - no
+    /// further out than the gathering allows, and never stood on the captain.</summary>
+    private void SendRaider(RaidRun run)
+    {
+        var open = run.Ways.OrderBy(w => WolfPack.FlatMetres(w.At, _player.Position)).ToList();
+        for (int attempt = 0; attempt < 5 && run.Ways.Count > 0; attempt++)
+        {
+            var way = open.Count > 0 && _raidRandom.NextSingle() < Raid.NearWayShare
+                ? open[0] : run.Ways[_raidRandom.Next(run.Ways.Count)];
+            float reach = MathF.Min(WolfPack.FlatMetres(way.At, run.Middle), Raid.ArrivalFromGatheringMetres);
+            var toWay = WrenScene.Flat(way.At - run.Middle);
+            var want = run.Middle + (toWay.LengthSquared() > 0.0001f ? Vector3.Normalize(toWay) : way.Out) * V(reach);
+            want.Y = SurfaceTopAt(want.X, want.Z, way.At.Y);
+            if (RaidGround(run, want, 6f) is not { } at || WolfPack.FlatMetres(at, _player.Position) < 12f) continue;
+            int n = run.Arrivals++;
+            run.LastArrivalAt = run.FightClock;
+            if (SpawnRaidBandit(Raid.ArrivalDesign(n), at, rifle: Raid.ArrivalRifle(n)) is not { } bandit) return;
+            bandit.Abilities.Add(nameof(MobSpecialAttack.Leap));
+            bandit.Abilities.Add(nameof(MobSpecialAttack.Whirlwind));
+            bandit.Alert();
+            run.Bandits.Add(bandit);
+            return;
+        }
     }
 
     /// <summary>A bandit of the raid stood on the field: a rifle only within the field's ceiling of
@@ -694,7 +736,7 @@ public sealed partial class Game
         TakeUpBlade();
         _player.DrawWeapon();
         _facingYaw = _player.Facing = MathF.Atan2(run.Look.Z, run.Look.X);
-        run.FightClock = 0f;
+        run.FightClock = run.LastArrivalAt = 0f;
         run.SongClock = run.FightSongStart;
         if (run.Scored)
         {
@@ -755,6 +797,7 @@ public sealed partial class Game
                 if (run.Stage == RaidStage.Fight) TownFights(run, dt);
                 TickTheDowned(run, dt);
                 KnockOutTheBeaten(run);
+                if (run.Stage == RaidStage.Fight) KeepTheFieldFull(run);
                 // The fight is won when no bandit stands.
                 if (run.Bandits.Count > 0 && run.Bandits.All(b => !b.IsAlive)) { BeginTheShock(run); break; }
                 if (run.Stage == RaidStage.Fight)
