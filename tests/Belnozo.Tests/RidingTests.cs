@@ -1,6 +1,7 @@
 using System.Numerics;
 using System.Reflection;
 using Belnozo.Core;
+using Belnozo.Core.Intro;
 using Belnozo.Entities;
 using Belnozo.Items;
 using Belnozo.Rendering;
@@ -48,6 +49,27 @@ public class RidingTests
         rig.Keys.Press(Key.ShiftLeft);
         Frames(rig, 10);
         Assert.True(plane.Airspeed > 20f, $"airspeed {plane.Airspeed}");
+    }
+
+    /// <summary>On the story's drive the wagon keeps its rider on the ride's own spot, whatever the
+    /// held keys do to the machine.</summary>
+    [Fact]
+    public void TheStoryWagonKeepsItsRiderOnTheDrive()
+    {
+        var rig = InTheFrame();
+        var machines = new VehicleDatabase(Temp());
+        machines.Load();
+        var keeper = new VehicleKeeper(machines);
+        rig.Set("_vehicles", keeper);
+        var start = new Vector3(0.5f, rig.World.Generator.GetHeight(0, 0) + 1f, 0.5f);
+        rig.Player.Position = start;
+        var wagon = keeper.Place(VehicleKind.Car, start, 0f)!;
+        Assert.True(keeper.Mount(rig.Player, wagon));
+        var ride = new StoryRide([start + new Vector3(0f, 0f, 40f), start + new Vector3(0f, 0f, 80f)]) { Along = 20f };
+        rig.Set("_journey", new JourneyRun(JourneyStage.Drive) { Ride = ride, Wagon = wagon });
+        rig.Keys.Press(Key.W);
+        Frames(rig, 3);
+        Assert.Equal(ride.Wagon.Feet, rig.Player.Position);
     }
 
     /// <summary>High on a mountain the foot reaches less far up each step.</summary>
