@@ -95,6 +95,20 @@ public class OwnPlayTests
         }
     }
 
+    /// <summary>Leaving the title's CHARACTER (Escape, as its BACK) brings the title menu back.</summary>
+    [Fact]
+    public void LeavingCharacterGoesBackToTheTitle()
+    {
+        var rig = new KeysTests.Rig();
+        rig.Set("_character", new CharacterScreen(rig.Widgets, new CharacterWardrobe()));
+        rig.Set("_benches", new BenchKeeper(() => []));
+        rig.Set("_levels", new LevelsScreen(rig.Widgets));
+        typeof(Game).GetMethod("WireOwnPlay", Inside)!.Invoke(rig.Game, null);
+        rig.Show("Character");
+        rig.Strike(Key.Escape);
+        Assert.Equal("MainMenu", rig.Screen);
+    }
+
     /// <summary>The seeded start's first choice, the shipped wooden sword, is one the captain can wield.</summary>
     [Fact]
     public void TheShippedStarterSwordIsWieldedWithoutRefusal()

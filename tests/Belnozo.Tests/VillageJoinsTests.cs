@@ -132,6 +132,25 @@ public class VillageJoinsTests
         Assert.Equal(coins + 50, rig.Player.Coins);
     }
 
+    /// <summary>Escape at a craftsman's job leaves the job: the tool put down and the captain back where
+    /// he stood before it, so a later QUIT saves him there.</summary>
+    [Fact]
+    public void EscapeFromACraftsmansJobLeavesTheBench()
+    {
+        var rig = Village();
+        var carpenter = NpcTypeDatabase.Shipped().First(t => t.Id == "carpenter");
+        var before = rig.Player.Position;
+        Choose(rig, Person(carpenter.Id, carpenter), "ASK ABOUT EMPLOYMENT");
+        Choose(rig, null, "ACCEPT THE JOB");
+        Assert.NotNull(rig.Player.HeldTool);
+
+        rig.Strike(Silk.NET.Input.Key.Escape);
+        Assert.Equal("None", rig.Screen);
+        Assert.Null(rig.Player.HeldTool);
+        Assert.Equal(before, rig.Player.Position);
+        Assert.Null(rig.Get<Vector3?>("_jobReturn"));
+    }
+
     /// <summary>The rig with the village's screens made and joined as the game joins them.</summary>
     static KeysTests.Rig Village()
     {

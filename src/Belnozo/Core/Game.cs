@@ -861,14 +861,12 @@ public sealed partial class Game : IDisposable
         _furnaceScreen = new FurnaceScreen(_widgets, _items);
         _furnaceScreen.CloseRequested += CloseScreen;
         _jobBench = new JobBenchScreen(_widgets);
-        _jobBench.CloseRequested += CloseScreen;
         _jobBench.Struck += OwnBenchStrike;
         _jobs = new JobsScreen(_widgets);
         _journal = new JournalScreen(_widgets);
         _journal.XpOf = quest => _questRewards.RewardFor(quest).Experience;
         _journal.Measure = item => _scene.MeasureCounterItem(item);
         _character = new CharacterScreen(_widgets, _wardrobe) { GameLibrary = _mobDatabase };
-        _character.CloseRequested += CloseScreen;
         _character.Saved += WearActiveDesign;
         _levels = new LevelsScreen(_widgets);
         _skills = new SkillsScreen(_widgets);
@@ -957,6 +955,8 @@ public sealed partial class Game : IDisposable
             OnlineSpend(which);
         };
         _character.BenchChanged += () => { if (_character.Bench is { } bench) _scene.ForgetDesignRig(BenchRigKey(bench)); };
+        // The mirror is opened only from the title, so leaving it goes back to the title.
+        _character.CloseRequested += () => OpenScreen(Screen.MainMenu);
     }
 
     /// <summary>The village's counter and balloon: a bought piece into the bag, the talk's own
@@ -1026,6 +1026,8 @@ public sealed partial class Game : IDisposable
             OpenScreen(Screen.JobBench);
         };
         WireOnlineJobBench();
+        // Leaving the job (Escape, THAT WILL DO) leaves the bench and, online, tells the server.
+        _jobBench.CloseRequested += () => { LeaveBench(); OnlineLeaveJob(); CloseScreen(); };
         _jobBench.Paid += (coins, reputation) =>
         {
             _player.GiveCoins(coins);
@@ -1366,6 +1368,9 @@ public sealed partial class Game : IDisposable
                 return;
             case Screen.JobBench:
                 _jobBench.OnKeyDown(key);
+                return;
+            case Screen.Character when key == Key.Escape:
+                _character.OnKeyDown(key);
                 return;
         }
         if (TypingNow)
