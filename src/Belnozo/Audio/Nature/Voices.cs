@@ -39,7 +39,7 @@ internal sealed record FrogVoice(string Name, int Peepers, int Croakers, int Bul
     public static readonly FrogVoice Marsh = new("marsh", 7, 6, 2, 0.54f);
 
     /// <summary>A marsh by day: no peepers, a few croakers and one bullfrog.</summary>
-    public static readonly FrogVoice MarshDay = new("marsh_day", 0, 3, 1, 2f);
+    public static readonly FrogVoice MarshDay = new("marsh_day", 0, 3, 1, Marsh.Level);
 
     /// <summary>A riverbank: a few peepers and croakers, no bullfrogs.</summary>
     public static readonly FrogVoice Riverbank = new("riverbank", 3, 2, 0, 0.49f);
