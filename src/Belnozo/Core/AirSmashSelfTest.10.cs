@@ -130,6 +130,7 @@ private static bool TheGuardFollowsTheButton()
 
 				int gatheringFrame = -1, recoveryFrame = -1;
 				float heldAt = -1;
+				SmashPhase heldIn = SmashPhase.None;
 				for (int frame = 0; frame < 240; frame++)
 				{
 					yard.Frame(Frame60, jump: true, guard: perFrameAsk);
@@ -137,6 +138,7 @@ private static bool TheGuardFollowsTheButton()
 					{
 						gatheringFrame = frame;
 						heldAt = player.SmashSeconds;
+						heldIn = player.Smash;
 					}
 
 					if (player.Smash == SmashPhase.None && recoveryFrame < 0)
@@ -172,9 +174,9 @@ private static bool TheGuardFollowsTheButton()
 					}
 
 					// The tenth-of-a-millisecond slack absorbs float rounding on SmashSeconds.
-					// Both timing checks apply only while the smash is still running, since heldAt
-					// means nothing once the phase is None.
-					if (heldAt < commit - 0.0001f && player.Smash != SmashPhase.None)
+					// heldAt means something only if the smash was still running when the guard rose;
+					// a guard that came up only once the smash was over rose long after the commit.
+					if (heldAt < commit - 0.0001f && heldIn != SmashPhase.None)
 					{
 						return Say($"{tried}: the guard rose at {heldAt:0.000} s of the recovery,"
 							+ $" before the {commit:0.00} s commit");
@@ -182,7 +184,7 @@ private static bool TheGuardFollowsTheButton()
 
 					// Up to one and a half frames past the commit are allowed. At 60 Hz, a commit
 					// that lets go between ticks is seen on the next one.
-					if (player.Smash != SmashPhase.None && heldAt > commit + 1.5f * Frame60)
+					if (heldIn == SmashPhase.None || heldAt > commit + 1.5f * Frame60)
 					{
 						return Say($"{tried}: the guard rose at {heldAt:0.000} s,"
 							+ $" more than a frame after the {commit:0.00} s commit let go");
