@@ -177,7 +177,7 @@ public static partial class AirSmashSelfTest
                 try
                 {
                 using var yard = StoodAt(sword,
-                    descend ? new DropWorld(int.MaxValue, 0, tread ? 1 : 0) : new DropWorld(202, drop), 200);
+                    descend ? new DropWorld(int.MaxValue, 0, 1) : new DropWorld(202, drop), 200);
                 string name = (descend ? "the 1:1 stair walked" : $"a drop of {drop} block{(drop > 1 ? "s" : "")} walked");
                 // The stair gets 150 frames to the ledge's 120.
                 var fell = Walk(yard, rec, Vector3.UnitX, sprint: false, frames: descend ? 150 : 120, dt: Frame60);
