@@ -352,7 +352,7 @@ public static class AreaClearingSelfTest
         // chasing the people, could hold the player in combat. Two updates let the combat state
         // settle.
         besieger.ApplyDamage(1e6f, Vector3.Zero, player);
-        besiegerB.ApplyDamage(1e6f, Vector3.Zero, player);
+        wildNear.ApplyDamage(1e6f, Vector3.Zero, player);
         wildFar.ApplyDamage(1e6f, Vector3.Zero, player);
         EntityManager.SetStateForChecks(beater, MobState.Chase);
         entities.Update(1f / 60f, player);
