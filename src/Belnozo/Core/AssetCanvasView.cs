@@ -27,6 +27,7 @@ public sealed class AssetCanvasView
     bool _orbiting;
     bool _orbitMoved;
     Vector2 _orbitFrom;
+    Vector2 _orbitStart;
     const float DragThreshold = 4f;
 
     /// <param name="widgets">The shared flat-ink widget kit the canvas draws through.</param>
@@ -100,6 +101,7 @@ public sealed class AssetCanvasView
         _orbiting = true;
         _orbitMoved = false;
         _orbitFrom = position;
+        _orbitStart = position;
     }
 
     /// <summary>Rotate the view by how far the pointer has moved since the last position handled.</summary>
@@ -112,9 +114,10 @@ public sealed class AssetCanvasView
         }
         Vector2 delta = position - _orbitFrom;
         _orbitFrom = position;
-        // The test is against one move's step, not the whole drag, so only a single step over four
-        // pixels (summed on both axes) marks the grab as a drag; many small steps never do.
-        if (MathF.Abs(delta.X) + MathF.Abs(delta.Y) > DragThreshold)
+        // The test is against the whole drag from the grab point, so once the pointer is over four
+        // pixels (summed on both axes) from where it started, the grab counts as a drag.
+        Vector2 total = position - _orbitStart;
+        if (MathF.Abs(total.X) + MathF.Abs(total.Y) > DragThreshold)
         {
             _orbitMoved = true;
         }
@@ -271,10 +274,9 @@ public sealed class AssetCanvasView
                 Vector4 chequer = ((cx + cz) & 1) == 0
                     ? new Vector4(0.10f, 0.13f, 0.11f, 0.85f)
                     : new Vector4(0.12f, 0.16f, 0.13f, 0.85f);
-                // The ground handler is invoked with the null-forgiving operator, so a null ground
-                // delegate throws when the cell is clicked.
+                // A null ground delegate leaves the floor cell unclickable.
                 _facets.Add(new Facet(depth, new[] { Project(a), Project(b), Project(c), Project(d) }, chequer,
-                    false, () => ground!(cx, 0, cz), null));
+                    false, ground == null ? null : () => ground!(cx, 0, cz), null));
             }
         }
 
@@ -315,7 +317,8 @@ public sealed class AssetCanvasView
                 // beyond the face, where a new cube goes.
                 int sx = nx, sy = ny, sz = nz, ox = x, oy = y, oz = z;
                 _facets.Add(new Facet(depth, quad, new Vector4(ink, 1f), true,
-                    () => face!(ox, oy, oz, sx, sy, sz), () => right!(ox, oy, oz)));
+                    face == null ? null : () => face!(ox, oy, oz, sx, sy, sz),
+                    right == null ? null : () => right!(ox, oy, oz)));
             }
         }
     }
