@@ -353,6 +353,11 @@ public sealed partial class AssetForgeScreen : IForgeTab
     private void Apply(int x, int y, int z)
     {
         if (_design is null) return;
+        if (_tool == Tool.Select)
+        {
+            SelectCell(x, y, z);
+            return;
+        }
         BeginStroke();
         bool changed = _tool switch
         {
