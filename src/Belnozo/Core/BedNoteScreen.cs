@@ -51,6 +51,7 @@ internal sealed class BedNoteScreen
         // The callback is taken and cleared before anything runs, so a second Confirm, or one
         // raised from inside CloseRequested or the callback, finds null and does nothing.
         var onConfirm = _onConfirm;
+        if (onConfirm is null) return;
         _onConfirm = null;
         CloseRequested?.Invoke();
         // Runs after CloseRequested, so a callback that opens a new card is not closed again by
