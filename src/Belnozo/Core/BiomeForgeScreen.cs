@@ -1065,7 +1065,7 @@ public sealed class BiomeForgeScreen : IForgeTab
             var chosenRef = chosen;
             var everyRef = entries;
             _w.Button(x + 6f, listTop, w - 26f, 23f, (on ? "[X]  " : "[ ]  ") + display.ToUpperInvariant(),
-                () => Toggle(chosenRef, everyRef, held),
+                () => { if (noneWhenEmpty) ToggleListed(chosenRef, held); else Toggle(chosenRef, everyRef, held); },
                 on ? new Vector4(0.13f, 0.24f, 0.19f, 1f) : Widgets.PanelLight);
             listTop += 26f;
         }
@@ -1091,6 +1091,14 @@ public sealed class BiomeForgeScreen : IForgeTab
         // as a choice. Once every entry is ticked the list collapses back to empty, the stored
         // form of ALL.
         if (chosen.Count(c => c.Length > 0) >= all.Count) chosen.Clear();
+    }
+
+    // For a list where empty means none, a tick only adds or removes the one id.
+    private static void ToggleListed(List<string> chosen, string id)
+    {
+        int at = chosen.FindIndex(c => string.Equals(c, id, StringComparison.OrdinalIgnoreCase));
+        if (at >= 0) chosen.RemoveAt(at);
+        else chosen.Add(id);
     }
 
     // Hand-drawn disc and circle.
