@@ -136,14 +136,17 @@ public static class BuildingPieces
             case BuildPiece.Archway:
             {
                 int r = w / 2;
+                float c = (w - 1) / 2f;
                 for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
                     int edge = Math.Min(x, w - 1 - x);
-                    // Arch height comes from a circle of radius w/2 centred at x = r on the top
-                    // row. Cells below archTop inside the side columns become wood, which is the
+                    // Arch height comes from a circle of radius w/2 centred between the middle
+                    // columns, r rows below the top row, measured to each cell's outer edge.
+                    // Cells below archTop inside the side columns become wood, which is the
                     // null-material placeholder.
-                    int archTop = h - 1 - (int)MathF.Round(MathF.Sqrt(Math.Max(0, r * r - (x - r) * (x - r))));
+                    float dx = MathF.Abs(x - c) + 0.5f;
+                    int archTop = h - 1 - r + (int)MathF.Round(MathF.Sqrt(MathF.Max(0f, r * r - dx * dx)));
                     if (edge == 0 || y >= archTop) Cell(x, y, 0, "*");
                     else Wood(x, y, 0);
                 }
