@@ -693,10 +693,12 @@ public sealed partial class CharacterScreen
 		if (string.Equals(_cameInWearing, design.Id, StringComparison.OrdinalIgnoreCase))
 			_cameInWearing = "";
 
-		// The bench takes the wardrobe's active design as it is after the reload, not a copy, and
+		// The bench takes a copy of the wardrobe's active design as it is after the reload, and
 		// may be null. Dirty is cleared so Leave will not revert to a look that was just
 		// forgotten.
-		Bench = _wardrobe.Active;
+		var active = _wardrobe.Active;
+		Bench = active != null ? CharacterWardrobe.Copy(active, active.Id) : null;
+		_openedWith = active != null ? CharacterWardrobe.Copy(active, active.Id) : null;
 		Dirty = false;
 		BenchChanged?.Invoke();
 		Saved?.Invoke();
