@@ -281,7 +281,7 @@ public static partial class DualPairSelfTest
             // Self-test files and DualPairs.cs are skipped because they are meant to name the
             // dials; obj and bin are skipped by path segment, so a folder merely ending in those
             // letters is still scanned.
-            if (name.EndsWith("SelfTest.cs") || name == "DualPairs.cs" || file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}") || file.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}"))
+            if (name.Contains("SelfTest") || name == "DualPairs.cs" || file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}") || file.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}"))
             {
                 continue;
             }
