@@ -53,7 +53,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         // Joins the room before the gap to the one that slid into the removed index. This only
         // happens when a room remains on both sides; removing the first or the last room leaves
         // the links as they are.
-        if (index > 0 && index < open.Rooms.Count)
+        if (index > 0 && index < open.Rooms.Count && !open.Rooms[index - 1].Sockets.ContainsKey("north"))
             open.Rooms[index - 1].Sockets["north"] = index;   // re-stitch the seam the room came out of
     }
 
