@@ -125,9 +125,9 @@ public static class DungeonShapes
                     for (int y = 0; y < h; y++) for (int x = 0; x < w; x++)
                     {
                         int edge = Math.Min(x, w - 1 - x);
-                        // Within each column the vault starts at the circle's height above centre
-                        // rad, counted down from the top row; the cells below it are carved.
-                        int vaultBottom = h - 1 - (int)MathF.Round(MathF.Sqrt(Math.Max(0, rad * rad - (x - rad) * (x - rad))));
+                        // Within each column the vault starts rad less the circle's height above
+                        // centre rad, counted down from the top row; the cells below it are carved.
+                        int vaultBottom = h - 1 - rad + (int)MathF.Round(MathF.Sqrt(Math.Max(0, rad * rad - (x - rad) * (x - rad))));
                         // The two end columns always stay solid as the uprights.
                         bool solid = edge == 0 || y >= vaultBottom;
                         if (solid) Put(x, y, 0); else Carve(x, y, 0);
