@@ -117,6 +117,7 @@ internal sealed class FakeMayorHost : IMayorHost
             Purse = current.Purse - cost,
             Revision = current.Revision + 1,
             EffectiveTier = tier,
+            TierSteps = steps - 1,
             NextTier = capped ? 0 : onward,
             NextTierCost = capped ? 0 : MayorBook.Current.TierCost(tier),
             NextTierReputation = capped ? 0 : MayorBook.Current.RepForTier(tier),
