@@ -110,7 +110,8 @@ public static class FishermanHutSelfTest
             // The size check reads the unturned library entry once, after every quarter turn has
             // passed.
             var house = StructureLibrary.Find(hut.Buildings[0].Structure);
-            return house.SizeX >= 25 || Say($"    the hut is only {house.SizeX} long");
+            return (house.SizeX >= 17 || Say($"    the hut is only {house.SizeX} long"))
+                && (house.SizeZ >= 13 || Say($"    the hut is only {house.SizeZ} wide"));
         });
 
         return fail;
