@@ -710,6 +710,9 @@ public sealed class ForgeScreen : IForgeTab
         if (editable.Count == 0 || _showingCarried)
             return;
         var source = editable[Math.Clamp(_loadSelected, 0, editable.Count - 1)];
+        // A goal cannot be cloned, just as it cannot be opened.
+        if (Blueprints.Blocked(source) != null)
+            return;
         StartEditing(source);
         // StartEditing set _editing to the source. Clearing it makes Save and Forge write a new
         // record instead of overwriting the source.
