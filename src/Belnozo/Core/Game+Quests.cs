@@ -300,7 +300,7 @@ public sealed partial class Game
         }
 
         // It was chasing, and it is gone: it turns back to where it was last seen.
-        if (run.Stage is > SkeletonStage.None and < SkeletonStage.Done && _player.IsAlive &&
+        if (run.Stage is > SkeletonStage.None and < SkeletonStage.Done and not (SkeletonStage.Due or SkeletonStage.Returning) && _player.IsAlive &&
             !run.Down && (run.Bones is not { } b3 || !_entities.Mobs.Contains(b3)))
         {
             run.Bones = null;
