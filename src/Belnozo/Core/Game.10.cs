@@ -201,8 +201,8 @@ namespace Belnozo.Core
                             for (int i = 0; i < AbilityTiers.WarbandCap - 1; i++) Foe(ForcedAheadMetres, -0.85f + i * 0.55f);
                         if (FootageAt(3.2f)) Cast("shriek");
                         // The scene is finished only after 4 s have passed and the shriek's entry
-                        // is still alive.
-                        if (EntryAlive("shriek") && FootagePast(4f)) AbilityDone();
+                        // is no longer alive.
+                        if (!EntryAlive("shriek") && FootagePast(4f)) AbilityDone();
                     };
                     FootageFraming(0.8f, true);
                     break;
