@@ -374,6 +374,8 @@ public sealed partial class Game : IDisposable
             var replacement = SpawnStoryPerson(Payback.Designs[i], spot, run.ToCamp, 6f);
             if (replacement == null)
                 continue;
+            if (mate != null)
+                run.Down.Remove(mate);
             if (i < run.Guards.Count)
                 run.Guards[i] = replacement;
             else
