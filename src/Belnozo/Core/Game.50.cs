@@ -629,7 +629,7 @@ namespace Belnozo.Core
                     }
                     break;
             }
-            return bot.Clock >= bot.RunUntil + VehicleAskGap;
+            return true;
         }
 
         /// <returns>The bar square holding the best blade the player may hold; null when the bar holds none.</returns>
