@@ -451,11 +451,11 @@ public sealed partial class Game : IDisposable
         }
         int unspent = _player.Attributes.Unspent;
         // The deltas, the ledger's two readings: a point gone is spent, and four
-        // presses in a second that left the pool as they found it were something
+        // presses running that left the pool as they found it were something
         // else in the way (the ring's read-only menu, spine open).
         if (bot.SpendLastUnspent >= 0 && unspent < bot.SpendLastUnspent)
         { bot.Ledger.Spent(bot.SpendLastUnspent - unspent); bot.SpendLastUnspent = unspent; bot.SpendUnchanged = 0; }
-        else if (bot.ClickAt > 0 && bot.Clock - bot.ClickAt > 1.0 && bot.SpendLastUnspent >= 0
+        else if (bot.ClickAt > 0 && bot.Clock - bot.ClickAt >= 0.35 && bot.SpendLastUnspent >= 0
             && unspent >= bot.SpendLastUnspent && unspent > 0)
             if (++bot.SpendUnchanged >= 4) { bot.Ledger.SpendNotTaken(); Leave("the + took nothing four presses running"); return; }
         void Leave(string why)
