@@ -184,6 +184,7 @@ public sealed partial class Game
         // Beat 1 means the captain has already been moved next to the lead guard. Once that is
         // done, each later call leaves the pose alone.
         if (run.Beat == 1) return;
+        if (run.Guards.Count == 0) return;
 
         run.NextBeat();
         foreach (var guard in run.Guards) guard.Animation.Stop();
