@@ -45,8 +45,8 @@ public sealed partial class Game
 
         // every plant gets a fresh count
         (int, int, int) fresh = ((int)MathF.Floor(node.X), (int)MathF.Floor(node.Y), (int)MathF.Floor(node.Z));
-        // The tuple compares as a value, so the timer starts only when the target cell changes.
-        // Going back to the same plant keeps its old start time.
+        // The tuple compares as a value, so the count resets only when the target cell changes.
+        // The timer restarts on every frame still spent walking to the plant.
         if (bot.MillPlant != fresh)
         {
             bot.MillPlant = fresh;
@@ -55,7 +55,7 @@ public sealed partial class Game
         }
 
         bot.LastDoing = $"to a plant of the old mill's flax ({_quests.Progress} of {120} pulled)";
-        if (!BotWalk(bot, node, BotV(1.2f), dt)) return;
+        if (!BotWalk(bot, node, BotV(1.2f), dt)) { bot.MillPlantSince = bot.Clock; return; }
         // six seconds on one plant with no flax to show: it is BAD - and it is
         // named, so the report carries its place and its number of presses
         if (bot.Clock - bot.MillPlantSince > 6.0)
