@@ -553,8 +553,20 @@ public sealed partial class Game
                 : BlockType.Sandstone;
         }
 
-        return ((HashCode.Combine(x, y, z) & 7) != 0)
+        return ((CellHash(x, y, z) & 7) != 0)
             ? BlockType.Cobble
             : BlockType.Stone;
+    }
+
+    // A hash of a cell that comes out the same on every machine and every run.
+    private static int CellHash(int x, int y, int z)
+    {
+        unchecked
+        {
+            var h = (x * 73856093) ^ (y * 19349663) ^ (z * 83492791);
+            h ^= h >> 13;
+            h *= 0x5bd1e995;
+            return h ^ (h >> 15);
+        }
     }
 }
