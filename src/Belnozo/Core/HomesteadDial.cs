@@ -161,7 +161,7 @@ internal sealed class HomesteadDial
         // the square steps on the lattice it stands on; other dials by their own step or the nice step below the figure
         int step = Name == nameof(HomesteadRules.SquareBlocks)
             ? SquareStep(rules)
-            : _step > 0 ? _step : NiceStep(direction > 0 ? at : at - 1);
+            : _step > 0 ? _step : NiceStep((direction > 0 ? at : at - 1) / (Unit == DialUnit.Kilobytes ? 1024 : 1));
         // bytes step in whole KiB
         if (Unit == DialUnit.Kilobytes) step *= 1024;
         // The arithmetic is done in long and capped at int.MaxValue, so stepping up near the top
