@@ -458,9 +458,9 @@ internal sealed partial class HomesteadScreen
         {
             double dx = candidate.MinX + span / 2d - host.Feet.X;
             double dz = candidate.MinZ + span / 2d - host.Feet.Z;
-            double reach = host.Rules.ClaimReach;
-            // Candidates are filtered by the full claim reach around the feet, then the one
-            // nearest the current square wins.
+            double reach = Math.Max(1d, host.Rules.ClaimReach - host.Rules.Snap * 0.75);
+            // Candidates are filtered by the same shortened reach around the feet that
+            // ClampToReach uses, then the one nearest the current square wins.
             if (dx * dx + dz * dz > reach * reach)
                 continue;
             double distance = Math.Pow(candidate.MinX - _square.MinX, 2d) + Math.Pow(candidate.MinZ - _square.MinZ, 2d);
@@ -472,7 +472,7 @@ internal sealed partial class HomesteadScreen
         }
         if (best.HasValue)
         {
-            // Set directly without ClampToReach, so the square may sit slightly outside the
+            // Set directly without ClampToReach; the candidate already lies within the
             // shortened reach used when dragging.
             _square = best.Value;
             return;
