@@ -350,8 +350,17 @@ internal static partial class HomesteadSelfTest
         if (Environment.GetEnvironmentVariable("BW_HS_RECORD") == "1")
         {
             Console.WriteLine("  (BW_HS_RECORD is set: the POI bench's fingerprints, to be pinned as PoiBenchGolden)");
-            foreach (var (name, quads, print) in PoiBenchScenarios())
-                Console.WriteLine($"    (\"{name}\", {quads}, 0x{print:X16}UL),");
+            var held = ZeroGmLayout();
+            GmTools.Layout(1920, 1080);
+            try
+            {
+                foreach (var (name, quads, print) in PoiBenchScenarios())
+                    Console.WriteLine($"    (\"{name}\", {quads}, 0x{print:X16}UL),");
+            }
+            finally
+            {
+                RestoreGmLayout(held);
+            }
             _editSkipped++;
             return 0;
         }
