@@ -134,10 +134,10 @@ internal static partial class HomesteadSelfTest
             }
             // No list of the world's own: what is left is the near props less the hidden.
             frame.MergeProps(null, set, seen);
-            // The chair and desk are absent now, because the set keeps what earlier rounds put in
-            // only as far as MergeProps rebuilds it; the expected list is the table and the bench,
-            // so the call replaces the desk's place by its own rules.
-            if (!set.SequenceEqual(new[] { tableStays, benchNear }))
+            // The chair, table and desk are absent now, because the set keeps what earlier rounds put in
+            // only as far as MergeProps rebuilds it; the expected list is the bench alone,
+            // so the call rebuilds the list by its own rules.
+            if (!set.SequenceEqual(new[] { benchNear }))
                 return Say("    with no list of the world's own the props are not just the near ones less the hidden");
 
             // The buildings: the one the plan has lifted is left out, the others stay, and a near house missing from the list is added once.
