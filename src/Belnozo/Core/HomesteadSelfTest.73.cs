@@ -71,7 +71,7 @@ internal static partial class HomesteadSelfTest
         {
             // Twenty is the total. The kind passes fill up to 21 slots, so this pass adds squares
             // only when a kind had too few apart candidates.
-            if (chosen.Count == 20) break;
+            if (chosen.Count >= 20) break;
             if (IsApart(chosen, candidate)) chosen.Add(candidate);
         }
         // The ring is each margin less the reach of its kind and two more voxels. With a road
