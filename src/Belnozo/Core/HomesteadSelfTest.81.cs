@@ -27,7 +27,7 @@ internal static partial class HomesteadSelfTest
         var (offX, offZ) = BuildingExport.PublishOffset(stage.Design);
         // The structure's spawn is the design's spawn shifted by the publish offset; if the two
         // disagree, saving the design in the forge would rewrite the structure and move him.
-        if (stage.Office.NpcSpawnX != spot.X + offX || stage.Office.NpcSpawnZ != spot.Z + offZ)
+        if (stage.Office.NpcSpawnX != spot.X - offX || stage.Office.NpcSpawnZ != spot.Z - offZ)
             return Say($"    the structure puts the drafter at ({stage.Office.NpcSpawnX}, {stage.Office.NpcSpawnZ}) and the design at ({spot.X}, {spot.Z}) (offset {offX}, {offZ}): a SAVE in the forge would move him");
         if (!stage2.OpenFloor(spot.X, spot.Z))
             return Say($"    the drafter's spot ({spot.X}, {spot.Z}) is not open floor");
@@ -93,8 +93,8 @@ internal static partial class HomesteadSelfTest
         // Not a wall for him to look at, nor anything set down in the room, on his way to the front door.
         var door = FreeBuilding.FrontOf(stage.Office.Doors, d => d.Face);
         if (door is null) return Say("    the office has no front door");
-        var faceX = door.X1 - spot.X;
-        var faceZ = (door.Z0 + door.Z1) / 2 - spot.Z;
+        var faceX = door.X1 - (spot.X - offX);
+        var faceZ = (door.Z0 + door.Z1) / 2 - (spot.Z - offZ);
         // When he stands on the door's own column and row the direction would be zero and
         // Normalize would yield NaN, so a unit step in X stands in.
         if (faceX == 0 && faceZ == 0) faceX = 1;
