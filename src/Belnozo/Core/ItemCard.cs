@@ -208,9 +208,9 @@ public static class ItemCard
 		if (footer is { }) lines.Add(footer.Value);
 		(float cardWidth, float cardHeight) = Size(item, lines);
 		// Keeps a 4-pixel margin from every screen edge. If the card is wider than the screen, the
-		// upper bound is below 4 and Math.Clamp throws.
-		x = Math.Clamp(MathF.Round(x), 4, width - cardWidth - 4);
-		y = Math.Clamp(MathF.Round(y), 4, height - cardHeight - 4);
+		// upper bound is held at 4 so the card sits at the top-left margin.
+		x = Math.Clamp(MathF.Round(x), 4, MathF.Max(4, width - cardWidth - 4));
+		y = Math.Clamp(MathF.Round(y), 4, MathF.Max(4, height - cardHeight - 4));
 
 		ui.Rect(x, y, cardWidth, cardHeight, Fill);
 		ui.RectOutline(x, y, cardWidth, cardHeight, 1, Tint(item.Rarity));
@@ -235,8 +235,8 @@ public static class ItemCard
 		(float cardWidth, float cardHeight) = Size(item, lines);
 		// This must clamp exactly as Draw does, or a comparison card placed from it drifts from
 		// where the real card lands.
-		x = Math.Clamp(MathF.Round(x), 4, width - cardWidth - 4);
-		y = Math.Clamp(MathF.Round(y), 4, height - cardHeight - 4);
+		x = Math.Clamp(MathF.Round(x), 4, MathF.Max(4, width - cardWidth - 4));
+		y = Math.Clamp(MathF.Round(y), 4, MathF.Max(4, height - cardHeight - 4));
 		return (x, y, cardWidth, cardHeight);
 	}
 
