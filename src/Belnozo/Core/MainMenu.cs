@@ -129,7 +129,7 @@ public sealed class MainMenu
     /// the screen's right, so a bigger drawing takes the space above the rail
     /// rather than forcing the rail down onto the buttons.
     /// </summary>
-    public static (float X, float Y, float MaxHeight, float MaxWidth) AvatarWell(
+    public static (float X, float Y, float MaxWidth, float MaxHeight) AvatarWell(
         int width, int height, float top = 0f)
     {
         // The rail is the band's top edge less a Margin. With a 1080 high screen, 1080 - 424 - 56
