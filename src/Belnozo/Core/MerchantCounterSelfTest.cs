@@ -288,6 +288,7 @@ namespace Belnozo.Core
                 // The press lands 4 px above the bag's top edge, over the part of the straddling
                 // box that is hidden.
                 widgets.Click(new Vector2(straddling.X + straddling.W * 0.5f, bag.Y - 4f));
+                Frame(nowhere);
                 screen.ScrollForChecks(false, 0f);
                 if (screen.SellingForChecks.Count != 0)
                     return Say("    a press above the well reached the box scrolled under it");
