@@ -556,7 +556,7 @@ public sealed class MobForgeScreen : IForgeTab
     /// List fields are copied into new lists and nested cards are cloned. The copy shares no
     /// mutable state with the source.
     /// </summary>
-    internal static MobBlueprint CopyStats(MobBlueprint from) => new()
+    internal static MobBlueprint CopyStats(MobBlueprint from) => WithTuning(from, new()
     {
         HealthPoints = from.HealthPoints,
         DamagePoints = from.DamagePoints,
@@ -590,7 +590,25 @@ public sealed class MobForgeScreen : IForgeTab
         Source = from.Source,
         WorldBoss = from.WorldBoss?.Clone(),
         Detail = from.Detail,
-    };
+    });
+
+    /// <summary>Copies each tuned attack into the new blueprint as a fresh entry.</summary>
+    private static MobBlueprint WithTuning(MobBlueprint from, MobBlueprint to)
+    {
+        foreach ((string key, AbilityTuning tuning) in from.AbilityTuning)
+        {
+            to.AbilityTuning[key] = new AbilityTuning
+            {
+                Level = tuning.Level,
+                Damage = tuning.Damage,
+                Cooldown = tuning.Cooldown,
+                Duration = tuning.Duration,
+                Speed = tuning.Speed,
+                Radius = tuning.Radius,
+            };
+        }
+        return to;
+    }
 
     // ---------------------------------------------------------------------
     // Editing the open design
