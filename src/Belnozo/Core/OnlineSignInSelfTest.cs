@@ -94,10 +94,10 @@ public static class OnlineSignInSelfTest
 
     private static int Check(string name, Func<bool> test)
     {
-        // When BW_CHECK is set, only checks whose name contains it (ignoring case) run. A skipped
-        // check returns 0 and counts as a pass.
+        // When BW_CHECK is set to anything but this suite's own "signin", only checks whose name
+        // contains it (ignoring case) run. A skipped check returns 0 and counts as a pass.
         string only = Environment.GetEnvironmentVariable("BW_CHECK");
-        if (!string.IsNullOrEmpty(only) &&
+        if (!string.IsNullOrEmpty(only) && !only.Equals("signin", StringComparison.OrdinalIgnoreCase) &&
             !name.Contains(only, StringComparison.OrdinalIgnoreCase)) return 0;
         // A throw surfacing through BW_CHECK would skip every test after it, which hides failures.
         bool ok;
