@@ -121,7 +121,10 @@ public static partial class OnlineUiSelfTest
 
             var held = 0;
             for (var frame = 0; frame < 120; frame++)
-                if (session.Predicted.Y is < 64.5f or > 80f) held++;
+            {
+                session.Reconcile(1f / 60f);
+                if (session.Predicted.Y is >= 64.5f and <= 80f) held++;
+            }
             return held >= 30 || Say($"    the captain had been put 60 voxels up, but only {held} of 120 frames showed it");
         });
 
