@@ -238,7 +238,7 @@ public static partial class PhysicsSelfTest
         // Emptying the tray frees the spaces, and a short tick lets the waiting pair land.
         one.TakeCooked();
         one.Tick(0.1f);
-        if (one.Tray.Count != FlaxBlockSize)
+        if (one.Tray.Count != Items.Oven.TrayCapacity)
             { Console.WriteLine($"    with two spaces free the pair still did not cross: {one.Tray.Count}"); return false; }
         // a piece of kit an old save knows cooks one at a time
         if (new Items.OvenUnit().Yield != 1)
