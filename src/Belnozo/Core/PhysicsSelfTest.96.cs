@@ -377,7 +377,7 @@ public static partial class PhysicsSelfTest
 
                 // After the turn the countdown must have restarted below the full period, showing
                 // that the leftover second carried over rather than being thrown away.
-                if (rotating.RotatesIn(shifty) is not float turned || turned >= 1799f)
+                if (rotating.RotatesIn(shifty) is not float turned || MathF.Abs(turned - 1799f) > 0.01f)
                 {
                     Console.WriteLine("    the countdown did not reset after the turn");
 
