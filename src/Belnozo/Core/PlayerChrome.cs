@@ -131,6 +131,7 @@ public static class PlayerChrome
     {
         PlayerTab.Map => "MAP",
         PlayerTab.Levels => "CHARACTER",
+        PlayerTab.Skills => "SKILLS",
         PlayerTab.Jobs => "JOURNAL",
         PlayerTab.Journal => "JOURNAL",
         PlayerTab.Social => "SOCIAL",
