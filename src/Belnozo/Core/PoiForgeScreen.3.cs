@@ -269,13 +269,14 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
 
     private void AddPaintedCells(List<PoiCell> cells, Vector4 fill, PoiTool eraseTool)
     {
+        Span<Vector3> v = stackalloc Vector3[4];
         foreach (PoiCell c in cells)
         {
             Vector3 p0 = ToView(new Vector3(c.X, 0.05f, c.Z));
             Vector3 p1 = ToView(new Vector3(c.X + 1, 0.05f, c.Z));
             Vector3 p2 = ToView(new Vector3(c.X + 1, 0.05f, c.Z + 1));
             Vector3 p3 = ToView(new Vector3(c.X, 0.05f, c.Z + 1));
-            Span<Vector3> v = stackalloc[] { p0, p1, p2, p3 };
+            v[0] = p0; v[1] = p1; v[2] = p2; v[3] = p3;
             // The depth is pushed back by 900 so flat ground paint sorts behind every upright
             // piece drawn over it.
             _facets.Add(new PoiPieces.Facet((v[0].Z + v[2].Z) * 0.5f - 900f, new[] { Project(p0), Project(p1), Project(p2), Project(p3) },
