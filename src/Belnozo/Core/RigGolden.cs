@@ -108,7 +108,7 @@ internal static class RigGolden
                 var item = style == SwingStyle.Overhead ? axe : sword;
                 var held = item.Archetype;
                 var style2 = style == SwingStyle.Overhead ? CharacterRig.HeldStyle.AxeRest : CharacterRig.HeldStyle.Standard;
-                yield return new Scenario($"swing-{style}-{progress:0.00}", State(style,
+                yield return new Scenario(FormattableString.Invariant($"swing-{style}-{progress:0.00}"), State(style,
                     swinging: true, progress: progress, held: held), item, true, style2,
                     Swinging: true);
             }
@@ -257,7 +257,7 @@ internal static class RigGolden
                 : ReferenceEquals(model, parts.ArmLeft) ? "armLeft"
                 : ReferenceEquals(model, parts.ArmRight) ? "armRight" : "?";
             // Rows are "name|part|x y z|matrix"; weapon rows leave the position field empty.
-            lines.Add($"{s.Name}|{name}|{at.X:0.#####} {at.Y:0.#####} {at.Z:0.#####}|{Row(matrix)}");
+            lines.Add(FormattableString.Invariant($"{s.Name}|{name}|{at.X:0.#####} {at.Y:0.#####} {at.Z:0.#####}|{Row(matrix)}"));
         };
         // The observer is a static hook, so it is cleared in finally even when Draw throws;
         // otherwise later draws in the same process would keep appending rows to this scenario's
@@ -301,7 +301,7 @@ internal static class RigGolden
         // The weapon transform is asked for only when the scenario has a weapon; a bare scenario
         // passes null and gets no weapon row.
         var m = rig.Matrices(s.State, equipment, s.Holding, s.Weapon != null ? InHand(s, equipment) : null);
-        var at = $"{m.Position.X:0.#####} {m.Position.Y:0.#####} {m.Position.Z:0.#####}";
+        var at = FormattableString.Invariant($"{m.Position.X:0.#####} {m.Position.Y:0.#####} {m.Position.Z:0.#####}");
         var list = new List<string> { $"{s.Name}|body|{at}|{Row(m.Body)}" };
         // Hair reuses the body matrix and position, matching a hair model drawn under the body's
         // transform; the row is written only when the rig has hair and the equipment shows it, so
