@@ -51,9 +51,9 @@ public static partial class SerpentSelfTest
                 int wx = OriginX + (int)x + dx, wz = OriginZ + (int)z + dz;
                 var under = Source.GetBlock(wx, FloorY - 1, wz);
                 // Stone that FloorBite reports as biting counts as unusable floor, and only the
-                // floor layer and the layer two above are tested for solids.
+                // floor layer and the layer above it are tested for solids.
                 if (!under.IsSolid() || Mob.FloorBite(under) > 0f || Source.GetBlock(wx, FloorY, wz).IsSolid()
-                    || Source.GetBlock(wx, FloorY + 2, wz).IsSolid()) return false;
+                    || Source.GetBlock(wx, FloorY + 1, wz).IsSolid()) return false;
             }
             return true;
         }
