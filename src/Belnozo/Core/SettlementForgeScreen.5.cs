@@ -214,7 +214,7 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         if (_renaming)
         {
             if (key == Key.Escape) _renaming = false;
-            else if (key == Key.Enter) _renaming = false;
+            else if (key == Key.Enter) { Edit("THE NAME", () => { if (_renameText.Trim().Length > 0) _editingName = _renameText.Trim(); }); _renaming = false; }
             else if (key == Key.Backspace && _renameText.Length > 0)
                 _renameText = _renameText[..^1];
             return;
