@@ -228,10 +228,14 @@ public sealed partial class SettlementForgeScreen : IForgeTab
         return (Math.Clamp((int)MathF.Round(rx), -160, 160), Math.Clamp((int)MathF.Round(rz), -160, 160));
     }
 
+    /// <summary>Where the current press began, so travel is measured from it.</summary>
+    private Vector2 _pressAt;
+
     public void OnPointerDown(Vector2 position)
     {
         GmHold.PointerDown(position);
         _dragFrom = position;
+        _pressAt = position;
         _dragMoved = false;
         // A press is where the pointer is, even when no move came before it.
         if (_layout != null && InViewport(position))
@@ -263,9 +267,10 @@ public sealed partial class SettlementForgeScreen : IForgeTab
             return;
         }
         Vector2 delta = position - _dragFrom;
-        // Up to four pixels of travel (summed per axis) still count as a click, so a slightly
-        // shaky press places rather than orbits.
-        if (MathF.Abs(delta.X) + MathF.Abs(delta.Y) > 4f)
+        Vector2 travel = position - _pressAt;
+        // Up to four pixels of travel from the press (summed per axis) still count as a click, so
+        // a slightly shaky press places rather than orbits.
+        if (MathF.Abs(travel.X) + MathF.Abs(travel.Y) > 4f)
         {
             _dragMoved = true;
         }
