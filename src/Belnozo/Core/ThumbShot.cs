@@ -738,6 +738,11 @@ internal static class ThumbShot
         gl.BindFramebuffer(FramebufferTarget.Framebuffer, target);
         gl.FramebufferRenderbuffer(FramebufferTarget.Framebuffer, FramebufferAttachment.ColorAttachment0,
             RenderbufferTarget.Renderbuffer, colour);
+        uint depth = gl.GenRenderbuffer();
+        gl.BindRenderbuffer(RenderbufferTarget.Renderbuffer, depth);
+        gl.RenderbufferStorage(RenderbufferTarget.Renderbuffer, InternalFormat.DepthComponent24, 1920, 1080);
+        gl.FramebufferRenderbuffer(FramebufferTarget.Framebuffer, FramebufferAttachment.DepthAttachment,
+            RenderbufferTarget.Renderbuffer, depth);
 
         foreach (string tab in new[] { "quests", "done", "next", "townboard", "achievements", "spear", "collections", "collections-armour", "found", "found-armour", "shipwrecked" })
         {
