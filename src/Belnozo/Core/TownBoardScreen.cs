@@ -95,7 +95,7 @@ public sealed class TownBoardScreen
         // offers give 136 + 26 + 2*154 + 8 + 26 + 154 = 658, then clamped to 360 and to height -
         // 80.
         float panelH = Math.Clamp(136 + (taken.Count > 0 ? HeadingPitch + Rows(taken.Count) * TilePitch + 8 : 0)
-            + HeadingPitch + Math.Max(1, Rows(offers.Count)) * TilePitch, 360, height - 80);
+            + HeadingPitch + Math.Max(1, Rows(offers.Count)) * TilePitch, 360, Math.Max(360, height - 80));
         float panelX = (width - PanelWidth) * 0.5f, panelY = (height - panelH) * 0.5f;
         _w.Frame(panelX, panelY, PanelWidth, panelH);
 
