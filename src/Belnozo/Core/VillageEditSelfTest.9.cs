@@ -144,7 +144,9 @@ public static partial class VillageEditSelfTest
                 change = VillageEdit.Against(sl, site.X, site.Z);
             // Moving the balloon station relocates the pilot stand onto village-built ground.
             change.Balloon = Cell(-30, 40);
-            VillageWorks.Prepare(standing.Generator, site.X, site.Z, change);
+            VillageSwap moved = VillageWorks.Prepare(standing.Generator, site.X, site.Z, change);
+            if (moved == null || standing.Generator.Features.ReplaceVillage(moved) is null)
+                return Say("    the balloon station was not moved");
 
             var travel = new TravelKeeper(standing.Generator, npcTypes);
             var vehicleKeeper = new VehicleKeeper(vehicles);
