@@ -627,9 +627,9 @@ public static class WolfPack
             var pushed = watching.Forward * (V(WatchingPushMetres) * IntroShots.Ease(seconds / WatchingSeconds));
             return watching with { Eye = watching.Eye + pushed };
         }
-        // The view returns ReturnSeconds before the coming shot is due to end, which is 4.1 s into
-        // the cut-away, while the bars only start opening at 4.7 s.
-        if (seconds < WatchingSeconds + ComingSeconds - ReturnSeconds)
+        // The view returns when the coming shot ends, at 4.7 s, as the bars start opening over the
+        // last ReturnSeconds.
+        if (seconds < WatchingSeconds + ComingSeconds)
             return CameraPose.Looking(comingEye, subject + Vector3.UnitY * V(0.35f), ComingFov);
         return null;
     }
