@@ -759,8 +759,10 @@ public sealed class WorldBossFight
     ///     Where that weak point's shot comes from: a little in front of it, from the same head.
     /// </summary>
     public Vector3 Mouth(int face)
-        => Pose.World(Vector3.Transform(Frame.WeakPoints[face] + new Vector3(MouthUnits, 0, 0),
-            HeadTurn(face)));
+        => Frame.WeakPoints.Count == 0
+            ? Heart
+            : Pose.World(Vector3.Transform(Frame.WeakPoints[face] + new Vector3(MouthUnits, 0, 0),
+                HeadTurn(face)));
 
     /// <summary>
     ///     The tower's middle.
@@ -1578,6 +1580,14 @@ public sealed class WorldBossFight
         }
 
         TickClimb(dt, in isle);
+        foreach (var beam in Beams)
+        {
+            if (!beam.Burning && beam != _beam)
+            {
+                beam.Alpha = MathF.Max(0, beam.Alpha - (dt * 2.5f));
+            }
+        }
+
         if (Move == IsleMove.None)
         {
             _isleGap -= dt;
