@@ -520,7 +520,7 @@ public sealed partial class EntityManager
         if (durability > 1f)
         {
             float wear = GearTier.WearMultiplier(weapon, WorldRings.TierAt((int)player.Position.X, (int)player.Position.Z));
-            weapon.SetStat(StatKind.Durability, MathF.Max(0f, durability - wear));
+            weapon.SetStat(StatKind.Durability, MathF.Max(1f, durability - wear));
             player.Equipment.RefreshIfEquipped(weapon);
         }
         player.NoteShotFired();
