@@ -484,7 +484,7 @@ public sealed partial class EntityManager
         if (caster.Mob is not { } mob) return;
         if (TargetPosition(caster, player) is not { } target) return;
         Vector3 from = mob.Feet;
-        Vector3 toward = SafeDirection(target, from);
+        Vector3 toward = SafeDirection(from, target);
         toward.Y = 0f;
         toward = Vector3.Normalize(toward);
         // The landing spot is 1.6 m short of the target, on the side the mob came from.
