@@ -76,6 +76,7 @@ public sealed class LocalDoorPort : INpcDoorPort
     public void Forget(object walker)
     {
         Ledger.Forget(walker, desk.Now);
+        _walkers.Remove(walker);
     }
 
     public void ReleaseAll()
