@@ -130,7 +130,8 @@ public sealed partial class PoiKeeper
     {
         if (FeatureSource != null)
         {
-            return FeatureSource(position).ToList();
+            _near = FeatureSource(position).ToList();
+            return _near;
         }
         float dx = position.X - _nearAt.X, dz = position.Z - _nearAt.Z;
         int planned = _world.Generator.Features.Version;
