@@ -142,7 +142,7 @@ public sealed class VillageReports
                             // training for it is offered at this tier.
                             if (Belnozo.Items.Trainings.TeacherOf(npcTypeBlueprint.Id) != Belnozo.Items.Teacher.Engineer || System.Linq.Enumerable.Any<Belnozo.Items.TrainingOffer>(Belnozo.Items.Trainings.OfferedBy(npcTypeBlueprint.Id, num3)))
                             {
-                                string upperInvariant = npcTypeBlueprint.Display.ToUpperInvariant();
+                                string upperInvariant = PersonKey(npcTypeBlueprint.Display);
                                 // The same trade found in several buildings is listed once.
                                 if (!trades.Contains(upperInvariant))
                                     trades.Add(upperInvariant);
