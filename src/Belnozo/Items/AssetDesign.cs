@@ -198,12 +198,28 @@ public sealed class AssetDesign
 
         // All cells are lifted before any is painted back, so overlapping source and target boxes
         // do not overwrite each other.
-        foreach (var (x, y, z, b) in from) Erase(x, y, z);
-        // Each repaint goes through Paint: it needs a touching face and, where the block differs
-        // from what sits there, a bench draw. Erasing can also prune other cells, so the result
-        // may be smaller than the region lifted.
-        foreach (var (x, y, z, b) in from) Paint(x + dx, y + dy, z + dz, b);
+        var before = new Dictionary<(int, int, int), BlockType>(_cells);
+        int apart = Apart(before);
+        foreach (var (x, y, z, b) in from) _cells.Remove((x, y, z));
+        // Lifted cells are set back as they are, with no bench draw. If the move leaves more of
+        // the design apart than before (a loaded blueprint may hold several parts), the design is
+        // restored and nothing moves.
+        foreach (var (x, y, z, b) in from) _cells[(x + dx, y + dy, z + dz)] = b;
+        if (Apart(_cells) > apart)
+        {
+            _cells.Clear();
+            foreach (var kv in before) _cells[kv.Key] = kv.Value;
+            return false;
+        }
         return true;
+    }
+
+    /// <summary>How many of these cells lie outside their largest connected part; nothing is removed.</summary>
+    static int Apart(IEnumerable<KeyValuePair<(int x, int y, int z), BlockType>> cells)
+    {
+        var probe = new AssetDesign();
+        foreach (var kv in cells) probe._cells[kv.Key] = kv.Value;
+        return probe.PruneFloaters();
     }
 
     public void Clear() => _cells.Clear();
