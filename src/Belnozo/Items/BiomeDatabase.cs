@@ -53,6 +53,7 @@ public sealed class BiomeDatabase(string directory)
 {
     private string _directory = directory;
     private readonly List<BiomeBlueprint> _all = [];
+    private readonly HashSet<string> _unreadable = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The ring table beside the biome files; it is not a biome and is skipped on load.</summary>
     internal const string RingTableFile = "rings.json";
@@ -62,6 +63,7 @@ public sealed class BiomeDatabase(string directory)
     public void Load()
     {
         _all.Clear();
+        _unreadable.Clear();
         if (Directory.Exists(_directory))
             foreach (var path in Directory.EnumerateFiles(_directory, "*.json").Where(f => !string.Equals(Path.GetFileName(f), RingTableFile, StringComparison.OrdinalIgnoreCase)).OrderBy(f => f, StringComparer.Ordinal))
             {
@@ -75,6 +77,7 @@ public sealed class BiomeDatabase(string directory)
                 catch (Exception error)
                 {
                     Console.WriteLine("Biome '" + Path.GetFileName(path) + "' failed to load: " + error.Message);
+                    _unreadable.Add(Path.GetFileNameWithoutExtension(path));
                 }
             }
         // Every enum name not on disk gets a record in memory with its defaults.
@@ -102,7 +105,8 @@ public sealed class BiomeDatabase(string directory)
 
     public void SaveAll()
     {
-        foreach (var biome in _all) Save(biome);
+        foreach (var biome in _all)
+            if (!_unreadable.Contains(biome.Id)) Save(biome);
     }
 
     private static readonly JsonSerializerOptions JsonOptions = new()
