@@ -441,7 +441,7 @@ public sealed partial class BuildingDesign
         {
             if (item.Upper != upper) continue;
             foreach (var (cx, _, cz, _) in FurnitureVoxels(item))
-                if (cx == x && cz == z) { _furniture.Remove(item); return item; }
+                if (item.X + (cx - item.X) / CellsPerBlock == x && item.Z + (cz - item.Z) / CellsPerBlock == z) { _furniture.Remove(item); return item; }
         }
         return null;
     }
