@@ -139,10 +139,9 @@ public static class BuildingExport
         // Quarter cells are four to a cell.
         foreach (var ((qx, _, qz), _) in design.QuarterCells)
         {
-            // Integer division rounds toward zero, so a negative quarter cell such as -1 gives 0
-            // here, not -1.
-            minX = Math.Min(minX, qx / 4);
-            minZ = Math.Min(minZ, qz / 4);
+            // Division rounds down, so a negative quarter cell such as -1 gives -1 here, not 0.
+            minX = Math.Min(minX, (int)Math.Floor(qx / 4.0));
+            minZ = Math.Min(minZ, (int)Math.Floor(qz / 4.0));
         }
         // int.MaxValue still in minX means neither published nor quarter cells existed.
         return minX != int.MaxValue ? (minX, minZ) : (0, 0);
