@@ -185,6 +185,7 @@ public static class ForgeMaterials
         BlockType.VelvetCrimson => ForgeMaterial.VelvetCrimson,
         BlockType.Brass => ForgeMaterial.Brass,
         BlockType.Soot => ForgeMaterial.Soot,
+        BlockType.ForgeSkysteel => ForgeMaterial.Skysteel,
         _ => null,
     };
 }
