@@ -171,7 +171,7 @@ public static class Hairstyles
             {
                 // Cells under the head box are copied as they stand, because stretching only
                 // applies inside the box.
-                if (cell.Y < full.Y0 || scaffold == full) { blocks.TryAdd((cell.X, cell.Y, cell.S), cell.Material); continue; }
+                if (cell.Y < scaffold.Y0 || scaffold == full) { blocks.TryAdd((cell.X, cell.Y, cell.S), cell.Material); continue; }
 
                 foreach (var x in Stretch(cell.X, scaffold.X0, scaffold.X1, full.X0, full.X1))
                 foreach (var y in Stretch(cell.Y, scaffold.Y0, scaffold.Y1, full.Y0, full.Y1))
