@@ -219,6 +219,7 @@ public static class OrePits
     private static void Timber(PitShape shape, List<AssetCellData> whole, List<AssetCellData> spent)
     {
         var laid = new List<(int X, int Z)>();      // ground covered, for the spent scatter below
+        var placed = new HashSet<(int X, int Y, int Z)>();   // trunk cells already laid; the first one wins
 
         // A trunk three cells across with its corners rounded off; the ends narrow to the core.
         void Trunk(int ox, int oz, bool alongX, int length, int lift, int seed)
@@ -239,6 +240,7 @@ public static class OrePits
                 // The unsigned cast rejects negatives and values of 32 or more in one comparison,
                 // so a trunk running past the block edge is clipped.
                 if ((uint)x >= 32u || (uint)z >= 32u) continue;
+                if (!placed.Add((x, lift + up, z))) continue;
                 // A position is recorded once for each cell stacked on it. The spent scatter below
                 // uses Distinct so each ground position is rolled only once.
                 laid.Add((x, z));
