@@ -475,7 +475,7 @@ public static class VillageBuildingImport
 	private static BuildingMaterial? MaterialFor(BlockType block) => block switch
 	{
 		BlockType.Air or BlockType.Door => null,
-		BlockType.Glass => BuildingMaterial.Window,
+		BlockType.Glass or BlockType.Window => BuildingMaterial.Window,
 		BlockType.Plaster => BuildingMaterial.Plaster,
 		BlockType.DarkPlank => BuildingMaterial.DarkPlank,
 		BlockType.Stone or BlockType.Sandstone or BlockType.Cobble or BlockType.MossStone
