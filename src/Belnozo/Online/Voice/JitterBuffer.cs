@@ -89,7 +89,7 @@ public sealed class JitterBuffer
 
             // Pairs more than five frames apart are skipped, as are reordered ones, so one long
             // gap cannot swamp the estimate.
-            if (_haveLast && p > _lastExt && p - _lastExt <= 5)   // only near pairs carry jitter (RFC 3550 A.8)
+            if (_state != State.Idle && _haveLast && p > _lastExt && p - _lastExt <= 5)   // only near pairs carry jitter (RFC 3550 A.8)
             {
                 // This is the deviation from the expected 20 ms spacing. For example, the next
                 // frame arriving 30 ms later gives 0.01 s.
