@@ -94,7 +94,7 @@ public sealed class VoiceChat : IDisposable
     {
         // The key-up time is set only on a down-to-up change, so repeated up calls do not restart
         // the warm period.
-        if (!down && Sender.Gate.KeyDown) _talkKeyUpAt = _clock();
+        if (!down && double.IsPositiveInfinity(_talkKeyUpAt)) _talkKeyUpAt = _clock();
         // While the key is down, the warm period cannot run out.
         if (down) { _talkKeyUpAt = double.PositiveInfinity; Volatile.Write(ref _keyRenewedAt, _clock()); }
         // With voice disabled the key is ignored, but the lease and warm timers above still
