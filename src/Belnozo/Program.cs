@@ -21,6 +21,9 @@ internal partial class Program
         // Attached first, so every tool below, and the update installer, can write to the console
         // that launched the process.
         Belnozo.Core.ParentConsole.Attach();
+        // Kept as given, before any global flag below is stripped, so a relaunched child sees the
+        // same flags.
+        string[] launchArgs = args;
         // The installer must run before any flag below is stripped or acted on, so it receives the
         // arguments exactly as given.
         if (args.Length != 0 && args[0] == "--apply-update")
@@ -1866,7 +1869,7 @@ internal partial class Program
                 {
                     // Everything is forwarded, and the child writes to this console.
                     var relaunch = new ProcessStartInfo(exe!,
-                        string.Join(' ', args.Select(a => a.Contains(' ') ? $"\"{a}\"" : a)))
+                        string.Join(' ', launchArgs.Select(a => a.Contains(' ') ? $"\"{a}\"" : a)))
                     {
                         // UseShellExecute false is needed for the EnvironmentVariables set below
                         // to reach the child. It also lets the child inherit this console.
