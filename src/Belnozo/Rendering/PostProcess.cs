@@ -425,7 +425,14 @@ public sealed class PostProcess : IDisposable
         _ssaoShader.SetFloat("uBias", 0.06f);
         _ssaoShader.SetFloat("uFadeStart", 60f);
         _ssaoShader.SetFloat("uFadeEnd", 140f);
+        // Mask 1 is global state and may have been closed for the velocity target; the normal
+        // attachment here needs it open, and it is closed again afterwards.
+        _gl.ColorMask(1, true, true, true, true);
         _gl.DrawArrays(PrimitiveType.Triangles, 0, 3);
+        if (_objectMotion != 0)
+        {
+            _gl.ColorMask(1, false, false, false, false);
+        }
 
         // Two separable, edge-aware blur passes: horizontal into one target, vertical into the next. Each
         // pass's edge test is evaluated on the raw depth and normal.
