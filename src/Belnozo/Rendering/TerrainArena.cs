@@ -484,6 +484,7 @@ public sealed class TerrainArena : IDisposable
             indexCapacity * sizeof(uint), bufferStorage);
         // Unbinding protects the page VAO's element buffer from later ElementArrayBuffer binds.
         BindPageVao(0, own: false);
+        _boundPage = -1;
         return page;
     }
 
