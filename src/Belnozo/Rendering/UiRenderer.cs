@@ -357,8 +357,8 @@ public sealed partial class UiRenderer : IDisposable
 
     public unsafe void End()
     {
-        // Headless mode discards the quads, but pictures stay queued until the next Begin.
-        if (_headless) { _floatCount = 0; return; }
+        // Headless mode keeps the quads and pictures queued until the next Begin, so checks can read them back.
+        if (_headless) return;
 
         // Every frame passes here, even one that queues nothing, so released pictures
         // always get their textures freed.
