@@ -157,7 +157,7 @@ internal static partial class Streamline
     {
         // Returns zero when the interposer has not been loaded yet, so callers must check for zero
         // before calling through the export.
-        return NativeLibrary.TryGetExport(_interposer, name, out nint export) ? export : nint.Zero;
+        return _interposer != nint.Zero && NativeLibrary.TryGetExport(_interposer, name, out nint export) ? export : nint.Zero;
     }
 
 
