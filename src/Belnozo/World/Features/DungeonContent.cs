@@ -197,7 +197,7 @@ public static class DungeonContent
         Box(cells, 42, 0, 0, 65, 3, 65, BlockType.Cobble);
         Box(cells, 36, 0, 6, 41, 1, 11, BlockType.Cobble);
         Box(cells, 10, 0, 20, 16, 2, 26, BlockType.MossStone);
-        Box(cells, 14, 0, 44, 20, 2, 50, BlockType.MossStone);
+        Box(cells, 10, 0, 44, 16, 2, 50, BlockType.MossStone);
         Lanterns(cells, 66, 66, 6, 14);
         return new DungeonRoomBlueprint
         {
