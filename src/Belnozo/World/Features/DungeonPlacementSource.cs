@@ -20,8 +20,9 @@ public sealed class DungeonPlacementSource : IFeatureSource
             var blueprint = DungeonLibrary.Dungeons.Find(dungeonId);
             // Unknown ids and layouts with problems are skipped without a report.
             if (blueprint is null) continue;
+            var random = new StructureRandom((ulong)(microX * 31 + microZ));
             var layout = DungeonLayout.Assemble(blueprint,
-                r => Resolve(r, new StructureRandom((ulong)(microX * 31 + microZ))));
+                r => Resolve(r, random));
             if (layout.Problems.Count > 0) continue;
             into.Add(new DungeonFeature(blueprint, layout, microX, microZ, terrain.NaturalHeight(microX, microZ), instance: true, reachable: false));
         }
