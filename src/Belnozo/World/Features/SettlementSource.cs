@@ -263,7 +263,7 @@ public sealed class SettlementSource : IFeatureSource
             var prefab = PickStreetBuilding(style, random, stallsPlaced);
             if (prefab is null) break;
 
-            bool isHome = System.Linq.Enumerable.Contains(StreetHomes, prefab.Name);
+            bool isHome = System.Linq.Enumerable.Contains(HomeNames(), prefab.Name);
             if (isHome && homesLeft <= 0)
             {
                 // Once the homes run out, a home pick still moves six cells along, so the row
