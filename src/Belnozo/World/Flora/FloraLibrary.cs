@@ -235,9 +235,9 @@ public sealed class FloraLibrary
         out FloraPiece piece, out string why)
     {
         piece = null; why = null;
-        // Without a species the id is trimmed of trailing underscores and a to h, e.g. fern_b
-        // becomes fern.
-        string species = Text(e, "species") ?? id.TrimEnd('_', 'a', 'b', 'c', 'd', 'e', 'f', 'g', 'h');
+        // Without a species the id is trimmed of trailing underscores and of a last part made only
+        // of a to h, e.g. fern_b becomes fern.
+        string species = Text(e, "species") ?? SpeciesOfId(id);
         int footprint = 1;
         if (e.TryGetProperty("footprint", out JsonElement fp))
         {
@@ -412,6 +412,15 @@ public sealed class FloraLibrary
         if (name.Length == 0 || char.IsDigit(name[0]) || name[0] == '-') return false;
         // IsDefined refuses combined flag values that parse but name no single block.
         return Enum.TryParse(name, ignoreCase: false, out block) && Enum.IsDefined(block);
+    }
+
+    /// <summary>An id without its trailing underscores and its last part if that is only a to h.</summary>
+    private static string SpeciesOfId(string id)
+    {
+        string trimmed = id.TrimEnd('_');
+        int cut = trimmed.LastIndexOf('_');
+        if (cut <= 0) return trimmed;
+        return trimmed.Skip(cut + 1).All(ch => ch >= 'a' && ch <= 'h') ? trimmed[..cut].TrimEnd('_') : trimmed;
     }
 
     /// <summary>One string property of an object element - null if absent or not text.</summary>
