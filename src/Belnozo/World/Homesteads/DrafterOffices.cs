@@ -223,7 +223,7 @@ public static class DrafterOffices
             for (var lane = 0; lane < shape.Span; lane++)
             {
                 var (x, z) = Lane(door.Span, door.Out, door.Across, lane, step);
-                street |= plane.IsRoad(x, z);
+                street |= plane.IsRoad(x, z) && (step > 1 || lane == 0);
             }
             if (street) { steps = step; return FrontResult.Reached; }
             // The walked lane is one cell wider than the door on each side, matching LaneSide, and
