@@ -443,6 +443,7 @@ public static class HomesteadRoadAdvice
             // an X crossing only meets corner to corner) and follow
             // stretches between clumps.
             bool IsJunction(int p) => _a[p] != 0 && Neighbours(p) != 2;
+            var bendsBefore = bends.Count;
 
             // Clumps are found by flood fill over 8-connected junction cells; clumpOf maps each
             // cell to its clump index.
@@ -631,6 +632,10 @@ public static class HomesteadRoadAdvice
                 }
                 FindBends(ring.Select(At).ToList(), true, bends);
             }
+
+            // A bend with something already built at it is not asked about again.
+            for (var i = bends.Count - 1; i >= bendsBefore; i--)
+                if (anchored(bends[i].X, bends[i].Z)) bends.RemoveAt(i);
         }
 
         /// <summary>
