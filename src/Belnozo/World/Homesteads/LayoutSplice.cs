@@ -73,11 +73,11 @@ public static class LayoutSplice
             }
             else
             {
-                // Only depth-2 objects count as siblings; scalar or array elements leave
-                // hasSiblings false and the empty-array path is taken.
-                if (reader.CurrentDepth == 2 && reader.TokenType == JsonTokenType.StartObject)
+                // Every depth-2 element counts as a sibling, whether object, array or scalar, so
+                // existing elements are never taken for an empty array.
+                if (reader.CurrentDepth == 2 && reader.TokenType is JsonTokenType.StartObject or JsonTokenType.StartArray or JsonTokenType.String or JsonTokenType.Number or JsonTokenType.True or JsonTokenType.False or JsonTokenType.Null)
                     lastObjectStart = (int)reader.TokenStartIndex;
-                if (reader.CurrentDepth == 2 && reader.TokenType == JsonTokenType.EndObject)
+                if (reader.CurrentDepth == 2 && reader.TokenType is JsonTokenType.EndObject or JsonTokenType.EndArray or JsonTokenType.String or JsonTokenType.Number or JsonTokenType.True or JsonTokenType.False or JsonTokenType.Null)
                     lastObjectEnd = (int)reader.BytesConsumed;
                 if (reader.TokenType == JsonTokenType.EndArray && reader.CurrentDepth == 1)
                 {
@@ -120,7 +120,7 @@ public static class LayoutSplice
         using var output = new MemoryStream(file.Length + inserted.Length + 16);
         if (hasSiblings)
         {
-            // Splicing right after the last sibling's closing brace keeps any comment or trailing
+            // Splicing right after the end of the last sibling keeps any comment or trailing
             // comma that follows it in place, behind the new elements.
             output.Write(file, 0, lastObjectEnd);
             output.WriteByte((byte)',');
