@@ -439,9 +439,9 @@ public void DrawGround(LodField field, VoxelWorld world, Camera camera,
                 for (int lz = 0; lz < perTile; lz++)
                 {
                     int slot = lz + lx * perTile;
-                    // The GroupDraw length is checked since this retiring mesh may predate the
+                    // The GroupDraw and group lengths are checked since this retiring mesh may predate the
                     // entry's current slot layout.
-                    if (entry.GroupDraw.Length <= slot || entry.GroupDraw[slot] == 0) { FlushRun(); continue; }
+                    if (entry.GroupDraw.Length <= slot || groups.Length <= slot || entry.GroupDraw[slot] == 0) { FlushRun(); continue; }
 
                     var group = groups[slot];
                     int indexOffset = group.Offset, indexCount = group.Count;
