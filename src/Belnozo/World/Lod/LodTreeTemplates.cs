@@ -15,7 +15,7 @@ public sealed class LodTreeTemplate
     public required BlockType CanopyBlock;
 }
 
-/// LOD tree shapes, one per (shape, stride, size bucket) - cached, so each shape is evaluated once.
+/// LOD tree shapes, one per (shape, blocks, height range, stride, size bucket) - cached, so each is evaluated once.
 public sealed class LodTreeTemplates
 {
     public const int Buckets = 4;
@@ -26,14 +26,15 @@ public sealed class LodTreeTemplates
     /// </summary>
     public static int BucketOf(float sizeRoll) => Math.Clamp((int)(sizeRoll * Buckets), 0, Buckets - 1);
 
-    private readonly ConcurrentDictionary<(TreeShape Shape, int Stride, int Bucket), LodTreeTemplate>
+    private readonly ConcurrentDictionary<(TreeShape Shape, BlockType Trunk, BlockType Leaves, float MinHeight,
+            float MaxHeight, int Stride, int Bucket), LodTreeTemplate>
         _cache = new();
 
     public LodTreeTemplate Get(in BiomeInfo info, int stride, int bucket)
     {
-        // The key holds only the shape, so two biomes sharing a shape share one template, built
-        // from whichever biome's heights and blocks arrived first.
-        var key = (info.Shape, stride, bucket);
+        // The key holds the shape, blocks and height range, so two biomes share a template only
+        // when all of these match.
+        var key = (info.Shape, info.Trunk, info.Leaves, info.MinTreeHeight, info.MaxTreeHeight, stride, bucket);
         if (_cache.TryGetValue(key, out var hit))
         {
             return hit;
