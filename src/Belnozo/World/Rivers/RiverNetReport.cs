@@ -513,7 +513,7 @@ public static partial class RiverNetReport
         foreach (var run in lattice.Where(r => !r.Sea).OrderByDescending(r => r.Length).ThenBy(r => r.Course).Take(8))
             PrintRun(run, "L");
         Console.WriteLine("  the longest river runs, any bearing:");
-        foreach (var run in free.OrderByDescending(r => r.Length).ThenBy(r => r.Course).Take(8))
+        foreach (var run in free.Where(r => !r.Sea).OrderByDescending(r => r.Length).ThenBy(r => r.Course).Take(8))
             PrintRun(run, "A");
 
         // The riverine channel, walked end to end and cut at every bank that breaks
