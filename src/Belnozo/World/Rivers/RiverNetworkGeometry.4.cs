@@ -301,9 +301,9 @@ internal sealed partial class RiverNetworkGeometry
         for (int s = 0; s + 1 < x.Length; s++)
         {
             float dx = x[s + 1] - x[s], dz = z[s + 1] - z[s];
-            // A segment of length zero adds -1 here; it cancels against the point already counted
-            // for it, so the total stays at least the number of given points.
-            n += (int)MathF.Ceiling(MathF.Sqrt(dx * dx + dz * dz) / spacing) - 1;
+            // A segment of length zero adds nothing here, since no point is added inside it, so
+            // the total stays at least the number of given points.
+            n += Math.Max(1, (int)MathF.Ceiling(MathF.Sqrt(dx * dx + dz * dz) / spacing)) - 1;
         }
         return n;
     }
