@@ -904,27 +904,30 @@ public static class ValleyReport
         var judged = Judged(readings);
         Console.WriteLine();
         Console.WriteLine($"-- THE BANKS THE VALLEY CHECK JUDGES (cut into the land, {LipZone:0}+ from a lip): {judged.Count:N0} of {pairs.Count:N0}; {pairs.Count(p => !p.Bank.Valley):N0} carry water over lower ground, {pairs.Count(p => p.Bank.Valley && p.Reading.LipDistance <= LipZone):N0} stand at a lip; {judged.Count(p => p.Bank.Hard):N0} are HARD (the old wall rule's places) --");
-        var faces = judged.Select(p => Bank.Face(p.Bank.Ground)).OrderBy(v => v).ToArray();
-        var first = judged.Select(p => p.Bank.FirstExcess).OrderBy(v => v).ToArray();
-        var climbs = judged.Select(p => Bank.Climb(p.Bank.Ground)).OrderBy(v => v).ToArray();
-        var around = judged.Select(p => p.Bank.Around).OrderBy(v => v).ToArray();
-        Console.WriteLine($"  bank face (water to first level ground)  mean {faces.Average():0.00}  p50 {faces[faces.Length / 2]}  p99 {faces[(int)(faces.Length * 0.99)]}  p999 {faces[(int)(faces.Length * 0.999)]}  max {faces[^1]}");
-        Console.WriteLine($"  first column over its water's need       mean {first.Average():0.00}  p50 {first[first.Length / 2]}  p99 {first[(int)(first.Length * 0.99)]}  max {first[^1]}   [bound {FirstBound}]");
-        Console.WriteLine($"  climb above the first column             mean {climbs.Average():0.00}  p50 {climbs[climbs.Length / 2]}  p99 {climbs[(int)(climbs.Length * 0.99)]}  max {climbs[^1]}   [bound {ClimbBound}]");
-        Console.WriteLine($"  any face of a walk column, any direction mean {around.Average():0.00}  p50 {around[around.Length / 2]}  p99 {around[(int)(around.Length * 0.99)]}  max {around[^1]}   (terrace risers beyond the bank included)");
-        Console.WriteLine($"  a face of N or more, as a share of judged banks:   N   bank face        first column     climb            any direction");
-        foreach (int bound in new[] { 2, 3, 4, 5, 6, 7, 8, Reach })
+        if (judged.Count > 0)
         {
-            Console.WriteLine($"                                                     {bound,2}   {Share(faces, bound)}   {Share(first, bound)}   {Share(climbs, bound)}   {Share(around, bound)}");
+            var faces = judged.Select(p => Bank.Face(p.Bank.Ground)).OrderBy(v => v).ToArray();
+            var first = judged.Select(p => p.Bank.FirstExcess).OrderBy(v => v).ToArray();
+            var climbs = judged.Select(p => Bank.Climb(p.Bank.Ground)).OrderBy(v => v).ToArray();
+            var around = judged.Select(p => p.Bank.Around).OrderBy(v => v).ToArray();
+            Console.WriteLine($"  bank face (water to first level ground)  mean {faces.Average():0.00}  p50 {faces[faces.Length / 2]}  p99 {faces[(int)(faces.Length * 0.99)]}  p999 {faces[(int)(faces.Length * 0.999)]}  max {faces[^1]}");
+            Console.WriteLine($"  first column over its water's need       mean {first.Average():0.00}  p50 {first[first.Length / 2]}  p99 {first[(int)(first.Length * 0.99)]}  max {first[^1]}   [bound {FirstBound}]");
+            Console.WriteLine($"  climb above the first column             mean {climbs.Average():0.00}  p50 {climbs[climbs.Length / 2]}  p99 {climbs[(int)(climbs.Length * 0.99)]}  max {climbs[^1]}   [bound {ClimbBound}]");
+            Console.WriteLine($"  any face of a walk column, any direction mean {around.Average():0.00}  p50 {around[around.Length / 2]}  p99 {around[(int)(around.Length * 0.99)]}  max {around[^1]}   (terrace risers beyond the bank included)");
+            Console.WriteLine($"  a face of N or more, as a share of judged banks:   N   bank face        first column     climb            any direction");
+            foreach (int bound in new[] { 2, 3, 4, 5, 6, 7, 8, Reach })
+            {
+                Console.WriteLine($"                                                     {bound,2}   {Share(faces, bound)}   {Share(first, bound)}   {Share(climbs, bound)}   {Share(around, bound)}");
+            }
+            // This counts only the first-column and climb bounds. The drop is added in the line that
+            // reports all three.
+            int over = judged.Count(p => p.Bank.FirstExcess > FirstBound || Bank.Climb(p.Bank.Ground) > ClimbBound);
+            Console.WriteLine($"  OVER THE BOUNDS (first column > {FirstBound} or climb > {ClimbBound}): {over:N0} of {judged.Count:N0}");
+            var drops = judged.Select(p => Bank.Drop(p.Bank.Ground, p.Bank.Land)).OrderBy(v => v).ToArray();
+            Console.WriteLine($"  drop past the first column, less the land's  mean {drops.Average():0.00}  p50 {drops[drops.Length / 2]}  p99 {drops[(int)(drops.Length * 0.99)]}  " +
+                $"p999 {drops[(int)(drops.Length * 0.999)]}  max {drops[^1]}   [bound {ClimbBound}]; {drops.Count(v => v > ClimbBound):N0} over it");
+            Console.WriteLine($"  OVER ANY OF THE THREE BOUNDS: {judged.Count(p => !WithinBounds(p.Bank)):N0} of {judged.Count:N0}");
         }
-        // This counts only the first-column and climb bounds. The drop is added in the line that
-        // reports all three.
-        int over = judged.Count(p => p.Bank.FirstExcess > FirstBound || Bank.Climb(p.Bank.Ground) > ClimbBound);
-        Console.WriteLine($"  OVER THE BOUNDS (first column > {FirstBound} or climb > {ClimbBound}): {over:N0} of {judged.Count:N0}");
-        var drops = judged.Select(p => Bank.Drop(p.Bank.Ground, p.Bank.Land)).OrderBy(v => v).ToArray();
-        Console.WriteLine($"  drop past the first column, less the land's  mean {drops.Average():0.00}  p50 {drops[drops.Length / 2]}  p99 {drops[(int)(drops.Length * 0.99)]}  " +
-            $"p999 {drops[(int)(drops.Length * 0.999)]}  max {drops[^1]}   [bound {ClimbBound}]; {drops.Count(v => v > ClimbBound):N0} over it");
-        Console.WriteLine($"  OVER ANY OF THE THREE BOUNDS: {judged.Count(p => !WithinBounds(p.Bank)):N0} of {judged.Count:N0}");
         // The same again, on the banks at a lip. A place whose water stands over lower
         // ground is not measured here: its banks have no rim of their own above the channel.
         var lips = LipBanks(readings);
