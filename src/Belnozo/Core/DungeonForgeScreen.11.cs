@@ -52,7 +52,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
     private Vector3 _centre;
     private (float X, float Y, float W, float H) _viewport;
     private bool _orbiting, _orbitMoved;
-    private Vector2 _orbitFrom;
+    private Vector2 _orbitFrom, _orbitStart;
     private readonly List<Facet> _facets = new();
     private readonly List<(Vector2 At, string Text, Vector4 Color)> _labels = new();
     private readonly List<(Vector3 Min, Vector3 Max, Vector3 Color)> _overviewBlocks = new();

@@ -80,7 +80,7 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         // is covering.
         if (_open is not null && !_lootPanel.IsOpen && !_musicPanel.IsOpen && !_roomPick.IsOpen && InViewport(position) && !uiClick)
         {
-            _orbiting = true; _orbitMoved = false; _orbitFrom = position;
+            _orbiting = true; _orbitMoved = false; _orbitFrom = position; _orbitStart = position;
         }
     }
     public void OnPointerMove(Vector2 position)
@@ -88,9 +88,9 @@ public sealed partial class DungeonForgeScreen : IForgeTab
         _w.SetMouse(position);
         if (!_orbiting) { return; }
         var delta = position - _orbitFrom;
-        // Movement beyond 4 pixels (16 squared) turns the press into a drag, and the release will
-        // then not count as a click.
-        if (delta.LengthSquared() > 16f) { _orbitMoved = true; }
+        // Movement beyond 4 pixels (16 squared) from the press turns it into a drag, and the release
+        // will then not count as a click.
+        if ((position - _orbitStart).LengthSquared() > 16f) { _orbitMoved = true; }
         _yaw += delta.X * 0.01f;
         // Pitch is clamped to the range -0.2 to 1.35; yaw is left free to turn all the way round.
         _pitch = Math.Clamp(_pitch + delta.Y * 0.008f, -0.2f, 1.35f);

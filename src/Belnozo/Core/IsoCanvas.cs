@@ -41,6 +41,7 @@ public sealed class IsoCanvas
     private bool _dragging;
     private bool _dragMoved;
     private Vector2 _dragFrom;
+    private Vector2 _dragStart;
 
     /// <summary>The cells being drawn, filled by the caller.</summary>
     public Dictionary<(int x, int y, int z), BlockType> Voxels { get; }
@@ -100,6 +101,7 @@ public sealed class IsoCanvas
     public void OnPointerDown(Vector2 position, bool live)
     {
         _dragFrom = position;
+        _dragStart = position;
         _dragMoved = false;
         // A press outside the viewport, or while not live, never starts an orbit, so later moves
         // are ignored until the next press.
@@ -111,9 +113,10 @@ public sealed class IsoCanvas
     {
         if (!_dragging) return;
         var d = position - _dragFrom;
-        // The threshold uses Manhattan distance per move event, and once crossed the press counts
+        var travel = position - _dragStart;
+        // The threshold uses Manhattan distance from the press, and once crossed the press counts
         // as a drag until the next press, even if the pointer returns.
-        if (MathF.Abs(d.X) + MathF.Abs(d.Y) > DragThreshold) _dragMoved = true;
+        if (MathF.Abs(travel.X) + MathF.Abs(travel.Y) > DragThreshold) _dragMoved = true;
 
         // Each pixel of drag turns 0.012 radians; yaw is unbounded, while pitch stays between -0.2
         // and 1.45 radians so the view never flips over the top.

@@ -91,6 +91,7 @@ public sealed class MobForgeScreen : IForgeTab
     private bool _orbiting;
     private bool _orbitMoved;
     private Vector2 _orbitFrom;
+    private Vector2 _orbitStart;
     private const float DragThreshold = 4f;
     private Vector3 _viewCentre = new(32f, 12f, 16f);
 
@@ -884,6 +885,7 @@ public sealed class MobForgeScreen : IForgeTab
             _orbiting = true;
             _orbitMoved = false;
             _orbitFrom = position;
+            _orbitStart = position;
             return;
         }
         _w.Click(position, false);
@@ -905,9 +907,10 @@ public sealed class MobForgeScreen : IForgeTab
         {
             Vector2 moved = position - _orbitFrom;
             _orbitFrom = position;
-            // Any single move of more than 4 pixels, measured as |dx| + |dy|, turns the press into
-            // an orbit. A press that never moves that far is treated as a click on release.
-            if (MathF.Abs(moved.X) + MathF.Abs(moved.Y) > DragThreshold)
+            // Moving more than 4 pixels from the press, measured as |dx| + |dy|, turns it into an
+            // orbit. A press that never moves that far is treated as a click on release.
+            Vector2 travel = position - _orbitStart;
+            if (MathF.Abs(travel.X) + MathF.Abs(travel.Y) > DragThreshold)
             {
                 _orbitMoved = true;
             }
