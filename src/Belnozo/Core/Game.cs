@@ -1307,7 +1307,7 @@ public sealed partial class Game : IDisposable
         if (TakeTalkKey(key)) return;
         if (TrailerKey(key)) return;
         if (key is Key.Y or Key.N && AnswerInviteKey(key)) return;
-        if (AnswerQuestInviteKey(key)) return;
+        if (key is Key.Y or Key.N && AnswerQuestInviteKey(key)) return;
         if (AnswerDesignKey(key)) return;
         if (AnswerDungeonKey(key)) return;
         if (WorldBossKey(key)) return;
