@@ -525,6 +525,8 @@ public sealed class ArmourForgeScreen : IForgeTab
         if (editable.Count == 0 || _showingCarried) return;
         int index = Math.Clamp(_loadSelected, 0, editable.Count - 1);
         ItemDefinition item = editable[index];
+        if (Blueprints.Blocked(item) != null)
+            return; // a goal cannot be cloned, just as it cannot be opened
         StartEditing(item);
         // StartEditing is reused to load the blocks, and then _editing is cleared. SaveDesignOnly
         // and FinalizeForge then take their new-item branch, and the original stays untouched.
