@@ -1407,7 +1407,7 @@ public sealed partial class InventoryScreen
             var previewX = cardX + cardW + 8;
             if (previewX + HoverPreviewSize > width - 4)
                 previewX = Math.Max(4, hovered.X - SlotSize - 6 - 8 - HoverPreviewSize);
-            var previewY = Math.Clamp(cardY, 4, height - HoverPreviewSize - 4);
+            var previewY = Math.Clamp(cardY, 4, MathF.Max(4, height - HoverPreviewSize - 4));
             _cardShown = (hovered.Item, hovered.X, hovered.Y, width, height, wears);
             _hoverWell = (hovered.Item, previewX, previewY, HoverPreviewSize, HoverPreviewSize);
         }
