@@ -282,7 +282,7 @@ public sealed class FreeBuilding
     public (int X0, int Y0, int Z0, int X1, int Y1, int Z1)? Bounds()
     {
         if (_blocks.Count == 0 && _quarters.Count == 0) return null;
-        var cells = _blocks.Keys.Concat(_quarters.Keys.Select(q => (x: q.qx / 4, y: q.qy / 4, z: q.qz / 4))).ToList();
+        var cells = _blocks.Keys.Concat(_quarters.Keys.Select(q => (x: (int)Math.Floor(q.qx / 4.0), y: q.qy / 4, z: (int)Math.Floor(q.qz / 4.0)))).ToList();
         return (cells.Min(c => c.x), cells.Min(c => c.y), cells.Min(c => c.z),
             cells.Max(c => c.x), cells.Max(c => c.y), cells.Max(c => c.z));
     }
