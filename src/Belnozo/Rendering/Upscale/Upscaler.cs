@@ -342,7 +342,10 @@ public sealed partial class Upscaler : IDisposable
         _gl.BindVertexArray(_vao);
         // One triangle with no vertex buffer covers the screen; the empty vertex array satisfies
         // core-profile drawing.
+        // Mask 1 is closed while the velocity target exists; the depth attachment here needs it open.
+        _gl.ColorMask(1, true, true, true, true);
         _gl.DrawArrays(PrimitiveType.Triangles, 0, 3);
+        if (post.ObjectMotion != 0) _gl.ColorMask(1, false, false, false, false);
         _gl.BindVertexArray(0);
         // Cull face and depth test are turned back on, and depth writes restored, because the 3D
         // pass expects them; blending is left off.
