@@ -358,9 +358,9 @@ public static class OnlineDungeonsSelfTest
     /// <summary>Assembles the dungeon as the door's own feature at a site, laid out from that site's layout seed.</summary>
     private static Belnozo.World.Features.DungeonFeature TheDoorsOwn(Rig rig, int siteX, int siteZ, int groundY)
     {
+        var random = new Belnozo.World.Features.StructureRandom(Belnozo.World.Features.DungeonCopies.LayoutSeed(siteX, siteZ));
         var layout = Belnozo.World.Features.DungeonLayout.Assemble(rig.Dungeon,
-            reference => Belnozo.World.Features.DungeonPlacementSource.Resolve(reference,
-                new Belnozo.World.Features.StructureRandom(Belnozo.World.Features.DungeonCopies.LayoutSeed(siteX, siteZ))));
+            reference => Belnozo.World.Features.DungeonPlacementSource.Resolve(reference, random));
         // A door's own dungeon: not a camp, not a temple, and with no separate entrance.
         return new Belnozo.World.Features.DungeonFeature(rig.Dungeon, layout, siteX, siteZ, groundY,
             false, false, null, null);

@@ -16,8 +16,8 @@ public static class DungeonCopies
         why = "";
         var blueprint = DungeonLibrary.Dungeons.Find(dungeonId);
         if (blueprint is null) { why = "NO SUCH DUNGEON"; return null; }
-        var layout = DungeonLayout.Assemble(blueprint,
-            r => DungeonPlacementSource.Resolve(r, new StructureRandom(LayoutSeed(doorX, doorZ))));
+        var random = new StructureRandom(LayoutSeed(doorX, doorZ));
+        var layout = DungeonLayout.Assemble(blueprint, r => DungeonPlacementSource.Resolve(r, random));
         // An empty layout is refused here, even though it reports no problems.
         if (layout.Problems.Count > 0 || layout.Rooms.Count == 0) { why = "THE DUNGEON WILL NOT ASSEMBLE"; return null; }
         var fitting = DungeonFeature.WhyItWillNotFit(layout);

@@ -813,8 +813,8 @@ public sealed partial class PoiPlacementSource : IFeatureSource
             return;
         if (DungeonLibrary.Dungeons.Find(dungeonId) is not { } blueprint)
             return;
-        var layout = DungeonLayout.Assemble(blueprint,
-            r => DungeonPlacementSource.Resolve(r, new StructureRandom((ulong)(dx * 31 + dz) | 1UL)));
+        var random = new StructureRandom((ulong)(dx * 31 + dz) | 1UL);
+        var layout = DungeonLayout.Assemble(blueprint, r => DungeonPlacementSource.Resolve(r, random));
         if (layout.Problems.Count > 0 || layout.Rooms.Count == 0)
             return;
         if (DungeonFeature.WhyItWillNotFit(layout) != null)
