@@ -158,9 +158,9 @@ internal sealed class PoiGround
             }
 
             int x0 = siteX + b.X, z0 = siteZ + b.Z;
-            (int minX, int minZ, int maxX, int maxZ) =
+            (int minX, int minZ, int sizeX, int sizeZ) =
                 StructureFeature.Anchor(x0, z0, prefab.SizeX, prefab.SizeZ, b.Rotation);
-            RectI plan = RectI.FromSize(minX, minZ, maxX, maxZ);
+            RectI plan = RectI.FromSize(minX, minZ, sizeX, sizeZ);
             var area = plan.Expanded(PadMargin);
             // On the open side the pad stops at the plan itself instead of reaching PadMargin past
             // it.
