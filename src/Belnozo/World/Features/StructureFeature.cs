@@ -100,7 +100,7 @@ public class StructureFeature : WorldFeature, Farlands.IIslandFeature
 	/// <summary>The sale sign: the designer's cell mapped to the world
 	/// (<see cref="ToWorldCell"/>), plus its facing rotated with the structure. Returns
 	/// <c>null</c> when the design has none.</summary>
-	public (int X, int Y, int Z, int FaceX, int FaceZ)? SaleSignWorld()
+	public (int X, int Z, int Y, int FaceX, int FaceZ)? SaleSignWorld()
 	{
 		if (_prefab is not AuthoredPrefab { Definition.SaleSign: StructureSaleSign s })
 			return null;
@@ -118,8 +118,7 @@ public class StructureFeature : WorldFeature, Farlands.IIslandFeature
 			_ => (ux, uz),
 		};
 
-		// The tuple order here is X, Z, Y, matching GuardPostsWorld, although the declared names
-		// read X, Y, Z.
+		// The tuple order here is X, Z, Y, matching GuardPostsWorld.
 		return (x, z, s.Y, hx, hz);
 	}
 
