@@ -22,7 +22,7 @@ public static partial class PhysicsSelfTest
 
     /// <summary>
     /// The right arm as the renderer draws it, turned into world space: its
-    /// angle down from straight overhead and its heading.
+    /// angle up from hanging straight down and its heading.
     /// </summary>
     private static (float Elevation, float Heading) DrawnArm(Player player)
     {
@@ -39,7 +39,7 @@ public static partial class PhysicsSelfTest
         // matrix and then turned by the body's facing about Y, so the result is in world space
         // rather than the body's frame.
         var arm = Vector3.Normalize(Vector3.TransformNormal(Vector3.Normalize(Vector3.TransformNormal(-Vector3.UnitY, matrices.ArmRight)), Matrix4x4.CreateRotationY(state.Facing)));
-        // Elevation is measured from straight up: an arm hanging down gives pi, one held level
+        // Elevation is measured from straight down: an arm hanging down gives 0, one held level
         // gives pi/2. The clamp keeps Acos defined when rounding pushes the component just past
         // one.
         return (MathF.Acos(Math.Clamp(-arm.Y, -1f, 1f)), MathF.Atan2(-arm.Z, arm.X));
