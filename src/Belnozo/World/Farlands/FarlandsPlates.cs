@@ -283,8 +283,8 @@ public sealed class FarlandsPlates
         var pu = top + (0.5f + (Noise.Hash2(row, cell, _fs + t.Salt + 1) - 0.5f) * FIELD) * depth;
         var pv = (cell + 0.5f + (Noise.Hash2(row, cell, _fs + t.Salt + 2) - 0.5f) * FIELD) / nN;
         var r = _view.RIn + pu;   // warp ignored -- a centre readout, not a boundary one
-        FarMath.Turn(pv - 0.5f, out float sinA, out float cosA);
-        return ((int)MathF.Round(r * sinA), (int)MathF.Round(r * cosA));
+        FarMath.Turn(pv - 0.5f, out float cosA, out float sinA);
+        return ((int)MathF.Round(r * cosA), (int)MathF.Round(r * sinA));
     }
 
     private bool IsDead(PlateTier t, in TierHit hit, int tierMark, float scale)
