@@ -257,13 +257,13 @@ public static class TitleWorldProbe
     private static void View(TerrainGenerator world, HeightField field, VistaSubject subject, VistaShot shot,
         float angle, int width, int height, string path)
     {
-        var (eye, facingDegrees, elevationDegrees) = Camera(world, subject, shot, angle);
+        var (eye, facing, elevation) = Camera(world, subject, shot, angle);
         var forward = new Vector3(
-            MathF.Cos(facingDegrees) * MathF.Cos(elevationDegrees), MathF.Sin(elevationDegrees),
-            MathF.Sin(facingDegrees) * MathF.Cos(elevationDegrees));
+            MathF.Cos(facing) * MathF.Cos(elevation), MathF.Sin(elevation),
+            MathF.Sin(facing) * MathF.Cos(elevation));
         // Right is built from the level facing, so the picture has no roll even when the eye looks
         // up or down.
-        var right = Vector3.Normalize(Vector3.Cross(new Vector3(MathF.Cos(facingDegrees), 0, MathF.Sin(facingDegrees)), Vector3.UnitY));
+        var right = Vector3.Normalize(Vector3.Cross(new Vector3(MathF.Cos(facing), 0, MathF.Sin(facing)), Vector3.UnitY));
         var up = Vector3.Cross(right, forward);
         var tanHalf = MathF.Tan(float.DegreesToRadians(70f) * 0.5f);
         var aspect = (float)width / height;
