@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Belnozo.Tests;
 
-/// <summary>The content tools that write (issue 46), each run as a shell runs it on a copy of the
+/// <summary>The content tools that write, each run as a shell runs it on a copy of the
 /// repository's content/: the binary beside a Belnozo.slnx of its own, so it finds the copy and
 /// never the repository's files.</summary>
 [Collection(nameof(ToolsContentTests))]

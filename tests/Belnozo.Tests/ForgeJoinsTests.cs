@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Belnozo.Tests;
 
-/// <summary>The Gamemaker's forges as the game joins them (issue 58): the Portal's tab strip, and the
+/// <summary>The Gamemaker's forges as the game joins them: the Portal's tab strip, and the
 /// buttons that reach the world, raised as the screens raise them.</summary>
 [Collection(nameof(SelfTestRun))]
 public class ForgeJoinsTests

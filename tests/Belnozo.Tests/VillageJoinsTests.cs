@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Belnozo.Tests;
 
-/// <summary>A village as the game joins it (issue 56): the counter, the balloon, a story map's GOT IT,
+/// <summary>A village as the game joins it: the counter, the balloon, a story map's GOT IT,
 /// the town board's chores, a trainer's lessons and a craftsman's job, each pressed on its own screen
 /// after the game's WireVillageTrade / WireVillageWork handed the presses on. The village tiers are
 /// static, so this runs with the self-test sections.</summary>

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Belnozo.Tests;
 
-/// <summary>The world reports and probes of issue 45, each called as Program.cs calls it for its
+/// <summary>The world reports and probes, each called as Program.cs calls it for its
 /// flag, in this process so that one seed's river network is built once for all of them; what a
 /// report prints is read from the console. They share the console, so they run with the
 /// in-process suites, one at a time.</summary>
