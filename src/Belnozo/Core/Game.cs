@@ -571,7 +571,7 @@ public sealed partial class Game : IDisposable
         {
             WorldBossFlies(aboard);
             _vehicles.Update(dt, _player, WheelRadiusVoxels);
-            // The story's wagon keeps its rider on the drive (Game.30.cs).
+            // The story's wagon keeps its rider on the drive (Game.StoryRoad.cs).
             KeepToTheWagon();
             if (Online) RecordOnlineRide();
             DriveVehicleEffects(dt);
