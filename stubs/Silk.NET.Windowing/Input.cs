@@ -16,7 +16,7 @@ public enum Key
     Period = 46,
     Slash = 47,
     Number0 = 48, Number1, Number2, Number3, Number4, Number5, Number6, Number7, Number8, Number9,
-    // Game.50.cs counts the number row up from D1 (Key.D1 + n).
+    // Game.BotPlay.cs counts the number row up from D1 (Key.D1 + n).
     D1 = Number1,
     Semicolon = 59,
     Equal = 61,
