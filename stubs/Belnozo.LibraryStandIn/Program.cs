@@ -1,6 +1,6 @@
 // Stand-in for the content library server that `Belnozo --library ...` (Core/OfficialCli.cs, through
 // OfficialJournal and OfficialClient) keeps a content folder in step with at BW_LIBRARY_URL; no package
-// serves it. It answers /api/library/ on 127.0.0.1 as Core/OfficialClient.2.cs asks, over a folder of its
+// serves it. It answers /api/library/ on 127.0.0.1 as Core/OfficialClient.Calls.cs asks, over a folder of its
 // own: the files in FOLDER are the library's files, and FOLDER.library.json beside it keeps the revision,
 // who saved each file at which revision from which machine, the keys handed out and the log of saves.
 // It knows one person, the NAME and PASSWORD it was started with.
