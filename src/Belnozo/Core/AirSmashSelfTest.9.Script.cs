@@ -14,7 +14,7 @@ public static partial class AirSmashSelfTest
 {
     /// <summary>
     /// Each weapon's plunge read under the rig's own swing scale - the first part of THE CUE, PER
-    /// WEAPON AND PER PHASE, as it stood in AirSmashSelfTest.9.cs. It is written against an
+    /// WEAPON AND PER PHASE, as it stood in AirSmashSelfTest.Cue.cs. It is written against an
     /// animation-script API (AnimationScript, AnimationFrame, SkeletonBuild, BlowPose.Validate) the
     /// game does not have, so this piece stays out of the build until that API stands.
     /// </summary>

@@ -14,7 +14,7 @@ namespace Belnozo.Core
     {
         /// <summary>
         /// The first writing of SpecialCatalogue's office check, kept as it stood. It asks the same
-        /// things as TheDraftersOffice (HomesteadSelfTest.90.cs) of a catalogue the game does not
+        /// things as TheDraftersOffice (HomesteadSelfTest.DraftersOffice.cs) of a catalogue the game does not
         /// have (VillageCatalogue.Church, Bank, Hall, ClassifyFolder, ChurchDollingFeature,
         /// BlockEntityPlacement, MayorLessons, MayorBook.Current() ...), so the suite runs that
         /// check in its place and this piece stays out of the build.

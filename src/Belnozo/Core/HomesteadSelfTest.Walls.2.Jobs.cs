@@ -1,5 +1,5 @@
 // Left out of the build: the jobs below (WlLine, WlDeletableFixture, WlBrush, WlLauncherSpans, WlGround, Many,
-// WorldRings.State) stand nowhere; WallsWorld runs CheckRemadeGround (HomesteadSelfTest.96.cs), the same check on the real engine.
+// WorldRings.State) stand nowhere; WallsWorld runs CheckRemadeGround (HomesteadSelfTest.RemadeGroundKeepOuts.cs), the same check on the real engine.
 using System;
 using System.Collections.Generic;
 using Belnozo.World;

@@ -7,8 +7,8 @@ namespace Belnozo.Core;
 
 public static partial class TwoHandSelfTest
 {
-    // An older copy of the reaches, moved here out of TwoHandSelfTest.5.cs: SheatheFrames and
-    // WholeReach are what TwoHandSelfTest.9.cs's Reaching and ReachingWithPose do against the
+    // An older copy of the reaches, moved here out of TwoHandSelfTest.CarryGuard.cs: SheatheFrames and
+    // WholeReach are what TwoHandSelfTest.Reaches.cs's Reaching and ReachingWithPose do against the
     // rig as it stands (the callers now use those), and SlungNearTheFloor is what .9's
     // GroundedBackCarries finds. These read members the game does not have (CharacterRig.DrawRaise,
     // RigMatrices.Blade, CharacterState.Engaged, Slots, BodyPose), so this piece stays out of the build.

@@ -1,4 +1,4 @@
-// RN7b, moved out of RiverNetworkSelfTest.4.cs unchanged: it is written against another water model
+// RN7b, moved out of RiverNetworkSelfTest.JunctionWater.cs unchanged: it is written against another water model
 // (ChunkCarver, RiverPipeline, BankedWaterTop, WaterSample.Shore, WorldRings.Extent) that the game's
 // generator does not have, so this piece stays out of the build.
 using System;
