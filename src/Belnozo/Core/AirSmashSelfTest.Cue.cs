@@ -22,7 +22,7 @@ public static partial class AirSmashSelfTest
     {
         CombatConfig tuning = CombatTuning.Current;
         // Each weapon's plunge read under the rig's own swing scale stands in
-        // AirSmashSelfTest.9.Script.cs (PlungeUnderTheSwingScale): it is written against an
+        // AirSmashSelfTest.CueScript.cs (PlungeUnderTheSwingScale): it is written against an
         // animation-script API the game does not have, and waits on it out of the build.
 
         using (var host = new Yard(Weapon("stone_shortsword"), startHeightMetres: 5f))
