@@ -11,7 +11,8 @@ using Xunit;
 
 namespace Belnozo.Tests;
 
-/// <summary>THE PIN, as the raid's own frame (TickRaid) plays it.</summary>
+/// <summary>THE PIN, as the raid's own frame (TickRaid) plays it, and the story's other fights as
+/// theirs (TickSkeleton, TickPayback) play them.</summary>
 [Collection(nameof(SelfTestRun))]
 public class RaidPinTests
 {
@@ -116,5 +117,66 @@ public class RaidPinTests
         run.SongClock = 1000f;
         tickRaid.Invoke(rig.Game, [0.1f]);
         Assert.Empty(run.Bandits);
+    }
+
+    /// <summary>When the wolf pack is down the skeleton is due, and a few seconds on it comes.</summary>
+    [Fact]
+    public void TheSkeletonComesAfterTheWolves()
+    {
+        var rig = new KeysTests.Rig();
+        string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "belnozo_bones_" + Guid.NewGuid().ToString("N"))).FullName;
+        rig.Set("_world", rig.World);
+        rig.Set("_vehicles", new VehicleKeeper(new VehicleDatabase(folder)));
+        rig.Set("_dungeons", new DungeonKeeper(rig.World, rig.Get<EntityManager>("_entities"), rig.Items, null!, 4242));
+        var middle = new Vector3(0.5f, rig.World.Generator.GetHeight(0, 0) + 1f, 0.5f);
+        for (int wait = 0; wait < 600 && rig.World.ColumnsReadyAround(middle, 4) < 1f; wait++)
+        {
+            rig.World.Update(middle);
+            Thread.Sleep(50);
+        }
+        rig.Player.Position = middle;
+        typeof(Game).GetMethod("QueueSkeleton", Inside)!.Invoke(rig.Game, null);
+        var run = rig.Get<SkeletonRun>("_skeleton");
+        var tickSkeleton = typeof(Game).GetMethod("TickSkeleton", Inside)!;
+        for (int i = 0; i < 300 && run.Bones == null; i++) tickSkeleton.Invoke(rig.Game, [0.1f]);
+        Assert.NotNull(run.Bones);
+        Assert.Contains(run.Bones, rig.Get<EntityManager>("_entities").Mobs);
+    }
+
+    /// <summary>A guard who leaves the world in the chief's fight is laid down again in his place, and
+    /// when the chief falls all three get up and the ending comes to its talk.</summary>
+    [Fact]
+    public void TheGuardsGetUpAndTalkThoughOneWasReplaced()
+    {
+        var rig = new KeysTests.Rig();
+        string folder = Path.Combine(Path.GetTempPath(), "belnozo_payback_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        foreach (string design in Directory.GetFiles(Paths.Mobs, "*.json")) File.Copy(design, Path.Combine(folder, Path.GetFileName(design)));
+        var designs = new MobDatabase(folder);
+        designs.Load();
+        rig.Set("_world", rig.World);
+        rig.Set("_items", rig.Items);
+        rig.Set("_mobDatabase", designs);
+        var entities = new EntityManager(rig.World, rig.Items, 4242, designs);
+        rig.Set("_entities", entities);
+        rig.Set("_dungeons", new DungeonKeeper(rig.World, entities, rig.Items, null!, 4242));
+        var middle = new Vector3(0.5f, rig.World.Generator.GetHeight(0, 0) + 1f, 0.5f);
+        for (int wait = 0; wait < 600 && rig.World.ColumnsReadyAround(middle, 4) < 1f; wait++)
+        {
+            rig.World.Update(middle);
+            Thread.Sleep(50);
+        }
+        rig.Player.Position = middle;
+        var run = new PaybackRun(PaybackStage.Boss) { Muster = middle };
+        rig.Set("_payback", run);
+        var tickPayback = typeof(Game).GetMethod("TickPayback", Inside)!;
+        tickPayback.Invoke(rig.Game, [0.1f]);
+        Assert.Equal(3, run.Down.Count);
+
+        entities.Dismiss(run.Guards[1]);
+        tickPayback.Invoke(rig.Game, [0.1f]);
+        run.Enter(PaybackStage.Aftermath);
+        for (int i = 0; i < 600 && run.Beat < 2; i++) tickPayback.Invoke(rig.Game, [0.1f]);
+        Assert.NotNull(rig.Get<Cutscene>("_cutscene").Talk);
     }
 }
