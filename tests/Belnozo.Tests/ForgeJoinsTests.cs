@@ -110,6 +110,24 @@ public class ForgeJoinsTests
         Assert.Equal("None", rig.Screen);
     }
 
+    /// <summary>The biome forge's SAVE writes every biome but one whose file would not read: the
+    /// forest's file, with a stray comma, is left as it was.</summary>
+    [Fact]
+    public void TheBiomeForgeSavesOverNoBiomeItCouldNotRead()
+    {
+        string folder = Folder(), forest = Path.Combine(folder, "Forest.json");
+        const string handEdited = "{ \"id\": \"Forest\", \"mobs\": [\"wolf\"], }";
+        File.WriteAllText(forest, handEdited);
+        var bench = new BiomeForgeScreen(new Widgets(new UiRenderer()), new BiomeDatabase(folder), new MobDatabase(Folder()),
+            new PoiDatabase(Folder()), new RingDatabase(Path.Combine(folder, "rings.json")), new ItemDatabase(Folder(), false), new AssetDatabase(Folder()));
+        bench.OpenedFromPortal();
+        bench.TrySaveWork();
+        BiomeRules.Reset();   // the save's rules are the game's, static: the next test starts on the defaults
+        WeatherRules.Reset();
+        Assert.True(File.Exists(Path.Combine(folder, "Plains.json")));
+        Assert.Equal(handEdited, File.ReadAllText(forest));
+    }
+
     /// <summary>The mob forge's SAVE queues the print for the world's models, and SPAWN stands the
     /// creature in the world and leaves the forge.</summary>
     [Fact]
@@ -127,5 +145,63 @@ public class ForgeJoinsTests
         Raise(rig, "_mobForge", "SpawnRequested", print);
         Assert.Contains(rig.Get<EntityManager>("_entities").Mobs, m => m.KinPrint == print);
         Assert.Equal("Portal", rig.Screen);
+    }
+
+    /// <summary>A creature opened on the mob forge and saved keeps its tuned attacks: the shriek's
+    /// level and damage are in the saved design.</summary>
+    [Fact]
+    public void TheMobForgeKeepsTheTuningItSaves()
+    {
+        var forge = new MobForgeScreen(new Widgets(new UiRenderer()), new MobDatabase(Folder()), new ItemDatabase(Folder(), false), new NpcTypeDatabase(Folder()));
+        forge.OpenForChecks(new MobBlueprint
+        {
+            Id = "forge_joins_shrieker", Name = "Forge Joins Shrieker", HealthPoints = 10f,
+            Cells = [new MobCellData { X = 32, Y = 0, S = 4, Material = MobMaterial.HairBlack }],
+            Feet = [new MobMarkData { X = 32, Y = 0, S = 4 }],
+            SpecialAttacks = [MobSpecialAttack.Shriek],
+            AbilityTuning = { ["Shriek"] = new AbilityTuning { Level = 3, Damage = 1.5f } },
+        });
+        var saved = forge.SaveForChecks()!;
+        Assert.True(saved.AbilityTuning.TryGetValue("Shriek", out var shriek), "the saved design has no tuning for the shriek");
+        Assert.Equal((3, 1.5f), (shriek.Level, shriek.Damage));
+    }
+
+    /// <summary>At the benches a goal on the captain's shelf, the copper sword and the brass helm above
+    /// his forging, is not cloned onto the bench, so CRAFT makes nothing of it.</summary>
+    [Fact]
+    public void AGoalIsNotClonedOntoTheBench()
+    {
+        Paths.PlayerItemsOverride = Folder();
+        try
+        {
+            foreach (string goal in new[] { "copper_bladed_sword.json", "brass_helm.json" })
+                File.Copy(Path.Combine(Paths.Items, goal), Path.Combine(Paths.PlayerItems, goal));
+            var captain = new Player();
+            captain.Learn(Trainings.For(ForgeWeaponKind.Sword));
+            captain.Learn(Trainings.For(ArmourPieceKind.Helmet));
+            foreach (var (material, count) in new[] { (ForgeMaterial.Copper, 20), (ForgeMaterial.Wood, 20), (ForgeMaterial.Brass, 200), (ForgeMaterial.LeatherDark, 50) })
+                captain.GiveMaterial(material, count);
+            var widgets = new Widgets(new UiRenderer());
+            var library = new ItemDatabase(Folder(), false);
+            var (weapons, armour) = (new ForgeScreen(widgets, library), new ArmourForgeScreen(widgets, library));
+            var made = new List<ItemDefinition>();
+            weapons.ForgeCompleted += (item, _) => made.Add(item);
+            armour.ForgeCompleted += (item, _) => made.Add(item);
+
+            BenchSession.Open(BenchKind.Weapon, captain);
+            weapons.ReloadMine();
+            weapons.CloneForChecks(item => item.Id == "copper_bladed_sword");
+            weapons.CraftForChecks();
+            BenchSession.Open(BenchKind.Armour, captain);
+            armour.ReloadMine();
+            armour.CloneForChecks(item => item.Id == "brass_helm");
+            armour.CraftForChecks();
+            Assert.Empty(made);
+        }
+        finally
+        {
+            BenchSession.Close();   // the bench's session and the shelf are the game's, static
+            Paths.PlayerItemsOverride = null;
+        }
     }
 }
