@@ -3,8 +3,11 @@ using Belnozo.Core;
 using Belnozo.Core.StoryBot;
 using Belnozo.Entities;
 using Belnozo.Items;
+using Belnozo.Online;
+using Belnozo.Online.Voice;
 using Belnozo.Rendering;
 using Belnozo.World;
+using LiteNetLib.Utils;
 using Silk.NET.Input;
 using Xunit;
 
@@ -174,5 +177,33 @@ public class KeysTests
         talk.Update(1f);
         rig.Strike(Key.Enter);
         Assert.True(talk.Over);
+    }
+
+    /// <summary>A party quest invitation pending online waits for Y or N: W walks on and sends no
+    /// answer, and Y accepts it.</summary>
+    [Fact]
+    public void APendingPartyInvitationWaitsForYOrN()
+    {
+        var rig = new Rig();
+        var session = new OnlineSession(new OnlineSignIn("127.0.0.1", 1, "", "ann"), new RemotePlayers());
+        var sent = new List<byte[]>();
+        session.SentForChecks = sent.Add;
+        session.JoinForChecks();
+        // WREN's invitation heard as the server sends it, and the online world in play around it.
+        var invite = new NetDataWriter();
+        new GqInvited { Open = true, Host = "WREN", HostNetId = 9, Quest = "bandit_raid", Title = "RELENTLESS", Seconds = 30f, Credit = "", Clamp = "" }.Write(invite);
+        session.ReceiveForChecks(new NetDataReader(invite));
+        rig.Set("_online", session);
+        rig.Set("_onlineStarted", true);
+        rig.Set("_voice", new VoiceChat(new VoiceSettings(null), new RemotePlayersRoster(new RemotePlayers()), null, null, true));
+        rig.Set("_dungeons", new DungeonKeeper(rig.World, rig.Get<EntityManager>("_entities"), rig.Items, null!, 4242));
+
+        rig.Strike(Key.W);
+        Assert.Empty(sent);
+        Assert.NotNull(session.Party.InviteAt(session.ClockNow));
+        rig.Strike(Key.Y);
+        var command = new NetDataReader(Assert.Single(sent));
+        Assert.Equal(GqMsg.Command, (Msg)command.GetByte());
+        Assert.Equal(GqCommandKind.Accept, GqCommand.Read(command).Kind);
     }
 }

@@ -204,6 +204,28 @@ public class PlayingTests
         Assert.Equal(BagRequests.MountOut, bag.Notice!.Value.Line);
     }
 
+    /// <summary>A window squashed shorter than an item's card still draws the card and its preview well
+    /// for the hotbar piece under the pointer, held at the top margin, and still draws the town board.</summary>
+    [Fact]
+    public void AShortWindowDrawsTheHoverCardAndTheTownBoard()
+    {
+        // The bag shot's player, the pointer on the piece in the first hotbar cell.
+        var bag = new BagRig(BagShot.Populate("hover")) { CanvasWidth = 640, CanvasHeight = 120 };
+        bag.Frame();
+        bag.Frame(bag.Screen.BarCentre(0));
+        bag.Screen.DrawHoverCard();
+        Assert.True(bag.Screen.TryHoverPreview(out _, out var well));
+        Assert.Equal(4f, well.Y);
+
+        // The board shot's Ashby, drawn on the same short canvas.
+        var (keeper, feature, player) = TownBoardShot.Fixture();
+        var board = new TownBoardScreen(bag.Widgets);
+        board.Open(keeper, feature, player);
+        bag.Ui.Begin(640, 120);
+        board.Draw(640, 120);
+        Assert.NotEmpty(bag.Ui.QueuedForChecks());
+    }
+
     // A left click on the report's button of that label, the form drawn as the game draws it and the
     // pointer moved there on the window's mouse.
     static void ClickTheReport(KeysTests.Rig rig, string label)

@@ -1,4 +1,7 @@
+using System.Numerics;
+using System.Reflection;
 using Belnozo.Core;
+using Belnozo.Online.Voice;
 using Xunit;
 
 namespace Belnozo.Tests;
@@ -62,4 +65,25 @@ public class SelfTestOnlineTests
     [Fact]
     public void MusicAndTheSoundBankPlayWhatTheGameAsksFor() =>
         Assert.Equal(0, SelfTestRun.Section(PhysicsSelfTest.RunMusicChecks));
+
+    /// <summary>Push to talk let go after a stalled frame, when the capture's lease has already let the
+    /// key go, still starts the warm period: the microphone closes when it runs out.</summary>
+    [Fact]
+    public void TheMicrophoneClosesAfterTheTalkKeyIsLetGo()
+    {
+        double now = 100;
+        var mic = (IVoiceCapture)Activator.CreateInstance(typeof(VoiceSelfTest).GetNestedType("FakeCapture", BindingFlags.NonPublic)!)!;
+        var voice = new VoiceChat(new VoiceSettings(null), new RemotePlayersRoster(new Belnozo.Online.RemotePlayers()), () => mic, () => now, true);
+        voice.SetOnline(true);
+        voice.SetTalkKey(true);
+        voice.Tick(Vector3.Zero, 0f);
+        Assert.True(voice.MicrophoneLive);
+        // The game stalls half a second; the next captured frame finds the key's lease run out.
+        now += 0.5;
+        mic.GetType().GetMethod("Push")!.Invoke(mic, [new short[VoiceFormat.FrameSamples]]);
+        voice.SetTalkKey(false);
+        now += VoiceChat.WarmSeconds + 1;
+        voice.Tick(Vector3.Zero, 0f);
+        Assert.False(voice.MicrophoneLive);
+    }
 }
