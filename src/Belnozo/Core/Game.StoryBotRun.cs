@@ -118,7 +118,7 @@ public sealed partial class Game : IDisposable
         if (BotEnding(bot)) return;
 
         // The script runs first each frame; while it is busy, Want stays cleared and the menu,
-        // intro and play handlers are skipped, but BotApply still runs so held keys are let go.
+        // intro and play handlers are skipped, and so is BotApply: the script lets go of its own keys.
         _botScript.Tick(dt);
         bot.Want.Clear();
         if (_botScript.Busy) return;
