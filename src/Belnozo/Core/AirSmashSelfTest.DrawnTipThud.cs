@@ -104,7 +104,7 @@ namespace Belnozo.Core
                     if (upfront < 0.6f) return Say($"{name} has {upfront:P0} of its sound in its first quarter second - a slam is up front");
                     if (weight < 0.33f) return Say($"{name} has {weight:P0} of its sound under 150 Hz - a slam has weight");
                     if (punch < 0.16f) return Say($"{name} has {punch:P0} of its sound in 150-600 Hz - a slam has a punch small speakers play");
-                    if (crack < ImpactSecondsForTheCheck) return Say($"{name} has {crack:P0} of its sound over 2.5 kHz - a slam has a crack");
+                    if (crack < 0.05f) return Say($"{name} has {crack:P0} of its sound over 2.5 kHz - a slam has a crack");
                     if (!(slamBoom > 0)) return Say("FLOOR: content/sfx has no slam_boom to hold the slam against");
                     // The thud's head must be at least 1.6 times the boom's. For example, a boom
                     // head of 0.050 needs a thud head of at least 0.080.
