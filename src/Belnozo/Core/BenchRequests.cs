@@ -92,7 +92,7 @@ public static class BenchRequests
 
     /// <summary>
     /// What the maker receives: the materials consumed, the receipt line, the XP it earned and
-    /// whether everything was found.
+    /// whether the item was dropped at the player's feet, the bag being full.
     /// </summary>
     public sealed record Handed(
         List<(ForgeMaterial Kind, int Wanted, int Kept)> Spent,
@@ -108,10 +108,10 @@ public static class BenchRequests
         bool saving = BenchSession.Ledger.Brought;
         // When the report has nothing to give, the draft was short and the whole hand-over is
         // null.
-        if (BenchSession.HandOverReport(player, made) is not (var spent, var allFound))
+        if (BenchSession.HandOverReport(player, made) is not (var spent, var spilled))
             return null;
         string bill = BillText(spent);
-        return new Handed(spent, bill, PlayXp.ForCraft(rules, made, spent.Select(line => line.Material), saving, blocks), allFound);
+        return new Handed(spent, bill, PlayXp.ForCraft(rules, made, spent.Select(line => line.Material), saving, blocks), spilled);
     }
 
     /// <summary>The receipt line the maker reads, bill and all; the XP rides after it once it lands.</summary>
