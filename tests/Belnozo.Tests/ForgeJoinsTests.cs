@@ -128,6 +128,26 @@ public class ForgeJoinsTests
         Assert.Equal(handEdited, File.ReadAllText(forest));
     }
 
+    /// <summary>A biome switched off on the bench and not saved stays on in the world when another
+    /// biome is opened and its slice built.</summary>
+    [Fact]
+    public void AnUnsavedSwitchDoesNotReachTheWorld()
+    {
+        string folder = Folder();
+        var biomes = new BiomeDatabase(folder);
+        var widgets = new Widgets(new UiRenderer());
+        var bench = new BiomeForgeScreen(widgets, biomes, new MobDatabase(Folder()), new PoiDatabase(Folder()),
+            new RingDatabase(Path.Combine(folder, "rings.json")), new ItemDatabase(Folder(), false), new AssetDatabase(Folder()));
+        bench.OpenedFromPortal();
+        BiomeRules.Reset();
+        biomes.All.First(b => b.Id == "Desert").Enabled = false;   // the bench's OFF, as its toggle sets it
+        typeof(BiomeForgeScreen).GetField("_open", Inside)!.SetValue(bench, biomes.All.First(b => b.Id == "Plains"));
+        widgets.Ui.Begin(1280, 720);
+        GmTools.Layout(1280, 720);
+        bench.Draw(1280, 720);
+        Assert.True(BiomeRules.Available(Biome.Desert, 0, 0));
+    }
+
     /// <summary>The mob forge's SAVE queues the print for the world's models, and SPAWN stands the
     /// creature in the world and leaves the forge.</summary>
     [Fact]

@@ -308,6 +308,7 @@ public sealed class BiomeForgeScreen : IForgeTab
         // The search runs against the unedited rules, so biomes switched off on the bench still
         // appear in the preview. The finally block always puts the live rules back, even if the
         // search throws.
+        var live = BiomeRules.Live;
         BiomeRules.Reset();
         try
         {
@@ -346,7 +347,7 @@ public sealed class BiomeForgeScreen : IForgeTab
         }
         finally
         {
-            BiomeRules.Adopt(_biomes);
+            BiomeRules.Live = live;
         }
     }
 

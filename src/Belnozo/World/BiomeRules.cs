@@ -61,6 +61,9 @@ public static class BiomeRules
 
     public static void Reset() => _table = Defaults();
 
+    /// <summary>The table in force, for a caller that resets the rules for a while and puts them back.</summary>
+    internal static object Live { get => _table; set => _table = (Entry[])value; }
+
     public static bool Available(Biome biome, int wx, int wz) => AvailableIn(_table, biome, wx, wz);
 
     /// <summary>
