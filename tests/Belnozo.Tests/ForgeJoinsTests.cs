@@ -128,6 +128,34 @@ public class ForgeJoinsTests
         Assert.Equal(handEdited, File.ReadAllText(forest));
     }
 
+    /// <summary>A shelf chosen in the POI forge's piece picker is the shelf its grid shows: the first
+    /// piece on the BEDS shelf is a bed.</summary>
+    [Fact]
+    public void ThePiecePickerShowsTheChosenShelf()
+    {
+        var widgets = new Widgets(new UiRenderer());
+        var assets = new AssetDatabase(Paths.AssetDesigns);
+        assets.Load();
+        var forge = new PoiForgeScreen(widgets, new PoiDatabase(Folder()), new DungeonDatabase(Folder()), new MobDatabase(Folder()),
+            new ItemDatabase(Folder(), false), assets);
+        void Set(string field, object value) => typeof(PoiForgeScreen).GetField(field, Inside)!.SetValue(forge, value);
+        string Held() => (string)typeof(PoiForgeScreen).GetField("_heldAssetId", Inside)!.GetValue(forge)!;
+        GmTools.Layout(1280, 720);
+        // the first cell's middle across, where the picker lays its grid
+        float panelW = GmTools.PanelW - 32, cols = Math.Max(1, (int)((panelW - 24) / 106));
+        float x = GmTools.PanelX + GmTools.Origin(1280) + 16 + (panelW - cols * 106 + 10) * 0.5f + 48;
+        for (float y = GmTools.PanelY; Held() == "" && y < GmTools.PanelY + GmTools.PanelH; y += 6)
+        {
+            Set("_pickingAsset", true);
+            Set("_assetFilter", "BEDS");
+            widgets.BeginFrame(Vector2.Zero);
+            widgets.Ui.Begin(1280, 720);
+            typeof(PoiForgeScreen).GetMethod("DrawAssetPicker", Inside)!.Invoke(forge, [1280, 720]);
+            widgets.Click(new Vector2(x, y));
+        }
+        Assert.Equal("BEDS", AssetCatalogue.CategoryOf(assets.All.First(a => a.Id == Held())));
+    }
+
     /// <summary>A biome switched off on the bench and not saved stays on in the world when another
     /// biome is opened and its slice built.</summary>
     [Fact]

@@ -183,7 +183,7 @@ public sealed partial class PoiForgeScreen : IForgeTab, PoiPieces.IView
         // pieces keep their catalogue order.
         var shelf = _pickingChest
             ? _assets.All.Where(a => a.IsChest).OrderBy(a => a.Name.Length > 0 ? a.Name : a.Id, StringComparer.Ordinal).ToList()
-            : (from a in _assets.All where !a.IsChest select a).ToList();
+            : (from a in _assets.All where MatchesAssetFilter(a) select a).ToList();
         _w.Dimmer(width, height);
         _w.Hot(0, 0, width, height, () => { _pickingChest = false; _pickingAsset = false; });
         float panelW = GmTools.PanelW - 32, panelH = GmTools.PanelH - 32;
