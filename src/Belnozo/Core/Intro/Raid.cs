@@ -664,7 +664,7 @@ public static class Raid
     {
         var side = new Vector3(-look.Z, 0f, look.X);
         return (
-            At: middle + look * WorldScale.ToVoxels(FightMixSeconds),
+            At: middle + look * WorldScale.ToVoxels(1.2f),
             Across: middle - look * WorldScale.ToVoxels(0.6f) - side * WorldScale.ToVoxels(GuardSpacingMetres),
             Walked: middle - look * WorldScale.ToVoxels(EyesShotAlongMetres) + side * WorldScale.ToVoxels(GuardSpacingMetres));
     }
