@@ -535,7 +535,7 @@ namespace Belnozo.Entities {
             var rules = Rules;
             var spec = MobKind.FromBlueprint(design);
             var scales = WorldRings.MobScalesAt((int)feet.X, (int)feet.Z);
-            var body = _entities.SpawnAt(spec, feet + Vector3.UnitY * BossHealthPerMember, tier: 1, persistent: true, scales: (scales.Item1 * rules.PeopleHealth, scales.Item2, 0f));
+            var body = _entities.SpawnAt(spec, feet + Vector3.UnitY * 0.05f, tier: 1, persistent: true, scales: (scales.Item1 * rules.PeopleHealth, scales.Item2, 0f));
             _entities.ApplyDesign(body, design);
             body.Scripted = true;
             body.Defends = true;
