@@ -554,7 +554,7 @@ internal static class CreatureSheet
                         offGrip,
                         mainModel,
                         offModel,
-                        off is not null,
+                        off is not null && cells[i].Off != default,
                         cx,
                         cy,
                         bw,
