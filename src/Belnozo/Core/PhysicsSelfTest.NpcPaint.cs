@@ -65,14 +65,15 @@ public static partial class PhysicsSelfTest
                 // body without reusing the square that was just painted.
                 var other = toCover[1];
                 // Iron goes on the brush before the drag, so any square the drag paints shows up
-                // as Iron in the check below.
+                // as Iron in the check below where it was not Iron before.
                 screen.PickColourForChecks(MobMaterial.Iron);
+                before = design.Cells.ToDictionary(c => c.Key, c => c.Value);
                 Drag(screen, frame, CellAt(other.X, other.Y, other.Z), new Vector2(140, 0));
                 // A 140 pixel sideways drag has to turn the person by at least 0.2 radians in
                 // either direction.
                 if (MathF.Abs(screen.PersonFacing - turned) < 0.2f)
                     wrong.Add($"a 140 pixel drag across the person turned them {screen.PersonFacing - turned:0.00} radians");
-                if (design.Cells.Values.Any(m => m == MobMaterial.Iron)) wrong.Add("a drag that turned the person also painted a square");
+                if (design.Cells.Any(c => c.Value == MobMaterial.Iron && before.GetValueOrDefault(c.Key) != MobMaterial.Iron)) wrong.Add("a drag that turned the person also painted a square");
 
                 // The person's back: out of reach while they face forward, within reach once a drag has turned them
                 // half round.
