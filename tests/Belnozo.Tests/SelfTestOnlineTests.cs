@@ -86,4 +86,14 @@ public class SelfTestOnlineTests
         voice.Tick(Vector3.Zero, 0f);
         Assert.False(voice.MicrophoneLive);
     }
+
+    /// <summary>A village edit the host sends ahead of the session's words stays parked through five
+    /// ticks, and lands once the words are taken.</summary>
+    [Fact]
+    public void AnEditWaitsForTheSessionsWords()
+    {
+        var checks = typeof(OnlineMayorSelfTest).GetNestedType("OnlineChecks", BindingFlags.NonPublic)!;
+        var waits = checks.GetMethod("EditWaitsForWords", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.Equal(1, SelfTestRun.Section(() => (bool)waits.Invoke(Activator.CreateInstance(checks, true), null)! ? 1 : 0));
+    }
 }

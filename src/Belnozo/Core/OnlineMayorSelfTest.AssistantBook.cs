@@ -104,12 +104,12 @@ public static partial class OnlineMayorSelfTest
             // The edit is sent before the session words arrive, so the client must not apply it
             // yet; five ticks show it stays parked.
             t.Server.Edit(t.ChurchDown(0), 2, false);
-            t.Client.TakeWords(t.Session);
             for (var i = 0; i < 5; i++) t.Client.Tick();
             var waits = t.Mirror.Town(t.X, t.Z) == null && t.Changes == 0 &&
                         t.Client.Swaps.Started == 0 && t.Client.Adopter.Waiting == 0;
             // Once the words are taken the parked edit lands as revision 2 with exactly one
             // change.
+            t.Client.TakeWords(t.Session);
             var changed = t.Until(() => t.Revision == 2) &&
                           t.Changes == 1 && t.Mirror.Town(t.X, t.Z)?.Edit != null;
             return (waits && changed) ||
