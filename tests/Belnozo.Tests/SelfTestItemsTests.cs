@@ -1,3 +1,4 @@
+using System.Reflection;
 using Belnozo.Core;
 using Xunit;
 
@@ -66,5 +67,18 @@ public class SelfTestItemsTests
             Assert.Equal("material_feltblack", loot[1].ItemId);
         }
         finally { Directory.Delete(folder, true); }
+    }
+
+    /// <summary>The Portal's set speed is checked on a sword swung in a hand that holds it.</summary>
+    [Fact]
+    public void APortalSpeedIsCheckedOnASwordInHand()
+    {
+        var run = typeof(PhysicsSelfTest).GetMethod("RunGamemakerNumberChecks", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var was = Console.Out;
+        var into = new StringWriter();
+        Console.SetOut(into);
+        try { SelfTestRun.Section(() => (int)run.Invoke(null, null)!); }
+        finally { Console.SetOut(was); }
+        Assert.Contains("  pass  a speed the Gamemaker sets in the Portal", into.ToString());
     }
 }

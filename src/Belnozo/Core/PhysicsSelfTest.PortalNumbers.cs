@@ -21,9 +21,14 @@ public static partial class PhysicsSelfTest
         // A set speed must reach the held sword's swing. RuledPart raises 0.55 when ruled and
         // leaves it unchanged when not.
         broken += Check("a speed the Gamemaker sets in the Portal is the speed the sword in their hand swings at - saved, it reaches the copy they hold, and a slow one is swung as slow as it was set",
-            () => NumbersSwing(default!) is not null &&
+            () =>
+            {
+                var player = new Player();
+                player.EquipDirect(NumbersSword("numbers_sword"));
+                return NumbersSwing(player) is not null &&
                   RuledPart(true,  0.55f, 0.2f) > 0.55f &&
-                  RuledPart(false, 0.55f, 0.2f) == 0.55f);
+                  RuledPart(false, 0.55f, 0.2f) == 0.55f;
+            });
         broken += Check("the Portal opens on the item the Gamemaker made, not on an old roll of it in the hand, and saving writes the item back as made",
             () => {
             // Each check gets a fresh temp folder. The finally block removes it and swallows any
