@@ -173,16 +173,17 @@ namespace Belnozo.Core
                 // Cleared before each craft so the pieces counted belong to this craft only, not
                 // to one reported earlier in the test.
                 finished.Clear();
+                int woodBefore = player.MaterialCount(ForgeMaterial.Wood);
                 bench.Craft();
                 // Settle decides whether the craft finished at all; a null result from here means
                 // no bill was paid and no piece arrived, so every later comparison is skipped
                 // rather than read as zero.
                 bool arrived = BenchSession.Ledger.Spend(player);
                 settled = arrived;
-                // The bench's cell count after settling stands for the wood the player felt taken;
-                // it is compared with the blocks laid before the craft, so a new design of 6
-                // blocks must show 6 here.
-                return arrived ? (bench.OnBench(), finished.Select(piece => piece.Saved).ToList()) : null;
+                // The wood that left the player's bag over the craft and its settling is the wood
+                // the player felt taken; it is compared with the blocks laid before the craft, so a
+                // new design of 6 blocks must show 6 here.
+                return arrived ? (woodBefore - player.MaterialCount(ForgeMaterial.Wood), finished.Select(piece => piece.Saved).ToList()) : null;
             }
             var failures = new List<string>();
 
