@@ -802,7 +802,7 @@ public static partial class PhysicsSelfTest
                 (bool faceKept, bool faceFull, bool faceAngleClear, bool faceEyeOnFloor, bool faceFoot, bool faceCanStop, bool faceCanHover) = descend(stepsUp: true, faceTheTread: true);
                 (bool backKept, bool backFull, bool backAngleClear, bool backEyeOnFloor, bool backFoot, bool backCanStop, bool backCanHover) = descend(stepsUp: false, faceTheTread: true);
                 (bool fromTreadKept, bool fromTreadFull, _, _, _, _, _) = descend(stepsUp: false, faceTheTread: false);
-                (bool forwardsKept, bool forwardsFull, bool forwardsAngleClear, bool forwardsEyeOnFloor, bool forwardsFoot, bool forwardsCanStop, bool forwardsCanHover) = descend(stepsUp: false, faceTheTread: false);
+                (bool forwardsKept, bool forwardsFull, bool forwardsAngleClear, bool forwardsEyeOnFloor, bool forwardsFoot, bool forwardsCanStop, bool forwardsCanHover) = descend(stepsUp: true, faceTheTread: false);
 
                 bool forwards = faceKept && faceFull && faceAngleClear && faceEyeOnFloor && faceFoot && faceCanStop && faceCanHover;
                 bool backwards = backKept && backFull && backAngleClear && backEyeOnFloor && backFoot && backCanStop && backCanHover;
