@@ -63,10 +63,8 @@ public static partial class AirSmashSelfTest
                     new Vector3(particle.Velocity.X, 0, particle.Velocity.Z)) * 0.5f;
                 if (atMetres < 0.4f * reachScale || atMetres > 0.65f * reachScale)
                     return Say($"{weapon}: a puff was born {atMetres:0.00} m from the blow - the ring starts just outside the blade");
-                // The lower bound reuses ImpactSecondsForTheCheck as a height in metres. Changing
-                // that constant moves this floor and the trail's size ceiling further down as
-                // well.
-                if (heightMetres < ImpactSecondsForTheCheck * reachScale || heightMetres > 0.2f * reachScale)
+                // A puff is born between 5 and 20 cm up, both scaled with the reach.
+                if (heightMetres < 0.05f * reachScale || heightMetres > 0.2f * reachScale)
                     return Say($"{weapon}: a puff was born {heightMetres:0.00} m up - it rolls along the floor");
                 if (!(particle.Grow > 0))
                     return Say(weapon + ": a puff does not grow - it spreads as it goes");
@@ -196,9 +194,9 @@ public static partial class AirSmashSelfTest
             // The first dive frame may leave no dust. Every frame after it must leave at least one
             // cube.
             if (step.Skip(1).Any(n => n < 1)) return Say("a frame of the plunge left no dust - the trail has a gap");
-            // The ceiling is ImpactSecondsForTheCheck read as metres. The message quotes 0.07 m as
-            // the ring's cube size, but that figure is not taken from the ring.
-            if (cubeMetresByStep.Count == 0 || cubeMetresByStep.Max() > ImpactSecondsForTheCheck)
+            // The ceiling is 5 cm. The message quotes 0.07 m as the ring's cube size, but that
+            // figure is not taken from the ring.
+            if (cubeMetresByStep.Count == 0 || cubeMetresByStep.Max() > 0.05f)
                 return Say($"the trail's cubes reach {cubeMetresByStep.Max():0.000} m - they are meant to be fine, lighter than the ring's {0.07:0.00} m");
             Console.WriteLine($"    the plunge ({step.Count} frames) left {step.Sum()} fine cubes, {step.Min()}-{step.Max()} a frame, none over {cubeMetresByStep.Max():0.000} m");
         }

@@ -66,19 +66,19 @@ public static partial class AirSmashSelfTest
                     return Say($"FLOOR: airSmashAirKeep is {tuning.AirSmashAirKeep:0.00} - the check holds the shipped ruling, all of it kept");
                 // The allowance grows with the incoming speed and adds a small fixed margin, so a
                 // slow entry is not judged on rounding alone.
-                if (!Near(kept, wasMoving * tuning.AirSmashAirKeep, SeekFloatMetres * wasMoving + ImpactSecondsForTheCheck))
+                if (!Near(kept, wasMoving * tuning.AirSmashAirKeep, SeekFloatMetres * wasMoving + 0.05f))
                     return Say($"{name}: the sideways speed is {kept * metresPerVoxel:0.00} m/s in the gather, the body carried {wasMoving * metresPerVoxel:0.00} into it and the dial keeps {tuning.AirSmashAirKeep:0.00}");
 
                 // Only airborne gather and dive frames count. Once the body touches down, ground
                 // friction may change the sideways speed without the smash being at fault.
                 if (trip.Where(s => (s.Phase is SmashPhase.Gather or SmashPhase.Dive) && !s.OnGround)
-                        .Any(s => MathF.Abs(s.Sideways - kept) > 0.02f * kept + ImpactSecondsForTheCheck))
+                        .Any(s => MathF.Abs(s.Sideways - kept) > 0.02f * kept + 0.05f))
                     return Say($"{name}: the sideways speed changed in the air under a held key - the steering stood aside");
 
                 // Takes the slowest airborne dive frame in m/s, because every frame of the plunge
                 // must reach the tuned minimum, not just the average.
                 float plunge = dive.Where(s => !s.OnGround).Min(s => -s.Vy * metresPerVoxel);
-                if (plunge < tuning.AirSmashPlungeMetresPerSecond - ImpactSecondsForTheCheck)
+                if (plunge < tuning.AirSmashPlungeMetresPerSecond - 0.05f)
                     return Say($"{name}: the plunge fell at {plunge:0.0} m/s on one frame, the least is {tuning.AirSmashPlungeMetresPerSecond:0} m/s");
                 // With fewer than 8 dive frames the speed and progress checks say too little, so
                 // this is reported as a setup problem.

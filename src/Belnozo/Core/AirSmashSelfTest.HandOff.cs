@@ -282,8 +282,8 @@ namespace Belnozo.Core
                                 return Say($"{what}: on the dodge's first frame the drawn blade has gone {bladeStep:0.000} rad from the recovery's pose, and the clip's own pose is {bladeClip:0.000} from it - over 0.75 of the way (plus {speed:0.00}): it snaps instead of fading from the recovery");
                             // A fade share is logged only when the clip's arm is more than 0.5 rad
                             // away. Below that the ratio is noise. The blade ratio is written as 0
-                            // when its clip distance falls under the threshold constant.
-                            if (armClip > 0.5f) dodgeFade.Add($"{item}{(walking ? " walking" : "")}: arm {armStep / armClip:0.00}, blade {(bladeClip > ImpactSecondsForTheCheck ? bladeStep / bladeClip : 0f):0.00}");
+                            // when its clip distance falls under 0.05 rad.
+                            if (armClip > 0.5f) dodgeFade.Add($"{item}{(walking ? " walking" : "")}: arm {armStep / armClip:0.00}, blade {(bladeClip > 0.05f ? bladeStep / bladeClip : 0f):0.00}");
                             cut++;
                             // A dodge skips the hurried-end timing checks, because it cuts the
                             // recovery instead of hurrying it.

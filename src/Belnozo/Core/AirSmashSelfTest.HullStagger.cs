@@ -202,14 +202,13 @@ public static partial class AirSmashSelfTest
             // would not be exercised.
             if (intoGather < 4f || landFrame < 0 || stopFrame < 0) return Say($"FLOOR: {who}: into the gather at {intoGather:0.00} m/s, landed on frame {landFrame}, stopped on {stopFrame}");
             if (airborne) return Say($"{who}: a jump pressed mid-slide took the body off the ground - the slide is the smash's landing, the keys held");
-            if (footfalls > 0 || walk > ImpactSecondsForTheCheck) return Say($"{who}: the slide took {footfalls} footfalls and a walk of {walk:0.00} - the feet are planted, it is no run");
+            if (footfalls > 0 || walk > 0.05f) return Say($"{who}: the slide took {footfalls} footfalls and a walk of {walk:0.00} - the feet are planted, it is no run");
 
             // one sideways speed through the gather and the dive
             if (squarely.Any(s => Math.Abs(s - intoGather) > 0.02f * intoGather + 0.02f))
                 return Say($"{who}: the sideways speed went {squarely.Min():0.00}-{squarely.Max():0.00} m/s through the gather and the dive, it came in at {intoGather:0.00} - it is carried on");
-            // Tolerance example: coming in at 6 m/s gives 6·SeekFloatMetres +
-            // ImpactSecondsForTheCheck.
-            if (!Near(landed, intoGather, SeekFloatMetres * intoGather + ImpactSecondsForTheCheck)) return Say($"{who}: it landed at {landed:0.00} m/s, it came into the gather at {intoGather:0.00}");
+            // Tolerance example: coming in at 6 m/s gives 6·SeekFloatMetres + 0.05.
+            if (!Near(landed, intoGather, SeekFloatMetres * intoGather + 0.05f)) return Say($"{who}: it landed at {landed:0.00} m/s, it came into the gather at {intoGather:0.00}");
 
             // the same brake every frame while it slides
             float perFrame = brake * Frame60, expected = landed;
